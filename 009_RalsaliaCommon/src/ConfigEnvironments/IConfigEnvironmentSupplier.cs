@@ -1,0 +1,7 @@
+namespace Ralsalia.Common.ConfigEnvironments
+{
+    public interface IConfigEnvironmentSupplier
+    {
+        IConfigEnvironment ConfigEnvironment { get; }
+    }
+}

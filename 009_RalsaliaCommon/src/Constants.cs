@@ -1,0 +1,60 @@
+namespace Ralsalia.Common
+{
+    public enum CancelSource
+    {
+        /// <summary>
+        /// Default value for fields that are never set, since it is the first member and equals
+        /// zero.
+        /// </summary>
+        Undefined,
+        SnoozeUserAction,
+        SysReportUserAction,
+        VerificationAction
+    }
+
+    public enum CollectionType
+    {
+        Static,
+        Dynamic
+    }
+
+    public enum ContainerType
+    {
+        Valid,
+        Pending,
+        Rejected,
+        Assigned
+    }
+
+    public enum ConvertType
+    {
+        /// <summary>
+        /// Members rely on declared order; inserting one in between shifts the numeric values of
+        /// the ones after it.
+        /// </summary>
+        KB,
+        MB,
+        GB
+    }
+
+    public enum AbortDownloadType {
+        DownloadImage,
+        Rebase,
+        Restore,
+        Provisioning
+    }
+
+    public enum BcdReady
+    {
+        Unknown,
+        Ready,
+        NotReady
+    }
+
+    public enum AuthenticateType
+    {
+        CreateCvd,
+        External,
+        WebAccess
+    }
+}

@@ -1,0 +1,8 @@
+namespace Ralsalia.Common.DataStructures
+{
+    public enum AsyncStatus
+    {
+        Completed,
+        Pending
+    }
+}

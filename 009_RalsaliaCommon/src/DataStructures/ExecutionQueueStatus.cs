@@ -1,0 +1,9 @@
+namespace Ralsalia.Common.DataStructures
+{
+    public enum ExecutionQueueStatus
+    {
+        Completed,
+        Pending,
+        Rejected
+    }
+}

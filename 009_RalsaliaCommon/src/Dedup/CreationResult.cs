@@ -1,0 +1,9 @@
+namespace Ralsalia.Common.Dedup
+{
+    public enum CreationResult
+    {
+        NotFound,
+        Copied,
+        VirtualPointer
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ralsalia.Common.Dedup
+{
+    public interface IStatefulDedupIndex : IDedupIndex
+    {
+        void TearDown();
+    }
+}

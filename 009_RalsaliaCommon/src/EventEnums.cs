@@ -1,0 +1,593 @@
+namespace Ralsalia.Common
+{
+    /// <summary>
+    /// enum holding all elements that can be ordered in queries using EqlManager.
+    /// </summary>
+    public enum ElementProperties
+    {
+        /// <summary>
+        /// Zero is the default value of the enum, so an unset field reads as NULL rather than as
+        /// any real sort column.
+        /// </summary>
+        NULL = 0,
+
+        /// <summary>
+        /// Each entity owns its own numeric band (containers below 1000, policies 1000, CVDs 2000
+        /// and so on), so a value alone tells which entity it sorts.
+        /// </summary>
+        CONTAINER_ID = 10,
+        CONTAINER_MACHINE_NAME = 20,
+        CONTAINER_VENDOR = 30,
+        CONTAINER_MODEL = 40,
+        CONTAINER_USERNAME = 60,
+        CONTAINER_GUID = 70,
+        CONTAINER_BIOS = 80,
+        CONTAINER_AGN = 81,
+        CONTAINER_VERSION = 90,
+        CONTAINER_HAL = 100,
+        CONTAINER_CONNECT_TIME = 110,
+        CONTAINER_ASSIGNED_SINCE_TIME = 120,
+        /// <summary>
+        /// Rejected and pending times sit at 123 and 126, inside the gap between 120 and 130, to
+        /// stay next to the assigned time.
+        /// </summary>
+        CONTAINER_REJECTED_SINCE_TIME = 123,
+        CONTAINER_PENDING_SINCE_TIME = 126,
+        CONTAINER_CVD = 130,
+        CONTAINER_CVD_IS_REFERENCE = 140,
+        CONTAINER_CLIENT_STATUS = 150,
+        CONTAINER_UPLOAD_TOTAL_BYTE_COUNT = 160,
+        CONTAINER_UPLOAD_TOTAL_BYTE_DONE = 170,
+        CONTAINER_DOWNLOAD_TOTAL_BYTE_COUNT = 180,
+        CONTAINER_DOWNLOAD_TOTAL_BYTE_DONE = 190,
+        CONTAINER_UPLOAD_TOTAL_FILE_COUNT = 200,
+        CONTAINER_UPLOAD_TOTAL_FILE_DONE = 210,
+        CONTAINER_DOWNLOAD_TOTAL_FILE_COUNT = 220,
+        CONTAINER_DOWNLOAD_TOTAL_FILE_DONE = 230,
+        CONTAINER_OPERATION_PROGRESS = 240,
+        /// <summary>
+        /// Entries marked obsolete keep their numbers, so a stored or sent value still maps to the
+        /// same name.
+        /// </summary>
+        CONTAINER_UPLOAD_PERCENTAGE_OBSOLETE = 250,
+        CONTAINER_DOWNLOAD_TIME = 260,
+        CONTAINER_PENDING_STATE = 270,
+        CONTAINER_BUILD = 280,
+        CONTAINER_CONNECTION_STATE = 300,
+        CONTAINER_OS_VERSION = 310,
+        CONTAINER_LAPTOP = 320,
+        CONTAINER_PROXY = 330,
+        CONTAINER_SERVER = 340,
+        CONTAINER_MAX_CONNECTIONS = 350,
+        CONTAINER_AD_GROUP_NAME = 360,
+        CONTAINER_AD_ORGANIZATIONAL_UNIT_NAME = 362,
+        CONTAINER_AD_DOMAIN_NAME = 364,
+
+        /// <summary>
+        /// Branch reflector fields use steps of one inside each ten (370, 371, 380, 381) to pair
+        /// related columns.
+        /// </summary>
+        CONTAINER_BRANCH_REFLECTOR_CACHE_SIZE = 370,
+        CONTAINER_BRANCH_REFLECTOR_CACHE_LETTER = 371,
+        CONTAINER_BRANCH_REFLECTOR_DOWNLOADING_CLIENTS = 380,
+        CONTAINER_BRANCH_REFLECTOR_WAITING_CLIENTS = 381,
+
+        /// <summary>
+        /// From 391 on, the container fields are numbered one apart, so there is no free value left
+        /// between 391 and 402.
+        /// </summary>
+        CONTAINER_IDENTIFYING_NUM = 391,
+        CONTAINER_BIOS_VER = 392,
+        CONTAINER_BIOS_MAN = 393,
+        CONTAINER_BIOS_DESC = 394,
+        CONTAINER_BIOS_NAME = 395,
+        CONTAINER_BIOS_CAP = 396,
+        CONTAINER_OS_LIC_TYPE = 397,
+        CONTAINER_BRANCH_REFLECTOR_NAME = 398,
+        CONTAINER_NET_RATE = 399,
+        CONTAINER_BRANCH_REFLECTOR_ID = 400,
+        CONTAINER_EXTERNAL_STATE = 401,
+        CONTAINER_IP_ADDRESS_V4 = 402, 
+
+        POLICY_ID = 1000,
+        POLICY_NAME = 1010,
+        POLICY_VERSION = 1020,
+        POLICY_DESCRIPTION = 1030,
+        POLICY_CVD_NUMBER = 1040,
+        POLICY_REF_CVD_NUMBER = 1050,
+        POLICY_DATE = 1070,
+        POLICY_IMAGE_MANAGEMENT_ONLY = 1080,
+
+        CVD_ID = 2000,
+        CVD_NAME = 2010,
+        CVD_POLICY = 2020,
+        CVD_POLICY_NAME = 2030,
+        CVD_POLICY_VERSION = 2040,
+        CVD_UPLOAD_TIME = 2050,
+        CVD_MACHINE_VERSION = 2060,
+        CVD_SIZE = 2070,
+        CVD_FILE_COUNT = 2080,
+        CVD_PENDING_BASE_IMAGE = 2090,
+        CVD_PENDING_BASE_IMAGE_NAME = 2100,
+        CVD_PENDING_BASE_IMAGE_VERSION = 2110,
+        CVD_ACTUAL_BASE_IMAGE = 2120,
+        CVD_ACTUAL_BASE_IMAGE_NAME = 2130,
+        CVD_ACTUAL_BASE_IMAGE_VERSION = 2140,
+        CVD_IS_REFERENCE = 2150,
+        /// <summary>
+        /// Many CVD values repeat a container field under the CVD band (CONTAINER_USERNAME 60,
+        /// CVD_CONTAINER_USERNAME 2170), since each band sorts its own entity's query.
+        /// </summary>
+        CVD_CONTAINER_USERNAME = 2170,
+        CVD_CONTAINER_CLIENT_STATUS = 2180,
+        CVD_CONTAINER_UPLOAD_TOTAL_BYTE_COUNT = 2190,
+        CVD_CONTAINER_UPLOAD_TOTAL_BYTE_DONE = 2200,
+        CVD_CONTAINER_DOWNLOAD_TOTAL_BYTE_COUNT = 2210,
+        CVD_CONTAINER_DOWNLOAD_TOTAL_BYTE_DONE = 2220,
+        CVD_CONTAINER_UPLOAD_TOTAL_FILE_COUNT = 2230,
+        CVD_CONTAINER_UPLOAD_TOTAL_FILE_DONE = 2240,
+        CVD_CONTAINER_DOWNLOAD_TOTAL_FILE_COUNT = 2250,
+        CVD_CONTAINER_DOWNLOAD_TOTAL_FILE_DONE = 2260,
+        CVD_CONTAINER_OPERATION_PROGRESS = 2270,
+        CVD_CONTAINER_UPLOAD_PERCENTAGE_OBSOLETE = 2280,
+        CVD_CONTAINER_DOWNLOAD_TIME = 2290,
+        CVD_CONTAINER_MODEL_NAME = 2300,
+        CVD_CONTAINER_VERSION = 2310,
+        CVD_CONTAINER_PENDING_STATE = 2311,
+        CVD_VENDOR = 2320,
+        CVD_CONTAINER_CONNECTION_STATE = 2340,
+        CVD_OS_VERSION = 2350,
+        CVD_COMPLIANCE = 2360,
+        CVD_CONTAINER_PRODUCT_VERSION = 2370,
+        CVD_CONTAINER_LAPTOP = 2380,
+        CVD_CONTAINER_PROXY = 2390,
+        CVD_VOLUME = 2400,
+        CVD_CONTAINER_AD_GROUP_NAME = 2410,
+        /// <summary>
+        /// CVD_CONTAINER at 2411 sits in the gap after 2410 and before 2415; the next free value in
+        /// this gap is 2412.
+        /// </summary>
+        CVD_CONTAINER = 2411,
+        CVD_CONTAINER_AD_ORGANIZATIONAL_UNIT_NAME = 2415,
+        CVD_CONTAINER_AD_DOMAIN_NAME = 2420,
+        CVD_CONTAINER_CONNECT_TIME = 2421,
+
+        CVD_COMMENT = 2430,
+        CVD_WEB_BLOCKED = 2500,
+        CVD_OS_LIC_TYPE = 2510,
+        CVD_BRANCH_REFLECTOR_NAME = 2520,
+        CVD_BRANCH_REFLECTOR_ID = 2521,
+        CVD_NET_RATE = 2530,
+        CVD_IP_ADDRESS_V4 = 2531,
+        CVD_ACTUAL_BASE_IMAGE_ID = 2540,
+        CVD_PENDING_BASE_IMAGE_ID = 2550,
+        CVD_ACTUAL_LAYER_ID = 2560,
+        CVD_PENDING_LAYER_ID = 2570,
+        CVD_USERNAME = 2580,
+        CVD_ASSIGN_DATE = 2590,
+        CVD_ARCHIVE_DATE = 2600,
+        CVD_USERS_NAME = 2610,
+        CVD_CONTAINER_ID = 2620,
+        CVD_IMAGE_MANAGEMENT_ONLY = 2630,
+        CVD_ALARM_STATE = 2640,
+
+        /// <summary>
+        /// The jumps to 2710 and 2810 leave 2650 to 2700 and 2720 to 2800 unused inside the CVD
+        /// band.
+        /// </summary>
+        CVD_POLICY_ID = 2710,
+        CVD_ASSIGNMENT_STATUS = 2810,
+        CVD_DOWNLOAD_STATUS = 2820,
+
+        EVENT_ID = 3000,
+        EVENT_TYPE = 3010,
+        EVENT_SOURCE = 3020,
+        EVENT_SEVERITY = 3030,
+        EVENT_LASTDATE = 3040,
+        EVENT_SHORT_DESCRIPTION = 3050,
+        EVENT_SHORT_DESCRIPTION_CODE = 3051,
+        EVENT_LONG_DESCRIPTION = 3060,
+        EVENT_LONG_DESCRIPTION_CODE = 3061,
+        EVENT_CONTAINER_ID = 3070,
+        EVENT_ACK = 3080,
+        EVENT_COUNTER = 3090,
+        EVENT_STARTDATE = 3100,
+        EVENT_CVD_ID = 3110,
+        EVENT_EXCEPTION_DESCRIPTION = 3120,
+
+        AUDITEVENT_ID = 4000,
+        AUDITEVENT_TIME = 4010,
+        AUDITEVENT_OPERATION = 4020,
+        AUDITEVENT_OPERATION_CODE = 4021,
+        AUDITEVENT_DETAILS = 4030,
+        AUDITEVENT_USERNAME = 4040,
+        AUDITEVENT_CVD_ID = 4050,
+        AUDITEVENT_DEVICE_ID = 4060,
+
+        GROUP_ID = 5000,
+        GROUP_NAME = 5010,
+
+        BASE_IMAGE_ID = 6000,
+        BASE_IMAGE_NAME = 6010,
+        BASE_IMAGE_DESCRIPTION = 6020,
+        BASE_IMAGE_VERSION = 6030,
+        BASE_IMAGE_CVD_NUMBER = 6040,
+        BASE_IMAGE_PENDING_CVD_NUMBER = 6050,
+        BASE_IMAGE_SIZE = 6060,
+        BASE_IMAGE_FILES = 6070,
+        BASE_IMAGE_DATE = 6080,
+        BASE_IMAGE_MACHINE_NAME = 6090,
+        BASE_IMAGE_MACHINE_OS_VERSION = 6100,
+        BASE_IMAGE_MACHINE_VENDOR_NAME = 6110,
+        BASE_IMAGE_COMPLIANCE = 6120,
+        BASE_IMAGE_LAPTOP = 6130,
+
+        BASE_IMAGE_LAYER_TYPE = 6150,
+        BASE_IMAGE_OS_LIC_TYPE = 6160,
+
+        BASE_IMAGE_INVISIBLE = 6170,
+
+        TASK_ID = 7000,
+        TASK_NAME = 7010,
+        TASK_STATUS = 7020,
+        TASK_USER = 7030,
+        TASK_ENTITY = 7040,
+        TASK_PROGRESS = 7050,
+        TASK_START_TIME = 7060,
+        TASK_END_TIME = 7070,
+
+        //obsolete
+        TASK_STATUS_TYPE = 7090,
+
+        COLLECTION_ID = 8000,
+        COLLECTION_NAME = 8010,
+        COLLECTION_DESCRIPTION = 8020,
+        COLLECTION_CVD_NUMBER = 8030,
+        COLLECTION_FILTER = 8040,
+        COLLECTION_TYPE = 8050,
+        COLLECTION_ASSIGNMENT_NUMBER = 8060,
+
+        TRANSACTION_ID = 9000,
+        TRANSACTION_BASE_IMAGE = 9010,
+        TRANSACTION_BASE_IMAGE_NAME = 9020,
+        TRANSACTION_BASE_IMAGE_VERSION = 9030,
+        TRANSACTION_START = 9040,
+        TRANSACTION_END = 9050,
+        /// <summary>
+        /// The minor and major versions at 9220 and 9230 are listed here but numbered above the
+        /// rest of the transaction fields; new transaction values must skip 9220 and 9230.
+        /// </summary>
+        TRANSACTION_MINOR_VERSION = 9220,
+        TRANSACTION_MAJOR_VERSION = 9230,
+
+        /// <summary>
+        /// Transaction values resume at 9060 after the version fields, so the order in the source
+        /// is not the numeric order.
+        /// </summary>
+        TRANSACTION_DURATION = 9060,
+        TRANSACTION_TYPE = 9070,
+        TRANSACTION_CVD_ID = 9080,
+        TRANSACTION_CVD_NAME = 9090,
+        TRANSACTION_STATUS = 9110,
+        TRANSACTION_ACTUAL_SIZE = 9120,
+        TRANSACTION_TOTAL_SIZE = 9130,
+        TRANSACTION_SAVINGS = 9140,
+        TRANSACTION_POST_DEDUP_DATA_SIZE = 9150,
+        TRANSACTION_PRE_LZ_TRANSFER_SIZE = 9160,
+        TRANSACTION_TOTAL_FILE_COUNT = 9170,
+        TRANSACTION_POST_DEDUP_FILE_COUNT = 9180,
+        TRANSACTION_BRANCH_REFLECTOR_TRANSFER_SIZE = 9190,
+
+        TRANSACTION_MACHINE_VERSION = 9200,
+        TRANSACTION_SUBNET = 9210,
+
+        /// <summary>
+        /// Subtransactions use their own 10000 band instead of the transaction band.
+        /// </summary>
+        SUBTRANSACTION_START = 10000,
+        SUBTRANSACTION_END = 10010,
+        SUBTRANSACTION_ACTUAL_SIZE = 10020,
+        SUBTRANSACTION_TYPE = 10030,
+        SUBTRANSACTION_STATUS = 10040,
+        SUBTRANSACTION_ID = 10050,
+
+        /// <summary>
+        /// Value 11000 is not used; business-image rules start at 12000.
+        /// </summary>
+        BI_RULES_ID = 12000,
+        BI_RULES_NAME = 12010,
+        BI_RULES_DESCRIPTION = 12020,
+        BI_RULES_DATE = 12030,
+        BI_RULES_STATUS = 12040,
+
+        ASSIGNMENT_START_TIME = 13000,
+        ASSIGNMENT_END_TIME = 13010,
+        ASSIGNMENT_USERNAME = 13020,
+        ASSIGNMENT_BASE_IMAGE = 13030,
+        ASSIGNMENT_BASE_IMAGE_NAME = 13040,
+        ASSIGNMENT_BASE_IMAGE_VERSION = 13050,
+        ASSIGNMENT_CVD_ID = 13060,
+        ASSIGNMENT_CVD_NAME = 13070,
+        ASSIGNMENT_TASK_ID = 13080,
+        //obsolete
+        ASSIGNMENT_STATUS = 13090,
+        /// <summary>
+        /// The value 13100 is skipped here, so ASSIGNMENT_STATUS at 13090 is followed directly by
+        /// 13110.
+        /// </summary>
+        ASSIGNMENT_OBSOLETE = 13110,
+        ASSIGNMENT_HARDWARE_VENDOR = 13120,
+        ASSIGNMENT_OS = 13130,
+        ASSIGNMENT_TYPE = 13140,
+        ASSIGNMENT_TASK_NAME = 13150,
+        ASSIGNMENT_ID = 13160,
+
+        SERVER_ID = 14000,
+        SERVER_NAME = 14010,
+        SERVER_UPTIME = 14020,
+        SERVER_CONNECTIONS = 14030,
+        /// <summary>
+        /// 14040 is skipped between connections and maximum connections.
+        /// </summary>
+        SERVER_MAX_CONNECTIONS = 14050,
+        SERVER_UP = 14060,
+        SERVER_CPU = 14070,
+        SERVER_USED_MEMORY = 14080,
+        SERVER_TOTAL_RAM = 14090,
+        SERVER_USE_SSL = 14100,
+        SERVER_PORT = 14110,
+        SERVER_CERTIFICATE_SUB = 14120,
+        SERVER_CERTIFICATE_ISSUER = 14130,
+        SERVER_VERSION = 14140,
+
+        VOLUME_ID = 15000,
+        VOLUME_NAME = 15010,
+        VOLUME_DESCRIPTION = 15020,
+        VOLUME_PATH = 15030,
+        VOLUME_CAPACITY = 15040,
+        VOLUME_FREE_SPACE = 15050,
+        VOLUME_CVDS = 15060,
+        /// <summary>
+        /// 15070 is skipped between the CVD count and the volume state.
+        /// </summary>
+        VOLUME_STATE = 15080,
+        VOLUME_USER_STATE = 15090,
+        VOLUME_VOLUME_TYPE = 15100,
+
+        REPORT_ID = 16000,
+        REPORT_NAME = 16010,
+        REPORT_USER = 16020,
+        REPORT_CREATED = 16030,
+        REPORT_STATUS = 16040,
+        REPORT_TYPE = 16050,
+        REPORT_DETAILS = 16060,
+        REPORT_CONTAINER_ID = 16070,
+        REPORT_CONTAINER_NAME = 16080,
+        REPORT_CONTAINER_CREATED = 16090,
+        REPORT_CONTAINER_CREATED_BY = 16100,
+        REPORT_CONTAINER_TYPE = 16110,
+        REPORT_CONTAINER_LAST_MODIFIED = 16120,
+        REPORT_CONTAINER_DETAILS = 16130,
+        REPORT_WEBCONTAINER_ID = 16140,
+        REPORT_WEBCONTAINER_NAME = 16150,
+        REPORT_CONTAINER_SCHEDULE = 16160,
+
+        DRIVER_ID = 17000,
+        DRIVER_BOOT = 17005,
+        DRIVER_CLASS_GUID = 17010,
+        DRIVER_CLASS_NAME = 17020,
+        DRIVER_INF_NAME = 17025,
+        DRIVER_DATE = 17030,
+        DRIVER_IMPORT_DATE = 17040,
+        DRIVER_PROVIDER = 17050,
+        DRIVER_VERSION = 17060,
+        DRIVER_PLATFORMS = 17070,
+        DRIVER_PNPIDS = 17080,
+        DRIVER_ENABLED = 17090,
+
+        PROFILE_ID = 18000,
+        PROFILE_NAME = 18010,
+        PROFILE_DESCRIPTION = 18020,
+
+        /// <summary>
+        /// Disconnect and validation fields share the 19000 band, with validation starting half way
+        /// at 19500.
+        /// </summary>
+        DISCONNECT_SORT_BY_SUBNET = 19000,
+        DISCONNECT_SORT_BY_AVERAGE_DISCONNECTS = 19010,
+        DISCONNECT_SORT_BY_NUM_DEVICES = 19020,
+        DISCONNECT_SORT_BY_AVERAGE_UPLOAD_TIME = 19030,
+
+        VALIDATION_CVD_ID = 19500,
+        VALIDATION_CVD_NAME = 19510,
+        VALIDATION_CVD_USERNAME = 19520,
+        VALIDATION_CVD_MODEL = 19530,
+        VALIDATION_CVD_DESCRIPTION = 19540,
+        VALIDATION_STATUS = 19550,
+
+        /// <summary>
+        /// Gateway server values start at 20010, leaving 20000 itself and 20090 unused.
+        /// </summary>
+        GATEWAY_SERVER_ID = 20010,
+        GATEWAY_SERVER_NAME = 20020,
+        GATEWAY_SERVER_CONFIG_PORT = 20030,
+        GATEWAY_SERVER_UP = 20040,
+        GATEWAY_SERVER_UPTIME = 20050,
+        GATEWAY_SERVER_MIRAGE_SERVER = 20060,
+        GATEWAY_SERVER_PORT = 20070,
+        GATEWAY_SERVER_CONNECTIONS = 20080,
+        GATEWAY_SERVER_GUID = 20100,
+        GATEWAY_SERVER_CPU = 20110,
+        GATEWAY_SERVER_USED_MEMORY = 20120,
+        GATEWAY_SERVER_TOTAL_RAM = 20130,
+        GATEWAY_SERVER_CERTIFICATE_SUB = 20140,
+        GATEWAY_SERVER_CERTIFICATE_ISSUER = 20150,
+        GATEWAY_SERVER_LDAPS_ENABLED = 20160,
+        GATEWAY_SERVER_LDAPS_SERVER = 20170,
+        GATEWAY_SERVER_LDAPS_BIND_USER = 20180,
+        GATEWAY_SERVER_TOKEN_TIME = 20190,
+
+        ALARM_ID = 21000,
+        ALARM_PVD_ID = 21010,
+        ALARM_OPEN_TIME = 21020,
+        ALARM_CLOSE_TIME = 21030,
+        ALARM_OBSOLETE = 21040,
+
+        RVM_INSTANCE_ID = 22000,
+        RVM_INSTANCE_GUID = 22010,
+        RVM_INSTANCE_USER_SID = 22020,
+        RVM_INSTANCE_USER_NAME = 22030,
+        RVM_INSTANCE_MODE = 22040,
+        RVM_INSTANCE_PROGRESS = 22050,
+        RVM_INSTANCE_LAST_SYNC = 22060,
+        RVM_INSTANCE_ENTITLEMENT_ID = 22070,
+        RVM_INSTANCE_RESTRICTION_ID = 22080,
+        RVM_INSTANCE_REVOKED = 22090,
+        RVM_INSTANCE_REVOKING_USER = 22100,
+        RVM_INSTANCE_REVOKING_TIME = 22110,
+        /// <summary>
+        /// Instance fields switch to steps of one after 22110 and then jump to 22320 for the copied
+        /// restriction fields.
+        /// </summary>
+        RVM_INSTANCE_OBSOLETE = 22111,
+        RVM_INSTANCE_MACHINE_NAME = 22112,
+        RVM_INSTANCE_RESTRICTION_NAME = 22113,
+        RVM_INSTANCE_ALLOW_VIRTUAL_SWITCH = 22114,
+        RVM_INSTANCE_CONNECTION_TYPE = 22115,
+
+        /// <summary>
+        /// The instance restriction fields mirror the restriction entity fields at 23030 onward,
+        /// but with offsets of their own, so the two cannot be converted by adding a constant.
+        /// </summary>
+        RVM_INSTANCE_RESTRICTION_EXPIRATION_DATE = 22320,
+        RVM_INSTANCE_RESTRICTION_ACTIVATION_DATE = 22330,
+        RVM_INSTANCE_RESTRICTION_USB_PORTS = 22340,
+        RVM_INSTANCE_RESTRICTION_ALLOW_FILE_COPY_OPERATIONS = 22350,
+        RVM_INSTANCE_RESTRICTION_ALLOW_FILE_DRAG_DROP_OPERATIONS = 22351,
+        RVM_INSTANCE_RESTRICTION_ALLOW_SHERD_FOLDERS_SETTINGS = 22352,
+        RVM_INSTANCE_RESTRICTION_ALLOW_CHANGE_MEMORY_AND_CPU_SETTINGS = 22353,
+        RVM_INSTANCE_RESTRICTION_REQUIRE_PASSWORD_CHANGE = 22360,
+        RVM_INSTANCE_RESTRICTION_SERVER_POLLING = 22370,
+        RVM_INSTANCE_RESTRICTION_SERVER_POLLING_UNITS = 22380,
+        RVM_INSTANCE_RESTRICTION_CACHE_LIFETIME = 22390,
+        RVM_INSTANCE_RESTRICTION_SERVER_URL = 22400,
+        RVM_INSTANCE_RESTRICTION_PASSWORD_SALT = 22420,
+        RVM_INSTANCE_RESTRICTION_SHOW_WARNING_MESSAGE = 22440,
+        RVM_INSTANCE_RESTRICTION_VERSION = 22470,
+        RVM_INSTANCE_RESTRICTION_ALLOW_MULTIPLE_INSTANCES = 22480,
+
+        RVM_INSTANCE_SOURCE_VM_NAME = 22520,
+        RVM_INSTANCE_OPTIMIZE_CPU_AND_MEMORY = 22530,
+
+        /// <summary>
+        /// Restriction fields from 23000 to 23200 are followed by separate groups at 23500 and
+        /// 23600 for counts and totals.
+        /// </summary>
+        RVM_RESTRICTION_ID = 23000,
+        RVM_RESTRICTION_GUID = 23010,
+        RVM_RESTRICTION_NAME = 23020,
+        RVM_RESTRICTION_EXPIRATION_DATE = 23030,
+        RVM_RESTRICTION_ACTIVATION_DATE = 23040,
+        RVM_RESTRICTION_USB_PORTS = 23050,
+        RVM_RESTRICTION_ALLOW_FILE_COPY_OPERATIONS = 23060,
+        RVM_RESTRICTION_ALLOW_FILE_DRAG_DROP_OPERATIONS = 23061,
+        RVM_RESTRICTION_ALLOW_SHERD_FOLDERS_SETTINGS = 23062,
+        RVM_RESTRICTION_ALLOW_CHANGE_MEMORY_AND_CPU_SETTINGS = 23063,
+        RVM_RESTRICTION_ALLOW_VIRTUAL_SWITCH = 23064,
+        RVM_RESTRICTION_CONNECTION_TYPE = 23065,
+        RVM_RESTRICTION_REQUIRE_PASSWORD_CHANGE = 23070,
+        RVM_RESTRICTION_SERVER_POLLING = 23080,
+        RVM_RESTRICTION_SERVER_POLLING_UNITS = 23090,
+        RVM_RESTRICTION_CACHE_LIFETIME = 23100,
+        RVM_RESTRICTION_SERVER_URL = 23110,
+        RVM_RESTRICTION_RESTRICTION_PASSWORD = 23120,
+        RVM_RESTRICTION_PASSWORD_SALT = 23130,
+        RVM_RESTRICTION_EXPIRATION_MESSAGE = 23140,
+        RVM_RESTRICTION_SHOW_WARNING_MESSAGE = 23150,
+        RVM_RESTRICTION_WARNING_MESSAGE_TEXT = 23160,
+        RVM_RESTRICTION_WARNING_MESSAGE_TIME = 23170,
+        RVM_RESTRICTION_VERSION = 23180,
+        RVM_RESTRICTION_DESCRIPTION = 23190,
+        RVM_RESTRICTION_ALLOW_MULTIPLE_INSTANCES = 23200,
+
+        RVM_RESTRICTION_ENTITLEMENT_COUNT = 23500,
+        RVM_RESTRICTION_OPTIMIZE_CPU_AND_MEMORY = 23510,
+
+        RVM_RESTRICTION_NUM_VMS = 23600,
+
+        RVM_ENTITLEMENT_ID = 24000,
+        RVM_ENTITLEMENT_GUID = 24010,
+        // in use ONLY by the RvmEntitlementWithEffectiveRestriction datamodel object
+        RVM_ENTITLEMENT_NAME = 24011,
+        RVM_ENTITLEMENT_RESTRICTION_ID = 24020,
+        RVM_ENTITLEMENT_SOURCE_VM_ID = 24030,
+        /// <summary>
+        /// The source-VM fields of an entitlement jump from 24030 to 24500, so 24040 to 24490 stays
+        /// free for entitlement fields.
+        /// </summary>
+        RVM_ENTITLEMENT_SOURCE_VM_NAME = 24500,
+        RVM_ENTITLEMENT_SOURCE_VM_DESCRIPTION = 24510,
+        RVM_ENTITLEMENT_SOURCE_VM_URL = 24520,
+        RVM_ENTITLEMENT_RESTRICTION_NAME = 24530,
+        RVM_ENTITLEMENT_RESTRICTION_EXPIRATION_DATE = 24540,
+        RVM_ENTITLEMENT_UPLOAD_POLICY_ID = 24550,
+        RVM_ENTITLEMENT_BASE_IMAGE_ID = 24560,
+        RVM_ENTITLEMENT_DOWNLOAD_URL = 24570,
+
+        RVM_SOURCE_VM_ID = 25000,
+        RVM_SOURCE_VM_GUID = 25010,
+        RVM_SOURCE_VM_NAME = 25020,
+        RVM_SOURCE_VM_DESCRIPTION = 25030,
+        RVM_SOURCE_VM_URL = 25040,
+        RVM_SOURCE_VM_IMAGE = 25050,
+        RVM_SOURCE_VM_EULA = 25060,
+        RVM_SOURCE_VM_BIOS_ID = 25070,
+
+
+        /// <summary>
+        /// Source VM image fields use the 26000 band apart from the source VM fields at 25000.
+        /// </summary>
+        RVM_SOURCE_VM_IMAGE_ID = 26000,
+        RVM_SOURCE_VM_IMAGE_BINARY_ENCODING = 26010,
+        RVM_SOURCE_VM_IMAGE_IMAGE_DATA = 26020,
+        RVM_SOURCE_VM_IMAGE_TYPE = 26030,
+
+        /// <summary>
+        /// From 27000 on, fields within a band are numbered one apart from the start, with no gaps
+        /// left for insertion.
+        /// </summary>
+        ACTIVE_DIRECTORY_USERS_AND_GROUPS_ID = 27000,
+        ACTIVE_DIRECTORY_USERS_AND_GROUPS_NAME = 27001,
+        ACTIVE_DIRECTORY_USERS_AND_GROUPS_SID = 27002,
+        ACTIVE_DIRECTORY_USERS_AND_GROUPS_IS_GROUP = 27003,
+        ACTIVE_DIRECTORY_USERS_AND_GROUPS_OBSOLETE = 27004,
+        ACTIVE_DIRECTORY_USERS_AND_GROUPS_USERNAME = 27005,
+
+        COMBINED_MGMT_NODE_ID = 28000,
+        COMBINED_MGMT_NODE_CPU = 28001,
+        COMBINED_MGMT_NODE_RAM = 28002,
+        COMBINED_MGMT_NODE_TOTAL_RAM = 28003,
+        COMBINED_MGMT_NODE_NAME = 28004,
+        COMBINED_MGMT_NODE_VERSION = 28005,
+        COMBINED_MGMT_NODE_STATUS = 28006,
+        COMBINED_MGMT_NODE_MONGO_VOLUME_PATH = 28007,
+
+        LAYERGROUP_ID = 29000,
+        LAYERGROUP_NAME = 29001,
+        LAYERGROUP_DESCRIPION = 29002,
+        LAYERGROUP_OBSOLETE = 29003,
+        LAYERGROUP_BASELAYER = 29004,
+        LAYERGROUP_APPLAYER = 29005,
+        LAYERGROUP_BASELAYER_VERSION = 29006,
+        LAYERGROUP_APPLAYER_VERSION = 29007,
+    }
+
+    /// <summary>
+    /// ASCENDING is zero, so an unset order defaults to ascending.
+    /// </summary>
+    public enum ElementsOrder
+    {
+        ASCENDING = 0,
+        DESCENDING = 1
+    }
+}

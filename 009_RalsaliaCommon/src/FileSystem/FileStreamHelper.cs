@@ -1,0 +1,58 @@
+namespace Ralsalia.Common.FileSystem
+{
+    /// <summary>
+    /// Overloads that default the offset to 0 and the count to the whole buffer length. A null
+    /// buffer throws at buffer.Length.
+    /// </summary>
+    public static class FileStreamHelper
+    {
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design",
+            "CA1062:Validate arguments of public methods", MessageId = "1"),
+         System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design",
+             "CA1062:Validate arguments of public methods", MessageId = "0")]
+        public static void BeginRead(this IFileStream stream, byte[] buffer, FileIoEventHandler onReadComplete,
+            object cookie)
+        {
+            stream.BeginRead(buffer, 0, buffer.Length, onReadComplete, cookie);
+        }
+
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design",
+            "CA1062:Validate arguments of public methods", MessageId = "1"),
+         System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design",
+             "CA1062:Validate arguments of public methods", MessageId = "0")]
+        public static void BeginRead(this IFileStream stream, byte[] buffer, int count, FileIoEventHandler onReadComplete,
+            object cookie)
+        {
+            stream.BeginRead(buffer, 0, count, onReadComplete, cookie);
+        }
+
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design",
+            "CA1062:Validate arguments of public methods", MessageId = "1"),
+         System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design",
+             "CA1062:Validate arguments of public methods", MessageId = "0")]
+        public static void BeginWrite(this IFileStream stream, byte[] buffer, FileIoEventHandler onWriteComplete,
+            object cookie)
+        {
+            stream.BeginWrite(buffer, 0, buffer.Length, onWriteComplete, cookie);
+        }
+
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design",
+            "CA1062:Validate arguments of public methods", MessageId = "1"),
+         System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design",
+             "CA1062:Validate arguments of public methods", MessageId = "0")]
+        public static void BeginWrite(this IFileStream stream, byte[] buffer, int count, FileIoEventHandler onWriteComplete,
+            object cookie)
+        {
+            stream.BeginWrite(buffer, 0, count, onWriteComplete, cookie);
+        }
+
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design",
+            "CA1062:Validate arguments of public methods", MessageId = "1"),
+         System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design",
+             "CA1062:Validate arguments of public methods", MessageId = "0")]
+        public static void Write(this IFileStream stream, byte[] buffer)
+        {
+            stream.Write(buffer, 0, buffer.Length);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ralsalia.Common
+{
+    public interface IThreadSleepUtils
+    {
+        void Sleep(int millis);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ralsalia.Common
+{
+    public interface IUploadPartialSuccessLogic
+    {
+        bool ShouldBeCountedAsSuccess(int ioErrorCode, string path);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ralsalia.Common
+{
+    public interface IVolumeSynchronizer
+    {
+        void SyncSis(Common.SerializedObjects.Volume volume);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Ralsalia.Common
+{
+    public enum MigrationDownloadOnlyStatusTypes
+    {
+        Failed = 1,
+        Downloading = 2,
+        Completed = 3
+    }
+}

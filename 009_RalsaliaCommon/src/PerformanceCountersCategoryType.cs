@@ -1,0 +1,9 @@
+namespace Ralsalia.Common
+{
+    public enum PerformanceCountersCategoryType
+    {
+        Server,
+        Management,
+        Obsolete,
+    };
+}

@@ -1,0 +1,8 @@
+namespace Ralsalia.Common
+{
+    public enum PerformanceCountersInstanceType
+    {
+        Server,
+        Management,
+    };
+}

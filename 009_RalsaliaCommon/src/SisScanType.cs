@@ -1,0 +1,10 @@
+namespace Ralsalia.Common
+{
+    public enum SisScanType
+    {
+        Online = 1,
+        Regular,
+        Full,
+        Light
+    }
+}

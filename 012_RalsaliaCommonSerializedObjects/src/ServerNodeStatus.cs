@@ -1,0 +1,12 @@
+namespace Ralsalia.Common.SerializedObjects
+{
+    public enum ServerNodeStatus
+    {
+        /// <summary>
+        /// Down is zero, so an unset node reads as Down.
+        /// </summary>
+        Down = 0,
+        Up = 1,
+        VersionMismatch = 2
+    }
+}

@@ -1,0 +1,8 @@
+namespace Ralsalia.Desktop.Common
+{
+    public enum WallpaperTextAlignment
+    {
+        Bottom,
+        Top
+    }
+}

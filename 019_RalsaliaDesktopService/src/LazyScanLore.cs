@@ -1,0 +1,83 @@
+using Ralsalia.Common.DesktopUtils;
+using Ralsalia.Common.Manifest;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Desktop.T;
+
+namespace Ralsalia.Desktop.Service
+{
+    /// <summary>
+    /// Decides which manifest nodes to skip while scanning, based on the desktop state.
+    /// </summary>
+    public class LazyScanLore : ILazyScanLore
+    {
+        public LazyScanLore()
+        {
+            IMacroExpander macroExpander = Self.CreateMacroExpander();
+            infrequentSievePredicate = Self.CreateSievePredicate(macroExpander, MachineSieveType.UTILIZATION_SPECIFICATION,
+                container.Policy);
+            userAreaSievePredicate = Self.CreateSievePredicate(macroExpander, container.Policy.UserArea);
+        }
+
+        /// <summary>
+        /// States not listed here scan every node.
+        /// </summary>
+        public bool ShouldNotScan(ManifestNode node)
+        {
+            switch (marquee.State)
+            {
+                case DesktopState.RefCont:
+                    return ShouldNotScanForUpload(node);
+                case DesktopState.Repair:
+                case DesktopState.RestOffVer:
+                    return ShouldNotScanForRestore(node);
+                case DesktopState.MenuMigra:
+                case DesktopState.RestoreFromImageApp:
+                    return ShouldNotScanForBi(node);
+                default:
+                    return false;
+            }
+        }
+
+        bool ShouldNotScanForBi(ManifestNode node)
+        {
+            return userAreaSievePredicate.IsFileInSieve(node);
+        }
+
+        /// <summary>
+        /// The utilization sieve applies only to infrequent uploads, and every other upload scans
+        /// every node.
+        /// </summary>
+        bool ShouldNotScanForUpload(ManifestNode node)
+        {
+            if (!NeedInfrequent())
+                return false;
+
+            return infrequentSievePredicate.IsFileInSieve(node);
+        }
+
+        bool NeedInfrequent()
+        {
+            return (marquee.CurrentUploadType == UploadType.INFREQUENT);
+        }
+
+        /// <summary>
+        /// The user area is skipped only when the restore covers the system alone, and a full
+        /// restore scans everything.
+        /// </summary>
+        bool ShouldNotScanForRestore(ManifestNode node)
+        {
+            if (!(ContainerLore.SystemOnlyRestoreNeeded(container)))
+                return false;
+
+            if (userAreaSievePredicate.IsFileInSieve(node))
+                return true;
+
+            return false;
+        }
+
+        readonly ISievePredicate infrequentSievePredicate;
+        readonly ISievePredicate userAreaSievePredicate;
+        readonly IMarquee marquee = Self.GetMarquee();
+        readonly IContainer container = Self.GetContainer();
+    }
+}

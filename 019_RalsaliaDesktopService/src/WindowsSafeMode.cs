@@ -1,0 +1,43 @@
+using System;
+using Microsoft.Win32;
+using Ralsalia.Common.Logger;
+using Ralsalia.Desktop.Common;
+
+namespace Ralsalia.Desktop.Service
+{
+    public class WindowsSafeMode
+    {
+        private static ILogger logger = LogFactory.GetLogger(typeof(WindowsSafeMode));
+
+        /// <summary>
+        /// Safe mode is reported only when the SafeBoot Option value is a nonzero DWORD. A missing
+        /// key, a missing value, or any exception gives false.
+        /// </summary>
+        public static bool IsSafeMode()
+        {
+            try
+            {
+                using (var subKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, @"SYSTEM\CurrentControlSet\SafeBoot\Option", Win32Defs.RegSAM.KEY_READ))
+                {
+                    if (subKey == null)
+                    {
+                        return false;
+                    }
+
+                    NativeRegistryValue optionValue = subKey.GetValue("Option");
+                    if (optionValue == null)
+                    {
+                        return false;
+                    }
+
+                    return (optionValue.AsDword() != 0);
+                }
+            }
+            catch (Exception e)
+            {
+                logger.WarnFormat("Failed to determine safe mode: {0}", e.Message);
+                return false;
+            }
+        }
+    }
+}

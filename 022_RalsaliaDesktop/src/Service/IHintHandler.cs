@@ -1,0 +1,7 @@
+namespace Ralsalia.Desktop.Service
+{
+    public interface IHintHandler
+    {
+        void MoldHint(string hint);
+    }
+}

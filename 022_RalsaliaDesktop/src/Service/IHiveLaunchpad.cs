@@ -1,0 +1,9 @@
+namespace Ralsalia.Desktop.Service
+{
+    public interface IHiveLaunchpad
+    {
+        void OnDownloadItemComplete(string stagingPath, out string logicalHiveToRevive);
+        void ClearState();
+        void VerifyAllHivesArrived();
+    }
+}

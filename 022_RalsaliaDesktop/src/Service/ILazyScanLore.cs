@@ -1,0 +1,14 @@
+using Ralsalia.Common;
+using Ralsalia.Common.Manifest;
+using Ralsalia.Common.Serialization;
+
+namespace Ralsalia.Desktop.Service
+{
+    public interface ILazyScanLore
+    {
+        /// <summary>
+        /// True means the node is skipped; the name is negated.
+        /// </summary>
+        bool ShouldNotScan(ManifestNode node);
+    }
+}

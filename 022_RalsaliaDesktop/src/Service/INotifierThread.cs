@@ -1,0 +1,9 @@
+namespace Ralsalia.Desktop.Service
+{
+    public interface INotifierThread
+    {
+        void ForceUpdateCharacteristics();
+        void Stop();
+        void FailStop();
+    }
+}

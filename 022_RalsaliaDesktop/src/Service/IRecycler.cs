@@ -1,0 +1,8 @@
+namespace Ralsalia.Desktop.Service
+{
+    public interface IRecycler
+    {
+        void Go();
+        void Cancel();
+    }
+}

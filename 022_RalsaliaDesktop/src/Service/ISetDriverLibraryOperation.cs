@@ -1,0 +1,8 @@
+namespace Ralsalia.Desktop.Service
+{
+    public interface ISetDriverLibraryOperation
+    {
+        void Start();
+        void Finish();
+    }
+}

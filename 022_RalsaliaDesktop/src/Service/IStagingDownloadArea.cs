@@ -1,0 +1,10 @@
+using Ralsalia.Common.FileSystem;
+
+namespace Ralsalia.Desktop.Service
+{
+    public interface IStagingDownloadArea : IStagingArea
+    {
+        void OnDownloadPrefetchItemComplete(string path);
+        void OnDownloadFileRestoreItemComplete(string path);
+    }
+}

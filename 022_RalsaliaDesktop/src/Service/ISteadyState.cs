@@ -1,0 +1,29 @@
+using System;
+using Ralsalia.Common;
+using Ralsalia.Common.SerializedObjects;
+
+namespace Ralsalia.Desktop.Service
+{
+    public interface ISteadyState
+    {
+        void SubscribeForCancelTransferEvent(EventHandler subscribingFunction);
+        /// <summary>
+        /// Default arguments are compiled into callers, so changing CancelSource.None here requires
+        /// rebuilding the callers.
+        /// </summary>
+        void CancelTransfer(CancelSource source = CancelSource.None);
+        void CommonCancelTransfer(CancelSource source = CancelSource.None);
+        void PauseTransfer();
+        void Abort(bool graceful);
+        void OnLogin();
+
+        /// <summary>
+        /// Completion reports through the ServerError passed to the handler.
+        /// </summary>
+        void StartBatchPrefetch(bool urgent, Action<ServerError> completionHandler);
+        void CancelPendingBoot();
+        void StartVerification(Action action);
+        void ReleaseSnapshotObjects();
+        void EnableSleepAndThrottler();
+    }
+}

@@ -1,0 +1,31 @@
+using System.ServiceProcess;
+using System.ServiceModel;
+using Ralsalia.Common;
+using Ralsalia.Common.Manifest;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Tracing;
+using Ralsalia.Common.UploadEngine;
+using Ralsalia.Agent;
+using Ralsalia.Desktop.Common;
+using Ralsalia.Desktop.Common.WindowsEvents;
+using EventLogger = Ralsalia.Desktop.Common.WindowsEvents.EventLogger;
+using Ralsalia.Desktop.Common.Crypto;
+using SpecialPath = Ralsalia.Common.AlloyedRegistryUtils.SpecialPath;
+using Ralsalia.Desktop.Shims;
+
+namespace Ralsalia.Desktop.Service
+{
+    /// <summary>
+    /// Contract for the upload side of the agent; only these three calls are shown, so ordering
+    /// between them is up to the implementation.
+    /// </summary>
+    public interface IStenographer
+    {
+        void Upload();
+        /// <summary>
+        /// The flag selects a graceful or an immediate stop; callers pick which.
+        /// </summary>
+        void Abort(bool graceful);
+        void OnLogin();
+    }
+}

@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.ServiceProcess;
+using System.ServiceModel;
+using Ralsalia.Common;
+using Ralsalia.Common.Tracing;
+using Ralsalia.Agent;
+using Ralsalia.Desktop.Common;
+using Ralsalia.Desktop.Common.WindowsEvents;
+using EventLogger = Ralsalia.Desktop.Common.WindowsEvents.EventLogger;
+using Ralsalia.Desktop.Common.Crypto;
+using SpecialPath = Ralsalia.Common.AlloyedRegistryUtils.SpecialPath;
+using Ralsalia.Common.Manifest;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.UploadEngine;
+using Ralsalia.Common.DesktopUtils;
+
+namespace Ralsalia.Desktop.Service
+{
+    /// <summary>
+    /// Line-oriented reader; being IDisposable, it should be disposed to release the underlying
+    /// stream.
+    /// </summary>
+    public interface IStreamReader : IDisposable
+    {
+        string ReadLine();
+        /// <summary>
+        /// Returns a sequence, so callers should not assume it is already materialized in memory.
+        /// </summary>
+        IEnumerable<string> ReadAllLines();
+    }
+}

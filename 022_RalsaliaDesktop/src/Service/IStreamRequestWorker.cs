@@ -1,0 +1,41 @@
+using System;
+using System.ServiceProcess;
+using System.ServiceModel;
+using Ralsalia.Common;
+using Ralsalia.Common.Tracing;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Agent;
+using Ralsalia.Desktop.Common;
+using Ralsalia.Desktop.Common.WindowsEvents;
+using EventLogger = Ralsalia.Desktop.Common.WindowsEvents.EventLogger;
+using Ralsalia.Desktop.Common.Crypto;
+using SpecialPath = Ralsalia.Common.AlloyedRegistryUtils.SpecialPath;
+using Ralsalia.Common.Manifest;
+using Ralsalia.Common.UploadEngine;
+using Ralsalia.Common.DesktopUtils;
+
+namespace Ralsalia.Desktop.Service
+{
+    /// <summary>
+    /// Runs the stream loop and exposes its pending state; Abort, Finish and Cancel are distinct
+    /// ways to end it.
+    /// </summary>
+    public interface IStreamRequestWorker
+    {
+        void StartStreamLoop();
+        void Abort(bool graceful);
+        void FinishStreaming();
+        void CancelStreaming();
+
+        bool NeedsStreaming { get; }
+        IManifest StreamingManifest { get; }
+        void OnStreamingItemComplete(string path);
+
+        void CancelPendingIo();
+        /// <summary>
+        /// Narrower than CancelPendingIo: only I/O requested by the given process id is cancelled.
+        /// </summary>
+        void CancelPendingIoForProcess(UInt32 requestorPid);
+        DesktopStreamingStatus PendingRequests { get; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Ralsalia.Desktop.Tee
+{
+    /// <summary>
+    /// Signals that a reboot is pending.
+    /// </summary>
+    public interface IWindowsUpdateInterviewer
+    {
+        bool IsPendingComponentReboot();
+        bool HavePendingRegistryRenames();
+        bool HaveDownloadedNotInstalledUpdates();
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+
+using Ralsalia.Common;
+using Ralsalia.Common.Filter;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Management.ClientCommon.Presenters;
+using Ralsalia.Management.ClientCommon.Presenters.Web;
+using Ralsalia.Management.ClientCommon.Views.PropertySheets;
+using Ralsalia.Management.ClientLogic.Controllers;
+using Ralsalia.Management.Common;
+using Ralsalia.Management.Common.Controllers;
+using ManagementStrings = Ralsalia.Common.ManagementStrings;
+using Action = System.Action;
+
+namespace Ralsalia.Management.ClientLogic.Views
+{
+    /// <summary>
+    /// List view of application layers, sharing element type and base class with the base layer
+    /// view.
+    /// </summary>
+    [ViewRepresentation(typeof(BaseImageInfo))]
+    public class AppLayerListView : LayerListView
+    {
+        public override global::Management.ClientCommon.Presenters.IPresenter OnInitialize()
+        {
+            // Must be assigned before base.OnInitialize, which builds the presenter; LayerType 1
+            // selects application layers.
+            DefaultApplicationFilter = FilterExpressions.Single(
+                   new FilterDescription(ElementProperties.LayerType, QueryFilterOperator.Eq, 1));
+            
+            return base.OnInitialize();
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using Ralsalia.Common.SerializedObjects;
+
+namespace Ralsalia.Management.ClientLogic.Views
+{
+    /// <summary>
+    /// This is a concrete view that implements the ReportsListView by extending it.
+    /// There is currently no need for any additional functionality and therefore this class is empty.
+    /// </summary>
+    /// <remarks>Children classes of the DeviceHardwareReportListView can override and extend it's different
+    /// virtual methods to change the behaviour of the views listed here.</remarks>
+    public class DeviceHardwareReportListView : ReportsListView
+    {
+        /// <summary>
+        /// Device hardware reports open as CSV and can be saved only as CSV.
+        /// </summary>
+        public DeviceHardwareReportListView()
+            : base(ReportType.DeviceHardware, ReportFormat.Csv, true, false)
+        {
+        }
+    }
+}

@@ -1,0 +1,34 @@
+namespace Ralsalia.Management.Common
+{
+    using System.ComponentModel;
+    using System.Diagnostics;
+    using System.Text;
+    using System.Xml.Serialization;
+
+    /// <summary>
+    /// Pairs the drive and assignment validation results so both can travel in one XML payload.
+    /// </summary>
+    [XmlType(AnonymousType = true)]
+    [XmlRoot(Namespace = "", IsNullable = false)]
+    [DebuggerStepThrough]
+    [DesignerCategory("code")]
+    [System.Serializable]
+    public class AssignmentAndDriveCompatibilityValidationResult
+    {
+        [XmlAttribute]
+        public DriveCompatibilityValidationResult DriveCompatibilityValidationResult { get; set; }
+
+        [XmlAttribute]
+        public AssignmentCompatibilityValidationResult AssignmentCompatibilityValidationResult { get; set; }
+
+        public override string ToString()
+        {
+            // Each result is appended through its own ToString, so a null result prints as an
+            // empty value after its label.
+            var info = new StringBuilder(512);
+            info.Append("Drive Compatibility: ").Append(this.DriveCompatibilityValidationResult).AppendLine();
+            info.Append("Assignment Compatibility: ").Append(this.AssignmentCompatibilityValidationResult).AppendLine();
+            return info.ToString();
+        }
+    }
+}

@@ -1,0 +1,138 @@
+using System;
+using Ralsalia.Common.Stat;
+using Ralsalia.Net.Client;
+using Ralsalia.Net.DataTransfer.TransferStreams;
+
+namespace Ralsalia.Net.DataTransfer
+{
+    /// <summary>
+    /// One received block of a stream. Its weight is the block length.
+    /// </summary>
+    public class DataHandlerExecutionTask : ExecutionTask
+    {
+        public byte[] DataBuffer { get; private set; }
+
+        public bool IsLast { get; private set; }
+
+        public DataHandlerExecutionTask(int id, string name, byte[] dataBuffer, int weight, bool isLast)
+            : base(id, name)
+        {
+            DataBuffer = dataBuffer;
+            Weight = weight;
+            IsLast = isLast;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("[Buffer: id={0}, name={1}, length={2}, weight={3}, last={4}, creation time={5}]",
+                            Id, Name, DataBuffer.Length, Weight, IsLast, CreationTime);
+        }
+
+        public override void UpdateTaskExecutionCompleted(bool isHeavy)
+        {
+            statManager.Add(isHeavy ? CounterNames.TaskDuration_Data_H : CounterNames.TaskDuration_Data, GetDuration(StartExecutionTime));
+            statManager.Decrement(isHeavy ? CounterNames.Active_Tasks_Data_H : CounterNames.Active_Tasks_Data);
+            statManager.Decrement(isHeavy ? CounterNames.Active_Executions_Data_H : CounterNames.Active_Executions_Data);
+            // The enqueue wait is taken up to completion, not up to start, so it includes
+            // execution time. The _H counters are used when the task runs as heavy.
+            statManager.IncrementByContext(isHeavy ? CounterNames.EnqWaitDuration_Data_H : CounterNames.EnqWaitDuration_Data, GetDuration(EnqueueTime));
+        }
+
+        public override void UpdateTaskExecutionStart(bool isHeavy)
+        {
+            StartExecutionTime = DateTime.UtcNow;
+            statManager.Increment(isHeavy ? CounterNames.Active_Executions_Data_H : CounterNames.Active_Executions_Data);
+        }
+
+        public override void UpdateEnqueueTask(bool isHeavy)
+        {
+            statManager.Increment(isHeavy ? CounterNames.Active_Tasks_Data_H : CounterNames.Active_Tasks_Data);
+            EnqueueTime = DateTime.UtcNow;
+        }
+    }
+
+    /// <summary>
+    /// Creates the stream. Its weight is 0 whatever the file size.
+    /// </summary>
+    public class OpenStreamTask : ExecutionTask
+    {
+        public TransferStreamInfo Info { get; private set; }
+
+        public IXmitTarget ResponseCallback { get; private set; }
+
+        public OpenStreamTask(int id, string name,
+            TransferStreamInfo info, IXmitTarget responseCallback)
+            : base(id, name)
+        {
+            Info = info;
+            ResponseCallback = responseCallback;
+            Weight = 0;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("[OpenStream: id={0}, weight={1}, info={2}, creation time={3}]",
+                            Id, Weight, Info, CreationTime);
+        }
+
+        public override void UpdateTaskExecutionCompleted(bool isHeavy)
+        {
+            statManager.Add(isHeavy ? CounterNames.TaskDuration_Open_H : CounterNames.TaskDuration_Open, GetDuration(StartExecutionTime));
+            statManager.Decrement(isHeavy ? CounterNames.Active_Tasks_Open_H : CounterNames.Active_Tasks_Open);
+            statManager.Decrement(isHeavy ? CounterNames.Active_Executions_Open_H : CounterNames.Active_Executions_Open);
+            statManager.IncrementByContext(isHeavy ? CounterNames.EnqWaitDuration_Open_H : CounterNames.EnqWaitDuration_Open, GetDuration(EnqueueTime));
+        }
+
+        public override void UpdateTaskExecutionStart(bool isHeavy)
+        {
+            StartExecutionTime = DateTime.UtcNow;
+            statManager.Increment(isHeavy ? CounterNames.Active_Executions_Open_H : CounterNames.Active_Executions_Open);
+        }
+
+        public override void UpdateEnqueueTask(bool isHeavy)
+        {
+            statManager.Increment(isHeavy ? CounterNames.Active_Tasks_Open_H : CounterNames.Active_Tasks_Open);
+            EnqueueTime = DateTime.UtcNow;
+        }
+    }
+
+    /// <summary>
+    /// Closes a stream. Its weight is the name length, for example 12 for a 12-character name.
+    /// </summary>
+    public class CloseStreamTask : ExecutionTask
+    {
+        public CloseStreamTask(int id, string name)
+            : base(id, name)
+        {
+            // Throws on a null name, which a close chained after a block from an unknown stream
+            // would have.
+            Weight = name.Length;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("[CloseStream: id={0}, name={1}, weight={2}, creation time={3}]",
+                             Id, Name, Weight, CreationTime);
+        }
+
+        public override void UpdateTaskExecutionCompleted(bool isHeavy)
+        {
+            statManager.Add(isHeavy ? CounterNames.TaskDuration_Close_H : CounterNames.TaskDuration_Close, GetDuration(StartExecutionTime));
+            statManager.Decrement(isHeavy ? CounterNames.Active_Tasks_Close_H : CounterNames.Active_Tasks_Close);
+            statManager.Decrement(isHeavy ? CounterNames.Active_Executions_Close_H : CounterNames.Active_Executions_Close);
+            statManager.IncrementByContext(isHeavy ? CounterNames.EnqWaitDuration_Close_H : CounterNames.EnqWaitDuration_Close, GetDuration(EnqueueTime));
+        }
+
+        public override void UpdateTaskExecutionStart(bool isHeavy)
+        {
+            StartExecutionTime = DateTime.UtcNow;
+            statManager.Increment(isHeavy ? CounterNames.Active_Executions_Close_H : CounterNames.Active_Executions_Close);
+        }
+
+        public override void UpdateEnqueueTask(bool isHeavy)
+        {
+            statManager.Increment(isHeavy ? CounterNames.Active_Tasks_Close_H : CounterNames.Active_Tasks_Close);
+            EnqueueTime = DateTime.UtcNow;
+        }
+    }
+}

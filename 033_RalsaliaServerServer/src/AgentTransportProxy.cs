@@ -1,0 +1,216 @@
+using System;
+using Ralsalia.Common;
+
+using Ralsalia.Common.ConfigEnvironments;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Signatures;
+using Ralsalia.Net;
+using Ralsalia.Net.Client;
+using Ralsalia.Net.Transport;
+using Ralsalia.Net.DataTransfer.TransferStreams;
+
+namespace Ralsalia.Server.Server
+{
+    /// <summary>
+    /// RPC proxy used for client-server Rpc calls.
+    /// </summary>
+    public class AgentTransportProxy : RpcBasicProxy, IRemoteAgentChannel
+    {
+        /// <summary>
+        /// Notify caller that authentication is completed
+        /// </summary>
+        /// <param name="requestId">ID of request.</param>
+        /// <param name="status">Complete status.</param>
+        /// <param name="authenticationInfo">Authentication information, including device ID.</param>
+        public void OnAuthenticateComplete(long requestId, Ralsalia.Common.ServerError status, AuthenticationInfo authenticationInfo)
+        {
+            this.SendRpcCommand(MessageOpcode.OnAuthenticateComplete, requestId, status, authenticationInfo);
+        }
+
+        /// <inheritdoc/>
+        public void XmitComplete(long requestId, ServerError status)
+        {
+            this.SendRpcCommand(MessageOpcode.XmitComplete, requestId, status);
+        }
+
+        /// <inheritdoc/>
+        public void OpenStream(long requestId, int streamId, TransferStreamInfo info, RpcSendEventCallback onSentCallback)
+        {
+            this.SendRpcAsyncCommand(MessageOpcode.OpenStream, onSentCallback, requestId, streamId, info);
+        }
+
+        /// <inheritdoc/>
+        public void XmitStreamBlock(long requestId, int streamId, byte[] block, bool isLast, RpcSendEventCallback onSentCallback)
+        {
+            this.SendRpcAsyncCommand(MessageOpcode.XmitStreamBlock, onSentCallback, requestId, streamId, block, isLast);
+        }
+
+        /// <inheritdoc/>
+        public void Wakeup()
+        {
+            this.SendRpcCommand(MessageOpcode.Wakeup);
+        }
+
+        /// <inheritdoc/>
+        public void CollectSysReport(long reportToken)
+        {
+            this.SendRpcCommand(MessageOpcode.CollectSysReports, reportToken);
+        }
+
+        /// <inheritdoc/>
+        public void BroadcastWakeOnLan(string macs)
+        {
+            this.SendRpcCommand(MessageOpcode.ServerWakeOnLanBroadcast, macs);
+        }
+
+        /// <inheritdoc/>
+        public void OnUploadComplete(long requestId, ServerError status, ImageVersion postVersion)
+        {
+            this.SendRpcCommand(MessageOpcode.OnUploadComplete, requestId, status, postVersion);
+        }
+
+        /// <inheritdoc/>
+        public void OnSimpleUploadComplete(long requestId, ServerError status)
+        {
+            this.SendRpcCommand(MessageOpcode.ServerUploadFileComplete, requestId, status);
+        }
+
+        /// <inheritdoc/>
+        public void OnPvdAvailable(long requestId, ServerError status, PvdInfo info)
+        {
+            this.SendRpcCommand(MessageOpcode.ServerPvdAvailable, requestId, status, info);
+        }
+
+        /// <inheritdoc/>
+        public void OnConfigurationAvailable(long requestId, Ralsalia.Common.ServerError status, ServerConfiguration config)
+        {
+            this.SendRpcCommand(MessageOpcode.ServerConfigurationAvailable, requestId, status, config);
+        }
+
+        /// <inheritdoc/>
+        public void OnPrepareResponse(long requestId, ServerError status, bool manifestExists)
+        {
+            this.SendRpcCommand(MessageOpcode.OnPrepareResponse, requestId, status, manifestExists);
+        }
+
+        /// <inheritdoc/>
+        public void OnAbortDownload(long requestId, ServerError status)
+        {
+            this.SendRpcCommand(MessageOpcode.OnAbortDownload, requestId, status);
+        }
+
+        /// <inheritdoc/>
+        public void OnEventReported(long requestId, ServerError status)
+        {
+            this.SendRpcCommand(MessageOpcode.OnEventReportedClient, requestId, status);
+        }
+
+        /// <inheritdoc/>
+        public void OnSetCvdObjectStarted(long requestId, ServerError status)
+        {
+            this.SendRpcCommand(MessageOpcode.SetCvdObjectComplete, requestId, status);
+        }
+
+        /// <inheritdoc/>
+        public void OnSetCvdObjectComplete(long requestId, Ralsalia.Common.ServerError status)
+        {
+            this.SendRpcCommand(MessageOpcode.OnSetCvdObjectCompleteClient, requestId, status);
+        }
+
+        /// <inheritdoc/>
+        public void OnProgressUpdate(long byteCount, long fileCount)
+        {
+            this.SendRpcCommand(MessageOpcode.OnProgressUpdate, byteCount, fileCount);
+        }
+
+        /// <inheritdoc/>
+        public void OnReflectorsAvailable(long requestId, ServerError status, AgentInformation[] reflectors, bool noFallback)
+        {
+            this.SendRpcCommand(MessageOpcode.ServerReflectorsAvailable, requestId, status, reflectors, noFallback);
+        }
+
+        /// <inheritdoc/>
+        public void OnBiInfoAvailable(long requestId, Ralsalia.Common.ServerError status, BiInfo[] biInfos)
+        {
+            this.SendRpcCommand(MessageOpcode.OnBiInfoAvailable, requestId, status, biInfos);
+        }
+
+        /// <inheritdoc/>
+        public void Restart()
+        {
+            this.SendRpcCommand(MessageOpcode.RestartClient);
+        }
+
+        /// <inheritdoc/>
+        public void OpenStream(long requestId, int streamId, TransferStreamInfo info)
+        {
+            throw new InvalidOperationException("Sync calls are not allowed for OpenStream");
+        }
+
+        /// <inheritdoc/>
+        public void XmitStreamBlock(long requestId, int streamId, byte[] block, bool isLast)
+        {
+            throw new InvalidOperationException("Sync calls are not allowed for XmitStreamBlock");
+        }
+
+        /// <inheritdoc/>
+        public void OnActivate(long requestId, ServerError status)
+        {
+            this.SendRpcCommand(MessageOpcode.OnActivateDevice, requestId, status);
+        }
+
+        /// <inheritdoc/>
+        public void OnWebAccessActivationInfo(long requestId, Ralsalia.Common.ServerError status, WebAccessActivationInfo webAccessActivationInfo)
+        {
+            this.SendRpcCommand(MessageOpcode.OnWebAccessActivationInfo, requestId, status, webAccessActivationInfo);
+        }
+
+        /// <inheritdoc/>
+        public void OnManifestUidAvailable(long requestId, ServerError status, Signature uid)
+        {
+            this.SendRpcCommand(MessageOpcode.ServerManifestUidAvailable, requestId, status, uid);
+        }
+
+        /// <inheritdoc/>
+        public void OnBeginOperationComplete(long requestId, ServerError status)
+        {
+            this.SendRpcCommand(MessageOpcode.AgentOnBeginOperationComplete, requestId, status);
+        }
+
+        /// <inheritdoc/>
+        public void Probe(ProbeOptions options, OnProbeComplete callback)
+        {
+            throw new InvalidOperationException();
+        }
+
+        /// <inheritdoc/>
+        public void ReloadConfig(IConfigEnvironmentProvider configProvider)
+        {
+            this.SetMessageCompression(configProvider);
+        }
+
+        /// <inheritdoc/>
+        public void OnGatewayRegistrationComplete(ServerError error, string logOnMessage)
+        {
+            this.SendRpcCommand(MessageOpcode.EchoRegistrationComplete, error, logOnMessage);
+        }
+
+        /// <inheritdoc/>
+        public void IgnitionTransportThroughputTest(int timeSpanInSec)
+        {
+            this.SendRpcCommand(MessageOpcode.IgnitionTransportThroghputTest, timeSpanInSec);
+        }
+
+        /// <inheritdoc/>
+        public void OnTransportThroughputSent()
+        {
+            this.SendRpcCommand(MessageOpcode.OnTransportThroughputSent);
+        }
+
+        /// <inheritdoc/>
+        public void GetProbMeasuresFromClient()
+        {
+            this.SendRpcCommand(MessageOpcode.TestDataObject);
+        }
+    }
+}

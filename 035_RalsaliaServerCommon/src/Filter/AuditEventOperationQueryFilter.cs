@@ -1,0 +1,16 @@
+using Ralsalia.Common;
+namespace Ralsalia.Server.Common.Filter
+{
+    /// <summary>
+    /// Matches the operation's text through "operation.value"; the code filter uses "operation.id".
+    /// </summary>
+    [QueryFilterType(ElementProperties.AuditEventOp)]
+    public class AuditEventOperationQueryFilter : StringQueryFilter
+    {
+        public AuditEventOperationQueryFilter()
+            : base("operation.value", ElementProperties.AuditEventOp)
+        {
+            PageGetter = new AuditEventPageGetter(this);
+        }
+    }
+}

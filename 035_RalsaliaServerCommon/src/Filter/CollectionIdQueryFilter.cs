@@ -1,0 +1,19 @@
+using Ralsalia.Common;
+using Ralsalia.Common.Filter;
+using Ralsalia.Management.Common.Filter;
+
+namespace Ralsalia.Server.Common.Filter
+{
+    /// <summary>
+    /// Numeric filter on the collection's own id, paged by the collection page getter.
+    /// </summary>
+    [QueryFilterType(ElementProperties.IE_MANAGEMENT_COLLECTION_ID)]
+    public class CollectionIdQueryFilter : NumericQueryFilter
+    {
+        public CollectionIdQueryFilter()
+            : base("id", ElementProperties.IE_MANAGEMENT_COLLECTION_ID)
+        {
+            PageGetter = new CollectionPageGetter(this);
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Ralsalia.Common;
+namespace Ralsalia.Server.Common.Filter
+{
+    /// <summary>
+    /// Numeric match on "policyid"; the same path is passed first to the policy version filter.
+    /// </summary>
+    [QueryFilterType(ElementProperties.PolicyId)]
+    public class PolicyIdQueryFilter : NumericQueryFilter
+    {
+        public PolicyIdQueryFilter()
+            : base("policyid", ElementProperties.PolicyId)
+        {
+            PageGetter = new PolicyPageGetter(this);
+        }
+    }
+}

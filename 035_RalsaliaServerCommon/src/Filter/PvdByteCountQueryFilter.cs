@@ -1,0 +1,16 @@
+using Ralsalia.Common;
+namespace Ralsalia.Server.Common.Filter
+{
+    /// <summary>
+    /// The installed byte count goes through the size filter, unlike the file count.
+    /// </summary>
+    [QueryFilterType(ElementProperties.PvdInstalledByteCount)]
+    public class PvdByteCountQueryFilter : SizeMBToBytesQueryFilter
+    {
+        public PvdByteCountQueryFilter()
+            : base("pvdByteCount", ElementProperties.PvdInstalledByteCount)
+        {
+            PageGetter = new PvdPageGetter(this);
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Ralsalia.Common;
+namespace Ralsalia.Server.Common.Filter
+{
+    /// <summary>
+    /// Machine major and minor version compared as a pair; "id" is passed as the first path.
+    /// </summary>
+    [QueryFilterType(ElementProperties.PvdVersion)]
+    public class PvdMachineVersionQueryFilter : ImageVersionQueryFilter
+    {
+        public PvdMachineVersionQueryFilter()
+            : base("id", "machineVersionMajor", "machineVersionMinor", ElementProperties.PvdVersion)
+        {
+            PageGetter = new PvdVersionPageGetter(this);
+        }
+    }
+}

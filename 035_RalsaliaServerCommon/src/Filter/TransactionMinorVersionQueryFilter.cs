@@ -1,0 +1,21 @@
+using NHibernate;
+using NHibernate.Criterion;
+using Ralsalia.Common;
+using Ralsalia.Common.Filter;
+
+namespace Ralsalia.Server.Common.Filter
+{
+    /// <summary>
+    /// Compares the policy minor version on its own, as a number; the major version is not
+    /// considered.
+    /// </summary>
+    [QueryFilterType(ElementProperties.TransactionPolicyMinorVersion)]
+    public class TransactionMinorVersionQueryFilter : NumericQueryFilter
+    {
+        public TransactionMinorVersionQueryFilter()
+            : base("minorVersion", ElementProperties.TransactionPolicyMinorVersion)
+        {
+            PageGetter = new TransactionPageGetter(this);
+        }
+    }
+}

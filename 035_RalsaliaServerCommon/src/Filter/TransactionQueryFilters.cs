@@ -1,0 +1,121 @@
+using Ralsalia.Common.Filter;
+using Ralsalia.Common;
+using NHibernate.Dialect;
+using NHibernate;
+using NHibernate.Mapping;
+using NHibernate.Criterion;
+using Ralsalia.Server.Common.Database.Mapping;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Server.Common.Database.DTO;
+
+namespace Ralsalia.Server.Common.Filter
+{
+    [QueryFilterType(ElementProperties.TransactionId)]
+    public class TransactionIdQueryFilter : NumericQueryFilter
+    {
+        public TransactionIdQueryFilter()
+            : base("id", ElementProperties.TransactionId)
+        {
+            this.PageGetter = new TransactionPageGetter(this);
+        }
+    }
+
+    /// <summary>
+    /// The base image is shown as a name plus major and minor version, held in three fields of the
+    /// baseImage property.
+    /// </summary>
+    [QueryFilterType(ElementProperties.TransactionBaseImage)]
+    public class TransactionBaseImageQueryFilter : ThreeFieldsQueryFilter
+    {
+        public TransactionBaseImageQueryFilter()
+            : base("id","baseImage.name", "baseImage.majorVersion",
+            "baseImage.minorVersion", ElementProperties.TransactionBaseImage)
+        {
+            this.PageGetter = new TransactionBaseImagePageGetter(this);
+        }
+    }
+
+    /// <summary>
+    /// Keeps the base image filter's fields and page getter but answers for the name alone, with
+    /// string operators supplied by the inner filter.
+    /// </summary>
+    [QueryFilterType(ElementProperties.TransactionBaseImageName)]
+    public class TransactionBaseImageNameQueryFilter : TransactionBaseImageQueryFilter
+    {
+        // inner class used to define the rules of the filter
+        private readonly InnerTransactionBaseImageQueryFilter innerFilter =
+            new InnerTransactionBaseImageQueryFilter();
+
+        public TransactionBaseImageNameQueryFilter()
+            : base()
+        {
+            // This runs after base() has already registered TransactionBaseImage and built the
+            // page getter. The property code is then replaced, and that page getter is kept.
+            this.FieldCode = ElementProperties.TransactionBaseImageName;
+        }
+
+        public override ICriterion ApplyFilterInternal(ISession session,
+            ICriteria criteria, QueryFilterOperator op, object value)
+        {
+            // act like regular string filter
+            return this.innerFilter.ApplyFilter(session, criteria, op, value);
+        }
+
+        // class that is used to catch apply filter calls
+        // and make sure that string operators are exposed by this filter
+        private sealed class InnerTransactionBaseImageQueryFilter : StringQueryFilter
+        {
+            public InnerTransactionBaseImageQueryFilter()
+                : base("baseImage.name", ElementProperties.TransactionBaseImageName)
+            {
+            }
+        }
+    }
+
+    // the image version of transaction filter
+    [QueryFilterType(ElementProperties.TransactionBaseImageVersion)]
+    public class TransactionBaseImageVersionQueryFilter : TransactionBaseImageQueryFilter
+    {
+        // inner class used to define the rules of the filter
+        private readonly InnerTransactionBaseImageVersionQueryFilter innerFilter =
+            new InnerTransactionBaseImageVersionQueryFilter();
+
+        /// <summary>
+        /// Same order as the name filter: base() first, then the property code is swapped for
+        /// TransactionBaseImageVersion.
+        /// </summary>
+        public TransactionBaseImageVersionQueryFilter() : base()
+        {
+            this.FieldCode = ElementProperties.TransactionBaseImageVersion;
+        }
+
+        // just using the ImageVersion filter on base image and version
+        public override ICriterion ApplyFilterInternal(ISession session,
+            ICriteria criteria, QueryFilterOperator op, object value)
+        {
+            // Calls the inner filter's internal step directly, while the name filter above goes
+            // through the inner ApplyFilter.
+            return this.innerFilter.ApplyFilterInternal(session, criteria, op, value);
+        }
+
+        public class InnerTransactionBaseImageVersionQueryFilter
+            : ImageVersionQueryFilter
+        {
+            public InnerTransactionBaseImageVersionQueryFilter()
+                : base("baseImage.name", "baseImage.majorVersion",
+                "baseImage.minorVersion", ElementProperties.TransactionBaseImageVersion)
+            {
+            }
+        }
+    }
+
+    [QueryFilterType(ElementProperties.TransactionMachineVersion)]
+    public class TransactionMachineVersionQueryFilter : ImageVersionQueryFilter
+    {
+        public TransactionMachineVersionQueryFilter()
+            : base("id","majorVersion","minorVersion",
+            ElementProperties.TransactionMachineVersion)
+        {
+        }
+    }
+}

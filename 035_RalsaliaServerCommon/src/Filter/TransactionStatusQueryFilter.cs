@@ -1,0 +1,16 @@
+using Ralsalia.Common;
+namespace Ralsalia.Server.Common.Filter
+{
+    /// <summary>
+    /// Status is compared as a number on "trnStatus", the same path subtransactions use.
+    /// </summary>
+    [QueryFilterType(ElementProperties.TransactionStatus)]
+    public class TransactionStatusQueryFilter : NumericQueryFilter
+    {
+        public TransactionStatusQueryFilter()
+            : base("trnStatus", ElementProperties.TransactionStatus)
+        {
+            PageGetter = new TransactionPageGetter(this);
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using NHibernate;
+using NHibernate.Criterion;
+using NHibernate.SqlCommand;
+using Ralsalia.Common;
+using Ralsalia.Common.Filter;
+
+namespace Ralsalia.Server.Common.Filter
+{
+    [QueryFilterType(ElementProperties.TransactionSubnet)]
+    public class TransactionSubnetQueryFilter : NumericQueryFilter
+    {
+        public TransactionSubnetQueryFilter()
+            :
+                base("pvd.container.SubnetInfos.subnetMaskV4", ElementProperties.TransactionSubnet)
+        {
+            PageGetter = new TransactionPageGetter(this);
+        }
+        public override ICriterion ApplyFilter(ISession session, ICriteria criteria, QueryFilterOperator op, object value)
+        {
+            // The filtered path starts with "pvd", so this alias must exist before the base builds
+            // its criterion. The inner join drops transactions that have no pvd.
+            criteria.CreateAlias("pvd", "pvd", JoinType.InnerJoin);
+            return base.ApplyFilter(session, criteria, op, value);
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System.DirectoryServices;
+using System.DirectoryServices.AccountManagement;
+using System.Security.Principal;
+using Ralsalia.Common;
+using Ralsalia.Common.Constants;
+using Ralsalia.Common.Crypto;
+
+namespace Ralsalia.Server.Common.Management.Server.Server.Security
+{
+    public interface IWindowsIdentity
+    {
+        string FullName { get; }
+        string SID { get; }
+        IIdentity Identity { get; }
+    }
+}

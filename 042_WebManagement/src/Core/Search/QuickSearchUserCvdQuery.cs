@@ -1,0 +1,23 @@
+using System;
+
+using Web.Common.Definitions.Constants;
+
+namespace Web.Management.Core.Search
+{
+    [Serializable]
+    public class QuickSearchUserCvdQuery
+    {
+        public string queryStr { get; set; }
+        public int maxNumOfUsers { get; set; }
+        public int maxNumOfCvdsPerUser { get; set; }
+
+        /// <summary>
+        /// Parameterless constructor lets serializers create the object before filling its
+        /// properties.
+        /// </summary>
+        public QuickSearchUserCvdQuery() 
+        {
+        }
+
+    }
+}

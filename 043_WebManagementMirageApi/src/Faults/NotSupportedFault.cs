@@ -1,0 +1,18 @@
+using DocAttributes;
+
+using System.Runtime.Serialization;
+
+namespace Web.Management.MirageApi.Faults
+{
+    [DataContract(Namespace = "evteto.mirage.mit.faults")]
+    [Fault]
+    public class NotSupportedFault : MethodFault
+    {
+        /// <summary>
+        /// The caller supplies the whole message, so its wording is what the client sees.
+        /// </summary>
+        public NotSupportedFault(string message) : base(message)
+        {
+        }
+    }
+}
