@@ -56,7 +56,7 @@ namespace MirageCEIPService
             proc = null;
             // Paths come from the executable's folder, not the current directory, because a
             // service usually starts in the system folder.
-            string exePath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+            string exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
             serviceProcPath = Path.GetDirectoryName(exePath);
             serviceLogPath = serviceProcPath + "\\logs";
             serviceLogFile = serviceLogPath + "\\MirageCEIPService.log";
