@@ -116,15 +116,15 @@ namespace Ralsalia.Common.SerializedObjects
         /// <returns>True if this is a final status, false otherwise.</returns>
         public bool IsFinalStatus
         {
-            // Only Completed, Failed, Stopped and Lost count as final. Any other value, including
+            // Only Done, Rejected, Cancelled and Blocked count as final. Any other value, including
             // one with no AssignmentStatus name, returns false. Reads the field, not the virtual
             // Status.
             get
             {
-                return status == (int)AssignmentStatus.Completed
-                       || status == (int)AssignmentStatus.Failed
-                       || status == (int)AssignmentStatus.Stopped
-                       || status == (int)AssignmentStatus.Lost;
+                return status == (int)AssignmentStatus.Done
+                       || status == (int)AssignmentStatus.Rejected
+                       || status == (int)AssignmentStatus.Cancelled
+                       || status == (int)AssignmentStatus.Blocked;
             }
         }
     }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
-using Interfaces.CMS;
-using Ralsalia.Common.CMS.Interfaces.Services;
 
 namespace Ralsalia.Common.SerializedObjects
 {

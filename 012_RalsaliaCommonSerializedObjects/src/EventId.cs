@@ -11,11 +11,6 @@ namespace Ralsalia.Common.SerializedObjects
         [System.Xml.Serialization.XmlAttributeAttribute()]
         public long Id { get; set; }
 
-        public static EventId Parse(string id)
-        {
-            return new EventId(long.Parse(id));
-        }
-
         public EventId()
         {
         }

@@ -10,20 +10,20 @@ namespace Ralsalia.Common.SerializedObjects
 		/// </summary>
 		private static readonly HashSet<TaskName> assignTasks = new HashSet<TaskName>(new List<TaskName>
 		{
-			TaskName.UploadDesktopCommit,
-			TaskName.WorkFolderCommitDesktop,
-			TaskName.WorkFolderCommitFullenforce,
-			TaskName.WorkFolderCommitComputepartconfig,
-			TaskName.WorkFolderCommitCompleteserverconfig,
-			TaskName.WorkFolderCommitUploadchanges,
-			TaskName.WorkFolderCommitDone,
-			TaskName.BackupData,
-			TaskName.TestBackupData,
-			TaskName.SetTransactionPointer,
-			TaskName.ExtractWorkVolume,
+			TaskName.AssignBaseImage,
+			TaskName.AssignAppLayer,
+			TaskName.Enforce,
+			TaskName.RemoveApp,
+			TaskName.MigrateDownloadOnly,
+			TaskName.Migration,
+			TaskName.DeviceProvisioning,
+			TaskName.BaseImageDownloadOnly,
+			TaskName.AppLayerDownloadOnly,
+			TaskName.ApplyLayers,
+			TaskName.DeviceProvisioningDownloadOnly,
 		});
 
-		public static bool IsAssignmentTask(TaskName name)
+		public static bool IsAssignmentTask(this TaskName name)
 		{
 			return assignTasks.Contains(name);
 		}
