@@ -48,5 +48,15 @@ namespace Ralsalia.Common.SerializedObjects
         {
             return number.ToString("N0", CultureInfo.InvariantCulture);
         }
+
+        public static string FormatNumber(this uint number)
+        {
+            return number.ToString("N0", CultureInfo.InvariantCulture);
+        }
+
+        public static string FormatNumber(this ulong number)
+        {
+            return number.ToString("N0", CultureInfo.InvariantCulture);
+        }
     }
 }

@@ -1,0 +1,15 @@
+using System;
+
+namespace Ralsalia.Common.SerializedObjects
+{
+    /// <summary>
+    /// The code of an event's long description and its text.
+    /// </summary>
+    [Serializable]
+    public class LongDescriptionCode
+    {
+        public virtual long Id { get; set; }
+
+        public virtual string String { get; set; }
+    }
+}
