@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+using System.Linq;
+using Ralsalia.Common.SerializedObjects;
+using Xunit;
+
+namespace Ralsalia.Common.SerializedObjects.Tests
+{
+    public class ValueRuleTests
+    {
+        [Fact]
+        public void DriversParsedTwiceFromOneSetupFileCountOnceInASet()
+        {
+            var before = new HashSet<InfInfo> { new InfInfo { InfName = "a.inf", ClassGUID = "{1}", Version = "1.0", DateString = "06/21/2006" } };
+            Assert.Contains(new InfInfo { InfName = "a.inf", ClassGUID = "{1}", Version = "1.0", DateString = "06/21/2006" }, before);
+            Assert.DoesNotContain(new InfInfo { InfName = "a.inf", ClassGUID = "{1}", Version = "2.0", DateString = "06/21/2006" }, before);
+        }
+
+        [Fact]
+        public void DotNetVersionsOrderNumericallyThenByServicePack()
+        {
+            var versions = new[] { new DotNetVersion("4.10", 0), new DotNetVersion("4.5.1", 2), new DotNetVersion("4.5.1", 1) };
+            Assert.Equal(new DotNetVersion("4.10", 0), versions.Max());
+            Assert.Equal(new DotNetVersion("4.5.1", 1), versions.Min());
+            Assert.Equal(3, new HashSet<DotNetVersion>(versions.Concat(new[] { new DotNetVersion("4.10", 0) })).Count);
+        }
+
+        [Fact]
+        public void BlankMachineIdentifiersReadBackAsNull()
+        {
+            var container = new Container { MachineGUID = "  ", MachineBIOS = " bios " };
+            Assert.Null(container.MachineGUID);
+            Assert.Equal(" bios ", container.MachineBIOS);
+        }
+    }
+}
