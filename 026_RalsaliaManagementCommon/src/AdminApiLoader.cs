@@ -4,11 +4,7 @@ using System.Runtime.CompilerServices;
 using System.ServiceModel;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Resources;
-using Ralsalia.Common.Resources.Constants;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.SerializedObjects.SimpleTypes;
-using Ralsalia.Management.Common.Reports;
-using Ralsalia.Management.Common.Serializable;
 
 namespace Ralsalia.Management.Common
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using Ralsalia.Common.Log;
 using System.CodeDom.Compiler;
 
 namespace Ralsalia.Management.Common

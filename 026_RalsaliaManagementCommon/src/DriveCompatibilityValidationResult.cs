@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Xml.Serialization;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.StreamingUtils;
 
 namespace Ralsalia.Management.Common
 {

@@ -78,7 +78,7 @@ namespace Ralsalia.Management.Common
 			get
 			{
                 // Throws if Layers is null. Returns null when no layer has the BaseImage type.
-                return layers.FirstOrDefault(x => x.LayerType == LayerType.BaseImage);
+                return layers.FirstOrDefault(x => x.LayerType == LayerType.Base);
 			}
 		}
 
@@ -88,7 +88,7 @@ namespace Ralsalia.Management.Common
 			get
 			{
 			    // Returns a new list on each read, so adding to it does not change Layers.
-			    return layers.Where(x => x.LayerType == LayerType.Application).ToList();
+			    return layers.Where(x => x.LayerType == LayerType.App).ToList();
 			}
 		}
 

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Xml.Serialization;
-using Ralsalia.Common.BlockStorage;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Resources;
 
@@ -94,8 +93,8 @@ namespace Ralsalia.Management.Common
         /// <summary>
         /// Defaults to Error severity, with no exception, container id or cvd id.
         /// </summary>
-        public ManagementServerFaultCode(ServerEventMajorCode majorCode, ServerEventMinorCode minorCode, string[] parameters)
-            : this(majorCode, minorCode, parameters, EventSeverity.Error, null)
+        public ManagementServerFaultCode(ServerEventMajorCode majorCode, ServerEventMinorCode minorCode, params string[] parameters)
+            : this(majorCode, minorCode, parameters, EventSeverity.Critical, null)
         { }
 
         public ManagementServerFaultCode(ServerEventMajorCode majorCode, ServerEventMinorCode minorCode, string[] parameters, EventSeverity severity, Exception exception)

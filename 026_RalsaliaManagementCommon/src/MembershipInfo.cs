@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using Ralsalia.Common.RegistryManager;
 
 
 namespace Ralsalia.Management.Common

@@ -73,7 +73,7 @@ namespace Ralsalia.Management.Common
         /// Before anything is set, a new node reads as Stopped with an unknown replica state.
         /// </summary>
         private long mongoServiceStatus = (long)ServiceControllerStatus.Stopped;
-        private long mongoReplicasetStatus = (long) MongoReplicaSetStatus.Unkown;
+        private long mongoReplicasetStatus = (long) MongoReplicaSetStatus.Unknown;
         private long freeAvailableBytes;
         private long totalAvailableBytes;
         private bool volumeHaveEnoughSpace;

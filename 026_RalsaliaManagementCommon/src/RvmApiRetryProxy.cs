@@ -139,8 +139,8 @@ namespace Ralsalia.Management.Common
                     // Access-denied is turned into the management fault type so callers only need
                     // to handle one fault type for authorization failures.
                     FaultException<ManagementServerFaultCode> fe = new FaultException<ManagementServerFaultCode>(
-                        new ManagementServerFaultCode(ManagementApiEvent.AuthorizationManager,
-                                                      ManagementEvents.ManagementAuthorizationManagerCheckAccessFailure));
+                        new ManagementServerFaultCode(ServerEventMajorCode.AUTHENTICATION_FAILED,
+                                                      ServerEventMinorCode.UNAUTHORIZED_ACCESS));
                     throw fe;
                 }
                 catch (Exception ex)
@@ -196,8 +196,8 @@ namespace Ralsalia.Management.Common
                 {
                     logger.Info("Access is denied.", e);
                     FaultException<ManagementServerFaultCode> fe = new FaultException<ManagementServerFaultCode>(
-                        new ManagementServerFaultCode(ManagementApiEvent.AuthorizationManager,
-                                                      ManagementEvents.ManagementAuthorizationManagerCheckAccessFailure));
+                        new ManagementServerFaultCode(ServerEventMajorCode.AUTHENTICATION_FAILED,
+                                                      ServerEventMinorCode.UNAUTHORIZED_ACCESS));
                     throw fe;
                 }
                 catch (Exception ex)

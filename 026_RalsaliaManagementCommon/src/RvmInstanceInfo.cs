@@ -252,9 +252,9 @@ namespace Ralsalia.Management.Common
                     bytesDownloaded = null;
                     bytesTotal = null;
                     secondsElapsed = null;
-                    // A null status is stored as the Error state with no counters and zero
+                    // A null status is stored as the InvalidData state with no counters and zero
                     // progress.
-                    mode = RvmInstanceState.Error;
+                    mode = RvmInstanceState.InvalidData;
                     retries = null;
                     
                     progress = 0;

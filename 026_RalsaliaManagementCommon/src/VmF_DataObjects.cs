@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
-using Ralsalia.Common.DisplayEnum;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.SerializedObjects;
 using System.Xml.Serialization;

@@ -11,11 +11,11 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public ADUsersAndGroupsElementPropertiesStringEnum()
         {
-            Add((int)ElementProperties.AdUsersAndGroups_Id, ManagementStrings.Id());
-            Add((int)ElementProperties.AdUsersAndGroups_Name, ManagementStrings.Name());
-			Add((int)ElementProperties.AdUsersAndGroups_DirectoryEntryName, ManagementStrings.UserName());
-            Add((int)ElementProperties.AdUsersAndGroups_Sid, ManagementStrings.Sid());
-            Add((int)ElementProperties.AdUsersAndGroups_Obsolete, ManagementStrings.Obsolete());
+            Add((int)ElementProperties.ACTIVE_DIRECTORY_USERS_AND_GROUPS_ID, ManagementStrings.Id());
+            Add((int)ElementProperties.ACTIVE_DIRECTORY_USERS_AND_GROUPS_NAME, ManagementStrings.Name());
+			Add((int)ElementProperties.ACTIVE_DIRECTORY_USERS_AND_GROUPS_USERNAME, ManagementStrings.UserName());
+            Add((int)ElementProperties.ACTIVE_DIRECTORY_USERS_AND_GROUPS_SID, ManagementStrings.Sid());
+            Add((int)ElementProperties.ACTIVE_DIRECTORY_USERS_AND_GROUPS_OBSOLETE, ManagementStrings.Obsolete());
         }
     }
 }

@@ -9,11 +9,11 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public AlarmElementPropertiesStringEnum()
         {
-            Add ((int) ElementProperties.Alarm_ID, ManagementStrings.Id());
-            Add ((int) ElementProperties.Alarm_CvdID, ManagementStrings.Cvd()+" "+ManagementStrings.Id());
-            Add ((int) ElementProperties.Alarm_OpenTime, ManagementStrings.OpenTime());
-            Add ((int) ElementProperties.Alarm_CloseTime, ManagementStrings.CloseTime());
-            Add ((int) ElementProperties.Alarm_Obsolete, ManagementStrings.Obsolete());
+            Add ((int) ElementProperties.ALARM_ID, ManagementStrings.Id());
+            Add ((int) ElementProperties.ALARM_PVD_ID, ManagementStrings.Cvd()+" "+ManagementStrings.Id());
+            Add ((int) ElementProperties.ALARM_OPEN_TIME, ManagementStrings.OpenTime());
+            Add ((int) ElementProperties.ALARM_CLOSE_TIME, ManagementStrings.CloseTime());
+            Add ((int) ElementProperties.ALARM_OBSOLETE, ManagementStrings.Obsolete());
         }
     }
 }

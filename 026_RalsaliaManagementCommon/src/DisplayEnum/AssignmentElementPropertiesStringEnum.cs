@@ -10,24 +10,24 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public AssignmentElementPropertiesStringEnum()
         {
-            Add((int) ElementProperties.Assignment_ID, ManagementStrings.Id());
-            Add((int) ElementProperties.Assignment_Layer, ManagementStrings.Layer());
-            Add((int) ElementProperties.Assignment_LayerName, ManagementStrings.LayerName());
-            Add((int)ElementProperties.Assignment_LayerVersion, ManagementStrings.LayerVersion());
-            Add((int) ElementProperties.Assignment_CvdName, ManagementStrings.Cvd() + " " + ManagementStrings.Name());
-            Add((int) ElementProperties.Assignment_CvdId, ManagementStrings.Cvd() + " " + ManagementStrings.Id());
-            Add((int) ElementProperties.Assignment_RemoteTime, ManagementStrings.StartTime());
-            Add((int) ElementProperties.Assignment_AssignmentTime, ManagementStrings.EndTime());
-            Add((int) ElementProperties.Assignment_UserName, ManagementStrings.UserName());
-            Add((int) ElementProperties.Assignment_DeviceVendor, ManagementStrings.DeviceVendor());
+            Add((int) ElementProperties.ASSIGNMENT_ID, ManagementStrings.Id());
+            Add((int) ElementProperties.ASSIGNMENT_BASE_IMAGE, ManagementStrings.Layer());
+            Add((int) ElementProperties.ASSIGNMENT_BASE_IMAGE_NAME, ManagementStrings.LayerName());
+            Add((int)ElementProperties.ASSIGNMENT_BASE_IMAGE_VERSION, ManagementStrings.LayerVersion());
+            Add((int) ElementProperties.ASSIGNMENT_CVD_NAME, ManagementStrings.Cvd() + " " + ManagementStrings.Name());
+            Add((int) ElementProperties.ASSIGNMENT_CVD_ID, ManagementStrings.Cvd() + " " + ManagementStrings.Id());
+            Add((int) ElementProperties.ASSIGNMENT_START_TIME, ManagementStrings.StartTime());
+            Add((int) ElementProperties.ASSIGNMENT_END_TIME, ManagementStrings.EndTime());
+            Add((int) ElementProperties.ASSIGNMENT_USERNAME, ManagementStrings.UserName());
+            Add((int) ElementProperties.ASSIGNMENT_HARDWARE_VENDOR, ManagementStrings.DeviceVendor());
             // This key is labelled Obsolete, so the column header reads as such whatever the
             // property holds.
-            Add((int) ElementProperties.Assignment_KernalMode, ManagementStrings.Obsolete());
-            Add((int) ElementProperties.Assignment_DeviceOS, ManagementStrings.DeviceOs());
-            Add((int) ElementProperties.Assignment_Type, ManagementStrings.Type());
-            Add((int) ElementProperties.Assignment_Status, ManagementStrings.Status());
-            Add((int)ElementProperties.Assignment_TaskId, ManagementStrings.TaskId());
-            Add((int)ElementProperties.Assignment_TaskName, ManagementStrings.TaskName());
+            Add((int) ElementProperties.ASSIGNMENT_OBSOLETE, ManagementStrings.Obsolete());
+            Add((int) ElementProperties.ASSIGNMENT_OS, ManagementStrings.DeviceOs());
+            Add((int) ElementProperties.ASSIGNMENT_TYPE, ManagementStrings.Type());
+            Add((int) ElementProperties.ASSIGNMENT_STATUS, ManagementStrings.Status());
+            Add((int)ElementProperties.ASSIGNMENT_TASK_ID, ManagementStrings.TaskId());
+            Add((int)ElementProperties.ASSIGNMENT_TASK_NAME, ManagementStrings.TaskName());
         }
     }
 }

@@ -15,12 +15,12 @@ namespace Ralsalia.Management.Common.DisplayEnum
 			// Each AssignmentStatus member must be added exactly once; the count check below
 			// compares enum members with entries added.
 			Add((int) AssignmentStatus.Blocked, ManagementStrings.Blocked());
-			Add((int) AssignmentStatus.Canceled, ManagementStrings.Canceled());
+			Add((int) AssignmentStatus.Cancelled, ManagementStrings.Canceled());
 			Add((int) AssignmentStatus.Committing, ManagementStrings.Committing());
 			Add((int) AssignmentStatus.Done, ManagementStrings.Done());
 			Add((int) AssignmentStatus.Downloading, ManagementStrings.Downloading());
 			Add((int) AssignmentStatus.Pending, ManagementStrings.Pending());
-			Add((int) AssignmentStatus.PendingLayerCopy, ManagementStrings.PendingLayerCopy());
+			Add((int) AssignmentStatus.PendingBiCopy, ManagementStrings.PendingLayerCopy());
 			Add((int) AssignmentStatus.Rejected, ManagementStrings.Rejected());
 			Add((int) AssignmentStatus.Throttled, ManagementStrings.Throttled());
             // Total is a member of the enum too, so it needs a label or the constructor throws.

@@ -9,11 +9,11 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public BiRulesDetailsElementPropertiesStringEnum()
         {
-            Add((int) ElementProperties.BiActionDetails_Id, ManagementStrings.Id());
-            Add((int) ElementProperties.BiActionDetails_Name, ManagementStrings.Name());
-            Add((int) ElementProperties.BiActionDetails_Description, ManagementStrings.Description());
-            Add((int) ElementProperties.BiActionDetails_Status, ManagementStrings.Status());
-            Add((int) ElementProperties.BiActionDetails_DateApplied, ManagementStrings.Date());
+            Add((int) ElementProperties.BI_RULES_ID, ManagementStrings.Id());
+            Add((int) ElementProperties.BI_RULES_NAME, ManagementStrings.Name());
+            Add((int) ElementProperties.BI_RULES_DESCRIPTION, ManagementStrings.Description());
+            Add((int) ElementProperties.BI_RULES_STATUS, ManagementStrings.Status());
+            Add((int) ElementProperties.BI_RULES_DATE, ManagementStrings.Date());
         }
     }
 }

@@ -11,11 +11,11 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public CollectionElementPropertiesStringEnum()
         {
-            Add((int) ElementProperties.Group_Name, ManagementStrings.Name());
-            Add((int) ElementProperties.Group_Description, ManagementStrings.Description());
-            Add((int) ElementProperties.Group_CvdCount, ManagementStrings.NumberOfCvds());
-            Add((int) ElementProperties.Group_Type, ManagementStrings.Type());
-            Add((int)ElementProperties.Group_AssignmentCount, ManagementStrings.NumberOfAssignments());
+            Add((int) ElementProperties.COLLECTION_NAME, ManagementStrings.Name());
+            Add((int) ElementProperties.COLLECTION_DESCRIPTION, ManagementStrings.Description());
+            Add((int) ElementProperties.COLLECTION_CVD_NUMBER, ManagementStrings.NumberOfCvds());
+            Add((int) ElementProperties.COLLECTION_TYPE, ManagementStrings.Type());
+            Add((int)ElementProperties.COLLECTION_ASSIGNMENT_NUMBER, ManagementStrings.NumberOfAssignments());
         }
     }
 }

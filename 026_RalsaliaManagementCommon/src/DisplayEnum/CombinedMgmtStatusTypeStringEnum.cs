@@ -1,5 +1,6 @@
 using System;
 using Ralsalia.Common;
+using Ralsalia.Common.SerializedObjects;
 
 namespace Ralsalia.Management.Common.DisplayEnum
 {
@@ -11,15 +12,15 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public CombinedMgmtStatusTypeStringEnum()
         {
-            Add(Convert.ToInt64(CombinedMgmtServerStatus.LocalAndGlobalUp), ManagementStrings.Up());
-            Add(Convert.ToInt64(CombinedMgmtServerStatus.LocalAndGlobalDown), ManagementStrings.Down());
-            Add(Convert.ToInt64(CombinedMgmtServerStatus.VersionMismatch), ManagementStrings.VersionMismatch());
-            Add(Convert.ToInt64(CombinedMgmtServerStatus.MongoInactive), ManagementStrings.MongoIsDown());
-            Add(Convert.ToInt64(CombinedMgmtServerStatus.MongoNotEnoughDiskSpace), ManagementStrings.MongoNotEnoughDiskSpace());
-            Add(Convert.ToInt64(CombinedMgmtServerStatus.MongoCrashThresholdExceeded), ManagementStrings.MongoCrashThresholdStatus());
-            Add(Convert.ToInt64(CombinedMgmtServerStatus.MongoLatencyThresholdExceeded), ManagementStrings.MongoLatencyThresholdStatus());
+            Add(Convert.ToInt64(CombinedMgmtNodeStatus.Up), ManagementStrings.Up());
+            Add(Convert.ToInt64(CombinedMgmtNodeStatus.Down), ManagementStrings.Down());
+            Add(Convert.ToInt64(CombinedMgmtNodeStatus.VersionMismatch), ManagementStrings.VersionMismatch());
+            Add(Convert.ToInt64(CombinedMgmtNodeStatus.MongoIsDown), ManagementStrings.MongoIsDown());
+            Add(Convert.ToInt64(CombinedMgmtNodeStatus.NoDiskSpace), ManagementStrings.MongoNotEnoughDiskSpace());
+            Add(Convert.ToInt64(CombinedMgmtNodeStatus.CrashesThreshold), ManagementStrings.MongoCrashThresholdStatus());
+            Add(Convert.ToInt64(CombinedMgmtNodeStatus.LatencyThreshold), ManagementStrings.MongoLatencyThresholdStatus());
             // The management latency status shares the Mongo latency label.
-            Add(Convert.ToInt64(CombinedMgmtServerStatus.MgmtLatencyThresholdExceeded), ManagementStrings.MongoLatencyThresholdStatus());
+            Add(Convert.ToInt64(CombinedMgmtNodeStatus.LatencyThreshold), ManagementStrings.MongoLatencyThresholdStatus());
         }
     }
 }

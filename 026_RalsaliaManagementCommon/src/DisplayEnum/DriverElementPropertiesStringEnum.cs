@@ -10,18 +10,18 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public DriverElementPropertiesStringEnum()
         {
-            Add((int) ElementProperties.Driver_ID, ManagementStrings.Id());
-            Add((int) ElementProperties.Driver_Class, ManagementStrings.Class());
-            Add((int) ElementProperties.Driver_InfName, ManagementStrings.InfName());
-            Add((int) ElementProperties.Driver_Guid, ManagementStrings.Guid());
-            Add((int) ElementProperties.Driver_CreationDate, ManagementStrings.CreationDate());
-            Add((int) ElementProperties.Driver_ImportDate, ManagementStrings.ImportDate());
-            Add((int) ElementProperties.Driver_Version, ManagementStrings.Version());
-            Add((int) ElementProperties.Driver_Platforms, ManagementStrings.Platforms());
-            Add((int) ElementProperties.Driver_Provider, ManagementStrings.Provider());
-            Add((int) ElementProperties.Driver_BootCritical, ManagementStrings.BootCritical());
-            Add((int) ElementProperties.Driver_Ids, ManagementStrings.PnpIds());
-            Add((int) ElementProperties.Driver_Status, ManagementStrings.Enabled());
+            Add((int) ElementProperties.DRIVER_ID, ManagementStrings.Id());
+            Add((int) ElementProperties.DRIVER_CLASS_NAME, ManagementStrings.Class());
+            Add((int) ElementProperties.DRIVER_INF_NAME, ManagementStrings.InfName());
+            Add((int) ElementProperties.DRIVER_CLASS_GUID, ManagementStrings.Guid());
+            Add((int) ElementProperties.DRIVER_DATE, ManagementStrings.CreationDate());
+            Add((int) ElementProperties.DRIVER_IMPORT_DATE, ManagementStrings.ImportDate());
+            Add((int) ElementProperties.DRIVER_VERSION, ManagementStrings.Version());
+            Add((int) ElementProperties.DRIVER_PLATFORMS, ManagementStrings.Platforms());
+            Add((int) ElementProperties.DRIVER_PROVIDER, ManagementStrings.Provider());
+            Add((int) ElementProperties.DRIVER_BOOT, ManagementStrings.BootCritical());
+            Add((int) ElementProperties.DRIVER_PNPIDS, ManagementStrings.PnpIds());
+            Add((int) ElementProperties.DRIVER_ENABLED, ManagementStrings.Enabled());
         }
     }
 }

@@ -11,10 +11,10 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public EventSeverityStringEnum()
         {
-            Add(EventSeverity.None, EventSeverity.None.ToString());
-            Add(EventSeverity.Information, EventSeverity.Information.ToString());
+            Add(EventSeverity.Detailed, EventSeverity.Detailed.ToString());
+            Add(EventSeverity.Info, EventSeverity.Info.ToString());
             Add(EventSeverity.Warning, EventSeverity.Warning.ToString());
-            Add(EventSeverity.Error, EventSeverity.Error.ToString());
+            Add(EventSeverity.Critical, EventSeverity.Critical.ToString());
 
             // Fails construction when a declared EventSeverity member has no entry, so adding a
             // member without a label throws at first use.

@@ -12,9 +12,9 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public EventTypeStringEnum()
         {
-            Add(EventType.None, EventType.None.ToString());
-            Add(EventType.Alert, EventType.Alert.ToString());
-            Add(EventType.Report, EventType.Report.ToString());
+            Add(EventType.Server, EventType.Server.ToString());
+            Add(EventType.Clients, EventType.Clients.ToString());
+            Add(EventType.User, EventType.User.ToString());
 
             if (Enum.GetValues(typeof(EventType)).Length != Values.Count)
                 throw new ArgumentException("One of EventType enum name was not assigned");

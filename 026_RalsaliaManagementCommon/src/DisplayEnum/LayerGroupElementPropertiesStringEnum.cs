@@ -10,13 +10,13 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public LayerGroupElementPropertiesStringEnum()
         {
-            Add((int)ElementProperties.LayerGroup_Id, ManagementStrings.Id());
-            Add((int)ElementProperties.LayerGroup_Name, ManagementStrings.Name());
-            Add((int)ElementProperties.LayerGroup_Description, ManagementStrings.Description());
-            Add((int)ElementProperties.LayerGroup_BaseLayer, ManagementStrings.BaseLayer());
-            Add((int)ElementProperties.LayerGroup_AppLayersList, ManagementStrings.AppLayers());
-            Add((int)ElementProperties.LayerGroup_BaseLayerVersion, ManagementStrings.BaseLayerVersion());
-            Add((int)ElementProperties.LayerGroup_AppLayerVersions, ManagementStrings.AppLayerVersion());
+            Add((int)ElementProperties.LAYERGROUP_ID, ManagementStrings.Id());
+            Add((int)ElementProperties.LAYERGROUP_NAME, ManagementStrings.Name());
+            Add((int)ElementProperties.LAYERGROUP_DESCRIPION, ManagementStrings.Description());
+            Add((int)ElementProperties.LAYERGROUP_BASELAYER, ManagementStrings.BaseLayer());
+            Add((int)ElementProperties.LAYERGROUP_APPLAYER, ManagementStrings.AppLayers());
+            Add((int)ElementProperties.LAYERGROUP_BASELAYER_VERSION, ManagementStrings.BaseLayerVersion());
+            Add((int)ElementProperties.LAYERGROUP_APPLAYER_VERSION, ManagementStrings.AppLayerVersion());
         }
     }
 }

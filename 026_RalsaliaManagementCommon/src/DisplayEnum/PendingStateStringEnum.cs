@@ -1,4 +1,5 @@
 using Ralsalia.Common;
+using Ralsalia.Common.SerializedObjects;
 
 namespace Ralsalia.Management.Common.DisplayEnum
 {
@@ -10,16 +11,16 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public PendingStateStringEnum()
         {
-            Add((int) ManagementStrings.PendingState.PendingAssignment,
+            Add((int) PendingState.PendingActivation,
                 ManagementStrings.PendingAssignment());
-            Add((int) ManagementStrings.PendingState.PendingRegistration,
+            Add((int) PendingState.PendingAuthentication,
                 ManagementStrings.PendingRegistration());
-            Add((int) ManagementStrings.PendingState.PendingCVDCreation,
+            Add((int) PendingState.PendingCvdCreation,
                 ManagementStrings.PendingCvdCreation());
-            Add((int)ManagementStrings.PendingState.PendingRestore,
+            Add((int)PendingState.PendingRestore,
                 ManagementStrings.PendingRestore());
-            Add((int)ManagementStrings.PendingState.PendingToken, ManagementStrings.PendingToken());
-            Add((int)ManagementStrings.PendingState.PendingResolution, ManagementStrings.PendingResolution());
+            Add((int)PendingState.PendingToken, ManagementStrings.PendingToken());
+            Add((int)PendingState.PendingResolution, ManagementStrings.PendingResolution());
         }
     }
 }

@@ -9,9 +9,9 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public ProfileElementPropertiesStringEnum()
         {
-            Add((int) ElementProperties.Profile_ID, ManagementStrings.Id());
-            Add((int) ElementProperties.Profile_Name, ManagementStrings.Name());
-            Add((int) ElementProperties.Profile_Description, ManagementStrings.Description());
+            Add((int) ElementProperties.PROFILE_ID, ManagementStrings.Id());
+            Add((int) ElementProperties.PROFILE_NAME, ManagementStrings.Name());
+            Add((int) ElementProperties.PROFILE_DESCRIPTION, ManagementStrings.Description());
         }
     }
 }

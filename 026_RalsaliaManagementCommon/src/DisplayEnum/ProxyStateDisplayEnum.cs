@@ -13,9 +13,9 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public ProxyStateDisplayEnum()
         {
-            Add(ProxyState.enabled, ManagementStrings.ProxyStateEnabled());
-            Add(ProxyState.disabled, ManagementStrings.ProxyStateDisabled());
-            Add(ProxyState.paused, ManagementStrings.ProxyStatePaused());
+            Add(ProxyState.Enabled, ManagementStrings.ProxyStateEnabled());
+            Add(ProxyState.Disabled, ManagementStrings.ProxyStateDisabled());
+            Add(ProxyState.Paused, ManagementStrings.ProxyStatePaused());
 
             if (Enum.GetValues(typeof(ProxyState)).Length != Values.Count)
                 throw new ArgumentException("One of ProxyState enum name was not assigned");

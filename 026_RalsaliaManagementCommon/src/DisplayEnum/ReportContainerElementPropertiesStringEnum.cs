@@ -10,14 +10,14 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public ReportContainerElementPropertiesStringEnum()
         {
-            Add((int)ElementProperties.ReportContainer_ID, ManagementStrings.Id());
-            Add((int)ElementProperties.ReportContainer_Name, ManagementStrings.ReportContainerName());
-            Add((int)ElementProperties.ReportContainer_UserName, ManagementStrings.CreatedBy());
-            Add((int)ElementProperties.ReportContainer_Date, ManagementStrings.ReportDate());
-            Add((int)ElementProperties.ReportContainer_ReportType, ManagementStrings.ReportTemplateType());
-            Add((int)ElementProperties.ReportContainer_LastModifiedDate, ManagementStrings.LastModifiedDate());
-            Add((int)ElementProperties.ReportContainer_Details, ManagementStrings.Details());
-            Add((int)ElementProperties.ReportContainer_Schedule, ManagementStrings.ReportContainerSchedule());
+            Add((int)ElementProperties.REPORT_CONTAINER_ID, ManagementStrings.Id());
+            Add((int)ElementProperties.REPORT_CONTAINER_NAME, ManagementStrings.ReportContainerName());
+            Add((int)ElementProperties.REPORT_CONTAINER_CREATED_BY, ManagementStrings.CreatedBy());
+            Add((int)ElementProperties.REPORT_CONTAINER_CREATED, ManagementStrings.ReportDate());
+            Add((int)ElementProperties.REPORT_CONTAINER_TYPE, ManagementStrings.ReportTemplateType());
+            Add((int)ElementProperties.REPORT_CONTAINER_LAST_MODIFIED, ManagementStrings.LastModifiedDate());
+            Add((int)ElementProperties.REPORT_CONTAINER_DETAILS, ManagementStrings.Details());
+            Add((int)ElementProperties.REPORT_CONTAINER_SCHEDULE, ManagementStrings.ReportContainerSchedule());
         }
     }
 }

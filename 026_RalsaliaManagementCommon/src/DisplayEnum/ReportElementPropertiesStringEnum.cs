@@ -10,15 +10,15 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public ReportElementPropertiesStringEnum()
         {
-            Add((int) ElementProperties.Report_ID, ManagementStrings.Id());
-            Add((int) ElementProperties.Report_Name, ManagementStrings.ReportName());
-            Add((int) ElementProperties.Report_Status, ManagementStrings.Status());
-            Add((int) ElementProperties.Report_UserName, ManagementStrings.UserName());
-            Add((int) ElementProperties.Report_Date, ManagementStrings.ReportDate());
-            Add((int) ElementProperties.Report_ReportType, ManagementStrings.ReportType());
-            Add((int) ElementProperties.Report_Details, ManagementStrings.Details());
-            Add((int) ElementProperties.Report_ReportContainerID, ManagementStrings.ReportContainerId());
-            Add((int) ElementProperties.Report_ReportContainerName, ManagementStrings.ReportContainerName());
+            Add((int) ElementProperties.REPORT_ID, ManagementStrings.Id());
+            Add((int) ElementProperties.REPORT_NAME, ManagementStrings.ReportName());
+            Add((int) ElementProperties.REPORT_STATUS, ManagementStrings.Status());
+            Add((int) ElementProperties.REPORT_USER, ManagementStrings.UserName());
+            Add((int) ElementProperties.REPORT_CREATED, ManagementStrings.ReportDate());
+            Add((int) ElementProperties.REPORT_TYPE, ManagementStrings.ReportType());
+            Add((int) ElementProperties.REPORT_DETAILS, ManagementStrings.Details());
+            Add((int) ElementProperties.REPORT_WEBCONTAINER_ID, ManagementStrings.ReportContainerId());
+            Add((int) ElementProperties.REPORT_WEBCONTAINER_NAME, ManagementStrings.ReportContainerName());
         }
     }
 }

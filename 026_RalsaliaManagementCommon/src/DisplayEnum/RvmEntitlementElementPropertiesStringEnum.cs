@@ -10,19 +10,19 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public RvmEntitlementElementPropertiesStringEnum()
         {
-            Add((int) ElementProperties.Entitlement_ID, ManagementStrings.Id());
-            Add((int) ElementProperties.Entitlement_GUID, ManagementStrings.Guid());
-            Add((int) ElementProperties.Entitlement_Entitlement, ManagementStrings.Entitlement());
-            Add((int) ElementProperties.Entitlement_EntitlementUrl, ManagementStrings.EntitlementUrl());
-            Add((int) ElementProperties.Entitlement_RestrictionID, ManagementStrings.Restriction() + " " + ManagementStrings.Id());
-            Add((int) ElementProperties.Entitlement_SourceVmID, ManagementStrings.SourceVm() + " " + ManagementStrings.Id());
-            Add((int)ElementProperties.Entitlement_SourceVmName, ManagementStrings.SourceVmName());
-            Add((int) ElementProperties.Entitlement_SourceVmDescription, ManagementStrings.SourceVmDescription());
-            Add((int) ElementProperties.Entitlement_SourceVmURL, ManagementStrings.SourceVmUrl());
-            Add((int) ElementProperties.Entitlement_PolicyExpirationDate, ManagementStrings.PolicyExpirationDate());
-            Add((int) ElementProperties.Entitlement_RestrictionName, ManagementStrings.RestrictionName());
-            Add((int) ElementProperties.Entitlement_CvdPolicyId, ManagementStrings.CvdPolicy() + " " + ManagementStrings.Id());
-            Add((int) ElementProperties.Entitlement_BaseLayerId, ManagementStrings.BaseLayer() + " " + ManagementStrings.Id());
+            Add((int) ElementProperties.RVM_ENTITLEMENT_ID, ManagementStrings.Id());
+            Add((int) ElementProperties.RVM_ENTITLEMENT_GUID, ManagementStrings.Guid());
+            Add((int) ElementProperties.RVM_ENTITLEMENT_NAME, ManagementStrings.Entitlement());
+            Add((int) ElementProperties.RVM_ENTITLEMENT_DOWNLOAD_URL, ManagementStrings.EntitlementUrl());
+            Add((int) ElementProperties.RVM_ENTITLEMENT_RESTRICTION_ID, ManagementStrings.Restriction() + " " + ManagementStrings.Id());
+            Add((int) ElementProperties.RVM_ENTITLEMENT_SOURCE_VM_ID, ManagementStrings.SourceVm() + " " + ManagementStrings.Id());
+            Add((int)ElementProperties.RVM_ENTITLEMENT_SOURCE_VM_NAME, ManagementStrings.SourceVmName());
+            Add((int) ElementProperties.RVM_ENTITLEMENT_SOURCE_VM_DESCRIPTION, ManagementStrings.SourceVmDescription());
+            Add((int) ElementProperties.RVM_ENTITLEMENT_SOURCE_VM_URL, ManagementStrings.SourceVmUrl());
+            Add((int) ElementProperties.RVM_ENTITLEMENT_RESTRICTION_EXPIRATION_DATE, ManagementStrings.PolicyExpirationDate());
+            Add((int) ElementProperties.RVM_ENTITLEMENT_RESTRICTION_NAME, ManagementStrings.RestrictionName());
+            Add((int) ElementProperties.RVM_ENTITLEMENT_UPLOAD_POLICY_ID, ManagementStrings.CvdPolicy() + " " + ManagementStrings.Id());
+            Add((int) ElementProperties.RVM_ENTITLEMENT_BASE_IMAGE_ID, ManagementStrings.BaseLayer() + " " + ManagementStrings.Id());
         }
     }
 }

@@ -10,40 +10,40 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public RvmRestrictionElementPropertiesStringEnum()
         {
-            Add((int) ElementProperties.Restriction_Id, ManagementStrings.Id());
-            Add((int) ElementProperties.Restriction_Guid, ManagementStrings.Guid());
-            Add((int) ElementProperties.Restriction_RestrictionName, ManagementStrings.RestrictionName());
-            Add((int) ElementProperties.Restriction_Description, ManagementStrings.Description());
-            Add((int) ElementProperties.Restriction_ExpirationDate, ManagementStrings.ExpirationDate());
-            Add((int) ElementProperties.Restriction_ActivationDate, ManagementStrings.ActivationDate());
-            Add((int) ElementProperties.Restriction_UsbPorts, ManagementStrings.UsbPorts());
-            Add((int) ElementProperties.Restriction_AllowFileOperations, ManagementStrings.AllowSharedFoldersSetting());
+            Add((int) ElementProperties.RVM_RESTRICTION_ID, ManagementStrings.Id());
+            Add((int) ElementProperties.RVM_RESTRICTION_GUID, ManagementStrings.Guid());
+            Add((int) ElementProperties.RVM_RESTRICTION_NAME, ManagementStrings.RestrictionName());
+            Add((int) ElementProperties.RVM_RESTRICTION_DESCRIPTION, ManagementStrings.Description());
+            Add((int) ElementProperties.RVM_RESTRICTION_EXPIRATION_DATE, ManagementStrings.ExpirationDate());
+            Add((int) ElementProperties.RVM_RESTRICTION_ACTIVATION_DATE, ManagementStrings.ActivationDate());
+            Add((int) ElementProperties.RVM_RESTRICTION_USB_PORTS, ManagementStrings.UsbPorts());
+            Add((int) ElementProperties.RVM_RESTRICTION_ALLOW_SHERD_FOLDERS_SETTINGS, ManagementStrings.AllowSharedFoldersSetting());
             // The key and label names differ. The header shown is the label method's text, kept
             // identical to Instance_AllowMemAndCpuUserAdjustments.
-            Add((int) ElementProperties.Restriction_AllowMemAndCpuUserAdjustments,ManagementStrings.AllowChangeMemoryAndCpuSettings());
-            Add((int) ElementProperties.Restriction_AllowFileDragDropOperations, ManagementStrings.AllowFileOperations());
-            Add((int) ElementProperties.Restriction_AllowFileSaveLocal, ManagementStrings.AllowFileDragDropOperations());
-            Add((int) ElementProperties.Restriction_AllowMultipleInstances, ManagementStrings.AllowMultipleInstances());
-            Add((int) ElementProperties.Restriction_RequirePasswordChange, ManagementStrings.RequirePasswordChange());
-            Add((int) ElementProperties.Restriction_ServerPolling, ManagementStrings.ServerPolling());
-            Add((int) ElementProperties.Restriction_ServerPollingUnit,
+            Add((int) ElementProperties.RVM_RESTRICTION_ALLOW_CHANGE_MEMORY_AND_CPU_SETTINGS,ManagementStrings.AllowChangeMemoryAndCpuSettings());
+            Add((int) ElementProperties.RVM_RESTRICTION_ALLOW_FILE_COPY_OPERATIONS, ManagementStrings.AllowFileOperations());
+            Add((int) ElementProperties.RVM_RESTRICTION_ALLOW_FILE_DRAG_DROP_OPERATIONS, ManagementStrings.AllowFileDragDropOperations());
+            Add((int) ElementProperties.RVM_RESTRICTION_ALLOW_MULTIPLE_INSTANCES, ManagementStrings.AllowMultipleInstances());
+            Add((int) ElementProperties.RVM_RESTRICTION_REQUIRE_PASSWORD_CHANGE, ManagementStrings.RequirePasswordChange());
+            Add((int) ElementProperties.RVM_RESTRICTION_SERVER_POLLING, ManagementStrings.ServerPolling());
+            Add((int) ElementProperties.RVM_RESTRICTION_SERVER_POLLING_UNITS,
                 ManagementStrings.ServerPolling() + " " + ManagementStrings.Units());
-            Add((int) ElementProperties.Restriction_InstanceCount, ManagementStrings.InstanceCount());
-            Add((int) ElementProperties.Restriction_CacheLifetime, ManagementStrings.CacheLifetime());
-            Add((int) ElementProperties.Restriction_ServerUrl, ManagementStrings.ServerUrl());
-            Add((int) ElementProperties.Restriction_Password, ManagementStrings.Password());
-            Add((int) ElementProperties.Restriction_PasswordSalt, ManagementStrings.Password() + " " + ManagementStrings.Salt());
-            Add((int) ElementProperties.Restriction_ExpirationMessage, ManagementStrings.ExpirationMessage());
-            Add((int) ElementProperties.Restriction_ShowWarningMsg, ManagementStrings.ShowWarningMsg());
-            Add((int) ElementProperties.Restriction_WarningMsgText, ManagementStrings.WarningMsgText());
-            Add((int) ElementProperties.Restriction_WarningMsgTime, ManagementStrings.WarningMsgTime());
-            Add((int) ElementProperties.Restriction_Version, ManagementStrings.Version());
+            Add((int) ElementProperties.RVM_RESTRICTION_NUM_VMS, ManagementStrings.InstanceCount());
+            Add((int) ElementProperties.RVM_RESTRICTION_CACHE_LIFETIME, ManagementStrings.CacheLifetime());
+            Add((int) ElementProperties.RVM_RESTRICTION_SERVER_URL, ManagementStrings.ServerUrl());
+            Add((int) ElementProperties.RVM_RESTRICTION_RESTRICTION_PASSWORD, ManagementStrings.Password());
+            Add((int) ElementProperties.RVM_RESTRICTION_PASSWORD_SALT, ManagementStrings.Password() + " " + ManagementStrings.Salt());
+            Add((int) ElementProperties.RVM_RESTRICTION_EXPIRATION_MESSAGE, ManagementStrings.ExpirationMessage());
+            Add((int) ElementProperties.RVM_RESTRICTION_SHOW_WARNING_MESSAGE, ManagementStrings.ShowWarningMsg());
+            Add((int) ElementProperties.RVM_RESTRICTION_WARNING_MESSAGE_TEXT, ManagementStrings.WarningMsgText());
+            Add((int) ElementProperties.RVM_RESTRICTION_WARNING_MESSAGE_TIME, ManagementStrings.WarningMsgTime());
+            Add((int) ElementProperties.RVM_RESTRICTION_VERSION, ManagementStrings.Version());
             // The label text is Entitlements, not a source-VM label. The header is whatever that
             // method returns.
-            Add((int) ElementProperties.Restriction_SourceVm, ManagementStrings.Entitlements());
-            Add((int) ElementProperties.Restriction_OptimizeCpuAndMemory, ManagementStrings.OptimizeCpuAndMemory());
-            Add((int) ElementProperties.Restriction_VirtualSwitch, ManagementStrings.VirtualSwitch());
-            Add((int) ElementProperties.Restriction_ConnectionType, ManagementStrings.ConnectionType());
+            Add((int) ElementProperties.RVM_RESTRICTION_ENTITLEMENT_COUNT, ManagementStrings.Entitlements());
+            Add((int) ElementProperties.RVM_RESTRICTION_OPTIMIZE_CPU_AND_MEMORY, ManagementStrings.OptimizeCpuAndMemory());
+            Add((int) ElementProperties.RVM_RESTRICTION_ALLOW_VIRTUAL_SWITCH, ManagementStrings.VirtualSwitch());
+            Add((int) ElementProperties.RVM_RESTRICTION_CONNECTION_TYPE, ManagementStrings.ConnectionType());
         }
     }
 }

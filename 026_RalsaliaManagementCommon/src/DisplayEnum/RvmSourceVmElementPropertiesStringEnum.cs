@@ -10,14 +10,14 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public RvmSourceVmElementPropertiesStringEnum()
         {
-            Add((int) ElementProperties.SourceVm_ID, ManagementStrings.Id());
-            Add((int) ElementProperties.SourceVm_GUID, ManagementStrings.Guid());
-            Add((int) ElementProperties.SourceVm_Name, ManagementStrings.SourceVmName());
-            Add((int) ElementProperties.SourceVm_Description, ManagementStrings.Description());
-            Add((int) ElementProperties.SourceVm_URL, ManagementStrings.SourceVmUrl());
-            Add((int) ElementProperties.SourceVm_Image, ManagementStrings.Image());
-            Add((int) ElementProperties.SourceVm_EULA, ManagementStrings.Eula());
-            Add((int) ElementProperties.SourceVm_BiosId, ManagementStrings.BiosId());
+            Add((int) ElementProperties.RVM_SOURCE_VM_ID, ManagementStrings.Id());
+            Add((int) ElementProperties.RVM_SOURCE_VM_GUID, ManagementStrings.Guid());
+            Add((int) ElementProperties.RVM_SOURCE_VM_NAME, ManagementStrings.SourceVmName());
+            Add((int) ElementProperties.RVM_SOURCE_VM_DESCRIPTION, ManagementStrings.Description());
+            Add((int) ElementProperties.RVM_SOURCE_VM_URL, ManagementStrings.SourceVmUrl());
+            Add((int) ElementProperties.RVM_SOURCE_VM_IMAGE, ManagementStrings.Image());
+            Add((int) ElementProperties.RVM_SOURCE_VM_EULA, ManagementStrings.Eula());
+            Add((int) ElementProperties.RVM_SOURCE_VM_BIOS_ID, ManagementStrings.BiosId());
         }
     }
 
@@ -28,14 +28,14 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public ManagementServerNodeStringEnum()
         {
-            Add((int)ElementProperties.ManagementServerNode_ID, ManagementStrings.Id());
-            Add((int)ElementProperties.ManagementServerNode_Name, ManagementStrings.Name());
-            Add((int)ElementProperties.ManagementServerNode_CPU, ManagementStrings.CPU());
-            Add((int)ElementProperties.ManagementServerNode_UsedMemory, ManagementStrings.UsedMemory());
-            Add((int)ElementProperties.ManagementServerNode_PhysicalMem, ManagementStrings.PhysicalMem());
-            Add((int)ElementProperties.ManagementServerNode_Version, ManagementStrings.Version());
-            Add((int)ElementProperties.ManagementServerNode_MongoVolumePath, ManagementStrings.MongoVolumePath());
-            Add((int)ElementProperties.ManagementServerNode_Status, ManagementStrings.Status());
+            Add((int)ElementProperties.COMBINED_MGMT_NODE_ID, ManagementStrings.Id());
+            Add((int)ElementProperties.COMBINED_MGMT_NODE_NAME, ManagementStrings.Name());
+            Add((int)ElementProperties.COMBINED_MGMT_NODE_CPU, ManagementStrings.CPU());
+            Add((int)ElementProperties.COMBINED_MGMT_NODE_RAM, ManagementStrings.UsedMemory());
+            Add((int)ElementProperties.COMBINED_MGMT_NODE_TOTAL_RAM, ManagementStrings.PhysicalMem());
+            Add((int)ElementProperties.COMBINED_MGMT_NODE_VERSION, ManagementStrings.Version());
+            Add((int)ElementProperties.COMBINED_MGMT_NODE_MONGO_VOLUME_PATH, ManagementStrings.MongoVolumePath());
+            Add((int)ElementProperties.COMBINED_MGMT_NODE_STATUS, ManagementStrings.Status());
         }
     }
 
@@ -47,10 +47,10 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public RvmSourceVmImageElementPropertiesStringEnum()
         {
-            Add((int) ElementProperties.SourceVmImage_ID, ManagementStrings.Id());
-            Add((int) ElementProperties.SourceVmImage_BinaryEncoding, ManagementStrings.BinaryEncoding());
-            Add((int) ElementProperties.SourceVmImage_ImageData, ManagementStrings.ImageData());
-            Add((int) ElementProperties.SourceVmImage_Type, ManagementStrings.Type());
+            Add((int) ElementProperties.RVM_SOURCE_VM_IMAGE_ID, ManagementStrings.Id());
+            Add((int) ElementProperties.RVM_SOURCE_VM_IMAGE_BINARY_ENCODING, ManagementStrings.BinaryEncoding());
+            Add((int) ElementProperties.RVM_SOURCE_VM_IMAGE_IMAGE_DATA, ManagementStrings.ImageData());
+            Add((int) ElementProperties.RVM_SOURCE_VM_IMAGE_TYPE, ManagementStrings.Type());
         }
     }
 }

@@ -16,31 +16,31 @@ namespace Ralsalia.Management.Common.DisplayEnum
         {
             // Labels are longer descriptive phrases where the member name is terse, for example
             // AssignCVD shows the "assign existing CVD to device" text.
-            Add((byte)TaskName.ArchiveCVD, ManagementStrings.ArchiveCvd());
-            Add((byte)TaskName.CaptureBaselayer, ManagementStrings.CaptureBaseLayer());
-            Add((byte)TaskName.DeleteCVD, ManagementStrings.DeleteCvd());
-            Add((byte)TaskName.AssignCVD, ManagementStrings.AssignAnExistingCvdToDevice());
-            Add((byte)TaskName.RevertCVD, ManagementStrings.RevertCvd());
-            Add((byte)TaskName.TestRulesDraft, ManagementStrings.TestRulesDraft());
-            Add((byte)TaskName.AssignBaselayer, ManagementStrings.AssignBaseLayer());
-            Add((byte)TaskName.UpdateAppLayers, ManagementStrings.UpdateAppLayers());
-            Add((byte)TaskName.EnforceAllLayers, ManagementStrings.EnforceAllLayers());
-            Add((byte)TaskName.RemoveAppLayer, ManagementStrings.RemoveAppLayer());
-            Add((byte)TaskName.DedupeMoveCVD, ManagementStrings.MoveCvdToADifferentVolume());
+            Add((byte)TaskName.ArchiveCvd, ManagementStrings.ArchiveCvd());
+            Add((byte)TaskName.CaptureBI, ManagementStrings.CaptureBaseLayer());
+            Add((byte)TaskName.RemoveCvd, ManagementStrings.DeleteCvd());
+            Add((byte)TaskName.AssignDevice, ManagementStrings.AssignAnExistingCvdToDevice());
+            Add((byte)TaskName.RevertCvd, ManagementStrings.RevertCvd());
+            Add((byte)TaskName.TestBIRulesDraft, ManagementStrings.TestRulesDraft());
+            Add((byte)TaskName.AssignBaseImage, ManagementStrings.AssignBaseLayer());
+            Add((byte)TaskName.AssignAppLayer, ManagementStrings.UpdateAppLayers());
+            Add((byte)TaskName.Enforce, ManagementStrings.EnforceAllLayers());
+            Add((byte)TaskName.RemoveApp, ManagementStrings.RemoveAppLayer());
+            Add((byte)TaskName.MoveCvd, ManagementStrings.MoveCvdToADifferentVolume());
             Add((byte)TaskName.RemoveVolume, ManagementStrings.RemoveVolume());
-            Add((byte)TaskName.CreateReferenceCVD, ManagementStrings.CreateReferenceCVDFromLayer());
+            Add((byte)TaskName.CreateReferenceCvdFromBi, ManagementStrings.CreateReferenceCVDFromLayer());
             Add((byte)TaskName.ForceRemoveVolume, ManagementStrings.ForceRemoveVolume());
             Add((byte)TaskName.ImportDrivers, ManagementStrings.ImportDrivers());
             Add((byte)TaskName.MoveServiceFiles, ManagementStrings.MoveServiceFiles());
             Add((byte)TaskName.CollectSysreports, ManagementStrings.CollectSysreports());
-            Add((byte)TaskName.MigrationDownloadOnly, ManagementStrings.MigrationDownloadOnly());
+            Add((byte)TaskName.MigrateDownloadOnly, ManagementStrings.MigrationDownloadOnly());
             Add((byte)TaskName.Migration, ManagementStrings.Migration());
-            Add((byte)TaskName.PrepareLayer, ManagementStrings.PrepareLayer());
+            Add((byte)TaskName.PrepareBi, ManagementStrings.PrepareLayer());
             Add((byte)TaskName.DeviceProvisioning, ManagementStrings.DeviceProvisioning());
             Add((byte)TaskName.CaptureAppLayer, ManagementStrings.CaptureAppLayer());
             Add((byte)TaskName.RunReport, ManagementStrings.RunReport());
-            Add((byte)TaskName.CaptureAppLayerFromVirtualDisk, ManagementStrings.CaptureAppLayerFromVirtualDisk());
-            Add((byte)TaskName.BaseLayerDownloadOnly, ManagementStrings.BaseLayerDownloadOnly());
+            Add((byte)TaskName.VirtulDiskAppCapture, ManagementStrings.CaptureAppLayerFromVirtualDisk());
+            Add((byte)TaskName.BaseImageDownloadOnly, ManagementStrings.BaseLayerDownloadOnly());
             Add((byte)TaskName.AppLayerDownloadOnly, ManagementStrings.AppLayerDownloadOnly());
             Add((byte)TaskName.ApplyLayers, ManagementStrings.ApplyLayers());
             Add((byte)TaskName.ExportSystemSettings, ManagementStrings.ExportSystemSettings());

@@ -11,31 +11,31 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public TransactionElementPropertiesStringEnum()
         {
-            Add((int) ElementProperties.Transaction_Id, ManagementStrings.TransactionId());
-            Add((int) ElementProperties.Transaction_Layer, ManagementStrings.Layer());
-            Add((int) ElementProperties.Transaction_LayerName, ManagementStrings.LayerName());
-            Add((int)ElementProperties.Transaction_LayerVersion, ManagementStrings.LayerVersion());
-            Add((int) ElementProperties.Transaction_StartTime, ManagementStrings.StartTime());
-            Add((int) ElementProperties.Transaction_EndTime, ManagementStrings.EndTime());
-            Add((int)ElementProperties.Transaction_MajorLogicalVersion, ManagementStrings.MajorVersion());
-            Add((int)ElementProperties.Transaction_MinorLogicalVersion, ManagementStrings.MinorVersion());
-            Add((int) ElementProperties.Transaction_Duration, ManagementStrings.Duration());
-            Add((int) ElementProperties.Transaction_Type, ManagementStrings.Type());
-            Add((int) ElementProperties.Transaction_CvdId, ManagementStrings.CvdId());
+            Add((int) ElementProperties.TRANSACTION_ID, ManagementStrings.TransactionId());
+            Add((int) ElementProperties.TRANSACTION_BASE_IMAGE, ManagementStrings.Layer());
+            Add((int) ElementProperties.TRANSACTION_BASE_IMAGE_NAME, ManagementStrings.LayerName());
+            Add((int)ElementProperties.TRANSACTION_BASE_IMAGE_VERSION, ManagementStrings.LayerVersion());
+            Add((int) ElementProperties.TRANSACTION_START, ManagementStrings.StartTime());
+            Add((int) ElementProperties.TRANSACTION_END, ManagementStrings.EndTime());
+            Add((int)ElementProperties.TRANSACTION_MAJOR_VERSION, ManagementStrings.MajorVersion());
+            Add((int)ElementProperties.TRANSACTION_MINOR_VERSION, ManagementStrings.MinorVersion());
+            Add((int) ElementProperties.TRANSACTION_DURATION, ManagementStrings.Duration());
+            Add((int) ElementProperties.TRANSACTION_TYPE, ManagementStrings.Type());
+            Add((int) ElementProperties.TRANSACTION_CVD_ID, ManagementStrings.CvdId());
             // Composed as Cvd + space + Name, for example "CVD Name". The order is not localized.
-            Add((int) ElementProperties.Transaction_CvdName, ManagementStrings.Cvd() + " " + ManagementStrings.Name());
-            Add((int) ElementProperties.Transaction_Status, ManagementStrings.Status());
-            Add((int) ElementProperties.Transaction_DataTransfered, ManagementStrings.DataTransferred());
-            Add((int) ElementProperties.Transaction_BytesSentReceived, ManagementStrings.BrTransfer());
-            Add((int) ElementProperties.Transaction_ChangedFiles, ManagementStrings.ChangedFiles());
-            Add((int) ElementProperties.Transaction_TotalFilesAfterDedup, ManagementStrings.TotalFilesAfterDedup());
-            Add((int) ElementProperties.Transaction_DataSizeAfterFileLevelDedup, ManagementStrings.DataSizeAfterFileDedup());
-            Add((int) ElementProperties.Transaction_DataSizeAfterChunkLevelDedup, ManagementStrings.DataSizeAfterBlockDedup());
-            Add((int) ElementProperties.Transaction_Size, ManagementStrings.Size());
-            Add((int) ElementProperties.Transaction_Savings, ManagementStrings.Savings());
+            Add((int) ElementProperties.TRANSACTION_CVD_NAME, ManagementStrings.Cvd() + " " + ManagementStrings.Name());
+            Add((int) ElementProperties.TRANSACTION_STATUS, ManagementStrings.Status());
+            Add((int) ElementProperties.TRANSACTION_ACTUAL_SIZE, ManagementStrings.DataTransferred());
+            Add((int) ElementProperties.TRANSACTION_BRANCH_REFLECTOR_TRANSFER_SIZE, ManagementStrings.BrTransfer());
+            Add((int) ElementProperties.TRANSACTION_TOTAL_FILE_COUNT, ManagementStrings.ChangedFiles());
+            Add((int) ElementProperties.TRANSACTION_POST_DEDUP_FILE_COUNT, ManagementStrings.TotalFilesAfterDedup());
+            Add((int) ElementProperties.TRANSACTION_POST_DEDUP_DATA_SIZE, ManagementStrings.DataSizeAfterFileDedup());
+            Add((int) ElementProperties.TRANSACTION_PRE_LZ_TRANSFER_SIZE, ManagementStrings.DataSizeAfterBlockDedup());
+            Add((int) ElementProperties.TRANSACTION_TOTAL_SIZE, ManagementStrings.Size());
+            Add((int) ElementProperties.TRANSACTION_SAVINGS, ManagementStrings.Savings());
             // The label text is shared with Transaction_StartTime, so two columns can show the
             // same header.
-            Add((int)ElementProperties.Transaction_CacheRequest, ManagementStrings.StartTime());
+            Add((int)ElementProperties.TRANSACTION_START, ManagementStrings.StartTime());
         }
     }
 }

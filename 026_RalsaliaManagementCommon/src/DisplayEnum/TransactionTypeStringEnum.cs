@@ -13,17 +13,17 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public TransactionTypeStringEnum()
         {
-            Add((int) TransactionType.UpdateBaseLayer,
+            Add((int) TransactionType.UpdateBaseImage,
                 ManagementStrings.UpdateBaseLayer());
             Add((int) TransactionType.RestorePrefetch, ManagementStrings.RestorePrefetch());
             Add((int) TransactionType.RestoreStreaming, ManagementStrings.RestoreStreaming());
-            Add((int) TransactionType.UploadIncrementalChanges,
+            Add((int) TransactionType.SteadyState,
                 ManagementStrings.UploadIncrementalChanges());
-            Add((int) TransactionType.RestoreASRStreaming, ManagementStrings.CentralizeEndpoint());
+            Add((int) TransactionType.DayZero, ManagementStrings.CentralizeEndpoint());
             Add((int) TransactionType.Internal, ManagementStrings.Internal());
             Add((int)TransactionType.FileLevelRestore, ManagementStrings.FileLevelRestore());
-            Add((int)TransactionType.LayerVerification, ManagementStrings.LayerVerification());
-            Add((int)TransactionType.LayerCaching, ManagementStrings.LayerCaching());
+            Add((int)TransactionType.BaseImageVerification, ManagementStrings.LayerVerification());
+            Add((int)TransactionType.BaseImageCaching, ManagementStrings.LayerCaching());
             Add((int)TransactionType.BranchReflector, ManagementStrings.BranchReflector());
             Add((int)TransactionType.DriversAndTools, ManagementStrings.TransactionTypeDriversAndTools());
             Add((int)TransactionType.DriversAndToolsCaching, ManagementStrings.TransactionTypeDriversAndToolsCachingCaching());

@@ -1,6 +1,5 @@
 using System;
 using Ralsalia.Common;
-using Ralsalia.Common.DisplayEnum;
 using Ralsalia.Common.SerializedObjects;
 
 namespace Ralsalia.Management.Common.DisplayEnum
@@ -17,12 +16,12 @@ namespace Ralsalia.Management.Common.DisplayEnum
         public AlarmTypeStringEnum()
         {
             // Alarm type strings.
-            Add((int)AlarmType.ClientNotEnoughDiskSpace, ManagementStrings.ClientNotEnoughDiskSpaceAlarm());
-            Add((int)AlarmType.Vss, ManagementStrings.VssAlarm());
-            Add((int)AlarmType.NotEnoughDiskSpaceOnVolume, ManagementStrings.NotEnoughDiskSpaceOnVolumeAlarm());
-            Add((int)AlarmType.DownloadFailure, ManagementStrings.DownloadFailureAlarm());
-            Add((int)AlarmType.UploadFailure, ManagementStrings.UploadFailureAlarm());
-            Add((int)AlarmType.BrCacheMalfunction, ManagementStrings.BrCacheMalfunctionAlarm());
+            Add((int)AlarmType.ClientNotEnoughDiskSpaceAlarm, ManagementStrings.ClientNotEnoughDiskSpaceAlarm());
+            Add((int)AlarmType.VssAlarm, ManagementStrings.VssAlarm());
+            Add((int)AlarmType.NotEnoughDiskSpaceOnVolumeAlarm, ManagementStrings.NotEnoughDiskSpaceOnVolumeAlarm());
+            Add((int)AlarmType.DownloadFailureAlarm, ManagementStrings.DownloadFailureAlarm());
+            Add((int)AlarmType.UploadFailureAlarm, ManagementStrings.UploadFailureAlarm());
+            Add((int)AlarmType.BrCacheMalfunctionAlarm, ManagementStrings.BrCacheMalfunctionAlarm());
         }
     }
 
@@ -43,9 +42,9 @@ namespace Ralsalia.Management.Common.DisplayEnum
         public ServerStatusStringEnum()
         {
             // ServerStatus strings
-            Add((int)ServerStatus.Up, ManagementStrings.Up());
-            Add((int)ServerStatus.Down, ManagementStrings.Down());
-            Add((int)ServerStatus.VersionMismatch, ManagementStrings.VersionMismatch());
+            Add((int)ServerNodeStatus.Up, ManagementStrings.Up());
+            Add((int)ServerNodeStatus.Down, ManagementStrings.Down());
+            Add((int)ServerNodeStatus.VersionMismatch, ManagementStrings.VersionMismatch());
         }
     }
 
@@ -57,8 +56,8 @@ namespace Ralsalia.Management.Common.DisplayEnum
         /// </summary>
         public GatewayLDAPStatusStringEnum()
         {
-            Add((int)GatewayLDAPStatuses.Off, ManagementStrings.Off());
-            Add((int)GatewayLDAPStatuses.On, ManagementStrings.On());
+            Add((int)GatewayLDAPStatus.Off, ManagementStrings.Off());
+            Add((int)GatewayLDAPStatus.On, ManagementStrings.On());
         }
     }
 

@@ -10,18 +10,18 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public VolumeElementPropertiesStringEnum()
         {
-            Add((int) ElementProperties.VolumeId, ManagementStrings.Id());
-            Add((int) ElementProperties.VolumeName, ManagementStrings.Name());
-            Add((int) ElementProperties.VolumeDescription, ManagementStrings.Description());
-            Add((int) ElementProperties.VolumePath, ManagementStrings.Path());
-            Add((int) ElementProperties.VolumeCapacity, ManagementStrings.Capacity());
-            Add((int) ElementProperties.VolumeFreeSpace, ManagementStrings.FreeSpace());
-            Add((int) ElementProperties.VolumeCvdCount, ManagementStrings.NumberOfCvds());
-            Add((int) ElementProperties.VolumeState, ManagementStrings.VolumeState());
+            Add((int) ElementProperties.VOLUME_ID, ManagementStrings.Id());
+            Add((int) ElementProperties.VOLUME_NAME, ManagementStrings.Name());
+            Add((int) ElementProperties.VOLUME_DESCRIPTION, ManagementStrings.Description());
+            Add((int) ElementProperties.VOLUME_PATH, ManagementStrings.Path());
+            Add((int) ElementProperties.VOLUME_CAPACITY, ManagementStrings.Capacity());
+            Add((int) ElementProperties.VOLUME_FREE_SPACE, ManagementStrings.FreeSpace());
+            Add((int) ElementProperties.VOLUME_CVDS, ManagementStrings.NumberOfCvds());
+            Add((int) ElementProperties.VOLUME_STATE, ManagementStrings.VolumeState());
             // The label text is set per key here, and this key's label is independent of how
             // VolumeUserStateStringEnum labels the state values.
-            Add((int) ElementProperties.VolumeUserState, ManagementStrings.VolumeUserState_Blocked());
-            Add((int) ElementProperties.VolumeType, ManagementStrings.VolumeType());
+            Add((int) ElementProperties.VOLUME_USER_STATE, ManagementStrings.VolumeUserState_Blocked());
+            Add((int) ElementProperties.VOLUME_VOLUME_TYPE, ManagementStrings.VolumeType());
         }
     }
 }

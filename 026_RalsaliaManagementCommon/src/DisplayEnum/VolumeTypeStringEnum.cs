@@ -13,7 +13,7 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public VolumeTypeStringEnum()
         {
-            Add(VolumeType.User, ManagementStrings.VolumeType_Regular());
+            Add(VolumeType.Regular, ManagementStrings.VolumeType_Regular());
             Add(VolumeType.Service, ManagementStrings.VolumeType_ServiceVolume());
         }
     }

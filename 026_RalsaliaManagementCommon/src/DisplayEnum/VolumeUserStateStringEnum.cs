@@ -12,7 +12,7 @@ namespace Ralsalia.Management.Common.DisplayEnum
     {
         public VolumeUserStateStringEnum()
         {
-            Add(VolumeUserState.Ok, ManagementStrings.VolumeUserState_Ok());
+            Add(VolumeUserState.Accepting, ManagementStrings.VolumeUserState_Ok());
             Add(VolumeUserState.Blocked, ManagementStrings.VolumeUserState_Blocked());
         }
     }

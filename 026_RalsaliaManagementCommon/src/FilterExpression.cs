@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Serialization;
+
+namespace Ralsalia.Common.Filter
+{
+    /// <summary>
+    /// A filter made of plain descriptions and nested expressions, joined by the operator that the
+    /// subclass stands for. Two expressions are equal when they are of the same kind and hold equal
+    /// descriptions and expressions in the same order.
+    /// </summary>
+    [Serializable]
+    [DataContract]
+    [KnownType(typeof(FilterAndExpression))]
+    [KnownType(typeof(FilterOrExpression))]
+    [KnownType(typeof(FilterNandExpression))]
+    [KnownType(typeof(FilterNorExpression))]
+    public abstract class FilterExpression
+    {
+        [DataMember]
+        private List<FilterDescription> filterDescriptions = new List<FilterDescription>();
+
+        [DataMember]
+        private List<FilterExpression> filterExpressions = new List<FilterExpression>();
+
+        public IList<FilterDescription> FilterDescriptions
+        {
+            get { return filterDescriptions; }
+        }
+
+        public IList<FilterExpression> FilterExpressions
+        {
+            get { return filterExpressions; }
+        }
+
+        /// <summary>
+        /// The word that joins the parts when the expression is written out, such as "and".
+        /// </summary>
+        public abstract string ExpressionName { get; }
+
+        public override bool Equals(object obj)
+        {
+            var other = obj as FilterExpression;
+            return other != null && other.GetType() == GetType()
+                   && other.filterDescriptions.SequenceEqual(filterDescriptions)
+                   && other.filterExpressions.SequenceEqual(filterExpressions);
+        }
+
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                return (GetType().GetHashCode() * 397 ^ filterDescriptions.Count) * 397 ^ filterExpressions.Count;
+            }
+        }
+    }
+
+    [Serializable]
+    [DataContract]
+    public class FilterAndExpression : FilterExpression
+    {
+        public override string ExpressionName
+        {
+            get { return "and"; }
+        }
+    }
+
+    [Serializable]
+    [DataContract]
+    public class FilterOrExpression : FilterExpression
+    {
+        public override string ExpressionName
+        {
+            get { return "or"; }
+        }
+    }
+
+    [Serializable]
+    [DataContract]
+    public class FilterNandExpression : FilterExpression
+    {
+        public override string ExpressionName
+        {
+            get { return "nand"; }
+        }
+    }
+
+    [Serializable]
+    [DataContract]
+    public class FilterNorExpression : FilterExpression
+    {
+        public override string ExpressionName
+        {
+            get { return "nor"; }
+        }
+    }
+
+    /// <summary>
+    /// Builds filter expressions.
+    /// </summary>
+    public static class FilterExpressions
+    {
+        /// <summary>
+        /// An empty AND expression, to which the parts are added.
+        /// </summary>
+        public static FilterAndExpression And()
+        {
+            return new FilterAndExpression();
+        }
+    }
+}
