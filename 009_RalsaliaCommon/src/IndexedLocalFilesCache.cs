@@ -57,6 +57,13 @@ namespace Ralsalia.Common
         /// Entries already indexed keep their first path; the map is never cleared, so earlier
         /// entries survive a second indexing.
         /// </summary>
+        /// <summary>
+        /// The index is rebuilt only by InitiateIndexOnCache, which the owner of this cache calls.
+        /// </summary>
+        public void RequestCacheRebuild(bool requestLightScan)
+        {
+        }
+
         public bool InitiateIndexOnCache(ILocalStore newCacheSource)
         {
             try

@@ -1,4 +1,3 @@
-using Ralsalia.Common.Memory;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Common.Manifest;
 

@@ -1,45 +1,9 @@
 using System;
 using Ralsalia.Common.ConfigEnvironments;
-using Ralsalia.Common.Win32Interop.Win32;
+using static Ralsalia.Common.Win32Interop.Win32;
 
 namespace Ralsalia.Common.FileSystem
 {
-    public delegate void FileIoEventHandler(IFileStream source, IoStatus status, byte[] buffer, int byteCount,
-        object cookie);
-
-    public enum IoStatus
-    {
-        Success,
-        Corrupted,
-        NotFound,
-        Error,
-        Aborted
-    }
-
-    public interface IFileStream : IDisposable
-    {
-        string Path { get; }
-        long Length { get; }
-        long Position { get; }
-        void Lock(long offset, long len);
-        void Unlock(long offset, long len);
-        void SetMetadata(MetaData metaData);
-        void SetLength(long length);
-        void SetHints(FileStreamFlags flags);
-        FileStreamFlags GetHints();
-        Signatures.Signature Signature { get; }
-        void SetSignature(Signatures.Signature sig);
-        void Close(Action<IoStatus> onCloseStreamComplete);
-        void Close();
-        void Flush();
-        int Read(byte[] buffer, int offset, int count);
-        void BeginRead(byte[] buffer, int offset, int count, FileIoEventHandler onReadComplete, object cookie);
-        void Seek(long offset);
-        void Write(byte[] buffer, int offset, int count);
-        void BeginWrite(byte[] buffer, int offset, int count, FileIoEventHandler onWriteComplete, object cookie);
-        byte[] GetBuffer();
-    }
-
     /// <summary>
     /// Wraps an IFileStream with one working buffer that is in either read mode or write mode,
     /// never both; switching modes flushes pending writes or discards read data.

@@ -3,7 +3,6 @@ namespace Ralsalia.Common.FileSystem
     using System;
     using System.Collections.Generic;
     using System.IO;
-    using Ralsalia.Common.Streams;
 
     /// <summary>
     /// Basic functionality for a file system object. Do not subclass this abstract class directly,

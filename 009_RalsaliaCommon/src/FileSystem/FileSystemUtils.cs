@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
 using Ralsalia.Common.Win32Interop;
-using Ralsalia.Common.Win32Interop.Win32;
+using static Ralsalia.Common.Win32Interop.Win32;
 
 namespace Ralsalia.Common.FileSystem
 {

@@ -8,6 +8,11 @@ namespace Ralsalia.Common.FileSystem
     /// </summary>
     public interface IFileSystem : IFileCreator, IReadOnlyFileSystem
     {
+        /// <summary>
+        /// The one Id of both the creating and the opening side.
+        /// </summary>
+        new FileSystemId Id { get; }
+
         IFileStream OpenFile(FileProperties properties, FileMode openMode, FileAccess accessMask);
         IFileStream OpenFile(FileProperties properties, FileMode openMode, FileAccess accessMask, FileShare shareMode);
 

@@ -8,9 +8,8 @@ using System.Threading;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.DataStructures;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.PathUtils;
+using static Ralsalia.Common.PathUtils;
 using Ralsalia.Common.Stat;
-using Ralsalia.Common.Threading;
 using Ralsalia.Common.Time;
 using Ralsalia.Common.Win32Interop;
 

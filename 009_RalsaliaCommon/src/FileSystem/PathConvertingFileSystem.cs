@@ -3,7 +3,6 @@ namespace Ralsalia.Common.FileSystem
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
-    using Ralsalia.Common.Streams;
 
     /// <summary>
     /// Converts paths in different ways.

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Diagnostics.Contracts;
 using Ralsalia.Common.Exceptions;
-using Ralsalia.Common.Flattening;
 using Ralsalia.Common.SerializedObjects;
 
 namespace Ralsalia.Common.Signatures

@@ -1,0 +1,34 @@
+namespace Ralsalia.Common.FileSystem
+{
+    /// <summary>
+    /// Identifies a file system, so caches keyed by path can tell apart equal paths of different
+    /// file systems. Ids are equal when their numbers are.
+    /// </summary>
+    public sealed class FileSystemId
+    {
+        public static readonly FileSystemId Undefined = new FileSystemId(0);
+
+        private readonly long id;
+
+        public FileSystemId(long id)
+        {
+            this.id = id;
+        }
+
+        public override bool Equals(object obj)
+        {
+            FileSystemId other = obj as FileSystemId;
+            return other != null && other.id == id;
+        }
+
+        public override int GetHashCode()
+        {
+            return id.GetHashCode();
+        }
+
+        public override string ToString()
+        {
+            return id.ToString();
+        }
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using System.Security.Cryptography;
+using Ralsalia.Common.FileSystem;
+
+namespace Ralsalia.Common.Signatures
+{
+    /// <summary>
+    /// Computes signatures: the MD5 of the given content. Blocks are fed with ProcessBlock and the
+    /// result taken with FinishCalculation, after which the calculator starts over.
+    /// </summary>
+    public class SignatureCalc : IDisposable
+    {
+        private readonly MD5 md5 = MD5.Create();
+
+        public void ProcessBlock(byte[] buffer, int offset, int count)
+        {
+            md5.TransformBlock(buffer, offset, count, null, 0);
+        }
+
+        public Signature FinishCalculation()
+        {
+            md5.TransformFinalBlock(new byte[0], 0, 0);
+            Signature result = new Signature(md5.Hash);
+            md5.Initialize();
+            return result;
+        }
+
+        /// <summary>
+        /// The signature of meta data is the hash of its serialized form.
+        /// </summary>
+        public static Signature CalculateSignature(MetaData metaData)
+        {
+            using (SignatureCalc calc = new SignatureCalc())
+            {
+                byte[] bytes = metaData.Serialize();
+                calc.ProcessBlock(bytes, 0, bytes.Length);
+                return calc.FinishCalculation();
+            }
+        }
+
+        public void Dispose()
+        {
+            ((IDisposable)md5).Dispose();
+        }
+    }
+}
