@@ -23,12 +23,12 @@ namespace Ralsalia.Common.Manifest
 		/// <returns>Manifest version.</returns>
 		public static BinaryManifestVersion CheckStreamStart(Stream inStream)
 		{
-			// header ID check (0x4D46 == 'MF')
+			// header ID check (the ID the writer writes)
 			byte[] bytes = new byte[8];
 			// The 8-byte preamble is a 2-byte ID, a 2-byte version and a 4-byte total length; the
 			// root node type byte follows it directly.
 			inStream.Read(bytes, 0, 8);
-			if (DataUtils.ReadWord(bytes, 0) != 0x4D46)
+			if (DataUtils.ReadWord(bytes, 0) != BinaryManifestConsts.HEADER_ID)
 				throw new InvalidDataException("The manifest has the wrong header ID.");
 			// The version is returned unchecked, so the caller chooses the matching reader and
 			// handles unknown values.

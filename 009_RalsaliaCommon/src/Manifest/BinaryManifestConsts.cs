@@ -273,6 +273,9 @@ namespace Ralsalia.Common.Manifest
         Update,
         Delete,
         Nop,
-        Skip
+        Skip,
+        // Given to the manifest signer for a parent that the streaming writer adds on its own;
+        // such a parent is written as Nop.
+        CretaeParents
     }
 }

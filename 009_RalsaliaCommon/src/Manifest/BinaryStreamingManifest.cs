@@ -233,10 +233,9 @@ namespace Ralsalia.Common.Manifest
                 }
 
                 BinaryNodeType nodeType = AbstractBinaryManifestEntryReader.ReadNodeType(this.stream);
-                // An Unknown node type is a sentinel closing the current container, so each one
-                // moves up a level. Several in a row close several levels before the next real
-                // entry.
-                while (nodeType == BinaryNodeType.Unknown)
+                // An EndNode closes the current container, so each one moves up a level. Several
+                // in a row close several levels before the next real entry.
+                while (nodeType == BinaryNodeType.EndNode)
                 {
                     // The sentinel entry (simulates a null entry)
                     this.currentParent = this.currentParent.Parent;
