@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using Ralsalia.Common.SerializedObjects;
+
+namespace Ralsalia.Common
+{
+    /// <summary>
+    /// String and backslash-separated path helpers: ordinal comparisons, number formatting and
+    /// the pieces of "C:\dir\file" style paths. Comparisons that 012 also needs are kept in
+    /// BasicStringUtils, and the ones here hand on to it.
+    /// </summary>
+    public static class StringUtils
+    {
+        private const char BackSlash = '\\';
+
+        public static bool Equals(string x, string y)
+        {
+            return BasicStringUtils.Equals(x, y);
+        }
+
+        public static bool EqualsIgnoreCase(string x, string y)
+        {
+            return BasicStringUtils.EqualsIgnoreCase(x, y);
+        }
+
+        public static int CompareIgnoreCase(string x, string y)
+        {
+            return string.Compare(x, y, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static bool StartsWithCaseSensitive(string s, string prefix)
+        {
+            return s.StartsWith(prefix, StringComparison.Ordinal);
+        }
+
+        public static bool StartsWithIgnoreCase(string s, string prefix)
+        {
+            return s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static string ToLower(string s)
+        {
+            return s.ToLowerInvariant();
+        }
+
+        public static string NullifyTrimmedEmptyString(string s)
+        {
+            return BasicStringUtils.NullifyTrimmedEmptyString(s);
+        }
+
+        public static string FormatNumber(long number)
+        {
+            return BasicStringUtils.FormatNumber(number);
+        }
+
+        /// <summary>
+        /// The number with thousands separators and the given count of decimals, e.g. 1234.5 with
+        /// 2 gives "1,234.50".
+        /// </summary>
+        public static string FormatNumber(double number, int decimals)
+        {
+            return number.ToString("N" + decimals, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The items' ToString() texts joined by the separator; a null item gives an empty text.
+        /// </summary>
+        public static string EnumerableToString<T>(IEnumerable<T> items, string separator)
+        {
+            return string.Join(separator, items);
+        }
+
+        /// <summary>
+        /// Joins two path parts with exactly one backslash, whether or not the first ends or the
+        /// second starts with one: "Temp\" and "x" give "Temp\x", as "Temp" and "\x" do.
+        /// </summary>
+        public static string ConcatPath(this string path, string name)
+        {
+            return path.TrimEnd(BackSlash) + BackSlash + name.TrimStart(BackSlash);
+        }
+
+        /// <summary>
+        /// Drops the colon of a drive path, so "C:\Users\x" gives the relative path "C\Users\x";
+        /// a path without a drive colon is returned as it is.
+        /// </summary>
+        public static string CleanVolumeFromPath(string path)
+        {
+            return path.Length >= 2 && path[1] == ':' ? path[0] + path.Substring(2) : path;
+        }
+
+        /// <summary>
+        /// The path up to its last backslash, a trailing one ignored: "C:\a\b" gives "C:\a", "C:\a"
+        /// gives "C:" and "C:" gives an empty string, so climbing up ends.
+        /// </summary>
+        public static string GetParentPath(string path)
+        {
+            int last = path.TrimEnd(BackSlash).LastIndexOf(BackSlash);
+            return last < 0 ? string.Empty : path.Substring(0, last);
+        }
+
+        /// <summary>
+        /// The part after the last backslash; the whole path when it has none.
+        /// </summary>
+        public static string GetFileName(string path)
+        {
+            return path.Substring(path.LastIndexOf(BackSlash) + 1);
+        }
+
+        /// <summary>
+        /// The first character of a drive path such as "C:\x".
+        /// </summary>
+        public static char GetDriveLetter(string path)
+        {
+            return path[0];
+        }
+
+        /// <summary>
+        /// The user of "DOMAIN\user"; a name without a domain is returned as it is.
+        /// </summary>
+        public static string GetUserName(string domainUser)
+        {
+            return GetFileName(domainUser);
+        }
+    }
+}
