@@ -57,4 +57,12 @@ namespace Ralsalia.Common
         External,
         WebAccess
     }
+
+    public static class Constants
+    {
+        /// <summary>
+        /// The earliest date a SQL Server datetime column holds.
+        /// </summary>
+        public static readonly System.DateTime MinimumSqlDate = new System.DateTime(1753, 1, 1);
+    }
 }

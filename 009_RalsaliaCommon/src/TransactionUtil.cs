@@ -3,24 +3,24 @@ using Ralsalia.Common.SerializedObjects;
 namespace Ralsalia.Common
 {
     /// <summary>
-    /// Classifies transaction types; LAYER and MIRROR are in both groups.
+    /// Classifies transaction types; UpdateBaseImage and UpdateAppLayer are in both groups.
     /// </summary>
     public sealed class TransactionUtil
     {
         public static bool IsLayerTransaction(TransactionType type)
         {
-            return type == TransactionType.LAYER ||
-                   type == TransactionType.DIFF_LAYER ||
-                   type == TransactionType.LOCAL_ONLY ||
-                   type == TransactionType.MIRROR;
+            return type == TransactionType.UpdateBaseImage ||
+                   type == TransactionType.BaseImageVerification ||
+                   type == TransactionType.BaseImageCaching ||
+                   type == TransactionType.UpdateAppLayer;
         }
 
         public static bool IsAssignTransaction(TransactionType type)
         {
-            return type == TransactionType.LAYER ||
-                   type == TransactionType.LAYER_MERGE ||
-                   type == TransactionType.RANGED_LAYER ||
-                   type == TransactionType.MIRROR;
+            return type == TransactionType.UpdateBaseImage ||
+                   type == TransactionType.WindowsOsMigration ||
+                   type == TransactionType.DeviceProvisioning ||
+                   type == TransactionType.UpdateAppLayer;
         }
     }
 }
