@@ -64,25 +64,25 @@ namespace Ralsalia.Common
         {
             var table = CreateEmptyTable();
 
-            // Xp and Win2003 use the exact-bitness setter, so only these exact values are allowed
-            // for them in Restore Full.
-            AllowTableValue(table, OSVersion.Xp, OSVersion.Xp);
-            AllowTableValue(table, OSVersion.Win2003, OSVersion.Win2003);
-            AllowTableValueAnyBitness(table, OSVersion.Win2008, OSVersion.Win2003);
-            AllowTableValueAnyBitness(table, OSVersion.Win2008, OSVersion.Win2008);
-            AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.Xp);
+            // XP uses the exact-bitness setter, so only these exact values are allowed
+            // for it in Restore Full.
+            AllowTableValue(table, OSVersion.XP, OSVersion.XP);
+            AllowTableValue(table, OSVersion.XP, OSVersion.XP);
+            AllowTableValueAnyBitness(table, OSVersion.Vista, OSVersion.XP);
+            AllowTableValueAnyBitness(table, OSVersion.Vista, OSVersion.Vista);
+            AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.XP);
             AllowTableValueAnyBitness(table, OSVersion.Vista, OSVersion.Vista);
             AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.Vista);
             AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.Win7);
-            AllowTableValueAnyBitness(table, OSVersion.Win8, OSVersion.Win7);
-            AllowTableValueAnyBitness(table, OSVersion.Win81, OSVersion.Win7);
-            AllowTableValueAnyBitness(table, OSVersion.Win8, OSVersion.Win8);
-            AllowTableValueAnyBitness(table, OSVersion.Win81, OSVersion.Win81);
+            AllowTableValueAnyBitness(table, OSVersion.Win8_0, OSVersion.Win7);
+            AllowTableValueAnyBitness(table, OSVersion.Win8_1, OSVersion.Win7);
+            AllowTableValueAnyBitness(table, OSVersion.Win8_0, OSVersion.Win8_0);
+            AllowTableValueAnyBitness(table, OSVersion.Win8_1, OSVersion.Win8_1);
             AllowTableValueAnyBitness(table, OSVersion.Win10, OSVersion.Win7);
             AllowTableValueAnyBitness(table, OSVersion.Win10, OSVersion.Win10);
 
             // Unknown to unknown is allowed
-            AllowTableValue(table, OSVersion.UnKnown, OSVersion.UnKnown);
+            AllowTableValue(table, OSVersion.Other, OSVersion.Other);
 
             return table;
         }
@@ -93,13 +93,13 @@ namespace Ralsalia.Common
 
             // Application and settings restore only allows each OS onto the identical OS and
             // bitness. No cross-version or cross-bitness cells are set.
-            AllowTableValue(table, OSVersion.Xp, OSVersion.Xp);
-            AllowTableValue(table, OSVersion.Win2003, OSVersion.Win2003);
+            AllowTableValue(table, OSVersion.XP, OSVersion.XP);
+            AllowTableValue(table, OSVersion.XP, OSVersion.XP);
             AllowTableValue(table, OSVersion.Win7, OSVersion.Win7);
-            AllowTableValue(table, OSVersion.Win7Bit64, OSVersion.Win7Bit64);
-            AllowTableValue(table, OSVersion.Win2008, OSVersion.Win2008);
-            AllowTableValue(table, OSVersion.Win2008Bit64, OSVersion.Win2008Bit64);
-            AllowTableValue(table, OSVersion.Win10Bit64, OSVersion.Win10Bit64);
+            AllowTableValue(table, OSVersion.Win7x64, OSVersion.Win7x64);
+            AllowTableValue(table, OSVersion.Vista, OSVersion.Vista);
+            AllowTableValue(table, OSVersion.Vistax64, OSVersion.Vistax64);
+            AllowTableValue(table, OSVersion.Win10x64, OSVersion.Win10x64);
 
             return table;
         }
@@ -108,40 +108,40 @@ namespace Ralsalia.Common
         {
             var table = CreateEmptyTable();
 
-            AllowTableValueAnyBitness(table, OSVersion.Win2008, OSVersion.Win2003);
-            AllowTableValueAnyBitness(table, OSVersion.Win2008, OSVersion.Win2008);
+            AllowTableValueAnyBitness(table, OSVersion.Vista, OSVersion.XP);
+            AllowTableValueAnyBitness(table, OSVersion.Vista, OSVersion.Vista);
             // This must come after the four-way allow on the line above. It clears the one case of
-            // a 32-bit Win2008 device with a 64-bit Win2008 image. Swapping the two lines would
+            // a 32-bit Vista device with a 64-bit Vista image. Swapping the two lines would
             // turn that cell back on.
-            SetTableValue(table, OSVersion.Win2008, OSVersion.Win2008Bit64, false);
+            SetTableValue(table, OSVersion.Vista, OSVersion.Vistax64, false);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.Xp);
+            AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.XP);
             AllowTableValueAnyBitness(table, OSVersion.Vista, OSVersion.Vista);
             // Each SetTableValue(..., false) in this method relies on the same order: first allow
             // all bitness combinations, then clear the 32-bit device with a 64-bit applied OS.
             // Every other combination stays allowed.
-            SetTableValue(table, OSVersion.Vista, OSVersion.VistaBit64, false);
+            SetTableValue(table, OSVersion.Vista, OSVersion.Vistax64, false);
 
             AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.Vista);
-            SetTableValue(table, OSVersion.Win7, OSVersion.VistaBit64, false);
+            SetTableValue(table, OSVersion.Win7, OSVersion.Vistax64, false);
 
             AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.Win7);
-            SetTableValue(table, OSVersion.Win7, OSVersion.Win7Bit64, false);
-            AllowTableValueAnyBitness(table, OSVersion.Win8, OSVersion.Win8);
-            SetTableValue(table, OSVersion.Win8, OSVersion.Win8Bit64, false);
+            SetTableValue(table, OSVersion.Win7, OSVersion.Win7x64, false);
+            AllowTableValueAnyBitness(table, OSVersion.Win8_0, OSVersion.Win8_0);
+            SetTableValue(table, OSVersion.Win8_0, OSVersion.Win8_0x64, false);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win81, OSVersion.Win81);
-            SetTableValue(table, OSVersion.Win81, OSVersion.Win81Bit64, false);
-            AllowTableValueAnyBitness(table, OSVersion.Win8, OSVersion.Win7);
-            SetTableValue(table, OSVersion.Win8, OSVersion.Win7Bit64, false);
+            AllowTableValueAnyBitness(table, OSVersion.Win8_1, OSVersion.Win8_1);
+            SetTableValue(table, OSVersion.Win8_1, OSVersion.Win8_1x64, false);
+            AllowTableValueAnyBitness(table, OSVersion.Win8_0, OSVersion.Win7);
+            SetTableValue(table, OSVersion.Win8_0, OSVersion.Win7x64, false);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win81, OSVersion.Win7);
-            SetTableValue(table, OSVersion.Win81, OSVersion.Win7Bit64, false);
+            AllowTableValueAnyBitness(table, OSVersion.Win8_1, OSVersion.Win7);
+            SetTableValue(table, OSVersion.Win8_1, OSVersion.Win7x64, false);
 
             AllowTableValueAnyBitness(table, OSVersion.Win10, OSVersion.Win10);
-            SetTableValue(table, OSVersion.Win10, OSVersion.Win10Bit64, false);
+            SetTableValue(table, OSVersion.Win10, OSVersion.Win10x64, false);
             AllowTableValueAnyBitness(table, OSVersion.Win10, OSVersion.Win7);
-            SetTableValue(table, OSVersion.Win10, OSVersion.Win7Bit64, false);
+            SetTableValue(table, OSVersion.Win10, OSVersion.Win7x64, false);
             return table;
         }
 
@@ -182,11 +182,11 @@ namespace Ralsalia.Common
 
             // These overrides must come after the copy, otherwise the copy would overwrite them
             // with the Restore Full values.
-            SetTableValue(table, OSVersion.Win8Bit64, OSVersion.Win7, false);
-            SetTableValue(table, OSVersion.Win81Bit64, OSVersion.Win7, false);
+            SetTableValue(table, OSVersion.Win8_0x64, OSVersion.Win7, false);
+            SetTableValue(table, OSVersion.Win8_1x64, OSVersion.Win7, false);
 
-            SetTableValue(table, OSVersion.Win8, OSVersion.Win7Bit64, false);
-            SetTableValue(table, OSVersion.Win81, OSVersion.Win7Bit64, false);
+            SetTableValue(table, OSVersion.Win8_0, OSVersion.Win7x64, false);
+            SetTableValue(table, OSVersion.Win8_1, OSVersion.Win7x64, false);
 
             return table;
         }
@@ -195,22 +195,22 @@ namespace Ralsalia.Common
         {
             var table = CreateEmptyTable();
 
-            AllowTableValueAnyBitness(table, OSVersion.Win2003, OSVersion.Win2008);
-            AllowTableValueAnyBitness(table, OSVersion.Xp, OSVersion.Win7);
+            AllowTableValueAnyBitness(table, OSVersion.XP, OSVersion.Vista);
+            AllowTableValueAnyBitness(table, OSVersion.XP, OSVersion.Win7);
             AllowTableValueAnyBitness(table, OSVersion.Vista, OSVersion.Win7);
             // Clears the 64-bit Vista device with a 32-bit Win7 image, which the line above
             // allowed.
-            SetTableValue(table, OSVersion.VistaBit64, OSVersion.Win7, false);
+            SetTableValue(table, OSVersion.Vistax64, OSVersion.Win7, false);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.Win81);
-            SetTableValue(table, OSVersion.Win7Bit64, OSVersion.Win81, false);
+            AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.Win8_1);
+            SetTableValue(table, OSVersion.Win7x64, OSVersion.Win8_1, false);
 
             AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.Win10);
-            SetTableValue(table, OSVersion.Win7Bit64, OSVersion.Win10, false);
+            SetTableValue(table, OSVersion.Win7x64, OSVersion.Win10, false);
 
             // This is set after the cross-version rules, so this one cross-bitness cell is allowed
             // even though no Win7-to-Win7 AnyBitness rule exists in this table.
-            SetTableValue(table, OSVersion.Win7, OSVersion.Win7Bit64, true);
+            SetTableValue(table, OSVersion.Win7, OSVersion.Win7x64, true);
 
             return table;
         }
@@ -219,39 +219,39 @@ namespace Ralsalia.Common
         {
             var table = CreateEmptyTable();
 
-            AllowTableValueAnyBitness(table, OSVersion.Win2003, OSVersion.Win2008);
+            AllowTableValueAnyBitness(table, OSVersion.XP, OSVersion.Vista);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win2008, OSVersion.Win2008);
+            AllowTableValueAnyBitness(table, OSVersion.Vista, OSVersion.Vista);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win2008, OSVersion.Win7);
+            AllowTableValueAnyBitness(table, OSVersion.Vista, OSVersion.Win7);
 
-            AllowTableValueAnyBitness(table, OSVersion.Xp, OSVersion.Win7);
+            AllowTableValueAnyBitness(table, OSVersion.XP, OSVersion.Win7);
 
-            AllowTableValueAnyBitness(table, OSVersion.Xp, OSVersion.Xp);
+            AllowTableValueAnyBitness(table, OSVersion.XP, OSVersion.XP);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win2003, OSVersion.Win2003);
+            AllowTableValueAnyBitness(table, OSVersion.XP, OSVersion.XP);
 
             AllowTableValueAnyBitness(table, OSVersion.Vista, OSVersion.Win7);
 
             AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.Win7);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.Win81);
+            AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.Win8_1);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win81, OSVersion.Win81);
+            AllowTableValueAnyBitness(table, OSVersion.Win8_1, OSVersion.Win8_1);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win81, OSVersion.Win7);
+            AllowTableValueAnyBitness(table, OSVersion.Win8_1, OSVersion.Win7);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win8, OSVersion.Win81);
+            AllowTableValueAnyBitness(table, OSVersion.Win8_0, OSVersion.Win8_1);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win2008R2, OSVersion.Win7);
+            AllowTableValueAnyBitness(table, OSVersion.Win2012R2, OSVersion.Win7);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win2008R2, OSVersion.Win2008);
+            AllowTableValueAnyBitness(table, OSVersion.Win2012R2, OSVersion.Vista);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win2008R2, OSVersion.Win81);
+            AllowTableValueAnyBitness(table, OSVersion.Win2012R2, OSVersion.Win8_1);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win2008R2, OSVersion.Win10);
+            AllowTableValueAnyBitness(table, OSVersion.Win2012R2, OSVersion.Win10);
 
-            AllowTableValueAnyBitness(table, OSVersion.Win2008R2, OSVersion.Win2003);
+            AllowTableValueAnyBitness(table, OSVersion.Win2012R2, OSVersion.XP);
 
             AllowTableValueAnyBitness(table, OSVersion.Win7, OSVersion.Win10);
 
@@ -267,7 +267,7 @@ namespace Ralsalia.Common
             var table = CreateEmptyTable();
 
             // Force upload allows only the diagonal: the device OS must equal the applied OS,
-            // including UnKnown.
+            // including Other.
             AllowSameValues(table);
 
             return table;
@@ -358,7 +358,7 @@ namespace Ralsalia.Common
         {
             var flows = flowMap[flow];
             var deviceIndex = (int)deviceOs;
-            // This lists every defined OSVersion not allowed, including UnKnown, but never the
+            // This lists every defined OSVersion not allowed, including Other, but never the
             // undefined gap indexes.
             return existingVersions.Where(version => !flows[deviceIndex, version]).Select(version => (OSVersion)version).ToList();
         }

@@ -20,17 +20,17 @@ namespace Ralsalia.Common
 
         /// <summary>
         /// Vista, Windows 8.0, their bitness variants and WinPE cannot be used as a base image;
-        /// every other value, Unknown included, is accepted.
+        /// every other value, Other included, is accepted.
         /// </summary>
         public static bool SupportsBaseImage(OSVersion osVersion)
         {
             switch(osVersion)
             {
-                case OSVersion.Vista32:
-                case OSVersion.Vista64:
-                case OSVersion.Win8x32:
-                case OSVersion.Win8x64:
-                case OSVersion.WinPE:
+                case OSVersion.Vista:
+                case OSVersion.Vistax64:
+                case OSVersion.Win8_0:
+                case OSVersion.Win8_0x64:
+                case OSVersion.WinPe:
                     return false;
             }
 
@@ -70,7 +70,7 @@ namespace Ralsalia.Common
         {
             switch (osVersion)
             {
-                case OSVersion.WinPE:
+                case OSVersion.WinPe:
                     return false;
             }
 
@@ -103,15 +103,15 @@ namespace Ralsalia.Common
         {
             switch (osVersion)
             {
-                case OSVersion.Win8x32:
-                case OSVersion.Win8x64:
-                case OSVersion.Win81x32:
-                case OSVersion.Win81x64:
-                case OSVersion.Unknown:
-                case OSVersion.WinEmb_8f_32:
-                case OSVersion.WinEmb_8f_64:
-                case OSVersion.WinPE:
-                case OSVersion.Win10x32:
+                case OSVersion.Win8_0:
+                case OSVersion.Win8_0x64:
+                case OSVersion.Win8_1:
+                case OSVersion.Win8_1x64:
+                case OSVersion.Other:
+                case OSVersion.Win7Embedded:
+                case OSVersion.Win7EmbeddedX64:
+                case OSVersion.WinPe:
+                case OSVersion.Win10:
                 case OSVersion.Win10x64:
                     return false;
             }
@@ -135,15 +135,15 @@ namespace Ralsalia.Common
         {
             switch (osVersion)
             {
-                case OSVersion.Win7_x32:
-                case OSVersion.Win7_x64:
-                case OSVersion.Win8x32:
-                case OSVersion.Win8x64:
-                case OSVersion.Win81x32:
-                case OSVersion.Win81x64:
-                case OSVersion.WinEmb_8f_32:
-                case OSVersion.WinEmb_8f_64:
-                case OSVersion.Win10x32:
+                case OSVersion.Win7:
+                case OSVersion.Win7x64:
+                case OSVersion.Win8_0:
+                case OSVersion.Win8_0x64:
+                case OSVersion.Win8_1:
+                case OSVersion.Win8_1x64:
+                case OSVersion.Win7Embedded:
+                case OSVersion.Win7EmbeddedX64:
+                case OSVersion.Win10:
                 case OSVersion.Win10x64:
                     return true;
             }
@@ -164,8 +164,8 @@ namespace Ralsalia.Common
         public static bool IsVistaAnyBitness(OSVersion osVersion)
         {
             return
-                osVersion == OSVersion.Vista32 ||
-                osVersion == OSVersion.Vista64;
+                osVersion == OSVersion.Vista ||
+                osVersion == OSVersion.Vistax64;
         }
 
         public static bool IsVistaOrHigherAnyBitness(OSVersion osVersion)
@@ -176,53 +176,53 @@ namespace Ralsalia.Common
         }
 
         /// <summary>
-        /// The WinEmb_8f values count as Windows 7 here, and again in IsSameOsFamilyAnyBitness.
+        /// The Win7Embedded values count as Windows 7 here, and again in IsSameOsFamilyAnyBitness.
         /// </summary>
         public static bool IsWin7AnyBitness(OSVersion osVersion)
         {
             return
-                osVersion == OSVersion.Win7_x32 ||
-                osVersion == OSVersion.Win7_x64 ||
-                osVersion == OSVersion.WinEmb_8f_32 ||
-                osVersion == OSVersion.WinEmb_8f_64;
+                osVersion == OSVersion.Win7 ||
+                osVersion == OSVersion.Win7x64 ||
+                osVersion == OSVersion.Win7Embedded ||
+                osVersion == OSVersion.Win7EmbeddedX64;
         }
 
         public static bool IsWin7OrHigherAnyBitness(OSVersion osVersion)
         {
             return
-                osVersion == OSVersion.WinEmb_8f_32 ||
-                osVersion == OSVersion.WinEmb_8f_64 ||
-                osVersion == OSVersion.Win7_x64 ||
-                osVersion == OSVersion.Win7_x32 ||
-                osVersion == OSVersion.Win8x32 ||
-                osVersion == OSVersion.Win8x64 ||
-                osVersion == OSVersion.Win81x32 ||
-                osVersion == OSVersion.Win81x64 ||
-                osVersion == OSVersion.Win10x32 ||
+                osVersion == OSVersion.Win7Embedded ||
+                osVersion == OSVersion.Win7EmbeddedX64 ||
+                osVersion == OSVersion.Win7x64 ||
+                osVersion == OSVersion.Win7 ||
+                osVersion == OSVersion.Win8_0 ||
+                osVersion == OSVersion.Win8_0x64 ||
+                osVersion == OSVersion.Win8_1 ||
+                osVersion == OSVersion.Win8_1x64 ||
+                osVersion == OSVersion.Win10 ||
                 osVersion == OSVersion.Win10x64;
         }
 
         public static bool IsWin8OrWin81AnyBitness(OSVersion osVersion)
         {
             return
-                osVersion == OSVersion.Win8x32 ||
-                osVersion == OSVersion.Win8x64 ||
-                osVersion == OSVersion.Win81x32 ||
-                osVersion == OSVersion.Win81x64;
+                osVersion == OSVersion.Win8_0 ||
+                osVersion == OSVersion.Win8_0x64 ||
+                osVersion == OSVersion.Win8_1 ||
+                osVersion == OSVersion.Win8_1x64;
         }
 
         public static bool IsWin81AnyBitness(OSVersion osVersion)
         {
             return
-                osVersion == OSVersion.Win81x32 ||
-                osVersion == OSVersion.Win81x64;
+                osVersion == OSVersion.Win8_1 ||
+                osVersion == OSVersion.Win8_1x64;
         }
 
         public static bool IsWin80AnyBitness(OSVersion osVersion)
         {
             return
-                osVersion == OSVersion.Win8x32 ||
-                osVersion == OSVersion.Win8x64;
+                osVersion == OSVersion.Win8_0 ||
+                osVersion == OSVersion.Win8_0x64;
         }
 
         /// <summary>
@@ -238,7 +238,7 @@ namespace Ralsalia.Common
         public static bool IsWin10AnyBitness(OSVersion osVersion)
         {
             return
-                osVersion == OSVersion.Win10x32 ||
+                osVersion == OSVersion.Win10 ||
                 osVersion == OSVersion.Win10x64;
         }
 
@@ -251,12 +251,12 @@ namespace Ralsalia.Common
         {
             return 
                 IsXp(osVersion) || 
-                osVersion == OSVersion.Embedded;
+                osVersion == OSVersion.XpEmbedded;
         }
 
         public static bool IsXp(OSVersion osVersion)
         {
-            return osVersion == OSVersion.Xp32;
+            return osVersion == OSVersion.XP;
         }
 
         /// <summary>
@@ -359,7 +359,7 @@ namespace Ralsalia.Common
         #region OS Other Checks
 
         /// <summary>
-        /// Returns true when both values fall in the same family group. Both WinEmb_8f values group
+        /// Returns true when both values fall in the same family group. Both Win7Embedded values group
         /// with Windows 7, and 8.0 groups with 8.1.
         /// </summary>
         public static bool IsSameOsFamilyAnyBitness(OSVersion first, OSVersion second)
@@ -395,32 +395,32 @@ namespace Ralsalia.Common
 
         /// <summary>
         /// Maps each 32-bit value to its 64-bit twin. Values that are already 64-bit, and values
-        /// with no twin, come back unchanged. WinEmb_8f_64 reaches the default branch and is
+        /// with no twin, come back unchanged. Win7EmbeddedX64 reaches the default branch and is
         /// returned as it is.
         /// </summary>
         public static OSVersion UpgradeOsVersionBitness(OSVersion osVersion)
         {
             switch (osVersion)
             {
-                case OSVersion.Vista32:
-                    return OSVersion.Vista64;
-                case OSVersion.Vista64:
-                    return OSVersion.Vista64;
-                case OSVersion.Win7_x32:
-                    return OSVersion.Win7_x64;
-                case OSVersion.Win7_x64:
-                    return OSVersion.Win7_x64;
-                case OSVersion.Win8x32:
-                    return OSVersion.Win8x64;
-                case OSVersion.Win8x64:
-                    return OSVersion.Win8x64;
-                case OSVersion.WinEmb_8f_32:
-                    return OSVersion.WinEmb_8f_64;
-                case OSVersion.Win81x32:
-                    return OSVersion.Win81x64;
-                case OSVersion.Win81x64:
-                    return OSVersion.Win81x64;
-                case OSVersion.Win10x32:
+                case OSVersion.Vista:
+                    return OSVersion.Vistax64;
+                case OSVersion.Vistax64:
+                    return OSVersion.Vistax64;
+                case OSVersion.Win7:
+                    return OSVersion.Win7x64;
+                case OSVersion.Win7x64:
+                    return OSVersion.Win7x64;
+                case OSVersion.Win8_0:
+                    return OSVersion.Win8_0x64;
+                case OSVersion.Win8_0x64:
+                    return OSVersion.Win8_0x64;
+                case OSVersion.Win7Embedded:
+                    return OSVersion.Win7EmbeddedX64;
+                case OSVersion.Win8_1:
+                    return OSVersion.Win8_1x64;
+                case OSVersion.Win8_1x64:
+                    return OSVersion.Win8_1x64;
+                case OSVersion.Win10:
                     return OSVersion.Win10x64;
                 case OSVersion.Win10x64:
                     return OSVersion.Win10x64;
@@ -433,11 +433,11 @@ namespace Ralsalia.Common
         {
             switch (osVersion)
             {
-                case OSVersion.Vista64:
-                case OSVersion.Win7_x64:
-                case OSVersion.Win8x64:
-                case OSVersion.Win81x64:
-                case OSVersion.WinEmb_8f_64:
+                case OSVersion.Vistax64:
+                case OSVersion.Win7x64:
+                case OSVersion.Win8_0x64:
+                case OSVersion.Win8_1x64:
+                case OSVersion.Win7EmbeddedX64:
                 case OSVersion.Win10x64:
                     return true;
             }
@@ -449,9 +449,9 @@ namespace Ralsalia.Common
         {
             switch (osVersion)
             {
-                case OSVersion.Embedded:
-                case OSVersion.WinEmb_8f_32:
-                case OSVersion.WinEmb_8f_64:
+                case OSVersion.XpEmbedded:
+                case OSVersion.Win7Embedded:
+                case OSVersion.Win7EmbeddedX64:
                     return true;
             }
             return false;
@@ -459,15 +459,15 @@ namespace Ralsalia.Common
 
         public static bool IsWinPe(OSVersion osVersion)
         {
-            if (osVersion == OSVersion.WinPE)
+            if (osVersion == OSVersion.WinPe)
                 return true;
 
             return false;
         }
 
         /// <summary>
-        /// Anything that is not listed as 64-bit counts as 32-bit, including Unknown, WinPE and
-        /// Embedded.
+        /// Anything that is not listed as 64-bit counts as 32-bit, including Other, WinPe and
+        /// XpEmbedded.
         /// </summary>
         public static bool IsOs32Bit(OSVersion osVersion)
         {

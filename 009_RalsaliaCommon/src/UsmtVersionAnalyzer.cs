@@ -21,10 +21,10 @@ namespace Ralsalia.Common
 
         private static readonly IDictionary<Version, IList<OSVersion>> osSupportMap = new Dictionary<Version, IList<OSVersion>>
         {
-            {Usmt4Version, new[] {OSVersion.OS_WINDOWS_7, OSVersion.OS_WINDOWS_7_64, OSVersion.OS_WINDOWS_8_1, OSVersion.OS_WINDOWS_8_1_64, OSVersion.OS_WINDOWS_XP, OSVersion.OS_WINDOWS_XP_64, OSVersion.OS_WINDOWS_VISTA, OSVersion.OS_WINDOWS_VISTA_64}},
-            {Usmt5Version, new[] {OSVersion.OS_WINDOWS_7, OSVersion.OS_WINDOWS_7_64, OSVersion.OS_WINDOWS_8_1, OSVersion.OS_WINDOWS_8_1_64, OSVersion.OS_WINDOWS_XP, OSVersion.OS_WINDOWS_XP_64, OSVersion.OS_WINDOWS_VISTA, OSVersion.OS_WINDOWS_VISTA_64}},
-            {Usmt6Version, new[] {OSVersion.OS_WINDOWS_8, OSVersion.OS_WINDOWS_8_64, OSVersion.OS_WINDOWS_8_1_UEFI, OSVersion.OS_WINDOWS_8_1_64_UEFI}},
-            {Usmt10Version, new[] {OSVersion.OS_WINDOWS_10, OSVersion.OS_WINDOWS_10_64}}
+            {Usmt4Version, new[] {OSVersion.Win7, OSVersion.Win7x64, OSVersion.Win8_1, OSVersion.Win8_1x64, OSVersion.XP, OSVersion.XP, OSVersion.Vista, OSVersion.Vistax64}},
+            {Usmt5Version, new[] {OSVersion.Win7, OSVersion.Win7x64, OSVersion.Win8_1, OSVersion.Win8_1x64, OSVersion.XP, OSVersion.XP, OSVersion.Vista, OSVersion.Vistax64}},
+            {Usmt6Version, new[] {OSVersion.Win8_0, OSVersion.Win8_0x64, OSVersion.Win8_1, OSVersion.Win8_1x64}},
+            {Usmt10Version, new[] {OSVersion.Win10, OSVersion.Win10x64}}
         };
 
         private const string UsmtPrefix = "USMT ";

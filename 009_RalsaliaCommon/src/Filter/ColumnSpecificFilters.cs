@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Ralsalia.Common.DefinedTypes;
-using Ralsalia.Common.ODBC;
 
 namespace Ralsalia.Common.Filter
 {

@@ -1,16 +1,3 @@
-using Ralsalia.Common.Properties;
-using Ralsalia.Common.Messages.Responses;
-using Ralsalia.Common.Messages.Responses.DataElements.ActiveDirectoryUsersAndGroups;
-using Ralsalia.Common.Messages.Responses.DataElements.AgentEntity;
-using Ralsalia.Common.Messages.Responses.DataElements.Combined;
-using Ralsalia.Common.Messages.Responses.DataElements.GatewayServer;
-using Ralsalia.Common.Messages.Responses.DataElements.GroupProperties;
-using Ralsalia.Common.Messages.Responses.DataElements.Restriction;
-using Ralsalia.Common.Messages.Responses.DataElements.SourceVM;
-using Ralsalia.Common.Messages.Responses.DataElements.RvmInstance;
-using Ralsalia.Common.Messages.Responses.DataElements.VmImage;
-using Ralsalia.Common.Messages.Responses.DataElements.VMMEntity;
-
 namespace Ralsalia.Common.Filter
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using Ralsalia.Common.Filter;
-using Ralsalia.Common.ManagementStudio.Resources;
 
 namespace Ralsalia.Common.Filter
 {

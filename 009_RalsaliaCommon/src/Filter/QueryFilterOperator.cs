@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Xml.Serialization;
-using Ralsalia.Common.ManagementStudio.Resources;
 
 namespace Ralsalia.Common.Filter
 {
