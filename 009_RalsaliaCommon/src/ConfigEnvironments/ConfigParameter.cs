@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.IO;
-using Ralsalia.Common.Xml.Linq;
 
 namespace Ralsalia.Common.ConfigEnvironments
 {
