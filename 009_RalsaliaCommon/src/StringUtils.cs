@@ -13,6 +13,7 @@ namespace Ralsalia.Common
     public static class StringUtils
     {
         private const char BackSlash = '\\';
+        private static readonly char[] Separators = { BackSlash, '/' };
 
         public static bool Equals(string x, string y)
         {
@@ -90,21 +91,22 @@ namespace Ralsalia.Common
         }
 
         /// <summary>
-        /// The path up to its last backslash, a trailing one ignored: "C:\a\b" gives "C:\a", "C:\a"
-        /// gives "C:" and "C:" gives an empty string, so climbing up ends.
+        /// The path up to its last separator (a backslash, or a slash as Windows also takes), a
+        /// trailing one ignored: "C:\a\b" gives "C:\a", "C:\a" gives "C:" and "C:" gives an empty
+        /// string, so climbing up ends.
         /// </summary>
         public static string GetParentPath(string path)
         {
-            int last = path.TrimEnd(BackSlash).LastIndexOf(BackSlash);
+            int last = path.TrimEnd(Separators).LastIndexOfAny(Separators);
             return last < 0 ? string.Empty : path.Substring(0, last);
         }
 
         /// <summary>
-        /// The part after the last backslash; the whole path when it has none.
+        /// The part after the last separator; the whole path when it has none.
         /// </summary>
         public static string GetFileName(string path)
         {
-            return path.Substring(path.LastIndexOf(BackSlash) + 1);
+            return path.Substring(path.LastIndexOfAny(Separators) + 1);
         }
 
         /// <summary>
