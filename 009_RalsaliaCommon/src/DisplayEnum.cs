@@ -117,16 +117,16 @@ namespace Ralsalia.Common
     {
         public ReportTypeStringEnum()
         {
-            this.Add(ReportType.ServerStorage, ManagementStrings.ServerStorage());
-            this.Add(ReportType.TaskLayerPreparation, ManagementStrings.LayerDry_Run_Modules());
-            this.Add(ReportType.TaskImagePreparation, ManagementStrings.LayerDry_Run_Programs());
-            this.Add(ReportType.DeviceReport, ManagementStrings.DeviceHardwareReport());
-            this.Add(ReportType.TaskCvdIntegrity, ManagementStrings.CvdIntegrityReport());
-            this.Add(ReportType.TaskTemplateApply, ManagementStrings.SystemTemplateReport());
-            this.Add(ReportType.TaskLayerIntegrity, ManagementStrings.LayerIntegrityReport());
-            this.Add(ReportType.CEProgress, ManagementStrings.CEProgressReport());
-            this.Add(ReportType.OSMigrationProgress, ManagementStrings.OSMigrationProgressReport());
-            this.Add(ReportType.TaskDataProtection, ManagementStrings.DataProtectionReport());
+            this.Add(ReportType.StorageReport, ManagementStrings.ServerStorage());
+            this.Add(ReportType.BIUpdateDryRunModuleLevel, ManagementStrings.LayerDry_Run_Modules());
+            this.Add(ReportType.BIUpdateDryRunProgramLevel, ManagementStrings.LayerDry_Run_Programs());
+            this.Add(ReportType.DeviceHardwareReport, ManagementStrings.DeviceHardwareReport());
+            this.Add(ReportType.CvdIntegrityReport, ManagementStrings.CvdIntegrityReport());
+            this.Add(ReportType.SystemTemplateReport, ManagementStrings.SystemTemplateReport());
+            this.Add(ReportType.LayerIntegrityReport, ManagementStrings.LayerIntegrityReport());
+            this.Add(ReportType.CEProgressReport, ManagementStrings.CEProgressReport());
+            this.Add(ReportType.OSMigrationProgressReport, ManagementStrings.OSMigrationProgressReport());
+            this.Add(ReportType.DataProtectionReport, ManagementStrings.DataProtectionReport());
             this.Add(ReportType.PurgeReportsTask, ManagementStrings.PurgeReportsTask());
 
             // Fails at construction if any ReportType has no entry, including one dropped because

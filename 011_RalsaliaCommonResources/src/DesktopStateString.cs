@@ -64,7 +64,7 @@ namespace Ralsalia.Common.Resources
             {
                 return CookString(state, supplementState, verifyingDownload, progress);
             }
-            if (state == DesktopState.unknown)
+            if (state == DesktopState.Idle)
             {
                 return GetStateString(state);
             }
@@ -89,9 +89,9 @@ namespace Ralsalia.Common.Resources
         }
 
         /// <summary>
-        /// The key is prefix, then base name, then suffix. For example, initializing | fetching
-        /// while verifying gives "Initiating" + "fetching" + "Verification" =
-        /// "InitiatingfetchingVerification".
+        /// The key is prefix, then base name, then suffix. For example, Initializing | Streaming
+        /// while verifying gives "Initiating" + "Streaming" + "Verification" =
+        /// "InitiatingStreamingVerification".
         /// </summary>
         private static String GetStateStringKey(DesktopState state, bool verifyingDownload)
         {
@@ -103,8 +103,8 @@ namespace Ralsalia.Common.Resources
 
         private static string GetVerificationKeySuffix(DesktopState state, bool isVerifyingDownload)
         {
-            // Only fetching or downloadRequired states have a separate verification text.
-            if ((state & (DesktopState.fetching | DesktopState.downloadRequired)) == 0)
+            // Only Streaming or DownloadImage states have a separate verification text.
+            if ((state & (DesktopState.Streaming | DesktopState.DownloadImage)) == 0)
             {
                 return "";
             }
@@ -118,11 +118,11 @@ namespace Ralsalia.Common.Resources
         private static String GetStateKeyPrefix(DesktopState state)
         {
             // When both phase bits are set, initializing takes the prefix.
-            if ((state & DesktopState.initializing) != 0)
+            if ((state & DesktopState.Initializing) != 0)
             {
                 return "Initiating";
             }
-            if ((state & DesktopState.finalizing) != 0)
+            if ((state & DesktopState.Finalizing) != 0)
             {
                 return "Finalizing";
             }
@@ -143,41 +143,41 @@ namespace Ralsalia.Common.Resources
         {
             // This pair keeps its own key. Any other state with pendingReboot collapses to plain
             // pendingReboot and drops its other bits.
-            if (state == (DesktopState.stopped | DesktopState.pendingReboot))
+            if (state == (DesktopState.Idle | DesktopState.PendingReboot))
             {
-                return DesktopState.stopped | DesktopState.pendingReboot;
+                return DesktopState.Idle | DesktopState.PendingReboot;
             }
-            if ((state & DesktopState.pendingReboot) != 0)
+            if ((state & DesktopState.PendingReboot) != 0)
             {
-                return DesktopState.pendingReboot;
+                return DesktopState.PendingReboot;
             }
             // Phase bits are removed here because the prefix already expresses them.
-            return state & ~(DesktopState.initializing | DesktopState.finalizing);
+            return state & ~(DesktopState.Initializing | DesktopState.Finalizing);
         }
 
         public static bool IsInitializing(DesktopState state)
         {
-            return ((state & DesktopState.initializing) != 0);
+            return ((state & DesktopState.Initializing) != 0);
         }
 
         public static bool IsFinalizing(DesktopState state)
         {
-            return ((state & DesktopState.finalizing) != 0);
+            return ((state & DesktopState.Finalizing) != 0);
         }
 
         private static bool PendingReboot(DesktopState state)
         {
-            return ((state & DesktopState.pendingReboot) != 0);
+            return ((state & DesktopState.PendingReboot) != 0);
         }
 
         public static bool IsStateWithProgress(DesktopState state)
         {
-            // A pending reboot hides progress even while fetching is still set.
-            if ((state & DesktopState.pendingReboot) != 0)
+            // A pending reboot hides progress even while Streaming is still set.
+            if ((state & DesktopState.PendingReboot) != 0)
             {
                 return false;
             }
-            return ((state & DesktopState.fetching) != 0);
+            return ((state & DesktopState.Streaming) != 0);
         }
 
         private static string CookString(DesktopState state, DesktopSupplementState supplementState, bool isVerifyingDownload,

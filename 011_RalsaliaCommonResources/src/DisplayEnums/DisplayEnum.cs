@@ -1,5 +1,6 @@
 using System;
-using Ralsalia.Common.Server.Action;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Web;
 
 namespace Ralsalia.Common.Resources.DisplayEnums
 {
@@ -12,11 +13,11 @@ namespace Ralsalia.Common.Resources.DisplayEnums
     {
         public UsbPortsStringEnum()
         {
-            Add((int)UsbPortsType.Blocked, ServerEnumStrings.UsbPorts_Blocked);
+            Add((int)UsbPorts.Block, ServerEnumStrings.UsbPorts_Blocked);
 
-            Add((int)UsbPortsType.Allowed, ServerEnumStrings.UsbPorts_Allowed);
+            Add((int)UsbPorts.Allowed, ServerEnumStrings.UsbPorts_Allowed);
 
-            Add((int)UsbPortsType.Custom, ServerEnumStrings.UsbPorts_Custom);
+            Add((int)UsbPorts.Custom, ServerEnumStrings.UsbPorts_Custom);
         }
     }
 
@@ -28,13 +29,13 @@ namespace Ralsalia.Common.Resources.DisplayEnums
     {
         public ConnectionTypeStringEnum()
         {
-            Add((int)ConnectionType.Allowed, ServerEnumStrings.ConnectionType_Allowed);
+            Add((int)ConnectionType.Allow, ServerEnumStrings.ConnectionType_Allowed);
 
             Add((int)ConnectionType.Shared, ServerEnumStrings.ConnectionType_Shared);
 
             Add((int)ConnectionType.Bridged, ServerEnumStrings.ConnectionType_Bridged);
 
-            Add((int)ConnectionType.Blocked, ServerEnumStrings.ConnectionType_Blocked);
+            Add((int)ConnectionType.Block, ServerEnumStrings.ConnectionType_Blocked);
         }
     }
 
@@ -64,11 +65,9 @@ namespace Ralsalia.Common.Resources.DisplayEnums
 
             Add((int)OSVersion.Win7x64, ServerEnumStrings.OSVersion_Win7x64);
 
-            // Win8 and Win8x64 use the Win8_0 resource strings, so the keys differ from the enum
-            // names here.
-            Add((int)OSVersion.Win8, ServerEnumStrings.OSVersion_Win8_0);
+            Add((int)OSVersion.Win8_0, ServerEnumStrings.OSVersion_Win8_0);
 
-            Add((int)OSVersion.Win8x64, ServerEnumStrings.OSVersion_Win8_0x64);
+            Add((int)OSVersion.Win8_0x64, ServerEnumStrings.OSVersion_Win8_0x64);
 
             Add((int)OSVersion.Win8_1, ServerEnumStrings.OSVersion_Win8_1);
 
@@ -76,7 +75,7 @@ namespace Ralsalia.Common.Resources.DisplayEnums
 
             Add((int)OSVersion.Win7Embedded, ServerEnumStrings.OSVersion_Win7Embedded);
             Add((int)OSVersion.Win7EmbeddedX64, ServerEnumStrings.OSVersion_Win7EmbeddedX64);
-            Add((int)OSVersion.WinPE5, ServerEnumStrings.OSVersion_WinPe5);
+            Add((int)OSVersion.WinPe, ServerEnumStrings.OSVersion_WinPe5);
 
             Add((int)OSVersion.Win10, ServerEnumStrings.OSVersion_Win10);
             Add((int)OSVersion.Win10x64, ServerEnumStrings.OSVersion_Win10x64);
@@ -92,13 +91,13 @@ namespace Ralsalia.Common.Resources.DisplayEnums
     {
         public PartitionStyleStringEnum()
         {
-            Add((int)PartitionStyle.MBR, ServerEnumStrings.PartitionStyle_MBR);
+            Add((int)PartitionStyle.PARTITION_STYLE_MBR, ServerEnumStrings.PartitionStyle_MBR);
 
-            Add((int)PartitionStyle.GPT, ServerEnumStrings.PartitionStyle_GPT);
+            Add((int)PartitionStyle.PARTITION_STYLE_GPT, ServerEnumStrings.PartitionStyle_GPT);
 
-            Add((int)PartitionStyle.RAW, ServerEnumStrings.PartitionStyle_Raw);
+            Add((int)PartitionStyle.PARTITION_STYLE_RAW, ServerEnumStrings.PartitionStyle_Raw);
 
-            Add((int)PartitionStyle.Unknown, ServerEnumStrings.PartitionStyle_Unknown);
+            Add((int)PartitionStyle.PARTITION_STYLE_UNKNOWN, ServerEnumStrings.PartitionStyle_Unknown);
         }
     }
 
@@ -127,13 +126,13 @@ namespace Ralsalia.Common.Resources.DisplayEnums
 
             Add((int)RvmInstanceState.Downloading, ServerEnumStrings.RvmInstanceState_Downloading);
 
-            Add((int)RvmInstanceState.DownloadingPaused, ServerEnumStrings.RvmInstanceState_DownloadingPaused);
+            Add((int)RvmInstanceState.Download_Paused, ServerEnumStrings.RvmInstanceState_DownloadingPaused);
 
-            Add((int)RvmInstanceState.DownloadingFailed, ServerEnumStrings.RvmInstanceState_DownloadingFailed);
+            Add((int)RvmInstanceState.Download_Failed, ServerEnumStrings.RvmInstanceState_DownloadingFailed);
 
-            Add((int)RvmInstanceState.DownloadingCancelled, ServerEnumStrings.RvmInstanceState_DownloadingCancelled);
+            Add((int)RvmInstanceState.Download_Cancelled, ServerEnumStrings.RvmInstanceState_DownloadingCancelled);
 
-            Add((int)RvmInstanceState.DownloadingCompleted, ServerEnumStrings.RvmInstanceState_DownloadingCompleted);
+            Add((int)RvmInstanceState.Download_Complete, ServerEnumStrings.RvmInstanceState_DownloadingCompleted);
 
             Add((int)RvmInstanceState.Preparing, ServerEnumStrings.RvmInstanceState_Preparing);
             Add((int)RvmInstanceState.PendingSync, ServerEnumStrings.RvmInstanceState_PendingSync);
@@ -141,13 +140,13 @@ namespace Ralsalia.Common.Resources.DisplayEnums
             Add((int)RvmInstanceState.PendingReactivate, ServerEnumStrings.RvmInstanceState_PendingReactivate);
             Add((int)RvmInstanceState.PendingExpired, ServerEnumStrings.RvmInstanceState_PendingExpired);
             Add((int)RvmInstanceState.Obsolete, ServerEnumStrings.RvmInstanceState_Obsolete);
-            Add((int)RvmInstanceState.NeedsDownload, ServerEnumStrings.RvmInstanceState_NeedsDownload);
+            Add((int)RvmInstanceState.Needs_Download, ServerEnumStrings.RvmInstanceState_NeedsDownload);
             Add((int)RvmInstanceState.Blocked, ServerEnumStrings.RvmInstanceState_Blocked);
-            Add((int)RvmInstanceState.DjoinFailed, ServerEnumStrings.RvmInstanceState_DjoinFailed);
+            Add((int)RvmInstanceState.Djoin_Failed, ServerEnumStrings.RvmInstanceState_DjoinFailed);
             Add((int)RvmInstanceState.PendingWipe, ServerEnumStrings.RvmInstanceState_PendingWipe);
             Add((int)RvmInstanceState.Wiped, ServerEnumStrings.RvmInstanceState_Wiped);
             Add((int)RvmInstanceState.Deleted, ServerEnumStrings.RvmInstanceState_Deleted);
-            Add((int)RvmInstanceState.InvalidSourceVm, ServerEnumStrings.RvmInstanceState_InvalidSourceVm);
+            Add((int)RvmInstanceState.Invalid_SourceVm, ServerEnumStrings.RvmInstanceState_InvalidSourceVm);
         }
     }
 
@@ -169,89 +168,87 @@ namespace Ralsalia.Common.Resources.DisplayEnums
         /// </summary>
         public TransactionStatusStringEnum()
         {
-            Add((int)ServerError.Code.OP_STATUS_SUCCESS, ServerErrors.Success);
+            Add((int)ServerError.Code.Success, ServerErrors.Success);
 
-            Add((int)ServerError.Code.OP_STATUS_FILE_NOT_FOUND, ServerErrors.FileNotFound);
-            Add((int)ServerError.Code.OP_STATUS_DISK_WRITE_FAILED, ServerErrors.DiskWriteFailed);
-            Add((int)ServerError.Code.OP_STATUS_DISK_READ_FAILED, ServerErrors.DiskReadFailed);
-            Add((int)ServerError.Code.OP_STATUS_INCORRECT_MANIFEST_DATA, ServerErrors.IncorrectManifestData);
-            Add((int)ServerError.Code.OP_STATUS_INVALID_PARAMETER, ServerErrors.InvalidParameter);
-            Add((int)ServerError.Code.OP_STATUS_TIMEOUT, ServerErrors.Timeout);
-            Add((int)ServerError.Code.OP_STATUS_BAD_IMAGE_VERSION, ServerErrors.BadImageVersion);
-            Add((int)ServerError.Code.OP_STATUS_NETWORK_ERROR, ServerErrors.NetworkError);
-            Add((int)ServerError.Code.OP_STATUS_INTERNAL_ERROR, ServerErrors.InternalError);
+            Add((int)ServerError.Code.FileNotFound, ServerErrors.FileNotFound);
+            Add((int)ServerError.Code.DiskWriteFailed, ServerErrors.DiskWriteFailed);
+            Add((int)ServerError.Code.DiskReadFailed, ServerErrors.DiskReadFailed);
+            Add((int)ServerError.Code.IncorrectManifestData, ServerErrors.IncorrectManifestData);
+            Add((int)ServerError.Code.InvalidParameter, ServerErrors.InvalidParameter);
+            Add((int)ServerError.Code.Timeout, ServerErrors.Timeout);
+            Add((int)ServerError.Code.BadImageVersion, ServerErrors.BadImageVersion);
+            Add((int)ServerError.Code.NetworkError, ServerErrors.NetworkError);
+            Add((int)ServerError.Code.InternalError, ServerErrors.InternalError);
 
-            Add((int)ServerError.Code.OP_STATUS_INPROGRESS, ServerErrors.InProgress);
-            Add((int)ServerError.Code.OP_STATUS_SERVERINTERNALERROR, ServerErrors.ServerInternalError);
-            Add((int)ServerError.Code.OP_STATUS_SIGNATURE_MISMATCH_ERROR, ServerErrors.SignatureMismatchError);
-            Add((int)ServerError.Code.OP_STATUS_UPLOAD_PARTIALLY_SUCCEEDED_ERROR, ServerErrors.UploadPartiallySucceededError);
-            Add((int)ServerError.Code.OP_STATUS_DDS_NO_SPACE, ServerErrors.NotEnoughDiskSpace);
+            Add((int)ServerError.Code.InProgress, ServerErrors.InProgress);
+            Add((int)ServerError.Code.ServerInternalError, ServerErrors.ServerInternalError);
+            Add((int)ServerError.Code.SignatureMismatchError, ServerErrors.SignatureMismatchError);
+            Add((int)ServerError.Code.UploadPartiallySucceededError, ServerErrors.UploadPartiallySucceededError);
+            Add((int)ServerError.Code.NotEnoughDiskSpace, ServerErrors.NotEnoughDiskSpace);
 
-            Add((int)ServerError.Code.OP_STATUS_CANCELED_BY_USER, ServerErrors.CanceledByUser);
-            Add((int)ServerError.Code.OP_STATUS_THRESHOLD_EXCEEDED, ServerErrors.ThresholdExceeded);
+            Add((int)ServerError.Code.CanceledByUser, ServerErrors.CanceledByUser);
+            Add((int)ServerError.Code.ThresholdExceeded, ServerErrors.ThresholdExceeded);
 
-            Add((int)ServerError.Code.OP_STATUS_BASE_IMAGE_NO_LONGER_EXISTS, ServerErrors.BaseImageNoLongerExists);
-            Add((int)ServerError.Code.OP_STATUS_SERVER_ERR_NO_SPACE, ServerErrors.ServerNotEnoughDiskSpace);
+            Add((int)ServerError.Code.BaseImageNoLongerExists, ServerErrors.BaseImageNoLongerExists);
+            Add((int)ServerError.Code.ServerNotEnoughDiskSpace, ServerErrors.ServerNotEnoughDiskSpace);
 
-            Add((int)ServerError.Code.OP_STATUS_REFLECTOR_STATE_INCONSISTENT, ServerErrors.InconsistentReflectorState);
-            Add((int)ServerError.Code.OP_STATUS_CONNECT_FAILURE, ServerErrors.ConnectFailure);
+            Add((int)ServerError.Code.InconsistentReflectorState, ServerErrors.InconsistentReflectorState);
+            Add((int)ServerError.Code.ConnectFailure, ServerErrors.ConnectFailure);
 
-            Add((int)ServerError.Code.OP_STATUS_SOFTWARE_VERSION_NEED_UPGRADE, ServerErrors.SoftwareVersionNeedUpgrade);
-            Add((int)ServerError.Code.OP_STATUS_SOFTWARE_VERSION_REJECTED, ServerErrors.SoftwareVersionRejected);
+            Add((int)ServerError.Code.SoftwareVersionNeedUpgrade, ServerErrors.SoftwareVersionNeedUpgrade);
+            Add((int)ServerError.Code.SoftwareVersionRejected, ServerErrors.SoftwareVersionRejected);
 
-            Add((int)ServerError.Code.OP_STATUS_CANT_PERFORM_OPERATION_RSS_NOT_AVAILABLE, ServerErrors.RemoteStorageNotAvailable);
+            Add((int)ServerError.Code.RemoteStorageNotAvailable, ServerErrors.RemoteStorageNotAvailable);
 
-            Add((int)ServerError.Code.OP_STATUS_CAN_NOT_ACCESS_ENCRYPTED_FILE, ServerErrors.CannotAccessEncryptedFile);
-            Add((int)ServerError.Code.OP_STATUS_CAN_NOT_ENCRYPT_FILE, ServerErrors.CannotEncryptFile);
+            Add((int)ServerError.Code.CannotAccessEncryptedFile, ServerErrors.CannotAccessEncryptedFile);
+            Add((int)ServerError.Code.CannotEncryptFile, ServerErrors.CannotEncryptFile);
 
-            Add((int)ServerError.Code.OP_STATUS_PARTIAL_FILE_OUT_OF_SYNC, ServerErrors.PartialDiffOutOfSync);
+            Add((int)ServerError.Code.PartialDiffOutOfSync, ServerErrors.PartialDiffOutOfSync);
 
-            Add((int)ServerError.Code.OP_STATUS_VSS_FAILURE, ServerErrors.VssFailure);
+            Add((int)ServerError.Code.VssFailure, ServerErrors.VssFailure);
 
-            Add((int)ServerError.Code.OP_STATUS_POOL_NOT_ASSIGNED, ServerErrors.PvdNotAssigned);
-            Add((int)ServerError.Code.OP_STATUS_SUSPENDED, ServerErrors.Suspended);
-            Add((int)ServerError.Code.OP_STATUS_ARCHIVE_NO_LONGER_AVAILABLE, ServerErrors.ArchiveNoLongerAvailable);
-            Add((int)ServerError.Code.OP_STATUS_POOL_PENDING, ServerErrors.PvdPending);
-            Add((int)ServerError.Code.OP_STATUS_INVALID_AGENT_STATE, ServerErrors.InvalidAgentState);
+            Add((int)ServerError.Code.PvdNotAssigned, ServerErrors.PvdNotAssigned);
+            Add((int)ServerError.Code.Suspended, ServerErrors.Suspended);
+            Add((int)ServerError.Code.ArchiveNoLongerAvailable, ServerErrors.ArchiveNoLongerAvailable);
+            Add((int)ServerError.Code.PvdPending, ServerErrors.PvdPending);
+            Add((int)ServerError.Code.InvalidAgentState, ServerErrors.InvalidAgentState);
 
-            Add((int)ServerError.Code.OP_STATUS_STORAGE_CORRUPTED, ServerErrors.StorageCorrupted);
-            Add((int)ServerError.Code.OP_STATUS_DEFERRED, ServerErrors.Deferred);
+            Add((int)ServerError.Code.StorageCorrupted, ServerErrors.StorageCorrupted);
+            Add((int)ServerError.Code.Deferred, ServerErrors.Deferred);
 
             // Codes listed here are deliberately given no display string. They count towards the
             // coverage check below, so a code moved from this list to an Add call must be removed
             // here at the same time.
-            ignoreList.Add(ServerError.Code.OP_STATUS_GENERAL_ERROR);
-            ignoreList.Add(ServerError.Code.OP_STATUS_BASE_IMAGE_TOO_SMALL);
-            ignoreList.Add(ServerError.Code.OP_STATUS_OPTIMIZATION_ON_HOLD);
-            ignoreList.Add(ServerError.Code.OP_STATUS_SERVER_ERR_MGMT_SERVICE_NOT_AVAILABLE);
-            ignoreList.Add(ServerError.Code.OP_STATUS_CONNECTION_SHUTDOWN);
-            ignoreList.Add(ServerError.Code.OP_STATUS_FORECAST_INIT_IN_PROGRESS);
-            ignoreList.Add(ServerError.Code.OP_STATUS_FORECAST_PENDING);
-            ignoreList.Add(ServerError.Code.OP_STATUS_TOO_MANY_IO_ERRORS);
-            ignoreList.Add(ServerError.Code.OP_STATUS_PENDING_DIR_ELEMENT_MOVE);
-            ignoreList.Add(ServerError.Code.OP_STATUS_POTENTIAL_DATA_CORRUPTION);
-            ignoreList.Add(ServerError.Code.OP_STATUS_PENDING_BLOB_DELETE);
-            ignoreList.Add(ServerError.Code.OP_STATUS_PENDING_SCOUR);
-            ignoreList.Add(ServerError.Code.OP_STATUS_PENDING_BLOB_WRITE);
-
-            ignoreList.Add(ServerError.Code.OP_STATUS_SERVER_FILE_BEING_ACCESSED);
-            ignoreList.Add(ServerError.Code.OP_STATUS_DEDUP_STORE_INDEX_FILE_FULL);
-            ignoreList.Add(ServerError.Code.OP_STATUS_HASH_COLLISION);
-            ignoreList.Add(ServerError.Code.OP_STATUS_DEDUP_INTERNAL_FILES_BECAME_TOO_BIG);
-            ignoreList.Add(ServerError.Code.OP_STATUS_DEDUP_CHECKSUM_ERROR);
-            ignoreList.Add(ServerError.Code.OP_STATUS_DEDUP_PENDING_INDEX_ENTRIES);
-
-            ignoreList.Add(ServerError.Code.OP_STATUS_CANNOT_DELETE_BASE_IMAGE);
-            ignoreList.Add(ServerError.Code.OP_STATUS_CVD_NOT_FOUND);
-            ignoreList.Add(ServerError.Code.OP_STATUS_NOT_INITIALIZED);
-            ignoreList.Add(ServerError.Code.OP_STATUS_ALREADY_INITIALIZED);
-            ignoreList.Add(ServerError.Code.OP_STATUS_INVALID_REQUEST);
-            ignoreList.Add(ServerError.Code.OP_STATUS_POOL_PENDING_DELETION);
-            ignoreList.Add(ServerError.Code.OP_STATUS_MEMBER_ALREADY_EXIST);
-            ignoreList.Add(ServerError.Code.OP_STATUS_ARCHIVE_EXIST);
-            ignoreList.Add(ServerError.Code.OP_STATUS_POOL_NOT_EXISTS);
-            ignoreList.Add(ServerError.Code.OP_STATUS_NOT_A_MEMBER);
-            ignoreList.Add(ServerError.Code.OP_STATUS_ADUC_ERROR);
+            ignoreList.Add(ServerError.Code.InvalidMailbox);
+            ignoreList.Add(ServerError.Code.NoCalculations);
+            ignoreList.Add(ServerError.Code.RejectedContainer);
+            ignoreList.Add(ServerError.Code.FileTransferError);
+            ignoreList.Add(ServerError.Code.FlattenningError);
+            ignoreList.Add(ServerError.Code.DatabaseError);
+            ignoreList.Add(ServerError.Code.AlreadyAuthenticated);
+            ignoreList.Add(ServerError.Code.Authenticating);
+            ignoreList.Add(ServerError.Code.PendingRemoval);
+            ignoreList.Add(ServerError.Code.BranchReflectorRetry);
+            ignoreList.Add(ServerError.Code.RetryAuthenticate);
+            ignoreList.Add(ServerError.Code.BiClonePending);
+            ignoreList.Add(ServerError.Code.PendingUserAuthentication);
+            ignoreList.Add(ServerError.Code.UserAuthenticationFailed);
+            ignoreList.Add(ServerError.Code.UserAuthenticationNotAvailable);
+            ignoreList.Add(ServerError.Code.CurrentlyNotSupportedAction);
+            ignoreList.Add(ServerError.Code.SoftwareVersionIsTooOld);
+            ignoreList.Add(ServerError.Code.SoftwareVersionIsIncompatible);
+            ignoreList.Add(ServerError.Code.ProvisioningBiClonePending);
+            ignoreList.Add(ServerError.Code.RebaseBiClonePending);
+            ignoreList.Add(ServerError.Code.BranchReflectorAbsence);
+            ignoreList.Add(ServerError.Code.BranchReflectorBusy);
+            ignoreList.Add(ServerError.Code.BranchReflectorCaching);
+            ignoreList.Add(ServerError.Code.GatewayAuthenticationRequired);
+            ignoreList.Add(ServerError.Code.GatewayWrongFormat);
+            ignoreList.Add(ServerError.Code.GatewayNetworkError);
+            ignoreList.Add(ServerError.Code.GatewayServerInternalError);
+            ignoreList.Add(ServerError.Code.GatewayRegistrationFailed);
+            ignoreList.Add(ServerError.Code.GatewayDuplicateRegistration);
+            ignoreList.Add(ServerError.Code.OfflineDomainJoinFailed);
 
             // The guard checks only counts: every ServerError.Code value must either have a
             // display string added above or sit in ignoreList, or construction throws. A new enum
