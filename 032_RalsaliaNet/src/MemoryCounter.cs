@@ -27,7 +27,7 @@ namespace Ralsalia.Net {
 
         public bool RequestAlloc(long count) {
             lock (this) {
-                statMgr.Increment(CounterNames.diffFileMemoryRequestCount);
+                statMgr.Increment(CounterNames.MemoryCounterTotalAllocationRequests);
 
                 // Default limit is 2 GiB (2147483648 bytes).
                 long maxMemory = ConfigEnvironment.GetConfigNumericLong("blockDiffMaxMemory", 2147483648L);
@@ -35,14 +35,14 @@ namespace Ralsalia.Net {
                 // A refused request leaves the total unchanged, so the caller must not call Free
                 // for it.
                 if (newTotal > maxMemory) {
-                    statMgr.Increment(CounterNames.diffFileMemoryRequestFails);
+                    statMgr.Increment(CounterNames.MemoryCounterDeniedAllocationCount);
                     return false;
                 }
 
                 totalAllocated = newTotal;
 
-                statMgr.Add(CounterNames.diffFileMemoryUsed, count);
-                statMgr.Increment(CounterNames.diffFileMemoryAllocations);
+                statMgr.Add(CounterNames.MemoryCounterUsedBytes, count);
+                statMgr.Increment(CounterNames.MemoryCounterAllocationCount);
                 return true;
             }
         }
@@ -53,8 +53,8 @@ namespace Ralsalia.Net {
         public void Free(long count) {
             lock (this) {
                 totalAllocated -= count;
-                statMgr.Subtract(CounterNames.diffFileMemoryUsed, count);
-                statMgr.Decrement(CounterNames.diffFileMemoryAllocations);
+                statMgr.Subtract(CounterNames.MemoryCounterUsedBytes, count);
+                statMgr.Decrement(CounterNames.MemoryCounterAllocationCount);
             }
         }
     }

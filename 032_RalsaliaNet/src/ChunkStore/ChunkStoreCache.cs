@@ -188,7 +188,7 @@ namespace Ralsalia.Net.ChunkStore
                     container = GetContainerObject(groupId);
                     if (container != null)
                     {
-                        statManager.Increment(CounterNames.CacheRequestReadFetch);
+                        statManager.Increment(CounterNames.ChunkStoreCacheReads);
                         byte[] data = container.ExtractBlock(signature);
 
                         // Check data - now we compare the whole buffer with the hash
@@ -284,13 +284,13 @@ namespace Ralsalia.Net.ChunkStore
                     {
                         // Raises the group's rank so that it is evicted later.
                         lruGroups.Hit(groupId);
-                        statManager.Increment(CounterNames.LruHit);
+                        statManager.Increment(CounterNames.ChuckStoreCacheHits);
                         contains = true;
                     }
                     else
                     {
                         statManager.Increment(CounterNames.LruMissOnFetch);
-                        statManager.Increment(CounterNames.LruMiss);
+                        statManager.Increment(CounterNames.ChuckStoreCacheMisses);
                         contains = false;
                     }
                 }
@@ -523,7 +523,7 @@ namespace Ralsalia.Net.ChunkStore
             if (!negativeTable.Test(signature))
             {
                 statManager.Increment(CounterNames.BloomMissOnFetch);
-                statManager.Increment(CounterNames.BloomMiss);
+                statManager.Increment(CounterNames.ChunkStoreNegativeTableHits);
                 return false;
             }
 
@@ -652,7 +652,7 @@ namespace Ralsalia.Net.ChunkStore
             {
                 // A missing container file counts as an LRU miss.
                 statManager.Increment(CounterNames.LruMissOnFetch);
-                statManager.Increment(CounterNames.LruMiss);
+                statManager.Increment(CounterNames.ChuckStoreCacheMisses);
                 return false;
             }
 
@@ -679,7 +679,7 @@ namespace Ralsalia.Net.ChunkStore
                     return IoStatus.Success;
                 }
 
-                statManager.Increment(CounterNames.LruStore);
+                statManager.Increment(CounterNames.ChunkStoreCacheWrites);
                 negativeTable.Set(s);
 
                 long delta;
@@ -893,7 +893,7 @@ namespace Ralsalia.Net.ChunkStore
                 return;
             }
 
-            statManager.Increment(CounterNames.LruEvict);
+            statManager.Increment(CounterNames.ChunkStoreCacheGroupEviction);
 
             RemoveGroup(leastUsedGroup);
         }

@@ -108,7 +108,7 @@ namespace Ralsalia.Net.ChunkStore
 			{
 				// A new container starts empty, so the per-group chunk size counter starts again
 				// from zero.
-				statManager.ResetByContext(CounterNames.ChunkCacheTotalChunkSizeByGroup, groupId);
+				statManager.ResetByContext(CounterNames.ChunkStoreCacheGroupSize, groupId);
 			}
 
 			return new ChunkStoreCacheContainer(stream, headerLen, groupId, writeLock, getHitCountAction);
@@ -177,11 +177,11 @@ namespace Ralsalia.Net.ChunkStore
 			// The memory is counted only once the whole index has loaded, so the counter never
 			// holds a partial index.
 			memorySize += memoryIncrease;
-			statManager.Add(CounterNames.ChunkCacheTotalContainerMemory, memoryIncrease);
+			statManager.Add(CounterNames.ChunkStoreCacheMemoryFootprint, memoryIncrease);
 
 			if (calcGroupStat)
 			{
-				statManager.AddByContext(CounterNames.ChunkCacheTotalChunkSizeByGroup, groupId, chunksSize);
+				statManager.AddByContext(CounterNames.ChunkStoreCacheGroupSize, groupId, chunksSize);
 			}
 			// Only chunk payload bytes are reported, not index or bookkeeping memory.
 			sizeChange = chunksSize;
@@ -304,7 +304,7 @@ namespace Ralsalia.Net.ChunkStore
 			// Group Statistics
 			if (calcGroupStat)
 			{
-				statManager.AddByContext(CounterNames.ChunkCacheTotalChunkSizeByGroup, groupId, data.Length);
+				statManager.AddByContext(CounterNames.ChunkStoreCacheGroupSize, groupId, data.Length);
 			}
 
 			// The change in data size
@@ -315,7 +315,7 @@ namespace Ralsalia.Net.ChunkStore
 			// The block is indexed before it is written, so HasBlock and Blocks see it at once and
 			// its disk range is reserved.
 			blocks.Add(new SlimChunkInfo(s, nextDataOffset, data.Length));
-			statManager.Add(CounterNames.ChunkCacheTotalContainerMemory, IndexStartOffset + ChunkStoreBlockInfo.Size);
+			statManager.Add(CounterNames.ChunkStoreCacheMemoryFootprint, IndexStartOffset + ChunkStoreBlockInfo.Size);
 			memorySize += IndexStartOffset + ChunkStoreBlockInfo.Size;
 			// Reserves the data range, e.g. offset 4096 plus a 1000-byte chunk moves the next
 			// offset to 5096.
@@ -335,7 +335,7 @@ namespace Ralsalia.Net.ChunkStore
 
 		private void NotifyOverflow()
 		{
-			statManager.Increment(CounterNames.ChunkCacheContainerOverflows);
+			statManager.Increment(CounterNames.ChunkStoreCacheGroupOverflow);
 			// The counter counts every overflow; the log line is written only once per container.
 			if (!overflowNotified)
 			{
@@ -377,7 +377,7 @@ namespace Ralsalia.Net.ChunkStore
 				return;
 			// Gives back all memory this container added to the shared counter; a repeated Dispose
 			// does nothing.
-			statManager.Subtract(CounterNames.ChunkCacheTotalContainerMemory, memorySize);
+			statManager.Subtract(CounterNames.ChunkStoreCacheMemoryFootprint, memorySize);
 			memorySize = 0;
 			stream.Dispose();
 			disposed = true;
@@ -406,7 +406,7 @@ namespace Ralsalia.Net.ChunkStore
 			pendingBlockData.Enqueue(blockInfo);
 			long memoryIncrease = IndexStartOffset + blockInfo.Size;
 			memorySize += memoryIncrease;
-			statManager.Add(CounterNames.ChunkCacheTotalContainerMemory, memoryIncrease);
+			statManager.Add(CounterNames.ChunkStoreCacheMemoryFootprint, memoryIncrease);
 			pendingDataSize += blockInfo.Data.Length;
 			// The threshold is read on every enqueue; with the default 65536 a flush starts once
 			// more than 65536 bytes are pending.
@@ -460,7 +460,7 @@ namespace Ralsalia.Net.ChunkStore
 				// Undoes the 16 bytes per block that EnqueueWrite added on top of blockInfo.Size.
 				memoryDecrease += pendingBlocks.Count*16L;
 				memorySize -= memoryDecrease;
-				statManager.Subtract(CounterNames.ChunkCacheTotalContainerMemory, memoryDecrease);
+				statManager.Subtract(CounterNames.ChunkStoreCacheMemoryFootprint, memoryDecrease);
 				pendingBlockData.Clear();
 				pendingBlocks.Clear();
 				pendingDataSize = 0;

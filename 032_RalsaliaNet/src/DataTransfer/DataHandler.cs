@@ -323,7 +323,7 @@ namespace Ralsalia.Net.DataTransfer
                 logger.InfoFormat("Failed creating stream for transfer, reached memory limit. Failing transaction. ({0})", e.Message);
 
                 LogProblematicTask(task);
-                statMgr.Increment(CounterNames.TRX_Failed_Out_Of_Memory);
+                statMgr.Increment(CounterNames.ThrottledReasonMemory);
                 status = ServerError.ThresholdExceeded;
             }
             catch (RemoteStorageException e)

@@ -30,23 +30,23 @@ namespace Ralsalia.Net.DataTransfer
 
         public override void UpdateTaskExecutionCompleted(bool isHeavy)
         {
-            statManager.Add(isHeavy ? CounterNames.TaskDuration_Data_H : CounterNames.TaskDuration_Data, GetDuration(StartExecutionTime));
-            statManager.Decrement(isHeavy ? CounterNames.Active_Tasks_Data_H : CounterNames.Active_Tasks_Data);
-            statManager.Decrement(isHeavy ? CounterNames.Active_Executions_Data_H : CounterNames.Active_Executions_Data);
+            statManager.Add(isHeavy ? CounterNames.ExecutionTaskDataHeavyDuration : CounterNames.ExecutionTaskDataNonHeavyDuration, GetDuration(StartExecutionTime));
+            statManager.Decrement(isHeavy ? CounterNames.ExecutionTaskDataHeavyInQueue : CounterNames.ExecutionTaskDataNonHeavyInQueue);
+            statManager.Decrement(isHeavy ? CounterNames.ExecutionTaskDataHeavyRunning : CounterNames.ExecutionTaskDataNonHeavyRunning);
             // The enqueue wait is taken up to completion, not up to start, so it includes
             // execution time. The _H counters are used when the task runs as heavy.
-            statManager.IncrementByContext(isHeavy ? CounterNames.EnqWaitDuration_Data_H : CounterNames.EnqWaitDuration_Data, GetDuration(EnqueueTime));
+            statManager.IncrementByContext(isHeavy ? CounterNames.ExecutionTaskDataHeavyTimeInQueue : CounterNames.ExecutionTaskDataNonHeavyTimeInQueue, GetDuration(EnqueueTime));
         }
 
         public override void UpdateTaskExecutionStart(bool isHeavy)
         {
             StartExecutionTime = DateTime.UtcNow;
-            statManager.Increment(isHeavy ? CounterNames.Active_Executions_Data_H : CounterNames.Active_Executions_Data);
+            statManager.Increment(isHeavy ? CounterNames.ExecutionTaskDataHeavyRunning : CounterNames.ExecutionTaskDataNonHeavyRunning);
         }
 
         public override void UpdateEnqueueTask(bool isHeavy)
         {
-            statManager.Increment(isHeavy ? CounterNames.Active_Tasks_Data_H : CounterNames.Active_Tasks_Data);
+            statManager.Increment(isHeavy ? CounterNames.ExecutionTaskDataHeavyInQueue : CounterNames.ExecutionTaskDataNonHeavyInQueue);
             EnqueueTime = DateTime.UtcNow;
         }
     }
@@ -77,21 +77,21 @@ namespace Ralsalia.Net.DataTransfer
 
         public override void UpdateTaskExecutionCompleted(bool isHeavy)
         {
-            statManager.Add(isHeavy ? CounterNames.TaskDuration_Open_H : CounterNames.TaskDuration_Open, GetDuration(StartExecutionTime));
-            statManager.Decrement(isHeavy ? CounterNames.Active_Tasks_Open_H : CounterNames.Active_Tasks_Open);
-            statManager.Decrement(isHeavy ? CounterNames.Active_Executions_Open_H : CounterNames.Active_Executions_Open);
-            statManager.IncrementByContext(isHeavy ? CounterNames.EnqWaitDuration_Open_H : CounterNames.EnqWaitDuration_Open, GetDuration(EnqueueTime));
+            statManager.Add(isHeavy ? CounterNames.ExecutionTaskOpenHeavyDuration : CounterNames.ExecutionTaskOpenNonHeavyDuration, GetDuration(StartExecutionTime));
+            statManager.Decrement(isHeavy ? CounterNames.ExecutionTaskOpenHeavyInQueue : CounterNames.ExecutionTaskOpenNonHeavyInQueue);
+            statManager.Decrement(isHeavy ? CounterNames.ExecutionTaskOpenHeavyRunning : CounterNames.ExecutionTaskOpenNonHeavyRunning);
+            statManager.IncrementByContext(isHeavy ? CounterNames.ExecutionTaskOpenHeavyTimeInQueue : CounterNames.ExecutionTaskOpenNonHeavyTimeInQueue, GetDuration(EnqueueTime));
         }
 
         public override void UpdateTaskExecutionStart(bool isHeavy)
         {
             StartExecutionTime = DateTime.UtcNow;
-            statManager.Increment(isHeavy ? CounterNames.Active_Executions_Open_H : CounterNames.Active_Executions_Open);
+            statManager.Increment(isHeavy ? CounterNames.ExecutionTaskOpenHeavyRunning : CounterNames.ExecutionTaskOpenNonHeavyRunning);
         }
 
         public override void UpdateEnqueueTask(bool isHeavy)
         {
-            statManager.Increment(isHeavy ? CounterNames.Active_Tasks_Open_H : CounterNames.Active_Tasks_Open);
+            statManager.Increment(isHeavy ? CounterNames.ExecutionTaskOpenHeavyInQueue : CounterNames.ExecutionTaskOpenNonHeavyInQueue);
             EnqueueTime = DateTime.UtcNow;
         }
     }
@@ -117,21 +117,21 @@ namespace Ralsalia.Net.DataTransfer
 
         public override void UpdateTaskExecutionCompleted(bool isHeavy)
         {
-            statManager.Add(isHeavy ? CounterNames.TaskDuration_Close_H : CounterNames.TaskDuration_Close, GetDuration(StartExecutionTime));
-            statManager.Decrement(isHeavy ? CounterNames.Active_Tasks_Close_H : CounterNames.Active_Tasks_Close);
-            statManager.Decrement(isHeavy ? CounterNames.Active_Executions_Close_H : CounterNames.Active_Executions_Close);
-            statManager.IncrementByContext(isHeavy ? CounterNames.EnqWaitDuration_Close_H : CounterNames.EnqWaitDuration_Close, GetDuration(EnqueueTime));
+            statManager.Add(isHeavy ? CounterNames.ExecutionTaskCloseHeavyDuration : CounterNames.ExecutionTaskCloseNonHeavyDuration, GetDuration(StartExecutionTime));
+            statManager.Decrement(isHeavy ? CounterNames.ExecutionTaskCloseHeavyInQueue : CounterNames.ExecutionTaskCloseNonHeavyInQueue);
+            statManager.Decrement(isHeavy ? CounterNames.ExecutionTaskCloseHeavyRunning : CounterNames.ExecutionTaskCloseNonHeavyRunning);
+            statManager.IncrementByContext(isHeavy ? CounterNames.ExecutionTaskCloseHeavyTimeInQueue : CounterNames.ExecutionTaskCloseNonHeavyTimeInQueue, GetDuration(EnqueueTime));
         }
 
         public override void UpdateTaskExecutionStart(bool isHeavy)
         {
             StartExecutionTime = DateTime.UtcNow;
-            statManager.Increment(isHeavy ? CounterNames.Active_Executions_Close_H : CounterNames.Active_Executions_Close);
+            statManager.Increment(isHeavy ? CounterNames.ExecutionTaskCloseHeavyRunning : CounterNames.ExecutionTaskCloseNonHeavyRunning);
         }
 
         public override void UpdateEnqueueTask(bool isHeavy)
         {
-            statManager.Increment(isHeavy ? CounterNames.Active_Tasks_Close_H : CounterNames.Active_Tasks_Close);
+            statManager.Increment(isHeavy ? CounterNames.ExecutionTaskCloseHeavyInQueue : CounterNames.ExecutionTaskCloseNonHeavyInQueue);
             EnqueueTime = DateTime.UtcNow;
         }
     }

@@ -219,7 +219,7 @@ namespace Ralsalia.Net.Dedup
             {
                 // Subtracts exactly what GetOrCreateFileState added, 16 bytes per entry plus
                 // FileState.Size, so the memory counter returns to its previous value.
-                statManager.Subtract(CounterNames.MemDedupTracer, 16 + FileState.Size);
+                statManager.Subtract(CounterNames.FileConstructorMemorySize, 16 + FileState.Size);
 
                 return state;
             }
@@ -251,7 +251,7 @@ namespace Ralsalia.Net.Dedup
 
                 fileStates.Add(signature, state);
 
-                statManager.Add(CounterNames.MemDedupTracer, 16 + FileState.Size);
+                statManager.Add(CounterNames.FileConstructorMemorySize, 16 + FileState.Size);
             }
         }
 

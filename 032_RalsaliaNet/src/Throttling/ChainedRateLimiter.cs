@@ -179,7 +179,7 @@ namespace Ralsalia.Net.Throttling
 
                 // A synchronous completion does not invoke the passed callback here, so the slot
                 // is released directly.
-                if (status == AsyncPaceStatus.Complete)
+                if (status == AsyncPaceStatus.Completed)
                 {
                     cookie.OnPaceWaitComplete();
                 }

@@ -78,7 +78,7 @@ namespace Ralsalia.Net.Transport
             {
                 // Only client-side sockets are counted, and Dispose decrements under the same
                 // condition so the counter stays balanced.
-                StatManager<CounterNames>.Instance.Increment(CounterNames.ClientSideSockets);
+                StatManager<CounterNames>.Instance.Increment(CounterNames.TotalNumberOfSockets);
             }
         }
 
@@ -288,7 +288,7 @@ namespace Ralsalia.Net.Transport
                 disposed = true;
                 if (!isServerSocket)
                 {
-                    StatManager<CounterNames>.Instance.Decrement(CounterNames.ClientSideSockets);
+                    StatManager<CounterNames>.Instance.Decrement(CounterNames.TotalNumberOfSockets);
                 }
 
                 // Shutdown is only called on a connected socket, because calling it on an

@@ -56,9 +56,9 @@ namespace Ralsalia.Net.Transport
                 { typeof(Signature), new Encoder(TransportType.Signature, (writer, value) => EncodeSignature(writer, ((Signature) value))) },
                 { typeof(ServerError), new Encoder(TransportType.ServerError, (writer, value) => EncodeServerError(writer, ((ServerError) value))) },
                 { typeof(SignatureMismatchError), new Encoder(TransportType.SignatureMismatchError, (writer, value) => EncodeSignatureMismatchError(writer, ((SignatureMismatchError) value))) },
-                { typeof(PartialDiffOutOfSync), new Encoder(TransportType.PartialDiffOutOfSyncError, (writer, value) => EncodeSignatureMismatchError(writer, ((PartialDiffOutOfSync) value))) },
+                { typeof(PartialDiffOutOfSync), new Encoder(TransportType.PartialDiffOutOfSync, (writer, value) => EncodeSignatureMismatchError(writer, ((PartialDiffOutOfSync) value))) },
                 { typeof(UploadPartiallySucceededError), new Encoder(TransportType.UploadPartialySucceededError, (writer, value) => EncodeUploadPartialySucceededError(writer, ((UploadPartiallySucceededError) value))) },
-                { typeof(NotEnoughDiskSpaceError), new Encoder(TransportType.NotEnoughDiskSpaceError, (writer, value) => EncodeNotEnoughDiskSpaceError(writer, ((NotEnoughDiskSpaceError) value))) },
+                { typeof(NotEnoughDiskSpaceError), new Encoder(TransportType.NotEnoughDiskSpaceSpaceError, (writer, value) => EncodeNotEnoughDiskSpaceError(writer, ((NotEnoughDiskSpaceError) value))) },
                 { typeof(PendingAuthenticationError), new Encoder(TransportType.PendingAuthenticationError, (writer, value) => EncodePendingAuthenticationError(writer, ((PendingAuthenticationError) value))) },
                 { typeof(UserAuthenticationError), new Encoder(TransportType.UserAuthenticationError, (writer, value) => EncodeUserAuthenticationError(writer, ((UserAuthenticationError) value))) },
                 { typeof(CvdSuspendedError), new Encoder(TransportType.CvdSuspendedError, (writer, value) => EncodeCvdSuspendedError(writer, ((CvdSuspendedError) value))) },
@@ -66,7 +66,7 @@ namespace Ralsalia.Net.Transport
                 { typeof(Int32), new Encoder(TransportType.Int,(writer, value) => EncodeInt(writer, ((int) value))) },
                 { typeof(Int64), new Encoder(TransportType.Long, (writer, value) => EncodeLong(writer, ((long) value))) },
                 { typeof(String), new Encoder(TransportType.String, (writer, value) => EncodeString(writer, ((string) value))) },
-                { typeof(byte[]), new Encoder(TransportType.Bytes, (writer, value) => EncodeByteArray(writer, ((byte[]) value)))},
+                { typeof(byte[]), new Encoder(TransportType.ByteArray, (writer, value) => EncodeByteArray(writer, ((byte[]) value)))},
                 { typeof(void), new Encoder(TransportType.Null, (writer, value) => EncodeNull())},
                 { typeof(Boolean), new Encoder(TransportType.Boolean, (writer, value) => EncodeBoolean(writer, ((bool) value)))},
                 { typeof(UpgradeTransferStreamInfo), new Encoder(TransportType.UpgradeTransferStreamInfo, (writer, value) => EncodeUpgradeTransferStreamInfo(writer, ((UpgradeTransferStreamInfo) value))) }
@@ -78,18 +78,18 @@ namespace Ralsalia.Net.Transport
                 { TransportType.Signature, new Decoder(typeof(Signature), DecodeSignature)  },
                 { TransportType.ServerError, new Decoder(typeof(ServerError), DecodeServerError) },
                 { TransportType.SignatureMismatchError, new Decoder(typeof(SignatureMismatchError), DecodeSignatureMismatchError) },
-                { TransportType.PartialDiffOutOfSyncError, new Decoder(typeof(PartialDiffOutOfSync), DecodePartialDiffOutOfSyncError) },
+                { TransportType.PartialDiffOutOfSync, new Decoder(typeof(PartialDiffOutOfSync), DecodePartialDiffOutOfSyncError) },
                 { TransportType.UploadPartialySucceededError, new Decoder(typeof (UploadPartiallySucceededError), DecodeUploadPartialySucceededError) },
-                { TransportType.NotEnoughDiskSpaceError, new Decoder(typeof (NotEnoughDiskSpaceError), DecodeNotEnoughDiskSpaceError) },
+                { TransportType.NotEnoughDiskSpaceSpaceError, new Decoder(typeof (NotEnoughDiskSpaceError), DecodeNotEnoughDiskSpaceError) },
                 { TransportType.PendingAuthenticationError, new Decoder(typeof (PendingAuthenticationError), DecodePendingAuthenticationError) },
                 { TransportType.UserAuthenticationError, new Decoder(typeof (UserAuthenticationError), DecodeUserAuthenticationError) },
                 { TransportType.CvdSuspendedError, new Decoder(typeof (CvdSuspendedError), DecodeCvdSuspendedError) },
                 { TransportType.CanceledByUserError, new Decoder(typeof (CanceledByUserError), DecodeCanceledByUserError) },
                 { TransportType.Int, new Decoder(typeof (Int32), DecodeInt) },
                 { TransportType.Long, new Decoder(typeof (Int64), DecodeLong) },
-                { TransportType.ULong, new Decoder(typeof (UInt64), DecodeUlong) },
+                { TransportType.Ulong, new Decoder(typeof (UInt64), DecodeUlong) },
                 { TransportType.String, new Decoder(typeof (String), DecodeString) },
-                { TransportType.Bytes, new Decoder(typeof (byte[]), DecodeByteArray) },
+                { TransportType.ByteArray, new Decoder(typeof (byte[]), DecodeByteArray) },
                 { TransportType.Serializable, new Decoder(typeof (object), DecodeSerializable) },
                 { TransportType.Null, new Decoder(typeof (void), DecodeNull) },
                 { TransportType.Boolean, new Decoder(typeof (bool), DecodeBoolean) },
@@ -369,13 +369,13 @@ namespace Ralsalia.Net.Transport
         {
             if (statContext.HasValue)
             {
-                statManager.AddByContext(CounterNames.MessageEncoderPre, statContext.Value, uncompressed);
-                statManager.AddByContext(CounterNames.MessageEncoderPost, statContext.Value, compressed);
+                statManager.AddByContext(CounterNames.TransportUncompressedBytesSent, statContext.Value, uncompressed);
+                statManager.AddByContext(CounterNames.TransportCompressedBytesSent, statContext.Value, compressed);
             }
             else
             {
-                statManager.Add(CounterNames.MessageEncoderPre, uncompressed);
-                statManager.Add(CounterNames.MessageEncoderPost, compressed);
+                statManager.Add(CounterNames.TransportUncompressedBytesSent, uncompressed);
+                statManager.Add(CounterNames.TransportCompressedBytesSent, compressed);
             }
 
             ServiceStatisticInfrastructure.TryIncrementSparseStatistic(MetricType.Ns_Sbi_MessageSizeOutKb, MathUtils.BytesToKBytes(compressed));
@@ -385,13 +385,13 @@ namespace Ralsalia.Net.Transport
         {
             if (statContext.HasValue)
             {
-                statManager.AddByContext(CounterNames.MessageDecoderPre, statContext.Value, uncompressed);
-                statManager.AddByContext(CounterNames.MessageDecoderPost, statContext.Value, compressed);
+                statManager.AddByContext(CounterNames.TransportUncompressedBytesReceived, statContext.Value, uncompressed);
+                statManager.AddByContext(CounterNames.TransportCompressedBytesReceived, statContext.Value, compressed);
             }
             else
             {
-                statManager.Add(CounterNames.MessageDecoderPre, uncompressed);
-                statManager.Add(CounterNames.MessageDecoderPost, compressed);
+                statManager.Add(CounterNames.TransportUncompressedBytesReceived, uncompressed);
+                statManager.Add(CounterNames.TransportCompressedBytesReceived, compressed);
             }
 
             ServiceStatisticInfrastructure.TryIncrementSparseStatistic(MetricType.Ns_Sbi_MessageSizeInKb, MathUtils.BytesToKBytes(compressed));

@@ -140,7 +140,7 @@ namespace Ralsalia.Net.Transport
             // The message id is a random non-negative int, so ids are not guaranteed unique across
             // messages.
             long msgId = rand.Next();
-            MessageFlags flags = compressMessages && !forceDontCompress ? MessageFlags.Lz : MessageFlags.None;
+            MessageFlags flags = compressMessages && !forceDontCompress ? MessageFlags.Compressed : MessageFlags.None;
 
             IMessage msg = new Message(msgId, command, flags, paramsMap);
 

@@ -61,7 +61,7 @@ namespace Ralsalia.Net.DataTransfer.TransferStreams
             do
             {
                 var status = GetNextEncodedBlock(encoder, dataRead.OnComplete, out data);
-                if (status != AsyncStatus.Sync)
+                if (status != AsyncStatus.Completed)
                 {
                     // will be notified by callback
                     return;
@@ -158,7 +158,7 @@ namespace Ralsalia.Net.DataTransfer.TransferStreams
             bool hasData;
             var chunkCompletion = new ChunkInfoCompletion(encoder, callback);
             var status = encoder.GetNextEncodedHeader(chunkCompletion.OnComplete, out header, out hasData);
-            if (status != AsyncStatus.Sync)
+            if (status != AsyncStatus.Completed)
             {
                 return status;
             }
@@ -168,11 +168,11 @@ namespace Ralsalia.Net.DataTransfer.TransferStreams
             if (!hasData)
             {
                 buffer = header;
-                return AsyncStatus.Sync;
+                return AsyncStatus.Completed;
             }
 
             chunkCompletion.OnComplete(header, true);
-            return AsyncStatus.Async;
+            return AsyncStatus.Pending;
         }
 
         private class DataReadCompletion
@@ -217,7 +217,7 @@ namespace Ralsalia.Net.DataTransfer.TransferStreams
                 while (workBuffer.Length < buffer.Length && ioData != null)
                 {
                     var asyncStatus = GetNextEncodedBlock(encoder, dataRead.OnComplete, out ioData);
-                    if (asyncStatus != AsyncStatus.Sync)
+                    if (asyncStatus != AsyncStatus.Completed)
                     {
                         // will be notified by callback
                         return;

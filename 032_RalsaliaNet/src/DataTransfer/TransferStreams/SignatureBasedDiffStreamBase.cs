@@ -139,9 +139,9 @@ namespace Ralsalia.Net.DataTransfer.TransferStreams
             // A stream that saw no chunks adds nothing to the stats.
             if (totalCount > 0)
             {
-                statManager.Add(CounterNames.ChunksDiffRequests, 1);
-                statManager.Add(CounterNames.ChunksDiffTotalRequestedChunks, totalCount);
-                statManager.Add(CounterNames.ChunksDiffTotalMisses, missCount);
+                statManager.Add(CounterNames.ChunkDiffTotalFiles, 1);
+                statManager.Add(CounterNames.ChunkDiffTotalBlocks, totalCount);
+                statManager.Add(CounterNames.ChunkDiffMissBlocks, missCount);
             }
         }
     }
