@@ -10,7 +10,7 @@ namespace Ralsalia.Common
     /// to case.
     /// </summary>
     [Serializable]
-    public class DisplayEnum<T> : IDisplayEnum<T> where T : struct
+    public class DisplayEnum<T> : IDisplayEnum<T>
     {
         protected readonly Dictionary<T, String> valueToStringDictionary = new Dictionary<T, String>();
         protected readonly Dictionary<String, T> stringToValueDictionary = new Dictionary<String, T>();

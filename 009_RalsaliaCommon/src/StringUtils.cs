@@ -15,6 +15,14 @@ namespace Ralsalia.Common
         private const char BackSlash = '\\';
         private static readonly char[] Separators = { BackSlash, '/' };
 
+        /// <summary>
+        /// The product version, as major.minor.build.revision.
+        /// </summary>
+        public static string GetCurrentAssemblyVersionString()
+        {
+            return typeof(StringUtils).Assembly.GetName().Version.ToString();
+        }
+
         public static bool Equals(string x, string y)
         {
             return BasicStringUtils.Equals(x, y);

@@ -12,6 +12,14 @@ namespace Ralsalia.Common.Exceptions
     {
         private static readonly ILogger logger = LogFactory.GetLogger(typeof(ExceptionUtils));
 
+        /// <summary>
+        /// Lets a fatal exception out of a catch-all handler, with its stack trace kept.
+        /// </summary>
+        public static void ReThrowExceptionIfFatal(Exception e)
+        {
+            if (IsExceptionFatal(e)) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw();
+        }
+
         public static bool IsExceptionFatal(Exception e)
         {
             return IsExceptionFatal(e, true);
