@@ -1,7 +1,9 @@
 using System;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
+using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Web;
+using Ralsalia.Management.Common.DisplayEnum;
 using Xunit;
 
 namespace Ralsalia.Management.Common.Tests
@@ -98,6 +100,22 @@ namespace Ralsalia.Management.Common.Tests
             Assert.Equal(AssignmentCompatibilityValidationResult.ValidationCode.Warn, result.Status);
             result.Force(true);
             Assert.Equal(AssignmentCompatibilityValidationResult.ValidationCode.Ignored, result.Status);
+        }
+
+        [Fact]
+        public void DisplayEnumsLabelEveryMemberOfTheirEnum()
+        {
+            // Each of these throws when built if a member of its enum has no label of its own.
+            new TaskNameStringEnum();
+            new TransactionTypeStringEnum();
+            new AssignmentStatusStringEnum();
+            new EventSeverityStringEnum();
+            new EventTypeStringEnum();
+            new ProxyStateDisplayEnum();
+            new RalsaliaPermissionsStringEnum();
+
+            Assert.Equal(ManagementStrings.AssignAnExistingCvdToDevice(), new TaskNameStringEnum().ToString((byte)TaskName.AssignDevice));
+            Assert.Equal(ManagementStrings.CentralizeEndpoint(), new TransactionTypeStringEnum().ToString((int)TransactionType.DayZero));
         }
     }
 }
