@@ -72,7 +72,7 @@ namespace Ralsalia.Management.Common
                 {
                     logger.DebugFormat("SecurityAccessDeniedException ({0}) - rethrowing with relevant error code", sade.Message);
                     // Access denial becomes the same fault type callers already handle, with the
-                    // AccessDenied major code.
+                    // authentication-failed major code.
                     throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.AUTHENTICATION_FAILED, ServerEventMinorCode.NONE));
                 }
                 catch (Exception e)
