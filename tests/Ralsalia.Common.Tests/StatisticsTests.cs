@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Ralsalia.Common.Stat;
 using Ralsalia.Common.StatisticsInfrastructure;
 using Ralsalia.Common.StatisticsInfrastructure.MetricStore;
 using Ralsalia.Common.StatisticsInfrastructure.Persistency;
@@ -128,6 +129,25 @@ namespace Ralsalia.Common.Tests
                 ServiceStatisticInfrastructure.DisposeInfrastracture();
             }
             Assert.False(ServiceStatisticInfrastructure.TryChangeSparseStatistic(MetricType.ServerNetworkReceiveThroughput, 1));
+        }
+    
+        private enum TestCounter { Requests }
+
+        [Fact]
+        public void ContextCountsAddToTheTotalAndResetApart()
+        {
+            var stats = StatManager<TestCounter>.Instance;
+            stats.IncrementByContext(TestCounter.Requests, 7);
+            stats.AddByContext(TestCounter.Requests, 7, 4);
+            stats.AddByContext(TestCounter.Requests, 8, 2);
+            Assert.Equal(7, stats.Get(TestCounter.Requests));
+            Assert.Equal(3, stats.GetNumSamples(TestCounter.Requests));
+            Assert.Equal(5, stats.GetByContext(TestCounter.Requests, 7));
+
+            stats.ResetByContext(TestCounter.Requests, 7);
+            Assert.Equal(0, stats.GetByContext(TestCounter.Requests, 7));
+            Assert.Equal(2, stats.GetByContext(TestCounter.Requests, 8));
+            Assert.Equal(7, stats.Get(TestCounter.Requests));
         }
     }
 }
