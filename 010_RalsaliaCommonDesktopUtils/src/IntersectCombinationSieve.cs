@@ -1,5 +1,6 @@
 #region
 
+using System;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 
@@ -76,6 +77,12 @@ namespace Ralsalia.Common.DesktopUtils
                 }
             }
             return retVal;
+        }
+
+        public bool IsFileInExcludeList(string path, string baseName)
+        {
+            // As in ComplementarySieve, an intersection has no single exclude list.
+            throw new NotImplementedException("IntersectCombinationSieve.IsFileInExcludeList should not be called");
         }
     }
 }

@@ -28,6 +28,11 @@ namespace Ralsalia.Common.DesktopUtils
         {
             return tempAreaSieve.IsFileNotInSieve(path, baseName);
         }
+
+        public bool IsFileInExcludeList(string path, string baseName)
+        {
+            return tempAreaSieve.IsFileInExcludeList(path, baseName);
+        }
         private void BuildSieves(DesktopPolicy policy, IMacroExpander macroExpander, MachineSieveType sieveType)
         {
             // Must be stored before any CreateSieve call, since CreateSieve reads this field.
@@ -41,7 +46,7 @@ namespace Ralsalia.Common.DesktopUtils
             {
                 case MachineSieveType.LocalScan:
                     return CreateLocalScanSieve(policy);
-                case MachineSieveType.Undetermined:
+                case MachineSieveType.Upload:
                     return CreateSieve(policy.UnprotectedArea);
                 case MachineSieveType.RestoreServer:
                     return RestoreServerSieve(policy);
@@ -51,26 +56,26 @@ namespace Ralsalia.Common.DesktopUtils
                     return SystemOnlyRestoreServerSieve (policy);
                 case MachineSieveType.SystemOnlyRestoreLocal:
                     return SystemOnlyRestoreLocalSieve (policy);
-                case MachineSieveType.BiDownload:
+                case MachineSieveType.DownloadBi:
                     return DownloadBiSieve(policy);
-                case MachineSieveType.LayeredDownload:
+                case MachineSieveType.DownloadLayer:
                     return DownloadLayerSieve(policy);
-                case MachineSieveType.InfrequentScan:
+                case MachineSieveType.Infrequent:
                     // Only logged; the null area is still passed on to the sieve factory.
                     if (policy.InfrequentArea == null)
                     {
                         logger.WarnFormat("policy.InfrequentArea is null!" );
                     }
                     return CreateSieve(policy.InfrequentArea);
-                case MachineSieveType.StreamingPriorityScan:
+                case MachineSieveType.StreamingPriority:
                     return CreateSieve(policy.StreamingPriorityArea);
-                case MachineSieveType.RestoreUserDataArea:
+                case MachineSieveType.RestoreUserData:
                     return CreateSieve(policy.RestoreUserDataArea);
-                case MachineSieveType.HighestWinsArea:
+                case MachineSieveType.HighestWins:
                     return CreateSieve(policy.BiRules.HighestWinsArea);
                 case MachineSieveType.NonLinkable:
                     return NonLinkableSieve(policy);
-                case MachineSieveType.AlwaysOverrideArea:
+                case MachineSieveType.AlwaysOverride:
                     return CreateAlwaysOverrideSieve(policy);
                 default:
                     // An unknown type leaves the inner sieve null, so both public checks will then

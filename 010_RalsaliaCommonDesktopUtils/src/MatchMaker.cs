@@ -34,9 +34,9 @@ namespace Ralsalia.Common.DesktopUtils
         {
             // Only directory NOP updates are resolved here; other nodes are ignored, file NOPs
             // included.
-            if (targetNode.Operation != ManifestOperation.NopUpdate)
+            if (targetNode.Operation != ManifestOperation.Nop)
                 return;
-            if (targetNode.Type == EntryType.FileEntry)
+            if (targetNode.Type == EntryType.File)
                 return;
 
             var sourceNode = source.GetNode(targetNode.Path);
@@ -55,6 +55,18 @@ namespace Ralsalia.Common.DesktopUtils
             targetNode.ModifyTime = sourceNode.ModifyTime;
             targetNode.Attributes = sourceNode.Attributes;
             targetNode.EfsInfo = sourceNode.EfsInfo;
+        }
+
+        // Copies signatures and metadata from sourceNode into targetNode when the two entries match.
+        public static void MatchNode(ManifestNode targetNode, ManifestNode sourceNode)
+        {
+            // A path that changed between file and directory has nothing to reuse.
+            if (sourceNode.Type != targetNode.Type)
+                return;
+            if (targetNode.Type == EntryType.File)
+                HandleFile((FileEntry)sourceNode, (FileEntry)targetNode);
+            else
+                HandleDirectory(sourceNode, targetNode);
         }
 
         private static void HandleFile(FileEntry sourceNode, FileEntry targetNode)

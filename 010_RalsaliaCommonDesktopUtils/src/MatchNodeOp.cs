@@ -34,7 +34,7 @@ namespace Ralsalia.Common.DesktopUtils
         private static void RecursiveNodeCopy(IStreamingWriteManifest manifest, IBfsStreamingEnumerator iterManifest)
         {
             manifest.InsertNode(iterManifest.Current, iterManifest.Current.Operation);
-            if (iterManifest.Current.Type != EntryType.FileEntry)
+            if (iterManifest.Current.Type != EntryType.File)
             {
                 // Only directories are descended; files have no sub-entries.
                 using (var iterDir = iterManifest.SubEntriesEnumerator())
@@ -51,8 +51,8 @@ namespace Ralsalia.Common.DesktopUtils
         {
             var sourceNode = iterLhs.Current;
             var targetNode = iterRhs.Current;
-            // Copies signatures from the left entry into the right one, while the left node itself
-            // is what gets inserted, marked as Add.
+            // Copies signatures from the right entry into the matching left one, which is then
+            // inserted, marked as Add.
             MatchMaker.MatchNode(sourceNode, targetNode);
             matched.InsertNode(sourceNode, ManifestOperation.Add);
         }

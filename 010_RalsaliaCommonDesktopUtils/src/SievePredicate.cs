@@ -49,13 +49,13 @@ namespace Ralsalia.Common.DesktopUtils
             }
 
             // The root entry is always treated as outside the sieve.
-            if (node.Type == EntryType.EtRoot)
+            if (node.Type == EntryType.Manifest)
             {
                 return true;
             }
 
             string path = node.Path;
-            if (node.Type == EntryType.EtDir)
+            if (node.Type == EntryType.Directory)
             {
                 return sieve.IsDirectoryNotInSieve(path);
             }
