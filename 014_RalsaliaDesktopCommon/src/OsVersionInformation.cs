@@ -27,13 +27,13 @@ namespace Ralsalia.Desktop.Common
 
             switch (major)
             {
-                // Every major 5 release maps to WINDOWS2003, whether client or server.
+                // Every major 5 release maps to XP, whether client or server.
                 case 5:
-                    return OSVersion.WINDOWS2003;
+                    return OSVersion.XP;
 
-                // Every major 10 release maps to the WINDOWS2016 values.
+                // Every major 10 release maps to the Win10 values.
                 case 10:
-                    return is64BitHive ? OSVersion.WINDOWS2016_64BIT : OSVersion.WINDOWS2016_32BIT;
+                    return is64BitHive ? OSVersion.Win10x64 : OSVersion.Win10;
                     }
 
             // Any major other than 5 or 10 is treated as major 6.
@@ -54,7 +54,7 @@ namespace Ralsalia.Desktop.Common
             // The PE check comes first, so a PE hive never reaches the embedded or version checks.
             if (IsWinPe(softwareHive))
             {
-                return OSVersion.WINDOWS_PE;
+                return OSVersion.WinPe;
             }
             bool embedded = IsEmbedded(systemHiveWithControlSet);
             bool is64BitHive = Is64BitHive(softwareHive);
@@ -70,10 +70,10 @@ namespace Ralsalia.Desktop.Common
             switch (major)
             {
                 case 5:
-                    return OSVersion.WINDOWS2003;
+                    return OSVersion.XP;
 
                 case 10:
-                    return is64BitHive ? OSVersion.WINDOWS2016_64BIT : OSVersion.WINDOWS2016_32BIT;
+                    return is64BitHive ? OSVersion.Win10x64 : OSVersion.Win10;
             }
 
             return HandleVistaMajor(minor, is64BitHive);
@@ -85,30 +85,30 @@ namespace Ralsalia.Desktop.Common
             switch (minor)
             {
                 case 0:
-                    return is64BitHive ? OSVersion.WINDOWS2008_64BIT : OSVersion.WINDOWS2008_32BIT;
+                    return is64BitHive ? OSVersion.Vistax64 : OSVersion.Vista;
                 case 1:
-                    return is64BitHive ? OSVersion.WINDOWS7_64BIT : OSVersion.WINDOWS7_32BIT;
+                    return is64BitHive ? OSVersion.Win7x64 : OSVersion.Win7;
                 case 2:
-                    return is64BitHive ? OSVersion.WINDOWS8_64BIT : OSVersion.WINDOWS8_32BIT;
+                    return is64BitHive ? OSVersion.Win8_0x64 : OSVersion.Win8_0;
                 // Any minor other than 0, 1 or 2 maps to 8.1.
                 default: //3
-                    return is64BitHive ? OSVersion.WINDOWS8_1_64BIT : OSVersion.WINDOWS8_1_32BIT;
+                    return is64BitHive ? OSVersion.Win8_1x64 : OSVersion.Win8_1;
             }
         }
 
         private static OSVersion GetEmbeddedSpecificVersion(int major, int minor, bool is64Bit)
         {
-            // Apart from major 5, every embedded system is reported as embedded Vista standard
+            // Apart from major 5, every embedded system is reported as Win7Embedded (Embedded Standard)
             // whatever its minor.
             switch (major)
             {
                 case 5:
-                    return OSVersion.WINDOWS_EMBEDDED_2003;
+                    return OSVersion.XpEmbedded;
                 default:
                     switch (minor)
                     {
                         default:
-                            return is64Bit ? OSVersion.WINDOWS_EMBEDDED_VISTA_STANDARD64BIT : OSVersion.WINDOWS_EMBEDDED_VISTA_STANDARD32BIT;
+                            return is64Bit ? OSVersion.Win7EmbeddedX64 : OSVersion.Win7Embedded;
                     }
             }
         }
@@ -147,17 +147,17 @@ namespace Ralsalia.Desktop.Common
         public static bool IsWin8OrLaterHive(string softwareHive)
         {
             OSVersion osVersion = GetOsFamilyVersion(softwareHive);
-            return osVersion == OSVersion.WINDOWS8_32BIT || 
-                   osVersion == OSVersion.WINDOWS8_64BIT ||
-                   osVersion == OSVersion.WINDOWS8_1_32BIT ||
-                   osVersion == OSVersion.WINDOWS8_1_64BIT ||
-                   osVersion == OSVersion.WINDOWS2016_32BIT ||
-                   osVersion == OSVersion.WINDOWS2016_64BIT;
+            return osVersion == OSVersion.Win8_0 || 
+                   osVersion == OSVersion.Win8_0x64 ||
+                   osVersion == OSVersion.Win8_1 ||
+                   osVersion == OSVersion.Win8_1x64 ||
+                   osVersion == OSVersion.Win10 ||
+                   osVersion == OSVersion.Win10x64;
         }
 
         public static bool IsXpHive(string softwareHive)
         {
-            return GetOsFamilyVersion(softwareHive) == OSVersion.WINDOWS2003;
+            return GetOsFamilyVersion(softwareHive) == OSVersion.XP;
         }
 
         public static bool Is64BitHive(string softwareHive)

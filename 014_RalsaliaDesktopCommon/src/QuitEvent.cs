@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Ralsalia.Common.Logger;
-using Ralsalia.Desktop.Utils;
 
 namespace Ralsalia.Desktop.Common
 {

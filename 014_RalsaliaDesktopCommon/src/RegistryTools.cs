@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
-using Ralsalia.Desktop.Utils;
 
 namespace Ralsalia.Desktop.Common
 {

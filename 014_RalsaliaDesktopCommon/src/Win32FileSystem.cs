@@ -8,13 +8,10 @@ namespace Ralsalia.Desktop.Common
     using System.Text;
     using Microsoft.Win32.SafeHandles;
     using Ralsalia.Common;
-    using Ralsalia.Common.CoreDomain.Meta;
     using Ralsalia.Common.Exceptions;
     using Ralsalia.Common.FileSystem;
     using Ralsalia.Common.Logger;
     using Ralsalia.Common.Win32Interop;
-    using Ralsalia.Desktop.Common.Dfms;
-    using Exceptions;
 
     public class Win32FileSystem : IWin32FileSystem
     {

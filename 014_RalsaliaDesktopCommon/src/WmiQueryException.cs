@@ -3,7 +3,7 @@ using Ralsalia.Common;
 namespace Ralsalia.Desktop.Common
 {
     /// <summary>
-    /// Carries only a message plus the fixed Exception/Wmi event codes.
+    /// Carries only a message plus the fixed FAILED_TO_QUERY_WMI/NONE event codes.
     /// </summary>
     public class WMIQueryException : DesktopServiceException
     {
@@ -15,7 +15,7 @@ namespace Ralsalia.Desktop.Common
         }
 
         public WMIQueryException(string message)
-            : base(EventCodes.MajorCode.Exception, EventCodes.MinorCode.Wmi)
+            : base(EventCodes.MajorCode.FAILED_TO_QUERY_WMI, EventCodes.MinorCode.NONE)
         {   
             this.message = message;
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using Ralsalia.Common;
-using Ralsalia.Desktop.Common.Tee;
 
 namespace Ralsalia.Desktop.Common.WinPE {
   public class Extractor : IExtractor {
