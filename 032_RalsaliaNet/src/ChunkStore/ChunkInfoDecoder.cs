@@ -1,7 +1,6 @@
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.ChunkStore;
 using Ralsalia.Common.ConfigEnvironments;
-using Ralsalia.Common.Conversions;
 using Ralsalia.Common.Signatures;
 using ConfigEnvironment = Ralsalia.Common.ConfigEnvironments.ConfigEnvironment;
 

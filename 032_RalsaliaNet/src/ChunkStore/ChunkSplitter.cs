@@ -7,7 +7,6 @@ using Ralsalia.Common.DataStructures;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Net.FingerPrint;
-using Ralsalia.Net.NetStore;
 
 namespace Ralsalia.Net.ChunkStore
 {

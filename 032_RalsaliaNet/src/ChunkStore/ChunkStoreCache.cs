@@ -12,7 +12,6 @@ using Ralsalia.Common.Signatures;
 using Ralsalia.Common.Stat;
 using Ralsalia.Common.ChunkStore;
 using Ralsalia.Net.FingerPrint;
-using Ralsalia.Net.NetStore;
 
 namespace Ralsalia.Net.ChunkStore
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Common.SerializedObjects.Xml;
 using Ralsalia.Common.FileSystem;
 
 namespace Ralsalia.Net.ChunkStore

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Common.ChunkStore;
-using Ralsalia.Common.SerializedObjects.Xml;
 using Ralsalia.Common.FileSystem;
 
 namespace Ralsalia.Net.ChunkStore

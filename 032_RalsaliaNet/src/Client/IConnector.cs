@@ -2,7 +2,6 @@ using System;
 using Ralsalia.Common;
 using System.Net.Sockets;
 using System.Net;
-using Ralsalia.Common.Profiles;
 using Ralsalia.Net.Client.Upgrade;
 
 

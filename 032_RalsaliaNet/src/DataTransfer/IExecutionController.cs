@@ -1,5 +1,4 @@
 using Ralsalia.Common;
-using Ralsalia.Common.Threading;
 using Ralsalia.Common.Logger;
 
 namespace Ralsalia.Net.DataTransfer

@@ -10,12 +10,9 @@ using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Common.ThreadPools;
 using Ralsalia.Net.Client;
-using Ralsalia.Net.Client.Multiplexing;
 using Ralsalia.Net.DataTransfer.TransferStreams;
 using Ralsalia.Net.FileSystem;
-using Ralsalia.Net.Settings;
 using Ralsalia.Net.Signatures;
 
 namespace Ralsalia.Net.DataTransfer

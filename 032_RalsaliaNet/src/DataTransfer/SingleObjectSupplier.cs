@@ -51,7 +51,7 @@ namespace Ralsalia.Net.DataTransfer
       // a 1023-byte one is sent whole.
       if (NeedsToChunk(options, stream.Length))
       {
-        TransferStreamInfo fromInfo = new TransferStreamInfo(StreamType.ClientToServerPatch, streamName, stream.Length, streamSignature);
+        TransferStreamInfo fromInfo = new TransferStreamInfo(StreamType.BlockDiff, streamName, stream.Length, streamSignature);
         logger.TraceFormat("Generating block diff for {0}: {1}", streamName, fromInfo);
 
         IEnumerable<ChunkInfo> fromChunks = chunkHashEnumeratorCache.EnumerateChunkHashes(opener, path, streamSignature);
@@ -59,7 +59,7 @@ namespace Ralsalia.Net.DataTransfer
         return new BlockDiffSenderStream(fromChunks, stream, fromInfo);
       }
 
-      return new FileStreamAdapter(stream, new TransferStreamInfo(StreamType.ClientToServer, streamName, stream.Length, streamSignature));
+      return new FileStreamAdapter(stream, new TransferStreamInfo(StreamType.FileData, streamName, stream.Length, streamSignature));
     }
 
     private static Signature GetStreamSignature(IFileStream stream)
@@ -78,7 +78,7 @@ namespace Ralsalia.Net.DataTransfer
 
       if (NeedsToChunk(options, data.Length))
       {
-        TransferStreamInfo fromInfo = new TransferStreamInfo(StreamType.ClientToServerPatch, streamName, data.Length, originalSignature);
+        TransferStreamInfo fromInfo = new TransferStreamInfo(StreamType.BlockDiff, streamName, data.Length, originalSignature);
         logger.TraceFormat("Generating block diff for {0}: {1}", streamName, fromInfo);
 
         // Two separate memory streams, so hashing and sending do not share a read position.
@@ -86,7 +86,7 @@ namespace Ralsalia.Net.DataTransfer
 
         return new BlockDiffSenderStream(originalChunks, new MemoryBasedStream(data), fromInfo);
       }
-      return  new FileStreamAdapter(new MemoryBasedStream(data), new TransferStreamInfo(StreamType.ClientToServer, streamName, data.Length, originalSignature));      
+      return  new FileStreamAdapter(new MemoryBasedStream(data), new TransferStreamInfo(StreamType.FileData, streamName, data.Length, originalSignature));      
     }
 
     private static Signature GetSignature(byte[] data)

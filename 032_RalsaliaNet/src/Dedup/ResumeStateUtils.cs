@@ -18,12 +18,12 @@ namespace Ralsalia.Net.Dedup
 
         public static bool IsDataVirtual(ResumeStateInfo resumeStateInfo)
         {
-            return (resumeStateInfo & ResumeStateInfo.VirtualData) == ResumeStateInfo.VirtualData;
+            return (resumeStateInfo & ResumeStateInfo.DataIsVirtual) == ResumeStateInfo.DataIsVirtual;
         }
 
         public static bool HasMetadata(ResumeStateInfo resumeStateInfo)
         {
-            return (resumeStateInfo & ResumeStateInfo.HasMeta) == ResumeStateInfo.HasMeta;
+            return (resumeStateInfo & ResumeStateInfo.HasMetadata) == ResumeStateInfo.HasMetadata;
         }
 
         public static bool IsMetaValidated(ResumeStateInfo resumeStateInfo)
@@ -46,7 +46,7 @@ namespace Ralsalia.Net.Dedup
 
         public static void MarkVirtualData(ref ResumeStateInfo value)
         {
-            value |= ResumeStateInfo.VirtualData;
+            value |= ResumeStateInfo.DataIsVirtual;
         }
 
         public static void MarkMetaValidated(ref ResumeStateInfo value, bool validated)
@@ -56,7 +56,7 @@ namespace Ralsalia.Net.Dedup
 
         public static void MarkHasMeta(ref ResumeStateInfo value)
         {
-            value |= ResumeStateInfo.HasMeta;
+            value |= ResumeStateInfo.HasMetadata;
         }
     }
 }

@@ -137,7 +137,7 @@ namespace Ralsalia.Net.Dedup
                 // Set the result to false (also in case we managed to construct all files)
                 ret = false;
 
-                logger.DebugFormat("{0} was stopped with status {1}", typeof(FileConstructor).Name, status);
+                logger.DebugFormat("{0} was stopped with status {1}", typeof(UpdatedFileConstructor).Name, status);
             }
 
             return ret;

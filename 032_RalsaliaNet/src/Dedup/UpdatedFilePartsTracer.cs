@@ -1,12 +1,10 @@
 namespace Ralsalia.Net.Dedup
 {
-    using Ralsalia.Common.Protocol;
     using System.Collections.Generic;
     using System;
 
     using Ralsalia.Common;
     using Ralsalia.Common.FileSystem;
-    using Ralsalia.Common.ItemsComparer;
     using Ralsalia.Common.Logger;
     using Ralsalia.Common.Signatures;
     using Ralsalia.Common.SerializedObjects;

@@ -1,6 +1,5 @@
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Common.SerializedObjects.Lists;
 using System.IO;
 using Ralsalia.Common.SerializedObjects;
 

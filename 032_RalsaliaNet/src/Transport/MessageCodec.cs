@@ -13,6 +13,7 @@ using Ralsalia.Common.StatisticsInfrastructure;
 using Ralsalia.Common.StatisticsInfrastructure.MetricStore;
 using Ralsalia.Common.Stat;
 using Ralsalia.Net.Client.Upgrade;
+using Ralsalia.Net.DataTransfer;
 using Ralsalia.Net.DataTransfer.TransferStreams;
 
 namespace Ralsalia.Net.Transport

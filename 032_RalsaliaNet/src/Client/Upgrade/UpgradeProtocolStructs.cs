@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.Serialization;
-using Ralsalia.Net.Common;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Net.DataTransfer;
 using Ralsalia.Net.DataTransfer.TransferStreams;

@@ -35,10 +35,10 @@ namespace Ralsalia.Net.DataTransfer.TransferStreams
 
         protected SignatureBasedDiffStreamBase(IStatefulChunkDiff diff, IChunkStore chunkStore,
             IFileStream diffStream, IChunkCacher chunkCacher, TransferStreamInfo reqInfo, IXmitTarget xmitTarget) :
-            base(new TransferStreamInfo(StreamType.FileDiff, reqInfo.Name, reqInfo.Size, reqInfo.Signature))
+            base(new TransferStreamInfo(StreamType.SignatureSetResponse, reqInfo.Name, reqInfo.Size, reqInfo.Signature))
         {
             // The stream type is always FileDiff, whatever type was requested.
-            info = new TransferStreamInfo(StreamType.FileDiff, reqInfo.Name, reqInfo.Size, reqInfo.Signature);
+            info = new TransferStreamInfo(StreamType.SignatureSetResponse, reqInfo.Name, reqInfo.Size, reqInfo.Signature);
             this.chunkStore = chunkStore;
             this.diffStream = diffStream;
             this.chunkCacher = chunkCacher;
