@@ -1,3 +1,4 @@
+using Ralsalia.Common;
 using Ralsalia.Common.DataStructures;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Randomness;

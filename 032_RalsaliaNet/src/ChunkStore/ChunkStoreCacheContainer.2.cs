@@ -1,4 +1,5 @@
 using Ralsalia.Common;
+using Ralsalia.Common.ChunkStore;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.DataStructures;
 using Ralsalia.Common.Exceptions;

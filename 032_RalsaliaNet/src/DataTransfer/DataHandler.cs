@@ -160,7 +160,7 @@ namespace Ralsalia.Net.DataTransfer
             // Queued and Rejected mean the task will not call back later, so the sender is
             // released here. Any other status leaves the release to OnTaskAdded when the delayed
             // add finishes.
-            if (addStatus == AsyncOperationStatus.Queued 
+            if (addStatus == AsyncOperationStatus.Completed 
                 || addStatus == AsyncOperationStatus.Rejected)
             {
                 // Asks for the next message. Skipping it for a delayed add is what applies
@@ -181,7 +181,7 @@ namespace Ralsalia.Net.DataTransfer
             // The close task must go in only after the last block has been accepted, so it is
             // chained either here or in the delayed-add callback. It is never queued for a
             // rejected last block.
-            if (addStatus == AsyncOperationStatus.Queued)
+            if (addStatus == AsyncOperationStatus.Completed)
             {
                 AddCloseTask(task.Id, task.Name, isHeavyOnLast, getNextMessage);
             }
@@ -729,8 +729,8 @@ namespace Ralsalia.Net.DataTransfer
             {
                 // removeCurrent false lets the running task finish while the pending ones are
                 // dropped.
-                executionController.Abort(removeCurrent: false,
-                    abortCompleteCallback: delegate
+                executionController.Abort(dropTasksInQueue: false,
+                    callback: delegate
                     {
                         PerformCleanup();
                         callback();
@@ -761,8 +761,8 @@ namespace Ralsalia.Net.DataTransfer
         public void Terminate(AbortCompletedCallback callback)
         {
             // Unlike the sync cleanup, this also removes the task that is currently running.
-            executionController.Abort(removeCurrent: true,
-                abortCompleteCallback: delegate
+            executionController.Abort(dropTasksInQueue: true,
+                callback: delegate
                 {
                     PerformCleanup();
                     callback();
@@ -806,8 +806,8 @@ namespace Ralsalia.Net.DataTransfer
 			{
                 logger.ErrorFormat("Finish a data receiving transaction with error status {0}", status);
 
-                executionController.Abort(removeCurrent: true,
-                    abortCompleteCallback: delegate
+                executionController.Abort(dropTasksInQueue: true,
+                    callback: delegate
                     {
                         OnAbortComplete(status);
                     });

@@ -4,6 +4,7 @@ using Ralsalia.Common;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
+using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Common.Dedup;
 

@@ -62,5 +62,21 @@ namespace Ralsalia.Net.DataTransfer.TransferStreams
         public override void Close(bool closeOnError)
         {
         }
+
+        /// <summary>
+        /// The response holds chunk infos only: it has no metadata, signature or hints.
+        /// </summary>
+        public override void SetMetadata(MetaData metaData)
+        {
+        }
+
+        public override void ValidateSignature()
+        {
+        }
+
+        public override FileStreamFlags GetHints()
+        {
+            return FileStreamFlags.None;
+        }
     }
 }
