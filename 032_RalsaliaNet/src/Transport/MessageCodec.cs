@@ -379,7 +379,7 @@ namespace Ralsalia.Net.Transport
                 statManager.Add(CounterNames.TransportCompressedBytesSent, compressed);
             }
 
-            ServiceStatisticInfrastructure.TryIncrementSparseStatistic(MetricType.Ns_Sbi_MessageSizeOutKb, MathUtils.BytesToKBytes(compressed));
+            ServiceStatisticInfrastructure.TryIncrementSparseStatistic(MetricType.ServerNetworkSendThroughput, MathUtils.BytesToKBytes(compressed));
         }
 
         private void UpdateDecodeStats(long uncompressed, long compressed)
@@ -395,7 +395,7 @@ namespace Ralsalia.Net.Transport
                 statManager.Add(CounterNames.TransportCompressedBytesReceived, compressed);
             }
 
-            ServiceStatisticInfrastructure.TryIncrementSparseStatistic(MetricType.Ns_Sbi_MessageSizeInKb, MathUtils.BytesToKBytes(compressed));
+            ServiceStatisticInfrastructure.TryIncrementSparseStatistic(MetricType.ServerNetworkReceiveThroughput, MathUtils.BytesToKBytes(compressed));
         }
 
         private static Type ReadValueType(BinaryReader reader)

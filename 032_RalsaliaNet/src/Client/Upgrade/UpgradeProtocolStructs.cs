@@ -83,7 +83,7 @@ namespace Ralsalia.Net.Client.Upgrade
         {
             switch (eventType)
             {
-                case Ralsalia.Common.Events.EventType.Client:
+                case Ralsalia.Common.Events.EventType.Clients:
                     return UpgradeServerEventType.Clients;
                 case Ralsalia.Common.Events.EventType.Server:
                     return UpgradeServerEventType.Server;
