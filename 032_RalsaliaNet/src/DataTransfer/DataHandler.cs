@@ -278,7 +278,7 @@ namespace Ralsalia.Net.DataTransfer
                 errorCode = new PartialDiffOutOfSync(new List<SignatureMismatchInfo>
                 {
                     new SignatureMismatchInfo(e.Path, e.ExpectedSignature, e.ActualSignature,
-                        e.ExpectedSize, e.ActualSize, SignatureMismatchType.PartiallyAvailableFile)
+                        e.ExpectedSize, e.ActualSize, SignatureMismatchType.DataSignatureMismatch)
                 }, false);
 		    }
 			catch (Exception e)
@@ -348,7 +348,7 @@ namespace Ralsalia.Net.DataTransfer
                 status = new PartialDiffOutOfSync(new List<SignatureMismatchInfo>
                 {
                     new SignatureMismatchInfo(e.Path, e.ExpectedSignature, e.ActualSignature,
-                        e.ExpectedSize, e.ActualSize, SignatureMismatchType.PartiallyAvailableFile)
+                        e.ExpectedSize, e.ActualSize, SignatureMismatchType.DataSignatureMismatch)
                 }, false);
             }
             catch (Exception e)

@@ -136,12 +136,12 @@ namespace Ralsalia.Net.DataTransfer
                 else if (status == IoStatus.VssFailure)
                 {
                     logger.ErrorFormat("Vss snapshot failure.");
-                    dt.OnError(new ServerError(ServerError.Code.VSS_FAILURE));
+                    dt.OnError(new ServerError(ServerError.Code.VssFailure));
                 }
                 else
                 {
                     logger.ErrorFormat("Local read failed due to error {0}, aborting transfer.", status);
-                    dt.OnError(new ServerError(ServerError.Code.LOCAL_READ));
+                    dt.OnError(new ServerError(ServerError.Code.DiskReadFailed));
                 }
             }
 
@@ -469,7 +469,7 @@ namespace Ralsalia.Net.DataTransfer
                 catch (RemoteStorageException remoteEx)
                 {
                     logger.Error("Failed reading from transfer stream.", remoteEx);
-                    OnError(new ServerError(ServerError.Code.REMOTE_READ));
+                    OnError(new ServerError(ServerError.Code.RemoteStorageNotAvailable));
                 }
                 catch (Exception ex)
                 {
@@ -486,7 +486,7 @@ namespace Ralsalia.Net.DataTransfer
                     else
                     {
                         logger.Error("Failed reading from transfer stream.", ex);
-                        OnError(new ServerError(ServerError.Code.LOCAL_READ));
+                        OnError(new ServerError(ServerError.Code.DiskReadFailed));
                     }
                 }
             }

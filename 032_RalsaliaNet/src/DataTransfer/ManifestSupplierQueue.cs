@@ -95,7 +95,7 @@ namespace Ralsalia.Net.DataTransfer
         protected virtual bool SkipNode(ManifestNode currentNode)
         {
             // Nodes with no content, and nodes being removed or moved, never produce streams.
-            return currentNode.IsContentNone() || ManifestOperation.Remove == currentNode.Operation || ManifestOperation.Moved == currentNode.Operation;
+            return currentNode.IsContentNone() || ManifestOperation.Delete == currentNode.Operation || ManifestOperation.MovedToBi == currentNode.Operation;
         }
 
         /// <summary>

@@ -512,8 +512,8 @@ namespace Ralsalia.Net.DataTransfer
             {
                 throw new SizeMismatchException(info.Size, receivedSize, info.Signature, info.ToString(), info.Name,
                                                 info.IsStreamTypeData()
-                                                    ? SignatureMismatchType.File
-                                                    : SignatureMismatchType.Meta);
+                                                    ? SignatureMismatchType.DataSignatureMismatch
+                                                    : SignatureMismatchType.MetaDataSignatureMismatch);
             }
         }
 

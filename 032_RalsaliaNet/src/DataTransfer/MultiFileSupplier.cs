@@ -212,12 +212,12 @@ namespace Ralsalia.Net.DataTransfer
                 var signatureMismatchList = new List<SignatureMismatchInfo>
                                             {
                                                 new SignatureMismatchInfo(path, dataSignature, realSignature, -1, -1,
-                                                    SignatureMismatchType.File)
+                                                    SignatureMismatchType.DataSignatureMismatch)
                                             };
                 // Status is set before the throw so that the mismatch details are kept for the
                 // completion status.
                 Status = new SignatureMismatchError(signatureMismatchList, false);
-                throw new SignatureMismatchException(dataSignature, realSignature, path, path, SignatureMismatchType.File);
+                throw new SignatureMismatchException(dataSignature, realSignature, path, path, SignatureMismatchType.DataSignatureMismatch);
             }
         }
 
@@ -296,7 +296,7 @@ namespace Ralsalia.Net.DataTransfer
             }
             catch (IOException)
             {
-                Status = new ServerError(ServerError.Code.ErrorCannotOpenFile);
+                Status = new ServerError(ServerError.Code.DiskReadFailed);
                 throw;
             }
             catch (Exception exception)
@@ -503,9 +503,9 @@ namespace Ralsalia.Net.DataTransfer
                 return status;
             switch (status.ErrorCode)
             {
-                case ServerError.Code.ErrorFileNotFound:
-                case ServerError.Code.ErrorCannotOpenFile:
-                    return new ServerError(ServerError.Code.FileChangeError);
+                case ServerError.Code.FileNotFound:
+                case ServerError.Code.DiskReadFailed:
+                    return new ServerError(ServerError.Code.FileTransferError);
             }
             return status;
         }

@@ -129,7 +129,7 @@ namespace Ralsalia.Net.DataTransfer
 
     private static bool SkipNode(ManifestNode currentNode)
     {
-      return currentNode.IsContentNone() || currentNode.Operation == ManifestOperation.Delete || currentNode.Operation == ManifestOperation.Register;
+      return currentNode.IsContentNone() || currentNode.Operation == ManifestOperation.Delete || currentNode.Operation == ManifestOperation.MovedToBi;
     }
 
     public void Dispose()

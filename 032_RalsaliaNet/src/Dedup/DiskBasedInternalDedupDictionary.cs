@@ -116,7 +116,7 @@ namespace Ralsalia.Net.Dedup
             {
                 if (!compressedManifestDuplicateMeta.TryGetValue(signature, out internalDedupInfoElement))
                 {
-                    type = EntryType.Item;
+                    type = EntryType.File;
                     return null;
                 }
 
@@ -214,8 +214,8 @@ namespace Ralsalia.Net.Dedup
 
                     // Deleted, unchanged and touched nodes send no content, so they get no space
                     // in the file.
-                    if (node.Operation == ManifestOperation.Delete || node.Operation == ManifestOperation.NoChange ||
-                        node.Operation == ManifestOperation.Touch)
+                    if (node.Operation == ManifestOperation.Delete || node.Operation == ManifestOperation.Nop ||
+                        node.Operation == ManifestOperation.Skip)
                         continue;
 
                     // String length in UTF-16 code units; each path takes a 4-byte header plus 2
@@ -243,7 +243,7 @@ namespace Ralsalia.Net.Dedup
         private static Boolean ShouldAllocateData(ManifestNode node)
         {
             if (ManifestUtils.IsContentData(node.Content) || (node.Type == EntryType.File &&
-                                                              node.Operation == ManifestOperation.AddOrUpdate))
+                                                              (node.Operation == ManifestOperation.Add || node.Operation == ManifestOperation.Update)))
             {
                 return !((FileEntry) node).DataSignature.IsEmpty;
             }
@@ -253,7 +253,7 @@ namespace Ralsalia.Net.Dedup
 
         private static Boolean ShouldAllocateMeta(ManifestNode node)
         {
-            if (ManifestUtils.IsContentMeta(node.Content) || node.Operation == ManifestOperation.AddOrUpdate)
+            if (ManifestUtils.IsContentMeta(node.Content) || (node.Operation == ManifestOperation.Add || node.Operation == ManifestOperation.Update))
             {
                 return !node.MetaSignature.IsEmpty;
             }

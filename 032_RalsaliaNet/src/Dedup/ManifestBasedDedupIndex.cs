@@ -55,7 +55,7 @@ namespace Ralsalia.Net.Dedup
 
                 fileInfoCache.SetFileDataInfo(dstFileSystem.Id, dstPath, DedupIndexCommon.EmptyFileSignature, 0);
 
-                return CreationResult.Located;
+                return CreationResult.Copied;
             }
 
             long offset;
@@ -74,7 +74,7 @@ namespace Ralsalia.Net.Dedup
             {
                 return CreationResult.NotFound;
             }
-            return CreationResult.Located;
+            return CreationResult.Copied;
         }
 
         public CreationResult CreateCopy(FileProperties properties, Common.SerializedObjects.PvdId cvdId)
@@ -94,7 +94,7 @@ namespace Ralsalia.Net.Dedup
 
         public SisCheckResult CheckGen2Data(FileProperties properties)
         {
-            return SisCheckResult.Miss;
+            return SisCheckResult.NotFound;
         }
 
         public IFileStream OpenFileRead(FileProperties properties, bool param)
@@ -104,7 +104,7 @@ namespace Ralsalia.Net.Dedup
 
         public SisCheckResult CheckMetadata(FileProperties properties)
         {
-            return SisCheckResult.Miss;
+            return SisCheckResult.NotFound;
         }
 
         public MetaData GetMetadata(FileProperties properties)
@@ -240,7 +240,7 @@ namespace Ralsalia.Net.Dedup
 
                     if (!dstStream.Signature.Equals(signature))
                     {
-                        throw new SignatureMismatchException(signature, dstStream.Signature, null, srcPath, SignatureMismatchType.Data);
+                        throw new SignatureMismatchException(signature, dstStream.Signature, null, srcPath, SignatureMismatchType.DataSignatureMismatch);
                     }
 
                     fileInfoCache.SetFileDataInfo(dstFileSystem.Id, dstPath, signature, srcStream.Length);

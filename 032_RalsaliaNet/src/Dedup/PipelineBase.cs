@@ -67,7 +67,7 @@ namespace Ralsalia.Net.Dedup
         {
             string path = token.Path;
             ManifestNode node = token.OriginalNode;
-            bool isDirectory = (node.Type != EntryType.REGULAR);
+            bool isDirectory = (node.Type != EntryType.File);
             try
             {
                 // The staging-area check runs first, so metadata already present counts as
@@ -150,7 +150,7 @@ namespace Ralsalia.Net.Dedup
         {
             try
             {
-                if (entry.Type == EntryType.REGULAR)
+                if (entry.Type == EntryType.File)
                 {
                     return stagingArea.NeedsFileMetadata(
                                                           path,

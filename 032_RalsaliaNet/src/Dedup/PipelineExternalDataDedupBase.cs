@@ -78,7 +78,7 @@ namespace Ralsalia.Net.Dedup
                                                           dstPath,
                                                           meta,
                                                           fileEntry.Size,
-                                                          contextId)) == CreationResult.Fail)
+                                                          contextId)) == CreationResult.NotFound)
                 {
                     return false;
                 }
@@ -88,7 +88,7 @@ namespace Ralsalia.Net.Dedup
                                      "Meta-data supplied to dedupIndex = {3}",
                                      dstPath,
                                      fileEntry.DataSignature,
-                                     (result == CreationResult.Copy) ? "copy" : "virtual pointer",
+                                     (result == CreationResult.Copied) ? "copy" : "virtual pointer",
                                      (meta == null) ? "null" : meta.ToString());
                 fileConstructor.MarkDataNotNeeded(fileProp);
             }

@@ -51,7 +51,7 @@ namespace Ralsalia.Net.Dedup
         private void HandleExternalMetaDedup(PipelineToken token)
         {
             Signature metaSignature = token.OriginalNode.MetaSignature;
-            bool isDirectory = (token.OriginalNode.Type != EntryType.REGULAR);
+            bool isDirectory = (token.OriginalNode.Type != EntryType.File);
 
             FileProperties metaFileProp = token.ToMetaFileProperties();
             // ExistsInSis2 is called only for directories; regular files go straight to the cache

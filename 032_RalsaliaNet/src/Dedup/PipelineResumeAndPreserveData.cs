@@ -26,7 +26,7 @@ namespace Ralsalia.Net.Dedup
 
         public override PipelineToken Handle(PipelineToken token)
         {
-            if (token.OriginalNode.Type != EntryType.REGULAR)
+            if (token.OriginalNode.Type != EntryType.File)
             {
                 return token;
             }
@@ -139,7 +139,7 @@ namespace Ralsalia.Net.Dedup
                 CreationResult result =
                     TryPreserveDataToStagingArea(fileEntry.ToFileProperties());
                 // Only Fail leads to a transfer; any other CreationResult counts as preserved.
-                if (result == CreationResult.Fail)
+                if (result == CreationResult.NotFound)
                 {
                     token.Result.FileSystemContent |= ManifestContent.Data;
                     token.Result.TransferContent |= ManifestContent.Data;
@@ -163,7 +163,7 @@ namespace Ralsalia.Net.Dedup
             }
             catch (EFSFileException)
             {
-                return CreationResult.Fail;
+                return CreationResult.NotFound;
             }
         }
 

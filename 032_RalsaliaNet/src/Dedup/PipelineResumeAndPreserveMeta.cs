@@ -83,7 +83,7 @@ namespace Ralsalia.Net.Dedup
             MetaData meta = GetMetaToPreserve(token);
             if (meta != null)
             {
-                bool isDirectory = (node.Type != EntryType.REGULAR);
+                bool isDirectory = (node.Type != EntryType.File);
                 fileConstructor.HandleMetaPartArrived(
                                                        node.ToMetaFileProperties(),
                                                        isDirectory,
@@ -125,7 +125,7 @@ namespace Ralsalia.Net.Dedup
 
                 // Regular files go through the file constructor; directories are written straight
                 // into the staging area below.
-                if (node.Type == EntryType.REGULAR)
+                if (node.Type == EntryType.File)
                 {
                     if (stagingArea.NeedsPreserveFileMeta(token.Path))
                     {
@@ -188,7 +188,7 @@ namespace Ralsalia.Net.Dedup
         /// </summary>
         private void MarkMetaNotNeeded(PipelineToken token)
         {
-            if (token.OriginalNode.Type == EntryType.REGULAR)
+            if (token.OriginalNode.Type == EntryType.File)
             {
                 fileConstructor.MarkMetaNotNeeded(token.ToMetaFileProperties());
             }

@@ -21,7 +21,7 @@ namespace Ralsalia.Net.Dedup
             ManifestNode node = token.OriginalNode;
 
             // Nop is accepted only for non-REGULAR entries.
-            if (node.Type == EntryType.REGULAR &&
+            if (node.Type == EntryType.File &&
                 node.Operation == ManifestOperation.Nop)
             {
                 throw new InvalidDataException("NOP operation for file " + node.Path);

@@ -164,7 +164,7 @@ namespace Ralsalia.Net.Dedup
                         }
                         break;
                     }
-                case SignatureMismatchType.MetaSignatureMismatch:
+                case SignatureMismatchType.MetaDataSignatureMismatch:
                     {
                         string currentPath;
                         EntryType currentPathEntryType;

@@ -32,8 +32,8 @@ namespace Ralsalia.Net.DataTransfer.TransferStreams
                 {
                     throw new SignatureMismatchException(expectedSig, actualSig, info.ToString(), info.Name, 
                         info.IsStreamTypeData() ? 
-                        SignatureMismatchType.Data : 
-                        SignatureMismatchType.Metadata);
+                        SignatureMismatchType.DataSignatureMismatch : 
+                        SignatureMismatchType.MetaDataSignatureMismatch);
                 }
             }
             else
