@@ -13,6 +13,7 @@ using Ralsalia.Common.StatisticsInfrastructure;
 using Ralsalia.Common.StatisticsInfrastructure.MetricStore;
 using Ralsalia.Common.Stat;
 using Ralsalia.Net.Client.Upgrade;
+using Ralsalia.Net.DataTransfer;
 using Ralsalia.Net.DataTransfer.TransferStreams;
 
 namespace Ralsalia.Net.Transport
@@ -378,7 +379,7 @@ namespace Ralsalia.Net.Transport
                 statManager.Add(CounterNames.TransportCompressedBytesSent, compressed);
             }
 
-            ServiceStatisticInfrastructure.TryIncrementSparseStatistic(MetricType.Ns_Sbi_MessageSizeOutKb, MathUtils.BytesToKBytes(compressed));
+            ServiceStatisticInfrastructure.TryIncrementSparseStatistic(MetricType.ServerNetworkSendThroughput, MathUtils.BytesToKBytes(compressed));
         }
 
         private void UpdateDecodeStats(long uncompressed, long compressed)
@@ -394,7 +395,7 @@ namespace Ralsalia.Net.Transport
                 statManager.Add(CounterNames.TransportCompressedBytesReceived, compressed);
             }
 
-            ServiceStatisticInfrastructure.TryIncrementSparseStatistic(MetricType.Ns_Sbi_MessageSizeInKb, MathUtils.BytesToKBytes(compressed));
+            ServiceStatisticInfrastructure.TryIncrementSparseStatistic(MetricType.ServerNetworkReceiveThroughput, MathUtils.BytesToKBytes(compressed));
         }
 
         private static Type ReadValueType(BinaryReader reader)
