@@ -11,7 +11,6 @@ using Ralsalia.Agent.BranchCasting;
 using Ralsalia.Agent.Handlers;
 using Ralsalia.Agent.Streaming;
 using Ralsalia.Common;
-using Ralsalia.Common.Arithmetics;
 using Ralsalia.Common.ChunkStore;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.DataStructures;
@@ -23,12 +22,9 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Common.Sizable;
 using Ralsalia.Common.Stat;
 using Ralsalia.Common.WakeOnLan;
 using Ralsalia.Net;
-using Ralsalia.Net.Aggregation;
-using Ralsalia.Net.AuthToken;
 using Ralsalia.Net.ChunkStore;
 using Ralsalia.Net.Client;
 using Ralsalia.Net.Client.Upgrade;
@@ -38,8 +34,6 @@ using Ralsalia.Net.Dedup;
 using Ralsalia.Net.Handlers;
 using Ralsalia.Net.Throttling;
 using Ralsalia.Net.Transport;
-using Ralsalia.Net.Transport.Acks;
-using Ralsalia.Net.Transport.Messages;
 using IFileSystem = Ralsalia.Common.FileSystem.IFileSystem;
 
 namespace Ralsalia.Agent
@@ -325,7 +319,7 @@ namespace Ralsalia.Agent
         {
             if (Connected && serverHost.Equals(this.serverHost))
             {
-                callback(new ServerError(ServerError.Code.USER_ALREADY_LOGGED_ON), null);
+                callback(new ServerError(ServerError.Code.AlreadyAuthenticated), null);
                 return;
             }
             if (null != this.serverHost)
@@ -463,7 +457,7 @@ namespace Ralsalia.Agent
             External = isExternal;
             logger.DebugFormat("Agent connect success, external {0}", External);
 
-            if (mismatchError.IsGatewayError || (External && mismatchError.ErrorCode == ServerError.Code.FAILED_TO_AUTHENTICATE_IN_AD))
+            if (mismatchError.IsGatewayError || (External && mismatchError.ErrorCode == ServerError.Code.UserAuthenticationFailed))
             {
                 logger.Debug("Gateway Authentication failed");
                 callback(mismatchError, null);
@@ -630,7 +624,7 @@ namespace Ralsalia.Agent
         {
             status = FixResultStatus(status);
             var handler = GetHandler<SimpleResponseHandler<AuthenticationInfo>>(requestId, true);
-            if (status.IsSuccess || status.ErrorCode == ServerError.Code.USER_ALREADY_LOGGED_ON)
+            if (status.IsSuccess || status.ErrorCode == ServerError.Code.AlreadyAuthenticated)
             {
                 ChangeState(GetAgentState(StateType.Connected));
                 ActiveDeviceId = authenticationInfo.ContainerId.Id;
@@ -850,7 +844,7 @@ namespace Ralsalia.Agent
                                                     reflectorTransactionKeeper);
             // Only non-profile downloads become the target for on-demand file requests.
             // MarkDownloadComplete clears the target under the same rule.
-            if (downloadRequest.ImageInfo.ImageType != ImageType.Profile)
+            if (downloadRequest.ImageInfo.ImageType != ImageType.FileRestore)
             {
                 //this is used only for on demand logic
                 activeDownloadController = controller;
@@ -919,7 +913,7 @@ namespace Ralsalia.Agent
         public IProgressToken FileLevelRestore(IStreamingManifest manifest, IFileCreator fileCreator, 
             IStagingArea stagingArea, ImageVersion version, Action<ServerError> completionCallback, Action<string> itemCallback)
         {
-            ImageInfo imageInfo = new ImageInfo(new ImageIdentifier(0, version), ImageType.Profile);
+            ImageInfo imageInfo = new ImageInfo(new ImageIdentifier(0, version), ImageType.FileRestore);
             return State.FileLevelRestore(manifest, fileCreator, stagingArea, imageInfo, completionCallback, itemCallback);
         }
 
@@ -1123,7 +1117,7 @@ namespace Ralsalia.Agent
                                initiatingUser, DateTime.UtcNow, snoozeTime);
             string description = string.Format("{0}, {1}", initiatingUser, snoozeTime);
 
-            ReportEvent(EventType.Statistic,EventSeverity.Information,30001,999,
+            ReportEvent(EventType.Clients,EventSeverity.Info,30001,999,
                 description,TimeSpan.Zero,delegate {});
         }
 
@@ -1863,7 +1857,7 @@ namespace Ralsalia.Agent
             catch (BranchReflectorCacheException e)
             {
                 logger.Error("Failed to change branch reflector cache drive. BranchReflector will be disabled.", e);
-                ReportEvent(EventType.Error, EventSeverity.ExceptionReport, 20171, 999, e.Message, TimeSpan.Zero,
+                ReportEvent(EventType.Clients, EventSeverity.Critical, 20171, 999, e.Message, TimeSpan.Zero,
                             (ServerError error) => { });
                 string oldbranchReflectorCacheDrive = oldConfig.GetConfigString("branchReflectorCacheDrive");
                 configProvider.SetConfigString("branchReflectorCacheDrive", oldbranchReflectorCacheDrive);
@@ -1989,7 +1983,7 @@ namespace Ralsalia.Agent
         public IFileSystem AgentFileSystem { get { return agentEnvironment.AgentFileSystem; } }
         public void MarkDownloadComplete(ImageType imageType)
         {
-            if (imageType != ImageType.Profile)
+            if (imageType != ImageType.FileRestore)
             {
                 activeDownloadController = null;
             }
@@ -2033,7 +2027,7 @@ namespace Ralsalia.Agent
             logger.TraceFormat("Filling chunk store cache from offline file {0} with size {1}", path,fileEntry.Size);
             try
             {
-                using (var file = fileSystem.OpenFileRead(new FileProperties(){path = path, type = FileType.Base}))
+                using (var file = fileSystem.OpenFileRead(new FileProperties(){path = path, type = FileType.PlainData}))
                 {
                     if (file == null)
                     {
@@ -2061,19 +2055,19 @@ namespace Ralsalia.Agent
         }
 
         /// <summary>
-        /// Maps server codes onto the ones callers expect. OBJECT_NOT_FOUND becomes PATH_NOT_FOUND,
-        /// and UPLOAD_ABORT_DUE_SERVER_BUSY becomes PUSH_CANCELED. Every other status passes
-        /// through unchanged.
+        /// Maps server codes onto the ones callers expect. FileNotFound comes back as a fresh
+        /// FileNotFound, and ThresholdExceeded (server busy) becomes Deferred. Every other status
+        /// passes through unchanged.
         /// </summary>
         private static ServerError FixResultStatus(ServerError status)
         {
-            if (status.ErrorCode == ServerError.Code.OBJECT_NOT_FOUND)
+            if (status.ErrorCode == ServerError.Code.FileNotFound)
             {
-                return new ServerError(ServerError.Code.PATH_NOT_FOUND);
+                return new ServerError(ServerError.Code.FileNotFound);
             }
-            if (status.ErrorCode == ServerError.Code.UPLOAD_ABORT_DUE_SERVER_BUSY)
+            if (status.ErrorCode == ServerError.Code.ThresholdExceeded)
             {
-                return new ServerError(ServerError.Code.PUSH_CANCELED);
+                return new ServerError(ServerError.Code.Deferred);
             }
             return status;
         }

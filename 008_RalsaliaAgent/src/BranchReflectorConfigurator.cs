@@ -99,13 +99,13 @@ namespace Ralsalia.Agent
                     if (!agentFileSystem.Exists(new FileProperties
                     {
                         path = AddSuffixDecoration("BranchReflector"),
-                        type = FileType.Directory
+                        type = FileType.DiskOnlyData
                     }))
                     {
                         agentFileSystem.CreateDirectory(new FileProperties
                         {
                             path = AddSuffixDecoration("BranchReflector"),
-                            type = FileType.Directory
+                            type = FileType.DiskOnlyData
                         });
 
                         logger.TraceFormat("Created new cache location dir at {0}",
@@ -160,10 +160,10 @@ namespace Ralsalia.Agent
                     if (thoroughCleanup)
                     {
                         if (agentFileSystem.Exists(new FileProperties {path = "BranchReflector",
-                                                                        type = FileType.Directory}))
+                                                                        type = FileType.DiskOnlyData}))
                         {
                             agentFileSystem.DeleteDir(new FileProperties { path = "BranchReflector",
-                                                                             type = FileType.Directory }, true);
+                                                                             type = FileType.DiskOnlyData }, true);
                             logger.TraceFormat("Deleted cache at {0}", "BranchReflector");
                         }
                     }

@@ -11,10 +11,7 @@ using Ralsalia.Common.Signatures;
 using Ralsalia.Net;
 using Ralsalia.Net.ChunkStore;
 using Ralsalia.Net.Client;
-using Ralsalia.Net.Client.Downloader;
-using Ralsalia.Net.Client.Uploader;
 using Ralsalia.Net.DataTransfer;
-using Ralsalia.Net.Protocol;
 using Ralsalia.Net.Throttling;
 using Ralsalia.Common.Events;
 using Ralsalia.Net.Handlers;
@@ -554,9 +551,9 @@ namespace Ralsalia.Agent
         #region public functions
 
         /// <summary>
-        /// The cancel source records who asked for the cancel and defaults to Unknown.
+        /// The cancel source records who asked for the cancel and defaults to Undefined.
         /// </summary>
-        void CancelTransfer(CancelSource cancelSource = CancelSource.Unknown);
+        void CancelTransfer(CancelSource cancelSource = CancelSource.Undefined);
 
         #endregion public functions
     }

@@ -9,7 +9,6 @@ using Ralsalia.Common.Signatures;
 using Ralsalia.Net.Client;
 using Ralsalia.Net.DataTransfer;
 using Ralsalia.Net.Handlers;
-using Ralsalia.Net.Serializer;
 using Ralsalia.Net.Transport;
 using Ralsalia.Net.ChunkStore;
 using Ralsalia.Agent.BranchCasting;

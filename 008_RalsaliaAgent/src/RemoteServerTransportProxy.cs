@@ -25,7 +25,7 @@ namespace Ralsalia.Agent
 		{
             // The arguments follow the opcode in parameter order. Reordering them changes the
             // message this sends.
-            base.SendRpcCommand(MessageOpcode.AUTHENTICATE,
+            base.SendRpcCommand(MessageOpcode.ServerAuthenticate,
                                 requestId,
                                 characteristics,
                                 agentInfo);
@@ -36,7 +36,7 @@ namespace Ralsalia.Agent
         /// </summary>
         public void UpdateContainerCharacteristics(ContainerCharacteristics characteristics)
         {
-            base.SendRpcCommand(MessageOpcode.UPDATE_CONTAINER_CHARACTERISTICS,
+            base.SendRpcCommand(MessageOpcode.ServerUpdateContainerCharacteristics,
                                 characteristics);
         }
 
@@ -59,7 +59,7 @@ namespace Ralsalia.Agent
         {
             // The argument order must stay exactly as declared, because several neighbours share
             // the type long and a swap would still compile.
-            base.SendRpcCommand(MessageOpcode.ADD_PROXY_SUB_TRANSACTION,
+            base.SendRpcCommand(MessageOpcode.ServerAddSubTransaction,
                                 status,
                                 transactionType,
                                 biIdentifier,
@@ -79,47 +79,47 @@ namespace Ralsalia.Agent
 		/// </summary>
 		public void GetPvd(long requestId, LocalState localState)
 		{
-            base.SendRpcCommand(MessageOpcode.GET_PVD, requestId, localState);
+            base.SendRpcCommand(MessageOpcode.ServerGetPvd, requestId, localState);
         }
 
 		public void GetConfiguration(long requestId)
 		{
-            base.SendRpcCommand(MessageOpcode.GET_CONFIGURATION, requestId);
+            base.SendRpcCommand(MessageOpcode.ServerGetConfig, requestId);
         }
 
 		public void SetConnectedClients(long requestId, long[] connectedClients)
 		{
-            base.SendRpcCommand(MessageOpcode.SET_CONNECTED_CLIENTS_COUNT, requestId, connectedClients);
+            base.SendRpcCommand(MessageOpcode.ServerSetConnectedClients, requestId, connectedClients);
         }
 
 		public void GetPolicy(long requestId, PolicyIdentifier policyIdentifier)
 		{
-            base.SendRpcCommand(MessageOpcode.GET_POLICY, requestId, policyIdentifier);
+            base.SendRpcCommand(MessageOpcode.ServerGetPolicy, requestId, policyIdentifier);
         }
 
 		public void GetMinimalSet(long requestId)
 		{
-            base.SendRpcCommand(MessageOpcode.GET_MINIMAL_SET, requestId);
+            base.SendRpcCommand(MessageOpcode.ServerGetMinimalSet, requestId);
         }
 
 		public void GetDomainJoinBlob(long requestId)
 		{
-            base.SendRpcCommand(MessageOpcode.GET_DOMAIN_JOIN_BLOB, requestId);
+            base.SendRpcCommand(MessageOpcode.ServerGetDomainJoinBlob, requestId);
 		}
 
 		public void GetBiObject(long requestId, string objectName, ImageIdentifier imageId)
 		{
-			base.SendRpcCommand(MessageOpcode.GET_BI_OBJECT, requestId, objectName, imageId);
+			base.SendRpcCommand(MessageOpcode.ServerGetBiObject, requestId, objectName, imageId);
 		}
 
 		public void GetCvdObject(long requestId, string objectName)
 		{
-			base.SendRpcCommand(MessageOpcode.GET_CVD_OBJECT, requestId, objectName);
+			base.SendRpcCommand(MessageOpcode.ServerGetCvdObject, requestId, objectName);
 		}
 
 		public void SetCvdObject(long requestId, string objectName)
 		{
-            base.SendRpcCommand(MessageOpcode.SET_CVD_OBJECT, requestId, objectName);
+            base.SendRpcCommand(MessageOpcode.ServerSetCvdObject, requestId, objectName);
         }
 
 		/// <summary>
@@ -128,48 +128,48 @@ namespace Ralsalia.Agent
 		/// </summary>
 		public void GetBiInfo(long requestId, ImageIdentifier[] identifiers)
 		{
-			base.SendRpcCommand(MessageOpcode.GET_BI_INFO, requestId, identifiers);
+			base.SendRpcCommand(MessageOpcode.ServerGetBiInfo, requestId, identifiers);
 		}
 
 		[Obsolete("PROTOCOL VIOLATION - this API should be replaced with GetMachineManifest")]
 		public void GetBiManifest(long requestId, ImageIdentifier biIdentifier)
 		{
-			base.SendRpcCommand(MessageOpcode.GET_BI_MANIFEST, requestId, biIdentifier);
+			base.SendRpcCommand(MessageOpcode.ServerGetBiManifest, requestId, biIdentifier);
 		}
 
         public void GetMachineManifest(long requestId, ImageVersion imageVer)
 		{
-			base.SendRpcCommand(MessageOpcode.GET_MACHINE_MANIFEST, requestId, imageVer);
+			base.SendRpcCommand(MessageOpcode.ServerGetMachineManifest, requestId, imageVer);
         }
         
 		public void GetMachineManifestUid(long requestId, ImageVersion imageVer)
 		{
-			base.SendRpcCommand(MessageOpcode.GET_MACHINE_MANIFEST_UID, requestId, imageVer);
+			base.SendRpcCommand(MessageOpcode.ServerGetMachineManifestUid, requestId, imageVer);
         }
         
 		public void GetProfileManifest(long requestId, string mountPoint)
 		{
-			base.SendRpcCommand(MessageOpcode.GET_PROFILE_MANIFEST, requestId, mountPoint);
+			base.SendRpcCommand(MessageOpcode.ServerGetProfileManifest, requestId, mountPoint);
         }
         
 		public void CacheProfileManifest(long requestId, long deviceId, string mountPoint)
 		{
-			base.SendRpcCommand(MessageOpcode.CACHE_PROFILE_MANIFEST, requestId, deviceId, mountPoint);
+			base.SendRpcCommand(MessageOpcode.ServerCacheProfileManifest, requestId, deviceId, mountPoint);
         }
         
         public void PrepareUpload(long requestId, EndPointImageInfo endPointImageInfo, Signature manifestId, long numOfFiles, bool isCommittingUpload)
 		{
-			base.SendRpcCommand(MessageOpcode.PREPARE_UPLOAD, requestId, endPointImageInfo, manifestId, numOfFiles, isCommittingUpload);
+			base.SendRpcCommand(MessageOpcode.ServerPrepareUpload, requestId, endPointImageInfo, manifestId, numOfFiles, isCommittingUpload);
 		}
 
         public void PrepareSimpleUpload(long requestId)
         {
-            base.SendRpcCommand(MessageOpcode.PREPARE_SIMPLE_UPLOAD, requestId);
+            base.SendRpcCommand(MessageOpcode.ServerPrepareSimpleUpload, requestId);
         }
 
 		public void ConfirmCommit(long requestId, ImageVersion version)
 		{
-			base.SendRpcCommand(MessageOpcode.CONFIRM_COMMIT, requestId, version);
+			base.SendRpcCommand(MessageOpcode.ServerConfirmCommit, requestId, version);
 		}
 
         public void UpdateDownloadDedupProgress(
@@ -179,7 +179,7 @@ namespace Ralsalia.Agent
             UInt64 totalByteCount,
             bool isFirstUpdate)
         {
-            base.SendRpcCommand(MessageOpcode.UPDATE_DOWNLOAD_DEDUP_PROGRESS,
+            base.SendRpcCommand(MessageOpcode.ServerUpdateDownloadDedupProgress,
                                 totalFileDone,
                                 totalFileCount,
                                 totalByteDone,
@@ -194,12 +194,12 @@ namespace Ralsalia.Agent
 		/// </summary>
 		public void PrepareDownload(long requestId, long onBehalfOfId, ImageInfo imageInfo, Signature manifestId, long numOfFiles)
 		{
-			base.SendRpcCommand(MessageOpcode.PREPARE_DOWNLOAD, requestId, onBehalfOfId, imageInfo, manifestId, numOfFiles);
+			base.SendRpcCommand(MessageOpcode.ServerPrepareDownload, requestId, onBehalfOfId, imageInfo, manifestId, numOfFiles);
 		}
 
 		public void OpenStream(long requestId, int streamId, TransferStreamInfo info)
 		{
-			base.SendRpcCommand(MessageOpcode.STREAM_OPEN, requestId, streamId, info);
+			base.SendRpcCommand(MessageOpcode.ServerOpenStream, requestId, streamId, info);
 		}
 
         /// <summary>
@@ -212,7 +212,7 @@ namespace Ralsalia.Agent
             TransferStreamInfo info, 
             RpcSendEventCallback onSentCallback)
         {
-            base.SendRpcAsyncCommand(MessageOpcode.STREAM_OPEN, onSentCallback, requestId, streamId, info);
+            base.SendRpcAsyncCommand(MessageOpcode.ServerOpenStream, onSentCallback, requestId, streamId, info);
         }
 		
         /// <summary>
@@ -226,7 +226,7 @@ namespace Ralsalia.Agent
 			bool isLast)
 		{
 			base.SendRpcCommand(
-				MessageOpcode.STREAM_BLOCK, 
+				MessageOpcode.ServerXmitStreamBlock, 
 				requestId, 
 				streamId,
 				block, 
@@ -245,7 +245,7 @@ namespace Ralsalia.Agent
            RpcSendEventCallback onSentCallback)
         {
             base.SendRpcAsyncCommand(
-                MessageOpcode.STREAM_BLOCK,
+                MessageOpcode.ServerXmitStreamBlock,
                 onSentCallback,
                 requestId,
                 streamId,
@@ -255,13 +255,13 @@ namespace Ralsalia.Agent
 
         public void XmitComplete(long requestId, ServerError status)
 		{
-			base.SendRpcCommand(MessageOpcode.XMIT_COMPLETE, requestId, status);
+			base.SendRpcCommand(MessageOpcode.ServerXmitComplete, requestId, status);
         }
 
 		public void Upload(long requestId, bool resumePrevious)
 		{
 			base.SendRpcCommand(
-				MessageOpcode.UPLOAD, 
+				MessageOpcode.ServerUpload, 
 				requestId,
 				resumePrevious);
 		}
@@ -269,7 +269,7 @@ namespace Ralsalia.Agent
         public void SimpleUpload(long requestId, long token)
         {
             base.SendRpcCommand(
-                MessageOpcode.SIMPLE_UPLOAD,
+                MessageOpcode.ServerSimpleUpload,
                 requestId,
                 token);
         }
@@ -280,27 +280,27 @@ namespace Ralsalia.Agent
 		/// </summary>
 		public void Download(long requestId, long filesCurrent, long filesTotal, long filesDownload, long bytesCurrent, long bytesTotal, long bytesDownload)
 		{
-			base.SendRpcCommand(MessageOpcode.DOWNLOAD, requestId, filesCurrent, filesTotal, filesDownload, bytesCurrent, bytesTotal, bytesDownload);
+			base.SendRpcCommand(MessageOpcode.ServerDownload, requestId, filesCurrent, filesTotal, filesDownload, bytesCurrent, bytesTotal, bytesDownload);
 		}
 
         public void ConfirmDownloadComplete(long requestId, ServerError finalStatus)
         {
-            base.SendRpcCommand(MessageOpcode.CONFIRM_DOWNLOAD_COMPLETE, requestId, finalStatus);
+            base.SendRpcCommand(MessageOpcode.ServerConfirmDownloadComplete, requestId, finalStatus);
         }
 
 		public void UpdateStatus(DesktopServiceStatus newStatus)
 		{
-			base.SendRpcCommand(MessageOpcode.SERVICE_STATUS_CHANGED, newStatus);
+			base.SendRpcCommand(MessageOpcode.ServerUpdateStatus, newStatus);
 		}
 
 		public void DownloadFile(long requestId, Signature dataSignature, Signature metaSignature)
 		{
-            base.SendRpcCommand(MessageOpcode.DOWNLOAD_FILE, requestId, dataSignature, metaSignature);
+            base.SendRpcCommand(MessageOpcode.ServerDownloadFile, requestId, dataSignature, metaSignature);
         }
 
 		public void DownloadFileData(long requestId, string path, Signature dataSignature, long size, int source)
 		{
-            base.SendRpcCommand(MessageOpcode.DOWNLOAD_FILE_DATA, requestId, path, dataSignature, size, source);
+            base.SendRpcCommand(MessageOpcode.ServerDownloadFileData, requestId, path, dataSignature, size, source);
         }
 
         /// <summary>
@@ -310,17 +310,17 @@ namespace Ralsalia.Agent
         public void ReportEvent(long requestId, Ralsalia.Common.Events.EventType eventType, Ralsalia.Common.Events.EventSeverity eventSeverity, long shortDescription, long longDescription,
 			string exceptionDescription, TimeSpan timeOffset)
         {
-            base.SendRpcCommand(MessageOpcode.REPORT_EVENT, requestId, eventType, eventSeverity, shortDescription, longDescription, exceptionDescription, timeOffset);
+            base.SendRpcCommand(MessageOpcode.ServerReportEvent, requestId, eventType, eventSeverity, shortDescription, longDescription, exceptionDescription, timeOffset);
         }
 
 		public void AbortDownload(long requestId, AbortDownloadType abortDownloadType, EndPointImageInfo imageInfo, string messageStr)
 		{
-			base.SendRpcCommand(MessageOpcode.ABORT_DOWNLOAD, requestId, abortDownloadType, imageInfo, messageStr);
+			base.SendRpcCommand(MessageOpcode.ServerAbortDownload, requestId, abortDownloadType, imageInfo, messageStr);
 		}
 
 		public void GetActiveReflectors(long requestId)
 		{
-			base.SendRpcCommand(MessageOpcode.GET_ACTIVE_REFLECTORS, requestId);
+			base.SendRpcCommand(MessageOpcode.ServerGetActiveReflectors, requestId);
 		}
 
         /// <summary>
@@ -334,7 +334,7 @@ namespace Ralsalia.Agent
             bool autoCreate)
         {
             base.SendRpcCommand(
-                MessageOpcode.ACTIVATE,
+                MessageOpcode.ServerActivate,
                 requestId,
                 localUserSid,
                 activationUser,
@@ -347,7 +347,7 @@ namespace Ralsalia.Agent
             string sid)
         {
             base.SendRpcCommand(
-                MessageOpcode.NEEDS_WEB_ACCESS_ACTIVATION,
+                MessageOpcode.ServerNeedsWebAccessActivation,
                 requestId,
                 sid);
         }
@@ -358,13 +358,13 @@ namespace Ralsalia.Agent
         public void NotifyWaitingForBranchReflector(long requestId)
         {
             base.SendRpcCommand(
-                MessageOpcode.NOTIFY_WAITING_FOR_BRANCH_REFLECTOR,
+                MessageOpcode.ServerNotifyWaitingForBranchReflector,
                 requestId);
         }
 
 		public void BeginOperation(long requestId, OperationType type)
 		{
-			base.SendRpcCommand(MessageOpcode.BEGIN_OPERATION, requestId, type);
+			base.SendRpcCommand(MessageOpcode.ServerBeginOperation, requestId, type);
 		}
 		#endregion
 
@@ -372,7 +372,7 @@ namespace Ralsalia.Agent
 
         public void RegisterGateway(string gateway, int configPort, string passcode, string guid)
 		{
-            base.SendRpcCommand(MessageOpcode.REGISTER_GATEWAY, gateway, configPort, passcode, guid);
+            base.SendRpcCommand(MessageOpcode.ServerRegisterGateway, gateway, configPort, passcode, guid);
 		}
 
         #endregion
@@ -383,19 +383,19 @@ namespace Ralsalia.Agent
         /// </summary>
         public void SendTransportThroughputTestBufferAsync(byte[] buffer)
         {
-            base.SendRpcCommandNonCompressed(MessageOpcode.TRANSPORT_THROUGHPUT_TEST_BUFFER, () => { }, buffer);
+            base.SendRpcCommandNonCompressed(MessageOpcode.ServerTransportThroughputTest, () => { }, buffer);
         }
 
         public void EndTransportThroughputTestBufferAsync(string result)
         {
             // Passes null instead of a callback, unlike the test buffer and probe sends.
-            base.SendRpcCommandNonCompressed(MessageOpcode.TRANSPORT_THROUGHPUT_TEST_END, null, result);
+            base.SendRpcCommandNonCompressed(MessageOpcode.ServerTransportThroughputTestEnd, null, result);
         }
 
         public void SendProbeResult(double rtt, double bandwidth)
         {
             // Also sent without compression, with a no-op callback, like the test buffer.
-            base.SendRpcCommandNonCompressed(MessageOpcode.TRANSPORT_PROBE_RESULT, () => { }, rtt, bandwidth);
+            base.SendRpcCommandNonCompressed(MessageOpcode.TransportProbeResult, () => { }, rtt, bandwidth);
         }
 
         /// <summary>

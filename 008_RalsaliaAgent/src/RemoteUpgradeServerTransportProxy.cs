@@ -20,7 +20,7 @@ namespace Ralsalia.Agent
 		public void DownloadInstaller(long requestId, NamedValue[] values)
 		{
 			// Sends requestId and the named values as given. The reply is not returned here.
-			base.SendRpcCommand(MessageOpcode.DOWNLOAD_INSTALLER, requestId, values);
+			base.SendRpcCommand(MessageOpcode.UpgradeServerDownloadInstaller, requestId, values);
 		}
 
 		///<summary>     Requests to report an event. </summary>
@@ -44,7 +44,7 @@ namespace Ralsalia.Agent
 			// Unlike the main server's ReportEvent, time is sent before the descriptions. The
 			// argument order must match this method's parameter order.
 			base.SendRpcCommand(
-				MessageOpcode.UPGRADE_REPORT_EVENT,
+				MessageOpcode.UpgradeServerReportEvent,
 				requestId,
 				eventType,
 				eventSeverity,

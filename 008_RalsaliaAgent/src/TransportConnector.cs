@@ -13,7 +13,6 @@ using Ralsalia.Net.DataTransfer;
 using Ralsalia.Net.DataTransfer.TransferStreams;
 using Ralsalia.Net.Throttling;
 using Ralsalia.Net.Transport;
-using Ralsalia.Common.Probes;
 
 namespace Ralsalia.Agent
 {
@@ -158,7 +157,7 @@ namespace Ralsalia.Agent
 //              or HTTP 404 NotFound, we switch to Gateway mode and reconnect.
 //              Also this applies for GatewayResolve errors - e.g. GatewayBadServerResponse
                 if (transportConnector.ServerNegotiationResult.IsGatewayError
-                    || isGateway && transportConnector.ServerNegotiationResult.ErrorCode == ServerError.Code.ClientServerSSLError)
+                    || isGateway && transportConnector.ServerNegotiationResult.ErrorCode == ServerError.Code.ConnectFailure)
                 {                    
                     SetIsGateway(true);
                     onUpgradeAgentConnection(
@@ -184,9 +183,9 @@ namespace Ralsalia.Agent
             {
                 logger.InfoFormat("Trying to connect to the server via SSL/TLS");
                 var controlSocket =
-                    new Agent.Net.Transport.AgentSslSocketWrapper(remoteEndpoint, host);
+                    new Ralsalia.Agent.Net.Transport.AgentSslSocketWrapper(remoteEndpoint, host);
                 var dataSocket =
-                    new Agent.Net.Transport.AgentSslSocketWrapper(remoteEndpoint, host);
+                    new Ralsalia.Agent.Net.Transport.AgentSslSocketWrapper(remoteEndpoint, host);
                 return new RawConnections(remoteEndpoint, controlSocket, dataSocket);
             }
             
@@ -379,11 +378,11 @@ namespace Ralsalia.Agent
         {
             switch (opcode)
             {
-                case MessageOpcode.OpenStream:
+                case MessageOpcode.ClientOpenStream:
                     return true;
-                case MessageOpcode.XmitStreamBlock:
+                case MessageOpcode.ClientXmitStreamBlock:
                     return true;
-                case MessageOpcode.XmitComplete:
+                case MessageOpcode.ClientXmitComplete:
                     return true;
                 default:
                     return false;

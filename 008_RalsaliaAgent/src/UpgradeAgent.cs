@@ -7,7 +7,6 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Net;
 using Ralsalia.Net.Client.Upgrade;
-using Ralsalia.Net.Protocol;
 using Ralsalia.Common.Events;
 using Ralsalia.Net.Transport;
 using Ralsalia.Common.Exceptions;
@@ -386,7 +385,7 @@ namespace Ralsalia.Agent
             switch (opcode)
             {
                 //XmitStreamBlock at the client does readnext after the write completes
-                case MessageOpcode.RUP_XmitStreamBlock:
+                case MessageOpcode.UpgradeClientXmitStreamBlock:
                     return true;
                 default:
                     return false;

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Ralsalia.Common;
-using Ralsalia.Common.Diagnostics;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Common.TaskPool;
 
 namespace Ralsalia.Agent.BranchCasting
 {
@@ -158,7 +156,7 @@ namespace Ralsalia.Agent.BranchCasting
             if (!loaded)
                 throw new BranchReflectorCacheException("Cache is not loaded");
 
-            return fileSystem.Exists(new FileProperties {path = FilesDirPath + CacheFileName(signature), type = FileType.Disk});
+            return fileSystem.Exists(new FileProperties {path = FilesDirPath + CacheFileName(signature), type = FileType.DiskOnlyData});
         }
         
         public override bool CacheReady

@@ -33,11 +33,11 @@ namespace Ralsalia.Agent.BranchCasting {
         private IAgent agent;
 
         static BranchReflectorFileDownloader() {
-            cacheTypeMap[ImageType.BASE] = ImageType.BASE_LAYER;
-            cacheTypeMap[ImageType.MASTER_BASE] = ImageType.BASE_LAYER;
-            cacheTypeMap[ImageType.PROFILE_BASE] = ImageType.PROFILE;
-            cacheTypeMap[ImageType.PERSONALIZATION] = ImageType.BASE_LAYER;
-            cacheTypeMap[ImageType.STREAM_MAP] = ImageType.BASE_LAYER;
+            cacheTypeMap[ImageType.BI] = ImageType.BICaching;
+            cacheTypeMap[ImageType.BIVerification] = ImageType.BICaching;
+            cacheTypeMap[ImageType.User] = ImageType.Machine;
+            cacheTypeMap[ImageType.Drivers] = ImageType.BICaching;
+            cacheTypeMap[ImageType.MachineStreaming] = ImageType.BICaching;
         }
 
         public BranchReflectorFileDownloader(IBranchReflectorManifestStore manifestStore, IBranchReflectorCache cache) {
@@ -103,7 +103,7 @@ namespace Ralsalia.Agent.BranchCasting {
                     request.ImageInfo.ImageIdentifier, request.DeviceId);
                 IBranchReflectorManifestStoreWriter storeWriter = manifestStore.AddManifest(request.ImageInfo, request.DeviceId);
 
-                if (request.ImageInfo.ImageType == ImageType.PROFILE_BASE) {
+                if (request.ImageInfo.ImageType == ImageType.User) {
                     // Profile manifests are fetched per device for the c:\ volume; other images
                     // are fetched by image identifier alone.
                     agent.CacheProfileManifest(request.DeviceId, "c:\\", storeWriter.DataStream, status => OnManifestComplete(request, status, storeWriter));
@@ -144,7 +144,7 @@ namespace Ralsalia.Agent.BranchCasting {
             // A cached profile manifest that lacks some requested signatures is stale; it is
             // dropped and the request reported as Success, so the next request fetches a fresh
             // one.
-            if (request.ImageInfo.ImageType.Equals(ImageType.PROFILE_BASE)) {
+            if (request.ImageInfo.ImageType.Equals(ImageType.User)) {
                 if (freshFilesFound) {
                     // We've encountered changes into profile files, even though profile vhdx is cached.
                     // We need to download the entire image again to maintain consistency
@@ -189,7 +189,7 @@ namespace Ralsalia.Agent.BranchCasting {
         /// mapped type.
         /// </summary>
         private static ImageInfo BuildGetImageInfo(ImageInfo imageInfo) {
-            if (imageInfo.ImageType == ImageType.PROFILE_BASE) {
+            if (imageInfo.ImageType == ImageType.User) {
                 //We want to get 'c:\' of the profile.
                 return new ImageInfo(imageInfo.ImageIdentifier, cacheTypeMap[imageInfo.ImageType], "c:\\");
             }
@@ -210,7 +210,7 @@ namespace Ralsalia.Agent.BranchCasting {
                     var fileEntry = node as FileEntry;
                     if (fileEntry == null) {
                         // Entries other than files are always pruned here; directories survive
-                        // through ManifestContent.DIRECTORIES.
+                        // through ManifestContent.Both.
                         return true;
                     }
 
@@ -218,7 +218,7 @@ namespace Ralsalia.Agent.BranchCasting {
                                  cache.IsInCache(fileEntry.DataSignature);
                     manifestSignatures.Add(fileEntry.DataSignature);
                     return prune;
-                }, ManifestContent.DIRECTORIES);
+                }, ManifestContent.Both);
             // Pruning changes the content, so the reduced manifest is signed again.
             result.SignManifest();
 
@@ -266,11 +266,11 @@ namespace Ralsalia.Agent.BranchCasting {
 
         private class NullStagingArea : IStagingArea {
             public CreationResult PreserveData(string path, Signature dataSignature) {
-                return CreationResult.PENDING;
+                return CreationResult.NotFound;
             }
 
             public CreationResult PreserveData(FileProperties properties) {
-                return CreationResult.PENDING;
+                return CreationResult.NotFound;
             }
 
             public void PreserveDirMeta(string path, Signature metaSignature) {}

@@ -82,7 +82,7 @@ namespace Ralsalia.Agent.BranchCasting {
             string path = GetPath(imageInfo.ImageIdentifier, contextId);
             if (!storage.Exists(new FileProperties {
                 path = path,
-                type = FileType.FILE
+                type = FileType.PlainData
             })) {
                 return null;
             }
@@ -96,7 +96,7 @@ namespace Ralsalia.Agent.BranchCasting {
             logger.TraceFormat("Add new manifest to manifest store, bi: {0}, temppath: {1}", imageInfo.ImageIdentifier, tempPath);
             var dataStream = storage.CreateFile(new FileProperties {
                 path = tempPath,
-                type = FileType.FILE
+                type = FileType.PlainData
             });
             // Temp files count toward maxEntries, so an in-progress fetch can evict an older
             // committed manifest.
@@ -114,7 +114,7 @@ namespace Ralsalia.Agent.BranchCasting {
                 return storage.DeleteFile(new FileProperties
                 {
                     path = path,
-                    type = FileType.FILE
+                    type = FileType.PlainData
                 });
             }
             return false;
@@ -127,7 +127,7 @@ namespace Ralsalia.Agent.BranchCasting {
                 foreach (var path in storage.ListFiles(Root)) {
                     storage.DeleteFile(new FileProperties {
                         path = path,
-                        type = FileType.FILE
+                        type = FileType.PlainData
                     });
                 }
             } catch (Exception ex) {
@@ -142,11 +142,11 @@ namespace Ralsalia.Agent.BranchCasting {
             // with it.
             storage.DeleteFile(new FileProperties {
                 path = commitPath,
-                type = FileType.FILE
+                type = FileType.PlainData
             });
             storage.MoveFile(new FileProperties {
                 path = tempPath,
-                type = FileType.FILE
+                type = FileType.PlainData
             }, commitPath);
             Evict();
         }
@@ -197,7 +197,7 @@ namespace Ralsalia.Agent.BranchCasting {
                 for (int i = 0; i < fileTimes.Count - maxEntries; i++) {
                     storage.DeleteFile(new FileProperties {
                         path = fileTimes[i].Path,
-                        type = FileType.FILE
+                        type = FileType.PlainData
                     });
                 }
             } catch (Exception ex) {
@@ -237,7 +237,7 @@ namespace Ralsalia.Agent.BranchCasting {
 
                 var times = storage.GetFileTimes(new FileProperties {
                     path = filename,
-                    type = FileType.FILE
+                    type = FileType.PlainData
                 });
 
                 fileTimes.Add(new FileTimeInfo(filename, times.CreationTime));

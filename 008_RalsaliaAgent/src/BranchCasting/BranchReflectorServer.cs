@@ -106,7 +106,7 @@ namespace Ralsalia.Agent.BranchCasting
 
         private void ReportEvent(Exception exception)
         {
-            eventReporter.ReportEvent(EventType.Task_Failed, EventSeverity.Type_Error, 20173L, 20254L, exception.Message, TimeSpan.Zero,
+            eventReporter.ReportEvent(EventType.Clients, EventSeverity.Critical, 20173L, 20254L, exception.Message, TimeSpan.Zero,
                 status =>
                 {
                     if (!status.IsSuccess)
@@ -294,7 +294,7 @@ namespace Ralsalia.Agent.BranchCasting
             {
                 // NotAuthenticated means the client's cache and ours disagree, so a rebuild is
                 // requested.
-                if (status.Equals(new ServerError(ServerError.Code.NotAuthenticated)))
+                if (status.Equals(new ServerError(ServerError.Code.InconsistentReflectorState)))
                 {
                     cache.RequestCacheRebuild(false);
                 }
@@ -325,7 +325,7 @@ namespace Ralsalia.Agent.BranchCasting
                 ((useLocalFiles && !cache.CacheReady) ||
                  (fileDownloader.IsActive && initiateRetries)))
 
-                || status.Equals(new ServerError(ServerError.Code.NotAuthenticated)); // this means that our cache was out of sync with the agent's cache and invalidated it
+                || status.Equals(new ServerError(ServerError.Code.InconsistentReflectorState)); // this means that our cache was out of sync with the agent's cache and invalidated it
         }
     }
 }

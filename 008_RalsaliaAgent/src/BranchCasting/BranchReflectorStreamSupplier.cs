@@ -154,7 +154,7 @@ namespace Ralsalia.Agent.BranchCasting
 
         private static ITransferStream CreateTransferStream(IFileStream cachedStream, Signature signature)
         {
-            TransferStreamInfo transferStreamInfo = new TransferStreamInfo(StreamType.File,
+            TransferStreamInfo transferStreamInfo = new TransferStreamInfo(StreamType.FileData,
                                                                            signature.ToString(),
                                                                            cachedStream.Length,
                                                                            signature);

@@ -63,15 +63,15 @@ namespace Ralsalia.Agent.BranchCasting
 		{
 			return imageType switch
 			{
-				ImageType.Base => TransactionType.SyncBase, 
-				ImageType.Incremental => TransactionType.SyncIncremental, 
-				ImageType.Merge => TransactionType.SyncMerge, 
-				ImageType.Last => TransactionType.SyncLast, 
-				ImageType.CpbiP2P => TransactionType.DownloadBase, 
-				ImageType.CpbiIndex => TransactionType.DownloadIndex, 
-				ImageType.Merge2 => TransactionType.SyncMerge2, 
-				ImageType.Last2 => TransactionType.SyncLast2, 
-				_ => TransactionType.Default, 
+				ImageType.BI => TransactionType.UpdateBaseImage, 
+				ImageType.Machine => TransactionType.RestorePrefetch, 
+				ImageType.MachineStreaming => TransactionType.RestoreStreaming, 
+				ImageType.Win7Migration => TransactionType.WindowsOsMigration, 
+				ImageType.BICaching => TransactionType.BaseImageCaching, 
+				ImageType.DriversNToolsCaching => TransactionType.DriversAndToolsCaching, 
+				ImageType.Drivers => TransactionType.DriversAndTools, 
+				ImageType.DeviceProvisioning => TransactionType.DeviceProvisioning, 
+				_ => default(TransactionType), 
 			};
 		}
 
@@ -152,7 +152,7 @@ namespace Ralsalia.Agent.BranchCasting
 		{
 			// Reports only a finished sub-transaction with a known type; after reporting, the
 			// state is reset so the same one is never sent twice.
-			if (IsSubtransactionInitialized && Status != ServerError.InProgress && TransactionType != TransactionType.Default)
+			if (IsSubtransactionInitialized && Status != ServerError.InProgress && TransactionType != default(TransactionType))
 			{
 				// Bytes and files downloaded are the totals minus what remained after dedup, e.g.
 				// 100 files minus 40 gives 60.

@@ -3,7 +3,6 @@ using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Common.Uris;
 using Ralsalia.Net.Transport;
 
 namespace Ralsalia.Agent.BranchCasting
@@ -17,28 +16,28 @@ namespace Ralsalia.Agent.BranchCasting
         /// <summary>
         /// The peer answers with streams of the requested signatures.
         /// </summary>
-        [TransportOpcode(MessageOpcode.RequestImage)]
+        [TransportOpcode(MessageOpcode.PeerRequestBaseImage)]
         void RequestImage(long deviceId, ImageInfo imageInfo, Signature[] signatures, bool initiateRetries);
 
-        [TransportOpcode(MessageOpcode.OpenStream)]
+        [TransportOpcode(MessageOpcode.PeerOpenStream)]
         void OpenStream(int streamId, Signature signature);
 
         /// <summary>
         /// isLast marks the final block of the stream.
         /// </summary>
-        [TransportOpcode(MessageOpcode.XmitStreamBlock)]
+        [TransportOpcode(MessageOpcode.PeerXmitStreamBlock)]
         void XmitStreamBlock(int streamId, byte[] block, bool isLast);
 
         /// <summary>
         /// Ends the whole transfer with its status.
         /// </summary>
-        [TransportOpcode(MessageOpcode.XmitComplete)]
+        [TransportOpcode(MessageOpcode.PeerXmitComplete)]
         void XmitComplete(ServerError status);
 
         /// <summary>
         /// Echo request and reply, used to test how close a peer is.
         /// </summary>
-        [TransportOpcode(MessageOpcode.Echo)]
+        [TransportOpcode(MessageOpcode.PeerEcho)]
         void Echo(bool request);
     }
 }

@@ -70,7 +70,7 @@ namespace Ralsalia.Agent.BranchCasting
             decorated.DownloadFiles(imageInfo, contextDeviceId, filesNotInCache, result =>
                                                                                      {
                                                                                          logger.InfoFormat("Download BI request for {0} is completed with server status {1}", imageInfo, result);
-                                                                                         var isSuspedError = result.ErrorCode == ServerError.Code.CvdSuspended;
+                                                                                         var isSuspedError = result.ErrorCode == ServerError.Code.Suspended;
                                                                                          // Each completed download sets the cooldown state. A
                                                                                          // suspension error starts the delay from now, and
                                                                                          // any other result clears it.

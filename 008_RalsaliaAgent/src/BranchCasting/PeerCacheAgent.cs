@@ -157,7 +157,7 @@ namespace Ralsalia.Agent.BranchCasting
             }
 
             var path = activeRequest.GetPath(signature);
-            var file = activeRequest.FileCreator.CreateFile(new FileProperties { path = path, type = FileType.File });
+            var file = activeRequest.FileCreator.CreateFile(new FileProperties { path = path, type = FileType.PlainData });
 
             // No stream is registered when the file cannot be created, so blocks for that id will
             // later be rejected as unknown.
@@ -192,8 +192,8 @@ namespace Ralsalia.Agent.BranchCasting
                 // requested one; otherwise it is left written but unreported.
                 if (streamInfo.Stream.Signature.Equals(streamInfo.Signature))
                 {
-                    statMgr.Add(CounterNames.PeerCachedBytes, newFileLength);
-                    if (streamInfo.Stream.GetHints() != FileHints.Directory)
+                    statMgr.Add(CounterNames.TotalBytesReceivedFromPeers, newFileLength);
+                    if (streamInfo.Stream.GetHints() != FileStreamFlags.NullStream)
                     {
                         activeRequest.OnFileCompleted(streamInfo.Path, streamInfo.Signature, newFileLength);
                     }

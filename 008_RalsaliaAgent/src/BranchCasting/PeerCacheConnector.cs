@@ -2,7 +2,6 @@ using System.IO;
 using System.Net;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.RNG;
 using Ralsalia.Net;
 using Ralsalia.Net.Throttling;
 using Ralsalia.Net.Transport;

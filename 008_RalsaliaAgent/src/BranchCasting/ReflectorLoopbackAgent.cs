@@ -85,7 +85,7 @@ namespace Ralsalia.Agent.BranchCasting
 			using IFileStream fileStream = new SignedFileStream(fileCreator.CreateFile(new FileProperties
 			{
 				path = path,
-				type = FileType.Normal
+				type = FileType.PlainData
 			}));
 			DataUtils.CopyContent(cacheFd, fileStream);
 			// The stream must be closed before its signature is read, so the check covers the full
@@ -97,7 +97,7 @@ namespace Ralsalia.Agent.BranchCasting
 			{
 				logger.DebugFormat("File {0} ({1}) found in local cache", path, signature);
 				itemCallback(path, signature, cacheFd.Length);
-				statMgr.Add(CounterNames.BranchReflectorFileDownloadRate, cacheFd.Length);
+				statMgr.Add(CounterNames.TotalBytesReceivedFromPeers, cacheFd.Length);
 			}
 			else
 			{

@@ -22,7 +22,7 @@ namespace Ralsalia.Agent.BranchCasting
         // IProxyServer
         public void RequestImage(long deviceId, ImageInfo imageInfo, Signature[] signatures, bool initiateRetries)
         {
-            SendRpcCommand(MessageOpcode.PeerRequestImage, new object[] { deviceId, imageInfo, signatures, initiateRetries });
+            SendRpcCommand(MessageOpcode.PeerRequestBaseImage, new object[] { deviceId, imageInfo, signatures, initiateRetries });
         }
 
         public void OpenStream(int streamId, Signature signature)

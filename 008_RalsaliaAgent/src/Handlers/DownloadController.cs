@@ -354,13 +354,13 @@ namespace Ralsalia.Agent.Handlers
                 // DownloadFileOutOfBand splits dedup groups through
                 // streamingInternalDedupDictionary. For any other image type that field stays
                 // null.
-                if (this.imageInfo.ImageType == ImageType.OsUpdate)
+                if (this.imageInfo.ImageType == ImageType.Win7Migration)
                 {
                     this.streamingInternalDedupDictionary= new StreamingInternalDedupDictionary();
                     internalDedupDictionary= this.streamingInternalDedupDictionary;
                     // The file system is wrapped before the file constructor and every later file
                     // creator is built, so all writes go through the wrapper.
-                    this.writeableFileSystem= new Agent.FileSystem.SingleWriteFileSystem(this.writeableFileSystem);
+                    this.writeableFileSystem= new Ralsalia.Agent.FileSystem.SingleWriteFileSystem(this.writeableFileSystem);
                 }
                 else
                 {
@@ -578,7 +578,7 @@ namespace Ralsalia.Agent.Handlers
             // File restores and file-system updates use an empty, write-only dedup index and no
             // metadata cache, so nothing is deduplicated against the local store for them.
             if (this.imageInfo.ImageType == ImageType.FileRestore || 
-                this.imageInfo.ImageType == ImageType.FSUpdate)
+                this.imageInfo.ImageType == ImageType.MachineStreaming)
             {
                 return new EmptyWriteOnlyDedupIndex(this.writeableFileSystem);
             }
@@ -595,7 +595,7 @@ namespace Ralsalia.Agent.Handlers
         private IMetaDataCache CreateMetaDataCache()
         {
             if (this.imageInfo.ImageType == ImageType.FileRestore ||
-                this.imageInfo.ImageType == ImageType.FSUpdate)
+                this.imageInfo.ImageType == ImageType.MachineStreaming)
             {
                 return new NullMetaDataCache();
             }
@@ -610,13 +610,13 @@ namespace Ralsalia.Agent.Handlers
         /// </summary>
         private bool UseBranchPeers()
         {
-            bool isImageType= this.imageInfo.ImageType == ImageType.FSManual ||
-                              this.imageInfo.ImageType == ImageType.FSUpdate ||
-                              this.imageInfo.ImageType == ImageType.OsInstall ||
-                              this.imageInfo.ImageType == ImageType.OsUpdate ||
-                              this.imageInfo.ImageType == ImageType.App ||
-                              this.imageInfo.ImageType == ImageType.AppContainer ||
-                              this.imageInfo.ImageType == ImageType.Layer;
+            bool isImageType= this.imageInfo.ImageType == ImageType.Machine ||
+                              this.imageInfo.ImageType == ImageType.MachineStreaming ||
+                              this.imageInfo.ImageType == ImageType.BI ||
+                              this.imageInfo.ImageType == ImageType.Win7Migration ||
+                              this.imageInfo.ImageType == ImageType.Drivers ||
+                              this.imageInfo.ImageType == ImageType.DriversNToolsCaching ||
+                              this.imageInfo.ImageType == ImageType.DeviceProvisioning;
 
             return this.environment.PeerCacheAgentManager.Active && isImageType && !this.environment.External;
         }
@@ -627,13 +627,13 @@ namespace Ralsalia.Agent.Handlers
         /// </summary>
         private bool AllowCaching()
         {
-            return this.imageInfo.ImageType == ImageType.FSManual ||
-                   this.imageInfo.ImageType == ImageType.FSUpdate ||
-                   this.imageInfo.ImageType == ImageType.Backup ||
-                   this.imageInfo.ImageType == ImageType.App ||
-                   this.imageInfo.ImageType == ImageType.AppContainer ||
-                   this.imageInfo.ImageType == ImageType.Layer ||
-                   this.imageInfo.ImageType == ImageType.LayerBackup;
+            return this.imageInfo.ImageType == ImageType.Machine ||
+                   this.imageInfo.ImageType == ImageType.MachineStreaming ||
+                   this.imageInfo.ImageType == ImageType.User ||
+                   this.imageInfo.ImageType == ImageType.Drivers ||
+                   this.imageInfo.ImageType == ImageType.DriversNToolsCaching ||
+                   this.imageInfo.ImageType == ImageType.DeviceProvisioning ||
+                   this.imageInfo.ImageType == ImageType.BIVerification;
         }
 
         private void StartDownloadFromServer(ServerError status, ManifestHeader manifestHeader)
@@ -663,10 +663,10 @@ namespace Ralsalia.Agent.Handlers
                 this.downloadManifestStream= this.environment.AgentFileSystem.OpenFileRead(new FileProperties()
                 {
                     path= this.workManifestPath,
-                    type= FileType.File
+                    type= FileType.PlainData
                 });
 
-                TransferStreamInfo streamInfo= new TransferStreamInfo(StreamType.DedupManifest, "DedupManifest",
+                TransferStreamInfo streamInfo= new TransferStreamInfo(StreamType.FileData, "DedupManifest",
                     this.downloadManifestStream.Length, Signature.EmptySignature);
                 // The reduced manifest is streamed to the server as the request body. A transfer
                 // failure ends the download through OnManifestTransferComplete, while success
@@ -717,8 +717,8 @@ namespace Ralsalia.Agent.Handlers
                 IStreamingManifest reducedBiManifest= reducedManifest;
                 // For OS images, only nodes flagged InBi are offered to peers. Other image types
                 // offer the whole reduced manifest.
-                if (this.imageInfo.ImageType == ImageType.OsInstall ||
-                    this.imageInfo.ImageType == ImageType.OsUpdate)
+                if (this.imageInfo.ImageType == ImageType.BI ||
+                    this.imageInfo.ImageType == ImageType.Win7Migration)
                 {
                     reducedBiManifest= this.CalcBiManifest(reducedManifest);
                 }
@@ -742,13 +742,13 @@ namespace Ralsalia.Agent.Handlers
         {
             switch (this.imageInfo.ImageType)
             {
-                case ImageType.Layer:
+                case ImageType.DeviceProvisioning:
                     return new ImageInfo(ImageIdentifier.InvalidImageIdentifier, this.imageInfo.ImageType);
-                case ImageType.App:
-                case ImageType.AppContainer:
+                case ImageType.Drivers:
+                case ImageType.DriversNToolsCaching:
                     return new ImageInfo(this.imageInfo.ImageIdentifier, this.imageInfo.ImageType);
                 default:
-                    return new ImageInfo(this.imageInfo.ImageIdentifier, ImageType.FSManual);
+                    return new ImageInfo(this.imageInfo.ImageIdentifier, ImageType.Machine);
             }
         }
 
@@ -869,7 +869,7 @@ namespace Ralsalia.Agent.Handlers
 
                 // A fully successful peer download stores its results and returns without calling
                 // OnComplete or StartDownloadFromServer. workManifestPath is also left unchanged.
-                if (status.ErrorCode == ServerError.Code.NoError)
+                if (status.ErrorCode == ServerError.Code.Success)
                 {
                     this.subtransactionKeeper.StoreResults(status, reducedManifestHeader.TotalDataCount, (long) reducedManifestHeader.TotalFileSize);
                     return;
@@ -898,11 +898,11 @@ namespace Ralsalia.Agent.Handlers
                 //Later on the desktop client will only accept cache-miss, cache-hit or none-responsive,
                 //otherwise it will return an error message to the user.
                 //It won't handle statuses like "Failed to commit client changes". 
-                case ServerError.Code.BranchReflectorBootstrap:
+                case ServerError.Code.BranchReflectorRetry:
                     return ServerError.BranchReflectorBusy;
 
-                case ServerError.Code.Unauthorized:
-                case ServerError.Code.NotFound:
+                case ServerError.Code.RejectedContainer:
+                case ServerError.Code.FileNotFound:
                     return ServerError.BranchReflectorNotAvailable;
 
                 default:
@@ -995,7 +995,7 @@ namespace Ralsalia.Agent.Handlers
 
             // If the file has already arrived, the callback runs immediately through
             // InvokeEntryCallbacks, which also removes the entry just added.
-            if (fc.HasArrived(new FileProperties() { path = path, type = FileType.File }))
+            if (fc.HasArrived(new FileProperties() { path = path, type = FileType.PlainData }))
             {
                 this.InvokeEntryCallbacks(path);
                 return;
@@ -1169,8 +1169,8 @@ namespace Ralsalia.Agent.Handlers
             }
 
             // Terms-of-service enforcement is turned on only for backup image types.
-            bool backupOverwriteDeprecated = this.imageInfo.ImageType == ImageType.Backup ||
-                                             this.imageInfo.ImageType == ImageType.LayerBackup;
+            bool backupOverwriteDeprecated = this.imageInfo.ImageType == ImageType.User ||
+                                             this.imageInfo.ImageType == ImageType.BIVerification;
             IFileCreator fc = this.environment.GetDownloadFileCreator(this.writeableFileSystem, AllowCaching());
             ICombinedFileOpener foc = new SimpleCombinedFileOpener(new LocalStoreBasedFileOpener(this.localStore));
             MultiFileStreamManager sm = new MultiFileStreamManager(fc, foc, new EmptyFileSignatureStore(), this.stagingArea,
@@ -1260,8 +1260,8 @@ namespace Ralsalia.Agent.Handlers
             {
                 if (completeOnServer)
                 {
-                    statMgr.Add(CounterNames.BytesSentDedupOverTransport, (long) this.dataSizeBeforeDedup);
-                    statMgr.Add(CounterNames.BytesSentPostDedup, (long)this.dataSizeAfterDedup);
+                    statMgr.Add(CounterNames.TotalBytesToReceive, (long) this.dataSizeBeforeDedup);
+                    statMgr.Add(CounterNames.TotalBytesToReceiveAfterDedup, (long)this.dataSizeAfterDedup);
                     logger.DebugFormat(StatReport.GetClientDownloadSavingsReport());
                     logger.DebugFormat(StatReport.GetChunkStoreReport());
                 }

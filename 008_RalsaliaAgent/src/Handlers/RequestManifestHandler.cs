@@ -28,7 +28,7 @@ namespace Ralsalia.Agent.Handlers
             manifestStream = fileSystem.CreateFile(new FileProperties
             {
                 path = dedupedManifestPath,
-                type = FileType.Regular
+                type = FileType.PlainData
             }); 
         }
 

@@ -5,6 +5,26 @@ using System;
 namespace Ralsalia.Agent.Handlers
 {
     /// <summary>
+    /// Handler for replies that carry a status only.
+    /// </summary>
+    public class SimpleResponseHandler : IResponseHandler
+    {
+        private readonly Action<ServerError> callback;
+
+        public SimpleResponseHandler(Action<ServerError> callback)
+        {
+            this.callback = callback;
+        }
+
+        public Action<ServerError> Callback { get { return callback; } }
+
+        public virtual void OnComplete(ServerError status)
+        {
+            Callback(status);
+        }
+    }
+
+    /// <summary>
     /// Base handler for replies that carry a typed payload; a reply with status only reports
     /// default(T), which is null for reference types.
     /// </summary>

@@ -150,8 +150,8 @@ namespace Ralsalia.Agent.Handlers
             }
             else
             {
-                var file = environment.AgentFileSystem.OpenFileRead(new FileProperties { path = SubtractedManifestPath, type = FileType.Regular });
-                var info = new TransferStreamInfo(StreamType.DataChunk, "UploadManifest", file.Length, Signature.EmptySignature);
+                var file = environment.AgentFileSystem.OpenFileRead(new FileProperties { path = SubtractedManifestPath, type = FileType.PlainData });
+                var info = new TransferStreamInfo(StreamType.FileData, "UploadManifest", file.Length, Signature.EmptySignature);
                 ITransferStream transferStream = new FileStreamAdapter(file, info);
                 supplier = new SingleStreamSupplier(transferStream, null, OnManifestSendComplete);
                 manifestTransferer = new DataTransferer(supplier, environment.XmitBlockSize, new ClientToServerXmit(remoteServer, requestId));
@@ -387,7 +387,7 @@ namespace Ralsalia.Agent.Handlers
                     }
                     else
                     {
-                        statMgr.Add(CounterNames.AgentBytesUploaded, (long)requestedManifest.TotalFileSize);
+                        statMgr.Add(CounterNames.TotalBytesToSend, (long)requestedManifest.TotalFileSize);
                         // Success clears the stored manifest id, so the next upload starts fresh
                         // instead of resuming.
                         environment.ResetUploadState(default(Signature));
@@ -427,7 +427,7 @@ namespace Ralsalia.Agent.Handlers
                 callback(status, postVersion);
                 if (confirmCommit)
                 {
-                    if (status.ErrorCode == ServerError.Code.UploadPartiallySucceeded)
+                    if (status.ErrorCode == ServerError.Code.UploadPartiallySucceededError)
                     {
                         foreach (var failure in ((UploadPartiallySucceededError)status).Failures)
                         {
@@ -440,7 +440,7 @@ namespace Ralsalia.Agent.Handlers
                 }
 
                 // The deduped manifest file is deleted whether or not the upload succeeded.
-                environment.AgentFileSystem.DeleteFile(new FileProperties { path = DedupedManifestPath, type = FileType.Regular });
+                environment.AgentFileSystem.DeleteFile(new FileProperties { path = DedupedManifestPath, type = FileType.PlainData });
             }
             catch (Exception e)
             {
