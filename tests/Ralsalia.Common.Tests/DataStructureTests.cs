@@ -1,6 +1,10 @@
+using System.IO;
 using System.Linq;
+using System.Text;
 using Ralsalia.Common.DataStructures;
+using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Signatures;
+using Ralsalia.Common.Stat;
 using Xunit;
 
 namespace Ralsalia.Common.Tests
@@ -77,6 +81,67 @@ namespace Ralsalia.Common.Tests
             set.TryGetValue(Colliding(1), out entry);
             Assert.Equal(2, entry.Value);
             Assert.Equal(1, set.Count);
+        }
+
+        [Fact]
+        public void LruCacheEvictsTheLeastRecentlyUsedEntriesPastItsSize()
+        {
+            var cache = new SimpleLruCache<int, string>(10, CounterNames.MetaDataInMemoryCacheSize);
+            cache.Add(1, "one", 4);
+            cache.Add(2, "two", 4);
+            cache.Get(1);
+
+            cache.Add(3, "three", 4);
+
+            Assert.Null(cache.Get(2));
+            Assert.Equal("one", cache.Get(1));
+            Assert.Equal(8u, cache.PoolSize);
+        }
+
+        [Fact]
+        public void LruCacheCountsAReplacedEntryWithItsNewSize()
+        {
+            var cache = new SimpleLruCache<int, string>(10, CounterNames.MetaDataInMemoryCacheSize);
+            cache.Add(1, "one", 4);
+            cache.Add(2, "two", 4);
+
+            Assert.False(cache.Add(1, "uno", 8));
+
+            Assert.Null(cache.Get(2));
+            Assert.Equal("uno", cache.Get(1));
+            Assert.Equal(8u, cache.PoolSize);
+        }
+
+        [Fact]
+        public void SerializedLruCacheKeepsItsEvictionOrder()
+        {
+            var cache = new SerializableLruCache<int, string>(10, CounterNames.MetaDataInMemoryCacheSize);
+            cache.Add(1, "one", 4);
+            cache.Add(2, "two", 4);
+            cache.Get(1);
+            string path = Path.GetTempFileName();
+            try
+            {
+                using (var stream = new ManagedFileStream(path, new FileStream(path, FileMode.Create)))
+                {
+                    cache.Serlialize(stream, id => new[] { (byte)id }, Encoding.UTF8.GetBytes);
+                }
+
+                SerializableLruCache<int, string> read;
+                using (var stream = new ManagedFileStream(path, new FileStream(path, FileMode.Open)))
+                {
+                    read = SerializableLruCache<int, string>.Deserlialize(10, CounterNames.MetaDataInMemoryCacheSize, stream,
+                        (bytes, length) => bytes[0], (bytes, length) => Encoding.UTF8.GetString(bytes, 0, length));
+                }
+                read.Add(3, "three", 4);
+
+                Assert.Null(read.Get(2));
+                Assert.Equal("one", read.Get(1));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
     }
 }
