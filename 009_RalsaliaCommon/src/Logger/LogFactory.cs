@@ -19,7 +19,7 @@ namespace Ralsalia.Common.Logger
         public static void Init()
         {
             Assembly entry = Assembly.GetEntryAssembly();
-            string configFile = entry == null ? null : entry.Location + ".log4net.config";
+            string configFile = entry == null ? null : entry.Location + LogAdapter.Log4NetConfigFilePostfix;
             if (configFile != null && File.Exists(configFile))
             {
                 XmlConfigurator.ConfigureAndWatch(new FileInfo(configFile));
