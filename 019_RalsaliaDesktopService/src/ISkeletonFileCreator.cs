@@ -13,10 +13,6 @@ using Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {
-    public interface ISkeletonFileCreator : IFileCreator, IPathTranslator
-    {
-    }
-
     /// <summary>
     /// Creates restored files and folders under the staging directory, always with the
     /// least-security attributes and DACL, and encrypts them when the prefetch manifest marks the

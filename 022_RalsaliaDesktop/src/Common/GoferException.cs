@@ -44,7 +44,7 @@ namespace Ralsalia.Desktop.Common
             {
                 switch (status.ErrorCode)
                 {
-                    case ServerError.Code.NotEnoughDiskSpaceError:
+                    case ServerError.Code.NotEnoughDiskSpace:
                     case ServerError.Code.SecurityExpired:
                     case ServerError.Code.SecurityServiceError:
                     case ServerError.Code.CouldNotRetrieveBootInfo:

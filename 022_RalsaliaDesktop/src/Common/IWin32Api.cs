@@ -223,7 +223,7 @@ namespace Ralsalia.Desktop.Common
 		UInt32 NtQueryInformationFile(
 			IntPtr FileHandle,
 			ref Win32Defs.IO_STATUS_BLOCK IoStatusBlock,
-			[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray, SizeParamName = "Length")]
+			[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray, SizeParamIndex = 3)]
                  Byte[] FileInformation,
 			UInt32 Length,
 			Win32Defs.FILE_INFORMATION_CLASS FileInformationClass);

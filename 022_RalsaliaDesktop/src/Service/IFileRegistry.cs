@@ -3,17 +3,12 @@
 using System.Management;
 using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.Logging;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Lib.WindowsAccounts;
 using Ralsalia.Desktop.Notification;
-using Ralsalia.Desktop.Service.BranchCache;
-using Ralsalia.Desktop.Service.Client;
-using Ralsalia.Desktop.Service.Mitigation;
-using Ralsalia.Desktop.Service.Plugins.Wrappers;
 using Ralsalia.Desktop.Tee;
+using Ralsalia.Agent.BranchCasting;
 
 #endregion
 

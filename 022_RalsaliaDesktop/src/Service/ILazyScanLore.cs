@@ -1,6 +1,5 @@
 using Ralsalia.Common;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Serialization;
 
 namespace Ralsalia.Desktop.Service
 {

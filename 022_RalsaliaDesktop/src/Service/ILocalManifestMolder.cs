@@ -3,7 +3,6 @@ using Ralsalia.Common;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Common.Uuid;
 using Ralsalia.Desktop.Common;
 
 namespace Ralsalia.Desktop.Service

@@ -1,6 +1,5 @@
 using Ralsalia.Common;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Serialization;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Desktop.Tee;

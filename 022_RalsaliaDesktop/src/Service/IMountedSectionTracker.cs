@@ -2,7 +2,6 @@
 
 using System.Management;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Service.Plugins.Wrappers;
 
 #endregion
 

@@ -1,5 +1,4 @@
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Serialization;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Desktop.Tee;

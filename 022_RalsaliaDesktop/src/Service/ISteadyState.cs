@@ -8,11 +8,11 @@ namespace Ralsalia.Desktop.Service
     {
         void SubscribeForCancelTransferEvent(EventHandler subscribingFunction);
         /// <summary>
-        /// Default arguments are compiled into callers, so changing CancelSource.None here requires
+        /// Default arguments are compiled into callers, so changing CancelSource.Undefined here requires
         /// rebuilding the callers.
         /// </summary>
-        void CancelTransfer(CancelSource source = CancelSource.None);
-        void CommonCancelTransfer(CancelSource source = CancelSource.None);
+        void CancelTransfer(CancelSource source = CancelSource.Undefined);
+        void CommonCancelTransfer(CancelSource source = CancelSource.Undefined);
         void PauseTransfer();
         void Abort(bool graceful);
         void OnLogin();

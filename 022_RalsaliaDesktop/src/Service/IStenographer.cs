@@ -3,14 +3,8 @@ using System.ServiceModel;
 using Ralsalia.Common;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Tracing;
-using Ralsalia.Common.UploadEngine;
 using Ralsalia.Agent;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.WindowsEvents;
-using EventLogger = Ralsalia.Desktop.Common.WindowsEvents.EventLogger;
-using Ralsalia.Desktop.Common.Crypto;
-using SpecialPath = Ralsalia.Common.AlloyedRegistryUtils.SpecialPath;
 using Ralsalia.Desktop.Shims;
 
 namespace Ralsalia.Desktop.Service

@@ -13,7 +13,7 @@ namespace Ralsalia.Desktop.Service
     {
         public EventCodes.MajorCode FinishOperationMajorCode
         {
-            get { return EventCodes.MajorCode.MigrateToLayeredImage; }
+            get { return EventCodes.MajorCode.FINISH_MIGRATION; }
         }
 
         public RebootRequestType RebootRequestType
@@ -39,7 +39,7 @@ namespace Ralsalia.Desktop.Service
 
         public ImageType DownloadImageType
         {
-            get { return ImageType.MigrationDownload; }
+            get { return ImageType.Win7Migration; }
         }
 
         public string PreventSleepConfigurationKey

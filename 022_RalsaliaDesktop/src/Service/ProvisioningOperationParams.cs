@@ -13,7 +13,7 @@ namespace Ralsalia.Desktop.Service
     {
         public EventCodes.MajorCode FinishOperationMajorCode
         {
-            get { return EventCodes.MajorCode.ProvisionImage; }
+            get { return EventCodes.MajorCode.FINISH_PROVISIONING; }
         }
 
         public RebootRequestType RebootRequestType
@@ -36,7 +36,7 @@ namespace Ralsalia.Desktop.Service
 
         public ImageType DownloadImageType
         {
-            get { return ImageType.ProvisioningDownload; }
+            get { return ImageType.DeviceProvisioning; }
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Ralsalia.Desktop.Common.WindowsEvents;
 
 namespace Ralsalia.Desktop.Shims
 {

@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using Ralsalia.Common.Tracing;
 using Ralsalia.Common;
 using Ralsalia.Desktop.Service;
 using Microsoft.Win32;

@@ -1,4 +1,3 @@
-using Ralsalia.Common.UploadEngine;
 
 namespace Ralsalia.Desktop.Tee
 {

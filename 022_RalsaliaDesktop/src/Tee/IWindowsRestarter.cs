@@ -1,8 +1,5 @@
 using Ralsalia.Common;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Common.Tracing;
-using Ralsalia.Desktop.Common.WindowsEvents;
-using EventLogger= Ralsalia.Desktop.Common.WindowsEvents.EventLogger;
 using Ralsalia.Desktop.Notification;
 
 namespace Ralsalia.Desktop.Tee

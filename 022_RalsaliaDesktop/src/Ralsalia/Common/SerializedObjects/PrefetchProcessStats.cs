@@ -1,0 +1,9 @@
+namespace Ralsalia.Common.SerializedObjects
+{
+    /// <summary>
+    /// The statistics parsed from one Windows prefetch file.
+    /// </summary>
+    public class PrefetchProcessStats
+    {
+    }
+}

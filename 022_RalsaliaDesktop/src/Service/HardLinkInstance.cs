@@ -1,0 +1,9 @@
+namespace Ralsalia.Desktop.Service
+{
+    /// <summary>
+    /// One hard link of a manifest file node.
+    /// </summary>
+    public class HardLinkInstance
+    {
+    }
+}

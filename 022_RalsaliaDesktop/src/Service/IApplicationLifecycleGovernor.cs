@@ -1,0 +1,9 @@
+namespace Ralsalia.Desktop.Service
+{
+    /// <summary>
+    /// The application lifecycle governor, as IFileRegistry hands it out.
+    /// </summary>
+    public interface IApplicationLifecycleGovernor
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Ralsalia.Desktop.Service
+{
+    /// <summary>
+    /// The branch cache calculation requests, as IFileRegistry hands them out.
+    /// </summary>
+    public interface IBranchCacheCalculationMediator
+    {
+    }
+}

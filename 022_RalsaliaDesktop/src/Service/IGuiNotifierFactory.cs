@@ -1,0 +1,9 @@
+namespace Ralsalia.Desktop.Service
+{
+    /// <summary>
+    /// Creates the GUI notifiers, as IFileRegistry hands it out.
+    /// </summary>
+    public interface IGuiNotifierFactory
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Ralsalia.Desktop.Service
+{
+    /// <summary>
+    /// A section mounted for one session.
+    /// </summary>
+    public interface IMountedSectionInfo
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using Ralsalia.Common.FileSystem;
+
+namespace Ralsalia.Desktop.Service
+{
+    public interface ISkeletonFileCreator : IFileCreator, IPathTranslator
+    {
+    }
+}

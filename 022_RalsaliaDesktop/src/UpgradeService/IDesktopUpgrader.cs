@@ -1,0 +1,9 @@
+namespace Ralsalia.Desktop.UpgradeService
+{
+    /// <summary>
+    /// The desktop upgrader instance that the world creates and hands out.
+    /// </summary>
+    public interface IDesktopUpgrader
+    {
+    }
+}
