@@ -1,5 +1,6 @@
 using Ralsalia.Common.Logger;
 using Ralsalia.Common;
+using Ralsalia.Common.SerializedObjects;
 
 namespace Ralsalia.Agent
 {

@@ -33,11 +33,11 @@ namespace Ralsalia.Agent.BranchCasting {
         private IAgent agent;
 
         static BranchReflectorFileDownloader() {
-            cacheTypeMap[ImageType.BI] = ImageType.BICaching;
-            cacheTypeMap[ImageType.BIVerification] = ImageType.BICaching;
-            cacheTypeMap[ImageType.User] = ImageType.Machine;
-            cacheTypeMap[ImageType.Drivers] = ImageType.BICaching;
-            cacheTypeMap[ImageType.MachineStreaming] = ImageType.BICaching;
+            cacheTypeMap[ImageType.Machine] = ImageType.Machine;
+            cacheTypeMap[ImageType.DeviceProvisioning] = ImageType.Machine;
+            cacheTypeMap[ImageType.User] = ImageType.User;
+            cacheTypeMap[ImageType.Drivers] = ImageType.Machine;
+            cacheTypeMap[ImageType.DriversNToolsCaching] = ImageType.Machine;
         }
 
         public BranchReflectorFileDownloader(IBranchReflectorManifestStore manifestStore, IBranchReflectorCache cache) {

@@ -1,4 +1,5 @@
 using Ralsalia.Common;
+using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
 using Ralsalia.Net.Client;

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Ralsalia.Common;
+using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Dedup;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
