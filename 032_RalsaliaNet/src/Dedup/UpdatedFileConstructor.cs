@@ -4,6 +4,7 @@ using Ralsalia.Common;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
+using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Common.Dedup;
 
@@ -137,7 +138,7 @@ namespace Ralsalia.Net.Dedup
                 // Set the result to false (also in case we managed to construct all files)
                 ret = false;
 
-                logger.DebugFormat("{0} was stopped with status {1}", typeof(FileConstructor).Name, status);
+                logger.DebugFormat("{0} was stopped with status {1}", typeof(UpdatedFileConstructor).Name, status);
             }
 
             return ret;
@@ -163,7 +164,7 @@ namespace Ralsalia.Net.Dedup
                         }
                         break;
                     }
-                case SignatureMismatchType.MetaSignatureMismatch:
+                case SignatureMismatchType.MetaDataSignatureMismatch:
                     {
                         string currentPath;
                         EntryType currentPathEntryType;

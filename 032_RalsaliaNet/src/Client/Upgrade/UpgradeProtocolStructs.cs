@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.Serialization;
-using Ralsalia.Net.Common;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Net.DataTransfer;
 using Ralsalia.Net.DataTransfer.TransferStreams;
@@ -85,7 +83,7 @@ namespace Ralsalia.Net.Client.Upgrade
         {
             switch (eventType)
             {
-                case Ralsalia.Common.Events.EventType.Client:
+                case Ralsalia.Common.Events.EventType.Clients:
                     return UpgradeServerEventType.Clients;
                 case Ralsalia.Common.Events.EventType.Server:
                     return UpgradeServerEventType.Server;
