@@ -277,7 +277,7 @@ namespace Ralsalia.Desktop.Common
 
         private static INativeKey OpenSubKeyForRead(string path)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.KEY_READ);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.Read);
         }
 
         /**

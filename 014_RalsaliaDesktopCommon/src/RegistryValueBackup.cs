@@ -86,7 +86,7 @@ namespace Ralsalia.Desktop.Common
 		
         private static bool IsValueContentIndicatesValueDidntExist( NativeRegistryValue value)
 		{
-			if(value.type != (uint)Win32Defs.RegType.String)
+			if(value.type != Constants.REG_SZ)
 			{
 				return false;
 			}

@@ -822,7 +822,7 @@ namespace Ralsalia.Desktop.Common
 
             // FindFirstFile only supplies the first match, and the search handle is closed at
             // once.
-            if (handle != Win32Defs.INVALID_HANDLE_VALUE)
+            if (handle != Win32.InvalidHandleValue)
             {
                 win32.FindClose(handle);
                 return sysInfo;

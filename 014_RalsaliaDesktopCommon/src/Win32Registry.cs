@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Text;
 using Ralsalia.Common.Logger;
+using Ralsalia.Common.Win32Interop;
 
 namespace Ralsalia.Desktop.Common {
   /// <summary>
@@ -181,7 +182,7 @@ namespace Ralsalia.Desktop.Common {
       int ret = win32.RegQueryValueEx(hKey, lpValueName, reserved, ref resultType, null, ref cbData);
       // A missing value gets its own exception type so callers can tell it apart from other
       // failures.
-      if (ret == Win32Defs.ERROR_FILE_NOT_FOUND) {
+      if (ret == Win32Error.FileNotFound) {
         throw new NoSuchValueException();
       }
 

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Ralsalia.Common;
+using Ralsalia.Common.Win32Interop;
 using Ralsalia.Desktop.Common;
 
 namespace Ralsalia.Desktop.Service
@@ -53,7 +54,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private bool first = true;
 
-        private IntPtr currentEntryHandle = Win32Defs.INVALID_HANDLE_VALUE;
+        private IntPtr currentEntryHandle = Win32.InvalidHandleValue;
 
         public DirectoryEnumerator(string path, string suffix)
         {
@@ -91,14 +92,14 @@ namespace Ralsalia.Desktop.Service
             {
                 first = false;
                 currentEntryHandle = theApi.FindFirstFile(thePath, out currentEntryInfo);
-                if (currentEntryHandle != Win32Defs.INVALID_HANDLE_VALUE)
+                if (currentEntryHandle != Win32.InvalidHandleValue)
                 {
                     return true;
                 }
                 // A missing file or path gives an empty sequence. Any other error throws a
                 // Win32Exception with the last error code.
-                if (T.Self.GetLastWin32Error() != Win32Defs.ERROR_FILE_NOT_FOUND
-                    && T.Self.GetLastWin32Error() != Win32Defs.ERROR_PATH_NOT_FOUND)
+                if (T.Self.GetLastWin32Error() != Win32Error.FileNotFound
+                    && T.Self.GetLastWin32Error() != Win32Error.PathNotFound)
                 {
                     throw new Win32Exception();
                 }
@@ -112,7 +113,7 @@ namespace Ralsalia.Desktop.Service
             }
             var error = T.Self.GetLastWin32Error();
             // ERROR_NO_MORE_FILES marks the normal end. Any other error is raised.
-            if (error != Win32Defs.ERROR_NO_MORE_FILES)
+            if (error != Win32Error.NoMoreFiles)
             {
                 throw new Win32Exception(error);
             }
@@ -127,13 +128,13 @@ namespace Ralsalia.Desktop.Service
 
         private void CloseHandle()
         {
-            if (currentEntryHandle == Win32Defs.INVALID_HANDLE_VALUE)
+            if (currentEntryHandle == Win32.InvalidHandleValue)
             {
                 return;
             }
             theApi.FindClose(currentEntryHandle);
             // The handle is cleared so that a repeated Dispose does not close it twice.
-            currentEntryHandle = Win32Defs.INVALID_HANDLE_VALUE;
+            currentEntryHandle = Win32.InvalidHandleValue;
         }
 
         public Win32Defs.FileSystemEntryInfo Current

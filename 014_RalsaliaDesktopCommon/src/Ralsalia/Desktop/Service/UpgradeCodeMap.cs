@@ -24,7 +24,7 @@ namespace Ralsalia.Desktop.Service
         public UpgradeCodeMap(string softwareKeyPrefix)
         {
             var upgradeCodesKeyPath = PathUtils.FullPath(softwareKeyPrefix, @"Microsoft\Windows\CurrentVersion\Installer\UpgradeCodes");
-            using (var upgradeCodesKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, upgradeCodesKeyPath, Win32Defs.RegSAM.KEY_READ))
+            using (var upgradeCodesKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, upgradeCodesKeyPath, Win32Defs.RegSAM.Read))
             {
                 if (upgradeCodesKey == null)
                 {
@@ -44,7 +44,7 @@ namespace Ralsalia.Desktop.Service
         private void AddUpgradeCode(INativeKey upgradeCodesKey, string upgradeCode)
         {
             // A subkey that cannot be opened is skipped without logging.
-            using (var currentUpgradeCodeKey = upgradeCodesKey.OpenSubKey(upgradeCode, Win32Defs.RegSAM.KEY_READ))
+            using (var currentUpgradeCodeKey = upgradeCodesKey.OpenSubKey(upgradeCode, Win32Defs.RegSAM.Read))
             {
                 if (currentUpgradeCodeKey == null)
                 {
