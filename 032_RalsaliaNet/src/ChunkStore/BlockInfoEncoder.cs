@@ -11,7 +11,7 @@ namespace Ralsalia.Net.ChunkStore
 
         public static byte[] EncodeBlock(BlockInfo block)
         {
-            return block.Hash.Bytes;
+            return block.Signature.Bytes;
         }
     }
 }

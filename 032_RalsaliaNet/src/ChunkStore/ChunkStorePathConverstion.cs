@@ -14,7 +14,7 @@ namespace Ralsalia.Net.ChunkStore
 		/// </summary>
 		public static string GetContainerPath(int numLayers, int layerChars, Signature signature)
 		{
-			string sigString = signature.ToNormalizedString();
+			string sigString = signature.ToString();
 			var builder = new StringBuilder();
 			int current = 0;
 			for (int i = 0; i < numLayers; i++)

@@ -255,7 +255,7 @@ namespace Ralsalia.Net.Dedup
         {
             if (ManifestUtils.IsContentMeta(node.Content) || (node.Operation == ManifestOperation.Add || node.Operation == ManifestOperation.Update))
             {
-                return !node.MetaSignature.IsEmpty;
+                return !node.MetaSignature.IsNull;
             }
 
             return false;

@@ -145,7 +145,7 @@ namespace Ralsalia.Net.Dedup
             {
                 // The file name is suffixed with the destination file system id, so indexes for
                 // different destinations use different work files.
-                string filePath = WorkFileName + dstFileSystem.Id.StringValue();
+                string filePath = WorkFileName + dstFileSystem.Id.ToString();
                 long offset = 0;
                 using (IFileStream writeStream = tempFileSystem.CreateFile(new FileProperties() { path = filePath, type = Common.FileSystem.FileType.Gen2DedupWorkFile }))
                 {

@@ -2,6 +2,7 @@ namespace Ralsalia.Net.Dedup
 {
     using Ralsalia.Common;
     using Ralsalia.Common.Dedup;
+    using Ralsalia.Common.Exceptions;
     using Ralsalia.Common.FileSystem;
     using Ralsalia.Common.Manifest;
     using Ralsalia.Common.Signatures;

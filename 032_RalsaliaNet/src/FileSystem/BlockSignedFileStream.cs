@@ -57,7 +57,7 @@ namespace Ralsalia.Common.FileSystem
                 {
                     actual = calc.CalculateSignature(buffer, 0, read);
                 }
-                Signature expected = blockSignatures[index].Hash;
+                Signature expected = blockSignatures[index].Signature;
                 if (!actual.Equals(expected))
                 {
                     throw new BlockSignatureMismatchException(expected, actual, path, index, blockCount, length, position);

@@ -127,7 +127,7 @@ namespace Ralsalia.Net.Signatures
 			logger.DebugFormat("Cleaning signature cache for {0}", context);
 			lock (memoryCache)
 			{
-				cacheStorage.DeleteDir(context.StringValue());
+				cacheStorage.DeleteDir(context.ToString());
 				memoryCache.Remove(context);
 			}
 			logger.DebugFormat("Cache was reset for {0}", context);

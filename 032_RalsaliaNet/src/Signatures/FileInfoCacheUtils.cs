@@ -20,7 +20,7 @@ namespace Ralsalia.Net.Signatures
             // to the same storage path.
             Signature pathSignature = GetPathSignature(path);
             string layeredPath = ToLayeredPath(pathSignature);
-            return context.StringValue() + layeredPath + suffix;
+            return context.ToString() + layeredPath + suffix;
         }
 
         /// <summary>
@@ -62,7 +62,7 @@ namespace Ralsalia.Net.Signatures
 
         private static string ToLayeredPath(Signature signature)
         {
-            string name = signature.ToNormalizedString();
+            string name = signature.ToString();
 
             // The capacity leaves room for the two inserted backslashes.
             var str = new System.Text.StringBuilder(name.Length + CacheLayerChars);

@@ -503,7 +503,7 @@ namespace Ralsalia.Net.Transport
                 {
                     foreach (var block in info.BlockSignatures)
                     {
-                        writer.Write(block.Hash.Bytes);
+                        writer.Write(block.Signature.Bytes);
                     }
                 }
             }

@@ -143,7 +143,7 @@ namespace Ralsalia.Net.Client.Upgrade
 
         private static UpgradeBlockInfo ToUpgradeBlockInfo(BlockInfo b)
         {
-            return new UpgradeBlockInfo(ToUpgradeSignature(b.Hash));
+            return new UpgradeBlockInfo(ToUpgradeSignature(b.Signature));
         }
 
         private static BlockInfo ToBlockInfo(UpgradeBlockInfo b)
