@@ -245,7 +245,7 @@ namespace Ralsalia.Net.Dedup
             if (ManifestUtils.IsContentData(node.Content) || (node.Type == EntryType.File &&
                                                               (node.Operation == ManifestOperation.Add || node.Operation == ManifestOperation.Update)))
             {
-                return !((FileEntry) node).DataSignature.IsEmpty;
+                return !((FileEntry) node).DataSignature.IsNull;
             }
 
             return false;
