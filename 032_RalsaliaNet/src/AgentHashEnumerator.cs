@@ -76,7 +76,7 @@ namespace Ralsalia.Net
             {
                 // The data stream is opened without a signature, unlike the chunk path in the base
                 // class.
-                return dataStorage.OpenFileRead(new FileProperties {path = path, type = FileType.Regular});
+                return dataStorage.OpenFileRead(new FileProperties {path = path, type = FileType.PlainData});
             }
 
             public IFileStream CreateCacheStream()

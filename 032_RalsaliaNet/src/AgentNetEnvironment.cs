@@ -113,7 +113,7 @@ namespace Ralsalia.Net
             fileInfoCache.LoadCacheFromFile(serializer, Constants.CvdStagingAreaFileSystemId, fileInfoCacheFs);
             // The saved cache file is deleted right after it is loaded, so a later run finds
             // nothing to load unless SaveFileInfoCache wrote it again.
-            fileInfoCacheFs.DeleteFile(new FileProperties { path = serializer.GetSerializedCachePath(Constants.CvdStagingAreaFileSystemId), type = FileType.Regular });
+            fileInfoCacheFs.DeleteFile(new FileProperties { path = serializer.GetSerializedCachePath(Constants.CvdStagingAreaFileSystemId), type = FileType.PlainData });
         }
 
         private static LinkRateLimiter InitLinkRateLimiter()

@@ -27,7 +27,7 @@ namespace Ralsalia.Net
         {
             get
             {
-                var properties = new FileProperties { path = TokenFile, type = FileType.File };
+                var properties = new FileProperties { path = TokenFile, type = FileType.PlainData };
                 try
                 {
                     if (!fileSystem.Exists(properties))
@@ -50,7 +50,7 @@ namespace Ralsalia.Net
             }
             set
             {
-                var properties = new FileProperties { path = TokenFile, type = FileType.File };
+                var properties = new FileProperties { path = TokenFile, type = FileType.PlainData };
                 if (value == null)
                 {
                     fileSystem.DeleteFile(properties);

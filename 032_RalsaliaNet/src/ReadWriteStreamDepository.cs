@@ -51,7 +51,7 @@ namespace Ralsalia.Common
 
         public void DeleteDir(string dir)
         {
-            var properties = new FileProperties { path = dir, type = FileType.Dir };
+            var properties = new FileProperties { path = dir, type = FileType.MetaData };
             if (fileSystem.Exists(properties))
             {
                 fileSystem.DeleteDir(properties, true);
@@ -68,7 +68,7 @@ namespace Ralsalia.Common
 
         private static FileProperties FileAt(string path)
         {
-            return new FileProperties { path = path, type = FileType.File };
+            return new FileProperties { path = path, type = FileType.PlainData };
         }
 
         private void CreateParentDirectories(string path)
@@ -78,7 +78,7 @@ namespace Ralsalia.Common
             for (int i = 0; i < parts.Length - 1; i++)
             {
                 dir = dir == null ? parts[i] : dir + "\\" + parts[i];
-                var properties = new FileProperties { path = dir, type = FileType.Dir };
+                var properties = new FileProperties { path = dir, type = FileType.MetaData };
                 if (!fileSystem.Exists(properties))
                 {
                     fileSystem.CreateDirectory(properties);

@@ -97,7 +97,7 @@ namespace Ralsalia.Net {
                 FileProperties prop = new FileProperties {
                     path = cachedPath,
                     signature = signature,
-                    type = FileType.File
+                    type = FileType.PlainData
                 };
 
                 using (IFileStream cacheStream = dedupIndex.OpenFileRead(prop, false)) {
@@ -114,7 +114,7 @@ namespace Ralsalia.Net {
                     }
                 }
 
-                IFileStream stream2 = fileOpener.OpenFileRead(new FileProperties() { path = cachedPath + ":HashCache", type = FileType.File });
+                IFileStream stream2 = fileOpener.OpenFileRead(new FileProperties() { path = cachedPath + ":HashCache", type = FileType.PlainData });
                 if (stream2 != null) {
                     logger.TraceFormat("Using cached chunk set for {0} (cached on pointer file)", cachedPath);
                     return stream2;
@@ -124,7 +124,7 @@ namespace Ralsalia.Net {
 
             public IFileStream OpenDataStream(string path) {
                 ICombinedFileOpener combOpener = new CombinedFileOpener(fileOpener, dedupIndex);
-                return combOpener.OpenDataAccessStream(new FileProperties() { path = path, signature = signature, type = FileType.File });
+                return combOpener.OpenDataAccessStream(new FileProperties() { path = path, signature = signature, type = FileType.PlainData });
             }
 
             /// <summary>

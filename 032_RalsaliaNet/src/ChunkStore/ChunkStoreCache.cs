@@ -469,7 +469,7 @@ namespace Ralsalia.Net.ChunkStore
             {
                 logger.Warn("Tried to fetch from a corrupted container. Deleting from disk.", e);
                 curStream.Close();
-                fileSystem.DeleteFile(new FileProperties { path = GetContainerPath(groupId), type = FileType.File });
+                fileSystem.DeleteFile(new FileProperties { path = GetContainerPath(groupId), type = FileType.PlainData });
                 return null;
             }
             catch (Exception)
@@ -534,7 +534,7 @@ namespace Ralsalia.Net.ChunkStore
             string path = GetContainerPath(groupId);
             // Exclusive open: the pooled container must be disposed before the same file can be
             // opened or deleted again.
-            return fileSystem.OpenFile(new FileProperties { path = path, type = FileType.File }, 
+            return fileSystem.OpenFile(new FileProperties { path = path, type = FileType.PlainData }, 
                 System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, FileShare.None, FileStreamFlags.None);
         }
         /// <summary>
@@ -647,7 +647,7 @@ namespace Ralsalia.Net.ChunkStore
         private bool CheckContainerExists(Signature signature)
         {
             string path = GetContainerPath(signature);
-            if (!fileSystem.Exists(new FileProperties { path = path, type = FileType.File }))
+            if (!fileSystem.Exists(new FileProperties { path = path, type = FileType.PlainData }))
             {
                 // A missing container file counts as an LRU miss.
                 statManager.Increment(CounterNames.LruMissOnFetch);
@@ -743,7 +743,7 @@ namespace Ralsalia.Net.ChunkStore
                 {
                     logger.Warn("Tried to load a corrupted container, creating a new one.", e);
                     curStream.Close();
-                    fileSystem.DeleteFile(new FileProperties { path = GetContainerPath(groupId), type = FileType.File });
+                    fileSystem.DeleteFile(new FileProperties { path = GetContainerPath(groupId), type = FileType.PlainData });
                 }
                 catch (Exception)
                 {
@@ -754,7 +754,7 @@ namespace Ralsalia.Net.ChunkStore
 
             // CreateNew throws if the file still exists. Here it is either absent or was just
             // deleted above.
-            curStream = fileSystem.OpenFile(new FileProperties { path = GetContainerPath(groupId), type = FileType.File},
+            curStream = fileSystem.OpenFile(new FileProperties { path = GetContainerPath(groupId), type = FileType.PlainData},
                 System.IO.FileMode.CreateNew, System.IO.FileAccess.ReadWrite, FileShare.None, FileStreamFlags.None);
             
             try
@@ -847,7 +847,7 @@ namespace Ralsalia.Net.ChunkStore
                     if (child.Length != layerChars)
                     {
                         logger.WarnFormat("Bad path in chunk store directory structure, deleting {0}.", childPath);
-                        fileSystem.DeleteDir(new FileProperties {path = childPath, type = FileType.File}, true);
+                        fileSystem.DeleteDir(new FileProperties {path = childPath, type = FileType.PlainData}, true);
                         continue;
                     }
                     PopulateNegativeTable(layersLeft - 1, childPath, signaturePart + child);
@@ -909,7 +909,7 @@ namespace Ralsalia.Net.ChunkStore
             UpdateNegativeTable(container.Blocks);
             containerPool.DisposeEntry(groupId);
 
-            fileSystem.DeleteFile(new FileProperties { path = GetContainerPath(groupId), type = FileType.File });
+            fileSystem.DeleteFile(new FileProperties { path = GetContainerPath(groupId), type = FileType.PlainData });
 
             if (calcGroupStat)
             {

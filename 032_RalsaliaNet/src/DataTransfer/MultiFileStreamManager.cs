@@ -613,7 +613,7 @@ namespace Ralsalia.Net.DataTransfer
                 return new ChunkCacher(fileSystem.CreateFile(new FileProperties
                 {
                     path = info.Name + ":HashCache",
-                    type = FileType.File
+                    type = FileType.PlainData
                 }));
 
             return new NullChunkCacher();
@@ -667,7 +667,7 @@ namespace Ralsalia.Net.DataTransfer
             // This mirrors GetChunkCacher, but depends only on UseHashCache and not on the
             // diff-file or skip rules.
             if (netEnvironment.UseHashCache)
-                chunkCacher = new ChunkCacher(fileSystem.CreateFile(new FileProperties {path = info.Name + ":HashCache", type = FileType.File}));
+                chunkCacher = new ChunkCacher(fileSystem.CreateFile(new FileProperties {path = info.Name + ":HashCache", type = FileType.PlainData}));
             else
                 chunkCacher = new NullChunkCacher();
 
@@ -755,7 +755,7 @@ namespace Ralsalia.Net.DataTransfer
                         hashCacheFileStream = fileSystem.OpenExistingFile(new FileProperties
                             {
                                 path = streamInfo.Name + ":HashCache",
-                                type = FileType.File
+                                type = FileType.PlainData
                             }, FileAccess.Read);
 
                         var chunkHashCache = new Net.ChunkStore.MemoryLoadedChunks(hashCacheFileStream, streamInfo.Name, netEnvironment.MemoryCounter);
@@ -805,7 +805,7 @@ namespace Ralsalia.Net.DataTransfer
                 path = info.Name,
                 signature = lastVersionSignature,
                 size = info.Size,
-                type = FileType.File
+                type = FileType.PlainData
             });
 
             if (oldStream != null)

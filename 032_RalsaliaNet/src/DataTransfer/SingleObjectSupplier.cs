@@ -42,7 +42,7 @@ namespace Ralsalia.Net.DataTransfer
       IFileStream stream = opener.OpenFileRead(new FileProperties
       {
         path = path,
-        type = FileType.File
+        type = FileType.PlainData
       });
 
       Signature streamSignature = GetStreamSignature(stream);

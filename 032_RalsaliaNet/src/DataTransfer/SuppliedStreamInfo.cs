@@ -75,8 +75,8 @@ namespace Ralsalia.Net.DataTransfer
 
         public FileProperties ToFileProperties()
         {
-            // Any non-data stream is mapped to FileType.Dir, even the meta of a regular file.
-            return new FileProperties { path = path, signature = streamSignature, size = size, type = isData ? FileType.Data : FileType.Dir };
+            // Any non-data stream is mapped to FileType.MetaData, even the meta of a regular file.
+            return new FileProperties { path = path, signature = streamSignature, size = size, type = isData ? FileType.PlainData : FileType.MetaData };
         }
     }
 }

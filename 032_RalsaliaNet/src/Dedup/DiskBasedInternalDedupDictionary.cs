@@ -72,8 +72,8 @@ namespace Ralsalia.Net.Dedup
             CalcOffsetInFilePerSignature(firstAllocatedDataElement, manifestDuplicateData);
             CalcOffsetInFilePerSignature(firstAllocatedMetaElement, manifestDuplicateMeta);
 
-            this.dictionaryDataFileStream = fileSystem.CreateFile(new FileProperties {path = "data-dedup-dictionary", type = FileType.Internal}, FileStreamFlags.CREATE_ALWAYS);
-            this.dictionaryMetaFileStream = fileSystem.CreateFile(new FileProperties {path = "meta-dedup-dictionary", type = FileType.Internal}, FileStreamFlags.CREATE_ALWAYS);
+            this.dictionaryDataFileStream = fileSystem.CreateFile(new FileProperties {path = "data-dedup-dictionary", type = FileType.DiskOnlyData}, FileStreamFlags.CREATE_ALWAYS);
+            this.dictionaryMetaFileStream = fileSystem.CreateFile(new FileProperties {path = "meta-dedup-dictionary", type = FileType.DiskOnlyData}, FileStreamFlags.CREATE_ALWAYS);
 
             compressedManifestDuplicateData = new Dictionary<Signature, IInternalDedupInfoElement>();
             compressedManifestDuplicateMeta = new Dictionary<Signature, IInternalDedupInfoElement>();
@@ -187,7 +187,7 @@ namespace Ralsalia.Net.Dedup
 
             try
             {
-                fileSystem.DeleteFile(new FileProperties { path = dictionaryFile.Path, type = FileType.Internal });
+                fileSystem.DeleteFile(new FileProperties { path = dictionaryFile.Path, type = FileType.DiskOnlyData });
             }
             catch (Exception ex)
             {

@@ -134,7 +134,7 @@ namespace Ralsalia.Net.Dedup
                 this.workStream.Close();
                 // The work file is deleted on teardown; after it, workStream is null and further
                 // lookups would fail.
-                this.tempFileSystem.DeleteFile(new FileProperties() { path = this.workStream.Path, type = Common.FileSystem.FileType.Gen2DedupWorkFile });
+                this.tempFileSystem.DeleteFile(new FileProperties() { path = this.workStream.Path, type = Common.FileSystem.FileType.DiskOnlyData });
                 this.workStream = null;
             }
         }
@@ -147,7 +147,7 @@ namespace Ralsalia.Net.Dedup
                 // different destinations use different work files.
                 string filePath = WorkFileName + dstFileSystem.Id.ToString();
                 long offset = 0;
-                using (IFileStream writeStream = tempFileSystem.CreateFile(new FileProperties() { path = filePath, type = Common.FileSystem.FileType.Gen2DedupWorkFile }))
+                using (IFileStream writeStream = tempFileSystem.CreateFile(new FileProperties() { path = filePath, type = Common.FileSystem.FileType.DiskOnlyData }))
                 {
                     foreach (LocalStoreEntry entry in localStore.EnumerateEntries())
                     {
@@ -155,7 +155,7 @@ namespace Ralsalia.Net.Dedup
                     }
                 }
 
-                IFileStream readStream = this.tempFileSystem.OpenFileRead(new FileProperties() { path = filePath, type = Common.FileSystem.FileType.Gen2DedupWorkFile });
+                IFileStream readStream = this.tempFileSystem.OpenFileRead(new FileProperties() { path = filePath, type = Common.FileSystem.FileType.DiskOnlyData });
                 // The work file is reopened for reading after the writer is disposed, so all
                 // records are on disk before lookups.
                 if (readStream == null)

@@ -264,7 +264,7 @@ namespace Ralsalia.Net.Dedup
 			{
 				this.stream.Seek(0);
 
-				using (var tmpStream = this.backupFileSystem.CreateFile(new FileProperties { path = this.backupName, type = FileType.File }, FileStreamFlags.Exclusive | FileStreamFlags.Overwrite))
+				using (var tmpStream = this.backupFileSystem.CreateFile(new FileProperties { path = this.backupName, type = FileType.PlainData }, FileStreamFlags.Exclusive | FileStreamFlags.Overwrite))
 				{
 					byte[] buffer = new byte[64 << 10];
 					int byteCount;

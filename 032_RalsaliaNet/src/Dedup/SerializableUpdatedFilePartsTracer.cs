@@ -438,7 +438,7 @@ logger.TraceFormat("Serializing SerializableFilePartsTracer state to '{0}'", str
                 stream.Seek(0);
 
                 IFileStream os = backupFileSystem.CreateFile(
-                    new FileProperties {path = backupName, type = FileType.File}, FileStreamFlags.Overwrite);
+                    new FileProperties {path = backupName, type = FileType.PlainData}, FileStreamFlags.Overwrite);
                 try
                 {
                     // GetStored data

@@ -345,7 +345,7 @@ namespace Ralsalia.Net.Dedup
                                 try
                                 {
                                     writeableFileSystem.CopyFile(
-                                        new FileProperties { path = sourcePath, signature = signature, size = size, type = FileType.Data }, path);
+                                        new FileProperties { path = sourcePath, signature = signature, size = size, type = FileType.PlainData }, path);
                                     fileInfoCache.SetFileDataInfo(writeableFileSystem.Id, path, signature, size);
                                 }
                                 catch (Exception e)

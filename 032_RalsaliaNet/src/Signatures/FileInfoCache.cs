@@ -229,7 +229,7 @@ namespace Ralsalia.Net.Signatures
 			FileProperties fileProperties = new FileProperties
 			                                	{
 			                                		path = path,
-			                                		type = FileType.File,
+			                                		type = FileType.PlainData,
 			                                	};
 			using (IFileStream stream = fileOpener.OpenFileRead(fileProperties))
 			{

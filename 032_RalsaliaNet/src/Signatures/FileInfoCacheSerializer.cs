@@ -42,7 +42,7 @@ namespace Ralsalia.Net.Signatures
 			FileProperties fp = new FileProperties
 			                                       {
 			                                       	path = GetSerializedCachePath(context),
-			                                       	type = FileType.File
+			                                       	type = FileType.PlainData
 			                                       };
 
 			// Trunc overwrites any earlier cache file for the context.
@@ -104,7 +104,7 @@ namespace Ralsalia.Net.Signatures
 			FileProperties fp = new FileProperties
 			                    	{
 			                    		path = GetSerializedCachePath(context),
-										type = FileType.File,
+										type = FileType.PlainData,
 			                    	};
 			using (IFileStream file = fs.OpenFileRead(fp))
 			{

@@ -119,7 +119,7 @@ namespace Ralsalia.Net.Signatures
             fileSystem.DeleteFile(new FileProperties()
             {
                 path = cachePath,
-                type = FileType.CACHE
+                type = FileType.DiskOnlyData
             });
         }
 
@@ -130,7 +130,7 @@ namespace Ralsalia.Net.Signatures
                 this.fileSystem.DeleteFile(new FileProperties()
                     {
                         path = delPath,
-                        type = FileType.CACHE
+                        type = FileType.DiskOnlyData
                     });
             }
             deleteList.Clear();
@@ -153,7 +153,7 @@ namespace Ralsalia.Net.Signatures
                     FileProperties path = new FileProperties()
                     {
                         path = folderPath,
-                        type = FileType.CACHE
+                        type = FileType.DiskOnlyData
                     };
                     // An existing published entry is removed first so that the move does not
                     // collide with it.
@@ -166,7 +166,7 @@ namespace Ralsalia.Net.Signatures
                     fileSystem.MoveFile(new FileProperties()
                         {
                             path = TempFolder + "\\" + folderPath,
-                            type = FileType.CACHE
+                            type = FileType.DiskOnlyData
                         }, folderPath);
                 }
                 catch (CacheFileInvalid)
@@ -185,7 +185,7 @@ namespace Ralsalia.Net.Signatures
                 this.fileSystem.DeleteDir(new FileProperties()
                     {
                         path = dir,
-                        type = FileType.CACHE
+                        type = FileType.DiskOnlyData
                     }, true);
             }
             catch (IOException ioex)

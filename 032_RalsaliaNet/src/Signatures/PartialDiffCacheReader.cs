@@ -29,7 +29,7 @@ namespace Ralsalia.Net.Signatures
             this.inputStream = fileSystem.OpenFileRead(new FileProperties()
             {
                 path = path,
-                type = FileType.CACHE
+                type = FileType.DiskOnlyData
             });
             if (this.inputStream == null)
             {

@@ -26,7 +26,7 @@ namespace Ralsalia.Net.Signatures
             IFileStream stream = fileSystem.CreateFile(new FileProperties()
             {
                 path = path,
-                type = FileType.CACHE
+                type = FileType.DiskOnlyData
             });
             this.encoder = new SignatureCacheChunkToChunkEncoder(stream);
 

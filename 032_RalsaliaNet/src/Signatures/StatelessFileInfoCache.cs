@@ -16,7 +16,7 @@ namespace Ralsalia.Net.Signatures
         /// </summary>
         public Signature CalculateDataSignature(IFileOpener fileOpener, string path)
         {
-            using (IFileStream stream = fileOpener.OpenFileRead(new FileProperties() { path = path, type = FileType.File }))
+            using (IFileStream stream = fileOpener.OpenFileRead(new FileProperties() { path = path, type = FileType.PlainData }))
             {
                 if (!stream.Signature.IsNull)
                 {
@@ -30,7 +30,7 @@ namespace Ralsalia.Net.Signatures
         public FileDataInfo GetFileDataInfo(IFileOpener fileOpener, string path)
         {
             // Opened outside the try, so a throw from OpenFileRead leaves nothing to dispose.
-            IFileStream stream = fileOpener.OpenFileRead(new FileProperties() { path = path, type = FileType.File });
+            IFileStream stream = fileOpener.OpenFileRead(new FileProperties() { path = path, type = FileType.PlainData });
             {
                 Signature signature;
                 try

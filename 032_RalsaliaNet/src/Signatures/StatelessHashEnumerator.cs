@@ -37,7 +37,7 @@ namespace Ralsalia.Net.Signatures
             Signature signature)
         {
             // Opening is deferred until the first MoveNext, because this is an iterator method.
-            using (var stream = fileOpener.OpenFileRead(new FileProperties {path = path, signature = signature, type = FileType.Regular}))
+            using (var stream = fileOpener.OpenFileRead(new FileProperties {path = path, signature = signature, type = FileType.PlainData}))
             {
                 IChunkSplitter chunkSplitter = netEnvironment.CreateChunkSplitter();
                 foreach (ChunkInfo chunkInfo in chunkSplitter.EnumerateHashes(stream))
@@ -59,7 +59,7 @@ namespace Ralsalia.Net.Signatures
 
         public virtual IEnumerable<BlockInfo> EnumerateBlockHashes(IFileOpener fileOpener, string path)
         {
-            using (var stream = fileOpener.OpenFileRead(new FileProperties {path = path, type = FileType.Regular}))
+            using (var stream = fileOpener.OpenFileRead(new FileProperties {path = path, type = FileType.PlainData}))
             {
                 IBlockSplitter splitter = netEnvironment.CreateBlockSplitter();
                 foreach (BlockInfo blockInfo in splitter.EnumerateHashes(stream))

@@ -250,7 +250,7 @@ namespace Ralsalia.Net.DataTransfer.TransferStreams
         /// </summary>
         public FileType DetermineType()
         {
-            return IsStreamTypeMeta() ? FileType.Dir : FileType.File;
+            return IsStreamTypeMeta() ? FileType.MetaData : FileType.PlainData;
         }
     }
 }
