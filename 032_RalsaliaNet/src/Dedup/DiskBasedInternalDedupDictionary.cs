@@ -243,7 +243,7 @@ namespace Ralsalia.Net.Dedup
         private static Boolean ShouldAllocateData(ManifestNode node)
         {
             if (ManifestUtils.IsContentData(node.Content) || (node.Type == EntryType.File &&
-                                                              (node.Operation == ManifestOperation.Add || node.Operation == ManifestOperation.Update)))
+                                                              ManifestUtils.IsOperationAddOrUpdate(node.Operation)))
             {
                 return !((FileEntry) node).DataSignature.IsNull;
             }
@@ -253,7 +253,7 @@ namespace Ralsalia.Net.Dedup
 
         private static Boolean ShouldAllocateMeta(ManifestNode node)
         {
-            if (ManifestUtils.IsContentMeta(node.Content) || (node.Operation == ManifestOperation.Add || node.Operation == ManifestOperation.Update))
+            if (ManifestUtils.IsContentMeta(node.Content) || ManifestUtils.IsOperationAddOrUpdate(node.Operation))
             {
                 return !node.MetaSignature.IsNull;
             }
