@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Ralsalia.Net.DataTransfer;
+using Ralsalia.Net.Throttling;
+using Ralsalia.Net.Transport;
+using Xunit;
+
+namespace Ralsalia.Net.Tests
+{
+    public class TransportTests
+    {
+        [Fact]
+        public void AMessageSentOnOneEndOfALoopbackChannelArrivesWithItsOpcodeAtTheOther()
+        {
+            using (var pair = new LoopbackPair())
+            {
+                var received = new Recorder();
+                pair.Server.EventHandler = received;
+                pair.Server.ReceiveNextMessage();
+
+                var parameters = new Dictionary<string, object> { { "0", 42L }, { "1", "hello" }, { "2", new byte[300] } };
+                pair.Client.Send(new Message(7, MessageOpcode.ServerEcho, MessageFlags.Compressed, parameters), null);
+
+                IMessage message = received.Next();
+                Assert.Equal(MessageOpcode.ServerEcho, message.Command);
+                Assert.Equal(7, message.Id);
+                Assert.Equal(42L, message.Parameters["0"]);
+                Assert.Equal("hello", message.Parameters["1"]);
+                Assert.Equal(300, ((byte[])message.Parameters["2"]).Length);
+            }
+        }
+
+        [Fact]
+        public void AProxyCallRunsTheMethodBoundToItsOpcodeAtThePeer()
+        {
+            using (var pair = new LoopbackPair())
+            {
+                var dispatcher = new EchoDispatcher();
+                var serverSide = new RpcChannelEventHandler<IEcho, EchoDispatcher, IEcho, EchoProxy>(dispatcher, new EchoProxy());
+                pair.Server.EventHandler = serverSide;
+                serverSide.OnChannelCreated(pair.Server);
+
+                var proxy = new EchoProxy { TransportChannel = pair.Client };
+                proxy.Echo(5, "ping");
+
+                Assert.True(dispatcher.Called.WaitOne(TimeSpan.FromSeconds(10)));
+                Assert.Equal("5:ping", dispatcher.Text);
+            }
+        }
+
+        public interface IEcho
+        {
+            [TransportOpcode(MessageOpcode.PeerEcho)]
+            void Echo(long requestId, string text);
+        }
+
+        public class EchoDispatcher : IEcho, IRpcDispatchable
+        {
+            public readonly ManualResetEvent Called = new ManualResetEvent(false);
+            public string Text;
+
+            public void Echo(long requestId, string text)
+            {
+                Text = requestId + ":" + text;
+                Called.Set();
+            }
+
+            public void OnConnect()
+            {
+            }
+
+            public void OnConnectFailure(SocketError status)
+            {
+            }
+
+            public void OnDisconnect(AbortCompletedCallback abortCallback)
+            {
+                abortCallback();
+            }
+
+            public bool MethodPerformsReceiveNextManually(MessageOpcode opcode)
+            {
+                return false;
+            }
+        }
+
+        public class EchoProxy : RpcBasicProxy, IEcho
+        {
+            public void Echo(long requestId, string text)
+            {
+                SendRpcCommand(MessageOpcode.PeerEcho, requestId, text);
+            }
+        }
+
+        private sealed class Recorder : IChannelEventHandler
+        {
+            private readonly Queue<IMessage> messages = new Queue<IMessage>();
+            private readonly SemaphoreSlim arrived = new SemaphoreSlim(0);
+
+            public IMessage Next()
+            {
+                Assert.True(arrived.Wait(TimeSpan.FromSeconds(10)), "no message arrived");
+                lock (messages)
+                {
+                    return messages.Dequeue();
+                }
+            }
+
+            public void OnReceive(IMessage message)
+            {
+                lock (messages)
+                {
+                    messages.Enqueue(message);
+                }
+                arrived.Release();
+            }
+
+            public void OnChannelCreated(IChannel newChannel)
+            {
+            }
+
+            public void OnChannelCreationFailed(SocketError status)
+            {
+            }
+
+            public void OnDisconnect(AbortCompletedCallback callback)
+            {
+                callback();
+            }
+
+            public void OnCloseComplete()
+            {
+            }
+
+            public void OnSendComplete(Token token, SocketError status)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Two channels joined by loopback TCP sockets (one socket each way, as a channel of an
+        /// old client has).
+        /// </summary>
+        private sealed class LoopbackPair : IDisposable
+        {
+            public LoopbackPair()
+            {
+                var listener = new TcpSocketWrapper();
+                listener.BindAndListen(new IPEndPoint(IPAddress.Loopback, 0), 1);
+                var endpoint = (IPEndPoint)listener.Socket.LocalEndPoint;
+
+                ISocket accepted = null;
+                var acceptDone = new ManualResetEvent(false);
+                listener.AcceptAsync((status, raw) =>
+                {
+                    accepted = listener.InitNewSocket(raw);
+                    acceptDone.Set();
+                });
+
+                var client = new TcpSocketWrapper(endpoint, "localhost");
+                var connectDone = new ManualResetEvent(false);
+                SocketError connectStatus = SocketError.SocketError;
+                client.ConnectAsync(endpoint, (s, status) =>
+                {
+                    connectStatus = status;
+                    connectDone.Set();
+                });
+                Assert.True(connectDone.WaitOne(TimeSpan.FromSeconds(10)) && acceptDone.WaitOne(TimeSpan.FromSeconds(10)));
+                Assert.Equal(SocketError.Success, connectStatus);
+                listener.Close();
+
+                Client = new Channel(client, null, new DummyLinkRateLimiter(), new DefaultProtocolFactory(), new ServerThrottledControlSocketWrapper());
+                Server = new Channel(accepted, null, new DummyLinkRateLimiter(), new DefaultProtocolFactory(), new ServerThrottledControlSocketWrapper());
+            }
+
+            public Channel Client { get; private set; }
+
+            public Channel Server { get; private set; }
+
+            public void Dispose()
+            {
+                Client.Dispose();
+                Server.Dispose();
+            }
+        }
+    }
+}
