@@ -72,8 +72,8 @@ namespace Ralsalia.Net.Dedup
             CalcOffsetInFilePerSignature(firstAllocatedDataElement, manifestDuplicateData);
             CalcOffsetInFilePerSignature(firstAllocatedMetaElement, manifestDuplicateMeta);
 
-            this.dictionaryDataFileStream = fileSystem.CreateFile(new FileProperties {path = "data-dedup-dictionary", type = FileType.Internal}, FileStreamFlags.CREATE_ALWAYS);
-            this.dictionaryMetaFileStream = fileSystem.CreateFile(new FileProperties {path = "meta-dedup-dictionary", type = FileType.Internal}, FileStreamFlags.CREATE_ALWAYS);
+            this.dictionaryDataFileStream = fileSystem.CreateFile(new FileProperties {path = "data-dedup-dictionary", type = FileType.DiskOnlyData}, FileStreamFlags.CREATE_ALWAYS);
+            this.dictionaryMetaFileStream = fileSystem.CreateFile(new FileProperties {path = "meta-dedup-dictionary", type = FileType.DiskOnlyData}, FileStreamFlags.CREATE_ALWAYS);
 
             compressedManifestDuplicateData = new Dictionary<Signature, IInternalDedupInfoElement>();
             compressedManifestDuplicateMeta = new Dictionary<Signature, IInternalDedupInfoElement>();
@@ -187,7 +187,7 @@ namespace Ralsalia.Net.Dedup
 
             try
             {
-                fileSystem.DeleteFile(new FileProperties { path = dictionaryFile.Path, type = FileType.Internal });
+                fileSystem.DeleteFile(new FileProperties { path = dictionaryFile.Path, type = FileType.DiskOnlyData });
             }
             catch (Exception ex)
             {
@@ -243,9 +243,9 @@ namespace Ralsalia.Net.Dedup
         private static Boolean ShouldAllocateData(ManifestNode node)
         {
             if (ManifestUtils.IsContentData(node.Content) || (node.Type == EntryType.File &&
-                                                              (node.Operation == ManifestOperation.Add || node.Operation == ManifestOperation.Update)))
+                                                              ManifestUtils.IsOperationAddOrUpdate(node.Operation)))
             {
-                return !((FileEntry) node).DataSignature.IsEmpty;
+                return !((FileEntry) node).DataSignature.IsNull;
             }
 
             return false;
@@ -253,9 +253,9 @@ namespace Ralsalia.Net.Dedup
 
         private static Boolean ShouldAllocateMeta(ManifestNode node)
         {
-            if (ManifestUtils.IsContentMeta(node.Content) || (node.Operation == ManifestOperation.Add || node.Operation == ManifestOperation.Update))
+            if (ManifestUtils.IsContentMeta(node.Content) || ManifestUtils.IsOperationAddOrUpdate(node.Operation))
             {
-                return !node.MetaSignature.IsEmpty;
+                return !node.MetaSignature.IsNull;
             }
 
             return false;
