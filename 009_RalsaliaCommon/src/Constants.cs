@@ -64,5 +64,11 @@ namespace Ralsalia.Common
         /// The earliest date a SQL Server datetime column holds.
         /// </summary>
         public static readonly System.DateTime MinimumSqlDate = new System.DateTime(1753, 1, 1);
+
+        /// <summary>
+        /// The file system id of the agent's CVD staging area, under which its signature caches
+        /// are kept.
+        /// </summary>
+        public static readonly FileSystem.FileSystemId CvdStagingAreaFileSystemId = new FileSystem.FileSystemId(1);
     }
 }

@@ -6,6 +6,19 @@ namespace Ralsalia.Common
     /// </summary>
     public static class DataUtils
     {
+        /// <summary>
+        /// Copies the source stream from its current position to its end into the destination.
+        /// </summary>
+        public static void CopyContent(FileSystem.IFileStream source, FileSystem.IFileStream destination)
+        {
+            var buffer = new byte[65536];
+            int read;
+            while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                destination.Write(buffer, 0, read);
+            }
+        }
+
         public static ushort ReadWord(byte[] bytes, int index)
         {
             return (ushort)(bytes[index] | bytes[index + 1] << 8);

@@ -14,6 +14,19 @@ namespace Ralsalia.Common
             DriveLetter = driveLetter;
         }
 
+        /// <summary>
+        /// For a full disk whose drive is not known.
+        /// </summary>
+        public NotEnoughDiskSpaceError()
+            : base(Code.NotEnoughDiskSpace)
+        {
+        }
+
         public char DriveLetter { get; private set; }
+
+        /// <summary>
+        /// The bytes that were needed, when known.
+        /// </summary>
+        public ulong RequiredSize { get; set; }
     }
 }

@@ -43,6 +43,11 @@ namespace Ralsalia.Common
             return s.StartsWith(prefix, StringComparison.Ordinal);
         }
 
+        public static bool EndsWithIgnoreCase(string s, string suffix)
+        {
+            return s.EndsWith(suffix, StringComparison.OrdinalIgnoreCase);
+        }
+
         public static bool StartsWithIgnoreCase(string s, string prefix)
         {
             return s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);

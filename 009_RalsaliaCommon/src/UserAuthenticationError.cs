@@ -12,5 +12,16 @@ namespace Ralsalia.Common
             : base(Code.UserAuthenticationFailed)
         {
         }
+
+        public UserAuthenticationError(int win32Error)
+            : this()
+        {
+            Win32Error = win32Error;
+        }
+
+        /// <summary>
+        /// The Windows error the logon failed with (0 when not known).
+        /// </summary>
+        public int Win32Error { get; private set; }
     }
 }

@@ -10,12 +10,33 @@ namespace Ralsalia.Common.DataStructures
     {
         public static T[] Allocate(long length)
         {
+            ValidateAllocation(length);
+            return new T[length];
+        }
+
+        public static void ValidateAllocation(long length)
+        {
             if (length < 0 || length > int.MaxValue)
             {
-                throw new ArgumentOutOfRangeException("length", length, "Invalid array length.");
+                throw new ArrayAllocatorException(length);
             }
+        }
 
-            return new T[length];
+        public static Array CreateArrayInstance(Type elementType, long length)
+        {
+            ValidateAllocation(length);
+            return Array.CreateInstance(elementType, length);
+        }
+    }
+
+    /// <summary>
+    /// A length read from data that no array can have.
+    /// </summary>
+    public class ArrayAllocatorException : ArgumentOutOfRangeException
+    {
+        public ArrayAllocatorException(long length)
+            : base("length", length, "Invalid array length.")
+        {
         }
     }
 }

@@ -26,5 +26,15 @@ namespace Ralsalia.Common.Dedup
         public ServerError Status { get; set; }
 
         public bool StopProcessing { get; set; }
+
+        public FileSystem.FileProperties ToFileProperties()
+        {
+            return OriginalNode.ToFileProperties();
+        }
+
+        public FileSystem.FileProperties ToMetaFileProperties()
+        {
+            return OriginalNode.ToMetaFileProperties();
+        }
     }
 }

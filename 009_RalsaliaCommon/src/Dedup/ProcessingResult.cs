@@ -10,6 +10,7 @@ namespace Ralsalia.Common.Dedup
     public class ProcessingResult
     {
         public ManifestContent TransferContent;
+        public ManifestContent FileSystemContent;
         public bool IncludeNode;
     }
 }

@@ -17,6 +17,9 @@ namespace Ralsalia.Common.Dedup
         private uint manifestFileCount;
         private ulong manifestFileSize;
         private uint resultFileCount;
+        private uint externalDedupFileCount;
+        private long externalDedupSize;
+        private uint metaDedupFileCount;
 
         public ulong ResultFileSize { get; private set; }
 
@@ -27,6 +30,9 @@ namespace Ralsalia.Common.Dedup
             resultFileCount = 0;
             ResultFileSize = 0;
             internalDedupSize.Clear();
+            externalDedupFileCount = 0;
+            externalDedupSize = 0;
+            metaDedupFileCount = 0;
         }
 
         public void RecordResultStatistics(IStreamingWriteManifest result)
@@ -39,6 +45,26 @@ namespace Ralsalia.Common.Dedup
         {
             logger.InfoFormat("Manifest processing: {0} files ({1} bytes) requested, {2} files ({3} bytes) left to transfer",
                 manifestFileCount, manifestFileSize, resultFileCount, ResultFileSize);
+            logger.InfoFormat("Dedup: {0} files ({1} bytes) found in store, {2} metadata deduplicated",
+                externalDedupFileCount, externalDedupSize, metaDedupFileCount);
+        }
+
+        public void AddExternalDedupFile(long size)
+        {
+            externalDedupFileCount++;
+            externalDedupSize += size;
+        }
+
+        public void AddMetaDedupFile()
+        {
+            metaDedupFileCount++;
+        }
+
+        public void AddInternalDedupFile(char driveLetter, long size)
+        {
+            long total;
+            internalDedupSize.TryGetValue(driveLetter, out total);
+            internalDedupSize[driveLetter] = total + size;
         }
 
         public Dictionary<char, long> GetInternalDedupSize()

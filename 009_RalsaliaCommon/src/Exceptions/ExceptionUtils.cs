@@ -15,12 +15,12 @@ namespace Ralsalia.Common.Exceptions
         /// <summary>
         /// Lets a fatal exception out of a catch-all handler, with its stack trace kept.
         /// </summary>
-        public static void ReThrowExceptionIfFatal(Exception e)
+        public static void ReThrowExceptionIfFatal(this Exception e)
         {
             if (IsExceptionFatal(e)) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw();
         }
 
-        public static bool IsExceptionFatal(Exception e)
+        public static bool IsExceptionFatal(this Exception e)
         {
             return IsExceptionFatal(e, true);
         }
@@ -38,6 +38,23 @@ namespace Ralsalia.Common.Exceptions
                 logger.Fatal("Fatal exception", e);
             }
             return fatal;
+        }
+
+        /// <summary>
+        /// The socket error behind an exception: a SocketException's own code, the code of the
+        /// SocketException an IOException wraps, or SocketError.SocketError for anything else.
+        /// </summary>
+        public static System.Net.Sockets.SocketError ExtractSocketError(this Exception e)
+        {
+            for (Exception current = e; current != null; current = current.InnerException)
+            {
+                var socketException = current as System.Net.Sockets.SocketException;
+                if (socketException != null)
+                {
+                    return socketException.SocketErrorCode;
+                }
+            }
+            return System.Net.Sockets.SocketError.SocketError;
         }
 
         /// <summary>

@@ -34,6 +34,16 @@ namespace Ralsalia.Common.FileSystem
         /// Set alone, with no comment describing it. It does not overlap any other bit.
         /// </summary>
         DoNotWriteToDisk        = 0x100,
+        Trunc                   = 0x200,
+        Overwrite               = 0x400,
+        Exclusive               = 0x800,
+        CREATE_ALWAYS           = 0x1000,
+        DeleteOnClose           = 0x2000,
+        HintDeleteOnClose       = 0x4000,
+        HintNotSaving           = 0x8000,
+        Gen2NonSis              = 0x10000,
+        PartialDiff             = 0x20000,
+        PartialSuccess          = 0x40000,
     }
 
     // --------------------------------

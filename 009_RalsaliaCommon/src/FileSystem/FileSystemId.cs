@@ -15,6 +15,11 @@ namespace Ralsalia.Common.FileSystem
             this.id = id;
         }
 
+        public long Id
+        {
+            get { return id; }
+        }
+
         public override bool Equals(object obj)
         {
             FileSystemId other = obj as FileSystemId;

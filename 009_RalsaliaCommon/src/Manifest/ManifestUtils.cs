@@ -30,6 +30,16 @@ namespace Ralsalia.Common.Manifest
             return content == ManifestContent.None;
         }
 
+        public static void RemoveContentData(ref ManifestContent content)
+        {
+            content &= ~ManifestContent.Data;
+        }
+
+        public static void RemoveContentMeta(ref ManifestContent content)
+        {
+            content &= ~ManifestContent.Meta;
+        }
+
         public static bool IsOperationAddOrUpdate(ManifestOperation op)
         {
             return op == ManifestOperation.Add || op == ManifestOperation.Update;

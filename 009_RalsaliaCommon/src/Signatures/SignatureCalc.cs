@@ -25,6 +25,47 @@ namespace Ralsalia.Common.Signatures
             return result;
         }
 
+        public Signature CalculateSignature(byte[] data)
+        {
+            return CalculateSignature(data, 0, data.Length);
+        }
+
+        public Signature CalculateSignature(byte[] data, int offset, int count)
+        {
+            ProcessBlock(data, offset, count);
+            return FinishCalculation();
+        }
+
+        /// <summary>
+        /// The signature of a text is that of its UTF-16 bytes.
+        /// </summary>
+        public Signature CalculateSignature(string text)
+        {
+            return CalculateSignature(System.Text.Encoding.Unicode.GetBytes(text));
+        }
+
+        /// <summary>
+        /// The signature of the stream's content from its current position to its end.
+        /// </summary>
+        public Signature CalculateSignature(IFileStream stream)
+        {
+            var buffer = new byte[65536];
+            int read;
+            while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                ProcessBlock(buffer, 0, read);
+            }
+            return FinishCalculation();
+        }
+
+        /// <summary>
+        /// Paths differing only in case name the same file, so they get the same signature.
+        /// </summary>
+        public Signature CalculateSignatureFromPath(string path)
+        {
+            return CalculateSignature(path.ToLowerInvariant());
+        }
+
         /// <summary>
         /// The signature of meta data is the hash of its serialized form.
         /// </summary>

@@ -153,7 +153,9 @@ namespace Ralsalia.Common.Stat
         ExecutionTaskDataHeavyRunning,
         ExecutionTaskCloseNonHeavyRunning,
         ExecutionTaskCloseHeavyRunning,
-        NumberOfFallThroughsOnExist
+        NumberOfFallThroughsOnExist,
+        LruMissOnFetch,
+        BloomMissOnFetch
     }
     #endregion
 }
