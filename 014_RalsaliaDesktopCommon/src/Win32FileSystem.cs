@@ -76,7 +76,7 @@ namespace Ralsalia.Desktop.Common
         private SafeFileHandle CreateFileForSetFileInfo(string path, uint desiredAccess)
         {
             IntPtr attributes = IntPtr.Zero;
-            return T.Self.GetWin32FileSystem().CreateFile(path, desiredAccess, (uint)Win32.FileShare.Read | (uint)Win32.FileShare.Write, attributes, (uint)Win32.CreationDisposition.OpenExisting, (uint)Win32.CreateFileFlagsAndAttributes.BackupSemantics);
+            return T.Self.GetWin32FileSystem().CreateFile(path, desiredAccess, (uint)Win32.FileShare.Read | (uint)Win32.FileShare.Write, attributes, (uint)Win32.CreationDisposition.OpenExisting, (uint)Win32.FileAttributes.BackupSemantics);
         }
 
         private void SafeSetFileAttributesByHandle(IntPtr handle, FileAttributes attributes, System.Runtime.InteropServices.ComTypes.FILETIME createTime, System.Runtime.InteropServices.ComTypes.FILETIME lastWriteTime, string path)
@@ -166,7 +166,7 @@ namespace Ralsalia.Desktop.Common
         {
             // CreateFile already throws on an invalid handle, so the IsInvalid checks after it are
             // defensive only.
-            using (SafeHandle handle = CreateFile(path, (uint)Win32.CreateFileDesiredAccess.ReadAttributes))
+            using (SafeHandle handle = CreateFile(path, (uint)Win32.FileAccess.ReadAttributes))
             {
                 if (handle.IsInvalid)
                 {
@@ -222,7 +222,7 @@ namespace Ralsalia.Desktop.Common
         {
             const uint creationDisposition = 3;// win32api.OPEN_EXISTING
 
-            using (SafeHandle handle = CreateFile(path, (uint)Win32.CreateFileDesiredAccess.ReadAttributes, ((uint)(Win32.FileShare.Read | Win32.FileShare.Write)), IntPtr.Zero, creationDisposition, (uint)Win32.CreateFileFlagsAndAttributes.BackupSemantics))
+            using (SafeHandle handle = CreateFile(path, (uint)Win32.FileAccess.ReadAttributes, ((uint)(Win32.FileShare.Read | Win32.FileShare.Write)), IntPtr.Zero, creationDisposition, (uint)Win32.FileAttributes.BackupSemantics))
             {
                 return GetShortNameByHandle(handle.DangerousGetHandle());
             }
@@ -231,7 +231,7 @@ namespace Ralsalia.Desktop.Common
         public void SetShortName(string fileName, string shortName)
         {
             // FILE_WRITE_ATTRIBUTES | DELETE
-            using (SafeHandle handle = T.Self.GetWin32FileSystem().CreateFile(fileName, 65792, 0, IntPtr.Zero, (uint)Win32.CreationDisposition.OpenExisting, (uint)Win32.CreateFileFlagsAndAttributes.BackupSemantics))
+            using (SafeHandle handle = T.Self.GetWin32FileSystem().CreateFile(fileName, 65792, 0, IntPtr.Zero, (uint)Win32.CreationDisposition.OpenExisting, (uint)Win32.FileAttributes.BackupSemantics))
             {
                 if (handle.IsInvalid)
                 {
@@ -472,7 +472,7 @@ namespace Ralsalia.Desktop.Common
             }
 
             // A missing file counts as deleted, so the method can be called repeatedly.
-            if (T.Self.GetLastWin32Error() == (uint)Win32.Errors.ERROR_FILE_NOT_FOUND)
+            if (T.Self.GetLastWin32Error() == (uint)Win32.ErrorFileNotFound)
             {
                 return;
             }
@@ -488,7 +488,7 @@ namespace Ralsalia.Desktop.Common
             }
 
             // A missing or non-empty directory is silently left alone; only other errors throw.
-            if (T.Self.GetLastWin32Error() == (uint)Win32.Errors.ERROR_FILE_NOT_FOUND)
+            if (T.Self.GetLastWin32Error() == (uint)Win32.ErrorFileNotFound)
             {
                 return;
             }
@@ -687,7 +687,7 @@ namespace Ralsalia.Desktop.Common
 
         public void GetFileTime(string path, out System.Runtime.InteropServices.ComTypes.FILETIME lpCreationTime, out System.Runtime.InteropServices.ComTypes.FILETIME lpLastWriteTime)
         {
-            using (SafeFileHandle handle = CreateFile(path, (uint)Win32.CreateFileDesiredAccess.ReadAttributes))
+            using (SafeFileHandle handle = CreateFile(path, (uint)Win32.FileAccess.ReadAttributes))
             {
                 System.Runtime.InteropServices.ComTypes.FILETIME lastAccessTime;
                 if (!win32.GetFileTime(handle, out lpCreationTime, out lastAccessTime, out lpLastWriteTime))
@@ -699,7 +699,7 @@ namespace Ralsalia.Desktop.Common
 
         public void SetFileTime(string path, ref System.Runtime.InteropServices.ComTypes.FILETIME lpCreationTime, ref System.Runtime.InteropServices.ComTypes.FILETIME lpLastWriteTime)
         {
-            using (SafeFileHandle handle = CreateFile(path, (uint)Win32.CreateFileDesiredAccess.WriteAttributes))
+            using (SafeFileHandle handle = CreateFile(path, (uint)Win32.FileAccess.WriteAttributes))
             {
                 IntPtr lastAccessTime = IntPtr.Zero;
                 if (!win32.SetFileTime(handle, ref lpCreationTime, lastAccessTime, ref lpLastWriteTime))
@@ -798,7 +798,7 @@ namespace Ralsalia.Desktop.Common
         /* Use GetFileInfo. */
         private static readonly int[] allowedErrorCodes =
         {
-            (int)Win32.Errors.ERROR_FILE_NOT_FOUND, (int)Win32.Errors.ERROR_PATH_NOT_FOUND, (int)Win32.Errors.ERROR_INVALID_NAME, 161 /* ERROR_BAD_PATHNAME */, (int)Win32.Errors.ERROR_DIRECTORY,
+            (int)Win32.ErrorFileNotFound, (int)Win32.ErrorPathNotFound, (int)Win32.Errors.ERROR_INVALID_NAME, 161 /* ERROR_BAD_PATHNAME */, (int)Win32.Errors.ERROR_DIRECTORY,
         };
 
         private bool AllowedErrorCode(int errorCode)
@@ -841,7 +841,7 @@ namespace Ralsalia.Desktop.Common
         {
             IntPtr attributes = IntPtr.Zero;
             /* FILE_GENERIC_WRITE */
-            SafeFileHandle fileHandle = CreateFile(path, 1179926, 0, attributes, (uint)Win32.CreationDisposition.CreateAlways, (uint)Win32.CreateFileFlagsAndAttributes.NormalAttribute);
+            SafeFileHandle fileHandle = CreateFile(path, 1179926, 0, attributes, (uint)Win32.CreationDisposition.CreateAlways, (uint)Win32.FileAttributes.Normal);
             return T.Self.CreateNonThrottledFileStream(path, fileHandle, FileAccess.Write);
         }
 
@@ -849,7 +849,7 @@ namespace Ralsalia.Desktop.Common
         {
             IntPtr attributes = IntPtr.Zero;
             /* FILE_GENERIC_WRITE */
-            SafeFileHandle fileHandle = CreateFile(path, 1179926, 0, attributes, (uint)Win32.CreationDisposition.CreateAlways, (uint)Win32.CreateFileFlagsAndAttributes.NormalAttribute);
+            SafeFileHandle fileHandle = CreateFile(path, 1179926, 0, attributes, (uint)Win32.CreationDisposition.CreateAlways, (uint)Win32.FileAttributes.Normal);
             return T.Self.CreateThrottledFileStream(path, fileHandle, FileAccess.Write);
         }
 

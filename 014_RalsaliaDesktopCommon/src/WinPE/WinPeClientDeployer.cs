@@ -16,7 +16,7 @@ namespace Ralsalia.Desktop.Common.WinPE {
 
     private static ILogger logger;
 
-    private string originalMirageFolder = T.Self.GetPathLore().GetPath(SpecialPath.InstallationDir);
+    private string originalMirageFolder = T.Self.GetPathLore().GetPath(SpecialPath.ProgramDir);
     /// <summary>
     /// Each temp path is derived from a separate GetTempFileName call, so the three folders differ.
     /// </summary>
