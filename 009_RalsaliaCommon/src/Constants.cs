@@ -41,7 +41,8 @@ namespace Ralsalia.Common
         DownloadImage,
         Rebase,
         Restore,
-        Provisioning
+        Provisioning,
+        None
     }
 
     public enum BcdReady

@@ -91,6 +91,10 @@ namespace Ralsalia.Common
             GatewayRegistrationFailed,
             GatewayDuplicateRegistration,
             OfflineDomainJoinFailed,
+            SecurityExpired,
+            SecurityServiceError,
+            CouldNotRetrieveBootInfo,
+            FileNotRetrievableAtThisMoment,
         };
 
         private readonly Code code;

@@ -72,6 +72,12 @@ namespace Ralsalia.Common.Win32Interop
             InvalidFileAttributes = 0xFFFFFFFF
         }
 
+        [Flags]
+        public enum MoveFileFlags : uint
+        {
+            ReplaceExisting = 0x1
+        }
+
         public enum MoveMethod : uint
         {
             FileBegin = 0,

@@ -249,6 +249,10 @@ namespace Ralsalia.Common.Resources.DisplayEnums
             ignoreList.Add(ServerError.Code.GatewayRegistrationFailed);
             ignoreList.Add(ServerError.Code.GatewayDuplicateRegistration);
             ignoreList.Add(ServerError.Code.OfflineDomainJoinFailed);
+            ignoreList.Add(ServerError.Code.SecurityExpired);
+            ignoreList.Add(ServerError.Code.SecurityServiceError);
+            ignoreList.Add(ServerError.Code.CouldNotRetrieveBootInfo);
+            ignoreList.Add(ServerError.Code.FileNotRetrievableAtThisMoment);
 
             // The guard checks only counts: every ServerError.Code value must either have a
             // display string added above or sit in ignoreList, or construction throws. A new enum
