@@ -87,7 +87,7 @@ namespace Ralsalia.Agent.BranchCasting {
                 return null;
             }
             logger.TraceFormat("Found cached manifest for, bi: {0}, context-id: {1}", imageInfo.ImageIdentifier, contextId);
-            return ManifestUtils.GetBinaryStreamingManifest(storage, path);
+            return BinaryStreamingManifest.GetBinaryStreamingManifest(storage, path);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]

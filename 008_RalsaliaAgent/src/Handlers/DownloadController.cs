@@ -540,7 +540,7 @@ namespace Ralsalia.Agent.Handlers
         private IStreamingWriteManifest PruneOnDemandsFromManifest(string sourceManifestPath, string prunedManifestPath, OnDemandPruner pruner)
         {
             IStreamingWriteManifest writeManifest= new BinaryStreamingWriteManifest(this.environment.AgentFileSystem, prunedManifestPath);
-            IStreamingManifest manifest = ManifestUtils.GetBinaryStreamingManifest(this.environment.AgentFileSystem, sourceManifestPath);
+            IStreamingManifest manifest = BinaryStreamingManifest.GetBinaryStreamingManifest(this.environment.AgentFileSystem, sourceManifestPath);
             pruner.PruneFromManifest(writeManifest, manifest);
             return writeManifest;
         }
@@ -712,7 +712,7 @@ namespace Ralsalia.Agent.Handlers
                 }
 
                 EmptyDelayedUrgentTasks();
-                IStreamingManifest reducedManifest= ManifestUtils.GetBinaryStreamingManifest(this.environment.AgentFileSystem,
+                IStreamingManifest reducedManifest= BinaryStreamingManifest.GetBinaryStreamingManifest(this.environment.AgentFileSystem,
                     this.workManifestPath);
                 IStreamingManifest reducedBiManifest= reducedManifest;
                 // For OS images, only nodes flagged InBi are offered to peers. Other image types
@@ -767,7 +767,7 @@ namespace Ralsalia.Agent.Handlers
 
         private IStreamingManifest CreateStreamingManifest(string manifestPath)
         {
-            return ManifestUtils.GetBinaryStreamingManifest(this.environment.AgentFileSystem, manifestPath);
+            return BinaryStreamingManifest.GetBinaryStreamingManifest(this.environment.AgentFileSystem, manifestPath);
         }
 
         private IStreamingWriteManifest CreateStreamingWriteManifest(string manifestPath)
@@ -830,7 +830,7 @@ namespace Ralsalia.Agent.Handlers
 
                 logger.Trace("Download proceeds to server.");
 
-                IStreamingManifest reducedManifest= ManifestUtils.GetBinaryStreamingManifest(this.environment.AgentFileSystem,
+                IStreamingManifest reducedManifest= BinaryStreamingManifest.GetBinaryStreamingManifest(this.environment.AgentFileSystem,
                     this.workManifestPath);
                 // The reduced manifest is rebuilt from workManifestPath, with content already
                 // received from peers stripped out.
@@ -1124,8 +1124,8 @@ namespace Ralsalia.Agent.Handlers
                 ICombinedFileOpener foc = new SimpleCombinedFileOpener(new LocalStoreBasedFileOpener(this.localStore));
                 MultiFileStreamManager sm = new MultiFileStreamManager(fc, foc, new EmptyFileSignatureStore(),
                     this.stagingArea, this.environment.ChunkCache, this.OnOutOfBandComplete, this.OnDownloadBlockComplete,
-                    new EmptyAsyncFileConstructor(this.onDemandFc), deleteChunksOnAsyncFailure: true, metaDataCache: null,
-                    maxParallelFiles: 50, termsOfServiceEnforced: false, netEnvironment: this.netEnvironment);
+                    new EmptyAsyncFileConstructor(this.onDemandFc), shouldStopFileConstructor: true, metaDataCache: null,
+                    cacheLargeFilePercentLimit: 50, brCachingMode: false, netEnvironment: this.netEnvironment);
                 this.fileStreamingHandler = this.environment.CreateDataHandler(sm);
             }
         }
@@ -1139,8 +1139,8 @@ namespace Ralsalia.Agent.Handlers
                 ICombinedFileOpener foc = new SimpleCombinedFileOpener(new LocalStoreBasedFileOpener(this.localStore));
                 MultiFileStreamManager sm = new MultiFileStreamManager(fc, foc, new EmptyFileSignatureStore(),
                     this.stagingArea, this.environment.ChunkCache, this.OnOutOfBandComplete, this.OnDownloadBlockComplete,
-                    new EmptyAsyncFileConstructor(this.fileConstructor), deleteChunksOnAsyncFailure: false,
-                    metaDataCache: null, maxParallelFiles: 50, termsOfServiceEnforced: false, netEnvironment: this.netEnvironment);
+                    new EmptyAsyncFileConstructor(this.fileConstructor), shouldStopFileConstructor: false,
+                    metaDataCache: null, cacheLargeFilePercentLimit: 50, brCachingMode: false, netEnvironment: this.netEnvironment);
                 this.fileStreamingHandler = this.environment.CreateDataHandler(sm);
             }
         }
@@ -1175,8 +1175,8 @@ namespace Ralsalia.Agent.Handlers
             ICombinedFileOpener foc = new SimpleCombinedFileOpener(new LocalStoreBasedFileOpener(this.localStore));
             MultiFileStreamManager sm = new MultiFileStreamManager(fc, foc, new EmptyFileSignatureStore(), this.stagingArea,
                 this.environment.ChunkCache, this.OnComplete, this.OnDownloadBlockComplete, new EmptyAsyncFileConstructor(this.fileConstructor),
-                deleteChunksOnAsyncFailure: true, metaDataCache: null, maxParallelFiles: 50,
-                termsOfServiceEnforced: backupOverwriteDeprecated, netEnvironment: this.netEnvironment);
+                shouldStopFileConstructor: true, metaDataCache: null, cacheLargeFilePercentLimit: 50,
+                brCachingMode: backupOverwriteDeprecated, netEnvironment: this.netEnvironment);
             this.fileStreamingHandler = this.environment.CreateDataHandler(sm);
             try
             {

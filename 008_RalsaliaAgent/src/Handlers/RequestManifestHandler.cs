@@ -48,7 +48,7 @@ namespace Ralsalia.Agent.Handlers
             // Only a successful transfer parses the file; any error yields a null manifest.
             if (manifestStream != null && status.IsSuccess)
             {
-                var manifest = ManifestUtils.GetBinaryStreamingManifest(fileSystem, dedupedManifestPath);
+                var manifest = BinaryStreamingManifest.GetBinaryStreamingManifest(fileSystem, dedupedManifestPath);
                 callback(status, manifest);
             }
             else

@@ -95,7 +95,7 @@ namespace Ralsalia.Agent.Handlers
             // The manifest is written to disk and reopened from there so the enumeration and the
             // uploaded manifest file match.
             ManifestUtils.WriteManifest(requestedManifest, environment.AgentFileSystem, SubtractedManifestPath);
-            requestedManifest = ManifestUtils.GetBinaryStreamingManifest(environment.AgentFileSystem, SubtractedManifestPath);
+            requestedManifest = BinaryStreamingManifest.GetBinaryStreamingManifest(environment.AgentFileSystem, SubtractedManifestPath);
 
             // A different manifest id means a new upload: resume state is reset and cached diffs
             // of deleted paths are dropped.
@@ -182,7 +182,7 @@ namespace Ralsalia.Agent.Handlers
             // into the pre-opened file.
             var dedupedFileStreamManager = new PreOpenedMetaStreamManager(requestHandler.ManifestStream, requestHandler.OnComplete, environment.ChunkCache);
 
-            SetActiveDataHandler(new DataHandler(dedupedFileStreamManager, environment.CreateExecutionController()));
+            SetActiveDataHandler(new DataHandler(dedupedFileStreamManager, environment.CreateExecutionController(), false));
         }
 
         private void OnDedupFileDownloadComplete(ServerError status, IStreamingManifest manifest)
@@ -269,10 +269,10 @@ namespace Ralsalia.Agent.Handlers
                     // The empty dedup index and null metadata cache mean the supplier relies on
                     // the server-side dedup only.
                     var multiFileSupplier = new MultiFileSupplier(manifestSupplierQueue, new SingleEntryFileOpenerIndex(fileSystem),
-                        new EmptyDedupIndex(null), new NullMetaDataCache(), OnDataTransferComplete, UpdateUploadProgress, netEnvironment, new AgentOptimizationOptions());
+                        new EmptyDedupIndex(null), new NullMetaDataCache(), OnDataTransferComplete, UpdateUploadProgress, netEnvironment, new AgentOptimizationOptions(), true);
                     fileTransferer = new DataTransferer(multiFileSupplier, environment.XmitBlockSize, new ClientToServerXmit(remoteServer, requestId));
 
-                    SetActiveDataHandler(new DataHandler(multiFileSupplier, environment.CreateExecutionController()));
+                    SetActiveDataHandler(new DataHandler(multiFileSupplier, environment.CreateExecutionController(), false));
                     supplier = multiFileSupplier;
 
                     fileTransferer.BeginTransferNextBlock();
