@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Management;
 using System.Threading;
@@ -31,6 +32,9 @@ namespace Ralsalia.Desktop.Common.Tests
         public IWMIFixer Fixer;
         public OperatingSystem Os = new OperatingSystem(PlatformID.Win32NT, new Version(10, 0));
         public IWin32PrivilegeWrapper PrivilegeWrapper;
+        public string SystemDir = @"C:\Windows\system32";
+        public readonly List<ProcessStartInfo> Started = new List<ProcessStartInfo>();
+        public bool ProcessesFail;
 
         private class NoThrottle : IThrottler
         {
@@ -96,6 +100,28 @@ namespace Ralsalia.Desktop.Common.Tests
         public override OperatingSystem GetOsVersion() { return Os; }
         public override IWin32PrivilegeWrapper GetWin32PrivilegeWrapper() { return PrivilegeWrapper; }
         public override IThrottler GetThrottler() { return new NoThrottle(); }
+        public override string GetFolderPath(Environment.SpecialFolder folder) { return SystemDir; }
+        public override string MyExecutablePath() { return @"C:\Program Files\Mirage\Ralsalia.Desktop.PE.exe"; }
+        public override IProcess StartProcess(ProcessStartInfo startInfo)
+        {
+            Started.Add(startInfo);
+            if (ProcessesFail)
+            {
+                throw new System.ComponentModel.Win32Exception(2);
+            }
+            return new Finished();
+        }
+
+        private class Finished : IProcess
+        {
+            public void WaitForExit() { }
+            public string WaitForExitWithOutput() { return ""; }
+            public int ExitCode { get { return 0; } }
+            public int Id { get { return 1; } }
+            public string FileName { get { return ""; } }
+            public void SafeKill() { }
+            public string Arguments { get { return ""; } }
+        }
     }
 
     /// <summary>
