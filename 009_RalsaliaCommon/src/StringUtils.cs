@@ -53,6 +53,16 @@ namespace Ralsalia.Common
             return s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
         }
 
+        public static bool ContainsIgnoreCase(string s, string part)
+        {
+            return s.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        public static bool TryParseBool(string s, out bool result)
+        {
+            return bool.TryParse(s, out result);
+        }
+
         public static string ToLower(string s)
         {
             return s.ToLowerInvariant();
