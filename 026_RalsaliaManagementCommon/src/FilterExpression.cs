@@ -35,6 +35,13 @@ namespace Ralsalia.Common.Filter
         }
 
         /// <summary>
+        /// The single condition shown to the user for this expression, such as "= date" for the
+        /// range that stands for one day; null when the expression is not shown as one row.
+        /// </summary>
+        [DataMember]
+        public FilterDescription DisplayFilter { get; set; }
+
+        /// <summary>
         /// The word that joins the parts when the expression is written out, such as "and".
         /// </summary>
         public abstract string ExpressionName { get; }
@@ -102,11 +109,35 @@ namespace Ralsalia.Common.Filter
     public static class FilterExpressions
     {
         /// <summary>
-        /// An empty AND expression, to which the parts are added.
+        /// An AND expression of the given descriptions; with none, an empty one to which the parts
+        /// are added.
         /// </summary>
-        public static FilterAndExpression And()
+        public static FilterAndExpression And(params FilterDescription[] descriptions)
         {
-            return new FilterAndExpression();
+            return Join(new FilterAndExpression(), descriptions, new FilterExpression[0]);
+        }
+
+        public static FilterOrExpression Or(params FilterDescription[] descriptions)
+        {
+            return Join(new FilterOrExpression(), descriptions, new FilterExpression[0]);
+        }
+
+        public static FilterOrExpression Or(IEnumerable<FilterDescription> descriptions, IEnumerable<FilterExpression> expressions)
+        {
+            return Join(new FilterOrExpression(), descriptions, expressions);
+        }
+
+        private static T Join<T>(T expression, IEnumerable<FilterDescription> descriptions, IEnumerable<FilterExpression> expressions) where T : FilterExpression
+        {
+            foreach (var description in descriptions)
+            {
+                expression.FilterDescriptions.Add(description);
+            }
+            foreach (var inner in expressions)
+            {
+                expression.FilterExpressions.Add(inner);
+            }
+            return expression;
         }
     }
 }
