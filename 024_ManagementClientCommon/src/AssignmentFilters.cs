@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Management.ClientCommon.ExtControls;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common;
@@ -14,32 +13,32 @@ namespace Management.ClientCommon
     /// <summary>
     /// Assignment ids are long, while the task id column below is int.
     /// </summary>
-    [InputParserType(ElementProperties.AssignmentIdInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_ID)]
     public class AssignmentIdInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.AssignmentStartTimeInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_START_TIME)]
     public class AssignmentStartTimeInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.AssignmentEndTimeInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_END_TIME)]
     public class AssignmentEndTimeInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.AssignmentUserNameInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_USERNAME)]
     public class AssignmentUserNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.AssignmentBiNameInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_BASE_IMAGE_NAME)]
     public class AssignmentBiNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.AssignmentTaskIdInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_TASK_ID)]
     public class AssignmentTaskIdInputParser : NumericIntInputParser
     {
     }
@@ -47,17 +46,17 @@ namespace Management.ClientCommon
     /// <summary>
     /// The image version shares the version parser with the transaction and base image lists.
     /// </summary>
-    [InputParserType(ElementProperties.AssignmentBiVersionInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_BASE_IMAGE_VERSION)]
     public class AssignmentBiVersionInputParser : ImageVersionInputParser
     {
     }
 
-    [InputParserType(ElementProperties.AssignmentCvdIdInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_CVD_ID)]
     public class AssignmentCvdIdInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.AssignmentCvdNameInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_CVD_NAME)]
     public class AssignmentCvdNameInputParser : StringInputParser
     {
     }
@@ -65,7 +64,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The task name uses the same byte display enum as the task list.
     /// </summary>
-    [InputParserType(ElementProperties.AssignmentTaskNameInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_TASK_NAME)]
     public class AssignmentTaskNameInputParser : DisplayByteEnumInputParser<TaskNameStringEnum>
     {
     }
@@ -74,7 +73,7 @@ namespace Management.ClientCommon
     /// The status enum is given int directly as its value type, unlike the single-argument int enum
     /// parsers used elsewhere.
     /// </summary>
-    [InputParserType(ElementProperties.AssignmentStatusInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_STATUS)]
     public class AssignmentStatusInputParser : DisplayEnumInputParser<AssignmentStatusStringEnum, int>
     {
     }
@@ -82,12 +81,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// The obsolete flag uses the plain bool parser, not a display-text mapping.
     /// </summary>
-    [InputParserType(ElementProperties.AssignmentObsoleteInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_OBSOLETE)]
     public class AssignmentObsoleteInputParser : BoolInputParser
     {
     }
 
-    [InputParserType(ElementProperties.AssignmentHardwareVendorInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_HARDWARE_VENDOR)]
     public class AssignmentHardwareVendorInputParser : StringInputParser
     {
     }
@@ -95,7 +94,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The OS column uses the same display enum as the base image OS name.
     /// </summary>
-    [InputParserType(ElementProperties.AssignmentOsInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_OS)]
     public class AssignmentOsInputParser : DisplayIntEnumInputParser<OSVersionStringEnum>
     {
     }
@@ -103,7 +102,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The assignment type is matched by display text mapped to int values.
     /// </summary>
-    [InputParserType(ElementProperties.AssignmentTypeInputParser)]
+    [InputParserType(ElementProperties.ASSIGNMENT_TYPE)]
     public class AssignmentTypeInputParser : DisplayIntEnumInputParser<AssignmentTypeStringEnum>
     {
     }

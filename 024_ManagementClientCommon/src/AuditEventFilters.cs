@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Management.ClientCommon.ExtControls;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common;
@@ -11,7 +10,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// Audit columns reuse the same base parsers as the event list. Only the keys differ.
     /// </summary>
-    [InputParserType(ElementProperties.AuditEventIdInputParser)]
+    [InputParserType(ElementProperties.AUDITEVENT_ID)]
     public class AuditEventIdInputParser : NumericLongInputParser
     {
     }
@@ -19,12 +18,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// The audit time is read as a date, not as a duration.
     /// </summary>
-    [InputParserType(ElementProperties.AuditEventTimeInputParser)]
+    [InputParserType(ElementProperties.AUDITEVENT_TIME)]
     public class AuditEventTimeInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.AuditEventOperationInputParser)]
+    [InputParserType(ElementProperties.AUDITEVENT_OPERATION)]
     public class AuditEventOperationInputParser : StringInputParser
     {
     }
@@ -32,12 +31,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// The operation code is numeric and stored as long. The operation name beside it is text.
     /// </summary>
-    [InputParserType(ElementProperties.AuditEventOperationCodeInputParser)]
+    [InputParserType(ElementProperties.AUDITEVENT_OPERATION_CODE)]
     public class  AuditEventOperationCodeInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.AuditEventDetailsInputParser)]
+    [InputParserType(ElementProperties.AUDITEVENT_DETAILS)]
     public class AuditEventDetailsInputParser : StringInputParser
     {
     }
@@ -45,7 +44,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The user name is matched as plain text, and so are the details.
     /// </summary>
-    [InputParserType(ElementProperties.AuditEventUsernameInputParser)]
+    [InputParserType(ElementProperties.AUDITEVENT_USERNAME)]
     public class AuditEventUsernameInputParser : StringInputParser
     {
     }

@@ -1,8 +1,6 @@
 using System.Windows.Forms;
 using Ralsalia.Common;
-using Management.ClientCommon.ExtControls;
 using Management.ClientCommon.Controls;
-using Management.ClientCommon.Proxies;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common.Resources.DisplayEnums;
 
@@ -13,17 +11,17 @@ namespace Management.ClientCommon
     /// <summary>
     /// Base image ids are int while CVD counts are long, so they accept different ranges.
     /// </summary>
-    [InputParserType(ElementProperties.BaseImageIdInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_ID)]
     public class BaseImageIdInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.BaseImageNameInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_NAME)]
     public class BaseImageNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.BaseImageDescriptionInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_DESCRIPTION)]
     public class BaseImageDescriptionInputParser : StringInputParser
     {
     }
@@ -31,17 +29,17 @@ namespace Management.ClientCommon
     /// <summary>
     /// The version goes through the shared image version parser.
     /// </summary>
-    [InputParserType(ElementProperties.BaseImageVersionInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_VERSION)]
     public class BaseImageVersionInputParser : ImageVersionInputParser
     {
     }
 
-    [InputParserType(ElementProperties.BaseImageCvdNumberInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_CVD_NUMBER)]
     public class BaseImageCvdNumberInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.BaseImagePendingCvdNumberInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_PENDING_CVD_NUMBER)]
     public class BaseImagePendingCvdNumberInputParser : NumericLongInputParser
     {
     }
@@ -49,12 +47,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// Compliance is read as a whole int, not through the percentage parser used for server CPU.
     /// </summary>
-    [InputParserType(ElementProperties.BaseImageComplianceInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_COMPLIANCE)]
     public class BaseImageComplianceInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.BaseImageFilesInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_FILES)]
     public class BaseImageFilesInputParser : NumericLongInputParser
     {
     }
@@ -62,12 +60,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// The size uses float parsing, so decimal values are accepted.
     /// </summary>
-    [InputParserType(ElementProperties.BaseImageSizeInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_SIZE)]
     public class BaseImageSizeInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.BaseImageMachineNameInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_MACHINE_NAME)]
     public class BaseImageMachineNameInputParser : StringInputParser
     {
     }
@@ -76,12 +74,12 @@ namespace Management.ClientCommon
     /// The OS name is matched by display text mapped to int values. The assignment OS column uses
     /// the same enum.
     /// </summary>
-    [InputParserType(ElementProperties.BaseImageMachineOsNameInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_MACHINE_OS_VERSION)]
     public class BaseImageMachineOsNameInputParser : DisplayIntEnumInputParser<OSVersionStringEnum>
     {
     }
     
-    [InputParserType(ElementProperties.BaseImageLayerTypeInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_LAYER_TYPE)]
     public class BaseImageLayerTypeInputParser : DisplayIntEnumInputParser<LayerTypeStringEnum>
     {
     }
@@ -89,17 +87,17 @@ namespace Management.ClientCommon
     /// <summary>
     /// The laptop column maps display text to a bool through its machine type enum.
     /// </summary>
-    [InputParserType(ElementProperties.BaseImageLaptopInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_LAPTOP)]
     public class BaseImageLaptopInputParser : DisplayBoolEnumInputParser<MachineTypeStringEnum>
     {
     }
 
-    [InputParserType(ElementProperties.BaseImageMachineVendorNameInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_MACHINE_VENDOR_NAME)]
     public class BaseImageMachineVendorNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.BaseImageDateInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_DATE)]
     public class BaseImageDateInputParser : DateInputParser
     {
     }
@@ -107,7 +105,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The licence type is plain text, not an enum.
     /// </summary>
-    [InputParserType(ElementProperties.BaseImageOsLicTypeInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_OS_LIC_TYPE)]
     public class BaseImageOsLicTypeInputParser : StringInputParser
     {
     }
@@ -115,7 +113,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The invisible flag also maps display text to bool, through its own enum.
     /// </summary>
-    [InputParserType(ElementProperties.BaseImageInvisibleInputParser)]
+    [InputParserType(ElementProperties.BASE_IMAGE_INVISIBLE)]
     public class BaseImageInvisibleInputParser : DisplayBoolEnumInputParser<InvisibleTypeStringEnum>
     {
     }

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Management.ClientCommon.ExtControls;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common;
@@ -13,17 +12,17 @@ namespace Management.ClientCommon
     /// <summary>
     /// Rule ids are int, and the names and descriptions are plain text.
     /// </summary>
-    [InputParserType(ElementProperties.BiRulesDetailsIdInputParser)]
+    [InputParserType(ElementProperties.BI_RULES_ID)]
     public class BiRulesDetailsIdInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.BiRulesDetailsNameInputParser)]
+    [InputParserType(ElementProperties.BI_RULES_NAME)]
     public class BiRulesDetailsNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.BiRulesDetailsDescriptionInputParser)]
+    [InputParserType(ElementProperties.BI_RULES_DESCRIPTION)]
     public class BiRulesDetailsDescriptionInputParser : StringInputParser
     {
     }
@@ -31,7 +30,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The rule date uses the common date parser.
     /// </summary>
-    [InputParserType(ElementProperties.BiRulesDetailsDateInputParser)]
+    [InputParserType(ElementProperties.BI_RULES_DATE)]
     public class BiRulesDetailsDateInputParser : DateInputParser
     {
     }
@@ -39,7 +38,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The rule status is matched by display text mapped to int values.
     /// </summary>
-    [InputParserType(ElementProperties.BiRulesDetailsStatusInputParser)]
+    [InputParserType(ElementProperties.BI_RULES_STATUS)]
     public class BiRulesDetailsStatusInputParser : DisplayIntEnumInputParser<BiRulesStatusStringEnum>
     {
     }

@@ -1,14 +1,9 @@
-using Management.ClientCommon.ExtControls;
 using System.Windows.Forms;
 using Ralsalia.Common;
 using Management.ClientCommon.Controls;
-using Management.ClientCommon.Proxies;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Ralsalia.Management.Common.DisplayEnum;
-using Management.ClientCommon.Resources;
-using Management.ClientCommon.DetailsViews;
-using Ralsalia.Common.Security;
 
 namespace Management.ClientCommon
 {
@@ -17,12 +12,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// Collection ids are int, and the CVD and assignment counts are long.
     /// </summary>
-    [InputParserType(ElementProperties.CollectionIdInputParser)]
+    [InputParserType(ElementProperties.COLLECTION_ID)]
     public class CollectionIdInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CollectionNameInputParser)]
+    [InputParserType(ElementProperties.COLLECTION_NAME)]
     public class CollectionNameInputParser : StringInputParser
     {
     }
@@ -30,22 +25,22 @@ namespace Management.ClientCommon
     /// <summary>
     /// The stored filter is compared as plain text and is not parsed as a filter itself.
     /// </summary>
-    [InputParserType(ElementProperties.CollectionFilterInputParser)]
+    [InputParserType(ElementProperties.COLLECTION_FILTER)]
     public class CollectionFilterInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CollectionDescriptionInputParser)]
+    [InputParserType(ElementProperties.COLLECTION_DESCRIPTION)]
     public class CollectionDescriptionInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CollectionCvdNumberInputParser)]
+    [InputParserType(ElementProperties.COLLECTION_CVD_NUMBER)]
     public class CollectionCvdNumberInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CollectionAssignmentNumberInputParser)]
+    [InputParserType(ElementProperties.COLLECTION_ASSIGNMENT_NUMBER)]
     public class CollectionAssignmentNumberInputParser : NumericLongInputParser
     {
     }
@@ -53,7 +48,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The collection type is matched through its display enum mapped to int values.
     /// </summary>
-    [InputParserType(ElementProperties.CollectionTypeInputParser)]
+    [InputParserType(ElementProperties.COLLECTION_TYPE)]
     public class CollectionTypeInputParser : DisplayIntEnumInputParser<CollectionTypeStringEnum>
     {
     }

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Management.ClientCommon.ExtControls;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common;
@@ -13,12 +12,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// Driver ids are long.
     /// </summary>
-    [InputParserType(ElementProperties.DriverIdInputParser)]
+    [InputParserType(ElementProperties.DRIVER_ID)]
     public class DriverIdInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.DriverClassNameInputParser)]
+    [InputParserType(ElementProperties.DRIVER_CLASS_NAME)]
     public class DriverClassNameInputParser : StringInputParser
     {
     }
@@ -26,7 +25,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The boot and enabled flags both use the shared bool parser.
     /// </summary>
-    [InputParserType(ElementProperties.DriverBootInputParser)]
+    [InputParserType(ElementProperties.DRIVER_BOOT)]
     public class DriverBootInputParser : BoolInputParser
     {
     }
@@ -34,12 +33,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// The class GUID is matched as text and is not parsed into a Guid.
     /// </summary>
-    [InputParserType(ElementProperties.DriverClassGuidInputParser)]
+    [InputParserType(ElementProperties.DRIVER_CLASS_GUID)]
     public class DriverClassGuidInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.DriverInfNameInputParser)]
+    [InputParserType(ElementProperties.DRIVER_INF_NAME)]
     public class DriverInfNameInputParser : StringInputParser
     {
     }
@@ -47,17 +46,17 @@ namespace Management.ClientCommon
     /// <summary>
     /// The driver date and the import date share the date rules.
     /// </summary>
-    [InputParserType(ElementProperties.DriverDateInputParser)]
+    [InputParserType(ElementProperties.DRIVER_DATE)]
     public class DriverDateInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.DriverImportDateInputParser)]
+    [InputParserType(ElementProperties.DRIVER_IMPORT_DATE)]
     public class DriverImportDateInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.DriverProviderInputParser)]
+    [InputParserType(ElementProperties.DRIVER_PROVIDER)]
     public class DriverProviderInputParser : StringInputParser
     {
     }
@@ -65,7 +64,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The version is text, not the image version parser.
     /// </summary>
-    [InputParserType(ElementProperties.DriverVersionInputParser)]
+    [InputParserType(ElementProperties.DRIVER_VERSION)]
     public class DriverVersionInputParser : StringInputParser
     {
     }
@@ -74,17 +73,17 @@ namespace Management.ClientCommon
     /// Platforms and PnP ids are single text values. Unlike the event long description, they are
     /// not split into words.
     /// </summary>
-    [InputParserType(ElementProperties.DriverPlatformsInputParser)]
+    [InputParserType(ElementProperties.DRIVER_PLATFORMS)]
     public class DriverPlatformsInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.DriverPnPIdsInputParser)]
+    [InputParserType(ElementProperties.DRIVER_PNPIDS)]
     public class DriverPnPIdsInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.DriverEnabledInputParser)]
+    [InputParserType(ElementProperties.DRIVER_ENABLED)]
     public class DriverEnabledInputParser : BoolInputParser
     {
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Management.ClientCommon.ExtControls;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common;
@@ -13,7 +12,7 @@ namespace Management.ClientCommon
     /// Each class below adds no members of its own. The attribute ties the base parser to one
     /// column key, so the base class alone decides how that column's filter text is read.
     /// </summary>
-    [InputParserType(ElementProperties.EventIdInputParser)]
+    [InputParserType(ElementProperties.EVENT_ID)]
     public class EventIdInputParser : NumericLongInputParser
     {
 
@@ -22,7 +21,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The display enum's shown strings are read back into EventType values.
     /// </summary>
-    [InputParserType(ElementProperties.EventTypeInputParser)]
+    [InputParserType(ElementProperties.EVENT_TYPE)]
     public class EventTypeInputParser : DisplayEnumInputParser<EventTypeStringEnum, EventType>
     {
     }
@@ -30,7 +29,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The source is matched as plain text.
     /// </summary>
-    [InputParserType(ElementProperties.EventSourceInputParser)]
+    [InputParserType(ElementProperties.EVENT_SOURCE)]
     public class EventSourceInputParser : StringInputParser
     {
     }
@@ -39,7 +38,7 @@ namespace Management.ClientCommon
     /// The severity text goes through the severity display enum and is read as EventSeverity
     /// values.
     /// </summary>
-    [InputParserType(ElementProperties.EventSeverityInputParser)]
+    [InputParserType(ElementProperties.EVENT_SEVERITY)]
     public class EventSeverityInputParser : DisplayEnumInputParser<EventSeverityStringEnum, EventSeverity>
     {
     }
@@ -47,7 +46,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// Both event date columns share the date rules of the base class.
     /// </summary>
-    [InputParserType(ElementProperties.EventDateInputParser)]
+    [InputParserType(ElementProperties.EVENT_LASTDATE)]
     public class EventDateInputParser : DateInputParser
     {
     }
@@ -56,17 +55,17 @@ namespace Management.ClientCommon
     /// The counter uses int parsing while the event ids use long parsing. Changing the base class
     /// changes the range a filter accepts.
     /// </summary>
-    [InputParserType(ElementProperties.EventCounterInputParser)]
+    [InputParserType(ElementProperties.EVENT_COUNTER)]
     public class EventCounterInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.EventStartDateInputParser)]
+    [InputParserType(ElementProperties.EVENT_STARTDATE)]
     public class EventStartDateInputParser : DateInputParser
     {
     }
         
-    [InputParserType(ElementProperties.EventShortDescriptionInputParser)]
+    [InputParserType(ElementProperties.EVENT_SHORT_DESCRIPTION)]
     public class EventShortDescriptionInputParser : StringInputParser
     {
     }
@@ -75,7 +74,7 @@ namespace Management.ClientCommon
     /// The code beside the short description is numeric, so it gets the long parser and not the
     /// text one.
     /// </summary>
-    [InputParserType(ElementProperties.EventShortDescriptionCodeInputParser)]
+    [InputParserType(ElementProperties.EVENT_SHORT_DESCRIPTION_CODE)]
     public class EventShortDescriptionCodeInputParser : NumericLongInputParser
     {
     }
@@ -84,7 +83,7 @@ namespace Management.ClientCommon
     /// This is the only parser in these files that overrides Parse. It turns one filter box into
     /// several words.
     /// </summary>
-    [InputParserType(ElementProperties.EventLongDescriptionInputParser)]
+    [InputParserType(ElementProperties.EVENT_LONG_DESCRIPTION)]
     public class EventLongDescriptionInputParser : StringInputParser
     {
         public override object Parse(string input)
@@ -102,12 +101,12 @@ namespace Management.ClientCommon
         }
     }
 
-    [InputParserType(ElementProperties.EventContainerIdInputParser)]
+    [InputParserType(ElementProperties.EVENT_CONTAINER_ID)]
     public class EventContainerIdInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.EventCvdIdInputParser)]
+    [InputParserType(ElementProperties.EVENT_CVD_ID)]
     public class EventCvdIdInputParser : NumericLongInputParser
     {
     }
@@ -115,7 +114,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The acknowledged flag is read by the shared bool parser.
     /// </summary>
-    [InputParserType(ElementProperties.EventAckInputParser)]
+    [InputParserType(ElementProperties.EVENT_ACK)]
     public class EventAckInputParser : BoolInputParser
     {
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Ralsalia.Common;
 using Ralsalia.Common.DataStructures;
 using Ralsalia.Common.Filter;
+using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 
 namespace Management.ClientCommon

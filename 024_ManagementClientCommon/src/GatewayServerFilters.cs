@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Management.ClientCommon.ExtControls;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common;
@@ -13,12 +12,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// Gateway ids, ports and connection counts are int.
     /// </summary>
-    [InputParserType(ElementProperties.GatewayServerIdInputParser)]
+    [InputParserType(ElementProperties.GATEWAY_SERVER_ID)]
     public class GatewayServerIdInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.GatewayServerNameInputParser)]
+    [InputParserType(ElementProperties.GATEWAY_SERVER_NAME)]
     public class GatewayServerNameInputParser : StringInputParser
     {
     }
@@ -26,7 +25,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The up state uses UpDownInputParser, unlike the server list, which uses a display enum.
     /// </summary>
-    [InputParserType(ElementProperties.GatewayServerUpInputParser)]
+    [InputParserType(ElementProperties.GATEWAY_SERVER_UP)]
     public class GatewayServerUpInputParser : UpDownInputParser
     {
     }
@@ -34,12 +33,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// Uptime is read as a time span.
     /// </summary>
-    [InputParserType(ElementProperties.GatewayServerUptimeInputParser)]
+    [InputParserType(ElementProperties.GATEWAY_SERVER_UPTIME)]
     public class GatewayServerUptimeInputParser : TimeSpanInputParser
     {
     }
 
-    [InputParserType(ElementProperties.GatewayServerConfigPortInputParser)]
+    [InputParserType(ElementProperties.GATEWAY_SERVER_CONFIG_PORT)]
     public class GatewayServerConfigPortInputParser : NumericIntInputParser
     {
     }
@@ -47,22 +46,22 @@ namespace Management.ClientCommon
     /// <summary>
     /// The linked server is matched by its name as text.
     /// </summary>
-    [InputParserType(ElementProperties.GatewayServerMirageServerInputParser)]
+    [InputParserType(ElementProperties.GATEWAY_SERVER_MIRAGE_SERVER)]
     public class GatewayServerMirageServerInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.GatewayServerPortInputParser)]
+    [InputParserType(ElementProperties.GATEWAY_SERVER_PORT)]
     public class GatewayServerPortInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.GatewayServerConnectionsInputParser)]
+    [InputParserType(ElementProperties.GATEWAY_SERVER_CONNECTIONS)]
     public class GatewayServerConnectionsInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.GatewayServerCertSubInputParser)]
+    [InputParserType(ElementProperties.GATEWAY_SERVER_CERTIFICATE_SUB)]
     public class GatewayServerCertSubInputParser : StringInputParser
     {
     }

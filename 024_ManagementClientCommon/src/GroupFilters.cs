@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Management.ClientCommon.ExtControls;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common;
@@ -12,12 +11,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// Group ids use the int parser, and the name is plain text.
     /// </summary>
-    [InputParserType(ElementProperties.GroupIdInputParser)]
+    [InputParserType(ElementProperties.GROUP_ID)]
     public class GroupIdInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.GroupNameInputParser)]
+    [InputParserType(ElementProperties.GROUP_NAME)]
     public class GroupNameInputParser : StringInputParser
     {
     }

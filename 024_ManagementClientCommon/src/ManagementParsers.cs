@@ -276,16 +276,16 @@ namespace Management.ClientCommon
 
                 switch (desktopState)
                 {
-                    // These verifying-download states get no entry of their own at all, neither
-                    // plain nor verifying, so they can never be parsed or matched.
-                    case DesktopState.DesktopStoppingVerifyingDownload:
-                    case DesktopState.DesktopPausingVerifyingDownload:
-                    case DesktopState.DesktopFeatureEnablingVerifyingDownload:
+                    // These bits are parts of other states and get no entry of their own at all,
+                    // neither plain nor verifying, so they can never be parsed or matched.
+                    case DesktopState.Initializing:
+                    case DesktopState.Finalizing:
+                    case DesktopState.Action:
                         continue;
 
                     // Special case to create one comparable
-                    case DesktopState.DesktopRetryingRecoveryModeVerifyingDownload:
-                    case DesktopState.DesktopNotConnectedVerifyingDownload:
+                    case DesktopState.Streaming:
+                    case DesktopState.DownloadImage:
                         {
                             var value = Ralsalia.Common.Resources.DesktopStateString.GetDesktopStateString(desktopState, true);
                             var container = new ContainerServiceStatusInfo()
@@ -351,582 +351,582 @@ namespace Management.ClientCommon
     /// Each InputParserType attribute ties a filter column to a parser; the subclass adds no
     /// behaviour beyond picking the base parser.
     /// </summary>
-    [InputParserType(ElementProperties.ContainerId)]
+    [InputParserType(ElementProperties.CONTAINER_ID)]
     public class ContainerIdInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerName)]
+    [InputParserType(ElementProperties.CONTAINER_MACHINE_NAME)]
     public class ContainerNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerVendor)]
+    [InputParserType(ElementProperties.CONTAINER_VENDOR)]
     public class ContainerVendorInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerOs)]
+    [InputParserType(ElementProperties.CONTAINER_OS_VERSION)]
     public class ContainerOsInputParser : DisplayIntEnumInputParser<Ralsalia.Common.Resources.DisplayEnums.OSVersionStringEnum>
     {
     }
 
-    [InputParserType(ElementProperties.ContainerLaptop)]
+    [InputParserType(ElementProperties.CONTAINER_LAPTOP)]
     public class ContainerLaptopInputParser : DisplayBoolEnumInputParser<MachineTypeStringEnum>
     {
     }
 
-    [InputParserType(ElementProperties.ContainerProxy)]
+    [InputParserType(ElementProperties.CONTAINER_PROXY)]
     public class ContainerProxyInputParser : DisplayEnumInputParser<ProxyStateDisplayEnum, ProxyState>
     {
     }
 
-    [InputParserType(ElementProperties.ContainerConnections)]
+    [InputParserType(ElementProperties.CONTAINER_MAX_CONNECTIONS)]
     public class ContainerConnectionsInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.BranchReflectorCacheSize)]
+    [InputParserType(ElementProperties.CONTAINER_BRANCH_REFLECTOR_CACHE_SIZE)]
     public class BranchReflectorCacheSizeInputParser : NumericIntInputParser
     {
     }
     
-    [InputParserType(ElementProperties.BranchReflectorCacheLetter)]
+    [InputParserType(ElementProperties.CONTAINER_BRANCH_REFLECTOR_CACHE_LETTER)]
     public class BranchReflectorCacheLetterInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.BranchReflectorDownloadingClients)]
+    [InputParserType(ElementProperties.CONTAINER_BRANCH_REFLECTOR_DOWNLOADING_CLIENTS)]
     public class BranchReflectorDownloadingClientsInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.BranchReflectorWaitingClients)]
+    [InputParserType(ElementProperties.CONTAINER_BRANCH_REFLECTOR_WAITING_CLIENTS)]
     public class BranchReflectorWaitingClientsInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerServer)]
+    [InputParserType(ElementProperties.CONTAINER_SERVER)]
     public class ContainerServerInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerModel)]
+    [InputParserType(ElementProperties.CONTAINER_MODEL)]
     public class ContainerModelInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerConnectionState)]
+    [InputParserType(ElementProperties.CONTAINER_CONNECTION_STATE)]
     public class ContainerConnectionStateInputParser : DisplayEnumInputParser<ContainerCompositeStateDisplayEnum, ContainerCompositeState>
     {
     }
 
-    [InputParserType(ElementProperties.ContainerUsername)]
+    [InputParserType(ElementProperties.CONTAINER_USERNAME)]
     public class ContainerUsernameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerGuid)]
+    [InputParserType(ElementProperties.CONTAINER_GUID)]
     public class ContainerGuidInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerBios)]
+    [InputParserType(ElementProperties.CONTAINER_BIOS)]
     public class ContainerBiosInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerAgn)]
+    [InputParserType(ElementProperties.CONTAINER_AGN)]
     public class ContainerAgnInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerVersion)]
+    [InputParserType(ElementProperties.CONTAINER_VERSION)]
     public class ContainerVersionInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerBuild)]
+    [InputParserType(ElementProperties.CONTAINER_BUILD)]
     public class ContainerBuildInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerPendingState)]
+    [InputParserType(ElementProperties.CONTAINER_PENDING_STATE)]
     public class ContainerPendingStateInputParser : DisplayIntEnumInputParser<PendingStateStringEnum>
     {
     }
 
-    [InputParserType(ElementProperties.ContainerHal)]
+    [InputParserType(ElementProperties.CONTAINER_HAL)]
     public class ContainerHalInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerConnectTime)]
+    [InputParserType(ElementProperties.CONTAINER_CONNECT_TIME)]
     public class ContainerConnectTimeInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerAssignedSinceTime)]
+    [InputParserType(ElementProperties.CONTAINER_ASSIGNED_SINCE_TIME)]
     public class ContainerAssignedSinceTimeInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerRejectedSinceTime)]
+    [InputParserType(ElementProperties.CONTAINER_REJECTED_SINCE_TIME)]
     public class ContainerRejectedSinceTimeInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerPendingSinceTime)]
+    [InputParserType(ElementProperties.CONTAINER_PENDING_SINCE_TIME)]
     public class ContainerPendingSinceTimeInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerCvd)]
+    [InputParserType(ElementProperties.CONTAINER_CVD)]
     public class ContainerCvdInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerCvdIsReference)]
+    [InputParserType(ElementProperties.CONTAINER_CVD_IS_REFERENCE)]
     public class ContainerCvdIsReferenceInputParser : BoolInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerClientStatus)]
+    [InputParserType(ElementProperties.CONTAINER_CLIENT_STATUS)]
     public class ContainerClientStatusInputParser : ManagementDesktopStateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerClientStatus)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_CLIENT_STATUS)]
     public class CvdContainerClientStatusInputParser : ManagementDesktopStateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerUploadTotalByteCount)]
+    [InputParserType(ElementProperties.CONTAINER_UPLOAD_TOTAL_BYTE_COUNT)]
     public class ContainerUploadTotalByteCountInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerUploadTotalByteDone)]
+    [InputParserType(ElementProperties.CONTAINER_UPLOAD_TOTAL_BYTE_DONE)]
     public class ContainerUploadTotalByteDoneInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerDownloadTotalByteCount)]
+    [InputParserType(ElementProperties.CONTAINER_DOWNLOAD_TOTAL_BYTE_COUNT)]
     public class ContainerDownloadTotalByteCountInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerDownloadTotalByteDone)]
+    [InputParserType(ElementProperties.CONTAINER_DOWNLOAD_TOTAL_BYTE_DONE)]
     public class ContainerDownloadTotalByteDoneInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerUploadTotalFileCount)]
+    [InputParserType(ElementProperties.CONTAINER_UPLOAD_TOTAL_FILE_COUNT)]
     public class ContainerUploadTotalFileCountInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerDownloadTotalFileCount)]
+    [InputParserType(ElementProperties.CONTAINER_DOWNLOAD_TOTAL_FILE_COUNT)]
     public class ContainerDownloadTotalFileCountInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerUploadTotalFileDone)]
+    [InputParserType(ElementProperties.CONTAINER_UPLOAD_TOTAL_FILE_DONE)]
     public class ContainerUploadTotalFileDoneInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerDownloadTotalFileDone)]
+    [InputParserType(ElementProperties.CONTAINER_DOWNLOAD_TOTAL_FILE_DONE)]
     public class ContainerDownloadTotalFileDoneInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerOperationProgress)]
+    [InputParserType(ElementProperties.CONTAINER_OPERATION_PROGRESS)]
     public class ContainerOperationProgressInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerDownloadTime)]
+    [InputParserType(ElementProperties.CONTAINER_DOWNLOAD_TIME)]
     public class ContainerDownloadTimeInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerAdGroup)]
+    [InputParserType(ElementProperties.CONTAINER_AD_GROUP_NAME)]
     public class ContainerAdGroupInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerAdOrganizationalUnit)]
+    [InputParserType(ElementProperties.CONTAINER_AD_ORGANIZATIONAL_UNIT_NAME)]
     public class ContainerAdOrganizationalUnitInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerAdDomain)]
+    [InputParserType(ElementProperties.CONTAINER_AD_DOMAIN_NAME)]
     public class ContainerAdDomainInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerIdentifyingNum)]
+    [InputParserType(ElementProperties.CONTAINER_IDENTIFYING_NUM)]
     public class ContainerIdentifyingNumInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerBiosCap)]
+    [InputParserType(ElementProperties.CONTAINER_BIOS_CAP)]
     public class ContainerBiosCapInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerBiosDesc)]
+    [InputParserType(ElementProperties.CONTAINER_BIOS_DESC)]
     public class ContainerBiosDescInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerBiosMan)]
+    [InputParserType(ElementProperties.CONTAINER_BIOS_MAN)]
     public class ContainerBiosManInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerBiosName)]
+    [InputParserType(ElementProperties.CONTAINER_BIOS_NAME)]
     public class ContainerBiosNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerBiosVer)]
+    [InputParserType(ElementProperties.CONTAINER_BIOS_VER)]
     public class ContainerBiosVerInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerOsLicType)]
+    [InputParserType(ElementProperties.CONTAINER_OS_LIC_TYPE)]
     public class ContainerOsLicTypeInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerBrName)]
+    [InputParserType(ElementProperties.CONTAINER_BRANCH_REFLECTOR_NAME)]
     public class ContainerBrNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerBrId)]
+    [InputParserType(ElementProperties.CONTAINER_BRANCH_REFLECTOR_ID)]
     public class ContainerBrIdInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerNetRate)]
+    [InputParserType(ElementProperties.CONTAINER_NET_RATE)]
     public class ContainerNetRateParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerIpAddressV4)]
+    [InputParserType(ElementProperties.CONTAINER_IP_ADDRESS_V4)]
     public class ContainerIpAddressV4Parser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ContainerExInState)]
+    [InputParserType(ElementProperties.CONTAINER_EXTERNAL_STATE)]
     public class ContainerExInStateParser : ExInStateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.PolicyId)]
+    [InputParserType(ElementProperties.POLICY_ID)]
     public class PolicyIdInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.PolicyName)]
+    [InputParserType(ElementProperties.POLICY_NAME)]
     public class PolicyNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.PolicyDescription)]
+    [InputParserType(ElementProperties.POLICY_DESCRIPTION)]
     public class PolicyDescriptionInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.PolicyDate)]
+    [InputParserType(ElementProperties.POLICY_DATE)]
     public class PolicyDateInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.PolicyVersion)]
+    [InputParserType(ElementProperties.POLICY_VERSION)]
     public class PolicyVersionInputParser : ImageVersionInputParser
     {
     }
 
-    [InputParserType(ElementProperties.PolicyCvdNumber)]
+    [InputParserType(ElementProperties.POLICY_CVD_NUMBER)]
     public class PolicyCvdNumberInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.PolicyRefCvdNumber)]
+    [InputParserType(ElementProperties.POLICY_REF_CVD_NUMBER)]
     public class PolicyRefCvdNumberInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.PolicyImageManagementOnly)]
+    [InputParserType(ElementProperties.POLICY_IMAGE_MANAGEMENT_ONLY)]
     public class PolicyImageManagementOnlyInputParser : BoolInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdId)]
+    [InputParserType(ElementProperties.CVD_ID)]
     public class CvdIdInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdName)]
+    [InputParserType(ElementProperties.CVD_NAME)]
     public class CvdNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdAdGroup)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_AD_GROUP_NAME)]
     public class CvdAdGroupInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerAdOrganizationalUnit)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_AD_ORGANIZATIONAL_UNIT_NAME)]
     public class CvdContainerAdOrganizationalUnitInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerAdDomain)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_AD_DOMAIN_NAME)]
     public class CvdContainerAdDomainInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdPolicyName)]
+    [InputParserType(ElementProperties.CVD_POLICY_NAME)]
     public class CvdPolicyNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdPolicyVersion)]
+    [InputParserType(ElementProperties.CVD_POLICY_VERSION)]
     public class CvdPolicyVersionInputParser : ImageVersionInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdUploadTime)]
+    [InputParserType(ElementProperties.CVD_UPLOAD_TIME)]
     public class CvdUploadTimeInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdMachineVersion)]
+    [InputParserType(ElementProperties.CVD_MACHINE_VERSION)]
     public class CvdMachineVersionInputParser : ImageVersionInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdSize)]
+    [InputParserType(ElementProperties.CVD_SIZE)]
     public class CvdSizeInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdFileCount)]
+    [InputParserType(ElementProperties.CVD_FILE_COUNT)]
     public class CvdFileCountInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdCompliance)]
+    [InputParserType(ElementProperties.CVD_COMPLIANCE)]
     public class CvdComplianceInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdPendingBaseImageName)]
+    [InputParserType(ElementProperties.CVD_PENDING_BASE_IMAGE_NAME)]
     public class CvdPendingBaseImageNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdPendingBaseImageVersion)]
+    [InputParserType(ElementProperties.CVD_PENDING_BASE_IMAGE_VERSION)]
     public class CvdPendingBaseImageVersionInputParser : ImageVersionInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdActualBaseImageName)]
+    [InputParserType(ElementProperties.CVD_ACTUAL_BASE_IMAGE_NAME)]
     public class CvdActualBaseImageNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdActualBaseImageVersion)]
+    [InputParserType(ElementProperties.CVD_ACTUAL_BASE_IMAGE_VERSION)]
     public class CvdActualBaseImageVersionInputParser : ImageVersionInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdIsReference)]
+    [InputParserType(ElementProperties.CVD_IS_REFERENCE)]
     public class CvdIsReferenceInputParser : BoolInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerUsername)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_USERNAME)]
     public class CvdContainerUsernameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdUsername)]
+    [InputParserType(ElementProperties.CVD_USERNAME)]
     public class CvdUsernameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerUploadTotalByteCount)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_BYTE_COUNT)]
     public class CvdContainerUploadTotalByteCountInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerUploadTotalByteDone)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_BYTE_DONE)]
     public class CvdContainerUploadTotalByteDoneInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerUploadTotalFileCount)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_FILE_COUNT)]
     public class CvdContainerUploadTotalFileCountInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerUploadTotalFileDone)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_FILE_DONE)]
     public class CvdContainerUploadTotalFileDoneInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerDownloadTotalByteCount)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_BYTE_COUNT)]
     public class CvdContainerDownloadTotalByteCountInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerDownloadTotalByteDone)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_BYTE_DONE)]
     public class CvdContainerDownloadTotalByteDoneInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerDownloadTotalFileCount)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_FILE_COUNT)]
     public class CvdContainerDownloadTotalFileCountInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerDownloadTotalFileDone)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_FILE_DONE)]
     public class CvdContainerDownloadTotalFileDoneInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdVolume)]
+    [InputParserType(ElementProperties.CVD_VOLUME)]
     public class CvdVolumeInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerVendor)]
+    [InputParserType(ElementProperties.CVD_VENDOR)]
     public class CvdContainerVendorInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerOs)]
+    [InputParserType(ElementProperties.CVD_OS_VERSION)]
     public class CvdContainerOsInputParser : DisplayIntEnumInputParser<Ralsalia.Common.Resources.DisplayEnums.OSVersionStringEnum>
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerLaptop)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_LAPTOP)]
     public class CvdContainerLaptopInputParser : DisplayBoolEnumInputParser<MachineTypeStringEnum>
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerProxy)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_PROXY)]
     public class CvdContainerProxyInputParser : DisplayEnumInputParser<ProxyStateDisplayEnum, ProxyState>
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerModel)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_MODEL_NAME)]
     public class CvdContainerModelInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerVersion)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_VERSION)]
     public class CvdContainerVersionInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerPendingState)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_PENDING_STATE)]
     public class CvdContainerPendingStateInputParser : DisplayIntEnumInputParser<PendingStateStringEnum>
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerProductVersion)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_PRODUCT_VERSION)]
     public class CvdContainerProductVersionInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerDownloadTime)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_DOWNLOAD_TIME)]
     public class CvdContainerDownloadTimeInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerConnectTime)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_CONNECT_TIME)]
     public class CvdContainerConnectTimeInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerState)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_CONNECTION_STATE)]
     public class CvdContainerStateInputParser : DisplayEnumInputParser<ContainerCompositeStateDisplayEnum, ContainerCompositeState>
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerOperationProgress)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_OPERATION_PROGRESS)]
     public class CvdContainerOperationProgressInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdContainerId)]
+    [InputParserType(ElementProperties.CVD_CONTAINER_ID)]
     public class CvdContainerIdInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdImageManagementOnly)]
+    [InputParserType(ElementProperties.CVD_IMAGE_MANAGEMENT_ONLY)]
     public class CvdImageManagementOnlyInputParser : BoolInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdNetRate)]
+    [InputParserType(ElementProperties.CVD_NET_RATE)]
     public class CvdNetRateParser : NumericFloatInputParser
     {
     }
     
-    [InputParserType(ElementProperties.CvdIpAddressV4)]
+    [InputParserType(ElementProperties.CVD_IP_ADDRESS_V4)]
     public class CvdIpAddressV4Parser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdBrName)]
+    [InputParserType(ElementProperties.CVD_BRANCH_REFLECTOR_NAME)]
     public class CvdBrNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdBrId)]
+    [InputParserType(ElementProperties.CVD_BRANCH_REFLECTOR_ID)]
     public class CvdBrIdInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdComment)]
+    [InputParserType(ElementProperties.CVD_COMMENT)]
     public class CvdCommentInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdWebBlocked)]
+    [InputParserType(ElementProperties.CVD_WEB_BLOCKED)]
     public class CvdWebBlockedInputParser : BoolInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdOsLicType)]
+    [InputParserType(ElementProperties.CVD_OS_LIC_TYPE)]
     public class CvdOsLicTypeInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdAssignDate)]
+    [InputParserType(ElementProperties.CVD_ASSIGN_DATE)]
     public class CvdAssignDateParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdArchiveDate)]
+    [InputParserType(ElementProperties.CVD_ARCHIVE_DATE)]
     public class CvdArchiveDateParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdUsersName)]
+    [InputParserType(ElementProperties.CVD_USERS_NAME)]
     public class CvdUsersNameParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.CvdAlarmState)]
+    [InputParserType(ElementProperties.CVD_ALARM_STATE)]
     public class CvdAlarmStateParser : BoolInputParser
     {
     }

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Management.ClientCommon.ExtControls;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common;
@@ -13,17 +12,17 @@ namespace Management.ClientCommon
     /// <summary>
     /// Profile ids are int, and the names and descriptions are plain text.
     /// </summary>
-    [InputParserType(ElementProperties.ProfileIdInputParser)]
+    [InputParserType(ElementProperties.PROFILE_ID)]
     public class ProfileIdInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ProfileNameInputParser)]
+    [InputParserType(ElementProperties.PROFILE_NAME)]
     public class ProfileNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ProfileDescriptionInputParser)]
+    [InputParserType(ElementProperties.PROFILE_DESCRIPTION)]
     public class ProfileDescriptionInputParser : StringInputParser
     {
     }

@@ -1,11 +1,9 @@
 using System.Windows.Forms;
-using Management.ClientCommon.ExtControls;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common;
 using Management.ClientCommon.Controls;
 using Ralsalia.Management.Common;
-using Management.ClientCommon.Proxies;
 using Ralsalia.Common.SerializedObjects;
 
 namespace Management.ClientCommon
@@ -15,22 +13,22 @@ namespace Management.ClientCommon
     /// <summary>
     /// Container ids, both the web and the plain ones, are long.
     /// </summary>
-    [InputParserType(ElementProperties.ReportWebContainerIdInputParser)]
+    [InputParserType(ElementProperties.REPORT_WEBCONTAINER_ID)]
     public class ReportWebContainerIdInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ReportWebContainerNameInputParser)]
+    [InputParserType(ElementProperties.REPORT_WEBCONTAINER_NAME)]
     public class ReportWebContainerNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ReportContainerIdInputParser)]
+    [InputParserType(ElementProperties.REPORT_CONTAINER_ID)]
     public class ReportContainerIdInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ReportContainerNameInputParser)]
+    [InputParserType(ElementProperties.REPORT_CONTAINER_NAME)]
     public class ReportContainerNameInputParser : StringInputParser
     {
     }
@@ -38,12 +36,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// The creation date and the last modified date share the date rules.
     /// </summary>
-    [InputParserType(ElementProperties.ReportContainerCreationInputParser)]
+    [InputParserType(ElementProperties.REPORT_CONTAINER_CREATED)]
     public class ReportContainerCreationInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ReportContainerCreatedByInputParser)]
+    [InputParserType(ElementProperties.REPORT_CONTAINER_CREATED_BY)]
     public class ReportContainerCreatedByInputParser : StringInputParser
     {
     }
@@ -51,12 +49,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// This uses the same enum pair as the report type column, so both filter the same way.
     /// </summary>
-    [InputParserType(ElementProperties.ReportContainerTypeInputParser)]
+    [InputParserType(ElementProperties.REPORT_CONTAINER_TYPE)]
     public class ReportContainerTypeInputParser : DisplayEnumInputParser<ReportTypeStringEnum, ReportType>
     {
     }
 
-    [InputParserType(ElementProperties.ReportContainerLastModifiedInputParser)]
+    [InputParserType(ElementProperties.REPORT_CONTAINER_LAST_MODIFIED)]
     public class ReportContainerLastModifiedInputParser : DateInputParser
     {
     }
@@ -64,7 +62,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The details and the created-by user are plain text.
     /// </summary>
-    [InputParserType(ElementProperties.ReportContainerDetailsInputParser)]
+    [InputParserType(ElementProperties.REPORT_CONTAINER_DETAILS)]
     public class ReportContainerDetailsInputParser : StringInputParser
     {
     }
@@ -72,7 +70,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The schedule is read as an int, not as a date or a time span.
     /// </summary>
-    [InputParserType(ElementProperties.ReportContainerScheduleInputParser)]
+    [InputParserType(ElementProperties.REPORT_CONTAINER_SCHEDULE)]
     public class ReportContainerScheduleInputParser : NumericIntInputParser
     {
     }

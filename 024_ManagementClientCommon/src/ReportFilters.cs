@@ -1,11 +1,9 @@
 using System.Windows.Forms;
-using Management.ClientCommon.ExtControls;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common;
 using Management.ClientCommon.Controls;
 using Ralsalia.Management.Common;
-using Management.ClientCommon.Proxies;
 using Ralsalia.Common.SerializedObjects;
 
 namespace Management.ClientCommon
@@ -15,7 +13,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// Report ids are long.
     /// </summary>
-    [InputParserType(ElementProperties.ReportIdInputParser)]
+    [InputParserType(ElementProperties.REPORT_ID)]
     public class ReportIdInputParser : NumericLongInputParser
     {
     }
@@ -24,17 +22,17 @@ namespace Management.ClientCommon
     /// This name parser has no report prefix in its key, so any column bound to NameInputParser
     /// gets text parsing.
     /// </summary>
-    [InputParserType(ElementProperties.NameInputParser)]
+    [InputParserType(ElementProperties.REPORT_NAME)]
     public class NameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ReportDetailsInputParser)]
+    [InputParserType(ElementProperties.REPORT_DETAILS)]
     public class ReportDetailsInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ReportUserInputParser)]
+    [InputParserType(ElementProperties.REPORT_USER)]
     public class ReportUserInputParser : StringInputParser
     {
     }
@@ -42,7 +40,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The creation time is read as a date.
     /// </summary>
-    [InputParserType(ElementProperties.ReportCreationInputParser)]
+    [InputParserType(ElementProperties.REPORT_CREATED)]
     public class ReportCreationInputParser : DateInputParser
     {
     }
@@ -50,7 +48,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The report status maps to int values.
     /// </summary>
-    [InputParserType(ElementProperties.ReportStatusInputParser)]
+    [InputParserType(ElementProperties.REPORT_STATUS)]
     public class ReportStatusInputParser : DisplayIntEnumInputParser<ReportStatusStringEnum>
     {
     }
@@ -59,7 +57,7 @@ namespace Management.ClientCommon
     /// The report type maps display text to ReportType. The report container type uses the same
     /// pair.
     /// </summary>
-    [InputParserType(ElementProperties.ReportTypeInputParser)]
+    [InputParserType(ElementProperties.REPORT_TYPE)]
     public class ReportTypeInputParser : DisplayEnumInputParser<ReportTypeStringEnum, ReportType>
     {
     }

@@ -19,9 +19,9 @@ namespace Management.ClientCommon
         {
             IOsFlowUtils flow = ClientEnvironment.OsFlowUtils;
 
-            overwriteEnabled = flow.IsAllowed(OsFlow.OverrideOsRestore, (OSVersion)container.OsVersion, (OSVersion)cvd.OsVersion);
-            keepTargetEnabled = flow.IsAllowed(OsFlow.PreserveOsRestore, (OSVersion)container.OsVersion, (OSVersion)cvd.OsVersion);
-            keepTargetUOnlyEnabled = flow.IsAllowed(OsFlow.PreserveOsRestoreUOnly, (OSVersion)container.OsVersion, (OSVersion)cvd.OsVersion);
+            overwriteEnabled = flow.IsAllowed(OsFlow.RestoreFull, (OSVersion)container.OsVersion, (OSVersion)cvd.OsVersion);
+            keepTargetEnabled = flow.IsAllowed(OsFlow.RestoreApplicationAndSettings, (OSVersion)container.OsVersion, (OSVersion)cvd.OsVersion);
+            keepTargetUOnlyEnabled = flow.IsAllowed(OsFlow.RestoreUserData, (OSVersion)container.OsVersion, (OSVersion)cvd.OsVersion);
                 
             // OEM is detected by a case-insensitive "oem" substring; a null license type counts as
             // not OEM.

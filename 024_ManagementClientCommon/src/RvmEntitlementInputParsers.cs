@@ -6,51 +6,51 @@ namespace Management.ClientCommon
     /// <summary>
     /// Ids that point at other items are read as longs, like the ids of the items they refer to.
     /// </summary>
-    [InputParserType(ElementProperties.RvmEntitlementId)]
+    [InputParserType(ElementProperties.RVM_ENTITLEMENT_ID)]
     public class RvmEntitlementIdInputParser : NumericLongInputParser { }
 
-    [InputParserType(ElementProperties.RvmEntitlementGuid)]
+    [InputParserType(ElementProperties.RVM_ENTITLEMENT_GUID)]
     public class RvmEntitlementGuidInputParser : StringInputParser { }
 
-    [InputParserType(ElementProperties.RvmEntitlementName)]
+    [InputParserType(ElementProperties.RVM_ENTITLEMENT_NAME)]
     public class RvmEntitlementNameInputParser : StringInputParser { }
 
-    [InputParserType(ElementProperties.RvmEntitlementDownloadUrl)]
+    [InputParserType(ElementProperties.RVM_ENTITLEMENT_DOWNLOAD_URL)]
     public class RvmEntitlementDownloadUrlInputParser : StringInputParser { }
 
     /// <summary>
     /// The misspelled name must match its ElementProperties member.
     /// </summary>
-    [InputParserType(ElementProperties.RvmEntitlementRestricationId)]
+    [InputParserType(ElementProperties.RVM_ENTITLEMENT_RESTRICTION_ID)]
     public class RvmEntitlementRestricationIdInputParser : NumericLongInputParser { }
 
-    [InputParserType(ElementProperties.RvmEntitlementSourceVmId)]
+    [InputParserType(ElementProperties.RVM_ENTITLEMENT_SOURCE_VM_ID)]
     public class RvmEntitlementSourceVmIdInputParser : NumericLongInputParser { }
 
-    [InputParserType(ElementProperties.RvmEntitlementSourceVmName)]
+    [InputParserType(ElementProperties.RVM_ENTITLEMENT_SOURCE_VM_NAME)]
     public class RvmEntitlementSourceVmNameInputParser : StringInputParser { }
 
-    [InputParserType(ElementProperties.RvmEntitlementRestrictionName)]
+    [InputParserType(ElementProperties.RVM_ENTITLEMENT_RESTRICTION_NAME)]
     public class RvmEntitlementRestrictionNameInputParser : StringInputParser { }
 
     /// <summary>
     /// This spelling also must match its ElementProperties member.
     /// </summary>
-    [InputParserType(ElementProperties.RvmEntitlementRestrictionExperationDate)]
+    [InputParserType(ElementProperties.RVM_ENTITLEMENT_RESTRICTION_EXPIRATION_DATE)]
     public class RvmEntitlementRestrictionExperationDateInputParser : DateInputParser { }
 
     /// <summary>
     /// Upload policy and base image ids are longs, consistent with the other item ids.
     /// </summary>
-    [InputParserType(ElementProperties.RvmEntitlementUploadPolicyId)]
+    [InputParserType(ElementProperties.RVM_ENTITLEMENT_UPLOAD_POLICY_ID)]
     public class RvmEntitlementUploadPolicyIdInputParser : NumericLongInputParser { }
 
-    [InputParserType(ElementProperties.RvmEntitlementBaseImageId)]
+    [InputParserType(ElementProperties.RVM_ENTITLEMENT_BASE_IMAGE_ID)]
     public class RvmEntitlementBaseImageIdInputParser : NumericLongInputParser { }
 
-    [InputParserType(ElementProperties.RvmEntitlementSourceVmDescription)]
+    [InputParserType(ElementProperties.RVM_ENTITLEMENT_SOURCE_VM_DESCRIPTION)]
     public class RvmEntitlementSourceVmDescriptionInputParser : StringInputParser { }
 
-    [InputParserType(ElementProperties.RvmEntitlementSourceVmUrl)]
+    [InputParserType(ElementProperties.RVM_ENTITLEMENT_SOURCE_VM_URL)]
     public class RvmEntitlementSourceVmUrlInputParser : StringInputParser { }
 }

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Management.ClientCommon.ExtControls;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common;
@@ -13,22 +12,22 @@ namespace Management.ClientCommon
     /// <summary>
     /// Server ids, connection counts and ports are all int.
     /// </summary>
-    [InputParserType(ElementProperties.ServerIdInputParser)]
+    [InputParserType(ElementProperties.SERVER_ID)]
     public class ServerIdInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ServerNameInputParser)]
+    [InputParserType(ElementProperties.SERVER_NAME)]
     public class ServerNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ServerConnectionsInputParser)]
+    [InputParserType(ElementProperties.SERVER_CONNECTIONS)]
     public class ServerConnectionsInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ServerMaxConnectionsInputParser)]
+    [InputParserType(ElementProperties.SERVER_MAX_CONNECTIONS)]
     public class ServerMaxConnectionsInputParser : NumericIntInputParser
     {
     }
@@ -36,7 +35,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// CPU load is read by the percentage parser and not as a raw number.
     /// </summary>
-    [InputParserType(ElementProperties.ServerCpuInputParser)]
+    [InputParserType(ElementProperties.SERVER_CPU)]
     public class ServerCpuInputParser : PercentageInputParser
     {
     }
@@ -44,12 +43,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// Memory figures are long, so values beyond the int range can be filtered.
     /// </summary>
-    [InputParserType(ElementProperties.ServerUsedMemoryInputParser)]
+    [InputParserType(ElementProperties.SERVER_USED_MEMORY)]
     public class ServerUsedMemoryInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ServerTotalRamInputParser)]
+    [InputParserType(ElementProperties.SERVER_TOTAL_RAM)]
     public class ServerTotalRamInputParser : NumericLongInputParser
     {
     }
@@ -58,7 +57,7 @@ namespace Management.ClientCommon
     /// The up state is a display enum mapped to int here. The gateway list uses its own up/down
     /// parser instead.
     /// </summary>
-    [InputParserType(ElementProperties.ServerUpInputParser)]
+    [InputParserType(ElementProperties.SERVER_UP)]
     public class ServerUpInputParser : DisplayIntEnumInputParser<ServerStatusStringEnum>
     {
     }
@@ -66,7 +65,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// Uptime is a time span, the same as the gateway uptime.
     /// </summary>
-    [InputParserType(ElementProperties.ServerUptimeInputParser)]
+    [InputParserType(ElementProperties.SERVER_UPTIME)]
     public class ServerUptimeInputParser : TimeSpanInputParser
     {
     }
@@ -74,22 +73,22 @@ namespace Management.ClientCommon
     /// <summary>
     /// The SSL flag is read by the shared bool parser.
     /// </summary>
-    [InputParserType(ElementProperties.ServerSslInputParser)]
+    [InputParserType(ElementProperties.SERVER_USE_SSL)]
     public class ServerSslInputParser : BoolInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ServerPortInputParser)]
+    [InputParserType(ElementProperties.SERVER_PORT)]
     public class ServerPortInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ServerCertSubInputParser)]
+    [InputParserType(ElementProperties.SERVER_CERTIFICATE_SUB)]
     public class ServerCertSubInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.ServerCertIssuerInputParser)]
+    [InputParserType(ElementProperties.SERVER_CERTIFICATE_ISSUER)]
     public class ServerCertIssuerInputParser : StringInputParser
     {
     }
@@ -97,7 +96,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The version is compared as text, not with the image version parser.
     /// </summary>
-    [InputParserType(ElementProperties.ServerVersionInputParser)]
+    [InputParserType(ElementProperties.SERVER_VERSION)]
     public class ServerVersionInputParser : StringInputParser
     {
     }

@@ -1,10 +1,8 @@
 using System.Windows.Forms;
-using Management.ClientCommon.ExtControls;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common;
 using Management.ClientCommon.Controls;
-using Management.ClientCommon.Resources.DisplayEnums;
 using Ralsalia.Management.Common;
 
 namespace Management.ClientCommon
@@ -14,7 +12,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// Task ids are int. The assignment task id uses the same parser.
     /// </summary>
-    [InputParserType(ElementProperties.TaskIdInputParser)]
+    [InputParserType(ElementProperties.TASK_ID)]
     public class TaskIdInputParser : NumericIntInputParser
     {
     }
@@ -23,7 +21,7 @@ namespace Management.ClientCommon
     /// Task names are display enums mapped to byte values, not free text. The assignment task name
     /// shares this enum.
     /// </summary>
-    [InputParserType(ElementProperties.TaskNameInputParser)]
+    [InputParserType(ElementProperties.TASK_NAME)]
     public class TaskNameInputParser : DisplayByteEnumInputParser<TaskNameStringEnum>
     {
     }
@@ -31,22 +29,22 @@ namespace Management.ClientCommon
     /// <summary>
     /// The status type uses a byte enum while the status column itself is plain text.
     /// </summary>
-    [InputParserType(ElementProperties.TaskStatusTypeInputParser)]
+    [InputParserType(ElementProperties.TASK_STATUS_TYPE)]
     public class TaskStatusTypeInputParser : DisplayByteEnumInputParser<TaskStatusTypeStringEnum>
     {
     }
 
-    [InputParserType(ElementProperties.TaskStatusInputParser)]
+    [InputParserType(ElementProperties.TASK_STATUS)]
     public class TaskStatusInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.TaskUserInputParser)]
+    [InputParserType(ElementProperties.TASK_USER)]
     public class TaskUserInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.TaskEntityInputParser)]
+    [InputParserType(ElementProperties.TASK_ENTITY)]
     public class TaskEntityInputParser : StringInputParser
     {
     }
@@ -54,7 +52,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// Progress is read as long, not through the percentage parser.
     /// </summary>
-    [InputParserType(ElementProperties.TaskProgressInputParser)]
+    [InputParserType(ElementProperties.TASK_PROGRESS)]
     public class TaskProgressInputParser : NumericLongInputParser
     {
     }
@@ -62,12 +60,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// The start and end columns share the date rules.
     /// </summary>
-    [InputParserType(ElementProperties.TaskStartTimeInputParser)]
+    [InputParserType(ElementProperties.TASK_START_TIME)]
     public class TaskStartTimeInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.TaskEndTimeInputParser)]
+    [InputParserType(ElementProperties.TASK_END_TIME)]
     public class TaskEndTimeInputParser : DateInputParser
     {
     }

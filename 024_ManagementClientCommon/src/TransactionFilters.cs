@@ -1,12 +1,10 @@
 using System.Windows.Forms;
-using Management.ClientCommon.ExtControls;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common;
 using Management.ClientCommon.Controls;
 using Ralsalia.Management.Common;
 using Ralsalia.Common.Resources.DisplayEnums;
-using Ralsalia.Common.Streaming;
 
 namespace Management.ClientCommon
 {
@@ -15,12 +13,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// The transaction id is long-valued, so it gets the long parser.
     /// </summary>
-    [InputParserType(ElementProperties.TransactionIdInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_ID)]
     public class TransactionIdInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.TransactionBaseImageNameInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_BASE_IMAGE_NAME)]
     public class TransactionBaseImageNameInputParser : StringInputParser
     {
     }
@@ -29,7 +27,7 @@ namespace Management.ClientCommon
     /// Image versions use their own parser, shared with the base image and assignment lists.
     /// Changing that parser changes all three.
     /// </summary>
-    [InputParserType(ElementProperties.TransactionBaseImageVersionInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_BASE_IMAGE_VERSION)]
     public class TransactionBaseImageVersionInputParser : ImageVersionInputParser
     {
     }
@@ -37,17 +35,17 @@ namespace Management.ClientCommon
     /// <summary>
     /// The sub-transaction start time uses the same date rules as the other transaction times.
     /// </summary>
-    [InputParserType(ElementProperties.SubTransactionStartTimeInputParser)]
+    [InputParserType(ElementProperties.SUBTRANSACTION_START)]
     public class SubTransactionStartTimeInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.TransactionStartTimeInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_START)]
     public class TransactionStartTimeInputParser : DateInputParser
     {
     }
 
-    [InputParserType(ElementProperties.TransactionEndTimeInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_END)]
     public class TransactionEndTimeInputParser : DateInputParser
     {
     }
@@ -55,12 +53,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// The duration is read as a time span, unlike the start and end columns, which are dates.
     /// </summary>
-    [InputParserType(ElementProperties.TransactionDurationInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_DURATION)]
     public class TransactionDurationInputParser : TimeSpanInputParser
     {
     }
 
-    [InputParserType(ElementProperties.TransactionCvdNameInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_CVD_NAME)]
     public class TransactionCvdNameInputParser : StringInputParser
     {
     }
@@ -68,17 +66,17 @@ namespace Management.ClientCommon
     /// <summary>
     /// Both the type and the status are matched through display enums mapped to int values.
     /// </summary>
-    [InputParserType(ElementProperties.TransactionTypeInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_TYPE)]
     public class TransactionTypeInputParser : DisplayIntEnumInputParser<TransactionTypeStringEnum>
     {
     }
 
-     [InputParserType(ElementProperties.TransactionStatusInputParser)]
+     [InputParserType(ElementProperties.TRANSACTION_STATUS)]
     public class TransactionStatusInputParser : DisplayIntEnumInputParser<TransactionStatusStringEnum>
     {
     }
 
-    [InputParserType(ElementProperties.TransactionCvdIdInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_CVD_ID)]
     public class TransactionCvdIdInputParser : NumericLongInputParser
     {
     }
@@ -86,12 +84,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// File counts are whole numbers held as long.
     /// </summary>
-    [InputParserType(ElementProperties.TransactionTotalFileCountInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_TOTAL_FILE_COUNT)]
     public class TransactionTotalFileCountInputParser : NumericLongInputParser
     {
     }
 
-    [InputParserType(ElementProperties.TransactionPostDedupFileCountInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_POST_DEDUP_FILE_COUNT)]
     public class TransactionPostDedupFileCountInputParser : NumericLongInputParser
     {
     }
@@ -101,32 +99,32 @@ namespace Management.ClientCommon
     /// Size and saving columns use float parsing, so fractional values are accepted here but not by
     /// the count parsers.
     /// </summary>
-    [InputParserType(ElementProperties.TransactionPostDedupDataSizeInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_POST_DEDUP_DATA_SIZE)]
     public class TransactionPostDedupDataSizeInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.TransactionPreLzTransferSizeInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_PRE_LZ_TRANSFER_SIZE)]
     public class TransactionPreLzTransferSizeInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.TransactionActualSizeInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_ACTUAL_SIZE)]
     public class TransactionActualSizeInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.TransactionBranchReflectorTransferSizeInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_BRANCH_REFLECTOR_TRANSFER_SIZE)]
     public class TransactionBranchReflectorTransferSizeInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.TransactionSizeInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_TOTAL_SIZE)]
     public class TransactionSizeInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.TransactionSavingInputParser)]
+    [InputParserType(ElementProperties.TRANSACTION_SAVINGS)]
     public class TransactionSavingInputParser : NumericFloatInputParser
     {
     }

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Management.ClientCommon.ExtControls;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common.DisplayEnum;
 using Ralsalia.Common;
@@ -13,17 +12,17 @@ namespace Management.ClientCommon
     /// <summary>
     /// Volume ids are int, while the CVD count is long.
     /// </summary>
-    [InputParserType(ElementProperties.VolumeIdInputParser)]
+    [InputParserType(ElementProperties.VOLUME_ID)]
     public class VolumeIdInputParser : NumericIntInputParser
     {
     }
 
-    [InputParserType(ElementProperties.VolumeNameInputParser)]
+    [InputParserType(ElementProperties.VOLUME_NAME)]
     public class VolumeNameInputParser : StringInputParser
     {
     }
 
-    [InputParserType(ElementProperties.VolumeDescriptionInputParser)]
+    [InputParserType(ElementProperties.VOLUME_DESCRIPTION)]
     public class VolumeDescriptionInputParser : StringInputParser
     {
     }
@@ -31,7 +30,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The path is matched as plain text, with no path handling.
     /// </summary>
-    [InputParserType(ElementProperties.VolumePathInputParser)]
+    [InputParserType(ElementProperties.VOLUME_PATH)]
     public class VolumePathInputParser : StringInputParser
     {
     }
@@ -39,17 +38,17 @@ namespace Management.ClientCommon
     /// <summary>
     /// Capacity and free space use float parsing, so fractional sizes are accepted.
     /// </summary>
-    [InputParserType(ElementProperties.VolumeCapacityInputParser)]
+    [InputParserType(ElementProperties.VOLUME_CAPACITY)]
     public class VolumeCapacityInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.VolumeFreeSpaceInputParser)]
+    [InputParserType(ElementProperties.VOLUME_FREE_SPACE)]
     public class VolumeFreeSpaceInputParser : NumericFloatInputParser
     {
     }
 
-    [InputParserType(ElementProperties.VolumeCvdsInputParser)]
+    [InputParserType(ElementProperties.VOLUME_CVDS)]
     public class VolumeCvdsInputParser : NumericLongInputParser
     {
     }
@@ -57,7 +56,7 @@ namespace Management.ClientCommon
     /// <summary>
     /// The state, user state and type enums are named with their full namespace qualifier.
     /// </summary>
-    [InputParserType(ElementProperties.VolumeStateInputParser)]
+    [InputParserType(ElementProperties.VOLUME_STATE)]
     public class VolumeStateInputParser : DisplayEnumInputParser<VolumeStateStringEnum, Ralsalia.Common.SerializedObjects.VolumeState>
     {
     }
@@ -65,12 +64,12 @@ namespace Management.ClientCommon
     /// <summary>
     /// The user state is a separate enum from the volume state, with its own display strings.
     /// </summary>
-    [InputParserType(ElementProperties.VolumeUserStateInputParser)]
+    [InputParserType(ElementProperties.VOLUME_USER_STATE)]
     public class VolumeUserStateInputParser : DisplayEnumInputParser<VolumeUserStateStringEnum, Ralsalia.Common.SerializedObjects.VolumeUserState>
     {
     }
 
-    [InputParserType(ElementProperties.VolumeVolumeTypeInputParser)]
+    [InputParserType(ElementProperties.VOLUME_VOLUME_TYPE)]
     public class VolumeVolumeTypeInputParser : DisplayEnumInputParser<VolumeTypeStringEnum, Ralsalia.Common.SerializedObjects.VolumeType>
     {
     }

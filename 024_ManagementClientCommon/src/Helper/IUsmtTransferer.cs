@@ -1,4 +1,4 @@
-using Ralsalia.Common.UsmtVersionAnalyzer;
+using static Ralsalia.Common.UsmtVersionAnalyzer;
 
 namespace Management.ClientCommon.Helper
 {

@@ -4,7 +4,6 @@ using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
 using Management.ClientCommon.Windows;
 using Ralsalia.Common.Resources;
-using Ralsalia.Common.Resources.Controls;
 using Ralsalia.Management.Common;
 using Ralsalia.Management.ClientLogic.Presentation;
 
@@ -591,10 +590,10 @@ namespace Management.ClientCommon.Presenters
         /// with a domain, each paired with its own validation method type.
         /// </summary>
         void Validate(System.Collections.Generic.IList<Ralsalia.Common.SerializedObjects.PvdId> selectedPvdIds, System.Collections.Generic.IEnumerable<Ralsalia.Common.SerializedObjects.CollectionId> collectionIds, GeneralValidationMethod validationMethod);
-        void Validate(System.Collections.Generic.List<Ralsalia.Common.SerializedObjects.PvdId> selectedPvdIds, Ralsalia.Common.SerializedObjects.ImageIdentifier biIdentifier, Ralsalia.Common.SerializedObjects.ImageIdentifier layerIdentifier, Ralsalia.Management.Common.CvdBaseAndAppLayerValidationMethod validationMethod);
-        void Validate(System.Collections.Generic.List<Ralsalia.Common.SerializedObjects.ContainerId> selectedContainerIds, Ralsalia.Common.SerializedObjects.ImageIdentifier biIdentifier, Ralsalia.Common.SerializedObjects.DomainInfo domainInfo, Ralsalia.Management.Common.DeviceBaseLayerValidationMethod validationMethod);
-        void Validate(System.Collections.Generic.List<Ralsalia.Common.SerializedObjects.ContainerId> selectedContainerIds, Ralsalia.Common.SerializedObjects.ImageIdentifier biIdentifier, System.Collections.Generic.IList<Ralsalia.Common.SerializedObjects.ImageIdentifier> appLayers, Ralsalia.Common.SerializedObjects.DomainInfo domainInfo, Ralsalia.Management.Common.DeviceBaseAndAppLayersValidationMethod validationMethod);
-        void ValidateBaseImageUpgrade(Ralsalia.Common.SerializedObjects.ImageIdentifier biIdentifier, bool includeReference, Ralsalia.Management.Common.CvdLayersValidationMethod validationMethod);
+        void Validate(System.Collections.Generic.List<Ralsalia.Common.SerializedObjects.PvdId> selectedPvdIds, Ralsalia.Common.SerializedObjects.ImageIdentifier biIdentifier, Ralsalia.Common.SerializedObjects.ImageIdentifier layerIdentifier, CvdBaseAndAppLayerValidationMethod validationMethod);
+        void Validate(System.Collections.Generic.List<Ralsalia.Common.SerializedObjects.ContainerId> selectedContainerIds, Ralsalia.Common.SerializedObjects.ImageIdentifier biIdentifier, Ralsalia.Common.SerializedObjects.DomainInfo domainInfo, DeviceBaseLayerValidationMethod validationMethod);
+        void Validate(System.Collections.Generic.List<Ralsalia.Common.SerializedObjects.ContainerId> selectedContainerIds, Ralsalia.Common.SerializedObjects.ImageIdentifier biIdentifier, System.Collections.Generic.IList<Ralsalia.Common.SerializedObjects.ImageIdentifier> appLayers, Ralsalia.Common.SerializedObjects.DomainInfo domainInfo, DeviceBaseAndAppLayersValidationMethod validationMethod);
+        void ValidateBaseImageUpgrade(Ralsalia.Common.SerializedObjects.ImageIdentifier biIdentifier, bool includeReference, CvdLayersValidationMethod validationMethod);
 
         System.Collections.Generic.IList<AssignmentCompatibilityValidationResult> ValidationResult { get; }
         System.Collections.Generic.IList<Ralsalia.Common.SerializedObjects.PvdId> AllPvdIds { get; }
