@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace Ralsalia.Management.Common
+{
+    [DataContract]
+    public class ManagementDirectoryInfo : ManagementFileSystemElementInfo
+    {
+    }
+}

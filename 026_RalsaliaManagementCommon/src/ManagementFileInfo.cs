@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace Ralsalia.Management.Common
+{
+    [DataContract]
+    public class ManagementFileInfo : ManagementFileSystemElementInfo
+    {
+        [DataMember]
+        public long Size { get; set; }
+    }
+}
