@@ -137,5 +137,25 @@ namespace Ralsalia.Common
         {
             return GetFileName(domainUser);
         }
+
+        /// <summary>
+        /// The domain of "DOMAIN\user"; an empty string for a name without a domain.
+        /// </summary>
+        public static string GetDomain(string domainUser)
+        {
+            int last = domainUser.LastIndexOfAny(Separators);
+            return last < 0 ? string.Empty : domainUser.Substring(0, last);
+        }
+
+        /// <summary>
+        /// The part of the file name after its last dot, without the dot; an empty string when the
+        /// name has none.
+        /// </summary>
+        public static string GetFileExtension(string path)
+        {
+            string name = GetFileName(path);
+            int dot = name.LastIndexOf('.');
+            return dot < 0 ? string.Empty : name.Substring(dot + 1);
+        }
     }
 }
