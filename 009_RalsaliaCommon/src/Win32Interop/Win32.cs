@@ -107,12 +107,16 @@ namespace Ralsalia.Common.Win32Interop
         {
             Interactive = 2,
             Network = 3,
+            Batch = 4,
+            Unlock = 7,
+            NetworkCleartext = 8,
             NewCredentials = 9
         }
 
         public enum LogonProvider
         {
-            Default = 0
+            Default = 0,
+            WinNT50 = 3
         }
 
         public enum ImpersonationLevel
