@@ -100,6 +100,7 @@ namespace Ralsalia.Desktop.Common.Tests
         public override OperatingSystem GetOsVersion() { return Os; }
         public override IWin32PrivilegeWrapper GetWin32PrivilegeWrapper() { return PrivilegeWrapper; }
         public override IThrottler GetThrottler() { return new NoThrottle(); }
+        public override List<string> CollectSubKeyNamesRecursively(string parentKeyPath, Func<string, bool> predicate) { return RegistryTools.CollectSubKeyNamesRecursively(parentKeyPath, predicate); }
         public override string GetFolderPath(Environment.SpecialFolder folder) { return SystemDir; }
         public override string MyExecutablePath() { return @"C:\Program Files\Mirage\Ralsalia.Desktop.PE.exe"; }
         public override IProcess StartProcess(ProcessStartInfo startInfo)

@@ -19,6 +19,20 @@ namespace Ralsalia.Common.Win32Interop
         public const int ErrorBadNetpath = 53;
         public const int ErrorAlreadyExists = 183;
 
+        public const uint STATUS_SUCCESS = 0x00000000;
+        public const uint STATUS_OBJECT_NAME_NOT_FOUND = 0xC0000034;
+
+        /// <summary>
+        /// Win32 error codes that the file system wrappers compare GetLastError results with.
+        /// </summary>
+        public static class Errors
+        {
+            public const int ERROR_INVALID_NAME = 123;
+            public const int ERROR_DIR_NOT_EMPTY = 145;
+            public const int ERROR_DIRECTORY = 267;
+            public const int ERROR_UNRECOGNIZED_VOLUME = 1005;
+        }
+
         [Flags]
         public enum FileAccess : uint
         {

@@ -1,4 +1,6 @@
 using System;
+using System.Runtime.InteropServices;
+using FILETIME = System.Runtime.InteropServices.ComTypes.FILETIME;
 
 namespace Ralsalia.Desktop.Common
 {
@@ -19,6 +21,7 @@ namespace Ralsalia.Desktop.Common
         [Flags]
         public enum RegSAM : uint
         {
+            AllAccess = 0x000F003F,
             Read = 0x00020019,
         }
 
@@ -28,6 +31,8 @@ namespace Ralsalia.Desktop.Common
         [Flags]
         public enum RegOption : uint
         {
+            BACKUP_RESTORE = 0x4,
+            OPEN_LINK = 0x8,
         }
 
         public enum Win32ErrorCode
@@ -56,19 +61,23 @@ namespace Ralsalia.Desktop.Common
 
         public enum FILE_INFORMATION_CLASS
         {
+            FileAltNameInformation = 21,
         }
 
         public enum RpcAuthnLevel
         {
+            PktPrivacy = 6,
         }
 
         public enum RpcImpLevel
         {
+            Identify = 2,
         }
 
         [Flags]
         public enum EoAuthnCap
         {
+            None = 0,
         }
 
         public enum SERVICE_TYPE : uint
@@ -86,44 +95,153 @@ namespace Ralsalia.Desktop.Common
         /// <summary>
         /// One entry of a directory listing (WIN32_FIND_DATA).
         /// </summary>
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct FileSystemEntryInfo
         {
+            public uint dwFileAttributes;
+            public FILETIME ftCreationTime, ftLastAccessTime, ftLastWriteTime;
+            public uint nFileSizeHigh, nFileSizeLow, dwReserved0, dwReserved1;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string cFileName;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 14)] public string cAlternateFileName;
         }
 
         public struct LUID
         {
+            public uint LowPart;
+            public int HighPart;
         }
 
         public struct TOKEN_PRIVILEGES
         {
+            public uint PrivilegeCount;
+            public LUID_AND_ATTRIBUTES ShutdownPrivilege, BackupPrivilege, RestorePrivilege, SecurityPrivilege,
+                TakeOwnershipPrivilege, ManageVolumePrivilege, CreateSymbolsLinkPrivilege, LoadDriverPrivilege;
         }
 
         public struct IO_STATUS_BLOCK
         {
+            public IntPtr Status;
+            public IntPtr Information;
         }
 
         public struct BY_HANDLE_FILE_INFORMATION
         {
+            public uint FileAttributes;
+            public FILETIME CreationTime, LastAccessTime, LastWriteTime;
+            public uint VolumeSerialNumber, FileSizeHigh, FileSizeLow, NumberOfLinks, FileIndexHigh, FileIndexLow;
         }
 
         public struct USER_INFO_1
         {
         }
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 
         public struct STARTUPINFO
         {
+            public int cb;
+            public string lpReserved, lpDesktop, lpTitle;
+            public int dwX, dwY, dwXSize, dwYSize, dwXCountChars, dwYCountChars, dwFillAttribute, dwFlags;
+            public short wShowWindow, cbReserved2;
+            public IntPtr lpReserved2, hStdInput, hStdOutput, hStdError;
         }
 
         public struct PROCESS_INFORMATION
         {
+            public IntPtr hProcess, hThread;
+            public int dwProcessId, dwThreadId;
         }
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 
         public struct OSVERSIONINFOEX
         {
+            public int dwOSVersionInfoSize, dwMajorVersion, dwMinorVersion, dwBuildNumber, dwPlatformId;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string szCSDVersion;
+            public short wServicePackMajor, wServicePackMinor, wSuiteMask;
+            public ProductType wProductType;
+            public byte wReserved;
         }
 
         public struct OBJECT_DIRECTORY_INFORMATION
         {
         }
+        public const int MAX_PATH = 260;
+        public const int MAX_VALUE_NAME = 16383;
+        public const uint INFINITE = 0xFFFFFFFF;
+        public const uint WAIT_OBJECT_0 = 0;
+        public const uint CREATE_SUSPENDED = 0x00000004;
+        public const uint TOKEN_QUERY = 0x0008;
+        public const uint TOKEN_ADJUST_PRIVILEGES = 0x0020;
+        public const uint SE_PRIVILEGE_ENABLED = 0x00000002;
+        public const string SE_SHUTDOWN_NAME = "SeShutdownPrivilege";
+        public const string SE_BACKUP_NAME = "SeBackupPrivilege";
+        public const string SE_RESTORE_NAME = "SeRestorePrivilege";
+        public const string SE_SECURITY_NAME = "SeSecurityPrivilege";
+        public const string SE_TAKE_OWNERSHIP_NAME = "SeTakeOwnershipPrivilege";
+        public const string SE_MANAGE_VOLUME_NAME = "SeManageVolumePrivilege";
+        public const string SE_LOAD_DRIVER_NAME = "SeLoadDriverPrivilege";
+
+
+        public enum ProductType : byte
+        {
+            VER_NT_WORKSTATION = 1
+        }
+
+        public enum STORAGE_BUS_TYPE
+        {
+            BusTypeUnknown = 0
+        }
+
+
+        public struct LUID_AND_ATTRIBUTES
+        {
+            public LUID Luid;
+            public uint Attributes;
+        }
+
+        public struct LASTINPUTINFO
+        {
+            public uint cbSize;
+            public uint dwTime;
+        }
+
+        public struct VS_FIXEDFILEINFO
+        {
+            public uint dwSignature;
+            public uint dwStrucVersion;
+            public uint dwFileVersionMS;
+            public uint dwFileVersionLS;
+            public uint dwProductVersionMS;
+            public uint dwProductVersionLS;
+            public uint dwFileFlagsMask;
+            public uint dwFileFlags;
+            public uint dwFileOS;
+            public uint dwFileType;
+            public uint dwFileSubtype;
+            public uint dwFileDateMS;
+            public uint dwFileDateLS;
+        }
+
+        [DllImport("kernel32.dll")]
+        public static extern IntPtr GetCurrentProcess();
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        public static extern bool CloseHandle(IntPtr hObject);
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        public static extern bool OpenProcessToken(IntPtr ProcessHandle, uint DesiredAccess, out IntPtr TokenHandle);
+
+        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        public static extern bool LookupPrivilegeValueW(string lpSystemName, string lpName, out LUID lpLuid);
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        public static extern bool AdjustTokenPrivileges(IntPtr TokenHandle, bool DisableAllPrivileges, ref TOKEN_PRIVILEGES NewState,
+            uint BufferLength, IntPtr PreviousState, IntPtr ReturnLength);
+
+        [DllImport("ole32.dll")]
+        public static extern int CoInitializeSecurity(IntPtr pSecDesc, int cAuthSvc, IntPtr asAuthSvc, IntPtr pReserved1,
+            RpcAuthnLevel dwAuthnLevel, RpcImpLevel dwImpLevel, IntPtr pAuthList, EoAuthnCap dwCapabilities, IntPtr pReserved3);
+
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern bool GetLastInputInfo(ref LASTINPUTINFO plii);
     }
 }
