@@ -24,7 +24,7 @@ namespace Ralsalia.Server.Common.Filter
         public override ICriterion ApplyFilter(ISession session, ICriteria criteria, QueryFilterOperator op, object value)
         {
             // Equal is accepted even when the handler does not list it.
-            if (!SupportedActions.Contains(op) && op.EnumValue != QueryFilterOperator.Codes.Equal)
+            if (!SupportedActions.Contains(op) && op.EnumValue != QueryFilterOperator.Codes.Eq)
             {
                 throw new System.ApplicationException(string.Format("Operand '{0}' not supported by this filter", op.DisplayStringValue));
             }
@@ -43,8 +43,8 @@ namespace Ralsalia.Server.Common.Filter
         {
             switch (op.EnumValue)
             {
-                case QueryFilterOperator.Codes.Equal:
-                case QueryFilterOperator.Codes.OneOf:
+                case QueryFilterOperator.Codes.Eq:
+                case QueryFilterOperator.Codes.In:
                     // Accepts a string array or one comma-separated string. Split parts are not
                     // trimmed, so "a, b" yields " b".
                     string[] ids = value as string[] ?? ((string)value).Split(',');

@@ -6,13 +6,13 @@ namespace Ralsalia.Server.Common.Filter
 {
     #region Alarm query filters
 
-    [QueryFilterType(ElementProperties.AlarmId)]
+    [QueryFilterType(ElementProperties.ALARM_ID)]
     public class AlarmIdQueryFilter : NumericQueryFilter
     {
         /// <summary>
         /// The alarm id is the only alarm column with a filter here. It is matched as a number.
         /// </summary>
-        public AlarmIdQueryFilter() : base("id", ElementProperties.AlarmId)
+        public AlarmIdQueryFilter() : base("id", ElementProperties.ALARM_ID)
         {
             PageGetter = new AlarmPageGetter(this);
         }

@@ -3,16 +3,14 @@ using NHibernate.Criterion;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Common.Core;
 using Ralsalia.Server.Common.PageGetter;
-using Ralsalia.Server.Common.SerializedObjects;
 
 namespace Ralsalia.Server.Common.Filter
 {
     /// <summary>
     /// suppurt filter for id column
     /// </summary>
-    [QueryFilterType(ElementProperties.AssginmentIdQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_ID)]
     public class AssginmentIdQueryFilter : NumericQueryFilter
     {
         #region c-tor
@@ -21,7 +19,7 @@ namespace Ralsalia.Server.Common.Filter
         /// and pvd associations.
         /// </summary>
         public AssginmentIdQueryFilter() :
-            base("id", ElementProperties.AssginmentIdQueryFilter)
+            base("id", ElementProperties.ASSIGNMENT_ID)
         {
             PageGetter = new AssignmentPageGetter(this);
         }
@@ -31,7 +29,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Assigment start-time filter
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentStartTimeQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_START_TIME)]
     public class AssignmentStartTimeQueryFilter : DateTimeQueryFilter
     {
         #region c-tor
@@ -40,7 +38,7 @@ namespace Ralsalia.Server.Common.Filter
         /// endTime property.
         /// </summary>
         public AssignmentStartTimeQueryFilter()
-            : base("task.startTime", ElementProperties.AssignmentStartTimeQueryFilter)
+            : base("task.startTime", ElementProperties.ASSIGNMENT_START_TIME)
         {
             PageGetter = new AssignmentPageGetter(this);
         }
@@ -50,12 +48,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Assigment end-time filter
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentEndTimeQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_END_TIME)]
     public class AssignmentEndTimeQueryFilter : DateTimeQueryFilter
     {
         #region c-tor
         public AssignmentEndTimeQueryFilter()
-            : base("endTime", ElementProperties.AssignmentEndTimeQueryFilter)
+            : base("endTime", ElementProperties.ASSIGNMENT_END_TIME)
         {
             PageGetter = new AssignmentPageGetter(this);
         }
@@ -65,12 +63,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Assigment user name filter
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentUserNameQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_USERNAME)]
     public class AssignmentUserNameQueryFilter : StringQueryFilter
     {
         #region c-tor
         public AssignmentUserNameQueryFilter()
-            : base("task.username", ElementProperties.AssignmentUserNameQueryFilter)
+            : base("task.username", ElementProperties.ASSIGNMENT_USERNAME)
         {
             PageGetter = new AssignmentPageGetter(this);
         }
@@ -80,7 +78,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Assigment OS version filter
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentOSQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_OS)]
     public class AssignmentOSQueryFilter : StringQueryFilter
     {
         #region c-tor
@@ -89,7 +87,7 @@ namespace Ralsalia.Server.Common.Filter
         /// list.
         /// </summary>
         public AssignmentOSQueryFilter()
-            : base("container.osVersion", ElementProperties.AssignmentOSQueryFilter)
+            : base("container.osVersion", ElementProperties.ASSIGNMENT_OS)
         {
             PageGetter = new AssignmentPageGetter(this);
         }
@@ -99,12 +97,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Assigment type filter
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentTypeQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_TYPE)]
     public class AssignmentTypeQueryFilter : StringQueryFilter
     {
         #region c-tor
         public AssignmentTypeQueryFilter()
-            : base("type", ElementProperties.AssignmentTypeQueryFilter)
+            : base("type", ElementProperties.ASSIGNMENT_TYPE)
         {
             PageGetter = new AssignmentPageGetter(this);
         }
@@ -114,12 +112,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Assigment hardware vendor filter
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentHardwareVendorQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_HARDWARE_VENDOR)]
     public class AssignmentHardwareVendorQueryFilter : StringQueryFilter
     {
         #region c-tor
         public AssignmentHardwareVendorQueryFilter()
-            : base("container.vendor", ElementProperties.AssignmentHardwareVendorQueryFilter)
+            : base("container.vendor", ElementProperties.ASSIGNMENT_HARDWARE_VENDOR)
         {
             PageGetter = new AssignmentPageGetter(this);
         }
@@ -129,7 +127,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Assigment base image filter
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentBaseImageQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_BASE_IMAGE)]
     public class AssignmentBaseImageQueryFilter : ThreeFieldsQueryFilter
     {
         #region c-tor
@@ -138,7 +136,7 @@ namespace Ralsalia.Server.Common.Filter
         /// </summary>
         public AssignmentBaseImageQueryFilter()
             :
-                base("id", "baseImage.name", "baseImage.majorVersion", "baseImage.minorVersion", ElementProperties.AssignmentBaseImageQueryFilter)
+                base("id", "baseImage.name", "baseImage.majorVersion", "baseImage.minorVersion", ElementProperties.ASSIGNMENT_BASE_IMAGE)
         {
             PageGetter = new AssignmentBaseImagePageGetter(this);
         }
@@ -148,7 +146,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Assigment BI name filter
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentBINameQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_BASE_IMAGE_NAME)]
     public class AssignmentBINameQueryFilter : AssignmentBaseImageQueryFilter
     {
 
@@ -161,7 +159,7 @@ namespace Ralsalia.Server.Common.Filter
         {
             // The base constructor has already built the page getter from this instance while
             // FieldCode still held the base image code. The code is replaced only afterwards.
-            FieldCode = ElementProperties.AssignmentBINameQueryFilter;
+            FieldCode = ElementProperties.ASSIGNMENT_BASE_IMAGE_NAME;
         }
         #endregion
 
@@ -187,7 +185,7 @@ namespace Ralsalia.Server.Common.Filter
         public class InnerAssignmentBaseImageNameQueryFilter : StringQueryFilter
         {
             public InnerAssignmentBaseImageNameQueryFilter() :
-                base("baseImage.name", ElementProperties.AssignmentBINameQueryFilter)
+                base("baseImage.name", ElementProperties.ASSIGNMENT_BASE_IMAGE_NAME)
             {
             }
         }
@@ -196,12 +194,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Assigment task name filter
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentTaskNameQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_TASK_NAME)]
     public class AssignmentTaskNameQueryFilter : CodeQueryFilter
     {
         #region c-tor
         public AssignmentTaskNameQueryFilter()
-            : base("task.name", ElementProperties.AssignmentTaskNameQueryFilter)
+            : base("task.name", ElementProperties.ASSIGNMENT_TASK_NAME)
         {
             PageGetter = new AssignmentPageGetter(this);
         }
@@ -211,7 +209,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Assigment BI version filter
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentBaseImageVersionQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_BASE_IMAGE_VERSION)]
     public class AssignmentBaseImageVersionQueryFilter : AssignmentBaseImageQueryFilter
     {
         #region c-tor
@@ -220,7 +218,7 @@ namespace Ralsalia.Server.Common.Filter
         /// </summary>
         public AssignmentBaseImageVersionQueryFilter()
         {
-            FieldCode = ElementProperties.AssignmentBaseImageVersionQueryFilter;
+            FieldCode = ElementProperties.ASSIGNMENT_BASE_IMAGE_VERSION;
         }
         #endregion
 
@@ -241,7 +239,7 @@ namespace Ralsalia.Server.Common.Filter
         public class InnerAssignmentBaseImageVersionQueryFilter : ImageVersionQueryFilter
         {
             public InnerAssignmentBaseImageVersionQueryFilter()
-                : base("baseImage.name", "baseImage.majorVersion", "baseImage.minorVersion", ElementProperties.AssignmentBaseImageVersionQueryFilter)
+                : base("baseImage.name", "baseImage.majorVersion", "baseImage.minorVersion", ElementProperties.ASSIGNMENT_BASE_IMAGE_VERSION)
             {
             }
         }
@@ -250,7 +248,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd name filter
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentCvdNameQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_CVD_NAME)]
     public class AssignmentCvdNameQueryFilter : StringQueryFilter
     {
         #region c-tor
@@ -259,7 +257,7 @@ namespace Ralsalia.Server.Common.Filter
         /// same association.
         /// </summary>
         public AssignmentCvdNameQueryFilter()
-            : base("pvd.name", ElementProperties.AssignmentCvdNameQueryFilter)
+            : base("pvd.name", ElementProperties.ASSIGNMENT_CVD_NAME)
         {
             PageGetter = new AssignmentPageGetter(this);
         }
@@ -269,12 +267,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// assignment is obsolete filter
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentObsoleteQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_OBSOLETE)]
     public class AssignmentObsoleteQueryFilter : BoolQueryFilter
     {
         #region c-tor
         public AssignmentObsoleteQueryFilter()
-            : base("obsolete", ElementProperties.AssignmentObsoleteQueryFilter)
+            : base("obsolete", ElementProperties.ASSIGNMENT_OBSOLETE)
         {
             PageGetter = new AssignmentPageGetter(this);
         }
@@ -284,12 +282,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Assigment cvd id filter
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentCvdIdQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_CVD_ID)]
     public class AssignmentCvdIdQueryFilter : NumericQueryFilter
     {
         #region c-tor
         public AssignmentCvdIdQueryFilter()
-            : base("pvd.id", ElementProperties.AssignmentCvdIdQueryFilter)
+            : base("pvd.id", ElementProperties.ASSIGNMENT_CVD_ID)
         {
             PageGetter = new AssignmentPageGetter(this);
         }
@@ -299,12 +297,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Assigment task id filter
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentTaskIdQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_TASK_ID)]
     public class AssignmentTaskIdQueryFilter : NumericQueryFilter
     {
         #region c-tor
         public AssignmentTaskIdQueryFilter()
-            : base("task.id", ElementProperties.AssignmentTaskIdQueryFilter)
+            : base("task.id", ElementProperties.ASSIGNMENT_TASK_ID)
         {
             PageGetter = new AssignmentPageGetter(this);
         }
@@ -315,7 +313,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Assigment status filter (Numeric)
     /// </summary>
-    [QueryFilterType(ElementProperties.AssignmentStatusQueryFilter)]
+    [QueryFilterType(ElementProperties.ASSIGNMENT_STATUS)]
     public class AssignmentStatusQueryFilter : ThreeFieldsQueryFilter
     {
         #region c-tor
@@ -324,7 +322,7 @@ namespace Ralsalia.Server.Common.Filter
         /// filtering covers status only.
         /// </summary>
         public AssignmentStatusQueryFilter()
-            : base("id", "status", "container.downloadTotalPercentage", "container.uploadTotalPercentage", ElementProperties.AssignmentStatusQueryFilter)
+            : base("id", "status", "container.downloadTotalPercentage", "container.uploadTotalPercentage", ElementProperties.ASSIGNMENT_STATUS)
         {
             PageGetter = new AssignmentStatusPageGetter(this);
         }
@@ -346,7 +344,7 @@ namespace Ralsalia.Server.Common.Filter
         private sealed class AssignmentStatusInnerQueryFilter : NumericQueryFilter
         {
             public AssignmentStatusInnerQueryFilter() :
-                base("status", ElementProperties.AssignmentStatusQueryFilter)
+                base("status", ElementProperties.ASSIGNMENT_STATUS)
             {
                 // Its own page getter is created, but only ApplyFilter is called on this instance.
                 // The outer filter exposes AssignmentStatusPageGetter.

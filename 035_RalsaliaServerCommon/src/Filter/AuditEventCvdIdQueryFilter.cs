@@ -4,10 +4,10 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Numeric match on the audit event's "cvdId" property.
     /// </summary>
-    [QueryFilterType(ElementProperties.AuditEventCvdId)]
+    [QueryFilterType(ElementProperties.AUDITEVENT_CVD_ID)]
     public class AuditEventCvdIdQueryFilter : NumericQueryFilter
     {
-        public AuditEventCvdIdQueryFilter() : base("cvdId", ElementProperties.AuditEventCvdId)
+        public AuditEventCvdIdQueryFilter() : base("cvdId", ElementProperties.AUDITEVENT_CVD_ID)
         {
             PageGetter = new AuditEventPageGetter(this);
         }

@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Text match on the audit event's "details" property.
     /// </summary>
-    [QueryFilterType(ElementProperties.AuditEventDetails)]
+    [QueryFilterType(ElementProperties.AUDITEVENT_DETAILS)]
     public class AuditEventDetailsQueryFilter : StringQueryFilter
     {
         public AuditEventDetailsQueryFilter()
-            : base("details", ElementProperties.AuditEventDetails)
+            : base("details", ElementProperties.AUDITEVENT_DETAILS)
         {
             PageGetter = new AuditEventPageGetter(this);
         }

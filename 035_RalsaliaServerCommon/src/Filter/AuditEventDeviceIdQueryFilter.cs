@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// The device id is stored in the audit event's "containerId" property.
     /// </summary>
-    [QueryFilterType(ElementProperties.AuditEventDeviceId)]
+    [QueryFilterType(ElementProperties.AUDITEVENT_DEVICE_ID)]
     public class AuditEventDeviceIdQueryFilter : NumericQueryFilter
     {
         public AuditEventDeviceIdQueryFilter()
-            : base("containerId", ElementProperties.AuditEventDeviceId)
+            : base("containerId", ElementProperties.AUDITEVENT_DEVICE_ID)
         {
             PageGetter = new AuditEventPageGetter(this);
         }

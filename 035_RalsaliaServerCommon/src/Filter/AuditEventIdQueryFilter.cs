@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Numeric match on the audit event's own "id".
     /// </summary>
-    [QueryFilterType(ElementProperties.AuditEventId)]
+    [QueryFilterType(ElementProperties.AUDITEVENT_ID)]
     public class AuditEventIdQueryFilter : NumericQueryFilter
     {
         public AuditEventIdQueryFilter()
-            : base("id", ElementProperties.AuditEventId)
+            : base("id", ElementProperties.AUDITEVENT_ID)
         {
             PageGetter = new AuditEventPageGetter(this);
         }

@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Matches the operation's text through "operation.value"; the code filter uses "operation.id".
     /// </summary>
-    [QueryFilterType(ElementProperties.AuditEventOp)]
+    [QueryFilterType(ElementProperties.AUDITEVENT_OPERATION)]
     public class AuditEventOperationQueryFilter : StringQueryFilter
     {
         public AuditEventOperationQueryFilter()
-            : base("operation.value", ElementProperties.AuditEventOp)
+            : base("operation.value", ElementProperties.AUDITEVENT_OPERATION)
         {
             PageGetter = new AuditEventPageGetter(this);
         }

@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Date filter over the audit event's "time" property.
     /// </summary>
-    [QueryFilterType(ElementProperties.AuditEventTime)]
+    [QueryFilterType(ElementProperties.AUDITEVENT_TIME)]
     public class AuditEventTimeQueryFilter : DateTimeQueryFilter
     {
         public AuditEventTimeQueryFilter()
-            : base("time", ElementProperties.AuditEventTime)
+            : base("time", ElementProperties.AUDITEVENT_TIME)
         {
             PageGetter = new AuditEventPageGetter(this);
         }

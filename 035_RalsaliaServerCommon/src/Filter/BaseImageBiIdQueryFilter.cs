@@ -3,18 +3,17 @@ using NHibernate;
 using NHibernate.Criterion;
 using Ralsalia.Common.Filter;
 using Ralsalia.Server.Common.Filter;
-using Ralsalia.Management.Common.Filter;
 
 namespace Ralsalia.Server.Common.Filter
 {
     /// <summary>
     /// Numeric filter on the base image "biid" column, tied to its element code by the attribute.
     /// </summary>
-    [QueryFilterType(ElementProperties.IOS_BI_ID)]
+    [QueryFilterType(ElementProperties.BASE_IMAGE_ID)]
     public class BaseImageBiIdQueryFilter : NumericQueryFilter
     {
         public BaseImageBiIdQueryFilter()
-            : base("biid", ElementProperties.IOS_BI_ID)
+            : base("biid", ElementProperties.BASE_IMAGE_ID)
         {
             PageGetter = new BaseImagePageGetter(this);
         }

@@ -1,17 +1,16 @@
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
-using Ralsalia.Management.Common.Filter;
 
 namespace Ralsalia.Server.Common.Filter
 {
     /// <summary>
     /// Date filter on captureDate. The value is compared as given.
     /// </summary>
-    [QueryFilterType(ElementProperties.IOS_BI_CAPTURE_DATE)]
+    [QueryFilterType(ElementProperties.BASE_IMAGE_DATE)]
     public class BaseImageDateQueryFilter : DateTimeQueryFilter
     {
         public BaseImageDateQueryFilter()
-            : base("captureDate", ElementProperties.IOS_BI_CAPTURE_DATE)
+            : base("captureDate", ElementProperties.BASE_IMAGE_DATE)
         {
             PageGetter = new BaseImagePageGetter(this);
         }

@@ -1,17 +1,16 @@
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
-using Ralsalia.Management.Common.Filter;
 
 namespace Ralsalia.Server.Common.Filter
 {
     /// <summary>
     /// Text filter on vendor. Substring operators use escaped LIKE.
     /// </summary>
-    [QueryFilterType(ElementProperties.IOS_BI_VENDOR)]
+    [QueryFilterType(ElementProperties.BASE_IMAGE_MACHINE_VENDOR_NAME)]
     public class BaseImageMachineVendorNameQueryFilter : StringQueryFilter
     {
         public BaseImageMachineVendorNameQueryFilter()
-            : base("vendor", ElementProperties.IOS_BI_VENDOR)
+            : base("vendor", ElementProperties.BASE_IMAGE_MACHINE_VENDOR_NAME)
         {
             PageGetter = new BaseImagePageGetter(this);
         }

@@ -3,18 +3,17 @@ using NHibernate;
 using NHibernate.Criterion;
 using Ralsalia.Common.Filter;
 using Ralsalia.Server.Common.Filter;
-using Ralsalia.Management.Common.Filter;
 
 namespace Ralsalia.Server.Common.Filter
 {
     /// <summary>
     /// Numeric filter on pendingCvdsCount. The value must match the column's mapped type.
     /// </summary>
-    [QueryFilterType(ElementProperties.IOS_BI_PENDING_CVDS_COUNT)]
+    [QueryFilterType(ElementProperties.BASE_IMAGE_PENDING_CVD_NUMBER)]
     public class BaseImagePendingCvdsCountQueryFilter : NumericQueryFilter
     {
         public BaseImagePendingCvdsCountQueryFilter()
-            : base("pendingCvdsCount", ElementProperties.IOS_BI_PENDING_CVDS_COUNT)
+            : base("pendingCvdsCount", ElementProperties.BASE_IMAGE_PENDING_CVD_NUMBER)
         {
             PageGetter = new BaseImagePageGetter(this);
         }

@@ -3,7 +3,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using Ralsalia.Common.Filter;
 using Ralsalia.Server.Common.Filter;
-using Ralsalia.Management.Common.Filter;
 
 namespace Ralsalia.Server.Common.Filter
 {
@@ -11,11 +10,11 @@ namespace Ralsalia.Server.Common.Filter
     /// The column holds bytes, but the console value is in MB. It is matched within the size
     /// tolerance band.
     /// </summary>
-    [QueryFilterType(ElementProperties.IOS_BI_SIZE)]
+    [QueryFilterType(ElementProperties.BASE_IMAGE_SIZE)]
     public class BaseImageSizeQueryFilter : SizeMBToBytesQueryFilter
     {
         public BaseImageSizeQueryFilter()
-            : base("byteCount", ElementProperties.IOS_BI_SIZE)
+            : base("byteCount", ElementProperties.BASE_IMAGE_SIZE)
         {
             PageGetter = new BaseImagePageGetter(this);
         }

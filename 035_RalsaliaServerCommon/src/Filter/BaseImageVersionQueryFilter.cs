@@ -1,18 +1,17 @@
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
-using Ralsalia.Management.Common.Filter;
 using Ralsalia.Server.Common.Filter;
 
 namespace Ralsalia.Server.Common.Filter
 {
-    [QueryFilterType(ElementProperties.IOS_BI_VERSION)]
+    [QueryFilterType(ElementProperties.BASE_IMAGE_VERSION)]
     public class BaseImageVersionQueryFilter : ImageVersionQueryFilter
     {
         /// <summary>
         /// The version is split across majorVersion and minorVersion, with biid as the id field.
         /// </summary>
         public BaseImageVersionQueryFilter()
-            : base("biid", "majorVersion", "minorVersion", ElementProperties.IOS_BI_VERSION)
+            : base("biid", "majorVersion", "minorVersion", ElementProperties.BASE_IMAGE_VERSION)
         {
             PageGetter = new BaseImageVersionPageGetter(this);
         }

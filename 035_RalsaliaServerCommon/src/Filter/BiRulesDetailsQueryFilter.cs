@@ -3,7 +3,6 @@ using NHibernate.Criterion;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Common.Core;
 using Ralsalia.Server.Common.PageGetter;
 
 namespace Ralsalia.Server.Common.Filter
@@ -11,7 +10,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// bi rules details id failter
     /// </summary>
-    [QueryFilterType(ElementProperties.BiRulesDetailsIdQueryFilter)]
+    [QueryFilterType(ElementProperties.BI_RULES_ID)]
     public class BiRulesDetailsIdQueryFilter : NumericQueryFilter
     {
         #region c-tor
@@ -20,7 +19,7 @@ namespace Ralsalia.Server.Common.Filter
         /// rule entity.
         /// </summary>
         public BiRulesDetailsIdQueryFilter()
-            : base("id", ElementProperties.BiRulesDetailsIdQueryFilter)
+            : base("id", ElementProperties.BI_RULES_ID)
         {
             PageGetter = new BiRulesDetailsPageGetter(this);
         }
@@ -30,12 +29,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// name failter
     /// </summary>
-    [QueryFilterType(ElementProperties.BiRulesDetailsNameQueryFilter)]
+    [QueryFilterType(ElementProperties.BI_RULES_NAME)]
     public class BiRulesDetailsNameQueryFilter : StringQueryFilter
     {
         #region c-tor
         public BiRulesDetailsNameQueryFilter()
-            : base("name", ElementProperties.BiRulesDetailsNameQueryFilter)
+            : base("name", ElementProperties.BI_RULES_NAME)
         {
             PageGetter = new BiRulesDetailsPageGetter(this);
         }
@@ -45,12 +44,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// description failter
     /// </summary>
-    [QueryFilterType(ElementProperties.BiRulesDetailsDescriptionQueryFilter)]
+    [QueryFilterType(ElementProperties.BI_RULES_DESCRIPTION)]
     public class BiRulesDetailsDescriptionQueryFilter : StringQueryFilter
     {
         #region c-tor
         public BiRulesDetailsDescriptionQueryFilter()
-            : base("description", ElementProperties.BiRulesDetailsDescriptionQueryFilter)
+            : base("description", ElementProperties.BI_RULES_DESCRIPTION)
         {
             PageGetter = new BiRulesDetailsPageGetter(this);
         }
@@ -60,7 +59,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// BI Creation Date failter
     /// </summary>
-    [QueryFilterType(ElementProperties.BiRulesDetailsDateQueryFilter)]
+    [QueryFilterType(ElementProperties.BI_RULES_DATE)]
     public class BiRulesDetailsDateQueryFilter : DateTimeQueryFilter
     {
         #region c-tor
@@ -68,7 +67,7 @@ namespace Ralsalia.Server.Common.Filter
         /// Matches the creationDate property using the date rules of DateTimeQueryFilter.
         /// </summary>
         public BiRulesDetailsDateQueryFilter()
-            : base("creationDate", ElementProperties.BiRulesDetailsDateQueryFilter)
+            : base("creationDate", ElementProperties.BI_RULES_DATE)
         {
             PageGetter = new BiRulesDetailsPageGetter(this);
         }
@@ -78,7 +77,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// bi rules details status failter
     /// </summary>
-    [QueryFilterType(ElementProperties.BiRulesDetailsStatusQueryFilter)]
+    [QueryFilterType(ElementProperties.BI_RULES_STATUS)]
     public class BiRulesDetailsStatusQueryFilter : NumericQueryFilter
     {
         #region c-tor
@@ -87,7 +86,7 @@ namespace Ralsalia.Server.Common.Filter
         /// display text.
         /// </summary>
         public BiRulesDetailsStatusQueryFilter()
-            : base("status", ElementProperties.BiRulesDetailsStatusQueryFilter)
+            : base("status", ElementProperties.BI_RULES_STATUS)
         {
             PageGetter = new BiRulesDetailsPageGetter(this);
         }

@@ -1,6 +1,5 @@
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
-using Ralsalia.Management.Common.Filter;
 using NHibernate;
 using NHibernate.Criterion;
 
@@ -10,11 +9,11 @@ namespace Ralsalia.Server.Common.Filter
     /// This is a three-field filter so that sorting can use filter and then cvdCount. The criterion
     /// itself tests only cvdCount, and the least field is null.
     /// </summary>
-    [QueryFilterType(ElementProperties.IE_MANAGEMENT_COLLECTION_CVD_COUNT)]
+    [QueryFilterType(ElementProperties.COLLECTION_CVD_NUMBER)]
     public class CollectionCvdNumberQueryFilter : ThreeFieldsQueryFilter
     {
         public CollectionCvdNumberQueryFilter()
-            : base("id", "filter", "cvdCount", null, ElementProperties.IE_MANAGEMENT_COLLECTION_CVD_COUNT)
+            : base("id", "filter", "cvdCount", null, ElementProperties.COLLECTION_CVD_NUMBER)
         {
             PageGetter = new CollectionThreeFieldsPageGetter(this);
         }
@@ -29,7 +28,7 @@ namespace Ralsalia.Server.Common.Filter
             }
             switch (op.EnumValue)
             {
-                case QueryFilterOperator.Codes.Equal:
+                case QueryFilterOperator.Codes.Eq:
                     if (value != null)
                     {
                         // The column name is written out rather than taken from minorFieldName, so
@@ -37,16 +36,16 @@ namespace Ralsalia.Server.Common.Filter
                         return Restrictions.Eq("cvdCount", value);
                     }
                     return Restrictions.IsNull("cvdCount");
-                case QueryFilterOperator.Codes.NotEqual:
+                case QueryFilterOperator.Codes.Neq:
                     // Rows with a NULL count are included in NotEqual.
                     return Restrictions.Or(Restrictions.IsNull("cvdCount"), Restrictions.Not(Restrictions.Eq("cvdCount", value)));
-                case QueryFilterOperator.Codes.Less:
+                case QueryFilterOperator.Codes.Lt:
                     return Restrictions.Lt("cvdCount", value);
-                case QueryFilterOperator.Codes.Greater:
+                case QueryFilterOperator.Codes.Gt:
                     return Restrictions.Gt("cvdCount", value);
-                case QueryFilterOperator.Codes.LessOrEqual:
+                case QueryFilterOperator.Codes.Le:
                     return Restrictions.Le("cvdCount", value);
-                case QueryFilterOperator.Codes.GreaterOrEqual:
+                case QueryFilterOperator.Codes.Ge:
                     return Restrictions.Ge("cvdCount", value);
                 default:
                     // Every other operator yields null.

@@ -1,17 +1,16 @@
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
-using Ralsalia.Management.Common.Filter;
 
 namespace Ralsalia.Server.Common.Filter
 {
     /// <summary>
     /// Text filter on the collection filter column. Substring operators use escaped LIKE.
     /// </summary>
-    [QueryFilterType(ElementProperties.IE_MANAGEMENT_COLLECTION_FILTER)]
+    [QueryFilterType(ElementProperties.COLLECTION_FILTER)]
     public class CollectionFilterQueryFilter : StringQueryFilter
     {
         public CollectionFilterQueryFilter()
-            : base("filter", ElementProperties.IE_MANAGEMENT_COLLECTION_FILTER)
+            : base("filter", ElementProperties.COLLECTION_FILTER)
         {
             PageGetter = new CollectionPageGetter(this);
         }

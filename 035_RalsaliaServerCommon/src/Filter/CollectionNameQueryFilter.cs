@@ -1,17 +1,16 @@
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
-using Ralsalia.Management.Common.Filter;
 
 namespace Ralsalia.Server.Common.Filter
 {
     /// <summary>
     /// Text filter on the collection name. Substring operators use escaped LIKE.
     /// </summary>
-    [QueryFilterType(ElementProperties.IE_MANAGEMENT_COLLECTION_NAME)]
+    [QueryFilterType(ElementProperties.COLLECTION_NAME)]
     public class CollectionNameQueryFilter : StringQueryFilter
     {
         public CollectionNameQueryFilter()
-            : base("name", ElementProperties.IE_MANAGEMENT_COLLECTION_NAME)
+            : base("name", ElementProperties.COLLECTION_NAME)
         {
             PageGetter = new CollectionPageGetter(this);
         }

@@ -4,10 +4,8 @@ using NHibernate.Dialect;
 using NHibernate;
 using NHibernate.Mapping;
 using NHibernate.Criterion;
-using Ralsalia.Server.Common.Database.Mapping;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Common.Database.DTO;
 
 namespace Ralsalia.Server.Common.Filter
 {
@@ -16,11 +14,11 @@ namespace Ralsalia.Server.Common.Filter
     /// base is the stored field, and it must match the mapped property path exactly, since
     /// NHibernate criteria resolve property names by text when the query runs.
     /// </summary>
-    [QueryFilterType(ElementProperties.ContainerPvdId)]
+    [QueryFilterType(ElementProperties.CONTAINER_CVD)]
     public class ContainerPvdIdQueryFilter : NumericQueryFilter
     {
         public ContainerPvdIdQueryFilter()
-            : base("pvdId", ElementProperties.ContainerPvdId)
+            : base("pvdId", ElementProperties.CONTAINER_CVD)
         {
             // The page getter is built around this instance, so it is assigned after the base
             // constructor has stored the field name and property code.
@@ -32,11 +30,11 @@ namespace Ralsalia.Server.Common.Filter
     /// pvd.reference is a dotted path through the container's pvd property, unlike the flat pvdId
     /// field above.
     /// </summary>
-    [QueryFilterType(ElementProperties.ContainerPvdIsReference)]
+    [QueryFilterType(ElementProperties.CONTAINER_CVD_IS_REFERENCE)]
     public class ContainerPvdIsReferenceQueryFilter : BoolQueryFilter
     {
         public ContainerPvdIsReferenceQueryFilter()
-            : base("pvd.reference", ElementProperties.ContainerPvdIsReference)
+            : base("pvd.reference", ElementProperties.CONTAINER_CVD_IS_REFERENCE)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
@@ -46,11 +44,11 @@ namespace Ralsalia.Server.Common.Filter
     /// Maps one composite display state onto two stored fields, state as the major field and
     /// attributes as the minor one. The id field comes first, and null fills the fourth field name.
     /// </summary>
-    [QueryFilterType(ElementProperties.ContainerConnectionState)]
+    [QueryFilterType(ElementProperties.CONTAINER_CONNECTION_STATE)]
     public class ContainerConnectionStateQueryFilter : ThreeFieldsQueryFilter
     {
         public ContainerConnectionStateQueryFilter()
-            : base("id", "state", "attributes", null, ElementProperties.ContainerConnectionState)
+            : base("id", "state", "attributes", null, ElementProperties.CONTAINER_CONNECTION_STATE)
         {
             this.PageGetter = new ContainerThreeFieldsPageGetter(this);
         }
@@ -60,7 +58,7 @@ namespace Ralsalia.Server.Common.Filter
         /// property code. It installs the same three-field page getter.
         /// </summary>
         protected ContainerConnectionStateQueryFilter(string idField, string majorField, string minorField,
-            string miniFieldName) : base(idField, majorField, minorField, miniFieldName, ElementProperties.ContainerConnectionState)
+            string miniFieldName) : base(idField, majorField, minorField, miniFieldName, ElementProperties.CONTAINER_CONNECTION_STATE)
         {
             this.PageGetter = new ContainerThreeFieldsPageGetter(this);
         }
@@ -76,32 +74,20 @@ namespace Ralsalia.Server.Common.Filter
             //pending		= (state==0 and attributes=1)
             //rejected		= !(state==0)
             //disconnected	= (!(setter==0)) and atrributes=0
-            AbstractCriterion condition = Restrictions.Eq(majorFieldName, ContainerState.New);
+            AbstractCriterion condition = Restrictions.Eq(majorFieldName, ContainerState.Connected);
 
-            // Each case replaces the default condition set above. A value outside the five cases
-            // keeps that default on the major field.
+            // Each case replaces the default condition set above. A value outside the two cases
+            // (the suspended states) keeps that default on the major field. The states newly
+            // created, pending and rejected have no ContainerCompositeState member, so no value
+            // selects them.
             switch (typedValue)
             {
-                case ContainerCompositeState.New:
-                    // The literal is cast to long so the parameter is typed Int64, not the Int32 a
-                    // bare 0 would give. The same applies to the other minor-field comparisons.
-                    condition = Restrictions.Eq(minorFieldName, (long)0);
-                    break;
-                    
-                case ContainerCompositeState.Pending:
-                    condition = Restrictions.Eq(minorFieldName, (long)1);
-                    break;
-                    
-                case ContainerCompositeState.Rejected:
-                    // Here the major field is compared with the int 0, while the default above
-                    // compares it with ContainerState.New.
-                    condition = Restrictions.Not(Restrictions.Eq(majorFieldName, 0));
-                    break;
-                    
                 case ContainerCompositeState.Disconnected:
                     // Disconnected and Connected share the test on the major field and differ only
                     // in attributes, 0 versus 1. Example: state 2 with attributes 1 matches
-                    // Connected, and state 2 with attributes 0 matches Disconnected.
+                    // Connected, and state 2 with attributes 0 matches Disconnected. The literal is
+                    // cast to long so the parameter is typed Int64, not the Int32 a bare 0 would
+                    // give.
                     condition = Restrictions.And(
                         Restrictions.Not(Restrictions.Eq(majorFieldName, 0))                                               
                         , Restrictions.Eq(minorFieldName,(long)0)
@@ -118,10 +104,10 @@ namespace Ralsalia.Server.Common.Filter
             // Only Equal and NotEqual produce a condition; any other operator returns null.
             switch (op.EnumValue)
             {
-                case QueryFilterOperator.Codes.Equal:
+                case QueryFilterOperator.Codes.Eq:
                     return condition;
 
-                case QueryFilterOperator.Codes.NotEqual:
+                case QueryFilterOperator.Codes.Neq:
                     // NotEqual negates the whole composite. For Connected it matches rows where
                     // the major field is 0 or where attributes is not 1.
                     return Restrictions.Not(condition);
@@ -132,151 +118,151 @@ namespace Ralsalia.Server.Common.Filter
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerNetRate)]
+    [QueryFilterType(ElementProperties.CONTAINER_NET_RATE)]
     public class ContainerNetRateQueryFilter : SizekBRateToBytesQueryFilter
     {
         public ContainerNetRateQueryFilter()
-            : base("netRate", ElementProperties.ContainerNetRate)
+            : base("netRate", ElementProperties.CONTAINER_NET_RATE)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerIPAddressV4)]
+    [QueryFilterType(ElementProperties.CONTAINER_IP_ADDRESS_V4)]
     public class ContainerIpAddressV4QueryFilter : StringQueryFilter
     {
         public ContainerIpAddressV4QueryFilter()
-            : base("ipAddressV4", ElementProperties.ContainerIPAddressV4)
+            : base("ipAddressV4", ElementProperties.CONTAINER_IP_ADDRESS_V4)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerGUID)]
+    [QueryFilterType(ElementProperties.CONTAINER_GUID)]
     public class ContainerGuidQueryFilter : StringQueryFilter
     {
         public ContainerGuidQueryFilter()
-            : base("guid", ElementProperties.ContainerGUID)
+            : base("guid", ElementProperties.CONTAINER_GUID)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerBIOSSmBiosGuid)]
+    [QueryFilterType(ElementProperties.CONTAINER_BIOS)]
     public class ContainerBiosQueryFilter : StringQueryFilter
     {
         public ContainerBiosQueryFilter()
-            : base("bios", ElementProperties.ContainerBIOSSmBiosGuid)
+            : base("bios", ElementProperties.CONTAINER_BIOS)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerAgn)]
+    [QueryFilterType(ElementProperties.CONTAINER_AGN)]
     public class ContainerAgnQueryFilter : StringQueryFilter
     {
         public ContainerAgnQueryFilter()
-            : base("agn", ElementProperties.ContainerAgn)
+            : base("agn", ElementProperties.CONTAINER_AGN)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerExIn)]
+    [QueryFilterType(ElementProperties.CONTAINER_EXTERNAL_STATE)]
     public class ContainerExInQueryFilter : BoolQueryFilter
     {
         public ContainerExInQueryFilter()
-            : base("isExternal", ElementProperties.ContainerExIn)
+            : base("isExternal", ElementProperties.CONTAINER_EXTERNAL_STATE)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerDownloadTotalFileCount)]
+    [QueryFilterType(ElementProperties.CONTAINER_DOWNLOAD_TOTAL_FILE_COUNT)]
     public class ContainerDownloadTotalFileCountQueryFilter : NumericQueryFilter
     {
         public ContainerDownloadTotalFileCountQueryFilter()
-            : base("downloadTotalCount", ElementProperties.ContainerDownloadTotalFileCount)
+            : base("downloadTotalCount", ElementProperties.CONTAINER_DOWNLOAD_TOTAL_FILE_COUNT)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerDownloadTotalFileDone)]
+    [QueryFilterType(ElementProperties.CONTAINER_DOWNLOAD_TOTAL_FILE_DONE)]
     public class ContainerDownloadTotalFileDoneQueryFilter : NumericQueryFilter
     {
         public ContainerDownloadTotalFileDoneQueryFilter()
-            : base("downloadTotalDone", ElementProperties.ContainerDownloadTotalFileDone)
+            : base("downloadTotalDone", ElementProperties.CONTAINER_DOWNLOAD_TOTAL_FILE_DONE)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
 
-    [QueryFilterType(ElementProperties.ContainerUploadTotalFileCount)]
+    [QueryFilterType(ElementProperties.CONTAINER_UPLOAD_TOTAL_FILE_COUNT)]
     public class ContainerUploadTotalFileCountQueryFilter : NumericQueryFilter
     {
         public ContainerUploadTotalFileCountQueryFilter()
-            : base("uploadTotalCount", ElementProperties.ContainerUploadTotalFileCount)
+            : base("uploadTotalCount", ElementProperties.CONTAINER_UPLOAD_TOTAL_FILE_COUNT)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
-    [QueryFilterType(ElementProperties.ContainerUploadTotalFileDone)]
+    [QueryFilterType(ElementProperties.CONTAINER_UPLOAD_TOTAL_FILE_DONE)]
     public class ContainerUploadTotalFileDoneQueryFilter : NumericQueryFilter
     {
         public ContainerUploadTotalFileDoneQueryFilter()
-            : base("uploadTotalDone", ElementProperties.ContainerUploadTotalFileDone)
+            : base("uploadTotalDone", ElementProperties.CONTAINER_UPLOAD_TOTAL_FILE_DONE)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerDownloadTotalByteCount)]
+    [QueryFilterType(ElementProperties.CONTAINER_DOWNLOAD_TOTAL_BYTE_COUNT)]
     public class ContainerDownloadTotalByteCountQueryFilter : SizeMBToBytesQueryFilter
     {
         public ContainerDownloadTotalByteCountQueryFilter()
-            : base("downloadTotalByteCount", ElementProperties.ContainerDownloadTotalByteCount)
+            : base("downloadTotalByteCount", ElementProperties.CONTAINER_DOWNLOAD_TOTAL_BYTE_COUNT)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerDownloadTotalByteDone)]
+    [QueryFilterType(ElementProperties.CONTAINER_DOWNLOAD_TOTAL_BYTE_DONE)]
     public class ContainerDownloadTotalByteDoneQueryFilter : SizeMBToBytesQueryFilter
     {
         public ContainerDownloadTotalByteDoneQueryFilter()
-            : base("downloadTotalByteDone", ElementProperties.ContainerDownloadTotalByteDone)
+            : base("downloadTotalByteDone", ElementProperties.CONTAINER_DOWNLOAD_TOTAL_BYTE_DONE)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerUploadTotalByteCount)]
+    [QueryFilterType(ElementProperties.CONTAINER_UPLOAD_TOTAL_BYTE_COUNT)]
     public class ContainerUploadTotalByteCountQueryFilter : SizeMBToBytesQueryFilter
     {
         public ContainerUploadTotalByteCountQueryFilter()
-            : base("uploadTotalByteCount", ElementProperties.ContainerUploadTotalByteCount)
+            : base("uploadTotalByteCount", ElementProperties.CONTAINER_UPLOAD_TOTAL_BYTE_COUNT)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerUploadTotalByteDone)]
+    [QueryFilterType(ElementProperties.CONTAINER_UPLOAD_TOTAL_BYTE_DONE)]
     public class ContainerUploadTotalByteDoneQueryFilter : SizeMBToBytesQueryFilter
     {
         public ContainerUploadTotalByteDoneQueryFilter()
-            : base("uploadTotalByteDone", ElementProperties.ContainerUploadTotalByteDone)
+            : base("uploadTotalByteDone", ElementProperties.CONTAINER_UPLOAD_TOTAL_BYTE_DONE)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerOperationProgress)]
+    [QueryFilterType(ElementProperties.CONTAINER_OPERATION_PROGRESS)]
     public class ContainerOperationProgressQueryFilter : NumericQueryFilter
     {
         public ContainerOperationProgressQueryFilter()
-            : base("operationProgress", ElementProperties.ContainerOperationProgress)
+            : base("operationProgress", ElementProperties.CONTAINER_OPERATION_PROGRESS)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
@@ -287,20 +273,20 @@ namespace Ralsalia.Server.Common.Filter
     /// status.verifyingDownload. This filter uses ThreeFieldsPageGetter rather than the container
     /// three-field getter.
     /// </summary>
-    [QueryFilterType(ElementProperties.ContainerClientStatus)]
+    [QueryFilterType(ElementProperties.CONTAINER_CLIENT_STATUS)]
     public class ContainerClientStatusQueryFilter : ContainerStatusQueryFilter
     {
-        public ContainerClientStatusQueryFilter() : base("id", "status.state", "status.verifyingDownload", ElementProperties.ContainerClientStatus)
+        public ContainerClientStatusQueryFilter() : base("id", "status.state", "status.verifyingDownload", ElementProperties.CONTAINER_CLIENT_STATUS)
         {
             this.PageGetter = new ThreeFieldsPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerConnectTime)]
+    [QueryFilterType(ElementProperties.CONTAINER_CONNECT_TIME)]
     public class ContainerConnectTimeQueryFilter : DateTimeQueryFilter
     {
         public ContainerConnectTimeQueryFilter()
-            : base("connectTime", ElementProperties.ContainerConnectTime)
+            : base("connectTime", ElementProperties.CONTAINER_CONNECT_TIME)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
@@ -309,142 +295,142 @@ namespace Ralsalia.Server.Common.Filter
     /// The Assigned, Rejected and Pending since-time filters all read the same operationTime field
     /// and differ only in the property code they carry.
     /// </summary>
-    [QueryFilterType(ElementProperties.ContainerAssignedSinceTime)]
+    [QueryFilterType(ElementProperties.CONTAINER_ASSIGNED_SINCE_TIME)]
     public class ContainerAssignedSinceTimeQueryFilter : DateTimeQueryFilter
     {
         public ContainerAssignedSinceTimeQueryFilter()
-            : base("operationTime", ElementProperties.ContainerAssignedSinceTime)
+            : base("operationTime", ElementProperties.CONTAINER_ASSIGNED_SINCE_TIME)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerRejectedSinceTime)]
+    [QueryFilterType(ElementProperties.CONTAINER_REJECTED_SINCE_TIME)]
     public class ContainerRejectedSinceTimeQueryFilter : DateTimeQueryFilter
     {
         public ContainerRejectedSinceTimeQueryFilter()
-            : base("operationTime", ElementProperties.ContainerRejectedSinceTime)
+            : base("operationTime", ElementProperties.CONTAINER_REJECTED_SINCE_TIME)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerPendingSinceTime)]
+    [QueryFilterType(ElementProperties.CONTAINER_PENDING_SINCE_TIME)]
     public class ContainerPendingSinceTimeQueryFilter : DateTimeQueryFilter
     {
         public ContainerPendingSinceTimeQueryFilter()
-            : base("operationTime", ElementProperties.ContainerPendingSinceTime)
+            : base("operationTime", ElementProperties.CONTAINER_PENDING_SINCE_TIME)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerLastDownloadTime)]
+    [QueryFilterType(ElementProperties.CONTAINER_DOWNLOAD_TIME)]
     public class ContainerLastDownloadTimeQueryFilter : DateTimeQueryFilter
     {
         public ContainerLastDownloadTimeQueryFilter()
-            : base("lastDownloadTime", ElementProperties.ContainerLastDownloadTime)
+            : base("lastDownloadTime", ElementProperties.CONTAINER_DOWNLOAD_TIME)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerMachineName)]
+    [QueryFilterType(ElementProperties.CONTAINER_MACHINE_NAME)]
     public class ContainerMachineNameQueryFilter : StringQueryFilter
     {
         public ContainerMachineNameQueryFilter()
-            : base("machineName", ElementProperties.ContainerMachineName)
+            : base("machineName", ElementProperties.CONTAINER_MACHINE_NAME)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerVendor)]
+    [QueryFilterType(ElementProperties.CONTAINER_VENDOR)]
     public class ContainerVendorQueryFilter : StringQueryFilter
     {
         public ContainerVendorQueryFilter()
-            : base("vendor", ElementProperties.ContainerVendor)
+            : base("vendor", ElementProperties.CONTAINER_VENDOR)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
 
-    [QueryFilterType(ElementProperties.ContainerIdentifyingNumber)]
+    [QueryFilterType(ElementProperties.CONTAINER_IDENTIFYING_NUM)]
     public class ContainerIdentifyingNumQueryFilter : StringQueryFilter
     {
         public ContainerIdentifyingNumQueryFilter()
-            : base("identifyingNumber", ElementProperties.ContainerIdentifyingNumber)
+            : base("identifyingNumber", ElementProperties.CONTAINER_IDENTIFYING_NUM)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerBiosManufacturer)]
+    [QueryFilterType(ElementProperties.CONTAINER_BIOS_MAN)]
     public class ContainerBiosManQueryFilter : StringQueryFilter
     {
         public ContainerBiosManQueryFilter()
-            : base("biosManufacturer", ElementProperties.ContainerBiosManufacturer)
+            : base("biosManufacturer", ElementProperties.CONTAINER_BIOS_MAN)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerBiosVersion)]
+    [QueryFilterType(ElementProperties.CONTAINER_BIOS_VER)]
     public class ContainerBiosVerQueryFilter : StringQueryFilter
     {
         public ContainerBiosVerQueryFilter()
-            : base("biosVersion", ElementProperties.ContainerBiosVersion)
+            : base("biosVersion", ElementProperties.CONTAINER_BIOS_VER)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerBiosCaption)]
+    [QueryFilterType(ElementProperties.CONTAINER_BIOS_CAP)]
     public class ContainerBiosCapQueryFilter : StringQueryFilter
     {
         public ContainerBiosCapQueryFilter()
-            : base("biosCaption", ElementProperties.ContainerBiosCaption)
+            : base("biosCaption", ElementProperties.CONTAINER_BIOS_CAP)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerBiosDescription)]
+    [QueryFilterType(ElementProperties.CONTAINER_BIOS_DESC)]
     public class ContainerBiosDescQueryFilter : StringQueryFilter
     {
         public ContainerBiosDescQueryFilter()
-            : base("biosDescription", ElementProperties.ContainerBiosDescription)
+            : base("biosDescription", ElementProperties.CONTAINER_BIOS_DESC)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerBiosName)]
+    [QueryFilterType(ElementProperties.CONTAINER_BIOS_NAME)]
     public class ContainerBiosNameQueryFilter : StringQueryFilter
     {
         public ContainerBiosNameQueryFilter()
-            : base("biosName", ElementProperties.ContainerBiosName)
+            : base("biosName", ElementProperties.CONTAINER_BIOS_NAME)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerOSVersion)]
+    [QueryFilterType(ElementProperties.CONTAINER_OS_VERSION)]
     public class ContainerOsQueryFilter : NumericQueryFilter
     {
         public ContainerOsQueryFilter()
-            : base("osVersion", ElementProperties.ContainerOSVersion)
+            : base("osVersion", ElementProperties.CONTAINER_OS_VERSION)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerLaptop)]
+    [QueryFilterType(ElementProperties.CONTAINER_LAPTOP)]
     public class ContainerLaptopQueryFilter : BoolQueryFilter
     {
         public ContainerLaptopQueryFilter()
-            : base("laptop", ElementProperties.ContainerLaptop)
+            : base("laptop", ElementProperties.CONTAINER_LAPTOP)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
@@ -454,11 +440,11 @@ namespace Ralsalia.Server.Common.Filter
     /// Maps the proxy display state onto two stored booleans, proxy and proxyPause, with no fourth
     /// field.
     /// </summary>
-    [QueryFilterType(ElementProperties.ContainerIsProxy)]
+    [QueryFilterType(ElementProperties.CONTAINER_PROXY)]
     public class ContainerProxyQueryFilter : ThreeFieldsQueryFilter
     {
         public ContainerProxyQueryFilter()
-            : base("id", "proxy", "proxyPause", null, ElementProperties.ContainerIsProxy)
+            : base("id", "proxy", "proxyPause", null, ElementProperties.CONTAINER_PROXY)
         {
             this.PageGetter = new ContainerThreeFieldsPageGetter(this);
         }
@@ -468,27 +454,27 @@ namespace Ralsalia.Server.Common.Filter
             // Unboxing cast. The value must be a boxed ProxyState or InvalidCastException is
             // thrown.
             ProxyState typedValue = (ProxyState)value;
-            AbstractCriterion condition = Restrictions.Eq("proxy", ProxyState.JoinProcess);
+            AbstractCriterion condition = Restrictions.Eq("proxy", ProxyState.Enabled);
 
             // Values other than the three cases keep the default set just above.
             switch (typedValue)
             {
                 
 
-                // NotProxy tests proxy alone; proxyPause is not consulted, so a paused non-proxy
+                // Disabled tests proxy alone; proxyPause is not consulted, so a paused non-proxy
                 // row still matches.
-                case ProxyState.NotProxy:
+                case ProxyState.Disabled:
                     condition = Restrictions.Eq("proxy", false);
                     break;
 
-                // Example: proxy true with proxyPause false is JoinProcess, and proxy true with
-                // proxyPause true is JoinPause.
-                case ProxyState.JoinProcess:
+                // Example: proxy true with proxyPause false is Enabled, and proxy true with
+                // proxyPause true is Paused.
+                case ProxyState.Enabled:
                     condition = Restrictions.And(
                         Restrictions.Eq("proxy", true), Restrictions.Eq("proxyPause", false));
                     break;
 
-                case ProxyState.JoinPause:
+                case ProxyState.Paused:
 					condition = Restrictions.And(
 						Restrictions.Eq("proxy", true), Restrictions.Eq("proxyPause", true));
 					break;
@@ -499,11 +485,11 @@ namespace Ralsalia.Server.Common.Filter
             // operators return null.
             switch (op.EnumValue)
             {
-                case QueryFilterOperator.Codes.Equal:
+                case QueryFilterOperator.Codes.Eq:
                     return condition;
 
-                case QueryFilterOperator.Codes.NotEqual:
-                    // NotEqual on NotProxy therefore matches proxy = true whatever the pause flag
+                case QueryFilterOperator.Codes.Neq:
+                    // NotEqual on Disabled therefore matches proxy = true whatever the pause flag
                     // holds.
                     return Restrictions.Not(condition);
 
@@ -513,11 +499,11 @@ namespace Ralsalia.Server.Common.Filter
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerConnections)]
+    [QueryFilterType(ElementProperties.CONTAINER_MAX_CONNECTIONS)]
     public class ContainerConnectionsQueryFilter : NumericQueryFilter
     {
         public ContainerConnectionsQueryFilter()
-            : base("maxConnections", ElementProperties.ContainerConnections)
+            : base("maxConnections", ElementProperties.CONTAINER_MAX_CONNECTIONS)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
@@ -527,41 +513,41 @@ namespace Ralsalia.Server.Common.Filter
     /// The branch reflector counters are plain fields read through the same container page getter
     /// as the other container filters.
     /// </summary>
-    [QueryFilterType(ElementProperties.BranchReflectorDownloadingClients)]
+    [QueryFilterType(ElementProperties.CONTAINER_BRANCH_REFLECTOR_DOWNLOADING_CLIENTS)]
     public class BranchReflectorDownloadingClientsQueryFilter : NumericQueryFilter
     {
         public BranchReflectorDownloadingClientsQueryFilter()
-            : base("actuallyConnected", ElementProperties.BranchReflectorDownloadingClients)
+            : base("actuallyConnected", ElementProperties.CONTAINER_BRANCH_REFLECTOR_DOWNLOADING_CLIENTS)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.BranchReflectorWaitingClients)]
+    [QueryFilterType(ElementProperties.CONTAINER_BRANCH_REFLECTOR_WAITING_CLIENTS)]
     public class BranchReflectorWaitingClientsQueryFilter : NumericQueryFilter
     {
         public BranchReflectorWaitingClientsQueryFilter()
-            : base("waitingClients", ElementProperties.BranchReflectorWaitingClients)
+            : base("waitingClients", ElementProperties.CONTAINER_BRANCH_REFLECTOR_WAITING_CLIENTS)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.BranchReflectorCacheSize)]
+    [QueryFilterType(ElementProperties.CONTAINER_BRANCH_REFLECTOR_CACHE_SIZE)]
     public class BranchReflectorCacheSizeQueryFilter : NumericQueryFilter
     {
         public BranchReflectorCacheSizeQueryFilter()
-            : base("branchReflectorCacheSize", ElementProperties.BranchReflectorCacheSize)
+            : base("branchReflectorCacheSize", ElementProperties.CONTAINER_BRANCH_REFLECTOR_CACHE_SIZE)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.BranchReflectorCacheLetter)]
+    [QueryFilterType(ElementProperties.CONTAINER_BRANCH_REFLECTOR_CACHE_LETTER)]
     public class BranchReflectorCacheLetterQueryFilter : StringQueryFilter
     {
         public BranchReflectorCacheLetterQueryFilter()
-            : base("branchReflectorCacheDrive", ElementProperties.BranchReflectorCacheLetter)
+            : base("branchReflectorCacheDrive", ElementProperties.CONTAINER_BRANCH_REFLECTOR_CACHE_LETTER)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
@@ -571,72 +557,72 @@ namespace Ralsalia.Server.Common.Filter
     /// serverNode.server, like the branchReflector paths further down, reaches a related object
     /// through a dotted property path.
     /// </summary>
-    [QueryFilterType(ElementProperties.ContainerServer)]
+    [QueryFilterType(ElementProperties.CONTAINER_SERVER)]
     public class ContainerServerQueryFilter : StringQueryFilter
     {
         public ContainerServerQueryFilter()
-            : base("serverNode.server", ElementProperties.ContainerServer)
+            : base("serverNode.server", ElementProperties.CONTAINER_SERVER)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerModel)]
+    [QueryFilterType(ElementProperties.CONTAINER_MODEL)]
     public class ContainerModelQueryFilter : StringQueryFilter
     {
         public ContainerModelQueryFilter()
-            : base("model", ElementProperties.ContainerModel)
+            : base("model", ElementProperties.CONTAINER_MODEL)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
     
 
-    [QueryFilterType(ElementProperties.ContainerUsername)]
+    [QueryFilterType(ElementProperties.CONTAINER_USERNAME)]
     public class ContainerUserNameQueryFilter : StringQueryFilter
     {
         public ContainerUserNameQueryFilter()
-            : base("username", ElementProperties.ContainerUsername)
+            : base("username", ElementProperties.CONTAINER_USERNAME)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerVersion)]
+    [QueryFilterType(ElementProperties.CONTAINER_VERSION)]
     public class ContainerVersionQueryFilter : StringQueryFilter
     {
         public ContainerVersionQueryFilter()
-            : base("version", ElementProperties.ContainerVersion)
+            : base("version", ElementProperties.CONTAINER_VERSION)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerBuild)]
+    [QueryFilterType(ElementProperties.CONTAINER_BUILD)]
     public class ContainerBuildQueryFilter : StringQueryFilter
     {
         public ContainerBuildQueryFilter()
-            : base("productVersion", ElementProperties.ContainerBuild)
+            : base("productVersion", ElementProperties.CONTAINER_BUILD)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerPendingState)]
+    [QueryFilterType(ElementProperties.CONTAINER_PENDING_STATE)]
     public class ContainerPendingStateQueryFilter : NumericQueryFilter
     {
         public ContainerPendingStateQueryFilter()
-            : base("pendingState", ElementProperties.ContainerPendingState)
+            : base("pendingState", ElementProperties.CONTAINER_PENDING_STATE)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerHAL)]
+    [QueryFilterType(ElementProperties.CONTAINER_HAL)]
     public class ContainerHalQueryFilter : StringQueryFilter
     {
         public ContainerHalQueryFilter()
-            : base("hal", ElementProperties.ContainerHAL)
+            : base("hal", ElementProperties.CONTAINER_HAL)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
@@ -647,61 +633,61 @@ namespace Ralsalia.Server.Common.Filter
     /// ContainerAdEntityQueryFilterBase, which decides how that field is reached from the
     /// container.
     /// </summary>
-    [QueryFilterType(ElementProperties.ContainerAdGroup)]
+    [QueryFilterType(ElementProperties.CONTAINER_AD_GROUP_NAME)]
     public class ContainerAdGroupQueryFilter : ContainerAdEntityQueryFilterBase
     {
         public ContainerAdGroupQueryFilter()
-            : base("name", ElementProperties.ContainerAdGroup)
+            : base("name", ElementProperties.CONTAINER_AD_GROUP_NAME)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
     
-    [QueryFilterType(ElementProperties.ContainerAdOu)]
+    [QueryFilterType(ElementProperties.CONTAINER_AD_ORGANIZATIONAL_UNIT_NAME)]
     public class ContainerAdOrganizationalUnitQueryFilter : ContainerAdEntityQueryFilterBase
     {
-        public ContainerAdOrganizationalUnitQueryFilter() : base("organizationalUnit", ElementProperties.ContainerAdOu)
+        public ContainerAdOrganizationalUnitQueryFilter() : base("organizationalUnit", ElementProperties.CONTAINER_AD_ORGANIZATIONAL_UNIT_NAME)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ContainerAdDomain)]
+    [QueryFilterType(ElementProperties.CONTAINER_AD_DOMAIN_NAME)]
     public class ContainerAdDomainQueryFilter : ContainerAdEntityQueryFilterBase
     {
         public ContainerAdDomainQueryFilter()
-            : base("domain", ElementProperties.ContainerAdDomain)
+            : base("domain", ElementProperties.CONTAINER_AD_DOMAIN_NAME)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
     
-	[QueryFilterType(ElementProperties.ContainerOSLicenseType)]
+	[QueryFilterType(ElementProperties.CONTAINER_OS_LIC_TYPE)]
 	public class ContainerOsLicTypeQueryFilter : StringQueryFilter
     {
         public ContainerOsLicTypeQueryFilter()
-            : base("osLicenseType", ElementProperties.ContainerOSLicenseType)
+            : base("osLicenseType", ElementProperties.CONTAINER_OS_LIC_TYPE)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-	[QueryFilterType(ElementProperties.ContainerBRName)]
+	[QueryFilterType(ElementProperties.CONTAINER_BRANCH_REFLECTOR_NAME)]
 	public class ContainerBrNameQueryFilter : StringQueryFilter
     {
         public ContainerBrNameQueryFilter()
-            : base("branchReflector.machineName", ElementProperties.ContainerBRName)
+            : base("branchReflector.machineName", ElementProperties.CONTAINER_BRANCH_REFLECTOR_NAME)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }
     }
 
-	[QueryFilterType(ElementProperties.ContainerBRId)]
+	[QueryFilterType(ElementProperties.CONTAINER_BRANCH_REFLECTOR_ID)]
 	public class ContainerBrIdQueryFilter : StringQueryFilter
     {
         public ContainerBrIdQueryFilter()
-            : base("branchReflector.id", ElementProperties.ContainerBRId)
+            : base("branchReflector.id", ElementProperties.CONTAINER_BRANCH_REFLECTOR_ID)
         {
             this.PageGetter = new ContainerPageGetter(this);
         }

@@ -23,10 +23,10 @@ namespace Ralsalia.Server.Common.Filter
             var containerStatusInfo = (ContainerServiceStatusInfo)value;
             switch (op.EnumValue)
             {
-                case QueryFilterOperator.Codes.Equal:
+                case QueryFilterOperator.Codes.Eq:
                     return Restrictions.And(Restrictions.Eq(majorFieldName, containerStatusInfo.State),
                                          Restrictions.Eq(minorFieldName, containerStatusInfo.VerifyingDownload));
-                case QueryFilterOperator.Codes.NotEqual:
+                case QueryFilterOperator.Codes.Neq:
                     // This negates the whole pair, so a row that differs only in the flag counts
                     // as not equal.
                     return Restrictions.Not(Restrictions.And(Restrictions.Eq(majorFieldName, containerStatusInfo.State),

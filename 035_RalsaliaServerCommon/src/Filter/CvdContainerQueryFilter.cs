@@ -3,7 +3,6 @@ using NHibernate.Criterion;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Common.Core;
 using Ralsalia.Server.Common.PageGetter;
 
 namespace Ralsalia.Server.Common.Filter
@@ -11,7 +10,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd container connect time failter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerConnectTimeQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_CONNECT_TIME)]
     public class CvdContainerConnectTimeQueryFilter : DateTimeQueryFilter
     {
         #region c-tor
@@ -21,7 +20,7 @@ namespace Ralsalia.Server.Common.Filter
         /// component.
         /// </summary>
         public CvdContainerConnectTimeQueryFilter()
-            : base("container.connectTime", ElementProperties.CvdContainerConnectTimeQueryFilter)
+            : base("container.connectTime", ElementProperties.CVD_CONTAINER_CONNECT_TIME)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -31,7 +30,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd volume failter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdVolumeQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_VOLUME)]
     public class CvdVolumeQueryFilter : StringQueryFilter
     {
         #region c-tor
@@ -40,7 +39,7 @@ namespace Ralsalia.Server.Common.Filter
         /// being reachable instead.
         /// </summary>
         public CvdVolumeQueryFilter()
-            : base("volume.name", ElementProperties.CvdVolumeQueryFilter)
+            : base("volume.name", ElementProperties.CVD_VOLUME)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -50,7 +49,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd container vendor failter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerVendorQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_VENDOR)]
     public class CvdContainerVendorQueryFilter : StringQueryFilter
     {
         #region c-tor
@@ -59,7 +58,7 @@ namespace Ralsalia.Server.Common.Filter
         /// properties of the root entity.
         /// </summary>
         public CvdContainerVendorQueryFilter()
-            : base("vendor", ElementProperties.CvdContainerVendorQueryFilter)
+            : base("vendor", ElementProperties.CVD_VENDOR)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -69,7 +68,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// container os code failter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerOsQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_OS_VERSION)]
     public class CvdContainerOsQueryFilter : NumericQueryFilter
     {
         #region c-tor
@@ -77,7 +76,7 @@ namespace Ralsalia.Server.Common.Filter
         /// The os code is compared numerically here, so a search has to pass the code as a number.
         /// </summary>
         public CvdContainerOsQueryFilter()
-            : base("osVersion", ElementProperties.CvdContainerOsQueryFilter)
+            : base("osVersion", ElementProperties.CVD_OS_VERSION)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -87,7 +86,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// container is laptop filter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerLaptopQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_LAPTOP)]
     public class CvdContainerLaptopQueryFilter : NumericQueryFilter
     {
         #region c-tor
@@ -96,7 +95,7 @@ namespace Ralsalia.Server.Common.Filter
         /// true or false.
         /// </summary>
         public CvdContainerLaptopQueryFilter()
-            : base("laptop", ElementProperties.CvdContainerLaptopQueryFilter)
+            : base("laptop", ElementProperties.CVD_CONTAINER_LAPTOP)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -106,7 +105,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// container proxy state failter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerProxyQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_PROXY)]
     public class CvdContainerProxyQueryFilter : ThreeFieldsQueryFilter
     {
         #region c-tor
@@ -115,7 +114,7 @@ namespace Ralsalia.Server.Common.Filter
         /// flags.
         /// </summary>
         public CvdContainerProxyQueryFilter()
-            : base("id", "container.proxy", "container.proxyPause", null, ElementProperties.CvdContainerProxyQueryFilter)
+            : base("id", "container.proxy", "container.proxyPause", null, ElementProperties.CVD_CONTAINER_PROXY)
         {
             // This uses the container variant of the three-field page getter, not the
             // PvdPageGetter that the single-field filters use.
@@ -133,24 +132,24 @@ namespace Ralsalia.Server.Common.Filter
             // any criterion is built.
             var containerProxyState = (ProxyState)value;
 
-            AbstractCriterion expression = Restrictions.Eq("container.proxy", ProxyState.STATE_ON);
+            AbstractCriterion expression = Restrictions.Eq("container.proxy", ProxyState.Enabled);
 
             switch (containerProxyState)
             {
                 // Off is matched on the proxy flag alone, whatever the pause flag holds.
-                case ProxyState.STATE_OFF:
+                case ProxyState.Disabled:
                     expression = Restrictions.Eq("container.proxy", false);
                     break;
                 // On also requires the pause flag to be false, so a paused proxy is never counted
                 // as on.
-                case ProxyState.STATE_ON:
+                case ProxyState.Enabled:
                     expression = Restrictions.And(
                                 Restrictions.Eq("container.proxy", true),
                                 Restrictions.Eq("container.proxyPause", false));
                     break;
                 // Paused needs both flags true. A row with proxyPause true but proxy false falls
                 // under off, not paused.
-                case ProxyState.STATE_PAUSED:
+                case ProxyState.Paused:
                     expression = Restrictions.And(
                         Restrictions.Eq("container.proxy", true),
                         Restrictions.Eq("container.proxyPause", true));
@@ -159,11 +158,11 @@ namespace Ralsalia.Server.Common.Filter
 
             switch (op.EnumValue)
             {
-                case QueryFilterOperator.Codes.Equal:
+                case QueryFilterOperator.Codes.Eq:
                     return expression;
 
-                case QueryFilterOperator.Codes.NotEqual:
-                    // The negation covers the other two states. For example, NotEqual STATE_ON
+                case QueryFilterOperator.Codes.Neq:
+                    // The negation covers the other two states. For example, NotEqual Enabled
                     // matches rows with proxy false and rows with both flags true.
                     return Restrictions.Not(expression);
 
@@ -177,12 +176,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// container model name  failter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerModelQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_MODEL_NAME)]
     public class CvdContainerModelQueryFilter : StringQueryFilter
     {
         #region c-tor
         public CvdContainerModelQueryFilter() :
-            base("container.model", ElementProperties.CvdContainerModelQueryFilter)
+            base("container.model", ElementProperties.CVD_CONTAINER_MODEL_NAME)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -192,12 +191,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// client version name/code failter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerVersionQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_VERSION)]
     public class CvdContainerVersionQueryFilter : StringQueryFilter
     {
         #region c-tor
         public CvdContainerVersionQueryFilter()
-            : base("container.version", ElementProperties.CvdContainerVersionQueryFilter)
+            : base("container.version", ElementProperties.CVD_CONTAINER_VERSION)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -207,12 +206,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// client pending state failter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerPendingStateQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_PENDING_STATE)]
     public class CvdContainerPendingStateQueryFilter : NumericQueryFilter
     {
         #region c-tor
         public CvdContainerPendingStateQueryFilter()
-            : base("container.pendingState", ElementProperties.CvdContainerPendingStateQueryFilter)
+            : base("container.pendingState", ElementProperties.CVD_CONTAINER_PENDING_STATE)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -222,7 +221,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd serial number failter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerIdQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_ID)]
     public class CvdContainerIdQueryFilter : StringQueryFilter
     {
         #region c-tor
@@ -230,7 +229,7 @@ namespace Ralsalia.Server.Common.Filter
         /// The serial number is searched with string rules on container.id.
         /// </summary>
         public CvdContainerIdQueryFilter()
-                    : base("container.id", ElementProperties.CvdContainerIdQueryFilter)
+                    : base("container.id", ElementProperties.CVD_CONTAINER_ID)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -240,12 +239,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd policy management only filter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdImageManagementOnlyQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_IMAGE_MANAGEMENT_ONLY)]
     public class CvdImageManagementOnlyQueryFilter : StringQueryFilter
     {
         #region c-tor
         public CvdImageManagementOnlyQueryFilter()
-                    : base("policy.noUploads", ElementProperties.CvdImageManagementOnlyQueryFilter)
+                    : base("policy.noUploads", ElementProperties.CVD_IMAGE_MANAGEMENT_ONLY)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -255,7 +254,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd container Filter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER)]
     public class CvdContainerQueryFilter : QueryColumnFilterBase
     {
         #region c-tor
@@ -264,7 +263,7 @@ namespace Ralsalia.Server.Common.Filter
         /// serial-number filter. The two are told apart only by their field code.
         /// </summary>
         public CvdContainerQueryFilter() :
-            base("container.id", ElementProperties.CvdContainerQueryFilter)
+            base("container.id", ElementProperties.CVD_CONTAINER)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -274,19 +273,19 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// client product version name/code failter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerProductVersionQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_PRODUCT_VERSION)]
     public class CvdContainerProductVersionQueryFilter : StringQueryFilter
     {
         #region c-tor
         public CvdContainerProductVersionQueryFilter() :
-            base("container.productVersion", ElementProperties.CvdContainerProductVersionQueryFilter)
+            base("container.productVersion", ElementProperties.CVD_CONTAINER_PRODUCT_VERSION)
         {
             PageGetter = new PvdPageGetter(this);
         }
         #endregion
     }
 
-    [QueryFilterType(ElementProperties.CvdContainerClientStatusQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_CLIENT_STATUS)]
     public class CvdContainerClientStatusQueryFilter : ContainerStatusQueryFilter
     {
         #region c-tor
@@ -295,7 +294,7 @@ namespace Ralsalia.Server.Common.Filter
         /// logic lives in ContainerStatusQueryFilter, and paging uses ThreeFieldsPageGetter rather
         /// than a Pvd getter.
         /// </summary>
-        public CvdContainerClientStatusQueryFilter() : base("id", "container.status.state", "container.status.verifyingDownload", ElementProperties.CvdContainerClientStatusQueryFilter)
+        public CvdContainerClientStatusQueryFilter() : base("id", "container.status.state", "container.status.verifyingDownload", ElementProperties.CVD_CONTAINER_CLIENT_STATUS)
         {
             PageGetter = new ThreeFieldsPageGetter(this);
         }
@@ -305,7 +304,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// container net state failter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerConnectionStateQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_CONNECTION_STATE)]
     public class CvdContainerConnectionStateQueryFilter : ContainerConnectionStateQueryFilter
     {
         #region c-tor
@@ -317,7 +316,7 @@ namespace Ralsalia.Server.Common.Filter
         {
             // FieldCode is set before the page getter is created, so the getter receives this
             // filter already carrying the cvd code.
-            FieldCode = ElementProperties.CvdContainerConnectionStateQueryFilter;
+            FieldCode = ElementProperties.CVD_CONTAINER_CONNECTION_STATE;
             PageGetter = new PvdThreeFieldsPageGetter(this);
         }
         #endregion
@@ -326,13 +325,13 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// client progress failter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerOperationProgressQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_OPERATION_PROGRESS)]
     public class CvdContainerOperationProgressQueryFilter : NumericQueryFilter
         
     {
         #region c-tor
         public CvdContainerOperationProgressQueryFilter()
-            : base("container.operationProgress", ElementProperties.CvdContainerOperationProgressQueryFilter)
+            : base("container.operationProgress", ElementProperties.CVD_CONTAINER_OPERATION_PROGRESS)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -343,7 +342,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd net rate filter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdNetRateQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_NET_RATE)]
     public class CvdNetRateQueryFilter : SizekBRateToBytesQueryFilter
     {
         #region c-tor
@@ -352,7 +351,7 @@ namespace Ralsalia.Server.Common.Filter
         /// SizekBRateToBytesQueryFilter base.
         /// </summary>
         public CvdNetRateQueryFilter()
-            : base("container.netRate", ElementProperties.CvdNetRateQueryFilter)
+            : base("container.netRate", ElementProperties.CVD_NET_RATE)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -362,12 +361,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd ip address filter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdIpAddressV4QueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_IP_ADDRESS_V4)]
     public class CvdIpAddressV4QueryFilter : StringQueryFilter
     {
         #region c-tor
         public CvdIpAddressV4QueryFilter()
-                    : base("container.ipAddressV4", ElementProperties.CvdIpAddressV4QueryFilter)
+                    : base("container.ipAddressV4", ElementProperties.CVD_IP_ADDRESS_V4)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -377,7 +376,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd BRs name failter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdBrNameQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_BRANCH_REFLECTOR_NAME)]
     public class CvdBrNameQueryFilter : StringQueryFilter
     {
         #region c-tor
@@ -386,7 +385,7 @@ namespace Ralsalia.Server.Common.Filter
         /// filter below reads container.branchReflectorId.
         /// </summary>
         public CvdBrNameQueryFilter()
-                    : base("containerBranchReflector.machineName", ElementProperties.CvdBrNameQueryFilter)
+                    : base("containerBranchReflector.machineName", ElementProperties.CVD_BRANCH_REFLECTOR_NAME)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -396,12 +395,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd BRs id failter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdBrIdQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_BRANCH_REFLECTOR_ID)]
     public class CvdBrIdQueryFilter : NumericQueryFilter
     {
         #region c-tor
         public CvdBrIdQueryFilter()
-                    : base("container.branchReflectorId", ElementProperties.CvdBrIdQueryFilter)
+                    : base("container.branchReflectorId", ElementProperties.CVD_BRANCH_REFLECTOR_ID)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -411,12 +410,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd description filter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdCommentQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_COMMENT)]
     public class CvdCommentQueryFilter : StringQueryFilter
     {
         #region c-tor
         public CvdCommentQueryFilter()
-                    : base("comment", ElementProperties.CvdCommentQueryFilter)
+                    : base("comment", ElementProperties.CVD_COMMENT)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -426,12 +425,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// os lic type filter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdOsLicTypeQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_OS_LIC_TYPE)]
     public class CvdOsLicTypeQueryFilter : StringQueryFilter
     {
         #region c-tor
         public CvdOsLicTypeQueryFilter()
-            : base("osLicenseType", ElementProperties.CvdOsLicTypeQueryFilter)
+            : base("osLicenseType", ElementProperties.CVD_OS_LIC_TYPE)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -441,12 +440,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd assign date filter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdAssignDateQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_ASSIGN_DATE)]
     public class CvdAssignDateQueryFilter : DateTimeQueryFilter
     {
         #region c-tor
         public CvdAssignDateQueryFilter()
-            : base("assignDate", ElementProperties.CvdAssignDateQueryFilter)
+            : base("assignDate", ElementProperties.CVD_ASSIGN_DATE)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -456,12 +455,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd archive date filter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdArchiveDateQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_ARCHIVE_DATE)]
     public class CvdArchiveDateQueryFilter : DateTimeQueryFilter
     {
         #region c-tor
         public CvdArchiveDateQueryFilter()
-            : base("archiveDate", ElementProperties.CvdArchiveDateQueryFilter)
+            : base("archiveDate", ElementProperties.CVD_ARCHIVE_DATE)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -471,7 +470,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Cvd profile username filter.
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdProfileUsernameQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_USERS_NAME)]
     public class CvdProfileUsernameQueryFilter : StringQueryFilter
     {
         #region c-tor
@@ -480,7 +479,7 @@ namespace Ralsalia.Server.Common.Filter
         /// container.
         /// </summary>
         public CvdProfileUsernameQueryFilter()
-            : base("user.activationUserName", ElementProperties.CvdProfileUsernameQueryFilter)
+            : base("user.activationUserName", ElementProperties.CVD_USERS_NAME)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -490,7 +489,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// cvd alarm state filter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdAlarmStateQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_ALARM_STATE)]
     public class CvdAlarmStateQueryFilter : BoolQueryFilter
     {
         #region c-tor
@@ -498,7 +497,7 @@ namespace Ralsalia.Server.Common.Filter
         /// alarmTriggered is matched as a bool through BoolQueryFilter.
         /// </summary>
         public CvdAlarmStateQueryFilter()
-            : base("alarmTriggered", ElementProperties.CvdAlarmStateQueryFilter)
+            : base("alarmTriggered", ElementProperties.CVD_ALARM_STATE)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -508,7 +507,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Cvd policy ID filter
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdPolicyIdQueryFilter)]
+    [QueryFilterType(ElementProperties.CVD_POLICY_ID)]
     public class CvdPolicyIdQueryFilter : NumericQueryFilter
     {
         #region c-tor
@@ -517,7 +516,7 @@ namespace Ralsalia.Server.Common.Filter
         /// policy association on the criteria that getter builds.
         /// </summary>
         public CvdPolicyIdQueryFilter()
-            : base("policy.policyid", ElementProperties.CvdPolicyIdQueryFilter)
+            : base("policy.policyid", ElementProperties.CVD_POLICY_ID)
         {
             PageGetter = new PolicyPageGetter(this);
         }

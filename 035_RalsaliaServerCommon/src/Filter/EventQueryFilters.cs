@@ -5,38 +5,36 @@ using NHibernate.Dialect;
 using NHibernate;
 using NHibernate.Mapping;
 using NHibernate.Criterion;
-using Ralsalia.Server.Common.Database.Mapping;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Common.Database.DTO;
 
 namespace Ralsalia.Server.Common.Filter
 {
-    [QueryFilterType(ElementProperties.EventId)]
+    [QueryFilterType(ElementProperties.EVENT_ID)]
     public class EventIdQueryFilter : NumericQueryFilter
     {
         public EventIdQueryFilter()
-            : base("id", ElementProperties.EventId)
+            : base("id", ElementProperties.EVENT_ID)
         {
             this.PageGetter = new EventPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.EventContainerId)]
+    [QueryFilterType(ElementProperties.EVENT_CONTAINER_ID)]
     public class EventContainerIdQueryFilter : NumericQueryFilter
     {
         public EventContainerIdQueryFilter()
-            : base("containerId", ElementProperties.EventContainerId)
+            : base("containerId", ElementProperties.EVENT_CONTAINER_ID)
         {
             this.PageGetter = new EventPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.EventType)]
+    [QueryFilterType(ElementProperties.EVENT_TYPE)]
     public class EventTypeQueryFilter : NumericQueryFilter
     {
         public EventTypeQueryFilter()
-            : base("eventType", ElementProperties.EventType)
+            : base("eventType", ElementProperties.EVENT_TYPE)
         {
             this.PageGetter = new EventPageGetter(this);
         }
@@ -50,21 +48,21 @@ namespace Ralsalia.Server.Common.Filter
         }
     }
 
-    [QueryFilterType(ElementProperties.EventSource)]
+    [QueryFilterType(ElementProperties.EVENT_SOURCE)]
     public class EventSourceQueryFilter : StringQueryFilter
     {
         public EventSourceQueryFilter()
-            : base("source", ElementProperties.EventSource)
+            : base("source", ElementProperties.EVENT_SOURCE)
         {
             this.PageGetter = new EventPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.EventSeverity)]
+    [QueryFilterType(ElementProperties.EVENT_SEVERITY)]
     public class EventSeverityQueryFilter : NumericQueryFilter
     {
         public EventSeverityQueryFilter()
-            : base("severity", ElementProperties.EventSeverity)
+            : base("severity", ElementProperties.EVENT_SEVERITY)
         {
             this.PageGetter = new EventPageGetter(this);
         }
@@ -77,31 +75,31 @@ namespace Ralsalia.Server.Common.Filter
         }
     }
 
-    [QueryFilterType(ElementProperties.EventTime)]
+    [QueryFilterType(ElementProperties.EVENT_LASTDATE)]
     public class EventTimeQueryFilter : DateTimeQueryFilter
     {
         public EventTimeQueryFilter()
-            : base("lastTime", ElementProperties.EventTime)
+            : base("lastTime", ElementProperties.EVENT_LASTDATE)
         {
             this.PageGetter = new EventPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.EventCounter)]
+    [QueryFilterType(ElementProperties.EVENT_COUNTER)]
     public class EventCounterQueryFilter : NumericQueryFilter
     {
         public EventCounterQueryFilter()
-            : base("counter", ElementProperties.EventCounter)
+            : base("counter", ElementProperties.EVENT_COUNTER)
         {
             this.PageGetter = new EventPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.EventStartTime)]
+    [QueryFilterType(ElementProperties.EVENT_STARTDATE)]
     public class EventStartTimeQueryFilter : DateTimeQueryFilter
     {
         public EventStartTimeQueryFilter()
-            : base("startTime", ElementProperties.EventStartTime)
+            : base("startTime", ElementProperties.EVENT_STARTDATE)
         {
             this.PageGetter = new EventPageGetter(this);
         }
@@ -110,33 +108,33 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Filters on the text of the related short description; the Code filter below uses its id.
     /// </summary>
-    [QueryFilterType(ElementProperties.EventShortDescription)]
+    [QueryFilterType(ElementProperties.EVENT_SHORT_DESCRIPTION)]
     public class EventShortDescriptionQueryFilter : StringQueryFilter
     {
         public EventShortDescriptionQueryFilter()
-            : base("shortDescription.value", ElementProperties.EventShortDescription)
+            : base("shortDescription.value", ElementProperties.EVENT_SHORT_DESCRIPTION)
         {
             this.PageGetter = new EventPageGetter(this);
         }
     }
 
     // filter on event short description code field
-    [QueryFilterType(ElementProperties.EventShortDescriptionCode)]
+    [QueryFilterType(ElementProperties.EVENT_SHORT_DESCRIPTION_CODE)]
     public class EventShortDescriptionCodeQueryFilter : NumericQueryFilter
     {
         public EventShortDescriptionCodeQueryFilter()
-            : base("shortDescription.id", ElementProperties.EventShortDescriptionCode)
+            : base("shortDescription.id", ElementProperties.EVENT_SHORT_DESCRIPTION_CODE)
         {
             this.PageGetter = new EventPageGetter(this);
         }
     }
 
     // filter on cvd ID
-    [QueryFilterType(ElementProperties.EventCvdId)]
+    [QueryFilterType(ElementProperties.EVENT_CVD_ID)]
     public class EventCvdIdQueryFilter : NumericQueryFilter
     {
         public EventCvdIdQueryFilter()
-            : base("cvdId", ElementProperties.EventCvdId)
+            : base("cvdId", ElementProperties.EVENT_CVD_ID)
         {
             this.PageGetter = new EventPageGetter(this);
         }
@@ -146,12 +144,12 @@ namespace Ralsalia.Server.Common.Filter
     /// One displayed property searched across the description text and its parameter string. The
     /// fourth field name is passed as an empty string.
     /// </summary>
-    [QueryFilterType(ElementProperties.EventLongDescription)]
+    [QueryFilterType(ElementProperties.EVENT_LONG_DESCRIPTION)]
     public class EventLongDescriptionQueryFilter : ThreeFieldsQueryFilter
     {
         public EventLongDescriptionQueryFilter()
             : base("id", "longDescription.value",
-            "longDescriptionParams", "", ElementProperties.EventLongDescription)
+            "longDescriptionParams", "", ElementProperties.EVENT_LONG_DESCRIPTION)
         {
             this.PageGetter = new EventLongDescriptionPageGetter(this);
         }
@@ -176,7 +174,7 @@ namespace Ralsalia.Server.Common.Filter
 
             switch (op.EnumValue)
             {
-                case QueryFilterOperator.Codes.LikeAll:
+                case QueryFilterOperator.Codes.Contains:
                     // Example: {"disk", "full"} gives (value like %disk% or params like %disk%)
                     // and (value like %full% or params like %full%), so each term may match either
                     // field. An empty array leaves the conjunction empty, which NHibernate renders
@@ -199,21 +197,21 @@ namespace Ralsalia.Server.Common.Filter
     }
 
     // filter on event long description code field
-    [QueryFilterType(ElementProperties.EventLongDescriptionCode)]
+    [QueryFilterType(ElementProperties.EVENT_LONG_DESCRIPTION_CODE)]
     public class EventLongDescriptionCodeQueryFilter : NumericQueryFilter
     {
         public EventLongDescriptionCodeQueryFilter()
-            : base("longDescription.id", ElementProperties.EventLongDescriptionCode)
+            : base("longDescription.id", ElementProperties.EVENT_LONG_DESCRIPTION_CODE)
         {
             this.PageGetter = new EventPageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.EventAck)]
+    [QueryFilterType(ElementProperties.EVENT_ACK)]
     public class EventAckQueryFilter : BoolQueryFilter
     {
         public EventAckQueryFilter()
-            : base("ack", ElementProperties.EventAck)
+            : base("ack", ElementProperties.EVENT_ACK)
         {
             this.PageGetter = new EventPageGetter(this);
         }

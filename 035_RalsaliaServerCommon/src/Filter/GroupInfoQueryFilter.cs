@@ -1,11 +1,10 @@
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
-using Ralsalia.Server.Common.Core;
 using Ralsalia.Server.Common.PageGetter;
 
 namespace Ralsalia.Server.Common.Filter
 {
-    [QueryFilterType(ElementProperties.GroupIdQueryFilter)]
+    [QueryFilterType(ElementProperties.GROUP_ID)]
     public class GroupIdQueryFilter : NumericQueryFilter
     {
         #region c-tor
@@ -14,19 +13,19 @@ namespace Ralsalia.Server.Common.Filter
         /// group list.
         /// </summary>
         public GroupIdQueryFilter()
-            : base("id", ElementProperties.GroupIdQueryFilter)
+            : base("id", ElementProperties.GROUP_ID)
         {
             PageGetter = new DomainGroupPageGetter(this);
         } 
         #endregion
     }
 
-    [QueryFilterType(ElementProperties.GroupNameQueryFilter)]
+    [QueryFilterType(ElementProperties.GROUP_NAME)]
     public class GroupNameQueryFilter : StringQueryFilter
     {
         #region c-tor
         public GroupNameQueryFilter()
-            : base("name", ElementProperties.GroupNameQueryFilter)
+            : base("name", ElementProperties.GROUP_NAME)
         {
             PageGetter = new DomainGroupPageGetter(this);
         }

@@ -24,19 +24,19 @@ namespace Ralsalia.Server.Common.Filter
             var imageVersion = (ImageVersion) value;
             switch (op.EnumValue)
             {
-                case QueryFilterOperator.Codes.Equal:
+                case QueryFilterOperator.Codes.Eq:
                 	return Restrictions.And(Restrictions.Eq(majorFieldName, imageVersion.Major),
                                          Restrictions.Eq(minorFieldName, imageVersion.Minor));
-                case QueryFilterOperator.Codes.NotEqual:
+                case QueryFilterOperator.Codes.Neq:
                     // Two versions are not equal when either part differs.
                     return Restrictions.Or(Restrictions.Not(Restrictions.Eq(majorFieldName, imageVersion.Major)),
                         Restrictions.Not(Restrictions.Eq(minorFieldName, imageVersion.Minor)));
-                case QueryFilterOperator.Codes.Greater:
+                case QueryFilterOperator.Codes.Gt:
                     // Version order: a higher major wins, and minor decides only when the majors
                     // are equal. Example: 2.0 is greater than 1.9.
                     return Restrictions.Or(Restrictions.Gt(majorFieldName, imageVersion.Major),
                         Restrictions.And(Restrictions.Eq(majorFieldName, imageVersion.Major), Restrictions.Gt(minorFieldName, imageVersion.Minor)));
-                case QueryFilterOperator.Codes.Less:
+                case QueryFilterOperator.Codes.Lt:
                     return Restrictions.Or(Restrictions.Lt(majorFieldName, imageVersion.Major),
                         Restrictions.And(Restrictions.Eq(majorFieldName, imageVersion.Major), Restrictions.Lt(minorFieldName, imageVersion.Minor)));
                 // Every other operator yields null.

@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// The creation date is read from the policy's "creationDate" property.
     /// </summary>
-    [QueryFilterType(ElementProperties.PolicyCreatedDate)]
+    [QueryFilterType(ElementProperties.POLICY_DATE)]
     public class PolicyDateQueryFilter : DateTimeQueryFilter
     {
         public PolicyDateQueryFilter()
-            : base("creationDate", ElementProperties.PolicyCreatedDate)
+            : base("creationDate", ElementProperties.POLICY_DATE)
         {
             PageGetter = new PolicyPageGetter(this);
         }

@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Text match on the policy's "description" property.
     /// </summary>
-    [QueryFilterType(ElementProperties.PolicyDescription)]
+    [QueryFilterType(ElementProperties.POLICY_DESCRIPTION)]
     public class PolicyDescriptionQueryFilter : StringQueryFilter
     {
         public PolicyDescriptionQueryFilter()
-            : base("description", ElementProperties.PolicyDescription)
+            : base("description", ElementProperties.POLICY_DESCRIPTION)
         {
             PageGetter = new PolicyPageGetter(this);
         }

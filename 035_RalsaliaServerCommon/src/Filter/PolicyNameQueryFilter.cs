@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Text match on the policy's "name" property.
     /// </summary>
-    [QueryFilterType(ElementProperties.PolicyName)]
+    [QueryFilterType(ElementProperties.POLICY_NAME)]
     public class PolicyNameQueryFilter : StringQueryFilter
     {
         public PolicyNameQueryFilter()
-            : base("name", ElementProperties.PolicyName)
+            : base("name", ElementProperties.POLICY_NAME)
         {
             PageGetter = new PolicyPageGetter(this);
         }

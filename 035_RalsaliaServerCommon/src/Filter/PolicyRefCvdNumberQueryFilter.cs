@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Shares "cvdsCount" with PolicyCvdNumberQueryFilter; only the field code differs.
     /// </summary>
-    [QueryFilterType(ElementProperties.PolicyRefCvdNumber)]
+    [QueryFilterType(ElementProperties.POLICY_REF_CVD_NUMBER)]
     public class PolicyRefCvdNumberQueryFilter : NumericQueryFilter
     {
         public PolicyRefCvdNumberQueryFilter()
-            : base("cvdsCount", ElementProperties.PolicyRefCvdNumber)
+            : base("cvdsCount", ElementProperties.POLICY_REF_CVD_NUMBER)
         {
             PageGetter = new PolicyPageGetter(this);
         }

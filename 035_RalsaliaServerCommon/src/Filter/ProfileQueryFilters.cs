@@ -9,30 +9,30 @@ namespace Ralsalia.Server.Common.Filter
     /// Profiles reuse the field names "id", "name" and "description", which also appear on volumes
     /// and drivers. Each filter reads its own list because each constructs a different page getter.
     /// </summary>
-    [QueryFilterType(ElementProperties.ProfileId)]
+    [QueryFilterType(ElementProperties.PROFILE_ID)]
     public class ProfileIdQueryFilter : NumericQueryFilter
     {
-        public ProfileIdQueryFilter() : base("id", ElementProperties.ProfileId)
+        public ProfileIdQueryFilter() : base("id", ElementProperties.PROFILE_ID)
         {
             PageGetter = new ProfilePageGetter(this);
         }
     }
 
-    [QueryFilterType(ElementProperties.ProfileName)]
+    [QueryFilterType(ElementProperties.PROFILE_NAME)]
     public class ProfileNameQueryFilter : StringQueryFilter
     {
         /// <summary>
         /// Name and description are matched as text.
         /// </summary>
-        public ProfileNameQueryFilter() : base("name", ElementProperties.ProfileName)
+        public ProfileNameQueryFilter() : base("name", ElementProperties.PROFILE_NAME)
         {
             PageGetter = new ProfilePageGetter(this);
         }
     }
-    [QueryFilterType(ElementProperties.ProfileDescription)]
+    [QueryFilterType(ElementProperties.PROFILE_DESCRIPTION)]
     public class ProfileDescriptionQueryFilter : StringQueryFilter
     {
-        public ProfileDescriptionQueryFilter() : base("description", ElementProperties.ProfileDescription)
+        public ProfileDescriptionQueryFilter() : base("description", ElementProperties.PROFILE_DESCRIPTION)
         {
             PageGetter = new ProfilePageGetter(this);
         }

@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// The installed byte count goes through the size filter, unlike the file count.
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdInstalledByteCount)]
+    [QueryFilterType(ElementProperties.CVD_SIZE)]
     public class PvdByteCountQueryFilter : SizeMBToBytesQueryFilter
     {
         public PvdByteCountQueryFilter()
-            : base("pvdByteCount", ElementProperties.PvdInstalledByteCount)
+            : base("pvdByteCount", ElementProperties.CVD_SIZE)
         {
             PageGetter = new PvdPageGetter(this);
         }

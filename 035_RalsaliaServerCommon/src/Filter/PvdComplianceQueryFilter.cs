@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Compliance is compared as a plain number on "compliance".
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdCompliance)]
+    [QueryFilterType(ElementProperties.CVD_COMPLIANCE)]
     public class PvdComplianceQueryFilter : NumericQueryFilter
     {
         public PvdComplianceQueryFilter()
-            : base("compliance", ElementProperties.PvdCompliance)
+            : base("compliance", ElementProperties.CVD_COMPLIANCE)
         {
             PageGetter = new PvdPageGetter(this);
         }

@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Numeric match on the desktop's own "id".
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdId)]
+    [QueryFilterType(ElementProperties.CVD_ID)]
     public class PvdIdQueryFilter : NumericQueryFilter
     {
         public PvdIdQueryFilter()
-            : base("id", ElementProperties.PvdId)
+            : base("id", ElementProperties.CVD_ID)
         {
             PageGetter = new PvdPageGetter(this);
         }

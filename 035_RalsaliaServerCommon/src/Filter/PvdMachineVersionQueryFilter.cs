@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Machine major and minor version compared as a pair; "id" is passed as the first path.
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdVersion)]
+    [QueryFilterType(ElementProperties.CVD_MACHINE_VERSION)]
     public class PvdMachineVersionQueryFilter : ImageVersionQueryFilter
     {
         public PvdMachineVersionQueryFilter()
-            : base("id", "machineVersionMajor", "machineVersionMinor", ElementProperties.PvdVersion)
+            : base("id", "machineVersionMajor", "machineVersionMinor", ElementProperties.CVD_MACHINE_VERSION)
         {
             PageGetter = new PvdVersionPageGetter(this);
         }

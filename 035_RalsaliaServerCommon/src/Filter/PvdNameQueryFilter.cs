@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Text match on the desktop's "name" property.
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdName)]
+    [QueryFilterType(ElementProperties.CVD_NAME)]
     public class PvdNameQueryFilter : StringQueryFilter
     {
         public PvdNameQueryFilter()
-            : base("name", ElementProperties.PvdName)
+            : base("name", ElementProperties.CVD_NAME)
         {
             PageGetter = new PvdPageGetter(this);
         }

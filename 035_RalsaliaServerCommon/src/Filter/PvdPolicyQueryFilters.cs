@@ -9,10 +9,10 @@ namespace Ralsalia.Server.Common.Filter
     /// A desktop's policy as one field, made of the policy name plus its major and minor version,
     /// with "id" passed as the first path.
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdPolicy)]
+    [QueryFilterType(ElementProperties.CVD_POLICY)]
     public class PvdPolicyQueryFilter : ThreeFieldsQueryFilter
     {
-        public PvdPolicyQueryFilter() : base("id", "policy.name", "policy.majorVersion", "policy.minorVersion", ElementProperties.PvdPolicy)
+        public PvdPolicyQueryFilter() : base("id", "policy.name", "policy.majorVersion", "policy.minorVersion", ElementProperties.CVD_POLICY)
         {
             PageGetter = new PvdThreeFieldsPageGetter(this);
         }
@@ -31,7 +31,7 @@ namespace Ralsalia.Server.Common.Filter
     /// Keeps the parent's paths and page getter and only swaps the field code, so sorting and
     /// paging stay those of the combined policy field.
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdPolicyName)]
+    [QueryFilterType(ElementProperties.CVD_POLICY_NAME)]
     public class PvdPolicyNameQueryFilter : PvdPolicyQueryFilter
     {
         /// <summary>
@@ -41,7 +41,7 @@ namespace Ralsalia.Server.Common.Filter
         public PvdPolicyNameQueryFilter()
         {
             // Runs after the base constructor has set the code to PvdPolicy, and replaces it.
-            this.FieldCode = ElementProperties.PvdPolicyName;
+            this.FieldCode = ElementProperties.CVD_POLICY_NAME;
         }
         public override ICriterion ApplyFilterInternal(ISession session, ICriteria criteria, QueryFilterOperator op, object value)
         {
@@ -51,7 +51,7 @@ namespace Ralsalia.Server.Common.Filter
         private sealed class InnerPvdPolicyQueryFilter : StringQueryFilter
         {
             public InnerPvdPolicyQueryFilter()
-                :base("policy.name", ElementProperties.PvdPolicyName)
+                :base("policy.name", ElementProperties.CVD_POLICY_NAME)
             {
                 
             }
@@ -62,14 +62,14 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Same pattern as the name filter, but filters on the policy's major and minor version.
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdPolicyVersion)]
+    [QueryFilterType(ElementProperties.CVD_POLICY_VERSION)]
     public class PvdPolicyVersionQueryFilter : PvdPolicyQueryFilter
     {
         private readonly InnerPvdPolicyVersionQueryFilter innerFilter = new InnerPvdPolicyVersionQueryFilter();
         public PvdPolicyVersionQueryFilter()
         {
             // Replaces the PvdPolicy code set by the base constructor.
-            this.FieldCode = ElementProperties.PvdPolicyVersion;
+            this.FieldCode = ElementProperties.CVD_POLICY_VERSION;
         }
         public override ICriterion ApplyFilterInternal(ISession session, ICriteria criteria, QueryFilterOperator op, object value)
         {
@@ -80,7 +80,7 @@ namespace Ralsalia.Server.Common.Filter
 
         public class InnerPvdPolicyVersionQueryFilter : ImageVersionQueryFilter
         {
-            public InnerPvdPolicyVersionQueryFilter():base("policy.name", "policy.majorVersion", "policy.minorVersion", ElementProperties.PvdPolicyVersion)
+            public InnerPvdPolicyVersionQueryFilter():base("policy.name", "policy.majorVersion", "policy.minorVersion", ElementProperties.CVD_POLICY_VERSION)
             {}
         }
     }
@@ -99,12 +99,12 @@ namespace Ralsalia.Server.Common.Filter
     /// Sorting and paging use the pending base image's name and version, but filtering compares
     /// only pendingBaseImage.name as text.
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdPendingBaseImageName)]
+    [QueryFilterType(ElementProperties.CVD_PENDING_BASE_IMAGE_NAME)]
     public class PvdPendingBaseImageNameQueryFilter : ThreeFieldsQueryFilter
     {
-        private readonly InnerCvdLayerNameQueryFilter innerFilter = new InnerCvdLayerNameQueryFilter("pendingBaseImage.name", ElementProperties.PvdPendingBaseImageName);
+        private readonly InnerCvdLayerNameQueryFilter innerFilter = new InnerCvdLayerNameQueryFilter("pendingBaseImage.name", ElementProperties.CVD_PENDING_BASE_IMAGE_NAME);
         public PvdPendingBaseImageNameQueryFilter()
-            : base("id", "pendingBaseImage.name", "pendingBaseImage.majorVersion", "pendingBaseImage.minorVersion", ElementProperties.PvdPendingBaseImageName)
+            : base("id", "pendingBaseImage.name", "pendingBaseImage.majorVersion", "pendingBaseImage.minorVersion", ElementProperties.CVD_PENDING_BASE_IMAGE_NAME)
         {
             PageGetter = new PvdThreeFieldsPageGetter(this);
         }
@@ -119,12 +119,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Same as the pending name filter, but over actualBaseImage.
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdActualBaseImageName)]
+    [QueryFilterType(ElementProperties.CVD_ACTUAL_BASE_IMAGE_NAME)]
     public class PvdActualBaseImageNameQueryFilter : ThreeFieldsQueryFilter
     {
-        private readonly InnerCvdLayerNameQueryFilter innerFilter = new InnerCvdLayerNameQueryFilter("actualBaseImage.name", ElementProperties.PvdActualBaseImageName);
+        private readonly InnerCvdLayerNameQueryFilter innerFilter = new InnerCvdLayerNameQueryFilter("actualBaseImage.name", ElementProperties.CVD_ACTUAL_BASE_IMAGE_NAME);
         public PvdActualBaseImageNameQueryFilter()
-            : base("id", "actualBaseImage.name", "actualBaseImage.majorVersion", "actualBaseImage.minorVersion", ElementProperties.PvdActualBaseImageName)
+            : base("id", "actualBaseImage.name", "actualBaseImage.majorVersion", "actualBaseImage.minorVersion", ElementProperties.CVD_ACTUAL_BASE_IMAGE_NAME)
         {
             PageGetter = new PvdThreeFieldsPageGetter(this);
         }
@@ -140,21 +140,21 @@ namespace Ralsalia.Server.Common.Filter
     /// Version-only filter for the pending base image; "id" is passed first, as in the other
     /// desktop filters.
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdPendingBaseImageVersion)]
+    [QueryFilterType(ElementProperties.CVD_PENDING_BASE_IMAGE_VERSION)]
     public class PvdBaseImageVersionQueryFilter : ImageVersionQueryFilter
     {
         public PvdBaseImageVersionQueryFilter()
-            : base("id", "pendingBaseImage.majorVersion", "pendingBaseImage.minorVersion", ElementProperties.PvdPendingBaseImageVersion)
+            : base("id", "pendingBaseImage.majorVersion", "pendingBaseImage.minorVersion", ElementProperties.CVD_PENDING_BASE_IMAGE_VERSION)
         {
             PageGetter = new PvdThreeFieldsPageGetter(this);
         }
     }
     
     
-    [QueryFilterType(ElementProperties.PvdActualBaseImageVersion)]
+    [QueryFilterType(ElementProperties.CVD_ACTUAL_BASE_IMAGE_VERSION)]
     public class PvdActualBaseImageVersionQueryFilter : ImageVersionQueryFilter
     {
-        public PvdActualBaseImageVersionQueryFilter() : base("id", "actualBaseImage.majorVersion", "actualBaseImage.minorVersion",ElementProperties.PvdActualBaseImageVersion)
+        public PvdActualBaseImageVersionQueryFilter() : base("id", "actualBaseImage.majorVersion", "actualBaseImage.minorVersion",ElementProperties.CVD_ACTUAL_BASE_IMAGE_VERSION)
         {
             PageGetter = new PvdThreeFieldsPageGetter(this);
         }
@@ -164,14 +164,14 @@ namespace Ralsalia.Server.Common.Filter
     /// Takes a BaseImage or null. A null value tests whether a pending base image is set; any other
     /// value is compared by version only.
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdPendingBaseImage)]
+    [QueryFilterType(ElementProperties.CVD_PENDING_BASE_IMAGE)]
     public class PvdPendingBaseImageQueryFilter : PvdBaseImageVersionQueryFilter
     {
         public PvdPendingBaseImageQueryFilter()
         {
             // The inherited constructor set the pending-version code and page getter; only the
             // code is replaced here.
-            this.FieldCode = ElementProperties.PvdPendingBaseImage;
+            this.FieldCode = ElementProperties.CVD_PENDING_BASE_IMAGE;
         }
         public override ICriterion ApplyFilterInternal(ISession session, ICriteria criteria, QueryFilterOperator op, object value)
         {
@@ -179,9 +179,9 @@ namespace Ralsalia.Server.Common.Filter
             // other operator throws.
             if (value == null)
             {
-                if (op.EnumValue == QueryFilterOperator.Codes.Equal)
+                if (op.EnumValue == QueryFilterOperator.Codes.Eq)
                     return Restrictions.IsNull("pendingBaseImage");
-                if (op.EnumValue == QueryFilterOperator.Codes.NotEqual)
+                if (op.EnumValue == QueryFilterOperator.Codes.Neq)
                     return Restrictions.Not(Restrictions.IsNull("pendingBaseImage"));
                 throw new System.NotSupportedException();
             }
@@ -198,21 +198,21 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Mirror of the pending filter for actualBaseImage, with the same null and cast rules.
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdActualBaseImage)]
+    [QueryFilterType(ElementProperties.CVD_ACTUAL_BASE_IMAGE)]
     public class PvdActualBaseImageQueryFilter : PvdActualBaseImageVersionQueryFilter
     {
         public PvdActualBaseImageQueryFilter()
         {
-            this.FieldCode = ElementProperties.PvdActualBaseImage;
+            this.FieldCode = ElementProperties.CVD_ACTUAL_BASE_IMAGE;
         }
         public override ICriterion ApplyFilterInternal(ISession session, ICriteria criteria, QueryFilterOperator op, object value)
         {
             // With null, only Equal and NotEqual are accepted; any other operator throws.
             if (value == null)
             {
-                if (op.EnumValue == QueryFilterOperator.Codes.Equal)
+                if (op.EnumValue == QueryFilterOperator.Codes.Eq)
                     return Restrictions.IsNull("actualBaseImage");
-                if (op.EnumValue == QueryFilterOperator.Codes.NotEqual)
+                if (op.EnumValue == QueryFilterOperator.Codes.Neq)
                     return Restrictions.Not(Restrictions.IsNull("actualBaseImage"));
                 throw new System.NotSupportedException();
             }
@@ -261,38 +261,38 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// None of these layer id filters sets PageGetter in its own constructor.
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdActualBaseImageId)]
+    [QueryFilterType(ElementProperties.CVD_ACTUAL_BASE_IMAGE_ID)]
     public class CvdActualBaseImageIdQueryFilter : InnerCvdLayerIdQueryFilterBase
     {
-        public CvdActualBaseImageIdQueryFilter():base("actualBaseImage.id", ElementProperties.CvdActualBaseImageId)
+        public CvdActualBaseImageIdQueryFilter():base("actualBaseImage.id", ElementProperties.CVD_ACTUAL_BASE_IMAGE_ID)
         {
 
         }
     }
 
-    [QueryFilterType(ElementProperties.CvdPendingBaseImageId)]
+    [QueryFilterType(ElementProperties.CVD_PENDING_BASE_IMAGE_ID)]
     public class CvdPendingBaseImageIdQueryFilter : InnerCvdLayerIdQueryFilterBase
     {
-        public CvdPendingBaseImageIdQueryFilter() : base("pendingBaseImage.id", ElementProperties.CvdPendingBaseImageId)
+        public CvdPendingBaseImageIdQueryFilter() : base("pendingBaseImage.id", ElementProperties.CVD_PENDING_BASE_IMAGE_ID)
         {
             
         }
     }
 
-    [QueryFilterType(ElementProperties.CvdActualLayerId)]
+    [QueryFilterType(ElementProperties.CVD_ACTUAL_LAYER_ID)]
     public class CvdActualLayerIdQueryFilter : InnerCvdLayerIdQueryFilterBase
     {
         public CvdActualLayerIdQueryFilter()
-            : base("actualLayer.id", ElementProperties.CvdActualLayerId)
+            : base("actualLayer.id", ElementProperties.CVD_ACTUAL_LAYER_ID)
         {
 
         }
     }
 
-    [QueryFilterType(ElementProperties.CvdPendingLayerId)]
+    [QueryFilterType(ElementProperties.CVD_PENDING_LAYER_ID)]
     public class CvdPendingLayerIdQueryFilter : InnerCvdLayerIdQueryFilterBase
     {
-        public CvdPendingLayerIdQueryFilter() : base("pendingLayer.id", ElementProperties.CvdPendingLayerId)
+        public CvdPendingLayerIdQueryFilter() : base("pendingLayer.id", ElementProperties.CVD_PENDING_LAYER_ID)
         {
             
         }
@@ -302,11 +302,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Yes/no filter backed by the stored "reference" flag.
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdIsReference)]
+    [QueryFilterType(ElementProperties.CVD_IS_REFERENCE)]
     public class PvdIsReferenceQueryFilter : BoolQueryFilter
     {
         public PvdIsReferenceQueryFilter()
-            : base("reference", ElementProperties.PvdIsReference)
+            : base("reference", ElementProperties.CVD_IS_REFERENCE)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -316,11 +316,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Yes/no filter backed by the stored "blockWebAccess" flag.
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdWebBlocked)]
+    [QueryFilterType(ElementProperties.CVD_WEB_BLOCKED)]
     public class PvdWebBlockedQueryFilter : BoolQueryFilter
     {
         public PvdWebBlockedQueryFilter()
-            : base("blockWebAccess", ElementProperties.PvdWebBlocked)
+            : base("blockWebAccess", ElementProperties.CVD_WEB_BLOCKED)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -331,22 +331,22 @@ namespace Ralsalia.Server.Common.Filter
     /// Reads the user name through the desktop's container, unlike CvdLastUser, which reads
     /// "lastUser" on the desktop itself.
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerUsername)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_USERNAME)]
     public class CvdContainerUserNameQueryFilter : StringQueryFilter
     {
         public CvdContainerUserNameQueryFilter()
-            : base("container.username", ElementProperties.CvdContainerUsername)
+            : base("container.username", ElementProperties.CVD_CONTAINER_USERNAME)
         {
             PageGetter = new PvdPageGetter(this);
         }
     }
 
 
-    [QueryFilterType(ElementProperties.CvdLastUser)]
+    [QueryFilterType(ElementProperties.CVD_USERNAME)]
     public class CvdUserNameQueryFilter : StringQueryFilter
     {
         public CvdUserNameQueryFilter()
-            : base("lastUser", ElementProperties.CvdLastUser)
+            : base("lastUser", ElementProperties.CVD_USERNAME)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -357,44 +357,44 @@ namespace Ralsalia.Server.Common.Filter
     /// The container counters below use PvdPageGetter, like the desktop's own fields, though their
     /// paths go through "container".
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerDownloadTotalFileCount)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_FILE_COUNT)]
     public class CvdContainerDownloadTotalFileCountQueryFilter : NumericQueryFilter
     {
         public CvdContainerDownloadTotalFileCountQueryFilter()
-            : base("container.downloadTotalCount", ElementProperties.CvdContainerDownloadTotalFileCount)
+            : base("container.downloadTotalCount", ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_FILE_COUNT)
         {
             PageGetter = new PvdPageGetter(this);
         }
     }
 
 
-    [QueryFilterType(ElementProperties.CvdContainerDownloadTotalFileDone)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_FILE_DONE)]
     public class CvdContainerDownloadTotalFileDoneQueryFilter : NumericQueryFilter
     {
         public CvdContainerDownloadTotalFileDoneQueryFilter()
-            : base("container.downloadTotalDone", ElementProperties.CvdContainerDownloadTotalFileDone)
+            : base("container.downloadTotalDone", ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_FILE_DONE)
         {
             PageGetter = new PvdPageGetter(this);
         }
     }
 
 
-    [QueryFilterType(ElementProperties.CvdContainerUploadTotalFileCount)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_FILE_COUNT)]
     public class CvdContainerUploadTotalFileCountQueryFilter : NumericQueryFilter
     {
         public CvdContainerUploadTotalFileCountQueryFilter()
-            : base("container.uploadTotalCount", ElementProperties.CvdContainerUploadTotalFileCount)
+            : base("container.uploadTotalCount", ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_FILE_COUNT)
         {
             PageGetter = new PvdPageGetter(this);
         }
     }
 
 
-    [QueryFilterType(ElementProperties.CvdContainerUploadTotalFileDone)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_FILE_DONE)]
     public class CvdContainerUploadTotalFileDoneQueryFilter : NumericQueryFilter
     {
         public CvdContainerUploadTotalFileDoneQueryFilter()
-            : base("container.uploadTotalDone", ElementProperties.CvdContainerUploadTotalFileDone)
+            : base("container.uploadTotalDone", ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_FILE_DONE)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -404,44 +404,44 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// The container byte counters use the size filter; the file counters above are plain numbers.
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerDownloadTotalByteCount)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_BYTE_COUNT)]
     public class CvdContainerDownloadTotalByteCountQueryFilter : SizeMBToBytesQueryFilter
     {
         public CvdContainerDownloadTotalByteCountQueryFilter()
-            : base("container.downloadTotalByteCount", ElementProperties.CvdContainerDownloadTotalByteCount)
+            : base("container.downloadTotalByteCount", ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_BYTE_COUNT)
         {
             PageGetter = new PvdPageGetter(this);
         }
     }
 
 
-    [QueryFilterType(ElementProperties.CvdContainerDownloadTotalByteDone)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_BYTE_DONE)]
     public class CvdContainerDownloadTotalByteDoneQueryFilter : SizeMBToBytesQueryFilter
     {
         public CvdContainerDownloadTotalByteDoneQueryFilter()
-            : base("container.downloadTotalByteDone", ElementProperties.CvdContainerDownloadTotalByteDone)
+            : base("container.downloadTotalByteDone", ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_BYTE_DONE)
         {
             PageGetter = new PvdPageGetter(this);
         }
     }
 
 
-    [QueryFilterType(ElementProperties.CvdContainerUploadTotalByteCount)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_BYTE_COUNT)]
     public class CvdContainerUploadTotalByteCountQueryFilter : SizeMBToBytesQueryFilter
     {
         public CvdContainerUploadTotalByteCountQueryFilter()
-            : base("container.uploadTotalByteCount", ElementProperties.CvdContainerUploadTotalByteCount)
+            : base("container.uploadTotalByteCount", ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_BYTE_COUNT)
         {
             PageGetter = new PvdPageGetter(this);
         }
     }
 
 
-    [QueryFilterType(ElementProperties.CvdContainerUploadTotalByteDone)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_BYTE_DONE)]
     public class CvdContainerUploadTotalByteDoneQueryFilter : SizeMBToBytesQueryFilter
     {
         public CvdContainerUploadTotalByteDoneQueryFilter()
-            : base("container.uploadTotalByteDone", ElementProperties.CvdContainerUploadTotalByteDone)
+            : base("container.uploadTotalByteDone", ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_BYTE_DONE)
         {
             PageGetter = new PvdPageGetter(this);
         }
@@ -451,11 +451,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Date filter over the container's "lastDownloadTime", reached through the desktop.
     /// </summary>
-    [QueryFilterType(ElementProperties.CvdContainerLastDownloadTime)]
+    [QueryFilterType(ElementProperties.CVD_CONTAINER_DOWNLOAD_TIME)]
     public class CvdContainerLastDownloadTimeQueryFilter : DateTimeQueryFilter
     {
         public CvdContainerLastDownloadTimeQueryFilter()
-            : base("container.lastDownloadTime", ElementProperties.CvdContainerLastDownloadTime)
+            : base("container.lastDownloadTime", ElementProperties.CVD_CONTAINER_DOWNLOAD_TIME)
         {
             PageGetter = new PvdPageGetter(this);
         }

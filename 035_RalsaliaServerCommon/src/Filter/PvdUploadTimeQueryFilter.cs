@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Date filter over the desktop's "lastUploadTime" property.
     /// </summary>
-    [QueryFilterType(ElementProperties.PvdLastUploadTime)]
+    [QueryFilterType(ElementProperties.CVD_UPLOAD_TIME)]
     public class PvdUploadTimeQueryFilter : DateTimeQueryFilter
     {
         public PvdUploadTimeQueryFilter()
-            : base("lastUploadTime", ElementProperties.PvdLastUploadTime)
+            : base("lastUploadTime", ElementProperties.CVD_UPLOAD_TIME)
         {
             PageGetter = new PvdPageGetter(this);
         }

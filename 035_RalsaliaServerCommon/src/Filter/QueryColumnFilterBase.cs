@@ -93,7 +93,7 @@ namespace Ralsalia.Server.Common.Filter
         {
             // The setting is read on every search, so a change applies to the next query. Escaping
             // is on unless the setting says otherwise.
-            return ConfigEnvironments.ConfigEnvironment.GetConfigBool("escapeWildcardSymbolsInFilterSearches", true);
+            return Ralsalia.Common.ConfigEnvironments.ConfigEnvironment.GetConfigBool("escapeWildcardSymbolsInFilterSearches", true);
         }
 
         private static string EscapeWildcards(string text)
@@ -137,7 +137,7 @@ namespace Ralsalia.Server.Common.Filter
 
             switch (op.EnumValue)
             {
-                case QueryFilterOperator.Codes.Equal:
+                case QueryFilterOperator.Codes.Eq:
                     // A null value means "is empty". Equal becomes IS NULL and NotEqual becomes IS
                     // NOT NULL, because SQL equality with NULL never matches.
                     if (value != null)
@@ -145,7 +145,7 @@ namespace Ralsalia.Server.Common.Filter
                         return Restrictions.Eq(this.fieldname, value);
                     }
                     return Restrictions.IsNull(this.fieldname);
-                case QueryFilterOperator.Codes.NotEqual:
+                case QueryFilterOperator.Codes.Neq:
                     if (value != null)
                     {
                         // NULL rows are added explicitly, since NOT (column = value) alone leaves
@@ -153,23 +153,23 @@ namespace Ralsalia.Server.Common.Filter
                         return Restrictions.Or( Restrictions.IsNull(this.fieldname), Restrictions.Not(Restrictions.Eq(this.fieldname, value)) );
                     }
                     return Restrictions.Not(Restrictions.IsNull(this.fieldname));
-                case QueryFilterOperator.Codes.Less:
+                case QueryFilterOperator.Codes.Lt:
                     return Restrictions.Lt(this.fieldname, value);
-                case QueryFilterOperator.Codes.Greater:
+                case QueryFilterOperator.Codes.Gt:
                     return Restrictions.Gt(this.fieldname, value);
                 case QueryFilterOperator.Codes.Contains:
                     return GetEscapedLikeRestriction(this.fieldname, value, MatchMode.Anywhere);
-                case QueryFilterOperator.Codes.DoesntContain:
+                case QueryFilterOperator.Codes.NotContains:
                     return Restrictions.Not(GetEscapedLikeRestriction(this.fieldname, value, MatchMode.Anywhere));
-                case QueryFilterOperator.Codes.StartsWith:
+                case QueryFilterOperator.Codes.Begins:
                     return GetEscapedLikeRestriction(this.fieldname, value, MatchMode.Start);
-                case QueryFilterOperator.Codes.EndsWith:
+                case QueryFilterOperator.Codes.Ends:
                     return GetEscapedLikeRestriction(this.fieldname, value, MatchMode.End);
-                case QueryFilterOperator.Codes.LessOrEqual:
+                case QueryFilterOperator.Codes.Le:
                     return Restrictions.Le(this.fieldname, value);
-                case QueryFilterOperator.Codes.GreaterOrEqual:
+                case QueryFilterOperator.Codes.Ge:
                     return Restrictions.Ge(this.fieldname, value);
-                case QueryFilterOperator.Codes.OneOf:
+                case QueryFilterOperator.Codes.In:
                     // OneOf expects the value as an object array, and the cast throws for any
                     // other type.
                     return Restrictions.In(this.fieldname, (object[]) value);

@@ -7,9 +7,9 @@ namespace Ralsalia.Server.Common.Filter
     /// The field path starts with a capital letter, and NHibernate is case-sensitive, so it must
     /// match as written.
     /// </summary>
-    [QueryFilterType(ElementProperties.ElementDownloadOnlyCvdStatus)]
+    [QueryFilterType(ElementProperties.CVD_DOWNLOAD_STATUS)]
     public class DownloadOnlyCvdStatusQueryFilter : NumericQueryFilter
     {
-        public DownloadOnlyCvdStatusQueryFilter() : base("MigrationDownloadOnlyStatus", ElementProperties.ElementDownloadOnlyCvdStatus) { PageGetter = new DownloadOnlyCvdStatusGetter(this); }
+        public DownloadOnlyCvdStatusQueryFilter() : base("MigrationDownloadOnlyStatus", ElementProperties.CVD_DOWNLOAD_STATUS) { PageGetter = new DownloadOnlyCvdStatusGetter(this); }
     }
 }

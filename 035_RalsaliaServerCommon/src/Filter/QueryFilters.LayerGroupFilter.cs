@@ -7,29 +7,29 @@ using Ralsalia.Server.Common.Database;
 
 namespace Ralsalia.Server.Common.Filter
 {
-    [QueryFilterType(ElementProperties.ElementLayerGroupId)]
+    [QueryFilterType(ElementProperties.LAYERGROUP_ID)]
     public class LayerGroupIdQueryFilter : NumericQueryFilter
     {
-        public LayerGroupIdQueryFilter() : base("id", ElementProperties.ElementLayerGroupId) 
+        public LayerGroupIdQueryFilter() : base("id", ElementProperties.LAYERGROUP_ID) 
         { 
             PageGetter = new LayerGroupPageGetter(this); 
         }
     }
 
-    [QueryFilterType(ElementProperties.ElementLayerGroupName)]
+    [QueryFilterType(ElementProperties.LAYERGROUP_NAME)]
     public class LayerGroupNameQueryFilter : StringQueryFilter
     {
         public LayerGroupNameQueryFilter()
-            : base("name", ElementProperties.ElementLayerGroupName)
+            : base("name", ElementProperties.LAYERGROUP_NAME)
         {
             PageGetter = new LayerGroupPageGetter(this); 
         }
     }
 
-    [QueryFilterType(ElementProperties.ElementLayerGroupDescription)]
+    [QueryFilterType(ElementProperties.LAYERGROUP_DESCRIPION)]
     public class LayerGroupDescriptionQueryFilter : StringQueryFilter
     {
-        public LayerGroupDescriptionQueryFilter() : base("description", ElementProperties.ElementLayerGroupDescription) 
+        public LayerGroupDescriptionQueryFilter() : base("description", ElementProperties.LAYERGROUP_DESCRIPION) 
         { 
             PageGetter = new LayerGroupPageGetter(this); 
         }
@@ -50,10 +50,10 @@ namespace Ralsalia.Server.Common.Filter
     /// The base layer shows as one property built from a name and a major and minor version. Only
     /// the name is filtered, through the inner string filter on "baselayerName".
     /// </summary>
-    [QueryFilterType(ElementProperties.ElementLayerGroupBaseLayer)]
+    [QueryFilterType(ElementProperties.LAYERGROUP_BASELAYER)]
     public class LayerGroupBaseLayerQueryFilter : ThreeFieldsQueryFilter
     {
-        public LayerGroupBaseLayerQueryFilter() : base("id", "baselayerName", "baselayerMajorVersion", "baselayerMinorVersion", ElementProperties.ElementLayerGroupBaseLayer)
+        public LayerGroupBaseLayerQueryFilter() : base("id", "baselayerName", "baselayerMajorVersion", "baselayerMinorVersion", ElementProperties.LAYERGROUP_BASELAYER)
         {
             PageGetter = new LayerGroupThreeFieldsPageGetter(this);
         }
@@ -66,13 +66,13 @@ namespace Ralsalia.Server.Common.Filter
         /// <summary>
         /// The inner filter is created once per instance and reuses this filter's console property.
         /// </summary>
-        InnerLayerGroupBaseLayerNameQueryFilter innerFilter = new InnerLayerGroupBaseLayerNameQueryFilter("baselayerName", ElementProperties.ElementLayerGroupBaseLayer);
+        InnerLayerGroupBaseLayerNameQueryFilter innerFilter = new InnerLayerGroupBaseLayerNameQueryFilter("baselayerName", ElementProperties.LAYERGROUP_BASELAYER);
     }
 
-    [QueryFilterType(ElementProperties.ElementLayerGroupBaseLayerVersion)]
+    [QueryFilterType(ElementProperties.LAYERGROUP_BASELAYER_VERSION)]
     public class LayerGroupBaseLayerVersionQueryFilter : ImageVersionQueryFilter
     {
-        public LayerGroupBaseLayerVersionQueryFilter() : base("id", "baselayerMajorVersion", "baselayerMinorVersion", ElementProperties.ElementLayerGroupBaseLayerVersion)
+        public LayerGroupBaseLayerVersionQueryFilter() : base("id", "baselayerMajorVersion", "baselayerMinorVersion", ElementProperties.LAYERGROUP_BASELAYER_VERSION)
         {
             PageGetter = new LayerGroupThreeFieldsPageGetter(this);
         }
@@ -82,11 +82,11 @@ namespace Ralsalia.Server.Common.Filter
     /// This matches layer groups holding at least one layer of layerType 1 whose name meets the
     /// condition.
     /// </summary>
-    [QueryFilterType( ElementProperties.ElementLayerGroupAppLayers )]
+    [QueryFilterType( ElementProperties.LAYERGROUP_APPLAYER )]
     public class LayerGroupAppLayersQueryFilter : QueryColumnFilterBase
     {
         public LayerGroupAppLayersQueryFilter() :
-            base("layer.name", ElementProperties.ElementLayerGroupAppLayers)
+            base("layer.name", ElementProperties.LAYERGROUP_APPLAYER)
         {}
 
         public override ICriterion ApplyFilter(ISession session, ICriteria criteria, QueryFilterOperator op, object value)
@@ -112,10 +112,10 @@ namespace Ralsalia.Server.Common.Filter
     /// This uses the same subquery as the app layer name filter, but the condition compares
     /// layer.majorVersion and layer.minorVersion.
     /// </summary>
-    [QueryFilterType(ElementProperties.ElementLayerGroupAppLayerVersion)]
+    [QueryFilterType(ElementProperties.LAYERGROUP_APPLAYER_VERSION)]
     public class LayerGroupAppLayerVersionQueryFilter : ImageVersionQueryFilter
     {
-        public LayerGroupAppLayerVersionQueryFilter() : base("id", "layer.majorVersion", "layer.minorVersion", ElementProperties.ElementLayerGroupAppLayerVersion)
+        public LayerGroupAppLayerVersionQueryFilter() : base("id", "layer.majorVersion", "layer.minorVersion", ElementProperties.LAYERGROUP_APPLAYER_VERSION)
         { 
             PageGetter = new LayerGroupThreeFieldsPageGetter(this); 
         }

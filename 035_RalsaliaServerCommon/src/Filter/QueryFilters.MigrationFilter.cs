@@ -14,11 +14,11 @@ namespace Ralsalia.Server.Common.Filter
     /// This matches machines that have a non-obsolete assignment in the given status. Machines with
     /// no such assignment are left out, not returned with an empty status.
     /// </summary>
-    [QueryFilterType(ElementProperties.ElementStatus)]
+    [QueryFilterType(ElementProperties.CVD_ASSIGNMENT_STATUS)]
     public class CvdAssignmentStatusQueryFilter : QueryColumnFilterBase
     {
         public CvdAssignmentStatusQueryFilter()
-            : base("status", ElementProperties.ElementStatus)
+            : base("status", ElementProperties.CVD_ASSIGNMENT_STATUS)
         {
         }
         
@@ -26,7 +26,7 @@ namespace Ralsalia.Server.Common.Filter
         {
             // Any operator other than Equal is rejected with an exception rather than ignored, so
             // only Equal can be used with this property.
-            if (op.EnumValue != QueryFilterOperator.Codes.Equal)
+            if (op.EnumValue != QueryFilterOperator.Codes.Eq)
             {
                 throw new ApplicationException(string.Format("Operand '{0}' not supported by this filter", op.DisplayStringValue));
             }

@@ -7,59 +7,59 @@ namespace Ralsalia.Server.Common.Filter
     /// These filters page management nodes through CombinedMgmtNodePageGetter. The classes say
     /// CombinedMgmtNode and the properties say MongoNode; the attribute alone links the two.
     /// </summary>
-    [QueryFilterType(ElementProperties.ElementMongoNodeId)]
+    [QueryFilterType(ElementProperties.COMBINED_MGMT_NODE_ID)]
     public class CombinedMgmtNodeIdQueryFilter : NumericQueryFilter
     {
-        public CombinedMgmtNodeIdQueryFilter() : base("id", ElementProperties.ElementMongoNodeId) { PageGetter = new CombinedMgmtNodePageGetter(this); }
+        public CombinedMgmtNodeIdQueryFilter() : base("id", ElementProperties.COMBINED_MGMT_NODE_ID) { PageGetter = new CombinedMgmtNodePageGetter(this); }
     }
 
-    [QueryFilterType(ElementProperties.ElementMongoNodeCpu)]
+    [QueryFilterType(ElementProperties.COMBINED_MGMT_NODE_CPU)]
     public class CombinedMgmtNodeCpuQueryFilter : NumericQueryFilter
     {
-        public CombinedMgmtNodeCpuQueryFilter() : base("cpu", ElementProperties.ElementMongoNodeCpu) { PageGetter = new CombinedMgmtNodePageGetter(this); }
+        public CombinedMgmtNodeCpuQueryFilter() : base("cpu", ElementProperties.COMBINED_MGMT_NODE_CPU) { PageGetter = new CombinedMgmtNodePageGetter(this); }
     }
 
     /// <summary>
     /// ram and totalRam are independent numeric fields. A condition on one never refers to the
     /// other, so no ratio between them can be filtered.
     /// </summary>
-    [QueryFilterType(ElementProperties.ElementMongoNodeRam)]
+    [QueryFilterType(ElementProperties.COMBINED_MGMT_NODE_RAM)]
     public class CombinedMgmtNodeRamQueryFilter : NumericQueryFilter
     {
-        public CombinedMgmtNodeRamQueryFilter() : base("ram", ElementProperties.ElementMongoNodeRam) { PageGetter = new CombinedMgmtNodePageGetter(this); }
+        public CombinedMgmtNodeRamQueryFilter() : base("ram", ElementProperties.COMBINED_MGMT_NODE_RAM) { PageGetter = new CombinedMgmtNodePageGetter(this); }
     }
 
-    [QueryFilterType(ElementProperties.ElementMongoNodeTotalRam)]
+    [QueryFilterType(ElementProperties.COMBINED_MGMT_NODE_TOTAL_RAM)]
     public class CombinedMgmtNodeTotalRamQueryFilter : NumericQueryFilter
     {
-        public CombinedMgmtNodeTotalRamQueryFilter() : base("totalRam", ElementProperties.ElementMongoNodeTotalRam) { PageGetter = new CombinedMgmtNodePageGetter(this); }
+        public CombinedMgmtNodeTotalRamQueryFilter() : base("totalRam", ElementProperties.COMBINED_MGMT_NODE_TOTAL_RAM) { PageGetter = new CombinedMgmtNodePageGetter(this); }
     }
 
-    [QueryFilterType(ElementProperties.ElementMongoNodeName)]
+    [QueryFilterType(ElementProperties.COMBINED_MGMT_NODE_NAME)]
     public class CombinedMgmtNodeNameQueryFilter : StringQueryFilter
     {
-        public CombinedMgmtNodeNameQueryFilter() : base("name", ElementProperties.ElementMongoNodeName) { PageGetter = new CombinedMgmtNodePageGetter(this); }
+        public CombinedMgmtNodeNameQueryFilter() : base("name", ElementProperties.COMBINED_MGMT_NODE_NAME) { PageGetter = new CombinedMgmtNodePageGetter(this); }
     }
 
-    [QueryFilterType(ElementProperties.ElementMongoNodeVersion)]
+    [QueryFilterType(ElementProperties.COMBINED_MGMT_NODE_VERSION)]
     public class CombinedMgmtNodeVersionQueryFilter : StringQueryFilter
     {
-        public CombinedMgmtNodeVersionQueryFilter() : base("version", ElementProperties.ElementMongoNodeVersion) { PageGetter = new CombinedMgmtNodePageGetter(this); }
+        public CombinedMgmtNodeVersionQueryFilter() : base("version", ElementProperties.COMBINED_MGMT_NODE_VERSION) { PageGetter = new CombinedMgmtNodePageGetter(this); }
     }
 
-    [QueryFilterType(ElementProperties.ElementMongoNodeMongoVolumePath)]
+    [QueryFilterType(ElementProperties.COMBINED_MGMT_NODE_MONGO_VOLUME_PATH)]
     public class CombinedMgmtNodeMongoVolumePathQueryFilter : StringQueryFilter
     {
-        public CombinedMgmtNodeMongoVolumePathQueryFilter() : base("mongoVolumePath", ElementProperties.ElementMongoNodeMongoVolumePath) { PageGetter = new CombinedMgmtNodePageGetter(this); }
+        public CombinedMgmtNodeMongoVolumePathQueryFilter() : base("mongoVolumePath", ElementProperties.COMBINED_MGMT_NODE_MONGO_VOLUME_PATH) { PageGetter = new CombinedMgmtNodePageGetter(this); }
     }
 
-    [QueryFilterType(ElementProperties.ElementMongoNodeStatus)]
+    [QueryFilterType(ElementProperties.COMBINED_MGMT_NODE_STATUS)]
     public class CombinedMgmtNodeStatusQueryFilter : StringQueryFilter
     {
         /// <summary>
         /// Status is matched as text here, unlike the numeric status filters for assignments and
         /// download-only machines.
         /// </summary>
-        public CombinedMgmtNodeStatusQueryFilter() : base("status", ElementProperties.ElementMongoNodeStatus) { PageGetter = new CombinedMgmtNodePageGetter(this); }
+        public CombinedMgmtNodeStatusQueryFilter() : base("status", ElementProperties.COMBINED_MGMT_NODE_STATUS) { PageGetter = new CombinedMgmtNodePageGetter(this); }
     }
 }

@@ -7,31 +7,31 @@ namespace Ralsalia.Server.Common.Filter
     /// These filters work on source VM image records, paged by RvmSourceVmImagePageGetter. "id" is
     /// the image record's own key.
     /// </summary>
-    [QueryFilterType(ElementProperties.ElementSourceVmImageId)]
+    [QueryFilterType(ElementProperties.RVM_SOURCE_VM_IMAGE_ID)]
     public class RvmSourceVmImageIdQueryFilter : NumericQueryFilter
     {
-        public RvmSourceVmImageIdQueryFilter() : base("id", ElementProperties.ElementSourceVmImageId) { PageGetter = new RvmSourceVmImagePageGetter(this); }
+        public RvmSourceVmImageIdQueryFilter() : base("id", ElementProperties.RVM_SOURCE_VM_IMAGE_ID) { PageGetter = new RvmSourceVmImagePageGetter(this); }
     }
 
-    [QueryFilterType(ElementProperties.ElementSourceVmImageBinaryEncoding)]
+    [QueryFilterType(ElementProperties.RVM_SOURCE_VM_IMAGE_BINARY_ENCODING)]
     public class RvmSourceVmImageBinaryEncodingQueryFilter : StringQueryFilter
     {
-        public RvmSourceVmImageBinaryEncodingQueryFilter() : base("binaryEncoding", ElementProperties.ElementSourceVmImageBinaryEncoding) { PageGetter = new RvmSourceVmImagePageGetter(this); }
+        public RvmSourceVmImageBinaryEncodingQueryFilter() : base("binaryEncoding", ElementProperties.RVM_SOURCE_VM_IMAGE_BINARY_ENCODING) { PageGetter = new RvmSourceVmImagePageGetter(this); }
     }
 
-    [QueryFilterType(ElementProperties.ElementSourceVmImageImageData)]
+    [QueryFilterType(ElementProperties.RVM_SOURCE_VM_IMAGE_IMAGE_DATA)]
     public class RvmSourceVmImageImageDataQueryFilter : StringQueryFilter
     {
         /// <summary>
         /// imageData and binaryEncoding are separate fields. A condition on imageData compares the
         /// stored value as it is, apart from whatever binaryEncoding holds.
         /// </summary>
-        public RvmSourceVmImageImageDataQueryFilter() : base("imageData", ElementProperties.ElementSourceVmImageImageData) { PageGetter = new RvmSourceVmImagePageGetter(this); }
+        public RvmSourceVmImageImageDataQueryFilter() : base("imageData", ElementProperties.RVM_SOURCE_VM_IMAGE_IMAGE_DATA) { PageGetter = new RvmSourceVmImagePageGetter(this); }
     }
 
-    [QueryFilterType(ElementProperties.ElementSourceVmImageType)]
+    [QueryFilterType(ElementProperties.RVM_SOURCE_VM_IMAGE_TYPE)]
     public class RvmSourceVmImageTypeQueryFilter : StringQueryFilter
     {
-        public RvmSourceVmImageTypeQueryFilter() : base("type", ElementProperties.ElementSourceVmImageType) { PageGetter = new RvmSourceVmImagePageGetter(this); }
+        public RvmSourceVmImageTypeQueryFilter() : base("type", ElementProperties.RVM_SOURCE_VM_IMAGE_TYPE) { PageGetter = new RvmSourceVmImagePageGetter(this); }
     }
 }

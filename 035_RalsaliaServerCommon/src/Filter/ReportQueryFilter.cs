@@ -3,12 +3,11 @@ using NHibernate.Criterion;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Common.Core;
 using Ralsalia.Server.Common.PageGetter;
 
 namespace Ralsalia.Server.Common.Filter
 {
-    [QueryFilterType(ElementProperties.ReportIdQueryFilter)]
+    [QueryFilterType(ElementProperties.REPORT_ID)]
     public class ReportIdQueryFilter : NumericQueryFilter
     {
         #region c-tor
@@ -16,26 +15,26 @@ namespace Ralsalia.Server.Common.Filter
         /// Report filters all page through ReportPageGetter.
         /// </summary>
         public ReportIdQueryFilter()
-            : base("id", ElementProperties.ReportIdQueryFilter)
+            : base("id", ElementProperties.REPORT_ID)
         {
             PageGetter = new ReportPageGetter(this);
         }
         #endregion
     }
 
-    [QueryFilterType(ElementProperties.ReportNameQueryFilter)]
+    [QueryFilterType(ElementProperties.REPORT_NAME)]
     public class ReportNameQueryFilter : StringQueryFilter
         {
         #region c-tor
         public ReportNameQueryFilter()
-            : base("name", ElementProperties.ReportNameQueryFilter)
+            : base("name", ElementProperties.REPORT_NAME)
         {
             PageGetter = new ReportPageGetter(this);
         }
         #endregion
     }
 
-    [QueryFilterType(ElementProperties.ReportDetailsQueryFilter)]
+    [QueryFilterType(ElementProperties.REPORT_DETAILS)]
     public class ReportDetailsQueryFilter : StringQueryFilter
     {
     #region c-tor
@@ -44,40 +43,40 @@ namespace Ralsalia.Server.Common.Filter
         /// details is matched with string rules as free text.
         /// </summary>
         public ReportDetailsQueryFilter() 
-            : base("details", ElementProperties.ReportDetailsQueryFilter)
+            : base("details", ElementProperties.REPORT_DETAILS)
         {
             PageGetter = new ReportPageGetter(this);
         }
     #endregion
     }
 
-    [QueryFilterType(ElementProperties.ReportUserQueryFilter)]
+    [QueryFilterType(ElementProperties.REPORT_USER)]
     public class ReportUserQueryFilter : StringQueryFilter
     {
     #region c-tor
 
         public ReportUserQueryFilter()
-            : base("username", ElementProperties.ReportUserQueryFilter)
+            : base("username", ElementProperties.REPORT_USER)
         {
             PageGetter = new ReportPageGetter(this);
         }
     #endregion
     }
 
-    [QueryFilterType(ElementProperties.ReportCreationQueryFilter)]
+    [QueryFilterType(ElementProperties.REPORT_CREATED)]
     public class ReportCreationQueryFilter : DateTimeQueryFilter
     {
     #region c-tor
 
         public ReportCreationQueryFilter()
-            : base("created", ElementProperties.ReportCreationQueryFilter)
+            : base("created", ElementProperties.REPORT_CREATED)
         {
             PageGetter = new ReportPageGetter(this);
         }
     #endregion
     }
 
-    [QueryFilterType(ElementProperties.ReportTypeQueryFilter)]
+    [QueryFilterType(ElementProperties.REPORT_TYPE)]
     public class ReportTypeQueryFilter : EnumQueryFilter
     {
     #region c-tor
@@ -86,14 +85,14 @@ namespace Ralsalia.Server.Common.Filter
         /// Type goes through EnumQueryFilter, the only enum-based filter in these files.
         /// </summary>
         public ReportTypeQueryFilter()
-            : base("type", ElementProperties.ReportTypeQueryFilter)
+            : base("type", ElementProperties.REPORT_TYPE)
         {
             PageGetter = new ReportPageGetter(this);
         }
     #endregion
     }
 
-    [QueryFilterType(ElementProperties.ReportStatusQueryFilter)]
+    [QueryFilterType(ElementProperties.REPORT_STATUS)]
     public class ReportStatusQueryFilter : NumericQueryFilter
     {
     #region c-tor
@@ -102,7 +101,7 @@ namespace Ralsalia.Server.Common.Filter
         /// Status is compared as a number.
         /// </summary>
         public ReportStatusQueryFilter()
-            : base("status", ElementProperties.ReportStatusQueryFilter)
+            : base("status", ElementProperties.REPORT_STATUS)
         {
             PageGetter = new ReportPageGetter(this);
         }
@@ -112,7 +111,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Report web container id filter - semi-inner 
     /// </summary>
-    [QueryFilterType(ElementProperties.ReportWebContainerIdQueryFilter)]
+    [QueryFilterType(ElementProperties.REPORT_WEBCONTAINER_ID)]
     public class ReportWebContainerIdQueryFilter : NumericQueryFilter
     {
     #region c-tor
@@ -122,7 +121,7 @@ namespace Ralsalia.Server.Common.Filter
         /// itself.
         /// </summary>
         public ReportWebContainerIdQueryFilter()
-            : base("webReportContainerId", ElementProperties.ReportWebContainerIdQueryFilter)
+            : base("webReportContainerId", ElementProperties.REPORT_WEBCONTAINER_ID)
         {
             PageGetter = new ReportPageGetter(this);
         }
@@ -132,13 +131,13 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Report web container name filter - semi-inner 
     /// </summary>
-    [QueryFilterType(ElementProperties.ReportWebContainerNameQueryFilter)]
+    [QueryFilterType(ElementProperties.REPORT_WEBCONTAINER_NAME)]
     public class ReportWebContainerNameQueryFilter : StringQueryFilter
     {
     #region  C-tor
 
         public ReportWebContainerNameQueryFilter()
-            : base("webReportContainerName", ElementProperties.ReportWebContainerNameQueryFilter)
+            : base("webReportContainerName", ElementProperties.REPORT_WEBCONTAINER_NAME)
         {
              PageGetter = new ReportPageGetter(this);
         }
@@ -149,7 +148,7 @@ namespace Ralsalia.Server.Common.Filter
    /// Report container id filter - does Ralsalia.Server.Common.PageGetter.ReportPageGetter(this); 
    /// (by ourselves)
    /// </summary>
-    [QueryFilterType(ElementProperties.ReportContainerIdQueryFilter)]
+    [QueryFilterType(ElementProperties.REPORT_CONTAINER_ID)]
     public class ReportContainerIdQueryFilter : NumericQueryFilter
     {
         #region C-tor
@@ -159,7 +158,7 @@ namespace Ralsalia.Server.Common.Filter
         /// apart.
         /// </summary>
         public ReportContainerIdQueryFilter()
-            : base("id", ElementProperties.ReportContainerIdQueryFilter)
+            : base("id", ElementProperties.REPORT_CONTAINER_ID)
         {
             PageGetter = new ReportPageGetter(this);
         }
@@ -170,7 +169,7 @@ namespace Ralsalia.Server.Common.Filter
     /// Report container name filter does Ralsalia.Server.Common.PageGetter.ReportPageGetter(this);
     /// (by ourselves)
     /// </summary>
-    [QueryFilterType(ElementProperties.ReportContainerNameQueryFilter)]
+    [QueryFilterType(ElementProperties.REPORT_CONTAINER_NAME)]
     public class ReportContainerNameQueryFilter : StringQueryFilter
     {
         #region c-tor
@@ -179,7 +178,7 @@ namespace Ralsalia.Server.Common.Filter
         /// Same name path as ReportNameQueryFilter, told apart only by the field code.
         /// </summary>
         public ReportContainerNameQueryFilter()
-            : base("name", ElementProperties.ReportContainerNameQueryFilter)
+            : base("name", ElementProperties.REPORT_CONTAINER_NAME)
         {
             PageGetter = new ReportPageGetter(this);
         }
@@ -191,7 +190,7 @@ namespace Ralsalia.Server.Common.Filter
     /// does Ralsalia.Server.Common.PageGetter.ReportPageGetter(this);
     /// (by ourselves)
     /// </summary>
-    [QueryFilterType(ElementProperties.ReportContainerCreationQueryFilter)]
+    [QueryFilterType(ElementProperties.REPORT_CONTAINER_CREATED)]
     public class ReportContainerCreationQueryFilter : DateTimeQueryFilter
     {
          #region c-tor
@@ -199,7 +198,7 @@ namespace Ralsalia.Server.Common.Filter
         /// Same created path as ReportCreationQueryFilter, told apart only by the field code.
         /// </summary>
         public ReportContainerCreationQueryFilter()
-            : base("created", ElementProperties.ReportContainerCreationQueryFilter)
+            : base("created", ElementProperties.REPORT_CONTAINER_CREATED)
         {
             PageGetter = new ReportPageGetter(this);
         }

@@ -3,7 +3,6 @@ using NHibernate.Criterion;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Common.Core;
 using Ralsalia.Server.Common.PageGetter;
 
 namespace Ralsalia.Server.Common.Filter
@@ -11,7 +10,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// br info id failter
     /// </summary>
-    [QueryFilterType(ElementProperties.ServerIdQueryFilter)]
+    [QueryFilterType(ElementProperties.SERVER_ID)]
     public class ServerIdQueryFilter : NumericQueryFilter
     {
         #region c-tor
@@ -20,7 +19,7 @@ namespace Ralsalia.Server.Common.Filter
         /// of the statistics entity.
         /// </summary>
         public ServerIdQueryFilter()
-            : base("id", ElementProperties.ServerIdQueryFilter)
+            : base("id", ElementProperties.SERVER_ID)
         {
             PageGetter = new ServerStatPageGetter(this);
         }
@@ -30,7 +29,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// br info name failter
     /// </summary>
-    [QueryFilterType(ElementProperties.ServerNameQueryFilter)]
+    [QueryFilterType(ElementProperties.SERVER_NAME)]
     public class ServerNameQueryFilter : StringQueryFilter
     {
         #region c-tor
@@ -38,7 +37,7 @@ namespace Ralsalia.Server.Common.Filter
         /// The server name is stored in the server property.
         /// </summary>
         public ServerNameQueryFilter()
-            : base("server", ElementProperties.ServerNameQueryFilter)
+            : base("server", ElementProperties.SERVER_NAME)
         {
             PageGetter = new ServerStatPageGetter(this);
         }
@@ -48,12 +47,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// br info connections failter
     /// </summary>
-    [QueryFilterType(ElementProperties.ServerConnectionsQueryFilter)]
+    [QueryFilterType(ElementProperties.SERVER_CONNECTIONS)]
     public class ServerConnectionsQueryFilter : NumericQueryFilter
     {
         #region c-tor
         public ServerConnectionsQueryFilter()
-            : base("connections", ElementProperties.ServerConnectionsQueryFilter)
+            : base("connections", ElementProperties.SERVER_CONNECTIONS)
         {
             PageGetter = new ServerStatPageGetter(this);
         }
@@ -63,12 +62,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// br info maximum connections failter
     /// </summary>
-    [QueryFilterType(ElementProperties.ServerMaxConnectionsQueryFilter)]
+    [QueryFilterType(ElementProperties.SERVER_MAX_CONNECTIONS)]
     public class ServerMaxConnectionsQueryFilter : NumericQueryFilter
     {
         #region c-tor
         public ServerMaxConnectionsQueryFilter()
-            : base("maxConnections", ElementProperties.ServerMaxConnectionsQueryFilter)
+            : base("maxConnections", ElementProperties.SERVER_MAX_CONNECTIONS)
         {
             PageGetter = new ServerStatPageGetter(this);
         }
@@ -78,7 +77,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// br info cpu failter
     /// </summary>
-    [QueryFilterType(ElementProperties.ServerCpuQueryFilter)]
+    [QueryFilterType(ElementProperties.SERVER_CPU)]
     public class ServerCpuQueryFilter : NumericQueryFilter
     {
         #region c-tor
@@ -87,7 +86,7 @@ namespace Ralsalia.Server.Common.Filter
         /// values hold.
         /// </summary>
         public ServerCpuQueryFilter()
-            : base("cpu", ElementProperties.ServerCpuQueryFilter)
+            : base("cpu", ElementProperties.SERVER_CPU)
         {
             PageGetter = new ServerStatPageGetter(this);
         }
@@ -97,12 +96,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// br info usedMemory failter
     /// </summary>
-    [QueryFilterType(ElementProperties.ServerUsedMemoryQueryFilter)]
+    [QueryFilterType(ElementProperties.SERVER_USED_MEMORY)]
     public class ServerUsedMemoryQueryFilter : NumericQueryFilter
     {
         #region c-tor
         public ServerUsedMemoryQueryFilter()
-            : base("usedMemory", ElementProperties.ServerUsedMemoryQueryFilter)
+            : base("usedMemory", ElementProperties.SERVER_USED_MEMORY)
         {
             PageGetter = new ServerStatPageGetter(this);
         }
@@ -112,12 +111,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// br info totalRam failter
     /// </summary>
-    [QueryFilterType(ElementProperties.ServerTotalRamQueryFilter)]
+    [QueryFilterType(ElementProperties.SERVER_TOTAL_RAM)]
     public class ServerTotalRamQueryFilter : NumericQueryFilter
     {
         #region c-tor
         public ServerTotalRamQueryFilter()
-            : base("totalRam", ElementProperties.ServerTotalRamQueryFilter)
+            : base("totalRam", ElementProperties.SERVER_TOTAL_RAM)
         {
             PageGetter = new ServerStatPageGetter(this);
         }
@@ -127,7 +126,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// br info up failter
     /// </summary>
-    [QueryFilterType(ElementProperties.ServerUpQueryFilter)]
+    [QueryFilterType(ElementProperties.SERVER_UP)]
     public class ServerUpQueryFilter : StringQueryFilter
     {
         #region c-tor
@@ -135,7 +134,7 @@ namespace Ralsalia.Server.Common.Filter
         /// up is matched with string rules, not as a bool like useSslTransport.
         /// </summary>
         public ServerUpQueryFilter()
-            : base("up", ElementProperties.ServerUpQueryFilter)
+            : base("up", ElementProperties.SERVER_UP)
         {
             PageGetter = new ServerStatPageGetter(this);
         }
@@ -145,7 +144,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// br info uptime failter
     /// </summary>
-    [QueryFilterType(ElementProperties.ServerUptimeQueryFilter)]
+    [QueryFilterType(ElementProperties.SERVER_UPTIME)]
     public class ServerUptimeQueryFilter : DurationQueryFilter
     {
         #region c-tor
@@ -154,7 +153,7 @@ namespace Ralsalia.Server.Common.Filter
         /// NumericQueryFilter.
         /// </summary>
         public ServerUptimeQueryFilter()
-            : base("upTime", ElementProperties.ServerUptimeQueryFilter)
+            : base("upTime", ElementProperties.SERVER_UPTIME)
         {
             PageGetter = new ServerStatPageGetter(this);
         }
@@ -164,12 +163,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// br info use ssl transport failter
     /// </summary>
-    [QueryFilterType(ElementProperties.ServerUseSslQueryFilter)]
+    [QueryFilterType(ElementProperties.SERVER_USE_SSL)]
     public class ServerUseSslQueryFilter : BoolQueryFilter
     {
         #region c-tor
         public ServerUseSslQueryFilter()
-            : base("useSslTransport", ElementProperties.ServerUseSslQueryFilter)
+            : base("useSslTransport", ElementProperties.SERVER_USE_SSL)
         {
             PageGetter = new ServerStatPageGetter(this);
         }
@@ -179,7 +178,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// br info bind port failter
     /// </summary>
-    [QueryFilterType(ElementProperties.ServerPortQueryFilter)]
+    [QueryFilterType(ElementProperties.SERVER_PORT)]
     public class ServerPortQueryFilter : NumericQueryFilter
     {
         #region c-tor
@@ -187,7 +186,7 @@ namespace Ralsalia.Server.Common.Filter
         /// The bind port is compared numerically.
         /// </summary>
         public ServerPortQueryFilter()
-            : base("bindPort", ElementProperties.ServerPortQueryFilter)
+            : base("bindPort", ElementProperties.SERVER_PORT)
         {
             PageGetter = new ServerStatPageGetter(this);
         }
@@ -197,7 +196,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// ssl certificate subject name failter
     /// </summary>
-    [QueryFilterType(ElementProperties.ServerCertSubQueryFilter)]
+    [QueryFilterType(ElementProperties.SERVER_CERTIFICATE_SUB)]
     public class ServerCertSubQueryFilter : StringQueryFilter
     {
         #region c-tor
@@ -205,7 +204,7 @@ namespace Ralsalia.Server.Common.Filter
         /// Certificate subject and issuer are string matches on separate properties.
         /// </summary>
         public ServerCertSubQueryFilter()
-            : base("certificateSubjectName", ElementProperties.ServerCertSubQueryFilter)
+            : base("certificateSubjectName", ElementProperties.SERVER_CERTIFICATE_SUB)
         {
             PageGetter = new ServerStatPageGetter(this);
         }
@@ -215,12 +214,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// ssl certificate issuer name failter
     /// </summary>
-    [QueryFilterType(ElementProperties.ServerCertIssuerQueryFilter)]
+    [QueryFilterType(ElementProperties.SERVER_CERTIFICATE_ISSUER)]
     public class ServerCertIssuerQueryFilter : StringQueryFilter
     {
         #region c-tor
         public ServerCertIssuerQueryFilter()
-            : base("certificateIssuerName", ElementProperties.ServerCertIssuerQueryFilter)
+            : base("certificateIssuerName", ElementProperties.SERVER_CERTIFICATE_ISSUER)
         {
             PageGetter = new ServerStatPageGetter(this);
         }
@@ -230,12 +229,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// http server version failter
     /// </summary>
-    [QueryFilterType(ElementProperties.ServerVersionQueryFilter)]
+    [QueryFilterType(ElementProperties.SERVER_VERSION)]
     public class ServerVersionQueryFilter : StringQueryFilter
     {
         #region c-tor
         public ServerVersionQueryFilter()
-            : base("version", ElementProperties.ServerVersionQueryFilter)
+            : base("version", ElementProperties.SERVER_VERSION)
         {
             PageGetter = new ServerStatPageGetter(this);
         }

@@ -52,17 +52,17 @@ namespace Ralsalia.Server.Common.Filter
             {
                 // Equal is the half-open band [lower, higher). The other operators use the band
                 // edges, so Less excludes the whole band and LessOrEqual includes it.
-                case QueryFilterOperator.Codes.Equal:
+                case QueryFilterOperator.Codes.Eq:
                     return Restrictions.And(Restrictions.Ge(fieldname, lowerLimit), Restrictions.Lt(fieldname, heigherLimit));
-                case QueryFilterOperator.Codes.NotEqual:
+                case QueryFilterOperator.Codes.Neq:
                     return Restrictions.Or(Restrictions.Ge(fieldname, heigherLimit), Restrictions.Lt(fieldname, lowerLimit));
-                case QueryFilterOperator.Codes.Less:
+                case QueryFilterOperator.Codes.Lt:
                     return Restrictions.Lt(fieldname, lowerLimit);
-                case QueryFilterOperator.Codes.LessOrEqual:
+                case QueryFilterOperator.Codes.Le:
                     return Restrictions.Lt(fieldname, heigherLimit);
-                case QueryFilterOperator.Codes.Greater:
+                case QueryFilterOperator.Codes.Gt:
                     return Restrictions.Ge(fieldname, heigherLimit);
-                case QueryFilterOperator.Codes.GreaterOrEqual:
+                case QueryFilterOperator.Codes.Ge:
                     return Restrictions.Ge(fieldname, lowerLimit);
                 default:
                     return null;

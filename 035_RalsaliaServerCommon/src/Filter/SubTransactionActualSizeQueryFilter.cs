@@ -4,12 +4,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Compares against "actualTransferSize" through the size filter, not as a plain number.
     /// </summary>
-    [QueryFilterType(ElementProperties.SubTransactionActualSize)]
+    [QueryFilterType(ElementProperties.SUBTRANSACTION_ACTUAL_SIZE)]
     public class SubTransactionActualSizeQueryFilter : SizeMBToBytesQueryFilter
     {
         public SubTransactionActualSizeQueryFilter()
             :
-                base("actualTransferSize", ElementProperties.SubTransactionActualSize)
+                base("actualTransferSize", ElementProperties.SUBTRANSACTION_ACTUAL_SIZE)
         {
             PageGetter = new SubTransactionPageGetter(this);
         }

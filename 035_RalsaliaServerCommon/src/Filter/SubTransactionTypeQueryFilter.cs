@@ -5,12 +5,12 @@ namespace Ralsalia.Server.Common.Filter
     /// Shares "trnType" with TransactionTypeQueryFilter; only the field code and page getter
     /// differ.
     /// </summary>
-    [QueryFilterType(ElementProperties.SubTransactionType)]
+    [QueryFilterType(ElementProperties.SUBTRANSACTION_TYPE)]
     public class SubTransactionTypeQueryFilter : NumericQueryFilter
     {
         public SubTransactionTypeQueryFilter()
             :
-                base("trnType", ElementProperties.SubTransactionType)
+                base("trnType", ElementProperties.SUBTRANSACTION_TYPE)
         {
             PageGetter = new SubTransactionPageGetter(this);
         }

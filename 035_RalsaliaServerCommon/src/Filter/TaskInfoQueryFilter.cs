@@ -3,7 +3,6 @@ using NHibernate.Criterion;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Common.Core;
 using Ralsalia.Server.Common.PageGetter;
 
 namespace Ralsalia.Server.Common.Filter
@@ -11,7 +10,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// task id failter
     /// </summary>
-    [QueryFilterType(ElementProperties.TaskIdQueryFilter)]
+    [QueryFilterType(ElementProperties.TASK_ID)]
     public class TaskIdQueryFilter : NumericQueryFilter
     {
         #region c-tor
@@ -20,7 +19,7 @@ namespace Ralsalia.Server.Common.Filter
         /// task entity itself with no association prefix.
         /// </summary>
         public TaskIdQueryFilter()
-            : base("id", ElementProperties.TaskIdQueryFilter)
+            : base("id", ElementProperties.TASK_ID)
         {
             PageGetter = new TaskInfoPageGetter(this);
         }
@@ -30,7 +29,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Task name filter.
     /// </summary>
-    [QueryFilterType(ElementProperties.TaskNameQueryFilter)]
+    [QueryFilterType(ElementProperties.TASK_NAME)]
     public class TaskNameQueryFilter : CodeQueryFilter
     {
         #region c-tor
@@ -39,7 +38,7 @@ namespace Ralsalia.Server.Common.Filter
         /// assignment task-name filter uses the same base on task.name.
         /// </summary>
         public TaskNameQueryFilter()
-            : base("name", ElementProperties.TaskNameQueryFilter)
+            : base("name", ElementProperties.TASK_NAME)
         {
             PageGetter = new TaskInfoPageGetter(this);
         }
@@ -49,7 +48,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// task status type failter
     /// </summary>
-    [QueryFilterType(ElementProperties.TaskStatusTypeQueryFilter)]
+    [QueryFilterType(ElementProperties.TASK_STATUS_TYPE)]
     public class TaskStatusTypeQueryFilter : CodeQueryFilter
     {
         #region c-tor
@@ -58,7 +57,7 @@ namespace Ralsalia.Server.Common.Filter
         /// below on a separate property.
         /// </summary>
         public TaskStatusTypeQueryFilter()
-            : base("statusCode", ElementProperties.TaskStatusTypeQueryFilter)
+            : base("statusCode", ElementProperties.TASK_STATUS_TYPE)
         {
             PageGetter = new TaskInfoPageGetter(this);
         }
@@ -68,12 +67,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// task status filter
     /// </summary>
-    [QueryFilterType(ElementProperties.TaskStatusQueryFilter)]
+    [QueryFilterType(ElementProperties.TASK_STATUS)]
     public class TaskStatusQueryFilter : StringQueryFilter
     {
         #region c-tor
         public TaskStatusQueryFilter()
-            : base("status", ElementProperties.TaskStatusQueryFilter)
+            : base("status", ElementProperties.TASK_STATUS)
         {
             PageGetter = new TaskInfoPageGetter(this);
         }
@@ -83,12 +82,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// task Entity filter
     /// </summary>
-    [QueryFilterType(ElementProperties.TaskEntityQueryFilter)]
+    [QueryFilterType(ElementProperties.TASK_ENTITY)]
     public class TaskEntityQueryFilter : StringQueryFilter
     {
         #region c-tor
         public TaskEntityQueryFilter()
-            : base("entity", ElementProperties.TaskEntityQueryFilter)
+            : base("entity", ElementProperties.TASK_ENTITY)
         {
             PageGetter = new TaskInfoPageGetter(this);
         }
@@ -98,7 +97,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// task progress filter
     /// </summary>
-    [QueryFilterType(ElementProperties.TaskProgressQueryFilter)]
+    [QueryFilterType(ElementProperties.TASK_PROGRESS)]
     public class TaskProgressQueryFilter : NumericQueryFilter
         
     {
@@ -107,7 +106,7 @@ namespace Ralsalia.Server.Common.Filter
         /// percentage is compared numerically as a progress value.
         /// </summary>
         public TaskProgressQueryFilter()
-            : base("percentage", ElementProperties.TaskProgressQueryFilter)
+            : base("percentage", ElementProperties.TASK_PROGRESS)
         {
             PageGetter = new TaskInfoPageGetter(this);
         }
@@ -117,12 +116,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// task start-time filter
     /// </summary>
-    [QueryFilterType(ElementProperties.TaskStartTimeQueryFilter)]
+    [QueryFilterType(ElementProperties.TASK_START_TIME)]
     public class TaskStartTimeQueryFilter : DateTimeQueryFilter
     {
         #region c-tor
         public TaskStartTimeQueryFilter()
-            : base("startTime", ElementProperties.TaskStartTimeQueryFilter)
+            : base("startTime", ElementProperties.TASK_START_TIME)
         {
             PageGetter = new TaskInfoPageGetter(this);
         }
@@ -132,12 +131,12 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// task end-time filter
     /// </summary>
-    [QueryFilterType(ElementProperties.TaskEndTimeQueryFilter)]
+    [QueryFilterType(ElementProperties.TASK_END_TIME)]
     public class TaskEndTimeQueryFilter : DateTimeQueryFilter
     {
         #region c-tor
         public TaskEndTimeQueryFilter()
-            : base("endTime", ElementProperties.TaskEndTimeQueryFilter)
+            : base("endTime", ElementProperties.TASK_END_TIME)
         {
             PageGetter = new TaskInfoPageGetter(this);
         }
@@ -147,7 +146,7 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// task username filter
     /// </summary>
-    [QueryFilterType(ElementProperties.TaskUserNameQueryFilter)]
+    [QueryFilterType(ElementProperties.TASK_USER)]
     public class TaskUserNameQueryFilter : StringQueryFilter
     {
         #region c-tor
@@ -156,7 +155,7 @@ namespace Ralsalia.Server.Common.Filter
         /// property through task.username.
         /// </summary>
         public TaskUserNameQueryFilter()
-            : base("username", ElementProperties.TaskUserNameQueryFilter)
+            : base("username", ElementProperties.TASK_USER)
         {
             PageGetter = new TaskInfoPageGetter(this);
         }

@@ -55,7 +55,14 @@ namespace Ralsalia.Server.Common.Filter
             get { return miniFieldName; }
         }
 
-        public abstract ICriterion ApplyFilterInternal(ISession session, ICriteria criteria, QueryFilterOperator op, object value);
+        /// <summary>
+        /// A filter that adds no rule of its own (the base image name and version columns) matches
+        /// on its major column, like a single-column filter.
+        /// </summary>
+        public virtual ICriterion ApplyFilterInternal(ISession session, ICriteria criteria, QueryFilterOperator op, object value)
+        {
+            return base.ApplyFilter(session, criteria, op, value);
+        }
 
         /// <summary>
         /// This bypasses the base operator switch and its support check completely. Any operator

@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Duration is handled by DurationQueryFilter over the stored "duration" property.
     /// </summary>
-    [QueryFilterType(ElementProperties.TransactionDuration)]
+    [QueryFilterType(ElementProperties.TRANSACTION_DURATION)]
     public class TransactionDurationQueryFilter : DurationQueryFilter
     {
         public TransactionDurationQueryFilter()
-            : base("duration", ElementProperties.TransactionDuration)
+            : base("duration", ElementProperties.TRANSACTION_DURATION)
         {
             PageGetter = new TransactionPageGetter(this);
         }

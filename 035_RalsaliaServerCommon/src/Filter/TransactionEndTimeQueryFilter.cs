@@ -4,10 +4,10 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Transaction end time; shares the "endTime" path with the subtransaction filter.
     /// </summary>
-    [QueryFilterType(ElementProperties.TransactionEndTime)]
+    [QueryFilterType(ElementProperties.TRANSACTION_END)]
     public class TransactionEndTimeQueryFilter : DateTimeQueryFilter
     {
-        public TransactionEndTimeQueryFilter() : base("endTime", ElementProperties.TransactionEndTime)
+        public TransactionEndTimeQueryFilter() : base("endTime", ElementProperties.TRANSACTION_END)
         {
             PageGetter = new TransactionPageGetter(this);
         }

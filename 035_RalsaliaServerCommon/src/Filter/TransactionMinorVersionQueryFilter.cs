@@ -9,11 +9,11 @@ namespace Ralsalia.Server.Common.Filter
     /// Compares the policy minor version on its own, as a number; the major version is not
     /// considered.
     /// </summary>
-    [QueryFilterType(ElementProperties.TransactionPolicyMinorVersion)]
+    [QueryFilterType(ElementProperties.TRANSACTION_MINOR_VERSION)]
     public class TransactionMinorVersionQueryFilter : NumericQueryFilter
     {
         public TransactionMinorVersionQueryFilter()
-            : base("minorVersion", ElementProperties.TransactionPolicyMinorVersion)
+            : base("minorVersion", ElementProperties.TRANSACTION_MINOR_VERSION)
         {
             PageGetter = new TransactionPageGetter(this);
         }

@@ -4,17 +4,15 @@ using NHibernate.Dialect;
 using NHibernate;
 using NHibernate.Mapping;
 using NHibernate.Criterion;
-using Ralsalia.Server.Common.Database.Mapping;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Common.Database.DTO;
 
 namespace Ralsalia.Server.Common.Filter
 {
-    [QueryFilterType(ElementProperties.TransactionId)]
+    [QueryFilterType(ElementProperties.TRANSACTION_ID)]
     public class TransactionIdQueryFilter : NumericQueryFilter
     {
         public TransactionIdQueryFilter()
-            : base("id", ElementProperties.TransactionId)
+            : base("id", ElementProperties.TRANSACTION_ID)
         {
             this.PageGetter = new TransactionPageGetter(this);
         }
@@ -24,12 +22,12 @@ namespace Ralsalia.Server.Common.Filter
     /// The base image is shown as a name plus major and minor version, held in three fields of the
     /// baseImage property.
     /// </summary>
-    [QueryFilterType(ElementProperties.TransactionBaseImage)]
+    [QueryFilterType(ElementProperties.TRANSACTION_BASE_IMAGE)]
     public class TransactionBaseImageQueryFilter : ThreeFieldsQueryFilter
     {
         public TransactionBaseImageQueryFilter()
             : base("id","baseImage.name", "baseImage.majorVersion",
-            "baseImage.minorVersion", ElementProperties.TransactionBaseImage)
+            "baseImage.minorVersion", ElementProperties.TRANSACTION_BASE_IMAGE)
         {
             this.PageGetter = new TransactionBaseImagePageGetter(this);
         }
@@ -39,7 +37,7 @@ namespace Ralsalia.Server.Common.Filter
     /// Keeps the base image filter's fields and page getter but answers for the name alone, with
     /// string operators supplied by the inner filter.
     /// </summary>
-    [QueryFilterType(ElementProperties.TransactionBaseImageName)]
+    [QueryFilterType(ElementProperties.TRANSACTION_BASE_IMAGE_NAME)]
     public class TransactionBaseImageNameQueryFilter : TransactionBaseImageQueryFilter
     {
         // inner class used to define the rules of the filter
@@ -51,7 +49,7 @@ namespace Ralsalia.Server.Common.Filter
         {
             // This runs after base() has already registered TransactionBaseImage and built the
             // page getter. The property code is then replaced, and that page getter is kept.
-            this.FieldCode = ElementProperties.TransactionBaseImageName;
+            this.FieldCode = ElementProperties.TRANSACTION_BASE_IMAGE_NAME;
         }
 
         public override ICriterion ApplyFilterInternal(ISession session,
@@ -66,14 +64,14 @@ namespace Ralsalia.Server.Common.Filter
         private sealed class InnerTransactionBaseImageQueryFilter : StringQueryFilter
         {
             public InnerTransactionBaseImageQueryFilter()
-                : base("baseImage.name", ElementProperties.TransactionBaseImageName)
+                : base("baseImage.name", ElementProperties.TRANSACTION_BASE_IMAGE_NAME)
             {
             }
         }
     }
 
     // the image version of transaction filter
-    [QueryFilterType(ElementProperties.TransactionBaseImageVersion)]
+    [QueryFilterType(ElementProperties.TRANSACTION_BASE_IMAGE_VERSION)]
     public class TransactionBaseImageVersionQueryFilter : TransactionBaseImageQueryFilter
     {
         // inner class used to define the rules of the filter
@@ -86,7 +84,7 @@ namespace Ralsalia.Server.Common.Filter
         /// </summary>
         public TransactionBaseImageVersionQueryFilter() : base()
         {
-            this.FieldCode = ElementProperties.TransactionBaseImageVersion;
+            this.FieldCode = ElementProperties.TRANSACTION_BASE_IMAGE_VERSION;
         }
 
         // just using the ImageVersion filter on base image and version
@@ -103,18 +101,18 @@ namespace Ralsalia.Server.Common.Filter
         {
             public InnerTransactionBaseImageVersionQueryFilter()
                 : base("baseImage.name", "baseImage.majorVersion",
-                "baseImage.minorVersion", ElementProperties.TransactionBaseImageVersion)
+                "baseImage.minorVersion", ElementProperties.TRANSACTION_BASE_IMAGE_VERSION)
             {
             }
         }
     }
 
-    [QueryFilterType(ElementProperties.TransactionMachineVersion)]
+    [QueryFilterType(ElementProperties.TRANSACTION_MACHINE_VERSION)]
     public class TransactionMachineVersionQueryFilter : ImageVersionQueryFilter
     {
         public TransactionMachineVersionQueryFilter()
             : base("id","majorVersion","minorVersion",
-            ElementProperties.TransactionMachineVersion)
+            ElementProperties.TRANSACTION_MACHINE_VERSION)
         {
         }
     }

@@ -5,11 +5,11 @@ namespace Ralsalia.Server.Common.Filter
     /// The class name says Size, but it is registered for TransactionTotalDataSize on
     /// "totalDataSize".
     /// </summary>
-    [QueryFilterType(ElementProperties.TransactionTotalDataSize)]
+    [QueryFilterType(ElementProperties.TRANSACTION_TOTAL_SIZE)]
     public class TransactionSizeQueryFilter : SizeMBToBytesQueryFilter
     {
         public TransactionSizeQueryFilter()
-            : base("totalDataSize", ElementProperties.TransactionTotalDataSize)
+            : base("totalDataSize", ElementProperties.TRANSACTION_TOTAL_SIZE)
         {
             PageGetter = new TransactionPageGetter(this);
         }

@@ -5,10 +5,10 @@ namespace Ralsalia.Server.Common.Filter
     /// Same "startTime" path as the subtransaction filter; only the field code and page getter
     /// differ.
     /// </summary>
-    [QueryFilterType(ElementProperties.TransactionStartTime)]
+    [QueryFilterType(ElementProperties.TRANSACTION_START)]
     public class TransactionStartTimeQueryFilter : DateTimeQueryFilter
     {
-        public TransactionStartTimeQueryFilter():base("startTime",ElementProperties.TransactionStartTime)
+        public TransactionStartTimeQueryFilter():base("startTime",ElementProperties.TRANSACTION_START)
         {
              PageGetter = new TransactionPageGetter(this);
         }

@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// Status is compared as a number on "trnStatus", the same path subtransactions use.
     /// </summary>
-    [QueryFilterType(ElementProperties.TransactionStatus)]
+    [QueryFilterType(ElementProperties.TRANSACTION_STATUS)]
     public class TransactionStatusQueryFilter : NumericQueryFilter
     {
         public TransactionStatusQueryFilter()
-            : base("trnStatus", ElementProperties.TransactionStatus)
+            : base("trnStatus", ElementProperties.TRANSACTION_STATUS)
         {
             PageGetter = new TransactionPageGetter(this);
         }

@@ -6,12 +6,12 @@ using Ralsalia.Common.Filter;
 
 namespace Ralsalia.Server.Common.Filter
 {
-    [QueryFilterType(ElementProperties.TransactionSubnet)]
+    [QueryFilterType(ElementProperties.TRANSACTION_SUBNET)]
     public class TransactionSubnetQueryFilter : NumericQueryFilter
     {
         public TransactionSubnetQueryFilter()
             :
-                base("pvd.container.SubnetInfos.subnetMaskV4", ElementProperties.TransactionSubnet)
+                base("pvd.container.SubnetInfos.subnetMaskV4", ElementProperties.TRANSACTION_SUBNET)
         {
             PageGetter = new TransactionPageGetter(this);
         }

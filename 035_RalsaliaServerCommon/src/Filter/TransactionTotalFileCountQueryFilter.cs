@@ -4,11 +4,11 @@ namespace Ralsalia.Server.Common.Filter
     /// <summary>
     /// File counts are plain numbers, unlike the byte sizes handled by SizeMBToBytesQueryFilter.
     /// </summary>
-    [QueryFilterType(ElementProperties.TransactionTotalFileCount)]
+    [QueryFilterType(ElementProperties.TRANSACTION_TOTAL_FILE_COUNT)]
     public class TransactionTotalFileCountQueryFilter : NumericQueryFilter
     {
         public TransactionTotalFileCountQueryFilter()
-            : base("totalFileCount", ElementProperties.TransactionTotalFileCount)
+            : base("totalFileCount", ElementProperties.TRANSACTION_TOTAL_FILE_COUNT)
         {
             PageGetter = new TransactionPageGetter(this);
         }
