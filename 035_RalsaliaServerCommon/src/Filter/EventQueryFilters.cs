@@ -189,7 +189,7 @@ namespace Ralsalia.Server.Common.Filter
                             Restrictions.Like("longDescriptionParams", "%" + s + "%")));
                     return conj;
 
-                // Supported operators other than LikeAll return null.
+                // Supported operators other than Contains return null.
                 default:
                     return null;
             }
