@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Ralsalia.Common;
-using Ralsalia.Common.Constants;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common.Entities;
@@ -11,8 +10,6 @@ using NHibernate;
 using NHibernate.Linq;
 using NHibernate.Transform;
 using System.Collections;
-using Ralsalia.Server.Common.Entities.Constants;
-using Ralsalia.Common.Utils;
 using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
 
 namespace Ralsalia.Server.Common.Management.Server.Server.Validations

@@ -44,23 +44,23 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations
         IList<ValidatorType> GetSetDriverLibraryValidations();
 
         [FlowDescription("Assign Layer, Update App Layers")]
-        [FlowEnumeration(FlowEnumeration.AssignLayer)]
+        [FlowEnumeration(FlowEnumeration.LayersAssignment)]
         IList<ValidatorType> GetLayersAssignmentValidations();
 
         [FlowDescription("Enforce Base Layer")]
-        [FlowEnumeration(FlowEnumeration.EnforceBaseLayer)]
+        [FlowEnumeration(FlowEnumeration.BaseLayerEnforcement)]
         IList<ValidatorType> GetBaseLayerEnforcementValidations();
 
         [FlowDescription("Centralize Endpoint with Layers")]
-        [FlowEnumeration(FlowEnumeration.CentrailzeWithLayers)]
+        [FlowEnumeration(FlowEnumeration.LayersAssignmentToDevice)]
         IList<ValidatorType> GetLayersAssignmentToDeviceValidations();
 
         [FlowDescription("Entitlement with Layers")]
-        [FlowEnumeration(FlowEnumeration.EntitlementWithLayers)]
+        [FlowEnumeration(FlowEnumeration.LayersAssignmentToEntitlement)]
         IList<ValidatorType> GetLayersAssignmentToEntitlementValidations();
 
         [FlowDescription("Entitlement DomainInfo")]
-        [FlowEnumeration(FlowEnumeration.EntitlementDomainInfo)]
+        [FlowEnumeration(FlowEnumeration.DomainInfoForEntitlement)]
         IList<ValidatorType> GetDomainInfoForEntitlementValidations();
 
         [FlowDescription("Migration to another OS with Layers")]
@@ -68,7 +68,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations
         IList<ValidatorType> GetOsMigrationValidations();
 
         [FlowDescription("Start App Layer capture")]
-        [FlowEnumeration(FlowEnumeration.CaptureAppLayer)]
+        [FlowEnumeration(FlowEnumeration.StartAppLayerCapture)]
         IList<ValidatorType> GetStartAppLayerCaptureValidations();
 
         [FlowDescription("Rebase")]
@@ -79,11 +79,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations
         /// Shares its description with the next method; they differ only in FlowEnumeration.
         /// </summary>
         [FlowDescription("Provisioning")]
-        [FlowEnumeration(FlowEnumeration.BaseImageProvisioning)]
+        [FlowEnumeration(FlowEnumeration.Provisioning)]
         IList<ValidatorType> GetBaseImageProvisioningValidations();
 
         [FlowDescription("Provisioning")]
-        [FlowEnumeration(FlowEnumeration.BaseImageWithLayersProvisioning)]
+        [FlowEnumeration(FlowEnumeration.ProvisioningWithAppLayers)]
         IList<ValidatorType> GetBaseImageWithLayersProvisioningValidations();
 
         [FlowDescription("Restore")]

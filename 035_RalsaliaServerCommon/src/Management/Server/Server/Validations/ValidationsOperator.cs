@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Common.Management.Server.Modules;
 using Ralsalia.Server.Common.Management.Server.Server.Validations.Validators;
 
 namespace Ralsalia.Server.Common.Management.Server.Server.Validations

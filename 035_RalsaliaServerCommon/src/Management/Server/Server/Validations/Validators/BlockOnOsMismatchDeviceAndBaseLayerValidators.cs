@@ -82,7 +82,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Validators
 			{
 				// When suppressXpEmbeddedValidation is set, a WindowsXPEmbedded to
 				// WindowsXPEmbedded migration still reports the problem, but as non-blocking.
-				if (OSVersion.WindowsXPEmbedded == this.currentOs && OSVersion.WindowsXPEmbedded == this.desiredOs && ConfigEnvironment.GetConfigBool("suppressXpEmbeddedValidation", false))
+				if (OSVersion.XpEmbedded == this.currentOs && OSVersion.XpEmbedded == this.desiredOs && ConfigEnvironment.GetConfigBool("suppressXpEmbeddedValidation", false))
 					return false;
 				return base.IsBlocking;
 			}
@@ -106,7 +106,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Validators
 
 			// Unlike migration, WindowsXP to WindowsXPEmbedded with the same setting reports no
 			// problem at all.
-			if (OSVersion.WindowsXP == this.currentOs && OSVersion.WindowsXPEmbedded == this.desiredOs && ConfigEnvironment.GetConfigBool("suppressXpEmbeddedValidation", false))
+			if (OSVersion.XP == this.currentOs && OSVersion.XpEmbedded == this.desiredOs && ConfigEnvironment.GetConfigBool("suppressXpEmbeddedValidation", false))
 				return NoProblems;
 
 			return base.InnerValidate(validationData);
@@ -119,7 +119,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Validators
 
 		protected override OsFlow Flow()
 		{
-			return OsFlow.Provisioning;
+			return OsFlow.DeviceProvisioning;
 		}
 	}
 }

@@ -24,7 +24,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Validators
 		{
 			IOsFlowUtils ensure = ManagementEnvironment.OsFlowUtils;
 			// The int step leaves the value unchanged after the short cast.
-			if (!ensure.IsAllowedDeviceOs(OsFlow.Provisioning, (OSVersion) (int) (short) validationData.Device.OSVersion))
+			if (!ensure.IsAllowedDeviceOs(OsFlow.DeviceProvisioning, (OSVersion) (int) (short) validationData.Device.OSVersion))
 			{
 				return new List<ValidationProblem>
 				       {

@@ -11,11 +11,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Validators
     public class BlockOnOsMismatchOldSourceOsOnRestore : BlockOnOsMismatchOnRestoreBase
     {
         /// <summary>
-        /// With a passive base layer, OsFlow.None is checked in place of RestoreOdOsForOw.
+        /// With a passive base layer, OsFlow.RestoreAny is checked in place of RestoreFull.
         /// </summary>
         protected override OsFlow FlowToUse(ValidationDataInfo validationData)
         {
-            return validationData.AssignmentData.PassiveBaseLayer ? OsFlow.None : OsFlow.RestoreOdOsForOw;
+            return validationData.AssignmentData.PassiveBaseLayer ? OsFlow.RestoreAny : OsFlow.RestoreFull;
         }
 
         protected override string ProblemDescription(string cvdOsVersion, string deviceOsVersion)
@@ -30,7 +30,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Validators
     {
         protected override OsFlow FlowToUse(ValidationDataInfo validationData)
         {
-            return OsFlow.RestoreOsVers;
+            return OsFlow.RestoreUserData;
         }
 
         protected override string ProblemDescription(string cvdOsVersion, string deviceOsVersion)
@@ -49,7 +49,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Validators
     {
         protected override OsFlow FlowToUse(ValidationDataInfo validationData)
         {
-            return OsFlow.RestoreOsVersOffline;
+            return OsFlow.ForceUpload;
         }
 
         protected override string ProblemDescription(string cvdOsVersion, string deviceOsVersion)

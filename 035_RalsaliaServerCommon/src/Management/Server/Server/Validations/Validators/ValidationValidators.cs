@@ -4,8 +4,6 @@ using System.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.Common.Common;
-using Ralsalia.Server.Common.Utils;
 
 namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Validators
 {

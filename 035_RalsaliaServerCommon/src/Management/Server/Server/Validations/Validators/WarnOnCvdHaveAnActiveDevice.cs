@@ -39,7 +39,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Validators
         /// </summary>
         private bool CvdHaveConnectedDevice(ValidationDataInfo validationData)
         {
-            return validationData.Cvd.Container != null && validationData.Cvd.Container.Attributes.Equals(ContainerState.Open);
+            return validationData.Cvd.Container != null && validationData.Cvd.Container.Attributes.Equals(ContainerState.Connected);
         }
     }
 }

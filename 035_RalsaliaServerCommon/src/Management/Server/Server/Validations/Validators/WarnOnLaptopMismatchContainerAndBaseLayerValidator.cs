@@ -51,7 +51,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Validators
 				string titleKey = "DeviceTypeMismatchLayerAndDevice";
 				if (device.Laptop != layer.Laptop)
 				{
-					if (layer.LayerType == LayerType.LayerTypeApp)
+					if (layer.LayerType == LayerType.App)
 					{
 						titleKey += "AppLayer";
 					}

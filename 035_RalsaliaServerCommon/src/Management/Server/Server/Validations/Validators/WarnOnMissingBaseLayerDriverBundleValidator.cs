@@ -49,8 +49,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Validators
         {
             return  validationData.AssignmentData != null &&
                     validationData.AssignmentData.DesiredBaseImage != null &&
-                    validationData.AssignmentData.DesiredBaseImage.OsVersion != (short)OSVersion.Winxpsp3 &&
-                    validationData.AssignmentData.DesiredBaseImage.OsVersion != (short)OSVersion.Winxp;
+                    validationData.AssignmentData.DesiredBaseImage.OsVersion != (short)OSVersion.XpEmbedded &&
+                    validationData.AssignmentData.DesiredBaseImage.OsVersion != (short)OSVersion.XP;
         }
 
         /// <summary>

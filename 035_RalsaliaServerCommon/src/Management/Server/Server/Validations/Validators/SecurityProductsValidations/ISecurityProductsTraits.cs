@@ -1,5 +1,4 @@
 using System.Reflection;
-using MgmtCommonResources = Ralsalia.Common.Resources.Mgmt_Common.Resources;
 using Ralsalia.Management.Common;
 
 namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Validators.SecurityProductsValidations

@@ -1,0 +1,9 @@
+namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Fetchers
+{
+    public enum CvdObjectFetchStatus
+    {
+        Fetched,
+        ObjectIsMissing,
+        ReadStorageFailure
+    }
+}
