@@ -53,6 +53,16 @@ namespace Ralsalia.Common
             return s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
         }
 
+        public static bool ContainsIgnoreCase(string s, string part)
+        {
+            return s.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        public static bool TryParseBool(string s, out bool result)
+        {
+            return bool.TryParse(s, out result);
+        }
+
         public static string ToLower(string s)
         {
             return s.ToLowerInvariant();
@@ -136,6 +146,26 @@ namespace Ralsalia.Common
         public static string GetUserName(string domainUser)
         {
             return GetFileName(domainUser);
+        }
+
+        /// <summary>
+        /// The domain of "DOMAIN\user"; an empty string for a name without a domain.
+        /// </summary>
+        public static string GetDomain(string domainUser)
+        {
+            int last = domainUser.LastIndexOfAny(Separators);
+            return last < 0 ? string.Empty : domainUser.Substring(0, last);
+        }
+
+        /// <summary>
+        /// The part of the file name after its last dot, without the dot; an empty string when the
+        /// name has none.
+        /// </summary>
+        public static string GetFileExtension(string path)
+        {
+            string name = GetFileName(path);
+            int dot = name.LastIndexOf('.');
+            return dot < 0 ? string.Empty : name.Substring(dot + 1);
         }
     }
 }
