@@ -8,7 +8,6 @@ namespace Ralsalia.Web.CvdExplorer {
 
     using Microsoft.Web.Mvc;
 
-    using Ralsalia.Common.Configuration;
     using Ralsalia.Common.Logger;
 
     using Resources;

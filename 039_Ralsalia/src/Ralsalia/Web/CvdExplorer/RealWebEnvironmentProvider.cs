@@ -14,6 +14,7 @@ namespace Ralsalia.Web.CvdExplorer
     using System.Web.Configuration;
     using System.Web.Security;
 
+    using Ralsalia.Common;
     using Ralsalia.Common.Logger;
     using Ralsalia.Common.Win32Interop;
     using Ralsalia.Management.Common;

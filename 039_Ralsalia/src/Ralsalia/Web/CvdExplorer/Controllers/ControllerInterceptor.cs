@@ -165,8 +165,8 @@ namespace Ralsalia.Web.CvdExplorer.Controllers
             {
                 throw new FaultException<ManagementServerFaultCode>(
                     new ManagementServerFaultCode(
-                        ServerEventMajorCode.InternalServerError,
-                        ServerEventMinorCode.NoDetails,
+                        ServerEventMajorCode.GENERAL_ERROR,
+                        ServerEventMinorCode.NONE,
                         new string[0]));
             }
 

@@ -100,28 +100,28 @@ namespace Ralsalia.Web.CvdExplorer.Controllers
                 logonTypeWeb = (Win32.LogonType)System.Enum.Parse(typeof(Win32.LogonType), logonTypeStr);
                 switch (logonTypeWeb)
                 {
-                    case Win32.LogonType.LOGON32_LOGON_INTERACTIVE:
-                    case Win32.LogonType.LOGON32_LOGON_NETWORK:
-                    case Win32.LogonType.LOGON32_LOGON_BATCH:
-                    case Win32.LogonType.LOGON32_LOGON_UNLOCK:
-                    case Win32.LogonType.LOGON32_LOGON_NETWORK_CLEARTEXT:
-                        logonProvider = Win32.LogonProvider.LOGON32_PROVIDER_DEFAULT;
+                    case Win32.LogonType.Interactive:
+                    case Win32.LogonType.Network:
+                    case Win32.LogonType.Batch:
+                    case Win32.LogonType.Unlock:
+                    case Win32.LogonType.NetworkCleartext:
+                        logonProvider = Win32.LogonProvider.Default;
                         logonType = logonTypeWeb;
                         break;
-                    case Win32.LogonType.LOGON32_LOGON_NEW_CREDENTIALS:
-                        logonProvider = Win32.LogonProvider.LOGON32_PROVIDER_WINNT50;
-                        logonType = Win32.LogonType.LOGON32_LOGON_NEW_CREDENTIALS;
+                    case Win32.LogonType.NewCredentials:
+                        logonProvider = Win32.LogonProvider.WinNT50;
+                        logonType = Win32.LogonType.NewCredentials;
                         break;
                     default:
-                        logonProvider = Win32.LogonProvider.LOGON32_PROVIDER_DEFAULT;
-                        logonType = Win32.LogonType.LOGON32_LOGON_NETWORK;
+                        logonProvider = Win32.LogonProvider.Default;
+                        logonType = Win32.LogonType.Network;
                         break;
                 }
             }
             catch (System.Exception)
             {
-                logonProvider = Win32.LogonProvider.LOGON32_PROVIDER_DEFAULT;
-                logonType = Win32.LogonType.LOGON32_LOGON_NETWORK;
+                logonProvider = Win32.LogonProvider.Default;
+                logonType = Win32.LogonType.Network;
             }
             return logonType;
         }

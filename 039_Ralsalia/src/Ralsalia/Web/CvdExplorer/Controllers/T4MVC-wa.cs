@@ -373,7 +373,7 @@ namespace Ralsalia.Web.CvdExplorer.Controllers {
     [System.Diagnostics.DebuggerNonUserCodeAttribute]
     public class T4MVC_LoginController : Ralsalia.Web.CvdExplorer.Controllers.LoginController
     {
-        public T4MVC_LoginController() : base(Ralsalia.Web.CvdExplorer.Controllers.T4MVC.Dummy.Instance) { }
+        public T4MVC_LoginController() : base(T4MVC.Dummy.Instance) { }
 
         public override System.Web.Mvc.ActionResult Login(string userName, string password, string remember, string returnUrl)
         {

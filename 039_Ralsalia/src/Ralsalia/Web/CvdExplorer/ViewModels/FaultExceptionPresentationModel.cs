@@ -1,5 +1,4 @@
 using System.ServiceModel;
-using Ralsalia.Common.Rest;
 using Ralsalia.Management.Common;
 
 namespace Ralsalia.Web.CvdExplorer.ViewModels
