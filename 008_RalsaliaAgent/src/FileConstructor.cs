@@ -16,8 +16,9 @@ namespace Ralsalia.Agent
     /// Puts the files of an agent download together. A file is complete once its data and its
     /// metadata have both arrived or been found not needed; it is then reported through the
     /// completion callback, unless it was skipped. Data that arrives for one path is copied to the
-    /// other paths of the download with the same content, and metadata likewise; metadata that
-    /// comes before the data is kept until the data stream closes, so both are written together.
+    /// other paths of the download with the same content (the agent's manifest processing shares
+    /// data only, every path gets its own metadata); metadata that comes before the data is kept
+    /// until the data stream closes, so both are written together.
     /// </summary>
     public class FileConstructor : IFileConstructor
     {
@@ -106,20 +107,6 @@ namespace Ralsalia.Agent
             SetMeta(properties, isDir, metaData);
             fileInfoCache.SetMetaSignature(writeableFileSystem.Id, properties.path, properties.signature);
             dedupIndex.InsertMetaToSis(properties, metaData);
-
-            string path;
-            EntryType type;
-            while (null != (path = internalDedupDictionary.GetNextMetaInternalDedup(properties.signature, out type)))
-            {
-                if (StringUtils.EndsWithIgnoreCase(path, properties.path))
-                {
-                    continue;
-                }
-                var duplicate = new FileProperties { path = path, signature = properties.signature, type = properties.type };
-                SetMeta(duplicate, type != EntryType.File, metaData);
-                fileInfoCache.SetMetaSignature(writeableFileSystem.Id, path, properties.signature);
-                PartArrived(path, false);
-            }
             PartArrived(properties.path, false);
         }
 
