@@ -12,10 +12,11 @@ namespace Ralsalia.Agent
     /// Client side of a transport connection, the counterpart of the server's Listener: it connects
     /// the control and data sockets to the end point, passes a gateway's authentication when an
     /// authenticator is given, negotiates the protocol version on each socket and builds the
-    /// channel. A connection with a single socket sends no pairing token, and the listener uses
-    /// that socket alone. The channel goes to the agent handler when the versions match, and to the
-    /// upgrade handler when the server wants another version; any other outcome fails the
-    /// connection through the agent handler.
+    /// channel; a gateway that refuses the client asks for gateway authentication. A connection
+    /// with a single socket sends no pairing token, and the listener uses that socket alone. The
+    /// channel goes to the agent handler when the versions match, and to the upgrade handler when
+    /// the server wants another version; any other outcome fails the connection through the agent
+    /// handler.
     /// </summary>
     public class Connector
     {
@@ -105,6 +106,12 @@ namespace Ralsalia.Agent
                         if (state != SocketError.Success)
                         {
                             OnSocketDone(state, ServerError.GatewayNetworkError);
+                            return;
+                        }
+                        if (result != null && !result.IsSuccess)
+                        {
+                            logger.DebugFormat("Gateway at {0} refused the client: {1}", endPoint, result);
+                            OnSocketDone(SocketError.Success, ServerError.GatewayAuthenticaionRequired);
                             return;
                         }
                         Negotiate(authenticated, token);
