@@ -1,5 +1,4 @@
 using log4net.Core;
-using Ralsalia.Common.Logging;
 
 namespace Ralsalia.Server.Common.Gateway {
 	/// <summary>

@@ -1,5 +1,4 @@
 using log4net.Core;
-using Ralsalia.Common.Logging;
 using System.Net;
 using Ralsalia.Common.SerializedObjects;
 
