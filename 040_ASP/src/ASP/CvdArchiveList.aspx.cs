@@ -175,7 +175,6 @@ namespace ASP {
             base.SetStringResourcePointer(global::ASP.views_navigation_cvdarchivelist_aspx.@__stringResource, 0);
             this.@__BuildControlTree(this);
             this.AddWrappedFileDependencies(global::ASP.views_navigation_cvdarchivelist_aspx.@__fileDependencies);
-            this.ValidateRequestMode = System.Web.UI.ValidateRequestMode.Disabled;
         }
 
         [global::System.Diagnostics.DebuggerNonUserCode()]

@@ -181,7 +181,6 @@ private string AddArchive(bool isArchive) {
             base.SetStringResourcePointer(global::ASP.views_navigation_cvdlist_aspx.@__stringResource, 0);
             this.@__BuildControlTree(this);
             this.AddWrappedFileDependencies(global::ASP.views_navigation_cvdlist_aspx.@__fileDependencies);
-            this.ValidateRequestMode = System.Web.UI.ValidateRequestMode.Disabled;
         }
 
         [global::System.Diagnostics.DebuggerNonUserCode()]

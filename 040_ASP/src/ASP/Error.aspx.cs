@@ -43,7 +43,7 @@ namespace ASP {
         /// </summary>
         protected System.Web.Profile.DefaultProfile Profile {
             get {
-                System.Web.Profile.DefaultProfile m = (System.Web.Profile.DefaultProfile)(object)((System.Web.UI.Page)this).Context.Profile;
+                System.Web.Profile.DefaultProfile m = (System.Web.Profile.DefaultProfile)(object)this.Context.Profile;
                 return m;
             }
         }
@@ -53,7 +53,7 @@ namespace ASP {
         /// </summary>
         protected global_asax ApplicationInstance {
             get {
-                global_asax m = (global_asax)(object)((System.Web.UI.Page)this).Context.ApplicationInstance;
+                global_asax m = (global_asax)(object)this.Context.ApplicationInstance;
                 return m;
             }
         }
@@ -157,7 +157,6 @@ namespace ASP {
             base.FrameworkInitialize();
             __BuildControlTree(this);
             this.AddWrappedFileDependencies(System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(__fileDependencies));
-            ((System.Web.UI.Page)this).ValidateRequestMode = System.Web.UI.ValidateRequestMode.Disabled;
         }
         [System.Diagnostics.DebuggerNonUserCode]
         public override int GetTypeHashCode() {

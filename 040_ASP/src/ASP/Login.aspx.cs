@@ -189,7 +189,6 @@ namespace ASP {
             // No string resource pointer is set here, since this page has none.
             this.@__BuildControlTree(this);
             this.AddWrappedFileDependencies(global::ASP.views_login_login_aspx.@__fileDependencies);
-            this.ValidateRequestMode = System.Web.UI.ValidateRequestMode.Disabled;
         }
 
         [global::System.Diagnostics.DebuggerNonUserCode()]

@@ -74,7 +74,6 @@ namespace ASP {
             base.FrameworkInitialize();
             __BuildControlTree(this);
             base.AddWrappedFileDependencies(__fileDependencies);
-            this.ValidateRequestMode = System.Web.UI.ValidateRequestMode.Disabled;
         }
         [System.Diagnostics.DebuggerNonUserCode]
         public override int GetTypeHashCode() {

@@ -630,7 +630,6 @@ namespace ASP {
             this.SetStringResourcePointer(@__stringResource, 0);
             this.@__BuildControlTree(this);
             this.AddWrappedFileDependencies(@__fileDependencies);
-            this.ValidateRequestMode = System.Web.UI.ValidateRequestMode.Disabled;
         }
         
         [System.Diagnostics.DebuggerNonUserCode()]
