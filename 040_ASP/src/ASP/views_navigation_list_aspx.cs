@@ -119,13 +119,13 @@ namespace ASP {
                 // download target and the form action, so both paths change together here.
                 if (Model.ArchiveVersion == null)
                 {
-                    batchDownloadURL = Url.Action("BatchDownload", "Navigation", new { id = Model.CvdId.Id });
-                    batchEncryptedURL = Url.Action("CheckEFS", "Navigation", new { id = Model.CvdId.Id });
+                    batchDownloadURL = Url.Action("BatchDownload", "Navigation", new { longCvdId = Model.CvdId.Id });
+                    batchEncryptedURL = Url.Action("CheckEFS", "Navigation", new { longCvdId = Model.CvdId.Id });
                 }
                 else
                 {
-                    batchDownloadURL = Url.Action("ArchiveBatchDownload", "Navigation", new { version = Model.ArchiveVersion, id = Model.CvdId.Id });
-                    batchEncryptedURL = Url.Action("ArchiveCheckEFS", "Navigation", new { version = Model.ArchiveVersion, id = Model.CvdId.Id });
+                    batchDownloadURL = Url.Action("ArchiveBatchDownload", "Navigation", new { archiveVersion = Model.ArchiveVersion, longCvdId = Model.CvdId.Id });
+                    batchEncryptedURL = Url.Action("ArchiveCheckEFS", "Navigation", new { archiveVersion = Model.ArchiveVersion, longCvdId = Model.CvdId.Id });
                 }
 
                 string fileSelected = Ralsalia.Web.CvdExplorer.Controllers.ResourceUtils.GetResourceString("Cvd", "fileSelected");
@@ -154,7 +154,7 @@ namespace ASP {
             // stops after the first match, so the user is asked at most once per batch.
             @__w.Write("');\r\n					return false;\r\n				}\r\n				for (var i = 0; i < form.path.length; i++)\r\n				{\r\n					if (form.path[i].checked == true &&\r\n							form.path[i].getAttribute(\"class\") == \"selectFile efs\")\r\n					{\r\n						if (!confirmDownload())\r\n							return false;\r\n						break;\r\n					}\r\n				}\r\n				\r\n				var pathList = [];\r\n				for (var i = 0; i < form.path.length; i++)\r\n				{	\r\n					if (form.path[i].checked == true && form.path[i].getAttribute(\"class\") != \"action_selectAllCheckBox\")\r\n					{\r\n						pathList.push(escape(form.path[i].value));\r\n					}\r\n				}\r\n				if (pathList.length > 0)\r\n				{\r\n					window.location.href = \"");
             @__w.Write(batchDownloadURL);
-            @__w.Write("\";\r\n				}\r\n			}\r\n			\r\n			\r\n			function batchCheckEFS()\r\n			{\r\n				var form = document.frmTable;\r\n				if (form.selectedFile > 0)\r\n				{\r\n					var pathList = [];\r\n					for (var i = 0; i < form.path.length; i++)\r\n					{	\r\n						if (form.path[i].checked == true && form.path[i].getAttribute(\"class\") != \"action_selectAllCheckBox\")\r\n						{\r\n							pathList.push(escape(form.path[i].value));\r\n						}\r\n					}\r\n					var url = \"");
+            @__w.Write("?path=\" + pathList.join(\"&path=\");\r\n				}\r\n			}\r\n			\r\n			\r\n			function batchCheckEFS()\r\n			{\r\n				var form = document.frmTable;\r\n				if (form.selectedFile > 0)\r\n				{\r\n					var pathList = [];\r\n					for (var i = 0; i < form.path.length; i++)\r\n					{	\r\n						if (form.path[i].checked == true && form.path[i].getAttribute(\"class\") != \"action_selectAllCheckBox\")\r\n						{\r\n							pathList.push(escape(form.path[i].value));\r\n						}\r\n					}\r\n					var url = \"");
             @__w.Write(batchEncryptedURL);
             // The check is posted as repeated "path" fields, for example "path=a&path=b". The menu
             // stays disabled until processEFSResponse runs.
