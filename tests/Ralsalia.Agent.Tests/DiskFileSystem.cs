@@ -88,13 +88,13 @@ namespace Ralsalia.Agent.Tests
         public override List<string> ListFiles(string dirPath)
         {
             string full = Full(dirPath);
-            return Directory.Exists(full) ? Directory.GetFiles(full).Select(Path.GetFileName).ToList() : null;
+            return Directory.Exists(full) ? Directory.GetFiles(full).Select(Path.GetFileName).ToList() : new List<string>();
         }
 
         public override List<string> ListDirectories(string dirPath)
         {
             string full = Full(dirPath);
-            return Directory.Exists(full) ? Directory.GetDirectories(full).Select(Path.GetFileName).ToList() : null;
+            return Directory.Exists(full) ? Directory.GetDirectories(full).Select(Path.GetFileName).ToList() : new List<string>();
         }
 
         public override IEnumerable<FileEntryInfo> EnumerateDirectoryContents(string dirPath)

@@ -569,7 +569,7 @@ namespace Ralsalia.Agent.Handlers
             {
                 // The disk-space error keeps the drive and size from the exception. A size of 0 is
                 // filled in later by UpdateDiskSpaceError.
-                return new NotEnoughDiskSpaceError(ex.DriveLetter, ex.RequiredSize);
+                return new NotEnoughDiskSpaceError(ex.DriveLetter) { RequiredSize = ex.RequiredSize };
             }
         }
 

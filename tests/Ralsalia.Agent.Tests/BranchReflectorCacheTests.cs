@@ -1,0 +1,103 @@
+using System.IO;
+using System.Linq;
+using Ralsalia.Agent.BranchCasting;
+using Ralsalia.Common.FileSystem;
+using Ralsalia.Common.Signatures;
+using Xunit;
+
+namespace Ralsalia.Agent.Tests
+{
+    public class BranchReflectorCacheTests
+    {
+        [Fact]
+        public void AFileWrittenToTheCacheIsFoundByTheSignatureOfItsContent()
+        {
+            using (var disk = new DiskFileSystem())
+            {
+                var cache = new BranchReflectorCache(disk, 1000);
+                cache.Load();
+                Signature added = Add(cache, @"c:\windows\a.dll", 1, 100);
+
+                Assert.True(cache.IsInCache(added));
+                using (IFileStream stream = cache.OpenFileRead(added))
+                {
+                    var read = new byte[100];
+                    Assert.Equal(100, stream.Read(read, 0, read.Length));
+                    Assert.Equal(Content(1, 100), read);
+                }
+                Assert.False(cache.IsInCache(SignatureOf(Content(2, 100))));
+                Assert.Null(cache.OpenFileRead(SignatureOf(Content(2, 100))));
+            }
+        }
+
+        [Fact]
+        public void OverItsLimitTheCacheEvictsTheOldestFilesFirst()
+        {
+            using (var disk = new DiskFileSystem())
+            {
+                var cache = new BranchReflectorCache(disk, 250);
+                cache.Load();
+                Signature first = Add(cache, @"c:\a", 1, 100);
+                Signature second = Add(cache, @"c:\b", 2, 100);
+                Signature third = Add(cache, @"c:\c", 3, 100);
+
+                Assert.False(cache.IsInCache(first));
+                Assert.True(cache.IsInCache(second));
+                Assert.True(cache.IsInCache(third));
+
+                cache.MaxSize = 100;
+                Assert.False(cache.IsInCache(second));
+                Assert.True(cache.IsInCache(third));
+            }
+        }
+
+        [Fact]
+        public void ALoadAfterARestartKeepsTheCachedFilesAndEvictsBeyondANewLimit()
+        {
+            using (var disk = new DiskFileSystem())
+            {
+                var cache = new BranchReflectorCache(disk, 1000);
+                cache.Load();
+                Signature first = Add(cache, @"c:\a", 1, 100);
+                Signature second = Add(cache, @"c:\b", 2, 100);
+                IBranchReflectorCacheWriter unfinished = cache.AddFile(@"c:\c");
+                unfinished.Write(Content(3, 10), 0, 10);
+                unfinished.Dispose();
+
+                var restarted = new BranchReflectorCache(disk, 150);
+                restarted.Load();
+
+                Assert.Equal(1, new[] { first, second }.Count(restarted.IsInCache));
+                Assert.Empty(disk.ListFiles(@"tmp\"));
+            }
+        }
+
+        private static Signature Add(IBranchReflectorCache cache, string originalPath, byte seed, int length)
+        {
+            byte[] content = Content(seed, length);
+            IBranchReflectorCacheWriter writer = cache.AddFile(originalPath);
+            writer.Write(content, 0, content.Length);
+            writer.Close();
+            return SignatureOf(content);
+        }
+
+        private static byte[] Content(byte seed, int length)
+        {
+            var content = new byte[length];
+            for (int i = 0; i < length; i++)
+            {
+                content[i] = (byte)(seed * 31 + i);
+            }
+            return content;
+        }
+
+        private static Signature SignatureOf(byte[] content)
+        {
+            using (var calc = new SignatureCalc())
+            {
+                calc.ProcessBlock(content, 0, content.Length);
+                return calc.FinishCalculation();
+            }
+        }
+    }
+}
