@@ -33,9 +33,10 @@ namespace Ralsalia.Agent.Tests
             var client = new ThroughputClient("127.0.0.1", port, 130, 65 * 1024);
             client.Go();
 
-            Assert.True(drain.Join(TimeSpan.FromSeconds(30)), "the client never finished sending");
+            Assert.True(SpinWait.SpinUntil(() => client.state == ThroughputClient.State.Done, TimeSpan.FromSeconds(30)),
+                        "the client never finished sending");
+            Assert.True(drain.Join(TimeSpan.FromSeconds(30)));
             server.Stop();
-            Assert.Equal(ThroughputClient.State.Done, client.state);
             Assert.Equal(2 * 65 * 1024, client.sentBytes);
             Assert.Equal(2 * 65 * 1024, received);
         }
