@@ -72,6 +72,27 @@ namespace Ralsalia.Agent.Tests
             }
         }
 
+        [Fact]
+        public void AFileAReflectorDownloadsIsAlsoAddedToItsCacheWhenClosed()
+        {
+            using (var cacheDisk = new DiskFileSystem())
+            using (var target = new DiskFileSystem())
+            {
+                var cache = new BranchReflectorCache(cacheDisk, 1000);
+                cache.Load();
+                byte[] content = Content(4, 300);
+
+                IFileStream file = new ProxyFileCreator(target, cache).CreateFile(new FileProperties { path = @"c:\d.bin" });
+                file.Write(content, 0, 100);
+                file.Write(content, 100, 200);
+                Assert.False(cache.IsInCache(SignatureOf(content)));
+                file.Close();
+
+                Assert.True(cache.IsInCache(SignatureOf(content)));
+                Assert.Equal(content, File.ReadAllBytes(target.Full(@"c:\d.bin")));
+            }
+        }
+
         private static Signature Add(IBranchReflectorCache cache, string originalPath, byte seed, int length)
         {
             byte[] content = Content(seed, length);
