@@ -40,6 +40,33 @@ namespace Ralsalia.Common.Manifest
             content &= ~ManifestContent.Meta;
         }
 
+        /// <summary>
+        /// The manifest as an in-memory tree, so that nodes can be looked up by path: an in-memory
+        /// manifest is returned as it is, a streamed one is read once into a new tree that keeps its
+        /// totals and identifier.
+        /// </summary>
+        public static IManifest ConvertManifest(IStreamingManifest manifest)
+        {
+            IManifest inMemory = manifest as IManifest;
+            if (inMemory != null)
+            {
+                return inMemory;
+            }
+
+            Manifest result = new Manifest();
+            foreach (ManifestNode node in manifest)
+            {
+                result.InsertDirectNodeCopy(node, node.Operation);
+            }
+            result.TotalFileCount = manifest.TotalFileCount;
+            result.TotalDataCount = manifest.TotalDataCount;
+            result.TotalFileSize = manifest.TotalFileSize;
+            result.TotalEncryptedFileSize = manifest.TotalEncryptedFileSize;
+            result.TotalEncryptedFileCount = manifest.TotalEncryptedFileCount;
+            result.UniqueIdentifier = manifest.UniqueIdentifier;
+            return result;
+        }
+
         public static bool IsOperationAddOrUpdate(ManifestOperation op)
         {
             return op == ManifestOperation.Add || op == ManifestOperation.Update;

@@ -5,5 +5,8 @@ namespace Ralsalia.Common.SerializedObjects
     /// </summary>
     public class MacroExpansion
     {
+        public string Name { get; set; }
+
+        public string[] Values { get; set; }
     }
 }
