@@ -12,5 +12,31 @@ namespace Ralsalia.Common.SerializedObjects
     {
         public string ignitionStepDescriptionResourceKey;
         public object[] ignitionStepDescriptionFormatParameters;
+        public int currentIgnitionStepIndex;
+        public int totalIgnitionSteps;
+        public DesktopState state;
+        public DesktopSupplementState supplementState;
+        public DesktopTransferProgress progress = new DesktopTransferProgress();
+        public bool verifyingDownload;
+        public bool connected;
+        /// <summary>
+        /// True when the server is reached from outside, through an edge server.
+        /// </summary>
+        public bool external;
+        public string serverAddress;
+        public string hostName;
+        public BiInfo actualBaseImage;
+        /// <summary>
+        /// The last uploaded snapshot's time as a UTC FILETIME; 0 before the first upload.
+        /// </summary>
+        public long lastUploadSnapshotTime;
+
+        /// <summary>
+        /// True when lastUploadSnapshotTime holds a time that a date can be made of.
+        /// </summary>
+        public bool IsValidLastUploadSnapshotTime()
+        {
+            return lastUploadSnapshotTime > 0 && lastUploadSnapshotTime <= DateTime.MaxValue.ToFileTimeUtc();
+        }
     }
 }
