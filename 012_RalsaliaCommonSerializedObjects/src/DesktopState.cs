@@ -62,6 +62,16 @@ namespace Ralsalia.Common.SerializedObjects
         /// PendingUserAuthentication matches this member too.
         /// </summary>
         PendingUserAuthentication_Gateway = 0x04000016,
+        Repairing = 0x0000001D,
+        WriteFilter = 0x0000001E,
+        Scanning = 0x0000001F,
+        /// <summary>
+        /// Bits that the tray tests on their own: a paused action, a password waiting to be sent,
+        /// and a download of the minimum material only.
+        /// </summary>
+        PausedSubstate = 0x00010000,
+        PasswordPending = 0x00020000,
+        DSSTATE_MINIMUM_MATERIAL_FLAG = 0x00040000,
 
         Finalizing = 0x00002000,
         /// <summary>

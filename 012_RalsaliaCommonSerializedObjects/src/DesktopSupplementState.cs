@@ -16,6 +16,7 @@ namespace Ralsalia.Common.SerializedObjects
         ApplyDelta,
         RegistryMerge,
         ApplyHardLinks,
-        PreCommitShims
+        PreCommitShims,
+        PROVISIONING_DONE
     }
 }
