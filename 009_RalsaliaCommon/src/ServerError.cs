@@ -95,6 +95,8 @@ namespace Ralsalia.Common
             SecurityServiceError,
             CouldNotRetrieveBootInfo,
             FileNotRetrievableAtThisMoment,
+            AccinstGuidAlreadyInUse,
+            AccinstUserCannotCreateMobileId,
         };
 
         private readonly Code code;

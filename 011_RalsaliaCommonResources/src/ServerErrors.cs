@@ -100,5 +100,9 @@ namespace Ralsalia.Common.Resources
         public static string StorageCorrupted { get { return ResourceManager.GetString("StorageCorrupted", resourceCulture); } }
 
         public static string Deferred { get { return ResourceManager.GetString("Deferred", resourceCulture); } }
+
+        public static string AccinstMobileIdAlreadyInUse { get { return ResourceManager.GetString("AccinstMobileIdAlreadyInUse", resourceCulture); } }
+
+        public static string AccinstUserCannotCreateMobileIdForUser { get { return ResourceManager.GetString("AccinstUserCannotCreateMobileIdForUser", resourceCulture); } }
     }
 }

@@ -158,6 +158,16 @@ namespace Ralsalia.Common.Resources.DisplayEnums
     public class TransactionStatusStringEnum : DisplayEnum<int>
     {
         /// <summary>
+        /// Display codes for server codes that share a meaning but need texts of their own; they
+        /// sit above every ServerError.Code value.
+        /// </summary>
+        public enum ErrorsCodes
+        {
+            AccinstMobileIdAlreadyInUse = 1000,
+            AccinstUserCannotCreateMobileIdForUser
+        }
+
+        /// <summary>
         /// Holds the ServerError codes that are accounted for without a label. It is filled only in
         /// the constructor and is read only by the coverage check.
         /// </summary>
@@ -215,6 +225,8 @@ namespace Ralsalia.Common.Resources.DisplayEnums
 
             Add((int)ServerError.Code.StorageCorrupted, ServerErrors.StorageCorrupted);
             Add((int)ServerError.Code.Deferred, ServerErrors.Deferred);
+            Add((int)ErrorsCodes.AccinstMobileIdAlreadyInUse, ServerErrors.AccinstMobileIdAlreadyInUse);
+            Add((int)ErrorsCodes.AccinstUserCannotCreateMobileIdForUser, ServerErrors.AccinstUserCannotCreateMobileIdForUser);
 
             // Codes listed here are deliberately given no display string. They count towards the
             // coverage check below, so a code moved from this list to an Add call must be removed
@@ -253,13 +265,15 @@ namespace Ralsalia.Common.Resources.DisplayEnums
             ignoreList.Add(ServerError.Code.SecurityServiceError);
             ignoreList.Add(ServerError.Code.CouldNotRetrieveBootInfo);
             ignoreList.Add(ServerError.Code.FileNotRetrievableAtThisMoment);
+            ignoreList.Add(ServerError.Code.AccinstGuidAlreadyInUse);
+            ignoreList.Add(ServerError.Code.AccinstUserCannotCreateMobileId);
 
             // The guard checks only counts: every ServerError.Code value must either have a
             // display string added above or sit in ignoreList, or construction throws. A new enum
             // member with neither makes this constructor fail; a code that was both added and
             // ignored, or a duplicate enum value, shifts the totals and can hide a missing one, so
             // keep each code in exactly one place.
-            if (Enum.GetValues(typeof(ServerError.Code)).Length != Values.Count + ignoreList.Count)
+            if (Enum.GetValues(typeof(ServerError.Code)).Length + Enum.GetValues(typeof(ErrorsCodes)).Length != Values.Count + ignoreList.Count)
             {
                 throw new ArgumentException("One of ServerError enum name was not assigned");
             }
