@@ -1,13 +1,10 @@
 using Ralsalia.Common.SerializedObjects;
 
-using Ralsalia.Server.Common.NonSerializableExceptions.Tasks;
 using Ralsalia.Server.Common.Reports;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Database.Data;
 using Ralsalia.Server.Common.Logging;
 using Ralsalia.Server.Common.Environments;
-using Ralsalia.Server.Common.FileSystem.Diagnostics;
-using Ralsalia.Server.Common.FileSystem.Fallback;
 using Ralsalia.Server.Common.FileSystem.Flattening;
 using Ralsalia.Common;
 using Ralsalia.Common.Exceptions;

@@ -5,7 +5,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
-using Ralsalia.Server.Common.Schedule;
 using Ralsalia.Common.Events;
 using Ralsalia.Server.Common.Logging;
 using Ralsalia.Common.Filter;

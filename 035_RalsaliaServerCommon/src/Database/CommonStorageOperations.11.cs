@@ -6,19 +6,12 @@ using System.Data;
 using System.Linq;
 
 using Ralsalia.Common;
-using Ralsalia.Common.DesktopUtils.DesktopComms;
-using Ralsalia.Common.Logging;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.SerializedObjects.Infra.DataContainers.RoboCopyWrappers;
-using Ralsalia.Management.AppImporting.Common;
-using Ralsalia.Management.Common.SerializedObjects;
-using Ralsalia.Server.Common.Database.AppImporting;
 using Ralsalia.Server.Common.DataStructures;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Common.FileSystem.Flattening;
-using Ralsalia.Server.Common.MessageBoard;
 
 using NHibernate;
 using NHibernate.Criterion;
@@ -26,12 +19,13 @@ using NHibernate.SqlCommand;
 using NHibernate.Transform;
 using ExtendedArchiveInfo = Ralsalia.Common.SerializedObjects.ExtendedArchiveInfo;
 using UserProfile = Ralsalia.Common.SerializedObjects.UserProfile;
+using Ralsalia.Common.Events;
 
 #endregion
 
 namespace Ralsalia.Server.Common.Database
 {
-	public class CommonStorageOperations : BaseStorageOperations, ICommonStorageOperations
+	public partial class CommonStorageOperations : BaseStorageOperations, ICommonStorageOperations
 	{
 		private static readonly object cvdNameLock = new object();
 

@@ -11,22 +11,11 @@ using NHibernate;
 using NHibernate.Linq;
 using NHibernate.Transform;
 using Ralsalia.Server.Common.Entities;
-using Ralsalia.Server.Common.License;
 using NHibernate.Criterion;
-using Ralsalia.Common.ServerError;
-using Ralsalia.Common.SMB;
 using System.Data;
-using Ralsalia.Desktop.CVD;
-using Ralsalia.Common.Agent;
 using System.Security.Cryptography;
-using Ralsalia.Common.ServerManagement;
-using Ralsalia.Common.Database;
-using Ralsalia.Common.ServerVersion;
-using Ralsalia.Common.BackServer;
 using NHibernate.SqlCommand;
 using Ralsalia.Common.DesktopUtils;
-using Ralsalia.Characteristics;
-using Ralsalia.Common.Roles;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Ralsalia.Server.Common.Database {

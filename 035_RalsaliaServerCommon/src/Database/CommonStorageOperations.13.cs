@@ -4,7 +4,6 @@ using NHibernate.Criterion;
 using NHibernate.SqlCommand;
 using NHibernate.Transform;
 using Ralsalia.Common.ConfigEnvironments;
-using Ralsalia.Common.Database;
 using Ralsalia.Common.DataStructures;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;

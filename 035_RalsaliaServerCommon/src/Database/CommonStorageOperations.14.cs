@@ -8,11 +8,8 @@ using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
 using Ralsalia.Common;
-using Ralsalia.Common.EntityUtils;
-using Ralsalia.Common.Extensions;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Desktop.AppConvert.Common;
 using Ralsalia.Management.Common;
 
 namespace Ralsalia.Server.Common.Database

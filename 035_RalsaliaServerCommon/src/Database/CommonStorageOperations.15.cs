@@ -7,7 +7,6 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common.Database.nHibernateExtensions;
-using Ralsalia.Server.Common.Mongo;
 using NHibernate;
 using NHibernate.Criterion;
 
@@ -16,7 +15,6 @@ namespace Ralsalia.Server.Common.Database
     public partial class CommonStorageOperations : BaseStorageOperations, ICommonStorageOperations
     {
         private static readonly ILogger logger = LogFactory.GetLogger(typeof(CommonStorageOperations));
-        private static readonly object cvdNameLock = new object();
 
         /// <summary>
         /// Inserts all entities with one multi-row statement. An empty list returns early because

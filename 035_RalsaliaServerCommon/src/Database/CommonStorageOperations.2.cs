@@ -5,26 +5,20 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using Ralsalia.Common;
-using Ralsalia.Common.ContainerCharacteristics;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.SerializedObjects.Application;
-using Ralsalia.Common.SerializedObjects.Policies;
-using Ralsalia.Common.StatisticsCache.Data;
 using Ralsalia.Management.Common;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
 using NHibernate.Type;
-using Ralsalia.CVM.Common;
 using Ralsalia.Server.Common.Entities;
 using PolicyWithCvdCount = Ralsalia.Server.Common.Entities.PolicyWithCvdCount;
 
 namespace Ralsalia.Server.Common.Database
 {
-	public class CommonStorageOperations : BaseStorageOperations, ICommonStorageOperations
+	public partial class CommonStorageOperations : BaseStorageOperations, ICommonStorageOperations
 	{
-		private static readonly ILogger logger;
         public void SetCvdInitialPendingLayers(ISession s, Pvd cvd, BaseImage bi, IList<BaseImage> layers)
 		{
 			if (logger.IsDebugEnabled)

@@ -8,7 +8,6 @@ using NHibernate.Criterion;
 using NHibernate.Transform;
 
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Utils.Database;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common.Entities;
 

@@ -7,10 +7,9 @@ using NHibernate.SqlCommand;
 using Ralsalia.Common;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.OS;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.ServerEvents;
 using Ralsalia.Server.Common.Entities;
+using NHibernate;
 
 namespace Ralsalia.Server.Common.Database
 {

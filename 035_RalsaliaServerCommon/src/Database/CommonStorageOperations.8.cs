@@ -15,8 +15,6 @@ using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using System.ComponentModel;
 using System.Linq.Expressions;
-using Ralsalia.Management.AppImporting.Common;
-using Ralsalia.Management.AppImporting.Common.AppsDb;
 using Ralsalia.Server.Common.Entities;
 
 namespace Ralsalia.Server.Common.Database

@@ -10,7 +10,6 @@ using NHibernate.Criterion;
 using NHibernate.Transform;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.SerializedObjects.StatisticsSerializedObjects;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Logging;
 using Ralsalia.Common.Signatures;

@@ -11,12 +11,9 @@ using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Management.AppImporting.Common;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Common.Database.Maps;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.MessageQueue;
-using Ralsalia.Common.SerializedObjects.Helpers;
 using Ralsalia.Server.Common.DataStructures;
 using ServerEventMinorCode = Ralsalia.Common.Events.ServerEventMinorCode;
 

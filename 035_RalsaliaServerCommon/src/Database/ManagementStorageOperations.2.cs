@@ -12,11 +12,8 @@ using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Sql;
-using Ralsalia.Management.Common.Filter;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Filter;
-using Ralsalia.Common.SerializedObjects.Comparers;
 using NHibernate.Type;
 using NHibernate.Transform;
 

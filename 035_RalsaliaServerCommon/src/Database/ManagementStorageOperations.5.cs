@@ -15,8 +15,6 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.StatisticsInfrastructure;
 using Ralsalia.Server.Common.Entities;
-using Ralsalia.Server.Common.EventInfrastructure;
-using Ralsalia.Server.Common.FileSystemNS;
 using Ralsalia.Server.Common.StatisticsInfrastructure;
 using ActionFlagsUtility = Ralsalia.Common.ActionFlagsUtility;
 #endregion

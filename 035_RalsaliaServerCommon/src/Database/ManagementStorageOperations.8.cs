@@ -11,7 +11,6 @@ using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Utils;
 using Ralsalia.Common.Win32Interop;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Management.Server.Services;

@@ -13,12 +13,9 @@ using NHibernate.Criterion;
 using NHibernate.Type;
 using Ralsalia.Management.Common;
 using System.Collections;
-using Ralsalia.Server.Common.XmlFragments;
-using Ralsalia.Server.Common.Communication;
 using Ralsalia.Common.SerializedObjects;
 using NHibernate.SqlCommand;
 using Ralsalia.Common.Events;
-using Ralsalia.Server.Common.QueryUtils;
 using Ralsalia.Common.DesktopUtils;
 
 namespace Ralsalia.Server.Common.Database

@@ -2,7 +2,6 @@ using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.Environments;
-using Ralsalia.Server.Common.Events;
 
 namespace Ralsalia.Server.Common.FileSystem
 {

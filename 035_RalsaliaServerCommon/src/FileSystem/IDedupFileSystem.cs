@@ -7,8 +7,6 @@ using Ralsalia.Common.Signatures;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.Volumes;
 using Ralsalia.Server.Common.FileSystem.BatchingUnit;
-using Ralsalia.Common.Logging;
-using Ralsalia.Server.Common.Signals;
 
 namespace Ralsalia.Server.Common.FileSystem {
 	/// <summary>

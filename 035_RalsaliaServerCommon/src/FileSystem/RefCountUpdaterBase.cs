@@ -12,7 +12,6 @@ using Ralsalia.Common.Stat;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Common.Events;
 using Ralsalia.Server.Common.Volumes;
-using Ralsalia.Server.Common.Events.Volumes;
 using Ralsalia.Server.Common.FileSystem.Statistics;
 using Ralsalia.Server.Common.StatisticsInfrastructure;
 using Ralsalia.Common.StatisticsInfrastructure.MetricStore;

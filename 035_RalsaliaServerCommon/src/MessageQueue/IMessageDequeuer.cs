@@ -1,4 +1,3 @@
-using Ralsalia.Mgmt.Resources.En_US;
 
 namespace Ralsalia.Server.Common.MessageQueue
 {

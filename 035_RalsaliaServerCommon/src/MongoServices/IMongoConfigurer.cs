@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.Database;
-using Ralsalia.Server.Common.Database.Mgmt.DataEnums;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.FileSystem.BatchingUnit;
 

@@ -18,7 +18,6 @@ using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.FileSystem.BatchingUnit;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
-using Ralsalia.Server.Common.Storage.Entities;
 
 namespace Ralsalia.Server.Common.MongoServices
 {

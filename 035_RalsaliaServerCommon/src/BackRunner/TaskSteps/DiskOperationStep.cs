@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Ralsalia.Common.Concurrency;
 using Ralsalia.Server.Common.BackRunner.TaskEnvironments;
 using Ralsalia.Server.Common.Environments;
 

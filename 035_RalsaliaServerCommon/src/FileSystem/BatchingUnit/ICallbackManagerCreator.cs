@@ -1,4 +1,3 @@
-using Ralsalia.Server.Common.Distribution;
 
 namespace Ralsalia.Server.Common.FileSystem.BatchingUnit {
 	/// <summary>

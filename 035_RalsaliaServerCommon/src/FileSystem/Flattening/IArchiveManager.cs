@@ -1,4 +1,3 @@
-using Ralsalia.Common.Logging;
 using Ralsalia.Common.SerializedObjects;
 using System.Collections.Generic;
 namespace Ralsalia.Server.Common.FileSystem.Flattening {

@@ -2,10 +2,9 @@ using System.Collections.Generic;
 using Ralsalia.Common;
 using Ralsalia.Common.Dedup;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.Logging;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.BackRunner;
-using Ralsalia.Server.Common.ConfigEnvironments;
+using Ralsalia.Common.ConfigEnvironments;
 
 namespace Ralsalia.Server.Common.FileSystem.Flattening {
 	/// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Ralsalia.Common.Logging;
 using Ralsalia.Common.SerializedObjects;
 
 namespace Ralsalia.Server.Common.FileSystem.Flattening {

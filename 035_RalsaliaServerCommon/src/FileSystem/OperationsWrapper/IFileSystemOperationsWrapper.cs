@@ -1,10 +1,7 @@
 using log4net;
 using Ralsalia.Common;
-using Ralsalia.Common.Environments;
-using Ralsalia.Common.Logging;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.FileSystem.Flattening;
-using Ralsalia.Server.Common.Signals;
 using Ralsalia.Server.Common.Volumes;
 using System;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.Logging;
 using Ralsalia.Common.Randomness;
 
 namespace Ralsalia.Server.Common.Volumes.ThrowingFileSystem

@@ -6,7 +6,6 @@ using Ralsalia.Server.Common.BackRunner.TaskSteps;
 using Ralsalia.Server.Common.Environments;
 using System.Collections.Generic;
 using System;
-using Ralsalia.Server.Common.Commands;
 using Ralsalia.Common.Logger;
 
 

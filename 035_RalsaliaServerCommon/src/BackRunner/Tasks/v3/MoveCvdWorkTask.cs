@@ -3,34 +3,16 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3
     using System;
     using System.Collections.Generic;
 
-    using Ralsalia.Server.Common.BackRunner.ExecutionDevices;
-    using Ralsalia.Server.Common.BackRunner.ProviderClient;
     using Ralsalia.Server.Common.BackRunner.TaskSteps;
     using Ralsalia.Server.Common.BackRunner.Tasks;
     using Ralsalia.Server.Common.BackRunner.Tasks.TasksSerializableState;
     using Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments;
-    using Ralsalia.Server.Common.BackRunner.Tasks.v3.State;
-    using Ralsalia.Server.Common.Configuration;
-    using Ralsalia.Server.Common.CVD.Storage;
-    using Ralsalia.Server.Common.DB;
     using Ralsalia.Server.Common.Environments;
-    using Ralsalia.Server.Common.Tasks.v3;
     using Ralsalia.Server.Common.Utils;
     using Ralsalia.Common;
-    using Ralsalia.Common.CpDispatcher.Interface;
-    using Ralsalia.Common.DiskOperations;
     using Ralsalia.Common.Events;
     using Ralsalia.Common.Exceptions;
     using Ralsalia.Common.Logger;
-    using Ralsalia.Common.ManagementExceptions;
-    using Ralsalia.Common.Messaging.AppMessages;
-    using Ralsalia.Common.IoUtils;
-    using Ralsalia.Common.CpDispatcher.Impl;
-    using Ralsalia.Common.Progress;
-    using Ralsalia.Common.Serialization;
-    using Ralsalia.Common.Utils;
-    using Ralsalia.Common.ServerEvents;
-    using Ralsalia.Common.Streams;
     using Ralsalia.Common.SerializedObjects;
 
     /// <summary>
