@@ -71,5 +71,10 @@ namespace Ralsalia.Common
         /// are kept.
         /// </summary>
         public static readonly FileSystem.FileSystemId CvdStagingAreaFileSystemId = new FileSystem.FileSystemId(1);
+
+        /// <summary>
+        /// The task id of work that runs on its own, with no task the administrator sees.
+        /// </summary>
+        public static readonly SerializedObjects.TaskId TaskIdInvisibleTask = new SerializedObjects.TaskId(-1);
     }
 }
