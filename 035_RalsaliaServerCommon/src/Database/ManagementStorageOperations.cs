@@ -26,6 +26,7 @@ namespace Ralsalia.Server.Common.Database
     /// </summary>
     public partial class ManagementStorageOperations : BaseStorageOperations, IManagementStorageOperations
     {
+        private static readonly ILogger logger = LogFactory.GetLogger(typeof(ManagementStorageOperations));
         private readonly ICommonStorageOperations commonStorageOperations;
         private readonly IFilterObjectsCreator filterObjectsCreator;
 
