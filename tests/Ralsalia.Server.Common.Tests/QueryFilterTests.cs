@@ -11,14 +11,14 @@ namespace Ralsalia.Server.Common.Tests
 {
     public class QueryFilterTests
     {
-        private static DeviceRow Device(long id, string name, int state = 0, long attributes = 0, bool proxy = false,
+        internal static DeviceRow Device(long id, string name, int state = 0, long attributes = 0, bool proxy = false,
             bool pause = false, int major = 1, int minor = 0)
         {
             return new DeviceRow { id = id, machineName = name, state = state, attributes = attributes, proxy = proxy,
                 proxyPause = pause, majorVersion = major, minorVersion = minor };
         }
 
-        private static FilterExpression Expression(FilterExpression expression, params object[] parts)
+        internal static FilterExpression Expression(FilterExpression expression, params object[] parts)
         {
             foreach (var part in parts)
             {
@@ -30,12 +30,12 @@ namespace Ralsalia.Server.Common.Tests
             return expression;
         }
 
-        private static FilterDescription Where(ElementProperties field, QueryFilterOperator op, object value)
+        internal static FilterDescription Where(ElementProperties field, QueryFilterOperator op, object value)
         {
             return new FilterDescription(field, op, value);
         }
 
-        private static long[] Ids(ISession session, FilterExpression filter)
+        internal static long[] Ids(ISession session, FilterExpression filter)
         {
             ICriteria criteria = session.CreateCriteria<DeviceRow>();
             QueryFilterManager.Instance.ApplyFilters(session, criteria, filter);

@@ -20,6 +20,7 @@ namespace Ralsalia.Server.Common.Tests
         public virtual bool proxyPause { get; set; }
         public virtual int majorVersion { get; set; }
         public virtual int minorVersion { get; set; }
+        public virtual int osVersion { get; set; }
     }
 
     /// <summary>
@@ -44,35 +45,18 @@ namespace Ralsalia.Server.Common.Tests
     /// </summary>
     public static class QueryTestDatabase
     {
+        private static readonly object initLock = new object();
         private static ISessionFactory factory;
         private static Configuration configuration;
 
         public static ISession Open(params DeviceRow[] rows)
         {
-            if (factory == null)
+            lock (initLock)
             {
-                configuration = new Configuration();
-                configuration.DataBaseIntegration(db =>
+                if (factory == null)
                 {
-                    db.Dialect<SQLiteDialect>();
-                    db.Driver<MonoSqliteDriver>();
-                    db.ConnectionString = "Data Source=:memory:";
-                    db.ConnectionReleaseMode = ConnectionReleaseMode.OnClose;
-                });
-                var mapper = new ModelMapper();
-                mapper.Class<DeviceRow>(c =>
-                {
-                    c.Id(r => r.id, m => m.Generator(Generators.Assigned));
-                    c.Property(r => r.machineName);
-                    c.Property(r => r.state);
-                    c.Property(r => r.attributes);
-                    c.Property(r => r.proxy);
-                    c.Property(r => r.proxyPause);
-                    c.Property(r => r.majorVersion);
-                    c.Property(r => r.minorVersion);
-                });
-                configuration.AddMapping(mapper.CompileMappingForAllExplicitlyAddedEntities());
-                factory = configuration.BuildSessionFactory();
+                    Init();
+                }
             }
             ISession session = factory.OpenSession();
             new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
@@ -83,6 +67,33 @@ namespace Ralsalia.Server.Common.Tests
             session.Flush();
             session.Clear();
             return session;
+        }
+
+        private static void Init()
+        {
+            configuration = new Configuration();
+            configuration.DataBaseIntegration(db =>
+            {
+                db.Dialect<SQLiteDialect>();
+                db.Driver<MonoSqliteDriver>();
+                db.ConnectionString = "Data Source=:memory:";
+                db.ConnectionReleaseMode = ConnectionReleaseMode.OnClose;
+            });
+            var mapper = new ModelMapper();
+            mapper.Class<DeviceRow>(c =>
+            {
+                c.Id(r => r.id, m => m.Generator(Generators.Assigned));
+                c.Property(r => r.machineName);
+                c.Property(r => r.state);
+                c.Property(r => r.attributes);
+                c.Property(r => r.proxy);
+                c.Property(r => r.proxyPause);
+                c.Property(r => r.majorVersion);
+                c.Property(r => r.minorVersion);
+                c.Property(r => r.osVersion);
+            });
+            configuration.AddMapping(mapper.CompileMappingForAllExplicitlyAddedEntities());
+            factory = configuration.BuildSessionFactory();
         }
     }
 }
