@@ -131,6 +131,26 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         [Fact]
+        public void SizeInMegabytesMatchesTheBytesWithinHalfAMegabyte()
+        {
+            const long mb = 1024 * 1024;
+            using (var session = QueryTestDatabase.Open(Sized(1, 15 * mb), Sized(2, 15 * mb + mb / 4), Sized(3, 16 * mb), Sized(4, 14 * mb)))
+            {
+                Assert.Equal(new long[] { 1, 2 }, Ids(session, Expression(FilterExpressions.And(),
+                    Where(ElementProperties.CONTAINER_UPLOAD_TOTAL_BYTE_COUNT, QueryFilterOperator.Eq, 15.2f))));
+                Assert.Equal(new long[] { 3 }, Ids(session, Expression(FilterExpressions.And(),
+                    Where(ElementProperties.CONTAINER_UPLOAD_TOTAL_BYTE_COUNT, QueryFilterOperator.Gt, 15.2f))));
+            }
+        }
+
+        private static DeviceRow Sized(long id, long bytes)
+        {
+            var row = Device(id, "s" + id);
+            row.uploadTotalByteCount = bytes;
+            return row;
+        }
+
+        [Fact]
         public void VersionsCompareByMajorThenMinor()
         {
             using (var session = QueryTestDatabase.Open(Device(1, "a", major: 2, minor: 0), Device(2, "b", major: 1, minor: 10),

@@ -21,6 +21,7 @@ namespace Ralsalia.Server.Common.Tests
         public virtual int majorVersion { get; set; }
         public virtual int minorVersion { get; set; }
         public virtual int osVersion { get; set; }
+        public virtual long uploadTotalByteCount { get; set; }
     }
 
     /// <summary>
@@ -91,6 +92,7 @@ namespace Ralsalia.Server.Common.Tests
                 c.Property(r => r.majorVersion);
                 c.Property(r => r.minorVersion);
                 c.Property(r => r.osVersion);
+                c.Property(r => r.uploadTotalByteCount);
             });
             configuration.AddMapping(mapper.CompileMappingForAllExplicitlyAddedEntities());
             factory = configuration.BuildSessionFactory();
