@@ -114,13 +114,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.Module
             var compareResult = CompareVersions.Compare(current.FileVersion, bi.FileVersion);
             switch (compareResult)
             {
-                case CompareVersions.Result.A_BIGGER_B_BY_MINOR:
+                case CompareVersions.Result.Downgrade:
                     return ModuleOperation.Downgrade;
-                case CompareVersions.Result.A_BIGGER_B_BY_MAJOR:
+                case CompareVersions.Result.MajorDowngrade:
                     return ModuleOperation.MajorDowngrade;
-                case CompareVersions.Result.A_SMALLER_B_BY_MAJOR:
+                case CompareVersions.Result.MajorUpgrade:
                     return ModuleOperation.MajorUpgrade;
-                case CompareVersions.Result.A_SMALLER_B_BY_MINOR:
+                case CompareVersions.Result.Upgrade:
                     return ModuleOperation.Upgrade;
                 default:
                     return CompareModificationTimes(current.ModifyTime, bi.ModifyTime);

@@ -510,13 +510,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.ProgramList
             {
                 case CompareVersions.Result.Equal:
                     return ProgramListOperation.Unchanged;
-                case CompareVersions.Result.Greater:
+                case CompareVersions.Result.Upgrade:
                     return ProgramListOperation.Upgrade;
-                case CompareVersions.Result.MajorGreater:
+                case CompareVersions.Result.MajorUpgrade:
                     return ProgramListOperation.MajorUpgrade;
-                case CompareVersions.Result.Lower:
+                case CompareVersions.Result.Downgrade:
                     return ProgramListOperation.Downgrade;
-                case CompareVersions.Result.MajorLower:
+                case CompareVersions.Result.MajorDowngrade:
                     return ProgramListOperation.MajorDowngrade;
             }
             // Reached only if CompareVersions returns a result not handled above.

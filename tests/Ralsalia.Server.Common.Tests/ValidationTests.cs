@@ -1,0 +1,140 @@
+using System.Collections.Generic;
+using System.Linq;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Management.Common;
+using Ralsalia.Server.Common;
+using Ralsalia.Server.Common.Management.Server.Server.Validations;
+using Ralsalia.Server.Common.Management.Server.Server.Validations.Validators;
+using Ralsalia.Server.Common.Management.Server.Server.Validations.Validators.ProgramFilesValidations;
+using Xunit;
+
+namespace Ralsalia.Server.Common.Tests
+{
+    public class ValidationTests
+    {
+        private static BaseImage Layer(int id, LayerType type = LayerType.Base, short os = (short)OSVersion.Win10x64)
+        {
+            return new BaseImage { ID = id, Name = "layer" + id, LayerType = type, OsVersion = os };
+        }
+
+        private static ValidationDataInfo Info(Pvd cvd, BaseImage newBase, params BaseImage[] added)
+        {
+            return new ValidationDataInfo
+            {
+                Cvd = cvd,
+                Device = cvd.Container,
+                AssignmentData = new CvdAssignmentData(cvd, new List<BaseImage>(), new List<BaseImage>(), newBase, added.ToList(), new List<BaseImage>())
+            };
+        }
+
+        private static MachineInventory Inventory(params AddRemoveProgram[] programs)
+        {
+            return new MachineInventory { AddRemovePrograms = programs };
+        }
+
+        private static readonly AddRemoveProgram ViewAgent = new AddRemoveProgram
+        {
+            DisplayName = "View Agent", DisplayVersion = "6.0.0", UpgradeCode = AddRemoveProgram.VMwareViewAgent6UpgradeCode
+        };
+
+        [Fact]
+        public void AssignmentDataTakesPendingLayersOverActualOnesAndAppliesTheChange()
+        {
+            var a = Layer(1, LayerType.App); var b = Layer(2, LayerType.App); var c = Layer(3, LayerType.App);
+            var baseLayer = Layer(10);
+            var cvd = new Pvd { ActualBaseImage = baseLayer };
+
+            var data = new CvdAssignmentData(cvd, new List<BaseImage> { a }, new List<BaseImage> { a, b }, null,
+                                             new List<BaseImage> { c }, new List<BaseImage> { a });
+
+            Assert.Equal(new[] { b, c }, data.DesiredLayers);
+            Assert.Equal(new[] { c }, data.EffectiveAddedLayers);
+            Assert.Equal(new[] { a }, data.EffectiveRemovedLayers);
+            Assert.True(data.PassiveBaseLayer);
+            Assert.Same(baseLayer, data.DesiredBaseImage);
+        }
+
+        [Fact]
+        public void ValidatorWhoseDataWasNotFetchedReportsNothing()
+        {
+            var info = Info(new Pvd(), Layer(10, os: (short)OSVersion.Win7), Layer(1, LayerType.App, (short)OSVersion.Win10));
+            info.Device = new Container { OSVersion = (int)OSVersion.Win10x64 };
+            var validator = new BlockOnOsMismatchDeviceAndLayersValidator();
+
+            Assert.Equal(2, validator.Validate(info).Count(p => p.Blocking));
+
+            info.FetchingResult &= ~FetchingResult.DeviceFetched;
+            Assert.Empty(validator.Validate(info));
+        }
+
+        [Fact]
+        public void FailedFetchBlocksAndNamesTheMissingAppLayers()
+        {
+            var info = new ValidationDataInfo();
+            info.FetchingResult &= ~FetchingResult.LayersFetched;
+            info.InvalidAppLayers.Add(5);
+            info.InvalidAppLayers.Add(9);
+
+            var problem = new BlockOnNotAllDataFetchedValidator().Validate(info).Single();
+
+            Assert.True(problem.Blocking);
+            Assert.Equal(ValidationProblemCode.RetrieveDataFailed, problem.Code);
+            Assert.Equal("UnableToRetrieveAppLayerFromDb", problem.TitleKey);
+            Assert.Equal(new[] { " 5 9" }, problem.TitleArguments);
+            Assert.Empty(new BlockOnNotAllDataFetchedValidator().Validate(new ValidationDataInfo()));
+        }
+
+        [Fact]
+        public void AppLayersWithoutAnyBaseLayerAreBlocked()
+        {
+            var validator = new BlockAssignmentWhenAppRequiresBaseForCvdWithoutBaseValidator();
+            var cvd = new Pvd();
+
+            Assert.True(validator.Validate(Info(cvd, null, Layer(1, LayerType.App))).Single().Blocking);
+
+            cvd.ActualBaseImage = Layer(10);
+            Assert.Empty(validator.Validate(Info(cvd, null, Layer(1, LayerType.App))));
+        }
+
+        [Fact]
+        public void LayersBringingAViewAgentTheCvdLacksAreBlocked()
+        {
+            var info = Info(new Pvd(), null, Layer(1, LayerType.App));
+            info.CvdMachineInventory = Inventory();
+            info.DesiredAppLayersCvdObjects[typeof(MachineInventory)] = new List<object> { Inventory(ViewAgent) };
+            var validator = new ViewAgentInstallStatusChangeValidator();
+
+            var problem = validator.Validate(info).Single();
+            Assert.True(problem.Blocking);
+            Assert.Equal(ValidationProblemCode.ViewAgentInstallStatusChangeInAssignLayersOperation, problem.Code);
+
+            info.CvdMachineInventory = Inventory(ViewAgent);
+            Assert.Empty(validator.Validate(info));
+        }
+
+        [Fact]
+        public void MigrationChecksIgnoreTheCvdPrograms()
+        {
+            var info = Info(new Pvd(), null, Layer(1, LayerType.App));
+            info.CvdMachineInventory = Inventory(ViewAgent);
+            info.DesiredAppLayersCvdObjects[typeof(MachineInventory)] = new List<object> { Inventory(ViewAgent) };
+
+            Assert.Empty(new ViewAgentInstallStatusChangeValidator().Validate(info));
+            Assert.Single(new ViewAgentInstallStatusChangeMigrationValidator().Validate(info));
+        }
+
+        [Fact]
+        public void SmithForgesTheRegisteredValidatorsOfAFlowAndDropsTheRest()
+        {
+            var types = new Regulator().GetLayersAssignmentValidations();
+            var smith = new ValidationSmith();
+
+            var specific = smith.ForgeSpecificValidators(types);
+
+            Assert.IsType<BlockOnNotAllDataFetchedValidator>(specific.First());
+            Assert.Contains(specific, x => x is BlockAssignmentWhenAppRequiresBaseForCvdWithoutBaseValidator);
+            Assert.True(specific.Count < types.Count);
+            Assert.Empty(smith.ForgeGenericValidators(new[] { ValidatorType.BlockOnFailedToReadDataFromDatabase }));
+        }
+    }
+}
