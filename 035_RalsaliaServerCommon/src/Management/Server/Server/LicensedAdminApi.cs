@@ -91,7 +91,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
 
         static EventHandler secondEventHandler;
 
-        static readonly ILogger logger = LogManager.GetCurrentClassLogger();
 
         #endregion
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using log4net;
 using Ralsalia.Common;
-using Ralsalia.Common.Constants;
+using Ralsalia.Management.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
@@ -15,9 +15,9 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Security
     {
         IList<Role> GetRolesByPermission(string permission);
         void ReloadPermissions();
-        PermissionsList GetPermissionsByRole(Role role);
+        PermissionsListInfo GetPermissionsByRole(Role role);
         IList<Role> GetRoles();
-        void SetRolePermissions(RoleId roleId, PermissionsList permissionsList);
+        void SetRolePermissions(RoleId roleId, PermissionsListInfo permissionsList);
     }
 
     public interface IPermissionsStore
@@ -28,7 +28,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Security
         /// Changes that take an IAuthenticator get it from the caller; the store does not hold one.
         /// </summary>
         void RemoveRole(Role role, IAuthenticator authenticator);
-        void SetRolePermissions(Role role, PermissionsList permissionsList, IAuthenticator authenticator);
+        void SetRolePermissions(Role role, PermissionsListInfo permissionsList, IAuthenticator authenticator);
         void UpdateRoleInfo(Role role, string name, string description);
     }
 }

@@ -2,8 +2,6 @@ using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Security.Principal;
 using Ralsalia.Common;
-using Ralsalia.Common.Constants;
-using Ralsalia.Common.Crypto;
 
 namespace Ralsalia.Server.Common.Management.Server.Server.Security
 {
