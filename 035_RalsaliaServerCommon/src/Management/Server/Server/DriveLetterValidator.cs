@@ -61,7 +61,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public ValidationProblem ValidateByBiDrives(BaseImage baseImage, MachineInventory baseImageMachineInventory, ContainerCharacteristics containerCharacteristics)
         {
             // Any layer type other than BaseLayer is validated as an app layer.
-            var driveType = baseImage.LayerType.Equals(LayerType.BaseLayer)
+            var driveType = baseImage.LayerType.Equals(LayerType.Base)
                     ? DriveValidatorType.DeviceBaseLayer
                     : DriveValidatorType.DeviceAppLayer;
 
@@ -352,7 +352,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
 
             // On Win8 endpoints the letter and disk-number checks are skipped. The system-drive
             // check above returns earlier, so it still applies on Win8.
-            if (OSVersion.Win8 == machineOSVersion)
+            if (OSVersion.Win8_0 == machineOSVersion)
             {
                 return null;
             }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Management.AppImporting.Common;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common.Entities;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.Text;
 using Ralsalia.Common.DesktopUtils;
-using Ralsalia.Common.Resources.Localization.Audit;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common.Entities;

@@ -5,11 +5,8 @@ using System.Collections.Generic;
 using System.Security.Permissions;
 using System.ServiceProcess;
 using Ralsalia.Common.Filter;
-using Ralsalia.Common.Logging;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Common.Management.Caching;
-using Ralsalia.Server.Common.Management.Database;
 
 #endregion
 

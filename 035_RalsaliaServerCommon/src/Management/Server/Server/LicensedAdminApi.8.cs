@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Common.Licensing;
 using NHibernate;
 using System.Security.Permissions;
 

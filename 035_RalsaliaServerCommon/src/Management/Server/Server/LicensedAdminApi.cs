@@ -9,27 +9,17 @@ using System.Security.Principal;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 
-using Ralsalia.AppConvert;
 using Ralsalia.Common;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.License.Server.Server;
 using Ralsalia.Management.ReportCommon;
-using Ralsalia.Server.Common.Management.Server.Server.Core;
-using Ralsalia.Server.Common.Management.Server.Server.Core.BusyIndicator;
-using Ralsalia.Server.Common.Management.Server.Server.Core.Dal;
-using Ralsalia.Server.Common.Management.Server.Server.Model;
-using Ralsalia.Server.Common.Management.Server.Server.PluginsHandeling;
 using Ralsalia.Server.Common.Management.Server.Server.Security;
 using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
-using Ralsalia.Server.Common.Management.Server.Services.Task;
-using Ralsalia.Server.Core.Management.WmiApi;
 
 using File = System.IO.File;
-using UserPrincipal = Ralsalia.Common.SerializedObjects.UserPrincipal;
 
 #endregion
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Ralsalia.Server.Common.Database;
 using System;
 using Ralsalia.Server.Common.Entities;
-using Ralsalia.Mgmt.Resources.En_US;
 using Ralsalia.Common.SerializedObjects;
 
 namespace Ralsalia.Server.Common.Management.Server.Services

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Server.Common.Management.Server.Dal.Entities;
 
 namespace Ralsalia.Server.Common.Management.Server.BackRunner.Drivers {
 	/// <summary>

@@ -50,8 +50,4 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports {
             return new ImageIngredients[] {new ImageIngredients(emptyImageId, manifest, macroExpander)};
         }
     }
-
-    internal interface ISmallManifestMolder {
-        IManifest CalculateDeltaManifest(IManifest cvdManifest, IMacroExpander cvdMacros, IManifest newBiManifest, IMacroExpander newBiMacros, IManifest newLayerManifest, IMacroExpander newLayerMacros, IManifest oldBiManifest, IMacroExpander oldBiMacros, IManifest oldLayerManifest, IMacroExpander oldLayerMacros, DesktopPolicy policy);
-    }
 }

@@ -1,12 +1,9 @@
 using System.Collections.Generic;
 using Ralsalia.Common;
-using Ralsalia.Common.Constants;
-using Ralsalia.Common.Crypto;
 using Ralsalia.Common.Dedup;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.ProgramsMinimalSet;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Management.Server.Server.Modules.OfficeConflict;

@@ -723,11 +723,11 @@ Review the changes, particularly the downgrades and consider upgrading the relev
 
             switch (baseLayer.LayerType)
             {
-                case Ralsalia.Common.SerializedObjects.LayerType.BaseLayer:
+                case Ralsalia.Common.SerializedObjects.LayerType.Base:
                     return " - Base Layer";
-                case Ralsalia.Common.SerializedObjects.LayerType.AppLayer:
+                case Ralsalia.Common.SerializedObjects.LayerType.App:
                     return " - App Layer";
-                case Ralsalia.Common.SerializedObjects.LayerType.OemLayer:
+                case Ralsalia.Common.SerializedObjects.LayerType.Oem:
                     return " - Oem Layer";
                 default:
                     return "";

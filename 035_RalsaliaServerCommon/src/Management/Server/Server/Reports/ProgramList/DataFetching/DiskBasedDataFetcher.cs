@@ -28,31 +28,31 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.ProgramList.Da
             {
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(majorCode,
                     ServerEventMinorCode.CommonError_NetworkIssueWhileAccessingNetwork,
-                    new[] { volume.Name }, EventSeverity.Warning));
+                    new[] { volume.Name }, EventSeverity.Warning, null));
             }
             catch (RemoteStorageInventoryException)
             {
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(majorCode,
                     ServerEventMinorCode.CommonError_NetworkIssueWhileAccessingNetwork,
-                    new[] { volume.Name }, EventSeverity.Warning));
+                    new[] { volume.Name }, EventSeverity.Warning, null));
             }
             catch (RemoteStorageMalfunctionedException)
             {
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(majorCode,
                     ServerEventMinorCode.IntegrityIssue_VolumeNotAccessibleBecauseUnfoundError,
-                    new[] { volume.Name }, EventSeverity.Warning));
+                    new[] { volume.Name }, EventSeverity.Warning, null));
             }
             catch (RemoteStorageUnmountedException)
             {
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(majorCode,
                     ServerEventMinorCode.IntegrityIssue_VolumeNotAccessibleBecauseUnMountedError,
-                    new[] { volume.Name }, EventSeverity.Warning));
+                    new[] { volume.Name }, EventSeverity.Warning, null));
             }
             catch (RemoteStorageInRemovingStateException)
             {
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(majorCode,
                     ServerEventMinorCode.IntegrityIssue_DeduplicationLayerCorruptionFound,
-                    new[]{volume.Name}, EventSeverity.Warning));
+                    new[]{volume.Name}, EventSeverity.Warning, null));
             }
         }
     }

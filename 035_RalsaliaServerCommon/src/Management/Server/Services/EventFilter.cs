@@ -1,0 +1,9 @@
+namespace Ralsalia.Server.Common.Management.Server.Services
+{
+    /// <summary>
+    /// Selects the events an alarm handles.
+    /// </summary>
+    public class EventFilter
+    {
+    }
+}
