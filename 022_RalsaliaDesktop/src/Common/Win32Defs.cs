@@ -243,5 +243,8 @@ namespace Ralsalia.Desktop.Common
 
         [DllImport("user32.dll", SetLastError = true)]
         public static extern bool GetLastInputInfo(ref LASTINPUTINFO plii);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        public static extern bool SystemParametersInfo(uint uiAction, uint uiParam, System.Text.StringBuilder pvParam, uint fWinIni);
     }
 }
