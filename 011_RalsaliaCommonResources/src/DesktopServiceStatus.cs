@@ -30,6 +30,10 @@ namespace Ralsalia.Common.SerializedObjects
         /// The last uploaded snapshot's time as a UTC FILETIME; 0 before the first upload.
         /// </summary>
         public long lastUploadSnapshotTime;
+        /// <summary>
+        /// The policy in force; the tray fetches its configuration when this changes.
+        /// </summary>
+        public PolicyIdentifier policyId;
 
         /// <summary>
         /// True when lastUploadSnapshotTime holds a time that a date can be made of.
