@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Utility;
 
 namespace Ralsalia.Desktop.Notification
 {

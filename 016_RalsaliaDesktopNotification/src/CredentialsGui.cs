@@ -11,7 +11,7 @@ namespace Ralsalia.Desktop.Notification
     {
         const int MaxMessageLength = 50;
 
-        private AuthenticateType authenticationType = AuthenticateType.Windows;
+        private AuthenticateType authenticationType = AuthenticateType.CreateCvd;
 
         // Username and password that last succeeded on auth stored for use when ralsalia user re-authenticates ralsalia during a password change
         private string lastSuccessfulUsername;
@@ -123,14 +123,14 @@ namespace Ralsalia.Desktop.Notification
         {
             // Cached credentials are replayed only for Windows authentication, never for the login
             // type that produced them.
-            return authenticationType == AuthenticateType.Windows && cachedUserInput;
+            return authenticationType == AuthenticateType.CreateCvd && cachedUserInput;
         }
 
         private bool ShouldSaveCacheUserInput()
         {
             // Saved only after a RalsaliaUser login, and only when nothing is cached yet, so a
             // later success never overwrites the first saved pair.
-            return authenticationType == AuthenticateType.RalsaliaUser && !cachedUserInput;
+            return authenticationType == AuthenticateType.External && !cachedUserInput;
         }
 
         #endregion
@@ -153,7 +153,7 @@ namespace Ralsalia.Desktop.Notification
             string message;
             switch (type)
             {
-                case AuthenticateType.RalsaliaUser:
+                case AuthenticateType.External:
                     message = Ralsalia.Common.Resources.UserMessages.DefaultLoginMessage;
                     break;
                 case AuthenticateType.WebAccess:
@@ -170,7 +170,7 @@ namespace Ralsalia.Desktop.Notification
 
         private string SuccessStatusMessage()
         {
-            if (authenticationType == AuthenticateType.RalsaliaUser)
+            if (authenticationType == AuthenticateType.External)
             {
                 return NotifyResources.LoginSuccessfully;
             }
@@ -182,7 +182,7 @@ namespace Ralsalia.Desktop.Notification
 
         private string TranslateError(ServerError error)
         {
-            if (error.ErrorCode == ServerError.Code.AccinstUserCannotBeAuthenticated)
+            if (error.ErrorCode == ServerError.Code.UserAuthenticationFailed)
             {
                 // This cast assumes every error with this code is a UserAuthenticationError.
                 // Win32Exception turns its OS error number into the system message text.
@@ -228,7 +228,7 @@ namespace Ralsalia.Desktop.Notification
 
         private string AuthenticatingStatusMessage()
         {
-            if (authenticationType == AuthenticateType.RalsaliaUser)
+            if (authenticationType == AuthenticateType.External)
             {
                 return NotifyResources.Logging;
             }
@@ -316,10 +316,10 @@ namespace Ralsalia.Desktop.Notification
             // For any other type the previous title is kept.
             switch (authenticationType)
             {
-                case AuthenticateType.Windows:
+                case AuthenticateType.CreateCvd:
                     Text = String.Format(NotifyResources.CredentialsTitleFormat, Brand.GetBrandedProductName());
                     break;
-                case AuthenticateType.RalsaliaUser:
+                case AuthenticateType.External:
                     Text = String.Format(NotifyResources.LoginTitleFormat, Brand.GetBrandedProductName());
                     break;
                 case AuthenticateType.WebAccess:

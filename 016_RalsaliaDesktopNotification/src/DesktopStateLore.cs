@@ -12,11 +12,11 @@ namespace Ralsalia.Desktop.Notification {
         /// states, so the user can retry a sync from them.
         /// </summary>
         public static bool IsStateRelevantForSyncNow(DesktopServiceStatus status) {
-            return status.state == DesktopState.Connected ||
-                   status.state == DesktopState.Snooze ||
-                   status.state == DesktopState.Utp ||
-                   status.state == DesktopState.Verifying ||
-                   status.state == DesktopState.BranchReflectorUnreachable;
+            return status.state == DesktopState.Idle ||
+                   status.state == DesktopState.Snoozed ||
+                   status.state == DesktopState.BranchReflectorIsBusy ||
+                   status.state == DesktopState.BranchReflectorIsCaching ||
+                   status.state == DesktopState.NoPotentialBranchReflectors;
         }
 
         /// <summary>
@@ -25,9 +25,9 @@ namespace Ralsalia.Desktop.Notification {
         /// <param name="state">desktop state</param>
         /// <returns>Is the state anomalous</returns>
         public static bool IsBranchReflectorAnomalousState(DesktopState state) {
-            return (state == DesktopState.Utp ||
-                    state == DesktopState.Verifying ||
-                    state == DesktopState.BranchReflectorUnreachable);
+            return (state == DesktopState.BranchReflectorIsBusy ||
+                    state == DesktopState.BranchReflectorIsCaching ||
+                    state == DesktopState.NoPotentialBranchReflectors);
         }
 
         /// <summary>
@@ -45,9 +45,9 @@ namespace Ralsalia.Desktop.Notification {
         /// </summary>
         private static bool ActualBaseImageAvailable(DesktopState state) {
             switch (state) {
-                case DesktopState.LoadingTopBaseImage:
-                case DesktopState.RecoveringBaseImage:
-                case DesktopState.LoadingBaseImage:
+                case DesktopState.Provisioning:
+                case DesktopState.Migration:
+                case DesktopState.DownloadImage:
                     return false;
             }
             return true;
@@ -59,11 +59,11 @@ namespace Ralsalia.Desktop.Notification {
         /// </summary>
         public static bool IsInLayerCapture(DesktopState state) {
             switch (state) {
-                case DesktopState.LayerCaptureFinalizing:
-                case DesktopState.LayerCaptureFinalizingWithUpload:
-                case DesktopState.LayerCapturePreparing:
-                case DesktopState.LayerCapturePreparingPendingSync:
-                case DesktopState.LayerCaptureStopping:
+                case DesktopState.PostLayerRecording:
+                case DesktopState.PostLayerRecording_Initializing:
+                case DesktopState.PreLayerRecording:
+                case DesktopState.PreLayerRecording_Initializing:
+                case DesktopState.RecordingLayer:
                     return true;
             }
 

@@ -52,7 +52,7 @@ namespace Ralsalia.Desktop.Notification {
                 return "MalfunctionIcon";
             }
 
-            if (status.state == DesktopState.LayerCaptureFinalizingWithUpload) {
+            if (status.state == DesktopState.PostLayerRecording_Initializing) {
                 return "RecordingIcon";
             }
 
@@ -80,32 +80,32 @@ namespace Ralsalia.Desktop.Notification {
             // running one.
             DesktopState state = status.state & ~DesktopState.PausedSubstate;
             switch (state) {
-                case DesktopState.LoadingTopBaseImage:
-                case DesktopState.RecoveringBaseImage:
-                case DesktopState.LoadingBaseImage:
-                case DesktopState.LoadingBaseImagePending:
+                case DesktopState.Provisioning:
+                case DesktopState.Migration:
+                case DesktopState.DownloadImage:
+                case DesktopState.ProvisioningBiClonePending:
                     return "PendingIcon";
-                case DesktopState.LayerCaptureFinalizing:
-                case DesktopState.ContiuousUpload:
+                case DesktopState.PostLayerRecording:
+                case DesktopState.UploadChanges:
                     return "UploadIcon";
                 case DesktopState.Repairing:
-                case DesktopState.Restoring:
-                case DesktopState.RecoveringFiles:
+                case DesktopState.Restore:
+                case DesktopState.RestoreUserData:
                 case DesktopState.WriteFilter:
                     return "RestoreIcon";
-                case DesktopState.FullUpdate:
-                case DesktopState.OnlineUpdate:
-                case DesktopState.CheckingForUpdatesSubstate:
-                case DesktopState.LayerUpdate:
+                case DesktopState.Rebase:
+                case DesktopState.LiveAppDelivery:
+                case DesktopState.PendingUpgrade:
+                case DesktopState.SetDriverLibrary:
                     return "UpdateIcon";
                 case DesktopState.Suspended:
                     return "SuspendedIcon";
-                case DesktopState.Snooze:
+                case DesktopState.Snoozed:
                     return "SnoozedIcon";
                 case DesktopState.Malfunction:
                 case DesktopState.Idle:
                 case DesktopState.Scanning:
-                case DesktopState.LayerCaptureStopping:
+                case DesktopState.RecordingLayer:
                 // Any state not listed, including new ones, falls back to the connected icon.
                 default:
                     return "ConnectedIcon";

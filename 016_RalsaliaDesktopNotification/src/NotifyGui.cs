@@ -570,7 +570,7 @@ namespace Ralsalia.Desktop.Notification
 
 		private static bool IsUploading(DesktopServiceStatus status)
 		{
-			return status.state == DesktopState.DSSTATE_CONNECTED_UPLOADING_LAYERS || status.state == DesktopState.DSSTATE_CONNECTED_UPLOADING_BASE_IMAGE;
+			return status.state == DesktopState.UploadChanges || status.state == DesktopState.UploadChanges_Initializing;
 		}
 
 		private static DateTime GetLastSnapshotDateTime(long lastUploadTime)
@@ -674,11 +674,11 @@ namespace Ralsalia.Desktop.Notification
 			}
 
 			syncItem.Enabled = DesktopStateLore.IsStateRelevantForSyncNow(status);
-			showStreaming.Visible = status.state == DesktopState.DSSTATE_CONNECTED_STREAM_ACTIVE;
-			snoozeItem.Enabled = (status.state != DesktopState.DSSTATE_CONNECTED_STREAM_ACTIVE) && !DesktopStateString.IsFinalizing(status.state);
-			createNewCvdItem.Visible = (status.state == DesktopState.DSSTATE_DISCONNECTED_NEW_UPDATE_AVAILABLE);
-			webAccessItemSuitableStatus = status.state != DesktopState.DSSTATE_DISCONNECTED_ACTIVATION_NEEDED;
-			loginItem.Visible = (status.state == DesktopState.DSSTATE_DISCONNECTED_CREDENTIALS_NEEDED);
+			showStreaming.Visible = status.state == DesktopState.Streaming;
+			snoozeItem.Enabled = (status.state != DesktopState.Streaming) && !DesktopStateString.IsFinalizing(status.state);
+			createNewCvdItem.Visible = (status.state == DesktopState.PvdPending);
+			webAccessItemSuitableStatus = status.state != DesktopState.PvdNotAssigned;
+			loginItem.Visible = (status.state == DesktopState.PendingUserAuthentication);
 		}
 
 		public void SetStatus(DesktopServiceStatus status)
@@ -735,15 +735,15 @@ namespace Ralsalia.Desktop.Notification
 			sBalloon.AlreadyClicked = true;
 			switch (sBalloon.MessageType)
 			{
-				case StreamingAnnounceType.CACHED_DOWNLOAD:
-				case StreamingAnnounceType.CACHED_UPLOAD:
+				case StreamingAnnounceType.Downloading:
+				case StreamingAnnounceType.Blocking:
 					streamingStatusForm.SetSelected(sBalloon.RequestedFilePath);
 					ShowStreamingStatusForm();
 					break;
-				case StreamingAnnounceType.PLACEHOLDER_FILE_QUERY:
+				case StreamingAnnounceType.Completed:
 					SafeShellExecute(sBalloon.RequestedFilePath);
 					break;
-				case StreamingAnnounceType.FILE_LOCK_VIOLATION:
+				case StreamingAnnounceType.Discontinue:
 				//do nothing
 					break;
 			}
@@ -770,9 +770,9 @@ namespace Ralsalia.Desktop.Notification
 				return true;
 			}
 
-			// Only STREAMING_STATUS balloons are throttled. Other click results are always shown,
+			// Only ShowStreamingWindow balloons are throttled. Other click results are always shown,
 			// even over a visible or pending balloon.
-			if (clickResult != BalloonClickResult.STREAMING_STATUS)
+			if (clickResult != BalloonClickResult.ShowStreamingWindow)
 			{
 				return false;
 			}
@@ -833,13 +833,13 @@ namespace Ralsalia.Desktop.Notification
 			balloonVisible = false;
 			switch (balloonClickResult)
 			{
-				case BalloonClickResult.STREAMING_STATUS:
+				case BalloonClickResult.ShowStreamingWindow:
 					ShowStreamingStatusForm();
 					break;
-				case BalloonClickResult.DISK_CLEANUP:
+				case BalloonClickResult.StartDiskCleanup:
 					StartDiskCleanup();
 					break;
-				case BalloonClickResult.STATUS:
+				case BalloonClickResult.ShowStatusWindow:
 					ShowStatusForm();
 					break;
 			}
@@ -918,7 +918,7 @@ namespace Ralsalia.Desktop.Notification
 
 		protected bool ShouldActivateWebAccess(AuthenticateType authType)
 		{
-			return authType == AuthenticateType.ACTIVATION_REQUIRED;
+			return authType == AuthenticateType.WebAccess;
 		}
 
 		public void OnSelfKittingProvisionInitializing()

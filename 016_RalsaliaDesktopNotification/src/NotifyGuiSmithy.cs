@@ -54,7 +54,7 @@ namespace Ralsalia.Desktop.Notification
             logger.InfoFormat("In WinPE mode asking to show credentials gui, reason: {0}", authType);
 
             // Only login prompts reach the base dialog; every other reason returns without any UI.
-            if (authType == AuthenticateType.Login) {
+            if (authType == AuthenticateType.External) {
                 base.AskForCredentials(userMessage, authType);
             }
 

@@ -69,7 +69,7 @@ namespace Ralsalia.Desktop.Notification
 
                 if (eventLogger != null)
                 {
-                    eventLogger.Log(EventLogEntryType.Warning, EventCodes.MajorCode.Desktop, EventCodes.MinorCode.UnexpectedException, logMessage);
+                    eventLogger.Log(EventLogEntryType.Warning, EventCodes.MajorCode.SYSTEM_TRAY_GENERAL_ERROR, EventCodes.MinorCode.NONE, logMessage);
                 }
             }
         }
@@ -123,7 +123,7 @@ namespace Ralsalia.Desktop.Notification
 
             if (eventLogger != null)
             {
-                eventLogger.Log(EventLogEntryType.Warning, EventCodes.MajorCode.Desktop, EventCodes.MinorCode.UnexpectedException, logMessage);
+                eventLogger.Log(EventLogEntryType.Warning, EventCodes.MajorCode.SYSTEM_TRAY_GENERAL_ERROR, EventCodes.MinorCode.NONE, logMessage);
             }
         }
 

@@ -15,7 +15,6 @@ using System.Windows.Forms;
 using System.Xml;
 using Ralsalia.Common;
 using Ralsalia.Common.DesktopConfiguration;
-using Ralsalia.Common.Policies;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Win32Interop;
 using Ralsalia.Desktop.Common;

@@ -52,13 +52,13 @@ namespace Ralsalia.Desktop.Notification
 		{
 			switch (knownFolder)
 			{
-			case KnownShellFolder.Documents:
+			case KnownShellFolder.DocumentsLibrary:
 				return KnownFolders.DocumentsLibrary;
-			case KnownShellFolder.Music:
+			case KnownShellFolder.MusicLibrary:
 				return KnownFolders.MusicLibrary;
-			case KnownShellFolder.Videos:
+			case KnownShellFolder.VideosLibrary:
 				return KnownFolders.VideosLibrary;
-			case KnownShellFolder.Pictures:
+			case KnownShellFolder.PicturesLibrary:
 				return KnownFolders.PicturesLibrary;
 			default:
 				// Any value other than the four libraries is rejected.

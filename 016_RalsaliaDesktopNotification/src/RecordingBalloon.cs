@@ -134,23 +134,23 @@ namespace Ralsalia.Desktop.Notification
         {
             switch (status.state)
             {
-                case DesktopState.PRESCAN:
-                case DesktopState.PRESCAN_TEST:
+                case DesktopState.PreLayerRecording:
+                case DesktopState.PreLayerRecording_Initializing:
                     ShowRecordingBalloon(
                         status, "CameraInitializingIcon", "PrescanStartedMessage");
                     break;
 
-                case DesktopState.POSTSCAN:
-                case DesktopState.POSTSCAN_TEST:
+                case DesktopState.PostLayerRecording:
+                case DesktopState.PostLayerRecording_Initializing:
                     ShowRecordingBalloon(
                         status, "CameraUploadIcon", "PostscanStartedMessage");
                     break;
 
                 // Passing only the state routes this to the overload without progress, so the bar
                 // shows as a marquee.
-                case DesktopState.INSTALLED_TEST:
+                case DesktopState.RecordingLayer:
                     ShowRecordingBalloon(
-                        DesktopState.INSTALLED_TEST, "CameraRecordingIcon", "UserShouldInstallMessage");
+                        DesktopState.RecordingLayer, "CameraRecordingIcon", "UserShouldInstallMessage");
                     break;
 
                 // Any other state hides the balloon.
@@ -171,9 +171,9 @@ namespace Ralsalia.Desktop.Notification
         private static string GetDesktopStateString(DesktopState state)
         {
             // The test upload uses the same title as a real upload.
-            if (state == DesktopState.POSTSCAN_TEST)
+            if (state == DesktopState.PostLayerRecording_Initializing)
             {
-                state = DesktopState.POSTSCAN;
+                state = DesktopState.PostLayerRecording;
             }
             return DesktopStateString.GetDesktopStateString(state);
         }
@@ -184,7 +184,7 @@ namespace Ralsalia.Desktop.Notification
                 DesktopTransferProgress.GetProgressPercent(status.supplementState, status.progress);
             int offset = GetInitializeOffset(status.state);
             double quota = GetInitializeQuota(status.state);
-            // Worked example: POSTSCAN at 40% shows 50 + 0.5 × 40 = 70, POSTSCAN_TEST at 40% shows
+            // Worked example: PostLayerRecording at 40% shows 50 + 0.5 × 40 = 70, its _Initializing phase at 40% shows
             // 0 + 0.5 × 40 = 20, and every other state shows the raw percentage.
             return (uint)(offset + (int)(quota * percentState));
         }
@@ -193,8 +193,8 @@ namespace Ralsalia.Desktop.Notification
         {
             switch (status)
             {
-                case DesktopState.POSTSCAN: return 50;
-                case DesktopState.POSTSCAN_TEST: return 0;
+                case DesktopState.PostLayerRecording: return 50;
+                case DesktopState.PostLayerRecording_Initializing: return 0;
                 default: return 0;
             }
         }
@@ -203,8 +203,8 @@ namespace Ralsalia.Desktop.Notification
         {
             switch (status)
             {
-                case DesktopState.POSTSCAN: return 0.5;
-                case DesktopState.POSTSCAN_TEST: return 0.5;
+                case DesktopState.PostLayerRecording: return 0.5;
+                case DesktopState.PostLayerRecording_Initializing: return 0.5;
                 default: return 1;
             }
         }

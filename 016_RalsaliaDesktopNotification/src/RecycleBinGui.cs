@@ -493,7 +493,7 @@ namespace Ralsalia.Desktop.Notification
         /// </summary>
         private void InitializeComponent()
         {
-            components = new Container();
+            components = new System.ComponentModel.Container();
             var resources = new System.ComponentModel.ComponentResourceManager(typeof(RecycleBinGui));
             toolTip = new ToolTip(components);
             statusStrip = new StatusStrip();

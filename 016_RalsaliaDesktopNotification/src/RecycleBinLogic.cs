@@ -109,7 +109,7 @@ namespace Ralsalia.Desktop.Notification
             // The timer is cancelled before any early return, so error and empty results also stop
             // polling.
             T.Self.CancelTimer(this.progressTimer);
-            if (status.Domain != TimeMachineStatus.ErrorDomain.None)
+            if (status.Domain != TimeMachineStatus.ErrorDomain.Success)
             {
                 this.gui.FailInitialize(status.ToMessage());
                 return;
@@ -132,7 +132,7 @@ namespace Ralsalia.Desktop.Notification
         public void OnGetArchivesComplete(ArchiveItem[] archives, TimeMachineStatus status)
         {
             logger.InfoFormat("OnGetArchivesComplete: Status: {0}", status);
-            if (status.Domain != TimeMachineStatus.ErrorDomain.None)
+            if (status.Domain != TimeMachineStatus.ErrorDomain.Success)
             {
                 this.gui.FailInitialize(status.ToMessage());
                 return;

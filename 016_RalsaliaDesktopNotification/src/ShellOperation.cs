@@ -195,7 +195,7 @@ namespace Ralsalia.Desktop.Notification
             catch (Exception e)
             {
                 logger.TraceFormat("Error translating error code {0} {1}", errorCode, e);
-                return string.Format(Ralsalia.Common.Resources.NotifyResources.UnknownShellErrorMessage, errorCode);
+                return string.Format(NotifyResources.UnknownShellErrorMessage, errorCode);
             }
         }
 
@@ -209,7 +209,7 @@ namespace Ralsalia.Desktop.Notification
             // does not tell a cancel from a failure.
             if (op.fAnyOperationsAborted)
             {
-                return string.Format(Ralsalia.Common.Resources.NotifyResources.OperationCanceledByUserMessage, errCodeHex);
+                return string.Format(NotifyResources.OperationCanceledByUserMessage, errCodeHex);
             }
 
             string err = ShellOperationErrors.GetString(errCodeHex);
@@ -219,7 +219,7 @@ namespace Ralsalia.Desktop.Notification
                 return err;
             }
 
-            return string.Format(Ralsalia.Common.Resources.NotifyResources.MoveOperationFailedMessage, errCodeHex);
+            return string.Format(NotifyResources.MoveOperationFailedMessage, errCodeHex);
         }
 
         public static void ShellExecuteWithProgId(string filePath, string progId)

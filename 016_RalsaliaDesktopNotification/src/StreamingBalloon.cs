@@ -111,18 +111,18 @@ namespace Ralsalia.Desktop.Notification
         }
 
         /// <summary>
-        /// DEHYDRATION and DOWNLOAD reuse the designer's default image. Any type other than FORWARD
+        /// Blocking and Downloading reuse the designer's default image. Any type other than Completed
         /// shows the error image.
         /// </summary>
         private void SetRelevantPictureBox(StreamingAnnounceType type)
         {
             var resources = new ComponentResourceManager(typeof (StreamingBalloon));
-            if (type == StreamingAnnounceType.DEHYDRATION || type == StreamingAnnounceType.DOWNLOAD)
+            if (type == StreamingAnnounceType.Blocking || type == StreamingAnnounceType.Downloading)
             {
                 progressBox.Image = (Image) resources.GetObject("progressBox.Image");
             
             }
-            else if (type == StreamingAnnounceType.FORWARD)
+            else if (type == StreamingAnnounceType.Completed)
             {
                 progressBox.Image = imageList.Images["ok.png"];
             }

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Notification
 {

@@ -145,7 +145,7 @@ namespace Ralsalia.Desktop.Notification
 
         private void SetupFreeBox()
         {
-            this.freeBox.BeginInit();
+            ((System.ComponentModel.ISupportInitialize)this.freeBox).BeginInit();
             this.freeBox.Image = NotificationResources.GetIcon("FreeAppIcon").ToBitmap();
             this.freeBox.Name = "freeAppButton";
             this.freeBox.Size = new Size(24, 24);
@@ -154,12 +154,12 @@ namespace Ralsalia.Desktop.Notification
             this.freeBox.MouseUp += this.OnFreeApplication;
             this.freeBox.Dock = DockStyle.Fill;
             this.freeBox.Margin = new Padding(0, 0, 0, 0);
-            this.freeBox.EndInit();
+            ((System.ComponentModel.ISupportInitialize)this.freeBox).EndInit();
         }
 
         private void SetupIconBox()
         {
-            this.iconBox.BeginInit();
+            ((System.ComponentModel.ISupportInitialize)this.iconBox).BeginInit();
             this.iconBox.Name = "iconBox";
             this.iconBox.Size = new Size(32, 32);
             this.iconBox.SizeMode = PictureBoxSizeMode.StretchImage;
@@ -167,7 +167,7 @@ namespace Ralsalia.Desktop.Notification
             this.iconBox.TabStop = false;
             this.iconBox.Dock = DockStyle.Fill;
             this.iconBox.Margin = new Padding(10, 10, 10, 10);
-            this.iconBox.EndInit();
+            ((System.ComponentModel.ISupportInitialize)this.iconBox).EndInit();
             this.iconBox.Click += this.OnClick;
         }
 

@@ -12,7 +12,7 @@ namespace Ralsalia.Desktop.Notification
         {
             INotifyGui gui = T.Self.GetNotifyGui();
             var st = new DesktopServiceStatus();
-            st.state = DesktopState.CloudUnknownError;
+            st.state = DesktopState.Malfunction;
             gui.SetStatus(st);
         }
     }

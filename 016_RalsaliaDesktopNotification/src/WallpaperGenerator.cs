@@ -1,0 +1,26 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Windows.Forms;
+
+namespace Ralsalia.Desktop.Notification
+{
+    /// <summary>
+    /// Makes a temporary wallpaper the size of the primary screen with a message in its middle.
+    /// </summary>
+    public class WallpaperGenerator
+    {
+        public void GenerateTempUserWallpaper(string wallpaperPath, string text)
+        {
+            Rectangle bounds = Screen.PrimaryScreen.Bounds;
+            using (var bitmap = new Bitmap(bounds.Width, bounds.Height))
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            using (var font = new Font(SystemFonts.MessageBoxFont.FontFamily, 24f, FontStyle.Bold))
+            using (var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+            {
+                graphics.Clear(Color.Black);
+                graphics.DrawString(text, font, Brushes.White, new RectangleF(0, 0, bounds.Width, bounds.Height), format);
+                bitmap.Save(wallpaperPath, ImageFormat.Jpeg);
+            }
+        }
+    }
+}

@@ -1,0 +1,24 @@
+// Stand-in for ActiveDs.ADSystemInfoClass (ADSI COM interop, Windows only): UserName is read from
+// the system's ADSystemInfo COM object by late binding. Where that object does not exist (a machine
+// without ADSI, or not Windows) the read throws, as the real object does off a domain.
+using System;
+using System.Reflection;
+
+namespace ActiveDs
+{
+    public class ADSystemInfoClass
+    {
+        /// <summary>
+        /// The distinguished name of the logged-on user.
+        /// </summary>
+        public string UserName
+        {
+            get
+            {
+                Type type = Type.GetTypeFromProgID("ADSystemInfo", true);
+                object systemInfo = Activator.CreateInstance(type);
+                return (string)type.InvokeMember("UserName", BindingFlags.GetProperty, null, systemInfo, null);
+            }
+        }
+    }
+}
