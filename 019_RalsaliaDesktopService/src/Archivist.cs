@@ -6,12 +6,11 @@ using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Manifest.ManifestOperations;
+using static Ralsalia.Common.Manifest.ManifestOperations;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Common.Time;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.Operation;
 using Ralsalia.Desktop.Notification;
 
 namespace Ralsalia.Desktop.Service

@@ -2,7 +2,7 @@ using System;
 using Ralsalia.Agent;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.Common.EventCodes;
 
 namespace Ralsalia.Desktop.Service
 {

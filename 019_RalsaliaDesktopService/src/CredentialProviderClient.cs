@@ -6,7 +6,6 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.Resources;
 using Ralsalia.Desktop;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Win32.Win32Api;
 using Microsoft.Win32.SafeHandles;
 
 namespace Ralsalia.Desktop.Service

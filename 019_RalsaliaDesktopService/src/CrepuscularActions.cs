@@ -1,7 +1,6 @@
 using System;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.PlatformSupport;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Tee;
 

@@ -10,7 +10,6 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Notification;
-using Ralsalia.Common.DesktopUtils.Shadow;
 
 namespace Ralsalia.Desktop.Service
 {

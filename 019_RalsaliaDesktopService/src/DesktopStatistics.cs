@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Desktop.Common.Stats;
 using System.IO;
 using Ralsalia.Common;
 using System.Xml.Serialization;

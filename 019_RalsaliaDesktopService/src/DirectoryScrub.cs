@@ -1,9 +1,8 @@
 using System;
 using System.ComponentModel;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.Win32Defs;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.Win32Defs;
+using static Ralsalia.Desktop.Common.Win32Defs;
 
 namespace Ralsalia.Desktop.Service
 {

@@ -1,6 +1,5 @@
 using System;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.PlatformSupport;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Tee;
 

@@ -4,7 +4,7 @@ using log4net.Core;
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Manifest.ManifestOperations;
+using static Ralsalia.Common.Manifest.ManifestOperations;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
 using ImageIdentifier = Ralsalia.Common.SerializedObjects.ImageIdentifier;

@@ -4,24 +4,17 @@ using System.Linq;
 
 
 using Ralsalia.Common;
-using Ralsalia.Common.DataConnectors;
 using Ralsalia.Common.DesktopUtils;
-using Ralsalia.Common.Hives;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Manifest.ManifestOperations;
-using Ralsalia.Common.Policy;
+using static Ralsalia.Common.Manifest.ManifestOperations;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
 
 using Ralsalia.Desktop.Tee;
 
-using DesktopConst = Ralsalia.Desktop.Common.Const;
 
 using System.Security.Principal;
-using Ralsalia.Common.DriverLibraryLore;
-using Ralsalia.Common.StringTokenReplacement;
-using Ralsalia.Agent.HiveSplicing;
 
 
 

@@ -2,18 +2,13 @@ using System.Collections.Generic;
 using Ralsalia.Common.Logger;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Policy;
 using Ralsalia.Desktop.Tee;
-using Ralsalia.Common.Hives;
 
-using DesktopConst = Ralsalia.Desktop.Common.Const;
 using System.Security.Principal;
-using Ralsalia.Common.DriverLibraryLore;
 using Ralsalia.Common;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Manifest.ManifestOperations;
-using Ralsalia.Common.StringTokenReplacement;
+using static Ralsalia.Common.Manifest.ManifestOperations;
 using Ralsalia.Common.Resources;
 
 namespace Ralsalia.Desktop.Service

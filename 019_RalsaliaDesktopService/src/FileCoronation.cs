@@ -5,7 +5,7 @@ using System.Runtime.InteropServices.ComTypes;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.UtilityWrapper;
+using static Ralsalia.Desktop.Common.UtilityWrapper;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.DesktopUtils;
 

@@ -3,7 +3,7 @@ using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Desktop.Common.Win32Defs;
+using static Ralsalia.Desktop.Common.Win32Defs;
 using System.Security.AccessControl;
 
 namespace Ralsalia.Desktop.Service

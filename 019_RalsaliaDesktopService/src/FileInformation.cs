@@ -2,7 +2,7 @@ using System.IO;
 using Ralsalia.Common;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Desktop.Common.Win32Defs;
+using static Ralsalia.Desktop.Common.Win32Defs;
 
 namespace Ralsalia.Desktop.Service
 {

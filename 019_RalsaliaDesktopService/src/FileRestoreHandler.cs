@@ -5,7 +5,6 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Shared;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Desktop.Notification;

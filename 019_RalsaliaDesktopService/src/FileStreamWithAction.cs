@@ -5,13 +5,10 @@ using System.Threading;
 
 using Microsoft.Win32.SafeHandles;
 
-using Ralsalia.Common.ExceptionHandling;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.SafeHandle;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Common.Marquee;
 using Ralsalia.Agent;
 
 namespace Ralsalia.Desktop.Service

@@ -3,10 +3,8 @@ using System.Security.Permissions;
 using System.Text;
 using Ralsalia.Common;
 
-using Ralsalia.Common.ExceptionHandling;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Marquee;
 using Ralsalia.Desktop.Common;
 
 namespace Ralsalia.Desktop.Service

@@ -8,7 +8,7 @@ using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Resources;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.Common.EventCodes;
 
 namespace Ralsalia.Desktop.Service
 {

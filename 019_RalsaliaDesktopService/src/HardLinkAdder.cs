@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.PathUtilsHelpers;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Common;

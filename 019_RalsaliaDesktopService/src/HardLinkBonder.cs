@@ -7,8 +7,6 @@ using Ralsalia.Common;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Resources.Keys.Model;
-using Ralsalia.Common.Resources.Keys.Node.Node.Attributes;
 using Ralsalia.Desktop.Common;
 
 namespace Ralsalia.Desktop.Service

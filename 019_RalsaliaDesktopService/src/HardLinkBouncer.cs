@@ -5,11 +5,8 @@ using Ralsalia.Common;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Resources.Keys.Model;
-using Ralsalia.Common.Resources.Keys.Node.Node.Attributes;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Common.PathUtilsHelpers;
 
 namespace Ralsalia.Desktop.Service
 {

@@ -1,16 +1,12 @@
 using System;
 using Ralsalia.Common;
 using Ralsalia.Common.Manifest; 
-using Ralsalia.Common.PathUtilsHelpers;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Common.ThreadExtensions;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.Resources.Keys.Node;
 using Ralsalia.Agent;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Resources;
-using Ralsalia.Common.Resources.Keys.GeneralExceptions;
 
 namespace Ralsalia.Desktop.Service
 {

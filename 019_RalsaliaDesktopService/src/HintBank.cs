@@ -7,17 +7,14 @@ using System.Windows.Forms;
 using log4net.Config;
 
 using Ralsalia.Common;
-using Ralsalia.Common.ExceptionHandling;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Marquee;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Notification;
-using Ralsalia.Common.Configuration;
 using Ralsalia.Common.DesktopUtils;
 using System.Collections;
-using Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.Common.EventCodes;
 
 namespace Ralsalia.Desktop.Service
 {

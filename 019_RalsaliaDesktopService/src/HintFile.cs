@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Security.Permissions;
 
-using Ralsalia.Common.Configuration;
-using Ralsalia.Common.ExceptionHandling;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Marquee;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Common;
 

@@ -9,7 +9,7 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.Win32Defs;
+using static Ralsalia.Desktop.Common.Win32Defs;
 
 
 namespace Ralsalia.Desktop.Service

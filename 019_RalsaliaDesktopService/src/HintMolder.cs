@@ -6,10 +6,10 @@ using Ralsalia.Common;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Manifest.ManifestOperations;
+using static Ralsalia.Common.Manifest.ManifestOperations;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.Win32Defs;
+using static Ralsalia.Desktop.Common.Win32Defs;
 
 namespace Ralsalia.Desktop.Service
 {

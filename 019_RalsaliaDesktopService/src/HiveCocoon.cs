@@ -2,8 +2,6 @@ using System;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Win32;
-using Ralsalia.Desktop.Tee.Container.Enumerators;
 
 namespace Ralsalia.Desktop.Service
 {

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.Marquee;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Win32;
-using Ralsalia.Desktop.Tee.Container.Enumerators;
 using T = Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service

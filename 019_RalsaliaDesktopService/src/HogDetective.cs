@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Management;
 using System.ServiceProcess;
 
-using Ralsalia.Common.ExceptionHandling;
-using Ralsalia.Common.Configuration;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.Common.EventCodes;
 
 namespace Ralsalia.Desktop.Service
 {

@@ -5,7 +5,7 @@ using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.Win32Defs;
+using static Ralsalia.Desktop.Common.Win32Defs;
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;

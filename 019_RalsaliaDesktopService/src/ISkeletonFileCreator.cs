@@ -9,7 +9,7 @@ using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {

@@ -4,11 +4,9 @@ using System.Reflection;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Modal;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.SerializedObjects;
 using Ralsalia.Desktop.Tee;
 using System;
 

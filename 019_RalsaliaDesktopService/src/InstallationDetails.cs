@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.Win32Defs;
+using static Ralsalia.Desktop.Common.Win32Defs;
 using Ralsalia.Desktop.Tee;
 
 namespace Ralsalia.Desktop.Service

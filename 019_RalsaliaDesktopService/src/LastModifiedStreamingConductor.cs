@@ -1,7 +1,7 @@
 using System;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Time;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {

@@ -1,5 +1,4 @@
 using Ralsalia.Common;
-using Ralsalia.Common.Container;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Notification;

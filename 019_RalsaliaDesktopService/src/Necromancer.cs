@@ -6,12 +6,12 @@ using Ralsalia.Agent;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Manifest.ManifestOperations;
+using static Ralsalia.Common.Manifest.ManifestOperations;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.UtilityWrapper;
+using static Ralsalia.Desktop.Common.UtilityWrapper;
 
 namespace Ralsalia.Desktop.Service
 {

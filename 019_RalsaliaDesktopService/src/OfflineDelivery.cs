@@ -10,8 +10,7 @@ using Ralsalia.Common;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Win32Interop;
-using Ralsalia.Desktop.Notification.Manager;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {

@@ -6,10 +6,8 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.Win32Interop;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Common.Win32Interop.Advapi;
 using Environment=System.Environment;
-using Ralsalia.Desktop.Notification.Manager;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {

@@ -1,5 +1,5 @@
 using Ralsalia.Common;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Desktop.Common;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Desktop.Notification;

@@ -1,9 +1,8 @@
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Manifest.ManifestOperations;
+using static Ralsalia.Common.Manifest.ManifestOperations;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Task;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Tee;
 using PathUtils = Ralsalia.Common.PathUtils;

@@ -10,7 +10,7 @@ using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.Common.EventCodes;
 using Ralsalia.Desktop.Notification;
 using Ralsalia.Desktop.Tee;
 

@@ -6,8 +6,8 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.EventCodes;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {

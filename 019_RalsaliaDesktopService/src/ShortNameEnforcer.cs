@@ -3,7 +3,7 @@ using Microsoft.Win32.SafeHandles;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {

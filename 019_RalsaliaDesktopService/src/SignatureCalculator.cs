@@ -1,7 +1,7 @@
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {

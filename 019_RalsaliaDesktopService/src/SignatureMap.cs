@@ -7,8 +7,8 @@ using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Desktop.Common.EventCodes;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Security.Principal;
 using Ralsalia.Agent;
 using Ralsalia.Common;
-using Ralsalia.Common.Agent;
 using Ralsalia.Common.Dedup;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Exceptions;

@@ -4,7 +4,6 @@ using Ralsalia.Agent;
 using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Agent;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;

@@ -7,7 +7,6 @@ using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.ServerEntities.EntityCommand;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Notification;

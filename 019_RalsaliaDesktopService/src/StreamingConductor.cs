@@ -1,7 +1,7 @@
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {

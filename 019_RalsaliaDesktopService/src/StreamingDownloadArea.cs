@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.ServerEntities.Download;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Common.Dedup;
 using Ralsalia.Desktop.Common;

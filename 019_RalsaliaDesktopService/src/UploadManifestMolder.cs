@@ -8,9 +8,8 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.SerializedObjects;
 using PathUtils = Ralsalia.Common.PathUtils;
-using Ralsalia.Desktop.Service.Tee;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Manifest.ManifestOperations;
+using static Ralsalia.Common.Manifest.ManifestOperations;
 
 namespace Ralsalia.Desktop.Service
 {

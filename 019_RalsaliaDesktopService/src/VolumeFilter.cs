@@ -5,7 +5,7 @@ using System.Linq;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.UtilityWrapper;
+using static Ralsalia.Desktop.Common.UtilityWrapper;
 
 using IOPath = Ralsalia.Common.PathUtils;
 

@@ -22,25 +22,17 @@ using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Win32Interop;
-using Ralsalia.Common.Win32ActiveDirectory;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Common.DesktopPolicy;
-using Ralsalia.Common.DesktopAreaSieve;
 using Ralsalia.Common.DesktopConfiguration;
 using Ralsalia.Common.DesktopUtils;
-using Ralsalia.Common.OsFamilyConfiguration;
-using Ralsalia.Common.IO;
 using Ralsalia.Common.ConfigEnvironments;
 
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Agent;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.ServiceCertificates;
-using Ralsalia.Desktop.Common.Win32Defs;
-using Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.Common.Win32Defs;
+using static Ralsalia.Desktop.Common.EventCodes;
 using Ralsalia.Desktop.Common.Win32Defs.LogicalDisk;
-using Ralsalia.Desktop.Common.ManifestLeak;
-using Ralsalia.Desktop.Common.TransferProtocol;
 using Ralsalia.Desktop.Notification;
 
 namespace Ralsalia.Desktop.Service

@@ -9,27 +9,19 @@ using System.Collections;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Notification;
 
-using Ralsalia.Tools;
 
 using System.Xml.Serialization;
 using System.Diagnostics;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.DesktopUtils;
-using Ralsalia.Common.StringTokenReplacement;
-using Ralsalia.Common.DriverLibrarian;
 
-using DesktopConst = Ralsalia.Desktop.Common.Const;
 using CommonConst = Ralsalia.Common.Constants;
 
-using Ralsalia.Common.Manifest.ManifestOperations;
-using Ralsalia.Agent.Restarter;
-using Ralsalia.Common.Policy;
+using static Ralsalia.Common.Manifest.ManifestOperations;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common;
-using Ralsalia.Common.Hives;
 using Ralsalia.Agent;
 using System.Security.Principal;
-using Ralsalia.Agent.HiveSplicing;
 using Ralsalia.Common.SerializedObjects;
 
 using gc = Ralsalia.Common.Manifest.ManifestOperations.GarbageCollection;
