@@ -93,6 +93,9 @@ namespace Ralsalia.Desktop.Service
         EphemeralHivesPath,
         CurrentUploadManifestPath,
         CurrentNextServerManifestPath,
-        TempPstMapPath
+        TempPstMapPath,
+        QaReports, OfficeUpgradeCounter, OfficeRearmToken, MirageLogDir, MirageLogDeleted, MachineData,
+        CocatoFileCapture, CocatoRegistryCapture, StreamCancelFlag, PendingStreamingPath, PstDataFile, PstDataIndex,
+        ScratchPad_IrreplacableDestinations
     }
 }
