@@ -113,7 +113,7 @@ namespace Ralsalia.Desktop.Service
             // Reset before the request so a flag left from an earlier call cannot skip the wait.
             callCompleted = false;
             var pathLore = T.Self.GetPathLore();
-            using (IFileStream fileStream = win32FileSystem.CreateNonThrottledFileStream(pathLore.GetPath(SpecialPath.ArchiveManifestCacheTempFile)))
+            using (IFileStream fileStream = win32FileSystem.CreateNonThrottledFileStream(pathLore.GetPath(SpecialPath.TempArchiveStreamingManifestPath)))
             {
                 T.Self.GetAgent().GetMachineManifest(version, fileStream, OnCallCompleted);
                 // The wait is inside the using block so the stream stays open until the agent has
@@ -123,7 +123,7 @@ namespace Ralsalia.Desktop.Service
 
             if (lastStatus.IsSuccess)
             {
-                return pathLore.GetPath(SpecialPath.ArchiveManifestCacheTempFile);
+                return pathLore.GetPath(SpecialPath.TempArchiveStreamingManifestPath);
             }
 
             // An unknown image version gives null, meaning no archive; every other failure throws.

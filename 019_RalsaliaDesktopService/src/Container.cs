@@ -126,7 +126,7 @@ namespace Ralsalia.Desktop.Service {
 		}
 
 		private void ReadActualImagesInfo() {
-			ActualImagesInfo = SafeReadActualImagesInfo(paths.GetPath(SpecialPath.DESKTOP_BI_INFO_FILE));
+			ActualImagesInfo = SafeReadActualImagesInfo(paths.GetPath(SpecialPath.BiInfoPath));
 		}
 
 		private bool SafeReadLightScanMode() {
@@ -175,7 +175,7 @@ namespace Ralsalia.Desktop.Service {
 
 		private void ReadPolicy() {
 			try {
-				Policy = T.Self.XmlDeserializeObject<DesktopPolicy>(paths.GetPath(SpecialPath.DESKTOP_POLICY_INFO_FILE));
+				Policy = T.Self.XmlDeserializeObject<DesktopPolicy>(paths.GetPath(SpecialPath.PolicyPath));
 			} catch (Exception) {
 				logger.Debug("ReadPolicy - couldn't read policy file, assuming empty.");
 				Policy = null;
@@ -183,14 +183,14 @@ namespace Ralsalia.Desktop.Service {
 		}
 
 		private void ReadPvdManifest() {
-			if (!win32FileSystem.FileExists(paths.GetPath(SpecialPath.DESKTOP_PVD_MANIFEST_FILE))) {
+			if (!win32FileSystem.FileExists(paths.GetPath(SpecialPath.PvdManifestPath))) {
 				logger.TraceFormat("Server CVD manifest file doesn't exist.");
 				PvdManifest = null;
 				return;
 			}
 
 			try {
-				PvdManifest = T.Self.ReadStreamingManifestAndUpgradeIfNeeded(paths.GetPath(SpecialPath.DESKTOP_PVD_MANIFEST_FILE));
+				PvdManifest = T.Self.ReadStreamingManifestAndUpgradeIfNeeded(paths.GetPath(SpecialPath.PvdManifestPath));
 			} catch (Exception e) {
 				logger.WarnFormat("Failed to read server CVD manifest: '{0}', cleaning CVD manifest.", e.Message);
 				T.Self.Call(CleanPvdState);
@@ -198,7 +198,7 @@ namespace Ralsalia.Desktop.Service {
 		}
 
 		private void ReadLocalPvdInfo() {
-			LocalCvd = SafeReadPvdInfo(paths.GetPath(SpecialPath.DESKTOP_LOCAL_PVD_INFO_FILE));
+			LocalCvd = SafeReadPvdInfo(paths.GetPath(SpecialPath.PvdInfoPath));
 			logger.DebugFormat("Local CVD: {0}", LocalCvd.ToString());
 		}
 
@@ -328,7 +328,7 @@ namespace Ralsalia.Desktop.Service {
 		}
 
 		private void ClearImageCache() {
-			T.Self.RecursiveDirectoryDelete(paths.GetPath(SpecialPath.DESKTOP_TEMP_CACHE_FOLDER));
+			T.Self.RecursiveDirectoryDelete(paths.GetPath(SpecialPath.ImageCachePath));
 		}
 
 		public EndPointImageInfo CurrentEndPointImageInfo {
@@ -351,10 +351,10 @@ namespace Ralsalia.Desktop.Service {
 
 		private string[] StateFiles() {
 			return new string[] {
-				paths.GetPath(SpecialPath.DESKTOP_PVD_MANIFEST_FILE),
-				paths.GetPath(SpecialPath.DESKTOP_LOCAL_PVD_INFO_FILE),
-				paths.GetPath(SpecialPath.DESKTOP_LOCAL_PVD_INFO_FILE) + ".tmp",
-				paths.GetPath(SpecialPath.DESKTOP_BI_INFO_FILE),
+				paths.GetPath(SpecialPath.PvdManifestPath),
+				paths.GetPath(SpecialPath.PvdInfoPath),
+				paths.GetPath(SpecialPath.PvdInfoPath) + ".tmp",
+				paths.GetPath(SpecialPath.BiInfoPath),
 			};
 		}
 
@@ -381,9 +381,9 @@ namespace Ralsalia.Desktop.Service {
 			logger.DebugFormat("Saving local pvd info {0}", LocalCvd);
 			// The info is written to a .tmp file and then moved into place. The .tmp path is also
 			// listed in StateFiles, so CleanPvdState deletes it if it was left behind.
-			string tempLocalPvdInfoPath = paths.GetPath(SpecialPath.DESKTOP_LOCAL_PVD_INFO_FILE) + ".tmp";
+			string tempLocalPvdInfoPath = paths.GetPath(SpecialPath.PvdInfoPath) + ".tmp";
 			T.Self.XmlSerializeObject(LocalCvd, tempLocalPvdInfoPath);
-			win32FileSystem.MoveFile(tempLocalPvdInfoPath, paths.GetPath(SpecialPath.DESKTOP_LOCAL_PVD_INFO_FILE));
+			win32FileSystem.MoveFile(tempLocalPvdInfoPath, paths.GetPath(SpecialPath.PvdInfoPath));
 		}
 
 		public void SaveAsLocalPvd(PvdInfo cvdInfo) {
@@ -503,7 +503,7 @@ namespace Ralsalia.Desktop.Service {
 
 			logger.Info("Updating actual images info from server");
 			ActualImagesInfo = Gofer.GetBiInfo(identifiers);
-			T.Self.XmlSerializeObject(ActualImagesInfo, paths.GetPath(SpecialPath.DESKTOP_BI_INFO_FILE));
+			T.Self.XmlSerializeObject(ActualImagesInfo, paths.GetPath(SpecialPath.BiInfoPath));
 		}
 
 		private bool SameLayers(ImageIdentifier[] left, ImageIdentifier[] right) {
@@ -574,12 +574,12 @@ namespace Ralsalia.Desktop.Service {
 		}
 
 		private void WriteStreamingManifestAtomically(IStreamingManifest manifest) {
-			T.Self.WriteStreamingManifest(manifest, paths.GetPath(SpecialPath.DESKTOP_TEMP_PVD_MANIFEST_FILE));
+			T.Self.WriteStreamingManifest(manifest, paths.GetPath(SpecialPath.TempMachineManifestPath));
 			// The manifest is written to the temp file first and then moved over the real file
 			// with MOVEFILE_REPLACE_EXISTING. A crash while writing therefore never leaves a
 			// half-written manifest at the real path.
-			win32FileSystem.MoveFileEx(paths.GetPath(SpecialPath.DESKTOP_TEMP_PVD_MANIFEST_FILE),
-					paths.GetPath(SpecialPath.DESKTOP_PVD_MANIFEST_FILE),
+			win32FileSystem.MoveFileEx(paths.GetPath(SpecialPath.TempMachineManifestPath),
+					paths.GetPath(SpecialPath.PvdManifestPath),
 					Win32.MoveFileFlags.MOVEFILE_REPLACE_EXISTING);
 		}
 
@@ -662,7 +662,7 @@ namespace Ralsalia.Desktop.Service {
 		public void ForgetCurrentBaseImage() {
 			logger.Info("ForgetCurrentBaseImage");
 			ClearImageCache();
-			win32FileSystem.DeleteFile(paths.GetPath(SpecialPath.DESKTOP_BI_INFO_FILE));
+			win32FileSystem.DeleteFile(paths.GetPath(SpecialPath.BiInfoPath));
 			LocalCvd.ActualBaseImageIdentifier = PvdInfo.InvalidImageIdentifier;
 			LocalCvd.ActualLayers = null;
 			ActualImagesInfo = new BiInfo[0];
@@ -716,10 +716,10 @@ namespace Ralsalia.Desktop.Service {
 
 		public void SaveActualImagesInfo(BiInfo[] biInfo) {
 			logger.Debug("Saving BI info");
-			string bi_tmp = paths.GetPath(SpecialPath.DESKTOP_BI_INFO_FILE) + ".tmp";
+			string bi_tmp = paths.GetPath(SpecialPath.BiInfoPath) + ".tmp";
 			ActualImagesInfo = biInfo;
 			T.Self.XmlSerializeObject(ActualImagesInfo, bi_tmp);
-			win32FileSystem.MoveFile(bi_tmp, paths.GetPath(SpecialPath.DESKTOP_BI_INFO_FILE));
+			win32FileSystem.MoveFile(bi_tmp, paths.GetPath(SpecialPath.BiInfoPath));
 		}
 
 		public bool HasNetworkComponentUpdate {
@@ -795,7 +795,7 @@ namespace Ralsalia.Desktop.Service {
 
 		private void GetPolicy() {
 			Policy = Gofer.GetPolicy(ServerCvd.PolicyIdentifier);
-			T.Self.XmlSerializeObject(Policy, paths.GetPath(SpecialPath.DESKTOP_POLICY_INFO_FILE));
+			T.Self.XmlSerializeObject(Policy, paths.GetPath(SpecialPath.PolicyPath));
 		}
 
 		/// <summary>

@@ -36,7 +36,7 @@ namespace Ralsalia.Desktop.Service
         {
             // Get the simulated system config directory.
             string targetPad = PathUtils.FullPath(T.Self.GetFutureSystem().SystemDirectory, ("config"));
-            T.Self.PreserveOffstageMeta(targetPad, T.Self.GetPathLore().GetPath(SpecialPath.ScratchPad));
+            T.Self.PreserveOffstageMeta(targetPad, T.Self.GetPathLore().GetPath(SpecialPath.ScratchpadPath));
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace Ralsalia.Desktop.Service
         private void CreateLocalDriverLibrary()
         {
             // Create the Windows DriverLibrary.
-            string driverStore = PathUtils.FullPath(pathLore.GetPath(SpecialPath.StaticDataFolder), "WDL");
+            string driverStore = PathUtils.FullPath(pathLore.GetPath(SpecialPath.WindowsDir), "WDL");
             win32FileSystem.CreateDirectory(driverStore);
         }
 
@@ -112,9 +112,9 @@ namespace Ralsalia.Desktop.Service
             // existed in users accounts. Specifically profile images saved as the bitmap (.bmp) 
             // format, for login sessions that aren't cached.
             // This helps delete stale (outdated) and expired content.
-            T.Self.RecursiveDirectoryDelete(pathLore.GetPath(SpecialPath.ScratchPad));
+            T.Self.RecursiveDirectoryDelete(pathLore.GetPath(SpecialPath.ScratchpadPath));
             // Create a scratch area for temporary files (e.g. during a system sandboxed session).
-            CreateDirAndCompressIfNeeded(pathLore.GetPath(SpecialPath.ScratchArea),  leastNoPropogate);
+            CreateDirAndCompressIfNeeded(pathLore.GetPath(SpecialPath.ScratchpadRoot),  leastNoPropogate);
         }
 
         private void CreateForVolume(string volume)

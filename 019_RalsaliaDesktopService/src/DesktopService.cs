@@ -88,13 +88,13 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private void CheckPivotBoot()
         {
-            if (win32FileSystem.FileExists(paths.GetPath(SpecialPath.PivotBootFlag)))
+            if (win32FileSystem.FileExists(paths.GetPath(SpecialPath.PivotFilePath)))
             {
                 if (container.AfterBoot)
                 {
                     T.Self.MalfunctionExit(
                         String.Format("{0} found at startup after boot!",
-                            paths.GetPath(SpecialPath.PivotBootFlag)));
+                            paths.GetPath(SpecialPath.PivotFilePath)));
                 }
                 else
                 {
@@ -154,7 +154,7 @@ namespace Ralsalia.Desktop.Service
         {
             // The rebuild callback only enqueues work, so the agent thread never runs the rebuild
             // itself.
-            agent = T.Self.CreateAgent(paths.GetPath(SpecialPath.Store), (sender, e) => OnRebuildLocalCache(sender, e));
+            agent = T.Self.CreateAgent(paths.GetPath(SpecialPath.AgentWorkDir), (sender, e) => OnRebuildLocalCache(sender, e));
             agent.WakeupCall += new EventHandler<WakeupArgs>(OnWakeup);
             agent.RestartCall += new EventHandler(OnRestart);
             agent.NetworkDisconnect += new EventHandler(OnDisconnect);

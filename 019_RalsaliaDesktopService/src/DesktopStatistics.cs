@@ -58,7 +58,7 @@ namespace Ralsalia.Desktop.Service
 
         private static string StatsPath()
         {
-            var logDir = T.Self.GetPathLore().GetPath(SpecialPath.Log);
+            var logDir = T.Self.GetPathLore().GetPath(SpecialPath.MirageLogDir);
             var statsXmlPath = PathUtils.FullPath(logDir, "desktopStatistics.xml");
             return statsXmlPath;
         }

@@ -117,7 +117,7 @@ namespace Ralsalia.Desktop.Service
                 ImageIdentifier.InvalidImageIdentifier,
                 ImageType.DriverLibraryImage)
                 {
-                    ImageRoot = T.Self.GetPathLore().GetPath(SpecialPath.DriverLibrary)
+                    ImageRoot = T.Self.GetPathLore().GetPath(SpecialPath.LocalDriverLibraryPath)
                 };
             return driverImageInfo;
         }

@@ -22,7 +22,7 @@ namespace Ralsalia.Desktop.Service
 
         public DriverBundleCensus()
         {
-            driverStorePath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.System32), @"\DriverStore\FileRepository");
+            driverStorePath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.SystemDir), @"\DriverStore\FileRepository");
         }
 
         public DriverBundle CollectDriverBundle()

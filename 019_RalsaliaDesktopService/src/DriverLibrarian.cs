@@ -32,7 +32,7 @@ namespace Ralsalia.Desktop.Service
 
         public DriverLibrarian()
         {
-            driverLibraryPath = T.Self.GetPathLore().GetPath(SpecialPath.DriverLibrary);
+            driverLibraryPath = T.Self.GetPathLore().GetPath(SpecialPath.LocalDriverLibraryPath);
             stagingAreaDemux = T.Self.CreateStagingAreaDemux();
             win32FileSystem = T.Self.GetWin32FileSystem();
             ShouldReboot = false;

@@ -28,7 +28,7 @@ namespace Ralsalia.Desktop.Service
             this.newLocalManifest = newLocalManifest;
             this.isXp = isXp;
             // Only the "Drv" folder under the library is registered, not the library root.
-            driverLibraryPath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.DriverLibrary), "Drv");
+            driverLibraryPath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.LocalDriverLibraryPath), "Drv");
         }
 
         public static void AddToDevicePath(string softwareKeyPrefix, IStreamingManifest newLocalManifest, bool isXp)

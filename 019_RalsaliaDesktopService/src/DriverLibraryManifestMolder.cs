@@ -78,7 +78,7 @@ namespace Ralsalia.Desktop.Service
             // No real image identifier is used; the entry is keyed by the driver library type and
             // its root path.
             ImageInfo imageInfo = new ImageInfo(ImageIdentifier.InvalidImageIdentifier, ImageType.DriverLibrary);
-            imageInfo.ImageRoot = T.Self.GetPathLore().GetPath(SpecialPath.DriverLibraryImageRoot);
+            imageInfo.ImageRoot = T.Self.GetPathLore().GetPath(SpecialPath.LocalDriverLibraryPath);
             return imageInfo;
         }
     }

@@ -10,7 +10,7 @@ namespace Ralsalia.Desktop.Service
     {
         private static bool NothingInProfileManifest(IManifest manifest)
         {
-            var driverLibrary = (DirectoryEntry) manifest.GetNode(T.Self.GetPathLore().GetPath(SpecialPath.DriverLibrary));
+            var driverLibrary = (DirectoryEntry) manifest.GetNode(T.Self.GetPathLore().GetPath(SpecialPath.LocalDriverLibraryPath));
             if (null == driverLibrary)
             {
                 return true;
@@ -20,7 +20,7 @@ namespace Ralsalia.Desktop.Service
 
         private static void RemoveUsmt(IManifest manifest)
         {
-            var driverLibrary = manifest.GetNode(T.Self.GetPathLore().GetPath(SpecialPath.DriverLibrary));
+            var driverLibrary = manifest.GetNode(T.Self.GetPathLore().GetPath(SpecialPath.LocalDriverLibraryPath));
             if (null == driverLibrary) return;
 
             driverLibrary.RemoveEntry("USMT");
@@ -40,7 +40,7 @@ namespace Ralsalia.Desktop.Service
         public static IManifest GetDriverLibraryManifest()
         {
             var container = T.Self.GetContainer();
-            var onDiskManifest = container.Gofer.GetProfileManifest(T.Self.GetPathLore().GetPath(SpecialPath.DriverLibrary));
+            var onDiskManifest = container.Gofer.GetProfileManifest(T.Self.GetPathLore().GetPath(SpecialPath.LocalDriverLibraryPath));
 
             if (NeedUsmt(container))
             {
@@ -69,7 +69,7 @@ namespace Ralsalia.Desktop.Service
                 return newStreamingLocalManifest;
             }
 
-            var driverLibraryPath = T.Self.GetPathLore().GetPath(SpecialPath.DriverLibrary);
+            var driverLibraryPath = T.Self.GetPathLore().GetPath(SpecialPath.LocalDriverLibraryPath);
 
             // Old driver library nodes are pruned before copying from the driver store, so the
             // result holds only the store's version of that subtree.

@@ -26,7 +26,7 @@ namespace Ralsalia.Desktop.Service
             // Each access creates a new writer on the same file. It is meant to be called once.
             get
             {
-                win32FileSystem.CreateDirectory(pathLore.GetPath(SpecialPath.Ephemeral));
+                win32FileSystem.CreateDirectory(pathLore.GetPath(SpecialPath.EphemeralPath));
                 writer = T.Self.CreateBinaryStreamingWriteManifest(T.Self.GetSimpleFileCreator(), filePath);
                 return writer;
             }

@@ -35,7 +35,7 @@ namespace Ralsalia.Desktop.Service
         public ErrandRunner(string commitOperation, string scriptPattern, EventCodes.MajorCode eventCode)
         {
             this.commitOperation = commitOperation;
-            driverLibraryPath = T.Self.GetPathLore().GetPath(SpecialPath.DriverLibrary);
+            driverLibraryPath = T.Self.GetPathLore().GetPath(SpecialPath.LocalDriverLibraryPath);
             config = T.Self.GetConfiguration();
             searchPattern = scriptPattern;
             this.eventCode = eventCode;

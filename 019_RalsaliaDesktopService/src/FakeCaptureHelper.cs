@@ -110,7 +110,7 @@ namespace Ralsalia.Desktop.Service
 		/// </summary>
 		FakeCaptureIngredients GetFakeCaptureIngredientsFromAppStackDir()
 		{
-			var preDir = T.Self.GetPathLore().GetPath(SpecialPath.VssSyncBase);
+			var preDir = T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath);
 			var fakeCaptureIngredients = new FakeCaptureIngredients();
 			SubtractMachineInventoryForAppStack(fakeCaptureIngredients, preDir);
 
@@ -163,7 +163,7 @@ namespace Ralsalia.Desktop.Service
 		T1 DeserializePostFileFromAppStack<T1>(string filename)
 		{
 			var path = PathUtils.FullPath(
-				T.Self.GetPathLore().GetPath(SpecialPath.PostVssSyncBase), filename);
+				T.Self.GetPathLore().GetPath(SpecialPath.PostLayerRecordingPath), filename);
 			path = PathInAppVolumeRoot(path);
 			return T.Self.XmlDeserializeObject<T1>(path);
 		}

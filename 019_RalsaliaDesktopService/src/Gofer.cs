@@ -53,7 +53,7 @@ namespace Ralsalia.Desktop.Service
                 IFileStream biStream = null;
                 // The stream is closed before the status check. So a failed download can leave a
                 // partial file at the manifest path. That file is never handed to the cache.
-                using (biStream = win32FileSystem.CreateNonThrottledFileStream(pathLore.GetPath(SpecialPath.BiManifest)))
+                using (biStream = win32FileSystem.CreateNonThrottledFileStream(pathLore.GetPath(SpecialPath.TempImageStreamingManifestPath)))
                 {
                     Agent().GetBiManifest(biIdentifier, biStream, context.OnCallCompleted);
                     // The wait must finish inside the using block. The agent writes into the
@@ -67,7 +67,7 @@ namespace Ralsalia.Desktop.Service
                     throw new GoferException(context.ServerStatus);
                 }
 
-                resultPath = pathLore.GetPath(SpecialPath.BiManifest);
+                resultPath = pathLore.GetPath(SpecialPath.TempImageStreamingManifestPath);
             }
 
             return resultPath;
@@ -78,7 +78,7 @@ namespace Ralsalia.Desktop.Service
             using (AsyncCallContext<object> context = new AsyncCallContext<object>())
             {
                 IFileStream biStream = null;
-                using (biStream = win32FileSystem.CreateNonThrottledFileStream(pathLore.GetPath(SpecialPath.ProfileManifest)))
+                using (biStream = win32FileSystem.CreateNonThrottledFileStream(pathLore.GetPath(SpecialPath.TempProfileStreamingManifestPath)))
                 {
                     Agent().GetProfileManifest(mountPoint, biStream, context.OnCallCompleted);
                     context.WaitForCompletion(-1);
@@ -90,7 +90,7 @@ namespace Ralsalia.Desktop.Service
                 }
             }
 
-            return T.Self.ReadManifest(pathLore.GetPath(SpecialPath.ProfileManifest));
+            return T.Self.ReadManifest(pathLore.GetPath(SpecialPath.TempProfileStreamingManifestPath));
         }
 
         public IStreamingManifest GetMachineManifest(ImageVersion version)
@@ -98,7 +98,7 @@ namespace Ralsalia.Desktop.Service
             using (AsyncCallContext<object> context = new AsyncCallContext<object>())
             {
                 IFileStream cvdStream = null;
-                using (cvdStream = win32FileSystem.CreateNonThrottledFileStream(pathLore.GetPath(SpecialPath.CvdManifest)))
+                using (cvdStream = win32FileSystem.CreateNonThrottledFileStream(pathLore.GetPath(SpecialPath.TempMachineStreamingManifestPath)))
                 {
                     Agent().GetMachineManifest(version, cvdStream, context.OnCallCompleted);
                     context.WaitForCompletion(-1);
@@ -110,7 +110,7 @@ namespace Ralsalia.Desktop.Service
                 }
             }
 
-            return T.Self.ReadStreamingManifestAndUpgradeIfNeeded(pathLore.GetPath(SpecialPath.CvdManifest));
+            return T.Self.ReadStreamingManifestAndUpgradeIfNeeded(pathLore.GetPath(SpecialPath.TempMachineStreamingManifestPath));
         }
 
         public string GetDomainJoinBlob()

@@ -132,7 +132,7 @@ namespace Ralsalia.Desktop.Service
         {
             // Presence in the upload manifest counts as "changed". The path is the vendor path
             // plus \DriverStore\FileRepository.
-            string changed_dir = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.Vendor), "\\DriverStore\\FileRepository");
+            string changed_dir = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.SystemDir), "\\DriverStore\\FileRepository");
             IStreamingManifest man = T.Self.GetManifestCatalog().UploadManifest;
 
             return PathInManifest(man, changed_dir);

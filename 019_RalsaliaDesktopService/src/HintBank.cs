@@ -75,11 +75,11 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private void ReadPersistentHintData()
         {
-            MergeFlatHints(paths.GetPath(SpecialPath.HintsBackupFlat), currentHints.hints);
-            SafeReadAllHints(paths.GetPath(SpecialPath.HintsBackup), Flatten);
+            MergeFlatHints(paths.GetPath(SpecialPath.PivotHintsPath), currentHints.hints);
+            SafeReadAllHints(paths.GetPath(SpecialPath.HintsBackupPath), Flatten);
             var legacy = ToLegacy(currentHints);
 
-            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsVolatile));
+            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsPath));
             hintFile.AppendHints(legacy);
         }
 
@@ -123,8 +123,8 @@ namespace Ralsalia.Desktop.Service
 
         private void DeleteAllBackupFiles()
         {
-            SafeDeleteFile(paths.GetPath(SpecialPath.HintsBackupFlat));
-            SafeDeleteFile(paths.GetPath(SpecialPath.HintsBackup));
+            SafeDeleteFile(paths.GetPath(SpecialPath.PivotHintsPath));
+            SafeDeleteFile(paths.GetPath(SpecialPath.HintsBackupPath));
         }
 
         /// <summary>
@@ -133,12 +133,12 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private void MergeAllHintsToBackup()
         {
-            using (var backupHintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsBackup)))
+            using (var backupHintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsBackupPath)))
             {
-                SafeReadAllHints(paths.GetPath(SpecialPath.HintsVolatile), backupHintFile.AppendHint);
+                SafeReadAllHints(paths.GetPath(SpecialPath.HintsPath), backupHintFile.AppendHint);
             }
 
-            win32FileSystem.DeleteFile(paths.GetPath(SpecialPath.HintsVolatile));
+            win32FileSystem.DeleteFile(paths.GetPath(SpecialPath.HintsPath));
         }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace Ralsalia.Desktop.Service
             using (new Synchronizer(lockObject))
             {
                 withdrawn = false;
-                SafeDeleteFile(paths.GetPath(SpecialPath.HintsBackup));
+                SafeDeleteFile(paths.GetPath(SpecialPath.HintsBackupPath));
                 PersistOpenHints();
             }
         }
@@ -253,7 +253,7 @@ namespace Ralsalia.Desktop.Service
             MergeAllHintsToBackup();
             MoveBackupToHints();
             ReloadHints();
-            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsVolatile));
+            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsPath));
         }
 
         /// <summary>
@@ -261,13 +261,13 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private void MoveBackupToHints()
         {
-            win32FileSystem.MoveFile(paths.GetPath(SpecialPath.HintsBackup), paths.GetPath(SpecialPath.HintsVolatile));
+            win32FileSystem.MoveFile(paths.GetPath(SpecialPath.HintsBackupPath), paths.GetPath(SpecialPath.HintsPath));
         }
 
         private void ReloadHints()
         {
             newHints = new Dictionary<ulong, HintAccount>();
-            SafeReadAllHints(paths.GetPath(SpecialPath.HintsVolatile), ProcessNewHint);
+            SafeReadAllHints(paths.GetPath(SpecialPath.HintsPath), ProcessNewHint);
         }
 
         public void Add(ICollection<Hint> hints)
@@ -307,8 +307,8 @@ namespace Ralsalia.Desktop.Service
                               hints.Count, MaxPersistedHints);
             container.SetLightScanMode();
             hintFile.Dispose();
-            SafeDeleteFile(paths.GetPath(SpecialPath.HintsVolatile));
-            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsVolatile));
+            SafeDeleteFile(paths.GetPath(SpecialPath.HintsPath));
+            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsPath));
         }
 
         /// <summary>
@@ -479,8 +479,8 @@ namespace Ralsalia.Desktop.Service
             // The writer must be closed before the file can be moved. The reopened volatile file
             // starts empty.
             hintFile.Dispose();
-            win32FileSystem.MoveFile(paths.GetPath(SpecialPath.HintsVolatile), paths.GetPath(SpecialPath.HintsBackup));
-            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsVolatile));
+            win32FileSystem.MoveFile(paths.GetPath(SpecialPath.HintsPath), paths.GetPath(SpecialPath.HintsBackupPath));
+            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsPath));
         }
     }
 }

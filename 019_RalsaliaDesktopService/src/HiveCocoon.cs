@@ -302,14 +302,14 @@ namespace Ralsalia.Desktop.Service
 		private string GetLocalMachineHivePath(string logicalPath)
 		{
 			string currentHiveFilename = PathUtils.FileName(logicalPath);
-			string machineHiveFolder = PathUtils.FullPath(paths.GetPath(SpecialPath.CurrentCvd), "config");
+			string machineHiveFolder = PathUtils.FullPath(paths.GetPath(SpecialPath.SystemDir), "config");
 			return PathUtils.FullPath(machineHiveFolder, currentHiveFilename);
 		}
 
 		private void CopyAndPrepareHive(string logicalPath, string source, CommitOperation operation)
 		{
 			string currentHiveFilename = PathUtils.FileName(logicalPath);
-			string translatedPath = PathUtils.FullPath(paths.GetPath(SpecialPath.Scratchpad), currentHiveFilename);
+			string translatedPath = PathUtils.FullPath(paths.GetPath(SpecialPath.ScratchpadPath), currentHiveFilename);
 			string targetPath = translatedPath;
 			CopyFile(source, targetPath);
 			PrepareHive(logicalPath, operation);
@@ -332,7 +332,7 @@ namespace Ralsalia.Desktop.Service
 		private void PrepareHive(string logicalPath, CommitOperation operation)
 		{
 			string currentHiveFilename = PathUtils.FileName(logicalPath);
-			string translatedPath = PathUtils.FullPath(paths.GetPath(SpecialPath.Scratchpad), currentHiveFilename);
+			string translatedPath = PathUtils.FullPath(paths.GetPath(SpecialPath.ScratchpadPath), currentHiveFilename);
 			hiveReviver.PrepareHive(translatedPath, logicalPath, operation);
 		}
 
@@ -461,7 +461,7 @@ namespace Ralsalia.Desktop.Service
 		private static string TranslateToScratchpadPath(string logicalPath)
 		{
 			return PathUtils.FullPath(
-				T.Self.GetPathLore().GetPath(SpecialPath.Scratchpad),
+				T.Self.GetPathLore().GetPath(SpecialPath.ScratchpadPath),
 				PathUtils.FileName(logicalPath));
 		}
 

@@ -94,7 +94,7 @@ namespace Ralsalia.Desktop.Service
 
 		private bool IsInImageCache(string path)
 		{
-			return PathUtils.IsSubDirectory(paths.GetPath(SpecialPath.ImageCache), path);
+			return PathUtils.IsSubDirectory(paths.GetPath(SpecialPath.ImageCachePath), path);
 		}
 
 		public void ClearState()
@@ -258,7 +258,7 @@ namespace Ralsalia.Desktop.Service
 			// Assumes path lies under the image cache. For example,
 			// "<cache>\img\Windows\config\SAM" becomes "Windows\config\SAM" once the first folder
 			// is dropped, and is then volumized.
-			var relativeToSuspend = PathUtils.RemoveFrontSlash(path.Substring(paths.GetPath(SpecialPath.ImageCache).Length));
+			var relativeToSuspend = PathUtils.RemoveFrontSlash(path.Substring(paths.GetPath(SpecialPath.ImageCachePath).Length));
 			if (relativeToSuspend.Length == 0) // We were passed the actual cache folder:
 			{
 				return null;

@@ -13,7 +13,7 @@ namespace Ralsalia.Desktop.Service
 	public class HivePredicate : IHivePredicate
 	{
 		private HashSet<string> hivePaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-		private string imageCachePath = T.Self.GetPathLore().GetPath(SpecialPath.ImageCache);
+		private string imageCachePath = T.Self.GetPathLore().GetPath(SpecialPath.ImageCachePath);
 
 		public HivePredicate()
 		{

@@ -336,7 +336,7 @@ namespace Ralsalia.Desktop.Service
 
         bool RunLegacyScriptIfExists(string shouldRunKey, EventCodes.MajorCode majorCode, string legacyScriptName)
         {
-            string absolutePath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.BinariesPath), "customactions", legacyScriptName);
+            string absolutePath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.ProgramDir), "customactions", legacyScriptName);
             if (win32FileSystem.FileExists(absolutePath))
             {
                 RunPostScript(shouldRunKey, majorCode, absolutePath);
@@ -454,7 +454,7 @@ namespace Ralsalia.Desktop.Service
         {
             eventLogger.LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.POST_COMMIT_SCRIPT, "UTC Time: " + Self.UtcNow());
 
-            string absolutePath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.BinariesPath), config.GetConfigString("commitScriptPath"));
+            string absolutePath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.ProgramDir), config.GetConfigString("commitScriptPath"));
             // The commit script reads the operation name from this environment variable, so the
             // variable has to be set before the script is executed.
             Self.SetEnvironmentVariable("MIRAGE_COMMIT_OPERATION", nextCommitOperation.ToString());

@@ -175,7 +175,7 @@ namespace Ralsalia.Desktop.Service
                     return 0;
                 }
 
-                string binariesPath = Self.GetPathLore().GetPath(SpecialPath.BinariesPath);
+                string binariesPath = Self.GetPathLore().GetPath(SpecialPath.ProgramDir);
                 string assemblyPath = PathUtils.FullPath(binariesPath, policy.Configuration.InjectAssemblyName);
 
                 int count = 0;
@@ -223,7 +223,7 @@ namespace Ralsalia.Desktop.Service
             // has to run even while the service is quitting.
             CheckQuitEventIfNotCancellingCommit(methodName);
 
-            string binariesPath = Self.GetPathLore().GetPath(SpecialPath.BinariesPath);
+            string binariesPath = Self.GetPathLore().GetPath(SpecialPath.ProgramDir);
             string fullAssemblyPath = PathUtils.FullPath(binariesPath, policy.Configuration.InjectAssemblyName);
 
             try

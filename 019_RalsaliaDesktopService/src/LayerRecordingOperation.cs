@@ -75,7 +75,7 @@ namespace Ralsalia.Desktop.Service
             {
                 return T.Self.CollectValidationData();
             }
-            string officeLicensePath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PreImageDir), "officeLicenseStatus.xml");
+            string officeLicensePath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath), "officeLicenseStatus.xml");
             OfficeLicenseStatus[] oldOffice = T.Self.XmlDeserializeObject<OfficeLicenseStatus[]>(officeLicensePath);
             ValidationData validationData = T.Self.CollectValidationData();
             // Entries present in both the current and the saved pre-image list are removed,
@@ -91,7 +91,7 @@ namespace Ralsalia.Desktop.Service
                 return T.Self.CollectMachineInventory();
             }
             MachineInventory layerMachineInventory = T.Self.CollectMachineInventory();
-            return CompareInventoryToPre(layerMachineInventory, T.Self.GetPathLore().GetPath(SpecialPath.PreImageDir));
+            return CompareInventoryToPre(layerMachineInventory, T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath));
         }
 
         /// <summary>
@@ -197,9 +197,9 @@ namespace Ralsalia.Desktop.Service
             // Order matters: the hard link delta needs appLayerManifest from the manifest step,
             // and the hives go into the manifest only after their files have been reduced in
             // place.
-            RecreateOutputDir(T.Self.GetPathLore().GetPath(SpecialPath.LayerOutputDir));
+            RecreateOutputDir(T.Self.GetPathLore().GetPath(SpecialPath.DeltaLayerRecordingPath));
             CalculateAppLayerManifest();
-            CalculateDeltaCvdObjects(T.Self.GetPathLore().GetPath(SpecialPath.PreImageDir));
+            CalculateDeltaCvdObjects(T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath));
             CalculateHardLinkDelta();
             CalculateDeltaRegistry();
             InjectHivesInManifest();
@@ -221,8 +221,8 @@ namespace Ralsalia.Desktop.Service
 
         private void CalculateDeltaRegistry()
         {
-            string preDir = T.Self.GetPathLore().GetPath(SpecialPath.PreImageDir);
-            string postDir = T.Self.GetPathLore().GetPath(SpecialPath.PostImageDir);
+            string preDir = T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath);
+            string postDir = T.Self.GetPathLore().GetPath(SpecialPath.PostLayerRecordingPath);
             foreach (var localHive in localHives)
             {
                 string fileName = PathUtils.FileName(localHive);
@@ -261,8 +261,8 @@ namespace Ralsalia.Desktop.Service
 
         private void CalculateHardLinkDelta()
         {
-            string preDir = T.Self.GetPathLore().GetPath(SpecialPath.PreImageDir);
-            string preHardLinkPath = PathUtils.FullPath(preDir, PathUtils.FileName(pathLore.GetPath(SpecialPath.HardLinkStore)));
+            string preDir = T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath);
+            string preHardLinkPath = PathUtils.FullPath(preDir, PathUtils.FileName(pathLore.GetPath(SpecialPath.HardLinkStewardPath)));
 
             IHardLinkSteward preHardLinkSteward = T.Self.ReadHardLinkSteward(preHardLinkPath);
 
@@ -281,9 +281,9 @@ namespace Ralsalia.Desktop.Service
         private void CalculateAppLayerManifest()
         {
             // Calculate the delta manifest.
-            string manifestFileName = PathUtils.FileName(pathLore.GetPath(SpecialPath.Manifest));
-            string manifestPath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PostImageDir), manifestFileName);
-            string prePath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PreImageDir), manifestFileName);
+            string manifestFileName = PathUtils.FileName(pathLore.GetPath(SpecialPath.PvdManifestPath));
+            string manifestPath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PostLayerRecordingPath), manifestFileName);
+            string prePath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath), manifestFileName);
 
             IStreamingManifest preManifest = manifestOps.ReadStreamingManifestAndUpgradeIfNeeded(prePath);
             IStreamingManifest postManifest = manifestOps.ReadStreamingManifestAndUpgradeIfNeeded(manifestPath);
@@ -347,8 +347,8 @@ namespace Ralsalia.Desktop.Service
             // directory by file name, so these names must not clash.
             var paths = new List<string>(new [] 
                 {
-                    pathLore.GetPath(SpecialPath.Manifest),
-                    pathLore.GetPath(SpecialPath.HardLinkStore),
+                    pathLore.GetPath(SpecialPath.PvdManifestPath),
+                    pathLore.GetPath(SpecialPath.HardLinkStewardPath),
                 });
             foreach (var localHive in localHives)
             {

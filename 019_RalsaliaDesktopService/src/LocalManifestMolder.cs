@@ -346,8 +346,8 @@ namespace Ralsalia.Desktop.Service
 
         private void ReadLastManifestInfo()
         {
-            lastManifest = SafeReadManifest(paths.GetPath(SpecialPath.LocalManifest));
-            fullLocalHardLinkSteward = SafeReadHardLinkSteward(paths.GetPath(SpecialPath.LocalHardlinkMap));
+            lastManifest = SafeReadManifest(paths.GetPath(SpecialPath.LocalManifestPath));
+            fullLocalHardLinkSteward = SafeReadHardLinkSteward(paths.GetPath(SpecialPath.HardLinkStewardPath));
         }
 
         private IHardLinkSteward SafeReadHardLinkSteward(string path)

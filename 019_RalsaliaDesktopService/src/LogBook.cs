@@ -77,8 +77,8 @@ namespace Ralsalia.Desktop.Service
         /// Both paths are read once, when the type is first used, so a path change at runtime is
         /// not picked up.
         /// </summary>
-        private static readonly string logBookPath = T.Self.GetPathLore().GetPath(SpecialPath.LogBook);
-        private static readonly string currentLogBookPath = T.Self.GetPathLore().GetPath(SpecialPath.CurLogBook);
+        private static readonly string logBookPath = T.Self.GetPathLore().GetPath(SpecialPath.LogBookPath);
+        private static readonly string currentLogBookPath = T.Self.GetPathLore().GetPath(SpecialPath.CurrentLogBookPath);
         /// <summary>
         /// Empty means there is no capsule to remove; CreateLogCapsule sets it only after a capsule
         /// has been moved and pruned.
@@ -278,7 +278,7 @@ namespace Ralsalia.Desktop.Service
         {
             // The empty prefix keeps scratchpad files under their own names in the Hives
             // subfolder.
-            LogFolder(HivesSubfolder, T.Self.GetPathLore().GetPath(SpecialPath.Scratchpad), "");
+            LogFolder(HivesSubfolder, T.Self.GetPathLore().GetPath(SpecialPath.ScratchpadPath), "");
             // Reflect operations skip the local base image hives; every other operation also
             // copies them with a ".Local" suffix.
             if (operation != CommitOperation.Reflect) { CopyLocalHives(); }

@@ -34,7 +34,7 @@ namespace Ralsalia.Desktop.Service
             // A new dictionary is assigned before scanning, so entries from the previous build are
             // dropped. Lookups ignore case to match Windows file names.
             imageFileIdToPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            DirectoryInfo logbookPathInfo = new DirectoryInfo(T.Self.GetPathLore().GetPath(SpecialPath.LogBook));
+            DirectoryInfo logbookPathInfo = new DirectoryInfo(T.Self.GetPathLore().GetPath(SpecialPath.LogBookPath));
             // Only names containing "_Image_" are indexed, which covers base image and layer
             // manifests and their hard-link stores.
             FileInfo[] allImageFileInfos = logbookPathInfo.GetFiles("*_Image_*", SearchOption.AllDirectories);

@@ -50,7 +50,7 @@ namespace Ralsalia.Desktop.Service
             string cachePathName = PathInCache(imageInfo);
 
             // Ensure the cache directory exists.
-            win32FileSystem.CreateDirectory(pathLore.GetPath(SpecialPath.ImageManifestCachePath));
+            win32FileSystem.CreateDirectory(pathLore.GetPath(SpecialPath.ManifestCachePath));
 
             // Move the manifest into place.
             win32FileSystem.MoveFile(manifestPath, cachePathName);
@@ -73,7 +73,7 @@ namespace Ralsalia.Desktop.Service
                 if (!fileNamesToKeep.Contains(fileEntry.cFileName))
                 {
                     string fullPath = PathUtils.FullPath(
-                        pathLore.GetPath(SpecialPath.ImageManifestCachePath),
+                        pathLore.GetPath(SpecialPath.ManifestCachePath),
                         fileEntry.cFileName);
                     win32FileSystem.DeletePath(fullPath);
                 }
@@ -88,8 +88,8 @@ namespace Ralsalia.Desktop.Service
         {
             // The directory is created first so that enumerating it works on a first run, when
             // there is no cache yet.
-            win32FileSystem.CreateDirectory(pathLore.GetPath(SpecialPath.ImageManifestCachePath));
-            return T.Self.GetDirectoryEnumerable(pathLore.GetPath(SpecialPath.ImageManifestCachePath));
+            win32FileSystem.CreateDirectory(pathLore.GetPath(SpecialPath.ManifestCachePath));
+            return T.Self.GetDirectoryEnumerable(pathLore.GetPath(SpecialPath.ManifestCachePath));
         }
 
         /// <summary>
@@ -180,7 +180,7 @@ namespace Ralsalia.Desktop.Service
         private string PathInCache(ImageInfo imageInfo)
         {
             return PathUtils.FullPath(
-                pathLore.GetPath(SpecialPath.ImageManifestCachePath),
+                pathLore.GetPath(SpecialPath.ManifestCachePath),
                 FileNameInCache(imageInfo));
         }
     }

@@ -206,7 +206,7 @@ namespace Ralsalia.Desktop.Service
         {
             NextServerManifest = manifest;
             T.Self.GetPersistentVssSolidifier().SaveManifestIfNeeded(manifest,
-                                                 T.Self.GetPathLore().GetPath(SpecialPath.BackupVssRevisionCurrent));
+                                                 T.Self.GetPathLore().GetPath(SpecialPath.CurrentNextServerManifestPath));
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace Ralsalia.Desktop.Service
         {
             UploadManifest = manifest;
             T.Self.GetPersistentVssSolidifier().SaveManifestIfNeeded(manifest,
-                                                 T.Self.GetPathLore().GetPath(SpecialPath.UploadManifestFile));
+                                                 T.Self.GetPathLore().GetPath(SpecialPath.CurrentUploadManifestPath));
         }
 
         public void SetUnfilteredDeletionManifest(IStreamingManifest manifest)

@@ -78,7 +78,7 @@ namespace Ralsalia.Desktop.Service
             }
             // The name has one-second resolution. Two dumps in the same second share a name, and
             // File.Create overwrites the first.
-            string miniDumpPath = T.Self.GetPathLore().GetPath(SpecialPath.MiniDumpDynamicFile) + "." + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".dmp";
+            string miniDumpPath = T.Self.GetPathLore().GetPath(SpecialPath.MiniDumpPath) + "." + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".dmp";
             using (FileStream stream = File.Create(miniDumpPath))
             {
                 Process process = Process.GetCurrentProcess();

@@ -282,7 +282,7 @@ namespace Ralsalia.Desktop.Service
     private string ScratchPadPath(string hivePath)
     {
       string hiveName = PathUtils.FileName(hivePath);
-      return PathUtils.FullPath(paths.GetPath(SpecialPath.ScratchPad), hiveName);
+      return PathUtils.FullPath(paths.GetPath(SpecialPath.ScratchpadPath), hiveName);
     }
 
     private void ApplyHardLinks()
@@ -291,13 +291,13 @@ namespace Ralsalia.Desktop.Service
       IHardLinkSteward destinationSteward = CloneLocalSteward();
       // The new store is written beside the live one and moved into place after boot, so the live
       // store stays intact until then.
-      var stewardPath = paths.GetPath(SpecialPath.LocalHardLinkStore) + ".Temp";
+      var stewardPath = paths.GetPath(SpecialPath.HardLinkStewardPath) + ".Temp";
       // BondHardLinkGroups sets the new hard link stores
       // in the stewards, so we have create the stewards first
       // and then bond them according to the manifest.
       hardLinkBondAction(pivotDrafter, destinationSteward);
       T.Self.WriteHardLinkSteward(destinationSteward, stewardPath);
-      ScheduleMoveFile(stewardPath, paths.GetPath(SpecialPath.LocalHardLinkStore));
+      ScheduleMoveFile(stewardPath, paths.GetPath(SpecialPath.HardLinkStewardPath));
       T.Self.LogFile("HardLinkStores", stewardPath, "FutureHardLinkStore.xml");
     }
 
@@ -341,7 +341,7 @@ namespace Ralsalia.Desktop.Service
 
     private void CommonScheduleRestoreChange()
     {
-      ChangePvdInfo(container.ServerCvd, paths.GetPath(SpecialPath.ScratchPad_PrimaryVolumeHive), paths.GetPath(SpecialPath.LiveDirectory_PrimaryVolumeHive));
+      ChangePvdInfo(container.ServerCvd, paths.GetPath(SpecialPath.TempPvdInfoPath), paths.GetPath(SpecialPath.PvdInfoPath));
       CommonScheduleStateFileChanges();
       ScheduleRemovePstData();
     }
@@ -350,23 +350,23 @@ namespace Ralsalia.Desktop.Service
     {
       // manifest comes earlier in list via ApplyDelta calling ApplyManifest()
       ChangeManifest(catalog.RestoreIngredients.Manifest, 
-        paths.GetPath(SpecialPath.ScratchPad_Manifest), 
-        paths.GetPath(SpecialPath.Manifest));
+        paths.GetPath(SpecialPath.TempMachineManifestPath), 
+        paths.GetPath(SpecialPath.PvdManifestPath));
       ChangeManifest(catalog.NewLocalManifest, 
-        paths.GetPath(SpecialPath.ScratchPad_LocalManifest), 
-        paths.GetPath(SpecialPath.LocalManifest));
+        paths.GetPath(SpecialPath.TempLocalManifestPath), 
+        paths.GetPath(SpecialPath.LocalManifestPath));
       
       // An empty streaming manifest has no volumes; then the offline file map and certificate
       // bundle are not replaced.
       if (!IsEmptyManifest(catalog.StreamingManifest))
       {
         ChangeManifest(catalog.StreamingManifest, 
-          paths.GetPath(SpecialPath.ScratchPad_StreamingManifest), 
-          paths.GetPath(SpecialPath.StreamingManifest));
+          paths.GetPath(SpecialPath.TempStreamingManifestPath), 
+          paths.GetPath(SpecialPath.StreamingManifestPath));
         ChangeOfflineFilesMap();
         ChangeCertificateBundle(catalog.RestoreIngredients.CertificateBundleMap.Bundle,
-          paths.GetPath(SpecialPath.ScratchPad_CertificateBundle),
-          paths.GetPath(SpecialPath.LiveDirectory_CertificateBundle));
+          paths.GetPath(SpecialPath.TempCertificateBundlePath),
+          paths.GetPath(SpecialPath.CertificateBundlePath));
       }
     }
 
@@ -375,10 +375,10 @@ namespace Ralsalia.Desktop.Service
       ScheduleMoveNewImageCache();
       // manifest comes earlier in list via ApplyDelta calling ApplyManifest()
       ChangeManifest(catalog.NewLocalManifest,
-        paths.GetPath(SpecialPath.ScratchPad_LocalManifest),
-        paths.GetPath(SpecialPath.LocalManifest));
-      ChangePvdInfo(ServerCvdWithActual(), paths.GetPath(SpecialPath.ScratchPad_PrimaryVolumeHive), paths.GetPath(SpecialPath.LiveDirectory_PrimaryVolumeHive));
-      ChangeBiInfo(container.PendingImagesInfo, paths.GetPath(SpecialPath.ScratchPad_BiHive), paths.GetPath(SpecialPath.LiveDirectory_BiHive));
+        paths.GetPath(SpecialPath.TempLocalManifestPath),
+        paths.GetPath(SpecialPath.LocalManifestPath));
+      ChangePvdInfo(ServerCvdWithActual(), paths.GetPath(SpecialPath.TempPvdInfoPath), paths.GetPath(SpecialPath.PvdInfoPath));
+      ChangeBiInfo(container.PendingImagesInfo, paths.GetPath(SpecialPath.TempBiInfoPath), paths.GetPath(SpecialPath.BiInfoPath));
       CommitChanges(CommitOperation.DownloadImage);
     }
 
@@ -397,10 +397,10 @@ namespace Ralsalia.Desktop.Service
       ScheduleMoveNewImageCache();
       // manifest comes earlier in list via ApplyDelta calling ApplyManifest()
       ChangeManifest(catalog.NewLocalManifest,
-        paths.GetPath(SpecialPath.ScratchPad_LocalManifest),
-        paths.GetPath(SpecialPath.LocalManifest));
-      ChangePvdInfo(ServerCvdWithActual(), paths.GetPath(SpecialPath.ScratchPad_PrimaryVolumeHive), paths.GetPath(SpecialPath.LiveDirectory_PrimaryVolumeHive));
-      ChangeBiInfo(container.PendingImagesInfo, paths.GetPath(SpecialPath.ScratchPad_BiHive), paths.GetPath(SpecialPath.LiveDirectory_BiHive));
+        paths.GetPath(SpecialPath.TempLocalManifestPath),
+        paths.GetPath(SpecialPath.LocalManifestPath));
+      ChangePvdInfo(ServerCvdWithActual(), paths.GetPath(SpecialPath.TempPvdInfoPath), paths.GetPath(SpecialPath.PvdInfoPath));
+      ChangeBiInfo(container.PendingImagesInfo, paths.GetPath(SpecialPath.TempBiInfoPath), paths.GetPath(SpecialPath.BiInfoPath));
       ScheduleRemovePstData();
       CommitChanges(CommitOperation.Migration);
     }
@@ -410,8 +410,8 @@ namespace Ralsalia.Desktop.Service
       ScheduleMoveNewImageCache();
       T.Self.EvictV2HiveCache(pivotDrafter); 
       CommonScheduleStateFileChanges();
-      ChangePvdInfo(ServerCvdWithActual(), paths.GetPath(SpecialPath.ScratchPad_PrimaryVolumeHive), paths.GetPath(SpecialPath.LiveDirectory_PrimaryVolumeHive));
-      ChangeBiInfo(container.PendingImagesInfo, paths.GetPath(SpecialPath.ScratchPad_BiHive), paths.GetPath(SpecialPath.LiveDirectory_BiHive));
+      ChangePvdInfo(ServerCvdWithActual(), paths.GetPath(SpecialPath.TempPvdInfoPath), paths.GetPath(SpecialPath.PvdInfoPath));
+      ChangeBiInfo(container.PendingImagesInfo, paths.GetPath(SpecialPath.TempBiInfoPath), paths.GetPath(SpecialPath.BiInfoPath));
       ScheduleRemovePstData();
       CommitChanges(CommitOperation.Rebase);
     }
@@ -448,7 +448,7 @@ namespace Ralsalia.Desktop.Service
     {
       // The map is closed so its scratch copy can be moved over the live one.
       T.Self.GetOfflineFileMap().Close();
-      pivotDrafter.MoveFileAfterBoot(paths.GetPath(SpecialPath.ScratchPad_OfflineFilesMap), paths.GetPath(SpecialPath.LiveDirectory_OfflineFilesMap));
+      pivotDrafter.MoveFileAfterBoot(paths.GetPath(SpecialPath.TempOfflineFileMapPath), paths.GetPath(SpecialPath.OfflineFileMapPath));
     }
 
     private bool IsUpdateNode(ManifestNode node)
@@ -473,19 +473,19 @@ namespace Ralsalia.Desktop.Service
     {
       ScheduleEvictLocalImageCache();
       // Eviction is scheduled first so the live cache path is free when the new cache moves in.
-      pivotDrafter.MoveDirAfterBoot(paths.GetPath(SpecialPath.ScratchPad_NewLocalImageCache),
-                                           paths.GetPath(SpecialPath.LiveDirectory_LocalImageCache));
+      pivotDrafter.MoveDirAfterBoot(paths.GetPath(SpecialPath.NewImageCachePath),
+                                           paths.GetPath(SpecialPath.ImageCachePath));
     }
 
     private void ScheduleEvictLocalImageCache()
     {
       // The previous evicted cache is deleted now so the current cache can be moved there after
       // boot.
-      T.Self.RecursiveDirectoryDelete(paths.GetPath(SpecialPath.LiveDirectory_LocalImagesEvicted));
-      pivotDrafter.MoveDirAfterBoot(paths.GetPath(SpecialPath.LiveDirectory_LocalImageCache),
-                                           paths.GetPath(SpecialPath.LiveDirectory_LocalImagesEvicted));
+      T.Self.RecursiveDirectoryDelete(paths.GetPath(SpecialPath.OldImageCachePath));
+      pivotDrafter.MoveDirAfterBoot(paths.GetPath(SpecialPath.ImageCachePath),
+                                           paths.GetPath(SpecialPath.OldImageCachePath));
       T.Self.GetModificationMailbox()
-        .Add(new string[0], new string[] { paths.GetPath(SpecialPath.LiveDirectory_LocalImageCache) }
+        .Add(new string[0], new string[] { paths.GetPath(SpecialPath.ImageCachePath) }
         );
     }
 

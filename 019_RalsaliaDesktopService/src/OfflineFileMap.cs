@@ -25,7 +25,7 @@ namespace Ralsalia.Desktop.Service
         public void Reset()
         {
             Close();
-            writer = Self.CreateBinaryStreamWriter(pathLore.GetPath(SpecialPath.OFFLINE_FILE_MAP_TEMP_PATH), false);
+            writer = Self.CreateBinaryStreamWriter(pathLore.GetPath(SpecialPath.TempOfflineFileMapPath), false);
         }
 
         public void Close()
@@ -37,7 +37,7 @@ namespace Ralsalia.Desktop.Service
         {
             var result = new Dictionary<long, ManifestNode>();
             using(var reader = Self.CreateBinaryStreamReader(
-                Self.GetPathLore().GetPath(SpecialPath.OFFLINE_FILE_MAP_PATH)))
+                Self.GetPathLore().GetPath(SpecialPath.OfflineFileMapPath)))
             {
                 while (!reader.IsEndOfFile())
                 {

@@ -103,9 +103,9 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public PathLore()
         {
-            systemDir = GetPath(SpecialPath.SYSTEM);
-            windowsDir = GetPath(SpecialPath.WINDOWS);
-            winPeRootVolumeLetter = PathUtils.PathVolumeLetter(GetPath(SpecialPath.WINPE_ROOT));
+            systemDir = GetPath(SpecialPath.SystemDir);
+            windowsDir = GetPath(SpecialPath.WindowsDir);
+            winPeRootVolumeLetter = PathUtils.PathVolumeLetter(GetPath(SpecialPath.NonAlloyedSystemDir));
             CreateDataDir();
         }
 
@@ -120,181 +120,197 @@ namespace Ralsalia.Desktop.Service
         {
             switch (path)
             {
-                case SpecialPath.MIRAGE_DATA:
+                case SpecialPath.DataDir:
                     return dataDir;
-                case SpecialPath.MIRAGE_DATA_ALTERNATE_VOLUME:
+                case SpecialPath.NonAlloyedDataDir:
                     // Gives the same data dir path on the WinPE root volume. For example, C:\X\
                     // becomes D:\X\ when the WinPE letter is D.
                     return PathUtils.ChangeVolumeLetter(dataDir, winPeRootVolumeLetter);
-                case SpecialPath.SYSTEM:
+                case SpecialPath.SystemDir:
                     // A trailing backslash is appended, and BuildWindowsDir and the pivot paths
                     // rely on it.
                     return Self.GetFolderPath(Environment.SpecialFolder.System) + "\\";
-                case SpecialPath.WINPE_ROOT:
+                case SpecialPath.NonAlloyedSystemDir:
                     return Self.GetNonAlloyedFolderPath(Environment.SpecialFolder.System) + "\\";
-                case SpecialPath.WINDOWS:
+                case SpecialPath.WindowsDir:
                     return BuildWindowsDir(systemDir);
-                case SpecialPath.WINPE_WINDOWS:
-                    return BuildWindowsDir(GetPath(SpecialPath.WINPE_ROOT));
-                case SpecialPath.LOGICAL_WINDOWS:
+                case SpecialPath.NonAlloyedWindowsDir:
+                    return BuildWindowsDir(GetPath(SpecialPath.NonAlloyedSystemDir));
+                case SpecialPath.WindowsDirForWin8Components:
                     // Inserts a ? after the volume, so C:\Windows\ becomes C:\?Windows\.
-                    return GetPath(SpecialPath.WINDOWS).Replace(":\\", @":\?");
-                case SpecialPath.MIRAGE_PROGRAM:
+                    return GetPath(SpecialPath.WindowsDir).Replace(":\\", @":\?");
+                case SpecialPath.ProgramDir:
                     return PathUtils.DirName(Win32Real.MyExecutablePath());
-                case SpecialPath.WINPE_MIRAGE:
-                    return PathUtils.ChangeVolumeLetter(GetPath(SpecialPath.MIRAGE_PROGRAM), winPeRootVolumeLetter);
-                case SpecialPath.SYSTEM_TEMP:
+                case SpecialPath.NonAlloyedProgramDir:
+                    return PathUtils.ChangeVolumeLetter(GetPath(SpecialPath.ProgramDir), winPeRootVolumeLetter);
+                case SpecialPath.TempDir:
                     return Self.GetSystemTempPath();
-                case SpecialPath.VOLUME_POLICY:
+                case SpecialPath.PolicyPath:
                     return dataDir + PolicyFileName;
-                case SpecialPath.STREAMING_AREA:
+                case SpecialPath.StreamingAreaPath:
                     return dataDir + StreamingAreaPathSuffix;
-                case SpecialPath.STAGING_AREA:
+                case SpecialPath.StagingAreaPath:
                     return dataDir + StagingAreaPathSuffix;
-                case SpecialPath.SCRATCHPAD:
+                case SpecialPath.ScratchpadPath:
                     return ScratchpadPath();
-                case SpecialPath.SCRATCHPAD_TEMP:
+                case SpecialPath.ScratchpadRoot:
                     return dataDir + ScratchpadPathSuffix;
-                case SpecialPath.FILE_RESTORE_AREA:
+                case SpecialPath.FileRestoreAreaPath:
                     return dataDir + FileRestoreAreaPathSuffix;
-                case SpecialPath.FUTURE_WDL_PATH:
+                case SpecialPath.FutureDriverLibraryPath:
                     return PathUtils.FullPath(Self.GetFutureSystem().WindowsDirectory, DriverLibraryDirName);
-                case SpecialPath.WDL_PATH:
+                case SpecialPath.LocalDriverLibraryPath:
                     return PathUtils.FullPath(windowsDir, DriverLibraryDirName);
-                case SpecialPath.MIRAGE_DATA_MANIFEST_FILE:
+                case SpecialPath.PvdInfoPath:
                     return dataDir + PvdInfoFileName;
-                case SpecialPath.STREAMING_VOLUME_MANIFEST:
+                case SpecialPath.PvdManifestPath:
                     return dataDir + PvdManifestFileName;
-                case SpecialPath.STREAMING_MANIFEST:
+                case SpecialPath.StreamingManifestPath:
                     return dataDir + StreamingManifestFileName;
-                case SpecialPath.STAGING_STREAMING_MANIFEST:
-                    return GetPath(SpecialPath.STAGING_AREA) + StreamingManifestFileName;
-                case SpecialPath.CERTIFICATE_BUNDLE_FILE:
+                case SpecialPath.TempStreamingManifestPath:
+                    return GetPath(SpecialPath.StagingAreaPath) + StreamingManifestFileName;
+                case SpecialPath.CertificateBundlePath:
                     return dataDir + CertificateBundleFileName;
-                case SpecialPath.STAGING_CERTIFICATE_BUNDLE_FILE:
-                    return GetPath(SpecialPath.STAGING_AREA) + CertificateBundleFileName;
-                case SpecialPath.OFFLINE_FILE_MAP_PATH:
+                case SpecialPath.TempCertificateBundlePath:
+                    return GetPath(SpecialPath.StagingAreaPath) + CertificateBundleFileName;
+                case SpecialPath.OfflineFileMapPath:
                     return dataDir + OfflineFileMapFileName;
-                case SpecialPath.OFFLINE_FILE_MAP_TEMP_PATH:
+                case SpecialPath.TempOfflineFileMapPath:
                     // The temp map sits beside the final map, with .tmp appended to
                     // OfflineFileMap.bin.
                     return dataDir + OfflineFileMapFileName + ".tmp";
-                case SpecialPath.STAGING_STREAMING_MANIFEST_FILE:
-                    return GetPath(SpecialPath.STAGING_AREA) + PvdManifestFileName;
+                case SpecialPath.TempMachineManifestPath:
+                    return GetPath(SpecialPath.StagingAreaPath) + PvdManifestFileName;
 
-                case SpecialPath.TEMP_MACHINE_STREAMING_MANIFEST:
+                case SpecialPath.TempMachineStreamingManifestPath:
                     return dataDir + TempMachineStreamingManifestFileName;
-                case SpecialPath.TEMP_PROFILE_STREAMING_MANIFEST:
+                case SpecialPath.TempProfileStreamingManifestPath:
                     return dataDir + TempProfileStreamingManifestFileName;
-                case SpecialPath.TEMP_IMAGE_STREAMING_MANIFEST:
+                case SpecialPath.TempImageStreamingManifestPath:
                     return dataDir + TempImageStreamingManifestFileName;
-                case SpecialPath.TEMP_ARCHIVE_STREAMING_MANIFEST:
+                case SpecialPath.TempArchiveStreamingManifestPath:
                     return dataDir + TempArchiveStreamingManifestFileName;
 
-                case SpecialPath.OFFLINE_HINTS:
+                case SpecialPath.HintsPath:
                     return dataDir + HintsFileName;
-                case SpecialPath.OFFLINE_HINTS_BACKUP:
+                case SpecialPath.HintsBackupPath:
                     return dataDir + HintsBackupFileName;
-                case SpecialPath.PIVOT_HINTS:
+                case SpecialPath.PivotHintsPath:
                     return PivotHintsPath();
-                case SpecialPath.PIVOT_PRE_BOOT_HINTS:
+                case SpecialPath.PivotPreBootHintsPath:
                     return BuildPivotPreBootHintsPath(systemDir);
-                case SpecialPath.WINPE_PIVOT_PRE_BOOT_HINTS:
-                    return BuildPivotPreBootHintsPath(GetPath(SpecialPath.WINPE_ROOT));
+                case SpecialPath.NonAlloyedPivotPreBootHintsPath:
+                    return BuildPivotPreBootHintsPath(GetPath(SpecialPath.NonAlloyedSystemDir));
 
-                case SpecialPath.PIVOT_FILE:
+                case SpecialPath.PivotTempFilePath:
                     // This is the .tmp name inside the data dir, whereas PIVOT_PATH is the file in
                     // the system folder.
                     return dataDir + PivotFile + ".tmp";
 
-                case SpecialPath.PIVOT_PATH:
+                case SpecialPath.PivotFilePath:
                     return BuildPivotFilePath(systemDir);
                 
-                case SpecialPath.MIRAGE_LOG_PATH:
+                case SpecialPath.MirageNativeLogPath:
                     return BuildMirageNativeLogPath(windowsDir);
-                case SpecialPath.WINPE_MIRAGE_LOG_PATH:
-                    return BuildMirageNativeLogPath(GetPath(SpecialPath.WINPE_WINDOWS));
-                case SpecialPath.WINPE_PIVOT_PATH:
-                    return BuildPivotFilePath(GetPath(SpecialPath.WINPE_ROOT));
-                case SpecialPath.PIVOT_EXE_PATH:
+                case SpecialPath.NonAlloyedMirageNativeLogPath:
+                    return BuildMirageNativeLogPath(GetPath(SpecialPath.NonAlloyedWindowsDir));
+                case SpecialPath.NonAlloyedPivotFilePath:
+                    return BuildPivotFilePath(GetPath(SpecialPath.NonAlloyedSystemDir));
+                case SpecialPath.PivotExeFilePath:
                     return systemDir + PivotExeFileName;
 
-                case SpecialPath.MANIFEST_CACHE_PATH:
+                case SpecialPath.ManifestCachePath:
                     return dataDir + ManifestCachePathSuffix;
-                case SpecialPath.IMAGE_CACHE_PATH:
+                case SpecialPath.ImageCachePath:
                     return dataDir + ImageCachePathSuffix;
-                case SpecialPath.OLD_IMAGE_CACHE_PATH:
+                case SpecialPath.OldImageCachePath:
                     return dataDir + OldImageCachePathSuffix;
-                case SpecialPath.NEW_IMAGE_CACHE_PATH:
+                case SpecialPath.NewImageCachePath:
                     return dataDir + NewImageCachePathSuffix;
-                case SpecialPath.STAGE_MANIFEST_FILE:
-                    return GetPath(SpecialPath.STAGING_AREA) + PvdInfoFileName;
+                case SpecialPath.TempPvdInfoPath:
+                    return GetPath(SpecialPath.StagingAreaPath) + PvdInfoFileName;
 
-                case SpecialPath.LOGBOOK_PATH:
+                case SpecialPath.LogBookPath:
                     return PathUtils.FullPath(dataDir, LogBookPathSuffix);
-                case SpecialPath.LOGBOOK_CURRENT_PATH:
+                case SpecialPath.CurrentLogBookPath:
                     return PathUtils.FullPath(
-                        GetPath(SpecialPath.LOGBOOK_PATH), CurrentPathSuffix);
+                        GetPath(SpecialPath.LogBookPath), CurrentPathSuffix);
 
-                case SpecialPath.LOCAL_MANIFEST_FILE:
+                case SpecialPath.LocalManifestPath:
 					return dataDir + LocalManifestFileName;
-				case SpecialPath.STAGE_LOCAL_MANIFEST_FILE:
-                    return GetPath(SpecialPath.STAGING_AREA) + LocalManifestFileName;
+				case SpecialPath.TempLocalManifestPath:
+                    return GetPath(SpecialPath.StagingAreaPath) + LocalManifestFileName;
 
-                case SpecialPath.AGENT_WORKDIR:
+                case SpecialPath.AgentWorkDir:
                     return dataDir + AgentWorkDirSuffix;
 
-                case SpecialPath.MIRAGE_MINI_DUMP:
+                case SpecialPath.MiniDumpPath:
                     return dataDir + MiniDumpSuffix;
-                case SpecialPath.HARDLINK_STORE_FILE:
+                case SpecialPath.HardLinkStewardPath:
                     return dataDir + HardLinkStewardFileName;
-                case SpecialPath.SETUP_API_LOG:
+                case SpecialPath.SetupApiLogPath:
                     return SetupApiLogPath();
-                case SpecialPath.LOCAL_PST_SIGNATURES:
+                case SpecialPath.LocalPstSignaturesPath:
                     return dataDir + LocalPstSignaturesFileName;
-                case SpecialPath.LAST_UPLOAD_PST_SIGNATURES:
+                case SpecialPath.LastUploadPstSignaturesPath:
                     return dataDir + LastUploadPstSignaturesFileName;
-                case SpecialPath.STAGING_BI_INFO:
-                    return GetPath(SpecialPath.STAGING_AREA) + BiInfoFileName;
-                case SpecialPath.MIRAGE_BI_INFO:
+                case SpecialPath.TempBiInfoPath:
+                    return GetPath(SpecialPath.StagingAreaPath) + BiInfoFileName;
+                case SpecialPath.BiInfoPath:
                     return dataDir + BiInfoFileName;
-                case SpecialPath.FUSION_DATABASE:
+                case SpecialPath.FusionDatabaseDir:
                     return dataDir + FusionDatabaseDirName;
-                case SpecialPath.DRIVER_BUNDLE:
+                case SpecialPath.DriverBundleDir:
                     return dataDir + DriverBundleDirName;
-                case SpecialPath.MSHELP_DATABASE:
+                case SpecialPath.MshelpDatabaseDir:
                     return dataDir + MshelpDatabaseDirName;
-                case SpecialPath.PRESERVE_NETWORK_CONFIG_DIR:
+                case SpecialPath.PreserveNetworkConfigPath:
                     return dataDir + PreserveNetworkConfigDir;
-                case SpecialPath.PRESERVE_NETWORK_CONFIG_FILE:
-                    return PathUtils.FullPath(GetPath(SpecialPath.PRESERVE_NETWORK_CONFIG_DIR), PreserveNetworkConfigFileName);
-                case SpecialPath.RECOVERY_PRESERVE_NETWORK_CONFIG_FILE:
+                case SpecialPath.PreserveNetworkConfigOnPreCommitPath:
+                    return PathUtils.FullPath(GetPath(SpecialPath.PreserveNetworkConfigPath), PreserveNetworkConfigFileName);
+                case SpecialPath.PreserveNetworkConfigOnStartUpPath:
                     return dataDir + PreserveNetworkConfigFileName;
-                case SpecialPath.OFFICE_LICENSES:
+                case SpecialPath.OfficeLicensesDir:
                     return dataDir + OfficeLicensesDirName;
-                case SpecialPath.USER_PROFILES_FILE:
+                case SpecialPath.UserProfilesPath:
                     return dataDir + UserProfilesFileName;
-                case SpecialPath.EVICTION_DIRS:
+                case SpecialPath.EvictionDir:
                     return dataDir + EvictedDirectoriesSuffix;
-                case SpecialPath.EPHEMERAL:
+                case SpecialPath.EphemeralPath:
                     return dataDir + EphemeralPathSuffix;
 
-                case SpecialPath.PRELAYER_DIRS:
+                case SpecialPath.PreLayerRecordingPath:
                     return PathUtils.FullPath(dataDir, PreLayerRecordingDirName);
-                case SpecialPath.POSTLAYER_DIRS:
+                case SpecialPath.PostLayerRecordingPath:
                     return PathUtils.FullPath(dataDir, PostLayerRecordingDirName);
-                case SpecialPath.DELTALAYER_DIRS:
+                case SpecialPath.DeltaLayerRecordingPath:
                     return PathUtils.FullPath(dataDir, DeltaLayerRecordingDirName);
-                case SpecialPath.UNSENT_EVENTS:
+                case SpecialPath.UnsentEventsPath:
                     return PathUtils.FullPath(dataDir, UnsentEventsDirName);
-				case SpecialPath.EPHEMERAL_HIVES:
+				case SpecialPath.EphemeralHivesPath:
 					return PathUtils.FullPath(dataDir, EphemeralHivesDirName);
-                case SpecialPath.CURRENT_UPLOAD_MANIFEST:
+                case SpecialPath.CurrentUploadManifestPath:
                     return PathUtils.FullPath(dataDir, CurrentUploadManifestFileName);
-                case SpecialPath.CURRENT_NEXT_SERVER_MANIFEST:
+                case SpecialPath.CurrentNextServerManifestPath:
                     return PathUtils.FullPath(dataDir, CurrentNextServerManifestFileName);
-                case SpecialPath.TEMP_PST_MAP:
+                case SpecialPath.TempPstMapPath:
                     return PathUtils.FullPath(dataDir, TempPstMapFileName);
+                case SpecialPath.ScratchPad_IrreplacableDestinations:
+                    return dataDir + ScratchpadPathSuffix + "Irreplaceable";
+                case SpecialPath.QaReports:
+                case SpecialPath.OfficeUpgradeCounter:
+                case SpecialPath.OfficeRearmToken:
+                case SpecialPath.MirageLogDir:
+                case SpecialPath.MirageLogDeleted:
+                case SpecialPath.MachineData:
+                case SpecialPath.CocatoFileCapture:
+                case SpecialPath.CocatoRegistryCapture:
+                case SpecialPath.StreamCancelFlag:
+                case SpecialPath.PendingStreamingPath:
+                case SpecialPath.PstDataFile:
+                case SpecialPath.PstDataIndex:
+                    // Each of these is a file or folder of the same name in the data dir.
+                    return PathUtils.FullPath(dataDir, path.ToString());
 
                 // Any unlisted value throws, so each new SpecialPath needs a case here.
                 default:
@@ -304,12 +320,12 @@ namespace Ralsalia.Desktop.Service
 
         public string ImageCachePath(ImageIdentifier identifier)
         {
-            return PathUtils.FullPath(GetPath(SpecialPath.IMAGE_CACHE_PATH), identifier.AsPath());
+            return PathUtils.FullPath(GetPath(SpecialPath.ImageCachePath), identifier.AsPath());
         }
 
         public string NewImageCachePath(ImageIdentifier identifier)
         {
-            return PathUtils.FullPath(GetPath(SpecialPath.NEW_IMAGE_CACHE_PATH), identifier.AsPath());
+            return PathUtils.FullPath(GetPath(SpecialPath.NewImageCachePath), identifier.AsPath());
         }
 
         /// <summary>
@@ -326,7 +342,7 @@ namespace Ralsalia.Desktop.Service
 
         public string EphemeralPath(string fileName)
         {
-            return PathUtils.FullPath(GetPath(SpecialPath.EPHEMERAL), fileName);
+            return PathUtils.FullPath(GetPath(SpecialPath.EphemeralPath), fileName);
         }
 
         /// <summary>
@@ -386,7 +402,7 @@ namespace Ralsalia.Desktop.Service
 
         private string SetupApiLogPath()
         {
-            string windowsPath = GetPath(SpecialPath.WINDOWS);
+            string windowsPath = GetPath(SpecialPath.WindowsDir);
             string setupApiLog = IsXp() ? "setupapi.log" : @"inf\setupapi.dev.log";
             return PathUtils.FullPath(windowsPath, setupApiLog);
         }

@@ -36,8 +36,8 @@ namespace Ralsalia.Desktop.Service
             marquee = T.Self.GetMarquee();
             fileSystem = T.Self.GetWin32FileSystem();
 
-            savedUploadManifestPath = T.Self.GetPathLore().GetPath(SpecialPath.UploadManifestFile);
-            savedNextServerManifestPath = T.Self.GetPathLore().GetPath(SpecialPath.BackupVssRevisionCurrent);
+            savedUploadManifestPath = T.Self.GetPathLore().GetPath(SpecialPath.CurrentUploadManifestPath);
+            savedNextServerManifestPath = T.Self.GetPathLore().GetPath(SpecialPath.CurrentNextServerManifestPath);
 
             if (!T.Self.IsPersistentVssSupportedAndEnabled())
             {
@@ -203,8 +203,8 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public void CleanAllPersistentIngredients()
         {
-            fileSystem.SafeDeleteFile(T.Self.GetPathLore().GetPath(SpecialPath.UploadManifestFile));
-            fileSystem.SafeDeleteFile(T.Self.GetPathLore().GetPath(SpecialPath.BackupVssRevisionCurrent));
+            fileSystem.SafeDeleteFile(T.Self.GetPathLore().GetPath(SpecialPath.CurrentUploadManifestPath));
+            fileSystem.SafeDeleteFile(T.Self.GetPathLore().GetPath(SpecialPath.CurrentNextServerManifestPath));
             volatileConfiguration.DeleteValue("UploadType");
         }
 

@@ -8,8 +8,8 @@ namespace Ralsalia.Desktop.Service {
 
 		public static void CopyDefaultPolicyToDataDir() {
 			try {
-				var destWindowsSearchPolicyFileName = T.Self.GetPathLore().GetPath(SpecialPath.WINDOWS_SEARCH_POLICY_FILE);
-				var windowsSearchPolicyFilePath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.UTILS_PATH), PathUtils.FileName(destWindowsSearchPolicyFileName));
+				var destWindowsSearchPolicyFileName = T.Self.GetPathLore().GetPath(SpecialPath.PolicyPath);
+				var windowsSearchPolicyFilePath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.ProgramDir), PathUtils.FileName(destWindowsSearchPolicyFileName));
 				// The copy takes its source file name from the destination path, looked up in the
 				// utilities directory.
 				T.Self.GetWin32FileSystem().CopyFile(windowsSearchPolicyFilePath, destWindowsSearchPolicyFileName, false);

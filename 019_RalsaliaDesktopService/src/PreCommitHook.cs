@@ -52,7 +52,7 @@ namespace Ralsalia.Desktop.Service
 
         private string HivePath(string hiveName)
         {
-            string suspendedRootPath = Self.GetPathLore().GetPath(SpecialPath.Suspend);
+            string suspendedRootPath = Self.GetPathLore().GetPath(SpecialPath.ScratchpadPath);
 
             return PathUtils.FullPath(suspendedRootPath, hiveName);
         }

@@ -21,8 +21,8 @@ namespace Ralsalia.Desktop.Service
 
         public PstLore()
         {
-            localPstSignatures = DeserializePstSignatures(paths.GetPath(SpecialPath.PstLocalSignatures));
-            lastUploadedPstSignatures = DeserializePstSignatures(paths.GetPath(SpecialPath.PstLastSignatures));
+            localPstSignatures = DeserializePstSignatures(paths.GetPath(SpecialPath.LocalPstSignaturesPath));
+            lastUploadedPstSignatures = DeserializePstSignatures(paths.GetPath(SpecialPath.LastUploadPstSignaturesPath));
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace Ralsalia.Desktop.Service
             // Copies the local map so later local changes do not alter the uploaded baseline; the
             // copy is saved under the last-uploaded path.
             lastUploadedPstSignatures = new Dictionary<string, Signature>(localPstSignatures, StringComparer.OrdinalIgnoreCase);
-            Self.XmlSerializeObject(DictionaryToList(localPstSignatures), paths.GetPath(SpecialPath.PstLastSignatures));
+            Self.XmlSerializeObject(DictionaryToList(localPstSignatures), paths.GetPath(SpecialPath.LastUploadPstSignaturesPath));
         }
 
         /// <summary>
@@ -169,7 +169,7 @@ namespace Ralsalia.Desktop.Service
 
         private void SerializedLastUploaded()
         {
-            Self.XmlSerializeObject(DictionaryToList(lastUploadedPstSignatures), paths.GetPath(SpecialPath.PstLastSignatures));
+            Self.XmlSerializeObject(DictionaryToList(lastUploadedPstSignatures), paths.GetPath(SpecialPath.LastUploadPstSignaturesPath));
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace Ralsalia.Desktop.Service
 
         private void SerializeLocal()
         {
-            Self.XmlSerializeObject(DictionaryToList(localPstSignatures), paths.GetPath(SpecialPath.PstLocalSignatures));
+            Self.XmlSerializeObject(DictionaryToList(localPstSignatures), paths.GetPath(SpecialPath.LocalPstSignaturesPath));
         }
 
         private bool PstPath(string path)

@@ -60,7 +60,7 @@ namespace Ralsalia.Desktop.Service {
 
 			
 			IWin32FileSystem fileSystem = T.Self.GetWin32FileSystem();
-			string tempMapPath = T.Self.GetPathLore().GetPath(SpecialPath.OUTLOOK_ATTACHMENT_ANALYSIS_FILE);
+			string tempMapPath = T.Self.GetPathLore().GetPath(SpecialPath.TempPstMapPath);
 			// The report is read from the snapshot path, so the parts and residue are measured
 			// against the same frozen file.
 			CreatePstAttachmentMap(GetVssPath(fileEntry.Path), tempMapPath);

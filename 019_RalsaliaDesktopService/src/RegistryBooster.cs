@@ -14,7 +14,7 @@ namespace Ralsalia.Desktop.Service
         public RegistryBooster()
         {
             biHives = new HashSet<string>(T.Self.CreateBeeKeeper().GetBaseImageHivePaths(), StringComparer.OrdinalIgnoreCase);
-            imageCachePath = T.Self.GetPathLore().GetPath(SpecialPath.CACHE);
+            imageCachePath = T.Self.GetPathLore().GetPath(SpecialPath.ImageCachePath);
         }
 
         public void HandleNode(ManifestNode node)

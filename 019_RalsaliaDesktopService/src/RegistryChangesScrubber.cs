@@ -57,7 +57,7 @@ namespace Ralsalia.Desktop.Service
         {
             string hiveFileName = GetHiveFileName(isSystem);
             string futureHiveName = GetTempHiveName(isSystem);
-            string name = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.OutterRegistry), hiveFileName);
+            string name = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.ScratchpadPath), hiveFileName);
 
             // Checked before the load so that an empty or null policy never touches the hive file.
             if (IsPolicyEmpty(shutdownHive))

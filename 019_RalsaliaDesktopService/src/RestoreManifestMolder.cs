@@ -94,7 +94,7 @@ namespace Ralsalia.Desktop.Service
         public void GatherStreamingIngredients()
         {
             CertificateBundle certificateBundle;
-            var certificateBundlePath = T.Self.GetPathLore().GetPath(SpecialPath.CertificatesBundle);
+            var certificateBundlePath = T.Self.GetPathLore().GetPath(SpecialPath.CertificateBundlePath);
 
             try
             {

@@ -439,8 +439,8 @@ namespace Ralsalia.Desktop.Service
 			// the new CVD manifest.
 			IStreamingManifest updatedStreamingManifest = manifestOps.PruneAndCopySignatures(oldStreamingManifest, updatedCvdManifest);
 			IPathLore pathLore = T.Self.GetPathLore();
-			manifestOps.WriteStreamingManifest(updatedStreamingManifest, pathLore.GetPath(SpecialPath.StreamingManifest));
-			manifestOps.WriteStreamingManifest(updatedCvdManifest, pathLore.GetPath(SpecialPath.CVDPath));
+			manifestOps.WriteStreamingManifest(updatedStreamingManifest, pathLore.GetPath(SpecialPath.StreamingManifestPath));
+			manifestOps.WriteStreamingManifest(updatedCvdManifest, pathLore.GetPath(SpecialPath.PvdManifestPath));
 		}
 
 		private bool IsStreamingManifestOutOfDate(out IStreamingManifest updatedCvdManifest)

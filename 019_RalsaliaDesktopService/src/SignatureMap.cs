@@ -246,12 +246,12 @@ namespace Ralsalia.Desktop.Service
 
         private string SignatureMapPath()
         {
-            string cachePath = Self.GetPathLore().GetPath(SpecialPath.PatchArchiveCachePath);
+            string cachePath = Self.GetPathLore().GetPath(SpecialPath.ManifestCachePath);
             return PathUtils.FullPath(cachePath, "SignatureMap.bin");
         }
         private string BlacklistPath()
         {
-            string workFilesDir = Self.GetPathLore().GetPath(SpecialPath.WorkFilesPath);
+            string workFilesDir = Self.GetPathLore().GetPath(SpecialPath.AgentWorkDir);
             return PathUtils.FullPath(workFilesDir, "SignatureMapBlacklist.bin");
         }
 

@@ -317,7 +317,7 @@ namespace Ralsalia.Desktop.Service
             {
                 // Failures are logged at debug level and ignored, so the remaining release steps
                 // still run.
-                T.Self.RecursiveDirectoryDelete(T.Self.GetPathLore().GetPath(SpecialPath.EphemeralDirAreaDir));
+                T.Self.RecursiveDirectoryDelete(T.Self.GetPathLore().GetPath(SpecialPath.EphemeralPath));
             }
             catch (Exception e)
             {

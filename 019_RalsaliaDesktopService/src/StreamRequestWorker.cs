@@ -158,7 +158,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public void FinishStreaming()
         {
-            win32FileSystem.DeleteFile(paths.GetPath(SpecialPath.StreamingManifest));
+            win32FileSystem.DeleteFile(paths.GetPath(SpecialPath.StreamingManifestPath));
             win32FileSystem.DeleteFile(paths.GetPath(SpecialPath.StreamCancelFlag));
             manifest = null;
 
@@ -1065,7 +1065,7 @@ namespace Ralsalia.Desktop.Service
 
         private void LoadStreamingManifest()
         {
-            string path = paths.GetPath(SpecialPath.StreamingManifest);
+            string path = paths.GetPath(SpecialPath.StreamingManifestPath);
 
             // With no manifest file, manifest stays null, the index maps stay empty and the worker
             // runs in non-streaming mode.

@@ -66,12 +66,12 @@ namespace Ralsalia.Desktop.Service
 
         private void BuildPaths()
         {
-            cscriptPath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.Windows), CscriptName);
-            sysreportPath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.ResourceFolder), SysreportScriptName);
+            cscriptPath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.WindowsDir), CscriptName);
+            sysreportPath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.ProgramDir), SysreportScriptName);
             // For example, a token of 42 gives the prefix "Sysreport42" and the output file
             // "Sysreport42.zip" under the temp MirageSysreports folder.
             outputPrefix = string.Format(SysreportFileTemplate, token);
-            sysreportDir = PathUtils.FullPath(pathLore.GetPath(SpecialPath.Temp), SysreportsFolderName);   
+            sysreportDir = PathUtils.FullPath(pathLore.GetPath(SpecialPath.TempDir), SysreportsFolderName);   
             outputPath = PathUtils.FullPath(sysreportDir, outputPrefix + FixedSysreportSuffix);
         }
 

@@ -149,7 +149,7 @@ namespace Ralsalia.Desktop.Service
         private void ScheduleEvictBootStatSoThatWindowsOldIsMovable()
         {
             string bootStatInWindows = PathUtils.FullPath(windowsDir, "bootstat.dat");
-            string bootStatInData = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.DataDirectory), "bootstat.dat");
+            string bootStatInData = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.DataDir), "bootstat.dat");
             // bootstat.dat is moved aside so the Windows folder can be moved into Windows.Old at
             // boot.
             pivotDrafter.MoveFileAfterBoot(bootStatInWindows, bootStatInData);
@@ -159,13 +159,13 @@ namespace Ralsalia.Desktop.Service
         {
             ImageInfo skeletonImage = new ImageInfo(Ralsalia.Common.SerializedObjects.ImageIdentifier.InvalidImageIdentifier, ImageType.Post);
             IPathTranslator skeletonImageTranslator = T.Self.CreateSkeletonPathTranslator(skeletonImage);
-            string skeletonDriverLibrary = skeletonImageTranslator.TranslatePath(pathLore.GetPath(SpecialPath.DriversLibrary));
-            pivotDrafter.MoveDirAfterBoot(skeletonDriverLibrary, pathLore.GetPath(SpecialPath.DriversLibrary));
+            string skeletonDriverLibrary = skeletonImageTranslator.TranslatePath(pathLore.GetPath(SpecialPath.LocalDriverLibraryPath));
+            pivotDrafter.MoveDirAfterBoot(skeletonDriverLibrary, pathLore.GetPath(SpecialPath.LocalDriverLibraryPath));
         }
 
         private void ScheduleClearLocalManifest()
         {
-            pivotDrafter.DeleteAfterBoot(pathLore.GetPath(SpecialPath.CurrentSourceLogicalManifest));
+            pivotDrafter.DeleteAfterBoot(pathLore.GetPath(SpecialPath.LocalManifestPath));
         }
 
         /// <summary>
@@ -219,7 +219,7 @@ namespace Ralsalia.Desktop.Service
         {
             // The temp folder name is "Window.Old.Tmp", not "Windows.Old.Tmp"; other code relying
             // on this name must match it.
-            windowsOldTempInDataDir = PathUtils.FullPath(pathLore.GetPath(SpecialPath.MachineBase), "Window.Old.Tmp");
+            windowsOldTempInDataDir = PathUtils.FullPath(pathLore.GetPath(SpecialPath.DataDir), "Window.Old.Tmp");
             BuildDirectoriesToMove();
 
             // Must follow BuildDirectoriesToMove because the moved directories are added as
@@ -265,8 +265,8 @@ namespace Ralsalia.Desktop.Service
 
         private void ScheduleClearHints()
         {
-            pivotDrafter.DeleteAfterBoot(pathLore.GetPath(SpecialPath.OriginalImageIdentifierHint));
-            pivotDrafter.DeleteAfterBoot(pathLore.GetPath(SpecialPath.PreviousImageIdentifierHint));
+            pivotDrafter.DeleteAfterBoot(pathLore.GetPath(SpecialPath.HintsPath));
+            pivotDrafter.DeleteAfterBoot(pathLore.GetPath(SpecialPath.HintsBackupPath));
         }
 
         private void ScheduleMoveEntry(string directory, Win32Defs.FileSystemEntryInfo entry)
@@ -319,7 +319,7 @@ namespace Ralsalia.Desktop.Service
         public static void EvictWindowsOldAfterBoot(IPivotDrafter pivotDrafter)
         {
             string windowsOldOnBoot = PathUtils.FullPath(volume, "Windows.Old");
-            string pathLoreDir = T.Self.GetPathLore().GetPath(SpecialPath.DataDirectory);
+            string pathLoreDir = T.Self.GetPathLore().GetPath(SpecialPath.DataDir);
             string newPath;
             newPath = PathUtils.FullPath(pathLoreDir, T.Self.Random().ToString());
 

@@ -36,7 +36,7 @@ namespace Ralsalia.Desktop.Service
         {
             IWin32FileSystem fileSystem = T.Self.GetWin32FileSystem();
 
-            fileSystem.CreateDirectory(pathLore.GetPath(SpecialPath.UnsentEventsFolder));
+            fileSystem.CreateDirectory(pathLore.GetPath(SpecialPath.UnsentEventsPath));
 
             string fileFullPath = BuildUnsentEventFileName(unsentEvent);
 
@@ -47,7 +47,7 @@ namespace Ralsalia.Desktop.Service
 
         private string BuildUnsentEventFileName(SingleEvent singleEvent)
         {
-            string saveFolder = pathLore.GetPath(SpecialPath.UnsentEventsFolder);
+            string saveFolder = pathLore.GetPath(SpecialPath.UnsentEventsPath);
             string xmlExtension = ".xml";
 
             // Named by event ticks, so two events with the same timestamp share a file and the
@@ -73,7 +73,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private void UnsafeSendSavedEvents()
         {
-            IEnumerable<Win32Defs.FileSystemEntryInfo> enumerable = T.Self.GetDirectoryEnumerable(pathLore.GetPath(SpecialPath.UnsentEventsFolder), UnsentEventsPattern);
+            IEnumerable<Win32Defs.FileSystemEntryInfo> enumerable = T.Self.GetDirectoryEnumerable(pathLore.GetPath(SpecialPath.UnsentEventsPath), UnsentEventsPattern);
 
             foreach(Win32Defs.FileSystemEntryInfo entryInfo in enumerable)
             {
@@ -116,7 +116,7 @@ namespace Ralsalia.Desktop.Service
 
         private void HandleSingleFileEntry(Win32Defs.FileSystemEntryInfo fileSystemEntryInfo)
         {
-            string fileFullPath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.UnsentEventsFolder), fileSystemEntryInfo.cFileName);
+            string fileFullPath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.UnsentEventsPath), fileSystemEntryInfo.cFileName);
             SingleEvent singleEvent = T.Self.XmlDeserializeObject<SingleEvent>(fileFullPath);
 
             logger.TraceFormat("Sending saved event: short desc={0}, long desc={1}", singleEvent.ShortDescription,

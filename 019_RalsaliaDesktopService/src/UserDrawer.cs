@@ -20,7 +20,7 @@ namespace Ralsalia.Desktop.Service
 
 		public UserDrawer()
 		{
-			userProfilesPath = T.Self.GetPathLore().GetPath(SpecialPath.Cvd_UserProfiles);
+			userProfilesPath = T.Self.GetPathLore().GetPath(SpecialPath.UserProfilesPath);
 			ReadUserProfiles();
 		}
 

@@ -37,7 +37,7 @@ namespace Ralsalia.Desktop.Service
 
         private ValidationDataCollector()
         {
-            windowsDir = T.Self.GetPathLore().GetPath(SpecialPath.Windows);
+            windowsDir = T.Self.GetPathLore().GetPath(SpecialPath.WindowsDir);
             systemVolume = PathUtils.VolumeDirectory(windowsDir);
         }
         

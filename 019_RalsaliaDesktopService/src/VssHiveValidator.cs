@@ -26,7 +26,7 @@ namespace Ralsalia.Desktop.Service
             this.localHives = T.Self.CreateBeeKeeper().GetLocalBaseImageHivePaths();
             this.win32FileSystem = T.Self.GetWin32FileSystem();
             this.vssFileSystem = T.Self.CreateVssFileSystem();
-            this.ephemeralHiveDirPath = T.Self.GetPathLore().GetPath(SpecialPath.VssRegistryHives);
+            this.ephemeralHiveDirPath = T.Self.GetPathLore().GetPath(SpecialPath.EphemeralHivesPath);
         }
 
         public void ValidateVssHives()

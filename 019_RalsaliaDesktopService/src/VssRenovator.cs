@@ -166,7 +166,7 @@ namespace Ralsalia.Desktop.Service
         private static string GetVssvcFullPath()
         {
             IPathLore pathLore = T.Self.GetPathLore();
-            return Ralsalia.Common.PathUtils.FullPath(pathLore.GetPath(SpecialPath.System32), "vssvc.exe");
+            return Ralsalia.Common.PathUtils.FullPath(pathLore.GetPath(SpecialPath.SystemDir), "vssvc.exe");
         }
 
         private void MarkSuccess()

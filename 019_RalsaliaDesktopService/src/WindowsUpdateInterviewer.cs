@@ -96,7 +96,7 @@ namespace Ralsalia.Desktop.Service
 
         private bool PendingXmlFileExists()
         {
-            var windowsDir = T.Self.GetPathLore().GetPath(SpecialPath.Windows);
+            var windowsDir = T.Self.GetPathLore().GetPath(SpecialPath.WindowsDir);
             // The leading backslash on the relative part depends on how PathUtils.FullPath joins
             // the two paths.
             var pendingXmlFile = Ralsalia.Common.PathUtils.FullPath(windowsDir, @"\winsxs\pending.xml");

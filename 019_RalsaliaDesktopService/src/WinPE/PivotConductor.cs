@@ -14,7 +14,7 @@ namespace Ralsalia.Desktop.Service.WinPE
 
         public void RunPivot()
         {
-            string systemDir = pathLore.GetPath(SpecialPath.SYSTEM);
+            string systemDir = pathLore.GetPath(SpecialPath.SystemDir);
             systemDir = PathUtils.RemoveTrailingSlash(systemDir);
             CallPivotDll(systemDir);
         }
