@@ -42,7 +42,9 @@ namespace Ralsalia.Common
         Rebase,
         Restore,
         Provisioning,
-        None
+        None,
+        StreamingIgnition,
+        Prefetch
     }
 
     public enum BcdReady
