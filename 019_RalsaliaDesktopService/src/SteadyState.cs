@@ -4,7 +4,6 @@ using Ralsalia.Agent;
 using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Agent;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
@@ -318,7 +317,7 @@ namespace Ralsalia.Desktop.Service
             {
                 // Failures are logged at debug level and ignored, so the remaining release steps
                 // still run.
-                T.Self.RecursiveDirectoryDelete(T.Self.GetPathLore().GetPath(SpecialPath.EphemeralDirAreaDir));
+                T.Self.RecursiveDirectoryDelete(T.Self.GetPathLore().GetPath(SpecialPath.EphemeralPath));
             }
             catch (Exception e)
             {
