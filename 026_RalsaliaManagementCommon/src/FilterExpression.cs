@@ -117,6 +117,11 @@ namespace Ralsalia.Common.Filter
             return Join(new FilterAndExpression(), descriptions, new FilterExpression[0]);
         }
 
+        public static FilterAndExpression And(IEnumerable<FilterDescription> descriptions, IEnumerable<FilterExpression> expressions)
+        {
+            return Join(new FilterAndExpression(), descriptions, expressions);
+        }
+
         public static FilterOrExpression Or(params FilterDescription[] descriptions)
         {
             return Join(new FilterOrExpression(), descriptions, new FilterExpression[0]);
