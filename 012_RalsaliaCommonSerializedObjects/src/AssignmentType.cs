@@ -58,6 +58,13 @@ namespace Ralsalia.Common.SerializedObjects
         /// 0x01 | 0x04 | 0x20 | 0x10 = 0x35.
         /// </summary>
         DeviceProvisioningBaseLayerDownloadOnly = BaseLayer | AssignLayer | DeviceProvisioning | DownloadOnly,
-        DeviceProvisioningAppLayerDownloadOnly = AppLayer | AssignLayer | DeviceProvisioning | DownloadOnly
+        DeviceProvisioningAppLayerDownloadOnly = AppLayer | AssignLayer | DeviceProvisioning | DownloadOnly,
+
+        /// <summary>
+        /// Apply flags a download only assignment carries: update the layer when needed, or
+        /// update it by default.
+        /// </summary>
+        UpdateIfNeeded = 0x80,
+        UpdateDefault = 0x100
     }
 }

@@ -61,6 +61,17 @@ namespace Ralsalia.Common.SerializedObjects
             set { accepts = value; }
         }
 
+        /// <summary>
+        /// Where a subnet record came from, as stored in Priority: the device's own subnet, its
+        /// site, or a subnet the administrator defined.
+        /// </summary>
+        public enum SubnetPriority
+        {
+            SUBNET = 0,
+            SITE = 1,
+            USER_DEFINED = 2
+        }
+
         public virtual int Priority
         {
             get { return priority; }

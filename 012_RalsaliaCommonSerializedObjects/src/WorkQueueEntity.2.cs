@@ -11,7 +11,16 @@ namespace Ralsalia.Common.SerializedObjects
         None,
         Cancel,
         AutoPause,
-        Pause = 100
+        Pause = 100,
+        /// <summary>
+        /// The administrator's resume, stop and retry of a paused or failed task, and the queue's
+        /// own wake-up and configuration entries, which no dispatcher runs as tasks.
+        /// </summary>
+        Resume = 101,
+        Stop = 102,
+        Retry = 103,
+        Config = 104,
+        WakeupSleepTimer = 105
     }
 
     [Serializable]
