@@ -76,5 +76,10 @@ namespace Ralsalia.Common
         /// The task id of work that runs on its own, with no task the administrator sees.
         /// </summary>
         public static readonly SerializedObjects.TaskId TaskIdInvisibleTask = new SerializedObjects.TaskId(-1);
+
+        /// <summary>
+        /// Where the management server keeps its local MongoDB files unless told otherwise.
+        /// </summary>
+        public const string DefaultMongoDbLocalFolder = @"C:\Program Files\Ralsalia\Mirage Management Server\MongoDB";
     }
 }

@@ -95,6 +95,10 @@ namespace Ralsalia.Common
             SecurityServiceError,
             CouldNotRetrieveBootInfo,
             FileNotRetrievableAtThisMoment,
+            /// <summary>
+            /// The transfer completed, but a drive letter of the CVD changed meanwhile.
+            /// </summary>
+            DiskLetterChanged,
         };
 
         private readonly Code code;

@@ -15,5 +15,8 @@ namespace Ralsalia.Common.Events {
 
         [XmlEnum("2")]
         User,
+
+        [XmlEnum("3")]
+        ImageScanned,
     }
 }

@@ -44,6 +44,7 @@ namespace Ralsalia.Common.FileSystem
         Gen2NonSis              = 0x10000,
         PartialDiff             = 0x20000,
         PartialSuccess          = 0x40000,
+        AsyncIoFlag             = 0x80000,  // the stream is opened for asynchronous (overlapped) I/O
     }
 
     // --------------------------------

@@ -79,6 +79,29 @@ namespace Ralsalia.Common.Signatures
             }
         }
 
+        /// <summary>
+        /// The signature of a stream's data from its current position, reading at most maxBytes.
+        /// </summary>
+        public static Signature CalculateSignatureFromStream(IFileStream stream, long maxBytes)
+        {
+            using (SignatureCalc calc = new SignatureCalc())
+            {
+                var buffer = new byte[64 * 1024];
+                long left = maxBytes;
+                while (left > 0)
+                {
+                    int read = stream.Read(buffer, 0, (int) Math.Min(buffer.Length, left));
+                    if (read <= 0)
+                    {
+                        break;
+                    }
+                    calc.ProcessBlock(buffer, 0, read);
+                    left -= read;
+                }
+                return calc.FinishCalculation();
+            }
+        }
+
         public void Dispose()
         {
             ((IDisposable)md5).Dispose();

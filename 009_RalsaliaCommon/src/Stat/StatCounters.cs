@@ -155,7 +155,12 @@ namespace Ralsalia.Common.Stat
         ExecutionTaskCloseHeavyRunning,
         NumberOfFallThroughsOnExist,
         LruMissOnFetch,
-        BloomMissOnFetch
+        BloomMissOnFetch,
+        ArchiveAboutToRun,
+        ArchiveItemsClaimedOk,
+        LruShortDisconnectInfoCacheHitCount,
+        SisIncrementRefCountOperations,
+        SisDecrementRefCountOperations
     }
     #endregion
 }

@@ -253,6 +253,7 @@ namespace Ralsalia.Common.Resources.DisplayEnums
             ignoreList.Add(ServerError.Code.SecurityServiceError);
             ignoreList.Add(ServerError.Code.CouldNotRetrieveBootInfo);
             ignoreList.Add(ServerError.Code.FileNotRetrievableAtThisMoment);
+            ignoreList.Add(ServerError.Code.DiskLetterChanged);
 
             // The guard checks only counts: every ServerError.Code value must either have a
             // display string added above or sit in ignoreList, or construction throws. A new enum

@@ -15,6 +15,7 @@ namespace Ralsalia.Management.Common.DisplayEnum
             Add(EventType.Server, EventType.Server.ToString());
             Add(EventType.Clients, EventType.Clients.ToString());
             Add(EventType.User, EventType.User.ToString());
+            Add(EventType.ImageScanned, EventType.ImageScanned.ToString());
 
             if (Enum.GetValues(typeof(EventType)).Length != Values.Count)
                 throw new ArgumentException("One of EventType enum name was not assigned");
