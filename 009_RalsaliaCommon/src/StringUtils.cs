@@ -90,7 +90,7 @@ namespace Ralsalia.Common
         /// <summary>
         /// The items' ToString() texts joined by the separator; a null item gives an empty text.
         /// </summary>
-        public static string EnumerableToString<T>(IEnumerable<T> items, string separator)
+        public static string EnumerableToString<T>(this IEnumerable<T> items, string separator)
         {
             return string.Join(separator, items);
         }

@@ -16,7 +16,7 @@ namespace Ralsalia.Common.SerializedObjects
         /// <param name="old">The status to change from</param>
         /// <param name="newElement">The status to change to</param>
         /// <returns>The resulting status</returns>
-        public static TaskStatusCode ChangeStatus(TaskStatusCode old, TaskStatusCode newElement)
+        public static TaskStatusCode ChangeStatus(this TaskStatusCode old, TaskStatusCode newElement)
         {
             // Failed, Canceled and Done are terminal: once old is one of them, it is returned
             // unchanged whatever newElement asks for. Every other old status takes newElement as
