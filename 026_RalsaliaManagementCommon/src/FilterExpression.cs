@@ -35,6 +35,14 @@ namespace Ralsalia.Common.Filter
         }
 
         /// <summary>
+        /// An expression with no descriptions and no nested expressions filters nothing out.
+        /// </summary>
+        public bool IsEmpty()
+        {
+            return filterDescriptions.Count == 0 && filterExpressions.Count == 0;
+        }
+
+        /// <summary>
         /// The single condition shown to the user for this expression, such as "= date" for the
         /// range that stands for one day; null when the expression is not shown as one row.
         /// </summary>
@@ -115,6 +123,14 @@ namespace Ralsalia.Common.Filter
         public static FilterAndExpression And(params FilterDescription[] descriptions)
         {
             return Join(new FilterAndExpression(), descriptions, new FilterExpression[0]);
+        }
+
+        /// <summary>
+        /// An AND expression of the given expressions, nested as they are.
+        /// </summary>
+        public static FilterAndExpression And(FilterExpression expression, params FilterExpression[] expressions)
+        {
+            return Join(new FilterAndExpression(), new FilterDescription[0], new[] { expression }.Concat(expressions));
         }
 
         public static FilterOrExpression Or(params FilterDescription[] descriptions)
