@@ -70,6 +70,15 @@ namespace Ralsalia.Common.ConfigEnvironments
             return defaultValue;
         }
 
+        /// <summary>
+        /// A number that must be configured: like GetConfigString(key), a missing or bad value
+        /// throws.
+        /// </summary>
+        public static long GetConfigNumericLong(string key)
+        {
+            return long.Parse(GetConfigString(key), System.Globalization.CultureInfo.InvariantCulture);
+        }
+
         public static long GetConfigNumericLong(string key, long defaultValue)
         {
             // Starts empty so the error log shows an empty value when the lookup itself fails
