@@ -92,7 +92,7 @@ namespace Ralsalia.Common
         /// </summary>
         public static string EnumerableToString<T>(this IEnumerable<T> items, string separator)
         {
-            return string.Join(separator, items);
+            return items == null ? string.Empty : string.Join(separator, items);
         }
 
         /// <summary>
