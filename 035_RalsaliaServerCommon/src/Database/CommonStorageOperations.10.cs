@@ -79,7 +79,7 @@ namespace Ralsalia.Server.Common.Database
 
             // The event carries this process's own server version, not the version passed in by
             // the registering node.
-            eventLogger.ReportAndLogEvent(null, null, null, null, EventSeverity.INFO, ServerEventMajorCode.SERVER_EVENT_MAJOR_CODE_SERVICE, ServerEventMinorCode.SERVER_EVENT_MINOR_CODE_SERVER_STARTED, GetServerVersion().ToString());
+            eventLogger.ReportAndLogEvent(null, null, null, null, EventSeverity.Info, ServerEventMajorCode.SERVER_LOADED, ServerEventMinorCode.SERVER_DETAILS, GetServerVersion().ToString());
 
             // Marking other nodes as mismatched only happens when a management server registers,
             // and it uses that server's version as the reference.
@@ -102,7 +102,7 @@ namespace Ralsalia.Server.Common.Database
             // and a null version throws.
             if (!management && !version.Equals(serverSystemVersion))
             {
-                node.Up = ServerNodeStatus.VERSION_MISMATCH;
+                node.Up = ServerNodeStatus.VersionMismatch;
             }
 
             logger.InfoFormat("Registering a new server - management={0}, guid={1}", management, serverGuid);
@@ -129,7 +129,7 @@ namespace Ralsalia.Server.Common.Database
                     logger.TraceFormat("Setting server {0} up status as version mismatch", server.Server);
                     // Nodes are only ever set to mismatch here. A node whose version now matches
                     // is not restored to another status.
-                    server.Up = ServerNodeStatus.VERSION_MISMATCH;
+                    server.Up = ServerNodeStatus.VersionMismatch;
                     session.Update(server);
                 }
             }
@@ -217,7 +217,7 @@ namespace Ralsalia.Server.Common.Database
                 }
             }
 
-            eventLogger.ReportAndLogEvent(null, null, null, null, EventSeverity.INFO, ServerEventMajorCode.SERVER_EVENT_MAJOR_CODE_SERVICE, ServerEventMinorCode.SERVER_EVENT_MINOR_CODE_SERVER_STARTED, GetServerVersion().ToString());
+            eventLogger.ReportAndLogEvent(null, null, null, null, EventSeverity.Info, ServerEventMajorCode.SERVER_LOADED, ServerEventMinorCode.SERVER_DETAILS, GetServerVersion().ToString());
 
             UpdateServersInVersionMismatch(session, management, version);
 
@@ -247,7 +247,7 @@ namespace Ralsalia.Server.Common.Database
                 Server = String.Empty,  // Set at startup.
                 Management = management,
                 MaxConnections = 1500,
-                Up = ServerNodeStatus.DOWN,
+                Up = ServerNodeStatus.Down,
                 BindAddress = String.Empty,    // Set at startup.
                 BindPort = 8000,    // Set at startup.
                 UseSslTransport = false,    // Set at startup.
@@ -469,7 +469,7 @@ namespace Ralsalia.Server.Common.Database
 
         public ICriteria ListConnectedContainers(ISession session)
         {
-            ICriteria c = ListDbContainers(session, ContainerType.Unknown)
+            ICriteria c = ListDbContainers(session, ContainerType.Valid)
                 .Add(Restrictions.Eq("attributes", 0L));
             return c;
         }
@@ -482,7 +482,7 @@ namespace Ralsalia.Server.Common.Database
         {
             // The branch-reflector alias is not created here, so profile filters cannot reference
             // branch-reflector properties in this query.
-            ICriteria c = ListDbContainersFiltered(session, ContainerType.Unknown, false)
+            ICriteria c = ListDbContainersFiltered(session, ContainerType.Valid, false)
                 .Add(Restrictions.InG("id", containerIds.Select(x => x.Id).ToList()))
                 .SetProjection(Projections.Id());
            
@@ -522,9 +522,9 @@ namespace Ralsalia.Server.Common.Database
 
             // Only an UP node is switched to DOWN and has its connections reset. A node marked
             // VERSION_MISMATCH keeps that status, but its UpTime is still recalculated.
-            if (server.Up == ServerNodeStatus.UP)
+            if (server.Up == ServerNodeStatus.Up)
             {
-                server.Up = ServerNodeStatus.DOWN;
+                server.Up = ServerNodeStatus.Down;
                 server.Connections = 0;
             }
 
@@ -554,7 +554,7 @@ namespace Ralsalia.Server.Common.Database
                 // Non-real transfers are stored under DummyTransaction, whatever type the caller
                 // set.
                 if (!isRealTransaction)
-                    subTransaction.TransactionType = TransactionType.DummyTransaction;
+                    subTransaction.TransactionType = TransactionType.Internal;
 
                 s.Save(subTransaction);
             }
@@ -584,7 +584,7 @@ namespace Ralsalia.Server.Common.Database
             {
                 // USMT driver transfers get their own check. Every other type goes through the CVD
                 // and layer checks.
-                if (subTransaction.DataTransaction.TransactionType == TransactionType.DRIVERS_USMT || subTransaction.DataTransaction.TransactionType == TransactionType.DRIVERS_USMT_APPLY)
+                if (subTransaction.DataTransaction.TransactionType == TransactionType.DriversAndTools || subTransaction.DataTransaction.TransactionType == TransactionType.DriversAndToolsCaching)
                 {
                     NotifyOfPotentialDriversUsmtProblems(s, subTransaction.DataTransaction, subTransaction.Status, eventLogger);
                 }
@@ -613,7 +613,7 @@ namespace Ralsalia.Server.Common.Database
             ICriteria failedTransactionsOfSameTypeAndStatus = s.CreateCriteria(typeof(SubTransaction))
                         .Add(Restrictions.Eq("dataTransaction", dataTransaction))
                         .Add(Restrictions.Eq("trnStatus", (int)status.ErrorCode))
-                        .Add(Restrictions.Eq("trnType", (int)TransactionType.DRIVERS_USMT));
+                        .Add(Restrictions.Eq("trnType", (int)TransactionType.DriversAndTools));
             long numFailures = Count(failedTransactionsOfSameTypeAndStatus);
 
             var cvdName = dataTransaction.PvdName;
@@ -626,17 +626,17 @@ namespace Ralsalia.Server.Common.Database
             // is already past the threshold, it never fires again.
             if (numFailures == driversUsmtErrorThreshold)
             {
-                eventLogger.ReportAndLogEvent(null, cvdId.Id, null, null, EventSeverity.WARNING, ServerEventMajorCode.SERVER_EVENT_MAJOR_CODE_CLIENT, ServerEventMinorCode.SERVER_EVENT_MINOR_CODE_WARN_USMT_HAS_PROBLEM_APPLYING_DRIVERS_TO_VM, cvdName, cvdId.ToString());
+                eventLogger.ReportAndLogEvent(null, cvdId.Id, null, null, EventSeverity.Warning, ServerEventMajorCode.DRIVERS_USMT_MAY_BE_INCONSISTENT, ServerEventMinorCode.DRIVERS_USMT_CONSISTENCY_ERROR_DETECTED, cvdName, cvdId.ToString());
             }
         }
 
         private static bool StatusCanIndicateUsmtDriversProblem(ServerError status, TransactionType transactionType)
         {
-            return (transactionType == TransactionType.DRIVERS_USMT || transactionType == TransactionType.DRIVERS_USMT_APPLY) &&
-                (status.ErrorCode == ServerError.Code.FILE_MISSING ||
-                status.ErrorCode == ServerError.Code.INVALID_FILE_PATH ||
-                status.ErrorCode == ServerError.Code.NOT_FOUND ||
-                status.ErrorCode == ServerError.Code.ACCESS_DENIED);
+            return (transactionType == TransactionType.DriversAndTools || transactionType == TransactionType.DriversAndToolsCaching) &&
+                (status.ErrorCode == ServerError.Code.FileNotFound ||
+                status.ErrorCode == ServerError.Code.InvalidParameter ||
+                status.ErrorCode == ServerError.Code.FileNotFound ||
+                status.ErrorCode == ServerError.Code.DiskReadFailed);
         }
         private void NotifyOfPotentialCvdAndLayerProblems(ISession s, DataTransaction transaction, ServerError status, bool isUpload, IEventLogger eventLogger)
         {
@@ -682,14 +682,14 @@ namespace Ralsalia.Server.Common.Database
                     ServerNode managementNode = GetManagementNode(s);
                     // Upload failures trigger a deep upload check, and download failures a deep
                     // download check.
-                    var integrityModeToRun = isUpload ? CvdIntegrityMode.DeepUpload : CvdIntegrityMode.DeepDownload;
+                    var integrityModeToRun = isUpload ? CvdIntegrityMode.FixForUpload : CvdIntegrityMode.FixForRestore;
                     var pvdToRunOn = s.Get<Pvd>(cvdId.Id);
                     // The Pvd is loaded into the session, so the protocol version recorded here is
                     // written on flush, together with the queued message.
                     pvdToRunOn.LastCvdUpdateProtocolVersion = serverProtocolVersion;
                     EnqueueMessage(s, new CvdIntegrityRunMessage(cvdId.Id, cvdName, integrityModeToRun, managementNode.ID));
 
-                    eventLogger.ReportAndLogEvent(null, cvdId.Id, null, null, EventSeverity.WARNING, ServerEventMajorCode.SERVER_EVENT_MAJOR_CODE_CLIENT, ServerEventMinorCode.SERVER_EVENT_MINOR_CODE_WARN_SCHEDULING_INTEGRITY, cvdName, cvdIdToLog);
+                    eventLogger.ReportAndLogEvent(null, cvdId.Id, null, null, EventSeverity.Warning, ServerEventMajorCode.CVD_INTEGRITY_REPORT_TRIGGERED, ServerEventMinorCode.CVD_MAY_BE_INCONSISTENT, cvdName, cvdIdToLog);
                 }
 
                 // This is only evaluated on threshold multiples. It runs whether or not an
@@ -702,7 +702,7 @@ namespace Ralsalia.Server.Common.Database
                     {
                         // The major event code depends on direction. Uploads are reported under
                         // the EXTRADIENST code, and downloads under the client code.
-                        eventLogger.ReportAndLogEvent(null, cvdId.Id, null, null, EventSeverity.ERROR, isUpload ? ServerEventMajorCode.SERVER_EVENT_MAJOR_CODE_EXTRADIENST : ServerEventMajorCode.SERVER_EVENT_MAJOR_CODE_CLIENT, (ServerEventMinorCode.SERVER_EVENT_MINOR_CODE_ERROR_CVD_INTEGRITY_FAILED), cvdName, cvdIdToLog, cvdStateId.ToString(), operationProgress.ToString(), transaction.ID.ToString());
+                        eventLogger.ReportAndLogEvent(null, cvdId.Id, null, null, EventSeverity.Critical, isUpload ? ServerEventMajorCode.CVD_MAY_BE_INCONSISTENT_ON_UPLOAD : ServerEventMajorCode.CVD_MAY_BE_INCONSISTENT, (ServerEventMinorCode.CVD_CONSISTENCY_ERROR_DETECTED), cvdName, cvdIdToLog, cvdStateId.ToString(), operationProgress.ToString(), transaction.ID.ToString());
                     }
                 }
             }
@@ -729,7 +729,7 @@ namespace Ralsalia.Server.Common.Database
                     ServerNode managementNode = GetManagementNode(session);
                     EnqueueMessage(session, new LayerIntegrityRunMessage(layerId, baseImageName, serverVolumeId, managementNode.ID, serverProtocolVersion));
 
-                    eventLogger.ReportAndLogEvent(null, transaction.PvdId.Id, layerId.ID, null, EventSeverity.WARNING, ServerEventMajorCode.SERVER_EVENT_MAJOR_CODE_CLIENT, ServerEventMinorCode.SERVER_EVENT_MINOR_CODE_WARN_SCHEDULING_LAYER_INTEGRITY, baseImageName, layerId.ToStringNoGuid());
+                    eventLogger.ReportAndLogEvent(null, transaction.PvdId.Id, layerId.ID, null, EventSeverity.Warning, ServerEventMajorCode.LAYER_INTEGRITY_REPORT_TRIGGERED, ServerEventMinorCode.LAYER_MAY_BE_INCONSISTENT, baseImageName, layerId.ToStringNoGuid());
                 }
             }
         }
@@ -756,16 +756,16 @@ namespace Ralsalia.Server.Common.Database
                 return false;
             }
 
-            return (transactionType == TransactionType.DOWNLOAD ||
-                    transactionType == TransactionType.UPLOAD ||
-                    transactionType == TransactionType.COMPARE ||
-                    transactionType == TransactionType.CVA_ADD ||
-                    transactionType == TransactionType.CVD_MERGE ||
-                    transactionType == TransactionType.CVD_MERGE_ALL) &&
-                (status.ErrorCode == ServerError.Code.FILE_MISSING ||
-                    status.ErrorCode == ServerError.Code.INVALID_FILE_PATH ||
-                    status.ErrorCode == ServerError.Code.NOT_FOUND ||
-                    status.ErrorCode == ServerError.Code.ACCESS_DENIED);
+            return (transactionType == TransactionType.RestoreStreaming ||
+                    transactionType == TransactionType.SteadyState ||
+                    transactionType == TransactionType.BaseImageVerification ||
+                    transactionType == TransactionType.UpdateAppLayer ||
+                    transactionType == TransactionType.Sync ||
+                    transactionType == TransactionType.Sync) &&
+                (status.ErrorCode == ServerError.Code.FileNotFound ||
+                    status.ErrorCode == ServerError.Code.InvalidParameter ||
+                    status.ErrorCode == ServerError.Code.FileNotFound ||
+                    status.ErrorCode == ServerError.Code.DiskReadFailed);
         }
 
         private static long CountSubTransactionWithSameError(ISession s, DataTransaction transaction, ServerError status)

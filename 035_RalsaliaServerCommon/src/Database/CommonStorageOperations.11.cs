@@ -35,7 +35,7 @@ namespace Ralsalia.Server.Common.Database
 		{
 			ICriteria criteria = s.CreateCriteria<SubTransaction>()
 				.Add(Restrictions.Eq("pvdId", cvdId.Id))
-				.Add(Restrictions.Eq("trnStatus", TransactionStatus.InProgress))
+				.Add(Restrictions.Eq("trnStatus", (int)ServerError.Code.InProgress))
 				.Add(Restrictions.In("trnType", transactionTypes.Select(transactionType => (int) transactionType).ToArray()))
 				.AddOrder(Order.Desc("startTime"))
 				.SetMaxResults(1);
@@ -69,7 +69,7 @@ namespace Ralsalia.Server.Common.Database
 			ICriteria criteria = s.CreateCriteria<Report>()
 				.Add(Restrictions.Eq("layerId", layerId.ToString()))
 				.Add(Restrictions.Eq("volumeId", volumeId))
-				.Add(Restrictions.Eq("type", (int)ReportType.LAYER_INTEGRITY_REPORT))
+				.Add(Restrictions.Eq("type", (int)ReportType.LayerIntegrityReport))
 				.Add(Restrictions.Eq("username", ManagementStrings.System()))
 				.AddOrder(Order.Desc("created"))
 				.SetMaxResults(1);
@@ -78,8 +78,8 @@ namespace Ralsalia.Server.Common.Database
 			// Cookies holds the protocol version as text, so version 5 matches only the string
 			// "5". A last report in any status other than ERROR or SUCCESS gives false.
 			if(report == null // first case: never run a report on this layer OR
-				|| report.Status == ReportStatus.ERROR // last report ended with error OR
-				|| (report.Status == ReportStatus.SUCCESS && !(currentProtocolVersion.ToString().Equals(report.Cookies)))) // need to run again due to protocol change
+				|| report.Status == ReportStatus.Failed // last report ended with error OR
+				|| (report.Status == ReportStatus.Done && !(currentProtocolVersion.ToString().Equals(report.Cookies)))) // need to run again due to protocol change
 			{
 				return true;
 			}
@@ -109,7 +109,7 @@ namespace Ralsalia.Server.Common.Database
 		{
 			// All integrity reports on the CVD itself, since none was deleted
 			var criteria = s.CreateCriteria<Report>()
-				.Add(Restrictions.Eq("type", (int)ReportType.CVD_INTEGRITY_REPORT))
+				.Add(Restrictions.Eq("type", (int)ReportType.CvdIntegrityReport))
 				.Add(Restrictions.Eq("username", ManagementStrings.System()))
 				.Add(Restrictions.Like("name", ManagementStrings.CvdIntegrityReport(ManagementStrings.System(), cvdName), MatchMode.Exact));
 
@@ -121,9 +121,9 @@ namespace Ralsalia.Server.Common.Database
 				criteria.Add(
 					Subqueries.PropertyGe(EVENT_LAST_TIME,
 					                      DetachedCriteria.For<Event>()
-					                      	.Add(Restrictions.Eq("severity", (byte)EventSeverity.INFORMATION))
-					                      	.Add(Restrictions.Eq("longDescription", new LongDescriptionCode{Id = (long)EventCode.INTEGRITY_REPORT}))
-					                      	.Add(Restrictions.Eq("shortDescription", new ShortDescriptionCode{Id = (long)EventCode.MESSAGE}))
+					                      	.Add(Restrictions.Eq("severity", (byte)EventSeverity.Info))
+					                      	.Add(Restrictions.Eq("longDescription", new LongDescriptionCode{Id = (long)ServerEventMinorCode.CVD_MAY_BE_INCONSISTENT}))
+					                      	.Add(Restrictions.Eq("shortDescription", new ShortDescriptionCode{Id = (long)ServerEventMajorCode.CVD_INTEGRITY_REPORT_TRIGGERED}))
 					                      	.Add(Restrictions.Eq("cvdId", cvdId.Id))
 					                      	.SetProjection(Projections.Property("lastTime"))
 					                      	.AddOrder(Order.Desc("lastTime"))
@@ -131,28 +131,28 @@ namespace Ralsalia.Server.Common.Database
 					.AddOrder(Order.Desc("created"))
 					.SetMaxResults(1);
 			var lastIntegrityReportOfCvd = lastCvdIntegritySucceeded.UniqueResult<Report>();
-			return (lastIntegrityReportOfCvd != null && lastIntegrityReportOfCvd.Status == ReportStatus.SUCCESS);
+			return (lastIntegrityReportOfCvd != null && lastIntegrityReportOfCvd.Status == ReportStatus.Done);
 		}
 
 		private static bool StatusCanIndicateCvdProblem(ServerError status, bool isUpload,TransactionType transactionType)
 		{
 			// A missing layer on a replica counts in both directions and for every transaction
 			// type.
-			if(status.ErrorCode == ServerError.Code.LAYER_MISSING_ON_REPLICA)
+			if(status.ErrorCode == ServerError.Code.BaseImageNoLongerExists)
 			{
 				return true;
 			}
 			if (isUpload)
 			{
-                return (status.ErrorCode == ServerError.Code.EMPTY_FILE ||
-                        status.ErrorCode == ServerError.Code.NEXT_VERSION_MISSING);
+                return (status.ErrorCode == ServerError.Code.IncorrectManifestData ||
+                        status.ErrorCode == ServerError.Code.BadImageVersion);
 			}
 			// it's a download
-			if( (transactionType == TransactionType.ApplicationUpdate
-				|| transactionType == TransactionType.DriverUpdate)
-				&& ( status.ErrorCode == ServerError.Code.EMPTY_FILE
-					|| status.ErrorCode == ServerError.Code.CORRUPTED_FILE
-					|| status.ErrorCode == ServerError.Code.DATA_FILE_VERSION_MISSING))
+			if( (transactionType == TransactionType.UpdateAppLayer
+				|| transactionType == TransactionType.DriversAndTools)
+				&& ( status.ErrorCode == ServerError.Code.IncorrectManifestData
+					|| status.ErrorCode == ServerError.Code.StorageCorrupted
+					|| status.ErrorCode == ServerError.Code.ArchiveNoLongerAvailable))
 			{
 				return true; // We will just check the user had an update (since he INITIALLY the empty file was an actual file)
 			}
@@ -373,7 +373,7 @@ namespace Ralsalia.Server.Common.Database
 		public bool CouldObsoleteCvdsBeRemovedOnVolume(ISession session, int volumeId)
 		{
 			ICriteria workQueueEntityCriteria = session.CreateCriteria(typeof(WorkQueueEntity));
-			workQueueEntityCriteria.Add(Restrictions.Eq("type", (short)ServerMessageType.REMOVE_CVDS_AND_BASE_IMAGES))
+			workQueueEntityCriteria.Add(Restrictions.Eq("type", (short)WorkTasks.RemoveCvdTask))
 				.CreateCriteria("Pvds", "pvd", JoinType.LeftOuterJoin)
 				.CreateCriteria("pvd.volume", "volume", JoinType.LeftOuterJoin)
 				.Add(Restrictions.Eq("id", volumeId));
@@ -639,11 +639,11 @@ namespace Ralsalia.Server.Common.Database
 		private static TransactionType GetTransactionTypeBasedOnLayerType(SubTransaction subTransaction)
 		{
 			// Any layer type other than REGULAR is treated as a linked-clone download.
-			if (subTransaction.BaseImage.LayerType != LayerType.REGULAR)
+			if (subTransaction.BaseImage.LayerType != LayerType.Base)
 			{
-				return TransactionType.LinkedCloneDownload;
+				return TransactionType.RestoreStreaming;
 			}
-			return TransactionType.FullDownload;
+			return TransactionType.RestorePrefetch;
 		}
 
 		private static void FixTransactionType(SubTransaction subTransaction)
@@ -652,7 +652,7 @@ namespace Ralsalia.Server.Common.Database
 			// from the layer type. A plain Download is mapped separately by
 			// DetermineTransactionType.
 			if (subTransaction.BaseImage != null &&
-				(subTransaction.TransactionType == TransactionType.FullDownload || subTransaction.TransactionType == TransactionType.LinkedCloneDownload))
+				(subTransaction.TransactionType == TransactionType.RestorePrefetch || subTransaction.TransactionType == TransactionType.RestoreStreaming))
 			{
 				subTransaction.TransactionType = GetTransactionTypeBasedOnLayerType(subTransaction);
 			}
@@ -660,7 +660,7 @@ namespace Ralsalia.Server.Common.Database
 
 		private static TransactionType DetermineTransactionType(SubTransaction subTransaction)
 		{
-			if (subTransaction.TransactionType == TransactionType.Download)
+			if (subTransaction.TransactionType == TransactionType.RestoreStreaming)
 			{
 				return GetTransactionTypeBasedOnLayerType(subTransaction);
 			}

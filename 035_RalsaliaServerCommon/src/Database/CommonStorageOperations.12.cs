@@ -22,12 +22,12 @@ namespace Ralsalia.Server.Common.Database {
 	public partial class CommonStorageOperations : BaseStorageOperations, ICommonStorageOperations {
 		private DataTransaction AggregateTransaction(ISession s, DataTransaction dataTransaction, SubTransaction sub, bool isRealTransaction) {
 			// Sanity Check
-			bool isLightIgnorableFailure = (sub.TransactionType == TransactionType.CVD_LIGHT_SCAN) &&
-				((dataTransaction.TransactionType == TransactionType.CVD_INTEGRITY) || (dataTransaction.TransactionType == TransactionType.CVD_SCHEDULE_SCAN));
+			bool isLightIgnorableFailure = (sub.TransactionType == TransactionType.Internal) &&
+				((dataTransaction.TransactionType == TransactionType.Internal) || (dataTransaction.TransactionType == TransactionType.Internal));
 			// Despite its name, this is true when the existing transaction succeeded or ended with
 			// DISK_LETTER_CHANGED. A light scan arriving on an integrity or schedule-scan
 			// transaction is the one case that keeps aggregating.
-			bool isFailTransaction = (dataTransaction.Status.IsSuccess) || (dataTransaction.Status.ErrorCode == ServerError.Code.DISK_LETTER_CHANGED);
+			bool isFailTransaction = (dataTransaction.Status.IsSuccess) || (dataTransaction.Status.ErrorCode == ServerError.Code.DiskLetterChanged);
 			// && binds tighter than ||, so an InconsistentReflectorState status always forces a
 			// new transaction, even in the light-scan case that would otherwise be exempt.
 			bool shouldCreateNewTransaction = (isFailTransaction) && (!isLightIgnorableFailure) || dataTransaction.Status.Equals(ServerError.InconsistentReflectorState);
@@ -82,7 +82,7 @@ namespace Ralsalia.Server.Common.Database {
 			if (isRealTransaction) {
 				// Failed subs leave EndTime unset, so the transaction stays open until a later
 				// success or until CloseAllOpenedTransactionsOnCvd runs.
-				if (sub.Status.IsSuccess || sub.Status.ErrorCode == ServerError.Code.DISK_LETTER_CHANGED) {
+				if (sub.Status.IsSuccess || sub.Status.ErrorCode == ServerError.Code.DiskLetterChanged) {
 					dataTransaction.EndTime = sub.EndTime;
 				}
 			}
@@ -117,7 +117,7 @@ namespace Ralsalia.Server.Common.Database {
 					SavingPercentage = TransactionSavingPercentage((int)sub.Status.ErrorCode, sub.ActualTransferSize, sub.TotalDataSize)
 				};
 
-				if (sub.Status.IsSuccess || sub.Status.ErrorCode == ServerError.Code.DISK_LETTER_CHANGED) {
+				if (sub.Status.IsSuccess || sub.Status.ErrorCode == ServerError.Code.DiskLetterChanged) {
 					dt.EndTime = sub.EndTime;
 				}
 			} else {
@@ -155,7 +155,7 @@ namespace Ralsalia.Server.Common.Database {
 		}
 
 		private static float? TransactionSavingPercentage(int tranStatus, long actualTransferSize, long totalDataSize) {
-			if (tranStatus != (int)ServerError.Code.SUCCESS) {
+			if (tranStatus != (int)ServerError.Code.Success) {
 				return null;
 			}
 
@@ -490,16 +490,16 @@ namespace Ralsalia.Server.Common.Database {
 			return session.CreateCriteria<Pvd>()
 				.CreateAlias("volume", "volume", JoinType.InnerJoin)
 				.Add(Restrictions.Eq(bitFieldName, true))
-				.Add(Restrictions.Eq("volume.state", (int)VolumeState.ONLINE))
+				.Add(Restrictions.Eq("volume.state", (int)VolumeState.Mounted))
 				.Add(Subqueries.PropertyNotIn(
 				"id", DetachedCriteria.For<WorkQueueEntity>()
 				.Add(Restrictions.InG<WorkTasks>("type", new List<WorkTasks> {
-					WorkTasks.Generate_Cvd_Differencing,
-					WorkTasks.Update_Cvd,
-					WorkTasks.Update_Cvd_Direct,
-					WorkTasks.Clone_Cvd,
-					WorkTasks.Create_Cvd,
-					WorkTasks.Clone_Cvd_Direct
+					WorkTasks.CaptureBiTask,
+					WorkTasks.AssignBiTask,
+					WorkTasks.AssignBiV2Task,
+					WorkTasks.MoveCvdTask,
+					WorkTasks.CreateCvdFromBiTask,
+					WorkTasks.MoveCvdTask
 				}))
 				.CreateAlias("Pvds", "Pvds", JoinType.InnerJoin)
 				.SetProjection(Projections.ProjectionList()
@@ -534,11 +534,11 @@ namespace Ralsalia.Server.Common.Database {
 		}
 
 		private static IList<CvdVolumePair> GetAllCvdsWithRunningCvdIntegrityTasksWithVolume(ISession session) {
-			return AllCvdsWithRunningTaskWithVolume(session, WorkTasks.CVD_INTEGRITY_CHECK);
+			return AllCvdsWithRunningTaskWithVolume(session, WorkTasks.RunReportTask);
 		}
 
 		private static IList<CvdVolumePair> GetAllCvdsWithRunningCvdLightIntegrityTasksWithVolume(ISession session) {
-			return AllCvdsWithRunningTaskWithVolume(session, WorkTasks.CVD_LIGHT_SCAN);
+			return AllCvdsWithRunningTaskWithVolume(session, WorkTasks.LightIntegrityScanTask);
 		}
 	}
 }

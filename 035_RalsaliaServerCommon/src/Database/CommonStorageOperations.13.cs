@@ -249,10 +249,10 @@ namespace Ralsalia.Server.Common.Database
             // now, and any container not in the Resumed state, whatever its age. This is raw SQL,
             // so Container entities already loaded in this session keep their old flag values.
             session.CreateSQLQuery("UPDATE Container SET OperationInProgress = 0 WHERE (Attributes = :disconnected AND DATEDIFF(second, ConnectTime, :now) > :timeout) OR State <> :resumed")
-                .SetInt64("disconnected", (long)ContainerAttributes.Disconnected)
+                .SetInt64("disconnected", (long)ContainerState.Disconnected)
                 .SetDateTime("now", now)
                 .SetInt64("timeout", timeoutSecs)
-                .SetInt32("resumed", (int)ContainerState.Resumed)
+                .SetInt32("resumed", (int)ContainerMode.Resumed)
                 .ExecuteUpdate();
         }
 
@@ -444,9 +444,9 @@ namespace Ralsalia.Server.Common.Database
                 instanceObj.CacheExpirationDate = DateTime.UtcNow.AddDays(instanceObj.CacheLifetime);
                 // Reading the policy resets only the AuthorizationChanged and CacheExpired modes
                 // to Normal. Any other mode is kept.
-                if (instanceObj.Status.Mode == RvmInstanceState.AuthorizationChanged || instanceObj.Status.Mode == RvmInstanceState.CacheExpired)
+                if (instanceObj.Status.Mode == RvmInstanceState.PendingExpired || instanceObj.Status.Mode == RvmInstanceState.Expired)
                 {
-                    instanceObj.Status = new RvmInstanceStatus { Mode = RvmInstanceState.Normal };
+                    instanceObj.Status = new RvmInstanceStatus { Mode = RvmInstanceState.Active };
                 }
                 
                 session.Update(instanceObj);

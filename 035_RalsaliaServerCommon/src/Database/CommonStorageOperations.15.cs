@@ -403,7 +403,7 @@ namespace Ralsalia.Server.Common.Database
         public MongoServerNode GetPrimaryMongoServerNode(ISession session)
         {
             ICriteria crit = session.CreateCriteria(typeof(MongoServerNode))
-                                    .Add(Restrictions.Eq("mongoReplicasetStatus", (long)MongoReplicasetStatus.PRIMARY));
+                                    .Add(Restrictions.Eq("mongoReplicasetStatus", (long)MongoReplicaSetStatus.Primary));
             return crit.UniqueResult<MongoServerNode>();
 
         }
@@ -428,7 +428,7 @@ namespace Ralsalia.Server.Common.Database
             // source.
             serverNode.Time = GetSystemUtcTime(session);
             serverNode.UpTime = processUpTimeInSeconds;
-            serverNode.Up = ServerNodeStatus.UP;
+            serverNode.Up = ServerNodeStatus.Up;
 
             serverNode.Cpu = cpuUsage;
             serverNode.UsedMemory = ramUsage;
@@ -459,9 +459,9 @@ namespace Ralsalia.Server.Common.Database
         {
             ICriteria criteria = GetAssignmentsCriteria(session)
                 .Add(Restrictions.Eq("pvdId", cvdId.Id))
-                .Add(BitwiseIntFlags.IsSet("type", AssignmentType.DOWNLOAD_ONLY))
+                .Add(BitwiseIntFlags.IsSet("type", AssignmentType.DownloadOnly))
                 .Add(Restrictions.Eq("obsolete", false))
-                .Add(Restrictions.Eq("status", AssignmentStatus.WAITING_FOR_EXECUTION));
+                .Add(Restrictions.Eq("status", AssignmentStatus.Pending));
             IList<Assignment> assignments = criteria.List<Assignment>();
             foreach (Assignment assignment in assignments)
             {

@@ -28,9 +28,9 @@ namespace Ralsalia.Server.Common.Database
 
 			// The base image is marked Selected before the layer relations are built. The new
 			// relations are only saved here and existing ones are left as they are.
-			CvdSetBaseImage(cvd, bi, LayerStatus.Selected);
+			CvdSetBaseImage(cvd, bi, LayerStatus.Pending);
 
-			IList<CvdBaseImageRelation> newLayersList = BuildLayerList(cvd, layers, LayerStatus.Selected);
+			IList<CvdBaseImageRelation> newLayersList = BuildLayerList(cvd, layers, LayerStatus.Pending);
 			if (logger.isTraceEnabled)
 			{
 				logger.TraceFormat("SetCvdInitialPendingLayers - NewLayerList: {0}", newLayersList.EnumerableToString(", "));
@@ -43,18 +43,18 @@ namespace Ralsalia.Server.Common.Database
 
 		public void UpdateCvdActualLayers(ISession s, PvdId cvdId, BaseImage bi, IList<BaseImage> layers)
 		{
-			UpdateCvdLayers(s, cvdId, bi, layers, LayerStatus.Activated);
+			UpdateCvdLayers(s, cvdId, bi, layers, LayerStatus.Enforced);
 		}
 
 		public void UpdateCvdPendingLayers(ISession s, PvdId cvdId, BaseImage bi, IList<BaseImage> layers)
 		{
-			UpdateCvdLayers(s, cvdId, bi, layers, LayerStatus.Selected);
+			UpdateCvdLayers(s, cvdId, bi, layers, LayerStatus.Pending);
 		}
 
 		public void UpdateRecordingAppLayers(ISession s, PvdId cvdId, IList<BaseImage> layers)
 		{
 			// Recording layers are stored with no base image.
-			UpdateCvdLayers(s, cvdId, null, layers, LayerStatus.Recording);
+			UpdateCvdLayers(s, cvdId, null, layers, LayerStatus.PendingCapture);
 		}
 
 		public Policy GetPolicyByIdentifier(ISession session, PolicyIdentifier policyIdentifier, bool includeObsolete)
@@ -370,7 +370,7 @@ namespace Ralsalia.Server.Common.Database
 		    // pending state.
 		    container.ConnectTime = DateTime.UtcNow;
 			container.OperationTime = DateTime.UtcNow;
-		    container.PendingState = PendingState.RemoteConnect;
+		    container.PendingState = PendingState.PendingActivation;
             container.Obsolete = false;
 
         	// The container objects are saved before the container that refers to them.
@@ -486,7 +486,7 @@ namespace Ralsalia.Server.Common.Database
 		public int CountAssociatedTasks(ISession session, PvdId cvdId)
 		{
 			ICriteria c = session.CreateCriteria(typeof(WorkQueueEntity))
-					.Add(Restrictions.Eq("dispatcher", TaskDispatcherType.Pvd.ToByte()))
+					.Add(Restrictions.Eq("dispatcher", TaskDispatcherType.ManagementTask.ToByte()))
 					.CreateCriteria("Pvds", "Pvds")
 					.Add(Restrictions.Eq("Pvds.id", cvdId.Id));
 			// The long count is narrowed to int.
@@ -517,7 +517,7 @@ namespace Ralsalia.Server.Common.Database
 			// Enumerable.Cast unboxes each value to short, which throws InvalidCastException
 			// unless WorkTasks has short as its underlying type.
 			IList<short> taskTypes = new List<WorkTasks>(tasks).Cast<short>().ToList();
-			AbstractCriterion dispatcherRestriction = GetDispatcherRestriction(TaskDispatcherType.Pvd | TaskDispatcherType.Server);
+			AbstractCriterion dispatcherRestriction = GetDispatcherRestriction(TaskDispatcherType.ManagementTask | TaskDispatcherType.ServerTask);
 			ICriteria c = session.CreateCriteria(typeof(WorkQueueEntity))
 						.Add(dispatcherRestriction)
 						.Add(Restrictions.InG("type", taskTypes))
@@ -531,8 +531,8 @@ namespace Ralsalia.Server.Common.Database
 			// Returns true only when no flattening task with a lower id is queued for the same
 			// Pvd, so flattening runs one at a time per Pvd in queue-id order.
 			ICriteria c = session.CreateCriteria(typeof(WorkQueueEntity))
-				.Add(Restrictions.Eq("dispatcher", TaskDispatcherType.Pvd.ToByte()))
-				.Add(Restrictions.Eq("type", WorkTasks.FLATTENING.ToShort()))
+				.Add(Restrictions.Eq("dispatcher", TaskDispatcherType.ManagementTask.ToByte()))
+				.Add(Restrictions.Eq("type", WorkTasks.FlattenTask.ToShort()))
 				.Add(Restrictions.Lt("id", taskId))
 				.CreateCriteria("Pvds", "Pvds")
 				.Add(Restrictions.Eq("Pvds.id", pvdId.Id));
@@ -544,8 +544,8 @@ namespace Ralsalia.Server.Common.Database
 			// Checks every queued import-drivers task, not just those of one server, so only the
 			// lowest-id one may run.
 			ICriteria c = session.CreateCriteria(typeof(WorkQueueEntity))
-				.Add(Restrictions.Eq("dispatcher", TaskDispatcherType.Server.ToByte()))
-				.Add(Restrictions.Eq("type", WorkTasks.IMPORT_DRIVERS.ToShort()))
+				.Add(Restrictions.Eq("dispatcher", TaskDispatcherType.ServerTask.ToByte()))
+				.Add(Restrictions.Eq("type", WorkTasks.ImportDriversTask.ToShort()))
 				.Add(Restrictions.Lt("id", taskId));
             return Count(c) == 0;
 		}

@@ -57,18 +57,18 @@ namespace Ralsalia.Server.Common.Database
 
         private static AbstractCriterion GetDispatcherRestriction(TaskDispatcherType type)
         {
-            SimpleExpression tempDistExpression = Restrictions.Eq("dispatcher", (byte)TaskDispatcherType.TempDist);
-            SimpleExpression baseDistExpression = Restrictions.Eq("dispatcher", (byte)TaskDispatcherType.BaseDist);
-            SimpleExpression distExpression = Restrictions.Eq("dispatcher", (byte)TaskDispatcherType.Dist);
+            SimpleExpression tempDistExpression = Restrictions.Eq("dispatcher", (byte)TaskDispatcherType.ManagementTask);
+            SimpleExpression baseDistExpression = Restrictions.Eq("dispatcher", (byte)TaskDispatcherType.ServerTask);
+            SimpleExpression distExpression = Restrictions.Eq("dispatcher", (byte)TaskDispatcherType.Any);
             // Dist tasks can be taken by every dispatcher type. BaseDist and TempDist dispatchers
             // each take only their own type plus Dist. A Dist dispatcher takes all three.
             switch (type)
             {
-                case TaskDispatcherType.BaseDist:
+                case TaskDispatcherType.ServerTask:
                     return Restrictions.Or(baseDistExpression, distExpression);
-                case TaskDispatcherType.TempDist:
+                case TaskDispatcherType.ManagementTask:
                     return Restrictions.Or(tempDistExpression, distExpression);
-                case TaskDispatcherType.Dist:
+                case TaskDispatcherType.Any:
                     return Restrictions.Or(tempDistExpression, Restrictions.Or(baseDistExpression, distExpression));
                 default:
                     // Any other dispatcher value is rejected rather than matching no rows.
@@ -181,7 +181,7 @@ namespace Ralsalia.Server.Common.Database
             // An immediate action already stored on the task is kept. The caller's value applies
             // only while the stored one is Empty, so a pending action is not overwritten by a
             // routine update.
-            entity.ImmediateAction = entity.ImmediateAction == WorkQueueEntityAction.Empty ? immediateAction : entity.ImmediateAction;
+            entity.ImmediateAction = entity.ImmediateAction == WorkQueueEntityAction.None ? immediateAction : entity.ImmediateAction;
             entity.FirstFailureInSequence = firstFailureInSequence;
             entity.FailuresInSequence = failuresInSequence;
             session.Save(entity);
@@ -251,7 +251,7 @@ namespace Ralsalia.Server.Common.Database
             // are added only when includePaused is true.
             var query = ListDbContainers(session)
                 .Add(Restrictions.Eq("proxy", true))
-                .Add(Restrictions.Eq("pendingState", (int)ContainerPendingState.NothingPending));
+                .Add(Restrictions.Eq("pendingState", (int)PendingState.NotPending));
             if (!includePaused) query.Add(Restrictions.Eq("proxyPause", false));
             return query.List<Container>();
         }
@@ -373,7 +373,7 @@ namespace Ralsalia.Server.Common.Database
             // CVD-count view.
             var criteria = session.CreateCriteria(typeof(BaseImageWithCvdCount));
             var bisCriteria = criteria.Add(Restrictions.Eq("obsolete", false))
-                                        .Add(Restrictions.Eq("layerType", (int)LayerType.Application));
+                                        .Add(Restrictions.Eq("layerType", (int)LayerType.App));
             return bisCriteria;
         }
 
@@ -427,8 +427,8 @@ namespace Ralsalia.Server.Common.Database
 
             var list = query.Add(Subqueries.PropertyIn("id",
                 DetachedCriteria.For<Container>().SetProjection(Projections.Id())
-                .Add(Restrictions.InG("id", containerIds.Select(x => x.Id).ToList())))
-                .SetResultTransformer(Transformers.AliasToBean<SlimContainer>()))
+                .Add(Restrictions.InG("id", containerIds.Select(x => x.Id).ToList()))))
+                .SetResultTransformer(Transformers.AliasToBean<SlimContainer>())
                 .List<SlimContainer>();
 
             // Ids with no matching container are simply absent from the dictionary. Each id comes
@@ -582,6 +582,23 @@ namespace Ralsalia.Server.Common.Database
             // 2000 and 500. A layer linked to CVDs in different groups comes back from each query,
             // and Distinct removes the repeats.
             return cvdIds.Chunk(2000).Select(x => GetAllAppLayersForCvdsBoundedList(session, x)).SelectMany(x => x).Distinct().ToList();
+        }
+
+        /// <summary>
+        /// The app layers, actual or pending, of the CVDs the collections hold, each once.
+        /// </summary>
+        public IList<BaseImage> GetAllAppLayersForCollections(ISession session, IList<CollectionId> collectionIds)
+        {
+            List<long> cvdIds = collectionIds.Select(id => GetCollection(session, id))
+                .Where(collection => collection != null && collection.Cvds != null)
+                .SelectMany(collection => collection.Cvds)
+                .Select(cvd => cvd.PvdId.Id)
+                .Distinct()
+                .ToList();
+            return cvdIds.Chunk(2000).SelectMany(ids => GetAppLayersRelationsForCvds(session, ids))
+                .Select(relation => relation.Layer)
+                .Distinct()
+                .ToList();
         }
 
         private IList<BaseImageWithCvdCount> GetAllAppLayersForCvdsBoundedList(ISession session, IEnumerable<PvdId> cvdIds)

@@ -70,7 +70,7 @@ namespace Ralsalia.Server.Common.Database
             return session.CreateCriteria(typeof(Event))
                 .CreateAlias("shortDescription", "shortDescription", NHibernate.SqlCommand.JoinType.LeftOuterJoin)
                 .CreateAlias("longDescription", "longDescription", NHibernate.SqlCommand.JoinType.LeftOuterJoin)
-                .Add(Restrictions.Not(Restrictions.Eq("eventType", (byte)EventType.IMAGE_SCANNED)));
+                .Add(Restrictions.Not(Restrictions.Eq("eventType", (byte)EventType.ImageScanned)));
 		}
 
         /// <summary>
@@ -97,21 +97,21 @@ namespace Ralsalia.Server.Common.Database
 
             switch (containerType)
             {
-                case ContainerType.Protected:
+                case ContainerType.Valid:
                     return criteria
                         .Add(Restrictions.Not(Restrictions.Or(
-                                 Restrictions.Eq("pendingState", PendingState.PENDING_STATE_APPROVAL), 
-                                 Restrictions.Eq("pendingState", PendingState.PENDING_STATE_REJOIN))))
+                                 Restrictions.Eq("pendingState", PendingState.PendingActivation), 
+                                 Restrictions.Eq("pendingState", PendingState.PendingResolution))))
 					    .Add(Restrictions.Eq("rejected", false));
 
-                case ContainerType.Quarantined:                	
+                case ContainerType.Assigned:                	
                     return criteria
                         .Add(Restrictions.IsNotNull("pvd"))
 					    .Add(Restrictions.Eq("rejected", false));
 
-                case ContainerType.Hidden:                	
+                case ContainerType.Pending:                	
                     return criteria
-                        .Add(Restrictions.Not(Restrictions.Eq("pendingState", PendingState.PENDING_STATE_REJOIN)))
+                        .Add(Restrictions.Not(Restrictions.Eq("pendingState", PendingState.PendingResolution)))
 					    .Add(Restrictions.Eq("rejected", false));
 
                 case ContainerType.Rejected:
@@ -361,8 +361,8 @@ namespace Ralsalia.Server.Common.Database
             var pvd = GetCvd(session, pvdId, true);
 
             if (pvd == null)
-                throw new StorageException(ServerEventMajorCode.DB_OBJECT_VALUE_IS_INVALID,
-                                           ServerEventMinorCode.DB_OBJECT_VALUE_IS_INVALID_NOT_VALID_CVD,
+                throw new StorageException(ServerEventMajorCode.DATABASE_ERROR,
+                                           ServerEventMinorCode.NO_CVD,
                                            pvdId);
             
             var criteria = session.CreateCriteria(typeof(Container)).Add(Restrictions.Eq("pvd",pvd));
@@ -391,7 +391,7 @@ namespace Ralsalia.Server.Common.Database
             {
                 if (!assignment.IsFinalStatus)
                 {
-                    assignment.Status = AssignmentStatus.ASSIGNMENT_STATUS_REMOVED;
+                    assignment.Status = (int)AssignmentStatus.Cancelled;
                     UpdateAssignmentTaskProgress(session, assignment);
                 }
 
@@ -412,8 +412,8 @@ namespace Ralsalia.Server.Common.Database
          
             if (baseImage == null)
             {
-                throw new StorageException(ServerEventMajorCode.DB_OBJECT_NOT_FOUND,
-                                           ServerEventMinorCode.DB_OBJECT_VALUE_IS_INVALID_NOT_VALID_BI_RELATED_CVD,
+                throw new StorageException(ServerEventMajorCode.DATABASE_ERROR,
+                                           ServerEventMinorCode.NO_CVD,
                                            biId);
             }
   

@@ -655,8 +655,8 @@ namespace Ralsalia.Server.Common.Database
             // On the transition into REFRESHED, the download is reported as complete. Both values
             // take the stored total, which overrides anything merged above. For example, stored
             // total 500 with 120 downloaded gives 500 and 500.
-            if (rvmInstanceStatus.Mode == Ralsalia.Common.Web.RvmInstanceState.REFRESHED
-                && existingStatus.Mode != Ralsalia.Common.Web.RvmInstanceState.REFRESHED)
+            if (rvmInstanceStatus.Mode == Ralsalia.Common.Web.RvmInstanceState.Active
+                && existingStatus.Mode != Ralsalia.Common.Web.RvmInstanceState.Active)
             {
                 rvmInstanceStatus.BytesDownloaded = existingStatus.BytesTotal;
                 rvmInstanceStatus.BytesTotal = existingStatus.BytesTotal;

@@ -38,7 +38,7 @@ namespace Ralsalia.Server.Common.Database
             rvmInstanceToUpdate.Status = status;
             RvmInstanceState state = rvmInstanceToUpdate.Status.Mode;
             bool fixedStatus = state == RvmInstanceState.Revoked ||
-                state == RvmInstanceState.ForceRestart;
+                state == RvmInstanceState.PendingLockout;
             MakePendingSync(rvmInstanceToUpdate, fixedStatus);
             session.Update(rvmInstanceToUpdate);
         }
@@ -72,7 +72,7 @@ namespace Ralsalia.Server.Common.Database
                 rvmInstanceToUpdate.Restriction = restriction;
                 RvmInstanceState state = rvmInstanceToUpdate.Status.Mode;
                 bool fixedStatus = state == RvmInstanceState.Revoked ||
-                    state == RvmInstanceState.ForceRestart;
+                    state == RvmInstanceState.PendingLockout;
                 MakePendingSync(rvmInstanceToUpdate, fixedStatus);
                 session.Update(rvmInstanceToUpdate);
             });
@@ -413,7 +413,7 @@ namespace Ralsalia.Server.Common.Database
                 instance.RevokingTime = DateTime.Now;
                 instance.Status = new RvmInstanceStatus
                 {
-                    Mode = RvmInstanceState.WipeNeeded
+                    Mode = RvmInstanceState.PendingWipe
                 };
                 instance.RestrictionSettings.LastPolicyUpdateTime =
                     DateTime.UtcNow;
@@ -435,7 +435,7 @@ namespace Ralsalia.Server.Common.Database
             rvmInstanceToUpdate.RevokingTime = DateTime.Now;
             rvmInstanceToUpdate.Status = new RvmInstanceStatus
             {
-                Mode = RvmInstanceState.ForceRestart
+                Mode = RvmInstanceState.PendingLockout
             };
             rvmInstanceToUpdate.RestrictionSettings.LastPolicyUpdateTime =
                 DateTime.UtcNow;
@@ -464,10 +464,10 @@ namespace Ralsalia.Server.Common.Database
             {
                 rvmInstanceToUpdate.Status = new RvmInstanceStatus
                 {
-                    Mode = RvmInstanceState.RestartNeeded
+                    Mode = RvmInstanceState.PendingReactivate
                 };
             }
-            if(rvmInstanceToUpdate.Status.Mode == RvmInstanceState.ForceRestart)
+            if(rvmInstanceToUpdate.Status.Mode == RvmInstanceState.PendingLockout)
             {
                 rvmInstanceToUpdate.Status = new RvmInstanceStatus
                 {
@@ -513,7 +513,7 @@ namespace Ralsalia.Server.Common.Database
                 // InstanceInUseSafeShutdownNeeded are moved to PendingSync, and all others keep
                 // their mode.
                 bool fixedStatus = state !=
-                    RvmInstanceState.InstanceInUseSafeShutdownNeeded;
+                    RvmInstanceState.PendingSync;
                 MakePendingSync(instance, fixedStatus);
             }
 
@@ -557,7 +557,7 @@ namespace Ralsalia.Server.Common.Database
                 Reuse = entitlement.Reuse,
                 Status = new RvmInstanceStatus
                 {
-                    Mode = RvmInstanceState.VirginPendingCreation
+                    Mode = RvmInstanceState.Preparing
                 }
             };
 
@@ -651,13 +651,13 @@ namespace Ralsalia.Server.Common.Database
             long candidateMacAddress = (long)instances.First().RestrictionSettings.MacAddress + 1;
             if (candidateMacAddress > macAddressRangeEnd)
             {
-                throw new StorageException(ServerEventMajorCode.MacRangeCapacityExceeded,
-                    ServerEventMinorCode.InvalidEntitlementMacAddressRange);
+                throw new StorageException(ServerEventMajorCode.CREATE_ENTITLEMENT_FAILED,
+                    ServerEventMinorCode.RVM_MACADDRESSRANGE_NO_CAPACITY);
             }
             return candidateMacAddress;
         }
 
-        private static void GetEventsForAggregation(ISession session,
+        private void GetEventsForAggregation(ISession session,
             DateTime startTime, TimeSpan duration)
         {
             // Both bounds are widened by duration. With a start of 10:00 and a duration of 5

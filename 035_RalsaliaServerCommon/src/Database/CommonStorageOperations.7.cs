@@ -170,13 +170,13 @@ namespace Ralsalia.Server.Common.Database
         private void CancelPendingAssignment(NHibernate.ISession s, Pvd cvd)
         {
             logger.TraceFormat("Clearing pending assignments for cvd-id: {0}", cvd.PvdId);
-            this.UpdateCvdPendingLayers(s, cvd.PvdId, null);
+            this.UpdateCvdPendingLayers(s, cvd.PvdId, null, null);
         }
 
         public void ClearActualAssignment(NHibernate.ISession s, Pvd cvd)
         {
             logger.TraceFormat("Clearing actual assignments for cvd-id: {0}", cvd.PvdId);
-            this.UpdateCvdActualLayers(s, cvd.PvdId, null);
+            this.UpdateCvdActualLayers(s, cvd.PvdId, null, null);
         }
 
         public void ClearActionFlags(Pvd cvd, params ActionFlags[] flags)
@@ -245,7 +245,7 @@ namespace Ralsalia.Server.Common.Database
             // concurrent resume cannot interleave. Only Running becomes AutoSuspended; every other
             // state is left as is.
             Container container = session.Get<Container>(containerId.Id, NHibernate.LockMode.Upgrade);
-            if (container.State == ContainerMode.Running)
+            if (container.State == ContainerMode.Resumed)
             {
                 logger.DebugFormat("Setting device {0} to state AutoSuspended", containerId);
 
@@ -277,7 +277,7 @@ namespace Ralsalia.Server.Common.Database
         /// </summary>
         public bool RemovePendingLayers(NHibernate.ISession s, Pvd cvd)
         {
-            this.UpdateCvdPendingLayers(s, cvd.PvdId, null);
+            this.UpdateCvdPendingLayers(s, cvd.PvdId, null, null);
 
             cvd.ActionFlags = ActionFlagsUtility.ClearFlags(cvd.ActionFlags,
                                                             ActionFlags.Manual, ActionFlags.TraditionalLayers, ActionFlags.CaptureTask, ActionFlags.DtoTask, ActionFlags.RetryTask, ActionFlags.CreateBaseImageTask);
@@ -319,7 +319,7 @@ namespace Ralsalia.Server.Common.Database
                 // A null type matches assignments of every type.
                 if (!type.HasValue || (int)type.Value == assignment.Type)
                 {
-                    bool isBase = assignment.Type == (int)AssignmentType.Base;
+                    bool isBase = assignment.Type == (int)AssignmentType.BaseLayer;
                     // An assignment is updated when it is a base assignment whose image is not
                     // among the actual layers, or a non-base assignment whose image is.
                     bool isActual = imageInfo.ActualLayerIdentifiers != null && imageInfo.ActualLayerIdentifiers.Contains(assignment.BaseImage.GetImageIdentifier());
@@ -353,7 +353,7 @@ namespace Ralsalia.Server.Common.Database
                 if (type == null || (int)type.Value == assignment.Type)
                 {
                     // HasFlag treats any type that includes the Base bit as base.
-                    var isBase = ((AssignmentType)assignment.Type).HasFlag(AssignmentType.Base);
+                    var isBase = ((AssignmentType)assignment.Type).HasFlag(AssignmentType.BaseLayer);
                     var isActual = layerId.Equals(assignment.BaseImage.GetImageIdentifier());
                     if (isBase != isActual)
                     {
@@ -367,7 +367,7 @@ namespace Ralsalia.Server.Common.Database
         /// Final assignments never change status. A null assignment is accepted so that a lookup
         /// finding nothing is a no-op.
         /// </summary>
-        private static void UpdateAssignment(NHibernate.ISession s, Assignment assignment, AssignmentStatus status)
+        private void UpdateAssignment(NHibernate.ISession s, Assignment assignment, AssignmentStatus status)
         {
             if (assignment == null || assignment.IsFinalStatus)
                 return;
@@ -444,7 +444,7 @@ namespace Ralsalia.Server.Common.Database
             // branch; any other count selects the Failed branch.
             var criteria = GetOpenAssignmentCriteria(session).
                 Add(Restrictions.Eq("task", task)).
-                Add(Restrictions.Not(Restrictions.Eq("status", (int)AssignmentStatus.Obsolete)));
+                Add(Restrictions.Not(Restrictions.Eq("status", (int)AssignmentStatus.Cancelled)));
 
             logger.Trace("*** Count(criteria) = " + Count(criteria));
 
@@ -590,7 +590,7 @@ namespace Ralsalia.Server.Common.Database
                                      "EndTime = :time " +
                                      "WHERE ID in (:ids)")
                      .SetDateTime("time", DateTime.UtcNow)
-                     .SetInt32("status", (int)AssignmentStatus.Obsolete)
+                     .SetInt32("status", (int)AssignmentStatus.Cancelled)
                      .SetParameterList("ids", cancelAssignmentsToUpdate)
                      .SetBoolean("obsolete", true)
                      .ExecuteUpdate();

@@ -69,7 +69,7 @@ namespace Ralsalia.Server.Common.Database
 					disconnectedContainers.Add(assignment.Container.ContainerId.Id);
 					if (DeviceUtils.IsConnectedToServer(assignment.Container))
 					{
-						EnqueueMessage(session, MessageType.MT_DISCONNECT_CONTAINER,
+						EnqueueMessage(session, MessageType.DisconnectClient,
 						               assignment.Container.ServerID.Value, assignment.Container.ContainerId.ToString());
 					}
 				}
@@ -95,16 +95,16 @@ namespace Ralsalia.Server.Common.Database
 			IList<Assignment> assignmentsToRemove = new List<Assignment>();
 			foreach (var cvdToAssignmemtMapping in cvdToAssignmentMapping)
 			{
-				var bimsAssignments = cvdToAssignmemtMapping.Value.Where(x => x.BaseImage.LayerType == LayerType.BASE_IMAGE).ToList();
+				var bimsAssignments = cvdToAssignmemtMapping.Value.Where(x => x.BaseImage.LayerType == LayerType.Base).ToList();
 
 				// AssignmentType is a flag set: install is tested as a bit, while
 				// GENERATE_LAYER_WITH_APPLICATION_SERVER must match exactly.
 				var nonBimsAppAssignments = cvdToAssignmemtMapping.Value
 					.Where(x =>
-					       x.BaseImage.LayerType != LayerType.BASE_IMAGE &&
-						   (x.AssignmentType.HasFlag(AssignmentType.APPLICATION_INSTALL_ON_CVD) || x.AssignmentType == AssignmentType.GENERATE_LAYER_WITH_APPLICATION_SERVER)).ToList();
+					       x.BaseImage.LayerType != LayerType.Base &&
+						   (x.AssignmentType.HasFlag(AssignmentType.AssignAppLayer) || x.AssignmentType == AssignmentType.AppLayer)).ToList();
 				var nonBimsUpdateAssignments = cvdToAssignmemtMapping.Value
-					.Where(x => x.BaseImage.LayerType != LayerType.BASE_IMAGE && x.AssignmentType.HasFlag(AssignmentType.APPLICATION_UPDATE_ON_CVD)).ToList();
+					.Where(x => x.BaseImage.LayerType != LayerType.Base && x.AssignmentType.HasFlag(AssignmentType.RemoveAppLayer)).ToList();
 
 				var actualDeviceOsVersion = cvdToAssignmemtMapping.Key.OSVersion;
 				var pendingOsVersion = bimsAssignments.Any() && cvdToAssignmemtMapping.Key.PendingBaseImage != null
@@ -240,12 +240,12 @@ namespace Ralsalia.Server.Common.Database
 			{
 				return Restrictions.Eq("type", (int)type.Value);
 			}
-			if (bi.LayerType == LayerType.BASE_IMAGE)
+			if (bi.LayerType == LayerType.Base)
 			{
-				return Restrictions.Or(BitwiseIntFlags.IsSet("type", (int)AssignmentType.BASE_IMAGE_SYNC),
-									   Restrictions.Eq("type", (int)AssignmentType.UPDATE_STATE_BASE_IMAGE));
+				return Restrictions.Or(BitwiseIntFlags.IsSet("type", (int)AssignmentType.BaseLayer),
+									   Restrictions.Eq("type", (int)AssignmentType.AssignBaseLayer));
 			}
-			return BitwiseIntFlags.IsSet("type", (int)AssignmentType.APPLICATION_INSTALL_ON_CVD);
+			return BitwiseIntFlags.IsSet("type", (int)AssignmentType.AssignAppLayer);
 		}
 
 		private IEnumerable<Assignment> GetOpenAssignments(ISession session, PvdId pvdId)
@@ -271,7 +271,7 @@ namespace Ralsalia.Server.Common.Database
 			var bi = GetBaseImageByBiIdentifier(session, biIdentifier, true);
 			var volume = volumeId.HasValue ? GetVolume(session, volumeId.Value) : null;
 			var criteria = session.CreateCriteria(typeof (Assignment))
-				.Add(Restrictions.Eq("status", (int) AssignmentStatus.INPROCESS_SERVER_INIT_WAITING))
+				.Add(Restrictions.Eq("status", (int) AssignmentStatus.Pending))
 				.Add(Restrictions.Eq("baseImage", bi));
 			// The volume filter applies only when a volume id is given and found. An unknown id
 			// leaves the query unfiltered by volume.
@@ -297,7 +297,7 @@ namespace Ralsalia.Server.Common.Database
 				// Only management nodes raise the event, and only when quiet logging is off.
 				if (!quiteLogging && server.Management)
 				{
-					eventLogger.ReportAndLogEvent(null, null, null, null, EventSeverity.Error,
+					eventLogger.ReportAndLogEvent(null, null, null, null, EventSeverity.Critical,
 						(ServerEventMajorCode)20144, (ServerEventMinorCode)20210,
 						GetServerVersion().ToString());
 				}
@@ -651,19 +651,19 @@ namespace Ralsalia.Server.Common.Database
 				.CreateCriteria(typeof(Volume));
 			if (!includeUserBlocked)
 			{
-				criteria = criteria.Add(Restrictions.Not(Restrictions.Eq("userState", (int)VolumeUserState.BLOCKED)));
+				criteria = criteria.Add(Restrictions.Not(Restrictions.Eq("userState", (int)VolumeUserState.Blocked)));
 			}
 
 			// Removing and dead volumes are excluded unless asked for. Unmounting and unmounted
 			// volumes are always excluded.
 			if (!includeRemoving)
 			{
-				criteria = criteria.Add(Restrictions.Not(Restrictions.Eq("state", (int)VolumeState.REMOVING)));
-				criteria = criteria.Add(Restrictions.Not(Restrictions.Eq("state", (int)VolumeState.DEAD)));
+				criteria = criteria.Add(Restrictions.Not(Restrictions.Eq("state", (int)VolumeState.Removing)));
+				criteria = criteria.Add(Restrictions.Not(Restrictions.Eq("state", (int)VolumeState.Malfunctioned)));
 			}
 
-			criteria = criteria.Add(Restrictions.Not(Restrictions.Eq("state", (int)VolumeState.UNMOUNTING)));
-			criteria = criteria.Add(Restrictions.Not(Restrictions.Eq("state", (int)VolumeState.UNMOUNTED)));
+			criteria = criteria.Add(Restrictions.Not(Restrictions.Eq("state", (int)VolumeState.Unmounted)));
+			criteria = criteria.Add(Restrictions.Not(Restrictions.Eq("state", (int)VolumeState.Unmounted)));
 			return criteria;
 		}
 

@@ -136,7 +136,7 @@ namespace Ralsalia.Server.Common.Database
         {
             // Open assignments whose base image is not of layer type BASE.
             return GetOpenAssignmentCriteria(session, cvd)
-                .CreateAlias("baseImage", "baseImage").Add(Restrictions.Not(Restrictions.Eq("baseImage.layerType", ELayerType.BASE)))
+                .CreateAlias("baseImage", "baseImage").Add(Restrictions.Not(Restrictions.Eq("baseImage.layerType", LayerType.Base)))
                 .List<Assignment>();
         }
 
@@ -248,9 +248,9 @@ namespace Ralsalia.Server.Common.Database
             // The percentage is computed from whole-GB values, not raw bytes, so it carries the
             // rounding of BytesToGBytes.
             long freeSpacePercentage = MathUtils.GetPercentage(freeSpaceInGBs, capacityInGBs);
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatisticAtVolume(MetricType.VOLUME_SIZE_IN_GB, capacityInGBs, volumeId);
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatisticAtVolume(MetricType.VOLUME_FREE_SPACE_IN_GB, freeSpaceInGBs, volumeId);
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatisticAtVolume(MetricType.VOLUME_FREE_SPACE_PERCENT, freeSpacePercentage, volumeId);
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatisticAtVolume(MetricType.VolumeCapacity, capacityInGBs, volumeId);
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatisticAtVolume(MetricType.VolumeFreeSpace, freeSpaceInGBs, volumeId);
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatisticAtVolume(MetricType.VolumeFreeSpacePercent, freeSpacePercentage, volumeId);
         }
 
         /**
@@ -473,7 +473,7 @@ namespace Ralsalia.Server.Common.Database
       public IList<Container> GetObsoleteConnectedContainers(ISession session)
       {
         return session.CreateCriteria(typeof (Container)).
-          Add(Restrictions.Eq("attributes",(long)ContainerState.NONE)).
+          Add(Restrictions.Eq("attributes",(long)ContainerState.Connected)).
           Add(Restrictions.Eq("obsolete",true)).List<Container>();
       }
 

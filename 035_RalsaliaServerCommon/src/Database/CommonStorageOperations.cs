@@ -92,7 +92,7 @@ namespace Ralsalia.Server.Common.Database {
                 .Add(Restrictions.Eq("cvd_id", cvdId.Id))
                 .Add(Restrictions.Eq("layerStatus", (int)layerStatus))
                 .CreateAlias("layer", "layer")
-                .Add(Restrictions.Eq("layer.layerType", (int)BaseImage.LayerType.APPLICATION))
+                .Add(Restrictions.Eq("layer.layerType", (int)LayerType.App))
                 .AddOrder(Order.Asc("layer.name"));
             return criteria.List<CvdBaseImageRelation>();
         }
@@ -102,24 +102,24 @@ namespace Ralsalia.Server.Common.Database {
         }
 
         public IList<BaseImage> GetCvdActualAppLayers(ISession s, PvdId cvdId) {
-            return GetCvdAppLayers(s, cvdId, LayerStatus.ACTUAL);
+            return GetCvdAppLayers(s, cvdId, LayerStatus.Enforced);
         }
 
         public IList<BaseImage> GetCvdPendingAppLayers(ISession s, PvdId cvdId) {
-            return GetCvdAppLayers(s, cvdId, LayerStatus.PENDING);
+            return GetCvdAppLayers(s, cvdId, LayerStatus.Pending);
         }
 
         public IList<CvdBaseImageRelation> GetAppLayersRelationsForCvds(ISession s, IList<long> cvdIds) {
             var criteria = s.CreateCriteria<CvdBaseImageRelation>()
                 .Add(Restrictions.InG("cvd_id", cvdIds))
-                .Add(Restrictions.Or(Restrictions.Eq("layerStatus", (int)LayerStatus.ACTUAL), Restrictions.Eq("layerStatus", (int)LayerStatus.PENDING)))
-                .Add(Restrictions.Eq("layer.layerType", (int)BaseImage.LayerType.APPLICATION))
+                .Add(Restrictions.Or(Restrictions.Eq("layerStatus", (int)LayerStatus.Enforced), Restrictions.Eq("layerStatus", (int)LayerStatus.Pending)))
+                .Add(Restrictions.Eq("layer.layerType", (int)LayerType.App))
                 .CreateAlias("layer", "layer");
             return criteria.List<CvdBaseImageRelation>();
         }
 
         public IList<BaseImage> GetRecodingAppLayers(ISession s, PvdId cvdId) {
-            return GetCvdAppLayers(s, cvdId, LayerStatus.INSTALLED);
+            return GetCvdAppLayers(s, cvdId, LayerStatus.Enforced);
         }
 
         private static void DecideLayersToUpdate(IList<CvdBaseImageRelation> currentlyInDb,
@@ -153,14 +153,14 @@ namespace Ralsalia.Server.Common.Database {
             // Only ACTUAL and PENDING touch the base image; for any other status, such as
             // INSTALLED, only the layer relations are updated.
             switch (layerStatus) {
-                case LayerStatus.ACTUAL:
+                case LayerStatus.Enforced:
                     cvd.ActualBaseImage = bi;
                     // Zero stands for no base image; SetEnforceTimestamp treats a pending ID of
                     // zero as nothing pending.
                     cvd.ActualBaseImageID = (bi == null ? 0 : bi.ID);
                     logger.TraceFormat("Setting actual base-image '{0}' for CVD '{1}'", bi, cvd);
                     break;
-                case LayerStatus.PENDING:
+                case LayerStatus.Pending:
                     // This must run before PendingBaseImageID is overwritten below, because
                     // SetEnforceTimestamp compares the target against the previous pending ID.
                     SetEnforceTimestamp(cvd, bi);
@@ -201,7 +201,7 @@ namespace Ralsalia.Server.Common.Database {
             Pvd cvd = GetCvd(s, cvdId, true);
             // A missing cvd is an error here rather than a no-op, so no relations are written for
             // an unknown id.
-            if (cvd == null) throw new StorageException(ServerEventMajorCode.Database, ServerEventMinorCode.DBItemNotFound, cvdId);
+            if (cvd == null) throw new StorageException(ServerEventMajorCode.DATABASE_ERROR, ServerEventMinorCode.NO_CVD, cvdId);
 
             // The base image is set before the layer diff, so a cvd whose layers do not change
             // still gets its base image and enforce timestamp updated.

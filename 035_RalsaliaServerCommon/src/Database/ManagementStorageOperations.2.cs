@@ -35,7 +35,7 @@ namespace Ralsalia.Server.Common.Database
             
             // The upload counters and progress restart from zero. The changes are written when the
             // session flushes the loaded entities.
-            container.PendingState = PendingState.Operative;
+            container.PendingState = PendingState.NotPending;
             container.OperationTime = DateTime.UtcNow;
             container.UploadTotalByteCount = 0;
             container.UploadTotalByteDone = 0;
@@ -151,7 +151,7 @@ namespace Ralsalia.Server.Common.Database
 
             if (task == null)
             {
-                throw new StorageException(ServerEventMajorCode.APP, ServerEventMinorCode.TASK_NOT_FOUND, taskId);
+                throw new StorageException(ServerEventMajorCode.DATABASE_ERROR, ServerEventMinorCode.NO_TASK, taskId);
             }
 
             // The task is only marked obsolete, not deleted from the table. The method returns

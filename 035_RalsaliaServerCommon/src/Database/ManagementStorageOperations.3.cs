@@ -315,8 +315,8 @@ namespace Ralsalia.Server.Common.Database
                 Description = description,
                 Capacity = 0,
                 FreeSpace = 0,
-                State = VolumeState.Stable,
-                UserState = VolumeUserState.Inherit,
+                State = VolumeState.Mounted,
+                UserState = VolumeUserState.Accepting,
                 VolumeConfig = XmlUtils.XmlSerializeObjectToString(config),
                 BlockSize = -1
             };
@@ -709,7 +709,7 @@ namespace Ralsalia.Server.Common.Database
                 // The inventory is loaded only for Windows 8 machines that have a container with
                 // characteristics. In every other case mi stays null, and ShouldRepartition then
                 // returns ActionFlags.None.
-                if (pvd.Container != null && pvd.Container.Characteristics != null && (OSVersion)pvd.OSVersion == OSVersion.Windows8)
+                if (pvd.Container != null && pvd.Container.Characteristics != null && (OSVersion)pvd.OSVersion == OSVersion.Win8_0)
                 {
                     mi = pvd.Container.Characteristics.MachineInventory;
                 }
@@ -747,7 +747,7 @@ namespace Ralsalia.Server.Common.Database
             // Repartition is requested only when all three conditions hold: the OS is Windows 8,
             // an inventory is present, and the partition lacks space for the image size plus the
             // threshold.
-            if (cvdOSVersion == OSVersion.Windows8 && cvdMachineInventory != null 
+            if (cvdOSVersion == OSVersion.Win8_0 && cvdMachineInventory != null 
                 && !HasEnoughSpaceOnPartition(cvdMachineInventory, baseImageSize, threshold))
                 return ActionFlags.Repartition;
 

@@ -135,7 +135,7 @@ namespace Ralsalia.Server.Common.Database
 
             // Only an already applied assignment gets an end time, and that time is the task's
             // start time. Every other status leaves it open.
-            if (status == AssignmentStatus.Applied)
+            if (status == AssignmentStatus.Done)
             {
                 endTime = new DateTime?(task.StartTime);
             }
@@ -177,7 +177,7 @@ namespace Ralsalia.Server.Common.Database
                 pvdMap.Add(pvd.PvdId, pvd);
             }
             
-            var workItems = commonStorageOperations.GetTasksForCvds(session, pvds, new[] {WorkTasks.UpdateProductSetup});
+            var workItems = commonStorageOperations.GetTasksForCvds(session, pvds, new[] {WorkTasks.AssignBiV2Task});
             IDictionary<PvdId, WorkQueueEntity> cvdToWorkItem = new Dictionary<PvdId, WorkQueueEntity>(workItems.Count);
 
             foreach (var workItem in workItems)
@@ -199,7 +199,7 @@ namespace Ralsalia.Server.Common.Database
                 // reset. All others are left as they are.
                 if (pvd.Container == null || !cvdToWorkItem.ContainsKey(pvd.PvdId)) continue;
 
-                pvd.Container.State = ContainerMode.Operational;
+                pvd.Container.State = ContainerMode.Resumed;
                 pvd.PendingBiRulesId = null;
 
                 session.Update(pvd);
@@ -270,7 +270,7 @@ namespace Ralsalia.Server.Common.Database
             // same entry, it ends up Default again.
             if (defaultBiRulesDetails != null)
             {
-                defaultBiRulesDetails.Status = BiRulesStatus.Active;
+                defaultBiRulesDetails.Status = BiRulesStatus.Default;
                 session.Save(defaultBiRulesDetails);
             }
             biRulesDetails.Status = BiRulesStatus.Default;
@@ -322,8 +322,8 @@ namespace Ralsalia.Server.Common.Database
             // path that completes.
             if (role == null)
                 throw new StorageException(
-                    ServerEventMajorCode.DatabaseOperationFailed,
-                    ServerEventMinorCode.RoleWithIdNotFound, roleId);
+                    ServerEventMajorCode.DATABASE_ERROR,
+                    ServerEventMinorCode.NO_ROLE, roleId);
 
             // Permissions and domain groups are deleted before the role itself, so none is left
             // referring to a removed role.
@@ -451,7 +451,7 @@ namespace Ralsalia.Server.Common.Database
             container.OperationTime = DateTime.UtcNow;
             container.Pvd = pvd;
             container.PvdId = pvd.PvdId;
-            container.PendingState = PendingState.ContainerOps;
+            container.PendingState = PendingState.NotPending;
 
             pvd.AssignDate = container.OperationTime;
             // Assigning a CVD clears any archive date.
@@ -486,12 +486,12 @@ namespace Ralsalia.Server.Common.Database
             {
                 foreach (var cvd in blockedCvds)
                 {
-                    CreateAssignmentAndCancelPrevious(session, cvd, cvd.ActualBaseImage, task, AssignmentStatus.Applied);
+                    CreateAssignmentAndCancelPrevious(session, cvd, cvd.ActualBaseImage, task, AssignmentStatus.Done);
                     var appLayers = commonStorageOperations.GetCvdActualAppLayers(session, cvd.PvdId);
                     // Each blocked CVD gets two applied assignments: one for its actual base image
                     // and one for its first actual app layer. When it has no app layer,
                     // FirstOrDefault yields null and the second call does nothing.
-                    CreateAssignmentAndCancelPrevious(session, cvd, appLayers.FirstOrDefault(), task, AssignmentStatus.Applied);
+                    CreateAssignmentAndCancelPrevious(session, cvd, appLayers.FirstOrDefault(), task, AssignmentStatus.Done);
                 }
             }
         }

@@ -152,7 +152,7 @@ namespace Ralsalia.Server.Common.Database
 			// Only the base image lookup is checked. The layer lookups below pass on whatever
 			// GetBaseImageByBiIdentifier returns.
 			if (baseImage == null)
-				throw new StorageException(ServerEventMajorCode.E20009_BiNotFound, ServerEventMinorCode.E20002_FailedToRetrieveMatchingBas, biIdentifier.Version);
+				throw new StorageException(ServerEventMajorCode.ASSIGN_BI_FAILED, ServerEventMinorCode.BI_VER_NOT_EXISTS, biIdentifier.Version);
 
 			List<BaseImage> applicationLayers = new List<BaseImage>();
 			foreach (ImageIdentifier identifier in layerIdentifiers.Iterate())
@@ -353,7 +353,7 @@ namespace Ralsalia.Server.Common.Database
 			// match.
 			return s.CreateCriteria<Task>()
 				.Add(Restrictions.InG("id", taskIds.Select(x => x.Id).ToList()))
-				.Add(Restrictions.Eq("name", (byte)TaskType.ApplicationCapture))
+				.Add(Restrictions.Eq("name", (byte)TaskName.CaptureAppLayer))
 				.List<TaskBaseImageInfo>();
 		}
 

@@ -157,12 +157,12 @@ namespace Ralsalia.Server.Common.Database
                         taskToTune.StatusCode = TaskStatusCodeUtil.ChangeStatus(taskToTune.StatusCode, TaskStatusCode.Paused);
                         break;
                     case WorkQueueEntityAction.Resume:
-                        taskToTune.StatusCode = TaskStatusCodeUtil.ChangeStatus(taskToTune.StatusCode, TaskStatusCode.Ok);
+                        taskToTune.StatusCode = TaskStatusCodeUtil.ChangeStatus(taskToTune.StatusCode, TaskStatusCode.Running);
                         break;
                     // Retry ends in the same Stopped status as Stop.
                     case WorkQueueEntityAction.Stop:
                     case WorkQueueEntityAction.Retry:
-                         taskToTune.StatusCode = TaskStatusCodeUtil.ChangeStatus(taskToTune.StatusCode,TaskStatusCode.Stopped);
+                         taskToTune.StatusCode = TaskStatusCodeUtil.ChangeStatus(taskToTune.StatusCode,TaskStatusCode.Canceled);
                          break;
                      default:
                          // Any other action throws, after ImmediateAction has already been set on
@@ -382,7 +382,7 @@ namespace Ralsalia.Server.Common.Database
                 var cvdsWithNonCompletedCommands = DetachedCriteria.For<Assignment>()
                     .Add(Restrictions.Eq("obsolete", false))
                     .Add(Restrictions.InG("type", downloadOnlyAssignments))
-                    .Add(Restrictions.Not(Restrictions.Eq("status", (int)AssignmentStatus.COMPLETED)))
+                    .Add(Restrictions.Not(Restrictions.Eq("status", (int)AssignmentStatus.Done)))
                     .SetProjection(Projections.ProjectionList().Add(Projections.Property("pvdId")))
                     ;
 
@@ -423,7 +423,7 @@ namespace Ralsalia.Server.Common.Database
         /// </summary>
         private static List<int> GetDownloadOnlyAssignmentsTypes()
         {
-            return Enum.GetValues(typeof (AssignmentType)).Cast<AssignmentType>().Where(x => x.HasFlag(AssignmentType.DOWNLOAD))
+            return Enum.GetValues(typeof (AssignmentType)).Cast<AssignmentType>().Where(x => x.HasFlag(AssignmentType.DownloadOnly))
                     .Select(x => (int) x).ToList();
         }
 
@@ -445,13 +445,13 @@ namespace Ralsalia.Server.Common.Database
                     var assignmentType = (AssignmentType) assignment.AssignmentType;
                     // The update flags are OR-ed across all of a desktop's assignments, so one
                     // assignment carrying the flag sets it for the whole combination.
-                    updateIfNeeded |= assignmentType.HasFlag(AssignmentType.UPDATE_IF_NEEDED);
-                    updateDefault |= assignmentType.HasFlag(AssignmentType.UPDATE_DEFAULT);
-                    if (assignmentType.HasFlag(AssignmentType.OS))
+                    updateIfNeeded |= assignmentType.HasFlag(AssignmentType.UpdateIfNeeded);
+                    updateDefault |= assignmentType.HasFlag(AssignmentType.UpdateDefault);
+                    if (assignmentType.HasFlag(AssignmentType.BaseLayer))
                     {
                         osBi = imageIdentifier;
                     }
-                    else if (assignmentType.HasFlag(AssignmentType.APP))
+                    else if (assignmentType.HasFlag(AssignmentType.AppLayer))
                     {
                         appLayersToApply.Add(imageIdentifier);
                     }
@@ -502,13 +502,13 @@ namespace Ralsalia.Server.Common.Database
             {
                 // For a migration only base layer assignments count; otherwise base and app layer
                 // assignments count.
-                if (!((AssignmentType)assignment.Type).HasFlag(AssignmentType.BASE_LAYER) && isMigration) continue;
-                if (!((AssignmentType)assignment.Type).HasFlag(AssignmentType.BASE_LAYER) && !((AssignmentType)assignment.Type).HasFlag(AssignmentType.APP_LAYER) && !isMigration) continue;
+                if (!((AssignmentType)assignment.Type).HasFlag(AssignmentType.BaseLayer) && isMigration) continue;
+                if (!((AssignmentType)assignment.Type).HasFlag(AssignmentType.BaseLayer) && !((AssignmentType)assignment.Type).HasFlag(AssignmentType.AppLayer) && !isMigration) continue;
 
                 var assignmentLayer = assignment.BaseImage;
                 // A base layer targets the desktop only when it is the desktop's pending base
                 // image; an app layer only when the desktop holds it as an active layer.
-                var targetedBis = ((AssignmentType)assignment.Type).HasFlag(AssignmentType.BASE_LAYER) ? assignment.Pvd.PendingBaseImageID == assignmentLayer.ID : assignment.Pvd.AppLayers.Any(x => x.LayerId == assignmentLayer.ID && x.LayerStatus == LayerStatus.LAYER_ACTIVE);
+                var targetedBis = ((AssignmentType)assignment.Type).HasFlag(AssignmentType.BaseLayer) ? assignment.Pvd.PendingBaseImageID == assignmentLayer.ID : assignment.Pvd.AppLayers.Any(x => x.LayerId == assignmentLayer.ID && x.LayerStatus == LayerStatus.Enforced);
 
                 var lwuEnabled = targetedBis && ActionFlagsUtility.IsLayerWarmupSet(assignment.Pvd.ActionFlags);
                 // Without onlyCompleted, every targeted warmup desktop is included whatever the
@@ -522,7 +522,7 @@ namespace Ralsalia.Server.Common.Database
                 {
                     // Add assignments that need attention but have already been applied
                     if (lwuEnabled &&
-                        (assignment.Status == (int) AssignmentStatus.COMPLETED))
+                        (assignment.Status == (int) AssignmentStatus.Done))
                     {
                         AddToDictionary(pairedLayerCvds, assignment.BaseImage.GetImageIdentifier(), assignment.Pvd.PvdId);
                     }

@@ -268,17 +268,17 @@ namespace Ralsalia.Server.Common.Database
             }
             DateTime? endTime = null;
             AssignmentStatus newStatus = status;
-            if (status == AssignmentStatus.Deferred)
+            if (status == AssignmentStatus.Throttled)
             {
                 // A deferred assignment ends when the task starts.
                 endTime = task.StartTime;
             }
             // A completed previous assignment forces Completed status and an end time. This
             // overrides whatever status was requested, Deferred included.
-            if (prevAssignment.Status == (int)AssignmentStatus.Completed)
+            if (prevAssignment.Status == (int)AssignmentStatus.Done)
             {
                 endTime = task.StartTime;
-                newStatus = AssignmentStatus.Completed;
+                newStatus = AssignmentStatus.Done;
             }
             var assignment = new Assignment
             {
@@ -344,7 +344,7 @@ namespace Ralsalia.Server.Common.Database
 
         public IList<Volume> GetAvialableVolumes(ISession session)
         {
-            return session.CreateCriteria<Volume>().Add(Restrictions.Eq("state", (int)VolumeState.Available)).List<Volume>();
+            return session.CreateCriteria<Volume>().Add(Restrictions.Eq("state", (int)VolumeState.Mounted)).List<Volume>();
         }
 
         public void UpdateMongoServerNodes(ISession session, IList<MongoServerNode> nodes)
@@ -445,7 +445,7 @@ namespace Ralsalia.Server.Common.Database
             ICriteria criteria = session.CreateCriteria<Assignment>()
                 .Add(Restrictions.In("pvdId", cvds.Select(x => x.Id).ToList()))
                 .Add(Restrictions.Eq("obsolete", false))
-                .Add(Restrictions.Not(Restrictions.Eq("status", (int)AssignmentStatus.Completed)))
+                .Add(Restrictions.Not(Restrictions.Eq("status", (int)AssignmentStatus.Done)))
                 .SetProjection(Projections.CountDistinct("pvdId"));
 
             return criteria.UniqueResult<int>();
@@ -463,7 +463,7 @@ namespace Ralsalia.Server.Common.Database
             ICriteria criteria = session.CreateCriteria<Assignment>()
                 .Add(Subqueries.PropertyIn("pvdId", subCriteria))
                 .Add(Restrictions.Eq("obsolete", false))
-                .Add(Restrictions.Not(Restrictions.Eq("status", (int)AssignmentStatus.Completed)))
+                .Add(Restrictions.Not(Restrictions.Eq("status", (int)AssignmentStatus.Done)))
                 .SetProjection(Projections.CountDistinct("pvdId"));
 
             return criteria.UniqueResult<int>();
@@ -582,6 +582,36 @@ namespace Ralsalia.Server.Common.Database
         {
             session.Lock(layerGroup, LockMode.None);
             AddLayersToLayerGroupDirectSqlQuery(session, layerGroup, layers);
+        }
+
+        /// <summary>
+        /// Drops the group's links to the layers straight in the link table, so the group's
+        /// loaded layer collection is not read or changed.
+        /// </summary>
+        private static void RemoveLayersFromLayerGroupDirectSqlQuery(ISession session, LayerGroup layerGroup, IList<BaseImage> layers)
+        {
+            if (layers.Count == 0)
+            {
+                return;
+            }
+            session.CreateSQLQuery("DELETE FROM LayerGroup_BaseImage WHERE group_id = :groupId AND layer_id IN (:layerIds)")
+                .SetInt32("groupId", layerGroup.LayerGroupId.Id)
+                .SetParameterList("layerIds", layers.Select(layer => layer.ID).ToList())
+                .ExecuteUpdate();
+        }
+
+        /// <summary>
+        /// Links the layers to the group straight in the link table, one row each.
+        /// </summary>
+        private static void AddLayersToLayerGroupDirectSqlQuery(ISession session, LayerGroup layerGroup, IList<BaseImage> layers)
+        {
+            foreach (BaseImage layer in layers)
+            {
+                session.CreateSQLQuery("INSERT INTO LayerGroup_BaseImage (group_id, layer_id) VALUES (:groupId, :layerId)")
+                    .SetInt32("groupId", layerGroup.LayerGroupId.Id)
+                    .SetInt32("layerId", layer.ID)
+                    .ExecuteUpdate();
+            }
         }
 
         #endregion

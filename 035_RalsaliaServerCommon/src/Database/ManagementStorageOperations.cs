@@ -47,7 +47,7 @@ namespace Ralsalia.Server.Common.Database
 
             if (policy == null)
             {
-                throw new StorageException(ServerEventMajorCode.POLICY_NOT_FOUND, ServerEventMinorCode.POLICY_NOT_FOUND_SET_POLICY,
+                throw new StorageException(ServerEventMajorCode.ASSIGN_POLICY_FAILED, ServerEventMinorCode.POLICY_DOESNT_EXIST,
                     policyIdentifier);
             }
 
@@ -229,10 +229,10 @@ namespace Ralsalia.Server.Common.Database
             commonStorageOperations.SetCvdInitialPendingLayers(session, pvd, baseImage, layers);
             // One status covers the base image and every layer. With waitForBiClone set, all of
             // these assignments start as WaitingForClone, otherwise as Pending.
-            AssignmentStatus status = waitForBiClone ? AssignmentStatus.WaitingForClone : AssignmentStatus.Pending;
+            AssignmentStatus status = waitForBiClone ? AssignmentStatus.PendingBiCopy : AssignmentStatus.Pending;
             // The container may be null here; the assignments are still created, and the container
             // is attached only in the block below.
-            CreateAssignment(session, pvd, container, baseImage, task, status, AssignmentType.BaseImage);
+            CreateAssignment(session, pvd, container, baseImage, task, status, AssignmentType.AssignBaseLayer);
             foreach (BaseImage layer in StaticUtils.Iterate(layers))
             {
                 CreateAssignment(session, pvd, container, layer, task, status, AssignmentType.BaseLayer);
@@ -262,7 +262,7 @@ namespace Ralsalia.Server.Common.Database
                 // they move to 1.
                 if (container.Pvd != null &&
                     container.Pvd.UploadCounter == 0 &&
-                    container.State == ContainerMode.Unassigned)
+                    container.State == ContainerMode.Resumed)
                 {
                     logger.TraceFormat("Setting to 1 the upload-counter for Cvd {0}", container.Pvd.PvdId);
                     // This changes the in-memory Pvd only; it reaches the database only if that
@@ -316,12 +316,12 @@ namespace Ralsalia.Server.Common.Database
         {
             // Only original and pending layer statuses are handled. Any other status returns null
             // rather than a criteria, so callers must check for null.
-            if (layerStatus == LayerStatus.OriginalLayer)
+            if (layerStatus == LayerStatus.Enforced)
             {
                 return ListCvdsFiltered(session)
                     .Add(Restrictions.Eq("actualBaseImageID", biId));
             }
-            else if (layerStatus == LayerStatus.PendingLayer)
+            else if (layerStatus == LayerStatus.Pending)
             {
                 return ListCvdsFiltered(session)
                     .Add(Restrictions.Eq("pendingBaseImageID", biId));
@@ -591,7 +591,7 @@ namespace Ralsalia.Server.Common.Database
                 DomainGroup domainGroup = session.Get<DomainGroup>(groupId.Id);
                 if (domainGroup == null)
                 {
-                    throw new StorageException(ServerEventMajorCode.GROUP_NOT_FOUND, ServerEventMinorCode.GROUP_NOT_FOUND_REMOVE_GROUP,
+                    throw new StorageException(ServerEventMajorCode.REMOVE_GROUP_FAILED, ServerEventMinorCode.GROUP_NOT_FOUND,
                         groupId);
                 }
                 session.Delete(domainGroup);

@@ -153,7 +153,7 @@ namespace Ralsalia.Server.Common.Database
             // methods follow the same pattern.
             if (pageProperties.SortDescription == null)
             {                
-                pageProperties.SortDescription = new SortDescription(ElementProperties.Container_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.CONTAINER_ID, ElementsOrder.ASCENDING);
             }
             ICriteria containers = commonStorageOperations.ListDbContainersFiltered(s, containerType, true);
             if (containers == null)
@@ -175,7 +175,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.View_Policy_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.POLICY_ID, ElementsOrder.ASCENDING);
             }
             ICriteria policies = commonStorageOperations.ListDbPoliciesWithCvdCount(s);
             return GetNextElementsList<PolicyWithCvdCount>(s, policies, pageProperties);
@@ -185,7 +185,7 @@ namespace Ralsalia.Server.Common.Database
 		{
 			if (pageProperties.SortDescription == null)
 			{
-				pageProperties.SortDescription = new SortDescription(ElementProperties.Alarm_Id, ElementsOrder.ASCENDING);
+				pageProperties.SortDescription = new SortDescription(ElementProperties.ALARM_ID, ElementsOrder.ASCENDING);
 			}
 			ICriteria alarmsCriteria = commonStorageOperations.ListDbAlarms(s);
 			return GetNextElementsList<Alarm>(s, alarmsCriteria, pageProperties);
@@ -195,7 +195,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.Event_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.EVENT_ID, ElementsOrder.ASCENDING);
             }
             ICriteria eventsCriteria = commonStorageOperations.ListDbEvents(s);
             return GetNextElementsList<Event>(s, eventsCriteria, pageProperties);
@@ -205,7 +205,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.View_Cvd_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING);
             }            
             
             ICriteria pvdsCriteria = managementStorageOperations.ListCvdsFiltered(s);
@@ -220,7 +220,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.View_Cvd_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING);
             }
 
             var cvdsCriteria = isBaseImage ? managementStorageOperations.ListCvdsFilteredWithBaseLayer(s, biId, layerStatus) :
@@ -236,7 +236,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.View_Cvd_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING);
             }
             var cvdsCriteria = managementStorageOperations.ListCvdsFilteredWithAppLayer(s, layerStatus);
             if (cvdsCriteria == null)
@@ -251,7 +251,7 @@ namespace Ralsalia.Server.Common.Database
             AddArchiveFilter(pageProperties, true);
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.View_Cvd_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING);
             }
 
             ICriteria cvdsCriteria = managementStorageOperations.ListCvdsFilteredIncludingArchive(session);
@@ -266,7 +266,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.Report_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.REPORT_ID, ElementsOrder.ASCENDING);
             }
 
             ICriteria reportsCriteria = managementStorageOperations.ListDbReports(session);
@@ -294,7 +294,7 @@ namespace Ralsalia.Server.Common.Database
             pageProperties.Filter = filter;
             pageProperties.Filter.FilterDescriptions.Add(
                 new FilterDescription(
-                    ElementProperties.View_Cvd_Archived,
+                    ElementProperties.CVD_ARCHIVE_DATE,
                     archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq,
                     null));
         }
@@ -360,7 +360,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.CombinedManagementNodes_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.COMBINED_MGMT_NODE_ID, ElementsOrder.ASCENDING);
             }
 
             ICriteria nodes = commonStorageOperations.ListCombinedMgmtNodes(session);
@@ -371,7 +371,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.LayerGroupWithCvdCount_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.LAYERGROUP_ID, ElementsOrder.ASCENDING);
             }
 
             ICriteria nodes = commonStorageOperations.ListDbLayerGroupsWithBaseLayer(session);
@@ -382,7 +382,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.View_Cvd_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING);
             }
 
             ICriteria cvdsCriteria = managementStorageOperations.ListCvdsFilteredWithUserProfiles(s);
@@ -460,7 +460,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-               pageProperties.SortDescription = new SortDescription(ElementProperties.BaseImageWithCvdCount_Id, ElementsOrder.ASCENDING);
+               pageProperties.SortDescription = new SortDescription(ElementProperties.BASE_IMAGE_ID, ElementsOrder.ASCENDING);
             }
             ICriteria bis = commonStorageOperations.ListDbBisWithCvdCount(s);
             return GetNextElementsList<BaseImageWithCvdCount>(s, bis, pageProperties);
@@ -476,7 +476,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.Task_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.TASK_ID, ElementsOrder.ASCENDING);
             }
             ICriteria domains = commonStorageOperations.ListDbTasks(s);
             return GetNextElementsList<Task>(s, domains, pageProperties);
@@ -538,7 +538,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.Collection_Name, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.COLLECTION_NAME, ElementsOrder.ASCENDING);
             }
             ICriteria pols = s.CreateCriteria(typeof(CollectionWithCount));
             return GetNextElementsList<CollectionWithCount>(s, pols, pageProperties);
@@ -554,7 +554,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.Collection_Name, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.COLLECTION_NAME, ElementsOrder.ASCENDING);
             }
             ICriteria pols = s.CreateCriteria(typeof(CollectionWithCvdCount));
             return GetNextElementsList<CollectionWithCvdCount>(s, pols, pageProperties);
@@ -647,7 +647,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.AuditEvent_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.AUDITEVENT_ID, ElementsOrder.ASCENDING);
             }
 
             ICriteria eventsCriteria = commonStorageOperations.ListDbAuditEvents(s);
@@ -723,10 +723,10 @@ namespace Ralsalia.Server.Common.Database
             // ArgumentException.
             switch (order.SortBy)
             {
-                case ElementProperties.CvdDisconnectInfoWithOrdDev_subnet: sortBy = "subnet"; break;
-                case ElementProperties.CvdDisconnectInfoWithOrdDev_disconnects: sortBy = "disconnects"; break;
-                case ElementProperties.CvdDisconnectInfoWithOrdDev_devices: sortBy = "devices"; break;
-                case ElementProperties.CvdDisconnectInfoWithOrdDev_connectionTime: sortBy = "connectionTime"; break;
+                case ElementProperties.DISCONNECT_SORT_BY_SUBNET: sortBy = "subnet"; break;
+                case ElementProperties.DISCONNECT_SORT_BY_AVERAGE_DISCONNECTS: sortBy = "disconnects"; break;
+                case ElementProperties.DISCONNECT_SORT_BY_NUM_DEVICES: sortBy = "devices"; break;
+                case ElementProperties.DISCONNECT_SORT_BY_AVERAGE_UPLOAD_TIME: sortBy = "connectionTime"; break;
                 default: throw new ArgumentException(order.SortBy.ToString());
             }
             int shortDisconnectInterval = ConfigEnvironment.GetConfigNumericInt("shortDisconnectInterval", 5);
@@ -784,7 +784,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.Container_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.CONTAINER_ID, ElementsOrder.ASCENDING);
             }
 
             ICriteria containers = commonStorageOperations.ListDbContainersFiltered(s, containerType, true);
@@ -812,7 +812,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.Driver_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.DRIVER_ID, ElementsOrder.ASCENDING);
             }
 
             ICriteria driversCriteria = commonStorageOperations.ListDrivers(s);
@@ -833,7 +833,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.BIRulesDetails_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.BI_RULES_ID, ElementsOrder.ASCENDING);
             }
 
             ICriteria rulesCriteria = ListDbBiRulesDetails(s);
@@ -918,7 +918,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.ServerNode_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.SERVER_ID, ElementsOrder.ASCENDING);
             }
 
             ICriteria serversCriteria = commonStorageOperations.ListDbServers(session);
@@ -929,7 +929,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.GatewayServerNode_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.GATEWAY_SERVER_ID, ElementsOrder.ASCENDING);
             }
 
             ICriteria serversCriteria = commonStorageOperations.ListDbGatewayServers(session);
@@ -957,7 +957,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.Volume_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.VOLUME_ID, ElementsOrder.ASCENDING);
             }
 
             ICriteria volumesCriteria = managementStorageOperations.ListDbVolumesWithCvdCount(session);
@@ -975,7 +975,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.Driver_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.DRIVER_ID, ElementsOrder.ASCENDING);
             }
             Folder folder = s.Get<Folder>(folderId.Id);
             if (folder == null)
@@ -994,7 +994,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.Profile_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.PROFILE_ID, ElementsOrder.ASCENDING);
             }
             ICriteria profilesCriteria = s.CreateCriteria(typeof(Profile));
             return GetNextElementsList<Profile>(s, profilesCriteria, pageProperties);
@@ -1017,7 +1017,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.RvmInstance_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.RVM_INSTANCE_ID, ElementsOrder.ASCENDING);
             }
 
             ICriteria domatinsCriteria = managementStorageOperations.ListRvmInstancesFiltered(s);
@@ -1039,7 +1039,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.RvmRestrictionWithEntitlementCount_Id,
+                pageProperties.SortDescription = new SortDescription(ElementProperties.RVM_RESTRICTION_ID,
                                                                      ElementsOrder.ASCENDING);
             }
             var rulesCriteria = s.CreateCriteria(typeof (RvmRestrictionWithEntitlementCount));
@@ -1050,7 +1050,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.RvmEntitlement_Id, ElementsOrder.ASCENDING);
+                pageProperties.SortDescription = new SortDescription(ElementProperties.RVM_ENTITLEMENT_ID, ElementsOrder.ASCENDING);
             }
             ICriteria rulesCriteria = s.CreateCriteria(typeof(RvmEntitlement))
                 .CreateAlias("sourceVm", "sourceVm")
@@ -1073,7 +1073,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.RvmSourceVm_Id,
+                pageProperties.SortDescription = new SortDescription(ElementProperties.RVM_SOURCE_VM_ID,
                                                                      ElementsOrder.ASCENDING);
             }
             var rulesCriteria = s.CreateCriteria(typeof(RvmSourceVm));
@@ -1090,7 +1090,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.RvmRestrictionWithEntitlementCount_Id,
+                pageProperties.SortDescription = new SortDescription(ElementProperties.RVM_RESTRICTION_ID,
                                                                      ElementsOrder.ASCENDING);
             }
             var rulesCriteria = s.CreateCriteria(typeof(RvmRestriction));
@@ -1101,7 +1101,7 @@ namespace Ralsalia.Server.Common.Database
         {
             if (pageProperties.SortDescription == null)
             {
-                pageProperties.SortDescription = new SortDescription(ElementProperties.ActiveDirectoryEntity_Id,
+                pageProperties.SortDescription = new SortDescription(ElementProperties.ACTIVE_DIRECTORY_USERS_AND_GROUPS_ID,
                                                                      ElementsOrder.ASCENDING);
             }
             // Obsolete directory entities are excluded.

@@ -36,7 +36,7 @@ namespace Ralsalia.Server.Common.Entities {
         private ServerNode server;
 
         /// <summary>
-        /// Leaves every field at its default: Status holds code 0 rather than TRANSACTION_RUNNING,
+        /// Leaves every field at its default: Status holds code 0 rather than InProgress,
         /// and StartTime is DateTime.MinValue.
         /// </summary>
         public SubTransaction() {
@@ -58,7 +58,7 @@ namespace Ralsalia.Server.Common.Entities {
             this.majorVersion = machineVersion.Major;
             this.minorVersion = machineVersion.Minor;
             // Every transaction built here starts as running.
-            this.Status = new Ralsalia.Common.ServerError(Ralsalia.Common.ServerError.Code.TRANSACTION_RUNNING);
+            this.Status = new Ralsalia.Common.ServerError(Ralsalia.Common.ServerError.Code.InProgress);
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace Ralsalia.Server.Common.Entities {
             this.baseImage = baseImage;
             this.majorVersion = 0;
             this.minorVersion = 0;
-            this.Status = new Ralsalia.Common.ServerError(Ralsalia.Common.ServerError.Code.TRANSACTION_RUNNING);
+            this.Status = new Ralsalia.Common.ServerError(Ralsalia.Common.ServerError.Code.InProgress);
         }
 
         public virtual DataTransaction DataTransaction {

@@ -63,7 +63,7 @@ namespace Ralsalia.Server.Common.FileSystem
         {
             // A cache hit skips the file entirely and reports success without changing any count.
             SisCheckResult cachedResult = gen2Cache.GetCachedResult(signature);
-            if (cachedResult != SisCheckResult.None)
+            if (cachedResult != SisCheckResult.NotFound)
             {
                 logger.VerboseFormat("Signature {0} is in GEN2 SIS (cached), ignoring increment operation.", signature);
                 return true;
@@ -162,7 +162,7 @@ namespace Ralsalia.Server.Common.FileSystem
         protected void DecrementRefCount(Signature signature, int delta, bool mustExist)
         {
             SisCheckResult cachedResult = gen2Cache.GetCachedResult(signature);
-            if (cachedResult != SisCheckResult.None)
+            if (cachedResult != SisCheckResult.NotFound)
             {
                 return;
             }
@@ -227,7 +227,7 @@ namespace Ralsalia.Server.Common.FileSystem
                                 new FileProperties
                                     {
                                             path = sisPath,
-                                            type = FileType.File
+                                            type = FileType.PlainData
                                     };
                         // At zero the file is deleted rather than given a zero header. This
                         // happens while the stream is open and locked, which is why delete sharing
@@ -273,7 +273,7 @@ namespace Ralsalia.Server.Common.FileSystem
                     FileProperties openFileProperties = new FileProperties
                                         {
                                                 path = sisPath,
-                                                type = FileType.File
+                                                type = FileType.PlainData
                                         };
                     stream = baseFileSystem.OpenFile(openFileProperties, FileMode.Open,
                                                      FileAccess.ReadWrite, fileShare, FileStreamFlags.None);
@@ -284,10 +284,10 @@ namespace Ralsalia.Server.Common.FileSystem
                         if (mustExist)
                         {
                             logger.ErrorFormat("Internal SIS inconsistency, cannot find SIS entry for existing signature: {0}", sisPath);
-                            CommonServerStatisticsInfrastructure.TryIncrementSparseStatisticAtVolume(MetricType.REMOTE_STORAGE_SIS_FILE_NOT_FOUND_ERROR_COUNT, 1, remoteStorageInfo.Id);
-                            serverCommonEnvironment.EventLogger.ReportAndLogEvent(EventSeverity.Error,
-                                                                                  ServerEventMajorCode.Volumes,
-                                                                                  ServerEventMinorCode.SIS_FILE_NOT_FOUND,
+                            CommonServerStatisticsInfrastructure.TryIncrementSparseStatisticAtVolume(MetricType.VolumeSISInconsistencyEvents, 1, remoteStorageInfo.Id);
+                            serverCommonEnvironment.EventLogger.ReportAndLogEvent(EventSeverity.Critical,
+                                                                                  ServerEventMajorCode.INTERNAL_SIS_INCONSISTENCY,
+                                                                                  ServerEventMinorCode.VOLUME_CONSISTENCY_ERROR_DETECTED,
                                                                                   null,
                                                                                   remoteStorageInfo.Name,
                                                                                   remoteStorageInfo.Path, sig.ToString());

@@ -84,7 +84,7 @@ namespace Ralsalia.Server.Common.Integrity
                 }
             }
 
-            IStreamingManifest manifest = ManifestUtils.GetBinaryStreamingManifest(integrityFileOpener, "manifest");
+            IStreamingManifest manifest = BinaryStreamingManifest.GetBinaryStreamingManifest(integrityFileOpener, "manifest");
             BaseImageNodeProcessor nodeProcessor = new BaseImageNodeProcessor(biCombinedFileOpener, writeableFileSystem, alternateVolumes, this);
             
             bool result = VerifyManifest(manifest, "base layer", nodeProcessor, queueStatus);
@@ -415,8 +415,8 @@ namespace Ralsalia.Server.Common.Integrity
 
                 // The live manifest must be moved aside first so the name "manifest" is free for
                 // the fixed one.
-                writeableFileSystem.MoveFile(new FileProperties { path = "manifest", type = FileType.DiskOnly }, backupManifestName);
-                writeableFileSystem.MoveFile(new FileProperties { path = "manifest" + ImageIntegrityFixedManifestSuffix, type = FileType.DiskOnly }, "manifest");
+                writeableFileSystem.MoveFile(new FileProperties { path = "manifest", type = FileType.DiskOnlyData }, backupManifestName);
+                writeableFileSystem.MoveFile(new FileProperties { path = "manifest" + ImageIntegrityFixedManifestSuffix, type = FileType.DiskOnlyData }, "manifest");
             }
         }
     }

@@ -344,7 +344,7 @@ namespace Ralsalia.Server.Common.MongoServices
 
                     // An unreachable or unchecked replica uses up one of the five attempts. After
                     // all five, the normal config is restored and an exception is thrown.
-                    if (authenticationStatus == MongoConnectionStatus.NotConnected || authenticationStatus == MongoConnectionStatus.NotChecked)
+                    if (authenticationStatus == MongoConnectionStatus.NotConnected || authenticationStatus == MongoConnectionStatus.Unknown)
                     {
                         continue;
                     }
@@ -862,7 +862,7 @@ namespace Ralsalia.Server.Common.MongoServices
                         && ServerNodeIsUp(node.Server))
                     {
                         node.IsActive = true;
-                        node.InactiveCause = MongoInactiveCause.None;
+                        node.InactiveCause = MongoInactiveCause.Default;
                         activatedArbitersCounter++;
                         logger.TraceFormat("Activated arbiter: {0}", node.HostName);
                     }

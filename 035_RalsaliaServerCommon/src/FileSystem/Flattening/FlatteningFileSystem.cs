@@ -152,7 +152,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 			return underlyingFileSystem.Exists(new FileProperties
 			                                   	{
 			                                   		path = StringUtils.ConcatPath(layerId, ".archive"),
-			                                   		type = FileType.Directory
+			                                   		type = FileType.DiskOnlyData
 			                                   	});
 		}
 
@@ -290,7 +290,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 			underlyingFileSystem.SetMetadata(new FileProperties
 			                                 {
 			                                 	path = PathUtils.GetTempPath(path),
-			                                    type = FileType.File
+			                                    type = FileType.PlainData
 			                                 }, metaData);
 		}
 
@@ -471,7 +471,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 			underlyingFileSystem.DeleteDir(new FileProperties
 			                               	{
 			                               		path = workDir,
-			                                	type = FileType.Directory
+			                                	type = FileType.DiskOnlyData
 			                               	}, false);
 			logger.TraceFormat("Flattened layers: {0} -> {1}", workDir, baseDir);
 			queueStatus.ThrowIfShouldStop();
@@ -482,7 +482,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 			// Acts only when the newer layer has a .bi folder. The base's folder is dropped and
 			// replaced, not merged; otherwise the base keeps its own.
 			String workInfoDir = StringUtils.ConcatPath(workDir, ".bi");
-			if (underlyingFileSystem.Exists(new FileProperties { path = workInfoDir, type = FileType.Directory }))
+			if (underlyingFileSystem.Exists(new FileProperties { path = workInfoDir, type = FileType.DiskOnlyData }))
 			{
 				ClearLayersInfo(baseDir);
 				String baseInfoDir = StringUtils.ConcatPath(baseDir, ".bi");
@@ -519,7 +519,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 			// for that file delete.
 			if (!underlyingFileSystem.IsDir(activeTarget)) // no directory overwriting hazzle
 			{
-				underlyingFileSystem.DeleteFile(new FileProperties { path = activeTarget.TrimEnd('\\'), type = FileType.Directory });
+				underlyingFileSystem.DeleteFile(new FileProperties { path = activeTarget.TrimEnd('\\'), type = FileType.DiskOnlyData });
 				underlyingFileSystem.MoveDir(workDir, activeTarget);
 				statManager.Increment(CounterNames.ArchiveItemsClaimedOk);
 				return;
@@ -548,7 +548,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 			// folder.
 			if (!String.IsNullOrEmpty(subPath)) // do not remove work-dir (delete it later)
 			{
-				underlyingFileSystem.DeleteDir(new FileProperties { path = workDir, type = FileType.Directory }, false);
+				underlyingFileSystem.DeleteDir(new FileProperties { path = workDir, type = FileType.DiskOnlyData }, false);
 			}
 		}
 
@@ -584,7 +584,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 					underlyingFileSystem.DeleteDir(new FileProperties
 					                               {
 					                               	path = dir,
-					                                type = FileType.Directory
+					                                type = FileType.DiskOnlyData
 					                               }, true);
 				}
 			}
@@ -611,7 +611,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 				using (tempFileSystem.CreateFile(new FileProperties
 				                                 {
 				                                 	path = StringUtils.ConcatPath(".bi", layersInfo.CoreLayer.ToString()),
-				                                 	type = FileType.Directory
+				                                 	type = FileType.DiskOnlyData
 				                                 }, FileStreamFlags.AsyncIoFlag))
 				{
 				}
@@ -626,7 +626,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 						using (tempFileSystem.CreateFile(new FileProperties
 						                                 {
 						                                 	path = StringUtils.ConcatPath(".bi", appLayer + ".layer000"),
-						                                 	type = FileType.Directory
+						                                 	type = FileType.DiskOnlyData
 						                                 }, FileStreamFlags.AsyncIoFlag))
 						{
 						}
@@ -640,7 +640,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 			underlyingFileSystem.DeleteDir(new FileProperties
 			                               {
 			                               	path = StringUtils.ConcatPath(layerId, ".bi"),
-			                                type = FileType.Directory
+			                                type = FileType.DiskOnlyData
 			                               }, true);
 		}
 
@@ -899,7 +899,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 			using (underlyingFileSystem.CreateFile(new FileProperties
 			                                       {
 			                                       	path = StringUtils.ConcatPath(layerId, path),
-			                                        type = FileType.Directory
+			                                        type = FileType.DiskOnlyData
 			                                       }, FileStreamFlags.AsyncIoFlag))
 			{
 			}
@@ -952,7 +952,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 			logger.VerboseFormat("Flattening file: {0} -> {1}", workDiskPath, activeTarget);
 			var merged = false;
 			Boolean isSrcNegativeFile = false;
-			var activeTargetProps = new FileProperties { path = activeTarget, type = FileType.Directory };
+			var activeTargetProps = new FileProperties { path = activeTarget, type = FileType.DiskOnlyData };
 			// A base directory where the newer layer has a file is deleted recursively, so
 			// negative files inside it mark older diffs first.
 			if (underlyingFileSystem.Exists(activeTargetProps))
@@ -975,12 +975,12 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 			if (merged|| IsFlatteningNegativeFileToFirstVer(isSrcNegativeFile, workDiskPath, baseDir))
 			{
 				logger.VerboseFormat("File: {0} was merged", workDiskPath);
-				underlyingFileSystem.DeleteFile(new FileProperties { path = workDiskPath, type = FileType.Directory });
+				underlyingFileSystem.DeleteFile(new FileProperties { path = workDiskPath, type = FileType.DiskOnlyData });
 			}
 			else
 			{
 				logger.VerboseFormat("File: {0} was moved -> {1}", workDiskPath, activeTarget);
-				underlyingFileSystem.MoveFile(new FileProperties { path = workDiskPath, type = FileType.Directory }, activeTarget);
+				underlyingFileSystem.MoveFile(new FileProperties { path = workDiskPath, type = FileType.DiskOnlyData }, activeTarget);
 			}
 			statManager.Increment(CounterNames.ArchiveItemsClaimedOk);
 			// Stop checks run only after a file is fully moved or merged. A stopped flatten leaves
@@ -1108,14 +1108,14 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 		{
 			// The old cache is removed first. If the work file has none, the base is left without
 			// one.
-			underlyingFileSystem.DeleteFile(new FileProperties { path = baseName + ":HashCache", type = FileType.Directory });
-			using (IFileStream workStream = underlyingFileSystem.OpenFileRead(new FileProperties { path = workName + ":HashCache", type = FileType.Directory }))
+			underlyingFileSystem.DeleteFile(new FileProperties { path = baseName + ":HashCache", type = FileType.DiskOnlyData });
+			using (IFileStream workStream = underlyingFileSystem.OpenFileRead(new FileProperties { path = workName + ":HashCache", type = FileType.DiskOnlyData }))
 			{
 				if (workStream == null)
 				{
 					return;
 				}
-				using (IFileStream baseStream = underlyingFileSystem.CreateFile(new FileProperties { path = baseName + ":HashCache", type = FileType.Directory }))
+				using (IFileStream baseStream = underlyingFileSystem.CreateFile(new FileProperties { path = baseName + ":HashCache", type = FileType.DiskOnlyData }))
 				{
 					DataUtils.CopyContent(workStream, baseStream, queueStatus);
 				}
@@ -1125,24 +1125,24 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 		private void CopyNegativeFlagIfNeeded(String workName, String baseName)
 		{
 			// Sets or clears the base's flag to match the work file.
-			if (underlyingFileSystem.Exists(new FileProperties { path = workName + ":NegativeFile", type = FileType.Directory }))
+			if (underlyingFileSystem.Exists(new FileProperties { path = workName + ":NegativeFile", type = FileType.DiskOnlyData }))
 			{
-				underlyingFileSystem.CreateFile(new FileProperties { path = baseName + ":NegativeFile", type = FileType.Directory }).Dispose();
+				underlyingFileSystem.CreateFile(new FileProperties { path = baseName + ":NegativeFile", type = FileType.DiskOnlyData }).Dispose();
 			}
 			else
 			{
-				underlyingFileSystem.DeleteFile(new FileProperties { path = baseName + ":NegativeFile", type = FileType.Directory });
+				underlyingFileSystem.DeleteFile(new FileProperties { path = baseName + ":NegativeFile", type = FileType.DiskOnlyData });
 			}
 		}
 
 		private Boolean IsDiff(String path)
 		{
-			return underlyingFileSystem.Exists(new FileProperties { path = path + ":DiffFile", type = FileType.Directory });
+			return underlyingFileSystem.Exists(new FileProperties { path = path + ":DiffFile", type = FileType.DiskOnlyData });
 		}
 
 		private Boolean IsNegativeFile(String path)
 		{
-			return underlyingFileSystem.Exists(new FileProperties { path = path + ":NegativeFile", type = FileType.Directory });
+			return underlyingFileSystem.Exists(new FileProperties { path = path + ":NegativeFile", type = FileType.DiskOnlyData });
 		}
 
 		private IStagingArea GetStagingArea(ArchiveInfo archiveInfo, IDedupIndex dedupIndex = null)
@@ -1172,7 +1172,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 					{
 						MarkPreviousVersionAsFinal(filePath);
 					}
-					underlyingFileSystem.DeleteFile(new FileProperties { path = filePath, type = FileType.Directory });
+					underlyingFileSystem.DeleteFile(new FileProperties { path = filePath, type = FileType.DiskOnlyData });
 
                     queueStatus.ThrowIfShouldStop();
 					if (bound != null && bound.TaskShouldStop())
@@ -1181,7 +1181,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 					}
 				}
 			}
-			underlyingFileSystem.DeleteDir(new FileProperties { path = path, type = FileType.Directory }, true);
+			underlyingFileSystem.DeleteDir(new FileProperties { path = path, type = FileType.DiskOnlyData }, true);
 		}
 
 		/// <summary>
@@ -1201,7 +1201,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 				var path2 = revision + pathWithoutLayer;
 				if (IsDiff(path2))
 				{
-					underlyingFileSystem.CreateFile(new FileProperties { path = path2 + ":NegativeFile", type = FileType.Directory }).Dispose();
+					underlyingFileSystem.CreateFile(new FileProperties { path = path2 + ":NegativeFile", type = FileType.DiskOnlyData }).Dispose();
 					break;
 				}
 			}
@@ -1221,7 +1221,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 			public void DeletePath(String path, IQueueStatus queueStatus, ITaskBound iterativeBound)
 			{
 				var activeDstPath = StringUtils.ConcatPath(baseDir, path);
-				var activeTargetProps = new FileProperties { path = activeDstPath, type = FileType.Directory };
+				var activeTargetProps = new FileProperties { path = activeDstPath, type = FileType.DiskOnlyData };
 				// path is relative to baseDir. A directory goes through DeleteBaseDir so negative
 				// files inside mark older diffs; a missing path is ignored.
 				if (ffs.underlyingFileSystem.IsDir(activeDstPath))

@@ -22,7 +22,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
         /// </summary>
         public bool TryFetchFile(IFileSystemConnector fsConnector, FileProperties fileProperties, string version)
         {
-            fileProperties.type = FileType.File;
+            fileProperties.type = FileType.PlainData;
             Result = fsConnector.SrcFileSystem.GetMetadata(fileProperties);
             if (Result == null)
             {

@@ -15,7 +15,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3
     /// Self-rescheduling job that cycles through the integrity steps. All of its progress lives in
     /// the serialized DataIntegritySerializableState.
     /// </summary>
-    [SerializableWorkTask(WorkTasks.DataIntegrityScanWorkTask)]
+    [SerializableWorkTask(WorkTasks.DataIntegrityScanTask)]
     public class DataIntegrityScanWorkTask : WorkTaskV3Base
     {
         private readonly DataIntegrityScanEnvironment taskEnvironment;

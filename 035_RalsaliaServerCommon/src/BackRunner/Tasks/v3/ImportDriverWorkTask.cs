@@ -17,7 +17,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3
     /// Work task that waits for earlier import-driver tasks, counts the INF files, imports them and
     /// reports progress. All state lives in the environment.
     /// </summary>
-    [SerializableWorkTask(WorkTasks.ImportDriversV2)]
+    [SerializableWorkTask(WorkTasks.ImportDriversTask)]
     public class ImportDriverWorkTask : WorkTaskV3Base
     {
         /// <summary>

@@ -15,7 +15,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3
     /// Hidden integrity check on a stored image. Its states are invisible and it cannot be
     /// cancelled.
     /// </summary>
-    [SerializableWorkTask(WorkTasks.LightDataIntegrity)]
+    [SerializableWorkTask(WorkTasks.LightIntegrityScanTask)]
     public class LightDataIntegrityWorkTask : WorkTaskV3Base
     {
         private static readonly ILogger logger;

@@ -18,7 +18,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3
     /// <summary>
     /// This task moves a cvd to a new volume.
     /// </summary>
-    [SerializableWorkTask(WorkTasks.MoveCvdWorkTaskV3)]
+    [SerializableWorkTask(WorkTasks.MoveCvdTask)]
     public class MoveCvdWorkTask : WorkTaskV3Base
     {
         private static readonly ILogger logger = LogFactory.GetLogger(typeof(MoveCvdWorkTask));
@@ -347,9 +347,9 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3
                 logger.Error("Fatal exception when running MoveCvd task, trying to resume devices.", e);
 
                 this.ServerCommonEnvironment.EventLogger.ReportAndLogEvent(
-                    EventSeverity.Error,
-                    ServerEventMajorCode.CvdManager,
-                    ServerEventMinorCode.TaskFailure,
+                    EventSeverity.Critical,
+                    ServerEventMajorCode.MOVE_CVD_FAILED,
+                    ServerEventMinorCode.TASK_INCOMPLETE,
                     e,
                     new string[] { "CVD", this.taskEnvironment.CvdId.ToString() });
             }

@@ -15,7 +15,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3
     /// Deletes a list of CVDs one at a time. Progress is driven by four static state tables, and
     /// the environment's execution path picks which one is active.
     /// </summary>
-    [SerializableWorkTask(WorkTasks.RemoveCVD)]
+    [SerializableWorkTask(WorkTasks.RemoveCvdTask)]
     public class RemoveCvdWorkTask : WorkTaskV3Base
     {
         #region Types

@@ -166,9 +166,9 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
                     Path = taskState.sourceRoot,
                     Capacity = 0,
                     FreeSpace = 0,
-                    State = VolumeState.Up,
+                    State = VolumeState.Mounted,
                     Id = 0,
-                    UserState = VolumeUserState.Enabled
+                    UserState = VolumeUserState.Accepting
                 };
             }
         }

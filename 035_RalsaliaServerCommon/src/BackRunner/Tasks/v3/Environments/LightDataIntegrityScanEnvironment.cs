@@ -187,8 +187,8 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
                     // The delta covers the manifest from the null-archive opener against that of
                     // the last scanned archive; only its entries are checked. With no scanned
                     // archive, an empty Manifest is the comparison side.
-                    refferenceManifest = ManifestUtils.GetBinaryStreamingManifest(FlatteningFileSystem.GetArchiveOpener(null), "manifest");
-                    compareToManifest = (sa == null ? (IStreamingManifest) new Manifest() : ManifestUtils.GetBinaryStreamingManifest(FlatteningFileSystem.GetArchiveOpener(sa), "manifest"));
+                    refferenceManifest = BinaryStreamingManifest.GetBinaryStreamingManifest(FlatteningFileSystem.GetArchiveOpener(null), "manifest");
+                    compareToManifest = (sa == null ? (IStreamingManifest) new Manifest() : BinaryStreamingManifest.GetBinaryStreamingManifest(FlatteningFileSystem.GetArchiveOpener(sa), "manifest"));
                 }
                 catch (NullReferenceException e)
                 {

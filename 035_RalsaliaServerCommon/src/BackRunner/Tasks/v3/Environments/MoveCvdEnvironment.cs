@@ -401,7 +401,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
                 });
 
 
-                this.ServerCommonEnvironment.EventLogger.ReportAndLogEvent(default(long?), currentCvdId.Id, default(int?), default(int?), EventSeverity.Critical, ServerEventMajorCode.MoveCvdFailed, ServerEventMinorCode.MoveCvdCopyErrorDetected, pvd.Name, currentCvdId.ToString());
+                this.ServerCommonEnvironment.EventLogger.ReportAndLogEvent(default(long?), currentCvdId.Id, default(int?), default(int?), EventSeverity.Critical, ServerEventMajorCode.MOVE_CVD_FAILED, ServerEventMinorCode.CVD_CONSISTENCY_ERROR_DETECTED, pvd.Name, currentCvdId.ToString());
                 this.taskState.errorInCurrentCvdDetected = true;
             }
         }        
@@ -416,7 +416,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
             // ids 2, 3 and 4 and end at index 5.
             while (this.taskState.currCvdIndex < this.taskState.cvdIds.Length)
             {
-                this.ServerCommonEnvironment.EventLogger.ReportAndLogEvent(default(long?), CvdId.Id, default(int?), default(int?), EventSeverity.Warning, ServerEventMajorCode.MoveCvdCanceled, ServerEventMinorCode.MoveCvdCanceledForCvd, CvdId.ToString());
+                this.ServerCommonEnvironment.EventLogger.ReportAndLogEvent(default(long?), CvdId.Id, default(int?), default(int?), EventSeverity.Warning, ServerEventMajorCode.MOVE_CVD_CANCELED_BY_USER, ServerEventMinorCode.TASK_ASSIGNMENT_CANCELLED, CvdId.ToString());
                 this.taskState.currCvdIndex++;
             }
         }

@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+using System.Linq;
+using Ralsalia.Common.SerializedObjects;
+
+namespace Ralsalia.Server.Common
+{
+    /// <summary>
+    /// Where things live on a volume, and small collection helpers. A CVD's files are under
+    /// "CVDs\&lt;id&gt;", a base image version's under "BaseImages\&lt;id&gt;\&lt;major&gt;.&lt;minor&gt;", and the
+    /// objects a CVD carries (inventories, minimal sets) under "CvdObjects" inside a layer.
+    /// </summary>
+    public static class StaticUtils
+    {
+        public static string ConstructCvdPath(PvdId cvdId)
+        {
+            return @"CVDs\" + cvdId.Id;
+        }
+
+        /// <summary>
+        /// The place a CVD is moved to while a task (known by its work queue entry) handles it.
+        /// </summary>
+        public static string ConstructCvdTmpPath(long serializedId, PvdId cvdId)
+        {
+            return @"Temp\" + serializedId + @"\" + cvdId.Id;
+        }
+
+        public static string ConstructBiVersionPath(ImageIdentifier biIdentifier)
+        {
+            return @"BaseImages\" + biIdentifier.ID + @"\" + biIdentifier.Version;
+        }
+
+        public static string ConstructCvdObjectPath(string objectName)
+        {
+            return @"CvdObjects\" + objectName;
+        }
+
+        /// <summary>
+        /// The restore token a device gets, from the device's token and (when known) the CVD
+        /// version it restores: "&lt;token&gt;" or "&lt;token&gt;;&lt;major&gt;.&lt;minor&gt;". A device without a
+        /// token gives null.
+        /// </summary>
+        public static string GetSerializedRestoreToken(this long? token, ImageVersion version = null)
+        {
+            if (token == null)
+            {
+                return null;
+            }
+            return version == null ? token.Value.ToString() : token.Value + ";" + version;
+        }
+
+        /// <summary>
+        /// Adds the items the collection does not hold yet; true when any was added.
+        /// </summary>
+        public static bool AddAll<T>(this ICollection<T> collection, IEnumerable<T> items)
+        {
+            bool added = false;
+            foreach (T item in items)
+            {
+                if (!collection.Contains(item))
+                {
+                    collection.Add(item);
+                    added = true;
+                }
+            }
+            return added;
+        }
+
+        /// <summary>
+        /// The items, or none when the sequence is null.
+        /// </summary>
+        public static IEnumerable<T> Iterate<T>(this IEnumerable<T> items)
+        {
+            return items ?? Enumerable.Empty<T>();
+        }
+    }
+}
