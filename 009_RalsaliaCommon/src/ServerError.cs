@@ -95,6 +95,8 @@ namespace Ralsalia.Common
             SecurityServiceError,
             CouldNotRetrieveBootInfo,
             FileNotRetrievableAtThisMoment,
+            AccinstGuidAlreadyInUse,
+            AccinstUserCannotCreateMobileId,
             /// <summary>
             /// The transfer completed, but a drive letter of the CVD changed meanwhile.
             /// </summary>
