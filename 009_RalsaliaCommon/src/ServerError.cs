@@ -97,6 +97,10 @@ namespace Ralsalia.Common
             FileNotRetrievableAtThisMoment,
             AccinstGuidAlreadyInUse,
             AccinstUserCannotCreateMobileId,
+            /// <summary>
+            /// The transfer completed, but a drive letter of the CVD changed meanwhile.
+            /// </summary>
+            DiskLetterChanged,
         };
 
         private readonly Code code;

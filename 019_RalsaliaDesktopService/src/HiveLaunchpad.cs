@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.Marquee;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Win32;
-using Ralsalia.Desktop.Tee.Container.Enumerators;
 using T = Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
@@ -97,7 +94,7 @@ namespace Ralsalia.Desktop.Service
 
 		private bool IsInImageCache(string path)
 		{
-			return PathUtils.IsSubDirectory(paths.GetPath(SpecialPath.ImageCache), path);
+			return PathUtils.IsSubDirectory(paths.GetPath(SpecialPath.ImageCachePath), path);
 		}
 
 		public void ClearState()
@@ -261,7 +258,7 @@ namespace Ralsalia.Desktop.Service
 			// Assumes path lies under the image cache. For example,
 			// "<cache>\img\Windows\config\SAM" becomes "Windows\config\SAM" once the first folder
 			// is dropped, and is then volumized.
-			var relativeToSuspend = PathUtils.RemoveFrontSlash(path.Substring(paths.GetPath(SpecialPath.ImageCache).Length));
+			var relativeToSuspend = PathUtils.RemoveFrontSlash(path.Substring(paths.GetPath(SpecialPath.ImageCachePath).Length));
 			if (relativeToSuspend.Length == 0) // We were passed the actual cache folder:
 			{
 				return null;

@@ -1,5 +1,5 @@
 using Ralsalia.Common;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Desktop.Common;
 using System.Collections.Generic;
@@ -52,7 +52,7 @@ namespace Ralsalia.Desktop.Service
 
         private string HivePath(string hiveName)
         {
-            string suspendedRootPath = Self.GetPathLore().GetPath(SpecialPath.Suspend);
+            string suspendedRootPath = Self.GetPathLore().GetPath(SpecialPath.ScratchpadPath);
 
             return PathUtils.FullPath(suspendedRootPath, hiveName);
         }

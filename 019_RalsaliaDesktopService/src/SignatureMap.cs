@@ -7,8 +7,8 @@ using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Desktop.Common.EventCodes;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -246,12 +246,12 @@ namespace Ralsalia.Desktop.Service
 
         private string SignatureMapPath()
         {
-            string cachePath = Self.GetPathLore().GetPath(SpecialPath.PatchArchiveCachePath);
+            string cachePath = Self.GetPathLore().GetPath(SpecialPath.ManifestCachePath);
             return PathUtils.FullPath(cachePath, "SignatureMap.bin");
         }
         private string BlacklistPath()
         {
-            string workFilesDir = Self.GetPathLore().GetPath(SpecialPath.WorkFilesPath);
+            string workFilesDir = Self.GetPathLore().GetPath(SpecialPath.AgentWorkDir);
             return PathUtils.FullPath(workFilesDir, "SignatureMapBlacklist.bin");
         }
 

@@ -11,14 +11,14 @@ namespace Ralsalia.Server.Common.Tests
 {
     public class QueryFilterTests
     {
-        private static DeviceRow Device(long id, string name, int state = 0, long attributes = 0, bool proxy = false,
+        internal static DeviceRow Device(long id, string name, int state = 0, long attributes = 0, bool proxy = false,
             bool pause = false, int major = 1, int minor = 0)
         {
             return new DeviceRow { id = id, machineName = name, state = state, attributes = attributes, proxy = proxy,
                 proxyPause = pause, majorVersion = major, minorVersion = minor };
         }
 
-        private static FilterExpression Expression(FilterExpression expression, params object[] parts)
+        internal static FilterExpression Expression(FilterExpression expression, params object[] parts)
         {
             foreach (var part in parts)
             {
@@ -30,12 +30,12 @@ namespace Ralsalia.Server.Common.Tests
             return expression;
         }
 
-        private static FilterDescription Where(ElementProperties field, QueryFilterOperator op, object value)
+        internal static FilterDescription Where(ElementProperties field, QueryFilterOperator op, object value)
         {
             return new FilterDescription(field, op, value);
         }
 
-        private static long[] Ids(ISession session, FilterExpression filter)
+        internal static long[] Ids(ISession session, FilterExpression filter)
         {
             ICriteria criteria = session.CreateCriteria<DeviceRow>();
             QueryFilterManager.Instance.ApplyFilters(session, criteria, filter);
@@ -128,6 +128,26 @@ namespace Ralsalia.Server.Common.Tests
                 Assert.Equal(new long[] { 3 }, Ids(session, Expression(FilterExpressions.And(),
                     Where(ElementProperties.CONTAINER_MACHINE_NAME, QueryFilterOperator.Ends, "%"))));
             }
+        }
+
+        [Fact]
+        public void SizeInMegabytesMatchesTheBytesWithinHalfAMegabyte()
+        {
+            const long mb = 1024 * 1024;
+            using (var session = QueryTestDatabase.Open(Sized(1, 15 * mb), Sized(2, 15 * mb + mb / 4), Sized(3, 16 * mb), Sized(4, 14 * mb)))
+            {
+                Assert.Equal(new long[] { 1, 2 }, Ids(session, Expression(FilterExpressions.And(),
+                    Where(ElementProperties.CONTAINER_UPLOAD_TOTAL_BYTE_COUNT, QueryFilterOperator.Eq, 15.2f))));
+                Assert.Equal(new long[] { 3 }, Ids(session, Expression(FilterExpressions.And(),
+                    Where(ElementProperties.CONTAINER_UPLOAD_TOTAL_BYTE_COUNT, QueryFilterOperator.Gt, 15.2f))));
+            }
+        }
+
+        private static DeviceRow Sized(long id, long bytes)
+        {
+            var row = Device(id, "s" + id);
+            row.uploadTotalByteCount = bytes;
+            return row;
         }
 
         [Fact]

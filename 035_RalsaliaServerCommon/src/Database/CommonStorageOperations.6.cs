@@ -4,20 +4,13 @@ using System.Linq;
 using System.Text;
 using Ralsalia.Common;
 using Ralsalia.Common.Events;
-using Ralsalia.Common.File;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.Reporting;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Serialization;
 using Ralsalia.Common.Web;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.Reporting;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
-using Ralsalia.Server.Common.Management.Server.Server.Rvm.CachedObjects;
-using Ralsalia.Server.Common.Management.Server.Server.Rvm.Web;
-using Ralsalia.Server.Common.Reporting;
 using System.Collections;
 using NHibernate.Util;
 using NHibernate.Metadata;
@@ -25,9 +18,6 @@ using NHibernate.Type;
 using NHibernate.Criterion;
 using NHibernate;
 using NHibernate.Transform;
-using Ralsalia.Server.Common.Inventory;
-using Ralsalia.Server.Common.Management.Server.Server.Inventory;
-using Ralsalia.Server.Common.Policies;
 using NHibernate.Cfg;
 
 namespace Ralsalia.Server.Common.Database
@@ -48,7 +38,7 @@ namespace Ralsalia.Server.Common.Database
             rvmInstanceToUpdate.Status = status;
             RvmInstanceState state = rvmInstanceToUpdate.Status.Mode;
             bool fixedStatus = state == RvmInstanceState.Revoked ||
-                state == RvmInstanceState.ForceRestart;
+                state == RvmInstanceState.PendingLockout;
             MakePendingSync(rvmInstanceToUpdate, fixedStatus);
             session.Update(rvmInstanceToUpdate);
         }
@@ -82,7 +72,7 @@ namespace Ralsalia.Server.Common.Database
                 rvmInstanceToUpdate.Restriction = restriction;
                 RvmInstanceState state = rvmInstanceToUpdate.Status.Mode;
                 bool fixedStatus = state == RvmInstanceState.Revoked ||
-                    state == RvmInstanceState.ForceRestart;
+                    state == RvmInstanceState.PendingLockout;
                 MakePendingSync(rvmInstanceToUpdate, fixedStatus);
                 session.Update(rvmInstanceToUpdate);
             });
@@ -423,7 +413,7 @@ namespace Ralsalia.Server.Common.Database
                 instance.RevokingTime = DateTime.Now;
                 instance.Status = new RvmInstanceStatus
                 {
-                    Mode = RvmInstanceState.WipeNeeded
+                    Mode = RvmInstanceState.PendingWipe
                 };
                 instance.RestrictionSettings.LastPolicyUpdateTime =
                     DateTime.UtcNow;
@@ -445,7 +435,7 @@ namespace Ralsalia.Server.Common.Database
             rvmInstanceToUpdate.RevokingTime = DateTime.Now;
             rvmInstanceToUpdate.Status = new RvmInstanceStatus
             {
-                Mode = RvmInstanceState.ForceRestart
+                Mode = RvmInstanceState.PendingLockout
             };
             rvmInstanceToUpdate.RestrictionSettings.LastPolicyUpdateTime =
                 DateTime.UtcNow;
@@ -474,10 +464,10 @@ namespace Ralsalia.Server.Common.Database
             {
                 rvmInstanceToUpdate.Status = new RvmInstanceStatus
                 {
-                    Mode = RvmInstanceState.RestartNeeded
+                    Mode = RvmInstanceState.PendingReactivate
                 };
             }
-            if(rvmInstanceToUpdate.Status.Mode == RvmInstanceState.ForceRestart)
+            if(rvmInstanceToUpdate.Status.Mode == RvmInstanceState.PendingLockout)
             {
                 rvmInstanceToUpdate.Status = new RvmInstanceStatus
                 {
@@ -523,7 +513,7 @@ namespace Ralsalia.Server.Common.Database
                 // InstanceInUseSafeShutdownNeeded are moved to PendingSync, and all others keep
                 // their mode.
                 bool fixedStatus = state !=
-                    RvmInstanceState.InstanceInUseSafeShutdownNeeded;
+                    RvmInstanceState.PendingSync;
                 MakePendingSync(instance, fixedStatus);
             }
 
@@ -567,7 +557,7 @@ namespace Ralsalia.Server.Common.Database
                 Reuse = entitlement.Reuse,
                 Status = new RvmInstanceStatus
                 {
-                    Mode = RvmInstanceState.VirginPendingCreation
+                    Mode = RvmInstanceState.Preparing
                 }
             };
 
@@ -661,13 +651,13 @@ namespace Ralsalia.Server.Common.Database
             long candidateMacAddress = (long)instances.First().RestrictionSettings.MacAddress + 1;
             if (candidateMacAddress > macAddressRangeEnd)
             {
-                throw new StorageException(ServerEventMajorCode.MacRangeCapacityExceeded,
-                    ServerEventMinorCode.InvalidEntitlementMacAddressRange);
+                throw new StorageException(ServerEventMajorCode.CREATE_ENTITLEMENT_FAILED,
+                    ServerEventMinorCode.RVM_MACADDRESSRANGE_NO_CAPACITY);
             }
             return candidateMacAddress;
         }
 
-        private static void GetEventsForAggregation(ISession session,
+        private void GetEventsForAggregation(ISession session,
             DateTime startTime, TimeSpan duration)
         {
             // Both bounds are widened by duration. With a start of 10:00 and a duration of 5

@@ -12,11 +12,8 @@ using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Sql;
-using Ralsalia.Management.Common.Filter;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Filter;
-using Ralsalia.Common.SerializedObjects.Comparers;
 using NHibernate.Type;
 using NHibernate.Transform;
 
@@ -38,7 +35,7 @@ namespace Ralsalia.Server.Common.Database
             
             // The upload counters and progress restart from zero. The changes are written when the
             // session flushes the loaded entities.
-            container.PendingState = PendingState.Operative;
+            container.PendingState = PendingState.NotPending;
             container.OperationTime = DateTime.UtcNow;
             container.UploadTotalByteCount = 0;
             container.UploadTotalByteDone = 0;
@@ -154,7 +151,7 @@ namespace Ralsalia.Server.Common.Database
 
             if (task == null)
             {
-                throw new StorageException(ServerEventMajorCode.APP, ServerEventMinorCode.TASK_NOT_FOUND, taskId);
+                throw new StorageException(ServerEventMajorCode.DATABASE_ERROR, ServerEventMinorCode.NO_TASK, taskId);
             }
 
             // The task is only marked obsolete, not deleted from the table. The method returns

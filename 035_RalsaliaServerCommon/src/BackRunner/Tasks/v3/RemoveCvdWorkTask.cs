@@ -5,7 +5,6 @@ using System.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.Database.Data;
-using Ralsalia.Server.Common.NonSerializableExceptions.Tasks;
 using Ralsalia.Server.Common.BackRunner.TaskSteps;
 using Ralsalia.Server.Common.BackRunner.Tasks.TasksSerializableState;
 using Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments;
@@ -16,7 +15,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3
     /// Deletes a list of CVDs one at a time. Progress is driven by four static state tables, and
     /// the environment's execution path picks which one is active.
     /// </summary>
-    [SerializableWorkTask(WorkTasks.RemoveCVD)]
+    [SerializableWorkTask(WorkTasks.RemoveCvdTask)]
     public class RemoveCvdWorkTask : WorkTaskV3Base
     {
         #region Types
