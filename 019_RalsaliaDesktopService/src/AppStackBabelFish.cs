@@ -255,7 +255,7 @@ namespace Ralsalia.Desktop.Service
 
         private ISieve CreateMachineAreaSieve()
         {
-            return T.Self.CreateMachineAreaSieve(GetPolicy(), expander, MachineSieveType.MACHINE_AREA_SIEVE);
+            return T.Self.CreateMachineAreaSieve(GetPolicy(), expander, MachineSieveType.LocalScan);
         }
 
         public DesktopPolicy GetPolicy()

@@ -79,7 +79,7 @@ namespace Ralsalia.Desktop.Service
             {
                 // Directory move failures are logged at trace level only, while file failures are
                 // logged as warnings.
-                if (manifestNode.Type == EntryType.FILE)
+                if (manifestNode.Type == EntryType.File)
                 {
                     logger.WarnFormat(
                         "Failed to move file {0}: {1}", manifestNode.Path, ex.Message);

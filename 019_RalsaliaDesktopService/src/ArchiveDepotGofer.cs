@@ -90,7 +90,7 @@ namespace Ralsalia.Desktop.Service
             }
 
             var imageIdentifier = new ImageIdentifier((int)container.ServerCvd.PvdId.Id, version);
-            var result = new ImageInfo(imageIdentifier, ImageType.ServerVMDK);
+            var result = new ImageInfo(imageIdentifier, ImageType.Machine);
 
             return result;
         }

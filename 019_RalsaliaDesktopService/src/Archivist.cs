@@ -297,7 +297,7 @@ namespace Ralsalia.Desktop.Service
 
         private bool NotAssigned()
         {
-            return T.Self.GetMarquee().State == DesktopState.NotAssigned;
+            return T.Self.GetMarquee().State == DesktopState.PvdNotAssigned;
         }
 
         private bool Suspended()

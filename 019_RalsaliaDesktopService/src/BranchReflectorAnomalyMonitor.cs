@@ -92,17 +92,17 @@ namespace Ralsalia.Desktop.Service
 
         private EventCodes.MinorCode ChooseMinorEventCode(DesktopState state)
         {
-            if (state == DesktopState.PromiscuousDueToBranchReflectorPickerBusy)
+            if (state == DesktopState.BranchReflectorIsBusy)
             {
                 return EventCodes.MinorCode.PromiscuousDueToBranchReflectorPickerBusy;
             }
 
-            if (state == DesktopState.PromiscuousDueToBranchReflectorPickerCaching)
+            if (state == DesktopState.BranchReflectorIsCaching)
             {
                 return EventCodes.MinorCode.PromiscuousDueToBranchReflectorPickerCaching;
             }
 
-            if (state == DesktopState.PromiscuousDueToBranchReflectorPickerAbsent)
+            if (state == DesktopState.NoPotentialBranchReflectors)
             {
                 return EventCodes.MinorCode.PromiscuousDueToBranchReflectorPickerAbsent;
             }
@@ -267,11 +267,11 @@ namespace Ralsalia.Desktop.Service
         {
             switch (state)
             {
-                case DesktopState.PromiscuousDueToBranchReflectorPickerBusy:
+                case DesktopState.BranchReflectorIsBusy:
                     return T.Self.GetConfiguration().GetConfigInt("branchReflectorBusyEventThreshold");
-                case DesktopState.PromiscuousDueToBranchReflectorPickerCaching:
+                case DesktopState.BranchReflectorIsCaching:
                     return T.Self.GetConfiguration().GetConfigInt("branchReflectorCachingEventThreshold");
-                case DesktopState.PromiscuousDueToBranchReflectorPickerAbsent:
+                case DesktopState.NoPotentialBranchReflectors:
                     return T.Self.GetConfiguration().GetConfigInt("branchReflectorAbsentEventThreshold");
                 default:
                     throw new ArgumentOutOfRangeException("state", state, "Latest state is not an anomaly");

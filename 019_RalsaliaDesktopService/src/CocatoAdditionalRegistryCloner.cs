@@ -59,7 +59,7 @@ namespace Ralsalia.Desktop.Service
 			// into it.
 			dstHiveKey = "MirageCocato";
 
-			IHiveSieve hiveSieve = T.Self.CreateHiveSieve(hiveName, HiveSieveRulesType.Cocato);
+			IHiveSieve hiveSieve = T.Self.CreateHiveSieve(hiveName, HiveSieveRulesType.CocatoCapture);
 			keysToCapture = hiveSieve.GetNonRegexKeys();
 			valuesToCapture = hiveSieve.GetNonRegexValues();
 		}

@@ -530,7 +530,7 @@ namespace Ralsalia.Desktop.Service
         }
         private bool PendingRebootNoOperationNeeded()
         {
-            if ((marquee.State & DesktopState.NeedReboot) == 0)
+            if ((marquee.State & DesktopState.PendingReboot) == 0)
             {
                 return false;
             }
@@ -730,20 +730,20 @@ namespace Ralsalia.Desktop.Service
         private bool InPendingRegistration()
         {
             return marquee.State == DesktopState.PvdNotAssigned ||
-                marquee.State == DesktopState.PvdNotRegistered;
+                marquee.State == DesktopState.PvdPending;
         }
 
         private bool InUpload()
         {
             // An upload counts as in progress only when both the upload type and the manifest are
             // present.
-            return marquee.CurrentUploadType != UploadType.NONE && 
+            return marquee.CurrentUploadType != UploadType.None && 
                 T.Self.GetManifestCatalog().UploadManifest != null;
         }
 
         private bool InPendingBoot()
         {
-            return (marquee.State & DesktopState.NeedReboot) != 0;
+            return (marquee.State & DesktopState.PendingReboot) != 0;
         }
 
         /// <summary>

@@ -186,7 +186,7 @@ namespace Ralsalia.Desktop.Service
                 marquee.AuthenticationUserMessage = (status as GatewayAuthRequiredError).authMessage;
 
             logger.Debug("Gateway authenticaion failed, change desktop state");
-            UpdateState(DesktopState.AwaitingReauthentication);
+            UpdateState(DesktopState.PendingUserAuthentication_Gateway);
             // Retries are scheduled only on the gateway-required path and in OnConnectFailure.
             // Every other outcome depends on a later trigger to connect again.
             ReconnectAfterInterval(Interval("reconnectIntervalMs"));
@@ -195,7 +195,7 @@ namespace Ralsalia.Desktop.Service
         public void ResetStateMachineAfterConnectingToGateway()
         {
             logger.Debug("ResetStateMachineAfterConnectingToGateway");
-            UpdateState(DesktopState.None);
+            UpdateState(DesktopState.Idle);
         }
 
         void HandleNeedUpgrade()
@@ -203,8 +203,8 @@ namespace Ralsalia.Desktop.Service
             logger.Info("HandleNeedUpgrade");
             // Upgrading is blocked while reverting or migrating. The single exception is the exact
             // combination Reverting, Migrating and Unstaged, which is treated as safe.
-            const DesktopState blockUpgradeState = DesktopState.Reverting | DesktopState.Migrating;
-            const DesktopState safeCirculatingState = DesktopState.Reverting | DesktopState.Migrating | DesktopState.Unstaged;
+            const DesktopState blockUpgradeState = DesktopState.Restore | DesktopState.Migration;
+            const DesktopState safeCirculatingState = DesktopState.Restore | DesktopState.Migration | DesktopState.Initializing;
             if ((marquee.State & blockUpgradeState) != 0 && marquee.State != safeCirculatingState)
             {
                 logger.InfoFormat("Not upgrading, because state is {0}", marquee.State);

@@ -602,9 +602,9 @@ namespace Ralsalia.Desktop.Service {
 		public bool ShouldCommitBaseImage {
 			get {
 				CommitOperation? commitOperation = ReadNextCommitOperation();
-				return commitOperation == CommitOperation.BASE_IMAGE ||
-					commitOperation == CommitOperation.PROVISIONING ||
-					commitOperation == CommitOperation.MIGRATION;
+				return commitOperation == CommitOperation.DownloadImage ||
+					commitOperation == CommitOperation.DownloadImage ||
+					commitOperation == CommitOperation.Migration;
 			}
 		}
 
@@ -633,19 +633,19 @@ namespace Ralsalia.Desktop.Service {
 
 		private bool ShouldCommitLiveAppDelivery {
 			get {
-				return ReadNextCommitOperation() == CommitOperation.INSTALL_APP;
+				return ReadNextCommitOperation() == CommitOperation.LiveAppDelivery;
 			}
 		}
 
 		public bool ShouldCommitRestore {
 			get {
-				return ReadNextCommitOperation() == CommitOperation.RESTORE_OS;
+				return ReadNextCommitOperation() == CommitOperation.Restore;
 			}
 		}
 
 		public bool ShouldCommitRestoreUserData {
 			get {
-				return ReadNextCommitOperation() == CommitOperation.RESTORE_USER_DATA;
+				return ReadNextCommitOperation() == CommitOperation.RestoreUserData;
 			}
 		}
 

@@ -147,7 +147,7 @@ namespace Ralsalia.Desktop.Service
             IMarquee marquee = T.Self.GetMarquee();
 
             // engaged?
-            if ((marquee.State & MarqueeState.Engaged) == 0)
+            if ((marquee.State & DesktopState.PendingReboot) == 0)
             {
                 return false;
             }
@@ -159,7 +159,7 @@ namespace Ralsalia.Desktop.Service
             }
 
             // skip streaming resume in case we've completed downloading the image
-            if (marquee.State == MarqueeState.EngagedAndReadyForProcess)
+            if (marquee.State == DesktopState.PendingReboot)
             {
                 return false;
             }
@@ -173,20 +173,20 @@ namespace Ralsalia.Desktop.Service
             IMarquee marquee = T.Self.GetMarquee();
 
             // engaged?
-            if ((marquee.State & MarqueeState.Engaged) == 0)
+            if ((marquee.State & DesktopState.PendingReboot) == 0)
             {
                 return false;
             }
 
             // skip streaming resume in case we've completed downloading the image
-            if (marquee.State == MarqueeState.EngagedAndReadyForProcess)
+            if (marquee.State == DesktopState.PendingReboot)
             {
                 return false;
             }
 
             // image is not a partial image (as this would have been taken care of by NeedPendingRebootStreaming)?
-            if (marquee.PendingBootCommitOperation != CommitOperation.CaptureInstall &&
-                marquee.PendingBootCommitOperation != CommitOperation.RestoreAdvisory)
+            if (marquee.PendingBootCommitOperation != CommitOperation.DownloadImage &&
+                marquee.PendingBootCommitOperation != CommitOperation.Restore)
             {
                 return false;
             }

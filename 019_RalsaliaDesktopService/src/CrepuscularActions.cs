@@ -128,7 +128,7 @@ namespace Ralsalia.Desktop.Service
         private static bool IsRestoreOperation(CommitOperation? operation)
         {
             return (operation.HasValue && operation.Value == CommitOperation.Restore) ||
-                   (operation.HasValue && operation.Value == CommitOperation.RestoreSystem);
+                   (operation.HasValue && operation.Value == CommitOperation.Restore);
         }
 
         private static bool IsDownloadImageOperation(CommitOperation? operation)

@@ -40,12 +40,12 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public DesktopState UploadState
         {
-            get { return DesktopState.ManifestDataUploadIdle; }
+            get { return DesktopState.UploadChanges; }
         }
 
         public DesktopState InitializingUploadState
         {
-            get { return DesktopState.ManifestUploadIdle; }
+            get { return DesktopState.UploadChanges_Initializing; }
         }
 
         /// <summary>

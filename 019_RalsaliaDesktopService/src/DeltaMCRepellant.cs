@@ -50,7 +50,7 @@ namespace Ralsalia.Desktop.Service
                 // state, the commit is cancelled and the service reconnects.
                 if (State.FileDataDownloading == marquee.State)
                 {
-                    T.Self.GetSteadyState().CommonCancelTransfer(CancelSource.UninstallIsStarting);
+                    T.Self.GetSteadyState().CommonCancelTransfer(CancelSource.Undefined);
                 }
                 else
                 {

@@ -98,7 +98,7 @@ namespace Ralsalia.Desktop.Service
                 }
                 else
                 {
-                    NormalRestart(RebootRequestType.None);
+                    NormalRestart(RebootRequestType.NeedSystemBoot);
                 }
             }
         }
@@ -373,7 +373,7 @@ namespace Ralsalia.Desktop.Service
 
         private void HandleShimActionRequired(ShimActionRequiredException ex)
         {
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             LogEvent(EventLogEntryType.Warning, ex);
 
             if (ex.rebootRequired)
@@ -394,7 +394,7 @@ namespace Ralsalia.Desktop.Service
 
         private void HandleShimException(ShimException ex)
         {
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             LogEvent(EventLogEntryType.Warning, ex.Major, ex.Minor,
                      string.Format("{0} ({1})", ex.Message, ex.InnerException.Message));
             RunDelayedAction("failureIntervalMs", connecteur.OnTimerReconnect);
@@ -402,7 +402,7 @@ namespace Ralsalia.Desktop.Service
 
         private void HandleSnooze()
         {
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             RunDelayedAction("reconnectIntervalMs", connecteur.OnTimerReconnect);
         }
 
@@ -513,12 +513,12 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private bool OperationInProgress()
         {
-            return (marquee.PendingRebootInvariantState != DesktopState.Sane) &&
-            (marquee.PendingRebootInvariantState != DesktopState.RemoteFailedServer) &&
-                    (marquee.PendingRebootInvariantState != DesktopState.CoreCorruption) &&
-                    (marquee.PendingRebootInvariantState != DesktopState.InternalError) &&
-                    (marquee.PendingRebootInvariantState != DesktopState.InvalidIdentity) &&
-                    (marquee.PendingRebootInvariantState != DesktopState.InvalidSoftwareVersion) &&
+            return (marquee.PendingRebootInvariantState != DesktopState.Idle) &&
+            (marquee.PendingRebootInvariantState != DesktopState.PvdNotAssigned) &&
+                    (marquee.PendingRebootInvariantState != DesktopState.Malfunction) &&
+                    (marquee.PendingRebootInvariantState != DesktopState.PendingUserAuthentication) &&
+                    (marquee.PendingRebootInvariantState != DesktopState.PvdPending) &&
+                    (marquee.PendingRebootInvariantState != DesktopState.PendingUpgrade) &&
                     (marquee.PendingRebootInvariantState != DesktopState.Suspended);
         }
 
@@ -562,7 +562,7 @@ namespace Ralsalia.Desktop.Service
             logger.InfoFormat("Policy ID changed to {0}", newPolicyIdentifier);
             T.Self.CreateDataDirAreas();
             container.LocalCvd.PolicyIdentifier = newPolicyIdentifier;
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             container.MarkLightScan();
             container.SaveLocalPvd();
 
@@ -651,14 +651,14 @@ namespace Ralsalia.Desktop.Service
         private void HandleFailure(DesktopServiceException ex, int interval)
         {
             LogEvent(EventLogEntryType.Warning, ex);
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             RunDelayedAction(interval, connecteur.OnTimerReconnect);
         }
 
         private void HandleInformationalFailure(DesktopServiceException ex, int interval)
         {
             LogEvent(EventLogEntryType.Information, ex);
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             RunDelayedAction(interval, connecteur.OnTimerReconnect);
         }
 
@@ -736,7 +736,7 @@ namespace Ralsalia.Desktop.Service
         {
             CancelSnooze();
             marquee.UploadNowRequested = true;
-            if (marquee.State != DesktopState.Sane)
+            if (marquee.State != DesktopState.Idle)
             {
                 logger.InfoFormat("State is {0}, ignoring UploadNow request", marquee.State);
                 return;
@@ -752,7 +752,7 @@ namespace Ralsalia.Desktop.Service
             // ticks. Example: 3600000 ms (one hour) times 10000 ticks per ms is beyond the int
             // range.
             marquee.SnoozeUntilTicks = now.Ticks + snoozeMs * TimeSpan.TicksPerMillisecond;
-            marquee.CancelTransfer(CancelSource.User);
+            marquee.CancelTransfer(CancelSource.SnoozeUserAction);
             agent.ReportSnooze(username, snoozeMs);
             EnqueueConnect();
         }
@@ -777,7 +777,7 @@ namespace Ralsalia.Desktop.Service
 
         public void RebootMachine()
         {
-            swanSong.NormalRestart(RebootRequestType.None);
+            swanSong.NormalRestart(RebootRequestType.NeedSystemBoot);
         }
 
         /// <summary>
@@ -787,7 +787,7 @@ namespace Ralsalia.Desktop.Service
         public void CancelTransferAndConnect()
         {
             container.RestoredServerCvd = null;
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             EnqueueConnect();
         }
 
@@ -805,7 +805,7 @@ namespace Ralsalia.Desktop.Service
         public void CancelTransferAndConnect(int interval)
         {
             container.RestoredServerCvd = null;
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             RunDelayedAction(interval, connecteur.OnTimerReconnect);
         }
 
@@ -822,16 +822,16 @@ namespace Ralsalia.Desktop.Service
             {
                 case ServerError.Code.Success:
                 case ServerError.Code.UnableToLocateServer:
-                    pendingRebootVolitileState = DesktopState.Sane;
+                    pendingRebootVolitileState = DesktopState.Idle;
                     break;
 
                 case ServerError.Code.InvalidMachineIdentityKey:
-                    pendingRebootVolitileState = DesktopState.InvalidIdentity;
+                    pendingRebootVolitileState = DesktopState.PvdPending;
                     steady.ReleaseSnapshotObjects();
                     break;
 
                 case ServerError.Code.PvdRevoked:
-                    pendingRebootVolitileState = DesktopState.RemoteFailedServer;
+                    pendingRebootVolitileState = DesktopState.PvdNotAssigned;
                     marquee.RecordingLayer = false;
                     // A revoked image also drops its commit flags, last snapshot time and snapshot
                     // objects.
@@ -845,7 +845,7 @@ namespace Ralsalia.Desktop.Service
                     break;
 
                 case ServerError.Code.InvalidMachineSecondaryMAC:
-                    pendingRebootVolitileState = DesktopState.InternalError;
+                    pendingRebootVolitileState = DesktopState.PendingUserAuthentication;
                     // This cast expects every InvalidMachineSecondaryMAC status to be a
                     // PendingAuthenticationError.
                     marquee.AuthenticationUserMessage = ((PendingAuthenticationError)status).UserMessage;
@@ -853,11 +853,11 @@ namespace Ralsalia.Desktop.Service
                     break;
 
                 case ServerError.Code.CoreCorruption:
-                    pendingRebootVolitileState = DesktopState.CoreCorruption;
+                    pendingRebootVolitileState = DesktopState.Malfunction;
                     break;
 
                 case ServerError.Code.InvalidSoftwareVersion:
-                    pendingRebootVolitileState = DesktopState.InvalidSoftwareVersion;
+                    pendingRebootVolitileState = DesktopState.PendingUpgrade;
                     break;
 
                 default:
@@ -914,7 +914,7 @@ namespace Ralsalia.Desktop.Service
         {
             T.Self.GetQuitEvent().CheckQuitEvent();
             logger.InfoFormat("Invalid software version, invoking self upgrade.");
-            UpdateState(DesktopState.SoftwareSelfUpgrade);
+            UpdateState(DesktopState.PendingUpgrade);
             // During startup the upgrade itself is deferred. In both branches a retry timer is
             // set, so the action repeats until the process is replaced or stopped.
             if (container.InStartup)

@@ -199,7 +199,7 @@ namespace Ralsalia.Desktop.Service
 
         private DirectoryEntry CreateDirectoryNode(FileSystemEntryInfo entry)
         {
-            DirectoryEntry directoryEntry = (DirectoryEntry) GetManifestNode(CurrentDirectoryEntry(), entry.cFileName, EntryType.directory);
+            DirectoryEntry directoryEntry = (DirectoryEntry) GetManifestNode(CurrentDirectoryEntry(), entry.cFileName, EntryType.Directory);
             FileInformation.CopyAttributes(entry, directoryEntry);
             return directoryEntry;
         }
@@ -232,7 +232,7 @@ namespace Ralsalia.Desktop.Service
         private void AddFile(string fileName, FileSystemEntryInfo entry)
         {
             FileEntry fileEntry = CurrentDirectoryEntry().AddFileEntry(fileName);
-            fileEntry.Operation = ManifestOperation.NOOP;
+            fileEntry.Operation = ManifestOperation.Nop;
             FileInformation.CopyAttributes(entry, fileEntry);
             UpdateProgress(fileEntry.Size);
         }
@@ -247,7 +247,7 @@ namespace Ralsalia.Desktop.Service
 
         private DirectoryEntry InsertDirectoryEntry(string path, ManifestOperation operation)
         {
-            DirectoryEntry directoryEntry = (DirectoryEntry) InsertEntry(path, EntryType.directory);
+            DirectoryEntry directoryEntry = (DirectoryEntry) InsertEntry(path, EntryType.Directory);
             directoryEntry.Operation = operation;
             return directoryEntry;
         }
@@ -299,9 +299,9 @@ namespace Ralsalia.Desktop.Service
             }
             switch (type)
             {
-                case EntryType.directory:
+                case EntryType.Directory:
                     return container.AddDirectoryEntry(path);
-                case EntryType.file:
+                case EntryType.File:
                     return container.AddFileEntry(path);
             }
             // Types other than directory and file get no node and return null.
@@ -323,7 +323,7 @@ namespace Ralsalia.Desktop.Service
         private void MaterializeCurrentDirectory()
         {
             FileSystemEntryInfo info = GetDirectoryMetadata(currentTraversalEntry.Path);
-            DirectoryEntry directoryEntry = InsertDirectoryEntry(currentTraversalEntry.Path, ManifestOperation.NOOP);
+            DirectoryEntry directoryEntry = InsertDirectoryEntry(currentTraversalEntry.Path, ManifestOperation.Nop);
             FileInformation.CopyAttributes(info, directoryEntry);
 
             currentTraversalEntry.Entry = directoryEntry;
@@ -334,7 +334,7 @@ namespace Ralsalia.Desktop.Service
             String path = PathUtils.FullPath(container.Path, baseName);
             FileSystemEntryInfo entryInfo = GetDirectoryMetadata(path);
             DirectoryEntry directoryEntry = container.AddDirectoryEntry(baseName);
-            directoryEntry.Operation = ManifestOperation.NOOP;
+            directoryEntry.Operation = ManifestOperation.Nop;
             FileInformation.CopyAttributes(entryInfo, directoryEntry);
             return directoryEntry;
         }

@@ -115,7 +115,7 @@ namespace Ralsalia.Desktop.Service
         {
             ImageInfo driverImageInfo = new ImageInfo(
                 ImageIdentifier.InvalidImageIdentifier,
-                ImageType.DriverLibraryImage)
+                ImageType.Drivers)
                 {
                     ImageRoot = T.Self.GetPathLore().GetPath(SpecialPath.LocalDriverLibraryPath)
                 };
@@ -131,7 +131,7 @@ namespace Ralsalia.Desktop.Service
 
             ImageInfo imageInfo = new ImageInfo(
                 ingredients.Identifier,
-                ImageType.BaseLayer);
+                ImageType.BI);
 
             return SplitImageManifest(prefetchManifest, imageInfo, ingredients.MacroExpander, sievedManifest);                                    
         }

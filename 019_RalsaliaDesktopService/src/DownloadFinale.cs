@@ -66,7 +66,7 @@ namespace Ralsalia.Desktop.Service
 
         private static bool ShouldReportWithDetails(DesktopState state)
         {
-            return (state == DesktopState.Downloading || state == DesktopState.DownloadingCritical);
+            return (state == DesktopState.DownloadImage || state == DesktopState.Restore);
         }
         
         private static void DiskSpaceBalloonAndLogWithoutDetails(char driveLetter)

@@ -52,7 +52,7 @@ namespace Ralsalia.Desktop.Service
             PrepareForLayersWithoutBiIfNeeded();
 
             // The tracker created here must exist before MoldLocalManifest, which reads its token.
-            InitializeStateAndProgressToken((DesktopState)(DesktopState.Initializing | DesktopState.DownloadingImage));
+            InitializeStateAndProgressToken((DesktopState)(DesktopState.Initializing | DesktopState.DownloadImage));
             MoldLocalManifest();
 
             progressTracker.SetCalculatingState(CalculatingSteps.DownloadBaseImage.Total);
@@ -70,7 +70,7 @@ namespace Ralsalia.Desktop.Service
 
         public void MoldLiveAppDeliveryManifests()
         {
-            InitializeStateAndProgressToken((DesktopState)(DesktopState.Initializing | DesktopState.PrefetchingRecipes));
+            InitializeStateAndProgressToken((DesktopState)(DesktopState.Initializing | DesktopState.LiveAppDelivery));
             catalog.ClearPreviousState();
 
             GatherIngredientsForLiveAppDelivery();
@@ -84,7 +84,7 @@ namespace Ralsalia.Desktop.Service
             // holds a single entry for the live layer.
             catalog.SetPrefetchManifest(catalog.DeltaManifest);
             catalog.SetPrefetchManifestsDictionary(new Dictionary<ImageInfo, IStreamingManifest>());
-            ImageInfo liveAppImageInfo = new ImageInfo(layerImageIngredients.Identifier, ImageType.Live);
+            ImageInfo liveAppImageInfo = new ImageInfo(layerImageIngredients.Identifier, ImageType.BI);
             catalog.PrefetchManifests[liveAppImageInfo] = catalog.PrefetchManifest;
 
             catalog.SetPrefetchImages(new List<ImageInfo>(catalog.PrefetchManifests.Keys));
@@ -165,7 +165,7 @@ namespace Ralsalia.Desktop.Service
 
         private ISievePredicate CreateAlwaysOverridePredicate(IMacroExpander macroExpander)
         {
-            return T.Self.CreateSievePredicate(macroExpander, MachineSieveType.BaseImage, container.Policy);
+            return T.Self.CreateSievePredicate(macroExpander, MachineSieveType.DownloadBi, container.Policy);
         }
 
         private void CalculateNewLocalManifestForDownloadImage()
@@ -271,7 +271,7 @@ namespace Ralsalia.Desktop.Service
 
         private ISievePredicate CreateAppLayerSievePredicate(IImageIngredients layerImageIngrediants)
         {
-            return T.Self.CreateSievePredicate(layerImageIngrediants.MacroExpander, MachineSieveType.AppLayer, container.Policy);
+            return T.Self.CreateSievePredicate(layerImageIngrediants.MacroExpander, MachineSieveType.DownloadLayer, container.Policy);
         }
 
         private void GatherIngredientsForLiveAppDelivery()

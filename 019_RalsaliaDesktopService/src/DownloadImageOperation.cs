@@ -39,7 +39,7 @@ namespace Ralsalia.Desktop.Service
             container.Gofer.VerifyImageOperationApproval();
             // Any running transfer is cancelled before a new download starts, so that two
             // prefetches never run together.
-            steady.CancelTransfer(CancelSource.Internal);
+            steady.CancelTransfer(CancelSource.Undefined);
             container.CleanPvdState();
             container.SaveAsLocalPvd(container.ServerCvd);
             StartDownloadImage();
@@ -48,7 +48,7 @@ namespace Ralsalia.Desktop.Service
         public void DownloadImageAction()
         {
             container.Gofer.VerifyImageOperationApproval();
-            steady.CancelTransfer(CancelSource.Internal);
+            steady.CancelTransfer(CancelSource.Undefined);
             StartDownloadImage();
         }
 
@@ -71,7 +71,7 @@ namespace Ralsalia.Desktop.Service
             AnnounceDownloadImage();
             T.Self.PreventSystemSleep("preventSleepOnDownloadImage");
             T.Self.GetDownloadImageManifestMolder().MoldDownloadImageManifests();
-            marquee.UpdateWithManualProgress(DesktopState.DownloadingImage);
+            marquee.UpdateWithManualProgress(DesktopState.DownloadImage);
             // A copy is kept, so later changes to ServerCvd during the download do not alter what
             // the marquee reports.
             marquee.CurrentDownloadCvdInfo = container.ServerCvd.Clone();
@@ -85,14 +85,14 @@ namespace Ralsalia.Desktop.Service
             // warmup is needed, nothing is announced.
             if (marquee.VerifyingDownload)
             {
-                Announce(Announcement.DownloadReady);
+                Announce(Announcement.VerifyingDownload);
             }
             else if (ContainerLore.LayersWarmupNeeded(container))
             {
             }
             else
             {
-                Announce(Announcement.AboutToDownload);
+                Announce(Announcement.DownloadImage);
             }
         }
 
@@ -117,7 +117,7 @@ namespace Ralsalia.Desktop.Service
             LogState("OnDownloadComplete", status);
             marquee.LastDownloadServerError = status;
             marquee.LastDownloadCvdInfo = container.ServerCvd;
-            if (marquee.State != DesktopState.DownloadingImage)
+            if (marquee.State != DesktopState.DownloadImage)
             {
                 logger.WarnFormat("OnDownloadComplete called while not in DownloadImage state. Doing nothing. Error: {0}; state: {1}", status, marquee.State);
                 return;
@@ -162,7 +162,7 @@ namespace Ralsalia.Desktop.Service
         public void FinishDownloadImageWarmup()
         {
             container.MarkLayersWarmup();
-            steady.CancelTransfer(CancelSource.Internal);
+            steady.CancelTransfer(CancelSource.Undefined);
             T.Self.GetConnecteur().EnqueueConnect();
         }
 
@@ -187,8 +187,8 @@ namespace Ralsalia.Desktop.Service
                 steady.ReleaseSnapshotObjects();
                 steady.EnableSleepAndThrottler();
                 T.Self.GetEventLogger().Log(System.Diagnostics.EventLogEntryType.Information, EventCodes.Conquest.ImageReady, EventCodes.R4tio.Ratio_100, FormatBiName(container.PendingImagesInfo));
-                T.Self.GetMarquee().PendingBootCommitOperation = CommitOperation.Conquest;
-                desktopService.NormalRestart(RebootRequestType.CrucialRegistryRequirement);
+                T.Self.GetMarquee().PendingBootCommitOperation = CommitOperation.DownloadImage;
+                desktopService.NormalRestart(RebootRequestType.DownloadImage);
                 T.Self.GetDeltaMCRepellant().SetPendingBootValidationsTimer();
             }
         }
@@ -196,7 +196,7 @@ namespace Ralsalia.Desktop.Service
         private void ApplyImage()
         {
             INecromancer necromancer = T.Self.CreateNecromancer();
-            necromancer.ApplyDelta(CommitOperation.Conquest, T.Self.GetRegistryPrep());            
+            necromancer.ApplyDelta(CommitOperation.DownloadImage, T.Self.GetRegistryPrep());            
             necromancer.ScheduleImageChange();
         }
 
@@ -208,7 +208,7 @@ namespace Ralsalia.Desktop.Service
         {
             container.Gofer.VerifyImageOperationApproval();
             T.Self.PreventSystemSleep("preventSleepOnDownloadImage");
-            marquee.UpdateWithManualProgress(DesktopState.DownloadingImage);
+            marquee.UpdateWithManualProgress(DesktopState.DownloadImage);
             steady.StartBatchPrefetch(false, OnDownloadImageComplete);
         }
 

@@ -33,7 +33,7 @@ namespace Ralsalia.Desktop.Service
 
         public void Mold()
         {
-            InitializeStateAndProgressToken(DesktopState.Initializing | DesktopState.ExtractingDriverLibrary);
+            InitializeStateAndProgressToken(DesktopState.Initializing | DesktopState.SetDriverLibrary);
             // Builds the current local manifest first; the new manifest below is this manifest
             // with the driver library injected.
             MoldLocalManifest();
@@ -77,7 +77,7 @@ namespace Ralsalia.Desktop.Service
         {
             // No real image identifier is used; the entry is keyed by the driver library type and
             // its root path.
-            ImageInfo imageInfo = new ImageInfo(ImageIdentifier.InvalidImageIdentifier, ImageType.DriverLibrary);
+            ImageInfo imageInfo = new ImageInfo(ImageIdentifier.InvalidImageIdentifier, ImageType.Drivers);
             imageInfo.ImageRoot = T.Self.GetPathLore().GetPath(SpecialPath.LocalDriverLibraryPath);
             return imageInfo;
         }

@@ -29,12 +29,12 @@ namespace Ralsalia.Desktop.Service
 
         public DesktopState UploadState
         {
-            get { return DesktopState.UploadDone; }
+            get { return DesktopState.EmptyUpload; }
         }
 
         public DesktopState InitializingUploadState
         {
-            get { return DesktopState.UploadDoneClean; }
+            get { return DesktopState.EmptyUpload_Initializing; }
         }
 
         /// <summary>

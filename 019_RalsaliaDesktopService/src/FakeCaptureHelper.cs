@@ -29,7 +29,7 @@ namespace Ralsalia.Desktop.Service
 			var token = T.Self.CreateManualProgressToken();
 			// The marquee shows uploading until the upload call returns its own token, which then
 			// replaces this manual one.
-			marquee.Update(DesktopState.uploading, token);
+			marquee.Update(DesktopState.UploadChanges, token);
 
 			FakeCaptureIngredients fakeCaptureIngredients = null;
 			// A directory whose path contains "AppRecipeDirForCloudService" already holds the
@@ -73,7 +73,7 @@ namespace Ralsalia.Desktop.Service
 									}, bip
 			);
 
-			marquee.Update(DesktopState.normal, token);
+			marquee.Update(DesktopState.Idle, token);
 		}
 
 		/// <summary>

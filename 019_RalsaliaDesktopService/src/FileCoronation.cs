@@ -145,7 +145,7 @@ namespace Ralsalia.Desktop.Service
             IManifestCatalog manifestCatalog = T.Self.GetManifestCatalog();
             DesktopPolicy policy = T.Self.GetContainer().Policy;
             highestWinsPredicate = T.Self.CreateSievePredicate(manifestCatalog.CvdMacroExpander,
-                                                          MachineSieveType.HighestWinsSieve, policy);
+                                                          MachineSieveType.HighestWins, policy);
         }
 
         public bool IsInHighestWinsArea(ManifestNode node)
@@ -252,8 +252,8 @@ namespace Ralsalia.Desktop.Service
             DesktopState state = T.Self.GetMarquee().State;
             switch (state)
             {
-                case DesktopState.PcInitialDeployment:
-                case DesktopState.MachineShutdown:
+                case DesktopState.Provisioning:
+                case DesktopState.DownloadImage:
                     return true;
                 default:
                     return false;

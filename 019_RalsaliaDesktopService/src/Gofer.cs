@@ -30,7 +30,7 @@ namespace Ralsalia.Desktop.Service
 
         public IStreamingManifest GetBiManifest(ImageIdentifier biIdentifier)
         {
-            var imageInfo = new ImageInfo(biIdentifier, ImageType.Bi);
+            var imageInfo = new ImageInfo(biIdentifier, ImageType.BI);
             IManifestCache cache = T.Self.GetManifestCache();
             string manifestPath = cache.Lookup(imageInfo);
             if (manifestPath == null)

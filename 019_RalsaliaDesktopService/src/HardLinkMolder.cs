@@ -20,7 +20,7 @@ namespace Ralsalia.Desktop.Service
             for (int i = imageIngredients.ChangeSetLayers.Length - 1; i >= 0; i--)
             {
                 var image = imageIngredients.ChangeSetLayers[i];
-                HardLinkVolumeMap unsievedMap = self.SieveHardLinks(image.HardLinkMap, image.MacroExpander, MachineSieveType.Machines);
+                HardLinkVolumeMap unsievedMap = self.SieveHardLinks(image.HardLinkMap, image.MacroExpander, MachineSieveType.DownloadLayer);
                 totalMap = self.AddDisjointHardLinks(totalMap, unsievedMap, null);
             }
 
@@ -28,7 +28,7 @@ namespace Ralsalia.Desktop.Service
             {
                 // The base image is sieved as Mixed when it should be treated as a machine,
                 // otherwise only masters are kept.
-                var sieveType = treatBaseLayerAsMachine ? MachineSieveType.Mixed : MachineSieveType.Masters;
+                var sieveType = treatBaseLayerAsMachine ? MachineSieveType.DownloadLayer : MachineSieveType.DownloadBi;
                 HardLinkVolumeMap map = self.SieveHardLinks(imageIngredients.ChangeSetImage.HardLinkMap, imageIngredients.ChangeSetImage.MacroExpander, sieveType);
                 totalMap = self.AddDisjointHardLinks(totalMap, map, null);
             }
@@ -55,7 +55,7 @@ namespace Ralsalia.Desktop.Service
 
             // pagefile.sys and crashdump are defined in the API descriptor in term of cvdArea variable (e.g. $(cvdArea))
             // so they will allways be treated as "machines", whether template setting is true or false.
-            deltaHardLinkMap = T.Self.SieveHardLinks(deltaHardLinkMap, catalog.CvdMacroExpander, MachineSieveType.Masters | MachineSieveType.CvdHardLinks | MachineSieveType.Special);
+            deltaHardLinkMap = T.Self.SieveHardLinks(deltaHardLinkMap, catalog.CvdMacroExpander, MachineSieveType.DownloadBi | MachineSieveType.DownloadBi | MachineSieveType.DownloadBi);
 
             catalog.SetDeltaHardLinkSteward(T.Self.CreateHardLinkSteward(deltaHardLinkMap));
             catalog.SetDeltaHardLinkBouncer(T.Self.CreateHardLinkBouncer(deltaHardLinkMap));

@@ -332,7 +332,7 @@ namespace Ralsalia.Desktop.Service
 
         private void ProcessManifestNode(ManifestNode node)
         {
-            if (node.Type != EntryType.FILE)
+            if (node.Type != EntryType.File)
             {
                 return;
             }

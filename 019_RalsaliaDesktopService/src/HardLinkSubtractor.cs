@@ -108,7 +108,7 @@ namespace Ralsalia.Desktop.Service
             // in the manifest, albeit in a different form.
             ManifestNode node = deltaManifest.GetNode(path);
             // No content implies filtering by the sieve, see the comment above.
-            return node != null && node.Content != ManifestContent.NONE;
+            return node != null && node.Content != ManifestContent.None;
         }
 
         private bool LocalGroupMissing(Dictionary<string, long> localHashesMap, HashSet<string> group)

@@ -134,12 +134,12 @@ namespace Ralsalia.Desktop.Service
          if (FileInformation.IsDirectory(entry))
          {
             logger.TraceFormat("HandleUpdateHint for dir {0}", path);
-            InsertDirectoryEntry(path, entry, ManifestOperation.Chmod);
+            InsertDirectoryEntry(path, entry, ManifestOperation.Update);
          }
          else
          {
             logger.TraceFormat("HandleUpdateHint for file {0}", path);
-            InsertFileEntry(path, entry, ManifestOperation.Chmod);
+            InsertFileEntry(path, entry, ManifestOperation.Update);
          }
       }
 
@@ -192,7 +192,7 @@ namespace Ralsalia.Desktop.Service
          var added = (DirectoryEntry) InsertEntry(path, EntryType.Directory);
          added.Operation = operation;
          // Folder entries never carry content.
-         added.Content = ManifestContent.Skip;
+         added.Content = ManifestContent.None;
          return added;
       }
 
@@ -263,7 +263,7 @@ namespace Ralsalia.Desktop.Service
       private VolumeEntry RestoreMissingVolume(string path)
       {
          var added = result.AddVolume(path);
-         added.Content = ManifestContent.Skip;
+         added.Content = ManifestContent.None;
          added.MetaSignature = Signature.EmptySignature;
          return added;
       }
@@ -271,8 +271,8 @@ namespace Ralsalia.Desktop.Service
       private VolumeEntry NoneVolume(string path)
       {
          var added = result.AddVolume(path);
-         added.Operation = ManifestOperation.None;
-         added.Content = ManifestContent.EmptyBody;
+         added.Operation = ManifestOperation.Nop;
+         added.Content = ManifestContent.Meta;
          return added;
       }
 
@@ -321,8 +321,8 @@ namespace Ralsalia.Desktop.Service
       private DirectoryEntry NoneDirectory(EntryContainer container, string path)
       {
          var added = container.AddDirectoryEntry(path);
-         added.Operation = ManifestOperation.None;
-         added.Content = ManifestContent.EmptyBody;
+         added.Operation = ManifestOperation.Nop;
+         added.Content = ManifestContent.Meta;
          return added;
       }
 

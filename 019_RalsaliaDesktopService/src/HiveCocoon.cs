@@ -20,7 +20,7 @@ namespace Ralsalia.Desktop.Service
 
 		public void MergeHive(string logicalPath)
 		{
-			MergeHive(logicalPath, CommitOperation.BootImage);
+			MergeHive(logicalPath, CommitOperation.DownloadImage);
 		}
 
 		public void LiveMergeHive(string logicalPath)
@@ -121,7 +121,7 @@ namespace Ralsalia.Desktop.Service
 		{
 			switch (operation)
 			{
-				case CommitOperation.BootImage:
+				case CommitOperation.DownloadImage:
 					return GetHivePathForOldHiveBI;
 
 				case CommitOperation.Rebase:
@@ -149,7 +149,7 @@ namespace Ralsalia.Desktop.Service
 		{
 			switch (operation)
 			{
-				case CommitOperation.BootImage:
+				case CommitOperation.DownloadImage:
 					return vssSnapshot;
 
 				case CommitOperation.Rebase:
@@ -273,13 +273,13 @@ namespace Ralsalia.Desktop.Service
 
 		private IPathTranslator GetNewBiTranslator()
 		{
-			var imageInfo = new ImageInfo(container.ServerCvd.PendingBaseImageIdentifier, ImageType.Base);
+			var imageInfo = new ImageInfo(container.ServerCvd.PendingBaseImageIdentifier, ImageType.BI);
 			return T.Self.CreateSkeletonPathTranslator(imageInfo);
 		}
 
 		private IPathTranslator CreateMachinePathTranslator()
 		{
-			var imageInfo = new ImageInfo(null, ImageType.MachinePath);
+			var imageInfo = new ImageInfo(null, ImageType.Machine);
 			return T.Self.CreateSkeletonPathTranslator(imageInfo);
 		}
 
@@ -287,7 +287,7 @@ namespace Ralsalia.Desktop.Service
 		{
 			var hiveTranslator = CreateMachinePathTranslator();
 			CopyAndPrepareHive(logicalPath,
-				hiveTranslator.TranslatePath(logicalPath), CommitOperation.RestoreFromSystemBackup);
+				hiveTranslator.TranslatePath(logicalPath), CommitOperation.Restore);
 		}
 
 		public void RestoreUserDataHive(string logicalPath)
@@ -296,7 +296,7 @@ namespace Ralsalia.Desktop.Service
 			// machine path, not the logical path, is what gets passed on for preparation.
 			string machinePath = GetLocalMachineHivePath(logicalPath);
 			string volumePath = vssSnapshot.TranslatePath(machinePath);
-			CopyAndPrepareHive(machinePath, volumePath, CommitOperation.RestoreFromUserDataBackup);
+			CopyAndPrepareHive(machinePath, volumePath, CommitOperation.RestoreUserData);
 		}
 
 		private string GetLocalMachineHivePath(string logicalPath)
@@ -476,7 +476,7 @@ namespace Ralsalia.Desktop.Service
 
 		public static string GetHivePathForNewOrChangesetHive(string logicalPath, ImageIdentifier id)
 		{
-			var info = new ImageInfo(id, ImageType.Base);
+			var info = new ImageInfo(id, ImageType.BI);
 			IPathTranslator translator = T.Self.CreateSkeletonPathTranslator(info);
 			return translator.TranslatePath(logicalPath);
 		}
@@ -500,7 +500,7 @@ namespace Ralsalia.Desktop.Service
 			IPathLore paths = T.Self.GetPathLore();
 			string imageCacheHive = PathUtils.FullPath(paths.ImageCachePath(id),
 				PathUtils.UnvolumizedPath(logicalPath));
-			var info = new ImageInfo(null, ImageType.MachinePath);
+			var info = new ImageInfo(null, ImageType.Machine);
 			var machinePathTranslator = T.Self.CreateSkeletonPathTranslator(info);
 			return machinePathTranslator.TranslatePath(imageCacheHive);
 		}

@@ -83,7 +83,7 @@ namespace Ralsalia.Desktop.Service
 
 		private string NormalizeHivePath(string path)
 		{
-			if (marquee.State == DesktopState.CommittingNewBootImage &&
+			if (marquee.State == DesktopState.Rebase &&
 				IsInImageCache(path))
 			{
 				return ImageCachePathToNormalHivePath(path);
@@ -139,12 +139,12 @@ namespace Ralsalia.Desktop.Service
 				return true;
 			}
 
-			if (marquee.State == DesktopState.MigratingMachine && IsCvdHivePath(path))
+			if (marquee.State == DesktopState.Migration && IsCvdHivePath(path))
 			{
 				return true;
 			}
 
-			if (marquee.State != DesktopState.CommittingNewBootImage)
+			if (marquee.State != DesktopState.Rebase)
 			{
 				return false;
 			}
@@ -186,24 +186,24 @@ namespace Ralsalia.Desktop.Service
 		{
 			// The Offline flag is masked off, so offline variants of a state expect the same
 			// count.
-			DesktopState noOffline = marquee.State & ~DesktopState.Offline;
+			DesktopState noOffline = marquee.State & ~DesktopState.PendingReboot;
 
 			switch (noOffline)
 			{
-				case DesktopState.FileSystemSync:
+				case DesktopState.Restore:
 					return 1;
 
-				case DesktopState.CommittingNewBootImage:
+				case DesktopState.Rebase:
 					return ExpectedHiveCountForRebase();
 
-				case DesktopState.Servicing:
-				case DesktopState.FetchingBootImage:
+				case DesktopState.DownloadImage:
+				case DesktopState.Provisioning:
 					return ExpectedHiveCountForDownloadImage();
 
 				case DesktopState.LiveAppDelivery:
 					return ExpectedHiveCountForLiveAppDelivery();
 
-				case DesktopState.MigratingMachine:
+				case DesktopState.Migration:
 					return 1;
 
 				default:

@@ -78,7 +78,7 @@ namespace Ralsalia.Desktop.Service
 				((IPrepareLiveAppLayerHive) injector).PrepareLiveAppLayerHive(changesetPath, changesetHive, T.Self.GetManifestCatalog());
 
 				// Live rules filter what the changeset may write into the running hive.
-				IHiveSieve hiveSieve = T.Self.CreateHiveSieve(changesetPath, HiveSieveRulesType.Live);
+				IHiveSieve hiveSieve = T.Self.CreateHiveSieve(changesetPath, HiveSieveRulesType.LayerApply);
 
 				// Handles are disposed before the changeset hive is unloaded by the outer using.
 				using (INativeKey mergeTarget = OpenNativeKey(mergeTargetHive, Win32Defs.RegSAM.READ | Win32Defs.RegSAM.WRITE))
@@ -217,7 +217,7 @@ namespace Ralsalia.Desktop.Service
 		{
 			// Base image rules filter both the subtraction and, when the changeset holds a new
 			// image, the merge.
-			IHiveSieve hiveSieve = T.Self.CreateHiveSieve(logicalPath, HiveSieveRulesType.BaseImage);
+			IHiveSieve hiveSieve = T.Self.CreateHiveSieve(logicalPath, HiveSieveRulesType.BiApply);
 
 			if(IsAppWithoutBase())
 			{
@@ -237,7 +237,7 @@ namespace Ralsalia.Desktop.Service
 				// A changeset not carrying a new base image is merged with live rules instead.
 				if (!isNewBiInChangeset)
 				{
-					hiveSieve = T.Self.CreateHiveSieve(logicalPath, HiveSieveRulesType.Live);
+					hiveSieve = T.Self.CreateHiveSieve(logicalPath, HiveSieveRulesType.LayerApply);
 				}
 
 				using (INativeKey mergeTarget = OpenNativeKey(mergeToHive, Win32Defs.RegSAM.READ | Win32Defs.RegSAM.WRITE))
@@ -272,7 +272,7 @@ namespace Ralsalia.Desktop.Service
 			// the delete list so they are kept.
 			if(IsAppWithoutBase())
 			{
-				IHiveSieve createHiveSieve = T.Self.CreateHiveSieve(logicalPath, HiveSieveRulesType.Live);
+				IHiveSieve createHiveSieve = T.Self.CreateHiveSieve(logicalPath, HiveSieveRulesType.LayerApply);
 				PruneFromDeleteList(deleteList, createHiveSieve);
 			}
 
@@ -459,7 +459,7 @@ namespace Ralsalia.Desktop.Service
 		{
 			// Upload times are reset to zero for every known commit operation; Unknown leaves them
 			// as preserved.
-			if(operation == CommitOperation.Unknown)
+			if(operation == CommitOperation.All)
 			{
 				return;
 			}
@@ -475,15 +475,15 @@ namespace Ralsalia.Desktop.Service
 			{
 				// Other operations set no run flags here, but all still record NextCommitOperation
 				// and RunPostCommitScript.
-				case CommitOperation.BreakChain:
+				case CommitOperation.Migration:
 					SetFutureConfigInt32Value("LightScan", 1);
 
 					SetFutureConfigBoolValue("RunPostMigration", true);
 
 					SetFutureConfigBoolValue("RunPostAppLayer", true);
 					break;
-				case CommitOperation.InitialReplication:
-				case CommitOperation.Continuation:
+				case CommitOperation.DownloadImage:
+				case CommitOperation.Rebase:
 					SetFutureConfigBoolValue("RunPostBI", true);
 
 					SetFutureConfigBoolValue("RunPostAppLayer", true);

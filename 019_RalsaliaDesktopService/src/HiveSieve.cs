@@ -100,7 +100,7 @@ namespace Ralsalia.Desktop.Service
 
         public static HiveSieveRulesType GetHiveSieveRulesType(bool isBaseImage)
         {
-            return isBaseImage ? HiveSieveRulesType.BASE : HiveSieveRulesType.BASE_LAYER;
+            return isBaseImage ? HiveSieveRulesType.BiApply : HiveSieveRulesType.LayerApply;
         }
 
         /// <summary>
@@ -114,20 +114,20 @@ namespace Ralsalia.Desktop.Service
         {
             switch (rulesType)
             {
-                case HiveSieveRulesType.BASE:
+                case HiveSieveRulesType.BiApply:
                     return (biHiveRules, layerHiveRules, captureLayerHiveRules, cocatoCaptureHiveRules) => biHiveRules;
 
-                case HiveSieveRulesType.BASE_LAYER:
+                case HiveSieveRulesType.LayerApply:
                     return
                         (biHiveRules, layerHiveRules, captureLayerHiveRules, cocatoCaptureHiveRules) =>
                         T.Self.CombineRegistryPolicy(biHiveRules, layerHiveRules);
 
-                case HiveSieveRulesType.CAPTURE_LAYER:
+                case HiveSieveRulesType.LayerCapture:
                     return
                         (biHiveRules, layerHiveRules, captureLayerHiveRules, cocatoCaptureHiveRules) =>
                         captureLayerHiveRules;
 
-                case HiveSieveRulesType.COCATO_CAPTURE_LAYER:
+                case HiveSieveRulesType.CocatoCapture:
                     return
                         (biHiveRules, layerHiveRules, captureLayerHiveRules, cocatoCaptureHiveRules) =>
                         T.Self.CombineRegistryPolicy(captureLayerHiveRules, cocatoCaptureHiveRules);

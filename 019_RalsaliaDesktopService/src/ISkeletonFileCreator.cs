@@ -232,7 +232,7 @@ namespace Ralsalia.Desktop.Service
                                                     (uint) disposition, fileAttributes);
             // The throttled stream is used only when the options ask for it; every other option
             // gets the non-throttled stream.
-            return (throttlingOptions == ThrottlingOptions.ThrottledIfApplicable) ?
+            return (throttlingOptions == ThrottlingOptions.Throttle) ?
                 Self.CreateThrottledFileStream(realPath, handle, streamAccess) :
                 Self.CreateNonThrottledFileStream(realPath, handle, streamAccess);
         }

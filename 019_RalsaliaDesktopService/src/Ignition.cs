@@ -89,7 +89,7 @@ namespace Ralsalia.Desktop.Service
             if (ContainerLore.InMidstOfMigration(container))
                 return;
 
-            Announce(Announcement.NormalIgnitionEnd);
+            Announce(Announcement.BaseImageWasUpdated);
         }
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace Ralsalia.Desktop.Service
             // the restore start is announced.
             if (container.ShouldCommitRestoreUserData)
             {
-                Announce(Announcement.RestoreIgnitionStart);
+                Announce(Announcement.RestoreUserDataCompleted);
 
                 return;
             }
@@ -155,12 +155,12 @@ namespace Ralsalia.Desktop.Service
 
             if (ContainerLore.InMidstOfMigration(container))
                 Announce(IsProvisioning()
-                    ? Announcement.ProvisioningIgnitionStart
-                    : Announcement.MigrationIgnitionStart);
+                    ? Announcement.ProvisioningCompleted
+                    : Announcement.MigrationCompleted);
             else if (container.HasNetworkComponentUpdate)
-                Announce(Announcement.NetworkComponentUpdateIgnitionStart);
+                Announce(Announcement.BaseImageWasUpdatedWithNetworkDriverUpdate);
             else
-                Announce(Announcement.NormalIgnitionStart);
+                Announce(Announcement.BaseImageWasUpdated);
         }
 
         bool IsProvisioning()

@@ -39,7 +39,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         static void StoreHives(IImageIngredients imageIngredients, string newImageCache)
         {
-            ImageInfo info = new ImageInfo(imageIngredients.Identifier, ImageType.BaseImage);
+            ImageInfo info = new ImageInfo(imageIngredients.Identifier, ImageType.BI);
             IPathTranslator translator = Self.CreateSkeletonPathTranslator(info);
             string[] hives = Self.CreateBeeKeeper().GetBaseImageHivePaths();
 

@@ -141,7 +141,7 @@ namespace Ralsalia.Desktop.Service
             // version and reconnects.
             IProgressToken uploadProgress = T.Self.GetAgent().Upload(manifestToUpload, opener, imageInfo, OnPostUploadComplete,
                                          isEmbeddedData);
-            T.Self.GetMarquee().Update(DesktopState.PVDUpload, uploadProgress);
+            T.Self.GetMarquee().Update(DesktopState.PostLayerRecording, uploadProgress);
         }
 
         private static string AppStackDir()
@@ -228,7 +228,7 @@ namespace Ralsalia.Desktop.Service
                 string fileName = PathUtils.FileName(localHive);
                 string prePath = PathUtils.FullPath(preDir, fileName);
                 string postPath = PathUtils.FullPath(postDir, fileName);
-                var hiveSieve = T.Self.CreateHiveSieve(localHive, HiveSieveRulesType.AppLayer);
+                var hiveSieve = T.Self.CreateHiveSieve(localHive, HiveSieveRulesType.LayerCapture);
                 // The post hive file is overwritten with only the changes past the pre hive,
                 // filtered by the app layer sieve rules.
                 T.Self.SubtractRegistryHivesInPlace(postPath, prePath, hiveSieve);
@@ -413,7 +413,7 @@ namespace Ralsalia.Desktop.Service
 
         private void StartCapture(DesktopState state, Announcement announceType)
         {
-            T.Self.GetSteadyState().CancelTransfer(CancelSource.PreUpload);
+            T.Self.GetSteadyState().CancelTransfer(CancelSource.Undefined);
             throttler.Disable();
             T.Self.PreventSystemSleep("preventSleepOnRefMachineUpload");
             initializingToken = T.Self.CreateManualProgressToken();
@@ -423,7 +423,7 @@ namespace Ralsalia.Desktop.Service
         private void FinishCapture()
         {
             logger.TraceFormat("FinishCapture");
-			T.Self.GetSteadyState().CancelTransfer(CancelSource.PreUpload);
+			T.Self.GetSteadyState().CancelTransfer(CancelSource.Undefined);
         }
 
         /// <summary>
@@ -437,12 +437,12 @@ namespace Ralsalia.Desktop.Service
             if (node.Type == EntryType.File)
             {
                 node.Operation = ManifestOperation.Add;
-                node.Content = ManifestContent.DataContent;
+                node.Content = ManifestContent.Data;
             }
-            else if (node.Type == EntryType.Directory || node.Type == EntryType.Hive)
+            else if (node.Type == EntryType.Directory || node.Type == EntryType.File)
             {
                 node.Operation = ManifestOperation.Add;
-                node.Content = ManifestContent.CacheContent;
+                node.Content = ManifestContent.Meta;
             }
         }
 
@@ -520,7 +520,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public static bool IrrelevantForAppCapture(ManifestNode node)
         {
-            if (node.Operation == ManifestOperation.HiveChange)
+            if (node.Operation == ManifestOperation.MovedToBi)
             {
                 return true;
             }

@@ -13,7 +13,7 @@ namespace Ralsalia.Desktop.Service
         public LazyScanLore()
         {
             IMacroExpander macroExpander = Self.CreateMacroExpander();
-            infrequentSievePredicate = Self.CreateSievePredicate(macroExpander, MachineSieveType.UTILIZATION_SPECIFICATION,
+            infrequentSievePredicate = Self.CreateSievePredicate(macroExpander, MachineSieveType.Infrequent,
                 container.Policy);
             userAreaSievePredicate = Self.CreateSievePredicate(macroExpander, container.Policy.UserArea);
         }
@@ -25,13 +25,13 @@ namespace Ralsalia.Desktop.Service
         {
             switch (marquee.State)
             {
-                case DesktopState.RefCont:
+                case DesktopState.UploadChanges_Initializing:
                     return ShouldNotScanForUpload(node);
-                case DesktopState.Repair:
-                case DesktopState.RestOffVer:
+                case DesktopState.Restore_Initializing:
+                case DesktopState.RestoreUserData_Initializing:
                     return ShouldNotScanForRestore(node);
-                case DesktopState.MenuMigra:
-                case DesktopState.RestoreFromImageApp:
+                case DesktopState.Migration_Initializing:
+                case DesktopState.DownloadImage_Initializing:
                     return ShouldNotScanForBi(node);
                 default:
                     return false;
@@ -57,7 +57,7 @@ namespace Ralsalia.Desktop.Service
 
         bool NeedInfrequent()
         {
-            return (marquee.CurrentUploadType == UploadType.INFREQUENT);
+            return (marquee.CurrentUploadType == UploadType.Normal);
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace Ralsalia.Desktop.Service
         {
             // Any running transfer is cancelled first so the layer download does not compete with
             // it.
-            steady.CancelTransfer(CancelSource.Agent);
+            steady.CancelTransfer(CancelSource.Undefined);
             // Sleep stays blocked until FinishLiveLayerDelivery allows it again.
             T.Self.PreventSystemSleep("preventSleepOnDownloadImage");
             T.Self.GetDownloadImageManifestMolder().MoldLiveAppDeliveryManifests();
@@ -99,7 +99,7 @@ namespace Ralsalia.Desktop.Service
             CommitLayerChanges();
 
             T.Self.CreateLogCapsule();
-            T.Self.GetMarquee().Update(DesktopState.Detached, null);
+            T.Self.GetMarquee().Update(DesktopState.Idle, null);
             T.Self.AllowSystemSleep();
             T.Self.GetThrottler().NotifyTransferEndedAndEnable();
             T.Self.GetConnecteur().EnqueueConnect();

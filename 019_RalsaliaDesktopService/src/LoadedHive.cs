@@ -117,7 +117,7 @@ namespace Ralsalia.Desktop.Service
                 logger.TraceFormat("Failed to unload key {0}, error message: {1}. Asking for reboot", subKey, ex.Message);
                 // Any unload failure is turned into a reboot request instead of leaving the key
                 // loaded unnoticed.
-                throw new RebootRequiredException(RebootRequestType.HiveUnloadFailed,
+                throw new RebootRequiredException(RebootRequestType.NeedSystemBoot,
                     string.Format("Failed to unload {0}, reboot required", subKey));
             }
             // A key that is still openable after a reported unload also counts as a failure and
@@ -125,7 +125,7 @@ namespace Ralsalia.Desktop.Service
             if (KeyExists(subKey))
             {
                 logger.WarnFormat("After unloading hive, key {0} still exists. Asking for reboot.", subKey);
-                throw new RebootRequiredException(RebootRequestType.HiveUnloadFailed,
+                throw new RebootRequiredException(RebootRequestType.NeedSystemBoot,
                     string.Format("Key exists after unload {0}, reboot required", subKey));
             }
         }

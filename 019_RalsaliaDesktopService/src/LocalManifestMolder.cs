@@ -204,7 +204,7 @@ namespace Ralsalia.Desktop.Service
 
         private void ScanVolumes()
         {
-            SetSupplementState(DesktopSupplementState.MoldingLocalManifest);
+            SetSupplementState(DesktopSupplementState.StructureScan);
             ResetProgressToken();
 
             // Progress totals are summed over every snapshot volume before any volume is scanned,
@@ -269,7 +269,7 @@ namespace Ralsalia.Desktop.Service
             futureFullLocalManifest = fullLocalHardLinkSteward.ProcessManifest(futureFullLocalManifest);
             logger.Info("Starting to PopulateSignatures");
             futureFullLocalManifest = T.Self.PopulateSignatures(futureFullLocalManifest, fullLocalHardLinkSteward, progress);
-            SetSupplementState(DesktopSupplementState.SavingLocalManifestSnapshot);
+            SetSupplementState(DesktopSupplementState.Calculating);
             T.Self.GetFoulSnitch().SnitchFileFouls();
         }
 
@@ -411,7 +411,7 @@ namespace Ralsalia.Desktop.Service
 
         private ISieve CreateMachineAreaSieve()
         {
-            return T.Self.CreateMachineAreaSieve(GetPolicy(), expander, MachineSieveType.Default);
+            return T.Self.CreateMachineAreaSieve(GetPolicy(), expander, MachineSieveType.LocalScan);
         }
 
         private void WithdrawHints()
@@ -496,7 +496,7 @@ namespace Ralsalia.Desktop.Service
         {
             // A folder is a reparse directory only when it carries the ReparsePoint attribute;
             // reparse files do not match.
-            return node.Type == EntryType.Folder && ((node.Attributes & System.IO.FileAttributes.ReparsePoint) != 0);
+            return node.Type == EntryType.Directory && ((node.Attributes & System.IO.FileAttributes.ReparsePoint) != 0);
         }
 
         private IStreamingManifest SplitPstsInManifestIfNeeded(IStreamingManifest streamingManifest)

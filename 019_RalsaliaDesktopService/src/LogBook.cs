@@ -281,7 +281,7 @@ namespace Ralsalia.Desktop.Service
             LogFolder(HivesSubfolder, T.Self.GetPathLore().GetPath(SpecialPath.ScratchpadPath), "");
             // Reflect operations skip the local base image hives; every other operation also
             // copies them with a ".Local" suffix.
-            if (operation != CommitOperation.Reflect) { CopyLocalHives(); }
+            if (operation != CommitOperation.LiveAppDelivery) { CopyLocalHives(); }
         }
 
         public static void LogFolder(string subfolder, string path, string prefix)

@@ -99,7 +99,7 @@ namespace Ralsalia.Desktop.Service
                 IProgressToken dummyToken = null;
                 AgentUpdateMalfunction();
                 T.Self.GetMarquee().Update(
-                    DesktopState.MalfunctionState, 
+                    DesktopState.Malfunction, 
                     dummyToken);
             }
             catch (Exception exception)
@@ -114,7 +114,7 @@ namespace Ralsalia.Desktop.Service
         private static void AgentUpdateMalfunction()
         {
             DesktopServiceStatus desktopServiceStatus = new DesktopServiceStatus();
-            desktopServiceStatus.state = DesktopState.MalfunctionState;
+            desktopServiceStatus.state = DesktopState.Malfunction;
             desktopServiceStatus.progress = new DesktopTransferProgress();
             desktopServiceStatus.progress.currentBytes = 0;
             desktopServiceStatus.progress.totalBytes = 0;

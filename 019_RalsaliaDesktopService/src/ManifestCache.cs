@@ -111,13 +111,13 @@ namespace Ralsalia.Desktop.Service
         {
             // Pending and actual identifiers are both kept, so a manifest for an update in
             // progress is not deleted before the switch.
-            AddCacheFileName(fileNamesToKeep, pvdInfo.PendingBaseImageIdentifier, ImageType.ManifestBi);
-            AddCacheFileName(fileNamesToKeep, pvdInfo.ActualBaseImageIdentifier, ImageType.ManifestBi);
+            AddCacheFileName(fileNamesToKeep, pvdInfo.PendingBaseImageIdentifier, ImageType.BI);
+            AddCacheFileName(fileNamesToKeep, pvdInfo.ActualBaseImageIdentifier, ImageType.BI);
 
-            AddCacheFileNames(fileNamesToKeep, pvdInfo.PendingLayers, ImageType.ManifestBi);
-            AddCacheFileNames(fileNamesToKeep, pvdInfo.ActualLayers, ImageType.ManifestBi);
+            AddCacheFileNames(fileNamesToKeep, pvdInfo.PendingLayers, ImageType.BI);
+            AddCacheFileNames(fileNamesToKeep, pvdInfo.ActualLayers, ImageType.BI);
 
-            AddCacheFileNames(fileNamesToKeep, GetArchiveIds(pvdInfo), ImageType.ArchiveManifestBi);
+            AddCacheFileNames(fileNamesToKeep, GetArchiveIds(pvdInfo), ImageType.Machine);
         }
 
         private ImageIdentifier[] GetArchiveIds(PvdInfo pvdInfo)

@@ -19,7 +19,7 @@ namespace Ralsalia.Desktop.Service
 		/// </summary>
 		public static FileEntry AddFileToManifest(IManifest manifest, string path)
 		{
-			return (FileEntry) AddEntryToManifest(manifest, path, EntryType.FILE);
+			return (FileEntry) AddEntryToManifest(manifest, path, EntryType.File);
 		}
 
 		/// <summary>
@@ -29,7 +29,7 @@ namespace Ralsalia.Desktop.Service
 		/// </summary>
 		public static DirectoryEntry AddDirToManifest(IManifest manifest, string path)
 		{
-			return (DirectoryEntry) AddEntryToManifest(manifest, path, EntryType.DIR);
+			return (DirectoryEntry) AddEntryToManifest(manifest, path, EntryType.Directory);
 		}
 
 		/// <summary>
@@ -96,9 +96,9 @@ namespace Ralsalia.Desktop.Service
 		{
 			switch (type)
 			{
-				case EntryType.DIR:
+				case EntryType.Directory:
 					return currentParent.AddDirectoryEntry(fileName);
-				case EntryType.FILE:
+				case EntryType.File:
 					// will fail if alreay present
 					return currentParent.AddFileEntry(fileName);
 				default:
@@ -126,12 +126,12 @@ namespace Ralsalia.Desktop.Service
 
 		private static bool IsDeleteNode(ManifestNode node)
 		{
-			return (node.Operation == ManifestOperation.DELETE);
+			return (node.Operation == ManifestOperation.Delete);
 		}
 
 		private static bool FileWithoutContent(ManifestNode node)
 		{
-			return (node.Type == EntryType.FILE) && (node.Content == ManifestContent.IMAGE);
+			return (node.Type == EntryType.File) && (node.Content == ManifestContent.Data);
 		}
 
 		private static bool FileIsSlave(ManifestNode node)
@@ -143,7 +143,7 @@ namespace Ralsalia.Desktop.Service
 		        return false;
 		    }
 
-			if (node.Type != EntryType.FILE)
+			if (node.Type != EntryType.File)
 			{
 				return false;
 			}

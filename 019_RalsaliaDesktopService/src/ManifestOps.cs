@@ -186,19 +186,19 @@ namespace Ralsalia.Desktop.Service
             var volumeName = pathComponents[0];
             var volume = GetOrAddVolume(manifest, volumeName);
 
-            volume.Operation = ManifestOperation.CommitDirectory;
+            volume.Operation = ManifestOperation.Update;
             int i;
             // With only two components, the loop does not run and the file is added directly under
             // the volume.
             for (i = 1; i < pathComponents.Length - 1; i++)
             {
                 volume = GetOrAddDirectory(volume, pathComponents[i]);
-                volume.Operation = ManifestOperation.CommitDirectory;
+                volume.Operation = ManifestOperation.Update;
             }
 
             var manifestFileEntry = volume.AddFileEntry(pathComponents[pathComponents.Length - 1]);
-            manifestFileEntry.Operation = ManifestOperation.Commit;
-            manifestFileEntry.Content = ManifestContent.Update | ManifestContent.Attributes;
+            manifestFileEntry.Operation = ManifestOperation.Update;
+            manifestFileEntry.Content = ManifestContent.Data | ManifestContent.Meta;
             return manifestFileEntry;
         }
 

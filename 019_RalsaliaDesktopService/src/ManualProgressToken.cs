@@ -47,7 +47,7 @@ namespace Ralsalia.Desktop.Service
         /// <summary>
         /// The cancel source is ignored, and a cancel cannot be undone.
         /// </summary>
-        public void CancelTransfer(CancelSource cancelSource = CancelSource.UserFromShell)
+        public void CancelTransfer(CancelSource cancelSource = CancelSource.Undefined)
         {
             canceled = true;
         }

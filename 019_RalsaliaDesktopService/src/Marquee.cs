@@ -43,7 +43,7 @@ namespace Ralsalia.Desktop.Service
 
         public Marquee()
         {
-            State = DesktopState.Unknown;
+            State = DesktopState.Idle;
             pendingBootCommitOperation = null;
             SupplementState = DesktopSupplementState.None;
             VerifyingDownload = false;
@@ -107,7 +107,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private static DesktopState PendingBootInvariant(DesktopState state)
         {
-            return state & ~DesktopState.PendingBootFlag;
+            return state & ~DesktopState.PendingReboot;
         }
 
         public IProgressToken ProgressToken
@@ -302,7 +302,7 @@ namespace Ralsalia.Desktop.Service
             {
                 // Malfunction and Upgrade are stored bare, which drops any pending-boot bit.
                 case DesktopState.Malfunction:
-                case DesktopState.Upgrade:
+                case DesktopState.PendingUpgrade:
                     State = newState;
                     break;
                 default:
@@ -326,12 +326,12 @@ namespace Ralsalia.Desktop.Service
 
         private static DesktopState PendingBootFlag(DesktopState state)
         {
-            return state & DesktopState.PendingBootFlag;
+            return state & DesktopState.PendingReboot;
         }
 
         private bool IsPendingUpgrade(DesktopState state)
         {
-            return state == DesktopState.Upgrade;
+            return state == DesktopState.PendingUpgrade;
         }
 
         private static bool IsMalfunction(DesktopState state)
@@ -476,7 +476,7 @@ namespace Ralsalia.Desktop.Service
 
         public void CancelTransfer()
         {
-            CancelTransfer(CancelSource.Manager);
+            CancelTransfer(CancelSource.Undefined);
         }
         
         public void CancelTransfer(CancelSource cancelSource)
@@ -497,7 +497,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public void CancelPendingRebootState()
         {
-            State = DesktopState.Unknown;
+            State = DesktopState.Idle;
             PendingBootCommitOperation = null;
         }
 
@@ -562,12 +562,11 @@ namespace Ralsalia.Desktop.Service
                 {
                     case DesktopState.Migration:
                         return T.Self.GetContainer().DeployImageOperationParams.DownloadTypeForAbort;
-                    case DesktopState.Upload:
+                    case DesktopState.UploadChanges:
                         return AbortDownloadType.None;
                     case DesktopState.Streaming:
                         return AbortDownloadType.StreamingIgnition;
-                    case DesktopState.FileWarmup:
-                    case DesktopState.WorkspaceWarmup:
+                    case DesktopState.PendingRebootStreaming:
                         return AbortDownloadType.Prefetch;
                     default:
                         throw new System.InvalidOperationException(string.Format("Cannot convert state {0} to AbortDownloadType", State));

@@ -44,7 +44,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public void Mold()
         {
-            InitializeStateAndProgressToken(DesktopState.Calculating);
+            InitializeStateAndProgressToken(DesktopState.Migration_Initializing);
             MoldLocalManifest();
             
             progressTracker.SetCalculatingState(CalculatingSteps.Migration.Total);

@@ -27,7 +27,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public void MigrationAction()
         {
-            steady.CancelTransfer(CancelSource.Manager);
+            steady.CancelTransfer(CancelSource.Undefined);
             
             if (ContainerLore.NeedsProvisioning(container))
             {
@@ -152,7 +152,7 @@ namespace Ralsalia.Desktop.Service
         public void FinishMigrationWarmup()
         {
             container.MarkLayersWarmup();
-            steady.CancelTransfer(CancelSource.Manager);
+            steady.CancelTransfer(CancelSource.Undefined);
             T.Self.GetConnecteur().EnqueueConnect();
         }
 

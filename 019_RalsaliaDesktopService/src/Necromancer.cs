@@ -82,7 +82,7 @@ namespace Ralsalia.Desktop.Service
     {
       var images = T.Self.GetManifestCatalog().PrefetchImages;
       foreach (ImageInfo image in images)
-        if (image.ImageType == ImageType.BaseImage && IsChangesetBi(image))
+        if (image.ImageType == ImageType.BI && IsChangesetBi(image))
           biTranslator = T.Self.CreateSkeletonPathTranslator(image);
     }
 
@@ -200,7 +200,7 @@ namespace Ralsalia.Desktop.Service
       streamingManifest = catalog.StreamingManifest;
       T.Self.LogManifest(catalog.DeltaManifest, "ApplyDelta");
       container.ResetFailureCounter();
-      marquee.SetSupplementState(DesktopSupplementState.DownloadingDelta);
+      marquee.SetSupplementState(DesktopSupplementState.ApplyDelta);
       T.Self.GetMarquee().MarkFinalizing();
     }
 
@@ -254,7 +254,7 @@ namespace Ralsalia.Desktop.Service
     {
       // Identifier 0 with the server machine version names the pristine restore image.
       var identifier = new ImageIdentifier {ID = 0, Version = container.ServerCvd.MachineVersion};
-      return new ImageInfo(identifier, ImageType.PristineRestore);
+      return new ImageInfo(identifier, ImageType.Machine);
     }
 
     private IPathTranslator CreateCvdPathTranslator()
@@ -264,7 +264,7 @@ namespace Ralsalia.Desktop.Service
 
     private void ApplyRegistry(IRegistryPrep registryPrep)
     {
-      marquee.SetSupplementState(DesktopSupplementState.LaunchingBackOff);
+      marquee.SetSupplementState(DesktopSupplementState.RegistryMerge);
       registryPrep.SetProgressToken(marquee.ProgressToken);
       T.Self.SetScratchPadAcls();
       // Hive moves are scheduled only after the registry prep has written the hives to the scratch
@@ -287,7 +287,7 @@ namespace Ralsalia.Desktop.Service
 
     private void ApplyHardLinks()
     {
-      marquee.SetSupplementState(DesktopSupplementState.RescheduleUploads);
+      marquee.SetSupplementState(DesktopSupplementState.ApplyHardLinks);
       IHardLinkSteward destinationSteward = CloneLocalSteward();
       // The new store is written beside the live one and moved into place after boot, so the live
       // store stays intact until then.
@@ -324,7 +324,7 @@ namespace Ralsalia.Desktop.Service
     public void ScheduleRestoreUserChange()
     {
       CommonScheduleRestoreChange();
-      marquee.SetSupplementState(DesktopSupplementState.LaunchingSpecialRollback);
+      marquee.SetSupplementState(DesktopSupplementState.PreCommitShims);
       
       IPathTranslator translator = T.Self.CreateStagingAreaDemux(true);
       T.Self.PreCommitHook(translator, pivotDrafter, CommitOperation.RestoreUserData);
@@ -534,7 +534,7 @@ namespace Ralsalia.Desktop.Service
     private void CommitChanges(CommitOperation operation)
     {
       eventLogger.LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.IsPendingCustomizationTrueSet, operation.ToString());
-      marquee.SetSupplementState(DesktopSupplementState.LaunchingSpecialRollback);
+      marquee.SetSupplementState(DesktopSupplementState.PreCommitShims);
       IPathTranslator translator = T.Self.CreateStagingAreaDemux(true);
       T.Self.PreCommitHook(translator, pivotDrafter, operation);
       RunPreCommitScripts(operation);

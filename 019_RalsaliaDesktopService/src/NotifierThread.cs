@@ -98,7 +98,7 @@ namespace Ralsalia.Desktop.Service
 
             // The StoppedFailed status is sent after both threads are aborted, so a later GUI tick
             // cannot overwrite it.
-            this.status.state = DesktopState.StoppedFailed;
+            this.status.state = DesktopState.Malfunction;
             this.notifier.SetStatus(status);
         }
 
@@ -270,8 +270,8 @@ namespace Ralsalia.Desktop.Service
 
             switch (this.marquee.State)
             {
-                case DesktopState.ProvisioningRecovering:
-                case DesktopState.UninstallingCvd:
+                case DesktopState.ProvisioningBiClonePending:
+                case DesktopState.PvdNotAssigned:
                     // We don't want to set a Reference machine while uninstalling
                     return false;
                 default:
@@ -281,7 +281,7 @@ namespace Ralsalia.Desktop.Service
 
         private bool IsPendingGatewayAuthentication()
         {
-            return this.marquee.State == DesktopState.PendingGatewayAuthentication;
+            return this.marquee.State == DesktopState.PendingUserAuthentication_Gateway;
         }
 
         private void SetStreamingStatus()
@@ -369,29 +369,29 @@ namespace Ralsalia.Desktop.Service
         private DesktopState CalculateState()
         {
 
-            if (this.marquee.WasThrottledByServer && this.marquee.State == DesktopState.UpToDate)
+            if (this.marquee.WasThrottledByServer && this.marquee.State == DesktopState.Idle)
             {
                 return DesktopState.Throttled;
             }
             else if (this.marquee.RecordingLayer)
             {
-                return DesktopState.LayerRecording;
+                return DesktopState.RecordingLayer;
             }
             else if (this.InSnooze())
             {
-                return DesktopState.Snoozing;
+                return DesktopState.Snoozed;
             }
             else if (this.IsBranchReflectorStatus(ServerError.BranchReflectorBusy))
             {
-                return DesktopState.BranchReflectBusy;
+                return DesktopState.BranchReflectorIsBusy;
             }
             else if (this.IsBranchReflectorStatus(ServerError.BranchReflectorCaching))
             {
-                return DesktopState.BranchReflectCaching;
+                return DesktopState.BranchReflectorIsCaching;
             }
             else if (this.IsBranchReflectorStatus(ServerError.BranchReflectorNotAvailable))
             {
-                return DesktopState.BranchReflectNotAvailable;
+                return DesktopState.NoPotentialBranchReflectors;
             }
             else if (this.IsProvisioning(this.marquee.State))
             {
@@ -407,17 +407,17 @@ namespace Ralsalia.Desktop.Service
         {
             // Clears the ProvisioningBoot flag bits and sets ProvisioningUploading, keeping the
             // snooze bits of the boot variants.
-            return ((state & ~DesktopState.ProvisioningBoot)
-                        | DesktopState.ProvisioningUploading);
+            return ((state & ~DesktopState.Provisioning)
+                        | DesktopState.UploadChanges);
         }
 
         private bool IsProvisioning(DesktopState state)
         {
             switch (state)
             {
-                case DesktopState.ProvisioningBoot:
-                case DesktopState.ProvisioningBootSnoozing:
-                case DesktopState.ProvisioningBootSnoozed:
+                case DesktopState.Provisioning:
+                case DesktopState.Provisioning_Initializing:
+                case DesktopState.ProvisioningBiClonePending:
                     // First let's verify we are connected to a server.
                     if (this.container.ServerCvd == null)
                     {
@@ -433,7 +433,7 @@ namespace Ralsalia.Desktop.Service
         private bool IsBranchReflectorStatus(ServerError status)
         {
             return (status.Equals(this.marquee.LastDownloadServerError) &&
-                    this.marquee.State == DesktopState.UpToDate &&
+                    this.marquee.State == DesktopState.Idle &&
                     this.marquee.CurrentDownloadCvdInfo != null);
         }
 

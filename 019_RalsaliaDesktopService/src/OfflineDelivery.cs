@@ -84,7 +84,7 @@ namespace Ralsalia.Desktop.Service
         {
             logger.TraceFormat("UnlockedDeliver: {0}, targetInStaging: {1}", node.Path, targetInStaging);
             // Directories and other entry types need no delivery.
-            if (node.Type != EntryType.FILE)
+            if (node.Type != EntryType.File)
             {
                 return;
             }

@@ -16,7 +16,7 @@ namespace Ralsalia.Desktop.Service
 		ISieve sieve;
         public PathStreamingConductor(IMacroExpander macroExpander)
         {
-            sieve = Self.CreateMachineAreaSieve(Self.GetContainer().Policy, macroExpander, MachineSieveType.STREAMING_MANIFEST);
+            sieve = Self.CreateMachineAreaSieve(Self.GetContainer().Policy, macroExpander, MachineSieveType.StreamingPriority);
         }
 
 		/// <summary>

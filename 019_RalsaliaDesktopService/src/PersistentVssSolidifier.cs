@@ -221,7 +221,7 @@ namespace Ralsalia.Desktop.Service
         {
             // Bit 0x1000 is masked off first, so the state counts as upload both with and without
             // that bit. It must otherwise equal exactly Backup | Upload, and any extra flag fails.
-            return (((int)T.Self.GetMarquee().State) & ~0x1000) == ((int)DesktopState.Backup | (int)DesktopState.Upload);
+            return (((int)T.Self.GetMarquee().State) & ~0x1000) == ((int)DesktopState.Action | (int)DesktopState.UploadChanges);
         }
 
         /// <summary>

@@ -63,7 +63,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private bool IsImageOperation(CommitOperation operation)
         {
-            return operation != CommitOperation.InitialForcedBoot1G1U;
+            return operation != CommitOperation.SetDriverLibrary;
         }
 
         /// <summary>
@@ -374,7 +374,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public static void Go(IPathTranslator futurePathTranslator, IPivotDrafter pivotDrafter, CommitOperation operation)
         {
-            if (operation == CommitOperation.PostDesktopAdapter)
+            if (operation == CommitOperation.RestoreUserData)
             {
                 new PreCommitHook().GoRestoreUserData(futurePathTranslator, pivotDrafter, operation);
                 return;

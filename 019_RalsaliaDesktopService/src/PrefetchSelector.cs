@@ -168,7 +168,7 @@ namespace Ralsalia.Desktop.Service
             {
                 return;
             }
-            node.Content = ManifestContent.DataStreamed;
+            node.Content = ManifestContent.Data;
         }
 
         private bool IsUserWallpaperFile(ManifestNode node)

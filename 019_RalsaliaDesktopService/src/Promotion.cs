@@ -68,7 +68,7 @@ namespace Ralsalia.Desktop.Service
 
         private void AnnounceUpgradeAndSleep()
         {
-            Self.GetSafeNotifier().Announce(Announcement.Upgrade, "");
+            Self.GetSafeNotifier().Announce(Announcement.Upgrading, "");
 
             int sleepTime = Self.GetConfiguration().GetConfigInt("preUpgradeBalloonInterval");
 

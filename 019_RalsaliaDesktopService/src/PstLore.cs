@@ -96,7 +96,7 @@ namespace Ralsalia.Desktop.Service
 
         private bool InitializingUploadState()
         {
-            return Self.GetMarquee().State == MarqueeState.InitializingUpload;
+            return Self.GetMarquee().State == DesktopState.UploadChanges_Initializing;
         }
 
         private bool PstWasNotUploaded(string pstPath)

@@ -225,7 +225,7 @@ namespace Ralsalia.Desktop.Service {
 		/// </summary>
 		private void AssignNopOperationUpToRoot(ManifestNode manifestNode) {
 			while (manifestNode != null && !(manifestNode is Manifest)) {
-				manifestNode.Operation = ManifestOperation.NOP;
+				manifestNode.Operation = ManifestOperation.Nop;
 				manifestNode = manifestNode.Parent;
 			}
 		}

@@ -117,7 +117,7 @@ namespace Ralsalia.Desktop.Service
             // The callback is cleared before the transfer is stopped, so a listing still in
             // progress cannot report back.
             callback = null;
-            progress.CancelTransfer(CancelSource.Explorer);
+            progress.CancelTransfer(CancelSource.Undefined);
             archivist.Cancel();
         }
     }

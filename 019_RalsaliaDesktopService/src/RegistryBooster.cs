@@ -19,7 +19,7 @@ namespace Ralsalia.Desktop.Service
 
         public void HandleNode(ManifestNode node)
         {
-            if (node.Type != EntryType.REGISTRY_HIVE)
+            if (node.Type != EntryType.File)
                 return;
 
             // A hive under the image cache, or one listed among the base image hives (compared

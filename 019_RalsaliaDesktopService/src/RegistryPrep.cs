@@ -220,22 +220,22 @@ namespace Ralsalia.Desktop.Service
             CheckQuitEvents();
             switch (operation)
             {
-                case CommitOperation.Wait:
+                case CommitOperation.DownloadImage:
                     hiveCocoon.MergeHive(normalPath);
                     break;
-                case CommitOperation.LiveMerge:
+                case CommitOperation.LiveAppDelivery:
                     hiveCocoon.LiveMergeHive(normalPath);
                     break;
                 case CommitOperation.Rebase:
                     hiveCocoon.RebaseMergeHive(normalPath);
                     break;
-                case CommitOperation.Migrate:
+                case CommitOperation.Migration:
                     hiveCocoon.MigrationMergeHive(normalPath);
                     break;
-                case CommitOperation.BareMetalReplace:
+                case CommitOperation.Restore:
                     hiveCocoon.RestoreHive(normalPath);
                     break;
-                case CommitOperation.BareMetalRestore:
+                case CommitOperation.RestoreUserData:
                     hiveCocoon.RestoreUserDataHive(normalPath);
                     break;
             }
@@ -246,23 +246,23 @@ namespace Ralsalia.Desktop.Service
         {
             switch (marquee.State)
             {
-                case DesktopState.WsUpdating:
-                    return CommitOperation.Wait;
+                case DesktopState.DownloadImage:
+                    return CommitOperation.DownloadImage;
 
-                case DesktopState.WsLiveUpdating:
-                    return CommitOperation.LiveMerge;
+                case DesktopState.LiveAppDelivery:
+                    return CommitOperation.LiveAppDelivery;
 
-                case DesktopState.WsRebasing:
+                case DesktopState.Rebase:
                     return CommitOperation.Rebase;
 
-                case DesktopState.WsMigrating:
-                    return CommitOperation.Migrate;
+                case DesktopState.Migration:
+                    return CommitOperation.Migration;
 
-                case DesktopState.BareMetalBackingUp:
-                    return CommitOperation.BareMetalReplace;
+                case DesktopState.Restore:
+                    return CommitOperation.Restore;
 
-                case DesktopState.BareMetalRestoring:
-                    return CommitOperation.BareMetalRestore;
+                case DesktopState.RestoreUserData:
+                    return CommitOperation.RestoreUserData;
 
                 // Any state other than the six update, backup and restore states is rejected
                 // before a thread is created.

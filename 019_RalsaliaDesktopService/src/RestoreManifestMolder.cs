@@ -45,7 +45,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public void MoldRestoreManifests()
         {
-            InitializeStateAndProgressToken(DesktopState.CalculatingRestoreImageManifests);
+            InitializeStateAndProgressToken(DesktopState.Restore_Initializing);
             MoldLocalManifest();
             progressTracker.SetCalculatingState(CalculatingSteps.Restore.Total);
             progressTracker.SetInitializingStep(CalculatingSteps.Restore.GatherIngredients);
@@ -57,7 +57,7 @@ namespace Ralsalia.Desktop.Service
 
         public void MoldRestoreUserDataManifests()
         {
-            InitializeStateAndProgressToken(DesktopState.CalculatingRestoreUserDataManifests);
+            InitializeStateAndProgressToken(DesktopState.RestoreUserData_Initializing);
             MoldLocalManifest();
             progressTracker.SetCalculatingState(CalculatingSteps.RestoreUserData.Total);
             progressTracker.SetInitializingStep(CalculatingSteps.RestoreUserData.GatherIngredients);
@@ -73,7 +73,7 @@ namespace Ralsalia.Desktop.Service
 
         public void MoldRebaseManifests()
         {
-            InitializeStateAndProgressToken(DesktopState.CalculatingRebaseManifests);
+            InitializeStateAndProgressToken(DesktopState.Rebase_Initializing);
             MoldLocalManifest();
             progressTracker.SetCalculatingState(CalculatingSteps.Rebase.Total);
             progressTracker.SetInitializingStep(CalculatingSteps.Rebase.GatherIngredients);
@@ -133,7 +133,7 @@ namespace Ralsalia.Desktop.Service
                 Version = container.ServerCvd.MachineVersion
             };
 
-            return new ImageInfo(cvdImageIdentifier, ImageType.Cvd);
+            return new ImageInfo(cvdImageIdentifier, ImageType.Machine);
         }
 
         private HardLinkVolumeMap SieveCvdHardLinkMapForRestore()
@@ -197,7 +197,7 @@ namespace Ralsalia.Desktop.Service
 
         private ISievePredicate CreateAlwaysOverridePredicate(IMacroExpander macroExpander)
         {
-            return T.Self.CreateSievePredicate(macroExpander, MachineSieveType.Always, container.Policy);
+            return T.Self.CreateSievePredicate(macroExpander, MachineSieveType.AlwaysOverride, container.Policy);
         }
 
         private IVolumeSievePredicate CreateRelevantVolumesPredicate()
@@ -245,20 +245,20 @@ namespace Ralsalia.Desktop.Service
         private MachineSieveType ServerMachineSieveTypeForRestore()
         {
             if (ContainerLore.SystemOnlyRestoreNeeded(container))
-                return MachineSieveType.SystemOnly;
+                return MachineSieveType.SystemOnlyRestoreServer;
 
             if (ContainerLore.NeedRestoreUserData(container))
-                return MachineSieveType.SystemPlusUserDataAllVersions;
+                return MachineSieveType.RestoreUserData;
 
-            return MachineSieveType.SystemPlusUserDataMatchingVersions;
+            return MachineSieveType.RestoreServer;
         }
 
         private MachineSieveType LocalMachineSieveTypeForRestore()
         {
             if (ContainerLore.SystemOnlyRestoreNeeded(container))
-                return MachineSieveType.System;
+                return MachineSieveType.SystemOnlyRestoreLocal;
 
-            return MachineSieveType.SystemPlusUserData;
+            return MachineSieveType.RestoreLocal;
         }
 
         private HardLinkVolumeMap FutureHardLinkMapForRebase(HardLinkVolumeMap sievedServerAndImageMap)
@@ -355,7 +355,7 @@ namespace Ralsalia.Desktop.Service
 
         private ISievePredicate HighestWinsPredicate()
         {
-            return T.Self.CreateSievePredicate(catalog.CvdMacroExpander, MachineSieveType.FullSystemPlusUserData, container.Policy);
+            return T.Self.CreateSievePredicate(catalog.CvdMacroExpander, MachineSieveType.RestoreServer, container.Policy);
         }
 
         /// <summary>
@@ -437,12 +437,12 @@ namespace Ralsalia.Desktop.Service
         {
             if (IsNonFileNode(node))
             {
-                node.Content = ManifestContent.ResidentContent;
+                node.Content = ManifestContent.Both;
                 return;
             }
 
-            node.Operation = ManifestOperation.Edit;
-            node.Content = ManifestContent.Streaming;
+            node.Operation = ManifestOperation.Update;
+            node.Content = ManifestContent.Offline;
 
             if (streamingConductor != null)
             {

@@ -101,7 +101,7 @@ namespace Ralsalia.Desktop.Service
 			molder.MoldRebaseManifests();
 			// This state routes OnDownloadComplete to FinishRebase; it must be set before the
 			// prefetch starts.
-			marquee.UpdateWithManualProgress(DesktopState.DESKTOP_STATE_REBASING);
+			marquee.UpdateWithManualProgress(DesktopState.Rebase);
 
 			// The streaming area is trimmed against the freshly molded manifest before prefetching
 			// into it.
@@ -116,7 +116,7 @@ namespace Ralsalia.Desktop.Service
 			molder.MoldRestoreManifests();
 			// This state routes OnDownloadComplete to FinishRestore; it must be set before the
 			// prefetch starts.
-			marquee.UpdateWithManualProgress(DesktopState.DESKTOP_STATE_RESTORING);
+			marquee.UpdateWithManualProgress(DesktopState.Restore);
 
 			TrimStreamingArea();
 			StartBatchPrefetch();
@@ -175,7 +175,7 @@ namespace Ralsalia.Desktop.Service
 			Announce(Announcement.Restore);
 			T.Self.PreventSystemSleep("preventSleepOnRestoreUserData");
 			molder.MoldRestoreUserDataManifests();
-			marquee.UpdateWithManualProgress(DesktopState.DESKTOP_STATE_RESTORING_USER_DATA);
+			marquee.UpdateWithManualProgress(DesktopState.RestoreUserData);
 			TrimStreamingArea();
 			StartBatchPrefetch();
 		}
@@ -189,8 +189,8 @@ namespace Ralsalia.Desktop.Service
 			BuildStreamingAgentCache();
 			CleanupRestore();
 
-			ConnectForPrebootStreamingAndReboot(MajorCode.Code_SUC_MAJ_AGENT_STATE, RebootRequestType.Finalizing,
-			                                    CommitOperation.RESTORE_USER);
+			ConnectForPrebootStreamingAndReboot(MajorCode.Code_SUC_MAJ_AGENT_STATE, RebootRequestType.RestoreUserData,
+			                                    CommitOperation.RestoreUserData);
 		}
 
 		public void FinishRestore()
@@ -211,8 +211,8 @@ namespace Ralsalia.Desktop.Service
 			BuildStreamingAgentCache();
 			CleanupRestore();
 
-			ConnectForPrebootStreamingAndReboot(MajorCode.Code_SUC_MAJ_AGENT_RESTORED_DESKTOP, RebootRequestType.Restoring,
-			                                    CommitOperation.RESTORE);
+			ConnectForPrebootStreamingAndReboot(MajorCode.Code_SUC_MAJ_AGENT_RESTORED_DESKTOP, RebootRequestType.Restore,
+			                                    CommitOperation.Restore);
 			// The validation timer is armed only after the restart has been requested.
 			deltaMcRepellant.SetPendingBootValidationsTimer();
 		}
@@ -230,28 +230,28 @@ namespace Ralsalia.Desktop.Service
 			marquee.VerifyingDownload = false;
 			BuildStreamingAgentCache();
 			CleanupRestore();
-			ConnectForPrebootStreamingAndReboot(MajorCode.Code_SUC_MAJ_AGENT_REBASED_DESKTOP, RebootRequestType.Restoring, CommitOperation.REBASE);
+			ConnectForPrebootStreamingAndReboot(MajorCode.Code_SUC_MAJ_AGENT_REBASED_DESKTOP, RebootRequestType.Restore, CommitOperation.Rebase);
 			deltaMcRepellant.SetPendingBootValidationsTimer();
 		}
 
 		private void ApplyRestore()
 		{
 			INecromancer necro = T.Self.CreateNecromancer();
-			necro.ApplyDelta(CommitOperation.RESTORE, T.Self.GetRegistryPrep());
+			necro.ApplyDelta(CommitOperation.Restore, T.Self.GetRegistryPrep());
 			necro.ScheduleMachineChange();
 		}
 
 		private void ApplyRebase()
 		{
 			INecromancer necro = T.Self.CreateNecromancer();
-			necro.ApplyDelta(CommitOperation.REBASE, T.Self.GetRegistryPrep());
+			necro.ApplyDelta(CommitOperation.Rebase, T.Self.GetRegistryPrep());
 			necro.ScheduleRebaseChange();
 		}
 
 		private void ApplyRestoreUserData()
 		{
 			INecromancer necro = T.Self.CreateNecromancer();
-			necro.ApplyDelta(CommitOperation.RESTORE_USER, T.Self.GetRegistryPrep());
+			necro.ApplyDelta(CommitOperation.RestoreUserData, T.Self.GetRegistryPrep());
 			necro.ScheduleRestoreUserChange();
 		}
 
@@ -271,7 +271,7 @@ namespace Ralsalia.Desktop.Service
 
 		private void CleanupBeforeStartingRestore()
 		{
-			steady.CancelTransfer(CancelSource.Agent);
+			steady.CancelTransfer(CancelSource.Undefined);
 			container.ClearStreamingModeIfNeeded();
 		}
 
@@ -289,18 +289,18 @@ namespace Ralsalia.Desktop.Service
 		public void PendingRebootStreamingAction()
 		{
 			T.Self.PreventSystemSleep("preventSleepOnPendingRebootStreaming");
-			marquee.Update(DesktopState.DESKTOP_STATE_STREAMING, null);
+			marquee.Update(DesktopState.Streaming, null);
 			// Pending-boot streaming uses the server CVD version and ignores throttling; streaming
 			// during normal running uses the local CVD and regular throttling.
 			StartStreamingDownload(
 				catalog.StreamingManifest,
-				T.Self.CreateStreamingFileCreator(ThrottlingOptions.Ignore, catalog.StreamingManifest),
+				T.Self.CreateStreamingFileCreator(ThrottlingOptions.DontThrottle, catalog.StreamingManifest),
 				T.Self.CreateStreamingDownloadArea(true),
 				T.Self.CreateEmptyLocalStore(),
 				OnPendingBootStreamingItemComplete,
 				0,
 				container.ServerCvd.MachineVersion,
-				ImageType.Streaming,
+				ImageType.MachineStreaming,
 				true // urgent
 				);
 		}
@@ -356,7 +356,7 @@ namespace Ralsalia.Desktop.Service
 			CancelSource source = canceledError.Source;
 			switch (source)
 			{
-				case CancelSource.User:
+				case CancelSource.SnoozeUserAction:
 					desktopService.EnqueueAction(CancelPendingRebootStreaming);
 					break;
 				default:
@@ -378,7 +378,7 @@ namespace Ralsalia.Desktop.Service
 
 		public void FinishPendingRebootStreaming()
 		{
-			ChangeState(DesktopState.DESKTOP_STATE_NORMAL);
+			ChangeState(DesktopState.Idle);
 			// The pending-streaming marker file is deleted first, so a restart does not resume
 			// this phase.
 			T.Self.GetWin32FileSystem().DeleteFile(T.Self.GetPathLore().GetPath(SpecialPath.PendingStreamingPath));
@@ -414,19 +414,19 @@ namespace Ralsalia.Desktop.Service
 		{
 			T.Self.PreventSystemSleep("preventSleepOnStreaming");
 			LogEvent(EventLogEntryType.Information, MajorCode.Code_SUC_MAJ_DESKTOP_ENTER_STREAMING_STATE);
-			ChangeState(DesktopState.DESKTOP_STATE_STREAMING);
+			ChangeState(DesktopState.Streaming);
 			T.Self.GetThrottler().Disable();
 			molder.GatherStreamingIngredients();
 
 			StartStreamingDownload(
 				streamRequestWorker.StreamingManifest,
-				T.Self.CreateStreamingFileCreator(ThrottlingOptions.Regular, streamRequestWorker.StreamingManifest),
+				T.Self.CreateStreamingFileCreator(ThrottlingOptions.Throttle, streamRequestWorker.StreamingManifest),
 				T.Self.CreateStreamingDownloadArea(false),
 				T.Self.CreateEmptyLocalStore(),
 				streamRequestWorker.OnStreamingItemComplete,
 				0,
 				container.LocalCvd.MachineVersion,
-				ImageType.Streaming,
+				ImageType.MachineStreaming,
 				true // urgent
 				);
 		}
@@ -525,7 +525,7 @@ namespace Ralsalia.Desktop.Service
 			RebuildWindowsSearchIndexIfNeeded();
 			LeaveStreamingMode();
 			T.Self.GetThrottler().NotifyTransferEndedAndEnable();
-			ChangeState(DesktopState.DESKTOP_STATE_NORMAL);
+			ChangeState(DesktopState.Idle);
 
 			EnqueueConnect();
 		}
@@ -533,7 +533,7 @@ namespace Ralsalia.Desktop.Service
 		private void LeaveStreamingMode()
 		{
 			streamRequestWorker.FinishStreaming();
-			ChangeState(DesktopState.DESKTOP_STATE_NORMAL);
+			ChangeState(DesktopState.Idle);
 			T.Self.DeleteStreamingAreas();
 		}
 
@@ -553,7 +553,7 @@ namespace Ralsalia.Desktop.Service
 
 		private void HandleNotEnoughDiskSpaceStreaming(NotEnoughDiskSpaceError error)
 		{
-			T.Self.ReportNotEnoughDiskSpace(error, DesktopState.DESKTOP_STATE_STREAMING);
+			T.Self.ReportNotEnoughDiskSpace(error, DesktopState.Streaming);
 			desktopService.PauseTransferAndConnect(Interval("notEnoughDiskSpaceIntervalMs"));
 		}
 
@@ -589,7 +589,7 @@ namespace Ralsalia.Desktop.Service
 
 		public void CleanOnCancelTransfer(object sender, EventArgs e)
 		{
-			if (marquee.State == DesktopState.DESKTOP_STATE_STREAMING)
+			if (marquee.State == DesktopState.Streaming)
 			{
 				LeaveStreamingMode();
 			}
@@ -608,26 +608,26 @@ namespace Ralsalia.Desktop.Service
 
 			switch (marquee.State)
 			{
-				case DesktopState.DESKTOP_STATE_RESTORING:
+				case DesktopState.Restore:
 
 					OnDownloadComplete(status, FinishRestore);
 
 					break;
-				case DesktopState.DESKTOP_STATE_RESTORING_USER_DATA:
+				case DesktopState.RestoreUserData:
 
 					OnDownloadComplete(status, FinishRestoreUserData);
 					break;
 
-				case DesktopState.DESKTOP_STATE_REBASING:
+				case DesktopState.Rebase:
 
 					OnDownloadComplete(status, FinishRebase);
 					break;
 
-				case DesktopState.DESKTOP_STATE_STREAMING:
+				case DesktopState.Streaming:
 					OnStreamingComplete(status);
 					break;
 
-				case DesktopState.DESKTOP_STATE_PENDING_BOOT_STREAMING:
+				case DesktopState.PendingRebootStreaming:
 					OnPendingRebootStreamingComplete(status);
 					break;
 				default:

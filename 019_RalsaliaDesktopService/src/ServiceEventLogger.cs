@@ -108,15 +108,15 @@ namespace Ralsalia.Desktop.Service
             switch (level)
             {
                 case EventLogEntryType.Error:
-                    return EventSeverity.SEVERITY_ERROR;
+                    return EventSeverity.Critical;
                 case EventLogEntryType.Warning:
-                    return EventSeverity.SEVERITY_WARNING;
+                    return EventSeverity.Warning;
                 case EventLogEntryType.Information:
-                    return EventSeverity.SEVERITY_INFROMATIONAL;
+                    return EventSeverity.Info;
                 case EventLogEntryType.SuccessAudit:
-                    return EventSeverity.SEVERITY_DEBUG;
+                    return EventSeverity.Detailed;
                 default:
-                    return EventSeverity.SEVERITY_ERROR;
+                    return EventSeverity.Critical;
             }
         }
 

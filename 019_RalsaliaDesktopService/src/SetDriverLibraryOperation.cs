@@ -29,7 +29,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public void Start()
         {
-            steady.CancelTransfer(CancelSource.Local);
+            steady.CancelTransfer(CancelSource.Undefined);
             T.Self.PreventSystemSleep("preventSleepOnSetDriverLibrary");
             T.Self.GetDriverLibraryManifestMolder().Mold();
             T.Self.GetMarquee().Update(DesktopState.SetDriverLibrary, T.Self.CreateManualProgressToken());
@@ -88,7 +88,7 @@ namespace Ralsalia.Desktop.Service
         {
             // Recorded before the restart so the commit can be completed at boot.
             T.Self.GetMarquee().PendingBootCommitOperation = CommitOperation.SetDriverLibrary;
-            desktopService.NormalRestart(Notification.RebootRequestType.SetDriverLibrary);
+            desktopService.NormalRestart(Notification.RebootRequestType.DriverLibrary);
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace Ralsalia.Desktop.Service
             T.Self.GetContainer().SetCommitDriverLibrary();
             bool needReboot;
             T.Self.LiveDeliverDriverLibrary(out needReboot);
-            T.Self.GetMarquee().Update(DesktopState.Normal, null);
+            T.Self.GetMarquee().Update(DesktopState.Idle, null);
             T.Self.AllowSystemSleep();
             T.Self.GetThrottler().NotifyTransferEndedAndEnable();
             return needReboot;

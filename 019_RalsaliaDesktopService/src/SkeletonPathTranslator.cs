@@ -25,11 +25,11 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public static string GetImageAreaName(ImageInfo imageInfo)
         {
-            if(imageInfo.ImageType == ImageType.Cvd)
+            if(imageInfo.ImageType == ImageType.Machine)
             {
                 return "CVD";
             }
-            if(imageInfo.ImageType == ImageType.DriversImage)
+            if(imageInfo.ImageType == ImageType.Drivers)
             {
                 return "DriverLibrary";
             }

@@ -87,7 +87,7 @@ namespace Ralsalia.Desktop.Service
                     if (node.Operation == ManifestOperation.Nop)
                     {
                         lastNopNode = node;
-                        node.Operation = ManifestOperation.FullSkip;
+                        node.Operation = ManifestOperation.Skip;
                     }
                     else
                     {

@@ -138,7 +138,7 @@ namespace Ralsalia.Desktop.Service
             }
             // A node that carries only metadata does not count as having content, so the search
             // goes on.
-            return node.Content != ManifestContent.Metadata;
+            return node.Content != ManifestContent.Meta;
         }
 
         public string ReverseTranslatePath(string translatedPath)

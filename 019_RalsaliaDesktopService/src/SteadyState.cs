@@ -52,7 +52,7 @@ namespace Ralsalia.Desktop.Service
         {
             logger.InfoFormat("PauseTransfer -- previous state {0}", marquee.State);
             GracefullyAbortRegistryPrep();
-            ChangeState(DesktopState.Steady);
+            ChangeState(DesktopState.Idle);
         }
 
         public void EnableSleepAndThrottler()
@@ -91,12 +91,12 @@ namespace Ralsalia.Desktop.Service
         /// Common cleanup runs first, then the operation-specific handlers, and the state change
         /// comes last. The handlers therefore still see the previous marquee state.
         /// </summary>
-        public void CancelTransfer(CancelSource source = CancelSource.User)
+        public void CancelTransfer(CancelSource source = CancelSource.SnoozeUserAction)
         {
             logger.InfoFormat("Cancel -- previous state {0}", marquee.State);
             CommonCancelTransfer(source);
             RunOperationSpecificCancelTransfer();
-            ChangeState(DesktopState.Steady);
+            ChangeState(DesktopState.Idle);
         }
 
         private void RunOperationSpecificCancelTransfer()
@@ -110,7 +110,7 @@ namespace Ralsalia.Desktop.Service
         /// fields are reset so that no download, verification or force-upload data carries over.
         /// The signature is reset to EmptySignature, not null.
         /// </summary>
-        public void CommonCancelTransfer(CancelSource source = CancelSource.User)
+        public void CommonCancelTransfer(CancelSource source = CancelSource.SnoozeUserAction)
         {
             CancelAgentTransfer(source);
             throttler.NotifyTransferEndedAndEnable();
@@ -124,7 +124,7 @@ namespace Ralsalia.Desktop.Service
             marquee.LastServerManifestSignatureForForceUpload = Signature.EmptySignature;
         }
 
-        private void CancelAgentTransfer(CancelSource source = CancelSource.User)
+        private void CancelAgentTransfer(CancelSource source = CancelSource.SnoozeUserAction)
         {
             // No progress token means no transfer is running, so there is nothing to cancel.
             if (marquee.ProgressToken == null)
@@ -195,10 +195,10 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private ImageType FixImageType(ImageType original)
         {
-            if (marquee.VerifyingDownload && original == ImageType.Base)
-                return ImageType.Customization;
+            if (marquee.VerifyingDownload && original == ImageType.BI)
+                return ImageType.BIVerification;
 
-            if (marquee.State == DesktopState.InitialMigration && original == ImageType.Base)
+            if (marquee.State == DesktopState.Provisioning && original == ImageType.BI)
                 return container.DeployImageOperationParams.DownloadImageType;
 
             return original;
@@ -246,19 +246,19 @@ namespace Ralsalia.Desktop.Service
         {
             // Both migration states use the not-in-place creator; every other state passes true
             // for that flag.
-            if (marquee.State == DesktopState.InitialMigration)
+            if (marquee.State == DesktopState.Provisioning)
                 return CreateSkeletonFileCreatorForMigration(prefetchImageInfo, prefetchManifest);
 
             if (marquee.State == DesktopState.Migration)
                 return CreateSkeletonFileCreatorNoInPlace(prefetchImageInfo, prefetchManifest);
 
-            return T.Self.CreateSkeletonFileCreator(T.Self.CreateSkeletonPathTranslator(prefetchImageInfo), ThrottlingOptions.None, 
+            return T.Self.CreateSkeletonFileCreator(T.Self.CreateSkeletonPathTranslator(prefetchImageInfo), ThrottlingOptions.Throttle, 
                                                     new FileSystemId(prefetchImageInfo), true, prefetchManifest, T.Self.GetFutureSystem().MachineSid);
         }
 
         private static ISkeletonFileCreator CreateSkeletonFileCreatorNoInPlace(ImageInfo prefetchImageInfo, IManifest prefetchManifest)
         {
-            return T.Self.CreateSkeletonFileCreator(T.Self.CreateSkeletonPathTranslator(prefetchImageInfo), ThrottlingOptions.None,
+            return T.Self.CreateSkeletonFileCreator(T.Self.CreateSkeletonPathTranslator(prefetchImageInfo), ThrottlingOptions.Throttle,
                                                     new FileSystemId(prefetchImageInfo), false, prefetchManifest, T.Self.GetFutureSystem().MachineSid);
         }
 

@@ -205,9 +205,9 @@ namespace Ralsalia.Desktop.Service
                                                                    (uint)disposition,
                                                                    flagsAndAttributes);
 
-            // ThrottlingOptions.None selects CreateThrottledFileStream, and every other option
+            // ThrottlingOptions.Throttle selects CreateThrottledFileStream, and every other option
             // selects the non-throttled stream.
-            if (throttling == ThrottlingOptions.None)
+            if (throttling == ThrottlingOptions.Throttle)
             {
                 return T.Self.CreateThrottledFileStream(realPath, fileHandle, streamAccess);
             }

@@ -119,7 +119,7 @@ namespace Ralsalia.Desktop.Service
 
         private void SetStatus()
         {
-            T.Self.GetMarquee().Update(DesktopState.CommittingUpdates, T.Self.CreateManualProgressToken());
+            T.Self.GetMarquee().Update(DesktopState.Finalizing, T.Self.CreateManualProgressToken());
         }
     }
 }

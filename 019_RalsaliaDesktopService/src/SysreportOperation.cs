@@ -31,7 +31,7 @@ namespace Ralsalia.Desktop.Service
             // The token from the server is stored before any in-flight transfer is cancelled, so
             // the upload later uses this token.
             marquee.SysreportToken = args.SysreportToken;
-            marquee.CancelTransfer(CancelSource.Server);
+            marquee.CancelTransfer(CancelSource.SysReportUserAction);
 
             // Collection runs on the service's action queue, not on the event thread.
             desktopService.EnqueueAction(CollectSysreportAction);

@@ -157,7 +157,7 @@ namespace Ralsalia.Desktop.Service
 
         private void ScheduleMoveDriverLibrary()
         {
-            ImageInfo skeletonImage = new ImageInfo(Ralsalia.Common.SerializedObjects.ImageIdentifier.InvalidImageIdentifier, ImageType.Post);
+            ImageInfo skeletonImage = new ImageInfo(Ralsalia.Common.SerializedObjects.ImageIdentifier.InvalidImageIdentifier, ImageType.BI);
             IPathTranslator skeletonImageTranslator = T.Self.CreateSkeletonPathTranslator(skeletonImage);
             string skeletonDriverLibrary = skeletonImageTranslator.TranslatePath(pathLore.GetPath(SpecialPath.LocalDriverLibraryPath));
             pivotDrafter.MoveDirAfterBoot(skeletonDriverLibrary, pathLore.GetPath(SpecialPath.LocalDriverLibraryPath));

@@ -178,7 +178,7 @@ namespace Ralsalia.Desktop.Service
             // never reaches the client.
             if (fileRestoreProgressToken == null) return;
             try {
-                fileRestoreProgressToken.CancelTransfer(CancelSource.Local);
+                fileRestoreProgressToken.CancelTransfer(CancelSource.Undefined);
             }
             catch (Exception ex) {
                 logger.WarnFormat("Failed to cancel trasfer, error {0}", ex);

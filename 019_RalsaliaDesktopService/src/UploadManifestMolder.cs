@@ -64,7 +64,7 @@ namespace Ralsalia.Desktop.Service
             IStreamingManifest serverManifest =
                     this.gofer.GetMachineManifest(this.container.ServerCvd.MachineVersion);
 
-            InitializeStateAndProgressToken(DesktopState.ComputingConsolidatedUploadManifest);
+            InitializeStateAndProgressToken(DesktopState.UploadChanges_Initializing);
             MoldLocalManifest();
 
             // Hive validation runs after the local manifest is molded and before any delta is
@@ -112,7 +112,7 @@ namespace Ralsalia.Desktop.Service
         {
             logger.TraceFormat("MoldUploadManifest molding manifest");
 
-            InitializeStateAndProgressToken(DesktopState.ComputingConsolidatedUploadManifest);
+            InitializeStateAndProgressToken(DesktopState.UploadChanges_Initializing);
             MoldLocalManifest();
 
             T.Self.ValidateVssHives();
@@ -231,7 +231,7 @@ namespace Ralsalia.Desktop.Service
             {
                 logger.DebugFormat("Agent is branch reflector which relies local files, molding local manifest");
                 
-                InitializeStateAndProgressToken(DesktopState.ComputingConsolidatedUploadManifest);
+                InitializeStateAndProgressToken(DesktopState.UploadChanges_Initializing);
                 MoldLocalManifest();
             }
         }
@@ -255,7 +255,7 @@ namespace Ralsalia.Desktop.Service
                                                 {
                                                     // Global entries are never pruned, even if their
                                                     // path appears among the failures.
-                                                    if (node.Type == EntryType.Global)
+                                                    if (node.Type == EntryType.Manifest)
                                                     {
                                                         return false;
                                                     }

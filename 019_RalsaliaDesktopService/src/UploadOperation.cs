@@ -100,7 +100,7 @@ namespace Ralsalia.Desktop.Service
 
         private bool NotInUploadingState()
         {
-            return marquee.State != DesktopState.Uploading && marquee.State != DesktopState.UploadingForce;
+            return marquee.State != DesktopState.UploadChanges && marquee.State != DesktopState.EmptyUpload;
         }
 
         /// <summary>
@@ -163,7 +163,7 @@ namespace Ralsalia.Desktop.Service
             steady.ReleaseSnapshotObjects();
 
             marquee.CurrentUploadType = UploadType.None;
-            ChangeState(DesktopState.Normal);
+            ChangeState(DesktopState.Idle);
 
             T.Self.AllowSystemSleep();
             
@@ -191,7 +191,7 @@ namespace Ralsalia.Desktop.Service
             marquee.LastUploadTicks = T.Self.UtcNow().Ticks;
             marquee.LastUploadSnapshotTicks = T.Self.CreateUploadOperationStrategy().GetLastUploadSnapshotTicks();
             logger.TraceFormat("SaveUploadTimes: LastUploadTicks = {0} LastUploadSnapshotTicks = {1}", marquee.LastUploadTicks, marquee.LastUploadSnapshotTicks);
-            if (marquee.CurrentUploadType == UploadType.FullUpload)
+            if (marquee.CurrentUploadType == UploadType.Full)
             {
                 marquee.LastFullUploadTicks = marquee.LastUploadTicks;
                 logger.TraceFormat("SaveUploadTimes: LastFullUploadTicks = {0}", marquee.LastFullUploadTicks);
@@ -423,7 +423,7 @@ namespace Ralsalia.Desktop.Service
 
         private void SelectUploadType()
         {
-            marquee.CurrentUploadType = ShouldPerformFullUpload() ? UploadType.FullUpload : UploadType.PartialUpload;
+            marquee.CurrentUploadType = ShouldPerformFullUpload() ? UploadType.Full : UploadType.Normal;
             LogBook.LogMajorInfo("StartUploadChanges upload type: {0}", marquee.CurrentUploadType);
         }
 

@@ -18,7 +18,7 @@ namespace Ralsalia.Desktop.Service
         {
             foreach (ManifestNode node in manifest)
             {
-                if (node.Type == EntryType.Drive)
+                if (node.Type == EntryType.Volume)
                 {
                     lowerVolumesInCvd.Add(System.Char.ToLowerInvariant(node.Name[0]));
                 }

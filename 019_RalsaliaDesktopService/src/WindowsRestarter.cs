@@ -43,7 +43,7 @@ namespace Ralsalia.Desktop.Service
             try
             {
                 // QaShutdownEvent is signalled for every request type except ExternalImageUpdate.
-                if (requestType != RebootRequestType.ExternalImageUpdate)
+                if (requestType != RebootRequestType.WindowsUpdate)
                 {
                     QaShutdownEvent.Signal();
                 }
@@ -68,7 +68,7 @@ namespace Ralsalia.Desktop.Service
             try
             {
                 var canceled = false;
-                T.Self.GetSafeNotifier().UnsafeAnnounceReboot(RebootRequestType.ForceAppUpdateReboot, true, out canceled);
+                T.Self.GetSafeNotifier().UnsafeAnnounceReboot(RebootRequestType.AdministratorForced, true, out canceled);
                 return !canceled;
             }
             catch (QuitEventException)

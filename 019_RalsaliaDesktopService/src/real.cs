@@ -586,7 +586,7 @@ namespace Ralsalia.Desktop.Service
         public override IStreamingManifest PopulateSignatures(
             IStreamingManifest manifest, IHardLinkSteward hardLinkSteward, IProgressToken progress)
         {
-            const DesktopSupplementState state = DesktopSupplementState.MetaSignature | DesktopSupplementState.DataSignature;
+            const DesktopSupplementState state = DesktopSupplementState.SignatureScan | DesktopSupplementState.SignatureScan;
             return ManifestPedometer.WalkManifest(manifest, progress, new SignatureReader(hardLinkSteward).PopulateNode, state);
         }
 
@@ -597,7 +597,7 @@ namespace Ralsalia.Desktop.Service
         {
             manifest.SignManifest();
             HardLinkReader hardLinkData = new HardLinkReader(hardLinkSteward);
-            return ManifestPedometer.WalkManifest(manifest, progress, hardLinkData.PopulateNode, DesktopSupplementState.HardLinks);
+            return ManifestPedometer.WalkManifest(manifest, progress, hardLinkData.PopulateNode, DesktopSupplementState.HardLinkScan);
         }
 
         /// <summary>

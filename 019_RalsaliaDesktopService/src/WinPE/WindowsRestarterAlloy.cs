@@ -69,7 +69,7 @@ namespace Ralsalia.Desktop.Service.WinPE
             try
             {
                 // BIOS reboot requests do not signal the QA event.
-                if (requestType != RebootRequestType.BIOS)
+                if (requestType != RebootRequestType.AdministratorForced)
                 {
                     QaShutdownEvent.Signal();
                 }
