@@ -97,6 +97,9 @@ namespace Ralsalia.Common
             FileNotRetrievableAtThisMoment,
             AccinstGuidAlreadyInUse,
             AccinstUserCannotCreateMobileId,
+            UploadCorrupt, UploadTooLarge, UploadFilesQuotaExceeded, UploadDirectoryTooLarge, UploadAborted,
+            TransferredAlready, DatabaseLock, CompletedAlready, FailedToApplyChanges,
+            VolumeLayerCreationFailed, VssSnapshotValidationFailed,
         };
 
         private readonly Code code;

@@ -267,6 +267,17 @@ namespace Ralsalia.Common.Resources.DisplayEnums
             ignoreList.Add(ServerError.Code.FileNotRetrievableAtThisMoment);
             ignoreList.Add(ServerError.Code.AccinstGuidAlreadyInUse);
             ignoreList.Add(ServerError.Code.AccinstUserCannotCreateMobileId);
+            ignoreList.Add(ServerError.Code.UploadCorrupt);
+            ignoreList.Add(ServerError.Code.UploadTooLarge);
+            ignoreList.Add(ServerError.Code.UploadFilesQuotaExceeded);
+            ignoreList.Add(ServerError.Code.UploadDirectoryTooLarge);
+            ignoreList.Add(ServerError.Code.UploadAborted);
+            ignoreList.Add(ServerError.Code.TransferredAlready);
+            ignoreList.Add(ServerError.Code.DatabaseLock);
+            ignoreList.Add(ServerError.Code.CompletedAlready);
+            ignoreList.Add(ServerError.Code.FailedToApplyChanges);
+            ignoreList.Add(ServerError.Code.VolumeLayerCreationFailed);
+            ignoreList.Add(ServerError.Code.VssSnapshotValidationFailed);
 
             // The guard checks only counts: every ServerError.Code value must either have a
             // display string added above or sit in ignoreList, or construction throws. A new enum
