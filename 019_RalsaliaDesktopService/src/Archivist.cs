@@ -275,7 +275,7 @@ namespace Ralsalia.Desktop.Service
 
             if (NotAssigned())
             {
-                throw new GoferException(new ServerError(ServerError.Code.NotAssigned));
+                throw new GoferException(new ServerError(ServerError.Code.PvdNotAssigned));
             }
 
             if (Suspended())

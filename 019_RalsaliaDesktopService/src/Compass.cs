@@ -672,7 +672,7 @@ namespace Ralsalia.Desktop.Service
                 return false;
             }
 
-            if(!marquee.LastDownloadServerError.ErrorCode.Equals(ServerError.Code.NotEnoughDiskSpaceError))
+            if(!marquee.LastDownloadServerError.ErrorCode.Equals(ServerError.Code.NotEnoughDiskSpace))
             {
                 return false;
             }

@@ -104,7 +104,7 @@ namespace Ralsalia.Desktop.Service
         {
             // A pending asynchronous callback means authentication is still running. Both
             // finalizers return early here because a later connect call will finish the work.
-            if (serverStatus.ErrorCode == ServerError.Code.AsynchronousCallbackPending)
+            if (serverStatus.ErrorCode == ServerError.Code.InProgress)
             {
                 logger.Debug("Agent is authenticating, doing nothing (expecting agent to call us again when " +
                              "authentication is done)");
@@ -140,14 +140,14 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         void FinalizeConnect()
         {
-            if (serverStatus.ErrorCode == ServerError.Code.AsynchronousCallbackPending)
+            if (serverStatus.ErrorCode == ServerError.Code.InProgress)
             {
                 logger.Debug("Agent is authenticating, doing nothing (expecting agent to call us again when " +
                              "authentication is done)");
                 return;
             }
 
-            if (serverStatus.ErrorCode == ServerError.Code.AuthenticationRequired)
+            if (serverStatus.ErrorCode == ServerError.Code.GatewayAuthenticationRequired)
             {
                 // Copied into a local because the lambda runs later on the main loop, and by then
                 // serverStatus may have been overwritten by another connect.
@@ -156,7 +156,7 @@ namespace Ralsalia.Desktop.Service
                 return;
             }
 
-            if (serverStatus.ErrorCode == ServerError.Code.NeedUpgrade)
+            if (serverStatus.ErrorCode == ServerError.Code.SoftwareVersionNeedUpgrade)
             {
                 HandleNeedUpgrade();
                 return;
@@ -224,7 +224,7 @@ namespace Ralsalia.Desktop.Service
         {
             // Rejected containers wait on their own configured interval instead of the general
             // reconnect interval.
-            return serverStatus.ErrorCode == ServerError.Code.ContainerRejected
+            return serverStatus.ErrorCode == ServerError.Code.RejectedContainer
                        ? Interval("rejectedContainerReconnectIntervalMs")
                        : Interval("reconnectIntervalMs");
         }
@@ -253,7 +253,7 @@ namespace Ralsalia.Desktop.Service
 
         static bool IsGatewayRelatedError(ServerError status)
         {
-            return status.ErrorCode == ServerError.Code.IdpImmediateAction
+            return status.ErrorCode == ServerError.Code.GatewayAuthenticationRequired
                    || status.IsGatewayError;
         }
 

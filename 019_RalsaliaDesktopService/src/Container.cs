@@ -771,7 +771,7 @@ namespace Ralsalia.Desktop.Service {
 				FillInNullImageIdentifiers(ServerCvd);
 				return ServerError.Success;
 			} catch (GoferException e) {
-				if (e.Status.ErrorCode == ServerError.Code.CLIENT_ID_NEW) {
+				if (e.Status.ErrorCode == ServerError.Code.PvdPending) {
 					// CLIENT_ID_NEW is rethrown so the caller can handle it. Every other server
 					// error is returned as a status, and ServerCvd keeps its previous value.
 					throw; //this is explicitly caught by desktop service

@@ -338,7 +338,7 @@ namespace Ralsalia.Desktop.Service
         {
             // A suspension during an upload pauses the transfer instead of cancelling it, and
             // reconnects at once.
-            if ((exception.Status.ErrorCode == ServerError.Code.CbrcPvdSuspended) && InUpload())
+            if ((exception.Status.ErrorCode == ServerError.Code.Suspended) && InUpload())
             {
                 logger.DebugFormat("Pause transfer after GoferException {0}", exception);
                 PauseTransferAndConnect();
@@ -350,7 +350,7 @@ namespace Ralsalia.Desktop.Service
                 CancelTransferAndConnect();
             }
 
-            else if (exception.Status.ErrorCode == ServerError.Code.RateLimit)
+            else if (exception.Status.ErrorCode == ServerError.Code.ThresholdExceeded)
             {
                 // This format string has no placeholder, so the exception text is not written to
                 // the log.
@@ -765,9 +765,9 @@ namespace Ralsalia.Desktop.Service
 
         public static bool ShouldRetryLater(ServerError status)
         {
-            return (status.ErrorCode == ServerError.Code.CbrcInvalidUserPermissions) ||
+            return (status.ErrorCode == ServerError.Code.UserAuthenticationFailed) ||
                     (status.IsBranchReflectorRetryStatus) ||
-                    (status.ErrorCode == ServerError.Code.RateLimit);
+                    (status.ErrorCode == ServerError.Code.ThresholdExceeded);
         }
 
         public void EnqueueRebootMachine()
@@ -821,16 +821,16 @@ namespace Ralsalia.Desktop.Service
             switch (status.ErrorCode)
             {
                 case ServerError.Code.Success:
-                case ServerError.Code.UnableToLocateServer:
+                case ServerError.Code.ConnectFailure:
                     pendingRebootVolitileState = DesktopState.Idle;
                     break;
 
-                case ServerError.Code.InvalidMachineIdentityKey:
+                case ServerError.Code.UserAuthenticationFailed:
                     pendingRebootVolitileState = DesktopState.PvdPending;
                     steady.ReleaseSnapshotObjects();
                     break;
 
-                case ServerError.Code.PvdRevoked:
+                case ServerError.Code.PendingRemoval:
                     pendingRebootVolitileState = DesktopState.PvdNotAssigned;
                     marquee.RecordingLayer = false;
                     // A revoked image also drops its commit flags, last snapshot time and snapshot
@@ -840,11 +840,11 @@ namespace Ralsalia.Desktop.Service
                     steady.ReleaseSnapshotObjects();
                     break;
 
-                case ServerError.Code.PvdSuspended:
+                case ServerError.Code.Suspended:
                     pendingRebootVolitileState = DesktopState.Suspended;
                     break;
 
-                case ServerError.Code.InvalidMachineSecondaryMAC:
+                case ServerError.Code.PendingUserAuthentication:
                     pendingRebootVolitileState = DesktopState.PendingUserAuthentication;
                     // This cast expects every InvalidMachineSecondaryMAC status to be a
                     // PendingAuthenticationError.
@@ -852,11 +852,11 @@ namespace Ralsalia.Desktop.Service
                     steady.ReleaseSnapshotObjects();
                     break;
 
-                case ServerError.Code.CoreCorruption:
+                case ServerError.Code.StorageCorrupted:
                     pendingRebootVolitileState = DesktopState.Malfunction;
                     break;
 
-                case ServerError.Code.InvalidSoftwareVersion:
+                case ServerError.Code.SoftwareVersionRejected:
                     pendingRebootVolitileState = DesktopState.PendingUpgrade;
                     break;
 

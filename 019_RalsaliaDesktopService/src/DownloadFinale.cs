@@ -131,35 +131,35 @@ namespace Ralsalia.Desktop.Service
 
             switch (error.ErrorCode)
             {
-                case ServerError.Code.TransactionCancelled: 
-                case ServerError.Code.PolicyVersionMismatch:
-                case ServerError.Code.DestinationDestroyed:
-                case ServerError.Code.InvalidBranchReflectorImageIdentifier: 
+                case ServerError.Code.CanceledByUser: 
+                case ServerError.Code.PartialDiffOutOfSync:
+                case ServerError.Code.ArchiveNoLongerAvailable:
+                case ServerError.Code.InconsistentReflectorState: 
                     desktopService.CancelTransferAndConnect();
                     break;
 
-                case ServerError.Code.MachineAgentCorrupted: 
+                case ServerError.Code.StorageCorrupted: 
                     container.MarkLightScan();
                     desktopService.CancelTransferAndConnect();
                     break;
 
-                case ServerError.Code.TooManyRequests:
+                case ServerError.Code.ThresholdExceeded:
                     marquee.WasThrottledByServer = true;
                     desktopService.CancelTransferAndConnect(Interval("serverFailureRetryIntervalMs"));
                     break;
 
-                case ServerError.Code.IncorrectData:
+                case ServerError.Code.IncorrectManifestData:
                     HandleIncorrectManifestData();
                     break;
 
-                case ServerError.Code.SignatureMismatch:
+                case ServerError.Code.SignatureMismatchError:
                     // The cast assumes that an error with this code is always a
                     // SignatureMismatchError; otherwise it throws InvalidCastException.
                     HandleSignatureMismatchError((SignatureMismatchError)error);
                     break;
 
-                case ServerError.Code.BlobTransferTimeout:
-                case ServerError.Code.ServiceUnavailable:
+                case ServerError.Code.Timeout:
+                case ServerError.Code.RemoteStorageNotAvailable:
                     desktopService.CancelTransferAndConnect(Interval("serverFailureRetryIntervalMs"));
                     break;
 
@@ -167,7 +167,7 @@ namespace Ralsalia.Desktop.Service
                     HandleNotEnoughDiskSpace((NotEnoughDiskSpaceError)error);
                     break;
 
-                case ServerError.Code.EncryptionFailure:
+                case ServerError.Code.CannotEncryptFile:
                     HandleCannotEncryptFile();
                     break;
 

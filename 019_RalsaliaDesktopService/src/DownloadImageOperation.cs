@@ -125,7 +125,7 @@ namespace Ralsalia.Desktop.Service
 
             // A version change on the server is handled by pausing and reconnecting with no retry
             // interval. A retryable failure waits the configured interval first.
-            if (status.ErrorCode == ServerError.Code.ServerDataVersionChanged)
+            if (status.ErrorCode == ServerError.Code.PartialDiffOutOfSync)
             {
                 desktopService.PauseTransferAndConnect();
             }
@@ -133,7 +133,7 @@ namespace Ralsalia.Desktop.Service
             {
                 desktopService.PauseTransferAndConnect(Interval("serverFailureRetryIntervalMs"));
             }
-            else if (status.ErrorCode != ServerError.Code.None)
+            else if (status.ErrorCode != ServerError.Code.Success)
             {
                 T.Self.HandleDownloadError(status);
             }

@@ -504,7 +504,7 @@ namespace Ralsalia.Desktop.Service
         {
             // Only communication errors are retried after the configured interval; all other
             // errors go to the general upload error handler.
-            if (error.ErrorCode == ServerError.Code.Communication)
+            if (error.ErrorCode == ServerError.Code.NetworkError)
             {
                 HandleNetworkError();
             }

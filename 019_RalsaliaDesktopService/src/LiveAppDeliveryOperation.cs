@@ -69,7 +69,7 @@ namespace Ralsalia.Desktop.Service
                 logger.WarnFormat("OnDownloadComplete called while not in LiveAppDelivery state. Doing nothing. Error: {0}; state: {1}", serverError, marquee.State);
                 return;
             }
-            if (serverError.ErrorCode == ServerError.Code.PacketHashMismatch)
+            if (serverError.ErrorCode == ServerError.Code.FileTransferError)
             {
                 // A hash mismatch does not finish delivery; the transfer is paused and a reconnect
                 // is made.

@@ -97,7 +97,7 @@ namespace Ralsalia.Desktop.Service
             }
             // A policy mismatch is checked before the retry rule, so it reconnects at once with no
             // retry delay.
-            if (status.ErrorCode == ServerError.Code.ManifestPolicyMismatch)
+            if (status.ErrorCode == ServerError.Code.PartialDiffOutOfSync)
             {
                 desktopService.PauseTransferAndConnect();
             }

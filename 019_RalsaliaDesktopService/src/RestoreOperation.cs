@@ -319,19 +319,19 @@ namespace Ralsalia.Desktop.Service
 			// "failureIntervalMs" before retrying.
 			switch (status.ErrorCode)
 			{
-				case ServerError.Code.OK:
+				case ServerError.Code.Success:
 					desktopService.EnqueueAction(FinishPendingRebootStreaming);
 					break;
-				case ServerError.Code.CANCELED:
+				case ServerError.Code.CanceledByUser:
 					HandleCanceledByUser(status);
 					break;
-				case ServerError.Code.DISK_FULL:
-				case ServerError.Code.DISCONNECTED:
-				case ServerError.Code.DISK_FULL_AND_DISCONNECTED:
-				case ServerError.Code.AGENT_STATE:
+				case ServerError.Code.DiskWriteFailed:
+				case ServerError.Code.NetworkError:
+				case ServerError.Code.ConnectFailure:
+				case ServerError.Code.InvalidAgentState:
 					desktopService.PauseTransferAndConnect();
 					break;
-				case ServerError.Code.NOT_ENOUGH_DISK_SPACE:
+				case ServerError.Code.NotEnoughDiskSpace:
 					HandleNotEnoughDiskSpaceStreaming((NotEnoughDiskSpaceError) status);
 					break;
 				default:
@@ -487,20 +487,20 @@ namespace Ralsalia.Desktop.Service
 		{
 			switch (status.ErrorCode)
 			{
-				case ServerError.Code.OK:
+				case ServerError.Code.Success:
 					desktopService.EnqueueAction(FinishStreaming);
 					break;
-				case ServerError.Code.CANCELED:
-				case ServerError.Code.DISK_FULL:
-				case ServerError.Code.DISCONNECTED:
-				case ServerError.Code.DISK_FULL_AND_DISCONNECTED:
+				case ServerError.Code.CanceledByUser:
+				case ServerError.Code.DiskWriteFailed:
+				case ServerError.Code.NetworkError:
+				case ServerError.Code.ConnectFailure:
 				// CVD_OUT_OF_DATE pauses like a disconnect; the manifest check in StreamingAction
 				// runs on the next attempt.
-				case ServerError.Code.CVD_OUT_OF_DATE:
-				case ServerError.Code.AGENT_STATE:
+				case ServerError.Code.BadImageVersion:
+				case ServerError.Code.InvalidAgentState:
 					desktopService.PauseTransferAndConnect();
 					break;
-				case ServerError.Code.NOT_ENOUGH_DISK_SPACE:
+				case ServerError.Code.NotEnoughDiskSpace:
 					HandleNotEnoughDiskSpaceStreaming((NotEnoughDiskSpaceError) status);
 					break;
 				default:
@@ -640,7 +640,7 @@ namespace Ralsalia.Desktop.Service
 
 		private void OnDownloadComplete(ServerError status, Action successAction)
 		{
-			if (status.ErrorCode == ServerError.Code.OK)
+			if (status.ErrorCode == ServerError.Code.Success)
 			{
 				// Success work goes onto the service queue instead of running on the download
 				// callback thread.

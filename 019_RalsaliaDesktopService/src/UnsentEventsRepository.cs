@@ -91,7 +91,7 @@ namespace Ralsalia.Desktop.Service
             {
                 // Server down is rethrown so the pass stops instead of failing every remaining
                 // event; other server errors skip the file and keep it.
-                if (e.Status.ErrorCode == ServerError.Code.ServerDown)
+                if (e.Status.ErrorCode == ServerError.Code.ConnectFailure)
                 {
                     throw;
                 }

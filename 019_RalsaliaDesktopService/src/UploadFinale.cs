@@ -33,11 +33,11 @@ namespace Ralsalia.Desktop.Service
         {
             switch (errorCode.ErrorCode)
             {
-                case ServerError.Code.SignatureMismatch:
+                case ServerError.Code.SignatureMismatchError:
                     HandleSignatureMismatch((SignatureMismatchError)errorCode);
                     break;
                 case ServerError.Code.VolumeLayerCreationFailed:
-                case ServerError.Code.VssSnapshotCreationFailed:
+                case ServerError.Code.VssFailure:
                 case ServerError.Code.VssSnapshotValidationFailed:
                     // If validation fails, HandleFailure or the quit event has already dealt with
                     // it, so the light-scan retry is skipped. If the snapshot validates, the
@@ -45,7 +45,7 @@ namespace Ralsalia.Desktop.Service
                     if (!ValidateVss())
                         return;
                     break;
-                case ServerError.Code.EncryptedFileErrors:
+                case ServerError.Code.CannotAccessEncryptedFile:
                     HandleEncryptedFileErrors();
                     return;
                 case ServerError.Code.UploadAborted:
@@ -151,7 +151,7 @@ namespace Ralsalia.Desktop.Service
             ResetSignatureForPaths(mismatchPaths);
             T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.UnhandledUploadError,
                                 EventCodes.MinorCode.None,
-                                ServerError.Code.EncryptedFileErrors.ToString());
+                                ServerError.Code.CannotAccessEncryptedFile.ToString());
             T.Self.GetDesktopService().CancelTransferAndConnect();
         }
 

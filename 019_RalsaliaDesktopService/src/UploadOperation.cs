@@ -141,7 +141,7 @@ namespace Ralsalia.Desktop.Service
 
         private void HandleSuccessfulUpload(ServerError error)
         {
-            if (error.ErrorCode == ServerError.Code.UploadPartiallySucceeded)
+            if (error.ErrorCode == ServerError.Code.UploadPartiallySucceededError)
             {
                 // This cast is only valid because this error code is always carried by an
                 // UploadPartiallySucceededError.
@@ -270,7 +270,7 @@ namespace Ralsalia.Desktop.Service
         {
             switch (errorCode.ErrorCode)
             {
-                case ServerError.Code.DatabaseConnection:
+                case ServerError.Code.DatabaseError:
                 case ServerError.Code.TransferredAlready:
                     desktopService.PauseTransferAndConnect();
                     break;
@@ -279,7 +279,7 @@ namespace Ralsalia.Desktop.Service
                 case ServerError.Code.FailedToApplyChanges:
                     desktopService.PauseTransferAndConnect(Interval("serverFailureRetryIntervalMs"));
                     break;
-                case ServerError.Code.ServerMaintenance:
+                case ServerError.Code.ServerInternalError:
                     T.Self.GetMarquee().WasThrottledByServer = true;
                     desktopService.PauseTransferAndConnect(Interval("serverFailureRetryIntervalMs"));
                     break;
