@@ -14,6 +14,17 @@ namespace Ralsalia.Desktop.Common
         /// The predefined HKEY_LOCAL_MACHINE root handle (0x80000002, sign-extended on 64 bit).
         /// </summary>
         public static readonly IntPtr HKEY_LOCAL_MACHINE = new IntPtr(unchecked((int)0x80000002u));
+        public static readonly IntPtr HKEY_USERS = new IntPtr(unchecked((int)0x80000003u));
+        public const int ERROR_INVALID_FUNCTION = 1;
+        public const uint FILE_ATTRIBUTE_ENCRYPTED = 0x4000;
+
+        [Flags]
+        public enum FILE_ACCESS : uint { FILE_GENERIC_READ = 0x120089, FILE_GENERIC_WRITE = 0x120116 }
+
+        [Flags]
+        public enum FILE_SHARE : uint { FILE_SHARE_READ = 1, FILE_SHARE_WRITE = 2, FILE_SHARE_DELETE = 4, ALL = 7 }
+
+        public enum CREATION_DISPOSITION : uint { CREATE_ALWAYS = 2, OPEN_EXISTING = 3 }
 
         /// <summary>
         /// Registry key access rights (REGSAM).
@@ -23,6 +34,9 @@ namespace Ralsalia.Desktop.Common
         {
             AllAccess = 0x000F003F,
             Read = 0x00020019,
+            Write = 0x00020006,
+            QueryValue = 0x0001,
+            EnumerateSubKeys = 0x0008,
         }
 
         /// <summary>
@@ -48,15 +62,22 @@ namespace Ralsalia.Desktop.Common
         [Flags]
         public enum REASON_FLAGS : uint
         {
+            ENGINEERING_REBOOT_FLAG = 0x80000000, // SHTDN_REASON_FLAG_PLANNED
         }
 
         [Flags]
         public enum EXECUTION_STATE : uint
         {
+            ES_SYSTEM_REQUIRED = 0x00000001,
+            ES_CONTINUOUS = 0x80000000,
         }
 
         public enum Win32PriorityClass : uint
         {
+            NORMAL_PRIORITY_CLASS = 0x00000020,
+            BELOW_NORMAL_PRIORITY_CLASS = 0x00004000,
+            PROCESS_MODE_BACKGROUND_BEGIN = 0x00100000,
+            PROCESS_MODE_BACKGROUND_END = 0x00200000,
         }
 
         public enum FILE_INFORMATION_CLASS
