@@ -101,6 +101,9 @@ namespace Ralsalia.Common
             /// The transfer completed, but a drive letter of the CVD changed meanwhile.
             /// </summary>
             DiskLetterChanged,
+            UploadCorrupt, UploadTooLarge, UploadFilesQuotaExceeded, UploadDirectoryTooLarge, UploadAborted,
+            TransferredAlready, DatabaseLock, CompletedAlready, FailedToApplyChanges,
+            VolumeLayerCreationFailed, VssSnapshotValidationFailed,
         };
 
         private readonly Code code;

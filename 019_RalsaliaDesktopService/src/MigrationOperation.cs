@@ -27,7 +27,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public void MigrationAction()
         {
-            steady.CancelTransfer(CancelSource.Manager);
+            steady.CancelTransfer(CancelSource.Undefined);
             
             if (ContainerLore.NeedsProvisioning(container))
             {
@@ -97,7 +97,7 @@ namespace Ralsalia.Desktop.Service
             }
             // A policy mismatch is checked before the retry rule, so it reconnects at once with no
             // retry delay.
-            if (status.ErrorCode == ServerError.Code.ManifestPolicyMismatch)
+            if (status.ErrorCode == ServerError.Code.PartialDiffOutOfSync)
             {
                 desktopService.PauseTransferAndConnect();
             }
@@ -152,7 +152,7 @@ namespace Ralsalia.Desktop.Service
         public void FinishMigrationWarmup()
         {
             container.MarkLayersWarmup();
-            steady.CancelTransfer(CancelSource.Manager);
+            steady.CancelTransfer(CancelSource.Undefined);
             T.Self.GetConnecteur().EnqueueConnect();
         }
 

@@ -100,7 +100,7 @@ namespace Ralsalia.Desktop.Service
 
         private bool NotInUploadingState()
         {
-            return marquee.State != DesktopState.Uploading && marquee.State != DesktopState.UploadingForce;
+            return marquee.State != DesktopState.UploadChanges && marquee.State != DesktopState.EmptyUpload;
         }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace Ralsalia.Desktop.Service
 
         private void HandleSuccessfulUpload(ServerError error)
         {
-            if (error.ErrorCode == ServerError.Code.UploadPartiallySucceeded)
+            if (error.ErrorCode == ServerError.Code.UploadPartiallySucceededError)
             {
                 // This cast is only valid because this error code is always carried by an
                 // UploadPartiallySucceededError.
@@ -163,7 +163,7 @@ namespace Ralsalia.Desktop.Service
             steady.ReleaseSnapshotObjects();
 
             marquee.CurrentUploadType = UploadType.None;
-            ChangeState(DesktopState.Normal);
+            ChangeState(DesktopState.Idle);
 
             T.Self.AllowSystemSleep();
             
@@ -191,7 +191,7 @@ namespace Ralsalia.Desktop.Service
             marquee.LastUploadTicks = T.Self.UtcNow().Ticks;
             marquee.LastUploadSnapshotTicks = T.Self.CreateUploadOperationStrategy().GetLastUploadSnapshotTicks();
             logger.TraceFormat("SaveUploadTimes: LastUploadTicks = {0} LastUploadSnapshotTicks = {1}", marquee.LastUploadTicks, marquee.LastUploadSnapshotTicks);
-            if (marquee.CurrentUploadType == UploadType.FullUpload)
+            if (marquee.CurrentUploadType == UploadType.Full)
             {
                 marquee.LastFullUploadTicks = marquee.LastUploadTicks;
                 logger.TraceFormat("SaveUploadTimes: LastFullUploadTicks = {0}", marquee.LastFullUploadTicks);
@@ -270,7 +270,7 @@ namespace Ralsalia.Desktop.Service
         {
             switch (errorCode.ErrorCode)
             {
-                case ServerError.Code.DatabaseConnection:
+                case ServerError.Code.DatabaseError:
                 case ServerError.Code.TransferredAlready:
                     desktopService.PauseTransferAndConnect();
                     break;
@@ -279,7 +279,7 @@ namespace Ralsalia.Desktop.Service
                 case ServerError.Code.FailedToApplyChanges:
                     desktopService.PauseTransferAndConnect(Interval("serverFailureRetryIntervalMs"));
                     break;
-                case ServerError.Code.ServerMaintenance:
+                case ServerError.Code.ServerInternalError:
                     T.Self.GetMarquee().WasThrottledByServer = true;
                     desktopService.PauseTransferAndConnect(Interval("serverFailureRetryIntervalMs"));
                     break;
@@ -423,7 +423,7 @@ namespace Ralsalia.Desktop.Service
 
         private void SelectUploadType()
         {
-            marquee.CurrentUploadType = ShouldPerformFullUpload() ? UploadType.FullUpload : UploadType.PartialUpload;
+            marquee.CurrentUploadType = ShouldPerformFullUpload() ? UploadType.Full : UploadType.Normal;
             LogBook.LogMajorInfo("StartUploadChanges upload type: {0}", marquee.CurrentUploadType);
         }
 
