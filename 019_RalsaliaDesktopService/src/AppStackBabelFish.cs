@@ -132,10 +132,10 @@ namespace Ralsalia.Desktop.Service
                 using (INativeKey source = T.Self.OpenNativeKey(
                     Win32Defs.HKEY_LOCAL_MACHINE,
                     sourceKeyPath,
-                    Win32Defs.RegSAM.KEY_READ))
+                    Win32Defs.RegSAM.Read))
                 {
                     using (INativeKey target = T.Self.CreateNativeKey(
-                        Win32Defs.HKEY_LOCAL_MACHINE, targetKeyName, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+                        Win32Defs.HKEY_LOCAL_MACHINE, targetKeyName, Win32Defs.RegSAM.AllAccess))
                     {
                         // The empty-hive sieve is passed so that the merge filters nothing; the
                         // whole subtree is copied.
@@ -179,7 +179,7 @@ namespace Ralsalia.Desktop.Service
             logger.DebugFormat("CreateKey {0} {1}", targetKeyName, key);
             string keyPath = PathUtils.FullPath(targetKeyName, key);
             using(T.Self.CreateNativeKey(
-                Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+                Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.AllAccess))
             {
             }
         }

@@ -14,7 +14,7 @@ namespace Ralsalia.Desktop.Service
     /// </summary>
     public class BranchReflectorAnomalyMonitor : IBranchReflectorAnomalyMonitor
     {
-        private const EventCodes.MajorCode MajorEventCode = EventCodes.MajorCode.Peer;
+        private const EventCodes.MajorCode MajorEventCode = EventCodes.MajorCode.EXCESSIVE_WAIT_BRANCH_REFLECTOR;
         private readonly ILogger logger = LogFactory.GetLogger(typeof(BranchReflectorAnomalyMonitor));
         private DateTime timeStampOfLatestEvent;
         private readonly BranchReflectorQueueOfStates queueOfStates;
@@ -79,7 +79,7 @@ namespace Ralsalia.Desktop.Service
             timeStampOfLatestEvent = T.Self.DateTimeNow();
 
             var minorEventCode = ChooseMinorEventCode(state);
-            if (minorEventCode != EventCodes.MinorCode.NANDA) 
+            if (minorEventCode != EventCodes.MinorCode.NONE) 
             {
                 SendEvent(MajorEventCode, minorEventCode, BuildProblemReport(state));
             }
@@ -94,17 +94,17 @@ namespace Ralsalia.Desktop.Service
         {
             if (state == DesktopState.BranchReflectorIsBusy)
             {
-                return EventCodes.MinorCode.PromiscuousDueToBranchReflectorPickerBusy;
+                return EventCodes.MinorCode.EXCESSIVE_WAIT_BRANCH_REFLECTOR_BUSY;
             }
 
             if (state == DesktopState.BranchReflectorIsCaching)
             {
-                return EventCodes.MinorCode.PromiscuousDueToBranchReflectorPickerCaching;
+                return EventCodes.MinorCode.EXCESSIVE_WAIT_BRANCH_REFLECTOR_CACHING;
             }
 
             if (state == DesktopState.NoPotentialBranchReflectors)
             {
-                return EventCodes.MinorCode.PromiscuousDueToBranchReflectorPickerAbsent;
+                return EventCodes.MinorCode.EXCESSIVE_WAIT_BRANCH_REFLECTOR_ABSENT;
             }
 
             // Only the three picker states are anomalies; LogState's IsStillInAnomalousState check

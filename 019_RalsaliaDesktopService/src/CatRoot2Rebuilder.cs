@@ -43,7 +43,7 @@ namespace Ralsalia.Desktop.Service
             // turned off, the rebuild happens without an event.
             if (ShouldVerifyTrust())
             {
-                LogEvent(EventLogEntryType.Information, EventCodes.MajorCode.CatRoot2RebuildTriggered);
+                LogEvent(EventLogEntryType.Information, EventCodes.MajorCode.REBUILD_CATROOT_TIMEOUT_EXPIRED);
             }
 
             logger.Debug("Rebuilding CatRoot2 -- calling Initpki_DllRegisterServer");
@@ -68,7 +68,7 @@ namespace Ralsalia.Desktop.Service
 
         private static void LogEvent(EventLogEntryType level, EventCodes.MajorCode majorCode)
         {
-            T.Self.GetEventLogger().Log(level, majorCode, EventCodes.MinorCode.DefaultMinorCode, "");
+            T.Self.GetEventLogger().Log(level, majorCode, EventCodes.MinorCode.NONE, "");
         }
 
         private static bool VerifyTrust()

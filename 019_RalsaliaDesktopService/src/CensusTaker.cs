@@ -422,7 +422,7 @@ namespace Ralsalia.Desktop.Service
         private static INativeKey OpenSubKey(string keyPath)
         {
             return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, 
-                Win32Defs.RegSAM.KEY_READ);
+                Win32Defs.RegSAM.Read);
         }
 
         private static string SafeGetStringValue(INativeKey key, string valueName)
@@ -437,7 +437,7 @@ namespace Ralsalia.Desktop.Service
                     // apart.
                     return "";
                 }
-                if ((value.type != Win32Defs.REG_SZ) && (value.type != Win32Defs.REG_EXPAND_SZ))
+                if ((value.type != Ralsalia.Desktop.Common.Constants.REG_SZ) && (value.type != Ralsalia.Desktop.Common.Constants.REG_EXPAND_SZ))
                 {
                     logger.WarnFormat("Unexpected registry type for key {0} value {1} type:{2} (expected a string type", key.SafeObjectName(), valueName, value.type);
                     return "";
@@ -484,7 +484,7 @@ namespace Ralsalia.Desktop.Service
                 {
                     return -1;
                 }
-                if (value.type != Win32Defs.REG_DWORD)
+                if (value.type != Ralsalia.Desktop.Common.Constants.REG_DWORD)
                 {
                     return 0;
                 }
@@ -575,7 +575,7 @@ namespace Ralsalia.Desktop.Service
             foreach (string subkeyName in key.GetSubKeyNames())
             {
                 // The finally below disposes each subkey even when recursion throws.
-                INativeKey subKey = key.OpenSubKey(subkeyName, Win32Defs.RegSAM.KEY_READ);
+                INativeKey subKey = key.OpenSubKey(subkeyName, Win32Defs.RegSAM.Read);
                 try
                 {
                     if (subKey != null)

@@ -170,7 +170,7 @@ namespace Ralsalia.Desktop.Service {
 		private INativeKey OpenDriverKey() {
 			return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
 					"SYSTEM\\CurrentControlSet\\Services\\Mirage",
-					Win32Defs.RegSAM.KEY_ALL_ACCESS);
+					Win32Defs.RegSAM.AllAccess);
 		}
 
 		private void ReadPolicy() {
@@ -694,7 +694,7 @@ namespace Ralsalia.Desktop.Service {
 			logger.Info("SetLightScanMode");
 			using (INativeKey Key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
 					"SYSTEM\\CurrentControlSet\\Services\\Mirage",
-					Win32Defs.RegSAM.KEY_ALL_ACCESS)) {
+					Win32Defs.RegSAM.AllAccess)) {
 				((IRegistryKeyValueEditor)Key).SetValue(NativeRegistryValue.FromDword("NeedBoot", 1));
 			}
 		}
@@ -747,7 +747,7 @@ namespace Ralsalia.Desktop.Service {
 			return T.Self.OpenNativeKey(
 					Win32Defs.HKEY_LOCAL_MACHINE,
 					PathUtils.FullPath(new string[] { "SOFTWARE", "\\Ralsalia\\Mirage Desktop Service", suffix }),
-					Win32Defs.RegSAM.KEY_ALL_ACCESS);
+					Win32Defs.RegSAM.AllAccess);
 		}
 
 		private bool HasNetworkComponentChange(INativeKey key) {

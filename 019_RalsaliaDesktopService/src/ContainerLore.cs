@@ -289,29 +289,29 @@ namespace Ralsalia.Desktop.Service
             {
                 if (NeedsProvisioning(container))
                 {
-                    return MajorCode.LayersWarmupProvisioning;
+                    return MajorCode.PROVISIONING_WARMUP_OPERATION;
                 }
                 else
                 {
-                    return MajorCode.LayersWarmup;
+                    return MajorCode.MIGRATION_WARMUP_OPERATION;
                 }
             }
 
             if (NeedsProvisioning(container) || InMidstOfProvisioning(container))
             {
-                return MajorCode.Provisioning;
+                return MajorCode.PROVISIONING_OPERATION;
             }
 
             if (NeedsMigration(container) || MigrationInProgress(container) || InMidstOfMigration(container))
             {
-                return MajorCode.Migration;
+                return MajorCode.MIGRATION_OPERATION;
             }
 
             // Must stay ahead of the plain restore checks below, because a local
             // ForceMachineCleanup flag turns any restore into a cleanup restore.
             if (ShouldForgetNewBi(container) && NeedRestore(container))
             {
-                return MajorCode.MachineCleanupRestore;
+                return MajorCode.REVERT_OPERATION;
             }
 
             // NeedRestore with an unchanged PvdId means only the machine version moved forward.
@@ -319,39 +319,39 @@ namespace Ralsalia.Desktop.Service
             if (NeedRestore(container) && !NewServerPvd(container))
             {
                 // this scenario mainly exist to ease diagnostics
-                return MajorCode.VolumeRestore;
+                return MajorCode.RESTORE_OPERATION;
             }
 
             // A system-only restore is reported only when no version or PvdId change calls for a
             // full restore. Otherwise the checks above have already returned.
             if (SystemOnlyRestoreNeeded(container))
             {
-                return MajorCode.SystemOnlyRestore;
+                return MajorCode.REVERT_SYSTEM_ONLY_OPERATION;
             }
 
             if (NeedRestore(container))
             {
-                return MajorCode.Restore;
+                return MajorCode.RESTORE_OPERATION;
             }
 
             if (NeedRestoreUserData(container) || InMidstOfRestoreUser(container))
             {
-                return MajorCode.RestoreUser;
+                return MajorCode.RESTORE_U_ONLY_OPERATION;
             }
 
             if (CaptureInProgress(container))
             {
-                return MajorCode.Capture;
+                return MajorCode.CAPTURE_LAYER_OPERATION;
             }
 
             // Any of these three reports a download. Each check returns false when no download
             // record exists.
             if (NeedToDownloadImage(container) || NeedResumeDownloadImage(container) || DownloadImageInProgress(container))
             {
-                return MajorCode.Download;
+                return MajorCode.LAYER_ASSIGNMENT_OPERATION;
             }
 
-            return MajorCode.NoOp;
+            return MajorCode.CLIENT_PROGRESS;
         }
 
         /// <summary>

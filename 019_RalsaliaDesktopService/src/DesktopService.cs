@@ -577,7 +577,7 @@ namespace Ralsalia.Desktop.Service
 
         public void LogEvent(EventLogEntryType level, EventCodes.MajorCode majorCode, string message)
         {
-            LogEvent(level, majorCode, EventCodes.MinorCode.Unknown, message);
+            LogEvent(level, majorCode, EventCodes.MinorCode.NONE, message);
         }
 
         private void LogEvent(EventLogEntryType level, EventCodes.MajorCode majorCode, EventCodes.MinorCode minorCode, string message)
@@ -955,7 +955,7 @@ namespace Ralsalia.Desktop.Service
 
         private void LogCancelCommitEvent()
         {
-            eventLogger.LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.LcRevert, "");
+            eventLogger.LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.CLIENT_PROGRESS_CANCELLING_COMMIT_AND_CONNECTING, "");
         }
 
         public void FinishRestore()

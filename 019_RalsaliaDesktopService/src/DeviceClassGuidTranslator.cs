@@ -97,7 +97,7 @@ namespace Ralsalia.Desktop.Service
             // The class key lives under the Class branch, keyed by the GUID string as given.
             var geometryKeyPath = PathUtils.FullPath(@"SYSTEM\CurrentControlSet\Control\Class", guid);
 
-            using (var geometryKey = SafeOpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, geometryKeyPath, Win32Defs.RegSAM.KEY_READ))
+            using (var geometryKey = SafeOpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, geometryKeyPath, Win32Defs.RegSAM.Read))
             {
                 if (geometryKey == null)
                 {
@@ -131,7 +131,7 @@ namespace Ralsalia.Desktop.Service
         {
             try
             {
-                return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.KEY_READ);
+                return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.Read);
             }
             catch (System.Exception e)
             {

@@ -72,8 +72,8 @@ namespace Ralsalia.Desktop.Service
         private static void DiskSpaceBalloonAndLogWithoutDetails(char driveLetter)
         {
             T.Self.GetSafeNotifier().AnnounceNotEnoughDiskSpace(driveLetter.ToString(), 0, DiskSpaceIssueType.NoDetails);
-            const MajorCode adminCode = MajorCode.LocalDiskIssue;
-            const MinorCode techCode = MinorCode.InsufficientDiskSpace;
+            const MajorCode adminCode = MajorCode.NOT_ENOUGH_DISK_SPACE;
+            const MinorCode techCode = MinorCode.NOT_ENOUGH_DISK_SPACE_TO_COMPLETE_DOWNLOAD;
             string localizedMessage = EventCode.GetDesktopMessage(NotEnoughDiskSpaceMessageId);
             string message = string.Format(localizedMessage, driveLetter.ToString().ToUpper());
             T.Self.GetEventLogger().Log(EventLogEntryType.Warning, adminCode, techCode, message);
@@ -82,8 +82,8 @@ namespace Ralsalia.Desktop.Service
         private static void DiskSpaceLogWithRequiredSize(char driveLetter, ulong requiredSizeWithThreshold)
         {
             var totalNeeded = requiredSizeWithThreshold;
-            const MajorCode adminCode = MajorCode.LocalDiskIssue;
-            const MinorCode techCode = MinorCode.InsufficientDiskSpace;
+            const MajorCode adminCode = MajorCode.NOT_ENOUGH_DISK_SPACE;
+            const MinorCode techCode = MinorCode.NOT_ENOUGH_DISK_SPACE_TO_COMPLETE_DOWNLOAD;
             string localizedMessage = EventCode.GetDesktopMessage(NotEnoughDiskSpaceRequiredSizeMessageId);
             string message = string.Format(localizedMessage, driveLetter.ToString().ToUpper(), 
                 ToMegabytes(totalNeeded));
@@ -100,8 +100,8 @@ namespace Ralsalia.Desktop.Service
             // The byte figure is passed with the NoDetails type, the same as the call that passes
             // zero.
             T.Self.GetSafeNotifier().AnnounceNotEnoughDiskSpace(driveLetter.ToString(), extraBytesRequired, DiskSpaceIssueType.NoDetails); 
-            const MajorCode adminCode = MajorCode.LocalDiskIssue;
-            const MinorCode techCode = MinorCode.InsufficientDiskSpace;
+            const MajorCode adminCode = MajorCode.NOT_ENOUGH_DISK_SPACE;
+            const MinorCode techCode = MinorCode.NOT_ENOUGH_DISK_SPACE_TO_COMPLETE_DOWNLOAD;
             string localizedMessage = EventCode.GetDesktopMessage(NotEnoughDiskSpaceBreakdownMessageId);
             string message = string.Format(localizedMessage,
                 ToMegabytes(extraBytesRequired),
@@ -239,7 +239,7 @@ namespace Ralsalia.Desktop.Service
         private void HandleCannotEncryptFile()
         {
             string message = EventCode.GetDesktopMessage(CannotEncryptFileMessageId);
-            eventLogger.Log(EventLogEntryType.Warning, MajorCode.EncryptionFailure, MinorCode.Unknown, message);
+            eventLogger.Log(EventLogEntryType.Warning, MajorCode.FAILED_TO_ENCRYPT_FILE, MinorCode.NONE, message);
             // The abort's own error is only logged, and the reconnect below happens whether or not
             // the abort succeeds.
             T.Self.GetAgent().AbortDownload(marquee.CurrentDownloadType, CreateEndPointImageInfo(container.ServerCvd), 
@@ -263,7 +263,7 @@ namespace Ralsalia.Desktop.Service
         {
             container.MarkFailure();
             container.MarkLightScan();
-            eventLogger.Log(EventLogEntryType.Warning, MajorCode.DesktopFailure, MinorCode.Unknown, error.ToString());
+            eventLogger.Log(EventLogEntryType.Warning, MajorCode.FAILED_TO_DOWNLOAD, MinorCode.NONE, error.ToString());
             desktopService.CancelTransferAndConnect();
         }
 

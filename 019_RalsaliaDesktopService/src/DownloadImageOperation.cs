@@ -186,7 +186,7 @@ namespace Ralsalia.Desktop.Service
                 marquee.CurrentDownloadCvdInfo = null;
                 steady.ReleaseSnapshotObjects();
                 steady.EnableSleepAndThrottler();
-                T.Self.GetEventLogger().Log(System.Diagnostics.EventLogEntryType.Information, EventCodes.Conquest.ImageReady, EventCodes.R4tio.Ratio_100, FormatBiName(container.PendingImagesInfo));
+                T.Self.GetEventLogger().Log(System.Diagnostics.EventLogEntryType.Information, EventCodes.MajorCode.FINISH_DOWNLOAD_BI, EventCodes.MinorCode.NONE, FormatBiName(container.PendingImagesInfo));
                 T.Self.GetMarquee().PendingBootCommitOperation = CommitOperation.DownloadImage;
                 desktopService.NormalRestart(RebootRequestType.DownloadImage);
                 T.Self.GetDeltaMCRepellant().SetPendingBootValidationsTimer();

@@ -46,7 +46,7 @@ namespace Ralsalia.Desktop.Service
             // both see the new library contents.
             T.Self.VisitManifest(catalog.DeltaManifest, OnNodeEnter);
             T.Self.AddDriverLibraryToDevicePath("SOFTWARE", catalog.NewLocalManifest, IsXp());
-            T.Self.RunScriptsInDriverLibrary(CommitOperation.SetDriverLibrary.ToString(), "*_mirage_post_commit.bat", EventCodes.Commit.DriversScript);
+            T.Self.RunScriptsInDriverLibrary(CommitOperation.SetDriverLibrary.ToString(), "*_mirage_post_commit.bat", EventCodes.MajorCode.POST_COMMIT_SCRIPT);
 
             // The deferred boot-time moves are committed only when something was actually
             // deferred.

@@ -15,7 +15,7 @@ namespace Ralsalia.Desktop.Service
             // The key is deleted first, so the saved hive is empty even if an earlier run left
             // content behind.
             registry.RegDeleteKey(Win32Defs.HKEY_LOCAL_MACHINE, subKey);
-            const Win32Defs.RegOption regOption = Win32Defs.RegOption.BackupRestore;
+            const Win32Defs.RegOption regOption = Win32Defs.RegOption.BACKUP_RESTORE;
             const Win32Defs.RegSAM regSam = Win32Defs.RegSAM.AllAccess;
             IntPtr handle = registry.RegCreateKey(Win32Defs.HKEY_LOCAL_MACHINE, subKey, regOption, regSam);
             // Format 2 asks RegSaveKeyEx for the latest hive format.

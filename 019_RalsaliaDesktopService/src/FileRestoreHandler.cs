@@ -60,8 +60,8 @@ namespace Ralsalia.Desktop.Service
             // logged and the rest continue.
             T.Self.VisitManifest(manifest, EncryptDirectoryIfNeeded);
 
-            T.Self.GetEventLogger().Log(EventLogEntryType.Information, EventCodes.MajorCode.ReadOldVersion,
-                                        EventCodes.MinorCode.ReadOldVersionSuccess,
+            T.Self.GetEventLogger().Log(EventLogEntryType.Information, EventCodes.MajorCode.FILE_LEVEL_RESTORE,
+                                        EventCodes.MinorCode.FILE_LEVEL_RESTORE_COMPLETED_SUCCESSFULLY,
                                         "");
 
             CompleteRequest(TimeMachineStatus.CreateSuccessStatus());

@@ -100,7 +100,7 @@ namespace Ralsalia.Desktop.Service
                 return
                     T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
                                          PathUtils.FullPath("SYSTEM\\CurrentControlSet\\Enum", path),
-                                         Win32Defs.RegSAM.KEY_READ);
+                                         Win32Defs.RegSAM.Read);
             }
             catch (Exception ex)
             {

@@ -176,8 +176,8 @@ namespace Ralsalia.Desktop.Service
                     "Failed correcting future steward: {0}, master: {1}, inVss: {2}",
                     e.Message, master, inVss);
                 T.Self.GetEventLogger().Log(
-                    EventLogEntryType.Warning, EventCodes.MajorCode.HardLinkAdd,
-                    EventCodes.MinorCode.HardLinkSlaveFixFailed, master);
+                    EventLogEntryType.Warning, EventCodes.MajorCode.FAILED_TO_PROCESS_HARDLINK,
+                    EventCodes.MinorCode.NONE, master);
                 if (inVss)
                 {
                     vssSnapshot.Validate(master);

@@ -371,7 +371,7 @@ namespace Ralsalia.Desktop.Service
 
       private void LogHintError(string path)
       {
-         eventLogger.Log(EventLogEntryType.Information, EventCodes.HINTS_SERVICE, EventCodes.HINT_ERROR, "hint: " + path);
+         eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.FAILED_TO_PROCESS_HINT, EventCodes.MinorCode.NONE, "hint: " + path);
       }
 
       #endregion

@@ -81,8 +81,8 @@ namespace Ralsalia.Desktop.Service
 				IHiveSieve hiveSieve = T.Self.CreateHiveSieve(changesetPath, HiveSieveRulesType.LayerApply);
 
 				// Handles are disposed before the changeset hive is unloaded by the outer using.
-				using (INativeKey mergeTarget = OpenNativeKey(mergeTargetHive, Win32Defs.RegSAM.READ | Win32Defs.RegSAM.WRITE))
-				using (INativeKey mergeFrom = OpenNativeKey(changesetHive, Win32Defs.RegSAM.READ))
+				using (INativeKey mergeTarget = OpenNativeKey(mergeTargetHive, Win32Defs.RegSAM.Read | Win32Defs.RegSAM.Write))
+				using (INativeKey mergeFrom = OpenNativeKey(changesetHive, Win32Defs.RegSAM.Read))
 				{
 					T.Self.MergeRegistry(mergeFrom, mergeTarget, hiveSieve, "");
 				}
@@ -240,8 +240,8 @@ namespace Ralsalia.Desktop.Service
 					hiveSieve = T.Self.CreateHiveSieve(logicalPath, HiveSieveRulesType.LayerApply);
 				}
 
-				using (INativeKey mergeTarget = OpenNativeKey(mergeToHive, Win32Defs.RegSAM.READ | Win32Defs.RegSAM.WRITE))
-				using (INativeKey mergeFrom = OpenNativeKey(hivePatch, Win32Defs.RegSAM.READ))
+				using (INativeKey mergeTarget = OpenNativeKey(mergeToHive, Win32Defs.RegSAM.Read | Win32Defs.RegSAM.Write))
+				using (INativeKey mergeFrom = OpenNativeKey(hivePatch, Win32Defs.RegSAM.Read))
 				{
 					T.Self.MergeRegistry(mergeFrom, mergeTarget, hiveSieve, "");
 				}
@@ -298,8 +298,8 @@ namespace Ralsalia.Desktop.Service
 			HiveSieveRulesType hiveSieveRulesType = HiveSieve.GetHiveSieveRulesType(isBaseImage);
 			IHiveSieve sieve = T.Self.CreateHiveSieve(logicalPath, hiveSieveRulesType);
 
-			using (INativeKey superimposer = OpenNativeKey(actualSuperimposer, Win32Defs.RegSAM.READ | Win32Defs.RegSAM.WRITE))
-			using (INativeKey mergeFrom = OpenNativeKey(actualMergeFrom, Win32Defs.RegSAM.READ))
+			using (INativeKey superimposer = OpenNativeKey(actualSuperimposer, Win32Defs.RegSAM.Read | Win32Defs.RegSAM.Write))
+			using (INativeKey mergeFrom = OpenNativeKey(actualMergeFrom, Win32Defs.RegSAM.Read))
 			{
 				T.Self.MergeRegistry(mergeFrom, superimposer, sieve, "");
 			}
@@ -345,8 +345,8 @@ namespace Ralsalia.Desktop.Service
 			string actualMergeFrom = ActualKeyPath(registryPatchKey, systemHive);
 			string actualMergeTo = ActualKeyPath(registryOldKey, systemHive);
 
-			using (INativeKey mergeFrom = OpenNativeKey(actualMergeFrom, Win32Defs.RegSAM.READ))
-			using (INativeKey mergeTo = OpenNativeKey(actualMergeTo, Win32Defs.RegSAM.READ))
+			using (INativeKey mergeFrom = OpenNativeKey(actualMergeFrom, Win32Defs.RegSAM.Read))
+			using (INativeKey mergeTo = OpenNativeKey(actualMergeTo, Win32Defs.RegSAM.Read))
 			{
 				deleteList = T.Self.SubtractRegistry(mergeFrom, mergeTo, hiveSieve);
 			}
@@ -410,7 +410,7 @@ namespace Ralsalia.Desktop.Service
 				string serviceKeyPath = PathUtils.FullPath(actualSystemHivePath, "Services\\Mirage");
 
 				// Services\Mirage must exist in the staged control set or the open fails.
-				using (INativeKey serviceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, serviceKeyPath, Win32Defs.RegSAM.ALL_ACCESS))
+				using (INativeKey serviceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, serviceKeyPath, Win32Defs.RegSAM.AllAccess))
 				{
 					((IRegistryKeyValueEditor) serviceKey).SetValue(NativeRegistryValue.FromDword("StreamingModeBlock", 1));
 				}

@@ -113,9 +113,9 @@ namespace Ralsalia.Desktop.Service
             }
             catch (Win32Exception exception)
             {
-                if ((exception.NativeErrorCode == Win32Defs.ERROR_FILE_NOT_FOUND) ||
-                    (exception.NativeErrorCode == Win32Defs.ERROR_PATH_NOT_FOUND) ||
-                    (exception.NativeErrorCode == Win32Defs.ERROR_ACCESS_DENIED))
+                if ((exception.NativeErrorCode == Ralsalia.Common.Win32Interop.Win32.ErrorFileNotFound) ||
+                    (exception.NativeErrorCode == Ralsalia.Common.Win32Interop.Win32.ErrorPathNotFound) ||
+                    (exception.NativeErrorCode == Ralsalia.Common.Win32Interop.Win32.ErrorAccessDenied))
                 {
                     logger.TraceFormat(
                         "OpenExistingFileForReadWrite: file {0} not found ({1}), returning null to server agent as expected",

@@ -268,7 +268,7 @@ namespace Ralsalia.Desktop.Service
             else
             {
                 logger.InfoFormat("Running post Changeset update script");
-                RunLegacyPostBiAndLayersScripts(EventCodes.MajorCode.BI_UPDATE, "biUpdateScriptPath", "post_bi_update.bat");
+                RunLegacyPostBiAndLayersScripts(EventCodes.MajorCode.POST_BI_UPDATE_SCRIPT, "biUpdateScriptPath", "post_bi_update.bat");
             }
         }
 
@@ -278,12 +278,12 @@ namespace Ralsalia.Desktop.Service
             if (IsProvisioning())
             {
                 RunPostProvisioningScript();
-                majorCode = EventCodes.MajorCode.POST_LAYER_SCRIPTS_PROVISION;
+                majorCode = EventCodes.MajorCode.POST_PROVISIONING_SCRIPT;
             }
             else
             {
                 RunPostMigrationScript();
-                majorCode = EventCodes.MajorCode.POST_LAYER_SCRIPTS_MIGRATION;
+                majorCode = EventCodes.MajorCode.POST_MIGRATION_SCRIPT;
             }
 
             RunPostAppLayersScriptsIfNeeded(majorCode);
@@ -291,14 +291,14 @@ namespace Ralsalia.Desktop.Service
 
         void RunPostMigrationScript()
         {
-            RunLegacyOrModernScript("RunPostMigration", EventCodes.MajorCode.POST_MIGRATE, "migrationScriptPath", "post_migration.bat");
+            RunLegacyOrModernScript("RunPostMigration", EventCodes.MajorCode.POST_MIGRATION_SCRIPT, "migrationScriptPath", "post_migration.bat");
         }
 
         void RunPostProvisioningScript()
         {
             // The run flag is named "RunPostMigration" here as well, so provisioning and migration
             // share one volatile flag, and they share the same legacy file name.
-            RunLegacyOrModernScript("RunPostMigration", EventCodes.MajorCode.POST_PROVISION, "provisioningScriptPath", "post_migration.bat");
+            RunLegacyOrModernScript("RunPostMigration", EventCodes.MajorCode.POST_PROVISIONING_SCRIPT, "provisioningScriptPath", "post_migration.bat");
         }
 
         /// <summary>
@@ -430,7 +430,7 @@ namespace Ralsalia.Desktop.Service
             try
             {
                 Self.RunScriptsInDriverLibrary(nextCommitOperation.Value.ToString(),
-                     "*_mirage_post_commit.bat", EventCodes.MajorCode.RUN_DRIVER_LIBRARY);
+                     "*_mirage_post_commit.bat", EventCodes.MajorCode.POST_COMMIT_SCRIPT);
             }
             catch (Exception e)
             {
@@ -452,19 +452,19 @@ namespace Ralsalia.Desktop.Service
 
         void RunCommitScript(CommitOperation nextCommitOperation)
         {
-            eventLogger.LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.POST_COMMIT_SCRIPT, "UTC Time: " + Self.UtcNow());
+            eventLogger.LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.CLIENT_PROGRESS_RUNNING_SCRIPTS, "UTC Time: " + Self.UtcNow());
 
             string absolutePath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.ProgramDir), config.GetConfigString("commitScriptPath"));
             // The commit script reads the operation name from this environment variable, so the
             // variable has to be set before the script is executed.
             Self.SetEnvironmentVariable("MIRAGE_COMMIT_OPERATION", nextCommitOperation.ToString());
-            Self.ShellExecuteTillQuit("RunPostCommitScript", EventCodes.MajorCode.RUN_DRIVER_LIBRARY, absolutePath, "", Timeout("postScriptTimeoutInSeconds"), true);
+            Self.ShellExecuteTillQuit("RunPostCommitScript", EventCodes.MajorCode.POST_COMMIT_SCRIPT, absolutePath, "", Timeout("postScriptTimeoutInSeconds"), true);
         }
 
         void RequestBoot()
         {
             logger.InfoFormat("Startup process needs a reboot");
-            LogEvent(EventLogEntryType.Information, EventCodes.MajorCode.STARTUP_NEEDS_REBOOT);
+            LogEvent(EventLogEntryType.Information, EventCodes.MajorCode.REBOOT_REQUIRED_ON_STARTUP);
 
             Self.GetDesktopService().EnqueueRebootMachine();
         }
@@ -477,7 +477,7 @@ namespace Ralsalia.Desktop.Service
 
         void LogEvent(EventLogEntryType level, EventCodes.MajorCode majorCode)
         {
-            eventLogger.Log(level, majorCode, EventCodes.MinorCode.IGNORE_V1_EVENT, "");
+            eventLogger.Log(level, majorCode, EventCodes.MinorCode.NONE, "");
         }
 
         readonly ILogger logger = LogFactory.GetLogger(typeof(Ignition));

@@ -301,7 +301,7 @@ namespace Ralsalia.Desktop.Service
                 description, exception.Message, exception.InnerException);
             logger.DebugFormat("Inner Stack Trace: {0}", new StackTrace(exception.InnerException));
 
-            throw new ShimException(EventCodes.MajorCode.FAILED_INJECTION, EventCodes.MinorCode.IGNORE_V1_EVENT,
+            throw new ShimException(EventCodes.MajorCode.SHIM_EXECUTION_FAILED, EventCodes.MinorCode.NONE,
                 shortDescription, exception.InnerException);
         }
 

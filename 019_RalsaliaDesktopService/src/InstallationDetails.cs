@@ -99,7 +99,7 @@ namespace Ralsalia.Desktop.Service
             // Every path, including those written with a leading backslash, is joined under the
             // hive prefix inside HKEY_LOCAL_MACHINE.
             return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, PathUtils.FullPath(hivePrefix, suffix),
-                                        RegSAM.KEY_READ | RegSAM.KEY_ENUMERATE_SUB_KEYS | RegSAM.KEY_QUERY_VALUE);
+                                        RegSAM.Read | RegSAM.EnumerateSubKeys | RegSAM.QueryValue);
         }
 
         private void BuildInstallerKeys()

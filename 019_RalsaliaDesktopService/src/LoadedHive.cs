@@ -132,7 +132,7 @@ namespace Ralsalia.Desktop.Service
 
         private bool KeyExists(string subKey)
         {
-            using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, subKey, Win32Defs.RegSAM.READ))
+            using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, subKey, Win32Defs.RegSAM.Read))
             {
                 return key != null;
             }

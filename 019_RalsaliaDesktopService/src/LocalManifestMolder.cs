@@ -87,8 +87,8 @@ namespace Ralsalia.Desktop.Service
         private void LogEventIfCommiting(bool isResume)
         {
             var progressMinorCode = isResume ?
-                EventCodes.MinorCode.DesktopServiceResumeProcessingClientOperationsEventMinorId :
-                EventCodes.MinorCode.DesktopServiceProcessingChangesEventMinorId;
+                EventCodes.MinorCode.CLIENT_PROGRESS_RESUME_INITIALIZING :
+                EventCodes.MinorCode.CLIENT_PROGRESS_INITIALIZING;
 
             if (T.Self.GetContainer().NextCommitOperation != null)
             {

@@ -623,7 +623,7 @@ namespace Ralsalia.Desktop.Service
                 string fullFilePath = PathUtils.FullPath(dir, hiveName);
                 // The key is opened with KEY_ALL_ACCESS before saving, so the service needs write
                 // access to HKLM.
-                using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, hiveName, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+                using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, hiveName, Win32Defs.RegSAM.AllAccess))
                 {
                     key.SaveToFile(fullFilePath);
                 }

@@ -287,8 +287,8 @@ namespace Ralsalia.Desktop.Service
             catch (Ralsalia.Desktop.Common.UtilityWrapper.UtilityWrapperException)
             {
                 throw new DesktopServiceException(
-                    EventCodes.MajorCode.ErrorInMacroExpansion,
-                    EventCodes.MinorCode.FailedToExpandMacros);
+                    EventCodes.MajorCode.FAILED_TO_EXPAND_POLICY,
+                    EventCodes.MinorCode.MACRO_EXPANDER_FAILED_TO_QUERY_USERS);
             }
         }
 

@@ -178,8 +178,8 @@ namespace Ralsalia.Desktop.Service
             {
                 T.Self.GetEventLogger().Log(
                     EventLogEntryType.Error,
-                    EventCodes.MajorCode.ErrorInService,
-                    EventCodes.MinorCode.ErrorInService,
+                    EventCodes.MajorCode.DESKTOP_SERVICE_GENERAL_ERROR,
+                    EventCodes.MinorCode.NONE,
                     reason);
             }
             catch (Exception exception)

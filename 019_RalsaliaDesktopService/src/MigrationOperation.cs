@@ -134,7 +134,7 @@ namespace Ralsalia.Desktop.Service
             T.Self.GetEventLogger().Log(
                 System.Diagnostics.EventLogEntryType.Information, 
                 container.DeployImageOperationParams.FinishOperationMajorCode,
-                EventCodes.MinorCode.CommandExecutionCode,
+                EventCodes.MinorCode.FAILED_TO_EXECUTE_PROCESS_RETURNED_ERROR_CODE,
                 string.Empty);
 
             // Set before the restart request, so the pending commit operation is already recorded

@@ -205,7 +205,7 @@ namespace Ralsalia.Desktop.Service
                 return false;
             }
             logger.WarnFormat("Dynamic minimal set queue overflowed, recorded minimal set will be ignored.");
-            eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.MINIMAL_SET_OVERFLOW, EventCodes.MinorCode.MINIMAL_SET_OVERFLOW, "");
+            eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.MINIMAL_SET_QUEUE_OVERFLOW, EventCodes.MinorCode.NONE, "");
             return true;
         }
     }

@@ -131,7 +131,7 @@ namespace Ralsalia.Desktop.Service
 
             if (this.pipe.Overflowed())
             {
-                this.eventLogger.Log(System.Diagnostics.EventLogEntryType.Information, EventCodes.MajorCode.HintOverflow, EventCodes.MinorCode.GeneralMinor, "");
+                this.eventLogger.Log(System.Diagnostics.EventLogEntryType.Information, EventCodes.MajorCode.MODIFICATION_QUEUE_OVERFLOW, EventCodes.MinorCode.NONE, "");
                 this.logger.WarnFormat("Modification queue overflowed - setting needboot.");
                 // After an overflow, hints were lost, so light scan mode is set on the container
                 // to make up for the missing changes.

@@ -29,7 +29,7 @@ namespace Ralsalia.Desktop.Service
             {
                 logger.DebugFormat("Failed GetDllProductIdsMap {0}", e.Message);
                 logger.Trace(e.ToString());
-                throw new DesktopServiceException(EventCodes.MajorCode.FAILED_GET_DLL_PRODUCT_ID, EventCodes.MinorCode.FAILED_GET_DLL_PRODUCT_ID);
+                throw new DesktopServiceException(EventCodes.MajorCode.FAILED_PARSING_MSI_DATABASE, EventCodes.MinorCode.NONE);
             }
         }
 
@@ -61,12 +61,12 @@ namespace Ralsalia.Desktop.Service
         {
             return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
                 @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData",
-                Win32Defs.RegSAM.KEY_READ);
+                Win32Defs.RegSAM.Read);
         }
 
         private void MineUserData(INativeKey userDataKey, string subkeyName)
         {
-            using (var userSidKey = userDataKey.OpenSubKey(subkeyName, Win32Defs.RegSAM.KEY_READ))
+            using (var userSidKey = userDataKey.OpenSubKey(subkeyName, Win32Defs.RegSAM.Read))
             {
                 if (userSidKey == null)
                 {
@@ -75,7 +75,7 @@ namespace Ralsalia.Desktop.Service
                 }
                 // Released in the finally block, so it is disposed on every path. A missing
                 // Components key adds nothing.
-                var compKey = userSidKey.OpenSubKey("Components", Win32Defs.RegSAM.KEY_READ);
+                var compKey = userSidKey.OpenSubKey("Components", Win32Defs.RegSAM.Read);
                 try
                 {
                     if (compKey != null)
@@ -115,7 +115,7 @@ namespace Ralsalia.Desktop.Service
 
         private void MineComponent(INativeKey componentsKey, string componentId)
         {
-            using (var componentKey = componentsKey.OpenSubKey(componentId, Win32Defs.RegSAM.KEY_READ))
+            using (var componentKey = componentsKey.OpenSubKey(componentId, Win32Defs.RegSAM.Read))
             {
                 if (componentKey == null)
                 {

@@ -311,7 +311,7 @@ namespace Ralsalia.Desktop.Service
     {
       T.Self.RunScriptsInDriverLibrary(op.ToString(), 
         "*_mirage_pre_commit.bat", 
-        EventCodes.MajorCode.PreCommitExecutionFailure);
+        EventCodes.MajorCode.PRE_COMMIT_SCRIPT);
     }
     #endregion
 
@@ -533,7 +533,7 @@ namespace Ralsalia.Desktop.Service
 
     private void CommitChanges(CommitOperation operation)
     {
-      eventLogger.LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.IsPendingCustomizationTrueSet, operation.ToString());
+      eventLogger.LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.CLIENT_PROGRESS_PENDING_BOOT, operation.ToString());
       marquee.SetSupplementState(DesktopSupplementState.PreCommitShims);
       IPathTranslator translator = T.Self.CreateStagingAreaDemux(true);
       T.Self.PreCommitHook(translator, pivotDrafter, operation);

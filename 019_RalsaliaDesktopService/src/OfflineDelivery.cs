@@ -59,8 +59,8 @@ namespace Ralsalia.Desktop.Service
             {
                 eventLogger.Log(
                     EventLogEntryType.Warning,
-                    EventCodes.MajorCode.LIVE_UPDATE, 
-                    EventCodes.MinorCode.CANT_DELIVER_SERVER_DATA, 
+                    EventCodes.MajorCode.STREAMING_ERROR, 
+                    EventCodes.MinorCode.STREAMING_FAILED_TO_DELIVER_FILE, 
                     string.Format("File: {0} Message: {1}", GetNodePathOrEmpty(node), e.Message));
                 Self.LogStreamingRequest("Failed to deliver {0}, message: {1}", GetNodePathOrEmpty(node), e.Message);
             }

@@ -355,7 +355,7 @@ namespace Ralsalia.Desktop.Service
 
             if (report.ContainsErrors())
             {
-                throw new PreCommitValidationException(EventCodes.MinorCode.PreCommitValidationException, report.FormattedReport());
+                throw new PreCommitValidationException(EventCodes.MinorCode.FAILED_TO_VALIDATE_PENDING_SYSTEM, report.FormattedReport());
             }
         }
 

@@ -12,7 +12,7 @@ namespace Ralsalia.Desktop.Service
         private string message;
 
         public PreCommitValidationException(EventCodes.MinorCode minorCode, string message)
-            : base(EventCodes.MajorCode.PreCommitValidationException, minorCode)
+            : base(EventCodes.MajorCode.FAILED_TO_VALIDATE_PENDING_SYSTEM, minorCode)
         {
             this.message = message;
         }

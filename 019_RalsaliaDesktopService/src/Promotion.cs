@@ -87,7 +87,7 @@ namespace Ralsalia.Desktop.Service
         {
             string args = string.Empty;
             // The bundle runs with empty arguments, and the call waits up to SelfUpgradeTimeSpan.
-            Self.ShellExecuteTillQuit(null, Common.EventCodes.MajorCode.SelfUpgrade, bundleFile, args, Operational.SelfUpgradeTimeSpan, false);
+            Self.ShellExecuteTillQuit(null, Common.EventCodes.MajorCode.UPGRADE_MIRAGE, bundleFile, args, Operational.SelfUpgradeTimeSpan, false);
         }
     }
 }

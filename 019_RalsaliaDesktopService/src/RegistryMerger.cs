@@ -29,7 +29,7 @@ namespace Ralsalia.Desktop.Service
             var patchKey = PathUtils.FullPath(patch, suffix);
             var targetKey = PathUtils.FullPath(target, suffix);
             using (var patchNativeKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, patchKey,
-                                                             Win32Defs.RegSAM.KEY_READ))
+                                                             Win32Defs.RegSAM.Read))
             {
                 // A missing source key is not an error, and the target key is not created.
                 if (patchNativeKey == null)
@@ -40,7 +40,7 @@ namespace Ralsalia.Desktop.Service
 
                 using (INativeKey targetNativeKey = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
                                                                            targetKey,
-                                                                           Win32Defs.RegSAM.KEY_ALL_ACCESS))
+                                                                           Win32Defs.RegSAM.AllAccess))
                     T.Self.MergeRegistry(patchNativeKey, targetNativeKey, sieve, suffix);
             }
         }
@@ -163,8 +163,8 @@ namespace Ralsalia.Desktop.Service
                     new System.Diagnostics.StackTrace(e));
                 logger.Warn(message);
                 T.Self.GetEventLogger().Log(System.Diagnostics.EventLogEntryType.Information,
-                                            EventCodes.MajorCode.REGISTRY,
-                                            EventCodes.MinorCode.MERGE_SUBKEY_FAILED, message);
+                                            EventCodes.MajorCode.DESKTOP_SERVICE_GENERAL_ERROR,
+                                            EventCodes.MinorCode.NONE, message);
             }
         }
 
@@ -197,7 +197,7 @@ namespace Ralsalia.Desktop.Service
 
         private void UnsafeMergeSubKey(string subKeyName, string subKeyFullPath)
         {
-            using (INativeKey patchSubKey = patch.CreateSubKey(subKeyName, Win32Defs.RegSAM.KEY_READ))
+            using (INativeKey patchSubKey = patch.CreateSubKey(subKeyName, Win32Defs.RegSAM.Read))
             {
                 using (INativeKey targetSubKey = CreateTargetSubKey(subKeyName, patchSubKey.IsSymbolicLink()))
                     T.Self.MergeRegistry(patchSubKey, targetSubKey, hiveSieve, subKeyFullPath);
@@ -218,13 +218,13 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private INativeKey CreateNormalKey(string subKeyName)
         {
-            var targetSubKey = target.CreateSubKey(subKeyName, Win32Defs.RegSAM.KEY_ALL_ACCESS);
+            var targetSubKey = target.CreateSubKey(subKeyName, Win32Defs.RegSAM.AllAccess);
             if (!targetSubKey.IsSymbolicLink())
                 return targetSubKey;
 
             targetSubKey.Dispose();
             T.Self.NukeRegistryKey(target, subKeyName);
-            return target.CreateSubKey(subKeyName, Win32Defs.RegSAM.KEY_ALL_ACCESS);
+            return target.CreateSubKey(subKeyName, Win32Defs.RegSAM.AllAccess);
         }
 
         private INativeKey CreateLinkKey(string subKeyName)

@@ -75,8 +75,8 @@ namespace Ralsalia.Desktop.Service
                 logger.DebugFormat("Stack Trace: {0}", new StackTrace(w32Exception));
                 eventLogger.Log(
                     EventLogEntryType.Warning,
-                    EventCodes.MajorCode.Delta,
-                    EventCodes.MinorCode.NoneOrUnknownMinorCode,
+                    EventCodes.MajorCode.DESKTOP_SERVICE_GENERAL_ERROR,
+                    EventCodes.MinorCode.NONE,
                     messageToLog);
             }
         }
@@ -134,8 +134,8 @@ namespace Ralsalia.Desktop.Service
                 logger.DebugFormat("Stack Trace: {0}", new StackTrace(w32Exception));
                 eventLogger.Log(
                     EventLogEntryType.Warning,
-                    EventCodes.MajorCode.IntegrityCheck,
-                    EventCodes.MinorCode.NoneOrUnknownMinorCode,
+                    EventCodes.MajorCode.DESKTOP_SERVICE_GENERAL_ERROR,
+                    EventCodes.MinorCode.NONE,
                     messageToLog);
             }
         }

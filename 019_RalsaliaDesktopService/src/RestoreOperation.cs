@@ -189,7 +189,7 @@ namespace Ralsalia.Desktop.Service
 			BuildStreamingAgentCache();
 			CleanupRestore();
 
-			ConnectForPrebootStreamingAndReboot(MajorCode.Code_SUC_MAJ_AGENT_STATE, RebootRequestType.RestoreUserData,
+			ConnectForPrebootStreamingAndReboot(MajorCode.FINISH_RESTORE_USER_DATA, RebootRequestType.RestoreUserData,
 			                                    CommitOperation.RestoreUserData);
 		}
 
@@ -211,7 +211,7 @@ namespace Ralsalia.Desktop.Service
 			BuildStreamingAgentCache();
 			CleanupRestore();
 
-			ConnectForPrebootStreamingAndReboot(MajorCode.Code_SUC_MAJ_AGENT_RESTORED_DESKTOP, RebootRequestType.Restore,
+			ConnectForPrebootStreamingAndReboot(MajorCode.FINISH_RESTORE, RebootRequestType.Restore,
 			                                    CommitOperation.Restore);
 			// The validation timer is armed only after the restart has been requested.
 			deltaMcRepellant.SetPendingBootValidationsTimer();
@@ -230,7 +230,7 @@ namespace Ralsalia.Desktop.Service
 			marquee.VerifyingDownload = false;
 			BuildStreamingAgentCache();
 			CleanupRestore();
-			ConnectForPrebootStreamingAndReboot(MajorCode.Code_SUC_MAJ_AGENT_REBASED_DESKTOP, RebootRequestType.Restore, CommitOperation.Rebase);
+			ConnectForPrebootStreamingAndReboot(MajorCode.FINISH_REBASE, RebootRequestType.Restore, CommitOperation.Rebase);
 			deltaMcRepellant.SetPendingBootValidationsTimer();
 		}
 
@@ -413,7 +413,7 @@ namespace Ralsalia.Desktop.Service
 		private void StartStreaming()
 		{
 			T.Self.PreventSystemSleep("preventSleepOnStreaming");
-			LogEvent(EventLogEntryType.Information, MajorCode.Code_SUC_MAJ_DESKTOP_ENTER_STREAMING_STATE);
+			LogEvent(EventLogEntryType.Information, MajorCode.START_STREAMING);
 			ChangeState(DesktopState.Streaming);
 			T.Self.GetThrottler().Disable();
 			molder.GatherStreamingIngredients();
@@ -513,13 +513,13 @@ namespace Ralsalia.Desktop.Service
 
 		private void LogEvent(EventLogEntryType level, MajorCode majorCode)
 		{
-			T.Self.GetEventLogger().Log(level, majorCode, MinorCode.None, "");
+			T.Self.GetEventLogger().Log(level, majorCode, MinorCode.NONE, "");
 		}
 
 		public void FinishStreaming()
 		{
 			LogEvent(EventLogEntryType.Information,
-			         MajorCode.Code_SUC_MAJ_DESKTOP_EXIT_STREAMING_STATE);
+			         MajorCode.FINISH_STREAMING);
 			// The search index is rebuilt before the streaming areas are deleted, and only on
 			// Windows 8 or later.
 			RebuildWindowsSearchIndexIfNeeded();

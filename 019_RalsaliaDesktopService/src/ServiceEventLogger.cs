@@ -53,7 +53,7 @@ namespace Ralsalia.Desktop.Service
             catch (Exception ex)
             {
                 logger.DebugFormat("Failed in GetOperationMajorCode {0}", ex);
-                return MajorCode.Unclassified;
+                return MajorCode.DESKTOP_SERVICE_GENERAL_ERROR;
             }
         }
 

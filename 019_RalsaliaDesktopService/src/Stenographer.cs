@@ -69,7 +69,7 @@ namespace Ralsalia.Desktop.Service
             // call tries again.
             container.FinishedDynamicSetUpload = true;
             logger.Debug("Finished uploading dynamic minimal set.");
-            eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.PROCESSES_SERVICE, EventCodes.MinorCode.UploadSuccess, "");
+            eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.FINISH_UPLOADING_MINIMAL_SET, EventCodes.MinorCode.NONE, "");
         }
 
         private void UploadLoginSet()
@@ -94,7 +94,7 @@ namespace Ralsalia.Desktop.Service
             gofer.SetObject("loginMinimalSet.xml", loginSet);
             container.FinishedLoginSetUpload = true;
             logger.Debug("Finished uploading login minimal set.");
-            eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.LOGIN_MINIMAL_SET_UPLOAD_STARTED, EventCodes.MinorCode.UploadSuccess, "");
+            eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.FINISH_UPLOADING_LOGIN_MINIMAL_SET, EventCodes.MinorCode.NONE, "");
         }
 
         public void Abort(bool graceful)

@@ -911,7 +911,7 @@ namespace Ralsalia.Desktop.Service
             {
                 string exceptionMessage = "OnDownloadFileComplete caught exception: " + exception;
                 logger.Warn(exceptionMessage);
-                eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.StreamingRequest, EventCodes.MinorCode.UnexpectedException, exceptionMessage);
+                eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.STREAMING_ERROR, EventCodes.MinorCode.NONE, exceptionMessage);
             }
         }
 
@@ -1212,7 +1212,7 @@ namespace Ralsalia.Desktop.Service
         {
             using (var registyKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
                                                          "SYSTEM\\CurrentControlSet\\Services\\Mirage",
-                                                         Win32Defs.RegSAM.KEY_ALL_ACCESS)) // full read-win rights 
+                                                         Win32Defs.RegSAM.AllAccess)) // full read-win rights 
             {
                 // Removes the driver's streaming value so the driver is not left in streaming mode
                 // after a restart.

@@ -171,19 +171,19 @@ namespace Ralsalia.Desktop.Service
         {
             if (timeoutOccurred)
             {
-                throw new DesktopServiceException(EventCodes.MajorCode.GenericSysreportError, EventCodes.MinorCode.SysreportTimeout);
+                throw new DesktopServiceException(EventCodes.MajorCode.FAILED_TO_COLLECT_SYSREPORT, EventCodes.MinorCode.FAILED_TO_COLLECT_SYSREPORT_TIMEOUT);
             }
 
             if (!SysreportExists())
             {
-                throw new DesktopServiceException(EventCodes.MajorCode.GenericSysreportError,
-                                                  EventCodes.MinorCode.SysreportOutputNotFound);
+                throw new DesktopServiceException(EventCodes.MajorCode.FAILED_TO_COLLECT_SYSREPORT,
+                                                  EventCodes.MinorCode.FAILED_TO_COLLECT_SYSREPORT_FILE_DOESNT_EXIST);
             }
 
             if (exitCode != 0)
             {
-                throw new DesktopServiceException(EventCodes.MajorCode.GenericSysreportError,
-                                                  EventCodes.MinorCode.ExitCodeNotSuccessful,exitCode.ToString(),null);
+                throw new DesktopServiceException(EventCodes.MajorCode.FAILED_TO_COLLECT_SYSREPORT,
+                                                  EventCodes.MinorCode.FAILED_TO_COLLECT_SYSREPORT_EXECUTION_FAILED,exitCode.ToString(),null);
             }
         }
 

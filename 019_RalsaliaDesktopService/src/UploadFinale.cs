@@ -52,8 +52,8 @@ namespace Ralsalia.Desktop.Service
                     desktopService.CancelTransferAndConnect();
                     return;
                 default:
-                    eventLogger.Log(EventLogEntryType.Warning, EventCodes.MajorCode.UnhandledUploadError,
-                                    EventCodes.MinorCode.None,
+                    eventLogger.Log(EventLogEntryType.Warning, EventCodes.MajorCode.FAILED_TO_UPLOAD,
+                                    EventCodes.MinorCode.NONE,
                                     errorCode.ToString());
                     break;
             }
@@ -149,8 +149,8 @@ namespace Ralsalia.Desktop.Service
             }
             logger.TraceFormat("HandleEncryptedFileErrors: {0}", string.Join(", ", mismatchPaths.ToArray()));
             ResetSignatureForPaths(mismatchPaths);
-            T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.UnhandledUploadError,
-                                EventCodes.MinorCode.None,
+            T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.FAILED_TO_UPLOAD,
+                                EventCodes.MinorCode.NONE,
                                 ServerError.Code.CannotAccessEncryptedFile.ToString());
             T.Self.GetDesktopService().CancelTransferAndConnect();
         }

@@ -67,8 +67,8 @@ namespace Ralsalia.Desktop.Service
         {
             logger.InfoFormat("Old server machine version, starting upload.");
             T.Self.GetEventLogger().Log(EventLogEntryType.Warning,
-                EventCodes.MajorCode.EventCodeOldServerMachineVersion,
-                EventCodes.MinorCode.None, "");
+                EventCodes.MajorCode.OLD_SERVER_MACHINE_VERSION,
+                EventCodes.MinorCode.NONE, "");
 
             steady.CancelTransfer();
             container.RestoredServerCvd = container.ServerCvd.Clone();
@@ -183,7 +183,7 @@ namespace Ralsalia.Desktop.Service
                 failuresDescription += string.Format("{0} ({1})\n", failure.FilePath, failure.IoErrorCode);
             }
             string message = string.Format(Ralsalia.Common.Resources.EventCode.GetDesktopMessage(11004), failuresDescription); 
-            T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.PartialUploadBecauseOfSocketErrors, EventCodes.MinorCode.None, message);
+            T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.MULTIPLE_FILE_ERRORS, EventCodes.MinorCode.NONE, message);
         }
 
         private void SaveUploadTimes()
@@ -237,7 +237,7 @@ namespace Ralsalia.Desktop.Service
             {
                 case ServerError.Code.UploadTooLarge:
                     container.ForgetCurrentBaseImage();
-                    T.Self.GetEventLogger().Log(EventLogEntryType.Information, EventCodes.MajorCode.EventLargeUploadReset, EventCodes.MinorCode.None, "");
+                    T.Self.GetEventLogger().Log(EventLogEntryType.Information, EventCodes.MajorCode.FORGET_BASEIMAGE, EventCodes.MinorCode.NONE, "");
                     desktopService.CancelTransferAndConnect();
                     break;
                 case ServerError.Code.UploadCorrupt:

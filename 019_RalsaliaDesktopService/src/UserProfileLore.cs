@@ -111,7 +111,7 @@ namespace Ralsalia.Desktop.Service
             // per-user temp list.
             tempSuffix = null;
             string tempValue;
-            using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_USERS, SYSTEM_ENVIRONMENT_KEY, Win32Defs.RegSAM.READ)) {
+            using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_USERS, SYSTEM_ENVIRONMENT_KEY, Win32Defs.RegSAM.Read)) {
                 tempValue = GetTempValue(key);
             }
             if (tempValue == null)
@@ -256,7 +256,7 @@ namespace Ralsalia.Desktop.Service
 
         private INativeKey OpenProfileList()
         {
-            return Ralsalia.Desktop.T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, PROFILE_LIST_KEY, Win32Defs.RegSAM.READ);
+            return Ralsalia.Desktop.T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, PROFILE_LIST_KEY, Win32Defs.RegSAM.Read);
         }
 
         private void GetGlobalProfiles(INativeKey profileListKey)
@@ -319,7 +319,7 @@ namespace Ralsalia.Desktop.Service
             {
                 string subKeyName = profileListKey.GetSubKeyName(i);
                 string subKey = PathUtils.FullPath(PROFILE_LIST_KEY, subKeyName);
-                using (INativeKey userProfileKey = Ralsalia.Desktop.T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, subKey, Win32Defs.RegSAM.READ))
+                using (INativeKey userProfileKey = Ralsalia.Desktop.T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, subKey, Win32Defs.RegSAM.Read))
                     TryAddUserProfile(userProfileKey, subKeyName);
             }
         }
@@ -365,7 +365,7 @@ namespace Ralsalia.Desktop.Service
                 logger.Warn(message);
                 logger.Trace(e.ToString());
                 T.Self.GetEventLogger().Log(System.Diagnostics.EventLogEntryType.Warning,
-                                            EventCodes.MajorCode.UserRegistryReader, 
+                                            EventCodes.MajorCode.FAILED_READ_USER_PROFILE_DIR, 
                                             (EventCodes.MinorCode)999, message);
             }
         }

@@ -278,7 +278,7 @@ namespace Ralsalia.Desktop.Service
 
         private INativeKey OpenSubKey(string path)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.READ);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.Read);
         }
     }
 }

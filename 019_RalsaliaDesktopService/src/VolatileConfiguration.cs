@@ -26,7 +26,7 @@ namespace Ralsalia.Desktop.Service
         {
             configKey = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, 
                                            PathUtils.FullPath(softwarePrefix, @"\Ralsalia\Mirage Desktop Service"),
-                                           Win32Defs.RegSAM.ALL_ACCESS);
+                                           Win32Defs.RegSAM.AllAccess);
         }
         
         public void Dispose()

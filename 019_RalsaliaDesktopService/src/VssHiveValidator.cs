@@ -72,7 +72,7 @@ namespace Ralsalia.Desktop.Service
                 // LoadRegistryHiveFailed, and every other error is rethrown unchanged.
                 if (win32Exception != null && win32Exception.ErrorCode == -2147467259)
                 {
-                    throw new DesktopServiceException(EventCodes.MajorCode.InternalError, EventCodes.MinorCode.LoadRegistryHiveFailed,
+                    throw new DesktopServiceException(EventCodes.MajorCode.DESKTOP_SERVICE_GENERAL_ERROR, EventCodes.MinorCode.HIVE_SWEEP_FAILED_TO_LOAD_HIVES,
                         string.Format("Win32Exception ({0}): {1}", win32Exception.ErrorCode, win32Exception.Message), e);
                 }
                 

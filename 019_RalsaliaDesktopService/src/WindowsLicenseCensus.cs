@@ -195,7 +195,7 @@ namespace Ralsalia.Desktop.Service
 
         private static INativeKey OpenSubKey(string path)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.KEY_READ);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.Read);
         }
     }
 }

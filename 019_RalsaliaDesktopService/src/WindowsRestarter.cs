@@ -37,7 +37,7 @@ namespace Ralsalia.Desktop.Service
             logger.DebugFormat("AskForRestart ({0} {1})", requestType, autoRebootMode);
             eventLogger.LogOperationProgress(
                 EventLogEntryType.SuccessAudit,
-                EventCodes.MinorCode.AutoRebootFilesClientOperationFinished,
+                EventCodes.MinorCode.CLIENT_PROGRESS_RESTARTING_MACHINE,
                 string.Empty);
 
             try
@@ -88,7 +88,7 @@ namespace Ralsalia.Desktop.Service
             LogBook.LogMajorInfo("Asking Windows to restart");
             eventLogger.LogOperationProgress(
                 EventLogEntryType.SuccessAudit,
-                EventCodes.MinorCode.WindowsRestarting,
+                EventCodes.MinorCode.CLIENT_PROGRESS_RESTARTING_MACHINE,
                 string.Empty);
             // Zero timeout and reboot set to true: the restart starts immediately. A failure is
             // only logged, and the caller is not told.

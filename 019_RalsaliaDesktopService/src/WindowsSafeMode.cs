@@ -17,7 +17,7 @@ namespace Ralsalia.Desktop.Service
         {
             try
             {
-                using (var subKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, @"SYSTEM\CurrentControlSet\SafeBoot\Option", Win32Defs.RegSAM.KEY_READ))
+                using (var subKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, @"SYSTEM\CurrentControlSet\SafeBoot\Option", Win32Defs.RegSAM.Read))
                 {
                     if (subKey == null)
                     {

@@ -233,7 +233,7 @@ namespace Ralsalia.Desktop.Service
         INativeKey OpenUpdatesKey()
         {
             // Needs full access under HKEY_LOCAL_MACHINE, so it requires elevated rights.
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, UpdatesRegistryLocation, Win32Defs.RegSAM.KEY_ALL_ACCESS);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, UpdatesRegistryLocation, Win32Defs.RegSAM.AllAccess);
         }
     }
 }

@@ -32,7 +32,6 @@ using Ralsalia.Agent;
 using Ralsalia.Desktop.Common;
 using static Ralsalia.Desktop.Common.Win32Defs;
 using static Ralsalia.Desktop.Common.EventCodes;
-using Ralsalia.Desktop.Common.Win32Defs.LogicalDisk;
 using Ralsalia.Desktop.Notification;
 
 namespace Ralsalia.Desktop.Service

@@ -49,7 +49,7 @@ namespace Ralsalia.Desktop.Service.WinPE
                 return;
             }
 
-            T.Self.GetEventLogger().LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.SERVICE_RECOVERY_STARTED, String.Empty);
+            T.Self.GetEventLogger().LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.CLIENT_PROGRESS_INITIALIZING, String.Empty);
             T.Self.GetWinPeApi().RestartWinPe();
         }
 
