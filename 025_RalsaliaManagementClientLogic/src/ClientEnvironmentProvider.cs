@@ -13,14 +13,11 @@ using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Management.ClientLogic.Controls;
-using Ralsalia.Management.ClientLogic.Controls.Xaml;
 using Ralsalia.Management.ClientLogic.Helper;
 using Ralsalia.Management.ClientLogic.Presentation;
 using Ralsalia.Management.ClientLogic.Views;
 using Ralsalia.Management.ClientLogic.WizardPresenters;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Common.BL.Statistics;
 
 namespace Ralsalia.Management.ClientLogic
 {
@@ -49,7 +46,7 @@ namespace Ralsalia.Management.ClientLogic
         public virtual ISimpleListSelectionWindowPresenter<BaseImageInfo> CreateBISelectionListPresenter(
             IManagementSnapin snapin, string serverIP, FilterExpression filter)
         {
-            ISimpleListSelectionWindow window = ClientEnvironment.FormFactory.CreateSimpleListSelectionWindow();
+            ISimpleListSelectionWindow window = ClientEnvironment.FormFactory.CreateSimpleListSelectionWindow(null);
             window.WindowTitle = ManagementStrings.SelectALayerToCompareProgramsWith();
             window.Description = ManagementStrings.SelectALayer();
 
@@ -191,7 +188,7 @@ namespace Ralsalia.Management.ClientLogic
             IListView<T> listView, string title, string description, IManagementSnapin snapin, string serverIp)
             where T : class
         {
-            ISimpleListSelectionWindow window = ClientEnvironment.FormFactory.CreateSimpleListSelectionWindow();
+            ISimpleListSelectionWindow window = ClientEnvironment.FormFactory.CreateSimpleListSelectionWindow(null);
             window.WindowTitle = title;
             window.Description = description;
             var listViewEnvironment = new DialogListViewEnvironment

@@ -5,7 +5,6 @@ using System.ServiceModel;
 using Ralsalia.Common;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.Common.SerializedObjects;
 using Management.ClientCommon;
 using Management.ClientCommon.Helper;
 
@@ -144,8 +143,8 @@ namespace Ralsalia.Management.ClientLogic.Helper
                 {
                     throw new FaultException<ManagementServerFaultCode>(
                         new ManagementServerFaultCode(
-                            ServerEventMajorCode.ManagementServerMinorError,
-                            ServerEventMinorCode.ManagementServerUsmtRequiredFileError,
+                            ServerEventMajorCode.USMT_IMPORT_FAILED,
+                            ServerEventMinorCode.USMT_IMPORT_FAILED_VALIDATION,
                             new string[0]));
                 }
             }

@@ -11,7 +11,6 @@ using Ralsalia.Common;
 using Ralsalia.Management.Common;
 using Timer = System.Timers.Timer;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Management.Common.SerializedObjects;
 using Ralsalia.Common.Resources;
 
 namespace Ralsalia.Management.ClientLogic.Presentation

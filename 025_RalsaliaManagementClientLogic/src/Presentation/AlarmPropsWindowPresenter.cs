@@ -1,11 +1,9 @@
 using Management.ClientCommon;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Windows;
-using Management.Wpf;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.Common.SerializedObjects;
 
 namespace Ralsalia.Management.ClientLogic.Presentation
 {
@@ -41,7 +39,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         {
             ASyncInvoke(() =>
                         alarm = api.GetAlarm(pvdId),
-                        () => ((AlarmPropsWindow)window).SetAlarmInfo(alarm));
+                        () => ((IAlarmPropsWindow)window).SetAlarmInfo(alarm));
         }
     }
 }

@@ -5,7 +5,6 @@ using Management.ClientCommon;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
 using Ralsalia.Common;
-using Ralsalia.Common.ClientLogic.Presentation;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.ClientLogic.Views;

@@ -10,9 +10,7 @@ using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.Filter;
-using Ralsalia.Common.Formatters;
 using Ralsalia.Management.ClientLogic.Views;
-using Ralsalia.Common.Logging;
 
 namespace Ralsalia.Management.ClientLogic.Presentation
 {
@@ -170,7 +168,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
 			ISimpleDeviceListPresenter treeDuplicatesPresenter = (ISimpleDeviceListPresenter)treeDuplicatePresenter;
 			// Restricts the peer list to devices whose proxy property matches this container's id.
-			treeDuplicatesPresenter.SetApplicationFilter(new FilterAndExpression(proxyFilter));
+			treeDuplicatesPresenter.SetApplicationFilter(FilterExpressions.And(proxyFilter));
 			treeDuplicatesView.OnShow();
 			// ShowDialog blocks until the window is closed, and the sub-view is closed right
 			// after.

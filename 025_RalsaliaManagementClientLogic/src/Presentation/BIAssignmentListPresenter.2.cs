@@ -3,15 +3,14 @@ namespace Ralsalia.Management.ClientLogic.Presentation
   #region Namespace Imports
 
 
-    using Management.ClientCommon;
-    using Management.ClientCommon.Views;
-    using Management.ClientCommon.Windows;
+    using global::Management.ClientCommon;
+    using global::Management.ClientCommon.Views;
+    using global::Management.ClientCommon.Windows;
 
     using Ralsalia.Common;
     using Ralsalia.Common.Filter;
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Management.ClientLogic.Views;
-    using Ralsalia.Management.ClientLogic.WindowPresenters;
     using Ralsalia.Management.Common;
   #endregion
 

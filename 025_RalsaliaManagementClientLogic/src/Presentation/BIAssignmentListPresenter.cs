@@ -82,7 +82,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         {
             if (status != AssignmentStatus.NotSet)
             {
-                AssignmentStatusFilter = new FilterAndExpression(new FilterDescription(ElementProperties.AssignmentStatusElement, QueryFilterOperator.Eq, (int)status));
+                AssignmentStatusFilter = FilterExpressions.And(new FilterDescription(ElementProperties.AssignmentStatusElement, QueryFilterOperator.Eq, (int)status));
                 this.ApplicationFilter = AssignmentStatusFilter;
             }
             else
@@ -267,7 +267,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                     ApplicationFilter = CreateStatusFilter(status),
                     QuickSearch = pagingModel.QuickSearch,
                     SortBy = ElementProperties.TargetPvdIdElement,
-                    Order = ElementsOrder.Ascending,
+                    Order = ElementsOrder.ASCENDING,
                     PageIndex = 0,
                     PageSize = snapin.Loader.PageSize
                 });

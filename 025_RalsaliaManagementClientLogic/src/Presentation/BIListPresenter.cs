@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.SnapIn;
 using Ralsalia.Management.ClientLogic.Views;
 using Ralsalia.Management.Common;
 

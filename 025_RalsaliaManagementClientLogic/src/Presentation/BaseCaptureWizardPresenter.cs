@@ -60,7 +60,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         private void KeyPresenterKeysValidation(bool ok)
         {
             wizard.ValidatePage(
-                ok ? WizardStatus.Ok : WizardStatus.Pending,
+                ok ? WizardStatus.OK : WizardStatus.Error,
                 wizard.GetPage<ILicenseKeyPage>(), ManagementStrings.LicenseKeyDesc());
         }
 
@@ -101,7 +101,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             currentContainerId = containerId;
 
             // The page stays Pending until the asynchronous validation result arrives.
-            wizard.ValidatePage(WizardStatus.Pending, page, ManagementStrings.Validations());
+            wizard.ValidatePage(WizardStatus.Loading, page, ManagementStrings.Validations());
 
             wizard.CompatibilityValidationControl.Clear();
             ASyncInvoke(() => api.ValidateCapture(containerId, layerType),
@@ -121,7 +121,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 validationResult.ValidationProblems.Where(x => !x.Blocking).ToList());
 
             wizard.ValidatePage(
-                blockingList.Count > 0 ? WizardStatus.Pending : WizardStatus.Ok, page,
+                blockingList.Count > 0 ? WizardStatus.Error : WizardStatus.OK, page,
                 ManagementStrings.Validations());
         }
 
@@ -139,7 +139,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             if (keys != null && keys.Count > 0)
             {
                 wizard.LicenseKeyControl.SetLicenseKeys(keys);
-                wizard.ValidatePage(WizardStatus.Ok, page, ManagementStrings.LicenseKeyDesc());
+                wizard.ValidatePage(WizardStatus.OK, page, ManagementStrings.LicenseKeyDesc());
                 keyPresenter.InitPresenter();
             }
             else
@@ -188,7 +188,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             // used from the UI side.
             var previousBiVersion = wizard.CaptureLayerControl.PreviousLayerVersion;
 
-            wizard.ValidatePage(WizardStatus.Pending, page, ManagementStrings.LicenseKeyDesc());
+            wizard.ValidatePage(WizardStatus.Loading, page, ManagementStrings.LicenseKeyDesc());
             ASyncInvoke(() =>
             {
                 containerCharacteristics = api.GetContainerCharacteristics(containerId);
@@ -204,10 +204,10 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         {
             // Both a missing control and a disabled OK button count as Uninitialized.
             var status = captureLayerControl == null
-                ? WizardStatus.Uninitialized
+                ? WizardStatus.None
                 : captureLayerControl.OkButtonEnabled()
-                    ? WizardStatus.Ok
-                    : WizardStatus.Uninitialized;
+                    ? WizardStatus.OK
+                    : WizardStatus.None;
 
             // An empty string clears any earlier commit error, such as a duplicate layer name.
             wizard.ShowCommitError("");

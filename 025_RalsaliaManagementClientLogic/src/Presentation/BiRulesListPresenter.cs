@@ -162,7 +162,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 					// number.
 					birs = api.CreateBIRulesDetailsQuery().NextElements(new ConsolePageProperties
 						{
-							ApplicationFilter = new FilterAndExpression(new FilterDescription(ElementProperties.Name,
+							ApplicationFilter = FilterExpressions.And(new FilterDescription(ElementProperties.Name,
 																				 QueryFilterOperator.Contains, originalName)),
 							PageSize = MaxVisiblePageSize,
 							Order = ElementsOrder.Desc,

@@ -5,7 +5,6 @@ using Management.ClientCommon.Views;
 using Management.ClientCommon.Windows;
 using Ralsalia.Common;
 using Ralsalia.Common.Actions;
-using Ralsalia.Common.ClientLogic.Presentation;
 using Ralsalia.Management.Common;
 using Ralsalia.Common.SerializedObjects;
 

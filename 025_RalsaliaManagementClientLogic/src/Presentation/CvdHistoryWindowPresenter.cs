@@ -239,7 +239,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 transaction = transactions[0];
                 // Sub-transactions are requested in ascending id order and then reversed, so the
                 // window receives the newest id first. A null result leaves subTrans null.
-                IList<SubTransactionInfo> subTransactions = api.NextSubTransactions(transaction.TransactionId, new SortDescription(SubTransactionProperties.Id, ElementsOrder.Ascending), null, 1, MaxVisiblePageSize);
+                IList<SubTransactionInfo> subTransactions = api.NextSubTransactions(transaction.TransactionId, new SortDescription(SubTransactionProperties.Id, ElementsOrder.ASCENDING), null, 1, MaxVisiblePageSize);
 
                 if (subTransactions != null)
                 {

@@ -8,12 +8,10 @@ using Management.ClientCommon.Views;
 using Management.ClientCommon.Windows;
 using Ralsalia.Common;
 using Ralsalia.Common.Exceptions;
-using Ralsalia.Common.Executions;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.ClientLogic.Views;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Common.Events;
 
 namespace Ralsalia.Management.ClientLogic.Presentation
 {
@@ -235,7 +233,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 view.ViewEnvironment.Snapin.GetViewRequestArgs(view.ViewEnvironment.ServerIP).CvdOrderBy = ElementProperties.Invalid;
                 ClearUserAndQuickSearchFilters();
                 filterDescription.SortBy = orderBy;
-                filterDescription.Order = ElementsOrder.Ascending;
+                filterDescription.Order = ElementsOrder.ASCENDING;
                 RebuildView();
             }
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Management.ClientCommon.Controls;
-using Management.ClientCommon.Controls.WanStatistics;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
 using Ralsalia.Common;

@@ -7,7 +7,6 @@ using Management.ClientCommon.Views;
 using Management.ClientCommon.Windows;
 using Ralsalia.Common;
 using Ralsalia.Common.Actions;
-using Ralsalia.Common.ClientLogic.Presentation;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;

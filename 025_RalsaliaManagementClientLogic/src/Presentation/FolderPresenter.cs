@@ -5,7 +5,6 @@ using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
 using Ralsalia.Common;
 using Ralsalia.Common.Actions;
-using Ralsalia.Common.ClientLogic.Presentation;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Management.Common;
 

@@ -3,9 +3,8 @@ namespace Ralsalia.Management.ClientLogic.Presentation
   #region Namespace Imports
 
     using System.Collections.Generic;
-    using Management.ClientCommon;
-    using Management.ClientCommon.Controls;
-    using Management.ClientCommon.Events;
+    using global::Management.ClientCommon;
+    using global::Management.ClientCommon.Controls;
 
     using Ralsalia.Common;
     using Ralsalia.Common.SerializedObjects;

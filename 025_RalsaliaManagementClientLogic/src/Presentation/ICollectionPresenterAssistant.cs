@@ -4,14 +4,13 @@ namespace Ralsalia.Management.ClientLogic.Presentation {
     using System;
     using System.Collections.Generic;
 
-    using Management.ClientCommon;
+    using global::Management.ClientCommon;
 
     using Ralsalia.Common;
     using Ralsalia.Common.Filter;
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Management.Common;
     using Ralsalia.Management.ClientLogic.Views;
-    using Ralsalia.Management.ClientLogic.WindowPresenters;
     using Ralsalia.Management.ClientLogic.WizardPresenters;
   #endregion
 

@@ -3,9 +3,9 @@ namespace Ralsalia.Management.ClientLogic.Presentation {
 
     using System;
 
-    using Management.ClientCommon;
-    using Management.ClientCommon.Presenters;
-    using Management.ClientCommon.Views;
+    using global::Management.ClientCommon;
+    using global::Management.ClientCommon.Presenters;
+    using global::Management.ClientCommon.Views;
 
     using Ralsalia.Common;
     using Ralsalia.Common.Filter;

@@ -3,17 +3,15 @@ namespace Ralsalia.Management.ClientLogic.Presentation
   #region Namespace Imports
 
 
-    using Management.ClientCommon;
-    using Management.ClientCommon.Presenters;
-    using Management.ClientCommon.Views;
+    using global::Management.ClientCommon;
+    using global::Management.ClientCommon.Presenters;
+    using global::Management.ClientCommon.Views;
 
     using Ralsalia.Common;
     using Ralsalia.Common.Filter;
-    using Ralsalia.Common.Monitor;
     using Ralsalia.Common.Resources;
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Management.ClientLogic.Views;
-    using Ralsalia.Management.ClientLogic.WindowPresenters;
     using Ralsalia.Management.Common;
 
   #endregion

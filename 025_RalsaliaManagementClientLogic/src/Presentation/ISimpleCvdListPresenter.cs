@@ -3,15 +3,15 @@ namespace Ralsalia.Management.ClientLogic.Presentation
   #region Namespace Imports
 
 
-    using Management.ClientCommon;
-    using Management.ClientCommon.Views;
+    using global::Management.ClientCommon;
+    using global::Management.ClientCommon.Views;
     using Ralsalia.Common.Filter;
 
     using Ralsalia.Management.ClientLogic.Views;
     using Ralsalia.Management.Common;
-    using Management.ClientCommon.Presenters;
+    using global::Management.ClientCommon.Presenters;
     using Ralsalia.Common.SerializedObjects;
-    using Management.ClientCommon.Wizards;
+    using global::Management.ClientCommon.Wizards;
 
     using Common;
   #endregion

@@ -5,18 +5,11 @@ using System.Windows.Forms;
 using Ralsalia.Common;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.MarshalByRefObject.ClientServer;
-using Ralsalia.Common.Statistics;
-using Ralsalia.Management.ClientLogic.Presentation.CVDs.BaseLayers;
-using Ralsalia.Management.ClientLogic.Presentation.CVDs.ReferenceCVDs;
 using Management.ClientCommon;
 using Management.ClientCommon.Presenters;
-using Management.ClientCommon.Presenters.Conflicts;
 using Management.ClientCommon.Views;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.Common.MarshalByRefObject;
 using Ralsalia.Server.Common;
-using Ralsalia.Server.Common.Runtime;
 using TreeViewEventHandler = Management.ClientCommon.Views.TreeViewEventHandler;
 
 namespace Ralsalia.Management.ClientLogic.Presentation

@@ -5,8 +5,6 @@ using System.ServiceModel;
 using Management.ClientCommon;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Windows;
-using Management.ClientCommon.Windows.PolicyWindow;
-using Management.ClientCommon.Windows.PolicyWindow.Content;
 using System.Windows.Forms;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;

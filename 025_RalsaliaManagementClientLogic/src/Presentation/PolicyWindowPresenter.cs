@@ -1,3 +1,4 @@
+using Management.ClientCommon;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Windows;
 using System;
@@ -81,7 +82,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             {
                 using (TextWriter writer = new StreamWriter(fileName))
                 {
-                    policy.XmlSerializeObject(writer);
+                    XmlUtils.XmlSerializeObject(policy, writer);
                     writer.Close();
                 }
             }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Ralsalia.Common.SerializedObjects;
 using Management.ClientCommon;
-using Management.ClientCommon.Messages;
 using Ralsalia.Management.ClientLogic.Views;
 using System.Windows.Forms;
 

@@ -5,12 +5,10 @@ using System.ServiceModel;
 using Management.ClientCommon;
 using Management.ClientCommon.Views;
 using Management.ClientCommon.Windows;
-using Management.ClientCommon.Windows.Objects;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.ClientLogic.Views;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.Common.FilterInfo;
 
 namespace Ralsalia.Management.ClientLogic.Presentation
 {

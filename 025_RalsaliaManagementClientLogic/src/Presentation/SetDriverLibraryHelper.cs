@@ -6,7 +6,6 @@ namespace Ralsalia.Management.ClientLogic.Presentation
     using global::Management.ClientCommon.Presenters;
     using global::Management.ClientCommon.Windows;
     using Ralsalia.Common;
-    using Ralsalia.Common.ComponentModel;
     using Ralsalia.Common.Filter;
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Management.Common;

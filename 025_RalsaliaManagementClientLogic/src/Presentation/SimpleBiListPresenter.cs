@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
-using Management.ClientCommon.Windows.Objects;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
@@ -33,7 +32,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         public void SetLayerType(LayerType type)
         {
             var filterExpression =
-                FilterExpressions.Single(new FilterDescription(BaseImageElementProperties.Type, QueryFilterOperator.Eq,
+                FilterExpressions.And(new FilterDescription(BaseImageElementProperties.Type, QueryFilterOperator.Eq,
                     (int)type));
 
             SetFilter(filterExpression);

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Management.ClientCommon;
-using Management.ClientCommon.Views.Impl;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
@@ -53,7 +52,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                                                                                  new SortDescription(
                                                                                      ReservedElementProperties.
                                                                                          SubTransactionId,
-                                                                                     ElementsOrder.Descending), null, 1,
+                                                                                     ElementsOrder.DESCENDING), null, 1,
                                                                                      MaxVisiblePageSize);
                         // If the server returns null, the dialog is shown with null
                         // sub-transactions.

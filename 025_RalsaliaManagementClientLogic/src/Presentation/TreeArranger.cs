@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Management.ClientCommon;
-using Management.ClientCommon.ClientEnvironment;
 using Management.ClientCommon.Views;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;

@@ -7,7 +7,6 @@ using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Management.ClientCommon;
 using Management.ClientCommon.Presenters;
-using Management.ClientCommon.SubPresenters;
 
 namespace Ralsalia.Management.ClientLogic.Presentation
 {

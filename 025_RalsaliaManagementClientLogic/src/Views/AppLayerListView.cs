@@ -5,12 +5,7 @@ using System.Windows.Forms;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Management.ClientCommon.Presenters;
-using Ralsalia.Management.ClientCommon.Presenters.Web;
-using Ralsalia.Management.ClientCommon.Views.PropertySheets;
-using Ralsalia.Management.ClientLogic.Controllers;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.Common.Controllers;
 using ManagementStrings = Ralsalia.Common.ManagementStrings;
 using Action = System.Action;
 
@@ -27,7 +22,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // Must be assigned before base.OnInitialize, which builds the presenter; LayerType 1
             // selects application layers.
-            DefaultApplicationFilter = FilterExpressions.Single(
+            DefaultApplicationFilter = FilterExpressions.And(
                    new FilterDescription(ElementProperties.LayerType, QueryFilterOperator.Eq, 1));
             
             return base.OnInitialize();

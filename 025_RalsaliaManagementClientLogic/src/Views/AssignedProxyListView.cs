@@ -26,7 +26,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // Only machines whose proxy state is not None are queried, which limits the list to
             // machines acting as proxies.
-            base.PageProperties.ApplicationFilter = new FilterAndExpression(new FilterExpression[] { new FilterDescription(ElementProperties.ContainerState, QueryFilterOperator.Neq, ProxyState.None) });
+            base.PageProperties.ApplicationFilter = FilterExpressions.And(new FilterDescription(ElementProperties.ContainerState, QueryFilterOperator.Neq, ProxyState.None));
             // The comparers let the paging model match rows by container id and detect content
             // changes between refreshes, and the copier copies updated fields onto the existing
             // items.

@@ -18,7 +18,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // The sort defaults must be set before base.OnInitialize so the base setup uses them.
             DefaultSortBy = new IdColumn().SortProperty;
-            DefaultOrder = ElementsOrder.Descending;
+            DefaultOrder = ElementsOrder.DESCENDING;
             base.OnInitialize();
 
             // Events are matched by ID, so a refresh updates rows in place instead of adding

@@ -5,12 +5,7 @@ using System.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Management.ClientCommon.Presenters;
-using Ralsalia.Management.ClientCommon.Presenters.Web;
-using Ralsalia.Management.ClientCommon.Views.PropertySheets;
-using Ralsalia.Management.ClientLogic.Controllers;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.Common.Controllers;
 using ManagementStrings = Ralsalia.Common.ManagementStrings;
 using Action = System.Action;
 
@@ -27,7 +22,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // The filter is set before base.OnInitialize so the base setup sees it; this view
             // shows only elements whose LayerType equals 0.
-            DefaultApplicationFilter = FilterExpressions.Single(
+            DefaultApplicationFilter = FilterExpressions.And(
                    new FilterDescription(ElementProperties.LayerType, QueryFilterOperator.Eq, 0));
             global::Management.ClientCommon.Presenters.IPresenter presenter = base.OnInitialize();
             // The compare and create-reference actions are added only when the user holds image

@@ -1,4 +1,3 @@
-using Ralsalia.Management.ClientCommon.Presenters;
 using Ralsalia.Management.ClientLogic.Presentation;
 using Ralsalia.Management.Common;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Management.ClientCommon;
-using Management.ClientCommon.Filters;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Windows;
 using Ralsalia.Common;

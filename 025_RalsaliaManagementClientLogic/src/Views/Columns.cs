@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using Management.ClientCommon;
 using Ralsalia.Common;
-using Ralsalia.Common.Logging;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.ClientLogic.Presentation;
 

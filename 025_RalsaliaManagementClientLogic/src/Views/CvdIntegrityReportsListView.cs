@@ -14,7 +14,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// Integrity reports open as HTML and can be saved only as HTML.
         /// </summary>
         public CvdIntegrityReportsListView()
-            : base(ReportType.CvdIntegrity, ReportFormat.Html, false, true)
+            : base(ReportType.CvdIntegrityReport, ReportFormat.Html, false, true)
         {
         }
     }

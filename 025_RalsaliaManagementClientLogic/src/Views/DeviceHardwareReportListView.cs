@@ -14,7 +14,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// Device hardware reports open as CSV and can be saved only as CSV.
         /// </summary>
         public DeviceHardwareReportListView()
-            : base(ReportType.DeviceHardware, ReportFormat.Csv, true, false)
+            : base(ReportType.DeviceHardwareReport, ReportFormat.Csv, true, false)
         {
         }
     }

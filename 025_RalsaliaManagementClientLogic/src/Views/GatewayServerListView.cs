@@ -6,7 +6,6 @@ using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
 using Management.ClientCommon.Windows;
 using Ralsalia.Common;
-using Ralsalia.Common.Management;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.ClientLogic.Presentation;
 

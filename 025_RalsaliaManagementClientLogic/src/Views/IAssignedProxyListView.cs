@@ -6,11 +6,11 @@ namespace Ralsalia.Management.ClientLogic.Views {
 
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Common.Filter;
-    using Management.ClientCommon.Views;
+    using global::Management.ClientCommon.Views;
     using Ralsalia.Management.Common;
-    using Management.ClientCommon;
+    using global::Management.ClientCommon;
     using Ralsalia.Management.ClientLogic.Presentation;
-    using Management.ClientCommon.Windows;
+    using global::Management.ClientCommon.Windows;
   #endregion
 
      /// <summary>

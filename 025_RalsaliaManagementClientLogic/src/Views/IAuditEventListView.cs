@@ -2,7 +2,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
   #region Namespace Imports
 
 
-    using Management.ClientCommon.Views;
+    using global::Management.ClientCommon.Views;
 
     using Ralsalia.Common;
     using Ralsalia.Management.Common;

@@ -6,9 +6,9 @@ namespace Ralsalia.Management.ClientLogic.Views {
 
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Common.Filter;
-    using Management.ClientCommon.Views;
+    using global::Management.ClientCommon.Views;
     using Ralsalia.Management.Common;
-    using Management.ClientCommon;
+    using global::Management.ClientCommon;
   #endregion
 
     public interface IBIAssignmentListView:ITreeNodeListView<AssignmentInfo> {

@@ -4,9 +4,9 @@ namespace Ralsalia.Management.ClientLogic.Views {
     using System;
     using System.Collections.Generic;
 
-    using Management.ClientCommon.Views;
-    using Management.ClientCommon;
-    using Management.ClientCommon.Windows;
+    using global::Management.ClientCommon.Views;
+    using global::Management.ClientCommon;
+    using global::Management.ClientCommon.Windows;
 
     using Ralsalia.Common;
     using Ralsalia.Management.Common;

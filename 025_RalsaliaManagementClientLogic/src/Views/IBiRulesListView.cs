@@ -4,8 +4,8 @@ namespace Ralsalia.Management.ClientLogic.Views {
     using System;
     using System.Collections.Generic;
 
-    using Management.ClientCommon.Views;
-    using Management.ClientCommon.Windows;
+    using global::Management.ClientCommon.Views;
+    using global::Management.ClientCommon.Windows;
 
     using Ralsalia.Common;
     using Ralsalia.Common.SerializedObjects;

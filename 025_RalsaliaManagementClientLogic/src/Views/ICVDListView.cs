@@ -4,13 +4,12 @@ namespace Ralsalia.Management.ClientLogic.Views {
     using System;
     using System.Collections.Generic;
 
-    using Management.ClientCommon;
-    using Management.ClientCommon.Views;
-    using Management.ClientCommon.Windows;
+    using global::Management.ClientCommon;
+    using global::Management.ClientCommon.Views;
+    using global::Management.ClientCommon.Windows;
 
     using Ralsalia.Common;
     using Ralsalia.Common.SerializedObjects;
-    using Ralsalia.Management.ClientLogic.WindowPresenters;
     using Ralsalia.Management.Common;
     using Ralsalia.Management.ClientLogic.Presentation;
   #endregion

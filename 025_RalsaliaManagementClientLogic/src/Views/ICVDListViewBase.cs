@@ -4,7 +4,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
     using System;
     using System.Collections.Generic;
 
-    using Management.ClientCommon.Views;
+    using global::Management.ClientCommon.Views;
 
     using Ralsalia.Management.Common;
   #endregion

@@ -4,7 +4,6 @@ using Ralsalia.Common;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common;
-using Ralsalia.Common.Management;
 
 
 namespace Ralsalia.Management.ClientLogic.Views

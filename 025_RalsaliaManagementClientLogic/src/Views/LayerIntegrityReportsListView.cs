@@ -15,7 +15,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// action.
         /// </summary>
         public LayerIntegrityReportsListView()
-            : base(ReportType.Layer, ReportFormat.Html, false, true)
+            : base(ReportType.LayerIntegrityReport, ReportFormat.Html, false, true)
         {
         }
     }

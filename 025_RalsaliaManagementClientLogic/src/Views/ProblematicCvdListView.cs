@@ -1,7 +1,6 @@
 namespace Ralsalia.Management.ClientLogic.Views
 {
     using Ralsalia.Common.Filter;
-    using Server.Common;
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Management.ClientLogic.Presentation;
     using Ralsalia.Management.Common;

@@ -6,12 +6,6 @@ using Management.ClientCommon;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Management.ClientCommon.Presenters;
-using Ralsalia.Management.ClientCommon.Presenters.Web;
-using Ralsalia.Management.ClientCommon.Views.Helpers;
-using Ralsalia.Management.ClientCommon.Views.PropertySheets;
-using Ralsalia.Management.ClientLogic.Controllers;
-using Ralsalia.Management.ClientLogic.Types;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common;
 

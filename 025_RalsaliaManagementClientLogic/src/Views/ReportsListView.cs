@@ -41,7 +41,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class IdColumn : IDColumnInfo<ReportInfo>
         {
-			public IdColumn() : base(ElementProperties.ReportID) { }
+			public IdColumn() : base(ElementProperties.REPORT_ID) { }
             protected override string InnerCalculatePresentedString(ReportInfo item)
             {
                 return item.ReportId.ToString();
@@ -61,7 +61,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class NameColumn : GenericColumnInfo<ReportInfo>
         {
-            public NameColumn() : base(ElementProperties.ReportName, 150) { }
+            public NameColumn() : base(ElementProperties.REPORT_NAME, 150) { }
             protected override string InnerCalculatePresentedString(ReportInfo item)
             {
                 return item.Name ?? string.Empty;
@@ -81,7 +81,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class UsernameColumn : GenericColumnInfo<ReportInfo>
         {
-            public UsernameColumn() : base(ElementProperties.ReportUser, 150) { }
+            public UsernameColumn() : base(ElementProperties.REPORT_USER, 150) { }
             protected override string InnerCalculatePresentedString(ReportInfo item)
             {
                 return item.User ?? string.Empty;
@@ -101,7 +101,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class DetailsColumn : GenericColumnInfo<ReportInfo>
         {
-            public DetailsColumn() : base(ElementProperties.ReportDetails, 400) { }
+            public DetailsColumn() : base(ElementProperties.REPORT_DETAILS, 400) { }
             protected override string InnerCalculatePresentedString(ReportInfo item)
             {
                 return item.Details;
@@ -121,7 +121,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class CreationColumn : GenericColumnInfo<ReportInfo>
         {
-            public CreationColumn() : base(ElementProperties.ReportCreation, 150) { }
+            public CreationColumn() : base(ElementProperties.REPORT_CREATED, 150) { }
             protected override string InnerCalculatePresentedString(ReportInfo item)
             {
                 return item.Created.ToLocalTime().ToString();
@@ -148,7 +148,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// passes it back through the constructor.
             /// </summary>
             public ReportStatusColumn(bool visible, IDisplayEnum<int> display)
-                : base(ElementProperties.ReportStatus, 100, visible)
+                : base(ElementProperties.REPORT_STATUS, 100, visible)
             {
                 this.display = display;
             }
@@ -255,20 +255,20 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             base.InitListView();
             dataListControl.ViewName = ViewEnvironment.GetNode().DisplayName;
-            AddTreeViewNodeAction(ManagementStrings.GenerateReport(), ManagementStrings.GenerateReport(), OnReportAction);
+            ViewEnvironment.AddTreeViewNodeAction(ManagementStrings.GenerateReport(), ManagementStrings.GenerateReport(), OnReportAction);
         }
 
         public override IPresenter OnInitialize()
         {
             // Set values required by abstract/virtual methods called by base.OnInitialize()
             DefaultSortBy = new IdColumn().SortProperty;
-            DefaultOrder = ElementsOrder.Descending;
+            DefaultOrder = ElementsOrder.DESCENDING;
 
             base.OnInitialize();
             // Restricts the shared reports query to this view's report type, so each subclass
             // lists only its own reports.
             PageProperties.ApplicationFilter = new FilterAndExpression(
-                new FilterDescription(ElementProperties.ReportType, QueryFilterOperator.Eq, reportType));
+                new FilterDescription(ElementProperties.REPORT_TYPE, QueryFilterOperator.Eq, reportType));
 
             var reportsModel = new PagingModel<ReportInfo, ReportId>(
                 SnapIn.ManagementApi(ViewEnvironment.ServerIP).CreateReportsQuery(),
@@ -282,13 +282,13 @@ namespace Ralsalia.Management.ClientLogic.Views
                 ClientEnvironment.GetFileServices(), reportType);
 
             // Layer reports cannot be generated from the toolbar even with permission.
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ReportsGenerate) && reportType != ReportType.Layer)
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.GenerateReports) && reportType != ReportType.LayerIntegrityReport)
             {
-                AddToolbarAction(ManagementStrings.GenerateReport(), OnReportAction);
+                AddToolbarAction(ManagementStrings.GenerateReport(), OnReportAction, ToolbarIcon.Add);
             }
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ReportsView))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewReports))
             {
-                viewAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.ViewReport(), OnViewReport, ToolbarIcon.View);
+                viewAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.ViewReport(), OnViewReport, ToolbarIcon.Show);
                 // Item actions start disabled; OnSelectionChanged enables them once a suitable row
                 // is selected.
                 viewAction.Enabled = false;
@@ -310,7 +310,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 }
             }
 
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ReportsDelete))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DeleteReports))
             {
                 deleteReportsAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Delete(), OnDeleteReportsAction, ToolbarIcon.Delete);
                 deleteReportsAction.Enabled = false;
@@ -332,7 +332,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             base.OnSelectionChanged();
             var selectedItems = GetSelectedDomainObjects();
-            var selectedCompleted = selectedItems.Count == 1 && selectedItems[0].Status == ReportStatus.Completed;
+            var selectedCompleted = selectedItems.Count == 1 && selectedItems[0].Status == ReportStatus.Done;
             if (viewAction != null)
                 viewAction.Enabled = selectedCompleted;
             if (saveHtmlAction != null)

@@ -1,6 +1,5 @@
 using Management.ClientCommon;
 using Management.ClientCommon.Presenters;
-using Management.ClientCommon.Venus;
 using Management.ClientCommon.Views;
 using Management.ClientCommon.Windows;
 using System;
@@ -9,10 +8,8 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
 using Ralsalia.Common;
-using Ralsalia.Common.Logging;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.ClientLogic.Presentation;
-using Ralsalia.Server.Common.Management.Queries;
 
 namespace Ralsalia.Management.ClientLogic.Views
 {
@@ -411,7 +408,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // Default sort and order must be set before base.OnInitialize so the first query uses
             // them.
             DefaultSortBy = new IdColumn().SortProperty;
-            DefaultOrder = ElementsOrder.Ascending;
+            DefaultOrder = ElementsOrder.ASCENDING;
 
             base.OnInitialize();
             // The model pages server nodes keyed by their long ID. The comparers and extractor

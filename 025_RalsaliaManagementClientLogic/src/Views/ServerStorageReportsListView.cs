@@ -13,7 +13,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// <summary>
         /// Server storage reports open as HTML and can be saved only as HTML.
         /// </summary>
-        public ServerStorageReportsListView() : base(ReportType.ServerStorage, ReportFormat.Html, false, true)
+        public ServerStorageReportsListView() : base(ReportType.StorageReport, ReportFormat.Html, false, true)
         {
         }
     }

@@ -1,7 +1,6 @@
 namespace Ralsalia.Management.ClientLogic.Views
 {
     using global::Management.ClientCommon.Domain;
-    using Server.Common;
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Management.Common;
 

@@ -1,6 +1,7 @@
 using Management.ClientCommon.Presenters;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
+using Ralsalia.Common.SerializedObjects;
 
 namespace Ralsalia.Management.ClientLogic.Views
 {
@@ -10,8 +11,8 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // Set before base.OnInitialize so the base image list starts already limited to base
             // layers.
-            DefaultApplicationFilter = FilterExpressions.Single(
-                new FilterDescription(ElementProperties.VersionType, QueryFilterOperator.Eq, (int)VersionType.BaseLayer));
+            DefaultApplicationFilter = FilterExpressions.And(
+                new FilterDescription(ElementProperties.BASE_IMAGE_LAYER_TYPE, QueryFilterOperator.Eq, (int)LayerType.Base));
             return base.OnInitialize();
         }
     }
@@ -21,8 +22,8 @@ namespace Ralsalia.Management.ClientLogic.Views
         public override IPresenter OnInitialize()
         {
             // Same pattern as the base layer list, limited to application layers.
-            DefaultApplicationFilter = FilterExpressions.Single(
-                new FilterDescription(ElementProperties.VersionType, QueryFilterOperator.Eq, (int)VersionType.AppLayer));
+            DefaultApplicationFilter = FilterExpressions.And(
+                new FilterDescription(ElementProperties.BASE_IMAGE_LAYER_TYPE, QueryFilterOperator.Eq, (int)LayerType.App));
             return base.OnInitialize();
         }
     }

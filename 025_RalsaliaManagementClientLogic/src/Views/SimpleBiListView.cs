@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Management.ClientCommon;
-using Management.ClientCommon.Forms.AlertDialog;
 using Management.ClientCommon.Presenters;
-using Management.ClientCommon.Properties;
 using Management.ClientCommon.Views;
 using Management.ClientCommon.Windows;
 using Ralsalia.Common;

@@ -2,19 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Linq;
-using Management.ClientCommon.Columns;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Management.ClientCommon.Properties;
 using Ralsalia.Management.Common;
 using Ralsalia.Management.ClientLogic.Presentation;
-using Ralsalia.Management.Common.Helper;
 using Ralsalia.Management.ClientLogic.Helper;
 using Management.ClientCommon;
-using Management.ClientCommon.Forms.AlertDialog;
 using Management.ClientCommon.Windows;
 
 namespace Ralsalia.Management.ClientLogic.Views
@@ -81,7 +77,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             DefaultSortBy = new CVDListViewBase.IdColumn().SortProperty;
             // Hides desktops whose image version is still the default one.
             DefaultApplicationFilter =
-                    FilterExpressions.Single(new FilterDescription(ElementProperties.ImageVersion,
+                    FilterExpressions.And(new FilterDescription(ElementProperties.ImageVersion,
                                                         QueryFilterOperator.Neq,
                                                         ImageVersion.DefaultVersion));
 

@@ -6,7 +6,6 @@ namespace Ralsalia.Management.ClientLogic.Views
     using global::Management.ClientCommon.Domain;
     using global::Management.ClientCommon;
     using global::Management.ClientCommon.Presenters;
-    using Server.Common;
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Management.ClientLogic.Presentation;
     using Ralsalia.Management.Common;

@@ -30,11 +30,11 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // Returns a filter showing only CVDs which do not have a migration policy
             FilterDescription policyFilter = new FilterDescription(
-                (ElementProperties) ElementProperties.PolicyMigrationFilter, 
+                (ElementProperties) ElementProperties.CVD_IMAGE_MANAGEMENT_ONLY, 
                 QueryFilterOperator.Eq,
                 false);
 
-            return FilterExpressions.Single(policyFilter);
+            return FilterExpressions.And(policyFilter);
         }
     }
 }

@@ -27,11 +27,11 @@ namespace Ralsalia.Management.ClientLogic.Views
             // PolicyDataFilter Eq false is the value chosen to keep data policies. Keep it as is,
             // because the property's meaning is defined on the server.
             FilterDescription dataFilter = new FilterDescription(
-                (ElementProperties) ElementProperties.PolicyDataFilter, 
+                (ElementProperties) ElementProperties.POLICY_IMAGE_MANAGEMENT_ONLY, 
                 QueryFilterOperator.Eq,
                 false);
 
-            return FilterExpressions.Single(dataFilter);
+            return FilterExpressions.And(dataFilter);
         }
     }
 }

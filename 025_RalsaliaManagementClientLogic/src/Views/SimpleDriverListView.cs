@@ -38,7 +38,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 			// The sort defaults must be set before base.OnInitialize so the first page loads
 			// newest imports first.
 			DefaultSortBy = new BaseDriverListView.ImportDateColumn().SortProperty;
-			DefaultOrder = ElementsOrder.Descending;
+			DefaultOrder = ElementsOrder.DESCENDING;
 			base.OnInitialize();
 
 			// Extended selection lets the user pick several drivers at once.

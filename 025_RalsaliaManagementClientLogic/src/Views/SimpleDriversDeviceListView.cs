@@ -1,9 +1,9 @@
 namespace Ralsalia.Management.ClientLogic.Views
 {
-    using Management.ClientCommon;
-    using Management.ClientCommon.Domain;
-    using Management.ClientCommon.Presenters;
-    using Management.ClientCommon.Views;
+    using global::Management.ClientCommon;
+    using global::Management.ClientCommon.Domain;
+    using global::Management.ClientCommon.Presenters;
+    using global::Management.ClientCommon.Views;
     using Presentation;
     using System.Collections.Generic;
     using System.Windows.Forms;

@@ -1,9 +1,5 @@
 using Management.ClientCommon;
-using Management.ClientCommon.Columns;
-using Management.ClientCommon.Forms.AlertDialog;
-using Management.ClientCommon.Forms;
 using Management.ClientCommon.Presenters;
-using Management.ClientCommon.Properties;
 using Management.ClientCommon.Views;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
@@ -22,20 +18,20 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // Two Neq conditions joined by AND: a container is shown only when its state is
             // neither of the two pending values.
-            var filter1 = new FilterDescription(ElementProperties.ContainerState,
+            var filter1 = new FilterDescription(ElementProperties.CONTAINER_PENDING_STATE,
                                                                         QueryFilterOperator.Neq,
-                                                                        (int)ContainerState.ContainerPendingCreate);
+                                                                        (int)PendingState.PendingCvdCreation);
 
-            var filter2 = new FilterDescription(ElementProperties.ContainerState,
+            var filter2 = new FilterDescription(ElementProperties.CONTAINER_PENDING_STATE,
                                                 QueryFilterOperator.Neq,
-                                                (int)ContainerState.ContainerPendingRestore);
+                                                (int)PendingState.PendingRestore);
 
             // Replaces the application filter outright instead of adding to one the base class may
             // already have set.
-            PageProperties.ApplicationFilter = new FilterAndExpression(filter1, filter2);
+            PageProperties.ApplicationFilter = FilterExpressions.And(filter1, filter2);
 
             // Only real containers are queried; the state filter above is applied on top of that.
-            containersQuery = SnapIn.ManagementApi(ViewEnvironment.ServerIP).CreateContainersQuery(ContainerType.RealContainer);
+            containersQuery = SnapIn.ManagementApi(ViewEnvironment.ServerIP).CreateContainersQuery(ContainerType.Pending);
             var pagingManager = new PagingModel<ContainerInfo, ContainerId>(containersQuery, PageProperties,
                                                                               new ContainerInfoIdentityComparer(),
                                                                               new ContainerInfoContentComparer(this),
@@ -58,11 +54,11 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             DefaultSortBy = new DeviceListView.IdColumn().SortProperty;
             // An AND expression with one condition, which is the same as that condition alone.
-            PageProperties.ApplicationFilter = new FilterAndExpression(new FilterDescription(ElementProperties.ContainerState,
+            PageProperties.ApplicationFilter = FilterExpressions.And(new FilterDescription(ElementProperties.CONTAINER_PENDING_STATE,
                                                                         QueryFilterOperator.Eq,
-                                                                        (int)ContainerState.ContainerPendingRestore));
+                                                                        (int)PendingState.PendingRestore));
 
-            containersQuery = SnapIn.ManagementApi(ViewEnvironment.ServerIP).CreateContainersQuery(ContainerType.RealContainer);
+            containersQuery = SnapIn.ManagementApi(ViewEnvironment.ServerIP).CreateContainersQuery(ContainerType.Pending);
             var pagingManager = new PagingModel<ContainerInfo, ContainerId>(containersQuery, PageProperties,
                                                                               new ContainerInfoIdentityComparer(),
                                                                               new ContainerInfoContentComparer(this),

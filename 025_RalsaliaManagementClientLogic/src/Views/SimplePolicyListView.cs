@@ -8,7 +8,6 @@ namespace Ralsalia.Management.ClientLogic.Views
     using global::Management.ClientCommon.Domain;
     using global::Management.ClientCommon;
     using global::Management.ClientCommon.Presenters;
-    using Server.Common;
     using Ralsalia.Management.ClientLogic.Presentation;
     using Ralsalia.Management.Common;
     using System.Windows.Forms;

@@ -8,11 +8,11 @@ namespace Ralsalia.Management.ClientLogic.Views
     {
         /// <summary>
         /// The filter must be in place before base initialization builds the query, or every
-        /// collection would be listed. It keeps only rows whose Static field equals null.
+        /// collection would be listed. It keeps only the static collections.
         /// </summary>
         public override IPresenter OnInitialize()
         {
-            DefaultApplicationFilter = FilterExpressions.Single(new FilterDescription(CollectionUDInfo.Static, QueryFilterOperator.Eq, null));
+            DefaultApplicationFilter = FilterExpressions.And(new FilterDescription(ElementProperties.COLLECTION_TYPE, QueryFilterOperator.Eq, (int)CollectionType.Static));
             return base.OnInitialize();
         }
     }

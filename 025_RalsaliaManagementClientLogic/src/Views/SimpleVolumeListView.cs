@@ -1,8 +1,8 @@
 namespace Ralsalia.Management.ClientLogic.Views
 {
-    using Management.ClientCommon;
-    using Management.ClientCommon.Presenters;
-    using Management.ClientCommon.Views;
+    using global::Management.ClientCommon;
+    using global::Management.ClientCommon.Presenters;
+    using global::Management.ClientCommon.Views;
     using Presentation;
     using System.Collections.Generic;
     using System.Windows.Forms;
@@ -50,7 +50,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // Only volumes whose type equals 0 are listed; this filter replaces any application
             // filter set during base initialization.
             this.PageProperties.ApplicationFilter =
-                FilterExpressions.Single(new FilterDescription(ElementProperties.Type, QueryFilterOperator.Eq, 0));
+                FilterExpressions.And(new FilterDescription(ElementProperties.VOLUME_VOLUME_TYPE, QueryFilterOperator.Eq, 0));
             // AllowBlocked is read only here, so changing it after initialization has no effect on
             // the current list.
             if (!this.AllowBlocked)
@@ -58,8 +58,8 @@ namespace Ralsalia.Management.ClientLogic.Views
                 // Unless blocked volumes are allowed, volumes already part of a container are
                 // hidden by adding a second condition with And.
                 this.PageProperties.ApplicationFilter = FilterExpressions.And(
-                    this.PageProperties.ApplicationFilter,
-                    FilterExpressions.Single(new FilterDescription(ElementProperties.IsPartOfContainer, QueryFilterOperator.Eq, 0)));
+                    new[] { new FilterDescription(ElementProperties.VOLUME_USER_STATE, QueryFilterOperator.Eq, 0) },
+                    new[] { this.PageProperties.ApplicationFilter });
             }
 
             // Volumes are identified by an int key, and the paging model uses the comparers to

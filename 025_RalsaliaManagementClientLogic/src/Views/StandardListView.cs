@@ -9,7 +9,6 @@ namespace Ralsalia.Management.ClientLogic.Views
     using global::Management.ClientCommon.Presenters;
     using global::Management.ClientCommon.Views;
     using global::Management.ClientCommon.Windows;
-    using global::Management.Wpf;
 
     /// <summary>
     /// Provide to use those control which are used for item managements, i.e. CreateItem, DeleteItem etc.
@@ -439,7 +438,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// <param name="count">The count.</param>
         /// <param name="msg">The MSG.</param>
         /// <returns>Rhe confirm remove message.</returns>
-        protected bool ShowConfirmRemoveMessage(string name, int count, string msg)
+        protected bool ShowConfirmRemoveMessage(string name, int count, string msg = null)
         {
             return this.ShowConfirmActionMessage(ManagementStrings.Remove(), name, count, msg);
         }
@@ -451,7 +450,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// <param name="count">The count.</param>
         /// <param name="msg">The MSG.</param>
         /// <returns>The confirm delete message.</returns>
-        protected bool ShowConfirmDeleteMessage(string name, int count, string msg)
+        protected bool ShowConfirmDeleteMessage(string name, int count, string msg = null)
         {
             return this.ShowConfirmActionMessage(ManagementStrings.Delete(), name, count, msg);
         }
@@ -464,7 +463,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// <param name="count">The count.</param>
         /// <param name="msg">The message.</param>
         /// <returns>The confirm action message.</returns>
-        protected bool ShowConfirmActionMessage(object action, string name, int count, string msg)
+        protected bool ShowConfirmActionMessage(object action, string name, int count, string msg = null)
         {
             // The plural type name is used only when more than one item is involved. A count of 0
             // or 1 gets the singular form.
@@ -667,7 +666,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 return;
             }
 
-            ((WpfAction)actionGroup).Enabled = selected.All(enabled);
+            ((IClientAction)actionGroup).Enabled = selected.All(enabled);
         }
 
         /// <summary>Gets single selection action enabled in the given enumerable.</summary>

@@ -39,7 +39,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
         public override IPresenter OnInitialize() {
             //set default sorting
             DefaultSortBy = new StartTimeColumn(true).SortProperty;
-            DefaultOrder = ElementsOrder.Descending;
+            DefaultOrder = ElementsOrder.DESCENDING;
 
             // The base initialization runs after the default sort is set, which lets it pick up
             // these defaults, and before PageProperties is read by the paging model below.

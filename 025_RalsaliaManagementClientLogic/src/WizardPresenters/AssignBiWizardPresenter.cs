@@ -8,7 +8,6 @@ using Management.ClientCommon.Wizards;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.SerializedObjects.BackendRpc;
 using Ralsalia.Management.ClientLogic.Presentation;
 using Ralsalia.Management.ClientLogic.Views;
 using Ralsalia.Management.Common;

@@ -3,7 +3,6 @@ using Management.ClientCommon;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Wizards;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.SerializedObjects.BackendRpc;
 
 namespace Ralsalia.Management.ClientLogic.WizardPresenters
 {

@@ -130,7 +130,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             var filteredOses = OsVersionUtils.GetBadCentralizationSupportOses();
             FilterDescription[] osFilters = filteredOses.Select(filteredOs => new FilterDescription(ContainerProperties.OsVersion, Ralsalia.Common.Filter.QueryFilterOperator.Eq, (int)filteredOs)).ToArray();
             FilterExpression notOsFilters = FilterExpressions.Nor(osFilters);
-            return new FilterAndExpression(new[] { notOsFilters });
+            return FilterExpressions.And(new[] { notOsFilters });
         }
 
         private void OnFilterOnlyFilterUpdated()
@@ -143,9 +143,9 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             var filteredOses = OsVersionUtils.GetBadBiSupportOses();
             FilterDescription[] osFilters = filteredOses.Select(filteredOs => new FilterDescription(ContainerProperties.OsVersion, Ralsalia.Common.Filter.QueryFilterOperator.Eq, (int)filteredOs)).ToArray();
             FilterExpression notOsFilters = FilterExpressions.Nor(osFilters);
-            FilterExpression running = FilterExpressions.Single(new FilterDescription(ContainerProperties.CompositeState, Ralsalia.Common.Filter.QueryFilterOperator.Eq, ContainerCompositeState.Normal));
+            FilterExpression running = FilterExpressions.And(new FilterDescription(ContainerProperties.CompositeState, Ralsalia.Common.Filter.QueryFilterOperator.Eq, ContainerCompositeState.Normal));
             FilterExpression notVirtualFilter = FilterExpressions.Nor(new FilterDescription(ContainerProperties.Attributes, Ralsalia.Common.Filter.QueryFilterOperator.Eq, (int)ContainerInfoType.VirtualDevice));
-            return new FilterAndExpression(new[] { running, notVirtualFilter, notOsFilters });
+            return FilterExpressions.And(new[] { running, notVirtualFilter, notOsFilters });
         }
 
         private void OnBaseImageListPresenterTransitioning(bool transitioning)
@@ -299,7 +299,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             deviceWakeupAndWaitPresenter.SetContainerId(deviceInfo.ContainerId);
             // Mark the page NotOk before the async work so the user can't continue until the
             // capture validation below has finished and set the real status.
-            wizard.ValidatePage(WizardStatus.NotOk, page, ManagementStrings.Validations());
+            wizard.ValidatePage(WizardStatus.Error, page, ManagementStrings.Validations());
             wizard.AppLayerCaptureValidationControl.Clear();
             ASyncInvoke(ActionUtils.DoNothing, () =>
                                                     {
@@ -329,7 +329,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         {
             var blockingValidations = validationResult.ValidationProblems.Where(x => x.Blocking).ToList();
             wizard.AppLayerCaptureValidationControl.SetValidationProblems(blockingValidations, validationResult.ValidationProblems.Where(x => !x.Blocking).ToList());
-            wizard.ValidatePage(blockingValidations.Count > 0 ? WizardStatus.NotOk : WizardStatus.Ok, page, ManagementStrings.Validations());
+            wizard.ValidatePage(blockingValidations.Count > 0 ? WizardStatus.Error : WizardStatus.OK, page, ManagementStrings.Validations());
         }
 
         /// <summary>
@@ -482,7 +482,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         private void ListTransitioning(bool transitioning, IWizardPage page)
         {
             wizardTransitioning = transitioning;
-            wizard.ValidatePage(transitioning ? WizardStatus.Working : WizardStatus.Unknown, page, DefaultDescription(page));
+            wizard.ValidatePage(transitioning ? WizardStatus.Loading : WizardStatus.None, page, DefaultDescription(page));
             if (!transitioning)
             {
                 ListSelectionChanged(page);
@@ -642,7 +642,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             }
             else
             {
-                wizard.ValidatePage(WizardStatus.Ok, page, DefaultDescription(page));
+                wizard.ValidatePage(WizardStatus.OK, page, DefaultDescription(page));
             }
         }
 
@@ -662,7 +662,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         private void VolumeSelectionChanged(IWizardPage volumeSelectionPage)
         {
             string msg = ManagementStrings.PleaseSelectAVolume();
-            WizardStatus wizardStatus = volumeListSelectionPresenter.IsValidState ? WizardStatus.Ok : WizardStatus.NotOk;
+            WizardStatus wizardStatus = volumeListSelectionPresenter.IsValidState ? WizardStatus.OK : WizardStatus.Error;
             wizard.ValidatePage(wizardStatus, volumeSelectionPage, msg);
         }
 
@@ -676,11 +676,11 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             WizardStatus wizardStatus;
             if (!wizard.UseNoBI && (baseImageListView.GetSelectedDomainObjects().Count == 0))
             {
-                wizardStatus = WizardStatus.NotOk;
+                wizardStatus = WizardStatus.Error;
             }
             else
             {
-                wizardStatus = WizardStatus.Ok;
+                wizardStatus = WizardStatus.OK;
             }
             ResetValidationPage();
             wizard.ValidatePage(wizardStatus, biSelectionPage, msg);
@@ -688,7 +688,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
         private  void UploadPolicySelectionChanged(IWizardPage policySelectionPage)
         {
-            WizardStatus wizardStatus = policiesListView.GetSelectedDomainObjects().Count == 0 ? WizardStatus.NotOk : WizardStatus.Ok;
+            WizardStatus wizardStatus = policiesListView.GetSelectedDomainObjects().Count == 0 ? WizardStatus.Error : WizardStatus.OK;
             string msg = ManagementStrings.PleaseSelectACvdPolicy();
             wizard.ValidatePage(wizardStatus, policySelectionPage, msg);
         }
@@ -796,7 +796,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             wizard.BISelectionOrUseCurrentControl.UseCurrentLayerText = ManagementStrings.DontUseBaseLayer();
             wizard.BISelectionOrUseCurrentControl.SelectLayerFromListText = ManagementStrings.SelectBaseLayerFromList();
             wizard.BIListEnable = !wizard.UseNoBI;
-            wizard.ValidatePage(WizardStatus.Ok, page, ManagementStrings.PleaseSelectABaseLayer());
+            wizard.ValidatePage(WizardStatus.OK, page, ManagementStrings.PleaseSelectABaseLayer());
         }
 
         /// <summary>
@@ -926,7 +926,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             string newMessage = ManagementStrings.PleaseSelectABaseLayer();
             if (wizard.UseNoBI)
             {
-                wizard.ValidatePage(WizardStatus.Ok, page, newMessage);
+                wizard.ValidatePage(WizardStatus.OK, page, newMessage);
                 wizard.SetPageEnabled<ILayerSelectionPage>(false);
             }
             else
@@ -934,11 +934,11 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                 wizard.SetPageEnabled<ILayerSelectionPage>(true);
                 if (baseImageListView.GetSelectedDomainObjects().Count > 0)
                 {
-                    wizard.ValidatePage(WizardStatus.Ok, page, newMessage);
+                    wizard.ValidatePage(WizardStatus.OK, page, newMessage);
                 }
                 else
                 {
-                    wizard.ValidatePage(WizardStatus.Unknown, page, newMessage);
+                    wizard.ValidatePage(WizardStatus.None, page, newMessage);
                 }
             }
         }

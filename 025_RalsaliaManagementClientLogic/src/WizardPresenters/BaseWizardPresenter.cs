@@ -61,12 +61,12 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                 var domainObjs = listView.GetSelectedDomainObjects();
                 if (domainObjs != null && domainObjs.Count > 0 && domainObjs[0] != null)
                 {
-                    wizard.ValidatePage(WizardStatus.Valid, page, desc);
+                    wizard.ValidatePage(WizardStatus.OK, page, desc);
                     return;
                 }
             }
 
-            wizard.ValidatePage(WizardStatus.Invalid, page, desc);
+            wizard.ValidatePage(WizardStatus.Error, page, desc);
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             var domainObjs = listView.GetSelectedDomainObjects(); 
             var status = ((topRadioEnabled || 
                 (domainObjs != null) && (domainObjs.Count > 0) && (domainObjs[0] != null))) ?
-                WizardStatus.Valid : WizardStatus.Current;
+                WizardStatus.OK : WizardStatus.None;
 
             wizard.ValidatePage(status, wizard.GetPage<ILayerSelectionPage>(), desc);
         }
@@ -95,12 +95,12 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                 var domainObjs = listView.GetSelectedDomainObjects();
                 if (domainObjs != null && domainObjs.Count > 0 && domainObjs[0] != null)
                 {
-                    wizard.ValidatePage(WizardStatus.Valid, page, desc);
+                    wizard.ValidatePage(WizardStatus.OK, page, desc);
                     return;
                 }
             }
 
-            wizard.ValidatePage(WizardStatus.Current, page, desc);
+            wizard.ValidatePage(WizardStatus.None, page, desc);
         }
 
         protected static List<ContainerId> GetIds(IEnumerable<ContainerInfo> infos)
@@ -159,29 +159,29 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             }
 
             var errorCode = faultException.Detail.MinorCode;
-            if (errorCode == ServerEventMinorCode.PriorAssignmentIsAlreadyInProgress)
+            if (errorCode == ServerEventMinorCode.ASSIGN_CVD_IN_PROGRESS)
             {
                 snapin.ShowErrorDialog(ManagementStrings.PriorAssignmentIsAlreadyInProgress(), ManagementStrings.AssignError());
             }
-            else if (errorCode == ServerEventMinorCode.CvdHasNotCompletedEndpointCentralization)
+            else if (errorCode == ServerEventMinorCode.CVD_EMPTY)
             {
                 snapin.ShowErrorDialog(ManagementStrings.CvdHasNotCompletedEndpointCentralization(), ManagementStrings.AssignError());
             }
-            else if (errorCode == ServerEventMinorCode.LicenseCapacityReached)
+            else if (errorCode == ServerEventMinorCode.CVD_LICENSE_CAPACITY_NUM_OBSOLETE)
             {
                 snapin.ShowErrorDialog(ManagementStrings.LicenseCapacityReached(), ManagementStrings.AssignError());
             }
-            else if (errorCode == ServerEventMinorCode.BaseImageCaptureIsAlreadyInProgress)
+            else if (errorCode == ServerEventMinorCode.CAPTURE_IN_PROGRESS)
             {
                 snapin.ShowErrorDialog(ManagementStrings.LayerCaptureIsAlreadyInProgress(), ManagementStrings.ErrorCapturingLayer());
             }
-            else if (errorCode == ServerEventMinorCode.ModifiedByOtherAdministrator)
+            else if (errorCode == ServerEventMinorCode.BI_ASSIGNMENT_BLOCKED)
             {
                 snapin.ShowErrorDialog(GetErrString(faultException), ManagementStrings.AssignError());
             }
-            else if (errorCode == ServerEventMinorCode.NoError)
+            else if (errorCode == ServerEventMinorCode.NONE)
             {
-                // NoError is not an error, so no dialog is shown.
+                // NONE is not an error, so no dialog is shown.
                 return;
             }
             else

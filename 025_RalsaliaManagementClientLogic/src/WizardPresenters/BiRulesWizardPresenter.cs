@@ -3,7 +3,6 @@ using System.ComponentModel;
 using Management.ClientCommon;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
-using Management.ClientCommon.Windows.Objects;
 using Management.ClientCommon.Wizards;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;

@@ -210,11 +210,11 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             // base image selection or empty base image
             if (this.captureWizard.UseEmptyBI || this.baseImageListView.GetSelectedDomainObjects().Count > 0)
             {
-                this.wizard.ValidatePage(WizardStatus.Valid, page, this.biListDesc);
+                this.wizard.ValidatePage(WizardStatus.OK, page, this.biListDesc);
             }
             else
             {
-                this.wizard.ValidatePage(WizardStatus.Incomplete, page, this.biListDesc);
+                this.wizard.ValidatePage(WizardStatus.Error, page, this.biListDesc);
             }
         }
 
@@ -228,11 +228,11 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
         private void BIListSelectionChanged(IListView<BaseImageInfo> biListView)
         {
-            var status = WizardStatus.Valid;
+            var status = WizardStatus.OK;
             // Invalid rather than Incomplete here, unlike BITypeSelectionChanged.
             if (!this.captureWizard.UseEmptyBI && this.baseImageListView.GetSelectedDomainObjects().Count == 0)
             {
-                status = WizardStatus.Invalid;
+                status = WizardStatus.Error;
             }
             this.wizard.ValidatePage(status, this.wizard.GetPage<IBISelectionPage>(), this.biListDesc);
         }
@@ -356,7 +356,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         {
             // The page starts Valid, presumably because the empty base layer option needs no list
             // selection.
-            this.wizard.ValidatePage(WizardStatus.Valid, page, this.biListDesc);
+            this.wizard.ValidatePage(WizardStatus.OK, page, this.biListDesc);
         }
 
         private void InitUploadPolicyPage(IWizardPage page)
@@ -374,7 +374,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             var criterias = osBadBi.Select(filteredOs => new FilterDescription(Application.OsVersion, QueryFilterOperator.Eq, (int)filteredOs)).ToArray();
             var nor = FilterExpressions.Nor(criterias);
 
-            return new FilterAndExpression(nor);
+            return FilterExpressions.And(nor);
         }
 
         protected override void InitSummaryIntro()

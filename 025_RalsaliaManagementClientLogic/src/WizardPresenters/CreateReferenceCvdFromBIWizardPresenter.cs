@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using App.Wizards;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Management.ClientCommon.Extensions;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
 using Ralsalia.Management.ClientLogic.Presentation;
@@ -115,7 +113,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             {
                 wizardTransitioning = transitioning;
 
-                wizard.ValidatePage(transitioning ? WizardStatus.OperationPending : WizardStatus.Invalid,
+                wizard.ValidatePage(transitioning ? WizardStatus.Loading : WizardStatus.Error,
                                     page,
                                     DefaultDescription(page));
 
@@ -143,7 +141,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                 }
                 else
                 {
-                    wizard.ValidatePage(WizardStatus.Valid, page, DefaultDescription(page));
+                    wizard.ValidatePage(WizardStatus.OK, page, DefaultDescription(page));
                 }
             }
 
@@ -158,7 +156,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                 // is selected and would fail inside the call.
                 var currentSelectedContainer = GetSelectedContainer();
                 var page = wizard.GetPage<IAssignmentValidationPage>();
-                wizard.ValidatePage(WizardStatus.Invalid, page, loadingDriveLetter);
+                wizard.ValidatePage(WizardStatus.Error, page, loadingDriveLetter);
                 wizard.CompatibilityValidationControl.Clear();
 
                 ASyncInvoke(
@@ -196,13 +194,13 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                 if ((!driveValidationResult.Valid && driveValidationResult.ValidationProblem.Blocking) ||
                      blockingValidationProblems.Count > 0)
                 {
-                    wizard.ValidatePage(WizardStatus.ValidationError, page,
+                    wizard.ValidatePage(WizardStatus.Error, page,
                                         ManagementStrings.
                                             CvdAndDeviceMismatchesFound());
                 }
                 else
                 {
-                    wizard.ValidatePage(WizardStatus.Valid, page,
+                    wizard.ValidatePage(WizardStatus.OK, page,
                                         ManagementStrings.
                                             ValidationPageDescCreateRef());
                 }
@@ -388,7 +386,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                         new FilterDescription(ElementProperties.OperatingSystem858,
                                               QueryFilterOperator.Eq,
                                               OperatingSystemId.Mac));
-                return new FilterAndExpression(notWindows);
+                return FilterExpressions.And(notWindows);
             }
         }
 }

@@ -7,7 +7,6 @@ using Management.ClientCommon.Views;
 using Management.ClientCommon.Wizards;
 using Management.ClientCommon.Windows;
 using Ralsalia.Common;
-using Ralsalia.Common.EventLogger;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.SerializedObjects;
@@ -208,7 +207,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 			}
 			else
 			{
-				wizard.ValidatePage(WizardStatus.Ready, page, DefaultDescription(page));
+				wizard.ValidatePage(WizardStatus.OK, page, DefaultDescription(page));
 			}
 		}
 
@@ -350,7 +349,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		private void ListTransitioning(bool transitioning, IWizardPage page)
 		{
             wizardTransitioning = transitioning;
-			wizard.ValidatePage(transitioning ? WizardStatus.Executing : WizardStatus.Done, page,
+			wizard.ValidatePage(transitioning ? WizardStatus.Loading : WizardStatus.OK, page,
 				DefaultDescription(page));
 			if (!transitioning)
 			{
@@ -563,7 +562,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
 		private void ValidateMachineNamePage(bool valid)
 		{
-			WizardStatus pageStatus = valid ? WizardStatus.Ready : WizardStatus.Error;
+			WizardStatus pageStatus = valid ? WizardStatus.OK : WizardStatus.Error;
 			IWizardPage machineNamePage = wizard.GetPage<IMachineNamePage>();
 			wizard.ValidatePage(pageStatus, machineNamePage, ManagementStrings.SelectMachineName());
 			ClearValidationsList();
@@ -716,7 +715,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             String volumeMessage = ManagementStrings.PleaseSelectAVolume();
 			// The page state follows the volume presenter's own validity rather than whether a row
 			// is selected; the prompt text stays the same.
-			WizardStatus volumeStatus = volumeListSelectionPresenter.IsValidState ? WizardStatus.Ready : WizardStatus.Error;
+			WizardStatus volumeStatus = volumeListSelectionPresenter.IsValidState ? WizardStatus.OK : WizardStatus.Error;
 			wizard.ValidatePage(volumeStatus, volumeSelectionPage, volumeMessage);
 		}
 

@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Ralsalia.Common;
-using Ralsalia.Common.ManagementResult;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Ralsalia.Management.ClientLogic.Presentation;
-using Ralsalia.Management.ClientLogic.UserControls.GroupedHierarchy;
 using Ralsalia.Management.ClientLogic.Views;
 using Management.ClientCommon;
-using Management.ClientCommon.CommonDomainObjects;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
 using Management.ClientCommon.Wizards;
@@ -217,7 +214,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         {
             layerSelectionControl.WarningTextEnabled = !layerSelectionControl.UseCurrentLayerChecked;
             var selectedBaseLayer = listView.GetSelectedDomainObjects();
-            WizardStatus status = externalValidation && (layerSelectionControl.UseCurrentLayerChecked || selectedBaseLayer != null && selectedBaseLayer.Count > 0 && selectedBaseLayer[0] != null) ? WizardStatus.Successfull : WizardStatus.Error;
+            WizardStatus status = externalValidation && (layerSelectionControl.UseCurrentLayerChecked || selectedBaseLayer != null && selectedBaseLayer.Count > 0 && selectedBaseLayer[0] != null) ? WizardStatus.OK : WizardStatus.Error;
             wizard.ValidatePage(status, page, message);
             // Set after ValidatePage so the module report mode keeps Next off whatever the
             // validation result.

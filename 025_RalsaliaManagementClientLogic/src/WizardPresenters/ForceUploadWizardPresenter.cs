@@ -148,7 +148,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         private void ListTransitioning(bool transitioning, IWizardPage page)
         {
             wizardTransitioning = transitioning;
-            wizard.ValidatePage(transitioning ? WizardStatus.Busy : WizardStatus.Unavailable,
+            wizard.ValidatePage(transitioning ? WizardStatus.Loading : WizardStatus.None,
                                 page, DefaultDescription(page));
 
             if (!transitioning)
@@ -188,7 +188,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             ManagementCvdInfo destenationCvd = GetSelectedCvd();
             IWizardPage page = wizard.GetPage<IAssignmentValidationPage>();
 
-            wizard.ValidatePage(WizardStatus.Unavailable, page, GetValidationDesc());
+            wizard.ValidatePage(WizardStatus.None, page, GetValidationDesc());
             wizard.RestoreValidationControl.Clear();
 
             // The selected record is captured before the async call, so a later selection change
@@ -224,7 +224,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             wizard.RestoreValidationControl.SetValidationProblems(
                 new List<ValidationProblem>(), nonBlockingValidationProblems);
 
-            wizard.ValidatePage(WizardStatus.Ready, page, GetValidationDesc());
+            wizard.ValidatePage(WizardStatus.OK, page, GetValidationDesc());
         }
 
         /// <summary>

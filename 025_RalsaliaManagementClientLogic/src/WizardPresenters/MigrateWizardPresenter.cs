@@ -66,7 +66,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         private void ValidateMachineNamePage(bool valid)
         {
             WizardStatus status = valid
-                                      ? WizardStatus.Ready
+                                      ? WizardStatus.OK
                                       : WizardStatus.Error;
             wizard.ValidatePage(status, wizard.GetPage<IMachineNamePage>(), ManagementStrings.SelectMachineName());
             // Any change to machine names clears earlier validation results, so the validation

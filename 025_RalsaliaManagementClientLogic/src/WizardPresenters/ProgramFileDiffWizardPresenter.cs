@@ -184,8 +184,8 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             // layer" message.
             WizardStatus status = (biSelectionControl.UseCurrentLayerChecked
                                    || (selectedBis != null && selectedBis.Count > 0 && selectedBis[0] != null))
-                                   ? WizardStatus.Ok
-                                   : WizardStatus.Disabled;
+                                   ? WizardStatus.OK
+                                   : WizardStatus.Error;
 
             this.wizard.ValidatePage(status, this.wizard.GetPage<IBaseLayerSelectionPageForReport>(), ManagementStrings.PleaseSelectABaseLayer());
         }

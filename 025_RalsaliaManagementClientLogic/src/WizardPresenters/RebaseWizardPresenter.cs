@@ -458,7 +458,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             var baseImageReady = biInfos != null && biInfos.Count > 0 && biInfos[0] != null;
             // The page is Ready if any one of three holds: "use current" is checked, "remove" is
             // checked, or a non-null item is selected in the list.
-            WizardStatus wizStatus = layerSelectionControl.UseCurrentLayerChecked || layerSelectionControl.RemoveLayerChecked || baseImageReady ? WizardStatus.Ready : WizardStatus.Invalid;            
+            WizardStatus wizStatus = layerSelectionControl.UseCurrentLayerChecked || layerSelectionControl.RemoveLayerChecked || baseImageReady ? WizardStatus.OK : WizardStatus.Error;            
             // The app layer page is disabled only when "use current" is checked and the CVD has no
             // base layer.
             rebaseWizard.SetPageEnabled<ILayerSelectionPage>(!layerSelectionControl.UseCurrentLayerChecked ||
@@ -511,7 +511,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
             // The page stays in Executing state until SetAssignmentValidationPageValues receives
             // the result.
-            wizard.ValidatePage(WizardStatus.Executing, page,
+            wizard.ValidatePage(WizardStatus.Loading, page,
                                                 GetValidationDesc());
             wizard.RestoreValidationControl.Clear();
             ManagementCvdInfo selectedCvd = GetSelectedCvd();
@@ -765,7 +765,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         {
             // The page starts Invalid until the machine name presenter reports a valid name
             // through ValidateMachineNamePage.
-            rebaseWizard.ValidatePage(WizardStatus.Invalid, page, ManagementStrings.SelectMachineNameRebase());
+            rebaseWizard.ValidatePage(WizardStatus.Error, page, ManagementStrings.SelectMachineNameRebase());
             machineNamePresenter.InitNames(GetSelectedCvd(), GetSelectedContainer().MachineName, rebaseWizardMode, ChosenRestoreOption);            
         }
 
@@ -782,7 +782,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             restorePage.Caption = relevantCaption;
 
             rebaseWizard.RestoreOptionsControl.Init(GetSelectedCvd(), GetSelectedContainer(), relevantCaption, rebaseWizardMode);
-            rebaseWizard.ValidatePage(WizardStatus.Ready, page, pageDesc);
+            rebaseWizard.ValidatePage(WizardStatus.OK, page, pageDesc);
 
             // Next is blocked when the control leaves no option available for this CVD and device
             // pair.
@@ -798,7 +798,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
         private void ValidateMachineNamePage(Boolean valid)
         {
-            WizardStatus status = valid ? WizardStatus.Ready : WizardStatus.Invalid;
+            WizardStatus status = valid ? WizardStatus.OK : WizardStatus.Error;
 
             rebaseWizard.ValidatePage(status, rebaseWizard.GetPage<IMachineNamePage>(), ManagementStrings.SelectMachineNameRebase());
             // Earlier validation results depend on the naming, so they are cleared whenever naming

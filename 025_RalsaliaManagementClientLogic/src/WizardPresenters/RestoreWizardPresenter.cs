@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using Management.ClientCommon;
 using Management.ClientCommon.Controls;
-using Management.ClientCommon.Dialogs;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Wizards;
 using Ralsalia.Common;
@@ -99,7 +98,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		{
 			var page = wizard.GetPage<IAssignmentValidationPage>();
 			var selectedContainer = GetSelectedContainer();
-			wizard.ValidatePage(WizardStatus.Finish, page, GetValidationDesc());
+			wizard.ValidatePage(WizardStatus.OK, page, GetValidationDesc());
 			// Clearing first keeps results from an earlier run, such as after Refresh, from mixing
 			// with the new ones.
 			wizard.RestoreValidationControl.Clear();

@@ -115,7 +115,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             }
             else
             {
-                wizard.ValidatePage(WizardStatus.Ok, page, GetValidationDesc());
+                wizard.ValidatePage(WizardStatus.OK, page, GetValidationDesc());
             }
         }
 

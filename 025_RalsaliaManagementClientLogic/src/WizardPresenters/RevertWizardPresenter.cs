@@ -68,7 +68,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
         private void ValidateMachineNamePage(bool valid)
         {
-            var okOrErrorStatus = valid ? WizardStatus.Ok : WizardStatus.Error;
+            var okOrErrorStatus = valid ? WizardStatus.OK : WizardStatus.Error;
             wizard.ValidatePage(okOrErrorStatus, wizard.GetPage<IMachineNamePage>(), ManagementStrings.SelectMachineName());
         }
 
@@ -105,7 +105,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         private void InitValidationPage()
         {
             var page = wizard.GetPage<IAssignmentValidationPage>();
-            wizard.ValidatePage(WizardStatus.Inconclusive, page, ManagementStrings.RunningValidationsDots());
+            wizard.ValidatePage(WizardStatus.Loading, page, ManagementStrings.RunningValidationsDots());
 
             var archiveInfo = wizard.SnaphotListControl.SelectedSnapshot;
             var systemOnly = wizard.SnaphotListControl.SystemOnly;
@@ -157,7 +157,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             }
             else
             {
-                wizard.ValidatePage(WizardStatus.Ok, page, ManagementStrings.ValidationPageDescRevert());
+                wizard.ValidatePage(WizardStatus.OK, page, ManagementStrings.ValidationPageDescRevert());
             }
         }
         /// Splits the validation problems list into two sublists.
@@ -207,7 +207,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                 return;
             }
             var page = wizard.GetPage<ISnapshotSelectionPage>();
-            wizard.ValidatePage(WizardStatus.Inconclusive, page, ManagementStrings.SelectASnapshotToRevertTheCvdTo());
+            wizard.ValidatePage(WizardStatus.None, page, ManagementStrings.SelectASnapshotToRevertTheCvdTo());
 
             wizard.SnaphotListControl.InitSnapshotList(archives, timezoneInfo, cvd);
             wizard.SnaphotListControl.SelectionChanged += SnapshotControlSelectionChanged;
@@ -300,7 +300,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             }
             else
             {
-                wizard.ValidatePage(WizardStatus.Ok, page, desc);
+                wizard.ValidatePage(WizardStatus.OK, page, desc);
             }
 
             // The base-image difference is shown only when both a snapshot and the CVD's actual

@@ -5,10 +5,10 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters {
     using System.ComponentModel;
     using System.Linq;
 
-    using Management.ClientCommon;
-    using Management.ClientCommon.Presenters;
-    using Management.ClientCommon.Views;
-    using Management.ClientCommon.Wizards;
+    using global::Management.ClientCommon;
+    using global::Management.ClientCommon.Presenters;
+    using global::Management.ClientCommon.Views;
+    using global::Management.ClientCommon.Wizards;
 
     using Ralsalia.Common;
     using Ralsalia.Common.SerializedObjects;
@@ -22,7 +22,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters {
     /// report. When SetCvds supplies the images, the selection page is disabled and the report name
     /// is generated.
     /// </summary>
-    public class RunCvdIntegrityWizardPresenter : BaseWizardPresenter, IRunCvdIntegrityWizardPresenter
+    public class RunCvdIntegrityWizardPresenter : BaseWizardPresenter, IRunCvdIntegrityWizardPresenter, IReportWindowPresenter
     {
         #region Private Fields
 

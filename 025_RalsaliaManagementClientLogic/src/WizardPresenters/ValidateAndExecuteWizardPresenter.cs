@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
 using Ralsalia.Common;
-using Ralsalia.Common.Configuration;
 using Ralsalia.Common.SerializedObjects;
 using Management.ClientCommon;
-using Management.ClientCommon.Configuration;
 using Management.ClientCommon.Presenters;
-using Management.ClientCommon.Properties;
 using Management.ClientCommon.Wizards;
 using Ralsalia.Management.Common;
 

@@ -1,0 +1,9 @@
+namespace Management.ClientCommon.Wizards
+{
+    /// <summary>
+    /// The wizard page shows the assignment validation of the chosen devices.
+    /// </summary>
+    public interface IAssignmentValidationPage : IWizardPage
+    {
+    }
+}

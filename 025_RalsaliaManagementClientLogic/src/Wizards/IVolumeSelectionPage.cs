@@ -1,0 +1,9 @@
+namespace Management.ClientCommon.Wizards
+{
+    /// <summary>
+    /// The wizard page on which the volume is chosen.
+    /// </summary>
+    public interface IVolumeSelectionPage : IWizardPage
+    {
+    }
+}
