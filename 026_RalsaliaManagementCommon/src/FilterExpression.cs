@@ -35,6 +35,14 @@ namespace Ralsalia.Common.Filter
         }
 
         /// <summary>
+        /// True when the expression holds neither descriptions nor nested expressions.
+        /// </summary>
+        public bool IsEmpty()
+        {
+            return filterDescriptions.Count == 0 && filterExpressions.Count == 0;
+        }
+
+        /// <summary>
         /// The single condition shown to the user for this expression, such as "= date" for the
         /// range that stands for one day; null when the expression is not shown as one row.
         /// </summary>
