@@ -1,0 +1,9 @@
+namespace Ralsalia.Management.ReportCommon
+{
+    /// <summary>
+    /// Stand-in for the reporting server client's DataSourceDefinition; see ReportingService2005.csproj.
+    /// </summary>
+    public class DataSourceDefinition
+    {
+    }
+}
