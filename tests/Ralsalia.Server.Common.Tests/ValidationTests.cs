@@ -136,5 +136,27 @@ namespace Ralsalia.Server.Common.Tests
             Assert.True(specific.Count < types.Count);
             Assert.Empty(smith.ForgeGenericValidators(new[] { ValidatorType.BlockOnFailedToReadDataFromDatabase }));
         }
+
+        [Fact]
+        public void DevicesNoDesiredLayerHasADriverForAreWarnedAbout()
+        {
+            var info = Info(new Pvd { Container = new Container() }, Layer(10));
+            info.DesiredBaseLayerCvdObject[typeof(DriverBundle)] = new DriverBundle { InfInfo = new[] { new InfInfo { PnpIds = new[] { @"PCI\VEN_1" } } } };
+            info.DeviceMachineInventory = new MachineInventory
+            {
+                HWDevices = new[]
+                {
+                    new HWDevice { Name = "disk", HardwareID = new[] { @"pci\ven_1" } },
+                    new HWDevice { Name = "camera", HardwareID = new[] { @"USB\VID_9" } }
+                }
+            };
+
+            var problem = new WarnOnMissingDriversValidator().Validate(info).Single();
+
+            Assert.False(problem.Blocking);
+            Assert.Equal(ValidationProblemCode.WarnOnMissingSupportForTargetDeviceMigration, problem.Code);
+            Assert.Contains("camera", problem.Error);
+            Assert.DoesNotContain("disk", problem.Error);
+        }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Server.Common.Entities;
 
 namespace Ralsalia.Server.Common.Management.Server.Server.Validations
 {
@@ -64,6 +65,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations
         public DriverBundle CvdDriverBundle { get; set; }
 
         public CertificateBundle CertificateBundle { get; set; }
+
+        /// <summary>
+        /// The driver profiles that apply to the item's device.
+        /// </summary>
+        public IList<Profile> Profiles { get; set; }
 
         public DomainInfo DomainInfo { get; set; }
 
