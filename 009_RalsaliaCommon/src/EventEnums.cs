@@ -178,6 +178,7 @@ namespace Ralsalia.Common
         CVD_POLICY_ID = 2710,
         CVD_ASSIGNMENT_STATUS = 2810,
         CVD_DOWNLOAD_STATUS = 2820,
+        CVD_MIGRATION_TARGET_DOMAIN_NAME = 2830,
 
         EVENT_ID = 3000,
         EVENT_TYPE = 3010,
