@@ -122,6 +122,7 @@ namespace Ralsalia.Common.Win32Interop
             Interactive = 2,
             Network = 3,
             Batch = 4,
+            Service = 5,
             Unlock = 7,
             NetworkCleartext = 8,
             NewCredentials = 9
