@@ -1,7 +1,6 @@
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Ralsalia.Common.Win32Interop;
-using Ralsalia.Common.DataAccess;
 
 namespace Web.Common
 {

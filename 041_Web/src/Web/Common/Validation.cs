@@ -39,13 +39,13 @@ namespace Web.Common
                 Code = result.Code,
                 Error = result.Error,
                 ErrorKey = result.ErrorKey,
-                ErrorLevel = ValidationCode.Ok,
+                ErrorLevel = ValidationCode.None,
                 ErrorArguments = result.ErrorArugments,
                 ErrorListArguments = result.ErrorListArguments
             };
 
-            // Blocking true gives Error; false or null gives Warn, overriding the Ok set above.
-            vInfo.ErrorLevel = result.Blocking == true ? ValidationCode.Error : ValidationCode.Warn;
+            // Blocking true gives Blocked; false or null gives Warn, overriding the None set above.
+            vInfo.ErrorLevel = result.Blocking == true ? ValidationCode.Blocked : ValidationCode.Warn;
 
             return vInfo;
         }
@@ -137,21 +137,21 @@ namespace Web.Common
             {
                 if (IsValid)
                 {
-                    return ValidationCode.Ok;
+                    return ValidationCode.None;
                 }
 
                 foreach (ValidationInfo vInfo in ValidationInfos)
                 {
-                    if (vInfo.ErrorLevel == ValidationCode.Error)
+                    if (vInfo.ErrorLevel == ValidationCode.Blocked)
                     {
-                        return ValidationCode.Error;
+                        return ValidationCode.Blocked;
                     }
                 }
 
-                // Force only lifts warnings; any Error item keeps the status at Error.
+                // Force only lifts warnings (Ignored); any Blocked item keeps the status at Blocked.
                 if (force)
                 {
-                    return ValidationCode.Force;
+                    return ValidationCode.Ignored;
                 }
 
                 return ValidationCode.Warn;
@@ -168,7 +168,7 @@ namespace Web.Common
             set
             {
                 // Status is read first, so forcing a result that has a blocking problem throws.
-                if (this.Status == ValidationCode.Error)
+                if (this.Status == ValidationCode.Blocked)
                 {
                     if (value == true)
                     {
@@ -179,7 +179,7 @@ namespace Web.Common
             }
         }
 
-        public static explicit operator ValidationResult(AssignmentAndDriveCompatibilityValidationResult result)
+        public static implicit operator ValidationResult(AssignmentAndDriveCompatibilityValidationResult result)
         {
             // Errors and Warnings are not counted by this conversion, unlike the two below.
             ValidationResult vResult = new ValidationResult { ValidationInfos = new List<ValidationInfo>() };

@@ -557,7 +557,7 @@ namespace Web.Common
 					// such version.
 					if (str.IndexOf(wordTrimmed, StringComparison.Ordinal) > -1)
 					{
-						orExp.FilterDescriptions.Add(new FilterDescription(ElementProperties.OsVersion, QueryFilterOperator.Eq, value));
+						orExp.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_OS_VERSION, QueryFilterOperator.Eq, value));
 					}
 				}
 
@@ -566,16 +566,16 @@ namespace Web.Common
 				// == 1234 and still runs the text Contains tests, while "pc12" adds no Id test.
 				if (long.TryParse(wordTrimmed, out id))
 				{
-					orExp.FilterDescriptions.Add(new FilterDescription(ElementProperties.Id, QueryFilterOperator.Eq, id));
+					orExp.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_ID, QueryFilterOperator.Eq, id));
 				}
 
 				// These Contains tests are added for every word, whether or not it also matched an
 				// OS version or an id.
-				orExp.FilterDescriptions.Add(new FilterDescription(ElementProperties.Name, QueryFilterOperator.Contains, wordTrimmed));
-				orExp.FilterDescriptions.Add(new FilterDescription(ElementProperties.DomainName, QueryFilterOperator.Contains, wordTrimmed));
-				orExp.FilterDescriptions.Add(new FilterDescription(ElementProperties.LastMachineLoggedInUser, QueryFilterOperator.Contains, wordTrimmed));
-				orExp.FilterDescriptions.Add(new FilterDescription(ElementProperties.Description, QueryFilterOperator.Contains, wordTrimmed));
-				orExp.FilterDescriptions.Add(new FilterDescription(ElementProperties.IpAddress, QueryFilterOperator.Contains, wordTrimmed));
+				orExp.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_NAME, QueryFilterOperator.Contains, wordTrimmed));
+				orExp.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_CONTAINER_AD_DOMAIN_NAME, QueryFilterOperator.Contains, wordTrimmed));
+				orExp.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_USERNAME, QueryFilterOperator.Contains, wordTrimmed));
+				orExp.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_COMMENT, QueryFilterOperator.Contains, wordTrimmed));
+				orExp.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_IP_ADDRESS_V4, QueryFilterOperator.Contains, wordTrimmed));
 
 				filter.FilterExpressions.Add(orExp);
 			}
@@ -592,7 +592,7 @@ namespace Web.Common
 			var props = new PageProperties
 			{
 				Filter = filter,
-				SortDescription = new SortDescription(ElementProperties.Name, ElementsOrder.Ascending),
+				SortDescription = new SortDescription(ElementProperties.CVD_NAME, ElementsOrder.ASCENDING),
 				PageSize = pageSize,
 				PageIndex = pageIndex
 			};
@@ -613,7 +613,7 @@ namespace Web.Common
 			var props = new PageProperties
 			{
 				PageSize = 32766,
-				Filter = new FilterAndExpression(new FilterDescription(ElementProperties.MigrationTargetDomainName, QueryFilterOperator.Neq, null))
+				Filter = FilterExpressions.And(new FilterDescription(ElementProperties.CVD_MIGRATION_TARGET_DOMAIN_NAME, QueryFilterOperator.Neq, null))
 			};
 			using (var proxy = GetApiProxy())
 			{

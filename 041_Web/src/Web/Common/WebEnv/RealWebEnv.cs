@@ -490,30 +490,30 @@ namespace Web.Common.WebEnv
                 Win32.LogonType parsedType = (Win32.LogonType)Enum.Parse(typeof(Win32.LogonType), logonTypeConfig);
                 switch (parsedType)
                 {
-                    case Win32.LogonType.LOGON32_LOGON_NETWORK:
-                    case Win32.LogonType.LOGON32_LOGON_BATCH:
-                    case Win32.LogonType.LOGON32_LOGON_SERVICE:
-                    case Win32.LogonType.LOGON32_LOGON_UNLOCK:
-                    case Win32.LogonType.LOGON32_LOGON_NETWORK_CLEARTEXT:
-                        logonProvider = Win32.LogonProvider.LOGON32_PROVIDER_DEFAULT;
+                    case Win32.LogonType.Network:
+                    case Win32.LogonType.Batch:
+                    case Win32.LogonType.Service:
+                    case Win32.LogonType.Unlock:
+                    case Win32.LogonType.NetworkCleartext:
+                        logonProvider = Win32.LogonProvider.Default;
                         logonType = parsedType;
                         break;
-                    case Win32.LogonType.LOGON32_LOGON_NEW_CREDENTIALS:
+                    case Win32.LogonType.NewCredentials:
                         // NEW_CREDENTIALS is the only type paired with the WINNT50 provider. Every
                         // other accepted type uses the default provider.
-                        logonProvider = Win32.LogonProvider.LOGON32_PROVIDER_WINNT50;
-                        logonType = Win32.LogonType.LOGON32_LOGON_NEW_CREDENTIALS;
+                        logonProvider = Win32.LogonProvider.WinNT50;
+                        logonType = Win32.LogonType.NewCredentials;
                         break;
                     default: // interactive log on type and invalid log on types - set interactive provider and logon type
-                        logonProvider = Win32.LogonProvider.LOGON32_PROVIDER_DEFAULT;
-                        logonType = Win32.LogonType.LOGON32_LOGON_INTERACTIVE;
+                        logonProvider = Win32.LogonProvider.Default;
+                        logonType = Win32.LogonType.Interactive;
                         break;
                 }
             }
             catch (Exception)
             {
-                logonProvider = Win32.LogonProvider.LOGON32_PROVIDER_DEFAULT;
-                logonType = Win32.LogonType.LOGON32_LOGON_INTERACTIVE;
+                logonProvider = Win32.LogonProvider.Default;
+                logonType = Win32.LogonType.Interactive;
             }
 
             return logonType;
