@@ -699,7 +699,7 @@ namespace Web.Common.WebEnv
             string header = GetEncodedUserData();
             if (String.IsNullOrWhiteSpace(header) == false)
             {
-                userDataCache.RemoveUserData(header);
+                userDataCache.RemoveUserData(CryptoUtils.OneWayEncrypt(header));
             }
         }
 
