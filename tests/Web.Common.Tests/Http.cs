@@ -20,13 +20,14 @@ namespace Web.Common.Tests
         }
 
         /// <summary>
-        /// The application's folder and virtual root, as the ASP.NET host sets them for its
-        /// application domain; the web configuration is looked up from them.
+        /// The application's folder and virtual root, as Mono's ASP.NET host sets them for its
+        /// application domain; the application's Web.config is then read from that folder.
         /// </summary>
         static TestRequest()
         {
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
         }
 
         /// <summary>Makes this request the current one.</summary>
