@@ -26,6 +26,7 @@ namespace Ralsalia.Common.Time
         private sealed class ThreadingTimer : ITimer
         {
             private readonly Timer timer;
+            private bool disposed;
 
             public ThreadingTimer(Action<ITimer> callback, object logContext)
             {
@@ -50,9 +51,13 @@ namespace Ralsalia.Common.Time
 
             public TimeSpan Period { get; set; }
 
+            /// <summary>
+            /// A disposed timer is stopped already, so stopping it again does nothing.
+            /// </summary>
             public void Stop()
             {
-                timer.Change(Timeout.Infinite, Timeout.Infinite);
+                if (!disposed)
+                    timer.Change(Timeout.Infinite, Timeout.Infinite);
             }
 
             public void Reset()
@@ -74,6 +79,7 @@ namespace Ralsalia.Common.Time
 
             public void Dispose()
             {
+                disposed = true;
                 timer.Dispose();
             }
         }
