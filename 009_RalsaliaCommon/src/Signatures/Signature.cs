@@ -77,6 +77,11 @@ namespace Ralsalia.Common.Signatures
             get { return high == 0 && low == 0; }
         }
 
+        public bool IsEmpty
+        {
+            get { return Equals(EmptySignature); }
+        }
+
         public byte[] Bytes
         {
             get
@@ -129,6 +134,14 @@ namespace Ralsalia.Common.Signatures
         public override string ToString()
         {
             return high.ToString("X16", CultureInfo.InvariantCulture) + low.ToString("X16", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The lower-case form of ToString, as used in file names and stored texts.
+        /// </summary>
+        public string ToNormalizedString()
+        {
+            return ToString().ToLowerInvariant();
         }
     }
 }

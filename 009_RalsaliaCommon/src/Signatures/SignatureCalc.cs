@@ -44,6 +44,14 @@ namespace Ralsalia.Common.Signatures
             return CalculateSignature(System.Text.Encoding.Unicode.GetBytes(text));
         }
 
+        public static Signature CalculateSignatureFromString(string text)
+        {
+            using (SignatureCalc calc = new SignatureCalc())
+            {
+                return calc.CalculateSignature(text);
+            }
+        }
+
         /// <summary>
         /// The signature of the stream's content from its current position to its end.
         /// </summary>
