@@ -36,6 +36,11 @@ namespace Ralsalia.Common.DataStructures
             dictionary = new Dictionary<TKey, TValue>(capacity);
         }
 
+        public SyncDictionary(IEqualityComparer<TKey> comparer)
+        {
+            dictionary = new Dictionary<TKey, TValue>(comparer);
+        }
+
         public ICollection<TKey> Keys
         {
             get { lock (this) return new List<TKey>(dictionary.Keys); }
