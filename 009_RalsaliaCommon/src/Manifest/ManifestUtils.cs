@@ -1,3 +1,5 @@
+using Ralsalia.Common.FileSystem;
+
 namespace Ralsalia.Common.Manifest
 {
     /// <summary>
@@ -65,6 +67,14 @@ namespace Ralsalia.Common.Manifest
             result.TotalEncryptedFileCount = manifest.TotalEncryptedFileCount;
             result.UniqueIdentifier = manifest.UniqueIdentifier;
             return result;
+        }
+
+        /// <summary>
+        /// Writes the manifest to the path in the binary format, node by node.
+        /// </summary>
+        public static void WriteManifest(IStreamingManifest manifest, IFileCreator fileCreator, string path)
+        {
+            ManifestOperations.CopyFromManifest(new BinaryStreamingWriteManifest(fileCreator, path), manifest, node => true);
         }
 
         public static bool IsOperationAddOrUpdate(ManifestOperation op)
