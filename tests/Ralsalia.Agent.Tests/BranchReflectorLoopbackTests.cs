@@ -47,15 +47,7 @@ namespace Ralsalia.Agent.Tests
 
         public void Dispose()
         {
-            try
-            {
-                reflector.Shutdown();
-            }
-            catch (ObjectDisposedException)
-            {
-                // The listener stops its bind timer after disposing of it, which the scheduler's
-                // timer refuses; the listener is closed by then.
-            }
+            reflector.Shutdown();
             reflectorDisk.Dispose();
             peerDisk.Dispose();
             ConfigEnvironment.SetProvider(new EmptyConfigEnvironmentProvider());
