@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using Ralsalia.Agent.Handlers;
 using Ralsalia.Agent.Streaming;
+using Ralsalia.Common.Dedup;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Net;
@@ -41,7 +42,7 @@ namespace Ralsalia.Agent.Tests
         {
             using (var disk = new DiskFileSystem())
             {
-                var duplicates = new StreamingInternalDedupDictionary();
+                var duplicates = new MemoryBasedInternalDedupDictionary();
                 duplicates.AddDataInternalDedup(Data, @"c:\a");
                 duplicates.AddDataInternalDedup(Data, @"c:\b");
                 duplicates.Compress();
@@ -59,7 +60,7 @@ namespace Ralsalia.Agent.Tests
             }
         }
 
-        private FileConstructor Create(DiskFileSystem disk, StreamingInternalDedupDictionary duplicates)
+        private FileConstructor Create(DiskFileSystem disk, IInternalDedupDictionary duplicates)
         {
             return new FileConstructor(disk, completed.Add, duplicates, new Stub<IFileInfoCache>().Object,
                                        new Stub<INetEnvironment>().Object, new EmptyWriteOnlyDedupIndex(null));
