@@ -41,6 +41,15 @@ namespace Ralsalia.Common.Tests
             first.MarkComplete("a");
             Assert.True(firstFreed.Wait(5000));
             Assert.True(thirdFreed.Wait(5000));
+
+            var weightless = new ExecutionQueue<Task, string>(pool, 1);
+            weightless.Enqueue("d", new Task(), 0, task => { }, false);
+            weightless.Enqueue("d", new Task(), 0, task => { }, false);
+            for (int i = 0; i < 2; i++)
+            {
+                weightless.Dequeue(task => { });
+                weightless.MarkComplete("d");
+            }
         }
 
         [Fact]

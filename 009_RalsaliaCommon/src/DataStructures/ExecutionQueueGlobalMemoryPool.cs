@@ -47,9 +47,11 @@ namespace Ralsalia.Common.DataStructures
             List<Request> granted;
             lock (this)
             {
+                long clientUsed;
+                usedByClient.TryGetValue(clientId, out clientUsed);
                 used -= requiredSize;
-                usedByClient[clientId] -= requiredSize;
-                if (usedByClient[clientId] == 0)
+                usedByClient[clientId] = clientUsed - requiredSize;
+                if (clientUsed == requiredSize)
                 {
                     usedByClient.Remove(clientId);
                 }
