@@ -7,6 +7,7 @@ using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Notification;
 using Ralsalia.Desktop.Tee;
+using Guid = System.Guid;
 
 namespace Ralsalia.Desktop.Service
 {

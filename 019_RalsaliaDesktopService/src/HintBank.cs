@@ -15,6 +15,7 @@ using Ralsalia.Desktop.Notification;
 using Ralsalia.Common.DesktopUtils;
 using System.Collections;
 using static Ralsalia.Desktop.Common.EventCodes;
+using Synchronizer = Ralsalia.Desktop.Common.Synchronizer;
 
 namespace Ralsalia.Desktop.Service
 {

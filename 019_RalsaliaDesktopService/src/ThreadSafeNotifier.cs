@@ -6,6 +6,7 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Notification;
+using Synchronizer = Ralsalia.Desktop.Common.Synchronizer;
 
 namespace Ralsalia.Desktop.Service
 {
