@@ -7,6 +7,7 @@ namespace Ralsalia.Common {
     /// checking its length, so empty or one-character input throws.
     /// </summary>
     public static class PathUtils {
+        public const int MAX_PATH = 260;
         private static readonly int volumeLength = @"C:\".Length;
         public static readonly int DriveStringLength = "C:".Length; // "C:"
 
