@@ -5,5 +5,6 @@ namespace Ralsalia.Common.SerializedObjects
     /// </summary>
     public class DynamicMinimalSet
     {
+        public string[] Items { get; set; }
     }
 }
