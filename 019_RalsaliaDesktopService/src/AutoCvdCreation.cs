@@ -24,7 +24,7 @@ namespace Ralsalia.Desktop.Service
                 sid,
                 userName,
                 scrambler.Scramble(password),
-                type == AuthenticateType.DOMAIN,
+                type == AuthenticateType.CreateCvd,
                 OnActivate);
         }
 

@@ -69,7 +69,7 @@ namespace Ralsalia.Desktop.Service
         {
             // Only local profile locations are enumerated here, unlike GetUserHivePaths which asks
             // for all locations.
-            var profileLore = T.Self.CreateUserProfileLore(UserProfileLoreType.LocalLocationsOnly);
+            var profileLore = T.Self.CreateUserProfileLore(UserProfileLoreType.NoUserClassification);
             var result = new List<string>();
 
             foreach (var userProfilePath in GetLocalAndDomainUsers(profileLore))
@@ -93,7 +93,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public string[] GetBuiltinUserProfileHivePaths()
         {
-            var profileLore = T.Self.CreateUserProfileLore(UserProfileLoreType.LocalLocationsOnly);
+            var profileLore = T.Self.CreateUserProfileLore(UserProfileLoreType.NoUserClassification);
             var result = new List<string>();
 
             result.AddRange(GetBuiltinNtuserDatHives(profileLore));
@@ -130,7 +130,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public string[] GetUserHivePaths()
         {
-            var profileLore = T.Self.CreateUserProfileLore(UserProfileLoreType.AllLocations);
+            var profileLore = T.Self.CreateUserProfileLore(UserProfileLoreType.Full);
             var result = new List<string>();
 
             foreach (var userProfilePath in profileLore.GetAllUsers())

@@ -16,7 +16,7 @@ namespace Ralsalia.Desktop.Service
 
         private MachineInventory machineInventory = new MachineInventory();
         List<string> installedComponents;
-        private static Common.Logger.ILogger logger = Common.Logger.LogFactory.GetLogger(typeof(CensusTaker));
+        private static Ralsalia.Common.Logger.ILogger logger = Ralsalia.Common.Logger.LogFactory.GetLogger(typeof(CensusTaker));
         private static string servicesKeyPath = PathUtils.FullPath("SYSTEM\\CurrentControlSet", "Services");
 
         #endregion

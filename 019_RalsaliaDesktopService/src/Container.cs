@@ -580,7 +580,7 @@ namespace Ralsalia.Desktop.Service {
 			// half-written manifest at the real path.
 			win32FileSystem.MoveFileEx(paths.GetPath(SpecialPath.TempMachineManifestPath),
 					paths.GetPath(SpecialPath.PvdManifestPath),
-					Win32.MoveFileFlags.MOVEFILE_REPLACE_EXISTING);
+					Win32.MoveFileFlags.ReplaceExisting);
 		}
 
 		public void FinishUpload() {

@@ -103,7 +103,7 @@ namespace Ralsalia.Desktop.Service
 
             if (status.ignitionProgress == null || status.ignitionProgress.totalBytes == 0)
             {
-                return string.Format(GetDesktopMessage(DesktopMessageCode.UpdateSplashProgressMessage),
+                return string.Format(GetDesktopMessage(DesktopMessageCode.CREDENTIAL_PROVIDER_STEP_FORMAT),
                     status.currentIgnitionStepIndex,
                     status.totalIgnitionSteps,
                     DesktopStateString.LocalizedIgnitionString(status));
@@ -112,7 +112,7 @@ namespace Ralsalia.Desktop.Service
             // Byte counts are converted to a whole percentage and truncated. For example, 512 out
             // of 2048 gives 25.
             int percentage = (int)(100.0 * status.ignitionProgress.currentBytes / status.ignitionProgress.totalBytes);
-            return string.Format(GetDesktopMessage(DesktopMessageCode.UpdateSplashSizeProgressMessage) ,status.currentIgnitionStepIndex, status.totalIgnitionSteps, DesktopStateString.LocalizedIgnitionString(status), percentage);
+            return string.Format(GetDesktopMessage(DesktopMessageCode.CREDENTIAL_PROVIDER_STEP_WITH_PROGRESS_FORMAT) ,status.currentIgnitionStepIndex, status.totalIgnitionSteps, DesktopStateString.LocalizedIgnitionString(status), percentage);
         }
         private static string PrepareCredentialString(DesktopServiceStatus status)
         {
@@ -121,12 +121,12 @@ namespace Ralsalia.Desktop.Service
             LogStatus(statusString, status);
             // Every message is always exactly three lines. When the status is empty, a blank line
             // after the non-interactive line keeps the line count fixed.
-            AppendSingleTokenLine(sb, T.Self.Rebrand(GetDesktopMessage(DesktopMessageCode.SplashTitle)));
+            AppendSingleTokenLine(sb, T.Self.Rebrand(GetDesktopMessage(DesktopMessageCode.CREDENTIAL_PROVIDER_COMPLETING_UPDATE)));
             if(!IsLineEmpty(statusString))
             {
                 AppendSingleTokenLine(sb, statusString);
             }
-            AppendSingleTokenLine(sb, GetDesktopMessage(DesktopMessageCode.SplashNonInteractive));
+            AppendSingleTokenLine(sb, GetDesktopMessage(DesktopMessageCode.CREDENTIAL_PROVIDER_DO_NOT_SHUTDOWN));
             if(IsLineEmpty(statusString))
             {
                 AppendSingleTokenLine(sb, emptyLine);

@@ -56,7 +56,7 @@ namespace Ralsalia.Desktop.Service
 
         private bool ShouldScrubRegistryChangesOnShutdown(CommitOperation? operation, ShutdownType shutdownType)
         {
-            if (shutdownType != ShutdownType.Regular)
+            if (shutdownType != ShutdownType.NormalShutdown)
             {
                 return false;
             }

@@ -130,7 +130,7 @@ namespace Ralsalia.Desktop.Service
 
         private string CreateVolumeDataDir(string volume)
         {
-            char driveLetter = volume.PathVolumeLetter();
+            char driveLetter = PathUtils.PathVolumeLetter(volume);
             return T.Self.CreateDataDirRoot(driveLetter);
         }
 
@@ -201,7 +201,7 @@ namespace Ralsalia.Desktop.Service
 
         public static string CreateDataDirRoot(char driveLetter)
         {
-            string rootFolder = driveLetter.VolumizeLetter();
+            string rootFolder = PathUtils.VolumizeLetter(driveLetter);
             // The trailing backslash marks the result as a directory path for the callers that
             // append to it.
             string path = PathUtils.FullPath(rootFolder, "Ralsalia Volume Information") + '\\';

@@ -49,7 +49,7 @@ namespace Ralsalia.Desktop.Service
                 {
                     return false;
                 }
-                keyPath = keyPath.DirName();
+                keyPath = PathUtils.DirName(keyPath);
             }
 
             return true;
@@ -109,7 +109,7 @@ namespace Ralsalia.Desktop.Service
 
         private string LowerWithoutFrontSlash(string s)
         {
-            return s.RemoveFrontSlash().ToLowerInvariant();
+            return PathUtils.RemoveFrontSlash(s).ToLowerInvariant();
         }
 
         private readonly Dictionary<string, HashSet<string>> nonRegexEnforceValues;

@@ -71,7 +71,7 @@ namespace Ralsalia.Desktop.Service
         
         private static void DiskSpaceBalloonAndLogWithoutDetails(char driveLetter)
         {
-            T.Self.GetSafeNotifier().AnnounceNotEnoughDiskSpace(driveLetter.ToString(), 0, DiskSpaceIssueType.NoDetails);
+            T.Self.GetSafeNotifier().AnnounceNotEnoughDiskSpace(driveLetter.ToString(), 0, DiskSpaceIssueType.DownloadDiskSpaceIssue);
             const MajorCode adminCode = MajorCode.NOT_ENOUGH_DISK_SPACE;
             const MinorCode techCode = MinorCode.NOT_ENOUGH_DISK_SPACE_TO_COMPLETE_DOWNLOAD;
             string localizedMessage = EventCode.GetDesktopMessage(NotEnoughDiskSpaceMessageId);
@@ -99,7 +99,7 @@ namespace Ralsalia.Desktop.Service
             ulong extraBytesRequired = requiredSizeWithThreshold - driveFreeBytes;
             // The byte figure is passed with the NoDetails type, the same as the call that passes
             // zero.
-            T.Self.GetSafeNotifier().AnnounceNotEnoughDiskSpace(driveLetter.ToString(), extraBytesRequired, DiskSpaceIssueType.NoDetails); 
+            T.Self.GetSafeNotifier().AnnounceNotEnoughDiskSpace(driveLetter.ToString(), extraBytesRequired, DiskSpaceIssueType.DownloadDiskSpaceIssue); 
             const MajorCode adminCode = MajorCode.NOT_ENOUGH_DISK_SPACE;
             const MinorCode techCode = MinorCode.NOT_ENOUGH_DISK_SPACE_TO_COMPLETE_DOWNLOAD;
             string localizedMessage = EventCode.GetDesktopMessage(NotEnoughDiskSpaceBreakdownMessageId);

@@ -75,11 +75,11 @@ namespace Ralsalia.Desktop.Service
             // result holds only the store's version of that subtree.
             var manifestWithoutDriverLibrary = T.Self.PruneFromManifestStreaming(newStreamingLocalManifest,
                                                                         node =>
-                                                                        node.Path.IsChild(driverLibraryPath));
+                                                                        PathUtils.IsChild(node.Path, driverLibraryPath));
 
             return T.Self.ConditionalCopyNodes(manifestWithoutDriverLibrary,
                                            driverStoreManifest,
-                                           node => node.Path.IsChild(driverLibraryPath));
+                                           node => PathUtils.IsChild(node.Path, driverLibraryPath));
         }
     }
 }

@@ -492,7 +492,7 @@ namespace Ralsalia.Desktop.Service
         {
             using (AsyncCallContext<object> context = new AsyncCallContext<object>())
             {
-                Agent().BeginOperation(OperationType.ImageCreation, context.OnCallCompleted);
+                Agent().BeginOperation(OperationType.LayerUpdate, context.OnCallCompleted);
 
                 context.WaitForCompletion(-1);
 

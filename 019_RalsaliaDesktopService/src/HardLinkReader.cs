@@ -85,8 +85,8 @@ namespace Ralsalia.Desktop.Service
             if (!T.Self.GetContainer().Policy.Configuration.ProtectEfsFiles &&
                 EfsUtils.IsEncryptedNode(fileEntry))
             {
-                string brief = GetMessage(DesktopMessageCode.HardLinkFix);
-                string massage = GetMessage(DesktopMessageCode.EfsGroupHasUnprotected);
+                string brief = GetMessage(DesktopMessageCode.MULTIPLE_FILE_ERRORS_DETAILS);
+                string massage = GetMessage(DesktopMessageCode.MULTIPLE_FILE_ERRORS_SKIPPING_EFS);
                 throw new EFSFileException(brief, new Exception(massage));
             }
         }

@@ -91,7 +91,7 @@ namespace Ralsalia.Desktop.Service
         private void Flatten(Hint hint)
         {
             currentHints.hints.Add(hint.FilePath);
-            if (hint.HintType == DriverConstants.HintType.HINT_RENAME)
+            if (hint.HintType == DriverConstants.HintType.MR_HINT_TYPE_RENAME)
             {
                 currentHints.renames.Add(hint.FilePath);
             }
@@ -111,12 +111,12 @@ namespace Ralsalia.Desktop.Service
             var result = new List<Hint>();
             foreach (var hint in hintsAndRenames.hints)
             {
-                result.Add(new Hint(hint, DriverConstants.HintType.HINT_SYNC | DriverConstants.HintType.HINT_DIRTY, 0));
+                result.Add(new Hint(hint, DriverConstants.HintType.MR_HINT_TYPE_OPEN | DriverConstants.HintType.MR_HINT_TYPE_LEGACY, 0));
             }
 
             foreach (var rename in hintsAndRenames.renames)
             {
-                result.Add(new Hint(rename, DriverConstants.HintType.HINT_RENAME, 0));
+                result.Add(new Hint(rename, DriverConstants.HintType.MR_HINT_TYPE_RENAME, 0));
             }
 
             return result;
@@ -217,7 +217,7 @@ namespace Ralsalia.Desktop.Service
 
             for (var i = 0; i < account.RefCount; ++i)
             {
-                hints.Add(new Hint(anyFileName, DriverConstants.HintType.HINT_SYNC, key));                
+                hints.Add(new Hint(anyFileName, DriverConstants.HintType.MR_HINT_TYPE_OPEN, key));                
             }
 
             if (account.FileNames.Count == 1)
@@ -227,7 +227,7 @@ namespace Ralsalia.Desktop.Service
 
             foreach (var filename in account.FileNames)
             {
-                hints.Add(new Hint(filename, DriverConstants.HintType.HINT_RENAME, key));
+                hints.Add(new Hint(filename, DriverConstants.HintType.MR_HINT_TYPE_RENAME, key));
             }
         }
 
@@ -398,15 +398,15 @@ namespace Ralsalia.Desktop.Service
 
             switch (hint.HintType)
             {
-                case DriverConstants.HintType.HINT_SYNC:
+                case DriverConstants.HintType.MR_HINT_TYPE_OPEN:
                     AddOpenHint(hint.IndexNumber, hint.FilePath);
                     break;
 
-                case DriverConstants.HintType.HINT_CLOSE:
+                case DriverConstants.HintType.MR_HINT_TYPE_CLOSE:
                     AddCloseHint(hint.IndexNumber, hint.FilePath);
                     break;
 
-                case DriverConstants.HintType.HINT_RENAME:
+                case DriverConstants.HintType.MR_HINT_TYPE_RENAME:
                     AddRenameHint(hint.IndexNumber, hint.FilePath);
                     break;
             }

@@ -94,7 +94,7 @@ namespace Ralsalia.Desktop.Service
             var result = new List<Hint>();
             foreach (var path in paths)
             {
-                result.Add(new Hint(path, DriverConstants.HintType.HINT_SYNC | DriverConstants.HintType.HINT_DIRTY, 0));
+                result.Add(new Hint(path, DriverConstants.HintType.MR_HINT_TYPE_OPEN | DriverConstants.HintType.MR_HINT_TYPE_LEGACY, 0));
             }
             return result;
         }

@@ -282,7 +282,7 @@ namespace Ralsalia.Desktop.Service
             {
                 // Only UtilityWrapperException is turned into a service exception here. Any other
                 // exception passes through and out of the constructor.
-                profileLore = T.Self.CreateUserProfileLore(UserProfileLoreType.USER_LORE);
+                profileLore = T.Self.CreateUserProfileLore(UserProfileLoreType.Full);
             }
             catch (Ralsalia.Desktop.Common.UtilityWrapper.UtilityWrapperException)
             {

@@ -172,7 +172,7 @@ namespace Ralsalia.Desktop.Service
         {
             var tempPath = path + ".tmp";
             T.Self.WriteStreamingManifest(manifest, tempPath);
-            T.Self.GetWin32FileSystem().MoveFileEx(tempPath, path, Win32.MoveFileFlags.MOVEFILE_REPLACE_EXISTING);
+            T.Self.GetWin32FileSystem().MoveFileEx(tempPath, path, Win32.MoveFileFlags.ReplaceExisting);
         }
 
         /// <summary>

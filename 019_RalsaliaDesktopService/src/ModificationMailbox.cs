@@ -89,8 +89,8 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public void Add(IEnumerable<string> legacyHints, IEnumerable<string> remoldHints)
         {
-            List<Hint> hints = this.CreateHintList(legacyHints, DriverConstants.HintType.FILE_WRITE);
-            hints.AddRange(this.CreateHintList(remoldHints, DriverConstants.HintType.INITIAL_HINT));
+            List<Hint> hints = this.CreateHintList(legacyHints, DriverConstants.HintType.MR_HINT_TYPE_LEGACY);
+            hints.AddRange(this.CreateHintList(remoldHints, DriverConstants.HintType.MR_HINT_TYPE_LEGACY));
             this.hintBank.Add(hints);
         }
 

@@ -33,7 +33,7 @@ namespace Ralsalia.Desktop.Service
 
         public void Log(EventLogEntryType level, MajorCode majorCode, MinorCode minorCode, string message)
         {
-            Log(EventType.ErrorReport, level, majorCode, minorCode, message);
+            Log(EventType.Clients, level, majorCode, minorCode, message);
         }
 
         public void LogOperationProgress(EventLogEntryType level, MinorCode minorCode, string message)

@@ -126,7 +126,7 @@ namespace Ralsalia.Desktop.Service
 
         private void ReportConflictsToServer(List<string> addedPaths)
         {
-            Self.GetEventLogger().Log(Ralsalia.Common.Events.EventType.ErrorReport, System.Diagnostics.EventLogEntryType.Warning, MajorCode.POSSIBLE_SIGNATURE_MAP_CONFLICT, MinorCode.POSSIBLE_SIGNATURE_MAP_CONFLICT_FILES_ADDED_TO_BLACKLIST, string.Join(", ", addedPaths.ToArray()));
+            Self.GetEventLogger().Log(Ralsalia.Common.Events.EventType.Clients, System.Diagnostics.EventLogEntryType.Warning, MajorCode.POSSIBLE_SIGNATURE_MAP_CONFLICT, MinorCode.POSSIBLE_SIGNATURE_MAP_CONFLICT_FILES_ADDED_TO_BLACKLIST, string.Join(", ", addedPaths.ToArray()));
         }
 
         private List<string> AddFilesToBlacklistManifestInMemory(string[] paths)

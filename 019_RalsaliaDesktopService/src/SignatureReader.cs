@@ -175,8 +175,8 @@ namespace Ralsalia.Desktop.Service
             if (!Self.GetContainer().Policy.Configuration.ProtectEfsFiles &&
                 EfsUtils.IsEncryptedNode(fileEntry))
             {
-                var msg = GetMessage(DesktopMessageCode.ERROR_ENCRYPTED_FILE_EXCEPTION);
-                var desc = GetMessage(DesktopMessageCode.ERROR_NO_EFS_PROTECTION);
+                var msg = GetMessage(DesktopMessageCode.MULTIPLE_FILE_ERRORS_SKIPPING_EFS);
+                var desc = GetMessage(DesktopMessageCode.MULTIPLE_FILE_ERRORS_EFS_NOT_SUPPORTED_BY_POLICY);
                 throw new Ralsalia.Common.Exceptions.EFSFileException(msg, new Exception(desc));
             }
         }

@@ -282,7 +282,7 @@ namespace Ralsalia.Desktop.Service
             win32FileSystem.CopyFileContent(path, realPath, true);
             EncryptIfNeeded(properties.path, realPath);
 
-            return CreationResult.Created;
+            return CreationResult.Copied;
         }
 
         private void EncryptIfNeeded(string manifestPath, string dstPath)

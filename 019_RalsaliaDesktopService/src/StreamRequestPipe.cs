@@ -90,7 +90,7 @@ namespace Ralsalia.Desktop.Service
         {
             logger.TraceFormat("Completing I/O request for file {0} context {1} type {2}", 
                 request.path, request.requestContext, request.type);
-            byte[] buffer = CreateRequestBuffer(DriverConstants.StreamPipeRequestCode.StreamRequestComplete,
+            byte[] buffer = CreateRequestBuffer(DriverConstants.StreamPipeRequestCode.COMPLETE_REQUEST,
                 request.requestContext);
             miniFilterPipe.SendMessage(buffer);
             logger.Trace("Sent complete message for file " + request.path + " successfully.");
@@ -104,7 +104,7 @@ namespace Ralsalia.Desktop.Service
         {
             logger.TraceFormat("Failing I/O request for file {0} context {1} type {2} ",
                 request.path, request.requestContext, request.type);
-            byte[] buffer = CreateRequestBuffer(DriverConstants.StreamPipeRequestCode.StreamRequestFail,
+            byte[] buffer = CreateRequestBuffer(DriverConstants.StreamPipeRequestCode.FAIL_REQUEST,
                 request.requestContext);
             miniFilterPipe.SendMessage(buffer);
             logger.Trace("Sent fail message for file " + request.path + " successfully.");
@@ -118,7 +118,7 @@ namespace Ralsalia.Desktop.Service
             logger.DebugFormat("Switching driver to streaming mode.");
             // Mode switches carry no request context, so a zero pointer fills the slot.
             IntPtr data = IntPtr.Zero;
-            byte[] buffer = CreateRequestBuffer(DriverConstants.StreamPipeRequestCode.SwitchToStreamMode, data);
+            byte[] buffer = CreateRequestBuffer(DriverConstants.StreamPipeRequestCode.SWITCH_TO_STREAMING, data);
             miniFilterPipe.SendMessage(buffer);
             logger.DebugFormat("Driver switched to streaming mode.");
         }
@@ -130,7 +130,7 @@ namespace Ralsalia.Desktop.Service
         {
             logger.DebugFormat("Switching driver to non-streaming mode.");
             IntPtr data = IntPtr.Zero;
-            byte[] buffer = CreateRequestBuffer(DriverConstants.StreamPipeRequestCode.SwitchToNonStreamMode, data);
+            byte[] buffer = CreateRequestBuffer(DriverConstants.StreamPipeRequestCode.SWITCH_TO_NON_STREAMING, data);
             miniFilterPipe.SendMessage(buffer);
             logger.DebugFormat("Driver switched to non-streaming mode.");
         }

@@ -494,7 +494,7 @@ namespace Ralsalia.Desktop.Service
         {
             switch (request.type)
             {
-                case StreamRequestType.Download:
+                case StreamRequestType.DownloadRequest:
                     HandleDownloadRequest(request);
                     break;
 
@@ -679,7 +679,7 @@ namespace Ralsalia.Desktop.Service
 
                 notifier.AnnounceStreaming(PathInManifestForRequest(request),
                     request.requestorPath,
-                    StreamingAnnounceType.Error);
+                    StreamingAnnounceType.Discontinue);
 
                 streamPipe.FailStreamRequest(request);
             }
@@ -690,7 +690,7 @@ namespace Ralsalia.Desktop.Service
 
                 notifier.AnnounceStreaming(PathInManifestForRequest(request),
                     request.requestorPath,
-                    StreamingAnnounceType.BlockingStart);
+                    StreamingAnnounceType.Blocking);
 
                 // The request is added to the map before the download starts. A completion
                 // callback reaching the map first would find no requests and would leave this
@@ -715,7 +715,7 @@ namespace Ralsalia.Desktop.Service
 
                 notifier.AnnounceStreaming(PathInManifestForRequest(request),
                     request.requestorPath,
-                    StreamingAnnounceType.Error);
+                    StreamingAnnounceType.Discontinue);
             }
             else
             {
@@ -1022,7 +1022,7 @@ namespace Ralsalia.Desktop.Service
             {
                 notifier.AnnounceStreaming(path,
                     requestorToAnnounce,
-                    StreamingAnnounceType.Downloaded);
+                    StreamingAnnounceType.Completed);
             }
             else
             {
@@ -1046,7 +1046,7 @@ namespace Ralsalia.Desktop.Service
             {
                 notifier.AnnounceStreaming(path,
                     requestorToAnnounce,
-                    StreamingAnnounceType.Error);
+                    StreamingAnnounceType.Discontinue);
             }
         }
 

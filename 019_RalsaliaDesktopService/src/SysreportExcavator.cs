@@ -124,9 +124,9 @@ namespace Ralsalia.Desktop.Service
 
             List<string> args = new List<string>
             {
-                sysreportPath.Quote(),
+                "\"" + sysreportPath + "\"",
                 T.Self.GetSysreportType(token).ToString(),
-                sysreportDir.Quote(),
+                "\"" + sysreportDir + "\"",
                 outputFlag,
                 quietFlag,
                 elevateFlag

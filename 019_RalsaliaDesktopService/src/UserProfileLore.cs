@@ -354,7 +354,7 @@ namespace Ralsalia.Desktop.Service
                 }
                 // Classification runs only for the All type; with NonService, the local, domain
                 // and service lists hold only what the global step added.
-                if (loreType == UserProfileLoreType.All)
+                if (loreType == UserProfileLoreType.Full)
                 {
                     ClassifyUser(profileName, userProfilePath); 
                 }

@@ -17,7 +17,7 @@ namespace Ralsalia.Desktop.Service
     {
         private static ILogger logger = LogFactory.GetLogger(typeof(ValidationDataCollector));
 
-        private IUserProfileLore profileLore = T.Self.CreateUserProfileLore(UserProfileLoreType.NonService);
+        private IUserProfileLore profileLore = T.Self.CreateUserProfileLore(UserProfileLoreType.NoUserClassification);
         private Common.IWin32FileSystem win32FileSystem = T.Self.GetWin32FileSystem();
         private IVolatileConfiguration volatileConfig = T.Self.GetVolatileConfiguration();
         

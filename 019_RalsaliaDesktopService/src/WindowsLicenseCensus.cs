@@ -128,7 +128,7 @@ namespace Ralsalia.Desktop.Service
                     // XpLicenseDescription.
                     return null;
                 }
-                return subKey.GetValue("Pid").AsString();
+                return NativeRegistryValue.AsString(subKey.GetValue("Pid"));
             }
         }
 

@@ -58,7 +58,7 @@ namespace Ralsalia.Desktop.Service
             catch (Exception exception)
             {
                 logger.InfoFormat("Caught Exception while announcing reboot: {0}", exception.Message);
-                return autoRebootMode != AutoRebootMode.Off;
+                return autoRebootMode != AutoRebootMode.Disabled;
             }
         }
 
@@ -131,7 +131,7 @@ namespace Ralsalia.Desktop.Service
         private static bool UnsafeAnnounceReboot(RebootRequestType requestType, AutoRebootMode autoRebootMode)
         {
             // The user is waited on only in Ask mode. In other modes the answer is not waited for.
-            bool waitForAnswer = (autoRebootMode == AutoRebootMode.Ask);
+            bool waitForAnswer = (autoRebootMode == AutoRebootMode.OnLogoff);
             bool canceled;
             T.Self.GetSafeNotifier().UnsafeAnnounceReboot(requestType, waitForAnswer, out canceled);
             return !canceled;

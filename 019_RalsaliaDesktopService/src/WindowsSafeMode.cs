@@ -30,7 +30,7 @@ namespace Ralsalia.Desktop.Service
                         return false;
                     }
 
-                    return (optionValue.AsDword() != 0);
+                    return (NativeRegistryValue.AsDword(optionValue) != 0);
                 }
             }
             catch (Exception e)

@@ -62,7 +62,7 @@ namespace Ralsalia.Desktop.Service
                 return false;
             }
 
-            string[] renames = renamesValue.AsMultiString();
+            string[] renames = NativeRegistryValue.AsMultiString(renamesValue);
             // An empty multi-string value counts as no pending renames.
             if (renames.Length == 0)
             {

@@ -3013,7 +3013,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public override void SupplyCredentials(string sid, string userName, string password, AuthenticateType type)
         {
-            if (type == AuthenticateType.ExternalNotification)
+            if (type == AuthenticateType.External)
             {
                 desktopService.ExternalAuthenticate(userName, password);
             }

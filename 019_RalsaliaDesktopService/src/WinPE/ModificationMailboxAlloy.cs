@@ -19,9 +19,9 @@ namespace Ralsalia.Desktop.Service.WinPE
 
         public void Add(IEnumerable<string> legacyHints, IEnumerable<string> remoldHints)
         {
-            var hints = CreateHintList(legacyHints, DriverConstants.HintType.BareMetalLegacy);
+            var hints = CreateHintList(legacyHints, DriverConstants.HintType.MR_HINT_TYPE_LEGACY);
             // Legacy hints go into the bank ahead of the remold hints.
-            hints.AddRange(CreateHintList(remoldHints, DriverConstants.HintType.BareMetalTransform));
+            hints.AddRange(CreateHintList(remoldHints, DriverConstants.HintType.MR_HINT_TYPE_LEGACY));
             hintBank.Add(hints);
         }
 

@@ -35,7 +35,7 @@ namespace Ralsalia.Desktop.Service.WinPE
             // Must be set before the shutdown is queued, or ExecuteRestart could run first and see
             // false.
             needToFinalizeRestart = true;
-            T.Self.GetDesktopService().EnqueueShutdown(ShutdownType.Restart);
+            T.Self.GetDesktopService().EnqueueShutdown(ShutdownType.NormalShutdown);
         }
 
         public void ExecuteRestart(bool forceAppsClosed)
