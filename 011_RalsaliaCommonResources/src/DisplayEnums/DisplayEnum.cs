@@ -267,6 +267,7 @@ namespace Ralsalia.Common.Resources.DisplayEnums
             ignoreList.Add(ServerError.Code.FileNotRetrievableAtThisMoment);
             ignoreList.Add(ServerError.Code.AccinstGuidAlreadyInUse);
             ignoreList.Add(ServerError.Code.AccinstUserCannotCreateMobileId);
+            ignoreList.Add(ServerError.Code.DiskLetterChanged);
             ignoreList.Add(ServerError.Code.UploadCorrupt);
             ignoreList.Add(ServerError.Code.UploadTooLarge);
             ignoreList.Add(ServerError.Code.UploadFilesQuotaExceeded);
