@@ -27,6 +27,18 @@ namespace Ralsalia.Common.FileSystem
             this.isVolume = isVolume;
         }
 
+        /// <summary>
+        /// Metadata read from disk may also carry the reparse buffer to set back on the file; it is
+        /// not part of the serialized form.
+        /// </summary>
+        public MetaData(FileAttributes attributes, byte[] securityBuffer, byte[] reparseBuffer, bool isVolume)
+            : this(attributes, securityBuffer, isVolume)
+        {
+            ReparseBuffer = reparseBuffer;
+        }
+
+        public byte[] ReparseBuffer { get; private set; }
+
         public FileAttributes Attributes
         {
             get { return attributes; }
