@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Security;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Desktop.Tee;
-using Guid = System.Guid;
 
 namespace Ralsalia.Desktop.Service
 {

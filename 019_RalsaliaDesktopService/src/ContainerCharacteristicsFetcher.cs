@@ -7,7 +7,6 @@ using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Notification;
 using Ralsalia.Desktop.Tee;
-using Guid = System.Guid;
 
 namespace Ralsalia.Desktop.Service
 {

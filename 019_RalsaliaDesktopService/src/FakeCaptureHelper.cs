@@ -163,7 +163,7 @@ namespace Ralsalia.Desktop.Service
 		T1 DeserializePostFileFromAppStack<T1>(string filename)
 		{
 			var path = PathUtils.FullPath(
-				T.Self.GetPathLore().GetPath(SpecialPath.PostLayerRecordingPath), filename);
+				T.Self.GetPathLore().GetPath(SpecialPath.CocatoFileCapture), filename);
 			path = PathInAppVolumeRoot(path);
 			return T.Self.XmlDeserializeObject<T1>(path);
 		}

@@ -1,6 +1,6 @@
 namespace Ralsalia.Desktop.Service
 {
-   public class Guid
+   public class GuidUtils
    {
       public static bool LooksLikeAGuid(string s)
       {

@@ -39,6 +39,50 @@ namespace Ralsalia.Desktop.Service
         private MachineInventory layerMachineInventory;
         private DriverBundle lastDriverBundle;
 
+        /// <summary>
+        /// The first step of recording a layer: the machine is captured into the pre folder and an
+        /// empty image is uploaded; its completion turns recording on. The app stack path skips
+        /// the pre capture.
+        /// </summary>
+        public void PreLayerRecordingAction()
+        {
+            if (!ShouldFakeAppLayer())
+            {
+                CaptureSnapshot(DesktopState.PreLayerRecording, pathLore.GetPath(SpecialPath.PreLayerRecordingPath), () => { }, Announcement.PrescanStarted);
+            }
+            EmptyUpload();
+        }
+
+        /// <summary>
+        /// The last step: the machine is captured into the post folder, the layer is worked out
+        /// against the pre capture and uploaded (or the app stack's layer is uploaded as it is).
+        /// </summary>
+        public void PostLayerRecordingAction()
+        {
+            if (ShouldFakeAppLayer())
+            {
+                UploadFakeAppLayer();
+                return;
+            }
+            CaptureSnapshot(DesktopState.PostLayerRecording, pathLore.GetPath(SpecialPath.PostLayerRecordingPath), () => { }, Announcement.PostscanStarted);
+            CalculateDeltaDir();
+            LogObjects();
+            UploadLayer();
+        }
+
+        /// <summary>
+        /// The app stack captures record only the machine objects, before and after the install.
+        /// </summary>
+        public void PreAppStackCapture()
+        {
+            CaptureObjects(pathLore.GetPath(SpecialPath.PreLayerRecordingPath), () => { });
+        }
+
+        public void PostAppStackCapture()
+        {
+            CaptureObjects(pathLore.GetPath(SpecialPath.CocatoFileCapture), () => { });
+        }
+
         public void ResumeRecordingAction()
         {
             // Resuming only sets the flag if it was cleared, then schedules a reconnect after the
@@ -281,7 +325,7 @@ namespace Ralsalia.Desktop.Service
         private void CalculateAppLayerManifest()
         {
             // Calculate the delta manifest.
-            string manifestFileName = PathUtils.FileName(pathLore.GetPath(SpecialPath.PvdManifestPath));
+            string manifestFileName = PathUtils.FileName(pathLore.GetPath(SpecialPath.LocalManifestPath));
             string manifestPath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PostLayerRecordingPath), manifestFileName);
             string prePath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath), manifestFileName);
 
@@ -347,7 +391,7 @@ namespace Ralsalia.Desktop.Service
             // directory by file name, so these names must not clash.
             var paths = new List<string>(new [] 
                 {
-                    pathLore.GetPath(SpecialPath.PvdManifestPath),
+                    pathLore.GetPath(SpecialPath.LocalManifestPath),
                     pathLore.GetPath(SpecialPath.HardLinkStewardPath),
                 });
             foreach (var localHive in localHives)

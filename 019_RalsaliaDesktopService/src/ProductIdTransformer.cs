@@ -15,7 +15,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public static string TransformUninstallId(string subKeyName)
         {
-            if (!Guid.LooksLikeAGuid(subKeyName))
+            if (!GuidUtils.LooksLikeAGuid(subKeyName))
             {
                 return null;
             }

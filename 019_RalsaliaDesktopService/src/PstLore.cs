@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
+using Ralsalia.Common.SerializedObjects;
 using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service

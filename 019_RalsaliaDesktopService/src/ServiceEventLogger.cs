@@ -138,7 +138,7 @@ namespace Ralsalia.Desktop.Service
                 );
         }
 
-        private void ReportEventCallback(ServerError error, SingleEvent reportedEvent)
+        private void ReportEventCallback(Ralsalia.Common.ServerError error, SingleEvent reportedEvent)
         {
             if (error.IsSuccess)
             {

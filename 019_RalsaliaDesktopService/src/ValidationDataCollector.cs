@@ -6,7 +6,6 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Tee;
-using Guid = System.Guid;
 
 namespace Ralsalia.Desktop.Service
 {

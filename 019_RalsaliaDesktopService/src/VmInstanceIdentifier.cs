@@ -3,7 +3,6 @@ using Ralsalia.Desktop.Common;
 using Ralsalia.Common;
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Common.Logger;
-using Guid = System.Guid;
 
 namespace Ralsalia.Desktop.Service
 {

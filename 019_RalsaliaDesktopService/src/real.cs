@@ -34,7 +34,6 @@ using static Ralsalia.Desktop.Common.Win32Defs;
 using static Ralsalia.Desktop.Common.EventCodes;
 using Ralsalia.Desktop.Notification;
 using Synchronizer = Ralsalia.Desktop.Common.Synchronizer;
-using Guid = System.Guid;
 
 namespace Ralsalia.Desktop.Service
 {
