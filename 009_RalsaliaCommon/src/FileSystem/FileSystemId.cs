@@ -15,6 +15,14 @@ namespace Ralsalia.Common.FileSystem
             this.id = id;
         }
 
+        /// <summary>
+        /// The file system of one image's staging area; equal image infos give equal ids.
+        /// </summary>
+        public FileSystemId(Ralsalia.Common.SerializedObjects.ImageInfo imageInfo)
+            : this(imageInfo.GetHashCode())
+        {
+        }
+
         public long Id
         {
             get { return id; }
