@@ -130,5 +130,13 @@ namespace Ralsalia.Common.Signatures
         {
             return high.ToString("X16", CultureInfo.InvariantCulture) + low.ToString("X16", CultureInfo.InvariantCulture);
         }
+
+        /// <summary>
+        /// The hex digits in lower case, the form used in file names and in signature lists.
+        /// </summary>
+        public string ToNormalizedString()
+        {
+            return ToString().ToLowerInvariant();
+        }
     }
 }
