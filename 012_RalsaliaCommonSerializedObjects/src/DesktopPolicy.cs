@@ -79,7 +79,7 @@ namespace Ralsalia.Common.SerializedObjects
 		public string InjectAssemblyName { get; set; }
 
 		[XmlElement(Form = System.Xml.Schema.XmlSchemaForm.Unqualified)]
-		public string InjectClassName { get; set; }
+		public string[] InjectClassName { get; set; }
 
 		[XmlElement("Config", Form = System.Xml.Schema.XmlSchemaForm.Unqualified)]
 		public ConfigurationType[] Config { get; set; }
