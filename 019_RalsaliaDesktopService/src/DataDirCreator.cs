@@ -175,7 +175,7 @@ namespace Ralsalia.Desktop.Service
         private HashSet<string> CollectSubdirs(string parent)
         {
             var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            IDirectoryEnumerable dirEnumerable = T.Self.GetDirectoryEnumerable(parent, "*");
+            var dirEnumerable = T.Self.GetDirectoryEnumerable(parent, "*");
             foreach (var file in dirEnumerable)
             {
                 set.Add(PathUtils.FullPath(parent, file.cFileName));

@@ -238,7 +238,7 @@ namespace Ralsalia.Desktop.Service
                Path.AltDirectorySeparatorChar
             }, StringSplitOptions.RemoveEmptyEntries);
          var drive = parts[0];
-         var container = GetManifestVolume(drive);
+         EntryContainer container = GetManifestVolume(drive);
 
          for (int i = 1; i < parts.Length - 1; ++i)
             container = GetManifestDirectory(container, parts[i]);

@@ -1,6 +1,7 @@
 using System.IO;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Desktop.Common;
 using static Ralsalia.Desktop.T;
 using Ralsalia.Desktop.Tee;
 

@@ -510,7 +510,7 @@ namespace Ralsalia.Desktop.Service
 
             // With overwrite set to false, an existing target makes the copy fail instead of being
             // replaced.
-            fileSystem.CopyFile(source, target, overwrite: false);
+            fileSystem.CopyFile(source, target, failIfExists: true);
         }
 
         public static void LogHardLinkStore(HardLinkStore store, string prefix)

@@ -32,7 +32,7 @@ namespace Ralsalia.Desktop.Service
         {
             leastSecurityAttributes = win32Security.GetLeastSecurityAttributes();
             fileOpeners = new List<IFileOpener>();
-            pathTranslators = new List<Ralsalia.Desktop.IPathTranslator>();
+            pathTranslators = new List<IPathTranslator>();
             fileSystems = new List<FileSystemId>();
         }
 

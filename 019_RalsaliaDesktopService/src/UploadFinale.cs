@@ -159,7 +159,7 @@ namespace Ralsalia.Desktop.Service
         {
             // The paths are queued as modifications and their last-uploaded PST state is cleared,
             // so they are sent again.
-            T.Self.GetModificationMailbox().Add(paths);
+            T.Self.GetModificationMailbox().Add(paths, null);
             T.Self.GetPstLore().ClearLastUploaded(paths);
         }
 
