@@ -1,0 +1,88 @@
+using System;
+using Ralsalia.Desktop.Service;
+using Xunit;
+
+namespace Ralsalia.Desktop.Service.Core.Tests
+{
+    [CollectionDefinition("World", DisableParallelization = true)]
+    public class WorldCollection
+    {
+    }
+
+    /// <summary>
+    /// A desktop world whose system folder is C:\Windows\system32 and whose data dir root is made
+    /// on the system volume, as the service's own world does.
+    /// </summary>
+    public class PathWorld : T
+    {
+        public PathWorld()
+        {
+            SetWorld(this);
+        }
+
+        public override string GetFolderPath(Environment.SpecialFolder folder)
+        {
+            return @"C:\Windows\system32";
+        }
+
+        public override string GetNonAlloyedFolderPath(Environment.SpecialFolder folder)
+        {
+            return @"X:\Windows\system32";
+        }
+
+        public override string CreateDataDirRoot(char driveLetter)
+        {
+            return driveLetter + @":\Ralsalia Volume Information\";
+        }
+    }
+
+    [Collection("World")]
+    public class PathLoreTests
+    {
+        private readonly PathLore lore;
+
+        public PathLoreTests()
+        {
+            new PathWorld();
+            lore = new PathLore();
+        }
+
+        [Fact]
+        public void DataFilesSitInTheDataDirOfTheSystemVolume()
+        {
+            Assert.Equal(@"C:\Ralsalia Volume Information\PvdManifest.bin", lore.GetPath(SpecialPath.PvdManifestPath));
+            Assert.Equal(@"C:\Ralsalia Volume Information\Hints.bin.bak", lore.GetPath(SpecialPath.HintsBackupPath));
+        }
+
+        [Fact]
+        public void StagedCopiesSitInTheStagingArea()
+        {
+            Assert.Equal(@"C:\Ralsalia Volume Information\StagingArea\StreamingManifest.bin", lore.GetPath(SpecialPath.TempStreamingManifestPath));
+            Assert.Equal(@"C:\Ralsalia Volume Information\StagingArea\LocalManifest.bin", lore.GetPath(SpecialPath.TempLocalManifestPath));
+        }
+
+        [Fact]
+        public void WindowsFolderIsTheParentOfSystem32()
+        {
+            Assert.Equal(@"C:\Windows\", lore.GetPath(SpecialPath.WindowsDir));
+            Assert.Equal(@"X:\Windows\MirageNative.log", lore.GetPath(SpecialPath.NonAlloyedMirageNativeLogPath));
+        }
+
+        [Fact]
+        public void NonAlloyedDataDirMovesToTheWinPeVolume()
+        {
+            Assert.Equal(@"X:\Ralsalia Volume Information\", lore.GetPath(SpecialPath.NonAlloyedDataDir));
+        }
+    }
+
+    public class GuidUtilsTests
+    {
+        [Fact]
+        public void OnlyABracedGuidLengthStringLooksLikeAGuid()
+        {
+            Assert.True(GuidUtils.LooksLikeAGuid("{4D36E967-E325-11CE-BFC1-08002BE10318}"));
+            Assert.False(GuidUtils.LooksLikeAGuid("4D36E967-E325-11CE-BFC1-08002BE10318"));
+            Assert.False(GuidUtils.LooksLikeAGuid("{short}"));
+        }
+    }
+}
