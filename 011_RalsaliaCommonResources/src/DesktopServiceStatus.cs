@@ -34,6 +34,10 @@ namespace Ralsalia.Common.SerializedObjects
         /// The policy in force; the tray fetches its configuration when this changes.
         /// </summary>
         public PolicyIdentifier policyId;
+        public bool needStreaming;
+        public bool isReferenceMachine;
+        public string authenticationUserMessage;
+        public DesktopTransferProgress ignitionProgress = new DesktopTransferProgress();
 
         /// <summary>
         /// True when lastUploadSnapshotTime holds a time that a date can be made of.
