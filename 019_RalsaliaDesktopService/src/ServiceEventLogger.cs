@@ -33,7 +33,7 @@ namespace Ralsalia.Desktop.Service
 
         public void Log(EventLogEntryType level, MajorCode majorCode, MinorCode minorCode, string message)
         {
-            Log(EventType.ErrorReport, level, majorCode, minorCode, message);
+            Log(EventType.Clients, level, majorCode, minorCode, message);
         }
 
         public void LogOperationProgress(EventLogEntryType level, MinorCode minorCode, string message)
@@ -138,7 +138,7 @@ namespace Ralsalia.Desktop.Service
                 );
         }
 
-        private void ReportEventCallback(ServerError error, SingleEvent reportedEvent)
+        private void ReportEventCallback(Ralsalia.Common.ServerError error, SingleEvent reportedEvent)
         {
             if (error.IsSuccess)
             {
