@@ -4,6 +4,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
 
     using global::Management.ClientCommon;
+    using global::Management.ClientCommon.Presenters;
     using global::Management.ClientCommon.Views;
     using global::Management.ClientCommon.Windows;
 

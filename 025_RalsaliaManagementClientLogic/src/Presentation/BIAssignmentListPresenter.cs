@@ -80,9 +80,9 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
         public void SetStatusFilter(AssignmentStatus status)
         {
-            if (status != AssignmentStatus.NotSet)
+            if (status != AssignmentStatus.Total)
             {
-                AssignmentStatusFilter = FilterExpressions.And(new FilterDescription(ElementProperties.AssignmentStatusElement, QueryFilterOperator.Eq, (int)status));
+                AssignmentStatusFilter = FilterExpressions.And(new FilterDescription(ElementProperties.ASSIGNMENT_STATUS, QueryFilterOperator.Eq, (int)status));
                 this.ApplicationFilter = AssignmentStatusFilter;
             }
             else
@@ -113,8 +113,8 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             FilterExpression relatedFilter;
             if (showHistory == false)
             {
-                relatedFilter = filter == null ? FilterExpressions.And(new FilterDescription(ElementProperties.OnlyCurrentElement, QueryFilterOperator.Eq, false)) :
-                        FilterExpressions.And(new List<FilterDescription> { new FilterDescription(ElementProperties.OnlyCurrentElement, QueryFilterOperator.Eq, false) },
+                relatedFilter = filter == null ? FilterExpressions.And(new FilterDescription(ElementProperties.ASSIGNMENT_OBSOLETE, QueryFilterOperator.Eq, false)) :
+                        FilterExpressions.And(new List<FilterDescription> { new FilterDescription(ElementProperties.ASSIGNMENT_OBSOLETE, QueryFilterOperator.Eq, false) },
                                         new List<FilterExpression> { filter });
             }
             else
@@ -140,7 +140,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 // navigation filter.
                 this.assignmentListView.ViewEnvironment.Snapin.GetViewRequestArgs(
                     this.assignmentListView.ViewEnvironment.ServerIP).CvdInfo = null;
-                this.SetFilters(new List<FilterDescription> { new FilterDescription(ElementProperties.TargetPvdIdElement, QueryFilterOperator.Eq, cvdInfo.PvdId.Id) });
+                this.SetFilters(new List<FilterDescription> { new FilterDescription(ElementProperties.ASSIGNMENT_CVD_ID, QueryFilterOperator.Eq, cvdInfo.PvdId.Id) });
                 this.SetShowingHistoryStatus(false);
                 // ResetFilters rebuilds the view through SetStatusFilter, so no separate
                 // RebuildView is needed on these paths.
@@ -155,7 +155,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             {
                 this.assignmentListView.ViewEnvironment.Snapin.GetViewRequestArgs(
                     this.assignmentListView.ViewEnvironment.ServerIP).TaskInfo = null;
-                this.SetFilters(new List<FilterDescription> { new FilterDescription(ElementProperties.TaskIdElement, QueryFilterOperator.Eq, taskInfo.TaskId.Id) });
+                this.SetFilters(new List<FilterDescription> { new FilterDescription(ElementProperties.ASSIGNMENT_TASK_ID, QueryFilterOperator.Eq, taskInfo.TaskId.Id) });
                 // Task navigation turns history on, while CVD navigation turns it off; base image
                 // navigation leaves it as it was.
                 this.SetShowingHistoryStatus(true);
@@ -172,8 +172,8 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                     this.assignmentListView.ViewEnvironment.ServerIP).BaseImageInfo = null;
                 this.SetFilters(new List<FilterDescription>
                                     {
-                                        new FilterDescription(ElementProperties.BaseImageNameElement, QueryFilterOperator.Eq, baseIMageInfo.Name),
-                                        new FilterDescription(ElementProperties.BaseImageVersionElement, QueryFilterOperator.Eq, baseIMageInfo.BiIdentifier.Version)
+                                        new FilterDescription(ElementProperties.ASSIGNMENT_BASE_IMAGE_NAME, QueryFilterOperator.Eq, baseIMageInfo.Name),
+                                        new FilterDescription(ElementProperties.ASSIGNMENT_BASE_IMAGE_VERSION, QueryFilterOperator.Eq, baseIMageInfo.BiIdentifier.Version)
                                     });
                 this.ResetFilters();
                 return;
@@ -191,8 +191,8 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
         private void ResetFilters()
         {
-            this.SetStatusFilter(AssignmentStatus.NotSet);
-            this.assignmentListView.FireCounterFilterSelectionChanged(AssignmentStatus.NotSet);
+            this.SetStatusFilter(AssignmentStatus.Total);
+            this.assignmentListView.FireCounterFilterSelectionChanged(AssignmentStatus.Total);
         }
 
         /// <summary>
@@ -222,18 +222,18 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
             ASyncInvoke(() =>
                             {
-                                // NotSet adds no status clause, so this page counts all
+                                // Total adds no status clause, so this page counts all
                                 // assignments under the current user filter.
-                                totalResult = GetAssignmentsPage(AssignmentStatus.NotSet);
+                                totalResult = GetAssignmentsPage(AssignmentStatus.Total);
                                 blockedResult = GetAssignmentsPage(AssignmentStatus.Blocked);
-                                pendingBiCopyResult = GetAssignmentsPage(AssignmentStatus.PendingBaseImageCopy);
+                                pendingBiCopyResult = GetAssignmentsPage(AssignmentStatus.PendingBiCopy);
                                 pendingResult = GetAssignmentsPage(AssignmentStatus.Pending);
                                 cancelledResult = GetAssignmentsPage(AssignmentStatus.Cancelled);
                                 throttledResult = GetAssignmentsPage(AssignmentStatus.Throttled);
                                 downloadingResult = GetAssignmentsPage(AssignmentStatus.Downloading);
                                 committingResult = GetAssignmentsPage(AssignmentStatus.Committing);
                                 rejectedResult = GetAssignmentsPage(AssignmentStatus.Rejected);
-                                doneResult = GetAssignmentsPage(AssignmentStatus.Committed);
+                                doneResult = GetAssignmentsPage(AssignmentStatus.Done);
                             },
                             () =>
                                 {
@@ -266,7 +266,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 {
                     ApplicationFilter = CreateStatusFilter(status),
                     QuickSearch = pagingModel.QuickSearch,
-                    SortBy = ElementProperties.TargetPvdIdElement,
+                    SortBy = ElementProperties.ASSIGNMENT_CVD_ID,
                     Order = ElementsOrder.ASCENDING,
                     PageIndex = 0,
                     PageSize = snapin.Loader.PageSize
@@ -285,13 +285,13 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 filter = pagingModel.UserFilter.GetQueryExpression();
 
             FilterExpression relatedFilter;
-            if (assignmentStatus == AssignmentStatus.NotSet)
+            if (assignmentStatus == AssignmentStatus.Total)
             {
                 relatedFilter = filter;
             }
             else
             {
-                var statusFilterDescription = new FilterDescription(ElementProperties.AssignmentStatusElement, QueryFilterOperator.Eq, (int)assignmentStatus);
+                var statusFilterDescription = new FilterDescription(ElementProperties.ASSIGNMENT_STATUS, QueryFilterOperator.Eq, (int)assignmentStatus);
 
                 // An empty user filter is dropped so the status clause is not ANDed with an empty
                 // expression.
@@ -326,7 +326,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             
             foreach (AssignmentInfo assignment in assignments)
             {
-                if (assignment.Status != AssignmentStatus.Committed)
+                if (assignment.Status != (int)AssignmentStatus.Done)
                 {
                     onlyCommittedApply = false;
                 }

@@ -17,7 +17,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
     /// Chooses collections for one image. InitCollections loads them for a PvdId, and
     /// AddedCollections exposes what was added before Commit.
     /// </summary>
-    public interface ICollectionChooserPresenter : Management.ClientCommon.Presenters.IPresenter {
+    public interface ICollectionChooserPresenter : global::Management.ClientCommon.Presenters.IPresenter {
         void Commit();
         void InitControl(ICollectionControl control);
         IList<CollectionInfo> AddedCollections { get; }

@@ -75,12 +75,12 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
             // Error and SecurityAccessDenied show a dialog only on the transition into that state,
             // because the early return above suppresses repeats.
-            if (status == ServerStatus.Error)
+            if (status == ServerStatus.CommunicationError)
             {
                 ((IManagementConsole)rootNode.Snapin).ShowErrorDialog(ManagementStrings.ServerCommunicationError(serverIp), ManagementStrings.ServerConnection());
             }
 
-            if (status == ServerStatus.SecurityAccessDenied)
+            if (status == ServerStatus.AuthorizationError)
             {
                 ((IManagementConsole)rootNode.Snapin).ShowErrorDialog(ManagementStrings.AccessIsDenied(), ManagementStrings.SecurityError());
             }
@@ -92,13 +92,13 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         {
             switch (status)
             {
-                case ServerStatus.OK:
+                case ServerStatus.Up:
                     return ManagementStrings.EvteToMirageServerName(address);
-                case ServerStatus.Error:
+                case ServerStatus.CommunicationError:
                     return ManagementStrings.EvteToMirageServerName(address) + ManagementStrings.CommunicationError();
-                case ServerStatus.SecurityAccessDenied:
+                case ServerStatus.AuthorizationError:
                     return ManagementStrings.EvteToMirageServerName(address) + ManagementStrings.AuthorizationError();
-                case ServerStatus.Connecting:
+                case ServerStatus.InitializingCommunication:
                     return ManagementStrings.EvteToMirageServerName(address) + ManagementStrings.Connecting();
                 default:
                     return ManagementStrings.EvteToMirageServerName(address) + ManagementStrings.ServerDown();
@@ -233,7 +233,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             // any node reaches the tree.
             serverNodes.Add(serverIp, serverNode);
 
-            UpdateServerNode(serverNode, serverIp, ServerStatus.Connecting);
+            UpdateServerNode(serverNode, serverIp, ServerStatus.InitializingCommunication);
             // Inserting at index 0 puts the newest server at the top of the root's children.
             rootNode.ChildNodes.Insert(0, serverNode);
             // The remove action first tears down the timer, the refresher and the node, then
@@ -267,20 +267,20 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 serverNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.TaskMonitoring(), "tasks", true, ClientEnvironment.NodeTypes.TasksListViewNodeType, NodeType.TasksContainer));
             }
 
-            if (UserActionPermissions.ActionPermission(serverIp, UserActions.ManageInventory) ||
-                UserActionPermissions.ActionPermission(serverIp, UserActions.ManageDevices))
+            if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewCvds) ||
+                UserActionPermissions.ActionPermission(serverIp, UserActions.ViewDevices))
             {
                 IManagementTreeNode inventoryNode = nodeCreator.CreateTreeNode(serverIp, ManagementStrings.Inventory(), "cvds", false, NodeType.Undefined);
                 serverNode.ChildNodes.Add(inventoryNode);
 
-                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ManageInventory))
+                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewCvds))
                 {
                     inventoryNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.AllCVDs(), "cvds", true, ClientEnvironment.NodeTypes.CvdListViewNodeType, NodeType.Cvd));
                     inventoryNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.Archive(), "archive", true, ClientEnvironment.NodeTypes.ArchiveCvdListViewNodeType, NodeType.Undefined));
                     inventoryNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.Collections(), "cvds", false, ClientEnvironment.NodeTypes.CollectionListViewNodeType, NodeType.Collection));
                     inventoryNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.ProblematicCvds(), "problematic_cvds", true, ClientEnvironment.NodeTypes.ProblematicCvdListViewNodeType, NodeType.WorstCvdOffenders));
                 }
-                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ManageDevices))
+                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewDevices))
                 {
                     inventoryNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.AssignedDevices(), "device", true, ClientEnvironment.NodeTypes.AssignedListViewNodeType, NodeType.Assigned));
                     inventoryNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.PendingDevices(), "device_inventory_pending", true, ClientEnvironment.NodeTypes.PendingListViewNodeType, NodeType.InventoryPending));
@@ -289,29 +289,29 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             }
 
             // biNode stays null unless one of the three permissions holds; layer children are only
-            // added for ManageBi or ManageReferenceCvds, so a user with ManageFolders alone gets
+            // added for ViewBaseImages or ViewReferenceCvds, so a user with ManageFolders alone gets
             // an empty composer node.
             IManagementTreeNode biNode = null;
-            if (UserActionPermissions.ActionPermission(serverIp, UserActions.ManageBi) ||
-                UserActionPermissions.ActionPermission(serverIp, UserActions.ManageReferenceCvds) ||
+            if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewBaseImages) ||
+                UserActionPermissions.ActionPermission(serverIp, UserActions.ViewReferenceCvds) ||
                 UserActionPermissions.ActionPermission(serverIp, UserActions.ManageFolders))
             {
                 biNode = nodeCreator.CreateTreeNode(serverIp, ManagementStrings.ImageComposer(), "base_images", false, NodeType.Undefined);
                 serverNode.ChildNodes.Add(biNode);
             }
 
-            if (UserActionPermissions.ActionPermission(serverIp, UserActions.ManageBi) ||
-                UserActionPermissions.ActionPermission(serverIp, UserActions.ManageReferenceCvds))
+            if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewBaseImages) ||
+                UserActionPermissions.ActionPermission(serverIp, UserActions.ViewReferenceCvds))
             {
                 if (biNode != null)
                 {
                     biNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.BaseLayers(), "base_images", true, ClientEnvironment.NodeTypes.BaseLayerListViewNodeType, NodeType.Undefined));
                     biNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.AppLayers(), "app_layer", true, ClientEnvironment.NodeTypes.AppLayerListViewNodeType, NodeType.Undefined));
-                    if (UserActionPermissions.ActionPermission(serverIp, UserActions.ManageReferenceCvds))
+                    if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewReferenceCvds))
                     {
                         biNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.ReferenceCvds(), "reference_cvds", true, ClientEnvironment.NodeTypes.ReferenceCvdListViewNodeType, NodeType.Reference));
                     }
-                    if (UserActionPermissions.ActionPermission(serverIp, UserActions.ManageLayerRules))
+                    if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewBiRules))
                     {
                         biNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.LayerRules(), "base_images", true, ClientEnvironment.NodeTypes.BiRulesListViewNodeType, NodeType.Undefined));
                     }
@@ -334,17 +334,17 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 folders.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.All(), "folders", true, ClientEnvironment.NodeTypes.AllDriversListViewNodeType, NodeType.Undefined));
             }
 
-            if (UserActionPermissions.ActionPermission(serverIp, UserActions.Reporting))
+            if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewReports))
             {
 
                 IManagementTreeNode reportsNode = nodeCreator.CreateTreeNode(serverIp, ManagementStrings.Reports(), "reports", false, NodeType.Undefined);
                 serverNode.ChildNodes.Add(reportsNode);
-                if (UserActionPermissions.ActionPermission(serverIp, UserActions.Configuration))
+                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewConfiguration))
                 {
                     IManagementTreeNode serverStorageUsageNode = nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.StorageUsage(), "reports", true, ClientEnvironment.NodeTypes.ServerStorageReportsListViewNodeType, NodeType.Undefined);
                     reportsNode.ChildNodes.Add(serverStorageUsageNode);
                 }
-                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ManageBi))
+                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewBaseImages))
                 {
                     IManagementTreeNode biUpdateDryRunsNode = nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.LayerDry_Run_Programs(), "reports", true, ClientEnvironment.NodeTypes.BIUpdateDryRunProgramLevelReportsListViewNodeType, NodeType.Undefined);
                     reportsNode.ChildNodes.Add(biUpdateDryRunsNode);
@@ -352,13 +352,13 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                     IManagementTreeNode biUpdateDryRunsModuleNode = nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.LayerDry_Run_Modules(), "reports", true, ClientEnvironment.NodeTypes.BIUpdateDryRunModuleLevelReportsListViewNodeType, NodeType.Undefined);
                     reportsNode.ChildNodes.Add(biUpdateDryRunsModuleNode);                
                 }
-                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ManageDevices))
+                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewDevices))
                 {
                     IManagementTreeNode deviceHardwareReportNode = nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.DeviceHardwareReport(), "reports", true, ClientEnvironment.NodeTypes.DeviceHardwareReportsListViewNodeType, NodeType.Undefined);
                     reportsNode.ChildNodes.Add(deviceHardwareReportNode);
                 }
 
-                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewIntegrityReport))
+                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewReports))
                 {
                     IManagementTreeNode cvdIntegrityReportNode = nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.CvdIntegrityReport(), "reports", true, ClientEnvironment.NodeTypes.CvdIntegrityReportsListViewNodeType, NodeType.CvdIntegrityReport);
                     reportsNode.ChildNodes.Add(cvdIntegrityReportNode);
@@ -368,44 +368,44 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 }
             }
 
-            if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewLogEvents) ||
-                UserActionPermissions.ActionPermission(serverIp, UserActions.ViewManagerJournal))
+            if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewEvents) ||
+                UserActionPermissions.ActionPermission(serverIp, UserActions.ViewTransactions))
             {
                 IManagementTreeNode logsNode = nodeCreator.CreateTreeNode(serverIp, ManagementStrings.Logs(), "logs", false, NodeType.Undefined);
                 serverNode.ChildNodes.Add(logsNode);
-                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewLogEvents))
+                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewEvents))
                 {
                     logsNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.EventLog(), "logs", true, ClientEnvironment.NodeTypes.SystemEventListViewNodeType, NodeType.SystemLog));
                     logsNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.ManagerJournal(), "logs", true, ClientEnvironment.NodeTypes.AuditEventListViewNodeType, NodeType.Undefined));
                 }
-                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewManagerJournal))
+                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewTransactions))
                 {
                     logsNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.TransactionLog(), "logs", true, ClientEnvironment.NodeTypes.TransactionListViewNodeType, NodeType.TransactionLog));
                 }
             }
 
-            if (UserActionPermissions.ActionPermission(serverIp, UserActions.ManageUsersAndRoles))
+            if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewSecurityRoles))
             {
                 serverNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithView(serverIp, ManagementStrings.UsersAndRoles(), "users_and_roles", false, ClientEnvironment.NodeTypes.RoleListViewNodeType,
                     ClientEnvironment.NodeTypes.RolesViewContainerType, NodeType.Undefined));
             }
 
-            if (UserActionPermissions.ActionPermission(serverIp, UserActions.Configuration))
+            if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewConfiguration))
             {
                 IManagementTreeNode configurationNode = nodeCreator.CreateTreeNode(serverIp, ManagementStrings.SystemConfiguration(), "configuration", false, NodeType.Undefined);
                 serverNode.ChildNodes.Add(configurationNode);
-                if (UserActionPermissions.ActionPermission(serverIp, UserActions.Configure))
+                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ManageConfiguration))
                 {
                     configurationNode.AddAction(ManagementStrings.Settings(), -1, () => ConfigureAction(serverIp));
                 }
                 configurationNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.Servers(), "servers", true, ClientEnvironment.NodeTypes.ServerListNodeType, NodeType.Undefined));
                 configurationNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.Volumes(), "volumes", true, ClientEnvironment.NodeTypes.VolumeListNodeType, NodeType.Undefined));
                 configurationNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.Gateways(), "gateways", true, ClientEnvironment.NodeTypes.GatewayServerListNodeType, NodeType.Undefined));
-                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ManageDevices))
+                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewDevices))
                 {
                     configurationNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.BranchReflectors(), "proxies", true, ClientEnvironment.NodeTypes.ProxyListViewNodeType, NodeType.Proxy));
                 }
-                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ManageCvdPolicies))
+                if (UserActionPermissions.ActionPermission(serverIp, UserActions.ViewPolicies))
                 {
                     configurationNode.ChildNodes.Add(nodeCreator.CreateTreeNodeWithListView(serverIp, ManagementStrings.CvdPolicies(), "policies", true, ClientEnvironment.NodeTypes.PolicyListViewNodeType, NodeType.Undefined));
                 }
@@ -583,13 +583,13 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                     if (e is System.ServiceModel.Security.SecurityAccessDeniedException)
                     {
                         logger.Info("Authorization Error", e);
-                        SetServerConnectionStatus(serverIp, ServerStatus.SecurityAccessDenied);
+                        SetServerConnectionStatus(serverIp, ServerStatus.AuthorizationError);
                         return;
                     }
                     if (ManagementCommunicationErrors.IsCommunicationError(e))
                     {
                         logger.InfoFormat("Communication Error: " + e.Message);
-                        SetServerConnectionStatus(serverIp, ServerStatus.Error);
+                        SetServerConnectionStatus(serverIp, ServerStatus.CommunicationError);
                         return;
                     }
                     //Log all other exceptions
@@ -616,10 +616,10 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             // SecurityAccessDenied are never produced here, only from the exception callback.
             if (total == 0 || up == 0)
             {
-                return ServerStatus.NotAvailable;
+                return ServerStatus.Down;
             }
 
-            return ServerStatus.OK;
+            return ServerStatus.Up;
         }
 
         /// <summary>

@@ -88,14 +88,14 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 logger.Error("Authorization Error", e);
                 // An access-denied error marks the server as an authentication failure rather than
                 // a connection failure.
-                snapin.SetServerConnectionStatus(serverIp, ServerStatus.AuthenticationFailure);
+                snapin.SetServerConnectionStatus(serverIp, ServerStatus.AuthorizationError);
             }
             else
             {
                 logger.Error("Server or Snapin Error", e);
                 if (ManagementCommunicationErrors.IsCommunicationError(e))
                 {
-                    snapin.SetServerConnectionStatus(serverIp, ServerStatus.ConnectionFailure);
+                    snapin.SetServerConnectionStatus(serverIp, ServerStatus.CommunicationError);
                 }
             }
 

@@ -78,9 +78,9 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 			// Shows only unacknowledged events of the requested type and severity.
 			var filterDescriptions = new List<FilterDescription>
 			{
-				new FilterDescription( ElementProperties.EventType, QueryFilterOperator.Eq, (byte) request.Type ),
-				new FilterDescription( ElementProperties.EventSeverity, QueryFilterOperator.Eq, (byte) request.Severity ),
-				new FilterDescription( ElementProperties.EventIsAcknowledged, QueryFilterOperator.Eq, false )
+				new FilterDescription( ElementProperties.EVENT_TYPE, QueryFilterOperator.Eq, (byte) request.Type ),
+				new FilterDescription( ElementProperties.EVENT_SEVERITY, QueryFilterOperator.Eq, (byte) request.Severity ),
+				new FilterDescription( ElementProperties.EVENT_ACK, QueryFilterOperator.Eq, false )
 			};
 
 			SetFilters( filterDescriptions );
@@ -102,7 +102,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 			// it asks about deleting only the filtered ones. The delete itself always uses the
 			// user filter expression.
 			EventListViewActions action = UserFilter.RowDescriptions.Count == 0 ?
-				EventListViewActions.DeleteAll : EventListViewActions.FilteredEvents;
+				EventListViewActions.DeleteAll : EventListViewActions.DeleteEvents;
 
 			bool confirmed = eventListView.ShowConfirmActionMessage( action );
 			if ( confirmed )

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Management.ClientLogic.Controllers;
 using Ralsalia.Management.Common;
 using ManagementStrings = Ralsalia.Common.ManagementStrings;
 using Action = System.Action;
@@ -23,7 +24,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // Must be assigned before base.OnInitialize, which builds the presenter; LayerType 1
             // selects application layers.
             DefaultApplicationFilter = FilterExpressions.And(
-                   new FilterDescription(ElementProperties.LayerType, QueryFilterOperator.Eq, 1));
+                   new FilterDescription(ElementProperties.BASE_IMAGE_LAYER_TYPE, QueryFilterOperator.Eq, 1));
             
             return base.OnInitialize();
         }

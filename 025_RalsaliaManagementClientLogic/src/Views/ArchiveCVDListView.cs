@@ -19,7 +19,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class ReferenceColumn : GenericColumnInfo<ManagementCvdInfo>
         {
-            public ReferenceColumn(bool visible) : base(ElementProperties.ManagementArchiveCVDReference, 120, visible)
+            public ReferenceColumn(bool visible) : base(ElementProperties.CVD_IS_REFERENCE, 120, visible)
             {
             }
 
@@ -96,30 +96,30 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             // Each action is added only when the user holds the matching permission, otherwise its
             // field stays null.
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ManagementDeleteCvds))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DeleteCvd))
             {
                 deleteAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.DeleteFromInventory(), (OnRemoveAction), 
                     ToolbarIcon.Delete);
             }
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ManagementModifyCvds))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ArchiveCvd))
             {
                 archiveAction = AddListViewItemContextMenuAction(ManagementStrings.UnArchive() + "...", (OnUnArchiveAction));
             }
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ManagementMoveCvds))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.MoveCvd))
             {
                 AddListViewItemContextMenuAction(ManagementStrings.MoveToADifferentVolumeDots(), (OnMoveAction));
             }
             AddSelectionActionSeparator();
 
             // History needs both attribute-read and history-read permission.
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ManagementAttributeReadCvds) && UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ManagementHistoryReadCvds))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds) && UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewTransactions))
             {
                 historyAction = AddListViewItemContextMenuAction(ManagementStrings.ViewHistory(), (OnViewHistoryAction));
             }
 
             // Properties is added for every user, whatever their permissions.
             propertyAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Properties(), (OnShowPropertiesAction),
-                                                                        ToolbarIcon.Properties);
+                                                                        ToolbarIcon.Props);
 
             return new ArchiveCvdListPresenter(this, SnapIn.ManagementApi(ViewEnvironment.ServerIP), providerModel,
                                         new System.Windows.Forms.Timer());

@@ -42,7 +42,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                            new AgnColumn(false),
                            new GuidColumn(true),
                            new HALColumn(true),
-                           new OperationTimeColumn(ElementProperties.OperationTime, true),
+                           new OperationTimeColumn(ElementProperties.CONTAINER_ASSIGNED_SINCE_TIME, true),
                            new BuildVersionColumn(false),
                            new OsLicenseColumn(false),
                            new ClientStatusColumn(false),
@@ -91,14 +91,14 @@ namespace Ralsalia.Management.ClientLogic.Views
             AssignedListPresenter presenter = Init();
             
             // set the permissions
-            bool suspendUserAvail = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.Suspend);
-            bool resumeUserAvail = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.Resume);
-            bool syncUserAvail = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.Sync);
+            bool suspendUserAvail = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.SuspendDevice);
+            bool resumeUserAvail = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ResumeDevice);
+            bool syncUserAvail = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ForceUploadDevice);
             bool restartDeviceUserAvail = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.RestartDevice);
             // Either go-to permission is enough to add the menu item. The per-device check happens
             // in UpdateActionEnabling.
-            bool gotoDeviceUserAvail = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.Goto) ||
-                                       UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ConfigGoto);
+            bool gotoDeviceUserAvail = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds) ||
+                                       UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewReferenceCvds);
 
             // add items to the context menu.
             if (suspendUserAvail)
@@ -118,7 +118,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 this.wakeupAction = AddListViewItemContextMenuAndToolbarAction(
                     ManagementStrings.SyncDevice(),
                     OnWakeupAction,
-                    ToolbarIcon.ContainerSync);
+                    ToolbarIcon.Sync);
             }
             // Sync starts disabled and becomes enabled only once a selection exists, through
             // OnSelectionChanged.
@@ -129,9 +129,9 @@ namespace Ralsalia.Management.ClientLogic.Views
             bool isAddSysReport = AddSysReportAction();
 
             bool isBranchReflectorPermission =
-                UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ConfigProxy);
+                UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ProxyDevice);
             bool isShowPotentialBrs =
-                UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ShowPotentialBrs);
+                UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewDevices);
             bool isBranchReflectorActionAvaliable = isBranchReflectorPermission || isShowPotentialBrs;
             // A separator closes the first group only if at least one action was, or later will
             // be, placed in it.
@@ -365,11 +365,11 @@ namespace Ralsalia.Management.ClientLogic.Views
                     if (selectedDevices.Count == 1)
                     {
                         // The permission to check depends on the device: PvdRef devices need
-                        // ConfigGoto, others need Goto. The menu item exists if either permission
+                        // ViewReferenceCvds, others need ViewCvds. The menu item exists if either permission
                         // is held, but it is enabled only when the one matching this device is
                         // held.
                         UserActions perm = (selectedDevices[0].PvdRef) ? 
-                            UserActions.ConfigGoto : UserActions.Goto;
+                            UserActions.ViewReferenceCvds : UserActions.ViewCvds;
 
                         gotoEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, perm);
                     }
@@ -468,7 +468,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class ClientStatusColumn : GenericColumnInfo<ContainerInfo>
         {
             public ClientStatusColumn(bool visible)
-                : base(ElementProperties.ClientStatus, 120, visible)
+                : base(ElementProperties.CONTAINER_CLIENT_STATUS, 120, visible)
             {
             }
 
@@ -491,7 +491,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class CvdColumn : GenericColumnInfo<ContainerInfo>
         {
             public CvdColumn(bool visible)
-                : base(ElementProperties.Cvd, visible)
+                : base(ElementProperties.CONTAINER_CVD, visible)
             {
             }
 
@@ -511,15 +511,15 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class OperationProgressColumn : GenericColumnInfo<ContainerInfo>
         {
             public OperationProgressColumn(bool visible)
-                : base(ElementProperties.OperationProgress, 120, visible)
+                : base(ElementProperties.CONTAINER_OPERATION_PROGRESS, 120, visible)
             {
             }
 
             public override ColumnType ColumnType
             {
-                // A Function column draws its cell from CalculatePresentedIcon; here that is the
+                // A ProgressBar column draws its cell from CalculatePresentedIcon; here that is the
                 // raw progress value.
-                get { return ColumnType.Function; }
+                get { return ColumnType.ProgressBar; }
             }
 
             public override object CalculatePresentedIcon(object item)
@@ -544,7 +544,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DownloadTotalByteCountColumn : ByteCountColumn<ContainerInfo>
         {
             public DownloadTotalByteCountColumn(bool visible)
-                : base(ElementProperties.DownloadTotalByteCount, visible)
+                : base(ElementProperties.CONTAINER_DOWNLOAD_TOTAL_BYTE_COUNT, visible)
             {
             }
 
@@ -564,7 +564,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DownloadTotalByteDoneColumn : ByteCountColumn<ContainerInfo>
         {
             public DownloadTotalByteDoneColumn(bool visible)
-                : base(ElementProperties.DownloadTotalByteDone, visible)
+                : base(ElementProperties.CONTAINER_DOWNLOAD_TOTAL_BYTE_DONE, visible)
             {
             }
 
@@ -583,7 +583,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DownloadTotalFileCountColumn : GenericColumnInfo<ContainerInfo>
         {
             public DownloadTotalFileCountColumn(bool visible)
-                : base(ElementProperties.DownloadTotalFileCount, 65, visible)
+                : base(ElementProperties.CONTAINER_DOWNLOAD_TOTAL_FILE_COUNT, 65, visible)
             {
             }
 
@@ -602,7 +602,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DownloadTotalFileDoneColumn : GenericColumnInfo<ContainerInfo>
         {
             public DownloadTotalFileDoneColumn(bool visible)
-                : base(ElementProperties.DownloadTotalFileDone, 65, visible)
+                : base(ElementProperties.CONTAINER_DOWNLOAD_TOTAL_FILE_DONE, 65, visible)
             {
             }
 
@@ -621,7 +621,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class LastDownloadTimeColumn : GenericColumnInfo<ContainerInfo>
         {
             public LastDownloadTimeColumn(bool visible)
-                : base(ElementProperties.LastDownloadTime, 120, visible)
+                : base(ElementProperties.CONTAINER_DOWNLOAD_TIME, 120, visible)
             {
             }
 
@@ -646,7 +646,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class UploadTotalByteCountColumn : ByteCountColumn<ContainerInfo>
         {
             public UploadTotalByteCountColumn(bool visible)
-                : base(ElementProperties.UploadTotalByteCount, visible)
+                : base(ElementProperties.CONTAINER_UPLOAD_TOTAL_BYTE_COUNT, visible)
             {
             }
 
@@ -665,7 +665,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class UploadTotalByteDoneColumn : ByteCountColumn<ContainerInfo>
         {
             public UploadTotalByteDoneColumn(bool visible)
-                : base(ElementProperties.UploadTotalByteDone, visible)
+                : base(ElementProperties.CONTAINER_UPLOAD_TOTAL_BYTE_DONE, visible)
             {
             }
 
@@ -684,7 +684,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class UploadTotalFileCountColumn : GenericColumnInfo<ContainerInfo>
         {
             public UploadTotalFileCountColumn(bool visible)
-                : base(ElementProperties.UploadTotalFileCount, 65, visible)
+                : base(ElementProperties.CONTAINER_UPLOAD_TOTAL_FILE_COUNT, 65, visible)
             {
             }
 
@@ -703,7 +703,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class UploadTotalFileDoneColumn : GenericColumnInfo<ContainerInfo>
         {
             public UploadTotalFileDoneColumn(bool visible)
-                : base(ElementProperties.UploadTotalFileDone, 65, visible)
+                : base(ElementProperties.CONTAINER_UPLOAD_TOTAL_FILE_DONE, 65, visible)
             {
             }
 
@@ -722,7 +722,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class RateColumn : GenericColumnInfo<ContainerInfo>
         {
             public RateColumn(bool visible) :
-                base(ElementProperties.Rate, 65, visible)
+                base(ElementProperties.CONTAINER_NET_RATE, 65, visible)
             {
             }
 

@@ -26,11 +26,11 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // Only machines whose proxy state is not None are queried, which limits the list to
             // machines acting as proxies.
-            base.PageProperties.ApplicationFilter = FilterExpressions.And(new FilterDescription(ElementProperties.ContainerState, QueryFilterOperator.Neq, ProxyState.None));
+            base.PageProperties.ApplicationFilter = FilterExpressions.And(new FilterDescription(ElementProperties.CONTAINER_PROXY, QueryFilterOperator.Neq, ProxyState.Disabled));
             // The comparers let the paging model match rows by container id and detect content
             // changes between refreshes, and the copier copies updated fields onto the existing
             // items.
-            PagingModel<ContainerInfo, ContainerId> model = new PagingModel<ContainerInfo, ContainerId>(SnapIn.ManagementApi(base.ViewEnvironment.ServerIP).CreateContainersQuery(ContainerType.MachineContainer), base.PageProperties, new ContainerInfoIdentityComparer(), new ContainerInfoContentComparer(this), new ContainerIdentityExtractor(), new ReflectionObjectCopier<ContainerInfo>());
+            PagingModel<ContainerInfo, ContainerId> model = new PagingModel<ContainerInfo, ContainerId>(SnapIn.ManagementApi(base.ViewEnvironment.ServerIP).CreateContainersQuery(ContainerType.Assigned), base.PageProperties, new ContainerInfoIdentityComparer(), new ContainerInfoContentComparer(this), new ContainerIdentityExtractor(), new ReflectionObjectCopier<ContainerInfo>());
             // This builds the presenter from ServerIP, while the query above uses
             // ViewEnvironment.ServerIP; both are expected to name the same server.
             return new AssignedProxyListPresenter(this, model, base.ViewEnvironment.Snapin.ManagementApi(this.ServerIP), new Timer());
@@ -41,7 +41,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// columns pass false and start hidden, except those given true.
         /// </summary>
         private static IList<ColumnInfo> CreateDefaultColumns() => 
-            new List<ColumnInfo> { new DeviceListView.IdColumn(), new DeviceListView.NameColumn(true), new DeviceListView.ProxyColumn(true), new BranchReflectorDownloadingClientsColumn(), new BranchReflectorWaitingClientsColumn(), new MaxConnectionsColumn(), new BranchReflectorCacheSizeColumn(), new BranchReflectorCacheLetterColumn(), new DeviceListView.UserNameColumn(true), new DeviceListView.VendorColumn(true), new DeviceListView.VersionColumn(true), new DeviceListView.ModelNameColumn(true), new DeviceListView.SerialNumberColumn(true), new DeviceListView.GuidColumn(true), new DeviceListView.AgnColumn(false), new DeviceListView.HALColumn(true), new DeviceListView.OperationTimeColumn(ElementProperties.Protocol, true), new DeviceListView.BuildVersionColumn(false), new DeviceListView.OsColumn(false), new DeviceListView.OsLicenseColumn(false), new AssignedListView.ClientStatusColumn(false), new AssignedListView.OperationProgressColumn(false), new AssignedListView.LastDownloadTimeColumn(false), new AssignedListView.CvdColumn(false), new DeviceListView.ConnectedColumn(false), new DeviceListView.ConnectedTimeColumn(false), new AssignedListView.UploadTotalByteCountColumn(false), new AssignedListView.UploadTotalByteDoneColumn(false), new AssignedListView.DownloadTotalByteCountColumn(false), new AssignedListView.DownloadTotalByteDoneColumn(false), new AssignedListView.UploadTotalFileCountColumn(false), new AssignedListView.UploadTotalFileDoneColumn(false), new AssignedListView.DownloadTotalFileCountColumn(false), new AssignedListView.DownloadTotalFileDoneColumn(false), new DeviceListView.LaptopColumn(false), new DeviceListView.ServerColumn(false), new AssignedListView.RateColumn(false), new IpAddressV4Column(false) };
+            new List<ColumnInfo> { new DeviceListView.IdColumn(), new DeviceListView.NameColumn(true), new DeviceListView.ProxyColumn(true), new BranchReflectorDownloadingClientsColumn(), new BranchReflectorWaitingClientsColumn(), new MaxConnectionsColumn(), new BranchReflectorCacheSizeColumn(), new BranchReflectorCacheLetterColumn(), new DeviceListView.UserNameColumn(true), new DeviceListView.VendorColumn(true), new DeviceListView.VersionColumn(true), new DeviceListView.ModelNameColumn(true), new DeviceListView.SerialNumberColumn(true), new DeviceListView.GuidColumn(true), new DeviceListView.AgnColumn(false), new DeviceListView.HALColumn(true), new DeviceListView.OperationTimeColumn(ElementProperties.CONTAINER_ASSIGNED_SINCE_TIME, true), new DeviceListView.BuildVersionColumn(false), new DeviceListView.OsColumn(false), new DeviceListView.OsLicenseColumn(false), new AssignedListView.ClientStatusColumn(false), new AssignedListView.OperationProgressColumn(false), new AssignedListView.LastDownloadTimeColumn(false), new AssignedListView.CvdColumn(false), new DeviceListView.ConnectedColumn(false), new DeviceListView.ConnectedTimeColumn(false), new AssignedListView.UploadTotalByteCountColumn(false), new AssignedListView.UploadTotalByteDoneColumn(false), new AssignedListView.DownloadTotalByteCountColumn(false), new AssignedListView.DownloadTotalByteDoneColumn(false), new AssignedListView.UploadTotalFileCountColumn(false), new AssignedListView.UploadTotalFileDoneColumn(false), new AssignedListView.DownloadTotalFileCountColumn(false), new AssignedListView.DownloadTotalFileDoneColumn(false), new DeviceListView.LaptopColumn(false), new DeviceListView.ServerColumn(false), new AssignedListView.RateColumn(false), new IpAddressV4Column(false) };
 
         protected override void AddProxyActions(IClientActionGroup proxyGroup) 
         {
@@ -53,7 +53,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             );
             // Rebuild, pause, resume, view peers and configure are created only with the
             // distribution roles permission; otherwise their fields remain null.
-            if (UserActionPermissions.ActionPermission(base.ViewEnvironment.ServerIP, UserActions.DistributionRolesManagement))
+            if (UserActionPermissions.ActionPermission(base.ViewEnvironment.ServerIP, UserActions.ProxyDevice))
             {
                 this.rebuildLocalCacheAction = AddListViewItemContextMenuAction(proxyGroup, ManagementStrings.RebuildLocalBranchReflectorCache(), 
                                                                                 new Action(
@@ -211,7 +211,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class BranchReflectorCacheLetterColumn : GenericColumnInfo<ContainerInfo>
         {
-            public BranchReflectorCacheLetterColumn() : base(ElementProperties.BranchReflectorDrive, 120, true)
+            public BranchReflectorCacheLetterColumn() : base(ElementProperties.CONTAINER_BRANCH_REFLECTOR_CACHE_LETTER, 120, true)
             {
             }
 
@@ -237,7 +237,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class BranchReflectorCacheSizeColumn : GenericColumnInfo<ContainerInfo>
         {
-            public BranchReflectorCacheSizeColumn() : base(ElementProperties.BranchReflectorDriveSize, 120, true)
+            public BranchReflectorCacheSizeColumn() : base(ElementProperties.CONTAINER_BRANCH_REFLECTOR_CACHE_SIZE, 120, true)
             {
             }
 
@@ -258,7 +258,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class BranchReflectorDownloadingClientsColumn : GenericColumnInfo<ContainerInfo>
         {
-            public BranchReflectorDownloadingClientsColumn() : base(ElementProperties.ActuallyConnected, 120, true)
+            public BranchReflectorDownloadingClientsColumn() : base(ElementProperties.CONTAINER_BRANCH_REFLECTOR_DOWNLOADING_CLIENTS, 120, true)
             {
             }
 
@@ -279,7 +279,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class BranchReflectorWaitingClientsColumn : GenericColumnInfo<ContainerInfo>
         {
-            public BranchReflectorWaitingClientsColumn() : base(ElementProperties.WaitingClients, 120, true)
+            public BranchReflectorWaitingClientsColumn() : base(ElementProperties.CONTAINER_BRANCH_REFLECTOR_WAITING_CLIENTS, 120, true)
             {
             }
 
@@ -297,7 +297,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class MaxConnectionsColumn : GenericColumnInfo<ContainerInfo>
         {
-            public MaxConnectionsColumn() : base(ElementProperties.MaxConnections, 120, true)
+            public MaxConnectionsColumn() : base(ElementProperties.CONTAINER_MAX_CONNECTIONS, 120, true)
             {
             }
 

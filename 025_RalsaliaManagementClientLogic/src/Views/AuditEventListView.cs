@@ -68,7 +68,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class IdColumn : GenericColumnInfo<AuditEventInfo>
         {
             public IdColumn()
-                : base(AuditEventProperties.EventTime, 150)
+                : base(ElementProperties.AUDITEVENT_TIME, 150)
             {
             }
 
@@ -89,7 +89,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class OperationColumn : GenericColumnInfo<AuditEventInfo>
         {
             public OperationColumn()
-                : base(AuditEventProperties.Operation, 200)
+                : base(ElementProperties.AUDITEVENT_OPERATION, 200)
             {
             }
 
@@ -109,7 +109,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DetailsColumn : GenericColumnInfo<AuditEventInfo>
         {
             public DetailsColumn()
-                : base(AuditEventProperties.Details, 400)
+                : base(ElementProperties.AUDITEVENT_DETAILS, 400)
             {
             }
 
@@ -128,7 +128,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class UserNameColumn : GenericColumnInfo<AuditEventInfo>
         {
             public UserNameColumn()
-                : base(AuditEventProperties.UserName, 200)
+                : base(ElementProperties.AUDITEVENT_USERNAME, 200)
             {
             }
 

@@ -95,16 +95,16 @@ namespace Ralsalia.Management.ClientLogic.Views
             // The initial counters carry empty counts and highlight only Total, matching the
             // starting value of highlightedStatus. The real counts arrive later through
             // AddCounterFilters.
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Total, ManagementStrings.Total(), "", BIAssignmentWindowCounterLocations.Left, true);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Blocked, ManagementStrings.Blocked(), "", BIAssignmentWindowCounterLocations.Right, false);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.PendingBICopy, ManagementStrings.PendingLayerCopy(), "", BIAssignmentWindowCounterLocations.Middle, false);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Pending, ManagementStrings.Pending(), "", BIAssignmentWindowCounterLocations.Middle, false);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Cancelled, ManagementStrings.Canceled(), "", BIAssignmentWindowCounterLocations.Right, false);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Throttled, ManagementStrings.Throttled(), "", BIAssignmentWindowCounterLocations.Middle, false);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Downloading, ManagementStrings.Downloading(), "", BIAssignmentWindowCounterLocations.Middle, false);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Committing, ManagementStrings.Committing(), "", BIAssignmentWindowCounterLocations.Middle, false);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Rejected, ManagementStrings.Rejected(), "", BIAssignmentWindowCounterLocations.Right, false);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Done, ManagementStrings.Done(), "", BIAssignmentWindowCounterLocations.Right, false);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Total, ManagementStrings.Total(), "", BIAssignmentWindowCounterLocations.Total, true);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Blocked, ManagementStrings.Blocked(), "", BIAssignmentWindowCounterLocations.Completed, false);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.PendingBiCopy, ManagementStrings.PendingLayerCopy(), "", BIAssignmentWindowCounterLocations.InProgress, false);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Pending, ManagementStrings.Pending(), "", BIAssignmentWindowCounterLocations.InProgress, false);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Cancelled, ManagementStrings.Canceled(), "", BIAssignmentWindowCounterLocations.Completed, false);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Throttled, ManagementStrings.Throttled(), "", BIAssignmentWindowCounterLocations.InProgress, false);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Downloading, ManagementStrings.Downloading(), "", BIAssignmentWindowCounterLocations.InProgress, false);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Committing, ManagementStrings.Committing(), "", BIAssignmentWindowCounterLocations.InProgress, false);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Rejected, ManagementStrings.Rejected(), "", BIAssignmentWindowCounterLocations.Completed, false);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Done, ManagementStrings.Done(), "", BIAssignmentWindowCounterLocations.Completed, false);
 
             biDeploymentControl.ShowHistoryClick += InvokeShowHistoryClick;
             biDeploymentControl.OnCounterFilterClick += InvokeOnCounterFilterClick;
@@ -127,12 +127,12 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // Each context action is added only when the user has permission. Otherwise its field
             // stays null.
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DeploymentCancel))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CancelTasks))
             {
                 cancelAction = AddListViewItemContextMenuAction(ManagementStrings.Cancel(), InvokeOnCancelAssignments);
             }
 
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DeploymentCancel))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CancelTasks))
             {
                 applyAction = AddListViewItemContextMenuAction(ManagementStrings.ApplyMigration(), InvokeOnApplyAssignments);
             }
@@ -141,10 +141,10 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             // Navigation to the desktop is offered if either read or machine-management permission
             // is granted.
-            bool showGotoCvd = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CvdRead)
+            bool showGotoCvd = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds)
                                ||
                                UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP,
-                                   UserActions.MachineManagement);
+                                   UserActions.ViewDevices);
 
             if (showGotoCvd)
             {
@@ -262,16 +262,16 @@ namespace Ralsalia.Management.ClientLogic.Views
             // Every counter is rebuilt after the clear, and highlightedStatus picks the selected
             // one, so the counter the user clicked stays highlighted across refreshes.
             // TotalElements is the full match count, not the size of the returned page.
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Total, ManagementStrings.Total(), totalResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Left, highlightedStatus == AssignmentStatus.Total);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Blocked, ManagementStrings.Blocked(), blockedResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Right, highlightedStatus == AssignmentStatus.Blocked);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.PendingBICopy, ManagementStrings.PendingLayerCopy(), pendingBiCopyResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Middle, highlightedStatus == AssignmentStatus.PendingBICopy);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Pending, ManagementStrings.Pending(), pendingResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Middle, highlightedStatus == AssignmentStatus.Pending);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Cancelled, ManagementStrings.Canceled(), cancelledResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Right, highlightedStatus == AssignmentStatus.Cancelled);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Throttled, ManagementStrings.Throttled(), throttledResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Middle, highlightedStatus == AssignmentStatus.Throttled);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Downloading, ManagementStrings.Downloading(), downloadingResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Middle, highlightedStatus == AssignmentStatus.Downloading);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Committing, ManagementStrings.Committing(), committingResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Middle, highlightedStatus == AssignmentStatus.Committing);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Rejected, ManagementStrings.Rejected(), rejectedResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Right, highlightedStatus == AssignmentStatus.Rejected);
-            biDeploymentControl.AddCounterFilter(AssignmentStatus.Done, ManagementStrings.Done(), doneResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Right, highlightedStatus == AssignmentStatus.Done);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Total, ManagementStrings.Total(), totalResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Total, highlightedStatus == AssignmentStatus.Total);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Blocked, ManagementStrings.Blocked(), blockedResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Completed, highlightedStatus == AssignmentStatus.Blocked);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.PendingBiCopy, ManagementStrings.PendingLayerCopy(), pendingBiCopyResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.InProgress, highlightedStatus == AssignmentStatus.PendingBiCopy);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Pending, ManagementStrings.Pending(), pendingResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.InProgress, highlightedStatus == AssignmentStatus.Pending);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Cancelled, ManagementStrings.Canceled(), cancelledResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Completed, highlightedStatus == AssignmentStatus.Cancelled);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Throttled, ManagementStrings.Throttled(), throttledResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.InProgress, highlightedStatus == AssignmentStatus.Throttled);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Downloading, ManagementStrings.Downloading(), downloadingResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.InProgress, highlightedStatus == AssignmentStatus.Downloading);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Committing, ManagementStrings.Committing(), committingResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.InProgress, highlightedStatus == AssignmentStatus.Committing);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Rejected, ManagementStrings.Rejected(), rejectedResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Completed, highlightedStatus == AssignmentStatus.Rejected);
+            biDeploymentControl.AddCounterFilter((int)AssignmentStatus.Done, ManagementStrings.Done(), doneResult.TotalElements.ToString(), BIAssignmentWindowCounterLocations.Completed, highlightedStatus == AssignmentStatus.Done);
         }
 
         /// <summary>
@@ -308,7 +308,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // the type. A type with just one of them does not enable the action, and neither does
             // a Cancelled assignment.
             GetAllActionEnabled(applyAction, assignments,
-                x => ((AssignmentType) x.Type).HasFlag((AssignmentType.NonBI | AssignmentType.BI)) && !(x.Status == (int) AssignmentStatus.Cancelled));
+                x => ((AssignmentType) x.Type).HasFlag((AssignmentType.AppLayer | AssignmentType.BaseLayer)) && !(x.Status == (int) AssignmentStatus.Cancelled));
 
             // Go-to is enabled only for a single selection, which is what OnGoToCvd relies on when
             // it reads the first selected element.
@@ -390,7 +390,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class CvdIdColumn : IDColumnInfo<AssignmentInfo>
         {
             public CvdIdColumn()
-                : base(ElementProperties.PvdId)
+                : base(ElementProperties.ASSIGNMENT_CVD_ID)
             {
             }
 
@@ -414,7 +414,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class CvdNameColumn : GenericColumnInfo<AssignmentInfo>
         {
             public CvdNameColumn()
-                : base(ElementProperties.PvdName, 120)
+                : base(ElementProperties.ASSIGNMENT_CVD_NAME, 120)
             {
             }
 
@@ -441,10 +441,10 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// Filtering on this column matches the name and the version separately, while the cell
             /// shows both together.
             /// </summary>
-            private readonly ElementProperties[] filterProperties = new ElementProperties[] { ElementProperties.BaseImageName, ElementProperties.BaseImageVersion };
+            private readonly ElementProperties[] filterProperties = new ElementProperties[] { ElementProperties.ASSIGNMENT_BASE_IMAGE_NAME, ElementProperties.ASSIGNMENT_BASE_IMAGE_VERSION };
 
             public BaseImageColumn()
-                : base(ElementProperties.BaseImageIdentifier, 160)
+                : base(ElementProperties.ASSIGNMENT_BASE_IMAGE, 160)
             {
             }
 
@@ -472,7 +472,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class StartTimeColumn : GenericColumnInfo<AssignmentInfo>
         {
             public StartTimeColumn()
-                : base(ElementProperties.LayerStartTime, 130)
+                : base(ElementProperties.ASSIGNMENT_START_TIME, 130)
             {
             }
 
@@ -497,7 +497,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class EndTimeColumn : GenericColumnInfo<AssignmentInfo>
         {
             public EndTimeColumn()
-                : base(ElementProperties.LayerEndTime, 130)
+                : base(ElementProperties.ASSIGNMENT_END_TIME, 130)
             {
             }
 
@@ -521,7 +521,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class UserNameColumn : GenericColumnInfo<AssignmentInfo>
         {
             public UserNameColumn()
-                : base(ElementProperties.Username, 120)
+                : base(ElementProperties.ASSIGNMENT_USERNAME, 120)
             {
             }
 
@@ -546,7 +546,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             private readonly IDisplayEnum<int> display;
 
             public StatusColumn(IDisplayEnum<int> display)
-                : base(ElementProperties.Status, 130)
+                : base(ElementProperties.ASSIGNMENT_STATUS, 130)
             {
                 this.display = display;
             }
@@ -584,7 +584,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class VendorColumn : GenericColumnInfo<AssignmentInfo>
         {
             public VendorColumn()
-                : base(ElementProperties.VendorName, 120)
+                : base(ElementProperties.ASSIGNMENT_HARDWARE_VENDOR, 120)
             {
             }
 
@@ -616,7 +616,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// The extra false argument is also passed by the task id column, while the type column
             /// passes true.
             /// </summary>
-            public OSColumn() : base(ElementProperties.OSVersion, 120, false)
+            public OSColumn() : base(ElementProperties.ASSIGNMENT_OS, 120, false)
             {
             }
 
@@ -648,10 +648,10 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// Filtering matches either the task id or the task name, while the cell shows only the
             /// id.
             /// </summary>
-            private readonly ElementProperties[] filterProperties = new ElementProperties[] { ElementProperties.TaskId, ElementProperties.TaskName };
+            private readonly ElementProperties[] filterProperties = new ElementProperties[] { ElementProperties.ASSIGNMENT_TASK_ID, ElementProperties.ASSIGNMENT_TASK_NAME };
 
             public TaskIdColumn()
-                : base(ElementProperties.TaskId, 120, false)
+                : base(ElementProperties.ASSIGNMENT_TASK_ID, 120, false)
             {
             }
 
@@ -679,7 +679,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             private readonly IDisplayEnum<int> display;
 
             public TypeColumn(IDisplayEnum<int> display)
-                : base(ElementProperties.AssignmentType, 150, true)
+                : base(ElementProperties.ASSIGNMENT_TYPE, 150, true)
             {
                 this.display = display;
             }

@@ -29,7 +29,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // A fresh column instance is created only to read its sort key, so the default sort
             // always matches the ImportDateColumn key. Newest imports are listed first.
             DefaultSortBy = new ImportDateColumn().SortProperty;
-            DefaultOrder = ElementsOrder.Desc;
+            DefaultOrder = ElementsOrder.DESCENDING;
             // The defaults are set before the base call so that the base initialization sees them.
             return base.OnInitialize();
         }
@@ -104,7 +104,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             showAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Properties(),
                                                                     OnShowPropertiesAction,
-                                                                    ToolbarIcon.Properties);
+                                                                    ToolbarIcon.Props);
             enableDriverAction = AddListViewItemContextMenuAction(ManagementStrings.EnableDriver(),
                                                                  () => OnEnableAction(true));
             disableDriverAction = AddListViewItemContextMenuAction(ManagementStrings.DisableDriver(),
@@ -161,7 +161,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class IdColumn : IDColumnInfo<DriverInfo>
         {
-            public IdColumn(bool visible) : base(ElementProperties.DriverIdProperty, visible)
+            public IdColumn(bool visible) : base(ElementProperties.DRIVER_ID, visible)
             {
             }
 
@@ -183,7 +183,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class ClassNameColumn : GenericColumnInfo<DriverInfo>
         {
-            public ClassNameColumn() : base(ElementProperties.ClassNameProperty, 120)
+            public ClassNameColumn() : base(ElementProperties.DRIVER_CLASS_NAME, 120)
             {
             }
 
@@ -201,7 +201,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class InfNameColumn : GenericColumnInfo<DriverInfo>
         {
-            public InfNameColumn() : base(ElementProperties.InfNameProperty, 120)
+            public InfNameColumn() : base(ElementProperties.DRIVER_INF_NAME, 120)
             {
             }
 
@@ -221,7 +221,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class ClassGuidColumn : GenericColumnInfo<DriverInfo>
         {
-            public ClassGuidColumn(bool visible) : base(ElementProperties.ClassGuidProperty, visible)
+            public ClassGuidColumn(bool visible) : base(ElementProperties.DRIVER_CLASS_GUID, visible)
             {
             }
 
@@ -239,7 +239,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class BootColumn : GenericColumnInfo<DriverInfo>
         {
-            public BootColumn() : base(ElementProperties.BootColumnProperty)
+            public BootColumn() : base(ElementProperties.DRIVER_BOOT)
             {
             }
 
@@ -259,7 +259,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class ProviderColumn : GenericColumnInfo<DriverInfo>
         {
-            public ProviderColumn() : base(ElementProperties.ProviderNameProperty, 120)
+            public ProviderColumn() : base(ElementProperties.DRIVER_PROVIDER, 120)
             {
             }
 
@@ -277,7 +277,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class VersionColumn : GenericColumnInfo<DriverInfo>
         {
-            public VersionColumn() : base(ElementProperties.VersionProperty, 120)
+            public VersionColumn() : base(ElementProperties.DRIVER_VERSION, 120)
             {
             }
 
@@ -299,8 +299,8 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// Filtering and quick search on the platform column also match on the version
             /// property, so typing a version finds rows even if the platform text differs.
             /// </summary>
-            private readonly ElementProperties[] filterProperties = { ElementProperties.DriverPlatformsProperty, ElementProperties.VersionProperty };
-            private readonly ElementProperties[] quickSearchProperties = { ElementProperties.DriverPlatformsProperty, ElementProperties.VersionProperty };
+            private readonly ElementProperties[] filterProperties = { ElementProperties.DRIVER_PLATFORMS, ElementProperties.DRIVER_VERSION };
+            private readonly ElementProperties[] quickSearchProperties = { ElementProperties.DRIVER_PLATFORMS, ElementProperties.DRIVER_VERSION };
 
             public override ElementProperties[] FilterProperties
             {
@@ -312,7 +312,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 get { return quickSearchProperties; }
             }
 
-            public PlatformColumn() : base(ElementProperties.DriverPlatformsProperty, 200)
+            public PlatformColumn() : base(ElementProperties.DRIVER_PLATFORMS, 200)
             {
             }
 
@@ -330,7 +330,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class DateColumn : GenericColumnInfo<DriverInfo>
         {
-            public DateColumn() : base(ElementProperties.DateProperty, 100)
+            public DateColumn() : base(ElementProperties.DRIVER_DATE, 100)
             {
             }
 
@@ -350,7 +350,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class ImportDateColumn : GenericColumnInfo<DriverInfo>
         {
-            public ImportDateColumn() : base(ElementProperties.ImportDateProperty, 130)
+            public ImportDateColumn() : base(ElementProperties.DRIVER_IMPORT_DATE, 130)
             {
             }
 
@@ -370,7 +370,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class EnabledColumn : GenericColumnInfo<DriverInfo>
         {
-            public EnabledColumn(bool visible) : base(ElementProperties.EnabledProperty, visible)
+            public EnabledColumn(bool visible) : base(ElementProperties.DRIVER_ENABLED, visible)
             {
             }
 

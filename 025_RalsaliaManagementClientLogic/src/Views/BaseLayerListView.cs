@@ -5,6 +5,7 @@ using System.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Management.ClientLogic.Controllers;
 using Ralsalia.Management.Common;
 using ManagementStrings = Ralsalia.Common.ManagementStrings;
 using Action = System.Action;
@@ -23,11 +24,11 @@ namespace Ralsalia.Management.ClientLogic.Views
             // The filter is set before base.OnInitialize so the base setup sees it; this view
             // shows only elements whose LayerType equals 0.
             DefaultApplicationFilter = FilterExpressions.And(
-                   new FilterDescription(ElementProperties.LayerType, QueryFilterOperator.Eq, 0));
+                   new FilterDescription(ElementProperties.BASE_IMAGE_LAYER_TYPE, QueryFilterOperator.Eq, 0));
             global::Management.ClientCommon.Presenters.IPresenter presenter = base.OnInitialize();
-            // The compare and create-reference actions are added only when the user holds image
-            // download permission on this server.
-            if (UserActionPermissions.ActionPermission(this.ViewEnvironment.ServerIP, UserActions.ImageDownload))
+            // The compare and create-reference actions are added only when the user holds layer
+            // view permission on this server.
+            if (UserActionPermissions.ActionPermission(this.ViewEnvironment.ServerIP, UserActions.ViewBaseImages))
             {
                 this.programFileDiffAction = this.AddListViewItemContextMenuAction(Ralsalia.Common.ManagementStrings.CompareProgramsWithLayers(), new Action(this.OnProgramFileDiffAction));
                 this.AddSelectionActionSeparator();

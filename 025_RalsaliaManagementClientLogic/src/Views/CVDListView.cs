@@ -311,8 +311,8 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// </summary>
         protected virtual void InitMenuActions()
         {
-            InitMenuActions(UserActions.CVDPolicyAssign, UserActions.CvdBiUpdate, UserActions.CVDDelete,
-                            UserActions.CVDArchive, UserActions.CvdSetDriversLibrary);
+            InitMenuActions(UserActions.AssignPolicy, UserActions.AssignBaseImage, UserActions.DeleteCvd,
+                            UserActions.ArchiveCvd, UserActions.SetDriverLibrary);
         }
 
         /// <summary>
@@ -331,8 +331,8 @@ namespace Ralsalia.Management.ClientLogic.Views
             layerActionsGroup = ClientEnvironment.FormFactory.CreateActionGroup(ManagementStrings.Layers());
 
             // Viewing assignments needs both the base image view and the read permission.
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CvdBiView) &&
-                UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CvdRead))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewBaseImages) &&
+                UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds))
             {
                 AddListViewItemContextMenuAction(layerActionsGroup, ManagementStrings.ViewAssignments(),
                                                  InvokeShowBIAssignments);
@@ -344,7 +344,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 assignBIAction = AddListViewItemContextMenuAndToolbarAction(layerActionsGroup,
                                                                              ManagementStrings.AssignBaseLayerDots(),
                                                                              OnAssignBiAction,
-                                                                             ToolbarIcon.AssignBaseLayer);
+                                                                             ToolbarIcon.AssignBI);
                 updateLayersAction = AddListViewItemContextMenuAndToolbarAction(layerActionsGroup,
                                                                                 ManagementStrings
                                                                                     .UpdateAppLayersDots(),
@@ -389,7 +389,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 AddSelectionActionSeparator();
             }
 
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CvdGet))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds))
             {
                 showAlarmAction = AddListViewItemContextMenuAction(ManagementStrings.ShowAlarm(),
                                                                    OnShowAlarmAction);
@@ -403,15 +403,15 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             IClientActionGroup programActionsGroup = AddSelectionActionGroup(ManagementStrings.Programs());
 
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CvdRead))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds))
             {
                 AddListViewItemContextMenuAction(programActionsGroup, ManagementStrings.CvdProgramFileInventoy(),
                                                  OnCvdProgramFileInventoryActionAction);
                 manuItemAdded = true;
             }
 
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CvdBiView) &&
-                UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CvdRead))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewBaseImages) &&
+                UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds))
             {
                 AddListViewItemContextMenuAction(programActionsGroup, ManagementStrings.CompareProgramsWithLayers(),
                                                  OnProgramFileDiffAction);
@@ -425,7 +425,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // This overwrites the flag rather than combining with it, so the separator that
             // follows depends only on revert and restore.
             manuItemAdded = AddRevertAction(false);
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CvdReviewDelete))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.RestoreDevice))
             {
                 restoreAction = AddListViewItemContextMenuAction(ManagementStrings.Restore(),
                                                                  OnRestoreAction);
@@ -441,25 +441,25 @@ namespace Ralsalia.Management.ClientLogic.Views
             // permitted entry is enough to add the group separator.
             manuItemAdded = false;
             manuItemAdded |= AddListViewItemContextMenuActionByPermission(device, out suspendAction,
-                                                                          UserActions.CvdSuspend,
+                                                                          UserActions.SuspendDevice,
                                                                           ManagementStrings
                                                                               .SuspendNetworkOperations(),
                                                                           OnSuspendAction);
             manuItemAdded |= AddListViewItemContextMenuActionByPermission(device, out resumeAction,
-                                                                          UserActions.CvdResume,
+                                                                          UserActions.ResumeDevice,
                                                                           ManagementStrings.ResumeNetworkOperations(),
                                                                           OnResumeAction);
             manuItemAdded |= AddListViewItemContextMenuActionAndToolbarByPermission(device, out wakeupAction,
-                                                                                    UserActions.CvdWakeup,
+                                                                                    UserActions.WakeupDevice,
                                                                                     ManagementStrings.SyncDevice(),
                                                                                     OnWakeupAction,
-                                                                                    ToolbarIcon.SyncDevice);
+                                                                                    ToolbarIcon.Sync);
             manuItemAdded |= AddListViewItemContextMenuActionByPermission(device, out restartAction,
-                                                                          UserActions.CvdRestart,
+                                                                          UserActions.RestartDevice,
                                                                           ManagementStrings.RestartDevice(),
                                                                           OnRestartAction);
             manuItemAdded |= AddListViewItemContextMenuActionByPermission(device, out collectSysAction,
-                                                                          UserActions.CvdGetSysReport,
+                                                                          UserActions.SysReport,
                                                                           ManagementStrings.CollectSysReport() + "...",
                                                                           OnCollectionSysReportAction);
 
@@ -471,7 +471,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // Go to device, go to proxy, potential branch reflectors and device properties all
             // depend on the single device summary permission.
             manuItemAdded = false;
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DeviceGetSummary))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewDevices))
             {
                 goToDeviceAction = AddListViewItemContextMenuAction(device,
                                                                     ManagementStrings.GoToDevice(), OnGoToDeviceAction);
@@ -510,7 +510,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                                                                                  ToolbarIcon.AssignPolicy);
                 manuItemAdded = true;
             }
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CVDMove))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.MoveCvd))
             {
                 moveToVolumeAction = AddListViewItemContextMenuAction(manageActionGroup,
                                                                       ManagementStrings.MoveToADifferentVolumeDots(),
@@ -524,7 +524,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                                                                     OnArchiveAction);
                 manuItemAdded = true;
             }
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CvdIntegrityCheck))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.RunCvdIntegrity))
             {
                 runCvdIntegrityAction = AddListViewItemContextMenuAction(manageActionGroup,
                                                                          ManagementStrings.RunCvdIntegrity(),
@@ -541,7 +541,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             {
                 deleteAction = AddListViewItemContextMenuAndToolbarAction(
                     manageActionGroup,
-                    ManagementStrings.DeleteFromInventory(), OnRemoveAction, ToolbarIcon.DeleteFromInventory);
+                    ManagementStrings.DeleteFromInventory(), OnRemoveAction, ToolbarIcon.Delete);
                 manuItemAdded = true;
             }
 
@@ -554,12 +554,12 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             // These history entries do not set manuItemAdded, and their group is added without any
             // separator logic.
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CvdGet))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds))
             {
                 historyAction = AddListViewItemContextMenuAction(historyActionGroup, ManagementStrings.TimeLine(),
                                                                  OnViewHistoryAction);
             }
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.TransactionsRead))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewTransactions))
             {
                 goToTransAction = AddListViewItemContextMenuAction(historyActionGroup,
                                                                    ManagementStrings.GoToTransactions(),
@@ -572,7 +572,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // once OnInitialize has run.
             propertyAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Properties(),
                                                                          OnShowPropertiesAction,
-                                                                         ToolbarIcon.Properties);
+                                                                         ToolbarIcon.Props);
         }
 
         protected virtual void AddWebAccessActions()
@@ -585,7 +585,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// </summary>
         protected virtual bool AddRevertAction(bool actionsAdded)
         {
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CvdReviewDelete))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.RestoreDevice))
             {
                 revertToSnapshotAction = AddListViewItemContextMenuAction(ManagementStrings.RevertToSnapshot(), OnRevertSnapshotAction);
                 actionsAdded = true;
@@ -636,7 +636,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// </summary>
         protected virtual bool AddCollectionActions(IClientActionGroup actionGroup)
         {
-            if (!UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CollectionsRead))
+            if (!UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ChangeCollections))
             {
                 return false;
             }
@@ -713,7 +713,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         private void OnShowCollectionsAction()
         {
             if (ShowCollectionsAction != null)
-                ShowCollectionsAction(GetSelectedDomainObjects()[0], UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CvdSet));
+                ShowCollectionsAction(GetSelectedDomainObjects()[0], UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ChangeCollections));
         }
 
         private void OnRestoreAction()
@@ -843,7 +843,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             {
                 // Restore is enabled only for one selected image whose device is in the pending
                 // state.
-                restoreAction.Enabled = selectedCvds.Count == 1 && selectedCvds[0].DevicePending == (int)DeviceSyncState.Pending;
+                restoreAction.Enabled = selectedCvds.Count == 1 && selectedCvds[0].DevicePending == (int)PendingState.PendingRestore;
             }
 
             bool oneCvdSelected = selectedCvds.Count == 1;
@@ -915,7 +915,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 
                     // In a mixed selection, suspend and wakeup stay enabled. For example, one
                     // started image plus one suspended image enables both suspend and resume.
-                    var somethingStartedEnabled = !allSameContainerState || baseCvd.ContainerState == (int)ContainerState.Started;
+                    var somethingStartedEnabled = !allSameContainerState || baseCvd.ContainerState == (int)ContainerMode.Resumed;
                     if (suspendAction != null)
                     {
                         suspendAction.Enabled = somethingStartedEnabled;
@@ -926,7 +926,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                     }
                     if (resumeAction != null)
                     {
-                        resumeAction.Enabled = !allSameContainerState || baseCvd.ContainerState == (int)ContainerState.Suspended;
+                        resumeAction.Enabled = !allSameContainerState || baseCvd.ContainerState == (int)ContainerMode.ManuallySuspended;
                     }
                     if (restartAction != null)
                     {

@@ -66,7 +66,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class FileCountColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public FileCountColumn(bool visible)
-                : base(ElementProperties.PVD_FILE_COUNT_COLUMN, visible) {}
+                : base(ElementProperties.CVD_FILE_COUNT, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -87,7 +87,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class IdColumn : IDColumnInfo<ManagementCvdInfo>
         {
             public IdColumn()
-                : base(ElementProperties.PVD_ID_COLUMN) {}
+                : base(ElementProperties.CVD_ID) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -105,7 +105,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class MachineVersionColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public MachineVersionColumn(bool visible)
-                : base(ElementProperties.PVD_VERSION_COLUMN, visible) {}
+                : base(ElementProperties.CVD_MACHINE_VERSION, visible) {}
 
             /// <summary>
             /// A null MachineVersion shows empty rather than throwing.
@@ -175,7 +175,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class NameColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public NameColumn(bool visible)
-                : base(ElementProperties.PVD_NAME_COLUMN, 130, visible) {}
+                : base(ElementProperties.CVD_NAME, 130, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -196,10 +196,10 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// A filter on this column matches both the policy name and the policy itself, in this
             /// order.
             /// </summary>
-            private readonly ElementProperties[] filterProperties = {ElementProperties.PVD_POLICY_NAME_FILTER_COLUMN, ElementProperties.PVD_POLICY_FILTER_COLUMN};
+            private readonly ElementProperties[] filterProperties = {ElementProperties.CVD_POLICY_NAME, ElementProperties.CVD_POLICY_VERSION};
 
             public PolicyColumn(bool visible)
-                : base(ElementProperties.PVD_POLICY_COLUMN, 200, visible) {}
+                : base(ElementProperties.CVD_POLICY, 200, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -224,10 +224,10 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// <summary>
             /// A filter matches both the current base image name and the image itself.
             /// </summary>
-            private readonly ElementProperties[] filterProperties = { ElementProperties.PVD_CURRENT_BI_NAME_FILTER_COLUMN, ElementProperties.PVD_CURRENT_BI_FILTER_COLUMN };
+            private readonly ElementProperties[] filterProperties = { ElementProperties.CVD_ACTUAL_BASE_IMAGE_NAME, ElementProperties.CVD_ACTUAL_BASE_IMAGE_VERSION };
 
             public ActualBIColumn(bool visible)
-                : base(ElementProperties.PVD_CURRENT_BI_COLUMN, 200, visible) { }
+                : base(ElementProperties.CVD_ACTUAL_BASE_IMAGE, 200, visible) { }
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -250,7 +250,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class SizeColumn : ByteCountColumn<ManagementCvdInfo>
         {
             public SizeColumn(bool visible)
-                : base(ElementProperties.PVD_BYTE_COUNT_COLUMN, 100, visible) {}
+                : base(ElementProperties.CVD_SIZE, 100, visible) {}
 
             /// <summary>
             /// A size of zero shows an empty cell, not "0 bytes", so images with no content do not
@@ -274,7 +274,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class UploadTimeColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public UploadTimeColumn(bool visible)
-                : base(ElementProperties.PVD_UPLOAD_TIME_COLUMN, 120, visible) {}
+                : base(ElementProperties.CVD_UPLOAD_TIME, 120, visible) {}
 
             /// <summary>
             /// DateTime.MinValue means no upload has been recorded and shows an empty cell. Other
@@ -301,10 +301,10 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// <summary>
             /// The column filters on its own property, so it filters on the connection state.
             /// </summary>
-            private readonly ElementProperties[] filterProperties = { ElementProperties.DEV_CONNECTED_COLUMN };
+            private readonly ElementProperties[] filterProperties = { ElementProperties.CVD_CONTAINER_CONNECTION_STATE };
 
             public DeviceConnectedColumn(bool visible)
-                : base(ElementProperties.DEV_CONNECTED_COLUMN, visible)
+                : base(ElementProperties.CVD_CONTAINER_CONNECTION_STATE, visible)
             {
                 DisplayIcon = IconsList.CVD_CONNECTION_STATE;
             }
@@ -318,17 +318,17 @@ namespace Ralsalia.Management.ClientLogic.Views
             public override object CalculatePresentedIcon(object item)
             {
                 ManagementCvdInfo cvdInfo = (ManagementCvdInfo)item;
-                // Attributes is read as a ContainerState; only CS_ACTIVE counts as connected, and
+                // Attributes is read as a ContainerState; only Connected counts as connected, and
                 // every other state shows one of the two disconnected icons.
-                if (((ContainerState) cvdInfo.Attributes).Equals(ContainerState.CS_ACTIVE))
+                if (((ContainerState) cvdInfo.Attributes).Equals(ContainerState.Connected))
                 {
-                    // Within each connection state, a container state other than Client picks the
+                    // Within each connection state, a container mode other than Resumed picks the
                     // suspended variant, so there are four icons in all.
-                    return cvdInfo.ContainerState == (int)DependencyContainerState.Client
+                    return cvdInfo.ContainerState == (int)ContainerMode.Resumed
                         ? IconsList.CVD_CONNECTED
                         : IconsList.CVD_CONNECTED_SUSPENDED;
                 }
-                return cvdInfo.ContainerState == (int)DependencyContainerState.Client
+                return cvdInfo.ContainerState == (int)ContainerMode.Resumed
                     ? IconsList.CVD_DISCONNECTED
                     : IconsList.CVD_DISCONNECTED_SUSPENDED;
             }
@@ -338,10 +338,10 @@ namespace Ralsalia.Management.ClientLogic.Views
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
                 // The text form uses the enum name of Attributes, with the localized suspended
-                // word added when the container state is not Client, so filtering and sorting by
+                // word added when the container mode is not Resumed, so filtering and sorting by
                 // text keep active and suspended rows apart.
                 var res = ((ContainerState) item.Attributes).ToString();
-                if (item.ContainerState != (int) DependencyContainerState.Client)
+                if (item.ContainerState != (int) ContainerMode.Resumed)
                     res += " " + ManagementStrings.suspended();
 
                 return res;
@@ -359,10 +359,10 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// <summary>
             /// Filters on the alarm state property of this column.
             /// </summary>
-            private readonly ElementProperties[] filterProperties = { ElementProperties.CVD_ALARM_COLUMN };
+            private readonly ElementProperties[] filterProperties = { ElementProperties.CVD_ALARM_STATE };
 
             public CVDAlarmColumn(bool visible)
-                : base(ElementProperties.CVD_ALARM_COLUMN, visible)
+                : base(ElementProperties.CVD_ALARM_STATE, visible)
             {
                 DisplayIcon = IconsList.CVD_ALARM_STATE;
             }
@@ -408,7 +408,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceUserNameColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public DeviceUserNameColumn(bool visible)
-                : base(ElementProperties.DEV_USER_NAME_COLUMN, 160, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_USERNAME, 160, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -426,7 +426,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class CvdUserNameColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public CvdUserNameColumn(bool visible)
-                : base(ElementProperties.CVD_USER_NAME_COLUMN, 160, visible) { }
+                : base(ElementProperties.CVD_USERNAME, 160, visible) { }
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -444,7 +444,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceClientStatusColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public DeviceClientStatusColumn(bool visible)
-                : base(ElementProperties.DEV_CLIENT_STATUS_COLUMN, 120, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_CLIENT_STATUS, 120, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -471,7 +471,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceOperationProgressColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public DeviceOperationProgressColumn(bool visible)
-                : base(ElementProperties.DEV_OP_PROGRESS_COLUMN, 120, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_OPERATION_PROGRESS, 120, visible) {}
 
             /// <summary>
             /// The Progress column type draws a bar, using the value from CalculatePresentedIcon
@@ -479,7 +479,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// </summary>
             public override ColumnType ColumnType
             {
-                get { return ColumnType.Progress; }
+                get { return ColumnType.ProgressBar; }
             }
 
             public override object CalculatePresentedIcon(object item)
@@ -506,7 +506,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceDownloadTotalByteCountColumn : ByteCountColumn<ManagementCvdInfo>
         {
             public DeviceDownloadTotalByteCountColumn(bool visible)
-                : base(ElementProperties.DEV_DOWNTOTALBYTE_COLUMN, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_BYTE_COUNT, visible) {}
 
             /// <summary>
             /// Unlike the size column, zero is passed to the formatter and shown.
@@ -527,7 +527,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceDownloadTotalByteDoneColumn : ByteCountColumn<ManagementCvdInfo>
         {
             public DeviceDownloadTotalByteDoneColumn(bool visible)
-                : base(ElementProperties.DEV_DOWNTOTALDONEBYTE_COLUMN, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_BYTE_DONE, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -545,7 +545,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceDownloadTotalFileCountColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public DeviceDownloadTotalFileCountColumn(bool visible)
-                : base(ElementProperties.DEV_DOWTOTALCOUNT_COLUMN, 65, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_FILE_COUNT, 65, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -563,7 +563,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceDownloadTotalFileDoneColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public DeviceDownloadTotalFileDoneColumn(bool visible)
-                : base(ElementProperties.DEV_DOWTOTALDONE_COLUMN, 65, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_DOWNLOAD_TOTAL_FILE_DONE, 65, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -581,7 +581,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceUploadTotalByteCountColumn : ByteCountColumn<ManagementCvdInfo>
         {
             public DeviceUploadTotalByteCountColumn(bool visible)
-                : base(ElementProperties.DEV_UPTOTALBYTE_COLUMN, 65, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_BYTE_COUNT, 65, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -599,7 +599,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceUploadTotalByteDoneColumn : ByteCountColumn<ManagementCvdInfo>
         {
             public DeviceUploadTotalByteDoneColumn(bool visible)
-                : base(ElementProperties.DEV_UPTOTALDONEBYTE_COLUMN, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_BYTE_DONE, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -617,7 +617,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceUploadTotalFileCountColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public DeviceUploadTotalFileCountColumn(bool visible)
-                : base(ElementProperties.DEV_UPTOTALCOUNT_COLUMN, 65, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_FILE_COUNT, 65, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -635,7 +635,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceUploadTotalFileDoneColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public DeviceUploadTotalFileDoneColumn(bool visible)
-                : base(ElementProperties.DEV_UPTOTALDONE_COLUMN, 65, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_UPLOAD_TOTAL_FILE_DONE, 65, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -653,7 +653,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceLastDownloadTimeColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public DeviceLastDownloadTimeColumn(bool visible)
-                : base(ElementProperties.DEV_DOWNLAST_TIME_COLUMN, 120, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_DOWNLOAD_TIME, 120, visible) {}
 
             /// <summary>
             /// MinValue stands for a missing time and shows empty; the stored value is converted to
@@ -678,7 +678,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceConnectTimeColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public DeviceConnectTimeColumn(bool visible)
-                : base(ElementProperties.DEV_CONNECT_TIME_COLUMN, 120, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_CONNECT_TIME, 120, visible) {}
 
             /// <summary>
             /// Same rule as the other time columns: MinValue shows empty, anything else is shown in
@@ -703,7 +703,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceVersionColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public DeviceVersionColumn(bool visible)
-                : base(ElementProperties.DEV_VERSION_COLUMN, 120, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_VERSION, 120, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -721,7 +721,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceModelColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public DeviceModelColumn(bool visible)
-                : base(ElementProperties.DEV_MODEL_COLUMN, 120, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_MODEL_NAME, 120, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -739,7 +739,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceVendorColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public DeviceVendorColumn(bool visible)
-                : base(ElementProperties.DEV_VENDOR_COLUMN, 120, visible) {}
+                : base(ElementProperties.CVD_VENDOR, 120, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -762,7 +762,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             private IDisplayEnum<int> displayEnum = new OSVersionStringEnum();
 
             public DeviceOsColumn(bool visible)
-                : base(ElementProperties.DEV_OS_COLUMN, 120, visible) { }
+                : base(ElementProperties.CVD_OS_VERSION, 120, visible) { }
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -791,7 +791,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceLaptopColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public DeviceLaptopColumn(bool visible)
-                : base(ElementProperties.DEV_LAPTOP_COLUMN, 120, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_LAPTOP, 120, visible) {}
 
             /// <summary>
             /// The wording for laptop or desktop is left to LaptopColumnHelper.
@@ -812,7 +812,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class ComplianceColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public ComplianceColumn(bool visible)
-                : base(ElementProperties.DEV_COMPLIANCE_COLUMN, 120, visible)
+                : base(ElementProperties.CVD_COMPLIANCE, 120, visible)
             { }
 
             /// <summary>
@@ -838,7 +838,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class BuildVersionColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public BuildVersionColumn(bool visible)
-                : base(ElementProperties.DEV_BUILD_VERSION_COLUMN, visible) {}
+                : base(ElementProperties.CVD_CONTAINER_PRODUCT_VERSION, visible) {}
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo cvdInfo)
             {
@@ -856,7 +856,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DeviceProxyColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public DeviceProxyColumn(bool visible)
-                : base(ElementProperties.DEV_PROXY_COLUMN, visible)
+                : base(ElementProperties.CVD_CONTAINER_PROXY, visible)
             {
                 DisplayIcon = IconsList.PROXY_HEADER;
             }
@@ -914,14 +914,14 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// Quick search always runs on the volume property alone, whatever the filtering flag
             /// is.
             /// </summary>
-            private readonly ElementProperties[] quickSearchProperties = { ElementProperties.DEV_VOLUME_COLUMN };
+            private readonly ElementProperties[] quickSearchProperties = { ElementProperties.CVD_VOLUME };
 
             /// <summary>
             /// The flag decides the filter list once, at construction; it is stored so that Clone
             /// can rebuild the same list.
             /// </summary>
             public VolumeColumn(bool visible, bool includAdInformationFiltering)
-                : base(ElementProperties.DEV_VOLUME_COLUMN, 120, visible)
+                : base(ElementProperties.CVD_VOLUME, 120, visible)
             {
                 this.includAdInformationFiltering = includAdInformationFiltering;
 
@@ -929,11 +929,11 @@ namespace Ralsalia.Management.ClientLogic.Views
                 // names. Quick search still uses only the volume property.
                 filterProperties = includAdInformationFiltering ? new[]
                     {
-                        ElementProperties.DEV_VOLUME_COLUMN,
-                        ElementProperties.DEV_VOLUME_COLUMN_FILTER_ON_SITE_NAME, 
-                        ElementProperties.DEV_VOLUME_COLUMN_FILTER_ON_GROUP_NAME,
-                        ElementProperties.DEV_VOLUME_COLUMN_FILTER_ON_OU_NAME 
-                    } : new[] {ElementProperties.DEV_VOLUME_COLUMN};
+                        ElementProperties.CVD_VOLUME,
+                        ElementProperties.CVD_CONTAINER_AD_DOMAIN_NAME, 
+                        ElementProperties.CVD_CONTAINER_AD_GROUP_NAME,
+                        ElementProperties.CVD_CONTAINER_AD_ORGANIZATIONAL_UNIT_NAME 
+                    } : new[] {ElementProperties.CVD_VOLUME};
             }
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
@@ -951,7 +951,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class CommentColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public CommentColumn(bool visible)
-                : base(ElementProperties.DEV_COMMENT_COLUMN, 130, visible) { }
+                : base(ElementProperties.CVD_COMMENT, 130, visible) { }
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -970,7 +970,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class WebAccessColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public WebAccessColumn(bool visible)
-                : base(ElementProperties.DEV_WEB_ACCESS_COLUMN, 100, visible) { }
+                : base(ElementProperties.CVD_WEB_BLOCKED, 100, visible) { }
 
             /// <summary>
             /// Shows the bool's ToString, "True" or "False", without localization.
@@ -992,7 +992,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class OsLicenseColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public OsLicenseColumn(bool visible)
-                : base(ElementProperties.DEV_OS_LICENSE_TYPE, visible) { }
+                : base(ElementProperties.CVD_OS_LIC_TYPE, visible) { }
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -1009,7 +1009,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class BRColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public BRColumn(bool visible)
-                : base(ElementProperties.BR_COLUMN, 100, visible) { }
+                : base(ElementProperties.CVD_BRANCH_REFLECTOR_NAME, 100, visible) { }
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -1026,7 +1026,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class RateColumn : GenericColumnInfo<ManagementCvdInfo>
         {
             public RateColumn(bool visible)
-                : base(ElementProperties.NET_RATE_COLUMN, 65, visible) { }
+                : base(ElementProperties.CVD_NET_RATE, 65, visible) { }
 
             protected override string InnerCalculatePresentedString(ManagementCvdInfo item)
             {
@@ -1049,7 +1049,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class IpAddressV4Column : GenericColumnInfo<ManagementCvdInfo>
         {
             public IpAddressV4Column(bool visible)
-                : base(ElementProperties.IP_ADDRESS_V4_COLUMN, 128, visible) { }
+                : base(ElementProperties.CVD_IP_ADDRESS_V4, 128, visible) { }
 
             /// <summary>
             /// Zero means no address is known and shows empty; any other value is formatted by

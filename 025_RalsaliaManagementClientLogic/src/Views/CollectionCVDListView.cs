@@ -656,7 +656,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // permission. That same permission also gates Delete further down.
             if (UserActionPermissions.ActionPermission(
                 ViewEnvironment.ServerIP, 
-                UserActions.ManageCollectionProperties))
+                UserActions.ManageCollections))
             {
                 ViewEnvironment.AddTreeViewNodeAction(
                     ManagementStrings.EditCollectionInfo(), 
@@ -667,7 +667,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             if (UserActionPermissions.ActionPermission(
                 ViewEnvironment.ServerIP, 
-                UserActions.DisplaySoftwareInventoryInfo))
+                UserActions.ViewBaseImages))
             {
                 // The Programs group is created only when inventory display is allowed, so it
                 // never appears without its inventory entry.
@@ -684,7 +684,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 // inventory display.
                 if (UserActionPermissions.ActionPermission(
                     ViewEnvironment.ServerIP, 
-                    UserActions.DisplaySoftwareInventoryInfoForCollectionOrCvd))
+                    UserActions.ViewBaseImages))
                 {
                     ViewEnvironment.AddTreeViewNodeAction(
                         softwareActionGroup, 
@@ -700,10 +700,10 @@ namespace Ralsalia.Management.ClientLogic.Views
             // at least one of them is true.
             bool assignmentOfBILayers = UserActionPermissions.ActionPermission(
                 ViewEnvironment.ServerIP, 
-                UserActions.AssignmentOfBaseApplicationLayers);
+                UserActions.AssignBaseImageToCollection);
             bool assignmentOfALayers = UserActionPermissions.ActionPermission(
                 ViewEnvironment.ServerIP, 
-                UserActions.AssignmentOfBaseApplicationLayers);
+                UserActions.AssignBaseImageToCollection);
             if (assignmentOfBILayers || assignmentOfALayers)
             {
                 IClientActionGroup layersActionGroup = 
@@ -730,7 +730,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 // inside the Layers group, so it appears only when that group exists.
                 if (UserActionPermissions.ActionPermission(
                     ViewEnvironment.ServerIP, 
-                    UserActions.ApplyBaseLayersAndLayers))
+                    UserActions.EnforceBaseImageToCollection))
                 {
                     ViewEnvironment.AddTreeViewNodeAction(
                         layersActionGroup, 
@@ -742,7 +742,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 // The driver library entry also lives in the Layers group. It needs both the group
                 // and its own permission.
                 if (UserActionPermissions.ActionPermission(
-                    ViewEnvironment.ServerIP, UserActions.ApplyDriverLibrary))
+                    ViewEnvironment.ServerIP, UserActions.SetDriverLibraryToCollection))
                 {
                     ViewEnvironment.AddTreeViewNodeAction(
                         layersActionGroup, 
@@ -754,7 +754,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             if (UserActionPermissions.ActionPermission(
                 ViewEnvironment.ServerIP, 
-                UserActions.AssignOfCVDPolicies))
+                UserActions.AssignPolicyToCollection))
             {
                 // The ellipsis is appended to the policy label here, because the string call
                 // supplies no trailing dots.
@@ -769,7 +769,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             if (UserActionPermissions.ActionPermission(
                 ViewEnvironment.ServerIP, 
-                UserActions.ManageCollectionProperties))
+                UserActions.ManageCollections))
             {
                 // The separator comes before Delete so the destructive entry stands apart from the
                 // others. It is added only when Delete itself is shown.
@@ -807,16 +807,16 @@ namespace Ralsalia.Management.ClientLogic.Views
             // separately.
             bool networkOperationsAllow = UserActionPermissions.ActionPermission(
                 ViewEnvironment.ServerIP, 
-                UserActions.AllowNetworkOperations);
+                UserActions.ResumeDevice);
             bool networkOperationsDisallow = UserActionPermissions.ActionPermission(
                 ViewEnvironment.ServerIP, 
-                UserActions.DisallowNetworkOperations);
+                UserActions.SuspendDevice);
             bool wakeUpCvds = UserActionPermissions.ActionPermission(
                 ViewEnvironment.ServerIP, 
-                UserActions.WakeupDevices);
+                UserActions.WakeupDevice);
             bool restartCvds = UserActionPermissions.ActionPermission(
                 ViewEnvironment.ServerIP, 
-                UserActions.RestartDevices);
+                UserActions.RestartDevice);
             // If none of the four permissions is held, the method returns before any group is
             // created, so no empty Device Operations group shows.
             if (!networkOperationsAllow && !networkOperationsDisallow && !wakeUpCvds && !restartCvds)
@@ -890,10 +890,10 @@ namespace Ralsalia.Management.ClientLogic.Views
         protected override void AddSpecificCollectionActions(IClientActionGroup actionGroup)
         {
             // Removing members is a context-menu entry on the list rows, not a tree node action.
-            // It needs the RemoveDevicesFromCollection permission.
+            // It needs the RemoveFromCollection permission.
             if (UserActionPermissions.ActionPermission(
                 ViewEnvironment.ServerIP, 
-                UserActions.RemoveDevicesFromCollection))
+                UserActions.RemoveFromCollection))
             {
                 AddListViewItemContextMenuAction(
                     actionGroup, 

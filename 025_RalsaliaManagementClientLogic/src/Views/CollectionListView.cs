@@ -67,7 +67,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // Add and Edit Collection Info appear only with ManageCollection permission, so
             // editCollectionInfoAction stays null otherwise. OnSelectionChanged null-checks it for
             // that reason.
-            if(UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ManageCollection))
+            if(UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ManageCollections))
             {
                 AddTreeViewNodeAndToolbarAction(ManagementStrings.AddACollection() + "...", ManagementStrings.AddACollection(), OnAddCollectionAction, ToolbarIcon.Add);
                 AddTreeViewActionSeparator();
@@ -78,16 +78,16 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             AddSelectionActionSeparator();
 
-            bool canAssignBase     = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignBase);
-            bool canEnforceBase    = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.EnforceBase);
-            bool canAssignPolicy   = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignPolicyCvd);
-            bool canDelete         = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ManageCollection);
-            bool canViewProgFile   = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CompareProgramsWithLayers);
+            bool canAssignBase     = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignBaseImageToCollection);
+            bool canEnforceBase    = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.EnforceBaseImageToCollection);
+            bool canAssignPolicy   = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignPolicyToCollection);
+            bool canDelete         = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ManageCollections);
+            bool canViewProgFile   = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewBaseImages);
             bool canInventoryLayer = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.SetDriverLibrary);
 
             // The Programs group appears only with WindowsPrograms permission. Without it both
             // program fields stay null even if canViewProgFile is true.
-            if(UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.WindowsPrograms))
+            if(UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewBaseImages))
             {
                 IClientActionGroup programGroup = AddSelectionActionGroup(ManagementStrings.Programs());
                 programFileInventoryAction = AddListViewItemContextMenuAction(programGroup, ManagementStrings.CvdProgramFileInventoy(), OnProgramFileInventoryAction);
@@ -105,8 +105,8 @@ namespace Ralsalia.Management.ClientLogic.Views
                 if (canAssignBase)
                 {
                     // Assign Base Layer and Update App Layers share the AssignBase permission.
-                    assignBiAction = AddListViewItemContextMenuAndToolbarAction(baseGroup, ManagementStrings.AssignBaseLayerDots(), OnAssignBiCollectionAction, ToolbarIcon.AssignBase);
-                    updateLayersAction = AddListViewItemContextMenuAndToolbarAction(baseGroup, ManagementStrings.UpdateAppLayersDots(), OnAssignLayerCollectionAction, ToolbarIcon.UpdateLayer);
+                    assignBiAction = AddListViewItemContextMenuAndToolbarAction(baseGroup, ManagementStrings.AssignBaseLayerDots(), OnAssignBiCollectionAction, ToolbarIcon.AssignBI);
+                    updateLayersAction = AddListViewItemContextMenuAndToolbarAction(baseGroup, ManagementStrings.UpdateAppLayersDots(), OnAssignLayerCollectionAction, ToolbarIcon.UpdateAppLayers);
                 }
 
                 if(canEnforceBase)
@@ -149,10 +149,10 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // Suspend is gated on AllowNetOperations and Resume on DisallowNetOperations. Suspend
             // raises AllowNetOperationsAction with false and Resume raises it with true.
-            bool canSuspend = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AllowNetOperations);
-            bool canResume  = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DisallowNetOperations);
-            bool canWakeUp  = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.WakeUp);
-            bool canReboot  = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.Reboot);
+            bool canSuspend = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ResumeDevice);
+            bool canResume  = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.SuspendDevice);
+            bool canWakeUp  = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.WakeupDevice);
+            bool canReboot  = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.RestartDevice);
 
             // Without any device permission the Device Operations group is not created at all.
             if (!(canSuspend || canResume || canWakeUp || canReboot))
@@ -427,7 +427,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class IdColumn : GenericColumnInfo<CollectionInfo>
         {
             public IdColumn()
-                : base(ElementProperties.Name, 150)
+                : base(ElementProperties.COLLECTION_NAME, 150)
             {
             }
 
@@ -455,7 +455,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DescriptionColumn : DescriptionColumnBase<CollectionInfo>
         {
             public DescriptionColumn()
-                : base(ElementProperties.CollectionDescription, 300)
+                : base(ElementProperties.COLLECTION_DESCRIPTION, 300)
             {
             }
 
@@ -480,7 +480,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class NumOfCVDsColumn : GenericColumnInfo<CollectionInfo>
         {
             public NumOfCVDsColumn()
-                : base(ElementProperties.CollectionNumOfCVDs)
+                : base(ElementProperties.COLLECTION_CVD_NUMBER)
             {
             }
 

@@ -54,7 +54,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// </summary>
         protected bool AddSysReportAction()
         {
-            if (UserActionPermissions.ActionPermission(((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.CollectSysReport))
+            if (UserActionPermissions.ActionPermission(((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.SysReport))
             {
             	AddListViewItemContextMenuAction(ManagementStrings.CollectSysReport() + "...", CollectionSysReportAction);
             	return true;
@@ -130,7 +130,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             Action propertiesAction = OnPropertiesAction;
             AddSelectionActionSeparator();
             propertyAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Properties(), propertiesAction,
-                                                                        ToolbarIcon.DocumentProperties);
+                                                                        ToolbarIcon.Props);
             // The action starts disabled because nothing is selected yet. OnSelectionChanged turns
             // it on later.
             propertyAction.Enabled = false;
@@ -177,7 +177,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             }
         }
 
-        public Management.ClientCommon.Domain.IDomainQuery<ContainerInfo, ContainerId> GetContainerQuery()
+        public global::Management.ClientCommon.Domain.IDomainQuery<ContainerInfo, ContainerId> GetContainerQuery()
         {
             throw new NotSupportedException();
         }
@@ -199,7 +199,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class ConnectedColumn : GenericColumnInfo<ContainerInfo>
         {
             public ConnectedColumn(bool visible)
-                : base(ElementProperties.ConnectState, visible)
+                : base(ElementProperties.CONTAINER_CONNECTION_STATE, visible)
             {
                 DisplayIcon = IconsList.CVD_CONNECTION_STATE;
             }
@@ -209,7 +209,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// </summary>
             private readonly ElementProperties[] filterProperties = new[]
                                                                         {
-                                                                            ElementProperties.ConnectState
+                                                                            ElementProperties.CONTAINER_CONNECTION_STATE
                                                                         };
 
             public override ElementProperties[] FilterProperties
@@ -220,10 +220,10 @@ namespace Ralsalia.Management.ClientLogic.Views
             public override object CalculatePresentedIcon(object item)
             {
                 var i = (ContainerInfo)item;
-                // The raw Attributes value is cast to ContainerState, and only CNTR_DETACHED gets
+                // The raw Attributes value is cast to ContainerState, and only Connected gets
                 // the connected icons. Every other state, including values the enum does not name,
                 // falls through to the disconnected icons.
-                if (((ContainerState)(int)i.Attributes).Equals(ContainerState.CNTR_DETACHED))
+                if (((ContainerState)(int)i.Attributes).Equals(ContainerState.Connected))
                 {
                     // A non-zero State marks the device as suspended, so each connection state has
                     // a suspended icon and a plain one.
@@ -271,7 +271,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class ConnectedTimeColumn : GenericColumnInfo<ContainerInfo>
         {
             public ConnectedTimeColumn(bool visible)
-                : base(ElementProperties.ConnectTime, 120, visible)
+                : base(ElementProperties.CONTAINER_CONNECT_TIME, 120, visible)
             {
             }
 
@@ -298,7 +298,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class GuidColumn : GenericColumnInfo<ContainerInfo>
         {
             public GuidColumn(bool visible)
-                : base(ElementProperties.MachineIdentity, 250, visible)
+                : base(ElementProperties.CONTAINER_GUID, 250, visible)
             {
             }
 
@@ -323,7 +323,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class AgnColumn : GenericColumnInfo<ContainerInfo>
         {
             public AgnColumn(bool visible)
-                : base(ElementProperties.AgentUniqueID, 250, visible)
+                : base(ElementProperties.CONTAINER_AGN, 250, visible)
             {
             }
 
@@ -346,7 +346,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class HALColumn : GenericColumnInfo<ContainerInfo>
         {
             public HALColumn(bool visible)
-                : base(ElementProperties.MachineHal, 120, visible)
+                : base(ElementProperties.CONTAINER_HAL, 120, visible)
             {
             }
 
@@ -369,7 +369,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class IdColumn : IDColumnInfo<ContainerInfo>
         {
             public IdColumn()
-                : base(ElementProperties.ContainerID)
+                : base(ElementProperties.CONTAINER_ID)
             {
             }
 
@@ -395,7 +395,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class ModelNameColumn : GenericColumnInfo<ContainerInfo>
         {
             public ModelNameColumn(bool visible)
-                : base(ElementProperties.MachineProductName, 120, visible)
+                : base(ElementProperties.CONTAINER_MODEL, 120, visible)
             {
             }
 
@@ -418,7 +418,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class NameColumn : GenericColumnInfo<ContainerInfo>
         {
             public NameColumn(bool visible)
-                : base(ElementProperties.MachineName, 130, visible)
+                : base(ElementProperties.CONTAINER_MACHINE_NAME, 130, visible)
             {
             }
 
@@ -441,7 +441,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class SerialNumberColumn : GenericColumnInfo<ContainerInfo>
         {
             public SerialNumberColumn(bool visible)
-                : base(ElementProperties.MachineBios, 300, visible)
+                : base(ElementProperties.CONTAINER_BIOS, 300, visible)
             {
             }
 
@@ -464,7 +464,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class BuildVersionColumn : GenericColumnInfo<ContainerInfo>
         {
             public BuildVersionColumn(bool visible)
-                : base(ElementProperties.BuildVersion, visible)
+                : base(ElementProperties.CONTAINER_BUILD, visible)
             {
             }
 
@@ -487,7 +487,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class UserNameColumn : GenericColumnInfo<ContainerInfo>
         {
             public UserNameColumn(bool visible)
-                : base(ElementProperties.UserName, 160, visible)
+                : base(ElementProperties.CONTAINER_USERNAME, 160, visible)
             {
             }
 
@@ -510,7 +510,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class ExternalStateColumn : GenericColumnInfo<ContainerInfo>
         {
             public ExternalStateColumn(bool visible)
-                : base(ElementProperties.IsExternal, 160, visible)
+                : base(ElementProperties.CONTAINER_EXTERNAL_STATE, 160, visible)
             {
             }
 
@@ -534,7 +534,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class VendorColumn : GenericColumnInfo<ContainerInfo>
         {
             public VendorColumn(bool visible)
-                : base(ElementProperties.MachineVendor, 120, visible)
+                : base(ElementProperties.CONTAINER_VENDOR, 120, visible)
             {
             }
 
@@ -557,7 +557,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class OsColumn : GenericColumnInfo<ContainerInfo>
         {
             public OsColumn(bool visible)
-                : base(ElementProperties.OSVersion, 120, visible)
+                : base(ElementProperties.CONTAINER_OS_VERSION, 120, visible)
             {
             }
 
@@ -592,7 +592,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class OsLicenseColumn : GenericColumnInfo<ContainerInfo>
         {
             public OsLicenseColumn(bool v)
-                : base(ElementProperties.OsLicenseType, v)
+                : base(ElementProperties.CONTAINER_OS_LIC_TYPE, v)
             {
             }
 
@@ -616,7 +616,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class LaptopColumn : GenericColumnInfo<ContainerInfo>
         {
             public LaptopColumn(bool visible)
-                : base(ElementProperties.LaptopState, 120, visible)
+                : base(ElementProperties.CONTAINER_LAPTOP, 120, visible)
             {
             }
 
@@ -640,7 +640,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class VersionColumn : GenericColumnInfo<ContainerInfo>
         {
             public VersionColumn(bool visible)
-                : base(ElementProperties.MachineVersion, 100, visible)
+                : base(ElementProperties.CONTAINER_VERSION, 100, visible)
             {
             }
 
@@ -663,7 +663,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class ProxyColumn : GenericColumnInfo<ContainerInfo>
         {
             public ProxyColumn(bool visible)
-                : base(ElementProperties.ProxyState, 25, visible)
+                : base(ElementProperties.CONTAINER_PROXY, 25, visible)
             {
                 DisplayIcon = IconsList.PROXY_HEADER;
             }
@@ -717,7 +717,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class ServerColumn : GenericColumnInfo<ContainerInfo>
         {
             public ServerColumn(bool visible)
-                : base(ElementProperties.Server, 120, visible)
+                : base(ElementProperties.CONTAINER_SERVER, 120, visible)
             {
             }
         	
@@ -727,15 +727,15 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// </summary>
             private readonly ElementProperties[] filterProperties = new[]
                                                                        {
-                                                                           ElementProperties.Server,
-                                                                           ElementProperties.ServerSoid,
-                                                                           ElementProperties.ServerPort,
-                                                                           ElementProperties.ServerSsl,
+                                                                           ElementProperties.CONTAINER_SERVER,
+                                                                           ElementProperties.SERVER_ID,
+                                                                           ElementProperties.SERVER_PORT,
+                                                                           ElementProperties.SERVER_USE_SSL,
                                                                        };
             
             private readonly ElementProperties[] quickSearchProperties = new[]
                                                                             {
-                                                                                ElementProperties.Server,
+                                                                                ElementProperties.CONTAINER_SERVER,
                                                                             };
 
             public override ElementProperties[] FilterProperties
@@ -769,7 +769,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class IdentifyingColumn : GenericColumnInfo<ContainerInfo>
         {
             public IdentifyingColumn(bool visible)
-                : base(ElementProperties.IdentifyingNumber, visible)
+                : base(ElementProperties.CONTAINER_IDENTIFYING_NUM, visible)
             {
             }
 
@@ -793,7 +793,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class BiosCapColumn : GenericColumnInfo<ContainerInfo>
         {
             public BiosCapColumn(bool v)
-                : base(ElementProperties.BiosCap, v)
+                : base(ElementProperties.CONTAINER_BIOS_CAP, v)
             {
             }
 
@@ -817,7 +817,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class BiosDescColumn : GenericColumnInfo<ContainerInfo>
         {
             public BiosDescColumn(bool v)
-                : base(ElementProperties.BiosDesc, v)
+                : base(ElementProperties.CONTAINER_BIOS_DESC, v)
             {
             }
 
@@ -841,7 +841,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class BiosManColumn : GenericColumnInfo<ContainerInfo>
         {
             public BiosManColumn(bool v)
-                : base(ElementProperties.BiosMan, v)
+                : base(ElementProperties.CONTAINER_BIOS_MAN, v)
             {
             }
 
@@ -865,7 +865,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class BiosNameColumn : GenericColumnInfo<ContainerInfo>
         {
             public BiosNameColumn(bool v)
-                : base(ElementProperties.BiosName, v)
+                : base(ElementProperties.CONTAINER_BIOS_NAME, v)
             {
             }
 
@@ -889,7 +889,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class BiosVerColumn : GenericColumnInfo<ContainerInfo>
         {
             public BiosVerColumn(bool v)
-                : base(ElementProperties.BiosVer, v)
+                : base(ElementProperties.CONTAINER_BIOS_VER, v)
             {
             }
 
@@ -913,7 +913,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class BRColumn : GenericColumnInfo<ContainerInfo>
         {
             public BRColumn(bool visible)
-                : base(ElementProperties.BranchReflector, 100, visible)
+                : base(ElementProperties.CONTAINER_BRANCH_REFLECTOR_NAME, 100, visible)
             {
             }
 

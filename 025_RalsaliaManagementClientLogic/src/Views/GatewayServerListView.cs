@@ -40,7 +40,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class NameColumn : GenericColumnInfo<GatewayServerNode>
         {
             public NameColumn()
-                : base(ElementProperties.GATEWAY_SERVER_SERVER, 150)
+                : base(ElementProperties.GATEWAY_SERVER_NAME, 150)
             {
             }
 
@@ -97,7 +97,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             {
                 get
                 {
-                    return ColumnType.BooleanIcon;
+                    return ColumnType.Icon;
                 }
             }
 
@@ -162,7 +162,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class MirageServerColumn : GenericColumnInfo<GatewayServerNode>
         {
             public MirageServerColumn()
-                : base(ElementProperties.GATEWAY_MIRAGE_SERVER, 150)
+                : base(ElementProperties.GATEWAY_SERVER_MIRAGE_SERVER, 150)
             {
             }
 
@@ -186,7 +186,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class MirageServerPortColumn : GenericColumnInfo<GatewayServerNode>
         {
             public MirageServerPortColumn()
-                : base(ElementProperties.GATEWAY_MIRAGE_PORT, 150)
+                : base(ElementProperties.GATEWAY_SERVER_PORT, 150)
             {
             }
 
@@ -211,7 +211,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class ConnectionsColumn : GenericColumnInfo<GatewayServerNode>
         {
             public ConnectionsColumn()
-                : base(ElementProperties.GATEWAY_CONNECTIONS, 100)
+                : base(ElementProperties.GATEWAY_SERVER_CONNECTIONS, 100)
             {
             }
 
@@ -235,7 +235,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class CpuColumn : GenericColumnInfo<GatewayServerNode>
         {
             public CpuColumn()
-                : base(ElementProperties.GATEWAY_CPU)
+                : base(ElementProperties.GATEWAY_SERVER_CPU)
             {
             }
 
@@ -259,7 +259,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class UsedMemoryColumn : GenericColumnInfo<GatewayServerNode>
         {
             public UsedMemoryColumn()
-                : base(ElementProperties.GATEWAY_USED_MEMORY, 120)
+                : base(ElementProperties.GATEWAY_SERVER_USED_MEMORY, 120)
             {
             }
 
@@ -283,7 +283,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class TotalRamColumn : GenericColumnInfo<GatewayServerNode>
         {
             public TotalRamColumn()
-                : base(ElementProperties.GATEWAY_TOTAL_RAM, 120)
+                : base(ElementProperties.GATEWAY_SERVER_TOTAL_RAM, 120)
             {
             }
 
@@ -310,7 +310,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// Visibility is passed in, so the default column list can add this column hidden.
             /// </summary>
             public CertSubColumn(bool visible)
-                : base(ElementProperties.GATEWAY_CERT_SUBJECT, 150, visible)
+                : base(ElementProperties.GATEWAY_SERVER_CERTIFICATE_SUB, 150, visible)
             {
             }
 
@@ -337,7 +337,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// Visibility is passed in, so the default column list can add this column hidden.
             /// </summary>
             public CertIssuerColumn(bool v)
-                : base(ElementProperties.GATEWAY_CERT_ISUER, 150, v)
+                : base(ElementProperties.GATEWAY_SERVER_CERTIFICATE_ISSUER, 150, v)
             {
             }
 
@@ -361,7 +361,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class LDAPSColumn : GenericColumnInfo<GatewayServerNode>
         {
             public LDAPSColumn()
-                : base(ElementProperties.GATEWAY_LDAP)
+                : base(ElementProperties.GATEWAY_SERVER_LDAPS_ENABLED)
             {
             }
 
@@ -385,7 +385,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class LDAPServerColumn : GenericColumnInfo<GatewayServerNode>
         {
             public LDAPServerColumn()
-                : base(ElementProperties.GATEWAY_LDAP_SERVER)
+                : base(ElementProperties.GATEWAY_SERVER_LDAPS_SERVER)
             {
             }
 
@@ -409,7 +409,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class LDAPUserColumn : GenericColumnInfo<GatewayServerNode>
         {
             public LDAPUserColumn()
-                : base(ElementProperties.GATEWAY_LDAP_USER)
+                : base(ElementProperties.GATEWAY_SERVER_LDAPS_BIND_USER)
             {
             }
 
@@ -511,14 +511,14 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // Set before base.OnInitialize runs, so the list first sorts by ID, newest first.
             DefaultSortBy = new IdColumn().SortProperty;
-            DefaultOrder = ElementsOrder.DESC;
+            DefaultOrder = ElementsOrder.DESCENDING;
 
             base.OnInitialize();
 
             // The query and the presenter both use the management API of the server this view
             // points at.
             var pagedModel = new PagingModel<GatewayServerNode, long>(
-                ((IManagementView)this).SnapIn.ManagementApi(((IManagementViewEnvironment)ViewEnvironment).ServerIP).CreateGatewayServersQuery(),
+                SnapIn.ManagementApi(((IManagementViewEnvironment)ViewEnvironment).ServerIP).CreateGatewayServersQuery(),
                 this.PageProperties,
                 new GatewayServerStatIdentityComparer(),
                 new GatewayServerStatContentComparer(this),
@@ -527,7 +527,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             var p = new GatewayServerListPresenter(
                 this,
-                ((IManagementView)this).SnapIn.ManagementApi(((IManagementViewEnvironment)ViewEnvironment).ServerIP),
+                SnapIn.ManagementApi(((IManagementViewEnvironment)ViewEnvironment).ServerIP),
                 pagedModel,
                 new Timer());
 
@@ -542,9 +542,9 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // Without the settings permission, neither Configure nor Remove is added, and
             // configureAction stays null.
-            if (UserActionPermissions.ActionPermission(((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.SETTINGS))
+            if (UserActionPermissions.ActionPermission(((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.ManageConfiguration))
             {
-                configureAction = ((IListView)this).AddListViewItemContextMenuAndToolbarAction(string.Format("{0}...", ManagementStrings.Configure()), OnConfigureAction, ToolbarIcon.GATEWAY_SERVER_CONFIGURE);
+                configureAction = AddListViewItemContextMenuAndToolbarAction(string.Format("{0}...", ManagementStrings.Configure()), OnConfigureAction, ToolbarIcon.Configure);
                 AddSelectionActionSeparator();
                 AddListViewItemContextMenuAction(ManagementStrings
                                                      .Remove(), OnRemoveAction);

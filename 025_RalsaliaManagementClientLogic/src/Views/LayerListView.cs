@@ -75,7 +75,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     public class IdColumn : IDColumnInfo<BaseImageInfo>
     {
       public IdColumn()
-        : base(ManagementElements.BaseImageId)
+        : base(ElementProperties.BASE_IMAGE_ID)
       {
       }
 
@@ -98,7 +98,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     [Serializable]
     public class NameColumn : GenericColumnInfo<BaseImageInfo>
     {
-      public NameColumn() : base(ManagementElements.Name, 150)
+      public NameColumn() : base(ElementProperties.BASE_IMAGE_NAME, 150)
       {
       }
 
@@ -121,7 +121,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     [Serializable]
     public class DescriptionColumn : DescriptionColumnBase<BaseImageInfo>
     {
-      public DescriptionColumn() : base(ManagementElements.Description, 300)
+      public DescriptionColumn() : base(ElementProperties.BASE_IMAGE_DESCRIPTION, 300)
       {
       }
 
@@ -145,7 +145,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     public class VersionColumn : GenericColumnInfo<BaseImageInfo>
     {
       public VersionColumn()
-        : base(ManagementElements.Version)
+        : base(ElementProperties.BASE_IMAGE_VERSION)
       {
       }
 
@@ -169,7 +169,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     public class NumCVDsColumn : GenericColumnInfo<BaseImageInfo>
     {
       public NumCVDsColumn()
-        : base(ManagementElements.NumCVDs)
+        : base(ElementProperties.BASE_IMAGE_CVD_NUMBER)
       {
       }
 
@@ -193,7 +193,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     public class NumPendingCVDsColumn : GenericColumnInfo<BaseImageInfo>
     {
       public NumPendingCVDsColumn()
-        : base(ManagementElements.NumPendingCVDs)
+        : base(ElementProperties.BASE_IMAGE_PENDING_CVD_NUMBER)
       {
       }
 
@@ -217,7 +217,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     public class ComplianceColumn : GenericColumnInfo<BaseImageInfo>
     {
       public ComplianceColumn()
-        : base(ManagementElements.Compliance)
+        : base(ElementProperties.BASE_IMAGE_COMPLIANCE)
       {
       }
 
@@ -245,7 +245,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     public class SizeColumn : ByteCountColumn<BaseImageInfo>
     {
       public SizeColumn()
-        : base(ManagementElements.Size, 100, true)
+        : base(ElementProperties.BASE_IMAGE_SIZE, 100, true)
       {
       }
 
@@ -269,7 +269,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     public class FilesColumn : GenericColumnInfo<BaseImageInfo>
     {
       public FilesColumn(bool visible)
-        : base(ManagementElements.FilesNum, visible)
+        : base(ElementProperties.BASE_IMAGE_FILES, visible)
       {
       }
 
@@ -296,7 +296,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     public class DateColumn : GenericColumnInfo<BaseImageInfo>
     {
       public DateColumn()
-        : base(ManagementElements.CaptureDate, 200)
+        : base(ElementProperties.BASE_IMAGE_DATE, 200)
       {
       }
 
@@ -324,7 +324,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     public class MachineNameColumn : GenericColumnInfo<BaseImageInfo>
     {
       public MachineNameColumn()
-        : base(ManagementElements.MachineName, 150)
+        : base(ElementProperties.BASE_IMAGE_MACHINE_NAME, 150)
       {
       }
 
@@ -350,7 +350,7 @@ namespace Ralsalia.Management.ClientLogic.Views
       private IDisplayEnum<int> display = new OSVersionStringEnum();
 
       public MachineOsNameColumn()
-        : base(ManagementElements.MachineOsName, 150)
+        : base(ElementProperties.BASE_IMAGE_MACHINE_OS_VERSION, 150)
       {
       }
 
@@ -386,7 +386,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     public class LaptopColumn : GenericColumnInfo<BaseImageInfo>
     {
       public LaptopColumn()
-        : base(ManagementElements.MachineType, 150)
+        : base(ElementProperties.BASE_IMAGE_LAPTOP, 150)
       {
       }
 
@@ -410,7 +410,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     public class MachineVendorNameColumn : GenericColumnInfo<BaseImageInfo>
     {
       public MachineVendorNameColumn()
-        : base(ManagementElements.MachineVendor, 150)
+        : base(ElementProperties.BASE_IMAGE_MACHINE_VENDOR_NAME, 150)
       {
       }
 
@@ -434,7 +434,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     public class OsLicenseColumn : GenericColumnInfo<BaseImageInfo>
     {
       public OsLicenseColumn(bool v)
-        : base(ManagementElements.OsLicense, v)
+        : base(ElementProperties.BASE_IMAGE_OS_LIC_TYPE, v)
       {
       }
 
@@ -489,21 +489,21 @@ namespace Ralsalia.Management.ClientLogic.Views
 
       // Each permission is checked once against the connected server; an action the user may not
       // perform is never created, so its field stays null and every later use must null-check it.
-      bool editBaseImageDataActionPermission = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.LayerEditData);
-      bool removeActionPermission = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.LayerDelete);
-      bool upgradeActionPermission = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.LayerUpgrade);
+      bool editBaseImageDataActionPermission = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.EditBaseImage);
+      bool removeActionPermission = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.RemoveBaseImage);
+      bool upgradeActionPermission = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.UpgradeBaseImage);
 
       if (editBaseImageDataActionPermission)
       editBaseImageDataAction = AddListViewItemContextMenuAndToolbarAction(
         ManagementStrings.Edit(),
         OnEditAction,
-        ToolbarIcon.Write
+        ToolbarIcon.Edit
         );
       if (removeActionPermission)
       removeAction = AddListViewItemContextMenuAndToolbarAction(
         ManagementStrings.Delete(),
         OnRemoveAction,
-        ToolbarIcon.Cancel
+        ToolbarIcon.Delete
         );
 
       // The separator is only added when there is an edit or delete action before it and an update
@@ -523,7 +523,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 
       // Assignments and properties share the view permission; without it, RowDefaultAction can
       // still raise ShowBiInfoAction for a double-clicked row.
-      if( UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.LayerView))
+      if( UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewBaseImages))
       {
         showBIAssignmentsAction = AddListViewItemContextMenuAction(
             ManagementStrings.ViewAssignments(),
@@ -534,7 +534,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         showBIAction = AddListViewItemContextMenuAndToolbarAction(
           ManagementStrings.Properties(),
           OnShowBIAction,
-          ToolbarIcon.Find
+          ToolbarIcon.Props
           );
       }
 
@@ -595,7 +595,7 @@ namespace Ralsalia.Management.ClientLogic.Views
     {
       var handler = UpgradeAction;
       if (handler != null)
-        handler(GetSelectedDomainObjects()[0], UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.LayerWithoutChangingSavedConfiguration));
+        handler(GetSelectedDomainObjects()[0], UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.EditBaseImage));
     }
 
     /// <summary>

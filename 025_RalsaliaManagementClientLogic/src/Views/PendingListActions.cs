@@ -87,21 +87,21 @@ namespace Ralsalia.Management.ClientLogic.Views
             {
                 // Only the four listed pending states set a flag; any other state leaves every
                 // flag false, so such a device adds nothing but its suspension state.
-                switch ((ContainerState)deviceInfo.PendingState)
+                switch ((PendingState)deviceInfo.PendingState)
                 {
-                    case ContainerState.ActivationRequested:
+                    case PendingState.PendingActivation:
                         foundDevicesStates.FoundPendingActivationDevices = true;
                     break;
 
-                    case ContainerState.AuthenticationRequested:
+                    case PendingState.PendingAuthentication:
                         foundDevicesStates.FoundPendingAuthenticationDevices = true;
                     break;
 
-                    case ContainerState.CvdCreationRequested:
+                    case PendingState.PendingCvdCreation:
                         foundDevicesStates.FoundPendingCvdCreationDevices = true;
                     break;
 
-                    case ContainerState.RestoreRequested:
+                    case PendingState.PendingRestore:
                         foundDevicesStates.FoundPendingRestoreDevices = true;
                     break;
                 }

@@ -22,25 +22,25 @@ namespace Ralsalia.Management.ClientLogic.Views
 		public class PendingConfirmOrRestore : GenericColumnInfo<ContainerInfo>
 		{
 			public PendingConfirmOrRestore(bool visible)
-				: base(ElementProperties.PendingState, 130, visible)
+				: base(ElementProperties.CONTAINER_PENDING_STATE, 130, visible)
 			{
 			}
 
 			/// <summary>
 			/// Any state not listed here, including ones added later, shows as pending assignment,
-			/// the same as PendingAssign.
+			/// the same as NotPending.
 			/// </summary>
 			protected override string InnerCalculatePresentedString(ContainerInfo containerInfo)
 			{
-				switch (containerInfo.PendingState)
+				switch ((PendingState)containerInfo.PendingState)
 				{
-					case PendingState.CreateCvd:
+					case PendingState.PendingCvdCreation:
 						return ManagementStrings.PendingCvdCreation();
 					case PendingState.PendingRestore:
 						return ManagementStrings.PendingRestore();
-					case PendingState.Registered:
+					case PendingState.PendingActivation:
 						return ManagementStrings.PendingRegistration();
-					case PendingState.PendingAssign:
+					case PendingState.NotPending:
 						return ManagementStrings.PendingAssignment();
 					default:
 						return ManagementStrings.PendingAssignment();
@@ -98,7 +98,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 					new SerialNumberColumn(true),
 					new GuidColumn(true),
 					new AgnColumn(false),
-					new OperationTimeColumn(ElementProperties.MethodName, false),
+					new OperationTimeColumn(ElementProperties.CONTAINER_PENDING_SINCE_TIME, false),
 					new ConnectedTimeColumn(false),
 					new HALColumn(false),
 					new OsLicenseColumn(false),
@@ -115,7 +115,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 			base.OnInitialize();
 			// The query only returns Cvd containers. The pending presenter narrows them further.
 			var model = new PagingModel<ContainerInfo, ContainerId>(
-				SnapIn.ManagementApi(ViewEnvironment.ServerIP).CreateContainersQuery(ContainerType.Cvd), this.PageProperties,
+				SnapIn.ManagementApi(ViewEnvironment.ServerIP).CreateContainersQuery(ContainerType.Pending), this.PageProperties,
 				new ContainerInfoIdentityComparer(), new ContainerInfoContentComparer(this),
 				new ContainerIdentityExtractor(),
 				new ReflectionObjectCopier<ContainerInfo>());
@@ -125,29 +125,29 @@ namespace Ralsalia.Management.ClientLogic.Views
 
 			// initialize our commands
 			this.actions = new PendingListActions(
-				UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.LicenseHandling),
-				UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.UpdateCvdWithSelectedPolicy));
+				UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds),
+				UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewReferenceCvds));
 
 			// A missing action leaves its field unset. PendingListActions has to cope with any of
 			// them being null.
-			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignNew))
+			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignDevice))
 				this.actions.AssignNew = this.AddListViewItemContextMenuAction(ManagementStrings.CentralizeEndpoint(), OnAssignNewCvdAction);
 
-			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignNewRef))
+			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignDeviceToReference))
 				this.actions.AssignRef = this.AddListViewItemContextMenuAction(ManagementStrings.CreateANewReferenceCvd(), OnAssignNewRefCvdAction);
 
-			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.RestoreRegister))
-				this.actions.RestoreAction = this.AddListViewItemContextMenuAndToolbarAction(ManagementStrings.ConfirmRestore(), OnRestoreAction, ToolbarIcon.ListConfirmCvd);
+			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.RestoreDevice))
+				this.actions.RestoreAction = this.AddListViewItemContextMenuAndToolbarAction(ManagementStrings.ConfirmRestore(), OnRestoreAction, ToolbarIcon.Restore);
 
-			// Provisioning is gated on the AssignNew permission, not on a permission of its own.
-			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignNew))
+			// Provisioning is gated on the AssignDevice permission, not on a permission of its own.
+			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignDevice))
 				this.actions.DeviceProvisioningAction = this.AddListViewItemContextMenuAction(ManagementStrings.DeviceProvisioning(), OnDeviceProvisioningAction);
 
 			// wizards section
 			IClientActionGroup wizardGroup;
 			// The separator and the wizards group are only added when the user may assign.
 			// Otherwise the menu gets no empty group.
-			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignNew))
+			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignDevice))
 			{
 				AddSelectionActionSeparator();
 				wizardGroup = ClientEnvironment.FormFactory.CreateActionGroup(ManagementStrings.Wizards());
@@ -164,16 +164,16 @@ namespace Ralsalia.Management.ClientLogic.Views
 			// The advanced group is attached only if at least one of its actions was added, so the
 			// menu never shows an empty submenu.
 			bool foundAnyAdvancedAction = false;
-			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ForceUpload))
+			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ForceUploadDevice))
 			{
 				foundAnyAdvancedAction = true;
 				this.actions.ForceUploadAction = this.AddListViewItemContextMenuAction(advancedGroup, ManagementStrings.ForceUpload(), OnForceUploadAction);
 			}
 
-			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.Reject))
+			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.RejectDevice))
 			{
 				foundAnyAdvancedAction = true;
-				this.actions.RejectAction = this.AddListViewItemContextMenuAndToolbarAction(advancedGroup, ManagementStrings.Reject(), OnRejectAction, ToolbarIcon.ListRejectEndpoint);
+				this.actions.RejectAction = this.AddListViewItemContextMenuAndToolbarAction(advancedGroup, ManagementStrings.Reject(), OnRejectAction, ToolbarIcon.Reject);
 			}
 
 			if (foundAnyAdvancedAction)
@@ -185,10 +185,10 @@ namespace Ralsalia.Management.ClientLogic.Views
 
 			// This and the actions after it come after the system report separator, so they sit in
 			// the lower part of the menu.
-			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.LayersPrograms))
+			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewBaseImages))
 				this.actions.CompareProgramsWithLayersAction = this.AddListViewItemContextMenuAction(ManagementStrings.CompareProgramsWithLayers(), OnProgramFileDiffAction);
 
-			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.LicenseHandling) || UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.UpdateCvdWithSelectedPolicy))
+			if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds) || UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewReferenceCvds))
 				this.actions.GoToCvdAction = this.AddListViewItemContextMenuAction(ManagementStrings.GoToCvd(), OnGoToCVDAction);
 
 			// don't separate between the two

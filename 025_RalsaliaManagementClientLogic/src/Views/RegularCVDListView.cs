@@ -6,6 +6,7 @@ using Management.ClientCommon;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Management.ClientLogic.Controllers;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common;
 

@@ -41,7 +41,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                     new SerialNumberColumn(true),
                     new GuidColumn(true),
                     new AgnColumn(false),
-                    new OperationTimeColumn(ElementProperties.OperationTime, false),
+                    new OperationTimeColumn(ElementProperties.CONTAINER_REJECTED_SINCE_TIME, false),
                     new ConnectedTimeColumn(false),
                     new HALColumn(false),
                     new OsColumn(false),
@@ -94,9 +94,9 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             // Without DeleteFolder permission deleteAction stays null, so the selection handler
             // and remove event never fire.
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DeleteFolder))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.RemoveDevice))
             {
-                deleteAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Remove(), OnRemoveAction, ToolbarIcon.RemoveDeviceIcon);
+                deleteAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Remove(), OnRemoveAction, ToolbarIcon.Delete);
             }
 
             AddSysReportAction();

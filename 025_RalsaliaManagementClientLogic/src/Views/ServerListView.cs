@@ -25,7 +25,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class IdColumn : IDColumnInfo<ServerNode>
         {
             public IdColumn()
-                : base(ElementProperties.ID)
+                : base(ElementProperties.SERVER_ID)
             {
             }
 
@@ -53,7 +53,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class NameColumn : GenericColumnInfo<ServerNode>
         {
             public NameColumn()
-                : base(ElementProperties.Name, 150)
+                : base(ElementProperties.SERVER_NAME, 150)
             {
             }
 
@@ -77,7 +77,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class UpColumn : GenericColumnInfo<ServerNode>
         {
             public UpColumn()
-                : base(ElementProperties.Up, 100)
+                : base(ElementProperties.SERVER_UP, 100)
             {
             }
 
@@ -116,7 +116,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class CpuColumn : GenericColumnInfo<ServerNode>
         {
             public CpuColumn()
-                : base(ElementProperties.Cpu)
+                : base(ElementProperties.SERVER_CPU)
             {
             }
 
@@ -140,7 +140,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class UsedMemoryColumn : GenericColumnInfo<ServerNode>
         {
             public UsedMemoryColumn()
-                : base(ElementProperties.UsedMem, 120)
+                : base(ElementProperties.SERVER_USED_MEMORY, 120)
             {
             }
 
@@ -166,7 +166,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class TotalRamColumn : GenericColumnInfo<ServerNode>
         {
             public TotalRamColumn()
-                : base(ElementProperties.TotalRam, 120)
+                : base(ElementProperties.SERVER_TOTAL_RAM, 120)
             {
             }
 
@@ -192,7 +192,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class ConnectionsColumn : GenericColumnInfo<ServerNode>
         {
             public ConnectionsColumn()
-                : base(ElementProperties.Conns, 100)
+                : base(ElementProperties.SERVER_CONNECTIONS, 100)
             {
             }
 
@@ -216,7 +216,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class MaxConnectionsColumn : GenericColumnInfo<ServerNode>
         {
             public MaxConnectionsColumn()
-                : base(ElementProperties.MaxConns, 100)
+                : base(ElementProperties.SERVER_MAX_CONNECTIONS, 100)
             {
             }
 
@@ -240,7 +240,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class UptimeColumn : GenericColumnInfo<ServerNode>
         {
             public UptimeColumn()
-                : base(ElementProperties.UpTime, 120)
+                : base(ElementProperties.SERVER_UPTIME, 120)
             {
             }
 
@@ -269,7 +269,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class UseSslColumn : GenericColumnInfo<ServerNode>
         {
             public UseSslColumn()
-                : base(ElementProperties.SslTransport)
+                : base(ElementProperties.SERVER_USE_SSL)
             {
             }
 
@@ -293,7 +293,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class PortColumn : GenericColumnInfo<ServerNode>
         {
             public PortColumn()
-                : base(ElementProperties.Port, 100)
+                : base(ElementProperties.SERVER_PORT, 100)
             {
             }
 
@@ -320,7 +320,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// creates them hidden.
             /// </summary>
             public CertSubColumn(bool visible)
-                : base(ElementProperties.CertSubject, 150, visible)
+                : base(ElementProperties.SERVER_CERTIFICATE_SUB, 150, visible)
             {
             }
 
@@ -347,7 +347,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class CertIssuerColumn : GenericColumnInfo<ServerNode>
         {
             public CertIssuerColumn(bool v)
-                : base(ElementProperties.CertIssuer, 150, v)
+                : base(ElementProperties.SERVER_CERTIFICATE_ISSUER, 150, v)
             {
             }
 
@@ -434,7 +434,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // Users without the manage-servers permission get no context menu or toolbar commands
             // for servers.
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ManageServers))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ManageConfiguration))
             {
                 startAction = AddListViewItemContextMenuAction(ManagementStrings.StartServer(), OnStartAction);
                 stopAction = AddListViewItemContextMenuAction(ManagementStrings.StopServer(), OnStopAction);
@@ -447,7 +447,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 // only on the context menu.
                 configureAction =
                     AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Configure() + "...",
-                                                               OnConfigureAction, ToolbarIcon.ConfigureServer);
+                                                               OnConfigureAction, ToolbarIcon.Configure);
             }
         }
 
@@ -616,7 +616,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class VersionColumn : GenericColumnInfo<ServerNode>
         {
             public VersionColumn() :
-                base(ElementProperties.Version)
+                base(ElementProperties.SERVER_VERSION)
             {
 
             }

@@ -31,11 +31,11 @@ namespace Ralsalia.Management.ClientLogic.Views
             // The default sort key is the IdColumn's property, which is LastReported rather than
             // an id, so the newest reported events come first.
             DefaultSortBy = new IdColumn().SortProperty;
-            DefaultOrder = ElementsOrder.Desc;
-            // By default, events whose severity is Ok are filtered out, so only non-Ok events are
+            DefaultOrder = ElementsOrder.DESCENDING;
+            // By default, events whose severity is Detailed are filtered out, so only the others are
             // listed until the user changes the filter.
             DefaultApplicationFilter = FilterExpressions
-                .Single(new FilterDescription(Ralsalia.Common.ElementProperties.Severity, QueryFilterOperator.Neq, EventSeverity.Ok));
+                .And(new FilterDescription(Ralsalia.Common.ElementProperties.EVENT_SEVERITY, QueryFilterOperator.Neq, EventSeverity.Detailed));
             // The defaults above are assigned before the base initialization runs, so that they
             // are in place when it executes.
             base.OnInitialize();
@@ -51,18 +51,18 @@ namespace Ralsalia.Management.ClientLogic.Views
               new ReflectionObjectCopier<Management.Common.EventInfo>());
             SystemEventListPresenter sep = new SystemEventListPresenter(this, SnapIn.ManagementApi(ViewEnvironment.ServerIP), pagingModel, new Timer());
 
-            bool deleteEventPermission = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DeleteEvent);
-            bool ackEventPermission = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AckEvent);
-            bool reinstateEventPermission = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ReinstateEvent);
+            bool deleteEventPermission = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DeleteEvents);
+            bool ackEventPermission = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AckEvents);
+            bool reinstateEventPermission = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ReinstateEvents);
             // The Go To action is granted by either of two permissions.
-            bool gotoCvDPermission = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.GoToCvD)
-                || UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.NotificationEvent_Details); ;
+            bool gotoCvDPermission = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds)
+                || UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewEvents); ;
 
-            _showAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.ShowEvent(), OnShowExceptionAction, ToolbarIcon.EventProperties);
+            _showAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.ShowEvent(), OnShowExceptionAction, ToolbarIcon.Props);
 
             if (deleteEventPermission)
             {
-                _deleteAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Delete(), OnDeleteAction, ToolbarIcon.DeleteEvent);
+                _deleteAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Delete(), OnDeleteAction, ToolbarIcon.Delete);
             }
 
             // This separator appears only when at least one of the state-changing actions follows
@@ -88,7 +88,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             {
                 AddTreeViewActionSeparator();
                 AddTreeViewNodeAndToolbarAction(ManagementStrings.DeleteEvents(), ManagementStrings.DeleteEvents(), OnDeleteAllAction, ToolbarIcon.DeleteAll);
-                AddTreeViewNodeAndToolbarAction(ManagementStrings.DeleteAllAcknowledged(), ManagementStrings.DeleteAllAcknowledged(), OnDeleteAllAckAction, ToolbarIcon.DeleteAllAcked);
+                AddTreeViewNodeAndToolbarAction(ManagementStrings.DeleteAllAcknowledged(), ManagementStrings.DeleteAllAcknowledged(), OnDeleteAllAckAction, ToolbarIcon.DeleteAck);
                 AddTreeViewActionSeparator(2);
             }
 
@@ -273,7 +273,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class IdColumn : GenericColumnInfo<Management.Common.EventInfo>
         {
             public IdColumn()
-                : base(Ralsalia.Common.ElementProperties.LastReported, 150)
+                : base(Ralsalia.Common.ElementProperties.EVENT_LASTDATE, 150)
             {
             }
 
@@ -299,7 +299,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class TypeColumn : GenericColumnInfo<Management.Common.EventInfo>
         {
             public TypeColumn()
-                : base(Ralsalia.Common.ElementProperties.EventType, 75)
+                : base(Ralsalia.Common.ElementProperties.EVENT_TYPE, 75)
             {
             }
 
@@ -325,7 +325,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class SourceColumn : GenericColumnInfo<Management.Common.EventInfo>
         {
             public SourceColumn()
-                : base(Ralsalia.Common.ElementProperties.Source, 75)
+                : base(Ralsalia.Common.ElementProperties.EVENT_SOURCE, 75)
             {
             }
 
@@ -349,7 +349,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class SeverityColumn : GenericColumnInfo<Management.Common.EventInfo>
         {
             public SeverityColumn()
-                : base(Ralsalia.Common.ElementProperties.Severity, 25)
+                : base(Ralsalia.Common.ElementProperties.EVENT_SEVERITY, 25)
             {
                 // The header shows an icon rather than text. Each row's icon is chosen in
                 // CalculatePresentedIcon.
@@ -360,7 +360,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             {
                 Management.Common.EventInfo evnt = (Management.Common.EventInfo)item;
                 // Critical and Warning each have their own icon. Every other severity, including
-                // Ok and any unnamed value, falls back to the info icon.
+                // Detailed and any unnamed value, falls back to the info icon.
                 if (((EventSeverity)evnt.Severity).Equals(EventSeverity.Critical))
                 {
                     return IconsList.EVENT_CRITICAL;
@@ -374,7 +374,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             public override ColumnType ColumnType
             {
-                get { return global::Management.ClientCommon.ColumnType.Static; }
+                get { return global::Management.ClientCommon.ColumnType.Icon; }
             }
 
             protected override string InnerCalculatePresentedString(Management.Common.EventInfo item)
@@ -397,7 +397,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class ShortDescColumn : GenericColumnInfo<Management.Common.EventInfo>
         {
             public ShortDescColumn()
-                : base(Ralsalia.Common.ElementProperties.ShortDescription, 300)
+                : base(Ralsalia.Common.ElementProperties.EVENT_SHORT_DESCRIPTION, 300)
             {
             }
 
@@ -420,7 +420,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class LongDescColumn : GenericColumnInfo<Management.Common.EventInfo>
         {
-            public LongDescColumn() : base(Ralsalia.Common.ElementProperties.LongDescription, 300)
+            public LongDescColumn() : base(Ralsalia.Common.ElementProperties.EVENT_LONG_DESCRIPTION, 300)
             {
             }
 
@@ -477,7 +477,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class ContainerIdColumn : GenericColumnInfo<Management.Common.EventInfo>
         {
             public ContainerIdColumn()
-                : base(Ralsalia.Common.ElementProperties.ContainerId)
+                : base(Ralsalia.Common.ElementProperties.EVENT_CONTAINER_ID)
             {
             }
 
@@ -501,7 +501,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class CvdIdColumn : GenericColumnInfo<Management.Common.EventInfo>
         {
             public CvdIdColumn()
-                : base(Ralsalia.Common.ElementProperties.DomainObjectId)
+                : base(Ralsalia.Common.ElementProperties.EVENT_CVD_ID)
             {
             }
 
@@ -525,7 +525,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class CounterColumn : GenericColumnInfo<Management.Common.EventInfo>
         {
             public CounterColumn()
-                : base(Ralsalia.Common.ElementProperties.Counter)
+                : base(Ralsalia.Common.ElementProperties.EVENT_COUNTER)
             {
             }
 
@@ -549,7 +549,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class AckColumn : GenericColumnInfo<Management.Common.EventInfo>
         {
             public AckColumn()
-                : base(Ralsalia.Common.ElementProperties.IsAck, 25)
+                : base(Ralsalia.Common.ElementProperties.EVENT_ACK, 25)
             {
                 DisplayIcon = IconsList.EVENT_ACK_HEADER;
             }
@@ -563,7 +563,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             public override ColumnType ColumnType
             {
-                get { return global::Management.ClientCommon.ColumnType.Static; }
+                get { return global::Management.ClientCommon.ColumnType.Icon; }
             }
 
             protected override string InnerCalculatePresentedString(Management.Common.EventInfo item)
@@ -590,7 +590,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// hidden.
             /// </summary>
             public StartTimeColumn(bool visible)
-                : base(Ralsalia.Common.ElementProperties.FirstReported, 120, visible)
+                : base(Ralsalia.Common.ElementProperties.EVENT_STARTDATE, 120, visible)
             {
             }
 

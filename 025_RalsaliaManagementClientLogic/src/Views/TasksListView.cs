@@ -114,15 +114,15 @@ namespace Ralsalia.Management.ClientLogic.Views
                 // below.
                 switch (taskInfo.StatusCode)
                 {
-                    case TaskStatusCode.CANCELLED:
+                    case TaskStatusCode.Canceled:
                         return IconsList.TASK_STATUS_TYPE_CANCELED;
-                    case TaskStatusCode.DONE_SUCCESSFULLY:
+                    case TaskStatusCode.Done:
                         return IconsList.TASK_STATUS_TYPE_DONE;
-                    case TaskStatusCode.FAILED:
+                    case TaskStatusCode.Failed:
                         return IconsList.TASK_STATUS_TYPE_FAILED;
-                    case TaskStatusCode.PAUSED:
+                    case TaskStatusCode.Paused:
                         return IconsList.TASK_STATUS_TYPE_PAUSED;
-                    case TaskStatusCode.RUNNING:
+                    case TaskStatusCode.Running:
                         return IconsList.TASK_STATUS_TYPE_RUNNING;
                     default:
                         throw new ArgumentException(taskInfo.StatusCode.ToString());
@@ -131,7 +131,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             public override ColumnType ColumnType
             {
-                get { return ColumnType.ICON; }
+                get { return ColumnType.Icon; }
             }
 
             protected override string InnerCalculatePresentedString(TaskInfo item)
@@ -206,7 +206,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             public override ColumnType ColumnType
             {
-                get { return ColumnType.PROGRESS_INDICATOR; }
+                get { return ColumnType.ProgressBar; }
             }
 
             public override object CalculatePresentedIcon(object item)
@@ -257,7 +257,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class StartColumn : GenericColumnInfo<TaskInfo>
         {
-            public StartColumn(bool visible) : base(ElementProperties.TASK_START, 120, visible)
+            public StartColumn(bool visible) : base(ElementProperties.TASK_START_TIME, 120, visible)
             {
             }
 
@@ -281,7 +281,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class EndColumn : GenericColumnInfo<TaskInfo>
         {
-            public EndColumn(bool visible) : base(ElementProperties.TASK_END, 120, visible)
+            public EndColumn(bool visible) : base(ElementProperties.TASK_END_TIME, 120, visible)
             {
             }
 
@@ -424,7 +424,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // Newest tasks first: the default sort is by task id, descending. These defaults must
             // be set before base.OnInitialize so the base view picks them up.
             DefaultSortBy = new IdColumn().SortProperty;
-            DefaultOrder = ElementsOrder.DESC;
+            DefaultOrder = ElementsOrder.DESCENDING;
             base.OnInitialize();
 
             // The paging model uses the identity comparer to match rows across refreshes by task
@@ -443,7 +443,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             // Pause and resume share one permission, so either both items exist or neither;
             // unbuilt actions stay null, and later code checks for null before touching them.
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.Tasks_Pause))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.PauseTasks))
             {
                 pauseAction = AddListViewItemContextMenuAction(ManagementStrings.Pause(),
                     OnPauseAction);
@@ -453,7 +453,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 anySelectableActionExists = true;
             }
 
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.Tasks_Cancel))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CancelTasks))
             {
                 if (anySelectableActionExists)
                 {
@@ -466,7 +466,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 anySelectableActionExists = true;
             }
 
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.Tasks_Remove))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DeleteTasks))
             {
                 if (anySelectableActionExists)
                 {
@@ -475,13 +475,13 @@ namespace Ralsalia.Management.ClientLogic.Views
 
                 // Delete is the only action that also goes on the toolbar.
                 removeAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Delete(),
-                    OnRemoveAction, ToolbarIcon.DELETE);
+                    OnRemoveAction, ToolbarIcon.Delete);
             }
 
             bool anyNonSelectableActionExists = false;
 
             if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP,
-                UserActions.Tasks_ViewLinkedSetupAssignments))
+                UserActions.ViewTasks))
             {
                 // Separates the selection actions above from the single-task actions below;
                 // skipped when no selection action was added so the menu does not start with a
@@ -497,7 +497,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 anyNonSelectableActionExists = true;
             }
 
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.Tasks_ApplyMigration))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignBaseImage))
             {
                 // Adds a separator only when no single-task action came before it, so the first
                 // item of this group is set off from the selection actions.
@@ -513,7 +513,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             }
 
             if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP,
-                UserActions.Tasks_FinalizeAppLayerCapture))
+                UserActions.CaptureLayer))
             {
                 // Same rule as for apply migration: a separator only if this is the first item of
                 // the group.
@@ -624,15 +624,15 @@ namespace Ralsalia.Management.ClientLogic.Views
                 // Cancel requires the status to allow it, the task type to support it, and the
                 // task not to be complete; any one selected task failing this disables cancel for
                 // the whole selection.
-                cancelActionEnabled &= taskInfo.StatusCode.IsCancellable() && TaskSupportsCancel(taskInfo) &&
+                cancelActionEnabled &= TaskStatusCodeUtil.IsCancellable(taskInfo.StatusCode) && TaskSupportsCancel(taskInfo) &&
                                        !taskInfo.Complete;
 
-                pauseActionEnabled &= taskInfo.StatusCode.IsPausable() && TaskSupportsPause(taskInfo) &&
+                pauseActionEnabled &= TaskStatusCodeUtil.IsPausable(taskInfo.StatusCode) && TaskSupportsPause(taskInfo) &&
                                       !taskInfo.Complete;
 
                 // A paused task can be resumed if its type supports manual pause or is one of the
                 // types the server pauses on its own, so resume has a wider type list than pause.
-                resumeActionEnabled &= taskInfo.StatusCode.IsResumable() &&
+                resumeActionEnabled &= TaskStatusCodeUtil.IsResumable(taskInfo.StatusCode) &&
                                        (TaskSupportsPause(taskInfo) || TaskSupportsResumeFromAutoPause(taskInfo)) &&
                                        !taskInfo.Complete;
 
@@ -640,15 +640,15 @@ namespace Ralsalia.Management.ClientLogic.Views
 
                 // Finalize is allowed only on base-system capture tasks that are still running;
                 // the handler acts on the first selected task only.
-                finalizeAppLayerCaptureActionEnabled &= taskInfo.Name == TaskName.APP_LAYER_CAPTURE_BASE_SYSTEM &&
+                finalizeAppLayerCaptureActionEnabled &= taskInfo.Name == TaskName.CaptureAppLayer &&
                                                         !taskInfo.Complete;
 
-                // Apply migration is offered only for image or VM migration tasks that were not
+                // Apply migration is offered only for download-only migration tasks that were not
                 // cancelled; unlike cancel and pause it does not check Complete, so finished
                 // migrations still qualify.
-                applyMigrationActionEnabled &= (taskInfo.Name == TaskName.MIGRATION_IMAGE ||
-                                                taskInfo.Name == TaskName.MIGRATION_VM) &&
-                                               taskInfo.StatusCode != TaskStatusCode.CANCELLED;
+                applyMigrationActionEnabled &= (taskInfo.Name == TaskName.MigrateDownloadOnly ||
+                                                taskInfo.Name == TaskName.DeviceProvisioningDownloadOnly) &&
+                                               taskInfo.StatusCode != TaskStatusCode.Canceled;
             }
 
             if (removeAction != null)
@@ -688,21 +688,21 @@ namespace Ralsalia.Management.ClientLogic.Views
         }
 
         /// <summary>
-        /// Every type that can be paused can also be cancelled; the migration types in this list
+        /// Every type that can be paused can also be cancelled; the other types in this list
         /// can be cancelled but not paused.
         /// </summary>
         private static bool TaskSupportsCancel(TaskInfo task)
         {
             return TaskSupportsPause(task) ||
-                   task.Name == TaskName.MIGRATION_COMPARE_IMAGES ||
-                   task.Name == TaskName.MIGRATION_COMPARE_VMS ||
-                   task.Name == TaskName.MIGRATION_CREATE_BACKUP_OF_IMAGES ||
-                   task.Name == TaskName.MIGRATION_MERGE_REPORTS ||
-                   task.Name == TaskName.MIGRATION_IMAGE ||
-                   task.Name == TaskName.MIGRATION_LIVE_INFO ||
-                   task.Name == TaskName.MIGRATION_MIRROR_INFO ||
-                   task.Name == TaskName.MIGRATION_RELEASE_LICENCE ||
-                   task.Name == TaskName.MIGRATION_VM;
+                   task.Name == TaskName.BaseImageDownloadOnly ||
+                   task.Name == TaskName.AppLayerDownloadOnly ||
+                   task.Name == TaskName.CaptureBI ||
+                   task.Name == TaskName.RunReport ||
+                   task.Name == TaskName.MigrateDownloadOnly ||
+                   task.Name == TaskName.CollectSysreports ||
+                   task.Name == TaskName.ExportSystemSettings ||
+                   task.Name == TaskName.ImportSystemSettings ||
+                   task.Name == TaskName.DeviceProvisioningDownloadOnly;
         }
 
         /// <summary>
@@ -710,12 +710,12 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// </summary>
         private static bool TaskSupportsPause(TaskInfo task)
         {
-            return task.Name == TaskName.INSERT_SETUP || task.Name == TaskName.APP_LAYER_CAPTURE_ENTITY ||
-                   task.Name == TaskName.GLOBAL_BUILD ||
-                   task.Name == TaskName.APP_LAYER_CAPTURE_BASE_SYSTEM ||
-                   task.Name == TaskName.MIGRATION_EXPORT_OPERATION_FROM_IMAGE ||
-                   task.Name == TaskName.IMAGE_SETUP_ISO_CREATION ||
-                   task.Name == TaskName.RENAME_STREAMS;
+            return task.Name == TaskName.AssignBaseImage || task.Name == TaskName.AssignAppLayer ||
+                   task.Name == TaskName.Enforce ||
+                   task.Name == TaskName.CaptureAppLayer ||
+                   task.Name == TaskName.Migration ||
+                   task.Name == TaskName.DeviceProvisioning ||
+                   task.Name == TaskName.ApplyLayers;
         }
 
         /// <summary>
@@ -724,8 +724,8 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// </summary>
         private static bool TaskSupportsResumeFromAutoPause(TaskInfo task)
         {
-            return task.Name == TaskName.INSTALL_AGENT_SETUP || task.Name == TaskName.INSTALL_SETUP
-                   || task.Name == TaskName.UPDATE_AGENT_SETUP;
+            return task.Name == TaskName.MoveCvd || task.Name == TaskName.MoveServiceFiles
+                   || task.Name == TaskName.ArchiveCvd;
         }
     }
 }

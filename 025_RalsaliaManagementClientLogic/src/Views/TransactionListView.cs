@@ -58,13 +58,13 @@ namespace Ralsalia.Management.ClientLogic.Views {
             
             AddSelectionActionSeparator();
             showAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Properties(),
-                                                                    OnShowPropertiesAction, ToolbarIcon.EventInfo);
+                                                                    OnShowPropertiesAction, ToolbarIcon.Props);
             
-            // Either the required task right or the task management right on this server is
+            // The CVD view right on this server is
             // enough. Without one of them the action is never created and gotoCvdAction stays
             // null, which is why its later uses are null-checked.
-            bool operationAllowed = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.RequiredTask) ||
-                UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.TaskManagement);
+            bool operationAllowed = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds) ||
+                UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds);
             if (operationAllowed) {
                 gotoCvdAction = AddListViewItemContextMenuAction(ManagementStrings.GoToCvd(), OnGoToCvd);
             }
@@ -179,7 +179,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
         [Serializable]
         public class CvdIdColumn : IDColumnInfo<TransactionInfo> {
             public CvdIdColumn()
-                : base(ElementProperties.CvdId) { }
+                : base(ElementProperties.TRANSACTION_CVD_ID) { }
 
             protected override string InnerCalculatePresentedString(TransactionInfo item) {
                 return item.PvdId.ToString();
@@ -202,7 +202,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
         [Serializable]
         public class CvdNameColumn : GenericColumnInfo<TransactionInfo> {
             public CvdNameColumn(bool visible)
-                : base(ElementProperties.CvdName, 150, visible) { }
+                : base(ElementProperties.TRANSACTION_CVD_NAME, 150, visible) { }
 
             protected override string InnerCalculatePresentedString(TransactionInfo item)
             {
@@ -225,7 +225,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
             private readonly IDisplayEnum display;
 
             public TypeColumn(bool visible, IDisplayEnum display)
-                : base(ElementProperties.TransactionType, 100, visible) {
+                : base(ElementProperties.TRANSACTION_TYPE, 100, visible) {
                 this.display = display;
             }
 
@@ -248,7 +248,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
         [Serializable]
         public class StartTimeColumn : GenericColumnInfo<TransactionInfo> {
             public StartTimeColumn(bool visible)
-                : base(ElementProperties.StartDate, 120, visible) { }
+                : base(ElementProperties.TRANSACTION_START, 120, visible) { }
 
             protected override string InnerCalculatePresentedString(TransactionInfo item) {
                 // Times are converted to the local time of the console machine before formatting,
@@ -271,7 +271,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
         [Serializable]
         public class EndTimeColumn : GenericColumnInfo<TransactionInfo> {
             public EndTimeColumn(bool visible)
-                : base(ElementProperties.EndDate, 120, visible) { }
+                : base(ElementProperties.TRANSACTION_END, 120, visible) { }
 
             protected override string InnerCalculatePresentedString(TransactionInfo item) {
                 // EndTime is nullable and stays null while a transaction has no end time, so the
@@ -296,7 +296,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
         [Serializable]
         public class DurationColumn : GenericColumnInfo<TransactionInfo> {
             public DurationColumn(bool visible)
-                : base(ElementProperties.Duration, 120, visible) { }
+                : base(ElementProperties.TRANSACTION_DURATION, 120, visible) { }
 
             protected override string InnerCalculatePresentedString(TransactionInfo item) {
                 // Format the time span as days followed by hours, minutes and seconds
@@ -323,7 +323,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
             private readonly IDisplayEnum display;
 
             public StatusColumn(bool visible, IDisplayEnum display)
-                : base(ElementProperties.TransactionStatus, 120, visible) {                
+                : base(ElementProperties.TRANSACTION_STATUS, 120, visible) {                
                 this.display = display;
             }
 
@@ -343,7 +343,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
             }
 
             public override ColumnType ColumnType {
-                get { return ColumnType.Image; }
+                get { return ColumnType.Icon; }
             }
 
             protected override string InnerCalculatePresentedString(TransactionInfo item) {
@@ -369,10 +369,10 @@ namespace Ralsalia.Management.ClientLogic.Views {
             /// Filtering on this column searches by the new base image name and version rather than
             /// by the column's own property.
             /// </summary>
-            private readonly ElementProperties[] filterProperties = new ElementProperties[] { ElementProperties.NewBaseImageName, ElementProperties.NewBaseImageVersion };
+            private readonly ElementProperties[] filterProperties = new ElementProperties[] { ElementProperties.TRANSACTION_BASE_IMAGE_NAME, ElementProperties.TRANSACTION_BASE_IMAGE_VERSION };
 
             public BaseImageColumn(bool visible)
-                : base(ElementProperties.BaseImage, 200, visible) { }
+                : base(ElementProperties.TRANSACTION_BASE_IMAGE, 200, visible) { }
 
             protected override string InnerCalculatePresentedString(TransactionInfo item) {
                 // Only assign transactions carry a base image; every other type, and an assign
@@ -404,7 +404,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
         [Serializable]
         public class TotalSizeColumn : ByteCountColumn<TransactionInfo> {
             public TotalSizeColumn(bool visible)
-                : base(ElementProperties.TotalSize, 120, visible) { }
+                : base(ElementProperties.TRANSACTION_TOTAL_SIZE, 120, visible) { }
 
             protected override string InnerCalculatePresentedString(TransactionInfo item) {
                 return CalculateValue(item.TotalSize);
@@ -424,7 +424,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
         [Serializable]
         public class ActualSizeColumn : ByteCountColumn<TransactionInfo> {
             public ActualSizeColumn(bool visible)
-                : base(ElementProperties.ActualSize, 120, visible) { }
+                : base(ElementProperties.TRANSACTION_ACTUAL_SIZE, 120, visible) { }
 
             protected override string InnerCalculatePresentedString(TransactionInfo item) {
                 return CalculateValue(item.ActualSize);
@@ -444,7 +444,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
         [Serializable]
         public class BranchReflectorTransferSizeColumn : ByteCountColumn<TransactionInfo> {
             public BranchReflectorTransferSizeColumn(bool visible)
-                : base(ElementProperties.BranchReflectorTransferSize, 120, visible) { }
+                : base(ElementProperties.TRANSACTION_BRANCH_REFLECTOR_TRANSFER_SIZE, 120, visible) { }
             
             protected override string InnerCalculatePresentedString(TransactionInfo item) {
                 return CalculateValue(item.ReflectorActualTransferSize);
@@ -465,7 +465,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
         [Serializable]
         public class TotalFileCountColumn : GenericColumnInfo<TransactionInfo> {
             public TotalFileCountColumn(bool visible)
-                : base(ElementProperties.TotalFileCount, 120, visible) { }
+                : base(ElementProperties.TRANSACTION_TOTAL_FILE_COUNT, 120, visible) { }
 
             protected override string InnerCalculatePresentedString(TransactionInfo t) {
                 return t.TotalFileCount.ToString();
@@ -485,7 +485,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
         [Serializable]
         public class PostDedupFileCount : GenericColumnInfo<TransactionInfo> {
             public PostDedupFileCount(bool visible)
-                : base(ElementProperties.PostDedupFileCount, 120, visible) { }
+                : base(ElementProperties.TRANSACTION_POST_DEDUP_FILE_COUNT, 120, visible) { }
 
             protected override string InnerCalculatePresentedString(TransactionInfo t) {
                 return t.PostDedupFileCount.ToString();
@@ -505,7 +505,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
         [Serializable]
         public class PostDedupDataSize : ByteCountColumn<TransactionInfo> {
             public PostDedupDataSize(bool visible)
-                : base(ElementProperties.PostDedupDataSize, 120, visible) { }
+                : base(ElementProperties.TRANSACTION_POST_DEDUP_DATA_SIZE, 120, visible) { }
 
             protected override string InnerCalculatePresentedString(TransactionInfo item) {
                 return CalculateValue(item.PostDedupDataSize);
@@ -525,7 +525,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
         [Serializable]
         public class PreLzTransferSize : ByteCountColumn<TransactionInfo> {
             public PreLzTransferSize(bool visible)
-                : base(ElementProperties.PreLzTransferSize, 120, visible) { }
+                : base(ElementProperties.TRANSACTION_PRE_LZ_TRANSFER_SIZE, 120, visible) { }
 
             protected override string InnerCalculatePresentedString(TransactionInfo item) {
                 return CalculateValue(item.PreLzTransferSize);
@@ -545,7 +545,7 @@ namespace Ralsalia.Management.ClientLogic.Views {
         [Serializable]
         public class SavingsColumn : GenericColumnInfo<TransactionInfo> {
             public SavingsColumn(bool visible)
-                : base(ElementProperties.Savings, 80, visible) { }
+                : base(ElementProperties.TRANSACTION_SAVINGS, 80, visible) { }
 
             protected override string InnerCalculatePresentedString(TransactionInfo item) {
                 // A null percentage gives an empty cell rather than "0%". The "0" format rounds to

@@ -98,7 +98,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public override IPresenter OnInitialize()
         {
             DefaultSortBy = new NameColumn().SortProperty;
-            DefaultOrder = ElementsOrder.Asc;
+            DefaultOrder = ElementsOrder.ASCENDING;
             base.OnInitialize();
 
             // Rows are matched between pages and refreshes by Id through the identity comparer and
@@ -107,10 +107,10 @@ namespace Ralsalia.Management.ClientLogic.Views
             var model = new PagingModel<VolumeWithCvdCount, int>(
                 SnapIn.ManagementApi(ViewEnvironment.ServerIP).CreateVolumesQuery(),
                 pageProperties: PageProperties,
-                comparer: new VolumeIdentityComparer(),
+                identityComparer: new VolumeIdentityComparer(),
                 contentComparer: new VolumeContentComparer(this),
                 identityExtractor: new VolumeIdentityExtractor(),
-                copier: new ReflectionObjectCopier<VolumeWithCvdCount>());
+                objectCopier: new ReflectionObjectCopier<VolumeWithCvdCount>());
 
             // The presenter receives its own Windows Forms timer, which keeps any periodic work on
             // the UI thread.
@@ -134,7 +134,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // Without volume write permission, no add, edit, mount, block, remove or other action
             // is created. The list is then read-only, and the action fields remain null.
-            if (!UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.NsamanageVolWrite))
+            if (!UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ManageConfiguration))
             {
                 return;
             }
@@ -144,13 +144,13 @@ namespace Ralsalia.Management.ClientLogic.Views
                 ManagementStrings.AddAVolume(),
                 ManagementStrings.AddAVolume(),
                 () => OnAddVolume(),
-                ToolbarIcon.AddVirtualDrive);
+                ToolbarIcon.Add);
 
             // EDIT action
             editAction = AddListViewItemContextMenuAndToolbarAction(
                 ManagementStrings.EditVolume(),
                 () => OnEditVolume(),
-                ToolbarIcon.EditDrive);
+                ToolbarIcon.Edit);
 
             //seprtor
             AddSelectionActionSeparator();
@@ -185,7 +185,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             removeAction = AddListViewItemContextMenuAndToolbarAction(
                 ManagementStrings.Remove(),
                 () => OnRemoveVolume(),
-                ToolbarIcon.RemoveDrive);
+                ToolbarIcon.Delete);
 
             // Force remove action
             forceRemoveAction = AddListViewItemContextMenuAction(
@@ -217,9 +217,9 @@ namespace Ralsalia.Management.ClientLogic.Views
             // Mount, block and unblock are each enabled through a per-volume predicate over the
             // selection. For example, mount applies to volumes whose State is not Mount, and
             // unblock applies to volumes whose UserState is not Unblocked.
-            GetAllActionEnabled(mountAction, selected, v => v.State != VolumeState.Mount);
+            GetAllActionEnabled(mountAction, selected, v => v.State != VolumeState.Mounted);
             GetAllActionEnabled(blockedAction, selected, v => v.UserState != VolumeUserState.Blocked);
-            GetAllActionEnabled(unblockedAction, selected, v => v.UserState != VolumeUserState.Unblocked);
+            GetAllActionEnabled(unblockedAction, selected, v => v.UserState != VolumeUserState.Accepting);
 
             if (forceRemoveAction != null)
             {
@@ -234,7 +234,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 // Unmount is offered for exactly one selected volume, and only while that volume
                 // is mounted. Mount, by contrast, accepts a multi-selection via
                 // GetAllActionEnabled.
-                unmountAction.Enabled = (selected.Count == 1 && selected[0].State == VolumeState.Mount);
+                unmountAction.Enabled = (selected.Count == 1 && selected[0].State == VolumeState.Mounted);
             }
         }
 
@@ -263,7 +263,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             if (EditAction == null ||
                 !UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP,
-                    UserActions.NsamanageVolWrite))
+                    UserActions.ManageConfiguration))
             {
                 return;
             }
@@ -383,7 +383,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class IdColumn : IDColumnInfo<VolumeWithCvdCount>
         {
-            public IdColumn(bool visible) : base(ElementProperties.volume_id, visible)
+            public IdColumn(bool visible) : base(ElementProperties.VOLUME_ID, visible)
             {
             }
 
@@ -407,7 +407,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class NameColumn : GenericColumnInfo<VolumeWithCvdCount>
         {
-            public NameColumn() : base(ElementProperties.volume_name, 150)
+            public NameColumn() : base(ElementProperties.VOLUME_NAME, 150)
             {
             }
 
@@ -429,7 +429,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class PathColumn : GenericColumnInfo<VolumeWithCvdCount>
         {
-            public PathColumn() : base(ElementProperties.volume_path, 200)
+            public PathColumn() : base(ElementProperties.VOLUME_PATH, 200)
             {
             }
 
@@ -452,7 +452,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class DescriptionColumn : DescriptionColumnBase<VolumeWithCvdCount>
         {
-            public DescriptionColumn() : base(ElementProperties.volume_description, 200)
+            public DescriptionColumn() : base(ElementProperties.VOLUME_DESCRIPTION, 200)
             {
             }
 
@@ -478,9 +478,9 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class CapacityColumn : VolumeByteCountColumn
         {
             public CapacityColumn() : base
-                (ElementProperties.volume_capacity,
-                  Size: 100,
-                  Visible: true)
+                (ElementProperties.VOLUME_CAPACITY,
+                  size: 100,
+                  visible: true)
             {
             }
 
@@ -504,9 +504,9 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class FreeSpaceColumn : VolumeByteCountColumn
         {
             public FreeSpaceColumn() : base
-                (ElementProperties.volume_freespace,
-                Size: 100,
-                Visible: true)
+                (ElementProperties.VOLUME_FREE_SPACE,
+                size: 100,
+                visible: true)
             {
             }
 
@@ -529,7 +529,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class CVDCountColumn : GenericColumnInfo<VolumeWithCvdCount>
         {
-            public CVDCountColumn() : base(ElementProperties.volume_cvd_count, Size: 100, Visible: true)
+            public CVDCountColumn() : base(ElementProperties.VOLUME_CVDS, size: 100, visible: true)
             {
             }
 
@@ -553,7 +553,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             private readonly VolumeStateStringEnum display = new VolumeStateStringEnum();
 
-            public VolumeStateColumn() : base(ElementProperties.volume_state, Visible: true)
+            public VolumeStateColumn() : base(ElementProperties.VOLUME_STATE, visible: true)
             {
             }
 
@@ -575,7 +575,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         [Serializable]
         public class VolumeUserStateColumn : GenericColumnInfo<VolumeWithCvdCount> 
         {
-            public VolumeUserStateColumn() : base(ElementProperties.volume_userstate, Visible: true)
+            public VolumeUserStateColumn() : base(ElementProperties.VOLUME_USER_STATE, visible: true)
             {
             }
 
@@ -602,7 +602,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             private readonly VolumeTypeStringEnum display = new VolumeTypeStringEnum();
 
-            public VolumeVolumeTypeColumn() : base(ElementProperties.volume_volumetype, Visible: true)
+            public VolumeVolumeTypeColumn() : base(ElementProperties.VOLUME_VOLUME_TYPE, visible: true)
             {
             }
 
