@@ -140,6 +140,16 @@ namespace Ralsalia.Common.Filter
             return Join(new FilterOrExpression(), descriptions, expressions);
         }
 
+        public static FilterNandExpression Nand(params FilterDescription[] descriptions)
+        {
+            return Join(new FilterNandExpression(), descriptions, new FilterExpression[0]);
+        }
+
+        public static FilterNorExpression Nor(params FilterDescription[] descriptions)
+        {
+            return Join(new FilterNorExpression(), descriptions, new FilterExpression[0]);
+        }
+
         private static T Join<T>(T expression, IEnumerable<FilterDescription> descriptions, IEnumerable<FilterExpression> expressions) where T : FilterExpression
         {
             foreach (var description in descriptions)
