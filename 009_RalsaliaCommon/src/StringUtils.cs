@@ -167,5 +167,22 @@ namespace Ralsalia.Common
             int dot = name.LastIndexOf('.');
             return dot < 0 ? string.Empty : name.Substring(dot + 1);
         }
+
+        /// <summary>
+        /// The name with every character that a file name may not hold replaced.
+        /// </summary>
+        public static string ReplaceInvalidFileNameChars(string name, char replacement)
+        {
+            char[] chars = name.ToCharArray();
+            char[] invalid = System.IO.Path.GetInvalidFileNameChars();
+            for (int i = 0; i < chars.Length; i++)
+            {
+                if (Array.IndexOf(invalid, chars[i]) >= 0)
+                {
+                    chars[i] = replacement;
+                }
+            }
+            return new string(chars);
+        }
     }
 }
