@@ -13,7 +13,10 @@ namespace Management.ClientCommon.Controls
         Overwrite,
         BILess,
         BILessUOnly,
-        CrossOsRevert
+        CrossOsRevert,
+        WithNaming,
+        WithDomainInfo,
+        WithDomainInfoAndMachineName
     }
 
     public interface IRestoreOptionsControl
