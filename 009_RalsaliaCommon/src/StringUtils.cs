@@ -169,6 +169,15 @@ namespace Ralsalia.Common
         }
 
         /// <summary>
+        /// A message as kept in the server configuration, where a line break is written as the two
+        /// characters \n, turned into the text shown to the user.
+        /// </summary>
+        public static string ConfigStringToReal(string configString)
+        {
+            return configString == null ? null : configString.Replace("\\n", Environment.NewLine);
+        }
+
+        /// <summary>
         /// The name with every character that a file name may not hold replaced.
         /// </summary>
         public static string ReplaceInvalidFileNameChars(string name, char replacement)
