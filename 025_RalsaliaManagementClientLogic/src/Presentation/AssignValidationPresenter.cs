@@ -83,7 +83,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             this.assignValidationControl.ForceAssignEnabled = true;
             this.assignValidationControl.UnforceAssignEnabled = true;
             this.assignValidationControl.ForceAssignAllEnabled = this.assignValidationControl.GetValidationResult().All(
-                x => x.Status != AssignmentCompatibilityValidationResult.ValidationCode.Success);
+                x => x.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed);
             // Safe to index because the empty case returned above.
             AssignmentCompatibilityValidationResult.ValidationCode firstSelectionCode = validationResults[0].Status;
 
@@ -92,7 +92,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             {
                 // Any Success in the selection disables force and unforce and returns early,
                 // skipping the same-status check.
-                if (validationResult.Status == AssignmentCompatibilityValidationResult.ValidationCode.Success)
+                if (validationResult.Status == AssignmentCompatibilityValidationResult.ValidationCode.Passed)
                 {
                     // At least one approved assignment should disable easy approval mode.
                     this.assignValidationControl.ForceAssignEnabled = false;
@@ -104,12 +104,12 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                              (firstSelectionCode == validationResult.Status);
             }
 
-            // A uniform selection enables only the action that would change it: all Forced allows
+            // A uniform selection enables only the action that would change it: all Ignored allows
             // only unforce, any other shared status allows only force. Mixed selections keep both
             // enabled.
             if (sameStatus)
             {
-                if (firstSelectionCode == AssignmentCompatibilityValidationResult.ValidationCode.Forced)
+                if (firstSelectionCode == AssignmentCompatibilityValidationResult.ValidationCode.Ignored)
                 {
                     unforceEnabled = false;
                 }
@@ -139,7 +139,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         private void ForceAssignAllClicked(IList<AssignmentCompatibilityValidationResult> validationResults)
         {
             Force(
-                validationResults.Where(x => x.Status != AssignmentCompatibilityValidationResult.ValidationCode.Success).ToList(),
+                validationResults.Where(x => x.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed).ToList(),
                 true);
         }
 

@@ -152,7 +152,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 			{
 				SetFilters(new List<FilterDescription>
 				{
-					new FilterDescription(ContainerInfo.ContainerIdProperty, QueryFilterOperator.In,
+					new FilterDescription(ElementProperties.CONTAINER_ID, QueryFilterOperator.In,
 					  view.ViewEnvironment.Snapin.GetViewRequestArgs(view.ViewEnvironment.ServerIP).Devices)
 				});
 				// The devices are cleared in both branches so the filter applies only to the first

@@ -164,7 +164,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 			ISimpleDeviceListView treeDuplicatesView = ClientEnvironment.InitSubviewStrategy().InitSubViewNoShow<SimpleProxyDeviceListView, ISimpleDeviceListView, ContainerInfo>(browseWindow.ContainerGridControl, out treeDuplicatePresenter, snapin, serverIP);
 
 			// Filter by proxy ContainerId
-			FilterDescription proxyFilter = new FilterDescription(DeviceDescriptor.ProxyPropertyV53, QueryFilterOperator.Eq, containerInfo.ContainerId.Id);
+			FilterDescription proxyFilter = new FilterDescription(ElementProperties.CONTAINER_BRANCH_REFLECTOR_ID, QueryFilterOperator.Eq, containerInfo.ContainerId.Id);
 
 			ISimpleDeviceListPresenter treeDuplicatesPresenter = (ISimpleDeviceListPresenter)treeDuplicatePresenter;
 			// Restricts the peer list to devices whose proxy property matches this container's id.

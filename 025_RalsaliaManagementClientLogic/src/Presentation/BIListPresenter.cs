@@ -61,8 +61,8 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         {
             // The filter takes the layer type of the first selected layer, so the selection window
             // offers only layers of that type. The list must not be empty.
-            FilterExpression tagsFilterExpression = new FilterAndExpression(
-                new FilterDescription(ElementProperties.BiLayerType, QueryFilterOperator.Eq, (int) baseImageInfos[0].LayerType));
+            FilterExpression tagsFilterExpression = FilterExpressions.And(
+                new FilterDescription(ElementProperties.BASE_IMAGE_LAYER_TYPE, QueryFilterOperator.Eq, (int) baseImageInfos[0].LayerType));
 
             IList<ImageIdentifier> identifiers = GetIds(baseImageInfos);
             ISimpleListSelectionWindowPresenter<BaseImageInfo> assignBIFormPresenter =

@@ -25,7 +25,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 			window.BIPropertiesControl.BaseImage = biInfo;
             // The BiInventory permission drives both SetMode arguments, so one check decides
             // whether the licence key control is read-only or editable.
-            var actionPermission = UserActionPermissions.ActionPermission(serverIP, UserActions.BiInventory);
+            var actionPermission = UserActionPermissions.ActionPermission(serverIP, UserActions.ViewBaseImages);
             licenseKeyPresenter = ClientEnvironment.CreateLicenseKeyPresenter(serverIP, api,snapin, window.BIPropertiesControl.LicenseKeyControl, biInfo);
             licenseKeyPresenter.SetMode(!actionPermission, actionPermission);
 		}

@@ -53,7 +53,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         /// </summary>
         protected void InitLicenseKeyPresenter()
         {
-            keyPresenter = ClientEnvironment.CreateLicenseKeyPresenter(serverIP, api, snapin, wizard.LicenseKeyControl);
+            keyPresenter = ClientEnvironment.CreateLicenseKeyPresenter(serverIP, api, snapin, wizard.LicenseKeyControl, null);
             keyPresenter.KeysValidation += KeyPresenterKeysValidation;
         }
 
@@ -278,7 +278,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
             var keys = wizard.LicenseKeyControl.GetAllLicenseKeys();
 
-            if (layerType == LayerType.BaseLayer)
+            if (layerType == LayerType.Base)
             {
                 ASyncInvoke(
                     () => api.CaptureBaseLayer(pvdId, biid, imageVersion, layerName, layerDescription, keys),

@@ -99,7 +99,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             {
                 // Suspended or staged images are skipped with an error dialog for each one, and
                 // the rest are still removed.
-                if (cvdInfo.ContainerState == (int)ContainerState.Suspended || cvdInfo.ContainerState == (int)ContainerState.Staged)
+                if (cvdInfo.ContainerState == (int)ContainerMode.ManuallySuspended || cvdInfo.ContainerState == (int)ContainerMode.AutoSuspended)
                 {
                     cvdInfosToRemove.Remove(cvdInfo);
                     Snapin.ShowErrorDialog(
@@ -132,9 +132,9 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
             switch (status.State)
             {
-                case (int)SnapshotExportConversionState.Initiated:
-                case (int)SnapshotExportConversionState.Completed:
-                case (int)SnapshotExportConversionState.Pending:
+                case (int)DesktopState.Restore_Initializing:
+                case (int)DesktopState.Streaming:
+                case (int)DesktopState.Restore:
                     // While a restore is initiated, pending or completed, the user must confirm
                     // again; declining keeps only this image.
                     if (!Snapin.ShowConfirmActionMessage(ManagementStrings.TheDeviceAssociatedWithCvdIsBeingRestored(cvdInfo.PvdId),

@@ -162,12 +162,12 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 					// number.
 					birs = api.CreateBIRulesDetailsQuery().NextElements(new ConsolePageProperties
 						{
-							ApplicationFilter = FilterExpressions.And(new FilterDescription(ElementProperties.Name,
+							ApplicationFilter = FilterExpressions.And(new FilterDescription(ElementProperties.BI_RULES_NAME,
 																				 QueryFilterOperator.Contains, originalName)),
 							PageSize = MaxVisiblePageSize,
-							Order = ElementsOrder.Desc,
+							Order = ElementsOrder.DESCENDING,
 							PageIndex = 0,
-							SortBy = ElementProperties.Name
+							SortBy = ElementProperties.BI_RULES_NAME
 						}).Elements;
 					biRules = api.GetBIRulesContent(biRulesDetailsInfo.BiRulesId);
 					factoryBiRules = GetFactoryPolicyContent().BiRules;
@@ -205,7 +205,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 				{
 					continue;
 				}
-				if (!StringUtils.EndsWithCaseSensitive(versionStr, ")"))
+				if (!versionStr.EndsWith(")"))
 				{
 					continue;
 				}
@@ -276,7 +276,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 				factoryBiRules = GetFactoryPolicyContent().BiRules;
 			}, () =>
 			{
-				IBiRulesWindow window = view.CreateEditBiRulesWindow(biRulesDetailsInfo, biRules, factoryBiRules, BiRulesWindowMode.ReadOnly);
+				IBiRulesWindow window = view.CreateEditBiRulesWindow(biRulesDetailsInfo, biRules, factoryBiRules, BiRulesWindowMode.Show);
 				window.OnExportBiRules += ExportBiRules;
 				Snapin.ShowDialog(window);
 			});

@@ -41,7 +41,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             commentControl.TextChanged += TextChanged;
 
             // Without EDIT_CVD_COMMENT the control is shown but disabled.
-            if (!UserActionPermissions.ActionPermission(serverIp, UserActions.EDIT_CVD_COMMENT))
+            if (!UserActionPermissions.ActionPermission(serverIp, UserActions.EditCvdComment))
             {
                 commentControl.Disable();
             }

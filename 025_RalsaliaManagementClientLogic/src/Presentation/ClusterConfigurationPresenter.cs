@@ -261,7 +261,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation {
       UsmtInfo currentInfo;
       var usmtFlow = "user data restores";
 
-      if (expectedInfo.SupportedOses.Any(x => x == OSVersion.Win8_8_1)) {
+      if (expectedInfo.SupportedOses.Any(x => x == OSVersion.Win8_1)) {
         osVersion = "Windows 8.0 & 8.1";
         currentInfo = win8FlowUsmt;
       }
@@ -314,12 +314,12 @@ namespace Ralsalia.Management.ClientLogic.Presentation {
           usmtTransferer.Commit();
 
         win7FlowUsmt = api.GetUsmtInfo(OSVersion.Win7);
-        win8FlowUsmt = api.GetUsmtInfo(OSVersion.Win8_8_1);
+        win8FlowUsmt = api.GetUsmtInfo(OSVersion.Win8_1);
         win10FlowUsmt = api.GetUsmtInfo(OSVersion.Win10);
       }, () => {
-        configurationWindow.UpdateUsmtStateForWin7(win7FlowUsmt != null ? UsmtState.Installed : UsmtState.NotInstalled, win7FlowUsmt);
-        configurationWindow.UpdateUsmtStateForWin8(win8FlowUsmt != null ? UsmtState.Installed : UsmtState.NotInstalled, win8FlowUsmt);
-        configurationWindow.UpdateUsmtStateForWin10(win10FlowUsmt != null ? UsmtState.Installed : UsmtState.NotInstalled, win10FlowUsmt);
+        configurationWindow.UpdateUsmtStateForWin7(win7FlowUsmt != null ? UsmtState.Imported : UsmtState.Missing, win7FlowUsmt);
+        configurationWindow.UpdateUsmtStateForWin8(win8FlowUsmt != null ? UsmtState.Imported : UsmtState.Missing, win8FlowUsmt);
+        configurationWindow.UpdateUsmtStateForWin10(win10FlowUsmt != null ? UsmtState.Imported : UsmtState.Missing, win10FlowUsmt);
         uploadWindow.Close();
       }, e => {
         OnUsmtImportException(uploadWindow, e);
@@ -373,7 +373,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation {
         policyInfo = ToPolicyInfo(api, serverConfigParams["cvdAutoCreationPolicyId"]);
 
         win7FlowUsmt = api.GetUsmtInfo(OSVersion.Win7);
-        win8FlowUsmt = api.GetUsmtInfo(OSVersion.Win8_8_1);
+        win8FlowUsmt = api.GetUsmtInfo(OSVersion.Win8_1);
         win10FlowUsmt = api.GetUsmtInfo(OSVersion.Win10);
       }, () => {
         FillConfigurationFromServer();
@@ -388,9 +388,9 @@ namespace Ralsalia.Management.ClientLogic.Presentation {
         configurationWindow.OnCommit += OnClusterConfigurationCommit;
         configurationWindow.OnValueChanged += OnValuesChanged;
 
-        configurationWindow.UpdateUsmtStateForWin7(win7FlowUsmt != null ? UsmtState.Installed : UsmtState.NotInstalled, win7FlowUsmt);
-        configurationWindow.UpdateUsmtStateForWin8(win8FlowUsmt != null ? UsmtState.Installed : UsmtState.NotInstalled, win8FlowUsmt);
-        configurationWindow.UpdateUsmtStateForWin10(win10FlowUsmt != null ? UsmtState.Installed : UsmtState.NotInstalled, win10FlowUsmt);
+        configurationWindow.UpdateUsmtStateForWin7(win7FlowUsmt != null ? UsmtState.Imported : UsmtState.Missing, win7FlowUsmt);
+        configurationWindow.UpdateUsmtStateForWin8(win8FlowUsmt != null ? UsmtState.Imported : UsmtState.Missing, win8FlowUsmt);
+        configurationWindow.UpdateUsmtStateForWin10(win10FlowUsmt != null ? UsmtState.Imported : UsmtState.Missing, win10FlowUsmt);
 
         Snapin.ShowDialog(configurationWindow);
       });

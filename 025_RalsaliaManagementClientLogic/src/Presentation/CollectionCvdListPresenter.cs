@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using Management.ClientCommon;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
+using Management.ClientCommon.Windows;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.SerializedObjects;

@@ -112,21 +112,21 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             window.SetLoadingState();
             switch (item.Type)
             {
-                case CvdHistoryEventType.UploadTransaction:
-                case CvdHistoryEventType.DownloadTransaction:
+                case CvdHistoryEventType.TRANSACTION_START:
+                case CvdHistoryEventType.TRANSACTION_END:
                     ShowTransaction(item);
                     break;
 
-                case CvdHistoryEventType.Event:
+                case CvdHistoryEventType.EVENT:
                     ShowEvent(item);
                     break;
 
-                case CvdHistoryEventType.AuditEvent:
+                case CvdHistoryEventType.AUDIT_EVENT:
                     ShowAuditEvent(item);
                     break;
 
-                case CvdHistoryEventType.Alarm:
-                case CvdHistoryEventType.AlarmNotification:
+                case CvdHistoryEventType.ALARM_START:
+                case CvdHistoryEventType.ALARM_END:
                     ShowAlarms(item);
                     break;
 
@@ -239,7 +239,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 transaction = transactions[0];
                 // Sub-transactions are requested in ascending id order and then reversed, so the
                 // window receives the newest id first. A null result leaves subTrans null.
-                IList<SubTransactionInfo> subTransactions = api.NextSubTransactions(transaction.TransactionId, new SortDescription(SubTransactionProperties.Id, ElementsOrder.ASCENDING), null, 1, MaxVisiblePageSize);
+                IList<SubTransactionInfo> subTransactions = api.NextSubTransactions(transaction.TransactionId, new SortDescription(ElementProperties.SUBTRANSACTION_ID, ElementsOrder.ASCENDING), null, 1, MaxVisiblePageSize);
 
                 if (subTransactions != null)
                 {

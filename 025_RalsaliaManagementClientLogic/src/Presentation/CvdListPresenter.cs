@@ -185,21 +185,21 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         {
             // Only Group, OrganizationalUnit and Domain load values from the server's directory
             // data. All other fields get null right away, without a server call.
-            if (field.Equals(ElementProperties.Group))
+            if (field.Equals(ElementProperties.CVD_CONTAINER_AD_GROUP_NAME))
             {
                 ASyncInvoke(() => api.ListAdData(), data =>
                 {
                     view.SetFilterControlData(field, fd, data.GetGroupNames(), sender);
                 });
             }
-            else if (field.Equals(ElementProperties.OrganizationalUnit))
+            else if (field.Equals(ElementProperties.CVD_CONTAINER_AD_ORGANIZATIONAL_UNIT_NAME))
             {
                 ASyncInvoke(() => api.ListAdData(), data =>
                 {
                     view.SetFilterControlData(field, fd, data.GetOrganizationalUnitNames(), sender);
                 });
             }
-            else if (field.Equals(ElementProperties.Domain))
+            else if (field.Equals(ElementProperties.CVD_CONTAINER_AD_DOMAIN_NAME))
             {
                 ASyncInvoke(() => api.ListAdData(), data =>
                 {
@@ -222,18 +222,18 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
         /// <summary>
         /// Applies a one-time sort field handed over through the request arguments. The field is
-        /// reset to Invalid first, so a later Show does not apply it again. The user and quick
+        /// reset to NULL first, so a later Show does not apply it again. The user and quick
         /// search filters are cleared so the sorted list is not limited by earlier filters.
         /// </summary>
         private void SetSortOrder()
         {
             ElementProperties orderBy = view.ViewEnvironment.Snapin.GetViewRequestArgs(view.ViewEnvironment.ServerIP).CvdOrderBy;
-            if (orderBy != ElementProperties.Invalid)
+            if (orderBy != ElementProperties.NULL)
             {
-                view.ViewEnvironment.Snapin.GetViewRequestArgs(view.ViewEnvironment.ServerIP).CvdOrderBy = ElementProperties.Invalid;
+                view.ViewEnvironment.Snapin.GetViewRequestArgs(view.ViewEnvironment.ServerIP).CvdOrderBy = ElementProperties.NULL;
                 ClearUserAndQuickSearchFilters();
-                filterDescription.SortBy = orderBy;
-                filterDescription.Order = ElementsOrder.ASCENDING;
+                pagingModel.SortBy = orderBy;
+                pagingModel.Order = ElementsOrder.ASCENDING;
                 RebuildView();
             }
         }

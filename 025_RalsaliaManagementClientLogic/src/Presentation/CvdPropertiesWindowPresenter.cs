@@ -103,8 +103,8 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 inventory = api.GetCVDMachineInventory(cvd.PvdId);
                 containerPofileInfo = cvd.ContainerId == null ? null : api.GetContainerProfileInfo(cvd.ContainerId);
                 userBindings = api.ListCvdUsers(cvd.PvdId);
-                driverLibraryPermissions = UserActionPermissions.ActionPermission(serverIP, UserActions.ViewDriverLibrary);
-                layersPermissions = UserActionPermissions.ActionPermission(serverIP, UserActions.AssignBaseImagesToCollection);
+                driverLibraryPermissions = UserActionPermissions.ActionPermission(serverIP, UserActions.ViewDriverStore);
+                layersPermissions = UserActionPermissions.ActionPermission(serverIP, UserActions.AssignBaseImage);
                 // Driver existence is queried only when the desktop has a container and the user
                 // may view the driver library; otherwise drivers stays false.
                 if (cvd.ContainerId != null && driverLibraryPermissions)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Management.ClientCommon;
 using Management.ClientCommon.Controls;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
@@ -122,11 +123,11 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 // present or the indexer throws.
                 dashboardControl.ServerCriticalCount = stats.ServerEventsCount[EventSeverity.Critical];
                 dashboardControl.ServerWarningCount = stats.ServerEventsCount[EventSeverity.Warning];
-                dashboardControl.ServerInfoCount = stats.ServerEventsCount[EventSeverity.Information];
+                dashboardControl.ServerInfoCount = stats.ServerEventsCount[EventSeverity.Info];
 
                 dashboardControl.ClientCriticalCount = stats.ClientsEventsCount[EventSeverity.Critical];
                 dashboardControl.ClientWarningCount = stats.ClientsEventsCount[EventSeverity.Warning];
-                dashboardControl.ClientInfoCount = stats.ClientsEventsCount[EventSeverity.Information];
+                dashboardControl.ClientInfoCount = stats.ClientsEventsCount[EventSeverity.Info];
 
                 dashboardControl.SetStatusValue(stats.TotalServers, stats.ServersUp);
                 dashboardControl.LicenseType = stats.LicenseType;

@@ -128,17 +128,17 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         {
             // Group, organizational unit and domain values load asynchronously from directory
             // data; any other field gets null.
-            if (field.Equals(ElementProperties.GroupName))
+            if (field.Equals(ElementProperties.CONTAINER_AD_GROUP_NAME))
             {
                 ASyncInvoke(api.ListAdData,
                             (AdData data) => view.SetFilterControlData(field, fd, data.GetGroupNames(), sender));
             }
-            else if (field.Equals(ElementProperties.OrganizationalUnitName))
+            else if (field.Equals(ElementProperties.CONTAINER_AD_ORGANIZATIONAL_UNIT_NAME))
             {
                 ASyncInvoke(api.ListAdData,
                             (AdData data) => view.SetFilterControlData(field, fd, data.GetOrganizationalUnitNames(), sender));
             }
-            else if (field.Equals(ElementProperties.Domain))
+            else if (field.Equals(ElementProperties.CONTAINER_AD_DOMAIN_NAME))
             {
                 ASyncInvoke(api.ListAdData,
                             (AdData data) => view.SetFilterControlData(field, fd, data.Domains, sender));

@@ -3,6 +3,7 @@ using System.ServiceModel;
 using Management.ClientCommon;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
+using Management.ClientCommon.Windows;
 using Ralsalia.Common;
 using Ralsalia.Common.Actions;
 using Ralsalia.Common.Exceptions;
@@ -24,9 +25,9 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             this.node = node;
             this.api = api;
 
-            // The add action is offered only to users with the EDIT_FOLDERS permission; refresh is
+            // The add action is offered only to users with the ManageFolders permission; refresh is
             // always offered.
-            if (UserActionPermissions.ActionPermission(serverIp, UserActions.EDIT_FOLDERS))
+            if (UserActionPermissions.ActionPermission(serverIp, UserActions.ManageFolders))
             {
                 node.AddAction(ManagementStrings.AddFolder() + "...", -1,AddFolder);
             }
@@ -49,7 +50,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 folders = GetFolders(api.ListAllFolders());
             }, () =>
             {
-                Snapin.Loader.TreePresenter.RebuildFolderTree(folders, ServerIp);
+                Snapin.Loader.TreePresenter.RebuildFolderTree(folders, serverIP);
             });
         }
 
@@ -98,7 +99,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             }, () =>
             {
                 simpleFieldWindow.Close();
-                Snapin.Loader.TreePresenter.RebuildFolderTree(folders, ServerIp);
+                Snapin.Loader.TreePresenter.RebuildFolderTree(folders, serverIP);
             },
             e =>
             {

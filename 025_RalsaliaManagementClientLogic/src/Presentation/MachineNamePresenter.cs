@@ -491,7 +491,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
             PopulateDomainAndOuDetails(domainMember, domainName, domainList, ouName, ouList);
 
-            if (mode.Equals(RebaseWizardMode.Migrate))
+            if (mode.Equals(RebaseWizardMode.HW))
             {
                 control.KeepName = true;
             }

@@ -161,17 +161,17 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
             switch (licenseInfo.KeyType)
             {
-                case LicenseKeyType.Consumer:
+                case LicenseKeyType.VliSerial:
                     licenseControl.UseSerialKey = true;
                     licenseControl.MarkSerialValid();
                     licenseControl.SerialKey = licenseInfo.Serial;
                     break;
 
-                case LicenseKeyType.File:
+                case LicenseKeyType.RalsaliaLicense:
                     licenseControl.UseSerialKey = false;
                     break;
 
-                // Any key type other than Consumer or File, including the placeholder -1 used
+                // Any key type other than VliSerial or RalsaliaLicense, including the placeholder -1 used
                 // while typing, shows the serial box as partial.
                 default:
                     licenseControl.UseSerialKey = true;

@@ -68,14 +68,14 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 {
                     // Anything other than disk replacement goes to the rebase wizard in
                     // data-recovery mode.
-                    OnRebaseWizard(container, RebaseWizardMode.RecoverData);
+                    OnRebaseWizard(container, RebaseWizardMode.DR);
                 }
             }
         }
 
         private void OnRebaseWizard(ContainerInfo container)
         {
-            OnRebaseWizard(container, RebaseWizardMode.RefreshOsImage);
+            OnRebaseWizard(container, RebaseWizardMode.HW);
         }
 
         private void OnRebaseWizard(ContainerInfo container, RebaseWizardMode mode)

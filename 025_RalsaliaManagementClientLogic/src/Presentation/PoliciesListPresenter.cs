@@ -315,7 +315,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
                             policyWindowPresenter = ClientEnvironment.CreatePolicyWindowPresenter(snapin, serverIP, policyInfo,
                                                                                                   policyContent,factoryPolicy,
-                                                                                                  ImageVersion.DefaultVersion, PolicyWindowMode.New);
+                                                                                                  ImageVersion.DefaultVersion, PolicyWindowMode.Add);
                             policyWindowPresenter.Commit += OnAddNewPolicyCommit;
                             policyWindowPresenter.Closing += PolicyWindowPresenterClosing;
                             policyWindowPresenter.Show();
@@ -408,7 +408,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                                        policyWindowPresenter = ClientEnvironment.CreatePolicyWindowPresenter(snapin, serverIP, policyInfo,
                                                                                                            policyContent, factoryPolicy,
                                                                                                            policyInfo.PolicyIdentifier.Version,
-                                                                                                           PolicyWindowMode.ReadOnly);
+                                                                                                           PolicyWindowMode.Show);
                                        policyWindowPresenter.Show();
                                    });
         }

@@ -47,7 +47,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 () => api.GetRunningCvdTask(selectedCvd.PvdId),
                 task =>
                 {
-                    if (task != WorkTasks.NONE)
+                    if (task != WorkTasks.Reserved)
                         cvdListView.ShowErrorTasksInProgress(ManagementStrings.CaptureBaseLayer(), task);
                     else
                         ShowCaptureWizard(selectedCvd, LayerType.Base);
@@ -60,7 +60,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         /// </summary>
         private void FinishAppLayerCapture(ManagementCvdInfo selectedCvd)
         {
-            var task = WorkTasks.NONE;
+            var task = WorkTasks.Reserved;
             var couldReferenceCvdBeFinalized = false;
 
             ASyncInvoke(
@@ -71,7 +71,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 },
                 () =>
                 {
-                    if (task != WorkTasks.NONE && task != WorkTasks.Finalize)
+                    if (task != WorkTasks.Reserved && task != WorkTasks.CaptureAppLayerTask)
                         cvdListView.ShowErrorTasksInProgress(ManagementStrings.CurrentAppLayer(), task);
                     else if (!couldReferenceCvdBeFinalized)
                         cvdListView.ShowErrorMessage(ManagementStrings.CapturingLayer(), GetStringFromCodeOnRemovedCvd(selectedCvd));
@@ -139,7 +139,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
         protected override ICvdHistoryWindowPresenter CreateCvdHistoryPresenter(ManagementCvdInfo selectedCvd)
         {
-            return ClientEnvironment.CreateCvdHistoryPresenter(Snapin, serverIP, api, selectedCvd, useTimeZone: true);
+            return ClientEnvironment.CreateCvdHistoryPresenter(Snapin, serverIP, api, selectedCvd, reference: true);
         }
 
         protected override TaskInfo ArchiveCvd(IList<PvdId> pvdIds)

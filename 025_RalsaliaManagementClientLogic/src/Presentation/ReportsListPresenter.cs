@@ -226,15 +226,15 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             // generated.
             switch (reportType)
             {
-                case ReportType.ServerStorageUsage:
+                case ReportType.StorageReport:
                 {
                     return ClientEnvironment.CreateServerStorageReportWindowPresenter(this.Snapin, this.serverIP, RebuildView);
                 }
-                case ReportType.CvdIntegrity:
+                case ReportType.CvdIntegrityReport:
                 {
                     return ClientEnvironment.CreateRunCvdIntegrityReportWindowPresenter(this.snapin, this.serverIP, this.managementAPI, RebuildView);
                 }
-                case ReportType.DryRunCVDsLayers:
+                case ReportType.BIUpdateDryRunProgramLevel:
                 {
                     IManagementSnapin snapin = this.Snapin;
                     Action reportRebuildView = RebuildView;
@@ -250,7 +250,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                             managementAPI.GenerateProgramFileCvdDiff(reportName, biId, addedLayerIdentifiers, removedLayerIdentifiers, cvdIds, collectionIds),
                         false);
                 }
-                case ReportType.DryRunCVDsModules:
+                case ReportType.BIUpdateDryRunModuleLevel:
                 {
                     IManagementSnapin snapin = this.Snapin;
                     Action reportRebuildView = RebuildView;
@@ -264,7 +264,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                             managementAPI.GenerateModuleReport(reportName, biId, addedLayerIdentifiers, removedLayerIdentifiers, cvdIds, collectionIds),
                         true);
                 }
-                case ReportType.DeviceHardware:
+                case ReportType.DeviceHardwareReport:
                 {
                     return ClientEnvironment.CreateDeviceHardwareReportWindowPresenter(this.Snapin, this.serverIP,  RebuildView);
                 }

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
+using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
@@ -32,7 +33,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         public void SetLayerType(LayerType type)
         {
             var filterExpression =
-                FilterExpressions.And(new FilterDescription(BaseImageElementProperties.Type, QueryFilterOperator.Eq,
+                FilterExpressions.And(new FilterDescription(ElementProperties.BASE_IMAGE_LAYER_TYPE, QueryFilterOperator.Eq,
                     (int)type));
 
             SetFilter(filterExpression);

@@ -70,7 +70,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         {
             // Groups, organizational units and domains each need one directory lookup from the
             // server; results are delivered only while the presenter is still open.
-            if (elementProperty.Equals(ElementProperties.Groups))
+            if (elementProperty.Equals(ElementProperties.CVD_CONTAINER_AD_GROUP_NAME))
             {
                 this.ASyncInvoke<AdData>(() => this.api.ListAdData(), data =>
                 {
@@ -82,7 +82,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 return;
             }
 
-            if (elementProperty.Equals(ElementProperties.OrgUnits))
+            if (elementProperty.Equals(ElementProperties.CVD_CONTAINER_AD_ORGANIZATIONAL_UNIT_NAME))
             {
                 this.ASyncInvoke<AdData>(() => this.api.ListAdData(), data =>
                 {
@@ -95,7 +95,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             }
 
 
-            if (elementProperty.Equals(ElementProperties.Domains))
+            if (elementProperty.Equals(ElementProperties.CVD_CONTAINER_AD_DOMAIN_NAME))
             {
                 this.ASyncInvoke<AdData>(() => this.api.ListAdData(), data =>
                 {

@@ -51,13 +51,13 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             // keeps the number of server round trips low.
             var properties = new ConsolePageProperties
             {
-                ApplicationFilter = pageProperties.ApplicationFilter,
+                ApplicationFilter = pagingModel.ApplicationFilter,
                 PageSize = MaxVisiblePageSize,
                 UserFilter = UserFilter,
-                QuickSearch = pageProperties.QuickSearch,
-                SortBy = pageProperties.SortBy,
-                Order = pageProperties.Order,
-                QuickSearchString = pageProperties.QuickSearchString
+                QuickSearch = pagingModel.QuickSearch,
+                SortBy = pagingModel.SortBy,
+                Order = pagingModel.Order,
+                QuickSearchString = pagingModel.QuickSearchString
             };
 
             var list = new List<ContainerInfo>();

@@ -52,7 +52,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             }
 
             // Add Nodes or elements to tree.
-            AddNewOrModifiedNodesToTreeView(collectionsList, collectionsListFromServer, node, serverIp, x => x.Name, createCollectionNode, StringUtils.CompareCaseSensitive);
+            AddNewOrModifiedNodesToTreeView(collectionsList, collectionsListFromServer, node, serverIp, x => x.Name, createCollectionNode, string.Compare);
 
             return node;
         }

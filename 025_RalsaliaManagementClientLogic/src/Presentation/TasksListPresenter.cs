@@ -139,7 +139,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         {
             IRefCvdCaptureWizard wizard = ClientEnvironment.FormFactory.CreateRefCvdCaptureWizard();
             IRefCvdCaptureWizardPresenter presenter =
-                ClientEnvironment.CreateRefCvdCaptureWizardPresenter(serverIP, snapin, wizard, api, info, LayerType.Application, true);
+                ClientEnvironment.CreateRefCvdCaptureWizardPresenter(serverIP, snapin, wizard, api, info, LayerType.App, true);
             presenter.Show();
         }
 

@@ -50,8 +50,8 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                         // ones, then reverses them into ascending order for display.
                         IList<SubTransactionInfo> subTranls = api.NextSubTransactions(transactionInfo.TransactionId,
                                                                                  new SortDescription(
-                                                                                     ReservedElementProperties.
-                                                                                         SubTransactionId,
+                                                                                     ElementProperties.
+                                                                                         SUBTRANSACTION_ID,
                                                                                      ElementsOrder.DESCENDING), null, 1,
                                                                                      MaxVisiblePageSize);
                         // If the server returns null, the dialog is shown with null
@@ -84,7 +84,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
             SetFilters(new List<FilterDescription>
                            {
-                               new FilterDescription(ReservedElementProperties.PvdId,
+                               new FilterDescription(ElementProperties.TRANSACTION_CVD_ID,
                                                      QueryFilterOperator.Eq, pvdId.Id),
                            });
         }

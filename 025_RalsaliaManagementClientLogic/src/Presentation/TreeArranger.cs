@@ -102,7 +102,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
         private static FolderId GetFolderId(IManagementTreeNode node)
         {
-            string id = node.GetProperty(NodeTagProperties.ITEM_ID);
+            string id = ScopeNodeUtils.GetProperty(node, NodeTagProperties.ITEM_ID);
             if (id != null)
                 return FolderId.Parse(int.Parse(id));
             return null;
@@ -152,7 +152,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         {
             foreach (var folder in foldersListFromServer)
             {
-                var newFolder = nodeCreator.CreateTreeNodeWithListView(serverIp, GetFolderName(folder), "folders", true, NodeTypes.DriversListViewNodeType, NodeType.PolicyFoldersNodeType);
+                var newFolder = nodeCreator.CreateTreeNodeWithListView(serverIp, GetFolderName(folder), "folders", true, ClientEnvironment.NodeTypes.DriversListViewNodeType, NodeType.PolicyFoldersNodeType);
                 SetFolderId(folder, newFolder);
                 AddFolderToTree(foldersCache, folder, foldersRootNode, newFolder);
             }
@@ -173,7 +173,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
         private static void SetFolderId(FolderInfo folder, IManagementTreeNode newFolder)
         {
-            newFolder.SetProperty(NodeTagProperties.ITEM_ID, folder.FolderId.Id.ToString());
+            ScopeNodeUtils.SetProperty(newFolder, NodeTagProperties.ITEM_ID, folder.FolderId.Id.ToString());
         }
 
         private static string GetFolderName(FolderInfo folder)
@@ -243,7 +243,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             var children = rootNode.ChildNodes;
             foreach (IManagementTreeNode subNode in children)
             {
-                if (subNode.DisplayName.CompareIgnoreCase(node.DisplayName) >= 0)
+                if (StringUtils.CompareIgnoreCase(subNode.DisplayName, node.DisplayName) >= 0)
                     break;
                 index++;
             }

@@ -43,7 +43,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         /// </summary>
         public static PageProperties CreatePageProperties(int pageIndex)
         {
-            return new PageProperties(new SortDescription(ElementProperties.DisplayName, ElementsOrder.ASCENDING), FilterExpressions.And(),
+            return new PageProperties(new SortDescription(ElementProperties.VALIDATION_CVD_NAME, ElementsOrder.ASCENDING), FilterExpressions.And(),
                 pageIndex, PageSize);
         }
 

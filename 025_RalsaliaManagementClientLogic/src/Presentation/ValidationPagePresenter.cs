@@ -111,7 +111,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
             foreach (AssignmentCompatibilityValidationResult result in assignValidationPresenter.GetValidationResult())
             {
-                if (result.Status == AssignmentCompatibilityValidationResult.ValidationCode.Success)
+                if (result.Status == AssignmentCompatibilityValidationResult.ValidationCode.Passed)
                 {
                     num++;
                 }

@@ -49,7 +49,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 validationPresenter.FinishValidating();
                 return;
             }
-            serverConnectionAdapter.ASyncInvoke(
+            ASyncInvoke(
                 InProgressAction(() =>
                 {
                     // Runs on the background invocation; results are appended as pages come in and
@@ -80,7 +80,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 validationPresenter.FinishValidating();
                 return;
             }
-            serverConnectionAdapter.ASyncInvoke(
+            ASyncInvoke(
                 InProgressAction(() =>
                 {
                     validationResults.AddRange(ValidationFetcher.ValidateAssignment(selectedContainerIds,
@@ -105,7 +105,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 validationPresenter.FinishValidating();
                 return;
             }
-            serverConnectionAdapter.ASyncInvoke(
+            ASyncInvoke(
                 InProgressAction( () =>
                                       {
                                           validationResults.AddRange(ValidationFetcher.ValidateAssignment(selectedPvdIds, ids => validationMethod(ids)));
@@ -163,7 +163,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             // Clear() resets.
             validationPresenter.ClearValidations(); //incase rerun with different bi identifier
 
-            serverConnectionAdapter.ASyncInvoke(
+            ASyncInvoke(
                 () =>
                 {
                     int page = 1;
@@ -224,7 +224,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 return;
             }
 
-            serverConnectionAdapter.ASyncInvoke(
+            ASyncInvoke(
                 () =>
                     {
                         validationResults.AddRange(ValidationFetcher.ValidateAssignment(selectedPvdIds,
@@ -328,7 +328,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             foreach (AssignmentCompatibilityValidationResult result in validationResultsList)
             {
                 if (validpvdIds.Contains(new PvdId(result.ElementId)) &&
-                    result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Ok)
+                    result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed)
                 {
                     blocked.Add(new PvdId(result.ElementId));
                     okList.Remove(new PvdId(result.ElementId));

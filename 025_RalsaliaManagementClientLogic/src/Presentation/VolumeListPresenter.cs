@@ -199,7 +199,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 return;
             }
 
-            ASyncInvoke(() => api.SetVolumeUserState(GetVolumeIds(volumes), VolumeUserState.Normal), RebuildView);
+            ASyncInvoke(() => api.SetVolumeUserState(GetVolumeIds(volumes), VolumeUserState.Accepting), RebuildView);
         }
 
         /// <summary>

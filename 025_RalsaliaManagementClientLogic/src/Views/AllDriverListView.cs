@@ -36,7 +36,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 						new DriverIdentityExtractor(),
 						new ReflectionObjectCopier<DriverInfo>());
 			AllDriverListPresenter presenter = new AllDriverListPresenter(
-				this, SnapIn.ManagementApi(((IManagementViewEnvironment)ViewEnvironment).ServerIP), proxy);
+				this, SnapIn.ManagementApi(((IManagementViewEnvironment)ViewEnvironment).ServerIP), proxy, new System.Windows.Forms.Timer());
 			// Actions are created after the presenter exists, so its event subscriptions are in
 			// place first.
 			InitializeActions();
@@ -50,15 +50,15 @@ namespace Ralsalia.Management.ClientLogic.Views
 
 			bool driverImportEnable =
 				UserActionPermissions.ActionPermission(
-					((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.ActionDriverRepositoryImportExport);
+					((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.ImportDriver);
 			if (driverImportEnable)
 			{
-				AddTreeViewNodeAndToolbarAction(ManagementStrings.ImportDrivers() + "...", ManagementStrings.ImportDrivers(), OnImportAction, ToolbarIcon.ImportAll);
+				AddTreeViewNodeAndToolbarAction(ManagementStrings.ImportDrivers() + "...", ManagementStrings.ImportDrivers(), OnImportAction, ToolbarIcon.Add);
 			}
 
 			bool actionDriverFoldersAssign =
 				UserActionPermissions.ActionPermission(
-					((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.ActionDriverFoldersAssign);
+					((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.ManageFolders);
 			if (actionDriverFoldersAssign)
 			{
 				// Kept so it can be enabled only while there is a selection, and left null when
@@ -68,7 +68,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 
 			bool actionDriverRepositoryCleanup =
 				UserActionPermissions.ActionPermission(
-					((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.ActionDriverRepositoryCleanup);
+					((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.DeleteDriver);
 			if (actionDriverRepositoryCleanup)
 			{
 				// Left null without the cleanup permission; OnSelectionChanged and the delete path

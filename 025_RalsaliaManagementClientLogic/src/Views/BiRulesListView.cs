@@ -94,14 +94,14 @@ namespace Ralsalia.Management.ClientLogic.Views
             // same permission but sit in separate blocks, so the menu order is add, set default,
             // test, delete, clone.
             if (UserActionPermissions.ActionPermission(this.ViewEnvironment.ServerIP,
-                UserActions.ModifyPreprocessingRules))
+                UserActions.AddBiRules))
             {
                 this.AddTreeViewNodeAndToolbarAction(ManagementStrings.AddARulesDraft() + "...",
                     ManagementStrings.AddARulesDraft(), this.OnAddAction, ToolbarIcon.Add);
             }
 
             if (UserActionPermissions.ActionPermission(this.ViewEnvironment.ServerIP,
-                UserActions.ManagePreprocessingRules))
+                UserActions.SetDefualtBiRules))
             {
                 this.setDefaultAction = this.AddListViewItemContextMenuAction(ManagementStrings.SetAsDefault(),
                     this.OnSetDefaultAction);
@@ -110,14 +110,14 @@ namespace Ralsalia.Management.ClientLogic.Views
             }
 
             if (UserActionPermissions.ActionPermission(this.ViewEnvironment.ServerIP,
-                UserActions.DeletePreprocessingRules))
+                UserActions.RemoveBiRules))
             {
                 this.deleteAction = this.AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Delete(),
                     this.OnDeleteAction, ToolbarIcon.Delete);
             }
 
             if (UserActionPermissions.ActionPermission(this.ViewEnvironment.ServerIP,
-                UserActions.ModifyPreprocessingRules))
+                UserActions.AddBiRules))
             {
                 this.cloneAction = this.AddListViewItemContextMenuAction(ManagementStrings.Clone() + "...",
                     this.OnCloneAction);
@@ -127,7 +127,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // Properties is added without a permission check. The handler picks edit or read-only
             // view depending on the user's rights.
             this.showAction = this.AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Properties(),
-                this.OnShowAction, ToolbarIcon.Properties);
+                this.OnShowAction, ToolbarIcon.Props);
 
             return new BiRulesListPresenter(this, SnapIn.ManagementApi(this.ViewEnvironment.ServerIP), model,
                 new Timer());
@@ -147,7 +147,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 // A factory-default rule set is already the fallback, so setting it as default is
                 // offered only for a single non-factory selection.
                 this.setDefaultAction.Enabled = (data.Count == 1) &&
-                                                !(data[0].Status == BiRulesStatus.DefaultFactoryRules);
+                                                !(data[0].Status == BiRulesStatus.Default);
             }
             if (this.showAction != null)
             {
@@ -169,7 +169,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // first match.
             foreach (BIRulesDetailsInfo item in data)
             {
-                if (item.Status == BiRulesStatus.DefaultFactoryRules)
+                if (item.Status == BiRulesStatus.Default)
                 {
                     if (this.deleteAction != null)
                     {
@@ -210,7 +210,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         private void OnShowAction(BIRulesDetailsInfo item)
         {
             if (UserActionPermissions.ActionPermission(this.ViewEnvironment.ServerIP,
-                UserActions.ModifyPreprocessingRules))
+                UserActions.AddBiRules))
             {
                 if (this.EditInfoAction != null)
                 {
@@ -306,7 +306,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class IdColumn : IDColumnInfo<BIRulesDetailsInfo>
         {
             public IdColumn()
-                : base(BiRulesUDInfo.Id)
+                : base(ElementProperties.BI_RULES_ID)
             {
             }
 
@@ -325,7 +325,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class NameColumn : GenericColumnInfo<BIRulesDetailsInfo>
         {
             public NameColumn()
-                : base(BiRulesUDInfo.Name, 150)
+                : base(ElementProperties.BI_RULES_NAME, 150)
             {
             }
 
@@ -344,7 +344,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DescriptionColumn : DescriptionColumnBase<BIRulesDetailsInfo>
         {
             public DescriptionColumn()
-                : base(BiRulesUDInfo.Description, 300)
+                : base(ElementProperties.BI_RULES_DESCRIPTION, 300)
             {
             }
 
@@ -363,7 +363,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class CreationDate : GenericColumnInfo<BIRulesDetailsInfo>
         {
             public CreationDate(bool visible)
-                : base(BiRulesUDInfo.CreationDate, 120, visible)
+                : base(ElementProperties.BI_RULES_DATE, 120, visible)
             {
             }
 
@@ -398,7 +398,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             #region ctor
 
             public StatusColumn(IDisplayEnum<int> display)
-                : base(BiRulesUDInfo.Status, 120, true)
+                : base(ElementProperties.BI_RULES_STATUS, 120, true)
             {
                 this.display = display;
             }

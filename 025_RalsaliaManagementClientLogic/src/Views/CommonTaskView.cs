@@ -82,15 +82,15 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// </summary>
         private void LoadPermissions()
         {
-            this.commonTasksControl.Day0WizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DAY0WIZARD);
-            this.commonTasksControl.CaptureBaseLayerWizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CAPTURE);
-            this.commonTasksControl.CaptureAppLayerWizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CAPTURE);
-            this.commonTasksControl.RestoreWizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.RESTORE);
-            this.commonTasksControl.RebaseWizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DAY0WIZARD);
-            this.commonTasksControl.AssignBiWizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.BASELAYERMOVE);
-            this.commonTasksControl.MigrateWizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.BASELAYERMOVE);
-            this.commonTasksControl.DeviceProvisioningButtonEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DAY0WIZARD);
-            this.commonTasksControl.ModifyAppLayersWizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.BASELAYERMOVE);
+            this.commonTasksControl.Day0WizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignDevice);
+            this.commonTasksControl.CaptureBaseLayerWizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CaptureLayer);
+            this.commonTasksControl.CaptureAppLayerWizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CaptureLayer);
+            this.commonTasksControl.RestoreWizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.RestoreDevice);
+            this.commonTasksControl.RebaseWizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignDevice);
+            this.commonTasksControl.AssignBiWizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignBaseImage);
+            this.commonTasksControl.MigrateWizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignBaseImage);
+            this.commonTasksControl.DeviceProvisioningButtonEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignDevice);
+            this.commonTasksControl.ModifyAppLayersWizardEnabled = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignBaseImage);
         }
         #endregion 
         #region Wizards
@@ -134,12 +134,12 @@ namespace Ralsalia.Management.ClientLogic.Views
             {
                 if (selectionWindow.IsReplaceHardDiskSelected)
                 {
-                    var restoreWizardPresenter = ClientEnvironment.CreateRestoreWizardPresenter(viewEnvironment.ServerIP, viewEnvironment.Snapin, managementApi, RestoreWizardMode.RestoreEndpoint);
+                    var restoreWizardPresenter = ClientEnvironment.CreateRestoreWizardPresenter(viewEnvironment.ServerIP, viewEnvironment.Snapin, managementApi, RestoreWizardMode.ReplaceDisk);
                     restoreWizardPresenter.Show();
                 }
                 else
                 {
-                    OnRebaseWizard(RebaseWizardMode.DisasterRecoveryRebase);
+                    OnRebaseWizard(RebaseWizardMode.DR);
                 }
             }
         }
@@ -150,7 +150,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// </summary>
         private void OnRebaseWizard()
         {
-            this.OnRebaseWizard(RebaseWizardMode.Rebase);
+            this.OnRebaseWizard(RebaseWizardMode.HW);
         }
 
         /// <summary>

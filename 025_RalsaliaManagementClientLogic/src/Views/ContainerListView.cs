@@ -86,7 +86,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         #region ctor
 
         public IpAddressV4Column(bool visible)
-            : base(ContainerUDInfo.IpAddressV4, 128, visible)
+            : base(ElementProperties.CONTAINER_IP_ADDRESS_V4, 128, visible)
         {
         }
 

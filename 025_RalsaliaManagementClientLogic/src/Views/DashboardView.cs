@@ -5,6 +5,7 @@ using Management.ClientCommon.Controls;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
 using Timer = System.Windows.Forms.Timer;
+using Ralsalia.Common;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.ClientLogic.Presentation;
@@ -81,21 +82,21 @@ namespace Ralsalia.Management.ClientLogic.Views
 		private void OnLinkToOperationProgressAction()
 		{
 			// ReSharper disable once PossibleNullReferenceException
-			SnapIn.GetViewRequestArgs(((IManagementViewEnvironment)ViewEnvironment).ServerIP).CvdOrderBy = ClientVersionDistributionProperties.UploadsInProgress;
+			SnapIn.GetViewRequestArgs(((IManagementViewEnvironment)ViewEnvironment).ServerIP).CvdOrderBy = ElementProperties.CVD_CONTAINER_OPERATION_PROGRESS;
 			ViewEnvironment.GoToNode(NodeType.ClientVersionDistributionView);
 		}
 
 		private void OnLinkToUploadProgressAction()
 		{
 			// ReSharper disable once PossibleNullReferenceException
-			SnapIn.GetViewRequestArgs(((IManagementViewEnvironment)ViewEnvironment).ServerIP).CvdOrderBy = ClientVersionDistributionProperties.UploadsInProgress;
+			SnapIn.GetViewRequestArgs(((IManagementViewEnvironment)ViewEnvironment).ServerIP).CvdOrderBy = ElementProperties.CVD_CONTAINER_OPERATION_PROGRESS;
 			ViewEnvironment.GoToNode(NodeType.ClientVersionDistributionView);
 		}
 
 		private void OnLinkToComplianceAction()
 		{
 			// ReSharper disable once PossibleNullReferenceException
-			SnapIn.GetViewRequestArgs(((IManagementViewEnvironment)ViewEnvironment).ServerIP).CvdOrderBy = ClientVersionDistributionProperties.FilesInCompliancePercentage;
+			SnapIn.GetViewRequestArgs(((IManagementViewEnvironment)ViewEnvironment).ServerIP).CvdOrderBy = ElementProperties.CVD_COMPLIANCE;
 			ViewEnvironment.GoToNode(NodeType.ClientVersionDistributionView);
 		}
 

@@ -45,7 +45,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 			// InitializeActions runs after the presenter is built, so the presenter has subscribed
 			// to the action events before any toolbar or menu item can fire.
 			DriverListPresenter presenter = new DriverListPresenter(folderId,
-				this, SnapIn.ManagementApi(((IManagementViewEnvironment)ViewEnvironment).ServerIP), proxy);
+				this, SnapIn.ManagementApi(((IManagementViewEnvironment)ViewEnvironment).ServerIP), proxy, new System.Windows.Forms.Timer());
 			InitializeActions();
 
 			return presenter;
@@ -57,23 +57,23 @@ namespace Ralsalia.Management.ClientLogic.Views
 
 			// Without the folder-assign permission, no folder, add, import or remove-drivers
 			// actions are added, and removeAction stays null.
-			if (!UserActionPermissions.ActionPermission(((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.ActionDriverFoldersAssign))
+			if (!UserActionPermissions.ActionPermission(((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.ManageFolders))
 			{
 				return;
 			}
 
 			AddTreeViewNodeAction(ManagementStrings.AddFolder() + "...", ManagementStrings.AddFolder(), OnAddAction, ToolbarIcon.Add);
-			AddTreeViewNodeAction(ManagementStrings.RenameFolder() + "...", ManagementStrings.RenameFolder(), OnRenameAction, ToolbarIcon.Update);
+			AddTreeViewNodeAction(ManagementStrings.RenameFolder() + "...", ManagementStrings.RenameFolder(), OnRenameAction, ToolbarIcon.Edit);
 			AddTreeViewNodeAction(ManagementStrings.RemoveFolder(), ManagementStrings.RemoveFolder(), OnRemoveAction, ToolbarIcon.Delete);
 			AddTreeViewNodeAndToolbarAction(ManagementStrings.AddDrivers() + "...", ManagementStrings.AddDrivers(), OnAddDriversAction, ToolbarIcon.Add);
 
 			// Import also needs the import/export permission on top of folder assignment.
 			bool driverImportEnable =
 				UserActionPermissions.ActionPermission(
-					((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.ActionDriverRepositoryImportExport);
+					((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.ImportDriver);
 			if (driverImportEnable)
 			{
-				AddTreeViewNodeAndToolbarAction(ManagementStrings.ImportDrivers() + "...", ManagementStrings.ImportDrivers(), OnImportAction, ToolbarIcon.ImportAll);
+				AddTreeViewNodeAndToolbarAction(ManagementStrings.ImportDrivers() + "...", ManagementStrings.ImportDrivers(), OnImportAction, ToolbarIcon.Add);
 			}
 
 			// Kept so OnSelectionChanged can enable it only while at least one driver is selected.

@@ -44,11 +44,11 @@ namespace Ralsalia.Management.ClientLogic.Views
 	        // shares.
 	        var result = new PoliciesListPresenter(this, SnapIn.ManagementApi(ViewEnvironment.ServerIP), model, new Timer());
 
-	        if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AddPolicies))
+	        if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AddPolicy))
 	        {
 	            // create our specialized action the "new"-style way
 	            AddTreeViewNodeAndToolbarAction(ManagementStrings.AddCvdPolicy() + "...", ManagementStrings.AddCvdPolicy(),
-	                OnAddPolicyAction, ToolbarIcon.TreeAddPolicy);
+	                OnAddPolicyAction, ToolbarIcon.Add);
                 
                 AddTreeViewActionSeparator(1);
 			}
@@ -57,18 +57,18 @@ namespace Ralsalia.Management.ClientLogic.Views
 	        // on the edit check below.
 	        propertiesAction = AddListViewItemContextMenuAction(ManagementStrings.Properties(), OnShowPolicyAction);
 
-	        if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DeletePolicies))
+	        if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.DeletePolicy))
 	        {
 	            removeAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Delete(), OnRemoveAction,
-	                ToolbarIcon.ListRemovePolicy);
+	                ToolbarIcon.Delete);
 	        }
 
-	        if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ForcePolicyUpdate))
+	        if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AssignPolicy))
 	        {
 	            AddSelectionActionSeparator();
 				// The upgrade action is not covered in OnSelectionChanged here, so its enabled
 				// state comes from elsewhere.
-				upgradeAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.UpdateCvdsWithThisPolicyVersion(), OnUpgradePolicytAction, ToolbarIcon.ListUpgradePolicy);
+				upgradeAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.UpdateCvdsWithThisPolicyVersion(), OnUpgradePolicytAction, ToolbarIcon.UpgradePolicy);
 	        }
 
             return result;
@@ -99,7 +99,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// </summary>
         protected override bool IsEditAllowed()
 		{
-			return UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.EditPolicies);
+			return UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.EditPolicy);
 		}
     }
 }

@@ -125,7 +125,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             if (upgradeHandler != null)
             {
                 upgradeHandler(GetSelectedDomainObjects(),
-                    UserActionPermissions.ActionPermission(((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.UpgradePolicyAction));
+                    UserActionPermissions.ActionPermission(((IManagementViewEnvironment)ViewEnvironment).ServerIP, UserActions.AssignPolicy));
             }
         }
 
@@ -182,7 +182,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class IdColumn : IDColumnInfo<PolicyInfo>
         {
             public IdColumn()
-                : base(ElementProperties.IdProperty)
+                : base(ElementProperties.POLICY_ID)
             {
             }
 
@@ -209,7 +209,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class NameColumn : GenericColumnInfo<PolicyInfo>
         {
             public NameColumn()
-                : base(ElementProperties.NameProperty, 150)
+                : base(ElementProperties.POLICY_NAME, 150)
             {
             }
 
@@ -234,7 +234,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DateColumn : GenericColumnInfo<PolicyInfo>
         {
             public DateColumn()
-                : base(ElementProperties.DateProperty, 150)
+                : base(ElementProperties.POLICY_DATE, 150)
             {
             }
 
@@ -263,7 +263,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class VersionColumn : GenericColumnInfo<PolicyInfo>
         {
             public VersionColumn()
-                : base(ElementProperties.VersionProperty)
+                : base(ElementProperties.POLICY_VERSION)
             {
             }
 
@@ -288,7 +288,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class DescriptionColumn : DescriptionColumnBase<PolicyInfo>
         {
             public DescriptionColumn()
-                : base(ElementProperties.DescriptionProperty, 300)
+                : base(ElementProperties.POLICY_DESCRIPTION, 300)
             {
             }
 
@@ -312,7 +312,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class NumCVDsColumn : GenericColumnInfo<PolicyInfo>
         {
             public NumCVDsColumn()
-                : base(ElementProperties.NumCVDsProperty)
+                : base(ElementProperties.POLICY_CVD_NUMBER)
             {
             }
 

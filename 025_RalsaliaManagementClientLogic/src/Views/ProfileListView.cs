@@ -145,15 +145,15 @@ namespace Ralsalia.Management.ClientLogic.Views
                 addAction.Enabled = true;
             }
 
-            this.showAction = this.AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Properties(), this.OnShowPropertiesAction, ToolbarIcon.Properties);
+            this.showAction = this.AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Properties(), this.OnShowPropertiesAction, ToolbarIcon.Props);
 
-            if (UserActionPermissions.ActionPermission(this.ViewEnvironment.ServerIP, UserActions.DeleteProfile))
+            if (UserActionPermissions.ActionPermission(this.ViewEnvironment.ServerIP, UserActions.RemoveProfile))
             {
                 // The separator is added only together with the remove action, so it never stands
                 // alone.
                 this.AddTreeViewActionSeparator();
 
-                this.removeAction = this.AddListViewItemContextMenuAndToolbarAction(ManagementStrings.DeleteProfile(), this.OnRemoveAction, ToolbarIcon.Remove);
+                this.removeAction = this.AddListViewItemContextMenuAndToolbarAction(ManagementStrings.DeleteProfile(), this.OnRemoveAction, ToolbarIcon.Delete);
             }
         }
 
@@ -163,7 +163,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// </summary>
         private void OnShowPropertiesAction()
         {
-            if (UserActionPermissions.ActionPermission(this.ViewEnvironment.ServerIP, UserActions.ModifyProfile))
+            if (UserActionPermissions.ActionPermission(this.ViewEnvironment.ServerIP, UserActions.EditProfile))
             {
                 if (this.EditProfile != null)
                 {
@@ -232,7 +232,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// </summary>
             /// <param name="visible">if set to <c>true</c> instance is visible.</param>
             public IdColumn(bool visible)
-                : base(ElementProperties.ProfileIDColumn, visible)
+                : base(ElementProperties.PROFILE_ID, visible)
             {
             }
 
@@ -271,7 +271,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// Initializes a new instance of the <see cref="NameColumn"/> class.
             /// </summary>
             public NameColumn()
-                : base(ElementProperties.ProfileNameColumn, 120)
+                : base(ElementProperties.PROFILE_NAME, 120)
             {
             }
 
@@ -309,7 +309,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             /// Initializes a new instance of the <see cref="DescriptionColumn"/> class.
             /// </summary>
             public DescriptionColumn()
-                : base(ElementProperties.ProfileDescriptionColumn, 120)
+                : base(ElementProperties.PROFILE_DESCRIPTION, 120)
             {
             }
 

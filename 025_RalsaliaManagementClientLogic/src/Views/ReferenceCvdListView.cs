@@ -62,15 +62,15 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             // Both capture actions exist only with the CaptureBaseSet permission; otherwise the
             // fields stay null and the selection handler skips them.
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CaptureBaseSet))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CaptureLayer))
             {
                 // Positions 0 and 1 put these ahead of the inherited item actions, with the
                 // separator at 2 after them.
-                captureBaseAction = AddListViewItemContextMenuAndToolbarAction(0, String.Format("{0}...", ManagementStrings.CaptureBaseLayer()), OnCaptureBaseAction, ToolbarIcon.ReferenceBaseIcon);
+                captureBaseAction = AddListViewItemContextMenuAndToolbarAction(0, String.Format("{0}...", ManagementStrings.CaptureBaseLayer()), OnCaptureBaseAction, ToolbarIcon.Capture);
                 // Starts disabled until a selection makes it valid.
                 captureBaseAction.Enabled = false;
 
-                finalizeCaptureAppAction = AddListViewItemContextMenuAndToolbarAction(1, String.Format("{0}...", ManagementStrings.FinalizeAppLayerCapture()), OnFinalizeCaptureAppAction, ToolbarIcon.FinalizeAppCaptureIcon);
+                finalizeCaptureAppAction = AddListViewItemContextMenuAndToolbarAction(1, String.Format("{0}...", ManagementStrings.FinalizeAppLayerCapture()), OnFinalizeCaptureAppAction, ToolbarIcon.FinishAppCapture);
                 finalizeCaptureAppAction.Enabled = false;
 
                 AddSelectionActionSeparator(2);
@@ -89,7 +89,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 
         protected override void InitMenuActions()
         {
-            InitMenuActions(UserActions.Start, UserActions.Stop, UserActions.Delete, UserActions.Modify, UserActions.AssignPolicy);
+            InitMenuActions(UserActions.AssignPolicyToReference, UserActions.AssignBaseImageToReference, UserActions.DeleteReferenceCvd, UserActions.ArchiveReferenceCvd, UserActions.AssignPolicy);
         }
 
         public event Action<ManagementCvdInfo> CaptureBaseAction
@@ -142,12 +142,12 @@ namespace Ralsalia.Management.ClientLogic.Views
         private bool CouldFinalizeActionBeEnabled()
         {
             // Finalizing needs exactly one selected machine that is recording, has a container,
-            // and whose container is Closed; a null ContainerId disables it before the state is
+            // and whose container is manually suspended; a null ContainerId disables it before the state is
             // read.
             return (GetSelectedDomainObjects().Count == 1) &&
                    (GetSelectedDomainObjects()[0].ContainerId != null) &&
                    (GetSelectedDomainObjects()[0].InRecording) && 
-                   (GetSelectedDomainObjects()[0].ContainerState == ContainerState.Closed);
+                   (GetSelectedDomainObjects()[0].ContainerState == (int)ContainerMode.ManuallySuspended);
         }
 
         private void UpdateAppLayerConcurrentActions()
@@ -213,11 +213,11 @@ namespace Ralsalia.Management.ClientLogic.Views
             // generic in-progress text.
             switch (type)
             {
-                case WorkTasks.DeleteCvd:
+                case WorkTasks.RemoveCvdTask:
                     msg = ManagementStrings.CvdRemovalIsInProgress();
                     break;
-                case WorkTasks.LayerCaptureApp:
-                case WorkTasks.LayerCaptureBase:
+                case WorkTasks.CaptureAppLayerTask:
+                case WorkTasks.CaptureBiTask:
                     msg = ManagementStrings.LayerCaptureIsAlreadyInProgress();
                     break;
                 default:

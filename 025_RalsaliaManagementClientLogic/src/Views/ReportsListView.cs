@@ -267,7 +267,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             base.OnInitialize();
             // Restricts the shared reports query to this view's report type, so each subclass
             // lists only its own reports.
-            PageProperties.ApplicationFilter = new FilterAndExpression(
+            PageProperties.ApplicationFilter = FilterExpressions.And(
                 new FilterDescription(ElementProperties.REPORT_TYPE, QueryFilterOperator.Eq, reportType));
 
             var reportsModel = new PagingModel<ReportInfo, ReportId>(

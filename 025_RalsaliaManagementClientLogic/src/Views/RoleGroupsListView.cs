@@ -116,7 +116,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class NameColumn : GenericColumnInfo<GroupInfo>
         {
             public NameColumn()
-                : base(ElementProperties.GroupName, 200)
+                : base(ElementProperties.GROUP_NAME, 200)
             {
             }
 
@@ -140,7 +140,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         public class IdColumn : IDColumnInfo<GroupInfo>
         {
             public IdColumn()
-                : base(ElementProperties.FolderId)
+                : base(ElementProperties.GROUP_ID)
             {
             }
 
@@ -218,13 +218,13 @@ namespace Ralsalia.Management.ClientLogic.Views
             RoleGroupsListPresenter result = new RoleGroupsListPresenter(this, SnapIn.ManagementApi(ViewEnvironment.ServerIP),
                 groupPagingModel, new Timer());
 
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.CreateGroup))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ManageGroups))
             {
                 AddTreeViewNodeAndToolbarAction(
                     ManagementStrings.AddAGroup() + "...",
                     ManagementStrings.AddAGroup(),
                     OnAddGroupAction,
-                    ToolbarIcon.AddGroupIcon);
+                    ToolbarIcon.Add);
                 // Separator indices 1 and 3 place the role deletion item at 2 between them.
                 AddTreeViewActionSeparator(1);
                 LoadRoleInfo();

@@ -114,7 +114,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 SnapIn.ManagementApi(((IManagementViewEnvironment) ViewEnvironment).ServerIP));
             // The check is per server IP. Without ManageRoles the grid is read-only and only
             // Refresh is added.
-            var allowEdit = UserActionPermissions.ActionPermission(((IManagementViewEnvironment) ViewEnvironment).ServerIP, UserActions.ManageRoles);
+            var allowEdit = UserActionPermissions.ActionPermission(((IManagementViewEnvironment) ViewEnvironment).ServerIP, UserActions.ManageGroups);
             control.AllowEdit = allowEdit;
             if (allowEdit)
             {

@@ -18,7 +18,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// </summary>
         protected override IDomainQuery<ManagementCvdInfo, PvdId> CreateDomainQuery()
         {
-            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.AllCloudDeviceViewList))
+            if (UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds))
             {
                 return SnapIn.ManagementApi(ViewEnvironment.ServerIP).CreateAllCvdsQuery();
             }

@@ -77,7 +77,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             DefaultSortBy = new CVDListViewBase.IdColumn().SortProperty;
             // Hides desktops whose image version is still the default one.
             DefaultApplicationFilter =
-                    FilterExpressions.And(new FilterDescription(ElementProperties.ImageVersion,
+                    FilterExpressions.And(new FilterDescription(ElementProperties.CVD_MACHINE_VERSION,
                                                         QueryFilterOperator.Neq,
                                                         ImageVersion.DefaultVersion));
 

@@ -65,7 +65,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// </summary>
         protected virtual IPresenter DoOnInitialize()
         {
-            containersQuery = SnapIn.ManagementApi(ViewEnvironment.ServerIP).CreateContainersQuery(ContainerType.Personal);
+            containersQuery = SnapIn.ManagementApi(ViewEnvironment.ServerIP).CreateContainersQuery(ContainerType.Assigned);
             var model = new PagingModel<ContainerInfo, ContainerId>(
                 containersQuery,
                 PageProperties,

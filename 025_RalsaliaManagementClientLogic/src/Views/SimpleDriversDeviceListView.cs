@@ -68,10 +68,10 @@ namespace Ralsalia.Management.ClientLogic.Views
 
         protected virtual IPresenter DoOnInitialize()
         {
-            // Only driver-type containers are queried, against the server chosen in the current
+            // Only assigned containers are queried, against the server chosen in the current
             // view environment.
             this.containersQuery =
-                    this.SnapIn.ManagementApi(ViewEnvironment.ServerIP).CreateContainersQuery(ContainerType.Driver);
+                    this.SnapIn.ManagementApi(ViewEnvironment.ServerIP).CreateContainersQuery(ContainerType.Assigned);
             var domainModel = new PagingModel<ContainerInfo, ContainerId>(
                 this.containersQuery,
                 this.PageProperties,

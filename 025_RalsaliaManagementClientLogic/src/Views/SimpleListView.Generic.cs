@@ -92,7 +92,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 					{
 						// The same property may appear under several columns, and then it is added
 						// more than once.
-						tmpReturn.Add((int)filterProp, DisplayEnum.CompositeElementPropertiesStringEnum.ToString(filterProp));
+						tmpReturn.Add((int)filterProp, global::Ralsalia.Management.Common.DisplayEnum.CompositeElementPropertiesStringEnum.ToString(filterProp));
 					}
 				}
 			}

@@ -28,12 +28,12 @@ namespace Ralsalia.Management.ClientLogic.Views
             const int Win81x64OsName = 2;
 
             var filterByOs = FilterExpressions.Or(
-                (new FilterDescription(ElementProperties.ImageOs, QueryFilterOperator.Eq, WinXP32OsName)),
-                (new FilterDescription(ElementProperties.ImageOs, QueryFilterOperator.Eq, WinXP64OsName)),
-                (new FilterDescription(ElementProperties.ImageOs, QueryFilterOperator.Eq, Win7x32OsName)),
-                (new FilterDescription(ElementProperties.ImageOs, QueryFilterOperator.Eq, Win7x64OsName)),
-                (new FilterDescription(ElementProperties.ImageOs, QueryFilterOperator.Eq, Win81x32OsName)),
-                (new FilterDescription(ElementProperties.ImageOs, QueryFilterOperator.Eq, Win81x64OsName))
+                (new FilterDescription(ElementProperties.CVD_OS_VERSION, QueryFilterOperator.Eq, WinXP32OsName)),
+                (new FilterDescription(ElementProperties.CVD_OS_VERSION, QueryFilterOperator.Eq, WinXP64OsName)),
+                (new FilterDescription(ElementProperties.CVD_OS_VERSION, QueryFilterOperator.Eq, Win7x32OsName)),
+                (new FilterDescription(ElementProperties.CVD_OS_VERSION, QueryFilterOperator.Eq, Win7x64OsName)),
+                (new FilterDescription(ElementProperties.CVD_OS_VERSION, QueryFilterOperator.Eq, Win81x32OsName)),
+                (new FilterDescription(ElementProperties.CVD_OS_VERSION, QueryFilterOperator.Eq, Win81x64OsName))
                 );
             return filterByOs;
         }

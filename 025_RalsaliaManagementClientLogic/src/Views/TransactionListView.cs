@@ -60,11 +60,11 @@ namespace Ralsalia.Management.ClientLogic.Views {
             showAction = AddListViewItemContextMenuAndToolbarAction(ManagementStrings.Properties(),
                                                                     OnShowPropertiesAction, ToolbarIcon.Props);
             
-            // The CVD view right on this server is
+            // Either the CVD or the reference CVD view right on this server is
             // enough. Without one of them the action is never created and gotoCvdAction stays
             // null, which is why its later uses are null-checked.
             bool operationAllowed = UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds) ||
-                UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewCvds);
+                UserActionPermissions.ActionPermission(ViewEnvironment.ServerIP, UserActions.ViewReferenceCvds);
             if (operationAllowed) {
                 gotoCvdAction = AddListViewItemContextMenuAction(ManagementStrings.GoToCvd(), OnGoToCvd);
             }

@@ -86,7 +86,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         {
             // Excludes CVDs whose OS version is one of the versions reported as unsupported for
             // base layers (operator Neq).
-            var filters = FilterHelper.GetFiltersForOses(ElementProperties.OperatingSystemVersionProperty, QueryFilterOperator.Neq,
+            var filters = FilterHelper.GetFiltersForOses(ElementProperties.CVD_OS_VERSION, QueryFilterOperator.Neq,
                                                    OsVersionUtils.GetBadBiSupportOses());
             cvdsSelectionPresenter.InitCvdListFilters(FilterHelper.GetFiltersControlRows(FilterExpressions.And(filters)));
         }
@@ -388,7 +388,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         }
 
         /// <summary>
-        /// Every validation result that is not Optional blocks its CVD. It is moved from the ok
+        /// Every validation result that has not Passed blocks its CVD. It is moved from the ok
         /// list to the blocked list, and both lists go to the server.
         /// </summary>
         void GetAssignmentCvdLists(IEnumerable<PvdId> selectedPvdIds, out List<PvdId> okList, out List<PvdId> blocked)
@@ -397,7 +397,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             blocked = new List<PvdId>();
             foreach (var result in validationPageSupport.ValidationResult)
             {
-                if (result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Optional)
+                if (result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed)
                 {
                     blocked.Add(new PvdId(result.ElementId));
                     // Remove deletes only the first match, so a duplicated id stays in the ok list

@@ -117,7 +117,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             //initial invalid state/pane values change event).
             wizard.AppLayerSelectionControl.ShowProgramFilesDiffButton(false);
 
-            licenseKeyPresenter = ClientEnvironment.CreateLicenseKeyPresenter(serverIp, managementApi, snapin, wizard.LicenseKeyControl);
+            licenseKeyPresenter = ClientEnvironment.CreateLicenseKeyPresenter(serverIp, managementApi, snapin, wizard.LicenseKeyControl, null);
             licenseKeyPresenter.SetMode(true, false);
 
             validationPresenter = ClientEnvironment.CreateValidationPagePresenter(Snapin, serverIp, wizard.AssignValidationPage, wizard.AssignValidationControl);
@@ -128,9 +128,9 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         private FilterExpression GetPotentionalRegularDevicesFilter()
         {
             var filteredOses = OsVersionUtils.GetBadCentralizationSupportOses();
-            FilterDescription[] osFilters = filteredOses.Select(filteredOs => new FilterDescription(ContainerProperties.OsVersion, Ralsalia.Common.Filter.QueryFilterOperator.Eq, (int)filteredOs)).ToArray();
+            FilterDescription[] osFilters = filteredOses.Select(filteredOs => new FilterDescription(ElementProperties.CONTAINER_OS_VERSION, Ralsalia.Common.Filter.QueryFilterOperator.Eq, (int)filteredOs)).ToArray();
             FilterExpression notOsFilters = FilterExpressions.Nor(osFilters);
-            return FilterExpressions.And(new[] { notOsFilters });
+            return FilterExpressions.And(new FilterDescription[0], new[] { notOsFilters });
         }
 
         private void OnFilterOnlyFilterUpdated()
@@ -141,11 +141,11 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         private static FilterExpression GetPotentialRefDevicesFilter()
         {
             var filteredOses = OsVersionUtils.GetBadBiSupportOses();
-            FilterDescription[] osFilters = filteredOses.Select(filteredOs => new FilterDescription(ContainerProperties.OsVersion, Ralsalia.Common.Filter.QueryFilterOperator.Eq, (int)filteredOs)).ToArray();
+            FilterDescription[] osFilters = filteredOses.Select(filteredOs => new FilterDescription(ElementProperties.CONTAINER_OS_VERSION, Ralsalia.Common.Filter.QueryFilterOperator.Eq, (int)filteredOs)).ToArray();
             FilterExpression notOsFilters = FilterExpressions.Nor(osFilters);
-            FilterExpression running = FilterExpressions.And(new FilterDescription(ContainerProperties.CompositeState, Ralsalia.Common.Filter.QueryFilterOperator.Eq, ContainerCompositeState.Normal));
-            FilterExpression notVirtualFilter = FilterExpressions.Nor(new FilterDescription(ContainerProperties.Attributes, Ralsalia.Common.Filter.QueryFilterOperator.Eq, (int)ContainerInfoType.VirtualDevice));
-            return FilterExpressions.And(new[] { running, notVirtualFilter, notOsFilters });
+            FilterExpression running = FilterExpressions.And(new FilterDescription(ElementProperties.CONTAINER_CONNECTION_STATE, Ralsalia.Common.Filter.QueryFilterOperator.Eq, ContainerCompositeState.Connected));
+            FilterExpression notDisconnectedFilter = FilterExpressions.Nor(new FilterDescription(ElementProperties.CONTAINER_CONNECTION_STATE, Ralsalia.Common.Filter.QueryFilterOperator.Eq, (int)ContainerState.Disconnected));
+            return FilterExpressions.And(new FilterDescription[0], new[] { running, notDisconnectedFilter, notOsFilters });
         }
 
         private void OnBaseImageListPresenterTransitioning(bool transitioning)
@@ -594,7 +594,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             IList<ContainerInfo> filteredContainers = new List<ContainerInfo>(GetSelectedDevices());
             foreach (AssignmentCompatibilityValidationResult validationResult in validationResults)
             {
-                if (validationResult.Status != AssignmentCompatibilityValidationResult.ValidationCode.Ok)
+                if (validationResult.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed)
                 {
                     for (int i = 0; i < filteredContainers.Count; i++)
                     {
@@ -787,8 +787,8 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         private void InitRefCvdCreationTypeSelectionPage()
         {
             IList<ContainerInfo> selectedDevices = GetSelectedDevices();
-            // Capture is offered only for exactly one device whose Attributes equal NoneFlags.
-            wizard.AppLayerCaptureEnable = (selectedDevices.Count == 1 && selectedDevices[0].Attributes == (long)ContainerInfoType.NoneFlags);
+            // Capture is offered only for exactly one device, and only while it is connected.
+            wizard.AppLayerCaptureEnable = (selectedDevices.Count == 1 && selectedDevices[0].Attributes == (long)ContainerState.Connected);
         }
 
         private void InitBiPage(IWizardPage page)
@@ -904,7 +904,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             IList<ContainerInfo> updatedContainerInfos = new List<ContainerInfo>(containerInfos);
             foreach (AssignmentCompatibilityValidationResult validationResult in validations)
             {
-                if (validationResult.Status != AssignmentCompatibilityValidationResult.ValidationCode.Ok)
+                if (validationResult.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed)
                 {
                     for (int i = 0; i < updatedContainerInfos.Count; i++)
                     {

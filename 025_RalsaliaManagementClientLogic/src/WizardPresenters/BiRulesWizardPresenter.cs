@@ -68,8 +68,8 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             wizard.LayerListSelectionControl.BITypeSelectionChanged += BITypeSelectionChanged;
             wizard.SelectingBIAssignmentValidationPage += InitAssignmentValidationPage;
             
-            ((ISimpleBiListPresenter) baseImagesPresenter).SetLayerType(LayerType.BaseLayer);
-            ((ISimpleBiListPresenter) layerPresenter).SetLayerType(LayerType.ApplicationLayer);
+            ((ISimpleBiListPresenter) baseImagesPresenter).SetLayerType(LayerType.Base);
+            ((ISimpleBiListPresenter) layerPresenter).SetLayerType(LayerType.App);
 
             var pagePresenter = ClientEnvironment.CreateValidationPagePresenter(Snapin,
                                                                                 serverIp, wizard.AssignValidationPage,

@@ -51,7 +51,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         private readonly IPresenter referenceCvdListPresenter;
 
         public CaptureWizardPresenter(
-            string serverIp, IManagementSnapin snapin, ICaptureWizard wizard, IManagementApi api, ContainerInfo container) : base(serverIp, snapin, wizard, api, LayerType.BaseLayer)
+            string serverIp, IManagementSnapin snapin, ICaptureWizard wizard, IManagementApi api, ContainerInfo container) : base(serverIp, snapin, wizard, api, LayerType.Base)
         {
             this.captureWizard = wizard;
             this.sourceDevice = container;
@@ -371,10 +371,10 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         private static FilterExpression GetOsFilter()
         {
             var osBadBi = OsVersionUtils.GetBadBiSupportOses();
-            var criterias = osBadBi.Select(filteredOs => new FilterDescription(Application.OsVersion, QueryFilterOperator.Eq, (int)filteredOs)).ToArray();
+            var criterias = osBadBi.Select(filteredOs => new FilterDescription(ElementProperties.CONTAINER_OS_VERSION, QueryFilterOperator.Eq, (int)filteredOs)).ToArray();
             var nor = FilterExpressions.Nor(criterias);
 
-            return FilterExpressions.And(nor);
+            return FilterExpressions.And(new FilterDescription[0], new FilterExpression[] { nor });
         }
 
         protected override void InitSummaryIntro()

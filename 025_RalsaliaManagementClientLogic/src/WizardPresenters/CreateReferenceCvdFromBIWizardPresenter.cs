@@ -375,18 +375,18 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
             private static FilterExpression GetOsFilter()
             {
-                // Nor matches only devices whose operating system is none of RDS, VDI or Mac.
+                // Nor matches only devices whose operating system is none of the server, PE or other ones.
                 FilterExpression notWindows = FilterExpressions.
-                    Nor(new FilterDescription(ElementProperties.OperatingSystem858,
+                    Nor(new FilterDescription(ElementProperties.CONTAINER_OS_VERSION,
                                               QueryFilterOperator.Eq,
-                                              OperatingSystemId.RDS),
-                        new FilterDescription(ElementProperties.OperatingSystem858,
+                                              (int)OSVersion.Win2012R2),
+                        new FilterDescription(ElementProperties.CONTAINER_OS_VERSION,
                                               QueryFilterOperator.Eq,
-                                              OperatingSystemId.VDI),
-                        new FilterDescription(ElementProperties.OperatingSystem858,
+                                              (int)OSVersion.WinPe),
+                        new FilterDescription(ElementProperties.CONTAINER_OS_VERSION,
                                               QueryFilterOperator.Eq,
-                                              OperatingSystemId.Mac));
-                return FilterExpressions.And(notWindows);
+                                              (int)OSVersion.Other));
+                return FilterExpressions.And(new FilterDescription[0], new[] { notWindows });
             }
         }
 }

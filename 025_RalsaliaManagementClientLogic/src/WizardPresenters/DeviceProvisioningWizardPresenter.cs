@@ -97,15 +97,15 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		}
 
 		/// <summary>
-		/// Offline devices are left out of the pending list, so they cannot be provisioned from
+		/// Disconnected devices are left out of the pending list, so they cannot be provisioned from
 		/// this wizard.
 		/// </summary>
 		private static FilterExpression GetContainerFilter()
 		{
-		    // Hide offline container
+		    // Hide disconnected container
 		    FilterExpression containerFilter = FilterExpressions.Nor(
-		        new FilterDescription(ContainerInfoField.ContainerState, QueryFilterOperator.Eq,
-		            (int) ContainerState.Offline)
+		        new FilterDescription(ElementProperties.CONTAINER_CONNECTION_STATE, QueryFilterOperator.Eq,
+		            (int) ContainerState.Disconnected)
 		        );
 
 		    return containerFilter;
@@ -126,9 +126,9 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
 	    protected override void CommitWizard()
 		{
-			SerializedObjects.ImageIdentifier selectedBi = GetSelectedBi();
+			ImageIdentifier selectedBi = GetSelectedBi();
 			DomainInfo domainInfo = GetDomainInfo();
-			IList<SerializedObjects.ImageIdentifier> appLayers = GetAddedAppLayersIds();
+			IList<ImageIdentifier> appLayers = GetAddedAppLayersIds();
 			PolicyIdentifier uploadPolicyId = GetSelectedPolicyId();
 			// Uses the device ids the validation page last checked rather than the current list
 			// selection, so okList and blocked match what the summary page counted.
@@ -153,7 +153,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 				});
 		}
 
-        protected TaskInfo PerformDeviceProvisioning(IList<ContainerId> ids, List<ContainerId> blocked, SerializedObjects.ImageIdentifier biIdentifier, IList<SerializedObjects.ImageIdentifier> appLayers, PolicyIdentifier policyIdentifier, DomainInfo domainInfo, int volumeId)
+        protected TaskInfo PerformDeviceProvisioning(IList<ContainerId> ids, List<ContainerId> blocked, ImageIdentifier biIdentifier, IList<ImageIdentifier> appLayers, PolicyIdentifier policyIdentifier, DomainInfo domainInfo, int volumeId)
 		{
             return managementApi.DeviceProvisioning(ids, blocked, biIdentifier, appLayers, policyIdentifier, domainInfo, volumeId, false);
 		}
@@ -285,8 +285,8 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		private void WizardAppLayersExportProgramFilesDiffClick()
 		{
 			IList<ContainerId> deviceIds = GetIds(GetSelectedDevicesSoFar());
-			SerializedObjects.ImageIdentifier biIdentifier = GetSelectedBi();
-			IList<SerializedObjects.ImageIdentifier> addedAppLayers = GetAddedAppLayersIds();
+			ImageIdentifier biIdentifier = GetSelectedBi();
+			IList<ImageIdentifier> addedAppLayers = GetAddedAppLayersIds();
 
 			ASyncInvoke(() => managementApi.ProgramFileDeviceDiff(biIdentifier, addedAppLayers, null, deviceIds),
 				delegate(byte[] data)
@@ -414,7 +414,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
 		private static IList<OSVersion> GetDisallowedBiOses(OSVersion version)
 		{
-			return ClientEnvironment.OsFlowUtils.GetDisallowedAppliedOsForDevice(OsFlow.AppLayers, version);
+			return ClientEnvironment.OsFlowUtils.GetDisallowedAppliedOsForDevice(OsFlow.DeviceProvisioning, version);
 		}
 
 		private IList<OSVersion> GetDisallowedOSesBySelectedDevices()
@@ -457,7 +457,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		    if (disallowedOSes.Count() < BaseWizardPresenter.PossibleOsCount)
 			{
 			    FilterExpression filterExpression = FilterExpressions.And(
-			        FilterHelper.GetFiltersForOses(BaseImageInfoField.BaseImageOsVersion, QueryFilterOperator.Neq,
+			        FilterHelper.GetFiltersForOses(ElementProperties.BASE_IMAGE_MACHINE_OS_VERSION, QueryFilterOperator.Neq,
 			                                       disallowedOSes.Distinct().ToList()));
 			    FiltersControlRows filter = FilterHelper.GetFiltersControlRows(filterExpression);
 
@@ -473,7 +473,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		{
 			baseImageListView = ClientEnvironment.InitSubviewStrategy().InitSubViewNoShow<SimpleBiListView, ISimpleBIListView, BaseImageInfo>(wizard.BiListViewControl,
 				out baseImageListPresenter, Snapin, serverIP);
-			((ISimpleBiListPresenter) baseImageListPresenter).SetLayerType(SerializedObjects.LayerType.BaseImage);
+			((ISimpleBiListPresenter) baseImageListPresenter).SetLayerType(LayerType.Base);
 		}
 
 		private void BaseImageListViewSelectionChanged(IListView<BaseImageInfo> source)
@@ -590,9 +590,9 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		private void InitAssignmentValidationPage()
 		{
 			List<ContainerId> selectedDeviceIds = GetSelectedDeviceIds();
-			SerializedObjects.ImageIdentifier targetBase = GetSelectedBi();
+			ImageIdentifier targetBase = GetSelectedBi();
 			DomainInfo domainInfo = GetDomainInfo();
-            IList<SerializedObjects.ImageIdentifier> appLayers = GetAddedAppLayersIds();
+            IList<ImageIdentifier> appLayers = GetAddedAppLayersIds();
 
             // The callback uses the captured appLayers rather than its own als argument, so it
             // always sends the layers read here.
@@ -622,18 +622,18 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 			return policiesListView.GetSelectedDomainObjects()[0].PolicyIdentifier;
 		}
 
-		private SerializedObjects.ImageIdentifier GetSelectedBi()
+		private ImageIdentifier GetSelectedBi()
 		{
 			return baseImageListView.GetSelectedDomainObjects()[0].BiIdentifier;
 		}
 
-		private IList<SerializedObjects.ImageIdentifier> GetAddedAppLayersIds()
+		private IList<ImageIdentifier> GetAddedAppLayersIds()
 		{
 			// Before the app layer page is shown the control holds no layers, so an empty list is
 			// returned instead of reading it.
 			if (!appLayersInitialized)
 			{
-				return new List<SerializedObjects.ImageIdentifier>();
+				return new List<ImageIdentifier>();
 			}
 			return wizard.AppLayerSelectionControl.AddedApps.Select(info => info.BiIdentifier).ToList();
 		}
@@ -695,7 +695,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
             foreach (AssignmentCompatibilityValidationResult result in validationPageSupport.ValidationResult)
             {
-                if (result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Success)
+                if (result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed)
                 {
                     blockedList.Add(new ContainerId(result.ElementId));
                     // Remove takes out only the first equal entry, so a device id listed twice in

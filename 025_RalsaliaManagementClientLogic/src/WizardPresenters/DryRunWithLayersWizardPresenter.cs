@@ -147,7 +147,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         private void InitBiListView()
         {
             InitLayerListView(wizard.BaseLayerSelectionControl, ManagementStrings.UseCvdBaseLayer(), ManagementStrings.SelectBaseLayerFromList(),
-                              out baseLayerListView, out baseLayerListPresenter, MaintainBiPageButtons, LayerType.BASE);
+                              out baseLayerListView, out baseLayerListPresenter, MaintainBiPageButtons, LayerType.Base);
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             // Base layers and application layers use different list view types, but both expose
             // BaseImageInfo so the same selection logic works for either.
             layerListView =
-                type.Equals(LayerType.BASE) ?
+                type.Equals(LayerType.Base) ?
                     ClientEnvironment.InitSubviewStrategy().InitSubView<SimpleBaseLayerListView, ISimpleBIListView, BaseImageInfo>
                         (layerSelectionControl.BaseImageListViewControl, out tmpPresenter, snapin, serverIP) :
                     ClientEnvironment.InitSubviewStrategy().InitSubView<SimpleAppLayerListView, ISimpleBIListView, BaseImageInfo>

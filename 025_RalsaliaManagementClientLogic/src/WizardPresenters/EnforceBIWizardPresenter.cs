@@ -94,6 +94,15 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             OnAfterWizard();
         }
 
+        /// <summary>
+        /// Validates the chosen desktops and collections for enforcement each time the validation
+        /// page is shown.
+        /// </summary>
+        protected virtual void InitValidationPage()
+        {
+            validationPageSupport.Validate(pvdIds, collectionsIds, api.ValidateBIEnforcement);
+        }
+
         protected virtual void InitSummaryPage()
         {
             List<PvdId> okList, blocked;

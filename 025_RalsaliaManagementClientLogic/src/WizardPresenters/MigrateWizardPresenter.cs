@@ -58,7 +58,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         {
             IList<OSVersion> forbiddenOsesForMigration = OsVersionUtils.OsNotSupportsMigration();
 
-            var filter = FilterHelper.GetFiltersForOses(ElementProperties.Os, QueryFilterOperator.Neq, forbiddenOsesForMigration);
+            var filter = FilterHelper.GetFiltersForOses(ElementProperties.CVD_OS_VERSION, QueryFilterOperator.Neq, forbiddenOsesForMigration);
 
             cvdsSelectionPresenter.InitCvdListFilters(FilterHelper.GetFiltersControlRows(FilterExpressions.And(filter)));
         }
@@ -129,7 +129,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             if (allDisallowedOses.Count() < PossibleOsCount)
             {
                 var availableBaseImageFilter = FilterExpressions.And(
-                    FilterHelper.GetFiltersForOses(ElementProperties.BiOs, QueryFilterOperator.Neq,
+                    FilterHelper.GetFiltersForOses(ElementProperties.BASE_IMAGE_MACHINE_OS_VERSION, QueryFilterOperator.Neq,
                                                    allDisallowedOses.Distinct().ToList()));
                 FiltersControlRows newFilter = FilterHelper.GetFiltersControlRows(availableBaseImageFilter);
                 ((SimpleBiListPresenter)baseImageListPresenter).UserFilter = newFilter;
@@ -140,7 +140,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
         private static IList<OSVersion> GetDisallowedBiOses(OSVersion version)
         {
-            return ClientEnvironment.OsFlowUtils.GetDisallowedAppliedOsForDevice(OsFlow.Migrate, version);
+            return ClientEnvironment.OsFlowUtils.GetDisallowedAppliedOsForDevice(OsFlow.Migration, version);
         }
 
         protected override void InitAppLayerSelectionPage()

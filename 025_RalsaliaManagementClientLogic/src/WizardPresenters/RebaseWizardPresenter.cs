@@ -57,7 +57,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         }		
 
         public RebaseWizardPresenter(String serverIp, IManagementSnapin snapin, IRebaseWizard wizard, IManagementApi api, IMachineNamePresenter machineNamePresenter, ManagementCvdInfo cvd, IFileServices fileServices) :
-            base(serverIp, snapin, wizard, api, ManagementStrings.HardwareMigration(), RebaseWizardMode.HardwareMigration)
+            base(serverIp, snapin, wizard, api, ManagementStrings.HardwareMigration(), RebaseWizardMode.HW)
         {
             this.cvd = cvd;
             CommonInit(snapin, wizard, api, machineNamePresenter, fileServices);
@@ -68,7 +68,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
         private static String GetTitle(RebaseWizardMode mode)
         {
-            return mode.Equals(RebaseWizardMode.HardwareMigration) ? ManagementStrings.HardwareMigration() : ManagementStrings.DeviceReplacement();
+            return mode.Equals(RebaseWizardMode.HW) ? ManagementStrings.HardwareMigration() : ManagementStrings.DeviceReplacement();
         }
 
         private void CommonInit(IManagementSnapin snapin, IRebaseWizard wizard, IManagementApi api, IMachineNamePresenter machineNamePresenter, IFileServices fileServices)
@@ -247,7 +247,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             ISimpleDeviceListPresenter presenter = (ISimpleDeviceListPresenter) pendingDevicesListPresenter;
             // The stored OS version integer is cast to OSVersion. Devices whose OS is disallowed
             // for this CVD OS are excluded through Neq conditions.
-            FiltersControlRows filters = FilterOutDeviceOs(osFlowUtils.GetDisallowedDevicesForAppliedOs(OsFlow.VmCenter, (OSVersion) selectedOsVersion));
+            FiltersControlRows filters = FilterOutDeviceOs(osFlowUtils.GetDisallowedDevicesForAppliedOs(OsFlow.Rebase, (OSVersion) selectedOsVersion));
             presenter.UserFilter = filters;
             // The filter is shown in the filter control as well as applied, so the user can see
             // why devices are missing.
@@ -267,7 +267,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             IOsFlowUtils osFlowUtils = ClientEnvironment.OsFlowUtils; 
             int selectedOsVersion = selectedContainer.OsVersion;
             ISimpleCVDListPresenter presenter = (ISimpleCVDListPresenter) cvdsPresenter; 
-            FiltersControlRows filters = FilterOutCvdOs(osFlowUtils.GetDisallowedAppliedOsForDevice(OsFlow.VmCenter, (OSVersion) selectedOsVersion));
+            FiltersControlRows filters = FilterOutCvdOs(osFlowUtils.GetDisallowedAppliedOsForDevice(OsFlow.Rebase, (OSVersion) selectedOsVersion));
             presenter.UserFilter = filters;
             cvdListView.InitFilterControl(filters);
             presenter.RebuildView();
@@ -275,12 +275,12 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
         private static FiltersControlRows FilterOutDeviceOs(List<OSVersion> filteredOses)
         {
-            return FilterOutOses(ElementProperties.Container_OsVersion, filteredOses);
+            return FilterOutOses(ElementProperties.CONTAINER_OS_VERSION, filteredOses);
         }
 
         private static FiltersControlRows FilterOutCvdOs(List<OSVersion> filteredOses)
         {
-            return FilterOutOses(ElementProperties.Cvd_OsVersion, filteredOses);
+            return FilterOutOses(ElementProperties.CVD_OS_VERSION, filteredOses);
         }
 
         private static FiltersControlRows FilterOutOses(ElementProperties filterProperty, List<OSVersion> filteredOses)
@@ -296,9 +296,9 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             ContainerInfo selectedContainer = GetSelectedContainer();
             ManagementCvdInfo selectedCvd = GetSelectedCvd();
             DomainInfo domainInfo = machineNamePresenter.GetDomainInfo();
-            // Only RebaseWithNoBi uses the BiLessRebase call. Every other option goes through the
+            // Only BILess uses the BiLessRebase call. Every other option goes through the
             // assign-to-existing path.
-            if (ChosenRestoreOption.Equals(RestoreOption.RebaseWithNoBi))
+            if (ChosenRestoreOption.Equals(RestoreOption.BILess))
             {
                 CommitBiLessRebase(selectedContainer, selectedCvd, domainInfo);
             }
@@ -367,9 +367,9 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         private void BackgroundCommit(ManagementCvdInfo selectedCvd, Boolean leaveCurrentBaseLayer, BaseImageInfo bi, IList<BaseImageInfo> addedApps,
             IList<BaseImageInfo> removedApps, ContainerInfo selectedContainer, DomainInfo domainInfo, RestoreOption option, out TaskInfo task)
         {
-            // KeepB ignores any base or app layer choice. It sends a null base layer, empty app
+            // BILessUOnly ignores any base or app layer choice. It sends a null base layer, empty app
             // lists and a true flag.
-            if (option.Equals(RestoreOption.KeepB))
+            if (option.Equals(RestoreOption.BILessUOnly))
             {
                 // Reference CVDs use a separate API call. The arguments are otherwise the same.
                 task = selectedCvd.Reference ?
@@ -390,9 +390,9 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                 var removedAppLayers = removedApps == null ? new List<ImageIdentifier>() : removedApps.Select(x => x.BiIdentifier).ToList();
                 task = selectedCvd.Reference ?
                     api.AssignContainerToAnExistingReferenceCvd(selectedContainer.ContainerId, selectedCvd.PvdId, baseLayerId, addedAppLayers, removedAppLayers, domainInfo, 
-                                                                option.Equals(RestoreOption.KeepB), allowDecrypted) :
+                                                                option.Equals(RestoreOption.BILessUOnly), allowDecrypted) :
                     api.AssignContainerToAnExistingCvd(selectedContainer.ContainerId, selectedCvd.PvdId, baseLayerId, addedAppLayers, removedAppLayers, domainInfo, 
-                                                                option.Equals(RestoreOption.KeepB), allowDecrypted);
+                                                                option.Equals(RestoreOption.BILessUOnly), allowDecrypted);
 
             }
         }
@@ -425,14 +425,14 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
         private String GetCvdDesc()
         {
-            return rebaseWizardMode != RebaseWizardMode.HardwareMigration ?
+            return rebaseWizardMode != RebaseWizardMode.HW ?
                 ManagementStrings.PleaseSelectACvdToDR() : 
                 ManagementStrings.PleaseSelectACvdToHW();
         }
 
         protected override String GetPendingDesc()
         {
-            return rebaseWizardMode != RebaseWizardMode.HardwareMigration ?
+            return rebaseWizardMode != RebaseWizardMode.HW ?
                 ManagementStrings.PleaseSelectADeviceDRNewDevice() :
                 ManagementStrings.PleaseSelectADeviceHW();
         }
@@ -522,7 +522,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
             // Refresh is offered only for the two options that validate without base or app layer
             // choices.
-            if (ChosenRestoreOption.Equals(RestoreOption.RebaseWithNoBi) || ChosenRestoreOption.Equals(RestoreOption.KeepB))
+            if (ChosenRestoreOption.Equals(RestoreOption.BILess) || ChosenRestoreOption.Equals(RestoreOption.BILessUOnly))
             {
                 wizard.RestoreValidationControl.EnableRefresh();
             }
@@ -538,14 +538,14 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                 // Null means keep the current base layer, matching the value later sent by
                 // BackgroundCommit.
                 var baseImageId = leaveCurrBI ? null : bi.BiIdentifier;
-                // RebaseWithNoBi and RevertUpdates have their own validation calls. Any other
+                // BILess and CrossOsRevert have their own validation calls. Any other
                 // option falls through to the U-only validation.
-                if (restoreOption.Equals(RestoreOption.RebaseWithNoBi))
+                if (restoreOption.Equals(RestoreOption.BILess))
                 {
                     var result = api.ValidateBiLessRebase(selectedContainer.ContainerId, selectedCvd.PvdId, domainInfo);
                     return result;
                 }
-                if(restoreOption.Equals(RestoreOption.RevertUpdates))
+                if(restoreOption.Equals(RestoreOption.CrossOsRevert))
                 {
                     var rebaseResult = api.ValidateRebase(selectedContainer.ContainerId, selectedCvd.PvdId, baseImageId, addedLayerIds, removedLayerIds, domainInfo);
                     return rebaseResult;
@@ -569,9 +569,9 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             rebaseWizard.Summary = Environment.NewLine; 
             rebaseWizard.Summary += GetSummaryTitle(GetSelectedCvd().Name, GetSelectedContainer().MachineName) + Environment.NewLine;
 
-            // Base and app layer lines appear only for RevertUpdates, the only option where those
+            // Base and app layer lines appear only for CrossOsRevert, the only option where those
             // choices are sent.
-            if (ChosenRestoreOption.Equals(RestoreOption.RevertUpdates))
+            if (ChosenRestoreOption.Equals(RestoreOption.CrossOsRevert))
             {
                 if (!rebaseWizard.BISelectionOrUseCurrentControl.UseCurrentLayerChecked)
                 {
@@ -634,22 +634,22 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         private string GetSummaryTitle(string name, string machineName)
         {
             // Each restore option has a device-restore and a hardware text. Any mode other than
-            // DeviceRestore uses the hardware text.
-            if (ChosenRestoreOption.Equals(RestoreOption.RestoreToB))
+            // DR uses the hardware text.
+            if (ChosenRestoreOption.Equals(RestoreOption.Overwrite))
             {
-                return rebaseWizardMode == RebaseWizardMode.DeviceRestore ?
+                return rebaseWizardMode == RebaseWizardMode.DR ?
                     ManagementStrings.OverwriteSummaryDR(name, machineName) :
                     ManagementStrings.OverwriteSummaryHW(name, machineName);
             }
-            else if (ChosenRestoreOption.Equals(RestoreOption.RebaseWithNoBi))
+            else if (ChosenRestoreOption.Equals(RestoreOption.BILess))
             {
-                return rebaseWizardMode == RebaseWizardMode.DeviceRestore ?
+                return rebaseWizardMode == RebaseWizardMode.DR ?
                     ManagementStrings.BiLessSummaryDR(name, machineName) :
                     ManagementStrings.BiLessSummaryHW(name, machineName);
             }
             else
             {
-                return rebaseWizardMode == RebaseWizardMode.DeviceRestore ?
+                return rebaseWizardMode == RebaseWizardMode.DR ?
                     ManagementStrings.BiLessUOnlySummaryDR(name, machineName) :
                     ManagementStrings.BiLessUOnlySummaryHW(name, machineName);
             }
@@ -672,7 +672,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             Func<ManagementCvdInfo, string> biName = cvd1 => !String.IsNullOrEmpty(cvd1.PendingBaseImage) ? cvd1.PendingBaseImage : cvd1.ActualBaseImage;
             Func<ManagementCvdInfo, ImageIdentifier> biId = cvd1 => !String.IsNullOrEmpty(cvd1.PendingBaseImage) ? cvd1.PendingBaseImageIdentifier : cvd1.ActualBaseImageIdentifier;
             InitLayerPage(ref resetBiPage, layerSelectionControl, useCurrentString, removeString, selectString,
-                LayerType.Bi, biName, biId, baseImagesListPresenter);
+                LayerType.Base, biName, biId, baseImagesListPresenter);
 
             MaintainBaseLayerPageButtons();
         }
@@ -729,7 +729,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             // The type condition is always applied. The exclusion of the current layer is added to
             // the same And group only when the CVD has a layer identifier.
             FilterExpression filter = FilterExpressions.And(
-                new FilterDescription(ElementProperties.Bi_Type,
+                new FilterDescription(ElementProperties.BASE_IMAGE_LAYER_TYPE,
                                       QueryFilterOperator.Eq,
                                       (int) type));
 
@@ -744,10 +744,10 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
         private static FilterExpression CreateFilter(IDVersionIdentifier baseImageId)
         {
-            FilterDescription idFilter = new FilterDescription(ElementProperties.Bi_Id,
+            FilterDescription idFilter = new FilterDescription(ElementProperties.BASE_IMAGE_ID,
                                                                QueryFilterOperator.Eq,
                                                                baseImageId.ID);
-            FilterDescription versionFilter = new FilterDescription(ElementProperties.Bi_Version,
+            FilterDescription versionFilter = new FilterDescription(ElementProperties.BASE_IMAGE_VERSION,
                                                                     QueryFilterOperator.Eq,
                                                                     baseImageId.Version);
             // Nand is true unless both ID and version match, so only the CVD's current base layer
@@ -771,10 +771,10 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
         private void InitRestoreOptionsPage(IWizardPage page)
         {
-            String pageDesc = rebaseWizardMode.Equals(RebaseWizardMode.HardwareMigration) ?
+            String pageDesc = rebaseWizardMode.Equals(RebaseWizardMode.HW) ?
                 ManagementStrings.SelectTargetOptionsHW() : ManagementStrings.SelectTargetOptionsDR();
 
-            String relevantCaption = rebaseWizardMode.Equals(RebaseWizardMode.HardwareMigration) ?
+            String relevantCaption = rebaseWizardMode.Equals(RebaseWizardMode.HW) ?
                 ManagementStrings.MigrationOptions() : ManagementStrings.RestoreOptions();
 
             IWizardPage restorePage = rebaseWizard.GetPage<IRestoreOptionsPage>();

@@ -33,7 +33,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             // are handled.
             wizard.PreviewPage += PreviewPage;
             wizard.Init();
-            wizard.SetPageEnabled<IReviewRecordedAppsPage>(layerType == LayerType.Application);
+            wizard.SetPageEnabled<IReviewRecordedAppsPage>(layerType == LayerType.App);
             wizard.SetTitle(layerType == LayerType.Base ? ManagementStrings.CaptureBaseLayer() : ManagementStrings.CaptureAppLayer());
             InitLicenseKeyPresenter();
 
@@ -141,7 +141,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         {
             // The recorded applications are loaded once per wizard, and only for application
             // layers; the page is disabled for base layers in the constructor as well.
-            if (recordedAppsInitialized || layerType != LayerType.Application)
+            if (recordedAppsInitialized || layerType != LayerType.App)
             {
                 return;
             }

@@ -25,7 +25,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		/// <param name="wizard">The wizard.</param>
 		/// <param name="api">The management api.</param>
 		public RestoreWizardPresenter(string serverIP, IManagementSnapin snapin, IRestoreWizard wizard, IManagementApi api, RestoreWizardMode restoreMode)
-			: base(serverIP, snapin, wizard, api, false, ManagementStrings.Restore(), RebaseWizardMode.Restore)
+			: base(serverIP, snapin, wizard, api, false, ManagementStrings.Restore(), RebaseWizardMode.DR)
 		{
 			this.restoreMode = restoreMode;
 		}
@@ -37,10 +37,10 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		/// <param name="api">The management api.</param>
 		/// <param name="container">The container.</param>
 		public RestoreWizardPresenter(string serverIP, IManagementSnapin snapin, IRestoreWizard wizard, IManagementApi api, ContainerInfo container)
-			: base(serverIP, snapin, wizard, container, api, ManagementStrings.Restore(), RebaseWizardMode.Restore)
+			: base(serverIP, snapin, wizard, container, api, ManagementStrings.Restore(), RebaseWizardMode.DR)
 		{
 			// Built from a given container, so this wizard always runs in snapshot mode.
-			this.restoreMode = RestoreWizardMode.RestoreFromSnapshot;
+			this.restoreMode = RestoreWizardMode.ReplaceDisk;
 		}
 
 		protected override void DoOnClose(object sender, CancelEventArgs e)
@@ -102,10 +102,10 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 			// Clearing first keeps results from an earlier run, such as after Refresh, from mixing
 			// with the new ones.
 			wizard.RestoreValidationControl.Clear();
-			if (restoreMode == RestoreWizardMode.Restore)
+			if (restoreMode == RestoreWizardMode.ReplaceDiskOrMachine)
 			{
 				// Disabled up front so the option cannot be chosen while validation is still
-				// running in plain Restore mode.
+				// running in ReplaceDiskOrMachine mode.
 				wizard.RestoreValidationControl.SystemOnlyEnabled = false;
 			}
 			ManagementCvdInfo selectedPvd = null;
@@ -117,9 +117,9 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 				restore = api.ValidateRestore(selectedContainer.ContainerId);
 			}, () =>
 			{
-				// System-only restore is offered only outside plain Restore mode, and only when
+				// System-only restore is offered only outside ReplaceDiskOrMachine mode, and only when
 				// the device's operating system version matches the backed-up image's version.
-				wizard.RestoreValidationControl.SystemOnlyEnabled = ((restoreMode != RestoreWizardMode.Restore) && (selectedPvd.OsVersion == selectedContainer.OsVersion));
+				wizard.RestoreValidationControl.SystemOnlyEnabled = ((restoreMode != RestoreWizardMode.ReplaceDiskOrMachine) && (selectedPvd.OsVersion == selectedContainer.OsVersion));
 				SetAssignmentValidationPageValues(restore, page);
 			});
 		}

@@ -124,7 +124,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                 else
                 {
                     // Marshals Show back to the UI thread so the validation results can be shown.
-                    snapin.DoInvoke((Action)(Show));
+                    snapin.DoInvoke((Action)(() => Show()));
                 }
             };
 
