@@ -118,10 +118,8 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             string location = dir.Location;
             if (location != null)
             {
-                // Cuts the path at the last backslash, for example "C:\App\x.dll" becomes
-                // "C:\App".
-                string ret = location.Substring(0, location.LastIndexOf('\\'));
-                return ret;
+                // Cuts the file name off the path, for example "C:\App\x.dll" becomes "C:\App".
+                return System.IO.Path.GetDirectoryName(location);
             }
             return "<Installation directory>";
         }
