@@ -24,7 +24,16 @@ namespace Ralsalia.Management.ClientLogic.Tests
         {
             Snapin.Setup(s => s.Loader).Returns(new Loader(this));
             Snapin.Setup(s => s.ManagementApi(ServerIp)).Returns(Api.Object);
+            Snapin.Setup(s => s.DoInvoke(It.IsAny<Delegate>())).Callback<Delegate>(d => d.DynamicInvoke());
+            Snapin.Setup(s => s.DoAsynchronousInvoke(It.IsAny<Delegate>())).Callback<Delegate>(d => d.DynamicInvoke());
+            ClientEnvironment.SetProvider(new ClientEnvironmentProvider(), new Mock<ITreeNodeFactory> { DefaultValue = DefaultValue.Mock }.Object);
+            ClientEnvironment.SetFormFactory(Forms.Object);
         }
+
+        /// <summary>
+        /// The windows the presenters open; each one a double of its contract.
+        /// </summary>
+        public readonly Mock<IFormFactory> Forms = new Mock<IFormFactory> { DefaultValue = DefaultValue.Mock };
 
         public DialogListViewEnvironment Environment
         {

@@ -105,13 +105,13 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         private long GetNumOfAssignedCvds()
         {
             // Starts from the selected items that are not in the validation list, then adds each
-            // listed result that succeeded; for 10 selected, 4 listed and 1 success this gives 10
+            // listed result that passed or was forced; for 10 selected, 4 listed and 1 success this gives 10
             // - 4 + 1 = 7.
             long num = numOfSelectedCvds - assignValidationPresenter.Count;
 
             foreach (AssignmentCompatibilityValidationResult result in assignValidationPresenter.GetValidationResult())
             {
-                if (result.Status == AssignmentCompatibilityValidationResult.ValidationCode.Passed)
+                if (result.Status == AssignmentCompatibilityValidationResult.ValidationCode.Passed || result.Status == AssignmentCompatibilityValidationResult.ValidationCode.Ignored)
                 {
                     num++;
                 }

@@ -328,7 +328,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             foreach (AssignmentCompatibilityValidationResult result in validationResultsList)
             {
                 if (validpvdIds.Contains(new PvdId(result.ElementId)) &&
-                    result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed)
+                    result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed && result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Ignored)
                 {
                     blocked.Add(new PvdId(result.ElementId));
                     okList.Remove(new PvdId(result.ElementId));

@@ -388,7 +388,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         }
 
         /// <summary>
-        /// Every validation result that has not Passed blocks its CVD. It is moved from the ok
+        /// Every validation result that has neither passed nor been forced blocks its CVD. It is moved from the ok
         /// list to the blocked list, and both lists go to the server.
         /// </summary>
         void GetAssignmentCvdLists(IEnumerable<PvdId> selectedPvdIds, out List<PvdId> okList, out List<PvdId> blocked)
@@ -397,7 +397,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             blocked = new List<PvdId>();
             foreach (var result in validationPageSupport.ValidationResult)
             {
-                if (result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed)
+                if (result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed && result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Ignored)
                 {
                     blocked.Add(new PvdId(result.ElementId));
                     // Remove deletes only the first match, so a duplicated id stays in the ok list

@@ -594,7 +594,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             IList<ContainerInfo> filteredContainers = new List<ContainerInfo>(GetSelectedDevices());
             foreach (AssignmentCompatibilityValidationResult validationResult in validationResults)
             {
-                if (validationResult.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed)
+                if (validationResult.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed && validationResult.Status != AssignmentCompatibilityValidationResult.ValidationCode.Ignored)
                 {
                     for (int i = 0; i < filteredContainers.Count; i++)
                     {
@@ -904,7 +904,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             IList<ContainerInfo> updatedContainerInfos = new List<ContainerInfo>(containerInfos);
             foreach (AssignmentCompatibilityValidationResult validationResult in validations)
             {
-                if (validationResult.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed)
+                if (validationResult.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed && validationResult.Status != AssignmentCompatibilityValidationResult.ValidationCode.Ignored)
                 {
                     for (int i = 0; i < updatedContainerInfos.Count; i++)
                     {

@@ -695,7 +695,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
             foreach (AssignmentCompatibilityValidationResult result in validationPageSupport.ValidationResult)
             {
-                if (result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed)
+                if (result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed && result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Ignored)
                 {
                     blockedList.Add(new ContainerId(result.ElementId));
                     // Remove takes out only the first equal entry, so a device id listed twice in

@@ -369,7 +369,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             blocked = new List<PvdId>();
             foreach (AssignmentCompatibilityValidationResult validationResult in validationPageSupport.ValidationResult)
             {
-                if (validationResult.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed)
+                if (validationResult.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed && validationResult.Status != AssignmentCompatibilityValidationResult.ValidationCode.Ignored)
                 {
                     blocked.Add(new PvdId(validationResult.ElementId));
                     // Remove drops one matching entry, so okList keeps any ids that had no non-OK
