@@ -167,5 +167,31 @@ namespace Ralsalia.Common
             int dot = name.LastIndexOf('.');
             return dot < 0 ? string.Empty : name.Substring(dot + 1);
         }
+
+        /// <summary>
+        /// A message as kept in the server configuration, where a line break is written as the two
+        /// characters \n, turned into the text shown to the user.
+        /// </summary>
+        public static string ConfigStringToReal(string configString)
+        {
+            return configString == null ? null : configString.Replace("\\n", Environment.NewLine);
+        }
+
+        /// <summary>
+        /// The name with every character that a file name may not hold replaced.
+        /// </summary>
+        public static string ReplaceInvalidFileNameChars(string name, char replacement)
+        {
+            char[] chars = name.ToCharArray();
+            char[] invalid = System.IO.Path.GetInvalidFileNameChars();
+            for (int i = 0; i < chars.Length; i++)
+            {
+                if (Array.IndexOf(invalid, chars[i]) >= 0)
+                {
+                    chars[i] = replacement;
+                }
+            }
+            return new string(chars);
+        }
     }
 }
