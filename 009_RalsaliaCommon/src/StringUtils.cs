@@ -58,6 +58,44 @@ namespace Ralsalia.Common
             return s.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
+        /// <summary>
+        /// Splits a command line at white space; text in double quotes is one argument, without
+        /// its quotes: a b "c d" gives a, b and c d.
+        /// </summary>
+        public static IList<string> ParseCommandLine(string commandLine)
+        {
+            var args = new List<string>();
+            var current = new System.Text.StringBuilder();
+            bool quoted = false, inArg = false;
+            foreach (char c in commandLine)
+            {
+                if (c == '"')
+                {
+                    quoted = !quoted;
+                    inArg = true;
+                }
+                else if (char.IsWhiteSpace(c) && !quoted)
+                {
+                    if (inArg)
+                    {
+                        args.Add(current.ToString());
+                        current.Length = 0;
+                    }
+                    inArg = false;
+                }
+                else
+                {
+                    current.Append(c);
+                    inArg = true;
+                }
+            }
+            if (inArg)
+            {
+                args.Add(current.ToString());
+            }
+            return args;
+        }
+
         public static bool TryParseBool(string s, out bool result)
         {
             return bool.TryParse(s, out result);
