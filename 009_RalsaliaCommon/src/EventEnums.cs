@@ -97,6 +97,7 @@ namespace Ralsalia.Common
         POLICY_REF_CVD_NUMBER = 1050,
         POLICY_DATE = 1070,
         POLICY_IMAGE_MANAGEMENT_ONLY = 1080,
+        POLICY_BUILT_IN = 1090,
 
         CVD_ID = 2000,
         CVD_NAME = 2010,
