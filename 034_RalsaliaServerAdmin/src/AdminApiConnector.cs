@@ -87,7 +87,7 @@ namespace Ralsalia.Server.Admin
 
             // get file content
             byte[] body;
-            using (var file = fs.OpenFileRead(new FileProperties { path = path, @type = FileType.File }))
+            using (var file = fs.OpenFileRead(new FileProperties { path = path, @type = FileType.PlainData }))
             {
                 if (null == file)
                 {
@@ -228,7 +228,7 @@ namespace Ralsalia.Server.Admin
             pageProperties.PageSize = 1;
             // Matches built-in policies only; a page size of 1 is enough because only
             // TotalElements is read.
-            pageProperties.Filter = new FilterAndExpression(new FilterDescription(ePolicyProperty.BuiltIn, QueryFilterOperator.Eq, true));
+            pageProperties.Filter = FilterExpressions.And(new FilterDescription(ElementProperties.POLICY_BUILT_IN, QueryFilterOperator.Eq, true));
 
             QueryPage<PolicyInfo> result = this.serverCfg.NextPolicies(pageProperties);
             return result.TotalElements > 0;
@@ -242,7 +242,7 @@ namespace Ralsalia.Server.Admin
         {
             byte[] body;
 
-            using (var file = fs.OpenFile(new FileProperties { path = path, @type = FileType.File }, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+            using (var file = fs.OpenFile(new FileProperties { path = path, @type = FileType.PlainData }, System.IO.FileMode.Open, System.IO.FileAccess.Read))
             {
                 // The buffer is sized from the length at open time; one Read call is expected to
                 // fill it.

@@ -596,7 +596,7 @@ namespace Ralsalia.Server.Admin
                 if (cvdCounter%1000 == 0)
                 {
                     // Mongo filtering can only handle 1000 clauses
-                    result.Add(new FilterAndExpression(CreateFilterDescription(cvdArr)));
+                    result.Add(FilterExpressions.And(CreateFilterDescription(cvdArr)));
                     cvdCounter = 1;
                     cvdArr.Clear();
                 }
@@ -607,7 +607,7 @@ namespace Ralsalia.Server.Admin
             // would be dropped.
             if (cvdArr.Count != 0)
             {
-                result.Add(new FilterAndExpression(CreateFilterDescription(cvdArr)));
+                result.Add(FilterExpressions.And(CreateFilterDescription(cvdArr)));
             }
 
             return result;
@@ -616,7 +616,7 @@ namespace Ralsalia.Server.Admin
         private FilterDescription CreateFilterDescription(List<object> cvdArr)
         {
             return new FilterDescription(
-                ElementProperties.ContainerInfoId,
+                ElementProperties.CONTAINER_ID,
                 QueryFilterOperator.In,
                 cvdArr.ToArray()
                 );
@@ -862,7 +862,7 @@ namespace Ralsalia.Server.Admin
             var pageProperties = new PageProperties
             {
                 PageSize = 1,
-                Filter = FilterExpressions.Or(new FilterDescription(ElementProperties.VolumeInfoName,
+                Filter = FilterExpressions.Or(new FilterDescription(ElementProperties.VOLUME_NAME,
                                                                     QueryFilterOperator.Eq, parameters[0]))
             };
             var volumes = serverCfg.NextVolumes(pageProperties);
@@ -887,7 +887,7 @@ namespace Ralsalia.Server.Admin
             // Only CVDs whose device is waiting for restore are forced to upload. All other
             // members of the collection are left alone.
             var pendingRestoreDevices = managementCvdInfos.Where(
-                managementCvdInfo => managementCvdInfo.DevicePending == (int) DevicePending.RestorePending);
+                managementCvdInfo => managementCvdInfo.DevicePending == (int) PendingState.PendingRestore);
             
             foreach (var managementCvdInfo in pendingRestoreDevices)
             {
@@ -900,7 +900,7 @@ namespace Ralsalia.Server.Admin
         {
             var managementCvdInfos = IterateOverPages<ManagementCvdInfo>(pageProperties => serverCfg.NextCollectionCvds(collectionId, new PageProperties()
             {
-                SortDescription = new SortDescription(ElementProperties.ManagementCvdInfoId, ElementsOrder.Ascending)
+                SortDescription = new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING)
             }));
             return managementCvdInfos;
         }
@@ -969,10 +969,10 @@ namespace Ralsalia.Server.Admin
             pageProperties.Filter = filterAndExpression;
 
             // Filter on done transactions
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.AssignmentInfoState, QueryFilterOperator.Eq, (int)SubTransactionState.Done));
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.ASSIGNMENT_STATUS, QueryFilterOperator.Eq, (int)AssignmentStatus.Done));
 
             // Sort by time
-            pageProperties.SortDescription = new SortDescription(ElementProperties.AssignmentInfoAssignmentTime, ElementsOrder.Ascending);
+            pageProperties.SortDescription = new SortDescription(ElementProperties.ASSIGNMENT_START_TIME, ElementsOrder.ASCENDING);
 
             return pageProperties;
         }
@@ -987,9 +987,8 @@ namespace Ralsalia.Server.Admin
         }
 
         /// <summary>
-        /// This differs from AddAssignmentSortAndFilter only in the state it matches,
-        /// DownloadOnlyDone. It also requires the Download stage, so it selects assignments that
-        /// were downloaded but not applied.
+        /// This differs from AddAssignmentSortAndFilter only in also requiring the download-only
+        /// base layer type, so it selects done assignments that were downloaded but not applied.
         /// </summary>
         private PageProperties AddDownloadOnlyDoneSortAndFilter(PageProperties pageProperties)
         {
@@ -1001,12 +1000,12 @@ namespace Ralsalia.Server.Admin
             pageProperties.Filter = filterAndExpression;
 
             // Filter on done transactions
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.AssignmentInfoState, QueryFilterOperator.Eq, (int)SubTransactionState.DownloadOnlyDone));
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.ASSIGNMENT_STATUS, QueryFilterOperator.Eq, (int)AssignmentStatus.Done));
             // Filter on download only
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.AssignmentInfoStage, QueryFilterOperator.Eq, (int)SubTransactionStage.Download));
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.ASSIGNMENT_TYPE, QueryFilterOperator.Eq, (int)AssignmentType.DownloadOnlyBaseLayer));
 
             // Sort by time
-            pageProperties.SortDescription = new SortDescription(ElementProperties.AssignmentInfoAssignmentTime, ElementsOrder.Ascending);
+            pageProperties.SortDescription = new SortDescription(ElementProperties.ASSIGNMENT_START_TIME, ElementsOrder.ASCENDING);
 
             return pageProperties;
         }
@@ -1029,7 +1028,7 @@ namespace Ralsalia.Server.Admin
                                          PageSize = 1,
                                          Filter =
                                              FilterExpressions.Or(
-                                             new FilterDescription(ElementProperties.CollectionInfoName,
+                                             new FilterDescription(ElementProperties.COLLECTION_NAME,
                                                                    QueryFilterOperator.Eq, collectionName))
                                      };
             var collections = serverCfg.NextCollections(pageProperties);
@@ -1074,10 +1073,10 @@ namespace Ralsalia.Server.Admin
             }
             pageProperties.Filter = filterAndExpression;
 
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.ManagementCvdInfoSizeInMB, QueryFilterOperator.Gt, warningThresholdMb));
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_SIZE, QueryFilterOperator.Gt, warningThresholdMb));
 
             // Sort by size
-            pageProperties.SortDescription = new SortDescription(ElementProperties.ManagementCvdInfoSizeInMB, ElementsOrder.Ascending);
+            pageProperties.SortDescription = new SortDescription(ElementProperties.CVD_SIZE, ElementsOrder.ASCENDING);
 
             return pageProperties;
         }
@@ -1102,7 +1101,7 @@ namespace Ralsalia.Server.Admin
 
             // Selects CVDs still at version 1.0. These are listed as machines that have not
             // finished centralization.
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.ManagementCvdInfoVersion, QueryFilterOperator.Eq, new ImageVersion(1, 0)));
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_MACHINE_VERSION, QueryFilterOperator.Eq, new ImageVersion(1, 0)));
 
             return pageProperties;
         }
@@ -1162,7 +1161,7 @@ namespace Ralsalia.Server.Admin
             var outputEnumerable = output as IEnumerable;
             if (outputEnumerable != null)
             {
-                Console.WriteLine(outputEnumerable.EnumerableToString(Environment.NewLine));
+                Console.WriteLine(outputEnumerable.Cast<object>().EnumerableToString(Environment.NewLine));
                 return;
             }
             Console.WriteLine(output);
@@ -1692,7 +1691,7 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
 
             foreach (var kvp in operationMap)
             {
-                if (!kvp.Key.StartsWithIgnoreCase(part)) continue;
+                if (!StringUtils.StartsWithIgnoreCase(kvp.Key, part)) continue;
 
                 if (includeDev || !kvp.Value.DevOnly)
                     result.Add(kvp.Key);
@@ -1728,8 +1727,8 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
             {
                 // The same sort is used for every element type. Callers that need another order
                 // replace SortDescription inside their callback.
-                var props = new PageProperties(new SortDescription(ElementProperties.ManagementCvdInfoId, ElementsOrder.Descending), 
-                    FilterExpressions.Empty(), pageNumber++, ListPageSize);
+                var props = new PageProperties(new SortDescription(ElementProperties.CVD_ID, ElementsOrder.DESCENDING), 
+                    FilterExpressions.And(), pageNumber++, ListPageSize);
                 page = call(props);
                 foreach (var result in page.Elements)
                     yield return result;
@@ -1995,7 +1994,7 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
                             new FileProperties
                                 {
                                     path = path,
-                                    type = FileType.Normal
+                                    type = FileType.PlainData
                                 }))
                 {
                     file.Write(buf, 0, buf.Length);
@@ -2051,7 +2050,7 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
                                  new FileProperties
                                      {
                                          path = path,
-                                         type = FileType.Normal
+                                         type = FileType.PlainData
                                      }, FileMode.Create, FileAccess.Write);
             // Closed explicitly so the write is flushed inside the try. Dispose in finally
             // releases the handle even when the write fails.
@@ -2132,7 +2131,7 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
 
             // A null ArchiveCvdInfoId marks a CVD that is not an archive. When archivedOnly is
             // false, the filter keeps the rows where that field differs from null.
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.ManagementCvdInfoArchiveCvdInfoId, archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq, null));
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq, null));
 
             return pageProperties;
         }
@@ -2852,7 +2851,7 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
             if (info != null && info.ContainerId == null)
             {
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(
-                    ServerEventMajorCode.ServerOperationalError, ServerEventMinorCode.CvdIdIsNotAssociatedWithDevice, pvdId.Id.ToString()));
+                    ServerEventMajorCode.GENERAL_ERROR, ServerEventMinorCode.NO_DEVICE, pvdId.Id.ToString()));
             }
             var archiveTask = serverCfg.ArchiveCvd(pvdIds);
             if (archiveTask != null)
@@ -2883,11 +2882,11 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
         {
             //configure query pareameters
             pageProperties.Filter = FilterExpressions.Or(
-                    new FilterDescription(ElementProperties.ContainerInfoSource, QueryFilterOperator.Contains, searchTerm),
-                    new FilterDescription(ElementProperties.ContainerInfoClientName, QueryFilterOperator.Contains, searchTerm),
-                    new FilterDescription(ElementProperties.ContainerInfoActiveDirectoryHostname, QueryFilterOperator.Contains, searchTerm),
-                    new FilterDescription(ElementProperties.ContainerInfoLastLoggedInUserFullName, QueryFilterOperator.Contains, searchTerm));
-            pageProperties.SortDescription = new SortDescription(ElementProperties.ContainerInfoId, ElementsOrder.Ascending);
+                    new FilterDescription(ElementProperties.CONTAINER_MACHINE_NAME, QueryFilterOperator.Contains, searchTerm),
+                    new FilterDescription(ElementProperties.CONTAINER_AGN, QueryFilterOperator.Contains, searchTerm),
+                    new FilterDescription(ElementProperties.CONTAINER_AD_DOMAIN_NAME, QueryFilterOperator.Contains, searchTerm),
+                    new FilterDescription(ElementProperties.CONTAINER_USERNAME, QueryFilterOperator.Contains, searchTerm));
+            pageProperties.SortDescription = new SortDescription(ElementProperties.CONTAINER_ID, ElementsOrder.ASCENDING);
             return pageProperties;
         }
 
@@ -2930,9 +2929,9 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
             return new PageProperties
                 {
                     Filter = FilterExpressions.Or(
-                        new FilterDescription(ElementProperties.ContainerInfoSource, QueryFilterOperator.Eq,
+                        new FilterDescription(ElementProperties.CONTAINER_MACHINE_NAME, QueryFilterOperator.Eq,
                                               machineName)),
-                    SortDescription = new SortDescription(ElementProperties.ContainerInfoId, ElementsOrder.Ascending)
+                    SortDescription = new SortDescription(ElementProperties.CONTAINER_ID, ElementsOrder.ASCENDING)
                 };
         }
 
@@ -2941,9 +2940,9 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
             var pageProperties = new PageProperties
             {
                 Filter = FilterExpressions.Or(
-                    new FilterDescription(ElementProperties.ManagementCvdInfoMachine, QueryFilterOperator.Eq,
+                    new FilterDescription(ElementProperties.CVD_NAME, QueryFilterOperator.Eq,
                                           arg[0])),
-                SortDescription = new SortDescription(ElementProperties.ManagementCvdInfoId, ElementsOrder.Ascending)
+                SortDescription = new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING)
             };
             
             var queryPage = serverCfg.NextPvds(AddArchiveFilter(pageProperties, false));
@@ -3020,7 +3019,7 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
 
         private void ListDevices(IList<string> parameters)
         {
-            var results = IterateOverPages(pageProperties => serverCfg.NextContainers(ContainerType.None, pageProperties));
+            var results = IterateOverPages(pageProperties => serverCfg.NextContainers(ContainerType.Valid, pageProperties));
             foreach (var result in results)
             {
                 Console.WriteLine(result);
@@ -3118,11 +3117,11 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
                                   {
                                       Filter =
                                           FilterExpressions.Or(new FilterDescription(
-                                                                   ElementProperties.UserCvdQuickSearchInfoQuery,
+                                                                   ElementProperties.CVD_USERNAME,
                                                                    QueryFilterOperator.Eq, args[0])),
                                       SortDescription =
-                                          new SortDescription(ElementProperties.ManagementCvdInfoId,
-                                                              ElementsOrder.Ascending)
+                                          new SortDescription(ElementProperties.CVD_ID,
+                                                              ElementsOrder.ASCENDING)
                                   };
 
             var cvdPage = serverCfg.NextCvds(properites);
@@ -3146,11 +3145,11 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
             {
                 Filter =
                     FilterExpressions.Or(new FilterDescription(
-                                             ElementProperties.ManagementCvdInfoId,
+                                             ElementProperties.CVD_ID,
                                              QueryFilterOperator.Eq, long.Parse(args[0]))),
                 SortDescription =
-                    new SortDescription(ElementProperties.ManagementCvdInfoId,
-                                        ElementsOrder.Ascending)
+                    new SortDescription(ElementProperties.CVD_ID,
+                                        ElementsOrder.ASCENDING)
             };
 
             var cvdPage = serverCfg.NextCvds(properites);

@@ -174,7 +174,7 @@ namespace Ralsalia.Server.Admin
             }
             catch (FaultException<ManagementServerFaultCode> error)
             {
-                CliConsole.LogError(string.Format("Error: {0}", error.ExceptionToString()));
+                CliConsole.LogError(string.Format("Error: {0}", ExceptionUtils.ExceptionToString(error)));
                 CliConsole.LogDebug(string.Format("{0}", error.StackTrace));
                 // The server's minor code becomes the exit code, so callers can tell which server
                 // fault happened.
@@ -189,7 +189,7 @@ namespace Ralsalia.Server.Admin
             catch (Exception error)
             {
                 CliConsole.LogError(string.Format("Unhandled error: {0}", error.Message));
-                CliConsole.LogError(string.Format("Exception details: {0}", error.ExceptionToString()));
+                CliConsole.LogError(string.Format("Exception details: {0}", ExceptionUtils.ExceptionToString(error)));
                 CliConsole.LogDebug(string.Format("{0}", error.StackTrace));
                 return (int)ErrorCodes.GeneralError;
             }
@@ -234,7 +234,7 @@ namespace Ralsalia.Server.Admin
                 catch (Exception error)
                 {
                     CliConsole.LogError(string.Format("Unnhandled exception processing command {0}. Error: {1}.", line, error.Message));
-                    CliConsole.LogDebug(string.Format("Exception Details: {0}", error.ExceptionToString()));
+                    CliConsole.LogDebug(string.Format("Exception Details: {0}", ExceptionUtils.ExceptionToString(error)));
                     // The first failing command stops the script, yet Main still returns Success
                     // because the exception is handled here.
                     break;
