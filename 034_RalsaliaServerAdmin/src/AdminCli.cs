@@ -900,6 +900,8 @@ namespace Ralsalia.Server.Admin
         {
             var managementCvdInfos = IterateOverPages<ManagementCvdInfo>(pageProperties => serverCfg.NextCollectionCvds(collectionId, new PageProperties()
             {
+                PageIndex = pageProperties.PageIndex,
+                PageSize = pageProperties.PageSize,
                 SortDescription = new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING)
             }));
             return managementCvdInfos;
