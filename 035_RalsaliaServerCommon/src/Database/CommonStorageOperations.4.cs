@@ -252,8 +252,8 @@ namespace Ralsalia.Server.Common.Database
                     container.Characteristics.ValidationData.ReadyForMigrationStatus != null)
                 {
                     layer.BcdReady = container.Characteristics.ValidationData.ReadyForMigrationStatus.BcdReady
-                                         ? (int)BcdReadyEnum.Ready
-                                         : (int)BcdReadyEnum.NotReady;
+                                         ? (int)BcdReady.Ready
+                                         : (int)BcdReady.NotReady;
                 }
             }
 

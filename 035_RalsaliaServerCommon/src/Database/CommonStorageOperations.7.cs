@@ -214,7 +214,7 @@ namespace Ralsalia.Server.Common.Database
             {
                 // A missing container is reported as a StorageException rather than returning
                 // silently.
-                throw new StorageException(ManagementEventCode.ContainerNotExist, StateCode.InvalidContainer, containerId);
+                throw new StorageException(ServerEventMajorCode.DATABASE_ERROR, ServerEventMinorCode.NO_DEVICE, containerId);
             }
 
             container.State = mode;
@@ -225,7 +225,7 @@ namespace Ralsalia.Server.Common.Database
             Container container = session.Get<Container>(containerId.Id);
             if (container == null)
             {
-                throw new StorageException(ManagementEventCode.ContainerNotExist, StateCode.InvalidContainer, containerId);
+                throw new StorageException(ServerEventMajorCode.DATABASE_ERROR, ServerEventMinorCode.NO_DEVICE, containerId);
             }
 
             container.IsExternal = external;
