@@ -4,7 +4,7 @@ using log4net.Core;
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Manifest.ManifestOperations;
+using static Ralsalia.Common.Manifest.ManifestOperations;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
 using ImageIdentifier = Ralsalia.Common.SerializedObjects.ImageIdentifier;
@@ -117,7 +117,7 @@ namespace Ralsalia.Desktop.Service
                 ImageIdentifier.InvalidImageIdentifier,
                 ImageType.DriverLibraryImage)
                 {
-                    ImageRoot = T.Self.GetPathLore().GetPath(SpecialPath.DriverLibrary)
+                    ImageRoot = T.Self.GetPathLore().GetPath(SpecialPath.LocalDriverLibraryPath)
                 };
             return driverImageInfo;
         }
