@@ -390,6 +390,10 @@ namespace Ralsalia.Common.Events
         /// fall into the alarm range.
         /// </summary>
         FORMAT_ONLY,
+        CommonError_NetworkIssueWhileAccessingNetwork,
+        IntegrityIssue_VolumeNotAccessibleBecauseUnfoundError,
+        IntegrityIssue_VolumeNotAccessibleBecauseUnMountedError,
+        IntegrityIssue_DeduplicationLayerCorruptionFound,
         #endregion Ranges MANAGEMENT
 
         #region ALARMS Ranges
