@@ -238,7 +238,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
                 // then rethrown so the caller of PublishServer sees it. WcfHost stays assigned to
                 // the unopened host.
                 logger.Fatal("Error loading Server Config", ex);
-                ManagementEnvironment.CreateServerEnvironment().EventLogger.ReportAndLogEvent(EventSeverity.Error,
+                ManagementEnvironment.CreateServerEnvironment().EventLogger.ReportAndLogEvent(EventSeverity.Critical,
                     ServerEventMajorCode.DeviceManagementServiceState, ServerEventMinorCode.ManagementServiceFailure, ex);
 
                 Console.WriteLine(ex);

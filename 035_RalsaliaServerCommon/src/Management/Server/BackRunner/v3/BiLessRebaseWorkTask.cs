@@ -574,7 +574,7 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
                     throw e;
                 }
                 logger.Error("Fatal exception when running BiLessRebase task, trying to resume devices.", e);
-                ServerCommonEnvironment.EventLogger.ReportAndLogEvent(EventSeverity.Error,
+                ServerCommonEnvironment.EventLogger.ReportAndLogEvent(EventSeverity.Critical,
                                                                       ServerEventMajorCode.BiLessRebaseFatalError,
                                                                       ServerEventMinorCode.BiLessRebaseFatalError,
                                                                       e,

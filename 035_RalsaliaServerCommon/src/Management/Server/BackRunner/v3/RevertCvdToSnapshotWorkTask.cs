@@ -248,7 +248,7 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
                     throw e;
                 logger.Error("Fatal exception when running RevertCvdToSnapshot task, trying to resume devices.", e);
                 ServerCommonEnvironment.EventLogger.ReportAndLogEvent(
-                    EventSeverity.Error, ManagementServiceEvents.ServerEventCvd, ManagementServiceEvents.ServerEventCvdSubTypeRevert,
+                    EventSeverity.Critical, ManagementServiceEvents.ServerEventCvd, ManagementServiceEvents.ServerEventCvdSubTypeRevert,
                     e, new[] { "CVD", taskEnvironment.CvdId.ToString() });
             }
             catch

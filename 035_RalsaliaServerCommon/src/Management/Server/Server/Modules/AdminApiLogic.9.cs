@@ -258,7 +258,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			catch (Exception e)
 			{
 				// Possible that the cvd assigned at the "select" part of the method is now already unassigned.
-				eventLogger.ReportAndLogEvent(EventSeverity.Error, ServerEventMajorCode.RemoveBaseImage, ServerEventMinorCode.Info, e,
+				eventLogger.ReportAndLogEvent(EventSeverity.Critical, ServerEventMajorCode.RemoveBaseImage, ServerEventMinorCode.Info, e,
 					baseImage.BIID.ToString());
 			}
 		}
@@ -300,7 +300,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			if (result != null)
 			{
 				throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(container.ContainerId.Id,
-					container.Pvd.PvdId.Id, ServerEventMajorCode.ConnectDevice, ServerEventMinorCode.DriveCollision, new[] { cvdName }, EventSeverity.Error,
+					container.Pvd.PvdId.Id, ServerEventMajorCode.ConnectDevice, ServerEventMinorCode.DriveCollision, new[] { cvdName }, EventSeverity.Critical,
 					new Exception(result.Title)));
 			}
 		}

@@ -298,7 +298,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 catch (Exception ex)
                 {
                     logger.Info(string.Format("failed to delete report {0}", reportId), ex);
-                    eventLogger.ReportAndLogEvent(EventSeverity.Error, ServerEventMajorCode.ManagementFileOperations,
+                    eventLogger.ReportAndLogEvent(EventSeverity.Critical, ServerEventMajorCode.ManagementFileOperations,
                                                   ServerEventMinorCode.ReportDeleteFailed, ex, reportId.ToString());
                 }
             }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Ralsalia.Management.Common;
+using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Management.Server.Server.Validations.Validators;
 
 namespace Ralsalia.Server.Common.Management.Server.Server.Validations
