@@ -104,8 +104,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.ProgramList.Da
                 {
                     // Installed relations give the layers on the desktop now; assigned ones give
                     // what it should get.
-                    var actualLayers = cvdToLayers.Where(x => x.CvdId == dataToFetch.CvdIds[i].Id && x.LayerStatus == LayerStatus.INSTALLED).Select(relation => relation.Layer).ToList();
-                    var desiredLayers = cvdToLayers.Where(x => x.CvdId == dataToFetch.CvdIds[i].Id && x.LayerStatus == LayerStatus.ASSIGNED).Select(relation => relation.Layer).ToList();
+                    var actualLayers = cvdToLayers.Where(x => x.CvdId == dataToFetch.CvdIds[i].Id && x.LayerStatus == LayerStatus.Enforced).Select(relation => relation.Layer).ToList();
+                    var desiredLayers = cvdToLayers.Where(x => x.CvdId == dataToFetch.CvdIds[i].Id && x.LayerStatus == LayerStatus.Pending).Select(relation => relation.Layer).ToList();
                     var cvdAssignmentData = new CvdAssignmentData(data.ObjectsToProcess[i].Cvd, actualLayers, desiredLayers, targetBi, addedApps, removedApps);
 
                     data.ObjectsToProcess[i].DesiredBi = cvdAssignmentData.DesiredBaseImage;
