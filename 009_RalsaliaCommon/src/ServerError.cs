@@ -97,6 +97,13 @@ namespace Ralsalia.Common
             FileNotRetrievableAtThisMoment,
             AccinstGuidAlreadyInUse,
             AccinstUserCannotCreateMobileId,
+            /// <summary>
+            /// The transfer completed, but a drive letter of the CVD changed meanwhile.
+            /// </summary>
+            DiskLetterChanged,
+            UploadCorrupt, UploadTooLarge, UploadFilesQuotaExceeded, UploadDirectoryTooLarge, UploadAborted,
+            TransferredAlready, DatabaseLock, CompletedAlready, FailedToApplyChanges,
+            VolumeLayerCreationFailed, VssSnapshotValidationFailed,
         };
 
         private readonly Code code;

@@ -275,7 +275,7 @@ namespace Ralsalia.Desktop.Service
 
             if (NotAssigned())
             {
-                throw new GoferException(new ServerError(ServerError.Code.NotAssigned));
+                throw new GoferException(new ServerError(ServerError.Code.PvdNotAssigned));
             }
 
             if (Suspended())
@@ -297,7 +297,7 @@ namespace Ralsalia.Desktop.Service
 
         private bool NotAssigned()
         {
-            return T.Self.GetMarquee().State == DesktopState.NotAssigned;
+            return T.Self.GetMarquee().State == DesktopState.PvdNotAssigned;
         }
 
         private bool Suspended()

@@ -170,7 +170,7 @@ namespace Ralsalia.Desktop.Service {
 		private INativeKey OpenDriverKey() {
 			return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
 					"SYSTEM\\CurrentControlSet\\Services\\Mirage",
-					Win32Defs.RegSAM.KEY_ALL_ACCESS);
+					Win32Defs.RegSAM.AllAccess);
 		}
 
 		private void ReadPolicy() {
@@ -602,9 +602,9 @@ namespace Ralsalia.Desktop.Service {
 		public bool ShouldCommitBaseImage {
 			get {
 				CommitOperation? commitOperation = ReadNextCommitOperation();
-				return commitOperation == CommitOperation.BASE_IMAGE ||
-					commitOperation == CommitOperation.PROVISIONING ||
-					commitOperation == CommitOperation.MIGRATION;
+				return commitOperation == CommitOperation.DownloadImage ||
+					commitOperation == CommitOperation.DownloadImage ||
+					commitOperation == CommitOperation.Migration;
 			}
 		}
 
@@ -633,19 +633,19 @@ namespace Ralsalia.Desktop.Service {
 
 		private bool ShouldCommitLiveAppDelivery {
 			get {
-				return ReadNextCommitOperation() == CommitOperation.INSTALL_APP;
+				return ReadNextCommitOperation() == CommitOperation.LiveAppDelivery;
 			}
 		}
 
 		public bool ShouldCommitRestore {
 			get {
-				return ReadNextCommitOperation() == CommitOperation.RESTORE_OS;
+				return ReadNextCommitOperation() == CommitOperation.Restore;
 			}
 		}
 
 		public bool ShouldCommitRestoreUserData {
 			get {
-				return ReadNextCommitOperation() == CommitOperation.RESTORE_USER_DATA;
+				return ReadNextCommitOperation() == CommitOperation.RestoreUserData;
 			}
 		}
 
@@ -694,7 +694,7 @@ namespace Ralsalia.Desktop.Service {
 			logger.Info("SetLightScanMode");
 			using (INativeKey Key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
 					"SYSTEM\\CurrentControlSet\\Services\\Mirage",
-					Win32Defs.RegSAM.KEY_ALL_ACCESS)) {
+					Win32Defs.RegSAM.AllAccess)) {
 				((IRegistryKeyValueEditor)Key).SetValue(NativeRegistryValue.FromDword("NeedBoot", 1));
 			}
 		}
@@ -747,7 +747,7 @@ namespace Ralsalia.Desktop.Service {
 			return T.Self.OpenNativeKey(
 					Win32Defs.HKEY_LOCAL_MACHINE,
 					PathUtils.FullPath(new string[] { "SOFTWARE", "\\Ralsalia\\Mirage Desktop Service", suffix }),
-					Win32Defs.RegSAM.KEY_ALL_ACCESS);
+					Win32Defs.RegSAM.AllAccess);
 		}
 
 		private bool HasNetworkComponentChange(INativeKey key) {
@@ -771,7 +771,7 @@ namespace Ralsalia.Desktop.Service {
 				FillInNullImageIdentifiers(ServerCvd);
 				return ServerError.Success;
 			} catch (GoferException e) {
-				if (e.Status.ErrorCode == ServerError.Code.CLIENT_ID_NEW) {
+				if (e.Status.ErrorCode == ServerError.Code.PvdPending) {
 					// CLIENT_ID_NEW is rethrown so the caller can handle it. Every other server
 					// error is returned as a status, and ServerCvd keeps its previous value.
 					throw; //this is explicitly caught by desktop service

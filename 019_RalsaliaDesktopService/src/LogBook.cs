@@ -281,7 +281,7 @@ namespace Ralsalia.Desktop.Service
             LogFolder(HivesSubfolder, T.Self.GetPathLore().GetPath(SpecialPath.ScratchpadPath), "");
             // Reflect operations skip the local base image hives; every other operation also
             // copies them with a ".Local" suffix.
-            if (operation != CommitOperation.Reflect) { CopyLocalHives(); }
+            if (operation != CommitOperation.LiveAppDelivery) { CopyLocalHives(); }
         }
 
         public static void LogFolder(string subfolder, string path, string prefix)
@@ -623,7 +623,7 @@ namespace Ralsalia.Desktop.Service
                 string fullFilePath = PathUtils.FullPath(dir, hiveName);
                 // The key is opened with KEY_ALL_ACCESS before saving, so the service needs write
                 // access to HKLM.
-                using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, hiveName, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+                using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, hiveName, Win32Defs.RegSAM.AllAccess))
                 {
                     key.SaveToFile(fullFilePath);
                 }

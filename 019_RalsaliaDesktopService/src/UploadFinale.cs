@@ -33,11 +33,11 @@ namespace Ralsalia.Desktop.Service
         {
             switch (errorCode.ErrorCode)
             {
-                case ServerError.Code.SignatureMismatch:
+                case ServerError.Code.SignatureMismatchError:
                     HandleSignatureMismatch((SignatureMismatchError)errorCode);
                     break;
                 case ServerError.Code.VolumeLayerCreationFailed:
-                case ServerError.Code.VssSnapshotCreationFailed:
+                case ServerError.Code.VssFailure:
                 case ServerError.Code.VssSnapshotValidationFailed:
                     // If validation fails, HandleFailure or the quit event has already dealt with
                     // it, so the light-scan retry is skipped. If the snapshot validates, the
@@ -45,15 +45,15 @@ namespace Ralsalia.Desktop.Service
                     if (!ValidateVss())
                         return;
                     break;
-                case ServerError.Code.EncryptedFileErrors:
+                case ServerError.Code.CannotAccessEncryptedFile:
                     HandleEncryptedFileErrors();
                     return;
                 case ServerError.Code.UploadAborted:
                     desktopService.CancelTransferAndConnect();
                     return;
                 default:
-                    eventLogger.Log(EventLogEntryType.Warning, EventCodes.MajorCode.UnhandledUploadError,
-                                    EventCodes.MinorCode.None,
+                    eventLogger.Log(EventLogEntryType.Warning, EventCodes.MajorCode.FAILED_TO_UPLOAD,
+                                    EventCodes.MinorCode.NONE,
                                     errorCode.ToString());
                     break;
             }
@@ -149,9 +149,9 @@ namespace Ralsalia.Desktop.Service
             }
             logger.TraceFormat("HandleEncryptedFileErrors: {0}", string.Join(", ", mismatchPaths.ToArray()));
             ResetSignatureForPaths(mismatchPaths);
-            T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.UnhandledUploadError,
-                                EventCodes.MinorCode.None,
-                                ServerError.Code.EncryptedFileErrors.ToString());
+            T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.FAILED_TO_UPLOAD,
+                                EventCodes.MinorCode.NONE,
+                                ServerError.Code.CannotAccessEncryptedFile.ToString());
             T.Self.GetDesktopService().CancelTransferAndConnect();
         }
 

@@ -67,8 +67,8 @@ namespace Ralsalia.Desktop.Service
         {
             logger.InfoFormat("Old server machine version, starting upload.");
             T.Self.GetEventLogger().Log(EventLogEntryType.Warning,
-                EventCodes.MajorCode.EventCodeOldServerMachineVersion,
-                EventCodes.MinorCode.None, "");
+                EventCodes.MajorCode.OLD_SERVER_MACHINE_VERSION,
+                EventCodes.MinorCode.NONE, "");
 
             steady.CancelTransfer();
             container.RestoredServerCvd = container.ServerCvd.Clone();
@@ -100,7 +100,7 @@ namespace Ralsalia.Desktop.Service
 
         private bool NotInUploadingState()
         {
-            return marquee.State != DesktopState.Uploading && marquee.State != DesktopState.UploadingForce;
+            return marquee.State != DesktopState.UploadChanges && marquee.State != DesktopState.EmptyUpload;
         }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace Ralsalia.Desktop.Service
 
         private void HandleSuccessfulUpload(ServerError error)
         {
-            if (error.ErrorCode == ServerError.Code.UploadPartiallySucceeded)
+            if (error.ErrorCode == ServerError.Code.UploadPartiallySucceededError)
             {
                 // This cast is only valid because this error code is always carried by an
                 // UploadPartiallySucceededError.
@@ -163,7 +163,7 @@ namespace Ralsalia.Desktop.Service
             steady.ReleaseSnapshotObjects();
 
             marquee.CurrentUploadType = UploadType.None;
-            ChangeState(DesktopState.Normal);
+            ChangeState(DesktopState.Idle);
 
             T.Self.AllowSystemSleep();
             
@@ -183,7 +183,7 @@ namespace Ralsalia.Desktop.Service
                 failuresDescription += string.Format("{0} ({1})\n", failure.FilePath, failure.IoErrorCode);
             }
             string message = string.Format(Ralsalia.Common.Resources.EventCode.GetDesktopMessage(11004), failuresDescription); 
-            T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.PartialUploadBecauseOfSocketErrors, EventCodes.MinorCode.None, message);
+            T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.MULTIPLE_FILE_ERRORS, EventCodes.MinorCode.NONE, message);
         }
 
         private void SaveUploadTimes()
@@ -191,7 +191,7 @@ namespace Ralsalia.Desktop.Service
             marquee.LastUploadTicks = T.Self.UtcNow().Ticks;
             marquee.LastUploadSnapshotTicks = T.Self.CreateUploadOperationStrategy().GetLastUploadSnapshotTicks();
             logger.TraceFormat("SaveUploadTimes: LastUploadTicks = {0} LastUploadSnapshotTicks = {1}", marquee.LastUploadTicks, marquee.LastUploadSnapshotTicks);
-            if (marquee.CurrentUploadType == UploadType.FullUpload)
+            if (marquee.CurrentUploadType == UploadType.Full)
             {
                 marquee.LastFullUploadTicks = marquee.LastUploadTicks;
                 logger.TraceFormat("SaveUploadTimes: LastFullUploadTicks = {0}", marquee.LastFullUploadTicks);
@@ -237,7 +237,7 @@ namespace Ralsalia.Desktop.Service
             {
                 case ServerError.Code.UploadTooLarge:
                     container.ForgetCurrentBaseImage();
-                    T.Self.GetEventLogger().Log(EventLogEntryType.Information, EventCodes.MajorCode.EventLargeUploadReset, EventCodes.MinorCode.None, "");
+                    T.Self.GetEventLogger().Log(EventLogEntryType.Information, EventCodes.MajorCode.FORGET_BASEIMAGE, EventCodes.MinorCode.NONE, "");
                     desktopService.CancelTransferAndConnect();
                     break;
                 case ServerError.Code.UploadCorrupt:
@@ -270,7 +270,7 @@ namespace Ralsalia.Desktop.Service
         {
             switch (errorCode.ErrorCode)
             {
-                case ServerError.Code.DatabaseConnection:
+                case ServerError.Code.DatabaseError:
                 case ServerError.Code.TransferredAlready:
                     desktopService.PauseTransferAndConnect();
                     break;
@@ -279,7 +279,7 @@ namespace Ralsalia.Desktop.Service
                 case ServerError.Code.FailedToApplyChanges:
                     desktopService.PauseTransferAndConnect(Interval("serverFailureRetryIntervalMs"));
                     break;
-                case ServerError.Code.ServerMaintenance:
+                case ServerError.Code.ServerInternalError:
                     T.Self.GetMarquee().WasThrottledByServer = true;
                     desktopService.PauseTransferAndConnect(Interval("serverFailureRetryIntervalMs"));
                     break;
@@ -423,7 +423,7 @@ namespace Ralsalia.Desktop.Service
 
         private void SelectUploadType()
         {
-            marquee.CurrentUploadType = ShouldPerformFullUpload() ? UploadType.FullUpload : UploadType.PartialUpload;
+            marquee.CurrentUploadType = ShouldPerformFullUpload() ? UploadType.Full : UploadType.Normal;
             LogBook.LogMajorInfo("StartUploadChanges upload type: {0}", marquee.CurrentUploadType);
         }
 

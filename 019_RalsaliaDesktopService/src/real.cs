@@ -32,7 +32,6 @@ using Ralsalia.Agent;
 using Ralsalia.Desktop.Common;
 using static Ralsalia.Desktop.Common.Win32Defs;
 using static Ralsalia.Desktop.Common.EventCodes;
-using Ralsalia.Desktop.Common.Win32Defs.LogicalDisk;
 using Ralsalia.Desktop.Notification;
 
 namespace Ralsalia.Desktop.Service
@@ -586,7 +585,7 @@ namespace Ralsalia.Desktop.Service
         public override IStreamingManifest PopulateSignatures(
             IStreamingManifest manifest, IHardLinkSteward hardLinkSteward, IProgressToken progress)
         {
-            const DesktopSupplementState state = DesktopSupplementState.MetaSignature | DesktopSupplementState.DataSignature;
+            const DesktopSupplementState state = DesktopSupplementState.SignatureScan | DesktopSupplementState.SignatureScan;
             return ManifestPedometer.WalkManifest(manifest, progress, new SignatureReader(hardLinkSteward).PopulateNode, state);
         }
 
@@ -597,7 +596,7 @@ namespace Ralsalia.Desktop.Service
         {
             manifest.SignManifest();
             HardLinkReader hardLinkData = new HardLinkReader(hardLinkSteward);
-            return ManifestPedometer.WalkManifest(manifest, progress, hardLinkData.PopulateNode, DesktopSupplementState.HardLinks);
+            return ManifestPedometer.WalkManifest(manifest, progress, hardLinkData.PopulateNode, DesktopSupplementState.HardLinkScan);
         }
 
         /// <summary>
