@@ -158,5 +158,38 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Contains("camera", problem.Error);
             Assert.DoesNotContain("disk", problem.Error);
         }
+
+        private class PreparedStation : IFetchingStation
+        {
+            private readonly IList<ValidationDataInfo> infos;
+
+            public PreparedStation(params ValidationDataInfo[] infos)
+            {
+                this.infos = infos;
+            }
+
+            public ValidationDataOut FetchData(IList<IValidator> validators, ValidationDataIn data)
+            {
+                return new ValidationDataOut { Info = infos };
+            }
+        }
+
+        [Fact]
+        public void EachValidatedCvdGetsAResultNamedAfterItAndBlockedWhenItsDataCouldNotBeRead()
+        {
+            var found = new ValidationDataInfo { Cvd = new Pvd { PvdId = new PvdId(1), Name = "desk", LastUser = "ann", Container = new Container { MachineModelName = "T61" } } };
+            var missing = new ValidationDataInfo();
+            missing.FetchingResult &= ~FetchingResult.CvdFetched;
+            var mechanics = new ValidationMechanics(new Regulator(), new ValidationSmith(), new PreparedStation(found, missing), new ValidationsOperator(), null, false);
+
+            var results = mechanics.ValidateSetDriverLibrary(new List<PvdId> { new PvdId(1), new PvdId(2) });
+
+            Assert.Equal("desk", results[0].ElementName);
+            Assert.Equal("ann", results[0].ElementUsername);
+            Assert.Equal("T61", results[0].ElementMachineModel);
+            Assert.Equal(AssignmentCompatibilityValidationResult.ValidationCode.Passed, results[0].Status);
+            Assert.Equal(2, results[1].ElementId);
+            Assert.Equal(AssignmentCompatibilityValidationResult.ValidationCode.Blocked, results[1].Status);
+        }
     }
 }
