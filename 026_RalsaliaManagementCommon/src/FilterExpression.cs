@@ -75,6 +75,18 @@ namespace Ralsalia.Common.Filter
     [DataContract]
     public class FilterAndExpression : FilterExpression
     {
+        public FilterAndExpression() { }
+
+        public FilterAndExpression(params FilterDescription[] descriptions)
+        {
+            foreach (var description in descriptions) FilterDescriptions.Add(description);
+        }
+
+        public FilterAndExpression(params FilterExpression[] expressions)
+        {
+            foreach (var expression in expressions) FilterExpressions.Add(expression);
+        }
+
         public override string ExpressionName
         {
             get { return "and"; }
@@ -85,6 +97,18 @@ namespace Ralsalia.Common.Filter
     [DataContract]
     public class FilterOrExpression : FilterExpression
     {
+        public FilterOrExpression() { }
+
+        public FilterOrExpression(params FilterDescription[] descriptions)
+        {
+            foreach (var description in descriptions) FilterDescriptions.Add(description);
+        }
+
+        public FilterOrExpression(IEnumerable<FilterExpression> expressions)
+        {
+            foreach (var expression in expressions) FilterExpressions.Add(expression);
+        }
+
         public override string ExpressionName
         {
             get { return "or"; }
@@ -116,6 +140,22 @@ namespace Ralsalia.Common.Filter
     /// </summary>
     public static class FilterExpressions
     {
+        /// <summary>
+        /// An expression with no parts: it filters nothing out.
+        /// </summary>
+        public static FilterExpression Empty()
+        {
+            return new FilterAndExpression();
+        }
+
+        /// <summary>
+        /// An expression of the one description.
+        /// </summary>
+        public static FilterExpression Single(FilterDescription description)
+        {
+            return And(description);
+        }
+
         /// <summary>
         /// An AND expression of the given descriptions; with none, an empty one to which the parts
         /// are added.
