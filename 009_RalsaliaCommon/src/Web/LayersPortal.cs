@@ -100,7 +100,12 @@ namespace Ralsalia.Common.Web
         EventSeverityCritical,
         EventSeverityWarning,
         EventSeverityInfo,
-        EventSeverityDetailed
+        EventSeverityDetailed,
+        Connected,
+        Disconnected,
+        Suspend,
+        AppLayerAttached,
+        Suspending
     }
 
     /// <summary>
