@@ -22,6 +22,18 @@ namespace Ralsalia.Management.Common
 		WebProtectionManager = 4,
 		WebImageManager = 8,
 		TrustpointAdministrator = 16,
+		SuperUser = 32,
+		MobileUser = 64,
+		AppLayerManager = 128,
+		SecurityManager = 256,
+		Auditor = 512,
+		HelpdeskManager = 1024,
+		RestrictedVmAdministrator = 2048,
+		RestrictedVmUser = 4096,
+		/// <summary>
+		/// Every role: the management console allows them all.
+		/// </summary>
+		All = ~None,
 	}
 
 }
