@@ -390,6 +390,12 @@ namespace Ralsalia.Common.Events
         /// fall into the alarm range.
         /// </summary>
         FORMAT_ONLY,
+        REST_INVALID_JSON_REQUEST,
+        REST_INVALID_PARAMETERS,
+        RVM_SOURCE_VMS_NOT_FOUND,
+        NO_ENTITLEMENT_FOR_MAC,
+        NO_RVM_ENTITLEMENT_FOR_VM,
+        RVM_USER_MISMATCH,
         #endregion Ranges MANAGEMENT
 
         #region ALARMS Ranges
