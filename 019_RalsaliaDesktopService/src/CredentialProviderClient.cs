@@ -4,6 +4,7 @@ using System.Text;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Resources;
+using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop;
 using Ralsalia.Desktop.Common;
 using Microsoft.Win32.SafeHandles;

@@ -110,7 +110,7 @@ namespace Ralsalia.Desktop.Service
 
 			T.Self.SuperimposeImages(
 				logicalPath,
-				LayerSetContext.Old,
+				LayerSetContext.OldLayers,
 				OldHivePathFunction(operation),
 				container.ServerCvd.ActualBaseImageIdentifier,
 				container.ServerCvd.ActualLayers,
@@ -175,7 +175,7 @@ namespace Ralsalia.Desktop.Service
 
 			T.Self.SuperimposeImages(
 				logicalPath,
-				LayerSetContext.New,
+				LayerSetContext.NewLayers,
 				GetHivePathForNewOrChangesetHive,
 				container.ServerCvd.PendingBaseImageIdentifier,
 				container.ServerCvd.PendingLayers,
@@ -202,7 +202,7 @@ namespace Ralsalia.Desktop.Service
 			
 			SuperimposeChangeSetImages(
 				logicalPath,
-				LayerSetContext.Changeset,
+				LayerSetContext.ChangesetLayers,
 				GetHivePathForNewOrChangesetHive,
 				bi,
 				changeset,

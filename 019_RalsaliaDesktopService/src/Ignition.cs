@@ -253,7 +253,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         void RunPostScripts()
         {
-            AdvanceIgnitionStep(IgnitionStep.RunPostScripts);
+            AdvanceIgnitionStep(IgnitionStep.PostScripts);
 
             RunCommitScriptIfNeeded();
 
