@@ -71,7 +71,7 @@ namespace Web.Management.Controllers
             // The caller's filter is kept rather than replaced. An And node holds both IsCompleted
             // == false and any existing FilterData, so a row must match both.
             var orExpression = new FilterData { Field = NewFilterExpressionBuilder.And };
-            var onlyActiveFilter = new FilterData { Field = (int)AssignmentInfoProperty.IsCompleted, Operator = (int)Ralsalia.Common.Filter.FilterExpression.OperatorTypes.Equal, Value = false };
+            var onlyActiveFilter = new FilterData { Field = (int)Ralsalia.Common.ElementProperties.ASSIGNMENT_OBSOLETE, Operator = (int)QueryFilterOperator.Codes.Eq, Value = false };
             if (gridParams.FilterData != null)
             {
                 orExpression.Children = new[] { onlyActiveFilter, gridParams.FilterData };   
@@ -99,7 +99,7 @@ namespace Web.Management.Controllers
             // This uses the same wrapping as NextCurrentAssignments, with TaskId == taskId as the
             // added condition.
             var orExpression = new FilterData { Field = NewFilterExpressionBuilder.And };
-            var taskIdFilter = new FilterData { Field = (int)AssignmentInfoProperty.TaskId, Operator = (int)Ralsalia.Common.Filter.FilterExpression.OperatorTypes.Equal, Value = taskId };
+            var taskIdFilter = new FilterData { Field = (int)Ralsalia.Common.ElementProperties.ASSIGNMENT_TASK_ID, Operator = (int)QueryFilterOperator.Codes.Eq, Value = taskId };
             if (gridParams.FilterData != null)
             {
                 orExpression.Children = new[] { taskIdFilter, gridParams.FilterData };   
@@ -165,7 +165,7 @@ namespace Web.Management.Controllers
         private PageProperties GetCurrentOnlyPageProperties(GridParams gridParams)
         {
             var orExpression = new FilterData { Field = NewFilterExpressionBuilder.And };
-            var onlyActiveFilter = new FilterData { Field = (int)AssignmentInfoProperty.IsCompleted, Operator = (int)Ralsalia.Common.Filter.FilterExpression.OperatorTypes.Equal, Value = false };
+            var onlyActiveFilter = new FilterData { Field = (int)Ralsalia.Common.ElementProperties.ASSIGNMENT_OBSOLETE, Operator = (int)QueryFilterOperator.Codes.Eq, Value = false };
             if (gridParams.FilterData != null)
             {
                 orExpression.Children = new[] { onlyActiveFilter, gridParams.FilterData };   

@@ -85,7 +85,7 @@ namespace Web.Management.Controllers
             FilterExpression filter = Core.Search.NewFilterExpressionBuilder.BuildFilterExpression(gridParams);
             // Only an exact "ASC" sorts ascending; any other value, including "asc" or null, sorts
             // descending.
-            SortDescription sortDescription = new SortDescription(gridParams.Sort, gridParams.Dir == "ASC" ? ElementsOrder.Ascending : ElementsOrder.Descending);
+            SortDescription sortDescription = new SortDescription(gridParams.Sort, gridParams.Dir == "ASC" ? ElementsOrder.ASCENDING : ElementsOrder.DESCENDING);
             // Page and Limit are copied through as they are, with no range checks here.
             PageProperties page = new PageProperties
             {

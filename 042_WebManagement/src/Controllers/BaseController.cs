@@ -4,10 +4,7 @@ using System;
 using System.Web.Mvc;
 using Ralsalia.Common.Logger;
 using Web.Common;
-using Web.Common.MvcUtils;
-using Web.Common.Tracing;
 using Web.Common.WebEnv;
-using Web.Common.WebSession;
 
 #endregion
 

@@ -3,6 +3,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Web.Mvc;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;

@@ -6,20 +6,14 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.UI;
 using Ralsalia.Common;
-using Ralsalia.Common.Applet;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.SerializedObjects.Applet;
 using Ralsalia.Management.Common;
 using Web.Common;
-using Web.Common.Proxies;
 using Web.Management.Core.Localization;
 using Web.Management.Core.Search;
 
-using Ralsalia.Common.DataElement;
-using Ralsalia.Common.SerializedObjects.BrokerService;
 
-using Ralsalia.Common.SerializedObjects.Notifications;
 using Web.Management.Core.Utils;
 #endregion
 
@@ -278,7 +272,7 @@ namespace Web.Management.Controllers
                                 // The page size is set to the device count so that page 1 holds
                                 // every device. A count of 0 skips the fetch, and the result then
                                 // carries an empty list, never null.
-                                QueryPage<ManagementCvdInfo> cvds = (info.NumOfCVDs <= 0) ? null : webEnvObj.CreateProxy().NextCollectionCvds(collection, new PageProperties { PageIndex = 1, PageSize = (int) info.NumOfCVDs, SortDescription = new SortDescription(ManagementCvdInfo.AdNameProperty, ElementsOrder.None)});
+                                QueryPage<ManagementCvdInfo> cvds = (info.NumOfCVDs <= 0) ? null : webEnvObj.CreateProxy().NextCollectionCvds(collection, new PageProperties { PageIndex = 1, PageSize = (int) info.NumOfCVDs, SortDescription = new SortDescription(ElementProperties.CVD_NAME, ElementsOrder.ASCENDING)});
                                 return new StaticCollectionData
                                        {
                                                Id = collectionId,
@@ -558,7 +552,7 @@ namespace Web.Management.Controllers
                 /// </summary>
                 public PageProperties CreatePageProperties(int pageIndex)
                 {
-                        SortDescription sortDescription = new SortDescription(ManagementCvdInfo.AdNameProperty, ElementsOrder.None);
+                        SortDescription sortDescription = new SortDescription(ElementProperties.CVD_NAME, ElementsOrder.ASCENDING);
                         return new PageProperties(sortDescription, FilterExpressions.And(), pageIndex, 200);
                 }
 
@@ -639,8 +633,8 @@ namespace Web.Management.Controllers
                                         // The only condition is on EptProperty, with no operator
                                         // and a null value. It is wrapped in an AND node so it can
                                         // sit beside a caller filter.
-                                        Field = (long) CollectionInfo.EptProperty,
-                                        Operator = FilterExpression.OperatorType.None,
+                                        Field = (int)ElementProperties.COLLECTION_TYPE,
+                                        Operator = (int)QueryFilterOperator.Codes.Eq,
                                         Value = null
                                 }
                         }

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Web.Mvc;
 using Web.Common;
 using Web.Common.MVC;
@@ -125,7 +126,7 @@ namespace Web.Management.Controllers
 
             // Only the elements of the current page are reordered, so the order holds within a
             // page, not across pages.
-            result.Elements = props.SortDescription.Order == ElementsOrder.Ascending
+            result.Elements = props.SortDescription.Order == ElementsOrder.ASCENDING
                 ? result.Elements.OrderBy(user => user.User.FullName).ToList()
                 : result.Elements.OrderByDescending(user => user.User.FullName).ToList();
         }

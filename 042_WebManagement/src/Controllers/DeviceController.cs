@@ -10,8 +10,6 @@ using Ralsalia.Management.Common;
 using Web.Common;
 using Web.Management.Core.Search;
 using Web.Management.Core.Utils;
-using VMware.Mirage.Labs.Api.ControlPlane;
-using VMware.Mirage.Labs.Api;
 using Management.ClientCommon;
 
 namespace Web.Management.Controllers
@@ -24,7 +22,7 @@ namespace Web.Management.Controllers
         public QueryPage<ContainerInfo> NextPendingDevices(GridParams gridParams)
         {
             var filterExpression = GetFilterByRole();
-            return HandleUserAllContainersSearch(ContainerType.PendingDevice, gridParams, filterExpression);
+            return HandleUserAllContainersSearch(ContainerType.Pending, gridParams, filterExpression);
         }
 
         public IDictionary<string, int> GetPendingDevicesCount()
@@ -41,21 +39,18 @@ namespace Web.Management.Controllers
                                                                           {
                                                                               new ProjectionDescription()
                                                                                   {
-                                                                                      Field = ElementProperties.
-                                                                                          VersionId,
+                                                                                      Field = ElementProperties.CONTAINER_ID,
                                                                                       Projection =
-                                                                                          ProjectionProperties.
-                                                                                          RecordCount,
+                                                                                          ProjectionProperties.COUNT_PROJECTION,
                                                                                       Directive =
-                                                                                          ProjectionDirective.
-                                                                                          OnlyAggregation
+                                                                                          ProjectionDirective.Function
                                                                                   }
                                                                           }),
                                          PageIndex = 0,
                                          PageSize = 1
                                      };
             var webService = webEnvObj.CreateProxy();
-            var projectionResult = webService.GetDeviceProjections(pageProperties, ContainerType.PendingDevice);
+            var projectionResult = webService.GetDeviceProjections(pageProperties, ContainerType.Pending);
             var result = new Dictionary<string, int>();
             // The count sits under a fixed key, so clients read it by name.
             result["PendingDevicesCount"] = GetCountValue(projectionResult);
@@ -67,8 +62,8 @@ namespace Web.Management.Controllers
             //Filter Data
             var filterData = new FilterData
             {
-                Field = ElementProperties.DeviceName,
-                Operator = QueryFilterOperator.Eq,
+                Field = (int)ElementProperties.CONTAINER_MACHINE_NAME,
+                Operator = QueryFilterOperator.Eq.CodeValue,
                 Value = deviceName
             };
 
@@ -79,12 +74,12 @@ namespace Web.Management.Controllers
                 Limit = 1,
                 FilterData = filterData,
                 Dir = "ASC",
-                Sort = ElementProperties.DeviceId
+                Sort = ElementProperties.CONTAINER_ID
             };
             
             // Both lookups search pending devices only. A match that is not pending, or a name
             // matching more than one device, yields null.
-            var search = HandleUserAllContainersSearch(ContainerType.PendingDevice, gridParams);
+            var search = HandleUserAllContainersSearch(ContainerType.Pending, gridParams);
             // This checks the total match count, not the page size. Two devices sharing a name
             // give a total of 2 and return null, even though Limit is 1.
             if (search.TotalElements != 1)
@@ -99,8 +94,8 @@ namespace Web.Management.Controllers
             //Filter Data
             var filterData = new FilterData
             {
-                Field = ElementProperties.DeviceId,
-                Operator = QueryFilterOperator.Eq,
+                Field = (int)ElementProperties.CONTAINER_ID,
+                Operator = QueryFilterOperator.Eq.CodeValue,
                 Value = deviceId.ToString()
             };
 
@@ -111,10 +106,10 @@ namespace Web.Management.Controllers
                 Limit = 1,
                 FilterData = filterData,
                 Dir = "ASC",
-                Sort = ElementProperties.DeviceId
+                Sort = ElementProperties.CONTAINER_ID
             };
 
-            var search = HandleUserAllContainersSearch(ContainerType.PendingDevice, gridParams);
+            var search = HandleUserAllContainersSearch(ContainerType.Pending, gridParams);
             if (search.TotalElements != 1)
             {
                 return null;
@@ -136,7 +131,7 @@ namespace Web.Management.Controllers
         {
             var pageProperties = GetPageProperties(gp);
             var webService = webEnvObj.CreateProxy();
-            return webService.NextContainers(ContainerType.Device, pageProperties);
+            return webService.NextContainers(ContainerType.Valid, pageProperties);
         }
 
         public QueryPage<ContainerInfo> NextBranchReflectors(GridParams gp)
@@ -145,7 +140,7 @@ namespace Web.Management.Controllers
             pageProperties = AddBranchReflectorFilter(pageProperties);
 
             var webService = webEnvObj.CreateProxy();
-            return webService.NextContainers(ContainerType.BranchReflector, pageProperties);
+            return webService.NextContainers(ContainerType.Valid, pageProperties);
         }
         public QueryPage<ContainerInfo> FetchPotentialBranchReflectors(GridParams gp)
         {
@@ -153,7 +148,7 @@ namespace Web.Management.Controllers
             var containers = webService.GetPotentialBranchReflectors(new ContainerId(gp.ItemId));
             // The whole result is returned as a single page. Page index and size are both 1,
             // whatever the grid asked for, and the total is the list count.
-            return new QueryPage<ContainerInfo>(containers, 1, 1, containers.Count);
+            return new QueryPage<ContainerInfo>(containers, 1, 1, containers.Count, false);
         }
 
         /// <summary>
@@ -172,7 +167,7 @@ namespace Web.Management.Controllers
             pageProperties.Filter = filterExpression;
             // The condition is added to the And node's own descriptions, next to the nested
             // original filter, so both must hold.
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.ShellDomainId,
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CONTAINER_BRANCH_REFLECTOR_ID,
                                                                                QueryFilterOperator.Neq, 0));
             return pageProperties;
         }
@@ -211,7 +206,7 @@ namespace Web.Management.Controllers
             {
                 case BuiltInRoles.Administrator:
                     return FilterUtils.AdministratorPendingDevices;
-                case BuiltInRoles.ImageManager:
+                case BuiltInRoles.WebImageManager:
                     return FilterUtils.ImageManagerPendingDevices;
                 default:
                     return FilterUtils.ProtectionManagerPendingDevices;
@@ -471,7 +466,7 @@ namespace Web.Management.Controllers
             // Builds one Neq condition per barred OS and joins them with And. For example, barring
             // two OSes gives "OS != a AND OS != b".
             var baseLayerfilterFilterExpression = FilterExpressions.And(FilterHelper
-                                                                            .GetFiltersForOses(ElementProperties.OSVersion,
+                                                                            .GetFiltersForOses(ElementProperties.CONTAINER_OS_VERSION,
                                                                                                QueryFilterOperator.Neq,
                                                                                                deviceOses.Distinct().
                                                                                                    ToList()));
@@ -486,7 +481,7 @@ namespace Web.Management.Controllers
         /// </summary>
         private IList<OSVersion> GetDisallowedBiOses(OSVersion version)
         {
-            return webEnvObj.OsFlowUtil.GetDisallowedAppliedOsForDevice(OsFlow.Win7BaseLayerCreation, version);
+            return webEnvObj.OsFlowUtil.GetDisallowedAppliedOsForDevice(OsFlow.DeviceProvisioning, version);
         }
 
         /// <summary>

@@ -80,7 +80,7 @@ namespace Web.Management.Controllers
 			var response = new HardwareMigrationOsFlowRespone
 			{
 				RestoreFullEnabled = webEnvObj.OsFlowUtil.IsAllowed(OsFlow.RestoreFull, osFlowRequest.DeviceOs, osFlowRequest.CvdOs),
-				RestoreApplicationAndSettingsEnabled = webEnvObj.OsFlowUtil.IsAllowed(OsFlow.RestoreAppsAndSettings, osFlowRequest.DeviceOs, osFlowRequest.CvdOs),
+				RestoreApplicationAndSettingsEnabled = webEnvObj.OsFlowUtil.IsAllowed(OsFlow.RestoreApplicationAndSettings, osFlowRequest.DeviceOs, osFlowRequest.CvdOs),
 				RestoreUserDataEnabled = webEnvObj.OsFlowUtil.IsAllowed(OsFlow.RestoreUserData, osFlowRequest.DeviceOs, osFlowRequest.CvdOs),
 			};
 
@@ -98,13 +98,13 @@ namespace Web.Management.Controllers
 			// that the CVD OS may be applied to.
 			if (osFlowRequest.CvdToDevice == false)
 			{
-				var allowedCvdOs = webEnvObj.OsFlowUtil.GetAllowedAppliedOsForDevice(OsFlow.DeviceReplace, osFlowRequest.DeviceOs);
-				returnValue = FilterUtils.FilterOrExpression(ElementProperties.DevicesCvdOsId, allowedCvdOs);
+				var allowedCvdOs = webEnvObj.OsFlowUtil.GetAllowedAppliedOsForDevice(OsFlow.Migration, osFlowRequest.DeviceOs);
+				returnValue = FilterUtils.FilterOrExpression(ElementProperties.CVD_OS_VERSION, allowedCvdOs);
 			}
 			else
 			{
-				var allowedDeviceOses = webEnvObj.OsFlowUtil.GetAllowedDevicesForAppliedOs(OsFlow.DeviceReplace, osFlowRequest.CvdOs);
-				returnValue = FilterUtils.FilterOrExpression(ElementProperties.CvdOsId, allowedDeviceOses);
+				var allowedDeviceOses = webEnvObj.OsFlowUtil.GetAllowedDevicesForAppliedOs(OsFlow.Migration, osFlowRequest.CvdOs);
+				returnValue = FilterUtils.FilterOrExpression(ElementProperties.CONTAINER_OS_VERSION, allowedDeviceOses);
 			}
 			return returnValue;
 		}
@@ -177,8 +177,8 @@ namespace Web.Management.Controllers
 														addedAppLayers,
 														removedAppLayers,
 														rebaseRequest.DomainInfo,
-														includeUserData: false,
-														waitForRestoreCompletion: true);
+														uOnly: false,
+														allowDecrypted: true);
 
 			}
 			else
@@ -189,8 +189,8 @@ namespace Web.Management.Controllers
 														addedAppLayers,
 														removedAppLayers,
 														rebaseRequest.DomainInfo,
-														includeUserData: false,
-														waitForRestoreCompletion: true);
+														uOnly: false,
+														allowDecrypted: true);
 			}
 			return TaskInfoPoolingWrap(returnValue);
 		}
@@ -227,8 +227,8 @@ namespace Web.Management.Controllers
 												new List<ImageIdentifier>(),
 												new List<ImageIdentifier>(),
 												rebaseRequest.DomainInfo,
-												includeUserData: true,
-												waitForRestoreCompletion: true);
+												uOnly: true,
+												allowDecrypted: true);
 
 			}
 			else
@@ -239,8 +239,8 @@ namespace Web.Management.Controllers
 												new List<ImageIdentifier>(),
 												new List<ImageIdentifier>(),
 												rebaseRequest.DomainInfo,
-												includeUserData: true,
-												waitForRestoreCompletion: true);
+												uOnly: true,
+												allowDecrypted: true);
 			}
 			return TaskInfoPoolingWrap(returnValue);
 		}
@@ -270,7 +270,7 @@ namespace Web.Management.Controllers
 					return returnValue;
 				}
 				returnValue = listOfTaskInfo[0];
-				if (returnValue.StatusCode == TaskStatusCode.TaskIsDone)
+				if (returnValue.StatusCode == TaskStatusCode.Done)
 				{
 					logger.TraceFormat("Task ended successfully. info: {0}", returnValue);
 					return returnValue;

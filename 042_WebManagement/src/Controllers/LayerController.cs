@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Web.Mvc;
 using Web.Common;
 using Ralsalia.Common;
@@ -277,7 +278,7 @@ namespace Web.Management.Controllers
                 Filter = FilterExpressions.And(new[] { new FilterDescription(ElementProperties.ImageName, QueryFilterOperator.Eq, name.Trim()) }),
                 PageIndex = 0,
                 PageSize = 1,
-                SortDescription = new SortDescription(ElementProperties.TaskLocalizedName, ElementsOrder.Ascending)
+                SortDescription = new SortDescription(ElementProperties.TaskLocalizedName, ElementsOrder.ASCENDING)
             };
 
             // True only when no layer matches the trimmed name. A null name throws at Trim.
@@ -392,7 +393,7 @@ namespace Web.Management.Controllers
 
             // A single page of at most 32767 CVDs sorted by scanner id; any CVDs beyond that count
             // are not in the result.
-            var pageProperties = new PageProperties(new SortDescription(ElementProperties.PvdInfoScannerId, ElementsOrder.Ascending), filter, 0, 32767);
+            var pageProperties = new PageProperties(new SortDescription(ElementProperties.PvdInfoScannerId, ElementsOrder.ASCENDING), filter, 0, 32767);
             QueryPage<ManagementCvdInfo> pageResult = proxy.NextAllPvds(pageProperties);
 
             // We need to return only cvds which are not using the layer we want to update, but are using other layers with the same id

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Web.Mvc;
 using System.Web; 
 using Ralsalia.Management.Common;
@@ -194,7 +195,7 @@ namespace Web.Management.Controllers
                    case BuiltInRoles.HelpdeskManager:
                        isLite = true;
                        break;
-                   case BuiltInRoles.HelpdeskAgent:
+                   case BuiltInRoles.WebHelpDesk:
                        isLite = false;
                        break;
                    default:

@@ -3,7 +3,6 @@ using Web.Management.Core.Search;
 using Ralsalia.Common;
 using Ralsalia.Management.Common;
 using System.Web.Http;
-using Ralsalia.Management.ClientCommon;
 
 namespace Web.Management.Controllers
 {

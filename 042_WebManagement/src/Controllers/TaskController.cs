@@ -90,7 +90,7 @@ namespace Web.Management.Controllers
             webEnvObj.CreateProxy().PauseTasks(tasks);
             // Returns once every task reports the requested status, or after the polling budget
             // runs out with the last observed states.
-            return WaitForOperation(tasks, TaskStatusCode.TASK_STATUS_CODE_PAUSED);
+            return WaitForOperation(tasks, TaskStatusCode.Paused);
         }
 
         [HttpPost]
@@ -98,7 +98,7 @@ namespace Web.Management.Controllers
         {
             var tasks = request.ItemIds.Select(id => new TaskId((int) id)).ToList();
             webEnvObj.CreateProxy().ResumeTasks(tasks);
-            return WaitForOperation(tasks, TaskStatusCode.TASK_STATUS_CODE_RUNNING);
+            return WaitForOperation(tasks, TaskStatusCode.Running);
         }
 
         [HttpPost]
@@ -169,7 +169,7 @@ namespace Web.Management.Controllers
         {
             var tasks = request.ItemIds.Select(id => new TaskId((int)id)).ToList();
             webEnvObj.CreateProxy().CancelTasks(tasks);
-            return WaitForOperation(tasks, TaskStatusCode.TASK_STATUS_CODE_CANCELED);
+            return WaitForOperation(tasks, TaskStatusCode.Canceled);
         }
 
         [HttpPost]

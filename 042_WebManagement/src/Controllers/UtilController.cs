@@ -5,7 +5,6 @@ using System.ServiceModel;
 using System.Web.Mvc;
 using Ralsalia.Common.Logger;
 using Ralsalia.Management.Common;
-using Web.Common.Filter;
 using Web.Management.Core.Utils;
 
 namespace Web.Management.Controllers

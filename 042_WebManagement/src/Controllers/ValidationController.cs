@@ -16,8 +16,8 @@ namespace Web.Management.Controllers {
                     // An empty OldValue means a new entitlement is being created. Otherwise an
                     // existing one is being edited.
                     ServerEventMajorCode majorCode = string.IsNullOrEmpty(request.OldValue) ? 
-                        ServerEventMajorCode.MJC_CREATE_RVM_ENTITLEMENT :
-                        ServerEventMajorCode.MJC_EDIT_RVM_ENTITLEMENT;
+                        ServerEventMajorCode.CREATE_ENTITLEMENT_FAILED :
+                        ServerEventMajorCode.UPDATE_ENTITLEMENT_FAILED;
 
                     // The name counts as valid only if this call returns without throwing.
                     proxy.ValidateRvmEntitlementNameAlreadyExists(request.NewValue, request.OldValue, majorCode);
@@ -41,8 +41,8 @@ namespace Web.Management.Controllers {
                 using (IWebRvmProxy proxy = webEnvObj.CreateWebRvmProxy())
                 {
                     ServerEventMajorCode majorCode = string.IsNullOrEmpty(request.OldValue) ?
-                        ServerEventMajorCode.MJC_CREATE_RVM_ENTITLEMENT :
-                        ServerEventMajorCode.MJC_EDIT_RVM_ENTITLEMENT;
+                        ServerEventMajorCode.CREATE_ENTITLEMENT_FAILED :
+                        ServerEventMajorCode.UPDATE_ENTITLEMENT_FAILED;
 
                     proxy.ValidateOrganizationalUnitExists(request.NewValue, majorCode);
                     result = true;

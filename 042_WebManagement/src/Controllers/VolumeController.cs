@@ -36,13 +36,13 @@ namespace Web.Management.Controllers
             {
                 new FilterData
                 {
-                    Field = FilterField.VolumeStateString,
+                    Field = (int)ElementProperties.VOLUME_STATE,
                     Operator = NewFilterExpressionBuilder.EqualTo,
                     Value = ManagementStrings.VolumeState_Mounted()
                 },
                 new FilterData
                 {
-                    Field = FilterField.VolumeUserStateString,
+                    Field = (int)ElementProperties.VOLUME_USER_STATE,
                     Operator = NewFilterExpressionBuilder.EqualTo,
                     Value = ManagementStrings.VolumeUserState_Ok()
                 }
@@ -60,13 +60,13 @@ namespace Web.Management.Controllers
             {
                 new FilterData
                 {
-                     Field = FilterField.VolumeStateString,
+                     Field = (int)ElementProperties.VOLUME_STATE,
                      Operator = NewFilterExpressionBuilder.EqualTo,
                      Value = ManagementStrings.VolumeState_Mounted()
                 },
                 new FilterData
                 {
-                     Field = FilterField.VolumeUserStateString,
+                     Field = (int)ElementProperties.VOLUME_USER_STATE,
                      Operator = NewFilterExpressionBuilder.EqualTo,
                      Value = ManagementStrings.VolumeUserState_Ok()
                 }
@@ -139,12 +139,12 @@ namespace Web.Management.Controllers
         {
             // Blocking sets the user state to BlockedForCvd, which takes the volume out of the
             // lists built on the Ok filters above.
-            SetVolumeUserState(volumeIds, VolumeUserState.BlockedForCvd);
+            SetVolumeUserState(volumeIds, VolumeUserState.Blocked);
         }
 
         public void UnblockVolume(VolumeIdsParams volumeIds)
         {
-            SetVolumeUserState(volumeIds, VolumeUserState.Unblock);
+            SetVolumeUserState(volumeIds, VolumeUserState.Accepting);
         }
 
         private void SetVolumeUserState(VolumeIdsParams volumeIds, VolumeUserState state)

@@ -2,7 +2,6 @@
 
 using Ralsalia.Common.StatisticsInfrastructure;
 using Web.Management.Core.Filters;
-using Web.Management.Core.Constants;
 using Web.Management.Services.Adapter;
 using System;
 using System.Web.Http;

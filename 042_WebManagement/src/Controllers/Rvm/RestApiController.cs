@@ -3,7 +3,6 @@
 using System.Collections.Generic;
 using System.Reflection;
 using Web.Common.WebEnv;
-using Web.Management.Core.Constants;
 using Web.Management.Models.Rvm;
 using Web.Management.Services.Rvm;
 

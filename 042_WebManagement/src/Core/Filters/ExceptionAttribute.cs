@@ -10,12 +10,12 @@ using System.Web.Http.Filters;
 using System.Web.Http.Controllers;
 using System.Net.Http;
 using System.Web.Mvc;
-using Common.SerializedObjects;
+using Ralsalia.Common.SerializedObjects;
 
-using VMware.Mirage.Labs.Api;
 
 using Web.Common;
 using Web.Common.Auth;
+using L10n = Web.Common.L10n;
 
 using Web.Management.Controllers;
 using Web.Management.Core.Rvm;

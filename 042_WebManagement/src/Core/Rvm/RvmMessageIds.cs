@@ -68,23 +68,23 @@ namespace Web.Management.Core.Rvm {
         /// </summary>
         public static string GetMessageId(ServerEventMajorCode majorCode, ServerEventMinorCode minorCode) {
             switch (majorCode) {
-                case ServerEventMajorCode.MJC_GET_RVM_ENTITLEMENT:
+                case ServerEventMajorCode.GET_ENTITLEMENT_FAILED:
                     return GetMessageId(minorCode, Entity.entitlements, ApiCall.getEntitlementFailed);
-                case ServerEventMajorCode.MJC_GET_RVM_SOURCE_VMS_FOR_USER:
+                case ServerEventMajorCode.GET_SOURCE_VMS_FOR_USER_FAILED:
                     return GetMessageId(minorCode, Entity.entitlements, ApiCall.getSourceVmsForUserFailed);
-                case ServerEventMajorCode.MJC_REGISTER_RVM_INSTANCE:
+                case ServerEventMajorCode.REGISTER_RVM_INSTANCE_FAILED:
                     return GetMessageId(minorCode, Entity.instances, ApiCall.registerInstanceFailed);
-                case ServerEventMajorCode.MJC_UPDATE_RVM_INSTANCE_STATUS:
+                case ServerEventMajorCode.UPDATE_INSTANCE_STATUS_FAILED:
                     return GetMessageId(minorCode, Entity.instances, ApiCall.updateInstanceStatusFailed);
-                case ServerEventMajorCode.MJC_GET_RVM_INSTANCE_POLICIES:
+                case ServerEventMajorCode.GET_INSTANCE_POLICY_FAILED:
                     return GetMessageId(minorCode, Entity.instances, ApiCall.getInstancePoliciesFailed);
-                case ServerEventMajorCode.MJC_GET_RVM_INSTANCE_SETUP:
+                case ServerEventMajorCode.JOIN_DOMAIN_FAILED:
                     return GetMessageId(minorCode, Entity.instances, ApiCall.getInstanceSetupFailed);
-                case ServerEventMajorCode.MJC_GET_RVM_INSTANCE_KEYS:
+                case ServerEventMajorCode.GET_INSTANCE_KEY_FAILED:
                     return GetMessageId(minorCode, Entity.instances, ApiCall.getInstanceKeysFailed);
-                case ServerEventMajorCode.MJC_UPDATE_RVM_INSTANCE_KEYS:
+                case ServerEventMajorCode.UPDATE_INSTANCE_KEY_FAILED:
                     return GetMessageId(minorCode, Entity.instances, ApiCall.updateInstanceKeysFailed);
-                case ServerEventMajorCode.MJC_DELETE_RVM_INSTANCE_KEYS:
+                case ServerEventMajorCode.DELETE_INSTANCE_KEY_FAILED:
                     return GetMessageId(minorCode, Entity.instances, ApiCall.deleteInstanceKeysFailed);
             }
 
@@ -93,48 +93,48 @@ namespace Web.Management.Core.Rvm {
 
         /// <summary>
         /// Maps a minor code to an Error. Several minor codes share one Error, and any code not
-        /// listed falls to generalError. For example, MNC_VM_NOT_FOUND with instances and
+        /// listed falls to generalError. For example, NO_RVM_SOURCE_VM with instances and
         /// registerInstanceFailed gives "rvm.instances.registerInstanceFailed.vmNotFound".
         /// </summary>
         public static string GetMessageId(ServerEventMinorCode minorCode, Entity entity, ApiCall call) {
             switch (minorCode) {
-                case ServerEventMinorCode.MNC_REST_INVALID_JSON_REQUEST:
-                case ServerEventMinorCode.MNC_REST_INVALID_PARAMETERS:
-                case ServerEventMinorCode.MNC_VMS_NOT_FOUND:
+                case ServerEventMinorCode.REST_INVALID_JSON_REQUEST:
+                case ServerEventMinorCode.REST_INVALID_PARAMETERS:
+                case ServerEventMinorCode.RVM_SOURCE_VMS_NOT_FOUND:
                     return GetMessageId(entity, call, Error.invalidInput);
-                case ServerEventMinorCode.MNC_VM_NOT_FOUND:
+                case ServerEventMinorCode.NO_RVM_SOURCE_VM:
                     return GetMessageId(entity, call, Error.vmNotFound);
-                case ServerEventMinorCode.MNC_USER_NOT_FOUND:
+                case ServerEventMinorCode.NO_USER_MATCHES:
                     return GetMessageId(entity, call, Error.userNotFound);
-                case ServerEventMinorCode.MNC_USER_MISMATCH:
+                case ServerEventMinorCode.RVM_USER_MISMATCH:
                     return GetMessageId(entity, call, Error.userMismatch);
-                case ServerEventMinorCode.MNC_USER_NOT_IN_ENTITLEMENT:
+                case ServerEventMinorCode.NO_USER_PERMISSIONS_TO_ENTITLEMENT:
                     return GetMessageId(entity, call, Error.userNotMemeberOfEntitlement);
-                case ServerEventMinorCode.MNC_POLICY_EXPIRED:
+                case ServerEventMinorCode.RVM_RESTRICTION_EXPIRED:
                     return GetMessageId(entity, call, Error.policyExpired);
-                case ServerEventMinorCode.MVM_INSTANCE_WITH_VM_ALREADY_EXISTS:
+                case ServerEventMinorCode.RVM_INSTANCE_ALREADY_EXIST:
                     return GetMessageId(entity, call, Error.instanceVmIdAlreadyExists);
-                case ServerEventMinorCode.MVM_INSTANCE_NOT_FOUND:
+                case ServerEventMinorCode.NO_RVM_INSTANCE_FOUND:
                     return GetMessageId(entity, call, Error.instanceNotFound);
-                case ServerEventMinorCode.MVM_ENTITLEMENT_NOT_FOUND:
+                case ServerEventMinorCode.NO_RVM_ENTITLEMENT_FOUND:
                     return GetMessageId(entity, call, Error.entitlementNotFound);
-                case ServerEventMinorCode.MVM_INSTANCE_ALREADY_ARCHIVED:
+                case ServerEventMinorCode.RVM_INSTANCE_ARCHIVED:
                     return GetMessageId(entity, call, Error.instanceIsArchived);
-                case ServerEventMinorCode.MVM_INSTANCE_INSUFFICIENT_DOMAIN_JOIN_INFO:
+                case ServerEventMinorCode.INSUFFICIENT_DOMAIN_JOIN_CONFIGURATION:
                     return GetMessageId(entity, call, Error.insufficientDomainJoinInfo);
-                case ServerEventMinorCode.MNC_NO_ENTITLEMENT_FOR_USER:
-                case ServerEventMinorCode.MNC_NO_ENTITLEMENT_FOR_MAC:
-                case ServerEventMinorCode.MNC_MULTIPLE_VMS_BLOCKED:
+                case ServerEventMinorCode.NO_ENTITLEMENT_FOR_USER:
+                case ServerEventMinorCode.NO_ENTITLEMENT_FOR_MAC:
+                case ServerEventMinorCode.MULTIPLE_VMS_ARE_NOT_ALLOWED_NEW:
                     return GetMessageId(entity, call, Error.MultipleVmsBlocked);
-                case ServerEventMinorCode.MNC_RVM_SERVER_INSTANCE_IS_REVOKED:
+                case ServerEventMinorCode.RVM_INSTANCE_REVOKED:
                     return GetMessageId(entity, call, Error.instanceIsRevoked);
-                case ServerEventMinorCode.MNC_RVM_SERVER_TOKEN_WAS_NOT_MARKED_FOR_WIPE:
+                case ServerEventMinorCode.VM_IS_NOT_PENDING_WIPE:
                     return GetMessageId(entity, call, Error.instanceIsNotMarkedForWipe);
-                case ServerEventMinorCode.MNC_VM_NO_ENTITLEMENTS_FOUND:
+                case ServerEventMinorCode.NO_RVM_ENTITLEMENT_FOR_VM:
                     return GetMessageId(entity, call, Error.noEntitlementsForUserWereFound);
-                case ServerEventMinorCode.MVM_MAC_ADDRESSES_NO_CAPACITY:
+                case ServerEventMinorCode.RVM_MACADDRESSRANGE_NO_CAPACITY:
                     return GetMessageId(entity, call, Error.noMacAddressCapacity);
-                case ServerEventMinorCode.MVM_MAC_ADDRESSES_INVALID_RANGE:
+                case ServerEventMinorCode.RVM_INVALID_ENTITLEMENT:
                     return GetMessageId(entity, call, Error.invalidMacAddressRange);
                 default:
                     return GetMessageId(entity, call, Error.generalError);

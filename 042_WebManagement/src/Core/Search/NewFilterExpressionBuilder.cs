@@ -29,6 +29,10 @@ namespace Web.Management.Core.Search
         /// </summary>
         public static readonly int And = Int32.MaxValue;
         public static readonly int Or = Int32.MinValue;
+        /// <summary>
+        /// The operator code of an equality condition in FilterData.Operator.
+        /// </summary>
+        public static readonly int EqualTo = (int)QueryFilterOperator.Codes.Eq;
         #endregion
 
         #region LOGER
@@ -114,7 +118,7 @@ namespace Web.Management.Core.Search
                 return allNonEmptyFilters[0];
             }
 
-            return FilterExpressions.And(allNonEmptyFilters.ToArray());
+            return FilterExpressions.And(new FilterDescription[0], allNonEmptyFilters);
         }
 
         /// <summary>
@@ -135,25 +139,25 @@ namespace Web.Management.Core.Search
             {
                 switch (recordStatus)
                 {
-                    case RecordStatus.Archived:
+                    case RecordStatus.ArchivedCvds:
                         filterStatuses.Add(FilterUtils.ArchivedCvds);
                         break;
-                    case RecordStatus.ArchivedReference:
+                    case RecordStatus.ArchivedReferenceCvds:
                         filterStatuses.Add(FilterUtils.ArchivedReferenceCvds);
                         break;
-                    case RecordStatus.PendingRestore:
+                    case RecordStatus.PendingRestoreCvds:
                         filterStatuses.Add(FilterUtils.PendingRestoreCvds);
                         break;
-                    case RecordStatus.Assigned:
+                    case RecordStatus.AssignedCvds:
                         filterStatuses.Add(FilterUtils.AssignedCvds);
                         break;
-                    case RecordStatus.Referenced:
+                    case RecordStatus.ReferencedCvds:
                         filterStatuses.Add(FilterUtils.ReferencedCvds);
                         break;
-                    case RecordStatus.BaseLayer:
+                    case RecordStatus.BaseLayers:
                         filterStatuses.Add(FilterUtils.BaseLayers);
                         break;
-                    case RecordStatus.ApplicationLayer:
+                    case RecordStatus.Applayers:
                         filterStatuses.Add(FilterUtils.AppLayers);
                         break;
                     case RecordStatus.TaskFailed:
@@ -162,7 +166,7 @@ namespace Web.Management.Core.Search
                     case RecordStatus.TaskCanceled:
                         filterStatuses.Add(FilterUtils.TaskCanceled);
                         break;
-                    case RecordStatus.TaskRunning:
+                    case RecordStatus.TasRunning:
                         filterStatuses.Add(FilterUtils.TasRunning);
                         break;
                     case RecordStatus.TaskPaused:
@@ -195,7 +199,7 @@ namespace Web.Management.Core.Search
                     case RecordStatus.AssignmentCancelled:
                         filterStatuses.Add(FilterUtils.AssignmentCancelled);
                         break;
-                    case RecordStatus.AssignmentPending_BiCopy:
+                    case RecordStatus.AssignmentPendingBiCopy:
                         filterStatuses.Add(FilterUtils.AssignmentPendingBiCopy);
                         break;
                     case RecordStatus.EventSeverityCritical:

@@ -1,6 +1,5 @@
 using System;
 
-using Web.Common.Definitions.Constants;
 
 namespace Web.Management.Core.Search
 {

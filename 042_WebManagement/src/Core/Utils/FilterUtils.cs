@@ -67,13 +67,13 @@ namespace Web.Management.Core.Utils
                     // Filter == (NotArchived) or (NotBlocked)
                     new FilterOrExpression(
                         // Not archived.
-                        new FilterDescription(ElementProperties.DeviceArchived, QueryFilterOperator.Eq, false),
+                        new FilterDescription(ElementProperties.CONTAINER_ARCHIVED, QueryFilterOperator.Eq, false),
                         // Device restore... blocked?
-                        new FilterDescription(ElementProperties.DeviceRestoreStatus, QueryFilterOperator.Neq, 2)
+                        new FilterDescription(ElementProperties.CONTAINER_PENDING_STATE, QueryFilterOperator.Neq, 2)
                                           ),
                     new FilterOrExpression(
                         // Lagging reference.
-                        new FilterDescription(ElementProperties.DeviceFrameworkVersion, QueryFilterOperator.Neq, 13)
+                        new FilterDescription(ElementProperties.CONTAINER_FRAMEWORK_VERSION, QueryFilterOperator.Neq, 13)
                                           )
                 );
             }
@@ -90,7 +90,7 @@ namespace Web.Management.Core.Utils
             {
                 // Matches every device whose restore status is not 2.
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.DeviceRestoreStatus, QueryFilterOperator.Neq, 2)
+                    new FilterDescription(ElementProperties.CONTAINER_PENDING_STATE, QueryFilterOperator.Neq, 2)
                 );
             }
         }
@@ -104,7 +104,7 @@ namespace Web.Management.Core.Utils
             {
                 // Matches devices whose archival date equals null.
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.DeviceArchivalDate, QueryFilterOperator.Eq, null));
+                    new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, QueryFilterOperator.Eq, null));
             }
         }
 
@@ -117,7 +117,7 @@ namespace Web.Management.Core.Utils
             {
                 // Matches devices whose session status is 2.
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.DeviceSessionStatus, QueryFilterOperator.Eq, 2));
+                    new FilterDescription(ElementProperties.CVD_CONTAINER_PENDING_STATE, QueryFilterOperator.Eq, 2));
             }
         }
 
@@ -130,9 +130,9 @@ namespace Web.Management.Core.Utils
             {
                 // All three must hold: an archival date other than null, a session status other
                 // than 2, and not a reference device.
-                return new FilterAndExpression(new FilterDescription(ElementProperties.DeviceArchivalDate, QueryFilterOperator.Neq, null),
-                                               new FilterDescription(ElementProperties.DeviceSessionStatus, QueryFilterOperator.Neq, 2),
-                                               new FilterDescription(ElementProperties.DeviceReference, QueryFilterOperator.Eq, false));
+                return new FilterAndExpression(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, QueryFilterOperator.Neq, null),
+                                               new FilterDescription(ElementProperties.CVD_CONTAINER_PENDING_STATE, QueryFilterOperator.Neq, 2),
+                                               new FilterDescription(ElementProperties.CVD_IS_REFERENCE, QueryFilterOperator.Eq, false));
             }
         }
 
@@ -144,7 +144,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.DeviceReference, QueryFilterOperator.Eq, true));
+                    new FilterDescription(ElementProperties.CVD_IS_REFERENCE, QueryFilterOperator.Eq, true));
             }
         }
 
@@ -157,8 +157,8 @@ namespace Web.Management.Core.Utils
             {
                 // Reference devices whose archival date equals null; both terms must match.
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.DeviceReference, QueryFilterOperator.Eq, true),
-                    new FilterDescription(ElementProperties.DeviceArchivalDate, QueryFilterOperator.Eq, null));
+                    new FilterDescription(ElementProperties.CVD_IS_REFERENCE, QueryFilterOperator.Eq, true),
+                    new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, QueryFilterOperator.Eq, null));
             }
         }
 
@@ -172,7 +172,7 @@ namespace Web.Management.Core.Utils
             {
                 // Base layer type 0; AppLayers uses 1 on the same property.
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.BaseLayerType, QueryFilterOperator.Eq, 0));
+                    new FilterDescription(ElementProperties.BASE_IMAGE_LAYER_TYPE, QueryFilterOperator.Eq, 0));
             }
         }
 
@@ -184,7 +184,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.BaseLayerType, QueryFilterOperator.Eq, 1));
+                    new FilterDescription(ElementProperties.BASE_IMAGE_LAYER_TYPE, QueryFilterOperator.Eq, 1));
             }
         }
 
@@ -199,7 +199,7 @@ namespace Web.Management.Core.Utils
                 // The job status is compared as a byte, so the value is cast to byte; the other
                 // task filters use the same cast.
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.JobRecordStatus, QueryFilterOperator.Eq, (byte)4));
+                    new FilterDescription(ElementProperties.TASK_STATUS, QueryFilterOperator.Eq, (byte)4));
             }
         }
 
@@ -211,7 +211,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.JobRecordStatus, QueryFilterOperator.Eq, (byte)0));
+                    new FilterDescription(ElementProperties.TASK_STATUS, QueryFilterOperator.Eq, (byte)0));
             }
         }
 
@@ -223,7 +223,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.JobRecordStatus, QueryFilterOperator.Eq, (byte)1));
+                    new FilterDescription(ElementProperties.TASK_STATUS, QueryFilterOperator.Eq, (byte)1));
             }
         }
 
@@ -237,7 +237,7 @@ namespace Web.Management.Core.Utils
                 // The property name is used as it stands by callers, so renaming it changes the
                 // public surface.
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.JobRecordStatus, QueryFilterOperator.Eq, (byte)2));
+                    new FilterDescription(ElementProperties.TASK_STATUS, QueryFilterOperator.Eq, (byte)2));
             }
         }
 
@@ -249,7 +249,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.JobRecordStatus, QueryFilterOperator.Eq, (byte)3));
+                    new FilterDescription(ElementProperties.TASK_STATUS, QueryFilterOperator.Eq, (byte)3));
             }
         }
 
@@ -261,7 +261,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.AssignmentStatus, QueryFilterOperator.Eq, 0));
+                    new FilterDescription(ElementProperties.ASSIGNMENT_STATUS, QueryFilterOperator.Eq, 0));
             }
         }
 
@@ -273,7 +273,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.AssignmentStatus, QueryFilterOperator.Eq, 1));
+                    new FilterDescription(ElementProperties.ASSIGNMENT_STATUS, QueryFilterOperator.Eq, 1));
             }
         }
 
@@ -285,7 +285,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.AssignmentStatus, QueryFilterOperator.Eq, 2));
+                    new FilterDescription(ElementProperties.ASSIGNMENT_STATUS, QueryFilterOperator.Eq, 2));
             }
         }
 
@@ -297,7 +297,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.AssignmentStatus, QueryFilterOperator.Eq, 3));
+                    new FilterDescription(ElementProperties.ASSIGNMENT_STATUS, QueryFilterOperator.Eq, 3));
             }
         }
 
@@ -309,7 +309,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.AssignmentStatus, QueryFilterOperator.Eq, 4));
+                    new FilterDescription(ElementProperties.ASSIGNMENT_STATUS, QueryFilterOperator.Eq, 4));
             }
         }
 
@@ -321,7 +321,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.AssignmentStatus, QueryFilterOperator.Eq, 5));
+                    new FilterDescription(ElementProperties.ASSIGNMENT_STATUS, QueryFilterOperator.Eq, 5));
             }
         }
 
@@ -333,7 +333,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.AssignmentStatus, QueryFilterOperator.Eq, 6));
+                    new FilterDescription(ElementProperties.ASSIGNMENT_STATUS, QueryFilterOperator.Eq, 6));
             }
         }
 
@@ -345,7 +345,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.AssignmentStatus, QueryFilterOperator.Eq, 7));
+                    new FilterDescription(ElementProperties.ASSIGNMENT_STATUS, QueryFilterOperator.Eq, 7));
             }
         }
 
@@ -358,7 +358,7 @@ namespace Web.Management.Core.Utils
             {
                 // Value 8 is not covered by any assignment filter here.
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.AssignmentStatus, QueryFilterOperator.Eq, 9));
+                    new FilterDescription(ElementProperties.ASSIGNMENT_STATUS, QueryFilterOperator.Eq, 9));
             }
         }
 
@@ -372,7 +372,7 @@ namespace Web.Management.Core.Utils
             {
                 // Compares against the enum value itself rather than an integer.
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.EventSeverity, QueryFilterOperator.Eq, EventSeverity.Critical));
+                    new FilterDescription(ElementProperties.EVENT_SEVERITY, QueryFilterOperator.Eq, EventSeverity.Critical));
             }
         }
 
@@ -384,7 +384,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.EventSeverity, QueryFilterOperator.Eq, EventSeverity.Warning));
+                    new FilterDescription(ElementProperties.EVENT_SEVERITY, QueryFilterOperator.Eq, EventSeverity.Warning));
             }
         }
 
@@ -396,7 +396,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.EventSeverity, QueryFilterOperator.Eq, EventSeverity.Info));
+                    new FilterDescription(ElementProperties.EVENT_SEVERITY, QueryFilterOperator.Eq, EventSeverity.Info));
             }
         }
 
@@ -408,7 +408,7 @@ namespace Web.Management.Core.Utils
             get
             {
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.EventSeverity, QueryFilterOperator.Eq, EventSeverity.Detailed));
+                    new FilterDescription(ElementProperties.EVENT_SEVERITY, QueryFilterOperator.Eq, EventSeverity.Detailed));
             }
         }
 

@@ -31,8 +31,8 @@ namespace Web.Management.Services.Rvm
       // Only the exact string "ASC" sorts ascending; anything else, null included, sorts
       // descending.
       var sortDirection = gridParams.Dir == "ASC"
-        ? ElementsOrder.Ascending
-        : ElementsOrder.Descending;
+        ? ElementsOrder.ASCENDING
+        : ElementsOrder.DESCENDING;
       var sortExpression = new SortDescription(gridParams.Sort, sortDirection);
       var pageProperties = new PageProperties
       {

@@ -361,7 +361,7 @@ namespace Web.Management.Services.Rvm.Ver1_0
         pp.Filter.FilterDescriptions[0].Value = prefix;
         pp.PageIndex = page;
         // Results come sorted by entity name, ascending.
-        pp.SortDescription = new SortDescription(ElementProperties.AdEntityPropertyName, ElementsOrder.Ascending);
+        pp.SortDescription = new SortDescription(ElementProperties.AdEntityPropertyName, ElementsOrder.ASCENDING);
         return proxy.NextActiveDirectoryUsersAndGroups(pp);
       }
     }
