@@ -117,6 +117,14 @@ namespace Ralsalia.Common.Filter
     public static class FilterExpressions
     {
         /// <summary>
+        /// An expression of the one description.
+        /// </summary>
+        public static FilterAndExpression Single(FilterDescription description)
+        {
+            return And(description);
+        }
+
+        /// <summary>
         /// An AND expression of the given descriptions; with none, an empty one to which the parts
         /// are added.
         /// </summary>
