@@ -132,8 +132,8 @@ namespace Web.Management.MirageApi.Core
                 var pvdId = containerInfo.PvdId.Id;
                 var result = results[pvdId];
                 logger.DebugFormat("Updated cvd {0} state:{1}", pvdId, containerInfo.State);
-                if ((!allow && containerInfo.State == default(ContainerState))
-                    || (allow && containerInfo.State != default(ContainerState)))
+                if ((!allow && (ContainerMode)containerInfo.State == default(ContainerMode))
+                    || (allow && (ContainerMode)containerInfo.State != default(ContainerMode)))
                 {
                     result.Success = false;
                     result.Result = pvdId;

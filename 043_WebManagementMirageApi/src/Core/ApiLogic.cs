@@ -4,15 +4,15 @@ using System.Linq;
 using System.ServiceModel;
 using System.Web;
 
+using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Web.Common;
-using Web.Common.Api;
-using Web.Management.MirageApi.Common.Session;
 using Web.Management.MirageApi.Faults;
+using Web.Management.MirageApi.Porting.Methods;
 using Web.Management.MirageApi.Query;
 using Web.Management.MirageApi.Types;
 
@@ -91,7 +91,7 @@ namespace Web.Management.MirageApi.Core
 		/// 200.
 		/// </summary>
 		private static QueryResult RunQuery<TA>(QueryDefinition query, Func<IAdminApi, PageProperties, QueryPage<TA>> pageGetter, SortDescription sort = null, int pageSize = 200) 
-			where TA : AbstractElement
+			where TA : class
 		{
 			var filterExpression = TypesConverter.ToFilterExpression(query.Filter);
 			var queryPage = Get(api => QueryUtil.BringPage(p => pageGetter(api, p), filterExpression, query.Page, sort, null, pageSize));
@@ -257,7 +257,7 @@ namespace Web.Management.MirageApi.Core
 		{
 			var filterExpression = TypesConverter.ToFilterExpression(query.Filter);
 
-			SortDescription sortDescription = new SortDescription(ElementProperties.CvdId, ElementsOrder.Asc);
+			SortDescription sortDescription = new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING);
 			var queryPage = QueryUtil.BringPage(api.NextCvdsMigrationDownloadOnlyStatuses, filterExpression, query.Page, sortDescription, null, 200);
 
 			var queryResult = TypesConverter.ParseQueryPage(queryPage);
@@ -364,11 +364,11 @@ namespace Web.Management.MirageApi.Core
 		{
 			var events = new List<ClientEvent>();
 
-			var sort = new SortDescription(ElementProperties.AgentTime, ElementsOrder.Desc);
+			var sort = new SortDescription(ElementProperties.EVENT_LASTDATE, ElementsOrder.DESCENDING);
 
 			var eventTypeFilter = FilterExpressions.Or(
-				new FilterDescription(ElementProperties.EventType, QueryFilterOperator.Eq, (long) EventType.AllFilesUpdated),
-				new FilterDescription(ElementProperties.EventType, QueryFilterOperator.Eq, (long) EventType.ImageUpdated)
+				new FilterDescription(ElementProperties.EVENT_TYPE, QueryFilterOperator.Eq, (long) ClientEventType.CLIENT_PROGRESS),
+				new FilterDescription(ElementProperties.EVENT_TYPE, QueryFilterOperator.Eq, (long) ClientEventType.JOIN_DOMAIN)
 				);
 
 			// The loop body always runs at least once. The only caller here passes a non-empty
@@ -380,14 +380,14 @@ namespace Web.Management.MirageApi.Core
 				FilterExpression[] filters =
 				{
 					eventTypeFilter,
-					FilterExpressions.Single(new FilterDescription(ElementProperties.EventCvdId, QueryFilterOperator.In, currentIds))
+					FilterExpressions.Single(new FilterDescription(ElementProperties.EVENT_CVD_ID, QueryFilterOperator.In, currentIds))
 				};
 
 				bool stoppedDueToLimit;
 				// Reads pages of 1000 events, up to 10 pages, so one chunk yields at most 10000
 				// events. When that cap is hit, the events gathered so far are kept and the
 				// remaining chunks are not queried at all.
-				var eventsPage = QueryUtil.BringPages(api.NextEvents, FilterExpressions.And(filters), out stoppedDueToLimit, sort, null, 1000, 10);
+				var eventsPage = QueryUtil.BringPages(api.NextEvents, FilterExpressions.And(new FilterDescription[0], filters), out stoppedDueToLimit, sort, null, 1000, 10);
 				logger.DebugFormat("Get_Event receives response from management server");
 				events.AddRange(eventsPage.Select(TypesConverter.ParseEvent));
 
@@ -508,7 +508,7 @@ namespace Web.Management.MirageApi.Core
 			var filterExpression = FilterExpressions.Single(
 				new FilterDescription
 				{
-					Field = (int)ElementProperties.CollectionId,
+					Field = (int)ElementProperties.COLLECTION_ID,
 					Operator = QueryFilterOperator.Eq,
 					Value = (int)collectionId.IdValue
 				});
@@ -517,8 +517,8 @@ namespace Web.Management.MirageApi.Core
 			// record rather than from the request. That object is then used for the member query.
 			QueryPage<Ralsalia.Management.Common.CollectionInfo> queryPage = Get(api => QueryUtil.BringPage(api.NextCollections, 
 											filterExpression, 
-											page: 1, 
-											sort: new SortDescription { SortBy = ElementProperties.CollectionId }, 
+											pageIndex: 1, 
+											sort: new SortDescription { SortBy = ElementProperties.COLLECTION_ID }, 
 											pageSize: 200));
 
 			// A missing page, an empty page, or a null CollectionId all mean the collection is
@@ -532,7 +532,7 @@ namespace Web.Management.MirageApi.Core
 			// This first pass only produces the page of member CVD ids and the paging data. The
 			// elements are replaced with full CVD details below, while the paging values from this
 			// pass are kept.
-			var result = RunQuery(query, (a, p) => a.NextCollectionCvds(id, p), new SortDescription { SortBy = ElementProperties.CvdId });
+			var result = RunQuery(query, (a, p) => a.NextCollectionCvds(id, p), new SortDescription { SortBy = ElementProperties.CVD_ID });
 
 			var cvdIds = result.Elements.Select(e => (object)((CvdDetails)e).Id.IdValue).ToArray();
 
@@ -551,8 +551,8 @@ namespace Web.Management.MirageApi.Core
 		/// </summary>
 		private static QueryResult QueryCvdWithIds(object[] cvdIds)
 		{
-			SortDescription sort = new SortDescription(ElementProperties.CvdId, ElementsOrder.Asc);
-			FilterExpression filterExpression = FilterExpressions.Single(new FilterDescription(ElementProperties.CvdId, QueryFilterOperator.In, cvdIds));
+			SortDescription sort = new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING);
+			FilterExpression filterExpression = FilterExpressions.Single(new FilterDescription(ElementProperties.CVD_ID, QueryFilterOperator.In, cvdIds));
 
 			QueryPage<CvdAppLayerInfo> queryPage = Get(a => QueryUtil.BringPage(p => a.NextCvdAppLayers(p), filterExpression, 1, sort, pageSize: 200));
 			QueryResult queryResult = TypesConverter.ParseQueryPage(queryPage);
@@ -659,19 +659,19 @@ namespace Web.Management.MirageApi.Core
 			FilterExpression filterHideDeletedCvds = FilterExpressions.Single(
 				new FilterDescription
 					{
-						Field = (int)ElementProperties.AssignmentCvdDeleted,
+						Field = (int)ElementProperties.ASSIGNMENT_OBSOLETE,
 						Operator = QueryFilterOperator.Eq,
 						Value = false
 					});
 			if (query.Filter != null)
 			{
-				filterHideDeletedCvds = new FilterAndExpression(TypesConverter.ToFilterExpression(query.Filter), filterHideDeletedCvds);
+				filterHideDeletedCvds = FilterExpressions.And(TypesConverter.ToFilterExpression(query.Filter), filterHideDeletedCvds);
 			}
 
 			// Sorted by assignment id ascending so that paging through the results is
 			// deterministic.
 			QueryPage<Ralsalia.Common.SerializedObjects.AssignmentInfo> queryPage = QueryUtil.BringPage(api.NextAssignments, filterHideDeletedCvds, query.Page,
-				new SortDescription(ElementProperties.AssignmentId, ElementsOrder.Asc), null, 200);
+				new SortDescription(ElementProperties.ASSIGNMENT_ID, ElementsOrder.ASCENDING), null, 200);
 			logger.DebugFormat("AssignmentQuery receives response from management server");
 			QueryResult queryResult = TypesConverter.ParseQueryPage(queryPage);
 

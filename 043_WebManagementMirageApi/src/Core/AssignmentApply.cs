@@ -90,12 +90,12 @@ namespace Web.Management.MirageApi.Core
             var commonFilters = FilterExpressions.Or(
                 this.downloadOnlyAssignmentTypes.Select(
                     v => new FilterDescription(
-                        ElementProperties.AssignmentType, QueryFilterOperator.Eq, v))
+                        ElementProperties.ASSIGNMENT_TYPE, QueryFilterOperator.Eq, v))
                 .ToArray());
             var notDeletedFilter = FilterExpressions.Single(
-                new FilterDescription(ElementProperties.AssignmentDeleted, QueryFilterOperator.Eq, false));
+                new FilterDescription(ElementProperties.ASSIGNMENT_OBSOLETE, QueryFilterOperator.Eq, false));
             var successfulFilter = FilterExpressions.Single(
-                new FilterDescription(ElementProperties.AssignmentProgressState, QueryFilterOperator.Eq, 3));
+                new FilterDescription(ElementProperties.ASSIGNMENT_STATUS, QueryFilterOperator.Eq, 3));
             return onlyCompleted
                        ? FilterExpressions.And(commonFilters, notDeletedFilter, successfulFilter)
                        : FilterExpressions.And(commonFilters, notDeletedFilter);

@@ -96,8 +96,8 @@ namespace Web.Management.MirageApi.Core
 
         private static bool IsAutoSuspended(int mode)
         {
-            return mode == (int)CvdAutoSuspendMode.DueToUntention ||
-                   mode == (int)CvdAutoSuspendMode.DueToParentBackup;
+            return mode == (int)ContainerMode.AutoSuspending ||
+                   mode == (int)ContainerMode.AutoSuspended;
         }
 
         /// <summary>

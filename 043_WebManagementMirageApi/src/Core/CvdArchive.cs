@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using Web.Management.MirageApi.Faults;
 using Web.Management.MirageApi.Types;
+using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
@@ -176,7 +177,7 @@ namespace Web.Management.MirageApi.Core
             do
             {
                 var subset = idValues.Take<object>(CvdArchive.PageSize).ToArray();
-                var filterIn = new FilterDescription(ManagementCvdInfo.ManagementCvdFields.Id, QueryFilterOperator.In, subset);
+                var filterIn = new FilterDescription(ElementProperties.CVD_ID, QueryFilterOperator.In, subset);
 
                 var properties = new PageProperties()
                 {
@@ -234,14 +235,14 @@ namespace Web.Management.MirageApi.Core
         {
             var idValues = cvdIds.Select(cvdId => (long)cvdId.IdValue).ToArray();
             var taskInfos = new List<TaskInfo>();
-            var filterArchive = new FilterDescription(TaskInfo.TaskInfoFields.Task, QueryFilterOperator.Eq, (byte)ETaskType.ArchiveCvd);
+            var filterArchive = new FilterDescription(ElementProperties.TASK_NAME, QueryFilterOperator.Eq, (byte)Ralsalia.Common.SerializedObjects.TaskName.ArchiveCvd);
             FilterExpression filterType = FilterExpressions.Single(filterArchive);
             do
             {
                 var subset = idValues.Take<long>(CvdArchive.PageSize);
                 // The brackets stop id 4 matching inside entities such as "(14)" or "(40)".
                 var entities = subset.Select(id => string.Format("({0})", id)).ToArray();
-                var filterCvdDevices = entities.Select(entry => new FilterDescription(TaskInfo.TaskInfoFields.Entity, QueryFilterOperator.Contains, entry)).ToArray();
+                var filterCvdDevices = entities.Select(entry => new FilterDescription(ElementProperties.TASK_ENTITY, QueryFilterOperator.Contains, entry)).ToArray();
                 FilterExpression filterId = FilterExpressions.Or(filterCvdDevices);
 
                 var pageIndex = 1;

@@ -8,6 +8,9 @@ using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Logger;
 using Ralsalia.Management.Common;
+using Ralsalia.Common;
+using AssignmentStatus = Ralsalia.Common.SerializedObjects.AssignmentStatus;
+using ImageVersion = Ralsalia.Common.SerializedObjects.ImageVersion;
 
 namespace Web.Management.MirageApi.Core
 {
@@ -28,7 +31,7 @@ namespace Web.Management.MirageApi.Core
         public static IEnumerable<ManagementCvdInfo> GetCvdsFromId(IEnumerable<Id> cvdIds, IAdminApi api, int pageSize = 500)
         {
             // pageSize is not passed on; the paging is left to BatchOperationUtil.
-            return BatchOperationUtil.GetEntitiesFromId(cvdIds, api.NextPvds);
+            return BatchOperationUtil.GetEntitiesFromId(cvdIds, api.NextPvds, ElementProperties.CVD_ID);
         }
 
         /// <summary>
@@ -97,7 +100,7 @@ namespace Web.Management.MirageApi.Core
                 throw new ArgumentException(string.Format(Strings.BaseLayerNotExist, CommonUtil.ImageIdStr(baseLayerImageId)), "baseLayerImageId");
             }
             // The image exists but is some other kind of layer.
-            if (info.LayerType != LayerType.BaseImage)
+            if (info.LayerType != LayerType.Base)
             {
                 throw new ArgumentException(string.Format(Strings.NotBaseLayer, CommonUtil.ImageIdStr(baseLayerImageId)), "baseLayerImageId");
             }
@@ -131,7 +134,7 @@ namespace Web.Management.MirageApi.Core
             try
             {
                 // Restricts the query to image type 1; any image of another type is not matched.
-                var layerTypeFilter = new FilterDescription(BaseImageProperties.ImageType, QueryFilterOperator.Eq, 1);
+                var layerTypeFilter = new FilterDescription(ElementProperties.BASE_IMAGE_LAYER_TYPE, QueryFilterOperator.Eq, 1);
                 // Sends up to 500 identifiers per request and asks for one page of 500, so each
                 // request can hold every match for its batch. For example, 1200 ids take three
                 // requests of 500, 500 and 200.
@@ -141,13 +144,13 @@ namespace Web.Management.MirageApi.Core
                     var currentIds = imageIdentifiers.Take(500);
                     foreach (var imageIdentifier in currentIds)
                     {
-                        var idFilter = new FilterDescription(BaseImageProperties.BaseImageId, QueryFilterOperator.Eq, imageIdentifier.ID);
-                        var versionFilter = new FilterDescription(BaseImageProperties.LayerVersion, QueryFilterOperator.Eq, imageIdentifier.Version);
+                        var idFilter = new FilterDescription(ElementProperties.BASE_IMAGE_ID, QueryFilterOperator.Eq, imageIdentifier.ID);
+                        var versionFilter = new FilterDescription(ElementProperties.BASE_IMAGE_VERSION, QueryFilterOperator.Eq, imageIdentifier.Version);
                         fes.Add(FilterExpressions.And(idFilter, versionFilter));
                     }
                     var page = new PageProperties   // page that filters base images with type In Layer and proper identifiers.
                     {
-                        Filter = FilterExpressions.And(FilterExpressions.Single(layerTypeFilter), FilterExpressions.Or(fes.ToArray())),
+                        Filter = FilterExpressions.And(FilterExpressions.Single(layerTypeFilter), FilterExpressions.Or(new FilterDescription[0], fes)),
                         PageIndex = 1,
                         PageSize = 500
                     };
@@ -240,7 +243,7 @@ namespace Web.Management.MirageApi.Core
                 var pvdOperationResult = cvdOperationResults[pvdId];
                 // Any of the three failed states marks the device as failed, and the fault text
                 // lists the failed assignments.
-                var actualFailed = info.Where(a => a.Status == AssignmentStatus.Failed || a.Status == AssignmentStatus.FailedRollbackDone || a.Status == AssignmentStatus.FailedRollbackFailed).ToList();
+                var actualFailed = info.Where(a => a.Status == (int)AssignmentStatus.Rejected || a.Status == (int)AssignmentStatus.Blocked || a.Status == (int)AssignmentStatus.Cancelled).ToList();
                 if (actualFailed.Any())
                 {
                     pvdOperationResult.Success = false;
@@ -253,8 +256,8 @@ namespace Web.Management.MirageApi.Core
         private static IEnumerable<AssignmentInfo> QueryAssignments(TaskInfo task, IAdminApi api, ILogger logger)
         {
             // Dereferences task, so a null task throws a NullReferenceException here.
-            var taskFilter = new FilterDescription(AssignmentProperties.TaskId, QueryFilterOperator.Eq, task.TaskId.Id);
-            var idSorter = new SortDescription(AssignmentProperties.TaskId);
+            var taskFilter = new FilterDescription(ElementProperties.ASSIGNMENT_TASK_ID, QueryFilterOperator.Eq, task.TaskId.Id);
+            var idSorter = new SortDescription { SortBy = ElementProperties.ASSIGNMENT_TASK_ID };
 
             logger.DebugFormat("Before calling NextAssignments from management server");
             bool total;

@@ -91,7 +91,7 @@ namespace Web.Management.MirageApi.Core
                 while (tempDevices.Any())
                 {
                     var batchQueryDevices = tempDevices.Take(QueryPageSize).ToArray();
-                    var filterExp = FilterExpressions.Single(new FilterDescription(ElementProperties.ContainerId, QueryFilterOperator.In, (object)batchQueryDevices));
+                    var filterExp = FilterExpressions.Single(new FilterDescription(ElementProperties.CONTAINER_ID, QueryFilterOperator.In, (object)batchQueryDevices));
 
                     // Only page 1 is read, sized QueryPageSize, because a slice never holds more
                     // ids than that.

@@ -4,7 +4,6 @@ namespace Web.Management.MirageApi.Core
     using System.Collections.Generic;
     using System.Linq;
     using Faults;
-    using Util;
     using Ralsalia.Common.Logger;
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Management.Common;

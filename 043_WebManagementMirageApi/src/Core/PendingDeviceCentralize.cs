@@ -6,7 +6,6 @@ namespace Web.Management.MirageApi.Core
     using Ralsalia.Common.Logger;
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Management.Common;
-    using Util;
     using Faults;
 
     using General = Web.Management.MirageApi.Types;
@@ -135,7 +134,7 @@ namespace Web.Management.MirageApi.Core
                     if (results.ContainsKey(id))
                     {
                         // check if device WinPe 32bit OS or not
-                        if (pendingDevice.OsVersion == (int)ManagementOsVersions.WinPe32)
+                        if (pendingDevice.OsVersion == (int)OSVersion.WinPe)
                         {
                             // Result entries keep their fault; only successful centralization
                             // later clears it.

@@ -322,12 +322,12 @@ namespace Web.Management.MirageApi.Core
                     // one page always covers the whole chunk.
                     var page = pageIds.Take(QueryPageSize).ToArray();
                     
-                    var queryPage = api.NextContainers(ContainerType.PendingVirtualDesktop,
+                    var queryPage = api.NextContainers(ContainerType.Pending,
                         new PageProperties
                         {
                             Filter =
                                 FilterExpressions.Single(new FilterDescription(
-                                                                ElementProperties.Id,
+                                                                ElementProperties.CONTAINER_ID,
                                                                 QueryFilterOperator.In,
                                                                 page)),
                             PageIndex = 1,

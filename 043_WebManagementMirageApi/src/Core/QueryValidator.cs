@@ -80,8 +80,8 @@ namespace Web.Management.MirageApi.Core
                 throw new ArgumentException(string.Format(Strings.InvalidFilterType, filter.GetType().Name), QueryDefinitionArgument);
             }
 
-            // Invalid is rejected even when it appears in the allowed list.
-            if (valueFilter.Field != FilterField.Invalid && filters.AllowedFilterField.Contains(valueFilter.Field))
+            // NULL is rejected even when it appears in the allowed list.
+            if (valueFilter.Field != FilterField.NULL && filters.AllowedFilterField.Contains(valueFilter.Field))
             {
                 ValidateValueFilterType(valueFilter);
                 return;

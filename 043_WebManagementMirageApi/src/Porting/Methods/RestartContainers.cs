@@ -6,6 +6,7 @@ using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
+using Web.Management.MirageApi.Core;
 using Web.Management.MirageApi.Faults;
 using Web.Management.MirageApi.Types;
 
