@@ -151,7 +151,7 @@ namespace Ralsalia.Common.Filter
         /// <summary>
         /// An expression of the one description.
         /// </summary>
-        public static FilterExpression Single(FilterDescription description)
+        public static FilterAndExpression Single(FilterDescription description)
         {
             return And(description);
         }
