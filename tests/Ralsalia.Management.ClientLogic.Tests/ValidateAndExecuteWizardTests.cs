@@ -1,9 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.ServiceModel;
 using Management.ClientCommon;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Wizards;
 using Moq;
+using Ralsalia.Common;
+using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Xunit;
@@ -69,6 +72,25 @@ namespace Ralsalia.Management.ClientLogic.Tests
             warned.Force(true);
             wizard.Raise(w => w.Committing += null);
             Assert.Equal(new long[] { 2, 3 }, LibrarySetOn());
+        }
+
+        [Fact]
+        public void ARefusedCommitIsExplainedAndTheWizardCloses()
+        {
+            ApplyDriverLibrary(Result(1, true));
+            console.Api.Setup(a => a.SetDriverLibrary(It.IsAny<IList<PvdId>>())).Throws(new FaultException<ManagementServerFaultCode>(
+                new ManagementServerFaultCode(ServerEventMajorCode.GENERAL_ERROR, ServerEventMinorCode.ASSIGN_CVD_IN_PROGRESS)));
+
+            wizard.Raise(w => w.Committing += null);
+
+            console.Snapin.Verify(s => s.ShowErrorDialog(ManagementStrings.PriorAssignmentIsAlreadyInProgress(), ManagementStrings.AssignError()));
+            wizard.Verify(w => w.Close());
+
+            console.Api.Setup(a => a.SetDriverLibrary(It.IsAny<IList<PvdId>>())).Throws(new FaultException<ManagementServerFaultCode>(
+                new ManagementServerFaultCode(ServerEventMajorCode.GENERAL_ERROR, ServerEventMinorCode.VOLUME_NOT_EMPTY)));
+            wizard.Raise(w => w.Committing += null);
+
+            console.Snapin.Verify(s => s.ShowErrorDialog(It.IsAny<string>(), It.IsAny<string>()), Times.Exactly(2));
         }
     }
 }
