@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using System.Linq;
+using Management.ClientCommon.Presenters;
+using Moq;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Management.ClientLogic.Presentation;
+using Ralsalia.Management.ClientLogic.Views;
+using Ralsalia.Management.Common;
+using Xunit;
+
+namespace Ralsalia.Management.ClientLogic.Tests
+{
+    public class CvdListPresenterTests
+    {
+        private readonly Console console = new Console();
+        private readonly Mock<ICVDListViewBase> view = new Mock<ICVDListViewBase> { DefaultValue = DefaultValue.Mock };
+
+        public CvdListPresenterTests()
+        {
+            console.PlaceUnderNode(view);
+            new BaseCvdListPresenter(view.Object, console.Api.Object, new Mock<IPagingModel<ManagementCvdInfo>> { DefaultValue = DefaultValue.Mock }.Object, null);
+        }
+
+        private static ManagementCvdInfo Cvd(long id, ContainerMode mode, DesktopState state)
+        {
+            return new ManagementCvdInfo
+            {
+                PvdId = new PvdId(id),
+                ContainerState = (int)mode,
+                Status = new ContainerServiceStatusInfo { State = (int)state }
+            };
+        }
+
+        [Fact]
+        public void RemovingSkipsSuspendedDevicesAndAsksAgainForOnesBeingRestored()
+        {
+            view.Setup(v => v.ShowConfirmActionMessage()).Returns(true);
+            console.Snapin.Setup(s => s.ShowConfirmActionMessage(It.IsAny<string>(), It.IsAny<string>())).Returns(false);
+
+            view.Raise(v => v.RemoveAction += null, (IList<ManagementCvdInfo>)new List<ManagementCvdInfo>
+            {
+                Cvd(1, ContainerMode.Resumed, DesktopState.Idle),
+                Cvd(2, ContainerMode.ManuallySuspended, DesktopState.Idle),
+                Cvd(3, ContainerMode.Resumed, DesktopState.Restore)
+            });
+
+            console.Snapin.Verify(s => s.ShowErrorDialog(It.IsAny<string>(), It.IsAny<string>()), Times.Once());
+            console.Snapin.Verify(s => s.ShowConfirmActionMessage(It.IsAny<string>(), It.IsAny<string>()), Times.Once());
+            console.Api.Verify(a => a.RemovePvdsInfos(It.Is<IList<ManagementCvdInfo>>(c => c.Select(i => i.PvdId.Id).SequenceEqual(new long[] { 1 }))));
+        }
+    }
+}
