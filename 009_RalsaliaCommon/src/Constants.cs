@@ -42,7 +42,9 @@ namespace Ralsalia.Common
         Rebase,
         Restore,
         Provisioning,
-        None
+        None,
+        StreamingIgnition,
+        Prefetch
     }
 
     public enum BcdReady
@@ -71,5 +73,15 @@ namespace Ralsalia.Common
         /// are kept.
         /// </summary>
         public static readonly FileSystem.FileSystemId CvdStagingAreaFileSystemId = new FileSystem.FileSystemId(1);
+
+        /// <summary>
+        /// The task id of work that runs on its own, with no task the administrator sees.
+        /// </summary>
+        public static readonly SerializedObjects.TaskId TaskIdInvisibleTask = new SerializedObjects.TaskId(-1);
+
+        /// <summary>
+        /// Where the management server keeps its local MongoDB files unless told otherwise.
+        /// </summary>
+        public const string DefaultMongoDbLocalFolder = @"C:\Program Files\Ralsalia\Mirage Management Server\MongoDB";
     }
 }

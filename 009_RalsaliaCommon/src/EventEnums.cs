@@ -88,6 +88,8 @@ namespace Ralsalia.Common
         CONTAINER_BRANCH_REFLECTOR_ID = 400,
         CONTAINER_EXTERNAL_STATE = 401,
         CONTAINER_IP_ADDRESS_V4 = 402, 
+        CONTAINER_ARCHIVED = 403,
+        CONTAINER_FRAMEWORK_VERSION = 404,
 
         POLICY_ID = 1000,
         POLICY_NAME = 1010,
@@ -97,6 +99,7 @@ namespace Ralsalia.Common
         POLICY_REF_CVD_NUMBER = 1050,
         POLICY_DATE = 1070,
         POLICY_IMAGE_MANAGEMENT_ONLY = 1080,
+        POLICY_BUILT_IN = 1090,
 
         CVD_ID = 2000,
         CVD_NAME = 2010,
@@ -178,6 +181,7 @@ namespace Ralsalia.Common
         CVD_POLICY_ID = 2710,
         CVD_ASSIGNMENT_STATUS = 2810,
         CVD_DOWNLOAD_STATUS = 2820,
+        CVD_MIGRATION_TARGET_DOMAIN_NAME = 2830,
 
         EVENT_ID = 3000,
         EVENT_TYPE = 3010,

@@ -95,6 +95,15 @@ namespace Ralsalia.Common
             SecurityServiceError,
             CouldNotRetrieveBootInfo,
             FileNotRetrievableAtThisMoment,
+            AccinstGuidAlreadyInUse,
+            AccinstUserCannotCreateMobileId,
+            /// <summary>
+            /// The transfer completed, but a drive letter of the CVD changed meanwhile.
+            /// </summary>
+            DiskLetterChanged,
+            UploadCorrupt, UploadTooLarge, UploadFilesQuotaExceeded, UploadDirectoryTooLarge, UploadAborted,
+            TransferredAlready, DatabaseLock, CompletedAlready, FailedToApplyChanges,
+            VolumeLayerCreationFailed, VssSnapshotValidationFailed,
         };
 
         private readonly Code code;

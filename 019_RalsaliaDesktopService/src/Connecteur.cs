@@ -104,7 +104,7 @@ namespace Ralsalia.Desktop.Service
         {
             // A pending asynchronous callback means authentication is still running. Both
             // finalizers return early here because a later connect call will finish the work.
-            if (serverStatus.ErrorCode == ServerError.Code.AsynchronousCallbackPending)
+            if (serverStatus.ErrorCode == ServerError.Code.InProgress)
             {
                 logger.Debug("Agent is authenticating, doing nothing (expecting agent to call us again when " +
                              "authentication is done)");
@@ -140,14 +140,14 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         void FinalizeConnect()
         {
-            if (serverStatus.ErrorCode == ServerError.Code.AsynchronousCallbackPending)
+            if (serverStatus.ErrorCode == ServerError.Code.InProgress)
             {
                 logger.Debug("Agent is authenticating, doing nothing (expecting agent to call us again when " +
                              "authentication is done)");
                 return;
             }
 
-            if (serverStatus.ErrorCode == ServerError.Code.AuthenticationRequired)
+            if (serverStatus.ErrorCode == ServerError.Code.GatewayAuthenticationRequired)
             {
                 // Copied into a local because the lambda runs later on the main loop, and by then
                 // serverStatus may have been overwritten by another connect.
@@ -156,7 +156,7 @@ namespace Ralsalia.Desktop.Service
                 return;
             }
 
-            if (serverStatus.ErrorCode == ServerError.Code.NeedUpgrade)
+            if (serverStatus.ErrorCode == ServerError.Code.SoftwareVersionNeedUpgrade)
             {
                 HandleNeedUpgrade();
                 return;
@@ -186,7 +186,7 @@ namespace Ralsalia.Desktop.Service
                 marquee.AuthenticationUserMessage = (status as GatewayAuthRequiredError).authMessage;
 
             logger.Debug("Gateway authenticaion failed, change desktop state");
-            UpdateState(DesktopState.AwaitingReauthentication);
+            UpdateState(DesktopState.PendingUserAuthentication_Gateway);
             // Retries are scheduled only on the gateway-required path and in OnConnectFailure.
             // Every other outcome depends on a later trigger to connect again.
             ReconnectAfterInterval(Interval("reconnectIntervalMs"));
@@ -195,7 +195,7 @@ namespace Ralsalia.Desktop.Service
         public void ResetStateMachineAfterConnectingToGateway()
         {
             logger.Debug("ResetStateMachineAfterConnectingToGateway");
-            UpdateState(DesktopState.None);
+            UpdateState(DesktopState.Idle);
         }
 
         void HandleNeedUpgrade()
@@ -203,8 +203,8 @@ namespace Ralsalia.Desktop.Service
             logger.Info("HandleNeedUpgrade");
             // Upgrading is blocked while reverting or migrating. The single exception is the exact
             // combination Reverting, Migrating and Unstaged, which is treated as safe.
-            const DesktopState blockUpgradeState = DesktopState.Reverting | DesktopState.Migrating;
-            const DesktopState safeCirculatingState = DesktopState.Reverting | DesktopState.Migrating | DesktopState.Unstaged;
+            const DesktopState blockUpgradeState = DesktopState.Restore | DesktopState.Migration;
+            const DesktopState safeCirculatingState = DesktopState.Restore | DesktopState.Migration | DesktopState.Initializing;
             if ((marquee.State & blockUpgradeState) != 0 && marquee.State != safeCirculatingState)
             {
                 logger.InfoFormat("Not upgrading, because state is {0}", marquee.State);
@@ -224,7 +224,7 @@ namespace Ralsalia.Desktop.Service
         {
             // Rejected containers wait on their own configured interval instead of the general
             // reconnect interval.
-            return serverStatus.ErrorCode == ServerError.Code.ContainerRejected
+            return serverStatus.ErrorCode == ServerError.Code.RejectedContainer
                        ? Interval("rejectedContainerReconnectIntervalMs")
                        : Interval("reconnectIntervalMs");
         }
@@ -253,7 +253,7 @@ namespace Ralsalia.Desktop.Service
 
         static bool IsGatewayRelatedError(ServerError status)
         {
-            return status.ErrorCode == ServerError.Code.IdpImmediateAction
+            return status.ErrorCode == ServerError.Code.GatewayAuthenticationRequired
                    || status.IsGatewayError;
         }
 

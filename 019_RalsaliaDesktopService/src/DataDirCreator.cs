@@ -36,7 +36,7 @@ namespace Ralsalia.Desktop.Service
         {
             // Get the simulated system config directory.
             string targetPad = PathUtils.FullPath(T.Self.GetFutureSystem().SystemDirectory, ("config"));
-            T.Self.PreserveOffstageMeta(targetPad, T.Self.GetPathLore().GetPath(SpecialPath.ScratchPad));
+            T.Self.PreserveOffstageMeta(targetPad, T.Self.GetPathLore().GetPath(SpecialPath.ScratchpadPath));
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace Ralsalia.Desktop.Service
         private void CreateLocalDriverLibrary()
         {
             // Create the Windows DriverLibrary.
-            string driverStore = PathUtils.FullPath(pathLore.GetPath(SpecialPath.StaticDataFolder), "WDL");
+            string driverStore = PathUtils.FullPath(pathLore.GetPath(SpecialPath.WindowsDir), "WDL");
             win32FileSystem.CreateDirectory(driverStore);
         }
 
@@ -112,9 +112,9 @@ namespace Ralsalia.Desktop.Service
             // existed in users accounts. Specifically profile images saved as the bitmap (.bmp) 
             // format, for login sessions that aren't cached.
             // This helps delete stale (outdated) and expired content.
-            T.Self.RecursiveDirectoryDelete(pathLore.GetPath(SpecialPath.ScratchPad));
+            T.Self.RecursiveDirectoryDelete(pathLore.GetPath(SpecialPath.ScratchpadPath));
             // Create a scratch area for temporary files (e.g. during a system sandboxed session).
-            CreateDirAndCompressIfNeeded(pathLore.GetPath(SpecialPath.ScratchArea),  leastNoPropogate);
+            CreateDirAndCompressIfNeeded(pathLore.GetPath(SpecialPath.ScratchpadRoot),  leastNoPropogate);
         }
 
         private void CreateForVolume(string volume)
@@ -130,7 +130,7 @@ namespace Ralsalia.Desktop.Service
 
         private string CreateVolumeDataDir(string volume)
         {
-            char driveLetter = volume.PathVolumeLetter();
+            char driveLetter = PathUtils.PathVolumeLetter(volume);
             return T.Self.CreateDataDirRoot(driveLetter);
         }
 
@@ -175,7 +175,7 @@ namespace Ralsalia.Desktop.Service
         private HashSet<string> CollectSubdirs(string parent)
         {
             var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            IDirectoryEnumerable dirEnumerable = T.Self.GetDirectoryEnumerable(parent, "*");
+            var dirEnumerable = T.Self.GetDirectoryEnumerable(parent, "*");
             foreach (var file in dirEnumerable)
             {
                 set.Add(PathUtils.FullPath(parent, file.cFileName));
@@ -201,7 +201,7 @@ namespace Ralsalia.Desktop.Service
 
         public static string CreateDataDirRoot(char driveLetter)
         {
-            string rootFolder = driveLetter.VolumizeLetter();
+            string rootFolder = PathUtils.VolumizeLetter(driveLetter);
             // The trailing backslash marks the result as a directory path for the callers that
             // append to it.
             string path = PathUtils.FullPath(rootFolder, "Ralsalia Volume Information") + '\\';

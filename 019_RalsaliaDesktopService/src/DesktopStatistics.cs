@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Desktop.Common.Stats;
 using System.IO;
 using Ralsalia.Common;
 using System.Xml.Serialization;
@@ -59,7 +58,7 @@ namespace Ralsalia.Desktop.Service
 
         private static string StatsPath()
         {
-            var logDir = T.Self.GetPathLore().GetPath(SpecialPath.Log);
+            var logDir = T.Self.GetPathLore().GetPath(SpecialPath.MirageLogDir);
             var statsXmlPath = PathUtils.FullPath(logDir, "desktopStatistics.xml");
             return statsXmlPath;
         }

@@ -5,7 +5,6 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Shared;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Desktop.Notification;
@@ -61,8 +60,8 @@ namespace Ralsalia.Desktop.Service
             // logged and the rest continue.
             T.Self.VisitManifest(manifest, EncryptDirectoryIfNeeded);
 
-            T.Self.GetEventLogger().Log(EventLogEntryType.Information, EventCodes.MajorCode.ReadOldVersion,
-                                        EventCodes.MinorCode.ReadOldVersionSuccess,
+            T.Self.GetEventLogger().Log(EventLogEntryType.Information, EventCodes.MajorCode.FILE_LEVEL_RESTORE,
+                                        EventCodes.MinorCode.FILE_LEVEL_RESTORE_COMPLETED_SUCCESSFULLY,
                                         "");
 
             CompleteRequest(TimeMachineStatus.CreateSuccessStatus());

@@ -1,16 +1,12 @@
 using System;
 using Ralsalia.Common;
 using Ralsalia.Common.Manifest; 
-using Ralsalia.Common.PathUtilsHelpers;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Common.ThreadExtensions;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.Resources.Keys.Node;
 using Ralsalia.Agent;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Resources;
-using Ralsalia.Common.Resources.Keys.GeneralExceptions;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -89,8 +85,8 @@ namespace Ralsalia.Desktop.Service
             if (!T.Self.GetContainer().Policy.Configuration.ProtectEfsFiles &&
                 EfsUtils.IsEncryptedNode(fileEntry))
             {
-                string brief = GetMessage(DesktopMessageCode.HardLinkFix);
-                string massage = GetMessage(DesktopMessageCode.EfsGroupHasUnprotected);
+                string brief = GetMessage(DesktopMessageCode.MULTIPLE_FILE_ERRORS_DETAILS);
+                string massage = GetMessage(DesktopMessageCode.MULTIPLE_FILE_ERRORS_SKIPPING_EFS);
                 throw new EFSFileException(brief, new Exception(massage));
             }
         }

@@ -7,17 +7,15 @@ using System.Windows.Forms;
 using log4net.Config;
 
 using Ralsalia.Common;
-using Ralsalia.Common.ExceptionHandling;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Marquee;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Notification;
-using Ralsalia.Common.Configuration;
 using Ralsalia.Common.DesktopUtils;
 using System.Collections;
-using Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.Common.EventCodes;
+using Synchronizer = Ralsalia.Desktop.Common.Synchronizer;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -78,11 +76,11 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private void ReadPersistentHintData()
         {
-            MergeFlatHints(paths.GetPath(SpecialPath.HintsBackupFlat), currentHints.hints);
-            SafeReadAllHints(paths.GetPath(SpecialPath.HintsBackup), Flatten);
+            MergeFlatHints(paths.GetPath(SpecialPath.PivotHintsPath), currentHints.hints);
+            SafeReadAllHints(paths.GetPath(SpecialPath.HintsBackupPath), Flatten);
             var legacy = ToLegacy(currentHints);
 
-            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsVolatile));
+            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsPath));
             hintFile.AppendHints(legacy);
         }
 
@@ -93,7 +91,7 @@ namespace Ralsalia.Desktop.Service
         private void Flatten(Hint hint)
         {
             currentHints.hints.Add(hint.FilePath);
-            if (hint.HintType == DriverConstants.HintType.HINT_RENAME)
+            if (hint.HintType == DriverConstants.HintType.MR_HINT_TYPE_RENAME)
             {
                 currentHints.renames.Add(hint.FilePath);
             }
@@ -113,12 +111,12 @@ namespace Ralsalia.Desktop.Service
             var result = new List<Hint>();
             foreach (var hint in hintsAndRenames.hints)
             {
-                result.Add(new Hint(hint, DriverConstants.HintType.HINT_SYNC | DriverConstants.HintType.HINT_DIRTY, 0));
+                result.Add(new Hint(hint, DriverConstants.HintType.MR_HINT_TYPE_OPEN | DriverConstants.HintType.MR_HINT_TYPE_LEGACY, 0));
             }
 
             foreach (var rename in hintsAndRenames.renames)
             {
-                result.Add(new Hint(rename, DriverConstants.HintType.HINT_RENAME, 0));
+                result.Add(new Hint(rename, DriverConstants.HintType.MR_HINT_TYPE_RENAME, 0));
             }
 
             return result;
@@ -126,8 +124,8 @@ namespace Ralsalia.Desktop.Service
 
         private void DeleteAllBackupFiles()
         {
-            SafeDeleteFile(paths.GetPath(SpecialPath.HintsBackupFlat));
-            SafeDeleteFile(paths.GetPath(SpecialPath.HintsBackup));
+            SafeDeleteFile(paths.GetPath(SpecialPath.PivotHintsPath));
+            SafeDeleteFile(paths.GetPath(SpecialPath.HintsBackupPath));
         }
 
         /// <summary>
@@ -136,12 +134,12 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private void MergeAllHintsToBackup()
         {
-            using (var backupHintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsBackup)))
+            using (var backupHintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsBackupPath)))
             {
-                SafeReadAllHints(paths.GetPath(SpecialPath.HintsVolatile), backupHintFile.AppendHint);
+                SafeReadAllHints(paths.GetPath(SpecialPath.HintsPath), backupHintFile.AppendHint);
             }
 
-            win32FileSystem.DeleteFile(paths.GetPath(SpecialPath.HintsVolatile));
+            win32FileSystem.DeleteFile(paths.GetPath(SpecialPath.HintsPath));
         }
 
         /// <summary>
@@ -192,7 +190,7 @@ namespace Ralsalia.Desktop.Service
             using (new Synchronizer(lockObject))
             {
                 withdrawn = false;
-                SafeDeleteFile(paths.GetPath(SpecialPath.HintsBackup));
+                SafeDeleteFile(paths.GetPath(SpecialPath.HintsBackupPath));
                 PersistOpenHints();
             }
         }
@@ -219,7 +217,7 @@ namespace Ralsalia.Desktop.Service
 
             for (var i = 0; i < account.RefCount; ++i)
             {
-                hints.Add(new Hint(anyFileName, DriverConstants.HintType.HINT_SYNC, key));                
+                hints.Add(new Hint(anyFileName, DriverConstants.HintType.MR_HINT_TYPE_OPEN, key));                
             }
 
             if (account.FileNames.Count == 1)
@@ -229,7 +227,7 @@ namespace Ralsalia.Desktop.Service
 
             foreach (var filename in account.FileNames)
             {
-                hints.Add(new Hint(filename, DriverConstants.HintType.HINT_RENAME, key));
+                hints.Add(new Hint(filename, DriverConstants.HintType.MR_HINT_TYPE_RENAME, key));
             }
         }
 
@@ -256,7 +254,7 @@ namespace Ralsalia.Desktop.Service
             MergeAllHintsToBackup();
             MoveBackupToHints();
             ReloadHints();
-            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsVolatile));
+            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsPath));
         }
 
         /// <summary>
@@ -264,13 +262,13 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private void MoveBackupToHints()
         {
-            win32FileSystem.MoveFile(paths.GetPath(SpecialPath.HintsBackup), paths.GetPath(SpecialPath.HintsVolatile));
+            win32FileSystem.MoveFile(paths.GetPath(SpecialPath.HintsBackupPath), paths.GetPath(SpecialPath.HintsPath));
         }
 
         private void ReloadHints()
         {
             newHints = new Dictionary<ulong, HintAccount>();
-            SafeReadAllHints(paths.GetPath(SpecialPath.HintsVolatile), ProcessNewHint);
+            SafeReadAllHints(paths.GetPath(SpecialPath.HintsPath), ProcessNewHint);
         }
 
         public void Add(ICollection<Hint> hints)
@@ -310,8 +308,8 @@ namespace Ralsalia.Desktop.Service
                               hints.Count, MaxPersistedHints);
             container.SetLightScanMode();
             hintFile.Dispose();
-            SafeDeleteFile(paths.GetPath(SpecialPath.HintsVolatile));
-            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsVolatile));
+            SafeDeleteFile(paths.GetPath(SpecialPath.HintsPath));
+            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsPath));
         }
 
         /// <summary>
@@ -400,15 +398,15 @@ namespace Ralsalia.Desktop.Service
 
             switch (hint.HintType)
             {
-                case DriverConstants.HintType.HINT_SYNC:
+                case DriverConstants.HintType.MR_HINT_TYPE_OPEN:
                     AddOpenHint(hint.IndexNumber, hint.FilePath);
                     break;
 
-                case DriverConstants.HintType.HINT_CLOSE:
+                case DriverConstants.HintType.MR_HINT_TYPE_CLOSE:
                     AddCloseHint(hint.IndexNumber, hint.FilePath);
                     break;
 
-                case DriverConstants.HintType.HINT_RENAME:
+                case DriverConstants.HintType.MR_HINT_TYPE_RENAME:
                     AddRenameHint(hint.IndexNumber, hint.FilePath);
                     break;
             }
@@ -482,8 +480,8 @@ namespace Ralsalia.Desktop.Service
             // The writer must be closed before the file can be moved. The reopened volatile file
             // starts empty.
             hintFile.Dispose();
-            win32FileSystem.MoveFile(paths.GetPath(SpecialPath.HintsVolatile), paths.GetPath(SpecialPath.HintsBackup));
-            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsVolatile));
+            win32FileSystem.MoveFile(paths.GetPath(SpecialPath.HintsPath), paths.GetPath(SpecialPath.HintsBackupPath));
+            hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsPath));
         }
     }
 }

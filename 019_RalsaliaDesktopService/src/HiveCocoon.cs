@@ -2,8 +2,6 @@ using System;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Win32;
-using Ralsalia.Desktop.Tee.Container.Enumerators;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -22,7 +20,7 @@ namespace Ralsalia.Desktop.Service
 
 		public void MergeHive(string logicalPath)
 		{
-			MergeHive(logicalPath, CommitOperation.BootImage);
+			MergeHive(logicalPath, CommitOperation.DownloadImage);
 		}
 
 		public void LiveMergeHive(string logicalPath)
@@ -112,7 +110,7 @@ namespace Ralsalia.Desktop.Service
 
 			T.Self.SuperimposeImages(
 				logicalPath,
-				LayerSetContext.Old,
+				LayerSetContext.OldLayers,
 				OldHivePathFunction(operation),
 				container.ServerCvd.ActualBaseImageIdentifier,
 				container.ServerCvd.ActualLayers,
@@ -123,7 +121,7 @@ namespace Ralsalia.Desktop.Service
 		{
 			switch (operation)
 			{
-				case CommitOperation.BootImage:
+				case CommitOperation.DownloadImage:
 					return GetHivePathForOldHiveBI;
 
 				case CommitOperation.Rebase:
@@ -151,7 +149,7 @@ namespace Ralsalia.Desktop.Service
 		{
 			switch (operation)
 			{
-				case CommitOperation.BootImage:
+				case CommitOperation.DownloadImage:
 					return vssSnapshot;
 
 				case CommitOperation.Rebase:
@@ -177,7 +175,7 @@ namespace Ralsalia.Desktop.Service
 
 			T.Self.SuperimposeImages(
 				logicalPath,
-				LayerSetContext.New,
+				LayerSetContext.NewLayers,
 				GetHivePathForNewOrChangesetHive,
 				container.ServerCvd.PendingBaseImageIdentifier,
 				container.ServerCvd.PendingLayers,
@@ -204,7 +202,7 @@ namespace Ralsalia.Desktop.Service
 			
 			SuperimposeChangeSetImages(
 				logicalPath,
-				LayerSetContext.Changeset,
+				LayerSetContext.ChangesetLayers,
 				GetHivePathForNewOrChangesetHive,
 				bi,
 				changeset,
@@ -275,13 +273,13 @@ namespace Ralsalia.Desktop.Service
 
 		private IPathTranslator GetNewBiTranslator()
 		{
-			var imageInfo = new ImageInfo(container.ServerCvd.PendingBaseImageIdentifier, ImageType.Base);
+			var imageInfo = new ImageInfo(container.ServerCvd.PendingBaseImageIdentifier, ImageType.BI);
 			return T.Self.CreateSkeletonPathTranslator(imageInfo);
 		}
 
 		private IPathTranslator CreateMachinePathTranslator()
 		{
-			var imageInfo = new ImageInfo(null, ImageType.MachinePath);
+			var imageInfo = new ImageInfo(null, ImageType.Machine);
 			return T.Self.CreateSkeletonPathTranslator(imageInfo);
 		}
 
@@ -289,7 +287,7 @@ namespace Ralsalia.Desktop.Service
 		{
 			var hiveTranslator = CreateMachinePathTranslator();
 			CopyAndPrepareHive(logicalPath,
-				hiveTranslator.TranslatePath(logicalPath), CommitOperation.RestoreFromSystemBackup);
+				hiveTranslator.TranslatePath(logicalPath), CommitOperation.Restore);
 		}
 
 		public void RestoreUserDataHive(string logicalPath)
@@ -298,20 +296,20 @@ namespace Ralsalia.Desktop.Service
 			// machine path, not the logical path, is what gets passed on for preparation.
 			string machinePath = GetLocalMachineHivePath(logicalPath);
 			string volumePath = vssSnapshot.TranslatePath(machinePath);
-			CopyAndPrepareHive(machinePath, volumePath, CommitOperation.RestoreFromUserDataBackup);
+			CopyAndPrepareHive(machinePath, volumePath, CommitOperation.RestoreUserData);
 		}
 
 		private string GetLocalMachineHivePath(string logicalPath)
 		{
 			string currentHiveFilename = PathUtils.FileName(logicalPath);
-			string machineHiveFolder = PathUtils.FullPath(paths.GetPath(SpecialPath.CurrentCvd), "config");
+			string machineHiveFolder = PathUtils.FullPath(paths.GetPath(SpecialPath.SystemDir), "config");
 			return PathUtils.FullPath(machineHiveFolder, currentHiveFilename);
 		}
 
 		private void CopyAndPrepareHive(string logicalPath, string source, CommitOperation operation)
 		{
 			string currentHiveFilename = PathUtils.FileName(logicalPath);
-			string translatedPath = PathUtils.FullPath(paths.GetPath(SpecialPath.Scratchpad), currentHiveFilename);
+			string translatedPath = PathUtils.FullPath(paths.GetPath(SpecialPath.ScratchpadPath), currentHiveFilename);
 			string targetPath = translatedPath;
 			CopyFile(source, targetPath);
 			PrepareHive(logicalPath, operation);
@@ -334,7 +332,7 @@ namespace Ralsalia.Desktop.Service
 		private void PrepareHive(string logicalPath, CommitOperation operation)
 		{
 			string currentHiveFilename = PathUtils.FileName(logicalPath);
-			string translatedPath = PathUtils.FullPath(paths.GetPath(SpecialPath.Scratchpad), currentHiveFilename);
+			string translatedPath = PathUtils.FullPath(paths.GetPath(SpecialPath.ScratchpadPath), currentHiveFilename);
 			hiveReviver.PrepareHive(translatedPath, logicalPath, operation);
 		}
 
@@ -463,7 +461,7 @@ namespace Ralsalia.Desktop.Service
 		private static string TranslateToScratchpadPath(string logicalPath)
 		{
 			return PathUtils.FullPath(
-				T.Self.GetPathLore().GetPath(SpecialPath.Scratchpad),
+				T.Self.GetPathLore().GetPath(SpecialPath.ScratchpadPath),
 				PathUtils.FileName(logicalPath));
 		}
 
@@ -478,7 +476,7 @@ namespace Ralsalia.Desktop.Service
 
 		public static string GetHivePathForNewOrChangesetHive(string logicalPath, ImageIdentifier id)
 		{
-			var info = new ImageInfo(id, ImageType.Base);
+			var info = new ImageInfo(id, ImageType.BI);
 			IPathTranslator translator = T.Self.CreateSkeletonPathTranslator(info);
 			return translator.TranslatePath(logicalPath);
 		}
@@ -502,7 +500,7 @@ namespace Ralsalia.Desktop.Service
 			IPathLore paths = T.Self.GetPathLore();
 			string imageCacheHive = PathUtils.FullPath(paths.ImageCachePath(id),
 				PathUtils.UnvolumizedPath(logicalPath));
-			var info = new ImageInfo(null, ImageType.MachinePath);
+			var info = new ImageInfo(null, ImageType.Machine);
 			var machinePathTranslator = T.Self.CreateSkeletonPathTranslator(info);
 			return machinePathTranslator.TranslatePath(imageCacheHive);
 		}

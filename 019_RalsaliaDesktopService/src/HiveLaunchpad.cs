@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.Marquee;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Win32;
-using Ralsalia.Desktop.Tee.Container.Enumerators;
 using T = Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
@@ -86,7 +83,7 @@ namespace Ralsalia.Desktop.Service
 
 		private string NormalizeHivePath(string path)
 		{
-			if (marquee.State == DesktopState.CommittingNewBootImage &&
+			if (marquee.State == DesktopState.Rebase &&
 				IsInImageCache(path))
 			{
 				return ImageCachePathToNormalHivePath(path);
@@ -97,7 +94,7 @@ namespace Ralsalia.Desktop.Service
 
 		private bool IsInImageCache(string path)
 		{
-			return PathUtils.IsSubDirectory(paths.GetPath(SpecialPath.ImageCache), path);
+			return PathUtils.IsSubDirectory(paths.GetPath(SpecialPath.ImageCachePath), path);
 		}
 
 		public void ClearState()
@@ -142,12 +139,12 @@ namespace Ralsalia.Desktop.Service
 				return true;
 			}
 
-			if (marquee.State == DesktopState.MigratingMachine && IsCvdHivePath(path))
+			if (marquee.State == DesktopState.Migration && IsCvdHivePath(path))
 			{
 				return true;
 			}
 
-			if (marquee.State != DesktopState.CommittingNewBootImage)
+			if (marquee.State != DesktopState.Rebase)
 			{
 				return false;
 			}
@@ -189,24 +186,24 @@ namespace Ralsalia.Desktop.Service
 		{
 			// The Offline flag is masked off, so offline variants of a state expect the same
 			// count.
-			DesktopState noOffline = marquee.State & ~DesktopState.Offline;
+			DesktopState noOffline = marquee.State & ~DesktopState.PendingReboot;
 
 			switch (noOffline)
 			{
-				case DesktopState.FileSystemSync:
+				case DesktopState.Restore:
 					return 1;
 
-				case DesktopState.CommittingNewBootImage:
+				case DesktopState.Rebase:
 					return ExpectedHiveCountForRebase();
 
-				case DesktopState.Servicing:
-				case DesktopState.FetchingBootImage:
+				case DesktopState.DownloadImage:
+				case DesktopState.Provisioning:
 					return ExpectedHiveCountForDownloadImage();
 
 				case DesktopState.LiveAppDelivery:
 					return ExpectedHiveCountForLiveAppDelivery();
 
-				case DesktopState.MigratingMachine:
+				case DesktopState.Migration:
 					return 1;
 
 				default:
@@ -261,7 +258,7 @@ namespace Ralsalia.Desktop.Service
 			// Assumes path lies under the image cache. For example,
 			// "<cache>\img\Windows\config\SAM" becomes "Windows\config\SAM" once the first folder
 			// is dropped, and is then volumized.
-			var relativeToSuspend = PathUtils.RemoveFrontSlash(path.Substring(paths.GetPath(SpecialPath.ImageCache).Length));
+			var relativeToSuspend = PathUtils.RemoveFrontSlash(path.Substring(paths.GetPath(SpecialPath.ImageCachePath).Length));
 			if (relativeToSuspend.Length == 0) // We were passed the actual cache folder:
 			{
 				return null;

@@ -78,11 +78,11 @@ namespace Ralsalia.Desktop.Service
 				((IPrepareLiveAppLayerHive) injector).PrepareLiveAppLayerHive(changesetPath, changesetHive, T.Self.GetManifestCatalog());
 
 				// Live rules filter what the changeset may write into the running hive.
-				IHiveSieve hiveSieve = T.Self.CreateHiveSieve(changesetPath, HiveSieveRulesType.Live);
+				IHiveSieve hiveSieve = T.Self.CreateHiveSieve(changesetPath, HiveSieveRulesType.LayerApply);
 
 				// Handles are disposed before the changeset hive is unloaded by the outer using.
-				using (INativeKey mergeTarget = OpenNativeKey(mergeTargetHive, Win32Defs.RegSAM.READ | Win32Defs.RegSAM.WRITE))
-				using (INativeKey mergeFrom = OpenNativeKey(changesetHive, Win32Defs.RegSAM.READ))
+				using (INativeKey mergeTarget = OpenNativeKey(mergeTargetHive, Win32Defs.RegSAM.Read | Win32Defs.RegSAM.Write))
+				using (INativeKey mergeFrom = OpenNativeKey(changesetHive, Win32Defs.RegSAM.Read))
 				{
 					T.Self.MergeRegistry(mergeFrom, mergeTarget, hiveSieve, "");
 				}
@@ -217,7 +217,7 @@ namespace Ralsalia.Desktop.Service
 		{
 			// Base image rules filter both the subtraction and, when the changeset holds a new
 			// image, the merge.
-			IHiveSieve hiveSieve = T.Self.CreateHiveSieve(logicalPath, HiveSieveRulesType.BaseImage);
+			IHiveSieve hiveSieve = T.Self.CreateHiveSieve(logicalPath, HiveSieveRulesType.BiApply);
 
 			if(IsAppWithoutBase())
 			{
@@ -237,11 +237,11 @@ namespace Ralsalia.Desktop.Service
 				// A changeset not carrying a new base image is merged with live rules instead.
 				if (!isNewBiInChangeset)
 				{
-					hiveSieve = T.Self.CreateHiveSieve(logicalPath, HiveSieveRulesType.Live);
+					hiveSieve = T.Self.CreateHiveSieve(logicalPath, HiveSieveRulesType.LayerApply);
 				}
 
-				using (INativeKey mergeTarget = OpenNativeKey(mergeToHive, Win32Defs.RegSAM.READ | Win32Defs.RegSAM.WRITE))
-				using (INativeKey mergeFrom = OpenNativeKey(hivePatch, Win32Defs.RegSAM.READ))
+				using (INativeKey mergeTarget = OpenNativeKey(mergeToHive, Win32Defs.RegSAM.Read | Win32Defs.RegSAM.Write))
+				using (INativeKey mergeFrom = OpenNativeKey(hivePatch, Win32Defs.RegSAM.Read))
 				{
 					T.Self.MergeRegistry(mergeFrom, mergeTarget, hiveSieve, "");
 				}
@@ -272,7 +272,7 @@ namespace Ralsalia.Desktop.Service
 			// the delete list so they are kept.
 			if(IsAppWithoutBase())
 			{
-				IHiveSieve createHiveSieve = T.Self.CreateHiveSieve(logicalPath, HiveSieveRulesType.Live);
+				IHiveSieve createHiveSieve = T.Self.CreateHiveSieve(logicalPath, HiveSieveRulesType.LayerApply);
 				PruneFromDeleteList(deleteList, createHiveSieve);
 			}
 
@@ -298,8 +298,8 @@ namespace Ralsalia.Desktop.Service
 			HiveSieveRulesType hiveSieveRulesType = HiveSieve.GetHiveSieveRulesType(isBaseImage);
 			IHiveSieve sieve = T.Self.CreateHiveSieve(logicalPath, hiveSieveRulesType);
 
-			using (INativeKey superimposer = OpenNativeKey(actualSuperimposer, Win32Defs.RegSAM.READ | Win32Defs.RegSAM.WRITE))
-			using (INativeKey mergeFrom = OpenNativeKey(actualMergeFrom, Win32Defs.RegSAM.READ))
+			using (INativeKey superimposer = OpenNativeKey(actualSuperimposer, Win32Defs.RegSAM.Read | Win32Defs.RegSAM.Write))
+			using (INativeKey mergeFrom = OpenNativeKey(actualMergeFrom, Win32Defs.RegSAM.Read))
 			{
 				T.Self.MergeRegistry(mergeFrom, superimposer, sieve, "");
 			}
@@ -345,8 +345,8 @@ namespace Ralsalia.Desktop.Service
 			string actualMergeFrom = ActualKeyPath(registryPatchKey, systemHive);
 			string actualMergeTo = ActualKeyPath(registryOldKey, systemHive);
 
-			using (INativeKey mergeFrom = OpenNativeKey(actualMergeFrom, Win32Defs.RegSAM.READ))
-			using (INativeKey mergeTo = OpenNativeKey(actualMergeTo, Win32Defs.RegSAM.READ))
+			using (INativeKey mergeFrom = OpenNativeKey(actualMergeFrom, Win32Defs.RegSAM.Read))
+			using (INativeKey mergeTo = OpenNativeKey(actualMergeTo, Win32Defs.RegSAM.Read))
 			{
 				deleteList = T.Self.SubtractRegistry(mergeFrom, mergeTo, hiveSieve);
 			}
@@ -410,7 +410,7 @@ namespace Ralsalia.Desktop.Service
 				string serviceKeyPath = PathUtils.FullPath(actualSystemHivePath, "Services\\Mirage");
 
 				// Services\Mirage must exist in the staged control set or the open fails.
-				using (INativeKey serviceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, serviceKeyPath, Win32Defs.RegSAM.ALL_ACCESS))
+				using (INativeKey serviceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, serviceKeyPath, Win32Defs.RegSAM.AllAccess))
 				{
 					((IRegistryKeyValueEditor) serviceKey).SetValue(NativeRegistryValue.FromDword("StreamingModeBlock", 1));
 				}
@@ -459,7 +459,7 @@ namespace Ralsalia.Desktop.Service
 		{
 			// Upload times are reset to zero for every known commit operation; Unknown leaves them
 			// as preserved.
-			if(operation == CommitOperation.Unknown)
+			if(operation == CommitOperation.All)
 			{
 				return;
 			}
@@ -475,15 +475,15 @@ namespace Ralsalia.Desktop.Service
 			{
 				// Other operations set no run flags here, but all still record NextCommitOperation
 				// and RunPostCommitScript.
-				case CommitOperation.BreakChain:
+				case CommitOperation.Migration:
 					SetFutureConfigInt32Value("LightScan", 1);
 
 					SetFutureConfigBoolValue("RunPostMigration", true);
 
 					SetFutureConfigBoolValue("RunPostAppLayer", true);
 					break;
-				case CommitOperation.InitialReplication:
-				case CommitOperation.Continuation:
+				case CommitOperation.DownloadImage:
+				case CommitOperation.Rebase:
 					SetFutureConfigBoolValue("RunPostBI", true);
 
 					SetFutureConfigBoolValue("RunPostAppLayer", true);

@@ -9,7 +9,7 @@ using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -113,9 +113,9 @@ namespace Ralsalia.Desktop.Service
             }
             catch (Win32Exception exception)
             {
-                if ((exception.NativeErrorCode == Win32Defs.ERROR_FILE_NOT_FOUND) ||
-                    (exception.NativeErrorCode == Win32Defs.ERROR_PATH_NOT_FOUND) ||
-                    (exception.NativeErrorCode == Win32Defs.ERROR_ACCESS_DENIED))
+                if ((exception.NativeErrorCode == Ralsalia.Common.Win32Interop.Win32.ErrorFileNotFound) ||
+                    (exception.NativeErrorCode == Ralsalia.Common.Win32Interop.Win32.ErrorPathNotFound) ||
+                    (exception.NativeErrorCode == Ralsalia.Common.Win32Interop.Win32.ErrorAccessDenied))
                 {
                     logger.TraceFormat(
                         "OpenExistingFileForReadWrite: file {0} not found ({1}), returning null to server agent as expected",
@@ -232,7 +232,7 @@ namespace Ralsalia.Desktop.Service
                                                     (uint) disposition, fileAttributes);
             // The throttled stream is used only when the options ask for it; every other option
             // gets the non-throttled stream.
-            return (throttlingOptions == ThrottlingOptions.ThrottledIfApplicable) ?
+            return (throttlingOptions == ThrottlingOptions.Throttle) ?
                 Self.CreateThrottledFileStream(realPath, handle, streamAccess) :
                 Self.CreateNonThrottledFileStream(realPath, handle, streamAccess);
         }

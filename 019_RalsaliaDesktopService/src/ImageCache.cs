@@ -1,7 +1,8 @@
 using System.IO;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Desktop.T;
+using Ralsalia.Desktop.Common;
+using static Ralsalia.Desktop.T;
 using Ralsalia.Desktop.Tee;
 
 
@@ -39,7 +40,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         static void StoreHives(IImageIngredients imageIngredients, string newImageCache)
         {
-            ImageInfo info = new ImageInfo(imageIngredients.Identifier, ImageType.BaseImage);
+            ImageInfo info = new ImageInfo(imageIngredients.Identifier, ImageType.BI);
             IPathTranslator translator = Self.CreateSkeletonPathTranslator(info);
             string[] hives = Self.CreateBeeKeeper().GetBaseImageHivePaths();
 

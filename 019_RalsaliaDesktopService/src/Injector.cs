@@ -4,11 +4,9 @@ using System.Reflection;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Modal;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.SerializedObjects;
 using Ralsalia.Desktop.Tee;
 using System;
 
@@ -177,7 +175,7 @@ namespace Ralsalia.Desktop.Service
                     return 0;
                 }
 
-                string binariesPath = Self.GetPathLore().GetPath(SpecialPath.BinariesPath);
+                string binariesPath = Self.GetPathLore().GetPath(SpecialPath.ProgramDir);
                 string assemblyPath = PathUtils.FullPath(binariesPath, policy.Configuration.InjectAssemblyName);
 
                 int count = 0;
@@ -225,7 +223,7 @@ namespace Ralsalia.Desktop.Service
             // has to run even while the service is quitting.
             CheckQuitEventIfNotCancellingCommit(methodName);
 
-            string binariesPath = Self.GetPathLore().GetPath(SpecialPath.BinariesPath);
+            string binariesPath = Self.GetPathLore().GetPath(SpecialPath.ProgramDir);
             string fullAssemblyPath = PathUtils.FullPath(binariesPath, policy.Configuration.InjectAssemblyName);
 
             try
@@ -303,7 +301,7 @@ namespace Ralsalia.Desktop.Service
                 description, exception.Message, exception.InnerException);
             logger.DebugFormat("Inner Stack Trace: {0}", new StackTrace(exception.InnerException));
 
-            throw new ShimException(EventCodes.MajorCode.FAILED_INJECTION, EventCodes.MinorCode.IGNORE_V1_EVENT,
+            throw new ShimException(EventCodes.MajorCode.SHIM_EXECUTION_FAILED, EventCodes.MinorCode.NONE,
                 shortDescription, exception.InnerException);
         }
 

@@ -1,5 +1,4 @@
 using Ralsalia.Common;
-using Ralsalia.Common.Container;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Notification;
@@ -30,7 +29,7 @@ namespace Ralsalia.Desktop.Service
         {
             // Any running transfer is cancelled first so the layer download does not compete with
             // it.
-            steady.CancelTransfer(CancelSource.Agent);
+            steady.CancelTransfer(CancelSource.Undefined);
             // Sleep stays blocked until FinishLiveLayerDelivery allows it again.
             T.Self.PreventSystemSleep("preventSleepOnDownloadImage");
             T.Self.GetDownloadImageManifestMolder().MoldLiveAppDeliveryManifests();
@@ -70,7 +69,7 @@ namespace Ralsalia.Desktop.Service
                 logger.WarnFormat("OnDownloadComplete called while not in LiveAppDelivery state. Doing nothing. Error: {0}; state: {1}", serverError, marquee.State);
                 return;
             }
-            if (serverError.ErrorCode == ServerError.Code.PacketHashMismatch)
+            if (serverError.ErrorCode == ServerError.Code.FileTransferError)
             {
                 // A hash mismatch does not finish delivery; the transfer is paused and a reconnect
                 // is made.
@@ -100,7 +99,7 @@ namespace Ralsalia.Desktop.Service
             CommitLayerChanges();
 
             T.Self.CreateLogCapsule();
-            T.Self.GetMarquee().Update(DesktopState.Detached, null);
+            T.Self.GetMarquee().Update(DesktopState.Idle, null);
             T.Self.AllowSystemSleep();
             T.Self.GetThrottler().NotifyTransferEndedAndEnable();
             T.Self.GetConnecteur().EnqueueConnect();

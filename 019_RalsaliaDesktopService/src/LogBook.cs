@@ -77,8 +77,8 @@ namespace Ralsalia.Desktop.Service
         /// Both paths are read once, when the type is first used, so a path change at runtime is
         /// not picked up.
         /// </summary>
-        private static readonly string logBookPath = T.Self.GetPathLore().GetPath(SpecialPath.LogBook);
-        private static readonly string currentLogBookPath = T.Self.GetPathLore().GetPath(SpecialPath.CurLogBook);
+        private static readonly string logBookPath = T.Self.GetPathLore().GetPath(SpecialPath.LogBookPath);
+        private static readonly string currentLogBookPath = T.Self.GetPathLore().GetPath(SpecialPath.CurrentLogBookPath);
         /// <summary>
         /// Empty means there is no capsule to remove; CreateLogCapsule sets it only after a capsule
         /// has been moved and pruned.
@@ -278,10 +278,10 @@ namespace Ralsalia.Desktop.Service
         {
             // The empty prefix keeps scratchpad files under their own names in the Hives
             // subfolder.
-            LogFolder(HivesSubfolder, T.Self.GetPathLore().GetPath(SpecialPath.Scratchpad), "");
+            LogFolder(HivesSubfolder, T.Self.GetPathLore().GetPath(SpecialPath.ScratchpadPath), "");
             // Reflect operations skip the local base image hives; every other operation also
             // copies them with a ".Local" suffix.
-            if (operation != CommitOperation.Reflect) { CopyLocalHives(); }
+            if (operation != CommitOperation.LiveAppDelivery) { CopyLocalHives(); }
         }
 
         public static void LogFolder(string subfolder, string path, string prefix)
@@ -510,7 +510,7 @@ namespace Ralsalia.Desktop.Service
 
             // With overwrite set to false, an existing target makes the copy fail instead of being
             // replaced.
-            fileSystem.CopyFile(source, target, overwrite: false);
+            fileSystem.CopyFile(source, target, failIfExists: true);
         }
 
         public static void LogHardLinkStore(HardLinkStore store, string prefix)
@@ -623,7 +623,7 @@ namespace Ralsalia.Desktop.Service
                 string fullFilePath = PathUtils.FullPath(dir, hiveName);
                 // The key is opened with KEY_ALL_ACCESS before saving, so the service needs write
                 // access to HKLM.
-                using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, hiveName, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+                using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, hiveName, Win32Defs.RegSAM.AllAccess))
                 {
                     key.SaveToFile(fullFilePath);
                 }

@@ -282,13 +282,13 @@ namespace Ralsalia.Desktop.Service
             {
                 // Only UtilityWrapperException is turned into a service exception here. Any other
                 // exception passes through and out of the constructor.
-                profileLore = T.Self.CreateUserProfileLore(UserProfileLoreType.USER_LORE);
+                profileLore = T.Self.CreateUserProfileLore(UserProfileLoreType.Full);
             }
             catch (Ralsalia.Desktop.Common.UtilityWrapper.UtilityWrapperException)
             {
                 throw new DesktopServiceException(
-                    EventCodes.MajorCode.ErrorInMacroExpansion,
-                    EventCodes.MinorCode.FailedToExpandMacros);
+                    EventCodes.MajorCode.FAILED_TO_EXPAND_POLICY,
+                    EventCodes.MinorCode.MACRO_EXPANDER_FAILED_TO_QUERY_USERS);
             }
         }
 

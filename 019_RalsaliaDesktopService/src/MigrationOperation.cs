@@ -27,7 +27,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public void MigrationAction()
         {
-            steady.CancelTransfer(CancelSource.Manager);
+            steady.CancelTransfer(CancelSource.Undefined);
             
             if (ContainerLore.NeedsProvisioning(container))
             {
@@ -97,7 +97,7 @@ namespace Ralsalia.Desktop.Service
             }
             // A policy mismatch is checked before the retry rule, so it reconnects at once with no
             // retry delay.
-            if (status.ErrorCode == ServerError.Code.ManifestPolicyMismatch)
+            if (status.ErrorCode == ServerError.Code.PartialDiffOutOfSync)
             {
                 desktopService.PauseTransferAndConnect();
             }
@@ -134,7 +134,7 @@ namespace Ralsalia.Desktop.Service
             T.Self.GetEventLogger().Log(
                 System.Diagnostics.EventLogEntryType.Information, 
                 container.DeployImageOperationParams.FinishOperationMajorCode,
-                EventCodes.MinorCode.CommandExecutionCode,
+                EventCodes.MinorCode.FAILED_TO_EXECUTE_PROCESS_RETURNED_ERROR_CODE,
                 string.Empty);
 
             // Set before the restart request, so the pending commit operation is already recorded
@@ -152,7 +152,7 @@ namespace Ralsalia.Desktop.Service
         public void FinishMigrationWarmup()
         {
             container.MarkLayersWarmup();
-            steady.CancelTransfer(CancelSource.Manager);
+            steady.CancelTransfer(CancelSource.Undefined);
             T.Self.GetConnecteur().EnqueueConnect();
         }
 

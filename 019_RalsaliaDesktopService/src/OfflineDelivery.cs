@@ -10,8 +10,7 @@ using Ralsalia.Common;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Win32Interop;
-using Ralsalia.Desktop.Notification.Manager;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -60,8 +59,8 @@ namespace Ralsalia.Desktop.Service
             {
                 eventLogger.Log(
                     EventLogEntryType.Warning,
-                    EventCodes.MajorCode.LIVE_UPDATE, 
-                    EventCodes.MinorCode.CANT_DELIVER_SERVER_DATA, 
+                    EventCodes.MajorCode.STREAMING_ERROR, 
+                    EventCodes.MinorCode.STREAMING_FAILED_TO_DELIVER_FILE, 
                     string.Format("File: {0} Message: {1}", GetNodePathOrEmpty(node), e.Message));
                 Self.LogStreamingRequest("Failed to deliver {0}, message: {1}", GetNodePathOrEmpty(node), e.Message);
             }
@@ -85,7 +84,7 @@ namespace Ralsalia.Desktop.Service
         {
             logger.TraceFormat("UnlockedDeliver: {0}, targetInStaging: {1}", node.Path, targetInStaging);
             // Directories and other entry types need no delivery.
-            if (node.Type != EntryType.FILE)
+            if (node.Type != EntryType.File)
             {
                 return;
             }

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -25,7 +25,7 @@ namespace Ralsalia.Desktop.Service
         public void Reset()
         {
             Close();
-            writer = Self.CreateBinaryStreamWriter(pathLore.GetPath(SpecialPath.OFFLINE_FILE_MAP_TEMP_PATH), false);
+            writer = Self.CreateBinaryStreamWriter(pathLore.GetPath(SpecialPath.TempOfflineFileMapPath), false);
         }
 
         public void Close()
@@ -37,7 +37,7 @@ namespace Ralsalia.Desktop.Service
         {
             var result = new Dictionary<long, ManifestNode>();
             using(var reader = Self.CreateBinaryStreamReader(
-                Self.GetPathLore().GetPath(SpecialPath.OFFLINE_FILE_MAP_PATH)))
+                Self.GetPathLore().GetPath(SpecialPath.OfflineFileMapPath)))
             {
                 while (!reader.IsEndOfFile())
                 {

@@ -36,8 +36,8 @@ namespace Ralsalia.Desktop.Service
             marquee = T.Self.GetMarquee();
             fileSystem = T.Self.GetWin32FileSystem();
 
-            savedUploadManifestPath = T.Self.GetPathLore().GetPath(SpecialPath.UploadManifestFile);
-            savedNextServerManifestPath = T.Self.GetPathLore().GetPath(SpecialPath.BackupVssRevisionCurrent);
+            savedUploadManifestPath = T.Self.GetPathLore().GetPath(SpecialPath.CurrentUploadManifestPath);
+            savedNextServerManifestPath = T.Self.GetPathLore().GetPath(SpecialPath.CurrentNextServerManifestPath);
 
             if (!T.Self.IsPersistentVssSupportedAndEnabled())
             {
@@ -203,8 +203,8 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public void CleanAllPersistentIngredients()
         {
-            fileSystem.SafeDeleteFile(T.Self.GetPathLore().GetPath(SpecialPath.UploadManifestFile));
-            fileSystem.SafeDeleteFile(T.Self.GetPathLore().GetPath(SpecialPath.BackupVssRevisionCurrent));
+            fileSystem.SafeDeleteFile(T.Self.GetPathLore().GetPath(SpecialPath.CurrentUploadManifestPath));
+            fileSystem.SafeDeleteFile(T.Self.GetPathLore().GetPath(SpecialPath.CurrentNextServerManifestPath));
             volatileConfiguration.DeleteValue("UploadType");
         }
 
@@ -221,7 +221,7 @@ namespace Ralsalia.Desktop.Service
         {
             // Bit 0x1000 is masked off first, so the state counts as upload both with and without
             // that bit. It must otherwise equal exactly Backup | Upload, and any extra flag fails.
-            return (((int)T.Self.GetMarquee().State) & ~0x1000) == ((int)DesktopState.Backup | (int)DesktopState.Upload);
+            return (((int)T.Self.GetMarquee().State) & ~0x1000) == ((int)DesktopState.Action | (int)DesktopState.UploadChanges);
         }
 
         /// <summary>

@@ -1,5 +1,5 @@
 using Ralsalia.Common;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Desktop.Common;
 using System.Collections.Generic;
@@ -52,7 +52,7 @@ namespace Ralsalia.Desktop.Service
 
         private string HivePath(string hiveName)
         {
-            string suspendedRootPath = Self.GetPathLore().GetPath(SpecialPath.Suspend);
+            string suspendedRootPath = Self.GetPathLore().GetPath(SpecialPath.ScratchpadPath);
 
             return PathUtils.FullPath(suspendedRootPath, hiveName);
         }
@@ -63,7 +63,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private bool IsImageOperation(CommitOperation operation)
         {
-            return operation != CommitOperation.InitialForcedBoot1G1U;
+            return operation != CommitOperation.SetDriverLibrary;
         }
 
         /// <summary>
@@ -355,7 +355,7 @@ namespace Ralsalia.Desktop.Service
 
             if (report.ContainsErrors())
             {
-                throw new PreCommitValidationException(EventCodes.MinorCode.PreCommitValidationException, report.FormattedReport());
+                throw new PreCommitValidationException(EventCodes.MinorCode.FAILED_TO_VALIDATE_PENDING_SYSTEM, report.FormattedReport());
             }
         }
 
@@ -374,7 +374,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public static void Go(IPathTranslator futurePathTranslator, IPivotDrafter pivotDrafter, CommitOperation operation)
         {
-            if (operation == CommitOperation.PostDesktopAdapter)
+            if (operation == CommitOperation.RestoreUserData)
             {
                 new PreCommitHook().GoRestoreUserData(futurePathTranslator, pivotDrafter, operation);
                 return;

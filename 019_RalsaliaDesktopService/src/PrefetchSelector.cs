@@ -8,7 +8,7 @@ using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -168,7 +168,7 @@ namespace Ralsalia.Desktop.Service
             {
                 return;
             }
-            node.Content = ManifestContent.DataStreamed;
+            node.Content = ManifestContent.Data;
         }
 
         private bool IsUserWallpaperFile(ManifestNode node)

@@ -1,4 +1,4 @@
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Desktop.Notification;
@@ -68,7 +68,7 @@ namespace Ralsalia.Desktop.Service
 
         private void AnnounceUpgradeAndSleep()
         {
-            Self.GetSafeNotifier().Announce(Announcement.Upgrade, "");
+            Self.GetSafeNotifier().Announce(Announcement.Upgrading, "");
 
             int sleepTime = Self.GetConfiguration().GetConfigInt("preUpgradeBalloonInterval");
 
@@ -87,7 +87,7 @@ namespace Ralsalia.Desktop.Service
         {
             string args = string.Empty;
             // The bundle runs with empty arguments, and the call waits up to SelfUpgradeTimeSpan.
-            Self.ShellExecuteTillQuit(null, Common.EventCodes.MajorCode.SelfUpgrade, bundleFile, args, Operational.SelfUpgradeTimeSpan, false);
+            Self.ShellExecuteTillQuit(null, Common.EventCodes.MajorCode.UPGRADE_MIRAGE, bundleFile, args, Operational.SelfUpgradeTimeSpan, false);
         }
     }
 }

@@ -60,7 +60,7 @@ namespace Ralsalia.Desktop.Service {
 
 			
 			IWin32FileSystem fileSystem = T.Self.GetWin32FileSystem();
-			string tempMapPath = T.Self.GetPathLore().GetPath(SpecialPath.OUTLOOK_ATTACHMENT_ANALYSIS_FILE);
+			string tempMapPath = T.Self.GetPathLore().GetPath(SpecialPath.TempPstMapPath);
 			// The report is read from the snapshot path, so the parts and residue are measured
 			// against the same frozen file.
 			CreatePstAttachmentMap(GetVssPath(fileEntry.Path), tempMapPath);
@@ -225,7 +225,7 @@ namespace Ralsalia.Desktop.Service {
 		/// </summary>
 		private void AssignNopOperationUpToRoot(ManifestNode manifestNode) {
 			while (manifestNode != null && !(manifestNode is Manifest)) {
-				manifestNode.Operation = ManifestOperation.NOP;
+				manifestNode.Operation = ManifestOperation.Nop;
 				manifestNode = manifestNode.Parent;
 			}
 		}

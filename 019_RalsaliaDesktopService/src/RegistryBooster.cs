@@ -14,12 +14,12 @@ namespace Ralsalia.Desktop.Service
         public RegistryBooster()
         {
             biHives = new HashSet<string>(T.Self.CreateBeeKeeper().GetBaseImageHivePaths(), StringComparer.OrdinalIgnoreCase);
-            imageCachePath = T.Self.GetPathLore().GetPath(SpecialPath.CACHE);
+            imageCachePath = T.Self.GetPathLore().GetPath(SpecialPath.ImageCachePath);
         }
 
         public void HandleNode(ManifestNode node)
         {
-            if (node.Type != EntryType.REGISTRY_HIVE)
+            if (node.Type != EntryType.File)
                 return;
 
             // A hive under the image cache, or one listed among the base image hives (compared

@@ -1,9 +1,8 @@
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Manifest.ManifestOperations;
+using static Ralsalia.Common.Manifest.ManifestOperations;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Task;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Tee;
 using PathUtils = Ralsalia.Common.PathUtils;
@@ -46,7 +45,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public void MoldRestoreManifests()
         {
-            InitializeStateAndProgressToken(DesktopState.CalculatingRestoreImageManifests);
+            InitializeStateAndProgressToken(DesktopState.Restore_Initializing);
             MoldLocalManifest();
             progressTracker.SetCalculatingState(CalculatingSteps.Restore.Total);
             progressTracker.SetInitializingStep(CalculatingSteps.Restore.GatherIngredients);
@@ -58,7 +57,7 @@ namespace Ralsalia.Desktop.Service
 
         public void MoldRestoreUserDataManifests()
         {
-            InitializeStateAndProgressToken(DesktopState.CalculatingRestoreUserDataManifests);
+            InitializeStateAndProgressToken(DesktopState.RestoreUserData_Initializing);
             MoldLocalManifest();
             progressTracker.SetCalculatingState(CalculatingSteps.RestoreUserData.Total);
             progressTracker.SetInitializingStep(CalculatingSteps.RestoreUserData.GatherIngredients);
@@ -74,7 +73,7 @@ namespace Ralsalia.Desktop.Service
 
         public void MoldRebaseManifests()
         {
-            InitializeStateAndProgressToken(DesktopState.CalculatingRebaseManifests);
+            InitializeStateAndProgressToken(DesktopState.Rebase_Initializing);
             MoldLocalManifest();
             progressTracker.SetCalculatingState(CalculatingSteps.Rebase.Total);
             progressTracker.SetInitializingStep(CalculatingSteps.Rebase.GatherIngredients);
@@ -95,7 +94,7 @@ namespace Ralsalia.Desktop.Service
         public void GatherStreamingIngredients()
         {
             CertificateBundle certificateBundle;
-            var certificateBundlePath = T.Self.GetPathLore().GetPath(SpecialPath.CertificatesBundle);
+            var certificateBundlePath = T.Self.GetPathLore().GetPath(SpecialPath.CertificateBundlePath);
 
             try
             {
@@ -134,7 +133,7 @@ namespace Ralsalia.Desktop.Service
                 Version = container.ServerCvd.MachineVersion
             };
 
-            return new ImageInfo(cvdImageIdentifier, ImageType.Cvd);
+            return new ImageInfo(cvdImageIdentifier, ImageType.Machine);
         }
 
         private HardLinkVolumeMap SieveCvdHardLinkMapForRestore()
@@ -198,7 +197,7 @@ namespace Ralsalia.Desktop.Service
 
         private ISievePredicate CreateAlwaysOverridePredicate(IMacroExpander macroExpander)
         {
-            return T.Self.CreateSievePredicate(macroExpander, MachineSieveType.Always, container.Policy);
+            return T.Self.CreateSievePredicate(macroExpander, MachineSieveType.AlwaysOverride, container.Policy);
         }
 
         private IVolumeSievePredicate CreateRelevantVolumesPredicate()
@@ -246,20 +245,20 @@ namespace Ralsalia.Desktop.Service
         private MachineSieveType ServerMachineSieveTypeForRestore()
         {
             if (ContainerLore.SystemOnlyRestoreNeeded(container))
-                return MachineSieveType.SystemOnly;
+                return MachineSieveType.SystemOnlyRestoreServer;
 
             if (ContainerLore.NeedRestoreUserData(container))
-                return MachineSieveType.SystemPlusUserDataAllVersions;
+                return MachineSieveType.RestoreUserData;
 
-            return MachineSieveType.SystemPlusUserDataMatchingVersions;
+            return MachineSieveType.RestoreServer;
         }
 
         private MachineSieveType LocalMachineSieveTypeForRestore()
         {
             if (ContainerLore.SystemOnlyRestoreNeeded(container))
-                return MachineSieveType.System;
+                return MachineSieveType.SystemOnlyRestoreLocal;
 
-            return MachineSieveType.SystemPlusUserData;
+            return MachineSieveType.RestoreLocal;
         }
 
         private HardLinkVolumeMap FutureHardLinkMapForRebase(HardLinkVolumeMap sievedServerAndImageMap)
@@ -356,7 +355,7 @@ namespace Ralsalia.Desktop.Service
 
         private ISievePredicate HighestWinsPredicate()
         {
-            return T.Self.CreateSievePredicate(catalog.CvdMacroExpander, MachineSieveType.FullSystemPlusUserData, container.Policy);
+            return T.Self.CreateSievePredicate(catalog.CvdMacroExpander, MachineSieveType.RestoreServer, container.Policy);
         }
 
         /// <summary>
@@ -438,12 +437,12 @@ namespace Ralsalia.Desktop.Service
         {
             if (IsNonFileNode(node))
             {
-                node.Content = ManifestContent.ResidentContent;
+                node.Content = ManifestContent.Both;
                 return;
             }
 
-            node.Operation = ManifestOperation.Edit;
-            node.Content = ManifestContent.Streaming;
+            node.Operation = ManifestOperation.Update;
+            node.Content = ManifestContent.Offline;
 
             if (streamingConductor != null)
             {

@@ -6,8 +6,8 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.EventCodes;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -33,7 +33,7 @@ namespace Ralsalia.Desktop.Service
 
         public void Log(EventLogEntryType level, MajorCode majorCode, MinorCode minorCode, string message)
         {
-            Log(EventType.ErrorReport, level, majorCode, minorCode, message);
+            Log(EventType.Clients, level, majorCode, minorCode, message);
         }
 
         public void LogOperationProgress(EventLogEntryType level, MinorCode minorCode, string message)
@@ -53,7 +53,7 @@ namespace Ralsalia.Desktop.Service
             catch (Exception ex)
             {
                 logger.DebugFormat("Failed in GetOperationMajorCode {0}", ex);
-                return MajorCode.Unclassified;
+                return MajorCode.DESKTOP_SERVICE_GENERAL_ERROR;
             }
         }
 
@@ -108,15 +108,15 @@ namespace Ralsalia.Desktop.Service
             switch (level)
             {
                 case EventLogEntryType.Error:
-                    return EventSeverity.SEVERITY_ERROR;
+                    return EventSeverity.Critical;
                 case EventLogEntryType.Warning:
-                    return EventSeverity.SEVERITY_WARNING;
+                    return EventSeverity.Warning;
                 case EventLogEntryType.Information:
-                    return EventSeverity.SEVERITY_INFROMATIONAL;
+                    return EventSeverity.Info;
                 case EventLogEntryType.SuccessAudit:
-                    return EventSeverity.SEVERITY_DEBUG;
+                    return EventSeverity.Detailed;
                 default:
-                    return EventSeverity.SEVERITY_ERROR;
+                    return EventSeverity.Critical;
             }
         }
 
@@ -138,7 +138,7 @@ namespace Ralsalia.Desktop.Service
                 );
         }
 
-        private void ReportEventCallback(ServerError error, SingleEvent reportedEvent)
+        private void ReportEventCallback(Ralsalia.Common.ServerError error, SingleEvent reportedEvent)
         {
             if (error.IsSuccess)
             {

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Security.Principal;
 using Ralsalia.Agent;
 using Ralsalia.Common;
-using Ralsalia.Common.Agent;
 using Ralsalia.Common.Dedup;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Exceptions;
@@ -283,7 +282,7 @@ namespace Ralsalia.Desktop.Service
             win32FileSystem.CopyFileContent(path, realPath, true);
             EncryptIfNeeded(properties.path, realPath);
 
-            return CreationResult.Created;
+            return CreationResult.Copied;
         }
 
         private void EncryptIfNeeded(string manifestPath, string dstPath)

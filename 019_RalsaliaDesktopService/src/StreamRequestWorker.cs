@@ -7,7 +7,6 @@ using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.ServerEntities.EntityCommand;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Notification;
@@ -159,7 +158,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public void FinishStreaming()
         {
-            win32FileSystem.DeleteFile(paths.GetPath(SpecialPath.StreamingManifest));
+            win32FileSystem.DeleteFile(paths.GetPath(SpecialPath.StreamingManifestPath));
             win32FileSystem.DeleteFile(paths.GetPath(SpecialPath.StreamCancelFlag));
             manifest = null;
 
@@ -495,7 +494,7 @@ namespace Ralsalia.Desktop.Service
         {
             switch (request.type)
             {
-                case StreamRequestType.Download:
+                case StreamRequestType.DownloadRequest:
                     HandleDownloadRequest(request);
                     break;
 
@@ -680,7 +679,7 @@ namespace Ralsalia.Desktop.Service
 
                 notifier.AnnounceStreaming(PathInManifestForRequest(request),
                     request.requestorPath,
-                    StreamingAnnounceType.Error);
+                    StreamingAnnounceType.Discontinue);
 
                 streamPipe.FailStreamRequest(request);
             }
@@ -691,7 +690,7 @@ namespace Ralsalia.Desktop.Service
 
                 notifier.AnnounceStreaming(PathInManifestForRequest(request),
                     request.requestorPath,
-                    StreamingAnnounceType.BlockingStart);
+                    StreamingAnnounceType.Blocking);
 
                 // The request is added to the map before the download starts. A completion
                 // callback reaching the map first would find no requests and would leave this
@@ -716,7 +715,7 @@ namespace Ralsalia.Desktop.Service
 
                 notifier.AnnounceStreaming(PathInManifestForRequest(request),
                     request.requestorPath,
-                    StreamingAnnounceType.Error);
+                    StreamingAnnounceType.Discontinue);
             }
             else
             {
@@ -912,7 +911,7 @@ namespace Ralsalia.Desktop.Service
             {
                 string exceptionMessage = "OnDownloadFileComplete caught exception: " + exception;
                 logger.Warn(exceptionMessage);
-                eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.StreamingRequest, EventCodes.MinorCode.UnexpectedException, exceptionMessage);
+                eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.STREAMING_ERROR, EventCodes.MinorCode.NONE, exceptionMessage);
             }
         }
 
@@ -1023,7 +1022,7 @@ namespace Ralsalia.Desktop.Service
             {
                 notifier.AnnounceStreaming(path,
                     requestorToAnnounce,
-                    StreamingAnnounceType.Downloaded);
+                    StreamingAnnounceType.Completed);
             }
             else
             {
@@ -1047,7 +1046,7 @@ namespace Ralsalia.Desktop.Service
             {
                 notifier.AnnounceStreaming(path,
                     requestorToAnnounce,
-                    StreamingAnnounceType.Error);
+                    StreamingAnnounceType.Discontinue);
             }
         }
 
@@ -1066,7 +1065,7 @@ namespace Ralsalia.Desktop.Service
 
         private void LoadStreamingManifest()
         {
-            string path = paths.GetPath(SpecialPath.StreamingManifest);
+            string path = paths.GetPath(SpecialPath.StreamingManifestPath);
 
             // With no manifest file, manifest stays null, the index maps stay empty and the worker
             // runs in non-streaming mode.
@@ -1213,7 +1212,7 @@ namespace Ralsalia.Desktop.Service
         {
             using (var registyKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
                                                          "SYSTEM\\CurrentControlSet\\Services\\Mirage",
-                                                         Win32Defs.RegSAM.KEY_ALL_ACCESS)) // full read-win rights 
+                                                         Win32Defs.RegSAM.AllAccess)) // full read-win rights 
             {
                 // Removes the driver's streaming value so the driver is not left in streaming mode
                 // after a restart.

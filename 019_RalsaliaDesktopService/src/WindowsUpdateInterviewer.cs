@@ -62,7 +62,7 @@ namespace Ralsalia.Desktop.Service
                 return false;
             }
 
-            string[] renames = renamesValue.AsMultiString();
+            string[] renames = NativeRegistryValue.AsMultiString(renamesValue);
             // An empty multi-string value counts as no pending renames.
             if (renames.Length == 0)
             {
@@ -75,7 +75,7 @@ namespace Ralsalia.Desktop.Service
 
         private INativeKey OpenSubKey(string path)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.KEY_READ);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.Read);
         }
 
         private bool WindowsUpdateRebootRequired()
@@ -96,7 +96,7 @@ namespace Ralsalia.Desktop.Service
 
         private bool PendingXmlFileExists()
         {
-            var windowsDir = T.Self.GetPathLore().GetPath(SpecialPath.Windows);
+            var windowsDir = T.Self.GetPathLore().GetPath(SpecialPath.WindowsDir);
             // The leading backslash on the relative part depends on how PathUtils.FullPath joins
             // the two paths.
             var pendingXmlFile = Ralsalia.Common.PathUtils.FullPath(windowsDir, @"\winsxs\pending.xml");

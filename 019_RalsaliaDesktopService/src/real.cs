@@ -22,26 +22,18 @@ using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Win32Interop;
-using Ralsalia.Common.Win32ActiveDirectory;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Common.DesktopPolicy;
-using Ralsalia.Common.DesktopAreaSieve;
 using Ralsalia.Common.DesktopConfiguration;
 using Ralsalia.Common.DesktopUtils;
-using Ralsalia.Common.OsFamilyConfiguration;
-using Ralsalia.Common.IO;
 using Ralsalia.Common.ConfigEnvironments;
 
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Agent;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.ServiceCertificates;
-using Ralsalia.Desktop.Common.Win32Defs;
-using Ralsalia.Desktop.Common.EventCodes;
-using Ralsalia.Desktop.Common.Win32Defs.LogicalDisk;
-using Ralsalia.Desktop.Common.ManifestLeak;
-using Ralsalia.Desktop.Common.TransferProtocol;
+using static Ralsalia.Desktop.Common.Win32Defs;
+using static Ralsalia.Desktop.Common.EventCodes;
 using Ralsalia.Desktop.Notification;
+using Synchronizer = Ralsalia.Desktop.Common.Synchronizer;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -594,7 +586,7 @@ namespace Ralsalia.Desktop.Service
         public override IStreamingManifest PopulateSignatures(
             IStreamingManifest manifest, IHardLinkSteward hardLinkSteward, IProgressToken progress)
         {
-            const DesktopSupplementState state = DesktopSupplementState.MetaSignature | DesktopSupplementState.DataSignature;
+            const DesktopSupplementState state = DesktopSupplementState.SignatureScan | DesktopSupplementState.SignatureScan;
             return ManifestPedometer.WalkManifest(manifest, progress, new SignatureReader(hardLinkSteward).PopulateNode, state);
         }
 
@@ -605,7 +597,7 @@ namespace Ralsalia.Desktop.Service
         {
             manifest.SignManifest();
             HardLinkReader hardLinkData = new HardLinkReader(hardLinkSteward);
-            return ManifestPedometer.WalkManifest(manifest, progress, hardLinkData.PopulateNode, DesktopSupplementState.HardLinks);
+            return ManifestPedometer.WalkManifest(manifest, progress, hardLinkData.PopulateNode, DesktopSupplementState.HardLinkScan);
         }
 
         /// <summary>
@@ -3020,7 +3012,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public override void SupplyCredentials(string sid, string userName, string password, AuthenticateType type)
         {
-            if (type == AuthenticateType.ExternalNotification)
+            if (type == AuthenticateType.External)
             {
                 desktopService.ExternalAuthenticate(userName, password);
             }

@@ -35,7 +35,7 @@ namespace Ralsalia.Common.Filter
         }
 
         /// <summary>
-        /// True when the expression holds neither descriptions nor nested expressions.
+        /// An expression with no descriptions and no nested expressions filters nothing out.
         /// </summary>
         public bool IsEmpty()
         {
@@ -75,6 +75,18 @@ namespace Ralsalia.Common.Filter
     [DataContract]
     public class FilterAndExpression : FilterExpression
     {
+        public FilterAndExpression() { }
+
+        public FilterAndExpression(params FilterDescription[] descriptions)
+        {
+            foreach (var description in descriptions) FilterDescriptions.Add(description);
+        }
+
+        public FilterAndExpression(params FilterExpression[] expressions)
+        {
+            foreach (var expression in expressions) FilterExpressions.Add(expression);
+        }
+
         public override string ExpressionName
         {
             get { return "and"; }
@@ -85,6 +97,18 @@ namespace Ralsalia.Common.Filter
     [DataContract]
     public class FilterOrExpression : FilterExpression
     {
+        public FilterOrExpression() { }
+
+        public FilterOrExpression(params FilterDescription[] descriptions)
+        {
+            foreach (var description in descriptions) FilterDescriptions.Add(description);
+        }
+
+        public FilterOrExpression(IEnumerable<FilterExpression> expressions)
+        {
+            foreach (var expression in expressions) FilterExpressions.Add(expression);
+        }
+
         public override string ExpressionName
         {
             get { return "or"; }
@@ -117,6 +141,22 @@ namespace Ralsalia.Common.Filter
     public static class FilterExpressions
     {
         /// <summary>
+        /// An expression with no parts: it filters nothing out.
+        /// </summary>
+        public static FilterExpression Empty()
+        {
+            return new FilterAndExpression();
+        }
+
+        /// <summary>
+        /// An expression of the one description.
+        /// </summary>
+        public static FilterAndExpression Single(FilterDescription description)
+        {
+            return And(description);
+        }
+
+        /// <summary>
         /// An AND expression of the given descriptions; with none, an empty one to which the parts
         /// are added.
         /// </summary>
@@ -128,6 +168,14 @@ namespace Ralsalia.Common.Filter
         public static FilterAndExpression And(IEnumerable<FilterDescription> descriptions, IEnumerable<FilterExpression> expressions)
         {
             return Join(new FilterAndExpression(), descriptions, expressions);
+        }
+
+        /// <summary>
+        /// An AND expression of the given expressions, nested as they are.
+        /// </summary>
+        public static FilterAndExpression And(FilterExpression expression, params FilterExpression[] expressions)
+        {
+            return Join(new FilterAndExpression(), new FilterDescription[0], new[] { expression }.Concat(expressions));
         }
 
         public static FilterOrExpression Or(params FilterDescription[] descriptions)

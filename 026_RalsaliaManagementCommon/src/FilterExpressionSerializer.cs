@@ -1,12 +1,13 @@
 using System.IO;
 using System.Runtime.Serialization;
+using System.Text;
 using System.Xml;
 
 namespace Ralsalia.Common.Filter
 {
     /// <summary>
-    /// Writes a filter expression as text, in the data contract form in which filters cross the
-    /// wire, and reads it back. Stored filters and the console's change checks use this text.
+    /// The text form in which filter expressions are stored (collection and profile filters): the
+    /// expression's data contract as XML. Null and empty text stand for no filter.
     /// </summary>
     public static class FilterExpressionSerializer
     {
@@ -14,21 +15,27 @@ namespace Ralsalia.Common.Filter
 
         public static string Serialize(FilterExpression expression)
         {
-            using (var text = new StringWriter())
+            if (expression == null)
             {
-                using (var writer = XmlWriter.Create(text))
-                {
-                    serializer.WriteObject(writer, expression);
-                }
-                return text.ToString();
+                return null;
             }
+            var text = new StringBuilder();
+            using (XmlWriter writer = XmlWriter.Create(text))
+            {
+                serializer.WriteObject(writer, expression);
+            }
+            return text.ToString();
         }
 
         public static FilterExpression Deserialize(string text)
         {
-            using (var reader = XmlReader.Create(new StringReader(text)))
+            if (string.IsNullOrEmpty(text))
             {
-                return (FilterExpression)serializer.ReadObject(reader);
+                return null;
+            }
+            using (XmlReader reader = XmlReader.Create(new StringReader(text)))
+            {
+                return (FilterExpression) serializer.ReadObject(reader);
             }
         }
     }

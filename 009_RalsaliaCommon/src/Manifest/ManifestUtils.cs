@@ -1,3 +1,5 @@
+using Ralsalia.Common.FileSystem;
+
 namespace Ralsalia.Common.Manifest
 {
     /// <summary>
@@ -38,6 +40,41 @@ namespace Ralsalia.Common.Manifest
         public static void RemoveContentMeta(ref ManifestContent content)
         {
             content &= ~ManifestContent.Meta;
+        }
+
+        /// <summary>
+        /// The manifest as an in-memory tree, so that nodes can be looked up by path: an in-memory
+        /// manifest is returned as it is, a streamed one is read once into a new tree that keeps its
+        /// totals and identifier.
+        /// </summary>
+        public static IManifest ConvertManifest(IStreamingManifest manifest)
+        {
+            IManifest inMemory = manifest as IManifest;
+            if (inMemory != null)
+            {
+                return inMemory;
+            }
+
+            Manifest result = new Manifest();
+            foreach (ManifestNode node in manifest)
+            {
+                result.InsertDirectNodeCopy(node, node.Operation);
+            }
+            result.TotalFileCount = manifest.TotalFileCount;
+            result.TotalDataCount = manifest.TotalDataCount;
+            result.TotalFileSize = manifest.TotalFileSize;
+            result.TotalEncryptedFileSize = manifest.TotalEncryptedFileSize;
+            result.TotalEncryptedFileCount = manifest.TotalEncryptedFileCount;
+            result.UniqueIdentifier = manifest.UniqueIdentifier;
+            return result;
+        }
+
+        /// <summary>
+        /// Writes the manifest to the path in the binary format, node by node.
+        /// </summary>
+        public static void WriteManifest(IStreamingManifest manifest, IFileCreator fileCreator, string path)
+        {
+            ManifestOperations.CopyFromManifest(new BinaryStreamingWriteManifest(fileCreator, path), manifest, node => true);
         }
 
         public static bool IsOperationAddOrUpdate(ManifestOperation op)

@@ -44,6 +44,14 @@ namespace Ralsalia.Common.Signatures
             return CalculateSignature(System.Text.Encoding.Unicode.GetBytes(text));
         }
 
+        public static Signature CalculateSignatureFromString(string text)
+        {
+            using (SignatureCalc calc = new SignatureCalc())
+            {
+                return calc.CalculateSignature(text);
+            }
+        }
+
         /// <summary>
         /// The signature of the stream's content from its current position to its end.
         /// </summary>
@@ -75,6 +83,29 @@ namespace Ralsalia.Common.Signatures
             {
                 byte[] bytes = metaData.Serialize();
                 calc.ProcessBlock(bytes, 0, bytes.Length);
+                return calc.FinishCalculation();
+            }
+        }
+
+        /// <summary>
+        /// The signature of a stream's data from its current position, reading at most maxBytes.
+        /// </summary>
+        public static Signature CalculateSignatureFromStream(IFileStream stream, long maxBytes)
+        {
+            using (SignatureCalc calc = new SignatureCalc())
+            {
+                var buffer = new byte[64 * 1024];
+                long left = maxBytes;
+                while (left > 0)
+                {
+                    int read = stream.Read(buffer, 0, (int) Math.Min(buffer.Length, left));
+                    if (read <= 0)
+                    {
+                        break;
+                    }
+                    calc.ProcessBlock(buffer, 0, read);
+                    left -= read;
+                }
                 return calc.FinishCalculation();
             }
         }

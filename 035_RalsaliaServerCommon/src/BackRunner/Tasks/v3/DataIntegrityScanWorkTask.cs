@@ -6,7 +6,6 @@ using Ralsalia.Server.Common.BackRunner.TaskSteps;
 using Ralsalia.Server.Common.Environments;
 using System.Collections.Generic;
 using System;
-using Ralsalia.Server.Common.Commands;
 using Ralsalia.Common.Logger;
 
 
@@ -16,7 +15,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3
     /// Self-rescheduling job that cycles through the integrity steps. All of its progress lives in
     /// the serialized DataIntegritySerializableState.
     /// </summary>
-    [SerializableWorkTask(WorkTasks.DataIntegrityScanWorkTask)]
+    [SerializableWorkTask(WorkTasks.DataIntegrityScanTask)]
     public class DataIntegrityScanWorkTask : WorkTaskV3Base
     {
         private readonly DataIntegrityScanEnvironment taskEnvironment;

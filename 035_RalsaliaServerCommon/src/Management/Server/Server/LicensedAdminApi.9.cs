@@ -1,4 +1,3 @@
-using Microsoft.Web.Services3;
 using MongoDB.Bson;
 using NHibernate;
 using NHibernate.Criterion;
@@ -15,24 +14,10 @@ using Ralsalia.Common;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.Resources.SerializedObjects;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Common.Communication.Messages;
-using Ralsalia.Server.Common.Dao.Hibernate;
-using Ralsalia.Server.Common.Dao.Hibernate.Mapping;
-using Ralsalia.Server.Common.Management.Server.DesktopUtils;
-using Ralsalia.Server.Common.Management.Server.Mapping;
-using Ralsalia.Server.Common.Management.Server.Security;
-using Ralsalia.Server.Common.Management.Server.Security.Authentication;
 using Ralsalia.Server.Common.Management.Server.Server;
-using Ralsalia.Server.Common.Management.Server.Server.Reporting.ReportingServer;
 using Ralsalia.Server.Common.Management.Server.Server.Security;
-using Ralsalia.Server.Common.Management.Server.Server.Util;
-using Ralsalia.Server.Common.Management.Server.Utils;
-using Ralsalia.Server.Common.Mongo;
-using Ralsalia.Server.Common.Properties;
-using Ralsalia.Server.Common.Utils;
 using log4net;
 using Delete = Ralsalia.Server.Common.Communication.Messages.Delete;
 using ILogger = Ralsalia.Common.Logger.ILogger;
@@ -253,7 +238,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
                 // then rethrown so the caller of PublishServer sees it. WcfHost stays assigned to
                 // the unopened host.
                 logger.Fatal("Error loading Server Config", ex);
-                ManagementEnvironment.CreateServerEnvironment().EventLogger.ReportAndLogEvent(EventSeverity.Error,
+                ManagementEnvironment.CreateServerEnvironment().EventLogger.ReportAndLogEvent(EventSeverity.Critical,
                     ServerEventMajorCode.DeviceManagementServiceState, ServerEventMinorCode.ManagementServiceFailure, ex);
 
                 Console.WriteLine(ex);
