@@ -62,7 +62,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
         /// <summary>
         /// With nothing selected all three buttons are disabled. Force-all is enabled only when no
-        /// result anywhere in the list is Success.
+        /// result anywhere in the list is Passed.
         /// </summary>
         private void MaintainButtons()
         {
@@ -90,7 +90,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             bool sameStatus = true;
             foreach (AssignmentCompatibilityValidationResult validationResult in validationResults)
             {
-                // Any Success in the selection disables force and unforce and returns early,
+                // Any Passed result in the selection disables force and unforce and returns early,
                 // skipping the same-status check.
                 if (validationResult.Status == AssignmentCompatibilityValidationResult.ValidationCode.Passed)
                 {
@@ -134,7 +134,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         }
 
         /// <summary>
-        /// Success results are filtered out, so only non-approved results are forced.
+        /// Passed results are filtered out, so only non-approved results are forced.
         /// </summary>
         private void ForceAssignAllClicked(IList<AssignmentCompatibilityValidationResult> validationResults)
         {

@@ -97,7 +97,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             IList<ManagementCvdInfo> cvdInfosToRemove = new List<ManagementCvdInfo>(selected);
             foreach (ManagementCvdInfo cvdInfo in selected)
             {
-                // Suspended or staged images are skipped with an error dialog for each one, and
+                // Manually or automatically suspended images are skipped with an error dialog for each one, and
                 // the rest are still removed.
                 if (cvdInfo.ContainerState == (int)ContainerMode.ManuallySuspended || cvdInfo.ContainerState == (int)ContainerMode.AutoSuspended)
                 {

@@ -681,8 +681,8 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		}
 
         /// <summary>
-        /// Starts from every validated device and moves each one whose validation result is not
-        /// Success into the blocked list. Results whose ElementId matches no selected device are
+        /// Starts from every validated device and moves each one whose validation result has neither
+        /// passed nor been forced into the blocked list. Results whose ElementId matches no selected device are
         /// still added to blocked, and Remove on okList just does nothing for them.
         /// </summary>
         private void GetAssignmentDeviceLists(IEnumerable<ContainerId> selectedDeviceIds, out List<ContainerId> okList,
