@@ -33,6 +33,7 @@ using Ralsalia.Desktop.Common;
 using static Ralsalia.Desktop.Common.Win32Defs;
 using static Ralsalia.Desktop.Common.EventCodes;
 using Ralsalia.Desktop.Notification;
+using Synchronizer = Ralsalia.Desktop.Common.Synchronizer;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -3011,7 +3012,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public override void SupplyCredentials(string sid, string userName, string password, AuthenticateType type)
         {
-            if (type == AuthenticateType.ExternalNotification)
+            if (type == AuthenticateType.External)
             {
                 desktopService.ExternalAuthenticate(userName, password);
             }
