@@ -1278,7 +1278,7 @@ namespace Ralsalia.Server.Common.MongoServices
             CreateMaintenanceConfigFile(configPath, logPath, node.VolumePath, 40001.ToString(), GetMongoSecurityFilePath());
 
             //create temp node
-            MongoServerNode tempNode = MongoServerNode.Copy(node, port: 40001);
+            MongoServerNode tempNode = MongoServerNode.Copy(node, newPort: 40001);
             // The copy carries port 40001 so that the listening checks during start target the
             // maintenance port.
             StartMongoService(tempNode, true);
