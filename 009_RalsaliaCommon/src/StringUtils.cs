@@ -58,6 +58,44 @@ namespace Ralsalia.Common
             return s.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
+        /// <summary>
+        /// Splits a command line at white space; text in double quotes is one argument, without
+        /// its quotes: a b "c d" gives a, b and c d.
+        /// </summary>
+        public static IList<string> ParseCommandLine(string commandLine)
+        {
+            var args = new List<string>();
+            var current = new System.Text.StringBuilder();
+            bool quoted = false, inArg = false;
+            foreach (char c in commandLine)
+            {
+                if (c == '"')
+                {
+                    quoted = !quoted;
+                    inArg = true;
+                }
+                else if (char.IsWhiteSpace(c) && !quoted)
+                {
+                    if (inArg)
+                    {
+                        args.Add(current.ToString());
+                        current.Length = 0;
+                    }
+                    inArg = false;
+                }
+                else
+                {
+                    current.Append(c);
+                    inArg = true;
+                }
+            }
+            if (inArg)
+            {
+                args.Add(current.ToString());
+            }
+            return args;
+        }
+
         public static bool TryParseBool(string s, out bool result)
         {
             return bool.TryParse(s, out result);
@@ -166,6 +204,32 @@ namespace Ralsalia.Common
             string name = GetFileName(path);
             int dot = name.LastIndexOf('.');
             return dot < 0 ? string.Empty : name.Substring(dot + 1);
+        }
+
+        /// <summary>
+        /// A message as kept in the server configuration, where a line break is written as the two
+        /// characters \n, turned into the text shown to the user.
+        /// </summary>
+        public static string ConfigStringToReal(string configString)
+        {
+            return configString == null ? null : configString.Replace("\\n", Environment.NewLine);
+        }
+
+        /// <summary>
+        /// The name with every character that a file name may not hold replaced.
+        /// </summary>
+        public static string ReplaceInvalidFileNameChars(string name, char replacement)
+        {
+            char[] chars = name.ToCharArray();
+            char[] invalid = System.IO.Path.GetInvalidFileNameChars();
+            for (int i = 0; i < chars.Length; i++)
+            {
+                if (Array.IndexOf(invalid, chars[i]) >= 0)
+                {
+                    chars[i] = replacement;
+                }
+            }
+            return new string(chars);
         }
     }
 }

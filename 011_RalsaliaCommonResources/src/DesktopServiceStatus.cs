@@ -30,6 +30,14 @@ namespace Ralsalia.Common.SerializedObjects
         /// The last uploaded snapshot's time as a UTC FILETIME; 0 before the first upload.
         /// </summary>
         public long lastUploadSnapshotTime;
+        /// <summary>
+        /// The policy in force; the tray fetches its configuration when this changes.
+        /// </summary>
+        public PolicyIdentifier policyId;
+        public bool needStreaming;
+        public bool isReferenceMachine;
+        public string authenticationUserMessage;
+        public DesktopTransferProgress ignitionProgress = new DesktopTransferProgress();
 
         /// <summary>
         /// True when lastUploadSnapshotTime holds a time that a date can be made of.

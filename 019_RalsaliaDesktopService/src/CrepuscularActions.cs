@@ -1,7 +1,6 @@
 using System;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.PlatformSupport;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Tee;
 
@@ -57,7 +56,7 @@ namespace Ralsalia.Desktop.Service
 
         private bool ShouldScrubRegistryChangesOnShutdown(CommitOperation? operation, ShutdownType shutdownType)
         {
-            if (shutdownType != ShutdownType.Regular)
+            if (shutdownType != ShutdownType.NormalShutdown)
             {
                 return false;
             }
@@ -129,7 +128,7 @@ namespace Ralsalia.Desktop.Service
         private static bool IsRestoreOperation(CommitOperation? operation)
         {
             return (operation.HasValue && operation.Value == CommitOperation.Restore) ||
-                   (operation.HasValue && operation.Value == CommitOperation.RestoreSystem);
+                   (operation.HasValue && operation.Value == CommitOperation.Restore);
         }
 
         private static bool IsDownloadImageOperation(CommitOperation? operation)

@@ -10,7 +10,6 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Notification;
-using Ralsalia.Common.DesktopUtils.Shadow;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -89,17 +88,17 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private void CheckPivotBoot()
         {
-            if (win32FileSystem.FileExists(paths.GetPath(SpecialPath.PivotBootFlag)))
+            if (win32FileSystem.FileExists(paths.GetPath(SpecialPath.PivotFilePath)))
             {
                 if (container.AfterBoot)
                 {
                     T.Self.MalfunctionExit(
                         String.Format("{0} found at startup after boot!",
-                            paths.GetPath(SpecialPath.PivotBootFlag)));
+                            paths.GetPath(SpecialPath.PivotFilePath)));
                 }
                 else
                 {
-                    NormalRestart(RebootRequestType.None);
+                    NormalRestart(RebootRequestType.NeedSystemBoot);
                 }
             }
         }
@@ -155,7 +154,7 @@ namespace Ralsalia.Desktop.Service
         {
             // The rebuild callback only enqueues work, so the agent thread never runs the rebuild
             // itself.
-            agent = T.Self.CreateAgent(paths.GetPath(SpecialPath.Store), (sender, e) => OnRebuildLocalCache(sender, e));
+            agent = T.Self.CreateAgent(paths.GetPath(SpecialPath.AgentWorkDir), (sender, e) => OnRebuildLocalCache(sender, e));
             agent.WakeupCall += new EventHandler<WakeupArgs>(OnWakeup);
             agent.RestartCall += new EventHandler(OnRestart);
             agent.NetworkDisconnect += new EventHandler(OnDisconnect);
@@ -339,7 +338,7 @@ namespace Ralsalia.Desktop.Service
         {
             // A suspension during an upload pauses the transfer instead of cancelling it, and
             // reconnects at once.
-            if ((exception.Status.ErrorCode == ServerError.Code.CbrcPvdSuspended) && InUpload())
+            if ((exception.Status.ErrorCode == ServerError.Code.Suspended) && InUpload())
             {
                 logger.DebugFormat("Pause transfer after GoferException {0}", exception);
                 PauseTransferAndConnect();
@@ -351,7 +350,7 @@ namespace Ralsalia.Desktop.Service
                 CancelTransferAndConnect();
             }
 
-            else if (exception.Status.ErrorCode == ServerError.Code.RateLimit)
+            else if (exception.Status.ErrorCode == ServerError.Code.ThresholdExceeded)
             {
                 // This format string has no placeholder, so the exception text is not written to
                 // the log.
@@ -374,7 +373,7 @@ namespace Ralsalia.Desktop.Service
 
         private void HandleShimActionRequired(ShimActionRequiredException ex)
         {
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             LogEvent(EventLogEntryType.Warning, ex);
 
             if (ex.rebootRequired)
@@ -395,7 +394,7 @@ namespace Ralsalia.Desktop.Service
 
         private void HandleShimException(ShimException ex)
         {
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             LogEvent(EventLogEntryType.Warning, ex.Major, ex.Minor,
                      string.Format("{0} ({1})", ex.Message, ex.InnerException.Message));
             RunDelayedAction("failureIntervalMs", connecteur.OnTimerReconnect);
@@ -403,7 +402,7 @@ namespace Ralsalia.Desktop.Service
 
         private void HandleSnooze()
         {
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             RunDelayedAction("reconnectIntervalMs", connecteur.OnTimerReconnect);
         }
 
@@ -514,12 +513,12 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         private bool OperationInProgress()
         {
-            return (marquee.PendingRebootInvariantState != DesktopState.Sane) &&
-            (marquee.PendingRebootInvariantState != DesktopState.RemoteFailedServer) &&
-                    (marquee.PendingRebootInvariantState != DesktopState.CoreCorruption) &&
-                    (marquee.PendingRebootInvariantState != DesktopState.InternalError) &&
-                    (marquee.PendingRebootInvariantState != DesktopState.InvalidIdentity) &&
-                    (marquee.PendingRebootInvariantState != DesktopState.InvalidSoftwareVersion) &&
+            return (marquee.PendingRebootInvariantState != DesktopState.Idle) &&
+            (marquee.PendingRebootInvariantState != DesktopState.PvdNotAssigned) &&
+                    (marquee.PendingRebootInvariantState != DesktopState.Malfunction) &&
+                    (marquee.PendingRebootInvariantState != DesktopState.PendingUserAuthentication) &&
+                    (marquee.PendingRebootInvariantState != DesktopState.PvdPending) &&
+                    (marquee.PendingRebootInvariantState != DesktopState.PendingUpgrade) &&
                     (marquee.PendingRebootInvariantState != DesktopState.Suspended);
         }
 
@@ -563,7 +562,7 @@ namespace Ralsalia.Desktop.Service
             logger.InfoFormat("Policy ID changed to {0}", newPolicyIdentifier);
             T.Self.CreateDataDirAreas();
             container.LocalCvd.PolicyIdentifier = newPolicyIdentifier;
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             container.MarkLightScan();
             container.SaveLocalPvd();
 
@@ -578,7 +577,7 @@ namespace Ralsalia.Desktop.Service
 
         public void LogEvent(EventLogEntryType level, EventCodes.MajorCode majorCode, string message)
         {
-            LogEvent(level, majorCode, EventCodes.MinorCode.Unknown, message);
+            LogEvent(level, majorCode, EventCodes.MinorCode.NONE, message);
         }
 
         private void LogEvent(EventLogEntryType level, EventCodes.MajorCode majorCode, EventCodes.MinorCode minorCode, string message)
@@ -652,14 +651,14 @@ namespace Ralsalia.Desktop.Service
         private void HandleFailure(DesktopServiceException ex, int interval)
         {
             LogEvent(EventLogEntryType.Warning, ex);
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             RunDelayedAction(interval, connecteur.OnTimerReconnect);
         }
 
         private void HandleInformationalFailure(DesktopServiceException ex, int interval)
         {
             LogEvent(EventLogEntryType.Information, ex);
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             RunDelayedAction(interval, connecteur.OnTimerReconnect);
         }
 
@@ -737,7 +736,7 @@ namespace Ralsalia.Desktop.Service
         {
             CancelSnooze();
             marquee.UploadNowRequested = true;
-            if (marquee.State != DesktopState.Sane)
+            if (marquee.State != DesktopState.Idle)
             {
                 logger.InfoFormat("State is {0}, ignoring UploadNow request", marquee.State);
                 return;
@@ -753,7 +752,7 @@ namespace Ralsalia.Desktop.Service
             // ticks. Example: 3600000 ms (one hour) times 10000 ticks per ms is beyond the int
             // range.
             marquee.SnoozeUntilTicks = now.Ticks + snoozeMs * TimeSpan.TicksPerMillisecond;
-            marquee.CancelTransfer(CancelSource.User);
+            marquee.CancelTransfer(CancelSource.SnoozeUserAction);
             agent.ReportSnooze(username, snoozeMs);
             EnqueueConnect();
         }
@@ -766,9 +765,9 @@ namespace Ralsalia.Desktop.Service
 
         public static bool ShouldRetryLater(ServerError status)
         {
-            return (status.ErrorCode == ServerError.Code.CbrcInvalidUserPermissions) ||
+            return (status.ErrorCode == ServerError.Code.UserAuthenticationFailed) ||
                     (status.IsBranchReflectorRetryStatus) ||
-                    (status.ErrorCode == ServerError.Code.RateLimit);
+                    (status.ErrorCode == ServerError.Code.ThresholdExceeded);
         }
 
         public void EnqueueRebootMachine()
@@ -778,7 +777,7 @@ namespace Ralsalia.Desktop.Service
 
         public void RebootMachine()
         {
-            swanSong.NormalRestart(RebootRequestType.None);
+            swanSong.NormalRestart(RebootRequestType.NeedSystemBoot);
         }
 
         /// <summary>
@@ -788,7 +787,7 @@ namespace Ralsalia.Desktop.Service
         public void CancelTransferAndConnect()
         {
             container.RestoredServerCvd = null;
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             EnqueueConnect();
         }
 
@@ -806,7 +805,7 @@ namespace Ralsalia.Desktop.Service
         public void CancelTransferAndConnect(int interval)
         {
             container.RestoredServerCvd = null;
-            steady.CancelTransfer(CancelSource.Desktop);
+            steady.CancelTransfer(CancelSource.Undefined);
             RunDelayedAction(interval, connecteur.OnTimerReconnect);
         }
 
@@ -822,17 +821,17 @@ namespace Ralsalia.Desktop.Service
             switch (status.ErrorCode)
             {
                 case ServerError.Code.Success:
-                case ServerError.Code.UnableToLocateServer:
-                    pendingRebootVolitileState = DesktopState.Sane;
+                case ServerError.Code.ConnectFailure:
+                    pendingRebootVolitileState = DesktopState.Idle;
                     break;
 
-                case ServerError.Code.InvalidMachineIdentityKey:
-                    pendingRebootVolitileState = DesktopState.InvalidIdentity;
+                case ServerError.Code.UserAuthenticationFailed:
+                    pendingRebootVolitileState = DesktopState.PvdPending;
                     steady.ReleaseSnapshotObjects();
                     break;
 
-                case ServerError.Code.PvdRevoked:
-                    pendingRebootVolitileState = DesktopState.RemoteFailedServer;
+                case ServerError.Code.PendingRemoval:
+                    pendingRebootVolitileState = DesktopState.PvdNotAssigned;
                     marquee.RecordingLayer = false;
                     // A revoked image also drops its commit flags, last snapshot time and snapshot
                     // objects.
@@ -841,24 +840,24 @@ namespace Ralsalia.Desktop.Service
                     steady.ReleaseSnapshotObjects();
                     break;
 
-                case ServerError.Code.PvdSuspended:
+                case ServerError.Code.Suspended:
                     pendingRebootVolitileState = DesktopState.Suspended;
                     break;
 
-                case ServerError.Code.InvalidMachineSecondaryMAC:
-                    pendingRebootVolitileState = DesktopState.InternalError;
+                case ServerError.Code.PendingUserAuthentication:
+                    pendingRebootVolitileState = DesktopState.PendingUserAuthentication;
                     // This cast expects every InvalidMachineSecondaryMAC status to be a
                     // PendingAuthenticationError.
                     marquee.AuthenticationUserMessage = ((PendingAuthenticationError)status).UserMessage;
                     steady.ReleaseSnapshotObjects();
                     break;
 
-                case ServerError.Code.CoreCorruption:
-                    pendingRebootVolitileState = DesktopState.CoreCorruption;
+                case ServerError.Code.StorageCorrupted:
+                    pendingRebootVolitileState = DesktopState.Malfunction;
                     break;
 
-                case ServerError.Code.InvalidSoftwareVersion:
-                    pendingRebootVolitileState = DesktopState.InvalidSoftwareVersion;
+                case ServerError.Code.SoftwareVersionRejected:
+                    pendingRebootVolitileState = DesktopState.PendingUpgrade;
                     break;
 
                 default:
@@ -915,7 +914,7 @@ namespace Ralsalia.Desktop.Service
         {
             T.Self.GetQuitEvent().CheckQuitEvent();
             logger.InfoFormat("Invalid software version, invoking self upgrade.");
-            UpdateState(DesktopState.SoftwareSelfUpgrade);
+            UpdateState(DesktopState.PendingUpgrade);
             // During startup the upgrade itself is deferred. In both branches a retry timer is
             // set, so the action repeats until the process is replaced or stopped.
             if (container.InStartup)
@@ -956,7 +955,7 @@ namespace Ralsalia.Desktop.Service
 
         private void LogCancelCommitEvent()
         {
-            eventLogger.LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.LcRevert, "");
+            eventLogger.LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.CLIENT_PROGRESS_CANCELLING_COMMIT_AND_CONNECTING, "");
         }
 
         public void FinishRestore()

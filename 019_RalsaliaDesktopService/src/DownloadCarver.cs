@@ -4,7 +4,7 @@ using log4net.Core;
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Manifest.ManifestOperations;
+using static Ralsalia.Common.Manifest.ManifestOperations;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
 using ImageIdentifier = Ralsalia.Common.SerializedObjects.ImageIdentifier;
@@ -115,9 +115,9 @@ namespace Ralsalia.Desktop.Service
         {
             ImageInfo driverImageInfo = new ImageInfo(
                 ImageIdentifier.InvalidImageIdentifier,
-                ImageType.DriverLibraryImage)
+                ImageType.Drivers)
                 {
-                    ImageRoot = T.Self.GetPathLore().GetPath(SpecialPath.DriverLibrary)
+                    ImageRoot = T.Self.GetPathLore().GetPath(SpecialPath.LocalDriverLibraryPath)
                 };
             return driverImageInfo;
         }
@@ -131,7 +131,7 @@ namespace Ralsalia.Desktop.Service
 
             ImageInfo imageInfo = new ImageInfo(
                 ingredients.Identifier,
-                ImageType.BaseLayer);
+                ImageType.BI);
 
             return SplitImageManifest(prefetchManifest, imageInfo, ingredients.MacroExpander, sievedManifest);                                    
         }

@@ -66,14 +66,14 @@ namespace Ralsalia.Desktop.Service
 
         private static bool ShouldReportWithDetails(DesktopState state)
         {
-            return (state == DesktopState.Downloading || state == DesktopState.DownloadingCritical);
+            return (state == DesktopState.DownloadImage || state == DesktopState.Restore);
         }
         
         private static void DiskSpaceBalloonAndLogWithoutDetails(char driveLetter)
         {
-            T.Self.GetSafeNotifier().AnnounceNotEnoughDiskSpace(driveLetter.ToString(), 0, DiskSpaceIssueType.NoDetails);
-            const MajorCode adminCode = MajorCode.LocalDiskIssue;
-            const MinorCode techCode = MinorCode.InsufficientDiskSpace;
+            T.Self.GetSafeNotifier().AnnounceNotEnoughDiskSpace(driveLetter.ToString(), 0, DiskSpaceIssueType.DownloadDiskSpaceIssue);
+            const MajorCode adminCode = MajorCode.NOT_ENOUGH_DISK_SPACE;
+            const MinorCode techCode = MinorCode.NOT_ENOUGH_DISK_SPACE_TO_COMPLETE_DOWNLOAD;
             string localizedMessage = EventCode.GetDesktopMessage(NotEnoughDiskSpaceMessageId);
             string message = string.Format(localizedMessage, driveLetter.ToString().ToUpper());
             T.Self.GetEventLogger().Log(EventLogEntryType.Warning, adminCode, techCode, message);
@@ -82,8 +82,8 @@ namespace Ralsalia.Desktop.Service
         private static void DiskSpaceLogWithRequiredSize(char driveLetter, ulong requiredSizeWithThreshold)
         {
             var totalNeeded = requiredSizeWithThreshold;
-            const MajorCode adminCode = MajorCode.LocalDiskIssue;
-            const MinorCode techCode = MinorCode.InsufficientDiskSpace;
+            const MajorCode adminCode = MajorCode.NOT_ENOUGH_DISK_SPACE;
+            const MinorCode techCode = MinorCode.NOT_ENOUGH_DISK_SPACE_TO_COMPLETE_DOWNLOAD;
             string localizedMessage = EventCode.GetDesktopMessage(NotEnoughDiskSpaceRequiredSizeMessageId);
             string message = string.Format(localizedMessage, driveLetter.ToString().ToUpper(), 
                 ToMegabytes(totalNeeded));
@@ -99,9 +99,9 @@ namespace Ralsalia.Desktop.Service
             ulong extraBytesRequired = requiredSizeWithThreshold - driveFreeBytes;
             // The byte figure is passed with the NoDetails type, the same as the call that passes
             // zero.
-            T.Self.GetSafeNotifier().AnnounceNotEnoughDiskSpace(driveLetter.ToString(), extraBytesRequired, DiskSpaceIssueType.NoDetails); 
-            const MajorCode adminCode = MajorCode.LocalDiskIssue;
-            const MinorCode techCode = MinorCode.InsufficientDiskSpace;
+            T.Self.GetSafeNotifier().AnnounceNotEnoughDiskSpace(driveLetter.ToString(), extraBytesRequired, DiskSpaceIssueType.DownloadDiskSpaceIssue); 
+            const MajorCode adminCode = MajorCode.NOT_ENOUGH_DISK_SPACE;
+            const MinorCode techCode = MinorCode.NOT_ENOUGH_DISK_SPACE_TO_COMPLETE_DOWNLOAD;
             string localizedMessage = EventCode.GetDesktopMessage(NotEnoughDiskSpaceBreakdownMessageId);
             string message = string.Format(localizedMessage,
                 ToMegabytes(extraBytesRequired),
@@ -131,35 +131,35 @@ namespace Ralsalia.Desktop.Service
 
             switch (error.ErrorCode)
             {
-                case ServerError.Code.TransactionCancelled: 
-                case ServerError.Code.PolicyVersionMismatch:
-                case ServerError.Code.DestinationDestroyed:
-                case ServerError.Code.InvalidBranchReflectorImageIdentifier: 
+                case ServerError.Code.CanceledByUser: 
+                case ServerError.Code.PartialDiffOutOfSync:
+                case ServerError.Code.ArchiveNoLongerAvailable:
+                case ServerError.Code.InconsistentReflectorState: 
                     desktopService.CancelTransferAndConnect();
                     break;
 
-                case ServerError.Code.MachineAgentCorrupted: 
+                case ServerError.Code.StorageCorrupted: 
                     container.MarkLightScan();
                     desktopService.CancelTransferAndConnect();
                     break;
 
-                case ServerError.Code.TooManyRequests:
+                case ServerError.Code.ThresholdExceeded:
                     marquee.WasThrottledByServer = true;
                     desktopService.CancelTransferAndConnect(Interval("serverFailureRetryIntervalMs"));
                     break;
 
-                case ServerError.Code.IncorrectData:
+                case ServerError.Code.IncorrectManifestData:
                     HandleIncorrectManifestData();
                     break;
 
-                case ServerError.Code.SignatureMismatch:
+                case ServerError.Code.SignatureMismatchError:
                     // The cast assumes that an error with this code is always a
                     // SignatureMismatchError; otherwise it throws InvalidCastException.
                     HandleSignatureMismatchError((SignatureMismatchError)error);
                     break;
 
-                case ServerError.Code.BlobTransferTimeout:
-                case ServerError.Code.ServiceUnavailable:
+                case ServerError.Code.Timeout:
+                case ServerError.Code.RemoteStorageNotAvailable:
                     desktopService.CancelTransferAndConnect(Interval("serverFailureRetryIntervalMs"));
                     break;
 
@@ -167,7 +167,7 @@ namespace Ralsalia.Desktop.Service
                     HandleNotEnoughDiskSpace((NotEnoughDiskSpaceError)error);
                     break;
 
-                case ServerError.Code.EncryptionFailure:
+                case ServerError.Code.CannotEncryptFile:
                     HandleCannotEncryptFile();
                     break;
 
@@ -239,7 +239,7 @@ namespace Ralsalia.Desktop.Service
         private void HandleCannotEncryptFile()
         {
             string message = EventCode.GetDesktopMessage(CannotEncryptFileMessageId);
-            eventLogger.Log(EventLogEntryType.Warning, MajorCode.EncryptionFailure, MinorCode.Unknown, message);
+            eventLogger.Log(EventLogEntryType.Warning, MajorCode.FAILED_TO_ENCRYPT_FILE, MinorCode.NONE, message);
             // The abort's own error is only logged, and the reconnect below happens whether or not
             // the abort succeeds.
             T.Self.GetAgent().AbortDownload(marquee.CurrentDownloadType, CreateEndPointImageInfo(container.ServerCvd), 
@@ -263,7 +263,7 @@ namespace Ralsalia.Desktop.Service
         {
             container.MarkFailure();
             container.MarkLightScan();
-            eventLogger.Log(EventLogEntryType.Warning, MajorCode.DesktopFailure, MinorCode.Unknown, error.ToString());
+            eventLogger.Log(EventLogEntryType.Warning, MajorCode.FAILED_TO_DOWNLOAD, MinorCode.NONE, error.ToString());
             desktopService.CancelTransferAndConnect();
         }
 

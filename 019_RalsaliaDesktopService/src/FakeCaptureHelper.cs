@@ -29,7 +29,7 @@ namespace Ralsalia.Desktop.Service
 			var token = T.Self.CreateManualProgressToken();
 			// The marquee shows uploading until the upload call returns its own token, which then
 			// replaces this manual one.
-			marquee.Update(DesktopState.uploading, token);
+			marquee.Update(DesktopState.UploadChanges, token);
 
 			FakeCaptureIngredients fakeCaptureIngredients = null;
 			// A directory whose path contains "AppRecipeDirForCloudService" already holds the
@@ -73,7 +73,7 @@ namespace Ralsalia.Desktop.Service
 									}, bip
 			);
 
-			marquee.Update(DesktopState.normal, token);
+			marquee.Update(DesktopState.Idle, token);
 		}
 
 		/// <summary>
@@ -110,7 +110,7 @@ namespace Ralsalia.Desktop.Service
 		/// </summary>
 		FakeCaptureIngredients GetFakeCaptureIngredientsFromAppStackDir()
 		{
-			var preDir = T.Self.GetPathLore().GetPath(SpecialPath.VssSyncBase);
+			var preDir = T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath);
 			var fakeCaptureIngredients = new FakeCaptureIngredients();
 			SubtractMachineInventoryForAppStack(fakeCaptureIngredients, preDir);
 
@@ -163,7 +163,7 @@ namespace Ralsalia.Desktop.Service
 		T1 DeserializePostFileFromAppStack<T1>(string filename)
 		{
 			var path = PathUtils.FullPath(
-				T.Self.GetPathLore().GetPath(SpecialPath.PostVssSyncBase), filename);
+				T.Self.GetPathLore().GetPath(SpecialPath.CocatoFileCapture), filename);
 			path = PathInAppVolumeRoot(path);
 			return T.Self.XmlDeserializeObject<T1>(path);
 		}

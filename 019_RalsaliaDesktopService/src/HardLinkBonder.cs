@@ -7,8 +7,6 @@ using Ralsalia.Common;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Resources.Keys.Model;
-using Ralsalia.Common.Resources.Keys.Node.Node.Attributes;
 using Ralsalia.Desktop.Common;
 
 namespace Ralsalia.Desktop.Service
@@ -178,8 +176,8 @@ namespace Ralsalia.Desktop.Service
                     "Failed correcting future steward: {0}, master: {1}, inVss: {2}",
                     e.Message, master, inVss);
                 T.Self.GetEventLogger().Log(
-                    EventLogEntryType.Warning, EventCodes.MajorCode.HardLinkAdd,
-                    EventCodes.MinorCode.HardLinkSlaveFixFailed, master);
+                    EventLogEntryType.Warning, EventCodes.MajorCode.FAILED_TO_PROCESS_HARDLINK,
+                    EventCodes.MinorCode.NONE, master);
                 if (inVss)
                 {
                     vssSnapshot.Validate(master);

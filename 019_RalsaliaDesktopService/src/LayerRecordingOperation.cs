@@ -39,6 +39,50 @@ namespace Ralsalia.Desktop.Service
         private MachineInventory layerMachineInventory;
         private DriverBundle lastDriverBundle;
 
+        /// <summary>
+        /// The first step of recording a layer: the machine is captured into the pre folder and an
+        /// empty image is uploaded; its completion turns recording on. The app stack path skips
+        /// the pre capture.
+        /// </summary>
+        public void PreLayerRecordingAction()
+        {
+            if (!ShouldFakeAppLayer())
+            {
+                CaptureSnapshot(DesktopState.PreLayerRecording, pathLore.GetPath(SpecialPath.PreLayerRecordingPath), () => { }, Announcement.PrescanStarted);
+            }
+            EmptyUpload();
+        }
+
+        /// <summary>
+        /// The last step: the machine is captured into the post folder, the layer is worked out
+        /// against the pre capture and uploaded (or the app stack's layer is uploaded as it is).
+        /// </summary>
+        public void PostLayerRecordingAction()
+        {
+            if (ShouldFakeAppLayer())
+            {
+                UploadFakeAppLayer();
+                return;
+            }
+            CaptureSnapshot(DesktopState.PostLayerRecording, pathLore.GetPath(SpecialPath.PostLayerRecordingPath), () => { }, Announcement.PostscanStarted);
+            CalculateDeltaDir();
+            LogObjects();
+            UploadLayer();
+        }
+
+        /// <summary>
+        /// The app stack captures record only the machine objects, before and after the install.
+        /// </summary>
+        public void PreAppStackCapture()
+        {
+            CaptureObjects(pathLore.GetPath(SpecialPath.PreLayerRecordingPath), () => { });
+        }
+
+        public void PostAppStackCapture()
+        {
+            CaptureObjects(pathLore.GetPath(SpecialPath.CocatoFileCapture), () => { });
+        }
+
         public void ResumeRecordingAction()
         {
             // Resuming only sets the flag if it was cleared, then schedules a reconnect after the
@@ -75,7 +119,7 @@ namespace Ralsalia.Desktop.Service
             {
                 return T.Self.CollectValidationData();
             }
-            string officeLicensePath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PreImageDir), "officeLicenseStatus.xml");
+            string officeLicensePath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath), "officeLicenseStatus.xml");
             OfficeLicenseStatus[] oldOffice = T.Self.XmlDeserializeObject<OfficeLicenseStatus[]>(officeLicensePath);
             ValidationData validationData = T.Self.CollectValidationData();
             // Entries present in both the current and the saved pre-image list are removed,
@@ -91,7 +135,7 @@ namespace Ralsalia.Desktop.Service
                 return T.Self.CollectMachineInventory();
             }
             MachineInventory layerMachineInventory = T.Self.CollectMachineInventory();
-            return CompareInventoryToPre(layerMachineInventory, T.Self.GetPathLore().GetPath(SpecialPath.PreImageDir));
+            return CompareInventoryToPre(layerMachineInventory, T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath));
         }
 
         /// <summary>
@@ -141,7 +185,7 @@ namespace Ralsalia.Desktop.Service
             // version and reconnects.
             IProgressToken uploadProgress = T.Self.GetAgent().Upload(manifestToUpload, opener, imageInfo, OnPostUploadComplete,
                                          isEmbeddedData);
-            T.Self.GetMarquee().Update(DesktopState.PVDUpload, uploadProgress);
+            T.Self.GetMarquee().Update(DesktopState.PostLayerRecording, uploadProgress);
         }
 
         private static string AppStackDir()
@@ -197,9 +241,9 @@ namespace Ralsalia.Desktop.Service
             // Order matters: the hard link delta needs appLayerManifest from the manifest step,
             // and the hives go into the manifest only after their files have been reduced in
             // place.
-            RecreateOutputDir(T.Self.GetPathLore().GetPath(SpecialPath.LayerOutputDir));
+            RecreateOutputDir(T.Self.GetPathLore().GetPath(SpecialPath.DeltaLayerRecordingPath));
             CalculateAppLayerManifest();
-            CalculateDeltaCvdObjects(T.Self.GetPathLore().GetPath(SpecialPath.PreImageDir));
+            CalculateDeltaCvdObjects(T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath));
             CalculateHardLinkDelta();
             CalculateDeltaRegistry();
             InjectHivesInManifest();
@@ -221,14 +265,14 @@ namespace Ralsalia.Desktop.Service
 
         private void CalculateDeltaRegistry()
         {
-            string preDir = T.Self.GetPathLore().GetPath(SpecialPath.PreImageDir);
-            string postDir = T.Self.GetPathLore().GetPath(SpecialPath.PostImageDir);
+            string preDir = T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath);
+            string postDir = T.Self.GetPathLore().GetPath(SpecialPath.PostLayerRecordingPath);
             foreach (var localHive in localHives)
             {
                 string fileName = PathUtils.FileName(localHive);
                 string prePath = PathUtils.FullPath(preDir, fileName);
                 string postPath = PathUtils.FullPath(postDir, fileName);
-                var hiveSieve = T.Self.CreateHiveSieve(localHive, HiveSieveRulesType.AppLayer);
+                var hiveSieve = T.Self.CreateHiveSieve(localHive, HiveSieveRulesType.LayerCapture);
                 // The post hive file is overwritten with only the changes past the pre hive,
                 // filtered by the app layer sieve rules.
                 T.Self.SubtractRegistryHivesInPlace(postPath, prePath, hiveSieve);
@@ -261,8 +305,8 @@ namespace Ralsalia.Desktop.Service
 
         private void CalculateHardLinkDelta()
         {
-            string preDir = T.Self.GetPathLore().GetPath(SpecialPath.PreImageDir);
-            string preHardLinkPath = PathUtils.FullPath(preDir, PathUtils.FileName(pathLore.GetPath(SpecialPath.HardLinkStore)));
+            string preDir = T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath);
+            string preHardLinkPath = PathUtils.FullPath(preDir, PathUtils.FileName(pathLore.GetPath(SpecialPath.HardLinkStewardPath)));
 
             IHardLinkSteward preHardLinkSteward = T.Self.ReadHardLinkSteward(preHardLinkPath);
 
@@ -281,9 +325,9 @@ namespace Ralsalia.Desktop.Service
         private void CalculateAppLayerManifest()
         {
             // Calculate the delta manifest.
-            string manifestFileName = PathUtils.FileName(pathLore.GetPath(SpecialPath.Manifest));
-            string manifestPath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PostImageDir), manifestFileName);
-            string prePath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PreImageDir), manifestFileName);
+            string manifestFileName = PathUtils.FileName(pathLore.GetPath(SpecialPath.LocalManifestPath));
+            string manifestPath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PostLayerRecordingPath), manifestFileName);
+            string prePath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath), manifestFileName);
 
             IStreamingManifest preManifest = manifestOps.ReadStreamingManifestAndUpgradeIfNeeded(prePath);
             IStreamingManifest postManifest = manifestOps.ReadStreamingManifestAndUpgradeIfNeeded(manifestPath);
@@ -347,8 +391,8 @@ namespace Ralsalia.Desktop.Service
             // directory by file name, so these names must not clash.
             var paths = new List<string>(new [] 
                 {
-                    pathLore.GetPath(SpecialPath.Manifest),
-                    pathLore.GetPath(SpecialPath.HardLinkStore),
+                    pathLore.GetPath(SpecialPath.LocalManifestPath),
+                    pathLore.GetPath(SpecialPath.HardLinkStewardPath),
                 });
             foreach (var localHive in localHives)
             {
@@ -413,7 +457,7 @@ namespace Ralsalia.Desktop.Service
 
         private void StartCapture(DesktopState state, Announcement announceType)
         {
-            T.Self.GetSteadyState().CancelTransfer(CancelSource.PreUpload);
+            T.Self.GetSteadyState().CancelTransfer(CancelSource.Undefined);
             throttler.Disable();
             T.Self.PreventSystemSleep("preventSleepOnRefMachineUpload");
             initializingToken = T.Self.CreateManualProgressToken();
@@ -423,7 +467,7 @@ namespace Ralsalia.Desktop.Service
         private void FinishCapture()
         {
             logger.TraceFormat("FinishCapture");
-			T.Self.GetSteadyState().CancelTransfer(CancelSource.PreUpload);
+			T.Self.GetSteadyState().CancelTransfer(CancelSource.Undefined);
         }
 
         /// <summary>
@@ -437,12 +481,12 @@ namespace Ralsalia.Desktop.Service
             if (node.Type == EntryType.File)
             {
                 node.Operation = ManifestOperation.Add;
-                node.Content = ManifestContent.DataContent;
+                node.Content = ManifestContent.Data;
             }
-            else if (node.Type == EntryType.Directory || node.Type == EntryType.Hive)
+            else if (node.Type == EntryType.Directory || node.Type == EntryType.File)
             {
                 node.Operation = ManifestOperation.Add;
-                node.Content = ManifestContent.CacheContent;
+                node.Content = ManifestContent.Meta;
             }
         }
 
@@ -504,7 +548,7 @@ namespace Ralsalia.Desktop.Service
         {
             // Only communication errors are retried after the configured interval; all other
             // errors go to the general upload error handler.
-            if (error.ErrorCode == ServerError.Code.Communication)
+            if (error.ErrorCode == ServerError.Code.NetworkError)
             {
                 HandleNetworkError();
             }
@@ -520,7 +564,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public static bool IrrelevantForAppCapture(ManifestNode node)
         {
-            if (node.Operation == ManifestOperation.HiveChange)
+            if (node.Operation == ManifestOperation.MovedToBi)
             {
                 return true;
             }

@@ -87,8 +87,8 @@ namespace Ralsalia.Desktop.Service
         private void LogEventIfCommiting(bool isResume)
         {
             var progressMinorCode = isResume ?
-                EventCodes.MinorCode.DesktopServiceResumeProcessingClientOperationsEventMinorId :
-                EventCodes.MinorCode.DesktopServiceProcessingChangesEventMinorId;
+                EventCodes.MinorCode.CLIENT_PROGRESS_RESUME_INITIALIZING :
+                EventCodes.MinorCode.CLIENT_PROGRESS_INITIALIZING;
 
             if (T.Self.GetContainer().NextCommitOperation != null)
             {
@@ -204,7 +204,7 @@ namespace Ralsalia.Desktop.Service
 
         private void ScanVolumes()
         {
-            SetSupplementState(DesktopSupplementState.MoldingLocalManifest);
+            SetSupplementState(DesktopSupplementState.StructureScan);
             ResetProgressToken();
 
             // Progress totals are summed over every snapshot volume before any volume is scanned,
@@ -269,7 +269,7 @@ namespace Ralsalia.Desktop.Service
             futureFullLocalManifest = fullLocalHardLinkSteward.ProcessManifest(futureFullLocalManifest);
             logger.Info("Starting to PopulateSignatures");
             futureFullLocalManifest = T.Self.PopulateSignatures(futureFullLocalManifest, fullLocalHardLinkSteward, progress);
-            SetSupplementState(DesktopSupplementState.SavingLocalManifestSnapshot);
+            SetSupplementState(DesktopSupplementState.Calculating);
             T.Self.GetFoulSnitch().SnitchFileFouls();
         }
 
@@ -346,8 +346,8 @@ namespace Ralsalia.Desktop.Service
 
         private void ReadLastManifestInfo()
         {
-            lastManifest = SafeReadManifest(paths.GetPath(SpecialPath.LocalManifest));
-            fullLocalHardLinkSteward = SafeReadHardLinkSteward(paths.GetPath(SpecialPath.LocalHardlinkMap));
+            lastManifest = SafeReadManifest(paths.GetPath(SpecialPath.LocalManifestPath));
+            fullLocalHardLinkSteward = SafeReadHardLinkSteward(paths.GetPath(SpecialPath.HardLinkStewardPath));
         }
 
         private IHardLinkSteward SafeReadHardLinkSteward(string path)
@@ -411,7 +411,7 @@ namespace Ralsalia.Desktop.Service
 
         private ISieve CreateMachineAreaSieve()
         {
-            return T.Self.CreateMachineAreaSieve(GetPolicy(), expander, MachineSieveType.Default);
+            return T.Self.CreateMachineAreaSieve(GetPolicy(), expander, MachineSieveType.LocalScan);
         }
 
         private void WithdrawHints()
@@ -496,7 +496,7 @@ namespace Ralsalia.Desktop.Service
         {
             // A folder is a reparse directory only when it carries the ReparsePoint attribute;
             // reparse files do not match.
-            return node.Type == EntryType.Folder && ((node.Attributes & System.IO.FileAttributes.ReparsePoint) != 0);
+            return node.Type == EntryType.Directory && ((node.Attributes & System.IO.FileAttributes.ReparsePoint) != 0);
         }
 
         private IStreamingManifest SplitPstsInManifestIfNeeded(IStreamingManifest streamingManifest)

@@ -99,7 +99,7 @@ namespace Ralsalia.Desktop.Service
                 IProgressToken dummyToken = null;
                 AgentUpdateMalfunction();
                 T.Self.GetMarquee().Update(
-                    DesktopState.MalfunctionState, 
+                    DesktopState.Malfunction, 
                     dummyToken);
             }
             catch (Exception exception)
@@ -114,7 +114,7 @@ namespace Ralsalia.Desktop.Service
         private static void AgentUpdateMalfunction()
         {
             DesktopServiceStatus desktopServiceStatus = new DesktopServiceStatus();
-            desktopServiceStatus.state = DesktopState.MalfunctionState;
+            desktopServiceStatus.state = DesktopState.Malfunction;
             desktopServiceStatus.progress = new DesktopTransferProgress();
             desktopServiceStatus.progress.currentBytes = 0;
             desktopServiceStatus.progress.totalBytes = 0;
@@ -178,8 +178,8 @@ namespace Ralsalia.Desktop.Service
             {
                 T.Self.GetEventLogger().Log(
                     EventLogEntryType.Error,
-                    EventCodes.MajorCode.ErrorInService,
-                    EventCodes.MinorCode.ErrorInService,
+                    EventCodes.MajorCode.DESKTOP_SERVICE_GENERAL_ERROR,
+                    EventCodes.MinorCode.NONE,
                     reason);
             }
             catch (Exception exception)

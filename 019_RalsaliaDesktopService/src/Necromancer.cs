@@ -6,12 +6,12 @@ using Ralsalia.Agent;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Manifest.ManifestOperations;
+using static Ralsalia.Common.Manifest.ManifestOperations;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.UtilityWrapper;
+using static Ralsalia.Desktop.Common.UtilityWrapper;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -82,7 +82,7 @@ namespace Ralsalia.Desktop.Service
     {
       var images = T.Self.GetManifestCatalog().PrefetchImages;
       foreach (ImageInfo image in images)
-        if (image.ImageType == ImageType.BaseImage && IsChangesetBi(image))
+        if (image.ImageType == ImageType.BI && IsChangesetBi(image))
           biTranslator = T.Self.CreateSkeletonPathTranslator(image);
     }
 
@@ -200,7 +200,7 @@ namespace Ralsalia.Desktop.Service
       streamingManifest = catalog.StreamingManifest;
       T.Self.LogManifest(catalog.DeltaManifest, "ApplyDelta");
       container.ResetFailureCounter();
-      marquee.SetSupplementState(DesktopSupplementState.DownloadingDelta);
+      marquee.SetSupplementState(DesktopSupplementState.ApplyDelta);
       T.Self.GetMarquee().MarkFinalizing();
     }
 
@@ -254,7 +254,7 @@ namespace Ralsalia.Desktop.Service
     {
       // Identifier 0 with the server machine version names the pristine restore image.
       var identifier = new ImageIdentifier {ID = 0, Version = container.ServerCvd.MachineVersion};
-      return new ImageInfo(identifier, ImageType.PristineRestore);
+      return new ImageInfo(identifier, ImageType.Machine);
     }
 
     private IPathTranslator CreateCvdPathTranslator()
@@ -264,7 +264,7 @@ namespace Ralsalia.Desktop.Service
 
     private void ApplyRegistry(IRegistryPrep registryPrep)
     {
-      marquee.SetSupplementState(DesktopSupplementState.LaunchingBackOff);
+      marquee.SetSupplementState(DesktopSupplementState.RegistryMerge);
       registryPrep.SetProgressToken(marquee.ProgressToken);
       T.Self.SetScratchPadAcls();
       // Hive moves are scheduled only after the registry prep has written the hives to the scratch
@@ -282,22 +282,22 @@ namespace Ralsalia.Desktop.Service
     private string ScratchPadPath(string hivePath)
     {
       string hiveName = PathUtils.FileName(hivePath);
-      return PathUtils.FullPath(paths.GetPath(SpecialPath.ScratchPad), hiveName);
+      return PathUtils.FullPath(paths.GetPath(SpecialPath.ScratchpadPath), hiveName);
     }
 
     private void ApplyHardLinks()
     {
-      marquee.SetSupplementState(DesktopSupplementState.RescheduleUploads);
+      marquee.SetSupplementState(DesktopSupplementState.ApplyHardLinks);
       IHardLinkSteward destinationSteward = CloneLocalSteward();
       // The new store is written beside the live one and moved into place after boot, so the live
       // store stays intact until then.
-      var stewardPath = paths.GetPath(SpecialPath.LocalHardLinkStore) + ".Temp";
+      var stewardPath = paths.GetPath(SpecialPath.HardLinkStewardPath) + ".Temp";
       // BondHardLinkGroups sets the new hard link stores
       // in the stewards, so we have create the stewards first
       // and then bond them according to the manifest.
       hardLinkBondAction(pivotDrafter, destinationSteward);
       T.Self.WriteHardLinkSteward(destinationSteward, stewardPath);
-      ScheduleMoveFile(stewardPath, paths.GetPath(SpecialPath.LocalHardLinkStore));
+      ScheduleMoveFile(stewardPath, paths.GetPath(SpecialPath.HardLinkStewardPath));
       T.Self.LogFile("HardLinkStores", stewardPath, "FutureHardLinkStore.xml");
     }
 
@@ -311,7 +311,7 @@ namespace Ralsalia.Desktop.Service
     {
       T.Self.RunScriptsInDriverLibrary(op.ToString(), 
         "*_mirage_pre_commit.bat", 
-        EventCodes.MajorCode.PreCommitExecutionFailure);
+        EventCodes.MajorCode.PRE_COMMIT_SCRIPT);
     }
     #endregion
 
@@ -324,7 +324,7 @@ namespace Ralsalia.Desktop.Service
     public void ScheduleRestoreUserChange()
     {
       CommonScheduleRestoreChange();
-      marquee.SetSupplementState(DesktopSupplementState.LaunchingSpecialRollback);
+      marquee.SetSupplementState(DesktopSupplementState.PreCommitShims);
       
       IPathTranslator translator = T.Self.CreateStagingAreaDemux(true);
       T.Self.PreCommitHook(translator, pivotDrafter, CommitOperation.RestoreUserData);
@@ -341,7 +341,7 @@ namespace Ralsalia.Desktop.Service
 
     private void CommonScheduleRestoreChange()
     {
-      ChangePvdInfo(container.ServerCvd, paths.GetPath(SpecialPath.ScratchPad_PrimaryVolumeHive), paths.GetPath(SpecialPath.LiveDirectory_PrimaryVolumeHive));
+      ChangePvdInfo(container.ServerCvd, paths.GetPath(SpecialPath.TempPvdInfoPath), paths.GetPath(SpecialPath.PvdInfoPath));
       CommonScheduleStateFileChanges();
       ScheduleRemovePstData();
     }
@@ -350,23 +350,23 @@ namespace Ralsalia.Desktop.Service
     {
       // manifest comes earlier in list via ApplyDelta calling ApplyManifest()
       ChangeManifest(catalog.RestoreIngredients.Manifest, 
-        paths.GetPath(SpecialPath.ScratchPad_Manifest), 
-        paths.GetPath(SpecialPath.Manifest));
+        paths.GetPath(SpecialPath.TempMachineManifestPath), 
+        paths.GetPath(SpecialPath.PvdManifestPath));
       ChangeManifest(catalog.NewLocalManifest, 
-        paths.GetPath(SpecialPath.ScratchPad_LocalManifest), 
-        paths.GetPath(SpecialPath.LocalManifest));
+        paths.GetPath(SpecialPath.TempLocalManifestPath), 
+        paths.GetPath(SpecialPath.LocalManifestPath));
       
       // An empty streaming manifest has no volumes; then the offline file map and certificate
       // bundle are not replaced.
       if (!IsEmptyManifest(catalog.StreamingManifest))
       {
         ChangeManifest(catalog.StreamingManifest, 
-          paths.GetPath(SpecialPath.ScratchPad_StreamingManifest), 
-          paths.GetPath(SpecialPath.StreamingManifest));
+          paths.GetPath(SpecialPath.TempStreamingManifestPath), 
+          paths.GetPath(SpecialPath.StreamingManifestPath));
         ChangeOfflineFilesMap();
         ChangeCertificateBundle(catalog.RestoreIngredients.CertificateBundleMap.Bundle,
-          paths.GetPath(SpecialPath.ScratchPad_CertificateBundle),
-          paths.GetPath(SpecialPath.LiveDirectory_CertificateBundle));
+          paths.GetPath(SpecialPath.TempCertificateBundlePath),
+          paths.GetPath(SpecialPath.CertificateBundlePath));
       }
     }
 
@@ -375,10 +375,10 @@ namespace Ralsalia.Desktop.Service
       ScheduleMoveNewImageCache();
       // manifest comes earlier in list via ApplyDelta calling ApplyManifest()
       ChangeManifest(catalog.NewLocalManifest,
-        paths.GetPath(SpecialPath.ScratchPad_LocalManifest),
-        paths.GetPath(SpecialPath.LocalManifest));
-      ChangePvdInfo(ServerCvdWithActual(), paths.GetPath(SpecialPath.ScratchPad_PrimaryVolumeHive), paths.GetPath(SpecialPath.LiveDirectory_PrimaryVolumeHive));
-      ChangeBiInfo(container.PendingImagesInfo, paths.GetPath(SpecialPath.ScratchPad_BiHive), paths.GetPath(SpecialPath.LiveDirectory_BiHive));
+        paths.GetPath(SpecialPath.TempLocalManifestPath),
+        paths.GetPath(SpecialPath.LocalManifestPath));
+      ChangePvdInfo(ServerCvdWithActual(), paths.GetPath(SpecialPath.TempPvdInfoPath), paths.GetPath(SpecialPath.PvdInfoPath));
+      ChangeBiInfo(container.PendingImagesInfo, paths.GetPath(SpecialPath.TempBiInfoPath), paths.GetPath(SpecialPath.BiInfoPath));
       CommitChanges(CommitOperation.DownloadImage);
     }
 
@@ -397,10 +397,10 @@ namespace Ralsalia.Desktop.Service
       ScheduleMoveNewImageCache();
       // manifest comes earlier in list via ApplyDelta calling ApplyManifest()
       ChangeManifest(catalog.NewLocalManifest,
-        paths.GetPath(SpecialPath.ScratchPad_LocalManifest),
-        paths.GetPath(SpecialPath.LocalManifest));
-      ChangePvdInfo(ServerCvdWithActual(), paths.GetPath(SpecialPath.ScratchPad_PrimaryVolumeHive), paths.GetPath(SpecialPath.LiveDirectory_PrimaryVolumeHive));
-      ChangeBiInfo(container.PendingImagesInfo, paths.GetPath(SpecialPath.ScratchPad_BiHive), paths.GetPath(SpecialPath.LiveDirectory_BiHive));
+        paths.GetPath(SpecialPath.TempLocalManifestPath),
+        paths.GetPath(SpecialPath.LocalManifestPath));
+      ChangePvdInfo(ServerCvdWithActual(), paths.GetPath(SpecialPath.TempPvdInfoPath), paths.GetPath(SpecialPath.PvdInfoPath));
+      ChangeBiInfo(container.PendingImagesInfo, paths.GetPath(SpecialPath.TempBiInfoPath), paths.GetPath(SpecialPath.BiInfoPath));
       ScheduleRemovePstData();
       CommitChanges(CommitOperation.Migration);
     }
@@ -410,8 +410,8 @@ namespace Ralsalia.Desktop.Service
       ScheduleMoveNewImageCache();
       T.Self.EvictV2HiveCache(pivotDrafter); 
       CommonScheduleStateFileChanges();
-      ChangePvdInfo(ServerCvdWithActual(), paths.GetPath(SpecialPath.ScratchPad_PrimaryVolumeHive), paths.GetPath(SpecialPath.LiveDirectory_PrimaryVolumeHive));
-      ChangeBiInfo(container.PendingImagesInfo, paths.GetPath(SpecialPath.ScratchPad_BiHive), paths.GetPath(SpecialPath.LiveDirectory_BiHive));
+      ChangePvdInfo(ServerCvdWithActual(), paths.GetPath(SpecialPath.TempPvdInfoPath), paths.GetPath(SpecialPath.PvdInfoPath));
+      ChangeBiInfo(container.PendingImagesInfo, paths.GetPath(SpecialPath.TempBiInfoPath), paths.GetPath(SpecialPath.BiInfoPath));
       ScheduleRemovePstData();
       CommitChanges(CommitOperation.Rebase);
     }
@@ -448,7 +448,7 @@ namespace Ralsalia.Desktop.Service
     {
       // The map is closed so its scratch copy can be moved over the live one.
       T.Self.GetOfflineFileMap().Close();
-      pivotDrafter.MoveFileAfterBoot(paths.GetPath(SpecialPath.ScratchPad_OfflineFilesMap), paths.GetPath(SpecialPath.LiveDirectory_OfflineFilesMap));
+      pivotDrafter.MoveFileAfterBoot(paths.GetPath(SpecialPath.TempOfflineFileMapPath), paths.GetPath(SpecialPath.OfflineFileMapPath));
     }
 
     private bool IsUpdateNode(ManifestNode node)
@@ -473,19 +473,19 @@ namespace Ralsalia.Desktop.Service
     {
       ScheduleEvictLocalImageCache();
       // Eviction is scheduled first so the live cache path is free when the new cache moves in.
-      pivotDrafter.MoveDirAfterBoot(paths.GetPath(SpecialPath.ScratchPad_NewLocalImageCache),
-                                           paths.GetPath(SpecialPath.LiveDirectory_LocalImageCache));
+      pivotDrafter.MoveDirAfterBoot(paths.GetPath(SpecialPath.NewImageCachePath),
+                                           paths.GetPath(SpecialPath.ImageCachePath));
     }
 
     private void ScheduleEvictLocalImageCache()
     {
       // The previous evicted cache is deleted now so the current cache can be moved there after
       // boot.
-      T.Self.RecursiveDirectoryDelete(paths.GetPath(SpecialPath.LiveDirectory_LocalImagesEvicted));
-      pivotDrafter.MoveDirAfterBoot(paths.GetPath(SpecialPath.LiveDirectory_LocalImageCache),
-                                           paths.GetPath(SpecialPath.LiveDirectory_LocalImagesEvicted));
+      T.Self.RecursiveDirectoryDelete(paths.GetPath(SpecialPath.OldImageCachePath));
+      pivotDrafter.MoveDirAfterBoot(paths.GetPath(SpecialPath.ImageCachePath),
+                                           paths.GetPath(SpecialPath.OldImageCachePath));
       T.Self.GetModificationMailbox()
-        .Add(new string[0], new string[] { paths.GetPath(SpecialPath.LiveDirectory_LocalImageCache) }
+        .Add(new string[0], new string[] { paths.GetPath(SpecialPath.ImageCachePath) }
         );
     }
 
@@ -533,8 +533,8 @@ namespace Ralsalia.Desktop.Service
 
     private void CommitChanges(CommitOperation operation)
     {
-      eventLogger.LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.IsPendingCustomizationTrueSet, operation.ToString());
-      marquee.SetSupplementState(DesktopSupplementState.LaunchingSpecialRollback);
+      eventLogger.LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.CLIENT_PROGRESS_PENDING_BOOT, operation.ToString());
+      marquee.SetSupplementState(DesktopSupplementState.PreCommitShims);
       IPathTranslator translator = T.Self.CreateStagingAreaDemux(true);
       T.Self.PreCommitHook(translator, pivotDrafter, operation);
       RunPreCommitScripts(operation);

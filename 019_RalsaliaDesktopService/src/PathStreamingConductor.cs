@@ -4,7 +4,7 @@ using Ralsalia.Common.Manifest;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -16,7 +16,7 @@ namespace Ralsalia.Desktop.Service
 		ISieve sieve;
         public PathStreamingConductor(IMacroExpander macroExpander)
         {
-            sieve = Self.CreateMachineAreaSieve(Self.GetContainer().Policy, macroExpander, MachineSieveType.STREAMING_MANIFEST);
+            sieve = Self.CreateMachineAreaSieve(Self.GetContainer().Policy, macroExpander, MachineSieveType.StreamingPriority);
         }
 
 		/// <summary>

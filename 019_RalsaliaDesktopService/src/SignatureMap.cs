@@ -7,8 +7,8 @@ using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Desktop.Common.EventCodes;
-using Ralsalia.Desktop.T;
+using static Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.T;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -126,7 +126,7 @@ namespace Ralsalia.Desktop.Service
 
         private void ReportConflictsToServer(List<string> addedPaths)
         {
-            Self.GetEventLogger().Log(Ralsalia.Common.Events.EventType.ErrorReport, System.Diagnostics.EventLogEntryType.Warning, MajorCode.SignatureMapConflicts, MinorCode.FilesAreInManifestButDidNotMatch, string.Join(", ", addedPaths.ToArray()));
+            Self.GetEventLogger().Log(Ralsalia.Common.Events.EventType.Clients, System.Diagnostics.EventLogEntryType.Warning, MajorCode.POSSIBLE_SIGNATURE_MAP_CONFLICT, MinorCode.POSSIBLE_SIGNATURE_MAP_CONFLICT_FILES_ADDED_TO_BLACKLIST, string.Join(", ", addedPaths.ToArray()));
         }
 
         private List<string> AddFilesToBlacklistManifestInMemory(string[] paths)
@@ -246,12 +246,12 @@ namespace Ralsalia.Desktop.Service
 
         private string SignatureMapPath()
         {
-            string cachePath = Self.GetPathLore().GetPath(SpecialPath.PatchArchiveCachePath);
+            string cachePath = Self.GetPathLore().GetPath(SpecialPath.ManifestCachePath);
             return PathUtils.FullPath(cachePath, "SignatureMap.bin");
         }
         private string BlacklistPath()
         {
-            string workFilesDir = Self.GetPathLore().GetPath(SpecialPath.WorkFilesPath);
+            string workFilesDir = Self.GetPathLore().GetPath(SpecialPath.AgentWorkDir);
             return PathUtils.FullPath(workFilesDir, "SignatureMapBlacklist.bin");
         }
 

@@ -66,12 +66,12 @@ namespace Ralsalia.Desktop.Service
 
         private void BuildPaths()
         {
-            cscriptPath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.Windows), CscriptName);
-            sysreportPath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.ResourceFolder), SysreportScriptName);
+            cscriptPath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.WindowsDir), CscriptName);
+            sysreportPath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.ProgramDir), SysreportScriptName);
             // For example, a token of 42 gives the prefix "Sysreport42" and the output file
             // "Sysreport42.zip" under the temp MirageSysreports folder.
             outputPrefix = string.Format(SysreportFileTemplate, token);
-            sysreportDir = PathUtils.FullPath(pathLore.GetPath(SpecialPath.Temp), SysreportsFolderName);   
+            sysreportDir = PathUtils.FullPath(pathLore.GetPath(SpecialPath.TempDir), SysreportsFolderName);   
             outputPath = PathUtils.FullPath(sysreportDir, outputPrefix + FixedSysreportSuffix);
         }
 
@@ -124,9 +124,9 @@ namespace Ralsalia.Desktop.Service
 
             List<string> args = new List<string>
             {
-                sysreportPath.Quote(),
+                "\"" + sysreportPath + "\"",
                 T.Self.GetSysreportType(token).ToString(),
-                sysreportDir.Quote(),
+                "\"" + sysreportDir + "\"",
                 outputFlag,
                 quietFlag,
                 elevateFlag
@@ -171,19 +171,19 @@ namespace Ralsalia.Desktop.Service
         {
             if (timeoutOccurred)
             {
-                throw new DesktopServiceException(EventCodes.MajorCode.GenericSysreportError, EventCodes.MinorCode.SysreportTimeout);
+                throw new DesktopServiceException(EventCodes.MajorCode.FAILED_TO_COLLECT_SYSREPORT, EventCodes.MinorCode.FAILED_TO_COLLECT_SYSREPORT_TIMEOUT);
             }
 
             if (!SysreportExists())
             {
-                throw new DesktopServiceException(EventCodes.MajorCode.GenericSysreportError,
-                                                  EventCodes.MinorCode.SysreportOutputNotFound);
+                throw new DesktopServiceException(EventCodes.MajorCode.FAILED_TO_COLLECT_SYSREPORT,
+                                                  EventCodes.MinorCode.FAILED_TO_COLLECT_SYSREPORT_FILE_DOESNT_EXIST);
             }
 
             if (exitCode != 0)
             {
-                throw new DesktopServiceException(EventCodes.MajorCode.GenericSysreportError,
-                                                  EventCodes.MinorCode.ExitCodeNotSuccessful,exitCode.ToString(),null);
+                throw new DesktopServiceException(EventCodes.MajorCode.FAILED_TO_COLLECT_SYSREPORT,
+                                                  EventCodes.MinorCode.FAILED_TO_COLLECT_SYSREPORT_EXECUTION_FAILED,exitCode.ToString(),null);
             }
         }
 

@@ -16,7 +16,7 @@ namespace Ralsalia.Desktop.Service
     {
         private static ILogger logger = LogFactory.GetLogger(typeof(ValidationDataCollector));
 
-        private IUserProfileLore profileLore = T.Self.CreateUserProfileLore(UserProfileLoreType.NonService);
+        private IUserProfileLore profileLore = T.Self.CreateUserProfileLore(UserProfileLoreType.NoUserClassification);
         private Common.IWin32FileSystem win32FileSystem = T.Self.GetWin32FileSystem();
         private IVolatileConfiguration volatileConfig = T.Self.GetVolatileConfiguration();
         
@@ -37,7 +37,7 @@ namespace Ralsalia.Desktop.Service
 
         private ValidationDataCollector()
         {
-            windowsDir = T.Self.GetPathLore().GetPath(SpecialPath.Windows);
+            windowsDir = T.Self.GetPathLore().GetPath(SpecialPath.WindowsDir);
             systemVolume = PathUtils.VolumeDirectory(windowsDir);
         }
         
@@ -278,7 +278,7 @@ namespace Ralsalia.Desktop.Service
 
         private INativeKey OpenSubKey(string path)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.READ);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.Read);
         }
     }
 }

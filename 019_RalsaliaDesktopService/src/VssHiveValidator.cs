@@ -26,7 +26,7 @@ namespace Ralsalia.Desktop.Service
             this.localHives = T.Self.CreateBeeKeeper().GetLocalBaseImageHivePaths();
             this.win32FileSystem = T.Self.GetWin32FileSystem();
             this.vssFileSystem = T.Self.CreateVssFileSystem();
-            this.ephemeralHiveDirPath = T.Self.GetPathLore().GetPath(SpecialPath.VssRegistryHives);
+            this.ephemeralHiveDirPath = T.Self.GetPathLore().GetPath(SpecialPath.EphemeralHivesPath);
         }
 
         public void ValidateVssHives()
@@ -72,7 +72,7 @@ namespace Ralsalia.Desktop.Service
                 // LoadRegistryHiveFailed, and every other error is rethrown unchanged.
                 if (win32Exception != null && win32Exception.ErrorCode == -2147467259)
                 {
-                    throw new DesktopServiceException(EventCodes.MajorCode.InternalError, EventCodes.MinorCode.LoadRegistryHiveFailed,
+                    throw new DesktopServiceException(EventCodes.MajorCode.DESKTOP_SERVICE_GENERAL_ERROR, EventCodes.MinorCode.HIVE_SWEEP_FAILED_TO_LOAD_HIVES,
                         string.Format("Win32Exception ({0}): {1}", win32Exception.ErrorCode, win32Exception.Message), e);
                 }
                 

@@ -128,7 +128,7 @@ namespace Ralsalia.Desktop.Service
                     // XpLicenseDescription.
                     return null;
                 }
-                return subKey.GetValue("Pid").AsString();
+                return NativeRegistryValue.AsString(subKey.GetValue("Pid"));
             }
         }
 
@@ -195,7 +195,7 @@ namespace Ralsalia.Desktop.Service
 
         private static INativeKey OpenSubKey(string path)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.KEY_READ);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.Read);
         }
     }
 }

@@ -37,13 +37,13 @@ namespace Ralsalia.Desktop.Service
             logger.DebugFormat("AskForRestart ({0} {1})", requestType, autoRebootMode);
             eventLogger.LogOperationProgress(
                 EventLogEntryType.SuccessAudit,
-                EventCodes.MinorCode.AutoRebootFilesClientOperationFinished,
+                EventCodes.MinorCode.CLIENT_PROGRESS_RESTARTING_MACHINE,
                 string.Empty);
 
             try
             {
                 // QaShutdownEvent is signalled for every request type except ExternalImageUpdate.
-                if (requestType != RebootRequestType.ExternalImageUpdate)
+                if (requestType != RebootRequestType.WindowsUpdate)
                 {
                     QaShutdownEvent.Signal();
                 }
@@ -58,7 +58,7 @@ namespace Ralsalia.Desktop.Service
             catch (Exception exception)
             {
                 logger.InfoFormat("Caught Exception while announcing reboot: {0}", exception.Message);
-                return autoRebootMode != AutoRebootMode.Off;
+                return autoRebootMode != AutoRebootMode.Disabled;
             }
         }
 
@@ -68,7 +68,7 @@ namespace Ralsalia.Desktop.Service
             try
             {
                 var canceled = false;
-                T.Self.GetSafeNotifier().UnsafeAnnounceReboot(RebootRequestType.ForceAppUpdateReboot, true, out canceled);
+                T.Self.GetSafeNotifier().UnsafeAnnounceReboot(RebootRequestType.AdministratorForced, true, out canceled);
                 return !canceled;
             }
             catch (QuitEventException)
@@ -88,7 +88,7 @@ namespace Ralsalia.Desktop.Service
             LogBook.LogMajorInfo("Asking Windows to restart");
             eventLogger.LogOperationProgress(
                 EventLogEntryType.SuccessAudit,
-                EventCodes.MinorCode.WindowsRestarting,
+                EventCodes.MinorCode.CLIENT_PROGRESS_RESTARTING_MACHINE,
                 string.Empty);
             // Zero timeout and reboot set to true: the restart starts immediately. A failure is
             // only logged, and the caller is not told.
@@ -131,7 +131,7 @@ namespace Ralsalia.Desktop.Service
         private static bool UnsafeAnnounceReboot(RebootRequestType requestType, AutoRebootMode autoRebootMode)
         {
             // The user is waited on only in Ask mode. In other modes the answer is not waited for.
-            bool waitForAnswer = (autoRebootMode == AutoRebootMode.Ask);
+            bool waitForAnswer = (autoRebootMode == AutoRebootMode.OnLogoff);
             bool canceled;
             T.Self.GetSafeNotifier().UnsafeAnnounceReboot(requestType, waitForAnswer, out canceled);
             return !canceled;

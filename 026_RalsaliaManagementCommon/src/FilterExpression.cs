@@ -75,6 +75,18 @@ namespace Ralsalia.Common.Filter
     [DataContract]
     public class FilterAndExpression : FilterExpression
     {
+        public FilterAndExpression() { }
+
+        public FilterAndExpression(params FilterDescription[] descriptions)
+        {
+            foreach (var description in descriptions) FilterDescriptions.Add(description);
+        }
+
+        public FilterAndExpression(params FilterExpression[] expressions)
+        {
+            foreach (var expression in expressions) FilterExpressions.Add(expression);
+        }
+
         public override string ExpressionName
         {
             get { return "and"; }
@@ -85,6 +97,18 @@ namespace Ralsalia.Common.Filter
     [DataContract]
     public class FilterOrExpression : FilterExpression
     {
+        public FilterOrExpression() { }
+
+        public FilterOrExpression(params FilterDescription[] descriptions)
+        {
+            foreach (var description in descriptions) FilterDescriptions.Add(description);
+        }
+
+        public FilterOrExpression(IEnumerable<FilterExpression> expressions)
+        {
+            foreach (var expression in expressions) FilterExpressions.Add(expression);
+        }
+
         public override string ExpressionName
         {
             get { return "or"; }
@@ -117,12 +141,33 @@ namespace Ralsalia.Common.Filter
     public static class FilterExpressions
     {
         /// <summary>
+        /// An expression with no parts: it filters nothing out.
+        /// </summary>
+        public static FilterExpression Empty()
+        {
+            return new FilterAndExpression();
+        }
+
+        /// <summary>
+        /// An expression of the one description.
+        /// </summary>
+        public static FilterAndExpression Single(FilterDescription description)
+        {
+            return And(description);
+        }
+
+        /// <summary>
         /// An AND expression of the given descriptions; with none, an empty one to which the parts
         /// are added.
         /// </summary>
         public static FilterAndExpression And(params FilterDescription[] descriptions)
         {
             return Join(new FilterAndExpression(), descriptions, new FilterExpression[0]);
+        }
+
+        public static FilterAndExpression And(IEnumerable<FilterDescription> descriptions, IEnumerable<FilterExpression> expressions)
+        {
+            return Join(new FilterAndExpression(), descriptions, expressions);
         }
 
         /// <summary>
@@ -141,6 +186,16 @@ namespace Ralsalia.Common.Filter
         public static FilterOrExpression Or(IEnumerable<FilterDescription> descriptions, IEnumerable<FilterExpression> expressions)
         {
             return Join(new FilterOrExpression(), descriptions, expressions);
+        }
+
+        public static FilterNandExpression Nand(params FilterDescription[] descriptions)
+        {
+            return Join(new FilterNandExpression(), descriptions, new FilterExpression[0]);
+        }
+
+        public static FilterNorExpression Nor(params FilterDescription[] descriptions)
+        {
+            return Join(new FilterNorExpression(), descriptions, new FilterExpression[0]);
         }
 
         private static T Join<T>(T expression, IEnumerable<FilterDescription> descriptions, IEnumerable<FilterExpression> expressions) where T : FilterExpression

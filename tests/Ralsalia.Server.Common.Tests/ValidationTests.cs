@@ -136,5 +136,60 @@ namespace Ralsalia.Server.Common.Tests
             Assert.True(specific.Count < types.Count);
             Assert.Empty(smith.ForgeGenericValidators(new[] { ValidatorType.BlockOnFailedToReadDataFromDatabase }));
         }
+
+        [Fact]
+        public void DevicesNoDesiredLayerHasADriverForAreWarnedAbout()
+        {
+            var info = Info(new Pvd { Container = new Container() }, Layer(10));
+            info.DesiredBaseLayerCvdObject[typeof(DriverBundle)] = new DriverBundle { InfInfo = new[] { new InfInfo { PnpIds = new[] { @"PCI\VEN_1" } } } };
+            info.DeviceMachineInventory = new MachineInventory
+            {
+                HWDevices = new[]
+                {
+                    new HWDevice { Name = "disk", HardwareID = new[] { @"pci\ven_1" } },
+                    new HWDevice { Name = "camera", HardwareID = new[] { @"USB\VID_9" } }
+                }
+            };
+
+            var problem = new WarnOnMissingDriversValidator().Validate(info).Single();
+
+            Assert.False(problem.Blocking);
+            Assert.Equal(ValidationProblemCode.WarnOnMissingSupportForTargetDeviceMigration, problem.Code);
+            Assert.Contains("camera", problem.Error);
+            Assert.DoesNotContain("disk", problem.Error);
+        }
+
+        private class PreparedStation : IFetchingStation
+        {
+            private readonly IList<ValidationDataInfo> infos;
+
+            public PreparedStation(params ValidationDataInfo[] infos)
+            {
+                this.infos = infos;
+            }
+
+            public ValidationDataOut FetchData(IList<IValidator> validators, ValidationDataIn data)
+            {
+                return new ValidationDataOut { Info = infos };
+            }
+        }
+
+        [Fact]
+        public void EachValidatedCvdGetsAResultNamedAfterItAndBlockedWhenItsDataCouldNotBeRead()
+        {
+            var found = new ValidationDataInfo { Cvd = new Pvd { PvdId = new PvdId(1), Name = "desk", LastUser = "ann", Container = new Container { MachineModelName = "T61" } } };
+            var missing = new ValidationDataInfo();
+            missing.FetchingResult &= ~FetchingResult.CvdFetched;
+            var mechanics = new ValidationMechanics(new Regulator(), new ValidationSmith(), new PreparedStation(found, missing), new ValidationsOperator(), null, false);
+
+            var results = mechanics.ValidateSetDriverLibrary(new List<PvdId> { new PvdId(1), new PvdId(2) });
+
+            Assert.Equal("desk", results[0].ElementName);
+            Assert.Equal("ann", results[0].ElementUsername);
+            Assert.Equal("T61", results[0].ElementMachineModel);
+            Assert.Equal(AssignmentCompatibilityValidationResult.ValidationCode.Passed, results[0].Status);
+            Assert.Equal(2, results[1].ElementId);
+            Assert.Equal(AssignmentCompatibilityValidationResult.ValidationCode.Blocked, results[1].Status);
+        }
     }
 }

@@ -35,7 +35,7 @@ namespace Ralsalia.Desktop.Service.WinPE
             // Must be set before the shutdown is queued, or ExecuteRestart could run first and see
             // false.
             needToFinalizeRestart = true;
-            T.Self.GetDesktopService().EnqueueShutdown(ShutdownType.Restart);
+            T.Self.GetDesktopService().EnqueueShutdown(ShutdownType.NormalShutdown);
         }
 
         public void ExecuteRestart(bool forceAppsClosed)
@@ -49,7 +49,7 @@ namespace Ralsalia.Desktop.Service.WinPE
                 return;
             }
 
-            T.Self.GetEventLogger().LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.SERVICE_RECOVERY_STARTED, String.Empty);
+            T.Self.GetEventLogger().LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.CLIENT_PROGRESS_INITIALIZING, String.Empty);
             T.Self.GetWinPeApi().RestartWinPe();
         }
 
@@ -69,7 +69,7 @@ namespace Ralsalia.Desktop.Service.WinPE
             try
             {
                 // BIOS reboot requests do not signal the QA event.
-                if (requestType != RebootRequestType.BIOS)
+                if (requestType != RebootRequestType.AdministratorForced)
                 {
                     QaShutdownEvent.Signal();
                 }

@@ -5,7 +5,6 @@ using Management.ClientCommon.Views;
 using Management.ClientCommon.Windows;
 using Ralsalia.Common;
 using Ralsalia.Common.Actions;
-using Ralsalia.Common.ClientLogic.Presentation;
 using Ralsalia.Management.Common;
 using Ralsalia.Common.SerializedObjects;
 
@@ -42,7 +41,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             commentControl.TextChanged += TextChanged;
 
             // Without EDIT_CVD_COMMENT the control is shown but disabled.
-            if (!UserActionPermissions.ActionPermission(serverIp, UserActions.EDIT_CVD_COMMENT))
+            if (!UserActionPermissions.ActionPermission(serverIp, UserActions.EditCvdComment))
             {
                 commentControl.Disable();
             }

@@ -3,9 +3,8 @@ namespace Ralsalia.Management.ClientLogic.Presentation
   #region Namespace Imports
 
     using System.Collections.Generic;
-    using Management.ClientCommon;
-    using Management.ClientCommon.Controls;
-    using Management.ClientCommon.Events;
+    using global::Management.ClientCommon;
+    using global::Management.ClientCommon.Controls;
 
     using Ralsalia.Common;
     using Ralsalia.Common.SerializedObjects;
@@ -18,7 +17,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
     /// Chooses collections for one image. InitCollections loads them for a PvdId, and
     /// AddedCollections exposes what was added before Commit.
     /// </summary>
-    public interface ICollectionChooserPresenter : Management.ClientCommon.Presenters.IPresenter {
+    public interface ICollectionChooserPresenter : global::Management.ClientCommon.Presenters.IPresenter {
         void Commit();
         void InitControl(ICollectionControl control);
         IList<CollectionInfo> AddedCollections { get; }

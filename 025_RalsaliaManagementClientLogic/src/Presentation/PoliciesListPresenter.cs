@@ -5,8 +5,6 @@ using System.ServiceModel;
 using Management.ClientCommon;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Windows;
-using Management.ClientCommon.Windows.PolicyWindow;
-using Management.ClientCommon.Windows.PolicyWindow.Content;
 using System.Windows.Forms;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
@@ -317,7 +315,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
                             policyWindowPresenter = ClientEnvironment.CreatePolicyWindowPresenter(snapin, serverIP, policyInfo,
                                                                                                   policyContent,factoryPolicy,
-                                                                                                  ImageVersion.DefaultVersion, PolicyWindowMode.New);
+                                                                                                  ImageVersion.DefaultVersion, PolicyWindowMode.Add);
                             policyWindowPresenter.Commit += OnAddNewPolicyCommit;
                             policyWindowPresenter.Closing += PolicyWindowPresenterClosing;
                             policyWindowPresenter.Show();
@@ -410,7 +408,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                                        policyWindowPresenter = ClientEnvironment.CreatePolicyWindowPresenter(snapin, serverIP, policyInfo,
                                                                                                            policyContent, factoryPolicy,
                                                                                                            policyInfo.PolicyIdentifier.Version,
-                                                                                                           PolicyWindowMode.ReadOnly);
+                                                                                                           PolicyWindowMode.Show);
                                        policyWindowPresenter.Show();
                                    });
         }

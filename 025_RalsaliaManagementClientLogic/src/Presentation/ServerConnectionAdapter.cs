@@ -88,14 +88,14 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 logger.Error("Authorization Error", e);
                 // An access-denied error marks the server as an authentication failure rather than
                 // a connection failure.
-                snapin.SetServerConnectionStatus(serverIp, ServerStatus.AuthenticationFailure);
+                snapin.SetServerConnectionStatus(serverIp, ServerStatus.AuthorizationError);
             }
             else
             {
                 logger.Error("Server or Snapin Error", e);
                 if (ManagementCommunicationErrors.IsCommunicationError(e))
                 {
-                    snapin.SetServerConnectionStatus(serverIp, ServerStatus.ConnectionFailure);
+                    snapin.SetServerConnectionStatus(serverIp, ServerStatus.CommunicationError);
                 }
             }
 
@@ -118,10 +118,8 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             string location = dir.Location;
             if (location != null)
             {
-                // Cuts the path at the last backslash, for example "C:\App\x.dll" becomes
-                // "C:\App".
-                string ret = location.Substring(0, location.LastIndexOf('\\'));
-                return ret;
+                // Cuts the file name off the path, for example "C:\App\x.dll" becomes "C:\App".
+                return System.IO.Path.GetDirectoryName(location);
             }
             return "<Installation directory>";
         }

@@ -1,7 +1,7 @@
 using System.Windows.Forms;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
-using Management.ClientCommon.Windows.Objects;
+using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
@@ -33,7 +33,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         public void SetLayerType(LayerType type)
         {
             var filterExpression =
-                FilterExpressions.Single(new FilterDescription(BaseImageElementProperties.Type, QueryFilterOperator.Eq,
+                FilterExpressions.And(new FilterDescription(ElementProperties.BASE_IMAGE_LAYER_TYPE, QueryFilterOperator.Eq,
                     (int)type));
 
             SetFilter(filterExpression);

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Management.ClientCommon;
-using Management.ClientCommon.Views.Impl;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
@@ -51,9 +50,9 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                         // ones, then reverses them into ascending order for display.
                         IList<SubTransactionInfo> subTranls = api.NextSubTransactions(transactionInfo.TransactionId,
                                                                                  new SortDescription(
-                                                                                     ReservedElementProperties.
-                                                                                         SubTransactionId,
-                                                                                     ElementsOrder.Descending), null, 1,
+                                                                                     ElementProperties.
+                                                                                         SUBTRANSACTION_ID,
+                                                                                     ElementsOrder.DESCENDING), null, 1,
                                                                                      MaxVisiblePageSize);
                         // If the server returns null, the dialog is shown with null
                         // sub-transactions.
@@ -85,7 +84,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
             SetFilters(new List<FilterDescription>
                            {
-                               new FilterDescription(ReservedElementProperties.PvdId,
+                               new FilterDescription(ElementProperties.TRANSACTION_CVD_ID,
                                                      QueryFilterOperator.Eq, pvdId.Id),
                            });
         }

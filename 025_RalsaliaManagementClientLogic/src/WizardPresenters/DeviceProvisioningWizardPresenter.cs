@@ -7,7 +7,6 @@ using Management.ClientCommon.Views;
 using Management.ClientCommon.Wizards;
 using Management.ClientCommon.Windows;
 using Ralsalia.Common;
-using Ralsalia.Common.EventLogger;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.SerializedObjects;
@@ -98,15 +97,15 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		}
 
 		/// <summary>
-		/// Offline devices are left out of the pending list, so they cannot be provisioned from
+		/// Disconnected devices are left out of the pending list, so they cannot be provisioned from
 		/// this wizard.
 		/// </summary>
 		private static FilterExpression GetContainerFilter()
 		{
-		    // Hide offline container
+		    // Hide disconnected container
 		    FilterExpression containerFilter = FilterExpressions.Nor(
-		        new FilterDescription(ContainerInfoField.ContainerState, QueryFilterOperator.Eq,
-		            (int) ContainerState.Offline)
+		        new FilterDescription(ElementProperties.CONTAINER_CONNECTION_STATE, QueryFilterOperator.Eq,
+		            (int) ContainerState.Disconnected)
 		        );
 
 		    return containerFilter;
@@ -127,9 +126,9 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
 	    protected override void CommitWizard()
 		{
-			SerializedObjects.ImageIdentifier selectedBi = GetSelectedBi();
+			ImageIdentifier selectedBi = GetSelectedBi();
 			DomainInfo domainInfo = GetDomainInfo();
-			IList<SerializedObjects.ImageIdentifier> appLayers = GetAddedAppLayersIds();
+			IList<ImageIdentifier> appLayers = GetAddedAppLayersIds();
 			PolicyIdentifier uploadPolicyId = GetSelectedPolicyId();
 			// Uses the device ids the validation page last checked rather than the current list
 			// selection, so okList and blocked match what the summary page counted.
@@ -154,7 +153,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 				});
 		}
 
-        protected TaskInfo PerformDeviceProvisioning(IList<ContainerId> ids, List<ContainerId> blocked, SerializedObjects.ImageIdentifier biIdentifier, IList<SerializedObjects.ImageIdentifier> appLayers, PolicyIdentifier policyIdentifier, DomainInfo domainInfo, int volumeId)
+        protected TaskInfo PerformDeviceProvisioning(IList<ContainerId> ids, List<ContainerId> blocked, ImageIdentifier biIdentifier, IList<ImageIdentifier> appLayers, PolicyIdentifier policyIdentifier, DomainInfo domainInfo, int volumeId)
 		{
             return managementApi.DeviceProvisioning(ids, blocked, biIdentifier, appLayers, policyIdentifier, domainInfo, volumeId, false);
 		}
@@ -208,7 +207,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 			}
 			else
 			{
-				wizard.ValidatePage(WizardStatus.Ready, page, DefaultDescription(page));
+				wizard.ValidatePage(WizardStatus.OK, page, DefaultDescription(page));
 			}
 		}
 
@@ -286,8 +285,8 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		private void WizardAppLayersExportProgramFilesDiffClick()
 		{
 			IList<ContainerId> deviceIds = GetIds(GetSelectedDevicesSoFar());
-			SerializedObjects.ImageIdentifier biIdentifier = GetSelectedBi();
-			IList<SerializedObjects.ImageIdentifier> addedAppLayers = GetAddedAppLayersIds();
+			ImageIdentifier biIdentifier = GetSelectedBi();
+			IList<ImageIdentifier> addedAppLayers = GetAddedAppLayersIds();
 
 			ASyncInvoke(() => managementApi.ProgramFileDeviceDiff(biIdentifier, addedAppLayers, null, deviceIds),
 				delegate(byte[] data)
@@ -350,7 +349,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		private void ListTransitioning(bool transitioning, IWizardPage page)
 		{
             wizardTransitioning = transitioning;
-			wizard.ValidatePage(transitioning ? WizardStatus.Executing : WizardStatus.Done, page,
+			wizard.ValidatePage(transitioning ? WizardStatus.Loading : WizardStatus.OK, page,
 				DefaultDescription(page));
 			if (!transitioning)
 			{
@@ -415,7 +414,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
 		private static IList<OSVersion> GetDisallowedBiOses(OSVersion version)
 		{
-			return ClientEnvironment.OsFlowUtils.GetDisallowedAppliedOsForDevice(OsFlow.AppLayers, version);
+			return ClientEnvironment.OsFlowUtils.GetDisallowedAppliedOsForDevice(OsFlow.DeviceProvisioning, version);
 		}
 
 		private IList<OSVersion> GetDisallowedOSesBySelectedDevices()
@@ -458,7 +457,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		    if (disallowedOSes.Count() < BaseWizardPresenter.PossibleOsCount)
 			{
 			    FilterExpression filterExpression = FilterExpressions.And(
-			        FilterHelper.GetFiltersForOses(BaseImageInfoField.BaseImageOsVersion, QueryFilterOperator.Neq,
+			        FilterHelper.GetFiltersForOses(ElementProperties.BASE_IMAGE_MACHINE_OS_VERSION, QueryFilterOperator.Neq,
 			                                       disallowedOSes.Distinct().ToList()));
 			    FiltersControlRows filter = FilterHelper.GetFiltersControlRows(filterExpression);
 
@@ -474,7 +473,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		{
 			baseImageListView = ClientEnvironment.InitSubviewStrategy().InitSubViewNoShow<SimpleBiListView, ISimpleBIListView, BaseImageInfo>(wizard.BiListViewControl,
 				out baseImageListPresenter, Snapin, serverIP);
-			((ISimpleBiListPresenter) baseImageListPresenter).SetLayerType(SerializedObjects.LayerType.BaseImage);
+			((ISimpleBiListPresenter) baseImageListPresenter).SetLayerType(LayerType.Base);
 		}
 
 		private void BaseImageListViewSelectionChanged(IListView<BaseImageInfo> source)
@@ -563,7 +562,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
 		private void ValidateMachineNamePage(bool valid)
 		{
-			WizardStatus pageStatus = valid ? WizardStatus.Ready : WizardStatus.Error;
+			WizardStatus pageStatus = valid ? WizardStatus.OK : WizardStatus.Error;
 			IWizardPage machineNamePage = wizard.GetPage<IMachineNamePage>();
 			wizard.ValidatePage(pageStatus, machineNamePage, ManagementStrings.SelectMachineName());
 			ClearValidationsList();
@@ -591,9 +590,9 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 		private void InitAssignmentValidationPage()
 		{
 			List<ContainerId> selectedDeviceIds = GetSelectedDeviceIds();
-			SerializedObjects.ImageIdentifier targetBase = GetSelectedBi();
+			ImageIdentifier targetBase = GetSelectedBi();
 			DomainInfo domainInfo = GetDomainInfo();
-            IList<SerializedObjects.ImageIdentifier> appLayers = GetAddedAppLayersIds();
+            IList<ImageIdentifier> appLayers = GetAddedAppLayersIds();
 
             // The callback uses the captured appLayers rather than its own als argument, so it
             // always sends the layers read here.
@@ -623,18 +622,18 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 			return policiesListView.GetSelectedDomainObjects()[0].PolicyIdentifier;
 		}
 
-		private SerializedObjects.ImageIdentifier GetSelectedBi()
+		private ImageIdentifier GetSelectedBi()
 		{
 			return baseImageListView.GetSelectedDomainObjects()[0].BiIdentifier;
 		}
 
-		private IList<SerializedObjects.ImageIdentifier> GetAddedAppLayersIds()
+		private IList<ImageIdentifier> GetAddedAppLayersIds()
 		{
 			// Before the app layer page is shown the control holds no layers, so an empty list is
 			// returned instead of reading it.
 			if (!appLayersInitialized)
 			{
-				return new List<SerializedObjects.ImageIdentifier>();
+				return new List<ImageIdentifier>();
 			}
 			return wizard.AppLayerSelectionControl.AddedApps.Select(info => info.BiIdentifier).ToList();
 		}
@@ -696,7 +695,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
             foreach (AssignmentCompatibilityValidationResult result in validationPageSupport.ValidationResult)
             {
-                if (result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Success)
+                if (result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Passed && result.Status != AssignmentCompatibilityValidationResult.ValidationCode.Ignored)
                 {
                     blockedList.Add(new ContainerId(result.ElementId));
                     // Remove takes out only the first equal entry, so a device id listed twice in
@@ -716,7 +715,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             String volumeMessage = ManagementStrings.PleaseSelectAVolume();
 			// The page state follows the volume presenter's own validity rather than whether a row
 			// is selected; the prompt text stays the same.
-			WizardStatus volumeStatus = volumeListSelectionPresenter.IsValidState ? WizardStatus.Ready : WizardStatus.Error;
+			WizardStatus volumeStatus = volumeListSelectionPresenter.IsValidState ? WizardStatus.OK : WizardStatus.Error;
 			wizard.ValidatePage(volumeStatus, volumeSelectionPage, volumeMessage);
 		}
 

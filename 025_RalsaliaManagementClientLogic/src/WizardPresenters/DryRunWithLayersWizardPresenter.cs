@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Ralsalia.Common;
-using Ralsalia.Common.ManagementResult;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Ralsalia.Management.ClientLogic.Presentation;
-using Ralsalia.Management.ClientLogic.UserControls.GroupedHierarchy;
 using Ralsalia.Management.ClientLogic.Views;
 using Management.ClientCommon;
-using Management.ClientCommon.CommonDomainObjects;
 using Management.ClientCommon.Presenters;
 using Management.ClientCommon.Views;
 using Management.ClientCommon.Wizards;
@@ -150,7 +147,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         private void InitBiListView()
         {
             InitLayerListView(wizard.BaseLayerSelectionControl, ManagementStrings.UseCvdBaseLayer(), ManagementStrings.SelectBaseLayerFromList(),
-                              out baseLayerListView, out baseLayerListPresenter, MaintainBiPageButtons, LayerType.BASE);
+                              out baseLayerListView, out baseLayerListPresenter, MaintainBiPageButtons, LayerType.Base);
         }
 
         /// <summary>
@@ -169,7 +166,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             // Base layers and application layers use different list view types, but both expose
             // BaseImageInfo so the same selection logic works for either.
             layerListView =
-                type.Equals(LayerType.BASE) ?
+                type.Equals(LayerType.Base) ?
                     ClientEnvironment.InitSubviewStrategy().InitSubView<SimpleBaseLayerListView, ISimpleBIListView, BaseImageInfo>
                         (layerSelectionControl.BaseImageListViewControl, out tmpPresenter, snapin, serverIP) :
                     ClientEnvironment.InitSubviewStrategy().InitSubView<SimpleAppLayerListView, ISimpleBIListView, BaseImageInfo>
@@ -217,7 +214,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         {
             layerSelectionControl.WarningTextEnabled = !layerSelectionControl.UseCurrentLayerChecked;
             var selectedBaseLayer = listView.GetSelectedDomainObjects();
-            WizardStatus status = externalValidation && (layerSelectionControl.UseCurrentLayerChecked || selectedBaseLayer != null && selectedBaseLayer.Count > 0 && selectedBaseLayer[0] != null) ? WizardStatus.Successfull : WizardStatus.Error;
+            WizardStatus status = externalValidation && (layerSelectionControl.UseCurrentLayerChecked || selectedBaseLayer != null && selectedBaseLayer.Count > 0 && selectedBaseLayer[0] != null) ? WizardStatus.OK : WizardStatus.Error;
             wizard.ValidatePage(status, page, message);
             // Set after ValidatePage so the module report mode keeps Next off whatever the
             // validation result.

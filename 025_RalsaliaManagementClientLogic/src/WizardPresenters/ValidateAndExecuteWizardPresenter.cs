@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
 using Ralsalia.Common;
-using Ralsalia.Common.Configuration;
 using Ralsalia.Common.SerializedObjects;
 using Management.ClientCommon;
-using Management.ClientCommon.Configuration;
 using Management.ClientCommon.Presenters;
-using Management.ClientCommon.Properties;
 using Management.ClientCommon.Wizards;
 using Ralsalia.Management.Common;
 
@@ -127,7 +124,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                 else
                 {
                     // Marshals Show back to the UI thread so the validation results can be shown.
-                    snapin.DoInvoke((Action)(Show));
+                    snapin.DoInvoke((Action)(() => Show()));
                 }
             };
 
