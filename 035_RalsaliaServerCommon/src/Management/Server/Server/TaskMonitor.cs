@@ -134,7 +134,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return
                 storage.RunUpdate(
                     s =>
-                    managementStorageOperations.CreateTask(s, entity, name, TaskStatusCode.Downloading, status, userName,
+                    managementStorageOperations.CreateTask(s, entity, name, TaskStatusCode.Running, status, userName,
                                                            obsolete,
                                                            total));
         }
@@ -334,13 +334,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             var volumeDetails = volume == null ? ManagementStrings.AutomaticallySelected() : util.VolumeDetails(volume.Id, volume);
             string details = cvdDetails + ", " + volumeDetails;
 
-            return CreateTask(details, TaskName.MoveCVD);
+            return CreateTask(details, TaskName.MoveCvd);
         }
 
         public Task CreateReferenceCvdFromBiTask(BaseImage baseImage)
         {
             string details = new ElementNameUtil(this.serverCommonEnvironment).BiDetails(baseImage.GetImageIdentifier(), baseImage);
-            return CreateTask(details, TaskName.ReferenceCvd);
+            return CreateTask(details, TaskName.CreateReferenceCvdFromBi);
         }
 
         public Task CreateForceRemoveVolumeTask(Volume volume)
@@ -360,37 +360,37 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             string bisDetails = util.BiListDetails(bis);
             string details = string.Format("{0}, {1}", volumeDetails, bisDetails);
             // Recorded under the system user name rather than the caller's identity.
-            return CreateTask(details, TaskName.CloneBaseImage, false, 100, ManagementStrings.System());
+            return CreateTask(details, TaskName.PrepareBi, false, 100, ManagementStrings.System());
         }
 
         public Task CreateExportSystemSettingsTask(string exportToolIp, int exportToolPort)
         {
             // Recorded under a fixed user-name string rather than the caller's identity, with
             // empty details.
-            return CreateTask("", TaskName.ExportSettings, false, 100,  ManagementStrings.UserName());
+            return CreateTask("", TaskName.ExportSystemSettings, false, 100,  ManagementStrings.UserName());
         }
 
         public Task CreateImportSystemSettingsTask(string exportToolIp, int exportToolPort)
         {
-            return CreateTask("", TaskName.ImportSettings, false, 100, ManagementStrings.UserName());
+            return CreateTask("", TaskName.ImportSystemSettings, false, 100, ManagementStrings.UserName());
         }
 
         public Task CreateCollectDeviceSysReportsTask(IList<ContainerId> containerIds, SysreportType sysReportType)
         {
             string details = ManagementStrings.Type() + ": " + sysReportType + ", " + new ElementNameUtil(this.serverCommonEnvironment).ContainerListDetails(containerIds);
-            return CreateTask(details, TaskName.CollectSysreport);
+            return CreateTask(details, TaskName.CollectSysreports);
         }
 
         public Task CreateCollectServerSysReportTask(int serverId, SysreportType sysReportType)
         {
             string details = ManagementStrings.Type() + ": " + sysReportType + ", " + new ElementNameUtil(this.serverCommonEnvironment).ServerDetails(serverId);
-            return CreateTask(details, TaskName.CollectSysreport);
+            return CreateTask(details, TaskName.CollectSysreports);
         }
 
         public Task CreateRunReport(ReportType reportType)
         {
             string details = ManagementStrings.ReportType() + ": " + reportType;
-            return CreateTask(details, TaskName.Report);
+            return CreateTask(details, TaskName.RunReport);
         }
 
         public void CancelTasks(IList<TaskId> taskIds)
@@ -414,7 +414,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public Task CreateMoveServiceFilesTask(Volume volume)
         {
             string details = new ElementNameUtil(this.serverCommonEnvironment).VolumeDetails(volume.Id, volume);
-            return CreateTask(details, TaskName.MoveServices);
+            return CreateTask(details, TaskName.MoveServiceFiles);
         }
 
         /// <summary>
