@@ -477,6 +477,8 @@ namespace Ralsalia.Common.Events
 
         MONGO_CONNECTION_PROBLEM_DETECTED = 20195,
 
+        DeviceManagementServiceState = 20196,
+
         USER_SNOOZE = 30001,
 
         GATEWAY_NORMAL_OPERATION = 40001,

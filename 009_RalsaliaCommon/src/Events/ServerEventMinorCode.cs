@@ -394,6 +394,7 @@ namespace Ralsalia.Common.Events
         IntegrityIssue_VolumeNotAccessibleBecauseUnfoundError,
         IntegrityIssue_VolumeNotAccessibleBecauseUnMountedError,
         IntegrityIssue_DeduplicationLayerCorruptionFound,
+        ManagementServiceFailure,
         #endregion Ranges MANAGEMENT
 
         #region ALARMS Ranges
