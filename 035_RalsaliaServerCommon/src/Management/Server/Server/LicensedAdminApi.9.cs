@@ -19,7 +19,6 @@ using Ralsalia.Management.Common;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.Management.Server.Server.Security;
 using log4net;
-using Delete = Ralsalia.Server.Common.Communication.Messages.Delete;
 using ILogger = Ralsalia.Common.Logger.ILogger;
 using Version = System.Version;
 

@@ -277,6 +277,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return provider.VolumeTableSerializer;
         }
 
+        public static ILicenseManager LicenseManager
+        {
+            get { return provider.LicenseManager; }
+        }
+
         public static IOsFlowUtils OsFlowUtils
         {
             get { return provider.OsFlowUtils; }

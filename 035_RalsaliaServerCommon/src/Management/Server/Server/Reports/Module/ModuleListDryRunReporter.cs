@@ -390,10 +390,10 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.Module
             // Operations other than Deleted and Updated fall through and are not reported.
             switch (fileEntry.Operation)
             {
-                case ManifestOperation.Deleted:
+                case ManifestOperation.Delete:
                     logger.VerboseFormat("not handling deleted file entry {0} (signature: {1}, size: {2})", fileEntry.Path, fileEntry.DataSignature, fileEntry.Size);
                     return;
-                case ManifestOperation.Updated:
+                case ManifestOperation.Update:
                     HandleUpdate(fileEntry);
                     break;
             }
@@ -401,13 +401,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.Module
 
         private static bool IsPeFile(ManifestNode node)
         {
-            return node.Type == EntryType.FILE && HasPeFileExtension(node.Name);
+            return node.Type == EntryType.File && HasPeFileExtension(node.Name);
         }
 
         private void HandleUpdate(FileEntry fileEntry)
         {
             // Entries that carry no data content are skipped; only those with data are compared.
-            if (fileEntry.Content != ManifestContent.DATA && fileEntry.Content != ManifestContent.METADATA_AND_DATA)
+            if (fileEntry.Content != ManifestContent.Data && fileEntry.Content != ManifestContent.Both)
             {
                 return;
             }
@@ -452,7 +452,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.Module
         {
             foreach (var fileExtension in peFileExtensions)
             {
-                if (fileName.EndsWithIgnoreCase(fileExtension))
+                if (StringUtils.EndsWithIgnoreCase(fileName, fileExtension))
                 {
                     return true;
                 }

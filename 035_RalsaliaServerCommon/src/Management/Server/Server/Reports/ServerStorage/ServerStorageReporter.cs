@@ -38,7 +38,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.ServerStorage 
             // Int16.MaxValue (32767) entries. The volumeIds selection is applied in the loop
             // below.
             var volumes = storage.RunQuery(s => ManagementEnvironment.CreatePagingStorageOperations()
-                                .NextVolumes(s, new PageProperties(new SortDescription(ElementMap.VolumeElements.Id), FilterExpressions.And(), 0, Int16.MaxValue))).Elements;
+                                .NextVolumes(s, new PageProperties(new SortDescription(ElementProperties.VOLUME_ID, ElementsOrder.ASCENDING), FilterExpressions.And(), 0, Int16.MaxValue))).Elements;
 
             // Mounted volumes supply the Volume objects needed to look up layers. A volume missing
             // from this list is reported with zero layers and zero layer files.
