@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Ralsalia.Common.Filter;
 using Ralsalia.Management.Common;
-using Web.Management.Common.Utils;
 using Web.Management.Core.Search;
 using Web.Management.Core.Utils;
 using Web.Management.Models.Rvm.Ver1_0.Exceptions;
