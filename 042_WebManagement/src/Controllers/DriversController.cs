@@ -11,6 +11,7 @@ using Web.Common;
 using Web.Management.Core.Search;
 using Web.Management.Models;
 using Web.Management.Models.Devices.Ver2_0;
+using L10n = Web.Common.L10n;
 
 namespace Web.Management.Controllers
 {

@@ -53,7 +53,7 @@ namespace Web.Management.Core.Utils
                     SessionToken sessionToken = webEnv.GetSessionData().UserToken;
                     bytesDone = 0;
                     totalDataBytes = totalBytes;
-                    ChangeCurrentState(USMTImportState.USMTIS_Running);
+                    ChangeCurrentState(USMTImportState.SendData);
                     // bytesDone is passed by ref into the lambda, which captures the field through
                     // this, so progress updates the shared counter.
                     importTask = Task.Factory.StartNew(() => ContinueUsmtTransfer(webEnv, sessionToken, fileEnumerator, sessionId, usmtPath, ref bytesDone));
@@ -108,9 +108,9 @@ namespace Web.Management.Core.Utils
             int currentFileId = 0;
             try
             {
-                while (GetCurrentState() != USMTImportState.USMTIS_Done)
+                while (GetCurrentState() != USMTImportState.Done)
                 {
-                    if (GetCurrentState() == USMTImportState.USMTIS_Canceled)
+                    if (GetCurrentState() == USMTImportState.Cancel)
                     {
                         webProxy.UsmtCancelImport(sessionId);
                         break;
@@ -119,7 +119,7 @@ namespace Web.Management.Core.Utils
                 }
                 // Finishing is skipped after cancellation so the server receives only one of
                 // cancel or finish.
-                if(GetCurrentState() != USMTImportState.USMTIS_Canceled)
+                if(GetCurrentState() != USMTImportState.Cancel)
                 { 
                     webProxy.UsmtFinishImport(sessionId);
                 }
@@ -150,7 +150,7 @@ namespace Web.Management.Core.Utils
                 // When no files remain, the state becomes Done and the outer loop ends.
                 if (!fileEnumerator.MoveNext())
                 {
-                    ChangeCurrentState(USMTImportState.USMTIS_Done);
+                    ChangeCurrentState(USMTImportState.Done);
                     return;
                 }
                 // Opens with a 1 MiB buffer and sequential-scan hint, because each file is read

@@ -8,7 +8,6 @@ using Web.Management.Models.Rvm.Ver1_0.Exceptions;
 using Web.Management.Services.Rvm.Ver1_0;
 using System.Net.Http;
 using Web.Management.Core.Filters;
-using Ralsalia.Common.Utilities;
 
 namespace Web.Management.Controllers.Rvm.Ver1_0 {
     [ActionValidation(ForceToken = false)]
