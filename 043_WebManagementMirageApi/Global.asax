@@ -1,0 +1,1 @@
+<%@ Application Inherits="Web.Management.MirageApi.ApiApplication" Language="C#" %>
