@@ -194,7 +194,7 @@ namespace Web.Management.MirageApi.Core
                 var id = new FilterDescription(imageFields[0], valueFilter.Operator, ToIdValue(imageId.Id, typeof(int)));
                 var version = new FilterDescription(imageFields[1], valueFilter.Operator, CommonUtil.ToImageVersion(imageId.Version));
                 // Not equal to an image is a different id or a different version.
-                return valueFilter.Operator == QueryFilterOperator.Neq
+                return valueFilter.Operator.Equals(QueryFilterOperator.Neq)
                     ? (FilterExpression)FilterExpressions.Or(id, version)
                     : FilterExpressions.And(id, version);
             }
