@@ -1,0 +1,25 @@
+using Ralsalia.Common.ConfigEnvironments;
+using Ralsalia.Server.Common.BackRunner.TaskEnvironments.RevertToSnapshot;
+
+namespace Ralsalia.Server.Common.BackRunner.TaskSteps.v3.RevertToSnapshot
+{
+    /// <summary>
+    /// Keeps the CVD's image from before the revert as a snapshot, then makes the image put
+    /// together from the chosen snapshot the CVD's current one.
+    /// </summary>
+    public class ArchiveAndCommitStep : EnvironmentTaskStepBase<ICommitLayerEnvironment>
+    {
+        public ArchiveAndCommitStep(ICommitLayerEnvironment environment) : base(environment)
+        {
+        }
+
+        public override TaskExecutionResult Execute()
+        {
+            var fileSystem = Environment.FlatteningFileSystem;
+            fileSystem.MarkAsArchive(new ArchiveInfo(Environment.PreRevertCvdVersion, Environment.PreRevertCvdUploadTime),
+                new ContextBasedConfigEnvironment());
+            fileSystem.CommitWithoutArchiving(Environment.ArchiveInfo.MachineVersion);
+            return Success();
+        }
+    }
+}
