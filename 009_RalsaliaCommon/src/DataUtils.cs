@@ -19,6 +19,20 @@ namespace Ralsalia.Common
             }
         }
 
+        /// <summary>
+        /// As CopyContent, stopping between chunks when the queue status asks the task to stop.
+        /// </summary>
+        public static void CopyContent(FileSystem.IFileStream source, FileSystem.IFileStream destination, IQueueStatus queueStatus)
+        {
+            var buffer = new byte[65536];
+            int read;
+            while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                queueStatus.ThrowIfShouldStop();
+                destination.Write(buffer, 0, read);
+            }
+        }
+
         public static ushort ReadWord(byte[] bytes, int index)
         {
             return (ushort)(bytes[index] | bytes[index + 1] << 8);
