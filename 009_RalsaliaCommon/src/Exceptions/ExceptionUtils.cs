@@ -20,6 +20,33 @@ namespace Ralsalia.Common.Exceptions
             if (IsExceptionFatal(e)) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw();
         }
 
+        /// <summary>
+        /// The message followed by the exception's data entries, its inner exceptions' messages
+        /// and the exception itself; the message alone when there is no exception, null for a
+        /// null message.
+        /// </summary>
+        public static string AddExceptionDataToMessage(this string message, Exception e)
+        {
+            if (message == null || e == null)
+            {
+                return message;
+            }
+            var builder = new System.Text.StringBuilder().AppendLine(message);
+            if (e.Data.Count != 0)
+            {
+                builder.AppendLine("Exception data:");
+                foreach (var key in e.Data.Keys)
+                {
+                    builder.Append(key).Append(" = ").Append(e.Data[key]).AppendLine();
+                }
+            }
+            for (Exception inner = e.InnerException; inner != null; inner = inner.InnerException)
+            {
+                builder.AppendLine(inner.Message);
+            }
+            return builder.Append(e).ToString();
+        }
+
         public static bool IsExceptionFatal(this Exception e)
         {
             return IsExceptionFatal(e, true);
