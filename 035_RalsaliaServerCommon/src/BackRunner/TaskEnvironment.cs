@@ -2,7 +2,6 @@ using Ralsalia.Common.SerializedObjects;
 
 using Ralsalia.Server.Common.Reports;
 using Ralsalia.Server.Common.Database;
-using Ralsalia.Server.Common.Database.Data;
 using Ralsalia.Server.Common.Logging;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.FileSystem.Flattening;

@@ -68,19 +68,19 @@ namespace Ralsalia.Server.Common.BackRunner
         
         public void Remove(long id)
         {
-            // Remove and both Update overloads pass commitPolicy 5; Add and Head use the default.
-            Storage.RunUpdate(session => { CommonStorageOperations.RemoveWorkTask(session, id); return; }, commitPolicy: 5);
+            // Remove and both Update overloads pass 5 retries; Add and Head use the default.
+            Storage.RunUpdate(session => { CommonStorageOperations.RemoveWorkTask(session, id); return; }, retries: 5);
         }
 
         public void Update(long id, bool executing)
         {
             // Records the executing flag together with this server's id as owner.
-            Storage.RunUpdate(session => { CommonStorageOperations.UpdateWorkTaskState(session, id, executing, OwnerServerId); return; }, commitPolicy:5);
+            Storage.RunUpdate(session => { CommonStorageOperations.UpdateWorkTaskState(session, id, executing, OwnerServerId); return; }, retries: 5);
         }
 
         public void Update(long id, String serializedTask, DateTime dueDate, bool executing, WorkQueueEntityAction immediateAction, DateTime? firstFailureInSequence, int failuresInSequence)
         {
-            Storage.RunUpdate(session => { CommonStorageOperations.UpdateWorkTask(session, id, serializedTask, dueDate, executing, OwnerServerId, immediateAction, firstFailureInSequence, failuresInSequence); return; }, commitPolicy: 5);
+            Storage.RunUpdate(session => { CommonStorageOperations.UpdateWorkTask(session, id, serializedTask, dueDate, executing, OwnerServerId, immediateAction, firstFailureInSequence, failuresInSequence); return; }, retries: 5);
         }
 
         #endregion

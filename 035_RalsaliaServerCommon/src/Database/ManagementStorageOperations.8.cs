@@ -49,7 +49,7 @@ namespace Ralsalia.Server.Common.Database
                 // The same name key drives both the sort and the grouping below, so profiles of
                 // one user sit next to each other. Within a user they are kept in ascending ID
                 // order.
-                var sorted = relevantUserProfiles.OrderBy(GetPresentationCaseInsensitiveUserName).ThenBy(x => x.Id).ThenBy(x => x.CreationTime).ToList();
+                var sorted = relevantUserProfiles.OrderBy(GetPresentationCaseInsensitiveUserName).ThenBy(x => x.Id).ToList();
                 int counter = 0;
                 string currentValue = GetPresentationCaseInsensitiveUserName(sorted[0]);
                 var res = new List<CvdUserProfile>();

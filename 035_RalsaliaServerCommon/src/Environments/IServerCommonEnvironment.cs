@@ -16,6 +16,7 @@ using Ralsalia.Server.Common.FileSystem.Flattening;
 using Ralsalia.Server.Common.FileSystem.Flattening.DiffFile;
 using Ralsalia.Server.Common.FileSystem.Statistics;
 using Ralsalia.Server.Common.Filter;
+using Ralsalia.Server.Common.Gateway;
 using Ralsalia.Server.Common.Stores;
 using Ralsalia.Server.Common.Volumes;
 using Ralsalia.Server.Common.Management;

@@ -28,8 +28,8 @@ namespace Ralsalia.Server.Common.FileSystem
             unchecked
             {
                 serverCacheDir = ConfigEnvironment.GetConfigString("serverCacheDir");
-                serverCommonEnvironment.EventLogger.ReportAndLogEvent(EventSeverity.Warning, ServerEvents.ServerPerformance,
-                                                 ServerEvents.GeneralWarning.MinorEventNumberNotEnoughSpaceInStorePartitionVersion2, serverCacheDir);
+                serverCommonEnvironment.EventLogger.ReportAndLogEvent(EventSeverity.Warning, ServerEventMajorCode.NOT_ENOUGH_DISK_SPACE_FOR_CACHE,
+                                                 ServerEventMinorCode.NOT_ENOUGH_DISK_SPACE, serverCacheDir);
             }
         }
     }

@@ -288,7 +288,7 @@ namespace Ralsalia.Server.Common.FileSystem
                             serverCommonEnvironment.EventLogger.ReportAndLogEvent(EventSeverity.Critical,
                                                                                   ServerEventMajorCode.INTERNAL_SIS_INCONSISTENCY,
                                                                                   ServerEventMinorCode.VOLUME_CONSISTENCY_ERROR_DETECTED,
-                                                                                  null,
+                                                                                  (Exception)null,
                                                                                   remoteStorageInfo.Name,
                                                                                   remoteStorageInfo.Path, sig.ToString());
                             throw new SisEntryNotFoundException(sisPath);

@@ -191,12 +191,12 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
             if (result)
             {
                 logger.TraceFormat("Creating a new archive ({0}), time-span is {1}, and configured duration is {2}",
-                                   archiveLocationInfo, archives.Count >= 1 ? StringUtils.FormatNumber(archiveDuration.TotalSeconds) : "infinite", durationSec);
+                                   archiveLocationInfo, archives.Count >= 1 ? StringUtils.FormatNumber((long)archiveDuration.TotalSeconds) : "infinite", durationSec);
             }
             else
             {
                 logger.TraceFormat("Not creating a new archive ({0}), since time-span is {1}, and configured duration is {2}",
-                                   archiveLocationInfo, archives.Count >= 1 ? StringUtils.FormatNumber(archiveDuration.TotalSeconds) : "infinite", durationSec);
+                                   archiveLocationInfo, archives.Count >= 1 ? StringUtils.FormatNumber((long)archiveDuration.TotalSeconds) : "infinite", durationSec);
             }
             return result;
         }
@@ -229,12 +229,12 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
                 if (result)
                 {
                     logger.TraceFormat("Removing archive ({0}), time-span is {1}, and configured duration is {2}, config={3}",
-                                       lastArchivedVersion, StringUtils.FormatNumber(toArchive.TotalSeconds), archiveFrequencyConfig.DurationSec, archiveConfig);
+                                       lastArchivedVersion, StringUtils.FormatNumber((long)toArchive.TotalSeconds), archiveFrequencyConfig.DurationSec, archiveConfig);
                 }
                 else
                 {
                     logger.TraceFormat("Not removing archive ({0}), since time-span is {1}, and configured duration is {2}, config={3}",
-                                       lastArchivedVersion, StringUtils.FormatNumber(toArchive.TotalSeconds), archiveFrequencyConfig.DurationSec, archiveConfig);
+                                       lastArchivedVersion, StringUtils.FormatNumber((long)toArchive.TotalSeconds), archiveFrequencyConfig.DurationSec, archiveConfig);
                 }
                 return result;
             }

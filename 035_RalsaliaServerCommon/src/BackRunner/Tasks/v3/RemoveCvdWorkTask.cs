@@ -4,7 +4,6 @@ using System.Linq;
 
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Common.Database.Data;
 using Ralsalia.Server.Common.BackRunner.TaskSteps;
 using Ralsalia.Server.Common.BackRunner.Tasks.TasksSerializableState;
 using Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments;

@@ -3,6 +3,7 @@ using Ralsalia.Common.Actions;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.BackRunner.TaskEnvironments;
+using DataIntegrity = Ralsalia.Server.Common.BackRunner.TaskEnvironments.DataIntegrity;
 using Ralsalia.Server.Common.BackRunner.Tasks.TasksSerializableState;
 using Ralsalia.Server.Common.BackRunner.TaskSteps;
 using Ralsalia.Server.Common.Environments;

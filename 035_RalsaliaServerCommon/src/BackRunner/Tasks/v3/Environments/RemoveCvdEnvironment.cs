@@ -5,6 +5,7 @@ using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.BackRunner.Scanners;
 using Ralsalia.Server.Common.BackRunner.TaskEnvironments;
+using Ralsalia.Server.Common.BackRunner.TaskSteps;
 using Ralsalia.Server.Common.BackRunner.Tasks.TasksSerializableState;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.Stores;
