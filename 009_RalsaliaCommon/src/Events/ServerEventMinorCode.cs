@@ -400,6 +400,7 @@ namespace Ralsalia.Common.Events
         NO_ENTITLEMENT_FOR_MAC,
         NO_RVM_ENTITLEMENT_FOR_VM,
         RVM_USER_MISMATCH,
+        ManagementServiceFailure,
         #endregion Ranges MANAGEMENT
 
         #region ALARMS Ranges
