@@ -10,7 +10,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.TasksSerializableState
     /// </summary>
     public class ImportDriversTaskState
     {
-        public long taskId;
+        public int taskId;
         public FolderId folderId;
         public bool keepFolderStructure;
         public string sourceRoot;
@@ -24,7 +24,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.TasksSerializableState
             }
             return new ImportDriversTaskState
             {
-                taskId = long.Parse(tokens[0]),
+                taskId = int.Parse(tokens[0]),
                 folderId = new FolderId(int.Parse(tokens[1])),
                 keepFolderStructure = bool.Parse(tokens[2]),
                 sourceRoot = tokens[3]
