@@ -137,7 +137,7 @@ namespace Ralsalia.Server.Common.FileSystem
             DataUtils.WriteDword(RefCount, bytes, 8);
             DataUtils.WriteDword(CvdHints.Packed, bytes, 12);
             DataUtils.WriteQword(DataLen, bytes, 16);
-            Array.Copy(DataSig == null ? new byte[Signature.Length] : DataSig.Bytes, 0, bytes, 24, Signature.Length);
+            Array.Copy(DataSig.Bytes, 0, bytes, 24, Signature.Length);
             return bytes;
         }
 
