@@ -17,6 +17,7 @@ using Ralsalia.Server.Common.Management.Server.Server.License;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
 using Ralsalia.Server.Common.Management.Server.Server.Reports.ProgramList.DataFetching;
 using Ralsalia.Server.Common.Management.Server.Server.Security;
+using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
 using Ralsalia.Server.Common.Management.Server.Server.Validations;
 using Ralsalia.Server.Common.Management.Server.Server.Validations.Validators;
 using Ralsalia.Server.Common.Management.Server.Services;
@@ -162,7 +163,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return provider.GetAssignmentCompatibilityVerifier();
         }
 
-        public static IAuthenticatorCache GetAuthenticatorCache()
+        public static IActiveDirectoryAutenticatorCache GetAuthenticatorCache()
         {
             return provider.GetAuthenticatorCache();
         }
