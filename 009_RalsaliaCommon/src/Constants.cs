@@ -83,5 +83,20 @@ namespace Ralsalia.Common
         /// Where the management server keeps its local MongoDB files unless told otherwise.
         /// </summary>
         public const string DefaultMongoDbLocalFolder = @"C:\Program Files\Ralsalia\Mirage Management Server\MongoDB";
+
+        /// <summary>
+        /// The server's first policy: policy ids start at 1 and a new policy is version 1.0, and
+        /// the server's post-install adds the default CVD policy first (the POC booster reads it
+        /// as 1, 1.0 too).
+        /// </summary>
+        public static readonly SerializedObjects.PolicyIdentifier DefaultPolicyIdentifier =
+            new SerializedObjects.PolicyIdentifier(1, new SerializedObjects.ImageVersion(1, 0));
+
+        /// <summary>
+        /// The policy of a reference CVD on a TrustPoint server: its post-install adds the
+        /// TrustPoint image management policy first, so it is also policy 1, version 1.0.
+        /// </summary>
+        public static readonly SerializedObjects.PolicyIdentifier TrustpointReferncePolicyIdentifier =
+            new SerializedObjects.PolicyIdentifier(1, new SerializedObjects.ImageVersion(1, 0));
     }
 }
