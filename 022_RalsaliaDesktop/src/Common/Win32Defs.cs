@@ -17,6 +17,8 @@ namespace Ralsalia.Desktop.Common
         public static readonly IntPtr HKEY_USERS = new IntPtr(unchecked((int)0x80000003u));
         public const int ERROR_INVALID_FUNCTION = 1;
         public const uint FILE_ATTRIBUTE_ENCRYPTED = 0x4000;
+        public const uint FILE_ATTRIBUTE_DIRECTORY = 0x10;
+        public const int CSIDL_COMMON_APPDATA = 35;
 
         [Flags]
         public enum FILE_ACCESS : uint { FILE_GENERIC_READ = 0x120089, FILE_GENERIC_WRITE = 0x120116 }
@@ -37,6 +39,16 @@ namespace Ralsalia.Desktop.Common
             Write = 0x00020006,
             QueryValue = 0x0001,
             EnumerateSubKeys = 0x0008,
+            Notify = 0x0010,
+            ReadControl = 0x00020000,
+        }
+
+        /// <summary>
+        /// Registry value types (REG_*), numbered as the native type field of a value.
+        /// </summary>
+        public enum RegValueType
+        {
+            REG_EXPAND_SZ = 2,
         }
 
         /// <summary>
@@ -103,14 +115,17 @@ namespace Ralsalia.Desktop.Common
 
         public enum SERVICE_TYPE : uint
         {
+            Win32OwnProcess = 0x10,
         }
 
         public enum SERVICE_START : uint
         {
+            AutoStart = 2,
         }
 
         public enum SERVICE_ERROR : uint
         {
+            DontAbortIfCannotLoad = 1, // SERVICE_ERROR_NORMAL: logged, boot goes on
         }
 
         /// <summary>
