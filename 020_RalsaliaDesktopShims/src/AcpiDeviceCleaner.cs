@@ -49,7 +49,7 @@ namespace Ralsalia.Desktop.Shims
             using (INativeKey acpiSubTree = T.Self.OpenNativeKey(
                 Win32Defs.HKEY_LOCAL_MACHINE,
                 enumAcpiKeyPath,
-                Win32Defs.RegSAM.KeyRead))
+                Win32Defs.RegSAM.Read))
             {
                 // A missing Enum\ACPI key leaves acpiSubTree null and this call throws.
                 foreach (string aDevice in acpiSubTree.GetSubKeyNames())

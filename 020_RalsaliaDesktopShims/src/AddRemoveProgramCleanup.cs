@@ -116,7 +116,7 @@ namespace Ralsalia.Desktop.Shims
         {
             try
             {
-                return key.OpenSubKey(subKey, Win32Defs.RegSAM.KEY_ALL_ACCESS);
+                return key.OpenSubKey(subKey, Win32Defs.RegSAM.AllAccess);
             }
             catch (Exception e)
             {
@@ -168,7 +168,7 @@ namespace Ralsalia.Desktop.Shims
 
         private INativeKey OpenKey(string path)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.KEY_ALL_ACCESS);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.AllAccess);
         }
 
         public void CleanUninstallKey(String productId, String upgradeCode)

@@ -34,7 +34,7 @@ namespace Ralsalia.Desktop.Shims
         private static String GetFutureMachineIdentifier(String futureSoftwareHive)
         {
             // The future hive is only read here, so read and execute access is enough.
-            const Win32Defs.RegSAM FlushedKey = Win32Defs.RegSAM.KEY_EXECUTE | Win32Defs.RegSAM.KEY_READ;
+            const Win32Defs.RegSAM FlushedKey = Win32Defs.RegSAM.Read | Win32Defs.RegSAM.Read;
 
             String localSoftwarePath = PathUtils.FullPath(futureSoftwareHive, "\\Ralsalia\\Mirage Desktop Service");
 

@@ -92,7 +92,7 @@ namespace Ralsalia.Desktop.Shims
             // sha256 and originsKey are fields that exist only inside this using block;
             // HashPackageName and SafeSetOriginsValue must not be called outside it.
             using (sha256 = new SHA256Cng())
-            using (originsKey = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, originsKeyPath, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+            using (originsKey = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, originsKeyPath, Win32Defs.RegSAM.AllAccess))
             {   
                 while (dataReader.Read())
                 {

@@ -41,7 +41,7 @@ namespace Ralsalia.Desktop.Shims
             try
             {
                 return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path,
-                    Win32Defs.RegSAM.KEY_READ);
+                    Win32Defs.RegSAM.Read);
             }
             catch (Exception e)
             {
@@ -188,7 +188,7 @@ namespace Ralsalia.Desktop.Shims
             using (var objectElements = T.Self.OpenNativeKey(
                 Win32Defs.HKEY_LOCAL_MACHINE,
                 objectElementsPath,
-                Win32Defs.RegSAM.KEY_READ))
+                Win32Defs.RegSAM.Read))
             {
                 if (null == objectElements)
                 {
@@ -226,7 +226,7 @@ namespace Ralsalia.Desktop.Shims
         {
             using (var desiredElement = objectElements.OpenSubKey(
                 desiredElementName,
-                Win32Defs.RegSAM.KEY_READ))
+                Win32Defs.RegSAM.Read))
             {
                 if (null == desiredElement)
                 {
@@ -335,7 +335,7 @@ namespace Ralsalia.Desktop.Shims
         {
             using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
                 "BCD00000000",
-                Win32Defs.RegSAM.KEY_READ))
+                Win32Defs.RegSAM.Read))
             {
                 if (null == key)
                 {
@@ -403,7 +403,7 @@ namespace Ralsalia.Desktop.Shims
         {
             using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
                 liveBcdLocaleRegPath,
-                Win32Defs.RegSAM.KEY_ALL_ACCESS))
+                Win32Defs.RegSAM.AllAccess))
             {
                 if (null == key)
                 {

@@ -233,7 +233,7 @@ namespace Ralsalia.Desktop.Shims
             string path = PathUtils.FullPath(
                 @"System\CurrentControlSet", @"\Services", serviceName);
             return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path,
-                Win32Defs.RegSAM.KEY_READ);
+                Win32Defs.RegSAM.Read);
         }
 
         private string GetImagePath(string serviceName)
@@ -282,7 +282,7 @@ namespace Ralsalia.Desktop.Shims
                     ConvertIdToRegFormat(id));
             using (INativeKey key = T.Self.OpenNativeKey(
                 Win32Defs.HKEY_LOCAL_MACHINE, criticalKey,
-                Win32Defs.RegSAM.KEY_READ))
+                Win32Defs.RegSAM.Read))
             {
                 if (null == key)
                 {

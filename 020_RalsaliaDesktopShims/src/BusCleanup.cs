@@ -430,7 +430,7 @@ namespace Ralsalia.Desktop.Shims
         {
             // The key is opened read-only. Deletions go through NukeRegistryKey instead of this
             // handle.
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.QUERY_VALUE | Win32Defs.RegSAM.READ | Win32Defs.RegSAM.ENUMERATE_SUB_KEYS);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.Read | Win32Defs.RegSAM.EnumerateSubKeys);
         }
 
         private void NukeRegistryKey(string path)

@@ -182,7 +182,7 @@ namespace Ralsalia.Desktop.Shims
         private static string[] GetClassGuids(string keyPrefix)
         {
             string rawKey = PathUtils.FullPath(keyPrefix, @"\Control\Class");
-            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, rawKey, Win32Defs.RegSAM.ALL_ACCESS))
+            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, rawKey, Win32Defs.RegSAM.AllAccess))
             {
                 if (classKey == null)
                 {
@@ -196,7 +196,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static string[] GetNonEmptyValues(string classKeyName, string valueName)
         {
-            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, classKeyName, Win32Defs.RegSAM.ALL_ACCESS))
+            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, classKeyName, Win32Defs.RegSAM.AllAccess))
             {
                 if (classKey == null)
                 {
@@ -225,7 +225,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static void SetValue(string classKeyName, string valueName, string[] values)
         {
-            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, classKeyName, Win32Defs.RegSAM.ALL_ACCESS))
+            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, classKeyName, Win32Defs.RegSAM.AllAccess))
             {
                 // The value is rewritten even when every filter was removed, which leaves an empty
                 // multi-string rather than deleting the value.

@@ -46,7 +46,7 @@ namespace Ralsalia.Desktop.Shims
         /// </summary>
         private static void FixSubKey(INativeKey catalogs, string subKeyName)
         {
-            using (INativeKey locationKey = catalogs.OpenSubKey(subKeyName, Win32Defs.RegSAM.R))
+            using (INativeKey locationKey = catalogs.OpenSubKey(subKeyName, Win32Defs.RegSAM.Read))
             {
                 if (HasLocationValue(locationKey))
                 {
@@ -61,7 +61,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static INativeKey OpenCatalogsKey()
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, CatalogsKeyPath(), Win32Defs.RegSAM.R);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, CatalogsKeyPath(), Win32Defs.RegSAM.Read);
         }
 
         private static void NukeRegistryKey(string subKeyName)

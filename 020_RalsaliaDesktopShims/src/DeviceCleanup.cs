@@ -119,7 +119,7 @@ public class DeviceCleanup
 	/// </summary>
 	private static INativeKey TryOpenSubKey(string path)
 	{
-		return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.READ);
+		return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.Read);
 	}
 
 	private static void NukeRegistryKey(string path)

@@ -19,7 +19,7 @@ public class DeviceNudge
 	public static void CleanFailedInstall(string keyPath)
 	{
 		// The key is opened with full access because ConfigFlags may be rewritten below.
-		using (INativeKey deviceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.ALL_ACCESS))
+		using (INativeKey deviceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.AllAccess))
 		{
 			NativeRegistryValue configFlagsValue = deviceKey.GetValue("ConfigFlags");
 			// A device without ConfigFlags has no install state to clear.

@@ -110,7 +110,7 @@ public class DevicePathMergeShim : IOnLayerRegistryDelta, IOnSuperimposeRegistry
 	private static INativeKey OpenConfigurationKey(string softwareHive)
 	{
 		string configurationKeyPath = PathUtils.FullPath(softwareHive, "\\Ralsalia\\Mirage Desktop Service");
-		return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, configurationKeyPath, Win32Defs.RegSAM.READ);
+		return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, configurationKeyPath, Win32Defs.RegSAM.Read);
 	}
 
 	private static bool IsSoftwareHive(string path)

@@ -3,7 +3,6 @@ using Ralsalia.Desktop.Service;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using T = Ralsalia.Desktop.Tee.ContainerLocator;
 
 
 namespace Ralsalia.Desktop.Shims

@@ -289,7 +289,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 		// The default OS entry's element 12000002 holds the path to its boot application.
 		string fullPath = PathUtils.FullPath("BCD00000000\\Objects", osGuid, "Elements", "12000002");
 
-		using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, fullPath, Win32Defs.RegSAM.ALL_ACCESS))
+		using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, fullPath, Win32Defs.RegSAM.AllAccess))
 		{
 			if (key == null)
 			{
@@ -314,7 +314,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 	{
 		try
 		{
-			using (INativeKey softwareKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, "software", Win32Defs.RegSAM.READ))
+			using (INativeKey softwareKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, "software", Win32Defs.RegSAM.Read))
 			{
 				key.CopySecurity(softwareKey);
 			}
@@ -387,7 +387,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 		// Loads the live BCD into the registry; RebuildNormalizedLocalBcd unloads it in its
 		// finally block.
 		T.Self.GetBcdUtils().LoadLiveBcd();
-		using (INativeKey guidSubKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, @"BCD00000000\Objects\{9dea862c-5cdd-4e70-acc1-f32b344d4795}\Elements\23000003", Win32Defs.RegSAM.READ))
+		using (INativeKey guidSubKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, @"BCD00000000\Objects\{9dea862c-5cdd-4e70-acc1-f32b344d4795}\Elements\23000003", Win32Defs.RegSAM.Read))
 		{
 			if (guidSubKey == null)
 			{

@@ -5,7 +5,7 @@ namespace Ralsalia.Desktop.Shims
 	using Ralsalia.Common;
 	using Ralsalia.Common.Logger;
 	using Ralsalia.Desktop.Common;
-	using Ralsalia.Desktop.Common.EventCodes;
+	using static Ralsalia.Desktop.Common.EventCodes;
 	using Ralsalia.Desktop.Service;
 
 	public class DiskLayoutUtils

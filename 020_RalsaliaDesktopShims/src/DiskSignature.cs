@@ -27,7 +27,7 @@ namespace Ralsalia.Desktop.Shims {
 
             string path = PathUtils.FullPath(prefix, "\\MountedDevices");
             using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
-                 path, Win32Defs.RegSAM.KEY_READ)) {
+                 path, Win32Defs.RegSAM.Read)) {
                 if (key == null) {
                     logger.WarnFormat("Can't open MountedDevices key");
                     return false;

@@ -29,7 +29,7 @@ namespace Ralsalia.Desktop.Shims {
         }
 
         private static INativeKey OpenKeyForRead(string keyPath) {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.KEY_READ);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.Read);
         }
 
         /// <summary>

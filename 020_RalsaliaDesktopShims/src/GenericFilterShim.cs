@@ -34,7 +34,7 @@ namespace Ralsalia.Desktop.Shims
             // Class GUIDs are enumerated from the post image, so classes that exist only in the
             // pre image are not diffed.
             string postClassKey = PathUtils.FullPath(postKeyPrefix, @"\Control\Class");
-            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, postClassKey, Win32Defs.RegSAM.KeyRead))
+            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, postClassKey, Win32Defs.RegSAM.Read))
             {
                 if (classKey == null)
                 {
@@ -69,7 +69,7 @@ namespace Ralsalia.Desktop.Shims
             // Classes are enumerated from the patch, so only classes the new image defines have
             // their filters superimposed.
             string patchClassKey = PathUtils.FullPath(patchKeyPrefix, @"\Control\Class");
-            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, patchClassKey, Win32Defs.RegSAM.KeyRead))
+            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, patchClassKey, Win32Defs.RegSAM.Read))
             {
                 if (classKey == null)
                 {
@@ -188,7 +188,7 @@ namespace Ralsalia.Desktop.Shims
             using (INativeKey classKey = T.Self.OpenNativeKey(
                 Win32Defs.HKEY_LOCAL_MACHINE,
                 PathUtils.FullPath(originalKeyPrefix, @"\Control\Class"),
-                Win32Defs.RegSAM.KeyRead))
+                Win32Defs.RegSAM.Read))
             {
                 // If the Class key is missing, classKey is null and this call throws.
                 return classKey.GetSubKeyNames();

@@ -90,7 +90,7 @@ namespace Ralsalia.Desktop.Shims
             // Reads the live CurrentControlSet, not the merged hive that was changed before the
             // commit.
             string gpsvcServicesKeyPath = PathUtils.FullPath("SYSTEM\\CurrentControlSet\\Services", "gpsvc");
-            using (INativeKey gpsvcServiceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, gpsvcServicesKeyPath, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+            using (INativeKey gpsvcServiceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, gpsvcServicesKeyPath, Win32Defs.RegSAM.AllAccess))
             {
                 if (gpsvcServiceKey == null)
                 {
@@ -105,7 +105,7 @@ namespace Ralsalia.Desktop.Shims
         {
             // The key is opened with full access only to check that it exists; a key that cannot
             // be opened is treated the same as a missing key.
-            using (INativeKey regKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+            using (INativeKey regKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.AllAccess))
             {
                 return regKey != null;
             }

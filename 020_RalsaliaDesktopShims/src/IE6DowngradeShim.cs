@@ -84,7 +84,7 @@ namespace Ralsalia.Desktop.Shims
         private static bool HasIEFrameGuidValue(string patchKeyPrefix)
         {
             string prefix = PathUtils.FullPath(patchKeyPrefix, @"\Classes\CLSID\{C90250F3-4D7D-4991-9B69-A5C5BC1C2AE6}");
-            using (INativeKey shellKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, prefix, Win32Defs.RegSAM.KeyRead))
+            using (INativeKey shellKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, prefix, Win32Defs.RegSAM.Read))
             {
                 return shellKey != null;
             }
@@ -105,7 +105,7 @@ namespace Ralsalia.Desktop.Shims
         private static bool IsIE6Installed(string patchKeyPrefix)
         {
             string availableVersionVectorKey = PathUtils.FullPath(patchKeyPrefix, @"\Microsoft\Internet Explorer\Version Vector");
-            using (INativeKey versionVectorKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, availableVersionVectorKey, Win32Defs.RegSAM.KeyRead))
+            using (INativeKey versionVectorKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, availableVersionVectorKey, Win32Defs.RegSAM.Read))
             {
                 if (versionVectorKey == null)
                 {
@@ -159,7 +159,7 @@ namespace Ralsalia.Desktop.Shims
             return T.Self.OpenNativeKey(
                 Win32Defs.HKEY_LOCAL_MACHINE,
                 PathUtils.FullPath(prefix, @"\Classes\CLSID\{871C5380-42A0-1069-A2EA-08002B30309D}\shell\OpenHomePage"),
-                Win32Defs.RegSAM.KeyWrite | Win32Defs.RegSAM.KeyRead);
+                Win32Defs.RegSAM.Write | Win32Defs.RegSAM.Read);
         }
     }
 }

@@ -100,7 +100,7 @@ namespace Ralsalia.Desktop.Shims
                 @"\Control\Class", 
                 classKeySuffix });
 
-            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, classKeyPath, Win32Defs.RegSAM.KeyRead))
+            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, classKeyPath, Win32Defs.RegSAM.Read))
             {
                 return classKey == null ? 
                     null : 

@@ -38,7 +38,7 @@ namespace Ralsalia.Desktop.Shims
         private static uint GetIntelPpmStartValue()
         {
             // Read from the running machine's CurrentControlSet, not the image.
-            using (INativeKey localPpmKey = OpenPpmKey(@"System\CurrentControlSet", Win32Defs.RegSAM.KeyRead))
+            using (INativeKey localPpmKey = OpenPpmKey(@"System\CurrentControlSet", Win32Defs.RegSAM.Read))
             {
                 if (localPpmKey == null)
                 {

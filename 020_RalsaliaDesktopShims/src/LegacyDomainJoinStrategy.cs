@@ -2,7 +2,7 @@ namespace Ralsalia.Desktop.Shims
 {
 	using Ralsalia.Common.Logger;
 	using Ralsalia.Desktop.Common;
-	using Ralsalia.Desktop.Common.EventCodes;
+	using static Ralsalia.Desktop.Common.EventCodes;
 
 	public class LegacyDomainJoinStrategy : DomainJoinStrategy
 	{

@@ -69,7 +69,7 @@ namespace Ralsalia.Desktop.Shims
 
                 foreach (string guid in profileGuid.GetSubKeyNames())
                 {
-                    using (INativeKey guidInfo = profileGuid.OpenSubKey(guid, Win32Defs.RegSAM.KEY_READ))
+                    using (INativeKey guidInfo = profileGuid.OpenSubKey(guid, Win32Defs.RegSAM.Read))
                     {
                         if (ShouldCleanGuid(guidInfo))
                         {
@@ -137,7 +137,7 @@ namespace Ralsalia.Desktop.Shims
 
         private string GetProfileDirectory(INativeKey profileList, string profile)
         {
-            using (INativeKey profileInfo = profileList.OpenSubKey(profile, Win32Defs.RegSAM.KEY_READ))
+            using (INativeKey profileInfo = profileList.OpenSubKey(profile, Win32Defs.RegSAM.Read))
             {
                 return NativeRegistryValue.AsString(profileInfo.GetValue("ProfileImagePath"));
             }
@@ -174,12 +174,12 @@ namespace Ralsalia.Desktop.Shims
 
         private INativeKey OpenProfileList()
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, profileListKeyPath, Win32Defs.RegSAM.KEY_READ);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, profileListKeyPath, Win32Defs.RegSAM.Read);
         }
 
         private INativeKey OpenProfileGuid()
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, profileGuidKeyPath, Win32Defs.RegSAM.KEY_READ);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, profileGuidKeyPath, Win32Defs.RegSAM.Read);
         }
     }
 }

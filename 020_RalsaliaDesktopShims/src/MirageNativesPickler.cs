@@ -100,7 +100,7 @@ namespace Ralsalia.Desktop.Shims
             string dllPath = PathUtils.FullPath(futureSystem.ProgramFilesPath, "Ralsalia\\Mirage Service", bitnessFolder, "Ralsalia.Desktop.CredentialProvider.dll");
 
             string inprocPath = PathUtils.FullPath(loadedMergedSoftwareHive, "\\Classes\\CLSID\\{BA835B15-9E2B-4829-989F-C5A457560458}\\InProcServer32");
-            using (INativeKey inprocServer = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, inprocPath, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+            using (INativeKey inprocServer = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, inprocPath, Win32Defs.RegSAM.AllAccess))
             {
                 logger.DebugFormat("Setting credential provider path after boot: {0}", dllPath);
                 // An empty name sets the key's default value, which holds the InProcServer32 DLL
@@ -115,7 +115,7 @@ namespace Ralsalia.Desktop.Shims
             string dllPath = PathUtils.FullPath(futureSystem.ProgramFilesPath, "Ralsalia\\Mirage Service", bitnessFolder, "Ralsalia.Desktop.ShellEx.dll");
 
             string inprocPath = PathUtils.FullPath(loadedSoftwareHive, "\\Classes\\CLSID\\{6471fc45-6445-42a3-8468-41ca8b0f7523}\\InProcServer32");
-            using (INativeKey inprocServer = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, inprocPath, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+            using (INativeKey inprocServer = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, inprocPath, Win32Defs.RegSAM.AllAccess))
             {
                 logger.DebugFormat("Setting ShellEx path after boot: {0}", dllPath);
                 inprocServer.SetValue(NativeRegistryValue.FromString("", dllPath));

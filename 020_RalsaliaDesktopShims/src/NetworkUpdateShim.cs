@@ -299,7 +299,7 @@ namespace Ralsalia.Desktop.Shims
         private void ModifyOemInfPath(string fullKeyPath)
         {
             using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, fullKeyPath,
-                                    Win32Defs.RegSAM.KEY_ALL_ACCESS))
+                                    Win32Defs.RegSAM.AllAccess))
             {
                 var infPath = NativeRegistryValue.AsString(((IRegistryKeyValueEditor) key).GetValue("InfPath"));
                 
@@ -365,7 +365,7 @@ namespace Ralsalia.Desktop.Shims
 
             var subPath = PathUtils.FullPath(loadedMergedSoftwarePrefix,
                 @"\Ralsalia\Mirage Desktop Service", subKeyName);
-            using (var subKey = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, subPath, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+            using (var subKey = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, subPath, Win32Defs.RegSAM.AllAccess))
             {
                 ((IRegistryKeyValueEditor) subKey).SetValue(NativeRegistryValue.FromMultiString(networkClassGuid, values));
             }

@@ -6,7 +6,7 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.UtilityWrapper;
+using static Ralsalia.Desktop.Common.UtilityWrapper;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
 

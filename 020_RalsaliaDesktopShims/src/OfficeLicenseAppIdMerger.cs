@@ -32,7 +32,7 @@ namespace Ralsalia.Desktop.Shims
             var appIdPath = PathUtils.FullPath(hive, @"Classes\AppID");
 
             using (var appIdKey = T.Self.OpenNativeKeyForClasses(Win32Defs.HKEY_LOCAL_MACHINE, appIdPath,
-                                                                 Win32Defs.RegSAM.KEY_READ))
+                                                                 Win32Defs.RegSAM.Read))
             {
                 // Like, HKLM\Classes\AppID\{E2DFBEEE-D24F-442D-8DDE-73D38CADABE8}
                 foreach (string appIdGuid in appIdKey.GetSubKeyNames())
@@ -57,7 +57,7 @@ namespace Ralsalia.Desktop.Shims
             var appIdPath = PathUtils.FullPath(hive, @"Classes\AppID");
 
             using (var appIdKey = T.Self.OpenNativeKeyForClasses(Win32Defs.HKEY_LOCAL_MACHINE, appIdPath,
-                                                                 Win32Defs.RegSAM.KEY_READ))
+                                                                 Win32Defs.RegSAM.Read))
             {
                 // Like, HKLM\Classes\AppID\{E2DFBEEE-D24F-442D-8DDE-73D38CADABE8}
                 foreach (string appIdGuid in appIdKey.GetSubKeyNames())
@@ -90,7 +90,7 @@ namespace Ralsalia.Desktop.Shims
                 return false;
             }
 
-            using (var subkey = key.OpenSubKey(appIdGuid, Win32Defs.RegSAM.KEY_READ))
+            using (var subkey = key.OpenSubKey(appIdGuid, Win32Defs.RegSAM.Read))
             {
                 // A licensing AppID is recognized only by its shape: a GUID-named key with no
                 // subkeys and no values. Any empty GUID key under AppID matches, whichever product
@@ -106,7 +106,7 @@ namespace Ralsalia.Desktop.Shims
             var sourceAppIdPath = PathUtils.FullPath(sourceHive, @"Classes\AppID");
 
             using (var appIdKey = T.Self.OpenNativeKeyForClasses(Win32Defs.HKEY_LOCAL_MACHINE, sourceAppIdPath,
-                                                                 Win32Defs.RegSAM.KEY_READ))
+                                                                 Win32Defs.RegSAM.Read))
             {
                 foreach (string appIdGuid in appIdKey.GetSubKeyNames())
                 {

@@ -60,7 +60,7 @@ namespace Ralsalia.Desktop.Shims {
       /// empty leftover key does not report Office as installed.
       /// </summary>
       private static bool DoesKeyHaveSubkeys(string officeKeyPath) {
-        using (INativeKey officeWowKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, officeKeyPath, Win32Defs.RegSAM.QUERY_VALUE | Win32Defs.RegSAM.ENUMERATE_SUB_KEYS | Win32Defs.RegSAM.READ)) {
+        using (INativeKey officeWowKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, officeKeyPath, Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.EnumerateSubKeys | Win32Defs.RegSAM.Read)) {
           if (officeWowKey == null) {
             return false;
           }

@@ -4,7 +4,7 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.Common.EventCodes;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
 
@@ -58,7 +58,7 @@ namespace Ralsalia.Desktop.Shims
             string fullDownloadsKeyPath = PathUtils.FullPath(softwareHivePrefix, downloadsKeyPath);
             // A missing Downloads key means there are no download entries in this view, so nothing
             // is removed.
-            using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, fullDownloadsKeyPath, Win32Defs.RegSAM.KEY_READ))
+            using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, fullDownloadsKeyPath, Win32Defs.RegSAM.Read))
             {
                 if (key == null)
                 {
@@ -94,7 +94,7 @@ namespace Ralsalia.Desktop.Shims
          */
         private bool ShouldNukeKey(string keyPath)
         {
-            using (INativeKey subKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.KEY_READ))
+            using (INativeKey subKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.Read))
             {
                 // An entry without a "Type" value counts as bad and is removed whole; any entry
                 // that has the value, whatever it holds, is kept.

@@ -1,5 +1,5 @@
 using Ralsalia.Common.Logger;
-using Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.Common.EventCodes;
 using Ralsalia.Desktop.Notification;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;

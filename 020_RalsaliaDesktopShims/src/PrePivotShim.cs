@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.Common.EventCodes;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
 
@@ -70,7 +70,7 @@ namespace Ralsalia.Desktop.Shims
             string fullServicesKey = StringUtils.ConcatPath(@"System\CurrentControlSet", @"\Services");
             // Unlike the Office shim there is no null check: if the Services key cannot be opened,
             // key is null and this throws.
-            using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, fullServicesKey, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+            using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, fullServicesKey, Win32Defs.RegSAM.AllAccess))
             {
                 IEnumerable<string> subkeys = key.GetSubKeyNames();
                 foreach (string serviceNamePattern in servicesToDisable)
@@ -190,7 +190,7 @@ namespace Ralsalia.Desktop.Shims
         private INativeKey OpenNativeKey(string serviceName)
         {
             string servicesKeyPath = PathUtils.FullPath(@"System\CurrentControlSet", @"\Services", serviceName);
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, servicesKeyPath, Win32Defs.RegSAM.KEY_ALL_ACCESS);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, servicesKeyPath, Win32Defs.RegSAM.AllAccess);
         }
     }
 }

@@ -21,7 +21,7 @@ using Ralsalia.Common.Signatures;
 using DevNode = System.UInt32;
 
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.Win32Defs;
+using static Ralsalia.Desktop.Common.Win32Defs;
 using Ralsalia.Desktop.Notification;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;

@@ -27,7 +27,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static void UnsafeVisitKey(string keyPath, Action<string, INativeKey> onKeyVisited, Action<string, NativeRegistryValue> onValueVisited)
         {
-            using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.KEY_READ))
+            using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.Read))
             {
                 // A key that is missing or cannot be opened is skipped without any callback.
                 if (key == null)

@@ -348,7 +348,7 @@ namespace Ralsalia.Desktop.Shims
                 logger.WarnFormat("Failed to GetValueType for {0}\\{1} Value {2} Exception: {3}",
                     keyPrefix, keyPath, valueName, ex.Message);
             }
-            return Win32Defs.RegValueType.ExpandString;
+            return Win32Defs.RegValueType.REG_EXPAND_SZ;
         }
 
         private static Win32Defs.RegValueType GetValueType(string keyPrefix, string keyPath, string valueName)
@@ -363,7 +363,7 @@ namespace Ralsalia.Desktop.Shims
                 // SafeGetValueType.
                 if (tempNativeKey == null)
                 {
-                    return Win32Defs.RegValueType.ExpandString;
+                    return Win32Defs.RegValueType.REG_EXPAND_SZ;
                 }
 
                 var nativeRegistryValue = ((IRegistryKeyValueEditor)tempNativeKey).GetValue(valueName);

@@ -78,7 +78,7 @@ namespace Ralsalia.Desktop.Shims
         private string[] TryGetValues(string prefix)
         {
             string path = PathUtils.FullPath(prefix, keyToMergeSuffix);
-            using (INativeKey appKey = T.Self.OpenNativeKeyForClasses(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.R))
+            using (INativeKey appKey = T.Self.OpenNativeKeyForClasses(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.Read))
             {
                 if (appKey == null)
                 {
@@ -96,7 +96,7 @@ namespace Ralsalia.Desktop.Shims
         {
             if (prefix == null) return new string[0];
             string path = PathUtils.FullPath(prefix, keyToMergeSuffix);
-            using (INativeKey appKey = T.Self.OpenNativeKeyForClasses(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.R))
+            using (INativeKey appKey = T.Self.OpenNativeKeyForClasses(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.Read))
             {
                 if (appKey == null)
                 {
@@ -114,7 +114,7 @@ namespace Ralsalia.Desktop.Shims
         private void WriteValues(string prefix, string[] mergedValueList)
         {
             string path = PathUtils.FullPath(prefix, keyToMergeSuffix);
-            using (INativeKey appKey = T.Self.OpenNativeKeyForClasses(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.ALL_ACCESS))
+            using (INativeKey appKey = T.Self.OpenNativeKeyForClasses(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.AllAccess))
             {
                 if (appKey == null)
                 {

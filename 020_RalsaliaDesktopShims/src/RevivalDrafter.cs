@@ -6,7 +6,7 @@ using Microsoft.Win32;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.UtilityWrapper;
+using static Ralsalia.Desktop.Common.UtilityWrapper;
 using Ralsalia.Desktop.Tee;
 
 namespace Ralsalia.Desktop.Shims
@@ -310,7 +310,7 @@ namespace Ralsalia.Desktop.Shims
 
         INativeKey TryOpenSubKey(string suffix)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, PathUtils.FullPath("SOFTWARE", @"\Ralsalia\Mirage Desktop Service", suffix), Win32Defs.RegSAM.KEY_ALL_ACCESS);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, PathUtils.FullPath("SOFTWARE", @"\Ralsalia\Mirage Desktop Service", suffix), Win32Defs.RegSAM.AllAccess);
         }
 
         private void LogNetworkComponents()
@@ -347,7 +347,7 @@ namespace Ralsalia.Desktop.Shims
         {
             ComponentIdToGuids componentList = new ComponentIdToGuids();
 
-            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, networkClassPath, Win32Defs.RegSAM.READ))
+            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, networkClassPath, Win32Defs.RegSAM.Read))
             {
                 if (classKey == null)
                 {
@@ -367,7 +367,7 @@ namespace Ralsalia.Desktop.Shims
         private static void AddComponentId(ComponentIdToGuids componentList, string parentPath, string subKey, bool isAdapter)
         {
             string keyPath = PathUtils.FullPath(parentPath, subKey);
-            using (INativeKey nicKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.READ))
+            using (INativeKey nicKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.Read))
             {
                 // Under the adapter class, only virtual adapters are counted, so physical NICs are
                 // never seen as installed.

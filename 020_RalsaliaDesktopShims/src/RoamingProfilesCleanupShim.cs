@@ -112,7 +112,7 @@ namespace Ralsalia.Desktop.Shims
         
         private INativeKey OpenKeyForRead(string keyName)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyName, Win32Defs.RegSAM.KEY_READ);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyName, Win32Defs.RegSAM.Read);
         }
         
         private void SafeNukeRoamingProfileIfNeeded(INativeKey futureProfileList, string profileSid)
@@ -132,7 +132,7 @@ namespace Ralsalia.Desktop.Shims
 
         private bool IsRoamingProfile(INativeKey futureProfileList, string profileSid)
         {
-            using (var profile = futureProfileList.OpenSubKey(profileSid, Win32Defs.RegSAM.KEY_READ))
+            using (var profile = futureProfileList.OpenSubKey(profileSid, Win32Defs.RegSAM.Read))
             {
                 // Only the presence of CentralProfile marks a profile as roaming. Its content is
                 // not checked.
@@ -154,7 +154,7 @@ namespace Ralsalia.Desktop.Shims
 
         private INativeKey OpenFutureProfileListKeyReadWrite()
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, futureProfileListKey, Win32Defs.RegSAM.KEY_READ | Win32Defs.RegSAM.KEY_WRITE);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, futureProfileListKey, Win32Defs.RegSAM.Read | Win32Defs.RegSAM.Write);
         }
     }
 }

@@ -44,7 +44,7 @@ namespace Ralsalia.Desktop.Shims
                 logger.DebugFormat("Root device {0} should be validated according to the white list.", instancePath);
                 return false;
             }
-            using (var nativeKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, instancePath, Win32Defs.RegSAM.ExecuteKeyAccess))
+            using (var nativeKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, instancePath, Win32Defs.RegSAM.Read))
             {
                 if (nativeKey == null)
                 {

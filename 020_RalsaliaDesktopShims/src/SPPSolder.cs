@@ -94,7 +94,7 @@ namespace Ralsalia.Desktop.Shims
         private INativeKey OpenSppKey()
         {
             string sppPath = PathUtils.FullPath(loadedSoftwareHive, "Microsoft\\Windows NT\\CurrentVersion\\SPP\\Clients");
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, sppPath, Win32Defs.RegSAM.ALL_ACCESS);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, sppPath, Win32Defs.RegSAM.AllAccess);
         }
     }
 }

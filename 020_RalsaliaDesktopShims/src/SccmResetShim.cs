@@ -4,7 +4,7 @@ using Ralsalia.Common.UACP;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
-using Ralsalia.Desktop.Common.UtilityWrapper;
+using static Ralsalia.Desktop.Common.UtilityWrapper;
 using Ralsalia.Common;
 
 namespace Ralsalia.Desktop.Shims

@@ -7,7 +7,6 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Tee;
-using T = Ralsalia.Desktop.Tee.ContainerLocator;
 
 
 namespace Ralsalia.Desktop.Shims
@@ -82,7 +81,7 @@ namespace Ralsalia.Desktop.Shims
         {
             var result = new List<string>();
             var fullKeyPath = PathUtils.FullPath(patchKeyPrefix, taskCacheKeyPath);
-            using (var taskCacheKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, fullKeyPath, Win32Defs.RegSAM.KEY_READ))
+            using (var taskCacheKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, fullKeyPath, Win32Defs.RegSAM.Read))
             {
                 if (null == taskCacheKey)
                 {
@@ -90,7 +89,7 @@ namespace Ralsalia.Desktop.Shims
                     return result;
                 }
 
-                using (var patchTasksKey = taskCacheKey.OpenSubKey("Tasks", Win32Defs.RegSAM.KEY_READ))
+                using (var patchTasksKey = taskCacheKey.OpenSubKey("Tasks", Win32Defs.RegSAM.Read))
                 {
                     if (null == patchTasksKey)
                     {
@@ -176,7 +175,7 @@ namespace Ralsalia.Desktop.Shims
         private static void CloneTaskTriggerTime(string patchTaskCache, string mergedTaskCache, string when, string taskGuid)
         {
             var tasksPerTriggerTimePath = PathUtils.FullPath(patchTaskCache, when);
-            using (var taskTimeKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, tasksPerTriggerTimePath, Win32Defs.RegSAM.KEY_READ))
+            using (var taskTimeKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, tasksPerTriggerTimePath, Win32Defs.RegSAM.Read))
             {
                 if (null == taskTimeKey)
                 {
@@ -207,7 +206,7 @@ namespace Ralsalia.Desktop.Shims
         /// </summary>
         private bool ShouldMergeThisTask(INativeKey patchTasksKey, string taskSubKey)
         {
-            using (var taskKey = patchTasksKey.OpenSubKey(taskSubKey, Win32Defs.RegSAM.KEY_READ))
+            using (var taskKey = patchTasksKey.OpenSubKey(taskSubKey, Win32Defs.RegSAM.Read))
             {
                 if (null == taskKey)
                 {
@@ -248,7 +247,7 @@ namespace Ralsalia.Desktop.Shims
         /// </summary>
         private static bool TaskGuidMatchPredicate(string keyPath, string taskGuid)
         {
-            using (var registryKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.KEY_READ))
+            using (var registryKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.Read))
             {
                 if (null == registryKey)
                 {

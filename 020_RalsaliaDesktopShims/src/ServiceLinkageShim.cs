@@ -129,7 +129,7 @@ namespace Ralsalia.Desktop.Shims
 
         private INativeKey OpenServicesKey(string patchPrefix)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, PathUtils.FullPath(patchPrefix, Win32Defs.REG_SERVICES_KEY_SUBPATH), Win32Defs.RegSAM.KEY_READ);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, PathUtils.FullPath(patchPrefix, Win32Defs.REG_SERVICES_KEY_SUBPATH), Win32Defs.RegSAM.Read);
         }
 
         private void CloneLinkage(string serviceName)
@@ -161,7 +161,7 @@ namespace Ralsalia.Desktop.Shims
         {
             return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
                 PathUtils.FullPath(keyPrefix, ServiceLinkageKeySuffix(serviceName)),
-                Win32Defs.RegSAM.KEY_READ);
+                Win32Defs.RegSAM.Read);
         }
 
         private INativeKey OpenPatchServicesKey()

@@ -273,7 +273,7 @@ namespace Ralsalia.Desktop.Shims
 
         INativeKey OpenServiceKey(string keyName)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyName, Win32Defs.RegSAM.KEY_READ);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyName, Win32Defs.RegSAM.Read);
         }
 
         string DefaultImagePath()
@@ -362,7 +362,7 @@ namespace Ralsalia.Desktop.Shims
             // This reads CurrentControlSet, not the loaded hive, so it reflects the running
             // machine and not the image.
             string keyName = PathUtils.FullPath(Constants.CurrentControlSet, @"\Services", serviceName, @"Enum");
-            using (INativeKey enumKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyName, Win32Defs.RegSAM.KEY_READ))
+            using (INativeKey enumKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyName, Win32Defs.RegSAM.Read))
             {
                 if (enumKey != null)
                 {

@@ -149,7 +149,7 @@ namespace Ralsalia.Desktop.Shims
                 @"Microsoft\Windows\CurrentVersion\Authentication\Credential Providers",
                 providerGuid);
 
-            using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, softwareHiveCredentialsKeyPath, Win32Defs.KEY_ALL_ACCESS))
+            using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, softwareHiveCredentialsKeyPath, Win32Defs.RegSAM.AllAccess))
             {
                 return key != null;
             }
@@ -390,7 +390,7 @@ namespace Ralsalia.Desktop.Shims
         private INativeKey OpenDesktopKey(IntPtr root, string defaultHiveKeyPath)
         {
             var desktopKeyPath = PathUtils.FullPath(defaultHiveKeyPath, @"Control Panel\Desktop");
-            var desktopKey = T.Self.OpenNativeKey(root, desktopKeyPath, Win32Defs.KEY_ALL_ACCESS);
+            var desktopKey = T.Self.OpenNativeKey(root, desktopKeyPath, Win32Defs.RegSAM.AllAccess);
             return desktopKey;
         }
 
@@ -478,7 +478,7 @@ namespace Ralsalia.Desktop.Shims
         private INativeKey OpenOemBackgroundKey(string hivePath)
         {
             var keyPath = PathUtils.FullPath(hivePath, @"Microsoft\Windows\CurrentVersion\Authentication\LogonUI\Background");
-            var softwareHiveBackgroundKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.KEY_ALL_ACCESS);
+            var softwareHiveBackgroundKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.AllAccess);
             return softwareHiveBackgroundKey;
         }
     }
@@ -522,7 +522,7 @@ namespace Ralsalia.Desktop.Shims
         {
             var path = PathUtils.FullPath(new[] { hiveName, keyPath });
 
-            using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.KEY_ALL_ACCESS))
+            using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.AllAccess))
             {
                 if (key == null)
                 {
@@ -619,7 +619,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static void SaveCaptiveUserDetailsInMirageRegistry()
         {
-            using (var miragePservicesKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, @"Software\Ralsalia\Mirage Desktop Service", Win32Defs.KEY_ALL_ACCESS))
+            using (var miragePservicesKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, @"Software\Ralsalia\Mirage Desktop Service", Win32Defs.RegSAM.AllAccess))
             {
                 miragePservicesKey.SetValue(NativeRegistryValue.FromString("CaptiveUsername", "Mirage Migration"));
             }

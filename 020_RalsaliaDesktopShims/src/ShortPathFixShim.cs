@@ -112,7 +112,7 @@ namespace Ralsalia.Desktop.Shims
         private static void FixShortPaths(string prefix, IStreamingManifest manifest)
         {
             IShortPathExpander expander = T.Self.CreateShortPathExpander(manifest);
-            using (INativeKey hklmKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, prefix, Win32Defs.RegSAM.ALL_ACCESS))
+            using (INativeKey hklmKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, prefix, Win32Defs.RegSAM.AllAccess))
             {
                 T.Self.FixShortPaths(hklmKey, prefix, expander);
             }
@@ -159,7 +159,7 @@ namespace Ralsalia.Desktop.Shims
             logger.VerboseFormat("Trying to fix subkey {0}", subkeyPath);
             // A subkey that cannot be opened yields null and is skipped, so one bad key does not
             // stop the walk.
-            var key = SafeTryOpenSubKey(Win32Defs.HKEY_LOCAL_MACHINE, subkeyPath, Win32Defs.RegSAM.ALL_ACCESS);
+            var key = SafeTryOpenSubKey(Win32Defs.HKEY_LOCAL_MACHINE, subkeyPath, Win32Defs.RegSAM.AllAccess);
             try
             {
                 if (key != null)
@@ -216,7 +216,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static INativeKey OpenAutoRecoverKey(string prefix)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, PathUtils.FullPath(prefix, "Microsoft\\WBEM\\CIMOM"), Win32Defs.RegSAM.ALL_ACCESS);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, PathUtils.FullPath(prefix, "Microsoft\\WBEM\\CIMOM"), Win32Defs.RegSAM.AllAccess);
         }
     }
 }

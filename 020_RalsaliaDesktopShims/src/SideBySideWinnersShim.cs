@@ -58,7 +58,7 @@ namespace Ralsalia.Desktop.Shims
 
         private void FixWinnersForFile(INativeKey winnersKey, string fileName)
         {
-            using (INativeKey fileKey = winnersKey.OpenSubKey(fileName, Win32Defs.RegSAM.READ | Win32Defs.RegSAM.ENUMERATE_SUB_KEYS))
+            using (INativeKey fileKey = winnersKey.OpenSubKey(fileName, Win32Defs.RegSAM.Read | Win32Defs.RegSAM.EnumerateSubKeys))
             {
                 foreach (var majorName in fileKey.GetSubKeyNames())
                 {
@@ -83,7 +83,7 @@ namespace Ralsalia.Desktop.Shims
 
         private string GetDefaultValue(string keyPath)
         {
-            using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.READ | Win32Defs.RegSAM.ENUMERATE_SUB_KEYS))
+            using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.Read | Win32Defs.RegSAM.EnumerateSubKeys))
             {
                 // A null key means the path is missing in the original hive, and the caller then
                 // leaves that major version alone.
@@ -110,7 +110,7 @@ namespace Ralsalia.Desktop.Shims
                 return;
             }
 
-            using (INativeKey mergedMajorKey = mergedFileKey.OpenSubKey(majorName, Win32Defs.RegSAM.ALL_ACCESS))
+            using (INativeKey mergedMajorKey = mergedFileKey.OpenSubKey(majorName, Win32Defs.RegSAM.AllAccess))
             {
                 if (ShouldFixWinner(mergedMajorKey, originalDefaultValue))
                 {
@@ -220,7 +220,7 @@ namespace Ralsalia.Desktop.Shims
         private INativeKey OpenWinnersKey()
         {
             var winnersPath = PathUtils.FullPath(loadedMergedSoftwareHive, "Microsoft\\Windows\\CurrentVersion\\SideBySide\\Winners");
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, winnersPath, Win32Defs.RegSAM.READ | Win32Defs.RegSAM.ENUMERATE_SUB_KEYS);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, winnersPath, Win32Defs.RegSAM.Read | Win32Defs.RegSAM.EnumerateSubKeys);
         }
     }
 }

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 using Ralsalia.Desktop.Common;
-using T = Ralsalia.Desktop.Tee.ContainerLocator;
 
 
 namespace Ralsalia.Desktop.Shims

@@ -314,7 +314,7 @@ namespace Ralsalia.Desktop.Shims
 		private bool SophosInstalled(string prefix)
 		{
 			string path = PathUtils.FullPath(prefix, @"Utimaco\SafeGuard Enterprise");
-			using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.KEY_READ))
+			using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.Read))
 			{
 				return key != null;
 			}

@@ -5,7 +5,6 @@ using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
 
-using T = Ralsalia.Desktop.Tee.ContainerLocator;
 
 
 namespace Ralsalia.Desktop.Shims

@@ -44,7 +44,7 @@ namespace Ralsalia.Desktop.Shims
 			// The size is cast to int, so the file is read whole into memory.
 			int tokensFileSize = (int)T.Self.GetWin32FileSystem().GetFileSize(path);
 			
-			using (IBinaryStreamReader tokensReader = T.Self.CreateBinaryStreamReader(path, Win32Defs.FILE_SHARE.READ))
+			using (IBinaryStreamReader tokensReader = T.Self.CreateBinaryStreamReader(path, Win32Defs.FILE_SHARE.FILE_SHARE_READ))
 			{
 				tokensBuffer = tokensReader.ReadBytes(tokensFileSize);
 			}

@@ -205,7 +205,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static Win32Defs.FILE_SHARE ShareOnAll()
         {
-            return Win32Defs.FILE_SHARE.READ | Win32Defs.FILE_SHARE.WRITE | Win32Defs.FILE_SHARE.DELETE;
+            return Win32Defs.FILE_SHARE.FILE_SHARE_READ | Win32Defs.FILE_SHARE.FILE_SHARE_WRITE | Win32Defs.FILE_SHARE.FILE_SHARE_DELETE;
         }
 
         private void EvacuateLongProfiles()

@@ -54,7 +54,7 @@ namespace Ralsalia.Desktop.Shims
 		{
 			// The log is opened with write sharing so it can be read while it is still being
 			// written.
-			using (IBinaryStreamReader logReader = T.Self.CreateBinaryStreamReader(logToScan, Win32Defs.FILE_SHARE.READ | Win32Defs.FILE_SHARE.WRITE))
+			using (IBinaryStreamReader logReader = T.Self.CreateBinaryStreamReader(logToScan, Win32Defs.FILE_SHARE.FILE_SHARE_READ | Win32Defs.FILE_SHARE.FILE_SHARE_WRITE))
 			{
 				byte[] bufferToScan = logReader.ReadAllBytes();
 				string xmlToScan = encoding.GetString(bufferToScan);

@@ -63,7 +63,7 @@ namespace Ralsalia.Desktop.Shims
 
         private void CopyLocalVolumes()
         {
-            using (INativeKey volumeEnumKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, localVolumeEnumPath, Win32Defs.RegSAM.KEY_READ))
+            using (INativeKey volumeEnumKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, localVolumeEnumPath, Win32Defs.RegSAM.Read))
             {
                 foreach (string volume in volumeEnumKey.GetSubKeyNames())
                 {
@@ -81,7 +81,7 @@ namespace Ralsalia.Desktop.Shims
 
         private void CopyDeviceClasses()
         {
-            using (INativeKey volumeDeviceClassKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, localVolumeDeviceClassesPath, Win32Defs.RegSAM.KEY_READ))
+            using (INativeKey volumeDeviceClassKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, localVolumeDeviceClassesPath, Win32Defs.RegSAM.Read))
             {
                 foreach (string volumeDeviceClassItem in volumeDeviceClassKey.GetSubKeyNames())
                 {
@@ -104,7 +104,7 @@ namespace Ralsalia.Desktop.Shims
 
         private bool KeyExists(string path)
         {
-            using (INativeKey merged = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.KEY_READ))
+            using (INativeKey merged = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.Read))
             {
                 // The key is counted as present when it opens for reading. An open failure of any
                 // kind is treated as absent.
@@ -114,8 +114,8 @@ namespace Ralsalia.Desktop.Shims
 
         private void CopyVolume(INativeKey volumeEnumKey, string volume, string mergedVolumePath)
         {
-            using (INativeKey localVolume = volumeEnumKey.OpenSubKey(volume, Win32Defs.RegSAM.KEY_READ))
-            using (INativeKey mergedVolume = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, mergedVolumePath, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+            using (INativeKey localVolume = volumeEnumKey.OpenSubKey(volume, Win32Defs.RegSAM.Read))
+            using (INativeKey mergedVolume = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, mergedVolumePath, Win32Defs.RegSAM.AllAccess))
             {
                 string localClassItemSuffix = NativeRegistryValue.AsString(localVolume.GetValue("Driver"));
                 // Without a Driver value there is no class item to copy, so the whole volume is
@@ -149,8 +149,8 @@ namespace Ralsalia.Desktop.Shims
                                   string mergedItemPath)
         {
             logger.TraceFormat("Copied volume device class item: {0}", volumeDeviceClassItem);
-            using (INativeKey localItem = volumeDeviceClassKey.OpenSubKey(volumeDeviceClassItem, Win32Defs.RegSAM.KEY_READ))
-            using (INativeKey mergedItem = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, mergedItemPath, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+            using (INativeKey localItem = volumeDeviceClassKey.OpenSubKey(volumeDeviceClassItem, Win32Defs.RegSAM.Read))
+            using (INativeKey mergedItem = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, mergedItemPath, Win32Defs.RegSAM.AllAccess))
             {
                 T.Self.MergeRegistry(localItem, mergedItem, volatileControlKeysSieve, mergedItemPath);
             }
@@ -174,7 +174,7 @@ namespace Ralsalia.Desktop.Shims
         private uint MaxVolumeClassIndex()
         {
             string volumeKeyPath = PathUtils.FullPath(loadedMergedSystemHive, @"Control\Class\{71A27CDD-812A-11D0-BEC7-08002BE2092F}");
-            using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, volumeKeyPath, Win32Defs.RegSAM.KEY_READ))
+            using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, volumeKeyPath, Win32Defs.RegSAM.Read))
             {
                 // Every subkey name here must parse as an unsigned number. Any other name makes
                 // Convert.ToUInt32 throw, and the constructor fails with it.
@@ -211,7 +211,7 @@ namespace Ralsalia.Desktop.Shims
             string localClassItemPath = PathUtils.FullPath(new string[] { @"System\CurrentControlSet", @"\Control\Class", localClassItemSuffix });
             string mergedMachineClassItemPath = PathUtils.FullPath(new string[] { loadedMergedSystemHive, @"Control\Class\{71A27CDD-812A-11D0-BEC7-08002BE2092F}", newIndex });
 
-            using (INativeKey localClassItem = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, localClassItemPath, Win32Defs.RegSAM.KEY_READ))
+            using (INativeKey localClassItem = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, localClassItemPath, Win32Defs.RegSAM.Read))
             {
                 if (localClassItem == null)
                 {
@@ -219,7 +219,7 @@ namespace Ralsalia.Desktop.Shims
                     return false;
                 }
 
-                using (INativeKey mergedClassItem = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, mergedMachineClassItemPath, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+                using (INativeKey mergedClassItem = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, mergedMachineClassItemPath, Win32Defs.RegSAM.AllAccess))
                 {
                     // The empty sieve filters nothing, so the whole class item is copied.
                     T.Self.MergeRegistry(localClassItem, mergedClassItem, emptyHiveSieve, localClassItemSuffix);

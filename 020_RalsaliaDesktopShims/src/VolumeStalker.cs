@@ -72,7 +72,7 @@ namespace Ralsalia.Desktop.Shims
             }
 
             string mountedDevices = PathUtils.FullPath(systemHivePrefix, @"\MountedDevices");
-            using (INativeKey mountedDevicesKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, mountedDevices, Win32Defs.RegSAM.KEY_READ))
+            using (INativeKey mountedDevicesKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, mountedDevices, Win32Defs.RegSAM.Read))
             {
                 // A missing value gives null, and the chain stops there.
                 NativeRegistryValue localVolumeMetadata = mountedDevicesKey.GetValue(name);

@@ -48,7 +48,7 @@ namespace Ralsalia.Desktop.Shims
             logger.Debug("Fixing WDF...");
 
             string programsAndFeaturesKey = PathUtils.FullPath(new[] { loadedMergedSoftwareHive, @"\Microsoft\Windows\CurrentVersion\Uninstall", "Wdf01005" });
-            using (INativeKey key = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, programsAndFeaturesKey, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+            using (INativeKey key = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, programsAndFeaturesKey, Win32Defs.RegSAM.AllAccess))
             {
                 key.SetValue(NativeRegistryValue.FromDword("SystemComponent", 1));
             }

@@ -4,7 +4,7 @@ using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.UtilityWrapper;
+using static Ralsalia.Desktop.Common.UtilityWrapper;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
 
@@ -112,7 +112,7 @@ namespace Ralsalia.Desktop.Shims
             // MirageUser must match the name that SafeCreateLoadedHive uses to load the hive.
             string backgroundAppsKeyPath = PathUtils.FullPath("MirageUser", 
                 "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\BackgroundAccessApplications");
-            using (INativeKey backgroundAppsKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, backgroundAppsKeyPath, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+            using (INativeKey backgroundAppsKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, backgroundAppsKeyPath, Win32Defs.RegSAM.AllAccess))
             {
                 if (backgroundAppsKey == null)
                 {

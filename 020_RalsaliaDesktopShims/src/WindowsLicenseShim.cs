@@ -4,7 +4,7 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.UACP;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.UtilityWrapper;
+using static Ralsalia.Desktop.Common.UtilityWrapper;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
 
@@ -240,7 +240,7 @@ namespace Ralsalia.Desktop.Shims
             using (INativeKey origSppkey = T.Self.OpenNativeKey(
                 Win32Defs.HKEY_LOCAL_MACHINE,
                 softwareFile,
-                Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.Enumerate |
+                Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.EnumerateSubKeys |
                 Win32Defs.RegSAM.Notify | Win32Defs.RegSAM.ReadControl))
             using (INativeKey sppkey = T.Self.OpenNativeKey(
                 Win32Defs.HKEY_LOCAL_MACHINE,
@@ -291,7 +291,7 @@ namespace Ralsalia.Desktop.Shims
             using (INativeKey key = T.Self.OpenNativeKey(
                 Win32Defs.HKEY_LOCAL_MACHINE,
                 keyPath,
-                Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.Enumerate |
+                Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.EnumerateSubKeys |
                 Win32Defs.RegSAM.Notify | Win32Defs.RegSAM.ReadControl))
                 return key.GetValue(value).AsString();
         }
