@@ -25,7 +25,7 @@ namespace Ralsalia.Desktop.Shims
         public static void Clean(CommitOperation operation, string loadedMergedSystemHive, string loadedMergedSoftwareHive)
         {
             // Removing a layer set leaves the device tree untouched.
-            if (operation == CommitOperation.RemoveLayerSet)
+            if (operation == CommitOperation.LiveAppDelivery)
                 return;
 
             new AcpiDeviceCleaner(loadedMergedSystemHive, loadedMergedSoftwareHive).Go();

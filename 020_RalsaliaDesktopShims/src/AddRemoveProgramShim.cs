@@ -54,7 +54,7 @@ namespace Ralsalia.Desktop.Shims
         private void AddToAddRemovePrograms(String logicalPath, LayerSetContext context, String patchKeyPrefix, ImageIdentifier imageIdentifier)
         {
             // Only base change-set layers count; other layer contexts are ignored.
-            if (context != LayerSetContext.BASE_CHANGE_SET)
+            if (context != LayerSetContext.ChangesetLayers)
             {
                 return;
             }

@@ -216,7 +216,7 @@ namespace Ralsalia.Desktop.Shims
         {
             // Needs a changeset image in the manifest; otherwise no new base image is being
             // applied.
-            return commitParameters.Operation == CommitOperation.ComplateCommitChangeset &&
+            return commitParameters.Operation == CommitOperation.DownloadImage &&
                 commitParameters.ManifestCatalog != null &&
                 commitParameters.ManifestCatalog.ImageIngredients != null &&
                 commitParameters.ManifestCatalog.ImageIngredients.ChangeSetImage != null;

@@ -193,8 +193,8 @@ namespace Ralsalia.Desktop.Shims
 
         private Boolean IsRelevantOperation(CommitOperation commitOperation)
         {
-            return commitOperation == CommitOperation.IMAGE_RETRY ||
-                   commitOperation == CommitOperation.IMAGE_COMMIT;
+            return commitOperation == CommitOperation.DownloadImage ||
+                   commitOperation == CommitOperation.Migration;
         }
     }
 }

@@ -33,7 +33,7 @@ namespace Ralsalia.Desktop.Shims
         private IStreamingManifest OldManifest()
         {
             // On rollback, the image being rolled away from is the manifest to compare against.
-            if (commitParameters.Operation == CommitOperation.IMAGE_ROLLBACK)
+            if (commitParameters.Operation == CommitOperation.Restore)
             {
                 return commitParameters.ManifestCatalog.ImageIngredients.NewImage.Manifest;
             }

@@ -23,10 +23,10 @@ namespace Ralsalia.Desktop.Shims
 
         public void OnPreCommit(CommitParameters commitParameters)
         {
-            // Only ImageInit and ImageCommit take part. Other operations leave the servicing keys
+            // Only DownloadImage and Migration take part. Other operations leave the servicing keys
             // untouched.
-            if (commitParameters.Operation != CommitOperation.ImageInit
-                && commitParameters.Operation != CommitOperation.ImageCommit)
+            if (commitParameters.Operation != CommitOperation.DownloadImage
+                && commitParameters.Operation != CommitOperation.Migration)
             {
                 return;
             }

@@ -35,7 +35,7 @@ namespace Ralsalia.Desktop.Shims
         {
             logger.DebugFormat("OnPreCommit {0}", commitParameters.Operation);
             // Partial operations skip validation entirely.
-            if (commitParameters.Operation == CommitOperation.PartialCommit || commitParameters.Operation == CommitOperation.PartialCheck)
+            if (commitParameters.Operation == CommitOperation.RestoreUserData || commitParameters.Operation == CommitOperation.SetDriverLibrary)
             {
                 return;
             }

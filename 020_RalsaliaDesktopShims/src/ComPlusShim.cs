@@ -48,8 +48,8 @@ namespace Ralsalia.Desktop.Shims
             {
                 logger.DebugFormat("ComPlusShim.OnPreCommit {0}", commitParameters.Operation);
                 // Specialized initialize and restore operations skip staging.
-                if (commitParameters.Operation == CommitOperation.InitializeSpecialized ||
-                    commitParameters.Operation == CommitOperation.RestoreSpecialized)
+                if (commitParameters.Operation == CommitOperation.SetDriverLibrary ||
+                    commitParameters.Operation == CommitOperation.RestoreUserData)
                 {
                     // No need to collect data after default initialization
                     return;

@@ -119,7 +119,7 @@ namespace Ralsalia.Desktop.Shims
                 return true;
             }
             
-            if (operation == CommitOperation.Restore || operation == CommitOperation.Repair)
+            if (operation == CommitOperation.Restore || operation == CommitOperation.Rebase)
             {
                 if (!T.Self.SameMachineIdentifier(commitParameters.LoadedMergedSoftwareHive))
                 {
@@ -137,7 +137,7 @@ namespace Ralsalia.Desktop.Shims
 
         private bool isMCleanup(CommitOperation operation)
         {
-            return operation == CommitOperation.MachineCleanup && ContainerLore.MachineCleanupNeeded(T.Self.GetContainer());
+            return operation == CommitOperation.DownloadImage && ContainerLore.MachineCleanupNeeded(T.Self.GetContainer());
         }
 
         private void CleanServicesStartOverrideSubKeys()

@@ -74,8 +74,8 @@ public class DirectoryRally
 			return expectedTranslatedPackageDir;
 		}
 
-		// The layout is ApplicationDataCommon\rallyDirPrefix\package directory name.
-		string rallyDir = PathUtils.FullPath(new string[] { pathLore.GetPath(SpecialPath.ApplicationDataCommon), rallyDirPrefix, packageDirEntry.Name });
+		// The layout is DataDir\rallyDirPrefix\package directory name.
+		string rallyDir = PathUtils.FullPath(new string[] { pathLore.GetPath(SpecialPath.DataDir), rallyDirPrefix, packageDirEntry.Name });
 		Copy(rallyDir, packageDirEntry);
 
 		logger.DebugFormat("Rallied dir for package {0} is {1}.", packageDirEntry.Path, rallyDir);
@@ -118,7 +118,7 @@ public class DirectoryRally
 			if ((child.Type == EntryType.File &&
 				 FileExists(expectedDir, (FileEntry)child))
 				||
-				(child.Type == EntryType.Dir &&
+				(child.Type == EntryType.Directory &&
 				 DirectoryExists(expectedDir, (DirectoryEntry)child)))
 			{
 				continue;
@@ -165,7 +165,7 @@ public class DirectoryRally
 
 	private void CopyNode(string currentDir, ManifestNode node)
 	{
-		if (node.Type == EntryType.Dir)
+		if (node.Type == EntryType.Directory)
 		{
 			string currentNodeDir = PathUtils.FullPath(currentDir, node.Name);
 			Copy(currentNodeDir, (DirectoryEntry)node);

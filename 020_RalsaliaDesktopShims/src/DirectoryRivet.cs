@@ -114,7 +114,7 @@ namespace Ralsalia.Desktop.Shims {
         /// </summary>
         private string EvictedDir(string path) {
             string lastComponent = PathUtils.FileName(path);
-            return PathUtils.FullPath(pathLore.GetPath(SpecialPath.EvictedDirectories), lastComponent);
+            return PathUtils.FullPath(pathLore.GetPath(SpecialPath.EvictionDir), lastComponent);
         }
     }
 }

@@ -98,7 +98,7 @@ namespace Ralsalia.Desktop.Shims
 
         private bool IsGpt()
         {
-            return partitionStyle == PartitionStyle.GPT;
+            return partitionStyle == PartitionStyle.PARTITION_STYLE_GPT;
         }
     }
 }

@@ -26,7 +26,7 @@ namespace Ralsalia.Desktop.Shims
         /// </summary>
         public void Fix()
         {
-            if(futureOsFamily == OSVersion.Windows_XP)
+            if(futureOsFamily == OSVersion.XP)
             {
                 FixBootConfigurationForXp();
             }

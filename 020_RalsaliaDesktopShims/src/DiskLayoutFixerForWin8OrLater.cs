@@ -51,7 +51,7 @@ namespace Ralsalia.Desktop.Shims
 			// Windows dir without volume>\Boot, for example ...\BI\c\Windows\Boot when the system
 			// volume is C: and the future Windows directory is C:\Windows.
 			this.stagingBootFolder = PathUtils.FullPath(
-				T.Self.GetPathLore().GetPath(SpecialPath.RalsaliaDownload2),
+				T.Self.GetPathLore().GetPath(SpecialPath.StagingAreaPath),
 				"BI",
 				T.Self.GetSystemVolume().ToLowerInvariant()[0].ToString(CultureInfo.InvariantCulture),
 				PathUtils.PathWithoutVolume(T.Self.GetFutureSystem().WindowsDirectory),
@@ -144,12 +144,12 @@ namespace Ralsalia.Desktop.Shims
 
 		private bool IsGpt()
 		{
-			return this.partitionStyle == PartitionStyle.Gpt;
+			return this.partitionStyle == PartitionStyle.PARTITION_STYLE_GPT;
 		}
 
 		private bool IsMbr()
 		{
-			return this.partitionStyle == PartitionStyle.Mbr;
+			return this.partitionStyle == PartitionStyle.PARTITION_STYLE_MBR;
 		}
 
 		private static bool IsXp()
@@ -213,7 +213,7 @@ namespace Ralsalia.Desktop.Shims
 			MoveBootMgrOnPartition(liveSystemPartitionContainingFolder, liveSystemPartitionContainingFolder);
 			MoveBootMgrOnPartition(
 				T.Self.GetSystemVolume(),
-				T.Self.GetPathLore().GetPath(SpecialPath.RalsaliaDownload2));
+				T.Self.GetPathLore().GetPath(SpecialPath.StagingAreaPath));
 		}
 
 		private void MoveBootMgrOnPartition(string liveBootMgrContainingFolder, string tempMirageBootMgrContainingFolder)

@@ -26,7 +26,7 @@ namespace Ralsalia.Desktop.Shims
 
 		public void Fix()
 		{
-			if (localOsVersion != OSVersion.XP64bit)
+			if (localOsVersion != OSVersion.XP)
 			{
 				ForceXpBootRecords();
 			}

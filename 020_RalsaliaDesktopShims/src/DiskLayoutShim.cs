@@ -137,7 +137,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 
 	private bool IsWinPe()
 	{
-		return localSpecificOsVersion == OSVersion.WinPreInstallation;
+		return localSpecificOsVersion == OSVersion.WinPe;
 	}
 
 	/// <summary>
@@ -156,11 +156,11 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 	{
 		switch (commitParameters.Operation)
 		{
-			case CommitOperation.Migrate:
+			case CommitOperation.Migration:
 				FixBootConfigurationForMigration();
 				break;
-			case CommitOperation.Install:
-			case CommitOperation.Update:
+			case CommitOperation.Restore:
+			case CommitOperation.Rebase:
 				FixBootConfigurationForRestore();
 				break;
 		}
@@ -180,7 +180,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 
 	private bool IsXpProvisioning()
 	{
-		return futureOsFamily == OSVersion.Winx86;
+		return futureOsFamily == OSVersion.XP;
 	}
 
 	private void FixBootConfigurationForNonXpMigration()
@@ -212,7 +212,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 
 	private bool IsGpt()
 	{
-		return partitionStyle == PartitionStyle.GPT;
+		return partitionStyle == PartitionStyle.PARTITION_STYLE_GPT;
 	}
 
 	[SuppressMessage("Microsoft.MSInternal", "CA908:AvoidTypesThatRequireJitCompilationInPrecompiledAssemblies", Justification = "Audited")]
@@ -238,12 +238,12 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 	{
 		switch (commitParameters.Operation)
 		{
-			case CommitOperation.Install:
-			case CommitOperation.Update:
-			case CommitOperation.Migrate:
+			case CommitOperation.Restore:
+			case CommitOperation.Rebase:
+			case CommitOperation.Migration:
 				// Clone and any unknown operation never touch system restore.
-				return futureOsFamily != OSVersion.Winx86; // XP Doesn't have SPP
-			case CommitOperation.Clone:
+				return futureOsFamily != OSVersion.XP; // XP Doesn't have SPP
+			case CommitOperation.RestoreUserData:
 			default:
 				return false;
 		}
@@ -379,7 +379,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 	{
 		// Example: "/c bcdboot.exe C:\Windows /l en-us" when the base path is C:\Windows and the
 		// locale is en-us.
-		return string.Format("/c bcdboot.exe {0} /l {1}", T.Self.GetPathLore().GetPath(SpecialPath.ApplicationBaseDrive), T.Self.GetBcdUtils().GetLiveBcdLocale());
+		return string.Format("/c bcdboot.exe {0} /l {1}", T.Self.GetPathLore().GetPath(SpecialPath.WindowsDir), T.Self.GetBcdUtils().GetLiveBcdLocale());
 	}
 
 	private static string GetDefaultOsGuid()

@@ -133,7 +133,7 @@ namespace Ralsalia.Desktop.Shims
 
 		private static string BootStatStagingAreaPath()
 		{
-			var stagingAreaPoolPath = T.Self.GetPathLore().GetPath(SpecialPath.RalsaliaDownload2);
+			var stagingAreaPoolPath = T.Self.GetPathLore().GetPath(SpecialPath.StagingAreaPath);
 			return PathUtils.FullPath(stagingAreaPoolPath, "bootstat.dat");
 		}
 
@@ -149,7 +149,7 @@ namespace Ralsalia.Desktop.Shims
 			// The eviction file name is the string hash of the path. String.GetHashCode is not
 			// stable across runtimes or processes, and two paths can share one name.
 			string filename = path.GetHashCode().ToString(CultureInfo.InvariantCulture);
-			string evictionPoolDirPath = T.Self.GetPathLore().GetPath(SpecialPath.RalsaliaEvictionPoolDir);
+			string evictionPoolDirPath = T.Self.GetPathLore().GetPath(SpecialPath.EvictionDir);
 
 			return PathUtils.FullPath(evictionPoolDirPath, filename);
 		}
@@ -187,7 +187,7 @@ namespace Ralsalia.Desktop.Shims
 
 		private static bool IsGpt(PartitionStyle partitionStyle)
 		{
-			return partitionStyle == PartitionStyle.Gpt;
+			return partitionStyle == PartitionStyle.PARTITION_STYLE_GPT;
 		}
 
 		public static void UndoScheduledPivotChangesToBootAndRecoveryComponents(

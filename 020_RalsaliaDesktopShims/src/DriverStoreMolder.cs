@@ -181,7 +181,7 @@ namespace Ralsalia.Desktop.Shims
             DirectoryEntry driverStoreEntry = (DirectoryEntry)manifest.GetNode(driverStoreFileRepositoryPath);
             foreach (ManifestNode entry in driverStoreEntry.Entries)
             {
-                if (entry.Type != EntryType.Dir)
+                if (entry.Type != EntryType.Directory)
                 {
                     continue;
                 }
@@ -295,7 +295,7 @@ namespace Ralsalia.Desktop.Shims
             HashSet<string> oldPackages = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (ManifestNode node in GetNodes(manifest, driverStoreFileRepositoryPath))
             {
-                if (node.Type != EntryType.Dir)
+                if (node.Type != EntryType.Directory)
                 {
                     continue;
                 }

@@ -42,7 +42,7 @@ namespace Ralsalia.Desktop.Shims {
         }
 
         public EvictionShim() {
-            evictedDirsPath = T.Self.GetPathLore().GetPath(SpecialPath.EvictedDirectories);
+            evictedDirsPath = T.Self.GetPathLore().GetPath(SpecialPath.EvictionDir);
         }
 
         /// <summary>
@@ -133,7 +133,7 @@ namespace Ralsalia.Desktop.Shims {
 
         private void EvictForRebaseAndDownloadImage(CommitParameters commitParameters) {
             // Reads the operation stored by CopyFromCommitParams, so it must run after that.
-            if (operation != CommitOperation.Image && operation != CommitOperation.Rebase) {
+            if (operation != CommitOperation.DownloadImage && operation != CommitOperation.Rebase) {
                 return;
             }
 
@@ -213,7 +213,7 @@ namespace Ralsalia.Desktop.Shims {
         private void EvictCatroot2IfNeeded() {
             // catroot2 is kept only for an XP image update with no catroot file changes; in every
             // other case it is evicted and a catroot check is flagged.
-            if (T.Self.IsXpHive(loadedMergedSoftwareHive) && operation == CommitOperation.Image &&
+            if (T.Self.IsXpHive(loadedMergedSoftwareHive) && operation == CommitOperation.DownloadImage &&
                !CatrootHasChanges()) {
                 logger.DebugFormat("Not evicting catroot2 since there are no changes to catroot");
                 return;
@@ -255,7 +255,7 @@ namespace Ralsalia.Desktop.Shims {
         }
 
         private void EvictSignatureCacheDir() {
-            EvictDirectory(T.Self.GetPathLore().GetPath(SpecialPath.ProgramData), "signature_cache");
+            EvictDirectory(T.Self.GetPathLore().GetPath(SpecialPath.DataDir), "signature_cache");
         }
     }
 }

@@ -64,7 +64,7 @@ namespace Ralsalia.Desktop.Shims
         {
             // On this OS version the device is built from drive C's partition numbers rather than
             // read from the running control set.
-            if (localOs == OSVersion.WindowsServer2008) {
+            if (localOs == OSVersion.WinPe) {
                 return BuildSystemBootDevice();
             }
             return GetSystemBootDevice(@"SYSTEM\CurrentControlSet");

@@ -17,15 +17,15 @@ namespace Ralsalia.Desktop.Shims {
 
         public void OnPreLayerRecording() {
             // The folder is emptied first so stale per-upload XML files cannot get mixed into the
-            // new snapshot. The base snapshot goes to FusionBase, not into this folder.
+            // new snapshot. The base snapshot goes to the pre-recording folder, not into this folder.
             RecreateFusionDatabaseDir();
-            var filename = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.FusionBase), "fusion.xml");
+            var filename = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath), "fusion.xml");
             logger.DebugFormat("Writing fusion database to {0}.", filename);
             T.Self.XmlSerializeObject(T.Self.EnumerateGacAssemblies().ToArray(), filename);
         }
 
         public void OnPostLayerRecording() {
-            // In capture tool mode the full list goes to FusionFinal; otherwise only the
+            // In capture tool mode the full list goes to the post-recording folder; otherwise only the
             // assemblies added since OnPreLayerRecording are written.
             if (IsRunningAsCocatoMode()) {
                 SerializePostRecordingAssemblies();
@@ -36,7 +36,7 @@ namespace Ralsalia.Desktop.Shims {
 
         private static void CalculateAndSerializeDeltaAssemblies() {
             var postRecordingAssemblies = T.Self.EnumerateGacAssemblies();
-            var baseAssembliesPath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.FusionBase), "fusion.xml");
+            var baseAssembliesPath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath), "fusion.xml");
             // Requires the base snapshot from OnPreLayerRecording; without it, this fails.
             var baseAssemblies = T.Self.XmlDeserializeObject<FusionAssemblyInfo[]>(baseAssembliesPath);
 
@@ -53,7 +53,7 @@ namespace Ralsalia.Desktop.Shims {
 
             var postRecordingAssemblies = T.Self.EnumerateGacAssemblies();
             var array = postRecordingAssemblies.ToArray();
-            var filename = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.FusionFinal), "fusion.xml");
+            var filename = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PostLayerRecordingPath), "fusion.xml");
             logger.DebugFormat("Writing fusion database to {0}.", filename);
             T.Self.XmlSerializeObject(array, filename);
         }
@@ -118,17 +118,17 @@ namespace Ralsalia.Desktop.Shims {
 
         private string GetFusionXmlToIgnore(CommitParameters commitParameters) {
             switch (commitParameters.Operation) {
-                case CommitOperation.Mutation:
+                case CommitOperation.Rebase:
                     return GetFusionDbPathInManifest(commitParameters.ManifestCatalog.OldMachineManifest);
                 case CommitOperation.Migration:
                     return GetFusionDbPathInManifest(commitParameters.ManifestCatalog.ImageIngredients.NewImage.Manifest);
             }
-            // Operations other than Mutation and Migration store the literal "None".
+            // Operations other than Rebase and Migration store the literal "None".
             return "None";
         }
 
         private void OnPreCommitFusionDbFromAllLayer(CommitParameters commitParameters) {
-            if (commitParameters.Operation == CommitOperation.Update) {
+            if (commitParameters.Operation == CommitOperation.DownloadImage) {
                 logger.DebugFormat("Collecting local fusion database for BI update.");
                 // Only a base image update gathers the local cache again before the base image's
                 // keys are copied.
@@ -182,7 +182,7 @@ namespace Ralsalia.Desktop.Shims {
         }
 
         private static string FusionDatabaseDir() {
-            var FusionDatabaseDir = T.Self.GetPathLore().GetPath(SpecialPath.FusionDb);
+            var FusionDatabaseDir = T.Self.GetPathLore().GetPath(SpecialPath.FusionDatabaseDir);
             return FusionDatabaseDir;
         }
 

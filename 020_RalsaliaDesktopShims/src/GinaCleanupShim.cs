@@ -21,7 +21,7 @@ namespace Ralsalia.Desktop.Shims
         {
             logger.TraceFormat("OnPreCommit {0}", commitParameters.Operation);
             // Skipped when the commit only completes the layer set.
-            if (commitParameters.Operation == CommitOperation.LayerSetComplete)
+            if (commitParameters.Operation == CommitOperation.SetDriverLibrary)
             {
                 return;
             }

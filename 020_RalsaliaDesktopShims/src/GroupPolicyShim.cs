@@ -49,7 +49,7 @@ namespace Ralsalia.Desktop.Shims
 
         private bool IsRelevantOperation()
         {
-            return commitParameters.Operation == CommitOperation.ComplateCommitChangeset || commitParameters.Operation == CommitOperation.RevertChangeset;
+            return commitParameters.Operation == CommitOperation.DownloadImage || commitParameters.Operation == CommitOperation.Restore;
         }
 
         private void NukeRsopCache()

@@ -131,7 +131,7 @@ namespace Ralsalia.Desktop.Shims
         void SetupPath(bool futureIs64)
         {
             string privateBitness = futureIs64 ? "x64" : "x86";
-            nativesPath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.DesktopOpsPath), privateBitness);
+            nativesPath = PathUtils.FullPath(pathLore.GetPath(SpecialPath.ProgramDir), privateBitness);
         }
 
         void StageNatives()
@@ -143,7 +143,7 @@ namespace Ralsalia.Desktop.Shims
         void StageNative(string fileName)
         {
             string source = PathUtils.FullPath(nativesPath, fileName);
-            string target = PathUtils.FullPath(pathLore.GetPath(SpecialPath.TransientDir), fileName);
+            string target = PathUtils.FullPath(pathLore.GetPath(SpecialPath.EphemeralPath), fileName);
             logger.DebugFormat("Cloning {0} -> {1}", source, target);
             // The files are copied into the transient directory first, so the moves scheduled
             // after boot read from a known location rather than from the bitness folder.
@@ -165,7 +165,7 @@ namespace Ralsalia.Desktop.Shims
         void EvictCurrentPivot()
         {
             string source = PathUtils.FullPath(pathLore.GetPath(SpecialPath.SystemDir), "Pivot.exe");
-            string target = PathUtils.FullPath(pathLore.GetPath(SpecialPath.BackupDir), "Pivot.exe");
+            string target = PathUtils.FullPath(pathLore.GetPath(SpecialPath.EvictionDir), "Pivot.exe");
             logger.DebugFormat("Evicting pivot after boot: {0} -> {1}", source, target);
             commitParameters.PivotDrafter.MoveFileAfterBoot(source, target);
 
@@ -174,7 +174,7 @@ namespace Ralsalia.Desktop.Shims
 
         void PickleNative(string fileName, string targetDir)
         {
-            string source = PathUtils.FullPath(pathLore.GetPath(SpecialPath.TransientDir), fileName);
+            string source = PathUtils.FullPath(pathLore.GetPath(SpecialPath.EphemeralPath), fileName);
             string target = PathUtils.FullPath(targetDir, fileName);
             logger.DebugFormat("Pickling native after boot: {0} -> {1}", source, target);
             commitParameters.PivotDrafter.MoveFileAfterBoot(source, target);

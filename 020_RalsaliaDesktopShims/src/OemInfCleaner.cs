@@ -67,8 +67,8 @@ namespace Ralsalia.Desktop.Shims
             windowsInfPath = PathUtils.FullPath(futureSystem.WindowsDirectory, "inf");
             retiredInfPath = PathUtils.FullPath(futureSystem.WindowsDirectory, "MirageInfOld");
             var pathLore = T.Self.GetPathLore();
-            retiredInfPathInDataDir = PathUtils.FullPath(pathLore.GetPath(SpecialPath.Data), "MirageInfOld");
-            backupRetiredInfPathInDataDir = PathUtils.FullPath(pathLore.GetPath(SpecialPath.TempBackup), "MirageInfOld.MRBackup");
+            retiredInfPathInDataDir = PathUtils.FullPath(pathLore.GetPath(SpecialPath.DataDir), "MirageInfOld");
+            backupRetiredInfPathInDataDir = PathUtils.FullPath(pathLore.GetPath(SpecialPath.EvictionDir), "MirageInfOld.MRBackup");
         }
 
         private void Go()
@@ -152,7 +152,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static FileEntry AsOemInfNode(ManifestNode node)
         {
-            if (node.Type != EntryType.FILE)
+            if (node.Type != EntryType.File)
                 return null;
             
             var fileNode = (FileEntry) node;
@@ -238,7 +238,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static bool IsImageChangeOperation(CommitOperation operation)
         {
-            return operation == CommitOperation.ImageChange || operation == CommitOperation.Update;
+            return operation == CommitOperation.DownloadImage || operation == CommitOperation.Rebase;
         }
     }
 }

@@ -199,7 +199,7 @@ namespace Ralsalia.Desktop.Shims
             // oemN.cat from here, and MoveCatFile writes catalogs back here after reboot.
             catalogPath = PathUtils.FullPath(systemPath, "CatRoot\\{F750E6C3-38EE-11D1-85E5-00C04FC295EE}");
             mirageInfDir = PathUtils.FullPath(windowsFolderPath, "MirageInf");
-            evictedMirageInfDir = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.EvictedMirageInfDir),
+            evictedMirageInfDir = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.EvictionDir),
                                                      "MirageInf.MRBackup");
             miragePreInfInDataDir = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.DataDir), "MiragePreInf");
             mirageInfInDataDir = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.DataDir), "MirageInf");
@@ -296,7 +296,7 @@ namespace Ralsalia.Desktop.Shims
         private void HandleNonWinXp(CommitParameters commitParameters)
         {
             // A reseal skips the image's own catalogs; only the layer catalogs are moved.
-            if (commitParameters.Operation != CommitOperation.ResealImage)
+            if (commitParameters.Operation != CommitOperation.LiveAppDelivery)
             {
                 MoveCatForImage(commitParameters);
             }

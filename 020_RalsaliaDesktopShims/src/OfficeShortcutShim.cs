@@ -81,7 +81,7 @@ namespace Ralsalia.Desktop.Shims
 
         private bool IsRelevantOperation()
         {
-            if (parameters.Operation != CommitOperation.ChangeApp && parameters.Operation != CommitOperation.ChangeBaseImage)
+            if (parameters.Operation != CommitOperation.Migration && parameters.Operation != CommitOperation.DownloadImage)
             {
                 return false;
             }

@@ -90,7 +90,7 @@ namespace Ralsalia.Desktop.Shims
         {
             // The file name is fixed, so each run overwrites the previous driverstore.xml in the
             // spool directory.
-            var xmlPath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.Spool), "driverstore.xml");
+            var xmlPath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.DataDir), "driverstore.xml");
             T.Self.XmlSerializeObject(instructions, xmlPath);
             T.Self.LogFile(typeof(OfflineDriverDrafter).Name, xmlPath, "driverstore.xml");
             RunDriverStoreUtil(xmlPath);
@@ -238,7 +238,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static string GetLocalWinPeDownlevelPath()
         {
-            var sys32 = T.Self.GetPathLore().GetPath(SpecialPath.System);
+            var sys32 = T.Self.GetPathLore().GetPath(SpecialPath.SystemDir);
             return PathUtils.FullPath(sys32, "downlevel");
         }
 
@@ -270,7 +270,7 @@ namespace Ralsalia.Desktop.Shims
 
         private string GetLocalWinPeDriverStoreDll()
         {
-            var sys32 = T.Self.GetPathLore().GetPath(SpecialPath.System);
+            var sys32 = T.Self.GetPathLore().GetPath(SpecialPath.SystemDir);
             return PathUtils.FullPath(sys32, "drvstore.dll");
         }
 

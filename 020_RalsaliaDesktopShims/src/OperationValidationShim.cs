@@ -57,9 +57,9 @@ namespace Ralsalia.Desktop.Shims
         public void OnSuperimposeRegistryMerge(string logicalPath, LayerSetContext layerSetContext, 
             string patchKeyPrefix, string mergedKeyPrefix, IManifestCatalog manifestCatalog, ImageIdentifier imageIdentifier)
         {
-            // Only layer sets other than LastDrivers count as application layers; driver layers
+            // Only layer sets other than OldLayers count as application layers; the old layers
             // are not recorded.
-            bool isAppLayer = layerSetContext != LayerSetContext.LastDrivers;
+            bool isAppLayer = layerSetContext != LayerSetContext.OldLayers;
 
             if (!isAppLayer)
             {
@@ -126,7 +126,7 @@ namespace Ralsalia.Desktop.Shims
             // Operations without a case here pass without any OS check.
             switch (commitParameters.Operation)
             {
-                case CommitOperation.Download:
+                case CommitOperation.DownloadImage:
                     ValidateDownloadImage();
                     break;
 
@@ -142,7 +142,7 @@ namespace Ralsalia.Desktop.Shims
                     ValidateRebase();
                     break;
 
-                case CommitOperation.FullOsMigration:
+                case CommitOperation.Migration:
                     ValidateMigration();
                     break;
             }
@@ -185,7 +185,7 @@ namespace Ralsalia.Desktop.Shims
         {
             // An XP machine can restore only an XP image. This is checked before the system-only
             // test so it applies to every container.
-            if (local == OSVersion.Xp && merged != OSVersion.Xp)
+            if (local == OSVersion.XP && merged != OSVersion.XP)
             {
                 ReportError(DesktopMessageCode.RestoringForeignImageWithXpRestoreMechanism, merged, local);
                 return;
@@ -207,7 +207,7 @@ namespace Ralsalia.Desktop.Shims
         private void ValidateRestoreUserData()
         {
             // User data is never restored on an XP machine, even when the image is XP too.
-            if (local == OSVersion.Xp)
+            if (local == OSVersion.XP)
             {
                 ReportError(DesktopMessageCode.RestoreUserDataInInvalidEnvironment, merged, local);
                 return;
@@ -220,39 +220,39 @@ namespace Ralsalia.Desktop.Shims
 
             // Accepted pairs where local and image differ: a Wow6432 machine taking the NonWow6432
             // image of the same family, and older images on Win 7 or Win 8.
-            if (local == OSVersion.FutureWow6432 && merged == OSVersion.FutureNonWow6432)
+            if (local == OSVersion.Win7x64 && merged == OSVersion.Win7)
             {
                 return;
             }
 
-            if (local == OSVersion.Win10Wow6432 && merged == OSVersion.Win10NonWow6432)
+            if (local == OSVersion.Win10x64 && merged == OSVersion.Win10)
             {
                 return;
             }
 
-            if (local == OSVersion.Win81Wow6432 && merged == OSVersion.Win81NonWow6432)
+            if (local == OSVersion.Win8_1x64 && merged == OSVersion.Win8_1)
             {
                 return;
             }
 
-            if (local == OSVersion.Win7NonWow6432 && merged == OSVersion.Xp)
+            if (local == OSVersion.Win7 && merged == OSVersion.XP)
             {
                 return;
             }
 
-            if (local == OSVersion.Win8 && merged == OSVersion.Xp)
+            if (local == OSVersion.Win8_0 && merged == OSVersion.XP)
             {
                 return;
             }
 
-            if (local == OSVersion.Win8 && merged == OSVersion.Win7NonWow6432)
+            if (local == OSVersion.Win8_0 && merged == OSVersion.Win7)
             {
                 return;
             }
 
             // With XP already excluded and local == merged handled above, this test cannot pass;
             // every pair not listed falls through to the error.
-            if (local != OSVersion.Xp && merged == local)
+            if (local != OSVersion.XP && merged == local)
             {
                 return;
             }
@@ -262,7 +262,7 @@ namespace Ralsalia.Desktop.Shims
 
         private void ValidateRebase()
         {
-            if (local == OSVersion.Xp && merged != OSVersion.Xp)
+            if (local == OSVersion.XP && merged != OSVersion.XP)
             {
                 ReportError(DesktopMessageCode.RebaseForeignImageWithXpRebaseMechanism, merged, local);
                 return;
@@ -293,12 +293,12 @@ namespace Ralsalia.Desktop.Shims
 
         private bool IsXpToXp()
         {
-            return mergedSpecific == OSVersion.Xp && local == OSVersion.Xp;
+            return mergedSpecific == OSVersion.XP && local == OSVersion.XP;
         }
 
         private bool IsFutureNonEmbeddedXp()
         {
-            return mergedSpecific == OSVersion.Xp;
+            return mergedSpecific == OSVersion.XP;
         }
         
         private void ValidateLayers(DesktopMessageCode code)

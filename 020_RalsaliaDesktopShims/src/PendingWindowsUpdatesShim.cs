@@ -13,9 +13,9 @@ namespace Ralsalia.Desktop.Shims
 
         public void OnPreCommit(CommitParameters commitParameters)
         {
-            // Only Download is blocked by a pending component reboot at commit; other operations
+            // Only DownloadImage is blocked by a pending component reboot at commit; other operations
             // go ahead.
-            if (commitParameters.Operation != CommitOperation.Download)
+            if (commitParameters.Operation != CommitOperation.DownloadImage)
             {
                 return;
             }
@@ -34,7 +34,7 @@ namespace Ralsalia.Desktop.Shims
             // Throwing stops the operation and asks for the user's action, with a Windows Update
             // reboot request attached.
             throw new ShimActionRequiredException(MajorCode.NeedUserActionToResolve, MinorCode.WindowsUpdateRebootPending,
-                RebootRequestType.WindowsUpdateReboot);
+                RebootRequestType.WindowsUpdate);
         }
 
         public void OnStartUpload(bool isReferenceMachine, bool captureInProgress)
@@ -65,7 +65,7 @@ namespace Ralsalia.Desktop.Shims
 
             logger.Info("Found pending renames. Blocking operation");
             throw new ShimActionRequiredException(MajorCode.NeedUserActionToResolve, MinorCode.PendingRenamesOnStartUpload,
-                RebootRequestType.PendingRenames);
+                RebootRequestType.NeedSystemBoot);
         }
     }
 }

@@ -43,7 +43,7 @@ namespace Ralsalia.Desktop.Shims
             
             // During a full OS migration the agent has already been moved into Windows.old, so it
             // is brought back from there instead of from the local Program Files.
-            if (commitParams.Operation == CommitOperation.FullOsMigration)
+            if (commitParams.Operation == CommitOperation.Migration)
             {
                 MoveMirageFromWindowsOld();
             }
@@ -67,7 +67,7 @@ namespace Ralsalia.Desktop.Shims
             string futureMirageVersionStr = GetFutureMirageVersion();
             // An upgrade is staged only when the versions differ exactly; an older future version
             // is upgraded, and a newer one is replaced the same way.
-            if (CompareVersions.Compare(localMirageVersionStr, futureMirageVersionStr) == CompareVersions.Result.Identical)
+            if (CompareVersions.Compare(localMirageVersionStr, futureMirageVersionStr) == CompareVersions.Result.Equal)
             {
                 logger.Trace("Future mirage version is the same as local mirage version. Not upgrading future");
                 return;
@@ -112,7 +112,7 @@ namespace Ralsalia.Desktop.Shims
 
         private void SetupLocalWinPeMirageForFuture()
         {
-            string upgraderInDataDirPath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.MirageUserData), "UpgradeService");
+            string upgraderInDataDirPath = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.DataDir), "UpgradeService");
             // A copy is staged in the data directory first and placed in the future Program Files
             // only by the moves done after boot.
             CopyLocalMirageDirToDataDir(upgraderInDataDirPath);
@@ -123,7 +123,7 @@ namespace Ralsalia.Desktop.Shims
         {
             string upgraderFutureDir = PathUtils.FullPath(futureSystem.ProgramFilesPath, @"Ralsalia\Mirage Upgrade Service");
             string upgraderDataDir = PathUtils.FullPath(T.Self.GetPathLore().GetPath(
-                SpecialPath.ProgramFilesMirageUpgradeLogsDir), "UpgradeService");
+                SpecialPath.EvictionDir), "UpgradeService");
             // The existing upgrader directory in the future system is moved aside first, so the
             // freshly staged copy can take its place. These two moves must stay in this order.
             commitParams.PivotDrafter.MoveDirAfterBoot(upgraderFutureDir, upgraderDataDir);
@@ -198,7 +198,7 @@ namespace Ralsalia.Desktop.Shims
             // The running executable's own .config is copied, so the future install gets the
             // current configuration.
             string localMirageConfig = T.Self.MyExecutablePath() + ".config";
-            string mirageConfigPathInData = PathUtils.FullPath(pathLore.GetPath(SpecialPath.MirageUserData),
+            string mirageConfigPathInData = PathUtils.FullPath(pathLore.GetPath(SpecialPath.DataDir),
                                                                PathUtils.FileName(targetPath));
             SafeCloneFileWithMeta(localMirageConfig, mirageConfigPathInData);
             commitParams.PivotDrafter.MoveFileAfterBoot(mirageConfigPathInData, targetPath);
@@ -233,7 +233,7 @@ namespace Ralsalia.Desktop.Shims
         {
             string mirageConfigPathInFuture = PathUtils.FullPath(futureSystem.ProgramFilesPath,
                                                                  @"Ralsalia\Mirage Service", "Logs");
-            string mirageConfigPathInData = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.ProgramFilesMirageUpgradeLogsDir),
+            string mirageConfigPathInData = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.EvictionDir),
                                                                PathUtils.FileName(@"Ralsalia\Mirage Service"),
                                                                "Logs");
             string logPathInWinOld = PathUtils.FullPath(WindowsOldMiragePath(), "Logs");
@@ -252,7 +252,7 @@ namespace Ralsalia.Desktop.Shims
         {
             string futureProgramFiles = futureSystem.ProgramFilesPath;
             string futureMirageLocation = PathUtils.FullPath(futureProgramFiles, @"Ralsalia\Mirage Service");
-            string movedMirageLocation = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.ProgramFilesMirageUpgradeLogsDir), 
+            string movedMirageLocation = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.EvictionDir), 
                 PathUtils.FileName(@"Ralsalia\Mirage Service"));
 
             // The future install is moved aside first, so the agent directory from Windows.old can

@@ -32,9 +32,9 @@ namespace Ralsalia.Desktop.Shims
             parameters = commitParameters;
             // Only install, base image recovery and staging commits preserve settings; every other
             // operation leaves the stored file untouched.
-            if (!CommitOperation.INSTALL.Equals(parameters.Operation) &&
-                !CommitOperation.RECOVERY_BI.Equals(parameters.Operation) &&
-                !CommitOperation.ACTRL_STAGING_COMMIT.Equals(parameters.Operation)) {
+            if (!CommitOperation.Restore.Equals(parameters.Operation) &&
+                !CommitOperation.DownloadImage.Equals(parameters.Operation) &&
+                !CommitOperation.Migration.Equals(parameters.Operation)) {
               logger.DebugFormat("Operation is {0} doing nothing.", parameters.Operation);
               return;
             }
@@ -161,9 +161,9 @@ namespace Ralsalia.Desktop.Shims
 
         private void InitializeFolderPaths()
         {
-            adaptersDirPreCommitPath =  T.Self.GetPathLore().GetPath(SpecialPath.PRECOMMIT_NETWORK_ADAPTER_CONFIGURATION_FOLDER);
-            adaptersFilePreCommitPath = T.Self.GetPathLore().GetPath(SpecialPath.PRECOMMIT_NETWORK_ADAPTER_CONFIGURATION_FILE);
-            adaptersFilePath = T.Self.GetPathLore().GetPath(SpecialPath.NETWORK_ADAPTER_CONFIGURATION_FILE);
+            adaptersDirPreCommitPath =  T.Self.GetPathLore().GetPath(SpecialPath.PreserveNetworkConfigPath);
+            adaptersFilePreCommitPath = T.Self.GetPathLore().GetPath(SpecialPath.PreserveNetworkConfigOnPreCommitPath);
+            adaptersFilePath = T.Self.GetPathLore().GetPath(SpecialPath.PreserveNetworkConfigOnStartUpPath);
             logger.DebugFormat("InitializeFolderPaths adaptersDirPreCommitPath = {0} adaptersFilePreCommitPath = {1} adaptersFilePath = {2} "
               , adaptersDirPreCommitPath, adaptersFilePreCommitPath, adaptersFilePath);   
         }

@@ -53,7 +53,7 @@ namespace Ralsalia.Desktop.Shims
             {
                 // On first boot only the built-in profile hives are cleaned; every other operation
                 // cleans the user hives from GetUserHivePaths.
-                case CommitOperation.FirstBoot:
+                case CommitOperation.Migration:
                     CleanHives(beeKeeper.GetBuiltinUserProfileHivePaths());
                     break;
                 default:

@@ -30,7 +30,7 @@ namespace Ralsalia.Desktop.Shims
         {
             // Only recovery operations carrying a change-set image in their manifest count as base
             // image updates; any null link in that chain means no copy.
-            if (commitParameters.Operation != CommitOperation.RECOVERY_BI) 
+            if (commitParameters.Operation != CommitOperation.DownloadImage) 
             {
                 return false;
             }

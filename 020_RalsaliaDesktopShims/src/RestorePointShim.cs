@@ -21,7 +21,7 @@ namespace Ralsalia.Desktop.Shims
 
         public void OnPreCommit(CommitParameters commitParameters)
         {
-            if (commitParameters.Operation != CommitOperation.FirstBoot)
+            if (commitParameters.Operation != CommitOperation.Migration)
             {
                 return;
             }

@@ -8,7 +8,7 @@ using Ralsalia.Desktop.Tee;
 namespace Ralsalia.Desktop.Shims
 {
     /// <summary>
-    /// In a Future commit, this deletes the ProfileList entries of roaming profiles from the future
+    /// In a Restore commit, this deletes the ProfileList entries of roaming profiles from the future
     /// software hive. It runs only when DeleteRoamingCache is nonzero in the policy key or in
     /// Winlogon.
     /// </summary>
@@ -28,7 +28,7 @@ namespace Ralsalia.Desktop.Shims
         // Called in preCommit
         public void OnPreCommit(CommitParameters commitParameters)
         {
-            if (commitParameters.Operation != CommitOperation.Future)
+            if (commitParameters.Operation != CommitOperation.Restore)
             {
                 return;
             }

@@ -22,11 +22,11 @@ namespace Ralsalia.Desktop.Shims
         {
             // windowsDir is static and is set in both entry points before anything that builds
             // paths from it.
-            windowsDir = T.Self.GetPathLore().GetPath(SpecialPath.Windows);
+            windowsDir = T.Self.GetPathLore().GetPath(SpecialPath.WindowsDir);
 
-            // Extract also counts for the image check below, so a migration both undoes the config
+            // Migration also counts for the image check below, so a migration both undoes the config
             // file move and marks the reset.
-            if (commitParameters.Operation == CommitOperation.Extract)
+            if (commitParameters.Operation == CommitOperation.Migration)
                 ResetSccmOnMigration(commitParameters);
 
             if (!commitParameters.IsImageOperation())
@@ -66,7 +66,7 @@ namespace Ralsalia.Desktop.Shims
 
         public void OnStartup(IStartupReport startupReport)
         {
-            windowsDir = T.Self.GetPathLore().GetPath(SpecialPath.Windows);
+            windowsDir = T.Self.GetPathLore().GetPath(SpecialPath.WindowsDir);
             var volatileConfiguration = T.Self.GetVolatileConfiguration();
             if (!volatileConfiguration.GetBoolValue("NeedSccmReset", false))
                 return;

@@ -32,7 +32,7 @@ namespace Ralsalia.Desktop.Shims
             {
                 return;
             }
-            if (layerSetContext != LayerSetContext.OnSuperimposeOsImage)
+            if (layerSetContext != LayerSetContext.NewLayers)
             {
                 return;
             }

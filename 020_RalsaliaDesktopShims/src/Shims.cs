@@ -51,7 +51,7 @@ namespace Ralsalia.Desktop.Shims
         public void OnPreCommit(CommitParameters commitParameters)
         {
             // Uninstall does not rejoin the domain, so no notice is set up for it.
-            if (commitParameters.Operation == CommitOperation.COPA_Uninstall)
+            if (commitParameters.Operation == CommitOperation.LiveAppDelivery)
             {
                 return;
             }
@@ -75,7 +75,7 @@ namespace Ralsalia.Desktop.Shims
             var pathLore = T.Self.GetPathLore();
 
             var liveSoftwareHivePath = pathLore.GetPath(SpecialPath.SystemDir);
-            programDir = pathLore.GetPath(SpecialPath.ProgramFiles);
+            programDir = pathLore.GetPath(SpecialPath.ProgramDir);
             inPlaceBackgroundsDir = PathUtils.FullPath(liveSoftwareHivePath, @"oobe\info\backgrounds");
             backupBackgroundsDir = PathUtils.FullPath(programDir, "backgroundsBackup");
             mirageBackgroundsDir = PathUtils.FullPath(programDir, "backgrounds");
@@ -280,7 +280,7 @@ namespace Ralsalia.Desktop.Shims
             // still happen even when no image was produced.
             SafeGenerateLogonWallpapers(wallpaperDir, futureOsVersion, UserMessages.LogonWallpaperText);
 
-            if (futureOsVersion == OSVersion.Xp32)
+            if (futureOsVersion == OSVersion.XP)
             {
                 SetMirageDefaultWallpaperXp();
             }
@@ -307,7 +307,7 @@ namespace Ralsalia.Desktop.Shims
         {
             // XP takes the wallpaper straight in programDir (logon.bmp); later versions use the
             // backgrounds subfolder that is later swapped in.
-            var wallpaperDir = futureOsVersion == OSVersion.Xp32 ?
+            var wallpaperDir = futureOsVersion == OSVersion.XP ?
                 programDir : PathUtils.FullPath(programDir, "backgrounds");
 
             if (!Directory.Exists(wallpaperDir))
@@ -345,7 +345,7 @@ namespace Ralsalia.Desktop.Shims
         private string ScratchPadHive(string fullPath)
         {
             var fileName = PathUtils.FileName(fullPath);
-            return PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.SystemProFolder), fileName);
+            return PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.ScratchpadPath), fileName);
         }
 
         /// <summary>
@@ -695,12 +695,12 @@ namespace Ralsalia.Desktop.Shims
 
         private bool IsGpt()
         {
-            return windowsPartitionStyle == PartitionStyle.Gpt;
+            return windowsPartitionStyle == PartitionStyle.PARTITION_STYLE_GPT;
         }
 
         private bool IsMbr()
         {
-            return windowsPartitionStyle == PartitionStyle.Mbr;
+            return windowsPartitionStyle == PartitionStyle.PARTITION_STYLE_MBR;
         }
 
         private PartitionStyle GetWindowsPartitionStyle()

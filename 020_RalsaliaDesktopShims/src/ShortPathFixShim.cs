@@ -71,7 +71,7 @@ namespace Ralsalia.Desktop.Shims
             string loadedPatch, ImageIdentifier imageIdentifier, IManifestCatalog catalog)
         {
             // Only base image layers are processed; app layers reach this method but return here.
-            if (layerSetContext != LayerSetContext.BaseImage)
+            if (layerSetContext != LayerSetContext.NewLayers)
             {
                 return;
             }

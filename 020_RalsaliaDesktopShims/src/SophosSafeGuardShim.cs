@@ -96,16 +96,16 @@ namespace Ralsalia.Desktop.Shims
 		{
 			switch (commitParameters.Operation)
 			{
-				case CommitOperation.RESTORE:
+				case CommitOperation.Restore:
 					HandleRestore();
 					break;
-				case CommitOperation.REBASE:
+				case CommitOperation.Rebase:
 					HandleRebase();
 					break;
-				case CommitOperation.DOWNLOAD_IMAGE:
+				case CommitOperation.DownloadImage:
 					HandleDownloadImage();
 					break;
-				case CommitOperation.UPGRADE:
+				case CommitOperation.Migration:
 					HandleMigration();
 					break;
 				// Operations other than these four are passed through unchanged.
@@ -461,7 +461,7 @@ namespace Ralsalia.Desktop.Shims
 		{
 			// The displaced folder goes into the boot temp folder, named after its parent folder
 			// plus a random value so repeated evictions get distinct names.
-			string nobody = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.IWMA_OUR_BOOT_TEMP), PathUtils.DirName(path) + T.Self.Random());
+			string nobody = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.EvictionDir), PathUtils.DirName(path) + T.Self.Random());
 			commitParameters.PivotDrafter.MoveDirAfterBoot(path, nobody);
 		}
 

@@ -64,7 +64,7 @@ namespace Ralsalia.Desktop.Shims
         /// </summary>
         public void OnPreCommit(CommitParameters commitParameters)
         {
-            if (commitParameters.Operation != CommitOperation.DEPLOYMENT)
+            if (commitParameters.Operation != CommitOperation.Migration)
             {
                 return;
             }

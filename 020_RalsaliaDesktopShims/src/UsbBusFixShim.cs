@@ -13,10 +13,10 @@ namespace Ralsalia.Desktop.Shims
     {
         public void OnPreCommit(CommitParameters commitParameters)
         {
-            // Only ApplyChanges and FullSync commits that carry a change-set image on an XP
+            // Only DownloadImage and Migration commits that carry a change-set image on an XP
             // software hive are handled.
-            if (commitParameters.Operation != CommitOperation.ApplyChanges &&
-                commitParameters.Operation != CommitOperation.FullSync)
+            if (commitParameters.Operation != CommitOperation.DownloadImage &&
+                commitParameters.Operation != CommitOperation.Migration)
             {
                 return;
             }

@@ -136,7 +136,7 @@ namespace Ralsalia.Desktop.Shims
             vconfig.SetBoolValue(Constants.UsmtRetryAlreadyRequested, true);
             throw new ShimActionRequiredException(EventCodes.WinOsMigration,
                 EventCodes.UsmtScriptFailure,
-                RebootRequestType.UsmtRetry);
+                RebootRequestType.Migration);
         }
 
         public void UpdateUsmtProgress()

@@ -30,7 +30,7 @@ namespace Ralsalia.Desktop.Shims
         {
             // Only recovery operations that carry a change set image are handled. All other
             // operations return without changes.
-            if (commitParameters.Operation != CommitOperation.Recovery)
+            if (commitParameters.Operation != CommitOperation.DownloadImage)
             {
                 return;
             }

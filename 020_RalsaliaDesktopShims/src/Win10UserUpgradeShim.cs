@@ -173,7 +173,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static bool IsRelevantOperation(CommitParameters commitParameters)
         {
-            return commitParameters.Operation == CommitOperation.ComplateCommitChangeset;
+            return commitParameters.Operation == CommitOperation.DownloadImage;
         }
 
         private bool RelevantOs(CommitParameters commitParameters)
@@ -205,7 +205,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static string TranslateToScratchPadPath(string liveUserHivePath)
         {
-            string scratchpadRoot =  T.Self.GetPathLore().GetPath(SpecialPath.BeeQueenScratchpad);
+            string scratchpadRoot =  T.Self.GetPathLore().GetPath(SpecialPath.ScratchpadPath);
             string unvolumizedUserHivePath =  PathUtils.UnvolumizedPath(liveUserHivePath);
             return PathUtils.FullPath(scratchpadRoot, unvolumizedUserHivePath);
         }

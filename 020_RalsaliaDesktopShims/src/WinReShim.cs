@@ -49,7 +49,7 @@ namespace Ralsalia.Desktop.Shims
 
         public void OnPreCommit(CommitParameters commitParameters)
         {
-            if (commitParameters.Operation != CommitOperation.DEPLOYMENT)
+            if (commitParameters.Operation != CommitOperation.Migration)
             {
                 return;
             }

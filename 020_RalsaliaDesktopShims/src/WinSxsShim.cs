@@ -145,7 +145,7 @@ namespace Ralsalia.Desktop.Shims
                     return;
                 }
 
-                if (node.Operation != ManifestOperation.ADD)
+                if (node.Operation != ManifestOperation.Add)
                 {
                     return;
                 }
@@ -170,13 +170,13 @@ namespace Ralsalia.Desktop.Shims
             }
 
             // Without a change-set image there is no base-layer change to compare against, and
-            // REINITIALIZE is excluded as well.
+            // Migration is excluded as well.
             if (commitParameters.ManifestCatalog.ImageIngredients.ChangeSetImage == null)
             {
                 return false;
             }
 
-            if (commitParameters.Operation == CommitOperation.REINITIALIZE)
+            if (commitParameters.Operation == CommitOperation.Migration)
             {
                 return false;
             }
@@ -370,7 +370,7 @@ namespace Ralsalia.Desktop.Shims
         /// </summary>
         private void EvictAndMoveDirAfterBoot(string source, string target, string evictName)
         {
-            string evictPolicyDir = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PENDINGDEL), evictName);
+            string evictPolicyDir = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.EvictionDir), evictName);
             commitParameters.PivotDrafter.MoveDirAfterBoot(target, evictPolicyDir);
             commitParameters.PivotDrafter.MoveDirAfterBoot(source, target);
         }
@@ -379,7 +379,7 @@ namespace Ralsalia.Desktop.Shims
         {
             // A random suffix keeps two evictions of same-named directories from landing on the
             // same pending-delete path.
-            string evictPolicyDir = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PENDINGDEL), PathUtils.FileName(dirPath)) + T.Self.Random();
+            string evictPolicyDir = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.EvictionDir), PathUtils.FileName(dirPath)) + T.Self.Random();
             commitParameters.PivotDrafter.MoveDirAfterBoot(dirPath, evictPolicyDir);
         }
 
@@ -576,20 +576,20 @@ namespace Ralsalia.Desktop.Shims
 
         private static string RalliedPackagesDir()
         {
-            return PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.TEMP), "RalliedCrtPackages");
+            return PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.TempDir), "RalliedCrtPackages");
         }
         private static string TempPackagesDir()
         {
-            return PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.MIRAGE_ROOT), "RalliedCrtPackages");
+            return PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.DataDir), "RalliedCrtPackages");
         }
 
         private static string RalliedPoliciesDir()
         {
-            return PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.TEMP), "RalliedCrtPolicies");
+            return PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.TempDir), "RalliedCrtPolicies");
         }
         private static string TempPoliciesDir()
         {
-            return PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.MIRAGE_ROOT), "RalliedCrtPolicies");
+            return PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.DataDir), "RalliedCrtPolicies");
         }
 
         /// <summary>

@@ -108,9 +108,9 @@ namespace Ralsalia.Desktop.Shims
             {
                 case CommitOperation.Rebase: HandleRebase(); break;
                 case CommitOperation.DownloadImage: HandleDownloadImage(); break;
-                // On Extract no keys are merged. Only the rearm flag is set, so the migrated
+                // On Migration no keys are merged. Only the rearm flag is set, so the migrated
                 // system rearms on its first startup.
-                case CommitOperation.Extract: SetRearmFlagIfNeeded(); break;
+                case CommitOperation.Migration: SetRearmFlagIfNeeded(); break;
                 default: logger.DebugFormat("Not relevant operation, doing nothing."); break;
             }
         }
@@ -298,7 +298,7 @@ namespace Ralsalia.Desktop.Shims
 
         private bool IsFutureXp()
         {
-            return T.Self.GetOsFamilyVersion(mergedSoftwareHive) == OSVersion.WinXp;
+            return T.Self.GetOsFamilyVersion(mergedSoftwareHive) == OSVersion.XP;
         }
 
         private bool SameFutureAndLocalOs()

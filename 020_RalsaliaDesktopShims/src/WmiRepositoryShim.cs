@@ -189,7 +189,7 @@ namespace Ralsalia.Desktop.Shims
             ImageIdentifier imageIdentifier)
         {
             // Only layer removal needs its MOF entries taken off the merged list.
-            if (layerSetContext != LayerSetContext.Remove)
+            if (layerSetContext != LayerSetContext.OldLayers)
                 return;
 
             if (!IsSoftwareHive(logicalPath))
