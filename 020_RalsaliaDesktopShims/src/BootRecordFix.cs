@@ -149,7 +149,7 @@ namespace Ralsalia.Desktop.Shims
             }
             catch (UtilityWrapper.UtilityWrapperException e)
             {
-                report.ReportError(DesktopMessageCode.InternalError, e.ToString());
+                report.ReportError(DesktopMessageCode.BOOTRECORDFIX_FAIL_GETDISKNUMBER, e.ToString());
                 return false;
             }
         }
@@ -162,7 +162,7 @@ namespace Ralsalia.Desktop.Shims
             systemDiskDevicePath = T.Self.QuerySymbolicLink(diskDeviceName);
             if (null == systemDiskDevicePath)
             {
-                report.ReportError(DesktopMessageCode.DiskDevicePathNotFound, diskDeviceName);
+                report.ReportError(DesktopMessageCode.BOOTRECORDFIX_FAIL_QUERYSYMBOLICLINK, diskDeviceName);
                 return false;
             }
             return true;

@@ -303,7 +303,7 @@ namespace Ralsalia.Desktop.Shims
         private void CleanupBadDevice(string instancePath, string driver, string service)
         {
             T.Self.CleanDevice(loadedSystemPrefix, instancePath, driver, service);
-            eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.PnpCleanup, EventCodes.MinorCode.Count, instancePath);
+            eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.CLEANED_BAD_DEVICE, EventCodes.MinorCode.NONE, instancePath);
         }
 
         /// <summary>
@@ -383,7 +383,7 @@ namespace Ralsalia.Desktop.Shims
             string serviceKeyPrefix = PathUtils.FullPath(loadedSystemPrefix, @"\Services");
             string rawServiceKey = PathUtils.FullPath(serviceKeyPrefix, service);
             NukeRegistryKey(rawServiceKey);
-            eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.ServicesCleanup, EventCodes.MinorCode.Count, service);
+            eventLogger.Log(EventLogEntryType.Information, EventCodes.MajorCode.CLEANED_BAD_SERVICE, EventCodes.MinorCode.NONE, service);
         }
 
         private void LookupInstanceProperties(string instancePath, out string service, out List<string> filtersToCheck, out string driver, out string deviceClass)

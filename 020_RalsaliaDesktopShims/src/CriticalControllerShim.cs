@@ -280,7 +280,7 @@ namespace Ralsalia.Desktop.Shims
                 return;
             }
 
-            commitParameters.Report.ReportError(DesktopMessageCode.CriticalDataNotPresent, MissingEntryError(description));
+            commitParameters.Report.ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_CRITICAL_DEVICE_NO_ENTRY_FOR_CONTROLLER, MissingEntryError(description));
         }
 
         private bool MatchSafeList(IEnumerable<string> ids)
@@ -303,7 +303,7 @@ namespace Ralsalia.Desktop.Shims
             // data rather than missing data.
             if (serviceName == null)
             {
-                commitParameters.Report.ReportError(DesktopMessageCode.CriticalDataCorrrupted, MissingServiceNameError(controllerDescription));
+                commitParameters.Report.ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_CRITICAL_DEVICE_NO_SERVICE_FOR_CONTROLLER, MissingServiceNameError(controllerDescription));
                 return;
             }
 
@@ -439,7 +439,7 @@ namespace Ralsalia.Desktop.Shims
                 logger.WarnFormat("Failed to set start level to boot for service {0}, loadedMergedSystemHive {1}, exception {2}", serviceName, commitParameters.LoadedMergedSystemHive, ex.Message);
                 if (reportError)
                 {
-                    commitParameters.Report.ReportError(DesktopMessageCode.PostCommitValidation, CantSetBootStartError(serviceName));
+                    commitParameters.Report.ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_CRITICAL_DEVICE_CANT_SET_BOOT_START, CantSetBootStartError(serviceName));
                 }
             }
         }

@@ -360,13 +360,13 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 		bool terminated = T.Self.ShellExecuteTillQuit("cmd", arguments, Constants.BcdbootTimeout, out exitCode);
 		if (terminated)
 		{
-			T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.Shim, EventCodes.MinorCode.BcdRebuildTimeout);
+			T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.BCD_REBUILD, EventCodes.MinorCode.RUNNING_BCDBOOT_TIMED_OUT);
 			return;
 		}
 
 		if (exitCode != 0)
 		{
-			T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.Shim, EventCodes.MinorCode.BcdRebuildFailed, exitCode.ToString(CultureInfo.InvariantCulture));
+			T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.BCD_REBUILD, EventCodes.MinorCode.BCDBOOT_FAILED_RANGE, exitCode.ToString(CultureInfo.InvariantCulture));
 		}
 	}
 

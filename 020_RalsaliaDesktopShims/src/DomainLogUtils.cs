@@ -39,7 +39,7 @@ namespace Ralsalia.Desktop.Shims
         {
             // In the workgroup form domainName is written as the workgroup name and the OU is left
             // out.
-            T.Self.GetEventLogger().Log(entryType, EventCodes.Domain,
+            T.Self.GetEventLogger().Log(entryType, EventCodes.MajorCode.JOIN_DOMAIN,
                 isDomain ? domainCode : workgroupCode,
                 isDomain
                     ? String.Format("Domain: {0}, OU: {1}, Error: {2}", domainName, AccountOu, code)
@@ -48,7 +48,7 @@ namespace Ralsalia.Desktop.Shims
 
         public void SendLogWithMessage(EventCodes.MinorCode domainCode, EventCodes.MinorCode workgroupCode, string message, EventLogEntryType entryType)
         {
-            T.Self.GetEventLogger().Log(entryType, EventCodes.Domain,
+            T.Self.GetEventLogger().Log(entryType, EventCodes.MajorCode.JOIN_DOMAIN,
                 isDomain ? domainCode : workgroupCode,
                 isDomain
                     ? String.Format("Domain: {0}, OU: {1}, Error: {2}", domainName, AccountOu, message)
@@ -70,7 +70,7 @@ namespace Ralsalia.Desktop.Shims
 
         public void SendLogNoCode(EventCodes.MinorCode domainCode, EventCodes.MinorCode workgroupCode, EventLogEntryType entryType)
         {
-            T.Self.GetEventLogger().Log(entryType, EventCodes.Domain,
+            T.Self.GetEventLogger().Log(entryType, EventCodes.MajorCode.JOIN_DOMAIN,
                 isDomain ? domainCode : workgroupCode,
                 isDomain
                     ? String.Format("Domain: {0}, OU: {1}", domainName, AccountOu)
@@ -81,40 +81,40 @@ namespace Ralsalia.Desktop.Shims
 
         public void LogSuccess()
         {
-            SendInfoLogNoCode(EventCodes.DomainRehabCompleted, EventCodes.WorkgroupRehabCompleted);
+            SendInfoLogNoCode(EventCodes.MinorCode.SUCCESSFULLY_JOINED_DOMAIN, EventCodes.MinorCode.SUCCESSFULLY_JOINED_WORKGROUP);
         }
 
         public void LogSuccessAlreadyJoined()
         {
-            SendInfoLogNoCode(EventCodes.DomainRehabAlreadyJoined, EventCodes.WorkgroupRehabAlreadyJoined);
+            SendInfoLogNoCode(EventCodes.MinorCode.JOIN_DOMAIN_ALREADY_JOINED_ERROR, EventCodes.MinorCode.JOIN_WORKGROUP_ALREADY_JOINED_ERROR);
         }
 
         public void LogNonRetriableError(uint result)
         {
-            SendWarningLog(EventCodes.DomainRehabNonRetriableError, EventCodes.WorkgroupRehabNonRetriableError, result);
+            SendWarningLog(EventCodes.MinorCode.JOIN_DOMAIN_NON_RETRIABLE_ERROR, EventCodes.MinorCode.JOIN_WORKGROUP_NON_RETRIABLE_ERROR, result);
         }
 
         public void LogNonRetriableErrorRejected()
         {
             // Uses a fixed text instead of a numeric result code.
-            SendLogWithMessage(EventCodes.DomainRehabNonRetriableError, EventCodes.WorkgroupRehabNonRetriableError, "Rejected", EventLogEntryType.Warning);
+            SendLogWithMessage(EventCodes.MinorCode.JOIN_DOMAIN_NON_RETRIABLE_ERROR, EventCodes.MinorCode.JOIN_WORKGROUP_NON_RETRIABLE_ERROR, "Rejected", EventLogEntryType.Warning);
         }
 
         public void LogRetriableError(uint result)
         {
             // Retriable errors are logged as information, non-retriable ones and give-ups as
             // warnings.
-            SendInfoLog(EventCodes.DomainRehabRetriableError, EventCodes.WorkgroupRehabRetriableError, result);
+            SendInfoLog(EventCodes.MinorCode.JOIN_DOMAIN_RETRIABLE_ERROR, EventCodes.MinorCode.JOIN_WORKGROUP_RETRIABLE_ERROR, result);
         }
 
         public void LogFailedToUnjoin(uint code)
         {
-            SendWarningLog(EventCodes.DomainRehabFailedUnjoin, EventCodes.WorkgroupRehabFailedUnjoin, code);
+            SendWarningLog(EventCodes.MinorCode.JOIN_DOMAIN_FAILED_TO_UNJOIN, EventCodes.MinorCode.JOIN_WORKGROUP_FAILED_TO_UNJOIN, code);
         }
 
         public void LogNoMoreRetries()
         {
-            SendWarningLogNoCode(EventCodes.DomainRehabCanceledNoMoreRetries, EventCodes.WorkgroupRehabCanceledNoMoreRetries);
+            SendWarningLogNoCode(EventCodes.MinorCode.JOIN_DOMAIN_NO_MORE_RETRIES, EventCodes.MinorCode.JOIN_WORKGROUP_NO_MORE_RETRIES);
         }
 
         #endregion

@@ -103,7 +103,7 @@ namespace Ralsalia.Desktop.Shims
 
         private void Go()
         {
-            eventLogger.LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.DomainStarted, String.Empty);
+            eventLogger.LogOperationProgress(EventLogEntryType.SuccessAudit, EventCodes.MinorCode.CLIENT_PROGRESS_JOINING_DOMAIN, String.Empty);
 
             InitJoinInfo();
 

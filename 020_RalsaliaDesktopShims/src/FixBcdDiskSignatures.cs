@@ -34,17 +34,17 @@ namespace Ralsalia.Desktop.Shims {
 
         private bool GatherDiskSignature(string prefix, out uint signature, out ulong partitionOffset) {
             if (!T.Self.GatherSystemDiskSignature(prefix, out signature, out partitionOffset)) {
-                this.reporter.ReportError(DesktopMessageCode.FailedToFindPrimaryDiskSignature, this.FailedToFindMountedDeviceMessage(prefix));
+                this.reporter.ReportError(DesktopMessageCode.FIX_BCD_FAILED_TO_FIND_MOUNTED_DEVICE, this.FailedToFindMountedDeviceMessage(prefix));
                 return false;
             }
             return true;
         }
 
         private string FailedToFindMountedDeviceMessage(string prefix) {
-            // The text comes from the FailedToFindNewDiskSignature message even when reporting
-            // under FailedToFindPrimaryDiskSignature, and that text is used for both the old and
+            // The text comes from the FIX_BCD_FAILED_TO_FIND_MOUNTED_DEVICE_DESC message even when reporting
+            // under FIX_BCD_FAILED_TO_FIND_MOUNTED_DEVICE, and that text is used for both the old and
             // the new lookups.
-            return string.Format(Ralsalia.Common.Resources.EventCode.GetDesktopMessage((long)DesktopMessageCode.FailedToFindNewDiskSignature), prefix, this.systemDisk);
+            return string.Format(Ralsalia.Common.Resources.EventCode.GetDesktopMessage((long)DesktopMessageCode.FIX_BCD_FAILED_TO_FIND_MOUNTED_DEVICE_DESC), prefix, this.systemDisk);
         }
 
         private void FixStore() {
@@ -72,13 +72,13 @@ namespace Ralsalia.Desktop.Shims {
             catch (Win32Exception e) {
                 // Only Win32Exception is caught and reported with its native error code. Any other
                 // exception from the load reaches the caller.
-                this.reporter.ReportError(DesktopMessageCode.FailedToLoadBcd, FixBcdDiskSignatures.FailedToLoadBcdStoreError(e.NativeErrorCode));
+                this.reporter.ReportError(DesktopMessageCode.FIX_BCD_FAILED_TO_LOAD_BCD_STORE, FixBcdDiskSignatures.FailedToLoadBcdStoreError(e.NativeErrorCode));
                 return null;
             }
         }
 
         private static string FailedToLoadBcdStoreError(int errorCode) {
-            return string.Format(Ralsalia.Common.Resources.EventCode.GetDesktopMessage((long)DesktopMessageCode.FailedToLoadBcdWithErrorCode), errorCode);
+            return string.Format(Ralsalia.Common.Resources.EventCode.GetDesktopMessage((long)DesktopMessageCode.FIX_BCD_FAILED_TO_LOAD_BCD_STORE_DESC), errorCode);
         }
 
         private void EnumGuids() {

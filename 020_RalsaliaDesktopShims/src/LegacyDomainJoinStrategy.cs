@@ -74,7 +74,7 @@ namespace Ralsalia.Desktop.Shims
 
 		private void ResetOu()
 		{
-			domainLogUtils.SendWarningLogNoCode(EventCodeList.NetUserJoin.NetWarningIncorrectAccountOuWasIgnored, EventCodeList.ResultCode.Sucessful);
+			domainLogUtils.SendWarningLogNoCode(EventCodes.MinorCode.JOIN_DOMAIN_FAILED_TO_JOIN_WITH_OU_JOINING_WO_OU, EventCodes.MinorCode.SUCCESSFULLY_JOINED_WORKGROUP);
 			domainLogUtils.AccountOu = null;
 			this.accountOu = null;
 		}

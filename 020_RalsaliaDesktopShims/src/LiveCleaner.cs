@@ -104,7 +104,7 @@ namespace Ralsalia.Desktop.Shims
         {
             string sids = string.Join(", ", sidsFailedToDelete.ToArray());
             T.Self.GetEventLogger().Log(EventLogEntryType.Warning,
-                                        EventCodes.MajorCode.FAILED_TO_DELETE_CORRUPTED_SIDS, EventCodes.MinorCode.CORRUPTED_SID_DELETE_FAILED,
+                                        EventCodes.MajorCode.CLEANING_BAD_PROFILE_FAILED, EventCodes.MinorCode.NONE,
                                         sids);
         }
 

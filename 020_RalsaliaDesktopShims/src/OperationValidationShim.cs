@@ -160,11 +160,11 @@ namespace Ralsalia.Desktop.Shims
             // download base image validation
             if (local != merged)
             {
-                ReportError(DesktopMessageCode.BaseImageAndBootBaseImageAreIncompatible, merged, local);
+                ReportError(DesktopMessageCode.OPERATION_VALIDATION_BASEIMAGE_DESC, merged, local);
             }
 
             // download new layer validation	
-            ValidateLayers(DesktopMessageCode.NotAMigrationLayer);
+            ValidateLayers(DesktopMessageCode.OPERATION_VALIDATION_BASEIMAGE_LAYER_MISMATCH_DESC);
         }
 
         private bool IsWin81OnWin8SameBitness()
@@ -187,7 +187,7 @@ namespace Ralsalia.Desktop.Shims
             // test so it applies to every container.
             if (local == OSVersion.XP && merged != OSVersion.XP)
             {
-                ReportError(DesktopMessageCode.RestoringForeignImageWithXpRestoreMechanism, merged, local);
+                ReportError(DesktopMessageCode.OPERATION_VALIDATION_RESTORE_DESC, merged, local);
                 return;
             }
 
@@ -200,7 +200,7 @@ namespace Ralsalia.Desktop.Shims
 
             if (local != merged)
             {
-                ReportError(DesktopMessageCode.RestoringForeignImageWithXpRestoreMechanism, merged, local);
+                ReportError(DesktopMessageCode.OPERATION_VALIDATION_RESTORE_DESC, merged, local);
             }
         }
 
@@ -209,7 +209,7 @@ namespace Ralsalia.Desktop.Shims
             // User data is never restored on an XP machine, even when the image is XP too.
             if (local == OSVersion.XP)
             {
-                ReportError(DesktopMessageCode.RestoreUserDataInInvalidEnvironment, merged, local);
+                ReportError(DesktopMessageCode.OPERATION_VALIDATION_RESTOREUSERDATA_DESC, merged, local);
                 return;
             }
 
@@ -257,25 +257,25 @@ namespace Ralsalia.Desktop.Shims
                 return;
             }
 
-            ReportError(DesktopMessageCode.RestoreUserDataInInvalidEnvironment, merged, local);
+            ReportError(DesktopMessageCode.OPERATION_VALIDATION_RESTOREUSERDATA_DESC, merged, local);
         }
 
         private void ValidateRebase()
         {
             if (local == OSVersion.XP && merged != OSVersion.XP)
             {
-                ReportError(DesktopMessageCode.RebaseForeignImageWithXpRebaseMechanism, merged, local);
+                ReportError(DesktopMessageCode.OPERATION_VALIDATION_REBASE_MERGED_ON_TARGET_DESC, merged, local);
                 return;
             }
 
             // rebase image validation
             if (merged != orig)
             {
-                ReportError(DesktopMessageCode.ImagesCannotBePivoteBetweenOsFamilies, merged, orig);
+                ReportError(DesktopMessageCode.OPERATION_VALIDATION_REBASE_BASEIMAGE_ON_CVD_DESC, merged, orig);
             }
 
             // rebase new layer validation
-            ValidateLayers(DesktopMessageCode.RebaseLayerIsIncompatible);
+            ValidateLayers(DesktopMessageCode.OPERATION_VALIDATION_REBASE_LAYER_MISMATCH_DESC);
         }
 
         private void ValidateMigration()
@@ -285,10 +285,10 @@ namespace Ralsalia.Desktop.Shims
             // tests read the system-hive-specific version.
             if (IsFutureNonEmbeddedXp() && !IsXpToXp())
             {
-                ReportError(DesktopMessageCode.UpgradingToNonEmbeddedXpIsInvalid, mergedSpecific);
+                ReportError(DesktopMessageCode.OPERATION_VALIDATION_MIGRATION_BASEIMAGE_DESC, mergedSpecific);
             }
 
-            ValidateLayers(DesktopMessageCode.NotAMigrationLayer);
+            ValidateLayers(DesktopMessageCode.OPERATION_VALIDATION_BASEIMAGE_LAYER_MISMATCH_DESC);
         }
 
         private bool IsXpToXp()
@@ -324,21 +324,21 @@ namespace Ralsalia.Desktop.Shims
         private void ReportError(DesktopMessageCode code, OSVersion v1)
         {
             string message = EventCode.GetDesktopMessage((long)code);
-            // Every check is filed under OperationNotAllowed, and the specific code only chooses
+            // Every check is filed under FAILED_TO_VALIDATE_OPERATION, and the specific code only chooses
             // the message text. Errors are collected, so one commit can report several of them.
-            commitParameters.Report.ReportError(DesktopMessageCode.OperationNotAllowed, string.Format(message, v1));
+            commitParameters.Report.ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_OPERATION, string.Format(message, v1));
         }
 
         private void ReportError(DesktopMessageCode code, OSVersion v1, OSVersion v2)
         {
             string message = EventCode.GetDesktopMessage((long)code);
-            commitParameters.Report.ReportError(DesktopMessageCode.OperationNotAllowed, string.Format(message, v1, v2));
+            commitParameters.Report.ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_OPERATION, string.Format(message, v1, v2));
         }
 
         private void ReportError(DesktopMessageCode code, OSVersion v1, OSVersion v2, ImageIdentifier id)
         {
             string message = EventCode.GetDesktopMessage((long)code);
-            commitParameters.Report.ReportError(DesktopMessageCode.OperationNotAllowed, string.Format(message, v1, v2, id));
+            commitParameters.Report.ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_OPERATION, string.Format(message, v1, v2, id));
         }
 
         private static readonly ILogger logger = LogFactory.GetLogger(typeof(OperationValidationShim));

@@ -33,7 +33,7 @@ namespace Ralsalia.Desktop.Shims
             logger.Info("Windows Updates are pending boot. Blocking operation");
             // Throwing stops the operation and asks for the user's action, with a Windows Update
             // reboot request attached.
-            throw new ShimActionRequiredException(MajorCode.NeedUserActionToResolve, MinorCode.WindowsUpdateRebootPending,
+            throw new ShimActionRequiredException(MajorCode.OPERATION_BLOCKED_ACTION_REQUIRED, MinorCode.OPERATION_BLOCKED_WU_REBOOT_REQUIRED,
                 RebootRequestType.WindowsUpdate);
         }
 
@@ -64,7 +64,7 @@ namespace Ralsalia.Desktop.Shims
             }
 
             logger.Info("Found pending renames. Blocking operation");
-            throw new ShimActionRequiredException(MajorCode.NeedUserActionToResolve, MinorCode.PendingRenamesOnStartUpload,
+            throw new ShimActionRequiredException(MajorCode.OPERATION_BLOCKED_ACTION_REQUIRED, MinorCode.OPERATION_BLOCKED_PENDING_RENAMES_REBOOT_REQUIRED,
                 RebootRequestType.NeedSystemBoot);
         }
     }

@@ -153,12 +153,12 @@ namespace Ralsalia.Desktop.Shims
             // Install and DeInstall methods match here.
             if (action == Install)
             {
-                EventLog(EventLogEntryType.Warning, EventCodes.MajorCode.RevivalBootNetworkInstallError, componentClass, componentId);
+                EventLog(EventLogEntryType.Warning, EventCodes.MajorCode.FAILED_TO_INSTALL_NETWORK_COMPONENT, componentClass, componentId);
             }
 
             if (action == DeInstall)
             {
-                EventLog(EventLogEntryType.Warning, EventCodes.MajorCode.RevivalBootNetworkRemoveError, componentClass, componentId);
+                EventLog(EventLogEntryType.Warning, EventCodes.MajorCode.FAILED_TO_UNINSTALL_NETWORK_COMPONENT, componentClass, componentId);
             }
         }
 
@@ -209,7 +209,7 @@ namespace Ralsalia.Desktop.Shims
             bool timedOut = DeInstallWithTimeout(componentClass, componentId, out needsReboot, out moreAvailable);
             ThrowIfReachedTimeout(timedOut);
 
-            EventLog(EventLogEntryType.Information, EventCodes.MajorCode.RevivalBootNetworkRemoveSuccess, componentClass, componentId);
+            EventLog(EventLogEntryType.Information, EventCodes.MajorCode.UNINSTALLED_NETWORK_COMPONENT, componentClass, componentId);
             logger.InfoFormat("Successfully de-installed network component {0} of class {1} (needs reboot? {2}, more available? {3})", componentId, componentClass, needsReboot, moreAvailable);
 
             if (needsReboot)
@@ -250,7 +250,7 @@ namespace Ralsalia.Desktop.Shims
             bool timeout = InstallWithTimeout(componentClass, componentId, out needsReboot);
             ThrowIfReachedTimeout(timeout);
 
-            EventLog(EventLogEntryType.Information, EventCodes.MajorCode.RevivalBootNetworkInstallSuccess, componentClass, componentId);
+            EventLog(EventLogEntryType.Information, EventCodes.MajorCode.INSTALLED_NETWORK_COMPONENT, componentClass, componentId);
             logger.InfoFormat("Successfully installed network component {0} of class {1} (needs reboot? {2})", componentId, componentClass, needsReboot);
         }
 
@@ -305,7 +305,7 @@ namespace Ralsalia.Desktop.Shims
         private void EventLog(EventLogEntryType entryType, EventCodes.MajorCode majorCode, string componentClass, string componentId)
         {
             IEventLogger eventLogger = T.Self.GetEventLogger();
-            eventLogger.Log(entryType, majorCode, EventCodes.MinorCode.Dynamic, String.Format(@"{0}\{1}", componentClass, componentId));
+            eventLogger.Log(entryType, majorCode, EventCodes.MinorCode.NONE, String.Format(@"{0}\{1}", componentClass, componentId));
         }
 
         INativeKey TryOpenSubKey(string suffix)

@@ -286,18 +286,18 @@ namespace Ralsalia.Desktop.Shims
 
         void ReportMissingServiceKeyError()
         {
-            string messageTemplate = EventCode.GetDesktopMessage(EventCodes.MssingServiceTemplateDesktop);
+            string messageTemplate = EventCode.GetDesktopMessage((long)DesktopMessageCode.FAILED_TO_VALIDATE_SERVICE_MISSING_SERVICE_KEY_DESC);
             string FirstLine = string.Format(messageTemplate, serviceName);
 
-            ReportError(DesktopMessageCode.PreCommitServiceNotFound, FirstLine);
+            ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_SERVICE_MISSING_SERVICE_KEY, FirstLine);
         }
 
         void ReportServiceDisabledError(uint startValue)
         {
-            string messageTemplate = EventCode.GetDesktopMessage(EventCodes.ServiceDisabledTemplateDesktop);
+            string messageTemplate = EventCode.GetDesktopMessage((long)DesktopMessageCode.FAILED_TO_VALIDATE_SERVICE_SERVICE_DISABLED_DESC);
             string FirstLine = string.Format(messageTemplate, serviceName, ServiceStartName(startValue), ServiceStartName((uint)maxServiceStartType));
 
-            ReportError(DesktopMessageCode.PreCommitDisableServiceAttempt, FirstLine);
+            ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_SERVICE_SERVICE_DISABLED, FirstLine);
         }
 
         string ServiceStartName(uint startValue)
@@ -321,34 +321,34 @@ namespace Ralsalia.Desktop.Shims
 
         void ReportNoStartValueError()
         {
-            string messageTemplate = EventCode.GetDesktopMessage(EventCodes.NoStartValueTemplateDesktop);
+            string messageTemplate = EventCode.GetDesktopMessage((long)DesktopMessageCode.FAILED_TO_VALIDATE_SERVICE_NO_START_VALUE_DESC);
             string FirstLine = string.Format(messageTemplate, serviceName);
 
-            ReportError(DesktopMessageCode.PreCommitNoStartValueError, FirstLine);
+            ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_SERVICE_NO_START_VALUE, FirstLine);
         }
 
         void ReportDriverFileChangedError(string imagePath)
         {
-            string messageTemplate = EventCode.GetDesktopMessage(EventCodes.DriverChangedTemplateDesktop);
+            string messageTemplate = EventCode.GetDesktopMessage((long)DesktopMessageCode.FAILED_TO_VALIDATE_SERVICE_DRIVER_FILE_CHANGED_DESC);
             string firstLine = string.Format(messageTemplate, serviceName, imagePath);
 
-            ReportError(DesktopMessageCode.PreCommitDriverFileChangedError, firstLine);
+            ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_SERVICE_DRIVER_FILE_CHANGED, firstLine);
         }
 
         void ReportDriverImagePathChangedError(string newPath, string oldPath)
         {
-            string messageTemplate = EventCode.GetDesktopMessage(EventCodes.DriverImagePathChangedTemplateDesktop);
+            string messageTemplate = EventCode.GetDesktopMessage((long)DesktopMessageCode.FAILED_TO_VALIDATE_SERVICE_DRIVER_IMAGEPATH_CHANGED_DESC);
             string firstLine = string.Format(messageTemplate, serviceName, newPath, oldPath);
 
-            ReportError(DesktopMessageCode.PreCommitDriverImagePathChangedError, firstLine);
+            ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_SERVICE_DRIVER_IMAGEPATH_CHANGED, firstLine);
         }
 
         void ReportMissingDriverError(string imagePath)
         {
-            string messageTemplate = EventCode.GetDesktopMessage(EventCodes.DriverNotFoundTemplateDesktop);
+            string messageTemplate = EventCode.GetDesktopMessage((long)DesktopMessageCode.FAILED_TO_VALIDATE_SERVICE_MISSING_DRIVER_DESC);
             string FirstLine = string.Format(messageTemplate, serviceName, imagePath);
 
-            ReportError(DesktopMessageCode.PreCommitMissingDriver, FirstLine);
+            ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_SERVICE_MISSING_DRIVER, FirstLine);
         }
 
         void ReportError(DesktopMessageCode code, string description)

@@ -88,7 +88,7 @@ namespace Ralsalia.Desktop.Shims
 			{
 				logger.ErrorFormat("Exception caught, failing commit: {0}", e);
 				
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_INTERNAL_FAILURE);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_SHIM_FAILED);
 			}
 		}
 
@@ -127,7 +127,7 @@ namespace Ralsalia.Desktop.Shims
 			}
 			else
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_RESTORE_TO_DIFFERENT_OS_VERSION);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_DIFFERENT_OS_ON_RESTORE);
 			}
 		}
 
@@ -135,13 +135,13 @@ namespace Ralsalia.Desktop.Shims
 		{
 			if (!sophosInstalledInLocal && sophosInstalledInMerged)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_NOT_INSTALLED_IN_LOCAL_LAYER);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_CVD_ONLY_ON_RESTORE);
 				return true;
 			}
 
 			if (sophosInstalledInLocal && !sophosInstalledInMerged)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_NOT_INSTALLED_IN_MERGED_LAYER);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_LOCAL_ONLY_ON_RESTORE);
 				return true;
 			}
 
@@ -156,19 +156,19 @@ namespace Ralsalia.Desktop.Shims
 		{
 			if (!sophosInstalledInLocal && sophosInstalledInMerged)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_IN_NEW_BASE_NOT_INSTALLED_IN_LOCAL_LAYER);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_CVD_ONLY_ON_REBASE);
 				return true;
 			}
 
 			if (sophosInstalledInLocal && !sophosInstalledInMerged)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_NOT_INSTALLED_IN_NEW_BASE_LAYER);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_LOCAL_ONLY_ON_REBASE);
 				return true;
 			}
 
 			if (!sophosInstalledInNewBaseLayer)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_IN_NEW_BASE_NOT_INSTALLED_IN_LOCAL_LAYER);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_CVD_ONLY_ON_REBASE);
 				return true;
 			}
 
@@ -213,7 +213,7 @@ namespace Ralsalia.Desktop.Shims
 		{
 			if (DifferentOsVersion())
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_REBASE_TO_DIFFERENT_OS_VERSION);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_DIFFERENT_OS_ON_REBASE);
 				return;
 			}
 
@@ -230,13 +230,13 @@ namespace Ralsalia.Desktop.Shims
 		{
 			if (!sophosInstalledInLocal && sophosInstalledInNewBaseLayer)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_NOT_INSTALLED_IN_LOCAL_LAYER_ON_DOWNLOAD_IMAGE);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_BI_ONLY_ON_DOWNLOAD_IMAGE);
 				return;
 			}
 
 			if (sophosInstalledInLocal && !sophosInstalledInNewBaseLayer)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_NOT_INSTALLED_IN_BASE_WHILE_MIGRATING_IN_DOWNLOAD_IMAGE);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_LOCAL_ONLY_ON_DOWNLOAD_IMAGE);
 				return;
 			}
 
@@ -247,13 +247,13 @@ namespace Ralsalia.Desktop.Shims
 		{	
 			if (!sophosInstalledInLocal && sophosInstalledInMerged)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_NOT_INSTALLED_IN_LOCAL_LAYER_ON_MIGRATION);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_BI_ONLY_ON_MIGRATION);
 				return;
 			}
 
 			if (sophosInstalledInLocal && !sophosInstalledInMerged)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_NOT_INSTALLED_IN_MERGED_LAYER_ON_MIGRATION);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_LOCAL_ONLY_ON_MIGRATION);
 				return;
 			}
 
@@ -303,7 +303,7 @@ namespace Ralsalia.Desktop.Shims
 		private void ReportError(DesktopMessageCode code)
 		{
 			commitParameters.Report.ReportError(
-				(uint)DesktopMessageCode.SHIM_SOPHOS_INTERNAL_FAILURE,
+				(uint)DesktopMessageCode.SOPHOS_SAFEGUARD_SHIM_FAILED,
 				Ralsalia.Common.Resources.EventCode.GetDesktopMessage((long)code));
 		}
 		

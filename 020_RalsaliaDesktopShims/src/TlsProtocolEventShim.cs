@@ -30,8 +30,8 @@ namespace Ralsalia.Desktop.Shims
             {
                 T.Self.GetEventLogger().Log(
                     EventLogEntryType.Warning,
-                    EventCodes.MajorCode.TLS_SSL_PROTOCOL_MISCONFIG,
-                    EventCodes.MinorCode.TLS_SSL_PROTOCOL_NOT_SETUP_FOR_TLS12,
+                    EventCodes.MajorCode.UNSECURE_TLS_VERSION_USED,
+                    EventCodes.MinorCode.NONE,
                     "");
             }
             SetCheckedProtocolVersion();

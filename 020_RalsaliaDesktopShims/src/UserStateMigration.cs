@@ -60,7 +60,7 @@ namespace Ralsalia.Desktop.Shims
 
         private void Migrate()
         {
-            eventLogger.LogOperationProgress(System.Diagnostics.EventLogEntryType.SuccessAudit, EventCodes.UsmtMigrationJustStarted, String.Empty);
+            eventLogger.LogOperationProgress(System.Diagnostics.EventLogEntryType.SuccessAudit, EventCodes.MinorCode.CLIENT_PROGRESS_WAITING_FOR_USMT, String.Empty);
             EvacuateLongProfiles();
             CleanCorruptedUserProfiles();
             // When the script fails, HandleUsmtFailiure may throw to request a reboot retry. In
@@ -107,7 +107,7 @@ namespace Ralsalia.Desktop.Shims
             // A stuck script is logged, but the flags are still cleared and no retry is requested.
             if (stuck)
             {
-                LogError(EventCodes.UsmtStuck, 0);
+                LogError(EventCodes.MinorCode.RUNNING_USMT_TIMED_OUT, 0);
                 return;
             }
             if (exitCode == 0) return;
@@ -117,7 +117,7 @@ namespace Ralsalia.Desktop.Shims
 
         private void HandleUsmtFailiure(int exitCode)
         {
-            LogError(EventCodes.UsmtScriptFailure, exitCode);
+            LogError(EventCodes.MinorCode.RUNNING_USMT_FAILED_RANGE, exitCode);
 
             // Wait just in case. This is a unique situation where we actually expect a reboot
             // during our execution, so let's use it to go to the reboot sequence earlier.
@@ -134,8 +134,8 @@ namespace Ralsalia.Desktop.Shims
             }
 
             vconfig.SetBoolValue(Constants.UsmtRetryAlreadyRequested, true);
-            throw new ShimActionRequiredException(EventCodes.WinOsMigration,
-                EventCodes.UsmtScriptFailure,
+            throw new ShimActionRequiredException(EventCodes.MajorCode.RUNNING_USMT_FAILED,
+                EventCodes.MinorCode.RUNNING_USMT_FAILED_RANGE,
                 RebootRequestType.Migration);
         }
 
@@ -164,7 +164,7 @@ namespace Ralsalia.Desktop.Shims
         {
             string description = GetErrorMessage(exitCode);
             T.Self.GetEventLogger().Log(System.Diagnostics.EventLogEntryType.Error, 
-                EventCodes.WinOsMigration, 
+                EventCodes.MajorCode.RUNNING_USMT_FAILED, 
                 minor, 
                 description);
         }
