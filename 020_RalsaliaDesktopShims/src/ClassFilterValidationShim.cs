@@ -75,7 +75,7 @@ namespace Ralsalia.Desktop.Shims
             {
                 // Only GUID-named subkeys of Control\Class are class keys. Any other names are
                 // skipped.
-                if (!Ralsalia.Desktop.Service.Guid.LooksLikeAGuid(classGuid))
+                if (!GuidUtils.LooksLikeAGuid(classGuid))
                 {
                     continue;
                 }

@@ -4,7 +4,6 @@ using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Service.Core;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;

@@ -3,7 +3,6 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Service;
-using Ralsalia.Desktop.Service.Core;
 namespace Ralsalia.Desktop.Shims {
     /// <summary>
     /// Reads the system volume entry from MountedDevices under an offline or live registry prefix.

@@ -5,7 +5,7 @@ using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Common.SerializedObjects;
 using Manifest = Ralsalia.Common.Manifest;
-using Guid = Ralsalia.Desktop.Service.Guid;
+using Guid = Ralsalia.Desktop.Service.GuidUtils;
 using Ralsalia.Desktop.Common;
 
 namespace Ralsalia.Desktop.Shims

@@ -6,7 +6,6 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.Svc;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
 

@@ -85,7 +85,7 @@ namespace Ralsalia.Desktop.Shims
 
         private bool IsOfficeLicenseAppIdGuid(INativeKey key, string appIdGuid)
         {
-            if (!Service.Guid.LooksLikeAGuid(appIdGuid))
+            if (!GuidUtils.LooksLikeAGuid(appIdGuid))
             {
                 return false;
             }

@@ -36,7 +36,7 @@ namespace Ralsalia.Desktop.Shims
         {
             new NetworkReviver().Go(out needsReboot);
         }
-        readonly ILogger logger = Common.Logger.LogFactory.GetLogger(typeof(NetworkReviver));
+        readonly ILogger logger = LogFactory.GetLogger(typeof(NetworkReviver));
 
         INativeKey currentKey;
         List<string> remainingComponentIds;

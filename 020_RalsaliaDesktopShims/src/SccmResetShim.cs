@@ -1,6 +1,5 @@
 using System.Management;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.UACP;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;

@@ -1,5 +1,4 @@
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Service.Winre;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Common.Logger;
