@@ -206,11 +206,11 @@ namespace Ralsalia.Common {
                 && path[subDirectory.Length] == '\\';
         }
 
-        public static string FullPathWithGlobalRootPrefix(string[] components) {
+        public static string FullPathWithGlobalRootPrefix(params string[] components) {
             return FullPath(@"\\?\GLOBALROOT", components);
         }
 
-        public static string FullPathWithGlobalRootNoPrefix(string[] components) {
+        public static string FullPathWithGlobalRootNoPrefix(params string[] components) {
             return FullPath(@"\GLOBALROOT", components);
         }
 
