@@ -137,7 +137,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 
 	private bool IsWinPe()
 	{
-		return localSpecificOsVersion == OSVersion.WinPreInstallation;
+		return localSpecificOsVersion == OSVersion.WinPe;
 	}
 
 	/// <summary>
@@ -156,11 +156,11 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 	{
 		switch (commitParameters.Operation)
 		{
-			case CommitOperation.Migrate:
+			case CommitOperation.Migration:
 				FixBootConfigurationForMigration();
 				break;
-			case CommitOperation.Install:
-			case CommitOperation.Update:
+			case CommitOperation.Restore:
+			case CommitOperation.Rebase:
 				FixBootConfigurationForRestore();
 				break;
 		}
@@ -180,7 +180,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 
 	private bool IsXpProvisioning()
 	{
-		return futureOsFamily == OSVersion.Winx86;
+		return futureOsFamily == OSVersion.XP;
 	}
 
 	private void FixBootConfigurationForNonXpMigration()
@@ -212,7 +212,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 
 	private bool IsGpt()
 	{
-		return partitionStyle == PartitionStyle.GPT;
+		return partitionStyle == PartitionStyle.PARTITION_STYLE_GPT;
 	}
 
 	[SuppressMessage("Microsoft.MSInternal", "CA908:AvoidTypesThatRequireJitCompilationInPrecompiledAssemblies", Justification = "Audited")]
@@ -238,12 +238,12 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 	{
 		switch (commitParameters.Operation)
 		{
-			case CommitOperation.Install:
-			case CommitOperation.Update:
-			case CommitOperation.Migrate:
+			case CommitOperation.Restore:
+			case CommitOperation.Rebase:
+			case CommitOperation.Migration:
 				// Clone and any unknown operation never touch system restore.
-				return futureOsFamily != OSVersion.Winx86; // XP Doesn't have SPP
-			case CommitOperation.Clone:
+				return futureOsFamily != OSVersion.XP; // XP Doesn't have SPP
+			case CommitOperation.RestoreUserData:
 			default:
 				return false;
 		}
@@ -289,7 +289,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 		// The default OS entry's element 12000002 holds the path to its boot application.
 		string fullPath = PathUtils.FullPath("BCD00000000\\Objects", osGuid, "Elements", "12000002");
 
-		using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, fullPath, Win32Defs.RegSAM.ALL_ACCESS))
+		using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, fullPath, Win32Defs.RegSAM.AllAccess))
 		{
 			if (key == null)
 			{
@@ -314,7 +314,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 	{
 		try
 		{
-			using (INativeKey softwareKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, "software", Win32Defs.RegSAM.READ))
+			using (INativeKey softwareKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, "software", Win32Defs.RegSAM.Read))
 			{
 				key.CopySecurity(softwareKey);
 			}
@@ -360,13 +360,13 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 		bool terminated = T.Self.ShellExecuteTillQuit("cmd", arguments, Constants.BcdbootTimeout, out exitCode);
 		if (terminated)
 		{
-			T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.Shim, EventCodes.MinorCode.BcdRebuildTimeout);
+			T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.BCD_REBUILD, EventCodes.MinorCode.RUNNING_BCDBOOT_TIMED_OUT);
 			return;
 		}
 
 		if (exitCode != 0)
 		{
-			T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.Shim, EventCodes.MinorCode.BcdRebuildFailed, exitCode.ToString(CultureInfo.InvariantCulture));
+			T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.BCD_REBUILD, EventCodes.MinorCode.BCDBOOT_FAILED_RANGE, exitCode.ToString(CultureInfo.InvariantCulture));
 		}
 	}
 
@@ -379,7 +379,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 	{
 		// Example: "/c bcdboot.exe C:\Windows /l en-us" when the base path is C:\Windows and the
 		// locale is en-us.
-		return string.Format("/c bcdboot.exe {0} /l {1}", T.Self.GetPathLore().GetPath(SpecialPath.ApplicationBaseDrive), T.Self.GetBcdUtils().GetLiveBcdLocale());
+		return string.Format("/c bcdboot.exe {0} /l {1}", T.Self.GetPathLore().GetPath(SpecialPath.WindowsDir), T.Self.GetBcdUtils().GetLiveBcdLocale());
 	}
 
 	private static string GetDefaultOsGuid()
@@ -387,7 +387,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 		// Loads the live BCD into the registry; RebuildNormalizedLocalBcd unloads it in its
 		// finally block.
 		T.Self.GetBcdUtils().LoadLiveBcd();
-		using (INativeKey guidSubKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, @"BCD00000000\Objects\{9dea862c-5cdd-4e70-acc1-f32b344d4795}\Elements\23000003", Win32Defs.RegSAM.READ))
+		using (INativeKey guidSubKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, @"BCD00000000\Objects\{9dea862c-5cdd-4e70-acc1-f32b344d4795}\Elements\23000003", Win32Defs.RegSAM.Read))
 		{
 			if (guidSubKey == null)
 			{

@@ -3,7 +3,6 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Service;
-using Ralsalia.Desktop.Service.Core;
 namespace Ralsalia.Desktop.Shims {
     /// <summary>
     /// Reads the system volume entry from MountedDevices under an offline or live registry prefix.
@@ -27,7 +26,7 @@ namespace Ralsalia.Desktop.Shims {
 
             string path = PathUtils.FullPath(prefix, "\\MountedDevices");
             using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
-                 path, Win32Defs.RegSAM.KEY_READ)) {
+                 path, Win32Defs.RegSAM.Read)) {
                 if (key == null) {
                     logger.WarnFormat("Can't open MountedDevices key");
                     return false;

@@ -57,9 +57,9 @@ namespace Ralsalia.Desktop.Shims
         public void OnSuperimposeRegistryMerge(string logicalPath, LayerSetContext layerSetContext, 
             string patchKeyPrefix, string mergedKeyPrefix, IManifestCatalog manifestCatalog, ImageIdentifier imageIdentifier)
         {
-            // Only layer sets other than LastDrivers count as application layers; driver layers
+            // Only layer sets other than OldLayers count as application layers; the old layers
             // are not recorded.
-            bool isAppLayer = layerSetContext != LayerSetContext.LastDrivers;
+            bool isAppLayer = layerSetContext != LayerSetContext.OldLayers;
 
             if (!isAppLayer)
             {
@@ -126,7 +126,7 @@ namespace Ralsalia.Desktop.Shims
             // Operations without a case here pass without any OS check.
             switch (commitParameters.Operation)
             {
-                case CommitOperation.Download:
+                case CommitOperation.DownloadImage:
                     ValidateDownloadImage();
                     break;
 
@@ -142,7 +142,7 @@ namespace Ralsalia.Desktop.Shims
                     ValidateRebase();
                     break;
 
-                case CommitOperation.FullOsMigration:
+                case CommitOperation.Migration:
                     ValidateMigration();
                     break;
             }
@@ -160,11 +160,11 @@ namespace Ralsalia.Desktop.Shims
             // download base image validation
             if (local != merged)
             {
-                ReportError(DesktopMessageCode.BaseImageAndBootBaseImageAreIncompatible, merged, local);
+                ReportError(DesktopMessageCode.OPERATION_VALIDATION_BASEIMAGE_DESC, merged, local);
             }
 
             // download new layer validation	
-            ValidateLayers(DesktopMessageCode.NotAMigrationLayer);
+            ValidateLayers(DesktopMessageCode.OPERATION_VALIDATION_BASEIMAGE_LAYER_MISMATCH_DESC);
         }
 
         private bool IsWin81OnWin8SameBitness()
@@ -185,9 +185,9 @@ namespace Ralsalia.Desktop.Shims
         {
             // An XP machine can restore only an XP image. This is checked before the system-only
             // test so it applies to every container.
-            if (local == OSVersion.Xp && merged != OSVersion.Xp)
+            if (local == OSVersion.XP && merged != OSVersion.XP)
             {
-                ReportError(DesktopMessageCode.RestoringForeignImageWithXpRestoreMechanism, merged, local);
+                ReportError(DesktopMessageCode.OPERATION_VALIDATION_RESTORE_DESC, merged, local);
                 return;
             }
 
@@ -200,16 +200,16 @@ namespace Ralsalia.Desktop.Shims
 
             if (local != merged)
             {
-                ReportError(DesktopMessageCode.RestoringForeignImageWithXpRestoreMechanism, merged, local);
+                ReportError(DesktopMessageCode.OPERATION_VALIDATION_RESTORE_DESC, merged, local);
             }
         }
 
         private void ValidateRestoreUserData()
         {
             // User data is never restored on an XP machine, even when the image is XP too.
-            if (local == OSVersion.Xp)
+            if (local == OSVersion.XP)
             {
-                ReportError(DesktopMessageCode.RestoreUserDataInInvalidEnvironment, merged, local);
+                ReportError(DesktopMessageCode.OPERATION_VALIDATION_RESTOREUSERDATA_DESC, merged, local);
                 return;
             }
 
@@ -220,62 +220,62 @@ namespace Ralsalia.Desktop.Shims
 
             // Accepted pairs where local and image differ: a Wow6432 machine taking the NonWow6432
             // image of the same family, and older images on Win 7 or Win 8.
-            if (local == OSVersion.FutureWow6432 && merged == OSVersion.FutureNonWow6432)
+            if (local == OSVersion.Win7x64 && merged == OSVersion.Win7)
             {
                 return;
             }
 
-            if (local == OSVersion.Win10Wow6432 && merged == OSVersion.Win10NonWow6432)
+            if (local == OSVersion.Win10x64 && merged == OSVersion.Win10)
             {
                 return;
             }
 
-            if (local == OSVersion.Win81Wow6432 && merged == OSVersion.Win81NonWow6432)
+            if (local == OSVersion.Win8_1x64 && merged == OSVersion.Win8_1)
             {
                 return;
             }
 
-            if (local == OSVersion.Win7NonWow6432 && merged == OSVersion.Xp)
+            if (local == OSVersion.Win7 && merged == OSVersion.XP)
             {
                 return;
             }
 
-            if (local == OSVersion.Win8 && merged == OSVersion.Xp)
+            if (local == OSVersion.Win8_0 && merged == OSVersion.XP)
             {
                 return;
             }
 
-            if (local == OSVersion.Win8 && merged == OSVersion.Win7NonWow6432)
+            if (local == OSVersion.Win8_0 && merged == OSVersion.Win7)
             {
                 return;
             }
 
             // With XP already excluded and local == merged handled above, this test cannot pass;
             // every pair not listed falls through to the error.
-            if (local != OSVersion.Xp && merged == local)
+            if (local != OSVersion.XP && merged == local)
             {
                 return;
             }
 
-            ReportError(DesktopMessageCode.RestoreUserDataInInvalidEnvironment, merged, local);
+            ReportError(DesktopMessageCode.OPERATION_VALIDATION_RESTOREUSERDATA_DESC, merged, local);
         }
 
         private void ValidateRebase()
         {
-            if (local == OSVersion.Xp && merged != OSVersion.Xp)
+            if (local == OSVersion.XP && merged != OSVersion.XP)
             {
-                ReportError(DesktopMessageCode.RebaseForeignImageWithXpRebaseMechanism, merged, local);
+                ReportError(DesktopMessageCode.OPERATION_VALIDATION_REBASE_MERGED_ON_TARGET_DESC, merged, local);
                 return;
             }
 
             // rebase image validation
             if (merged != orig)
             {
-                ReportError(DesktopMessageCode.ImagesCannotBePivoteBetweenOsFamilies, merged, orig);
+                ReportError(DesktopMessageCode.OPERATION_VALIDATION_REBASE_BASEIMAGE_ON_CVD_DESC, merged, orig);
             }
 
             // rebase new layer validation
-            ValidateLayers(DesktopMessageCode.RebaseLayerIsIncompatible);
+            ValidateLayers(DesktopMessageCode.OPERATION_VALIDATION_REBASE_LAYER_MISMATCH_DESC);
         }
 
         private void ValidateMigration()
@@ -285,20 +285,20 @@ namespace Ralsalia.Desktop.Shims
             // tests read the system-hive-specific version.
             if (IsFutureNonEmbeddedXp() && !IsXpToXp())
             {
-                ReportError(DesktopMessageCode.UpgradingToNonEmbeddedXpIsInvalid, mergedSpecific);
+                ReportError(DesktopMessageCode.OPERATION_VALIDATION_MIGRATION_BASEIMAGE_DESC, mergedSpecific);
             }
 
-            ValidateLayers(DesktopMessageCode.NotAMigrationLayer);
+            ValidateLayers(DesktopMessageCode.OPERATION_VALIDATION_BASEIMAGE_LAYER_MISMATCH_DESC);
         }
 
         private bool IsXpToXp()
         {
-            return mergedSpecific == OSVersion.Xp && local == OSVersion.Xp;
+            return mergedSpecific == OSVersion.XP && local == OSVersion.XP;
         }
 
         private bool IsFutureNonEmbeddedXp()
         {
-            return mergedSpecific == OSVersion.Xp;
+            return mergedSpecific == OSVersion.XP;
         }
         
         private void ValidateLayers(DesktopMessageCode code)
@@ -324,21 +324,21 @@ namespace Ralsalia.Desktop.Shims
         private void ReportError(DesktopMessageCode code, OSVersion v1)
         {
             string message = EventCode.GetDesktopMessage((long)code);
-            // Every check is filed under OperationNotAllowed, and the specific code only chooses
+            // Every check is filed under FAILED_TO_VALIDATE_OPERATION, and the specific code only chooses
             // the message text. Errors are collected, so one commit can report several of them.
-            commitParameters.Report.ReportError(DesktopMessageCode.OperationNotAllowed, string.Format(message, v1));
+            commitParameters.Report.ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_OPERATION, string.Format(message, v1));
         }
 
         private void ReportError(DesktopMessageCode code, OSVersion v1, OSVersion v2)
         {
             string message = EventCode.GetDesktopMessage((long)code);
-            commitParameters.Report.ReportError(DesktopMessageCode.OperationNotAllowed, string.Format(message, v1, v2));
+            commitParameters.Report.ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_OPERATION, string.Format(message, v1, v2));
         }
 
         private void ReportError(DesktopMessageCode code, OSVersion v1, OSVersion v2, ImageIdentifier id)
         {
             string message = EventCode.GetDesktopMessage((long)code);
-            commitParameters.Report.ReportError(DesktopMessageCode.OperationNotAllowed, string.Format(message, v1, v2, id));
+            commitParameters.Report.ReportError(DesktopMessageCode.FAILED_TO_VALIDATE_OPERATION, string.Format(message, v1, v2, id));
         }
 
         private static readonly ILogger logger = LogFactory.GetLogger(typeof(OperationValidationShim));

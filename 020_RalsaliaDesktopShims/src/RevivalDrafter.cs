@@ -6,7 +6,7 @@ using Microsoft.Win32;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.UtilityWrapper;
+using static Ralsalia.Desktop.Common.UtilityWrapper;
 using Ralsalia.Desktop.Tee;
 
 namespace Ralsalia.Desktop.Shims
@@ -36,7 +36,7 @@ namespace Ralsalia.Desktop.Shims
         {
             new NetworkReviver().Go(out needsReboot);
         }
-        readonly ILogger logger = Common.Logger.LogFactory.GetLogger(typeof(NetworkReviver));
+        readonly ILogger logger = LogFactory.GetLogger(typeof(NetworkReviver));
 
         INativeKey currentKey;
         List<string> remainingComponentIds;
@@ -153,12 +153,12 @@ namespace Ralsalia.Desktop.Shims
             // Install and DeInstall methods match here.
             if (action == Install)
             {
-                EventLog(EventLogEntryType.Warning, EventCodes.MajorCode.RevivalBootNetworkInstallError, componentClass, componentId);
+                EventLog(EventLogEntryType.Warning, EventCodes.MajorCode.FAILED_TO_INSTALL_NETWORK_COMPONENT, componentClass, componentId);
             }
 
             if (action == DeInstall)
             {
-                EventLog(EventLogEntryType.Warning, EventCodes.MajorCode.RevivalBootNetworkRemoveError, componentClass, componentId);
+                EventLog(EventLogEntryType.Warning, EventCodes.MajorCode.FAILED_TO_UNINSTALL_NETWORK_COMPONENT, componentClass, componentId);
             }
         }
 
@@ -209,7 +209,7 @@ namespace Ralsalia.Desktop.Shims
             bool timedOut = DeInstallWithTimeout(componentClass, componentId, out needsReboot, out moreAvailable);
             ThrowIfReachedTimeout(timedOut);
 
-            EventLog(EventLogEntryType.Information, EventCodes.MajorCode.RevivalBootNetworkRemoveSuccess, componentClass, componentId);
+            EventLog(EventLogEntryType.Information, EventCodes.MajorCode.UNINSTALLED_NETWORK_COMPONENT, componentClass, componentId);
             logger.InfoFormat("Successfully de-installed network component {0} of class {1} (needs reboot? {2}, more available? {3})", componentId, componentClass, needsReboot, moreAvailable);
 
             if (needsReboot)
@@ -250,7 +250,7 @@ namespace Ralsalia.Desktop.Shims
             bool timeout = InstallWithTimeout(componentClass, componentId, out needsReboot);
             ThrowIfReachedTimeout(timeout);
 
-            EventLog(EventLogEntryType.Information, EventCodes.MajorCode.RevivalBootNetworkInstallSuccess, componentClass, componentId);
+            EventLog(EventLogEntryType.Information, EventCodes.MajorCode.INSTALLED_NETWORK_COMPONENT, componentClass, componentId);
             logger.InfoFormat("Successfully installed network component {0} of class {1} (needs reboot? {2})", componentId, componentClass, needsReboot);
         }
 
@@ -305,12 +305,12 @@ namespace Ralsalia.Desktop.Shims
         private void EventLog(EventLogEntryType entryType, EventCodes.MajorCode majorCode, string componentClass, string componentId)
         {
             IEventLogger eventLogger = T.Self.GetEventLogger();
-            eventLogger.Log(entryType, majorCode, EventCodes.MinorCode.Dynamic, String.Format(@"{0}\{1}", componentClass, componentId));
+            eventLogger.Log(entryType, majorCode, EventCodes.MinorCode.NONE, String.Format(@"{0}\{1}", componentClass, componentId));
         }
 
         INativeKey TryOpenSubKey(string suffix)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, PathUtils.FullPath("SOFTWARE", @"\Ralsalia\Mirage Desktop Service", suffix), Win32Defs.RegSAM.KEY_ALL_ACCESS);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, PathUtils.FullPath("SOFTWARE", @"\Ralsalia\Mirage Desktop Service", suffix), Win32Defs.RegSAM.AllAccess);
         }
 
         private void LogNetworkComponents()
@@ -347,7 +347,7 @@ namespace Ralsalia.Desktop.Shims
         {
             ComponentIdToGuids componentList = new ComponentIdToGuids();
 
-            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, networkClassPath, Win32Defs.RegSAM.READ))
+            using (INativeKey classKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, networkClassPath, Win32Defs.RegSAM.Read))
             {
                 if (classKey == null)
                 {
@@ -367,7 +367,7 @@ namespace Ralsalia.Desktop.Shims
         private static void AddComponentId(ComponentIdToGuids componentList, string parentPath, string subKey, bool isAdapter)
         {
             string keyPath = PathUtils.FullPath(parentPath, subKey);
-            using (INativeKey nicKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.READ))
+            using (INativeKey nicKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.Read))
             {
                 // Under the adapter class, only virtual adapters are counted, so physical NICs are
                 // never seen as installed.

@@ -5,7 +5,6 @@ using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
 
-using T = Ralsalia.Desktop.Tee.ContainerLocator;
 
 
 namespace Ralsalia.Desktop.Shims
@@ -31,8 +30,8 @@ namespace Ralsalia.Desktop.Shims
             {
                 T.Self.GetEventLogger().Log(
                     EventLogEntryType.Warning,
-                    EventCodes.MajorCode.TLS_SSL_PROTOCOL_MISCONFIG,
-                    EventCodes.MinorCode.TLS_SSL_PROTOCOL_NOT_SETUP_FOR_TLS12,
+                    EventCodes.MajorCode.UNSECURE_TLS_VERSION_USED,
+                    EventCodes.MinorCode.NONE,
                     "");
             }
             SetCheckedProtocolVersion();
@@ -65,7 +64,7 @@ namespace Ralsalia.Desktop.Shims
         /// </summary>
         public void OnPreCommit(CommitParameters commitParameters)
         {
-            if (commitParameters.Operation != CommitOperation.DEPLOYMENT)
+            if (commitParameters.Operation != CommitOperation.Migration)
             {
                 return;
             }

@@ -5,7 +5,6 @@ using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Common.SerializedObjects;
-using T = Ralsalia.Desktop.Tee.ContainerLocator;
 
 
 namespace Ralsalia.Desktop.Shims
@@ -50,7 +49,7 @@ namespace Ralsalia.Desktop.Shims
 
         public void OnPreCommit(CommitParameters commitParameters)
         {
-            if (commitParameters.Operation != CommitOperation.DEPLOYMENT)
+            if (commitParameters.Operation != CommitOperation.Migration)
             {
                 return;
             }

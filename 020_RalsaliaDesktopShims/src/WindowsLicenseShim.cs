@@ -2,9 +2,8 @@ using Ralsalia.Common;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.UACP;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.UtilityWrapper;
+using static Ralsalia.Desktop.Common.UtilityWrapper;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
 
@@ -108,9 +107,9 @@ namespace Ralsalia.Desktop.Shims
             {
                 case CommitOperation.Rebase: HandleRebase(); break;
                 case CommitOperation.DownloadImage: HandleDownloadImage(); break;
-                // On Extract no keys are merged. Only the rearm flag is set, so the migrated
+                // On Migration no keys are merged. Only the rearm flag is set, so the migrated
                 // system rearms on its first startup.
-                case CommitOperation.Extract: SetRearmFlagIfNeeded(); break;
+                case CommitOperation.Migration: SetRearmFlagIfNeeded(); break;
                 default: logger.DebugFormat("Not relevant operation, doing nothing."); break;
             }
         }
@@ -240,7 +239,7 @@ namespace Ralsalia.Desktop.Shims
             using (INativeKey origSppkey = T.Self.OpenNativeKey(
                 Win32Defs.HKEY_LOCAL_MACHINE,
                 softwareFile,
-                Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.Enumerate |
+                Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.EnumerateSubKeys |
                 Win32Defs.RegSAM.Notify | Win32Defs.RegSAM.ReadControl))
             using (INativeKey sppkey = T.Self.OpenNativeKey(
                 Win32Defs.HKEY_LOCAL_MACHINE,
@@ -291,14 +290,14 @@ namespace Ralsalia.Desktop.Shims
             using (INativeKey key = T.Self.OpenNativeKey(
                 Win32Defs.HKEY_LOCAL_MACHINE,
                 keyPath,
-                Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.Enumerate |
+                Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.EnumerateSubKeys |
                 Win32Defs.RegSAM.Notify | Win32Defs.RegSAM.ReadControl))
                 return key.GetValue(value).AsString();
         }
 
         private bool IsFutureXp()
         {
-            return T.Self.GetOsFamilyVersion(mergedSoftwareHive) == OSVersion.WinXp;
+            return T.Self.GetOsFamilyVersion(mergedSoftwareHive) == OSVersion.XP;
         }
 
         private bool SameFutureAndLocalOs()

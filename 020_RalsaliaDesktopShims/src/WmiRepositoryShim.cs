@@ -3,9 +3,8 @@ using Ralsalia.Common;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.UACP;
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Common.UtilityWrapper;
+using static Ralsalia.Desktop.Common.UtilityWrapper;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
 
@@ -189,7 +188,7 @@ namespace Ralsalia.Desktop.Shims
             ImageIdentifier imageIdentifier)
         {
             // Only layer removal needs its MOF entries taken off the merged list.
-            if (layerSetContext != LayerSetContext.Remove)
+            if (layerSetContext != LayerSetContext.OldLayers)
                 return;
 
             if (!IsSoftwareHive(logicalPath))
