@@ -6,43 +6,43 @@ namespace Management.Wpf
     /// Audit entries use the same mapping. Ids and operation codes take whole numbers, and times
     /// take dates.
     /// </summary>
-    [ColumnFilterType(ElementProperties.AuditEventId)]
+    [ColumnFilterType(ElementProperties.AUDITEVENT_ID)]
     public class AuditEventIdControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode{ get { return ElementProperties.AuditEventId; } }
+        protected override ElementProperties FieldCode{ get { return ElementProperties.AUDITEVENT_ID; } }
     }
 
-    [ColumnFilterType(ElementProperties.AuditEventTime)]
+    [ColumnFilterType(ElementProperties.AUDITEVENT_TIME)]
     public class AuditEventTimeControlHandler : DateControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.AuditEventTime; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.AUDITEVENT_TIME; } }
     }
 
     /// <summary>
     /// The operation text and the operation code are two separate columns, each with its own
     /// editor.
     /// </summary>
-    [ColumnFilterType(ElementProperties.AuditEventOperation)]
+    [ColumnFilterType(ElementProperties.AUDITEVENT_OPERATION)]
     public class AuditEventOperationControlHandler : StringControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.AuditEventOperation; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.AUDITEVENT_OPERATION; } }
     }
 
-    [ColumnFilterType(ElementProperties.AuditEventOperationCode)]
+    [ColumnFilterType(ElementProperties.AUDITEVENT_OPERATION_CODE)]
     public class AuditEventOperationCodeControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.AuditEventOperationCode; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.AUDITEVENT_OPERATION_CODE; } }
     }
 
-    [ColumnFilterType(ElementProperties.AuditEventDetails)]
+    [ColumnFilterType(ElementProperties.AUDITEVENT_DETAILS)]
     public class AuditEventDetailsControlHandler : StringControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.AuditEventDetails; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.AUDITEVENT_DETAILS; } }
     }
 
-    [ColumnFilterType(ElementProperties.AuditEventUsername)]
+    [ColumnFilterType(ElementProperties.AUDITEVENT_USERNAME)]
     public class AuditEventUsernameControlHandler : StringControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.AuditEventUsername; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.AUDITEVENT_USERNAME; } }
     }
 }

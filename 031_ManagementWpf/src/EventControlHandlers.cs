@@ -12,72 +12,72 @@ namespace Management.Wpf
     /// Event columns follow the same pattern. Identifiers, counters and description codes use the
     /// whole-number editor.
     /// </summary>
-    [ColumnFilterType(ElementProperties.EventId)]
+    [ColumnFilterType(ElementProperties.EVENT_ID)]
     public class EventIdControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.EventId; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.EVENT_ID; } }
     }
 
     /// <summary>
     /// Event types are chosen from EventTypeStringEnum, and the chosen entry stands for an
     /// EventType value.
     /// </summary>
-    [ColumnFilterType(ElementProperties.EventType)]
+    [ColumnFilterType(ElementProperties.EVENT_TYPE)]
     public class EventTypeControlHandler : DisplayEnumControlHandler<EventTypeStringEnum, EventType>
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.EventType; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.EVENT_TYPE; } }
     }
 
-    [ColumnFilterType(ElementProperties.EventSource)]
+    [ColumnFilterType(ElementProperties.EVENT_SOURCE)]
     public class EventSourceControlHandler : StringControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.EventSource; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.EVENT_SOURCE; } }
     }
 
     /// <summary>
     /// Severity is picked from a list rather than typed in, so only the members of
     /// EventSeverityStringEnum can be chosen.
     /// </summary>
-    [ColumnFilterType(ElementProperties.EventSeverity)]
+    [ColumnFilterType(ElementProperties.EVENT_SEVERITY)]
     public class EventSeverityControlHandler : DisplayEnumControlHandler<EventSeverityStringEnum, EventSeverity>
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.EventSeverity; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.EVENT_SEVERITY; } }
     }
 
-    [ColumnFilterType(ElementProperties.EventDate)]
+    [ColumnFilterType(ElementProperties.EVENT_LASTDATE)]
     public class EventDateControlHandler : DateControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.EventDate; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.EVENT_LASTDATE; } }
     }
 
-    [ColumnFilterType(ElementProperties.EventCounter)]
+    [ColumnFilterType(ElementProperties.EVENT_COUNTER)]
     public class EventCounterControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.EventCounter; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.EVENT_COUNTER; } }
     }
 
-    [ColumnFilterType(ElementProperties.EventStartDate)]
+    [ColumnFilterType(ElementProperties.EVENT_STARTDATE)]
     public class EventStartDateControlHandler : DateControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.EventStartDate; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.EVENT_STARTDATE; } }
     }
 
-    [ColumnFilterType(ElementProperties.EventShortDescription)]
+    [ColumnFilterType(ElementProperties.EVENT_SHORT_DESCRIPTION)]
     public class EventShortDescriptionControlHandler : StringControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.EventShortDescription; } }        
+        protected override ElementProperties FieldCode { get { return ElementProperties.EVENT_SHORT_DESCRIPTION; } }        
     }
 
-    [ColumnFilterType(ElementProperties.EventShortDescriptionCode)]
+    [ColumnFilterType(ElementProperties.EVENT_SHORT_DESCRIPTION_CODE)]
     public class EventShortDescriptionCodeControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.EventShortDescriptionCode; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.EVENT_SHORT_DESCRIPTION_CODE; } }
     }
 
-    [ColumnFilterType(ElementProperties.EventLongDescription)]
+    [ColumnFilterType(ElementProperties.EVENT_LONG_DESCRIPTION)]
     public class EventLongDescriptionControlHandler : StringControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.EventLongDescription; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.EVENT_LONG_DESCRIPTION; } }
 
         /// <summary>
         /// The getter parses the box text as it stands. The setter also accepts a string array,
@@ -113,21 +113,21 @@ namespace Management.Wpf
         }
     }
 
-    [ColumnFilterType(ElementProperties.EventContainerId)]
+    [ColumnFilterType(ElementProperties.EVENT_CONTAINER_ID)]
     public class EventContainerIdControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.EventContainerId; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.EVENT_CONTAINER_ID; } }
     }
 
-    [ColumnFilterType(ElementProperties.EventCvdId)]
+    [ColumnFilterType(ElementProperties.EVENT_CVD_ID)]
     public class EventCvdIdControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.EventCvdId; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.EVENT_CVD_ID; } }
     }
 
-    [ColumnFilterType(ElementProperties.EventAck)]
+    [ColumnFilterType(ElementProperties.EVENT_ACK)]
     public class EventAckControlHandler : BoolControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.EventAck; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.EVENT_ACK; } }
     }
 }

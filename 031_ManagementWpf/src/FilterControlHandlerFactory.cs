@@ -155,7 +155,7 @@ namespace Management.Wpf
                             enumType.CodeValue = i;
                             l.Add(enumType.DisplayStringValue);
                         }
-                        l.Sort(StringUtils.CompareCaseSensitive);
+                        l.Sort(string.CompareOrdinal);
 
                         foreach (string s in l)
                         {
@@ -355,8 +355,8 @@ namespace Management.Wpf
             }
             set
             {
-                DisplayEnum.ServerStatusStringEnum serverStatusStringEnum =
-                    new DisplayEnum.ServerStatusStringEnum {CodeValue = (int) value};
+                Ralsalia.Management.Common.DisplayEnum.ServerStatusStringEnum serverStatusStringEnum =
+                    new Ralsalia.Management.Common.DisplayEnum.ServerStatusStringEnum {CodeValue = (int) value};
                 string val = serverStatusStringEnum.DisplayStringValue;
                 combo.Items.MoveCurrentTo(val);
             }
@@ -499,7 +499,7 @@ namespace Management.Wpf
             set
             {
                 QueryFilterOperator.Codes valCode = value.EnumValue;
-                if (valCode == QueryFilterOperator.Codes.Equal)
+                if (valCode == QueryFilterOperator.Codes.Eq)
                 {
                     base.Operator = QueryFilterOperator.In;
                 }

@@ -32,15 +32,16 @@ namespace Management.Wpf
                 DesktopState state = (DesktopState)val;
                 switch (state)
                 {
-                    // These states are left out of the filter entirely.
-                    case DesktopState.DeniedByPolicy:
-                    case DesktopState.InsecureNetwork:
-                    case DesktopState.UnderMaintenance:
+                    // These bits are parts of other states and are left out of the filter entirely, as in the
+                    // desktop state input parser.
+                    case DesktopState.Initializing:
+                    case DesktopState.Finalizing:
+                    case DesktopState.Action:
                         continue;
-                    // Paused states get two entries: one with VerifyingDownload set, then the
+                    // Streaming and download states get two entries: one with VerifyingDownload set, then the
                     // plain one added below after the break.
-                    case DesktopState.Paused:
-                    case DesktopState.PausedLowBattery:
+                    case DesktopState.Streaming:
+                    case DesktopState.DownloadImage:
                         {
                             string statusString = DesktopStateString.GetDesktopStateString(state, true);
                             ContainerServiceStatusInfo status = new ContainerServiceStatusInfo() { State = (int)state, VerifyingDownload = true };

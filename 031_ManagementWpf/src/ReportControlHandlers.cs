@@ -5,51 +5,51 @@ namespace Management.Wpf
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Management.Common.DisplayEnum;
 
-    [ColumnFilterType(ElementProperties.ReportId)]
+    [ColumnFilterType(ElementProperties.REPORT_ID)]
     public class ReportIdControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.ReportId; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.REPORT_ID; } }
     }
 
-    [ColumnFilterType(ElementProperties.ReportName)]
+    [ColumnFilterType(ElementProperties.REPORT_NAME)]
     public class ReportNameControlHandler : StringControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.ReportName; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.REPORT_NAME; } }
     }
 
-    [ColumnFilterType(ElementProperties.ReportDetails)]
+    [ColumnFilterType(ElementProperties.REPORT_DETAILS)]
     public class ReportDetailsControlHandler : StringControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.ReportDetails; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.REPORT_DETAILS; } }
     }
 
-    [ColumnFilterType(ElementProperties.ReportUser)]
+    [ColumnFilterType(ElementProperties.REPORT_USER)]
     public class ReportUserControlHandler : StringControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.ReportUser; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.REPORT_USER; } }
     }
 
-    [ColumnFilterType(ElementProperties.ReportCreation)]
+    [ColumnFilterType(ElementProperties.REPORT_CREATED)]
     public class ReportCreationControlHandler : DateControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.ReportCreation; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.REPORT_CREATED; } }
     }
 
     /// <summary>
     /// Report status uses the integer display enum. Report type maps to the ReportType value type.
     /// </summary>
-    [ColumnFilterType(ElementProperties.ReportStatus)]
+    [ColumnFilterType(ElementProperties.REPORT_STATUS)]
     public class ReportStatusControlHandler : DisplayIntEnumControlHandler<ReportStatusStringEnum>
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.ReportStatus; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.REPORT_STATUS; } }
     }
 
     /// <summary>
     /// ReportTypeStringEnum entries must line up with ReportType members.
     /// </summary>
-    [ColumnFilterType(ElementProperties.ReportType)]
+    [ColumnFilterType(ElementProperties.REPORT_TYPE)]
     public class ReportTypeControlHandler : DisplayEnumControlHandler<ReportTypeStringEnum, ReportType>
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.ReportType; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.REPORT_TYPE; } }
     }
 }

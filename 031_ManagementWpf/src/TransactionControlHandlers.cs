@@ -4,159 +4,159 @@ namespace Management.Wpf
     using Ralsalia.Common.Resources.DisplayEnums;
     using Ralsalia.Management.Common.DisplayEnum;
 
-    [ColumnFilterType(ElementProperties.TransactionId)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_ID)]
     public class TransactionIdControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionId; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_ID; } }
     }
 
-    [ColumnFilterType(ElementProperties.TransactionBaseImageName)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_BASE_IMAGE_NAME)]
     public class TransactionBaseImageNameControlHandler : StringControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionBaseImageName; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_BASE_IMAGE_NAME; } }
     }
 
     /// <summary>
     /// The base image version has its own version editor rather than the text editor. It is the
     /// only column in these files that uses it.
     /// </summary>
-    [ColumnFilterType(ElementProperties.TransactionBaseImageVersion)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_BASE_IMAGE_VERSION)]
     public class TransactionBaseImageVersionControlHandler : ImageVersionControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionBaseImageVersion; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_BASE_IMAGE_VERSION; } }
     }
 
     /// <summary>
     /// The class name says SubTransaction, but the column it handles is TransactionStepStartDate.
     /// </summary>
-    [ColumnFilterType(ElementProperties.TransactionStepStartDate)]
+    [ColumnFilterType(ElementProperties.SUBTRANSACTION_START)]
     public class SubTransactionStartTimeControlHandler : DateControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionStepStartDate; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.SUBTRANSACTION_START; } }
     }
 
-    [ColumnFilterType(ElementProperties.TransactionStartTime)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_START)]
     public class TransactionStartTimeControlHandler : DateControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionStartTime; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_START; } }
     }
 
-    [ColumnFilterType(ElementProperties.TransactionEndTime)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_END)]
     public class TransactionEndTimeControlHandler : DateControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionEndTime; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_END; } }
     }
 
     /// <summary>
     /// Major and minor version parts are filtered as separate whole numbers, unlike the combined
     /// image version above.
     /// </summary>
-    [ColumnFilterType(ElementProperties.TransactionCvdVersionMajorVersion)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_MAJOR_VERSION)]
     public class TransactionMajorVersionControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionCvdVersionMajorVersion; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_MAJOR_VERSION; } }
     }
 
-    [ColumnFilterType(ElementProperties.TransactionCvdVersionMinorVersion)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_MINOR_VERSION)]
     public class TransactionMinorVersionControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionCvdVersionMinorVersion; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_MINOR_VERSION; } }
     }
 
     /// <summary>
     /// Duration is edited as a time span, not a date. Filter values mean elapsed time rather than a
     /// point in time.
     /// </summary>
-    [ColumnFilterType(ElementProperties.TransactionDurationtime)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_DURATION)]
     public class TransactionDurationControlHandler : TimeSpanControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionDurationtime; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_DURATION; } }
     }
 
-    [ColumnFilterType(ElementProperties.TransactionCvdName)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_CVD_NAME)]
     public class TransactionCvdNameControlHandler : StringControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionCvdName; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_CVD_NAME; } }
     }
 
     /// <summary>
     /// Type and status use the single-argument display enum, so their values are handled as plain
     /// integers.
     /// </summary>
-    [ColumnFilterType(ElementProperties.TransactionType)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_TYPE)]
     public class TransactionTypeControlHandler : DisplayIntEnumControlHandler<TransactionTypeStringEnum>
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionType; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_TYPE; } }
     }
 
-    [ColumnFilterType(ElementProperties.TransactionStatus)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_STATUS)]
     public class TransactionStatusControlHandler : DisplayIntEnumControlHandler<TransactionStatusStringEnum>
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionStatus; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_STATUS; } }
     }
 
-    [ColumnFilterType(ElementProperties.TransactionCvdId)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_CVD_ID)]
     public class TransactionCvdIdControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionCvdId; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_CVD_ID; } }
     }
 
     /// <summary>
     /// File counts take whole numbers.
     /// </summary>
-    [ColumnFilterType(ElementProperties.TransactionTotalFileCount)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_TOTAL_FILE_COUNT)]
     public class TransactionTotalFileCountControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionTotalFileCount; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_TOTAL_FILE_COUNT; } }
     }
 
-    [ColumnFilterType(ElementProperties.TransactionPostDedupFileCount)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_POST_DEDUP_FILE_COUNT)]
     public class TransactionPostDedupFileCountControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionPostDedupFileCount; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_POST_DEDUP_FILE_COUNT; } }
     }
 
     /// <summary>
     /// Data and transfer sizes use the decimal editor, even though file counts beside them use
     /// whole numbers.
     /// </summary>
-    [ColumnFilterType(ElementProperties.TransactionPostDedupDataSize)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_POST_DEDUP_DATA_SIZE)]
     public class TransactionPostDedupDataSizeControlHandler : NumericFloatControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionPostDedupDataSize; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_POST_DEDUP_DATA_SIZE; } }
     }
 
-    [ColumnFilterType(ElementProperties.TransactionPreLzTransferSize)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_PRE_LZ_TRANSFER_SIZE)]
     public class TransactionPreLzTransferSizeControlHandler : NumericFloatControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionPreLzTransferSize; } }        
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_PRE_LZ_TRANSFER_SIZE; } }        
     }
 
-    [ColumnFilterType(ElementProperties.TransactionActualSize)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_ACTUAL_SIZE)]
     public class TransactionActualSizeControlHandler : NumericFloatControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionActualSize; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_ACTUAL_SIZE; } }
     }
 
-    [ColumnFilterType(ElementProperties.TransactionBranchReflectorTransferSize)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_BRANCH_REFLECTOR_TRANSFER_SIZE)]
     public class TransactionBranchReflectorTransferSizeControlHandler : NumericFloatControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionBranchReflectorTransferSize; } }    
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_BRANCH_REFLECTOR_TRANSFER_SIZE; } }    
     }
 
-    [ColumnFilterType(ElementProperties.TransactionSize)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_TOTAL_SIZE)]
     public class TransactionSizeControlHandler : NumericFloatControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionSize; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_TOTAL_SIZE; } }
     }
 
     /// <summary>
     /// Saving uses the whole-number editor, unlike the size columns, so fractional values are not
     /// accepted here.
     /// </summary>
-    [ColumnFilterType(ElementProperties.TransactionSaving)]
+    [ColumnFilterType(ElementProperties.TRANSACTION_SAVINGS)]
     public class TransactionSavingControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.TransactionSaving; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.TRANSACTION_SAVINGS; } }
     }
 }

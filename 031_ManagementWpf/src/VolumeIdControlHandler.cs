@@ -5,9 +5,9 @@ namespace Management.Wpf
     /// <summary>
     /// The volume id filter takes a whole number.
     /// </summary>
-    [ColumnFilterType(ElementProperties.VolumeId)]
+    [ColumnFilterType(ElementProperties.VOLUME_ID)]
     public class VolumeIdControlHandler : NumericIntControlHandler
     {
-        protected override ElementProperties FieldCode { get { return ElementProperties.VolumeId; } }
+        protected override ElementProperties FieldCode { get { return ElementProperties.VOLUME_ID; } }
     }
 }
