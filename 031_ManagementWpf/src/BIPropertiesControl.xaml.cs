@@ -124,6 +124,7 @@ namespace Management.Wpf
         /// </summary>
         bool IBIPropertiesControl.IsEnabled
         {
+            get { return this.IsEnabled; }
             set
             {
                 this.IsEnabled = value;

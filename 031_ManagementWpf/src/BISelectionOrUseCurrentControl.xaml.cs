@@ -180,6 +180,7 @@ namespace Management.Wpf
         /// </summary>
         bool IBISelectionOrUseCurrentControl.IsEnabled
         {
+            get { return this.IsEnabled; }
             set
             {
                 this.IsEnabled = value;

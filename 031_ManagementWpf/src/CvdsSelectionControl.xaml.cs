@@ -6,8 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using Management.ClientCommon;
 using Management.ClientCommon.Controls;
-using Management.ClientCommon.Properties;
-using Management.ClientCommon.Utils.Converters;
 using Ralsalia.Common;
 using Ralsalia.Management.Common;
 

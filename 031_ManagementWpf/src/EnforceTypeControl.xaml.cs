@@ -6,7 +6,6 @@ namespace Management.Wpf
 
   using Ralsalia.Common;
   using Ralsalia.Common.Resources;
-  using Ralsalia.Common.Utilities.Logging;
   using Management.ClientCommon.Controls;
   using Ralsalia.Management.Common;
 

@@ -9,7 +9,7 @@ using System;
 namespace Management.Wpf
 {
 
-    public static class ProgramsListControlExtensions
+    public static partial class ProgramsListControlExtensions
     {
         /// <summary>
         /// Only a list holding exactly one null entry counts as empty. A list with no entries does

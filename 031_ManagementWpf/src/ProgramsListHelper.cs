@@ -7,7 +7,7 @@ using Ralsalia.Common.SerializedObjects;
 
 namespace Management.Wpf
 {
-    internal static class ProgramsListControlExtensions
+    public static partial class ProgramsListControlExtensions
     {
         /// <summary>
         /// Stops at the first element, so the source is never enumerated in full.

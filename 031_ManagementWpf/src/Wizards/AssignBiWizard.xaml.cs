@@ -6,6 +6,7 @@ namespace Management.Wpf.Wizards
     using System.Windows;
     using System.Windows.Controls;
 
+    using Management.ClientCommon;
     using Management.ClientCommon.Controls;
     using Management.ClientCommon.Wizards;
     using Management.Wpf.Controls;

@@ -1,9 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using Ralsalia.Common;
-using Ralsalia.Common.Resources.Manager;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Management.ClientCommon.Controls;
+using Management.ClientCommon.Controls;
 
 namespace Ralsalia.Management.Wpf
 {

@@ -2,8 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Ralsalia.Common;
-using Ralsalia.Common.Resources.Manager;
-using Ralsalia.Management.ClientCommon.Windows;
+using Management.ClientCommon.Windows;
 
 namespace Ralsalia.Management.Wpf
 {

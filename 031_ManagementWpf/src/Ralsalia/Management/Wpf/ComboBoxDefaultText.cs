@@ -1,5 +1,6 @@
 using System;
-using Ralsalia.Management.ClientCommon.Controls;
+using Management.Wpf;
+using Management.ClientCommon.Controls;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -3,9 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 using Ralsalia.Common;
 using Ralsalia.Common.Exceptions;
-using Ralsalia.Common.Resources.Manager;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Management.ClientCommon.Windows;
+using Management.ClientCommon.Windows;
 
 namespace Ralsalia.Management.Wpf
 {
