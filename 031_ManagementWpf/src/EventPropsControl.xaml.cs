@@ -5,7 +5,6 @@ namespace Management.Wpf
   using System.Windows.Controls;
 
   using Ralsalia.Common.Events;
-  using Ralsalia.Common.Utilities;
   using Ralsalia.Management.Common;
 
   /// <summary>
