@@ -251,7 +251,7 @@ namespace Ralsalia.Server.Server
                 var requestState = RemoveRequestState(requestId);
                 if (requestState != null)
                 {
-                    requestState.Terminate(TerminationSource.LocalServer, callback);
+                    requestState.Terminate(TerminationSource.ConcurrentAction, callback);
                 }
                 else
                 {
@@ -616,7 +616,7 @@ namespace Ralsalia.Server.Server
                     // disconnected, and the empty callback means nothing waits for that disconnect
                     // to finish.
                     logger.Error(string.Format("Unhandled server error for OpenStream(requestId: {0}, streamId: {1}): {2}", requestId, streamId, e.Message), e);
-                    DisconnectClient(TerminationSource.Client, () => { });
+                    DisconnectClient(TerminationSource.Network, () => { });
                 });
         }
 
@@ -633,7 +633,7 @@ namespace Ralsalia.Server.Server
                 e =>
                 {
                     logger.Error(string.Format("Unhandled server error for XmitStreamBlock(requestId: {0}, streamId: {1}, isLast: {2}): {3}", requestId, streamId, isLast, e.Message), e);
-                    DisconnectClient(TerminationSource.LocalServer, () => { });
+                    DisconnectClient(TerminationSource.Network, () => { });
                 });
         }
 
@@ -649,7 +649,7 @@ namespace Ralsalia.Server.Server
                 e =>
                 {
                     logger.Error(string.Format("Unhandled server error for XmitComplete(requestId: {0}, status: {1}): {2}", requestId, status, e.Message), e);
-                    DisconnectClient(TerminationSource.LocalServer, () => { });
+                    DisconnectClient(TerminationSource.Network, () => { });
                 });
         }
 
@@ -850,7 +850,7 @@ namespace Ralsalia.Server.Server
                 {
                     CompleteDisconnection(keepTrackAfterDisconnect, abortCallback);
                 },
-                TerminationSource.Client,
+                TerminationSource.Network,
                 true);
             }
             catch (Exception e)
@@ -980,7 +980,7 @@ namespace Ralsalia.Server.Server
                                                 IDictionary<long, ServerRequest> requestsToCleanup = SwapRequestStates(r => r.IsTerminateOnUpload());
                                                 MarkClientCleanupStarted(requestsToCleanup);
 
-                                                TerminateRequests(TerminationSource.LocalServer, requestsToCleanup, completionCallback);
+                                                TerminateRequests(TerminationSource.ConcurrentAction, requestsToCleanup, completionCallback);
                                             });            
         }
 
@@ -996,7 +996,7 @@ namespace Ralsalia.Server.Server
             IDictionary<long, ServerRequest> requestsToCleanup = SwapRequestStates(r => r.IsBiCachingRequest(biIdentifier));
             MarkClientCleanupStarted(requestsToCleanup);
 
-            TerminateRequests(TerminationSource.BaseImageCancellation, requestsToCleanup, completionCallback);
+            TerminateRequests(TerminationSource.CancelByUser, requestsToCleanup, completionCallback);
         }
 
         /// <summary>
@@ -1007,7 +1007,7 @@ namespace Ralsalia.Server.Server
         {
             IDictionary<long, ServerRequest> requestsToCleanup = SwapRequestStates(r => r.IsTerminateOnCancelDownload());
             MarkClientCleanupStarted(requestsToCleanup);
-            TerminateRequests(TerminationSource.BaseImageCancellation, requestsToCleanup, completionCallback);
+            TerminateRequests(TerminationSource.CancelByUser, requestsToCleanup, completionCallback);
         }
 
         /// <summary>

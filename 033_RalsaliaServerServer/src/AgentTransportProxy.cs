@@ -24,121 +24,121 @@ namespace Ralsalia.Server.Server
         /// <param name="authenticationInfo">Authentication information, including device ID.</param>
         public void OnAuthenticateComplete(long requestId, Ralsalia.Common.ServerError status, AuthenticationInfo authenticationInfo)
         {
-            this.SendRpcCommand(MessageOpcode.OnAuthenticateComplete, requestId, status, authenticationInfo);
+            this.SendRpcCommand(MessageOpcode.ClientOnAuthenticateComplete, requestId, status, authenticationInfo);
         }
 
         /// <inheritdoc/>
         public void XmitComplete(long requestId, ServerError status)
         {
-            this.SendRpcCommand(MessageOpcode.XmitComplete, requestId, status);
+            this.SendRpcCommand(MessageOpcode.ClientXmitComplete, requestId, status);
         }
 
         /// <inheritdoc/>
         public void OpenStream(long requestId, int streamId, TransferStreamInfo info, RpcSendEventCallback onSentCallback)
         {
-            this.SendRpcAsyncCommand(MessageOpcode.OpenStream, onSentCallback, requestId, streamId, info);
+            this.SendRpcAsyncCommand(MessageOpcode.ClientOpenStream, onSentCallback, requestId, streamId, info);
         }
 
         /// <inheritdoc/>
         public void XmitStreamBlock(long requestId, int streamId, byte[] block, bool isLast, RpcSendEventCallback onSentCallback)
         {
-            this.SendRpcAsyncCommand(MessageOpcode.XmitStreamBlock, onSentCallback, requestId, streamId, block, isLast);
+            this.SendRpcAsyncCommand(MessageOpcode.ClientXmitStreamBlock, onSentCallback, requestId, streamId, block, isLast);
         }
 
         /// <inheritdoc/>
         public void Wakeup()
         {
-            this.SendRpcCommand(MessageOpcode.Wakeup);
+            this.SendRpcCommand(MessageOpcode.ClientWakeup);
         }
 
         /// <inheritdoc/>
         public void CollectSysReport(long reportToken)
         {
-            this.SendRpcCommand(MessageOpcode.CollectSysReports, reportToken);
+            this.SendRpcCommand(MessageOpcode.ClientCollectSysReport, reportToken);
         }
 
         /// <inheritdoc/>
         public void BroadcastWakeOnLan(string macs)
         {
-            this.SendRpcCommand(MessageOpcode.ServerWakeOnLanBroadcast, macs);
+            this.SendRpcCommand(MessageOpcode.ClientBroadcastWakeOnLan, macs);
         }
 
         /// <inheritdoc/>
         public void OnUploadComplete(long requestId, ServerError status, ImageVersion postVersion)
         {
-            this.SendRpcCommand(MessageOpcode.OnUploadComplete, requestId, status, postVersion);
+            this.SendRpcCommand(MessageOpcode.ClientOnUploadComplete, requestId, status, postVersion);
         }
 
         /// <inheritdoc/>
         public void OnSimpleUploadComplete(long requestId, ServerError status)
         {
-            this.SendRpcCommand(MessageOpcode.ServerUploadFileComplete, requestId, status);
+            this.SendRpcCommand(MessageOpcode.ClientOnSimpleUploadComplete, requestId, status);
         }
 
         /// <inheritdoc/>
         public void OnPvdAvailable(long requestId, ServerError status, PvdInfo info)
         {
-            this.SendRpcCommand(MessageOpcode.ServerPvdAvailable, requestId, status, info);
+            this.SendRpcCommand(MessageOpcode.ClientOnPvdAvailable, requestId, status, info);
         }
 
         /// <inheritdoc/>
         public void OnConfigurationAvailable(long requestId, Ralsalia.Common.ServerError status, ServerConfiguration config)
         {
-            this.SendRpcCommand(MessageOpcode.ServerConfigurationAvailable, requestId, status, config);
+            this.SendRpcCommand(MessageOpcode.ClientOnConfigAvailable, requestId, status, config);
         }
 
         /// <inheritdoc/>
         public void OnPrepareResponse(long requestId, ServerError status, bool manifestExists)
         {
-            this.SendRpcCommand(MessageOpcode.OnPrepareResponse, requestId, status, manifestExists);
+            this.SendRpcCommand(MessageOpcode.ClientOnPrepareResponse, requestId, status, manifestExists);
         }
 
         /// <inheritdoc/>
         public void OnAbortDownload(long requestId, ServerError status)
         {
-            this.SendRpcCommand(MessageOpcode.OnAbortDownload, requestId, status);
+            this.SendRpcCommand(MessageOpcode.ClientOnAbortDownload, requestId, status);
         }
 
         /// <inheritdoc/>
         public void OnEventReported(long requestId, ServerError status)
         {
-            this.SendRpcCommand(MessageOpcode.OnEventReportedClient, requestId, status);
+            this.SendRpcCommand(MessageOpcode.ClientOnEventReported, requestId, status);
         }
 
         /// <inheritdoc/>
         public void OnSetCvdObjectStarted(long requestId, ServerError status)
         {
-            this.SendRpcCommand(MessageOpcode.SetCvdObjectComplete, requestId, status);
+            this.SendRpcCommand(MessageOpcode.ClientOnSetCvdObjectStarted, requestId, status);
         }
 
         /// <inheritdoc/>
         public void OnSetCvdObjectComplete(long requestId, Ralsalia.Common.ServerError status)
         {
-            this.SendRpcCommand(MessageOpcode.OnSetCvdObjectCompleteClient, requestId, status);
+            this.SendRpcCommand(MessageOpcode.ClientOnSetCvdObjectComplete, requestId, status);
         }
 
         /// <inheritdoc/>
         public void OnProgressUpdate(long byteCount, long fileCount)
         {
-            this.SendRpcCommand(MessageOpcode.OnProgressUpdate, byteCount, fileCount);
+            this.SendRpcCommand(MessageOpcode.ClientOnProgressUpdate, byteCount, fileCount);
         }
 
         /// <inheritdoc/>
         public void OnReflectorsAvailable(long requestId, ServerError status, AgentInformation[] reflectors, bool noFallback)
         {
-            this.SendRpcCommand(MessageOpcode.ServerReflectorsAvailable, requestId, status, reflectors, noFallback);
+            this.SendRpcCommand(MessageOpcode.ClientOnReflectorsAvailable, requestId, status, reflectors, noFallback);
         }
 
         /// <inheritdoc/>
         public void OnBiInfoAvailable(long requestId, Ralsalia.Common.ServerError status, BiInfo[] biInfos)
         {
-            this.SendRpcCommand(MessageOpcode.OnBiInfoAvailable, requestId, status, biInfos);
+            this.SendRpcCommand(MessageOpcode.ClientOnBiInfoAvailable, requestId, status, biInfos);
         }
 
         /// <inheritdoc/>
         public void Restart()
         {
-            this.SendRpcCommand(MessageOpcode.RestartClient);
+            this.SendRpcCommand(MessageOpcode.ClientRestart);
         }
 
         /// <inheritdoc/>
@@ -156,25 +156,25 @@ namespace Ralsalia.Server.Server
         /// <inheritdoc/>
         public void OnActivate(long requestId, ServerError status)
         {
-            this.SendRpcCommand(MessageOpcode.OnActivateDevice, requestId, status);
+            this.SendRpcCommand(MessageOpcode.ClientOnActivate, requestId, status);
         }
 
         /// <inheritdoc/>
         public void OnWebAccessActivationInfo(long requestId, Ralsalia.Common.ServerError status, WebAccessActivationInfo webAccessActivationInfo)
         {
-            this.SendRpcCommand(MessageOpcode.OnWebAccessActivationInfo, requestId, status, webAccessActivationInfo);
+            this.SendRpcCommand(MessageOpcode.ClientOnWebAccessActivationInfo, requestId, status, webAccessActivationInfo);
         }
 
         /// <inheritdoc/>
         public void OnManifestUidAvailable(long requestId, ServerError status, Signature uid)
         {
-            this.SendRpcCommand(MessageOpcode.ServerManifestUidAvailable, requestId, status, uid);
+            this.SendRpcCommand(MessageOpcode.ClientOnManifestUidAvailable, requestId, status, uid);
         }
 
         /// <inheritdoc/>
         public void OnBeginOperationComplete(long requestId, ServerError status)
         {
-            this.SendRpcCommand(MessageOpcode.AgentOnBeginOperationComplete, requestId, status);
+            this.SendRpcCommand(MessageOpcode.ClientOnBeginOperationComplete, requestId, status);
         }
 
         /// <inheritdoc/>
@@ -192,25 +192,25 @@ namespace Ralsalia.Server.Server
         /// <inheritdoc/>
         public void OnGatewayRegistrationComplete(ServerError error, string logOnMessage)
         {
-            this.SendRpcCommand(MessageOpcode.EchoRegistrationComplete, error, logOnMessage);
+            this.SendRpcCommand(MessageOpcode.OnGatewayRegistrationComplete, error, logOnMessage);
         }
 
         /// <inheritdoc/>
         public void IgnitionTransportThroughputTest(int timeSpanInSec)
         {
-            this.SendRpcCommand(MessageOpcode.IgnitionTransportThroghputTest, timeSpanInSec);
+            this.SendRpcCommand(MessageOpcode.ClientIgnitionTransportThroughputTest, timeSpanInSec);
         }
 
         /// <inheritdoc/>
         public void OnTransportThroughputSent()
         {
-            this.SendRpcCommand(MessageOpcode.OnTransportThroughputSent);
+            this.SendRpcCommand(MessageOpcode.ClientOnTransportThroughputMessageRecieved);
         }
 
         /// <inheritdoc/>
         public void GetProbMeasuresFromClient()
         {
-            this.SendRpcCommand(MessageOpcode.TestDataObject);
+            this.SendRpcCommand(MessageOpcode.TransportProbeGetResult);
         }
     }
 }

@@ -359,7 +359,7 @@ namespace Ralsalia.Server.Server
                 context.Callback.OnPvdAvailable(requestId, new ServerError(ServerError.Code.BadCode), null);
                 // A missing device is rejected and also disconnected. Rejected devices further
                 // down are only refused, not disconnected.
-                server.DisconnectClient(context.DeviceId, TerminationSource.OnGetCvdDeviceMissing, delegate { });
+                server.DisconnectClient(context.DeviceId, TerminationSource.Network, delegate { });
 
                 return false;
             }

@@ -208,7 +208,7 @@ namespace Ralsalia.Server.Server
             if (!CanConnectMoreClients())
             {
                 environment.Publisher.Unpublish();
-                context.DisconnectClient(TerminationSource.OtherClient, () => { });
+                context.DisconnectClient(TerminationSource.Network, () => { });
                 context.DeviceId = null;
                 return;
             }
@@ -298,7 +298,7 @@ namespace Ralsalia.Server.Server
             if (container == null)
             {
                 logger.ErrorFormat("UpdateContainerCharacteristics failed. Device {0} not found. Disconnecting device.", context.DeviceId.Id);
-                DisconnectClient(context.DeviceId, TerminationSource.OtherClient, () => { });
+                DisconnectClient(context.DeviceId, TerminationSource.Network, () => { });
                 return;
             }
 
@@ -385,7 +385,7 @@ namespace Ralsalia.Server.Server
             try
             {
                 logger.Warn(String.Format("Client authentication failed (unexpected exception), request-id={0}", requestId), e);
-                EventLogger.ReportEvent(EventSeverity.Error, ServerEventMajorCode.Authentication, ServerEventMinorCode.ErrorAuthenticatingDevice, e);
+                EventLogger.ReportEvent(EventSeverity.Critical, ServerEventMajorCode.Authentication, ServerEventMinorCode.ErrorAuthenticatingDevice, e);
             }
             finally
             {
@@ -427,7 +427,7 @@ namespace Ralsalia.Server.Server
             {
                 context.DeviceId = null;
                 logger.DebugFormat("Client authentication failed - invalid characteristics (uuid=null, bios=null, agn=null), request-id={0}", requestId);
-                EventLogger.ReportEvent(EventSeverity.Error, 
+                EventLogger.ReportEvent(EventSeverity.Critical, 
                     ServerEventMajorCode.Authentication, 
                     ServerEventMinorCode.InvalidCharacteristics, 
                     null, 
@@ -464,7 +464,7 @@ namespace Ralsalia.Server.Server
             {
                 try
                 {
-                    previousContext.DisconnectClient(TerminationSource.OtherClient, () =>
+                    previousContext.DisconnectClient(TerminationSource.ConcurrentAction, () =>
                     {
                         logger.DebugFormat("Kicked client to allow connection of a new client with the same device id.");
                         completionCallback();
@@ -576,7 +576,7 @@ namespace Ralsalia.Server.Server
                     return;
                 }
 
-                DisconnectClient(containerId, TerminationSource.OtherClient, () => { });
+                DisconnectClient(containerId, TerminationSource.Network, () => { });
             }
             catch(Exception e)
             {
@@ -585,7 +585,7 @@ namespace Ralsalia.Server.Server
                 }
                 logger.Warn("Reject container failed, Container Id: " + containerId, e);
                 EventLogger.ReportAndLogEvent(containerId.Id, null, null, null,
-                    EventSeverity.Error,
+                    EventSeverity.Critical,
                     ServerEventMajorCode.ErrorUnregisterDevice,
                     ServerEventMinorCode.RegistrationError,
                     e,
@@ -611,7 +611,7 @@ namespace Ralsalia.Server.Server
                     return;
                 }
 
-                DisconnectClient(containerId, TerminationSource.OtherClient, () => { });
+                DisconnectClient(containerId, TerminationSource.Network, () => { });
                 
                 Storage.RunUpdate(s => CommonStorageOperations.RemoveDevice(s, containerId));
             }
@@ -623,7 +623,7 @@ namespace Ralsalia.Server.Server
                 logger.Warn("Remove container failed, Container Id: " + containerId, e);
 
                 EventLogger.ReportAndLogEvent(containerId.Id, null, null, null,
-                    EventSeverity.Error,
+                    EventSeverity.Critical,
                     ServerEventMajorCode.ErrorDeleteDevice,
                     ServerEventMinorCode.RegistrationError,
                     e,
@@ -701,7 +701,7 @@ namespace Ralsalia.Server.Server
                         String.Format("Failed to dispatch CollectDesktopSysReport to client (id {0})",
                                       context.DeviceId), e);
                     EventLogger.ReportAndLogEvent(deviceId.Id, null, null, null,
-                        EventSeverity.Error,
+                        EventSeverity.Critical,
                         ServerEventMajorCode.ErrorCreatingSysreport,
                         ServerEventMinorCode.RegistrationError,
                         e,
@@ -834,7 +834,7 @@ namespace Ralsalia.Server.Server
                 pvdId);
 
             EventLogger.ReportAndLogEvent(containerId, pvdId, null, null,
-                EventSeverity.Error,
+                EventSeverity.Critical,
                 ServerEventMajorCode.DomainJoinRequestError,
                 ServerEventMinorCode.ClientNotApprovedToRequestDJoin);
         }
@@ -902,7 +902,7 @@ namespace Ralsalia.Server.Server
             logger.Warn("Offline Domain Join Failed for pvd=" + pvdId, e);
 
             EventLogger.ReportAndLogEvent(containerId, pvdId, null, null,
-                EventSeverity.Error,
+                EventSeverity.Critical,
                 ServerEventMajorCode.DomainJoinRequestError,
                 OfflineDomainJoin.GetExceptionToMinorCode(e),
                 e,
@@ -1373,7 +1373,7 @@ namespace Ralsalia.Server.Server
             {
                 HandleCorruptedTempManifest(tempAreaFs, exception);
                 logger.ErrorFormat("Failed to prepare upload for id {0}, request-id={1}, error: {2}", context.DeviceId, uploadRequest.RequestId, exception.Message);
-                DisconnectClient(context.DeviceId, TerminationSource.OtherClient, () => { });
+                DisconnectClient(context.DeviceId, TerminationSource.Network, () => { });
                 return;
             }
 
@@ -1383,7 +1383,7 @@ namespace Ralsalia.Server.Server
             }
 
             logger.ErrorFormat("Failed to prepare upload for id {0}, request-id={1}, error: {2}", context.DeviceId, uploadRequest.RequestId, exception.Message);
-            DisconnectClient(context.DeviceId, TerminationSource.OtherClient, () => { });
+            DisconnectClient(context.DeviceId, TerminationSource.Network, () => { });
         }
 
         private static void HandleCorruptedTempManifest(IFileSystem tempAreaFs, Exception e)
@@ -2508,7 +2508,7 @@ namespace Ralsalia.Server.Server
             {
                 try
                 {
-                    DisconnectClient(clientId, TerminationSource.OtherClient, completionHandler.OnDisconnect);
+                    DisconnectClient(clientId, TerminationSource.Network, completionHandler.OnDisconnect);
                 }
                 catch (Exception e)
                 {

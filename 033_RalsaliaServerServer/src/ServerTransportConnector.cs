@@ -86,9 +86,9 @@ namespace Ralsalia.Server.Server
         {
             switch (opcode)
             {
-                case MessageOpcode.IRemoteAgent_GetUpdateFiles:
-                case MessageOpcode.IRemoteAgent_GetLocalBaseImageFiles:
-                case MessageOpcode.IRemoteAgent_GetEfsBaseImageFiles:
+                case MessageOpcode.ServerOpenStream:
+                case MessageOpcode.ServerXmitStreamBlock:
+                case MessageOpcode.ServerXmitBlock:
                     return true;
                 default:
                     return false;

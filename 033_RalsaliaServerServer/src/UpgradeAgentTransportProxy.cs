@@ -14,25 +14,25 @@ namespace Ralsalia.Server.Server
         /// <inheritdoc/>
         public void OpenStream(long requestId, int streamId, UpgradeTransferStreamInfo info, RpcSendEventCallback onSentCallback)
         {
-            this.SendRpcAsyncCommand(MessageOpcode.OpenUpgradeStream, onSentCallback, requestId, streamId, info);
+            this.SendRpcAsyncCommand(MessageOpcode.UpgradeClientOpenStream, onSentCallback, requestId, streamId, info);
         }
 
         /// <inheritdoc/>
         public void XmitStreamBlock(long requestId, int streamId, byte[] block, bool isLast, RpcSendEventCallback onSentCallback)
         {
-            this.SendRpcAsyncCommand(MessageOpcode.XmitUpgradeStreamBlock, onSentCallback, requestId, streamId, block, isLast);
+            this.SendRpcAsyncCommand(MessageOpcode.UpgradeClientXmitStreamBlock, onSentCallback, requestId, streamId, block, isLast);
         }
 
         /// <inheritdoc/>
         public void XmitComplete(long requestId, UpgradeError status)
         {
-            this.SendRpcCommand(MessageOpcode.UpgradeXmitComplete, requestId, status);
+            this.SendRpcCommand(MessageOpcode.UpgradeClientXmitComplete, requestId, status);
         }
 
         /// <inheritdoc/>
         public void OnEventReported(long requestId, UpgradeError status)
         {
-            this.SendRpcCommand(MessageOpcode.OnUpgradeEventReported, requestId, status);
+            this.SendRpcCommand(MessageOpcode.UpgradeClientOnEventReported, requestId, status);
         }
 
         /// <inheritdoc/>

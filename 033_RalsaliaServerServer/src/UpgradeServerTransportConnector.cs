@@ -57,7 +57,7 @@ namespace Ralsalia.Server.Server
             // request open.
             AbstractServerConnector.SafeExecute(
                 () => ConnectedServer.DownloadInstaller(this, requestId, values),
-                _ => this.clientUpgradeProxy.XmitComplete(requestId, UpgradeError.StreamReadFailure),
+                _ => this.clientUpgradeProxy.XmitComplete(requestId, UpgradeError.Failure),
                 "DownloadInstaller");
         }
 
@@ -75,34 +75,34 @@ namespace Ralsalia.Server.Server
         }
 
         /// <summary>
-        /// Maps only Verbose, Information and Error; any other value throws.
+        /// Maps only Info, Warning and Critical; any other value throws.
         /// </summary>
         private static EventSeverity ToServerEventSeverity(UpgradeServerEventSeverity upgradeServerEventSeverity)
         {
             switch (upgradeServerEventSeverity)
             {
-                case UpgradeServerEventSeverity.Verbose:
-                    return EventSeverity.Verbose;
-                case UpgradeServerEventSeverity.Information:
-                    return EventSeverity.Information;
-                case UpgradeServerEventSeverity.Error:
-                    return EventSeverity.Error;
+                case UpgradeServerEventSeverity.Info:
+                    return EventSeverity.Info;
+                case UpgradeServerEventSeverity.Warning:
+                    return EventSeverity.Warning;
+                case UpgradeServerEventSeverity.Critical:
+                    return EventSeverity.Critical;
                 default:
                     throw new ArgumentException();
             }
         }
 
         /// <summary>
-        /// Maps only Universal and Exception; any other value throws.
+        /// Maps only Server and Clients; any other value throws.
         /// </summary>
         private static EventType ToServerEventType(UpgradeServerEventType upgradeServerEventType)
         {
             switch (upgradeServerEventType)
             {
-                case UpgradeServerEventType.Universal:
-                    return EventType.Universal;
-                case UpgradeServerEventType.Exception:
-                    return EventType.Exception;
+                case UpgradeServerEventType.Server:
+                    return EventType.Server;
+                case UpgradeServerEventType.Clients:
+                    return EventType.Clients;
                 default:
                     throw new ArgumentException();
             }

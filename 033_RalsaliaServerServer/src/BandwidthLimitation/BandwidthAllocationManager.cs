@@ -138,7 +138,7 @@ namespace Ralsalia.Server.Server.BandwidthLimitation
             // Allocation rows for rules not in the current limit list are ignored.
             foreach (SubnetBandwidthAllocation allocation in allocations.Where(allocation => newRules.ContainsKey(allocation.RuleId)))
             {
-                if (allocation.Direction == LinkDirection.In)
+                if (allocation.Direction == LinkDirection.Incoming)
                 {
                     newRules[allocation.RuleId].IncomingAllocation = allocation;
                 }

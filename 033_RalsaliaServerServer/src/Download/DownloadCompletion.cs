@@ -80,7 +80,7 @@ namespace Ralsalia.Server.Server.Download
                     // Report, log and exit this user's sessions.
             logger.Error("Unexpected exception at DownloadCompletion.OnItemComplete", e);
             databaseEnvironment.EventLogger.ReportAndLogEvent(context.DeviceId.Id, context.CvdAccesses.Info.PvdId.Id,
-                null, null, EventSeverity.Severe, ServerEventMajorCode.RestoreError,
+                null, null, EventSeverity.Critical, ServerEventMajorCode.RestoreError,
                 ServerEventMinorCode.AdminOperationFailed, e);
 			OnError(status);
 			// Using "throw e" resets the stack trace. The logged exception still holds the
@@ -218,7 +218,7 @@ namespace Ralsalia.Server.Server.Download
             databaseEnvironment.EventLogger.ReportAndLogEvent(
                 context.DeviceId.Id, context.CvdAccesses.Info.PvdId.Id,
                 null, null,
-                EventSeverity.Severe, ServerEventMajorCode.RestoreError, ServerEventMinorCode.AdminOperationFailed, e);
+                EventSeverity.Critical, ServerEventMajorCode.RestoreError, ServerEventMinorCode.AdminOperationFailed, e);
 
             OnError(status);
 			// The request is already marked as failed and cleaned before the exception propagates

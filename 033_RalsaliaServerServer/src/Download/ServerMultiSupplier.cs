@@ -49,7 +49,7 @@ namespace Ralsalia.Server.Server.Download
                 
                 // The insertion strings follow a fixed order: volume name, volume path, file path,
                 // CVD name, CVD id, signature, download permission key.
-                serverEnvironment.EventLogger.ReportAndLogEvent(EventSeverity.Error, ServerEventMajorCode.ApplicationDataOperationFailure, ServerEventMinorCode.SingleInstancedFileCopyFailed, exception,
+                serverEnvironment.EventLogger.ReportAndLogEvent(EventSeverity.Critical, ServerEventMajorCode.ApplicationDataOperationFailure, ServerEventMinorCode.SingleInstancedFileCopyFailed, exception,
                     new[] {
                         cvd.Volume.Name, cvd.Volume.Path,
                         path,

@@ -49,7 +49,7 @@ namespace Ralsalia.Server.Server.MessageQueue
         public void DisconnectDevice(ContainerId containerId)
         {
             logger.InfoFormat("DisconnectDevice: Container {0}", containerId.ToString());
-            this.server.DisconnectClient(containerId, TerminationSource.Server, () => { /* noop */ });
+            this.server.DisconnectClient(containerId, TerminationSource.CancelByUser, () => { /* noop */ });
         }
 
         /// <inheritdoc/>
@@ -70,7 +70,7 @@ namespace Ralsalia.Server.Server.MessageQueue
         public void SuspendDevice(ContainerId containerId)
         {
             logger.InfoFormat("SuspendDevice: Container {0}", containerId.ToString());
-            this.server.DisconnectClient(containerId, TerminationSource.Todo, () => { /* noop */ });
+            this.server.DisconnectClient(containerId, TerminationSource.Suspend, () => { /* noop */ });
         }
 
         /// <inheritdoc/>
@@ -98,7 +98,7 @@ namespace Ralsalia.Server.Server.MessageQueue
         public void AutoSuspendDevice(ContainerId containerId)
         {
             logger.InfoFormat("AutoSuspendDevice: Container {0}", containerId.ToString());
-            this.server.DisconnectClient(containerId, TerminationSource.Todo, () => this.OnDisconnectAfterAutoSuspend(containerId));
+            this.server.DisconnectClient(containerId, TerminationSource.Suspend, () => this.OnDisconnectAfterAutoSuspend(containerId));
         }
 
         /// <summary>

@@ -113,7 +113,7 @@ namespace Ralsalia.Server.Server.Upload
                 CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.FileServerExceptions, 1);
 
                 server.EventLogger.ReportAndLogEvent(context.DeviceId.Id, context.CvdAccesses.Info.PvdId.Id, null, null,
-                    EventSeverity.Error, ServerEventMajorCode.General, ServerEventMinorCode.PrepareUploadFailed, e,
+                    EventSeverity.Critical, ServerEventMajorCode.General, ServerEventMinorCode.PrepareUploadFailed, e,
                                              context.DeviceId.ToString(),
                                              context.CvdAccesses.Info.PvdId.ToString());
             }
@@ -749,7 +749,7 @@ namespace Ralsalia.Server.Server.Upload
 
                 server.Environment.ServerCommonEnvironment.EventLogger.ReportAndLogEvent(
                     null, context.CvdAccesses.Info.PvdId.Id, null, null,
-                    EventSeverity.Error, ServerEventMajorCode.FileSystem,
+                    EventSeverity.Critical, ServerEventMajorCode.FileSystem,
                     ServerEventMinorCode.VolumeSizeLimitReached,
                     context.CvdAccesses.Info.Volume.Name,
                     context.CvdAccesses.Info.PvdId.ToString());
@@ -824,7 +824,7 @@ namespace Ralsalia.Server.Server.Upload
                     CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.FileServerExceptions, 1);
 
                     server.Environment.ServerCommonEnvironment.EventLogger.ReportAndLogEvent(context.DeviceId.Id, context.CvdAccesses.Info.PvdId.Id, null, null,
-                        EventSeverity.Error, ServerEventMajorCode.General, ServerEventMinorCode.UnhandledExceptionInPrepareUpload, e,
+                        EventSeverity.Critical, ServerEventMajorCode.General, ServerEventMinorCode.UnhandledExceptionInPrepareUpload, e,
                         context.DeviceId.ToString());
                 }
             }

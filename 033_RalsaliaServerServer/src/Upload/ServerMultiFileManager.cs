@@ -83,7 +83,7 @@ namespace Ralsalia.Server.Server.Upload
             CommonServerStatisticsInfrastructure.TryIncrementSparseStatisticAtVolume(
                 MetricType.VolumeSparseFilesOperationFailedBecausePreviousVersionIOError, 1, cvd.Volume.Id);
             serverEnvironment.EventLogger.ReportAndLogEvent(
-                EventSeverity.Error, (unchecked((ServerEventMajorCode)0x271AU)),
+                EventSeverity.Critical, (unchecked((ServerEventMajorCode)0x271AU)),
                                         (unchecked((ServerEventMinorCode)0x2725U)), exception,
                                         cvd.Volume.Name, cvd.Volume.Path,
                                         path, cvd.Name, cvd.PvdId.ToString(), signature.ToString(), "Upload");
