@@ -18,7 +18,7 @@ namespace Ralsalia.Server.Server
         {
             IStreamManager streamManager = new SelfOpeningMetaStreamManager(
                 () => context.CvdAccesses.MachineFileSystem.GetTempFileSystem()
-                    .CreateFile(FileProperties.DiskOnly("NewTransferMan.man"), FileStreamFlags.Set),
+                    .CreateFile(FileProperties.DiskOnly("NewTransferMan.man"), FileStreamFlags.Overwrite),
                 completion, environment.ChunkStoreCache);
             return CreateDataHandler(environment, streamManager);
         }
@@ -28,7 +28,7 @@ namespace Ralsalia.Server.Server
             IStreamManager streamManager =
                 new SelfOpeningMetaStreamManager(
                     () => environment.VolumeMounter.MountDedupFileSystem(context.CvdAccesses.Info.Volume)
-                        .CreateFile(FileProperties.DiskOnly(ServerCoreUtils.GetDownloadTempManifestPath(context, manifestId, isFileLevelRestore)), FileStreamFlags.Set), 
+                        .CreateFile(FileProperties.DiskOnly(ServerCoreUtils.GetDownloadTempManifestPath(context, manifestId, isFileLevelRestore)), FileStreamFlags.Overwrite), 
                     completion, environment.ChunkStoreCache);
             return CreateDataHandler(environment, streamManager);
         }

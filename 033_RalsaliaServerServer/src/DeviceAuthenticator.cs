@@ -42,7 +42,7 @@ namespace Ralsalia.Server.Server
             {
                 authenticatedDevice = AddNewDevice(session, agentInfo);
                 authenticatedDevice.Token = serverEnvironment.GenerateToken(authenticatedDevice.ContainerId);
-                return AuthenticationResult.Accepted;
+                return AuthenticationResult.New;
             }
             logger.TraceFormat("Found existing device for supplied characteristics, id: {0}", authenticatedDevice.ContainerId);
 
@@ -54,7 +54,7 @@ namespace Ralsalia.Server.Server
                 }
                 MoveToPendingOnMissingIdentifier();
                 ValidateToken(authenticatedDevice);
-                return AuthenticationResult.Authenticated;
+                return AuthenticationResult.Existing;
             }
             finally
             {
@@ -100,7 +100,7 @@ namespace Ralsalia.Server.Server
                 {
                     logger.InfoFormat("Identification of existing device id: {0}, cvd id: {1} have changed. Moving to PENDING.", authenticatedDevice.ContainerId, authenticatedDevice.PvdId );
                     logger.InfoFormat("Exisitng identification for device {0}, uuid={1}, bios={2}, agn={3}", authenticatedDevice.ContainerId, authenticatedDevice.MachineGUID, authenticatedDevice.MachineBIOS, authenticatedDevice.MachineUniqueId);
-                    authenticatedDevice.PendingState = PendingState.Collision;
+                    authenticatedDevice.PendingState = PendingState.PendingResolution;
                 }
             }
         }
@@ -127,8 +127,8 @@ namespace Ralsalia.Server.Server
                         device.ContainerId.Id, device.PvdId == null ? null : (long?)device.PvdId.Id,
                         null, null,
                         EventSeverity.Warning,
-                        ServerEventMajorCode.DeviceSuccessfullyAuthenticated,
-                        ServerEventMinorCode.DeviceReregisteredWithNewName,
+                        ServerEventMajorCode.NAME_CHANGED,
+                        ServerEventMinorCode.FROM_A_TO_B,
                         oldName, newName);
             }
         }
@@ -154,7 +154,7 @@ namespace Ralsalia.Server.Server
                 device.Token = serverEnvironment.GenerateToken(device.ContainerId);
                 logger.InfoFormat("Generated new device token: {0}", device.Token);
             }
-            else if (device.PendingState == PendingState.Authentication)
+            else if (device.PendingState == PendingState.PendingToken)
             {
                 logger.InfoFormat("Device {0} has a verified token, moved out of pending token status", device.ContainerId);
                 SetDeviceToPendingState(device);
@@ -166,7 +166,7 @@ namespace Ralsalia.Server.Server
             bool autoProvisioningEnabled = ConfigEnvironment.GetConfigBool(
                 "enableCvdAutoCreation", false);
             device.PendingState = (autoProvisioningEnabled || (device.Characteristics != null && device.RvmInstanceId != null)) ?
-                PendingState.Registration : PendingState.Pending;
+                PendingState.PendingCvdCreation : PendingState.PendingActivation;
         }
 
         private void UpdateAdGroups(ISession session, Container device)

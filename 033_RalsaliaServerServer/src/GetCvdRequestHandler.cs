@@ -218,7 +218,7 @@ namespace Ralsalia.Server.Server
         {
             // A hardware change always forces pending restore, even if the client sent no state or
             // a matching token.
-            if (device.PendingState == PendingState.HardwareChanged)
+            if (device.PendingState == PendingState.PendingResolution)
             {
                 logger.TraceFormat("Moving device to Pending Restore due to hardware identification changes.");
                 MoveToPending(device, cvd);
@@ -263,7 +263,7 @@ namespace Ralsalia.Server.Server
                 else
                 {
                     logger.DebugFormat("Device {0} is pending state ({1}), rejecting client request", context.DeviceId, device.PendingState);
-                    RejectClientRequest(device, new ServerError(ServerError.Code.PvdAssignmentPending));
+                    RejectClientRequest(device, new ServerError(ServerError.Code.PvdPending));
                 }
                 return true;
             }
@@ -272,11 +272,11 @@ namespace Ralsalia.Server.Server
 
         private bool DetectSuspened(Container device)
         {
-            if (device.State != ContainerMode.Online)
+            if (device.State != ContainerMode.Resumed)
             {
                 // Any non-online state counts as suspended. The error also says whether the server
                 // or something else caused the suspension.
-                bool lockedByServer = (device.State == ContainerMode.SuspendedByServer);
+                bool lockedByServer = (device.State == ContainerMode.ManuallySuspended);
                 context.Callback.OnPvdAvailable(requestId, new CvdSuspendedError(lockedByServer), null);
                 return true;
             }
@@ -287,9 +287,9 @@ namespace Ralsalia.Server.Server
         {
             // Suspension takes priority over the requested status, so a suspended device never
             // receives the pending error.
-            if (device.State != ContainerMode.Online)
+            if (device.State != ContainerMode.Resumed)
             {
-                bool lockedByServer = device.State == ContainerMode.SuspendedByServer;
+                bool lockedByServer = device.State == ContainerMode.ManuallySuspended;
                 context.Callback.OnPvdAvailable(requestId, new CvdSuspendedError(lockedByServer), null);
             }
             else
@@ -340,7 +340,7 @@ namespace Ralsalia.Server.Server
                     serverStorageAdapter.SetConditionalPendingActivationState(context.DeviceId);
                     // now removing the device , so next login will be as a new device
                     ScheduleCvdRemoval(container.ContainerId, cvd.PvdId);
-                    RejectClientRequest(container, new ServerError(ServerError.Code.PvdAssignmentPending));
+                    RejectClientRequest(container, new ServerError(ServerError.Code.PvdPending));
                     return;
                 }
             }
@@ -356,7 +356,7 @@ namespace Ralsalia.Server.Server
             if (device == null)
             {
                 logger.DebugFormat("Device {0} is missing, rejecting client request & disconnecting, request-id={1}", context.DeviceId, requestId);
-                context.Callback.OnPvdAvailable(requestId, new ServerError(ServerError.Code.BadCode), null);
+                context.Callback.OnPvdAvailable(requestId, new ServerError(ServerError.Code.RejectedContainer), null);
                 // A missing device is rejected and also disconnected. Rejected devices further
                 // down are only refused, not disconnected.
                 server.DisconnectClient(context.DeviceId, TerminationSource.Network, delegate { });
@@ -364,13 +364,13 @@ namespace Ralsalia.Server.Server
                 return false;
             }
 
-            if (device.PendingState == PendingState.PendingTokenVerification)
+            if (device.PendingState == PendingState.PendingToken)
             {
                 logger.InfoFormat("Device {0} has called GetCvd - leaving PendingToken state", device.ContainerId);
                 bool enableAutoCreation = ConfigEnvironment.GetConfigBool("enableCvdAutoCreation", false);
                 // Auto-creation, or a device that registered with an RVM instance ID, leads to
                 // server registration. Otherwise the device waits for manual CVD assignment.
-                PendingState forwardState = enableAutoCreation || (device.RvmInstanceId != null) ? PendingState.PendingServerRegistration : PendingState.PendingCvdAssignment;
+                PendingState forwardState = enableAutoCreation || (device.RvmInstanceId != null) ? PendingState.PendingCvdCreation : PendingState.PendingActivation;
                 // The in-memory state is updated as well, so later checks in this request see the
                 // new state without reloading the device.
                 device.PendingState = forwardState;
@@ -380,7 +380,7 @@ namespace Ralsalia.Server.Server
             if (device.Rejected)
             {
                 logger.TraceFormat("Device {0} is in rejected list, rejecting client request, request-id={1}", context.DeviceId, requestId);
-                context.Callback.OnPvdAvailable(requestId, new ServerError(ServerError.Code.BadCode), null);
+                context.Callback.OnPvdAvailable(requestId, new ServerError(ServerError.Code.RejectedContainer), null);
                 return false;
             }
             return true;
@@ -404,13 +404,13 @@ namespace Ralsalia.Server.Server
                 if (IsRestoreInProgress(cvd))
                 {
                     logger.DebugFormat("Pending BI is not available for restore/rebase, rejecting GetCvd request");
-                    context.Callback.OnPvdAvailable(requestId, new ServerError(ServerError.Code.PendingBiNotAvailableForRestore), null);
+                    context.Callback.OnPvdAvailable(requestId, new ServerError(ServerError.Code.RebaseBiClonePending), null);
                     return false;
                 }
                 if (IsProvisioningInProgress(cvd))
                 {
                     logger.DebugFormat("Pending BI is not available for provisioning, rejecting GetCvd request");
-                    context.Callback.OnPvdAvailable(requestId, new ServerError(ServerError.Code.PendingBiNotAvailableForProvisioning), null);
+                    context.Callback.OnPvdAvailable(requestId, new ServerError(ServerError.Code.ProvisioningBiClonePending), null);
                     return false;
                 }
                 // With no restore or provisioning in flight, missing pending images are tolerated
@@ -418,7 +418,7 @@ namespace Ralsalia.Server.Server
                 if (cvd.MachineVersion.Equals(ImageVersion.DefaultVersion))
                 {
                     logger.DebugFormat("Pending BI is not available for day-zero, rejecting GetCvd request");
-                    context.Callback.OnPvdAvailable(requestId, new ServerError(ServerError.Code.BiLocatorError), null);
+                    context.Callback.OnPvdAvailable(requestId, new ServerError(ServerError.Code.BiClonePending), null);
                     return false;
                 }
             }
@@ -443,7 +443,7 @@ namespace Ralsalia.Server.Server
                 }
             }
             logger.DebugFormat("CVD is not yet assigned and pending assignment (auto-creation is disabled)");
-            context.Callback.OnPvdAvailable(requestId, new ServerError(ServerError.Code.PvdAssignmentPending), null);
+            context.Callback.OnPvdAvailable(requestId, new ServerError(ServerError.Code.PvdPending), null);
         }
 
         private static string GetCvdAutoCreateMessage()
@@ -535,7 +535,7 @@ namespace Ralsalia.Server.Server
         private void ScheduleCvdRemoval(ContainerId containerId, PvdId pvdId)
         {
             environment.ServerCommonEnvironment.EventLogger.ReportEvent(containerId.Id, pvdId.Id, null, null, EventSeverity.Info,
-                        ServerEventMajorCode.CvdManagementSatisfactory, ServerEventMinorCode.CvdRemovalStarted,
+                        ServerEventMajorCode.REMOVE_PARTIAL_CVD, ServerEventMinorCode.REMOVE_IN_PROGRESS,
                         new[] { containerId.ToString(), pvdId.ToString() });
             
             // mark device and cvd as "removed" for clearity, and then enqueue a task
@@ -544,7 +544,7 @@ namespace Ralsalia.Server.Server
             // start the removal as a task
             PvdId[] pvdsIds = { pvdId };
             RemoveCvdWorkTask workTask = new RemoveCvdWorkTask(pvdsIds, null, environment.ServerCommonEnvironment);
-            environment.WorkQueue.EnqueueTask(workTask, 0, pvdsIds, TaskDispatcherType.Removal);
+            environment.WorkQueue.EnqueueTask(workTask, 0, pvdsIds, TaskDispatcherType.ServerTask);
         }
     }
 }

@@ -270,7 +270,7 @@ namespace Ralsalia.Server.Server
             int workQueueThreadNumber = ConfigEnvironment.GetConfigNumericInt("workQueueThreadNumber", 5);
 
             logger.DebugFormat("Initializing work queue (poll time: {0}ms)", pollingIntervalMs);
-            var workQueue = new WorkQueue(this.serverCommonEnvironment, this.ServerStorageAdapter, TaskDispatcherType.TaskTypeOperator);
+            var workQueue = new WorkQueue(this.serverCommonEnvironment, this.ServerStorageAdapter, TaskDispatcherType.ServerTask);
             var workQueueScheduler = new WorkQueueScheduler(workQueue, pollingIntervalMs, workQueueThreadNumber,
                                                             this.serverCommonEnvironment.Scheduler,
                                                             this.serverCommonEnvironment.ThreadSleepUtils,

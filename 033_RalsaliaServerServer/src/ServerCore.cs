@@ -184,17 +184,17 @@ namespace Ralsalia.Server.Server
 
             abortHandlers = new Dictionary<AbortDownloadType, AbortDownloadHandler>
                                 {
-                                    {AbortDownloadType.ImageDownloadFailed, new AbortDownloadImageHandler()},
-                                    {AbortDownloadType.RestoreFailed, new AbortRestoreHandler()},
-                                    {AbortDownloadType.RebaseFailed, new AbortRebaseHandler()},
-                                    {AbortDownloadType.ProvisioningDownloadFailed, new AbortProvisioningHandler()}
+                                    {AbortDownloadType.DownloadImage, new AbortDownloadImageHandler()},
+                                    {AbortDownloadType.Restore, new AbortRestoreHandler()},
+                                    {AbortDownloadType.Rebase, new AbortRebaseHandler()},
+                                    {AbortDownloadType.Provisioning, new AbortProvisioningHandler()}
                                 };
          
             NetCounter = new NetworkCounterOperations(environment);
-            statMgr.Subscribe(Ralsalia.Common.Stat.CounterNames.SizeToProcessUpload, NetCounter);
-            statMgr.Subscribe(Ralsalia.Common.Stat.CounterNames.TotalFileProcessedCount, NetCounter);
-            statMgr.Subscribe(Ralsalia.Common.Stat.CounterNames.SizeToProcessDownload, NetCounter);
-            statMgr.Subscribe(Ralsalia.Common.Stat.CounterNames.TotalSize, NetCounter);
+            statMgr.Subscribe(Ralsalia.Common.Stat.CounterNames.TransportUncompressedBytesReceived, NetCounter);
+            statMgr.Subscribe(Ralsalia.Common.Stat.CounterNames.TransportCompressedBytesReceived, NetCounter);
+            statMgr.Subscribe(Ralsalia.Common.Stat.CounterNames.TransportUncompressedBytesSent, NetCounter);
+            statMgr.Subscribe(Ralsalia.Common.Stat.CounterNames.TransportCompressedBytesSent, NetCounter);
         }
 
         #endregion
@@ -283,8 +283,8 @@ namespace Ralsalia.Server.Server
                     {
                         if (prevMachineName != null && !newName.Equals(prevMachineName))
                         {
-                            environment.ServerCommonEnvironment.EventLogger.ReportAndLogEvent(cont.ContainerId.Id, cont.PvdId != null ? cont.PvdId.Id : (long?)null, null, null, EventSeverity.Warning, ServerEventMajorCode.CharacteristicsUpdate,
-                                ServerEventMinorCode.MachineNameUpdated, prevMachineName, newName);
+                            environment.ServerCommonEnvironment.EventLogger.ReportAndLogEvent(cont.ContainerId.Id, cont.PvdId != null ? cont.PvdId.Id : (long?)null, null, null, EventSeverity.Warning, ServerEventMajorCode.NAME_CHANGED,
+                                ServerEventMinorCode.FROM_A_TO_B, prevMachineName, newName);
                         }
                     }
                     if (cont.PvdId != null)
@@ -325,7 +325,7 @@ namespace Ralsalia.Server.Server
                     // keep the sticky reinforcement.
                     logger.DebugFormat("Client is connected to a different server ({0}). notifying server, and telling client to retry.", storedDevice.ServerID);
                     IMessageEnqueuer enqueuer = ServerCommonEnvironment.CreateMessageEnqueuer();
-                    enqueuer.EnqueueMessage(MessageType.AskClientToReconnect, (int)(storedDevice.ServerID), context.DeviceId.Id.ToString(CultureInfo.InvariantCulture));
+                    enqueuer.EnqueueMessage(MessageType.DisconnectClient, (int)(storedDevice.ServerID), context.DeviceId.Id.ToString(CultureInfo.InvariantCulture));
                     context.Callback.OnAuthenticateComplete(requestId, ServerError.RetryAuthenticate, null);
                     return;
                 }
@@ -351,7 +351,7 @@ namespace Ralsalia.Server.Server
 
                 if (!clientAdded)
                 {
-                    context.Callback.OnAuthenticateComplete(requestId, new ServerError(ServerError.Code.StaleRequest), null);
+                    context.Callback.OnAuthenticateComplete(requestId, new ServerError(ServerError.Code.AlreadyAuthenticated), null);
                 }
             }
             catch (RemoteStorageException e)
@@ -385,7 +385,7 @@ namespace Ralsalia.Server.Server
             try
             {
                 logger.Warn(String.Format("Client authentication failed (unexpected exception), request-id={0}", requestId), e);
-                EventLogger.ReportEvent(EventSeverity.Critical, ServerEventMajorCode.Authentication, ServerEventMinorCode.ErrorAuthenticatingDevice, e);
+                EventLogger.ReportEvent(EventSeverity.Critical, ServerEventMajorCode.FAILED_TO_AUTH_DEVICE, ServerEventMinorCode.DEVICE, e);
             }
             finally
             {
@@ -396,7 +396,7 @@ namespace Ralsalia.Server.Server
         private bool ProcessAuthResult(long requestId, Result authenticatorResult, IServerConnector context)
         {
             AuthenticationResult result = authenticatorResult.AuthenticationResult;
-            if(result == AuthenticationResult.DeviceRejected)
+            if(result == AuthenticationResult.Rejected)
             {
                 HandleRejectedDevice(context, authenticatorResult.Device, requestId);
                 return false;
@@ -404,7 +404,7 @@ namespace Ralsalia.Server.Server
 
             Container container = authenticatorResult.Device;
             context.DeviceId = container.ContainerId;
-            if (result == AuthenticationResult.DeviceCreated)
+            if (result == AuthenticationResult.New)
             {
                 logger.DebugFormat("No existing container found, created new one. Id: {0}, Token: {1}", container.ContainerId, container.Token);
             }
@@ -418,7 +418,7 @@ namespace Ralsalia.Server.Server
         private void HandleRejectedDevice(IServerConnector context, Container rejectedDevice, long requestId)
         {
             logger.DebugFormat("Client authentication failed - device rejected (id={0}), request-id={1}", rejectedDevice.ContainerId, requestId);
-            context.Callback.OnAuthenticateComplete(requestId, new ServerError(ServerError.Code.ClientRejected), null);
+            context.Callback.OnAuthenticateComplete(requestId, new ServerError(ServerError.Code.RejectedContainer), null);
         }
 
         private void AuthenticateWithInvalidParameters(IServerConnector context, long requestId, ContainerCharacteristics characteristics)
@@ -428,8 +428,8 @@ namespace Ralsalia.Server.Server
                 context.DeviceId = null;
                 logger.DebugFormat("Client authentication failed - invalid characteristics (uuid=null, bios=null, agn=null), request-id={0}", requestId);
                 EventLogger.ReportEvent(EventSeverity.Critical, 
-                    ServerEventMajorCode.Authentication, 
-                    ServerEventMinorCode.InvalidCharacteristics, 
+                    ServerEventMajorCode.FAILED_TO_AUTH_DEVICE, 
+                    ServerEventMinorCode.INVALID_CHARACTERISTICS, 
                     null, 
                     ContainerCharacteristics.ExtractCharacteristics(characteristics, "win32_ComputerSystem.Name"),
                     ContainerCharacteristics.ExtractCharacteristics(characteristics, "Win32_ComputerSystemProduct.UUID"),
@@ -438,7 +438,7 @@ namespace Ralsalia.Server.Server
             }
             finally
             {
-                context.Callback.OnAuthenticateComplete(requestId, new ServerError(ServerError.Code.InvalidRequest), null);
+                context.Callback.OnAuthenticateComplete(requestId, new ServerError(ServerError.Code.InvalidParameter), null);
             }
         }
 
@@ -493,7 +493,7 @@ namespace Ralsalia.Server.Server
         private bool ContainerSuspended(ContainerId containerId, out ContainerMode mode)
         {
             mode = serverStorageAdapter.GetDevice(containerId).State;
-            return mode != ContainerMode.Normal;
+            return mode != ContainerMode.Resumed;
         }
         #endregion
 
@@ -586,8 +586,8 @@ namespace Ralsalia.Server.Server
                 logger.Warn("Reject container failed, Container Id: " + containerId, e);
                 EventLogger.ReportAndLogEvent(containerId.Id, null, null, null,
                     EventSeverity.Critical,
-                    ServerEventMajorCode.ErrorUnregisterDevice,
-                    ServerEventMinorCode.RegistrationError,
+                    ServerEventMajorCode.REJECT_DEVICE_FAILED,
+                    ServerEventMinorCode.DEVICE,
                     e,
                     "Device", containerId.ToString());
             }
@@ -624,8 +624,8 @@ namespace Ralsalia.Server.Server
 
                 EventLogger.ReportAndLogEvent(containerId.Id, null, null, null,
                     EventSeverity.Critical,
-                    ServerEventMajorCode.ErrorDeleteDevice,
-                    ServerEventMinorCode.RegistrationError,
+                    ServerEventMajorCode.REMOVE_DEVICE_FAILED,
+                    ServerEventMinorCode.DEVICE,
                     e,
                     "Device", containerId.ToString());
             }
@@ -702,8 +702,8 @@ namespace Ralsalia.Server.Server
                                       context.DeviceId), e);
                     EventLogger.ReportAndLogEvent(deviceId.Id, null, null, null,
                         EventSeverity.Critical,
-                        ServerEventMajorCode.ErrorCreatingSysreport,
-                        ServerEventMinorCode.RegistrationError,
+                        ServerEventMajorCode.FAILED_COLLECTING_SYS_REPORT,
+                        ServerEventMinorCode.DEVICE,
                         e,
                         "Device", deviceId.ToString());
                 }
@@ -791,7 +791,7 @@ namespace Ralsalia.Server.Server
 
             if (realContainer == null)
             {
-                context.Callback.XmitComplete(requestId, new ServerError(ServerError.Code.InvalidRequest));
+                context.Callback.XmitComplete(requestId, new ServerError(ServerError.Code.InvalidParameter));
                 return;
             }
 
@@ -835,8 +835,8 @@ namespace Ralsalia.Server.Server
 
             EventLogger.ReportAndLogEvent(containerId, pvdId, null, null,
                 EventSeverity.Critical,
-                ServerEventMajorCode.DomainJoinRequestError,
-                ServerEventMinorCode.ClientNotApprovedToRequestDJoin);
+                ServerEventMajorCode.JOIN_DOMAIN_FAILED,
+                ServerEventMinorCode.DJOIN_CLIENT_REJECTED);
         }
 
         private void ReportGetDomainJoinBlobEvent(IServerConnector context, long requestId)
@@ -845,8 +845,8 @@ namespace Ralsalia.Server.Server
 
             EventLogger.ReportAndLogEvent(context.DeviceId.Id, context.CvdAccesses.Info.PvdId.Id, null, null,
                 EventSeverity.Info,
-                ServerEventMajorCode.ClientRequestedDomainJoinBlob,
-                ServerEventMinorCode.ClientRequestedDomainJoinBlob);
+                ServerEventMajorCode.JOIN_DOMAIN_INFO,
+                ServerEventMinorCode.DJOIN_BLOB_REQUESTED);
         }
 
         private static bool GetDeserializedDomainInfo(string domainInfoString, out DomainInfo domainInfo)
@@ -903,7 +903,7 @@ namespace Ralsalia.Server.Server
 
             EventLogger.ReportAndLogEvent(containerId, pvdId, null, null,
                 EventSeverity.Critical,
-                ServerEventMajorCode.DomainJoinRequestError,
+                ServerEventMajorCode.JOIN_DOMAIN_FAILED,
                 OfflineDomainJoin.GetExceptionToMinorCode(e),
                 e,
                 e.Message);
@@ -920,8 +920,8 @@ namespace Ralsalia.Server.Server
 
             EventLogger.ReportAndLogEvent(containerId, pvdId, null, null,
                 EventSeverity.Warning,
-                ServerEventMajorCode.ClientRequestedDomainJoinBlob,
-                ServerEventMinorCode.OuDoesNotExist);
+                ServerEventMajorCode.JOIN_DOMAIN_INFO,
+                ServerEventMinorCode.DJOIN_RETRY_WITHOUT_OU);
         }
         #region GetBiObject
 
@@ -932,14 +932,14 @@ namespace Ralsalia.Server.Server
             if(!InBiLessPath(context, biIdentifier) && !serverStorageAdapter.BaseImageExists(biIdentifier))
             {
                 logger.InfoFormat("GetBiObject was called with a wrong BI information, bi={0}", biIdentifier);
-                context.Callback.XmitComplete(requestId, new ServerError(ServerError.Code.BadServerVersion));
+                context.Callback.XmitComplete(requestId, new ServerError(ServerError.Code.BaseImageNoLongerExists));
                 return;
             }
 
             if (!IsObjectNameInsideFolder(objectName))
             {
                 logger.InfoFormat("GetBiObject was called with an invalid object name, name={0}", objectName);
-                context.Callback.XmitComplete(requestId, new ServerError(ServerError.Code.InvalidRequest));
+                context.Callback.XmitComplete(requestId, new ServerError(ServerError.Code.InvalidParameter));
                 return;
             }
 
@@ -983,7 +983,7 @@ namespace Ralsalia.Server.Server
             if (!IsObjectNameInsideFolder(objectName))
             {
                 logger.InfoFormat("GetCvdObject was called with an invalid object name, name={0}", objectName);
-                context.Callback.XmitComplete(requestId, new ServerError(ServerError.Code.InvalidRequest));
+                context.Callback.XmitComplete(requestId, new ServerError(ServerError.Code.InvalidParameter));
                 return;
             }
             StartMetaFileTransfer(context, requestId, objectName, context.CvdAccesses.MachineFileSystem.GetLayeredFileOpener(),
@@ -1000,7 +1000,7 @@ namespace Ralsalia.Server.Server
             if (!IsObjectNameInsideFolder(objectName))
             {
                 logger.InfoFormat("SetCvdObject was called with an invalid object name, name={0}", objectName);
-                context.Callback.OnSetCvdObjectStarted(requestId, new ServerError(ServerError.Code.InvalidRequest));
+                context.Callback.OnSetCvdObjectStarted(requestId, new ServerError(ServerError.Code.InvalidParameter));
                 return;
             }
             context.TerminateUploadRequests(() =>
@@ -1055,7 +1055,7 @@ namespace Ralsalia.Server.Server
                 if (!InBiLessPath(context, biIdentifier) && !serverStorageAdapter.BaseImageExists(biIdentifier))
                 {
                     logger.InfoFormat("GetBiManifest was called with a wrong BI information, bi={0}", biIdentifier);
-                    context.Callback.XmitComplete(requestId, new ServerError(ServerError.Code.BadServerVersion));
+                    context.Callback.XmitComplete(requestId, new ServerError(ServerError.Code.BaseImageNoLongerExists));
                     return;
                 }
 
@@ -1438,7 +1438,7 @@ namespace Ralsalia.Server.Server
                 request.DataHandler = PrepareUploadHandler(this, context, request, manifestId, blockSize, context.ShouldStop);
                 if (isCommittingUpload)
                 {
-                    CvdUtils.SetAssignmentStatus(context.CvdAccesses.Info, endPointImgInfo, null, AssignmentStatus.WaitingForCommit);
+                    CvdUtils.SetAssignmentStatus(context.CvdAccesses.Info, endPointImgInfo, null, AssignmentStatus.Committing);
                 }
 
                 activityLogger.InfoFormat("[{0}] PrepUpload start", context.CvdAccesses.Info.PvdId);
@@ -1462,14 +1462,14 @@ namespace Ralsalia.Server.Server
         {
             logger.InfoFormat("Upload preparation denied since device {0} has not finished previous request cleanup, request-id={1}", context.DeviceId, requestId);
             context.ClearRequestState(requestId, () => { });
-            statMgr.Increment(Ralsalia.Common.Stat.CounterNames.ThrottlingCounterAlreadyCleaning);
+            statMgr.Increment(Ralsalia.Common.Stat.CounterNames.ThrottledReasonWaitingForPrevRequestCleanup);
             context.Callback.OnPrepareResponse(requestId, ServerError.ThresholdExceeded, false);
         }
 
         private static void HandleThrottleReasonUploadThresholdHasBeenReached(IServerConnector context, long requestId, EndPointImageInfo endPointImgInfo)
         {
             context.ClearRequestState(requestId, () => { });
-            statMgr.Increment(Ralsalia.Common.Stat.CounterNames.ThrottlingCounterUpload);
+            statMgr.Increment(Ralsalia.Common.Stat.CounterNames.ThrottledReasonUploadThresholdExceeded);
             logger.InfoFormat("Upload preparation denied since upload threshold has been reached, client version='{0}', request-id={1}", endPointImgInfo.MachineImageVersion, requestId);
             context.Callback.OnPrepareResponse(requestId, ServerError.ThresholdExceeded, false);
         }
@@ -1478,7 +1478,7 @@ namespace Ralsalia.Server.Server
             logger.InfoFormat("Upload preparation denied since flattening is needed, client version='{0}', request-id={1}", endPointImgInfo.MachineImageVersion, requestId);
             CvdUtils.ScheduleFlattening(context.CvdAccesses);
             context.ClearRequestState(requestId, () => { });
-            statMgr.Increment(Ralsalia.Common.Stat.CounterNames.ThrottlingCounterFlattening);
+            statMgr.Increment(Ralsalia.Common.Stat.CounterNames.ThrottledReasonWaitingToFlatten);
             context.Callback.OnPrepareResponse(requestId, ServerError.ThresholdExceeded, false);
         }
 
@@ -1494,7 +1494,7 @@ namespace Ralsalia.Server.Server
             ContainerMode mode;
             if (ContainerSuspended(context.DeviceId, out mode))
             {
-                var suspensionError = new CvdSuspendedError(mode == ContainerMode.Paused);
+                var suspensionError = new CvdSuspendedError(mode == ContainerMode.ManuallySuspended);
                 context.Callback.OnPrepareResponse(requestId, suspensionError, false);
                 return false;
             }
@@ -1503,7 +1503,7 @@ namespace Ralsalia.Server.Server
             foreach (var id in identifiers.Where(id => !id.Equals(ImageIdentifier.InvalidImageIdentifier) && !serverStorageAdapter.BaseImageExists(id)))
             {
                 logger.InfoFormat("Upload preparation phase failed due to non-existing BI:  '{0}'", id);
-                context.Callback.OnPrepareResponse(requestId, new ServerError(ServerError.Code.BadServerVersion), false);
+                context.Callback.OnPrepareResponse(requestId, new ServerError(ServerError.Code.BaseImageNoLongerExists), false);
                 return false;
             }
 
@@ -1533,12 +1533,12 @@ namespace Ralsalia.Server.Server
         {
             switch (imageType)
             {
-                case ImageType.Provisioning:
-                case ImageType.SystemImage:
+                case ImageType.DeviceProvisioning:
+                case ImageType.BI:
                     return true;
             }
 
-            return imageType == ImageType.SystemImageWithMinimalBootFiles;
+            return imageType == ImageType.Win7Migration;
         }
 
         private void DoPrepareDownload(IServerConnector context, long requestId, long onBehalfOfId, FullDownloadInfo downloadInfo)
@@ -1568,16 +1568,16 @@ namespace Ralsalia.Server.Server
                     }
                 }
 
-                if (downloadInfo.imageInfo.ImageType == ImageType.SystemImageWithUsmt ||
-                    downloadInfo.imageInfo.ImageType == ImageType.SystemImageWithUsmtAndMinimalBootFiles)
+                if (downloadInfo.imageInfo.ImageType == ImageType.Drivers ||
+                    downloadInfo.imageInfo.ImageType == ImageType.DriversNToolsCaching)
                 {
                     downloadInfo.usmtRedirect = GetUsmtLogicalId(onBehalfOfId == 0 ? context.DeviceId : new ContainerId(onBehalfOfId));
                 }
 
                 logger.InfoFormat("Download preparation phase started, version={0}, image-type={1}, usmt={2}", downloadInfo.imageInfo.ImageIdentifier.Version, downloadInfo.imageInfo.ImageType, downloadInfo.usmtRedirect);
-                ClearDownloadTemp(context, downloadInfo.imageInfo.ImageType == ImageType.FileLevelRestore);
+                ClearDownloadTemp(context, downloadInfo.imageInfo.ImageType == ImageType.FileRestore);
 
-                if (downloadInfo.imageInfo.ImageType.Equals(ImageType.Composite))
+                if (downloadInfo.imageInfo.ImageType.Equals(ImageType.Machine))
                 {
                     CvdUtils.SyncVersions(context, downloadInfo.imageInfo.ImageIdentifier.Version);
                 }
@@ -1586,7 +1586,7 @@ namespace Ralsalia.Server.Server
                 DownloadRequest state = downloadManager.CreateDownloadRequest(downloadInfo);
                 if (IsBiLayer(downloadInfo.imageInfo.ImageType))
                 {
-                    CvdUtils.SetAssignmentOperationalStatus(context.CvdAccesses.Info, AssignmentStatus.Restoring);
+                    CvdUtils.SetAssignmentOperationalStatus(context.CvdAccesses.Info, AssignmentStatus.Downloading);
                 }
 
                 InitSubTransactionInfo(context, state.TransactionInfo, false);
@@ -1622,9 +1622,9 @@ namespace Ralsalia.Server.Server
 
         private void HandleThrottleReasonDownloadThresholdHasBeenReached(IServerConnector context, long requestId, IDVersionIdentifier imageIdentifier)
         {
-            CvdUtils.SetAssignmentOperationalStatus(context.CvdAccesses.Info, AssignmentStatus.WaitingForResources);
+            CvdUtils.SetAssignmentOperationalStatus(context.CvdAccesses.Info, AssignmentStatus.Throttled);
             logger.DebugFormat("Download has been throttled, version={0}, request-id={1}", imageIdentifier.Version, requestId);
-            statMgr.Increment(Ralsalia.Common.Stat.CounterNames.ThrottlingCounterDownload);
+            statMgr.Increment(Ralsalia.Common.Stat.CounterNames.ThrottledReasonDownloadThresholdExceeded);
             context.Callback.OnPrepareResponse(requestId, ServerError.ThresholdExceeded, false);
         }
 
@@ -1636,7 +1636,7 @@ namespace Ralsalia.Server.Server
                 var downloadInfo = new FullDownloadInfo(imageInfo, manifestId) { numOfFiles = numOfFiles };
                 AbortCompletedCallback action = () => DoPrepareDownload(context, requestId, onBehalfOfId, downloadInfo);
                 
-                if (imageInfo.ImageType == ImageType.FileLevelRestore)
+                if (imageInfo.ImageType == ImageType.FileRestore)
                 {
                     InitFlrState(context, requestId, action);
                 }
@@ -1694,7 +1694,7 @@ namespace Ralsalia.Server.Server
             if (isFirstUpdate)
             {
                 // Set device as dedup activation status
-                CvdUtils.SetAssignmentOperationalStatus(context.CvdAccesses.Info, AssignmentStatus.Restoring);
+                CvdUtils.SetAssignmentOperationalStatus(context.CvdAccesses.Info, AssignmentStatus.Downloading);
             }
         }
         #endregion
@@ -1739,7 +1739,7 @@ namespace Ralsalia.Server.Server
 
                 if (sendXmitOnError)
                 {
-                    context.Callback.XmitComplete(requestId, new ServerError(ServerError.Code.InvalidRequest));
+                    context.Callback.XmitComplete(requestId, new ServerError(ServerError.Code.InvalidParameter));
                 }
                 
                 if (needToReceiveNext)
@@ -1755,7 +1755,7 @@ namespace Ralsalia.Server.Server
 
                 if (sendXmitOnError)
                 {
-                    context.Callback.XmitComplete(requestId, new ServerError(ServerError.Code.InvalidRequest));
+                    context.Callback.XmitComplete(requestId, new ServerError(ServerError.Code.InvalidParameter));
                 }
                 
                 if (needToReceiveNext)
@@ -1851,7 +1851,7 @@ namespace Ralsalia.Server.Server
                 tempAreaFs.MoveFile(tempFileProperties, token.ToString(CultureInfo.InvariantCulture));
             });
 
-            IStreamManager fileManager = new SelfOpeningMetaStreamManager(() => tempAreaFs.CreateFile(tempFileProperties, FileStreamFlags.CreateNew),
+            IStreamManager fileManager = new SelfOpeningMetaStreamManager(() => tempAreaFs.CreateFile(tempFileProperties, FileStreamFlags.Overwrite),
                                                                             completion.OnComplete, environment.ChunkStoreCache);
 
             IDataHandler handler = new DataHandler(fileManager, environment.CreateExecutionController(), true);
@@ -1883,8 +1883,8 @@ namespace Ralsalia.Server.Server
             if (request == null)
             {
                 logger.TraceFormat("Download: state for request-id={0} not found, returning.", requestId);
-                statMgr.Decrement(Ralsalia.Common.Stat.CounterNames.ClientCountDownload);
-                CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricType.CurrentServerDownloads, statMgr.Get(Ralsalia.Common.Stat.CounterNames.ClientCountDownload));
+                statMgr.Decrement(Ralsalia.Common.Stat.CounterNames.NumActiveDownloads);
+                CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricType.ServerActiveDownloads, statMgr.Get(Ralsalia.Common.Stat.CounterNames.NumActiveDownloads));
                 return;
             }
             request.DownloadManager.TransferData(blockSize, filesCurrent, filesTotal, filesDownload,
@@ -1963,7 +1963,7 @@ namespace Ralsalia.Server.Server
             ContainerMode mode;
             if (ContainerSuspended(context.DeviceId, out mode))
             {
-                context.Callback.XmitComplete(requestId, new CvdSuspendedError(mode == ContainerMode.Paused));
+                context.Callback.XmitComplete(requestId, new CvdSuspendedError(mode == ContainerMode.ManuallySuspended));
                 return;
             }
 
@@ -2200,20 +2200,20 @@ namespace Ralsalia.Server.Server
             if (!ConfigEnvironment.GetConfigBool("enableCvdAutoCreation", false) && container.RvmInstanceId == null)
             {
                 logger.TraceFormat("Activate failed - CVD auto-creation is disabled");
-                context.Callback.OnActivate(requestId, new ServerError(ServerError.Code.CvdAutoCreationDisabled));
+                context.Callback.OnActivate(requestId, new ServerError(ServerError.Code.PvdNotAssigned));
                 return;
             }
 
             if (DeviceWasAlreadyAssigned(context.DeviceId))
             {
-                context.Callback.OnActivate(requestId, new ServerError(ServerError.Code.StaleRequest));
+                context.Callback.OnActivate(requestId, new ServerError(ServerError.Code.AlreadyAuthenticated));
                 return;
             }
 
-            serverStorageAdapter.SetPendingState(context.DeviceId, PendingState.PendingAutoCreation);
+            serverStorageAdapter.SetPendingState(context.DeviceId, PendingState.PendingCvdCreation);
             var taskState = new AutoCreateCvdTaskSerializableState(context.DeviceId, localUserSid, activationSid.ToString(), activationUser,
                                                                    ServerCommonEnvironment.TimeService.UtcNow, container.RvmInstanceId);
-            environment.WorkQueue.EnqueueTask(WorkTasks.AutoCreateCvd, taskState.Serialize(), null, TaskDispatcherType.Server);
+            environment.WorkQueue.EnqueueTask(WorkTasks.AutoCreateCvdTask, taskState.Serialize(), null, TaskDispatcherType.ServerTask);
             context.Callback.OnActivate(requestId, ServerError.Success);
         }
 
@@ -2558,7 +2558,7 @@ namespace Ralsalia.Server.Server
                 }
                 else
                 {
-                    context.Callback.OnEventReported(requestId, new ServerError(ServerError.Code.EventReportFailed));
+                    context.Callback.OnEventReported(requestId, new ServerError(ServerError.Code.InternalError));
                 }
             }
             catch (RemoteStorageException e)
@@ -2724,7 +2724,7 @@ namespace Ralsalia.Server.Server
                 {
                     connector.ContainerId = container.ContainerId;
                     logger.DebugFormat("DownloadInstaller containerId {0}", connector.ContainerId);
-                    var status = new DesktopServiceStatus(DesktopState.InstallerDownloading);
+                    var status = new DesktopServiceStatus(DesktopState.PendingUpgrade);
                     container.Status = new ContainerServiceStatus(status.state, status.verifyingDownload);
                     return;
                 }
@@ -2827,8 +2827,8 @@ namespace Ralsalia.Server.Server
                 {
                 }
             });
-            EventLogger.ReportAndLogEvent(EventSeverity.Warning, ServerEventMajorCode.GatewayRegister,
-                ServerEventMinorCode.GatewayRegister, node.Server, node.ConfigPort.ToString());
+            EventLogger.ReportAndLogEvent(EventSeverity.Warning, ServerEventMajorCode.GATEWAY_NORMAL_OPERATION,
+                ServerEventMinorCode.NEW_GATEWAY_REGISTERED, node.Server, node.ConfigPort.ToString());
             context.Callback.OnGatewayRegistrationComplete(ServerError.Success, logOnMessage);
         }
 
@@ -2864,8 +2864,8 @@ namespace Ralsalia.Server.Server
             var request = new UploadRequest(requestId, environment, context.ConfigEnvironmentSupplier.ConfigEnvironment, context.CvdAccesses.Info,
                                             endPointImgInfo, isCommittingUpload, uploadThrotlleManager);
             context.SetRequestState(requestId, request);
-            statMgr.Increment(Ralsalia.Common.Stat.CounterNames.ClientCountUpload);
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricType.CurrentServerUploads, statMgr.Get(Ralsalia.Common.Stat.CounterNames.ClientCountUpload));
+            statMgr.Increment(Ralsalia.Common.Stat.CounterNames.NumActiveUploads);
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricType.ServerActiveUploads, statMgr.Get(Ralsalia.Common.Stat.CounterNames.NumActiveUploads));
             return request;
         }
 
@@ -3094,7 +3094,7 @@ namespace Ralsalia.Server.Server
             IFileSystem tempFileSystem = context.CvdAccesses.MachineFileSystem.GetTempFileSystem();
 
             IStreamManager manager = new SelfOpeningMetaStreamManager(
-                                        () => tempFileSystem.CreateFile(FileProperties.DiskOnly(StaticUtils.ConstructCvdObjectPath(objectName)), FileStreamFlags.CreateNew),
+                                        () => tempFileSystem.CreateFile(FileProperties.DiskOnly(StaticUtils.ConstructCvdObjectPath(objectName)), FileStreamFlags.Overwrite),
                                         completion.OnComplete, environment.ChunkStoreCache);
 
             return new DataHandler(manager, environment.CreateExecutionController(), true);
@@ -3212,8 +3212,8 @@ namespace Ralsalia.Server.Server
         private static void ResetUploadStats(IServerConnector context)
         {
             long containerId = context.DeviceId.Id;
-            statMgr.ResetByContext(Ralsalia.Common.Stat.CounterNames.FileCountToProcessUpload, containerId);
-            statMgr.ResetByContext(Ralsalia.Common.Stat.CounterNames.SizeToProcessUpload, containerId);
+            statMgr.ResetByContext(Ralsalia.Common.Stat.CounterNames.TransportCompressedBytesReceived, containerId);
+            statMgr.ResetByContext(Ralsalia.Common.Stat.CounterNames.TransportUncompressedBytesReceived, containerId);
         }
 
         /// <summary>
@@ -3223,8 +3223,8 @@ namespace Ralsalia.Server.Server
         private static void ResetDownloadStats(IServerConnector context)
         {
             long containerId = context.DeviceId.Id;
-            statMgr.ResetByContext(Ralsalia.Common.Stat.CounterNames.FileCountToProcessDownload, containerId);
-            statMgr.ResetByContext(Ralsalia.Common.Stat.CounterNames.SizeToProcessDownload, containerId);
+            statMgr.ResetByContext(Ralsalia.Common.Stat.CounterNames.TransportCompressedBytesSent, containerId);
+            statMgr.ResetByContext(Ralsalia.Common.Stat.CounterNames.TransportUncompressedBytesSent, containerId);
         }
         #endregion
 
@@ -3320,7 +3320,7 @@ namespace Ralsalia.Server.Server
             DataTransferer dataTransferer;
             try
             {
-                var fileProperties = new FileProperties { path = path, type = FileType.Meta };
+                var fileProperties = new FileProperties { path = path, type = FileType.MetaData };
                 using (IFileStream stream = fs.OpenFileRead(fileProperties))
                 {
                     if (stream == null)

@@ -9,7 +9,6 @@ using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Time;
 using Ralsalia.Net.Client;
 using Ralsalia.Server.Common.Server;
-using LogWriter = Log.LogWriter;
 
 namespace Ralsalia.Server.Server
 {
@@ -93,12 +92,9 @@ namespace Ralsalia.Server.Server
 
             string dumpFileName = StringUtils.ConcatPath(serverInfoDumpDir, dumpName);
 
-            FileProperties fileProperties = new FileProperties { path = dumpFileName, type = FileType.File };
+            FileProperties fileProperties = new FileProperties { path = dumpFileName, type = FileType.PlainData };
 
-            // OPEN_ALWAYS opens an existing file rather than failing, so a second dump in the same
-            // second writes into the existing file. SHARE_READ lets the file be read while it is
-            // being written.
-            return globalFileSystem.CreateFile(fileProperties, FileStreamFlags.GENERIC_WRITE | FileStreamFlags.SHARE_READ | FileStreamFlags.OPEN_ALWAYS);
+            return globalFileSystem.CreateFile(fileProperties, FileStreamFlags.None);
         }
 
         private void DumpClientList(TextWriter writer)

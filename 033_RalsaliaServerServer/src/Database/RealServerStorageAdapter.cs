@@ -156,7 +156,7 @@ namespace Ralsalia.Server.Server.Database
 
         public int CountFlatteningTasks(PvdId cvdId)
         {
-            return Storage.RunQuery(session => CommonStorageOperations.CountAssociatedTasksTypes(session, cvdId, WorkTasks.Flatten));
+            return Storage.RunQuery(session => CommonStorageOperations.CountAssociatedTasksTypes(session, cvdId, WorkTasks.FlattenTask));
         }
 
         public void UpdateContainerCounter(ContainerId containerId, long totalFileDone, long totalFileCount, long totalByteDone,
@@ -179,11 +179,11 @@ namespace Ralsalia.Server.Server.Database
             bool autoCreateCvd = ConfigEnvironment.GetConfigBool("enableCvdAutoCreation", false);
             if (autoCreateCvd || container.RvmInstanceId != null)
             {
-                SetPendingState(containerId, PendingState.UserAndCvdConfigs);
+                SetPendingState(containerId, PendingState.PendingCvdCreation);
                 return;
             }
 
-            SetPendingState(containerId, PendingState.UserConfigs);
+            SetPendingState(containerId, PendingState.PendingActivation);
         }
 
         public void UpdateContainerSuspendState(ContainerId containerId, ContainerMode mode)

@@ -499,16 +499,16 @@ namespace Ralsalia.Server.Server.Database
             {
                 // On leaving an active transfer, progress is set to 100 if everything is synced,
                 // and to 0 otherwise.
-                int progressRefreshValue = (newState == DesktopState.ONLINE_ALL_SYNCED) ? 100 : 0;
+                int progressRefreshValue = (newState == DesktopState.Idle) ? 100 : 0;
                 UpdateTransferProgress(session, containerId, progressRefreshValue);
             }
         }
 
         private static bool StateUpdatesCounters(DesktopState state)
         {
-            // Bit flags; the state counts as active when either the uploading bit or the
-            // downloading bit is set.
-            return (state & (DesktopState.UPLOADING_ACTIVE | DesktopState.DOWNLOADING_ACTIVE)) != 0;
+            // Bit flags; the state counts as active when the Action bit of an upload or download
+            // is set.
+            return (state & DesktopState.Action) != 0;
         }
 
         public void UpdateContainerConnectedClients(ISession session, ContainerId containerId, long[] connectedClients)
@@ -610,7 +610,7 @@ namespace Ralsalia.Server.Server.Database
             serverNode.Time = CommonStorageOperations.GetSystemUtcTime(session);
             serverNode.UpTime = uptime;
             serverNode.Connections = connections;
-            serverNode.Up = ServerNodeStatus.ON; //On every UpdateHello it updates the serverNode from OFF to ON.
+            serverNode.Up = ServerNodeStatus.Up; //On every UpdateHello it updates the serverNode from OFF to ON.
             serverNode.Cpu = cpu;                // If needed, the monitoring service will mark them as OFF
             serverNode.UsedMemory = usedMemory;
             serverNode.TotalRAM = totalRAM;

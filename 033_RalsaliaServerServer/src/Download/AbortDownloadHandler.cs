@@ -14,7 +14,7 @@ namespace Ralsalia.Server.Server.Download
 
         protected static void ReportAbortDownloadEvent(IServerEnvironment serverEnvironment, Pvd pvd, string messageStr, ServerEventMinorCode minorError, string extraParam)
         {
-            serverEnvironment.EventLogger.ReportAndLogEvent(pvd.Container.ContainerId.Id, pvd.PvdId.Id, pvd.PendingBaseImageID, null, pvd.Name, EventSeverity.Info, messageStr, ServerEventMajorCode.Download, minorError, extraParam);
+            serverEnvironment.EventLogger.ReportAndLogEvent(pvd.Container.ContainerId.Id, pvd.PvdId.Id, pvd.PendingBaseImageID, null, pvd.Name, EventSeverity.Info, messageStr, ServerEventMajorCode.DOWNLOAD_ABORTED, minorError, extraParam);
         }
 
         protected static string GetVersionStr(ImageIdentifier version)

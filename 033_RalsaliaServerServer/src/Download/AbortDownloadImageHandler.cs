@@ -21,10 +21,10 @@ namespace Ralsalia.Server.Server.Download
             if (imageInfo != null && imageInfo.ActualBaseImageIdentifier.Equals(requestedImageId))
             {
                 logger.InfoFormat("AbortDownloadHandler rollback to previous BI {0}, removing from pending list", imageInfo);
-                cvdUtils.SetAssignmentStatus(pvd, imageInfo, null, AssignmentStatus.Mismatch);
+                cvdUtils.SetAssignmentStatus(pvd, imageInfo, null, AssignmentStatus.Rejected);
                 cvdUtils.RemovePendingLayers(pvd);
                 CompleteOperationInProgress(serverEnvironment, containerId);
-                ReportAbortDownloadEvent(serverEnvironment, pvd, messageStr, ServerEventMinorCode.Download_RolledBackToPreviousImage, GetVersionStr(imageInfo.ActualBaseImageIdentifier));
+                ReportAbortDownloadEvent(serverEnvironment, pvd, messageStr, ServerEventMinorCode.ROLLBACK_BASE_IMAGE, GetVersionStr(imageInfo.ActualBaseImageIdentifier));
                 return ServerError.Success;
             }
             else

@@ -20,8 +20,8 @@ namespace Ralsalia.Server.Server.Download
             if (imageInfo != null && imageInfo.ActualBaseImageIdentifier.Equals(requestedImageId))
             {
                 logger.InfoFormat("AbortDownloadHandler for provisioning of {0} - cleaning up CVD", imageInfo);
-                ReportAbortDownloadEvent(serverEnvironment, pvd, messageStr, ServerEventMinorCode.Download_ProvisioningRejected, containerId.ToString());
-                cvdUtils.SetAssignmentStatus(pvd, imageInfo, null, AssignmentStatus.Mismatch);
+                ReportAbortDownloadEvent(serverEnvironment, pvd, messageStr, ServerEventMinorCode.DEVICE_PROVISIONING_FAILED, containerId.ToString());
+                cvdUtils.SetAssignmentStatus(pvd, imageInfo, null, AssignmentStatus.Rejected);
                 RevertToPending(serverEnvironment, containerId, pvd);
                 return ServerError.Success;
             }

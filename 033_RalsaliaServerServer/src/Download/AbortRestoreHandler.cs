@@ -16,9 +16,9 @@ namespace Ralsalia.Server.Server.Download
         public override ServerError AbortDownload(IServerEnvironment serverEnvironment, ICvdUtils cvdUtils, string messageStr, ContainerId containerId, Pvd pvd, EndPointImageInfo imageInfo)
         {
             logger.InfoFormat("AbortDownloadHandler Restore rejected, setting device to pending state");
-            serverEnvironment.ServerStorageAdapter.SetPendingState(containerId, PendingState.REBOOT);
-            serverEnvironment.ServerStorageAdapter.UpdateContainerSuspendState(containerId, ContainerMode.ContainerModeResume);
-            ReportAbortDownloadEvent(serverEnvironment, pvd, messageStr, ServerEventMinorCode.RestoreRejected, null);
+            serverEnvironment.ServerStorageAdapter.SetPendingState(containerId, PendingState.PendingRestore);
+            serverEnvironment.ServerStorageAdapter.UpdateContainerSuspendState(containerId, ContainerMode.Resumed);
+            ReportAbortDownloadEvent(serverEnvironment, pvd, messageStr, ServerEventMinorCode.RESTORE_ABORTED, null);
             return ServerError.Success;
         }
     }

@@ -80,8 +80,8 @@ namespace Ralsalia.Server.Server.Download
                     // Report, log and exit this user's sessions.
             logger.Error("Unexpected exception at DownloadCompletion.OnItemComplete", e);
             databaseEnvironment.EventLogger.ReportAndLogEvent(context.DeviceId.Id, context.CvdAccesses.Info.PvdId.Id,
-                null, null, EventSeverity.Critical, ServerEventMajorCode.RestoreError,
-                ServerEventMinorCode.AdminOperationFailed, e);
+                null, null, EventSeverity.Critical, ServerEventMajorCode.RESTORE_CVD_FAILED,
+                ServerEventMinorCode.INTERNAL_ERROR, e);
 			OnError(status);
 			// Using "throw e" resets the stack trace. The logged exception still holds the
 			// original trace.
@@ -184,30 +184,30 @@ namespace Ralsalia.Server.Server.Download
             // When the forget flag is set, no layer assignment is marked complete.
             bool isBi = ActionFlagsUtility.IsForgetBiSet(downloadRequest.Context.CvdAccesses.Info.ActionFlags);
 
-            bool isBaseLayer = downloadRequest.ImageType == ImageType.Base ||
-                downloadRequest.ImageType == ImageType.BaseFileLevelRestore ||
-                downloadRequest.ImageType == ImageType.BaseExchangeRestore;
-			bool isBaseHardRestore = downloadRequest.ImageType == ImageType.BaseFileLevelRestore;
-			bool isExchangeHardRestore = downloadRequest.ImageType == ImageType.BaseExchangeRestore;
+            bool isBaseLayer = downloadRequest.ImageType == ImageType.BI ||
+                downloadRequest.ImageType == ImageType.DeviceProvisioning ||
+                downloadRequest.ImageType == ImageType.Win7Migration;
+			bool isBaseHardRestore = downloadRequest.ImageType == ImageType.DeviceProvisioning;
+			bool isExchangeHardRestore = downloadRequest.ImageType == ImageType.Win7Migration;
 
             if (isBaseLayer && isBi == false)
             {
                 ImageIdentifier imageId = downloadRequest.TransactionInfo.BaseImage.GetImageIdentifier();
                 // The flags are combined. For example, a BEA base layer in a file-level restore
                 // becomes BeaLayer | BaseFileLevelRestore.
-                AssignmentType assignType = downloadRequest.TransactionInfo.BaseImage.LayerType == LayerType.BEA ? AssignmentType.BeaLayer : AssignmentType.BdaLayer;
+                AssignmentType assignType = downloadRequest.TransactionInfo.BaseImage.LayerType == LayerType.App ? AssignmentType.AppLayer : AssignmentType.BaseLayer;
 
                 if (isBaseHardRestore)
                 {
-                    assignType |= AssignmentType.BaseFileLevelRestore;
+                    assignType |= AssignmentType.DeviceProvisioning;
                 }
 
 				if (isExchangeHardRestore)
 				{
-					assignType |= AssignmentType.ExchangeHardRestore;
+					assignType |= AssignmentType.Migration;
 				}
 
-                downloadRequest.Env.CvdUtils.SetLayerAssignmentStatus(context.CvdAccesses.Info, imageId, assignType, AssignmentStatus.VersionCompleted);
+                downloadRequest.Env.CvdUtils.SetLayerAssignmentStatus(context.CvdAccesses.Info, imageId, assignType, AssignmentStatus.Committing);
             }
         }
 
@@ -218,7 +218,7 @@ namespace Ralsalia.Server.Server.Download
             databaseEnvironment.EventLogger.ReportAndLogEvent(
                 context.DeviceId.Id, context.CvdAccesses.Info.PvdId.Id,
                 null, null,
-                EventSeverity.Critical, ServerEventMajorCode.RestoreError, ServerEventMinorCode.AdminOperationFailed, e);
+                EventSeverity.Critical, ServerEventMajorCode.RESTORE_CVD_FAILED, ServerEventMinorCode.INTERNAL_ERROR, e);
 
             OnError(status);
 			// The request is already marked as failed and cleaned before the exception propagates
@@ -229,10 +229,10 @@ namespace Ralsalia.Server.Server.Download
         private void UpdateStatisticsAndCounters(DownloadRequest request, ServerError status)
         {
             // Update aggregate counters
-            statMgr.Decrement(CounterNames.DownloadContainers);
+            statMgr.Decrement(CounterNames.NumActiveDownloads);
 
             // Update Sampled stats
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricType.DownloadContainers, statMgr.Get(CounterNames.DownloadContainers));
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricType.ServerActiveDownloads, statMgr.Get(CounterNames.NumActiveDownloads));
 
             // Update container write counters and notify management server if write is over.
             bool isFullRestore = downloadRequest.IsFileLevelRestore();
@@ -242,8 +242,8 @@ namespace Ralsalia.Server.Server.Download
             }
 
             // Update device + policy level statistics
-            request.TransactionInfo.PreLzTransferSize = statMgr.GetByContext(CounterNames.TotalLzPreTransferBytes, context.DeviceId.Id);
-            request.TransactionInfo.ActualTransferSize = statMgr.GetByContext(CounterNames.TotalLzPostTransferBytes, context.DeviceId.Id);
+            request.TransactionInfo.PreLzTransferSize = statMgr.GetByContext(CounterNames.TransportUncompressedBytesSent, context.DeviceId.Id);
+            request.TransactionInfo.ActualTransferSize = statMgr.GetByContext(CounterNames.TransportCompressedBytesSent, context.DeviceId.Id);
 
 			DownloadCompletionUpdateDatabase updateDb = new DownloadCompletionUpdateDatabase(request.Env, context);
 			updateDb.UpdateStatisticsAndCounters(status, request, isFullRestore);

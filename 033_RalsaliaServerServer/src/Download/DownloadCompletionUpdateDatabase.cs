@@ -82,8 +82,8 @@ namespace Ralsalia.Server.Server.Download
                 return;
             }
 
-            statMgr.Add(CounterNames.DownloadBytes, request.TotalBytes);
-            statMgr.Add(CounterNames.DownloadDedupBytes, request.PostDedupBytes);
+            statMgr.Add(CounterNames.TotalBytesToSend, request.TotalBytes);
+            statMgr.Add(CounterNames.TotalBytesToSendAfterDedup, request.PostDedupBytes);
 
             if (!isFileLevelRestore)
             {
@@ -94,8 +94,8 @@ namespace Ralsalia.Server.Server.Download
 
         private static bool IsCachingTransaction(SubTransaction subTransaction)
         {
-            return (subTransaction.TransactionType == TransactionType.DirContentsCaching) ||
-                (subTransaction.TransactionType == TransactionType.DirContentsAndAttributesCaching);
+            return (subTransaction.TransactionType == TransactionType.BaseImageCaching) ||
+                (subTransaction.TransactionType == TransactionType.DriversAndToolsCaching);
         }
 
         public void StoreSubTransaction(SubTransaction subTransaction, bool isRealTransaction)

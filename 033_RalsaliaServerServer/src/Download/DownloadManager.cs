@@ -61,10 +61,10 @@ namespace Ralsalia.Server.Server.Download
             // is passed on to the error, so the client can tell a suspended device apart from any
             // other non-operational mode.
             ContainerMode containerMode = GetContainerMode();
-            if (containerMode != ContainerMode.Operational)
+            if (containerMode != ContainerMode.Resumed)
             {
                 logger.InfoFormat("Download preparation phase failed for device {0}, device-mode should be 'resumed'", context.DeviceId);
-                throw new ServerStatusException(new CvdSuspendedError(containerMode == ContainerMode.Suspended));
+                throw new ServerStatusException(new CvdSuspendedError(containerMode == ContainerMode.ManuallySuspended));
             }
             
             var imageInfo = downloadInfo.imageInfo;
@@ -79,7 +79,7 @@ namespace Ralsalia.Server.Server.Download
             {
                 downloadRequest = CreateBiDownloadRequest(imageInfo);
             }
-            else if(imageInfo.ImageType == ImageType.RestoreStreaming)
+            else if(imageInfo.ImageType == ImageType.FileRestore)
             {
                 downloadRequest = CreateFlrDownloadRequest(imageInfo);
             }
@@ -94,7 +94,7 @@ namespace Ralsalia.Server.Server.Download
 
             // This handler only serves the preparation phase. PrepareRequestForDataTransfer
             // replaces DataHandler once the client reports its progress counters.
-            var downloadHandler = PrepareDownloadHandler(downloadInfo.manifestId, imageInfo.ImageType == ImageType.RestoreStreaming);
+            var downloadHandler = PrepareDownloadHandler(downloadInfo.manifestId, imageInfo.ImageType == ImageType.FileRestore);
             downloadRequest.DataHandler = downloadHandler;
             downloadRequest.DownloadManager = this;
 			return downloadRequest;
@@ -127,7 +127,7 @@ namespace Ralsalia.Server.Server.Download
             // returns.
             if (priorityBooster == null)
             {
-                logger.WarnFormat("AddPriorityFile was called while ImageType is {0} and not RestoreStreaming as expected.", downloadRequest.ImageType);
+                logger.WarnFormat("AddPriorityFile was called while ImageType is {0} and not MachineStreaming as expected.", downloadRequest.ImageType);
                 return;
             }
             priorityBooster.BoostToUrgentPriority(dataSignature);
@@ -205,13 +205,13 @@ namespace Ralsalia.Server.Server.Download
                     !env.ServerStorageAdapter.BaseImageExists(imageIdentifier))
                 {
                     logger.InfoFormat("Download preparation phase failed for BI, version='{0}' doesn't exist", imageIdentifier);
-                    throw new ServerStatusException(new ServerError(ServerError.Code.BaseImageNotFound));
+                    throw new ServerStatusException(new ServerError(ServerError.Code.BaseImageNoLongerExists));
                 }
 
                 Container cnt = env.ServerStorageAdapter.GetDevice(context.DeviceId);
-                // For a proxy device asking for ProxyBi, the pending-image check is skipped. A
+                // For a proxy device asking for BICaching, the pending-image check is skipped. A
                 // plain Bi request from a proxy still goes through that check.
-                if (cnt.IsProxyActive() && imageType == ImageType.ProxyBi) // check if device is proxy! already assigned all images in cvd
+                if (cnt.IsProxyActive() && imageType == ImageType.BICaching) // check if device is proxy! already assigned all images in cvd
                 {
                     logger.InfoFormat("Download BI request from proxy, BI: {0}", imageIdentifier);
                 }
@@ -230,7 +230,7 @@ namespace Ralsalia.Server.Server.Download
             else if (IsDriversType(imageType))
             {
                 // Drivers requests are never rejected here. The proxy case is only logged.
-                if (imageType == ImageType.ProxyToolsAndDrivers) // check if device is proxy
+                if (imageType == ImageType.DriversNToolsCaching) // check if device is proxy
                 {
                     Container container = env.ServerStorageAdapter.GetDevice(context.DeviceId);
                     if (container.IsProxyActive())
@@ -290,27 +290,27 @@ namespace Ralsalia.Server.Server.Download
 
         private static bool IsBiType(ImageType imageType)
         {
-            return imageType == ImageType.RestoreFull ||
-                   imageType == ImageType.Bi ||
-                   imageType == ImageType.ProxyBi ||
-                   imageType == ImageType.NetworkRestoreFull ||
-                   imageType == ImageType.NetworkRestoreStreaming;
+            return imageType == ImageType.BIVerification ||
+                   imageType == ImageType.BI ||
+                   imageType == ImageType.BICaching ||
+                   imageType == ImageType.DeviceProvisioning ||
+                   imageType == ImageType.Win7Migration;
         }
         private static bool IsDriversType(ImageType imageType)
         {
             return imageType == ImageType.Drivers ||
-                   imageType == ImageType.ProxyToolsAndDrivers;
+                   imageType == ImageType.DriversNToolsCaching;
         }
 
         private static bool IsMachineType(ImageType imageType)
         {
-            return imageType == ImageType.MachineNormal ||
-                   imageType == ImageType.MachineEmergency;
+            return imageType == ImageType.Machine ||
+                   imageType == ImageType.MachineStreaming;
         }
 
         private static bool IsMachineStreamingType(ImageType imageType)
         {
-            return imageType == ImageType.MachineEmergency;
+            return imageType == ImageType.MachineStreaming;
         }
 
         /// <summary>
@@ -361,7 +361,7 @@ namespace Ralsalia.Server.Server.Download
                 {
                     logger.InfoFormat("Download preparation phase failed - archive is not found for version " +
                                       "'{0}'", imageInfo.ImageIdentifier.Version);
-                    throw new ServerStatusException(new ServerError(ServerError.Code.BackupNotFound));
+                    throw new ServerStatusException(new ServerError(ServerError.Code.ArchiveNoLongerAvailable));
                 }
                 else
                 {
@@ -476,7 +476,7 @@ namespace Ralsalia.Server.Server.Download
 
         private ISupplierQueue InitSupplierQueue()
         {
-            // Only MachineEmergency gets a queue that can be boosted. All other types follow the
+            // Only MachineStreaming gets a queue that can be boosted. All other types follow the
             // manifest's own priorities, and AddPriorityFile has no effect on them.
             if (!IsMachineStreamingType(downloadRequest.ImageType))
             {

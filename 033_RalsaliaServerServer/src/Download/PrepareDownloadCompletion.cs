@@ -87,8 +87,8 @@ namespace Ralsalia.Server.Server.Download
 
                 this.downloadRequest.TransferManifest = this.GetTransferManifest();
 
-                statMgr.Increment(CounterNames.ActiveDownloads);
-                CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Ralsalia.Common.StatisticsInfrastructure.MetricStore.MetricType.NumOfActiveDownloads, statMgr.Get(CounterNames.ActiveDownloads));
+                statMgr.Increment(CounterNames.NumActiveDownloads);
+                CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Ralsalia.Common.StatisticsInfrastructure.MetricStore.MetricType.ServerActiveDownloads, statMgr.Get(CounterNames.NumActiveDownloads));
 
                 this.downloadRequest.TransactionInfo.TransferStartTime = System.DateTime.UtcNow;
                 this.env.ServerStorageAdapter.UpdateSubTransactionInfo(this.downloadRequest.TransactionInfo.Id, this.downloadRequest.TransferManifest.TotalDataCount, this.downloadRequest.TransferManifest.TotalFileSize);

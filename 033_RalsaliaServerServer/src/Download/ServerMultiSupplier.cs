@@ -44,12 +44,12 @@ namespace Ralsalia.Server.Server.Download
             {
                 // Status is set before the statistic and event calls, so the failure code stays
                 // recorded even if one of those calls throws.
-                Status = new ServerError(ServerError.Code.DeviceIoControlFailed);
-                CommonServerStatisticsInfrastructure.TryIncrementSparseStatisticAtVolume(MachineWorkFlows.SparseFileCreationFail, 1, cvd.Volume.Id);
+                Status = new ServerError(ServerError.Code.DiskReadFailed);
+                CommonServerStatisticsInfrastructure.TryIncrementSparseStatisticAtVolume(MetricType.VolumeSISInconsistencyEvents, 1, cvd.Volume.Id);
                 
                 // The insertion strings follow a fixed order: volume name, volume path, file path,
                 // CVD name, CVD id, signature, download permission key.
-                serverEnvironment.EventLogger.ReportAndLogEvent(EventSeverity.Critical, ServerEventMajorCode.ApplicationDataOperationFailure, ServerEventMinorCode.SingleInstancedFileCopyFailed, exception,
+                serverEnvironment.EventLogger.ReportAndLogEvent(EventSeverity.Critical, ServerEventMajorCode.UNABLE_TO_WRITE_TO_SIS, ServerEventMinorCode.PATH, exception,
                     new[] {
                         cvd.Volume.Name, cvd.Volume.Path,
                         path,

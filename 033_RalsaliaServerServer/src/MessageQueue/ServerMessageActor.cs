@@ -129,8 +129,8 @@ namespace Ralsalia.Server.Server.MessageQueue
                             null,
                             null,
                             EventSeverity.Warning,
-                            ServerEventMajorCode.SystemActions,
-                            ServerEventMinorCode.CancelRequest,
+                            ServerEventMajorCode.TASK_CANCELLED,
+                            ServerEventMinorCode.TASK_ALREADY_CANCELED,
                             containerId.ToString());
 
             logger.InfoFormat("CancelDownload: Container {0}", containerId.ToString());

@@ -94,15 +94,15 @@ namespace Ralsalia.Server.Server.RequestStates
         }
 
         /// <summary>
-        /// An app disk layer is recorded as pre-caching rather than a plain layer fetch; a null
-        /// image keeps GetLayer.
+        /// An app layer is recorded as an app layer update rather than a base image update; a null
+        /// image keeps UpdateBaseImage.
         /// </summary>
         private static TransactionType GetTransactionType(ImageType imageType, BaseImage bi)
         {
             var result = GetTransactionType(imageType);
-            if (result == TransactionType.GetLayer && bi != null && bi.LayerType == LayerType.AppDisk)
+            if (result == TransactionType.UpdateBaseImage && bi != null && bi.LayerType == LayerType.App)
             {
-                result = TransactionType.PreCacheAppLayer;
+                result = TransactionType.UpdateAppLayer;
             }
             return result;
         }
@@ -111,30 +111,32 @@ namespace Ralsalia.Server.Server.RequestStates
         {
             switch (imageType)
             {
-                case ImageType.Layer:
-                    return TransactionType.GetLayer;
-                case ImageType.Fv:
-                    return TransactionType.GetFv;
-                case ImageType.ImmediateSnapshot:
-                    return TransactionType.GetImmediateSnapshot;
-                case ImageType.DelayedSnapshot:
-                    return TransactionType.GetDelayedSnapshot;
-                case ImageType.UserSnapshot:
+                case ImageType.BI:
+                    return TransactionType.UpdateBaseImage;
+                case ImageType.Machine:
+                    return TransactionType.RestorePrefetch;
+                case ImageType.MachineStreaming:
+                    return TransactionType.RestoreStreaming;
+                case ImageType.Win7Migration:
+                    return TransactionType.WindowsOsMigration;
+                case ImageType.FileRestore:
                     return TransactionType.FileLevelRestore;
-                case ImageType.Diff:
-                    return TransactionType.GetDiff;
-                case ImageType.Bi:
-                    return TransactionType.PreCacheBi;
-                case ImageType.All:
-                    return TransactionType.PreCacheAll;
-                case ImageType.UserProfiles:
-                    return TransactionType.GetProfiles;
-                case ImageType.Empty:
-                    return TransactionType.GetEmptyUpdate;
+                case ImageType.BIVerification:
+                    return TransactionType.BaseImageVerification;
+                case ImageType.BICaching:
+                    return TransactionType.BaseImageCaching;
+                case ImageType.DriversNToolsCaching:
+                    return TransactionType.DriversAndToolsCaching;
+                case ImageType.User:
+                    return TransactionType.RestorePrefetch;
+                case ImageType.Drivers:
+                    return TransactionType.DriversAndTools;
+                case ImageType.DeviceProvisioning:
+                    return TransactionType.DeviceProvisioning;
                 // Any image type not listed, including ones added later, is recorded as
-                // GetFileLevelRestore.
+                // FileLevelRestore.
                 default:
-                    return TransactionType.GetFileLevelRestore;
+                    return TransactionType.FileLevelRestore;
             }
         }
 
@@ -159,18 +161,18 @@ namespace Ralsalia.Server.Server.RequestStates
 
         public override bool IsTerminateOnCancelDownload()
         {
-            // Only per-disk fetches are stopped by a cancel; pre-caching of base images and all
-            // images and file level restores keep running.
+            // Only the device's own downloads are stopped by a cancel; caching of base images and
+            // of drivers and tools, and file level restores keep running.
             switch (TransactionInfo.TransactionType)
             {
-                case TransactionType.GetLayer:
-                case TransactionType.GetFv:
-                case TransactionType.GetImmediateSnapshot:
-                case TransactionType.GetDelayedSnapshot:
-                case TransactionType.GetDiff:
-                case TransactionType.PreCacheAppLayer:
-                case TransactionType.GetProfiles:
-                case TransactionType.GetEmptyUpdate:
+                case TransactionType.UpdateBaseImage:
+                case TransactionType.RestorePrefetch:
+                case TransactionType.RestoreStreaming:
+                case TransactionType.WindowsOsMigration:
+                case TransactionType.BaseImageVerification:
+                case TransactionType.UpdateAppLayer:
+                case TransactionType.DriversAndTools:
+                case TransactionType.DeviceProvisioning:
                     logger.InfoFormat("Cancel download of type {0}", TransactionInfo.TransactionType);
                     return true;
                 default:
@@ -183,7 +185,7 @@ namespace Ralsalia.Server.Server.RequestStates
         {
             // True only for base image caching of that exact image; throws if TransactionInfo has
             // no base image.
-            return imageType == ImageType.Bi && biIdentifier == TransactionInfo.BaseImage.GetImageIdentifier();
+            return imageType == ImageType.BICaching && biIdentifier == TransactionInfo.BaseImage.GetImageIdentifier();
         }
     }
 }

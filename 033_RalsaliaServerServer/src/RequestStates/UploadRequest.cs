@@ -73,14 +73,14 @@ namespace Ralsalia.Server.Server.RequestStates
         private TransactionType GetUploadTransactionType(Pvd pvd, EndPointImageInfo endPointImgInfo)
         {
             if (ImageManagementOnly(pvd))
-                return TransactionType.GetImageList;
+                return TransactionType.Sync;
 
             // A default machine image version on a volume that has never uploaded counts as a
             // first corporate image, for example a fresh endpoint.
             if ((endPointImgInfo.MachineImageVersion.Equals(ImageVersion.DefaultVersion)) && (pvd.LastUploadTime == null))
-                return TransactionType.NewCorpImage;
+                return TransactionType.DayZero;
             
-            return TransactionType.UploadImage;
+            return TransactionType.SteadyState;
         }
         private bool ImageManagementOnly(Pvd pvd)
         {
@@ -132,8 +132,8 @@ namespace Ralsalia.Server.Server.RequestStates
         {
             // This runs on every cleanup, so the Uploads counter and the sparse statistic derived
             // from it stay in step only if Cleanup is called once per request.
-            statMgr.Decrement(CounterNames.Uploads);
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(StatMetricTypes.Wan_Management_Uploads, statMgr.Get(CounterNames.Uploads));
+            statMgr.Decrement(CounterNames.NumActiveUploads);
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricType.ServerActiveUploads, statMgr.Get(CounterNames.NumActiveUploads));
             ReleaseUploadThrottleHandler();
 
             if (DedupManifestSupplier != null)
@@ -160,7 +160,7 @@ namespace Ralsalia.Server.Server.RequestStates
             // IsDone is set, the count is assumed to have been taken down already.
             if (!UploadThrottleHandle.IsDone)
             {
-                statMgr.Decrement(CounterNames.UploadThrottle);
+                statMgr.Decrement(CounterNames.ThrottlingCounterUploadSent);
             }
 
             throttleManager.ReleaseHandle(UploadThrottleHandle);

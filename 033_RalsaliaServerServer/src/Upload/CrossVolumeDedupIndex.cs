@@ -54,7 +54,7 @@ namespace Ralsalia.Server.Server.Upload
                 var properties = new FileProperties
                 {
                     signature = signature,
-                    type = FileType.Gen2Data,
+                    type = FileType.PlainData,
                 };
 
                 var result = dedupfs.OpenFileRead(properties, false);
@@ -74,7 +74,7 @@ namespace Ralsalia.Server.Server.Upload
         public CreationResult CreateCopy(Signature signature, string dstPath, MetaData metaData, long sizeHint, PvdId cvdId)
         {
             CreationResult creationResult = targetDedupIndex.CreateCopy(signature, dstPath, metaData, sizeHint, cvdId);
-            if (creationResult != CreationResult.SignatureNotFound)
+            if (creationResult != CreationResult.NotFound)
             {
                 return creationResult;
             }
@@ -83,17 +83,17 @@ namespace Ralsalia.Server.Server.Upload
             // searching other volumes.
             if (IsSmallFile(sizeHint))
             {
-                return CreationResult.SignatureNotFound;
+                return CreationResult.NotFound;
             }
 
             // A failed or rejected cross-volume copy is reported as SignatureNotFound, so the
             // caller takes the same path as a plain miss.
             if (!SafeCopyData(signature, dstPath, metaData, sizeHint))
             {
-                return CreationResult.SignatureNotFound;
+                return CreationResult.NotFound;
             }
 
-            return CreationResult.Success;
+            return CreationResult.Copied;
         }
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace Ralsalia.Server.Server.Upload
                                 path = dstPath,
                                 signature = signature,
                                 size = sizeHint,
-                                type = FileType.Gen2Data
+                                type = FileType.PlainData
                             })))
                 {
                     logger.VerboseFormat("CopyData: signature {0} -> {1} ", signature, dstPath);

@@ -110,10 +110,10 @@ namespace Ralsalia.Server.Server.Upload
                 logger.Error(string.Format("Failed to prepare upload for id {0}", context.DeviceId), e);
 
 
-                CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.FileServerExceptions, 1);
+                CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.ServerFailedUploadEvents, 1);
 
                 server.EventLogger.ReportAndLogEvent(context.DeviceId.Id, context.CvdAccesses.Info.PvdId.Id, null, null,
-                    EventSeverity.Critical, ServerEventMajorCode.General, ServerEventMinorCode.PrepareUploadFailed, e,
+                    EventSeverity.Critical, ServerEventMajorCode.SERVER_GENERAL_ERROR, ServerEventMinorCode.INTERNAL_ERROR, e,
                                              context.DeviceId.ToString(),
                                              context.CvdAccesses.Info.PvdId.ToString());
             }
@@ -337,7 +337,7 @@ namespace Ralsalia.Server.Server.Upload
                 var filename = "file-parts-tracer-" + oldManifestId.ToString();
 
                 using (var partsTracerFs = dataTransferTempFs.OpenFileRead(
-                    new FileProperties { path = filename, type = FileType.DiskOnly }))
+                    new FileProperties { path = filename, type = FileType.DiskOnlyData }))
                 {
                     fromBackup = false;
                     return SerializableFilePartsTracer.Deserialize(partsTracerFs);
@@ -357,7 +357,7 @@ namespace Ralsalia.Server.Server.Upload
                 var backupFilename = "file-parts-tracer-" + oldManifestId.ToString() + ".backup";
 
                 using (var partsTracerFs = dataTransferTempFs.OpenFileRead(
-                    new FileProperties { path = backupFilename, type = FileType.DiskOnly }))
+                    new FileProperties { path = backupFilename, type = FileType.DiskOnlyData }))
                 {
                     fromBackup = true;
                     return SerializableFilePartsTracer.Deserialize(partsTracerFs);
@@ -536,10 +536,10 @@ namespace Ralsalia.Server.Server.Upload
             var serializedData = serializer.Serialize(cvdObjects);
 
             var fs = context.CvdAccesses.MachineFileSystem.GetTempFileSystem();
-            using (var fileStream = fs.CreateFile(new FileProperties { path = "cvd.info", type = FileType.DiskOnly }))
+            using (var fileStream = fs.CreateFile(new FileProperties { path = "cvd.info", type = FileType.DiskOnlyData }))
             {
                 // Written unbuffered so the file is on disk once the stream is disposed.
-                fileStream.SetHints(FileStreamFlags.NonBuffered);
+                fileStream.SetHints(FileStreamFlags.Synchronous);
                 fileStream.Write(serializedData);
             }
         }
@@ -749,8 +749,8 @@ namespace Ralsalia.Server.Server.Upload
 
                 server.Environment.ServerCommonEnvironment.EventLogger.ReportAndLogEvent(
                     null, context.CvdAccesses.Info.PvdId.Id, null, null,
-                    EventSeverity.Critical, ServerEventMajorCode.FileSystem,
-                    ServerEventMinorCode.VolumeSizeLimitReached,
+                    EventSeverity.Critical, ServerEventMajorCode.UNABLE_TO_WRITE_TO_SIS,
+                    ServerEventMinorCode.NOT_ENOUGH_DISK_SPACE_FOR_UPSYNC,
                     context.CvdAccesses.Info.Volume.Name,
                     context.CvdAccesses.Info.PvdId.ToString());
 
@@ -761,11 +761,11 @@ namespace Ralsalia.Server.Server.Upload
             }
             else if (exception is QueueTimeoutException)
             {
-                SafeInvoke(() => HandleSendDedupManifestToClientException(internalDedupDictionary, exception, new ServerError(ServerError.Code.QueueTimeout)));
+                SafeInvoke(() => HandleSendDedupManifestToClientException(internalDedupDictionary, exception, new ServerError(ServerError.Code.Timeout)));
             }
             else if (exception is SisErrorException)
             {
-                SafeInvoke(() => HandleSendDedupManifestToClientException(internalDedupDictionary, exception, new ServerError(ServerError.Code.SisError)));
+                SafeInvoke(() => HandleSendDedupManifestToClientException(internalDedupDictionary, exception, new ServerError(ServerError.Code.StorageCorrupted)));
             }
             else
             {
@@ -785,7 +785,7 @@ namespace Ralsalia.Server.Server.Upload
         {
             // The stream is not disposed here. Its ownership passes to the stream supplier and the
             // transfer.
-            var fileStream = fileSystem.OpenFileRead(new FileProperties { path = dedupManifestPath, type = FileType.DiskOnly });
+            var fileStream = fileSystem.OpenFileRead(new FileProperties { path = dedupManifestPath, type = FileType.DiskOnlyData });
             var streamInfo = new TransferStreamInfo(StreamType.Undefined, "DedupManifest",
                                                     fileStream.Length, Signature.EmptySignature);
             ITransferStream transferStream = new FileStreamAdapter(fileStream, streamInfo);
@@ -821,10 +821,10 @@ namespace Ralsalia.Server.Server.Upload
                 {
                     logger.Error("Unhandled exception during prepare upload", e);
 
-                    CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.FileServerExceptions, 1);
+                    CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.ServerFailedUploadEvents, 1);
 
                     server.Environment.ServerCommonEnvironment.EventLogger.ReportAndLogEvent(context.DeviceId.Id, context.CvdAccesses.Info.PvdId.Id, null, null,
-                        EventSeverity.Critical, ServerEventMajorCode.General, ServerEventMinorCode.UnhandledExceptionInPrepareUpload, e,
+                        EventSeverity.Critical, ServerEventMajorCode.SERVER_GENERAL_ERROR, ServerEventMinorCode.INTERNAL_ERROR, e,
                         context.DeviceId.ToString());
                 }
             }
@@ -907,11 +907,11 @@ namespace Ralsalia.Server.Server.Upload
 
                 var pvd = context.CvdAccesses.Info;
 
-                CommonServerStatisticsInfrastructure.TryIncrementSparseStatisticAtVolume(MetricType.FsServerExceptionAtVolumeData, 1, pvd.Volume.Id);
+                CommonServerStatisticsInfrastructure.TryIncrementSparseStatisticAtVolume(MetricType.VolumeSISInconsistencyEvents, 1, pvd.Volume.Id);
 
                 // SIS errors are reported as critical, with volume details.
                 server.EventLogger.ReportAndLogEvent(EventSeverity.Critical,
-                                                            ServerEventMajorCode.Dedup, ServerEventMinorCode.SisError,
+                                                            ServerEventMajorCode.INTERNAL_SIS_INCONSISTENCY, ServerEventMinorCode.INTERNAL_ERROR,
                                                             e,
                                                             pvd.Volume.Name,
                                                             pvd.Volume.Path,
@@ -995,7 +995,7 @@ namespace Ralsalia.Server.Server.Upload
         {
             var layeredFileOpener = context.CvdAccesses.MachineFileSystem.GetLayeredFileOpener();
 
-            using (var volumeFile = layeredFileOpener.OpenFileRead(new FileProperties { path = "volumes.lst", type = FileType.DiskOnly }))
+            using (var volumeFile = layeredFileOpener.OpenFileRead(new FileProperties { path = "volumes.lst", type = FileType.DiskOnlyData }))
             {
                 // The opener may return null when the file is missing. The volume list then stays
                 // empty.
@@ -1076,7 +1076,7 @@ namespace Ralsalia.Server.Server.Upload
             // processing ends in success or error.
             if (!IsDeviceConnected(state))
             {
-                statMgr.Decrement(CounterNames.ServerDedupWithoutClient);
+                statMgr.Decrement(CounterNames.DedupPhaseOfflineDevices);
             }
         }
 
@@ -1266,7 +1266,7 @@ namespace Ralsalia.Server.Server.Upload
                 if(!((bool) state.Cookie))
                 {
                     logger.DebugFormat("Device '{0}' has been disconnected - continuing dedup in the background", this.context.DeviceId);
-                    statMgr.Increment(CounterNames.ServerDedupWithoutClient);
+                    statMgr.Increment(CounterNames.DedupPhaseOfflineDevices);
                 }
             }
 
@@ -1360,9 +1360,9 @@ namespace Ralsalia.Server.Server.Upload
 
             // Any file already at the target is removed first, so the move does not fail on a
             // leftover from an earlier attempt with the same id.
-            fileSystem.DeleteFile(new FileProperties { path = path, type = FileType.DiskOnly });
+            fileSystem.DeleteFile(new FileProperties { path = path, type = FileType.DiskOnlyData });
 
-            fileSystem.MoveFile(new FileProperties { path = tempDedupManifestPath, type = FileType.DiskOnly }, path);
+            fileSystem.MoveFile(new FileProperties { path = tempDedupManifestPath, type = FileType.DiskOnlyData }, path);
             return path;
         }
 
@@ -1449,7 +1449,7 @@ namespace Ralsalia.Server.Server.Upload
                 logger.TraceFormat("Opening file-parts-tracer state file with name '{0}'", filename);
 
                 using (var partsTracerFs = dataTransferTempFs.OpenFileRead(
-                    new FileProperties { path = filename, type = FileType.DiskOnly }))
+                    new FileProperties { path = filename, type = FileType.DiskOnlyData }))
                 {
                     fromBackup = false;
                     return SerializableFilePartsTracer.Deserialize(partsTracerFs);
@@ -1471,7 +1471,7 @@ namespace Ralsalia.Server.Server.Upload
                 logger.TraceFormat("Opening file-parts-tracer state file with name '{0}'", backupFilename);
 
                 using (var partsTracerFs = dataTransferTempFs.OpenFileRead(
-                    new FileProperties { path = backupFilename, type = FileType.DiskOnly }))
+                    new FileProperties { path = backupFilename, type = FileType.DiskOnlyData }))
                 {
                     fromBackup = true;
                     return SerializableFilePartsTracer.Deserialize(partsTracerFs);
@@ -1552,7 +1552,7 @@ namespace Ralsalia.Server.Server.Upload
 
                     try
                     {
-                        fs.DeleteFile(new FileProperties { path = filename, type = FileType.DiskOnly });
+                        fs.DeleteFile(new FileProperties { path = filename, type = FileType.DiskOnlyData });
                     }
                     catch (Exception e)
                     {
@@ -1574,13 +1574,13 @@ namespace Ralsalia.Server.Server.Upload
 
         private static void SafeMovePartsTracerFile(IFileSystem fs, string src, string dst)
         {
-            if (fs.Exists(new FileProperties {path=src, type = FileType.DiskOnly }))
+            if (fs.Exists(new FileProperties {path=src, type = FileType.DiskOnlyData }))
             {
                 logger.TraceFormat("Moving file-parts-tracer state file with name '{0}' to '{1}'", src, dst);
 
                 try
                 {
-                    fs.MoveFile(new FileProperties {path = src, type = FileType.DiskOnly}, dst);
+                    fs.MoveFile(new FileProperties {path = src, type = FileType.DiskOnlyData}, dst);
                 }
                 catch (Exception e)
                 {
@@ -1601,7 +1601,7 @@ namespace Ralsalia.Server.Server.Upload
 
             logger.TraceFormat("Creating file-parts-tracer state file with name '{0}'", filename);
 
-            return fs.CreateFile(new FileProperties { path = filename, type = FileType.DiskOnly }, FileStreamFlags.NonBuffered);
+            return fs.CreateFile(new FileProperties { path = filename, type = FileType.DiskOnlyData }, FileStreamFlags.Synchronous);
         }
 
         private string GetFilePartsTracerFilename()
@@ -1636,7 +1636,7 @@ namespace Ralsalia.Server.Server.Upload
 
         private static void WriteVolumesToTemp(ICvdAccessor cvdAccess, string volumes)
         {
-            using (var fs = cvdAccess.MachineFileSystem.GetTempFileSystem().CreateFile(new FileProperties { path = "volumes.lst", type = FileType.DiskOnly }, FileStreamFlags.NonBuffered))
+            using (var fs = cvdAccess.MachineFileSystem.GetTempFileSystem().CreateFile(new FileProperties { path = "volumes.lst", type = FileType.DiskOnlyData }, FileStreamFlags.Synchronous))
             {
                 var data = Encoding.ASCII.GetBytes(volumes);
                 fs.Write(data, 0, data.Length);

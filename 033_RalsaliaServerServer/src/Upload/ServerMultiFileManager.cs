@@ -81,7 +81,7 @@ namespace Ralsalia.Server.Server.Upload
             // The sparse statistic is counted per volume, using the id of the volume that holds
             // this cvd.
             CommonServerStatisticsInfrastructure.TryIncrementSparseStatisticAtVolume(
-                MetricType.VolumeSparseFilesOperationFailedBecausePreviousVersionIOError, 1, cvd.Volume.Id);
+                MetricType.VolumeSISInconsistencyEvents, 1, cvd.Volume.Id);
             serverEnvironment.EventLogger.ReportAndLogEvent(
                 EventSeverity.Critical, (unchecked((ServerEventMajorCode)0x271AU)),
                                         (unchecked((ServerEventMinorCode)0x2725U)), exception,

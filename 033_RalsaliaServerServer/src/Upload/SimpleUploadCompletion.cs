@@ -77,7 +77,7 @@ namespace Ralsalia.Server.Server.Upload
             try
             {
                 logger.Error("Unexpected exception at UploadCompletion.OnComplete.", e);
-                CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.UploadRequestFailed);
+                CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.ServerFailedUploadEvents);
                 databaseEnvironment.EventLogger.ReportAndLogEvent(context.DeviceId.Id, context.CvdAccesses.Info.PvdId.Id,
                                                           null, null,
                                                           EventSeverity.Critical,
@@ -128,7 +128,7 @@ namespace Ralsalia.Server.Server.Upload
             try
             {
                 logger.Error("Unexpected exception at UploadCompletion.OnComplete.", e);
-                CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.UploadRequestFailed);
+                CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.ServerFailedUploadEvents);
                 databaseEnvironment.EventLogger.ReportAndLogEvent(context.DeviceId.Id, context.CvdAccesses.Info.PvdId.Id,
                                                           null, null,
                                                           EventSeverity.Critical,

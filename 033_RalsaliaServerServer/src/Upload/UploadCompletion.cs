@@ -123,7 +123,7 @@ namespace Ralsalia.Server.Server.Upload
 
                 if (!status.IsSuccess)
                 {
-                    CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.UploadRequestFailed);
+                    CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.ServerFailedUploadEvents);
 
                     OnError(status);
                     return;
@@ -133,7 +133,7 @@ namespace Ralsalia.Server.Server.Upload
                 {
                     // The assignment is marked completed only for a committing upload.
                     server.CvdUtils.SetAssignmentStatus(context.CvdAccesses.Info, uploadRequest.RequestEndPointImageInfo,
-                            null, AssignmentStatus.Completed);
+                            null, AssignmentStatus.Done);
                 }
                 
                 logger.DebugFormat("File upload completed, setting server state.");
@@ -163,7 +163,7 @@ namespace Ralsalia.Server.Server.Upload
             try
             {
                 logger.Error("Unexpected exception at UploadCompletion.OnComplete.", e);
-                CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.UploadRequestFailed);
+                CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.ServerFailedUploadEvents);
                 server.Environment.ServerCommonEnvironment.EventLogger.ReportAndLogEvent(context.DeviceId.Id, context.CvdAccesses.Info.PvdId.Id,
                                                           null, null,
                                                           EventSeverity.Critical,
@@ -184,7 +184,7 @@ namespace Ralsalia.Server.Server.Upload
         private void HandleException(Exception e, ServerError status)
         {
             logger.Error("Unexpected exception at UploadCompletion.OnItemComplete.", e);
-            CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.UploadRequestFailed);
+            CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.ServerFailedUploadEvents);
             server.Environment.ServerCommonEnvironment.EventLogger.ReportAndLogEvent(context.DeviceId.Id, context.CvdAccesses.Info.PvdId.Id,
                                                        null, null,
                                                        EventSeverity.Critical,
@@ -410,7 +410,7 @@ namespace Ralsalia.Server.Server.Upload
             try
             {
                 logger.Error("Unexpected exception at UploadCompletion.OnComplete.", e);
-                CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.UploadRequestFailed);
+                CommonServerStatisticsInfrastructure.TryIncrementSparseStatistic(MetricType.ServerFailedUploadEvents);
                 server.Environment.ServerCommonEnvironment.EventLogger.ReportAndLogEvent(context.DeviceId.Id, context.CvdAccesses.Info.PvdId.Id,
                                                           null, null,
                                                           EventSeverity.Critical,
@@ -429,8 +429,8 @@ namespace Ralsalia.Server.Server.Upload
             server.Environment.WriteBackCounter.ContainerFinalizeCount(context.DeviceId, true, DateTime.UtcNow);
 
             long clientId = context.DeviceId.Id;
-            statMgr.AddByContext(CounterNames.UploadTransferBytesSent, clientId, current.TotalBytes);
-            statMgr.AddByContext(CounterNames.DedupRealBytesUploaded, clientId, current.PostDedupBytes);
+            statMgr.AddByContext(CounterNames.TotalBytesToReceive, clientId, current.TotalBytes);
+            statMgr.AddByContext(CounterNames.TotalBytesToReceiveAfterDedup, clientId, current.PostDedupBytes);
         }
 
         private void FinishTransaction(UploadRequest state, ServerError status)
@@ -439,8 +439,8 @@ namespace Ralsalia.Server.Server.Upload
             subTransaction.EndTime = DateTime.UtcNow;
             // The transfer sizes are read from the per-device dedup counters, not taken from the
             // request.
-            subTransaction.PreLzTransferSize = statMgr.GetByContext(CounterNames.DedupBytesSent, context.DeviceId.Id);
-            subTransaction.ActualTransferSize = statMgr.GetByContext(CounterNames.DedupRealBytesSent, context.DeviceId.Id);
+            subTransaction.PreLzTransferSize = statMgr.GetByContext(CounterNames.TransportUncompressedBytesReceived, context.DeviceId.Id);
+            subTransaction.ActualTransferSize = statMgr.GetByContext(CounterNames.TransportCompressedBytesReceived, context.DeviceId.Id);
             subTransaction.Status = status;
 
             logger.DebugFormat("Adding SteadyState transaction details: {0}", subTransaction);

@@ -32,10 +32,10 @@ namespace Ralsalia.Server.Server.Download.Drivers
                     case EntryType.Volume:
                         AddMountPoint(convertedDelta, mountPointStart, mountPointMeta);
                         break;
-                    case EntryType.DirectoryEntry:
+                    case EntryType.Directory:
                         AddDirEntry(convertedDelta, node, mountPointBase);
                         break;
-                    case EntryType.FileEntry:
+                    case EntryType.File:
                         AddFileEntry(convertedDelta, node, mountPointBase);
                         break;
                     default:
@@ -79,13 +79,13 @@ namespace Ralsalia.Server.Server.Download.Drivers
             // least one component, or this index throws.
             string mountPointPartition = mountPointDirs[0];
             VolumeEntry volumeEntry = manifest.AddVolume(mountPointPartition);
-            volumeEntry.Content = ManifestContent.MachineEntry;
+            volumeEntry.Content = ManifestContent.Both;
 
             EntryContainer currEntry = volumeEntry;
             for (int i = 1; i < mountPointDirs.Length; i++)
             {
                 DirectoryEntry dirEntry = AddDirectoryToNode(currEntry, mountPointDirs[i]);
-                dirEntry.Content = ManifestContent.MachineEntry;
+                dirEntry.Content = ManifestContent.Both;
                 currEntry = dirEntry;
             }
 
@@ -94,7 +94,7 @@ namespace Ralsalia.Server.Server.Download.Drivers
             {
                 DirectoryEntry newDirEntry = AddDirectoryToNode(currEntry, metaEntryDirs[i]);
                 
-                newDirEntry.Content = ManifestContent.Streaming;
+                newDirEntry.Content = ManifestContent.Meta;
                 newDirEntry.Attributes = FileAttributes.Directory;
                 // The synthetic meta directories carry no metadata of their own. They use the
                 // signature of the default inherit-all metadata, which is computed once for the
@@ -112,7 +112,7 @@ namespace Ralsalia.Server.Server.Download.Drivers
         private static DirectoryEntry AddDirectoryToNode(ManifestNode parent, string name)
         {
             DirectoryEntry dirEntry = parent.AddDirectoryEntry(name);
-            dirEntry.Content = ManifestContent.MachineEntry;
+            dirEntry.Content = ManifestContent.Both;
             return dirEntry;
         }
 

@@ -62,7 +62,7 @@ namespace Ralsalia.Server.Server.Download.Drivers
             return fileOpener.OpenFileRead(new FileProperties
                                                 {
                                                     path = StringUtils.ConcatPath(usmtLogicalId, "manifest"),
-                                                    type = FileType.File
+                                                    type = FileType.PlainData
                                                 });
         }
     }

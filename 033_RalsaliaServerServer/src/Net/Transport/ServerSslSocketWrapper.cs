@@ -103,7 +103,7 @@ namespace Ralsalia.Server.Server.Net.Transport
             {
                 if (ExceptionUtils.IsMissingSslPrivateKeyException(exception))
                 {
-                    this.eventLogger.ReportAndLogEvent(EventSeverity.Critical, ServerEventMajorCode.UtilityEvents, ServerEventMinorCode.ExceptionCaught, exception);
+                    this.eventLogger.ReportAndLogEvent(EventSeverity.Critical, ServerEventMajorCode.SSL_MISSING_PRIVATE_KEY, ServerEventMinorCode.CERTIFICATE_DETAILS, exception);
                     throw new MissingSslPrivateKeyException(exception);
                 }
 
