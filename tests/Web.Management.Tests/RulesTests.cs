@@ -3,9 +3,12 @@ using System.Web.Http;
 using System.Web.Http.Controllers;
 using Ralsalia.Common.Events;
 using Ralsalia.Management.Common;
+using Ralsalia.Common.SerializedObjects;
+using Web.Management.Controllers.Rvm.Admin;
 using Web.Management.Controllers.Rvm.Ver1_0;
 using Web.Management.Controllers.Adapter;
 using Web.Management.Core.Filters;
+using Web.Management.Core.History;
 using Web.Management.Core.Rvm;
 using Web.Management.Core.Utils;
 using Xunit;
@@ -56,6 +59,24 @@ namespace Web.Management.Tests
             // The page API and the controllers marked IgnoreApiVersion are not checked.
             filter.OnActionExecuting(Call(new VersionController(), null));
             filter.OnActionExecuting(Call(new AdapterController(), null));
+            filter.OnActionExecuting(Call(new AdminSourceVmsController(), null));
+        }
+
+        [Fact]
+        public void HistoryShowsAssignmentStatesAsTaskStatuses()
+        {
+            Assert.Equal(TaskStatusCode.Running, Helper.GetAsTaskStatusCode(AssignmentStatus.Throttled));
+            Assert.Equal(TaskStatusCode.Done, Helper.GetAsTaskStatusCode(AssignmentStatus.Done));
+            Assert.Equal(TaskStatusCode.Failed, Helper.GetAsTaskStatusCode(AssignmentStatus.Rejected));
+            Assert.Equal(TaskStatusCode.Canceled, Helper.GetAsTaskStatusCode(AssignmentStatus.Cancelled));
+            Assert.Throws<System.ArgumentException>(() => Helper.GetAsTaskStatusCode(AssignmentStatus.Total));
+        }
+
+        [Fact]
+        public void UploadLongerThanItsLimitIsRefused()
+        {
+            ValidationUtils.ValidateUploadStreamLength(1048576L, 1048576L);
+            Assert.Throws<System.Exception>(() => ValidationUtils.ValidateUploadStreamLength(1048577L, 1048576L));
         }
     }
 }

@@ -10,8 +10,6 @@ using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
 using System.Web.Mvc;
 using Web.Common;
-using Web.Common.MVC;
-using Web.Management.Core.Resources;
 using Web.Management.Core.Search;
 using Web.Management.Models;
 using Ralsalia.Common;
@@ -119,7 +117,7 @@ namespace Web.Management.Controllers
         {
             // Sorting by user is applied here on the returned page only, by FullName; any other
             // sort field is left in the order the server returned.
-            if (props.SortDescription.SortBy != ManagementProperties.User)
+            if (props.SortDescription.SortBy != ElementProperties.CVD_USERS_NAME)
             {
                 return;
             }
@@ -154,12 +152,12 @@ namespace Web.Management.Controllers
             var gridParam = new GridParams
                             {
                                 Dir = "ASC",
-                                Sort = ManagementProperties.CvdId,
+                                Sort = ElementProperties.CVD_ID,
                                 Limit = 32766,
                                 Page = 1,
                                 FilterData = new FilterData
                                              {
-                                                 Field = (int)ManagementProperties.CvdId,
+                                                 Field = (int)ElementProperties.CVD_ID,
                                                  Operator = 0,
                                                  Value = cvdIds.Ids[0]
                                              }
@@ -708,7 +706,7 @@ namespace Web.Management.Controllers
                 filterExpression.FilterExpressions.Add(pageProperties.Filter);
             }
             pageProperties.Filter = filterExpression;
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ManagementProperties.StationId, QueryFilterOperator.Eq, brId));
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_BRANCH_REFLECTOR_ID, QueryFilterOperator.Eq, brId));
         }
 
         [HttpPost]

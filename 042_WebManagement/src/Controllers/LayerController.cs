@@ -15,7 +15,6 @@ using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Web.Management.Core.Search;
-using Web.Management.Core.Validation;
 using Web.Management.Models;
 
 namespace Web.Management.Controllers
@@ -169,7 +168,7 @@ namespace Web.Management.Controllers
         public ValidationResult ValidateCaptureLayer(ItemIdRequest request)
         {
             var proxy = webEnvObj.CreateProxy();
-            return proxy.ValidateStartAppLayerCapture(new ContainerId(request.ItemId));
+            return (ValidationResult)proxy.ValidateStartAppLayerCapture(new ContainerId(request.ItemId));
         }
 
         [HttpPost]
@@ -195,8 +194,8 @@ namespace Web.Management.Controllers
         {
             logger.TraceFormat("ValidateCaptureBaseLayer for DeviceId {0}, BaseLayer {1}...", request.ContainerId, request.PreviousBiVersion);
             var result = webEnvObj.CreateProxy().ValidateCreateReferenceCvdFromBi(new ContainerId(request.ContainerId), request.PreviousBiVersion);
-            IList<ValidationInfo> validationInfos = result.AssignmentCompatibilityValidationResult.ValidationInfos;
-            var driveValidationInfo = result.DriveCompatibilityValidationResult.ValidationInfos.FirstOrDefault();
+            IList<ValidationInfo> validationInfos = ((ValidationResult)result.AssignmentCompatibilityValidationResult).ValidationInfos;
+            var driveValidationInfo = ((ValidationResult)result.DriveCompatibilityValidationResult).ValidationInfos.FirstOrDefault();
             if (driveValidationInfo != null)
             {
                 validationInfos.Add(driveValidationInfo);
@@ -211,8 +210,8 @@ namespace Web.Management.Controllers
         /// </summary>
         ValidationResult GetValidationResultFromAssignmentAndDriveCompatibility(AssignmentAndDriveCompatibilityValidationResult results)
         {
-            IList<ValidationInfo> validationInfos = results.AssignmentCompatibilityValidationResult.ValidationInfos;
-            var driveValidationInfo = results.DriveCompatibilityValidationResult.ValidationInfos.FirstOrDefault();
+            IList<ValidationInfo> validationInfos = ((ValidationResult)results.AssignmentCompatibilityValidationResult).ValidationInfos;
+            var driveValidationInfo = ((ValidationResult)results.DriveCompatibilityValidationResult).ValidationInfos.FirstOrDefault();
             if (driveValidationInfo != null)
             {
                 validationInfos.Add(driveValidationInfo);
@@ -275,10 +274,10 @@ namespace Web.Management.Controllers
             // 1 is enough, because only existence matters.
             var pageProprties = new PageProperties
             {
-                Filter = FilterExpressions.And(new[] { new FilterDescription(ElementProperties.ImageName, QueryFilterOperator.Eq, name.Trim()) }),
+                Filter = FilterExpressions.And(new[] { new FilterDescription(ElementProperties.BASE_IMAGE_NAME, QueryFilterOperator.Eq, name.Trim()) }),
                 PageIndex = 0,
                 PageSize = 1,
-                SortDescription = new SortDescription(ElementProperties.TaskLocalizedName, ElementsOrder.ASCENDING)
+                SortDescription = new SortDescription(ElementProperties.BASE_IMAGE_NAME, ElementsOrder.ASCENDING)
             };
 
             // True only when no layer matches the trimmed name. A null name throws at Trim.
@@ -393,7 +392,7 @@ namespace Web.Management.Controllers
 
             // A single page of at most 32767 CVDs sorted by scanner id; any CVDs beyond that count
             // are not in the result.
-            var pageProperties = new PageProperties(new SortDescription(ElementProperties.PvdInfoScannerId, ElementsOrder.ASCENDING), filter, 0, 32767);
+            var pageProperties = new PageProperties(new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING), filter, 0, 32767);
             QueryPage<ManagementCvdInfo> pageResult = proxy.NextAllPvds(pageProperties);
 
             // We need to return only cvds which are not using the layer we want to update, but are using other layers with the same id

@@ -35,8 +35,8 @@ namespace Web.Management.Controllers
             // The caller's filter is kept and ANDed with a filter on IsImageManagement equal to
             // false, so image-management-only policies are never returned.
             FilterData hiddenFilter = gridParams.FilterData;
-            FilterData newFilter = new FilterData { Field = PolicyInfoFields.PolicyInfo_IsImageManagement,
-                Operator = WQLOperator.Equal,
+            FilterData newFilter = new FilterData { Field = (int)ElementProperties.POLICY_IMAGE_MANAGEMENT_ONLY,
+                Operator = NewFilterExpressionBuilder.EqualTo,
                 Value = Boolean.FalseString,
             };
             // With no filter from the grid, the new filter is used alone, which avoids building an

@@ -70,7 +70,7 @@ namespace Web.Management.Core.History
                     // transaction type.
                     switch(dataTransactionInfo.TransactionType)
                     {
-                        case TransactionType.EndpointCentralization:
+                        case TransactionType.DayZero:
                             return Web.Common.L10n.DeviceInfo.EndpointCentralization;
                         case TransactionType.SteadyState:
                             return string.Format(Web.Common.L10n.DeviceInfo.SteadyStateDesc, ((TimelineDataTransactionInfo)info).MachineVersion);
@@ -103,7 +103,7 @@ namespace Web.Management.Core.History
                     // Only these two transaction kinds get their own type name; every other kind
                     // shows as a download.
                     if (dataTransactionInfo.TransactionType == TransactionType.SteadyState ||
-                        dataTransactionInfo.TransactionType == TransactionType.EndpointCentralization)
+                        dataTransactionInfo.TransactionType == TransactionType.DayZero)
                     {
                         return GetTransactionTypeResourceString(dataTransactionInfo.TransactionType);
                     }
@@ -130,7 +130,7 @@ namespace Web.Management.Core.History
             switch (info.Type)
             {
                 case TimelineType.AuditEvent:
-                    taskCode = TaskStatusCode.Success;
+                    taskCode = TaskStatusCode.Done;
                     break;
                 case TimelineType.Event:
                     // Severity is converted through byte into EventSeverity, so both must use the
@@ -147,11 +147,11 @@ namespace Web.Management.Core.History
                     Ralsalia.Common.ServerError serverError = ((TimelineDataTransactionInfo)info).Status;
                     return Localization.L10NUtils.GetString(typeof(Web.Common.L10n.DeviceInfo), serverError.ToString());
                 case TimelineType.Snapshot:
-                    taskCode = TaskStatusCode.Success;
+                    taskCode = TaskStatusCode.Done;
                     break;
                 case TimelineType.Alarm:
                     // An alarm with no end time is still active.
-                    AlarmStatus status = info.EndTime == null ? AlarmStatus.Active : AlarmStatus.Inactive;
+                    AlarmStatus status = info.EndTime == null ? AlarmStatus.Open : AlarmStatus.Closed;
                     return Localization.L10NUtils.GetString(typeof(Web.Common.L10n.DeviceInfo), status.ToString());
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -241,32 +241,31 @@ namespace Web.Management.Core.History
         public static bool IsDayZero(TimelineInfo info)
         {
             return info.Type == TimelineType.DataTransaction &&
-                    ((TimelineDataTransactionInfo)info).TransactionType == TransactionType.EndpointCentralization;
+                    ((TimelineDataTransactionInfo)info).TransactionType == TransactionType.DayZero;
         }
 
         /// <summary>
         /// Assignment states collapse onto task status codes so both kinds share one set of labels.
-        /// Unknown counts as in progress, and cancelled and Depricated show as no data. Unlisted
-        /// values throw with the value's name.
+        /// Throttled and waiting for the layer copy count as running, blocked and rejected as
+        /// failed. Unlisted values (Total) throw with the value's name.
         /// </summary>
         public static TaskStatusCode GetAsTaskStatusCode(AssignmentStatus assignmentStatus)
         {
             switch (assignmentStatus)
             {
                 case AssignmentStatus.Pending: 
-                case AssignmentStatus.Ready: 
-                case AssignmentStatus.InProgress:
-                case AssignmentStatus.Unknown:
-                    return TaskStatusCode.Progress;
-                case AssignmentStatus.Applied:
-                    return TaskStatusCode.Success;
-                case AssignmentStatus.Failed:
-                    return TaskStatusCode.Error;
-                case AssignmentStatus.Partial:
-                    return TaskStatusCode.Warning;
+                case AssignmentStatus.Committing: 
+                case AssignmentStatus.Downloading:
+                case AssignmentStatus.Throttled:
+                case AssignmentStatus.PendingBiCopy:
+                    return TaskStatusCode.Running;
+                case AssignmentStatus.Done:
+                    return TaskStatusCode.Done;
+                case AssignmentStatus.Rejected:
+                case AssignmentStatus.Blocked:
+                    return TaskStatusCode.Failed;
                 case AssignmentStatus.Cancelled:
-                case AssignmentStatus.Depricated:
-                    return TaskStatusCode.NoData;
+                    return TaskStatusCode.Canceled;
                 default:
                     throw new ArgumentException(assignmentStatus.ToString());
             }

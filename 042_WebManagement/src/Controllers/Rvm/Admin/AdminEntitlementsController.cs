@@ -7,7 +7,6 @@ using Ralsalia.Common;
 using System.Drawing.Imaging;
 using System.Web;
 using Web.Management.Core;
-using Web.Management.Core.Rvm.BackwardCompatibility;
 using Web.Management.Core.Search;
 using Web.Management.Services.Rvm.Ver1_0;
 using Ralsalia.Common.Filter;
@@ -170,7 +169,7 @@ namespace Web.Management.Controllers.Rvm.Admin
 
             using (IWebRvmProxy webRvmProxy = webEnvObj.CreateWebRvmProxy())
             {
-                ValidationResult validationResult = webRvmProxy.ValidateLayersAssignmentToEntitlement(validateEntitlementRequest.SourceVmId,
+                ValidationResult validationResult = (ValidationResult)webRvmProxy.ValidateLayersAssignmentToEntitlement(validateEntitlementRequest.SourceVmId,
                                                                                                       validateEntitlementRequest.BaseLayer,
                                                                                                       validateEntitlementRequest.AddedAppLayers);
                 return validationResult;
@@ -185,7 +184,7 @@ namespace Web.Management.Controllers.Rvm.Admin
             using (IWebRvmProxy webRvmProxy = webEnvObj.CreateWebRvmProxy())
             {
                 domainInfo.Password = string.Empty;
-                ValidationResult validationResult = webRvmProxy.ValidateDomainInfoForEntitlement(domainInfo);
+                ValidationResult validationResult = (ValidationResult)webRvmProxy.ValidateDomainInfoForEntitlement(domainInfo);
                 return validationResult;
             }
         }
@@ -230,7 +229,7 @@ namespace Web.Management.Controllers.Rvm.Admin
                 PageIndex = 1,
                 Filter = FilterExpressions.And(new[]{new FilterDescription
                 {
-                    Field = (int) EntitlementPropertiesIdentifiers.Id,
+                    Field = (int) ElementProperties.RVM_ENTITLEMENT_GUID,
                     Operator = QueryFilterOperator.In,
                     Value = request.Ids.Cast<object>().ToArray()
                 }})

@@ -7,7 +7,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Web;
 using Web.Management.Core;
-using Web.Management.Core.Rvm.BackwardCompatibility;
 using Web.Management.Core.Search;
 using Web.Management.Services.Rvm.Ver1_0;
 using Ralsalia.Common.Filter;
@@ -17,7 +16,6 @@ using Web.Common.Proxy;
 using Web.Common;
 using Web.Management.Services;
 using Web.Management.Core.Utils;
-using Web.Common.Configuration;
 
 namespace Web.Management.Controllers.Rvm.Admin
 {
@@ -80,8 +78,8 @@ namespace Web.Management.Controllers.Rvm.Admin
                     {
                         new FilterData
                         {
-                            Field = (int) RvmInstanceInfoPropertiesIds.RestrictionId,
-                            Operator = QueryFilterOperator.Equals,
+                            Field = (int) ElementProperties.RVM_INSTANCE_RESTRICTION_ID,
+                            Operator = NewFilterExpressionBuilder.EqualTo,
                             Value = restrictionId
                         }
                     }

@@ -6,7 +6,6 @@ using Ralsalia.Common;
 using System.Drawing.Imaging;
 using System.Web;
 using Web.Management.Core;
-using Web.Management.Core.Rvm.BackwardCompatibility;
 using Web.Management.Core.Search;
 using Web.Management.Services.Rvm.Ver1_0;
 using Ralsalia.Common.Filter;

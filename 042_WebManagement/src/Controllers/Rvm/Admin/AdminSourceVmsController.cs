@@ -10,7 +10,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Web;
 using Web.Management.Core;
-using Web.Management.Core.Rvm.BackwardCompatibility;
 using Web.Management.Core.Search;
 using Web.Management.Services.Rvm.Ver1_0;
 using Ralsalia.Common.Filter;

@@ -14,6 +14,14 @@ namespace Web.Management.Models.Rvm.Ver1_0
   [JsonObject(MemberSerialization.OptIn)]
   public class RvmEntitlementWrapper : BaseRvmWrapper<RvmEntitlementInfo>
   {
+    public RvmEntitlementWrapper(RvmEntitlementInfo entitlement) : base(entitlement)
+    {
+    }
+
+    public RvmEntitlementWrapper()
+    {
+    }
+
     [JsonIgnore]
     public string PolicyDictionay { get; set; }
 

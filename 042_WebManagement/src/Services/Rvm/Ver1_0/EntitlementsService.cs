@@ -344,13 +344,13 @@ namespace Web.Management.Services.Rvm.Ver1_0
           Field = NewFilterExpressionBuilder.Or,
           Children = new []{ 
               new FilterData() {
-                Field = (int)ElementProperties.AdEntityPropertyName, 
-                Operator = (int)FilterOperator.StartsWith, 
+                Field = (int)ElementProperties.ACTIVE_DIRECTORY_USERS_AND_GROUPS_NAME, 
+                Operator = (int)QueryFilterOperator.Codes.Begins, 
                 Value = prefix
               }, 
               new FilterData() {
-                Field = (int)ElementProperties.AdEntityDomainNameNetBios,
-                Operator = (int)FilterOperator.StartsWith,
+                Field = (int)ElementProperties.ACTIVE_DIRECTORY_USERS_AND_GROUPS_USERNAME,
+                Operator = (int)QueryFilterOperator.Codes.Begins,
                 Value = prefix
               },
             }
@@ -361,7 +361,7 @@ namespace Web.Management.Services.Rvm.Ver1_0
         pp.Filter.FilterDescriptions[0].Value = prefix;
         pp.PageIndex = page;
         // Results come sorted by entity name, ascending.
-        pp.SortDescription = new SortDescription(ElementProperties.AdEntityPropertyName, ElementsOrder.ASCENDING);
+        pp.SortDescription = new SortDescription(ElementProperties.ACTIVE_DIRECTORY_USERS_AND_GROUPS_NAME, ElementsOrder.ASCENDING);
         return proxy.NextActiveDirectoryUsersAndGroups(pp);
       }
     }

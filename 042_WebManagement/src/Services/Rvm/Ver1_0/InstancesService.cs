@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
+using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Management.Common;
 using Web.Management.Core.Search;
-using Web.Management.Repositories;
-using Web.Management.Repositories.Rvm.Ver1_0;
-using Web.Management.Services.Rvm.Ver1_0.Utils;
-using Web.Management.Utils;
 
 namespace Web.Management.Services.Rvm.Ver1_0
 {
@@ -222,7 +219,7 @@ namespace Web.Management.Services.Rvm.Ver1_0
                                                            {
                                                                // Operator 0 with the string "false" matches
                                                                // non-obsolete instances only.
-                                                               Field = (int) InstanceField.ExcludeObsolete,
+                                                               Field = (int) ElementProperties.RVM_INSTANCE_OBSOLETE,
                                                                Operator = 0,
                                                                Value = "false" // get only non-obsolete machines
                                                            }

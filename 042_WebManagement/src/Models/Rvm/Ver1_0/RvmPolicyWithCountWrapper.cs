@@ -1,0 +1,48 @@
+using Newtonsoft.Json;
+using Ralsalia.Common;
+using Ralsalia.Management.Common;
+using Web.Management.Core.Serializer.Rvm.Ver1_0;
+
+namespace Web.Management.Models.Rvm.Ver1_0
+{
+    /// <summary>
+    /// A policy of the policy list, with the number of entitlements that use it.
+    /// </summary>
+    [JsonObject(MemberSerialization.OptIn)]
+    public class RvmPolicyWithCountWrapper : BaseRvmWrapper<RvmRestrictionWithEntitlementCount>
+    {
+        public RvmPolicyWithCountWrapper(RvmRestrictionWithEntitlementCount restriction) : base(restriction)
+        {
+        }
+
+        [JsonProperty("_id")]
+        public FusionGuid Id
+        {
+            get { return FusionGuid.FromGuid(wrapped.Guid); }
+        }
+
+        [JsonProperty("name")]
+        public string Name
+        {
+            get { return wrapped.Name; }
+        }
+
+        [JsonProperty("description")]
+        public string Description
+        {
+            get { return wrapped.Description; }
+        }
+
+        [JsonProperty("policy")]
+        public string Policy
+        {
+            get { return RvmConverters.GetPolicyDictionary(wrapped.RestrictionSettings); }
+        }
+
+        [JsonProperty("entitlementCount")]
+        public int EntitlementCount
+        {
+            get { return wrapped.EntitlementCount; }
+        }
+    }
+}
