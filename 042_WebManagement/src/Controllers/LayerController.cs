@@ -205,8 +205,8 @@ namespace Web.Management.Controllers
         }
 
         /// <summary>
-        /// Appends only the first drive-compatibility entry to the assignment list. That list is
-        /// modified in place, not copied.
+        /// Appends only the first drive-compatibility entry to the assignment entries; each cast
+        /// gives a new list, so the results themselves are not changed.
         /// </summary>
         ValidationResult GetValidationResultFromAssignmentAndDriveCompatibility(AssignmentAndDriveCompatibilityValidationResult results)
         {
