@@ -76,7 +76,7 @@ namespace Ralsalia.Desktop.AppConvert
             T.Self.CreateThrottler();
             T.Self.CreateContainer();
             // Agent stderr callback is deliberately a no-op.
-            T.Self.CreateAgent(T.Self.GetPathLore().GetPath(SpecialPath.GadgetStderrFile), (o, e) => { });
+            T.Self.CreateAgent(T.Self.GetPathLore().GetPath(SpecialPath.AgentWorkDir), (o, e) => { });
         }
 
         private void InitObjectsFromAppStack()
@@ -106,7 +106,7 @@ namespace Ralsalia.Desktop.AppConvert
 
         private IAppStackHardLinkAndManifest CalculateHardLinkAndManifest()
         {
-            var sieve = T.Self.CreateMachineAreaSieve(policy, T.Self.CreateMacroExpander(), MachineSieveType.GeneratedLocal);
+            var sieve = T.Self.CreateMachineAreaSieve(policy, T.Self.CreateMacroExpander(), MachineSieveType.LocalScan);
             var computeHardLinksAndManifest = ingredientsGenerator.CreateAppStackHardLinkAndManifest();
             computeHardLinksAndManifest.Translate(sieve);
             return computeHardLinksAndManifest;
@@ -130,7 +130,7 @@ namespace Ralsalia.Desktop.AppConvert
 
         private void CloneRalsaliaVolumeInformationToSvroot()
         {
-            var fileName = PathUtils.FileName(T.Self.GetPathLore().GetPath(SpecialPath.RalsaliaVolumeInformation).TrimEnd('\\'));
+            var fileName = PathUtils.FileName(T.Self.GetPathLore().GetPath(SpecialPath.DataDir).TrimEnd('\\'));
             var source = PathUtils.FullPath(PathConvert.VirtualDiskMountPath, fileName);
             var target = PathUtils.FullPath(PathConvert.VirtualDiskSvrFolder, fileName);
             // An existing copy in svroot is kept as is and not overwritten.
@@ -221,7 +221,7 @@ namespace Ralsalia.Desktop.AppConvert
         private void CalculateAndSerializeDeltaFusion(FusionAssemblyInfo[] preLayerAssemblies, FusionAssemblyInfo[] postLayerAssemblies)
         {
             var fusionAssemblyInfoList = T.Self.SubtractArrays(postLayerAssemblies, preLayerAssemblies);
-            var fusionDatabasePath = T.Self.GetPathLore().GetPath(SpecialPath.FusionDatabase);
+            var fusionDatabasePath = T.Self.GetPathLore().GetPath(SpecialPath.FusionDatabaseDir);
             // A new GUID per run names the file, so directory recreation is what stops files
             // piling up.
             var fusionDatabaseXmlPath = PathUtils.FullPath(fusionDatabasePath, T.Self.CreateGuid() + ".xml");
@@ -267,12 +267,12 @@ namespace Ralsalia.Desktop.AppConvert
 
         private static string GetFilePathInPreLayerRecording(string filename)
         {
-            return PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PreLayer), filename);
+            return PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath), filename);
         }
 
         private static string GetFilePathInPostLayerRecording(string filename)
         {
-            return PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PostLayer), filename);
+            return PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.PostLayerRecordingPath), filename);
         }
 
         private static T1 DeserializeRecordingFile<T1>(AppStackRecording recording, string filename)

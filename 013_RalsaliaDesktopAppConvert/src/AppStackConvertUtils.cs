@@ -12,7 +12,7 @@ namespace Ralsalia.Desktop.AppConvert
 
         public static DesktopPolicy GetDesktopPolicyFromAppStack()
         {
-            return T.Self.XmlDeserializeObject<DesktopPolicy>(appStackPathLore.GetPath(SpecialPath.Policy));
+            return T.Self.XmlDeserializeObject<DesktopPolicy>(appStackPathLore.GetPath(SpecialPath.PolicyPath));
         }
 
         /// <summary>
@@ -20,7 +20,7 @@ namespace Ralsalia.Desktop.AppConvert
         /// </summary>
         public static IMacroExpander GetMacroExpanderFromAppStack()
         {
-            return new MacroExpanderFromAppStack(GetMacroExpansionsFromAppStack());
+            return new MacroExpanderLogic(GetMacroExpansionsFromAppStack());
 
         }
 
@@ -30,13 +30,13 @@ namespace Ralsalia.Desktop.AppConvert
         /// </summary>
         public static List<MacroExpansion> GetMacroExpansionsFromAppStack()
         {
-            var macroExpansionsPath = PathUtils.FullPath(new[] { appStackPathLore.GetPath(SpecialPath.ContainerCharacteristicsInSnapvol), "ContainerCharacteristics", "CVDObject-Macros.xml" });
+            var macroExpansionsPath = PathUtils.FullPath(new[] { appStackPathLore.GetPath(SpecialPath.CurrentLogBookPath), "ContainerCharacteristics", "CVDObject-Macros.xml" });
             return T.Self.XmlDeserializeObject<List<MacroExpansion>>(macroExpansionsPath);
         }
 
         public static ContainerCharacteristics GetContainerCharacteristicsFromAppStack()
         {
-            var containerCharacteristicsPath = PathUtils.FullPath(new[] { appStackPathLore.GetPath(SpecialPath.ContainerCharacteristicsInSnapvol), "ContainerCharacteristics", "CVDObject-Characteristics.xml" });
+            var containerCharacteristicsPath = PathUtils.FullPath(new[] { appStackPathLore.GetPath(SpecialPath.CurrentLogBookPath), "ContainerCharacteristics", "CVDObject-Characteristics.xml" });
             return T.Self.XmlDeserializeObject<ContainerCharacteristics>(containerCharacteristicsPath);
         }
     }

@@ -41,8 +41,8 @@ namespace Ralsalia.Desktop.AppConvert
             svrootSoftwareHivePath = HivePathInSvRoot("software");
             svrootSystemHivePath = HivePathInSvRoot("system");
             svrootDefaultHivePath = HivePathInSvRoot("default");
-            preLayerPath = T.Self.GetPathLore().GetPath(SpecialPath.PreLayer);
-            postLayerPath = T.Self.GetPathLore().GetPath(SpecialPath.PostLayer);
+            preLayerPath = T.Self.GetPathLore().GetPath(SpecialPath.PreLayerRecordingPath);
+            postLayerPath = T.Self.GetPathLore().GetPath(SpecialPath.PostLayerRecordingPath);
         }
 
         /// <summary>
@@ -81,8 +81,8 @@ namespace Ralsalia.Desktop.AppConvert
             using (T.Self.CreateLoadedHive(tempHiveKeyName, targetHivePath))
             {
                 string sourcePath = PathUtils.FullPath(hiveKeyName, subkeyToClone);
-                using (var sourceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, sourcePath, Win32Defs.RegSAM.KEY_READ))
-                using (var targetKey = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, tempHiveKeyName, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+                using (var sourceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, sourcePath, Win32Defs.RegSAM.Read))
+                using (var targetKey = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, tempHiveKeyName, Win32Defs.RegSAM.AllAccess))
                 {
                     T.Self.MergeRegistry(sourceKey, targetKey, emptySieve, "");
                     // The lowercased file name, such as "software", picks both the pre and post
@@ -103,10 +103,10 @@ namespace Ralsalia.Desktop.AppConvert
             var postPath = PathUtils.FullPath(postLayerPath, "post-" + hiveName);
             using (T.Self.CreateLoadedHive(tempPreHiveKey, prePath))
             using (T.Self.CreateLoadedHive(tempPostHiveKey, postPath))
-            using (var sourceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, tempPreHiveKey, Win32Defs.RegSAM.KEY_READ))
-            using (var targetKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, tempPostHiveKey, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+            using (var sourceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, tempPreHiveKey, Win32Defs.RegSAM.Read))
+            using (var targetKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, tempPostHiveKey, Win32Defs.RegSAM.AllAccess))
             {
-                var sieve = T.Self.CreateHiveSieve(hiveName, HiveSieveRulesType.RegistryOnly);
+                var sieve = T.Self.CreateHiveSieve(hiveName, HiveSieveRulesType.LayerCapture);
                 // This edits the loaded post hive in place, so the post file on disk is changed by
                 // this call.
                 RegistryShears.Shear("", targetKey, sourceKey, sieve);
@@ -114,7 +114,7 @@ namespace Ralsalia.Desktop.AppConvert
             // The post hive is loaded again on its own to merge the sheared result after the pre
             // hive has been unloaded.
             using (T.Self.CreateLoadedHive(tempPostHiveKey, postPath))
-            using (var sourceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, tempPostHiveKey, Win32Defs.RegSAM.KEY_ALL_ACCESS))
+            using (var sourceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, tempPostHiveKey, Win32Defs.RegSAM.AllAccess))
             {
                 T.Self.MergeRegistry(sourceKey, target, emptySieve, "");
             }

@@ -1,0 +1,8 @@
+namespace Ralsalia.Desktop.AppConvert
+{
+    public interface IAppStackIngredientsGenerator
+    {
+        IAppStackHive CreateAppStackHive();
+        IAppStackHardLinkAndManifest CreateAppStackHardLinkAndManifest();
+    }
+}
