@@ -106,7 +106,7 @@ namespace Ralsalia.Desktop.Service {
             // It keeps the thread from being shut down twice.
             if (isPreshutdown) return;
 
-            ShutdownDesktopService(ShutdownType.ShutdownRequest);
+            ShutdownDesktopService(ShutdownType.NormalShutdown);
         }
 
         private void OnPreshutdown() {
@@ -115,7 +115,7 @@ namespace Ralsalia.Desktop.Service {
             // This must be set before CallServiceBaseShutdownLogic, which leads back into
             // OnShutdown.
             isPreshutdown = true;
-            ShutdownDesktopService(ShutdownType.PreshutdownRequest);
+            ShutdownDesktopService(ShutdownType.PreShutdown);
             CallServiceBaseShutdownLogic();
         }
 
