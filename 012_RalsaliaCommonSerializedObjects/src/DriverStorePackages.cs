@@ -2,7 +2,6 @@ using System;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Xml.Serialization;
 
 namespace Ralsalia.Common.SerializedObjects
 {
@@ -16,25 +15,18 @@ namespace Ralsalia.Common.SerializedObjects
 	[DesignerCategory("code")]
 	public class DriverStorePackages
 	{
-		[XmlAttribute]
 		public string OfflineImageAreaVolumePath { get; set; }
 
-		[XmlAttribute]
-		public string DriverStoreDllPath { get; set; }
-
-		[XmlAttribute]
 		public bool IsFutureSystem64 { get; set; }
 
-		[XmlArrayItem(IsNullable = false)]
+		public string DriverStoreDllPath { get; set; }
+
 		public SingleDriverStorePackage[] InstallPackages { get; set; }
 
-		[XmlArrayItem(IsNullable = false)]
 		public SingleDriverStorePackage[] UninstallPackages { get; set; }
 
-		[XmlArrayItem(IsNullable = false)]
 		public SingleDriverStorePackage[] PublishPackages { get; set; }
 
-		[XmlArrayItem(IsNullable = false)]
 		public SingleDriverStorePackage[] UnpublishPackages { get; set; }
 	}
 }

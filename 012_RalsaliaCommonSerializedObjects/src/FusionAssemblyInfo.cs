@@ -3,7 +3,6 @@ using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
-using System.Xml.Serialization;
 
 namespace Ralsalia.Common.SerializedObjects
 {
@@ -18,13 +17,10 @@ namespace Ralsalia.Common.SerializedObjects
 	[DesignerCategory("code")]
 	public class FusionAssemblyInfo
 	{
-		[XmlAttribute]
 		public string DisplayName { get; set; }
 
-		[XmlAttribute]
 		public string Path { get; set; }
 
-		[XmlArrayItem(IsNullable = false)]
 		public FusionInstallReference[] References { get; set; }
 
 		public override bool Equals(object obj)

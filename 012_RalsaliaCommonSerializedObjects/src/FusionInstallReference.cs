@@ -2,7 +2,6 @@ using System;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Xml.Serialization;
 
 namespace Ralsalia.Common.SerializedObjects
 {
@@ -16,18 +15,15 @@ namespace Ralsalia.Common.SerializedObjects
 	[DesignerCategory("code")]
 	public class FusionInstallReference
 	{
-		[XmlAttribute]
 		public string GuidScheme { get; set; }
 
-		[XmlAttribute]
 		public string Identifier { get; set; }
 
-		[XmlAttribute]
 		public string NonCannonicalData { get; set; }
 
 		public override string ToString()
 		{
-			return String.Format("Scheme: {0}, Id: {1}, Data: {2}", GuidScheme, Identifier, NonCannonicalData);
+			return String.Format("{{Scheme: {0}, Id: {1}, Data: {2}}}", GuidScheme, Identifier, NonCannonicalData);
 		}
 
 		public override bool Equals(object obj)

@@ -2,7 +2,6 @@ using System;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Xml.Serialization;
 
 namespace Ralsalia.Common.SerializedObjects
 {
@@ -15,10 +14,8 @@ namespace Ralsalia.Common.SerializedObjects
 	[DesignerCategory("code")]
 	public class SingleDriverStorePackage
 	{
-		[XmlAttribute]
 		public string InfPath { get; set; }
 
-		[XmlAttribute]
 		public bool IsInbox { get; set; }
 	}
 }
