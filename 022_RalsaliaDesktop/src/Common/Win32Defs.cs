@@ -17,6 +17,9 @@ namespace Ralsalia.Desktop.Common
         public static readonly IntPtr HKEY_USERS = new IntPtr(unchecked((int)0x80000003u));
         public const int ERROR_INVALID_FUNCTION = 1;
         public const uint FILE_ATTRIBUTE_ENCRYPTED = 0x4000;
+        public const uint FILE_ATTRIBUTE_DIRECTORY = 0x10;
+        public const uint FILE_ATTRIBUTE_NORMAL = 0x80;
+        public const uint FILE_ATTRIBUTE_REPARSE_POINT = 0x400;
 
         [Flags]
         public enum FILE_ACCESS : uint { FILE_GENERIC_READ = 0x120089, FILE_GENERIC_WRITE = 0x120116 }
