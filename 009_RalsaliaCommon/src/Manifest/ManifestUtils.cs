@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Ralsalia.Common.FileSystem;
 
 namespace Ralsalia.Common.Manifest
@@ -80,6 +82,60 @@ namespace Ralsalia.Common.Manifest
         public static bool IsOperationAddOrUpdate(ManifestOperation op)
         {
             return op == ManifestOperation.Add || op == ManifestOperation.Update;
+        }
+
+        public static IStreamingManifest GetBinaryStreamingManifest(IFileOpener fileOpener, string path)
+        {
+            return BinaryStreamingManifest.GetBinaryStreamingManifest(fileOpener, path);
+        }
+
+        /// <summary>
+        /// Reads the binary manifest file at the local path into an in-memory tree.
+        /// </summary>
+        public static IManifest ReadManifest(string path)
+        {
+            return ConvertManifest(GetBinaryStreamingManifest(new LocalFileOpener(), path));
+        }
+
+        /// <summary>
+        /// Writes an in-memory manifest to the local path in the binary format, replacing the file.
+        /// </summary>
+        public static void WriteManifest(IManifest manifest, string path)
+        {
+            using (var stream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite))
+            {
+                new BinaryManifestWriter().Write(manifest, stream);
+            }
+        }
+
+        /// <summary>
+        /// The node at the path, or null when the manifest holds none.
+        /// </summary>
+        public static ManifestNode GetNodeFromManifest(IStreamingManifest manifest, string path)
+        {
+            return ConvertManifest(manifest).GetNode(path);
+        }
+
+        /// <summary>
+        /// Opens files of the local file system for the manifest reader.
+        /// </summary>
+        private class LocalFileOpener : IFileOpener
+        {
+            public FileSystemId Id
+            {
+                get { return FileSystemId.Undefined; }
+            }
+
+            public IFileStream OpenFileRead(FileProperties properties)
+            {
+                return new ManagedFileStream(properties.path,
+                    new FileStream(properties.path, FileMode.Open, FileAccess.Read, FileShare.Read));
+            }
+
+            public MetaData GetMetadata(FileProperties properties)
+            {
+                throw new NotSupportedException();
+            }
         }
     }
 }
