@@ -111,7 +111,7 @@ namespace Ralsalia.Agent
                         if (result != null && !result.IsSuccess)
                         {
                             logger.DebugFormat("Gateway at {0} refused the client: {1}", endPoint, result);
-                            OnSocketDone(SocketError.Success, ServerError.GatewayAuthenticaionRequired);
+                            OnSocketDone(SocketError.Success, new GatewayAuthRequiredError(result.Message));
                             return;
                         }
                         Negotiate(authenticated, token);

@@ -12,6 +12,7 @@ namespace Ralsalia.Common
     /// </summary>
     [Serializable]
     [KnownType(typeof (NotEnoughDiskSpaceError))]
+    [KnownType(typeof (GatewayAuthRequiredError))]
     [KnownType(typeof (UserAuthenticationError))]
     [KnownType(typeof (CanceledByUserError))]
     public class ServerError : IEquatable<ServerError>
