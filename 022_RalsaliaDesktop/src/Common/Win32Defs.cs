@@ -19,6 +19,8 @@ namespace Ralsalia.Desktop.Common
         public const uint FILE_ATTRIBUTE_ENCRYPTED = 0x4000;
         public const uint FILE_ATTRIBUTE_DIRECTORY = 0x10;
         public const int CSIDL_COMMON_APPDATA = 35;
+        public const uint FILE_ATTRIBUTE_NORMAL = 0x80;
+        public const uint FILE_ATTRIBUTE_REPARSE_POINT = 0x400;
 
         [Flags]
         public enum FILE_ACCESS : uint { FILE_GENERIC_READ = 0x120089, FILE_GENERIC_WRITE = 0x120116 }
