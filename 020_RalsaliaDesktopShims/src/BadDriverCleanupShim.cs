@@ -85,7 +85,7 @@ namespace Ralsalia.Desktop.Shims
             IPreCommitReport report = new PreCommitReport();
             // Filter drivers are checked without the old machine manifest. Returning true, meaning
             // the service has errors, selects it for cleanup.
-            T.Self.ValidateService("", serviceName, loadedMergedSystemHive, loadedOrigSystemHive, (isFilter ? null : oldMachineManifest), newLocalManifest, report, ManifestAttributes.Driver);
+            T.Self.ValidateService("", serviceName, loadedMergedSystemHive, loadedOrigSystemHive, (isFilter ? null : oldMachineManifest), newLocalManifest, report, 4); // any start type, disabled included
             return report.ContainsErrors();
         }
     }

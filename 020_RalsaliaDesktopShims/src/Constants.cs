@@ -445,6 +445,14 @@ namespace Ralsalia.Desktop.Shims
         public const string MsHelpUtilExportCommand = "export";
         public const string MsHelpUtilRegisterCommand = "register";
         public const string LongProfilesFolder = "MirageLongProfiles";
+        /// <summary>
+        /// A volume name as the start of a path gives it, e.g. "C:".
+        /// </summary>
+        public const string Volume = "C:";
+        /// <summary>
+        /// Brands with their own legal notice caption resource (brand + "LegalNoticeCaption").
+        /// </summary>
+        public static readonly string[] LegalBrands = { "TrustPoint" };
         public const int MaxUserProfileFolderLength = 20;
         public const string WinlogonLegalNoticeCaption = "LegalNoticeCaption";
         public const string WinlogonLegalNoticeText = "LegalNoticeText";

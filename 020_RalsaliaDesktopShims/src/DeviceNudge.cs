@@ -32,13 +32,13 @@ public class DeviceNudge
 
 			// Devices not flagged as a failed install are left untouched, so the value is only
 			// rewritten when it changes.
-			if ((oldConfigFlags & Constants.CONFIGFLAG_FAILEDINSTALL) == 0)
+			if ((oldConfigFlags & Constants.ConfigFlagFailedInstall) == 0)
 			{
 				return;
 			}
 
 			// Only the failed-install bit is cleared; every other flag keeps its value.
-			uint newConfigFlags = unchecked(oldConfigFlags & ~Constants.CONFIGFLAG_FAILEDINSTALL);
+			uint newConfigFlags = unchecked(oldConfigFlags & ~Constants.ConfigFlagFailedInstall);
 
 			logger.InfoFormat("Cleaning failed install for {0}, old ConfigFlags {1} new ConfigFlags {2}", keyPath, oldConfigFlags, newConfigFlags);
 

@@ -42,7 +42,7 @@ public class DirectoryRally
 
 		string rallyFilePath = PathUtils.FullPath(rallyDir, PathUtils.FileName(sourcePath));
 
-		T.Self.GetWin32FileSystem().CopyFileContent(translatedPath, rallyFilePath, overwrite: true);
+		T.Self.GetWin32FileSystem().CopyFileContent(translatedPath, rallyFilePath, createTarget: true);
 	}
 
 	public DirectoryRally(string rallyDirPrefix, string path, IManifest manifest, IPathTranslator futurePathTranslator, 
@@ -191,7 +191,7 @@ public class DirectoryRally
 		string destinationFile = PathUtils.FullPath(currentDir, fileEntry.Name);
 		logger.TraceFormat("CopyFileContent from {0} to {1}", expectedPath, destinationFile);
 
-		win32FileSystem.CopyFileContent(expectedPath, destinationFile, overwrite: true);
+		win32FileSystem.CopyFileContent(expectedPath, destinationFile, createTarget: true);
 	}
 
 	public ManifestNode AxiomOfChoice(IEnumerable<ManifestNode> nodes)

@@ -360,7 +360,7 @@ public class DiskLayoutShim : IOnPreCommit, IOnStartup
 		bool terminated = T.Self.ShellExecuteTillQuit("cmd", arguments, Constants.BcdbootTimeout, out exitCode);
 		if (terminated)
 		{
-			T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.BCD_REBUILD, EventCodes.MinorCode.RUNNING_BCDBOOT_TIMED_OUT);
+			T.Self.GetEventLogger().Log(EventLogEntryType.Warning, EventCodes.MajorCode.BCD_REBUILD, EventCodes.MinorCode.RUNNING_BCDBOOT_TIMED_OUT, string.Empty);
 			return;
 		}
 

@@ -74,7 +74,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static string GetFolderPath()
         {
-            return PathUtils.FullPath(T.Self.GetSpecialFolderAsDefaultUser(System.Environment.SpecialFolder.CommonApplicationData), @"Microsoft\Crypto\RSA\S-1-5-18");
+            return PathUtils.FullPath(T.Self.GetSpecialFolderAsDefaultUser((int)System.Environment.SpecialFolder.CommonApplicationData), @"Microsoft\Crypto\RSA\S-1-5-18");
         }
 
         private static bool IsVistaOrLater()

@@ -109,7 +109,7 @@ namespace Ralsalia.Desktop.Shims
                 return false;
             }
 
-            NativeRegistryValue value = key.GetValue(Win32Defs.REG_Linkage_Export);
+            NativeRegistryValue value = key.GetValue(Constants.LinkageExportValueName);
             if (value == null)
             {
                 return false;
@@ -117,7 +117,7 @@ namespace Ralsalia.Desktop.Shims
 
             // Only a single entry qualifies. Zero entries or several entries leave the merged
             // linkage as it is.
-            string[] valueStrings = value.AsMultiString();
+            string[] valueStrings = NativeRegistryValue.AsMultiString(value);
             if (valueStrings.Length != 1)
             {
                 return false;
@@ -129,7 +129,7 @@ namespace Ralsalia.Desktop.Shims
 
         private INativeKey OpenServicesKey(string patchPrefix)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, PathUtils.FullPath(patchPrefix, Win32Defs.REG_SERVICES_KEY_SUBPATH), Win32Defs.RegSAM.Read);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, PathUtils.FullPath(patchPrefix, Constants.ServicesSuffix), Win32Defs.RegSAM.Read);
         }
 
         private void CloneLinkage(string serviceName)
@@ -144,7 +144,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static string ServiceLinkageKeySuffix(string serviceName)
         {
-            return PathUtils.FullPath(Win32Defs.REG_SERVICES_KEY_SUBPATH, serviceName, Win32Defs.REG_Linkage);
+            return PathUtils.FullPath(Constants.ServicesSuffix, serviceName, Constants.LinkageKeyName);
         }
 
         private INativeKey OpenBiLinkageKey(string serviceName)
@@ -171,7 +171,7 @@ namespace Ralsalia.Desktop.Shims
         
         private bool IsSystemHive(string path)
         {
-            return path.EndsWith(Win32Defs.SYSTEM_HIVE_SUFFIX, StringComparison.OrdinalIgnoreCase);
+            return path.EndsWith(Constants.SystemHiveSuffix, StringComparison.OrdinalIgnoreCase);
         }
 
         private void CloneServiceLinkageKeysFromPatch()

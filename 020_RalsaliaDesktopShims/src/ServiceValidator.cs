@@ -95,7 +95,7 @@ namespace Ralsalia.Desktop.Shims
 
         bool IsUserModeService(INativeKey serviceKey)
         {
-            NativeRegistryValue value = serviceKey.GetValue(Win32Defs.REG_SERVICE_TYPE);
+            NativeRegistryValue value = serviceKey.GetValue(Constants.TypeValue);
             // A missing or short Type value counts as a driver, so the service still gets
             // validated rather than skipped.
             if (value == null || value.data == null || value.dataSize < 4)
@@ -103,20 +103,20 @@ namespace Ralsalia.Desktop.Shims
                 return false;
             }
 
-            uint serviceType = value.AsDword();
+            uint serviceType = NativeRegistryValue.AsDword(value);
             return ((serviceType & UserModeServiceTypeMask) != 0);
         }
 
         void ValidateStartValue(INativeKey serviceKey)
         {
-            NativeRegistryValue value = serviceKey.GetValue(Win32Defs.REG_SERVICE_START);
+            NativeRegistryValue value = serviceKey.GetValue(Constants.StartValue);
             if (value == null || value.dataSize < 4)
             {
                 ReportNoStartValueError();
                 return;
             }
 
-            uint startValue = value.AsDword();
+            uint startValue = NativeRegistryValue.AsDword(value);
             // The start values compare numerically, from Boot (0) up to Disabled (4). With a
             // maximum of 3, a value of 4 is reported as disabled.
             if (startValue > maxServiceStartType)
@@ -254,8 +254,8 @@ namespace Ralsalia.Desktop.Shims
 
         string GetImagePath(INativeKey serviceKey)
         {
-            NativeRegistryValue value = serviceKey.GetValue(Win32Defs.REG_SERVICE_IMAGE_PATH);
-            string imagePath = value.AsString();
+            NativeRegistryValue value = serviceKey.GetValue(Constants.ImagePathValue);
+            string imagePath = NativeRegistryValue.AsString(value);
             // An image path that is absent or shorter than two characters falls back to the
             // default drivers\<service>.sys under the future system directory.
             if (imagePath == null || imagePath.Length < 2)
@@ -279,7 +279,7 @@ namespace Ralsalia.Desktop.Shims
         string DefaultImagePath()
         {
             string systemDirName = T.Self.GetFutureSystem().SystemDirectory;
-            return string.Format(@"{0}\{1}\{2}.{3}", systemDirName, Constants.DriversDirectory, serviceName, Constants.SysFileExtension);
+            return string.Format(@"{0}\{1}\{2}.{3}", systemDirName, Constants.DriversFolder, serviceName, Constants.DriverFileExtension);
         }
 
         // Report functions
@@ -361,7 +361,7 @@ namespace Ralsalia.Desktop.Shims
         {
             // This reads CurrentControlSet, not the loaded hive, so it reflects the running
             // machine and not the image.
-            string keyName = PathUtils.FullPath(Constants.CurrentControlSet, @"\Services", serviceName, @"Enum");
+            string keyName = PathUtils.FullPath(Constants.LocalSystemWithCtrlSetHivePrefix, @"\Services", serviceName, @"Enum");
             using (INativeKey enumKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyName, Win32Defs.RegSAM.Read))
             {
                 if (enumKey != null)

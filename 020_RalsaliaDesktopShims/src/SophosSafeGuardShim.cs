@@ -297,12 +297,12 @@ namespace Ralsalia.Desktop.Shims
 		
 		/// <summary>
 		/// The given code chooses the message text, but the numeric code is always
-		/// SHIM_SOPHOS_INTERNAL_FAILURE.
+		/// SOPHOS_SAFEGUARD_SHIM_FAILED.
 		/// </summary>
 		private void ReportError(DesktopMessageCode code)
 		{
 			commitParameters.Report.ReportError(
-				(uint)DesktopMessageCode.SOPHOS_SAFEGUARD_SHIM_FAILED,
+				DesktopMessageCode.SOPHOS_SAFEGUARD_SHIM_FAILED,
 				Ralsalia.Common.Resources.EventCode.GetDesktopMessage((long)code));
 		}
 		

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ralsalia.Common;
+using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Logger;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Service;
@@ -68,9 +69,9 @@ namespace Ralsalia.Desktop.Shims
         {
             IFutureSystem system = T.Self.GetFutureSystem();
             dllCacheDir = PathUtils.FullPath(
-                system.SystemDirectory, Constants.DllCacheDirectory);
+                system.SystemDirectory, Constants.DllCacheFolder);
             driversDir = PathUtils.FullPath(
-                system.SystemDirectory, Constants.DriversDirectory);
+                system.SystemDirectory, Constants.DriversFolder);
         }
 
         public void PurgeFiles(IPivotDrafter pivotDrafter)

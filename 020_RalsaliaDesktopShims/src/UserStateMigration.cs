@@ -36,11 +36,11 @@ namespace Ralsalia.Desktop.Shims
             string systemVolume = GetSystemVolume(); // e.g. "C:"
             SetupProgressToken(report);
             windowsOldProfilesPath = PathUtils.FullPath(
-                systemVolume, Constants.WindowsOldDirectory,
+                systemVolume, Constants.WindowsOldFolder,
                 PathUtils.PathWithoutVolume(cvdProfilesPath));
             longProfilesPath = PathUtils.FullPath(systemVolume, 
-                Constants.WindowsOldDirectory,
-                Constants.LongProfilesDirectory);
+                Constants.WindowsOldFolder,
+                Constants.LongProfilesFolder);
         }
 
         private void SetupProgressToken(IStartupReport report)
@@ -84,23 +84,23 @@ namespace Ralsalia.Desktop.Shims
         private void ClearRunUsmtFlag()
         {
             IVolatileConfiguration vconfig = T.Self.GetVolatileConfiguration();
-            vconfig.SetBoolValue(Constants.WinOsMigrationRunUsmt, false);
-            vconfig.SetBoolValue(Constants.UsmtRetryAlreadyRequested, false);
+            vconfig.SetBoolValue(VolatileConfigurationKeys.WinOsMigrationRunUsmt, false);
+            vconfig.SetBoolValue(VolatileConfigurationKeys.UsmtRetryAlreadyRequested, false);
         }
 
         private void RunUsmt()
         {
             string executable = PathUtils.FullPath(
                 PathUtils.DirName(T.Self.MyExecutablePath()), 
-                Constants.UsmtScriptFile);
+                Constants.UsmtScriptName);
 
-            T.Self.SetEnvironmentVariable(Constants.CommitOperationEnv, 
+            T.Self.SetEnvironmentVariable(Service.Constants.MirageCommitOperationEnvironmentVarName, 
                 T.Self.GetContainer().NextCommitOperation.ToString());
 
             int exitCode = -1;
             bool stuck = T.Self.ShellExecuteTillQuitWithPoll(executable,
                 String.Empty,
-                Timeout(Constants.UsmtScriptTimeoutConfiguration),
+                Timeout(Ralsalia.Common.DesktopConfiguration.ConfigurationKeys.UsmtScriptTimeoutInSeconds),
                 UpdateUsmtProgress,
                 new TimeSpan(5 * TimeSpan.TicksPerSecond),
                 out exitCode);
@@ -124,7 +124,7 @@ namespace Ralsalia.Desktop.Shims
             T.Self.GetQuitEvent().WaitOnQuitEvent(Constants.UsmtWaitOnQuitTimeout);
 
             IVolatileConfiguration vconfig = T.Self.GetVolatileConfiguration();
-            bool retried = vconfig.GetBoolValue(Constants.UsmtRetryAlreadyRequested, false);
+            bool retried = vconfig.GetBoolValue(VolatileConfigurationKeys.UsmtRetryAlreadyRequested, false);
             // Only one retry is requested. A second failure is logged and migration continues with
             // the flags cleared.
             if (retried)
@@ -133,7 +133,7 @@ namespace Ralsalia.Desktop.Shims
                 return;
             }
 
-            vconfig.SetBoolValue(Constants.UsmtRetryAlreadyRequested, true);
+            vconfig.SetBoolValue(VolatileConfigurationKeys.UsmtRetryAlreadyRequested, true);
             throw new ShimActionRequiredException(EventCodes.MajorCode.RUNNING_USMT_FAILED,
                 EventCodes.MinorCode.RUNNING_USMT_FAILED_RANGE,
                 RebootRequestType.Migration);
@@ -194,7 +194,7 @@ namespace Ralsalia.Desktop.Shims
 
         private static string GetUsmtResultLogString()
         {
-            string logFileName = PathUtils.FullPath(T.Self.GetSystemTempPath(), Constants.UsmtResultLogFile);
+            string logFileName = PathUtils.FullPath(T.Self.GetSystemTempPath(), Constants.UsmtResultLogFileName);
             // Every share mode is allowed so the log can still be read while another process holds
             // it open.
             using (var reader = T.Self.CreateBinaryStreamReader(logFileName, ShareOnAll()))
@@ -233,7 +233,7 @@ namespace Ralsalia.Desktop.Shims
             // Only directories whose names reach the length threshold count as long profiles.
             // Files are never moved.
             return (entry.dwFileAttributes & Win32Defs.FILE_ATTRIBUTE_DIRECTORY) == Win32Defs.FILE_ATTRIBUTE_DIRECTORY &&
-                    entry.cFileName.Length >= Constants.LongProfileNameLengthThreshold;
+                    entry.cFileName.Length >= Constants.MaxUserProfileFolderLength;
         }
     }
 }

@@ -31,7 +31,7 @@ namespace Ralsalia.Desktop.Shims
 
         public void OnValueVisited(string keyPath, NativeRegistryValue value)
         {
-            if (value.type != Win32Defs.REG_SZ)
+            if (value.type != Common.Constants.REG_SZ)
             {
                 return;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Service;

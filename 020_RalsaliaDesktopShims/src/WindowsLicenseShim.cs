@@ -292,7 +292,7 @@ namespace Ralsalia.Desktop.Shims
                 keyPath,
                 Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.EnumerateSubKeys |
                 Win32Defs.RegSAM.Notify | Win32Defs.RegSAM.ReadControl))
-                return key.GetValue(value).AsString();
+                return NativeRegistryValue.AsString(key.GetValue(value));
         }
 
         private bool IsFutureXp()

@@ -92,7 +92,7 @@ namespace Ralsalia.Desktop.Shims
                        Win32Defs.RegSAM.AllAccess))
             {
                 NativeRegistryValue value = key.GetValue("Autorecover MOFs");
-                return value.AsMultiString();
+                return NativeRegistryValue.AsMultiString(value);
             }
         }
 
