@@ -1,6 +1,8 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
+using Ralsalia.Common;
+using Ralsalia.Common.SerializedObjects;
 
 namespace Ralsalia.Desktop.Notification
 {
@@ -11,6 +13,21 @@ namespace Ralsalia.Desktop.Notification
     {
         public void GenerateTempUserWallpaper(string wallpaperPath, string text)
         {
+            Generate(wallpaperPath, text, ImageFormat.Jpeg);
+        }
+
+        /// <summary>
+        /// The logon screen image with the message, in wallpaperDir: logon.bmp for XP, otherwise the
+        /// OEM logon background backgroundDefault.jpg.
+        /// </summary>
+        public void GenerateLogonWallpapers(string wallpaperDir, OSVersion osVersion, string text)
+        {
+            bool xp = osVersion == OSVersion.XP;
+            Generate(PathUtils.FullPath(wallpaperDir, xp ? "logon.bmp" : "backgroundDefault.jpg"), text, xp ? ImageFormat.Bmp : ImageFormat.Jpeg);
+        }
+
+        private static void Generate(string wallpaperPath, string text, ImageFormat imageFormat)
+        {
             Rectangle bounds = Screen.PrimaryScreen.Bounds;
             using (var bitmap = new Bitmap(bounds.Width, bounds.Height))
             using (Graphics graphics = Graphics.FromImage(bitmap))
@@ -19,7 +36,7 @@ namespace Ralsalia.Desktop.Notification
             {
                 graphics.Clear(Color.Black);
                 graphics.DrawString(text, font, Brushes.White, new RectangleF(0, 0, bounds.Width, bounds.Height), format);
-                bitmap.Save(wallpaperPath, ImageFormat.Jpeg);
+                bitmap.Save(wallpaperPath, imageFormat);
             }
         }
     }
