@@ -76,6 +76,14 @@ namespace Ralsalia.Desktop.Shims
             // than returning null.
             self = theWorld;
         }
+
+        /// <summary>
+        /// The desktop service's world, to which Real forwards what the service itself provides.
+        /// </summary>
+        public static global::Ralsalia.Desktop.T GetWorld()
+        {
+            return global::Ralsalia.Desktop.T.GetWorld();
+        }
         #endregion
 
         #region Driver
