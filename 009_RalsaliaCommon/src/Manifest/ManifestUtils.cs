@@ -70,6 +70,14 @@ namespace Ralsalia.Common.Manifest
         }
 
         /// <summary>
+        /// The node at the absolute path, or null when the manifest has none there.
+        /// </summary>
+        public static ManifestNode GetNodeFromManifest(IStreamingManifest manifest, string path)
+        {
+            return ConvertManifest(manifest).GetNode(path);
+        }
+
+        /// <summary>
         /// Writes the manifest to the path in the binary format, node by node.
         /// </summary>
         public static void WriteManifest(IStreamingManifest manifest, IFileCreator fileCreator, string path)
