@@ -113,7 +113,7 @@ namespace Management.Wpf {
             foreach(SingleCharacteristic names in characteristics) {
                 // The prefix check uses StartsWith with its default culture-sensitive comparison,
                 // while the suffix check is case-sensitive.
-                if(names.Name.StartsWith(prefix[name]) && StringUtils.EndsWithCaseSensitive(names.Name, suffix[name])) {
+                if(names.Name.StartsWith(prefix[name]) && names.Name.EndsWith(suffix[name], StringComparison.Ordinal)) {
                     String element = names.Value;
                     return Parse(name, element);
                 }
@@ -132,7 +132,7 @@ namespace Management.Wpf {
 	            return elements;
             }
             foreach(SingleCharacteristic names in characteristics) {
-                if(names.Name.StartsWith(prefix[name]) && StringUtils.EndsWithCaseSensitive(names.Name, suffix[name])) {
+                if(names.Name.StartsWith(prefix[name]) && names.Name.EndsWith(suffix[name], StringComparison.Ordinal)) {
                     String element = names.Value;
                     elements.Add(Parse(name, element));
                         

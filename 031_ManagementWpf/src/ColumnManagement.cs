@@ -260,7 +260,7 @@ namespace Management.Wpf
                     column.CellTemplate = InitIconTemplate( columnInfo );
                     break;
 
-                case ColumnType.IconText:
+                case ColumnType.IconWithText:
                     column.CellTemplate = InitIconWithTextTemplate( columnInfo );
                     break;
 
@@ -420,12 +420,12 @@ namespace Management.Wpf
             {
                 // A new column always starts ascending. Only a second click on the same column
                 // while it is ascending switches to descending.
-                ElementsOrder sortOrder = ElementsOrder.Ascending;
+                ElementsOrder sortOrder = ElementsOrder.ASCENDING;
 
                 if ( this.currentSortColumn == column && 
-                    this.currentAdorner.Direction == ElementsOrder.Ascending )
+                    this.currentAdorner.Direction == ElementsOrder.ASCENDING )
                 {
-                    sortOrder = ElementsOrder.Descending;
+                    sortOrder = ElementsOrder.DESCENDING;
                 }
 
                 // The arrow is updated before listeners are told, so it shows the new order even
@@ -791,7 +791,7 @@ namespace Management.Wpf
             // header 25 high gives y = (25 - 5) / 2 = 10.
             drawingContext.PushTransform( new System.Windows.Media.TranslateTransform( this.AdornedElement.RenderSize.Width - 15,
                 ( this.AdornedElement.RenderSize.Height - 5 ) / 2 ) );
-            drawingContext.DrawGeometry( System.Windows.Media.Brushes.Black, null, this.Direction == ElementsOrder.Ascending ? ascGeometry : descGeometry );
+            drawingContext.DrawGeometry( System.Windows.Media.Brushes.Black, null, this.Direction == ElementsOrder.ASCENDING ? ascGeometry : descGeometry );
             drawingContext.Pop();
         }
     }

@@ -20,9 +20,9 @@ namespace Management.Wpf {
             // The direct cast throws on null or on any other type, so this converter must only be
             // bound to PotentinalBranchReflectorInfo items.
             PotentinalBranchReflectorInfo info = (PotentinalBranchReflectorInfo) value;
-            // Attributes is read as a ContainerState; only BROUGHT counts as connected, every
+            // Attributes is read as a ContainerState; only Connected counts as connected, every
             // other state is shown as disconnected.
-            if(((ContainerState) info.Attributes).Equals(ContainerState.BROUGHT)) {
+            if(((ContainerState) info.Attributes).Equals(ContainerState.Connected)) {
                 // Any nonzero State is treated as suspended, so the icon has four combinations:
                 // connected or not, each with or without suspension.
                 if(info.State != 0) {

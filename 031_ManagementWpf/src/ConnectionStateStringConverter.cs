@@ -26,7 +26,7 @@ namespace Management.Wpf {
             String result;
             // The connected and disconnected tests must stay in step with ConnectionStateConverter
             // so the text matches the icon.
-            if(((ContainerState) info.Attributes).Equals(ContainerState.BROUGHT)) {
+            if(((ContainerState) info.Attributes).Equals(ContainerState.Connected)) {
                 result = ManagementStrings.Connected();
                 if(info.State != 0) {
                     // A nonzero State appends the suspended word after a space, for example

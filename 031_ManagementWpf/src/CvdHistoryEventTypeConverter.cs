@@ -34,9 +34,9 @@ namespace Management.Wpf {
                         return ManagementStrings.TransactionStart();
                     case CvdHistoryEventType.TRANSACTION_END:
                         return ManagementStrings.TransactionEnd();
-                    case CvdHistoryEventType.ALARM_OPENED:
+                    case CvdHistoryEventType.ALARM_START:
                         return ManagementStrings.AlarmOpened();
-                    case CvdHistoryEventType.ALARM_CLOSED:
+                    case CvdHistoryEventType.ALARM_END:
                         return ManagementStrings.AlarmClosed();
                 }
             }
