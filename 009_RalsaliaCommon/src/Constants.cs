@@ -80,6 +80,20 @@ namespace Ralsalia.Common
         public static readonly SerializedObjects.TaskId TaskIdInvisibleTask = new SerializedObjects.TaskId(-1);
 
         /// <summary>
+        /// The policy configuration entries that each of the policy window's options sets.
+        /// </summary>
+        public static readonly System.Collections.Generic.IDictionary<string, string> HorizonViewPolicyConfiguration =
+            new System.Collections.Generic.Dictionary<string, string> { { ConfigEnvironments.ConfigParameter.OptimizedForHorizonView, "true" } };
+        public static readonly System.Collections.Generic.IDictionary<string, string> ImageManagementOnlyPolicyConfiguration =
+            new System.Collections.Generic.Dictionary<string, string> { { ConfigEnvironments.ConfigParameter.DesktopDataProtectionEnabled, "false" } };
+        public static readonly System.Collections.Generic.IDictionary<string, string> OptimizedForLanPolicyConfiguration =
+            new System.Collections.Generic.Dictionary<string, string> { { ConfigEnvironments.ConfigParameter.NetThrottlingEnabled, "false" } };
+        public static readonly System.Collections.Generic.IDictionary<string, string> NoClientThrottlingPolicyConfiguration =
+            new System.Collections.Generic.Dictionary<string, string> { { ConfigEnvironments.ConfigParameter.DesktopThrottlingMode, "0" } };
+        public static readonly System.Collections.Generic.IDictionary<string, string> HideBalloonsPolicyConfiguration =
+            new System.Collections.Generic.Dictionary<string, string> { { ConfigEnvironments.ConfigParameter.ShowBalloons, "false" } };
+
+        /// <summary>
         /// Where the management server keeps its local MongoDB files unless told otherwise.
         /// </summary>
         public const string DefaultMongoDbLocalFolder = @"C:\Program Files\Ralsalia\Mirage Management Server\MongoDB";
