@@ -35,7 +35,7 @@ namespace Management.Wpf
             TB_Open_Time.Text = info.OpenTime.ToLocalTime().ToString();
             // An alarm that is still open has no close time and shows an empty field.
             TB_Close_Time.Text = info.CloseTime == null ? string.Empty : info.CloseTime.Value.ToLocalTime().ToString();
-            TB_Type.Text = new DisplayEnum.AlarmTypeStringEnum{CodeValue = info.AlarmType}.DisplayStringValue;
+            TB_Type.Text = new Ralsalia.Management.Common.DisplayEnum.AlarmTypeStringEnum{CodeValue = info.AlarmType}.DisplayStringValue;
             TB_Long.Text = info.Details;
 
             // Description is always shown, even when empty.

@@ -29,11 +29,11 @@ namespace Management.Wpf {
         public int Compare(object x, object y) {
             // Items that are not BaseImageInfo cause an InvalidCastException here. Equal names are
             // ordered by the string form of the version.
-            int first = StringUtils.CompareCaseSensitive(((BaseImageInfo)x).Name, ((BaseImageInfo)y).Name);
+            int first = string.CompareOrdinal(((BaseImageInfo)x).Name, ((BaseImageInfo)y).Name);
             if (first != 0) {
                 return first;
             }
-            return StringUtils.CompareCaseSensitive(((BaseImageInfo)x).BiIdentifier.Version.ToString(), ((BaseImageInfo)y).BiIdentifier.Version.ToString());
+            return string.CompareOrdinal(((BaseImageInfo)x).BiIdentifier.Version.ToString(), ((BaseImageInfo)y).BiIdentifier.Version.ToString());
         }
     }
 }

@@ -138,13 +138,13 @@ namespace Management.Wpf
 
             switch (location)
             {
-                case BIAssignmentWindowCounterLocations.TotalPanel:
+                case BIAssignmentWindowCounterLocations.Total:
                     CountFiltersTotalPanel.Children.Add(stackPanel);
                     break;
-                case BIAssignmentWindowCounterLocations.InProgressPanel:
+                case BIAssignmentWindowCounterLocations.InProgress:
                     CountFiltersInProgressPanel.Children.Add(stackPanel);
                     break;
-                case BIAssignmentWindowCounterLocations.FinalStatePanel:
+                case BIAssignmentWindowCounterLocations.Completed:
                     CountFiltersFinalStatePanel.Children.Add(stackPanel);
                     break;
             }

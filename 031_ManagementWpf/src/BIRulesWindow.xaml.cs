@@ -406,7 +406,7 @@ namespace Management.Wpf
 			{
 				// View mode disables the text boxes, every list button, Import and OK, then
 				// returns before OK can be re-enabled.
-				if (mode == BiRulesWindowMode.View)
+				if (mode == BiRulesWindowMode.Show)
 				{
 					SetViewOnlyMode();
 					return;

@@ -182,10 +182,10 @@ namespace Management.Wpf
                 "migrations and user data restores";     
             switch (status)
             {
-                case UsmtState.NoServiceVolume:
+                case UsmtState.StorageUnavailable:
                     return String.Format("USMT for {0} {1} could not be detected. The service volume is unavailable",
                         osFlow, actionName);
-                case UsmtState.NoImport:
+                case UsmtState.Missing:
                     return String.Format("USMT for {0} {1} is not available (Import {2})", 
                         osFlow, actionName, suggestedVersion);
                 case UsmtState.Imported:
@@ -514,7 +514,7 @@ namespace Management.Wpf
         /// </summary>
         public bool ToCheckBox(string s)
         {
-            return s.EqualsIgnoreCase("true");
+            return StringUtils.EqualsIgnoreCase(s, "true");
         }
 
         public string ToString(bool? checkbox)

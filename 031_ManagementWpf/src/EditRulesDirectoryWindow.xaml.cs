@@ -21,7 +21,7 @@ namespace Management.Wpf
         {
             // A null, empty or "UnpEP"-free name makes an include rule; any name containing
             // "UnpEP" makes an exclude rule, which picks the validator used on OK.
-            ruleType = (string.IsNullOrEmpty(name) || !name.Contains("UnpEP")) ? RuleDirectoryType.UnprotectedInclude : RuleDirectoryType.Exclude;
+            ruleType = (string.IsNullOrEmpty(name) || !name.Contains("UnpEP")) ? RuleDirectoryType.UnprotectedInclude : RuleDirectoryType.UnprotectedExclude;
             // InitializeComponent must run first, because every control used below is created by
             // it.
             InitializeComponent();
@@ -185,7 +185,7 @@ namespace Management.Wpf
             {
                 validationError = PolicyWizardHelper.ValidateIncludeRule(rulesDirectory);
             }
-            if(ruleType == RuleDirectoryType.Exclude)
+            if(ruleType == RuleDirectoryType.UnprotectedExclude)
             {
                 validationError = PolicyWizardHelper.ValidateExcludeRule(rulesDirectory);
             }

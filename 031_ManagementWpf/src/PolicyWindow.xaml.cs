@@ -127,11 +127,11 @@ namespace Management.Wpf
 
             customConfig = desktopPolicy.Configuration;
 
-            OptimizeForView.IsChecked = customConfig.Config.MatchesConfigurationSet(Constants.HorizonViewPolicyConfiguration);
-            ImageManagementOnly.IsChecked = customConfig.Config.MatchesConfigurationSet(Constants.ImageManagementOnlyPolicyConfiguration);
-            OptimizeForLan.IsChecked = customConfig.Config.MatchesConfigurationSet(Constants.OptimizedForLanPolicyConfiguration);
-            DisableClientThrottling.IsChecked = customConfig.Config.MatchesConfigurationSet(Constants.NoClientThrottlingPolicyConfiguration);
-            HideBalloons.IsChecked = customConfig.Config.MatchesConfigurationSet(Constants.HideBalloonsPolicyConfiguration);
+            OptimizeForView.IsChecked = ConfigUtils.MatchesConfigurationSet(customConfig.Config, Constants.HorizonViewPolicyConfiguration);
+            ImageManagementOnly.IsChecked = ConfigUtils.MatchesConfigurationSet(customConfig.Config, Constants.ImageManagementOnlyPolicyConfiguration);
+            OptimizeForLan.IsChecked = ConfigUtils.MatchesConfigurationSet(customConfig.Config, Constants.OptimizedForLanPolicyConfiguration);
+            DisableClientThrottling.IsChecked = ConfigUtils.MatchesConfigurationSet(customConfig.Config, Constants.NoClientThrottlingPolicyConfiguration);
+            HideBalloons.IsChecked = ConfigUtils.MatchesConfigurationSet(customConfig.Config, Constants.HideBalloonsPolicyConfiguration);
 
             UnprotectedIncludeListContainer.DataContext = PolicyWizardHelper.InitDataList(desktopPolicy.UnprotectedArea.IncludeList);
             UnprotectedExcludeListContainer.DataContext = PolicyWizardHelper.InitDataList(desktopPolicy.UnprotectedArea.ExcludeList);
@@ -237,13 +237,13 @@ namespace Management.Wpf
             };
             // Starts from the loaded configuration entries, or from an empty map when no
             // configuration was loaded.
-            var configMap = customConfig != null && customConfig.Config != null ? customConfig.Config.ToConfigEntryMap() : new Dictionary<string, string>();
+            var configMap = customConfig != null && customConfig.Config != null ? ConfigUtils.ToConfigEntryMap(customConfig.Config) : new Dictionary<string, string>();
 
             // Only sets whose checkbox was toggled are merged, so configuration entries loaded
             // with the policy and not shown as a checkbox are carried over unchanged.
             if (optimizeForViewChanged)
             {
-                configMap.ConditionalConfigMerge(Constants.HorizonViewPolicyConfiguration, OptimizeForView.IsChecked.Value);
+                ConfigUtils.ConditionalConfigMerge(configMap, Constants.HorizonViewPolicyConfiguration, OptimizeForView.IsChecked.Value);
             }
 
             // When Horizon View was just switched on, the other three option sets are left as they
@@ -253,23 +253,23 @@ namespace Management.Wpf
             {
                 if (optimizeForViewChanged || imageManagementOnlyChanged)
                 {
-                    configMap.ConditionalConfigMerge(Constants.ImageManagementOnlyPolicyConfiguration, ImageManagementOnly.IsChecked.Value);
+                    ConfigUtils.ConditionalConfigMerge(configMap, Constants.ImageManagementOnlyPolicyConfiguration, ImageManagementOnly.IsChecked.Value);
                 }
 
                 if (optimizeForViewChanged || optimizeForLanChanged)
                 {
-                    configMap.ConditionalConfigMerge(Constants.OptimizedForLanPolicyConfiguration, OptimizeForLan.IsChecked.Value);
+                    ConfigUtils.ConditionalConfigMerge(configMap, Constants.OptimizedForLanPolicyConfiguration, OptimizeForLan.IsChecked.Value);
                 }
 
                 if (optimizeForViewChanged || disableClientThrottlingChanged)
                 {
-                    configMap.ConditionalConfigMerge(Constants.NoClientThrottlingPolicyConfiguration, DisableClientThrottling.IsChecked.Value);
+                    ConfigUtils.ConditionalConfigMerge(configMap, Constants.NoClientThrottlingPolicyConfiguration, DisableClientThrottling.IsChecked.Value);
                 }
             }
 
             if (hideBalloonsChanged)
             {
-                configMap.ConditionalConfigMerge(Constants.HideBalloonsPolicyConfiguration, HideBalloons.IsChecked.Value);
+                ConfigUtils.ConditionalConfigMerge(configMap, Constants.HideBalloonsPolicyConfiguration, HideBalloons.IsChecked.Value);
             }
 
             configuration.Config = configMap.ToConfigTypeArray();
@@ -306,7 +306,7 @@ namespace Management.Wpf
                 // An edit with content changes asks whether to save as latest Major.(Minor+1) or
                 // (Major+1).0; with latest 3.4 the choices are 3.5 and 4.0. Changes to name or
                 // description alone keep savedPolicyVersion unset.
-                if (mode == PolicyWindowMode.EDIT && contentChanged)
+                if (mode == PolicyWindowMode.Edit && contentChanged)
                 {
                     var dotMinorMajor = new ImageVersion(latestVersion.Major, latestVersion.Minor + 1);
                     var dotZeroMajor = new ImageVersion(latestVersion.Major + 1, 0);
@@ -319,7 +319,7 @@ namespace Management.Wpf
                     }
                     savedPolicyVersion = saveDlg.AsMajor ? dotZeroMajor : dotMinorMajor;
                 }
-                else if (mode == PolicyWindowMode.ADD)
+                else if (mode == PolicyWindowMode.Add)
                 {
                     savedPolicyVersion = ImageVersion.DefaultVersion;
                 }
@@ -464,7 +464,7 @@ namespace Management.Wpf
             if (okButton != null)
             {
                 // In view-only mode everything is disabled and the option rules below are skipped.
-                if (mode == PolicyWindowMode.VIEWONLY)
+                if (mode == PolicyWindowMode.Show)
                 {
                     SetViewOnlyMode();
                     return;
@@ -623,7 +623,7 @@ namespace Management.Wpf
                     {
                         return;
                     }
-                    var desktopPolicy = policyFileDetails.XmlDeserializeFromString<DesktopPolicy>();
+                    var desktopPolicy = XmlUtils.XmlDeserializeFromString<DesktopPolicy>(policyFileDetails);
 
                     //in mirage - volumes are not saved in the serialized desktopPolicy
                     //but rather saved separatly in a volumes file
@@ -664,7 +664,7 @@ namespace Management.Wpf
             // here.
             ValidateButtonsAndComponents();
 
-            if (mode == PolicyWindowMode.ADD)
+            if (mode == PolicyWindowMode.Add)
             {
                 Title = ManagementStrings.AddCvdPolicy();
                 MirageResourceDictionary.SetWindowTitle(GetTemplateChild, ManagementStrings.AddCvdPolicy());

@@ -54,7 +54,7 @@ namespace Management.Wpf
             DisableRestoreOptionsIfNeeded();
 
             // Setting strings messages depend on mode.
-            if (mode.Equals(RebaseWizardMode.Restore))
+            if (mode.Equals(RebaseWizardMode.HW))
             {
                 OverwriteTargetBut.Content = Strings.ResourceManager.GetString("HW_Overwrite_Target_With_CVD");
                 KeepTargetBut.Content = Strings.ResourceManager.GetString("HW_Keep_Target_Windows_Image");
@@ -105,13 +105,13 @@ namespace Management.Wpf
         {
             get
             {
-                // With no button checked this falls through to RebaseKeepUsersOnly, so that value
+                // With no button checked this falls through to BILessUOnly, so that value
                 // is also what callers get when nothing is selected.
                 if (OverwriteTargetBut.IsChecked == true)
-                    return RestoreOption.Restore;
+                    return RestoreOption.Overwrite;
                 if (KeepTargetBut.IsChecked == true)
-                    return RestoreOption.Rebase;
-                return RestoreOption.RebaseKeepUsersOnly;
+                    return RestoreOption.BILess;
+                return RestoreOption.BILessUOnly;
             }
         }
 

@@ -23,12 +23,12 @@ namespace Management.Wpf
             {
                 // Check only is selected by default in the XAML.
                 if (CheckOnlyBut.IsChecked.HasValue && CheckOnlyBut.IsChecked.Value)
-                    return CvdIntegrityMode.Check;
+                    return CvdIntegrityMode.CheckOnly;
                 if (FixForRestoreBut.IsChecked.HasValue && FixForRestoreBut.IsChecked.Value)
-                    return CvdIntegrityMode.FixContainer;
+                    return CvdIntegrityMode.FixForRestore;
 
                 // Reached for Fix for upload, and also when no button is checked.
-                return CvdIntegrityMode.Fix;
+                return CvdIntegrityMode.FixForUpload;
             }
         }
     }

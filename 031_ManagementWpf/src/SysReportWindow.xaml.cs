@@ -196,7 +196,7 @@ namespace Management.Wpf
             {
                 if (logRadio.IsChecked == true)
                 {
-                    return SysreportType.ErrorLog;
+                    return SysreportType.Logs;
                 }
 
                 // Anything that is neither error logs nor medium counts as full.
@@ -208,7 +208,7 @@ namespace Management.Wpf
         {
             get    
             {
-                return choiceDestinationShare.IsChecked != true ? SysreportDestinationType.FTP : SysreportDestinationType.Share;
+                return choiceDestinationShare.IsChecked != true ? SysreportDestinationType.Ftp : SysreportDestinationType.Share;
             }
         }
 

@@ -44,20 +44,20 @@ namespace Management.Wpf
                 // box empty rather than showing a default date.
                 this.TB_StartTime.Text = transEvent.StartTime.ToLocalTime().ToString();
                 this.TB_EndTime.Text = transEvent.EndTime.HasValue ? transEvent.EndTime.Value.ToLocalTime().ToString() : String.Empty;
-                this.TB_ActualSize.Text = ByteUtil.GetDisplayBytes(transEvent.ActualSize);
-                this.TB_TotalSize.Text = ByteUtil.GetDisplayBytes(transEvent.TotalSize);
+                this.TB_ActualSize.Text = ByteUtil.GetDisplayBytesString(transEvent.ActualSize);
+                this.TB_TotalSize.Text = ByteUtil.GetDisplayBytesString(transEvent.TotalSize);
                 this.TB_Status.Text = transStatusDisplayEnum.ToString((int)(byte)transEvent.Status.ErrorCode);
                 // The percentage gets two decimals, so 12.3456 shows as "12.35%"; a missing value
                 // shows nothing.
                 this.TB_Savings.Text = !transEvent.SavingPercentage.HasValue ? String.Empty :
                     String.Format("{0:0.00}%", transEvent.SavingPercentage);
-                this.TB_ReflectorTransferSize.Text = ByteUtil.GetDisplayBytes(transEvent.ReflectorActualTransferSize);
+                this.TB_ReflectorTransferSize.Text = ByteUtil.GetDisplayBytesString(transEvent.ReflectorActualTransferSize);
                 this.TB_TotalFiles.Text = transEvent.TotalFileCount.ToString();
                 this.TB_PostDedupFiles.Text = transEvent.PostDedupFileCount.ToString();
-                this.TB_PreLz.Text = ByteUtil.GetDisplayBytes(transEvent.PreLzTransferSize);
+                this.TB_PreLz.Text = ByteUtil.GetDisplayBytesString(transEvent.PreLzTransferSize);
                 // The post-compression box shows ActualSize, the same value as TB_ActualSize.
-                this.TB_PostLz.Text = ByteUtil.GetDisplayBytes(transEvent.ActualSize);
-                this.TB_PostDedupSize.Text = ByteUtil.GetDisplayBytes(transEvent.PostDedupDataSize);
+                this.TB_PostLz.Text = ByteUtil.GetDisplayBytesString(transEvent.ActualSize);
+                this.TB_PostDedupSize.Text = ByteUtil.GetDisplayBytesString(transEvent.PostDedupDataSize);
                 this.TB_Duration.Text = ToDurationString(transEvent.Duration);
                 this.TB_TransferDuration.Text = ToDurationString(transEvent.TransferDuration);
                 // A missing average rate sets the text to null, which the box shows as empty.

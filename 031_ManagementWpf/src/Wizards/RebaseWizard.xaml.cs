@@ -329,9 +329,10 @@ namespace Management.Wpf.Wizards
     /// <param name="restoreOption">The restore option.</param>
     private void SetLayerPagesVisability(RestoreOption restoreOption)
     {
-      // Layer pages open only when pending changes are kept and the caller's check agrees; the
-      // check is not called for other options. The caller's delegate must not be null.
-      var visibility = restoreOption.Equals(RestoreOption.RestoreWithPending) && this.allowBiSelectionPage.Invoke();
+      // Layer pages open only for the cross-OS revert, the one option that sends layer choices,
+      // and when the caller's check agrees; the check is not called for other options. The
+      // caller's delegate must not be null.
+      var visibility = restoreOption.Equals(RestoreOption.CrossOsRevert) && this.allowBiSelectionPage.Invoke();
       this.EnableBaseLayerPage = visibility;
       this.EnableAppLayerPage = visibility;
       // The page is enabled as well as the bound flags, so the wizard cannot step onto a layer

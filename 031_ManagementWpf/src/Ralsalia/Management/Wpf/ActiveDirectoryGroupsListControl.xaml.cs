@@ -33,7 +33,7 @@ namespace Ralsalia.Management.Wpf
     }
 
     /// <summary>
-    /// Wrapper around StringUtils.CompareCaseSensitive that implements IComparer,
+    /// Wrapper around string.CompareOrdinal that implements IComparer,
     /// such that it can be passed to ListCollectionView.CustomSort.
     /// </summary>
     public class ActiveDirectoryGroupComparer : System.Collections.IComparer
@@ -44,11 +44,11 @@ namespace Ralsalia.Management.Wpf
         /// </summary>
         public int Compare(object x, object y)
         {
-            int result = StringUtils.CompareCaseSensitive(((AdGroupInfo)x).CN, ((AdGroupInfo)y).CN);
+            int result = string.CompareOrdinal(((AdGroupInfo)x).CN, ((AdGroupInfo)y).CN);
             if (result != 0) return result;
-            result = StringUtils.CompareCaseSensitive(((AdGroupInfo)x).OU, ((AdGroupInfo)y).OU);
+            result = string.CompareOrdinal(((AdGroupInfo)x).OU, ((AdGroupInfo)y).OU);
             if (result != 0) return result;
-            result = StringUtils.CompareCaseSensitive(((AdGroupInfo)x).DC, ((AdGroupInfo)y).DC);
+            result = string.CompareOrdinal(((AdGroupInfo)x).DC, ((AdGroupInfo)y).DC);
             return result;
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using Management.Wpf;
 using System.Windows;
 using System.Windows.Controls;
 using Ralsalia.Common;
