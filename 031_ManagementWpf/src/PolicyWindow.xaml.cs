@@ -272,7 +272,7 @@ namespace Management.Wpf
                 ConfigUtils.ConditionalConfigMerge(configMap, Constants.HideBalloonsPolicyConfiguration, HideBalloons.IsChecked.Value);
             }
 
-            configuration.Config = configMap.ToConfigTypeArray();
+            configuration.Config = ConfigUtils.ToConfigTypeArray(configMap);
             return configuration;
         }
 

@@ -8,18 +8,25 @@ namespace Management.Wpf.Wizards
     /// Base window of the wizards: hands the presenter's IWizardWindow calls to the Wizard control
     /// that each wizard declares in its XAML.
     /// </summary>
-    public abstract class WizardWindow : Window, IWizardWindow
+    public class WizardWindow : Window, IWizardWindow
     {
         private bool bound;
 
-        protected WizardWindow()
+        public WizardWindow()
         {
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             Width = 700;
             Height = 550;
         }
 
-        protected abstract IWizard Wizard { get; }
+        /// <summary>
+        /// The wizard control that each wizard's XAML declares (not abstract, so that a wizard's
+        /// XAML can name its window).
+        /// </summary>
+        protected virtual IWizard Wizard
+        {
+            get { return null; }
+        }
 
         public event PageEventHandler PreviewPage;
 
