@@ -9,7 +9,7 @@ namespace Management.Wpf
     /// <summary>
     /// Interaction logic for AlarmPropsWindow.xaml
     /// </summary>
-    public partial class AlarmPropsWindow : Window, IManagementWindow
+    public partial class AlarmPropsWindow : Window, IAlarmPropsWindow
     {
         public AlarmPropsWindow()
         {
