@@ -163,6 +163,14 @@ namespace Ralsalia.Common
         }
 
         /// <summary>
+        /// The names along the path, separators and empty parts left out: "C:\a\b" gives C:, a, b.
+        /// </summary>
+        public static string[] GetPathComponents(string path)
+        {
+            return path.Split(Separators, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        /// <summary>
         /// The part after the last separator; the whole path when it has none.
         /// </summary>
         public static string GetFileName(string path)

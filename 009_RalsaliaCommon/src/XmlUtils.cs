@@ -129,7 +129,7 @@ namespace Ralsalia.Common
         /// </summary>
         /// <param name="fs">File system provider</param>
         /// <param name="path">File path</param>
-        public static T XmlDeserializeObject<T>(IFileOpener fs, string path)
+        public static T XmlDeserializeObject<T>(this IFileOpener fs, string path)
         {
             XmlSerializer serializer = new XmlSerializer(typeof(T));
 

@@ -47,6 +47,22 @@ namespace Ralsalia.Common.Exceptions
             return builder.Append(e).ToString();
         }
 
+        /// <summary>
+        /// Whether the TLS handshake failed because the server certificate has no private key.
+        /// </summary>
+        public static bool IsMissingSslPrivateKeyException(NotSupportedException e)
+        {
+            return e.Message.Contains(MissingSslPrivateKeyException.ExceptionStr);
+        }
+
+        /// <summary>
+        /// Whether the TLS handshake failed on a packet that is not TLS.
+        /// </summary>
+        public static bool IsUnexpectedSslFormatException(System.IO.IOException e)
+        {
+            return e.Message.Contains(UnexpectedSslFormatException.ExceptionStr);
+        }
+
         public static bool IsExceptionFatal(this Exception e)
         {
             return IsExceptionFatal(e, true);

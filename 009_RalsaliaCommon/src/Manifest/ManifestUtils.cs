@@ -70,6 +70,14 @@ namespace Ralsalia.Common.Manifest
         }
 
         /// <summary>
+        /// Reads the binary manifest at the path into an in-memory tree.
+        /// </summary>
+        public static IManifest ReadManifest(IFileOpener fileOpener, string path)
+        {
+            return ConvertManifest(BinaryStreamingManifest.GetBinaryStreamingManifest(fileOpener, path));
+        }
+
+        /// <summary>
         /// Writes the manifest to the path in the binary format, node by node.
         /// </summary>
         public static void WriteManifest(IStreamingManifest manifest, IFileCreator fileCreator, string path)

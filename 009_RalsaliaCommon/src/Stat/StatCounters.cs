@@ -160,7 +160,9 @@ namespace Ralsalia.Common.Stat
         ArchiveItemsClaimedOk,
         LruShortDisconnectInfoCacheHitCount,
         SisIncrementRefCountOperations,
-        SisDecrementRefCountOperations
+        SisDecrementRefCountOperations,
+        ThrottlingCounterUploadSent,
+        ThrottlingCounterDownloadSent
     }
     #endregion
 }
