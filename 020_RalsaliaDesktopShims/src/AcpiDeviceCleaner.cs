@@ -25,7 +25,7 @@ namespace Ralsalia.Desktop.Shims
         public static void Clean(CommitOperation operation, string loadedMergedSystemHive, string loadedMergedSoftwareHive)
         {
             // Removing a layer set leaves the device tree untouched.
-            if (operation == CommitOperation.RemoveLayerSet)
+            if (operation == CommitOperation.LiveAppDelivery)
                 return;
 
             new AcpiDeviceCleaner(loadedMergedSystemHive, loadedMergedSoftwareHive).Go();
@@ -49,7 +49,7 @@ namespace Ralsalia.Desktop.Shims
             using (INativeKey acpiSubTree = T.Self.OpenNativeKey(
                 Win32Defs.HKEY_LOCAL_MACHINE,
                 enumAcpiKeyPath,
-                Win32Defs.RegSAM.KeyRead))
+                Win32Defs.RegSAM.Read))
             {
                 // A missing Enum\ACPI key leaves acpiSubTree null and this call throws.
                 foreach (string aDevice in acpiSubTree.GetSubKeyNames())

@@ -1,5 +1,5 @@
 using Ralsalia.Common.Logger;
-using Ralsalia.Desktop.Common.EventCodes;
+using static Ralsalia.Desktop.Common.EventCodes;
 using Ralsalia.Desktop.Notification;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
@@ -13,9 +13,9 @@ namespace Ralsalia.Desktop.Shims
 
         public void OnPreCommit(CommitParameters commitParameters)
         {
-            // Only Download is blocked by a pending component reboot at commit; other operations
+            // Only DownloadImage is blocked by a pending component reboot at commit; other operations
             // go ahead.
-            if (commitParameters.Operation != CommitOperation.Download)
+            if (commitParameters.Operation != CommitOperation.DownloadImage)
             {
                 return;
             }
@@ -33,8 +33,8 @@ namespace Ralsalia.Desktop.Shims
             logger.Info("Windows Updates are pending boot. Blocking operation");
             // Throwing stops the operation and asks for the user's action, with a Windows Update
             // reboot request attached.
-            throw new ShimActionRequiredException(MajorCode.NeedUserActionToResolve, MinorCode.WindowsUpdateRebootPending,
-                RebootRequestType.WindowsUpdateReboot);
+            throw new ShimActionRequiredException(MajorCode.OPERATION_BLOCKED_ACTION_REQUIRED, MinorCode.OPERATION_BLOCKED_WU_REBOOT_REQUIRED,
+                RebootRequestType.WindowsUpdate);
         }
 
         public void OnStartUpload(bool isReferenceMachine, bool captureInProgress)
@@ -64,8 +64,8 @@ namespace Ralsalia.Desktop.Shims
             }
 
             logger.Info("Found pending renames. Blocking operation");
-            throw new ShimActionRequiredException(MajorCode.NeedUserActionToResolve, MinorCode.PendingRenamesOnStartUpload,
-                RebootRequestType.PendingRenames);
+            throw new ShimActionRequiredException(MajorCode.OPERATION_BLOCKED_ACTION_REQUIRED, MinorCode.OPERATION_BLOCKED_PENDING_RENAMES_REBOOT_REQUIRED,
+                RebootRequestType.NeedSystemBoot);
         }
     }
 }

@@ -8,7 +8,7 @@ using Ralsalia.Desktop.Tee;
 namespace Ralsalia.Desktop.Shims
 {
     /// <summary>
-    /// In a Future commit, this deletes the ProfileList entries of roaming profiles from the future
+    /// In a Restore commit, this deletes the ProfileList entries of roaming profiles from the future
     /// software hive. It runs only when DeleteRoamingCache is nonzero in the policy key or in
     /// Winlogon.
     /// </summary>
@@ -28,7 +28,7 @@ namespace Ralsalia.Desktop.Shims
         // Called in preCommit
         public void OnPreCommit(CommitParameters commitParameters)
         {
-            if (commitParameters.Operation != CommitOperation.Future)
+            if (commitParameters.Operation != CommitOperation.Restore)
             {
                 return;
             }
@@ -112,7 +112,7 @@ namespace Ralsalia.Desktop.Shims
         
         private INativeKey OpenKeyForRead(string keyName)
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyName, Win32Defs.RegSAM.KEY_READ);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyName, Win32Defs.RegSAM.Read);
         }
         
         private void SafeNukeRoamingProfileIfNeeded(INativeKey futureProfileList, string profileSid)
@@ -132,7 +132,7 @@ namespace Ralsalia.Desktop.Shims
 
         private bool IsRoamingProfile(INativeKey futureProfileList, string profileSid)
         {
-            using (var profile = futureProfileList.OpenSubKey(profileSid, Win32Defs.RegSAM.KEY_READ))
+            using (var profile = futureProfileList.OpenSubKey(profileSid, Win32Defs.RegSAM.Read))
             {
                 // Only the presence of CentralProfile marks a profile as roaming. Its content is
                 // not checked.
@@ -154,7 +154,7 @@ namespace Ralsalia.Desktop.Shims
 
         private INativeKey OpenFutureProfileListKeyReadWrite()
         {
-            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, futureProfileListKey, Win32Defs.RegSAM.KEY_READ | Win32Defs.RegSAM.KEY_WRITE);
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, futureProfileListKey, Win32Defs.RegSAM.Read | Win32Defs.RegSAM.Write);
         }
     }
 }

@@ -1,5 +1,4 @@
 using Ralsalia.Desktop.Common;
-using Ralsalia.Desktop.Service.Winre;
 using Ralsalia.Desktop.Service;
 using Ralsalia.Desktop.Tee;
 using Ralsalia.Common.Logger;
@@ -88,7 +87,7 @@ namespace Ralsalia.Desktop.Shims
 			{
 				logger.ErrorFormat("Exception caught, failing commit: {0}", e);
 				
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_INTERNAL_FAILURE);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_SHIM_FAILED);
 			}
 		}
 
@@ -96,16 +95,16 @@ namespace Ralsalia.Desktop.Shims
 		{
 			switch (commitParameters.Operation)
 			{
-				case CommitOperation.RESTORE:
+				case CommitOperation.Restore:
 					HandleRestore();
 					break;
-				case CommitOperation.REBASE:
+				case CommitOperation.Rebase:
 					HandleRebase();
 					break;
-				case CommitOperation.DOWNLOAD_IMAGE:
+				case CommitOperation.DownloadImage:
 					HandleDownloadImage();
 					break;
-				case CommitOperation.UPGRADE:
+				case CommitOperation.Migration:
 					HandleMigration();
 					break;
 				// Operations other than these four are passed through unchanged.
@@ -127,7 +126,7 @@ namespace Ralsalia.Desktop.Shims
 			}
 			else
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_RESTORE_TO_DIFFERENT_OS_VERSION);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_DIFFERENT_OS_ON_RESTORE);
 			}
 		}
 
@@ -135,13 +134,13 @@ namespace Ralsalia.Desktop.Shims
 		{
 			if (!sophosInstalledInLocal && sophosInstalledInMerged)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_NOT_INSTALLED_IN_LOCAL_LAYER);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_CVD_ONLY_ON_RESTORE);
 				return true;
 			}
 
 			if (sophosInstalledInLocal && !sophosInstalledInMerged)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_NOT_INSTALLED_IN_MERGED_LAYER);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_LOCAL_ONLY_ON_RESTORE);
 				return true;
 			}
 
@@ -156,19 +155,19 @@ namespace Ralsalia.Desktop.Shims
 		{
 			if (!sophosInstalledInLocal && sophosInstalledInMerged)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_IN_NEW_BASE_NOT_INSTALLED_IN_LOCAL_LAYER);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_CVD_ONLY_ON_REBASE);
 				return true;
 			}
 
 			if (sophosInstalledInLocal && !sophosInstalledInMerged)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_NOT_INSTALLED_IN_NEW_BASE_LAYER);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_LOCAL_ONLY_ON_REBASE);
 				return true;
 			}
 
 			if (!sophosInstalledInNewBaseLayer)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_IN_NEW_BASE_NOT_INSTALLED_IN_LOCAL_LAYER);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_CVD_ONLY_ON_REBASE);
 				return true;
 			}
 
@@ -213,7 +212,7 @@ namespace Ralsalia.Desktop.Shims
 		{
 			if (DifferentOsVersion())
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_REBASE_TO_DIFFERENT_OS_VERSION);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_DIFFERENT_OS_ON_REBASE);
 				return;
 			}
 
@@ -230,13 +229,13 @@ namespace Ralsalia.Desktop.Shims
 		{
 			if (!sophosInstalledInLocal && sophosInstalledInNewBaseLayer)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_NOT_INSTALLED_IN_LOCAL_LAYER_ON_DOWNLOAD_IMAGE);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_BI_ONLY_ON_DOWNLOAD_IMAGE);
 				return;
 			}
 
 			if (sophosInstalledInLocal && !sophosInstalledInNewBaseLayer)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_NOT_INSTALLED_IN_BASE_WHILE_MIGRATING_IN_DOWNLOAD_IMAGE);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_LOCAL_ONLY_ON_DOWNLOAD_IMAGE);
 				return;
 			}
 
@@ -247,13 +246,13 @@ namespace Ralsalia.Desktop.Shims
 		{	
 			if (!sophosInstalledInLocal && sophosInstalledInMerged)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_NOT_INSTALLED_IN_LOCAL_LAYER_ON_MIGRATION);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_BI_ONLY_ON_MIGRATION);
 				return;
 			}
 
 			if (sophosInstalledInLocal && !sophosInstalledInMerged)
 			{
-				ReportError(DesktopMessageCode.SHIM_SOPHOS_NOT_INSTALLED_IN_MERGED_LAYER_ON_MIGRATION);
+				ReportError(DesktopMessageCode.SOPHOS_SAFEGUARD_IN_LOCAL_ONLY_ON_MIGRATION);
 				return;
 			}
 
@@ -303,7 +302,7 @@ namespace Ralsalia.Desktop.Shims
 		private void ReportError(DesktopMessageCode code)
 		{
 			commitParameters.Report.ReportError(
-				(uint)DesktopMessageCode.SHIM_SOPHOS_INTERNAL_FAILURE,
+				(uint)DesktopMessageCode.SOPHOS_SAFEGUARD_SHIM_FAILED,
 				Ralsalia.Common.Resources.EventCode.GetDesktopMessage((long)code));
 		}
 		
@@ -314,7 +313,7 @@ namespace Ralsalia.Desktop.Shims
 		private bool SophosInstalled(string prefix)
 		{
 			string path = PathUtils.FullPath(prefix, @"Utimaco\SafeGuard Enterprise");
-			using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.KEY_READ))
+			using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, path, Win32Defs.RegSAM.Read))
 			{
 				return key != null;
 			}
@@ -461,7 +460,7 @@ namespace Ralsalia.Desktop.Shims
 		{
 			// The displaced folder goes into the boot temp folder, named after its parent folder
 			// plus a random value so repeated evictions get distinct names.
-			string nobody = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.IWMA_OUR_BOOT_TEMP), PathUtils.DirName(path) + T.Self.Random());
+			string nobody = PathUtils.FullPath(T.Self.GetPathLore().GetPath(SpecialPath.EvictionDir), PathUtils.DirName(path) + T.Self.Random());
 			commitParameters.PivotDrafter.MoveDirAfterBoot(path, nobody);
 		}
 
