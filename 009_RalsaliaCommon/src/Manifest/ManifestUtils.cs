@@ -125,14 +125,6 @@ namespace Ralsalia.Common.Manifest
         }
 
         /// <summary>
-        /// The node at the path, or null when the manifest holds none.
-        /// </summary>
-        public static ManifestNode GetNodeFromManifest(IStreamingManifest manifest, string path)
-        {
-            return ConvertManifest(manifest).GetNode(path);
-        }
-
-        /// <summary>
         /// Opens files of the local file system for the manifest reader.
         /// </summary>
         private class LocalFileOpener : IFileOpener
