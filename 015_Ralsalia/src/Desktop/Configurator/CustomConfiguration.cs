@@ -129,22 +129,22 @@ namespace Ralsalia.Desktop.Configurator
         {
             switch (keyType)
             {
-                case ConfigurationKeyType.BoolType:
+                case ConfigurationKeyType.Boolean:
                     return Boolean.Parse(strValue);
 
-                case ConfigurationKeyType.DoubleType:
+                case ConfigurationKeyType.Double:
                     return Double.Parse(strValue);
 
-                case ConfigurationKeyType.IntType:
+                case ConfigurationKeyType.Integer:
                     return Int32.Parse(strValue);
 
-                case ConfigurationKeyType.LongType:
+                case ConfigurationKeyType.Long:
                     return Int64.Parse(strValue);
 
-                case ConfigurationKeyType.StringType:
-                // Encrypted values are shown and saved as the stored text, with no decryption
+                case ConfigurationKeyType.String:
+                // Multi-string values are shown and saved as the stored text, with no splitting
                 // here.
-                case ConfigurationKeyType.EncryptedStringType:
+                case ConfigurationKeyType.MultiString:
                     return strValue;
 
                 default:
@@ -178,20 +178,20 @@ namespace Ralsalia.Desktop.Configurator
         {
             switch (keyType)
             {
-                case ConfigurationKeyType.BoolType:
+                case ConfigurationKeyType.Boolean:
                     return typeof(bool);
 
-                case ConfigurationKeyType.DoubleType:
+                case ConfigurationKeyType.Double:
                     return typeof(double);
 
-                case ConfigurationKeyType.IntType:
+                case ConfigurationKeyType.Integer:
                     return typeof(int);
 
-                case ConfigurationKeyType.LongType:
+                case ConfigurationKeyType.Long:
                     return typeof(long);
 
-                case ConfigurationKeyType.StringType:
-                case ConfigurationKeyType.EncryptedStringType:
+                case ConfigurationKeyType.String:
+                case ConfigurationKeyType.MultiString:
                     return typeof(string);
 
                 default:

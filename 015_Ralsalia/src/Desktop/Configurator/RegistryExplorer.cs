@@ -1399,7 +1399,7 @@ namespace Ralsalia.Desktop.Configurator
         {
             RegistryType type = resultsFromSearch[currentSearchSpot].type;
             string item = resultsFromSearch[currentSearchSpot].valueName;
-            if (type != RegistryType.KEY)
+            if (type != RegistryType.Key)
             {
                 SelectSpecificValue(currentCollection, item);
             }

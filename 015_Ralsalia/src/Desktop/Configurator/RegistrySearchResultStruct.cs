@@ -1,4 +1,3 @@
-using Ralsalia.Common.Registry;
 
 namespace Ralsalia.Desktop.Configurator
 {

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Security.Principal;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
-using Ralsalia.Desktop.Common.Service;
 using Ralsalia.Desktop.Configurator.Properties;
 using System.Security;
 

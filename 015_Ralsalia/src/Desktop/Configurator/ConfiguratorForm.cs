@@ -1,0 +1,73 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Forms;
+using Ralsalia.Common.Logger;
+using Ralsalia.Desktop.Configurator.Properties;
+
+namespace Ralsalia.Desktop.Configurator
+{
+    /// <summary>
+    /// The configurator's main window: one button for each tool of this program (the configuration
+    /// editor and the service's logs).
+    /// </summary>
+    public class ConfiguratorForm : Form
+    {
+        private static readonly ILogger logger = LogFactory.GetLogger(typeof(ConfiguratorForm));
+
+        private readonly FlowLayoutPanel panel;
+
+        /// <summary>
+        /// args are the command line as Environment.GetCommandLineArgs gives it, the program's own
+        /// path first.
+        /// </summary>
+        public ConfiguratorForm(string[] args)
+        {
+            Text = string.Format(Resources.CONFIGURATION_FORM_TITLE_FORMAT, Resources.PRODUCT_BRAND);
+            panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, AutoScroll = true };
+            Controls.Add(panel);
+            AddButton(Resources.OPEN_CONFIG_CAPTION, (s, e) => new CustomConfiguration().ShowDialog(this));
+            AddButton(Resources.DETAILED_LOG_CAPTION, (s, e) => OpenLog(LogType.DetailedLog));
+            AddButton(Resources.MAJOR_LOG_CAPTION, (s, e) => OpenLog(LogType.MajorLog));
+            AddButton(Resources.TRAY_CAPTION, (s, e) => OpenLog(LogType.Notification));
+            AddButton(Resources.OPEN_LOGS_FOLDER_CAPTION, (s, e) => OpenLogsFolder());
+        }
+
+        private void AddButton(string caption, EventHandler onClick)
+        {
+            var button = new Button { Text = caption, AutoSize = true };
+            button.Click += onClick;
+            panel.Controls.Add(button);
+        }
+
+        /// <summary>
+        /// Opens the log in the text editor; a log that cannot be found or opened is reported.
+        /// </summary>
+        private void OpenLog(LogType logType)
+        {
+            try
+            {
+                Process.Start(Resources.NOTEPAD_EXE, "\"" + Utils.GetLogPathByType(logType) + "\"");
+            }
+            catch (Exception ex)
+            {
+                logger.WarnFormat("Failed to open the {0} log: {1}", logType, ex.Message);
+                MessageBox.Show(string.Format(Resources.LOAD_LOG_ERROR_FORMAT, ex.Message), Resources.ERROR_TITLE,
+                                MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        private void OpenLogsFolder()
+        {
+            try
+            {
+                Process.Start(Path.GetDirectoryName(Utils.GetLogPathByType(LogType.DetailedLog)));
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(string.Format(Resources.LOAD_LOG_ERROR_FORMAT, ex.Message), Resources.ERROR_TITLE,
+                                MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+    }
+}
