@@ -107,7 +107,11 @@ namespace Ralsalia.Common.Manifest
         Manifest = 0,
         Volume,
         Directory,
-        File
+        File,
+        // Nodes of a registry hive shown as a manifest (the configurator's registry manifests).
+        REG_VOLUME,
+        REG_KEY,
+        REG_VALUE
     };
 
     /// <summary>
@@ -118,6 +122,8 @@ namespace Ralsalia.Common.Manifest
         None = 0x00,
         // EFS info
         EfsInfo = 0x01,
+        // A registry value attached to a node (the configurator's registry manifests)
+        RegistryValue = 0x02,
     };
 
     public interface IBinaryManifestEntryReader
