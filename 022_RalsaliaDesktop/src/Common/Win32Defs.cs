@@ -40,6 +40,7 @@ namespace Ralsalia.Desktop.Common
             Read = 0x00020019,
             Write = 0x00020006,
             QueryValue = 0x0001,
+            SetValue = 0x0002,
             EnumerateSubKeys = 0x0008,
             Notify = 0x0010,
             ReadControl = 0x00020000,
@@ -50,7 +51,13 @@ namespace Ralsalia.Desktop.Common
         /// </summary>
         public enum RegValueType
         {
+            REG_SZ = 1,
             REG_EXPAND_SZ = 2,
+            REG_BINARY = 3,
+            REG_DWORD = 4,
+            REG_DWORD_BIG_ENDIAN = 5,
+            REG_MULTI_SZ = 7,
+            REG_QWORD = 11,
         }
 
         /// <summary>
