@@ -100,7 +100,7 @@ namespace RegDiff
 			// 0x8000 characters leaves room for extended-length module paths.
 			var sb = new StringBuilder(0x8000);
 			var hModule = IntPtr.Zero; // NULL indicates current process
-			uint nLength = Win32Defs.GetModuleFileNameW(hModule, sb, (uint)sb.Capacity);
+			uint nLength = Ralsalia.Common.Win32Interop.Win32Imports.GetModuleFileNameW(hModule, sb, (uint)sb.Capacity);
 			if (nLength == 0)
 				throw new Exception("Failed to get module file name");
 			return sb.ToString();
@@ -262,7 +262,7 @@ namespace RegDiff
 			// The verbatim string keeps both backslashes, so the path contains a doubled separator
 			// before Select.
 			string selectKeyPath = loadedSystemKey + @"\\Select";
-			using (INativeKey defaultControlSetKey = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, selectKeyPath, Win32Defs.RegSAM.KEY_QUERY_VALUE | Win32Defs.RegSAM.KEY_READ))
+			using (INativeKey defaultControlSetKey = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, selectKeyPath, Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.Read))
 			{
 				NativeRegistryValue defaultControlSetValue = ((IRegistryKeyValueEditor) defaultControlSetKey).GetValue("Default");
 				byte[] databuf = defaultControlSetValue.data;
@@ -534,7 +534,7 @@ namespace RegDiff
 				// logging an error, so absence shows up only as null.
 				if (!DoesKeyExist(keyName))
 					return null;
-				return T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyName, Win32Defs.RegSAM.KEY_QUERY_VALUE | Win32Defs.RegSAM.KEY_READ);
+				return T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyName, Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.Read);
 			}
 			catch (Win32Exception e)
 			{
@@ -551,7 +551,7 @@ namespace RegDiff
 		private bool DoesKeyExist(string keyName)
 		{
 			IntPtr lResult;
-			var exists = T.Self.GetWin32Registry().RegOpenKey(Win32Defs.HKEY_LOCAL_MACHINE, keyName, Win32Defs.RegSAM.KEY_QUERY_VALUE | Win32Defs.RegSAM.KEY_READ, out lResult);
+			var exists = T.Self.GetWin32Registry().RegOpenKey(Win32Defs.HKEY_LOCAL_MACHINE, keyName, Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.Read, out lResult);
 			T.Self.GetWin32Registry().RegCloseKey(lResult);
 			return exists;
 		}

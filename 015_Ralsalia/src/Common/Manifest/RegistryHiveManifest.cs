@@ -119,7 +119,7 @@ namespace Ralsalia.Common.Manifest
             var valueName = PathUtils.FileName(total);
 
             using (
-            var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, nodePath, (Win32Defs.RegSAM)InternalDefs.KEY_READ))
+            var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, nodePath, Win32Defs.RegSAM.Read))
             {
                 if (key == null)
                     return false;
@@ -132,7 +132,7 @@ namespace Ralsalia.Common.Manifest
         {
             using (
                 var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, absolutePath,
-                                               (Win32Defs.RegSAM) InternalDefs.KEY_READ))
+                                               Win32Defs.RegSAM.Read))
             {
                 return key != null;
             }

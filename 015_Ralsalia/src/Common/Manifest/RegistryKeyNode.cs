@@ -30,7 +30,7 @@ namespace Ralsalia.Common.Manifest
             this.sieve = sieve;
             // The key is always opened under HKEY_LOCAL_MACHINE with read access only, so keyPath
             // is relative to that hive.
-            key = new NativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.KEY_READ);
+            key = new NativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.Read);
             string keyParentPath = keyPath;
             // Lookups by GetEntry ignore case, matching registry name rules.
             children = new Dictionary<string, ManifestNode>(StringComparer.OrdinalIgnoreCase);

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Ralsalia.Common.Logger;
 using Ralsalia.Desktop.Configurator.Properties;
@@ -9,7 +10,8 @@ namespace Ralsalia.Desktop.Configurator
 {
     /// <summary>
     /// The configurator's main window: one button for each tool of this program (the configuration
-    /// editor and the service's logs).
+    /// editor, the manifest explorer and the service's logs). Manifest files named on the command
+    /// line open in the manifest explorer.
     /// </summary>
     public class ConfiguratorForm : Form
     {
@@ -27,10 +29,44 @@ namespace Ralsalia.Desktop.Configurator
             panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, AutoScroll = true };
             Controls.Add(panel);
             AddButton(Resources.OPEN_CONFIG_CAPTION, (s, e) => new CustomConfiguration().ShowDialog(this));
+            AddButton(Resources.MANIFEST_CAPTION, (s, e) => ChooseManifests());
             AddButton(Resources.DETAILED_LOG_CAPTION, (s, e) => OpenLog(LogType.DetailedLog));
             AddButton(Resources.MAJOR_LOG_CAPTION, (s, e) => OpenLog(LogType.MajorLog));
             AddButton(Resources.TRAY_CAPTION, (s, e) => OpenLog(LogType.Notification));
             AddButton(Resources.OPEN_LOGS_FOLDER_CAPTION, (s, e) => OpenLogsFolder());
+
+            var manifests = args.Skip(1).Where(arg => arg.EndsWith(Resources.MANIFEST_FILE_EXTENSION, StringComparison.OrdinalIgnoreCase)).ToArray();
+            if (manifests.Length > 0)
+            {
+                Shown += (s, e) => OpenManifests(manifests);
+            }
+        }
+
+        private void ChooseManifests()
+        {
+            using (var dialog = new OpenFileDialog { Multiselect = true, Filter = "*" + Resources.MANIFEST_FILE_EXTENSION + "|*" + Resources.MANIFEST_FILE_EXTENSION })
+            {
+                if (dialog.ShowDialog(this) == DialogResult.OK)
+                {
+                    OpenManifests(dialog.FileNames);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Opens one explorer per manifest side by side; a manifest that cannot be read is reported.
+        /// </summary>
+        private void OpenManifests(string[] manifestPaths)
+        {
+            try
+            {
+                new MultiManifestExplorerManager(manifestPaths).Show();
+            }
+            catch (Exception ex)
+            {
+                logger.WarnFormat("Failed to open manifests: {0}", ex);
+                MessageBox.Show(ex.Message, Resources.ERROR_TITLE, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         private void AddButton(string caption, EventHandler onClick)

@@ -36,10 +36,10 @@ namespace Ralsalia.Desktop.Configurator
             using (var hive2 = T.Self.CreateLoadedHive("Diff_Hive2", hive2Path))
             using (
                 var hkey1 = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, "Diff_Hive1",
-                    (Win32Defs.RegSAM) InternalDefs.KEY_READ))
+                    Win32Defs.RegSAM.Read))
             using (
                 var hkey2 = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, "Diff_Hive2",
-                    (Win32Defs.RegSAM) InternalDefs.KEY_READ))
+                    Win32Defs.RegSAM.Read))
             {
                 // The whole comparison reports progress across the range 0 to 1.0.
                 CompareKeys(hkey1, hkey2, volume.Path, 0, 1.0);
@@ -139,8 +139,8 @@ namespace Ralsalia.Desktop.Configurator
             {
                 var f = from + i*step;
                 var newPath = PathUtils.FullPath(path, key);
-                using (var subKey1 = key1.OpenSubKey(key, (Win32Defs.RegSAM) InternalDefs.KEY_READ))
-                using (var subKey2 = key2.OpenSubKey(key, (Win32Defs.RegSAM) InternalDefs.KEY_READ))
+                using (var subKey1 = key1.OpenSubKey(key, Win32Defs.RegSAM.Read))
+                using (var subKey2 = key2.OpenSubKey(key, Win32Defs.RegSAM.Read))
                 {
                     CompareKeys(subKey1, subKey2, newPath, f, f+step);
                 }
@@ -154,7 +154,7 @@ namespace Ralsalia.Desktop.Configurator
             // The " (value)" suffix keeps a value's node from colliding with a subkey that has the
             // same name.
             var valueEntryPath = PathUtils.FullPath(path, Sanitize(valueName, path)) + " (value)";
-            var parent = AddEntryToManifest(Manifest, valueEntryPath, EntryType.DirectoryEntry) as DirectoryEntry;
+            var parent = AddEntryToManifest(Manifest, valueEntryPath, EntryType.Directory) as DirectoryEntry;
             parent.Operation = operation;
             if (previousValue != null)
             {
@@ -250,7 +250,7 @@ namespace Ralsalia.Desktop.Configurator
                 return entry1;
             }
             var entry = parent.AddDirectoryEntry(Sanitize(name, parent.Path));
-            entry.Operation = ManifestOperation.File;
+            entry.Operation = ManifestOperation.Nop;
             entry.Content = ManifestContent.None;
             return entry;
         }
@@ -259,9 +259,9 @@ namespace Ralsalia.Desktop.Configurator
         {
             switch (type)
             {
-                case EntryType.DirectoryEntry:
+                case EntryType.Directory:
                     return currentParent.AddDirectoryEntry(fileName);
-                case EntryType.ValueEntry:
+                case EntryType.File:
                     return currentParent.AddFileEntry(fileName);
                 default:
                     throw new ArgumentException("Invalid node type:" + type);
@@ -289,10 +289,10 @@ namespace Ralsalia.Desktop.Configurator
         private void AddEntryContainerNode(INativeKey key, string path, string keyName, ManifestOperation operation)
         {
             var keyPath = PathUtils.FullPath(path, Sanitize(keyName, path));
-            var parent = AddEntryToManifest(Manifest, keyPath, EntryType.DirectoryEntry) as EntryContainer;
+            var parent = AddEntryToManifest(Manifest, keyPath, EntryType.Directory) as EntryContainer;
             parent.Operation = operation;
             
-            using (var subKey = key.OpenSubKey(keyName, (Win32Defs.RegSAM) InternalDefs.KEY_READ))
+            using (var subKey = key.OpenSubKey(keyName, Win32Defs.RegSAM.Read))
             {
                 foreach (var childKeyName in subKey.GetSubKeyNames())
                 {

@@ -5,6 +5,7 @@ using log4net.Appender;
 using Ralsalia.Common;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.SysDiffLib;
+using Win32Exception = System.ComponentModel.Win32Exception;
 using Ralsalia.Desktop.Tee;
 using System.Windows.Forms;
 using System.Threading;

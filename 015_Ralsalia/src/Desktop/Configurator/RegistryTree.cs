@@ -134,10 +134,10 @@ using System.Linq;
                             string tempNumberValueName = currentKey.GetValue(i).name;
                             
                             NativeRegistryValue value = currentKey.GetValue(tempNumberValueName);
-                            if (value != null && (((Win32Defs.RegValueType) value.type == Win32Defs.RegValueType.Dword) || 
-                                                ((Win32Defs.RegValueType) value.type == Win32Defs.RegValueType.DwordBigEndian) ||
-                                                ((Win32Defs.RegValueType) value.type == Win32Defs.RegValueType.Qword) ||
-                                                ((Win32Defs.RegValueType) value.type == Win32Defs.RegValueType.Binary))
+                            if (value != null && (((Win32Defs.RegValueType) value.type == Win32Defs.RegValueType.REG_DWORD) || 
+                                                ((Win32Defs.RegValueType) value.type == Win32Defs.RegValueType.REG_DWORD_BIG_ENDIAN) ||
+                                                ((Win32Defs.RegValueType) value.type == Win32Defs.RegValueType.REG_QWORD) ||
+                                                ((Win32Defs.RegValueType) value.type == Win32Defs.RegValueType.REG_BINARY))
                                 )
                             {
                                 // The array grows by one for each match. That is quadratic in the
@@ -179,9 +179,9 @@ using System.Linq;
 
                             NativeRegistryValue value = currentKey.GetValue(tempStringValueName);
                             if (value != null &&
-                                (((Win32Defs.RegValueType) value.type == Win32Defs.RegValueType.Sz) ||
-                                 ((Win32Defs.RegValueType) value.type == Win32Defs.RegValueType.MultipleSz) ||
-                                 ((Win32Defs.RegValueType) value.type == Win32Defs.RegValueType.ExpandSz))
+                                (((Win32Defs.RegValueType) value.type == Win32Defs.RegValueType.REG_SZ) ||
+                                 ((Win32Defs.RegValueType) value.type == Win32Defs.RegValueType.REG_MULTI_SZ) ||
+                                 ((Win32Defs.RegValueType) value.type == Win32Defs.RegValueType.REG_EXPAND_SZ))
                                 )
                             {
                                 Array.Resize(ref childStringValueNames, childStringValueNames.Length + 1);
@@ -376,9 +376,9 @@ using System.Linq;
             // returned string, and for MultipleSz the separators between strings stay in it as
             // well.
             return System.Text.Encoding.Unicode.GetString(GetRegistryValue(subkeyPath, valueName, new List<Win32Defs.RegValueType>()
-                                                                                                        { Win32Defs.RegValueType.Sz, 
-                                                                                                          Win32Defs.RegValueType.ExpandSz, 
-                                                                                                          Win32Defs.RegValueType.MultipleSz }));
+                                                                                                        { Win32Defs.RegValueType.REG_SZ, 
+                                                                                                          Win32Defs.RegValueType.REG_EXPAND_SZ, 
+                                                                                                          Win32Defs.RegValueType.REG_MULTI_SZ }));
         }
 
         public void SetStringValue(string subkeyPath, string valueName, string value, Win32Defs.RegValueType type)
@@ -390,7 +390,7 @@ using System.Linq;
         {
             string noValueName = GetValueNameWithoutValue(valueName);
             NativeRegistryValue value = GetNativeRegistryValue(subkeyPath, noValueName);
-            if (((uint)Win32Defs.RegValueType.MultipleSz) != value.type)
+            if (((uint)Win32Defs.RegValueType.REG_MULTI_SZ) != value.type)
             {
                 throw new Exception(string.Format("GetMultiStringValue failed to get value from path {0} and name {1}", subkeyPath, noValueName));
             }
@@ -415,8 +415,8 @@ using System.Linq;
                         // type check passes and the value gets created. An existing value of
                         // another type is rejected, never overwritten.
                         NativeRegistryValue value = key.GetValue(noValueName) ??
-                                                    new NativeRegistryValue {type = ((uint) Win32Defs.RegValueType.MultipleSz)};
-                        if (((uint)Win32Defs.RegValueType.MultipleSz) != value.type)
+                                                    new NativeRegistryValue {type = ((uint) Win32Defs.RegValueType.REG_MULTI_SZ)};
+                        if (((uint)Win32Defs.RegValueType.REG_MULTI_SZ) != value.type)
                         {
                             throw new Exception(string.Format("SetMultiStringValue Invalid value type {0} with path {1} and name {2}", value.type, subkeyPath, noValueName));
                         }
@@ -435,12 +435,12 @@ using System.Linq;
             // Expects at least 4 bytes of data, read in the machine's byte order. For example, the
             // bytes 01 00 00 00 read as 1 on a little-endian machine.
             return BitConverter.ToUInt32(GetRegistryValue(subkeyPath, valueName, new List<Win32Defs.RegValueType>()
-                                                            { Win32Defs.RegValueType.Dword }), 0);
+                                                            { Win32Defs.RegValueType.REG_DWORD }), 0);
         }
 
         public void SetDwordValue(string subkeyPath, string valueName, uint value)
         {
-            SetRegistryValue(subkeyPath, valueName, Win32Defs.RegValueType.Dword, BitConverter.GetBytes(value));
+            SetRegistryValue(subkeyPath, valueName, Win32Defs.RegValueType.REG_DWORD, BitConverter.GetBytes(value));
         }
 
         public ulong GetQwordValue(string subkeyPath, string valueName)
@@ -448,23 +448,23 @@ using System.Linq;
             // Expects at least 8 bytes of data. Each Get method accepts only the types in its list
             // and throws when the stored type differs.
             return BitConverter.ToUInt64(GetRegistryValue(subkeyPath, valueName, new List<Win32Defs.RegValueType>()
-                                                            { Win32Defs.RegValueType.Qword}), 0);
+                                                            { Win32Defs.RegValueType.REG_QWORD}), 0);
         }
 
         public void SetQwordValue(string subkeyPath, string valueName, ulong value)
         {
-            SetRegistryValue(subkeyPath, valueName, Win32Defs.RegValueType.Qword, BitConverter.GetBytes(value));
+            SetRegistryValue(subkeyPath, valueName, Win32Defs.RegValueType.REG_QWORD, BitConverter.GetBytes(value));
         }
 
         public byte[] GetBinaryValue(string subkeyPath, string valueName)
         {
             return GetRegistryValue(subkeyPath, valueName, new List<Win32Defs.RegValueType>()
-                                                            { Win32Defs.RegValueType.Binary});
+                                                            { Win32Defs.RegValueType.REG_BINARY});
         }
 
         public void SetBinaryValue(string subkeyPath, string valueName, byte[] value)
         {
-            SetRegistryValue(subkeyPath, valueName, Win32Defs.RegValueType.Binary, value);
+            SetRegistryValue(subkeyPath, valueName, Win32Defs.RegValueType.REG_BINARY, value);
         }
 
         public void CopyValue(string srckeyPath, string dstkeyPath, string valueName)
@@ -662,15 +662,15 @@ using System.Linq;
             // the text.
             switch (value.type)
             {
-                case (uint)Win32Defs.RegValueType.Sz:
-                case (uint)Win32Defs.RegValueType.ExpandSz:
+                case (uint)Win32Defs.RegValueType.REG_SZ:
+                case (uint)Win32Defs.RegValueType.REG_EXPAND_SZ:
                     if (NativeRegistryValue.AsString(value).IndexOf(textToFind, StringComparison.OrdinalIgnoreCase) != -1)
                     {
                         AddNewResultToList(fullPath, RegistryType.Value, value.name);
                     }
                     break;
 
-                case (uint)Win32Defs.RegValueType.MultipleSz:
+                case (uint)Win32Defs.RegValueType.REG_MULTI_SZ:
                     string[] multiString = NativeRegistryValue.AsMultiString(value);
                     MultiStringData(fullPath, textToFind, multiString, value);
                     break;
