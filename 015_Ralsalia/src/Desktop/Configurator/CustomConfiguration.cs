@@ -213,7 +213,8 @@ namespace Ralsalia.Desktop.Configurator
         {
             foreach (MetaProp metaProp in bag.Properties)
             {
-                config.AppSettings.Settings[metaProp.Name].Value = bag[metaProp.Name].ToString();
+                // Written back under the lower-case-first key it was read from.
+                config.AppSettings.Settings[metaProp.Name.ToLower()[0] + metaProp.Name.Substring(1)].Value = bag[metaProp.Name].ToString();
             }
         }
 
