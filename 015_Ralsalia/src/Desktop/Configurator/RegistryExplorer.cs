@@ -5,6 +5,7 @@ using log4net.Appender;
 using Ralsalia.Common;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.SysDiffLib;
+using Win32Exception = System.ComponentModel.Win32Exception;
 using Ralsalia.Desktop.Tee;
 using System.Windows.Forms;
 using System.Threading;
@@ -1399,7 +1400,7 @@ namespace Ralsalia.Desktop.Configurator
         {
             RegistryType type = resultsFromSearch[currentSearchSpot].type;
             string item = resultsFromSearch[currentSearchSpot].valueName;
-            if (type != RegistryType.KEY)
+            if (type != RegistryType.Key)
             {
                 SelectSpecificValue(currentCollection, item);
             }
