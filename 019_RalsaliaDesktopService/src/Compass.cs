@@ -693,7 +693,7 @@ namespace Ralsalia.Desktop.Service
 
             // The cast relies on the error code matching the NotEnoughDiskSpaceError type.
             var error = (NotEnoughDiskSpaceError)marquee.LastDownloadServerError;
-            return !T.Self.HaveEnoughDiskSpace(error.DriveLetter, error.RequiredSize);
+            return !T.Self.HaveEnoughDiskSpace(error.DriveLetter, (long)error.RequiredSize);
         }
 
         private bool OldServerNeeded()
@@ -754,7 +754,7 @@ namespace Ralsalia.Desktop.Service
         {
             long rFactor = Math.Max( LongInterval("forceUploadIntervalMs"),
                                     container.Policy.Configuration.UploadChangesIntervalMs );
-            long interval = rFactor * TimeConstants.MillisecondToTicksFactor;
+            long interval = rFactor * TimeSpan.TicksPerMillisecond;
             long timeFromLastUpload = T.Self.UtcNow().Ticks - marquee.LastUploadTicks;
             return timeFromLastUpload > interval;
         }
@@ -920,8 +920,8 @@ namespace Ralsalia.Desktop.Service
             } 
             Int64 nowTicks = T.Self.UtcNow().Ticks;            
             Int64 diffTicks = nowTicks - lastTicks;
-            Int64 statusIntervalTicks = interval * TimeConstants.MillisecondToTicksFactor;
-            Int64 timeLeft = (statusIntervalTicks - diffTicks) / TimeConstants.MillisecondToTicksFactor;
+            Int64 statusIntervalTicks = interval * TimeSpan.TicksPerMillisecond;
+            Int64 timeLeft = (statusIntervalTicks - diffTicks) / TimeSpan.TicksPerMillisecond;
             logger.DebugFormat("TimeLeftForNextInterval {0}: Interval: {1} Last: {2} Now: {3} TimeLeft: {4}", description, interval, lastTicks, nowTicks, timeLeft);
             if (timeLeft <= 0)
             {

@@ -248,7 +248,7 @@ namespace Ralsalia.Desktop.Service
         void UpdateState(DesktopState state)
         {
             logger.DebugFormat("Updating marquee state {0}", state);
-            marquee.Update(state);
+            marquee.Update(state, null);
         }
 
         static bool IsGatewayRelatedError(ServerError status)

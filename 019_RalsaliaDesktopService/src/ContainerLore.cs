@@ -132,7 +132,7 @@ namespace Ralsalia.Desktop.Service
             return IsPendingPartitioning(container.ServerCvd);
         }
 
-        public static bool NeedForceUpload(IContainer container)
+        public static bool NeedForceUpload(this IContainer container)
         {
             ActionFlags flags = (ActionFlags)container.ServerCvd.ActionFlags;
             return ActionFlagsUtility.IsForceUploadSet(flags);
@@ -194,7 +194,7 @@ namespace Ralsalia.Desktop.Service
             return T.Self.GetVerisimilitude().ShouldVerifyDownloadDuringPendingBoot();
         }
 
-        public static bool CaptureInProgress(IContainer container)
+        public static bool CaptureInProgress(this IContainer container)
         {
             return HasActionFlag(container.ServerCvd, ActionFlags.CaptureInProgress);
         }
@@ -222,7 +222,7 @@ namespace Ralsalia.Desktop.Service
         /// <summary>
         /// Reads the local flags, unlike the server-side flag checks around it.
         /// </summary>
-        public static bool ShouldForgetNewBi(IContainer container)
+        public static bool ShouldForgetNewBi(this IContainer container)
         {
             return HasActionFlag(container.LocalCvd, ActionFlags.ForceMachineCleanup);
         }

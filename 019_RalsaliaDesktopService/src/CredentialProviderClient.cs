@@ -60,10 +60,10 @@ namespace Ralsalia.Desktop.Service
         {
             return T.Self.GetWin32Api().CreateFileWithoutPrepend("\\\\.\\pipe\\MirageCredentialProvider",
                 fileGenericWrite,
-                Win32Const.FILE_SHARE_READ | Win32Const.FILE_SHARE_WRITE,
+                (uint)(Win32Defs.FILE_SHARE.FILE_SHARE_READ | Win32Defs.FILE_SHARE.FILE_SHARE_WRITE),
                 IntPtr.Zero,
-                Win32Const.OPEN_EXISTING,
-                Win32Const.FILE_ATTRIBUTE_NORMAL,
+                (uint)Win32Defs.CREATION_DISPOSITION.OPEN_EXISTING,
+                Win32Defs.FILE_ATTRIBUTE_NORMAL,
                 IntPtr.Zero);
         }
 

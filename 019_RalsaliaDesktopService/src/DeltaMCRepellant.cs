@@ -1,6 +1,7 @@
 using System.Threading;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
+using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Tee;
 
@@ -31,9 +32,9 @@ namespace Ralsalia.Desktop.Service
 
         public void CheckForSeriousSystemChanges()
         {
-            // Nothing is done unless every ValidationAndRecovery bit is set in the state and the
-            // download must be verified during the pending boot.
-            if (State.ValidationAndRecovery != (marquee.State & State.ValidationAndRecovery))
+            // Nothing is done unless the state holds the PendingReboot bit and the download must
+            // be verified during the pending boot.
+            if (DesktopState.PendingReboot != (marquee.State & DesktopState.PendingReboot))
             {
                 return;
             }
@@ -46,9 +47,9 @@ namespace Ralsalia.Desktop.Service
                 LogBook.LogMajorInfo("Serious system changes detected - Canceling operation");
                 CancelValidationTimer();
 
-                // While file data is downloading, only the transfer is cancelled. In any other
-                // state, the commit is cancelled and the service reconnects.
-                if (State.FileDataDownloading == marquee.State)
+                // While file data streams before the reboot, only the transfer is cancelled. In any
+                // other state, the commit is cancelled and the service reconnects.
+                if (DesktopState.PendingRebootStreaming == marquee.State)
                 {
                     T.Self.GetSteadyState().CommonCancelTransfer(CancelSource.Undefined);
                 }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Security.Principal;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;

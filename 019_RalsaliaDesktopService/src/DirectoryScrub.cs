@@ -91,12 +91,12 @@ namespace Ralsalia.Desktop.Service
 
         private static bool IsFile(FileSystemEntryInfo info)
         {
-            return (info.dwFileAttributes & FileSystemConstants.FILE_ATTRIBUTE_DIRECTORY) == 0;
+            return (info.dwFileAttributes & Win32Defs.FILE_ATTRIBUTE_DIRECTORY) == 0;
         }
 
         private static bool IsReparse(FileSystemEntryInfo entry)
         {
-            return (entry.dwFileAttributes & FileSystemConstants.FILE_ATTRIBUTE_REPARSE_POINT) != 0;
+            return (entry.dwFileAttributes & Win32Defs.FILE_ATTRIBUTE_REPARSE_POINT) != 0;
         }
 
         private static void DeleteIfNeeded(string path, ShouldNotDeletePredicate shouldNotDeletePredicate)
@@ -126,7 +126,7 @@ namespace Ralsalia.Desktop.Service
 
         private static bool IsEncrypted(FileSystemEntryInfo info)
         {
-            return (info.dwFileAttributes & FileSystemConstants.FILE_ATTRIBUTE_ENCRYPTED) != 0;
+            return (info.dwFileAttributes & Win32Defs.FILE_ATTRIBUTE_ENCRYPTED) != 0;
         }
 
         private static void SafeDecryptDir(string path)

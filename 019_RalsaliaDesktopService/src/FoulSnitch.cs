@@ -89,32 +89,32 @@ namespace Ralsalia.Desktop.Service
         {
             var errorNumber = TranslateMinorCode(errorKey);
             T.Self.GetEventLogger().Log(EventLogEntryType.Warning,
-                              DesktopEventSource.FILE_ERROR, errorNumber, DetailsForError(errorKey));
+                              MajorCode.MULTIPLE_FILE_ERRORS, errorNumber, DetailsForError(errorKey));
         }
 
         /// <summary>
         /// Types are compared exactly, so subclasses such as FileNotFoundException map to
-        /// REASON_USER_OTHER_FAIL.
+        /// MULTIPLE_FILE_ERRORS_OTHER.
         /// </summary>
         private MinorCode TranslateMinorCode(ErrorKey key)
         {
             var exceptionType = key.exception.GetType();
             if (exceptionType == typeof(EFSFileException))
             {
-                return DesktopMinorCode.REASON_USER_FILE_FAIL;
+                return MinorCode.MULTIPLE_FILE_ERRORS_EFS_FILE;
             }
 
             if (exceptionType == typeof(Win32Exception))
             {
-                return DesktopMinorCode.REASON_USER_WIN32_FAIL;
+                return MinorCode.MULTIPLE_FILE_ERRORS_WIN32;
             }
 
             if (exceptionType == typeof(IOException))
             {
-                return DesktopMinorCode.REASON_USER_IO_FAIL;
+                return MinorCode.MULTIPLE_FILE_ERRORS_IO;
             }
 
-            return DesktopMinorCode.REASON_USER_OTHER_FAIL;
+            return MinorCode.MULTIPLE_FILE_ERRORS_OTHER;
         }
 
         // fail reason%0%

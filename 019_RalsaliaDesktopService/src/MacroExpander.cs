@@ -255,7 +255,7 @@ namespace Ralsalia.Desktop.Service
             AddMacro(MACRO_PICTURES_SHELL_PATHS, userDrawer.GetShellPaths(UserProfile.ShellFolderType.Pictures));
             AddMacro(MACRO_MUSIC_SHELL_PATHS, userDrawer.GetShellPaths(UserProfile.ShellFolderType.Music));
             AddMacro(MACRO_DOCUMENTS_SHELL_PATHS, userDrawer.GetShellPaths(UserProfile.ShellFolderType.Documents));
-            AddMacro(MACRO_SKYDRIVE_PATHS, userDrawer.GetShellPaths(UserProfile.ShellFolderType.Skydrive));
+            AddMacro(MACRO_SKYDRIVE_PATHS, userDrawer.GetShellPaths(UserProfile.ShellFolderType.SkyDrive));
             AddMacro(MACRO_WALLPAPER_PATHS, userDrawer.GetWallpaperPaths());
         }
 
@@ -301,8 +301,8 @@ namespace Ralsalia.Desktop.Service
             // ProgramFilesExpansionIndex and ProgramFilesX86ExpansionIndex when both folders are
             // found. Null folders are left out.
             List<string> programFilesList = new List<string>();
-            SafeAdd(programFilesList, T.Self.GetSpecialFolderAsDefaultUser(Environment.SpecialFolder.ProgramFiles));
-            SafeAdd(programFilesList, T.Self.GetSpecialFolderAsDefaultUser(Environment.SpecialFolder.ProgramFilesX86));
+            SafeAdd(programFilesList, T.Self.GetSpecialFolderAsDefaultUser((int)Environment.SpecialFolder.ProgramFiles));
+            SafeAdd(programFilesList, T.Self.GetSpecialFolderAsDefaultUser((int)Environment.SpecialFolder.ProgramFilesX86));
             AddMacro(MACRO_PROGRAM_FILES, programFilesList); 
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Ralsalia.Agent;
 using Ralsalia.Common;
+using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Logger;

@@ -751,7 +751,7 @@ namespace Ralsalia.Desktop.Service
         private bool IsWin7OrLaterSafeFile(StreamRequest request)
         {
             var osVersion = T.Self.GetOsVersion();
-            if (!osVersion.IsWin7OrLaterAnyBitness())
+            if (!OsVersionUtils.IsWin7OrLaterAnyBitness(osVersion))
             {
                 return false;
             }
@@ -762,7 +762,7 @@ namespace Ralsalia.Desktop.Service
         private bool IsXpOrVistaSafeFile(StreamRequest request)
         {
             var osVersion = T.Self.GetOsVersion();
-            if (!osVersion.IsXp() && !osVersion.IsVistaAnyBitness())
+            if (!OsVersionUtils.IsXp(osVersion) && !OsVersionUtils.IsVistaAnyBitness(osVersion))
             {
                 return false;
             }

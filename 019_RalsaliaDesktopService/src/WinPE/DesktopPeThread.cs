@@ -24,7 +24,6 @@ using Ralsalia.Agent;
 using System.Security.Principal;
 using Ralsalia.Common.SerializedObjects;
 
-using gc = Ralsalia.Common.Manifest.ManifestOperations.GarbageCollection;
 
 
 namespace Ralsalia.Desktop.Service.WinPE
