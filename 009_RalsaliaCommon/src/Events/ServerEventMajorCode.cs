@@ -479,6 +479,24 @@ namespace Ralsalia.Common.Events
 
         DeviceManagementServiceState = 20196,
 
+        EfsBrowse = 20197,
+
+        WebDownload = 20198,
+
+        ExplorerFileRead = 20199,
+
+        ExplorerBrowsingFolder = 20200,
+
+        ExplorerError = 20201,
+
+        ManagementServerError = 20202,
+
+        ExplorerArchiveNotFound = 20203,
+
+        EXPLORER_LIST_CONTENTS_FAILED = 20204,
+
+        EXPLORER_GET_ENTRY_TYPE_FAILED = 20205,
+
         USER_SNOOZE = 30001,
 
         GATEWAY_NORMAL_OPERATION = 40001,

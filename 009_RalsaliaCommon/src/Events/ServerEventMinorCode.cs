@@ -401,6 +401,16 @@ namespace Ralsalia.Common.Events
         NO_RVM_ENTITLEMENT_FOR_VM,
         RVM_USER_MISMATCH,
         ManagementServiceFailure,
+        ExplorerPathNotFound,
+        ExplorerPermissionDenied,
+        ExplorerArchiveNotFoundIndex,
+        EXPLORER_PATH_NOT_FOUND,
+        ElementNotFound,
+        ExplorerAccessDeniedNoProfile,
+        ExplorerUserNotFound,
+        ExplorerWebAccessNotEnabled,
+        NodeNotFoundForPvd,
+        UserNotFound,
         #endregion Ranges MANAGEMENT
 
         #region ALARMS Ranges

@@ -162,7 +162,8 @@ namespace Ralsalia.Common.Stat
         SisIncrementRefCountOperations,
         SisDecrementRefCountOperations,
         ThrottlingCounterUploadSent,
-        ThrottlingCounterDownloadSent
+        ThrottlingCounterDownloadSent,
+        ExplorerManifestLruCacheSize
     }
     #endregion
 }
