@@ -27,6 +27,9 @@ namespace Ralsalia.Management.Common
         public DateTime? ContentTime { get; set; }
 
         [DataMember]
+        public Ralsalia.Common.SerializedObjects.ImageVersion Version { get; set; }
+
+        [DataMember]
         public IList<ShortCvdInfo> AllCvds { get; set; }
     }
 }

@@ -19,6 +19,15 @@ namespace Ralsalia.Management.Common
         public string TimeZoneId { get; set; }
 
         [DataMember]
+        public DateTime? ContentTime { get; set; }
+
+        [DataMember]
+        public ImageVersion Version { get; set; }
+
+        [DataMember]
+        public long Size { get; set; }
+
+        [DataMember]
         public IList<ExtendedArchiveInfo> Archives { get; set; }
 
         [DataMember]

@@ -7,5 +7,7 @@ namespace Ralsalia.Management.Common
     {
         [DataMember]
         public long Size { get; set; }
+
+        public Ralsalia.Common.Signatures.Signature DataSignature { get; set; }
     }
 }

@@ -19,5 +19,10 @@ namespace Ralsalia.Management.Common
 
         [DataMember]
         public List<string> EfsUsers { get; set; }
+
+        /// <summary>
+        /// The base image the entry's data comes from; null when the data is in the CVD itself.
+        /// </summary>
+        public int? Source { get; set; }
     }
 }

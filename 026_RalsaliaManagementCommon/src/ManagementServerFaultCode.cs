@@ -107,6 +107,13 @@ namespace Ralsalia.Management.Common
         }
 
         /// <summary>
+        /// A fault about one CVD, as the explorer raises it; a null pvdId leaves CvdId empty.
+        /// </summary>
+        public ManagementServerFaultCode(Ralsalia.Common.SerializedObjects.PvdId pvdId, ServerEventMajorCode majorCode, ServerEventMinorCode minorCode, params string[] parameters)
+            : this(null, pvdId == null ? (long?)null : pvdId.Id, majorCode, minorCode, parameters, EventSeverity.Critical, null)
+        { }
+
+        /// <summary>
         /// The pvdId argument is stored as CvdId.
         /// </summary>
         public ManagementServerFaultCode(long? containerId, long? pvdId, ServerEventMajorCode majorCode, ServerEventMinorCode minorCode, string[] parameters, EventSeverity severity, Exception exception)
