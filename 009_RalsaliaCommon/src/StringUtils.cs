@@ -142,6 +142,16 @@ namespace Ralsalia.Common
             return path.TrimEnd(BackSlash) + BackSlash + name.TrimStart(BackSlash);
         }
 
+        public static string TrimTrailingBackSlash(this string path)
+        {
+            return path.TrimEnd(BackSlash);
+        }
+
+        public static string TrimBackSlashFromStart(this string path)
+        {
+            return path.TrimStart(BackSlash);
+        }
+
         /// <summary>
         /// Drops the colon of a drive path, so "C:\Users\x" gives the relative path "C\Users\x";
         /// a path without a drive colon is returned as it is.

@@ -95,7 +95,11 @@ namespace Ralsalia.Common.Manifest
         Manifest = 1,
         Volume = 2,
         Directory = 3,
-        File = 4
+        File = 4,
+        // The explorer's names for a directory's and a file's node, and a directory moved to an archive.
+        Start = Directory,
+        Name = File,
+        StartArchived = 5
     };
 
     /// <summary>
@@ -107,7 +111,8 @@ namespace Ralsalia.Common.Manifest
         Manifest = 0,
         Volume,
         Directory,
-        File
+        File,
+        ArchivedDirectory
     };
 
     /// <summary>

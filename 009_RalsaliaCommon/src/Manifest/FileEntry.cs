@@ -11,6 +11,14 @@ namespace Ralsalia.Common.Manifest
     {
         private static readonly ICollection<ManifestNode> NoEntries = new ManifestNode[0];
 
+        /// <summary>
+        /// A loose entry, with no parent and no name, that a reader fills in.
+        /// </summary>
+        public FileEntry()
+            : this(null, null)
+        {
+        }
+
         public FileEntry(EntryContainer parent, string name)
             : base(parent, name)
         {

@@ -76,7 +76,7 @@ namespace Ralsalia.Common.Manifest
         /// <summary>
         /// The lists given to the readers are placeholders; each reader takes them from the header.
         /// </summary>
-        private static IBinaryManifestEntryReader CreateEntryReader(BinaryManifestVersion version)
+        internal static IBinaryManifestEntryReader CreateEntryReader(BinaryManifestVersion version)
         {
             switch (version)
             {

@@ -9,6 +9,14 @@ namespace Ralsalia.Common.Manifest
     /// </summary>
     public static class ManifestUtils
     {
+        /// <summary>
+        /// A manifest time as a UTC DateTime.
+        /// </summary>
+        public static DateTime FiletimeToDateTime(System.Runtime.InteropServices.ComTypes.FILETIME fileTime)
+        {
+            return DateTime.FromFileTimeUtc((long)Ralsalia.Common.Time.TimeUtils.FileTimeToUlong(fileTime));
+        }
+
         public static bool IsContentData(ManifestContent content)
         {
             return (content & ManifestContent.Data) != 0;
