@@ -14,14 +14,11 @@ using Ralsalia.Management.Explorer.CvdExplorer;
 using Ralsalia.Management.Explorer.Sessions;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
-using Ralsalia.Management.Common.Exceptions;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Checksum;
-using Ralsalia.Server.Common.Database.BareUser;
 
 
 namespace Ralsalia.Management.Explorer

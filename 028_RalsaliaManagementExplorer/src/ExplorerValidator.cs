@@ -9,7 +9,6 @@ using Ralsalia.Management.Common;
 using Ralsalia.Management.Explorer.Sessions;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
-using Ralsalia.Server.Common.Management.Server.Server.Results;
 using Ralsalia.Server.Common.UserProfiles;
 
 namespace Ralsalia.Management.Explorer

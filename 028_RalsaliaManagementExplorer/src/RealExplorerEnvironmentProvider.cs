@@ -4,7 +4,6 @@ using Ralsalia.Common.Events;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.ServerCommon.Cvd.Accessor;
 using Ralsalia.Common.Time;
 using Ralsalia.Management.Common;
 using Ralsalia.Management.Explorer.Cache;

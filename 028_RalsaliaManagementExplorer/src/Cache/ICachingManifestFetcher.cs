@@ -1,6 +1,4 @@
-using Ralsalia.Common.Cache;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.Serializers;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Management.Explorer.CvdExplorer;
 

@@ -13,7 +13,6 @@ using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Common.FileSystem.Flattening;
-using Ralsalia.Server.Common.Management.Configuration;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
 using Ralsalia.Server.Common.UserProfiles;

@@ -3,7 +3,6 @@ using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.ServerCommon.Cvd.Accessor;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common;
 
