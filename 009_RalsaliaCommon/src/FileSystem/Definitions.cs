@@ -6,7 +6,9 @@ namespace Ralsalia.Common.FileSystem
     {
         PlainData,
         MetaData,
-        DiskOnlyData
+        DiskOnlyData,
+        // A file kept beside the manifest, such as cvd.info, read from disk as it was written.
+        MANIFEST_FILE = DiskOnlyData
     }
 
     /// <summary>
