@@ -135,10 +135,15 @@ namespace Ralsalia.Common
 
         /// <summary>
         /// Joins two path parts with exactly one backslash, whether or not the first ends or the
-        /// second starts with one: "Temp\" and "x" give "Temp\x", as "Temp" and "\x" do.
+        /// second starts with one: "Temp\" and "x" give "Temp\x", as "Temp" and "\x" do. An empty
+        /// first part gives the second as it is, so a name at the root stays relative.
         /// </summary>
         public static string ConcatPath(this string path, string name)
         {
+            if (path.Length == 0)
+            {
+                return name;
+            }
             return path.TrimEnd(BackSlash) + BackSlash + name.TrimStart(BackSlash);
         }
 
