@@ -102,6 +102,7 @@ namespace Ralsalia.Management.Explorer.CvdExplorer
         {
             switch (nextNodeType)
             {
+                case BinaryNodeType.Volume:
                 case BinaryNodeType.Start:
                 case BinaryNodeType.StartArchived:
                     // The fields are read into a scratch entry only to move the stream past them.
