@@ -2,12 +2,10 @@ using Ralsalia.Common;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Manifest.EfsInfo;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common;
-using Ralsalia.Server.Common.Helpers;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -104,6 +102,7 @@ namespace Ralsalia.Management.Explorer.CvdExplorer
         {
             switch (nextNodeType)
             {
+                case BinaryNodeType.Volume:
                 case BinaryNodeType.Start:
                 case BinaryNodeType.StartArchived:
                     // The fields are read into a scratch entry only to move the stream past them.
