@@ -43,7 +43,7 @@ namespace Ralsalia.Server.Server
                 combinedPrograms = AddRemoveProgram.Superimpose(combinedPrograms, biPrograms);
             }
 
-            logger.TraceFormat("cvd {0} combinedPrograms {1} cvdInventory.AddRemovePrograms {2} ", cvdAccessor.Info.PvdId, string.Join("\n", combinedPrograms), string.Join("\n", cvdInventory.AddRemovePrograms));
+            logger.TraceFormat("cvd {0} combinedPrograms {1} cvdInventory.AddRemovePrograms {2} ", cvdAccessor.Info.PvdId, string.Join<AddRemoveProgram>("\n", combinedPrograms), string.Join<AddRemoveProgram>("\n", cvdInventory.AddRemovePrograms));
             return CompliancePercentageCalculator.CalculateCompliancePercentage(combinedPrograms, cvdInventory.AddRemovePrograms);
         }
 

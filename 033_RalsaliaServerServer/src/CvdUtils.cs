@@ -108,12 +108,12 @@ namespace Ralsalia.Server.Server
 
         public IStreamingManifest CreateManifestStream(ICvdAccessor cvdAccess)
         {
-            return ManifestUtils.GetBinaryStreamingManifest(cvdAccess.MachineFileSystem.GetLayeredFileOpener(), "manifest");
+            return BinaryStreamingManifest.GetBinaryStreamingManifest(cvdAccess.MachineFileSystem.GetLayeredFileOpener(), "manifest");
         }
 
         public IStreamingManifest CreateManifestStream(ICvdAccessor cvdAccess, ArchiveInfo archiveInfo)
         {
-            return ManifestUtils.GetBinaryStreamingManifest(cvdAccess.MachineFileSystem.GetArchiveOpener(archiveInfo), "manifest");
+            return BinaryStreamingManifest.GetBinaryStreamingManifest(cvdAccess.MachineFileSystem.GetArchiveOpener(archiveInfo), "manifest");
         }
 
         public IStreamingWriteManifest CreateWritableManifestStream(ICvdAccessor cvdAccess)

@@ -2,13 +2,9 @@ using System;
 using System.Collections.Generic;
 
 using Ralsalia.Common;
-using Ralsalia.Common.DataTransfer;
-using Ralsalia.Common.DataTransfer.Throttling;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Time;
-using Ralsalia.Net.Abstract;
-using Ralsalia.Net.Caching;
 using Ralsalia.Net.ChunkStore;
 using Ralsalia.Net.Client;
 using Ralsalia.Net.DataTransfer;

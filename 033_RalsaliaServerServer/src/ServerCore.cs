@@ -430,7 +430,7 @@ namespace Ralsalia.Server.Server
                 EventLogger.ReportEvent(EventSeverity.Critical, 
                     ServerEventMajorCode.FAILED_TO_AUTH_DEVICE, 
                     ServerEventMinorCode.INVALID_CHARACTERISTICS, 
-                    null, 
+                    (Exception)null, 
                     ContainerCharacteristics.ExtractCharacteristics(characteristics, "win32_ComputerSystem.Name"),
                     ContainerCharacteristics.ExtractCharacteristics(characteristics, "Win32_ComputerSystemProduct.UUID"),
                     ContainerCharacteristics.ExtractCharacteristics(characteristics, "Win32_BIOS.SerialNumber"));
@@ -1098,7 +1098,7 @@ namespace Ralsalia.Server.Server
                         return;
                     }
 
-                    IRequestId archiveId = DownloadManager.GetArchiveId(context, imageVer);
+                    ArchiveInfo archiveId = DownloadManager.GetArchiveId(context, imageVer);
                     fileSystem = context.CvdAccesses.MachineFileSystem.GetArchiveOpener(archiveId);
                 }
 
@@ -1141,7 +1141,7 @@ namespace Ralsalia.Server.Server
                     fileSystem = context.CvdAccesses.MachineFileSystem.GetArchiveOpener(archiveId);
                 }
 
-                var uniqueId = ManifestUtils.GetBinaryStreamingManifest(fileSystem, ManifestFileName).UniqueIdentifier;
+                var uniqueId = BinaryStreamingManifest.GetBinaryStreamingManifest(fileSystem, ManifestFileName).UniqueIdentifier;
                 context.Callback.OnManifestUidAvailable(requestId, ServerError.Success, uniqueId);
             }
             catch (RemoteStorageException e)
@@ -1325,7 +1325,7 @@ namespace Ralsalia.Server.Server
                 IStreamingManifest oldManifestObject;
                 try
                 {
-                    oldManifestObject = ManifestUtils.GetBinaryStreamingManifest(tempAreaFs, OldTransferManifestName);
+                    oldManifestObject = BinaryStreamingManifest.GetBinaryStreamingManifest(tempAreaFs, OldTransferManifestName);
                 }
                 catch (InvalidDataException e)
                 {
@@ -2350,7 +2350,7 @@ namespace Ralsalia.Server.Server
             bool horizonView = context.ConfigEnvironmentSupplier.ConfigEnvironment.GetConfigBool("optimizedForHorizonView", false);
             logger.DebugFormat("Received BeginOperation: containerId={0}, type={1}, horizonView={2}", context.DeviceId, type, horizonView);
 
-            if (!horizonView || type != OperationType.Upload)
+            if (!horizonView || type != OperationType.LayerUpdate)
             {
                 context.Callback.OnBeginOperationComplete(requestId, ServerError.Success);
                 return;
@@ -2724,7 +2724,7 @@ namespace Ralsalia.Server.Server
                 {
                     connector.ContainerId = container.ContainerId;
                     logger.DebugFormat("DownloadInstaller containerId {0}", connector.ContainerId);
-                    var status = new DesktopServiceStatus(DesktopState.PendingUpgrade);
+                    var status = new DesktopServiceStatus { state = DesktopState.PendingUpgrade };
                     container.Status = new ContainerServiceStatus(status.state, status.verifyingDownload);
                     return;
                 }
@@ -2786,7 +2786,7 @@ namespace Ralsalia.Server.Server
             ASCIIEncoding enc = new ASCIIEncoding();
             SHA256Managed encSha256 = new SHA256Managed();
             byte[] bufferCopy = encSha256.ComputeHash(enc.GetBytes(passcode));
-            return Convert.ToBase64String(bufferCopy);
+            return System.Convert.ToBase64String(bufferCopy);
         }
         #endregion
 

@@ -6,7 +6,6 @@ namespace Ralsalia.Server.Server
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Net.Client;
     using Ralsalia.Net.DataTransfer;
-    using Ralsalia.Net.DataTransfer.Control;
     using Ralsalia.Server.Common.Dedup;
 
     public class ServerProgressCounters : IProgressCounters

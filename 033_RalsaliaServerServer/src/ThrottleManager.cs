@@ -1,5 +1,4 @@
 using Ralsalia.Common.ConfigEnvironments;
-using Ralsalia.Common.Helpers;
 using Ralsalia.Common.Logger;
 using Ralsalia.Server.Common.Server;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Stat;
-using Ralsalia.Server.Common.Connection;
 using Ralsalia.Server.Common.Entities;
 
 namespace Ralsalia.Server.Server.Database

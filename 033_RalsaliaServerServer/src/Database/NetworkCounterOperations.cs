@@ -6,7 +6,6 @@ namespace Ralsalia.Server.Server.Database
     using Ralsalia.Common.Logger;
     using Ralsalia.Common.Stat;
     using System.Diagnostics.CodeAnalysis;
-    using Ralsalia.Common.Timers;
     using Ralsalia.Server.Common.Database;
 
     /// <summary>

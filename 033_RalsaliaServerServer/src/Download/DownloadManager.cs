@@ -15,7 +15,6 @@ using Ralsalia.Server.Common.Server;
 using Ralsalia.Server.Server;
 using Ralsalia.Server.Server.Database;
 using Ralsalia.Server.Server.RequestStates;
-using Ralsalia.Server.Server.Throttling;
 
 namespace Ralsalia.Server.Server.Download
 {

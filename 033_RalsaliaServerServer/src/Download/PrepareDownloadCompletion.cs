@@ -91,7 +91,7 @@ namespace Ralsalia.Server.Server.Download
                 CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Ralsalia.Common.StatisticsInfrastructure.MetricStore.MetricType.ServerActiveDownloads, statMgr.Get(CounterNames.NumActiveDownloads));
 
                 this.downloadRequest.TransactionInfo.TransferStartTime = System.DateTime.UtcNow;
-                this.env.ServerStorageAdapter.UpdateSubTransactionInfo(this.downloadRequest.TransactionInfo.Id, this.downloadRequest.TransferManifest.TotalDataCount, this.downloadRequest.TransferManifest.TotalFileSize);
+                this.env.ServerStorageAdapter.UpdateSubTransactionInfo(this.downloadRequest.TransactionInfo.Id, this.downloadRequest.TransferManifest.TotalDataCount, (long)this.downloadRequest.TransferManifest.TotalFileSize);
 
                 this.downloadRequest.Context.Callback.OnPrepareResponse(this.downloadRequest.RequestId, ServerError.Success, true);
             }
@@ -131,7 +131,7 @@ namespace Ralsalia.Server.Server.Download
         /// </returns>
         private IStreamingManifest GetTransferManifest()
         {
-            return ManifestUtils.GetBinaryStreamingManifest(this.fileSystem, ServerCoreUtils.GetDownloadTempManifestPath(this.downloadRequest.Context, this.manifestId, this.downloadRequest.IsFileLevelRestore()));
+            return BinaryStreamingManifest.GetBinaryStreamingManifest(this.fileSystem, ServerCoreUtils.GetDownloadTempManifestPath(this.downloadRequest.Context, this.manifestId, this.downloadRequest.IsFileLevelRestore()));
         }
     }
 }

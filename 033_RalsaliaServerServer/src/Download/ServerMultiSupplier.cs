@@ -4,16 +4,15 @@ using Ralsalia.Common.Dedup;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.ObjectModel;
 using Ralsalia.Common.Permissions;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
+using Ralsalia.Common.StatisticsInfrastructure.MetricStore;
 using Ralsalia.Net;
 using Ralsalia.Net.DataTransfer;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Common.StatisticsInfrastructure;
-using Ralsalia.Server.Common.VirtualMachines;
 
 namespace Ralsalia.Server.Server.Download
 {

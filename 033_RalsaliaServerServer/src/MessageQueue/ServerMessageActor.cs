@@ -14,7 +14,6 @@ namespace Ralsalia.Server.Server.MessageQueue
     using Ralsalia.Server.Common.Logging;
     using Ralsalia.Server.Common.MessageQueue;
     using Ralsalia.Server.Common.Server;
-    using Ralsalia.Server.Common.Ssl;
     using Ralsalia.Net.DataTransfer;
     ///<inheritdoc cref="IServerMessageActor"/>
     public class ServerMessageActor : ServerNodeMessageActor, IServerMessageActor

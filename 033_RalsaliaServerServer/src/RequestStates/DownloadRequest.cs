@@ -1,6 +1,5 @@
 using System;
 using Ralsalia.Common;
-using Ralsalia.Common.Entities;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
@@ -8,7 +7,6 @@ using Ralsalia.Net.DataTransfer;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Server;
 using Ralsalia.Server.Server.Download;
-using Ralsalia.Common.Utils.Extensions;
 
 namespace Ralsalia.Server.Server.RequestStates
 {

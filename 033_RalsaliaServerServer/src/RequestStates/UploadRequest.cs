@@ -1,14 +1,12 @@
 using System;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
-using Ralsalia.Common.Eventlog;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Common.Stat;
 using Ralsalia.Common.StatisticsInfrastructure.MetricStore;
-using Ralsalia.Common.Utils.FileSystemUtils;
 using Ralsalia.Net.DataTransfer;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.Entities;

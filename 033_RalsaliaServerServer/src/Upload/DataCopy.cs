@@ -1,3 +1,4 @@
+using Ralsalia.Common;
 using Ralsalia.Common.Dedup;
 using Ralsalia.Common.FileSystem;
 

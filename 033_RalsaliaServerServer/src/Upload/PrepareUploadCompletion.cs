@@ -232,7 +232,7 @@ namespace Ralsalia.Server.Server.Upload
             try
             {
                 // load full manifest
-                var baseManifestFile = ManifestUtils.GetBinaryStreamingManifest(context.CvdAccesses.MachineFileSystem.GetLayeredFileOpener(), "manifest");
+                var baseManifestFile = BinaryStreamingManifest.GetBinaryStreamingManifest(context.CvdAccesses.MachineFileSystem.GetLayeredFileOpener(), "manifest");
                 uploadRequest.CurrentVersionFileSignatureStore = new FileSignatureStore(baseManifestFile, deltaManifest);
             }
             catch(Exception e)
@@ -367,12 +367,12 @@ namespace Ralsalia.Server.Server.Upload
 
         private static IStreamingManifest OpenNewManifest(IFileOpener tempAreaFs)
         {
-            return ManifestUtils.GetBinaryStreamingManifest(tempAreaFs, "NewTransferMan.man");
+            return BinaryStreamingManifest.GetBinaryStreamingManifest(tempAreaFs, "NewTransferMan.man");
         }
 
         private static IStreamingManifest OpenOldManifest(IFileOpener tempAreaFs)
         {
-            return ManifestUtils.GetBinaryStreamingManifest(tempAreaFs, "OldTransferMan.man");
+            return BinaryStreamingManifest.GetBinaryStreamingManifest(tempAreaFs, "OldTransferMan.man");
         }
 
         private void OnUploadManifestArrived(IStreamingManifest manifest, long manifestFileSize, Action onComplete, Action<Exception> onError)
@@ -759,7 +759,7 @@ namespace Ralsalia.Server.Server.Upload
             {
                 SafeInvoke(() => HandleSendDedupManifestToClientException(internalDedupDictionary, exception, ServerError.RemoteStorageNotAvailable));
             }
-            else if (exception is QueueTimeoutException)
+            else if (exception is TimeoutException)
             {
                 SafeInvoke(() => HandleSendDedupManifestToClientException(internalDedupDictionary, exception, new ServerError(ServerError.Code.Timeout)));
             }
@@ -1545,7 +1545,7 @@ namespace Ralsalia.Server.Server.Upload
             {
                 // Deletes every tracer file except this manifest's current file and its backup.
                 // That includes earlier .old copies and files for other manifest ids.
-                if(filename.StartsWithCaseSensitive("file-parts-tracer-") &&
+                if(StringUtils.StartsWithCaseSensitive(filename, "file-parts-tracer-") &&
                     !StringUtils.Equals(filename, currentFilename) && !StringUtils.Equals(filename, currentBackupFilename))
                 {
                     logger.TraceFormat("Clearing temp file-parts-tracer-state file: '{0}'", filename);

@@ -44,7 +44,7 @@ namespace Ralsalia.Server.Server.Upload
         private readonly IComplianceCalculator complianceCalculator;
 
         private bool completedOnError;
-        private static readonly IStatManager<CounterNames> statMgr = StatManager<CounterNames>.Instance;
+        private static readonly StatManager<CounterNames> statMgr = StatManager<CounterNames>.Instance;
         private ServerError adjustableStatus;
 
 
@@ -255,7 +255,7 @@ namespace Ralsalia.Server.Server.Upload
         {
             // Prune tranfesred manifest
             IFileSystem manifestFileSystem = context.CvdAccesses.MachineFileSystem.GetTempFileSystem();
-            IStreamingManifest transferManifestCopyOld = ManifestUtils.GetBinaryStreamingManifest(manifestFileSystem, "OldTransferMan.man");
+            IStreamingManifest transferManifestCopyOld = BinaryStreamingManifest.GetBinaryStreamingManifest(manifestFileSystem, "OldTransferMan.man");
             using (IStreamingWriteManifest transferManifestCopyNew = new BinaryStreamingWriteManifest(manifestFileSystem, "PrunnedTransferMan.man"))
             {
                 ManifestOperations.PruneFromManifest(transferManifestCopyNew, transferManifestCopyOld,
@@ -264,7 +264,7 @@ namespace Ralsalia.Server.Server.Upload
 
             // Update machine state manifest
             IStreamingManifest prunnedManifest =
-                ManifestUtils.GetBinaryStreamingManifest(manifestFileSystem, "PrunnedTransferMan.man");
+                BinaryStreamingManifest.GetBinaryStreamingManifest(manifestFileSystem, "PrunnedTransferMan.man");
             // The machine-state manifest is read and rewritten in one step, with the pruned
             // transfer manifest used as the delta.
             IStreamingManifest streamingReadWriteManifest = server.Environment.CvdUtils.CreateManifestStream(context.CvdAccesses);

@@ -106,7 +106,7 @@ namespace Ralsalia.Server.Server.Download.Drivers
 
         private static Signature GetPresetMetaSignature()
         {
-            return SignatureCalc.CalculateSignature(MetaData.CreateDefaultInheritAllMetaData());
+            return SignatureCalc.CalculateSignature(MetaData.DefaultDirMetaData);
         }
 
         private static DirectoryEntry AddDirectoryToNode(ManifestNode parent, string name)

@@ -12,7 +12,6 @@ namespace Ralsalia.Server.Server.Net.Transport
     using Ralsalia.Net.Transport;
 
     using Ralsalia.Server.Common.Logging;
-    using Ralsalia.Server.Common.Monitoring;
     using Ralsalia.Server.Common.Ssl;
 
     /// <summary>
