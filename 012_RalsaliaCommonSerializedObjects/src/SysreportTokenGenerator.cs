@@ -10,5 +10,10 @@ namespace Ralsalia.Common.SerializedObjects
         {
             return (SysreportType)(token & 0xFF);
         }
+
+        public static long GetWorkTaskId(long token)
+        {
+            return token >> 32;
+        }
     }
 }
