@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
 
 namespace Ralsalia.Server.Common
@@ -27,6 +28,35 @@ namespace Ralsalia.Server.Common
         public static string ConstructBiVersionPath(ImageIdentifier biIdentifier)
         {
             return @"BaseImages\" + biIdentifier.ID + @"\" + biIdentifier.Version;
+        }
+
+        /// <summary>
+        /// The folder on a device's volume where its transfers keep their temporary files.
+        /// </summary>
+        public static string ConstructContainerUploadTempPath(ContainerId containerId)
+        {
+            return @"UploadTemp\" + containerId.Id;
+        }
+
+        /// <summary>
+        /// Deletes what the device's downloads (or file level restores) left in its temporary
+        /// folder on the volume; nothing there is no error.
+        /// </summary>
+        public static void ClearDownloadTempDataStructures(IFileSystem volumeFileSystem, ContainerId containerId, bool isFileLevelRestore)
+        {
+            string path = ConstructContainerUploadTempPath(containerId) + (isFileLevelRestore ? @"\FileLevelRestore" : @"\Download");
+            if (volumeFileSystem.IsDir(path))
+            {
+                volumeFileSystem.DeleteDir(FileProperties.DiskOnly(path), true);
+            }
+        }
+
+        /// <summary>
+        /// The folder on the default volume where a work task keeps its temporary files.
+        /// </summary>
+        public static string ConstructTaskTempStorageLocation(long workTaskId)
+        {
+            return @"TaskTemp\" + workTaskId;
         }
 
         public static string ConstructCvdObjectPath(string objectName)

@@ -1,3 +1,4 @@
+using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Net.DataTransfer;
 
@@ -9,6 +10,22 @@ namespace Ralsalia.Server.Common.Server
     /// </summary>
     public abstract class ServerRequest
     {
+        /// <summary>
+        /// The status a request ended by the given source reports to its client.
+        /// </summary>
+        public static ServerError ToServerError(TerminationSource terminationSource)
+        {
+            switch (terminationSource)
+            {
+                case TerminationSource.Network:
+                    return ServerError.NetworkError;
+                case TerminationSource.Suspend:
+                    return new ServerError(ServerError.Code.Suspended);
+                default:
+                    return ServerError.CancelledByUser;
+            }
+        }
+
         public abstract IDataHandler DataHandler { get; set; }
 
         public abstract long RequestId { get; }
