@@ -1,8 +1,10 @@
+using Ralsalia.Server.Common.Enums;
+
 namespace Ralsalia.Server.Common.Entities
 {
     /// <summary>
-    /// The share of a bandwidth rule that one server currently takes, per direction (0 incoming,
-    /// 1 outgoing). Every server has one row per rule and direction.
+    /// The share of a bandwidth rule that one server currently takes, per direction (incoming or
+    /// outgoing). Every server has one row per rule and direction.
     /// </summary>
     public class SubnetBandwidthAllocation
     {
@@ -12,11 +14,21 @@ namespace Ralsalia.Server.Common.Entities
 
         public virtual int ServerId { get; set; }
 
-        public virtual int Direction { get; set; }
+        public virtual LinkDirection Direction { get; set; }
+
+        /// <summary>
+        /// The throughput last measured for the rule on this server, in allocation units.
+        /// </summary>
+        public virtual long? LastAverageUsage { get; set; }
+
+        /// <summary>
+        /// The demand the allocation logic weighs this server's share by.
+        /// </summary>
+        public virtual long? CurrentLogicDemand { get; set; }
 
         /// <summary>
         /// In kbps.
         /// </summary>
-        public virtual double CurrentAllocation { get; set; }
+        public virtual double? CurrentAllocation { get; set; }
     }
 }
