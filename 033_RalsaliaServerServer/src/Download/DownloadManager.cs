@@ -15,6 +15,7 @@ using Ralsalia.Server.Common.Server;
 using Ralsalia.Server.Server;
 using Ralsalia.Server.Server.Database;
 using Ralsalia.Server.Server.RequestStates;
+using ConfigEnvironments = Ralsalia.Common.ConfigEnvironments;
 
 namespace Ralsalia.Server.Server.Download
 {
@@ -452,7 +453,7 @@ namespace Ralsalia.Server.Server.Download
                               filesCurrent, filesTotal, bytesCurrent, bytesTotal);
 
             var supplier = CreateSupplier();
-            downloadRequest.DataHandler = new DataHandler(supplier, env.CreateExecutionController(), clientWrite: true);
+            downloadRequest.DataHandler = new DataHandler(supplier, env.CreateExecutionController(), bufferSigMismatches: true);
             streamSupplier = supplier;
         }
 
