@@ -1,3 +1,4 @@
+using System.Security.Principal;
 using Ralsalia.Common;
 
 namespace Ralsalia.Server.Common.Environments
@@ -10,8 +11,13 @@ namespace Ralsalia.Server.Common.Environments
         /// <summary>
         /// Success gives the user's SID; a failure is told by the returned error.
         /// </summary>
-        ServerError Authenticate(string user, string password, out string sid);
+        ServerError Authenticate(string user, string password, out SecurityIdentifier sid);
 
         string GetUserSid(string user);
+
+        /// <summary>
+        /// The name of the domain user the SID stands for; null when it stands for none.
+        /// </summary>
+        string ResolveSid(string sid);
     }
 }
