@@ -4,7 +4,10 @@ using System.Linq;
 using NHibernate;
 using NHibernate.Cfg;
 using NHibernate.Dialect;
+using NHibernate.Driver;
+using NHibernate.Engine;
 using NHibernate.Tool.hbm2ddl;
+using Ralsalia.Common;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
@@ -32,6 +35,19 @@ namespace Ralsalia.Server.Common.Tests
             }
         }
 
+        /// <summary>
+        /// SQLite runs several queries in one command, as the storage's multi-criteria send them.
+        /// </summary>
+        public class MultiQuerySqliteDriver : MonoSqliteDriver
+        {
+            public override bool SupportsMultipleQueries => true;
+
+            public override IResultSetsCommand GetResultSetsCommand(ISessionImplementor session)
+            {
+                return new BasicResultSetsCommand(session);
+            }
+        }
+
         private readonly string file = Path.GetTempFileName();
         private readonly DatabaseOnlyEnvironment environment;
 
@@ -41,7 +57,7 @@ namespace Ralsalia.Server.Common.Tests
             configuration.DataBaseIntegration(db =>
             {
                 db.Dialect<SQLiteDialect>();
-                db.Driver<MonoSqliteDriver>();
+                db.Driver<MultiQuerySqliteDriver>();
                 db.ConnectionString = "Data Source=" + file;
             });
             configuration.AddAssembly(typeof(ServerStorage).Assembly);
@@ -123,6 +139,29 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Equal(taskId, serverTask.ID);
             Assert.Null(again);
             Assert.Equal(new[] { cvdId }, environment.Storage.RunQuery(s => s.Get<WorkQueueEntity>(taskId).Pvds.Select(p => p.PvdId.Id).ToArray()));
+        }
+
+        [Fact]
+        public void AnUploadsPartsAddUpOnOneTransactionUntilItEnds()
+        {
+            var operations = environment.CommonStorageOperations;
+            long cvdId = environment.Storage.RunUpdate(s => (long)s.Save(new Pvd { Name = "cvd" }));
+            DateTime start = DateTime.UtcNow;
+            Func<ServerError, long, SubTransaction> part = (status, sent) => new SubTransaction
+            {
+                PvdId = new PvdId(cvdId), PvdName = "cvd", TransactionType = TransactionType.SteadyState, StartTime = start,
+                MajorVersion = 1, MinorVersion = 2, Status = status, TotalDataSize = 1000, ActualTransferSize = sent, EndTime = start
+            };
+
+            var first = environment.Storage.RunUpdate(s => operations.AddSubTransaction(s, part(ServerError.InProgress, 100), true, true, null));
+            var second = environment.Storage.RunUpdate(s => operations.AddSubTransaction(s, part(ServerError.Success, 200), true, true, null));
+            var third = environment.Storage.RunUpdate(s => operations.AddSubTransaction(s, part(ServerError.InProgress, 50), true, true, null));
+
+            Assert.Equal(first.DataTransaction.ID, second.DataTransaction.ID);
+            Assert.NotEqual(second.DataTransaction.ID, third.DataTransaction.ID);
+            DataTransaction ended = environment.Storage.RunQuery(s => s.Get<DataTransaction>(second.DataTransaction.ID));
+            Assert.Equal(300, ended.ActualTransferSize);
+            Assert.True(ended.Status.IsSuccess);
         }
     }
 }
