@@ -68,6 +68,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return provider.CreateCeipConfigWriter();
         }
 
+        public static ICertificateStore CreateCertificateStore()
+        {
+            return provider.CreateCertificateStore();
+        }
+
         public static IConfigurationValidation CreateConfigurationValidation()
         {
             return provider.CreateConfigurationValidation();
@@ -88,9 +93,19 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return provider.CreateEventLogger();
         }
 
+        public static IExplorerTaskObserver CreateExplorerTaskObserver()
+        {
+            return provider.GetExplorerTaskObserver();
+        }
+
         public static ILocalServiceManager CreateLocalServiceManager()
         {
             return provider.CreateLocalServiceManager();
+        }
+
+        public static IManifestCachingUtils CreateManifestCachingUtils()
+        {
+            return provider.CreateManifestCachingUtils();
         }
 
         public static IMessageEnqueuer CreateMessageEnqueuer()
@@ -278,6 +293,16 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return provider.VolumeTableSerializer;
         }
 
+        public static IWorkQueueScheduler GetWorkQueueScheduler()
+        {
+            return provider.GetWorkQueueScheduler();
+        }
+
+        public static void InitGlobalFileSystems(IFileSystem mirageFileSystem, IFileSystem nasFileSystem)
+        {
+            provider.InitGlobalFileSystems(mirageFileSystem, nasFileSystem);
+        }
+
         public static ILicenseManager LicenseManager
         {
             get { return provider.LicenseManager; }
@@ -291,6 +316,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public static IStorage Storage
         {
             get { return provider.Storage; }
+        }
+
+        public static void SetUnhandleExceptionHanlder(EventHandler<UnhandledExceptionEventArgs> unhandledExceptionHandler)
+        {
+            provider.SetUnhandleExceptionHanlder(unhandledExceptionHandler);
         }
     }
 }

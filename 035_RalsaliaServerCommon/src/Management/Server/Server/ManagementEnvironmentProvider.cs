@@ -1,0 +1,349 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Ralsalia.Common;
+using Ralsalia.Common.FileSystem;
+using Ralsalia.Common.Manifest;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Server.Common.BackRunner;
+using Ralsalia.Server.Common.BackRunner.Drivers;
+using Ralsalia.Server.Common.BackRunner.Scanners;
+using Ralsalia.Server.Common.Database;
+using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.FileSystem;
+using Ralsalia.Server.Common.FileSystem.BatchingUnit;
+using Ralsalia.Server.Common.Filter;
+using Ralsalia.Server.Common.Logging;
+using Ralsalia.Server.Common.Management.Server.BackRunner;
+using Ralsalia.Server.Common.Management.Server.BackRunner.Drivers;
+using Ralsalia.Server.Common.Management.Server.Server.License;
+using Ralsalia.Server.Common.Management.Server.Server.Modules;
+using Ralsalia.Server.Common.Management.Server.Server.Reports.ProgramList.DataFetching;
+using Ralsalia.Server.Common.Management.Server.Server.Security;
+using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
+using Ralsalia.Server.Common.Management.Server.Server.Validations;
+using Ralsalia.Server.Common.Management.Server.Server.Validations.Validators;
+using Ralsalia.Server.Common.Management.Server.Services;
+using Ralsalia.Server.Common.MessageQueue;
+using Ralsalia.Server.Common.MongoServices;
+using Ralsalia.Server.Common.Reports;
+using Ralsalia.Server.Common.Stores;
+using Ralsalia.Server.Common.Volumes;
+
+namespace Ralsalia.Server.Common.Management.Server.Server
+{
+    /// <summary>
+    /// The management server's environment (ManagementLoader hands it to
+    /// ManagementEnvironment.SetProvider): storage, stores and services come from the server's
+    /// common environment; the validation chain, licence manager and licence store, the
+    /// authenticator and its cache are created here once. A member whose class is not part of
+    /// this build throws NotSupportedException naming it.
+    /// </summary>
+    public class ManagementEnvironmentProvider : IManagementEnvironment
+    {
+        private readonly IServerCommonEnvironment environment;
+        private readonly IMongoMetricManager mongoMetricManager;
+        private readonly ILicenseManager licenseManager = new LicenseManager();
+        private readonly IActiveDirectoryAutenticatorCache authenticatorCache = new ActiveDirectoryAutenticatorCache();
+        private readonly IDriveLetterValidator driveLetterValidator = new DriveLetterValidator();
+        private readonly IDataFetcherFactory dataFetcherFactory = new DataFetcherFactory();
+        private readonly IOsFlowUtils osFlowUtils = new OsFlowUtils();
+        private readonly IValidationMechanics validationMechanics;
+        private readonly IValidationMechanics verificationMechanics;
+        private EventHandler<UnhandledExceptionEventArgs> unhandledExceptionHandler;
+
+        public ManagementEnvironmentProvider(IServerCommonEnvironment environment, IMongoMetricManager mongoMetricManager)
+        {
+            this.environment = environment;
+            this.mongoMetricManager = mongoMetricManager;
+            validationMechanics = CreateMechanics(false);
+            verificationMechanics = CreateMechanics(true);
+        }
+
+        private IValidationMechanics CreateMechanics(bool verification)
+        {
+            return new ValidationMechanics(CreateRegulator(), GetValidationSmith(), GetDataFetchingStation(),
+                                           GetValidationsOperator(), GetDriveLetterValidator(), verification);
+        }
+
+        private static NotSupportedException Missing(string name)
+        {
+            return new NotSupportedException(name + " is not part of this build");
+        }
+
+        #region Storage and environments
+
+        public IStorage Storage
+        {
+            get { return environment.Storage; }
+        }
+
+        public IServerCommonEnvironment CreateServerEnvironment()
+        {
+            return environment;
+        }
+
+        public IPagingStorageOperations GetPagingStorageOperations()
+        {
+            return environment.PagingStorageOperations;
+        }
+
+        public IManagementStorageOperations GetManagementStorageOperations()
+        {
+            return environment.ManagementStorageOperations;
+        }
+
+        public ICommonStorageOperations GetCommonStorageOperations()
+        {
+            return environment.CommonStorageOperations;
+        }
+
+        public ICollectionStorageOperations GetCollectionStorageOperations()
+        {
+            return environment.CollectionStorageOperations;
+        }
+
+        public IEventLogger CreateEventLogger()
+        {
+            return environment.EventLogger;
+        }
+
+        public IMessageEnqueuer CreateMessageEnqueuer()
+        {
+            return environment.CreateMessageEnqueuer();
+        }
+
+        public IProjectionTransformer CreateProjectionTransformer()
+        {
+            return environment.CreateProjectionTransformer();
+        }
+
+        public IQueryFilterManager CreateQueryFilterManager()
+        {
+            return environment.CreateQueryFilterManager();
+        }
+
+        public IUsmtImporter CreateUsmtImporter()
+        {
+            return environment.CreateUsmtImporter();
+        }
+
+        public ISimpleValidations CreateSimpleValidations()
+        {
+            return environment.SimpleValidations;
+        }
+
+        public void InitGlobalFileSystems(IFileSystem mirageFileSystem, IFileSystem nasFileSystem)
+        {
+            environment.InitGlobalFileSystems(mirageFileSystem, nasFileSystem);
+        }
+
+        public IFileSystem GlobalFileSystem
+        {
+            get { return environment.GlobalFileSystem; }
+        }
+
+        public IFileSystem GlobalNasFileSystem
+        {
+            get { return environment.GlobalNasFileSystem; }
+        }
+
+        public IVolumeMounter VolumeMounter
+        {
+            get { return environment.VolumeMounter; }
+        }
+
+        public Volume DefaultVolume
+        {
+            get { return environment.DefaultVolume; }
+        }
+
+        public IVolumeStore CreateVolumeStore()
+        {
+            return environment.VolumeStore;
+        }
+
+        public ICvdAccessorCreator CvdAccessorCreator
+        {
+            get { return environment.CvdAccessorCreator; }
+        }
+
+        public IBiLocator GetBiLocator()
+        {
+            return environment.GetBiLocator();
+        }
+
+        public IProfileStore GetProfileStore()
+        {
+            return environment.GetProfileStore();
+        }
+
+        public IOsFlowUtils OsFlowUtils
+        {
+            get { return osFlowUtils; }
+        }
+
+        public IManagementServiceManager CreateManagementServiceManager()
+        {
+            return new ManagementServiceManager();
+        }
+
+        public IMongoConfigurer CreateMongoConfigurer()
+        {
+            string installDirectory = MongoDbUtils.GetInstallDirectory();
+            return new MongoConfigurerFactory().CreateMongoConfigurer(environment, CreateManagementServiceManager(), installDirectory,
+                                                                      new MongoReplsetOperations(installDirectory), mongoMetricManager);
+        }
+
+        public void SetUnhandleExceptionHanlder(EventHandler<UnhandledExceptionEventArgs> unhandledExceptionHandler)
+        {
+            this.unhandledExceptionHandler = unhandledExceptionHandler;
+        }
+
+        public void InvokeUnhandledExceptionHandler(Type type, UnhandledExceptionEventArgs unhandledExceptionEventArgs)
+        {
+            var handler = unhandledExceptionHandler;
+            if (handler != null)
+            {
+                handler(type, unhandledExceptionEventArgs);
+            }
+        }
+
+        #endregion
+
+        #region Licence and security
+
+        public ILicenseManager LicenseManager
+        {
+            get { return licenseManager; }
+        }
+
+        public ILicenseStore GetLicenseStore()
+        {
+            return new LicenseStore(licenseManager);
+        }
+
+        public IAdWrapper CreateAdWrapper()
+        {
+            return new AdWrapper();
+        }
+
+        public IActiveDirectoryAutenticatorCache GetAuthenticatorCache()
+        {
+            return authenticatorCache;
+        }
+
+        /// <summary>
+        /// A role's members are the names of the domain groups (and users) added to it.
+        /// </summary>
+        public IAuthenticator CreateAuthenticator()
+        {
+            return new Authenticator(CreateAdWrapper(), authenticatorCache, RoleMembers);
+        }
+
+        private IEnumerable<string> RoleMembers(string role)
+        {
+            return Storage.RunQuery<IList<string>>(s => GetManagementStorageOperations().ListAllGroups(s)
+                .Where(g => g.Role != null && g.Role.Name == role).Select(g => g.Name).ToList());
+        }
+
+        #endregion
+
+        #region Validation
+
+        public IRegulator CreateRegulator()
+        {
+            return new Regulator();
+        }
+
+        public IValidationSmith GetValidationSmith()
+        {
+            return new ValidationSmith();
+        }
+
+        public IFetchingStation GetDataFetchingStation()
+        {
+            return new FetchingStation();
+        }
+
+        public IValidationsOperator GetValidationsOperator()
+        {
+            return new ValidationsOperator();
+        }
+
+        public IDataFetcherFactory GetDataFetcherFactory()
+        {
+            return dataFetcherFactory;
+        }
+
+        public IDriveLetterValidator GetDriveLetterValidator()
+        {
+            return driveLetterValidator;
+        }
+
+        public IValidationMechanics GetValidationMechanics()
+        {
+            return validationMechanics;
+        }
+
+        public IValidationMechanics GetVerificationMechanics()
+        {
+            return verificationMechanics;
+        }
+
+        #endregion
+
+        #region Not part of this build
+
+        public IPermissionsProvider CreatePermissionsProvider() { throw Missing("PermissionsProvider"); }
+        public ITaskCreator CreateTaskCreator() { throw Missing("TaskCreator"); }
+        public ICvdStore CreateCvdStore() { throw Missing("CvdStore"); }
+        public ICertificateStore CreateCertificateStore() { throw Missing("CertificateStore"); }
+        public IPoliciesStore CreatePoliciesStore() { throw Missing("PoliciesStore"); }
+        public IEmailManager GetEmailManager() { throw Missing("EmailManager"); }
+        public IEmailSettingValidation GetEmailSettingValidation() { throw Missing("EmailSettingValidation"); }
+        public IReportManager GetReportManager() { throw Missing("ReportManager"); }
+        public IReportValidation GetReportValidation() { throw Missing("ReportValidation"); }
+        public IAuditEventGenerator CreateAuditEventGenerator() { throw Missing("AuditEventGenerator"); }
+        public IPermissionsStore CreatePermissionsStore() { throw Missing("PermissionsStore"); }
+        public IConfigurationValidation CreateConfigurationValidation() { throw Missing("ConfigurationValidation"); }
+        public ICredentialsValidation CreateCredentialsValidation() { throw Missing("CredentialsValidation"); }
+        public ICvdObjectsValidation CreateCvdObjectsValidation() { throw Missing("CvdObjectsValidation"); }
+        public ILocalServiceManager CreateLocalServiceManager() { throw Missing("LocalServiceManager"); }
+        public ICeipConfigWriter CreateCeipConfigWriter() { throw Missing("CeipConfigWriter"); }
+        public IServiceManager CreateServiceManager() { throw Missing("ServiceManager"); }
+        public IAdminApiLogic GetAdminApiLogic() { throw Missing("AdminApiLogic"); }
+        public IDevicesStore GetDevicesStore() { throw Missing("DevicesStore"); }
+        public IReportsStore GetReportsStore() { throw Missing("ReportsStore"); }
+        public IReportEmailTemplateStore GetReportEmailTemplateStore() { throw Missing("ReportEmailTemplateStore"); }
+        public IVolumeTableSerializer VolumeTableSerializer { get { throw Missing("VolumeTableSerializer"); } }
+        public IAssignmentCompatibilityVerifier GetAssignmentCompatibilityVerifier() { throw Missing("AssignmentCompatibilityVerifier"); }
+        public IDashboardAgent GetDashboardAgent() { throw Missing("DashboardAgent"); }
+        public IWorkQueueScheduler GetWorkQueueScheduler() { throw Missing("WorkQueueScheduler"); }
+        public IDriverImporter CreateDriverImporter(IFileSystem targetFileSystem, ICopyScanner copyScanner, IInfSignatureCalc infSignatureCalc, IInfParser infParser) { throw Missing("DriverImporter"); }
+        public IManifestCachingUtils CreateManifestCachingUtils() { throw Missing("ManifestCachingUtils"); }
+        public IDriverStore GetDriverStore() { throw Missing("DriverStore"); }
+        public IWolCoordinator GetWolCoordinator() { throw Missing("WolCoordinator"); }
+        public IVolumeSynchronizer VolumeSynchronizer { get { throw Missing("VolumeSynchronizer"); } }
+        public IExplorerTaskObserver GetExplorerTaskObserver() { throw Missing("ExplorerTaskObserver"); }
+        public IServerRefresher CreateServerRefresher() { throw Missing("ServerRefresher"); }
+        public IRemoteStorageUtils GetRemoteStorageUtils() { throw Missing("RemoteStorageUtils"); }
+        public IFileSystemStorageWrapper GetFileSystemStorageWrapper() { throw Missing("FileSystemStorageWrapper"); }
+        public ProgramFilesValidator CreateOfficeConflictValidator() { throw Missing("OfficeConflictValidator"); }
+        public ISpecificValidator CreateOfficeConflictMigrationValidator() { throw Missing("OfficeConflictMigrationValidator"); }
+        public ISpecificValidator CreateOfficeBitnessConflictValidator() { throw Missing("OfficeBitnessConflictValidator"); }
+        public ISpecificValidator CreateOfficeBitnessConflictMigrationValidator() { throw Missing("OfficeBitnessConflictMigrationValidator"); }
+        public ISpecificValidator CreateOfficeBitnessConflictDayZeroValidator() { throw Missing("OfficeBitnessConflictDayZeroValidator"); }
+        public ISpecificValidator CreateOfficeDeliveryUnsupportedValidator() { throw Missing("OfficeDeliveryUnsupportedValidator"); }
+        public IReporterProvider ReporterProvider { get { throw Missing("ReporterProvider"); } }
+        public IProgramListDataFetcher GetBiMachineInventoryFetcher() { throw Missing("BiMachineInventoryFetcher"); }
+        public IBaseImagesStore CreateBaseImagesStore() { throw Missing("BaseImagesStore"); }
+        public ITaskMonitor GetTaskMonitor() { throw Missing("TaskMonitor"); }
+        public ICertificateWrapper CreateCertificateWrapper() { throw Missing("CertificateWrapper"); }
+        public IScheduleReportStore GetScheduleReportStore() { throw Missing("ScheduleReportStore"); }
+        public IProcessRunner CreateProcessRunner() { throw Missing("ProcessRunner"); }
+        public IMongoEnabler CreateMongoEnabler() { throw Missing("MongoEnabler"); }
+
+        #endregion
+    }
+}
