@@ -247,6 +247,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
                 .Where(g => g.Role != null && g.Role.Name == role).Select(g => g.Name).ToList());
         }
 
+        public IPermissionsStore CreatePermissionsStore()
+        {
+            return new PermissionsStore(Storage, GetManagementStorageOperations(), authenticatorCache);
+        }
+
         #endregion
 
         #region Validation
@@ -305,7 +310,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public IReportManager GetReportManager() { throw Missing("ReportManager"); }
         public IReportValidation GetReportValidation() { throw Missing("ReportValidation"); }
         public IAuditEventGenerator CreateAuditEventGenerator() { throw Missing("AuditEventGenerator"); }
-        public IPermissionsStore CreatePermissionsStore() { throw Missing("PermissionsStore"); }
         public IConfigurationValidation CreateConfigurationValidation() { throw Missing("ConfigurationValidation"); }
         public ICredentialsValidation CreateCredentialsValidation() { throw Missing("CredentialsValidation"); }
         public ICvdObjectsValidation CreateCvdObjectsValidation() { throw Missing("CvdObjectsValidation"); }
