@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using Moq;
+using NHibernate;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Management.Common;
+using Ralsalia.Server.Common.Database;
+using Ralsalia.Server.Common.Entities;
+using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.Management.Server.Server;
+using Ralsalia.Server.Common.Management.Server.Server.Security;
+using Xunit;
+
+namespace Ralsalia.Server.Common.Tests
+{
+    public class ManagementEnvironmentTests
+    {
+        private static Mock<IManagementStorageOperations> Operations(out Mock<IServerCommonEnvironment> environment)
+        {
+            var operations = new Mock<IManagementStorageOperations>();
+            var storage = new Mock<IStorage>();
+            storage.Setup(x => x.RunQuery(It.IsAny<Func<ISession, IList<Role>>>())).Returns((Func<ISession, IList<Role>> f) => f(null));
+            storage.Setup(x => x.RunUpdate(It.IsAny<Action<ISession>>())).Callback((Action<ISession> a) => a(null));
+            environment = new Mock<IServerCommonEnvironment>();
+            environment.Setup(x => x.Storage).Returns(storage.Object);
+            environment.Setup(x => x.ManagementStorageOperations).Returns(operations.Object);
+            return operations;
+        }
+
+        private static Role Role(int id, string name, params string[] permissions)
+        {
+            var role = new Role { RoleId = new RoleId(id), Name = name, Permissions = new List<Permission>() };
+            for (int i = 0; i < permissions.Length; i++)
+            {
+                role.Permissions.Add(new Permission { ID = new PermissionId(id * 100 + i), RoleId = role.RoleId, Name = permissions[i] });
+            }
+            return role;
+        }
+
+        [Fact]
+        public void LicensedOperationsAreRefusedWhileUnlicensedOnesRun()
+        {
+            ManagementEnvironment.SetProvider(new ManagementEnvironmentProvider(null, null));
+            var executor = new Executor();
+            bool ran = false;
+
+            Assert.Throws<FaultException<LicenseFault>>(() => executor.RunLicensed(() => { ran = true; }));
+            Assert.Throws<FaultException<LicenseFault>>(() => executor.RunLicensed(() => 1));
+            Assert.False(ran);
+            Assert.Equal(2, executor.RunNonLicensed(() => 2));
+        }
+
+        [Fact]
+        public void TheRolesGrantingAPermissionAreTheOnesHoldingItByName()
+        {
+            Mock<IServerCommonEnvironment> environment;
+            var operations = Operations(out environment);
+            var admins = Role(1, "Admins", RalsaliaPermissions.AdministerCvds, RalsaliaPermissions.ListCvds);
+            var viewers = Role(2, "Viewers", RalsaliaPermissions.ListCvds);
+            operations.Setup(x => x.ListRoles(null, true)).Returns(new SimpleQueryResult<Role>(new List<Role> { admins, viewers }));
+            var store = new ManagementEnvironmentProvider(environment.Object, null).CreatePermissionsStore();
+
+            Assert.Equal(new[] { admins }, store.GetRolesByPermission(RalsaliaPermissions.AdministerCvds));
+            Assert.Equal(new[] { admins, viewers }, store.GetRolesByPermission(RalsaliaPermissions.ListCvds));
+            Assert.Empty(store.GetRolesByPermission(RalsaliaPermissions.AdministerReports));
+        }
+
+        [Fact]
+        public void SettingARolesPermissionsDropsTheRevokedOnesAndAddsOnlyTheMissingGrants()
+        {
+            Mock<IServerCommonEnvironment> environment;
+            var operations = Operations(out environment);
+            var role = Role(3, "Support", RalsaliaPermissions.ListCvds, RalsaliaPermissions.SupportCvds);
+            operations.Setup(x => x.GetRole(null, role.RoleId, true)).Returns(role);
+            var store = new ManagementEnvironmentProvider(environment.Object, null).CreatePermissionsStore();
+            var wanted = new PermissionsListInfo();
+            wanted.SetPermission(RalsaliaPermissions.ListCvds, true);
+            wanted.SetPermission(RalsaliaPermissions.SupportCvds, false);
+            wanted.SetPermission(RalsaliaPermissions.AdministerCvds, true);
+
+            store.SetRolePermissions(role, wanted, null);
+
+            operations.Verify(x => x.DeletePermission(null, new PermissionId(301)), Times.Once());
+            operations.Verify(x => x.DeletePermission(null, It.IsAny<PermissionId>()), Times.Once());
+            operations.Verify(x => x.AddPermission(null, role.RoleId, RalsaliaPermissions.AdministerCvds), Times.Once());
+            operations.Verify(x => x.AddPermission(null, It.IsAny<RoleId>(), It.IsAny<string>()), Times.Once());
+        }
+    }
+}
