@@ -498,7 +498,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             {
                 // On failure ret is null, so the audit records the containers, policy, image and
                 // layers that were asked for, with no created cvd/device pairs.
-                auditEventGenerator.AuditAssignContainers(AuditEventCodes.ASSIGN_CVD_TO_CONTAINER, ret, containerIds, policyIdentifier, biIdentifier, layerIdentifiers, null);
+                auditEventGenerator.AuditAssignContainers(AuditEventCodes.ASSIGN_DEVICE, ret, containerIds, policyIdentifier, biIdentifier, layerIdentifiers, null);
             }
             return ret;
         }
@@ -521,9 +521,9 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             finally
             {
                 // Reference and non-reference assignments are audited under the same
-                // ASSIGN_CVD_TO_CONTAINER code; the audit arguments carry nothing that tells them
+                // ASSIGN_DEVICE code; the audit arguments carry nothing that tells them
                 // apart.
-                auditEventGenerator.AuditAssignContainers(AuditEventCodes.ASSIGN_CVD_TO_CONTAINER, ret, containerIds, policyIdentifier, biIdentifier, layers, null);                
+                auditEventGenerator.AuditAssignContainers(AuditEventCodes.ASSIGN_DEVICE, ret, containerIds, policyIdentifier, biIdentifier, layers, null);                
             }
         }
 
@@ -3686,7 +3686,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         {
             // Module, hardware and storage reports are audited with a null entity id. Only the CVD
             // integrity reports pass cvdId.Id.
-            auditEventGenerator.AuditReportGeneration(ReportType.MODULE_REPORT, name, null);
+            auditEventGenerator.AuditReportGeneration(ReportType.BIUpdateDryRunModuleLevel, name, null);
             return logic.GenerateModuleReport(name, biIdentifier, addedLayerIdentifiers, removedLayerIdentifiers, pvdIds, collectionIds);
         }
 
@@ -3697,7 +3697,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         /// <returns>Report id or null if error</returns>
         public ReportId GenerateDeviceHardwareReport(string reportName, IList<PvdId> pvdIds, IList<CollectionId> collectionIds)
         {
-            auditEventGenerator.AuditReportGeneration(ReportType.DEVICES_HARDWARE_REPORT, reportName, null);
+            auditEventGenerator.AuditReportGeneration(ReportType.DeviceHardwareReport, reportName, null);
             return logic.GenerateDeviceHardwareReport(reportName, pvdIds, collectionIds);
         }
 
@@ -3709,7 +3709,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         /// <returns>Report id</returns>
         public ReportId GenerateServerStorageReport(string name, IList<int> volumeIds)
         {
-            auditEventGenerator.AuditReportGeneration(ReportType.SERVER_STORAGE_REPORT, name, null);
+            auditEventGenerator.AuditReportGeneration(ReportType.StorageReport, name, null);
             return logic.GenerateServerStorageReport(name, volumeIds);
         }
 
@@ -3723,7 +3723,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public ReportId GenerateProgramFileCvdDiffReport(string reportName, ImageIdentifier biId, IList<ImageIdentifier> addedLayerIdentifiers, IList<ImageIdentifier> removedLayerIdentifiers,
             IList<PvdId> cvdIds, IList<CollectionId> collectionIds)
         {
-            auditEventGenerator.AuditReportGeneration(ReportType.SERVER_STORAGE_REPORT, reportName, null);
+            auditEventGenerator.AuditReportGeneration(ReportType.StorageReport, reportName, null);
             return logic.GenerateProgramFileCvdDiffReport(reportName, biId, addedLayerIdentifiers, removedLayerIdentifiers, cvdIds, collectionIds);
         }
 
@@ -3737,13 +3737,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             // NullReferenceException before logic runs. The audit label has the form "<reportName>
             // (<Mode label>: <integrityMode>)", for example "Nightly (Mode: Full)" if the label
             // text is "Mode".
-            auditEventGenerator.AuditReportGeneration(ReportType.CVD_INTEGRITY_REPORT, reportName + " (" + ManagementStrings.Mode() + ": " + integrityMode + ")", cvdId.Id);
+            auditEventGenerator.AuditReportGeneration(ReportType.CvdIntegrityReport, reportName + " (" + ManagementStrings.Mode() + ": " + integrityMode + ")", cvdId.Id);
             return logic.GenerateCvdIntegrityReport(reportName, cvdId, integrityMode);
         }
 
         public ScheduleResult GenerateWebCvdIntegrityReport(string reportName, PvdId cvdId, CvdIntegrityMode integrityMode)
         {
-            auditEventGenerator.AuditReportGeneration(ReportType.CVD_INTEGRITY_REPORT, reportName + " (" + ManagementStrings.Mode() + ": " + integrityMode + ")", cvdId.Id);
+            auditEventGenerator.AuditReportGeneration(ReportType.CvdIntegrityReport, reportName + " (" + ManagementStrings.Mode() + ": " + integrityMode + ")", cvdId.Id);
             return logic.GenerateWebCvdIntegrityReport(reportName, cvdId, integrityMode);
         }
 
@@ -3758,7 +3758,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         {
             // The audit label embeds the layer and the volume, for example "Check (L1 on 3)" when
             // layerId prints as "L1" and volumeId is 3.
-            auditEventGenerator.AuditReportGeneration(ReportType.LAYER_INTEGRITY_REPORT, reportName + " (" + layerId + " on " + volumeId + ")", null);
+            auditEventGenerator.AuditReportGeneration(ReportType.LayerIntegrityReport, reportName + " (" + layerId + " on " + volumeId + ")", null);
             return logic.GenerateLayerIntegrityReport(reportName, layerId, volumeId);
         }
 
@@ -3768,7 +3768,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         /// <returns>The report id.</returns>
         public ReportId GenerateSystemTemplateReport(string reportName, Guid templateGuid)
         {
-            auditEventGenerator.AuditReportGeneration(ReportType.SYSTEM_TEMPLATE_REPORT, reportName, null);
+            auditEventGenerator.AuditReportGeneration(ReportType.SystemTemplateReport, reportName, null);
             return logic.GenerateSystemReportFromTemplate(reportName, templateGuid);
         }
 
@@ -4436,28 +4436,28 @@ namespace Ralsalia.Server.Common.Management.Server.Server
 		{
             // The trailing true marks this as a migration or provisioning apply. The plain
             // layer-download methods below pass false.
-            auditEventGenerator.AuditApplyLayerDownloadAssignment(ids, onlyCompleted, AuditEventCodes.APPLY_MIGRATION_ASSIGNMENT,true);
+            auditEventGenerator.AuditApplyLayerDownloadAssignment(ids, onlyCompleted, AuditEventCodes.APPLY_MIGRATION_CVD,true);
 			return logic.ApplyMigrationAssignment(ids, onlyCompleted).ToTaskInfo();
 		}
 
 		public TaskInfo ApplyProvisioningAssignment(IList<long> ids, bool onlyCompleted)
 		{
-            auditEventGenerator.AuditApplyLayerDownloadAssignment(ids, onlyCompleted, AuditEventCodes.APPLY_PROVISIONING_ASSIGNMENT, true);
+            auditEventGenerator.AuditApplyLayerDownloadAssignment(ids, onlyCompleted, AuditEventCodes.APPLY_PROVISONING_CVD, true);
 			return logic.ApplyProvisioningAssignment(ids, onlyCompleted).ToTaskInfo();
 		}
 
 		public TaskInfo ApplyLayerDownloadTask(TaskId taskId, bool onlyCompleted)
 		{
-            // The audit code depends on onlyCompleted: APPLY_LAYER_DOWNLOAD_COMPLETED_ASSIGNMENT
-            // when true, APPLY_LAYER_DOWNLOAD_TASK when false. APPLY_LAYER_DOWNLOAD_ASSIGNMENT is
+            // The audit code depends on onlyCompleted: APPLY_LAYER_DOWNLOAD_TASK_COMPLETED_ONLY
+            // when true, APPLY_LAYER_DOWNLOAD_TASK when false. APPLY_LAYER_DOWNLOAD_CVD is
             // always passed as the second code.
-            auditEventGenerator.AuditApplyLayerDownloadTask(taskId, onlyCompleted, onlyCompleted ? AuditEventCodes.APPLY_LAYER_DOWNLOAD_COMPLETED_ASSIGNMENT : AuditEventCodes.APPLY_LAYER_DOWNLOAD_TASK, AuditEventCodes.APPLY_LAYER_DOWNLOAD_ASSIGNMENT, false);
+            auditEventGenerator.AuditApplyLayerDownloadTask(taskId, onlyCompleted, onlyCompleted ? AuditEventCodes.APPLY_LAYER_DOWNLOAD_TASK_COMPLETED_ONLY : AuditEventCodes.APPLY_LAYER_DOWNLOAD_TASK, AuditEventCodes.APPLY_LAYER_DOWNLOAD_CVD, false);
 			return logic.ApplyLayerDownloadTask(taskId, onlyCompleted).ToTaskInfo();
 		}
 
 		public IList<TaskInfo> ApplyLayerDownloadAssignment(IList<long> ids, bool onlyCompleted)
 		{
-            auditEventGenerator.AuditApplyLayerDownloadAssignment(ids, onlyCompleted, AuditEventCodes.APPLY_LAYER_DOWNLOAD_ASSIGNMENT, false);
+            auditEventGenerator.AuditApplyLayerDownloadAssignment(ids, onlyCompleted, AuditEventCodes.APPLY_LAYER_DOWNLOAD_CVD, false);
 			return logic.ApplyLayerDownloadAssignment(ids, onlyCompleted).ToTaskInfoList();
 		}
 
