@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.ServiceModel;
 using Moq;
 using NHibernate;
@@ -21,6 +22,7 @@ namespace Ralsalia.Server.Common.Tests
             var operations = new Mock<IManagementStorageOperations>();
             var storage = new Mock<IStorage>();
             storage.Setup(x => x.RunQuery(It.IsAny<Func<ISession, IList<Role>>>())).Returns((Func<ISession, IList<Role>> f) => f(null));
+            storage.Setup(x => x.RunQuery(It.IsAny<Func<ISession, IList<Pvd>>>())).Returns((Func<ISession, IList<Pvd>> f) => f(null));
             storage.Setup(x => x.RunUpdate(It.IsAny<Action<ISession>>())).Callback((Action<ISession> a) => a(null));
             environment = new Mock<IServerCommonEnvironment>();
             environment.Setup(x => x.Storage).Returns(storage.Object);
@@ -85,6 +87,30 @@ namespace Ralsalia.Server.Common.Tests
             operations.Verify(x => x.DeletePermission(null, It.IsAny<PermissionId>()), Times.Once());
             operations.Verify(x => x.AddPermission(null, role.RoleId, RalsaliaPermissions.AdministerCvds), Times.Once());
             operations.Verify(x => x.AddPermission(null, It.IsAny<RoleId>(), It.IsAny<string>()), Times.Once());
+        }
+
+        [Fact]
+        public void AuditingATaskWritesItsEventAndOneForEachOfItsCvdsUnderTheCallingUser()
+        {
+            Mock<IServerCommonEnvironment> environment;
+            var operations = Operations(out environment);
+            var common = new Mock<ICommonStorageOperations>();
+            environment.Setup(x => x.CommonStorageOperations).Returns(common.Object);
+            common.Setup(x => x.GetAssociatedCvds(null, new TaskId(7))).Returns(new List<Pvd> { new Pvd { PvdId = new PvdId(11) }, new Pvd { PvdId = new PvdId(12) } });
+            var written = new List<AuditEvent>();
+            operations.Setup(x => x.AddAuditEvents(null, It.IsAny<IList<AuditEvent>>())).Callback((ISession s, IList<AuditEvent> e) => written.AddRange(e));
+            var generator = new ManagementEnvironmentProvider(environment.Object, null).CreateAuditEventGenerator();
+
+            generator.AuditApplyMigrationTask(new TaskId(7), true);
+            generator.AuditAssignContainers(AuditEventCodes.ASSIGN_DEVICE, new List<CvdDevicePair> { new CvdDevicePair(new PvdId(21), new ContainerId(31)) },
+                                            new List<ContainerId> { new ContainerId(31), new ContainerId(32) }, null, null, null, null);
+
+            Assert.Equal(new long[] { (long)AuditEventCodes.APPLY_MIGRATION_TASK_COMPLETED_ONLY, (long)AuditEventCodes.APPLY_MIGRATION_CVD, (long)AuditEventCodes.APPLY_MIGRATION_CVD,
+                                      (long)AuditEventCodes.ASSIGN_DEVICE, (long)AuditEventCodes.ASSIGN_DEVICE }, written.Select(e => e.Operation.Id));
+            Assert.Equal(new long?[] { null, 11, 12, 21, null }, written.Select(e => e.CvdId));
+            Assert.Equal(new int?[] { 7, 7, 7, null, null }, written.Select(e => e.TaskId));
+            Assert.Equal(new long?[] { null, null, null, 31, 32 }, written.Select(e => e.ContainerId));
+            Assert.All(written, e => Assert.False(string.IsNullOrEmpty(e.Username)));
         }
     }
 }

@@ -103,6 +103,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return environment.CollectionStorageOperations;
         }
 
+        public IAuditEventGenerator CreateAuditEventGenerator()
+        {
+            return new AuditEventGenerator(Storage, GetManagementStorageOperations(), GetCommonStorageOperations());
+        }
+
         public IEventLogger CreateEventLogger()
         {
             return environment.EventLogger;
@@ -309,7 +314,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public IEmailSettingValidation GetEmailSettingValidation() { throw Missing("EmailSettingValidation"); }
         public IReportManager GetReportManager() { throw Missing("ReportManager"); }
         public IReportValidation GetReportValidation() { throw Missing("ReportValidation"); }
-        public IAuditEventGenerator CreateAuditEventGenerator() { throw Missing("AuditEventGenerator"); }
         public IConfigurationValidation CreateConfigurationValidation() { throw Missing("ConfigurationValidation"); }
         public ICredentialsValidation CreateCredentialsValidation() { throw Missing("CredentialsValidation"); }
         public ICvdObjectsValidation CreateCvdObjectsValidation() { throw Missing("CvdObjectsValidation"); }
