@@ -3,8 +3,7 @@ using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Cli;
-using Ralsalia.Server.Cli.Parser;
+using Ralsalia.Server.Admin;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Tools.Common;
 

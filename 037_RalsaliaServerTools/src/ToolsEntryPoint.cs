@@ -5,34 +5,21 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
-using Ralsalia.Agent.Logger.Log4NetLogger;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
-using Ralsalia.Common.Configuration;
-using Ralsalia.Common.Constants;
-using Ralsalia.Common.CryptoUtils;
-using Ralsalia.Common.DiskBlocks;
+using static Ralsalia.Common.Constants;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.MountPointMap;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Utils;
-using Ralsalia.Management.Common.Helpers;
-using Ralsalia.Server.Cli;
-using Ralsalia.Server.Common.Communication;
-using Ralsalia.Server.Common.MountPointMap;
-using Ralsalia.Server.Common.Crypto;
-using Ralsalia.Server.Common.Exceptions;
+using Ralsalia.Server.Admin;
 using Ralsalia.Server.Common.FileSystem.BatchingUnit;
+using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.ConfigEnvironments;
 using Ralsalia.Server.Common.Database;
-using Ralsalia.Server.Common.Database.Models.SettingsModel;
-using Ralsalia.Server.Common.Database.Settings;
 using Ralsalia.Server.Common.Environments;
-using Ralsalia.Server.Common.Filters;
-using Ralsalia.Server.Common.Mongo;
+using Ralsalia.Server.Common.MongoServices;
 using Ralsalia.Server.Tools.Analysis;
 using Ralsalia.Server.Tools.Common;
 using Ralsalia.Server.Tools.Database;
@@ -54,7 +41,7 @@ namespace Ralsalia.Server.Tools
 
 		static ToolsEntryPoint()
 		{
-			Storage.AssertVersion = false;
+			VersionUtils.AssertVersion = false;
 			ConfigEnvironment.SetProvider(configProvider);
 			CommonEnvironment = new NonClusteredServerCommonEnvironment();
 			AppDomain.CurrentDomain.UnhandledException += UnexpectedExceptionHandler;
@@ -236,11 +223,11 @@ namespace Ralsalia.Server.Tools
 					null,
 					null,
 					null,
-					EventType.ManagementEvent,
-					EventSeverity.Informational,
+					EventType.Server,
+					EventSeverity.Info,
 					CommonEnvironment.TimeService.UtcNow,
-					ServerEventMajorCode.ToolFired,
-					ServerEventMinorCode.ToolFired,
+					ServerEventMajorCode.SERVER_TOOL_REPORT,
+					ServerEventMinorCode.SERVER_TOOL_REPORT_DETAILS,
 					forwardWriter.GetOutputString(),
 					new[] { typeName, result.ToString() });
 			}
@@ -428,21 +415,5 @@ namespace Ralsalia.Server.Tools
 		{
 			return inputArgument.Replace((char)0x2013, '-'); //Special character that console app fails to recognize
 		}
-	}
-
-	[AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = true)]
-	public abstract class ToolAttributeWithDescription : Attribute
-	{
-		private readonly string category;
-		private readonly string description;
-
-		protected ToolAttributeWithDescription(string category, string description)
-		{
-			this.category = category;
-			this.description = description;
-		}
-
-		public string Category {get { return category;}}
-		public string Description {get { return description;}}
 	}
 }

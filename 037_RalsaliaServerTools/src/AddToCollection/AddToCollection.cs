@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Ralsalia.Common;
-using Ralsalia.Common.Encryption;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Ralsalia.Net;
-using Ralsalia.Server.Cli;
+using Ralsalia.Server.Admin;
 using Ralsalia.Server.Common;
-using Ralsalia.Server.Common.Network;
 
 using StreamReader = System.IO.StreamReader;
 using File = System.IO.File;

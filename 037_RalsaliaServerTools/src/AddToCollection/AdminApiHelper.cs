@@ -5,7 +5,7 @@ using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Cli;
+using Ralsalia.Server.Admin;
 using Ralsalia.Server.Common.Database;
 
 namespace Ralsalia.Server.Tools.AddToCollection {

@@ -4,11 +4,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
-using Ralsalia.Common.Encryption;
 using Ralsalia.Server.Tools.Database;
-using Ralsalia.Server.Common.Data;
 using Ralsalia.Server.Common.Database;
-using Ralsalia.Server.Common.Encryption;
 using Ralsalia.Management.Common;
 
 namespace Ralsalia.Server.Tools.Analysis {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Cli;
+using Ralsalia.Server.Admin;
 
 namespace Ralsalia.Server.Tools.Analysis
 {

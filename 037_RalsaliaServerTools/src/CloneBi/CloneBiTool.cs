@@ -13,7 +13,7 @@ using Ralsalia.Common.Filter;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Cli;
+using Ralsalia.Server.Admin;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.FileSystem;

@@ -11,7 +11,6 @@ using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Filter;
-using Ralsalia.Common.Properties;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.ConfigEnvironments;
@@ -110,7 +109,7 @@ namespace Ralsalia.Server.Tools.Common
             pageProperties.Filter = logicalAndExpression;
             // This matches on the CVD-count volume name property; use it only with queries over
             // volumes with CVD counts.
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(VolumeWithCvdCountProperties.VolumeNameProp, QueryFilterOperator.Eq, volumeName));
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.VOLUME_NAME, QueryFilterOperator.Eq, volumeName));
         }
 
 
@@ -128,7 +127,7 @@ namespace Ralsalia.Server.Tools.Common
             }
             pageProperties.Filter = logicalAndExpression;
             // Same wrapping as the CVD variant, but it filters on the plain volume name property.
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(VolumeProperties.VolumeNameProp, QueryFilterOperator.Eq, volumeName));
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.VOLUME_NAME, QueryFilterOperator.Eq, volumeName));
         }
 
         /// <summary>
@@ -317,7 +316,7 @@ namespace Ralsalia.Server.Tools.Common
             var pageProperties = new PageProperties
                 {
                     PageSize = 1,
-                    Filter = FilterExpressions.Or(new FilterDescription(VolumeProperties.VolumeNameProp, QueryFilterOperator.Eq, volumeName))
+                    Filter = FilterExpressions.Or(new FilterDescription(ElementProperties.VOLUME_NAME, QueryFilterOperator.Eq, volumeName))
                 };
 
             var queryPage = adminApi.NextVolumes(pageProperties);

@@ -18,7 +18,6 @@ using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Common.FileSystem.Flattening;
 using Ralsalia.Server.Tools.Common;
-using Ralsalia.Tools;
 
 namespace Ralsalia.Server.Tools.CvdExplorer
 {

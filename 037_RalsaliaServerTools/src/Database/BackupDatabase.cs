@@ -14,7 +14,6 @@ using System.Text;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.Logging;
 using Ralsalia.Server.Common.Database;
 
 namespace Ralsalia.Server.Tools.Database

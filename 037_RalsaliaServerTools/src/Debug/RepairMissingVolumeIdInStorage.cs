@@ -5,7 +5,6 @@ using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common;
-using Ralsalia.Server.Common.Objects;
 using Ralsalia.Server.Common.Volumes;
 using Ralsalia.Server.Tools.ManTools;
 

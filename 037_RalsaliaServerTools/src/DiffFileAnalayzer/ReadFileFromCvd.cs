@@ -5,15 +5,12 @@ using Ralsalia.Common.Dedup;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common;
-using Ralsalia.Server.Common.Config;
 using Ralsalia.Server.Common.Environments;
-using Ralsalia.Server.Common.FileSystem.Disk;
 using Ralsalia.Server.Common.FileSystem.Flattening;
 using Ralsalia.Server.Common.FileSystem.Flattening.DiffFile;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Tools;
 using Ralsalia.Server.Tests.Tools.DiffFileAnalayzer;
-using static Ralsalia.Server.Common.FileSystem.Flattening.DiffFile.DiffFileStream;
 using Ralsalia.Common;
 
 namespace Ralsalia.Server.Tools.DiffFileAnalayzer

@@ -5,7 +5,7 @@ using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Cli;
+using Ralsalia.Server.Admin;
 using Ralsalia.Server.Tools.Common;
 
 namespace Ralsalia.Server.Tools.ExportImportVolume

@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading;
 
 using Ralsalia.Common;
-using Ralsalia.Common.Configuration;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Resources;

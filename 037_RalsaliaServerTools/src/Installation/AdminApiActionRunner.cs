@@ -1,5 +1,4 @@
 using Ralsalia.Server.Admin;
-using Ralsalia.Server.Admin.AdminService;
 
 namespace Ralsalia.Server.Tools.Installation
 {

@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using Ralsalia.Common.Events;
 using Ralsalia.Server.Common.Database;
-using Ralsalia.Server.Common.DiskVolume;
 using Ralsalia.Server.Tools.Common;
 using Ralsalia.Server.Tools.Database;
 

@@ -4,12 +4,9 @@ using System.Security.Principal;
 using Ralsalia.Common;
 using Ralsalia.Common.Events;
 using Ralsalia.Server.Common.Database;
-using Ralsalia.Server.Common.Database.ConfigurationStorage;
-using Ralsalia.Server.Common.Dataflow.Dispatching;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.FileSystem.BatchingUnit;
 using Ralsalia.Server.Common.Logging;
-using Ralsalia.Server.Common.Management.Server.Storage;
 using Ralsalia.Server.Common.MongoServices;
 using Ralsalia.Server.Tools.Common;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using Ralsalia.Common;
-using Ralsalia.Common.PolicyUpdate;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.Entities;
 

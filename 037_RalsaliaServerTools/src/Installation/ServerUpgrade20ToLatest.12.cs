@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
-using Ralsalia.Server.Cli;
+using Ralsalia.Server.Admin;
 
 namespace Ralsalia.Server.Tools.Installation
 {

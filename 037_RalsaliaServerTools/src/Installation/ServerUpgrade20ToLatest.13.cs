@@ -1,4 +1,3 @@
-using Authorization.Configuration.Server;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -8,33 +7,16 @@ using System.Xml.Serialization;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
-using Common.Config;
-using Common.Enums;
-using Common.Resources;
-using Common.SerializedObjects;
-using Common.Utils;
-using Cvd.Server.Common.Enums;
-using Dem.Entities;
-using EMC.PP.Client.Commands;
-using EMC.PP.Common;
-using EMC.PP.Common.Client;
-using EMC.PP.Common.Enums;
-using EMC.PP.EntityManagement;
-using Management.Common.SerializedObjects;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Dialect;
 using NHibernate.Driver;
 using NHibernate.Linq;
 using NHibernate.Util;
-using Server.Common.Hibernate.RVM;
-using Server.Common.Users;
-using Versioning;
-using Versioning.DbVersion;
 using Ralsalia.Server.Tools.Database.Entities;
 using Ralsalia.Server.Tools.Installation.WDS;
 using Ralsalia.Server.Tools.Upgrade;
-using Ralsalia.Server.Tools.Utils;
+using static Ralsalia.Server.Tools.Utils;
 
 namespace Ralsalia.Server.Tools.Installation
 {

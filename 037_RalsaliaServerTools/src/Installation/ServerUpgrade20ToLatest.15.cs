@@ -8,13 +8,8 @@ using System.Security.AccessControl;
 using NHibernate;
 using NHibernate.Dialect.Schema;
 
-using Ralsalia.Common.Security.Encryption;
 using Ralsalia.Server.Common;
-using Ralsalia.Server.Common.DataLayer;
-using Ralsalia.Server.Common.DataLayer.DBObjects.ReplicationObjects;
 using Ralsalia.Server.Common.Database;
-using Ralsalia.Server.Database.MonitoringServiceRef;
-using Ralsalia.Server.Database.SecurityManagerServiceRef;
 using Ralsalia.Server.Tools.ServerCliCommon;
 using Ralsalia.Server.Tools.ServerCliCommon.Installation;
 using Ralsalia.Server.Tools.ServerCliCommon.ServiceActions;

@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Text;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Versioning;
 using Ralsalia.Server.Common.Management.Server.BackRunner;
 using Ralsalia.Server.Tools.Database;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Data;
 using System.Linq;
-using Ralsalia.Server.Common.DB;
 using Ralsalia.Server.Tools.Database;
 using Ralsalia.Server.Tools.Security;
 using Ralsalia.Server.Common.Management;

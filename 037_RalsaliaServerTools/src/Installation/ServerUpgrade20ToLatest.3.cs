@@ -2,22 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Xml.Serialization;
-using Ralsalia.Common.Base;
 using Ralsalia.Common.Cli;
-using Ralsalia.Common.Common;
-using Ralsalia.Common.Common.DriverLibrary;
-using Ralsalia.Common.Common.Security;
-using Ralsalia.Common.Common.Wcf;
-using Ralsalia.Common.Installation;
-using Ralsalia.Common.Logging;
-using Ralsalia.Common.Reporting;
-using Ralsalia.Common.Restore;
-using Ralsalia.Common.Serialization;
 using System.Collections;
-using Ralsalia.Common.Containerless;
 using Ralsalia.Common.Resources;
-using Ralsalia.Common.Updates;
-using Ralsalia.Server.Cli;
+using Ralsalia.Server.Admin;
 
 namespace Ralsalia.Server.Tools.Installation
 {    

@@ -6,16 +6,12 @@ using NHibernate.Cfg;
 using NHibernate.Mapping;
 
 using Ralsalia;
-using Ralsalia.Win32;
 using Ralsalia.Common;
 using Ralsalia.Server;
-using Ralsalia.Server.Cli;
-using Ralsalia.Server.Licensing;
+using Ralsalia.Server.Admin;
 using Ralsalia.Server.Tools.Database;
-using Ralsalia.Server.Common.Configuration;
 using Ralsalia.Server.Tools.DeviceActivatorService;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.Common.Status;
 
 using Db = Ralsalia.Server.Common.DB;
 using IConfig = Ralsalia.Server.Common.IConfig;
@@ -26,19 +22,12 @@ using HibernateUtils = Ralsalia.Server.HibernateUtils;
 using LogHelper = Ralsalia.Server.Common.LogHelper;
 
 using System.Data.SqlClient;
-using Ralsalia.Server.Common.DAL;
 using Ralsalia.Server.Common.Utils;
-using Ralsalia.Server.Common.SPLogic;
 using System.Security.Principal;
 using System.Collections;
 using Ralsalia.Server.Tools.Resources;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Tools.Database.DAL;
-using Ralsalia.Common.SerializedObjects.Statistics;
-using Ralsalia.Management.Common.UserConfiguration;
-using Ralsalia.Server.Common.DAL.Entities;
-using Ralsalia.Common.SerializedObjects.Controller;
-using Ralsalia.Common.SerializedObjects.Tasks;
 using Ralsalia.Common.Resources;
 
 using ITargetStatisticsListener = Ralsalia.Common.SerializedObjects.Statistics.ITargetStatisticsListener;

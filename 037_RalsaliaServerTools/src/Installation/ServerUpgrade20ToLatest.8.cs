@@ -2,7 +2,6 @@ namespace Ralsalia.Server.Tools.Installation
 {
     using System;
 
-    using Properties;
 
     using System.Data.SqlClient;
 

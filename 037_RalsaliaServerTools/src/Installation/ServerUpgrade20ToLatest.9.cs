@@ -7,29 +7,8 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using Ralsalia.Common;
-using Ralsalia.Common.Configuration;
-using Ralsalia.Common.Container;
-using Ralsalia.Common.Container.Current;
-using Ralsalia.Common.Container.V4_2_5_K;
-using Ralsalia.Common.Container.V5_0_1_O;
-using Ralsalia.Common.Serialization;
 using Ralsalia.Server.Common;
-using Ralsalia.Server.Data.Session;
 using Ralsalia.Server.Tools.Cli;
-using Ralsalia.Account;
-using Ralsalia.Common.Database.Serialization;
-using Ralsalia.Common.Database.Serialization.Base;
-using Ralsalia.Common.Database.Serialization.ConfigurationSettings;
-using Ralsalia.Common.Database.Serialization.Database;
-using Ralsalia.Common.Database.Serialization.Dto;
-using Ralsalia.Common.Database.Serialization.Enums;
-using Ralsalia.Common.Database.Serialization.Filter;
-using Ralsalia.Common.Database.Serialization.Gateways;
-using Ralsalia.Common.Database.Serialization.Reporting;
-using Ralsalia.Common.Database.Serialization.Statistics;
-using Ralsalia.Common.Database.Updater;
-using Ralsalia.Common.DatabaseFacade;
-using Ralsalia.Common.License;
 
 namespace Ralsalia.Server.Tools.Installation
 {

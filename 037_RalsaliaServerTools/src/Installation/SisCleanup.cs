@@ -5,7 +5,6 @@ using System.Threading;
 using Ralsalia.Common;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.Extensions;
 
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.FileSystem;

@@ -1,6 +1,5 @@
 using System;
 using Ralsalia.Server.Common.Logging;
-using Ralsalia.Server.Common.Ssl;
 
 namespace Ralsalia.Server.Tools.Installation
 {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.Hash;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common;

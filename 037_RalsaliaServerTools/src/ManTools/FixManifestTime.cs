@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices.ComTypes;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.Hash;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Time;

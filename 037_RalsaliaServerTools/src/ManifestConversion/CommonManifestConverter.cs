@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Xml;
-using Ralsalia.Common.IO;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
 

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.IO;
 using System.Text;
-using Ralsalia.Common.Extensions;
-using Ralsalia.Common.Hash;
 using Ralsalia.Common.Manifest;
 
 namespace Ralsalia.Server.Tools.ManifestConversion

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Ralsalia.Management.Common;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.MachineHours;
 using Ralsalia.Server.Tools.Reports;
 
 namespace Ralsalia.Server.Tools.MassOperation

@@ -5,12 +5,10 @@ using System.Linq;
 using System.ServiceProcess;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Cli;
+using Ralsalia.Server.Admin;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.MongoServices;
-using Ralsalia.Server.Common.Storage;
-using Ralsalia.Server.Configuration;
 using Ralsalia.Server.Tools.Integrity;
 
 namespace Ralsalia.Server.Tools.MigrateManagementServer

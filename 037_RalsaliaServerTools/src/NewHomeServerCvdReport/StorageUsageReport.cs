@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Server.Cli.Common;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Storage.Io;
-using Ralsalia.Common.Storage;
 using System.IO;
-using Ralsalia.Server.Common.Storage;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Storage.Io.Transaction;
 using Ralsalia.Server.Tools.Common;
-using Ralsalia.Common.Constants;
+using static Ralsalia.Common.Constants;
 using Ralsalia.Server.Tools.NewHomeServerCvdReport.ManifestVisitors;
 using Ralsalia.Server.Tools.NewHomeServerCvdReport.Sis;
 using Ralsalia.Server.Tools.Reports;

@@ -4,7 +4,7 @@ using System.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Cli;
+using Ralsalia.Server.Admin;
 
 namespace Ralsalia.Server.Tools.POCBooster
 {

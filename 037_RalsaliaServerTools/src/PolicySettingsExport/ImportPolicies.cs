@@ -1,5 +1,5 @@
 using Ralsalia.Common.Logger;
-using Ralsalia.Server.Cli;
+using Ralsalia.Server.Admin;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common;
 using System;

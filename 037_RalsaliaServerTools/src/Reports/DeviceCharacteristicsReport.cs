@@ -9,9 +9,7 @@ using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Filter;
 using Ralsalia.Management.Common;
 using Ralsalia.Common.Resources;
-using Ralsalia.Common.Transfer;
 using RunReportOption = Ralsalia.Server.Tools.MassOperation.MassOperation.RunReportOption;
-using Ralsalia.Common.MachineHours;
 
 namespace Ralsalia.Server.Tools.Reports
 {

@@ -9,7 +9,6 @@ using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Dedup;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Streams;
 using Ralsalia.Common;
 using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Common.FileSystem.Flattening;

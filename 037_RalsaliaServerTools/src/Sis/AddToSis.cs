@@ -5,8 +5,6 @@ using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.FileSystem;
-using Ralsalia.Server.Common.HashStoreStorageService;
-using Ralsalia.Server.Common.StorageService;
 using Ralsalia.Server.Tools.Common;
 using Ralsalia.Server.Tools.Properties;
 

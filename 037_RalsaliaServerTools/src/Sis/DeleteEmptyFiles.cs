@@ -3,7 +3,6 @@ using System;
 using Ralsalia.Common;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.Streaming;
 using Ralsalia.Server.Tools.Common;
 
 namespace Ralsalia.Server.Tools.Sis

@@ -5,7 +5,6 @@ using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Common.Exceptions;
-using Ralsalia.Server.Common.MirageFS;
 using Ralsalia.Common.Dedup;
 
 namespace Ralsalia.Server.Tools.Sis

@@ -4,7 +4,7 @@ using System.Text;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.XmlUtils;
+using Ralsalia.Common;
 using Ralsalia.Management.Common;
 using System.Collections.Generic;
 using Ralsalia.Server.Tools.Common;

@@ -5,23 +5,17 @@ using System.Threading;
 using Ralsalia.Agent;
 using Ralsalia.Net;
 using Ralsalia.Common;
-using Ralsalia.Common.Extensions;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Common.DataStructures;
 using Ralsalia.Common.Stat;
-using Ralsalia.Common.Logging;
 using Ralsalia.Common.Exceptions;
-using Ralsalia.Common.NamedLocks;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.Environments;
-using Ralsalia.Server.Common.ServerState;
 using Ralsalia.Server.Common.Volumes;
-using Ralsalia.Server.DAL.Accessors;
-using Ralsalia.Server.DAL;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Cli;
+using Ralsalia.Server.Admin;
 
 using Out = System.Console;
 

@@ -4,7 +4,6 @@ using System.Web;
 using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Extensions;
 using Ralsalia.Common.Exceptions;
 
 using Ralsalia.Server.Tools.Common;

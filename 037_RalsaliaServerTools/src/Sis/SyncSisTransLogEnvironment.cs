@@ -4,11 +4,8 @@ using System.Linq;
 using System.Threading;
 
 using Ralsalia.Common;
-using Ralsalia.Common.Extensions;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.Logging;
 using Ralsalia.Common.DataStructures;
-using Ralsalia.Common.Derivations;
 using Ralsalia.Common.Stat;
 
 using Ralsalia.Server.Common;
@@ -17,11 +14,8 @@ using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.DataStructures;
 using Ralsalia.Server.Common.Volumes;
 using Ralsalia.Common.Exceptions;
-using Ralsalia.Server.Common.ServerState;
 using Ralsalia.Common.SerializedObjects;
 
-using Ralsalia.Server.DAL.Accessors;
-using Ralsalia.Server.DAL;
 using Ralsalia.Server.Tools.Common;
 
 using Out = System.Console;

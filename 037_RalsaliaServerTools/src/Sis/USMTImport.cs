@@ -5,7 +5,6 @@ using Ralsalia.Common;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Threading;
 using Ralsalia.Management.Common;
 
 namespace Ralsalia.Server.Tools.Sis

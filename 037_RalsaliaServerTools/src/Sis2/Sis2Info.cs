@@ -5,12 +5,8 @@ using System.IO;
 
 using Ralsalia.Server.Common.FileSystem.BatchingUnit;
 using Ralsalia.Server.Common;
-using Ralsalia.Server.Common.Hoarding;
-using Ralsalia.Server.Common.Manifest;
-using Ralsalia.Server.Common.Stitcher;
 using Ralsalia.Server.Tools.Common;
 using Ralsalia.Common;
-using Ralsalia.Common.Chunking;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Common.Manifest;

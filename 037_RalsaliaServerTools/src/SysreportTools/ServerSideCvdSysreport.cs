@@ -8,7 +8,6 @@ using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Threading;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.Environments;

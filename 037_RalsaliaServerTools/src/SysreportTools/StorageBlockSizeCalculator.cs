@@ -5,7 +5,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Threading;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Tools.Common;
 

@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 using System.Text;
 using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.LogicalErrorHandling;
 using System.Diagnostics;
 using System.IO;
 using Ralsalia.Common.Signatures;

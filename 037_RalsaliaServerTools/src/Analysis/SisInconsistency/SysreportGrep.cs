@@ -4,7 +4,6 @@ using System.Threading;
 using System.Data.SqlClient;
 using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.LogicalErrorHandling;
 using Ralsalia.Common.Signatures;
 using System.Diagnostics.Eventing;
 using System.Diagnostics;

@@ -4,18 +4,13 @@ using System.Linq;
 using System.IO;
 using Ralsalia.Common;
 using Ralsalia.Common.DataStructures;
-using Ralsalia.Common.DataStructures.DCVD;
-using Ralsalia.Common.Extensions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.Serialization;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Server.Cli;
+using Ralsalia.Server.Admin;
 using Ralsalia.Server.Common;
-using Ralsalia.Server.Common.ProtocolBuffers;
 using Ralsalia.Server.Common.Stores;
-using Ralsalia.Server.Common.Stores.Db.PersistedDataAccessLayer;
 
 namespace Ralsalia.Server.Tools.Reports.Storage
 {

@@ -4,7 +4,6 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
     using System.Linq;
     using Ralsalia.Server.Tools.Analysis;
     using Ralsalia.Common.SerializedObjects;
-    using Ralsalia.Common.Streaming;
     using Ralsalia.Common;
 
     internal class TransactionStatistics

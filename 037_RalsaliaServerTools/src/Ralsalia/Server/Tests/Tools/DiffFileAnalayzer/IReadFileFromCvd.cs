@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Locals;
 
 namespace Ralsalia.Server.Tests.Tools.DiffFileAnalayzer
 {
