@@ -118,8 +118,8 @@ namespace Ralsalia.Server.Tools
             pageProperties.Filter = filter;
 
             // Matches only CVDs that have a sync date and the exact given name.
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(Models.Cvd.Properties.SyncDate, QueryFilterOperator.Neq, null));
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(Models.Cvd.Properties.Name, QueryFilterOperator.Eq, cvdName));
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_UPLOAD_TIME, QueryFilterOperator.Neq, null));
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_NAME, QueryFilterOperator.Eq, cvdName));
 
             return pageProperties;
         }
@@ -130,7 +130,7 @@ namespace Ralsalia.Server.Tools
             FilterAndExpression filter = FilterExpressions.And();
             pageProperties.Filter = filter;
             
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(Device.Properties.Name, QueryFilterOperator.Eq, deviceName));
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CONTAINER_MACHINE_NAME, QueryFilterOperator.Eq, deviceName));
             
             return pageProperties;
         }

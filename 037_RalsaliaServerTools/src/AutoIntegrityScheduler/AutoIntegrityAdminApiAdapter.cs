@@ -75,7 +75,7 @@ namespace Ralsalia.Server.Tools.AutoIntegrityScheduler
             }
 
             // Sorting by ID keeps the page order stable while paging.
-            pageProperties.SortDescription = new SortDescription(TableElementsInfo.ID, Ralsalia.Common.ElementsOrder.Ascending);
+            pageProperties.SortDescription = new SortDescription(TableElementsInfo.ID, Ralsalia.Common.ElementsOrder.ASCENDING);
             return pageProperties;
         }
 
@@ -97,7 +97,7 @@ namespace Ralsalia.Server.Tools.AutoIntegrityScheduler
             pageProperties.Filter.FilterDescriptions.Add(
                  new FilterDescription(TableElementsInfo.EVENT_DESCRIPTION, QueryFilterOperator.Contains, new[] { "Please contact technical support" }));
             // Sorting by event id keeps the page boundaries stable between requests.
-            pageProperties.SortDescription = new SortDescription(TableElementsInfo.EVENT_ID, Ralsalia.Common.ElementsOrder.Ascending);
+            pageProperties.SortDescription = new SortDescription(TableElementsInfo.EVENT_ID, Ralsalia.Common.ElementsOrder.ASCENDING);
             return pageProperties;
         }
 

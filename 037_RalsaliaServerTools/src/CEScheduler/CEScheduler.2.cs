@@ -188,7 +188,7 @@ namespace Ralsalia.Server.Tools.CEScheduler
             {
                 // The sort key is taken from ManagementCvdInfoSD even when the query is for server
                 // containers.
-                var curPageProps = new PageProperties(new SortDescription(ManagementCvdInfoSD.ContainerId, ElementsOrder.Ascending), filter, page, ListPageSize);
+                var curPageProps = new PageProperties(new SortDescription(ManagementCvdInfoSD.ContainerId, ElementsOrder.ASCENDING), filter, page, ListPageSize);
                 var queryPage = call(curPageProps);
 
                 foreach (var element in queryPage.Elements)

@@ -1,5 +1,4 @@
 using System;
-using Ralsalia.Server.Tools.Installation.Attrs;
 
 namespace Ralsalia.Server.Tools.Database
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ralsalia.Server.Tools.Analysis;
-using Ralsalia.Server.Tools.Installation.Attrs;
 using Ralsalia.Server.Tools.Reports;
 namespace Ralsalia.Server.Tools.Database
 {

@@ -2,7 +2,6 @@ using System;
 using System.Data.SqlClient;
 using System.Text;
 using Ralsalia.Server.Common.Database;
-using Ralsalia.Server.Tools.Installation.Attrs;
 
 namespace Ralsalia.Server.Tools.Database
 {

@@ -13,9 +13,6 @@ using NHibernate.Dialect;
 using NHibernate.Driver;
 using NHibernate.Linq;
 using NHibernate.Util;
-using Ralsalia.Server.Tools.Database.Entities;
-using Ralsalia.Server.Tools.Installation.WDS;
-using Ralsalia.Server.Tools.Upgrade;
 using static Ralsalia.Server.Tools.Utils;
 
 namespace Ralsalia.Server.Tools.Installation

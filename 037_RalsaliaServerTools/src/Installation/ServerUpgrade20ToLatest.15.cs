@@ -10,13 +10,6 @@ using NHibernate.Dialect.Schema;
 
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.Database;
-using Ralsalia.Server.Tools.ServerCliCommon;
-using Ralsalia.Server.Tools.ServerCliCommon.Installation;
-using Ralsalia.Server.Tools.ServerCliCommon.ServiceActions;
-using Ralsalia.Server.Tools.ServerCliCommon.Upgrade;
-using Ralsalia.Server.Tools.RalsaliaServerCmd.Installation;
-using Ralsalia.Server.Tools.RalsaliaServerCmd.Upgrade;
-using Ralsalia.Server.Tools.RalsaliaServerCmd.Utils;
 
 
 namespace Ralsalia.Server.Tools.Installation {

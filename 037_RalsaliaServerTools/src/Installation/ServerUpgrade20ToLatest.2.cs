@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Data;
 using System.Linq;
 using Ralsalia.Server.Tools.Database;
-using Ralsalia.Server.Tools.Security;
 using Ralsalia.Server.Common.Management;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;

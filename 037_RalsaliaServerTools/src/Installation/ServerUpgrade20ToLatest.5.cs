@@ -10,7 +10,6 @@ using Ralsalia.Common;
 using Ralsalia.Server;
 using Ralsalia.Server.Admin;
 using Ralsalia.Server.Tools.Database;
-using Ralsalia.Server.Tools.DeviceActivatorService;
 using Ralsalia.Management.Common;
 
 using Db = Ralsalia.Server.Common.DB;
@@ -25,9 +24,7 @@ using System.Data.SqlClient;
 using Ralsalia.Server.Common.Utils;
 using System.Security.Principal;
 using System.Collections;
-using Ralsalia.Server.Tools.Resources;
 using Ralsalia.Server.Common;
-using Ralsalia.Server.Tools.Database.DAL;
 using Ralsalia.Common.Resources;
 
 using ITargetStatisticsListener = Ralsalia.Common.SerializedObjects.Statistics.ITargetStatisticsListener;

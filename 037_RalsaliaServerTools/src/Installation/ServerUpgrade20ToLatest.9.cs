@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using Ralsalia.Common;
 using Ralsalia.Server.Common;
-using Ralsalia.Server.Tools.Cli;
 
 namespace Ralsalia.Server.Tools.Installation
 {

@@ -36,7 +36,7 @@ namespace Ralsalia.Server.Tools.IntegrityScheduler
 		private static PageProperties AddCvdIdSorting(PageProperties pageProperties)
 		{
 			pageProperties = pageProperties ?? new PageProperties();
-			pageProperties.SortDescription = new SortDescription(ElementProperties.CvdId, ElementsOrder.Ascending);
+			pageProperties.SortDescription = new SortDescription(ElementProperties.CvdId, ElementsOrder.ASCENDING);
 			return pageProperties;
 		}
 

@@ -138,7 +138,7 @@ namespace Ralsalia.Server.Tools.LayerAssigmnentScheduler
                 andFilter.FilterExpressions.Add(pageProperties.Filter);
             }
 
-            pageProperties.SortDescription = new SortDescription(ManagementCvdDao.PropertiesName.PendingBaseImageVolumeName, ElementsOrder.Descending);
+            pageProperties.SortDescription = new SortDescription(ManagementCvdDao.PropertiesName.PendingBaseImageVolumeName, ElementsOrder.DESCENDING);
 
             return pageProperties;
         }

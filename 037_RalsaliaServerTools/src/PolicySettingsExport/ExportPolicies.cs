@@ -15,7 +15,6 @@ using Ralsalia.Management.Common;
 using Ralsalia.Server.Admin;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.Environments;
-using Ralsalia.Server.Tools.CommonEnvironment;
 using Ralsalia.Server.Tools.CommonServerSettingsExport;
 using Ralsalia.Server.Tools.Integrity;
 

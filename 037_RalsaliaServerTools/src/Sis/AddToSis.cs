@@ -6,7 +6,6 @@ using Ralsalia.Common.FileSystem;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Tools.Common;
-using Ralsalia.Server.Tools.Properties;
 
 namespace Ralsalia.Server.Tools.Sis
 {
