@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Server.Common;
+using Ralsalia.Server.Tools.Analysis;
 using Ralsalia.Server.Tools.Debug;
 using Ralsalia.Server.Tools.LogAnalyzer;
 using Ralsalia.Server.Tools.ManifestConversion;
@@ -120,6 +121,38 @@ namespace Ralsalia.Server.Tools.Tests
 
             var expected = new[] { a, b, calc.CalculateSignature("") }.Select(s => s.ToString()).OrderBy(s => s);
             Assert.Equal(expected, File.ReadAllLines(result).OrderBy(s => s));
+        }
+
+        [Fact]
+        public void CsvParserPrintsTheChosenColumnsInTheirOrderWithCellsReplaced()
+        {
+            string csv = Path.Combine(dir, "table.csv");
+            File.WriteAllLines(csv, new[] { "Name,Size,Owner", "a,10,bob", "b,20,alice" });
+
+            string output = Output(() => CsvParser.Main(new[] { "-col", "Owner,Name", "-replace", "^bob$,robert", csv }));
+
+            Assert.Equal(new[] { "Owner,Name,", "robert,a,", "alice,b," }, output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        [Fact]
+        public void PerfmonAnalysisPrintsTheSamplesInsideTheTimeWindow()
+        {
+            string log = Path.Combine(dir, "perfmon.csv");
+            File.WriteAllLines(log, new[]
+            {
+                "\"(PDH-CSV 4.0) (UTC)(0)\",\"\\\\SRV\\Processor\",\"\\\\SRV\\Memory\"",
+                "\"01/02/2020 10:00:00.000\",\"5.5\",\"1000\"",
+                "\"01/02/2020 11:00:00.000\",\"7.5\",\"\"",
+                "\"01/02/2020 12:00:00.000\",\"9.5\",\"800\"",
+            });
+
+            string output = Output(() => PerfmonAnalysis.Main(new[] { "-startTime", "1/2/20 10:30:00", "-endTime", "1/2/20 12:00:00", log }));
+
+            var lines = output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(3, lines.Length);
+            Assert.StartsWith("Time,", lines[0]);
+            Assert.Equal("01/02/2020 11:00:00.000,7.5, ,", lines[1]);
+            Assert.Equal("01/02/2020 12:00:00.000,9.5,800,", lines[2]);
         }
     }
 }
