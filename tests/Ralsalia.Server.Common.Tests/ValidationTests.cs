@@ -8,6 +8,10 @@ using Ralsalia.Server.Common.Management.Server.Server.Validations.Validators;
 using Ralsalia.Server.Common.Management.Server.Server.Validations.Validators.ProgramFilesValidations;
 using Xunit;
 
+// ValidationSmith scans every loaded assembly's types once; a mock type that another test is still
+// building at that moment makes the scan throw, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Ralsalia.Server.Common.Tests
 {
     public class ValidationTests
