@@ -497,6 +497,50 @@ namespace Ralsalia.Common.Events
 
         EXPLORER_GET_ENTRY_TYPE_FAILED = 20205,
 
+        DeleteCertificates = 20206,
+
+        GetRvmEntitlementForUserManagement = 20207,
+
+        GetRvmUserEntitlementsManagement = 20208,
+
+        ManagementPublishingService = 20209,
+
+        RvmAddEntitlementManagement = 20210,
+
+        RvmCreateRestrictionManagement = 20211,
+
+        RvmCreateSourceVmMangement = 20212,
+
+        RvmDeleteInstanceKeyManagement = 20213,
+
+        RvmDuplicateEntitlementManagement = 20214,
+
+        RvmGetClientInstanceKeyManagement = 20215,
+
+        RvmGetInstanceManagement = 20216,
+
+        RvmInstanceReady = 20217,
+
+        RvmRegisterManagement = 20218,
+
+        RvmRemoveEntitlementManagement = 20219,
+
+        RvmRemoveInstanceManagement = 20220,
+
+        RvmRemoveRestrictionManagement = 20221,
+
+        RvmUpdateEntitlementManagement = 20222,
+
+        RvmUpdateInstanceManagement = 20223,
+
+        RvmUpdateRestrictionManagement = 20224,
+
+        RvmUpdateSourceVmMangement = 20225,
+
+        RvmValidateLayersAssignmentToEntitlement = 20226,
+
+        RvmWipeInstanceManagement = 20227,
+
         USER_SNOOZE = 30001,
 
         GATEWAY_NORMAL_OPERATION = 40001,

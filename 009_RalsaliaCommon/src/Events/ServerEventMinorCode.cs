@@ -411,6 +411,16 @@ namespace Ralsalia.Common.Events
         ExplorerWebAccessNotEnabled,
         NodeNotFoundForPvd,
         UserNotFound,
+        FailedOpenManagementChannel,
+        GetRvmEntitlementForUserMGMTNoEntitlementWasApplied,
+        RvmRegisterInstanceMGMTDuplicateVm,
+        RvmRegisterInstanceMGMTMachineAlreadyExists,
+        RvmRegisterInstanceMGMTNewRestrictionNotMatching,
+        RvmRegisterInstanceMGMTTemplateAlreadyExist,
+        RvmRegisterNotEntitledMGMTFailure,
+        RvmServerErrorClientEntitlementWithInvalidMacRange,
+        RvmServerErrorInvalidDomainName,
+        Win32OfflineDjoinInvalidDomainName,
         #endregion Ranges MANAGEMENT
 
         #region ALARMS Ranges
