@@ -7,7 +7,6 @@ using System.Text;
 using NHibernate;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.Utils;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.DirectoryServices;

@@ -1,9 +1,5 @@
-using Ralsalia.Management.Common.SerializedObjects;
-using Ralsalia.Server.Common.Certificates;
-using Ralsalia.Server.Common.DataSource;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Environments;
-using Ralsalia.Server.Common.Logger;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
 
 namespace Management.RvmServer

@@ -132,7 +132,7 @@ namespace Management.RvmServer
                 logger.Fatal("Error loading Server Config", e);
 
                 var eventLogger = ManagementEnvironment.CreateServerEnvironment().EventLogger;
-                eventLogger.ReportAndLogEvent(EventSeverity.Error, ServerEventMajorCode.ManagementPublishingService, ServerEventMinorCode.FailedOpenManagementChannel, e);
+                eventLogger.ReportAndLogEvent(EventSeverity.Critical, ServerEventMajorCode.ManagementPublishingService, ServerEventMinorCode.FailedOpenManagementChannel, e);
 
                 Console.WriteLine(e);
                 throw;

@@ -177,14 +177,14 @@ namespace Management.RvmServer
             BaseImage baseImage = null;
             if (baseLayer != null)
             {
-                baseImage = storage.RunQuery(s => commonStorageOperations.GetBaseImageByBiIdentifier(s, baseLayer, throwNotFoundIfNoRelationWithSourceVm: false));
+                baseImage = storage.RunQuery(s => commonStorageOperations.GetBaseImageByBiIdentifier(s, baseLayer, false));
                 validate.BaseImageExists(baseLayer, baseImage, majorCode);
             }
 
             IList<BaseImage> realAppLayers = null;
             if (appLayers != null)
             {
-                realAppLayers = storage.RunQuery(s => appLayers.Select(identifier => commonStorageOperations.GetBaseImageByBiIdentifier(s, identifier, throwNotFoundIfNoRelationWithSourceVm: false)).Where(bi => bi != null).ToList());
+                realAppLayers = storage.RunQuery(s => appLayers.Select(identifier => commonStorageOperations.GetBaseImageByBiIdentifier(s, identifier, false)).Where(bi => bi != null).ToList());
                 validate.ValidateBaseImagesExists(appLayers, realAppLayers, majorCode);
             }
 
@@ -233,7 +233,7 @@ namespace Management.RvmServer
             BaseImage baseImage = null;
             if (baseLayer != null)
             {
-                baseImage = storage.RunQuery(s => commonStorageOperations.GetBaseImageByBiIdentifier(s, baseLayer, throwNotFoundIfNoRelationWithSourceVm: false));
+                baseImage = storage.RunQuery(s => commonStorageOperations.GetBaseImageByBiIdentifier(s, baseLayer, false));
                 validate.BaseImageExists(baseLayer, baseImage, majorCode);
             }
 
@@ -242,14 +242,14 @@ namespace Management.RvmServer
             // ignored.
             if (baseLayer != null && addedLayers != null)
             {
-                realAddedAppLayers = storage.RunQuery(s => addedLayers.Select(identifier => commonStorageOperations.GetBaseImageByBiIdentifier(s, identifier, throwNotFoundIfNoRelationWithSourceVm: false)).Where(bi => bi != null).ToList());
+                realAddedAppLayers = storage.RunQuery(s => addedLayers.Select(identifier => commonStorageOperations.GetBaseImageByBiIdentifier(s, identifier, false)).Where(bi => bi != null).ToList());
                 validate.ValidateBaseImagesExists(addedLayers, realAddedAppLayers, majorCode);
             }
 
             IList<BaseImage> realRemovedAppLayers = null;
             if(removedLayers != null)
             {
-                realRemovedAppLayers = storage.RunQuery(s => removedLayers.Select(identifier => commonStorageOperations.GetBaseImageByBiIdentifier(s, identifier, throwNotFoundIfNoRelationWithSourceVm: false)).Where(bi => bi != null).ToList());
+                realRemovedAppLayers = storage.RunQuery(s => removedLayers.Select(identifier => commonStorageOperations.GetBaseImageByBiIdentifier(s, identifier, false)).Where(bi => bi != null).ToList());
                 validate.ValidateBaseImagesExists(removedLayers, realRemovedAppLayers, majorCode);
             }
 
@@ -410,21 +410,21 @@ namespace Management.RvmServer
             BaseImage baseImage = null;
             if (baseLayer != null)
             {
-                baseImage = storage.RunQuery(s => commonStorageOperations.GetBaseImageByBiIdentifier(s, baseLayer, throwNotFoundIfNoRelationWithSourceVm: false));
+                baseImage = storage.RunQuery(s => commonStorageOperations.GetBaseImageByBiIdentifier(s, baseLayer, false));
                 validate.BaseImageExists(baseLayer, baseImage, majorCode);
             }
 
             IList<BaseImage> realAddedAppLayers = null;
             if (addedLayers != null)
             {
-                realAddedAppLayers = storage.RunQuery(s => addedLayers.Select(identifier => commonStorageOperations.GetBaseImageByBiIdentifier(s, identifier, throwNotFoundIfNoRelationWithSourceVm: false)).Where(bi => bi != null).ToList());
+                realAddedAppLayers = storage.RunQuery(s => addedLayers.Select(identifier => commonStorageOperations.GetBaseImageByBiIdentifier(s, identifier, false)).Where(bi => bi != null).ToList());
                 validate.ValidateBaseImagesExists(addedLayers, realAddedAppLayers, majorCode);
             }
             
             IList<BaseImage> realRemovedAppLayers = null;
             if (removedLayers != null)
             {
-                realRemovedAppLayers = storage.RunQuery(s => removedLayers.Select(identifier => commonStorageOperations.GetBaseImageByBiIdentifier(s, identifier, throwNotFoundIfNoRelationWithSourceVm: false)).Where(bi => bi != null).ToList());
+                realRemovedAppLayers = storage.RunQuery(s => removedLayers.Select(identifier => commonStorageOperations.GetBaseImageByBiIdentifier(s, identifier, false)).Where(bi => bi != null).ToList());
                 validate.ValidateBaseImagesExists(removedLayers, realRemovedAppLayers, majorCode);
             }
 
@@ -855,7 +855,7 @@ namespace Management.RvmServer
             }
             catch (Ralsalia.Server.Common.Database.StorageException e)
             {
-                if (e.Minor == ServerEventMinorCode.RvmRegisterInstanceMGMTDuplicateVm)
+                if (e.MinorCode == ServerEventMinorCode.RvmRegisterInstanceMGMTDuplicateVm)
                 {
                     throw new FaultException<ManagementServerFaultCode>(
                         new ManagementServerFaultCode(
