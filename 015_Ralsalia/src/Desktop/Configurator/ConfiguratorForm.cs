@@ -10,10 +10,10 @@ namespace Ralsalia.Desktop.Configurator
 {
     /// <summary>
     /// The configurator's main window: one button for each tool of this program (the configuration
-    /// editor, the manifest explorer and the service's logs). Manifest files named on the command
-    /// line open in the manifest explorer.
+    /// editor, the manifest explorer, the registry explorer and the service's logs). Manifest files
+    /// named on the command line open in the manifest explorer, other files as registry hives.
     /// </summary>
-    public class ConfiguratorForm : Form
+    public partial class ConfiguratorForm : Form
     {
         private static readonly ILogger logger = LogFactory.GetLogger(typeof(ConfiguratorForm));
 
@@ -30,6 +30,7 @@ namespace Ralsalia.Desktop.Configurator
             Controls.Add(panel);
             AddButton(Resources.OPEN_CONFIG_CAPTION, (s, e) => new CustomConfiguration().ShowDialog(this));
             AddButton(Resources.MANIFEST_CAPTION, (s, e) => ChooseManifests());
+            AddRegistryTools(args.Skip(1).Where(arg => !arg.EndsWith(Resources.MANIFEST_FILE_EXTENSION, StringComparison.OrdinalIgnoreCase)).ToArray());
             AddButton(Resources.DETAILED_LOG_CAPTION, (s, e) => OpenLog(LogType.DetailedLog));
             AddButton(Resources.MAJOR_LOG_CAPTION, (s, e) => OpenLog(LogType.MajorLog));
             AddButton(Resources.TRAY_CAPTION, (s, e) => OpenLog(LogType.Notification));
@@ -68,6 +69,11 @@ namespace Ralsalia.Desktop.Configurator
                 MessageBox.Show(ex.Message, Resources.ERROR_TITLE, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
+
+        /// <summary>
+        /// The registry explorer's button, in ConfiguratorForm.Registry.cs.
+        /// </summary>
+        partial void AddRegistryTools(string[] hivePaths);
 
         private void AddButton(string caption, EventHandler onClick)
         {
