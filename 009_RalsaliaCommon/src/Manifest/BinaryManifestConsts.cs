@@ -95,7 +95,11 @@ namespace Ralsalia.Common.Manifest
         Manifest = 1,
         Volume = 2,
         Directory = 3,
-        File = 4
+        File = 4,
+        // The explorer's names for a directory's and a file's node, and a directory moved to an archive.
+        Start = Directory,
+        Name = File,
+        StartArchived = 5
     };
 
     /// <summary>
@@ -111,7 +115,8 @@ namespace Ralsalia.Common.Manifest
         // Nodes of a registry hive shown as a manifest (the configurator's registry manifests).
         REG_VOLUME,
         REG_KEY,
-        REG_VALUE
+        REG_VALUE,
+        ArchivedDirectory
     };
 
     /// <summary>
