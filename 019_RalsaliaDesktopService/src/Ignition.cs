@@ -182,6 +182,24 @@ namespace Ralsalia.Desktop.Service
             marquee.CurrentIgnitionStepDescriptionFormatParameters = new object[] {};
         }
 
+        void RebuildCatRoot2(out bool needBoot)
+        {
+            AdvanceIgnitionStep(IgnitionStep.RebuildCatroot2);
+            needBoot = false;
+            if (!IsCatroot2RebuildNeeded())
+                return;
+
+            ClearCheckCatroot();
+            Self.RebuildCatRoot2();
+            needBoot = true;
+        }
+
+        void WaitForPnpRelaxation()
+        {
+            AdvanceIgnitionStep(IgnitionStep.WaitForPnp);
+            Self.WaitForPnpRelaxation();
+        }
+
         /// <summary>
         /// The rebuild happens only when it is enabled in configuration, the machine is not
         /// PosReady2009, and the volatile CheckCatroot flag is set.

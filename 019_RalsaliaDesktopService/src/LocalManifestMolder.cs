@@ -519,6 +519,40 @@ namespace Ralsalia.Desktop.Service
             T.Self.PruneWithLineage(path, manifest, IsReparseDirectory, false);
         }
 
+        /// <summary>
+        /// The scanned manifest becomes the full local manifest and is written, reparse
+        /// directories pruned, with its hard-link steward, for the next scan to start from; the
+        /// local manifest is the part the upload sieve keeps, mail archives split when enabled.
+        /// </summary>
+        private void CommitManifest()
+        {
+            fullLocalManifest = futureFullLocalManifest;
+            PruneReparseAndWriteManifest(fullLocalManifest, paths.GetPath(SpecialPath.LocalManifestPath));
+            T.Self.WriteHardLinkSteward(fullLocalHardLinkSteward, paths.GetPath(SpecialPath.HardLinkStewardPath));
+            CommitLocalPstSignatures();
+            SetLocalComponents();
+            SetLastScanTicks();
+        }
+
+        /// <summary>
+        /// After a restart the components are read back from what the last commit wrote.
+        /// </summary>
+        private void LoadComponentsFromDisk()
+        {
+            LogEventIfCommiting(isResume: true);
+            expander = T.Self.CreateMacroExpander();
+            fullLocalManifest = T.Self.ReadManifest(paths.GetPath(SpecialPath.LocalManifestPath));
+            fullLocalHardLinkSteward = T.Self.ReadHardLinkSteward(paths.GetPath(SpecialPath.HardLinkStewardPath));
+            SetLocalComponents();
+        }
+
+        private void SetLocalComponents()
+        {
+            localManifest = SplitPstsInManifestIfNeeded(
+                T.Self.PruneFromManifestStreaming(fullLocalManifest, CreateUploadSievePredicate().IsFileNotInSieve));
+            localHardLinkSteward = fullLocalHardLinkSteward;
+        }
+
         private void SetLastScanTicks()
         {
             marquee.LastScanTicks = T.Self.UtcNow().Ticks;

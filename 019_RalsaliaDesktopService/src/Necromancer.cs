@@ -70,6 +70,26 @@ namespace Ralsalia.Desktop.Service
       isVista = OsVersionUtils.IsVistaAnyBitness(T.Self.GetOsVersion());
     }
 
+    /// <summary>
+    /// Hard-link slaves are left where they are (evicted first when irreplaceable) and the groups
+    /// are bonded after boot.
+    /// </summary>
+    private void SetNonMigrationHardLinkActions()
+    {
+      hardLinkSlaveAction = EvictIfIrreplacable;
+      hardLinkBondAction = T.Self.BondHardLinks;
+    }
+
+    /// <summary>
+    /// Migration links each slave to its master in the base image staging area now, since the
+    /// change set's files lie there.
+    /// </summary>
+    private void SetMigrationHardLinkActions()
+    {
+      hardLinkSlaveAction = CreateHardLinkForFile;
+      hardLinkBondAction = T.Self.BondHardLinksForMigration;
+    }
+
     private void SetupRestoreCertificateBundle()
     {
       restoreCertificateBundle = new CertificateBundleMap();

@@ -195,6 +195,65 @@ namespace Ralsalia.Desktop.Service
             catalog.SetOldLocalManifest(catalog.RestoreIngredients.Manifest);
         }
 
+        /// <summary>
+        /// The local manifest and the server CVD are each cut down to what the restore sieves
+        /// take, the local side to the volumes the CVD holds.
+        /// </summary>
+        private void CalculateSievedManifestsForRestore()
+        {
+            IVolumeSievePredicate relevantVolumes = CreateRelevantVolumesPredicate();
+            IStreamingManifest localOnRelevantVolumes = T.Self.PruneFromManifestStreaming(localManifestMolder.LocalManifest,
+                new NodeTestPredicate(relevantVolumes.IsIrrelevant));
+            localSievedManifest = T.Self.PruneFromManifestStreaming(localOnRelevantVolumes,
+                new NodeTestPredicate(CreateRestoreLocalSievePredicate().IsFileNotInSieve));
+            serverSievedManifest = T.Self.PruneFromManifestStreaming(catalog.RestoreIngredients.Manifest,
+                new NodeTestPredicate(CreateRestoreServerSievePredicate().IsFileNotInSieve));
+        }
+
+        /// <summary>
+        /// What turns the sieved local content into the sieved server content; the server's nodes
+        /// that always override are copied in even where they match.
+        /// </summary>
+        private void CalculateDeltaForRestore()
+        {
+            catalog.SetDeltaManifest(T.Self.DeltaManifest(serverSievedManifest, localSievedManifest));
+            ISievePredicate alwaysOverride = CreateAlwaysOverridePredicate(catalog.CvdMacroExpander);
+            catalog.SetDeltaManifest(T.Self.ConditionalCopyNodes(catalog.DeltaManifest, serverSievedManifest,
+                new NodeTestPredicate(alwaysOverride.IsFileInSieve)));
+        }
+
+        /// <summary>
+        /// What turns the sieved local content into the new local manifest; where the server CVD
+        /// and the images both bring a node, the CVD's wins.
+        /// </summary>
+        private void CalculateDeltaForRebase()
+        {
+            catalog.SetDeltaManifest(T.Self.DeltaManifest(catalog.NewLocalManifest, localSievedManifest));
+            catalog.SetDeltaManifest(T.Self.ConditionalCopyNodes(catalog.DeltaManifest, serverSievedManifest,
+                new NodeTestPredicate(HighestWinsPredicate().IsFileInSieve)));
+        }
+
+        /// <summary>
+        /// The part of the rebase download that comes from the server CVD is split into prefetch
+        /// and streaming like a restore's.
+        /// </summary>
+        private void MoldCvdManifestsForRebase(IStreamingManifest totalPrefetchManifest, IStreamingManifest cvdManifest)
+        {
+            SelectPrefetch(ExtractSubset(totalPrefetchManifest, cvdManifest));
+        }
+
+        private void CalculateManifestsForRestoreUserData()
+        {
+            CalculateSievedManifestsForRestore();
+            CalculateDeltaForRestore();
+            CalculateHardLinksForRestore();
+            CalculateNewLocalManifestForRestore();
+
+            progressTracker.SetInitializingStep(CalculatingSteps.RestoreUserData.SelectPrefetch);
+            SelectPrefetch(T.Self.PruneFromManifestStreaming(catalog.DeltaManifest, new NodeTestPredicate(ManifestHelper.NotDownloadNode)));
+            catalog.SetOldLocalManifest(catalog.RestoreIngredients.Manifest);
+        }
+
         private ISievePredicate CreateAlwaysOverridePredicate(IMacroExpander macroExpander)
         {
             return T.Self.CreateSievePredicate(macroExpander, MachineSieveType.AlwaysOverride, container.Policy);

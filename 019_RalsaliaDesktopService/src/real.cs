@@ -1149,7 +1149,7 @@ namespace Ralsalia.Desktop.Service
         {
             using (StreamingWriteManifest result = new StreamingWriteManifest())
             {
-                ManifestOperations.SumManifestDelta(result, manifest, delta);
+                ManifestOperations.SumManifestDelta(result, manifest, delta, null);
                 return result.Result;
             }
         }
@@ -1157,7 +1157,7 @@ namespace Ralsalia.Desktop.Service
         public override IStreamingManifest SumManifestStreaming(IStreamingManifest manifest, IStreamingManifest delta)
         {
             EphemeralManifest result = new EphemeralManifest();
-            ManifestOperations.SumManifestDelta(result.Writer, manifest, delta);
+            ManifestOperations.SumManifestDelta(result.Writer, manifest, delta, null);
             return result.Reader;
         }
 
@@ -3619,7 +3619,7 @@ namespace Ralsalia.Desktop.Service
         {
             IEphemeralManifest result = CreateEphemeralManifest();
 
-            ManifestOperations.SumManifestDelta(result.Writer, manifest, delta);
+            ManifestOperations.SumManifestDelta(result.Writer, manifest, delta, null);
 
             return result.Reader;
         }
