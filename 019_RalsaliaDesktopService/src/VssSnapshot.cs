@@ -7,8 +7,9 @@ namespace Ralsalia.Desktop.Service
 {
     /// <summary>
     /// The service's shadow copy of the policy's volumes. Take resumes the persistent snapshot on
-    /// record, if any, or takes a new one (persistent when the solidifier asks for it); paths of a
-    /// snapshotted volume translate to the snapshot's device.
+    /// record, if any, or runs the driver library's pre-snapshot scripts and takes a new one
+    /// (persistent when the solidifier asks for it). Paths of a snapshotted volume translate to
+    /// the snapshot's device.
     /// </summary>
     public class VssSnapshot : IVssSnapshot
     {
@@ -33,6 +34,7 @@ namespace Ralsalia.Desktop.Service
                 return;
             }
 
+            T.Self.RunScriptsInDriverLibrary(String.Empty, Constants.DriverLibraryPreVssScriptPattern, EventCodes.MajorCode.PRE_VSS_SCRIPT);
             var solidifier = T.Self.GetPersistentVssSolidifier();
             bool persistent = solidifier.ShouldTakePersistentVss();
             var newVolumes = VssWrapper.PolicyVolumes();
