@@ -5,10 +5,7 @@ using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.FileSystem;
-using Ralsalia.Server.Common.HashStoreStorageService;
-using Ralsalia.Server.Common.StorageService;
 using Ralsalia.Server.Tools.Common;
-using Ralsalia.Server.Tools.Properties;
 
 namespace Ralsalia.Server.Tools.Sis
 {

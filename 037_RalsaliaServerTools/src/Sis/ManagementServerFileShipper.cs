@@ -4,7 +4,7 @@ using System.Text;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.XmlUtils;
+using Ralsalia.Common;
 using Ralsalia.Management.Common;
 using System.Collections.Generic;
 using Ralsalia.Server.Tools.Common;
@@ -148,7 +148,7 @@ namespace Ralsalia.Server.Tools.Sis
         {
             PageProperties createdProperties = new PageProperties()
             {
-                SortDescription = new SortDescription((ReportProperty)(((int)ReportDao.PropertiesName.Type << 8) | (int)ReportDao.PropertiesType.Value), ElementsOrder.Ascending),
+                SortDescription = new SortDescription((ReportProperty)(((int)ReportDao.PropertiesName.Type << 8) | (int)ReportDao.PropertiesType.Value), ElementsOrder.ASCENDING),
             };
 
             return createdProperties;
