@@ -47,7 +47,9 @@ namespace Ralsalia.Desktop.Service
             IStreamingManifest oldImage = SieveImage(oldBi, oldLayers, false);
             SievedImageManifest = SieveImage(newBi, newLayers, true);
 
-            UnfilteredDeletionManifest = T.Self.DeltaManifest(SievedImageManifest, oldImage);
+            // Only the deletions of the change between the images are applied to the desktop's
+            // manifest; every other entry of the change passes as Nop.
+            UnfilteredDeletionManifest = T.Self.ModifyManifest(T.Self.DeltaManifest(SievedImageManifest, oldImage), KeepDeletionOnly);
             IStreamingManifest withoutDeleted = T.Self.RemoveDeletedFromManifestToEphemeral(cvd.Manifest, UnfilteredDeletionManifest);
             NewCvdManifest = T.Self.ConditionalCopyNodes(withoutDeleted, SievedImageManifest, node => true);
         }
@@ -61,6 +63,14 @@ namespace Ralsalia.Desktop.Service
         public IStreamingManifest GetSievedManifest(ImageIdentifier imageIdentifier)
         {
             return sievedManifests[imageIdentifier];
+        }
+
+        private static void KeepDeletionOnly(ManifestNode node)
+        {
+            if (node.Operation != ManifestOperation.Delete)
+            {
+                node.Operation = ManifestOperation.Nop;
+            }
         }
 
         private IStreamingManifest SieveImage(IImageIngredients bi, IImageIngredients[] layers, bool keep)

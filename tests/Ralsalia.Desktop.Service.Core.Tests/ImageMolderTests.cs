@@ -1,0 +1,140 @@
+using System;
+using System.Linq;
+using Ralsalia.Common.DesktopUtils;
+using Ralsalia.Common.Manifest;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Signatures;
+using Ralsalia.Desktop.Tee;
+using Xunit;
+using ManifestTree = Ralsalia.Common.Manifest.Manifest;
+
+namespace Ralsalia.Desktop.Service.Core.Tests
+{
+    /// <summary>
+    /// A world whose manifest operations run in memory, as the service's world runs them on
+    /// files, and whose sieve keeps everything but files named "skip.*".
+    /// </summary>
+    public class MoldWorld : T
+    {
+        public MoldWorld()
+        {
+            SetWorld(this);
+        }
+
+        public override IStreamingManifest DeltaManifest(IStreamingManifest newer, IStreamingManifest older)
+        {
+            return ManifestOperations.DeltaManifest(newer, older);
+        }
+
+        public override IStreamingManifest ModifyManifest(IStreamingManifest manifest, Action<ManifestNode> action)
+        {
+            return ManifestOperations.ModifyManifest(manifest, action);
+        }
+
+        public override IStreamingManifest RemoveDeletedFromManifestToEphemeral(IStreamingManifest manifest, IStreamingManifest delta)
+        {
+            var result = new StreamingWriteManifest();
+            ManifestOperations.RemoveDeletedManifestDelta(result, manifest, delta);
+            return result.Result;
+        }
+
+        public override IStreamingManifest ConditionalCopyNodes(IStreamingManifest manifest, IStreamingManifest copySource, ManifestOperations.NodeTestPredicate predicate)
+        {
+            return ManifestOperations.ConditionalCopyNodes(manifest, copySource, predicate);
+        }
+
+        public override IStreamingManifest PruneFromManifestStreaming(IStreamingManifest manifest, ManifestOperations.NodeTestPredicate prunePredicate)
+        {
+            var result = new StreamingWriteManifest();
+            ManifestOperations.PruneFromManifest(result, manifest, prunePredicate);
+            return result.Result;
+        }
+
+        public override IImageMolder CreateImageMolder(IImageIngredients cvd, IImageIngredients oldBi, IImageIngredients[] oldLayers,
+            IImageIngredients newBi, IImageIngredients[] newLayers, IImageIngredients changeSetBi, IImageIngredients[] changeSetLayers,
+            DesktopPolicy policy)
+        {
+            return new ImageMolder(cvd, oldBi, oldLayers, newBi, newLayers, changeSetBi, changeSetLayers, policy);
+        }
+
+        public override ISievePredicate CreateSievePredicate(IMacroExpander macroExpander, MachineSieveType sieveType, DesktopPolicy policy)
+        {
+            return new SkipSieve();
+        }
+
+        private class SkipSieve : ISievePredicate
+        {
+            public bool IsFileInSieve(ManifestNode node)
+            {
+                return !node.Name.StartsWith("skip.", StringComparison.OrdinalIgnoreCase);
+            }
+
+            public bool IsFileNotInSieve(ManifestNode node)
+            {
+                return !IsFileInSieve(node);
+            }
+        }
+    }
+
+    [Collection("World")]
+    public class ImageMolderTests
+    {
+        public ImageMolderTests()
+        {
+            new MoldWorld();
+        }
+
+        private static Signature Sig(int n)
+        {
+            return new Signature(0x0102030405060708L, n);
+        }
+
+        private static ManifestTree Windows(params object[] namesAndSignatures)
+        {
+            var manifest = new ManifestTree();
+            var windows = manifest.AddVolume("C").AddDirectoryEntry("Windows");
+            for (int i = 0; i < namesAndSignatures.Length; i += 2)
+            {
+                var file = windows.AddFileEntry((string)namesAndSignatures[i]);
+                file.DataSignature = Sig((int)namesAndSignatures[i + 1]);
+                file.MetaSignature = Sig((int)namesAndSignatures[i + 1] + 100);
+            }
+            return manifest;
+        }
+
+        private static IImageIngredients Image(int id, ManifestTree manifest)
+        {
+            return new ImageIngredients(new ImageIdentifier(id, ImageVersion.ZeroVersion), manifest, null, null, null, null);
+        }
+
+        private static IImageMolder Mold(ManifestTree cvd, ManifestTree oldBi, ManifestTree newBi)
+        {
+            IImageMolder molder = T.Self.CreateImageMolder(Image(0, cvd), Image(1, oldBi), new IImageIngredients[0],
+                Image(2, newBi), new IImageIngredients[0], Image(2, newBi), new IImageIngredients[0], null);
+            molder.Mold();
+            return molder;
+        }
+
+        [Fact]
+        public void NewBaseImageReplacesTheOldOneAndUserFilesStay()
+        {
+            ManifestTree cvd = Windows("a.dll", 3, "b.dll", 4, "user.doc", 9);
+
+            IImageMolder molder = Mold(cvd, Windows("a.dll", 3, "b.dll", 4), Windows("b.dll", 14, "c.dll", 5));
+
+            var files = molder.NewCvdManifest.OfType<FileEntry>().ToDictionary(f => f.Name, f => f.DataSignature);
+            Assert.Equal(new[] { "b.dll", "c.dll", "user.doc" }, files.Keys.OrderBy(n => n));
+            Assert.Equal(Sig(14), files["b.dll"]);
+            Assert.Equal(Sig(9), files["user.doc"]);
+        }
+
+        [Fact]
+        public void WhatTheSieveKeepsOutOfTheNewImageIsNotBrought()
+        {
+            IImageMolder molder = Mold(Windows("a.dll", 3), Windows("a.dll", 3), Windows("a.dll", 3, "skip.dll", 6));
+
+            Assert.DoesNotContain(molder.NewCvdManifest, node => node.Name == "skip.dll");
+            Assert.DoesNotContain(molder.GetSievedManifest(new ImageIdentifier(2, ImageVersion.ZeroVersion)), node => node.Name == "skip.dll");
+        }
+    }
+}
