@@ -182,6 +182,9 @@ namespace Ralsalia.Desktop.Service
             marquee.CurrentIgnitionStepDescriptionFormatParameters = new object[] {};
         }
 
+        /// <summary>
+        /// The rebuild repairs the catalog store in place, so no boot is asked for.
+        /// </summary>
         void RebuildCatRoot2(out bool needBoot)
         {
             AdvanceIgnitionStep(IgnitionStep.RebuildCatroot2);
@@ -191,7 +194,6 @@ namespace Ralsalia.Desktop.Service
 
             ClearCheckCatroot();
             Self.RebuildCatRoot2();
-            needBoot = true;
         }
 
         void WaitForPnpRelaxation()

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
-using System.IO;
 using System.Text;
+using Ralsalia.Common;
 using Ralsalia.Common.Logger;
 using Ralsalia.Desktop.Common;
 
@@ -87,7 +87,7 @@ namespace Ralsalia.Desktop.Service
 
         private static string SystemRoot(string volumeRootPath)
         {
-            return Path.Combine(volumeRootPath, "Windows");
+            return PathUtils.FullPath(volumeRootPath, "Windows");
         }
 
         private static void Check(uint status, string action, string infPath)

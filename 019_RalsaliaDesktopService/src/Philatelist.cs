@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Microsoft.Win32;
+using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 
 namespace Ralsalia.Desktop.Service
@@ -22,7 +23,7 @@ namespace Ralsalia.Desktop.Service
             var certificates = new List<CertificateItem>();
             foreach (var profilePath in ProfilePaths())
             {
-                var folder = Path.Combine(profilePath, UserCertificatesFolder);
+                var folder = PathUtils.FullPath(profilePath, UserCertificatesFolder);
                 if (!Directory.Exists(folder))
                 {
                     continue;
