@@ -47,19 +47,33 @@ namespace Ralsalia.Desktop.Service
             }
         }
 
+        /// <summary>
+        /// A persistent snapshot on record is done with as well: it is deleted and forgotten.
+        /// </summary>
         public void Release()
         {
+            string snapshotSetId;
+            VSS_VOLUME[] persistentVolumes;
+            if (T.Self.GetPersistentVssInfo(out snapshotSetId, out persistentVolumes))
+            {
+                T.Self.ReleasePersistentVssSnapshot(snapshotSetId);
+                T.Self.GetPersistentVssSolidifier().ClearPersistentVssInfo();
+            }
             T.Self.GetVssApi().ReleaseVssSnapshot();
             volumes = new VSS_VOLUME[0];
         }
 
         /// <summary>
-        /// Stops a snapshot still being taken, then releases what was taken.
+        /// Stops a snapshot still being taken. What was taken is released unless a persistent
+        /// snapshot is kept for the next start.
         /// </summary>
         public void Shutdown()
         {
             T.Self.GetVssApi().Cancel();
-            Release();
+            if (T.Self.GetPersistentVssSolidifier().ShouldReleaseVssOnShutdown())
+            {
+                Release();
+            }
         }
 
         public void Validate(string path)
