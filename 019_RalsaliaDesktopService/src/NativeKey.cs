@@ -62,6 +62,25 @@ namespace Ralsalia.Desktop.Service
             return new NativeKey(key, path, result);
         }
 
+        /// <summary>
+        /// Opens the path one key at a time, each found among its parent's subkeys by name,
+        /// ignoring case; null when a key on the way is missing.
+        /// </summary>
+        public static INativeKey OpenSubKeyViaRecursiveEnumeration(IntPtr key, string path, Win32Defs.RegSAM desiredAccess)
+        {
+            string[] names = path.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            INativeKey current = OpenSubKey(key, "", names.Length == 0 ? desiredAccess : Win32Defs.RegSAM.Read);
+            for (int i = 0; i < names.Length && current != null; ++i)
+            {
+                string name = Array.Find(current.GetSubKeyNames(), n => String.Equals(n, names[i], StringComparison.OrdinalIgnoreCase));
+                INativeKey next = name == null ? null
+                    : OpenSubKey(current.UnsafeHandle, name, i == names.Length - 1 ? desiredAccess : Win32Defs.RegSAM.Read);
+                current.Dispose();
+                current = next;
+            }
+            return current;
+        }
+
         private static IntPtr Create(IntPtr key, string path, string className, uint options, uint access)
         {
             IntPtr result;
