@@ -183,6 +183,26 @@ namespace Ralsalia.Desktop.Service
         }
 
         /// <summary>
+        /// The rebuild repairs the catalog store in place, so no boot is asked for.
+        /// </summary>
+        void RebuildCatRoot2(out bool needBoot)
+        {
+            AdvanceIgnitionStep(IgnitionStep.RebuildCatroot2);
+            needBoot = false;
+            if (!IsCatroot2RebuildNeeded())
+                return;
+
+            ClearCheckCatroot();
+            Self.RebuildCatRoot2();
+        }
+
+        void WaitForPnpRelaxation()
+        {
+            AdvanceIgnitionStep(IgnitionStep.WaitForPnp);
+            Self.WaitForPnpRelaxation();
+        }
+
+        /// <summary>
         /// The rebuild happens only when it is enabled in configuration, the machine is not
         /// PosReady2009, and the volatile CheckCatroot flag is set.
         /// </summary>
