@@ -25,6 +25,43 @@ namespace Ralsalia.Desktop.Service
         }
 
         /// <summary>
+        /// Runs the program as startInfo describes it.
+        /// </summary>
+        public static bool ExecuteTillQuit(ProcessStartInfo startInfo, TimeSpan timeout, out int exitCode)
+        {
+            using (var process = Process.Start(startInfo))
+            {
+                bool timedOut = !process.WaitForExit((int)timeout.TotalMilliseconds);
+                exitCode = timedOut ? -1 : process.ExitCode;
+                return timedOut;
+            }
+        }
+
+        /// <summary>
+        /// Calls pollAction every pollInterval while the program runs.
+        /// </summary>
+        public static bool ShellExecuteTillQuitWithPoll(string path, string args, TimeSpan timeout,
+            Action pollAction, TimeSpan pollInterval, out int exitCode)
+        {
+            var startInfo = new ProcessStartInfo(path, args) { UseShellExecute = true };
+            DateTime deadline = DateTime.UtcNow + timeout;
+            using (var process = Process.Start(startInfo))
+            {
+                while (!process.WaitForExit((int)Math.Max(0, Math.Min(pollInterval.TotalMilliseconds, (deadline - DateTime.UtcNow).TotalMilliseconds))))
+                {
+                    if (DateTime.UtcNow >= deadline)
+                    {
+                        exitCode = -1;
+                        return true;
+                    }
+                    pollAction();
+                }
+                exitCode = process.ExitCode;
+                return false;
+            }
+        }
+
+        /// <summary>
         /// A volatile run flag named by shouldRunKey must be set for the program to run, and is
         /// cleared once it has run; a null key runs it unconditionally. Failures are logged as
         /// events under majorCode; with killOnQuit a program still running at the timeout is killed.

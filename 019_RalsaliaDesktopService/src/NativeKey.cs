@@ -62,6 +62,27 @@ namespace Ralsalia.Desktop.Service
             return new NativeKey(key, path, result);
         }
 
+        /// <summary>
+        /// Opens the key one path element at a time, each looked up among its parent's subkey
+        /// names (case aside); null when an element is missing. The keys on the way are opened
+        /// for reading, the last one with desiredAccess.
+        /// </summary>
+        public static INativeKey OpenSubKeyViaRecursiveEnumeration(IntPtr key, string path, Win32Defs.RegSAM desiredAccess)
+        {
+            string[] elements = path.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            INativeKey current = OpenSubKey(key, elements[0], elements.Length == 1 ? desiredAccess : Win32Defs.RegSAM.Read);
+            for (int i = 1; current != null && i < elements.Length; i++)
+            {
+                using (INativeKey parent = current)
+                {
+                    string element = elements[i];
+                    string name = Array.Find(parent.GetSubKeyNames(), n => String.Equals(n, element, StringComparison.OrdinalIgnoreCase));
+                    current = name == null ? null : parent.OpenSubKey(name, i == elements.Length - 1 ? desiredAccess : Win32Defs.RegSAM.Read);
+                }
+            }
+            return current;
+        }
+
         private static IntPtr Create(IntPtr key, string path, string className, uint options, uint access)
         {
             IntPtr result;

@@ -1,6 +1,9 @@
 using System;
 using System.ServiceProcess;
+using Ralsalia.Common;
 using Ralsalia.Common.Logger;
+using Ralsalia.Desktop.Common;
+using Ralsalia.Desktop.Tee;
 
 namespace Ralsalia.Desktop.Service
 {
@@ -54,6 +57,44 @@ namespace Ralsalia.Desktop.Service
             using (var controller = new ServiceController(serviceName))
             {
                 return controller.StartType;
+            }
+        }
+
+        /// <summary>
+        /// Writes the service's key under a control set (of a loaded hive or the live one), as the
+        /// service control manager reads it at boot.
+        /// </summary>
+        public static void RegisterService(string controlSetPrefix, ServiceConductorParameters parameters)
+        {
+            string keyPath = PathUtils.FullPath(controlSetPrefix, "Services", parameters.Name);
+            using (INativeKey key = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.AllAccess))
+            {
+                key.SetValue(NativeRegistryValue.FromDword("Type", (uint)parameters.ServiceType));
+                key.SetValue(NativeRegistryValue.FromDword("Start", (uint)parameters.ServiceStartSetting));
+                key.SetValue(NativeRegistryValue.FromDword("ErrorControl", (uint)parameters.ServiceError));
+                key.SetValue(NativeRegistryValue.FromExpandString("ImagePath", parameters.ImagePath));
+                key.SetValue(NativeRegistryValue.FromString("DisplayName", parameters.DisplayName));
+                key.SetValue(NativeRegistryValue.FromString("ObjectName", parameters.AccountName));
+                key.SetValue(NativeRegistryValue.FromString("Description", parameters.Description));
+                key.SetValue(NativeRegistryValue.FromDword("DelayedAutostart", parameters.DelayedAutoStart ? 1u : 0u));
+            }
+        }
+
+        /// <summary>
+        /// Sets the Start value of a service under a control set to 4 (disabled); a service that
+        /// is not there is left alone.
+        /// </summary>
+        public static void DisableService(string controlSetPrefix, string serviceName)
+        {
+            string keyPath = PathUtils.FullPath(controlSetPrefix, "Services", serviceName);
+            using (INativeKey key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.AllAccess))
+            {
+                if (key == null)
+                {
+                    logger.InfoFormat("No service {0} under {1} to disable", serviceName, controlSetPrefix);
+                    return;
+                }
+                key.SetValue(NativeRegistryValue.FromDword("Start", 4u));
             }
         }
     }
