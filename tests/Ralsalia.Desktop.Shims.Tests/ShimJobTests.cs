@@ -1,0 +1,244 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Security.Authentication;
+using Ralsalia.Common;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Desktop.Common;
+using Ralsalia.Desktop.Service;
+using Ralsalia.Desktop.Shims;
+using Ralsalia.Desktop.Tee;
+using Xunit;
+
+namespace Ralsalia.Desktop.Shims.Tests
+{
+    /// <summary>
+    /// Shims as the service's injector calls them, with the shims' world replaced by one that
+    /// records the registry work it is asked to do.
+    /// </summary>
+    public class ShimJobTests : IDisposable
+    {
+        private readonly ShimWorld world = new ShimWorld();
+
+        public ShimJobTests()
+        {
+            T.SetWorld(world);
+        }
+
+        public void Dispose()
+        {
+            T.SetWorld(null);
+        }
+
+        private static CommitParameters Commit(CommitOperation operation)
+        {
+            return new CommitParameters
+            {
+                Operation = operation,
+                LoadedMergedSoftwareHive = @"merged\software",
+                LoadedMergedSystemHive = @"merged\system\ControlSet001",
+                Report = new PreCommitReport { Silent = true },
+            };
+        }
+
+        [Fact]
+        public void PnpTimeoutIsRaisedInTheFutureHiveWithABackupAndRestoredAtStartup()
+        {
+            world.Config["pnpWindowsNonXpTimeoutSeconds"] = 1800;
+
+            new PnpTimeoutShim().OnPreCommit(Commit(CommitOperation.Restore));
+            new PnpTimeoutShim().OnStartup(null);
+
+            Assert.Equal(new[]
+            {
+                @"backup merged\software\Policies\Microsoft\Windows\DeviceInstall\Settings InstallTimeout=1800",
+                @"restore software\Policies\Microsoft\Windows\DeviceInstall\Settings InstallTimeout",
+            }, world.Calls);
+        }
+
+        [Fact]
+        public void PnpTimeoutIsLeftAloneOnXp()
+        {
+            world.XpHives = true;
+
+            new PnpTimeoutShim().OnPreCommit(Commit(CommitOperation.Restore));
+            new PnpTimeoutShim().OnStartup(null);
+
+            Assert.Empty(world.Calls);
+        }
+
+        [Fact]
+        public void RestorePointSettingsOfTheMachineReplaceTheImagesOnMigrationOnly()
+        {
+            new RestorePointShim().OnPreCommit(Commit(CommitOperation.Restore));
+            Assert.Empty(world.Calls);
+
+            new RestorePointShim().OnPreCommit(Commit(CommitOperation.Migration));
+
+            Assert.Equal(10, world.Calls.Count);
+            Assert.Equal(@"nuke merged\system\ControlSet001\services\VSS\Diag\SPP", world.Calls[4]);
+            Assert.Equal(@"merge SYSTEM\CurrentControlSet -> merged\system\ControlSet001 services\VSS\Diag\SPP", world.Calls[5]);
+            Assert.Equal(@"merge software -> merged\software Microsoft\Windows NT\CurrentVersion\SPP", world.Calls[9]);
+        }
+
+        [Theory]
+        [InlineData(OSVersion.Win7x64, OSVersion.Win7, false)]
+        [InlineData(OSVersion.Win8_0, OSVersion.XP, false)]
+        [InlineData(OSVersion.Win7, OSVersion.Win10, true)]
+        [InlineData(OSVersion.XP, OSVersion.XP, true)]
+        public void UserDataIsRestoredOnlyFromAnImageTheMachineCanTake(OSVersion local, OSVersion image, bool refused)
+        {
+            world.Versions["software"] = local;
+            world.Versions[@"merged\software"] = image;
+            var commit = Commit(CommitOperation.RestoreUserData);
+
+            new OperationValidationShim().OnPreCommit(commit);
+
+            Assert.Equal(refused, commit.Report.ContainsErrors());
+        }
+
+        [Fact]
+        public void AnXpMachineRestoresNoOtherImage()
+        {
+            world.Versions["software"] = OSVersion.XP;
+            world.Versions[@"merged\software"] = OSVersion.Win7;
+            var commit = Commit(CommitOperation.Restore);
+
+            new OperationValidationShim().OnPreCommit(commit);
+
+            Assert.Contains("FAILED_TO_VALIDATE_OPERATION", commit.Report.FormattedReport());
+        }
+
+        [Fact]
+        public void IntelPpmKeepsTheStartValueOfThisMachine()
+        {
+            var image = world.Keys[@"merged\system\ControlSet001\Services\intelppm"] = new ValueKey(NativeRegistryValue.FromDword("Start", 4));
+            world.Keys[@"System\CurrentControlSet\Services\intelppm"] = new ValueKey(NativeRegistryValue.FromDword("Start", 1));
+
+            new IntelPpmShim().OnPreCommit(Commit(CommitOperation.Restore));
+
+            Assert.Equal(1u, NativeRegistryValue.AsDword(image.GetValue("Start")));
+        }
+
+        [Fact]
+        public void IntelPpmIsDisabledInTheImageWhenThisMachineHasNone()
+        {
+            var image = world.Keys[@"merged\system\ControlSet001\Services\intelppm"] = new ValueKey(NativeRegistryValue.FromDword("Start", 1));
+
+            new IntelPpmShim().OnPreCommit(Commit(CommitOperation.Restore));
+
+            Assert.Equal(4u, NativeRegistryValue.AsDword(image.GetValue("Start")));
+        }
+
+        [Fact]
+        public void TheMcAfeeAgentGuidLeavesTheFutureSoftwareHive()
+        {
+            var agent = world.Keys[@"merged\software\Network Associates\ePolicy Orchestrator\Agent"] = new ValueKey(NativeRegistryValue.FromString("AgentGUID", "{1}"), NativeRegistryValue.FromString("Other", "x"));
+
+            new McAfeeShim().OnPreCommit(Commit(CommitOperation.Restore));
+
+            Assert.Null(agent.GetValue("AgentGUID"));
+            Assert.NotNull(agent.GetValue("Other"));
+        }
+
+        [Fact]
+        public void AnOnlyTls10MachineIsWarnedOnce()
+        {
+            world.Bools["useSslTransport"] = true;
+            world.Tls = SslProtocols.Tls;
+
+            new TlsProtocolEventShim().OnStartup(null);
+            new TlsProtocolEventShim().OnStartup(null);
+
+            Assert.Equal(new[] { "event UNSECURE_TLS_VERSION_USED" }, world.Calls);
+        }
+
+        private class ShimWorld : T
+        {
+            public readonly Dictionary<string, ValueKey> Keys = new Dictionary<string, ValueKey>(StringComparer.OrdinalIgnoreCase);
+            public readonly List<string> Calls = new List<string>();
+            public readonly Dictionary<string, int> Config = new Dictionary<string, int>();
+            public readonly Dictionary<string, OSVersion> Versions = new Dictionary<string, OSVersion>();
+            public readonly Dictionary<string, bool> Bools = new Dictionary<string, bool>();
+            public readonly Volatile Volatile = new Volatile();
+            public bool XpHives;
+            public SslProtocols Tls;
+
+            public override bool IsXpHive(string softwareHivePrefix) { return XpHives; }
+            public override OperatingSystem GetOsVersion() { return new OperatingSystem(PlatformID.Win32NT, new Version(6, 1)); }
+            public override OSVersion GetOsFamilyVersion(string softwareHivePrefix) { return Versions[softwareHivePrefix]; }
+            public override OSVersion GetSpecificOsVersion(string softwareHivePrefix, string systemHivePrefixWithControlSet) { return Versions[softwareHivePrefix]; }
+            public override IConfiguration GetConfiguration() { return new Configuration(Config, Bools); }
+            public override IVolatileConfiguration GetVolatileConfiguration() { return Volatile; }
+            public override SslProtocols GetHighestSupportedTlsVersion() { return Tls; }
+            public override IEventLogger GetEventLogger() { return new EventLog(Calls); }
+            public override IHiveSieve CreateFilterSuffixHiveSieve(string suffix) { return new FilterSuffixHiveSieve(suffix); }
+
+            public override void SetRegistryValueWithBackup(IntPtr key, string subkeyPath, NativeRegistryValue value)
+            {
+                Calls.Add(string.Format("backup {0} {1}={2}", subkeyPath, value.name, NativeRegistryValue.AsDword(value)));
+            }
+
+            public override void RestoreRegistryValue(IntPtr key, string subkeyPath, string valueName)
+            {
+                Calls.Add(string.Format("restore {0} {1}", subkeyPath, valueName));
+            }
+
+            public override INativeKey OpenNativeKey(IntPtr key, string path, Win32Defs.RegSAM desiredAccess)
+            {
+                ValueKey found;
+                return Keys.TryGetValue(path, out found) ? found : null;
+            }
+
+            public override void NukeRegistryKey(string path) { Calls.Add("nuke " + path); }
+
+            public override void MergeRegistry(string patch, string target, string suffix, IHiveSieve sieve)
+            {
+                Calls.Add(string.Format("merge {0} -> {1} {2}", patch, target, suffix));
+            }
+        }
+
+        private class Configuration : IConfiguration
+        {
+            private readonly Dictionary<string, int> values;
+            private readonly Dictionary<string, bool> bools;
+            public Configuration(Dictionary<string, int> values, Dictionary<string, bool> bools) { this.values = values; this.bools = bools; }
+            public int GetConfigInt(string key) { return values[key]; }
+            public bool GetConfigBool(string key) { return bools[key]; }
+            public string GetConfigString(string key) { throw new KeyNotFoundException(key); }
+            public double GetConfigDouble(string key) { throw new KeyNotFoundException(key); }
+            public long GetConfigLong(string key) { throw new KeyNotFoundException(key); }
+            public string[] GetConfigMultiString(string key) { throw new KeyNotFoundException(key); }
+        }
+
+        private class EventLog : IEventLogger
+        {
+            private readonly List<string> calls;
+            public EventLog(List<string> calls) { this.calls = calls; }
+            public void Log(EventLogEntryType level, EventCodes.MajorCode majorCode, EventCodes.MinorCode minorCode, string message) { calls.Add("event " + majorCode); }
+            public void Log(Ralsalia.Common.Events.EventType type, EventLogEntryType level, EventCodes.MajorCode majorCode, EventCodes.MinorCode minorCode, string message) { calls.Add("event " + majorCode); }
+            public void LogOperationProgress(EventLogEntryType level, EventCodes.MinorCode minorCode, string message) { throw new NotImplementedException(); }
+        }
+
+        /// <summary>
+        /// The volatile configuration's flags, in memory.
+        /// </summary>
+        private class Volatile : IVolatileConfiguration
+        {
+            private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+            public void SetBoolValue(string key, bool value) { values[key] = value; }
+            public bool GetBoolValue(string key) { return (bool)values[key]; }
+            public bool GetBoolValue(string key, bool defaultValue) { return values.ContainsKey(key) ? (bool)values[key] : defaultValue; }
+            public void DeleteValue(string key) { values.Remove(key); }
+            public void Dispose() { }
+            public void SetInt32Value(string key, int value) { throw new NotImplementedException(); }
+            public int GetInt32Value(string key) { throw new NotImplementedException(); }
+            public int GetInt32Value(string key, int defaultValue) { throw new NotImplementedException(); }
+            public void SetStringValue(string key, string value) { throw new NotImplementedException(); }
+            public string GetStringValue(string key) { throw new NotImplementedException(); }
+            public string GetStringValue(string key, string defaultValue) { throw new NotImplementedException(); }
+            public void SetInt64Value(string key, long value) { throw new NotImplementedException(); }
+            public long GetInt64Value(string key, long defaultValue) { throw new NotImplementedException(); }
+        }
+    }
+}
