@@ -46,8 +46,9 @@ namespace Ralsalia.Desktop.Shims.Tests
         {
             world.Config["pnpWindowsNonXpTimeoutSeconds"] = 1800;
 
-            new PnpTimeoutShim().OnPreCommit(Commit(CommitOperation.Restore));
-            new PnpTimeoutShim().OnStartup(null);
+            // The service's injector reaches a shim by its policy's assembly path and class name.
+            DynamicCall.Call(typeof(PnpTimeoutShim).Assembly.Location, typeof(PnpTimeoutShim).FullName, "OnPreCommit", new object[] { Commit(CommitOperation.Restore) });
+            DynamicCall.Call(typeof(PnpTimeoutShim).Assembly.Location, typeof(PnpTimeoutShim).FullName, "OnStartup", new object[] { null });
 
             Assert.Equal(new[]
             {
