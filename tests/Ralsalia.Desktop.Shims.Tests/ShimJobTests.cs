@@ -154,6 +154,36 @@ namespace Ralsalia.Desktop.Shims.Tests
             Assert.Equal(new[] { "event UNSECURE_TLS_VERSION_USED" }, world.Calls);
         }
 
+        [Fact]
+        public void TheShimsOwnWorldReadsTheServicesConfiguration()
+        {
+            T.SetWorld(null);
+            var service = new ServiceWorld();
+            global::Ralsalia.Desktop.T.SetWorld(service);
+            try
+            {
+                service.Bools["useSslTransport"] = false;
+
+                new TlsProtocolEventShim().OnStartup(null);
+
+                Assert.Equal(new[] { "useSslTransport" }, service.Read);
+            }
+            finally
+            {
+                global::Ralsalia.Desktop.T.SetWorld(null);
+            }
+        }
+
+        /// <summary>
+        /// The desktop service's world, as far as the shims' Real forwards to it.
+        /// </summary>
+        private class ServiceWorld : global::Ralsalia.Desktop.T
+        {
+            public readonly Dictionary<string, bool> Bools = new Dictionary<string, bool>();
+            public readonly List<string> Read = new List<string>();
+            public override IConfiguration GetConfiguration() { return new Configuration(new Dictionary<string, int>(), Bools, Read); }
+        }
+
         private class ShimWorld : T
         {
             public readonly Dictionary<string, ValueKey> Keys = new Dictionary<string, ValueKey>(StringComparer.OrdinalIgnoreCase);
@@ -203,9 +233,10 @@ namespace Ralsalia.Desktop.Shims.Tests
         {
             private readonly Dictionary<string, int> values;
             private readonly Dictionary<string, bool> bools;
-            public Configuration(Dictionary<string, int> values, Dictionary<string, bool> bools) { this.values = values; this.bools = bools; }
-            public int GetConfigInt(string key) { return values[key]; }
-            public bool GetConfigBool(string key) { return bools[key]; }
+            private readonly List<string> read;
+            public Configuration(Dictionary<string, int> values, Dictionary<string, bool> bools, List<string> read = null) { this.values = values; this.bools = bools; this.read = read ?? new List<string>(); }
+            public int GetConfigInt(string key) { read.Add(key); return values[key]; }
+            public bool GetConfigBool(string key) { read.Add(key); return bools[key]; }
             public string GetConfigString(string key) { throw new KeyNotFoundException(key); }
             public double GetConfigDouble(string key) { throw new KeyNotFoundException(key); }
             public long GetConfigLong(string key) { throw new KeyNotFoundException(key); }
