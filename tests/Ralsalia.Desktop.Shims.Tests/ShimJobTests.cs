@@ -184,7 +184,26 @@ namespace Ralsalia.Desktop.Shims.Tests
             public override IConfiguration GetConfiguration() { return new Configuration(new Dictionary<string, int>(), Bools, Read); }
         }
 
-        private class ShimWorld : T
+        [Fact]
+        public void DevicePathOfABaseImageUpdateKeepsTheMachinesOwnEntriesAndTheUserDefinedStore()
+        {
+            const string currentVersion = @"\Microsoft\Windows\CurrentVersion";
+            world.Keys[@"orig\software" + currentVersion] = new ValueKey(NativeRegistryValue.FromExpandString("DevicePath", @"%SystemRoot%\inf;C:\Old;C:\Mine"));
+            world.Keys[@"old\software" + currentVersion] = new ValueKey(NativeRegistryValue.FromExpandString("DevicePath", @"%SystemRoot%\inf;C:\Old"));
+            world.Keys[@"new\software" + currentVersion] = new ValueKey(NativeRegistryValue.FromExpandString("DevicePath", @"%SystemRoot%\inf"));
+            world.Keys[@"new\software\Ralsalia\Mirage Desktop Service"] = new ValueKey(NativeRegistryValue.FromString("UserDefinedDriverStore", @"E:\Store"));
+            world.Keys[@"changeset\software" + currentVersion] = new ValueKey(NativeRegistryValue.FromExpandString("DevicePath", @"D:\New"));
+            var merged = world.Keys[@"merged\software" + currentVersion] = new ValueKey();
+
+            new DevicePathMergeShim().OnBiRegistryMerge(@"\REGISTRY\MACHINE\SOFTWARE", @"orig\software", @"new\software", @"changeset\software", @"merged\software", @"old\software", null);
+
+            Assert.Equal(@"D:\New;%SystemRoot%\inf;C:\Mine;E:\Store", NativeRegistryValue.AsString(merged.GetValue("DevicePath")));
+        }
+
+        /// <summary>
+        /// The shims' production world, with a registry of value-holding keys and recorded calls.
+        /// </summary>
+        private class ShimWorld : Real
         {
             public readonly Dictionary<string, ValueKey> Keys = new Dictionary<string, ValueKey>(StringComparer.OrdinalIgnoreCase);
             public readonly List<string> Calls = new List<string>();
@@ -203,7 +222,6 @@ namespace Ralsalia.Desktop.Shims.Tests
             public override IVolatileConfiguration GetVolatileConfiguration() { return Volatile; }
             public override SslProtocols GetHighestSupportedTlsVersion() { return Tls; }
             public override IEventLogger GetEventLogger() { return new EventLog(Calls); }
-            public override IHiveSieve CreateFilterSuffixHiveSieve(string suffix) { return new FilterSuffixHiveSieve(suffix); }
 
             public override void SetRegistryValueWithBackup(IntPtr key, string subkeyPath, NativeRegistryValue value)
             {
@@ -213,6 +231,11 @@ namespace Ralsalia.Desktop.Shims.Tests
             public override void RestoreRegistryValue(IntPtr key, string subkeyPath, string valueName)
             {
                 Calls.Add(string.Format("restore {0} {1}", subkeyPath, valueName));
+            }
+
+            public override INativeKey OpenNativeKeyForClasses(IntPtr key, string path, Win32Defs.RegSAM desiredAccess)
+            {
+                return OpenNativeKey(key, path, desiredAccess);
             }
 
             public override INativeKey OpenNativeKey(IntPtr key, string path, Win32Defs.RegSAM desiredAccess)
