@@ -200,6 +200,19 @@ namespace Ralsalia.Desktop.Shims.Tests
             Assert.Equal(@"D:\New;%SystemRoot%\inf;C:\Mine;E:\Store", NativeRegistryValue.AsString(merged.GetValue("DevicePath")));
         }
 
+        [Fact]
+        public void ALayerKeepsOnlyTheDeviceClassFiltersItAdded()
+        {
+            const string diskClass = @"\Control\Class\{4d36e967-e325-11ce-bfc1-08002be10318}";
+            world.Keys[@"post\system\Control\Class"] = new ValueKey { SubKeys = new[] { "{4d36e967-e325-11ce-bfc1-08002be10318}", "Properties" } };
+            world.Keys[@"pre\system" + diskClass] = new ValueKey(NativeRegistryValue.FromMultiString("UpperFilters", new[] { "PartMgr" }));
+            var post = world.Keys[@"post\system" + diskClass] = new ValueKey(NativeRegistryValue.FromMultiString("UpperFilters", new[] { "PartMgr", "Encryptor" }));
+
+            new GenericFilterShim().OnLayerRegistryDelta(@"\REGISTRY\MACHINE\SYSTEM", @"pre\system", @"post\system");
+
+            Assert.Equal(new[] { "Encryptor" }, NativeRegistryValue.AsMultiString(post.GetValue("UpperFilters")));
+        }
+
         /// <summary>
         /// The shims' production world, with a registry of value-holding keys and recorded calls.
         /// </summary>

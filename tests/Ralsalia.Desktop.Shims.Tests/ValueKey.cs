@@ -5,11 +5,12 @@ using Ralsalia.Desktop.Common;
 namespace Ralsalia.Desktop.Shims.Tests
 {
     /// <summary>
-    /// A registry key that holds values only; what the shims under test never ask of a key throws.
+    /// A registry key that holds values and the names of its subkeys; what the shims under test never ask of a key throws.
     /// </summary>
     internal class ValueKey : INativeKey
     {
         public readonly Dictionary<string, NativeRegistryValue> Values = new Dictionary<string, NativeRegistryValue>(StringComparer.OrdinalIgnoreCase);
+        public string[] SubKeys = new string[0];
 
         public ValueKey(params NativeRegistryValue[] values)
         {
@@ -28,7 +29,7 @@ namespace Ralsalia.Desktop.Shims.Tests
         public bool IsSymbolicLink() { throw new NotImplementedException(); }
         public NativeRegistryValue GetValue(int i) { throw new NotImplementedException(); }
         public string GetSubKeyName(int i) { throw new NotImplementedException(); }
-        public string[] GetSubKeyNames() { throw new NotImplementedException(); }
+        public string[] GetSubKeyNames() { return SubKeys; }
         public string[] GetValueNames() { throw new NotImplementedException(); }
         public INativeKey CreateSubKey(string subKeyName, Win32Defs.RegSAM desiredAccess) { throw new NotImplementedException(); }
         public INativeKey CreateSubKey(string subKeyName, string className, Win32Defs.RegSAM desiredAccess) { throw new NotImplementedException(); }
