@@ -213,6 +213,20 @@ namespace Ralsalia.Desktop.Shims.Tests
             Assert.Equal(new[] { "Encryptor" }, NativeRegistryValue.AsMultiString(post.GetValue("UpperFilters")));
         }
 
+        [Fact]
+        public void ARebaseTakesTheNewBaseImagesLinkageOfServicesBoundToNoDevice()
+        {
+            world.Keys[@"merged\system\ControlSet001\Services"] = new ValueKey { SubKeys = new[] { "Tcpip", "NetBT" } };
+            world.Keys[@"bi\system\ControlSet001\Services\Tcpip\Linkage"] = new ValueKey(NativeRegistryValue.FromMultiString("Export", new[] { "Tcpip" }));
+            world.Keys[@"bi\system\ControlSet001\Services\NetBT\Linkage"] = new ValueKey(NativeRegistryValue.FromMultiString("Export", new[] { @"\Device\NetBT_Tcpip" }));
+            var commit = Commit(CommitOperation.Rebase);
+            commit.LoadedNewBiSystemHive = @"bi\system\ControlSet001";
+
+            new ServiceLinkageShim().OnPreCommit(commit);
+
+            Assert.Equal(new[] { @"clone bi\system\ControlSet001\Services\Tcpip\Linkage -> merged\system\ControlSet001\Services\Tcpip\Linkage" }, world.Calls);
+        }
+
         /// <summary>
         /// The shims' production world, with a registry of value-holding keys and recorded calls.
         /// </summary>
@@ -258,6 +272,7 @@ namespace Ralsalia.Desktop.Shims.Tests
             }
 
             public override void NukeRegistryKey(string path) { Calls.Add("nuke " + path); }
+            public override void CloneValues(string sourceKey, string targetKey) { Calls.Add(string.Format("clone {0} -> {1}", sourceKey, targetKey)); }
 
             public override void MergeRegistry(string patch, string target, string suffix, IHiveSieve sieve)
             {
