@@ -13,8 +13,8 @@ using Xunit;
 namespace Ralsalia.Desktop.Shims.Tests
 {
     /// <summary>
-    /// Shims as the service's injector calls them, with the shims' world replaced by one that
-    /// records the registry work it is asked to do.
+    /// Shims as the service's injector calls them, in the shims' production world with registry
+    /// keys held in memory and the rest of the registry and file work recorded.
     /// </summary>
     public class ShimJobTests : IDisposable
     {
