@@ -227,6 +227,21 @@ namespace Ralsalia.Desktop.Shims.Tests
             Assert.Equal(new[] { @"clone bi\system\ControlSet001\Services\Tcpip\Linkage -> merged\system\ControlSet001\Services\Tcpip\Linkage" }, world.Calls);
         }
 
+        [Fact]
+        public void ADownloadedWin10ImageLosesItsPolicyCacheAndHostsGroupPolicyAlone()
+        {
+            world.Versions[@"merged\software"] = OSVersion.Win10x64;
+            world.Keys[@"merged\system\ControlSet001\Services\gpsvc"] = new ValueKey();
+
+            new GroupPolicyShim().OnPreCommit(Commit(CommitOperation.DownloadImage));
+
+            Assert.Equal(new[]
+            {
+                @"nuke merged\software\Microsoft\Windows\CurrentVersion\Group Policy",
+                @"backup merged\system\ControlSet001\Services\gpsvc Type=16",
+            }, world.Calls);
+        }
+
         /// <summary>
         /// The shims' production world, with a registry of value-holding keys and recorded calls.
         /// </summary>
