@@ -252,8 +252,8 @@ namespace Ralsalia.Net.Transport
 
             // The token tells which side the new socket is; the stored socket fills the other
             // side.
-            ISocket dataSocket = connectionToken.ConnectionType == ConnectionToken.SocketType.Data ? sc.Socket : newSocket;
-            ISocket controlSocket = connectionToken.ConnectionType == ConnectionToken.SocketType.Data ? newSocket : sc.Socket;
+            ISocket dataSocket = connectionToken.ConnectionType == ConnectionToken.SocketType.Data ? newSocket : sc.Socket;
+            ISocket controlSocket = connectionToken.ConnectionType == ConnectionToken.SocketType.Data ? sc.Socket : newSocket;
             CreateChannel(dataSocket, controlSocket, status);
 		}
 
