@@ -79,6 +79,14 @@ namespace Ralsalia.Server.Common
         }
 
         /// <summary>
+        /// The restore token the device's token and the CVD version it restores give.
+        /// </summary>
+        public static RestoreToken CreateRestoreToken(long? token, ImageVersion version)
+        {
+            return RestoreToken.FromString(token.GetSerializedRestoreToken(version));
+        }
+
+        /// <summary>
         /// Adds the items the collection does not hold yet; true when any was added.
         /// </summary>
         public static bool AddAll<T>(this ICollection<T> collection, IEnumerable<T> items)
