@@ -8,8 +8,6 @@ using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Permissions;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.SynchronizationObjects;
-using Ralsalia.Common.TopologyService;
 using Ralsalia.Net.Client;
 using Ralsalia.Net.DataTransfer;
 using Ralsalia.Server.Common;
@@ -19,7 +17,6 @@ using Ralsalia.Server.Common.BackRunner;
 using Ralsalia.Server.Common.BackRunner.Tasks.v3;
 using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Common.Server;
-using Ralsalia.Server.Common.Server.VolumeTree;
 using Ralsalia.Server.Server.Database;
 
 namespace Ralsalia.Server.Server
