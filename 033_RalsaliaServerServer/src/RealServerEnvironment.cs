@@ -11,20 +11,16 @@ namespace Ralsalia.Server.Server
     using Ralsalia.Common.Logger;
     using Ralsalia.Common.OfflineDomainJoin;
     using Ralsalia.Common.SerializedObjects;
-    using Ralsalia.Common.SerializedObjects.Crypto;
     using Ralsalia.Common.Time;
     using Ralsalia.Common.WakeOnLan;
     using Ralsalia.Common.Win32Interop;
     using Ralsalia.Net;
     using Ralsalia.Net.ChunkStore;
-    using Ralsalia.Net.ClientCommon;
     using Ralsalia.Net.Client;
     using Ralsalia.Net.DataTransfer;
     using Ralsalia.Net.Dedup;
-    using Ralsalia.Net.Dedup.Signature;
     using Ralsalia.Server.Common;
     using Ralsalia.Server.Common.BackRunner;
-    using Ralsalia.Server.Common.DbCreation;
     using Ralsalia.Server.Common.Dedup;
     using Ralsalia.Server.Common.Entities;
     using Ralsalia.Server.Common.Environments;
@@ -32,17 +28,12 @@ namespace Ralsalia.Server.Server
     using Ralsalia.Server.Common.FileSystem;
     using Ralsalia.Server.Common.FileSystem.OperationsWrapper;
     using Ralsalia.Server.Common.Reports;
-    using Ralsalia.Server.Common.RulesEngine;
     using Ralsalia.Server.Common.Server;
-    using Ralsalia.Server.Common.StorageOperations;
     using Ralsalia.Server.Server.BandwidthLimitation;
-    using Ralsalia.Server.Common.Filter.Sql;
     using Ralsalia.Server.Server.Database;
     using Ralsalia.Server.Server.Download;
     using Ralsalia.Server.Server.Net;
     using Ralsalia.Server.Server.Upload;
-    using LogWriter = Log.LogWriter;
-    using Persist = Ralsalia.Server.Common.Database.Persist;
 
     /// <summary>
     /// Represents the server environment and provides several services to the server module.
@@ -156,7 +147,7 @@ namespace Ralsalia.Server.Server
                 if (desktopInstaller == null)
                 {
                     var image =
-                        Storage.RunQuery(session => CommonStorageOperations.GetImageStoreEntity(session, (short)ImageStoreId.DesktopInstaller));
+                        Storage.RunQuery(session => CommonStorageOperations.GetImageStoreEntity(session, (short)ImageEntityType.DesktopInstaller));
                     if (image != null)
                     {
                         desktopInstaller = image.Image;
