@@ -6,6 +6,9 @@ using System.Text;
 using Ralsalia.Agent.Tests;
 using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
+using Ralsalia.Common.Manifest;
+using Ralsalia.Server.Common.BackRunner;
+using Ralsalia.Server.Common.BackRunner.Scanners;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.FileSystem.Flattening;
 using Xunit;
@@ -110,6 +113,29 @@ namespace Ralsalia.Server.Common.Tests
 
             Assert.Throws<DelListCorruptedException>(() => cvd.Flatten(new DummyQueueStatus(), null));
             Assert.True(File.Exists(disk.Full(@"volume\CVDs\7\0\C\a.txt")));
+        }
+
+        [Fact]
+        public void ALightIntegrityScanFindsAFileWhoseDataTheCvdLacks()
+        {
+            Stage(@"C\a.txt", "a0");
+            cvd.CommitWithoutArchiving(new ImageVersion(1, 0));
+            var delta = new Manifest();
+            VolumeEntry volume = delta.AddVolume("C");
+            volume.AddFileEntry("a.txt").Operation = ManifestOperation.Add;
+            volume.AddFileEntry("gone.txt").Operation = ManifestOperation.Delete;
+            var results = new List<bool>();
+            Func<IIterativeScanner> scanner = () =>
+            {
+                var checker = new DataIntegrityScanner(delta, new DataExistenceChecker(cvd.GetCombinedFileOpener()), results.Add);
+                return new IterativeScanner(checker, checker, new UnboundedTaskBound());
+            };
+
+            scanner().Scan(null, new DummyQueueStatus());
+            volume.AddFileEntry("b.txt").Operation = ManifestOperation.Update;
+            scanner().Scan(null, new DummyQueueStatus());
+
+            Assert.Equal(new[] { true, false }, results);
         }
     }
 }

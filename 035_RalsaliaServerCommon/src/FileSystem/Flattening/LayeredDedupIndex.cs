@@ -10,6 +10,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
     /// The dedup index of a CVD as its layers show it: a question about a path goes to the newest
     /// layer that holds the path; a path that no layer shows is not found. Questions by signature
     /// alone, and copies (which name their destination in full), go to the CVD's index as they are.
+    /// A CVD opened without a dedup index finds nothing in it.
     /// </summary>
     public class LayeredDedupIndex : IDedupIndex
     {
@@ -28,6 +29,10 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
         /// </summary>
         private FileProperties? Resolve(FileProperties properties)
         {
+            if (!layeredFileSystem.HasDedupIndex)
+            {
+                return null;
+            }
             if (properties.path == null)
             {
                 return properties;
@@ -38,7 +43,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 
         public CreationResult CreateCopy(Signature signature, string dstPath, MetaData metaData, long sizeHint, PvdId cvdId)
         {
-            return dedupIndex.CreateCopy(signature, dstPath, metaData, sizeHint, cvdId);
+            return layeredFileSystem.HasDedupIndex ? dedupIndex.CreateCopy(signature, dstPath, metaData, sizeHint, cvdId) : CreationResult.NotFound;
         }
 
         public DedupIndexFileInfo GetDedupIndexFileInfo(FileProperties properties)

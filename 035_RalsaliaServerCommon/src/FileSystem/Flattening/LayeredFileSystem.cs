@@ -69,7 +69,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
         public bool TryFetchFile(FileProperties fileProperties, ILayeredSignatureFetcher fetcher)
         {
             IDedupIndex dedupIndex = flatteningFileSystem.GlobalDedupIndex;
-            if (dedupIndex == null)
+            if (!HasDedupIndex)
             {
                 return false;
             }
@@ -121,6 +121,14 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
         {
             string layer = FindLayer(fileProperties);
             return layer == null ? null : PathUtils.BuildPath(layer, fileProperties.path);
+        }
+
+        /// <summary>
+        /// False for a CVD opened without a dedup index.
+        /// </summary>
+        public bool HasDedupIndex
+        {
+            get { return flatteningFileSystem.GlobalDedupIndex != null; }
         }
 
         private IList<string> Layers
@@ -190,6 +198,35 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
         }
 
         /// <summary>
+        /// Paths inside one layer, which keeps a file of a device's volume under the volume letter
+        /// without its colon (as PathUtils.BuildPath names it): "C:\a" in layer "3" is "3\C\a".
+        /// </summary>
+        private sealed class LayerPathConverter : IPathConverter
+        {
+            private readonly string layer;
+
+            public LayerPathConverter(string layer)
+            {
+                this.layer = layer;
+            }
+
+            public string Encode(string path)
+            {
+                return PathUtils.BuildPath(layer, path).TrimEnd('\\');
+            }
+
+            public string Decode(string path)
+            {
+                return path.StartsWith(layer + "\\", StringComparison.OrdinalIgnoreCase) ? path.Substring(layer.Length + 1) : path;
+            }
+
+            public string Decode(string pathBase, string decodeTarget)
+            {
+                return Decode(decodeTarget);
+            }
+        }
+
+        /// <summary>
         /// Joins one layer (the source) with the CVD's temp area (the destination) over the CVD's
         /// file system.
         /// </summary>
@@ -207,12 +244,12 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
 
             public IFileSystem SrcFileSystem
             {
-                get { return new MountedFileSystem(fileSystem, src); }
+                get { return new PathConvertingFileSystem(fileSystem, new LayerPathConverter(src)); }
             }
 
             public IFileSystem DstFileSystem
             {
-                get { return new MountedFileSystem(fileSystem, dst); }
+                get { return new PathConvertingFileSystem(fileSystem, new LayerPathConverter(dst)); }
             }
 
             public void ChangeSrc(string newSrc)
