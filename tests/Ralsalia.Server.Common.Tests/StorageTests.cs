@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using NHibernate;
@@ -162,6 +163,28 @@ namespace Ralsalia.Server.Common.Tests
             DataTransaction ended = environment.Storage.RunQuery(s => s.Get<DataTransaction>(second.DataTransaction.ID));
             Assert.Equal(300, ended.ActualTransferSize);
             Assert.True(ended.Status.IsSuccess);
+        }
+
+        [Fact]
+        public void ASubfolderJoinsItsParentsProfilesAndListsTheDriversAddedToIt()
+        {
+            var common = environment.CommonStorageOperations;
+            var management = environment.ManagementStorageOperations;
+            Folder parent = environment.Storage.RunUpdate(s => common.AddFolder(s, "Printers", null));
+            environment.Storage.RunUpdate(s => s.Save(new Profile { Name = "office", Folders = new HashSet<Folder> { s.Get<Folder>(parent.FolderId.Id) } }));
+            Folder child = environment.Storage.RunUpdate(s => common.AddFolder(s, "Laser", parent.FolderId));
+            environment.Storage.RunUpdate(s =>
+            {
+                Driver driver = management.AddDriver(s, new Driver { InfFileName = "laser.inf", ImportDate = DateTime.UtcNow });
+                management.AddDriversToFolder(s, child, new List<Driver> { driver });
+            });
+
+            var listed = environment.Storage.RunQuery(s => management.ListFolderDrivers(s, child.FolderId).List<Driver>());
+            var profile = environment.Storage.RunQuery(s => common.GetProfilesWithDrivers(s).Single());
+
+            Assert.Equal("laser.inf", listed.Single().InfFileName);
+            Assert.Equal(new[] { "Laser", "Printers" }, profile.Folders.Select(f => f.Name).OrderBy(n => n));
+            Assert.Equal("laser.inf", profile.Folders.Single(f => f.Name == "Laser").Drivers.Single().InfFileName);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
 
@@ -28,6 +29,16 @@ namespace Ralsalia.Server.Common.Entities
         private long signatureLow;
         private string infFileName;
         private bool enabled = true;
+        private ISet<Folder> folders = new HashSet<Folder>();
+
+        /// <summary>
+        /// The library folders that hold the driver (the other side of Folder.Drivers).
+        /// </summary>
+        public virtual ISet<Folder> Folders
+        {
+            get { return folders; }
+            set { folders = value; }
+        }
 
         public virtual DriverId DriverId
         {
