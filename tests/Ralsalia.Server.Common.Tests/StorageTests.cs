@@ -186,5 +186,36 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Equal(new[] { "Laser", "Printers" }, profile.Folders.Select(f => f.Name).OrderBy(n => n));
             Assert.Equal("laser.inf", profile.Folders.Single(f => f.Name == "Laser").Drivers.Single().InfFileName);
         }
+
+        [Fact]
+        public void ACvdGivenPendingAppLayersIsListedUnderEachOfThemUntilItIsRemoved()
+        {
+            var common = environment.CommonStorageOperations;
+            var management = environment.ManagementStorageOperations;
+            long cvdId = environment.Storage.RunUpdate(s =>
+            {
+                var layers = new[] { new BaseImage { Name = "office" }, new BaseImage { Name = "tools" } };
+                var bi = new BaseImage { Name = "windows" };
+                foreach (var image in layers.Concat(new[] { bi }))
+                {
+                    s.Save(image);
+                }
+                var cvd = new Pvd { Name = "cvd" };
+                s.Save(cvd);
+                common.SetCvdInitialPendingLayers(s, cvd, bi, layers);
+                return cvd.PvdId.Id;
+            });
+            Func<string, bool> listedUnder = name => environment.Storage.RunQuery(s =>
+            {
+                int layerId = s.CreateCriteria<BaseImage>().Add(NHibernate.Criterion.Restrictions.Eq("name", name)).UniqueResult<BaseImage>().ID;
+                return management.ListCvdsFilteredWithAppLayer(s, layerId, LayerStatus.Pending).List<Pvd>().Any(p => p.PvdId.Id == cvdId);
+            });
+
+            Assert.True(listedUnder("office"));
+            Assert.True(listedUnder("tools"));
+            Assert.False(listedUnder("windows"));
+            environment.Storage.RunUpdate(s => s.Get<Pvd>(cvdId).PendingRemoval = true);
+            Assert.False(listedUnder("office"));
+        }
     }
 }
