@@ -95,7 +95,11 @@ namespace Ralsalia.Common.Manifest
         Manifest = 1,
         Volume = 2,
         Directory = 3,
-        File = 4
+        File = 4,
+        // The explorer's names for a directory's and a file's node, and a directory moved to an archive.
+        Start = Directory,
+        Name = File,
+        StartArchived = 5
     };
 
     /// <summary>
@@ -107,7 +111,12 @@ namespace Ralsalia.Common.Manifest
         Manifest = 0,
         Volume,
         Directory,
-        File
+        File,
+        // Nodes of a registry hive shown as a manifest (the configurator's registry manifests).
+        REG_VOLUME,
+        REG_KEY,
+        REG_VALUE,
+        ArchivedDirectory
     };
 
     /// <summary>
@@ -118,6 +127,8 @@ namespace Ralsalia.Common.Manifest
         None = 0x00,
         // EFS info
         EfsInfo = 0x01,
+        // A registry value attached to a node (the configurator's registry manifests)
+        RegistryValue = 0x02,
     };
 
     public interface IBinaryManifestEntryReader

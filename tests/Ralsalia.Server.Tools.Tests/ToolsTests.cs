@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Ralsalia.Common.Signatures;
+using Ralsalia.Server.Common;
+using Ralsalia.Server.Tools.Analysis;
+using Ralsalia.Server.Tools.Debug;
+using Ralsalia.Server.Tools.LogAnalyzer;
+using Ralsalia.Server.Tools.ManifestConversion;
+using Xunit;
+using ExportedDbParserTool = Ralsalia.Server.Tools.ExportedDbParser.ExportedDbParser;
+using LogAnalyzerTool = Ralsalia.Server.Tools.LogAnalyzer.LogAnalyzer;
+
+namespace Ralsalia.Server.Tools.Tests
+{
+    public class ToolsTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "ServerToolsTests-" + Guid.NewGuid().ToString("N"));
+
+        public ToolsTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        private static string Output(Action action)
+        {
+            var previous = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(previous);
+            }
+            return output.ToString();
+        }
+
+        [Fact]
+        public void ExportedDbParserWritesEachTableOfTheExportToItsOwnCsv()
+        {
+            string export = Path.Combine(dir, "export.txt");
+            File.WriteAllLines(export, new[]
+            {
+                "header before any table",
+                "Table='Volume', ",
+                "ID, Name, ",
+                "1, Main, ",
+                "Table='Pvd', ",
+                "ID, VolumeId, ",
+                "7, 1, ",
+            });
+            string destination = Path.Combine(dir, "out");
+            Directory.CreateDirectory(destination);
+
+            ExportedDbParserTool.Main(new[] { export, destination });
+
+            Assert.Equal(new[] { "ID, Name, ", "1, Main, " }, File.ReadAllLines(destination + "\\Volume.csv"));
+            Assert.Equal(new[] { "ID, VolumeId, ", "7, 1, " }, File.ReadAllLines(destination + "\\Pvd.csv"));
+        }
+
+        [Fact]
+        public void LogAnalyzerCountsMatchingLinesExceptDroppedAndSilentOnes()
+        {
+            string rules = Path.Combine(dir, "rules.csv");
+            File.WriteAllLines(rules, new[]
+            {
+                "# pattern, area, description, notes, silent",
+                "known harmless,DROP,",
+                "ERROR,Server,An error,,",
+                "WARN,Server,A warning,,-silent",
+            });
+            File.WriteAllLines(Path.Combine(dir, "server.log"), new[]
+            {
+                "2020-01-01 ERROR upload failed",
+                "2020-01-01 ERROR known harmless",
+                "2020-01-01 WARN slow disk",
+                "2020-01-01 INFO all good",
+                "2020-01-01 ERROR download failed",
+            });
+            var output = new StringWriter();
+
+            int issues = LogAnalyzerTool.AnalyzeLogs(rules, Path.Combine(dir, "*.log"), output, false);
+
+            Assert.Equal(2, issues);
+            Assert.Contains("A warning: 1", output.ToString());
+            Assert.Contains("An error: 2", output.ToString());
+        }
+
+        [Fact]
+        public void SimpleDeserializePrintsEachParameterOfTheData()
+        {
+            string data = SimpleSerializer.EncodeParameters(new Dictionary<string, object> { { "cvd", "12" }, { "note", "" } });
+
+            string output = Output(() => SimpleDeserialize.Main(new[] { data }));
+
+            Assert.Contains("Paramter-key:   'cvd'", output);
+            Assert.Contains("Paramter-value: '12'", output);
+            Assert.Contains("Paramter-value: <empty-string>", output);
+        }
+
+        [Fact]
+        public void CreateUniqueDataSignatureSetWritesEachSignatureOnce()
+        {
+            var calc = new SignatureCalc();
+            Signature a = calc.CalculateSignature("a");
+            Signature b = calc.CalculateSignature("b");
+            File.WriteAllLines(Path.Combine(dir, "1.sig"), new[] { "file1 " + a, "file2 " + b });
+            File.WriteAllLines(Path.Combine(dir, "2.sig"), new[] { "file3 " + a });
+            string result = Path.Combine(dir, "result.txt");
+
+            CreateUniqueDataSignatureSet.Main(new[] { dir, "*.sig", result });
+
+            var expected = new[] { a, b, calc.CalculateSignature("") }.Select(s => s.ToString()).OrderBy(s => s);
+            Assert.Equal(expected, File.ReadAllLines(result).OrderBy(s => s));
+        }
+
+        [Fact]
+        public void CsvParserPrintsTheChosenColumnsInTheirOrderWithCellsReplaced()
+        {
+            string csv = Path.Combine(dir, "table.csv");
+            File.WriteAllLines(csv, new[] { "Name,Size,Owner", "a,10,bob", "b,20,alice" });
+
+            string output = Output(() => CsvParser.Main(new[] { "-col", "Owner,Name", "-replace", "^bob$,robert", csv }));
+
+            Assert.Equal(new[] { "Owner,Name,", "robert,a,", "alice,b," }, output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        [Fact]
+        public void PerfmonAnalysisPrintsTheSamplesInsideTheTimeWindow()
+        {
+            string log = Path.Combine(dir, "perfmon.csv");
+            File.WriteAllLines(log, new[]
+            {
+                "\"(PDH-CSV 4.0) (UTC)(0)\",\"\\\\SRV\\Processor\",\"\\\\SRV\\Memory\"",
+                "\"01/02/2020 10:00:00.000\",\"5.5\",\"1000\"",
+                "\"01/02/2020 11:00:00.000\",\"7.5\",\"\"",
+                "\"01/02/2020 12:00:00.000\",\"9.5\",\"800\"",
+            });
+
+            string output = Output(() => PerfmonAnalysis.Main(new[] { "-startTime", "1/2/20 10:30:00", "-endTime", "1/2/20 12:00:00", log }));
+
+            var lines = output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(3, lines.Length);
+            Assert.StartsWith("Time,", lines[0]);
+            Assert.Equal("01/02/2020 11:00:00.000,7.5, ,", lines[1]);
+            Assert.Equal("01/02/2020 12:00:00.000,9.5,800,", lines[2]);
+        }
+    }
+}
