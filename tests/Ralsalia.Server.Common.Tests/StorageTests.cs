@@ -17,6 +17,7 @@ using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.Logging;
 using Ralsalia.Server.Common.MessageQueue;
+using Ralsalia.Server.Common.ServiceLoader;
 using Xunit;
 
 namespace Ralsalia.Server.Common.Tests
@@ -46,6 +47,34 @@ namespace Ralsalia.Server.Common.Tests
             public override IResultSetsCommand GetResultSetsCommand(ISessionImplementor session)
             {
                 return new BasicResultSetsCommand(session);
+            }
+        }
+
+        /// <summary>
+        /// A server whose loading is the common start of both server programs' message queue.
+        /// </summary>
+        private class Loader : CommonServerLoader
+        {
+            private readonly int serverId;
+
+            public Loader(IDatabaseEnvironment environment, int serverId)
+                : base(null)
+            {
+                databaseEnvironment = environment;
+                this.serverId = serverId;
+            }
+
+            protected override string ServiceName => "test";
+
+            protected override ServerEventMajorCode ServiceGeneralErrorCode => ServerEventMajorCode.INCOMPATIBLE_SERVER_VERSION;
+
+            protected override void LoadServer()
+            {
+                IgnoreIrrelevantMessages(serverId);
+            }
+
+            protected override void InternalStop()
+            {
             }
         }
 
@@ -216,6 +245,24 @@ namespace Ralsalia.Server.Common.Tests
             Assert.False(listedUnder("windows"));
             environment.Storage.RunUpdate(s => s.Get<Pvd>(cvdId).PendingRemoval = true);
             Assert.False(listedUnder("office"));
+        }
+
+        [Fact]
+        public void AServerStartingDropsOnlyItsOwnMessagesThatARestartMadePointless()
+        {
+            new MessageEnqueuer(environment).EnqueueMessages(new[]
+            {
+                new Message { MessageType = MessageType.StopServer, Destination = 3 },
+                new Message { MessageType = MessageType.SetLogLevel, Destination = 3, SerializedData = "INFO" },
+                new Message { MessageType = MessageType.StopServer, Destination = 4 }
+            });
+            var loader = new Loader(environment, 3);
+
+            loader.Start();
+            loader.Stop();
+
+            var left = environment.Storage.RunQuery(s => s.CreateCriteria(typeof(Message)).List<Message>());
+            Assert.Equal(new[] { "SetLogLevel>3", "StopServer>4" }, left.Select(m => m.MessageType + ">" + m.Destination).OrderBy(m => m));
         }
     }
 }
