@@ -12,6 +12,10 @@ using Ralsalia.Common;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
+using Moq;
+using Ralsalia.Common.Time;
+using Ralsalia.Server.Common.BackRunner;
+using Ralsalia.Server.Common.BackRunner.Tasks;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Environments;
@@ -75,6 +79,31 @@ namespace Ralsalia.Server.Common.Tests
 
             protected override void InternalStop()
             {
+            }
+        }
+
+        /// <summary>
+        /// A work task that needs as many runs as its saved number says, and fails when run past zero.
+        /// </summary>
+        [SerializableWorkTask(WorkTasks.CollectSysReportTask)]
+        public class CountdownTask : WorkTaskLongDuration
+        {
+            private int left;
+
+            public CountdownTask(ITaskEnvironment environment, string data)
+            {
+                left = int.Parse(data);
+            }
+
+            public override string Serialize() => left.ToString();
+
+            public override TaskExecutionResult RunTask(IQueueStatus queueStatus)
+            {
+                if (--left < 0)
+                {
+                    throw new InvalidOperationException();
+                }
+                return new TaskExecutionResult(left == 0, false, TimeSpan.Zero);
             }
         }
 
@@ -263,6 +292,29 @@ namespace Ralsalia.Server.Common.Tests
 
             var left = environment.Storage.RunQuery(s => s.CreateCriteria(typeof(Message)).List<Message>());
             Assert.Equal(new[] { "SetLogLevel>3", "StopServer>4" }, left.Select(m => m.MessageType + ">" + m.Destination).OrderBy(m => m));
+        }
+
+        [Fact]
+        public void AQueuedWorkTaskRunsUntilItFinishesAndAFailingOneStaysWithItsFailuresCounted()
+        {
+            var server = new Mock<IServerCommonEnvironment>();
+            server.Setup(e => e.Storage).Returns(environment.Storage);
+            server.Setup(e => e.CommonStorageOperations).Returns(environment.CommonStorageOperations);
+            server.Setup(e => e.ServerId).Returns(3);
+            var queue = new WorkQueue(server.Object, null, TaskDispatcherType.ServerTask);
+            var scheduler = new WorkQueueScheduler(queue, 1000, 1, new RealTimeService(), new RealThreadSleepUtils(), server.Object, new WaitServices(), null);
+            scheduler.EnqueueTask(WorkTasks.CollectSysReportTask, "2", null, TaskDispatcherType.ServerTask);
+
+            scheduler.Execute(queue.Head());
+            string afterFirstRun = environment.Storage.RunQuery(s => s.CreateCriteria<WorkQueueEntity>().UniqueResult<WorkQueueEntity>().Task);
+            scheduler.Execute(queue.Head());
+
+            Assert.Equal("1", afterFirstRun);
+            Assert.Null(queue.Head());
+            scheduler.EnqueueTask(WorkTasks.CollectSysReportTask, "0", null, TaskDispatcherType.ServerTask);
+            scheduler.Execute(queue.Head());
+            WorkQueueEntity failed = environment.Storage.RunQuery(s => s.CreateCriteria<WorkQueueEntity>().UniqueResult<WorkQueueEntity>());
+            Assert.Equal(new object[] { "0", 1, false }, new object[] { failed.Task, failed.FailuresInSequence, failed.Executing });
         }
     }
 }
