@@ -18,6 +18,7 @@ using Ralsalia.Server.Common.BackRunner;
 using Ralsalia.Server.Common.BackRunner.Tasks;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Entities;
+using Ralsalia.Server.Common.Enums;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.Logging;
 using Ralsalia.Server.Common.MessageQueue;
@@ -315,6 +316,35 @@ namespace Ralsalia.Server.Common.Tests
             scheduler.Execute(queue.Head());
             WorkQueueEntity failed = environment.Storage.RunQuery(s => s.CreateCriteria<WorkQueueEntity>().UniqueResult<WorkQueueEntity>());
             Assert.Equal(new object[] { "0", 1, false }, new object[] { failed.Task, failed.FailuresInSequence, failed.Executing });
+        }
+
+        [Fact]
+        public void ServersShareARuleByTheirDemandAndTakeOverTheShareOfAServerThatWentDown()
+        {
+            var operations = environment.CommonStorageOperations;
+            environment.Storage.RunUpdate(s => operations.UpdateSubnetBandwidthLimits(s,
+                new List<SubnetBandwidthLimit> { new SubnetBandwidthLimit { Site = "HQ", UploadLimit = 1000, DownloadLimit = 400 } }));
+            foreach (int server in new[] { 1, 2 })
+            {
+                environment.Storage.RunUpdate(s =>
+                {
+                    foreach (var allocation in operations.GetBandwidthAllocations(s, server))
+                    {
+                        allocation.CurrentLogicDemand = allocation.Direction == LinkDirection.Incoming ? server * server : 0;
+                    }
+                });
+            }
+            Func<string> shares = () => environment.Storage.RunUpdate(s =>
+            {
+                operations.RunFairShareAlgorithm(s, 1);
+                return string.Join(",", operations.GetBandwidthAllocations(s, 1).OrderBy(a => a.Direction).Select(a => a.CurrentAllocation));
+            });
+
+            Assert.Equal("200,200", shares());
+            environment.Storage.RunUpdate(s => operations.RemoveServerBandwidthAllocations(s, 2));
+            Assert.Equal("1000,400", shares());
+            environment.Storage.RunUpdate(s => operations.UpdateSubnetBandwidthLimits(s, new List<SubnetBandwidthLimit>()));
+            Assert.Empty(environment.Storage.RunQuery(s => operations.GetAllBandwidthAllocations(s)));
         }
     }
 }
