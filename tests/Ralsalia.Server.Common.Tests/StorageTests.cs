@@ -346,5 +346,23 @@ namespace Ralsalia.Server.Common.Tests
             environment.Storage.RunUpdate(s => operations.UpdateSubnetBandwidthLimits(s, new List<SubnetBandwidthLimit>()));
             Assert.Empty(environment.Storage.RunQuery(s => operations.GetAllBandwidthAllocations(s)));
         }
+
+        [Fact]
+        public void AProfileSyncKeepsTheWebAccessBindingOfAUserAndDropsUsersThatLeft()
+        {
+            var operations = environment.CommonStorageOperations;
+            var cvdId = new PvdId(environment.Storage.RunUpdate(s => (long)s.Save(new Pvd { Name = "cvd" })));
+            environment.Storage.RunUpdate(s => operations.UpdateCvdUsers(s, cvdId, new[]
+            {
+                new UserProfile { Sid = "S-1", UserName = "ann" }, new UserProfile { Sid = "S-2", UserName = "bob" }
+            }));
+            environment.Storage.RunUpdate(s => operations.UpdateCvdUserBinding(s, cvdId,
+                new CvdUserBinding { LocalUserSid = "S-1", LocalUser = "ann", WebAccessUser = "corp\\ann" }, "S-9"));
+
+            environment.Storage.RunUpdate(s => operations.UpdateCvdUsers(s, cvdId, new[] { new UserProfile { Sid = "S-1", UserName = "ann.k" } }));
+
+            CvdUserProfile user = environment.Storage.RunQuery(s => operations.FetchCvdUsers(s, cvdId)).Single();
+            Assert.Equal(new[] { "S-1", "ann.k", "corp\\ann", "S-9" }, new[] { user.LocalSid, user.LocalUserName, user.ActivationUserName, user.ActivationSid });
+        }
     }
 }
