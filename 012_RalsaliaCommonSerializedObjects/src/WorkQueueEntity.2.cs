@@ -69,6 +69,19 @@ namespace Ralsalia.Common.SerializedObjects
         SendEmailTask = 280,
         CaptureVirtualDiskAppLayer = 290,
         ExportSystemSettingsTask = 300,
-        ImportSystemSettingsTask = 301
+        ImportSystemSettingsTask = 301,
+        /// <summary>
+        /// Older job types that TaskMonitor's busy-device check still names; nothing enqueues them.
+        /// </summary>
+        CreateBIJournal = 900,
+        AutoCreateBIJournal = 901,
+        JournalLoad = 902,
+        JournalInject = 903,
+        JournalMerge = 904,
+        ApplyUpdate = 905,
+        DetachBI = 906,
+        ForceDetachBI = 907,
+        RegisterPVDStart = 908,
+        ForceCleanBI = 909
     }
 }
