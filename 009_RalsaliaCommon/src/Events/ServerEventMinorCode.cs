@@ -401,6 +401,15 @@ namespace Ralsalia.Common.Events
         NO_RVM_ENTITLEMENT_FOR_VM,
         RVM_USER_MISMATCH,
         ManagementServiceFailure,
+        AssignBiCvdFailed,
+        CreateBiJournalCvdFailed,
+        JournalLoadFailed,
+        JournalInjectFailed,
+        MergeToBiFailed,
+        ApplyUpdateCvdFailed,
+        DetachBiCvdFailed,
+        RegisterCvdFailed,
+        EnforceBi,
         #endregion Ranges MANAGEMENT
 
         #region ALARMS Ranges
