@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Xml.Serialization;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Resources;
+using Ralsalia.Common.SerializedObjects;
 
 namespace Ralsalia.Management.Common
 {
@@ -119,6 +120,13 @@ namespace Ralsalia.Management.Common
             this.exception = exception;
             cvdId = pvdId;
         }
+
+        /// <summary>
+        /// Names the CVD the fault is about; Critical severity, no exception.
+        /// </summary>
+        public ManagementServerFaultCode(PvdId pvdId, ServerEventMajorCode majorCode, ServerEventMinorCode minorCode, string[] parameters)
+            : this(null, pvdId.Id, majorCode, minorCode, parameters, EventSeverity.Critical, null)
+        { }
 
         public override string ToString()
         {
