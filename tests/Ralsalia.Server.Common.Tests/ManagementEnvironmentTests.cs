@@ -4,11 +4,13 @@ using System.Linq;
 using System.ServiceModel;
 using Moq;
 using NHibernate;
+using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.Management;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.Management.Server.Server.Security;
 using Xunit;
@@ -111,6 +113,28 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Equal(new int?[] { 7, 7, 7, null, null }, written.Select(e => e.TaskId));
             Assert.Equal(new long?[] { null, null, null, 31, 32 }, written.Select(e => e.ContainerId));
             Assert.All(written, e => Assert.False(string.IsNullOrEmpty(e.Username)));
+        }
+
+        [Fact]
+        public void ACvdBusyWithABlockingJobRefusesTheOperationWithThatJobsCode()
+        {
+            Mock<IServerCommonEnvironment> environment;
+            Operations(out environment);
+            var common = new Mock<ICommonStorageOperations>();
+            environment.Setup(x => x.CommonStorageOperations).Returns(common.Object);
+            environment.Setup(x => x.AuthenticatorCreator).Returns(new Mock<IAuthenticatorCreator>().Object);
+            var storage = Mock.Get(environment.Object.Storage);
+            storage.Setup(x => x.RunQuery(It.IsAny<Func<ISession, IList<WorkQueueEntity>>>())).Returns((Func<ISession, IList<WorkQueueEntity>> f) => f(null));
+            common.Setup(x => x.GetTasksForCvd(null, new PvdId(5), It.IsAny<WorkTasks[]>()))
+                  .Returns(new List<WorkQueueEntity> { new WorkQueueEntity { Type = WorkTasks.DetachBI } });
+            common.Setup(x => x.GetTasksForCvd(null, new PvdId(6), It.IsAny<WorkTasks[]>())).Returns(new List<WorkQueueEntity>());
+            var monitor = new ManagementEnvironmentProvider(environment.Object, null).GetTaskMonitor();
+
+            var fault = Assert.Throws<FaultException<ManagementServerFaultCode>>(() => monitor.VerifyNoTasksInProgress(new PvdId(5), ServerEventMajorCode.REMOVE_TASK_FAILED));
+            monitor.VerifyNoTasksInProgress(new PvdId(6), ServerEventMajorCode.REMOVE_TASK_FAILED);
+
+            Assert.Equal(ServerEventMinorCode.DetachBiCvdFailed, fault.Detail.MinorCode);
+            Assert.Equal(5, fault.Detail.CvdId);
         }
     }
 }

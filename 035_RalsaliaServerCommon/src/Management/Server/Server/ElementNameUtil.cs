@@ -156,6 +156,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return List(ManagementStrings.Layers(), baseImages.Select(x => string.Format("{0} ({1})", x.Name, x.GetVersion())));
         }
 
+        public string BiListDetails(IList<ImageIdentifier> identifiers)
+        {
+            return string.Join(", ", identifiers.Select(BiDetails));
+        }
+
         private static string LayerLabel(LayerType type)
         {
             return type == LayerType.App ? ManagementStrings.AppLayer() : ManagementStrings.BaseLayer();

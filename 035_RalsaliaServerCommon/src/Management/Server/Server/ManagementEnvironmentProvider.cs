@@ -108,6 +108,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return new AuditEventGenerator(Storage, GetManagementStorageOperations(), GetCommonStorageOperations());
         }
 
+        public ITaskMonitor GetTaskMonitor()
+        {
+            return new TaskMonitor(environment);
+        }
+
         public IEventLogger CreateEventLogger()
         {
             return environment.EventLogger;
@@ -346,7 +351,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public IReporterProvider ReporterProvider { get { throw Missing("ReporterProvider"); } }
         public IProgramListDataFetcher GetBiMachineInventoryFetcher() { throw Missing("BiMachineInventoryFetcher"); }
         public IBaseImagesStore CreateBaseImagesStore() { throw Missing("BaseImagesStore"); }
-        public ITaskMonitor GetTaskMonitor() { throw Missing("TaskMonitor"); }
         public ICertificateWrapper CreateCertificateWrapper() { throw Missing("CertificateWrapper"); }
         public IScheduleReportStore GetScheduleReportStore() { throw Missing("ScheduleReportStore"); }
         public IProcessRunner CreateProcessRunner() { throw Missing("ProcessRunner"); }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.Text;
 using NHibernate;
+using Ralsalia.Common;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.Resources;
@@ -35,7 +36,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         /// </summary>
         public static readonly Dictionary<WorkTasks, ServerEventMinorCode> errorCodes = new Dictionary<WorkTasks, ServerEventMinorCode>
                                   {
-                                      { WorkTasks.AssignBI, ServerEventMinorCode.AssignBiCvdFailed },
+                                      { WorkTasks.AssignBiTask, ServerEventMinorCode.AssignBiCvdFailed },
                                       { WorkTasks.CreateBIJournal, ServerEventMinorCode.CreateBiJournalCvdFailed },
                                       { WorkTasks.AutoCreateBIJournal, ServerEventMinorCode.CreateBiJournalCvdFailed },
                                       { WorkTasks.JournalLoad, ServerEventMinorCode.JournalLoadFailed },
@@ -181,7 +182,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
                     task.Total = totalPVDsCount;
                     task.Progress = 0;
                     
-                    var nonBlockedAssignments = assignments.Where(x => x.Status != AssignmentStatus.Blocked);
+                    var nonBlockedAssignments = assignments.Where(x => x.Status != (int)AssignmentStatus.Blocked);
 
                     int nonBlockedPVDsCount = nonBlockedAssignments.Select(x => x.Pvd.PvdId).Distinct().Count();
 
@@ -395,12 +396,12 @@ namespace Ralsalia.Server.Common.Management.Server.Server
 
         public void CancelTasks(IList<TaskId> taskIds)
         {
-            this.SetWorkQueueAction(taskIds, ServerEventMajorCode.CancelTask, WorkQueueEntityAction.Cancel);
+            this.SetWorkQueueAction(taskIds, ServerEventMajorCode.CANCEL_TASK_FAILED, WorkQueueEntityAction.Cancel);
         }
 
         public void PauseTasks(IList<TaskId> taskIds)
         {
-            this.SetWorkQueueAction(taskIds, ServerEventMajorCode.PauseTask, WorkQueueEntityAction.Pause);
+            this.SetWorkQueueAction(taskIds, ServerEventMajorCode.PAUSE_TASK_FAILED, WorkQueueEntityAction.Pause);
         }
 
         /// <summary>
@@ -408,7 +409,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         /// </summary>
         public void ResumeTasks(IList<TaskId> taskIds)
         {
-            this.SetWorkQueueAction(taskIds, ServerEventMajorCode.ResumeTask, WorkQueueEntityAction.None);
+            this.SetWorkQueueAction(taskIds, ServerEventMajorCode.RESUME_TASK_FAILED, WorkQueueEntityAction.None);
         }
 
         public Task CreateMoveServiceFilesTask(Volume volume)
