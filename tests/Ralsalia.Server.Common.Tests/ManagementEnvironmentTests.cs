@@ -4,6 +4,7 @@ using System.Linq;
 using System.ServiceModel;
 using Moq;
 using NHibernate;
+using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
@@ -13,6 +14,7 @@ using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.Management;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.Management.Server.Server.Security;
+using Ralsalia.Server.Common.MessageQueue;
 using Xunit;
 
 namespace Ralsalia.Server.Common.Tests
@@ -135,6 +137,29 @@ namespace Ralsalia.Server.Common.Tests
 
             Assert.Equal(ServerEventMinorCode.DetachBiCvdFailed, fault.Detail.MinorCode);
             Assert.Equal(5, fault.Detail.CvdId);
+        }
+
+        [Fact]
+        public void BroadcastingARefreshReloadsThisServerAndMessagesEveryRegisteredServer()
+        {
+            Mock<IServerCommonEnvironment> environment;
+            Operations(out environment);
+            var common = new Mock<ICommonStorageOperations>();
+            environment.Setup(x => x.CommonStorageOperations).Returns(common.Object);
+            common.Setup(x => x.GetServerList(null)).Returns(new List<ServerNode> { new ServerNode { ID = 1 }, new ServerNode { ID = 4 } });
+            var enqueuer = new Mock<IMessageEnqueuer>();
+            environment.Setup(x => x.CreateMessageEnqueuer()).Returns(enqueuer.Object);
+            var notifier = new CentralizedConfigRefreshNotifier();
+            var local = new Mock<IOnCentralizedConfigRefreshable>();
+            notifier.RegisterHandler(local.Object);
+            environment.Setup(x => x.CentralizedConfigRefreshNotifier).Returns(notifier);
+
+            new ManagementEnvironmentProvider(environment.Object, null).CreateServerRefresher().BroadcastRefreshMessage();
+
+            local.Verify(x => x.OnConfigurationRefresh(notifier, EventArgs.Empty), Times.Once());
+            enqueuer.Verify(x => x.EnqueueMessage(MessageType.RefreshServer, 1, null), Times.Once());
+            enqueuer.Verify(x => x.EnqueueMessage(MessageType.RefreshServer, 4, null), Times.Once());
+            enqueuer.Verify(x => x.EnqueueMessage(It.IsAny<MessageType>(), It.IsAny<int>(), It.IsAny<string>()), Times.Exactly(2));
         }
     }
 }

@@ -198,6 +198,16 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return new ManagementServiceManager();
         }
 
+        public ILocalServiceManager CreateLocalServiceManager()
+        {
+            return new LocalServiceManager(CreateManagementServiceManager());
+        }
+
+        public IServerRefresher CreateServerRefresher()
+        {
+            return new ServerRefresher(environment);
+        }
+
         public IMongoConfigurer CreateMongoConfigurer()
         {
             string installDirectory = MongoDbUtils.GetInstallDirectory();
@@ -322,7 +332,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public IConfigurationValidation CreateConfigurationValidation() { throw Missing("ConfigurationValidation"); }
         public ICredentialsValidation CreateCredentialsValidation() { throw Missing("CredentialsValidation"); }
         public ICvdObjectsValidation CreateCvdObjectsValidation() { throw Missing("CvdObjectsValidation"); }
-        public ILocalServiceManager CreateLocalServiceManager() { throw Missing("LocalServiceManager"); }
         public ICeipConfigWriter CreateCeipConfigWriter() { throw Missing("CeipConfigWriter"); }
         public IServiceManager CreateServiceManager() { throw Missing("ServiceManager"); }
         public IAdminApiLogic GetAdminApiLogic() { throw Missing("AdminApiLogic"); }
@@ -339,7 +348,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public IWolCoordinator GetWolCoordinator() { throw Missing("WolCoordinator"); }
         public IVolumeSynchronizer VolumeSynchronizer { get { throw Missing("VolumeSynchronizer"); } }
         public IExplorerTaskObserver GetExplorerTaskObserver() { throw Missing("ExplorerTaskObserver"); }
-        public IServerRefresher CreateServerRefresher() { throw Missing("ServerRefresher"); }
         public IRemoteStorageUtils GetRemoteStorageUtils() { throw Missing("RemoteStorageUtils"); }
         public IFileSystemStorageWrapper GetFileSystemStorageWrapper() { throw Missing("FileSystemStorageWrapper"); }
         public ProgramFilesValidator CreateOfficeConflictValidator() { throw Missing("OfficeConflictValidator"); }
