@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Xml.Serialization;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Resources;
-using Ralsalia.Common.SerializedObjects;
 
 namespace Ralsalia.Management.Common
 {
@@ -108,6 +107,13 @@ namespace Ralsalia.Management.Common
         }
 
         /// <summary>
+        /// A fault about one CVD, as the explorer raises it; a null pvdId leaves CvdId empty.
+        /// </summary>
+        public ManagementServerFaultCode(Ralsalia.Common.SerializedObjects.PvdId pvdId, ServerEventMajorCode majorCode, ServerEventMinorCode minorCode, params string[] parameters)
+            : this(null, pvdId == null ? (long?)null : pvdId.Id, majorCode, minorCode, parameters, EventSeverity.Critical, null)
+        { }
+
+        /// <summary>
         /// The pvdId argument is stored as CvdId.
         /// </summary>
         public ManagementServerFaultCode(long? containerId, long? pvdId, ServerEventMajorCode majorCode, ServerEventMinorCode minorCode, string[] parameters, EventSeverity severity, Exception exception)
@@ -120,13 +126,6 @@ namespace Ralsalia.Management.Common
             this.exception = exception;
             cvdId = pvdId;
         }
-
-        /// <summary>
-        /// Names the CVD the fault is about; Critical severity, no exception.
-        /// </summary>
-        public ManagementServerFaultCode(PvdId pvdId, ServerEventMajorCode majorCode, ServerEventMinorCode minorCode, string[] parameters)
-            : this(null, pvdId.Id, majorCode, minorCode, parameters, EventSeverity.Critical, null)
-        { }
 
         public override string ToString()
         {
