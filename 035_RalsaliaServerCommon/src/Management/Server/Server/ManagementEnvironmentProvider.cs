@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ralsalia.Common;
+using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
@@ -51,6 +52,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         private readonly IValidationMechanics validationMechanics;
         private readonly IValidationMechanics verificationMechanics;
         private EventHandler<UnhandledExceptionEventArgs> unhandledExceptionHandler;
+        private IWorkQueueScheduler workQueueScheduler;
 
         public ManagementEnvironmentProvider(IServerCommonEnvironment environment, IMongoMetricManager mongoMetricManager)
         {
@@ -198,6 +200,27 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return new ManagementServiceManager();
         }
 
+        /// <summary>
+        /// One scheduler runs the management tasks of the work queue; the loader starts and stops
+        /// it through this member. Management tasks read the database directly, so the queue has
+        /// no server storage adapter.
+        /// </summary>
+        public IWorkQueueScheduler GetWorkQueueScheduler()
+        {
+            lock (this)
+            {
+                if (workQueueScheduler == null)
+                {
+                    int pollingIntervalMs = ConfigEnvironment.GetConfigNumericInt("workQueuePollingInterval", 15000);
+                    int threadNumber = ConfigEnvironment.GetConfigNumericInt("workQueueThreadNumber", 5);
+                    var workQueue = new WorkQueue(environment, null, TaskDispatcherType.ManagementTask);
+                    workQueueScheduler = new WorkQueueScheduler(workQueue, pollingIntervalMs, threadNumber, environment.Scheduler,
+                                                                environment.ThreadSleepUtils, environment, new WaitServices(), null);
+                }
+                return workQueueScheduler;
+            }
+        }
+
         public ILocalServiceManager CreateLocalServiceManager()
         {
             return new LocalServiceManager(CreateManagementServiceManager());
@@ -341,7 +364,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public IVolumeTableSerializer VolumeTableSerializer { get { throw Missing("VolumeTableSerializer"); } }
         public IAssignmentCompatibilityVerifier GetAssignmentCompatibilityVerifier() { throw Missing("AssignmentCompatibilityVerifier"); }
         public IDashboardAgent GetDashboardAgent() { throw Missing("DashboardAgent"); }
-        public IWorkQueueScheduler GetWorkQueueScheduler() { throw Missing("WorkQueueScheduler"); }
         public IDriverImporter CreateDriverImporter(IFileSystem targetFileSystem, ICopyScanner copyScanner, IInfSignatureCalc infSignatureCalc, IInfParser infParser) { throw Missing("DriverImporter"); }
         public IManifestCachingUtils CreateManifestCachingUtils() { throw Missing("ManifestCachingUtils"); }
         public IDriverStore GetDriverStore() { throw Missing("DriverStore"); }
