@@ -13,6 +13,7 @@ using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.Management;
 using Ralsalia.Server.Common.Management.Server.Server;
+using Ralsalia.Server.Common.Management.Server.Server.Modules;
 using Ralsalia.Server.Common.Management.Server.Server.Security;
 using Ralsalia.Server.Common.MessageQueue;
 using Xunit;
@@ -160,6 +161,45 @@ namespace Ralsalia.Server.Common.Tests
             enqueuer.Verify(x => x.EnqueueMessage(MessageType.RefreshServer, 1, null), Times.Once());
             enqueuer.Verify(x => x.EnqueueMessage(MessageType.RefreshServer, 4, null), Times.Once());
             enqueuer.Verify(x => x.EnqueueMessage(It.IsAny<MessageType>(), It.IsAny<int>(), It.IsAny<string>()), Times.Exactly(2));
+        }
+
+        [Fact]
+        public void DeviceMessagesGoThroughTheServerEachDeviceIsConnectedTo()
+        {
+            Mock<IServerCommonEnvironment> environment;
+            Operations(out environment);
+            var enqueuer = new Mock<IMessageEnqueuer>();
+            environment.Setup(x => x.CreateMessageEnqueuer()).Returns(enqueuer.Object);
+            var creator = new TaskCreator(environment.Object, null);
+
+            creator.SendContainerMessage(new[]
+                {
+                    new Container { ContainerId = new ContainerId(7), ServerID = 2 },
+                    new Container { ContainerId = new ContainerId(8), ServerID = null }
+                }, MessageType.WakeupDevice);
+
+            enqueuer.Verify(x => x.EnqueueMessage(MessageType.WakeupDevice, 2, "7"), Times.Once());
+            enqueuer.Verify(x => x.EnqueueMessage(It.IsAny<MessageType>(), It.IsAny<int>(), It.IsAny<string>()), Times.Once());
+        }
+
+        [Fact]
+        public void ALayerIsClonedOnceOntoEachVolumeOfTheCvdsThatLacksIt()
+        {
+            var have = new Volume { Id = 1 };
+            var lack = new Volume { Id = 2 };
+            var layer = new BaseImage { ID = 40, BIID = 4, MajorVersion = 1 };
+            layer.Volumes.Add(have);
+            var cvds = new[] { new Pvd { PvdId = new PvdId(1), Volume = have }, new Pvd { PvdId = new PvdId(2), Volume = lack }, new Pvd { PvdId = new PvdId(3), Volume = new Volume { Id = 2 } } };
+            var creator = new Mock<ITaskCreator>();
+            var monitor = new Mock<ITaskMonitor>();
+            var task = new Task();
+            monitor.Setup(x => x.CreateCloneBaseImageTask(It.IsAny<IList<ImageIdentifier>>(), 2)).Returns(task);
+
+            IList<Pvd> waiting = new BiCloneHelper(null, creator.Object, monitor.Object).CloneBiIfNeeded(cvds, layer);
+
+            Assert.Equal(new long[] { 2, 3 }, waiting.Select(c => c.PvdId.Id));
+            creator.Verify(x => x.CloneBi(It.Is<IList<ImageIdentifier>>(l => l.Single().Equals(layer.GetImageIdentifier())), task, lack), Times.Once());
+            creator.Verify(x => x.CloneBi(It.IsAny<IList<ImageIdentifier>>(), It.IsAny<Task>(), It.IsAny<Volume>()), Times.Once());
         }
     }
 }

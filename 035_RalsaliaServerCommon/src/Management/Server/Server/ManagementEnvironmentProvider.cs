@@ -221,6 +221,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             }
         }
 
+        public ITaskCreator CreateTaskCreator()
+        {
+            return new TaskCreator(environment, GetWorkQueueScheduler());
+        }
+
         public ILocalServiceManager CreateLocalServiceManager()
         {
             return new LocalServiceManager(CreateManagementServiceManager());
@@ -344,7 +349,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         #region Not part of this build
 
         public IPermissionsProvider CreatePermissionsProvider() { throw Missing("PermissionsProvider"); }
-        public ITaskCreator CreateTaskCreator() { throw Missing("TaskCreator"); }
         public ICvdStore CreateCvdStore() { throw Missing("CvdStore"); }
         public ICertificateStore CreateCertificateStore() { throw Missing("CertificateStore"); }
         public IPoliciesStore CreatePoliciesStore() { throw Missing("PoliciesStore"); }
