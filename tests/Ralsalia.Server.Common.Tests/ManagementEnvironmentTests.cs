@@ -5,7 +5,9 @@ using System.ServiceModel;
 using Moq;
 using NHibernate;
 using Ralsalia.Common.ConfigEnvironments;
+using Ralsalia.Common.Dedup;
 using Ralsalia.Common.Events;
+using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common.Database;
@@ -200,6 +202,27 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Equal(new long[] { 2, 3 }, waiting.Select(c => c.PvdId.Id));
             creator.Verify(x => x.CloneBi(It.Is<IList<ImageIdentifier>>(l => l.Single().Equals(layer.GetImageIdentifier())), task, lack), Times.Once());
             creator.Verify(x => x.CloneBi(It.IsAny<IList<ImageIdentifier>>(), It.IsAny<Task>(), It.IsAny<Volume>()), Times.Once());
+        }
+
+        [Fact]
+        public void AMovingCvdsExplorerStreamsAreClosedAndShutdownClosesOnlyTheOnesStillOpen()
+        {
+            var opener = new Mock<ICombinedFileOpener>();
+            var first = new Mock<IFileStream>();
+            var second = new Mock<IFileStream>();
+            var other = new Mock<IFileStream>();
+            opener.SetupSequence(x => x.OpenDataAccessStream(It.IsAny<FileProperties>())).Returns(first.Object).Returns(second.Object).Returns(other.Object);
+            var observer = new ManagementEnvironmentProvider(null, null).GetExplorerTaskObserver();
+
+            observer.OpenFileRead(new PvdId(1), opener.Object, @"C:\a.txt", default(Ralsalia.Common.Signatures.Signature));
+            observer.OpenFileRead(new PvdId(1), opener.Object, @"C:\b.txt", default(Ralsalia.Common.Signatures.Signature)).Dispose();
+            observer.OpenFileRead(new PvdId(2), opener.Object, @"C:\c.txt", default(Ralsalia.Common.Signatures.Signature));
+            observer.SignalMoveTaskCreated(new PvdId(1));
+            observer.Shutdown();
+
+            first.Verify(x => x.Close(), Times.Once());
+            second.Verify(x => x.Close(), Times.Never());
+            other.Verify(x => x.Close(), Times.Once());
         }
     }
 }

@@ -53,6 +53,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         private readonly IValidationMechanics verificationMechanics;
         private EventHandler<UnhandledExceptionEventArgs> unhandledExceptionHandler;
         private IWorkQueueScheduler workQueueScheduler;
+        private readonly IExplorerTaskObserver explorerTaskObserver = new ExplorerTaskObserver();
 
         public ManagementEnvironmentProvider(IServerCommonEnvironment environment, IMongoMetricManager mongoMetricManager)
         {
@@ -221,6 +222,14 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             }
         }
 
+        /// <summary>
+        /// One observer holds every stream the explorer opened, so that shutdown closes them all.
+        /// </summary>
+        public IExplorerTaskObserver GetExplorerTaskObserver()
+        {
+            return explorerTaskObserver;
+        }
+
         public ITaskCreator CreateTaskCreator()
         {
             return new TaskCreator(environment, GetWorkQueueScheduler());
@@ -373,7 +382,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public IDriverStore GetDriverStore() { throw Missing("DriverStore"); }
         public IWolCoordinator GetWolCoordinator() { throw Missing("WolCoordinator"); }
         public IVolumeSynchronizer VolumeSynchronizer { get { throw Missing("VolumeSynchronizer"); } }
-        public IExplorerTaskObserver GetExplorerTaskObserver() { throw Missing("ExplorerTaskObserver"); }
         public IRemoteStorageUtils GetRemoteStorageUtils() { throw Missing("RemoteStorageUtils"); }
         public IFileSystemStorageWrapper GetFileSystemStorageWrapper() { throw Missing("FileSystemStorageWrapper"); }
         public ProgramFilesValidator CreateOfficeConflictValidator() { throw Missing("OfficeConflictValidator"); }
