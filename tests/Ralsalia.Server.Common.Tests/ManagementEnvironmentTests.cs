@@ -224,5 +224,30 @@ namespace Ralsalia.Server.Common.Tests
             second.Verify(x => x.Close(), Times.Never());
             other.Verify(x => x.Close(), Times.Once());
         }
+
+        [Fact]
+        public void ACertificateFileIsStoredOnceByThumbprint()
+        {
+            Mock<IServerCommonEnvironment> environment;
+            Operations(out environment);
+            var common = new Mock<ICommonStorageOperations>();
+            environment.Setup(x => x.CommonStorageOperations).Returns(common.Object);
+            Mock.Get(environment.Object.Storage).Setup(x => x.RunUpdate(It.IsAny<Func<ISession, IList<Certificate>>>())).Returns((Func<ISession, IList<Certificate>> f) => f(null));
+            var stored = new List<Certificate>();
+            common.Setup(x => x.GetCertificatesByThumbprints(null, It.IsAny<IList<string>>()))
+                  .Returns((ISession s, IList<string> t) => stored.Where(c => t.Contains(c.Thumbprint)).ToList());
+            common.Setup(x => x.AddCertificate(null, It.IsAny<Certificate>())).Returns((ISession s, Certificate c) => { stored.Add(c); return c; });
+            var store = new ManagementEnvironmentProvider(environment.Object, null).CreateCertificateStore();
+            byte[] file = Convert.FromBase64String("MIIBfDCCASOgAwIBAgIUSRrB4NVaWualZBcu4SdNAduXGZkwCgYIKoZIzj0EAwIwFDESMBAGA1UEAwwJbWdtdC10ZXN0MB4XDTI2MTIxMzIxNTAxM1oXDTM2MTIxMDIxNTAxM1owFDESMBAGA1UEAwwJbWdtdC10ZXN0MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE9zZv2uztlGDBGWIRPejhBvQEaVwZBz6guWyGov5g77NVlyhEr0BgF8xfgl7K4ad4Cvnc9UMZUIu8dSAgXPUFhaNTMFEwHQYDVR0OBBYEFK9+xkMNVyUg76nhA25sZBlPdeuzMB8GA1UdIwQYMBaAFK9+xkMNVyUg76nhA25sZBlPdeuzMA8GA1UdEwEB/wQFMAMBAf8wCgYIKoZIzj0EAwIDRwAwRAIgAySTUFhKl8nVYMjE8MOE3GkojCs61RwU3WOzJ/PYVVUCIEye6Us25PCyoPY8hPAMYkkCa6CHwNzxGJnDnxifs7vy");
+
+            Certificate added = store.AddCertificates(file).Single();
+            Certificate again = store.AddCertificates(file).Single();
+
+            Assert.Same(added, again);
+            Assert.Single(stored);
+            Assert.Equal("583ECEEE683381EBFA642B1F2AACD0558E9ECD52", added.Thumbprint);
+            Assert.Equal("CN=mgmt-test", added.Subject);
+            Assert.Equal(file, Convert.FromBase64String(added.Payload));
+        }
     }
 }

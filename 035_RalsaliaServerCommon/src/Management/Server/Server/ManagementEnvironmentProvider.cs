@@ -230,6 +230,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return explorerTaskObserver;
         }
 
+        public ICertificateStore CreateCertificateStore()
+        {
+            return new CertificateStore(environment);
+        }
+
         public ITaskCreator CreateTaskCreator()
         {
             return new TaskCreator(environment, GetWorkQueueScheduler());
@@ -359,7 +364,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
 
         public IPermissionsProvider CreatePermissionsProvider() { throw Missing("PermissionsProvider"); }
         public ICvdStore CreateCvdStore() { throw Missing("CvdStore"); }
-        public ICertificateStore CreateCertificateStore() { throw Missing("CertificateStore"); }
         public IPoliciesStore CreatePoliciesStore() { throw Missing("PoliciesStore"); }
         public IEmailManager GetEmailManager() { throw Missing("EmailManager"); }
         public IEmailSettingValidation GetEmailSettingValidation() { throw Missing("EmailSettingValidation"); }
