@@ -420,6 +420,7 @@ namespace Ralsalia.Common.Events
         DetachBiCvdFailed,
         RegisterCvdFailed,
         EnforceBi,
+        ReportWrongFormat,
         #endregion Ranges MANAGEMENT
 
         #region ALARMS Ranges
