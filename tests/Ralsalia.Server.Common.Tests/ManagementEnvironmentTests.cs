@@ -6,6 +6,7 @@ using Moq;
 using NHibernate;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Dedup;
+using Ralsalia.Common;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
@@ -13,6 +14,7 @@ using Ralsalia.Management.Common;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.Logging;
 using Ralsalia.Server.Common.Management;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
@@ -248,6 +250,30 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Equal("583ECEEE683381EBFA642B1F2AACD0558E9ECD52", added.Thumbprint);
             Assert.Equal("CN=mgmt-test", added.Subject);
             Assert.Equal(file, Convert.FromBase64String(added.Payload));
+        }
+
+        [Fact]
+        public void ReportsWhoseFileCannotBeDeletedKeepTheirRowAndAreNamedInTheFault()
+        {
+            Mock<IServerCommonEnvironment> environment;
+            var operations = Operations(out environment);
+            environment.Setup(x => x.EventLogger).Returns(new Mock<IEventLogger>().Object);
+            var volume = new Volume { Id = 1 };
+            environment.Setup(x => x.ServiceFilesVolume).Returns(volume);
+            var fileSystem = new Mock<IFileSystem>();
+            fileSystem.Setup(x => x.DeleteFile(It.Is<FileProperties>(p => p.path.EndsWith("\\5")))).Throws(new System.IO.IOException("in use"));
+            var mounter = new Mock<IVolumeMounter>();
+            mounter.Setup(x => x.MountDedupFileSystem(volume)).Returns(fileSystem.Object);
+            environment.Setup(x => x.VolumeMounter).Returns(mounter.Object);
+            IList<ReportId> removedRows = null;
+            operations.Setup(x => x.DeleteReports(null, It.IsAny<IList<ReportId>>())).Callback((ISession s, IList<ReportId> ids) => removedRows = ids);
+            var store = new ReportsStore(null, new ReportConverterProvider(), environment.Object, null);
+
+            var fault = Assert.Throws<FaultException<ManagementServerFaultCode>>(() => store.DeleteReports(new List<ReportId> { new ReportId(3), new ReportId(5), new ReportId(7) }));
+
+            Assert.Equal(new long[] { 3, 7 }, removedRows.Select(r => r.Id));
+            Assert.Equal(ServerEventMinorCode.DELETE_REPORT_FAIL, fault.Detail.MinorCode);
+            Assert.Equal(new[] { "5" }, fault.Detail.Parameters);
         }
     }
 }

@@ -166,6 +166,14 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             get { return environment.VolumeMounter; }
         }
 
+        /// <summary>
+        /// The volume mounter also synchronizes the volumes.
+        /// </summary>
+        public IVolumeSynchronizer VolumeSynchronizer
+        {
+            get { return environment.VolumeMounter; }
+        }
+
         public Volume DefaultVolume
         {
             get { return environment.DefaultVolume; }
@@ -385,7 +393,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public IManifestCachingUtils CreateManifestCachingUtils() { throw Missing("ManifestCachingUtils"); }
         public IDriverStore GetDriverStore() { throw Missing("DriverStore"); }
         public IWolCoordinator GetWolCoordinator() { throw Missing("WolCoordinator"); }
-        public IVolumeSynchronizer VolumeSynchronizer { get { throw Missing("VolumeSynchronizer"); } }
         public IRemoteStorageUtils GetRemoteStorageUtils() { throw Missing("RemoteStorageUtils"); }
         public IFileSystemStorageWrapper GetFileSystemStorageWrapper() { throw Missing("FileSystemStorageWrapper"); }
         public ProgramFilesValidator CreateOfficeConflictValidator() { throw Missing("OfficeConflictValidator"); }

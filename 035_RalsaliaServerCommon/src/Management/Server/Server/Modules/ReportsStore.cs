@@ -62,7 +62,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             var reporter = reporterProvider.CreateReporter(reportParams);
             // Created is stored in UTC, separately from the local creation string carried in the
             // params.
-            return GenerateReport(reporter, ReportType.SystemReportFromTemplate, DateTime.UtcNow, reportParams);
+            return GenerateReport(reporter, ReportType.SystemTemplateReport, DateTime.UtcNow, reportParams);
         }
 
         public ReportId GenerateServerStorageReport(string name, string user, IList<int> volumeIds)
@@ -70,7 +70,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             string creationTime = GetTime();
             var reportParams = new RunServerStorageParams(name, user, creationTime, volumeIds);
             var reporter = reporterProvider.CreateReporter(reportParams);
-            return GenerateReport(reporter, ReportType.ServerStorageReport, DateTime.UtcNow, reportParams);
+            return GenerateReport(reporter, ReportType.StorageReport, DateTime.UtcNow, reportParams);
         }
 
         public ReportId GenerateModuleReport(string name, string user, ImageIdentifier biIdentifier,
@@ -81,7 +81,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             var reportParams = new RunModuleListDryRunParams(name, user, creationTime, biIdentifier, addedLayerIdentifier,
                                                              removedLayerIdentifier, cvdIds);
             var reporter = reporterProvider.CreateReporter(reportParams);
-            return GenerateReport(reporter, ReportType.ModuleListDryRunReport, DateTime.UtcNow, reportParams);
+            return GenerateReport(reporter, ReportType.BIUpdateDryRunModuleLevel, DateTime.UtcNow, reportParams);
         }
 
         private static string GetTime()
@@ -100,7 +100,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             var reportParams = new RunProgramListDryRunReportParams(name, user, creationTime, biId, addedLayerIdentifier,
                                                                     removedLayerIdentifier, cvdIds);
             var reporter = reporterProvider.CreateReporter(reportParams);
-            return GenerateReport(reporter, ReportType.ProgramDryRunReport, DateTime.UtcNow, reportParams);
+            return GenerateReport(reporter, ReportType.BIUpdateDryRunProgramLevel, DateTime.UtcNow, reportParams);
         }
 
         public ReportId GenerateDeviceHardwareReport(string name, string user, IList<ContainerId> containerIds)
@@ -132,7 +132,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             {
                 Created = DateTime.UtcNow,
                 Name = reportParams.Name,
-                Status = ReportStatus.Unknown,
+                Status = ReportStatus.InProgress,
                 Type = reportParams.ReportType,
                 User = reportParams.User,
                 Details = reportParamDetails,
@@ -176,7 +176,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             {
                 // Only CVD integrity reports hold XML that this method can turn into ReportData.
                 // Any other type is rejected as a fault.
-                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ManagementDbOperations, ServerEventMinorCode.ReportWrongFormat));
+                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.VIEW_REPORT_FAILED, ServerEventMinorCode.ReportWrongFormat));
             }
 
             var reportContent = TryGetReportSerializedData(reportId);
@@ -197,7 +197,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 {
                     // A null stream means the report is not on the service files volume. The older
                     // application-data folder is tried next, and that path throws
-                    // ReportFileNotFound when the file is missing there too.
+                    // NONEXIST_REPORT_FILE when the file is missing there too.
                     return TryGetOldReportContent(reportId, reportFormat, converter);
                 }
 
@@ -249,7 +249,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             {
                 if (readStreamFile == null)
                 {
-                    throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ManagementDbOperations, ServerEventMinorCode.ReportFileNotFound));
+                    throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.VIEW_REPORT_FAILED, ServerEventMinorCode.NONEXIST_REPORT_FILE));
                 }
 
                 using (Stream readDeflateStream = new DeflateStream(new StreamWrapper(readStreamFile), CompressionMode.Decompress))
@@ -272,13 +272,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             // "ServiceFiles\Reports\" followed by the id's text.
             string relativePath = string.Concat(ReportsRelativePath, reportId);
             IFileSystem volumedFs = environment.VolumeMounter.MountDedupFileSystem(environment.ServiceFilesVolume);
-            return volumedFs.OpenFile(new FileProperties{ path = relativePath, type = FileType.File }, FileMode.Open, FileAccess.Read);
+            return volumedFs.OpenFile(new FileProperties{ path = relativePath, type = FileType.DiskOnlyData }, FileMode.Open, FileAccess.Read);
         }
 
         private IFileStream TryToGetReportSourceFileFromOldLocation(ReportId reportId)
         {
             string path = Path.Combine(oldReportsLocation, reportId.ToString());
-            return environment.GlobalFileSystem.OpenFile(new FileProperties { path = path, type = FileType.File }, FileMode.Open, FileAccess.Read);
+            return environment.GlobalFileSystem.OpenFile(new FileProperties { path = path, type = FileType.DiskOnlyData }, FileMode.Open, FileAccess.Read);
         }
 
         public void DeleteReports(IList<ReportId> reportsId)
@@ -292,14 +292,14 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     // The mount sits inside the try, so a mount failure counts as a failure for
                     // that one report and the loop moves on to the next id.
                     volumedFs = environment.VolumeMounter.MountDedupFileSystem(environment.ServiceFilesVolume);
-                    volumedFs.DeleteFile(new FileProperties { path = ReportsRelativePath + reportId, type = FileType.File });
+                    volumedFs.DeleteFile(new FileProperties { path = ReportsRelativePath + reportId, type = FileType.DiskOnlyData });
                     deletedReports.Add(reportId);
                 }
                 catch (Exception ex)
                 {
                     logger.Info(string.Format("failed to delete report {0}", reportId), ex);
-                    eventLogger.ReportAndLogEvent(EventSeverity.Critical, ServerEventMajorCode.ManagementFileOperations,
-                                                  ServerEventMinorCode.ReportDeleteFailed, ex, reportId.ToString());
+                    eventLogger.ReportAndLogEvent(EventSeverity.Critical, ServerEventMajorCode.DELETE_REPORT_FAILED,
+                                                  ServerEventMinorCode.DELETE_REPORT_FAIL, ex, reportId.ToString());
                 }
             }
             // Only reports whose file was actually deleted lose their database row, so a failed
@@ -311,10 +311,10 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             // commas, for example "5" or "4,9".
             if (deletedReports.Count != reportsId.Count)
             {
-                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ManagementFileOperations,
-                                                  ServerEventMinorCode.ReportDeleteFailed, StringUtils.Concat(reportsId.Except(deletedReports)
+                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.DELETE_REPORT_FAILED,
+                                                  ServerEventMinorCode.DELETE_REPORT_FAIL, string.Join(",", reportsId.Except(deletedReports)
                                                                                                .OrderBy(repId => repId.Id)
-                                                                                               .Select(x => x.ToString()).ToArray(), ",")));
+                                                                                               .Select(x => x.ToString()).ToArray())));
             }
         }
 
@@ -326,7 +326,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                              {
                                  Created = creation,
                                  Name = reportParams.Name,
-                                 Status = ReportStatus.Unknown,
+                                 Status = ReportStatus.InProgress,
                                  Type = reportType,
                                  User = reportParams.User,
                                  Details = reportParamDetails
