@@ -238,6 +238,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return explorerTaskObserver;
         }
 
+        public IFileSystemStorageWrapper GetFileSystemStorageWrapper()
+        {
+            return new FileSystemStorageWrapper(environment);
+        }
+
         public ICertificateStore CreateCertificateStore()
         {
             return new CertificateStore(environment);
@@ -394,7 +399,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public IDriverStore GetDriverStore() { throw Missing("DriverStore"); }
         public IWolCoordinator GetWolCoordinator() { throw Missing("WolCoordinator"); }
         public IRemoteStorageUtils GetRemoteStorageUtils() { throw Missing("RemoteStorageUtils"); }
-        public IFileSystemStorageWrapper GetFileSystemStorageWrapper() { throw Missing("FileSystemStorageWrapper"); }
         public ProgramFilesValidator CreateOfficeConflictValidator() { throw Missing("OfficeConflictValidator"); }
         public ISpecificValidator CreateOfficeConflictMigrationValidator() { throw Missing("OfficeConflictMigrationValidator"); }
         public ISpecificValidator CreateOfficeBitnessConflictValidator() { throw Missing("OfficeBitnessConflictValidator"); }
