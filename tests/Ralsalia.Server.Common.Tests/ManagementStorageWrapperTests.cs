@@ -2,6 +2,7 @@ using System.Text;
 using Moq;
 using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
+using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.FileSystem;
@@ -34,6 +35,25 @@ namespace Ralsalia.Server.Common.Tests
 
             Assert.Equal("S-1-5-21-7", wrapper.GetBiInventory(held).Sid);
             Assert.Null(wrapper.GetBiInventory(unheld));
+        }
+
+        [Fact]
+        public void TheExplorerCacheKeysAnImageByItsManifestsIdentifierAndReadsTheManifestWhole()
+        {
+            var manifest = new Manifest();
+            manifest.AddVolume("C:");
+            manifest.CalculateManifestStatistics();
+            var written = new System.IO.MemoryStream();
+            new BinaryManifestWriter().Write(manifest, written);
+            byte[] bytes = written.ToArray();
+            var image = new Mock<IFileOpener>();
+            image.Setup(x => x.OpenFileRead(It.Is<FileProperties>(p => p.path == "manifest"))).Returns(() => new MemoryFileStream(bytes));
+            var utils = new ManifestCachingUtils();
+
+            Assert.Equal(manifest.UniqueIdentifier, utils.GetManifestSignature(image.Object));
+            Assert.Equal(bytes, utils.ReadManifestRaw(image.Object));
+            Assert.Equal(bytes.Length, utils.GetManifestSize(image.Object));
+            Assert.Throws<System.IO.FileNotFoundException>(() => utils.ReadManifestRaw(new Mock<IFileOpener>().Object));
         }
     }
 }

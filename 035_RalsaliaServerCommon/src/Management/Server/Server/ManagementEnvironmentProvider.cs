@@ -243,6 +243,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return new FileSystemStorageWrapper(environment);
         }
 
+        public IManifestCachingUtils CreateManifestCachingUtils()
+        {
+            return new ManifestCachingUtils();
+        }
+
         public ICertificateStore CreateCertificateStore()
         {
             return new CertificateStore(environment);
@@ -395,7 +400,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public IAssignmentCompatibilityVerifier GetAssignmentCompatibilityVerifier() { throw Missing("AssignmentCompatibilityVerifier"); }
         public IDashboardAgent GetDashboardAgent() { throw Missing("DashboardAgent"); }
         public IDriverImporter CreateDriverImporter(IFileSystem targetFileSystem, ICopyScanner copyScanner, IInfSignatureCalc infSignatureCalc, IInfParser infParser) { throw Missing("DriverImporter"); }
-        public IManifestCachingUtils CreateManifestCachingUtils() { throw Missing("ManifestCachingUtils"); }
         public IDriverStore GetDriverStore() { throw Missing("DriverStore"); }
         public IWolCoordinator GetWolCoordinator() { throw Missing("WolCoordinator"); }
         public IRemoteStorageUtils GetRemoteStorageUtils() { throw Missing("RemoteStorageUtils"); }
