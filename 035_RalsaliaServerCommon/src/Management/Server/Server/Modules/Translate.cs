@@ -150,7 +150,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             info.PvdRef = container.Pvd != null && container.Pvd.Reference;
             info.BranchReflectorId = container.BranchReflectorId.HasValue ? new ContainerId(container.BranchReflectorId.Value) : null;
             info.BranchReflectorName = container.BranchReflector == null ? null : container.BranchReflector.MachineName;
-            info.Server = container.ServerNode == null ? null : container.ServerNode.ToString();
+            info.Server = container.ServerNode == null ? null : container.ServerNode.Server;
             return info;
         }
 
@@ -468,7 +468,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             info.Type = (sbyte)e.EventType;
             info.ShortDescriptionCode = e.ShortDescription;
             info.LongDescriptionCode = e.LongDescription;
-            info.LongDescriptionParams = e.LongDescriptionParams == null ? new string[0] : e.LongDescriptionParams.Split(',');
+            info.LongDescriptionParams = Event.DeserializeParams(e.LongDescriptionParams) ?? new string[0];
             return info;
         }
 
@@ -550,7 +550,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     info.ActualSize = t.ActualTransferSize;
                     info.TransactionId = t.DataTransaction == null ? 0 : t.DataTransaction.ID;
                     info.TotalFiles = t.TotalFileCount;
-                    info.Server = t.Server == null ? null : t.Server.ToString();
+                    info.Server = t.Server == null ? null : t.Server.Server;
                     return info;
                 }).ToList();
         }
