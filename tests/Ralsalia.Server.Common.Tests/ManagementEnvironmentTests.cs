@@ -275,5 +275,21 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Equal(ServerEventMinorCode.DELETE_REPORT_FAIL, fault.Detail.MinorCode);
             Assert.Equal(new[] { "5" }, fault.Detail.Parameters);
         }
+
+        [Fact]
+        public void StartingARegisteredServerStartsTheServerServiceOnItsHost()
+        {
+            Mock<IServerCommonEnvironment> environment;
+            Operations(out environment);
+            var common = new Mock<ICommonStorageOperations>();
+            environment.Setup(x => x.CommonStorageOperations).Returns(common.Object);
+            Mock.Get(environment.Object.Storage).Setup(x => x.RunQuery(It.IsAny<Func<ISession, ServerNode>>())).Returns((Func<ISession, ServerNode> f) => f(null));
+            var node = new ServerNode { ID = 4, Server = "srv-04" };
+            common.Setup(x => x.GetServerNodeById(null, 4)).Returns(node);
+            var services = new Mock<Ralsalia.Server.Common.MongoServices.IManagementServiceManager>();
+
+            Assert.Same(node, new ServiceManager(environment.Object, services.Object).StartService(4));
+            services.Verify(x => x.StartService("srv-04", "EvteToMirageServer"), Times.Once());
+        }
     }
 }

@@ -263,6 +263,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return new LocalServiceManager(CreateManagementServiceManager());
         }
 
+        public IServiceManager CreateServiceManager()
+        {
+            return new ServiceManager(environment, CreateManagementServiceManager());
+        }
+
         public IServerRefresher CreateServerRefresher()
         {
             return new ServerRefresher(environment);
@@ -391,7 +396,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public ICredentialsValidation CreateCredentialsValidation() { throw Missing("CredentialsValidation"); }
         public ICvdObjectsValidation CreateCvdObjectsValidation() { throw Missing("CvdObjectsValidation"); }
         public ICeipConfigWriter CreateCeipConfigWriter() { throw Missing("CeipConfigWriter"); }
-        public IServiceManager CreateServiceManager() { throw Missing("ServiceManager"); }
         public IAdminApiLogic GetAdminApiLogic() { throw Missing("AdminApiLogic"); }
         public IDevicesStore GetDevicesStore() { throw Missing("DevicesStore"); }
         public IReportsStore GetReportsStore() { throw Missing("ReportsStore"); }
