@@ -421,6 +421,16 @@ namespace Ralsalia.Common.Events
         RvmServerErrorClientEntitlementWithInvalidMacRange,
         RvmServerErrorInvalidDomainName,
         Win32OfflineDjoinInvalidDomainName,
+        AssignBiCvdFailed,
+        CreateBiJournalCvdFailed,
+        JournalLoadFailed,
+        JournalInjectFailed,
+        MergeToBiFailed,
+        ApplyUpdateCvdFailed,
+        DetachBiCvdFailed,
+        RegisterCvdFailed,
+        EnforceBi,
+        ReportWrongFormat,
         #endregion Ranges MANAGEMENT
 
         #region ALARMS Ranges

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ralsalia.Common;
+using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
@@ -51,6 +52,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         private readonly IValidationMechanics validationMechanics;
         private readonly IValidationMechanics verificationMechanics;
         private EventHandler<UnhandledExceptionEventArgs> unhandledExceptionHandler;
+        private IWorkQueueScheduler workQueueScheduler;
+        private readonly IExplorerTaskObserver explorerTaskObserver = new ExplorerTaskObserver();
 
         public ManagementEnvironmentProvider(IServerCommonEnvironment environment, IMongoMetricManager mongoMetricManager)
         {
@@ -108,6 +111,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return new AuditEventGenerator(Storage, GetManagementStorageOperations(), GetCommonStorageOperations());
         }
 
+        public ITaskMonitor GetTaskMonitor()
+        {
+            return new TaskMonitor(environment);
+        }
+
         public IEventLogger CreateEventLogger()
         {
             return environment.EventLogger;
@@ -158,6 +166,14 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             get { return environment.VolumeMounter; }
         }
 
+        /// <summary>
+        /// The volume mounter also synchronizes the volumes.
+        /// </summary>
+        public IVolumeSynchronizer VolumeSynchronizer
+        {
+            get { return environment.VolumeMounter; }
+        }
+
         public Volume DefaultVolume
         {
             get { return environment.DefaultVolume; }
@@ -191,6 +207,70 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public IManagementServiceManager CreateManagementServiceManager()
         {
             return new ManagementServiceManager();
+        }
+
+        /// <summary>
+        /// One scheduler runs the management tasks of the work queue; the loader starts and stops
+        /// it through this member. Management tasks read the database directly, so the queue has
+        /// no server storage adapter.
+        /// </summary>
+        public IWorkQueueScheduler GetWorkQueueScheduler()
+        {
+            lock (this)
+            {
+                if (workQueueScheduler == null)
+                {
+                    int pollingIntervalMs = ConfigEnvironment.GetConfigNumericInt("workQueuePollingInterval", 15000);
+                    int threadNumber = ConfigEnvironment.GetConfigNumericInt("workQueueThreadNumber", 5);
+                    var workQueue = new WorkQueue(environment, null, TaskDispatcherType.ManagementTask);
+                    workQueueScheduler = new WorkQueueScheduler(workQueue, pollingIntervalMs, threadNumber, environment.Scheduler,
+                                                                environment.ThreadSleepUtils, environment, new WaitServices(), null);
+                }
+                return workQueueScheduler;
+            }
+        }
+
+        /// <summary>
+        /// One observer holds every stream the explorer opened, so that shutdown closes them all.
+        /// </summary>
+        public IExplorerTaskObserver GetExplorerTaskObserver()
+        {
+            return explorerTaskObserver;
+        }
+
+        public IFileSystemStorageWrapper GetFileSystemStorageWrapper()
+        {
+            return new FileSystemStorageWrapper(environment);
+        }
+
+        public IManifestCachingUtils CreateManifestCachingUtils()
+        {
+            return new ManifestCachingUtils();
+        }
+
+        public ICertificateStore CreateCertificateStore()
+        {
+            return new CertificateStore(environment);
+        }
+
+        public ITaskCreator CreateTaskCreator()
+        {
+            return new TaskCreator(environment, GetWorkQueueScheduler());
+        }
+
+        public ILocalServiceManager CreateLocalServiceManager()
+        {
+            return new LocalServiceManager(CreateManagementServiceManager());
+        }
+
+        public IServiceManager CreateServiceManager()
+        {
+            return new ServiceManager(environment, CreateManagementServiceManager());
+        }
+
+        public IServerRefresher CreateServerRefresher()
+        {
+            return new ServerRefresher(environment);
         }
 
         public IMongoConfigurer CreateMongoConfigurer()
@@ -306,9 +386,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         #region Not part of this build
 
         public IPermissionsProvider CreatePermissionsProvider() { throw Missing("PermissionsProvider"); }
-        public ITaskCreator CreateTaskCreator() { throw Missing("TaskCreator"); }
         public ICvdStore CreateCvdStore() { throw Missing("CvdStore"); }
-        public ICertificateStore CreateCertificateStore() { throw Missing("CertificateStore"); }
         public IPoliciesStore CreatePoliciesStore() { throw Missing("PoliciesStore"); }
         public IEmailManager GetEmailManager() { throw Missing("EmailManager"); }
         public IEmailSettingValidation GetEmailSettingValidation() { throw Missing("EmailSettingValidation"); }
@@ -317,9 +395,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public IConfigurationValidation CreateConfigurationValidation() { throw Missing("ConfigurationValidation"); }
         public ICredentialsValidation CreateCredentialsValidation() { throw Missing("CredentialsValidation"); }
         public ICvdObjectsValidation CreateCvdObjectsValidation() { throw Missing("CvdObjectsValidation"); }
-        public ILocalServiceManager CreateLocalServiceManager() { throw Missing("LocalServiceManager"); }
         public ICeipConfigWriter CreateCeipConfigWriter() { throw Missing("CeipConfigWriter"); }
-        public IServiceManager CreateServiceManager() { throw Missing("ServiceManager"); }
         public IAdminApiLogic GetAdminApiLogic() { throw Missing("AdminApiLogic"); }
         public IDevicesStore GetDevicesStore() { throw Missing("DevicesStore"); }
         public IReportsStore GetReportsStore() { throw Missing("ReportsStore"); }
@@ -327,16 +403,10 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public IVolumeTableSerializer VolumeTableSerializer { get { throw Missing("VolumeTableSerializer"); } }
         public IAssignmentCompatibilityVerifier GetAssignmentCompatibilityVerifier() { throw Missing("AssignmentCompatibilityVerifier"); }
         public IDashboardAgent GetDashboardAgent() { throw Missing("DashboardAgent"); }
-        public IWorkQueueScheduler GetWorkQueueScheduler() { throw Missing("WorkQueueScheduler"); }
         public IDriverImporter CreateDriverImporter(IFileSystem targetFileSystem, ICopyScanner copyScanner, IInfSignatureCalc infSignatureCalc, IInfParser infParser) { throw Missing("DriverImporter"); }
-        public IManifestCachingUtils CreateManifestCachingUtils() { throw Missing("ManifestCachingUtils"); }
         public IDriverStore GetDriverStore() { throw Missing("DriverStore"); }
         public IWolCoordinator GetWolCoordinator() { throw Missing("WolCoordinator"); }
-        public IVolumeSynchronizer VolumeSynchronizer { get { throw Missing("VolumeSynchronizer"); } }
-        public IExplorerTaskObserver GetExplorerTaskObserver() { throw Missing("ExplorerTaskObserver"); }
-        public IServerRefresher CreateServerRefresher() { throw Missing("ServerRefresher"); }
         public IRemoteStorageUtils GetRemoteStorageUtils() { throw Missing("RemoteStorageUtils"); }
-        public IFileSystemStorageWrapper GetFileSystemStorageWrapper() { throw Missing("FileSystemStorageWrapper"); }
         public ProgramFilesValidator CreateOfficeConflictValidator() { throw Missing("OfficeConflictValidator"); }
         public ISpecificValidator CreateOfficeConflictMigrationValidator() { throw Missing("OfficeConflictMigrationValidator"); }
         public ISpecificValidator CreateOfficeBitnessConflictValidator() { throw Missing("OfficeBitnessConflictValidator"); }
@@ -346,7 +416,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public IReporterProvider ReporterProvider { get { throw Missing("ReporterProvider"); } }
         public IProgramListDataFetcher GetBiMachineInventoryFetcher() { throw Missing("BiMachineInventoryFetcher"); }
         public IBaseImagesStore CreateBaseImagesStore() { throw Missing("BaseImagesStore"); }
-        public ITaskMonitor GetTaskMonitor() { throw Missing("TaskMonitor"); }
         public ICertificateWrapper CreateCertificateWrapper() { throw Missing("CertificateWrapper"); }
         public IScheduleReportStore GetScheduleReportStore() { throw Missing("ScheduleReportStore"); }
         public IProcessRunner CreateProcessRunner() { throw Missing("ProcessRunner"); }
