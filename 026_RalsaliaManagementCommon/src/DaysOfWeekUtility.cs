@@ -21,5 +21,10 @@ namespace Ralsalia.Common.Time
             DaysOfWeek days;
             return Enum.TryParse(daysOfWeek, out days) && days != 0 && (days & ~DaysOfWeek.All) == 0;
         }
+
+        public static DaysOfWeek DaysOfWeekFromString(string daysOfWeek)
+        {
+            return (DaysOfWeek)Enum.Parse(typeof(DaysOfWeek), daysOfWeek);
+        }
     }
 }
