@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.Text;
 
 using Ralsalia.Common.FileSystem;
+using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Tools.ManTools;
 
 namespace Ralsalia.Server.Tools.Database
@@ -35,7 +36,7 @@ namespace Ralsalia.Server.Tools.Database
             var devId = int.Parse(args[1]);
             var output = args[2];
 
-            var msSqlServerConnectionString = Common.Database.ServerStorageSessionFactoryProvider.GetMsSqlServerConnectionString(dbServer, MirageDb);
+            var msSqlServerConnectionString = ServerStorageSessionFactoryProvider.GetMsSqlServerConnectionString(dbServer, MirageDb);
 
             IFileSystem nasFs = new NasFileSystem(ToolsEntryPoint.ThreadPool);
 

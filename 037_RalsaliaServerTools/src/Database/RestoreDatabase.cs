@@ -42,7 +42,7 @@ namespace Ralsalia.Server.Tools.Database
         {
             // A null catalog connects without choosing a database, since the target catalog does
             // not exist until the restore creates it.
-            string connectionString = Common.Database.ServerStorageSessionFactoryProvider.GetMsSqlServerConnectionString( databaseServer, null );
+            string connectionString = ServerStorageSessionFactoryProvider.GetMsSqlServerConnectionString( databaseServer, null );
 
             using( SqlConnection sqlConnection = new SqlConnection( connectionString ) )
             {

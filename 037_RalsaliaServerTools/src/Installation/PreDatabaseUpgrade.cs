@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using Ralsalia.Common.Events;
 using Ralsalia.Server.Common.Database;
+using Ralsalia.Server.Common.MessageQueue;
 using Ralsalia.Server.Tools.Common;
 using Ralsalia.Server.Tools.Database;
 

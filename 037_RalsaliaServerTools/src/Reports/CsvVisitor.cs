@@ -71,7 +71,7 @@ namespace Ralsalia.Server.Tools.Reports
                 var size = "";
                 var signature = "";
 
-                if (node.Type == EntryType.FILE)
+                if (node.Type == EntryType.File)
                 {
                     var fileEntry = (FileEntry)node;
                     size = String.Format("{0}", fileEntry.Size);

@@ -334,7 +334,7 @@ namespace Ralsalia.Server.Tools.Reports
                 {
                     // Only files that are not deletions are visited. Directories and DELETE
                     // entries are skipped.
-                    if (node.Type == EntryType.FILE && node.Operation != ManifestOperation.DELETE)
+                    if (node.Type == EntryType.File && node.Operation != ManifestOperation.DELETE)
                         try
                         {
                             Visit(node);
