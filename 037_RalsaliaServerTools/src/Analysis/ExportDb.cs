@@ -599,12 +599,12 @@ namespace Ralsalia.Server.Tools.Analysis
                     var cont1 = ContainerTable.Values
                                 .Where(cont =>
                                        cont.Obsolete == false
-                                       && cont.PendingState == PendingState.NONE)
+                                       && cont.PendingState == PendingState.NotPending)
                                 .Where(cont => pvd1.PvdId.Equals(cont.PvdId));
 
                     if (cont1.Any())
                         pvd.MachineName = ContainerTable.Values.Where(cont => cont.Obsolete == false
-                                       && cont.PendingState == PendingState.NONE)
+                                       && cont.PendingState == PendingState.NotPending)
                                      .Where(cont => pvd1.PvdId.Equals(cont.PvdId)).First().MachineName;
                     else
                         pvd.MachineName = null;
