@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Tools.Analysis;
 using Ralsalia.Server.Tools.Debug;
 using Ralsalia.Server.Tools.LogAnalyzer;
 using Ralsalia.Server.Tools.ManifestConversion;
+using Ralsalia.Server.Tools.NewHomeServerCvdReport.Sis;
 using Xunit;
 using ExportedDbParserTool = Ralsalia.Server.Tools.ExportedDbParser.ExportedDbParser;
 using LogAnalyzerTool = Ralsalia.Server.Tools.LogAnalyzer.LogAnalyzer;
@@ -153,6 +155,34 @@ namespace Ralsalia.Server.Tools.Tests
             Assert.StartsWith("Time,", lines[0]);
             Assert.Equal("01/02/2020 11:00:00.000,7.5, ,", lines[1]);
             Assert.Equal("01/02/2020 12:00:00.000,9.5,800,", lines[2]);
+        }
+
+        [Fact]
+        public void MemorySisCountsSharedContentOnceAndSingleCvdContentApart()
+        {
+            var calc = new SignatureCalc();
+            var manifest = new Manifest();
+            DirectoryEntry dir = manifest.AddDirectoryEntry("c").AddDirectoryEntry("data");
+            FileEntry shared = dir.AddFileEntry("shared.doc");
+            shared.DataSignature = calc.CalculateSignature("shared");
+            shared.Size = 10;
+            FileEntry own = dir.AddFileEntry("own.txt");
+            own.DataSignature = calc.CalculateSignature("own");
+            own.Size = 5;
+            var sis = new MemorySis();
+
+            sis.Add(1, shared);
+            sis.Add(2, shared);
+            sis.Add(1, own);
+
+            SisStatistics stats = sis.GetStatistics();
+            Assert.Equal(3, stats.TotalEntries);
+            Assert.Equal(25, stats.TotalSize);
+            Assert.Equal(2, stats.TotalUniqueEntries);
+            Assert.Equal(15, stats.TotalUniqueSize);
+            Assert.Equal(1, stats.SingleCvdFileCount);
+            Assert.Equal(5, stats.SingleCvdFileSize);
+            Assert.Equal(2, sis.GetInstanceCount(shared.DataSignature));
         }
     }
 }
