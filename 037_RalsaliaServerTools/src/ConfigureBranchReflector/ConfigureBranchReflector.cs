@@ -108,7 +108,7 @@ namespace Ralsalia.Server.Tools.ConfigureBranchReflector
         void ParseArguments()
         {
             string arg = RemoveFirstArgument();
-            switch ( arg.ToLowerInvariant().FixScpecialCharacters() )
+            switch ( ToolsEntryPoint.FixScpecialCharacters(arg.ToLowerInvariant()) )
             {
                 case "-serveraddress":
                     globalParameters.serverAddress = RemoveFirstArgument();

@@ -375,7 +375,7 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
                 string argument = RemoveFirstArgument(argsList);
                 // Option names are matched without regard to case. A repeated option keeps its
                 // last value.
-                switch (argument.ToLowerInvariant().FixScpecialCharacters())
+                switch (ToolsEntryPoint.FixScpecialCharacters(argument.ToLowerInvariant()))
                 {
                     case "-serveraddress":
                         this.serverAddress = RemoveFirstArgument(argsList);

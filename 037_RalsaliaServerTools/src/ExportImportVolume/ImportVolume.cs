@@ -259,7 +259,7 @@ namespace Ralsalia.Server.Tools.ExportImportVolume
 		/// </summary>
 		private static PolicyIdentifier ParsePolicyId(string idStr)
 		{ 
-			if (idStr.EqualsIgnoreCase("null"))
+			if (StringUtils.EqualsIgnoreCase(idStr, "null"))
 				return null;
 
 			string[] idParts = idStr.Split(new[] { ' ', ',', '.', '(', ')' }, StringSplitOptions.RemoveEmptyEntries);

@@ -72,7 +72,7 @@ namespace Ralsalia.Server.Tools.ForceTaskRemove
             String argument = RemoveFirstArgument();
             // Option names are matched without regard to case. A repeated option keeps its last
             // value. containerIds and cvdIds are never filled by this parser.
-            switch (argument.ToLowerInvariant().FixScpecialCharacters())
+            switch (ToolsEntryPoint.FixScpecialCharacters(argument.ToLowerInvariant()))
             {
                 case "-taskid":
                     Parameters.taskId = RemoveFirstArgument();

@@ -200,7 +200,7 @@ namespace Ralsalia.Server.Tools.MassOperation
             QueryPage<ContainerInfo> page;
             do
             {
-                page = adminApi.NextContainers(ContainerType.Physical, pageProperties);
+                page = adminApi.NextContainers(ContainerType.Pending, pageProperties);
                 IList<ContainerInfo> elements = page.Elements;
                 
                 // Filter out containers that don't match the specified prefix
@@ -254,7 +254,7 @@ namespace Ralsalia.Server.Tools.MassOperation
             }
 
             pageProperties.Filter = filterExpression;
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription((ElementProperties)ManagementCvdInfoProperties.Archived,
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE,
                                                                                (archivedOnly)
                                                                                    ? QueryFilterOperator.Eq
                                                                                    : QueryFilterOperator.Neq, null));

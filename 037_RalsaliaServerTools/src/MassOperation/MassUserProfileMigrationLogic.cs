@@ -213,7 +213,7 @@ namespace Ralsalia.Server.Tools.MassOperation
             QueryPage<ContainerInfo> resultPage;
             do
             {
-                resultPage = adminApi.NextContainers(ContainerType.PENDING, props);
+                resultPage = adminApi.NextContainers(ContainerType.Pending, props);
                 IList<ContainerInfo> newContainers = resultPage.Elements;
                 foreach (ContainerInfo containerInfo in newContainers)
                 {
