@@ -143,6 +143,19 @@ namespace Ralsalia.Common
         }
 
         /// <summary>
+        /// Joins a path with any number of parts, one after the other as the two-part form does;
+        /// with no parts the path is returned as it is.
+        /// </summary>
+        public static string ConcatPath(this string path, params string[] names)
+        {
+            foreach (string name in names)
+            {
+                path = ConcatPath(path, name);
+            }
+            return path;
+        }
+
+        /// <summary>
         /// Drops the colon of a drive path, so "C:\Users\x" gives the relative path "C\Users\x";
         /// a path without a drive colon is returned as it is.
         /// </summary>
