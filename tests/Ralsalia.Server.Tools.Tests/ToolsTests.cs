@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Ralsalia.Common.Manifest;
+using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Tools.Analysis;
@@ -183,6 +184,47 @@ namespace Ralsalia.Server.Tools.Tests
             Assert.Equal(1, stats.SingleCvdFileCount);
             Assert.Equal(5, stats.SingleCvdFileSize);
             Assert.Equal(2, sis.GetInstanceCount(shared.DataSignature));
+        }
+
+        [Fact]
+        public void ExportDbJoinsTheTablesOfAnExport()
+        {
+            const string time = "01/02/2020 10:00:00";
+            const string transactionColumns = "ID, PvdId, PvdName, ActualTransferSize, EndTime, PostDedupDataSize, PostDedupFileCount, PreLzTransferSize, StartTime, TrnStatus, TotalDataSize, TotalFileCount, TrnType, ";
+            string export = string.Join(Environment.NewLine, new[]
+            {
+                "Table='ShortEventCodes', ", "ID, Value, ", "1, Started, ", "",
+                "Table='LongEventCodes', ", "ID, Value, ", "1, Upload started, ", "",
+                "Table='Volume', ", "ID, Name, ", "3, Main, ", "",
+                "Table='Pvd', ",
+                "ID, PvdFileCount, PvdByteCount, OsVersion, VolumeId, ActualBaseImageId, Laptop, UploadCounter, LastUploadTime, Reference, PendingRemoval, ",
+                "7, 100, 2000, 1, 3, 4, True, 2, " + time + ", False, False, ", "",
+                "Table='Transactions', ", transactionColumns + "BaseImageId, ",
+                "70, 7, pc7, 10, " + time + ", 20, 2, 30, " + time + ", 0, 40, 4, 5, , ", "",
+                "Table='DataTransaction', ", transactionColumns + "ReflectorActualTransferSize, BaseImageId, ",
+                "71, 7, pc7, 10, " + time + ", 20, 2, 30, " + time + ", 0, 40, 4, 5, 0, 4, ", "",
+                "Table='SubTransaction', ", transactionColumns + "TransactionId, BaseImageId, ",
+                "72, 7, pc7, 10, " + time + ", 20, 2, 30, " + time + ", 0, 40, 4, 5, 71, 4, ", "",
+                "Table='BaseImage', ", "ID, Name, ByteCount, FileCount, ", "4, Win10, 500, 50, ", "",
+                "Table='ContainerObjects', ", "ID, Characteristics, ", "9, , ", "",
+                "Table='Container', ",
+                "ID, PvdId, MachineName, UserName, Obsolete, PendingState, Rejected, ProductVersion, ContainerObjectsId, UploadTotalByteCount, UploadTotalByteDone, UploadTotalCount, UploadTotalDone, DownloadTotalByteCount, DownloadTotalByteDone, DownloadTotalCount, DownloadTotalDone, ",
+                "11, 7, OLD-PC, olduser, True, NotPending, False, 5.0, 9, 0, 0, 0, 0, 0, 0, 0, 0, ",
+                "12, 7, NEW-PC, bob, False, NotPending, False, 5.0, 9, 0, 0, 0, 0, 0, 0, 0, 0, ",
+            });
+
+            ExportDb db = ExportDb.Parse(new StringReader(export), true);
+
+            PvdEx pvd = db.PvdTable[new PvdId(7)];
+            Assert.Equal("NEW-PC", pvd.MachineName);
+            Assert.Equal("Main", pvd.Volume.Name);
+            Assert.Equal("Win10", pvd.ActualBaseImage.Name);
+            SubTransactionEx sub = db.SubTransactionTable[72];
+            Assert.Same(db.DataTransactionTable[71], sub.Transaction);
+            Assert.Same(sub, db.DataTransactionTable[71].Subtransactions.Single());
+            Assert.Same(pvd, sub.Pvd);
+            Assert.Equal(4, db.TransactionTable[new TransactionId(70)].TotalFileCount);
+            Assert.Equal("Upload started", db.LongEventCodes[1]);
         }
     }
 }
