@@ -6,6 +6,7 @@ using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Server.Common;
+using Ralsalia.Management.Common;
 using Ralsalia.Server.Tools.Analysis;
 using Ralsalia.Server.Tools.Debug;
 using Ralsalia.Server.Tools.LogAnalyzer;
@@ -14,6 +15,7 @@ using Ralsalia.Server.Tools.NewHomeServerCvdReport.Sis;
 using Xunit;
 using ExportedDbParserTool = Ralsalia.Server.Tools.ExportedDbParser.ExportedDbParser;
 using LogAnalyzerTool = Ralsalia.Server.Tools.LogAnalyzer.LogAnalyzer;
+using AddToCollectionTool = Ralsalia.Server.Tools.AddToCollection.AddToCollection;
 
 namespace Ralsalia.Server.Tools.Tests
 {
@@ -225,6 +227,28 @@ namespace Ralsalia.Server.Tools.Tests
             Assert.Same(pvd, sub.Pvd);
             Assert.Equal(4, db.TransactionTable[new TransactionId(70)].TotalFileCount);
             Assert.Equal("Upload started", db.LongEventCodes[1]);
+        }
+
+        [Fact]
+        public void AddToCollectionCreatesTheCollectionAndAddsTheListedCvdsOnce()
+        {
+            string list = Path.Combine(dir, "cvds.csv");
+            File.WriteAllLines(list, new[] { "# cvd name, note", "pc1, first", "", "pc2", "pc1, again" });
+            using (var service = new ManagementService())
+            {
+                foreach (var name in new[] { "pc1", "pc2", "pc3" })
+                {
+                    service.Cvds.Add(new ManagementCvdInfo { Name = name, PvdId = new PvdId(service.Cvds.Count + 1) });
+                }
+
+                int result = -1;
+                Output(() => result = AddToCollectionTool.Main(new[] { "localhost", "migrated", list }));
+
+                Assert.Equal(0, result);
+                CollectionInfo collection = service.Collections.Single();
+                Assert.Equal("migrated", collection.Name);
+                Assert.Equal(new long[] { 1, 2 }, service.CollectionCvds[collection.CollectionId.Id]);
+            }
         }
     }
 }

@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ServiceModel;
+using Ralsalia.Common;
+using Ralsalia.Common.Filter;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Management.Common;
+
+namespace Ralsalia.Server.Tools.Tests
+{
+    // The part of the admin contract that the tested tools call, under the name and namespace of
+    // the real contract, so the 026 proxy talks to it unchanged.
+    [ServiceContract(Namespace = "http://Ralsalia.Config", Name = "IAdminApi")]
+    public interface IAdminApiPart
+    {
+        [OperationContract]
+        QueryPage<ManagementCvdInfo> NextPvds(PageProperties pageProperties);
+
+        [OperationContract]
+        QueryPage<CollectionInfo> NextCollections(PageProperties pageProperties);
+
+        [OperationContract]
+        CollectionId AddCollection(string name, string description, FilterExpression filter);
+
+        [OperationContract]
+        void AddCvdsToCollection(CollectionId collectionId, IList<PvdId> pvds);
+    }
+
+    /// <summary>
+    /// The management server's side of the calls, on this machine's management port: it answers
+    /// from the CVDs and collections it holds and keeps what it was asked to change.
+    /// </summary>
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+    public class ManagementService : IAdminApiPart, IDisposable
+    {
+        public readonly List<ManagementCvdInfo> Cvds = new List<ManagementCvdInfo>();
+        public readonly List<CollectionInfo> Collections = new List<CollectionInfo>();
+        public readonly Dictionary<int, List<long>> CollectionCvds = new Dictionary<int, List<long>>();
+        private readonly ServiceHost host;
+
+        public ManagementService()
+        {
+            host = new ServiceHost(this);
+            host.AddServiceEndpoint(typeof(IAdminApiPart), new BasicHttpBinding(), "http://localhost:" + NetUtils.MgmtDefaultPort + NetUtils.MgmtLocation);
+            host.Open();
+        }
+
+        public QueryPage<ManagementCvdInfo> NextPvds(PageProperties pageProperties)
+        {
+            return Page(Cvds, pageProperties);
+        }
+
+        public QueryPage<CollectionInfo> NextCollections(PageProperties pageProperties)
+        {
+            return Page(Collections, pageProperties);
+        }
+
+        public CollectionId AddCollection(string name, string description, FilterExpression filter)
+        {
+            var collection = new CollectionInfo { CollectionId = new CollectionId { Id = Collections.Count + 1 }, Name = name };
+            Collections.Add(collection);
+            return collection.CollectionId;
+        }
+
+        public void AddCvdsToCollection(CollectionId collectionId, IList<PvdId> pvds)
+        {
+            if (!CollectionCvds.ContainsKey(collectionId.Id))
+            {
+                CollectionCvds[collectionId.Id] = new List<long>();
+            }
+            CollectionCvds[collectionId.Id].AddRange(pvds.Select(pvd => pvd.Id));
+        }
+
+        private static QueryPage<T> Page<T>(List<T> all, PageProperties pageProperties)
+        {
+            int pageCount = Math.Max(1, (all.Count + pageProperties.PageSize - 1) / pageProperties.PageSize);
+            var elements = all.Skip((pageProperties.PageIndex - 1) * pageProperties.PageSize).Take(pageProperties.PageSize).ToList();
+            return new QueryPage<T>(elements, pageCount, pageProperties.PageIndex, all.Count, pageProperties.PageIndex < pageCount);
+        }
+
+        public void Dispose()
+        {
+            host.Close();
+        }
+    }
+}
