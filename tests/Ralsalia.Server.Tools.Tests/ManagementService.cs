@@ -25,6 +25,12 @@ namespace Ralsalia.Server.Tools.Tests
 
         [OperationContract]
         void AddCvdsToCollection(CollectionId collectionId, IList<PvdId> pvds);
+
+        [OperationContract]
+        string GetBandwidthLimitingConfig();
+
+        [OperationContract]
+        void UpdateSubnetBandwidthLimits(IList<SubnetBandwidthLimitInfo> limits);
     }
 
     /// <summary>
@@ -37,6 +43,8 @@ namespace Ralsalia.Server.Tools.Tests
         public readonly List<ManagementCvdInfo> Cvds = new List<ManagementCvdInfo>();
         public readonly List<CollectionInfo> Collections = new List<CollectionInfo>();
         public readonly Dictionary<int, List<long>> CollectionCvds = new Dictionary<int, List<long>>();
+        public string BandwidthLimitingConfig;
+        public IList<SubnetBandwidthLimitInfo> BandwidthLimits;
         private readonly ServiceHost host;
 
         public ManagementService()
@@ -70,6 +78,16 @@ namespace Ralsalia.Server.Tools.Tests
                 CollectionCvds[collectionId.Id] = new List<long>();
             }
             CollectionCvds[collectionId.Id].AddRange(pvds.Select(pvd => pvd.Id));
+        }
+
+        public string GetBandwidthLimitingConfig()
+        {
+            return BandwidthLimitingConfig;
+        }
+
+        public void UpdateSubnetBandwidthLimits(IList<SubnetBandwidthLimitInfo> limits)
+        {
+            BandwidthLimits = limits;
         }
 
         private static QueryPage<T> Page<T>(List<T> all, PageProperties pageProperties)

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Server.Common;
 using Ralsalia.Management.Common;
@@ -16,6 +17,7 @@ using Xunit;
 using ExportedDbParserTool = Ralsalia.Server.Tools.ExportedDbParser.ExportedDbParser;
 using LogAnalyzerTool = Ralsalia.Server.Tools.LogAnalyzer.LogAnalyzer;
 using AddToCollectionTool = Ralsalia.Server.Tools.AddToCollection.AddToCollection;
+using Ralsalia.Server.Tools.BandwidthLimitingSettingsExport;
 
 namespace Ralsalia.Server.Tools.Tests
 {
@@ -248,6 +250,25 @@ namespace Ralsalia.Server.Tools.Tests
                 CollectionInfo collection = service.Collections.Single();
                 Assert.Equal("migrated", collection.Name);
                 Assert.Equal(new long[] { 1, 2 }, service.CollectionCvds[collection.CollectionId.Id]);
+            }
+        }
+
+        [Fact]
+        public void ImportBandwidthLimitingSettingsMergesTheFileOverTheServersLimits()
+        {
+            Func<string, string, string, string> limit = (subnet, download, days) => string.Format(
+                "<Limit SubnetMaskV4=\"{0}\" Site=\"\" DownloadLimit=\"{1}\" StartTime=\"08:00\" EndTime=\"17:00\" DaysOfWeek=\"{2}\" />",
+                NetUtils.CreateSubnetMaskV4(subnet), download, days);
+            string file = Path.Combine(dir, "bandwidth.xml");
+            File.WriteAllText(file, "<BandwidthLimits>" + limit("10.1.0.0/16", "100", "Mon, Tue") + "</BandwidthLimits>");
+            using (var service = new ManagementService())
+            {
+                service.BandwidthLimitingConfig = "<BandwidthLimits>" + limit("10.1.0.0/16", "5", "Sun") + limit("10.2.0.0/16", "7", "Sat") + "</BandwidthLimits>";
+
+                Output(() => ImportBandwidthLimitingSettings.Main(new[] { "-mergeContent", "-settingsFile", file, "-MirageMgmtIp", "localhost", "propagateExcpetions" }));
+
+                Assert.Equal(new[] { "10.1.0.0/16 100 Mon, Tue", "10.2.0.0/16 7 Sat" },
+                    service.BandwidthLimits.Select(l => l.SubnetMaskV4 + " " + l.DownloadLimit + " " + l.DaysOfWeek));
             }
         }
     }
