@@ -30,6 +30,9 @@ namespace Ralsalia.Server.Tools.Tests
         string GetBandwidthLimitingConfig();
 
         [OperationContract]
+        IList<ValidationProblem> SetConfigParams(Dictionary<string, string> configParams);
+
+        [OperationContract]
         void UpdateSubnetBandwidthLimits(IList<SubnetBandwidthLimitInfo> limits);
     }
 
@@ -45,6 +48,7 @@ namespace Ralsalia.Server.Tools.Tests
         public readonly Dictionary<int, List<long>> CollectionCvds = new Dictionary<int, List<long>>();
         public string BandwidthLimitingConfig;
         public IList<SubnetBandwidthLimitInfo> BandwidthLimits;
+        public Dictionary<string, string> ConfigParams;
         private readonly ServiceHost host;
 
         public ManagementService()
@@ -88,6 +92,12 @@ namespace Ralsalia.Server.Tools.Tests
         public void UpdateSubnetBandwidthLimits(IList<SubnetBandwidthLimitInfo> limits)
         {
             BandwidthLimits = limits;
+        }
+
+        public IList<ValidationProblem> SetConfigParams(Dictionary<string, string> configParams)
+        {
+            ConfigParams = configParams;
+            return new List<ValidationProblem>();
         }
 
         private static QueryPage<T> Page<T>(List<T> all, PageProperties pageProperties)

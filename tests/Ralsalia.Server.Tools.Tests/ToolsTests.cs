@@ -18,6 +18,7 @@ using ExportedDbParserTool = Ralsalia.Server.Tools.ExportedDbParser.ExportedDbPa
 using LogAnalyzerTool = Ralsalia.Server.Tools.LogAnalyzer.LogAnalyzer;
 using AddToCollectionTool = Ralsalia.Server.Tools.AddToCollection.AddToCollection;
 using Ralsalia.Server.Tools.BandwidthLimitingSettingsExport;
+using Ralsalia.Server.Tools.CommonServerSettingsExport;
 
 namespace Ralsalia.Server.Tools.Tests
 {
@@ -269,6 +270,19 @@ namespace Ralsalia.Server.Tools.Tests
 
                 Assert.Equal(new[] { "10.1.0.0/16 100 Mon, Tue", "10.2.0.0/16 7 Sat" },
                     service.BandwidthLimits.Select(l => l.SubnetMaskV4 + " " + l.DownloadLimit + " " + l.DaysOfWeek));
+            }
+        }
+
+        [Fact]
+        public void ImportCommonServerConfigSetsTheFilesValuesExceptTheSkippedOnes()
+        {
+            string file = Path.Combine(dir, "config.xml");
+            File.WriteAllText(file, "<Config><ConfigItem systemVersion=\"9\" serverDir=\"D:\\server\" uploadFileThreshold=\"5\" maxConnections=\"10\" /></Config>");
+            using (var service = new ManagementService())
+            {
+                Output(() => ImportCommonServerConfig.Main(new[] { "-MirageMgmtIp", "localhost", "-inputXmlPath", file, "-OverwriteKeys", "serverDir", "-SkipKeys", "maxConnections", "propagateExcpetions" }));
+
+                Assert.Equal(new[] { "serverDir=D:\\server", "uploadFileThreshold=5" }, service.ConfigParams.OrderBy(p => p.Key).Select(p => p.Key + "=" + p.Value));
             }
         }
     }
