@@ -64,6 +64,20 @@ namespace Ralsalia.Common
     public static class Constants
     {
         /// <summary>
+        /// The server's archive layers while the configuration sets none: hourly, daily, weekly
+        /// and monthly archives (durations in seconds), keeping no snapshots until the
+        /// administrator sets how many.
+        /// </summary>
+        public const long DefaultServerArchiveDurationInSecLayer1 = 3600;
+        public const long DefaultServerArchiveDurationInSecLayer2 = 86400;
+        public const long DefaultServerArchiveDurationInSecLayer3 = 604800;
+        public const long DefaultServerArchiveDurationInSecLayer4 = 2592000;
+        public const int DefaultServerMaxArchivesLayer1 = 0;
+        public const int DefaultServerMaxArchivesLayer2 = 0;
+        public const int DefaultServerMaxArchivesLayer3 = 0;
+        public const int DefaultServerMaxArchivesLayer4 = 0;
+
+        /// <summary>
         /// The earliest date a SQL Server datetime column holds.
         /// </summary>
         public static readonly System.DateTime MinimumSqlDate = new System.DateTime(1753, 1, 1);
