@@ -3,13 +3,16 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Moq;
 using Ralsalia.Agent.Tests;
 using Ralsalia.Common;
+using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Server.Common.BackRunner;
 using Ralsalia.Server.Common.BackRunner.Scanners;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Common.FileSystem.Flattening;
 using Xunit;
 
@@ -21,13 +24,22 @@ namespace Ralsalia.Server.Common.Tests
     public class LayeredFileSystemTests : IDisposable
     {
         /// <summary>
-        /// The disk file system under a folder of its own, listing folder contents as flattening reads them.
+        /// The disk file system under a folder of its own, listing folder contents as flattening reads them
+        /// and, as the volume's native file system does, taking a recursive delete of a missing folder as done.
         /// </summary>
         private class ListingFileSystem : MountedFileSystem
         {
             public ListingFileSystem(IFileSystem fileSystem)
                 : base(fileSystem, "volume")
             {
+            }
+
+            public override void DeleteDir(FileProperties properties, bool recursive)
+            {
+                if (!recursive || IsDir(properties.path))
+                {
+                    base.DeleteDir(properties, recursive);
+                }
             }
 
             public override IEnumerable<FileEntryInfo> EnumerateDirectoryContents(string dirPath)
@@ -61,7 +73,12 @@ namespace Ralsalia.Server.Common.Tests
 
         private string Read(string path)
         {
-            using (IFileStream stream = cvd.GetLayeredFileOpener().OpenFileRead(FileProperties.DiskOnly(path)))
+            return Read(cvd.GetLayeredFileOpener(), path);
+        }
+
+        private static string Read(IFileOpener opener, string path)
+        {
+            using (IFileStream stream = opener.OpenFileRead(FileProperties.DiskOnly(path)))
             {
                 if (stream == null)
                 {
@@ -136,6 +153,29 @@ namespace Ralsalia.Server.Common.Tests
             scanner().Scan(null, new DummyQueueStatus());
 
             Assert.Equal(new[] { true, false }, results);
+        }
+
+        [Fact]
+        public void AnArchiveShowsTheCvdAsItWasWhenItWasMarked()
+        {
+            var config = new Mock<IConfigEnvironment>();
+            config.Setup(c => c.GetConfigBool(It.IsAny<string>(), It.IsAny<bool>())).Returns((string key, bool value) => value);
+            config.Setup(c => c.GetConfigNumericLong(It.IsAny<string>(), It.IsAny<long>())).Returns((string key, long value) => value);
+            config.Setup(c => c.GetConfigNumericUint(It.IsAny<string>(), It.IsAny<uint>())).Returns((string key, uint value) => value);
+            config.Setup(c => c.GetConfigNumericUint(ConfigParameter.ArchiveMaxSnapshotsLayer1, It.IsAny<uint>())).Returns(2u);
+            var archive = new ArchiveInfo(new ImageVersion(1, 0), DateTime.UtcNow);
+            Stage(@"C\a.txt", "a0");
+            cvd.CommitWithoutArchiving(new ImageVersion(1, 0));
+            Assert.True(cvd.MarkAsArchive(archive, config.Object));
+            Stage(@"C\a.txt", "a1");
+            Stage(@"C\b.txt", "b1");
+            cvd.CommitWithoutArchiving(new ImageVersion(1, 1));
+
+            IFileOpener archived = cvd.GetArchiveOpener(cvd.GetArchivedVersions().Single());
+
+            Assert.Equal("a0", Read(archived, @"C\a.txt"));
+            Assert.Null(Read(archived, @"C\b.txt"));
+            Assert.Equal("a1", Read(@"C\a.txt"));
         }
     }
 }
