@@ -2,15 +2,23 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Ralsalia.Common.Manifest;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Server.Common;
+using Ralsalia.Management.Common;
 using Ralsalia.Server.Tools.Analysis;
 using Ralsalia.Server.Tools.Debug;
 using Ralsalia.Server.Tools.LogAnalyzer;
 using Ralsalia.Server.Tools.ManifestConversion;
+using Ralsalia.Server.Tools.NewHomeServerCvdReport.Sis;
 using Xunit;
 using ExportedDbParserTool = Ralsalia.Server.Tools.ExportedDbParser.ExportedDbParser;
 using LogAnalyzerTool = Ralsalia.Server.Tools.LogAnalyzer.LogAnalyzer;
+using AddToCollectionTool = Ralsalia.Server.Tools.AddToCollection.AddToCollection;
+using Ralsalia.Server.Tools.BandwidthLimitingSettingsExport;
+using Ralsalia.Server.Tools.CommonServerSettingsExport;
 
 namespace Ralsalia.Server.Tools.Tests
 {
@@ -153,6 +161,129 @@ namespace Ralsalia.Server.Tools.Tests
             Assert.StartsWith("Time,", lines[0]);
             Assert.Equal("01/02/2020 11:00:00.000,7.5, ,", lines[1]);
             Assert.Equal("01/02/2020 12:00:00.000,9.5,800,", lines[2]);
+        }
+
+        [Fact]
+        public void MemorySisCountsSharedContentOnceAndSingleCvdContentApart()
+        {
+            var calc = new SignatureCalc();
+            var manifest = new Manifest();
+            DirectoryEntry dir = manifest.AddDirectoryEntry("c").AddDirectoryEntry("data");
+            FileEntry shared = dir.AddFileEntry("shared.doc");
+            shared.DataSignature = calc.CalculateSignature("shared");
+            shared.Size = 10;
+            FileEntry own = dir.AddFileEntry("own.txt");
+            own.DataSignature = calc.CalculateSignature("own");
+            own.Size = 5;
+            var sis = new MemorySis();
+
+            sis.Add(1, shared);
+            sis.Add(2, shared);
+            sis.Add(1, own);
+
+            SisStatistics stats = sis.GetStatistics();
+            Assert.Equal(3, stats.TotalEntries);
+            Assert.Equal(25, stats.TotalSize);
+            Assert.Equal(2, stats.TotalUniqueEntries);
+            Assert.Equal(15, stats.TotalUniqueSize);
+            Assert.Equal(1, stats.SingleCvdFileCount);
+            Assert.Equal(5, stats.SingleCvdFileSize);
+            Assert.Equal(2, sis.GetInstanceCount(shared.DataSignature));
+        }
+
+        [Fact]
+        public void ExportDbJoinsTheTablesOfAnExport()
+        {
+            const string time = "01/02/2020 10:00:00";
+            const string transactionColumns = "ID, PvdId, PvdName, ActualTransferSize, EndTime, PostDedupDataSize, PostDedupFileCount, PreLzTransferSize, StartTime, TrnStatus, TotalDataSize, TotalFileCount, TrnType, ";
+            string export = string.Join(Environment.NewLine, new[]
+            {
+                "Table='ShortEventCodes', ", "ID, Value, ", "1, Started, ", "",
+                "Table='LongEventCodes', ", "ID, Value, ", "1, Upload started, ", "",
+                "Table='Volume', ", "ID, Name, ", "3, Main, ", "",
+                "Table='Pvd', ",
+                "ID, PvdFileCount, PvdByteCount, OsVersion, VolumeId, ActualBaseImageId, Laptop, UploadCounter, LastUploadTime, Reference, PendingRemoval, ",
+                "7, 100, 2000, 1, 3, 4, True, 2, " + time + ", False, False, ", "",
+                "Table='Transactions', ", transactionColumns + "BaseImageId, ",
+                "70, 7, pc7, 10, " + time + ", 20, 2, 30, " + time + ", 0, 40, 4, 5, , ", "",
+                "Table='DataTransaction', ", transactionColumns + "ReflectorActualTransferSize, BaseImageId, ",
+                "71, 7, pc7, 10, " + time + ", 20, 2, 30, " + time + ", 0, 40, 4, 5, 0, 4, ", "",
+                "Table='SubTransaction', ", transactionColumns + "TransactionId, BaseImageId, ",
+                "72, 7, pc7, 10, " + time + ", 20, 2, 30, " + time + ", 0, 40, 4, 5, 71, 4, ", "",
+                "Table='BaseImage', ", "ID, Name, ByteCount, FileCount, ", "4, Win10, 500, 50, ", "",
+                "Table='ContainerObjects', ", "ID, Characteristics, ", "9, , ", "",
+                "Table='Container', ",
+                "ID, PvdId, MachineName, UserName, Obsolete, PendingState, Rejected, ProductVersion, ContainerObjectsId, UploadTotalByteCount, UploadTotalByteDone, UploadTotalCount, UploadTotalDone, DownloadTotalByteCount, DownloadTotalByteDone, DownloadTotalCount, DownloadTotalDone, ",
+                "11, 7, OLD-PC, olduser, True, NotPending, False, 5.0, 9, 0, 0, 0, 0, 0, 0, 0, 0, ",
+                "12, 7, NEW-PC, bob, False, NotPending, False, 5.0, 9, 0, 0, 0, 0, 0, 0, 0, 0, ",
+            });
+
+            ExportDb db = ExportDb.Parse(new StringReader(export), true);
+
+            PvdEx pvd = db.PvdTable[new PvdId(7)];
+            Assert.Equal("NEW-PC", pvd.MachineName);
+            Assert.Equal("Main", pvd.Volume.Name);
+            Assert.Equal("Win10", pvd.ActualBaseImage.Name);
+            SubTransactionEx sub = db.SubTransactionTable[72];
+            Assert.Same(db.DataTransactionTable[71], sub.Transaction);
+            Assert.Same(sub, db.DataTransactionTable[71].Subtransactions.Single());
+            Assert.Same(pvd, sub.Pvd);
+            Assert.Equal(4, db.TransactionTable[new TransactionId(70)].TotalFileCount);
+            Assert.Equal("Upload started", db.LongEventCodes[1]);
+        }
+
+        [Fact]
+        public void AddToCollectionCreatesTheCollectionAndAddsTheListedCvdsOnce()
+        {
+            string list = Path.Combine(dir, "cvds.csv");
+            File.WriteAllLines(list, new[] { "# cvd name, note", "pc1, first", "", "pc2", "pc1, again" });
+            using (var service = new ManagementService())
+            {
+                foreach (var name in new[] { "pc1", "pc2", "pc3" })
+                {
+                    service.Cvds.Add(new ManagementCvdInfo { Name = name, PvdId = new PvdId(service.Cvds.Count + 1) });
+                }
+
+                int result = -1;
+                Output(() => result = AddToCollectionTool.Main(new[] { "localhost", "migrated", list }));
+
+                Assert.Equal(0, result);
+                CollectionInfo collection = service.Collections.Single();
+                Assert.Equal("migrated", collection.Name);
+                Assert.Equal(new long[] { 1, 2 }, service.CollectionCvds[collection.CollectionId.Id]);
+            }
+        }
+
+        [Fact]
+        public void ImportBandwidthLimitingSettingsMergesTheFileOverTheServersLimits()
+        {
+            Func<string, string, string, string> limit = (subnet, download, days) => string.Format(
+                "<Limit SubnetMaskV4=\"{0}\" Site=\"\" DownloadLimit=\"{1}\" StartTime=\"08:00\" EndTime=\"17:00\" DaysOfWeek=\"{2}\" />",
+                NetUtils.CreateSubnetMaskV4(subnet), download, days);
+            string file = Path.Combine(dir, "bandwidth.xml");
+            File.WriteAllText(file, "<BandwidthLimits>" + limit("10.1.0.0/16", "100", "Mon, Tue") + "</BandwidthLimits>");
+            using (var service = new ManagementService())
+            {
+                service.BandwidthLimitingConfig = "<BandwidthLimits>" + limit("10.1.0.0/16", "5", "Sun") + limit("10.2.0.0/16", "7", "Sat") + "</BandwidthLimits>";
+
+                Output(() => ImportBandwidthLimitingSettings.Main(new[] { "-mergeContent", "-settingsFile", file, "-MirageMgmtIp", "localhost", "propagateExcpetions" }));
+
+                Assert.Equal(new[] { "10.1.0.0/16 100 Mon, Tue", "10.2.0.0/16 7 Sat" },
+                    service.BandwidthLimits.Select(l => l.SubnetMaskV4 + " " + l.DownloadLimit + " " + l.DaysOfWeek));
+            }
+        }
+
+        [Fact]
+        public void ImportCommonServerConfigSetsTheFilesValuesExceptTheSkippedOnes()
+        {
+            string file = Path.Combine(dir, "config.xml");
+            File.WriteAllText(file, "<Config><ConfigItem systemVersion=\"9\" serverDir=\"D:\\server\" uploadFileThreshold=\"5\" maxConnections=\"10\" /></Config>");
+            using (var service = new ManagementService())
+            {
+                Output(() => ImportCommonServerConfig.Main(new[] { "-MirageMgmtIp", "localhost", "-inputXmlPath", file, "-OverwriteKeys", "serverDir", "-SkipKeys", "maxConnections", "propagateExcpetions" }));
+
+                Assert.Equal(new[] { "serverDir=D:\\server", "uploadFileThreshold=5" }, service.ConfigParams.OrderBy(p => p.Key).Select(p => p.Key + "=" + p.Value));
+            }
         }
     }
 }
