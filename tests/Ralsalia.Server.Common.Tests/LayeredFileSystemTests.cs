@@ -71,6 +71,19 @@ namespace Ralsalia.Server.Common.Tests
             }
         }
 
+        /// <summary>
+        /// The archive settings' defaults, but with two hourly archives kept.
+        /// </summary>
+        private static IConfigEnvironment KeepingTwoHourlyArchives()
+        {
+            var config = new Mock<IConfigEnvironment>();
+            config.Setup(c => c.GetConfigBool(It.IsAny<string>(), It.IsAny<bool>())).Returns((string key, bool value) => value);
+            config.Setup(c => c.GetConfigNumericLong(It.IsAny<string>(), It.IsAny<long>())).Returns((string key, long value) => value);
+            config.Setup(c => c.GetConfigNumericUint(It.IsAny<string>(), It.IsAny<uint>())).Returns((string key, uint value) => value);
+            config.Setup(c => c.GetConfigNumericUint(ConfigParameter.ArchiveMaxSnapshotsLayer1, It.IsAny<uint>())).Returns(2u);
+            return config.Object;
+        }
+
         private string Read(string path)
         {
             return Read(cvd.GetLayeredFileOpener(), path);
@@ -158,15 +171,9 @@ namespace Ralsalia.Server.Common.Tests
         [Fact]
         public void AnArchiveShowsTheCvdAsItWasWhenItWasMarked()
         {
-            var config = new Mock<IConfigEnvironment>();
-            config.Setup(c => c.GetConfigBool(It.IsAny<string>(), It.IsAny<bool>())).Returns((string key, bool value) => value);
-            config.Setup(c => c.GetConfigNumericLong(It.IsAny<string>(), It.IsAny<long>())).Returns((string key, long value) => value);
-            config.Setup(c => c.GetConfigNumericUint(It.IsAny<string>(), It.IsAny<uint>())).Returns((string key, uint value) => value);
-            config.Setup(c => c.GetConfigNumericUint(ConfigParameter.ArchiveMaxSnapshotsLayer1, It.IsAny<uint>())).Returns(2u);
-            var archive = new ArchiveInfo(new ImageVersion(1, 0), DateTime.UtcNow);
             Stage(@"C\a.txt", "a0");
             cvd.CommitWithoutArchiving(new ImageVersion(1, 0));
-            Assert.True(cvd.MarkAsArchive(archive, config.Object));
+            Assert.True(cvd.MarkAsArchive(new ArchiveInfo(new ImageVersion(1, 0), DateTime.UtcNow), KeepingTwoHourlyArchives()));
             Stage(@"C\a.txt", "a1");
             Stage(@"C\b.txt", "b1");
             cvd.CommitWithoutArchiving(new ImageVersion(1, 1));
@@ -176,6 +183,29 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Equal("a0", Read(archived, @"C\a.txt"));
             Assert.Null(Read(archived, @"C\b.txt"));
             Assert.Equal("a1", Read(@"C\a.txt"));
+        }
+
+        [Fact]
+        public void ADeletionFlattenedAboveAnArchiveStillHidesTheArchivedFile()
+        {
+            Stage(@"C\a.txt", "a0");
+            cvd.CommitWithoutArchiving(new ImageVersion(1, 0));
+            cvd.MarkAsArchive(new ArchiveInfo(new ImageVersion(1, 0), DateTime.UtcNow), KeepingTwoHourlyArchives());
+            Stage(@"C\b.txt", "b1");
+            cvd.CommitWithoutArchiving(new ImageVersion(1, 1));
+            using (IDeleteMarker marker = cvd.CreateDeleteMarker())
+            {
+                marker.MarkFileForDeletion(@"C\a.txt");
+                marker.MarkFinalize();
+            }
+            cvd.CommitWithoutArchiving(new ImageVersion(1, 2));
+
+            cvd.Flatten(new DummyQueueStatus(), null);
+
+            Assert.True(cvd.IsFlattenCompleted());
+            Assert.Null(Read(@"C\a.txt"));
+            Assert.Equal("b1", Read(@"C\b.txt"));
+            Assert.Equal("a0", Read(cvd.GetArchiveOpener(cvd.GetArchivedVersions().Single()), @"C\a.txt"));
         }
     }
 }
