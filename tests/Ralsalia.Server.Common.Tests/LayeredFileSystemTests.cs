@@ -7,11 +7,13 @@ using Moq;
 using Ralsalia.Agent.Tests;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
+using Ralsalia.Common.Dedup;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Server.Common.BackRunner;
 using Ralsalia.Server.Common.BackRunner.Scanners;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Signatures;
 using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Common.FileSystem.Flattening;
 using Xunit;
@@ -206,6 +208,27 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Null(Read(@"C\a.txt"));
             Assert.Equal("b1", Read(@"C\b.txt"));
             Assert.Equal("a0", Read(cvd.GetArchiveOpener(cvd.GetArchivedVersions().Single()), @"C\a.txt"));
+        }
+
+        [Fact]
+        public void AnUploadNeedsAFileOnlyWhenTheCvdDoesNotHoldItsDataAndTakesKnownDataFromTheIndex()
+        {
+            var held = new Signature(1, 1);
+            var index = new Mock<IDedupIndex>();
+            index.Setup(i => i.GetDedupIndexFileInfo(It.Is<FileProperties>(p => p.path == @"CVDs\7\0\C\a.txt"))).Returns(new DedupIndexFileInfo(held, 2));
+            index.Setup(i => i.CreateCopy(It.IsAny<Signature>(), It.IsAny<string>(), null, 0, null)).Returns(CreationResult.Copied);
+            IFlatteningFileSystem indexed = CvdAccessor.CreateMachineFileSystem(null, new PvdId(7), new ListingFileSystem(disk), index.Object);
+            using (IFileStream stream = indexed.GetTempFileSystem().CreateFile(FileProperties.DiskOnly(@"C\a.txt")))
+            {
+            }
+            indexed.CommitWithoutArchiving(new ImageVersion(1, 0));
+            IStagingArea staging = indexed.GetStagingArea();
+
+            Assert.False(staging.NeedsFileData(@"C:\a.txt", held, 2));
+            Assert.True(staging.NeedsFileData(@"C:\a.txt", new Signature(2, 2), 2));
+            Assert.True(staging.NeedsFileData(@"C:\b.txt", held, 2));
+            Assert.Equal(CreationResult.Copied, staging.PreserveData(@"C:\b.txt", held));
+            index.Verify(i => i.CreateCopy(held, @"CVDs\7\tmp\C\b.txt", null, 0, null));
         }
     }
 }
