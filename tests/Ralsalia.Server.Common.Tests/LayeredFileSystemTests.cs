@@ -3,13 +3,18 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Moq;
 using Ralsalia.Agent.Tests;
 using Ralsalia.Common;
+using Ralsalia.Common.ConfigEnvironments;
+using Ralsalia.Common.Dedup;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Server.Common.BackRunner;
 using Ralsalia.Server.Common.BackRunner.Scanners;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Signatures;
+using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Common.FileSystem.Flattening;
 using Xunit;
 
@@ -21,13 +26,22 @@ namespace Ralsalia.Server.Common.Tests
     public class LayeredFileSystemTests : IDisposable
     {
         /// <summary>
-        /// The disk file system under a folder of its own, listing folder contents as flattening reads them.
+        /// The disk file system under a folder of its own, listing folder contents as flattening reads them
+        /// and, as the volume's native file system does, taking a recursive delete of a missing folder as done.
         /// </summary>
         private class ListingFileSystem : MountedFileSystem
         {
             public ListingFileSystem(IFileSystem fileSystem)
                 : base(fileSystem, "volume")
             {
+            }
+
+            public override void DeleteDir(FileProperties properties, bool recursive)
+            {
+                if (!recursive || IsDir(properties.path))
+                {
+                    base.DeleteDir(properties, recursive);
+                }
             }
 
             public override IEnumerable<FileEntryInfo> EnumerateDirectoryContents(string dirPath)
@@ -59,9 +73,27 @@ namespace Ralsalia.Server.Common.Tests
             }
         }
 
+        /// <summary>
+        /// The archive settings' defaults, but with two hourly archives kept.
+        /// </summary>
+        private static IConfigEnvironment KeepingTwoHourlyArchives()
+        {
+            var config = new Mock<IConfigEnvironment>();
+            config.Setup(c => c.GetConfigBool(It.IsAny<string>(), It.IsAny<bool>())).Returns((string key, bool value) => value);
+            config.Setup(c => c.GetConfigNumericLong(It.IsAny<string>(), It.IsAny<long>())).Returns((string key, long value) => value);
+            config.Setup(c => c.GetConfigNumericUint(It.IsAny<string>(), It.IsAny<uint>())).Returns((string key, uint value) => value);
+            config.Setup(c => c.GetConfigNumericUint(ConfigParameter.ArchiveMaxSnapshotsLayer1, It.IsAny<uint>())).Returns(2u);
+            return config.Object;
+        }
+
         private string Read(string path)
         {
-            using (IFileStream stream = cvd.GetLayeredFileOpener().OpenFileRead(FileProperties.DiskOnly(path)))
+            return Read(cvd.GetLayeredFileOpener(), path);
+        }
+
+        private static string Read(IFileOpener opener, string path)
+        {
+            using (IFileStream stream = opener.OpenFileRead(FileProperties.DiskOnly(path)))
             {
                 if (stream == null)
                 {
@@ -136,6 +168,67 @@ namespace Ralsalia.Server.Common.Tests
             scanner().Scan(null, new DummyQueueStatus());
 
             Assert.Equal(new[] { true, false }, results);
+        }
+
+        [Fact]
+        public void AnArchiveShowsTheCvdAsItWasWhenItWasMarked()
+        {
+            Stage(@"C\a.txt", "a0");
+            cvd.CommitWithoutArchiving(new ImageVersion(1, 0));
+            Assert.True(cvd.MarkAsArchive(new ArchiveInfo(new ImageVersion(1, 0), DateTime.UtcNow), KeepingTwoHourlyArchives()));
+            Stage(@"C\a.txt", "a1");
+            Stage(@"C\b.txt", "b1");
+            cvd.CommitWithoutArchiving(new ImageVersion(1, 1));
+
+            IFileOpener archived = cvd.GetArchiveOpener(cvd.GetArchivedVersions().Single());
+
+            Assert.Equal("a0", Read(archived, @"C\a.txt"));
+            Assert.Null(Read(archived, @"C\b.txt"));
+            Assert.Equal("a1", Read(@"C\a.txt"));
+        }
+
+        [Fact]
+        public void ADeletionFlattenedAboveAnArchiveStillHidesTheArchivedFile()
+        {
+            Stage(@"C\a.txt", "a0");
+            cvd.CommitWithoutArchiving(new ImageVersion(1, 0));
+            cvd.MarkAsArchive(new ArchiveInfo(new ImageVersion(1, 0), DateTime.UtcNow), KeepingTwoHourlyArchives());
+            Stage(@"C\b.txt", "b1");
+            cvd.CommitWithoutArchiving(new ImageVersion(1, 1));
+            using (IDeleteMarker marker = cvd.CreateDeleteMarker())
+            {
+                marker.MarkFileForDeletion(@"C\a.txt");
+                marker.MarkFinalize();
+            }
+            cvd.CommitWithoutArchiving(new ImageVersion(1, 2));
+
+            cvd.Flatten(new DummyQueueStatus(), null);
+
+            Assert.True(cvd.IsFlattenCompleted());
+            Assert.Null(Read(@"C\a.txt"));
+            Assert.Equal("b1", Read(@"C\b.txt"));
+            Assert.Equal("a0", Read(cvd.GetArchiveOpener(cvd.GetArchivedVersions().Single()), @"C\a.txt"));
+        }
+
+        [Fact]
+        public void AnUploadNeedsAFileOnlyWhenTheCvdDoesNotHoldItsDataAndTakesKnownDataFromTheIndex()
+        {
+            var held = new Signature(1, 1);
+            var index = new Mock<IDedupIndex>();
+            index.Setup(i => i.GetDedupIndexFileInfo(It.Is<FileProperties>(p => p.path == @"CVDs\7\0\C\a.txt"))).Returns(new DedupIndexFileInfo(held, 2));
+            index.Setup(i => i.CreateCopy(It.IsAny<Signature>(), It.IsAny<string>(), null, 0, null)).Returns(CreationResult.Copied);
+            IFlatteningFileSystem indexed = CvdAccessor.CreateMachineFileSystem(null, new PvdId(7), new ListingFileSystem(disk), index.Object);
+            using (IFileStream stream = indexed.GetTempFileSystem().CreateFile(FileProperties.DiskOnly(@"C\a.txt")))
+            {
+            }
+            indexed.CommitWithoutArchiving(new ImageVersion(1, 0));
+            IStagingArea staging = indexed.GetStagingArea();
+
+            Assert.False(staging.NeedsFileData(@"C:\a.txt", held, 2));
+            Assert.True(staging.NeedsFileData(@"C:\a.txt", new Signature(2, 2), 2));
+            Assert.True(staging.NeedsFileData(@"C:\b.txt", held, 2));
+            Assert.Equal(CreationResult.Copied, staging.PreserveData(@"C:\b.txt", held));
+            index.Verify(i => i.CreateCopy(held, @"CVDs\7\tmp\C\b.txt", null, 0, null));
         }
     }
 }
