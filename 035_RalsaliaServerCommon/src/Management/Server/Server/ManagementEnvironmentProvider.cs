@@ -63,10 +63,29 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             verificationMechanics = CreateMechanics(true);
         }
 
+        /// <summary>
+        /// A fetching station gathers the fetchers of one validation, so the long-lived mechanics
+        /// get a station that uses a new one for each validation.
+        /// </summary>
         private IValidationMechanics CreateMechanics(bool verification)
         {
-            return new ValidationMechanics(CreateRegulator(), GetValidationSmith(), GetDataFetchingStation(),
+            return new ValidationMechanics(CreateRegulator(), GetValidationSmith(), new StationPerValidation(this),
                                            GetValidationsOperator(), GetDriveLetterValidator(), verification);
+        }
+
+        private class StationPerValidation : IFetchingStation
+        {
+            private readonly ManagementEnvironmentProvider provider;
+
+            public StationPerValidation(ManagementEnvironmentProvider provider)
+            {
+                this.provider = provider;
+            }
+
+            public ValidationDataOut FetchData(IList<IValidator> validators, ValidationDataIn infos)
+            {
+                return provider.GetDataFetchingStation().FetchData(validators, infos);
+            }
         }
 
         private static NotSupportedException Missing(string name)
