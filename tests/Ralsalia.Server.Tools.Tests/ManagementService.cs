@@ -33,6 +33,9 @@ namespace Ralsalia.Server.Tools.Tests
         IList<ValidationProblem> SetConfigParams(Dictionary<string, string> configParams);
 
         [OperationContract]
+        string GetCommonServerConfig();
+
+        [OperationContract]
         void UpdateSubnetBandwidthLimits(IList<SubnetBandwidthLimitInfo> limits);
     }
 
@@ -49,6 +52,7 @@ namespace Ralsalia.Server.Tools.Tests
         public string BandwidthLimitingConfig;
         public IList<SubnetBandwidthLimitInfo> BandwidthLimits;
         public Dictionary<string, string> ConfigParams;
+        public string CommonServerConfig;
         private readonly ServiceHost host;
 
         public ManagementService()
@@ -98,6 +102,11 @@ namespace Ralsalia.Server.Tools.Tests
         {
             ConfigParams = configParams;
             return new List<ValidationProblem>();
+        }
+
+        public string GetCommonServerConfig()
+        {
+            return CommonServerConfig;
         }
 
         private static QueryPage<T> Page<T>(List<T> all, PageProperties pageProperties)

@@ -285,5 +285,21 @@ namespace Ralsalia.Server.Tools.Tests
                 Assert.Equal(new[] { "serverDir=D:\\server", "uploadFileThreshold=5" }, service.ConfigParams.OrderBy(p => p.Key).Select(p => p.Key + "=" + p.Value));
             }
         }
+
+        [Fact]
+        public void ExportCommonServerConfigWritesTheServersConfigThatTheImportReadsBack()
+        {
+            string folder = Path.Combine(dir, "export");
+            using (var service = new ManagementService())
+            {
+                service.CommonServerConfig = "<Config><ConfigItem uploadFileThreshold=\"5\" /></Config>";
+
+                Output(() => ExportCommonServerConfig.Main(new[] { "-outputFolder", folder, "-MirageMgmtIp", "localhost" }));
+                string file = Directory.GetFiles(folder).Single();
+                Output(() => ImportCommonServerConfig.Main(new[] { "-MirageMgmtIp", "localhost", "-inputXmlPath", file, "propagateExcpetions" }));
+
+                Assert.Equal("5", service.ConfigParams["uploadFileThreshold"]);
+            }
+        }
     }
 }
