@@ -110,14 +110,14 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
             private TextWriter writer;
             private string[] title;
 
-            public TableWriter(TextWriter writer, string[] title)
+            public TableWriter(TextWriter writer, params string[] title)
             {
                 this.writer = writer;
                 this.title = title;
                 writer.WriteLine(ArrayToString(title));
             }
 
-            public void AddLine(object[] cols)
+            public void AddLine(params object[] cols)
             {
                 var sb = new System.Text.StringBuilder();
                 // Each title column needs both a format and a value, so the array holds twice as
