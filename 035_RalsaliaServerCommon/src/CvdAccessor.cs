@@ -8,7 +8,7 @@ namespace Ralsalia.Server.Common
 {
     /// <summary>
     /// A CVD and the file system of its machine image: the layers under the CVD's folder
-    /// (StaticUtils.ConstructCvdPath) on its volume's dedup file system and index.
+    /// (StaticUtils.ConstructMachinePath) on its volume's dedup file system and index.
     /// </summary>
     public class CvdAccessor : ICvdAccessor
     {
@@ -37,7 +37,7 @@ namespace Ralsalia.Server.Common
         public static IFlatteningFileSystem CreateMachineFileSystem(IServerCommonEnvironment serverCommonEnvironment, PvdId cvdId,
             Volume volume, IFileSystem fileSystem, IDedupIndex dedupIndex)
         {
-            return new FlatteningFileSystem(serverCommonEnvironment, fileSystem, dedupIndex, StaticUtils.ConstructCvdPath(cvdId), volume);
+            return new FlatteningFileSystem(serverCommonEnvironment, fileSystem, dedupIndex, StaticUtils.ConstructMachinePath(cvdId), volume);
         }
 
         public static IFlatteningFileSystem CreateMachineFileSystem(IServerCommonEnvironment serverCommonEnvironment, PvdId cvdId,

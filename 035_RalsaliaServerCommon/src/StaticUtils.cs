@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
 
@@ -7,14 +8,28 @@ namespace Ralsalia.Server.Common
 {
     /// <summary>
     /// Where things live on a volume, and small collection helpers. A CVD's files are under
-    /// "CVDs\&lt;id&gt;", a base image version's under "BaseImages\&lt;id&gt;\&lt;major&gt;.&lt;minor&gt;", and the
+    /// "CVD\&lt;id&gt;" (its layers under "Machine"), a base image version's under "BaseImages\&lt;id&gt;\&lt;major&gt;.&lt;minor&gt;", and the
     /// objects a CVD carries (inventories, minimal sets) under "CvdObjects" inside a layer.
     /// </summary>
     public static class StaticUtils
     {
-        public static string ConstructCvdPath(PvdId cvdId)
+        public static string ConstructCvdPath(this PvdId cvdId)
         {
-            return @"CVDs\" + cvdId.Id;
+            return @"CVD\" + cvdId.Id;
+        }
+
+        public static string ConstructMachinePath(PvdId cvdId)
+        {
+            return ConstructCvdPath(cvdId) + @"\Machine";
+        }
+
+        /// <summary>
+        /// The folder on a volume where each server keeps its SIS transaction logs, one
+        /// sub-folder per server.
+        /// </summary>
+        public static string ConstructSisTransLogDir(string volumeRoot)
+        {
+            return StringUtils.ConcatPath(volumeRoot, @"NonSis\SisTransLog");
         }
 
         /// <summary>
@@ -25,7 +40,7 @@ namespace Ralsalia.Server.Common
             return @"Temp\" + serializedId + @"\" + cvdId.Id;
         }
 
-        public static string ConstructBiVersionPath(ImageIdentifier biIdentifier)
+        public static string ConstructBiVersionPath(this ImageIdentifier biIdentifier)
         {
             return @"BaseImages\" + biIdentifier.ID + @"\" + biIdentifier.Version;
         }

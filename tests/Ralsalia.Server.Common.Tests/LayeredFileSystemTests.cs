@@ -144,7 +144,7 @@ namespace Ralsalia.Server.Common.Tests
             cvd.CommitWithoutArchiving(new ImageVersion(1, 1));
 
             Assert.Throws<DelListCorruptedException>(() => cvd.Flatten(new DummyQueueStatus(), null));
-            Assert.True(File.Exists(disk.Full(@"volume\CVDs\7\0\C\a.txt")));
+            Assert.True(File.Exists(disk.Full(@"volume\CVD\7\Machine\0\C\a.txt")));
         }
 
         [Fact]
@@ -215,7 +215,7 @@ namespace Ralsalia.Server.Common.Tests
         {
             var held = new Signature(1, 1);
             var index = new Mock<IDedupIndex>();
-            index.Setup(i => i.GetDedupIndexFileInfo(It.Is<FileProperties>(p => p.path == @"CVDs\7\0\C\a.txt"))).Returns(new DedupIndexFileInfo(held, 2));
+            index.Setup(i => i.GetDedupIndexFileInfo(It.Is<FileProperties>(p => p.path == @"CVD\7\Machine\0\C\a.txt"))).Returns(new DedupIndexFileInfo(held, 2));
             index.Setup(i => i.CreateCopy(It.IsAny<Signature>(), It.IsAny<string>(), null, 0, null)).Returns(CreationResult.Copied);
             IFlatteningFileSystem indexed = CvdAccessor.CreateMachineFileSystem(null, new PvdId(7), new ListingFileSystem(disk), index.Object);
             using (IFileStream stream = indexed.GetTempFileSystem().CreateFile(FileProperties.DiskOnly(@"C\a.txt")))
@@ -228,7 +228,7 @@ namespace Ralsalia.Server.Common.Tests
             Assert.True(staging.NeedsFileData(@"C:\a.txt", new Signature(2, 2), 2));
             Assert.True(staging.NeedsFileData(@"C:\b.txt", held, 2));
             Assert.Equal(CreationResult.Copied, staging.PreserveData(@"C:\b.txt", held));
-            index.Verify(i => i.CreateCopy(held, @"CVDs\7\tmp\C\b.txt", null, 0, null));
+            index.Verify(i => i.CreateCopy(held, @"CVD\7\Machine\tmp\C\b.txt", null, 0, null));
         }
     }
 }

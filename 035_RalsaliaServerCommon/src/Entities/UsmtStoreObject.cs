@@ -1,3 +1,7 @@
+using System.Collections.Generic;
+using System.Linq;
+using Ralsalia.Common.SerializedObjects;
+
 namespace Ralsalia.Server.Common.Entities
 {
     /// <summary>
@@ -41,6 +45,14 @@ namespace Ralsalia.Server.Common.Entities
         {
             get { return osVersions; }
             set { osVersions = value; }
+        }
+
+        /// <summary>
+        /// Stores the OSes as their names, each followed by ';' (e.g. "XP;Win7;").
+        /// </summary>
+        public virtual void SetSupportedOsVersions(IEnumerable<OSVersion> oses)
+        {
+            osVersions = oses == null ? null : string.Concat(oses.Select(os => os + ";"));
         }
 
         public override string ToString()

@@ -37,6 +37,7 @@ namespace Ralsalia.Server.Common.MessageQueue
 
         CollectSysreportOnServer = 29,
         CollectSysreportOnManagement = 30,
-        BroadcastWakeOnLan = 31
+        BroadcastWakeOnLan = 31,
+        StartZombieMode = 32
     }
 }
