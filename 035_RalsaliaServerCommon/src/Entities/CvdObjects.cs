@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Ralsalia.Server.Common.UserProfiles;
 
 namespace Ralsalia.Common.SerializedObjects
@@ -21,7 +22,7 @@ namespace Ralsalia.Common.SerializedObjects
             Laptop = cvd.Laptop;
             MachineVendorName = cvd.MachineVendorName;
             DriversInfo = driversInfo;
-            ExtendedProfileInfos = extendedProfileInfos;
+            ExtendedProfileInfos = extendedProfileInfos == null ? null : extendedProfileInfos.ToList();
         }
 
         public string Name { get; set; }
@@ -36,6 +37,21 @@ namespace Ralsalia.Common.SerializedObjects
 
         public string DriversInfo { get; set; }
 
-        public IList<ExtendedUserProfileInfo> ExtendedProfileInfos { get; set; }
+        public List<ExtendedUserProfileInfo> ExtendedProfileInfos { get; set; }
+
+        /// <summary>
+        /// The CVD's machine properties as recorded.
+        /// </summary>
+        public Pvd ToCvd()
+        {
+            return new Pvd
+            {
+                Name = Name,
+                OSVersion = OSVersion,
+                OSLicenseType = OSLicenseType,
+                Laptop = Laptop,
+                MachineVendorName = MachineVendorName
+            };
+        }
     }
 }
