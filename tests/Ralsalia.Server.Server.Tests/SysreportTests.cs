@@ -1,3 +1,4 @@
+using Ralsalia.Agent.Tests;
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
