@@ -3,6 +3,7 @@ using System.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Signatures;
 
 namespace Ralsalia.Server.Common
 {
@@ -72,6 +73,20 @@ namespace Ralsalia.Server.Common
         public static string ConstructTaskTempStorageLocation(long workTaskId)
         {
             return @"TaskTemp\" + workTaskId;
+        }
+
+        /// <summary>
+        /// The manifest of the driver files imported together (one logical id), inside their
+        /// folder "ServiceFiles\Drv\&lt;logical id&gt;".
+        /// </summary>
+        public static string GetDriverManifestPath(string logicalId)
+        {
+            return logicalId + ".manifest";
+        }
+
+        public static string GetDriverManifestPath(Signature logicalId)
+        {
+            return GetDriverManifestPath(logicalId.ToNormalizedString());
         }
 
         public static string ConstructCvdObjectPath(string objectName)
