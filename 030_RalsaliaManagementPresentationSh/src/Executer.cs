@@ -79,10 +79,10 @@ namespace Ralsalia.Management.PresentationShell
 
                         // The foreground callback is marshalled through WrapForegroundMethod so
                         // its exceptions reach handleError on the UI thread.
-                        console.DoInvoke(wrappedForegroundMethodFunc,
+                        console.DoInvoke(wrappedForegroundMethodFunc, new object[] {
                             foregroundMethod,
                             rv,
-                            handleError);
+                            handleError });
                     }
                     catch (FaultException<LicenseFault>)
                     {
@@ -97,7 +97,7 @@ namespace Ralsalia.Management.PresentationShell
                         if (ExceptionUtils.IsExceptionFatal(e))
                             throw;
 
-                        console.DoInvoke(handleError, e);
+                        console.DoInvoke(handleError, new object[] { e });
                     }
                     finally
                     {

@@ -112,6 +112,96 @@ namespace Ralsalia.Management.PresentationShell
             return new AbstractQuery<VolumeWithCvdCount, int>(NextVolumes, null, GetVolumes);
         }
 
+        public IDomainQuery<ContainerInfo, ContainerId> CreateContainersQuery(ContainerType type)
+        {
+            return new DevicesQuery(type, NextContainers, GetContainersPageOf, GetContainers);
+        }
+
+        public IDomainQuery<PolicyInfo, int> CreatePoliciesQuery()
+        {
+            return new AbstractQuery<PolicyInfo, int>(NextPolicies, null, managementApi.GetPolicies);
+        }
+
+        public IDomainQuery<BaseImageInfo, int> CreateBIQuery()
+        {
+            return new AbstractQuery<BaseImageInfo, int>(NextBIs, null, managementApi.GetBIs);
+        }
+
+        public IDomainQuery<BIRulesDetailsInfo, BIRulesId> CreateBIRulesDetailsQuery()
+        {
+            return new AbstractQuery<BIRulesDetailsInfo, BIRulesId>(NextBiRulesDetails, null, managementApi.GetBiRulesDetailsList);
+        }
+
+        public IDomainQuery<CollectionInfo, CollectionId> CreateCollectionQuery()
+        {
+            return new AbstractQuery<CollectionInfo, CollectionId>(NextCollections, null, GetCollections);
+        }
+
+        public IDomainQuery<EventInfo, EventId> CreateEventQuery()
+        {
+            return new EventsQuery(NextEvents, null, managementApi.GetEvents);
+        }
+
+        public IDomainQuery<AuditEventInfo, long> CreateAuditEventQuery()
+        {
+            return new AbstractQuery<AuditEventInfo, long>(NextAuditEvents, null, managementApi.GetAuditEvents);
+        }
+
+        public IDomainQuery<AlarmInfo, AlarmId> CreateAlarmQuery()
+        {
+            return new AbstractQuery<AlarmInfo, AlarmId>(NextAlarms, null, managementApi.GetAlarms);
+        }
+
+        public IDomainQuery<ManagementCvdInfo, PvdId> CreateCVDCollectionsQuery(CollectionId collectionId)
+        {
+            return new CVDCollectionQuery(NextCollectionCvds, GetCvdsPageOf, GetCVDs, collectionId);
+        }
+
+        public IDomainQuery<GroupInfo, GroupId> CreateGroupsQuery(RoleId id)
+        {
+            return new GroupsQuery(id, NextGroups, null, managementApi.GetGroups);
+        }
+
+        public IDomainQuery<TaskInfo, TaskId> CreateTasksQuery()
+        {
+            return new AbstractQuery<TaskInfo, TaskId>(NextTasks, null, managementApi.GetTasks);
+        }
+
+        public IDomainQuery<ServerNode, long> CreateServersQuery()
+        {
+            return new AbstractQuery<ServerNode, long>(NextServers, null, managementApi.GetServers);
+        }
+
+        public IDomainQuery<GatewayServerNode, long> CreateGatewayServersQuery()
+        {
+            return new AbstractQuery<GatewayServerNode, long>(NextGatewayServers, null, managementApi.GetGatewayServers);
+        }
+
+        public IDomainQuery<TransactionInfo, TransactionId> CreateTransactionQuery()
+        {
+            return new AbstractQuery<TransactionInfo, TransactionId>(NextTransactions, null, managementApi.GetTransactions);
+        }
+
+        public IDomainQuery<DriverInfo, DriverId> CreateDriversQuery()
+        {
+            return new AbstractQuery<DriverInfo, DriverId>(NextDrivers, null, managementApi.GetDrivers);
+        }
+
+        public IDomainQuery<DriverInfo, DriverId> CreateFolderDriversQuery(FolderId folderId)
+        {
+            return new FolderDriverQuery(NextDrivers, null, managementApi.GetDrivers, folderId);
+        }
+
+        public IDomainQuery<ProfileInfo, ProfileId> CreateProfilesQuery()
+        {
+            return new AbstractQuery<ProfileInfo, ProfileId>(NextProfiles, null, managementApi.GetProfiles);
+        }
+
+        public IDomainQuery<ReportInfo, ReportId> CreateReportsQuery()
+        {
+            return new AbstractQuery<ReportInfo, ReportId>(NextReports, null, managementApi.GetReports);
+        }
+
         public TaskInfo AssignContainerToAnExistingCvd(ContainerId containerId, PvdId pvdId, ImageIdentifier biIdentifier,
                                                        IList<ImageIdentifier> addedLayers,
                                                        IList<ImageIdentifier> removedLayers, DomainInfo domainInfo, bool uOnly, bool allowDecrypted)
@@ -536,12 +626,12 @@ namespace Ralsalia.Management.PresentationShell
         /// </summary>
         public void FinishCaptureAppLayer(PvdId pvdId, int? biId, ImageVersion version, string name, string description, IList<LicenseKey> licenseKeys)
         {
-            managementApi.CaptureLayer(pvdId, biId, name, description, version, LayerType.ApplicationLayer, licenseKeys);
+            managementApi.CaptureLayer(pvdId, biId, name, description, version, LayerType.App, licenseKeys);
         }
 
         public TaskInfo CaptureBaseLayer(PvdId pvdId, int? biId, ImageVersion version, string name, string description, IList<LicenseKey> licenseKeys)
         {
-            return managementApi.CaptureLayer(pvdId, biId, name, description, version, LayerType.BaseLayer, licenseKeys);
+            return managementApi.CaptureLayer(pvdId, biId, name, description, version, LayerType.Base, licenseKeys);
         }
 
         public void AssignPolicy(IList<PvdId> ids, PolicyIdentifier policyIdentifier)
@@ -661,7 +751,7 @@ namespace Ralsalia.Management.PresentationShell
         {
             // Every event whose Acknowledged flag equals true is deleted on the server, whichever
             // page the console is showing.
-            managementApi.DeleteEventsByFilter(new FilterAndExpression(new FilterDescription(EventProperties.Acknowledged, QueryFilterOperator.Eq, true)));
+            managementApi.DeleteEventsByFilter(new FilterAndExpression(new FilterDescription(ElementProperties.EVENT_ACK, QueryFilterOperator.Eq, true)));
         }
 
         public IQueryPage<BaseImageInfo> NextBIs(PageProperties pageProperties)
@@ -1460,7 +1550,7 @@ namespace Ralsalia.Management.PresentationShell
             var properties = new PageProperties
                              {
                                  Filter = FilterExpressions.And(),
-                                 SortDescription = new SortDescription(DriverProperties.Name, ElementsOrder.Ascending),
+                                 SortDescription = new SortDescription(ElementProperties.DRIVER_CLASS_NAME, ElementsOrder.ASCENDING),
                                  PageIndex = 0,
                                  PageSize = 1
                              };
@@ -1640,7 +1730,7 @@ namespace Ralsalia.Management.PresentationShell
             pageProperties.Filter = newFilter;
             // When archivedOnly is true the condition is Archived Eq null; when false it is
             // Archived Neq null. Every caller in this class passes false.
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(CvdProperties.Archived, archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq, null));
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq, null));
             return pageProperties;
         }
 

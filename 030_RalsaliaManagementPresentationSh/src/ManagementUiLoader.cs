@@ -12,7 +12,6 @@ using Ralsalia.Common.Filter;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.ClientLogic;
-using Ralsalia.Management.ClientLogic.Data;
 using Ralsalia.Management.ClientLogic.Presentation;
 using Ralsalia.Management.Common;
 using Ralsalia.Management.ManagementAPI;
