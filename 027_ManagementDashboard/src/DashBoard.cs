@@ -534,7 +534,7 @@ namespace Management.Dashboard {
         private void Server_Info_Click(object sender, RoutedEventArgs e) {
             if(ControlLinkToEventAction == null)
                 return;
-            ControlLinkToEventAction(EventType.Server, EventSeverity.Information);
+            ControlLinkToEventAction(EventType.Server, EventSeverity.Info);
         }
 
         private void Server_Warn_Click(object sender, RoutedEventArgs e) {
@@ -552,19 +552,19 @@ namespace Management.Dashboard {
         private void Client_Info_Click(object sender, RoutedEventArgs e) {
             if(ControlLinkToEventAction == null)
                 return;
-            ControlLinkToEventAction(EventType.Client, EventSeverity.Information);
+            ControlLinkToEventAction(EventType.Clients, EventSeverity.Info);
         }
 
         private void Client_Warn_Click(object sender, RoutedEventArgs e) {
             if(ControlLinkToEventAction == null)
                 return;
-            ControlLinkToEventAction(EventType.Client, EventSeverity.Warning);
+            ControlLinkToEventAction(EventType.Clients, EventSeverity.Warning);
         }
 
         private void Client_Critical_Click(object sender, RoutedEventArgs e) {
             if(ControlLinkToEventAction == null)
                 return;
-            ControlLinkToEventAction(EventType.Client, EventSeverity.Critical);
+            ControlLinkToEventAction(EventType.Clients, EventSeverity.Critical);
         }
 
         private void Com_Title_MouseDown(object sender, MouseButtonEventArgs e) {
