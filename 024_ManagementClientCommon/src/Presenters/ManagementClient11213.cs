@@ -126,7 +126,8 @@ namespace Management.ClientCommon.Views
         Down = 1,
         AuthorizationError = 2,
         CommunicationError = 3,
-        InitializingCommunication = 4
+        InitializingCommunication = 4,
+        NoMatchingVersion = 5
     }
 
     /// <summary>
