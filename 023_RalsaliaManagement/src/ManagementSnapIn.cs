@@ -1,6 +1,5 @@
 using System;
 using Management.ClientCommon;
-using Management.ClientCommon.Exceptions;
 using Management.ClientCommon.Views;
 using Microsoft.ManagementConsole;
 using Microsoft.ManagementConsole.Advanced;
@@ -8,21 +7,16 @@ using System.Reflection;
 using System.Collections.Generic;
 using Ralsalia.Common;
 using Ralsalia.Common.Logger;
-using Ralsalia.Management.Properties;
-using Management.ClientCommon.Resources;
 using Management.Wpf;
 using System.Security.Permissions;
 using System.Windows.Controls;
 using System.Resources;
 using Ralsalia.Management.PresentationShell;
-using Management.ClientCommon.SettingObjects;
 using System.Threading;
 using System.Windows.Forms.Integration;
 using Ralsalia.Management.ClientLogic;
 
 using Ralsalia.Management.Common;
-using Management.ClientCommon.ViewRequests;
-using Management.ClientCommon.ResultObjects;
 using System.Windows;
 using Ralsalia.Management.Adapters;
 using Management.ClientCommon.Windows;

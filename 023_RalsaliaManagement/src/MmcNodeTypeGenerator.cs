@@ -310,14 +310,14 @@ namespace Ralsalia.Management
             {
                 // Access denied and a version mismatch share the warning icon, since the server is
                 // reachable but unusable.
-                case (ServerStatus.AccessDenied):
+                case (ServerStatus.AuthorizationError):
                     imageIconIndex = ManagementSnapIn.iconsIndex["server_warning"];
                     break;
                 case ServerStatus.NoMatchingVersion:
                     imageIconIndex = ManagementSnapIn.iconsIndex["server_warning"];
                     break;
 
-                case ServerStatus.Enabled:
+                case ServerStatus.Up:
                     break;
 
                 // Every status not listed, including any added later, shows as disabled.
@@ -326,7 +326,7 @@ namespace Ralsalia.Management
                     break;
 
                 // A broken connection shows the plain server icon, not the disabled one.
-                case ServerStatus.BrokenConnection:
+                case ServerStatus.CommunicationError:
                     imageIconIndex = ManagementSnapIn.iconsIndex["server"];
                     break;
             }

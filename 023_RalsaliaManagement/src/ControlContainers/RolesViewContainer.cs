@@ -4,9 +4,7 @@ using System.Windows.Forms;
 using System.Windows.Forms.Integration;
 using Management.ClientCommon;
 using Ralsalia.Common.Logger;
-using Ralsalia.Management.Properties;
 using Management.ClientCommon.Controls;
-using Management.ClientCommon.SettingObjects;
 
 namespace Ralsalia.Management.ControlContainers
 {
