@@ -1728,9 +1728,9 @@ namespace Ralsalia.Management.PresentationShell
                 newFilter.FilterExpressions.Add(pageProperties.Filter);
             }
             pageProperties.Filter = newFilter;
-            // When archivedOnly is true the condition is Archived Eq null; when false it is
-            // Archived Neq null. Every caller in this class passes false.
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq, null));
+            // When archivedOnly is true the condition is an archive date (Neq null); when false it
+            // is no archive date (Eq null). Every caller in this class passes false.
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, archivedOnly ? QueryFilterOperator.Neq : QueryFilterOperator.Eq, null));
             return pageProperties;
         }
 
