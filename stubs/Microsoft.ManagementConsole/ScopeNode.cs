@@ -4,7 +4,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Windows.Forms;
 
 namespace Microsoft.ManagementConsole
 {
@@ -120,6 +119,32 @@ namespace Microsoft.ManagementConsole
         protected virtual void OnRefresh(AsyncStatus status) { }
         protected virtual void OnSyncAction(SyncAction action, SyncStatus status) { }
 
+        /// <summary>
+        /// What the console does when it shows the node's view at the given index: it creates the
+        /// view for this node (and, for a form view, the control of the description's ControlType),
+        /// then initializes and shows it.
+        /// </summary>
+        public View ShowView(int index)
+        {
+            ViewDescription description = ViewDescriptions[index];
+            View.creatingFor = this;
+            View view;
+            try
+            {
+                view = (View)Activator.CreateInstance(description.ViewType);
+            }
+            finally
+            {
+                View.creatingFor = null;
+            }
+            var form = description as FormViewDescription;
+            if (form != null)
+                ((FormView)view).Control = Activator.CreateInstance(form.ControlType);
+            view.RaiseInitialize();
+            view.RaiseShow();
+            return view;
+        }
+
         public void RaiseRefresh() { OnRefresh(new AsyncStatus()); }
         public void RaiseSyncAction(SyncAction action) { OnSyncAction(action, new SyncStatus()); }
     }
@@ -152,15 +177,20 @@ namespace Microsoft.ManagementConsole
     }
 
     /// <summary>
-    /// A result-pane view; the console builds it for the node it shows, which Initialize stands for.
+    /// A result-pane view; the console builds it for the node it shows (ScopeNode.ShowView).
     /// </summary>
     public abstract class View
     {
+        [ThreadStatic] internal static ScopeNode creatingFor;
+
+        protected View()
+        {
+            ScopeNode = creatingFor;
+        }
+
         public ScopeNode ScopeNode { get; private set; }
         public SnapIn SnapIn { get { return ScopeNode != null ? ScopeNode.SnapIn : null; } }
         public ActionsPaneItemCollection ActionsPaneItems { get; } = new ActionsPaneItemCollection();
-
-        public void Initialize(ScopeNode scopeNode) { ScopeNode = scopeNode; }
 
         /// <summary>The node the console was asked to select.</summary>
         public ScopeNode SelectedScopeNode { get; private set; }
@@ -183,17 +213,12 @@ namespace Microsoft.ManagementConsole
     public class MessageView : View { }
 
     /// <summary>
-    /// A view that shows a WinForms control; the console creates the control from the description's
-    /// ControlType, which Initialize stands for.
+    /// A view that shows a WinForms control, which the console creates from the description's
+    /// ControlType. Typed object here (the console's own is a Control) so that a view can be
+    /// driven without a display.
     /// </summary>
     public class FormView : View
     {
-        public Control Control { get; private set; }
-
-        public void Initialize(ScopeNode scopeNode, Control control)
-        {
-            Initialize(scopeNode);
-            Control = control;
-        }
+        public object Control { get; internal set; }
     }
 }
