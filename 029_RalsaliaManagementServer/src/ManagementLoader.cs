@@ -10,7 +10,6 @@ using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
-using Ralsalia.Common.MessageQueue;
 using Ralsalia.Common.PerformanceCounters;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
@@ -69,8 +68,8 @@ namespace Ralsalia.Management.Server
 
         private void ReportServerLoaded()
         {
-            EventLogger.ReportAndLogEvent(EventSeverity.Information, ServerEventMajorCode.ManagementServerLoaded,
-                                          ServerEventMinorCode.Loaded);
+            EventLogger.ReportAndLogEvent(EventSeverity.Info, ServerEventMajorCode.MANAGEMENT_SERVER_LOADED,
+                                          ServerEventMinorCode.NONE);
         }
 
         /// <summary>
@@ -95,7 +94,7 @@ namespace Ralsalia.Management.Server
             ConfigEnvironment.SetProvider(configProvider);
             threadPool = IoThreadPool.CreateThreadPool();
             IFileSystem localFileSystem = new NativeFileSystem(threadPool);
-            loggingEnvironment = new LoggingEnvironment(EventSource.ManagementServer, "MgmtServerEventLogger");
+            loggingEnvironment = new LoggingEnvironment(EventSource.Management, "MgmtServerEventLogger");
             try
             {
                 databaseEnvironment = new DatabaseOnlyEnvironment(loggingEnvironment);
@@ -133,7 +132,7 @@ namespace Ralsalia.Management.Server
                 RvmApi.PublishServer(rvmPublisher);
                 RvmPublicApi.PublishServer(rvmPublicPublisher);
 
-                PerformanceCountersCreator.SubscribePerformanceCounter(PerformanceCountersCategoryType.ManagementServer);
+                PerformanceCountersCreator.SubscribePerformanceCounter(PerformanceCountersCategoryType.Management);
                 // Defaults to 600000 ms (10 minutes). The value is cast to int when scheduled, so
                 // values above int.MaxValue overflow.
                 long logStatsInterval = ConfigEnvironment.GetConfigNumericLong("logStatsInterval", 600000L);
@@ -384,7 +383,7 @@ namespace Ralsalia.Management.Server
                     {
                         logger.DebugFormat("Sending message to server {0} to refresh config", node);
                         ManagementEnvironment.CreateMessageEnqueuer().EnqueueMessage(
-                            MessageType.RefreshServerConfig, node.ID, null);
+                            MessageType.RefreshServer, node.ID, null);
                     }
                 });
         }
@@ -491,7 +490,7 @@ namespace Ralsalia.Management.Server
             // restarts do not create duplicates. A type's count of zero is what triggers creation.
             IList<WorkQueueEntity> eternalCleanerTasks = Storage.RunQuery<IList<WorkQueueEntity>>
                 (session => CommonStorageOperations.GetTasks(session, new List<short>
-                    {(short) Ralsalia.Common.SerializedObjects.TaskType.EternalCleaner}));
+                    {(short) Ralsalia.Common.SerializedObjects.WorkTasks.EternalCleanerTask}));
             if (eternalCleanerTasks.Count == 0)
             {
                 logger.Trace("No EternalCleaner task exists. Creating new.");
@@ -500,7 +499,7 @@ namespace Ralsalia.Management.Server
 
             IList<WorkQueueEntity> bkgSisIntegrityTasks = Storage.RunQuery<IList<WorkQueueEntity>>
                 (session => CommonStorageOperations.GetTasks(session, new List<short>
-                    {(short) Ralsalia.Common.SerializedObjects.TaskType.BkgSisIntegrity}));
+                    {(short) Ralsalia.Common.SerializedObjects.WorkTasks.SisIntegrityBackgroundTask}));
             if (bkgSisIntegrityTasks.Count == 0)
             {
                 logger.Trace("No SIS integrity task exists. Creating new.");
@@ -509,7 +508,7 @@ namespace Ralsalia.Management.Server
 
             IList<WorkQueueEntity> dataIntegrityScanTasks = Storage.RunQuery<IList<WorkQueueEntity>>
                 (session => CommonStorageOperations.GetTasks(session, new List<short>
-                    {(short) Ralsalia.Common.SerializedObjects.TaskType.DataIntegrityScanInventory}));
+                    {(short) Ralsalia.Common.SerializedObjects.WorkTasks.DataIntegrityScanTask}));
             if (dataIntegrityScanTasks.Count == 0)
             {
                 logger.Trace("No Data Integrity Scan task exists. Creating new.");
@@ -572,7 +571,7 @@ namespace Ralsalia.Management.Server
                 });
             IgnoreExceptions(() =>
                 {
-                    EventLogger.ReportAndLogEvent(EventSeverity.Information, ServerEventMajorCode.ManagementServerUnloaded, ServerEventMinorCode.Unloaded);
+                    EventLogger.ReportAndLogEvent(EventSeverity.Info, ServerEventMajorCode.MANAGEMENT_SERVER_STOPPED, ServerEventMinorCode.NONE);
                 });
             
             IgnoreExceptions(this.LogShutdownStats);
@@ -642,7 +641,7 @@ namespace Ralsalia.Management.Server
 
         protected override ServerEventMajorCode ServiceGeneralErrorCode
         {
-            get { return ServerEventMajorCode.ManagementServerErrolr; }
+            get { return ServerEventMajorCode.ManagementServerError; }
         }
     }
 }

@@ -5,6 +5,7 @@ using Ralsalia.Common.Events;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.StatisticsInfrastructure;
+using MetricStore = Ralsalia.Common.StatisticsInfrastructure.MetricStore;
 using Ralsalia.Common.Time;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.Server;
@@ -57,7 +58,7 @@ namespace Ralsalia.Management.Server
                 // the timer keeps running.
                 if (ExceptionUtils.IsExceptionFatal(err))
                     throw;
-                ServerCommonEnvironment.EventLogger.ReportEvent(EventSeverity.Minor, (ServerEventMajorCode)20001, (ServerEventMinorCode)20001, err);
+                ServerCommonEnvironment.EventLogger.ReportEvent(EventSeverity.Warning, (ServerEventMajorCode)20001, (ServerEventMinorCode)20001, err);
                 logger.InfoFormat("Could not collect statistics", err);
             }
         }
@@ -136,11 +137,11 @@ namespace Ralsalia.Management.Server
 
             // Uptime is stored in minutes in memory (seconds / 60, e.g. 5400 s becomes 90.0), but
             // the database row below gets it in seconds.
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricStore.MetricType.ManagementUpTime, (double)GetProcessUpTimeInSeconds() / 60);
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricStore.MetricType.ManagementCpuUsage, GetCurrentCpuUsage());
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricStore.MetricType.ManagementMemoryUsed, GetUsedMemory());
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricStore.MetricType.ManagementTotalMemory, GetTotalRam());
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricStore.MetricType.ManagementMemoryUsedPercent,
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricStore.MetricType.ServerUptime, (double)GetProcessUpTimeInSeconds() / 60);
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricStore.MetricType.ServerCpuUsage, GetCurrentCpuUsage());
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricStore.MetricType.ServerMemoryUsage, GetUsedMemory());
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricStore.MetricType.ServerMemoryTotal, GetTotalRam());
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricStore.MetricType.ServerMemoryPercent,
                                                                           MathUtils.GetPercentage(ramUsage, totalRam));
             #endregion
 
@@ -161,8 +162,8 @@ namespace Ralsalia.Management.Server
             // refreshed only at the longer database stats interval rather than on every tick.
             if (IsItTimeToSampleMetrics(GetDatabaseStatsRefreshInterval()))
             {
-                CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricStore.MetricType.ManagementTotalCvds, GetTotalCvdCount());
-                CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricStore.MetricType.ManagementUnProtectedCvds, GetUnProtectedCvdCount());
+                CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricStore.MetricType.TotalActiveCVDs, GetTotalCvdCount());
+                CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(MetricStore.MetricType.TotalUnprotectedCVDs, GetUnProtectedCvdCount());
                 var volumes = GetVolumeList();
                 // With no volumes nothing is published per volume; each volume is keyed by its Id.
                 foreach (var volume in volumes)
@@ -171,8 +172,8 @@ namespace Ralsalia.Management.Server
                     var ceCvdCount = GetVolumeCeCvdCount(volume);
                     var ssCvdCount = GetVolumeSsCvdCount(volume);
 
-                    CommonServerStatisticsInfrastructure.TryChangeSparseStatisticAtVolume(MetricStore.MetricType.VolumeCVDs, cvdCount, volume.Id);
-                    CommonServerStatisticsInfrastructure.TryChangeSparseStatisticAtVolume(MetricStore.MetricType.VolumeCentrallizingCVDs, ceCvdCount, volume.Id);
+                    CommonServerStatisticsInfrastructure.TryChangeSparseStatisticAtVolume(MetricStore.MetricType.VolumeActiveCVDs, cvdCount, volume.Id);
+                    CommonServerStatisticsInfrastructure.TryChangeSparseStatisticAtVolume(MetricStore.MetricType.VolumeCentralizingCVDs, ceCvdCount, volume.Id);
                     CommonServerStatisticsInfrastructure.TryChangeSparseStatisticAtVolume(MetricStore.MetricType.VolumeSteadyStateCVDs, ssCvdCount, volume.Id);
                 }
             }
