@@ -110,5 +110,40 @@ namespace Ralsalia.Server.Common
         {
             return items ?? Enumerable.Empty<T>();
         }
+
+        /// <summary>
+        /// The given file system with its paths taken under CommonApplicationData\folder: the place
+        /// a service keeps what its installation wrote for it.
+        /// </summary>
+        public static IFileSystem GetCommonAppDataFs(IFileSystem fileSystem, string folder)
+        {
+            string root = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), folder);
+            return new PathConvertingFileSystem(fileSystem, new RootPathConverter(root));
+        }
+
+        private sealed class RootPathConverter : IPathConverter
+        {
+            private readonly string root;
+
+            public RootPathConverter(string root)
+            {
+                this.root = root;
+            }
+
+            public string Encode(string path)
+            {
+                return System.IO.Path.Combine(root, path);
+            }
+
+            public string Decode(string path)
+            {
+                return path.StartsWith(root) ? path.Substring(root.Length).TrimStart('\\', '/') : path;
+            }
+
+            public string Decode(string pathBase, string decodeTarget)
+            {
+                return Decode(decodeTarget);
+            }
+        }
     }
 }
