@@ -93,7 +93,7 @@ namespace Ralsalia.Server.Server
 
         protected override ServerEventMajorCode ServiceGeneralErrorCode
         {
-            get { return ServerEventMajorCode.GeneralServerFailure; }
+            get { return ServerEventMajorCode.SERVER_GENERAL_ERROR; }
         }
 
         private static void PrintHelp()
@@ -243,7 +243,7 @@ namespace Ralsalia.Server.Server
 
         private static void InitStatisticsLogger()
         {
-            PerformanceCountersCreator.SubscribePerformanceCounter(PerformanceCountersCategoryType.Common);
+            PerformanceCountersCreator.SubscribePerformanceCounter(PerformanceCountersCategoryType.Server);
 
             // The default is 600000 ms, which is 10 minutes. The value is cast to int, so a config
             // value above int.MaxValue would overflow.
@@ -401,9 +401,9 @@ namespace Ralsalia.Server.Server
             IgnoreExceptions(() => Storage.PrepareForShutdown());
 
             IgnoreExceptions(() =>
-                EventLogger.ReportAndLogEvent(EventSeverity.Information,
-                ServerEventMajorCode.ServerShutDown,
-                ServerEventMinorCode.Unspecified));
+                EventLogger.ReportAndLogEvent(EventSeverity.Info,
+                ServerEventMajorCode.SERVER_STOPPED,
+                ServerEventMinorCode.NONE));
 
             IgnoreExceptions(LogShutdownStats);
 
@@ -563,9 +563,9 @@ namespace Ralsalia.Server.Server
 
         private void GenerateStartupAuditEvent()
         {
-            EventLogger.ReportAndLogEvent(EventSeverity.Information,
-                ServerEventMajorCode.ServerStarted,
-                ServerEventMinorCode.Unspecified
+            EventLogger.ReportAndLogEvent(EventSeverity.Info,
+                ServerEventMajorCode.SERVER_LOADED,
+                ServerEventMinorCode.NONE
                 );
         }
     }

@@ -70,8 +70,8 @@ namespace Ralsalia.Server.Server
                 
                 // Let Admin know about it
                 ServerCommonEnvironment.EventLogger.ReportEvent(Ralsalia.Common.Events.EventSeverity.Warning,
-                    Ralsalia.Common.Events.ServerEventMajorCode.StatisticsAgentEvents,
-                    Ralsalia.Common.Events.ServerEventMinorCodes.StatisticsAgentEventsMinor.ExceptionObtainingStatistics,
+                    Ralsalia.Common.Events.ServerEventMajorCode.STATS_COLLECT_FAILED,
+                    Ralsalia.Common.Events.ServerEventMinorCode.INTERNAL_ERROR,
                     ex);
 
                 logger.InfoFormat("Could not collect statistics", ex);
@@ -81,12 +81,12 @@ namespace Ralsalia.Server.Server
         private void UpdateStatistics(long uptimeSeconds, int connections, int cpuUsage, long ramUsage, long totalRam)
         {
             // Uptime is stored in minutes; for example, 5400 seconds becomes 90.
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.Uptime, uptimeSeconds/60d);
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.Connections, connections);
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.CpuUsage, cpuUsage);
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.RamUsage, ramUsage);
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.TotalRam, totalRam);
-            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.RamUsagePercentage, MathUtils.GetPercentage(ramUsage, totalRam));
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.ServerUptime, uptimeSeconds/60d);
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.ServerConnectedClients, connections);
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.ServerCpuUsage, cpuUsage);
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.ServerMemoryUsage, ramUsage);
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.ServerMemoryTotal, totalRam);
+            CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.ServerMemoryPercent, MathUtils.GetPercentage(ramUsage, totalRam));
             
             // CVD counts cost database queries, so they are sampled only every refresh interval,
             // not every period.
@@ -95,8 +95,8 @@ namespace Ralsalia.Server.Server
                 int ceCvdCount = GetCeCvdCount();
                 int ssCvdCount = GetSsCvdCount();
 
-                CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.CeCvdCount, ceCvdCount);
-                CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.SsCvdCount, ssCvdCount);
+                CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.ServerCentralizingCVDs, ceCvdCount);
+                CommonServerStatisticsInfrastructure.TryChangeSparseStatistic(Metric.ServerSteadyStateCVDs, ssCvdCount);
             }
 
             // Update the server node directly in the database
