@@ -108,6 +108,14 @@ namespace Ralsalia.Common.Manifest
             return op == ManifestOperation.Add || op == ManifestOperation.Update;
         }
 
+        /// <summary>
+        /// Reads a binary manifest from an open file stream into an in-memory tree; the stream stays open.
+        /// </summary>
+        public static IManifest DeserializeFromStream(IFileStream stream)
+        {
+            return new BinaryManifestReader().Read(new StreamWrapper(stream));
+        }
+
         public static IStreamingManifest GetBinaryStreamingManifest(IFileOpener fileOpener, string path)
         {
             return BinaryStreamingManifest.GetBinaryStreamingManifest(fileOpener, path);
