@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Signatures;
 
 namespace Ralsalia.Server.Common
 {
@@ -57,6 +58,19 @@ namespace Ralsalia.Server.Common
         public static string ConstructTaskTempStorageLocation(long workTaskId)
         {
             return @"TaskTemp\" + workTaskId;
+        }
+
+        /// <summary>
+        /// The binary manifest of an imported driver, relative to its folder "ServiceFiles\Drv\&lt;logical id&gt;".
+        /// </summary>
+        public static string GetDriverManifestPath(string logicalId)
+        {
+            return logicalId + ".man";
+        }
+
+        public static string GetDriverManifestPath(Signature logicalId)
+        {
+            return GetDriverManifestPath(logicalId.ToNormalizedString());
         }
 
         public static string ConstructCvdObjectPath(string objectName)
