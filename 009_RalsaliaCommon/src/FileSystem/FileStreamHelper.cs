@@ -54,5 +54,21 @@ namespace Ralsalia.Common.FileSystem
         {
             stream.Write(buffer, 0, buffer.Length);
         }
+
+        /// <summary>
+        /// The whole stream, from its start, read as ASCII text.
+        /// </summary>
+        public static string ReadAsciiFromFile(this IFileStream stream)
+        {
+            var data = new byte[stream.Length];
+            stream.Seek(0);
+            int read = 0;
+            int count;
+            while (read < data.Length && (count = stream.Read(data, read, data.Length - read)) > 0)
+            {
+                read += count;
+            }
+            return System.Text.Encoding.ASCII.GetString(data, 0, read);
+        }
     }
 }
