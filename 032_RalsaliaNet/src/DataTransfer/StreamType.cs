@@ -11,6 +11,7 @@ namespace Ralsalia.Net.DataTransfer
         FileData,
         FileMeta,
         DirMeta,
+        Undefined,
         SignatureSetResponse = 6,
         BlockDiff,
         PartialBlockDiff
