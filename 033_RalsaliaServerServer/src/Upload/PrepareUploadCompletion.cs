@@ -1289,7 +1289,7 @@ namespace Ralsalia.Server.Server.Upload
 
         /// <summary>
         /// The device counts as connected only when its container row has no attribute flags set
-        /// (ContainerState.None).
+        /// (ContainerState.Connected, 0).
         /// </summary>
         private bool IsDeviceConnected()
         {
@@ -1297,7 +1297,7 @@ namespace Ralsalia.Server.Server.Upload
                     delegate(ISession s) { return this.server.Environment.CommonStorageOperations.GetContainer(s, this.context.DeviceId); });
 
             var state = deviceFromDB.Attributes;
-            return state == ContainerState.None;
+            return state == ContainerState.Connected;
         }
 
         private static void UnsafeFinalizeProcessDedupedManifest(IStagingArea stagingArea,
