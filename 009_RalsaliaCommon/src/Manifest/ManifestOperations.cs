@@ -15,7 +15,7 @@ namespace Ralsalia.Common.Manifest
         }
 
         /// <exception cref="ManifestOperationException"> thrown when encountering a NOP or SKIP operation in the delta. </exception>
-        public static void SumManifestDelta(IStreamingWriteManifest result, IStreamingManifest manifest, IStreamingManifest delta, IList<string> unDeletedDirs)
+        public static void SumManifestDelta(this IStreamingWriteManifest result, IStreamingManifest manifest, IStreamingManifest delta, IList<string> unDeletedDirs)
         {
             SumOp op = new SumOp(result, unDeletedDirs);
             op.Run(manifest, delta);
