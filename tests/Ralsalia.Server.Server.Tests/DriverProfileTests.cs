@@ -1,3 +1,4 @@
+using Ralsalia.Agent.Tests;
 using System.Collections.Generic;
 using System.Text;
 using Ralsalia.Common;

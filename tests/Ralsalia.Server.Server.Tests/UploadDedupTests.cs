@@ -1,3 +1,4 @@
+using Ralsalia.Agent.Tests;
 using System;
 using System.Collections.Generic;
 using System.Text;
