@@ -30,6 +30,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             this.commonStorageOperations = commonStorageOperations;
         }
 
+        public AuditEventGenerator(ElementNameUtil elementNameUtil)
+            : this(elementNameUtil.storage, elementNameUtil.managementStorageOperations, elementNameUtil.commonStorageOperations)
+        {
+        }
+
         #region Writing
 
         private static string UserName()

@@ -18,9 +18,9 @@ namespace Ralsalia.Server.Common.Management.Server.Server
     /// </summary>
     public class ElementNameUtil : IElementNameUtil
     {
-        private readonly IStorage storage;
-        private readonly ICommonStorageOperations commonStorageOperations;
-        private readonly IManagementStorageOperations managementStorageOperations;
+        internal readonly IStorage storage;
+        internal readonly ICommonStorageOperations commonStorageOperations;
+        internal readonly IManagementStorageOperations managementStorageOperations;
 
         public ElementNameUtil(IStorage storage)
             : this(storage, ManagementEnvironment.GetCommonStorageOperations(), ManagementEnvironment.GetManagementStorageOperations())

@@ -12,6 +12,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
     {
         private readonly IServerCommonEnvironment environment;
 
+        public ServerRefresher()
+            : this(ManagementEnvironment.CreateServerEnvironment())
+        {
+        }
+
         public ServerRefresher(IServerCommonEnvironment environment)
         {
             this.environment = environment;
