@@ -5,19 +5,12 @@ using System.Net.Mail;
 using System.Web;
 using Ralsalia.Common.DataStructures;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Common.Collections;
 using Ralsalia.Common;
-using Ralsalia.Common.Cryptography.Signature;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Management.AppImporting.Common;
-using Ralsalia.Management.AppImporting.Common.Model;
-using Ralsalia.Server.Common.Background;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Entities;
-using Ralsalia.Server.Common.Exceptions;
-using Ralsalia.Server.Common.Glue;
 using Ralsalia.Server.Common.MessageQueue;
 using VirtualBaseImageStatus = Ralsalia.Common.SerializedObjects.VirtualBaseImageStatus;
 using ImageIdentifier = Ralsalia.Common.SerializedObjects.ImageIdentifier;
@@ -62,7 +55,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 {
                     newBaseImage = commonStorageOperations.GetBaseImageByBiIdentifier(
                       session, newBaseImageIdentifier, false);
-                    validate.BaseImageExists(newBaseImageIdentifier, newBaseImage, ServerEventMajorCode.AssignLayersFailed);
+                    validate.BaseImageExists(newBaseImageIdentifier, newBaseImage, ServerEventMajorCode.ASSIGN_BI_FAILED);
 
                     // The offline domain join flag is derived from the new base image's OS
                     // version. It is set only when a new base image is requested, and then for
@@ -77,7 +70,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 validate.ValidateBaseImagesExists(
                     addedLayerIdentifiers,
                     addedLayers,
-                    ServerEventMajorCode.AssignLayersFailed);
+                    ServerEventMajorCode.ASSIGN_BI_FAILED);
 
                 IList<PvdId> validatedCvdIds = cvdPairs.Select(x => x.PvdId).ToList();
                 IList<Pvd> cvds = managementStorageOperations.GetCvdsWithContainersAndVolumesAndBIsAndObjects(session, validatedCvdIds);
@@ -102,7 +95,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                             WorkTasks.TempLayerUpload,
                         },
                         opOnSingleCvd,
-                        ServerEventMajorCode.AssignLayersFailed);
+                        ServerEventMajorCode.ASSIGN_BI_FAILED);
                 }
                 else
                 {
@@ -117,26 +110,26 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                         WorkTasks.TempLayerUpload,
                     },
                         opOnSingleCvd,
-                        ServerEventMajorCode.AssignLayersFailed);
+                        ServerEventMajorCode.ASSIGN_BI_FAILED);
                     currentValidCvds = validate.ValidateCvdsWithoutAutoSuspendedContainers(
                         currentValidCvds,
                         currentValidCvds.Count,
-                        ServerEventMajorCode.AssignLayersFailed);
+                        ServerEventMajorCode.ASSIGN_BI_FAILED);
                     currentValidCvds = validate.ValidateCvdDoesNotHaveProvisioningInProgress(
                         currentValidCvds,
                         currentValidCvds.Count,
-                        ServerEventMajorCode.AssignLayersFailed);
+                        ServerEventMajorCode.ASSIGN_BI_FAILED);
                 }
 
                 // The failure lists every requested id, not just the ones that failed.
                 if (!currentValidCvds.Any())
-                    ThrowOnFailCvds(validatedCvdIds.Select(id => id.ToString()).ToList(), ServerEventMajorCode.AssignLayersFailed);
+                    ThrowOnFailCvds(validatedCvdIds.Select(id => id.ToString()).ToList(), ServerEventMajorCode.ASSIGN_BI_FAILED);
 
                 // Desktops with a user data restore in progress are not rejected. They are moved
                 // from the valid list to the blocked list, and this happens after the emptiness
                 // check above.
                 blocked = BlockAssignmentsForCvdsWithRestoreUserDataTaskInProgress(
-                    blocked, ref currentValidCvds, ServerEventMajorCode.AssignLayersFailed);
+                    blocked, ref currentValidCvds, ServerEventMajorCode.ASSIGN_BI_FAILED);
 
                 // Desktops that were found but dropped by the task, auto-suspend or provisioning
                 // checks are added to the blocked set, so they still get aborted assignment
@@ -205,7 +198,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 
                 assignmentCompatibilityVerifier.VerifyAction(
                     () => verifier.ValidateMigration(validPairs, newBaseImageIdentifier, addedLayerIdentifiers, assignFlags.ApplyOnly),
-                    ServerEventMajorCode.AssignLayersFailed);
+                    ServerEventMajorCode.ASSIGN_BI_FAILED);
             }
             else if (assignFlags.Provisioning)
             {
@@ -215,13 +208,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 DomainInfo domainInfo = currentValidCvds.Count > 0 ? cvdPairs[0].DomainInfo : null;
                 assignmentCompatibilityVerifier.VerifyAction(
                     () => verifier.ValidateDeviceProvisioning(devices.Select(x => x.ContainerId).ToList(), newBaseImageIdentifier, domainInfo),
-                    ServerEventMajorCode.AssignLayersFailed);
+                    ServerEventMajorCode.ASSIGN_BI_FAILED);
             }
             else
             {
                 assignmentCompatibilityVerifier.VerifyAction(
                     () => verifier.ValidateLayersAssignment(currentValidCvds.Select(x => x.PvdId).ToList(), newBaseImageIdentifier, addedLayerIdentifiers, removedLayerIdentifiers, assignFlags.DownloadOnly),
-                    ServerEventMajorCode.AssignLayersFailed);
+                    ServerEventMajorCode.ASSIGN_BI_FAILED);
             }
         }
 
@@ -365,11 +358,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         /// </summary>
         private IList<Pvd> PerformAssignBiValidations(bool isReference, IList<PvdId> cvdIds, IList<Pvd> cvds, bool migrate)
         {
-            validate.ValidateCvdsExists(cvdIds, cvds, ServerEventMajorCode.AssignLayersFailed);
-            cvds = validate.ValidateCvdsAreNotArchive(cvds, cvdIds.Count, ServerEventMajorCode.AssignLayersFailed);
-            cvds = validate.ValidateCvdsOfType(cvds, isReference, cvdIds.Count, ServerEventMajorCode.AssignLayersFailed);
+            validate.ValidateCvdsExists(cvdIds, cvds, ServerEventMajorCode.ASSIGN_BI_FAILED);
+            cvds = validate.ValidateCvdsAreNotArchive(cvds, cvdIds.Count, ServerEventMajorCode.ASSIGN_BI_FAILED);
+            cvds = validate.ValidateCvdsOfType(cvds, isReference, cvdIds.Count, ServerEventMajorCode.ASSIGN_BI_FAILED);
             if (migrate)
-                cvds = validate.ValidateCvdsDoNotHaveRestoreInProgress(cvds, cvdIds.Count, ServerEventMajorCode.AssignLayersFailed);
+                cvds = validate.ValidateCvdsDoNotHaveRestoreInProgress(cvds, cvdIds.Count, ServerEventMajorCode.ASSIGN_BI_FAILED);
             return cvds;
         }
 

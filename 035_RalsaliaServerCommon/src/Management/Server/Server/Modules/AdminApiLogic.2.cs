@@ -6,19 +6,13 @@ using Ralsalia.Common;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.SerializedObjects.Persistent;
-using Ralsalia.Management.AppImporting.Common;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.Server.Server.Validations;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Environments;
-using Ralsalia.Server.Common.Images;
 using Ralsalia.Server.Common.MessageQueue;
 using Ralsalia.Server.Common.Stores;
-using Ralsalia.Server.Common.Tasks;
 using Ralsalia.Server.Common.Utils;
-using Ralsalia.Server.TrustedInterfaces;
 
 namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
     public partial class AdminApiLogic : IAdminApiLogic {

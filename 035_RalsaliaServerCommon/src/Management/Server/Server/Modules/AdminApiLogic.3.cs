@@ -10,9 +10,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
     using Ralsalia.Server.Common.Database;
     using Ralsalia.Server.Common.Environments;
     using Ralsalia.Server.Common.Entities;
-    using Ralsalia.Server.Common.Events.Ceip;
     using Ralsalia.Server.Common.Management.Server.Server.Validations;
-    using Ralsalia.Server.Common.Replication;
     using Ralsalia.Server.Common.Stores;
 
     public partial class AdminApiLogic : IAdminApiLogic {
@@ -49,7 +47,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
                 // CvdProvisioned server event is recorded.
                 var cvdToDevicePairs = this.cvdStore.AssignContainersToNewCvds(containerIds,
                     policyIdentifier, null, null, volumeId, false,
-                    ActionFlags.ServerFlag, ServerEventMajorCode.CvdProvisioned);
+                    ActionFlags.ServerFlag, ServerEventMajorCode.ASSIGN_DEVICE);
 
                 // Provisioning is always set here. DownloadOnly is the only flag the caller
                 // controls.

@@ -12,20 +12,12 @@ using Ralsalia.Common.Filter;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.StatisticsInfrastructure;
-using Ralsalia.Common.Utils;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.DesktopService.Client;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Dedup;
 using Ralsalia.Server.Common.Entities;
-using Ralsalia.Server.Common.ManagementModel;
-using Ralsalia.Server.Common.ManagementProvider;
-using Ralsalia.Server.Common.Management.Server.Server.Commands;
-using Ralsalia.Server.Common.Management.Server.Server.Facades;
 using Ralsalia.Server.Common.Management.Server.Server.License;
-using Ralsalia.Server.Common.Management.Server.Server.Notifications;
 using Ralsalia.Server.Common.Management.Server.Server.ReportExporter;
-using Ralsalia.Server.Common.Management.Server.Server.TimeRestrictions;
 using Ralsalia.Server.Common.Management.Server.Server.Validations;
 using Ralsalia.Server.Common.MessageQueue;
 using Ralsalia.Server.Common.StatisticsInfrastructure;
@@ -256,7 +248,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             if (info == null)
             {
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(
-                    ServerEventMajorCode.LICENSE_STORE, ServerEventMinorCode.LICENSE_INVALID));
+                    ServerEventMajorCode.ADD_LICENSE_FAILED, ServerEventMinorCode.LICENSE_INVALID));
             }
             return info;
         }
@@ -267,7 +259,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             if (info == null)
             {
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(
-                    ServerEventMajorCode.LICENSE_STORE, ServerEventMinorCode.LICENSE_INVALID));
+                    ServerEventMajorCode.ADD_LICENSE_FAILED, ServerEventMinorCode.LICENSE_INVALID));
             }
             return info;
         }
@@ -280,7 +272,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             if (info == null)
             {
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(
-                    ServerEventMajorCode.LICENSE_STORE, ServerEventMinorCode.LICENSE_INVALID));
+                    ServerEventMajorCode.ADD_LICENSE_FAILED, ServerEventMinorCode.LICENSE_INVALID));
             }
             return info;
         }
@@ -291,7 +283,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             if (info == null)
             {
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(
-                    ServerEventMajorCode.LICENSE_STORE, ServerEventMinorCode.LICENSE_INVALID));
+                    ServerEventMajorCode.ADD_LICENSE_FAILED, ServerEventMinorCode.LICENSE_INVALID));
             }
             return info;
         }
@@ -312,11 +304,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         /// version of the policy.
         /// </summary>
         public void UpdatePolicyInfo(PolicyIdentifier policyIdentifier, string policyName, string description) {
-            validate.PolicyNameAndDescriptionLengthOk(policyName, description, ServerEventMajorCode.MANAGEMENT_SERVER_UPDATE_POLICY_ERROR);
+            validate.PolicyNameAndDescriptionLengthOk(policyName, description, ServerEventMajorCode.EDIT_POLICY_FAILED);
             logger.DebugFormat("UpdatePolicyInfoForAllVersion request: policy {0}, new name: {1}, new description: {2}", policyIdentifier, policyName, description);
             // Passing policyIdentifier lets the check tell the policy's current name apart from
             // another policy's.
-            validate.PolicyNameAvailable(policyName, policyIdentifier, ServerEventMajorCode.MANAGEMENT_SERVER_UPDATE_POLICY_ERROR);
+            validate.PolicyNameAvailable(policyName, policyIdentifier, ServerEventMajorCode.EDIT_POLICY_FAILED);
             storage.RunUpdate(s => managementStorageOperations.UpdatePolicyInfoForAllVersion(s, policyIdentifier, policyName, description));
         }
 
@@ -324,7 +316,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         {
             // The uploaded policy is validated before the store is touched, so a rejected policy
             // leaves the stored one unchanged.
-            validate.ValidateUploadPolicy(desktopPolicy, ServerEventMajorCode.MANAGEMENT_SERVER_UPDATE_POLICY_ERROR);
+            validate.ValidateUploadPolicy(desktopPolicy, ServerEventMajorCode.EDIT_POLICY_FAILED);
             return policiesStore.UpdatePolicy(policyIdentifier, desktopPolicy);
         }
 
@@ -356,28 +348,28 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         public Ralsalia.Common.SerializedObjects.Task TestBiRulesDraft(BIRulesId biRulesId, PvdId pvdId, ImageIdentifier baseId, IList<ImageIdentifier> layerIds) {
             return storage.RunUpdate(delegate(NHibernate.ISession s) {
                 var baseImage = commonStorageOperations.GetBaseImageByBiIdentifier(s, baseId, false);
-                validate.BaseImageExists(baseId, baseImage, ServerEventMajorCode.TEST_BIRULES_DRAFT);
-                validate.ValidateIsBaseLayer(baseImage, ServerEventMajorCode.TEST_BIRULES_DRAFT);
+                validate.BaseImageExists(baseId, baseImage, ServerEventMajorCode.TEST_BI_RULES_FAILED);
+                validate.ValidateIsBaseLayer(baseImage, ServerEventMajorCode.TEST_BI_RULES_FAILED);
                 var layers = new List<BaseImage>();
                 foreach (var iid in layerIds.Iterate()) {
                     var baseLayer = commonStorageOperations.GetBaseImageByBiIdentifier(s, iid, false);
-                    validate.BaseImageExists(iid, baseLayer, ServerEventMajorCode.TEST_BIRULES_DRAFT);
-                    validate.ValidateIsAppLayer(baseLayer, ServerEventMajorCode.TEST_BIRULES_DRAFT);
+                    validate.BaseImageExists(iid, baseLayer, ServerEventMajorCode.TEST_BI_RULES_FAILED);
+                    validate.ValidateIsAppLayer(baseLayer, ServerEventMajorCode.TEST_BI_RULES_FAILED);
                     layers.Add(baseLayer);
                 }
                 var cvd = commonStorageOperations.GetCvd(s, pvdId);
-                validate.ValidateCvdNotNull(pvdId, cvd, ServerEventMajorCode.TEST_BIRULES_DRAFT);
-                taskMonitor.VerifyNoTasksInProgress(pvdId, ServerEventMajorCode.TEST_BIRULES_DRAFT);
+                validate.ValidateCvdNotNull(pvdId, cvd, ServerEventMajorCode.TEST_BI_RULES_FAILED);
+                taskMonitor.VerifyNoTasksInProgress(pvdId, ServerEventMajorCode.TEST_BI_RULES_FAILED);
                 var rulesDetails = commonStorageOperations.GetBiRulesDetails(s, biRulesId, false);
                 // A draft whose status is Pending is rejected with BI_RULES_DRAFT_NOT_VALIDATED,
                 // and the fault carries the draft name.
                 if(rulesDetails.Status == BiRulesStatus.Pending)
-                    throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(cvd.PvdId, ServerEventMajorCode.TEST_BIRULES_DRAFT, ServerEventMinorCode.BI_RULES_DRAFT_NOT_VALIDATED, rulesDetails.Name));
+                    throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(cvd.PvdId, ServerEventMajorCode.TEST_BI_RULES_FAILED, ServerEventMinorCode.BI_RULES_DRAFT_NOT_VALIDATED, rulesDetails.Name));
                 // Compatibility is checked for this single desktop with the chosen base and
                 // layers, an empty second image list and false.
                 assignmentCompatibilityVerifier.VerifyAction(
                     () => verifier.ValidateLayersAssignment(new List<PvdId> { pvdId }, baseId, layerIds.Iterate().ToList(), new List<ImageIdentifier>(), false),
-                    ServerEventMajorCode.TEST_BIRULES_DRAFT);
+                    ServerEventMajorCode.TEST_BI_RULES_FAILED);
                 // The task title is the layer-rules prefix, then the draft name, then ", ", then
                 // the desktop details.
                 var task = taskMonitor.CreateTask(ManagementStrings.LayerRulesColon() + rulesDetails.Name + ", " + elementNameUtil.CvdDetails(pvdId, cvd), TaskName.TestLayerRulesDraft);
@@ -432,11 +424,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 // Existence is checked against the requested ids before archived desktops are
                 // handled. ValidateCvdsAreNotArchive receives the requested count and returns the
                 // list that the assignment then uses.
-                validate.ValidateCvdsExists(pvdIds, cvds, ServerEventMajorCode.MANAGEMENT_SERVER_ASSIGN_POLICY_ERROR);
-                cvds = validate.ValidateCvdsAreNotArchive(cvds, pvdIds.Count, ServerEventMajorCode.MANAGEMENT_SERVER_ASSIGN_POLICY_ERROR);
+                validate.ValidateCvdsExists(pvdIds, cvds, ServerEventMajorCode.ASSIGN_POLICY_FAILED);
+                cvds = validate.ValidateCvdsAreNotArchive(cvds, pvdIds.Count, ServerEventMajorCode.ASSIGN_POLICY_FAILED);
                 failed = AssignPolicy(cvds, policyIdentifier, false);
             });
-            ThrowOnFailCvds(failed, ServerEventMajorCode.MANAGEMENT_SERVER_ASSIGN_POLICY_ERROR);
+            ThrowOnFailCvds(failed, ServerEventMajorCode.ASSIGN_POLICY_FAILED);
         }
     }
 }

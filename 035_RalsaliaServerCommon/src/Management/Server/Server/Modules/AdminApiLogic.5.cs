@@ -2,88 +2,24 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ralsalia.Common;
-using Ralsalia.Common.Block;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Dedup;
-using Ralsalia.Common.Desktop;
-using Ralsalia.Common.Desktop.Agent;
-using Ralsalia.Common.Desktop.SourceStream;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Filter;
-using Ralsalia.Common.Net;
-using Ralsalia.Common.Net.SessionServer;
-using Ralsalia.Common.Net.ClientServer;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.SerializedObjects.Serialization;
-using Ralsalia.Common.Service;
-using Ralsalia.Common.Utilities;
 using Ralsalia.Server.Common;
-using Ralsalia.Server.Common.Backup;
-using Ralsalia.Server.Common.Backup.Snapshot;
 using Ralsalia.Server.Common.Database;
-using Ralsalia.Server.Common.Desktop;
 using Ralsalia.Server.Common.Environments;
-using Ralsalia.Server.Common.Exchange;
-using Ralsalia.Server.Common.Extensions;
-using Ralsalia.Server.Common.FileSystem.DedupFs;
 using Ralsalia.Server.Common.FileSystem.Flattening;
-using Ralsalia.Server.Common.Installation;
-using Ralsalia.Server.Common.Management.AppInstallation;
-using Ralsalia.Server.Common.Management.Common;
-using Ralsalia.Server.Common.Management.ProgramLibrary;
-using Ralsalia.Server.Common.Management.Reports;
 using Ralsalia.Server.Common.Management.Server.Server.Reports.ProgramList;
 using Ralsalia.Server.Common.Management.Server.Server.Validations;
 using Ralsalia.Server.Common.MessageQueue;
-using Ralsalia.Server.Common.Net;
-using Ralsalia.Server.Common.Net.SessionManager;
-using Ralsalia.Server.Common.Net.SessionManager.Roaming;
-using Ralsalia.Server.Common.ServiceKeeper;
-using Ralsalia.Server.Common.Sessions;
 using Ralsalia.Server.Common.Stores;
-using Ralsalia.Common.Logging;
-using Ralsalia.Common.Net.WCFService;
-using Ralsalia.Common.SerializedObjects.Wrapper.Extensions;
-using Ralsalia.Common.SerializedObjects.Wrapper.Serialization;
-using Ralsalia.Common.SerializedObjects.Wrapper.Installation;
-using Ralsalia.Common.Desktop.Deduplication;
 using Ralsalia.Server.Common.Entities;
-using Ralsalia.Server.Common.Management.Common.Serialization;
-using Ralsalia.Server.Common.Management.Server.Server.Validations.Environment;
-using Ralsalia.Server.Common.Management.Server.SerializedObjectsExtensions;
 using Ralsalia.Management.Common;
-using Ralsalia.Common.SerializedObjects.Wrapper.MachineUpgrade;
-using Ralsalia.Server.Common.MachineUpgrade;
-using Ralsalia.Common.ServiceKeeper;
 using System.Collections.Concurrent;
-using Ralsalia.Common.Desktop.Updater;
-using Ralsalia.Common.Logic;
-using Ralsalia.Common.Backoffice;
-using Ralsalia.Common.Authentication.Credentials;
 using System.ServiceModel;
-using Ralsalia.Common.DesktopEnvironment;
-using Ralsalia.Server.Common.Compression;
-using Ralsalia.Common.BitProcess;
-using Ralsalia.Common.ExtensionsDb;
-using Ralsalia.Common.Desktop.ApplicationConvert;
-using Ralsalia.Server.Common.FileSystem.FileSystemTypes;
-using Ralsalia.Server.Common.Desktop.Queues;
-using Ralsalia.Server.Common.Desktop.Actions;
-using Ralsalia.Server.Common.Desktop.Processors;
-using Ralsalia.Server.Common.Backoffice;
-using Ralsalia.Server.Common.Download;
-using Ralsalia.Server.Common.Queues;
-using Ralsalia.Server.Common.Tenants;
-using Ralsalia.Common.NoLibs;
-using Ralsalia.Common.NoLibs.ConfigEnvironments.Configuration;
-using Ralsalia.Common.Installation;
-using Ralsalia.Common.SerializedObjects.Wrapper.Serializaion;
-using Ralsalia.Server.Common.WinsockMiniFilter;
-using Ralsalia.Common.Authentication.Serialization;
-using Ralsalia.Management.Common.Serialization;
-using Ralsalia.Server.Common.ActiveDirectory;
-using Ralsalia.Server.Common.Security;
 
 namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 {
@@ -175,7 +111,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     var fetcher = new ExtendedArchiveInfoFetcher(serverCommonEnvironment);
                     return fetcher.GetExtendedInfo(machineFs.GetArchivedVersions(), machineFs);
                 },
-                ServerEventMajorCode.ManagementOperationRevertCvd,
+                ServerEventMajorCode.REVERT_FAILED,
                 volume);
         }
 
@@ -188,14 +124,14 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         public Task RevertCvd(PvdId pvdId, ExtendedArchiveInfo archiveInfo, DomainInfo domainInfo, bool systemOnly)
         {
             var pvd = storage.RunQuery(s => commonStorageOperations.GetCvdWithContainer(s, pvdId));
-            validate.ValidateCvdNotNull(pvdId, pvd, ServerEventMajorCode.ManagementOperationRevertCvd);
-            validate.ValidateCvdIsNotReference(pvd, ServerEventMajorCode.ManagementOperationRevertCvd);
-            taskMonitor.VerifyNoTasksInProgress(pvdId, ServerEventMajorCode.ManagementOperationRevertCvd);
+            validate.ValidateCvdNotNull(pvdId, pvd, ServerEventMajorCode.REVERT_FAILED);
+            validate.ValidateCvdIsNotReference(pvd, ServerEventMajorCode.REVERT_FAILED);
+            taskMonitor.VerifyNoTasksInProgress(pvdId, ServerEventMajorCode.REVERT_FAILED);
 
             var containerId = pvd.Container.ContainerId;
 
             var archiveValidationResult = ValidateRevert(archiveInfo, containerId, domainInfo, systemOnly);
-            validate.ValidateRevertValidationResult(archiveValidationResult, systemOnly, ServerEventMajorCode.ManagementOperationRevertCvd);
+            validate.ValidateRevertValidationResult(archiveValidationResult, systemOnly, ServerEventMajorCode.REVERT_FAILED);
 
             // This runs before queuing, so the domain join choice follows the OS version of the
             // archive being restored, not the current one.
@@ -233,7 +169,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         {
             // The base image inventory is read before the query session opens. It may be null, in
             // which case no source drives are reported.
-            var baseImageMachineInventory = GetBiMachineInventory(baseImageIdentifier, ServerEventMajorCode.ManagementOperationValidateCreateReferenceCvdFromBi);
+            var baseImageMachineInventory = GetBiMachineInventory(baseImageIdentifier, ServerEventMajorCode.CREATE_CVD_FROM_BI_FAILED);
 
             return storage.RunQuery(s=>
                                         {
@@ -306,10 +242,10 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             storage.RunUpdate(s =>
                                   {
                                       var pvds = managementStorageOperations.GetCvdsWithContainersAndBIs(s, pvdIdList);
-                                      validate.ValidateCvdsExists(pvdIdList, pvds, ServerEventMajorCode.ManagementOperationCancelPendingLayers);
-                                      pvds = validate.ValidateCvdsAreNotArchive(pvds, pvdIdList.Count, ServerEventMajorCode.ManagementOperationCancelPendingLayers);
-                                      var pendingLayersPvds = validate.ValidateCvdsWithPendingBaseImage(pvds, pvdIdList.Count(), ServerEventMajorCode.ManagementOperationCancelPendingLayers);
-                                      var autoSuspendedPvds = validate.ValidateCvdsWithoutAutoSuspendedContainers(pendingLayersPvds, pvdIdList.Count, ServerEventMajorCode.ManagementOperationCancelPendingLayers);
+                                      validate.ValidateCvdsExists(pvdIdList, pvds, ServerEventMajorCode.CANCEL_LAYER_ASSIGNMENT_FAILED);
+                                      pvds = validate.ValidateCvdsAreNotArchive(pvds, pvdIdList.Count, ServerEventMajorCode.CANCEL_LAYER_ASSIGNMENT_FAILED);
+                                      var pendingLayersPvds = validate.ValidateCvdsWithPendingBaseImage(pvds, pvdIdList.Count(), ServerEventMajorCode.CANCEL_LAYER_ASSIGNMENT_FAILED);
+                                      var autoSuspendedPvds = validate.ValidateCvdsWithoutAutoSuspendedContainers(pendingLayersPvds, pvdIdList.Count, ServerEventMajorCode.CANCEL_LAYER_ASSIGNMENT_FAILED);
 
                                       // A null result means no CVD is left to cancel, so nothing
                                       // is changed.
@@ -374,12 +310,12 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             return storage.RunQuery(s =>
                                         {
                                             var container = managementStorageOperations.GetContainerWithCvdAndVolumeAndObjects(s, containerId);
-                                            validate.DeviceExists(container, containerId, ServerEventMajorCode.ManagementOperationValidateRevert);
+                                            validate.DeviceExists(container, containerId, ServerEventMajorCode.REVERT_FAILED);
                                             var cvd = container.Pvd;
 
                                             var driveCompatibilityValidationResult = new DriveCompatibilityValidationResult();
                                             var cvdCharacteristics = container.Characteristics;
-                                            var archiveInventory = GetCvdMachineInventory(cvd, archiveInfo, ServerEventMajorCode.ManagementOperationValidateRevert);
+                                            var archiveInventory = GetCvdMachineInventory(cvd, archiveInfo, ServerEventMajorCode.REVERT_FAILED);
                                             var driveValidation = ManagementEnvironment.GetDriveLetterValidator();
                                             driveCompatibilityValidationResult.ValidationProblem =
                                                 driveValidation.ValidateByCvdDrives(cvd, archiveInventory, cvdCharacteristics);
@@ -406,13 +342,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                                                 }
                                             }
 
-                                            var containerCertificatesBundle = GetCertificatesBundle(cvd, archiveInfo, ServerEventMajorCode.ManagementOperationValidateComplianceCompliance);
+                                            var containerCertificatesBundle = GetCertificatesBundle(cvd, archiveInfo, ServerEventMajorCode.COMPATIBILITY_VALIDATION_FAILED);
 
                                             // The assignment check is made against the CVD state
                                             // read from the archive itself, not against the
                                             // current CVD, because that is what the device will
                                             // hold after the rollback.
-                                            var RolledBackPvd = GetArchivedPvd(GetArchiveOpener(archiveInfo, cvd.PvdId, ServerEventMajorCode.ManagementOperationValidateRevert), archiveInfo);
+                                            var RolledBackPvd = GetArchivedPvd(GetArchiveOpener(archiveInfo, cvd.PvdId, ServerEventMajorCode.REVERT_FAILED), archiveInfo);
 
                                             var assignmentValidationResult = this.assignmentCompatibilityVerifier.ValidateRestore(RolledBackPvd, container, domainInfo, systemOnly, containerCertificatesBundle);
 
@@ -447,13 +383,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 return container.Characteristics;
             });
 
-            var containerCertificatesBundle = GetCertificatesBundle(pvd, ServerEventMajorCode.ManagementOperationValidateComplianceCompliance);
+            var containerCertificatesBundle = GetCertificatesBundle(pvd, ServerEventMajorCode.COMPATIBILITY_VALIDATION_FAILED);
 
             return new AssignmentAndDriveCompatibilityValidationResult()
             {
                 DriveCompatibilityValidationResult =
                     GetDriveCompatibilityValidationResult(pvd, null, containerCharacteristics,
-                                                          ServerEventMajorCode.ManagementOperationCreateRebase),
+                                                          ServerEventMajorCode.COMPATIBILITY_VALIDATION_FAILED),
                 AssignmentCompatibilityValidationResult =
                     this.assignmentCompatibilityVerifier.ValidateBiLessRebase(pvd, container, domainInfo,
                                                                               containerCertificatesBundle)

@@ -8,14 +8,8 @@ using System.ServiceModel;
 using System.Text.RegularExpressions;
 using NHibernate;
 using Ralsalia.Common;
-using Ralsalia.Common.BriefcaseStore;
-using Ralsalia.Common.Config;
-using Ralsalia.Common.Containers.Actions;
-using Ralsalia.Common.Dal;
 using Ralsalia.Common.Dedup;
-using Ralsalia.Common.Desktop.Environment;
 using Ralsalia.Common.DesktopUtils;
-using Ralsalia.Common.Environment;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
@@ -28,7 +22,6 @@ using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Database.DataTypes;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Environments;
-using Ralsalia.Server.Common.Helpers;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
 using Ralsalia.Server.Common.Management.Server.Server.Validations;
 using Ralsalia.Server.Common.Stores;
@@ -60,7 +53,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 // An ambiguous name is reported with its own minor code. This catch must stay
                 // ahead of the general one, or C# rejects the unreachable clause.
                 logger.Error("Failed updating CVD user", e);
-                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ServerError, ServerEventMinorCode.UserAuthenticationDuplicateException));
+                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ManagementServerError, ServerEventMinorCode.UserAuthenticationDuplicateException));
             }
             catch (Exception e)
             {
@@ -69,12 +62,12 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 if (ExceptionUtils.IsExceptionFatal(e))
                     throw;
                 logger.Error("Failed updating CVD user", e);
-                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ServerError, ServerEventMinorCode.UserAuthenticationFailure));
+                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ManagementServerError, ServerEventMinorCode.UserAuthenticationFailure));
             }
             // The lookup can succeed and still find nothing. That is reported as a lookup failure,
             // distinct from a failed authentication.
             if (sid == null)
-                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ServerError, ServerEventMinorCode.UserAuthenticationLookupFailure));
+                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ManagementServerError, ServerEventMinorCode.UserAuthenticationLookupFailure));
 
             storage.RunUpdate(s => commonStorageOperations.UpdateCvdUserBinding(s, cvdId, updatedBinding, sid.ToString()));
         }
@@ -88,29 +81,29 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             var tasks = ManagementEnvironment.Storage.RunQuery(s => commonStorageOperations.GetTasks(s, (short)ServerTaskType.MoveServiceFilesTask));
             // An import is refused while any MoveServiceFilesTask exists. The upload writes to
             // ServiceFilesVolume.
-            validate.MoveServiceFilesTaskDoesNotExist(tasks, ServerEventMajorCode.ScanUploadUsmt);
+            validate.MoveServiceFilesTaskDoesNotExist(tasks, ServerEventMajorCode.USMT_IMPORT_FAILED);
 
-            return WrapDiskOperation(() => usmtStore.StartImport(), ServerEventMajorCode.ScanUploadUsmt, serverCommonEnvironment.ServiceFilesVolume);
+            return WrapDiskOperation(() => usmtStore.StartImport(), ServerEventMajorCode.USMT_IMPORT_FAILED, serverCommonEnvironment.ServiceFilesVolume);
         }
 
         public int UsmtOpenFile(int sessionId, string path, byte[] data, bool isLast)
         {
-            return WrapDiskOperation(() => usmtStore.OpenFile(sessionId, path, data, isLast), ServerEventMajorCode.ScanUploadUsmt, serverCommonEnvironment.ServiceFilesVolume);
+            return WrapDiskOperation(() => usmtStore.OpenFile(sessionId, path, data, isLast), ServerEventMajorCode.USMT_IMPORT_FAILED, serverCommonEnvironment.ServiceFilesVolume);
         }
 
         public void UsmtTransferFileData(int sessionId, int fileId, byte[] data, bool isLast)
         {
-            WrapDiskOperation(() => usmtStore.TransferFileData(sessionId, fileId, data, isLast), ServerEventMajorCode.ScanUploadUsmt, serverCommonEnvironment.ServiceFilesVolume);
+            WrapDiskOperation(() => usmtStore.TransferFileData(sessionId, fileId, data, isLast), ServerEventMajorCode.USMT_IMPORT_FAILED, serverCommonEnvironment.ServiceFilesVolume);
         }
 
         public void UsmtFinishImport(int sessionId)
         {
-            WrapDiskOperation(() => usmtStore.FinishImport(sessionId), ServerEventMajorCode.ScanUploadUsmt, serverCommonEnvironment.ServiceFilesVolume);
+            WrapDiskOperation(() => usmtStore.FinishImport(sessionId), ServerEventMajorCode.USMT_IMPORT_FAILED, serverCommonEnvironment.ServiceFilesVolume);
         }
 
         public void UsmtCancelImport(int sessionId)
         {
-            WrapDiskOperation(() => usmtStore.Cancel(sessionId), ServerEventMajorCode.ScanUploadUsmt, serverCommonEnvironment.ServiceFilesVolume);
+            WrapDiskOperation(() => usmtStore.Cancel(sessionId), ServerEventMajorCode.USMT_IMPORT_FAILED, serverCommonEnvironment.ServiceFilesVolume);
         }
 
         /// <summary>
@@ -254,9 +247,9 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             return storage.RunQuery(s =>
                                         {
                                             var cvd = managementStorageOperations.GetCvdsWithContainers(s, new List<PvdId> { cvdId })[0];
-                                            TryArchiveCurrentLayer(cvd, ServerEventMajorCode.ForceUploadPendingAssignment);
+                                            TryArchiveCurrentLayer(cvd, ServerEventMajorCode.FORCE_UPLOAD_FAILED);
                                             managementStorageOperations.ForceUploadPendingAssignment(s, cvdId, deviceId);
-                                            var certificatesBundle = GetCertificatesBundle(cvd, ServerEventMajorCode.ForceUploadPendingAssignment);
+                                            var certificatesBundle = GetCertificatesBundle(cvd, ServerEventMajorCode.FORCE_UPLOAD_FAILED);
                                             return cvdStore.AssignContainerToAnExistingCvd(deviceId, cvdId, null, null, null, false, null, false, certificatesBundle, true).ToTaskInfo();
                                         });
         }
@@ -433,12 +426,12 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         public Task StartAppLayerCapture(ContainerId containerId, PolicyIdentifier policyId, int volumeId)
         {
             var container = storage.RunQuery(s => commonStorageOperations.GetContainerWithObjects(s, containerId));
-            validate.ValidateDeviceIsConnected(container, ServerEventMajorCode.ScanUploadCapturePage);
+            validate.ValidateDeviceIsConnected(container, ServerEventMajorCode.CAPTURE_APP_LAYER_FAILED);
             assignmentCompatibilityVerifier.VerifyAction(() => verifier.ValidateStartAppLayerCapture(containerId),
-                                                         ServerEventMajorCode.ScanUploadCapturePage, ServerEventMinorCode.AssignmentFailed, containerId.ToString());
+                                                         ServerEventMajorCode.CAPTURE_APP_LAYER_FAILED, ServerEventMinorCode.AssignmentFailed, containerId.ToString());
 
             cvdStore.AssignContainersToNewCvds(new[] { containerId }, policyId, null, new ImageIdentifier[0], volumeId, true,
-                                               ActionFlags.Capture, ServerEventMajorCode.ScanUploadCapturePage);
+                                               ActionFlags.Capture, ServerEventMajorCode.CAPTURE_APP_LAYER_FAILED);
 
             // Reloaded because the first load carries no desktop or volume, and the assignment
             // above has just created them.

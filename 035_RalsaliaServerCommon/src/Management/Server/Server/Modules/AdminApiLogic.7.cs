@@ -6,7 +6,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
     using System.Linq;
     using System.ServiceModel;
     using System.ServiceModel.Security;
-    using Launcher;
     using Ralsalia.Common;
     using Ralsalia.Common.ConfigEnvironments;
     using Ralsalia.Common.Events;
@@ -14,25 +13,17 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
     using Ralsalia.Common.Filter;
     using Ralsalia.Common.Logger;
     using Ralsalia.Common.SerializedObjects;
-    using Ralsalia.Common.Utils;
     using Ralsalia.Common.Win32Interop;
-    using Ralsalia.Management.AppImporting.Common;
     using Ralsalia.Management.Common;
-    using Ralsalia.Management.Common.SerializedObjects;
-    using Ralsalia.Management.CommonAPI;
     using Ralsalia.Server.Common.Database;
     using Ralsalia.Server.Common.Entities;
-    using Ralsalia.Server.Common.Events;
     using Ralsalia.Server.Common.FileSystem;
     using Ralsalia.Server.Common.Logging;
     using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
-    using Ralsalia.Server.Common.Management.Server.Server.Security.Authorization;
-    using Ralsalia.Server.Common.Management.Storage;
     using Ralsalia.Server.Common.MessageQueue;
     using Ralsalia.Server.Common.MongoServices;
     using Ralsalia.Server.Common.Stores;
     using Ralsalia.Server.Common.Volumes;
-    using Ralsalia.Server.MongoServices;
     using EventSeverity = Ralsalia.Common.Events.EventSeverity;
     using MajorCode = Ralsalia.Common.Events.ServerEventMajorCode;
     using MinorCode = Ralsalia.Common.Events.ServerEventMinorCode;
@@ -89,7 +80,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 catch (Exception ex)
                 {
                     generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure,
-                                                                      ServerEventMajorCode.AdminApiLogic,
+                                                                      ServerEventMajorCode.IMPORT_VOLUME_FAILED,
                                                                       ServerEventMinorCode.ErrorImportingAppLayer,
                                                                       ex,
                                                                       sourceVolume.ToString()));
@@ -140,7 +131,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 catch (Exception ex)
                 {
                     generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure,
-                                                                      ServerEventMajorCode.AdminApiLogic,
+                                                                      ServerEventMajorCode.IMPORT_VOLUME_FAILED,
                                                                       ServerEventMinorCode.ErrorImportingCvd, ex,
                                                                       file.Name));
                 }
@@ -241,7 +232,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         /// <returns> The cloning task info instance.</returns>
         public TaskInfo CloneLayers(int volumeId, IList<ImageIdentifier> layers)
         {
-            Volume volume = validate.ValidateVolumeExists(volumeId, ServerEventMajorCode.CloneLayers);
+            Volume volume = validate.ValidateVolumeExists(volumeId, ServerEventMajorCode.CLONE_BI_FAILED);
 
             // The task is created before the clone starts, so the work is tracked under it. The
             // call returns the task without waiting for the clone to finish.
@@ -396,7 +387,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     if (baseImageNames.Count == 0 || String.IsNullOrEmpty(baseImageNames[0]))
                     {
                         throw new FaultException<ManagementServerFaultCode>(
-                            new ManagementServerFaultCode(MajorCode.ImportingLayerGroups,
+                            new ManagementServerFaultCode(MajorCode.IMPORT_LAYER_GROUPS,
                                                           MinorCode.LayerGroupsFileFormatTooFewEntries,
                                                           name));
                     }
@@ -407,7 +398,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     if (baseImage.LayerType != LayerType.Base)
                     {
                         throw new FaultException<ManagementServerFaultCode>(
-                            new ManagementServerFaultCode(MajorCode.ImportingLayerGroups,
+                            new ManagementServerFaultCode(MajorCode.IMPORT_LAYER_GROUPS,
                                                           MinorCode.LayerGroupsInvalidBaseLayer,
                                                           name));
                     }
@@ -424,7 +415,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 
                 // Group-level validation runs only after every row has been parsed, so it sees the
                 // whole set.
-                ValidateLayerGroups(layerGroups, MajorCode.ImportingLayerGroups);
+                ValidateLayerGroups(layerGroups, MajorCode.IMPORT_LAYER_GROUPS);
                 return layerGroups;
             }
             catch (FaultException<ManagementServerFaultCode> ex)
@@ -439,10 +430,10 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 // Any other error, including a malformed row, is logged with its exception. The
                 // caller receives only the generic parsing fault, without details.
                 eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure,
-                                              MajorCode.ImportingLayerGroups,
+                                              MajorCode.IMPORT_LAYER_GROUPS,
                                               MinorCode.LayerGroupParsingException, e);
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(
-                                                                        MajorCode.ImportingLayerGroups,
+                                                                        MajorCode.IMPORT_LAYER_GROUPS,
                                                                         MinorCode.LayerGroupParsingException));
             }
         }
@@ -597,13 +588,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             ValidateAtLeastOneOtherMongoIsActive(serverId, mongoConfigurer, mongoServerNode);
 
             validate.ValidateTargetPathIsRoot(newVolume);
-            validate.VolumePathHasNoNonAsciiChars(newVolume, ServerEventMajorCode.MoveDataSis2);
+            validate.VolumePathHasNoNonAsciiChars(newVolume, ServerEventMajorCode.MOVE_MONGO_VOLUME_FAILED);
 
             // Format checks run on the path as given. Checks that touch the disk use the UNC form
             // when the target server is remote, so they reach that server's volume.
             string newVolumePathForValidation = MakePathUncIfRemoteServer(server.Server, newVolume);
             //Validate the path, including the user has access to it.
-            validate.ValidatePathIsDir(newVolumePathForValidation, ServerEventMajorCode.MoveDataSis2, true);
+            validate.ValidatePathIsDir(newVolumePathForValidation, ServerEventMajorCode.MOVE_MONGO_VOLUME_FAILED, true);
 
             ValidateVolumeAccess(newVolumePathForValidation);
             ValidateVolumeSize(newVolumePathForValidation, mongoConfigurer);
@@ -645,7 +636,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             if (!mongoConfigurer.AtLeastOneMongoRemainsActiveAfterDisablingMongoNode(mongoServerNode))
             {
                 throw new FaultException<ManagementServerFaultCode>(
-                    new ManagementServerFaultCode(MajorCode.MoveDataSis2, MinorCode.Sis2NoOtherMongoNodes,
+                    new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.Sis2NoOtherMongoNodes,
                                                   serverId.ToString(), mongoServerNode.HostName, mongoServerNode.Id.ToString()));
             }
         }
@@ -677,7 +668,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         private void HandleStrangeCaseWithoutMongo(int serverId)
         {
             throw new FaultException<ManagementServerFaultCode>(
-                new ManagementServerFaultCode(MajorCode.MoveDataSis2, MinorCode.Sis2NoMongoForSis2, serverId.ToString()));
+                new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.Sis2NoMongoForSis2, serverId.ToString()));
         }
 
 
@@ -702,7 +693,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 || (estimatedSize * threshold) + (extraSize * 1024 * 1024 * 1024) > sis2Free.FreeBytesAvailable)
             {
                 throw new FaultException<ManagementServerFaultCode>(
-                    new ManagementServerFaultCode(MajorCode.MoveDataSis2, MinorCode.Sis2NotEnoughSpace, newVolumePathForValidation));
+                    new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.Sis2NotEnoughSpace, newVolumePathForValidation));
             }
         }
 
@@ -715,7 +706,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 return;
             }
 
-            validate.ValidateVolumeAccess(volumePath, ServerEventMajorCode.MoveDataSis2);
+            validate.ValidateVolumeAccess(volumePath, ServerEventMajorCode.MOVE_MONGO_VOLUME_FAILED);
         }
 
         private void CreateDataDirAndValidateVolumeAccess(string volumePath, IMongoConfigurer mongoConfigurer)
@@ -735,7 +726,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 // and the path.
                 logger.Warn($"Failed to validate permissions for new Mongo location: {volumePath}", ex);
                 throw new FaultException<ManagementServerFaultCode>(
-                    new ManagementServerFaultCode(MajorCode.MoveDataSis2, MinorCode.TestDirectoryFailed, volumePath));
+                    new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.TestDirectoryFailed, volumePath));
             }
         }
     }

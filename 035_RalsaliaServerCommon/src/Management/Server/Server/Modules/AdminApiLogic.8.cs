@@ -8,48 +8,25 @@ using System.Net.NetworkInformation;
 using NHibernate;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
-using Ralsalia.Common.Dac;
 using Ralsalia.Common.DataStructures;
 using Ralsalia.Common.Dedup;
-using Ralsalia.Common.Diff;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.FileSystem.PhysicalFileSystem;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Services;
-using Ralsalia.Common.Transactions;
-using Ralsalia.Common.VolumeMount;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Common.ActiveDirectory;
 using Ralsalia.Server.Common.Database;
-using Ralsalia.Server.Common.DRM;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.FileSystem.Flattening;
 using Ralsalia.Server.Common.Logging;
-using Ralsalia.Server.Common.LRM;
-using Ralsalia.Server.Common.Management.Server.Server.EfsfileIdProvider;
-using Ralsalia.Server.Common.Management.Server.Server.Remnants;
 using Ralsalia.Server.Common.Management.Server.Server.Reports;
-using Ralsalia.Server.Common.Management.Server.Server.Reports.CvdRestore;
 using Ralsalia.Server.Common.Management.Server.Server.Reports.ProgramList;
-using Ralsalia.Server.Common.Management.Server.Server.SyncOperations;
 using Ralsalia.Server.Common.Management.Server.Server.Validations;
 using Ralsalia.Server.Common.MessageQueue;
-using Ralsalia.Server.Common.PackageProcessor;
-using Ralsalia.Server.Common.PVDs;
 using Ralsalia.Server.Common.Stores;
-using Ralsalia.Server.Common.Stores.DiskStore;
 using Task = Ralsalia.Common.SerializedObjects.Task;
-using Ralsalia.Server.Common.Services;
 using System.Data;
-using Ralsalia.Server.Common.LicenseValidation;
-using Ralsalia.Server.Common.Syncs;
-using Ralsalia.Common.Extensions;
-using Ralsalia.Server.Common.Indexers;
-using Ralsalia.Common.SynchronizationJournal;
-using Ralsalia.Server.Common.Web;
 
 using UTCDateTime = System.DateTime;
 
@@ -101,7 +78,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     if (baseImage == null)
                     {
                         throw new FaultException<ManagementServerFaultCode>(
-                                                new ManagementServerFaultCode(ServerEventMajorCode.INVALID_PARAMETER,
+                                                new ManagementServerFaultCode(ServerEventMajorCode.IMPORT_LAYER_GROUPS,
                                                                               ServerEventMinorCode.INVALID_BASE_IMAGE_MGMT));
                     }
 
@@ -122,7 +99,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             // Validation runs before any write, so invalid input leaves the stored groups
             // untouched. It also copies stored IDs onto the input layers, which the add and update
             // calls then carry.
-            ValidateLayerGroups(groups, ServerEventMajorCode.INVALID_PARAMETER);
+            ValidateLayerGroups(groups, ServerEventMajorCode.IMPORT_LAYER_GROUPS);
 
             IDictionary<LayerGroup, LayerGroup> existingGroups = new Dictionary<LayerGroup, LayerGroup>();
             IList<LayerGroup> removedGroups = new List<LayerGroup>();
@@ -303,21 +280,21 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         {
             IList<Pvd> pvds = managementStorageOperations.GetCvdsWithContainersAndVolumesAndBIsAndObjects(s, pvdIds);
 
-            validate.ValidateCvdsExists(pvdIds, pvds, ServerEventMajorCode.ENFORCE_LAYERS);
+            validate.ValidateCvdsExists(pvdIds, pvds, ServerEventMajorCode.ENFORCE_BI_FAILED);
 
             // From here on each check returns only the CVDs it lets through, so later checks see
             // the narrowed list. count is the full number of devices being validated, not the size
             // of this list.
-            pvds = validate.ValidateCvdsAreNotArchive(pvds, count, ServerEventMajorCode.ENFORCE_LAYERS);
-            pvds = validate.ValidateCvdsOfType(pvds, isReference, count, ServerEventMajorCode.ENFORCE_LAYERS);
-            pvds = validate.ValidateCvdWithoutActualBaseOrAppLayer(pvds, count, ServerEventMajorCode.ENFORCE_LAYERS);
-            pvds = validate.ValidateMCleanupCvdsWithoutActualBaseImage(pvds, mCleanup, count, ServerEventMajorCode.ENFORCE_LAYERS);
+            pvds = validate.ValidateCvdsAreNotArchive(pvds, count, ServerEventMajorCode.ENFORCE_BI_FAILED);
+            pvds = validate.ValidateCvdsOfType(pvds, isReference, count, ServerEventMajorCode.ENFORCE_BI_FAILED);
+            pvds = validate.ValidateCvdWithoutActualBaseOrAppLayer(pvds, count, ServerEventMajorCode.ENFORCE_BI_FAILED);
+            pvds = validate.ValidateMCleanupCvdsWithoutActualBaseImage(pvds, mCleanup, count, ServerEventMajorCode.ENFORCE_BI_FAILED);
 
             pvds = validate.ValidateCvdsHasNoTasksInProgress(pvds,
                 new WorkTasks[] { WorkTasks.EnforceBaseImage, WorkTasks.EnforceAppLayers, WorkTasks.Restore, WorkTasks.Migrate, WorkTasks.Rebase },
-                true, ServerEventMajorCode.ENFORCE_LAYERS);
-            pvds = validate.ValidateCvdsWithoutPendingBaseImage(pvds, count, ServerEventMajorCode.ENFORCE_LAYERS);
-            pvds = validate.ValidateCvdsDoNotHaveRestoreInProgress(pvds, count, ServerEventMajorCode.ENFORCE_LAYERS);
+                true, ServerEventMajorCode.ENFORCE_BI_FAILED);
+            pvds = validate.ValidateCvdsWithoutPendingBaseImage(pvds, count, ServerEventMajorCode.ENFORCE_BI_FAILED);
+            pvds = validate.ValidateCvdsDoNotHaveRestoreInProgress(pvds, count, ServerEventMajorCode.ENFORCE_BI_FAILED);
 
             return pvds;
         }
@@ -526,8 +503,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         private AssignmentAndDriveCompatibilityValidationResult ValidateRestore(Container container, Pvd cvd,
             ContainerCharacteristics characteristics)
         {
-            MachineInventory machineInventory = GetCvdMachineInventory(cvd, ServerEventMajorCode.VALIDATE_RESTORE_CAPABILITIES);
-            CertificateBundle certificatesBundle = GetCertificatesBundle(cvd, ServerEventMajorCode.VALIDATE_RESTORE_CAPABILITIES);
+            MachineInventory machineInventory = GetCvdMachineInventory(cvd, ServerEventMajorCode.COMPATIBILITY_VALIDATION_FAILED);
+            CertificateBundle certificatesBundle = GetCertificatesBundle(cvd, ServerEventMajorCode.COMPATIBILITY_VALIDATION_FAILED);
 
             DriveCompatibilityValidationResult driveResult = new DriveCompatibilityValidationResult();
             IDriveLetterValidator dLetterValidator = ManagementEnvironment.GetDriveLetterValidator();

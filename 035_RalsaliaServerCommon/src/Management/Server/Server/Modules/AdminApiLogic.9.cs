@@ -12,29 +12,20 @@ using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Task;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common.Database;
-using Ralsalia.Server.Common.Database.SupportTables;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.FileSystem.Flattening;
-using Ralsalia.Server.Common.FleetCommunication;
 using Ralsalia.Server.Common.Logging;
 using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
 using Ralsalia.Server.Common.Management.Server.Server.Validations;
 using Ralsalia.Server.Common.MessageQueue;
-using Ralsalia.Server.Common.Monitoring;
 using Ralsalia.Server.Common.Stores;
 using Cvd = Ralsalia.Common.SerializedObjects.Pvd;
-using Ralsalia.Common.Task.Work.Custom;
 using ImageVersion = Ralsalia.Common.SerializedObjects.ImageVersion;
 using Task = Ralsalia.Common.SerializedObjects.Task;
-using Ralsalia.Common.Filter.MetaData;
-using Ralsalia.Common.ManagementServices;
-using Ralsalia.Common.Resource;
 using Ralsalia.Server.Common.Dedup;
-using Ralsalia.Server.Common.WorkQueue;
 #endregion
 
 namespace Ralsalia.Server.Common.Management.Server.Server.Modules
@@ -88,12 +79,12 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			// surfaces as a fault rather than in the returned list.
 			bool useSingleCvd = cvds.Count == 1;
 
-			Policy currentPolicy = validate.PolicyExists(policyIdentifier, ServerEventMajorCode.SetPolicy);
+			Policy currentPolicy = validate.PolicyExists(policyIdentifier, ServerEventMajorCode.ASSIGN_POLICY_FAILED);
 
 			if (isReference)
-				validate.ValidatePolicyIncludesData(currentPolicy, ServerEventMajorCode.SetPolicy);
+				validate.ValidatePolicyIncludesData(currentPolicy, ServerEventMajorCode.ASSIGN_POLICY_FAILED);
 
-			IList<Cvd> pvdsOfRightType = validate.ValidateCvdsOfType(cvds, isReference, cvds.Count, ServerEventMajorCode.SetPolicy);
+			IList<Cvd> pvdsOfRightType = validate.ValidateCvdsOfType(cvds, isReference, cvds.Count, ServerEventMajorCode.ASSIGN_POLICY_FAILED);
 
 			IList<Cvd> workingCvds = ValidateCvdsForPolicyAssignment(pvdsOfRightType, currentPolicy, isReference, useSingleCvd);
 
@@ -116,15 +107,15 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			bool throwExceptionOnErrorForSingleCvd)
 		{
             IList<Cvd> validPvds = validate.ValidateCvdsHasNoTasksInProgress(pvdsOfRightType, new[] { WorkTasks.Backup, WorkTasks.UploadBackup,
-		        WorkTasks.RestoreLayers, WorkTasks.MigrateImage }, throwExceptionOnErrorForSingleCvd, ServerEventMajorCode.SetPolicy);
+		        WorkTasks.RestoreLayers, WorkTasks.MigrateImage }, throwExceptionOnErrorForSingleCvd, ServerEventMajorCode.ASSIGN_POLICY_FAILED);
 
 			IList<Cvd> validOfHasProvisioning = validate.ValidateCvdsWithoutAutoSuspendedContainers(validPvds, pvdsOfRightType.Count,
-				ServerEventMajorCode.SetPolicy);
+				ServerEventMajorCode.ASSIGN_POLICY_FAILED);
 
 			if (includesReference)
 			{
 				validOfHasProvisioning = validate.ValidatePolicyIncludesDataForReferenceCvds(validOfHasProvisioning, currentPolicy,
-					ServerEventMajorCode.SetPolicy);
+					ServerEventMajorCode.ASSIGN_POLICY_FAILED);
 			}
 
 			return validOfHasProvisioning;
@@ -181,14 +172,14 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 
 			storage.RunUpdate(s1 =>
 			{
-				Policy currentPolicy = validate.PolicyExists(policyIdentifier, ServerEventMajorCode.UpgradePolicy);
-                IList<Cvd> pvdsInPolicy = validate.PolicyPreviousVersionCvdsExist(currentPolicy, ServerEventMajorCode.UpgradePolicy);
+				Policy currentPolicy = validate.PolicyExists(policyIdentifier, ServerEventMajorCode.UPGRADE_POLICY_FAILED);
+                IList<Cvd> pvdsInPolicy = validate.PolicyPreviousVersionCvdsExist(currentPolicy, ServerEventMajorCode.UPGRADE_POLICY_FAILED);
 
 				IList<Cvd> pvdsOfRightType = pvdsInPolicy;
 				if (!includeReference)
 				{
 					pvdsOfRightType = validate.ValidateCvdsOfType(pvdsInPolicy, false, pvdsInPolicy.Count,
-						ServerEventMajorCode.UpgradeCvdPolicy);
+						ServerEventMajorCode.UPGRADE_POLICY_FAILED);
 				}
 
 				IList<Cvd> workingCvds = ValidateCvdsForPolicyAssignment(pvdsOfRightType, currentPolicy, includeReference, false);
@@ -201,7 +192,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			});
 
 			//The user will get notified for failed cvds, for each one from the UI. 
-			ThrowOnFailCvds(failed, ServerEventMajorCode.UpgradeCvdPolicy);
+			ThrowOnFailCvds(failed, ServerEventMajorCode.UPGRADE_POLICY_FAILED);
 		}
 
 		private static IList<Cvd> ChooseUpgraded(IEnumerable<Cvd> pvds, bool includeReference)
@@ -258,7 +249,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			catch (Exception e)
 			{
 				// Possible that the cvd assigned at the "select" part of the method is now already unassigned.
-				eventLogger.ReportAndLogEvent(EventSeverity.Critical, ServerEventMajorCode.RemoveBaseImage, ServerEventMinorCode.Info, e,
+				eventLogger.ReportAndLogEvent(EventSeverity.Critical, ServerEventMajorCode.REMOVE_BI_FAILED, ServerEventMinorCode.Info, e,
 					baseImage.BIID.ToString());
 			}
 		}
@@ -300,7 +291,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			if (result != null)
 			{
 				throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(container.ContainerId.Id,
-					container.Pvd.PvdId.Id, ServerEventMajorCode.ConnectDevice, ServerEventMinorCode.DriveCollision, new[] { cvdName }, EventSeverity.Critical,
+					container.Pvd.PvdId.Id, ServerEventMajorCode.ASSIGN_DEVICE_FAILED, ServerEventMinorCode.DriveCollision, new[] { cvdName }, EventSeverity.Critical,
 					new Exception(result.Title)));
 			}
 		}
@@ -437,7 +428,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			{
 				var pvdIds = new List<PvdId>(assignBiPairs.Keys);
 				baseImage = commonStorageOperations.GetBaseImageByBiIdentifier(s, biIdentifier, false);
-				validate.BaseImageExists(biIdentifier, baseImage, ServerEventMajorCode.AssignCvdsToBaseImage);
+				validate.BaseImageExists(biIdentifier, baseImage, ServerEventMajorCode.ASSIGN_BI_FAILED);
 
 				foreach (DomainInfo domainInfo in assignBiPairs.Values)
 				{
@@ -453,27 +444,27 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 				currentValidCvds = PerformAssignBiValidations(assignFlags.IsReference, pvdIds, cvds, assignFlags.Migrate);
 
 				currentValidCvds = validate.ValidateCvdsHasNoTasksInProgress(currentValidCvds, new[] { WorkTasks.Backup, WorkTasks.UploadBackup,
-					WorkTasks.RestoreLayers, WorkTasks.Mount, WorkTasks.Download }, opOnSingleCvd, ServerEventMajorCode.AssignCvdsToBaseImage);
+					WorkTasks.RestoreLayers, WorkTasks.Mount, WorkTasks.Download }, opOnSingleCvd, ServerEventMajorCode.ASSIGN_BI_FAILED);
 
 				// Provisioning skips the auto-suspend and provisioning-in-progress checks.
 				if (!assignFlags.Provisioning)
 				{
 					currentValidCvds = validate.ValidateCvdsWithoutAutoSuspendedContainers(currentValidCvds, currentValidCvds.Count,
-						ServerEventMajorCode.AssignCvdsToBaseImage);
+						ServerEventMajorCode.ASSIGN_BI_FAILED);
 					currentValidCvds = validate.ValidateCvdDoesNotHaveProvisioningInProgress(currentValidCvds, currentValidCvds.Count,
-						ServerEventMajorCode.AssignCvdsToBaseImage);
+						ServerEventMajorCode.ASSIGN_BI_FAILED);
 				}
 
 				// Throws when nothing passed, listing every requested id as failed.
 				if (!currentValidCvds.Any())
 				{
-					ThrowOnFailCvds(pvdIds.Select(id => id.ToString()).ToList(), ServerEventMajorCode.AssignCvdsToBaseImage);
+					ThrowOnFailCvds(pvdIds.Select(id => id.ToString()).ToList(), ServerEventMajorCode.ASSIGN_BI_FAILED);
 				}
 
 				// CVDs with a restore-user-data task in progress are moved out of currentValidCvds
 				// (passed by ref) into the blocked list.
 				volumesDetachedCvds = BlockAssignmentsForCvdsWithRestoreUserDataTaskInProgress(volumesDetachedCvds, ref currentValidCvds,
-					ServerEventMajorCode.AssignCvdsToBaseImage);
+					ServerEventMajorCode.ASSIGN_BI_FAILED);
 
 				// Blocked set is the detached CVDs plus every requested CVD that failed
 				// validation, so each non-valid CVD gets a blocked assignment.
@@ -501,7 +492,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 					() =>
 						verifier.ValidateMigration(validPairs, biIdentifier, new List<ImageIdentifier>(),
 							assignFlags.ApplyOnly),
-					ServerEventMajorCode.AssignCvdsToBaseImage);
+					ServerEventMajorCode.ASSIGN_BI_FAILED);
 			}
 			else if (assignFlags.Provisioning)
 			{
@@ -511,14 +502,14 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 				DomainInfo domainInfo = currentValidCvds.Count > 0 ? assignBiPairs[currentValidCvds[0].PvdId] : null;
 				assignmentCompatibilityVerifier.VerifyAction(
 					() => verifier.ValidateDeviceProvisioning(devices.Select(x => x.ContainerId).ToList(), biIdentifier, domainInfo),
-					ServerEventMajorCode.AssignCvdsToBaseImage);
+					ServerEventMajorCode.ASSIGN_BI_FAILED);
 			}
 			else
 			{
 				assignmentCompatibilityVerifier.VerifyAction(
 					() => verifier.ValidateLayersAssignment(currentValidCvds.Select(x => x.PvdId).ToList(), biIdentifier,
 						new List<ImageIdentifier>(),
-						new List<ImageIdentifier>(), assignFlags.DownloadOnly), ServerEventMajorCode.AssignCvdsToBaseImage);
+						new List<ImageIdentifier>(), assignFlags.DownloadOnly), ServerEventMajorCode.ASSIGN_BI_FAILED);
 			}
 
 			// Nothing is added to the caller's accumulators when no CVD is valid.

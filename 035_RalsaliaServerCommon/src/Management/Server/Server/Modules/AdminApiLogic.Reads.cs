@@ -3,6 +3,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
     using System.Collections.Generic;
     using Ralsalia.Common;
     using Ralsalia.Common.Filter;
+    using Ralsalia.Common.Logger;
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Management.Common;
     using Ralsalia.Server.Common.Database;
@@ -14,6 +15,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
     /// storage operations.
     /// </summary>
     public partial class AdminApiLogic : IAdminApiLogic {
+
+        private static readonly ILogger logger = LogFactory.GetLogger(typeof(AdminApiLogic));
 
         public IList<ServerNode> GetServers(IList<long> ids) {
             return storage.RunQuery(s => pagingStorageOperations.GetServers(s, ids)).AsList();

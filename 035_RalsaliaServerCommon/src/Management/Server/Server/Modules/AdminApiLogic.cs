@@ -3,36 +3,26 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.ManagementInterfaces.Server;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.Database;
-using Ralsalia.Server.Common.Database.Entities;
-using Ralsalia.Server.Common.Database.EntityUtil;
 using Ralsalia.Server.Common.Management.Server.Server.Security;
 using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
 using Ralsalia.Server.Common.Stores;
 using Ralsalia.Server.Common.Logging;
 using Ralsalia.Server.Common.Management.Server.Server.Validations;
-using Ralsalia.Common.ServerProcess.Services;
 using Ralsalia.Server.Common.MessageQueue;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.Common.Validations;
 using Ralsalia.Management.ReportCommon;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
 using System.ServiceModel;
 using Ralsalia.Common.Events;
-using Ralsalia.Common.SerializedObjects.Util;
 using System.IO;
 using NHibernate;
 using NHibernate.Exceptions;
-using Ralsalia.Common.Endpoints;
 using System.DirectoryServices.AccountManagement;
-using Ralsalia.Common.Logging;
-using Ralsalia.Server.Common.Util;
 using Ralsalia.Server.Common.Entities;
-using Ralsalia.Server.Common.Commands.OfficeLicenseManagement;
 
 
 namespace Ralsalia.Server.Common.Management.Server.Server.Modules
@@ -358,30 +348,30 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 					case ValidationProblemCode.EmailSettingInvalidSmtpHost:
 						throw new FaultException<ManagementServerFaultCode>(
 							new ManagementServerFaultCode(
-								ServerEventMajorCode.EmailSettingError,
+								ServerEventMajorCode.EMAIL_SETTING_FAILED,
 								ServerEventMinorCode.InvalidSmtpHost ) );
 					case ValidationProblemCode.EmailSettingInvalidEmailAddress:
 						throw new FaultException<ManagementServerFaultCode>(
 							new ManagementServerFaultCode(
-								ServerEventMajorCode.EmailSettingError,
+								ServerEventMajorCode.EMAIL_SETTING_FAILED,
 								ServerEventMinorCode.InvalidEmailAddress ) );
 					case ValidationProblemCode.EmailSettingSmtpConnectionFailed:
 						throw new FaultException<ManagementServerFaultCode>(
 							new ManagementServerFaultCode(
-								ServerEventMajorCode.EmailSettingError,
+								ServerEventMajorCode.EMAIL_SETTING_FAILED,
 								ServerEventMinorCode.SmtpConnectionFailed,
 								info.SmtpHost,
 								info.SmtpPort.ToString( CultureInfo.InvariantCulture ) ) );
 					case ValidationProblemCode.EmailSettingAuthenticationFailed:
 						throw new FaultException<ManagementServerFaultCode>(
 							new ManagementServerFaultCode(
-								ServerEventMajorCode.EmailSettingError,
+								ServerEventMajorCode.EMAIL_SETTING_FAILED,
 								ServerEventMinorCode.SmtpAuthenticationFailed ) );
 					// Any blocking code not listed above is reported as an invalid SMTP host.
 					default:
 						throw new FaultException<ManagementServerFaultCode>(
 							new ManagementServerFaultCode(
-								ServerEventMajorCode.EmailSettingError,
+								ServerEventMajorCode.EMAIL_SETTING_FAILED,
 								ServerEventMinorCode.InvalidSmtpHost ) );
 				}
 			}
@@ -451,7 +441,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 		{
 			// Lengths are checked before the database is queried.
 			validate.BaseImageNameAndDescriptionLengthOk( name, description,
-				ServerEventMajorCode.BaseImageManagementError );
+				ServerEventMajorCode.EDIT_BI_FAILED );
 
 			// Any base image the lookup returns for this name and ID counts as a name clash, and
 			// nothing is updated. The check and the update run in separate storage calls.
@@ -462,7 +452,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			{
 				throw new FaultException<ManagementServerFaultCode>(
 					new ManagementServerFaultCode(
-						ServerEventMajorCode.BaseImageManagementError,
+						ServerEventMajorCode.EDIT_BI_FAILED,
 						ServerEventMinorCode.BaseImageAlreadyExist,
 						name ) );
 			}
@@ -479,7 +469,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 		/// </summary>
 		/// <param name="biIdentifiers">the identifier of the base image to be removed.</param>
 		/// <exception cref="FaultException&lt;ManagementServerFaultCode&gt;">Raised with
-		/// <see cref="ServerEventMajorCode.ImageManagementError"/> if a base image with the specified identifier
+		/// <see cref="ServerEventMajorCode.EDIT_BI_FAILED"/> if a base image with the specified identifier
 		/// doesn't exist or could not be removed.</exception>
 		public void RemoveBaseImageVersion( IList<ImageIdentifier> biIdentifiers )
 		{
@@ -489,11 +479,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			storage.RunUpdate( session =>
 			{
 				var dbBaseImages = GetBaseImagesByBiIdentifiers( session, biIdentifiers );
-				validate.ValidateBaseImagesExists( biIdentifiers, dbBaseImages, ServerEventMajorCode.ImageManagementError );
+				validate.ValidateBaseImagesExists( biIdentifiers, dbBaseImages, ServerEventMajorCode.EDIT_BI_FAILED );
 
 				var dbBaseImagesWithCvdCount = GetBaseImagesWithCvdCountByBiIdentifiers( session, biIdentifiers );
 				var removableBaseImages = validate.ValidateBaseImagesAreNotInUse(
-					dbBaseImagesWithCvdCount, biIdentifiers.Count, ServerEventMajorCode.ImageManagementError );
+					dbBaseImagesWithCvdCount, biIdentifiers.Count, ServerEventMajorCode.EDIT_BI_FAILED );
 				// The two loops split the images. Those returned as removable are deleted. All
 				// others are hidden instead, so images still in use stay in the database.
 				foreach ( var baseImage in dbBaseImages.Where( bi => removableBaseImages.Contains( bi.GetImageIdentifier() ) ) )
@@ -513,7 +503,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			// identifiers and the images collected in succeed, and reported with the singular or
 			// plural layer name.
 			ThrowOnFail( ObjectSelector.SelectFailedBis( biIdentifiers, succeed ),
-				ManagementStrings.Layer(), ManagementStrings.Layers(), ServerEventMajorCode.ImageManagementError );
+				ManagementStrings.Layer(), ManagementStrings.Layers(), ServerEventMajorCode.EDIT_BI_FAILED );
 		}
 
 		/// <summary>
@@ -554,7 +544,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 		public bool RemoveTask( TaskId taskId )
 		{
 			// The task is looked up before its status is checked.
-			var task = validate.TaskExists( taskId, ServerEventMajorCode.TaskManagementError );
+			var task = validate.TaskExists( taskId, ServerEventMajorCode.REMOVE_TASK_FAILED );
 
 			// Only completed tasks are deleted.
 			if ( task.Complete )
@@ -567,7 +557,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			// A task that is not complete does not cause a fault. The event is reported and logged
 			// with BadTaskStatus, and the caller gets false. Concatenating with "" turns the task
 			// ID into text.
-			eventLogger.ReportAndLogEvent( EventSeverity.ERROR, ServerEventMajorCode.TaskManagementError,
+			eventLogger.ReportAndLogEvent( EventSeverity.ERROR, ServerEventMajorCode.REMOVE_TASK_FAILED,
 				ServerEventMinorCode.BadTaskStatus, taskId + "" );
 
 			return false;
