@@ -37,7 +37,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
 
         #region Writing
 
-        private static string UserName()
+        internal static string UserName()
         {
             var context = ServiceSecurityContext.Current;
             if (context != null && context.WindowsIdentity != null)

@@ -105,7 +105,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
                         var machineInventory = this.GetCvdMachineInventory(cvd, null, (Ralsalia.Common.Events.ServerEventMajorCode)20013);
                         // The device's drives are checked against the CVD's machine inventory
                         // before any restore validation runs.
-                        this.ValidateDrives(container, machineInventory, devCharacteristics);
+                        ValidateDrives(container, machineInventory, devCharacteristics);
                         Ralsalia.Common.SerializedObjects.CertificateBundle bundle = this.GetCertificatesBundle(cvd, (Ralsalia.Common.Events.ServerEventMajorCode)20134);
                         // Problems found by the verifier are passed into the compatibility check,
                         // so both sets are judged together.
@@ -137,7 +137,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
                         return this.verifier.ValidateForceUpload(cvd.PvdId, containerId).AssignmentCompatibilityValidationResult;}, (Ralsalia.Common.Events.ServerEventMajorCode)20083, (Ralsalia.Common.Events.ServerEventMinorCode)20079);
             // The current layer is archived before recording tasks are cancelled and before the
             // upload is forced.
-            this.TryArchiveCurrentLayer(cvd, (Ralsalia.Common.Events.ServerEventMajorCode)20083);
+            TryArchiveCurrentLayer(cvd, (Ralsalia.Common.Events.ServerEventMajorCode)20083);
             // Cancelling recording tasks is committed in its own transaction, before ForceUpload
             // runs in the next transaction.
             this.storage.RunUpdate(delegate (NHibernate.ISession s) {
@@ -172,7 +172,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
                         // A task is created only when biIdentifier resolves to a stored base
                         // image.
                         if ((baseImage != null)) {
-                            task = this.taskMonitor.CreateAssignBiTask(this.GetTaskName(baseImage, assignFlags));
+                            task = this.taskMonitor.CreateAssignBiTask(GetTaskName(baseImage, assignFlags));
                         } 
             });
             System.Collections.Generic.IList<AssignmentData> validAssignmentDataList = new System.Collections.Generic.List<AssignmentData>(); 
@@ -182,7 +182,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             // entries that passed validation. Only those entries reach the work queue.
             this.AssignSingleBaseImage(task, assignFlags, assignBiPairs, biIdentifier, initialBlockedIds, validAssignmentDataList, validCvds, validBaseImages);
             return this.storage.RunUpdate(delegate (NHibernate.ISession s) {
-                        Ralsalia.Server.Common.Stores.AssignBiType assignBiType = this.GetAssignBiType(assignFlags);
+                        Ralsalia.Server.Common.Stores.AssignBiType assignBiType = GetAssignBiType(assignFlags);
                         long workQueueTaskId = this.taskCreator.AssignBi(task.TaskId, validAssignmentDataList, assignBiType, assignFlags);
                         logger.TraceFormat("Adding an assign-BI work queue task, id={0}", workQueueTaskId);
                         // A base image is recorded on the task only when exactly one image passed
@@ -202,7 +202,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
                         if (imageIdentifier != null) {
                             Ralsalia.Common.SerializedObjects.BaseImage baseImage = this.commonStorageOperations.GetBaseImageByBiIdentifier(s, imageIdentifier, false);
                             if ((baseImage != null)) {
-                                task = this.taskMonitor.CreateAssignBiTask(this.GetTaskName(baseImage, assignFlags));
+                                task = this.taskMonitor.CreateAssignBiTask(GetTaskName(baseImage, assignFlags));
                             }
                         } 
             });
@@ -214,7 +214,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             System.Collections.Generic.IList<Ralsalia.Common.SerializedObjects.BaseImage> validRemovedLayers;
             AssignmentDataV2 assignmentData = this.BuildAssignLayersData(task, assignFlags, cvdPairs, null, null, addedLayerIdentifiers, removedLayerIdentifiers, initialBlockedIds, out validCvds, out validLayerGroup, out validBaseImage, out validAddedLayers, out validRemovedLayers);
             return this.storage.RunUpdate(delegate (NHibernate.ISession s) {
-                        Ralsalia.Server.Common.Stores.AssignBiType assignBiType = this.GetAssignBiType(assignFlags);
+                        Ralsalia.Server.Common.Stores.AssignBiType assignBiType = GetAssignBiType(assignFlags);
                         long workQueueTaskId = this.taskCreator.AssignLayers(task.TaskId, assignmentData, assignBiType, assignFlags);
                         logger.TraceFormat("Adding an assign-BIV2 work queue task, id={0}", workQueueTaskId);
                         this.taskMonitor.UpdateAssignBiTask(validCvds, validAddedLayers, validRemovedLayers, task.TaskId);
@@ -256,7 +256,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
                         } 
                         Ralsalia.Common.SerializedObjects.BaseImage baseImage = this.commonStorageOperations.GetBaseImageByBiIdentifier(s, biIdentifier, false);
                         if ((baseImage != null)) {
-                            task = this.taskMonitor.CreateAssignBiTask(this.GetTaskName(baseImage, assignFlags));
+                            task = this.taskMonitor.CreateAssignBiTask(GetTaskName(baseImage, assignFlags));
                         } 
             });
             // This logs biIdentifier after the layer group has been applied, so it can show the
@@ -269,7 +269,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             System.Collections.Generic.IList<Ralsalia.Common.SerializedObjects.BaseImage> validRemovedLayers;
             AssignmentDataV2 assignmentData = this.BuildAssignLayersData(task, assignFlags, cvdPairs, layerGroupId, biIdentifier, addedLayerIdentifiers, removedLayerIdentifiers, blocked, out validCvds, out validLayerGroup, out validBaseImage, out validAddedLayers, out validRemovedLayers); 
             return this.storage.RunUpdate(delegate (NHibernate.ISession s) {
-                        Ralsalia.Server.Common.Stores.AssignBiType assignBiType = this.GetAssignBiType(assignFlags);
+                        Ralsalia.Server.Common.Stores.AssignBiType assignBiType = GetAssignBiType(assignFlags);
                         long workQueueTaskId = this.taskCreator.AssignLayers(task.TaskId, assignmentData, assignBiType, assignFlags);
                         logger.TraceFormat("Adding an assign-BIV2 work queue task, id={0}", workQueueTaskId);
                         this.taskMonitor.UpdateAssignBiTask(validCvds, validLayerGroup, validBaseImage, validAddedLayers, validRemovedLayers, task.TaskId);

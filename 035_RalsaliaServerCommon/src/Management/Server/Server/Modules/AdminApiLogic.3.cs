@@ -175,16 +175,16 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             // The problematic view covers only CVDs that are not references, not archived and have
             // an alarm triggered. These filters go onto the caller's pageProperties object, so
             // keep them identical to NextProblematicCvds.
-            this.AddReferenceFilter(pageProperties, false);
-            this.AddArchiveFilter(pageProperties, false);
-            this.AddAlarmTriggeredFilter(pageProperties, true);
+            AddReferenceFilter(pageProperties, false);
+            AddArchiveFilter(pageProperties, false);
+            AddAlarmTriggeredFilter(pageProperties, true);
             return this.storage.RunQuery(s => this.pagingStorageOperations.GetPvdsPageOf(s, pageProperties, cvdId));
         }
 
         public IQueryPage<Pvd> NextProblematicCvds(PageProperties pageProperties) {
-            this.AddReferenceFilter(pageProperties, false);
-            this.AddArchiveFilter(pageProperties, false);
-            this.AddAlarmTriggeredFilter(pageProperties, true);
+            AddReferenceFilter(pageProperties, false);
+            AddArchiveFilter(pageProperties, false);
+            AddAlarmTriggeredFilter(pageProperties, true);
             return this.storage.RunQuery(s => this.pagingStorageOperations.NextPvds(s, pageProperties));
         }
 

@@ -248,7 +248,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             if (info == null)
             {
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(
-                    ServerEventMajorCode.ADD_LICENSE_FAILED, ServerEventMinorCode.LICENSE_INVALID));
+                    ServerEventMajorCode.ADD_LICENSE_FAILED, ServerEventMinorCode.INVALID_LICENSE));
             }
             return info;
         }
@@ -259,7 +259,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             if (info == null)
             {
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(
-                    ServerEventMajorCode.ADD_LICENSE_FAILED, ServerEventMinorCode.LICENSE_INVALID));
+                    ServerEventMajorCode.ADD_LICENSE_FAILED, ServerEventMinorCode.INVALID_LICENSE));
             }
             return info;
         }
@@ -272,7 +272,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             if (info == null)
             {
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(
-                    ServerEventMajorCode.ADD_LICENSE_FAILED, ServerEventMinorCode.LICENSE_INVALID));
+                    ServerEventMajorCode.ADD_LICENSE_FAILED, ServerEventMinorCode.INVALID_LICENSE));
             }
             return info;
         }
@@ -283,7 +283,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             if (info == null)
             {
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(
-                    ServerEventMajorCode.ADD_LICENSE_FAILED, ServerEventMinorCode.LICENSE_INVALID));
+                    ServerEventMajorCode.ADD_LICENSE_FAILED, ServerEventMinorCode.INVALID_LICENSE));
             }
             return info;
         }
@@ -364,7 +364,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 // A draft whose status is Pending is rejected with BI_RULES_DRAFT_NOT_VALIDATED,
                 // and the fault carries the draft name.
                 if(rulesDetails.Status == BiRulesStatus.Pending)
-                    throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(cvd.PvdId, ServerEventMajorCode.TEST_BI_RULES_FAILED, ServerEventMinorCode.BI_RULES_DRAFT_NOT_VALIDATED, rulesDetails.Name));
+                    throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(cvd.PvdId, ServerEventMajorCode.TEST_BI_RULES_FAILED, ServerEventMinorCode.BI_RULES_NOT_DRAFT, rulesDetails.Name));
                 // Compatibility is checked for this single desktop with the chosen base and
                 // layers, an empty second image list and false.
                 assignmentCompatibilityVerifier.VerifyAction(

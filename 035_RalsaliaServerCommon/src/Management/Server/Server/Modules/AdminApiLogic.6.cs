@@ -53,7 +53,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 // An ambiguous name is reported with its own minor code. This catch must stay
                 // ahead of the general one, or C# rejects the unreachable clause.
                 logger.Error("Failed updating CVD user", e);
-                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ManagementServerError, ServerEventMinorCode.UserAuthenticationDuplicateException));
+                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ManagementServerError, ServerEventMinorCode.MULTIPLE_USERS_MATCH));
             }
             catch (Exception e)
             {
@@ -62,12 +62,12 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 if (ExceptionUtils.IsExceptionFatal(e))
                     throw;
                 logger.Error("Failed updating CVD user", e);
-                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ManagementServerError, ServerEventMinorCode.UserAuthenticationFailure));
+                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ManagementServerError, ServerEventMinorCode.WIN_FAILED_TO_VALIDATE_USER));
             }
             // The lookup can succeed and still find nothing. That is reported as a lookup failure,
             // distinct from a failed authentication.
             if (sid == null)
-                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ManagementServerError, ServerEventMinorCode.UserAuthenticationLookupFailure));
+                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ManagementServerError, ServerEventMinorCode.NO_USER_MATCHES));
 
             storage.RunUpdate(s => commonStorageOperations.UpdateCvdUserBinding(s, cvdId, updatedBinding, sid.ToString()));
         }
@@ -428,7 +428,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             var container = storage.RunQuery(s => commonStorageOperations.GetContainerWithObjects(s, containerId));
             validate.ValidateDeviceIsConnected(container, ServerEventMajorCode.CAPTURE_APP_LAYER_FAILED);
             assignmentCompatibilityVerifier.VerifyAction(() => verifier.ValidateStartAppLayerCapture(containerId),
-                                                         ServerEventMajorCode.CAPTURE_APP_LAYER_FAILED, ServerEventMinorCode.AssignmentFailed, containerId.ToString());
+                                                         ServerEventMajorCode.CAPTURE_APP_LAYER_FAILED, ServerEventMinorCode.VALIDATION_FAILED, containerId.ToString());
 
             cvdStore.AssignContainersToNewCvds(new[] { containerId }, policyId, null, new ImageIdentifier[0], volumeId, true,
                                                ActionFlags.Capture, ServerEventMajorCode.CAPTURE_APP_LAYER_FAILED);

@@ -66,12 +66,12 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     // For minor code 20200 the event is reported without the exception object, so
                     // no exception is attached. Every other fault code passes the exception along.
                     if ((long) ex.Detail.MinorCode == 20200)
-                        generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure,
+                        generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.Detailed,
                                                                           ex.Detail.MajorCode,
                                                                           ex.Detail.MinorCode,
                                                                           ex.Detail.Parameters));
                     else
-                        generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure,
+                        generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.Detailed,
                                                                           ex.Detail.MajorCode,
                                                                           ex.Detail.MinorCode,
                                                                           ex,
@@ -79,9 +79,9 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 }
                 catch (Exception ex)
                 {
-                    generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure,
+                    generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.Detailed,
                                                                       ServerEventMajorCode.IMPORT_VOLUME_FAILED,
-                                                                      ServerEventMinorCode.ErrorImportingAppLayer,
+                                                                      ServerEventMinorCode.IMPORT_LAYER_FAILED_UNKOWN_EXCEPTION,
                                                                       ex,
                                                                       sourceVolume.ToString()));
                 }
@@ -130,9 +130,9 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 }
                 catch (Exception ex)
                 {
-                    generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure,
+                    generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.Detailed,
                                                                       ServerEventMajorCode.IMPORT_VOLUME_FAILED,
-                                                                      ServerEventMinorCode.ErrorImportingCvd, ex,
+                                                                      ServerEventMinorCode.IMPORT_CVD_FAILED_UNKOWN_EXCEPTION, ex,
                                                                       file.Name));
                 }
             }
@@ -388,7 +388,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     {
                         throw new FaultException<ManagementServerFaultCode>(
                             new ManagementServerFaultCode(MajorCode.IMPORT_LAYER_GROUPS,
-                                                          MinorCode.LayerGroupsFileFormatTooFewEntries,
+                                                          MinorCode.INVALID_CONFIG_FILE_WRONG_COLUMN_NUMBER,
                                                           name));
                     }
 
@@ -399,7 +399,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     {
                         throw new FaultException<ManagementServerFaultCode>(
                             new ManagementServerFaultCode(MajorCode.IMPORT_LAYER_GROUPS,
-                                                          MinorCode.LayerGroupsInvalidBaseLayer,
+                                                          MinorCode.FIRST_LAYER_NOT_BASE_LAYER_FOR_LAYERGROUP,
                                                           name));
                     }
 
@@ -421,7 +421,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             catch (FaultException<ManagementServerFaultCode> ex)
             {
                 // Faults raised above are logged and rethrown unchanged, keeping their own codes.
-                eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure, ex.Detail.MajorCode, ex.Detail.MinorCode
+                eventLogger.ReportAndLogEvent(EventSeverity.Detailed, ex.Detail.MajorCode, ex.Detail.MinorCode
                                               , ex.Detail.Exception, ex.Detail.Parameters);
                 throw;
             }
@@ -429,12 +429,12 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             {
                 // Any other error, including a malformed row, is logged with its exception. The
                 // caller receives only the generic parsing fault, without details.
-                eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure,
+                eventLogger.ReportAndLogEvent(EventSeverity.Detailed,
                                               MajorCode.IMPORT_LAYER_GROUPS,
-                                              MinorCode.LayerGroupParsingException, e);
+                                              MinorCode.INVALID_CONFIG_FILE, e);
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(
                                                                         MajorCode.IMPORT_LAYER_GROUPS,
-                                                                        MinorCode.LayerGroupParsingException));
+                                                                        MinorCode.INVALID_CONFIG_FILE));
             }
         }
 
@@ -636,7 +636,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             if (!mongoConfigurer.AtLeastOneMongoRemainsActiveAfterDisablingMongoNode(mongoServerNode))
             {
                 throw new FaultException<ManagementServerFaultCode>(
-                    new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.Sis2NoOtherMongoNodes,
+                    new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.NO_OTHER_MONGO_SERVER_AVIALABLE_FOR_REPLICATION,
                                                   serverId.ToString(), mongoServerNode.HostName, mongoServerNode.Id.ToString()));
             }
         }
@@ -668,7 +668,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         private void HandleStrangeCaseWithoutMongo(int serverId)
         {
             throw new FaultException<ManagementServerFaultCode>(
-                new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.Sis2NoMongoForSis2, serverId.ToString()));
+                new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.VOLUME_NOT_USED_BY_MONGO_SERVICE, serverId.ToString()));
         }
 
 
@@ -693,7 +693,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 || (estimatedSize * threshold) + (extraSize * 1024 * 1024 * 1024) > sis2Free.FreeBytesAvailable)
             {
                 throw new FaultException<ManagementServerFaultCode>(
-                    new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.Sis2NotEnoughSpace, newVolumePathForValidation));
+                    new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.NOT_ENOUGH_DISK_SPACE_ON_TARGET, newVolumePathForValidation));
             }
         }
 
@@ -726,7 +726,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 // and the path.
                 logger.Warn($"Failed to validate permissions for new Mongo location: {volumePath}", ex);
                 throw new FaultException<ManagementServerFaultCode>(
-                    new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.TestDirectoryFailed, volumePath));
+                    new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.VOLUME_ACCESS_FAILED, volumePath));
             }
         }
     }

@@ -79,7 +79,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     {
                         throw new FaultException<ManagementServerFaultCode>(
                                                 new ManagementServerFaultCode(ServerEventMajorCode.IMPORT_LAYER_GROUPS,
-                                                                              ServerEventMinorCode.INVALID_BASE_IMAGE_MGMT));
+                                                                              ServerEventMinorCode.BASE_IMAGE_DOESNT_EXIST));
                     }
 
                     baseImages.Add(baseImage);
@@ -174,9 +174,9 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         {
             unchecked
             {
-                eventLogger.ReportAndLogEvent(EventSeverity.INFORMATIONAL,
+                eventLogger.ReportAndLogEvent(EventSeverity.Info,
                                               ServerEventMajorCode.IMPORT_LAYER_GROUPS,
-                                              ServerEventMinorCode.IMPORT_LAYER_GROUPS,
+                                              ServerEventMinorCode.SUCCESS_IMPORT_LAYERGROUPS,
                                               new string[]{layerGroups.Count.ToString()});
             }
         }

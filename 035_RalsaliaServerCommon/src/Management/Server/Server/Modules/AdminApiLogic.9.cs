@@ -222,7 +222,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 
 			var failedObjects = cnt == 1 ? failedElements[0] : multipleElements;
 			throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(majorCode,
-				ServerEventMinorCode.Error, new[] { failedCount, failedObjects }));
+				ServerEventMinorCode.OPERATION_FAILED_ON_NUMBER_OF_ELEMENTS, new[] { failedCount, failedObjects }));
 		}
 
 		private static void ThrowOnFailCvds(IList<string> failedElements, ServerEventMajorCode majorCode)
@@ -249,7 +249,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			catch (Exception e)
 			{
 				// Possible that the cvd assigned at the "select" part of the method is now already unassigned.
-				eventLogger.ReportAndLogEvent(EventSeverity.Critical, ServerEventMajorCode.REMOVE_BI_FAILED, ServerEventMinorCode.Info, e,
+				eventLogger.ReportAndLogEvent(EventSeverity.Critical, ServerEventMajorCode.REMOVE_BI_FAILED, ServerEventMinorCode.NONE, e,
 					baseImage.BIID.ToString());
 			}
 		}
@@ -291,7 +291,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			if (result != null)
 			{
 				throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(container.ContainerId.Id,
-					container.Pvd.PvdId.Id, ServerEventMajorCode.ASSIGN_DEVICE_FAILED, ServerEventMinorCode.DriveCollision, new[] { cvdName }, EventSeverity.Critical,
+					container.Pvd.PvdId.Id, ServerEventMajorCode.ASSIGN_DEVICE_FAILED, ServerEventMinorCode.DRIVE_MISMATCH_CVD, new[] { cvdName }, EventSeverity.Critical,
 					new Exception(result.Title)));
 			}
 		}

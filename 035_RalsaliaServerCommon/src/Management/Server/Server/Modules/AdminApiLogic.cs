@@ -349,30 +349,30 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 						throw new FaultException<ManagementServerFaultCode>(
 							new ManagementServerFaultCode(
 								ServerEventMajorCode.EMAIL_SETTING_FAILED,
-								ServerEventMinorCode.InvalidSmtpHost ) );
+								ServerEventMinorCode.INVALID_EMAIL_SETTING ) );
 					case ValidationProblemCode.EmailSettingInvalidEmailAddress:
 						throw new FaultException<ManagementServerFaultCode>(
 							new ManagementServerFaultCode(
 								ServerEventMajorCode.EMAIL_SETTING_FAILED,
-								ServerEventMinorCode.InvalidEmailAddress ) );
+								ServerEventMinorCode.INVALID_EMAIL_SETTING ) );
 					case ValidationProblemCode.EmailSettingSmtpConnectionFailed:
 						throw new FaultException<ManagementServerFaultCode>(
 							new ManagementServerFaultCode(
 								ServerEventMajorCode.EMAIL_SETTING_FAILED,
-								ServerEventMinorCode.SmtpConnectionFailed,
+								ServerEventMinorCode.EMAIL_HOST_UNREACHERABLE,
 								info.SmtpHost,
 								info.SmtpPort.ToString( CultureInfo.InvariantCulture ) ) );
 					case ValidationProblemCode.EmailSettingAuthenticationFailed:
 						throw new FaultException<ManagementServerFaultCode>(
 							new ManagementServerFaultCode(
 								ServerEventMajorCode.EMAIL_SETTING_FAILED,
-								ServerEventMinorCode.SmtpAuthenticationFailed ) );
+								ServerEventMinorCode.UNAUTHENTICATED_SENDER ) );
 					// Any blocking code not listed above is reported as an invalid SMTP host.
 					default:
 						throw new FaultException<ManagementServerFaultCode>(
 							new ManagementServerFaultCode(
 								ServerEventMajorCode.EMAIL_SETTING_FAILED,
-								ServerEventMinorCode.InvalidSmtpHost ) );
+								ServerEventMinorCode.INVALID_EMAIL_SETTING ) );
 				}
 			}
 
@@ -453,7 +453,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 				throw new FaultException<ManagementServerFaultCode>(
 					new ManagementServerFaultCode(
 						ServerEventMajorCode.EDIT_BI_FAILED,
-						ServerEventMinorCode.BaseImageAlreadyExist,
+						ServerEventMinorCode.BASE_IMAGE_ALREADY_EXISTS,
 						name ) );
 			}
 
@@ -557,8 +557,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			// A task that is not complete does not cause a fault. The event is reported and logged
 			// with BadTaskStatus, and the caller gets false. Concatenating with "" turns the task
 			// ID into text.
-			eventLogger.ReportAndLogEvent( EventSeverity.ERROR, ServerEventMajorCode.REMOVE_TASK_FAILED,
-				ServerEventMinorCode.BadTaskStatus, taskId + "" );
+			eventLogger.ReportAndLogEvent( EventSeverity.Critical, ServerEventMajorCode.REMOVE_TASK_FAILED,
+				ServerEventMinorCode.TASK_INCOMPLETE, taskId + "" );
 
 			return false;
 		}

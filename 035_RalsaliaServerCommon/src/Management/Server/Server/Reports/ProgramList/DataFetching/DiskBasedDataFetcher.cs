@@ -18,7 +18,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.ProgramList.Da
         /// name and Warning severity. Temporary unavailability and inventory errors both report a
         /// network issue. Other exceptions propagate and Fetch wraps them.
         /// </summary>
-        protected static T WrapDiskOperation<T>(Func<T> diskOperation, ServerEventMajorCode majorCode, Volume volume)
+        protected internal static T WrapDiskOperation<T>(Func<T> diskOperation, ServerEventMajorCode majorCode, Volume volume)
         {
             try
             {
