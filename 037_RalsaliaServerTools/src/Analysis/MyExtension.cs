@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Ralsalia.Server.Tools.Analysis
 {
 	/// <summary>
-	/// Runs an action on every element of a sequence, in order.
+	/// Runs an action on every element of a sequence, in order (with its index, if the action takes one).
 	/// </summary>
 	public static class MyExtension
 	{
@@ -13,6 +13,15 @@ namespace Ralsalia.Server.Tools.Analysis
 			foreach (T item in source)
 			{
 				action(item);
+			}
+		}
+
+		public static void ForEach<T>(this IEnumerable<T> source, Action<T, int> action)
+		{
+			int index = 0;
+			foreach (T item in source)
+			{
+				action(item, index++);
 			}
 		}
 	}

@@ -94,14 +94,14 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                 // line's All or Laptops rows.
                 var tables = new[]
                 {
-                    new {Name = "SS",          Table = line.TableSS.Where(subtran => subtran.TransactionType == TransactionType.TransactionSelectiveSync).ToArray()},
-                    new {Name = "Day0",        Table = line.TableSS.Where(tran => tran.TransactionType == TransactionType.TransactionDay0).ToArray()},
-                    new {Name = "BiDownload",  Table = line.TableSS.Where(subtran => subtran.TransactionType == TransactionType.TransactionBiDownload ||
-                                                                          subtran.TransactionType == TransactionType.TransactionBiDownload2).ToArray()},
-                    new {Name = "RestorePrefetch", Table = line.TableSS.Where(subtran => subtran.TransactionType == TransactionType.TransactionRestorePrefetch).ToArray()},
-                    new {Name = "Restore",     Table = line.TableSS.Where(subtran => subtran.TransactionType == TransactionType.TransactionRestore ||
-                                                                          subtran.TransactionType == TransactionType.TransactionRestorePrefetch).ToArray()},
-                    new {Name = "FLR",         Table = line.TableSS.Where(subtran => subtran.TransactionType == TransactionType.TransactionFLR).ToArray()},
+                    new {Name = "SS",          Table = line.TableSS.Where(subtran => subtran.TransactionType == TransactionType.SteadyState).ToArray()},
+                    new {Name = "Day0",        Table = line.TableSS.Where(tran => tran.TransactionType == TransactionType.DayZero).ToArray()},
+                    new {Name = "BiDownload",  Table = line.TableSS.Where(subtran => subtran.TransactionType == TransactionType.UpdateBaseImage ||
+                                                                          subtran.TransactionType == TransactionType.BaseImageCaching).ToArray()},
+                    new {Name = "RestorePrefetch", Table = line.TableSS.Where(subtran => subtran.TransactionType == TransactionType.RestorePrefetch).ToArray()},
+                    new {Name = "Restore",     Table = line.TableSS.Where(subtran => subtran.TransactionType == TransactionType.RestoreStreaming ||
+                                                                          subtran.TransactionType == TransactionType.RestorePrefetch).ToArray()},
+                    new {Name = "FLR",         Table = line.TableSS.Where(subtran => subtran.TransactionType == TransactionType.FileLevelRestore).ToArray()},
                 };
                 foreach (var table in tables)
                 {
@@ -179,21 +179,21 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                     var tables = new[]
                     {
                         new {Name = "SS",          Table = row.Where(subtran => subtran.TransactionType == 
-                                                                          TransactionType.TransactionSelectiveSync).ToArray()},
+                                                                          TransactionType.SteadyState).ToArray()},
                         new {Name = "Day0",        Table = row.Where(subtran => subtran.TransactionType ==
-                                                                          TransactionType.TransactionDay0).ToArray()},
+                                                                          TransactionType.DayZero).ToArray()},
                         new {Name = "BiDownload",  Table = row.Where(subtran => subtran.TransactionType == 
-                                                                          TransactionType.TransactionBiDownload ||
+                                                                          TransactionType.UpdateBaseImage ||
                                                                           subtran.TransactionType == 
-                                                                          TransactionType.TransactionBiDownload2).ToArray()},
+                                                                          TransactionType.BaseImageCaching).ToArray()},
                         new {Name = "RestorePrefetch", Table = row.Where(subtran => subtran.TransactionType == 
-                                                                          TransactionType.TransactionRestorePrefetch).ToArray()},
+                                                                          TransactionType.RestorePrefetch).ToArray()},
                         new {Name = "Restore",     Table = row.Where(subtran => subtran.TransactionType == 
-                                                                          TransactionType.TransactionRestore  ||
+                                                                          TransactionType.RestoreStreaming  ||
                                                                           subtran.TransactionType == 
-                                                                          TransactionType.TransactionRestorePrefetch).ToArray()},
+                                                                          TransactionType.RestorePrefetch).ToArray()},
                         new {Name = "FLR",         Table = row.Where(subtran => subtran.TransactionType == 
-                                                                          TransactionType.TransactionFLR).ToArray()},
+                                                                          TransactionType.FileLevelRestore).ToArray()},
                     };
                     foreach (var table1 in tables)
                     {
@@ -260,21 +260,21 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                     var tables = new[]
                     {
                         new {Name = "SS",          Table = row.Where(subtran => subtran.TransactionType == 
-                                                                          TransactionType.TransactionSelectiveSync).ToArray()},
+                                                                          TransactionType.SteadyState).ToArray()},
                         new {Name = "Day0",        Table = row.Where(subtran => subtran.TransactionType ==
-                                                                          TransactionType.TransactionDay0).ToArray()},
+                                                                          TransactionType.DayZero).ToArray()},
                         new {Name = "BiDownload",  Table = row.Where(subtran => subtran.TransactionType == 
-                                                                          TransactionType.TransactionBiDownload ||
+                                                                          TransactionType.UpdateBaseImage ||
                                                                           subtran.TransactionType == 
-                                                                          TransactionType.TransactionBiDownload2).ToArray()},
+                                                                          TransactionType.BaseImageCaching).ToArray()},
                         new {Name = "RestorePrefetch", Table = row.Where(subtran => subtran.TransactionType == 
-                                                                          TransactionType.TransactionRestorePrefetch).ToArray()},
+                                                                          TransactionType.RestorePrefetch).ToArray()},
                         new {Name = "Restore",     Table = row.Where(subtran => subtran.TransactionType == 
-                                                                          TransactionType.TransactionRestore  ||
+                                                                          TransactionType.RestoreStreaming  ||
                                                                           subtran.TransactionType == 
-                                                                          TransactionType.TransactionRestorePrefetch).ToArray()},
+                                                                          TransactionType.RestorePrefetch).ToArray()},
                         new {Name = "FLR",         Table = row.Where(subtran => subtran.TransactionType == 
-                                                                          TransactionType.TransactionFLR).ToArray()},
+                                                                          TransactionType.FileLevelRestore).ToArray()},
                     };
                     foreach (var table1 in tables)
                     {
@@ -357,14 +357,14 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                                 Name = "SS",
                                 Table =
                                     row.Where(
-                                        subtran => subtran.TransactionType == TransactionType.TransactionSelectiveSync)
+                                        subtran => subtran.TransactionType == TransactionType.SteadyState)
                                         .ToArray()
                             },
                             new
                             {
                                 Name = "Day0",
                                 Table =
-                                    row.Where(subtran => subtran.TransactionType == TransactionType.TransactionDay0)
+                                    row.Where(subtran => subtran.TransactionType == TransactionType.DayZero)
                                         .ToArray()
                             },
                             new
@@ -372,8 +372,8 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                                 Name = "BiDownload",
                                 Table =
                                     row.Where(
-                                        subtran => subtran.TransactionType == TransactionType.TransactionBiDownload ||
-                                                   subtran.TransactionType == TransactionType.TransactionBiDownload2)
+                                        subtran => subtran.TransactionType == TransactionType.UpdateBaseImage ||
+                                                   subtran.TransactionType == TransactionType.BaseImageCaching)
                                         .ToArray()
                             },
                             new
@@ -382,7 +382,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                                 Table =
                                     row.Where(
                                         subtran =>
-                                            subtran.TransactionType == TransactionType.TransactionRestorePrefetch)
+                                            subtran.TransactionType == TransactionType.RestorePrefetch)
                                         .ToArray()
                             },
                             new
@@ -390,14 +390,14 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                                 Name = "Restore",
                                 Table =
                                     row.Where(
-                                        subtran => subtran.TransactionType == TransactionType.TransactionRestore ||
-                                                   subtran.TransactionType == TransactionType.TransactionRestorePrefetch)
+                                        subtran => subtran.TransactionType == TransactionType.RestoreStreaming ||
+                                                   subtran.TransactionType == TransactionType.RestorePrefetch)
                                         .ToArray()
                             },
                             new
                             {
                                 Name = "FLR",
-                                Table = row.Where(subtran => subtran.TransactionType == TransactionType.TransactionFLR)
+                                Table = row.Where(subtran => subtran.TransactionType == TransactionType.FileLevelRestore)
                                     .ToArray()
                             },
                         };
@@ -498,13 +498,13 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                                 Table =
                                     subtrans.Where(
                                         subtran => subtran.TransactionType == 
-                                        TransactionType.TransactionSelectiveSync).ToArray()
+                                        TransactionType.SteadyState).ToArray()
                             },
                             new
                             {
                                 Name = "Day0",
                                 Table =
-                                    subtrans.Where(subtran => subtran.TransactionType == TransactionType.TransactionDay0)
+                                    subtrans.Where(subtran => subtran.TransactionType == TransactionType.DayZero)
                                         .ToArray()
                             },
                             new
@@ -512,8 +512,8 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                                 Name = "BiDownload",
                                 Table =
                                     subtrans.Where(
-                                        subtran => subtran.TransactionType == TransactionType.TransactionBiDownload ||
-                                                   subtran.TransactionType == TransactionType.TransactionBiDownload2)
+                                        subtran => subtran.TransactionType == TransactionType.UpdateBaseImage ||
+                                                   subtran.TransactionType == TransactionType.BaseImageCaching)
                                         .ToArray()
                             },
                             new
@@ -522,7 +522,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                                 Table =
                                     subtrans.Where(
                                         subtran =>
-                                            subtran.TransactionType == TransactionType.TransactionRestorePrefetch)
+                                            subtran.TransactionType == TransactionType.RestorePrefetch)
                                         .ToArray()
                             },
                             new
@@ -530,14 +530,14 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                                 Name = "Restore",
                                 Table =
                                     subtrans.Where(
-                                        subtran => subtran.TransactionType == TransactionType.TransactionRestore ||
-                                                   subtran.TransactionType == TransactionType.TransactionRestorePrefetch)
+                                        subtran => subtran.TransactionType == TransactionType.RestoreStreaming ||
+                                                   subtran.TransactionType == TransactionType.RestorePrefetch)
                                         .ToArray()
                             },
                             new
                             {
                                 Name = "FLR",
-                                Table = subtrans.Where(subtran => subtran.TransactionType == TransactionType.TransactionFLR)
+                                Table = subtrans.Where(subtran => subtran.TransactionType == TransactionType.FileLevelRestore)
                                     .ToArray()
                             },
                         };

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Ralsalia.Common.SerializedObjects;
@@ -6,7 +7,7 @@ using Ralsalia.Common.SerializedObjects;
 namespace Ralsalia.Server.Tools.Reports.Transactions
 {
     /// <summary>
-    /// Writes one CSV with a weekly table and then a daily table. Both cover GetObjectByHashResult
+    /// Writes one CSV with a weekly table and then a daily table. Both cover steady-state (SteadyState)
     /// subtransactions and show totals and the five PvdIds with the most bytes transferred.
     /// </summary>
     class SSHotestCvds : BaseReport
@@ -31,7 +32,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                         {
                 new ColumnSelect<string, Analysis.SubTransactionEx[]>("All clients", 
                     exportDB.SubTransactionTable.Values.Where(
-                    (Analysis.SubTransactionEx subtran) => { return subtran.TransactionType == TransactionType.GetObjectByHashResult; }).ToArray()),
+                    (Analysis.SubTransactionEx subtran) => { return subtran.TransactionType == TransactionType.SteadyState; }).ToArray()),
             })
             {
                 // Groups rows by the value GetStartOfWeek returns for a Sunday start, oldest week
@@ -61,7 +62,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                         "{0:F2}", ((double)stats.UploadTransferred) / ((double)stats.ActiveUsers) / 1000000.0
                         );
 
-                    var cvds = from row in week
+                    IEnumerable<IGrouping<PvdId, Analysis.SubTransactionEx>> cvds = from row in week
                                group row by row.PvdId into cvd
                                orderby cvd.Sum((Analysis.SubTransactionEx subtran) => { return subtran.ActualTransferSize; })
                                select cvd;
@@ -100,7 +101,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                         {
                 new ColumnSelect<string, Analysis.SubTransactionEx[]>("All clients", 
                     exportDB.SubTransactionTable.Values.Where(
-                    (Analysis.SubTransactionEx subtran) => { return subtran.TransactionType == TransactionType.GetObjectByHashResult; }).ToArray()),
+                    (Analysis.SubTransactionEx subtran) => { return subtran.TransactionType == TransactionType.SteadyState; }).ToArray()),
             })
             {
                 // Time of day is dropped, so a day follows the calendar date of StartTime as
@@ -127,7 +128,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                         "{0:F2}", ((double)stats.UploadTransferred) / ((double)stats.ActiveUsers) / 1000000.0
                         );
 
-                    var cvds = from row in day
+                    IEnumerable<IGrouping<PvdId, Analysis.SubTransactionEx>> cvds = from row in day
                                group row by row.PvdId into cvd
                                orderby cvd.Sum((Analysis.SubTransactionEx subtran) => { return subtran.ActualTransferSize; })
                                select cvd;

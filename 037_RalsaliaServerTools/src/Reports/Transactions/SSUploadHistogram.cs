@@ -33,7 +33,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                     Title="All clients",
                     Table = exportDB.SubTransactionTable
                         .Values
-                        .Where(subtran => subtran.TransactionType == TransactionType.SubscriptionSync)
+                        .Where(subtran => subtran.TransactionType == TransactionType.SteadyState)
                         .ToArray()
                 },
                 new{
@@ -108,17 +108,17 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
 
       ssWriter = new StreamWriter(Path.Combine(reportPath, "SS_Weekly.csv"));
       {
-        var TableTypes = new[]{
+        var weeklyTableTypes = new[]{
                 new{
                     Title="All clients",
                     Table = exportDB.SubTransactionTable
                         .Values
-                        .Where(subtran => subtran.TransactionType == TransactionType.SubscriptionSync)
+                        .Where(subtran => subtran.TransactionType == TransactionType.SteadyState)
                         .ToArray()
                 },
             };
 
-        foreach (var table in TableTypes)
+        foreach (var table in weeklyTableTypes)
         {
           var byWeeks = table.Table
                              .GroupBy(row => GetStartOfWeek(row.StartTime, DayOfWeek.Sunday))
@@ -157,7 +157,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
           // order.
           var perDay = exportDB.SubTransactionTable
                                   .Values
-                                  .Where(subtran => subtran.TransactionType == TransactionType.SubscriptionSync)
+                                  .Where(subtran => subtran.TransactionType == TransactionType.SteadyState)
                                   .ToArray()
                                   .GroupBy(row => new DateTime(row.StartTime.Year, row.StartTime.Month, row.StartTime.Day))
                                   .OrderBy(row => row.Key);

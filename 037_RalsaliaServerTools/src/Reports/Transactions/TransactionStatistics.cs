@@ -54,7 +54,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
             FailedDueToNetwork = subtran.Where(row => row.Status == ServerError.NetworkError).Count();
 
 			Transferred = subtran.Sum(row => row.ActualTransferSize);
-            // Backups and server restores are both counted as upload; every other type falls into
+            // Steady-state backups and day-zero uploads are both counted as upload; every other type falls into
             // DownloadTransferred, so the two sums always add up to Transferred.
             UploadTransferred = subtran.Where(st => IsUpload(st.TransactionType)).Sum(row => row.ActualTransferSize);
             DownloadTransferred = subtran.Where(st => !IsUpload(st.TransactionType)).Sum(row => row.ActualTransferSize);
@@ -103,7 +103,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
 		
 		private static bool IsUpload(TransactionType type)
 		{
-			if (type == TransactionType.ClientFileBackup || type == TransactionType.ServerRestore)
+			if (type == TransactionType.SteadyState || type == TransactionType.DayZero)
 			{
 				return true;
 			}
