@@ -155,7 +155,7 @@ namespace Ralsalia.Server.Tools.ConfigCourier
             // Only online management nodes are resolved to ServerNode entries, and they go through
             // the same copy path as regular servers.
             var activeMgmtServers = adminApi.GetServers(Mgmservers
-                .Where(server => server.Status == CombinedMgmtNodeStatus.Online).Select(server => server.Id).ToList());
+                .Where(server => server.Status == CombinedMgmtNodeStatus.Up).Select(server => server.Id).ToList());
 
             foreach (var existingMgmtServer in activeMgmtServers)
             {

@@ -10,7 +10,6 @@ namespace Ralsalia.Server.Tools.MassCVDCommand
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Management.Common;
     using Ralsalia.Server.Tools.Common;
-    using Entities = Ralsalia.Common.Entities;
 
     /// <summary>
     /// Runs one command type over a list of CVD IDs, one at a time. SetParams must be called before
@@ -264,7 +263,7 @@ namespace Ralsalia.Server.Tools.MassCVDCommand
             var filters = new List<FilterDescription>(this.fileCvdIds.Count);
             foreach (var cvdId in this.fileCvdIds)
             {
-                filters.Add(new FilterDescription(Entities.Pvd.Id, QueryFilterOperator.Eq, cvdId.Id));
+                filters.Add(new FilterDescription(ElementProperties.CVD_ID, QueryFilterOperator.Eq, cvdId.Id));
             }
 
             return filters;
@@ -276,7 +275,7 @@ namespace Ralsalia.Server.Tools.MassCVDCommand
             // next page.
             for (var page = 1; ; ++page)
             {
-                var properties = new PageProperties(pageIndex: page, pageSize: ListPageSize);
+                var properties = new PageProperties(null, null, page, ListPageSize);
                 var q = call(properties);
                 foreach (var item in q.Elements)
                 {
