@@ -191,12 +191,12 @@ namespace Ralsalia.Server.Tools.Tests
             Assert.Equal(2, sis.GetInstanceCount(shared.DataSignature));
         }
 
-        [Fact]
-        public void ExportDbJoinsTheTablesOfAnExport()
+        // An export of one CVD whose data transaction holds a steady-state upload (72) and a streaming restore (73).
+        private static ExportDb ParseExport()
         {
             const string time = "01/02/2020 10:00:00";
             const string transactionColumns = "ID, PvdId, PvdName, ActualTransferSize, EndTime, PostDedupDataSize, PostDedupFileCount, PreLzTransferSize, StartTime, TrnStatus, TotalDataSize, TotalFileCount, TrnType, ";
-            string export = string.Join(Environment.NewLine, new[]
+            return ExportDb.Parse(new StringReader(string.Join(Environment.NewLine, new[]
             {
                 "Table='ShortEventCodes', ", "ID, Value, ", "1, Started, ", "",
                 "Table='LongEventCodes', ", "ID, Value, ", "1, Upload started, ", "",
@@ -209,16 +209,22 @@ namespace Ralsalia.Server.Tools.Tests
                 "Table='DataTransaction', ", transactionColumns + "ReflectorActualTransferSize, BaseImageId, ",
                 "71, 7, pc7, 10, " + time + ", 20, 2, 30, " + time + ", 0, 40, 4, 5, 0, 4, ", "",
                 "Table='SubTransaction', ", transactionColumns + "TransactionId, BaseImageId, ",
-                "72, 7, pc7, 10, " + time + ", 20, 2, 30, " + time + ", 0, 40, 4, 5, 71, 4, ", "",
+                "72, 7, pc7, 3000000000, " + time + ", 20, 2, 30, " + time + ", 0, 40, 4, 5, 71, 4, ",
+                "73, 7, pc7, 1000000000, " + time + ", 20, 2, 30, " + time + ", 0, 40, 4, 4, 71, 4, ", "",
                 "Table='BaseImage', ", "ID, Name, ByteCount, FileCount, ", "4, Win10, 500, 50, ", "",
                 "Table='ContainerObjects', ", "ID, Characteristics, ", "9, , ", "",
                 "Table='Container', ",
                 "ID, PvdId, MachineName, UserName, Obsolete, PendingState, Rejected, ProductVersion, ContainerObjectsId, UploadTotalByteCount, UploadTotalByteDone, UploadTotalCount, UploadTotalDone, DownloadTotalByteCount, DownloadTotalByteDone, DownloadTotalCount, DownloadTotalDone, ",
                 "11, 7, OLD-PC, olduser, True, NotPending, False, 5.0, 9, 0, 0, 0, 0, 0, 0, 0, 0, ",
                 "12, 7, NEW-PC, bob, False, NotPending, False, 5.0, 9, 0, 0, 0, 0, 0, 0, 0, 0, ",
-            });
+            })), true);
 
-            ExportDb db = ExportDb.Parse(new StringReader(export), true);
+        }
+
+        [Fact]
+        public void ExportDbJoinsTheTablesOfAnExport()
+        {
+            ExportDb db = ParseExport();
 
             PvdEx pvd = db.PvdTable[new PvdId(7)];
             Assert.Equal("NEW-PC", pvd.MachineName);
@@ -226,10 +232,20 @@ namespace Ralsalia.Server.Tools.Tests
             Assert.Equal("Win10", pvd.ActualBaseImage.Name);
             SubTransactionEx sub = db.SubTransactionTable[72];
             Assert.Same(db.DataTransactionTable[71], sub.Transaction);
-            Assert.Same(sub, db.DataTransactionTable[71].Subtransactions.Single());
+            Assert.Same(sub, db.DataTransactionTable[71].Subtransactions.First());
             Assert.Same(pvd, sub.Pvd);
             Assert.Equal(4, db.TransactionTable[new TransactionId(70)].TotalFileCount);
             Assert.Equal("Upload started", db.LongEventCodes[1]);
+        }
+
+        [Fact]
+        public void ActivitySummaryCountsSteadyStateAsUploadAndRestoresAsDownload()
+        {
+            new Reports.Transactions.ActivitySummary(dir, ParseExport()).Go();
+
+            string[] all = File.ReadAllLines(Path.Combine(dir, "ActivitySummary.csv")).First(l => l.StartsWith("All, ")).Split(',');
+            // Type, ActiveDays, Active users, spacer, transactions, transferred, upload, download (GB)
+            Assert.Equal(new[] { "2", "4.00", "3.00", "1.00" }, all.Skip(4).Take(4).Select(c => c.Trim()));
         }
 
         [Fact]
