@@ -5,6 +5,7 @@ using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common;
 using Ralsalia.Management.Common;
 using Ralsalia.Common.Filter;
+using static Ralsalia.Server.Tools.CEScheduler.CEScheduler;
 
 namespace Ralsalia.Server.Tools.CEScheduler
 {
@@ -108,22 +109,22 @@ namespace Ralsalia.Server.Tools.CEScheduler
         }
 
         /// <summary>
-        /// bWorking true selects devices that are Enabled with state 16385; false selects
-        /// NotEntitled devices with state 19. Both conditions must hold.
+        /// bWorking true selects devices that are Connected with state 16385; false selects
+        /// ConnectedSuspended devices with state 19. Both conditions must hold.
         /// </summary>
         private FilterExpression CreateCvdFilterExpression(bool bWorking)
         {
-            var Valid_State_filter  = FilterExpressions.Or(new FilterDescription(ManagementCvdInfoSD.CvdStateInfo, QueryFilterOperator.Eq, new ContainerServiceStatusInfo { State = 16385 }));
-            var Bad_State_filter = FilterExpressions.Or(new FilterDescription(ManagementCvdInfoSD.CvdStateInfo, QueryFilterOperator.Eq, new ContainerServiceStatusInfo { State = 19 }));
+            var Valid_State_filter  = FilterExpressions.Or(new FilterDescription(ElementProperties.CVD_CONTAINER_CLIENT_STATUS, QueryFilterOperator.Eq, new ContainerServiceStatusInfo { State = 16385 }));
+            var Bad_State_filter = FilterExpressions.Or(new FilterDescription(ElementProperties.CVD_CONTAINER_CLIENT_STATUS, QueryFilterOperator.Eq, new ContainerServiceStatusInfo { State = 19 }));
             
             var compositeState_On_filter = FilterExpressions.Or();
-            compositeState_On_filter.FilterDescriptions.Add(new FilterDescription(ManagementCvdInfoSD.CvdCompositeState, QueryFilterOperator.Eq, ContainerCompositeState.Enabled));
+            compositeState_On_filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_CONTAINER_CONNECTION_STATE, QueryFilterOperator.Eq, ContainerCompositeState.Connected));
 
             var compositeState_Off_filter = FilterExpressions.Or();
-            compositeState_Off_filter.FilterDescriptions.Add(new FilterDescription(ManagementCvdInfoSD.CvdCompositeState, QueryFilterOperator.Eq, ContainerCompositeState.NotEntitled));
+            compositeState_Off_filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_CONTAINER_CONNECTION_STATE, QueryFilterOperator.Eq, ContainerCompositeState.ConnectedSuspended));
 
 
-            var filter = FilterExpressions.And(bWorking ?
+            var filter = FilterExpressions.And(new FilterDescription[0], bWorking ?
                                                     new FilterExpression[] { compositeState_On_filter, Valid_State_filter } : 
                                                     new FilterExpression[] { compositeState_Off_filter, Bad_State_filter});
             return filter;
@@ -153,7 +154,7 @@ namespace Ralsalia.Server.Tools.CEScheduler
             var filter = CreateFilterForDevicesByCvdId(machines);
 
             List<ContainerInfo> servers = IterateOverPages((PageProperties pageProperties) =>
-                        api.NextContainers(ContainerType.Server, pageProperties),
+                        api.NextContainers(ContainerType.Assigned, pageProperties),
                                         filter).ToList();
 
 
@@ -171,7 +172,7 @@ namespace Ralsalia.Server.Tools.CEScheduler
         private FilterExpression CreateFilterForDevicesByCvdId(IEnumerable<ManagementCvdInfo> cvdList)
         {
             var containersFilter = FilterExpressions.Or();
-            containersFilter.FilterDescriptions.Add(new FilterDescription(ContainerInfoSD.ContainerId, QueryFilterOperator.In, 
+            containersFilter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CONTAINER_ID, QueryFilterOperator.In, 
                                                                             cvdList.Select(cvd => cvd.ContainerId.Id).Cast<object>().ToArray()));
             return containersFilter;
         }
@@ -186,9 +187,9 @@ namespace Ralsalia.Server.Tools.CEScheduler
             int page = 1;
             do
             {
-                // The sort key is taken from ManagementCvdInfoSD even when the query is for server
+                // The sort key is the CVD's container ID even when the query is for server
                 // containers.
-                var curPageProps = new PageProperties(new SortDescription(ManagementCvdInfoSD.ContainerId, ElementsOrder.ASCENDING), filter, page, ListPageSize);
+                var curPageProps = new PageProperties(new SortDescription(ElementProperties.CVD_CONTAINER_ID, ElementsOrder.ASCENDING), filter, page, ListPageSize);
                 var queryPage = call(curPageProps);
 
                 foreach (var element in queryPage.Elements)

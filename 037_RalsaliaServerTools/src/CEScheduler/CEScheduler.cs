@@ -334,9 +334,9 @@ namespace Ralsalia.Server.Tools.CEScheduler
             }
 
 
-            // The OS bonus applies only to version codes in the inclusive range from Win81 to
-            // Win81_64, so it depends on how those enum values are ordered.
-            if (x.cvdInfo.OsVersion >= (short)OSVersion.Win81 &&  x.cvdInfo.OsVersion <=(short)OSVersion.Win81_64)
+            // The OS bonus applies only to version codes in the inclusive range from Win8_1 to
+            // Win8_1x64, so it depends on how those enum values are ordered.
+            if (x.cvdInfo.OsVersion >= (short)OSVersion.Win8_1 &&  x.cvdInfo.OsVersion <=(short)OSVersion.Win8_1x64)
             {
                 weightSum += osWeight;
             }
@@ -626,7 +626,7 @@ namespace Ralsalia.Server.Tools.CEScheduler
             {
                 // Auto-suspended devices are left out entirely, so this tool never resumes or
                 // suspends them.
-                if (ContainerModeUtils.IsAutoSuspended(cvdInfo.ContainerState)) {
+                if (ContainerModeUtils.IsAutoSuspended((ContainerMode)cvdInfo.ContainerState)) {
                     Logger.InfoFormat("CVD {0} with device {1} is currently auto suspend and can't be resumed/suspend", cvdInfo.PvdId, cvdInfo.ContainerId);
                     continue;
                 }
@@ -963,7 +963,7 @@ namespace Ralsalia.Server.Tools.CEScheduler
             for (int i = 0; i < resumeItems && i < listOfCvdToBeSort.Count; i++)
             {
 
-                if (ContainerModeUtils.IsAutoSuspended(listOfCvdToBeSort[i].cvdInfo.ContainerState))
+                if (ContainerModeUtils.IsAutoSuspended((ContainerMode)listOfCvdToBeSort[i].cvdInfo.ContainerState))
                 {
                     Logger.InfoFormat("CVD {0} with device {1} is currently auto suspend and can't be resume", listOfCvdToBeSort[i].cvdInfo.PvdId, listOfCvdToBeSort[i].cvdInfo.ContainerId);
                     continue;
@@ -1046,7 +1046,7 @@ namespace Ralsalia.Server.Tools.CEScheduler
             // matters if the state changed between the two calls.
             for (int i = 0; i < deltaCvd && i < listOfCvdToBeSort.Count; i++)
             {
-                if (ContainerModeUtils.IsAutoSuspended(listOfCvdToBeSort[i].cvdInfo.ContainerState))
+                if (ContainerModeUtils.IsAutoSuspended((ContainerMode)listOfCvdToBeSort[i].cvdInfo.ContainerState))
                 {
                     Logger.InfoFormat("CVD {0} with device {1} is currently auto suspend and can't be suspend", listOfCvdToBeSort[i].cvdInfo.PvdId, listOfCvdToBeSort[i].cvdInfo.ContainerId);
                     continue;

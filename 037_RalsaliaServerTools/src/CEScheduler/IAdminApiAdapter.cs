@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
+using static Ralsalia.Server.Tools.CEScheduler.CEScheduler;
 
 namespace Ralsalia.Server.Tools.CEScheduler
 {

@@ -9,7 +9,6 @@ using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Filter;
 using Ralsalia.Management.Common;
 using Ralsalia.Common.Resources;
-using RunReportOption = Ralsalia.Server.Tools.MassOperation.MassOperation.RunReportOption;
 
 namespace Ralsalia.Server.Tools.Reports
 {
@@ -182,7 +181,7 @@ namespace Ralsalia.Server.Tools.Reports
             PageProperties properties = new PageProperties();
             while (true)
             {
-                QueryPage<ContainerInfo> sourceContainers = adminApi.NextContainers(ContainerType.User, properties);
+                QueryPage<ContainerInfo> sourceContainers = adminApi.NextContainers(ContainerType.Valid, properties);
                 foreach(var sourceContainer in sourceContainers.Elements)
                 {
                     yield return new KeyValuePair<ContainerInfo,ContainerCharacteristics>(sourceContainer, adminApi.GetContainerCharacteristics(sourceContainer.ContainerId));
