@@ -16,7 +16,11 @@ namespace Ralsalia.Common.SerializedObjects
     public enum ReportFormat
     {
         Html = 0,
-        Csv = 1
+        Csv = 1,
+        /// <summary>
+        /// The report data as the server keeps it (the server tools export it so).
+        /// </summary>
+        XML = 2
     }
 
     public enum ReportRunType
