@@ -266,7 +266,7 @@ namespace Ralsalia.Server.Tools.Common
         {
             try
             {
-                return dfs.Exists( new FileProperties() { path = biId.ConstructBiVersionPath(), type = FileType.Directory } );
+                return dfs.Exists( new FileProperties() { path = biId.ConstructBiVersionPath(), type = FileType.DiskOnlyData } );
             }
             catch ( IOException )
             {
@@ -276,7 +276,7 @@ namespace Ralsalia.Server.Tools.Common
             {
                 return false;
             }
-            catch ( Exceptions.RemoteStorageException )
+            catch ( Ralsalia.Common.Exceptions.RemoteStorageException )
             {
                 return false;
             }
@@ -290,7 +290,7 @@ namespace Ralsalia.Server.Tools.Common
         {
             try
             {
-                return dfs.Exists( new FileProperties() { path = id.ConstructCvdPath(), type = FileType.Directory } );
+                return dfs.Exists( new FileProperties() { path = id.ConstructCvdPath(), type = FileType.DiskOnlyData } );
             }
             catch ( IOException )
             {
@@ -300,7 +300,7 @@ namespace Ralsalia.Server.Tools.Common
             {
                 return false;
             }
-            catch ( Exceptions.RemoteStorageException )
+            catch ( Ralsalia.Common.Exceptions.RemoteStorageException )
             {
                 return false;
             }

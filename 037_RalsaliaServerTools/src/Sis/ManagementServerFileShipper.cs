@@ -148,7 +148,7 @@ namespace Ralsalia.Server.Tools.Sis
         {
             PageProperties createdProperties = new PageProperties()
             {
-                SortDescription = new SortDescription((ReportProperty)(((int)ReportDao.PropertiesName.Type << 8) | (int)ReportDao.PropertiesType.Value), ElementsOrder.ASCENDING),
+                SortDescription = new SortDescription(ElementProperties.REPORT_TYPE, ElementsOrder.ASCENDING),
             };
 
             return createdProperties;
