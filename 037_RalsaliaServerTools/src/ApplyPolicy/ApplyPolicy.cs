@@ -253,7 +253,7 @@ namespace Ralsalia.Server.Tools.ApplyPolicy
 
                     if (node.Type == EntryType.File)
                     {
-                        if (node.Operation == ManifestOperation.NullEndpoint)
+                        if (node.Operation == ManifestOperation.Delete)
                         {
                             nodeProcessor.DeleteFile(node.Path, mountedDedupFileSystem);
                         }
@@ -398,7 +398,7 @@ namespace Ralsalia.Server.Tools.ApplyPolicy
             {
                 // Record the operation we did (if any) in the ManifestFixes manifest stream.
                 // If no operation was done - nothing changes in the delta manifest- and it only has the original entries.
-                deltaManifest.InsertNode(node, ManifestOperation.NullEndpoint);
+                deltaManifest.InsertNode(node, ManifestOperation.Delete);
                 // Only a removed node makes the run count as having changed the CVD.
                 return true;
             }

@@ -210,7 +210,7 @@ namespace Ralsalia.Server.Tools.ApplyPolicy
             // fetched stream serves only as an existence check and is disposed before the manifest
             // is reopened through the active opener. A non-numeric FoundVersion makes int.Parse
             // throw.
-            nodeProcessor.ActiveLayeredFileSystem.TryFetchFile(new FileProperties { path = "manifest", type = FileType.File }, manifestFetcher);
+            nodeProcessor.ActiveLayeredFileSystem.TryFetchFile(new FileProperties { path = "manifest", type = FileType.MANIFEST_FILE }, manifestFetcher);
 
             if (manifestFetcher.Result == null || int.Parse(manifestFetcher.FoundVersion) != nodeProcessor.ActiveVersion)
             {
@@ -227,7 +227,7 @@ namespace Ralsalia.Server.Tools.ApplyPolicy
             // create node for manifest itself
             var manifestFetcher = new OpenFileFetcher();
             // Applies the same existence and layer-version checks to the delta manifest.
-            nodeProcessor.ActiveLayeredFileSystem.TryFetchFile(new FileProperties { path = "manifest.DeltaApplyPolicy", type = FileType.File }, manifestFetcher);
+            nodeProcessor.ActiveLayeredFileSystem.TryFetchFile(new FileProperties { path = "manifest.DeltaApplyPolicy", type = FileType.MANIFEST_FILE }, manifestFetcher);
 
             if (manifestFetcher.Result == null || int.Parse(manifestFetcher.FoundVersion) != nodeProcessor.ActiveVersion)
             {
@@ -567,7 +567,7 @@ namespace Ralsalia.Server.Tools.ApplyPolicy
             public void ApplyManifestFixes()
             {
                 // Move the head manifest  
-                var version = GetVersionOfFile(new FileProperties { path = "manifest", type = FileType.File });
+                var version = GetVersionOfFile(new FileProperties { path = "manifest", type = FileType.MANIFEST_FILE });
                 var pathToManifest = StringUtils.ConcatPath(version, "manifest");
                 var pathToOld = StringUtils.ConcatPath(version, "manifest") + ".DeltaApplyPolicy";
                 var backupManifestName = string.Format("{0}.{1}.before-apply-policy",pathToManifest , DateTime.UtcNow.ToFileTime());
@@ -591,7 +591,7 @@ namespace Ralsalia.Server.Tools.ApplyPolicy
             {
                 // LoadManifest already checked that the visible manifest belongs to the active
                 // layer, so this deletes the delta in that layer's folder.
-                var version = GetVersionOfFile(new FileProperties { path = "manifest", type = FileType.File });
+                var version = GetVersionOfFile(new FileProperties { path = "manifest", type = FileType.MANIFEST_FILE });
                 writeableFileSystem.DeleteFile(new FileProperties { path = GetFilename(version, "manifest.DeltaApplyPolicy") });
             }
 
@@ -651,7 +651,7 @@ namespace Ralsalia.Server.Tools.ApplyPolicy
             private MetaDataFetcher FetchMeta(string path, Signature metaSignature)
             {
                 var fetcher = new MetaDataFetcher(new NullMetaDataCacheWriter());
-                layeredFileSystem.TryFetchFile(new FileProperties { path = path, signature = metaSignature, size = 0, type = FileType.Directory }, fetcher);
+                layeredFileSystem.TryFetchFile(new FileProperties { path = path, signature = metaSignature, size = 0, type = FileType.DiskOnlyData }, fetcher);
 
                 if (fetcher.Result != null)
                 {

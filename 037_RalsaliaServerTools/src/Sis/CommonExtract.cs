@@ -42,7 +42,7 @@ namespace Ralsalia.Server.Tools.Sis
                 IFileStream sourcePropertiesReadFile = fileSystem.OpenFileRead(new FileProperties
                 {
                     path = sourceRemoteName,
-                    type = FileType.Directory
+                    type = FileType.DiskOnlyData
                 });
                 using (sourcePropertiesReadFile)
                 {
@@ -64,7 +64,7 @@ namespace Ralsalia.Server.Tools.Sis
         public static bool Extract(IFileOpener fileSystem, IDedupIndex dedupIndex, FileProperties properties,
             string localPath)
         {
-            using (IFileStream remoteFile = dedupIndex.OpenFileRead(properties))
+            using (IFileStream remoteFile = dedupIndex.OpenFileRead(properties, false))
             {
                 if (remoteFile != null)
                 {
@@ -127,7 +127,7 @@ namespace Ralsalia.Server.Tools.Sis
                     FileStreamHelper.Write(outStream, finalBuffer);
                     totalBytes += finalBuffer.Length;
 
-                    signatureCalc.ProcessBlock(finalBuffer);
+                    signatureCalc.ProcessBlock(finalBuffer, 0, finalBuffer.Length);
                 }
             }
 
@@ -209,13 +209,13 @@ namespace Ralsalia.Server.Tools.Sis
                     ret &= extract.Invoke(0, new FileProperties {path = sourceName, signature = fileEntry.DataSignature, size = fileEntry.Size},
                         targetName);
                 }
-                if (node.Type == EntryType.Folder)
+                if (node.Type == EntryType.Directory)
                 {
                     remotePathIsDir = true;
                     OutFileSystem.CreateDirectory(new FileProperties
                     {
                         path = targetName,
-                        type = FileType.Directory
+                        type = FileType.DiskOnlyData
                     });
                 }
             }
@@ -226,7 +226,7 @@ namespace Ralsalia.Server.Tools.Sis
             Console.WriteLine("Extracting CVD object: {0}", transformedPath);
             return
                 extract.Invoke(0,
-                    new FileProperties {signature = Signature.NullSignature, path = transformedPath, type = FileType.Directory},
+                    new FileProperties {signature = Signature.NullSignature, path = transformedPath, type = FileType.DiskOnlyData},
                     localPath);
         }
     }
