@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Ralsalia.Common;
 using Ralsalia.Desktop.Common;
+using Ralsalia.Desktop.Service;
 
 namespace Ralsalia.Common.Manifest
 {
