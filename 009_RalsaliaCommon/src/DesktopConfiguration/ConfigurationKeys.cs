@@ -60,7 +60,7 @@ namespace Ralsalia.Common.DesktopConfiguration
         #region BranchReflectorAnomaliesMonitor
 
         /// <summary>Are Mirage Agent events being sent when anomalies are detected in branch reflector?</summary>
-        [ConfigurationKey(ConfigurationKeyType.Integer, "Are events being sent when anomalies in branch reflector service are detected?", ConfigurationKeyCategory.Logging)]
+        [ConfigurationKey(ConfigurationKeyType.Boolean, "Are events being sent when anomalies in branch reflector service are detected?", ConfigurationKeyCategory.Logging)]
         public const string BranchReflectorAnomaliesMonitoringEnabled = "branchReflectorAnomaliesMonitoringEnabled";
 
         /// <summary> Determines the interval in minutes of which the percentage of anomalous states are calculated </summary>
