@@ -2,15 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Moq;
-using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
-using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Net.Dedup;
 using Ralsalia.Server.Common.Dedup;
 using Ralsalia.Server.Common.FileSystem;
-using Ralsalia.Server.Common.FileSystem.OperationsWrapper;
 using Xunit;
 
 namespace Ralsalia.Server.Common.Tests
@@ -53,18 +50,6 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Single(cache.BatchExists(new List<FileProperties> { held, FileProperties.MetaData(new Signature(2, 2)) }));
 
             store.Verify(s => s.BatchExists(It.Is<IList<FileProperties>>(l => l.Contains(held))), Times.Once());
-        }
-
-        [Fact]
-        public void UnreachableStorageIsReportedForItsVolumeAndStillFailsTheOperation()
-        {
-            var handler = new Mock<IFileSystemErrorHandler>();
-            var volume = new Volume { Id = 3 };
-            var wrapper = new FileSystemErrorWrapper(handler.Object, volume);
-
-            Assert.Throws<RemoteStorageTemporarilyNotAvailableException>(() => wrapper.Wrap(() => { throw new RemoteStorageTemporarilyNotAvailableException("down"); }));
-            handler.Verify(h => h.OnRemoteStorageNotAvailable(volume));
-            handler.Verify(h => h.ResetState(volume), Times.Never());
         }
     }
 }

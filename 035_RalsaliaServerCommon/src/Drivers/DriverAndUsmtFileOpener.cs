@@ -1,58 +1,68 @@
 using System;
-using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
 
 namespace Ralsalia.Server.Common.Drivers
 {
     /// <summary>
-    /// Opens the files of a driver and USMT download. The device sees them under its image root as
-    /// the merged profile manifest mounts them: drivers under "Drv\&lt;logical id&gt;\..." and USMT under
-    /// "USMT\..."; they are kept in the service files as "Drv\&lt;logical id&gt;\..." and
-    /// "&lt;USMT logical id&gt;\...".
+    /// Opens the files of a driver profile manifest (drivers mounted under "&lt;image root&gt;\Drv\&lt;id&gt;", the
+    /// USMT package under "&lt;image root&gt;\USMT") where the service files keep them: the image root is
+    /// taken off, "Drv\&lt;id&gt;\..." stays as it is and "USMT\..." is read below the USMT's logical id.
     /// </summary>
     public class DriverAndUsmtFileOpener : IFileOpener
     {
         private const string UsmtFolder = "USMT";
 
-        private readonly IFileOpener serviceFilesOpener;
+        private readonly IFileOpener fileOpener;
         private readonly string imageRoot;
         private readonly string usmtLogicalId;
 
-        public DriverAndUsmtFileOpener(IFileOpener serviceFilesOpener, string imageRoot, string usmtLogicalId)
+        public DriverAndUsmtFileOpener(IFileOpener fileOpener, string imageRoot, string usmtLogicalId)
         {
-            this.serviceFilesOpener = serviceFilesOpener;
-            this.imageRoot = imageRoot.TrimEnd('\\') + "\\";
+            this.fileOpener = fileOpener;
+            this.imageRoot = (imageRoot ?? string.Empty).TrimEnd('\\', '/');
             this.usmtLogicalId = usmtLogicalId;
-        }
-
-        private FileProperties Convert(FileProperties properties)
-        {
-            string path = properties.path;
-            if (path != null && path.StartsWith(imageRoot, StringComparison.OrdinalIgnoreCase))
-            {
-                path = path.Substring(imageRoot.Length);
-            }
-            if (!string.IsNullOrEmpty(usmtLogicalId) && path != null &&
-                (path.Equals(UsmtFolder, StringComparison.OrdinalIgnoreCase) || path.StartsWith(UsmtFolder + "\\", StringComparison.OrdinalIgnoreCase)))
-            {
-                path = usmtLogicalId + path.Substring(UsmtFolder.Length);
-            }
-            return properties.Clone(path);
         }
 
         public FileSystemId Id
         {
-            get { return serviceFilesOpener.Id; }
+            get { return fileOpener.Id; }
         }
 
         public IFileStream OpenFileRead(FileProperties properties)
         {
-            return serviceFilesOpener.OpenFileRead(Convert(properties));
+            return fileOpener.OpenFileRead(Translate(properties));
         }
 
         public MetaData GetMetadata(FileProperties properties)
         {
-            return serviceFilesOpener.GetMetadata(Convert(properties));
+            return fileOpener.GetMetadata(Translate(properties));
+        }
+
+        private FileProperties Translate(FileProperties properties)
+        {
+            return properties.path == null ? properties : properties.Clone(TranslatePath(properties.path));
+        }
+
+        private string TranslatePath(string path)
+        {
+            string relative = path;
+            if (IsAtOrBelow(path, imageRoot))
+            {
+                relative = path.Substring(imageRoot.Length);
+            }
+            relative = relative.TrimStart('\\', '/');
+
+            if (!string.IsNullOrEmpty(usmtLogicalId) && IsAtOrBelow(relative, UsmtFolder))
+            {
+                return usmtLogicalId.TrimEnd('\\') + relative.Substring(UsmtFolder.Length);
+            }
+            return relative;
+        }
+
+        private static bool IsAtOrBelow(string path, string folder)
+        {
+            return folder.Length > 0 && path.StartsWith(folder, StringComparison.OrdinalIgnoreCase) &&
+                   (path.Length == folder.Length || path[folder.Length] == '\\' || path[folder.Length] == '/');
         }
     }
 }

@@ -5,9 +5,8 @@ using Ralsalia.Common.SerializedObjects;
 namespace Ralsalia.Server.Common.FileSystem.OperationsWrapper
 {
     /// <summary>
-    /// Runs file system operations of a volume and tells the error handler when the storage is
-    /// unreachable or full (the error still reaches the caller); an operation that succeeds
-    /// resets the volume's error state.
+    /// Runs file system operations of one volume and tells the error handler when one fails for
+    /// lack of disk space or because the remote storage is gone; the exception is thrown on.
     /// </summary>
     public class FileSystemErrorWrapper : IFileSystemOperationsWrapper
     {
@@ -22,28 +21,25 @@ namespace Ralsalia.Server.Common.FileSystem.OperationsWrapper
 
         public void Wrap(Action action)
         {
-            Wrap<object>(() => { action(); return null; });
+            Wrap(() => { action(); return true; });
         }
 
         public T Wrap<T>(Func<T> action)
         {
-            T result;
             try
             {
-                result = action();
-            }
-            catch (RemoteStorageException)
-            {
-                handler.OnRemoteStorageNotAvailable(volume);
-                throw;
+                return action();
             }
             catch (NotEnoughDiskSpaceException)
             {
                 handler.OnNotEnoughDiskSpace(volume);
                 throw;
             }
-            handler.ResetState(volume);
-            return result;
+            catch (RemoteStorageException)
+            {
+                handler.OnRemoteStorageNotAvailable(volume);
+                throw;
+            }
         }
 
         public void WrapForceRun(Action action)
