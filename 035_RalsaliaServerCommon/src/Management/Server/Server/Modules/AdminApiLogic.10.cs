@@ -256,43 +256,43 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             {
                 if (assignFlags.Migrate)
                 {
-                    return TaskName.AssignBi_DownloadOnly_Migrate;
+                    return TaskName.MigrateDownloadOnly;
                 }
 
                 if (assignFlags.Provisioning)
                 {
-                    return TaskName.AssignBi_DownloadOnly_Provisioning;
+                    return TaskName.DeviceProvisioningDownloadOnly;
                 }
 
-                if (!baseImage.LayerType.Equals(LayerType.BaseLayer))
+                if (!baseImage.LayerType.Equals(LayerType.Base))
                 {
-                    return TaskName.AssignLayers_DownloadOnly;
+                    return TaskName.AppLayerDownloadOnly;
                 }
 
-                return TaskName.AssignBi_DownloadOnly;
+                return TaskName.BaseImageDownloadOnly;
             }
 
             if (assignFlags.Migrate)
             {
-                return TaskName.AssignBi_Migrate;
+                return TaskName.Migration;
             }
 
             if (assignFlags.Provisioning)
             {
-                return TaskName.AssignBi_Provisioning;
+                return TaskName.DeviceProvisioning;
             }
 
             if (assignFlags.ApplyOnly)
             {
-                return TaskName.AssignBi_ApplyOnly;
+                return TaskName.ApplyLayers;
             }
 
-            if (!baseImage.LayerType.Equals(LayerType.BaseLayer))
+            if (!baseImage.LayerType.Equals(LayerType.Base))
             {
-                return TaskName.AssignLayers;
+                return TaskName.AssignAppLayer;
             }
 
-            return TaskName.AssignBi;
+            return TaskName.AssignBaseImage;
         }
 
         private static List<PvdId> CvdListToCvdIdList(IEnumerable<Pvd> cvds)
@@ -316,7 +316,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 
             foreach (Pvd cvd in blockedCvds)
             {
-                var assignment = managementStorageOperations.CreateAssignment(session, cvd, baseImage, task, AssignmentStatus.Aborted, AssignmentType.BaseLayer);
+                var assignment = managementStorageOperations.CreateAssignment(session, cvd, baseImage, task, AssignmentStatus.Cancelled, AssignmentType.BaseLayer);
                 assignment.Obsolete = true;
             }
         }
@@ -332,21 +332,21 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 if (!cvdAssignment.PassiveBaseLayer)
                 {
                     var assignment = managementStorageOperations.CreateAssignment(session, cvdAssignment.Cvd, cvdAssignment.DesiredBaseImage,
-                        task, AssignmentStatus.Aborted, AssignmentType.BaseLayer);
+                        task, AssignmentStatus.Cancelled, AssignmentType.BaseLayer);
                     assignment.Obsolete = true;
                 }
 
                 foreach (var layer in cvdAssignment.EffectiveAddedLayers)
                 {
                     var assignment = managementStorageOperations.CreateAssignment(session, cvdAssignment.Cvd, layer,
-                        task, AssignmentStatus.Aborted, AssignmentType.Layer);
+                        task, AssignmentStatus.Cancelled, AssignmentType.AssignLayer);
                     assignment.Obsolete = true;
                 }
 
                 foreach (var layer in cvdAssignment.EffectiveRemovedLayers)
                 {
                     var assignment = managementStorageOperations.CreateAssignment(session, cvdAssignment.Cvd, layer,
-                        task, AssignmentStatus.Aborted, AssignmentType.LayerRemoval);
+                        task, AssignmentStatus.Cancelled, AssignmentType.RemoveLayer);
                     assignment.Obsolete = true;
                 }
             }

@@ -86,7 +86,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
                             } 
                         } 
                         var failedIds = ObjectSelector.SelectFailedContainers(containersIds, containers);
-                        this.ThrowOnFailDevices(failedIds, (Ralsalia.Common.Events.ServerEventMajorCode)10013);});
+                        ThrowOnFailDevices(failedIds, (Ralsalia.Common.Events.ServerEventMajorCode)10013);});
         }
         
         public void ConfirmRestore(Ralsalia.Common.SerializedObjects.ContainerId containerId, bool systemOnly, bool reference) {
@@ -99,8 +99,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
                         // is running on the CVD.
                         this.validate.CvdDoesNotHaveTasksInProgress(s, cvd, new System.Collections.Generic.List<WorkTasks>() {
                                     WorkTasks.Scan,
-                                    WorkTasks.CvdRevert,
-                                    WorkTasks.BiLessRebase}.ToArray(), (Ralsalia.Common.Events.ServerEventMajorCode)20013);
+                                    WorkTasks.RevertCvdTask,
+                                    WorkTasks.BiLessRebaseTask}.ToArray(), (Ralsalia.Common.Events.ServerEventMajorCode)20013);
                         var devCharacteristics = container.Characteristics;
                         var machineInventory = this.GetCvdMachineInventory(cvd, null, (Ralsalia.Common.Events.ServerEventMajorCode)20013);
                         // The device's drives are checked against the CVD's machine inventory
@@ -159,7 +159,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
                         this.commonStorageOperations.MarkContainersAsPendingServerAction(s, containers);
                         this.TriggerDeviceRemoval(s, containers);
                         var failedIds = ObjectSelector.SelectFailedContainers(containersIds, containers);
-                        this.ThrowOnFailDevices(failedIds, (Ralsalia.Common.Events.ServerEventMajorCode)10013);});
+                        ThrowOnFailDevices(failedIds, (Ralsalia.Common.Events.ServerEventMajorCode)10013);});
         }
         
         public Ralsalia.Common.SerializedObjects.Task AssignBi(System.Collections.Generic.IDictionary<Ralsalia.Common.SerializedObjects.PvdId, Ralsalia.Common.SerializedObjects.DomainInfo> assignBiPairs, System.Collections.Generic.IList<Ralsalia.Common.SerializedObjects.PvdId> initialBlockedIds, Ralsalia.Common.SerializedObjects.ImageIdentifier biIdentifier, AssignBiFlags assignFlags) {

@@ -47,7 +47,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         /// </summary>
         public IQueryPage<Pvd> NextCvdAppLayers(Ralsalia.Management.Common.PageProperties pageProperties) {
             AddReferenceFilter(pageProperties, false);
-            return storage.RunQuery(s => pagingStorageOperations.NextPvds(s, pageProperties, LayerStatus.Active));
+            return storage.RunQuery(s => pagingStorageOperations.NextPvds(s, pageProperties, LayerStatus.Enforced));
         }
 
         public IQueryPage<CvdMigrationDownloadStatusView> NextCvdsMigrationDownloadOnlyStatuses(Ralsalia.Management.Common.PageProperties pageProperties) {
@@ -133,7 +133,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 var worksheet = outputStream.Workbook.Worksheets.Add("Report");
                 // Integrity reports are wrapped in WebCvdIntegrityReport before building. Every
                 // other report type goes to the builder as it is.
-                if (data.GetReportType() == ReportType.IntegrityReport) {
+                if (data.GetReportType() == ReportType.CvdIntegrityReport) {
                     var integrityReport = data as CvdIntegrityReport;
                     var webCvdIntegrityReport = new WebCvdIntegrityReport(integrityReport);
                     excelBuilder.BuildData(worksheet, webCvdIntegrityReport);
@@ -372,7 +372,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     ServerEventMajorCode.TEST_BI_RULES_FAILED);
                 // The task title is the layer-rules prefix, then the draft name, then ", ", then
                 // the desktop details.
-                var task = taskMonitor.CreateTask(ManagementStrings.LayerRulesColon() + rulesDetails.Name + ", " + elementNameUtil.CvdDetails(pvdId, cvd), TaskName.TestLayerRulesDraft);
+                var task = taskMonitor.CreateTask(ManagementStrings.LayerRulesColon() + rulesDetails.Name + ", " + elementNameUtil.CvdDetails(pvdId, cvd), TaskName.TestBIRulesDraft);
                 policiesStore.TestBiRulesDraft(s, rulesDetails, cvd, baseImage, layers, task);
                 return task;
             });

@@ -61,7 +61,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             // mCleanup only matters when enforce is set. For example, enforce=true with
             // mCleanup=false gives Enforced, and enforce=false with mCleanup=true gives
             // NotEnforced.
-            var enforceStatus = enforce ? (mCleanup ? EnforceStatus.EnforcedForFullMetadataCleanup : EnforceStatus.Enforced) : EnforceStatus.NotEnforced;
+            var enforceStatus = enforce ? (mCleanup ? EnforceStatus.EnforcedWithMcleanup : EnforceStatus.Enforced) : EnforceStatus.NotEnforced;
             var reporter = new ProgramListDryRun(null, GetUserName(), biId, addedAppLayers, removedAppLayers, allCvdsIds, null, null, dateTime, enforceStatus);
 
             return StreamToByteArray(fileStream => reporter.CreateReport(fileStream, new DummyQueueStatus(), plain));
@@ -137,7 +137,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             // archive being restored, not the current one.
             SetOfflineDomainJoinFlag(domainInfo, archiveInfo.OsVersion);
 
-            var task = taskMonitor.CreateTask(elementNameUtil.CvdDetails(pvdId, pvd), TaskName.CvdRollback);
+            var task = taskMonitor.CreateTask(elementNameUtil.CvdDetails(pvdId, pvd), TaskName.RevertCvd);
 
             // The task is created first so its object can be handed to the queued revert work. The
             // work queue ID is only known after queuing, so it is stored on the task in a separate

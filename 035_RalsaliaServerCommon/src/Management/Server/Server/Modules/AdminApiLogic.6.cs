@@ -62,7 +62,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 if (ExceptionUtils.IsExceptionFatal(e))
                     throw;
                 logger.Error("Failed updating CVD user", e);
-                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ManagementServerError, ServerEventMinorCode.WIN_FAILED_TO_VALIDATE_USER));
+                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ManagementServerError, ServerEventMinorCode.WIN32_FAILED_TO_VALIDATE_USER));
             }
             // The lookup can succeed and still find nothing. That is reported as a lookup failure,
             // distinct from a failed authentication.
@@ -269,7 +269,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 // With nothing pending and no enforce timestamp, every actual layer is Effective.
                 if (cvd.PendingBaseImage == null && allPendingLayers.IsEmpty() && cvd.EnforceTimestamp == null)
                 {
-                    return allActualLayers.ToBiInfoList(LayerStatus.Effective);
+                    return allActualLayers.ToBiInfoList(LayerStatus.Enforced);
                 }
 
                 var intersectLayers = allPendingLayers.Where(allActualLayers.Contains).ToList();
@@ -280,9 +280,9 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 
                 var result = new List<BaseImageInfo>();
 
-                result.AddRange(intersectLayers.ToBiInfoList(cvd.EnforceTimestamp == null ? LayerStatus.Effective : LayerStatus.Pending));
-                result.AddRange(pendingLayers.ToBiInfoList(LayerStatus.New));
-                result.AddRange(removingLayers.ToBiInfoList(LayerStatus.Removing));
+                result.AddRange(intersectLayers.ToBiInfoList(cvd.EnforceTimestamp == null ? LayerStatus.Enforced : LayerStatus.Pending));
+                result.AddRange(pendingLayers.ToBiInfoList(LayerStatus.Assigned));
+                result.AddRange(removingLayers.ToBiInfoList(LayerStatus.Removed));
 
                 return result;
             }

@@ -526,7 +526,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             IList<CombinedMgmtNode> allNodes =
                 NextMongoServerNodes(new PageProperties {PageIndex = 0}).Elements;
             int numberOfNodes = allNodes.Count;
-            int numberOfDownNodes = allNodes.Count(x => x.Status != CombinedMgmtNodeStatus.Online);
+            int numberOfDownNodes = allNodes.Count(x => x.Status != CombinedMgmtNodeStatus.Up);
 
             logger.DebugFormat("Total mongo nodes: {0}", numberOfNodes);
             logger.DebugFormat("Total down mongo nodes: {0}", numberOfDownNodes);

@@ -439,7 +439,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         {
             Pvd cvdInfo;
             // Returns null when the archive holds no cvd.info.
-            using (IFileStream fileStream = opener.OpenFileRead(new FileProperties { path = "cvd.info", type = FileType.File }))
+            using (IFileStream fileStream = opener.OpenFileRead(new FileProperties { path = "cvd.info", type = FileType.PlainData }))
             {
                 if (fileStream == null)
                 {
@@ -462,7 +462,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             cvdInfo.PvdEfsFileCount = manifest.TotalEncryptedFileCount;
             cvdInfo.PvdEfsByteCount = manifest.TotalEncryptedFileSize;
 
-            using (IFileStream minimalStream = opener.OpenFileRead(new FileProperties { path = StaticUtils.ConstructCvdObjectPath("dynamicMinimalSet.xml"), type = FileType.File }))
+            using (IFileStream minimalStream = opener.OpenFileRead(new FileProperties { path = StaticUtils.ConstructCvdObjectPath("dynamicMinimalSet.xml"), type = FileType.PlainData }))
             {
                 // MinimalSetTime is set to the archive time only when dynamicMinimalSet.xml
                 // exists. archiveInfo must then be non-null.

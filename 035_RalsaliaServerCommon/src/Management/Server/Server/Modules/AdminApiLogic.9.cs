@@ -341,8 +341,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 // For the task name, Migrate takes precedence over Provisioning.
                 Task assignmentTask =
                     taskMonitor.CreateAssignBiTask(assignFlags.Migrate
-                        ? TaskName.AssignBaseImageMigration
-                        : (assignFlags.Provisioning ? TaskName.ProvisionContainers : TaskName.AssignBaseImage));
+                        ? TaskName.Migration
+                        : (assignFlags.Provisioning ? TaskName.DeviceProvisioning : TaskName.AssignBaseImage));
 				
 				var pairs = kvp.Value.Select(x => new CvdIdDomainInfoPair { PvdId = x }).ToList();
 
