@@ -1,20 +1,36 @@
 using System.Collections.Generic;
 using System.Linq;
+using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Signatures;
 
 namespace Ralsalia.Server.Common
 {
     /// <summary>
     /// Where things live on a volume, and small collection helpers. A CVD's files are under
-    /// "CVDs\&lt;id&gt;", a base image version's under "BaseImages\&lt;id&gt;\&lt;major&gt;.&lt;minor&gt;", and the
+    /// "CVD\&lt;id&gt;" (its layers under "Machine"), a base image version's under "BaseImages\&lt;id&gt;\&lt;major&gt;.&lt;minor&gt;", and the
     /// objects a CVD carries (inventories, minimal sets) under "CvdObjects" inside a layer.
     /// </summary>
     public static class StaticUtils
     {
-        public static string ConstructCvdPath(PvdId cvdId)
+        public static string ConstructCvdPath(this PvdId cvdId)
         {
-            return @"CVDs\" + cvdId.Id;
+            return @"CVD\" + cvdId.Id;
+        }
+
+        public static string ConstructMachinePath(PvdId cvdId)
+        {
+            return ConstructCvdPath(cvdId) + @"\Machine";
+        }
+
+        /// <summary>
+        /// The folder on a volume where each server keeps its SIS transaction logs, one
+        /// sub-folder per server.
+        /// </summary>
+        public static string ConstructSisTransLogDir(string volumeRoot)
+        {
+            return StringUtils.ConcatPath(volumeRoot, @"NonSis\SisTransLog");
         }
 
         /// <summary>
@@ -25,7 +41,7 @@ namespace Ralsalia.Server.Common
             return @"Temp\" + serializedId + @"\" + cvdId.Id;
         }
 
-        public static string ConstructBiVersionPath(ImageIdentifier biIdentifier)
+        public static string ConstructBiVersionPath(this ImageIdentifier biIdentifier)
         {
             return @"BaseImages\" + biIdentifier.ID + @"\" + biIdentifier.Version;
         }
@@ -57,6 +73,19 @@ namespace Ralsalia.Server.Common
         public static string ConstructTaskTempStorageLocation(long workTaskId)
         {
             return @"TaskTemp\" + workTaskId;
+        }
+
+        /// <summary>
+        /// The binary manifest of an imported driver, relative to its folder "ServiceFiles\Drv\&lt;logical id&gt;".
+        /// </summary>
+        public static string GetDriverManifestPath(string logicalId)
+        {
+            return logicalId + ".man";
+        }
+
+        public static string GetDriverManifestPath(Signature logicalId)
+        {
+            return GetDriverManifestPath(logicalId.ToNormalizedString());
         }
 
         public static string ConstructCvdObjectPath(string objectName)
@@ -109,6 +138,41 @@ namespace Ralsalia.Server.Common
         public static IEnumerable<T> Iterate<T>(this IEnumerable<T> items)
         {
             return items ?? Enumerable.Empty<T>();
+        }
+
+        /// <summary>
+        /// The given file system with its paths taken under CommonApplicationData\folder: the place
+        /// a service keeps what its installation wrote for it.
+        /// </summary>
+        public static IFileSystem GetCommonAppDataFs(IFileSystem fileSystem, string folder)
+        {
+            string root = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), folder);
+            return new PathConvertingFileSystem(fileSystem, new RootPathConverter(root));
+        }
+
+        private sealed class RootPathConverter : IPathConverter
+        {
+            private readonly string root;
+
+            public RootPathConverter(string root)
+            {
+                this.root = root;
+            }
+
+            public string Encode(string path)
+            {
+                return System.IO.Path.Combine(root, path);
+            }
+
+            public string Decode(string path)
+            {
+                return path.StartsWith(root) ? path.Substring(root.Length).TrimStart('\\', '/') : path;
+            }
+
+            public string Decode(string pathBase, string decodeTarget)
+            {
+                return Decode(decodeTarget);
+            }
         }
     }
 }
