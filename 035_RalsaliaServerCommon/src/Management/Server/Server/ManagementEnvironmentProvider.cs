@@ -287,6 +287,16 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return new ServiceManager(environment, CreateManagementServiceManager());
         }
 
+        public IReporterProvider ReporterProvider
+        {
+            get { return new ReportProvider(environment); }
+        }
+
+        public IReportsStore GetReportsStore()
+        {
+            return new ReportsStore(ReporterProvider, new ReportConverterProvider(), environment, CreateTaskCreator());
+        }
+
         public IServerRefresher CreateServerRefresher()
         {
             return new ServerRefresher(environment);
@@ -417,7 +427,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public ICeipConfigWriter CreateCeipConfigWriter() { throw Missing("CeipConfigWriter"); }
         public IAdminApiLogic GetAdminApiLogic() { throw Missing("AdminApiLogic"); }
         public IDevicesStore GetDevicesStore() { throw Missing("DevicesStore"); }
-        public IReportsStore GetReportsStore() { throw Missing("ReportsStore"); }
         public IReportEmailTemplateStore GetReportEmailTemplateStore() { throw Missing("ReportEmailTemplateStore"); }
         public IVolumeTableSerializer VolumeTableSerializer { get { throw Missing("VolumeTableSerializer"); } }
         public IAssignmentCompatibilityVerifier GetAssignmentCompatibilityVerifier() { throw Missing("AssignmentCompatibilityVerifier"); }
@@ -432,7 +441,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public ISpecificValidator CreateOfficeBitnessConflictMigrationValidator() { throw Missing("OfficeBitnessConflictMigrationValidator"); }
         public ISpecificValidator CreateOfficeBitnessConflictDayZeroValidator() { throw Missing("OfficeBitnessConflictDayZeroValidator"); }
         public ISpecificValidator CreateOfficeDeliveryUnsupportedValidator() { throw Missing("OfficeDeliveryUnsupportedValidator"); }
-        public IReporterProvider ReporterProvider { get { throw Missing("ReporterProvider"); } }
         public IProgramListDataFetcher GetBiMachineInventoryFetcher() { throw Missing("BiMachineInventoryFetcher"); }
         public IBaseImagesStore CreateBaseImagesStore() { throw Missing("BaseImagesStore"); }
         public ICertificateWrapper CreateCertificateWrapper() { throw Missing("CertificateWrapper"); }
