@@ -268,6 +268,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return provider.GetScheduleReportStore();
         }
 
+        public static IReportsStore GetReportsStore()
+        {
+            return provider.GetReportsStore();
+        }
+
         public static ITaskMonitor GetTaskMonitor()
         {
             return provider.GetTaskMonitor();
