@@ -98,5 +98,19 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
         public BiRules GetBiRulesContent(BIRulesId biRulesId) {
             return policiesStore.GetBiRulesContent(biRulesId);
         }
+
+        public void StartStopServer(IList<int> ids, bool start) {
+            foreach (int id in ids) {
+                if (start) {
+                    serviceManager.StartService(id);
+                } else {
+                    serviceManager.StopService(id);
+                }
+            }
+        }
+
+        public DashBoardInfo DashboardStats() {
+            return dashboardAgent.GetData();
+        }
     }
 }
