@@ -81,7 +81,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 
         public byte[] ProgramFileBiDiff(ImageIdentifier biId, IList<ImageIdentifier> biIds)
         {
-            return InternalProgramFileBiDiff(biId, biIds);
+            return InternalProgramFileBiDiff(biId, biIds, false);
         }
 
         public byte[] PlainProgramFileBiDiff(ImageIdentifier biId, IList<ImageIdentifier> biIds)
@@ -350,7 +350,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                                             // hold after the rollback.
                                             var RolledBackPvd = GetArchivedPvd(GetArchiveOpener(archiveInfo, cvd.PvdId, ServerEventMajorCode.REVERT_FAILED), archiveInfo);
 
-                                            var assignmentValidationResult = this.assignmentCompatibilityVerifier.ValidateRestore(RolledBackPvd, container, domainInfo, systemOnly, containerCertificatesBundle);
+                                            var assignmentValidationResult = this.assignmentCompatibilityVerifier.ValidateRestore(RolledBackPvd, container, domainInfo, systemOnly, containerCertificatesBundle, true);
 
                                             return new AssignmentAndDriveCompatibilityValidationResult()
                                                    {

@@ -29,7 +29,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         /// </summary>
         void VerifyAction(Func<IList<AssignmentCompatibilityValidationResult>> validateFunc, ServerEventMajorCode majorCode);
         void VerifyAction(Func<AssignmentCompatibilityValidationResult> validateFunc, ServerEventMajorCode majorCode);
-        void VerifyAction(Func<IList<AssignmentCompatibilityValidationResult>> validateFunc, ServerEventMajorCode majorCode, ServerEventMinorCode minorCode, string[] args);
-        void VerifyAction(Func<AssignmentCompatibilityValidationResult> validateFunc, ServerEventMajorCode majorCode, ServerEventMinorCode minorCode, string[] args);
+        void VerifyAction(Func<IList<AssignmentCompatibilityValidationResult>> validateFunc, ServerEventMajorCode majorCode, ServerEventMinorCode minorCode, params string[] args);
+        void VerifyAction(Func<AssignmentCompatibilityValidationResult> validateFunc, ServerEventMajorCode majorCode, ServerEventMinorCode minorCode, params string[] args);
     }
 }
