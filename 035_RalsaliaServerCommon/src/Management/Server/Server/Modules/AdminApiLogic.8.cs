@@ -456,11 +456,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 
             // The file and byte counts come from the manifest and replace whatever cvd.info held.
             IStreamingManifest manifest = ManifestUtils.GetBinaryStreamingManifest(opener, "manifest");
-            cvdInfo.PvdFileCount = (long)manifest.TotalDataCount;
-            cvdInfo.PvdByteCount = manifest.TotalFileSize;
+            cvdInfo.PvdFileCount = manifest.TotalDataCount;
+            cvdInfo.PvdByteCount = (long)manifest.TotalFileSize;
 
-            cvdInfo.PvdEfsFileCount = (long)manifest.TotalEncryptedFileCount;
-            cvdInfo.PvdEfsByteCount = manifest.TotalEncryptedFileSize;
+            cvdInfo.PvdEfsFileCount = manifest.TotalEncryptedFileCount;
+            cvdInfo.PvdEfsByteCount = (long)manifest.TotalEncryptedFileSize;
 
             using (IFileStream minimalStream = opener.OpenFileRead(new FileProperties { path = StaticUtils.ConstructCvdObjectPath("dynamicMinimalSet.xml"), type = FileType.PlainData }))
             {

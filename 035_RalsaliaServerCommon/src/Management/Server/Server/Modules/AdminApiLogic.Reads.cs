@@ -151,6 +151,10 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             return storage.RunQuery(s => managementStorageOperations.ListCvdSubTransactions(s, pvdId)).AsList();
         }
 
+        public ContainerCharacteristics GetContainerCharacteristics(ContainerId containerId) {
+            return storage.RunQuery(s => commonStorageOperations.GetContainerCharacteristics(s, containerId));
+        }
+
         public IList<WorkQueueEntity> ListWorkQueue() {
             return storage.RunQuery(s => commonStorageOperations.ListWorkQueue(s));
         }

@@ -296,6 +296,16 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             return baseImages.Select(b => b.ToBaseImageInfo()).ToList();
         }
 
+        public static IList<BaseImageInfo> ToBiInfoList(this IEnumerable<BaseImage> baseImages, LayerStatus layerStatus)
+        {
+            var infos = baseImages.ToBiInfoList();
+            foreach (var info in infos)
+            {
+                info.LayerStatus = layerStatus;
+            }
+            return infos;
+        }
+
         public static IList<BaseImageInfo> ToBiInfoList(this IEnumerable<BaseImageWithCvdCount> baseImages)
         {
             return baseImages.Select(b => b.ToBaseImageInfo()).ToList();
