@@ -78,5 +78,32 @@ namespace Ralsalia.Server.Common.Tests
                 Assert.Equal(12, serializer.Deserialize(volume));
             }
         }
+
+        [Fact]
+        public void TheDesktopInstallerIsKeptInTheImageStoreWhereTheServersReadItApartFromTheCommonFilesList()
+        {
+            var images = new Dictionary<short, byte[]>();
+            var operations = new Mock<ICommonStorageOperations>();
+            operations.Setup(x => x.SetImageStoreEntity(null, It.IsAny<byte[]>(), It.IsAny<short>())).Callback((NHibernate.ISession s, byte[] image, short type) => images[type] = image);
+            operations.Setup(x => x.GetImageStoreEntity(null, It.IsAny<short>()))
+                      .Returns((NHibernate.ISession s, short type) => images.ContainsKey(type) ? new ImageStore { Type = type, Image = images[type] } : null);
+            var storage = new Mock<IStorage>();
+            storage.Setup(x => x.RunUpdate(It.IsAny<Action<NHibernate.ISession>>())).Callback((Action<NHibernate.ISession> a) => a(null));
+            storage.Setup(x => x.RunQuery(It.IsAny<Func<NHibernate.ISession, ImageStore>>())).Returns((Func<NHibernate.ISession, ImageStore> f) => f(null));
+            var environment = new Mock<IServerCommonEnvironment>();
+            environment.Setup(x => x.Storage).Returns(storage.Object);
+            environment.Setup(x => x.CommonStorageOperations).Returns(operations.Object);
+            var provider = new Mock<IManagementEnvironment>();
+            provider.Setup(x => x.Storage).Returns(storage.Object);
+            provider.Setup(x => x.GetCommonStorageOperations()).Returns(operations.Object);
+            ManagementEnvironment.SetProvider(provider.Object);
+
+            new DesktopInstallerStore().StoreData(new byte[] { 1 });
+            new CommonFilesStore(environment.Object).StoreData(new byte[] { 2 });
+
+            Assert.Equal(new byte[] { 1 }, images[(short)Entities.ImageEntityType.DesktopInstaller]);
+            Assert.Equal(new byte[] { 1 }, new DesktopInstallerStore().GetData());
+            Assert.Equal(new byte[] { 2 }, new CommonFilesStore(environment.Object).GetData());
+        }
     }
 }
