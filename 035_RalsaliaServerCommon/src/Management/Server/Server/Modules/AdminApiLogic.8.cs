@@ -439,7 +439,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         {
             Pvd cvdInfo;
             // Returns null when the archive holds no cvd.info.
-            using (IFileStream fileStream = opener.OpenFileRead(new FileProperties { path = "cvd.info", type = FileType.File }))
+            using (IFileStream fileStream = opener.OpenFileRead(new FileProperties { path = "cvd.info", type = FileType.PlainData }))
             {
                 if (fileStream == null)
                 {
@@ -457,12 +457,12 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             // The file and byte counts come from the manifest and replace whatever cvd.info held.
             IStreamingManifest manifest = ManifestUtils.GetBinaryStreamingManifest(opener, "manifest");
             cvdInfo.PvdFileCount = manifest.TotalDataCount;
-            cvdInfo.PvdByteCount = manifest.TotalFileSize;
+            cvdInfo.PvdByteCount = (long)manifest.TotalFileSize;
 
             cvdInfo.PvdEfsFileCount = manifest.TotalEncryptedFileCount;
-            cvdInfo.PvdEfsByteCount = manifest.TotalEncryptedFileSize;
+            cvdInfo.PvdEfsByteCount = (long)manifest.TotalEncryptedFileSize;
 
-            using (IFileStream minimalStream = opener.OpenFileRead(new FileProperties { path = StaticUtils.ConstructCvdObjectPath("dynamicMinimalSet.xml"), type = FileType.File }))
+            using (IFileStream minimalStream = opener.OpenFileRead(new FileProperties { path = StaticUtils.ConstructCvdObjectPath("dynamicMinimalSet.xml"), type = FileType.PlainData }))
             {
                 // MinimalSetTime is set to the archive time only when dynamicMinimalSet.xml
                 // exists. archiveInfo must then be non-null.
