@@ -15,6 +15,8 @@ using Xunit;
 
 namespace Ralsalia.Management.Service.Tests
 {
+    // Each sets or reads the process-wide configuration, so they do not run side by side.
+    [Collection("ConfigEnvironment")]
     public class ManagementServiceTests
     {
         private class QueuedMessages : IMessageDequeuer

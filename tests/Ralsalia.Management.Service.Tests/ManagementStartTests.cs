@@ -5,6 +5,8 @@ using Xunit;
 
 namespace Ralsalia.Management.Service.Tests
 {
+    // Each sets or reads the process-wide configuration, so they do not run side by side.
+    [Collection("ConfigEnvironment")]
     public class ManagementStartTests
     {
         /// <summary>

@@ -6,6 +6,8 @@ using Xunit;
 
 namespace Ralsalia.Server.Service.Tests
 {
+    // Each sets or reads the process-wide configuration, so they do not run side by side.
+    [Collection("ConfigEnvironment")]
     public class ServerStartTests
     {
         /// <summary>
