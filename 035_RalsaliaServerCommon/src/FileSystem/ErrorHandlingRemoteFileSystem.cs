@@ -7,8 +7,8 @@ using Ralsalia.Server.Common.FileSystem.OperationsWrapper;
 namespace Ralsalia.Server.Common.FileSystem
 {
     /// <summary>
-    /// A file system outside the repository (such as the chunk store cache folder) whose every
-    /// operation runs through an operations wrapper, so that its failures reach an error handler.
+    /// A file system kept outside the repository (such as a cache folder) whose every operation
+    /// runs through an operations wrapper, which reports its storage errors.
     /// </summary>
     public class ErrorHandlingRemoteFileSystem : FileSystemCommonBase
     {
@@ -19,6 +19,11 @@ namespace Ralsalia.Server.Common.FileSystem
         {
             this.fileSystem = fileSystem;
             this.wrapper = wrapper;
+        }
+
+        public override FileSystemId Id
+        {
+            get { return fileSystem.Id; }
         }
 
         public override IFileStream OpenFile(FileProperties properties, FileMode openMode, FileAccess accessMask, FileShare shareMode, FileStreamFlags flags)
@@ -73,7 +78,7 @@ namespace Ralsalia.Server.Common.FileSystem
 
         public override IEnumerable<FileEntryInfo> EnumerateDirectoryContents(string dirPath)
         {
-            return wrapper.Wrap(() => new List<FileEntryInfo>(fileSystem.EnumerateDirectoryContents(dirPath)));
+            return wrapper.Wrap(() => fileSystem.EnumerateDirectoryContents(dirPath));
         }
 
         public override List<string> EnumerateStreams(FileProperties properties)
@@ -114,11 +119,6 @@ namespace Ralsalia.Server.Common.FileSystem
         public override void SetMetadata(FileProperties properties, MetaData metaData)
         {
             wrapper.Wrap(() => fileSystem.SetMetadata(properties, metaData));
-        }
-
-        public override FileSystemId Id
-        {
-            get { return fileSystem.Id; }
         }
     }
 }

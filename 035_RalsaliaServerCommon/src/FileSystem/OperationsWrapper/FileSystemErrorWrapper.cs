@@ -5,8 +5,9 @@ using Ralsalia.Common.SerializedObjects;
 namespace Ralsalia.Server.Common.FileSystem.OperationsWrapper
 {
     /// <summary>
-    /// Runs file system operations of one volume and tells the error handler when one fails for
-    /// lack of disk space or because the remote storage is gone; the exception is thrown on.
+    /// Runs file system operations of a volume and tells the error handler when the storage is
+    /// unreachable or full (the error still reaches the caller); an operation that succeeds
+    /// resets the volume's error state.
     /// </summary>
     public class FileSystemErrorWrapper : IFileSystemOperationsWrapper
     {
@@ -21,25 +22,28 @@ namespace Ralsalia.Server.Common.FileSystem.OperationsWrapper
 
         public void Wrap(Action action)
         {
-            Wrap(() => { action(); return true; });
+            Wrap<object>(() => { action(); return null; });
         }
 
         public T Wrap<T>(Func<T> action)
         {
+            T result;
             try
             {
-                return action();
-            }
-            catch (NotEnoughDiskSpaceException)
-            {
-                handler.OnNotEnoughDiskSpace(volume);
-                throw;
+                result = action();
             }
             catch (RemoteStorageException)
             {
                 handler.OnRemoteStorageNotAvailable(volume);
                 throw;
             }
+            catch (NotEnoughDiskSpaceException)
+            {
+                handler.OnNotEnoughDiskSpace(volume);
+                throw;
+            }
+            handler.ResetState(volume);
+            return result;
         }
 
         public void WrapForceRun(Action action)
