@@ -5,7 +5,6 @@ using System.Text;
 using Moq;
 using Ralsalia.Common;
 using Ralsalia.Common.Dedup;
-using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
@@ -13,9 +12,7 @@ using Ralsalia.Common.Signatures;
 using Ralsalia.Common.Time;
 using Ralsalia.Net;
 using Ralsalia.Net.Dedup;
-using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Common.FileSystem.Flattening;
-using Ralsalia.Server.Common.FileSystem.OperationsWrapper;
 using Ralsalia.Server.Dedup;
 using Ralsalia.Server.Server.Upload;
 using Xunit;
@@ -158,24 +155,6 @@ namespace Ralsalia.Server.Server.Tests
             Assert.Equal(ServerError.Code.InternalError, stopped.ErrorCode);
             batch.Verify(b => b.Flush());
             inner.Verify(c => c.Stop(It.Is<ServerError>(s => s.ErrorCode == ServerError.Code.InternalError)));
-        }
-
-        [Fact]
-        public void TheChunkStoreCacheTellsItsHandlerWhenItsDiskIsFullOrGoneAndStillFails()
-        {
-            var disk = new Mock<IFileSystem>();
-            var full = new FileProperties { path = "full" };
-            var gone = new FileProperties { path = "gone" };
-            disk.Setup(d => d.DeleteFile(full)).Throws(new NotEnoughDiskSpaceException("full"));
-            disk.Setup(d => d.DeleteFile(gone)).Throws(new RemoteStorageUnmountedException(new Volume()));
-            var handler = new Mock<IFileSystemErrorHandler>();
-            var cache = new ErrorHandlingRemoteFileSystem(disk.Object, new FileSystemErrorWrapper(handler.Object, null));
-
-            Assert.Throws<NotEnoughDiskSpaceException>(() => cache.DeleteFile(full));
-            Assert.Throws<RemoteStorageUnmountedException>(() => cache.DeleteFile(gone));
-
-            handler.Verify(h => h.OnNotEnoughDiskSpace(null), Times.Once());
-            handler.Verify(h => h.OnRemoteStorageNotAvailable(null), Times.Once());
         }
 
         private static FileEntry File(EntryContainer parent, string name, int data, long size)

@@ -1,0 +1,61 @@
+using Moq;
+using Ralsalia.Common;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Time;
+using Ralsalia.Net.Client;
+using Ralsalia.Net.DataTransfer;
+using Ralsalia.Server.Common;
+using Ralsalia.Server.Common.Database;
+using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.Server;
+using Xunit;
+
+namespace Ralsalia.Server.Server.Tests
+{
+    public class ServerCoreTests
+    {
+        private readonly Mock<IServerEnvironment> env = new Mock<IServerEnvironment> { DefaultValue = DefaultValue.Mock };
+        private readonly Mock<IServerConnector> context = new Mock<IServerConnector>();
+        private readonly Mock<IRemoteAgentChannel> client = new Mock<IRemoteAgentChannel>();
+        private readonly Mock<IServerPublisher> publisher = new Mock<IServerPublisher>();
+        private readonly ServerCore core;
+
+        public ServerCoreTests()
+        {
+            var common = new Mock<IServerCommonEnvironment> { DefaultValue = DefaultValue.Mock };
+            common.Setup(c => c.ServerId).Returns(3);
+            var adapter = new Mock<IServerStorageAdapter>();
+            adapter.Setup(a => a.GetServerNodeById(3)).Returns(new ServerNode { MaxConnections = 1 });
+            env.Setup(e => e.ServerCommonEnvironment).Returns(common.Object);
+            env.Setup(e => e.ServerStorageAdapter).Returns(adapter.Object);
+            env.Setup(e => e.ConnectedClientsTracker).Returns(new ConnectedClientsTracker());
+            env.Setup(e => e.Publisher).Returns(publisher.Object);
+            context.Setup(c => c.Callback).Returns(client.Object);
+            core = new ServerCore(env.Object);
+        }
+
+        [Fact]
+        public void AClientWithoutMachineIdsIsRefusedAsAnInvalidParameter()
+        {
+            core.Authenticate(context.Object, 4, new ContainerCharacteristics(), new AgentInformation());
+
+            client.Verify(c => c.OnAuthenticateComplete(4, It.Is<ServerError>(e => e.ErrorCode == ServerError.Code.InvalidParameter), null));
+            publisher.Verify(p => p.Unpublish(), Times.Never());
+        }
+
+        [Fact]
+        public void AServerAtItsConnectionLimitStopsPublishingAndDisconnectsTheNextClient()
+        {
+            var connected = new Mock<IServerConnector>();
+            connected.Setup(c => c.DeviceId).Returns(new ContainerId(1));
+            IServerConnector previous;
+            env.Object.ConnectedClientsTracker.SetIfDifferentFromPrevious(connected.Object, out previous);
+
+            core.Authenticate(context.Object, 4, new ContainerCharacteristics(), new AgentInformation());
+
+            publisher.Verify(p => p.Unpublish());
+            context.Verify(c => c.DisconnectClient(TerminationSource.Network, It.IsAny<AbortCompletedCallback>()));
+            client.Verify(c => c.OnAuthenticateComplete(It.IsAny<long>(), It.IsAny<ServerError>(), It.IsAny<AuthenticationInfo>()), Times.Never());
+        }
+    }
+}
