@@ -30,9 +30,14 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             this.commonStorageOperations = commonStorageOperations;
         }
 
+        public AuditEventGenerator(ElementNameUtil elementNameUtil)
+            : this(elementNameUtil.storage, elementNameUtil.managementStorageOperations, elementNameUtil.commonStorageOperations)
+        {
+        }
+
         #region Writing
 
-        private static string UserName()
+        internal static string UserName()
         {
             var context = ServiceSecurityContext.Current;
             if (context != null && context.WindowsIdentity != null)
