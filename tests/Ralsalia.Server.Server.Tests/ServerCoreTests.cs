@@ -1,4 +1,9 @@
 using Moq;
+using Ralsalia.Server.Server.RequestStates;
+using Ralsalia.Server.Common.FileSystem.Flattening;
+using Ralsalia.Common.Signatures;
+using Ralsalia.Common.FileSystem;
+using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Time;
@@ -56,6 +61,31 @@ namespace Ralsalia.Server.Server.Tests
             publisher.Verify(p => p.Unpublish());
             context.Verify(c => c.DisconnectClient(TerminationSource.Network, It.IsAny<AbortCompletedCallback>()));
             client.Verify(c => c.OnAuthenticateComplete(It.IsAny<long>(), It.IsAny<ServerError>(), It.IsAny<AuthenticationInfo>()), Times.Never());
+        }
+
+        [Fact]
+        public void AnUploadManifestThatFailsToArriveIsDroppedAndTheClientToldWhy()
+        {
+            var temp = new Mock<IFileSystem>();
+            var machine = new Mock<IFlatteningFileSystem>();
+            machine.Setup(m => m.GetTempFileSystem()).Returns(temp.Object);
+            var cvd = new Mock<ICvdAccessor>();
+            cvd.Setup(c => c.Info).Returns(new Pvd { PvdId = new PvdId(9) });
+            cvd.Setup(c => c.MachineFileSystem).Returns(machine.Object);
+            context.Setup(c => c.CvdAccesses).Returns(cvd.Object);
+            var execution = new Mock<IExecutionController>();
+            execution.Setup(e => e.Flush(It.IsAny<FlushCompletedCallback>())).Callback<FlushCompletedCallback>(done => done());
+            env.Setup(e => e.CreateExecutionController()).Returns(execution.Object);
+            var request = new UploadRequest(6, env.Object, Mock.Of<IConfigEnvironment>(), new Pvd(), new EndPointImageInfo(), false,
+                new ThrottleManager("testPrepareCredits", "testPrepareThreshold"));
+
+            IDataHandler handler = ServerCore.PrepareUploadHandler(core, context.Object, request, new Signature(1, 1), 16384,
+                Mock.Of<IStoppableQueueStatus>());
+            handler.XmitComplete(ServerError.NetworkError);
+
+            temp.Verify(t => t.DeleteFile(It.Is<FileProperties>(p => p.path == "NewTransferMan.man")));
+            context.Verify(c => c.ClearRequestState(6, It.IsAny<AbortCompletedCallback>()));
+            client.Verify(c => c.OnPrepareResponse(6, ServerError.NetworkError, true));
         }
     }
 }
