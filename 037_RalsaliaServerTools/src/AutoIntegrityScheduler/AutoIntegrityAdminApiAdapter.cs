@@ -71,11 +71,11 @@ namespace Ralsalia.Server.Tools.AutoIntegrityScheduler
 
             foreach (var pvdId in pvdIds)
             {
-                pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(TableElementsInfo.ID, QueryFilterOperator.Eq, pvdId.Id));
+                pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(Ralsalia.Common.ElementProperties.CVD_ID, QueryFilterOperator.Eq, pvdId.Id));
             }
 
             // Sorting by ID keeps the page order stable while paging.
-            pageProperties.SortDescription = new SortDescription(TableElementsInfo.ID, Ralsalia.Common.ElementsOrder.ASCENDING);
+            pageProperties.SortDescription = new SortDescription(Ralsalia.Common.ElementProperties.CVD_ID, Ralsalia.Common.ElementsOrder.ASCENDING);
             return pageProperties;
         }
 
@@ -93,17 +93,17 @@ namespace Ralsalia.Server.Tools.AutoIntegrityScheduler
 
             pageProperties.Filter = andExpression;
             pageProperties.Filter.FilterDescriptions.Add(
-                new FilterDescription(TableElementsInfo.ID_TYPE, QueryFilterOperator.Eq, 10036L));
+                new FilterDescription(Ralsalia.Common.ElementProperties.EVENT_SHORT_DESCRIPTION_CODE, QueryFilterOperator.Eq, 10036L));
             pageProperties.Filter.FilterDescriptions.Add(
-                 new FilterDescription(TableElementsInfo.EVENT_DESCRIPTION, QueryFilterOperator.Contains, new[] { "Please contact technical support" }));
+                 new FilterDescription(Ralsalia.Common.ElementProperties.EVENT_LONG_DESCRIPTION, QueryFilterOperator.Contains, new[] { "Please contact technical support" }));
             // Sorting by event id keeps the page boundaries stable between requests.
-            pageProperties.SortDescription = new SortDescription(TableElementsInfo.EVENT_ID, Ralsalia.Common.ElementsOrder.ASCENDING);
+            pageProperties.SortDescription = new SortDescription(Ralsalia.Common.ElementProperties.EVENT_ID, Ralsalia.Common.ElementsOrder.ASCENDING);
             return pageProperties;
         }
 
         /// <summary>
         /// Adds an And over the existing filter; with archivedOnly false it keeps rows whose
-        /// EXCLUDE value is not null-equal, meaning not archived.
+        /// archive date is set.
         /// </summary>
         private static PageProperties AddArchiveFilter(PageProperties pageProperties, bool archivedOnly)
         {
@@ -115,7 +115,7 @@ namespace Ralsalia.Server.Tools.AutoIntegrityScheduler
 
             pageProperties.Filter = filterAndExpression;
             pageProperties.Filter.FilterDescriptions.Add(
-                new FilterDescription(TableElementsInfo.EXCLUDE, archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq, null));
+                new FilterDescription(Ralsalia.Common.ElementProperties.CVD_ARCHIVE_DATE, archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq, null));
             return pageProperties;
         }
 

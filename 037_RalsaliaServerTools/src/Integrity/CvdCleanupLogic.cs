@@ -240,7 +240,7 @@ namespace Ralsalia.Server.Tools.Integrity
             {
                 // Both kinds of deletion count. Only file entries are collected, and deleted
                 // directories are not put on the del-list.
-                if (node.Operation == ManifestOperation.delete || node.Operation == ManifestOperation.modifydelete)
+                if (node.Operation == ManifestOperation.Delete || node.Operation == ManifestOperation.Delete)
                 {
                     if (node.Type == EntryType.File)
                     {
@@ -400,8 +400,8 @@ namespace Ralsalia.Server.Tools.Integrity
                     ManifestNode node = manifest.GetNode(path);
                     // Only files that this layer's delta does not carry, or that it deletes, are
                     // candidates. A file the layer changes keeps its data.
-                    if (node == null || node.Operation == ManifestOperation.delete ||
-                            node.Operation == ManifestOperation.modifydelete)
+                    if (node == null || node.Operation == ManifestOperation.Delete ||
+                            node.Operation == ManifestOperation.Delete)
                     {
                         CheckIfShouldCleanup(path);
                     }

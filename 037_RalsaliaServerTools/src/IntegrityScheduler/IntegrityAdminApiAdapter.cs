@@ -36,7 +36,7 @@ namespace Ralsalia.Server.Tools.IntegrityScheduler
 		private static PageProperties AddCvdIdSorting(PageProperties pageProperties)
 		{
 			pageProperties = pageProperties ?? new PageProperties();
-			pageProperties.SortDescription = new SortDescription(ElementProperties.CvdId, ElementsOrder.ASCENDING);
+			pageProperties.SortDescription = new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING);
 			return pageProperties;
 		}
 
@@ -74,7 +74,7 @@ namespace Ralsalia.Server.Tools.IntegrityScheduler
 			pageProperties.Filter = filterAndExpression;
 
 			pageProperties.Filter.FilterDescriptions.Add(
-				new FilterDescription(ElementProperties.ReportType, QueryFilterOperator.Eq, ReportType.CvdIntegrity));
+				new FilterDescription(ElementProperties.REPORT_TYPE, QueryFilterOperator.Eq, ReportType.CvdIntegrityReport));
 			return pageProperties;
 		}
 
@@ -88,7 +88,7 @@ namespace Ralsalia.Server.Tools.IntegrityScheduler
 			{
 				PageSize = 1,
 				Filter = FilterExpressions.Or(
-					new FilterDescription(ElementProperties.CollectionName, QueryFilterOperator.Eq, collectionName))
+					new FilterDescription(ElementProperties.COLLECTION_NAME, QueryFilterOperator.Eq, collectionName))
 			};
 			var queryPageCollection = adminApi.NextCollections(properties);
 			var collectionId = queryPageCollection.Elements.Single().CollectionId;

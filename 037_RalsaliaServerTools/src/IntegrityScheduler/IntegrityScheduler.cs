@@ -244,14 +244,14 @@ namespace Ralsalia.Server.Tools.IntegrityScheduler
 		{
 			// Only reports started in this run that finished successfully count toward progress.
 			var completedReports = allReportInfos.Where(report => newReportIds.Contains(report.ReportId)
-				&& report.Status.Equals(ReportStatus.FinishedSuccessfully)).Select(report => report.ReportId);
+				&& report.Status.Equals(ReportStatus.Done)).Select(report => report.ReportId);
 
 			finishedReports = completedReports.Count();
 		}
 
 		private void CountCurrentlyRunningReports()
 		{
-			currentlyRunningCount = allReportInfos.Count(report => report.Status.Equals(ReportStatus.Running));
+			currentlyRunningCount = allReportInfos.Count(report => report.Status.Equals(ReportStatus.InProgress));
 		}
 
 		private void GetCvdsThatNeedsIntegrityScan()

@@ -64,7 +64,7 @@ namespace Ralsalia.Server.Tools.LayerGroup
 			{
 				PageIndex = 1,
 				PageSize = 200,
-				SortDescription = new SortDescription(ElementProperties.LayerGroupId, ElementsOrder.ASCENDING),
+				SortDescription = new SortDescription(ElementProperties.LAYERGROUP_ID, ElementsOrder.ASCENDING),
 				Filter = FilterExpressions.Empty()
 			};
 
