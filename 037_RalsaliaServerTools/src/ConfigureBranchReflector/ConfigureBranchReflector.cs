@@ -52,7 +52,7 @@ namespace Ralsalia.Server.Tools.ConfigureBranchReflector
                 throw new SyntaxException("Missing parameter");
             }
 
-            globalParameters.serverCfg = new AdminApiProxy(globalParameters.serverAddress.ConstructMgmtAddress());
+            globalParameters.serverCfg = new AdminApiProxy(NetUtils.ConstructMgmtAddress(globalParameters.serverAddress));
             globalParameters.adminApiUtils = new AdminApiUtils(globalParameters.serverCfg);
         }
 
@@ -187,7 +187,7 @@ namespace Ralsalia.Server.Tools.ConfigureBranchReflector
                                                              };
             public BranchReflector(string line)
             {
-                this.ParseInputLine( line.ParseCsvLineItems() );
+                this.ParseInputLine( Utils.ParseCsvLineItems(line) );
             }
             
             public BranchReflector(gen.List<string> args)
@@ -418,7 +418,7 @@ namespace Ralsalia.Server.Tools.ConfigureBranchReflector
         {
             PageProperties pageProps = this.CreatePagePropertiesForBranchReflectors();
 
-            var currentPage = globalParameters.serverCfg.NextContainers(ContainerType.Laptop, pageProps);
+            var currentPage = globalParameters.serverCfg.NextContainers(ContainerType.Valid, pageProps);
             gen.HashSet<ContainerId> result = new gen.HashSet<ContainerId>();
 
             // PageCount from the first page sets the loop length. Each pass stores the current
@@ -427,7 +427,7 @@ namespace Ralsalia.Server.Tools.ConfigureBranchReflector
             {
                 AddPageToContainerIdList(currentPage.Elements, result);
                 pageProps.PageIndex += 1;
-                currentPage = globalParameters.serverCfg.NextContainers(ContainerType.Laptop, pageProps);
+                currentPage = globalParameters.serverCfg.NextContainers(ContainerType.Valid, pageProps);
             }
             return result;
         }

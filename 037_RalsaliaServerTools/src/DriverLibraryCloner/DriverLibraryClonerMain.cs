@@ -233,7 +233,7 @@ namespace Ralsalia.Server.Tools.DriverLibraryCloner
             Console.Out.WriteLine("Imporintg drivers");
             var taskInfo = adminApi.ImportDrivers(driversDirectory, null, true);
             Console.Out.WriteLine("Waiting for import to complete");
-            while (taskInfo.StatusCode.Equals(TaskStatusCode.Pending))
+            while (taskInfo.StatusCode.Equals(TaskStatusCode.Running))
             {
                 Console.Out.Write(".");
                 Thread.Sleep(5000);

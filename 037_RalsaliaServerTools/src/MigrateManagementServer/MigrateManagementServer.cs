@@ -224,12 +224,12 @@ namespace Ralsalia.Server.Tools.MigrateManagementServer
             {
                 newMongoNode.VolumePath = oldMongoNode.VolumePath;
                 newMongoNode.IsActive = true;
-                newMongoNode.InactiveCause = MongoInactiveCause.None;
+                newMongoNode.InactiveCause = MongoInactiveCause.Default;
 
-                oldMongoNode.MongoReplicasetStatus = MongoReplicaSetStatus.ReplicaInSet;
+                oldMongoNode.MongoReplicasetStatus = MongoReplicaSetStatus.Secondary;
                 oldMongoNode.VolumePath = null;
                 oldMongoNode.IsActive = false;
-                oldMongoNode.InactiveCause = MongoInactiveCause.None;
+                oldMongoNode.InactiveCause = MongoInactiveCause.Default;
                 ((DatabaseOnlyEnvironment)ToolsEntryPoint.CommonEnvironment).ManagementStorageOperations.
                     UpdateMongoServerNodes(s, new List<MongoServerNode>() { newMongoNode, oldMongoNode });
             });
