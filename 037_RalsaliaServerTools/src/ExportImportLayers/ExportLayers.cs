@@ -408,8 +408,8 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
 
             Console.WriteLine("Adding new mirage volume: {0}", tempVolumePath);
             adminApiProxy.AddVolume(TempVolumeForLayersExport, tempVolumePath, "Temp volume for layers export");
-            // The volume is marked StrictBlocked as soon as it exists.
-            adminApiProxy.SetVolumeUserState(new List<Int32> { GetTempVolumeId() }, VolumeUserState.StrictBlocked);
+            // The volume is marked Blocked as soon as it exists.
+            adminApiProxy.SetVolumeUserState(new List<Int32> { GetTempVolumeId() }, VolumeUserState.Blocked);
 
             Console.WriteLine("New volume added and marked as blocked.");
 
@@ -421,8 +421,8 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
         private int  GetTempVolumeId()
         {
             var pageProperties = new PageProperties();
-            AddVolumeNameFilter(pageProperties, ElementProperties.Name, TempVolumeForLayersExport);
-            AddVolumeNameFilter(pageProperties, ElementProperties.Path, tempVolumePath);
+            AddVolumeNameFilter(pageProperties, ElementProperties.VOLUME_NAME, TempVolumeForLayersExport);
+            AddVolumeNameFilter(pageProperties, ElementProperties.VOLUME_PATH, tempVolumePath);
              var adminApiProxy = new AdminApiProxy(NetUtils.ConstructMgmtAddress(serverAddress));
             // Matches on both name and path; Single throws unless exactly one volume matches.
             return adminApiProxy.NextVolumes(pageProperties).Elements.Single().Id;

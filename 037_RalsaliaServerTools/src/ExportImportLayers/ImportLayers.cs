@@ -182,14 +182,14 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
             string oldCfg = adminApiProxy.GetConfigParam("newVolumeDefaultConfig");
             // When the server has no stored value, the generated default is what gets restored
             // later.
-            var oldConfig = oldCfg == null ? SisVolumeConfig.GenerateDefaultVolumeConfig() : oldCfg.XmlDeserializeFromString<SisVolumeConfig>();
+            var oldConfig = oldCfg == null ? SisVolumeConfig.GenerateDefaultVolumeConfig() : XmlUtils.XmlDeserializeFromString<SisVolumeConfig>(oldCfg);
 
             // A copy is edited so that oldConfig keeps the original values for the restore.
             var newConfig = CopyVolumeConfig(oldConfig);
             ((SisV2Config)newConfig.Config).UseSis2 = false;
 
             var paramsDict =  new Dictionary<string, string>
-            { {"newVolumeDefaultConfig", newConfig.XmlSerializeObjectToString()}};
+            { {"newVolumeDefaultConfig", XmlUtils.XmlSerializeObjectToString(newConfig)}};
 
             adminApiProxy.SetConfigParams(paramsDict);
 
@@ -202,7 +202,7 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
             adminApiProxy.SetVolumeUserState(new List<int>{GetTempVolumeId()}, VolumeUserState.Blocked);
             Console.WriteLine("New volume added and marked as blocked.");
 
-            paramsDict["newVolumeDefaultConfig"] = oldConfig.XmlSerializeObjectToString();
+            paramsDict["newVolumeDefaultConfig"] = XmlUtils.XmlSerializeObjectToString(oldConfig);
             adminApiProxy.SetConfigParams(paramsDict);
         }
 
@@ -269,8 +269,8 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
         {
             PageProperties pageProperties = new PageProperties();
 
-            AddVolumeNameFilter(pageProperties, ElementProperties.VolumeName, TempVolumeName);
-            AddVolumeNameFilter(pageProperties, ElementProperties.VolumeCategory, tempVolumeFullPath);
+            AddVolumeNameFilter(pageProperties, ElementProperties.VOLUME_NAME, TempVolumeName);
+            AddVolumeNameFilter(pageProperties, ElementProperties.VOLUME_PATH, tempVolumeFullPath);
 
             AdminApiProxy adminApiProxy = new AdminApiProxy(NetUtils.ConstructMgmtAddress(serverAddress));
             return adminApiProxy.NextVolumes(pageProperties).Elements.Single().Id;
@@ -459,7 +459,7 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
 
         private static string ProgramLocation()
         {
-            return System.Reflection.Assembly.GetExecutingAssembly().Location.DirName();
+            return Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
         }
     }
 }
