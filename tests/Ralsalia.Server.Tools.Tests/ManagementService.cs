@@ -37,6 +37,15 @@ namespace Ralsalia.Server.Tools.Tests
 
         [OperationContract]
         void UpdateSubnetBandwidthLimits(IList<SubnetBandwidthLimitInfo> limits);
+
+        [OperationContract]
+        Version GetServerVersion();
+
+        [OperationContract]
+        QueryPage<ManagementCvdInfo> NextArchivedPvds(PageProperties pageProperties);
+
+        [OperationContract]
+        IList<TaskInfo> RemovePvds(IList<PvdId> pvdIds);
     }
 
     /// <summary>
@@ -47,6 +56,8 @@ namespace Ralsalia.Server.Tools.Tests
     public class ManagementService : IAdminApiPart, IDisposable
     {
         public readonly List<ManagementCvdInfo> Cvds = new List<ManagementCvdInfo>();
+        public readonly List<ManagementCvdInfo> ArchivedCvds = new List<ManagementCvdInfo>();
+        public readonly List<long> RemovedCvds = new List<long>();
         public readonly List<CollectionInfo> Collections = new List<CollectionInfo>();
         public readonly Dictionary<int, List<long>> CollectionCvds = new Dictionary<int, List<long>>();
         public string BandwidthLimitingConfig;
@@ -107,6 +118,22 @@ namespace Ralsalia.Server.Tools.Tests
         public string GetCommonServerConfig()
         {
             return CommonServerConfig;
+        }
+
+        public Version GetServerVersion()
+        {
+            return new Version(1, 0);
+        }
+
+        public QueryPage<ManagementCvdInfo> NextArchivedPvds(PageProperties pageProperties)
+        {
+            return Page(ArchivedCvds, pageProperties);
+        }
+
+        public IList<TaskInfo> RemovePvds(IList<PvdId> pvdIds)
+        {
+            RemovedCvds.AddRange(pvdIds.Select(pvd => pvd.Id));
+            return new List<TaskInfo>();
         }
 
         private static QueryPage<T> Page<T>(List<T> all, PageProperties pageProperties)

@@ -271,6 +271,38 @@ namespace Ralsalia.Server.Tools.Tests
         }
 
         [Fact]
+        public void MassCvdDeleteRemovesTheListedLiveCvdsAndLogsArchivedAndUnknownOnes()
+        {
+            string errors = Path.Combine(dir, "errors.txt");
+            File.WriteAllText(errors, "");
+            using (var service = new ManagementService())
+            {
+                service.Cvds.Add(new ManagementCvdInfo { Name = "pc1", PvdId = new PvdId(1) });
+                service.Cvds.Add(new ManagementCvdInfo { Name = "pc2", PvdId = new PvdId(2) });
+                service.ArchivedCvds.Add(new ManagementCvdInfo { Name = "pc2", PvdId = new PvdId(2) });
+                var logic = new MassCVDCommand.MassCVDCommandLogic();
+
+                Output(() =>
+                {
+                    logic.SetParams(new MassCVDCommand.MassCVDCommandParams
+                    {
+                        cvdIds = new List<PvdId> { new PvdId(1), new PvdId(2), new PvdId(3) },
+                        serverAddress = "localhost",
+                        commandType = MassCVDCommand.MassCVDCommandType.DeleteCVD,
+                        errorCVDListPath = errors,
+                        processedCVDListPath = "",
+                    });
+                    logic.Go();
+                });
+
+                Assert.Equal(new long[] { 1 }, service.RemovedCvds);
+                string log = File.ReadAllText(errors);
+                Assert.Contains("is an archive CVD", log);
+                Assert.Contains("Cannot find CVD", log);
+            }
+        }
+
+        [Fact]
         public void ImportBandwidthLimitingSettingsMergesTheFileOverTheServersLimits()
         {
             Func<string, string, string, string> limit = (subnet, download, days) => string.Format(
