@@ -6,7 +6,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
     using System.Linq;
     using System.ServiceModel;
     using System.ServiceModel.Security;
-    using Launcher;
     using Ralsalia.Common;
     using Ralsalia.Common.ConfigEnvironments;
     using Ralsalia.Common.Events;
@@ -14,25 +13,17 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
     using Ralsalia.Common.Filter;
     using Ralsalia.Common.Logger;
     using Ralsalia.Common.SerializedObjects;
-    using Ralsalia.Common.Utils;
     using Ralsalia.Common.Win32Interop;
-    using Ralsalia.Management.AppImporting.Common;
     using Ralsalia.Management.Common;
-    using Ralsalia.Management.Common.SerializedObjects;
-    using Ralsalia.Management.CommonAPI;
     using Ralsalia.Server.Common.Database;
     using Ralsalia.Server.Common.Entities;
-    using Ralsalia.Server.Common.Events;
     using Ralsalia.Server.Common.FileSystem;
     using Ralsalia.Server.Common.Logging;
     using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
-    using Ralsalia.Server.Common.Management.Server.Server.Security.Authorization;
-    using Ralsalia.Server.Common.Management.Storage;
     using Ralsalia.Server.Common.MessageQueue;
     using Ralsalia.Server.Common.MongoServices;
     using Ralsalia.Server.Common.Stores;
     using Ralsalia.Server.Common.Volumes;
-    using Ralsalia.Server.MongoServices;
     using EventSeverity = Ralsalia.Common.Events.EventSeverity;
     using MajorCode = Ralsalia.Common.Events.ServerEventMajorCode;
     using MinorCode = Ralsalia.Common.Events.ServerEventMinorCode;
@@ -75,12 +66,12 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     // For minor code 20200 the event is reported without the exception object, so
                     // no exception is attached. Every other fault code passes the exception along.
                     if ((long) ex.Detail.MinorCode == 20200)
-                        generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure,
+                        generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.Detailed,
                                                                           ex.Detail.MajorCode,
                                                                           ex.Detail.MinorCode,
                                                                           ex.Detail.Parameters));
                     else
-                        generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure,
+                        generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.Detailed,
                                                                           ex.Detail.MajorCode,
                                                                           ex.Detail.MinorCode,
                                                                           ex,
@@ -88,9 +79,9 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 }
                 catch (Exception ex)
                 {
-                    generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure,
-                                                                      ServerEventMajorCode.AdminApiLogic,
-                                                                      ServerEventMinorCode.ErrorImportingAppLayer,
+                    generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.Detailed,
+                                                                      ServerEventMajorCode.IMPORT_VOLUME_FAILED,
+                                                                      ServerEventMinorCode.IMPORT_LAYER_FAILED_UNKOWN_EXCEPTION,
                                                                       ex,
                                                                       sourceVolume.ToString()));
                 }
@@ -139,9 +130,9 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 }
                 catch (Exception ex)
                 {
-                    generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure,
-                                                                      ServerEventMajorCode.AdminApiLogic,
-                                                                      ServerEventMinorCode.ErrorImportingCvd, ex,
+                    generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.Detailed,
+                                                                      ServerEventMajorCode.IMPORT_VOLUME_FAILED,
+                                                                      ServerEventMinorCode.IMPORT_CVD_FAILED_UNKOWN_EXCEPTION, ex,
                                                                       file.Name));
                 }
             }
@@ -241,7 +232,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         /// <returns> The cloning task info instance.</returns>
         public TaskInfo CloneLayers(int volumeId, IList<ImageIdentifier> layers)
         {
-            Volume volume = validate.ValidateVolumeExists(volumeId, ServerEventMajorCode.CloneLayers);
+            Volume volume = validate.ValidateVolumeExists(volumeId, ServerEventMajorCode.CLONE_BI_FAILED);
 
             // The task is created before the clone starts, so the work is tracked under it. The
             // call returns the task without waiting for the clone to finish.
@@ -396,8 +387,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     if (baseImageNames.Count == 0 || String.IsNullOrEmpty(baseImageNames[0]))
                     {
                         throw new FaultException<ManagementServerFaultCode>(
-                            new ManagementServerFaultCode(MajorCode.ImportingLayerGroups,
-                                                          MinorCode.LayerGroupsFileFormatTooFewEntries,
+                            new ManagementServerFaultCode(MajorCode.IMPORT_LAYER_GROUPS,
+                                                          MinorCode.INVALID_CONFIG_FILE_WRONG_COLUMN_NUMBER,
                                                           name));
                     }
 
@@ -407,8 +398,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     if (baseImage.LayerType != LayerType.Base)
                     {
                         throw new FaultException<ManagementServerFaultCode>(
-                            new ManagementServerFaultCode(MajorCode.ImportingLayerGroups,
-                                                          MinorCode.LayerGroupsInvalidBaseLayer,
+                            new ManagementServerFaultCode(MajorCode.IMPORT_LAYER_GROUPS,
+                                                          MinorCode.FIRST_LAYER_NOT_BASE_LAYER_FOR_LAYERGROUP,
                                                           name));
                     }
 
@@ -424,13 +415,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 
                 // Group-level validation runs only after every row has been parsed, so it sees the
                 // whole set.
-                ValidateLayerGroups(layerGroups, MajorCode.ImportingLayerGroups);
+                ValidateLayerGroups(layerGroups, MajorCode.IMPORT_LAYER_GROUPS);
                 return layerGroups;
             }
             catch (FaultException<ManagementServerFaultCode> ex)
             {
                 // Faults raised above are logged and rethrown unchanged, keeping their own codes.
-                eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure, ex.Detail.MajorCode, ex.Detail.MinorCode
+                eventLogger.ReportAndLogEvent(EventSeverity.Detailed, ex.Detail.MajorCode, ex.Detail.MinorCode
                                               , ex.Detail.Exception, ex.Detail.Parameters);
                 throw;
             }
@@ -438,12 +429,12 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             {
                 // Any other error, including a malformed row, is logged with its exception. The
                 // caller receives only the generic parsing fault, without details.
-                eventLogger.ReportAndLogEvent(EventSeverity.DetailedFailure,
-                                              MajorCode.ImportingLayerGroups,
-                                              MinorCode.LayerGroupParsingException, e);
+                eventLogger.ReportAndLogEvent(EventSeverity.Detailed,
+                                              MajorCode.IMPORT_LAYER_GROUPS,
+                                              MinorCode.INVALID_CONFIG_FILE, e);
                 throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(
-                                                                        MajorCode.ImportingLayerGroups,
-                                                                        MinorCode.LayerGroupParsingException));
+                                                                        MajorCode.IMPORT_LAYER_GROUPS,
+                                                                        MinorCode.INVALID_CONFIG_FILE));
             }
         }
 
@@ -597,13 +588,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             ValidateAtLeastOneOtherMongoIsActive(serverId, mongoConfigurer, mongoServerNode);
 
             validate.ValidateTargetPathIsRoot(newVolume);
-            validate.VolumePathHasNoNonAsciiChars(newVolume, ServerEventMajorCode.MoveDataSis2);
+            validate.VolumePathHasNoNonAsciiChars(newVolume, ServerEventMajorCode.MOVE_MONGO_VOLUME_FAILED);
 
             // Format checks run on the path as given. Checks that touch the disk use the UNC form
             // when the target server is remote, so they reach that server's volume.
             string newVolumePathForValidation = MakePathUncIfRemoteServer(server.Server, newVolume);
             //Validate the path, including the user has access to it.
-            validate.ValidatePathIsDir(newVolumePathForValidation, ServerEventMajorCode.MoveDataSis2, true);
+            validate.ValidatePathIsDir(newVolumePathForValidation, ServerEventMajorCode.MOVE_MONGO_VOLUME_FAILED, true);
 
             ValidateVolumeAccess(newVolumePathForValidation);
             ValidateVolumeSize(newVolumePathForValidation, mongoConfigurer);
@@ -645,7 +636,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             if (!mongoConfigurer.AtLeastOneMongoRemainsActiveAfterDisablingMongoNode(mongoServerNode))
             {
                 throw new FaultException<ManagementServerFaultCode>(
-                    new ManagementServerFaultCode(MajorCode.MoveDataSis2, MinorCode.Sis2NoOtherMongoNodes,
+                    new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.NO_OTHER_MONGO_SERVER_AVIALABLE_FOR_REPLICATION,
                                                   serverId.ToString(), mongoServerNode.HostName, mongoServerNode.Id.ToString()));
             }
         }
@@ -677,7 +668,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         private void HandleStrangeCaseWithoutMongo(int serverId)
         {
             throw new FaultException<ManagementServerFaultCode>(
-                new ManagementServerFaultCode(MajorCode.MoveDataSis2, MinorCode.Sis2NoMongoForSis2, serverId.ToString()));
+                new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.VOLUME_NOT_USED_BY_MONGO_SERVICE, serverId.ToString()));
         }
 
 
@@ -702,7 +693,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 || (estimatedSize * threshold) + (extraSize * 1024 * 1024 * 1024) > sis2Free.FreeBytesAvailable)
             {
                 throw new FaultException<ManagementServerFaultCode>(
-                    new ManagementServerFaultCode(MajorCode.MoveDataSis2, MinorCode.Sis2NotEnoughSpace, newVolumePathForValidation));
+                    new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.NOT_ENOUGH_DISK_SPACE_ON_TARGET, newVolumePathForValidation));
             }
         }
 
@@ -715,7 +706,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 return;
             }
 
-            validate.ValidateVolumeAccess(volumePath, ServerEventMajorCode.MoveDataSis2);
+            validate.ValidateVolumeAccess(volumePath, ServerEventMajorCode.MOVE_MONGO_VOLUME_FAILED);
         }
 
         private void CreateDataDirAndValidateVolumeAccess(string volumePath, IMongoConfigurer mongoConfigurer)
@@ -735,7 +726,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 // and the path.
                 logger.Warn($"Failed to validate permissions for new Mongo location: {volumePath}", ex);
                 throw new FaultException<ManagementServerFaultCode>(
-                    new ManagementServerFaultCode(MajorCode.MoveDataSis2, MinorCode.TestDirectoryFailed, volumePath));
+                    new ManagementServerFaultCode(MajorCode.MOVE_MONGO_VOLUME_FAILED, MinorCode.VOLUME_ACCESS_FAILED, volumePath));
             }
         }
     }
