@@ -18,12 +18,12 @@ namespace Ralsalia.Server.Common.Environments
 			this.sis2FileSystem = sis2FileSystem;
 		}
 
-		public ITimeService TimeService
+		public override ITimeService TimeService
 		{
 			get { return timeService; }
 		}
 
-		public IBatchFileSystem Sis2FileSystem
+		public override IBatchFileSystem Sis2FileSystem
 		{
 			get { return sis2FileSystem; }
 		}

@@ -135,8 +135,8 @@ namespace Ralsalia.Server.Tools.MigrateManagementServer
             // failed check never opens storage.
             ToolsEntryPoint.EnsureManagementEnvironmentInitialized(ToolsEntryPoint.DoesToolRequiresSis2Access(typeof(MigrateManagementServer)));
 
-            List<MongoServerNode> mongoNodes = ((DatabaseOnlyEnvironment)ToolsEntryPoint.CommonEnvironment).Storage.RunQuery(
-                s => ((DatabaseOnlyEnvironment)ToolsEntryPoint.CommonEnvironment).CommonStorageOperations.GetAllMongoServerNodes(s)).ToList();
+            List<MongoServerNode> mongoNodes = ((DatabaseBasedCommonEnvironment)ToolsEntryPoint.CommonEnvironment).Storage.RunQuery(
+                s => ((DatabaseBasedCommonEnvironment)ToolsEntryPoint.CommonEnvironment).CommonStorageOperations.GetAllMongoServerNodes(s)).ToList();
             // Arbiter nodes are skipped, and the first non-arbiter whose host name matches
             // ignoring case is taken.
             MongoServerNode newMongoNode =
@@ -220,7 +220,7 @@ namespace Ralsalia.Server.Tools.MigrateManagementServer
 
 
             // set new node active with moved metadata. remove metadata info from older node.
-            ((DatabaseOnlyEnvironment)ToolsEntryPoint.CommonEnvironment).Storage.RunUpdate(s =>
+            ((DatabaseBasedCommonEnvironment)ToolsEntryPoint.CommonEnvironment).Storage.RunUpdate(s =>
             {
                 newMongoNode.VolumePath = oldMongoNode.VolumePath;
                 newMongoNode.IsActive = true;
@@ -230,7 +230,7 @@ namespace Ralsalia.Server.Tools.MigrateManagementServer
                 oldMongoNode.VolumePath = null;
                 oldMongoNode.IsActive = false;
                 oldMongoNode.InactiveCause = MongoInactiveCause.Default;
-                ((DatabaseOnlyEnvironment)ToolsEntryPoint.CommonEnvironment).ManagementStorageOperations.
+                ((DatabaseBasedCommonEnvironment)ToolsEntryPoint.CommonEnvironment).ManagementStorageOperations.
                     UpdateMongoServerNodes(s, new List<MongoServerNode>() { newMongoNode, oldMongoNode });
             });
             return true;
