@@ -273,32 +273,25 @@ namespace Ralsalia.Server.Tools.Tests
         [Fact]
         public void MassCvdDeleteRemovesTheListedLiveCvdsAndLogsArchivedAndUnknownOnes()
         {
+            string input = Path.Combine(dir, "cvds.txt");
             string errors = Path.Combine(dir, "errors.txt");
-            File.WriteAllText(errors, "");
+            File.WriteAllLines(input, new[] { "1", "2", "3", "4" });
             using (var service = new ManagementService())
             {
                 service.Cvds.Add(new ManagementCvdInfo { Name = "pc1", PvdId = new PvdId(1) });
                 service.Cvds.Add(new ManagementCvdInfo { Name = "pc2", PvdId = new PvdId(2) });
                 service.ArchivedCvds.Add(new ManagementCvdInfo { Name = "pc2", PvdId = new PvdId(2) });
-                var logic = new MassCVDCommand.MassCVDCommandLogic();
 
-                Output(() =>
-                {
-                    logic.SetParams(new MassCVDCommand.MassCVDCommandParams
-                    {
-                        cvdIds = new List<PvdId> { new PvdId(1), new PvdId(2), new PvdId(3) },
-                        serverAddress = "localhost",
-                        commandType = MassCVDCommand.MassCVDCommandType.DeleteCVD,
-                        errorCVDListPath = errors,
-                        processedCVDListPath = "",
-                    });
-                    logic.Go();
-                });
+                int result = -1;
+                Output(() => result = ToolsEntryPoint.Main(new[] { "masscvdcommand", "-serveraddress", "localhost", "-commandtype", "DeleteCVD",
+                    "-concurrentcvd", "3", "-inputfile", input, "-errorfile", errors, "-commandinterval", "0" }));
 
+                Assert.Equal(0, result);
                 Assert.Equal(new long[] { 1 }, service.RemovedCvds);
                 string log = File.ReadAllText(errors);
-                Assert.Contains("is an archive CVD", log);
-                Assert.Contains("Cannot find CVD", log);
+                Assert.Contains("2 is an archive CVD", log);
+                Assert.Contains("Cannot find CVD 3", log);
+                Assert.Equal(new[] { "4" }, File.ReadAllLines(input));
             }
         }
 
