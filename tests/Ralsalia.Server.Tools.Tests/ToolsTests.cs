@@ -271,6 +271,31 @@ namespace Ralsalia.Server.Tools.Tests
         }
 
         [Fact]
+        public void MassCvdDeleteRemovesTheListedLiveCvdsAndLogsArchivedAndUnknownOnes()
+        {
+            string input = Path.Combine(dir, "cvds.txt");
+            string errors = Path.Combine(dir, "errors.txt");
+            File.WriteAllLines(input, new[] { "1", "2", "3", "4" });
+            using (var service = new ManagementService())
+            {
+                service.Cvds.Add(new ManagementCvdInfo { Name = "pc1", PvdId = new PvdId(1) });
+                service.Cvds.Add(new ManagementCvdInfo { Name = "pc2", PvdId = new PvdId(2) });
+                service.ArchivedCvds.Add(new ManagementCvdInfo { Name = "pc2", PvdId = new PvdId(2) });
+
+                int result = -1;
+                Output(() => result = ToolsEntryPoint.Main(new[] { "masscvdcommand", "-serveraddress", "localhost", "-commandtype", "DeleteCVD",
+                    "-concurrentcvd", "3", "-inputfile", input, "-errorfile", errors, "-commandinterval", "0" }));
+
+                Assert.Equal(0, result);
+                Assert.Equal(new long[] { 1 }, service.RemovedCvds);
+                string log = File.ReadAllText(errors);
+                Assert.Contains("2 is an archive CVD", log);
+                Assert.Contains("Cannot find CVD 3", log);
+                Assert.Equal(new[] { "4" }, File.ReadAllLines(input));
+            }
+        }
+
+        [Fact]
         public void ImportBandwidthLimitingSettingsMergesTheFileOverTheServersLimits()
         {
             Func<string, string, string, string> limit = (subnet, download, days) => string.Format(
