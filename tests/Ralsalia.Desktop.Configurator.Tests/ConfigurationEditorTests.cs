@@ -50,6 +50,16 @@ namespace Ralsalia.Desktop.Configurator.Tests
         }
 
         [Fact]
+        public void TheServiceConfigurationShippedBesideTheServiceLoadsWithEveryKey()
+        {
+            var editor = (CustomConfiguration)FormatterServices.GetUninitializedObject(typeof(CustomConfiguration));
+            var bag = LoadBag(editor, "Ralsalia.Desktop.Service.exe.config");
+            var properties = TypeDescriptor.GetConverter(bag).GetProperties(bag);
+            Assert.Equal(typeof(ConfigurationKeys).GetMembers().Count(m => m.IsDefined(typeof(ConfigurationKeyAttribute), false)), properties.Count);
+            Assert.Equal(7, properties[nameof(ConfigurationKeys.MaxDaysWithoutBackup)].GetValue(bag));
+        }
+
+        [Fact]
         public void EveryKeyIsShownTypedAndSavedBack()
         {
             string configPath = WriteServiceConfig(ValidValue);
