@@ -10,6 +10,7 @@ using Management.ClientCommon.Windows;
 using Management.Wpf.Controls;
 using Management.Wpf.Windows;
 using Management.Wpf.Wizards;
+using Ralsalia.Management.Wpf;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Action = System.Action;
