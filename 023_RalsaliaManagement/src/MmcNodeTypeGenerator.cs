@@ -299,7 +299,7 @@ namespace Ralsalia.Management
         }
 
         /// <summary>
-        /// Starts from the active icon, so Enabled keeps it and only other states replace it.
+        /// Starts from the active icon, so Up keeps it and only other states replace it.
         /// </summary>
         public int GetIconIndexForServerState(ServerStatus status)
         {
