@@ -87,8 +87,6 @@ namespace Microsoft.ManagementConsole
 
     public class ScopeNode
     {
-        public ScopeNode() : this(false) { }
-
         public ScopeNode(bool hideExpandIcon)
         {
             HideExpandIcon = hideExpandIcon;
@@ -155,9 +153,6 @@ namespace Microsoft.ManagementConsole
         private readonly ScopeNode owner;
 
         internal ScopeNodeCollection(ScopeNode owner) { this.owner = owner; }
-
-        public int Count { get { return nodes.Count; } }
-        public ScopeNode this[int index] { get { return nodes[index]; } }
 
         public void Add(ScopeNode node) { Insert(nodes.Count, node); }
 

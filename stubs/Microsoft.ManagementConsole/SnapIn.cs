@@ -17,9 +17,7 @@ namespace Microsoft.ManagementConsole
 
     public class SyncStatus { }
 
-    public abstract class SnapInBase { }
-
-    public class SnapIn : SnapInBase
+    public class SnapIn
     {
         private ScopeNode rootNode;
 
