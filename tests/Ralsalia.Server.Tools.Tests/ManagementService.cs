@@ -46,6 +46,18 @@ namespace Ralsalia.Server.Tools.Tests
 
         [OperationContract]
         IList<TaskInfo> RemovePvds(IList<PvdId> pvdIds);
+
+        [OperationContract]
+        string GetConfigParam(string key);
+
+        [OperationContract]
+        QueryPage<BaseImageInfo> NextBIs(PageProperties pageProperties);
+
+        [OperationContract]
+        IList<AssignmentCompatibilityValidationResult> ValidateMigration(IDictionary<PvdId, DomainInfo> migrationPairs, ImageIdentifier biIdentifier, IList<ImageIdentifier> appLayerIdentifiers);
+
+        [OperationContract]
+        TaskInfo Migrate(IList<CvdIdDomainInfoPair> migrationPairs, IList<PvdId> blocked, ImageIdentifier biIdentifier, IList<ImageIdentifier> appLayerIdentifiers, bool downloadOnly);
     }
 
     /// <summary>
@@ -58,6 +70,8 @@ namespace Ralsalia.Server.Tools.Tests
         public readonly List<ManagementCvdInfo> Cvds = new List<ManagementCvdInfo>();
         public readonly List<ManagementCvdInfo> ArchivedCvds = new List<ManagementCvdInfo>();
         public readonly List<long> RemovedCvds = new List<long>();
+        public readonly List<BaseImageInfo> Layers = new List<BaseImageInfo>();
+        public readonly List<string> Migrations = new List<string>();
         public readonly List<CollectionInfo> Collections = new List<CollectionInfo>();
         public readonly Dictionary<int, List<long>> CollectionCvds = new Dictionary<int, List<long>>();
         public string BandwidthLimitingConfig;
@@ -134,6 +148,29 @@ namespace Ralsalia.Server.Tools.Tests
         {
             RemovedCvds.AddRange(pvdIds.Select(pvd => pvd.Id));
             return new List<TaskInfo>();
+        }
+
+        public string GetConfigParam(string key)
+        {
+            return ConfigParams[key];
+        }
+
+        public QueryPage<BaseImageInfo> NextBIs(PageProperties pageProperties)
+        {
+            return Page(Layers, pageProperties);
+        }
+
+        public IList<AssignmentCompatibilityValidationResult> ValidateMigration(IDictionary<PvdId, DomainInfo> migrationPairs, ImageIdentifier biIdentifier, IList<ImageIdentifier> appLayerIdentifiers)
+        {
+            return new List<AssignmentCompatibilityValidationResult>();
+        }
+
+        // Each migration is kept as "cvd ids / base layer / app layers / download only".
+        public TaskInfo Migrate(IList<CvdIdDomainInfoPair> migrationPairs, IList<PvdId> blocked, ImageIdentifier biIdentifier, IList<ImageIdentifier> appLayerIdentifiers, bool downloadOnly)
+        {
+            Migrations.Add(string.Join(",", migrationPairs.Select(pair => pair.PvdId.Id)) + " / " + biIdentifier.ToStringNoGuid() + " / " +
+                string.Join(",", (appLayerIdentifiers ?? new List<ImageIdentifier>()).Select(layer => layer.ToStringNoGuid()).OrderBy(layer => layer)) + " / " + downloadOnly);
+            return new TaskInfo { TaskId = new TaskId { Id = 40 + Migrations.Count }, Name = TaskName.Migration, StatusCode = TaskStatusCode.Running };
         }
 
         private static QueryPage<T> Page<T>(List<T> all, PageProperties pageProperties)

@@ -296,6 +296,29 @@ namespace Ralsalia.Server.Tools.Tests
         }
 
         [Fact]
+        public void MassWin7MigrationMigratesEachCvdToTheLayersOfItsRowAndAddsItToACollection()
+        {
+            string input = Path.Combine(dir, "migration.csv");
+            string output = Path.Combine(dir, "results.csv");
+            File.WriteAllLines(input, new[] { "# machine, new name, layer, version, domain, OU, app layers", "pc1,,4,1.0,corp,none,3 1.0; 2 1.0" });
+            using (var service = new ManagementService())
+            {
+                service.Cvds.Add(new ManagementCvdInfo { Name = "pc1", PvdId = new PvdId(1) });
+                service.Layers.Add(new BaseImageInfo { BiIdentifier = new ImageIdentifier(4, new ImageVersion(1, 0)) });
+                service.ConfigParams = new Dictionary<string, string> { { "jdau", "joiner" }, { "jdap", "secret" } };
+
+                int result = -1;
+                Output(() => result = ToolsEntryPoint.Main(new[] { "MassWin7Migration", "-inputCsv", input, "-outputCsv", output,
+                    "-serverAddress", "localhost" }));
+
+                Assert.Equal(0, result);
+                Assert.Equal(new[] { "1 / 4 1.0 / 2 1.0,3 1.0 / True" }, service.Migrations);
+                Assert.Equal(new long[] { 1 }, service.CollectionCvds.Values.Single());
+                Assert.EndsWith(",41", File.ReadAllLines(output)[1]);
+            }
+        }
+
+        [Fact]
         public void ImportBandwidthLimitingSettingsMergesTheFileOverTheServersLimits()
         {
             Func<string, string, string, string> limit = (subnet, download, days) => string.Format(
