@@ -158,6 +158,14 @@ namespace Ralsalia.Common
         }
 
         /// <summary>
+        /// A path handed over with a question mark after it (as an installer may pass one) without it.
+        /// </summary>
+        public static string RemoveTrailingQuestionMark(string path)
+        {
+            return path.EndsWith("?") ? path.Substring(0, path.Length - 1) : path;
+        }
+
+        /// <summary>
         /// Joins a path with any number of parts, one after the other as the two-part form does;
         /// with no parts the path is returned as it is.
         /// </summary>
