@@ -96,7 +96,7 @@ namespace Ralsalia.Server.Tools.NewHomeServerCvdReport
             {
                 // Directories and removed entries are never counted; only files that exist in the
                 // manifest reach the SIS.
-                if (node.Type != EntryType.File || node.Operation == ManifestOperation.Remove)
+                if (node.Type != EntryType.File || node.Operation == ManifestOperation.Delete)
                     continue;
 
                 var fe = (FileEntry)node;
