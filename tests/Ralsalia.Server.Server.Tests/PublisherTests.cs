@@ -14,6 +14,9 @@ using Ralsalia.Server.Common.Server;
 using Ralsalia.Server.Server.Net;
 using Xunit;
 
+// The server code under test keeps process-wide state (config environment, listeners), so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Ralsalia.Server.Server.Tests
 {
     public class PublisherTests : IDisposable
