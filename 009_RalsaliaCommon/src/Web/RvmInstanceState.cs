@@ -13,7 +13,7 @@ namespace Ralsalia.Common.Web
     /// <summary>
     /// Each state is a separate bit, so one instance can hold several states at once, for example
     /// Active | Downloading = 0x22. The values cross WCF through EnumMember, so they must not
-    /// change. A new state needs the next free bit, 0x800000, and its own EnumMember attribute.
+    /// change. A new state needs the next free bit, 0x8000000, and its own EnumMember attribute.
     /// </summary>
     [DataContract]
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1028:EnumStorageShouldBeInt32", Justification="WCF does not support this")]
@@ -65,6 +65,14 @@ namespace Ralsalia.Common.Web
         [EnumMember]
         Deleted = 0x200000,
         [EnumMember]
-        Invalid_SourceVm = 0x400000
+        Invalid_SourceVm = 0x400000,
+        [EnumMember]
+        UploadSucceed = 0x800000,
+        [EnumMember]
+        RetireCancelling = 0x1000000,
+        [EnumMember]
+        Retired = 0x2000000,
+        [EnumMember]
+        NeedsAttention = 0x4000000
     }
 }
