@@ -4,12 +4,10 @@ using NHibernate;
 using NHibernate.Linq;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.Logger;
+using Ralsalia.Common.Web;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.Common.Resources;
-using Ralsalia.Server.Common.Certificates;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
-using Ralsalia.Server.Common.Virtualization;
 using Environment = System.Environment;
 
 namespace Management.RvmServer
@@ -46,7 +44,7 @@ namespace Management.RvmServer
 
             storage.RunUpdate((s => commonStorageOperations.ClientUpdateInstanceStatus(s, guidId, instanceStatus)));
 
-            if (instanceStatus.Mode != RvmInstanceStatusEnum.UploadSucceed)
+            if (instanceStatus.Mode != RvmInstanceState.UploadSucceed)
             {
                 validate.ValidateInstanceNotArchived(guidId, ServerPublicApiEvents.RvmInstanceNotFound);
             }
@@ -54,9 +52,9 @@ namespace Management.RvmServer
 
         private static bool IsStickyStatus(Guid guidId, RvmInstanceStatus instanceStatus, RvmInstance instance)
         {
-            if (instance.Status.Mode == RvmInstanceStatusEnum.UploadSucceed ||
-                instance.Status.Mode == RvmInstanceStatusEnum.RetireCancelling ||
-                instance.Status.Mode == RvmInstanceStatusEnum.Retired)
+            if (instance.Status.Mode == RvmInstanceState.UploadSucceed ||
+                instance.Status.Mode == RvmInstanceState.RetireCancelling ||
+                instance.Status.Mode == RvmInstanceState.Retired)
             {
                 logger.DebugFormat(
                     "Ignoring status update to {0} for instance {1} since its status is {2}", instanceStatus.Mode.ToString(),
@@ -79,7 +77,7 @@ namespace Management.RvmServer
         {
             var instance = storage.RunQuery((s => commonStorageOperations.GetInstance(s, guidId)));
 
-            if (instanceStatus.Mode == RvmInstanceStatusEnum.NeedsDownload)
+            if (instanceStatus.Mode == RvmInstanceState.Needs_Download)
             {
                 instanceStatus.Mode = instance.Status.Mode;
             }
@@ -161,9 +159,9 @@ namespace Management.RvmServer
 
         private void FakeRevokeIfNeeded(RvmInstance instance, RvmRestrictionSettings restriction)
         {
-            if (instance.Status.Mode == RvmInstanceStatusEnum.NeedsAttention ||
-                instance.Status.Mode == RvmInstanceStatusEnum.RetireCancelling ||
-                instance.Status.Mode == RvmInstanceStatusEnum.Retired)
+            if (instance.Status.Mode == RvmInstanceState.NeedsAttention ||
+                instance.Status.Mode == RvmInstanceState.RetireCancelling ||
+                instance.Status.Mode == RvmInstanceState.Retired)
             {
                 restriction.Revoked = true;
             }
