@@ -16,6 +16,7 @@ using Xunit;
 
 namespace Management.RvmServer.Tests
 {
+    [Collection("RvmEnvironment")]
     public class RvmApiLogicTests
     {
         private static readonly Guid VmId = Guid.NewGuid();
