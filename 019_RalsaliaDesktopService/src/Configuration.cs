@@ -14,6 +14,12 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public static Func<string, string>[] getMethods;
 
+        public Configuration()
+        {
+            // The policy's configuration first, then the service's own .config.
+            getMethods = new Func<string, string>[] { GetConfigStringFromPolicy, key => system.Configuration.ConfigurationManager.AppSettings[key] };
+        }
+
         public string GetConfigString(string key)
         {
             foreach (var getMethod in getMethods)
