@@ -132,5 +132,13 @@ namespace Ralsalia.Common.Resources
         public static string RvmInstanceState_Deleted { get { return ResourceManager.GetString("RvmInstanceState_Deleted", resourceCulture); } }
 
         public static string RvmInstanceState_InvalidSourceVm { get { return ResourceManager.GetString("RvmInstanceState_InvalidSourceVm", resourceCulture); } }
+
+        public static string RvmInstanceState_UploadSucceed { get { return ResourceManager.GetString("RvmInstanceState_UploadSucceed", resourceCulture); } }
+
+        public static string RvmInstanceState_RetireCancelling { get { return ResourceManager.GetString("RvmInstanceState_RetireCancelling", resourceCulture); } }
+
+        public static string RvmInstanceState_Retired { get { return ResourceManager.GetString("RvmInstanceState_Retired", resourceCulture); } }
+
+        public static string RvmInstanceState_NeedsAttention { get { return ResourceManager.GetString("RvmInstanceState_NeedsAttention", resourceCulture); } }
     }
 }

@@ -147,6 +147,10 @@ namespace Ralsalia.Common.Resources.DisplayEnums
             Add((int)RvmInstanceState.Wiped, ServerEnumStrings.RvmInstanceState_Wiped);
             Add((int)RvmInstanceState.Deleted, ServerEnumStrings.RvmInstanceState_Deleted);
             Add((int)RvmInstanceState.Invalid_SourceVm, ServerEnumStrings.RvmInstanceState_InvalidSourceVm);
+            Add((int)RvmInstanceState.UploadSucceed, ServerEnumStrings.RvmInstanceState_UploadSucceed);
+            Add((int)RvmInstanceState.RetireCancelling, ServerEnumStrings.RvmInstanceState_RetireCancelling);
+            Add((int)RvmInstanceState.Retired, ServerEnumStrings.RvmInstanceState_Retired);
+            Add((int)RvmInstanceState.NeedsAttention, ServerEnumStrings.RvmInstanceState_NeedsAttention);
         }
     }
 
