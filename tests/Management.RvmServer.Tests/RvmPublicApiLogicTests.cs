@@ -73,7 +73,7 @@ namespace Management.RvmServer.Tests
         }
 
         [Fact]
-        public void AnInstanceThatNeedsAttentionOrIsRetiredIsSentItsRestrictionRevoked()
+        public void AnInstanceThatNeedsAttentionIsSentItsRestrictionRevoked()
         {
             Instance(RvmInstanceState.NeedsAttention);
             operations.Setup(o => o.GetRvmRestrictionForInstance(null, VmId, null)).Returns(new RvmRestrictionSettings());
