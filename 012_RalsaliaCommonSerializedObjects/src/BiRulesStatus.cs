@@ -10,6 +10,7 @@ namespace Ralsalia.Common.SerializedObjects
     {
         Default = 0,
         Draft = 1,
-        Obsolete = 2
+        Obsolete = 2,
+        Pending = 3
     }
 }

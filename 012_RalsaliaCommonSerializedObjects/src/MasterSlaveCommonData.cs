@@ -44,6 +44,8 @@ namespace Ralsalia.Common.SerializedObjects
         [EnumMember]
         Rollback = 9,
         [EnumMember]
-        Removed = 10
+        Removed = 10,
+        [EnumMember]
+        NotConfigured = 11
     }
 }

@@ -11,6 +11,8 @@ namespace Ralsalia.Common.SerializedObjects
         PendingAuthentication = 3,
         PendingCvdCreation = 4,
         PendingToken = 5,
-        PendingResolution = 6
+        PendingResolution = 6,
+        PendingAssignment = 7,
+        PendingProvisioning = 8
     }
 }

@@ -34,6 +34,8 @@ namespace Ralsalia.Common.SerializedObjects
         /// Accepting is zero, so an unset volume accepts users.
         /// </summary>
         Accepting = 0,
-        Blocked = 1
+        Blocked = 1,
+        Imported = 2,
+        Ready = 3
     }
 }

@@ -82,6 +82,27 @@ namespace Ralsalia.Common.SerializedObjects
         DetachBI = 906,
         ForceDetachBI = 907,
         RegisterPVDStart = 908,
-        ForceCleanBI = 909
+        ForceCleanBI = 909,
+        /// <summary>
+        /// Tasks that run on the device for a CVD (backup, restore, layer transfers, scans);
+        /// the admin API checks none is in progress before changing the CVD.
+        /// </summary>
+        Backup = 1000,
+        UploadBackup = 1001,
+        Restore = 1002,
+        RestoreLayers = 1003,
+        Migrate = 1004,
+        MigrateImage = 1005,
+        Rebase = 1006,
+        Mount = 1007,
+        Download = 1008,
+        Scan = 1009,
+        EnforceBaseImage = 1010,
+        EnforceAppLayers = 1011,
+        UploadData = 1012,
+        AppFullUpload = 1013,
+        DownloadData = 1014,
+        BaseLayerDownload = 1015,
+        TempLayerUpload = 1016
     }
 }
