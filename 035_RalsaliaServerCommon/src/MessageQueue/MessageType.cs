@@ -2,7 +2,7 @@ namespace Ralsalia.Server.Common.MessageQueue
 {
     /// <summary>
     /// Values are explicit. Retired types keep their numbers under renamed members, so no number
-    /// gets a second meaning. A new type takes the next free number, 32.
+    /// gets a second meaning. A new type takes the next free number, 34.
     /// </summary>
     public enum MessageType
     {
@@ -38,6 +38,7 @@ namespace Ralsalia.Server.Common.MessageQueue
         CollectSysreportOnServer = 29,
         CollectSysreportOnManagement = 30,
         BroadcastWakeOnLan = 31,
-        StartZombieMode = 32
+        StartZombieMode = 32,
+        ConfigureBranchReflector = 33
     }
 }
