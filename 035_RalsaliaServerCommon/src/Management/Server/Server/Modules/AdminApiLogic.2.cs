@@ -79,7 +79,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
                             // A removal message is queued only for a device connected to a server.
                             // A device without one is still marked rejected in storage.
                             if (DeviceUtils.IsConnectedToServer(container)) {
-                                this.messageQueue.EnqueueMessage(MessageType.REMOVE_DEVICE, container.ServerID.Value, container.ContainerId.ToString());
+                                this.messageQueue.EnqueueMessage(MessageType.RemoveDevice, container.ServerID.Value, container.ContainerId.ToString());
                             }
                             else {
                                 logger.DebugFormat("RejectDevice trying to reject a device with null server ID - state: {0}", container.Attributes);

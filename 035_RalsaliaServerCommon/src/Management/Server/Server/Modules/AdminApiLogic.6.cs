@@ -46,7 +46,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             SecurityIdentifier sid;
             try
             {
-                sid = serverCommonEnvironment.AdUserAuthenticator.GetUserSid(updatedBinding.WebAccessUser);
+                sid = new SecurityIdentifier(serverCommonEnvironment.AdUserAuthenticator.GetUserSid(updatedBinding.WebAccessUser));
             }
             catch (MultipleMatchesException e)
             {
@@ -171,7 +171,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 
             foreach (var key in existingKeys)
             {
-                if(changedKeys.Where(k=>k.Id==key.Id).IsEmpty())
+                if(!changedKeys.Any(k=>k.Id==key.Id))
                 {
                     deletedKeys.Add(key);
                 }

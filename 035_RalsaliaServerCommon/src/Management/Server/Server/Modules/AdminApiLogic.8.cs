@@ -582,7 +582,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 
             pageProperties.Filter = filterAnd;
 
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.REFERENCE, QueryFilterOperator.Eq, reference));
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_IS_REFERENCE, QueryFilterOperator.Eq, reference));
         }
 
         #endregion
