@@ -12,7 +12,6 @@ using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.MessageQueue;
-using VirtualBaseImageStatus = Ralsalia.Common.SerializedObjects.VirtualBaseImageStatus;
 using ImageIdentifier = Ralsalia.Common.SerializedObjects.ImageIdentifier;
 using Ralsalia.Server.Common.Utils;
 using Ralsalia.Server.Common.Management.Server.Server.Validations;
@@ -536,7 +535,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             };
 
             // Any listed key triggers a wake-up, whether or not its value actually changed.
-            if (!ArrayUtils.ContainsAny(configParams, throttlingChangeParams))
+            if (!throttlingChangeParams.Any(configParams.ContainsKey))
             {
                 return;
             }

@@ -49,7 +49,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			// filter.
 			pageProperties.Filter = filterAndExpression;
 
-			pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(MetaDataMachines.ArchiveInfo,
+			pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE,
 				archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq, null));
 		}
 
@@ -66,7 +66,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			}
 			pageProperties.Filter = filterAndExpression;
 
-			pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(MetaData.StorageAlertSingleton,
+			pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_ALARM_STATE,
 				QueryFilterOperator.Eq, alarmTriggered));
 		}
 
