@@ -78,7 +78,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         /// </summary>
         public int UsmtStartImport()
         {
-            var tasks = ManagementEnvironment.Storage.RunQuery(s => commonStorageOperations.GetTasks(s, (short)ServerTaskType.MoveServiceFilesTask));
+            var tasks = ManagementEnvironment.Storage.RunQuery(s => commonStorageOperations.GetTasks(s, new short[] { (short)WorkTasks.MoveServiceFilesTask }));
             // An import is refused while any MoveServiceFilesTask exists. The upload writes to
             // ServiceFilesVolume.
             validate.MoveServiceFilesTaskDoesNotExist(tasks, ServerEventMajorCode.USMT_IMPORT_FAILED);

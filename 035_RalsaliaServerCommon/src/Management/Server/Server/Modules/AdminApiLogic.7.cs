@@ -674,7 +674,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 
         private void ValidateVolumeSize(string newVolumePathForValidation, IMongoConfigurer configurer)
         {
-            DiskFreeSpaceInfo sis2Free = DiskSpaceUtils.ReadDiskSpaceInfo(serverCommonEnvironment.Win32, newVolumePathForValidation);
+            DiskFreeSpaceInfo sis2Free = serverCommonEnvironment.Win32.GetDiskFreeSpaceEx(newVolumePathForValidation);
 
             long estimatedSize = configurer.GetReplicaNodeSize();
             // Worked example with the defaults: an estimated node size of 100 GiB times 1.15 is

@@ -152,7 +152,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
         }
 
         public ContainerCharacteristics GetContainerCharacteristics(ContainerId containerId) {
-            return storage.RunQuery(s => commonStorageOperations.GetContainerCharacteristics(s, containerId));
+            return storage.RunQuery(s => managementStorageOperations.GetContainerCharacteristics(s, containerId));
         }
 
         public IList<WorkQueueEntity> ListWorkQueue() {
