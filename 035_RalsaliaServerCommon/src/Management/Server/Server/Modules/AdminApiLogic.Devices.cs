@@ -1,0 +1,78 @@
+namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
+    using System.Collections.Generic;
+    using Ralsalia.Common;
+    using Ralsalia.Common.Events;
+    using Ralsalia.Common.Filter;
+    using Ralsalia.Common.SerializedObjects;
+    using Ralsalia.Management.Common;
+    using Ralsalia.Server.Common.Database;
+    using Ralsalia.Server.Common.Entities;
+
+    /// <summary>
+    /// The admin calls that set a flag or a setting on devices, CVDs and servers, each one
+    /// update over the storage operations, and the device and driver reads beside them.
+    /// </summary>
+    public partial class AdminApiLogic : IAdminApiLogic {
+
+        /// <summary>
+        /// A disabled branch reflector is also cleared from the devices that used it.
+        /// </summary>
+        public void EnableBranchReflector(IList<ContainerId> containerIds, bool proxy) {
+            var majorCode = proxy ? ServerEventMajorCode.ENABLE_PROXY_FAILED : ServerEventMajorCode.DISABLE_PROXY_FAILED;
+            storage.RunUpdate(s => {
+                IList<Container> containers = commonStorageOperations.GetContainers(s, containerIds);
+                validate.ValidateContainerExists(containerIds, containers, majorCode);
+                if (!proxy) {
+                    commonStorageOperations.ResetBranchReflectorReference(s, containerIds);
+                }
+                EnableBranchReflectorAndNotify(containers, proxy);
+            });
+        }
+
+        public void PauseBranchReflector(IList<ContainerId> containerIds, bool paused) {
+            var majorCode = paused ? ServerEventMajorCode.PAUSE_PROXY_FAILED : ServerEventMajorCode.RESUME_PROXY_FAILED;
+            storage.RunUpdate(s => {
+                IList<Container> containers = commonStorageOperations.GetContainers(s, containerIds);
+                validate.ValidateContainerExists(containerIds, containers, majorCode);
+                managementStorageOperations.PauseBranchReflector(containers, paused);
+                taskCreator.SendContainerMessage(containers, MessageQueue.MessageType.WakeupDevice);
+            });
+        }
+
+        public string[] GetBranchReflectorSubnets(ContainerId containerId) {
+            return storage.RunQuery(s => commonStorageOperations.GetBranchReflectorSubnets(s, containerId));
+        }
+
+        public void AllowWebAccess(IList<PvdId> pvdIds, bool isAllowed) {
+            var majorCode = isAllowed ? ServerEventMajorCode.ALLOW_WEB_ACCESS_FAILED : ServerEventMajorCode.BLOCK_WEB_ACCESS_FAILED;
+            storage.RunUpdate(s => {
+                IList<Pvd> pvds = managementStorageOperations.GetCvds(s, pvdIds);
+                validate.ValidateCvdsExists(pvdIds, pvds, majorCode);
+                foreach (var pvd in pvds) {
+                    managementStorageOperations.AllowWebAccess(pvd, isAllowed);
+                }
+            });
+        }
+
+        public void SetSslParameters(int serverId, bool useSslTransport, int serverBindPort, string findCertificateBySubjectName, string findCertificateByIssuerName) {
+            storage.RunUpdate(s => managementStorageOperations.SetSslParameters(s, serverId, useSslTransport, serverBindPort,
+                findCertificateBySubjectName, findCertificateByIssuerName));
+        }
+
+        public IList<AdGroup> ListDeviceAdGroups(ContainerId containerId) {
+            return storage.RunQuery(s => managementStorageOperations.ListDeviceADGroups(s, containerId));
+        }
+
+        public IQueryPage<Driver> NextDrivers(FolderId folderId, PageProperties pageProperties) {
+            return storage.RunQuery(s => pagingStorageOperations.NextDrivers(s, folderId, pageProperties));
+        }
+
+        public IQueryPage<Pvd> NextBiPreviousVersionCvds(ImageIdentifier baseImageIdentifier, PageProperties pageProperties) {
+            return storage.RunQuery(s => pagingStorageOperations.NextBIPreviousVersionCvds(s, baseImageIdentifier, false, pageProperties));
+        }
+
+        public IQueryPage<Pvd> NextBiPreviousVersionReferenceCvds(ImageIdentifier baseImageIdentifier, PageProperties pageProperties) {
+            return storage.RunQuery(s => pagingStorageOperations.NextBIPreviousVersionCvds(s, baseImageIdentifier, true, pageProperties));
+        }
+    }
+}
