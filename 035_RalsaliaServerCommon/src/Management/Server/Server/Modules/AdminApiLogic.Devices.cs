@@ -1,6 +1,8 @@
 namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
     using System.Collections.Generic;
+    using System.Linq;
     using Ralsalia.Common;
+    using Ralsalia.Common.ConfigEnvironments;
     using Ralsalia.Common.Events;
     using Ralsalia.Common.Filter;
     using Ralsalia.Common.SerializedObjects;
@@ -41,6 +43,25 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
 
         public string[] GetBranchReflectorSubnets(ContainerId containerId) {
             return storage.RunQuery(s => commonStorageOperations.GetBranchReflectorSubnets(s, containerId));
+        }
+
+        /// <summary>
+        /// The reflectors a device would be offered, matched as the server matches them.
+        /// </summary>
+        public IList<ContainerInfo> GetPotentialBranchReflectors(ContainerId deviceId) {
+            bool includeSites = ConfigEnvironment.GetConfigBool("branchPeersIncludeAdSite", true);
+            bool noFallback = ConfigEnvironment.GetConfigBool("branchPeersNoFallbackToServer", false);
+            return storage.RunQuery(s => commonStorageOperations.GetMatchingBranchReflectors(s, deviceId, includeSites, noFallback)
+                .Select(container => container.ToContainerInfo()).ToList());
+        }
+
+        public MiniServerStatus GetServerStatus() {
+            return new MiniServerStatus {
+                PendingContainers = dashboardAgent.GetData().PendingActivationDevices,
+                ProblematicCvds = storage.RunQuery(s => managementStorageOperations.CountProblematicCvds(s)),
+                TotalServers = dashboardAgent.TotalServers(),
+                ServersUp = dashboardAgent.ServersUp()
+            };
         }
 
         public void AllowWebAccess(IList<PvdId> pvdIds, bool isAllowed) {
