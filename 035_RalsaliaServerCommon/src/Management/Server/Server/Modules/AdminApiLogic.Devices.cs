@@ -88,6 +88,10 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             return storage.RunQuery(s => pagingStorageOperations.NextDrivers(s, folderId, pageProperties));
         }
 
+        public IQueryPage<Pvd> NextBiImageCvds(PageProperties pageProperties, int biId, LayerStatus layerStatus, bool isBaseImage) {
+            return storage.RunQuery(s => pagingStorageOperations.NextPvds(s, pageProperties, biId, layerStatus, isBaseImage));
+        }
+
         public IQueryPage<Pvd> NextBiPreviousVersionCvds(ImageIdentifier baseImageIdentifier, PageProperties pageProperties) {
             return storage.RunQuery(s => pagingStorageOperations.NextBIPreviousVersionCvds(s, baseImageIdentifier, false, pageProperties));
         }
