@@ -75,6 +75,15 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             });
         }
 
+        /// <summary>
+        /// Each user profile of the CVD as the binding UpdateCvdUser writes.
+        /// </summary>
+        public IList<CvdUserBinding> ListCvdUsers(PvdId cvdId) {
+            return storage.RunQuery(s => commonStorageOperations.FetchCvdUsers(s, cvdId)
+                .Select(p => new CvdUserBinding { LocalUser = p.LocalUserName, LocalUserSid = p.LocalSid, WebAccessUser = p.ActivationUserName })
+                .ToList());
+        }
+
         public void SetSslParameters(int serverId, bool useSslTransport, int serverBindPort, string findCertificateBySubjectName, string findCertificateByIssuerName) {
             storage.RunUpdate(s => managementStorageOperations.SetSslParameters(s, serverId, useSslTransport, serverBindPort,
                 findCertificateBySubjectName, findCertificateByIssuerName));
