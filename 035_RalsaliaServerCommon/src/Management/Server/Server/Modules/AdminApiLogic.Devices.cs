@@ -41,6 +41,27 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             });
         }
 
+        /// <summary>
+        /// Disallowing suspends the devices, as DeviceProvisioning does for its run; allowing
+        /// resumes them.
+        /// </summary>
+        public void AllowNetworkOperations(IList<ContainerId> containerIds, bool allow) {
+            if (!allow) {
+                serverCommonEnvironment.GetDeviceOperations().SuspendDevices(containerIds);
+                return;
+            }
+            storage.RunUpdate(s => {
+                foreach (var container in commonStorageOperations.GetContainers(s, containerIds)) {
+                    commonStorageOperations.SetContainerState(s, container.ContainerId, ContainerMode.Resumed);
+                }
+            });
+        }
+
+        public void AllowCollectionNetworkOperations(IList<CollectionId> collectionIds, bool allow) {
+            var cvds = storage.RunQuery(s => collectionStorageOperations.GetCollectionCvds(s, collectionIds));
+            AllowNetworkOperations(cvds.Where(cvd => cvd.Container != null).Select(cvd => cvd.Container.ContainerId).ToList(), allow);
+        }
+
         public string[] GetBranchReflectorSubnets(ContainerId containerId) {
             return storage.RunQuery(s => commonStorageOperations.GetBranchReflectorSubnets(s, containerId));
         }
