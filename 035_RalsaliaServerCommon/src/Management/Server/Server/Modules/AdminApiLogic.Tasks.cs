@@ -1,0 +1,48 @@
+namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
+    using System.Collections.Generic;
+    using Ralsalia.Common.Events;
+    using Ralsalia.Common.SerializedObjects;
+
+    /// <summary>
+    /// The admin calls that start a queued task, as RevertCvd does: the task is created, the work
+    /// is queued under it, and its work queue id is stored on the task.
+    /// </summary>
+    public partial class AdminApiLogic : IAdminApiLogic {
+
+        public Task MoveServiceFiles(int volumeId) {
+            var volume = validate.ValidateVolumeExists(volumeId, ServerEventMajorCode.MOVE_SERVICE_FILES_FAILED);
+            var tasks = storage.RunQuery(s => commonStorageOperations.GetTasks(s, new short[] { (short)WorkTasks.MoveServiceFilesTask }));
+            validate.MoveServiceFilesTaskDoesNotExist(tasks, ServerEventMajorCode.MOVE_SERVICE_FILES_FAILED);
+            var task = taskMonitor.CreateMoveServiceFilesTask(volume);
+            return StoreWorkQueueId(task, taskCreator.MoveServiceFiles(volume, task));
+        }
+
+        public Task MoveCvdVolume(IList<PvdId> pvdIds, int volId) {
+            var volume = validate.ValidateVolumeExists(volId, ServerEventMajorCode.MOVE_CVD_FAILED);
+            var pvds = storage.RunQuery(s => managementStorageOperations.GetCvds(s, pvdIds));
+            validate.ValidateCvdsExists(pvdIds, pvds, ServerEventMajorCode.MOVE_CVD_FAILED);
+            var task = taskMonitor.CreateMoveCvdTask(pvdIds, volume);
+            return StoreWorkQueueId(task, taskCreator.MoveCvd(pvdIds, task, volume));
+        }
+
+        public Task CollectSysReports(IList<ContainerId> containerIds, SysreportCollectionInfo sysreportCollectionInfo) {
+            var task = taskMonitor.CreateCollectDeviceSysReportsTask(containerIds, sysreportCollectionInfo.SysreportType);
+            return StoreWorkQueueId(task, taskCreator.CollectDeviceSysReports(task, containerIds, sysreportCollectionInfo));
+        }
+
+        public Task CollectServerSysReport(int serverId, SysreportCollectionInfo sysreportCollectionInfo) {
+            var task = taskMonitor.CreateCollectServerSysReportTask(serverId, sysreportCollectionInfo.SysreportType);
+            return StoreWorkQueueId(task, taskCreator.CollectServerSysReport(task, serverId, sysreportCollectionInfo));
+        }
+
+        public Task ImportDrivers(string path, FolderId folderId, bool structure) {
+            var task = taskMonitor.CreateTask(path, TaskName.ImportDrivers);
+            return StoreWorkQueueId(task, taskCreator.ImportDrivers(task, path, folderId, structure));
+        }
+
+        private Task StoreWorkQueueId(Task task, long workQueueId) {
+            storage.RunUpdate(session => commonStorageOperations.UpdateTaskWorkQueueId(session, task.TaskId, workQueueId));
+            return task;
+        }
+    }
+}
