@@ -40,6 +40,30 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             return StoreWorkQueueId(task, taskCreator.ImportDrivers(task, path, folderId, structure));
         }
 
+        public Task ArchiveCvd(IList<PvdId> cvdIds) {
+            return ArchiveCvds(cvdIds, false);
+        }
+
+        public Task ArchiveReferenceCvd(IList<PvdId> cvdIds) {
+            return ArchiveCvds(cvdIds, true);
+        }
+
+        /// <summary>
+        /// One task covers the CVDs of the right type that are not archived yet; each of them is
+        /// queued under it.
+        /// </summary>
+        private Task ArchiveCvds(IList<PvdId> cvdIds, bool isReference) {
+            var cvds = storage.RunQuery(s => managementStorageOperations.GetCvdsWithContainers(s, cvdIds));
+            validate.ValidateCvdsExists(cvdIds, cvds, ServerEventMajorCode.ARCHIVE_FAILED);
+            cvds = validate.ValidateCvdsOfType(cvds, isReference, cvdIds.Count, ServerEventMajorCode.ARCHIVE_FAILED);
+            cvds = validate.ValidateCvdsAreNotArchive(cvds, cvdIds.Count, ServerEventMajorCode.ARCHIVE_FAILED);
+            var task = taskMonitor.CreateTask(elementNameUtil.CvdListDetails(cvds), TaskName.ArchiveCvd);
+            foreach (var cvd in cvds) {
+                taskCreator.ArchiveCvd(cvd.PvdId, task);
+            }
+            return task;
+        }
+
         private Task StoreWorkQueueId(Task task, long workQueueId) {
             storage.RunUpdate(session => commonStorageOperations.UpdateTaskWorkQueueId(session, task.TaskId, workQueueId));
             return task;
