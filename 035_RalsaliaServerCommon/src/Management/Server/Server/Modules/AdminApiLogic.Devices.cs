@@ -110,6 +110,22 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
                 findCertificateBySubjectName, findCertificateByIssuerName));
         }
 
+        /// <summary>
+        /// Each server is deleted with its bandwidth allocations, as RemoveGatewayServers deletes
+        /// gateway servers; an id no server has is passed over.
+        /// </summary>
+        public void RemoveServers(IList<int> serverIds) {
+            storage.RunUpdate(s => {
+                foreach (int id in serverIds) {
+                    var node = commonStorageOperations.GetServerNodeById(s, id);
+                    if (node != null) {
+                        commonStorageOperations.RemoveServerBandwidthAllocations(s, id);
+                        s.Delete(node);
+                    }
+                }
+            });
+        }
+
         public IList<AdGroup> ListDeviceAdGroups(ContainerId containerId) {
             return storage.RunQuery(s => managementStorageOperations.ListDeviceADGroups(s, containerId));
         }
