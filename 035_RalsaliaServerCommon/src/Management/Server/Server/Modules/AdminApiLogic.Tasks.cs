@@ -40,6 +40,29 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             return StoreWorkQueueId(task, taskCreator.ImportDrivers(task, path, folderId, structure));
         }
 
+        public IList<Task> RemoveCvds(IList<PvdId> pvdIds) {
+            return RemoveCvds(pvdIds, false);
+        }
+
+        public IList<Task> RemoveReferenceCvds(IList<PvdId> pvdIds) {
+            return RemoveCvds(pvdIds, true);
+        }
+
+        /// <summary>
+        /// Each CVD of the right type is removed under a task of its own.
+        /// </summary>
+        private IList<Task> RemoveCvds(IList<PvdId> pvdIds, bool isReference) {
+            var cvds = storage.RunQuery(s => managementStorageOperations.GetCvdsWithContainers(s, pvdIds));
+            validate.ValidateCvdsExists(pvdIds, cvds, ServerEventMajorCode.REMOVE_CVD_FAILED);
+            cvds = validate.ValidateCvdsOfType(cvds, isReference, pvdIds.Count, ServerEventMajorCode.REMOVE_CVD_FAILED);
+            var tasks = new List<Task>();
+            foreach (var cvd in cvds) {
+                var task = taskMonitor.CreateTask(elementNameUtil.CvdDetails(cvd.PvdId, cvd), TaskName.RemoveCvd);
+                tasks.Add(StoreWorkQueueId(task, taskCreator.RemoveCvds(new[] { cvd.PvdId }, task)));
+            }
+            return tasks;
+        }
+
         public Task ArchiveCvd(IList<PvdId> cvdIds) {
             return ArchiveCvds(cvdIds, false);
         }
