@@ -2,6 +2,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
     using System.Collections.Generic;
     using Ralsalia.Common.Events;
     using Ralsalia.Common.SerializedObjects;
+    using Ralsalia.Common;
+    using Ralsalia.Server.Common.MessageQueue;
 
     /// <summary>
     /// The admin calls that start a queued task, as RevertCvd does: the task is created, the work
@@ -85,6 +87,35 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
                 taskCreator.ArchiveCvd(cvd.PvdId, task);
             }
             return task;
+        }
+
+        public IList<Task> RemoveVolumes(IList<int> volumeIds, IVolumeMounter volumeMounter) {
+            var tasks = new List<Task>();
+            foreach (int id in volumeIds) {
+                var volume = validate.ValidateVolumeExists(id, ServerEventMajorCode.REMOVE_VOLUME_FAILED);
+                var task = taskMonitor.CreateTask(elementNameUtil.VolumeDetails(id, volume), TaskName.RemoveVolume);
+                taskCreator.RemoveVolume(task, volume);
+                tasks.Add(task);
+            }
+            return tasks;
+        }
+
+        public Task ForceRemoveVolume(int volumeId, IVolumeMounter volumeMounter) {
+            var volume = validate.ValidateVolumeExists(volumeId, ServerEventMajorCode.FORCE_REMOVE_VOLUME_FAILED);
+            var task = taskMonitor.CreateForceRemoveVolumeTask(volume);
+            taskCreator.ForceRemoveVolume(task, volumeMounter, volume);
+            return task;
+        }
+
+        /// <summary>
+        /// The volumes are marked mounted, and every server is told to mount each of them.
+        /// </summary>
+        public void MountVolumes(IList<int> volumeIds) {
+            foreach (int id in volumeIds) {
+                validate.ValidateVolumeExists(id, ServerEventMajorCode.MOUNT_VOLUME_FAILED);
+                storage.RunUpdate(s => commonStorageOperations.SetVolumeState(s, id, VolumeState.Mounted));
+                SendToAllServers(MessageType.MountVolumes, id.ToString());
+            }
         }
 
         private Task StoreWorkQueueId(Task task, long workQueueId) {
