@@ -1,13 +1,16 @@
 namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
     using System;
     using System.Collections.Generic;
+    using System.ServiceModel;
     using Ralsalia.Common;
+    using Ralsalia.Common.Events;
     using Ralsalia.Common.Filter;
     using Ralsalia.Common.Logger;
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Management.Common;
     using Ralsalia.Server.Common.Database;
     using Ralsalia.Server.Common.Entities;
+    using Ralsalia.Server.Common.Management.Server.Server.License;
 
     /// <summary>
     /// The reads of the admin API's lists and details (servers, volumes, collections, audit
@@ -153,6 +156,40 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
 
         public ContainerCharacteristics GetContainerCharacteristics(ContainerId containerId) {
             return storage.RunQuery(s => managementStorageOperations.GetContainerCharacteristics(s, containerId));
+        }
+
+        /// <summary>
+        /// The installed license as the license manager reports it.
+        /// </summary>
+        public LicenseInfo GetLicenseInfo() {
+            var licenseManager = ManagementEnvironment.LicenseManager;
+            return new LicenseInfo(licenseManager.ExpirationDate, licenseManager.CvdNumber, licenseManager.LicenseType,
+                licenseManager.Edition, licenseManager.KeyType, licenseManager.Serial);
+        }
+
+        public LicenseInfo GetLicenseContent(byte[] data) {
+            return ReadLicenseContent(new LicenseData(data));
+        }
+
+        public LicenseInfo GetSerialContent(string serial) {
+            return ReadLicenseContent(new LicenseData(serial));
+        }
+
+        /// <summary>
+        /// What a license holds, read without installing it; one the manager does not read is
+        /// refused as UpdateLicense refuses it.
+        /// </summary>
+        private LicenseInfo ReadLicenseContent(LicenseData license) {
+            var licenseManager = ManagementEnvironment.LicenseManager;
+            DateTime endTime;
+            int cvds;
+            LicenseType licenseType;
+            string comment, edition;
+            if (!licenseManager.GetLicenseInfo(license, out endTime, out cvds, out licenseType, out comment, out edition)) {
+                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(
+                    ServerEventMajorCode.ADD_LICENSE_FAILED, ServerEventMinorCode.INVALID_LICENSE));
+            }
+            return new LicenseInfo(endTime, cvds, licenseType, edition, licenseManager.KeyType, licenseManager.Serial);
         }
 
         public IList<WorkQueueEntity> ListWorkQueue() {
