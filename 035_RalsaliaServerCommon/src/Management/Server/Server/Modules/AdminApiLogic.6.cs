@@ -46,7 +46,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             SecurityIdentifier sid;
             try
             {
-                sid = serverCommonEnvironment.AdUserAuthenticator.GetUserSid(updatedBinding.WebAccessUser);
+                sid = new SecurityIdentifier(serverCommonEnvironment.AdUserAuthenticator.GetUserSid(updatedBinding.WebAccessUser));
             }
             catch (MultipleMatchesException e)
             {
@@ -78,7 +78,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
         /// </summary>
         public int UsmtStartImport()
         {
-            var tasks = ManagementEnvironment.Storage.RunQuery(s => commonStorageOperations.GetTasks(s, (short)ServerTaskType.MoveServiceFilesTask));
+            var tasks = ManagementEnvironment.Storage.RunQuery(s => commonStorageOperations.GetTasks(s, new short[] { (short)WorkTasks.MoveServiceFilesTask }));
             // An import is refused while any MoveServiceFilesTask exists. The upload writes to
             // ServiceFilesVolume.
             validate.MoveServiceFilesTaskDoesNotExist(tasks, ServerEventMajorCode.USMT_IMPORT_FAILED);
@@ -171,7 +171,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 
             foreach (var key in existingKeys)
             {
-                if(changedKeys.Where(k=>k.Id==key.Id).IsEmpty())
+                if(!changedKeys.Any(k=>k.Id==key.Id))
                 {
                     deletedKeys.Add(key);
                 }
