@@ -2,7 +2,7 @@ namespace Ralsalia.Server.Tools
 {
     using System;
     using Ralsalia.Common.Exceptions;
-    using Ralsalia.Common.FileSystem;
+    using System.IO;
     using Ralsalia.Server.Common.Management.Server.Server.License;
 
     /// <summary>
@@ -25,17 +25,19 @@ namespace Ralsalia.Server.Tools
 
             try
             {
-                // A file system object is needed only because the license reader opens the file
-                // through it.
-                var fileOpener = new NativeFileSystem(ToolsEntryPoint.ThreadPool);
                 DateTime licenseEndDate;
                 int cvdCapacity;
                 Ralsalia.Management.Common.LicenseType licenseType;
                 string comment;
+                string edition;
                 string licenseFilePath = args[0];
                 // The end date, capacity, type and comment are all returned as out parameters from
                 // a single read of the file.
-                RalsaliaLicenseReader.GetLicenseInfo(out licenseEndDate, out cvdCapacity, out licenseType, out comment, fileOpener, licenseFilePath);
+                var license = new LicenseData(File.ReadAllBytes(licenseFilePath));
+                if (!new LicenseManager().GetLicenseInfo(license, out licenseEndDate, out cvdCapacity, out licenseType, out comment, out edition))
+                {
+                    throw new InvalidDataException("The license in " + licenseFilePath + " was refused");
+                }
                 Console.WriteLine("License end date will be {0}", licenseEndDate);
                 Console.WriteLine("CVD capacity is {0}", cvdCapacity);
                 Console.WriteLine("LicenseType is {0}", licenseType);

@@ -365,5 +365,17 @@ namespace Ralsalia.Server.Tools.Tests
                 Assert.Equal("5", service.ConfigParams["uploadFileThreshold"]);
             }
         }
+
+        [Fact]
+        public void LicenseInfoPrintsNothingOfALicenseThatTheStandInManagerRefuses()
+        {
+            string file = Path.Combine(dir, "Mirage.lic");
+            File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+
+            string output = Output(() => LicenseInfo.Main(new[] { file }));
+
+            Assert.Contains("was refused", output);
+            Assert.DoesNotContain("License end date", output);
+        }
     }
 }

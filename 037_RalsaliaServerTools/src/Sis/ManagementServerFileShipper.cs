@@ -121,7 +121,7 @@ namespace Ralsalia.Server.Tools.Sis
 
         private void ExportLicense()
         {
-            LicenseInfo license = adminApi.GetLicenseInfo();
+            var license = adminApi.GetLicenseInfo();
             using (StreamWriter writer = new StreamWriter(outputDir + "Mirage.License." + SisUtils.replaceIllegalFilenameCharacters("Mirage.lic")))
             {
                 writer.Write(license.ToString());
