@@ -14,6 +14,10 @@ using Ralsalia.Server.Tools.LogAnalyzer;
 using Ralsalia.Server.Tools.ManifestConversion;
 using Ralsalia.Server.Tools.NewHomeServerCvdReport.Sis;
 using Xunit;
+using System.Text;
+using System.Xml.Serialization;
+using Ralsalia.Server.Common.Stores;
+using Ralsalia.Server.Tools.ReportTemplateTools;
 using ExportedDbParserTool = Ralsalia.Server.Tools.ExportedDbParser.ExportedDbParser;
 using LogAnalyzerTool = Ralsalia.Server.Tools.LogAnalyzer.LogAnalyzer;
 using AddToCollectionTool = Ralsalia.Server.Tools.AddToCollection.AddToCollection;
@@ -376,6 +380,22 @@ namespace Ralsalia.Server.Tools.Tests
 
             Assert.Contains("was refused", output);
             Assert.DoesNotContain("License end date", output);
+        }
+
+        [Fact]
+        public void ReportTemplateGeneratorWritesTheTemplateWithTheEncodedQueryAndAGuidOfIt()
+        {
+            string query = Path.Combine(dir, "query.sql");
+            File.WriteAllText(query, "SELECT Name FROM Pvd");
+
+            int result = ReportTemplateGenerator.Main(new[] { "-templateOutputPath", dir, "-queryFilePath", query, "-reportName", "pvds", "-reportDescription", "all pvds" });
+
+            Assert.Equal(0, result);
+            var template = (ReportTemplate)new XmlSerializer(typeof(ReportTemplate)).Deserialize(new StringReader(File.ReadAllText(dir + "\\pvds.xml")));
+            Assert.Equal("all pvds", template.Description);
+            Assert.Equal("SELECT Name FROM Pvd", Encoding.UTF8.GetString(Convert.FromBase64String(template.SqlQuery)));
+            Assert.Equal(new ReportTemplateUtils().GetQueryUniqueGuid("SELECT Name FROM Pvd"), template.ReportGuid);
+            Assert.NotEqual(new ReportTemplateUtils().GetQueryUniqueGuid("SELECT 1"), template.ReportGuid);
         }
     }
 }
