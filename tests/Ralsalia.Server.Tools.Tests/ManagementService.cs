@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using System.ServiceModel;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
@@ -58,6 +61,12 @@ namespace Ralsalia.Server.Tools.Tests
 
         [OperationContract]
         TaskInfo Migrate(IList<CvdIdDomainInfoPair> migrationPairs, IList<PvdId> blocked, ImageIdentifier biIdentifier, IList<ImageIdentifier> appLayerIdentifiers, bool downloadOnly);
+
+        [OperationContract]
+        QueryPage<ReportInfo> NextReports(PageProperties pageProperties);
+
+        [OperationContract]
+        byte[] GetReportContent(ReportId reportId, ReportFormat reportFormat);
     }
 
     /// <summary>
@@ -72,6 +81,7 @@ namespace Ralsalia.Server.Tools.Tests
         public readonly List<long> RemovedCvds = new List<long>();
         public readonly List<BaseImageInfo> Layers = new List<BaseImageInfo>();
         public readonly List<string> Migrations = new List<string>();
+        public readonly List<ReportInfo> Reports = new List<ReportInfo>();
         public readonly List<CollectionInfo> Collections = new List<CollectionInfo>();
         public readonly Dictionary<int, List<long>> CollectionCvds = new Dictionary<int, List<long>>();
         public string BandwidthLimitingConfig;
@@ -171,6 +181,23 @@ namespace Ralsalia.Server.Tools.Tests
             Migrations.Add(string.Join(",", migrationPairs.Select(pair => pair.PvdId.Id)) + " / " + biIdentifier.ToStringNoGuid() + " / " +
                 string.Join(",", (appLayerIdentifiers ?? new List<ImageIdentifier>()).Select(layer => layer.ToStringNoGuid()).OrderBy(layer => layer)) + " / " + downloadOnly);
             return new TaskInfo { TaskId = new TaskId { Id = 40 + Migrations.Count }, Name = TaskName.Migration, StatusCode = TaskStatusCode.Running };
+        }
+
+        public QueryPage<ReportInfo> NextReports(PageProperties pageProperties)
+        {
+            return Page(Reports, pageProperties);
+        }
+
+        // The report's name and the format, deflate-compressed as the server sends report content.
+        public byte[] GetReportContent(ReportId reportId, ReportFormat reportFormat)
+        {
+            var content = new MemoryStream();
+            using (var deflate = new DeflateStream(content, CompressionMode.Compress))
+            {
+                byte[] text = Encoding.UTF8.GetBytes(Reports.Single(report => report.ReportId.Id == reportId.Id).Name + "," + reportFormat);
+                deflate.Write(text, 0, text.Length);
+            }
+            return content.ToArray();
         }
 
         private static QueryPage<T> Page<T>(List<T> all, PageProperties pageProperties)

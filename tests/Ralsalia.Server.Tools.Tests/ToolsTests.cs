@@ -18,6 +18,7 @@ using System.Text;
 using System.Xml.Serialization;
 using Ralsalia.Server.Common.Stores;
 using Ralsalia.Server.Tools.ReportTemplateTools;
+using Ralsalia.Server.Tools.Reports;
 using ExportedDbParserTool = Ralsalia.Server.Tools.ExportedDbParser.ExportedDbParser;
 using LogAnalyzerTool = Ralsalia.Server.Tools.LogAnalyzer.LogAnalyzer;
 using AddToCollectionTool = Ralsalia.Server.Tools.AddToCollection.AddToCollection;
@@ -396,6 +397,26 @@ namespace Ralsalia.Server.Tools.Tests
             Assert.Equal("SELECT Name FROM Pvd", Encoding.UTF8.GetString(Convert.FromBase64String(template.SqlQuery)));
             Assert.Equal(new ReportTemplateUtils().GetQueryUniqueGuid("SELECT Name FROM Pvd"), template.ReportGuid);
             Assert.NotEqual(new ReportTemplateUtils().GetQueryUniqueGuid("SELECT 1"), template.ReportGuid);
+        }
+
+        [Fact]
+        public void ExportLegacyReportWritesTheReportsOfTheTypeCreatedInTheDaysAsCsv()
+        {
+            string folder = Path.Combine(dir, "legacy");
+            using (var service = new ManagementService())
+            {
+                Func<long, ReportType, string, ReportInfo> report = (id, type, created) =>
+                    new ReportInfo { ReportId = new ReportId(id), Type = type, Name = "report" + id, Created = DateTime.Parse(created) };
+                service.Reports.Add(report(1, ReportType.CEProgressReport, "2020-01-05 23:00"));
+                service.Reports.Add(report(2, ReportType.DataProtectionReport, "2020-01-05 10:00"));
+                service.Reports.Add(report(3, ReportType.CEProgressReport, "2019-12-31 10:00"));
+                service.Reports.Add(report(4, ReportType.CEProgressReport, "2020-01-06 00:00"));
+
+                string output = Output(() => ExportLegacyReport.Main(new[] { "localhost", "-o", folder, "-type", "1", "-from", "20200101", "-to", "20200105" }));
+
+                Assert.Contains("1 successes, 0 failures", output);
+                Assert.Equal("report1,Csv", File.ReadAllText(Directory.GetFiles(folder).Single()));
+            }
         }
     }
 }

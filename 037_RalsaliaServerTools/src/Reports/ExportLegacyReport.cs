@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace Ralsalia.Server.Tools.Reports
 {
-    [Ralsalia.Server.Tools.Common.PublicTool(
+    [PublicTool(
          "Report",
          "Export Legacy Report to Excel")]
     public class ExportLegacyReport
