@@ -14,6 +14,11 @@ using Ralsalia.Server.Tools.LogAnalyzer;
 using Ralsalia.Server.Tools.ManifestConversion;
 using Ralsalia.Server.Tools.NewHomeServerCvdReport.Sis;
 using Xunit;
+using System.Text;
+using System.Xml.Serialization;
+using Ralsalia.Server.Common.Stores;
+using Ralsalia.Server.Tools.ReportTemplateTools;
+using Ralsalia.Server.Tools.Reports;
 using ExportedDbParserTool = Ralsalia.Server.Tools.ExportedDbParser.ExportedDbParser;
 using LogAnalyzerTool = Ralsalia.Server.Tools.LogAnalyzer.LogAnalyzer;
 using AddToCollectionTool = Ralsalia.Server.Tools.AddToCollection.AddToCollection;
@@ -363,6 +368,54 @@ namespace Ralsalia.Server.Tools.Tests
                 Output(() => ImportCommonServerConfig.Main(new[] { "-MirageMgmtIp", "localhost", "-inputXmlPath", file, "propagateExcpetions" }));
 
                 Assert.Equal("5", service.ConfigParams["uploadFileThreshold"]);
+            }
+        }
+
+        [Fact]
+        public void LicenseInfoPrintsNothingOfALicenseThatTheStandInManagerRefuses()
+        {
+            string file = Path.Combine(dir, "Mirage.lic");
+            File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+
+            string output = Output(() => LicenseInfo.Main(new[] { file }));
+
+            Assert.Contains("was refused", output);
+            Assert.DoesNotContain("License end date", output);
+        }
+
+        [Fact]
+        public void ReportTemplateGeneratorWritesTheTemplateWithTheEncodedQueryAndAGuidOfIt()
+        {
+            string query = Path.Combine(dir, "query.sql");
+            File.WriteAllText(query, "SELECT Name FROM Pvd");
+
+            int result = ReportTemplateGenerator.Main(new[] { "-templateOutputPath", dir, "-queryFilePath", query, "-reportName", "pvds", "-reportDescription", "all pvds" });
+
+            Assert.Equal(0, result);
+            var template = (ReportTemplate)new XmlSerializer(typeof(ReportTemplate)).Deserialize(new StringReader(File.ReadAllText(dir + "\\pvds.xml")));
+            Assert.Equal("all pvds", template.Description);
+            Assert.Equal("SELECT Name FROM Pvd", Encoding.UTF8.GetString(Convert.FromBase64String(template.SqlQuery)));
+            Assert.Equal(new ReportTemplateUtils().GetQueryUniqueGuid("SELECT Name FROM Pvd"), template.ReportGuid);
+            Assert.NotEqual(new ReportTemplateUtils().GetQueryUniqueGuid("SELECT 1"), template.ReportGuid);
+        }
+
+        [Fact]
+        public void ExportLegacyReportWritesTheReportsOfTheTypeCreatedInTheDaysAsCsv()
+        {
+            string folder = Path.Combine(dir, "legacy");
+            using (var service = new ManagementService())
+            {
+                Func<long, ReportType, string, ReportInfo> report = (id, type, created) =>
+                    new ReportInfo { ReportId = new ReportId(id), Type = type, Name = "report" + id, Created = DateTime.Parse(created) };
+                service.Reports.Add(report(1, ReportType.CEProgressReport, "2020-01-05 23:00"));
+                service.Reports.Add(report(2, ReportType.DataProtectionReport, "2020-01-05 10:00"));
+                service.Reports.Add(report(3, ReportType.CEProgressReport, "2019-12-31 10:00"));
+                service.Reports.Add(report(4, ReportType.CEProgressReport, "2020-01-06 00:00"));
+
+                string output = Output(() => ExportLegacyReport.Main(new[] { "localhost", "-o", folder, "-type", "1", "-from", "20200101", "-to", "20200105" }));
+
+                Assert.Contains("1 successes, 0 failures", output);
+                Assert.Equal("report1,Csv", File.ReadAllText(Directory.GetFiles(folder).Single()));
             }
         }
     }
