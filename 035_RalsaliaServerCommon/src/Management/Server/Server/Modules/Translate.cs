@@ -668,6 +668,23 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             return nodes.Select(Copy<MongoServerNodeInfo>).ToList();
         }
 
+        /// <summary>
+        /// A capture task with the layers it captures.
+        /// </summary>
+        public static AppCaptureTaskInfo ToAppCaptureTaskInfo(TaskBaseImageInfo task)
+        {
+            return new AppCaptureTaskInfo
+            {
+                TaskInfo = task.ToTaskInfo(),
+                BiExtensions = (task.BiExtensions ?? new List<TaskBiExtension>()).Select(e => new AppCaptureBiExtension
+                {
+                    ImageId = new ImageIdentifier(e.BIID, new ImageVersion(e.MajorVersion, e.MinorVersion)),
+                    BiStatus = e.Status,
+                    BiName = e.Name
+                }).ToList()
+            };
+        }
+
         public static SubnetBandwidthLimit ToSubnetBandwitdhLimit(this SubnetBandwidthLimitInfo limit)
         {
             return Copy<SubnetBandwidthLimit>(limit);
