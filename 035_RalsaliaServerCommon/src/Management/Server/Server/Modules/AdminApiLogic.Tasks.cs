@@ -118,6 +118,16 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             }
         }
 
+        /// <summary>
+        /// Only a forced unmount may leave the system with no active volume.
+        /// </summary>
+        public void UnmountVolumes(IList<int> volumeIds, bool force = false) {
+            if (!force) {
+                validate.ValidateNotDisablingAllActiveVolumes(volumeIds, ServerEventMajorCode.UNMOUNT_VOLUME_FAILED);
+            }
+            volumeStore.UnmountVolumes(ManagementEnvironment.GetVolumeMounter(), volumeIds);
+        }
+
         private Task StoreWorkQueueId(Task task, long workQueueId) {
             storage.RunUpdate(session => commonStorageOperations.UpdateTaskWorkQueueId(session, task.TaskId, workQueueId));
             return task;
