@@ -422,7 +422,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             {
                 // Faults raised above are logged and rethrown unchanged, keeping their own codes.
                 eventLogger.ReportAndLogEvent(EventSeverity.Detailed, ex.Detail.MajorCode, ex.Detail.MinorCode
-                                              , ex.Detail.Exception, ex.Detail.Parameters);
+                                              , ex.Detail.Exception as Exception, ex.Detail.Parameters);
                 throw;
             }
             catch (Exception e)
