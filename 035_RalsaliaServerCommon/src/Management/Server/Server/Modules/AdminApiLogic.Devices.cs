@@ -126,6 +126,10 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             });
         }
 
+        public ContainerDriverInfo GetContainerProfileInfo(ContainerId id) {
+            return storage.RunQuery(s => managementStorageOperations.GetDriversInfo(s, id));
+        }
+
         public IList<AdGroup> ListDeviceAdGroups(ContainerId containerId) {
             return storage.RunQuery(s => managementStorageOperations.ListDeviceADGroups(s, containerId));
         }
