@@ -1,4 +1,5 @@
 namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
+    using System;
     using System.Collections.Generic;
     using System.Linq;
     using Ralsalia.Common;
@@ -103,6 +104,25 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             return storage.RunQuery(s => commonStorageOperations.FetchCvdUsers(s, cvdId)
                 .Select(p => new CvdUserBinding { LocalUser = p.LocalUserName, LocalUserSid = p.LocalSid, WebAccessUser = p.ActivationUserName })
                 .ToList());
+        }
+
+        /// <summary>
+        /// The CVDs are flagged to sync the driver library as of now, which the server clears once
+        /// the device uploads drivers at least that new, and their devices are woken.
+        /// </summary>
+        public void SetDriverLibrary(IList<PvdId> pvdIds, bool isReference) {
+            IList<Container> containers = null;
+            storage.RunUpdate(s => {
+                IList<Pvd> pvds = managementStorageOperations.GetCvdsWithContainers(s, pvdIds);
+                validate.ValidateCvdsExists(pvdIds, pvds, ServerEventMajorCode.SET_DRIVER_LIBRARY_FAILED);
+                pvds = validate.ValidateCvdsOfType(pvds, isReference, pvdIds.Count, ServerEventMajorCode.SET_DRIVER_LIBRARY_FAILED);
+                foreach (var pvd in pvds) {
+                    pvd.ActionFlags = ActionFlagsUtility.AddFlags(pvd.ActionFlags, ActionFlags.ACTION_FLAGS_DRIVER_LIBRARY_SYNC);
+                    pvd.PendingDrivers = DateTime.UtcNow;
+                }
+                containers = pvds.Where(pvd => pvd.Container != null).Select(pvd => pvd.Container).ToList();
+            });
+            taskCreator.SendContainerMessage(containers, MessageQueue.MessageType.WakeupDevice);
         }
 
         public void SetSslParameters(int serverId, bool useSslTransport, int serverBindPort, string findCertificateBySubjectName, string findCertificateByIssuerName) {
