@@ -128,6 +128,15 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             volumeStore.UnmountVolumes(ManagementEnvironment.GetVolumeMounter(), volumeIds);
         }
 
+        /// <summary>
+        /// The assignments are cancelled as a task's layer assignments are, with the pending
+        /// values recalculated and their devices disconnected.
+        /// </summary>
+        public void CancelLayerAssignments(IList<long> assignmentIds) {
+            storage.RunUpdate(s => commonStorageOperations.HandleAssignmentCancellation(s,
+                new List<Assignment>(commonStorageOperations.GetAssignmentsWithAssociations(s, assignmentIds))));
+        }
+
         private Task StoreWorkQueueId(Task task, long workQueueId) {
             storage.RunUpdate(session => commonStorageOperations.UpdateTaskWorkQueueId(session, task.TaskId, workQueueId));
             return task;
