@@ -113,6 +113,12 @@ namespace Ralsalia.Common
         public const string DefaultMongoDbLocalFolder = @"C:\Program Files\Ralsalia\Mirage Management Server\MongoDB";
 
         /// <summary>
+        /// Where the management server is installed, and the folder of its report templates there.
+        /// </summary>
+        public const string MirageManagementServerFolder = @"C:\Program Files\Ralsalia\Mirage Management Server";
+        public const string ReportTemplatesFolder = MirageManagementServerFolder + @"\ReportTemplates";
+
+        /// <summary>
         /// The server's first policy: policy ids start at 1 and a new policy is version 1.0, and
         /// the server's post-install adds the default CVD policy first (the POC booster reads it
         /// as 1, 1.0 too).
