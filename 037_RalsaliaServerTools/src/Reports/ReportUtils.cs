@@ -8,6 +8,8 @@ namespace Ralsalia.Server.Tools.Reports
 {
     public static class ReportUtils
     {
+        public const long OneGb = 1024L * 1024 * 1024;
+
         private static readonly List<string> LargeFileIncludeList = new List<string> { ".pst" /*Outlook data file*/, ".ost"/*Outlook offline cache*/, ".nsf"/*Lotus notes mail file*/ };
 
         private static readonly List<string> LargeFileExcludeList = new List<string>
