@@ -33,6 +33,19 @@ namespace Ralsalia.Common
             }
         }
 
+        /// <summary>
+        /// Appends the source stream, from its current position to its end, to the list.
+        /// </summary>
+        public static void CopyContentToByteList(System.Collections.Generic.List<byte> destination, FileSystem.IFileStream source)
+        {
+            var buffer = new byte[65536];
+            int read;
+            while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                destination.AddRange(new System.ArraySegment<byte>(buffer, 0, read));
+            }
+        }
+
         public static ushort ReadWord(byte[] bytes, int index)
         {
             return (ushort)(bytes[index] | bytes[index + 1] << 8);
