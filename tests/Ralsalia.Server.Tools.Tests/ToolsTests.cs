@@ -418,5 +418,15 @@ namespace Ralsalia.Server.Tools.Tests
                 Assert.Equal("report1,Csv", File.ReadAllText(Directory.GetFiles(folder).Single()));
             }
         }
+
+        [Fact]
+        public void SslCheckFailsWhenNoCertificateOfTheSubjectAndIssuerIsInTheMachineStore()
+        {
+            int result = 0;
+            string output = Output(() => result = ToolsEntryPoint.Main(new[] { "SslCheck", "CN=absent-" + Guid.NewGuid().ToString("N"), "CN=nobody" }));
+
+            Assert.Equal(1, result);
+            Assert.Contains("Failed to validate certificate", output);
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using Ralsalia.Server.Common.Logging;
+using Ralsalia.Server.Common.Ssl;
 
 namespace Ralsalia.Server.Tools.Installation
 {
