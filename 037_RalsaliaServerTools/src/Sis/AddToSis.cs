@@ -69,7 +69,7 @@ namespace Ralsalia.Server.Tools.Sis
                     // A single file keeps the path as given, so it is stored in the SIS under that
                     // same path.
                     DirectFileSystem = native_fs;
-                    CopyToSis(new ScanEntry(dir_to_add));
+                    CopyToSis(new ScanEntry(dir_to_add, false, null));
                 }
 
                 // Carriage return ends the progress line that PrintProcessedFiles keeps rewriting.
