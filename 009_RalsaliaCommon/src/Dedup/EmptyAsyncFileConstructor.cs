@@ -20,20 +20,20 @@ namespace Ralsalia.Common.Dedup
             this.fileConstructor = fileConstructor;
         }
 
-        public void AsyncStop(ServerError status, Action<ServerError, bool> callback)
+        public virtual void AsyncStop(ServerError status, Action<ServerError, bool> callback)
         {
             callback(status, fileConstructor.Stop(status));
         }
 
-        public void IncrementFilesToBeWrittenCount()
+        public virtual void IncrementFilesToBeWrittenCount()
         {
         }
 
-        public void NotifyFileWasWritten(ServerError status)
+        public virtual void NotifyFileWasWritten(ServerError status)
         {
         }
 
-        public void Flush()
+        public virtual void Flush()
         {
         }
 
@@ -112,7 +112,7 @@ namespace Ralsalia.Common.Dedup
             return fileConstructor.HasArrived(properties);
         }
 
-        public bool Stop(ServerError status)
+        public virtual bool Stop(ServerError status)
         {
             return fileConstructor.Stop(status);
         }

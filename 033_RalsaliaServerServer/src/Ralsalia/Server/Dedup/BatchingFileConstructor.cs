@@ -17,7 +17,7 @@ namespace Ralsalia.Server.Dedup
     /// inner constructor, on a scheduler thread rather than on the thread that reported the last
     /// write. A write that failed makes the stop report that failure.
     /// </summary>
-    public class BatchingFileConstructor : IAsyncFileConstructor
+    public class BatchingFileConstructor : EmptyAsyncFileConstructor
     {
         private static readonly ILogger logger = LogFactory.GetLogger(typeof(BatchingFileConstructor));
 
@@ -32,13 +32,14 @@ namespace Ralsalia.Server.Dedup
         private Action<ServerError, bool> stopCallback;
 
         public BatchingFileConstructor(IScheduler scheduler, IFileConstructor fileConstructor, IBatchFileSystem batchFileSystem)
+            : base(fileConstructor)
         {
             this.scheduler = scheduler;
             this.fileConstructor = fileConstructor;
             this.batchFileSystem = batchFileSystem;
         }
 
-        public void IncrementFilesToBeWrittenCount()
+        public override void IncrementFilesToBeWrittenCount()
         {
             lock (sync)
             {
@@ -46,7 +47,7 @@ namespace Ralsalia.Server.Dedup
             }
         }
 
-        public void NotifyFileWasWritten(ServerError status)
+        public override void NotifyFileWasWritten(ServerError status)
         {
             bool finishStop;
             lock (sync)
@@ -64,12 +65,12 @@ namespace Ralsalia.Server.Dedup
             }
         }
 
-        public void Flush()
+        public override void Flush()
         {
             batchFileSystem.Flush();
         }
 
-        public void AsyncStop(ServerError status, Action<ServerError, bool> callback)
+        public override void AsyncStop(ServerError status, Action<ServerError, bool> callback)
         {
             bool finishStop;
             lock (sync)
@@ -88,7 +89,7 @@ namespace Ralsalia.Server.Dedup
             }
         }
 
-        public bool Stop(ServerError status)
+        public override bool Stop(ServerError status)
         {
             Flush();
             return fileConstructor.Stop(status);
@@ -137,91 +138,6 @@ namespace Ralsalia.Server.Dedup
                 success = false;
             }
             callback(status, success);
-        }
-
-        public void MarkDataNotNeeded(FileProperties properties)
-        {
-            fileConstructor.MarkDataNotNeeded(properties);
-        }
-
-        public void MarkMetaNotNeeded(FileProperties properties)
-        {
-            fileConstructor.MarkMetaNotNeeded(properties);
-        }
-
-        public void SkipData(FileProperties properties, int ioErrorCode)
-        {
-            fileConstructor.SkipData(properties, ioErrorCode);
-        }
-
-        public bool IsDataNeeded(FileProperties properties)
-        {
-            return fileConstructor.IsDataNeeded(properties);
-        }
-
-        public bool IsMetaNeeded(FileProperties properties)
-        {
-            return fileConstructor.IsMetaNeeded(properties);
-        }
-
-        public bool IsVirtualFile(FileProperties properties)
-        {
-            return fileConstructor.IsVirtualFile(properties);
-        }
-
-        public void HandleDataPartArrived(FileProperties properties)
-        {
-            fileConstructor.HandleDataPartArrived(properties);
-        }
-
-        public void HandleMetaPartArrived(FileProperties properties, bool isDir, MetaData metaData)
-        {
-            fileConstructor.HandleMetaPartArrived(properties, isDir, metaData);
-        }
-
-        public void HandleDataPartArrivedAndSkip(FileProperties properties, int ioErrorCode)
-        {
-            fileConstructor.HandleDataPartArrivedAndSkip(properties, ioErrorCode);
-        }
-
-        public MetaData MarkMetaPartArrivedBeforeDataSet(FileProperties properties)
-        {
-            return fileConstructor.MarkMetaPartArrivedBeforeDataSet(properties);
-        }
-
-        public void MarkDataPartValidated(FileProperties properties)
-        {
-            fileConstructor.MarkDataPartValidated(properties);
-        }
-
-        public void MarkMetaPartValidated(FileProperties properties)
-        {
-            fileConstructor.MarkMetaPartValidated(properties);
-        }
-
-        public bool IsDataValidated(FileProperties properties)
-        {
-            return fileConstructor.IsDataValidated(properties);
-        }
-
-        public bool IsMetaValidated(FileProperties properties)
-        {
-            return fileConstructor.IsMetaValidated(properties);
-        }
-
-        public bool HasArrived(FileProperties properties)
-        {
-            return fileConstructor.HasArrived(properties);
-        }
-
-        public IList<string> PopDuplicationList(Signature sourceSignature, SignatureMismatchType signatureMismatchType)
-        {
-            return fileConstructor.PopDuplicationList(sourceSignature, signatureMismatchType);
-        }
-
-        public Dictionary<string, UploadPartiallySucceededInfo> PopSkippedList()
-        {
-            return fileConstructor.PopSkippedList();
         }
     }
 }
