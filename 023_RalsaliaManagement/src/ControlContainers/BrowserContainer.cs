@@ -1,35 +1,15 @@
-using System.Windows.Forms;
-using System.Windows.Forms.Integration;
 using Management.ClientCommon;
-using Management.ClientCommon.Controls;
 
 namespace Ralsalia.Management.ControlContainers
 {
     /// <summary>
     /// Hosts the WPF browser control of the getting-started page in the console's result pane, filling it.
     /// </summary>
-    public class BrowserContainer : UserControl, IViewContainer
+    public class BrowserContainer : ElementHostContainer
     {
-        private readonly IBrowserControl control;
-        private ElementHost elementHost;
-
         public BrowserContainer()
+            : base(ClientEnvironment.FormFactory.CreateBrowserControl())
         {
-            control = ClientEnvironment.FormFactory.CreateBrowserControl();
-            elementHost = new ElementHost { Dock = DockStyle.Fill, Child = (System.Windows.UIElement)control };
-            Controls.Add(elementHost);
-            Dock = DockStyle.Fill;
-        }
-
-        public global::Management.ClientCommon.IContainerControl ContainerControl
-        {
-            get { return control; }
-        }
-
-        public void Close()
-        {
-            elementHost.Dispose();
-            elementHost = null;
         }
     }
 }

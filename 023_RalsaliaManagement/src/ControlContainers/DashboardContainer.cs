@@ -1,35 +1,13 @@
-using System.Windows.Forms;
-using System.Windows.Forms.Integration;
-using Management.ClientCommon;
-using Management.ClientCommon.Controls;
-
 namespace Ralsalia.Management.ControlContainers
 {
     /// <summary>
     /// Hosts the WPF dashboard in the console's result pane, filling it.
     /// </summary>
-    public class DashboardContainer : UserControl, IViewContainer
+    public class DashboardContainer : ElementHostContainer
     {
-        private readonly IDashboardControl control;
-        private ElementHost elementHost;
-
         public DashboardContainer()
+            : base(new global::Management.Dashboard.DashBoard())
         {
-            control = new global::Management.Dashboard.DashBoard();
-            elementHost = new ElementHost { Dock = DockStyle.Fill, Child = (System.Windows.UIElement)control };
-            Controls.Add(elementHost);
-            Dock = DockStyle.Fill;
-        }
-
-        public global::Management.ClientCommon.IContainerControl ContainerControl
-        {
-            get { return control; }
-        }
-
-        public void Close()
-        {
-            elementHost.Dispose();
-            elementHost = null;
         }
     }
 }
