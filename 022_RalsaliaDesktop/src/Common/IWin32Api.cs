@@ -327,7 +327,8 @@ namespace Ralsalia.Desktop.Common
 		bool DecryptFile(string path);
 
 		/// <summary>
-		/// Returns the number of bytes read, with zero meaning failure.
+		/// Returns the call's last error, zero when the variable was read; bytesCount is the number
+		/// of bytes read, zero on failure.
 		/// </summary>
 		int GetFirmwareEnvironmentVariable(string name, Guid guid, [System.Runtime.InteropServices.Out] byte[] buffer, out UInt32 bytesCount);
 
