@@ -35,6 +35,8 @@ namespace Ralsalia.Desktop.Common.Tests
         public string SystemDir = @"C:\Windows\system32";
         public readonly List<ProcessStartInfo> Started = new List<ProcessStartInfo>();
         public bool ProcessesFail;
+        public IWin32Api Win32Api;
+        public int LastWin32Error;
 
         private class NoThrottle : IThrottler
         {
@@ -78,7 +80,9 @@ namespace Ralsalia.Desktop.Common.Tests
         public override IQuitEvent GetQuitEvent() { return Quit; }
         public override bool RunTillQuit(Action action, TimeSpan timeout, out Exception innerException) { return Quit.RunTillQuit(action, timeout, out innerException); }
         public override void MalfunctionExit(string reason) { Malfunctions.Add(reason); }
-        public override int GetLastWin32Error() { return 0; }
+        public override int GetLastWin32Error() { return LastWin32Error; }
+        public override IWin32Api GetWin32Api() { return Win32Api; }
+        public override IWin32FileSystem GetWin32FileSystem() { return new Win32FileSystem(); }
         public override void MonitorEnter(object obj) { Monitor.Enter(obj); }
         public override void MonitorExit(object obj) { Monitor.Exit(obj); }
         public override bool MonitorWait(object obj, int msecs) { return Monitor.Wait(obj, msecs); }
