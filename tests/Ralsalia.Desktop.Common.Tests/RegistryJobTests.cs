@@ -35,8 +35,8 @@ namespace Ralsalia.Desktop.Common.Tests
         public void ProgramsAreCollectedFromEveryKeyAndMergedByNameAndVersion()
         {
             world.Hklm.Add(Software + @"\Microsoft\Windows\CurrentVersion\Installer\UpgradeCodes\UPGRADE1")
-                .With(NativeRegistryValue.FromString("AB12", ""));
-            Program(@"\Microsoft\Windows\CurrentVersion\Uninstall\{AB-12}", "Editor", "2.0")
+                .With(NativeRegistryValue.FromString("87654321BA09FEDC2143658709BADCFE", ""));
+            Program(@"\Microsoft\Windows\CurrentVersion\Uninstall\{12345678-90AB-CDEF-1234-567890ABCDEF}", "Editor", "2.0")
                 .With(NativeRegistryValue.FromDword("SystemComponent", 1));
             Program(@"\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\Editor32", "editor", "2.0");
             Program(@"\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\Nameless", null, null);
@@ -47,7 +47,7 @@ namespace Ralsalia.Desktop.Common.Tests
 
             Assert.Equal(2, programs.Length);
             var editor = programs[0];
-            Assert.Equal("AB12", editor.ProductId);
+            Assert.Equal("87654321BA09FEDC2143658709BADCFE", editor.ProductId);
             Assert.Equal("UPGRADE1", editor.UpgradeCode);
             Assert.True(editor.IsWow6432);
             Assert.Equal(0, editor.SystemComponent);

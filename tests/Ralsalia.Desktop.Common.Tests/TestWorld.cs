@@ -86,7 +86,7 @@ namespace Ralsalia.Desktop.Common.Tests
 
         public override INativeKey OpenNativeKey(IntPtr key, string path, Win32Defs.RegSAM desiredAccess) { return Hklm.Find(path); }
         public override IUpgradeCodeMap CreateUpgradeCodeMap(string softwareKeyPath) { return new UpgradeCodeMap(softwareKeyPath); }
-        public override string TransformUninstallId(string subKeyName) { return subKeyName.Trim('{', '}').Replace("-", ""); }
+        public override string TransformUninstallId(string subKeyName) { return ProductIdTransformer.TransformUninstallId(subKeyName); }
         public override AddRemoveProgram CollectAddRemoveProgram(INativeKey key) { return AddRemoveProgramMiner.CollectAddRemoveProgram(key); }
 
         public override string CurrentActiveDirectoryComputerName() { return Computer; }

@@ -10,17 +10,11 @@ namespace Ralsalia.Server.Common.Tests
 {
     public class OsManipulationTests
     {
-        private static DeviceRow WithOs(long id, OSVersion os)
-        {
-            var row = Device(id, "d" + id);
-            row.osVersion = (int)os;
-            return row;
-        }
-
         [Fact]
         public void ProfileOsFilterReachesADeviceAboutToGetABaseImageOfThatOs()
         {
-            using (var session = QueryTestDatabase.Open(WithOs(1, OSVersion.Win7x64), WithOs(2, OSVersion.Win10x64), WithOs(3, OSVersion.Win7)))
+            using (var session = QueryTestDatabase.Open(Device("a", os: (int)OSVersion.Win7x64), Device("b", os: (int)OSVersion.Win10x64),
+                Device("c", os: (int)OSVersion.Win7)))
             {
                 var profileFilter = Expression(FilterExpressions.And(),
                     Where(ElementProperties.CONTAINER_OS_VERSION, QueryFilterOperator.Eq, (int)OSVersion.Win10x64));

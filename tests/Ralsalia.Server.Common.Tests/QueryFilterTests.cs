@@ -11,11 +11,11 @@ namespace Ralsalia.Server.Common.Tests
 {
     public class QueryFilterTests
     {
-        internal static DeviceRow Device(long id, string name, int state = 0, long attributes = 0, bool proxy = false,
-            bool pause = false, int major = 1, int minor = 0)
+        internal static Container Device(string name, ContainerMode state = ContainerMode.Resumed, ContainerState attributes = ContainerState.Connected,
+            bool proxy = false, bool pause = false, int os = 0, long bytes = 0)
         {
-            return new DeviceRow { id = id, machineName = name, state = state, attributes = attributes, proxy = proxy,
-                proxyPause = pause, majorVersion = major, minorVersion = minor };
+            return new Container { MachineName = name, State = state, Attributes = attributes, Proxy = proxy, ProxyPause = pause,
+                OSVersion = os, UploadTotalByteCount = bytes };
         }
 
         internal static FilterExpression Expression(FilterExpression expression, params object[] parts)
@@ -37,27 +37,27 @@ namespace Ralsalia.Server.Common.Tests
 
         internal static long[] Ids(ISession session, FilterExpression filter)
         {
-            ICriteria criteria = session.CreateCriteria<DeviceRow>();
+            ICriteria criteria = session.CreateCriteria<Container>();
             QueryFilterManager.Instance.ApplyFilters(session, criteria, filter);
-            return criteria.List<DeviceRow>().Select(r => r.id).OrderBy(i => i).ToArray();
+            return criteria.List<Container>().Select(r => r.ContainerId.Id).OrderBy(i => i).ToArray();
         }
 
         [Fact]
         public void FilteredSortedPageHoldsTheMatchingRowsInColumnOrder()
         {
-            using (var session = QueryTestDatabase.Open(Device(1, "lab-a"), Device(2, "office"), Device(3, "lab-c"),
-                Device(4, "lab-b"), Device(5, "lab-d")))
+            using (var session = QueryTestDatabase.Open(Device("lab-a"), Device("office"), Device("lab-c"),
+                Device("lab-b"), Device("lab-d")))
             {
-                ICriteria criteria = session.CreateCriteria<DeviceRow>();
+                ICriteria criteria = session.CreateCriteria<Container>();
                 var manager = QueryFilterManager.Instance;
                 manager.ApplyFilters(session, criteria, Expression(FilterExpressions.And(),
                     Where(ElementProperties.CONTAINER_MACHINE_NAME, QueryFilterOperator.Begins, "lab"),
                     Where(ElementProperties.CONTAINER_ID, QueryFilterOperator.Neq, 5L)));
 
                 var sort = new SortDescription(ElementProperties.CONTAINER_MACHINE_NAME, ElementsOrder.DESCENDING);
-                IQueryPage<DeviceRow> page = manager.GetNextPage<DeviceRow>(session, criteria, sort, 2, 2);
+                IQueryPage<Container> page = manager.GetNextPage<Container>(session, criteria, sort, 2, 2);
 
-                Assert.Equal(new long[] { 1 }, page.Elements.Select(r => r.id).ToArray());
+                Assert.Equal(new long[] { 1 }, page.Elements.Select(r => r.ContainerId.Id).ToArray());
                 Assert.Equal(3, page.TotalElements);
                 Assert.Equal(2, page.PageCount);
                 Assert.Equal(2, page.PageIndex);
@@ -68,14 +68,14 @@ namespace Ralsalia.Server.Common.Tests
         [Fact]
         public void PageIndexOutsideThePagesGivesTheNearestPage()
         {
-            using (var session = QueryTestDatabase.Open(Device(1, "a"), Device(2, "b"), Device(3, "c")))
+            using (var session = QueryTestDatabase.Open(Device("a"), Device("b"), Device("c")))
             {
                 var sort = new SortDescription(ElementProperties.CONTAINER_ID, ElementsOrder.ASCENDING);
-                var last = QueryFilterManager.Instance.GetNextPage<DeviceRow>(session, session.CreateCriteria<DeviceRow>(), sort, int.MaxValue, 2);
-                var first = QueryFilterManager.Instance.GetNextPage<DeviceRow>(session, session.CreateCriteria<DeviceRow>(), sort, 0, 2);
+                var last = QueryFilterManager.Instance.GetNextPage<Container>(session, session.CreateCriteria<Container>(), sort, int.MaxValue, 2);
+                var first = QueryFilterManager.Instance.GetNextPage<Container>(session, session.CreateCriteria<Container>(), sort, 0, 2);
 
                 Assert.Equal(2, last.PageIndex);
-                Assert.Equal(new long[] { 3 }, last.Elements.Select(r => r.id).ToArray());
+                Assert.Equal(new long[] { 3 }, last.Elements.Select(r => r.ContainerId.Id).ToArray());
                 Assert.Equal(1, first.PageIndex);
                 Assert.True(first.NextPageAvailable);
             }
@@ -84,20 +84,20 @@ namespace Ralsalia.Server.Common.Tests
         [Fact]
         public void PageOfAnIdIsThePageThatHoldsIt()
         {
-            using (var session = QueryTestDatabase.Open(Device(1, "e"), Device(2, "d"), Device(3, "c"), Device(4, "b"), Device(5, "a")))
+            using (var session = QueryTestDatabase.Open(Device("e"), Device("d"), Device("c"), Device("b"), Device("a")))
             {
                 var sort = new SortDescription(ElementProperties.CONTAINER_MACHINE_NAME, ElementsOrder.ASCENDING);
-                var page = QueryFilterManager.Instance.GetPageOf<DeviceRow>(session, session.CreateCriteria<DeviceRow>(), sort, 2L, 2);
+                var page = QueryFilterManager.Instance.GetPageOf<Container>(session, session.CreateCriteria<Container>(), sort, 2L, 2);
 
                 Assert.Equal(2, page.PageIndex);
-                Assert.Equal(new long[] { 3, 2 }, page.Elements.Select(r => r.id).ToArray());
+                Assert.Equal(new long[] { 3, 2 }, page.Elements.Select(r => r.ContainerId.Id).ToArray());
             }
         }
 
         [Fact]
         public void NestedExpressionsJoinByTheirOwnOperatorAndNorNegates()
         {
-            using (var session = QueryTestDatabase.Open(Device(1, "a"), Device(2, "b"), Device(3, "c"), Device(4, "d")))
+            using (var session = QueryTestDatabase.Open(Device("a"), Device("b"), Device("c"), Device("d")))
             {
                 var either = Expression(new FilterOrExpression(),
                     Where(ElementProperties.CONTAINER_ID, QueryFilterOperator.Lt, 2L),
@@ -121,7 +121,7 @@ namespace Ralsalia.Server.Common.Tests
         [Fact]
         public void SubstringSearchTakesWildcardsLiterally()
         {
-            using (var session = QueryTestDatabase.Open(Device(1, "a_b"), Device(2, "axb"), Device(3, "50%"), Device(4, "500")))
+            using (var session = QueryTestDatabase.Open(Device("a_b"), Device("axb"), Device("50%"), Device("500")))
             {
                 Assert.Equal(new long[] { 1 }, Ids(session, Expression(FilterExpressions.And(),
                     Where(ElementProperties.CONTAINER_MACHINE_NAME, QueryFilterOperator.Contains, "_"))));
@@ -134,7 +134,8 @@ namespace Ralsalia.Server.Common.Tests
         public void SizeInMegabytesMatchesTheBytesWithinHalfAMegabyte()
         {
             const long mb = 1024 * 1024;
-            using (var session = QueryTestDatabase.Open(Sized(1, 15 * mb), Sized(2, 15 * mb + mb / 4), Sized(3, 16 * mb), Sized(4, 14 * mb)))
+            using (var session = QueryTestDatabase.Open(Device("a", bytes: 15 * mb), Device("b", bytes: 15 * mb + mb / 4),
+                Device("c", bytes: 16 * mb), Device("d", bytes: 14 * mb)))
             {
                 Assert.Equal(new long[] { 1, 2 }, Ids(session, Expression(FilterExpressions.And(),
                     Where(ElementProperties.CONTAINER_UPLOAD_TOTAL_BYTE_COUNT, QueryFilterOperator.Eq, 15.2f))));
@@ -143,22 +144,25 @@ namespace Ralsalia.Server.Common.Tests
             }
         }
 
-        private static DeviceRow Sized(long id, long bytes)
+        private static BaseImage Image(int major, int minor)
         {
-            var row = Device(id, "s" + id);
-            row.uploadTotalByteCount = bytes;
-            return row;
+            return new BaseImage { BIID = 7, MajorVersion = major, MinorVersion = minor };
         }
 
         [Fact]
         public void VersionsCompareByMajorThenMinor()
         {
-            using (var session = QueryTestDatabase.Open(Device(1, "a", major: 2, minor: 0), Device(2, "b", major: 1, minor: 10),
-                Device(3, "c", major: 1, minor: 5), Device(4, "d", major: 1, minor: 9)))
+            using (var session = QueryTestDatabase.Open(Image(2, 0), Image(1, 10), Image(1, 5), Image(1, 9)))
             {
-                Assert.Equal(new long[] { 1, 2 }, Ids(session, Expression(FilterExpressions.And(),
+                Func<FilterExpression, int[]> ids = filter =>
+                {
+                    ICriteria criteria = session.CreateCriteria<BaseImage>();
+                    QueryFilterManager.Instance.ApplyFilters(session, criteria, filter);
+                    return criteria.List<BaseImage>().Select(r => r.ID).OrderBy(i => i).ToArray();
+                };
+                Assert.Equal(new[] { 1, 2 }, ids(Expression(FilterExpressions.And(),
                     Where(ElementProperties.BASE_IMAGE_VERSION, QueryFilterOperator.Gt, new ImageVersion(1, 9)))));
-                Assert.Equal(new long[] { 1, 2, 3 }, Ids(session, Expression(FilterExpressions.And(),
+                Assert.Equal(new[] { 1, 2, 3 }, ids(Expression(FilterExpressions.And(),
                     Where(ElementProperties.BASE_IMAGE_VERSION, QueryFilterOperator.Neq, new ImageVersion(1, 9)))));
             }
         }
@@ -166,8 +170,8 @@ namespace Ralsalia.Server.Common.Tests
         [Fact]
         public void ConnectionStateAndProxyStateMapOntoTheirTwoStoredFields()
         {
-            using (var session = QueryTestDatabase.Open(Device(1, "a", state: 2, attributes: 1), Device(2, "b", state: 2, attributes: 0),
-                Device(3, "c", state: 0, attributes: 1, proxy: true), Device(4, "d", state: 0, proxy: true, pause: true)))
+            using (var session = QueryTestDatabase.Open(Device("a", (ContainerMode)2, ContainerState.Disconnected), Device("b", (ContainerMode)2),
+                Device("c", attributes: ContainerState.Disconnected, proxy: true), Device("d", proxy: true, pause: true)))
             {
                 Assert.Equal(new long[] { 1 }, Ids(session, Expression(FilterExpressions.And(),
                     Where(ElementProperties.CONTAINER_CONNECTION_STATE, QueryFilterOperator.Eq, ContainerCompositeState.Connected))));
@@ -183,13 +187,13 @@ namespace Ralsalia.Server.Common.Tests
         [Fact]
         public void ProjectedQueryCountsPerGroupSortedByTheCount()
         {
-            using (var session = QueryTestDatabase.Open(Device(1, "a", major: 1), Device(2, "b", major: 3), Device(3, "c", major: 2),
-                Device(4, "d", major: 2)))
+            using (var session = QueryTestDatabase.Open(Device("a", os: 1), Device("b", os: 3), Device("c", os: 2),
+                Device("d", os: 2)))
             {
-                var byMajor = new ProjectionDescription { Field = ElementProperties.BASE_IMAGE_VERSION, Projection = ProjectionProperties.GROUP_PROJECTION, Directive = ProjectionDirective.GroupByField };
+                var byOs = new ProjectionDescription { Field = ElementProperties.CONTAINER_OS_VERSION, Projection = ProjectionProperties.GROUP_PROJECTION, Directive = ProjectionDirective.GroupByField };
                 var count = new ProjectionDescription { Field = ElementProperties.CONTAINER_ID, Projection = ProjectionProperties.COUNT_PROJECTION, Directive = ProjectionDirective.Function };
-                var projections = new ProjectionExpression(new[] { byMajor, count });
-                ICriteria criteria = session.CreateCriteria<DeviceRow>();
+                var projections = new ProjectionExpression(new[] { byOs, count });
+                ICriteria criteria = session.CreateCriteria<Container>();
                 var manager = new ProjectedQueryFilterManager();
                 manager.ApplyFilters(session, criteria, Expression(FilterExpressions.And(),
                     Where(ElementProperties.CONTAINER_ID, QueryFilterOperator.Gt, 1L)));

@@ -2,28 +2,11 @@ using NHibernate;
 using NHibernate.Cfg;
 using NHibernate.Dialect;
 using NHibernate.Driver;
-using NHibernate.Mapping.ByCode;
 using NHibernate.Tool.hbm2ddl;
+using Ralsalia.Server.Common.Database;
 
 namespace Ralsalia.Server.Common.Tests
 {
-    /// <summary>
-    /// A table row with the property names the device (container) query filters search in.
-    /// </summary>
-    public class DeviceRow
-    {
-        public virtual long id { get; set; }
-        public virtual string machineName { get; set; }
-        public virtual int state { get; set; }
-        public virtual long attributes { get; set; }
-        public virtual bool proxy { get; set; }
-        public virtual bool proxyPause { get; set; }
-        public virtual int majorVersion { get; set; }
-        public virtual int minorVersion { get; set; }
-        public virtual int osVersion { get; set; }
-        public virtual long uploadTotalByteCount { get; set; }
-    }
-
     /// <summary>
     /// Mono's own SQLite provider, loaded by name as NHibernate loads its drivers.
     /// </summary>
@@ -42,7 +25,8 @@ namespace Ralsalia.Server.Common.Tests
     }
 
     /// <summary>
-    /// An in-memory SQLite session holding the given device rows.
+    /// An in-memory SQLite session over the mappings the server ships, holding the given rows
+    /// (their native ids count from 1 in the order given).
     /// </summary>
     public static class QueryTestDatabase
     {
@@ -50,7 +34,7 @@ namespace Ralsalia.Server.Common.Tests
         private static ISessionFactory factory;
         private static Configuration configuration;
 
-        public static ISession Open(params DeviceRow[] rows)
+        public static ISession Open(params object[] rows)
         {
             lock (initLock)
             {
@@ -80,21 +64,7 @@ namespace Ralsalia.Server.Common.Tests
                 db.ConnectionString = "Data Source=:memory:";
                 db.ConnectionReleaseMode = ConnectionReleaseMode.OnClose;
             });
-            var mapper = new ModelMapper();
-            mapper.Class<DeviceRow>(c =>
-            {
-                c.Id(r => r.id, m => m.Generator(Generators.Assigned));
-                c.Property(r => r.machineName);
-                c.Property(r => r.state);
-                c.Property(r => r.attributes);
-                c.Property(r => r.proxy);
-                c.Property(r => r.proxyPause);
-                c.Property(r => r.majorVersion);
-                c.Property(r => r.minorVersion);
-                c.Property(r => r.osVersion);
-                c.Property(r => r.uploadTotalByteCount);
-            });
-            configuration.AddMapping(mapper.CompileMappingForAllExplicitlyAddedEntities());
+            configuration.AddAssembly(typeof(ServerStorage).Assembly);
             factory = configuration.BuildSessionFactory();
         }
     }
