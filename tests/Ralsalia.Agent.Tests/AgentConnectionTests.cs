@@ -13,36 +13,47 @@ using Xunit;
 namespace Ralsalia.Agent.Tests
 {
     /// <summary>
-    /// The agent as the desktop service drives it, connected through a connector that hands it a
-    /// server channel at once; the test answers for the server.
+    /// The agent as the desktop service drives it, in its real environment over a disk folder,
+    /// connected through a connector that hands it a server channel at once; the test answers for
+    /// the server.
     /// </summary>
     [Collection("ConfigEnvironment")]
     public class AgentConnectionTests : IDisposable
     {
+        /// <summary>
+        /// The desktop's agent environment with the network connector alone standing in.
+        /// </summary>
+        private class LoopbackAgentEnvironment : RealAgentEnvironment
+        {
+            private readonly IConnector connector;
+
+            public LoopbackAgentEnvironment(DiskFileSystem disk, IConnector connector)
+                : base(disk, null, null, new AgentNetEnvironment(disk), null, new Stub<IEventReporter>().Object, disk.Full(""))
+            {
+                this.connector = connector;
+            }
+
+            public override IConnector CreateNetworkConnector(string host)
+            {
+                return connector;
+            }
+        }
+
         private readonly DiskFileSystem disk = new DiskFileSystem();
-        private readonly Stub<IAgentEnvironment> environment = new Stub<IAgentEnvironment>();
         private readonly Stub<IRemoteServerChannel> server = new Stub<IRemoteServerChannel>();
         private readonly Agent agent;
         private StateType? stateWhileConnecting;
 
         public AgentConnectionTests()
         {
+            server.Answer("get_RateLimiter", args => new DummyLinkRateLimiter());
             var connector = new Stub<IConnector>().Answer("Connect", args =>
             {
                 stateWhileConnecting = StateOf(agent);
                 ((OnAgentConnection)args[2])(server.Object, new IPEndPoint(IPAddress.Loopback, 4000), false);
                 return null;
             });
-            var net = new AgentNetEnvironment(disk);
-            environment.Answer("get_NetEnvironment", args => net)
-                       .Answer("get_PeerCacheAgentManager", args => new EmptyPeerCacheAgent())
-                       .Answer("get_BranchReflector", args => new EmptyBranchReflector())
-                       .Answer("get_PeerCacheUtils", args => new PeerCacheUtils())
-                       .Answer("get_NetShaper", args => new Stub<INetShaper>().Object)
-                       .Answer("get_EventReporter", args => new Stub<IEventReporter>().Object)
-                       .Answer("CreateBranchReflectorSubtransactionKeeper", args => new Stub<IBranchReflectorSubtransactionKeeper>().Object)
-                       .Answer("CreateNetworkConnector", args => connector.Object);
-            agent = new Agent(new Stub<IPersistentConfigEnvironmentProvider>().Object, environment.Object);
+            agent = new Agent(new Stub<IPersistentConfigEnvironmentProvider>().Object, new LoopbackAgentEnvironment(disk, connector.Object));
         }
 
         public void Dispose()
