@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Manifest;
@@ -12,9 +13,9 @@ namespace Ralsalia.Desktop.Service.Core.Tests
 {
     /// <summary>
     /// A world whose manifest operations run in memory, as the service's world runs them on
-    /// files, and whose sieve keeps everything but files named "skip.*".
+    /// files; its sieves are the desktop utilities' own.
     /// </summary>
-    public class MoldWorld : T
+    public class MoldWorld : Ralsalia.Common.DesktopUtils.Real
     {
         public MoldWorld()
         {
@@ -56,24 +57,6 @@ namespace Ralsalia.Desktop.Service.Core.Tests
         {
             return new ImageMolder(cvd, oldBi, oldLayers, newBi, newLayers, changeSetBi, changeSetLayers, policy);
         }
-
-        public override ISievePredicate CreateSievePredicate(IMacroExpander macroExpander, MachineSieveType sieveType, DesktopPolicy policy)
-        {
-            return new SkipSieve();
-        }
-
-        private class SkipSieve : ISievePredicate
-        {
-            public bool IsFileInSieve(ManifestNode node)
-            {
-                return !node.Name.StartsWith("skip.", StringComparison.OrdinalIgnoreCase);
-            }
-
-            public bool IsFileNotInSieve(ManifestNode node)
-            {
-                return !IsFileInSieve(node);
-            }
-        }
     }
 
     [Collection("World")]
@@ -102,15 +85,29 @@ namespace Ralsalia.Desktop.Service.Core.Tests
             return manifest;
         }
 
+        private static RulesDirectory Rule(string path, string filter, bool recursive)
+        {
+            return new RulesDirectory { path = path, filter = filter, recursive = recursive };
+        }
+
+        /// <summary>
+        /// A policy whose base image download keeps the whole of C but files named "skip.*".
+        /// </summary>
+        private static readonly DesktopPolicy Policy = new DesktopPolicy
+        {
+            UnprotectedArea = new ImageArea { IncludeList = new[] { Rule(@"c:", "*", true) }, ExcludeList = new[] { Rule(@"c:\windows", "skip.*", false) } },
+            BiRules = new BiRules { DoNotDownloadAsImageArea = new ImageArea { IncludeList = new RulesDirectory[0], ExcludeList = new RulesDirectory[0] } }
+        };
+
         private static IImageIngredients Image(int id, ManifestTree manifest)
         {
-            return new ImageIngredients(new ImageIdentifier(id, ImageVersion.ZeroVersion), manifest, null, null, null, null);
+            return new ImageIngredients(new ImageIdentifier(id, ImageVersion.ZeroVersion), manifest, new MacroExpanderLogic(new List<MacroExpansion>()), null, null, null);
         }
 
         private static IImageMolder Mold(ManifestTree cvd, ManifestTree oldBi, ManifestTree newBi)
         {
             IImageMolder molder = T.Self.CreateImageMolder(Image(0, cvd), Image(1, oldBi), new IImageIngredients[0],
-                Image(2, newBi), new IImageIngredients[0], Image(2, newBi), new IImageIngredients[0], null);
+                Image(2, newBi), new IImageIngredients[0], Image(2, newBi), new IImageIngredients[0], Policy);
             molder.Mold();
             return molder;
         }
