@@ -1,22 +1,26 @@
+using Moq;
+using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Service;
 using Xunit;
 
 namespace Ralsalia.Desktop.Service.Core.Tests
 {
     /// <summary>
-    /// A desktop world that holds no container yet (no policy), as the service is before its
-    /// first policy arrives.
+    /// A desktop world that holds the given container: null before the first policy arrives.
     /// </summary>
-    public class NoContainerWorld : T
+    public class ContainerWorld : T
     {
-        public NoContainerWorld()
+        private readonly IContainer container;
+
+        public ContainerWorld(IContainer container)
         {
+            this.container = container;
             SetWorld(this);
         }
 
         public override IContainer UnsafeGetContainer()
         {
-            return null;
+            return container;
         }
     }
 
@@ -24,13 +28,20 @@ namespace Ralsalia.Desktop.Service.Core.Tests
     public class ConfigurationTests
     {
         [Fact]
-        public void WithoutAPolicyTheServiceReadsItsOwnConfigFile()
+        public void ThePolicysSettingWinsOverTheServicesOwnConfigFileAndIsFoundIgnoringCase()
         {
-            new NoContainerWorld();
+            var policy = new DesktopPolicy { Configuration = new DesktopPolicyConfiguration
+            {
+                Config = new[] { new ConfigurationType { Name = "SERVERPORT", Value = "9000" } }
+            } };
+            new ContainerWorld(Mock.Of<IContainer>(c => c.Policy == policy));
             var configuration = new Configuration();
 
-            Assert.Equal(8000, configuration.GetConfigInt("serverPort"));
+            Assert.Equal(9000, configuration.GetConfigInt("serverPort"));
             Assert.Null(configuration.GetConfigString("noSuchKey"));
+
+            new ContainerWorld(null);
+            Assert.Equal(8000, configuration.GetConfigInt("serverPort"));
         }
     }
 }

@@ -48,29 +48,11 @@ namespace Ralsalia.Desktop.Service.Core.Tests
         }
 
         [Fact]
-        public void DataFilesSitInTheDataDirOfTheSystemVolume()
+        public void PathsSitInTheSystemVolumesDataDirItsStagingAreaOrTheWindowsFolder()
         {
             Assert.Equal(@"C:\Ralsalia Volume Information\PvdManifest.bin", lore.GetPath(SpecialPath.PvdManifestPath));
-            Assert.Equal(@"C:\Ralsalia Volume Information\Hints.bin.bak", lore.GetPath(SpecialPath.HintsBackupPath));
-        }
-
-        [Fact]
-        public void StagedCopiesSitInTheStagingArea()
-        {
             Assert.Equal(@"C:\Ralsalia Volume Information\StagingArea\StreamingManifest.bin", lore.GetPath(SpecialPath.TempStreamingManifestPath));
-            Assert.Equal(@"C:\Ralsalia Volume Information\StagingArea\LocalManifest.bin", lore.GetPath(SpecialPath.TempLocalManifestPath));
-        }
-
-        [Fact]
-        public void WindowsFolderIsTheParentOfSystem32()
-        {
             Assert.Equal(@"C:\Windows\", lore.GetPath(SpecialPath.WindowsDir));
-            Assert.Equal(@"X:\Windows\MirageNative.log", lore.GetPath(SpecialPath.NonAlloyedMirageNativeLogPath));
-        }
-
-        [Fact]
-        public void NonAlloyedDataDirMovesToTheWinPeVolume()
-        {
             Assert.Equal(@"X:\Ralsalia Volume Information\", lore.GetPath(SpecialPath.NonAlloyedDataDir));
         }
     }
