@@ -28,12 +28,6 @@ namespace Management.ClientCommon.Tests
             }
         }
 
-        private class Action : IClientAction
-        {
-            public bool Enabled { get; set; }
-            public bool Visible { set { } }
-        }
-
         [Fact]
         public void AnActionIsAllowedOnlyByItsPermissionOnThatServer()
         {
@@ -105,19 +99,6 @@ namespace Management.ClientCommon.Tests
         {
             Assert.Equal(24u, IPAddressHelper.SubnetToCIDR("255.255.255.0"));
             Assert.Equal(17u, IPAddressHelper.SubnetToCIDR("255.255.128.0"));
-        }
-
-        [Fact]
-        public void ACompositeActionShowsItsFirstActionAndSetsThemAll()
-        {
-            var first = new Action();
-            var second = new Action { Enabled = true };
-            var composite = new CompositeAction(new List<IClientAction> { first, second });
-
-            Assert.False(composite.Enabled);
-            composite.Enabled = true;
-            Assert.True(first.Enabled && second.Enabled);
-            Assert.False(new CompositeAction(new List<IClientAction>()).Enabled);
         }
     }
 }

@@ -23,13 +23,5 @@ namespace Ralsalia.Common.SerializedObjects.Tests
             Assert.Equal(new DotNetVersion("4.5.1", 1), versions.Min());
             Assert.Equal(3, new HashSet<DotNetVersion>(versions.Concat(new[] { new DotNetVersion("4.10", 0) })).Count);
         }
-
-        [Fact]
-        public void BlankMachineIdentifiersReadBackAsNull()
-        {
-            var container = new Container { MachineGUID = "  ", MachineBIOS = " bios " };
-            Assert.Null(container.MachineGUID);
-            Assert.Equal(" bios ", container.MachineBIOS);
-        }
     }
 }

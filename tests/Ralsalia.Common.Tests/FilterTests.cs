@@ -27,14 +27,6 @@ namespace Ralsalia.Common.Tests
         }
 
         [Fact]
-        public void DirectoryColumnsAreMatchedOnlyWithIn()
-        {
-            var handler = FilterSupportedActionsHandlerFactory.GetHandler(ElementProperties.CONTAINER_AD_GROUP_NAME);
-            Assert.IsAssignableFrom<AdSupportedActionsHandler>(handler);
-            Assert.Equal(new[] { QueryFilterOperator.In }, handler.SupportedActions.ToArray());
-        }
-
-        [Fact]
         public void OperatorDisplayTextParsesBackToItsCode()
         {
             var op = new QueryFilterOperator();

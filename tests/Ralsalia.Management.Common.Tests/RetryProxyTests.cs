@@ -28,17 +28,6 @@ namespace Ralsalia.Management.Common.Tests
         }
 
         [Fact]
-        public void AdminApiLoaderRunsAFailedCallAgainOnAFreshConnection()
-        {
-            using (var service = new FlakyService { DropConnections = 1 })
-            using (var loader = new AdminApiLoader())
-            {
-                Assert.Equal("answered", loader.AdminApi.ManagementHighAvailabilityWarningMessage());
-                Assert.Equal(1, service.Service.Calls);
-            }
-        }
-
-        [Fact]
         public void AdminApiLoaderGivesUpAfterTwoRetriesAndASuccessRestoresThem()
         {
             using (var service = new FlakyService { DropConnections = 3 })

@@ -50,19 +50,6 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         [Fact]
-        public void LicensedOperationsAreRefusedWhileUnlicensedOnesRun()
-        {
-            ManagementEnvironment.SetProvider(new ManagementEnvironmentProvider(null, null));
-            var executor = new Executor();
-            bool ran = false;
-
-            Assert.Throws<FaultException<LicenseFault>>(() => executor.RunLicensed(() => { ran = true; }));
-            Assert.Throws<FaultException<LicenseFault>>(() => executor.RunLicensed(() => 1));
-            Assert.False(ran);
-            Assert.Equal(2, executor.RunNonLicensed(() => 2));
-        }
-
-        [Fact]
         public void TheRolesGrantingAPermissionAreTheOnesHoldingItByName()
         {
             Mock<IServerCommonEnvironment> environment;

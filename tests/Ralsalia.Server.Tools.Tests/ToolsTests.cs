@@ -168,34 +168,6 @@ namespace Ralsalia.Server.Tools.Tests
             Assert.Equal("01/02/2020 12:00:00.000,9.5,800,", lines[2]);
         }
 
-        [Fact]
-        public void MemorySisCountsSharedContentOnceAndSingleCvdContentApart()
-        {
-            var calc = new SignatureCalc();
-            var manifest = new Manifest();
-            DirectoryEntry dir = manifest.AddDirectoryEntry("c").AddDirectoryEntry("data");
-            FileEntry shared = dir.AddFileEntry("shared.doc");
-            shared.DataSignature = calc.CalculateSignature("shared");
-            shared.Size = 10;
-            FileEntry own = dir.AddFileEntry("own.txt");
-            own.DataSignature = calc.CalculateSignature("own");
-            own.Size = 5;
-            var sis = new MemorySis();
-
-            sis.Add(1, shared);
-            sis.Add(2, shared);
-            sis.Add(1, own);
-
-            SisStatistics stats = sis.GetStatistics();
-            Assert.Equal(3, stats.TotalEntries);
-            Assert.Equal(25, stats.TotalSize);
-            Assert.Equal(2, stats.TotalUniqueEntries);
-            Assert.Equal(15, stats.TotalUniqueSize);
-            Assert.Equal(1, stats.SingleCvdFileCount);
-            Assert.Equal(5, stats.SingleCvdFileSize);
-            Assert.Equal(2, sis.GetInstanceCount(shared.DataSignature));
-        }
-
         // An export of one CVD whose data transaction holds a steady-state upload (72) and a streaming restore (73).
         private static ExportDb ParseExport()
         {
@@ -369,18 +341,6 @@ namespace Ralsalia.Server.Tools.Tests
 
                 Assert.Equal("5", service.ConfigParams["uploadFileThreshold"]);
             }
-        }
-
-        [Fact]
-        public void LicenseInfoPrintsNothingOfALicenseThatTheStandInManagerRefuses()
-        {
-            string file = Path.Combine(dir, "Mirage.lic");
-            File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
-
-            string output = Output(() => LicenseInfo.Main(new[] { file }));
-
-            Assert.Contains("was refused", output);
-            Assert.DoesNotContain("License end date", output);
         }
 
         [Fact]

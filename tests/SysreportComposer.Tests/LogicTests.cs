@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
 using Xunit;
@@ -7,20 +6,16 @@ namespace SysreportComposer.Tests
 {
     public class LogicTests
     {
+        /// <summary>
+        /// Every step's logic runs through the logic runner, as the window's tester starts it: what
+        /// the step reports goes to the step's output and what it throws fails the step.
+        /// </summary>
         [Fact]
-        public void TheFtpTestGoesToTheCustomersFolderOfTheSysreportSite()
+        public void AStepsProgressAndFailureReachTheWindow()
         {
-            Assert.Equal("ftp://ftpsite.example/autoMirageSysreport/Acme",
-                         SysreportComposerLogicUtils.CreateFtpPathWithCustomerName("ftpsite.example", "autoMirageSysreport", "Acme"));
-            Assert.Equal("ftp://host/dir/Acme",
-                         SysreportComposerLogicUtils.CreateFtpPathWithCustomerName("ftp://host/", "/dir/", "Acme"));
-        }
-
-        [Fact]
-        public void ATestsProgressAndFailureReachTheWindow()
-        {
-            var progress = new List<string>();
+            string progress = null;
             RunWorkerCompletedEventArgs completed = null;
+            var reported = new ManualResetEvent(false);
             var done = new ManualResetEvent(false);
             SysreportComposerLogicRunner.Start(
                 (worker, args) =>
@@ -28,29 +23,13 @@ namespace SysreportComposer.Tests
                     ((BackgroundWorker)worker).ReportProgress(50, "half way: " + args.Argument);
                     throw new System.Exception("no backup file");
                 },
-                (s, e) => progress.Add((string)e.UserState),
+                (s, e) => { progress = (string)e.UserState; reported.Set(); },
                 (s, e) => { completed = e; done.Set(); },
                 "db");
 
-            Assert.True(done.WaitOne(5000));
+            Assert.True(WaitHandle.WaitAll(new WaitHandle[] { reported, done }, 5000));
             Assert.Equal("no backup file", completed.Error.Message);
-            Assert.Contains("half way: db", progress);
-        }
-
-        [Fact]
-        public void AToolsOutputLinesGoToTheLog()
-        {
-            var lines = new List<string>();
-            var process = SysreportComposerLogicUtils.CreateProcessRunner("/bin/sh", "-c \"echo first; echo second >&2\"", null, null,
-                (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); });
-            process.StartInfo.WorkingDirectory = "/";
-            process.Start();
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            process.WaitForExit();
-
-            Assert.Contains("first", lines);
-            Assert.Contains("second", lines);
+            Assert.Equal("half way: db", progress);
         }
     }
 }

@@ -65,7 +65,7 @@ namespace Web.Management.MirageApi.Tests
             var handler = new SvcErrorHandler();
 
             Assert.Equal("cvdIds", Detail<InvalidArgument>(handler, new ArgumentException("bad", "cvdIds")).ParameterName);
-            Assert.IsType<NotAuthenticated>(Detail<NotAuthenticated>(handler, new SessionNotAuthenticatedException("no session")));
+            Assert.Equal(new NotAuthenticated().Message, Detail<NotAuthenticated>(handler, new SessionNotAuthenticatedException("no session")).Message);
             Assert.NotEmpty(Detail<RuntimeFault>(handler, new InvalidOperationException()).Message);
 
             Message reported = null;
