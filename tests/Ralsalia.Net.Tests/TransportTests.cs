@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Ralsalia.Common;
 using Ralsalia.Net.DataTransfer;
 using Ralsalia.Net.Throttling;
 using Ralsalia.Net.Transport;
@@ -48,6 +49,62 @@ namespace Ralsalia.Net.Tests
 
                 Assert.True(dispatcher.Called.WaitOne(TimeSpan.FromSeconds(10)));
                 Assert.Equal("5:ping", dispatcher.Text);
+            }
+        }
+
+        [Fact]
+        public void AListenerPairsAClientsControlAndDataSocketsIntoOneChannelThatCarriesItsCalls()
+        {
+            var net = new DefaultNetEnvironment();
+            var dispatcher = new EchoDispatcher();
+            var handlers = new EchoHandlerFactory(dispatcher);
+            var listening = new ManualResetEvent(false);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var endpoint = (IPEndPoint)probe.LocalEndpoint;
+            probe.Stop();
+            using (new Listener(new TcpSocketWrapper(), endpoint, 10, new DefaultProtocolFactory(), handlers, handlers, net,
+                new PublisherCallbackManager(() => listening.Set(), () => { })))
+            {
+                Assert.True(listening.WaitOne(TimeSpan.FromSeconds(10)), "the listener never bound");
+                var negotiated = new CountdownEvent(2);
+                var statuses = new List<ServerError>();
+                ISocket control = new TcpSocketWrapper(endpoint, "localhost");
+                ISocket data = new TcpSocketWrapper(endpoint, "localhost");
+                foreach (var pair in new[] { Tuple.Create(control, ConnectionToken.SocketType.Control), Tuple.Create(data, ConnectionToken.SocketType.Data) })
+                {
+                    pair.Item1.ConnectAsync(endpoint, (connected, status) => net.CreateProtocolNegotiator().InitiateProtocolNegotiation(connected,
+                        (socket, result, token) => { lock (statuses) statuses.Add(result); negotiated.Signal(); },
+                        new ConnectionToken(77, pair.Item2)));
+                }
+                Assert.True(negotiated.Wait(TimeSpan.FromSeconds(10)), "negotiation did not finish");
+                Assert.Equal(new[] { ServerError.Success, ServerError.Success }, statuses);
+
+                using (var channel = new Channel(control, data, new DummyLinkRateLimiter(), new DefaultProtocolFactory(), new ServerThrottledControlSocketWrapper()))
+                {
+                    new EchoProxy { TransportChannel = channel }.Echo(5, "ping");
+
+                    Assert.True(dispatcher.Called.WaitOne(TimeSpan.FromSeconds(10)), "the call never reached the listener's channel");
+                    Assert.Equal("5:ping", dispatcher.Text);
+                    Assert.Equal(1, handlers.Created);
+                }
+            }
+        }
+
+        private sealed class EchoHandlerFactory : IChannelEventHandlerFactory
+        {
+            private readonly EchoDispatcher dispatcher;
+            public int Created;
+
+            public EchoHandlerFactory(EchoDispatcher dispatcher)
+            {
+                this.dispatcher = dispatcher;
+            }
+
+            public IChannelEventHandler GetHandler()
+            {
+                Interlocked.Increment(ref Created);
+                return new RpcChannelEventHandler<IEcho, EchoDispatcher, IEcho, EchoProxy>(dispatcher, new EchoProxy());
             }
         }
 
