@@ -10,24 +10,38 @@ using NHibernate;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.FileSystem;
+using Ralsalia.Common.Dedup;
 using Ralsalia.Common.Manifest;
+using Ralsalia.Common.Signatures;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Time;
 using Ralsalia.Management.Common;
 using Ralsalia.Management.Explorer.CvdExplorer;
 using Ralsalia.Management.Explorer.Sessions;
 using Ralsalia.Server.Common.Database;
+using Ralsalia.Server.Common.Entities;
+using Ralsalia.Server.Common;
+using Ralsalia.Common;
+using Ralsalia.Server.Common.FileSystem;
+using Ralsalia.Server.Common.FileSystem.Flattening;
+using Ralsalia.Server.Common.Management.Server.BackRunner;
+using Ralsalia.Server.Common.MessageQueue;
+using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.Volumes;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
 using Ralsalia.Server.Common.UserProfiles;
 using Xunit;
 
+using ManifestTree = Ralsalia.Common.Manifest.Manifest;
+
 namespace Ralsalia.Management.Explorer.Tests
 {
     /// <summary>
     /// The explorer's calls as the published service makes them: ExplorerApiLogic over the
-    /// environment's validator, session manager, CvdExplorer and path translators, with the
-    /// database and the CVD's file accessor standing in.
+    /// environment the management server builds (RealExplorerEnvironmentProvider over the server's
+    /// common environment), with the database, the volume mounter and the CVD's file system
+    /// standing in; the CVD's manifest is a binary manifest file.
     /// </summary>
     public class ExplorerApiLogicTests : IDisposable
     {
@@ -35,16 +49,18 @@ namespace Ralsalia.Management.Explorer.Tests
         private static readonly User Admin = new User("DOM\\admin", "S-1-5-21-1-2-3-500", true);
         private static readonly User Owner = new User("DOM\\user", UserSid, false);
 
+        private readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        private readonly ManifestTree manifest = new ManifestTree();
         private readonly StandaloneConfigEnvironmentProvider config = new StandaloneConfigEnvironmentProvider();
         private readonly Mock<IManagementStorageOperations> operations = new Mock<IManagementStorageOperations>();
-        private readonly Mock<IAuditEventGenerator> audit = new Mock<IAuditEventGenerator>();
-        private readonly Mock<IExplorerFileAccessor> files = new Mock<IExplorerFileAccessor>();
-        private readonly Mock<IServerRefresher> refresher = new Mock<IServerRefresher>();
+        private readonly Mock<IExplorerTaskObserver> reader = new Mock<IExplorerTaskObserver>();
+        private readonly Mock<IServerCommonEnvironment> environment = new Mock<IServerCommonEnvironment> { DefaultValue = DefaultValue.Mock };
         private readonly Pvd cvd = new Pvd { PvdId = new PvdId(7), Name = "cvd7", Users = new List<CvdUserProfile>() };
         private readonly ExplorerApiLogic logic;
 
         public ExplorerApiLogicTests()
         {
+            Directory.CreateDirectory(dir);
             ConfigEnvironment.SetProvider(config);
             var storage = new Mock<IStorage>();
             storage.Setup(s => s.RunQuery(It.IsAny<Func<ISession, CvdAccessInfo>>(), It.IsAny<IsolationLevel>()))
@@ -54,32 +70,58 @@ namespace Ralsalia.Management.Explorer.Tests
             operations.Setup(o => o.GetCvdsWithContainersAndVolumesAndObjects(null, It.IsAny<IList<PvdId>>())).Returns(new List<Pvd> { cvd });
             operations.Setup(o => o.GetUserCvds(null, UserSid, It.IsAny<int>())).Returns(new List<Pvd> { cvd });
 
-            var provider = new Mock<IExplorerEnvironmentProvider>();
-            provider.Setup(p => p.Storage).Returns(storage.Object);
-            provider.Setup(p => p.ManagementStorageOperations).Returns(operations.Object);
-            provider.Setup(p => p.Validator).Returns(new ExplorerValidator(storage.Object, operations.Object, new Mock<ISimpleValidations>().Object));
-            provider.Setup(p => p.AuditEventGenerator).Returns(audit.Object);
-            provider.Setup(p => p.FileAccessor).Returns(files.Object);
-            provider.Setup(p => p.SessionManager).Returns(new SessionManager(new RealTimeService()));
-            provider.Setup(p => p.ServerRefresher).Returns(refresher.Object);
-            provider.Setup(p => p.CvdExplorer).Returns(new CvdExplorer.CvdExplorer(provider.Object));
-            provider.Setup(p => p.CreatePathTranslator(It.IsAny<CvdAccessInfo>(), It.IsAny<ImageVersion>(), It.IsAny<ServerEventMajorCode>()))
-                .Returns((CvdAccessInfo info, ImageVersion version, ServerEventMajorCode code) => new PathTranslatorFactory(files.Object).CreatePathTranslator(info, version, code));
-            ExplorerEnvironment.SetProvider(provider.Object);
+            var manifestFile = new Mock<IFileOpener>();
+            manifestFile.Setup(f => f.OpenFileRead(It.Is<FileProperties>(p => p.path == "manifest")))
+                .Returns(() => new ManagedFileStream("manifest", File.OpenRead(Path.Combine(dir, "manifest"))));
+            var machine = new Mock<IFlatteningFileSystem>();
+            machine.Setup(m => m.GetArchiveOpener(null)).Returns(manifestFile.Object);
+            machine.Setup(m => m.GetCombinedArchiveOpener(null)).Returns(new CombinedFileOpener(manifestFile.Object, null));
+            var accessors = new Mock<ICvdAccessorCreator>();
+            accessors.Setup(a => a.CreateCvdAccessor(cvd, cvd.Volume, It.IsAny<IFileSystem>(), It.IsAny<IDedupIndex>()))
+                .Returns(Mock.Of<ICvdAccessor>(a => a.MachineFileSystem == machine.Object));
+
+            environment.Setup(e => e.Storage).Returns(storage.Object);
+            environment.Setup(e => e.ManagementStorageOperations).Returns(operations.Object);
+            environment.Setup(e => e.SimpleValidations).Returns(new Mock<ISimpleValidations>().Object);
+            environment.Setup(e => e.CvdAccessorCreator).Returns(accessors.Object);
+            var management = new Mock<IManagementEnvironment>();
+            management.Setup(m => m.CreateServerEnvironment()).Returns(environment.Object);
+            management.Setup(m => m.GetManagementStorageOperations()).Returns(operations.Object);
+            management.Setup(m => m.CreateManifestCachingUtils()).Returns(new ManifestCachingUtils());
+            management.Setup(m => m.VolumeMounter).Returns(new Mock<IVolumeMounter>().Object);
+            management.Setup(m => m.GetExplorerTaskObserver()).Returns(reader.Object);
+            ManagementEnvironment.SetProvider(management.Object);
+            ExplorerEnvironment.SetProvider(new RealExplorerEnvironmentProvider(environment.Object));
             logic = new ExplorerApiLogic();
         }
 
         public void Dispose()
         {
             ConfigEnvironment.SetProvider(new EmptyConfigEnvironmentProvider());
+            Directory.Delete(dir, true);
         }
 
         /// <summary>
-        /// Each listing is read afresh, as from the manifest, since the explorer shifts its times.
+        /// The CVD's manifest as the desktop uploaded it, written where the CVD's file system keeps it.
         /// </summary>
-        private void Listing(string path, params Func<ManagementFileSystemElementInfo>[] entries)
+        private void Upload()
         {
-            files.Setup(f => f.GetDirectoryContents(cvd, null, path, It.IsAny<string>())).Returns(() => new DirContentsWithArchiveInfo(null, entries.Select(e => e()).ToList()));
+            manifest.SignManifest();
+            using (var file = File.Create(Path.Combine(dir, "manifest")))
+            {
+                new BinaryManifestWriter().Write(manifest, file);
+            }
+        }
+
+        private EntryContainer Folder(string path)
+        {
+            string[] parts = path.Split('\\');
+            EntryContainer folder = (EntryContainer)manifest.GetEntry(parts[0]) ?? manifest.AddVolume(parts[0]);
+            foreach (string part in parts.Skip(1))
+            {
+                folder = (EntryContainer)folder.GetEntry(part) ?? folder.AddDirectoryEntry(part);
+            }
+            return folder;
         }
 
         private void AddOwnerProfile()
@@ -96,10 +138,18 @@ namespace Ralsalia.Management.Explorer.Tests
             cvd.Users.Add(new CvdUserProfile { LocalSid = UserSid, ProfileInfo = UserProfileInfoSerializer.Serialize(profile) });
         }
 
+        private void VerifyAudited(AuditEventCodes code, Times times)
+        {
+            operations.Verify(o => o.AddAuditEvents(null, It.Is<IList<AuditEvent>>(events => events.Single().Operation.Id == (long)code)), times);
+        }
+
         [Fact]
         public void AnAdminBrowsesAnyFolderAndEachCvdIsAuditedOncePerSession()
         {
-            Listing("C\\Users", () => new ManagementDirectoryInfo { Name = "u" }, () => new ManagementFileInfo { Name = "a.txt", Size = 3 });
+            EntryContainer users = Folder("C\\Users");
+            users.AddDirectoryEntry("u");
+            users.AddFileEntry("a.txt").Size = 3;
+            Upload();
 
             DirectoryContents contents = logic.ListDirectoryContents(Admin, cvd.PvdId, null, "C\\Users");
             logic.ListDirectoryContents(Admin, cvd.PvdId, null, "C\\Users");
@@ -107,7 +157,7 @@ namespace Ralsalia.Management.Explorer.Tests
             Assert.Equal("u", contents.Directories.Single().Name);
             Assert.Equal(3, contents.Files.Single().Size);
             Assert.Equal("cvd7", contents.Cvd.Name);
-            audit.Verify(a => a.AuditWebAdminAccessCvd(cvd), Times.Once());
+            VerifyAudited(AuditEventCodes.WEB_ADMIN_ACCESS_CVD, Times.Once());
         }
 
         [Fact]
@@ -115,14 +165,16 @@ namespace Ralsalia.Management.Explorer.Tests
         {
             config.SetConfigString("enableWebAccess", "true");
             AddOwnerProfile();
-            Listing("C\\Users\\u\\Documents\\Work", () => new ManagementFileInfo { Name = "plan.doc" });
+            Folder("C\\Users\\u\\Documents\\Work").AddFileEntry("plan.doc");
+            Folder("C\\Users\\u\\Documents\\Private").AddFileEntry("diary.doc");
+            Upload();
 
             DirectoryContents root = logic.ListDirectoryContents(Owner, cvd.PvdId, null, "");
             DirectoryContents work = logic.ListDirectoryContents(Owner, cvd.PvdId, null, "My Documents\\Work");
 
             Assert.Equal(new[] { "Desktop", "Favorites", "My Documents" }, root.Directories.Select(d => d.Name).ToArray());
             Assert.Equal("plan.doc", work.Files.Single().Name);
-            files.Verify(f => f.GetDirectoryContents(cvd, null, "C\\Users\\u\\Documents\\Work", UserSid));
+            Assert.Equal(new[] { "Private", "Work" }, logic.ListDirectoryContents(Owner, cvd.PvdId, null, "My Documents").Directories.Select(d => d.Name).OrderBy(n => n).ToArray());
             Assert.Throws<FaultException<ManagementServerFaultCode>>(() => logic.ListDirectoryContents(Owner, cvd.PvdId, null, "Music"));
         }
 
@@ -143,19 +195,15 @@ namespace Ralsalia.Management.Explorer.Tests
         [Fact]
         public void DownloadingAFileAndAFolderGivesOneZipOfThem()
         {
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
-            try
-            {
-                File.WriteAllText(Path.Combine(dir, "a.txt"), "alpha");
-                File.WriteAllBytes(Path.Combine(dir, "b.bin"), Enumerable.Range(0, 300000).Select(i => (byte)i).ToArray());
-                files.Setup(f => f.GetEntryType(cvd, null, "C\\a.txt", null)).Returns(EntryType.File);
-                files.Setup(f => f.GetEntryType(cvd, null, "C\\d", null)).Returns(EntryType.Directory);
-                files.Setup(f => f.GetEntryType(cvd, null, "C\\d\\b.bin", null)).Returns(EntryType.File);
-                Listing("C\\d", () => new ManagementFileInfo { Name = "b.bin" });
-                files.Setup(f => f.OpenFileStream(cvd, null, It.IsAny<string>(), null)).Returns((Pvd c, ImageVersion v, string path, string sid) =>
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "alpha");
+            File.WriteAllBytes(Path.Combine(dir, "b.bin"), Enumerable.Range(0, 300000).Select(i => (byte)i).ToArray());
+            Folder("C").AddFileEntry("a.txt").DataSignature = new Signature(1, 1);
+            Folder("C\\d").AddFileEntry("b.bin").DataSignature = new Signature(2, 2);
+            Upload();
+            reader.Setup(r => r.OpenFileRead(cvd.PvdId, It.IsAny<ICombinedFileOpener>(), It.IsAny<string>(), It.IsAny<Signature>()))
+                .Returns((PvdId id, ICombinedFileOpener opener, string path, Signature data) =>
                     new ManagedFileStream(path, new FileStream(Path.Combine(dir, path.Substring(path.LastIndexOf('\\') + 1)), FileMode.Open, FileAccess.Read, FileShare.Read, 4096, true)));
-
+            {
                 var zip = new MemoryStream();
                 using (Stream download = logic.DownloadFiles(Admin, cvd.PvdId, null, new[] { "C\\a.txt", "C\\d" }))
                 {
@@ -172,21 +220,20 @@ namespace Ralsalia.Management.Explorer.Tests
                     Assert.Equal(300000, b.Length);
                     Assert.Equal(299999 % 256, b.ToArray()[299999]);
                 }
-                audit.Verify(a => a.AuditWebAdminDownloadFiles(cvd, new[] { "C:\\a.txt", "C:\\d\\b.bin", "C:\\d" }));
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
+                operations.Verify(o => o.AddAuditEvents(null, It.Is<IList<AuditEvent>>(events =>
+                    events.Single().Operation.Id == (long)AuditEventCodes.WEB_ADMIN_DOWNLOAD_FILE && events.Single().Details == "C:\\a.txt, C:\\d\\b.bin, C:\\d")));
             }
         }
 
         [Fact]
         public void EnablingWebAccessStoresTheSettingAndTellsTheOtherServers()
         {
+            environment.Setup(e => e.CommonStorageOperations.GetServerList(null)).Returns(new List<ServerNode> { new ServerNode { ID = 3 } });
+
             Assert.True(logic.EnableWebAccess());
 
             operations.Verify(o => o.SetConfigParam(null, "enableWebAccess", "true"));
-            refresher.Verify(r => r.BroadcastRefreshMessage());
+            Mock.Get(environment.Object.CreateMessageEnqueuer()).Verify(q => q.EnqueueMessage(MessageType.RefreshServer, 3, null));
         }
     }
 }
