@@ -68,6 +68,7 @@ namespace Ralsalia.Server.Common.Environments
         private IFileSystem globalNasFileSystem;
         private IScrambler scrambler;
         private IWin32 win32;
+        private ISimpleValidations simpleValidations;
 
         /// <summary>
         /// The server registers under the guid kept in its guid file (made on the first start), and
@@ -185,7 +186,7 @@ namespace Ralsalia.Server.Common.Environments
         public virtual IEmailSender EmailSender { get { throw Missing("EmailSender"); } }
         public virtual ICvdAccessorCreator CvdAccessorCreator { get { throw Missing("CvdAccessorCreator"); } }
         public virtual IAuthenticatorCreator AuthenticatorCreator { get { throw Missing("AuthenticatorCreator"); } }
-        public virtual ISimpleValidations SimpleValidations { get { throw Missing("SimpleValidations"); } }
+        public virtual ISimpleValidations SimpleValidations { get { return simpleValidations ?? (simpleValidations = new SimpleValidations(this)); } }
         public virtual void QueueWorkItem<T>(Action<T> callback, T param) { Ralsalia.Common.ThreadUtils.QueueWorkItem(callback, param); }
         public virtual ImageIdentifier[] GetCvdBaseImages(Volume volume, PvdId cvdId, IVolumeMounter volumeMounter) { throw Missing("GetCvdBaseImages"); }
         public virtual IList<ImageIdentifier> GetBisOnVolumeFileSystem(IVolumeMounter volumeMounter, Volume volume) { throw Missing("GetBisOnVolumeFileSystem"); }
