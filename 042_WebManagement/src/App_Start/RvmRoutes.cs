@@ -65,7 +65,7 @@ namespace Web.Management.App_Start
             config.Routes.MapHttpRoute(
                 name: string.Format("DeletePolicy{0}", Version),
                 routeTemplate: "policies/{id}",
-                defaults: new { controller = "policies", action = "DeletePolicy" },
+                defaults: new { controller = "policies", action = "DeleteInstance" },
                 constraints: new { httpMethod = new HttpMethodConstraint(HttpMethod.Delete) });
         }
 

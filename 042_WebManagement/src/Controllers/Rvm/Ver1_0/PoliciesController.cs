@@ -51,6 +51,24 @@ namespace Web.Management.Controllers.Rvm.Ver1_0
             // Each restriction and its entitlement count is wrapped for JSON output.
             return Wrap<RvmPolicyWithCountWrapper, RvmRestrictionWithEntitlementCount>(service.GetAllRestrictions());
         }
+
+        /// <summary>
+        /// Creates a policy, answering with the created policy in GetPolicy's form.
+        /// </summary>
+        [HttpPost]
+        public HttpResponseMessage CreatePolicy(RvmRestriction policy)
+        {
+            return new HttpResponseMessage { StatusCode = HttpStatusCode.OK, Content = GetJsonContent(new RvmPolicyWrapper(service.CreateRestriction(policy))) };
+        }
+
+        /// <summary>
+        /// Updates the policy of the given ID, answering with the updated policy in GetPolicy's form.
+        /// </summary>
+        [HttpPut]
+        public HttpResponseMessage UpdatePolicy(FusionGuid id, RvmRestriction policy)
+        {
+            return new HttpResponseMessage { StatusCode = HttpStatusCode.OK, Content = GetJsonContent(new RvmPolicyWrapper(service.UpdateRestriction(id.Guid, policy))) };
+        }
         
         #region Delete
 
