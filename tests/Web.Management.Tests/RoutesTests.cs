@@ -38,5 +38,11 @@ namespace Web.Management.Tests
             Assert.Equal("Policies.UpdatePolicy", ActionFor(HttpMethod.Put, id));
             Assert.Equal("Policies.DeleteInstance", ActionFor(HttpMethod.Delete, id));
         }
+
+        [Fact]
+        public void DefaultApiMatchesARequestWithNoId()
+        {
+            Assert.Equal("License.GetLicenseInfo", ActionFor(HttpMethod.Get, "api/License"));
+        }
     }
 }
