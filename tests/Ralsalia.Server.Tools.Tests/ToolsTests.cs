@@ -400,6 +400,19 @@ namespace Ralsalia.Server.Tools.Tests
         }
 
         [Fact]
+        public void ReportTemplateGeneratorWithoutAReportNamePrintsTheUsage()
+        {
+            string query = Path.Combine(dir, "query.sql");
+            File.WriteAllText(query, "SELECT 1");
+            int result = 0;
+
+            string output = Output(() => result = ReportTemplateGenerator.Main(new[] { "-templateOutputPath", dir, "-queryFilePath", query }));
+
+            Assert.Equal(-1, result);
+            Assert.StartsWith("Usage: ReportTemplateGenerator", output);
+        }
+
+        [Fact]
         public void ExportLegacyReportWritesTheReportsOfTheTypeCreatedInTheDaysAsCsv()
         {
             string folder = Path.Combine(dir, "legacy");

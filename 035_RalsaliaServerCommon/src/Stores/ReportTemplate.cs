@@ -12,6 +12,8 @@ namespace Ralsalia.Server.Common.Stores
     {
         public ReportTemplate()
         {
+            Name = string.Empty;
+            Description = string.Empty;
         }
 
         public ReportTemplate(Guid reportGuid, string name, string description, string sqlQuery)
