@@ -1,0 +1,29 @@
+using Ralsalia.Common.FileSystem;
+using Xunit;
+
+namespace Ralsalia.Desktop.Service.Core.Tests
+{
+    public class PstEncodingTests
+    {
+        [Fact]
+        public void APstPartBlockIsWrittenPermutedAndReadBackAsItWas()
+        {
+            var block = new byte[] { 0x00, 0x01, 0xFF, 0x41 };
+            var inner = new MemoryBasedStream();
+            var pstPart = new EncodedPstFileStream(inner);
+
+            pstPart.Write(block, 0, block.Length);
+
+            var stored = new byte[4];
+            inner.Seek(0);
+            inner.Read(stored, 0, 4);
+            Assert.Equal(new byte[] { 65, 54, 61, 211 }, stored);
+            Assert.Equal(new byte[] { 0x00, 0x01, 0xFF, 0x41 }, block);
+
+            var read = new byte[4];
+            pstPart.Seek(0);
+            Assert.Equal(4, pstPart.Read(read, 0, 4));
+            Assert.Equal(block, read);
+        }
+    }
+}
