@@ -11,6 +11,8 @@ namespace Ralsalia.Agent
     public class ProgressToken : IProgressToken
     {
         private readonly IPrivateProgressToken token;
+        private ulong? totalBytes;
+        private ulong? totalFiles;
 
         public ProgressToken(IPrivateProgressToken token)
         {
@@ -39,18 +41,19 @@ namespace Ralsalia.Agent
         }
 
         /// <summary>
-        /// The totals are fixed by the agent, so they cannot be set through this token.
+        /// The totals are the agent's until set through this token (the marquee zeroes them when
+        /// the state changes); from then on the value set is shown.
         /// </summary>
         public ulong TotalBytes
         {
-            get { return token.TotalBytes; }
-            set { throw new NotSupportedException(); }
+            get { return totalBytes ?? token.TotalBytes; }
+            set { totalBytes = value; }
         }
 
         public ulong TotalFiles
         {
-            get { return token.TotalFiles; }
-            set { throw new NotSupportedException(); }
+            get { return totalFiles ?? token.TotalFiles; }
+            set { totalFiles = value; }
         }
 
         public void CancelTransfer(CancelSource cancelSource = CancelSource.Undefined)
