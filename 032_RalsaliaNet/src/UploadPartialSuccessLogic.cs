@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
 
@@ -6,23 +7,26 @@ namespace Ralsalia.Net
 {
     /// <summary>
     /// Decides whether a file that failed with an I/O error is skipped instead of failing the
-    /// upload. The rules come from "uploadPartialSuccessRules": entries "code:suffix" separated by
-    /// ';', where the path must end with the suffix (an empty suffix matches every path). With no
-    /// rules, which is the default, no failure counts as success.
+    /// upload. The rules come from the charter stored in the "doNotFailUploadRules" setting (the
+    /// admin CLI's setDoNotFailUploadRules): each element under its root is a rule, whose
+    /// "errorCode" attribute must equal the error and whose "path" attribute the failed path must
+    /// end with (a missing or empty path matches every path). With no charter, which is the
+    /// default, no failure counts as success.
     /// </summary>
     public class UploadPartialSuccessLogic : IUploadPartialSuccessLogic
     {
         public bool ShouldBeCountedAsSuccess(int ioErrorCode, string path)
         {
-            string rules = ConfigEnvironment.GetConfigString("uploadPartialSuccessRules", string.Empty);
-            foreach (string rule in rules.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            string charter = ConfigEnvironment.GetConfigString(ConfigParameter.DoNotFailUploadRules, string.Empty);
+            if (charter.Length == 0)
             {
-                int separator = rule.IndexOf(':');
-                string code = separator < 0 ? rule : rule.Substring(0, separator);
-                string suffix = separator < 0 ? string.Empty : rule.Substring(separator + 1);
+                return false;
+            }
+            foreach (XElement rule in XElement.Parse(charter).Elements())
+            {
                 int ruleCode;
-                if (int.TryParse(code.Trim(), out ruleCode) && ruleCode == ioErrorCode &&
-                    path.EndsWith(suffix.Trim(), StringComparison.OrdinalIgnoreCase))
+                if (int.TryParse((string)rule.Attribute("errorCode"), out ruleCode) && ruleCode == ioErrorCode &&
+                    path.EndsWith(((string)rule.Attribute("path") ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }

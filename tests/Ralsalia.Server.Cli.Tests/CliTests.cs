@@ -240,5 +240,30 @@ namespace Ralsalia.Server.Cli.Tests
             Assert.Equal("2", (string)rules.Attribute("version"));
             Assert.Equal("%USERPROFILE%\\*.pst", (string)rules.Element("Rule").Attribute("path"));
         }
+
+        [Fact]
+        public void AnUploadErrorTheStoredCharterNamesCountsAsSuccess()
+        {
+            var config = new StandaloneConfigEnvironmentProvider();
+            var api = new AdminApiStub().Answer("SetConfigParams", a => { foreach (var p in (Dictionary<string, string>)a[0]) config.SetConfigString(p.Key, p.Value); return new List<ValidationProblem>(); });
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "<DoNotFailUploadCharter><Rule errorCode=\"32\" path=\".pst\" /></DoNotFailUploadCharter>");
+            Output(() => Cli.Call(Cli.Create(api.Api), typeof(AdminCli), "SetDoNotFailUploadRules", new List<string> { file }));
+            File.Delete(file);
+            var logic = new Ralsalia.Net.UploadPartialSuccessLogic();
+
+            ConfigEnvironment.SetProvider(config);
+            try
+            {
+                Assert.True(logic.ShouldBeCountedAsSuccess(32, @"C:\Users\jo\Mail.PST"));
+                Assert.False(logic.ShouldBeCountedAsSuccess(5, @"C:\Users\jo\Mail.pst"));
+                Assert.False(logic.ShouldBeCountedAsSuccess(32, @"C:\Users\jo\notes.txt"));
+            }
+            finally
+            {
+                ConfigEnvironment.SetProvider(new EmptyConfigEnvironmentProvider());
+            }
+            Assert.False(logic.ShouldBeCountedAsSuccess(32, @"C:\Users\jo\Mail.pst"));
+        }
     }
 }
