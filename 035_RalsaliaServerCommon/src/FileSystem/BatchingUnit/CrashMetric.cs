@@ -8,8 +8,8 @@ namespace Ralsalia.Server.Common.FileSystem.BatchingUnit
 {
     /// <summary>
     /// Counts crashes of the local Mongo service (a crash is found as a lock file left behind).
-    /// Too many crashes within the window ("mongoCrashThresholdCount" within
-    /// "mongoCrashThresholdWindowMinutes", by default 3 within 60) raise an event.
+    /// Too many crashes within the window (Sis2CrashThreshold crashes within Sis2CrashTimeSpan
+    /// minutes, by default 3 within 60) raise an event.
     /// </summary>
     public class CrashMetric : IMongoMetric
     {
@@ -32,8 +32,8 @@ namespace Ralsalia.Server.Common.FileSystem.BatchingUnit
 
         public EventData ThresholdReached(Queue<object> samples)
         {
-            int threshold = ConfigEnvironment.GetConfigNumericInt("mongoCrashThresholdCount", 3);
-            var window = TimeSpan.FromMinutes(ConfigEnvironment.GetConfigNumericInt("mongoCrashThresholdWindowMinutes", 60));
+            int threshold = ConfigEnvironment.GetConfigNumericInt(ConfigParameter.Sis2CrashThreshold, 3);
+            var window = TimeSpan.FromMinutes(ConfigEnvironment.GetConfigNumericInt(ConfigParameter.Sis2CrashTimeSpan, 60));
             DateTime since = DateTime.UtcNow - window;
             while (samples.Count > 0 && (DateTime)samples.Peek() < since)
             {
