@@ -1,6 +1,9 @@
 using System.Collections.Generic;
+using System.Linq;
 using Moq;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Signatures;
+using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.MessageQueue;
 using Ralsalia.Server.Server.MessageQueue;
 using Xunit;
@@ -41,6 +44,27 @@ namespace Ralsalia.Server.Service.Tests
             actor.Verify(a => a.DisconnectDevice(new ContainerId(7)));
             actor.Verify(a => a.SetLogLevel("DEBUG"));
             actor.Verify(a => a.StopServer());
+        }
+
+        [Fact]
+        public void SysreportAndPersistentCacheMessagesReachTheServerActor()
+        {
+            var info = new SysreportCollectionInfo(SysreportType.Full, SysreportDestinationType.Ftp, "ftp.example.com", "jo", "pw");
+            var data = new Dictionary<int, IEnumerable<Signature>> { { 3, new[] { new Signature(1, 2), new Signature(3, 4) } } };
+            var meta = new Dictionary<int, IEnumerable<Signature>> { { 4, new[] { new Signature(5, 6) } } };
+            var queue = new QueuedMessages();
+            queue.Messages.Enqueue(new CollectSysreportOnServerMessage(info, 1));
+            queue.Messages.Enqueue(new Message { MessageType = MessageType.UpdatePersistentCaches, SerializedData = new VolumeSignatureContainer().EncodeSignatures(data, meta) });
+            var actor = new Mock<IServerMessageActor>();
+            var worker = new PeriodicMessageQueueWorker(queue, 1000);
+            new ServerMessageQueueWorker(actor.Object).PrepareWorker(worker);
+
+            worker.ProcessPendingMessages();
+
+            actor.Verify(a => a.CollectSysreportOnServer(It.Is<ServerSysreportExcavatorParameters>(p => p.CollectionInfo.Equals(info))));
+            actor.Verify(a => a.UpdatePersistentCaches(
+                It.Is<IDictionary<int, IEnumerable<Signature>>>(d => d.Count == 1 && d[3].SequenceEqual(data[3])),
+                It.Is<IDictionary<int, IEnumerable<Signature>>>(m => m.Count == 1 && m[4].SequenceEqual(meta[4]))));
         }
     }
 }

@@ -1,11 +1,15 @@
+using System.Collections.Generic;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Signatures;
+using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.MessageQueue;
 
 namespace Ralsalia.Server.Server.MessageQueue
 {
     /// <summary>
     /// Hands each message type the server handles to its actor, decoding the message's data: a
-    /// device id, a log level, a volume id, a base image id, dump arguments or MAC addresses.
+    /// device id, a log level, a volume id, a base image id, dump arguments, MAC addresses, the
+    /// volumes' signatures or a sysreport collection.
     /// </summary>
     public class ServerMessageQueueWorker
     {
@@ -40,6 +44,21 @@ namespace Ralsalia.Server.Server.MessageQueue
             worker.RegisterHandler(MessageType.CancelActiveDownloads, data => actor.CancelActiveDownloads());
             worker.RegisterHandler(MessageType.DumpQueuesContents, data => actor.DumpQueuesContents());
             worker.RegisterHandler(MessageType.BroadcastWakeOnLan, actor.BroadcastWakeOnLan);
+            worker.RegisterHandler(MessageType.UpdatePersistentCaches, data =>
+                {
+                    IDictionary<int, IEnumerable<Signature>> dataSignatures, metaSignatures;
+                    new VolumeSignatureContainer().DecodeSignatures(data, out dataSignatures, out metaSignatures);
+                    actor.UpdatePersistentCaches(dataSignatures, metaSignatures);
+                });
+            worker.RegisterHandler(MessageType.CollectSysreportOnServer, data =>
+                {
+                    IDictionary<string, string> p = SimpleSerializer.DecodeParameters(data);
+                    actor.CollectSysreportOnServer(new ServerSysreportExcavatorParameters(new SysreportCollectionInfo(
+                        (SysreportType) int.Parse(p[CollectSysreportOnServerMessage.KeySysreportType]),
+                        (SysreportDestinationType) int.Parse(p[CollectSysreportOnServerMessage.KeyDestination]),
+                        p[CollectSysreportOnServerMessage.KeyRemoteAddress], p[CollectSysreportOnServerMessage.KeyUserName],
+                        p[CollectSysreportOnServerMessage.KeyPassword])));
+                });
         }
     }
 }
