@@ -63,6 +63,15 @@ namespace Ralsalia.Management.Common
         WarnOnMissingDynamicMinimalSet,
         WarnOnMissingSupportForTargetDeviceIndex,
         WarnOnMissingSupportForTargetDeviceMigration,
-        WarnOnMissingSupportForTargetDeviceProvisioning
+        WarnOnMissingSupportForTargetDeviceProvisioning,
+        BadConfigName,
+        ConfigRestartRequired,
+        CredentialsCheck,
+        DomainCheck,
+        DomainOUCheck,
+        NoEfsCertificates,
+        InvalidEfsCertificates,
+        OfficeBitnessMismatch,
+        OfficeDeliveryUnsupported
     }
 }
