@@ -266,11 +266,11 @@ namespace Ralsalia.Server.Common.Database
             if (biRulesDetails == null) return;
             
             var defaultBiRulesDetails = GetDefaultBiRulesDetails(session);
-            // The current default is demoted before the new one is promoted. When both are the
-            // same entry, it ends up Default again.
+            // The current default is demoted to a draft before the new one is promoted. When both
+            // are the same entry, it ends up Default again.
             if (defaultBiRulesDetails != null)
             {
-                defaultBiRulesDetails.Status = BiRulesStatus.Default;
+                defaultBiRulesDetails.Status = BiRulesStatus.Draft;
                 session.Save(defaultBiRulesDetails);
             }
             biRulesDetails.Status = BiRulesStatus.Default;

@@ -9,8 +9,14 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules.OfficeConflict
     /// <summary>
     /// Validates if there are office conflicts after migration
     /// </summary>
+    [Validation(ValidatorType.WarnOnOfficeConflictMigration)]
     public class OfficeConflictMigrationValidator : OfficeConflictValidator
     {
+        public OfficeConflictMigrationValidator()
+            : this(new ArpToOfficeConverter(), new ValidationMapper())
+        {
+        }
+
         /// <summary>
         /// Same checks as OfficeConflictValidator. Only the superimposer handed to the base
         /// differs.

@@ -13,10 +13,16 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules.OfficeConflict
     /// <summary>
     /// Validates if there are office conflicts
     /// </summary>
+    [Validation(ValidatorType.WarnOnOfficeConflict)]
     public class OfficeConflictValidator : ProgramFilesValidator
     {
         protected readonly IArpToOfficeConverter converter;
         private readonly IValidationMapper validationMapper;
+
+        public OfficeConflictValidator()
+            : this(new ArpToOfficeConverter(), new ValidationMapper())
+        {
+        }
 
         public OfficeConflictValidator(IArpToOfficeConverter converter, IValidationMapper validationMapper)
             : this(converter, validationMapper, new CandySuperImposer())
