@@ -72,6 +72,8 @@ namespace Ralsalia.Management.Common
         NoEfsCertificates,
         InvalidEfsCertificates,
         OfficeBitnessMismatch,
-        OfficeDeliveryUnsupported
+        OfficeDeliveryUnsupported,
+        ReportServerInvalidUrl,
+        ReportServerUnreachable
     }
 }

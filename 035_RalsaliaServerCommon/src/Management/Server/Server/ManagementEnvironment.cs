@@ -83,6 +83,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             return provider.CreateCredentialsValidation();
         }
 
+        public static IProcessRunner CreateProcessRunner()
+        {
+            return provider.CreateProcessRunner();
+        }
+
         public static ICvdStore CreateCvdStore()
         {
             return provider.CreateCvdStore();

@@ -4,7 +4,10 @@ using System.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.FileSystem;
+using Ralsalia.Common.Events;
+using Ralsalia.Common.Io;
 using Ralsalia.Common.Manifest;
+using Ralsalia.Common.WakeOnLan;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.BackRunner;
 using Ralsalia.Server.Common.BackRunner.Drivers;
@@ -19,6 +22,7 @@ using Ralsalia.Server.Common.Management.Server.BackRunner;
 using Ralsalia.Server.Common.Management.Server.BackRunner.Drivers;
 using Ralsalia.Server.Common.Management.Server.Server.License;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
+using Ralsalia.Server.Common.Management.Server.Server.Modules.OfficeConflict;
 using Ralsalia.Server.Common.Management.Server.Server.Reports.ProgramList.DataFetching;
 using Ralsalia.Server.Common.Management.Server.Server.Security;
 using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
@@ -30,6 +34,7 @@ using Ralsalia.Server.Common.MongoServices;
 using Ralsalia.Server.Common.Reports;
 using Ralsalia.Server.Common.Stores;
 using Ralsalia.Server.Common.Volumes;
+using Ralsalia.Server.Server;
 
 namespace Ralsalia.Server.Common.Management.Server.Server
 {
@@ -37,8 +42,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server
     /// The management server's environment (ManagementLoader hands it to
     /// ManagementEnvironment.SetProvider): storage, stores and services come from the server's
     /// common environment; the validation chain, licence manager and licence store, the
-    /// authenticator and its cache are created here once. A member whose class is not part of
-    /// this build throws NotSupportedException naming it.
+    /// authenticator, its cache and the dashboard agent are created here once. The admin API
+    /// logic is not part of this build: GetAdminApiLogic throws NotSupportedException naming it.
     /// </summary>
     public class ManagementEnvironmentProvider : IManagementEnvironment
     {
@@ -54,6 +59,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         private EventHandler<UnhandledExceptionEventArgs> unhandledExceptionHandler;
         private IWorkQueueScheduler workQueueScheduler;
         private readonly IExplorerTaskObserver explorerTaskObserver = new ExplorerTaskObserver();
+        private IDashboardAgent dashboardAgent;
 
         public ManagementEnvironmentProvider(IServerCommonEnvironment environment, IMongoMetricManager mongoMetricManager)
         {
@@ -412,41 +418,185 @@ namespace Ralsalia.Server.Common.Management.Server.Server
 
         #endregion
 
-        #region Not part of this build
+        #region Stores, validations and services
 
-        public IPermissionsProvider CreatePermissionsProvider() { throw Missing("PermissionsProvider"); }
-        public ICvdStore CreateCvdStore() { throw Missing("CvdStore"); }
-        public IPoliciesStore CreatePoliciesStore() { throw Missing("PoliciesStore"); }
-        public IEmailManager GetEmailManager() { throw Missing("EmailManager"); }
-        public IEmailSettingValidation GetEmailSettingValidation() { throw Missing("EmailSettingValidation"); }
-        public IReportManager GetReportManager() { throw Missing("ReportManager"); }
-        public IReportValidation GetReportValidation() { throw Missing("ReportValidation"); }
-        public IConfigurationValidation CreateConfigurationValidation() { throw Missing("ConfigurationValidation"); }
-        public ICredentialsValidation CreateCredentialsValidation() { throw Missing("CredentialsValidation"); }
-        public ICvdObjectsValidation CreateCvdObjectsValidation() { throw Missing("CvdObjectsValidation"); }
-        public ICeipConfigWriter CreateCeipConfigWriter() { throw Missing("CeipConfigWriter"); }
+        public IPermissionsProvider CreatePermissionsProvider()
+        {
+            return new PermissionsProvider(Storage, GetManagementStorageOperations(), CreatePermissionsStore());
+        }
+
+        public ICvdStore CreateCvdStore()
+        {
+            return new CvdStore(environment, this);
+        }
+
+        public IPoliciesStore CreatePoliciesStore()
+        {
+            return new PoliciesStore(environment, this, new PolicyMerger());
+        }
+
+        public IEmailManager GetEmailManager()
+        {
+            return new EmailManager(Storage, GetManagementStorageOperations(), new EmailSender());
+        }
+
+        public IEmailSettingValidation GetEmailSettingValidation()
+        {
+            return new EmailSettingValidation(GetEmailManager());
+        }
+
+        public IReportManager GetReportManager()
+        {
+            return new ReportManager(Storage, GetManagementStorageOperations(), GetReportValidation());
+        }
+
+        public IReportValidation GetReportValidation()
+        {
+            return new ReportValidation();
+        }
+
+        public IConfigurationValidation CreateConfigurationValidation()
+        {
+            return new ConfigurationValidation();
+        }
+
+        /// <summary>
+        /// The join account comes scrambled; the scrambler is the common environment's.
+        /// </summary>
+        public ICredentialsValidation CreateCredentialsValidation()
+        {
+            return new CredentialsValidation(() => environment.Scrambler, new DirectoryEntryFacade());
+        }
+
+        public ICvdObjectsValidation CreateCvdObjectsValidation()
+        {
+            return new CvdObjectsValidation();
+        }
+
+        public ICeipConfigWriter CreateCeipConfigWriter()
+        {
+            return new CeipConfigWriter();
+        }
+
         public IAdminApiLogic GetAdminApiLogic() { throw Missing("AdminApiLogic"); }
-        public IDevicesStore GetDevicesStore() { throw Missing("DevicesStore"); }
-        public IReportEmailTemplateStore GetReportEmailTemplateStore() { throw Missing("ReportEmailTemplateStore"); }
-        public IVolumeTableSerializer VolumeTableSerializer { get { throw Missing("VolumeTableSerializer"); } }
-        public IAssignmentCompatibilityVerifier GetAssignmentCompatibilityVerifier() { throw Missing("AssignmentCompatibilityVerifier"); }
-        public IDashboardAgent GetDashboardAgent() { throw Missing("DashboardAgent"); }
-        public IDriverImporter CreateDriverImporter(IFileSystem targetFileSystem, ICopyScanner copyScanner, IInfSignatureCalc infSignatureCalc, IInfParser infParser) { throw Missing("DriverImporter"); }
-        public IDriverStore GetDriverStore() { throw Missing("DriverStore"); }
-        public IWolCoordinator GetWolCoordinator() { throw Missing("WolCoordinator"); }
-        public IRemoteStorageUtils GetRemoteStorageUtils() { throw Missing("RemoteStorageUtils"); }
-        public ProgramFilesValidator CreateOfficeConflictValidator() { throw Missing("OfficeConflictValidator"); }
-        public ISpecificValidator CreateOfficeConflictMigrationValidator() { throw Missing("OfficeConflictMigrationValidator"); }
-        public ISpecificValidator CreateOfficeBitnessConflictValidator() { throw Missing("OfficeBitnessConflictValidator"); }
-        public ISpecificValidator CreateOfficeBitnessConflictMigrationValidator() { throw Missing("OfficeBitnessConflictMigrationValidator"); }
-        public ISpecificValidator CreateOfficeBitnessConflictDayZeroValidator() { throw Missing("OfficeBitnessConflictDayZeroValidator"); }
-        public ISpecificValidator CreateOfficeDeliveryUnsupportedValidator() { throw Missing("OfficeDeliveryUnsupportedValidator"); }
-        public IProgramListDataFetcher GetBiMachineInventoryFetcher() { throw Missing("BiMachineInventoryFetcher"); }
-        public IBaseImagesStore CreateBaseImagesStore() { throw Missing("BaseImagesStore"); }
-        public ICertificateWrapper CreateCertificateWrapper() { throw Missing("CertificateWrapper"); }
-        public IScheduleReportStore GetScheduleReportStore() { throw Missing("ScheduleReportStore"); }
-        public IProcessRunner CreateProcessRunner() { throw Missing("ProcessRunner"); }
-        public IMongoEnabler CreateMongoEnabler() { throw Missing("MongoEnabler"); }
+
+        public IDevicesStore GetDevicesStore()
+        {
+            return new DevicesStore();
+        }
+
+        public IReportEmailTemplateStore GetReportEmailTemplateStore()
+        {
+            return new ReportEmailTemplateStore(environment);
+        }
+
+        public IVolumeTableSerializer VolumeTableSerializer
+        {
+            get { return new VolumeTableSerializer(); }
+        }
+
+        public IAssignmentCompatibilityVerifier GetAssignmentCompatibilityVerifier()
+        {
+            return new AssignmentCompatibilityVerifier(CreateCvdObjectsValidation(), CreateCredentialsValidation(), GetValidationMechanics());
+        }
+
+        /// <summary>
+        /// One agent gathers the dashboard's figures: the loader starts it and the admin API reads
+        /// what it gathered.
+        /// </summary>
+        public IDashboardAgent GetDashboardAgent()
+        {
+            lock (this)
+            {
+                return dashboardAgent ?? (dashboardAgent = new DashboardAgent(environment, licenseManager));
+            }
+        }
+
+        /// <summary>
+        /// The drivers' files go to the service files, as the import-drivers task puts them.
+        /// </summary>
+        public IDriverImporter CreateDriverImporter(IFileSystem targetFileSystem, ICopyScanner copyScanner, IInfSignatureCalc infSignatureCalc, IInfParser infParser)
+        {
+            return new DriverImporter(environment, infSignatureCalc, infParser);
+        }
+
+        public IDriverStore GetDriverStore()
+        {
+            return new DriverStore(environment, this);
+        }
+
+        public IWolCoordinator GetWolCoordinator()
+        {
+            return new WolCoordinator(new WolPitcher(new WolClient()), GetCommonStorageOperations(), Storage);
+        }
+
+        public IRemoteStorageUtils GetRemoteStorageUtils()
+        {
+            return new RemoteStorageUtils();
+        }
+
+        public ProgramFilesValidator CreateOfficeConflictValidator()
+        {
+            return new OfficeConflictValidator(new ArpToOfficeConverter(), new ValidationMapper());
+        }
+
+        public ISpecificValidator CreateOfficeConflictMigrationValidator()
+        {
+            return new OfficeConflictMigrationValidator(new ArpToOfficeConverter(), new ValidationMapper());
+        }
+
+        public ISpecificValidator CreateOfficeBitnessConflictValidator()
+        {
+            return new OfficeBitnessConflictValidator();
+        }
+
+        public ISpecificValidator CreateOfficeBitnessConflictMigrationValidator()
+        {
+            return new OfficeBitnessConflictMigrationValidator();
+        }
+
+        public ISpecificValidator CreateOfficeBitnessConflictDayZeroValidator()
+        {
+            return new OfficeBitnessConflictDayZeroValidator();
+        }
+
+        public ISpecificValidator CreateOfficeDeliveryUnsupportedValidator()
+        {
+            return new OfficeDeliveryUnsupportedValidator();
+        }
+
+        /// <summary>
+        /// The base and app layers' machine inventories, each read once from its layer.
+        /// </summary>
+        public IProgramListDataFetcher GetBiMachineInventoryFetcher()
+        {
+            return new CachingLayerMachineInventoryFetcher(ServerEventMajorCode.GET_BI_MACHINE_INVENTORY_FAILED);
+        }
+
+        public IBaseImagesStore CreateBaseImagesStore()
+        {
+            return new BaseImagesStore(environment, this, new CloneBaseImagesStore(new BiCloneHelper(environment, CreateTaskCreator(), GetTaskMonitor())));
+        }
+
+        public ICertificateWrapper CreateCertificateWrapper()
+        {
+            return new CertificateWrapper();
+        }
+
+        public IScheduleReportStore GetScheduleReportStore()
+        {
+            return new ScheduleReportStore(environment);
+        }
+
+        public IProcessRunner CreateProcessRunner()
+        {
+            return new ProcessRunner();
+        }
+
+        public IMongoEnabler CreateMongoEnabler()
+        {
+            return new MongoEnabler(Storage, GetCommonStorageOperations(), CreateMongoConfigurer());
+        }
 
         #endregion
     }

@@ -17,16 +17,19 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
     {
         private static readonly ILogger logger = LogFactory.GetLogger(typeof(CredentialsValidation));
 
-        private readonly IScrambler scrambler;
+        private readonly Func<IScrambler> scrambler;
         private readonly IDirectoryEntryFacade directory;
         private readonly Func<string, string, string, bool> validateAccount;
 
-        public CredentialsValidation(IScrambler scrambler, IDirectoryEntryFacade directory)
+        public CredentialsValidation(Func<IScrambler> scrambler, IDirectoryEntryFacade directory)
             : this(scrambler, directory, ValidateDomainAccount)
         {
         }
 
-        public CredentialsValidation(IScrambler scrambler, IDirectoryEntryFacade directory, Func<string, string, string, bool> validateAccount)
+        /// <summary>
+        /// The scrambler is asked for only when there are credentials to read.
+        /// </summary>
+        public CredentialsValidation(Func<IScrambler> scrambler, IDirectoryEntryFacade directory, Func<string, string, string, bool> validateAccount)
         {
             this.scrambler = scrambler;
             this.directory = directory;
@@ -61,7 +64,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 problems.Add(Problem(ValidationProblemCode.NoPassword, "CredentialsCheckDescription", "PleaseProvideJoinAccountPassword"));
                 return problems;
             }
-            string account = string.IsNullOrEmpty(user) ? string.Empty : scrambler.Descramble(user);
+            string account = string.IsNullOrEmpty(user) ? string.Empty : scrambler().Descramble(user);
             string domain;
             string name;
             if (!SplitAccount(account, out domain, out name))
@@ -71,7 +74,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             }
             try
             {
-                if (!validateAccount(domain, name, scrambler.Descramble(password)))
+                if (!validateAccount(domain, name, scrambler().Descramble(password)))
                 {
                     problems.Add(Problem(ValidationProblemCode.CredentialsCheck, "CredentialsCheckDescription", "IncorrectUserNameOfPassword"));
                 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Server.Common.Entities;
 
 namespace Ralsalia.Server.Common
 {
@@ -9,7 +10,7 @@ namespace Ralsalia.Server.Common
     /// new base layer and of added and removed app layers is applied. While nothing is pending the
     /// actual layers are the current target; otherwise the pending ones are.
     /// </summary>
-    public class CvdAssignmentData
+    public class CvdAssignmentData : ICvdAssignmentData
     {
         private readonly IList<BaseImage> currentLayers;
 
@@ -62,5 +63,15 @@ namespace Ralsalia.Server.Common
         /// Removed app layers the CVD is set to get now.
         /// </summary>
         public IList<BaseImage> EffectiveRemovedLayers { get; private set; }
+
+        IEnumerable<BaseImage> ICvdAssignmentData.EffectiveAddedLayers
+        {
+            get { return EffectiveAddedLayers; }
+        }
+
+        IEnumerable<BaseImage> ICvdAssignmentData.EffectiveRemovedLayers
+        {
+            get { return EffectiveRemovedLayers; }
+        }
     }
 }
