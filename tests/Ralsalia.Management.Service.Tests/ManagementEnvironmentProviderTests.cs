@@ -1,0 +1,231 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Moq;
+using NHibernate;
+using NHibernate.Cfg;
+using NHibernate.Dialect;
+using NHibernate.Driver;
+using NHibernate.Engine;
+using NHibernate.Tool.hbm2ddl;
+using Ralsalia.Common;
+using Ralsalia.Common.Events;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Server.Common.BackRunner.TaskStepFactory;
+using Ralsalia.Management.Common;
+using Ralsalia.Management.Server;
+using Ralsalia.Server.Common.Database;
+using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.Logging;
+using Ralsalia.Server.Common.Management;
+using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
+using Ralsalia.Server.Common.Management.Server.Server;
+using Ralsalia.Server.Common.Management.Server.Server.Modules;
+using Ralsalia.Server.Common.MessageQueue;
+using Ralsalia.Server.Common.Stores;
+using Ralsalia.Agent.Tests;
+using Ralsalia.Server.Common.Tests;
+using Xunit;
+
+namespace Ralsalia.Management.Service.Tests
+{
+    /// <summary>
+    /// The stores and validations as the management server reaches them: through the provider its
+    /// loader builds over its common environment, here on a SQLite database holding the tables the
+    /// server maps. The common environment's simple validations and volumes, not part of this
+    /// build, are handed in.
+    /// </summary>
+    [Collection("ConfigEnvironment")]
+    public class ManagementEnvironmentProviderTests : IDisposable
+    {
+        public class MultiQuerySqliteDriver : MonoSqliteDriver
+        {
+            public override bool SupportsMultipleQueries => true;
+
+            public override IResultSetsCommand GetResultSetsCommand(ISessionImplementor session)
+            {
+                return new BasicResultSetsCommand(session);
+            }
+        }
+
+        private class SqliteFactoryProvider : ISessionFactoryProvider
+        {
+            public ISessionFactory Factory;
+
+            public ISessionFactory GetSessionFactory()
+            {
+                return Factory;
+            }
+        }
+
+        private class TestEnvironment : ManagementServiceCommonEnvironment
+        {
+            public TestEnvironment(IDatabaseEnvironment databaseEnvironment)
+                : base(databaseEnvironment, null, null, 1, null)
+            {
+            }
+
+            public ISimpleValidations Validations { get; set; }
+
+            public IVolumeMounter Mounter { get; set; }
+
+            public Volume Files { get; set; }
+
+            public IAuthenticatorCreator Authenticators { get; set; }
+
+            public override ISimpleValidations SimpleValidations => Validations;
+
+            public override IAuthenticatorCreator AuthenticatorCreator => Authenticators;
+
+            public override ITaskStepFactory GetTaskStepFactory() => new UniversalTaskStepFactory();
+
+            public override IVolumeMounter VolumeMounter => Mounter;
+
+            public override Volume ServiceFilesVolume => Files;
+
+            public override Volume DefaultVolume => Files;
+        }
+
+        private readonly string file = Path.GetTempFileName();
+        private readonly DiskFileSystem serviceFiles = new DiskFileSystem();
+        private readonly Mock<ISimpleValidations> validations = new Mock<ISimpleValidations>();
+        private readonly TestEnvironment environment;
+        private readonly ManagementEnvironmentProvider provider;
+
+        public ManagementEnvironmentProviderTests()
+        {
+            var configuration = new Configuration();
+            configuration.DataBaseIntegration(db =>
+            {
+                db.Dialect<SQLiteDialect>();
+                db.Driver<MultiQuerySqliteDriver>();
+                db.ConnectionString = "Data Source=" + file;
+            });
+            configuration.AddAssembly(typeof(ServerStorage).Assembly);
+            var factoryProvider = new SqliteFactoryProvider { Factory = configuration.BuildSessionFactory() };
+            using (ISession session = factoryProvider.Factory.OpenSession())
+            {
+                new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
+            }
+            var storage = new ServerStorage(new BasicEventLogger(EventSource.Management, "test"), factoryProvider, new ServerStorage.DeadlockRetryChecker());
+            var files = new Volume { Name = "files", Path = "files", State = VolumeState.Mounted };
+            storage.RunUpdate(s => s.Save(files));
+            var mounter = new Mock<IVolumeMounter>();
+            mounter.Setup(m => m.MountDedupFileSystem(It.IsAny<Volume>())).Returns(serviceFiles);
+            var administrator = new Mock<IAuthenticator>();
+            administrator.Setup(a => a.GetWinIdentityName(null)).Returns("admin");
+            var authenticators = new Mock<IAuthenticatorCreator>();
+            authenticators.Setup(a => a.CreateAuthenticator()).Returns(administrator.Object);
+            environment = new TestEnvironment(new DatabaseOnlyEnvironment(storage))
+            {
+                Validations = validations.Object, Mounter = mounter.Object, Files = files, Authenticators = authenticators.Object
+            };
+            provider = new ManagementEnvironmentProvider(environment, null);
+        }
+
+        public void Dispose()
+        {
+            serviceFiles.Dispose();
+            File.Delete(file);
+        }
+
+        private static DesktopPolicy Policy(RulesDirectory rule, params ConfigurationType[] config)
+        {
+            return new DesktopPolicy
+            {
+                Configuration = new DesktopPolicyConfiguration { UploadChangesIntervalMs = 3600000, Config = config },
+                UnprotectedArea = new ImageArea { IncludeList = new[] { rule } }
+            };
+        }
+
+        [Fact]
+        public void APolicyIsSavedOverTheFactoryPolicyAndReadBackAsWrittenAndEachChangeIsANewVersion()
+        {
+            IPoliciesStore store = provider.CreatePoliciesStore();
+            store.SetFactoryPolicy(Policy(new RulesDirectory { path = @"%windir%\Temp" },
+                                          new ConfigurationType { Name = "a", Value = "1" }, new ConfigurationType { Name = "b", Value = "2" }));
+
+            PolicyIdentifier first = store.AddPolicy(Policy(new RulesDirectory { path = @"C:\Scratch" }, new ConfigurationType { Name = "b", Value = "3" }), "office", "for the office");
+            PolicyIdentifier second = store.UpdatePolicy(first, Policy(new RulesDirectory { path = @"C:\Other" }));
+
+            DesktopPolicy content = store.GetPolicyContent(first);
+            Assert.Equal(@"C:\Scratch", content.UnprotectedArea.IncludeList.Single().path);
+            Assert.Equal(new[] { "b=3" }, content.Configuration.Config.Select(c => c.Name + "=" + c.Value));
+            Assert.Equal(@"C:\Other", store.GetPolicyContent(second).UnprotectedArea.IncludeList.Single().path);
+            Assert.Equal(new[] { 1, 2 }, new[] { first.Version.Major, second.Version.Major });
+            Assert.Equal(first.ID, second.ID);
+
+            Policy stored = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetPolicyByIdentifier(s, first, false));
+            DesktopPolicy merged = XmlUtils.XmlDeserializeFromString<DesktopPolicy>(stored.MergedImage);
+            Assert.Equal(new[] { @"%windir%\Temp", @"C:\Scratch" }, merged.UnprotectedArea.IncludeList.Select(r => r.path));
+            Assert.Equal(new[] { "a=1", "b=3" }, merged.Configuration.Config.Select(c => c.Name + "=" + c.Value));
+            validations.Verify(v => v.PolicyDoesntExist("office", ServerEventMajorCode.ADD_POLICY_FAILED));
+        }
+
+        [Fact]
+        public void APendingDeviceGetsANewCvdUnderThePolicyItsServerWakesAndTheCvdsRemovalIsQueuedUnderATask()
+        {
+            PolicyIdentifier policyId = environment.Storage.RunUpdate(s => environment.ManagementStorageOperations.AddPolicy(s, "default", null, "Policies\\", ImageVersion.ZeroVersion, null, null));
+            Policy policy = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetPolicyByIdentifier(s, policyId, false));
+            var device = new Container { MachineName = "desk-1", PendingState = PendingState.PendingActivation, ServerID = 7, OSVersion = 10 };
+            environment.Storage.RunUpdate(s => s.Save(device));
+            validations.Setup(v => v.PolicyExists(policyId, ServerEventMajorCode.ASSIGN_DEVICE)).Returns(policy);
+            validations.Setup(v => v.ValidateDevicesIsNotRejected(It.IsAny<IList<Container>>(), 1, ServerEventMajorCode.ASSIGN_DEVICE)).Returns((IList<Container> c, int n, ServerEventMajorCode m) => c);
+            validations.Setup(v => v.ValidateDevicesIsPending(It.IsAny<IList<Container>>(), 1, ServerEventMajorCode.ASSIGN_DEVICE)).Returns((IList<Container> c, int n, ServerEventMajorCode m) => c);
+            validations.Setup(v => v.ValidateCvdsOfType(It.IsAny<IList<Pvd>>(), false, 1, ServerEventMajorCode.REMOVE_CVD_FAILED)).Returns((IList<Pvd> c, bool r, int n, ServerEventMajorCode m) => c);
+            ICvdStore store = provider.CreateCvdStore();
+
+            CvdDevicePair pair = store.AssignContainersToNewCvds(new[] { device.ContainerId }, policyId, null, null, 0, false, ActionFlags.None, ServerEventMajorCode.ASSIGN_DEVICE).Single();
+            Task removal = store.RemoveCvds(new[] { pair.CvdId }, false);
+
+            Pvd cvd = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetCvdWithContainer(s, pair.CvdId));
+            int cvdPolicy = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetCvd(s, pair.CvdId).Policy.PolicyId);
+            Assert.Equal(device.ContainerId, pair.DeviceId);
+            Assert.Equal("desk-1", cvd.Name);
+            Assert.Equal(policyId.ID, cvdPolicy);
+            Assert.Equal(10, cvd.OSVersion);
+            Assert.Equal(device.ContainerId, cvd.Container.ContainerId);
+            Message wake = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetMessage(s, 7));
+            Assert.Equal(MessageType.WakeupDevice, wake.MessageType);
+            Assert.Equal(device.ContainerId.ToString(), wake.SerializedData);
+            WorkQueueEntity queued = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetTasks(s, new List<short> { (short)WorkTasks.RemoveCvdTask }).Single());
+            Assert.Equal(removal.TaskId.Id, queued.TaskId);
+            Assert.Equal(new[] { pair.CvdId }, environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetAssociatedCvds(s, removal.TaskId)).Select(c => c.PvdId));
+        }
+
+        [Fact]
+        public void AConfigurationNameTheServersDoNotKnowIsRefusedAndAChangeOnlyAStartReadsAsksForARestart()
+        {
+            IConfigurationValidation validation = provider.CreateConfigurationValidation();
+
+            IList<ValidationProblem> problems = validation.ValidateConfigParams(
+                new Dictionary<string, string> { { "noSuchSetting", "1" }, { "netBlockSize", "65536" }, { "dashboardRefreshInterval", "30" }, { "useLocalStore", "true" } },
+                new Dictionary<string, string> { { "netBlockSize", "32768" }, { "useLocalStore", "true" } });
+
+            Assert.Equal(new[] { "BadConfigName", "ConfigRestartRequired" }, problems.Select(p => p.Code.ToString()));
+            Assert.True(problems[0].Blocking);
+            Assert.Equal(new[] { "noSuchSetting" }, problems[0].TitleArguments);
+            Assert.False(problems[1].Blocking);
+            Assert.Equal(new[] { "netBlockSize" }, problems[1].TitleArguments);
+        }
+
+        [Fact]
+        public void AScheduledReportIsKeptAmongTheServiceFilesAndReadBackAsItsTypesData()
+        {
+            IScheduleReportStore store = provider.GetScheduleReportStore();
+            var report = new DataProtectionResult
+            {
+                ReportContents = new List<DataProtectionCvdResult> { new DataProtectionCvdResult { CvdName = "desk-1" } }
+            };
+
+            store.SaveScheduleReport(41, report);
+            var read = (DataProtectionResult)store.FetchScheduleReport(41, ReportType.DataProtectionReport);
+            store.DeleteScheduleReport(41);
+
+            Assert.Equal("desk-1", read.ReportContents.Single().CvdName);
+            Assert.Null(store.FetchScheduleReport(41, ReportType.DataProtectionReport));
+            Assert.Throws<ArgumentException>(() => store.FetchScheduleReport(41, ReportType.DeviceHardwareReport));
+        }
+    }
+}
