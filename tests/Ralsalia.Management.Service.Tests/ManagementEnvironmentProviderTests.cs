@@ -10,6 +10,8 @@ using NHibernate.Driver;
 using NHibernate.Engine;
 using NHibernate.Tool.hbm2ddl;
 using Ralsalia.Common;
+using Ralsalia.Common.ConfigEnvironments;
+using Ralsalia.Common.Time;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.BackRunner.TaskStepFactory;
@@ -22,6 +24,7 @@ using Ralsalia.Server.Common.Management;
 using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
+using Ralsalia.Server.Common.Management.Server.Services;
 using Ralsalia.Server.Common.MessageQueue;
 using Ralsalia.Server.Common.Stores;
 using Ralsalia.Agent.Tests;
@@ -90,6 +93,7 @@ namespace Ralsalia.Management.Service.Tests
         private readonly string file = Path.GetTempFileName();
         private readonly DiskFileSystem serviceFiles = new DiskFileSystem();
         private readonly Mock<ISimpleValidations> validations = new Mock<ISimpleValidations>();
+        private readonly Mock<IVolumeMounter> mounter = new Mock<IVolumeMounter>();
         private readonly TestEnvironment environment;
         private readonly ManagementEnvironmentProvider provider;
 
@@ -111,7 +115,6 @@ namespace Ralsalia.Management.Service.Tests
             var storage = new ServerStorage(new BasicEventLogger(EventSource.Management, "test"), factoryProvider, new ServerStorage.DeadlockRetryChecker());
             var files = new Volume { Name = "files", Path = "files", State = VolumeState.Mounted };
             storage.RunUpdate(s => s.Save(files));
-            var mounter = new Mock<IVolumeMounter>();
             mounter.Setup(m => m.MountDedupFileSystem(It.IsAny<Volume>())).Returns(serviceFiles);
             var administrator = new Mock<IAuthenticator>();
             administrator.Setup(a => a.GetWinIdentityName(null)).Returns("admin");
@@ -226,6 +229,69 @@ namespace Ralsalia.Management.Service.Tests
             Assert.Equal("desk-1", read.ReportContents.Single().CvdName);
             Assert.Null(store.FetchScheduleReport(41, ReportType.DataProtectionReport));
             Assert.Throws<ArgumentException>(() => store.FetchScheduleReport(41, ReportType.DeviceHardwareReport));
+        }
+
+        [Fact]
+        public void TheManagementServersActorFlushesTheSisLogsOfEachMountedVolumeAndHandsTheCachesToItsMounter()
+        {
+            var blocked = new Volume { Name = "blocked", Path = "blocked", State = VolumeState.Unmounted };
+            environment.Storage.RunUpdate(s => s.Save(blocked));
+            ManagementEnvironment.SetProvider(provider);
+            var actor = new ManagementMessageActor(() => { });
+            var data = new Dictionary<int, IEnumerable<Ralsalia.Common.Signatures.Signature>>();
+
+            actor.FlushSisTransactionLogs();
+            actor.UpdatePersistentCaches(data, data);
+
+            mounter.Verify(m => m.SyncSis(It.Is<Volume>(v => v.Name == "files")), Times.Once());
+            mounter.Verify(m => m.SyncSis(It.Is<Volume>(v => v.Name == "blocked")), Times.Never());
+            mounter.Verify(m => m.UpdatePersistentCaches(data, data));
+        }
+
+        [Fact]
+        public void AFailedRestoreOpensAnAlarmOnItsCvdAndASuccessfulDownloadAfterItClosesIt()
+        {
+            var config = new StandaloneConfigEnvironmentProvider();
+            config.SetConfigString(ConfigParameter.AlarmsFrameworkActivated, "true");
+            ConfigEnvironment.SetProvider(config);
+            try
+            {
+                var cvd = new Pvd { Name = "desk-1" };
+                environment.Storage.RunUpdate(s => s.Save(cvd));
+                environment.Storage.RunUpdate(s => s.Save(new Container { MachineName = "desk-1", Pvd = cvd, PendingState = PendingState.PendingRestore }));
+                Action<ITimer> tick = null;
+                ITimer timer = new Mock<ITimer>().Object;
+                var scheduler = new Mock<IScheduler>();
+                scheduler.Setup(x => x.Schedule(It.IsAny<Action<ITimer>>(), It.IsAny<object>()))
+                         .Callback((Action<ITimer> callback, object context) => tick = callback)
+                         .Returns(new Mock<ITimer>().Object);
+                new AlarmsFrameworkThread(scheduler.Object, new AlarmEnvironment(environment));
+                DateTime failed = DateTime.UtcNow.AddMinutes(1);
+                environment.Storage.RunUpdate(s => s.Save(new Ralsalia.Server.Common.Entities.Event(null, cvd.PvdId.Id, null, null, EventType.Clients, "desk-1", EventSeverity.Critical, failed,
+                    new ShortDescriptionCode { Id = (long)Ralsalia.Desktop.Common.EventCodes.MajorCode.FAILED_TO_DOWNLOAD }, new LongDescriptionCode { Id = 0 }, null, false)));
+
+                tick(timer);
+                tick(timer);
+                Ralsalia.Server.Common.Entities.Alarm opened = environment.Storage.RunQuery(s => s.CreateCriteria(typeof(Ralsalia.Server.Common.Entities.Alarm)).List<Ralsalia.Server.Common.Entities.Alarm>()).Single();
+                Assert.True(environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetCvd(s, cvd.PvdId).AlarmTriggered));
+                Assert.Equal((int)AlarmType.DownloadFailureAlarm, opened.AlarmType);
+                Assert.Null(opened.CloseTime);
+
+                environment.Storage.RunUpdate(s => s.Save(new Ralsalia.Server.Common.Entities.DataTransaction
+                {
+                    PvdId = cvd.PvdId, StartTime = failed.AddMinutes(1), TransactionType = TransactionType.RestorePrefetch, Status = new ServerError(ServerError.Code.Success)
+                }));
+                tick(timer);
+
+                Ralsalia.Server.Common.Entities.Alarm closed = environment.Storage.RunQuery(s => s.CreateCriteria(typeof(Ralsalia.Server.Common.Entities.Alarm)).List<Ralsalia.Server.Common.Entities.Alarm>()).Single();
+                Assert.NotNull(closed.CloseTime);
+                Assert.Equal((long)ServerEventMinorCode.ALARM_DOWNLOAD_SUCCEEDED_CLOSEREASON, closed.CloseReason.Id);
+                Assert.False(environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetCvd(s, cvd.PvdId).AlarmTriggered));
+            }
+            finally
+            {
+                ConfigEnvironment.SetProvider(new EmptyConfigEnvironmentProvider());
+            }
         }
     }
 }
