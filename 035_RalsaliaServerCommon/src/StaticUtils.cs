@@ -9,7 +9,7 @@ namespace Ralsalia.Server.Common
 {
     /// <summary>
     /// Where things live on a volume, and small collection helpers. A CVD's files are under
-    /// "CVD\&lt;id&gt;" (its layers under "Machine"), a base image version's under "BaseImages\&lt;id&gt;\&lt;major&gt;.&lt;minor&gt;", and the
+    /// "CVD\&lt;id&gt;" (its layers under "Machine"), a base image version's under "BI\&lt;id&gt;\&lt;major&gt;.&lt;minor&gt;", and the
     /// objects a CVD carries (inventories, minimal sets) under "CvdObjects" inside a layer.
     /// </summary>
     public static class StaticUtils
@@ -43,7 +43,7 @@ namespace Ralsalia.Server.Common
 
         public static string ConstructBiVersionPath(this ImageIdentifier biIdentifier)
         {
-            return @"BaseImages\" + biIdentifier.ID + @"\" + biIdentifier.Version;
+            return @"BI\" + biIdentifier.ID + @"\" + biIdentifier.Version;
         }
 
         /// <summary>

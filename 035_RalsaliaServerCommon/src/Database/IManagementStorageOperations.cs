@@ -368,6 +368,7 @@ namespace Ralsalia.Server.Common.Database
         IList<BaseImage> GetBaseImagesByImageIdentifiers(ISession session, IList<ImageIdentifier> ids);
 
         void AddUpgradeCodesToBaseImage(ISession session, BaseImage layer, IEnumerable<string> upgradeCodes);
+        IList<string> GetUpgradeCodes(ISession session, BaseImage layer);
         IList<int> CalculateLayerUpgradeCandidates(ISession session, IList<int> biIds, IList<string> upgradeCodes, OSVersion osVersion);
 
         /// <summary>

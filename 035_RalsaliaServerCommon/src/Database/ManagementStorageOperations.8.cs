@@ -129,6 +129,19 @@ namespace Ralsalia.Server.Common.Database
         }
 
         /// <summary>
+        /// The layer's upgrade codes, in the order they were added.
+        /// </summary>
+        public IList<string> GetUpgradeCodes(ISession session, BaseImage layer)
+        {
+            return session.CreateCriteria(typeof(BaseImageUpgradeCode))
+                          .Add(Restrictions.Eq("BaseImageId", layer.ID))
+                          .AddOrder(Order.Asc("Id"))
+                          .List<BaseImageUpgradeCode>()
+                          .Select(code => code.UpgradeCode)
+                          .ToList();
+        }
+
+        /// <summary>
         /// Appends to the key's list, or starts a one-item list for a new key.
         /// </summary>
         static void AddToDictionary<TKey, TValue>(IDictionary<TKey, IList<TValue>> dictionary, TKey key, TValue value)

@@ -53,6 +53,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         private readonly IValidationMechanics verificationMechanics;
         private EventHandler<UnhandledExceptionEventArgs> unhandledExceptionHandler;
         private IWorkQueueScheduler workQueueScheduler;
+        private IAdminApiLogic adminApiLogic;
         private readonly IExplorerTaskObserver explorerTaskObserver = new ExplorerTaskObserver();
 
         public ManagementEnvironmentProvider(IServerCommonEnvironment environment, IMongoMetricManager mongoMetricManager)
@@ -250,6 +251,18 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         }
 
         /// <summary>
+        /// One admin logic serves the admin API that LicensedAdminApi publishes and the server's
+        /// own callers; it is built on first use, from this environment.
+        /// </summary>
+        public IAdminApiLogic GetAdminApiLogic()
+        {
+            lock (this)
+            {
+                return adminApiLogic ?? (adminApiLogic = new AdminApiLogic());
+            }
+        }
+
+        /// <summary>
         /// One observer holds every stream the explorer opened, so that shutdown closes them all.
         /// </summary>
         public IExplorerTaskObserver GetExplorerTaskObserver()
@@ -425,7 +438,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public ICredentialsValidation CreateCredentialsValidation() { throw Missing("CredentialsValidation"); }
         public ICvdObjectsValidation CreateCvdObjectsValidation() { throw Missing("CvdObjectsValidation"); }
         public ICeipConfigWriter CreateCeipConfigWriter() { throw Missing("CeipConfigWriter"); }
-        public IAdminApiLogic GetAdminApiLogic() { throw Missing("AdminApiLogic"); }
         public IDevicesStore GetDevicesStore() { throw Missing("DevicesStore"); }
         public IReportEmailTemplateStore GetReportEmailTemplateStore() { throw Missing("ReportEmailTemplateStore"); }
         public IVolumeTableSerializer VolumeTableSerializer { get { throw Missing("VolumeTableSerializer"); } }

@@ -328,40 +328,16 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                     // Filtering out the received results. This can be achieved directly from the query, but since
                     // we want to allow the user to change the defined snapshot range without the need of retrieving all of the timeline
                     // data over and over again, it is easier to filter it out using our code.
-                    cvd = commonStorageOperations.GetCvdWithVolume(s, cvdId);
-                    var containerSchedules =
-                        commonStorageOperations.GetContainerSchedulesForPvd(s, cvdId)
-                                               .Select(Translate.ToManagementScheduleInfo);
-                    timelineInfoList.AddRange(containerSchedules);
+                    cvd = commonStorageOperations.GetCvdWithLayersAndVolume(s, cvdId);
+                    timelineInfoList.AddRange(managementStorageOperations.GetTimelineAuditEvents(s, cvdId, startTime, endTime).Select(Translate.ToTimelineInfo));
+                    timelineInfoList.AddRange(managementStorageOperations.GetTimelineEvents(s, cvdId, startTime, endTime).Select(Translate.ToTimelineInfo));
+                    timelineInfoList.AddRange(managementStorageOperations.GetTimelineAssignments(s, cvdId, startTime, endTime).Select(Translate.ToTimelineInfo));
+                    timelineInfoList.AddRange(managementStorageOperations.GetTimelineTasks(s, cvdId, startTime, endTime).Select(Translate.ToTimelineInfo));
+                    timelineInfoList.AddRange(managementStorageOperations.GetTimelineDataTransactions(s, cvdId, startTime, endTime).Select(Translate.ToTimelineInfo));
+                    timelineInfoList.AddRange(managementStorageOperations.GetTimelineAlarms(s, cvdId, startTime, endTime).Select(Translate.ToTimelineInfo));
 
-                    var containerLevelSchedules = commonStorageOperations.GetPerContainerSchedulesForPvd(s, cvdId)
-                                                .Select(Translate.ToManagementScheduleInfo)
-                                                .Select((kvp) => new ContainerLevelScheduleInfo()
-                                                    {
-                                                        ContainerId = kvp.Item1,
-                                                        Schedule = kvp.Item2
-                                                    });
-
-                    timelineInfoList.AddRange(containerLevelSchedules);
-
-                    // Runs in its own storage session rather than in s.
-                    var containerLevelStagingData = storage.RunQuery(session => commonStorageOperations.GetPerContainerStagingDataForCvd(session, cvd))
-                                                            .Select(Translate.ToStagingInfo)
-                                                            .Select((stagingInfo) => new ContainerLevelStagingEventInfo()
-                                                                {
-                                                                    Staging = stagingInfo.Item2,
-                                                                    ContainerId = stagingInfo.Item1
-                                                                });
-
-                    timelineInfoList.AddRange(containerLevelStagingData);
-
-                    // Migrations are the only entries bounded by the query itself; the rest are
-                    // bounded by the filter below.
-                    var containerMigrations = commonStorageOperations.GetContainerMigrationsForUser(s, new TimeInterval{FromDate = startTime, ToDate = endTime}, cvd.ContainerState.User, cvd.ID)
-                                                                        .Select(Translate.ToManagementMigrationInfo);
-                    timelineInfoList.AddRange(containerMigrations);
                     // Both bounds are inclusive.
-                    return timelineInfoList.Where(ti => startTime <= ti.DateTimeInfo.Timestamp && ti.DateTimeInfo.Timestamp <= endTime).OrderBy(info => info.DateTimeInfo.Timestamp).ToList();
+                    return timelineInfoList.Where(ti => startTime <= ti.StartTime && ti.StartTime <= endTime).OrderBy(info => info.StartTime).ToList();
                 });
 
             // Reason for the try-catch block: we want the result to be returned regardless
@@ -395,7 +371,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 
             // Reorders newest first, overriding the ascending OrderBy above. List.Sort is
             // unstable, so entries with equal timestamps may swap.
-            result.Sort((x, y) => -x.DateTimeInfo.Timestamp.CompareTo(y.DateTimeInfo.Timestamp));
+            result.Sort((x, y) => -x.StartTime.CompareTo(y.StartTime));
             return result;
         }
 

@@ -28,6 +28,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             DiskBasedDataFetcher.WrapDiskOperation(() => { diskOperation(); return true; }, majorCode, volume);
         }
 
+        /// <summary>
+        /// The snapshots taken within the range, both ends included.
+        /// </summary>
+        private static IList<ArchiveInfo> FilterSnapshots(IList<ArchiveInfo> archives, DateTime startTime, DateTime endTime) {
+            return archives.Where(a => startTime <= a.ArchiveTime && a.ArchiveTime <= endTime).ToList();
+        }
+
         private IList<BaseImage> GetBaseImagesByBiIdentifiers(ISession session, IList<ImageIdentifier> biIdentifiers) {
             return biIdentifiers.Select(id => commonStorageOperations.GetBaseImageByBiIdentifier(session, id, false)).Where(bi => bi != null).ToList();
         }

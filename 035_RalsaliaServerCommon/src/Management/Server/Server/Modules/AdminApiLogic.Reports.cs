@@ -2,7 +2,9 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.ServiceModel;
     using System.Xml.Linq;
+    using Ralsalia.Common.ConfigEnvironments;
     using Ralsalia.Common.SerializedObjects;
     using Ralsalia.Management.Common;
     using Ralsalia.Server.Common.Stores;
@@ -38,6 +40,25 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
 
         public ReportId GenerateCvdIntegrityReport(string reportName, PvdId cvdId, CvdIntegrityMode integrityMode) {
             return ReportsStore.GenerateCvdIntegrityReport(reportName, cvdId, integrityMode, GetUserName(), false);
+        }
+
+        /// <summary>
+        /// The web's form: a report that cannot be started is answered, not thrown.
+        /// </summary>
+        public ScheduleResult GenerateWebCvdIntegrityReport(string reportName, PvdId cvdId, CvdIntegrityMode integrityMode) {
+            try {
+                return new ScheduleResult(ErrorCode.Success, GenerateCvdIntegrityReport(reportName, cvdId, integrityMode).ToString());
+            } catch (FaultException<ManagementServerFaultCode> e) {
+                return new ScheduleResult(ErrorCode.UnknownReason, ManagementServerFaultCode.GetExceptionDescription(e));
+            }
+        }
+
+        /// <summary>
+        /// The layer is checked as the servers of this protocol version read it.
+        /// </summary>
+        public ReportId GenerateLayerIntegrityReport(string reportName, ImageIdentifier layerId, int volumeId) {
+            return ReportsStore.GenerateLayerIntegrityReport(reportName, layerId, volumeId, GetUserName(),
+                                                             ConfigEnvironment.GetConfigNumericInt(ConfigParameter.ProtocolVersion, 0));
         }
 
         public ReportId GenerateSystemReportFromTemplate(string reportName, Guid templateGuid) {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Ralsalia.Common;
+using Ralsalia.Common.Time;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
@@ -685,9 +686,137 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             };
         }
 
+        /// <summary>
+        /// The limit with the rates the servers last measured under it, summed over servers.
+        /// </summary>
+        public static SubnetBandwidthLimitInfoWithUsage ToSubnetBandwidthLimitInfoWithUsage(SubnetBandwidthLimit limit)
+        {
+            var allocations = ManagementEnvironment.Storage.RunQuery(s => ManagementEnvironment.GetCommonStorageOperations().GetAllBandwidthAllocations(s))
+                                                   .Where(a => a.RuleId == limit.Id).ToList();
+            Func<Enums.LinkDirection, long> rate = direction => allocations.Where(a => a.Direction == direction).Sum(a => a.LastAverageUsage ?? 0);
+            return new SubnetBandwidthLimitInfoWithUsage(limit.SubnetMaskV4.HasValue ? NetUtils.DecodeSubnetMaskV4(limit.SubnetMaskV4.Value) : null,
+                                                         limit.Site, limit.DownloadLimit, limit.UploadLimit, limit.StartTime, limit.EndTime,
+                                                         DaysOfWeekUtility.ToDaysOfWeekString(limit.DaysOfWeek),
+                                                         rate(Enums.LinkDirection.Incoming), rate(Enums.LinkDirection.Outgoing));
+        }
+
         public static SubnetBandwidthLimit ToSubnetBandwitdhLimit(this SubnetBandwidthLimitInfo limit)
         {
             return Copy<SubnetBandwidthLimit>(limit);
+        }
+
+        #endregion
+
+        #region Timeline
+
+        public static TimelineInfo ToTimelineInfo(AuditEvent auditEvent)
+        {
+            return new TimelineAuditEventInfo
+            {
+                Type = TimelineType.AuditEvent,
+                StartTime = auditEvent.Time,
+                Id = auditEvent.ID,
+                OperationCode = auditEvent.Operation,
+                Details = auditEvent.Details
+            };
+        }
+
+        public static TimelineInfo ToTimelineInfo(Entities.Event e)
+        {
+            return new TimelineEventInfo
+            {
+                Type = TimelineType.Event,
+                StartTime = e.StartTime,
+                EndTime = e.LastTime,
+                Id = e.EventId,
+                EventType = (sbyte)e.EventType,
+                Severity = (sbyte)e.Severity,
+                ShortDescriptionCode = e.ShortDescription,
+                LongDescriptionCode = e.LongDescription,
+                Counter = e.Counter
+            };
+        }
+
+        public static TimelineInfo ToTimelineInfo(Assignment assignment)
+        {
+            return new TimelineAssignmentInfo
+            {
+                Type = TimelineType.Assignment,
+                StartTime = assignment.Task.StartTime,
+                EndTime = assignment.EndTime,
+                Id = assignment.ID,
+                TaskId = assignment.Task.TaskId,
+                Status = assignment.Status,
+                Progress = (int)assignment.Task.Percentage,
+                AssignmentType = assignment.Type,
+                Name = assignment.BaseImage.Name
+            };
+        }
+
+        public static TimelineInfo ToTimelineInfo(Task task)
+        {
+            return new TimelineTaskInfo
+            {
+                Type = TimelineType.Task,
+                StartTime = task.StartTime,
+                EndTime = task.Complete ? task.EndTime : (DateTime?)null,
+                TaskId = task.TaskId,
+                Name = task.Name,
+                Status = task.Status,
+                StatusCode = task.StatusCode,
+                Progress = (int)task.Percentage
+            };
+        }
+
+        /// <summary>
+        /// A transaction that has ended is complete; one still running shows no progress.
+        /// </summary>
+        public static TimelineInfo ToTimelineInfo(DataTransaction transaction)
+        {
+            return new TimelineDataTransactionInfo
+            {
+                Type = TimelineType.DataTransaction,
+                StartTime = transaction.StartTime,
+                EndTime = transaction.EndTime,
+                TransactionId = transaction.ID,
+                MachineVersion = new ImageVersion(transaction.MajorVersion, transaction.MinorVersion),
+                Status = transaction.Status,
+                TransactionType = transaction.TransactionType,
+                TotalFileCount = transaction.TotalFileCount,
+                TotalDataSize = transaction.TotalDataSize,
+                ActualTransferSize = transaction.ActualTransferSize,
+                Progress = transaction.EndTime.HasValue ? 100 : 0
+            };
+        }
+
+        public static TimelineInfo ToTimelineInfo(Alarm alarm)
+        {
+            return new TimelineAlarmInfo
+            {
+                Type = TimelineType.Alarm,
+                StartTime = alarm.OpenTime,
+                EndTime = alarm.CloseTime,
+                AlarmId = alarm.AlarmId,
+                PvdId = alarm.PvdId,
+                AlarmType = alarm.AlarmType,
+                Obsolete = alarm.Obsolete,
+                Details = alarm.Details,
+                Description = alarm.Description,
+                CloseReason = alarm.CloseReason
+            };
+        }
+
+        /// <summary>
+        /// Each snapshot of the CVD at the time it was taken.
+        /// </summary>
+        public static IList<TimelineInfo> ToTimelineInfo(this IEnumerable<ArchiveInfo> archives)
+        {
+            return archives.Select(a => (TimelineInfo)new TimelineSnapshotInfo
+            {
+                Type = TimelineType.Snapshot,
+                StartTime = a.ArchiveTime,
+                MachineVersion = a.Version
+            }).ToList();
         }
 
         #endregion

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Ralsalia.Common.SerializedObjects;
 
-namespace Ralsalia.Management.ClientLogic.Presentation
+namespace Ralsalia.Management.Common
 {
     /// <summary>
     /// Builds the default license key list from the names found on the device, reusing licenses
