@@ -3,13 +3,13 @@ using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.DesktopUtils;
-using Ralsalia.Desktop.Tee;
 
-namespace Ralsalia.Desktop.Service
+namespace Ralsalia.Desktop.Tee
 {
     /// <summary>
     /// The plain holder of one image's ingredients. Any part may be null: restore ingredients, for
-    /// instance, may carry only the certificate map.
+    /// instance, may carry only the certificate map, and a report's molding only the manifest and
+    /// macros.
     /// </summary>
     public class ImageIngredients : IImageIngredients
     {
@@ -18,7 +18,7 @@ namespace Ralsalia.Desktop.Service
         }
 
         public ImageIngredients(ImageIdentifier identifier, IStreamingManifest manifest, IMacroExpander macroExpander,
-            HardLinkVolumeMap hardLinkMap, MachineInventory inventory, Dictionary<string, HashSet<string>> dllProductIdsMap,
+            HardLinkVolumeMap hardLinkMap = null, MachineInventory inventory = null, Dictionary<string, HashSet<string>> dllProductIdsMap = null,
             ICertificateStore certificateBundleMap = null)
         {
             Identifier = identifier;

@@ -1,10 +1,10 @@
 using System.Collections.Generic;
-using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Desktop.Tee;
+using Ralsalia.Desktop;
 
-namespace Ralsalia.Desktop.Service
+namespace Ralsalia.Common.DesktopUtils
 {
     /// <summary>
     /// Molds the desktop's new manifest when its base image or app layers change. Each image is
