@@ -14,7 +14,7 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
     /// <summary>
     /// The BiLessRebase WorkType
     /// </summary>
-    [SerializableWorkTask(WorkTasks.BiLessRebase)]
+    [SerializableWorkTask(WorkTasks.BiLessRebaseTask)]
     public class BiLessRebaseWorkTask : WorkTaskV3Base
     {
         private static readonly ILogger logger = LogFactory.GetLogger(typeof(BiLessRebaseWorkTask));
@@ -575,8 +575,8 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
                 }
                 logger.Error("Fatal exception when running BiLessRebase task, trying to resume devices.", e);
                 ServerCommonEnvironment.EventLogger.ReportAndLogEvent(EventSeverity.Critical,
-                                                                      ServerEventMajorCode.BiLessRebaseFatalError,
-                                                                      ServerEventMinorCode.BiLessRebaseFatalError,
+                                                                      ServerEventMajorCode.RESTORE_CVD_FAILED,
+                                                                      ServerEventMinorCode.TASK_INCOMPLETE,
                                                                       e,
                                                                       new[] { "CVD", taskEnvironment.GetOriginalCvdEnvironment().CvdId.ToString() });
             }
@@ -632,6 +632,10 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
             get
             {
                 return taskEnvironment.State;
+            }
+            protected set
+            {
+                taskEnvironment.State = value;
             }
         }
 
@@ -748,7 +752,7 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
         protected override void LoadAppropriateStateMachine()
         {
             // Any other ExecutionPath value leaves fsm as it was.
-            if (taskEnvironment.ExecutionPath == MoveStateCode.MoveNormalPath)
+            if (taskEnvironment.ExecutionPath == MoveStateCode.MoveDefaultPath)
             {
                 fsm = fsmOnNormalPath;
             }

@@ -21,7 +21,7 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
     /// <summary>
     /// Rolls a desktop image back to a snapshot as a resumable state machine, one step per state.
     /// </summary>
-    [SerializableWorkTask(WorkTasks.RevertCvdToSnapshotWorkTaskV3)]
+    [SerializableWorkTask(WorkTasks.RevertCvdTask)]
     public class RevertCvdToSnapshotWorkTask : WorkTaskV3Base
     {
         private static readonly ILogger logger = LogFactory.GetLogger(typeof(RevertCvdToSnapshotWorkTask));
@@ -40,6 +40,14 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
             // Must follow construction of taskEnvironment, which it fills. A restored State makes
             // GetStep continue from the saved state.
             Deserialize(data);
+        }
+
+        /// <summary>
+        /// The task has one state table for every path.
+        /// </summary>
+        protected override void LoadAppropriateStateMachine()
+        {
+            fsm = taskFsm;
         }
 
         public override bool IsCanceled()
@@ -248,7 +256,7 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
                     throw e;
                 logger.Error("Fatal exception when running RevertCvdToSnapshot task, trying to resume devices.", e);
                 ServerCommonEnvironment.EventLogger.ReportAndLogEvent(
-                    EventSeverity.Critical, ManagementServiceEvents.ServerEventCvd, ManagementServiceEvents.ServerEventCvdSubTypeRevert,
+                    EventSeverity.Critical, ServerEventMajorCode.REVERT_FAILED, ServerEventMinorCode.TASK_INCOMPLETE,
                     e, new[] { "CVD", taskEnvironment.CvdId.ToString() });
             }
             catch
@@ -387,7 +395,7 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
         private void PrepareForUpdateDbObjects()
         {
             var archiveOpener = taskEnvironment.FlatteningFileSystem.GetArchiveOpener(taskEnvironment.ReducedArchiveInfo);
-            using (var fs = archiveOpener.OpenFileRead(new FileProperties { path = "cvd.info", type = FileType.File }))
+            using (var fs = archiveOpener.OpenFileRead(new FileProperties { path = "cvd.info", type = FileType.MANIFEST_FILE }))
             {
                 // A missing cvd.info leaves CvdObjects null instead of failing.
                 if (fs == null)
@@ -401,7 +409,7 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
                     taskEnvironment.CvdObjects = serializer.Deserialize(buffer);
                 }
             }
-            using (var fs = archiveOpener.OpenFileRead(new FileProperties { path = StaticUtils.ConstructCvdObjectPath("dynamicMinimalSet.xml"), type = FileType.File }))
+            using (var fs = archiveOpener.OpenFileRead(new FileProperties { path = StaticUtils.ConstructCvdObjectPath("dynamicMinimalSet.xml"), type = FileType.DiskOnlyData }))
             {
                 // Only the file's presence is checked. The flag is set to true here and never
                 // cleared.
