@@ -81,6 +81,9 @@ namespace Ralsalia.Server.Common.BackRunner
         WaitForFlattening,
         WaitForOldDevicesDisconnected,
         WaitForRefCvdUpload,
-        ClearLayerAssignments
+        ClearLayerAssignments,
+        UnmountVolume,
+        RemoveVolume,
+        RunReport
     }
 }

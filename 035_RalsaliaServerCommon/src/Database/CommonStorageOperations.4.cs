@@ -567,8 +567,8 @@ namespace Ralsalia.Server.Common.Database
 
         /// <summary>
         /// A Running update is always applied. Any other status is applied only while the task is
-        /// neither Paused nor Running. So a Paused task cannot be moved to, say, Completed until it
-        /// is first set back to Running. A Running task also ignores such updates.
+        /// not Paused. So a Paused task cannot be moved to, say, Completed until it is first set
+        /// back to Running.
         /// </summary>
         public void UpdateTaskStatus(ISession session, TaskId taskId, TaskStatusCode statusCode, string status, int progress)
         {
@@ -583,7 +583,7 @@ namespace Ralsalia.Server.Common.Database
             if (task == null) return;
 
             if ((statusCode == TaskStatusCode.Running) ||
-                (task.StatusCode != TaskStatusCode.Paused && task.StatusCode != TaskStatusCode.Running))
+                task.StatusCode != TaskStatusCode.Paused)
             {
                 task.StatusCode = task.StatusCode.ChangeStatus(statusCode);
                 task.Status = status;

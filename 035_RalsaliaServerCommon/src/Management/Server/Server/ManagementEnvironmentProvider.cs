@@ -243,7 +243,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
                     int threadNumber = ConfigEnvironment.GetConfigNumericInt("workQueueThreadNumber", 5);
                     var workQueue = new WorkQueue(environment, null, TaskDispatcherType.ManagementTask);
                     workQueueScheduler = new WorkQueueScheduler(workQueue, pollingIntervalMs, threadNumber, environment.Scheduler,
-                                                                environment.ThreadSleepUtils, environment, new WaitServices(), null);
+                                                                environment.ThreadSleepUtils, environment, new WaitServices(), ReporterProvider);
                 }
                 return workQueueScheduler;
             }

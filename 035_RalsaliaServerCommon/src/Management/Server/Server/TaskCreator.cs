@@ -63,26 +63,53 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public long AssignLayers(TaskId taskId, AssignmentDataV2 assignmentData, AssignBiType assignBiType, AssignBiFlags assignFlags) { throw Missing(WorkTasks.AssignBiV2Task); }
         public long CaptureBi(ImageIdentifier biIdentifier, PvdId pvdId, string name, Task task) { throw Missing(WorkTasks.CaptureBiTask); }
         public long RevertCvd(PvdId pvdId, ExtendedArchiveInfo archiveInfo, Task task, DomainInfo domainInfo, bool systemOnly) { throw Missing(WorkTasks.RevertCvdTask); }
-        public void ArchiveCvd(PvdId pvdId, Task task) { throw Missing(WorkTasks.ArchiveCvdTask); }
+        public void ArchiveCvd(PvdId pvdId, Task task)
+        {
+            workQueueScheduler.EnqueueTask(new ArchiveCvdWorkTask(environment, task.TaskId, pvdId), new[] { pvdId });
+        }
         public long AssignContainer(PvdId pvdId, ContainerId containerId, Task task, ImageIdentifier biIdentifier, IList<ImageIdentifier> addedLayerIds, IList<ImageIdentifier> removedLayers, DomainInfo info, bool uOnly) { throw Missing(WorkTasks.AssignDeviceTask); }
         public void TestBiRulesDraft(BIRulesId biRulesId, PvdId pvdId, PolicyIdentifier originalPolicyIdentifier, Task task) { throw Missing(WorkTasks.TestBiRulesTask); }
         public void CloneBi(IList<ImageIdentifier> biId, Task task, Volume volume) { throw Missing(WorkTasks.CloneBiTask); }
         public void TrackSettingsExport(string exportToolIp, int exportToolPort, Task task) { throw Missing(WorkTasks.ExportSystemSettingsTask); }
         public void TrackSettingsImport(string exportToolIp, int exportToolPort, Task task) { throw Missing(WorkTasks.ImportSystemSettingsTask); }
-        public void RemoveVolume(Task task, Volume volume) { throw Missing(WorkTasks.RemoveVolumeTask); }
-        public void ForceRemoveVolume(Task task, IVolumeMounter mounter, Volume volume) { throw Missing(WorkTasks.ForceRemoveVolumeTask); }
+        public void RemoveVolume(Task task, Volume volume)
+        {
+            workQueueScheduler.EnqueueTask(new RemoveVolumeWorkTask(environment, task.TaskId, volume.Id), null);
+        }
+        /// <summary>
+        /// The task mounts the volume through the environment it is built with when it runs.
+        /// </summary>
+        public void ForceRemoveVolume(Task task, IVolumeMounter mounter, Volume volume)
+        {
+            workQueueScheduler.EnqueueTask(new ForceRemoveVolumeWorkTask(environment, task.TaskId, volume.Id), null);
+        }
         public long CreateReferenceCvdFromBi(Task task, ImageIdentifier biIdentifier, PvdId pvdId) { throw Missing(WorkTasks.CreateCvdFromBiTask); }
-        public long ImportDrivers(Task task, string path, FolderId folderId, bool keepFolderStructure) { throw Missing(WorkTasks.ImportDriversTask); }
+        public long ImportDrivers(Task task, string path, FolderId folderId, bool keepFolderStructure)
+        {
+            return workQueueScheduler.EnqueueTask(new ImportDriverWorkTask(environment, task.TaskId, path, folderId, keepFolderStructure), null);
+        }
         public void CreateEternalCleaner() { throw Missing(WorkTasks.EternalCleanerTask); }
         public void CreateBackgroundSisIntegrity() { throw Missing(WorkTasks.SisIntegrityBackgroundTask); }
-        public void CreateDataIntegrityScanTask() { throw Missing(WorkTasks.DataIntegrityScanTask); }
-        public void CreateLightIntegrityScanTask(PvdId cvdId) { throw Missing(WorkTasks.LightIntegrityScanTask); }
+        public void CreateDataIntegrityScanTask()
+        {
+            workQueueScheduler.EnqueueTask(new DataIntegrityScanWorkTask(environment), null);
+        }
+        public void CreateLightIntegrityScanTask(PvdId cvdId)
+        {
+            workQueueScheduler.EnqueueTask(new LightDataIntegrityWorkTask(environment, cvdId), new[] { cvdId });
+        }
         public long MoveServiceFiles(Volume volume, Task task) { throw Missing(WorkTasks.MoveServiceFilesTask); }
         public long CollectDeviceSysReports(Task task, IList<ContainerId> containerIds, SysreportCollectionInfo sysreportCollectionInfo) { throw Missing(WorkTasks.CollectSysReportTask); }
         public long CollectServerSysReport(Task task, int serverId, SysreportCollectionInfo sysreportCollectionInfo) { throw Missing(WorkTasks.CollectSysReportTask); }
         public long BiLessRebase(Task task, ContainerId containerId, PvdId targetCvdId, DomainInfo domainInfo) { throw Missing(WorkTasks.BiLessRebaseTask); }
         public long CaptureAppLayer(PvdId pvdId, Task task) { throw Missing(WorkTasks.CaptureAppLayerTask); }
-        public void RunReport(ReportId reportId, ReportType reportType, IRunReportParams reportParams) { throw Missing(WorkTasks.RunReportTask); }
+        /// <summary>
+        /// The report's kind is carried by its parameters.
+        /// </summary>
+        public void RunReport(ReportId reportId, ReportType reportType, IRunReportParams reportParams)
+        {
+            workQueueScheduler.EnqueueTask(new RunReportWorkTask(environment, reportId, reportParams), null);
+        }
         public void SyncGatewayLogonMessage() { throw Missing(WorkTasks.SetGatewayLogOnMessage); }
         public long CaptureVirtualDiskAppLayer(Task task, string virtualDiskPath, string appLayerName, int volumeId, string[] licenseKeys) { throw Missing(WorkTasks.CaptureVirtualDiskAppLayer); }
     }
