@@ -12,15 +12,20 @@ using Ralsalia.Common;
 using Ralsalia.Common.Dedup;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.FileSystem;
+using Ralsalia.Common.Manifest;
+using Ralsalia.Common.Signatures;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.BackRunner;
 using Ralsalia.Server.Common.BackRunner.TaskStepFactory;
 using Ralsalia.Server.Common.Database;
+using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.FileSystem;
+using Ralsalia.Server.Common.FileSystem.Flattening;
 using Ralsalia.Server.Common.Logging;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.MessageQueue;
+using Ralsalia.Server.Common.Stores;
 using Xunit;
 using Task = Ralsalia.Common.SerializedObjects.Task;
 
@@ -192,6 +197,11 @@ namespace Ralsalia.Server.Common.Tests
             using (ISession session = factory.Factory.OpenSession())
             {
                 new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
+                // The database view the volume lists read, as the server's database scripts make it.
+                session.CreateSQLQuery("CREATE VIEW VolumeWithCvdCount AS SELECT v.ID, v.Name, v.Description, v.Path, v.Capacity, v.FreeSpace, "
+                    + "IFNULL(s.CvdsCount, 0) AS CvdsCount, IFNULL(s.Files, 0) AS FilesCount, 0 AS VolumeType, v.State, v.UserState FROM Volume v "
+                    + "LEFT OUTER JOIN (SELECT VolumeId, COUNT(*) AS CvdsCount, SUM(PvdFileCount) AS Files FROM Pvd "
+                    + "WHERE VolumeId IS NOT NULL AND PendingRemoval = 0 GROUP BY VolumeId) s ON v.ID = s.VolumeId").ExecuteUpdate();
             }
             var storage = new ServerStorage(new BasicEventLogger(EventSource.Server, "test"), factory, new ServerStorage.DeadlockRetryChecker());
             environment = new TestEnvironment(new DatabaseOnlyEnvironment(storage), disk);
@@ -245,6 +255,69 @@ namespace Ralsalia.Server.Common.Tests
         protected IList<WorkQueueEntity> QueuedEntries()
         {
             return environment.Storage.RunQuery(s => s.CreateCriteria<WorkQueueEntity>().List<WorkQueueEntity>());
+        }
+
+
+        protected void MakeQueueDue()
+        {
+            environment.Storage.RunUpdate(s =>
+            {
+                foreach (WorkQueueEntity entry in s.CreateCriteria<WorkQueueEntity>().List<WorkQueueEntity>())
+                {
+                    entry.DueDate = DateTime.UtcNow.AddSeconds(-1);
+                }
+            });
+        }
+
+        protected static Signature DataSignature(string text)
+        {
+            using (var calc = new SignatureCalc())
+            {
+                byte[] data = System.Text.Encoding.UTF8.GetBytes(text);
+                calc.ProcessBlock(data, 0, data.Length);
+                return calc.FinishCalculation();
+            }
+        }
+
+        /// <summary>
+        /// Writes the files into the file system, each with the content given, and a manifest
+        /// that lists them with the size and signature of the content it expects. The files go
+        /// under the drive's letter (a CVD's layer) or under the manifest's path (a layer's folder).
+        /// </summary>
+        protected static void WriteImage(IFileSystem files, IDictionary<string, string> content, IDictionary<string, string> expected, bool underManifestPath = false)
+        {
+            var manifest = new Manifest();
+            EntryContainer drive = manifest.AddVolume("C");
+            drive.MetaSignature = SignatureCalc.CalculateSignature(VolumeFileSystem.Meta);
+            foreach (var file in expected)
+            {
+                FileEntry entry = drive.AddFileEntry(file.Key);
+                entry.Size = System.Text.Encoding.UTF8.GetByteCount(file.Value);
+                entry.DataSignature = DataSignature(file.Value);
+                entry.MetaSignature = drive.MetaSignature;
+                using (IFileStream stream = files.CreateFile(FileProperties.DiskOnly(underManifestPath ? entry.Path : @"C\" + file.Key)))
+                {
+                    byte[] data = System.Text.Encoding.UTF8.GetBytes(content[file.Key]);
+                    stream.Write(data, 0, data.Length);
+                }
+            }
+            manifest.SignManifest();
+            ManifestUtils.WriteManifest(manifest, files, "manifest");
+        }
+
+        protected string ReadReport(Report report)
+        {
+            string path = disk.Full(@"volume1\ServiceFiles\Reports\" + report.ReportId);
+            using (var deflate = new System.IO.Compression.DeflateStream(File.OpenRead(path), System.IO.Compression.CompressionMode.Decompress))
+            using (var reader = new StreamReader(deflate))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        protected IList<Report> Reports()
+        {
+            return environment.Storage.RunQuery(s => s.CreateCriteria<Report>().List<Report>());
         }
 
         [Fact]
@@ -312,6 +385,87 @@ namespace Ralsalia.Server.Common.Tests
             Assert.True(environment.Storage.RunQuery(s => s.Get<BaseImage>(onlyHere.ID).Obsolete));
             Assert.False(environment.Storage.RunQuery(s => s.Get<BaseImage>(alsoElsewhere.ID).Obsolete));
             Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
+        }
+
+        [Fact]
+        public void DriversAreImportedFromAFolderOnTheServersQueueAndASetupFileThatCannotBeReadIsPassedOver()
+        {
+            Directory.CreateDirectory(disk.Full(@"global\drivers\net"));
+            File.WriteAllText(disk.Full(@"global\drivers\net\known.inf"), "[Version] known");
+            File.WriteAllText(disk.Full(@"global\drivers\net\new.inf"), "[Version] new");
+            Folder folder = environment.Storage.RunUpdate(s => environment.CommonStorageOperations.AddFolder(s, "Network", null));
+            Driver known = environment.Storage.RunUpdate(s => environment.ManagementStorageOperations.AddDriver(s,
+                new Driver { InfFileName = "known.inf", Signature = DataSignature("[Version] known"), ImportDate = DateTime.UtcNow }));
+            Task task = CreateTask(TaskName.ImportDrivers);
+
+            provider.CreateTaskCreator().ImportDrivers(task, "drivers", folder.FolderId, false);
+
+            Assert.Equal(0, RunQueue());
+            RunQueue(TaskDispatcherType.ServerTask);
+            var drivers = environment.Storage.RunQuery(s => environment.ManagementStorageOperations.ListFolderDrivers(s, folder.FolderId).List<Driver>());
+            Assert.Equal(new[] { known.DriverId.Id }, drivers.Select(d => d.DriverId.Id));
+            Assert.Equal(1, environment.Storage.RunQuery(s => s.CreateCriteria<Driver>().List<Driver>()).Count);
+            Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
+        }
+
+        [Fact]
+        public void TheIntegrityScanChecksAMarkedCvdAndItsReportNamesTheDamagedFile()
+        {
+            var cvd = Save(new Pvd { Name = "desk", Volume = volume, PendingIntegrityCheck = true, LastScanTime = DateTime.UtcNow });
+            IFlatteningFileSystem cvdFiles = CvdAccessor.CreateMachineFileSystem(environment, cvd.PvdId, volume, environment.Volume(volume), null);
+            WriteImage(cvdFiles.GetTempFileSystem(), new Dictionary<string, string> { { "a.txt", "intact" }, { "b.txt", "damaged!" } },
+                new Dictionary<string, string> { { "a.txt", "intact" }, { "b.txt", "original" } });
+            cvdFiles.CommitWithoutArchiving(new ImageVersion(1, 0));
+
+            provider.CreateTaskCreator().CreateDataIntegrityScanTask();
+            RunQueue();
+            MakeQueueDue();
+            RunQueue();
+
+            Report report = Reports().Single();
+            Assert.Equal(new object[] { ReportType.CvdIntegrityReport, ReportStatus.Done }, new object[] { report.Type, report.Status });
+            var data = (CvdIntegrityReport)provider.GetReportsStore().GetReportData(report.ReportId);
+            Assert.False(data.Result);
+            var mismatch = data.Messages.OfType<SigMismatchMessage>().Single();
+            Assert.Equal(new object[] { CvdIntegrityReportMessage.MessageType.DataMismatch, @"C:\b.txt" }, new object[] { mismatch.MsgType, mismatch.Path });
+            Assert.False(environment.Storage.RunQuery(s => s.Get<Pvd>(cvd.PvdId.Id).PendingIntegrityCheck));
+            Assert.Equal(WorkTasks.DataIntegrityScanTask, QueuedEntries().Single().Type);
+        }
+
+        [Fact]
+        public void AReportOfEachKindIsRunToItsFile()
+        {
+            var hardware = new MachineInventory { HWDevices = new[] { new HWDevice { ClassDescription = "Network adapters", Name = "eth0" } }, AddRemovePrograms = new AddRemoveProgram[0] };
+            var cvd = Save(new Pvd { Name = "desk", Volume = volume });
+            var device = Save(new Container { MachineName = "pc", Pvd = cvd, PvdId = cvd.PvdId, Characteristics = new ContainerCharacteristics { MachineInventory = hardware } });
+            IFlatteningFileSystem cvdFiles = CvdAccessor.CreateMachineFileSystem(environment, cvd.PvdId, volume, environment.Volume(volume), null);
+            WriteImage(cvdFiles.GetTempFileSystem(), new Dictionary<string, string> { { "a.txt", "desk" } }, new Dictionary<string, string> { { "a.txt", "desk" } });
+            cvdFiles.CommitWithoutArchiving(new ImageVersion(1, 0));
+            var layer = new ImageIdentifier(0, 7, new ImageVersion(1, 0));
+            WriteImage(new MountedFileSystem(environment.Volume(volume), layer.ConstructBiVersionPath()),
+                new Dictionary<string, string> { { "x.txt", "layer" } }, new Dictionary<string, string> { { "x.txt", "layer" } }, true);
+            var template = new ReportTemplate(Guid.NewGuid(), "volumes", "all volumes", "SELECT Name FROM Volume");
+            template.EncodeQuery();
+            environment.TemplateStoreMock.Setup(t => t.GetTemplateReport(template.ReportGuid)).Returns(template);
+            IReportsStore store = provider.GetReportsStore();
+
+            var reports = new Dictionary<ReportId, string>
+            {
+                { store.GenerateServerStorageReport("storage", "admin", new List<int> { volume.Id }), "<Name>service</Name>" },
+                { store.GenerateDeviceHardwareReport("hardware", "admin", new List<ContainerId> { device.ContainerId }), "eth0" },
+                { store.GenerateSystemReportFromTemplate("template", "admin", template.ReportGuid), "service" },
+                { store.GenerateProgramFileCvdDiff("programs", "admin", null, new List<ImageIdentifier>(), new List<ImageIdentifier>(), new List<PvdId> { cvd.PvdId }), "Dry Run Program Report : programs" },
+                { store.GenerateCvdIntegrityReport("cvd", cvd.PvdId, CvdIntegrityMode.CheckOnly, "admin", false), "<Result>true</Result>" },
+                { store.GenerateLayerIntegrityReport("layer", layer, volume.Id, "admin", 1), "Integrity check completed successfully for Layer" }
+            };
+            RunQueue();
+
+            foreach (Report report in Reports())
+            {
+                Assert.Equal(ReportStatus.Done, report.Status);
+                Assert.Contains(reports[report.ReportId], ReadReport(report));
+            }
+            Assert.Equal(reports.Count, Reports().Count);
         }
     }
 }

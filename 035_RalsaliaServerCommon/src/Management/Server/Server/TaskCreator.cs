@@ -84,9 +84,12 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             workQueueScheduler.EnqueueTask(new ForceRemoveVolumeWorkTask(environment, task.TaskId, volume.Id), null);
         }
         public long CreateReferenceCvdFromBi(Task task, ImageIdentifier biIdentifier, PvdId pvdId) { throw Missing(WorkTasks.CreateCvdFromBiTask); }
+        /// <summary>
+        /// Driver imports run on the servers, one after the other in queue order.
+        /// </summary>
         public long ImportDrivers(Task task, string path, FolderId folderId, bool keepFolderStructure)
         {
-            return workQueueScheduler.EnqueueTask(new ImportDriverWorkTask(environment, task.TaskId, path, folderId, keepFolderStructure), null);
+            return workQueueScheduler.EnqueueTask(new ImportDriverWorkTask(environment, task.TaskId, path, folderId, keepFolderStructure), 0, null, TaskDispatcherType.ServerTask);
         }
         public void CreateEternalCleaner() { throw Missing(WorkTasks.EternalCleanerTask); }
         public void CreateBackgroundSisIntegrity() { throw Missing(WorkTasks.SisIntegrityBackgroundTask); }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
 using Ralsalia.Common;
+using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
@@ -62,7 +63,15 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.BaseIntegrity
                 IVolumeMounter mounter = environment.VolumeMounter;
                 IFlatteningFileSystem cvdFiles = environment.CvdAccessorCreator.CreateCvdAccessor(cvd, volume,
                     mounter.MountDedupFileSystem(volume, true), mounter.MountDedupIndex(volume)).MachineFileSystem;
-                result = new CvdIntegrityLogic(cvdFiles.GetCombinedFileOpener(), GetManifest(cvdFiles), cvdId, mode, this, queueStatus).Run();
+                IStreamingManifest manifest = GetManifest(cvdFiles);
+                if (manifest == null)
+                {
+                    ReportGeneralError("ERROR: Unable to open manifest file - file not found");
+                }
+                else
+                {
+                    result = new CvdIntegrityLogic(cvdFiles.GetCombinedFileOpener(), manifest, cvdId, mode, this, queueStatus).Run();
+                }
             }
             var report = new CvdIntegrityReport
             {
@@ -81,9 +90,20 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.BaseIntegrity
             fileStream.Flush();
         }
 
+        /// <summary>
+        /// Null when the CVD has no manifest (nothing was uploaded yet).
+        /// </summary>
         private IStreamingManifest GetManifest(IFlatteningFileSystem cvdFiles)
         {
-            IStreamingManifest current = BinaryStreamingManifest.GetBinaryStreamingManifest(cvdFiles.GetArchiveOpener(null), "manifest");
+            IFileOpener files = cvdFiles.GetArchiveOpener(null);
+            using (IFileStream stream = files.OpenFileRead(FileProperties.DiskOnly("manifest")))
+            {
+                if (stream == null)
+                {
+                    return null;
+                }
+            }
+            IStreamingManifest current = BinaryStreamingManifest.GetBinaryStreamingManifest(files, "manifest");
             ArchiveInfo lastArchive = topLayerOnly ? cvdFiles.GetArchivedVersions().LastOrDefault() : null;
             if (lastArchive == null)
             {

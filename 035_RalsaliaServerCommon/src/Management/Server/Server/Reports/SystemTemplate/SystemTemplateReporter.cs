@@ -57,7 +57,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.SystemTemplate
             string query = Encoding.UTF8.GetString(Convert.FromBase64String(GetTemplate().SqlQuery));
             var report = new SystemTemplateReport { ReportName = reportName, Username = user, Created = creationDate };
             environment.Storage.RunQuery(session => ReadRows(session, query, report.SqlQueryResult));
-            new XmlSerializer(typeof(SystemTemplateReport)).Serialize(fileStream, report);
+            // The rows are written as nested lists: XmlSerializer cannot write a list of lists as
+            // the flat elements the member's XmlElement asks for.
+            var overrides = new XmlAttributeOverrides();
+            overrides.Add(typeof(SystemTemplateReport), "SqlQueryResult", new XmlAttributes());
+            new XmlSerializer(typeof(SystemTemplateReport), overrides).Serialize(fileStream, report);
             fileStream.Flush();
         }
 
