@@ -7,7 +7,7 @@ namespace Ralsalia.Server.Tools.Analysis
 	/// A row of the SubTransaction table of a database export, joined to its transaction, CVD and
 	/// base image (BiID -1 when it has none).
 	/// </summary>
-	public class SubTransactionEx : SubTransaction
+	public class SubTransactionEx : Ralsalia.Server.Common.Entities.SubTransaction
 	{
 		public TransactionId TransactionId { get; set; }
 

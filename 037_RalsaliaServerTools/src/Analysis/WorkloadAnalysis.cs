@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Admin;
+using TransactionType = Ralsalia.Server.Tools.Analysis.SubTransaction.TransactionType;
 
 namespace Ralsalia.Server.Tools.Analysis
 {
@@ -130,7 +131,7 @@ namespace Ralsalia.Server.Tools.Analysis
                 // Rows are grouped by the hour of their end time, so a row from 9:50 to 10:10
                 // counts under 10:00.
                 var subtransList = from row in subtransactions 
-                                where row.Type == statsType
+                                where statsType == TransactionType.All || row.Type == statsType
                                 let end = row.EndTime 
                                 group row by new DateTime(end.Year, row.EndTime.Month, row.EndTime.Day, row.EndTime.Hour, 0, 0) into gby
                                 orderby gby.Key
