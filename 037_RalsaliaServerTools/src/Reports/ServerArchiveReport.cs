@@ -11,6 +11,7 @@ using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.FileSystem;
 using static Ralsalia.Server.Common.FileSystem.DedupFileSystem;
 using Ralsalia.Server.Common.FileSystem.Flattening;
 using Ralsalia.Server.Tools.Common;
@@ -438,7 +439,7 @@ namespace Ralsalia.Server.Tools.Reports
                 if (node.Type != EntryType.File)
                     return;
 
-                if (node.Content != ManifestContent.Unmanaged && node.Content != ManifestContent.Dacol)
+                if (node.Content != ManifestContent.Data && node.Content != ManifestContent.Both)
                     return;
 
                 FileEntry file = (FileEntry)node;
@@ -471,7 +472,7 @@ namespace Ralsalia.Server.Tools.Reports
                     updatedNodes.Enqueue(file);
                 }
 
-                if (node.Operation == ManifestOperation.Remove)
+                if (node.Operation == ManifestOperation.Delete)
                 {
                     ++FilesDeletedCount;
                     FilesDeletedSize += file.Size;

@@ -334,7 +334,7 @@ namespace Ralsalia.Server.Tools.Reports
                 {
                     // Only files that are not deletions are visited. Directories and DELETE
                     // entries are skipped.
-                    if (node.Type == EntryType.File && node.Operation != ManifestOperation.DELETE)
+                    if (node.Type == EntryType.File && node.Operation != ManifestOperation.Delete)
                         try
                         {
                             Visit(node);
@@ -540,7 +540,7 @@ namespace Ralsalia.Server.Tools.Reports
                 var dataOpener = flatteningFileSystem.GetLayeredFileOpener();
                 // The stream is opened only to check that the manifest exists and is then closed.
                 // A null result skips this cvd.
-                using (var manifestStream = dataOpener.OpenFileRead(new FileProperties {path = "manifest", type = FileType.DATA}
+                using (var manifestStream = dataOpener.OpenFileRead(new FileProperties {path = "manifest", type = FileType.MANIFEST_FILE}
                     ))
                 {
                     if (manifestStream == null)

@@ -7,6 +7,8 @@ using Ralsalia.Server.Tools.Reports.Sis;
 
 namespace Ralsalia.Server.Tools.Reports.ManifestVisitors
 {
+    using Common = Ralsalia.Common;
+
     /// <summary>
     /// Base for per-category file reports over backup manifests. Totals count every file visited,
     /// while EntryList holds one Entry per category key, compared without case.

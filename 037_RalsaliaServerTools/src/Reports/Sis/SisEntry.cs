@@ -14,6 +14,13 @@ namespace Ralsalia.Server.Tools.Reports.Sis
 
 		public long InstanceCount { get; set; }
 
+		/// <summary>
+		/// How many CVDs hold the entry; LastCvdId is the last of them added.
+		/// </summary>
+		public long CvdCount { get; set; }
+
+		public long LastCvdId { get; set; }
+
 		public LimitedList<long> cvdInstances;
 
 		public LimitedList<SisFileEntry> pathEntries;
