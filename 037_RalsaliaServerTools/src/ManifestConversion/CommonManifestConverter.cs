@@ -177,7 +177,7 @@ namespace Ralsalia.Server.Tools.ManifestConversion
 				case ManifestOperation.Add:
 					return "add";
 
-				case ManifestOperation.AddWithDataFromBi:
+				case ManifestOperation.MovedToBi:
 					return "addFromBi";
 
 				case ManifestOperation.Update:
@@ -186,7 +186,7 @@ namespace Ralsalia.Server.Tools.ManifestConversion
 				case ManifestOperation.Delete:
 					return "delete";
 
-				case ManifestOperation.NoOperation:
+				case ManifestOperation.Nop:
 					return "nop";
 
 				case ManifestOperation.Skip:
