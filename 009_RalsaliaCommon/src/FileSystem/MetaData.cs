@@ -54,6 +54,19 @@ namespace Ralsalia.Common.FileSystem
             get { return isVolume; }
         }
 
+        /// <summary>
+        /// The length of the serialized form.
+        /// </summary>
+        public int Size
+        {
+            get { return FixedLength + securityBuffer.Length; }
+        }
+
+        public Signatures.Signature CalculateSignature()
+        {
+            return Signatures.SignatureCalc.CalculateSignature(this);
+        }
+
         public byte[] Serialize()
         {
             byte[] bytes = new byte[FixedLength + securityBuffer.Length];

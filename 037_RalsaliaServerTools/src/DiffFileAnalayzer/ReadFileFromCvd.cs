@@ -65,8 +65,8 @@ namespace Ralsalia.Server.Tools.DiffFileAnalayzer
                     BitArray bitArray = new BitArray(100);
                     DiffFileHeader diffHeader = DiffFileHeader.ReadHeader(fileStream);
                     fileSizes[j] = diffHeader.FileLen;
-                    int numberOfBlocks = GetNumberOfBlocks(diffHeader.FileLen, diffHeader.BlockSize);
-                    IList<BlockPosition> blockIndex = LoadBlockIndex(fileStream, numberOfBlocks);
+                    int numberOfBlocks = DiffFileStream.GetNumberOfBlocks(diffHeader.FileLen, diffHeader.BlockSize);
+                    IList<BlockPosition> blockIndex = DiffFileStream.LoadBlockIndex(fileStream, numberOfBlocks);
                     for (int currBlockIdx = 0; currBlockIdx < blockIndex.Count; currBlockIdx++)
                     {
                         BlockPosition blockPos = blockIndex[currBlockIdx];

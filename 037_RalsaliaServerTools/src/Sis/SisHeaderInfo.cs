@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Common.FileSystem.Flattening.DiffFile;

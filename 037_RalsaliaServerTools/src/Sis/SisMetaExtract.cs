@@ -8,6 +8,7 @@ using Ralsalia.Common;
 using Ralsalia.Common.Resources;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Server.Common.FileSystem;
+using Ralsalia.Server.Tools.Common;
 using Ralsalia.Common.DataStructures;
 using Ralsalia.Common.Stat;
 using Ralsalia.Common.Exceptions;
