@@ -148,7 +148,7 @@ namespace Ralsalia.Server.Common.FileSystem
         {
             if (bytes == null || bytes.Length < Size || DataUtils.ReadWord(bytes, 0) != Magic || DataUtils.ReadWord(bytes, 4) != Size)
             {
-                throw new ApplicationException("Not a SIS entry header");
+                throw new SisHeaderMissingException("Not a SIS entry header");
             }
             return new SisHeader(DataUtils.ReadWord(bytes, 2), DataUtils.ReadWord(bytes, 6), DataUtils.ReadDword(bytes, 8),
                 new CvdHintsType((uint)DataUtils.ReadDword(bytes, 12)), Signature.FromByteArray(bytes, 24), DataUtils.ReadQword(bytes, 16));

@@ -35,9 +35,31 @@ namespace Ralsalia.Server.Common
         private int warnCount;
         private int okCount;
 
+        private readonly TextWriter output;
+
         public VolumeCompatibility(long mgmtId, string path, IFileSystem rawFileSystem, bool basicTestsOnly)
+            : this(mgmtId, path, rawFileSystem, null, basicTestsOnly, true)
+        {
+        }
+
+        /// <summary>
+        /// The NAS compatibility tool's run: every check on the native file system, each result
+        /// written to the output as it comes when verbose, then the summary and a recommendation.
+        /// Without cleanup the working folder stays.
+        /// </summary>
+        public VolumeCompatibility(long mgmtId, string path, TextWriter output, IIoThreadPool threadPool, bool verbose, bool cleanup)
+            : this(mgmtId, path, new NativeFileSystem(threadPool), verbose ? output : null, false, cleanup)
+        {
+            output.WriteLine(Details());
+            output.WriteLine("Recommendation: {0}", fatalCount > 0 ? "The storage is not suitable for Mirage operations"
+                : errorCount + warnCount > 0 ? "The storage is suitable for Mirage operations, limitations may apply"
+                : "The storage is suitable for Mirage operations");
+        }
+
+        private VolumeCompatibility(long mgmtId, string path, IFileSystem rawFileSystem, TextWriter output, bool basicTestsOnly, bool cleanup)
         {
             fileSystem = rawFileSystem;
+            this.output = output;
             workDir = Combine(path, "VolumeCompatibility_" + mgmtId);
 
             bool ready = Check(Severity.Fatal, "Create working directory", () => fileSystem.CreateDirectory(new FileProperties { path = workDir }));
@@ -54,7 +76,10 @@ namespace Ralsalia.Server.Common
                     Check(Severity.Warn, "Name variations: non-ASCII name", () => CreateAndDelete("\u05d0\u00e9\u4e2d"));
                     Check(Severity.Warn, "Name variations: dir with leading space", () => CreateAndDeleteDirectory(" leading"));
                 }
-                Check(Severity.Warn, "Clean working directory", () => fileSystem.DeleteDir(new FileProperties { path = workDir }, true));
+                if (cleanup)
+                {
+                    Check(Severity.Warn, "Clean working directory", () => fileSystem.DeleteDir(new FileProperties { path = workDir }, true));
+                }
             }
             details.AppendFormat("Summary: FATAL: {0}, ERROR: {1}, WARN: {2}, OK: {3}", fatalCount, errorCount, warnCount, okCount);
         }
@@ -81,6 +106,10 @@ namespace Ralsalia.Server.Common
                 test();
                 okCount++;
                 details.AppendLine("[OK]    " + name);
+                if (output != null)
+                {
+                    output.WriteLine("[OK]    " + name);
+                }
                 return true;
             }
             catch (Exception e)
@@ -100,6 +129,10 @@ namespace Ralsalia.Server.Common
                 }
                 string line = string.Format("[{0}] {1}: {2}", severity.ToString().ToUpperInvariant(), name, e.Message);
                 details.AppendLine(line);
+                if (output != null)
+                {
+                    output.WriteLine(line);
+                }
                 if (severity != Severity.Warn)
                 {
                     errors.Add(line);

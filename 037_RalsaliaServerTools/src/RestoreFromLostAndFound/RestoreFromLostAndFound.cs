@@ -146,7 +146,7 @@ namespace Ralsalia.Server.Tools.RestoreFromLostAndFound
                 actualDataSignature = CalcDataSignature(stream);
             }
             if (!fileSignature.Equals(actualDataSignature) || !fileSignature.Equals(pathSignature))
-                throw new SignatureMismatchException(fileSignature, actualDataSignature, "", pathSignature.ToString(), SignatureMismatchType.FileSignatureMismatch);
+                throw new SignatureMismatchException(fileSignature, actualDataSignature, "", pathSignature.ToString(), SignatureMismatchType.DataSignatureMismatch);
         }
 
         private Signature CalcDataSignature(IFileStream stream)
