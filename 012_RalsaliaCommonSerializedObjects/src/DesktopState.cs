@@ -94,7 +94,15 @@ namespace Ralsalia.Common.SerializedObjects
         PreLayerRecording_Initializing = Initializing | PreLayerRecording, // 0x0000500b
         PostLayerRecording_Initializing = Initializing | PostLayerRecording, // 0x0000500c
         EmptyUpload_Initializing = Initializing | EmptyUpload, // 0x0000500d
-        LiveAppDelivery_Initializing = Initializing | LiveAppDelivery // 0x0000500e
+        LiveAppDelivery_Initializing = Initializing | LiveAppDelivery, // 0x0000500e
+
+        /// <summary>
+        /// Bits of the forced restores of older versions (a snapshot, the reference CVD, a VHD),
+        /// which the legacy CVD integrity check leaves alone.
+        /// </summary>
+        ForcingRestoreSnapshot = 0x00100000,
+        ForcingRestoreReference = 0x00200000,
+        ForcingRestoringVhd = 0x00400000
     }
 
     public enum DesktopStateWebExt

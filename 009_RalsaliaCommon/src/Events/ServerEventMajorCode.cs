@@ -541,6 +541,11 @@ namespace Ralsalia.Common.Events
 
         RvmWipeInstanceManagement = 20227,
 
+        // Server tools: an operation refused as not valid, a base image (layer) operation
+        OperationNotValid = 20228,
+
+        Bi = 20229,
+
         USER_SNOOZE = 30001,
 
         GATEWAY_NORMAL_OPERATION = 40001,

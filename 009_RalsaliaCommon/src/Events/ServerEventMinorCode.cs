@@ -431,6 +431,9 @@ namespace Ralsalia.Common.Events
         RegisterCvdFailed,
         EnforceBi,
         ReportWrongFormat,
+        // Server tools: a layer to export is missing, an unhandled error of the layer tools
+        ExportedLayerMissing,
+        EngineUnhandledException,
         #endregion Ranges MANAGEMENT
 
         #region ALARMS Ranges

@@ -141,6 +141,17 @@ namespace Ralsalia.Common.Manifest
         }
 
         /// <summary>
+        /// Writes an in-memory manifest in the binary format to a new file of the file system.
+        /// </summary>
+        public static void WriteManifest(this IManifest manifest, IFileCreator fileSystem, string path)
+        {
+            using (var stream = new StreamWrapper(fileSystem.CreateFile(FileProperties.DiskOnly(path))))
+            {
+                new BinaryManifestWriter().Write(manifest, stream);
+            }
+        }
+
+        /// <summary>
         /// Opens files of the local file system for the manifest reader.
         /// </summary>
         private class LocalFileOpener : IFileOpener

@@ -357,7 +357,7 @@ namespace Ralsalia.Server.Tools.BiMatcher
 
             pageProperties.Filter.FilterDescriptions.Add(
                 new FilterDescription(
-                    ManagementElementProperties.Archived,
+                    ElementProperties.CVD_ARCHIVE_DATE,
                     archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq,
                     null));
 

@@ -87,7 +87,7 @@ namespace Ralsalia.Server.Tools.Common
                 return true;
             }
 
-            return cvdContainer.State == (int)DriveState.SUSPENDED;
+            return cvdContainer.State == (int)ContainerMode.ManuallySuspended;
         }
 
         /// <summary>

@@ -440,7 +440,7 @@ namespace Ralsalia.Server.Tools.ConfigureBranchReflector
                        {
                            Filter =
                                FilterExpressions.Single(
-                                   new FilterDescription((ElementProperties)((int)ContainerProperties.IsConfiguredAsBranchReflector),
+                                   new FilterDescription(ElementProperties.CONTAINER_PROXY,
                                                          QueryFilterOperator.Eq, 1)),
                        };
         }

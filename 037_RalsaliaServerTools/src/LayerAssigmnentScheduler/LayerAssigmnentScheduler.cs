@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
@@ -138,7 +139,7 @@ namespace Ralsalia.Server.Tools.LayerAssigmnentScheduler
                 andFilter.FilterExpressions.Add(pageProperties.Filter);
             }
 
-            pageProperties.SortDescription = new SortDescription(ManagementCvdDao.PropertiesName.PendingBaseImageVolumeName, ElementsOrder.DESCENDING);
+            pageProperties.SortDescription = new SortDescription(ElementProperties.CVD_PENDING_BASE_IMAGE_NAME, ElementsOrder.DESCENDING);
 
             return pageProperties;
         }

@@ -261,9 +261,9 @@ namespace Ralsalia.Server.Tools.SysreportTools
         {
             var pageProperties = new PageProperties
             {
-                Filter = new FilterAndExpression(new FilterDescription(ElementProperties.ResourceName,
+                Filter = new FilterAndExpression(new FilterDescription(ElementProperties.REPORT_NAME,
                                                                        QueryFilterOperator.Contains, string.Format("({0})", cvdId))),
-                SortDescription = new SortDescription(ElementProperties.AdminUserName, ElementsOrder.ASC)
+                SortDescription = new SortDescription(ElementProperties.REPORT_USER, ElementsOrder.ASCENDING)
             };
             return pageProperties;
         }
