@@ -5,5 +5,7 @@ namespace Ralsalia.Common
         Server,
         Management,
         Obsolete,
+        // No category chosen (the counter installation tool's starting value)
+        Undefined,
     };
 }

@@ -7,6 +7,10 @@ namespace Ralsalia.Common.SerializedObjects
         /// </summary>
         Down = 0,
         Up = 1,
-        VersionMismatch = 2
+        VersionMismatch = 2,
+        /// <summary>
+        /// Registered with another version than the management server's, until it is upgraded.
+        /// </summary>
+        Upgrading = 3
     }
 }

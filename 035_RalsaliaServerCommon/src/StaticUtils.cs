@@ -14,6 +14,15 @@ namespace Ralsalia.Server.Common
     /// </summary>
     public static class StaticUtils
     {
+        /// <summary>
+        /// The common application data folder, where the server and management installations
+        /// keep their local files.
+        /// </summary>
+        public static string GetCommonAppDataFolder()
+        {
+            return System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
+        }
+
         public static string ConstructCvdPath(this PvdId cvdId)
         {
             return @"CVD\" + cvdId.Id;
