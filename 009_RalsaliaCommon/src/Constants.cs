@@ -98,6 +98,12 @@ namespace Ralsalia.Common
         /// </summary>
         public static readonly System.Collections.Generic.IDictionary<string, string> HorizonViewPolicyConfiguration =
             new System.Collections.Generic.Dictionary<string, string> { { ConfigEnvironments.ConfigParameter.OptimizedForHorizonView, "true" } };
+        /// <summary>
+        /// The Horizon View option's entries as version 4.2.3 set them, which the upgrade to later
+        /// versions recognizes in a policy.
+        /// </summary>
+        public static readonly System.Collections.Generic.IDictionary<string, string> HorizonViewPolicyConfiguration_423 =
+            new System.Collections.Generic.Dictionary<string, string> { { ConfigEnvironments.ConfigParameter.OptimizedForHorizonView, "true" } };
         public static readonly System.Collections.Generic.IDictionary<string, string> ImageManagementOnlyPolicyConfiguration =
             new System.Collections.Generic.Dictionary<string, string> { { ConfigEnvironments.ConfigParameter.DesktopDataProtectionEnabled, "false" } };
         public static readonly System.Collections.Generic.IDictionary<string, string> OptimizedForLanPolicyConfiguration =

@@ -260,6 +260,15 @@ namespace Ralsalia.Common
         }
 
         /// <summary>
+        /// The text shown to the user as the server configuration keeps it (ConfigStringToReal
+        /// turns it back).
+        /// </summary>
+        public static string RealToConfigString(string realString)
+        {
+            return realString == null ? null : realString.Replace(Environment.NewLine, "\\n");
+        }
+
+        /// <summary>
         /// The name with every character that a file name may not hold replaced.
         /// </summary>
         public static string ReplaceInvalidFileNameChars(string name, char replacement)

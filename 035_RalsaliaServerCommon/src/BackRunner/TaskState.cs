@@ -81,6 +81,10 @@ namespace Ralsalia.Server.Common.BackRunner
         WaitForFlattening,
         WaitForOldDevicesDisconnected,
         WaitForRefCvdUpload,
-        ClearLayerAssignments
+        ClearLayerAssignments,
+        // States of the 4.0 move task that the upgrade to 4.2 rewrites: an aborted move starts
+        // again from the file system setup.
+        ABORTED,
+        ProvisionFileSystemSetup
     }
 }

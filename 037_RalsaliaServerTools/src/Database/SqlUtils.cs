@@ -14,7 +14,7 @@ namespace Ralsalia.Server.Tools.Database
     /// </summary>
     public static class SqlUtils
     {
-        public static SqlCommand CreateSqlCommand(SqlConnection connection, string commandText)
+        public static SqlCommand CreateSqlCommand(this SqlConnection connection, string commandText)
         {
             // Uses the 300-second default instead of the provider's shorter default, so long
             // maintenance statements are not cut off.
@@ -191,7 +191,7 @@ namespace Ralsalia.Server.Tools.Database
             }
         }
 
-        public static DataSet ExecuteDataSetQuery(SqlDataAdapter sqlAdapter, bool quiet)
+        public static DataSet ExecuteDataSetQuery(this SqlDataAdapter sqlAdapter, bool quiet = false)
         {
             try
             {

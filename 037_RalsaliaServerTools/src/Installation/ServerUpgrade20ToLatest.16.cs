@@ -7,7 +7,6 @@ using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.Management.Server.BackRunner;
 using Ralsalia.Server.Tools.Database;
 using System.Collections.Generic;
-using VersionController = Ralsalia.Server.Common.Versioning.VersionController;
 
 namespace Ralsalia.Server.Tools.Installation
 {
@@ -554,7 +553,7 @@ namespace Ralsalia.Server.Tools.Installation
             };
             var redundantBiTaskString = XmlUtils.XmlSerializeObjectToString(redundantBiState);
             // The serialized XML goes in as a quoted literal, so its single quotes are doubled.
-            string cloneBiVcdTaskString = string.Format("INSERT INTO WorkQueue (Type, Task, Dispatcher, DueDate, Executing, ImmediateAction) Values ({0}, '{1}', {2}, '{3}', {4}, {5})", (int)DynamicTaskType.RedundancyUpgradeTaskType, redundantBiTaskString.Replace("'", "''"), (short)BackTask.Dispatchers.LocalDispatcher, DateTime.UtcNow, 0, 0);
+            string cloneBiVcdTaskString = string.Format("INSERT INTO WorkQueue (Type, Task, Dispatcher, DueDate, Executing, ImmediateAction) Values ({0}, '{1}', {2}, '{3}', {4}, {5})", (int)WorkTasks.RedundancyUpgradeTask, redundantBiTaskString.Replace("'", "''"), (short)TaskDispatcherType.ServerTask, DateTime.UtcNow, 0, 0);
             perform.Add("BEGIN TRANSACTION");
             perform.Add(cloneBiVcdTaskString);
             perform.Add("COMMIT");
@@ -568,7 +567,7 @@ namespace Ralsalia.Server.Tools.Installation
         /// </summary>
         private static IList<long> GetCloneBiForCvdTaskIds(SqlConnection connection)
         {
-            var cloneBiQueryString = string.Format("SELECT Task FROM WorkQueue WHERE Type = {0}", (int)DynamicTaskType.RedundancyUpgradeTaskType);
+            var cloneBiQueryString = string.Format("SELECT Task FROM WorkQueue WHERE Type = {0}", (int)WorkTasks.RedundancyUpgradeTask);
             var result = new List<long>();
             using (var dataAdapter = new SqlDataAdapter())
             {

@@ -16,13 +16,14 @@ using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Common.Management.Server;
 using Ralsalia.Server.Common.Management.Server.BackRunner;
 using Ralsalia.Server.Tools.Database;
+using TasksSerializableState = Ralsalia.Server.Common.BackRunner.Tasks.TasksSerializableState;
 
 namespace Ralsalia.Server.Tools.Installation
 {
 	/// <summary>
 	/// Executes a manual schema change to the Server DB to adjust secondary schema change scripts in Mirage 2.1
 	/// </summary>
-	public class ServerUpgrade20ToLatest
+	public partial class ServerUpgrade20ToLatest
 	{
 		/// <summary>
 		/// Maps an upgrade version to the method that performs it; being sorted, enumeration yields
@@ -127,7 +128,7 @@ namespace Ralsalia.Server.Tools.Installation
 
 		private static void UpgradeMoveCvdTaskToVersion42(SqlConnection connection)
 		{
-			string query = string.Format("SELECT ID, Task FROM WorkQueue WHERE Type = {0}", (int)TaskType.MoveCVD);
+			string query = string.Format("SELECT ID, Task FROM WorkQueue WHERE Type = {0}", (int)WorkTasks.MoveCvdTask);
 			using (SqlDataAdapter sqlDataAdapter = new SqlDataAdapter())
 			{
 				sqlDataAdapter.SelectCommand = connection.CreateSqlCommand(query);

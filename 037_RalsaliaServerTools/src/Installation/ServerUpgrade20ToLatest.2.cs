@@ -84,7 +84,7 @@ AS
         static public bool Upgrade20_RebaseState(SqlConnection connection)
         {
             // fetching current state manually
-            string selectCommand = string.Format("SELECT Task FROM WorkQueue WHERE Type = {0}", (int)WorkQueue.TaskType.ASSIGN_DEVICE);
+            string selectCommand = string.Format("SELECT Task FROM WorkQueue WHERE Type = {0}", (int)WorkTasks.AssignDeviceTask);
             // Rows are gathered in full before parsing, so the data adapter is released before any
             // conversion starts.
             List<string> xmls = new List<string>();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Xml.Serialization;
 using Ralsalia.Common.Cli;
+using Ralsalia.Common.SerializedObjects;
 using System.Collections;
 using Ralsalia.Common.Resources;
 using Ralsalia.Server.Admin;
@@ -60,11 +61,11 @@ namespace Ralsalia.Server.Tools.Installation
                                // Add Status Code column
                                "ALTER TABLE [TaskInfo] ADD [StatusCode] [int] NOT NULL DEFAULT 0",
                                // Update Task with 'DONE' status
-                               string.Format("UPDATE [TaskInfo] SET [StatusCode]={0} WHERE ([Status] LIKE 'DONE%')", (int)TaskInfoStatusCode.Succeeded),
+                               string.Format("UPDATE [TaskInfo] SET [StatusCode]={0} WHERE ([Status] LIKE 'DONE%')", (int)TaskStatusCode.Done),
                                // Update Task with 'FAIL' status
-                               string.Format("UPDATE [TaskInfo] SET [StatusCode]={0} WHERE ([Status] LIKE 'FAIL%')", (int)TaskInfoStatusCode.Failed),
+                               string.Format("UPDATE [TaskInfo] SET [StatusCode]={0} WHERE ([Status] LIKE 'FAIL%')", (int)TaskStatusCode.Failed),
                                // Update Tasks in all other states
-                               string.Format("UPDATE [TaskInfo] SET [StatusCode]={0} WHERE (NOT(([Status] LIKE 'DONE%') OR ([Status] LIKE 'FAIL%')))", (int)TaskInfoStatusCode.Running),
+                               string.Format("UPDATE [TaskInfo] SET [StatusCode]={0} WHERE (NOT(([Status] LIKE 'DONE%') OR ([Status] LIKE 'FAIL%')))", (int)TaskStatusCode.Running),
                                "COMMIT",
                            };
             return ServerUpgradeUtils.PerformDbCommands(commands, connection);

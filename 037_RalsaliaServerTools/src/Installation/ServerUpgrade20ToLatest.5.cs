@@ -7,18 +7,12 @@ using NHibernate.Mapping;
 
 using Ralsalia;
 using Ralsalia.Common;
+using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server;
 using Ralsalia.Server.Admin;
 using Ralsalia.Server.Tools.Database;
 using Ralsalia.Management.Common;
 
-using Db = Ralsalia.Server.Common.DB;
-using IConfig = Ralsalia.Server.Common.IConfig;
-using ReportCategory = Ralsalia.Server.Common.Configuration.ReportCategory;
-using CompositePropertySettingsBinder = Ralsalia.Server.Common.Configuration.CompositePropertySettingsBinder;
-using HibernatePersistencePolicy = Ralsalia.Server.HibernatePersistencePolicy;
-using HibernateUtils = Ralsalia.Server.HibernateUtils;
-using LogHelper = Ralsalia.Server.Common.LogHelper;
 
 using System.Data.SqlClient;
 using Ralsalia.Server.Common.Utils;
@@ -27,15 +21,7 @@ using System.Collections;
 using Ralsalia.Server.Common;
 using Ralsalia.Common.Resources;
 
-using ITargetStatisticsListener = Ralsalia.Common.SerializedObjects.Statistics.ITargetStatisticsListener;
-using RemoteStatistics = Ralsalia.Common.SerializedObjects.Statistics.RemoteStatistics;
-using RemoteIOTracker = Ralsalia.Common.SerializedObjects.Statistics.RemoteIOTracker;
-using TaskPriority = Ralsalia.Common.SerializedObjects.Tasks.TaskPriority;
-using TaskState = Ralsalia.Common.SerializedObjects.Tasks.TaskState;
-using VolumeStatistics = Ralsalia.Common.SerializedObjects.Statistics.VolumeStatistics;
 
-using ServerController = Ralsalia.Server.Common.SPLogic.ServerController;
-using Metadata = Ralsalia.Server.Common.DAL.Entities.BIs.Metadata;
 
 namespace Ralsalia.Server.Tools.Installation
 {
@@ -246,7 +232,7 @@ namespace Ralsalia.Server.Tools.Installation
             string[] sqlCommands = new string[]
             {
                 "BEGIN TRANSACTION",
-                string.Format("UPDATE [WorkQueue] SET [ImmediateAction] = {0} WHERE [Type] = {1}", (int)ImmediateAction.CancelAndDoNothing, (int)WorkQueueType.RequestCaptureApplicationLayer),
+                string.Format("UPDATE [WorkQueue] SET [ImmediateAction] = {0} WHERE [Type] = {1}", (int)WorkQueueEntityAction.Cancel, (int)WorkTasks.CaptureAppLayerTask),
                 "COMMIT"
             };
 

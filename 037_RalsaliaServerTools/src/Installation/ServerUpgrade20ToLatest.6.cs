@@ -163,7 +163,7 @@ namespace Ralsalia.Server.Tools.Installation
             var queries = new[] 
             {
                 "BEGIN TRANSACTION",
-                string.Format("DELETE FROM [WorkQueue] WHERE [type] = {0}", (int)Ralsalia.Common.SerializedObjects.LongTaskType.DataIntegrity),
+                string.Format("DELETE FROM [WorkQueue] WHERE [type] = {0}", (int)Ralsalia.Common.SerializedObjects.WorkTasks.DataIntegrityScanTask),
                 "COMMIT"
             };
 
@@ -312,7 +312,7 @@ namespace Ralsalia.Server.Tools.Installation
                 string.Format(@"UPDATE TaskInfo 
 									SET WorkQueueId = (SELECT TOP 1 ID FROM WorkQueue WHERE TaskId = TaskInfo.ID) 
 									WHERE Name = {0}
-									AND Progress < 100", (int)Ralsalia.Common.SerializedObjects.LongTaskType.DriverImport),
+									AND Progress < 100", (int)Ralsalia.Common.SerializedObjects.TaskName.ImportDrivers),
                 "COMMIT"
             };
 

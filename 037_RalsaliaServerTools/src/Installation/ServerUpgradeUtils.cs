@@ -97,7 +97,7 @@ namespace Ralsalia.Server.Tools.Installation
         /// command, or null for none. It needs at least as many entries as commands are run.
         /// Execution stops at the first command that returns false.
         /// </summary>
-        public static bool PerformDbCommands(IEnumerable<string> commands, SqlConnection connection, IDictionary<string, byte[]>[] blobs)
+        public static bool PerformDbCommands(IEnumerable<string> commands, SqlConnection connection, params IDictionary<string, byte[]>[] blobs)
         {
             try
             {
