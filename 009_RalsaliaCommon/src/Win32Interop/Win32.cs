@@ -210,5 +210,125 @@ namespace Ralsalia.Common.Win32Interop
             public string shi2_path;
             public string shi2_passwd;
         }
+
+        // Windows of a dialog: the calls the tools' folder browser makes on the shell's browse
+        // dialog and its edit box.
+
+        public delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
+
+        public delegate int SubclassProc(IntPtr hWnd, uint uMsg, IntPtr wParam, IntPtr lParam, IntPtr uIdSubclass, uint dwRefData);
+
+        public enum DialogBoxMessages : uint
+        {
+            // WM_NEXTDLGCTL: moves the focus out of a control, backwards when wParam is not zero
+            ExitDialog = 0x0028
+        }
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr GetActiveWindow();
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr GetParent(IntPtr hWnd);
+
+        [DllImport("user32.dll")]
+        public static extern int GetDlgCtrlID(IntPtr hWnd);
+
+        [DllImport("user32.dll")]
+        public static extern short GetKeyState(int virtualKey);
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool EnumChildWindows(IntPtr hWndParent, EnumWindowsProc callback, IntPtr lParam);
+
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
+        public static extern IntPtr SendMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+
+        [DllImport("comctl32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool SetWindowSubclass(IntPtr hWnd, SubclassProc subclassProc, uint uIdSubclass, uint dwRefData);
+
+        [DllImport("comctl32.dll")]
+        public static extern int DefSubclassProc(IntPtr hWnd, uint uMsg, IntPtr wParam, IntPtr lParam);
+
+        /// <summary>
+        /// The shell's memory allocator, which frees the item lists the shell returns.
+        /// </summary>
+        [ComImport, Guid("00000002-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        public interface IMalloc
+        {
+            [PreserveSig]
+            IntPtr Alloc(int cb);
+
+            [PreserveSig]
+            IntPtr Realloc(IntPtr pv, int cb);
+
+            [PreserveSig]
+            void Free(IntPtr pv);
+        }
+
+        public static class Shell32
+        {
+            public delegate int BrowseCallbackProc(IntPtr hWnd, uint uMsg, IntPtr lParam, IntPtr lpData);
+
+            [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+            public struct BrowseInfo
+            {
+                public IntPtr hwndOwner;
+                public IntPtr pidlRoot;
+                public IntPtr pszDisplayName;
+                public string lpszTitle;
+                public int ulFlags;
+                public BrowseCallbackProc lpfn;
+                public IntPtr lParam;
+                public int iImage;
+            }
+
+            [DllImport("shell32.dll")]
+            public static extern int SHGetSpecialFolderLocation(IntPtr hwndOwner, int folder, out IntPtr pidl);
+
+            [DllImport("shell32.dll", CharSet = CharSet.Auto)]
+            public static extern IntPtr SHBrowseForFolder(ref BrowseInfo browseInfo);
+
+            [DllImport("shell32.dll", CharSet = CharSet.Auto)]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            public static extern bool SHGetPathFromIDList(IntPtr pidl, System.Text.StringBuilder path);
+
+            [DllImport("shell32.dll")]
+            public static extern int SHGetMalloc(out IMalloc malloc);
+        }
+    }
+
+    /// <summary>
+    /// Messages of the shell's browse-for-folder dialog (BFFM_*, the Unicode forms).
+    /// </summary>
+    public enum BffMessages : uint
+    {
+        Initialized = 1,
+        SelChanged = 2,
+        EnableOk = 0x0465,
+        SetSelection = 0x0467
+    }
+
+    /// <summary>
+    /// The messages the browse dialog's edit box is subclassed for.
+    /// </summary>
+    public enum BffEditMessages : uint
+    {
+        GetDlgCode = 0x0087,
+        KeyDown = 0x0100
+    }
+
+    public enum VirtualKeys
+    {
+        Shift = 0x10
+    }
+
+    public enum WindowsMessages : uint
+    {
+        GETTEXT = 0x000D
     }
 }

@@ -479,7 +479,7 @@ namespace Ralsalia.Server.Tools.CvdExplorer
                 TreeNode newNode = CreateEntryNode(entry, baseNodeData);
 
                 Object parentDir = entry.Parent;
-                if (entry.Parent.Type == EntryType.Root)
+                if (entry.Parent.Type == EntryType.Manifest)
                 {
                     parentDir = cvdRoot;
                 }
@@ -501,13 +501,13 @@ namespace Ralsalia.Server.Tools.CvdExplorer
 
         private IFileOpener CreateCvdFileOpener(String cvdStr, IDedupFileSystem cvdVolume)
         {
-            IFlatteningFileSystem flatFs = new FlatteningFileSystem(ToolsEntryPoint.CommonEnvironment, cvdVolume, cvdVolume, StaticUtils.ConstructMachinePath(PvdId.Parse(cvdStr)));
+            IFlatteningFileSystem flatFs = new FlatteningFileSystem(ToolsEntryPoint.CommonEnvironment, cvdVolume, cvdVolume, StaticUtils.ConstructMachinePath(PvdId.Parse(cvdStr)), null);
             return flatFs.GetLayeredFileOpener();
         }
 
         private IFileOpener CreateCvdArchiveFileOpener(String cvdStr, IDedupFileSystem cvdVolume, ArchiveInfo info)
         {
-            IFlatteningFileSystem flatFs = new FlatteningFileSystem(ToolsEntryPoint.CommonEnvironment, cvdVolume, cvdVolume, StaticUtils.ConstructMachinePath(PvdId.Parse(cvdStr)));
+            IFlatteningFileSystem flatFs = new FlatteningFileSystem(ToolsEntryPoint.CommonEnvironment, cvdVolume, cvdVolume, StaticUtils.ConstructMachinePath(PvdId.Parse(cvdStr)), null);
             return flatFs.GetArchiveOpener(info);
         }
 
@@ -904,7 +904,7 @@ namespace Ralsalia.Server.Tools.CvdExplorer
             String cvdId = selectCvdTextBox.Text;
             
             var cvdVolume = VolumeMountingUtils.MountVolumeOfCvd(config.DefaultVolumeDir, PvdId.Parse(cvdId));
-            var flatFs = new FlatteningFileSystem(ToolsEntryPoint.CommonEnvironment, cvdVolume, cvdVolume, StaticUtils.ConstructMachinePath(PvdId.Parse(cvdId)));
+            var flatFs = new FlatteningFileSystem(ToolsEntryPoint.CommonEnvironment, cvdVolume, cvdVolume, StaticUtils.ConstructMachinePath(PvdId.Parse(cvdId)), null);
 					// Archives are queried again on every click of the combo box.
 					IList<ArchiveInfo> archives = flatFs.GetArchivedVersions ();
 

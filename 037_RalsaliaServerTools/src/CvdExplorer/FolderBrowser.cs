@@ -5,6 +5,7 @@ using System.Security.Permissions;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Ralsalia.Common.Win32Interop;
 
 namespace Ralsalia.Server.Tools.CvdExplorer
 {
