@@ -84,6 +84,10 @@ namespace Ralsalia.Server.Common.BackRunner
         ClearLayerAssignments,
         UnmountVolume,
         RemoveVolume,
-        RunReport
+        RunReport,
+        // States of the 4.0 move task that the upgrade to 4.2 rewrites: an aborted move starts
+        // again from the file system setup.
+        ABORTED,
+        ProvisionFileSystemSetup
     }
 }
