@@ -4,70 +4,92 @@ using System.Linq;
 using System.ServiceModel;
 using Management.RvmServer;
 using Moq;
-using NHibernate;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Environments;
-using Ralsalia.Server.Common.Management.Server.Server;
-using Ralsalia.Server.Common.Management.Server.Server.Modules;
 using Xunit;
 
 namespace Management.RvmServer.Tests
 {
     [Collection("RvmEnvironment")]
-    public class RvmApiLogicTests
+    public class RvmApiLogicTests : IDisposable
     {
-        private static readonly Guid VmId = Guid.NewGuid();
-        private readonly Mock<ICommonStorageOperations> operations = new Mock<ICommonStorageOperations>();
-        private readonly Mock<ISimpleValidations> validations = new Mock<ISimpleValidations>();
+        private readonly RvmDatabase database = new RvmDatabase();
         private readonly RvmApiLogic logic;
 
         /// <summary>
         /// The logic as the management server sets it up: RvmEnvironment from the server's common
-        /// environment, with the database standing in.
+        /// environment, over the database.
         /// </summary>
         public RvmApiLogicTests()
         {
-            var storage = new Mock<IStorage>();
-            storage.Setup(s => s.RunUpdate(It.IsAny<Func<ISession, RvmEntitlement>>())).Returns((Func<ISession, RvmEntitlement> update) => update(null));
-            var environment = new Mock<IServerCommonEnvironment>();
-            environment.Setup(e => e.Storage).Returns(storage.Object);
-            environment.Setup(e => e.CommonStorageOperations).Returns(operations.Object);
-            environment.Setup(e => e.SimpleValidations).Returns(validations.Object);
-            ManagementEnvironment.SetProvider(new Mock<IManagementEnvironment>().Object);
-            RvmEnvironment.SetProvider(new RealRvmEnvironmentProvider(environment.Object));
             logic = (RvmApiLogic)RvmEnvironment.RvmApiLogic;
         }
 
-        [Fact]
-        public void AUsersDirectEntitlementForAVmIsHandedOutWithoutItsLayersAndPolicy()
+        public void Dispose()
         {
-            var joe = new ActiveDirectoryEntity { ID = 5, Name = "joe" };
-            validations.Setup(v => v.ValidateUserByUsernameIsInActiveDirectory("joe", ServerEventMajorCode.GetRvmEntitlementForUserManagement)).Returns(joe);
-            operations.Setup(o => o.GetEntitlementForUser(null, 5L, VmId)).Returns(new RvmEntitlement
-                {
-                    Name = "desk", BaseImage = new BaseImage(), AppLayers = new List<BaseImage> { new BaseImage() }, UploadPolicy = new Policy()
-                });
-
-            RvmEntitlement entitlement = logic.GetEntitlementForUser("DOM\\joe", VmId);
-
-            Assert.Equal("desk", entitlement.Name);
-            Assert.Null(entitlement.BaseImage);
-            Assert.Null(entitlement.AppLayers);
-            Assert.Null(entitlement.UploadPolicy);
-            validations.Verify(v => v.ValidateSourceVmExists(VmId, ServerEventMajorCode.GetRvmEntitlementForUserManagement));
+            database.Dispose();
         }
 
         [Fact]
-        public void ARefusedValidationStopsTheLookup()
+        public void AnEntitlementIsStoredAndHandedBackToItsUserWithoutItsLayersAndPolicy()
         {
-            var fault = new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.GetRvmEntitlementForUserManagement, ServerEventMinorCode.NO_RVM_SOURCE_VM));
-            validations.Setup(v => v.ValidateSourceVmExists(VmId, It.IsAny<ServerEventMajorCode>())).Throws(fault);
+            ActiveDirectoryEntity joe = database.User("joe");
+            database.User("ann");
+            RvmSourceVm vm = database.SourceVm("win10");
+            RvmRestriction restriction = database.Restriction("standard", 7);
+            Policy policy = database.Stored(new Policy { Name = "upload", PolicyId = 3, MajorVersion = 1, CreationDate = DateTime.UtcNow });
+            var newcomer = new ActiveDirectoryEntity { ID = -1, Username = "ann" };
 
-            Assert.Same(fault, Assert.Throws<FaultException<ManagementServerFaultCode>>(() => logic.GetEntitlementForUser("joe", VmId)));
-            operations.Verify(o => o.GetEntitlementForUser(It.IsAny<ISession>(), It.IsAny<long>(), It.IsAny<Guid>()), Times.Never());
+            RvmEntitlement created = logic.CreateEntitlement(new List<ActiveDirectoryEntity> { joe, newcomer }, vm.Guid, restriction.Guid, policy.GetPolicyIdentifier(),
+                                                             null, null, new DomainInfo { DomainName = "DOM", OU = "OU=Desks" }, "desks", null, null, null, false, true, 0, 0);
+
+            RvmEntitlement read = logic.GetEntitlement(created.Guid);
+            Assert.Equal("desks", read.Name);
+            Assert.Equal("win10", read.SourceVm.Name);
+            Assert.Equal("standard", read.Restriction.Name);
+            Assert.Equal("OU=Desks", read.DomainInfo.OU);
+            Assert.Equal(new[] { "ann", "joe" }, read.ADEntities.Select(e => e.Username).OrderBy(n => n).ToArray());
+            Assert.Null(read.UploadPolicy);
+            Assert.Null(read.AppLayers);
+            Assert.Equal("upload", database.Storage.RunQuery(s => database.Operations.GetRvmEntitlement(s, created.Guid)).UploadPolicy.Name);
+
+            RvmEntitlement forJoe = logic.GetEntitlementForUser("DOM\\joe", vm.Guid);
+            Assert.Equal(created.ID, forJoe.ID);
+            Assert.Null(forJoe.BaseImage);
+            var unknownVm = Assert.Throws<FaultException<ManagementServerFaultCode>>(() => logic.GetEntitlementForUser("joe", Guid.NewGuid())).Detail;
+            Assert.Equal(ServerEventMinorCode.NO_RVM_SOURCE_VM, unknownVm.MinorCode);
+        }
+
+        /// <summary>
+        /// RvmApiLogic.GetUserEntitlemnets lists the user's own entitlements with these queries, and
+        /// those of the groups the domain says he is in by their SIDs; Mono has no domain lookup.
+        /// </summary>
+        [Fact]
+        public void AUsersSourceVmsAreHisOwnEntitlementsAndThoseOfHisGroups()
+        {
+            ActiveDirectoryEntity joe = database.User("joe");
+            ActiveDirectoryEntity ann = database.User("ann");
+            ActiveDirectoryEntity group = database.Stored(new ActiveDirectoryEntity { Name = "staff", Username = "joe", Sid = "S-1-5-32", IsGroup = true });
+            RvmRestriction restriction = database.Restriction("standard", 7);
+            RvmSourceVm win10 = database.SourceVm("win10");
+            RvmSourceVm win7 = database.SourceVm("win7");
+            RvmEntitlement old = database.Storage.RunUpdate(s =>
+            {
+                database.Operations.AddRvmEntitlement(s, new[] { joe, ann }, win10, restriction, null, null, null, null, "desks", null, null, null, false, true, 0, 0);
+                return database.Operations.AddRvmEntitlement(s, new[] { ann, group }, win7, restriction, null, null, null, null, "old", null, null, null, false, true, 0, 0);
+            });
+
+            IList<RvmEntitlement> joes = database.Storage.RunQuery(s => database.Operations.GetSourceVmsForUser(s, "joe"));
+
+            Assert.Equal("win10", joes.Single().SourceVm.Name);
+            Assert.Equal("desks", database.Storage.RunQuery(s => database.Operations.GetSourceVmsForUser(s, joe.ID)).Single().Name);
+            Assert.Equal(new[] { "desks", "old" }, database.Storage.RunQuery(s => database.Operations.GetSourceVmsForUser(s, "ann")).Select(e => e.Name).OrderBy(n => n).ToArray());
+            IDictionary<string, IList<long>> groups = database.Storage.RunQuery(s => database.Operations.GetGroupsEntitlements(s, win7.ID));
+            Assert.Equal(new[] { old.ID }, groups["S-1-5-32"]);
+            Assert.Empty(database.Storage.RunQuery(s => database.Operations.GetGroupsEntitlements(s, win10.ID)));
+            Assert.Equal("win7", database.Storage.RunQuery(s => database.Operations.GetRvmEntitlements(s, groups["S-1-5-32"])).Single().SourceVm.Name);
         }
 
         [Fact]

@@ -1,109 +1,100 @@
 using System;
-using System.Collections.Generic;
+using System.Linq;
 using Management.RvmServer;
-using Moq;
-using NHibernate;
 using Ralsalia.Common.Web;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Common.Database;
-using Ralsalia.Server.Common.Environments;
-using Ralsalia.Server.Common.Management.Server.Server.Modules;
 using Xunit;
 
 namespace Management.RvmServer.Tests
 {
     [Collection("RvmEnvironment")]
-    public class RvmPublicApiLogicTests
+    public class RvmPublicApiLogicTests : IDisposable
     {
-        private static readonly Guid VmId = Guid.NewGuid();
-        private readonly Mock<ICommonStorageOperations> operations = new Mock<ICommonStorageOperations>();
-        private readonly Mock<ISimpleValidations> validations = new Mock<ISimpleValidations>();
-        private readonly IList<Certificate> certificates = new List<Certificate> { new Certificate() };
+        private readonly RvmDatabase database = new RvmDatabase();
+        private readonly Certificate certificate;
         private readonly RvmPublicApiLogic logic;
 
         /// <summary>
-        /// The public API's logic as PublishServer creates it, over RvmEnvironment, with the database standing in.
+        /// The public API's logic as PublishServer creates it, over RvmEnvironment and the database,
+        /// which holds the server's one certificate.
         /// </summary>
         public RvmPublicApiLogicTests()
         {
-            var storage = new Mock<IStorage>();
-            storage.Setup(s => s.RunQuery(It.IsAny<Func<ISession, It.IsAnyType>>()))
-                   .Returns(new InvocationFunc(call => ((Delegate)call.Arguments[0]).DynamicInvoke((ISession)null)));
-            storage.Setup(s => s.RunUpdate(It.IsAny<Action<ISession>>())).Callback((Action<ISession> update) => update(null));
-            operations.Setup(o => o.GetAllCertificates(null)).Returns(certificates);
-            operations.Setup(o => o.GetUsbRestrictions<RvmUsbInstanceRestriction>(null, It.IsAny<long>())).Returns(new List<RvmUsbInstanceRestriction>());
-            var environment = new Mock<IServerCommonEnvironment>();
-            environment.Setup(e => e.Storage).Returns(storage.Object);
-            environment.Setup(e => e.CommonStorageOperations).Returns(operations.Object);
-            environment.Setup(e => e.SimpleValidations).Returns(validations.Object);
-            RvmEnvironment.SetProvider(new RealRvmEnvironmentProvider(environment.Object));
+            certificate = database.Stored(new Certificate { Name = "server", Thumbprint = "AB12" });
             logic = new RvmPublicApiLogic();
         }
 
-        private RvmInstance Instance(RvmInstanceState mode)
+        public void Dispose()
         {
-            var instance = new RvmInstance { ID = 7, Status = new RvmInstanceStatus { Mode = mode } };
-            operations.Setup(o => o.GetInstance(null, VmId)).Returns(instance);
-            validations.Setup(v => v.ValidateInstanceExist(VmId, ServerPublicApiEvents.RvmInstanceNotFound)).Returns(instance);
-            return instance;
+            database.Dispose();
+        }
+
+        private RvmInstance Stored(Guid instanceId)
+        {
+            return database.Storage.RunQuery(s => database.Operations.GetInstance(s, instanceId));
         }
 
         [Fact]
-        public void AnActiveInstanceGetsItsRestrictionWithTheServersCertificatesAndItsSyncIsRecorded()
+        public void ARegisteredInstanceGetsItsRestrictionWithTheServersCertificatesAndItsSyncIsRecorded()
         {
-            var instance = Instance(RvmInstanceState.Active);
-            operations.Setup(o => o.GetRvmRestrictionForInstance(null, VmId, null)).Returns(new RvmRestrictionSettings());
+            RvmInstance instance = database.Registered(RvmInstanceState.PendingExpired);
+            DateTime before = DateTime.UtcNow;
 
-            RvmRestrictionSettings restriction = logic.GetRvmRestrictionForInstance(VmId, null);
+            RvmRestrictionSettings restriction = logic.GetRvmRestrictionForInstance(instance.Guid, null);
 
-            Assert.Same(certificates, restriction.Certificates);
+            Assert.Equal(7, restriction.CacheLifetime);
+            Assert.Equal("AB12", restriction.Certificates.Single().Thumbprint);
             Assert.False(restriction.Revoked);
-            Assert.NotEmpty(restriction.UsbRestrictions);
-            operations.Verify(o => o.UpdateInstanceLastSync(null, instance));
+            Assert.Contains(restriction.UsbRestrictions, usb => usb.ClassId == 8 && usb.Allow == false);
+            RvmInstance synced = Stored(instance.Guid);
+            Assert.Equal(RvmInstanceState.Active, synced.Status.Mode);
+            Assert.True(synced.LastSync >= before.AddSeconds(-1));
+            Assert.True(synced.CacheExpirationDate > before.AddDays(6));
+            Assert.Null(logic.GetRvmRestrictionForInstance(instance.Guid, DateTime.UtcNow.AddDays(1)));
         }
 
         [Fact]
         public void AnInstanceTheServerDoesNotKnowGetsTheDefaultRestrictionsRevoked()
         {
-            RvmRestrictionSettings restriction = logic.GetRvmRestrictionForInstance(VmId, null);
+            RvmRestrictionSettings restriction = logic.GetRvmRestrictionForInstance(Guid.NewGuid(), null);
 
             Assert.True(restriction.Revoked);
-            Assert.Same(certificates, restriction.Certificates);
+            Assert.Equal(certificate.Thumbprint, restriction.Certificates.Single().Thumbprint);
             Assert.False(RvmDefultRestrictions.DefultRestrictions.RestrictionSettings.Revoked);
         }
 
         [Fact]
         public void AnInstanceThatNeedsAttentionIsSentItsRestrictionRevoked()
         {
-            Instance(RvmInstanceState.NeedsAttention);
-            operations.Setup(o => o.GetRvmRestrictionForInstance(null, VmId, null)).Returns(new RvmRestrictionSettings());
+            RvmInstance instance = database.Registered(RvmInstanceState.NeedsAttention);
 
-            Assert.True(logic.GetRvmRestrictionForInstance(VmId, null).Revoked);
+            Assert.True(logic.GetRvmRestrictionForInstance(instance.Guid, null).Revoked);
         }
 
         [Fact]
         public void AClientsStatusIsStoredButNeedsDownloadKeepsThePreviousOne()
         {
-            Instance(RvmInstanceState.Active);
-            var status = new RvmInstanceStatus { Mode = RvmInstanceState.Downloading };
-            logic.UpdateInstanceStatus(VmId, status);
-            operations.Verify(o => o.ClientUpdateInstanceStatus(null, VmId, It.Is<RvmInstanceStatus>(s => s.Mode == RvmInstanceState.Downloading)));
-            validations.Verify(v => v.ValidateInstanceNotArchived(VmId, ServerPublicApiEvents.RvmInstanceNotFound));
+            RvmInstance instance = database.Registered(RvmInstanceState.Active);
 
-            logic.UpdateInstanceStatus(VmId, new RvmInstanceStatus { Mode = RvmInstanceState.Needs_Download });
-            operations.Verify(o => o.ClientUpdateInstanceStatus(null, VmId, It.Is<RvmInstanceStatus>(s => s.Mode == RvmInstanceState.Active)));
+            logic.UpdateInstanceStatus(instance.Guid, new RvmInstanceStatus { Mode = RvmInstanceState.Downloading, BytesTotal = 100, BytesDownloaded = 25 });
+            RvmInstance downloading = Stored(instance.Guid);
+            Assert.Equal(RvmInstanceState.Downloading, downloading.Status.Mode);
+            Assert.Equal(25, downloading.Progress);
+
+            logic.UpdateInstanceStatus(instance.Guid, new RvmInstanceStatus { Mode = RvmInstanceState.Needs_Download });
+            Assert.Equal(RvmInstanceState.Downloading, Stored(instance.Guid).Status.Mode);
         }
 
         [Fact]
         public void ARetiredOrUploadedInstanceKeepsItsStatus()
         {
+            Guid instanceId = database.Registered(RvmInstanceState.Active).Guid;
             foreach (var mode in new[] { RvmInstanceState.Retired, RvmInstanceState.UploadSucceed, RvmInstanceState.RetireCancelling })
             {
-                Instance(mode);
-                logic.UpdateInstanceStatus(VmId, new RvmInstanceStatus { Mode = RvmInstanceState.Active });
+                database.Reported(instanceId, mode);
+                logic.UpdateInstanceStatus(instanceId, new RvmInstanceStatus { Mode = RvmInstanceState.Active });
+                Assert.Equal(mode, Stored(instanceId).Status.Mode);
             }
-
-            operations.Verify(o => o.ClientUpdateInstanceStatus(It.IsAny<ISession>(), It.IsAny<Guid>(), It.IsAny<RvmInstanceStatus>()), Times.Never());
         }
     }
 }
