@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Signatures;
 using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.MessageQueue;
@@ -8,7 +9,8 @@ namespace Ralsalia.Management.Server
 {
     /// <summary>
     /// Hands each message type the management server handles to its actor, decoding the message's
-    /// data: a log level, a volume id, or the parameters of an integrity run.
+    /// data: a log level, a volume id, the signatures of the persistent caches, where to send its
+    /// system report, or the parameters of an integrity run.
     /// </summary>
     public class ManagementMessageQueueWorker
     {
@@ -28,6 +30,21 @@ namespace Ralsalia.Management.Server
             worker.RegisterHandler(MessageType.FlushSisTxLog, data => actor.FlushSisTransactionLogs());
             worker.RegisterHandler(MessageType.RefreshServer, data => actor.RefreshServer());
             worker.RegisterHandler(MessageType.StopServer, data => actor.StopServer());
+            worker.RegisterHandler(MessageType.UpdatePersistentCaches, data =>
+                {
+                    IDictionary<int, IEnumerable<Signature>> dataSignatures, metaSignatures;
+                    new VolumeSignatureContainer().DecodeSignatures(data, out dataSignatures, out metaSignatures);
+                    actor.UpdatePersistentCaches(dataSignatures, metaSignatures);
+                });
+            worker.RegisterHandler(MessageType.CollectSysreportOnServer, data =>
+                {
+                    IDictionary<string, string> p = SimpleSerializer.DecodeParameters(data);
+                    actor.CollectSysreportOnServer(new ServerSysreportExcavatorParameters(new SysreportCollectionInfo(
+                        (SysreportType) int.Parse(p[CollectSysreportOnServerMessage.KeySysreportType]),
+                        (SysreportDestinationType) int.Parse(p[CollectSysreportOnServerMessage.KeyDestination]),
+                        p[CollectSysreportOnServerMessage.KeyRemoteAddress], p[CollectSysreportOnServerMessage.KeyUserName],
+                        p[CollectSysreportOnServerMessage.KeyPassword])));
+                });
             worker.RegisterHandler(MessageType.RunCvdIntegrityOnCvd, data =>
                 {
                     IDictionary<string, string> p = SimpleSerializer.DecodeParameters(data);

@@ -293,5 +293,22 @@ namespace Ralsalia.Management.Service.Tests
                 ConfigEnvironment.SetProvider(new EmptyConfigEnvironmentProvider());
             }
         }
+
+        [Fact]
+        public void AnIntegrityRunAServerAsksForIsScheduledAsAReportOfTheSystemUserNamedAfterTheCvd()
+        {
+            ManagementEnvironment.SetProvider(provider);
+            var actor = new ManagementMessageActor(() => { });
+
+            actor.ScheduleCvdIntegrityReport(42, "desk-1", CvdIntegrityMode.FixForRestore);
+
+            Ralsalia.Server.Common.Entities.Report report = environment.Storage.RunQuery(s => s.CreateCriteria(typeof(Ralsalia.Server.Common.Entities.Report))
+                                                                                              .List<Ralsalia.Server.Common.Entities.Report>()).Single();
+            Assert.Equal(ManagementStrings.CvdIntegrityReport(ManagementStrings.System(), "desk-1"), report.Name);
+            Assert.Equal(ManagementStrings.System(), report.User);
+            Assert.Equal(ReportType.CvdIntegrityReport, report.Type);
+            Assert.Equal(ReportStatus.InProgress, report.Status);
+            Assert.Single(environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetTasks(s, new List<short> { (short)WorkTasks.RunReportTask })));
+        }
     }
 }

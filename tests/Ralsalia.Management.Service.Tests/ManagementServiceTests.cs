@@ -5,6 +5,7 @@ using NHibernate;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Time;
 using Ralsalia.Management.Server;
+using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.DownCleanup;
 using Ralsalia.Server.Common.Environments;
@@ -61,10 +62,13 @@ namespace Ralsalia.Management.Service.Tests
             var actor = new Mock<IManagementMessageActor>();
             var layer = new ImageIdentifier(7, new ImageVersion());
             Process(actor.Object, new CvdIntegrityRunMessage(42, "cvd 42", CvdIntegrityMode.FixForRestore, 1),
-                    new LayerIntegrityRunMessage(layer, "layer", 3, 1, 2), new Message { MessageType = MessageType.UnmountVolumes, SerializedData = "5" });
+                    new LayerIntegrityRunMessage(layer, "layer", 3, 1, 2), new Message { MessageType = MessageType.UnmountVolumes, SerializedData = "5" },
+                    new CollectSysreportOnServerMessage(new SysreportCollectionInfo(SysreportType.Full, SysreportDestinationType.Ftp, "ftp://reports", "ann", "pw"), 1));
             actor.Verify(a => a.ScheduleCvdIntegrityReport(42, "cvd 42", CvdIntegrityMode.FixForRestore));
             actor.Verify(a => a.ScheduleLayerIntegrityReport(It.Is<ImageIdentifier>(id => id.ToString() == layer.ToString()), "layer", 3, 2));
             actor.Verify(a => a.UnmountVolume(5));
+            actor.Verify(a => a.CollectSysreportOnServer(It.Is<ServerSysreportExcavatorParameters>(p => p.CollectionInfo.RemoteAddress == "ftp://reports" &&
+                p.CollectionInfo.Destination == SysreportDestinationType.Ftp && p.CollectionInfo.UserName == "ann")));
         }
 
         [Fact]
