@@ -62,6 +62,23 @@ namespace Management.RvmServer.Tests
             Assert.Equal(ServerEventMinorCode.NO_RVM_SOURCE_VM, unknownVm.MinorCode);
         }
 
+        [Fact]
+        public void DeletedEntitlementsAndRestrictionsAreGoneByTheirGuids()
+        {
+            ActiveDirectoryEntity joe = database.User("joe");
+            RvmSourceVm vm = database.SourceVm("win10");
+            RvmRestriction restriction = database.Restriction("standard", 7);
+            RvmEntitlement created = logic.CreateEntitlement(new List<ActiveDirectoryEntity> { joe }, vm.Guid, restriction.Guid, null,
+                                                             null, null, new DomainInfo(), "desks", null, null, null, false, true, 0, 0);
+
+            logic.DeleteEntitlements(new List<Guid> { created.Guid });
+            // The logic's in-use check reads a SQL Server view; its delete is the storage operation's.
+            database.Storage.RunUpdate(s => database.Operations.DeleteRestrictions(s, new List<Guid> { restriction.Guid }));
+
+            Assert.Null(database.Storage.RunQuery(s => database.Operations.GetRvmEntitlement(s, created.Guid)));
+            Assert.Null(database.Storage.RunQuery(s => database.Operations.GetRvmRestriction(s, restriction.Guid)));
+        }
+
         /// <summary>
         /// RvmApiLogic.GetUserEntitlemnets lists the user's own entitlements with these queries, and
         /// those of the groups the domain says he is in by their SIDs; Mono has no domain lookup.

@@ -97,11 +97,11 @@ namespace Ralsalia.Server.Common.Database
 
         public void DeleteEntitlements(ISession session, IEnumerable<Guid> entitlementIds)
         {
-            // This query is lazy. Each Get runs while the loop below enumerates it, and ids that
+            // This query is lazy. Each lookup runs while the loop below enumerates it, and ids that
             // match no entitlement are dropped rather than causing a failure.
             var entitlements =
                     from entitlementId in entitlementIds
-                    select session.Get<RvmEntitlement>(entitlementId) into entitlement
+                    select GetRvmEntitlement(session, entitlementId) into entitlement
                     where entitlement != null
                     select entitlement;
             foreach (var entitlement in entitlements)
@@ -122,7 +122,7 @@ namespace Ralsalia.Server.Common.Database
         {
             var restrictions =
                     from restrictionId in restrictionIds
-                    select session.Get<RvmRestriction>(restrictionId);
+                    select GetRvmRestriction(session, restrictionId);
             foreach (var restriction in restrictions)
             {
                 DeleteUsbRestrictions<RvmUsbPolicyRestriction>(session, restriction.ID);
