@@ -88,6 +88,12 @@ namespace Ralsalia.Server.Common.BackRunner
         // States of the 4.0 move task that the upgrade to 4.2 rewrites: an aborted move starts
         // again from the file system setup.
         ABORTED,
-        ProvisionFileSystemSetup
+        ProvisionFileSystemSetup,
+        NotifyDevices,
+        NotifyServer,
+        NextVolume,
+        MarkLostTasks,
+        CaptureLayer,
+        ScanSisArea
     }
 }

@@ -72,13 +72,22 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3
             switch (result)
             {
                 case StepExecutionResult.ExecutionSuccess:
-                    State = fsm[State].NextState;
+                    State = NextState(State);
                     break;
                 case StepExecutionResult.ExecutionStopOnError:
                 case StepExecutionResult.ExecutionHandleableError:
                     State = FailureState;
                     break;
             }
+        }
+
+        /// <summary>
+        /// The state that follows a successful step: the table's, unless the task goes over a
+        /// list and chooses where to go on.
+        /// </summary>
+        protected virtual TaskState NextState(TaskState state)
+        {
+            return fsm[state].NextState;
         }
 
         public override ITaskStep GetStep()
