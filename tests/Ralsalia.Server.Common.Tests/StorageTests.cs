@@ -86,7 +86,7 @@ namespace Ralsalia.Server.Common.Tests
         /// <summary>
         /// A work task that needs as many runs as its saved number says, and fails when run past zero.
         /// </summary>
-        [SerializableWorkTask(WorkTasks.CollectSysReportTask)]
+        [SerializableWorkTask(WorkTasks.Reserved)]
         public class CountdownTask : WorkTaskLongDuration
         {
             private int left;
@@ -304,7 +304,7 @@ namespace Ralsalia.Server.Common.Tests
             server.Setup(e => e.ServerId).Returns(3);
             var queue = new WorkQueue(server.Object, null, TaskDispatcherType.ServerTask);
             var scheduler = new WorkQueueScheduler(queue, 1000, 1, new RealTimeService(), new RealThreadSleepUtils(), server.Object, new WaitServices(), null);
-            scheduler.EnqueueTask(WorkTasks.CollectSysReportTask, "2", null, TaskDispatcherType.ServerTask);
+            scheduler.EnqueueTask(WorkTasks.Reserved, "2", null, TaskDispatcherType.ServerTask);
 
             scheduler.Execute(queue.Head());
             string afterFirstRun = environment.Storage.RunQuery(s => s.CreateCriteria<WorkQueueEntity>().UniqueResult<WorkQueueEntity>().Task);
@@ -312,7 +312,7 @@ namespace Ralsalia.Server.Common.Tests
 
             Assert.Equal("1", afterFirstRun);
             Assert.Null(queue.Head());
-            scheduler.EnqueueTask(WorkTasks.CollectSysReportTask, "0", null, TaskDispatcherType.ServerTask);
+            scheduler.EnqueueTask(WorkTasks.Reserved, "0", null, TaskDispatcherType.ServerTask);
             scheduler.Execute(queue.Head());
             WorkQueueEntity failed = environment.Storage.RunQuery(s => s.CreateCriteria<WorkQueueEntity>().UniqueResult<WorkQueueEntity>());
             Assert.Equal(new object[] { "0", 1, false }, new object[] { failed.Task, failed.FailuresInSequence, failed.Executing });

@@ -94,6 +94,7 @@ namespace Ralsalia.Server.Common.BackRunner
         NextVolume,
         MarkLostTasks,
         CaptureLayer,
-        ScanSisArea
+        ScanSisArea,
+        WaitForLayerRecording
     }
 }

@@ -4,7 +4,9 @@ using System.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.BackRunner;
+using Ralsalia.Server.Common.BackRunner.Tasks.TasksSerializableState;
 using Ralsalia.Server.Common.BackRunner.Tasks.v3;
+using Ralsalia.Server.Common.Management.Server.BackRunner.v3;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.Management.Server.Server.Reports.ProgramList;
@@ -17,8 +19,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
     /// <summary>
     /// Puts the administrator's long operations on the work queue as work tasks, each tied to the
     /// user task that shows its progress and to the CVDs it works on, and sends devices their
-    /// messages through their servers. An operation whose work task class is not part of this
-    /// build throws NotSupportedException naming it.
+    /// messages through their servers.
     /// </summary>
     public class TaskCreator : ITaskCreator
     {
@@ -29,11 +30,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         {
             this.environment = environment;
             this.workQueueScheduler = workQueueScheduler;
-        }
-
-        private static NotSupportedException Missing(WorkTasks type)
-        {
-            return new NotSupportedException("The " + type + " work task is not part of this build");
         }
 
         public long RemoveCvds(IList<PvdId> pvdIds, Task task)
@@ -59,19 +55,61 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             }
         }
 
-        public long AssignBi(TaskId taskId, IEnumerable<AssignmentData> assignmentPairs, AssignBiType assignBiType, AssignBiFlags assignFlags) { throw Missing(WorkTasks.AssignBiTask); }
-        public long AssignLayers(TaskId taskId, AssignmentDataV2 assignmentData, AssignBiType assignBiType, AssignBiFlags assignFlags) { throw Missing(WorkTasks.AssignBiV2Task); }
-        public long CaptureBi(ImageIdentifier biIdentifier, PvdId pvdId, string name, Task task) { throw Missing(WorkTasks.CaptureBiTask); }
-        public long RevertCvd(PvdId pvdId, ExtendedArchiveInfo archiveInfo, Task task, DomainInfo domainInfo, bool systemOnly) { throw Missing(WorkTasks.RevertCvdTask); }
+        public long AssignBi(TaskId taskId, IEnumerable<AssignmentData> assignmentPairs, AssignBiType assignBiType, AssignBiFlags assignFlags)
+        {
+            List<AssignmentData> pairs = assignmentPairs.ToList();
+            return workQueueScheduler.EnqueueTask(new AssignBiWorkTask(environment, taskId, pairs, assignBiType, assignFlags), pairs.SelectMany(p => p.cvdIds).ToList());
+        }
+        public long AssignLayers(TaskId taskId, AssignmentDataV2 assignmentData, AssignBiType assignBiType, AssignBiFlags assignFlags)
+        {
+            return workQueueScheduler.EnqueueTask(new AssignBiV2WorkTask(environment, taskId, assignmentData, assignBiType, assignFlags),
+                assignmentData.cvdPairs.Select(p => p.PvdId).ToList());
+        }
+        /// <summary>
+        /// The layer's name is already on its record.
+        /// </summary>
+        public long CaptureBi(ImageIdentifier biIdentifier, PvdId pvdId, string name, Task task)
+        {
+            return workQueueScheduler.EnqueueTask(new CaptureBiWorkTask(environment, task.TaskId, biIdentifier, pvdId), new[] { pvdId });
+        }
+        public long RevertCvd(PvdId pvdId, ExtendedArchiveInfo archiveInfo, Task task, DomainInfo domainInfo, bool systemOnly)
+        {
+            string data = RevertCvdEnvironment.Serialize(new RevertCvdSerializedState
+            {
+                CvdId = pvdId, Info = archiveInfo, Id = task.TaskId, CurrentState = TaskState.Starting, SystemOnly = systemOnly, DomainInfo = domainInfo
+            });
+            var revert = new RevertCvdToSnapshotWorkTask(new TaskEnvironment(null, environment), data) { TaskID = task.TaskId };
+            return workQueueScheduler.EnqueueTask(revert, new[] { pvdId });
+        }
         public void ArchiveCvd(PvdId pvdId, Task task)
         {
             workQueueScheduler.EnqueueTask(new ArchiveCvdWorkTask(environment, task.TaskId, pvdId), new[] { pvdId });
         }
-        public long AssignContainer(PvdId pvdId, ContainerId containerId, Task task, ImageIdentifier biIdentifier, IList<ImageIdentifier> addedLayerIds, IList<ImageIdentifier> removedLayers, DomainInfo info, bool uOnly) { throw Missing(WorkTasks.AssignDeviceTask); }
-        public void TestBiRulesDraft(BIRulesId biRulesId, PvdId pvdId, PolicyIdentifier originalPolicyIdentifier, Task task) { throw Missing(WorkTasks.TestBiRulesTask); }
-        public void CloneBi(IList<ImageIdentifier> biId, Task task, Volume volume) { throw Missing(WorkTasks.CloneBiTask); }
-        public void TrackSettingsExport(string exportToolIp, int exportToolPort, Task task) { throw Missing(WorkTasks.ExportSystemSettingsTask); }
-        public void TrackSettingsImport(string exportToolIp, int exportToolPort, Task task) { throw Missing(WorkTasks.ImportSystemSettingsTask); }
+        public long AssignContainer(PvdId pvdId, ContainerId containerId, Task task, ImageIdentifier biIdentifier, IList<ImageIdentifier> addedLayerIds, IList<ImageIdentifier> removedLayers, DomainInfo info, bool uOnly)
+        {
+            return workQueueScheduler.EnqueueTask(new AssignDeviceWorkTask(environment, task.TaskId, pvdId, containerId, biIdentifier, addedLayerIds, removedLayers, info, uOnly),
+                new[] { pvdId });
+        }
+        /// <summary>
+        /// The CVD already has its layers under the draft rules; the task gives it its own policy
+        /// back once they are downloaded.
+        /// </summary>
+        public void TestBiRulesDraft(BIRulesId biRulesId, PvdId pvdId, PolicyIdentifier originalPolicyIdentifier, Task task)
+        {
+            workQueueScheduler.EnqueueTask(new TestBiRulesWorkTask(environment, task.TaskId, pvdId, originalPolicyIdentifier), new[] { pvdId });
+        }
+        public void CloneBi(IList<ImageIdentifier> biId, Task task, Volume volume)
+        {
+            workQueueScheduler.EnqueueTask(new CloneBiWorkTask(environment, task.TaskId, biId, volume.Id), null);
+        }
+        public void TrackSettingsExport(string exportToolIp, int exportToolPort, Task task)
+        {
+            workQueueScheduler.EnqueueTask(new ExportSystemSettingsWorkTask(environment, task.TaskId, exportToolIp, exportToolPort), null);
+        }
+        public void TrackSettingsImport(string exportToolIp, int exportToolPort, Task task)
+        {
+            workQueueScheduler.EnqueueTask(new ImportSystemSettingsWorkTask(environment, task.TaskId, exportToolIp, exportToolPort), null);
+        }
         public void RemoveVolume(Task task, Volume volume)
         {
             workQueueScheduler.EnqueueTask(new RemoveVolumeWorkTask(environment, task.TaskId, volume.Id), null);
@@ -83,7 +121,10 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         {
             workQueueScheduler.EnqueueTask(new ForceRemoveVolumeWorkTask(environment, task.TaskId, volume.Id), null);
         }
-        public long CreateReferenceCvdFromBi(Task task, ImageIdentifier biIdentifier, PvdId pvdId) { throw Missing(WorkTasks.CreateCvdFromBiTask); }
+        public long CreateReferenceCvdFromBi(Task task, ImageIdentifier biIdentifier, PvdId pvdId)
+        {
+            return workQueueScheduler.EnqueueTask(new CreateCvdFromBiWorkTask(environment, task.TaskId, biIdentifier, pvdId), new[] { pvdId });
+        }
         /// <summary>
         /// Driver imports run on the servers, one after the other in queue order.
         /// </summary>
@@ -91,8 +132,14 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         {
             return workQueueScheduler.EnqueueTask(new ImportDriverWorkTask(environment, task.TaskId, path, folderId, keepFolderStructure), 0, null, TaskDispatcherType.ServerTask);
         }
-        public void CreateEternalCleaner() { throw Missing(WorkTasks.EternalCleanerTask); }
-        public void CreateBackgroundSisIntegrity() { throw Missing(WorkTasks.SisIntegrityBackgroundTask); }
+        public void CreateEternalCleaner()
+        {
+            workQueueScheduler.EnqueueTask(new EternalCleanerWorkTask(environment), null);
+        }
+        public void CreateBackgroundSisIntegrity()
+        {
+            workQueueScheduler.EnqueueTask(new SisIntegrityBackgroundWorkTask(environment), null);
+        }
         public void CreateDataIntegrityScanTask()
         {
             workQueueScheduler.EnqueueTask(new DataIntegrityScanWorkTask(environment), null);
@@ -101,11 +148,28 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         {
             workQueueScheduler.EnqueueTask(new LightDataIntegrityWorkTask(environment, cvdId), new[] { cvdId });
         }
-        public long MoveServiceFiles(Volume volume, Task task) { throw Missing(WorkTasks.MoveServiceFilesTask); }
-        public long CollectDeviceSysReports(Task task, IList<ContainerId> containerIds, SysreportCollectionInfo sysreportCollectionInfo) { throw Missing(WorkTasks.CollectSysReportTask); }
-        public long CollectServerSysReport(Task task, int serverId, SysreportCollectionInfo sysreportCollectionInfo) { throw Missing(WorkTasks.CollectSysReportTask); }
-        public long BiLessRebase(Task task, ContainerId containerId, PvdId targetCvdId, DomainInfo domainInfo) { throw Missing(WorkTasks.BiLessRebaseTask); }
-        public long CaptureAppLayer(PvdId pvdId, Task task) { throw Missing(WorkTasks.CaptureAppLayerTask); }
+        public long MoveServiceFiles(Volume volume, Task task)
+        {
+            return workQueueScheduler.EnqueueTask(new MoveServiceFilesWorkTask(environment, task.TaskId, volume.Id), null);
+        }
+        public long CollectDeviceSysReports(Task task, IList<ContainerId> containerIds, SysreportCollectionInfo sysreportCollectionInfo)
+        {
+            return workQueueScheduler.EnqueueTask(new CollectSysReportWorkTask(environment, task.TaskId, containerIds, null, sysreportCollectionInfo), null);
+        }
+        public long CollectServerSysReport(Task task, int serverId, SysreportCollectionInfo sysreportCollectionInfo)
+        {
+            return workQueueScheduler.EnqueueTask(new CollectSysReportWorkTask(environment, task.TaskId, null, serverId, sysreportCollectionInfo), null);
+        }
+        public long BiLessRebase(Task task, ContainerId containerId, PvdId targetCvdId, DomainInfo domainInfo)
+        {
+            var rebase = new BiLessRebaseWorkTask(new TaskEnvironment(null, environment),
+                BiLessRebaseEnvironment.CreateTaskData(task.TaskId, containerId, targetCvdId, domainInfo)) { TaskID = task.TaskId };
+            return workQueueScheduler.EnqueueTask(rebase, new[] { targetCvdId });
+        }
+        public long CaptureAppLayer(PvdId pvdId, Task task)
+        {
+            return workQueueScheduler.EnqueueTask(new CaptureAppLayerWorkTask(environment, task.TaskId, pvdId), new[] { pvdId });
+        }
         /// <summary>
         /// The report's kind is carried by its parameters.
         /// </summary>
@@ -113,7 +177,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         {
             workQueueScheduler.EnqueueTask(new RunReportWorkTask(environment, reportId, reportParams), null);
         }
-        public void SyncGatewayLogonMessage() { throw Missing(WorkTasks.SetGatewayLogOnMessage); }
-        public long CaptureVirtualDiskAppLayer(Task task, string virtualDiskPath, string appLayerName, int volumeId, string[] licenseKeys) { throw Missing(WorkTasks.CaptureVirtualDiskAppLayer); }
+        public void SyncGatewayLogonMessage()
+        {
+            workQueueScheduler.EnqueueTask(new SetGatewayLogOnMessageWorkTask(environment), null);
+        }
+        public long CaptureVirtualDiskAppLayer(Task task, string virtualDiskPath, string appLayerName, int volumeId, string[] licenseKeys)
+        {
+            return workQueueScheduler.EnqueueTask(new CaptureVirtualDiskAppLayerWorkTask(environment, task.TaskId, virtualDiskPath, appLayerName, volumeId, licenseKeys), null);
+        }
     }
 }
