@@ -467,5 +467,43 @@ namespace Ralsalia.Server.Common.Tests
             }
             Assert.Equal(reports.Count, Reports().Count);
         }
+
+        [Fact]
+        public void TheServiceFilesMoveToTheNewVolumeWhichTheSettingThenNames()
+        {
+            var target = Save(new Volume { Name = "new", Path = disk.Full("volume2") });
+            Directory.CreateDirectory(disk.Full(@"volume1\ServiceFiles\Drv\7"));
+            File.WriteAllText(disk.Full(@"volume1\ServiceFiles\Drv\7\a.sys"), "driver");
+            Directory.CreateDirectory(disk.Full(@"volume2\ServiceFiles"));
+            File.WriteAllText(disk.Full(@"volume2\ServiceFiles\stale.txt"), "old copy");
+            Task task = CreateTask(TaskName.MoveServiceFiles);
+
+            provider.CreateTaskCreator().MoveServiceFiles(target, task);
+            RunQueue();
+
+            Assert.Equal("driver", File.ReadAllText(disk.Full(@"volume2\ServiceFiles\Drv\7\a.sys")));
+            Assert.False(File.Exists(disk.Full(@"volume2\ServiceFiles\stale.txt")));
+            Assert.False(Directory.Exists(disk.Full(@"volume1\ServiceFiles")));
+            Assert.Equal(target.Id.ToString(), environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetServerConfigParam(s, "serviceFilesVolumeId")).Value);
+            Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
+        }
+
+        [Fact]
+        public void TheEternalCleanerDeletesTheFoldersOfTasksGoneFromTheQueueAndWaitsForItsNextRound()
+        {
+            provider.CreateTaskCreator().CreateEternalCleaner();
+            long alive = QueuedEntries().Single().ID;
+            foreach (string folder in new[] { @"TaskTemp\" + alive, @"TaskTemp\999", @"Temp\998\5" })
+            {
+                Directory.CreateDirectory(disk.Full(@"volume1\" + folder));
+            }
+
+            RunQueue();
+
+            Assert.True(Directory.Exists(disk.Full(@"volume1\TaskTemp\" + alive)));
+            Assert.False(Directory.Exists(disk.Full(@"volume1\TaskTemp\999")));
+            Assert.False(Directory.Exists(disk.Full(@"volume1\Temp\998")));
+            Assert.True(QueuedEntries().Single().DueDate > DateTime.UtcNow.AddMinutes(30));
+        }
     }
 }
