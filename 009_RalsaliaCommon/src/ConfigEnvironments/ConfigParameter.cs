@@ -477,6 +477,55 @@ namespace Ralsalia.Common.ConfigEnvironments
         public const string SisTransactionBypass = "sisTransactionBypass";
 
         /// <summary>
+        /// How long (ms) a server task waits before it runs again.
+        /// </summary>
+        [OverwriteOnImport]
+        public const string TaskRetryTime = "taskRetryTime";
+
+        /// <summary>
+        /// How many times a SIS entry's header lock is tried, and the range (ms) of the random sleep
+        /// between tries.
+        /// </summary>
+        [OverwriteOnImport]
+        public const string LockRetryCount = "lockRetryCount";
+
+        [OverwriteOnImport]
+        public const string LockRetrySleepMin = "lockRetrySleepMin";
+
+        [OverwriteOnImport]
+        public const string LockRetrySleepMax = "lockRetrySleepMax";
+
+        /// <summary>
+        /// How many times a SIS entry is tried to be opened for writing, and the range (ms) of the
+        /// random sleep between tries.
+        /// </summary>
+        [OverwriteOnImport]
+        public const string OpenRetryCount = "openRetryCount";
+
+        [OverwriteOnImport]
+        public const string OpenRetrySleepMin = "openRetrySleepMin";
+
+        [OverwriteOnImport]
+        public const string OpenRetrySleepMax = "openRetrySleepMax";
+
+        /// <summary>
+        /// The SIS transaction log: the records a new log file is allocated for, the factor it grows
+        /// by when full, the records at which it is compacted, and the pending decrements of one
+        /// entry at which they are applied at once.
+        /// </summary>
+        [OverwriteOnImport]
+        public const string RefCountPreAllocation = "refCountPreAllocation";
+
+        [OverwriteOnImport]
+        public const string RefCountPreAllocationFactor = "refCountPreAllocationFactor";
+
+        [OverwriteOnImport]
+        public const string RefCountCompaction = "refCountCompaction";
+
+        [OverwriteOnImport]
+        public const string RefCountDirectDecrementThreshold = "refCountDirectDecrementThreshold";
+
+        /// <summary>
         /// How often to dump the lmirage_stat file.
         /// </summary>
         [OverwriteOnImport]

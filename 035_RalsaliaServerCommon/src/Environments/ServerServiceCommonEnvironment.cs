@@ -7,16 +7,20 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.DataStructures;
 using Ralsalia.Common.Dedup;
 using Ralsalia.Common.Events;
+using Ralsalia.Common.Exceptions;
+using Ralsalia.Common.Logger;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Randomness;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
+using Ralsalia.Common.Stat;
 using Ralsalia.Common.Time;
 using Ralsalia.Common.Win32Interop;
 using Ralsalia.Net;
@@ -51,6 +55,12 @@ namespace Ralsalia.Server.Common.Environments
         /// Where the server keeps the guid it registers under, when the "serverGuidLocation"
         /// setting names no file.
         /// </summary>
+        private static readonly ILogger logger = LogFactory.GetLogger(typeof(ServerServiceCommonEnvironment));
+
+        private const int DefaultTaskRetryTime = 60000;
+        private const uint MetaDataCacheSize = 100;
+        private const uint DefaultSisInMemoryCacheSize = 64 * 1024 * 1024;
+
         private const string DefaultServerGuidFile = "Ralsalia Mirage\\Mirage Server\\ServerGuid.txt";
 
         private readonly IDatabaseEnvironment databaseEnvironment;
@@ -64,6 +74,23 @@ namespace Ralsalia.Server.Common.Environments
         private readonly IEnvironment environment = new MachineEnvironment();
         private readonly CentralizedConfigRefreshNotifier configRefreshNotifier = new CentralizedConfigRefreshNotifier();
         private readonly List<Action> shutdownActions = new List<Action>();
+        private readonly IFileSystemErrorHandler fileSystemErrorHandler = new EmptyFileSystemErrorHandler();
+        private readonly IEmailSender emailSender = new EmailSender();
+        private readonly Dictionary<string, IRefCountUpdater> refCountUpdaters = new Dictionary<string, IRefCountUpdater>();
+        private readonly Queue<Action> refCountTasks = new Queue<Action>();
+        private readonly object volumesLock = new object();
+        private bool refCountTasksRunning;
+        private bool volumesLoaded;
+        private Volume defaultVolume;
+        private Volume serviceFilesVolume;
+        private IVolumeMounter volumeMounter;
+        private IVolumeStore volumeStore;
+        private IDiskSpaceManager diskSpaceManager;
+        private IBatchFileSystem sis2FileSystem;
+        private IMetaDataCache metaDataCache;
+        private ICommonFilesList commonFilesList;
+        private ISimpleLruCache<Signature, byte[]> sisInMemoryCache;
+        private Guid? storageId;
         private IFileSystem globalFileSystem;
         private IFileSystem globalNasFileSystem;
         private IScrambler scrambler;
@@ -123,30 +150,95 @@ namespace Ralsalia.Server.Common.Environments
         public IProjectionTransformer CreateProjectionTransformer() { return databaseEnvironment.CreateProjectionTransformer(); }
         public IQueryFilterManager CreateQueryFilterManager() { return databaseEnvironment.CreateQueryFilterManager(); }
         public IMessageEnqueuer CreateMessageEnqueuer() { return new MessageEnqueuer(this); }
-        public virtual void LoadVolumes() { throw Missing("LoadVolumes"); }
-        public virtual Volume DefaultVolume { get { throw Missing("DefaultVolume"); } }
-        public virtual Volume ServiceFilesVolume { get { throw Missing("ServiceFilesVolume"); } }
-        public virtual IVolumeStore VolumeStore { get { throw Missing("VolumeStore"); } }
-        public virtual TaskExecutionResult InProgress { get { throw Missing("InProgress"); } }
-        public virtual TaskExecutionResult InProgressOnYield { get { throw Missing("InProgressOnYield"); } }
-        public virtual TaskExecutionResult InProgressOnException { get { throw Missing("InProgressOnException"); } }
-        public virtual TaskExecutionResult Completed { get { throw Missing("Completed"); } }
-        public virtual IIterativeScanner CreateCvdRemover(Volume volume, PvdId cvdId, ITaskBound taskBound, bool temporaryStorage, long serializedId) { throw Missing("CreateCvdRemover"); }
-        public virtual IIterativeScanner CreateCvdCloner(Volume sourceVolume, Volume targetVolume, PvdId cvdId, bool isReference, ITaskBound taskBound, long serializedId, Action onError) { throw Missing("CreateCvdCloner"); }
-        public virtual IIterativeScanner CreateOnVolumeMover(Volume volume, ITaskBound taskBound, string sourcePath, string targetPath) { throw Missing("CreateOnVolumeMover"); }
+
+        /// <summary>
+        /// Reads the volume table: the default volume is the first (by id) mounted one that accepts
+        /// new desktops, else the first mounted one; the service files volume is the one
+        /// "serviceFilesVolumeId" names, else the default one.
+        /// </summary>
+        public virtual void LoadVolumes()
+        {
+            IList<Volume> loaded = Storage.RunQuery(s => CommonStorageOperations.GetMountedVolumeList(s, true, true));
+            List<Volume> mountedVolumes = loaded.Where(v => v.State == VolumeState.Mounted).OrderBy(v => v.Id).ToList();
+            Volume defaultOne = mountedVolumes.FirstOrDefault(v => v.UserState != VolumeUserState.Blocked) ?? mountedVolumes.FirstOrDefault();
+            int serviceFilesVolumeId = ConfigEnvironment.GetConfigNumericInt(ConfigParameter.ServiceFilesVolumeId, 0);
+            Volume serviceFiles = loaded.FirstOrDefault(v => v.Id == serviceFilesVolumeId) ?? defaultOne;
+            lock (volumesLock)
+            {
+                defaultVolume = defaultOne;
+                serviceFilesVolume = serviceFiles;
+                volumesLoaded = true;
+            }
+            logger.InfoFormat("Loaded {0} volumes, default volume: {1}, service files volume: {2}", loaded.Count, defaultOne, serviceFiles);
+        }
+
+        private void EnsureVolumesLoaded()
+        {
+            bool loaded;
+            lock (volumesLock)
+            {
+                loaded = volumesLoaded;
+            }
+            if (!loaded)
+            {
+                LoadVolumes();
+            }
+        }
+
+        public virtual Volume DefaultVolume
+        {
+            get
+            {
+                EnsureVolumesLoaded();
+                lock (volumesLock) return defaultVolume;
+            }
+        }
+
+        public virtual Volume ServiceFilesVolume
+        {
+            get
+            {
+                EnsureVolumesLoaded();
+                lock (volumesLock) return serviceFilesVolume;
+            }
+        }
+
+        public virtual IVolumeStore VolumeStore { get { return volumeStore ?? (volumeStore = new VolumeStore(this)); } }
+        public virtual TaskExecutionResult InProgress { get { return new TaskExecutionResult(false, true, TimeSpan.Zero); } }
+        public virtual TaskExecutionResult InProgressOnYield
+        {
+            get { return new TaskExecutionResult(false, false, TimeSpan.FromMilliseconds(ConfigEnvironment.GetConfigNumericInt(ConfigParameter.TaskRetryOnWaitInterval, DefaultTaskRetryTime))); }
+        }
+        public virtual TaskExecutionResult InProgressOnException
+        {
+            get { return new TaskExecutionResult(false, false, TimeSpan.FromMilliseconds(ConfigEnvironment.GetConfigNumericInt(ConfigParameter.TaskRetryOnExceptionInterval, DefaultTaskRetryTime))); }
+        }
+        public virtual TaskExecutionResult Completed { get { return new TaskExecutionResult(true, false, TimeSpan.Zero); } }
+        public virtual IIterativeScanner CreateCvdRemover(Volume volume, PvdId cvdId, ITaskBound taskBound, bool temporaryStorage, long serializedId)
+        {
+            return CvdRemoverScanner.Create(VolumeMounter, volume, cvdId, taskBound, temporaryStorage, serializedId);
+        }
+        public virtual IIterativeScanner CreateCvdCloner(Volume sourceVolume, Volume targetVolume, PvdId cvdId, bool isReference, ITaskBound taskBound, long serializedId, Action onError)
+        {
+            return CvdClonerScanner.Create(VolumeMounter, sourceVolume, targetVolume, cvdId, taskBound, serializedId, onError);
+        }
+        public virtual IIterativeScanner CreateOnVolumeMover(Volume volume, ITaskBound taskBound, string sourcePath, string targetPath)
+        {
+            return OnVolumeMoverScanner.Create(VolumeMounter, volume, taskBound, sourcePath, targetPath);
+        }
         public virtual IUsmtImporter CreateUsmtImporter() { throw Missing("UsmtImporter"); }
-        public virtual int TaskRetryTime { get { throw Missing("TaskRetryTime"); } }
-        public virtual int LockRetryCount { get { throw Missing("LockRetryCount"); } }
-        public virtual int LockRetrySleepMin { get { throw Missing("LockRetrySleepMin"); } }
-        public virtual int LockRetrySleepMax { get { throw Missing("LockRetrySleepMax"); } }
-        public virtual int OpenRetryCount { get { throw Missing("OpenRetryCount"); } }
-        public virtual int OpenRetrySleepMin { get { throw Missing("OpenRetrySleepMin"); } }
-        public virtual int OpenRetrySleepMax { get { throw Missing("OpenRetrySleepMax"); } }
-        public virtual int RefCountPreAllocation { get { throw Missing("RefCountPreAllocation"); } }
-        public virtual int RefCountPreAllocationFactor { get { throw Missing("RefCountPreAllocationFactor"); } }
-        public virtual int RefCountCompaction { get { throw Missing("RefCountCompaction"); } }
-        public virtual int RefCountDirectDecrementThreshold { get { throw Missing("RefCountDirectDecrementThreshold"); } }
-        public virtual IDiskSpaceManager DiskSpaceManager { get { throw Missing("DiskSpaceManager"); } }
+        public virtual int TaskRetryTime { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.TaskRetryTime, DefaultTaskRetryTime); } }
+        public virtual int LockRetryCount { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.LockRetryCount, 20); } }
+        public virtual int LockRetrySleepMin { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.LockRetrySleepMin, 10); } }
+        public virtual int LockRetrySleepMax { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.LockRetrySleepMax, 100); } }
+        public virtual int OpenRetryCount { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.OpenRetryCount, 20); } }
+        public virtual int OpenRetrySleepMin { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.OpenRetrySleepMin, 10); } }
+        public virtual int OpenRetrySleepMax { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.OpenRetrySleepMax, 100); } }
+        public virtual int RefCountPreAllocation { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.RefCountPreAllocation, 4096); } }
+        public virtual int RefCountPreAllocationFactor { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.RefCountPreAllocationFactor, 2); } }
+        public virtual int RefCountCompaction { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.RefCountCompaction, 65536); } }
+        public virtual int RefCountDirectDecrementThreshold { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.RefCountDirectDecrementThreshold, 1024); } }
+        public virtual IDiskSpaceManager DiskSpaceManager { get { return diskSpaceManager ?? (diskSpaceManager = new DiskSpaceManager(this)); } }
         public virtual IDiffFileMerger DiffFileMerger { get { throw Missing("DiffFileMerger"); } }
         public virtual DiffFileHeader DefaultDiffFileHeader { get { throw Missing("DefaultDiffFileHeader"); } }
         public virtual ITimeService TimeService { get { return timeService; } }
@@ -154,10 +246,84 @@ namespace Ralsalia.Server.Common.Environments
         public virtual IRandomGenerator RandomGenerator { get { return randomGenerator; } }
         public virtual IThreadSleepUtils ThreadSleepUtils { get { return threadSleepUtils; } }
         public virtual IThreadUtils ThreadUtils { get { return threadUtils; } }
-        public virtual IBatchFileSystem Sis2FileSystem { get { throw Missing("Sis2FileSystem"); } }
-        public virtual IRefCountUpdater CreateRefCountUpdater(IFileSystem fileSystem, IFileSystem sisFileSystem, Volume volume, IPersistentSisEntriesCache volumeGen2Cache) { throw Missing("CreateRefCountUpdater"); }
-        public virtual IRefCountUpdater CreateBypassRefCountUpdater(IFileSystem fileSystem, IFileSystem sisFileSystem, Volume volume, IPersistentSisEntriesCache volumeGen2Cache) { throw Missing("CreateBypassRefCountUpdater"); }
-        public virtual void EnqueueRefCountTask(Action task) { throw Missing("EnqueueRefCountTask"); }
+        public virtual IBatchFileSystem Sis2FileSystem { get { return sis2FileSystem ?? (sis2FileSystem = new Sis2FileSystem()); } }
+
+        /// <summary>
+        /// One updater a volume (by its path), which keeps the counts in the SIS transaction log of
+        /// this server on the volume, unless "sisTransactionBypass" is set; the updaters write
+        /// their pending counts at shutdown.
+        /// </summary>
+        public virtual IRefCountUpdater CreateRefCountUpdater(IFileSystem fileSystem, IFileSystem sisFileSystem, Volume volume, IPersistentSisEntriesCache volumeGen2Cache)
+        {
+            if (ConfigEnvironment.GetConfigBool(ConfigParameter.SisTransactionBypass, false))
+            {
+                return CreateBypassRefCountUpdater(fileSystem, sisFileSystem, volume, volumeGen2Cache);
+            }
+            lock (refCountUpdaters)
+            {
+                IRefCountUpdater updater;
+                if (!refCountUpdaters.TryGetValue(volume.Path, out updater))
+                {
+                    string logStorage = StringUtils.ConcatPath(StaticUtils.ConstructSisTransLogDir(string.Empty), System.Environment.MachineName);
+                    updater = new DelayedRefCountUpdater(sisFileSystem, fileSystem, logStorage, volumeGen2Cache, this, GetDedupVolumeStat(volume), volume,
+                                                         new FileSystemErrorNotifier(FileSystemErrorHandler, volume));
+                    refCountUpdaters.Add(volume.Path, updater);
+                    RegisterForShutdown(updater.Dispose);
+                }
+                return updater;
+            }
+        }
+
+        public virtual IRefCountUpdater CreateBypassRefCountUpdater(IFileSystem fileSystem, IFileSystem sisFileSystem, Volume volume, IPersistentSisEntriesCache volumeGen2Cache)
+        {
+            return new RefCountUpdater(sisFileSystem, this, volumeGen2Cache, GetDedupVolumeStat(volume), volume);
+        }
+
+        /// <summary>
+        /// The tasks run one after another, in the order given, on a pool thread.
+        /// </summary>
+        public virtual void EnqueueRefCountTask(Action task)
+        {
+            lock (refCountTasks)
+            {
+                refCountTasks.Enqueue(task);
+                if (refCountTasksRunning)
+                {
+                    return;
+                }
+                refCountTasksRunning = true;
+            }
+            ThreadUtils.QueueWorkItem(RunRefCountTasks);
+        }
+
+        private void RunRefCountTasks()
+        {
+            while (true)
+            {
+                Action task;
+                lock (refCountTasks)
+                {
+                    if (refCountTasks.Count == 0)
+                    {
+                        refCountTasksRunning = false;
+                        return;
+                    }
+                    task = refCountTasks.Dequeue();
+                }
+                try
+                {
+                    task();
+                }
+                catch (Exception e)
+                {
+                    if (e.IsExceptionFatal())
+                    {
+                        throw;
+                    }
+                    logger.Error("A ref count task failed", e);
+                }
+            }
+        }
         public virtual void RegisterForShutdown(Action action) { lock (shutdownActions) shutdownActions.Add(action); }
         public virtual void SignalShutdown()
         {
@@ -172,17 +338,31 @@ namespace Ralsalia.Server.Common.Environments
             globalFileSystem = mirageFileSystem;
             globalNasFileSystem = nasFileSystem;
         }
-        public virtual IVolumeMounter VolumeMounter { get { throw Missing("VolumeMounter"); } }
+        public virtual IVolumeMounter VolumeMounter { get { return volumeMounter ?? (volumeMounter = new VolumeMounter(this)); } }
         public virtual IFileSystem GlobalFileSystem { get { return globalFileSystem; } }
         public virtual IFileSystem GlobalNasFileSystem { get { return globalNasFileSystem; } }
         public virtual int ServerId { get { return serverId; } }
-        public virtual Guid StorageId { get { throw Missing("StorageId"); } }
-        public virtual IFileSystemErrorHandler FileSystemErrorHandler { get { throw Missing("FileSystemErrorHandler"); } }
-        public virtual IFileSystemErrorHandler Sis2FileSystemErrorHandler { get { throw Missing("Sis2FileSystemErrorHandler"); } }
+
+        /// <summary>
+        /// The guid of the storage (all the volumes of this system), kept in the database.
+        /// </summary>
+        public virtual Guid StorageId
+        {
+            get
+            {
+                if (!storageId.HasValue)
+                {
+                    storageId = Storage.RunQuery(s => CommonStorageOperations.GetStorageGuid(s));
+                }
+                return storageId.Value;
+            }
+        }
+        public virtual IFileSystemErrorHandler FileSystemErrorHandler { get { return fileSystemErrorHandler; } }
+        public virtual IFileSystemErrorHandler Sis2FileSystemErrorHandler { get { return fileSystemErrorHandler; } }
         public virtual CentralizedConfigRefreshNotifier CentralizedConfigRefreshNotifier { get { return configRefreshNotifier; } }
         public virtual IAdUserAuthenticator AdUserAuthenticator { get { throw Missing("AdUserAuthenticator"); } }
         public virtual IScrambler Scrambler { get { return scrambler ?? (scrambler = new Scrambler()); } }
-        public virtual IEmailSender EmailSender { get { throw Missing("EmailSender"); } }
+        public virtual IEmailSender EmailSender { get { return emailSender; } }
         public virtual ICvdAccessorCreator CvdAccessorCreator { get { throw Missing("CvdAccessorCreator"); } }
         public virtual IAuthenticatorCreator AuthenticatorCreator { get { throw Missing("AuthenticatorCreator"); } }
         public virtual ISimpleValidations SimpleValidations { get { throw Missing("SimpleValidations"); } }
@@ -192,26 +372,51 @@ namespace Ralsalia.Server.Common.Environments
         public virtual void BeforeConfigReload(IList<string> configsToPreserve) { throw Missing("BeforeConfigReload"); }
         public virtual void ReloadConfig() { throw Missing("ReloadConfig"); }
         public virtual IBiLocator GetBiLocator() { throw Missing("GetBiLocator"); }
-        public virtual ITaskStepFactory GetTaskStepFactory() { throw Missing("GetTaskStepFactory"); }
+        public virtual ITaskStepFactory GetTaskStepFactory() { return new UniversalTaskStepFactory(); }
         public virtual IDeviceOperations GetDeviceOperations() { return new DeviceOperations(this); }
-        public virtual IOsManipulationMapUtil GetOsManipulationMapUtil() { throw Missing("GetOsManipulationMapUtil"); }
+        public virtual IOsManipulationMapUtil GetOsManipulationMapUtil() { return new OsManipulationMapUtil(); }
         public virtual IProfileStore GetProfileStore() { throw Missing("GetProfileStore"); }
         public virtual Management.Server.Server.Modules.IAssignmentStore GetAssignmentStore() { throw Missing("GetAssignmentStore"); }
         public virtual IUsmtStore GetUsmtStore() { throw Missing("GetUsmtStore"); }
-        public virtual ISimpleFtpClient GetFtpClient() { throw Missing("GetFtpClient"); }
-        public virtual IPersistentSisEntriesCache LoadPersistentSisEntriesCache(IFileSystem fs) { throw Missing("LoadPersistentSisEntriesCache"); }
-        public virtual IPersistentSisEntriesCache LoadPersistentMetaEntriesCache(IFileSystem fs) { throw Missing("LoadPersistentMetaEntriesCache"); }
-        public virtual IMetaDataCache MetaDataCache { get { throw Missing("MetaDataCache"); } }
-        public virtual ISimpleLruCache<Signature,byte[]> SisInMemoryCache { get { throw Missing("SisInMemoryCache"); } }
+        public virtual ISimpleFtpClient GetFtpClient() { return new SimpleFtpClient(); }
+        public virtual IPersistentSisEntriesCache LoadPersistentSisEntriesCache(IFileSystem fs) { return LoadPersistentCache(fs, PersistentSisEntriesCache.SisEntriesFileName); }
+        public virtual IPersistentSisEntriesCache LoadPersistentMetaEntriesCache(IFileSystem fs) { return LoadPersistentCache(fs, PersistentSisEntriesCache.MetaEntriesFileName); }
+
+        /// <summary>
+        /// The cache kept in the volume's file, written back there at shutdown.
+        /// </summary>
+        private IPersistentSisEntriesCache LoadPersistentCache(IFileSystem volumeFileSystem, string fileName)
+        {
+            PersistentSisEntriesCache cache = PersistentSisEntriesCache.Load(volumeFileSystem, fileName);
+            RegisterForShutdown(() => cache.Store(volumeFileSystem, fileName));
+            return cache;
+        }
+
+        public virtual IMetaDataCache MetaDataCache
+        {
+            get { return metaDataCache ?? (metaDataCache = new MetaDataInMemoryCache(new SimpleLruCache<Signature, MetaData>(MetaDataCacheSize, CounterNames.MetaDataInMemoryCacheSize))); }
+        }
+
+        /// <summary>
+        /// Holds up to "sisInMemoryCacheSize" bytes of SIS entries' data.
+        /// </summary>
+        public virtual ISimpleLruCache<Signature,byte[]> SisInMemoryCache
+        {
+            get
+            {
+                return sisInMemoryCache ?? (sisInMemoryCache = new SimpleLruCache<Signature, byte[]>(
+                    ConfigEnvironment.GetConfigNumericUint(ConfigParameter.SisInMemoryCacheSize, DefaultSisInMemoryCacheSize), CounterNames.DataInMemoryCacheSize));
+            }
+        }
         public virtual ILoadIndicator LoadIndicator { get { throw Missing("LoadIndicator"); } }
-        public virtual ICommonFilesList CommonFilesList { get { throw Missing("CommonFilesList"); } }
+        public virtual ICommonFilesList CommonFilesList { get { return commonFilesList ?? (commonFilesList = new CommonFilesList(this)); } }
         public virtual IThrottleEnforcer CreateThrottleEnforcer(Volume volume) { throw Missing("CreateThrottleEnforcer"); }
-        public virtual IDedupVolumeStat GetDedupVolumeStat(Volume volume) { throw Missing("GetDedupVolumeStat"); }
+        public virtual IDedupVolumeStat GetDedupVolumeStat(Volume volume) { return new DummyDedupVolumeStat(); }
         public virtual IStorageWrapper GetStorageWrapper() { throw Missing("GetStorageWrapper"); }
         public virtual IServerCvdUtils ServerCvdUtils { get { throw Missing("ServerCvdUtils"); } }
         public virtual IReportTemplateStore GetTemplateReportStore() { throw Missing("GetTemplateReportStore"); }
         public virtual IGatewayRestProxy GetGatewayRestProxy(GatewayServerNode gateway) { throw Missing("GetGatewayRestProxy"); }
-        public virtual IDirectoryServicesStore GetDirectoryServicesStore() { throw Missing("GetDirectoryServicesStore"); }
+        public virtual IDirectoryServicesStore GetDirectoryServicesStore() { return new DirectoryServicesStore(); }
         public virtual IWin32 Win32 { get { return win32 ?? (win32 = Win32Real.CreateWin32()); } }
 
         /// <summary>

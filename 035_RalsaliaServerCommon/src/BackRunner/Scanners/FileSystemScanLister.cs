@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Ralsalia.Common;
+using Ralsalia.Common.FileSystem;
+
+namespace Ralsalia.Server.Common.BackRunner.Scanners
+{
+    /// <summary>
+    /// The entries of a folder of a file system, for a scan of the tree under it; a folder that is
+    /// not there has none.
+    /// </summary>
+    public class FileSystemScanLister : IScanLister
+    {
+        private readonly IReadOnlyFileSystem fileSystem;
+        private readonly string root;
+
+        public FileSystemScanLister(IReadOnlyFileSystem fileSystem, string root)
+        {
+            this.fileSystem = fileSystem;
+            this.root = root;
+        }
+
+        /// <summary>
+        /// The path on the file system of a path of the scan.
+        /// </summary>
+        public string FullPath(string path)
+        {
+            return path.Length == 0 ? root : StringUtils.ConcatPath(root, path);
+        }
+
+        public IEnumerable<FileEntryInfo> EnumerateEntries(string path)
+        {
+            string full = FullPath(path);
+            if (!fileSystem.IsDir(full))
+            {
+                return new FileEntryInfo[0];
+            }
+            return fileSystem.ListDirectories(full).Select(d => FileEntryInfo.DirInfo(d, DateTime.MinValue, DateTime.MinValue, DateTime.MinValue))
+                             .Concat(fileSystem.ListFiles(full).Select(f => FileEntryInfo.FileInfo(f, 0, DateTime.MinValue, DateTime.MinValue, DateTime.MinValue)))
+                             .ToList();
+        }
+    }
+}

@@ -1,0 +1,270 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Moq;
+using NHibernate;
+using NHibernate.Cfg;
+using NHibernate.Dialect;
+using NHibernate.Tool.hbm2ddl;
+using Ralsalia.Agent.Tests;
+using Ralsalia.Common;
+using Ralsalia.Common.ConfigEnvironments;
+using Ralsalia.Common.Events;
+using Ralsalia.Common.FileSystem;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Signatures;
+using Ralsalia.Common.Win32Interop;
+using Ralsalia.Server.Common.BackRunner;
+using Ralsalia.Server.Common.BackRunner.Scanners;
+using Ralsalia.Server.Common.Database;
+using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.FileSystem;
+using Ralsalia.Server.Common.Logging;
+using Xunit;
+
+namespace Ralsalia.Server.Common.Tests
+{
+    /// <summary>
+    /// The server's common environment as the server program builds it: over the database (the
+    /// server's mappings on a SQLite file) and the server's file system (a temporary folder), with
+    /// its volumes in the volume table.
+    /// </summary>
+    public class ServerCommonEnvironmentTests : IDisposable
+    {
+        private class SqliteFactoryProvider : ISessionFactoryProvider
+        {
+            public ISessionFactory Factory;
+
+            public ISessionFactory GetSessionFactory()
+            {
+                return Factory;
+            }
+        }
+
+        /// <summary>
+        /// The environment on a machine whose disk reports the given space (the Windows call
+        /// itself cannot run here).
+        /// </summary>
+        private class EnvironmentOnDisk : ServerServiceCommonEnvironment
+        {
+            private readonly IWin32 win32;
+
+            public EnvironmentOnDisk(IDatabaseEnvironment databaseEnvironment, IFileSystem fileSystem, IWin32 win32)
+                : base(databaseEnvironment, fileSystem, null)
+            {
+                this.win32 = win32;
+            }
+
+            public override IWin32 Win32
+            {
+                get { return win32; }
+            }
+        }
+
+        private class StopAfter : ITaskBound
+        {
+            private int files;
+
+            public StopAfter(int files)
+            {
+                this.files = files;
+            }
+
+            public bool TaskShouldStop()
+            {
+                return --files == 0;
+            }
+        }
+
+        private readonly string databaseFile = Path.GetTempFileName();
+        private readonly string guidFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
+        private readonly DiskFileSystem disk = new DiskFileSystem();
+        private readonly CustomizableConfigProvider config = new CustomizableConfigProvider();
+        private readonly DatabaseOnlyEnvironment database;
+        private readonly Mock<IWin32> win32 = new Mock<IWin32>();
+        private readonly ServerServiceCommonEnvironment environment;
+
+        public ServerCommonEnvironmentTests()
+        {
+            var configuration = new Configuration();
+            configuration.DataBaseIntegration(db =>
+            {
+                db.Dialect<SQLiteDialect>();
+                db.Driver<StorageTests.MultiQuerySqliteDriver>();
+                // The server's registration reports its event on a second connection while the
+                // first holds the file, which SQLite makes wait: it gives up after a second.
+                db.ConnectionString = "Data Source=" + databaseFile;
+                db.Timeout = 1;
+            });
+            configuration.AddAssembly(typeof(ServerStorage).Assembly);
+            var provider = new SqliteFactoryProvider { Factory = configuration.BuildSessionFactory() };
+            using (ISession session = provider.Factory.OpenSession())
+            {
+                new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
+            }
+            database = new DatabaseOnlyEnvironment(new ServerStorage(new BasicEventLogger(EventSource.Server, "test"), provider, new ServerStorage.DeadlockRetryChecker()));
+            database.Storage.RunUpdate(session => database.CommonStorageOperations.SetConfigParam(session, ConfigParameter.SystemVersion, "1"));
+            config.SetConfigString(ConfigParameter.ServerGuidLocation, guidFile);
+            ConfigEnvironment.SetProvider(config);
+
+            environment = new EnvironmentOnDisk(database, disk, win32.Object);
+            environment.InitGlobalFileSystems(disk, disk);
+        }
+
+        public void Dispose()
+        {
+            ConfigEnvironment.SetProvider(new CustomizableConfigProvider());
+            disk.Dispose();
+            File.Delete(databaseFile);
+            File.Delete(guidFile);
+        }
+
+        private Volume AddVolume(string path, VolumeState state, VolumeUserState userState)
+        {
+            var volume = new Volume { Name = path, Path = path, State = state, UserState = userState };
+            database.Storage.RunUpdate(s => s.Save(volume));
+            return volume;
+        }
+
+        private void Write(IFileSystem fileSystem, string path, string text)
+        {
+            using (IFileStream stream = fileSystem.CreateFile(new FileProperties { path = path }))
+            {
+                byte[] data = Encoding.UTF8.GetBytes(text);
+                stream.Write(data, 0, data.Length);
+            }
+        }
+
+        private int RefCount(Volume volume, string text)
+        {
+            Signature signature = SignatureOf(text);
+            using (IFileStream entry = disk.OpenFileRead(FileProperties.DiskOnly(volume.Path + @"\" + DedupFileSystem.GetSisPath(signature))))
+            {
+                return entry == null ? 0 : DedupFileSystem.ReadHeader(entry).RefCount;
+            }
+        }
+
+        private static Signature SignatureOf(string text)
+        {
+            using (var calc = new SignatureCalc())
+            {
+                return calc.CalculateSignature(Encoding.UTF8.GetBytes(text));
+            }
+        }
+
+        private static void Flush(IFileSystem volumeFileSystem)
+        {
+            using (var flushed = new ManualResetEvent(false))
+            {
+                ((IDedupFileSystem)volumeFileSystem).ForceFlush(() => flushed.Set());
+                Assert.True(flushed.WaitOne(TimeSpan.FromSeconds(30)));
+            }
+        }
+
+        [Fact]
+        public void TheVolumesComeFromTheVolumeTable()
+        {
+            AddVolume("blocked", VolumeState.Mounted, VolumeUserState.Blocked);
+            Volume unmounted = AddVolume("unmounted", VolumeState.Unmounted, VolumeUserState.Accepting);
+            Volume accepting = AddVolume("accepting", VolumeState.Mounted, VolumeUserState.Accepting);
+            Volume serviceFiles = AddVolume("service", VolumeState.Mounted, VolumeUserState.Accepting);
+
+            Assert.Equal(accepting, environment.DefaultVolume);
+            Assert.Equal(accepting, environment.ServiceFilesVolume);
+
+            config.SetConfigString(ConfigParameter.ServiceFilesVolumeId, unmounted.Id.ToString());
+            environment.LoadVolumes();
+            Assert.Equal(accepting, environment.ServiceFilesVolume);
+            config.SetConfigString(ConfigParameter.ServiceFilesVolumeId, serviceFiles.Id.ToString());
+            environment.LoadVolumes();
+            Assert.Equal(serviceFiles, environment.ServiceFilesVolume);
+            Assert.Throws<Ralsalia.Common.Exceptions.RemoteStorageUnmountedByUserException>(() => environment.VolumeMounter.MountDedupFileSystem(unmounted));
+        }
+
+        /// <summary>
+        /// The remover goes on where its task stopped it, and the data the CVD alone held goes with
+        /// the references once they are written.
+        /// </summary>
+        [Fact]
+        public void ACvdIsRemovedByTheRemoverScanner()
+        {
+            Volume volume = AddVolume("volume", VolumeState.Mounted, VolumeUserState.Accepting);
+            IFileSystem store = environment.VolumeMounter.MountDedupFileSystem(volume);
+            Write(store, @"CVD\7\Machine\0\a.txt", "own data");
+            Write(store, @"CVD\7\Machine\0\sub\b.txt", "shared data");
+            Write(store, @"CVD\8\Machine\0\c.txt", "shared data");
+            Flush(store);
+
+            IIterativeScanner remover = environment.CreateCvdRemover(volume, new PvdId(7), new StopAfter(1), false, 0);
+            remover.Scan(null, new DummyQueueStatus());
+            Assert.NotNull(remover.LastDone);
+            remover.Scan(remover.LastDone, new DummyQueueStatus());
+            Flush(store);
+
+            Assert.Null(remover.LastDone);
+            Assert.False(disk.IsDir(@"volume\CVD\7"));
+            Assert.True(disk.Exists(FileProperties.DiskOnly(@"volume\CVD\8\Machine\0\c.txt")));
+            Assert.Equal(new[] { 0, 1 }, new[] { RefCount(volume, "own data"), RefCount(volume, "shared data") });
+        }
+
+        [Fact]
+        public void TheDiskSpaceManagerTellsEachThresholdAsTheDiskFills()
+        {
+            Volume volume = AddVolume("volume", VolumeState.Mounted, VolumeUserState.Accepting);
+            config.SetConfigString(ConfigParameter.WarningServerUsedDiskThresholdPerecentage, "70");
+            config.SetConfigString(ConfigParameter.CriticalServerUsedDiskThresholdPerecentage, "90");
+            config.SetConfigString(ConfigParameter.ReadDiskSpaceIntervalsSeconds, "0");
+            ulong free = 500;
+            win32.Setup(w => w.GetDiskFreeSpaceEx("volume")).Returns(() => new DiskFreeSpaceInfo(true, free, 1000, free));
+            var events = new System.Collections.Generic.List<DiskSpaceState>();
+            environment.DiskSpaceManager.DiskSpaceEvent += (v, state, left) => events.Add(state);
+
+            Assert.Equal(DiskSpaceState.EnoughDiskspace, environment.DiskSpaceManager.GetCurrentDiskSpaceState(volume));
+            Assert.True(environment.DiskSpaceManager.HaveEnoughDiskspace(volume, 390));
+            Assert.False(environment.DiskSpaceManager.HaveEnoughDiskspace(volume, 410));
+            free = 250;
+            Assert.Equal(DiskSpaceState.ExceedDiskSpaceWarningThreshold, environment.DiskSpaceManager.GetCurrentDiskSpaceState(volume));
+            free = 100;
+            Assert.Equal(DiskSpaceState.ExceedDiskSpaceCriticalThreshold, environment.DiskSpaceManager.GetCurrentDiskSpaceState(volume));
+
+            Assert.Equal(new[] { DiskSpaceState.EnoughDiskspace, DiskSpaceState.ExceedDiskSpaceWarningThreshold, DiskSpaceState.ExceedDiskSpaceCriticalThreshold }, events.ToArray());
+            Volume stored = database.Storage.RunQuery(s => database.CommonStorageOperations.GetVolume(s, volume.Id));
+            Assert.Equal(new[] { 1000L, 100L }, new[] { stored.Capacity, stored.FreeSpace });
+        }
+
+        /// <summary>
+        /// The counts wait in the transaction log, which is compacted to each entry's net change,
+        /// and reach the entries' headers when flushed, also from a log a stopped server left.
+        /// </summary>
+        [Fact]
+        public void AReferenceCountIsUpdatedAndCompacted()
+        {
+            config.SetConfigString(ConfigParameter.RefCountPreAllocation, "4");
+            config.SetConfigString(ConfigParameter.RefCountCompaction, "8");
+            Volume volume = AddVolume("volume", VolumeState.Mounted, VolumeUserState.Accepting);
+            IFileSystem store = environment.VolumeMounter.MountDedupFileSystem(volume);
+            Write(store, @"CVD\1\a.txt", "data");
+            Flush(store);
+            IFileSystem root = environment.VolumeMounter.MountRawFileSystem(volume);
+            var updater = (DelayedRefCountUpdater)environment.CreateRefCountUpdater(root, root, volume, new NullGen2Cache());
+            Signature signature = SignatureOf("data");
+
+            for (int i = 0; i < 3; i++)
+            {
+                updater.IncrementRefCount(signature, new SisHeader.ContextHint(1));
+                updater.DecrementRefCount(signature);
+            }
+            updater.IncrementRefCount(signature, new SisHeader.ContextHint(2));
+            updater.IncrementRefCount(signature, new SisHeader.ContextHint(2));
+
+            Assert.Equal(new long[] { 1, 1 }, new long[] { updater.PendingRecords, RefCount(volume, "data") });
+            var restarted = new DelayedRefCountUpdater(root, root, @"NonSis\SisTransLog\" + System.Environment.MachineName, new NullGen2Cache(),
+                                                       environment, new Ralsalia.Server.Common.FileSystem.Statistics.DummyDedupVolumeStat(), volume,
+                                                       new EmptyRemoteStorageNotAvailableNotifier());
+            restarted.Flush();
+            Assert.Equal(new long[] { 0, 3 }, new long[] { restarted.PendingRecords, RefCount(volume, "data") });
+        }
+    }
+}
