@@ -1,9 +1,11 @@
 // Written for the build: the server program's common environment, which ServerLoader (036) creates and no
 // file of the first commit declares; ManagementServiceCommonEnvironment (029) extends it. It holds what the
 // programs call: the database (the given IDatabaseEnvironment), time, scheduling, threads, the network
-// environment, the global file systems, the server id, shutdown actions and the config refresh notifier. A
-// member whose class is not part of this build throws NotSupportedException naming it, as
-// ManagementEnvironmentProvider does.
+// environment, the global file systems and the volumes over them (mounter, store, disk space), the SIS
+// reference counts (the transaction log and its task queue), the stores, caches and helpers the server's
+// jobs use, the server id, shutdown actions and the config refresh notifier. Settings are read through
+// ConfigEnvironment. A member whose class is not part of this build throws NotSupportedException naming
+// it, as ManagementEnvironmentProvider does.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,6 +29,7 @@ using Ralsalia.Net;
 using Ralsalia.Server.Common.BackRunner;
 using Ralsalia.Server.Common.BackRunner.Scanners;
 using Ralsalia.Server.Common.BackRunner.TaskStepFactory;
+using Ralsalia.Server.Common.ConfigEnvironments;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Dedup;
 using Ralsalia.Server.Common.DirectoryServices;
@@ -44,6 +47,7 @@ using Ralsalia.Server.Common.Management.Server.BackRunner;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
 using Ralsalia.Server.Common.Management.Server.Server.Reports;
 using Ralsalia.Server.Common.MessageQueue;
+using Ralsalia.Server.Common.MongoServices;
 using Ralsalia.Server.Common.Stores;
 using Ralsalia.Server.Common.Volumes;
 
@@ -60,6 +64,7 @@ namespace Ralsalia.Server.Common.Environments
         private const int DefaultTaskRetryTime = 60000;
         private const uint MetaDataCacheSize = 100;
         private const uint DefaultSisInMemoryCacheSize = 64 * 1024 * 1024;
+        private const int DefaultDiffFileBlockSize = 64 * 1024;
 
         private const string DefaultServerGuidFile = "Ralsalia Mirage\\Mirage Server\\ServerGuid.txt";
 
@@ -76,6 +81,11 @@ namespace Ralsalia.Server.Common.Environments
         private readonly List<Action> shutdownActions = new List<Action>();
         private readonly IFileSystemErrorHandler fileSystemErrorHandler = new EmptyFileSystemErrorHandler();
         private readonly IEmailSender emailSender = new EmailSender();
+        private readonly IDiffFileMerger diffFileMerger = new DiffFileMerger();
+        private readonly IAdUserAuthenticator adUserAuthenticator = new AdUserAuthenticator();
+        private readonly ILoadIndicator loadIndicator = new LoadIndicator();
+        private readonly IServerCvdUtils serverCvdUtils = new ServerCvdUtils();
+        private readonly IReportTemplateStore reportTemplateStore = new ReportTemplateStore();
         private readonly Dictionary<string, IRefCountUpdater> refCountUpdaters = new Dictionary<string, IRefCountUpdater>();
         private readonly Queue<Action> refCountTasks = new Queue<Action>();
         private readonly object volumesLock = new object();
@@ -89,6 +99,9 @@ namespace Ralsalia.Server.Common.Environments
         private IBatchFileSystem sis2FileSystem;
         private IMetaDataCache metaDataCache;
         private ICommonFilesList commonFilesList;
+        private ICvdAccessorCreator cvdAccessorCreator;
+        private IAuthenticatorCreator authenticatorCreator;
+        private IUsmtStore usmtStore;
         private ISimpleLruCache<Signature, byte[]> sisInMemoryCache;
         private Guid? storageId;
         private IFileSystem globalFileSystem;
@@ -226,7 +239,7 @@ namespace Ralsalia.Server.Common.Environments
         {
             return OnVolumeMoverScanner.Create(VolumeMounter, volume, taskBound, sourcePath, targetPath);
         }
-        public virtual IUsmtImporter CreateUsmtImporter() { throw Missing("UsmtImporter"); }
+        public virtual IUsmtImporter CreateUsmtImporter() { return new UsmtImporter(this); }
         public virtual int TaskRetryTime { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.TaskRetryTime, DefaultTaskRetryTime); } }
         public virtual int LockRetryCount { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.LockRetryCount, 20); } }
         public virtual int LockRetrySleepMin { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.LockRetrySleepMin, 10); } }
@@ -239,8 +252,8 @@ namespace Ralsalia.Server.Common.Environments
         public virtual int RefCountCompaction { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.RefCountCompaction, 65536); } }
         public virtual int RefCountDirectDecrementThreshold { get { return ConfigEnvironment.GetConfigNumericInt(ConfigParameter.RefCountDirectDecrementThreshold, 1024); } }
         public virtual IDiskSpaceManager DiskSpaceManager { get { return diskSpaceManager ?? (diskSpaceManager = new DiskSpaceManager(this)); } }
-        public virtual IDiffFileMerger DiffFileMerger { get { throw Missing("DiffFileMerger"); } }
-        public virtual DiffFileHeader DefaultDiffFileHeader { get { throw Missing("DefaultDiffFileHeader"); } }
+        public virtual IDiffFileMerger DiffFileMerger { get { return diffFileMerger; } }
+        public virtual DiffFileHeader DefaultDiffFileHeader { get { return new DiffFileHeader(0, DefaultDiffFileBlockSize, DiffFileHeader.Size); } }
         public virtual ITimeService TimeService { get { return timeService; } }
         public virtual IScheduler Scheduler { get { return scheduler; } }
         public virtual IRandomGenerator RandomGenerator { get { return randomGenerator; } }
@@ -360,24 +373,107 @@ namespace Ralsalia.Server.Common.Environments
         public virtual IFileSystemErrorHandler FileSystemErrorHandler { get { return fileSystemErrorHandler; } }
         public virtual IFileSystemErrorHandler Sis2FileSystemErrorHandler { get { return fileSystemErrorHandler; } }
         public virtual CentralizedConfigRefreshNotifier CentralizedConfigRefreshNotifier { get { return configRefreshNotifier; } }
-        public virtual IAdUserAuthenticator AdUserAuthenticator { get { throw Missing("AdUserAuthenticator"); } }
+        public virtual IAdUserAuthenticator AdUserAuthenticator { get { return adUserAuthenticator; } }
         public virtual IScrambler Scrambler { get { return scrambler ?? (scrambler = new Scrambler()); } }
         public virtual IEmailSender EmailSender { get { return emailSender; } }
-        public virtual ICvdAccessorCreator CvdAccessorCreator { get { throw Missing("CvdAccessorCreator"); } }
-        public virtual IAuthenticatorCreator AuthenticatorCreator { get { throw Missing("AuthenticatorCreator"); } }
+        public virtual ICvdAccessorCreator CvdAccessorCreator { get { return cvdAccessorCreator ?? (cvdAccessorCreator = new CvdAccessorCreator(this)); } }
+        public virtual IAuthenticatorCreator AuthenticatorCreator { get { return authenticatorCreator ?? (authenticatorCreator = new AuthenticatorCreator(this)); } }
         public virtual ISimpleValidations SimpleValidations { get { throw Missing("SimpleValidations"); } }
         public virtual void QueueWorkItem<T>(Action<T> callback, T param) { Ralsalia.Common.ThreadUtils.QueueWorkItem(callback, param); }
-        public virtual ImageIdentifier[] GetCvdBaseImages(Volume volume, PvdId cvdId, IVolumeMounter volumeMounter) { throw Missing("GetCvdBaseImages"); }
-        public virtual IList<ImageIdentifier> GetBisOnVolumeFileSystem(IVolumeMounter volumeMounter, Volume volume) { throw Missing("GetBisOnVolumeFileSystem"); }
-        public virtual void BeforeConfigReload(IList<string> configsToPreserve) { throw Missing("BeforeConfigReload"); }
-        public virtual void ReloadConfig() { throw Missing("ReloadConfig"); }
-        public virtual IBiLocator GetBiLocator() { throw Missing("GetBiLocator"); }
+
+        /// <summary>
+        /// The base image and layers the CVD's current image rests on.
+        /// </summary>
+        public virtual ImageIdentifier[] GetCvdBaseImages(Volume volume, PvdId cvdId, IVolumeMounter volumeMounter)
+        {
+            LayersInfo layers = CvdAccessor.CreateMachineFileSystem(this, cvdId, volume, volumeMounter.MountDedupFileSystem(volume),
+                                                                    volumeMounter.MountDedupIndex(volume)).GetLayersInfo(null);
+            var images = new List<ImageIdentifier>();
+            if (layers.CoreLayer != null)
+            {
+                images.Add(layers.CoreLayer);
+            }
+            if (layers.AppLayers != null)
+            {
+                images.AddRange(layers.AppLayers);
+            }
+            return images.ToArray();
+        }
+
+        /// <summary>
+        /// The base image versions whose folders ("BaseImages\&lt;id&gt;\&lt;version&gt;") are on the volume.
+        /// </summary>
+        public virtual IList<ImageIdentifier> GetBisOnVolumeFileSystem(IVolumeMounter volumeMounter, Volume volume)
+        {
+            const string BaseImagesFolder = "BaseImages";
+            IFileSystem fileSystem = volumeMounter.MountDedupFileSystem(volume);
+            var images = new List<ImageIdentifier>();
+            if (!fileSystem.IsDir(BaseImagesFolder))
+            {
+                return images;
+            }
+            foreach (string idFolder in fileSystem.ListDirectories(BaseImagesFolder))
+            {
+                int id;
+                if (!int.TryParse(idFolder, out id))
+                {
+                    continue;
+                }
+                foreach (string versionFolder in fileSystem.ListDirectories(StringUtils.ConcatPath(BaseImagesFolder, idFolder)))
+                {
+                    ImageVersion version;
+                    try
+                    {
+                        version = ImageVersion.Parse(versionFolder);
+                    }
+                    catch (FormatException)
+                    {
+                        continue;
+                    }
+                    var image = new ImageIdentifier(id, version);
+                    BaseImage known = Storage.RunQuery(s => CommonStorageOperations.GetBaseImageByBiIdentifier(s, image, true));
+                    images.Add(known == null ? image : known.GetImageIdentifier());
+                }
+            }
+            return images;
+        }
+
+        /// <summary>
+        /// Reads the configuration anew from the database, keeping the given settings as they are.
+        /// </summary>
+        public virtual void BeforeConfigReload(IList<string> configsToPreserve)
+        {
+            var provider = new DatabaseBasedConfigProvider();
+            foreach (string key in configsToPreserve)
+            {
+                if (ConfigEnvironment.HasConfigString(key))
+                {
+                    provider.SetConfigString(key, ConfigEnvironment.GetConfigString(key));
+                }
+            }
+            provider.LoadCommonConfigFromDatabase(this);
+            provider.LoadSpecificServerConfigFromDatabase(this);
+            MongoDbUtils.PrepareSis2Connection(this, provider);
+            ConfigEnvironment.SetProvider(provider);
+        }
+
+        /// <summary>
+        /// The parts that keep settings of their own take the reloaded configuration.
+        /// </summary>
+        public virtual void ReloadConfig()
+        {
+            Sis2FileSystem.RefreshConnection();
+            LoadVolumes();
+            configRefreshNotifier.OnConfigurationRefresh();
+        }
+
+        public virtual IBiLocator GetBiLocator() { return new BiLocator(this); }
         public virtual ITaskStepFactory GetTaskStepFactory() { return new UniversalTaskStepFactory(); }
         public virtual IDeviceOperations GetDeviceOperations() { return new DeviceOperations(this); }
         public virtual IOsManipulationMapUtil GetOsManipulationMapUtil() { return new OsManipulationMapUtil(); }
-        public virtual IProfileStore GetProfileStore() { throw Missing("GetProfileStore"); }
-        public virtual Management.Server.Server.Modules.IAssignmentStore GetAssignmentStore() { throw Missing("GetAssignmentStore"); }
-        public virtual IUsmtStore GetUsmtStore() { throw Missing("GetUsmtStore"); }
+        public virtual IProfileStore GetProfileStore() { return new ProfileStore(CommonStorageOperations); }
+        public virtual Management.Server.Server.Modules.IAssignmentStore GetAssignmentStore() { return new AssignmentStore(this); }
+        public virtual IUsmtStore GetUsmtStore() { return usmtStore ?? (usmtStore = new UsmtStore(this)); }
         public virtual ISimpleFtpClient GetFtpClient() { return new SimpleFtpClient(); }
         public virtual IPersistentSisEntriesCache LoadPersistentSisEntriesCache(IFileSystem fs) { return LoadPersistentCache(fs, PersistentSisEntriesCache.SisEntriesFileName); }
         public virtual IPersistentSisEntriesCache LoadPersistentMetaEntriesCache(IFileSystem fs) { return LoadPersistentCache(fs, PersistentSisEntriesCache.MetaEntriesFileName); }
@@ -408,14 +504,14 @@ namespace Ralsalia.Server.Common.Environments
                     ConfigEnvironment.GetConfigNumericUint(ConfigParameter.SisInMemoryCacheSize, DefaultSisInMemoryCacheSize), CounterNames.DataInMemoryCacheSize));
             }
         }
-        public virtual ILoadIndicator LoadIndicator { get { throw Missing("LoadIndicator"); } }
+        public virtual ILoadIndicator LoadIndicator { get { return loadIndicator; } }
         public virtual ICommonFilesList CommonFilesList { get { return commonFilesList ?? (commonFilesList = new CommonFilesList(this)); } }
-        public virtual IThrottleEnforcer CreateThrottleEnforcer(Volume volume) { throw Missing("CreateThrottleEnforcer"); }
+        public virtual IThrottleEnforcer CreateThrottleEnforcer(Volume volume) { return new ThrottleEnforcer(); }
         public virtual IDedupVolumeStat GetDedupVolumeStat(Volume volume) { return new DummyDedupVolumeStat(); }
-        public virtual IStorageWrapper GetStorageWrapper() { throw Missing("GetStorageWrapper"); }
-        public virtual IServerCvdUtils ServerCvdUtils { get { throw Missing("ServerCvdUtils"); } }
-        public virtual IReportTemplateStore GetTemplateReportStore() { throw Missing("GetTemplateReportStore"); }
-        public virtual IGatewayRestProxy GetGatewayRestProxy(GatewayServerNode gateway) { throw Missing("GetGatewayRestProxy"); }
+        public virtual IStorageWrapper GetStorageWrapper() { return new StorageWrapper(this); }
+        public virtual IServerCvdUtils ServerCvdUtils { get { return serverCvdUtils; } }
+        public virtual IReportTemplateStore GetTemplateReportStore() { return reportTemplateStore; }
+        public virtual IGatewayRestProxy GetGatewayRestProxy(GatewayServerNode gateway) { return new GatewayRestProxy(new GatewayHttpsChannel(gateway)); }
         public virtual IDirectoryServicesStore GetDirectoryServicesStore() { return new DirectoryServicesStore(); }
         public virtual IWin32 Win32 { get { return win32 ?? (win32 = Win32Real.CreateWin32()); } }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using Ralsalia.Common;
 using Ralsalia.Common.Dedup;
 using Ralsalia.Common.DesktopUtils;
@@ -6,6 +7,8 @@ using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.Entities;
+using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Common.Management.Server.Server.Modules.OfficeConflict;
 using Ralsalia.Server.Common.Management.Server.Server.Reports.ProgramList.DataFetching;
 
@@ -68,5 +71,234 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports
         /// </summary>
         IProgramOracle CreateProgramOracle(IFileOpener cvdFileSystem, IFileOpener biFileSystem, IFileOpener layerFileSystem, IFileOpener oldBiFileSystem, IFileOpener oldLayerManifest);
         ISieve CreateHighestWinsSieve(DesktopPolicy policy, IMacroExpander expander);
+    }
+
+    /// <summary>
+    /// What the module list dry run reads, from the database and the volumes: images are opened
+    /// on the volumes that hold them (a base image or layer at its version folder, a CVD as its
+    /// current image), with the objects they keep beside their files (inventory, DLL product ids,
+    /// macros). A file's version is read from a copy of its data on this machine.
+    /// </summary>
+    public class StorageWrapper : IStorageWrapper
+    {
+        private const string InventoryObject = "machineInventory.xml";
+        private const string DllProductIdsObject = "dllProductIds.xml";
+        private const string MacrosObject = "macroDictionary.xml";
+
+        private readonly IServerCommonEnvironment environment;
+        private readonly FileSystemStorageWrapper objects;
+
+        public StorageWrapper(IServerCommonEnvironment environment)
+        {
+            this.environment = environment;
+            objects = new FileSystemStorageWrapper(environment);
+        }
+
+        /// <summary>
+        /// A base image with a layer over it: the layer's file where it holds one, else the base
+        /// image's.
+        /// </summary>
+        private class BiAndLayerFileOpener : IMultiFileOpener
+        {
+            private readonly ICombinedFileOpener bi;
+            private readonly ICombinedFileOpener layer;
+
+            public BiAndLayerFileOpener(ICombinedFileOpener bi, ICombinedFileOpener layer)
+            {
+                this.bi = bi;
+                this.layer = layer;
+            }
+
+            public FileSystemId Id
+            {
+                get { return layer.FileOpener.Id; }
+            }
+
+            public bool IsInBi(FileProperties properties)
+            {
+                IFileStream stream = layer.FileOpener.OpenFileRead(properties);
+                if (stream != null)
+                {
+                    stream.Dispose();
+                    return false;
+                }
+                return true;
+            }
+
+            private ICombinedFileOpener Holder(FileProperties properties)
+            {
+                return IsInBi(properties) ? bi : layer;
+            }
+
+            public IFileStream OpenFileRead(FileProperties properties)
+            {
+                return Holder(properties).FileOpener.OpenFileRead(properties);
+            }
+
+            public MetaData GetMetadata(FileProperties properties)
+            {
+                return Holder(properties).GetMetaData(properties);
+            }
+
+            public IFileStream OpenDataAccessStream(FileProperties properties)
+            {
+                return Holder(properties).OpenDataAccessStream(properties);
+            }
+        }
+
+        public BaseImage GetBaseImage(ImageIdentifier biId)
+        {
+            return environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetBaseImageByBiIdentifier(s, biId, true));
+        }
+
+        public Pvd GetCvdsWithContainersAndActualBIsAndVolumeAndObjects(PvdId id)
+        {
+            return environment.Storage.RunQuery(s =>
+            {
+                Pvd cvd = environment.CommonStorageOperations.GetCvdWithLayersAndVolume(s, id);
+                if (cvd != null)
+                {
+                    NHibernate.NHibernateUtil.Initialize(cvd.Container);
+                    NHibernate.NHibernateUtil.Initialize(cvd.ActualBaseImage);
+                    NHibernate.NHibernateUtil.Initialize(cvd.Volume);
+                    System.GC.KeepAlive(cvd.PolicyIdentifier);
+                }
+                return cvd;
+            });
+        }
+
+        public ICombinedFileOpener GetBiFileSystem(ImageIdentifier biId)
+        {
+            Volume volume = environment.GetBiLocator().GetBiLocation(biId);
+            if (volume == null)
+            {
+                throw new FileNotFoundException(string.Format("No volume holds the image {0}", biId));
+            }
+            string path = StaticUtils.ConstructBiVersionPath(biId);
+            return new CombinedFileOpener(new MountedFileSystem(environment.VolumeMounter.MountDedupFileSystem(volume), path),
+                                          new MountedDedupIndex(environment.VolumeMounter.MountDedupIndex(volume), path));
+        }
+
+        public ICombinedFileOpener GetCvdFileSystem(PvdId cvdId)
+        {
+            Volume volume = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetVolume(s, cvdId));
+            IFileSystem fileSystem = environment.VolumeMounter.MountDedupFileSystem(volume);
+            IDedupIndex dedupIndex = environment.VolumeMounter.MountDedupIndex(volume);
+            IFileOpener image = CvdAccessor.CreateMachineFileSystem(environment, cvdId, volume, fileSystem, dedupIndex).GetArchiveOpener(null);
+            return new CombinedFileOpener(image, dedupIndex);
+        }
+
+        public IMultiFileOpener GetBiAndLayerFileSystem(ImageIdentifier biId, ImageIdentifier layerId)
+        {
+            return new BiAndLayerFileOpener(GetBiFileSystem(biId), GetBiFileSystem(layerId));
+        }
+
+        public ContainerCharacteristics GetContainerCharacteristics(ContainerId id)
+        {
+            return environment.Storage.RunQuery(s => environment.ManagementStorageOperations.GetContainerCharacteristics(s, id));
+        }
+
+        public MachineInventory GetBiInventory(ImageIdentifier biId)
+        {
+            return objects.GetBiInventory(biId);
+        }
+
+        public MachineInventory GetCvdInventory(PvdId cvdId)
+        {
+            Volume volume = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetVolume(s, cvdId));
+            return objects.GetCvdInventory(cvdId, volume);
+        }
+
+        public MachineInventory ReadInventory(IFileOpener fileSystem)
+        {
+            return fileSystem.XmlDeserializeObject<MachineInventory>(StaticUtils.ConstructCvdObjectPath(InventoryObject));
+        }
+
+        public DllProductId[] ReadDllProductIds(IFileOpener fileSystem)
+        {
+            return fileSystem.XmlDeserializeObject<DllProductId[]>(StaticUtils.ConstructCvdObjectPath(DllProductIdsObject));
+        }
+
+        public string GetContainerMachineName(ContainerId id)
+        {
+            return environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetContainer(s, id).MachineName);
+        }
+
+        public FileVersionInfoWrapper ExtractVersionInfo(ICombinedFileOpener combinedFileOpener, FileProperties fileProperties)
+        {
+            return ExtractVersionInfo(combinedFileOpener.OpenDataAccessStream(fileProperties));
+        }
+
+        public FileVersionInfoWrapper ExtractVersionInfo(IMultiFileOpener multiFileOpener, FileProperties fileProperties)
+        {
+            return ExtractVersionInfo(multiFileOpener.OpenDataAccessStream(fileProperties));
+        }
+
+        /// <summary>
+        /// Null for a file whose data is not there.
+        /// </summary>
+        private static FileVersionInfoWrapper ExtractVersionInfo(IFileStream data)
+        {
+            if (data == null)
+            {
+                return null;
+            }
+            string local = Path.GetTempFileName();
+            try
+            {
+                using (data)
+                using (FileStream copy = File.Create(local))
+                {
+                    var buffer = new byte[64 * 1024];
+                    int read;
+                    while ((read = data.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        copy.Write(buffer, 0, read);
+                    }
+                }
+                return FileVersionInfoWrapper.GetVersionInfo(local);
+            }
+            finally
+            {
+                File.Delete(local);
+            }
+        }
+
+        public IManifest ExtractBiManifest(ImageIdentifier biId, ICombinedFileOpener biFileSystem)
+        {
+            return new ManifestCachingUtils().ReadManifest(biFileSystem.FileOpener);
+        }
+
+        public IManifest ExtractCvdManifest(IFileOpener cvdFileSystem)
+        {
+            return new ManifestCachingUtils().ReadManifest(cvdFileSystem);
+        }
+
+        public DesktopPolicy GetPolicy(PolicyIdentifier policyId)
+        {
+            Policy policy = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetPolicyByIdentifier(s, policyId, true));
+            return environment.ServerCvdUtils.ParseDesktopPolicy(policy);
+        }
+
+        public IMacroExpander GetMacroExpander(ImageIdentifier imageId)
+        {
+            return new MacroExpanderLogic(objects.GetBiCvdObject<List<MacroExpansion>>(MacrosObject, imageId) ?? new List<MacroExpansion>());
+        }
+
+        public IMacroExpander GetMacroExpander(PvdId cvdId)
+        {
+            Volume volume = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetVolume(s, cvdId));
+            return new MacroExpanderLogic(objects.GetCvdObject<List<MacroExpansion>>(MacrosObject, cvdId, volume) ?? new List<MacroExpansion>());
+        }
+
+        public IProgramOracle CreateProgramOracle(IFileOpener cvdFileSystem, IFileOpener biFileSystem, IFileOpener layerFileSystem, IFileOpener oldBiFileSystem, IFileOpener oldLayerManifest)
+        {
+            return new ProgramOracle(this, cvdFileSystem, biFileSystem, layerFileSystem, oldBiFileSystem, oldLayerManifest);
+        }
+
+        public ISieve CreateHighestWinsSieve(DesktopPolicy policy, IMacroExpander expander)
+        {
+            return new MachineAreaSieve(policy, expander, MachineSieveType.HighestWins);
+        }
     }
 }
