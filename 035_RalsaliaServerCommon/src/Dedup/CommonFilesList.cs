@@ -1,66 +1,56 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Text;
-using Ralsalia.Common.Signatures;
-using Ralsalia.Server.Common.Environments;
-using Ralsalia.Server.Common.Management.Server.Server.Modules;
-
 namespace Ralsalia.Server.Common.Dedup
 {
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Text;
+    using Ralsalia.Common.Signatures;
+
     /// <summary>
-    /// The data signatures of files common to most desktops (system files), whose SIS entries are
-    /// kept for good from their first reference. The list is uploaded as text, one signature (hex)
-    /// a line, and kept in the database's image store as the signatures' bytes; a server reads it
-    /// on its first question.
+    /// The data signatures of the files that so many desktops hold that their references are not
+    /// counted one by one. The administrator uploads the list as text, one signature (32 hex
+    /// digits) a line; it is stored (the common files store) as the signatures' 16 bytes each, the
+    /// form this class reads back.
     /// </summary>
     public class CommonFilesList : ICommonFilesList
     {
-        private readonly IServerCommonEnvironment environment;
-        private HashSet<Signature> signatures;
-
-        public CommonFilesList(IServerCommonEnvironment environment)
-        {
-            this.environment = environment;
-        }
+        private readonly HashSet<Signature> signatures = new HashSet<Signature>();
 
         /// <summary>
-        /// The signatures of the uploaded text, 16 bytes each; blank lines are skipped, and a line
-        /// is taken up to its first space, tab or comma.
+        /// The stored list; null or empty holds no file.
         /// </summary>
-        public static byte[] ConvertList(byte[] payload)
+        public CommonFilesList(byte[] storedList)
         {
-            using (var stored = new MemoryStream())
-            using (var reader = new StringReader(Encoding.UTF8.GetString(payload)))
+            for (int index = 0; storedList != null && index + Signature.Length <= storedList.Length; index += Signature.Length)
             {
-                string line;
-                while ((line = reader.ReadLine()) != null)
-                {
-                    string[] fields = line.Split(new[] { ' ', '\t', ',' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (fields.Length > 0)
-                    {
-                        byte[] bytes = new Signature(fields[0]).Bytes;
-                        stored.Write(bytes, 0, bytes.Length);
-                    }
-                }
-                return stored.ToArray();
+                signatures.Add(Signature.FromByteArray(storedList, index));
             }
         }
 
         public bool IsFileCommon(Signature dataSignature)
         {
-            HashSet<Signature> common = signatures;
-            if (common == null)
+            return signatures.Contains(dataSignature);
+        }
+
+        /// <summary>
+        /// The uploaded text as the stored form; blank lines are skipped, and a line that is not a
+        /// signature throws FormatException.
+        /// </summary>
+        public static byte[] ConvertList(byte[] payload)
+        {
+            var result = new MemoryStream();
+            using (var reader = new StringReader(Encoding.UTF8.GetString(payload)))
             {
-                common = new HashSet<Signature>();
-                byte[] stored = new CommonFilesStore(environment).GetData();
-                for (int offset = 0; stored != null && offset + Signature.Length <= stored.Length; offset += Signature.Length)
+                string line;
+                while ((line = reader.ReadLine()) != null)
                 {
-                    common.Add(Signature.FromByteArray(stored, offset));
+                    if (line.Trim().Length == 0)
+                    {
+                        continue;
+                    }
+                    result.Write(new Signature(line.Trim()).Bytes, 0, Signature.Length);
                 }
-                signatures = common;
             }
-            return common.Contains(dataSignature);
+            return result.ToArray();
         }
     }
 }

@@ -108,6 +108,7 @@ namespace Ralsalia.Server.Common.Environments
         private IFileSystem globalNasFileSystem;
         private IScrambler scrambler;
         private IWin32 win32;
+        private ISimpleValidations simpleValidations;
 
         /// <summary>
         /// The server registers under the guid kept in its guid file (made on the first start), and
@@ -378,7 +379,7 @@ namespace Ralsalia.Server.Common.Environments
         public virtual IEmailSender EmailSender { get { return emailSender; } }
         public virtual ICvdAccessorCreator CvdAccessorCreator { get { return cvdAccessorCreator ?? (cvdAccessorCreator = new CvdAccessorCreator(this)); } }
         public virtual IAuthenticatorCreator AuthenticatorCreator { get { return authenticatorCreator ?? (authenticatorCreator = new AuthenticatorCreator(this)); } }
-        public virtual ISimpleValidations SimpleValidations { get { throw Missing("SimpleValidations"); } }
+        public virtual ISimpleValidations SimpleValidations { get { return simpleValidations ?? (simpleValidations = new SimpleValidations(this)); } }
         public virtual void QueueWorkItem<T>(Action<T> callback, T param) { Ralsalia.Common.ThreadUtils.QueueWorkItem(callback, param); }
 
         /// <summary>
@@ -505,7 +506,7 @@ namespace Ralsalia.Server.Common.Environments
             }
         }
         public virtual ILoadIndicator LoadIndicator { get { return loadIndicator; } }
-        public virtual ICommonFilesList CommonFilesList { get { return commonFilesList ?? (commonFilesList = new CommonFilesList(this)); } }
+        public virtual ICommonFilesList CommonFilesList { get { return commonFilesList ?? (commonFilesList = new CommonFilesList(new CommonFilesStore(this).GetData())); } }
         public virtual IThrottleEnforcer CreateThrottleEnforcer(Volume volume) { return new ThrottleEnforcer(); }
         public virtual IDedupVolumeStat GetDedupVolumeStat(Volume volume) { return new DummyDedupVolumeStat(); }
         public virtual IStorageWrapper GetStorageWrapper() { return new StorageWrapper(this); }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Signatures;
@@ -15,6 +16,8 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening.DiffFile
     /// </summary>
     public class DiffFileMerger : IDiffFileMerger
     {
+        private const int IndexEntrySize = 8;
+
         public void Merge(Signature srcSig, IFileStream srcStream, IFileStream dstStream, IQueueStatus queueStatus)
         {
             srcStream.Seek(0);
@@ -26,45 +29,45 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening.DiffFile
                 throw new InvalidDataException(string.Format("Cannot merge diff files of block sizes {0} and {1}", source.BlockSize, target.BlockSize));
             }
             int blocks = DiffFileStream.GetNumberOfBlocks(source.FileLen, source.BlockSize);
-            IList<BlockPosition> sourceIndex = DiffFileStream.LoadBlockIndex(srcStream, blocks);
+            List<long> sourceIndex = DiffFileStream.LoadBlockIndex(srcStream, blocks).Select(p => p.Pos).ToList();
             int targetBlocks = DiffFileStream.GetNumberOfBlocks(target.FileLen, target.BlockSize);
-            List<BlockPosition> targetIndex = new List<BlockPosition>(DiffFileStream.LoadBlockIndex(dstStream, targetBlocks));
+            List<long> targetIndex = DiffFileStream.LoadBlockIndex(dstStream, targetBlocks).Select(p => p.Pos).ToList();
             while (targetIndex.Count < blocks)
             {
-                targetIndex.Add(new BlockPosition(0));
+                targetIndex.Add(0);
             }
 
-            long firstBlockOffset = Math.Max(target.FirstBlockOffset, DiffFileHeader.Size + (long)targetIndex.Count * DiffFileStream.BlockPositionSize);
+            long firstBlockOffset = Math.Max(target.FirstBlockOffset, DiffFileHeader.Size + (long)targetIndex.Count * IndexEntrySize);
             var block = new byte[source.BlockSize];
-            foreach (BlockPosition position in targetIndex)
+            for (int i = 0; i < targetIndex.Count; i++)
             {
-                if (position.Pos != 0 && position.Pos < firstBlockOffset)
+                if (targetIndex[i] != 0 && targetIndex[i] < firstBlockOffset)
                 {
                     queueStatus.ThrowIfShouldStop();
-                    ReadAt(dstStream, position.Pos, block);
-                    position.Pos = Math.Max(dstStream.Length, firstBlockOffset);
-                    WriteAt(dstStream, position.Pos, block, block.Length);
+                    ReadAt(dstStream, targetIndex[i], block);
+                    targetIndex[i] = Math.Max(dstStream.Length, firstBlockOffset);
+                    WriteAt(dstStream, targetIndex[i], block, block.Length);
                 }
             }
             for (int i = 0; i < blocks; i++)
             {
-                if (sourceIndex[i].Pos == 0)
+                if (sourceIndex[i] == 0)
                 {
                     continue;
                 }
                 queueStatus.ThrowIfShouldStop();
-                ReadAt(srcStream, sourceIndex[i].Pos, block);
-                if (targetIndex[i].Pos == 0)
+                ReadAt(srcStream, sourceIndex[i], block);
+                if (targetIndex[i] == 0)
                 {
-                    targetIndex[i].Pos = Math.Max(dstStream.Length, firstBlockOffset);
+                    targetIndex[i] = Math.Max(dstStream.Length, firstBlockOffset);
                 }
-                WriteAt(dstStream, targetIndex[i].Pos, block, block.Length);
+                WriteAt(dstStream, targetIndex[i], block, block.Length);
             }
 
-            var indexBytes = new byte[targetIndex.Count * DiffFileStream.BlockPositionSize];
+            var indexBytes = new byte[targetIndex.Count * IndexEntrySize];
             for (int i = 0; i < targetIndex.Count; i++)
             {
-                Array.Copy(BitConverter.GetBytes(targetIndex[i].Pos), 0, indexBytes, i * DiffFileStream.BlockPositionSize, DiffFileStream.BlockPositionSize);
+                Array.Copy(BitConverter.GetBytes(targetIndex[i]), 0, indexBytes, i * IndexEntrySize, IndexEntrySize);
             }
             WriteAt(dstStream, DiffFileHeader.Size, indexBytes, indexBytes.Length);
             byte[] header = new DiffFileHeader(source.FileLen, source.BlockSize, firstBlockOffset).ToByteArray();
