@@ -21,6 +21,7 @@ using Ralsalia.Server.Common.BackRunner.Scanners;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.FileSystem;
+using Ralsalia.Server.Common.FileSystem.Flattening.DiffFile;
 using Ralsalia.Server.Common.Logging;
 using Xunit;
 
@@ -207,6 +208,102 @@ namespace Ralsalia.Server.Common.Tests
             Assert.False(disk.IsDir(@"volume\CVD\7"));
             Assert.True(disk.Exists(FileProperties.DiskOnly(@"volume\CVD\8\Machine\0\c.txt")));
             Assert.Equal(new[] { 0, 1 }, new[] { RefCount(volume, "own data"), RefCount(volume, "shared data") });
+        }
+
+        private static string Read(IFileSystem fileSystem, FileProperties properties)
+        {
+            using (IFileStream stream = fileSystem.OpenFileRead(properties))
+            {
+                var data = new byte[stream.Length];
+                stream.Read(data, 0, data.Length);
+                return Encoding.UTF8.GetString(data);
+            }
+        }
+
+        /// <summary>
+        /// The cloner copies a CVD to the task's place on the other volume (data the target holds
+        /// already is linked, other data stored there anew, manifests copied as they are), and the
+        /// mover then puts it in the CVD's folder there.
+        /// </summary>
+        [Fact]
+        public void ACvdIsCopiedToAnotherVolume()
+        {
+            Volume source = AddVolume("source", VolumeState.Mounted, VolumeUserState.Accepting);
+            Volume target = AddVolume("target", VolumeState.Mounted, VolumeUserState.Accepting);
+            IFileSystem from = environment.VolumeMounter.MountDedupFileSystem(source);
+            IFileSystem to = environment.VolumeMounter.MountDedupFileSystem(target);
+            Write(from, @"CVD\5\Machine\0\a.txt", "own data");
+            Write(from, @"CVD\5\Machine\0\sub\b.txt", "shared data");
+            using (IFileStream manifest = from.CreateFile(FileProperties.DiskOnly(@"CVD\5\Machine\0\manifest")))
+            {
+                manifest.Write(new byte[] { 1, 2, 3 }, 0, 3);
+            }
+            Write(to, @"CVD\9\c.txt", "shared data");
+            int errors = 0;
+
+            IIterativeScanner cloner = environment.CreateCvdCloner(source, target, new PvdId(5), false, new StopAfter(0), 77, () => errors++);
+            cloner.Scan(null, new DummyQueueStatus());
+            IIterativeScanner mover = environment.CreateOnVolumeMover(target, new StopAfter(0), @"Temp\77\5", @"CVD\5");
+            mover.Scan(null, new DummyQueueStatus());
+            Flush(to);
+
+            Assert.Equal(0, errors);
+            Assert.Equal(new[] { "own data", "shared data", "\u0001\u0002\u0003" }, new[]
+            {
+                Read(to, new FileProperties { path = @"CVD\5\Machine\0\a.txt" }), Read(to, new FileProperties { path = @"CVD\5\Machine\0\sub\b.txt" }),
+                Read(to, FileProperties.DiskOnly(@"CVD\5\Machine\0\manifest"))
+            });
+            Assert.False(disk.IsDir(@"target\Temp\77\5"));
+            Assert.Equal(new[] { 1, 2 }, new[] { RefCount(target, "own data"), RefCount(target, "shared data") });
+        }
+
+        /// <summary>
+        /// A diff file: its header, its block index and the blocks it holds (null where it holds
+        /// none), each block in turn.
+        /// </summary>
+        private IFileStream DiffFile(string path, long fileLength, params string[] blocks)
+        {
+            IFileStream stream = disk.OpenFile(FileProperties.DiskOnly(path), FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+            long offset = DiffFileHeader.Size + blocks.Length * 8;
+            byte[] header = new DiffFileHeader(fileLength, 4, offset).ToByteArray();
+            stream.Write(header, 0, header.Length);
+            long next = offset;
+            foreach (string block in blocks)
+            {
+                stream.Write(BitConverter.GetBytes(block == null ? 0 : next), 0, 8);
+                next += block == null ? 0 : 4;
+            }
+            foreach (string block in blocks.Where(b => b != null))
+            {
+                stream.Write(Encoding.ASCII.GetBytes(block), 0, 4);
+            }
+            return stream;
+        }
+
+        /// <summary>
+        /// The lower layer's diff file takes the upper one's blocks and length, its index growing
+        /// past the blocks that were in its way.
+        /// </summary>
+        [Fact]
+        public void DiffFilesMergeBlockByBlock()
+        {
+            using (IFileStream lower = DiffFile("lower", 8, "AAAA", "BBBB"))
+            using (IFileStream upper = DiffFile("upper", 12, null, "XXXX", "CCCC"))
+            {
+                environment.DiffFileMerger.Merge(Signature.NullSignature, upper, lower, new DummyQueueStatus());
+
+                lower.Seek(0);
+                DiffFileHeader header = DiffFileHeader.ReadHeader(lower);
+                var content = new StringBuilder();
+                foreach (BlockPosition block in DiffFileStream.LoadBlockIndex(lower, DiffFileStream.GetNumberOfBlocks(header.FileLen, header.BlockSize)))
+                {
+                    var data = new byte[4];
+                    lower.Seek(block.Pos);
+                    lower.Read(data, 0, 4);
+                    content.Append(Encoding.ASCII.GetString(data));
+                }
+                Assert.Equal("AAAAXXXXCCCC", content.ToString());
+            }
         }
 
         [Fact]
