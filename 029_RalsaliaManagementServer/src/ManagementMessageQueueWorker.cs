@@ -37,14 +37,7 @@ namespace Ralsalia.Management.Server
                     actor.UpdatePersistentCaches(dataSignatures, metaSignatures);
                 });
             worker.RegisterHandler(MessageType.CollectSysreportOnServer, data =>
-                {
-                    IDictionary<string, string> p = SimpleSerializer.DecodeParameters(data);
-                    actor.CollectSysreportOnServer(new ServerSysreportExcavatorParameters(new SysreportCollectionInfo(
-                        (SysreportType) int.Parse(p[CollectSysreportOnServerMessage.KeySysreportType]),
-                        (SysreportDestinationType) int.Parse(p[CollectSysreportOnServerMessage.KeyDestination]),
-                        p[CollectSysreportOnServerMessage.KeyRemoteAddress], p[CollectSysreportOnServerMessage.KeyUserName],
-                        p[CollectSysreportOnServerMessage.KeyPassword])));
-                });
+                actor.CollectSysreportOnServer(new ServerSysreportExcavatorParameters(CollectSysreportOnServerMessage.Decode(data))));
             worker.RegisterHandler(MessageType.RunCvdIntegrityOnCvd, data =>
                 {
                     IDictionary<string, string> p = SimpleSerializer.DecodeParameters(data);

@@ -29,5 +29,15 @@ namespace Ralsalia.Server.Common.MessageQueue
                 { KeyPassword, collectionInfo.Password }
             });
         }
+
+        /// <summary>
+        /// The collection info that a message's data carries.
+        /// </summary>
+        public static SysreportCollectionInfo Decode(string data)
+        {
+            IDictionary<string, string> p = SimpleSerializer.DecodeParameters(data);
+            return new SysreportCollectionInfo((SysreportType) int.Parse(p[KeySysreportType]), (SysreportDestinationType) int.Parse(p[KeyDestination]),
+                p[KeyRemoteAddress], p[KeyUserName], p[KeyPassword]);
+        }
     }
 }
