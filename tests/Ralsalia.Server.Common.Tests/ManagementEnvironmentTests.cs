@@ -36,6 +36,7 @@ namespace Ralsalia.Server.Common.Tests
             environment = new Mock<IServerCommonEnvironment>();
             environment.Setup(x => x.Storage).Returns(storage.Object);
             environment.Setup(x => x.ManagementStorageOperations).Returns(operations.Object);
+            environment.Setup(x => x.AuthenticatorCreator).Returns(new AuthenticatorCreator(environment.Object));
             return operations;
         }
 

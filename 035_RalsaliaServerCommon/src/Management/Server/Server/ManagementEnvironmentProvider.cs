@@ -49,7 +49,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         private readonly IServerCommonEnvironment environment;
         private readonly IMongoMetricManager mongoMetricManager;
         private readonly ILicenseManager licenseManager = new LicenseManager();
-        private readonly IActiveDirectoryAutenticatorCache authenticatorCache = new ActiveDirectoryAutenticatorCache();
         private readonly IDriveLetterValidator driveLetterValidator = new DriveLetterValidator();
         private readonly IDataFetcherFactory dataFetcherFactory = new DataFetcherFactory();
         private readonly IOsFlowUtils osFlowUtils = new OsFlowUtils();
@@ -352,31 +351,22 @@ namespace Ralsalia.Server.Common.Management.Server.Server
 
         public IAdWrapper CreateAdWrapper()
         {
-            return new AdWrapper();
+            return environment.AuthenticatorCreator.CreateAdWrapper();
         }
 
         public IActiveDirectoryAutenticatorCache GetAuthenticatorCache()
         {
-            return authenticatorCache;
+            return environment.AuthenticatorCreator.GetAuthenticatorCache();
         }
 
-        /// <summary>
-        /// A role's members are the names of the domain groups (and users) added to it.
-        /// </summary>
         public IAuthenticator CreateAuthenticator()
         {
-            return new Authenticator(CreateAdWrapper(), authenticatorCache, RoleMembers);
-        }
-
-        private IEnumerable<string> RoleMembers(string role)
-        {
-            return Storage.RunQuery<IList<string>>(s => GetManagementStorageOperations().ListAllGroups(s)
-                .Where(g => g.Role != null && g.Role.Name == role).Select(g => g.Name).ToList());
+            return environment.AuthenticatorCreator.CreateAuthenticator();
         }
 
         public IPermissionsStore CreatePermissionsStore()
         {
-            return new PermissionsStore(Storage, GetManagementStorageOperations(), authenticatorCache);
+            return new PermissionsStore(Storage, GetManagementStorageOperations(), GetAuthenticatorCache());
         }
 
         #endregion
