@@ -5,6 +5,7 @@ using Ralsalia.Management.Common;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Server.Common;
+using Ralsalia.Server.Common.Management.Server.Server.Modules;
 using Ralsalia.Server.Tools.Common;
 
 
