@@ -87,6 +87,11 @@ namespace Ralsalia.Common.Filter
             foreach (var expression in expressions) FilterExpressions.Add(expression);
         }
 
+        public FilterAndExpression(IEnumerable<FilterDescription> descriptions)
+        {
+            foreach (var description in descriptions) FilterDescriptions.Add(description);
+        }
+
         public override string ExpressionName
         {
             get { return "and"; }

@@ -189,9 +189,9 @@ namespace Ralsalia.Server.Tools.CloneBi
             page.Filter = new FilterAndExpression(new List<FilterDescription>
             {
                 new FilterDescription(ElementProperties.TASK_PROGRESS, QueryFilterOperator.Eq,
-                    (byte) TaskStatusCode.Inprogress),
-                new FilterDescription(ElementProperties.TASK_TYPE, QueryFilterOperator.Eq,
-                    (byte) ClientTaskType.CLONE_BI)
+                    (byte) TaskStatusCode.Running),
+                new FilterDescription(ElementProperties.TASK_NAME, QueryFilterOperator.Eq,
+                    (byte) TaskName.PrepareBi)
             });
 
             // ToList runs the query once here, so the later Contains checks do not call the server

@@ -5,6 +5,8 @@ using System.IO;
 
 using Ralsalia.Server.Common.FileSystem.BatchingUnit;
 using Ralsalia.Server.Common;
+using Ralsalia.Server.Common.FileSystem;
+using Ralsalia.Server.Common.MongoServices;
 using Ralsalia.Server.Tools.Common;
 using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
