@@ -98,7 +98,7 @@ namespace Ralsalia.Common.Manifest
         /// <summary>
         /// Writes the manifest to the path in the binary format, node by node.
         /// </summary>
-        public static void WriteManifest(IStreamingManifest manifest, IFileCreator fileCreator, string path)
+        public static void WriteManifest(this IStreamingManifest manifest, IFileCreator fileCreator, string path)
         {
             ManifestOperations.CopyFromManifest(new BinaryStreamingWriteManifest(fileCreator, path), manifest, node => true);
         }
@@ -135,17 +135,6 @@ namespace Ralsalia.Common.Manifest
         public static void WriteManifest(IManifest manifest, string path)
         {
             using (var stream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite))
-            {
-                new BinaryManifestWriter().Write(manifest, stream);
-            }
-        }
-
-        /// <summary>
-        /// Writes an in-memory manifest in the binary format to a new file of the file system.
-        /// </summary>
-        public static void WriteManifest(this IManifest manifest, IFileCreator fileSystem, string path)
-        {
-            using (var stream = new StreamWrapper(fileSystem.CreateFile(FileProperties.DiskOnly(path))))
             {
                 new BinaryManifestWriter().Write(manifest, stream);
             }
