@@ -82,6 +82,9 @@ namespace Ralsalia.Server.Common.BackRunner
         WaitForOldDevicesDisconnected,
         WaitForRefCvdUpload,
         ClearLayerAssignments,
+        UnmountVolume,
+        RemoveVolume,
+        RunReport,
         // States of the 4.0 move task that the upgrade to 4.2 rewrites: an aborted move starts
         // again from the file system setup.
         ABORTED,

@@ -42,8 +42,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
     /// The management server's environment (ManagementLoader hands it to
     /// ManagementEnvironment.SetProvider): storage, stores and services come from the server's
     /// common environment; the validation chain, licence manager and licence store, the
-    /// authenticator, its cache and the dashboard agent are created here once. The admin API
-    /// logic is not part of this build: GetAdminApiLogic throws NotSupportedException naming it.
+    /// authenticator, its cache, the dashboard agent and the admin API logic are created here once.
     /// </summary>
     public class ManagementEnvironmentProvider : IManagementEnvironment
     {
@@ -58,6 +57,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         private readonly IValidationMechanics verificationMechanics;
         private EventHandler<UnhandledExceptionEventArgs> unhandledExceptionHandler;
         private IWorkQueueScheduler workQueueScheduler;
+        private IAdminApiLogic adminApiLogic;
         private readonly IExplorerTaskObserver explorerTaskObserver = new ExplorerTaskObserver();
         private IDashboardAgent dashboardAgent;
 
@@ -92,11 +92,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
             {
                 return provider.GetDataFetchingStation().FetchData(validators, infos);
             }
-        }
-
-        private static NotSupportedException Missing(string name)
-        {
-            return new NotSupportedException(name + " is not part of this build");
         }
 
         #region Storage and environments
@@ -249,9 +244,21 @@ namespace Ralsalia.Server.Common.Management.Server.Server
                     int threadNumber = ConfigEnvironment.GetConfigNumericInt("workQueueThreadNumber", 5);
                     var workQueue = new WorkQueue(environment, null, TaskDispatcherType.ManagementTask);
                     workQueueScheduler = new WorkQueueScheduler(workQueue, pollingIntervalMs, threadNumber, environment.Scheduler,
-                                                                environment.ThreadSleepUtils, environment, new WaitServices(), null);
+                                                                environment.ThreadSleepUtils, environment, new WaitServices(), ReporterProvider);
                 }
                 return workQueueScheduler;
+            }
+        }
+
+        /// <summary>
+        /// One admin logic serves the admin API that LicensedAdminApi publishes and the server's
+        /// own callers; it is built on first use, from this environment.
+        /// </summary>
+        public IAdminApiLogic GetAdminApiLogic()
+        {
+            lock (this)
+            {
+                return adminApiLogic ?? (adminApiLogic = new AdminApiLogic());
             }
         }
 
@@ -477,8 +484,6 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         {
             return new CeipConfigWriter();
         }
-
-        public IAdminApiLogic GetAdminApiLogic() { throw Missing("AdminApiLogic"); }
 
         public IDevicesStore GetDevicesStore()
         {

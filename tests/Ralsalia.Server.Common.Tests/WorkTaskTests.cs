@@ -1,0 +1,471 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Moq;
+using NHibernate;
+using NHibernate.Cfg;
+using NHibernate.Dialect;
+using NHibernate.Tool.hbm2ddl;
+using Ralsalia.Agent.Tests;
+using Ralsalia.Common;
+using Ralsalia.Common.Dedup;
+using Ralsalia.Common.Events;
+using Ralsalia.Common.FileSystem;
+using Ralsalia.Common.Manifest;
+using Ralsalia.Common.Signatures;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Server.Common.BackRunner;
+using Ralsalia.Server.Common.BackRunner.TaskStepFactory;
+using Ralsalia.Server.Common.Database;
+using Ralsalia.Server.Common.Entities;
+using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.FileSystem;
+using Ralsalia.Server.Common.FileSystem.Flattening;
+using Ralsalia.Server.Common.Logging;
+using Ralsalia.Server.Common.Management.Server.Server;
+using Ralsalia.Server.Common.MessageQueue;
+using Ralsalia.Server.Common.Stores;
+using Xunit;
+using Task = Ralsalia.Common.SerializedObjects.Task;
+
+namespace Ralsalia.Server.Common.Tests
+{
+    /// <summary>
+    /// The administrator's long operations as the management server runs them: TaskCreator puts
+    /// them on the work queue and the management scheduler runs the queued entries, over the
+    /// shipped mappings on SQLite and volumes in temporary folders.
+    /// </summary>
+    public class WorkTaskTests : IDisposable
+    {
+        private class SqliteFactoryProvider : ISessionFactoryProvider
+        {
+            public ISessionFactory Factory;
+
+            public ISessionFactory GetSessionFactory()
+            {
+                return Factory;
+            }
+        }
+
+        /// <summary>
+        /// The disk under one folder a volume, listing folder contents as the volume's file
+        /// system does and giving every entry the same metadata.
+        /// </summary>
+        public class VolumeFileSystem : MountedFileSystem
+        {
+            public static readonly MetaData Meta = new MetaData(FileAttributes.Normal, new byte[] { 1, 2 }, false);
+
+            public VolumeFileSystem(IFileSystem disk, string root)
+                : base(disk, root)
+            {
+            }
+
+            public override IEnumerable<FileEntryInfo> EnumerateDirectoryContents(string dirPath)
+            {
+                return ListDirectories(dirPath).Select(d => FileEntryInfo.DirInfo(d, DateTime.UtcNow, DateTime.UtcNow, DateTime.UtcNow))
+                    .Concat(ListFiles(dirPath).Select(f => FileEntryInfo.FileInfo(f, 0, DateTime.UtcNow, DateTime.UtcNow, DateTime.UtcNow)));
+            }
+
+            public override void DeleteDir(FileProperties properties, bool recursive)
+            {
+                if (!recursive || IsDir(properties.path))
+                {
+                    base.DeleteDir(properties, recursive);
+                }
+            }
+
+            public override MetaData GetMetadata(FileProperties properties)
+            {
+                return Exists(properties) || IsDir(properties.path) ? Meta : null;
+            }
+        }
+
+        /// <summary>
+        /// The management server's environment over the test database and folders, where the
+        /// server environment still leaves a member to its own build.
+        /// </summary>
+        public class TestEnvironment : ServerServiceCommonEnvironment
+        {
+            private readonly DiskFileSystem disk;
+
+            internal TestEnvironment(IDatabaseEnvironment database, DiskFileSystem disk)
+                : base(database, null, 1)
+            {
+                this.disk = disk;
+                var mounter = new Mock<IVolumeMounter>();
+                mounter.Setup(m => m.MountDedupFileSystem(It.IsAny<Volume>())).Returns((Volume v) => Volume(v));
+                mounter.Setup(m => m.MountDedupFileSystem(It.IsAny<Volume>(), It.IsAny<bool>())).Returns((Volume v, bool b) => Volume(v));
+                mounter.Setup(m => m.MountRawFileSystem(It.IsAny<Volume>())).Returns((Volume v) => Volume(v));
+                VolumeMounterMock = mounter;
+                BiLocatorMock.Setup(l => l.GetBisOnVolume(It.IsAny<Volume>())).Returns(new List<ImageIdentifier>());
+                var global = new VolumeFileSystem(disk, "global");
+                InitGlobalFileSystems(global, global);
+            }
+
+            public Mock<IVolumeMounter> VolumeMounterMock { get; private set; }
+
+            public readonly Mock<IBiLocator> BiLocatorMock = new Mock<IBiLocator>();
+
+            public readonly Mock<Stores.IReportTemplateStore> TemplateStoreMock = new Mock<Stores.IReportTemplateStore>();
+
+            public IFileSystem Volume(Volume volume)
+            {
+                return new VolumeFileSystem(disk, "volume" + volume.Id);
+            }
+
+            public override Volume ServiceFilesVolume
+            {
+                get { return Storage.RunQuery(s => CommonStorageOperations.GetVolume(s, 1)); }
+            }
+
+            public override Volume DefaultVolume
+            {
+                get { return ServiceFilesVolume; }
+            }
+
+            public override IVolumeMounter VolumeMounter
+            {
+                get { return VolumeMounterMock.Object; }
+            }
+
+            public override ITaskStepFactory GetTaskStepFactory()
+            {
+                return new UniversalTaskStepFactory();
+            }
+
+            public override TaskExecutionResult InProgress
+            {
+                get { return new TaskExecutionResult(false, true, TimeSpan.Zero); }
+            }
+
+            public override TaskExecutionResult InProgressOnYield
+            {
+                get { return new TaskExecutionResult(false, false, TimeSpan.Zero); }
+            }
+
+            public override TaskExecutionResult InProgressOnException
+            {
+                get { return new TaskExecutionResult(false, false, TimeSpan.Zero); }
+            }
+
+            public override TaskExecutionResult Completed
+            {
+                get { return new TaskExecutionResult(true, false, TimeSpan.Zero); }
+            }
+
+            public override ICvdAccessorCreator CvdAccessorCreator
+            {
+                get
+                {
+                    var creator = new Mock<ICvdAccessorCreator>();
+                    creator.Setup(c => c.CreateCvdAccessor(It.IsAny<Pvd>(), It.IsAny<Volume>(), It.IsAny<IFileSystem>(), It.IsAny<IDedupIndex>()))
+                        .Returns((Pvd cvd, Volume volume, IFileSystem fs, IDedupIndex index) => new CvdAccessor(this, cvd, volume, fs, index));
+                    return creator.Object;
+                }
+            }
+
+            public override IBiLocator GetBiLocator()
+            {
+                return BiLocatorMock.Object;
+            }
+
+            public override Stores.IReportTemplateStore GetTemplateReportStore()
+            {
+                return TemplateStoreMock.Object;
+            }
+        }
+
+        private readonly string file = Path.GetTempFileName();
+        private readonly DiskFileSystem disk = new DiskFileSystem();
+        protected readonly TestEnvironment environment;
+        protected readonly ManagementEnvironmentProvider provider;
+        protected readonly WorkQueueScheduler scheduler;
+        protected readonly Volume volume;
+
+        public WorkTaskTests()
+        {
+            var configuration = new Configuration();
+            configuration.DataBaseIntegration(db =>
+            {
+                db.Dialect<SQLiteDialect>();
+                db.Driver<StorageTests.MultiQuerySqliteDriver>();
+                db.ConnectionString = "Data Source=" + file;
+            });
+            configuration.AddAssembly(typeof(ServerStorage).Assembly);
+            var factory = new SqliteFactoryProvider { Factory = configuration.BuildSessionFactory() };
+            using (ISession session = factory.Factory.OpenSession())
+            {
+                new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
+                // The database view the volume lists read, as the server's database scripts make it.
+                session.CreateSQLQuery("CREATE VIEW VolumeWithCvdCount AS SELECT v.ID, v.Name, v.Description, v.Path, v.Capacity, v.FreeSpace, "
+                    + "IFNULL(s.CvdsCount, 0) AS CvdsCount, IFNULL(s.Files, 0) AS FilesCount, 0 AS VolumeType, v.State, v.UserState FROM Volume v "
+                    + "LEFT OUTER JOIN (SELECT VolumeId, COUNT(*) AS CvdsCount, SUM(PvdFileCount) AS Files FROM Pvd "
+                    + "WHERE VolumeId IS NOT NULL AND PendingRemoval = 0 GROUP BY VolumeId) s ON v.ID = s.VolumeId").ExecuteUpdate();
+            }
+            var storage = new ServerStorage(new BasicEventLogger(EventSource.Server, "test"), factory, new ServerStorage.DeadlockRetryChecker());
+            environment = new TestEnvironment(new DatabaseOnlyEnvironment(storage), disk);
+            provider = new ManagementEnvironmentProvider(environment, null);
+            ManagementEnvironment.SetProvider(provider);
+            scheduler = (WorkQueueScheduler)provider.GetWorkQueueScheduler();
+            volume = Save(new Volume { Name = "service", Path = disk.Full("volume1") });
+        }
+
+        public void Dispose()
+        {
+            disk.Dispose();
+            File.Delete(file);
+        }
+
+        protected T Save<T>(T entity)
+        {
+            environment.Storage.RunUpdate(s => s.Save(entity));
+            return entity;
+        }
+
+        protected Task CreateTask(TaskName name)
+        {
+            return environment.Storage.RunUpdate(s => environment.ManagementStorageOperations.CreateTask(s, "entity", name, TaskStatusCode.Running, "Starting", "admin", false, 100));
+        }
+
+        protected Task GetTask(Task task)
+        {
+            return environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetUserTask(s, task.TaskId));
+        }
+
+        /// <summary>
+        /// Runs the due entries of a dispatcher's queue as its scheduler does, until none is due
+        /// (or, for tasks that run again and again, a given number of runs).
+        /// </summary>
+        protected int RunQueue(TaskDispatcherType dispatcher = TaskDispatcherType.ManagementTask, int maxRuns = 30)
+        {
+            var queue = new WorkQueue(environment, null, dispatcher);
+            var runner = dispatcher == TaskDispatcherType.ManagementTask ? scheduler
+                : new WorkQueueScheduler(queue, 1000, 1, environment.Scheduler, environment.ThreadSleepUtils, environment, new WaitServices(), provider.ReporterProvider);
+            int runs = 0;
+            WorkQueueEntity entity;
+            while (runs < maxRuns && (entity = queue.Head()) != null)
+            {
+                runner.Execute(entity);
+                runs++;
+            }
+            return runs;
+        }
+
+        protected IList<WorkQueueEntity> QueuedEntries()
+        {
+            return environment.Storage.RunQuery(s => s.CreateCriteria<WorkQueueEntity>().List<WorkQueueEntity>());
+        }
+
+
+        protected void MakeQueueDue()
+        {
+            environment.Storage.RunUpdate(s =>
+            {
+                foreach (WorkQueueEntity entry in s.CreateCriteria<WorkQueueEntity>().List<WorkQueueEntity>())
+                {
+                    entry.DueDate = DateTime.UtcNow.AddSeconds(-1);
+                }
+            });
+        }
+
+        protected static Signature DataSignature(string text)
+        {
+            using (var calc = new SignatureCalc())
+            {
+                byte[] data = System.Text.Encoding.UTF8.GetBytes(text);
+                calc.ProcessBlock(data, 0, data.Length);
+                return calc.FinishCalculation();
+            }
+        }
+
+        /// <summary>
+        /// Writes the files into the file system, each with the content given, and a manifest
+        /// that lists them with the size and signature of the content it expects. The files go
+        /// under the drive's letter (a CVD's layer) or under the manifest's path (a layer's folder).
+        /// </summary>
+        protected static void WriteImage(IFileSystem files, IDictionary<string, string> content, IDictionary<string, string> expected, bool underManifestPath = false)
+        {
+            var manifest = new Manifest();
+            EntryContainer drive = manifest.AddVolume("C");
+            drive.MetaSignature = SignatureCalc.CalculateSignature(VolumeFileSystem.Meta);
+            foreach (var file in expected)
+            {
+                FileEntry entry = drive.AddFileEntry(file.Key);
+                entry.Size = System.Text.Encoding.UTF8.GetByteCount(file.Value);
+                entry.DataSignature = DataSignature(file.Value);
+                entry.MetaSignature = drive.MetaSignature;
+                using (IFileStream stream = files.CreateFile(FileProperties.DiskOnly(underManifestPath ? entry.Path : @"C\" + file.Key)))
+                {
+                    byte[] data = System.Text.Encoding.UTF8.GetBytes(content[file.Key]);
+                    stream.Write(data, 0, data.Length);
+                }
+            }
+            manifest.SignManifest();
+            ManifestUtils.WriteManifest(manifest, files, "manifest");
+        }
+
+        protected string ReadReport(Report report)
+        {
+            string path = disk.Full(@"volume1\ServiceFiles\Reports\" + report.ReportId);
+            using (var deflate = new System.IO.Compression.DeflateStream(File.OpenRead(path), System.IO.Compression.CompressionMode.Decompress))
+            using (var reader = new StreamReader(deflate))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        protected IList<Report> Reports()
+        {
+            return environment.Storage.RunQuery(s => s.CreateCriteria<Report>().List<Report>());
+        }
+
+        [Fact]
+        public void AnArchivedCvdKeepsItsDataButLosesItsDeviceOnceTheDeviceIsDisconnected()
+        {
+            var cvd = Save(new Pvd { Name = "desk", Volume = volume });
+            var device = Save(new Container { MachineName = "pc", Username = "ann", Pvd = cvd, PvdId = cvd.PvdId, ServerID = 3 });
+            Task task = CreateTask(TaskName.ArchiveCvd);
+
+            provider.CreateTaskCreator().ArchiveCvd(cvd.PvdId, task);
+
+            Assert.Equal(new[] { cvd.PvdId.Id }, environment.Storage.RunQuery(s => s.CreateCriteria<WorkQueueEntity>().UniqueResult<WorkQueueEntity>().Pvds.Select(p => p.PvdId.Id).ToArray()));
+            RunQueue(maxRuns: 3);
+            Assert.Equal(TaskStatusCode.Running, GetTask(task).StatusCode);
+            environment.Storage.RunUpdate(s => s.Get<Container>(device.ContainerId.Id).ServerID = null);
+            RunQueue();
+
+            Pvd archived = environment.Storage.RunQuery(s => s.Get<Pvd>(cvd.PvdId.Id));
+            Container removed = environment.Storage.RunQuery(s => s.Get<Container>(device.ContainerId.Id));
+            Assert.NotNull(archived.ArchiveDate);
+            Assert.Equal("ann", archived.LastUser);
+            Assert.Equal(volume.Id, environment.Storage.RunQuery(s => s.Get<Pvd>(cvd.PvdId.Id).Volume.Id));
+            Assert.True(removed.Obsolete);
+            Assert.Null(removed.Pvd);
+            Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
+            Assert.Empty(QueuedEntries());
+        }
+
+        [Fact]
+        public void ARemovedVolumeIsUnmountedOnEveryServerAndLeavesTheSystem()
+        {
+            var target = Save(new Volume { Name = "old", Path = disk.Full("volume2") });
+            var layer = Save(new BaseImage { Name = "office", Volumes = new HashSet<Volume> { volume, target } });
+            Save(new ServerNode { Server = "srv", Guid = Guid.NewGuid().ToString() });
+            Task task = CreateTask(TaskName.RemoveVolume);
+
+            provider.CreateTaskCreator().RemoveVolume(task, target);
+            RunQueue();
+
+            Assert.Null(environment.Storage.RunQuery(s => s.Get<Volume>(target.Id)));
+            Assert.Equal(new[] { volume.Id }, environment.Storage.RunQuery(s => s.Get<BaseImage>(layer.ID).Volumes.Select(v => v.Id).ToArray()));
+            Message unmount = environment.Storage.RunQuery(s => s.CreateCriteria<Message>().List<Message>()).Single();
+            Assert.Equal(new object[] { MessageType.UnmountVolumes, target.Id.ToString() }, new object[] { unmount.MessageType, unmount.SerializedData });
+            Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
+        }
+
+        [Fact]
+        public void AForcedRemovalTakesAwayTheCvdsOfTheVolumeAndTheLayersFoundNowhereElse()
+        {
+            var target = Save(new Volume { Name = "broken", Path = disk.Full("volume2") });
+            var onlyHere = Save(new BaseImage { Name = "office", Volumes = new HashSet<Volume> { target } });
+            var alsoElsewhere = Save(new BaseImage { Name = "tools", Volumes = new HashSet<Volume> { volume, target } });
+            var cvd = Save(new Pvd { Name = "desk", Volume = target });
+            var device = Save(new Container { MachineName = "pc", Pvd = cvd, PvdId = cvd.PvdId });
+            Task task = CreateTask(TaskName.ForceRemoveVolume);
+
+            provider.CreateTaskCreator().ForceRemoveVolume(task, environment.VolumeMounter, target);
+            RunQueue();
+
+            Assert.Null(environment.Storage.RunQuery(s => s.Get<Volume>(target.Id)));
+            Pvd removed = environment.Storage.RunQuery(s => s.Get<Pvd>(cvd.PvdId.Id));
+            Assert.True(removed.PendingRemoval);
+            Assert.Null(removed.Volume);
+            Assert.Null(environment.Storage.RunQuery(s => s.Get<Container>(device.ContainerId.Id).Pvd));
+            Assert.True(environment.Storage.RunQuery(s => s.Get<BaseImage>(onlyHere.ID).Obsolete));
+            Assert.False(environment.Storage.RunQuery(s => s.Get<BaseImage>(alsoElsewhere.ID).Obsolete));
+            Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
+        }
+
+        [Fact]
+        public void DriversAreImportedFromAFolderOnTheServersQueueAndASetupFileThatCannotBeReadIsPassedOver()
+        {
+            Directory.CreateDirectory(disk.Full(@"global\drivers\net"));
+            File.WriteAllText(disk.Full(@"global\drivers\net\known.inf"), "[Version] known");
+            File.WriteAllText(disk.Full(@"global\drivers\net\new.inf"), "[Version] new");
+            Folder folder = environment.Storage.RunUpdate(s => environment.CommonStorageOperations.AddFolder(s, "Network", null));
+            Driver known = environment.Storage.RunUpdate(s => environment.ManagementStorageOperations.AddDriver(s,
+                new Driver { InfFileName = "known.inf", Signature = DataSignature("[Version] known"), ImportDate = DateTime.UtcNow }));
+            Task task = CreateTask(TaskName.ImportDrivers);
+
+            provider.CreateTaskCreator().ImportDrivers(task, "drivers", folder.FolderId, false);
+
+            Assert.Equal(0, RunQueue());
+            RunQueue(TaskDispatcherType.ServerTask);
+            var drivers = environment.Storage.RunQuery(s => environment.ManagementStorageOperations.ListFolderDrivers(s, folder.FolderId).List<Driver>());
+            Assert.Equal(new[] { known.DriverId.Id }, drivers.Select(d => d.DriverId.Id));
+            Assert.Equal(1, environment.Storage.RunQuery(s => s.CreateCriteria<Driver>().List<Driver>()).Count);
+            Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
+        }
+
+        [Fact]
+        public void TheIntegrityScanChecksAMarkedCvdAndItsReportNamesTheDamagedFile()
+        {
+            var cvd = Save(new Pvd { Name = "desk", Volume = volume, PendingIntegrityCheck = true, LastScanTime = DateTime.UtcNow });
+            IFlatteningFileSystem cvdFiles = CvdAccessor.CreateMachineFileSystem(environment, cvd.PvdId, volume, environment.Volume(volume), null);
+            WriteImage(cvdFiles.GetTempFileSystem(), new Dictionary<string, string> { { "a.txt", "intact" }, { "b.txt", "damaged!" } },
+                new Dictionary<string, string> { { "a.txt", "intact" }, { "b.txt", "original" } });
+            cvdFiles.CommitWithoutArchiving(new ImageVersion(1, 0));
+
+            provider.CreateTaskCreator().CreateDataIntegrityScanTask();
+            RunQueue();
+            MakeQueueDue();
+            RunQueue();
+
+            Report report = Reports().Single();
+            Assert.Equal(new object[] { ReportType.CvdIntegrityReport, ReportStatus.Done }, new object[] { report.Type, report.Status });
+            var data = (CvdIntegrityReport)provider.GetReportsStore().GetReportData(report.ReportId);
+            Assert.False(data.Result);
+            var mismatch = data.Messages.OfType<SigMismatchMessage>().Single();
+            Assert.Equal(new object[] { CvdIntegrityReportMessage.MessageType.DataMismatch, @"C:\b.txt" }, new object[] { mismatch.MsgType, mismatch.Path });
+            Assert.False(environment.Storage.RunQuery(s => s.Get<Pvd>(cvd.PvdId.Id).PendingIntegrityCheck));
+            Assert.Equal(WorkTasks.DataIntegrityScanTask, QueuedEntries().Single().Type);
+        }
+
+        [Fact]
+        public void AReportOfEachKindIsRunToItsFile()
+        {
+            var hardware = new MachineInventory { HWDevices = new[] { new HWDevice { ClassDescription = "Network adapters", Name = "eth0" } }, AddRemovePrograms = new AddRemoveProgram[0] };
+            var cvd = Save(new Pvd { Name = "desk", Volume = volume });
+            var device = Save(new Container { MachineName = "pc", Pvd = cvd, PvdId = cvd.PvdId, Characteristics = new ContainerCharacteristics { MachineInventory = hardware } });
+            IFlatteningFileSystem cvdFiles = CvdAccessor.CreateMachineFileSystem(environment, cvd.PvdId, volume, environment.Volume(volume), null);
+            WriteImage(cvdFiles.GetTempFileSystem(), new Dictionary<string, string> { { "a.txt", "desk" } }, new Dictionary<string, string> { { "a.txt", "desk" } });
+            cvdFiles.CommitWithoutArchiving(new ImageVersion(1, 0));
+            var layer = new ImageIdentifier(0, 7, new ImageVersion(1, 0));
+            WriteImage(new MountedFileSystem(environment.Volume(volume), layer.ConstructBiVersionPath()),
+                new Dictionary<string, string> { { "x.txt", "layer" } }, new Dictionary<string, string> { { "x.txt", "layer" } }, true);
+            var template = new ReportTemplate(Guid.NewGuid(), "volumes", "all volumes", "SELECT Name FROM Volume");
+            template.EncodeQuery();
+            environment.TemplateStoreMock.Setup(t => t.GetTemplateReport(template.ReportGuid)).Returns(template);
+            IReportsStore store = provider.GetReportsStore();
+
+            var reports = new Dictionary<ReportId, string>
+            {
+                { store.GenerateServerStorageReport("storage", "admin", new List<int> { volume.Id }), "<Name>service</Name>" },
+                { store.GenerateDeviceHardwareReport("hardware", "admin", new List<ContainerId> { device.ContainerId }), "eth0" },
+                { store.GenerateSystemReportFromTemplate("template", "admin", template.ReportGuid), "service" },
+                { store.GenerateProgramFileCvdDiff("programs", "admin", null, new List<ImageIdentifier>(), new List<ImageIdentifier>(), new List<PvdId> { cvd.PvdId }), "Dry Run Program Report : programs" },
+                { store.GenerateCvdIntegrityReport("cvd", cvd.PvdId, CvdIntegrityMode.CheckOnly, "admin", false), "<Result>true</Result>" },
+                { store.GenerateLayerIntegrityReport("layer", layer, volume.Id, "admin", 1), "Integrity check completed successfully for Layer" }
+            };
+            RunQueue();
+
+            foreach (Report report in Reports())
+            {
+                Assert.Equal(ReportStatus.Done, report.Status);
+                Assert.Contains(reports[report.ReportId], ReadReport(report));
+            }
+            Assert.Equal(reports.Count, Reports().Count);
+        }
+    }
+}
