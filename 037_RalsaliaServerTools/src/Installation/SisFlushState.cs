@@ -50,7 +50,7 @@ namespace Ralsalia.Server.Tools.Installation
             string storageRoot = StaticUtils.ConstructSisTransLogDir(root);
             IReadOnlyFileSystem nativeFs = new NativeFileSystem(ToolsEntryPoint.ThreadPool);
 
-            string[] machineNames = nativeFs.ListDirectories(storageRoot);
+            var machineNames = nativeFs.ListDirectories(storageRoot);
             foreach (string machineName in machineNames)
             {
                 Console.WriteLine("");
