@@ -99,7 +99,14 @@ namespace Ralsalia.Agent.Tests
 
         public override IEnumerable<FileEntryInfo> EnumerateDirectoryContents(string dirPath)
         {
-            throw new NotSupportedException();
+            var dir = new DirectoryInfo(Full(dirPath));
+            if (!dir.Exists)
+            {
+                return new FileEntryInfo[0];
+            }
+            return dir.GetDirectories().Select(d => FileEntryInfo.DirInfo(d.Name, d.CreationTimeUtc, d.LastWriteTimeUtc, d.LastAccessTimeUtc))
+                .Concat(dir.GetFiles().Select(f => FileEntryInfo.FileInfo(f.Name, f.Length, f.CreationTimeUtc, f.LastWriteTimeUtc, f.LastAccessTimeUtc)))
+                .ToList();
         }
 
         public override List<string> EnumerateStreams(FileProperties properties)
