@@ -11,9 +11,9 @@ namespace Ralsalia.Server.Common.FileSystem
     /// </summary>
     public class BiLocator : IBiLocator
     {
-        private readonly IServerCommonEnvironment environment;
+        private readonly IPureDatabaseEnvironment environment;
 
-        public BiLocator(IServerCommonEnvironment environment)
+        public BiLocator(IPureDatabaseEnvironment environment)
         {
             this.environment = environment;
         }

@@ -24,8 +24,22 @@ namespace Ralsalia.Server.Common.FileSystem
         private const string DataField = "data";
 
         private readonly object connectionLock = new object();
+        private readonly string scrambledConnectionString;
         private IMongoCollection<BsonDocument> collection;
         private bool connected;
+
+        public Sis2FileSystem()
+        {
+        }
+
+        /// <summary>
+        /// The store of the given scrambled connection string rather than the configured one (the
+        /// SIS2 tools name the store they look into).
+        /// </summary>
+        public Sis2FileSystem(string scrambledConnectionString)
+        {
+            this.scrambledConnectionString = scrambledConnectionString;
+        }
 
         private static string Key(FileProperties properties)
         {
@@ -44,7 +58,7 @@ namespace Ralsalia.Server.Common.FileSystem
                     if (!connected)
                     {
                         connected = true;
-                        string scrambled = ConfigEnvironment.GetConfigString(ConfigParameter.MongoScrambledConnectionString, null);
+                        string scrambled = scrambledConnectionString ?? ConfigEnvironment.GetConfigString(ConfigParameter.MongoScrambledConnectionString, null);
                         string connectionString = scrambled == null ? null : new Scrambler().Descramble(scrambled);
                         if (connectionString == null || !connectionString.StartsWith("mongodb://"))
                         {

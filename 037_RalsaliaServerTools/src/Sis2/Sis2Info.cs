@@ -31,8 +31,8 @@ namespace Ralsalia.Server.Tools.Sis2
                 return;
             }
            
-            MongoFileSystem fileSystem =
-                new MongoFileSystem(
+            Sis2FileSystem fileSystem =
+                new Sis2FileSystem(
                     MongoDbUtils.GetScrambledMongoConnectionString(args[1]));
 
             // The same FileProperties instance is used as the lookup key in the result, so it must

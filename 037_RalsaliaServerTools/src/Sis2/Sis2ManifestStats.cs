@@ -50,7 +50,7 @@ namespace Ralsalia.Server.Tools.Sis2
                new ManifestBasedCachingFileSystem(new
                        HoardingFileSystem(
                            new
-                               MongoFileSystem(
+                               Sis2FileSystem(
                                MongoDbUtils.GetScrambledMongoConnectionString(args[1])), 
                                new DefaultCallbacksManagerCreator()), new AsyncThreading(), manifest);
 
