@@ -80,7 +80,6 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         private readonly string databaseFile = Path.GetTempFileName();
-        private readonly string guidFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
         private readonly DiskFileSystem disk = new DiskFileSystem();
         private readonly CustomizableConfigProvider config = new CustomizableConfigProvider();
         private readonly DatabaseOnlyEnvironment database;
@@ -107,7 +106,7 @@ namespace Ralsalia.Server.Common.Tests
             }
             database = new DatabaseOnlyEnvironment(new ServerStorage(new BasicEventLogger(EventSource.Server, "test"), provider, new ServerStorage.DeadlockRetryChecker()));
             database.Storage.RunUpdate(session => database.CommonStorageOperations.SetConfigParam(session, ConfigParameter.SystemVersion, "1"));
-            config.SetConfigString(ConfigParameter.ServerGuidLocation, guidFile);
+            config.SetConfigString(ConfigParameter.ServerGuidLocation, "guid");
             ConfigEnvironment.SetProvider(config);
 
             environment = new EnvironmentOnDisk(database, disk, win32.Object);
@@ -119,7 +118,6 @@ namespace Ralsalia.Server.Common.Tests
             ConfigEnvironment.SetProvider(new CustomizableConfigProvider());
             disk.Dispose();
             File.Delete(databaseFile);
-            File.Delete(guidFile);
         }
 
         private Volume AddVolume(string path, VolumeState state, VolumeUserState userState)

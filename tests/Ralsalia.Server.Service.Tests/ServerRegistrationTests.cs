@@ -4,9 +4,12 @@ using System.IO;
 using Moq;
 using NHibernate;
 using Ralsalia.Common.ConfigEnvironments;
+using Ralsalia.Agent.Tests;
+using Ralsalia.Common.FileSystem;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.Logging;
+using Ralsalia.Server.Common.Registration;
 using Xunit;
 
 namespace Ralsalia.Server.Service.Tests
@@ -17,15 +20,15 @@ namespace Ralsalia.Server.Service.Tests
     {
         /// <summary>
         /// The server's common environment registers the server under the guid kept in the guid
-        /// file: made on the first start, the same one on every later start, and the id the
-        /// database gives is the server id.
+        /// store that the registration tool reads: made on the first start, the same one on every
+        /// later start, and the id the database gives is the server id.
         /// </summary>
         [Fact]
         public void ServerRegistersUnderTheGuidItKeeps()
         {
-            string guidFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "ServerGuid.txt");
+            var disk = new DiskFileSystem();
             var config = new CustomizableConfigProvider();
-            config.SetConfigString(ConfigParameter.ServerGuidLocation, guidFile);
+            config.SetConfigString(ConfigParameter.ServerGuidLocation, "guid");
             ConfigEnvironment.SetProvider(config);
             var session = new Mock<ISession>().Object;
             var registered = new List<Guid>();
@@ -39,13 +42,13 @@ namespace Ralsalia.Server.Service.Tests
             database.Setup(d => d.Storage).Returns(storage.Object);
             database.Setup(d => d.CommonStorageOperations).Returns(operations.Object);
 
-            var first = new ServerServiceCommonEnvironment(database.Object, null, null);
-            var second = new ServerServiceCommonEnvironment(database.Object, null, null);
+            var first = new ServerServiceCommonEnvironment(database.Object, disk, null);
+            var second = new ServerServiceCommonEnvironment(database.Object, disk, null);
 
             Assert.Equal(new[] { 41, 42 }, new[] { first.ServerId, second.ServerId });
             Assert.Equal(registered[0], registered[1]);
-            Assert.Equal(registered[0], new Guid(File.ReadAllText(guidFile)));
-            Directory.Delete(Path.GetDirectoryName(guidFile), true);
+            Assert.Equal(registered[0], new ServerNodeGuidProvider(new MountedFileSystem(disk, "guid")).StoredGuid);
+            disk.Dispose();
         }
     }
 }

@@ -49,6 +49,7 @@ using Ralsalia.Server.Common.Management.Server.Server.Reports;
 using Ralsalia.Server.Common.MessageQueue;
 using Ralsalia.Server.Common.MongoServices;
 using Ralsalia.Server.Common.Stores;
+using Ralsalia.Server.Common.Registration;
 using Ralsalia.Server.Common.Volumes;
 
 namespace Ralsalia.Server.Common.Environments
@@ -66,7 +67,7 @@ namespace Ralsalia.Server.Common.Environments
         private const uint DefaultSisInMemoryCacheSize = 64 * 1024 * 1024;
         private const int DefaultDiffFileBlockSize = 64 * 1024;
 
-        private const string DefaultServerGuidFile = "Ralsalia Mirage\\Mirage Server\\ServerGuid.txt";
+        private const string DefaultServerGuidFolder = "Ralsalia Mirage\\Mirage Server";
 
         private readonly IDatabaseEnvironment databaseEnvironment;
         private readonly INetEnvironment netEnvironment;
@@ -111,11 +112,11 @@ namespace Ralsalia.Server.Common.Environments
         private ISimpleValidations simpleValidations;
 
         /// <summary>
-        /// The server registers under the guid kept in its guid file (made on the first start), and
+        /// The server registers under the guid kept in its guid store (made on the first start), and
         /// the id the database gives it is its server id.
         /// </summary>
         public ServerServiceCommonEnvironment(IDatabaseEnvironment databaseEnvironment, IFileSystem fileSystem, INetEnvironment netEnvironment)
-            : this(databaseEnvironment, netEnvironment, RegisterServer(databaseEnvironment))
+            : this(databaseEnvironment, netEnvironment, RegisterServer(databaseEnvironment, fileSystem))
         {
         }
 
@@ -126,28 +127,35 @@ namespace Ralsalia.Server.Common.Environments
             this.serverId = serverId;
         }
 
-        private static int RegisterServer(IDatabaseEnvironment databaseEnvironment)
+        /// <summary>
+        /// The guid store is the one the server registration tool keeps: the folder that
+        /// "serverGuidLocation" names, else the server's folder under CommonApplicationData.
+        /// </summary>
+        private static int RegisterServer(IDatabaseEnvironment databaseEnvironment, IFileSystem fileSystem)
         {
-            string guidFile = ConfigEnvironment.GetConfigString(ConfigParameter.ServerGuidLocation, null) ??
-                              Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), DefaultServerGuidFile);
-            Guid serverGuid = ReadOrCreateGuid(guidFile);
+            string location = ConfigEnvironment.GetConfigString(ConfigParameter.ServerGuidLocation, null);
+            Guid serverGuid = ReadOrCreateGuid(new ServerNodeGuidProvider(location == null
+                ? StaticUtils.GetCommonAppDataFs(fileSystem, DefaultServerGuidFolder)
+                : new MountedFileSystem(fileSystem, location)));
             return databaseEnvironment.Storage.RunUpdate(session => databaseEnvironment.CommonStorageOperations.RegisterServer(
                 session, serverGuid, System.Environment.MachineName, false, databaseEnvironment.EventLogger, VersionUtils.GetServerVersion().ToString()));
         }
 
         /// <summary>
-        /// The guid kept in the file; a new one is written there when the file does not exist.
+        /// The stored guid; a new one is stored when there is none.
         /// </summary>
-        protected static Guid ReadOrCreateGuid(string guidFile)
+        public static Guid ReadOrCreateGuid(IServerNodeGuidProvider guidStore)
         {
-            if (File.Exists(guidFile))
+            try
             {
-                return new Guid(File.ReadAllText(guidFile).Trim());
+                return guidStore.StoredGuid;
             }
-            Guid guid = Guid.NewGuid();
-            Directory.CreateDirectory(Path.GetDirectoryName(guidFile));
-            File.WriteAllText(guidFile, guid.ToString());
-            return guid;
+            catch (GuidException)
+            {
+                Guid guid = Guid.NewGuid();
+                guidStore.StoredGuid = guid;
+                return guid;
+            }
         }
 
         private static NotSupportedException Missing(string name)

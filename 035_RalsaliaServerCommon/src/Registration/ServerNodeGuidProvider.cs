@@ -9,7 +9,7 @@ namespace Ralsalia.Server.Common.Registration
     /// </summary>
     public class ServerNodeGuidProvider : IServerNodeGuidProvider
     {
-        private const string GuidFile = "ServerGuid.dat";
+        public const string GuidFile = "ServerGuid.dat";
         private const int GuidLength = 16;
 
         private readonly IFileSystem fileSystem;
