@@ -70,10 +70,10 @@ namespace Ralsalia.Server.Tools.Installation
 			string[] stateDataArray = serializedState.Split(';');
 			assignDeviceState.CvdId = PvdId.Parse(stateDataArray[0]);
 			assignDeviceState.ContainerId = ContainerId.Parse(stateDataArray[1]);
-			// Both identifiers start as the invalid identifier; an empty third or fourth field
-			// leaves that part of the image identifier unset.
-			assignDeviceState.LayerIdentifier = ImageIdentifier.InvalidImageIdentifier;
-			assignDeviceState.BiIdentifier = ImageIdentifier.InvalidImageIdentifier;
+			// Both identifiers start as copies of the invalid identifier; an empty third or fourth
+			// field leaves that part of the image identifier unset.
+			assignDeviceState.LayerIdentifier = new ImageIdentifier(0, ImageVersion.ZeroVersion);
+			assignDeviceState.BiIdentifier = new ImageIdentifier(0, ImageVersion.ZeroVersion);
 			if (!String.IsNullOrEmpty(stateDataArray[2]))
 			{
 				assignDeviceState.BiIdentifier.ID = int.Parse(stateDataArray[2]);
