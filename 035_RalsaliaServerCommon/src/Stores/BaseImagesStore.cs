@@ -144,7 +144,7 @@ namespace Ralsalia.Server.Common.Stores
             {
                 return;
             }
-            var data = indexed.GroupBy(p => p.Pair.Value.BIID).Select(g => new AssignmentData
+            var data = indexed.GroupBy(p => p.Pair.Value.ID).Select(g => new AssignmentData
                 {
                     biid = g.Key,
                     cvdIds = g.Select(p => p.Pair.Key.PvdId).ToList(),
@@ -180,7 +180,7 @@ namespace Ralsalia.Server.Common.Stores
             var data = new AssignmentDataV2
                 {
                     cvdPairs = assignmentData.Cvds.Select(c => new CvdIdDomainInfoPair { PvdId = c.Cvd.PvdId, DomainInfo = c.DomainInfo }).ToList(),
-                    biid = assignmentData.BaseImage == null ? 0 : assignmentData.BaseImage.BIID,
+                    biid = assignmentData.BaseImage == null ? 0 : assignmentData.BaseImage.ID,
                     addedLayers = (assignmentData.AddedLayers ?? new List<BaseImage>()).Select(l => l.ID).ToList(),
                     removedLayers = (assignmentData.RemovedLayers ?? new List<BaseImage>()).Select(l => l.ID).ToList()
                 };
