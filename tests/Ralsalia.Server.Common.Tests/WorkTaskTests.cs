@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Moq;
 using NHibernate;
 using NHibernate.Cfg;
@@ -176,6 +177,14 @@ namespace Ralsalia.Server.Common.Tests
             }
         }
 
+        /// <summary>
+        /// Under Mono, System.Web's first look at its settings (HttpUtility's encoder, which the
+        /// program list report uses) puts System.Web's configuration system in ConfigurationManager's
+        /// place for the whole application domain, and that one no longer reads the test assembly's
+        /// config file; each test gives back the one it found.
+        /// </summary>
+        private static readonly FieldInfo configurationSystem = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+        private readonly object foundConfigurationSystem = configurationSystem?.GetValue(null);
         private readonly string file = Path.GetTempFileName();
         private readonly DiskFileSystem disk = new DiskFileSystem();
         protected readonly TestEnvironment environment;
@@ -215,6 +224,10 @@ namespace Ralsalia.Server.Common.Tests
         {
             disk.Dispose();
             File.Delete(file);
+            if (foundConfigurationSystem != null)
+            {
+                configurationSystem.SetValue(null, foundConfigurationSystem);
+            }
         }
 
         protected T Save<T>(T entity)
