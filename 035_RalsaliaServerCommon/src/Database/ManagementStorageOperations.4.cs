@@ -299,7 +299,7 @@ namespace Ralsalia.Server.Common.Database
         public Role GetRole(ISession session, RoleId roleId, bool fetchPermissions)
         {
             Role role = session.Get<Role>(roleId.Id);
-            if (fetchPermissions)
+            if (fetchPermissions && role != null)
                     { int count = role.Permissions.Count; } 
             return role;
         }

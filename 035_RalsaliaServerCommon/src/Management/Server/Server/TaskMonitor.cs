@@ -405,11 +405,11 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         }
 
         /// <summary>
-        /// Resuming clears the queued action to None rather than setting a separate resume action.
+        /// The queued entry takes the Resume action, which sets the task running again.
         /// </summary>
         public void ResumeTasks(IList<TaskId> taskIds)
         {
-            this.SetWorkQueueAction(taskIds, ServerEventMajorCode.RESUME_TASK_FAILED, WorkQueueEntityAction.None);
+            this.SetWorkQueueAction(taskIds, ServerEventMajorCode.RESUME_TASK_FAILED, WorkQueueEntityAction.Resume);
         }
 
         public Task CreateMoveServiceFilesTask(Volume volume)
