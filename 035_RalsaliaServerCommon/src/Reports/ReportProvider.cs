@@ -3,6 +3,7 @@ using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
 using Ralsalia.Server.Common.Management.Server.Server.Reports.BaseIntegrity;
 using Ralsalia.Server.Common.Management.Server.Server.Reports.DeviceHardware;
+using Ralsalia.Server.Common.Management.Server.Server.Reports.Module;
 using Ralsalia.Server.Common.Management.Server.Server.Reports.ProgramList;
 using Ralsalia.Server.Common.Management.Server.Server.Reports.ServerStorage;
 using Ralsalia.Server.Common.Management.Server.Server.Reports.SystemTemplate;
@@ -44,6 +45,12 @@ namespace Ralsalia.Server.Common.Reports
             {
                 return new ProgramListDryRunReporter(serverCommonEnvironment, programs.Name, programs.User, programs.BiIdentifier,
                     programs.AddedLayerIdentifiers, programs.RemovedLayerIdentifiers, programs.CvdIds);
+            }
+            var modules = runReportParams as RunModuleListDryRunParams;
+            if (modules != null)
+            {
+                return new ModuleListDryRunReporter(serverCommonEnvironment, modules.Name, modules.User, modules.CreationDate, serverCommonEnvironment.Storage,
+                    modules.BiIdentifier, modules.AddedLayerIdentifiers, modules.CvdIds);
             }
             var cvdIntegrity = runReportParams as RunCvdIntegrityReportParams;
             if (cvdIntegrity != null)

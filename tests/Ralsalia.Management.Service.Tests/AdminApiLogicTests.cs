@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using System.Xml.Linq;
+using NHibernate;
+using NHibernate.Cfg;
+using NHibernate.Dialect;
+using NHibernate.Driver;
+using NHibernate.Engine;
+using NHibernate.Tool.hbm2ddl;
+using Ralsalia.Common;
+using Ralsalia.Common.Events;
+using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Management.Common;
+using Ralsalia.Management.Server;
+using Ralsalia.Server.Common.Database;
+using Ralsalia.Server.Common.Entities;
+using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.Logging;
+using Ralsalia.Server.Common.Management.Server.Server;
+using Ralsalia.Server.Common.Management.Server.Server.Modules;
+using Xunit;
+using Event = Ralsalia.Server.Common.Entities.Event;
+
+namespace Ralsalia.Management.Service.Tests
+{
+    /// <summary>
+    /// The admin logic as the management server builds it: its common environment over the
+    /// shipped mappings on a SQLite file, under ManagementEnvironmentProvider, one admin operation
+    /// of each kind. The published admin API refuses licensed calls (the licence manager stand-in
+    /// accepts no licence), so these call the logic behind it.
+    /// </summary>
+    [Collection("ConfigEnvironment")]
+    public class AdminApiLogicTests : IDisposable
+    {
+        /// <summary>
+        /// Mono's own SQLite provider, loaded by name as NHibernate loads its drivers; it runs the
+        /// several queries of one multi-criteria in one command.
+        /// </summary>
+        public class SqliteDriver : ReflectionBasedDriver
+        {
+            public SqliteDriver()
+                : base("Mono.Data.Sqlite", "Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756",
+                    "Mono.Data.Sqlite.SqliteConnection", "Mono.Data.Sqlite.SqliteCommand")
+            {
+            }
+
+            public override bool UseNamedPrefixInSql => true;
+            public override bool UseNamedPrefixInParameter => true;
+            public override string NamedPrefix => "@";
+            public override bool SupportsMultipleOpenReaders => false;
+            public override bool SupportsMultipleQueries => true;
+
+            public override IResultSetsCommand GetResultSetsCommand(ISessionImplementor session)
+            {
+                return new BasicResultSetsCommand(session);
+            }
+        }
+
+        private class FactoryProvider : ISessionFactoryProvider
+        {
+            public ISessionFactory Factory;
+
+            public ISessionFactory GetSessionFactory()
+            {
+                return Factory;
+            }
+        }
+
+        private readonly string file = Path.GetTempFileName();
+        private readonly IStorage storage;
+        private readonly IAdminApiLogic logic;
+
+        public AdminApiLogicTests()
+        {
+            var configuration = new Configuration();
+            configuration.DataBaseIntegration(db =>
+            {
+                db.Dialect<SQLiteDialect>();
+                db.Driver<SqliteDriver>();
+                db.ConnectionString = "Data Source=" + file;
+            });
+            configuration.AddAssembly(typeof(ServerStorage).Assembly);
+            var provider = new FactoryProvider { Factory = configuration.BuildSessionFactory() };
+            using (ISession session = provider.Factory.OpenSession())
+            {
+                new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
+            }
+            storage = new ServerStorage(new BasicEventLogger(EventSource.Server, "test"), provider, new ServerStorage.DeadlockRetryChecker());
+            var environment = new ManagementServiceCommonEnvironment(new DatabaseOnlyEnvironment(storage), null, null, 1, null);
+            ManagementEnvironment.SetProvider(new ManagementEnvironmentProvider(environment, null));
+            logic = ManagementEnvironment.GetAdminApiLogic();
+        }
+
+        public void Dispose()
+        {
+            File.Delete(file);
+        }
+
+        private T Stored<T>(T entity)
+        {
+            storage.RunUpdate(s => s.Save(entity));
+            return entity;
+        }
+
+        private IList<T> All<T>()
+        {
+            return storage.RunQuery(s => s.CreateCriteria(typeof(T)).List<T>());
+        }
+
+        private static ManagementServerFaultCode Refusal(Action request)
+        {
+            return Assert.Throws<FaultException<ManagementServerFaultCode>>(request).Detail;
+        }
+
+        [Fact]
+        public void AVolumeIsRenamedOnlyToANameNoOtherVolumeHolds()
+        {
+            Volume data = Stored(new Volume { Name = "data", Path = @"\\nas\data" });
+            Stored(new Volume { Name = "archive", Path = @"\\nas\archive" });
+
+            logic.UpdateVolumeInfo(data.Id, "main", @"\\nas\data", "the main volume");
+            var clash = Refusal(() => logic.UpdateVolumeInfo(data.Id, "archive", @"\\nas\data", null));
+
+            Volume renamed = All<Volume>().Single(v => v.Id == data.Id);
+            Assert.Equal("main", renamed.Name);
+            Assert.Equal("the main volume", renamed.Description);
+            Assert.Equal(ServerEventMajorCode.EDIT_VOLUME_FAILED, clash.MajorCode);
+        }
+
+        [Fact]
+        public void ACvdTimelineListsItsEntriesWithinTheRangeNewestFirst()
+        {
+            Pvd cvd = Stored(new Pvd { Name = "desk" });
+            Pvd other = Stored(new Pvd { Name = "other" });
+            var start = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            Stored(new AuditEvent { CvdId = cvd.PvdId.Id, Time = start.AddHours(1), Details = "imported" });
+            Stored(new Event { CvdId = cvd.PvdId, StartTime = start.AddHours(2), LastTime = start.AddHours(2), Severity = 1, Counter = 1 });
+            Stored(new Alarm { PvdId = cvd.PvdId, OpenTime = start.AddHours(3), AlarmType = 2, Details = "late" });
+            Stored(new Alarm { PvdId = other.PvdId, OpenTime = start.AddHours(3), AlarmType = 2 });
+            Stored(new Alarm { PvdId = cvd.PvdId, OpenTime = start.AddDays(3), AlarmType = 2 });
+
+            IList<TimelineInfo> timeline = logic.GetTimelineForCvd(cvd.PvdId, start, start.AddDays(1));
+
+            Assert.Equal(new[] { TimelineType.Alarm, TimelineType.Event, TimelineType.AuditEvent }, timeline.Select(t => t.Type).ToArray());
+            Assert.Equal("late", ((TimelineAlarmInfo)timeline[0]).Details);
+            Assert.Null(timeline[0].EndTime);
+            Assert.Equal("imported", ((TimelineAuditEventInfo)timeline[2]).Details);
+            Assert.Throws<ArgumentException>(() => logic.GetTimelineForCvd(cvd.PvdId, start.AddDays(1), start));
+        }
+
+        [Fact]
+        public void APolicyIsRenamedInEveryVersionButNotToAnotherPolicysName()
+        {
+            Policy first = Stored(new Policy { Name = "upload", PolicyId = 3, MajorVersion = 1, CreationDate = DateTime.UtcNow });
+            Stored(new Policy { Name = "upload", PolicyId = 3, MajorVersion = 2, CreationDate = DateTime.UtcNow });
+            Stored(new Policy { Name = "laptops", PolicyId = 4, MajorVersion = 1, CreationDate = DateTime.UtcNow });
+
+            logic.UpdatePolicyInfo(first.GetPolicyIdentifier(), "desktops", "every desktop");
+            var clash = Refusal(() => logic.UpdatePolicyInfo(first.GetPolicyIdentifier(), "laptops", null));
+
+            Assert.Equal(new[] { "desktops", "desktops" }, All<Policy>().Where(p => p.PolicyId == 3).Select(p => p.Name));
+            Assert.Equal(ServerEventMajorCode.EDIT_POLICY_FAILED, clash.MajorCode);
+        }
+
+        [Fact]
+        public void ALayerIsRenamedInEveryVersionButNotToANameItsIdHoldsAlready()
+        {
+            BaseImage office = Stored(new BaseImage(new ImageVersion(1, 0), null, "office", 0, null, false, LayerType.App) { BIID = 7 });
+            Stored(new BaseImage(new ImageVersion(2, 0), null, "office", 0, null, false, LayerType.App) { BIID = 7 });
+            Stored(new BaseImage(new ImageVersion(1, 0), null, "reader", 0, null, false, LayerType.App) { BIID = 8 });
+
+            logic.UpdateBaseImageInfo(office.GetImageIdentifier(), "office 2016", "the suite");
+            var clash = Refusal(() => logic.UpdateBaseImageInfo(office.GetImageIdentifier(), "reader", null));
+
+            Assert.Equal(new[] { "office 2016", "office 2016" }, All<BaseImage>().Where(b => b.BIID == 7).Select(b => b.Name).ToArray());
+            Assert.Equal(ServerEventMinorCode.BASE_IMAGE_ALREADY_EXISTS, clash.MinorCode);
+        }
+
+        [Fact]
+        public void DisallowingNetworkOperationsSuspendsTheDevicesAndAllowingResumesThem()
+        {
+            Container device = Stored(new Container { MachineName = "pc1" });
+
+            logic.AllowNetworkOperations(new[] { device.ContainerId }, false);
+            ContainerMode suspended = All<Container>().Single().State;
+            logic.AllowNetworkOperations(new[] { device.ContainerId }, true);
+
+            Assert.Equal(ContainerMode.ManuallySuspended, suspended);
+            Assert.Equal(ContainerMode.Resumed, All<Container>().Single().State);
+        }
+
+        [Fact]
+        public void TheBandwidthLimitsAreExportedInTheFormTheImportToolReads()
+        {
+            logic.UpdateSubnetBandwidthLimits(new List<SubnetBandwidthLimit>
+            {
+                new SubnetBandwidthLimit { SubnetMaskV4 = NetUtils.CreateSubnetMaskV4("10.0.0.0/8"), Site = "hq", DownloadLimit = 512, StartTime = "08:00", EndTime = "18:00", DaysOfWeek = 0x3e }
+            });
+
+            XElement limit = XElement.Parse(logic.GetBandwidthLimitingConfig()).Elements("Limit").Single();
+
+            Assert.Equal("10.0.0.0/8", NetUtils.DecodeSubnetMaskV4(long.Parse(limit.Attribute("SubnetMaskV4").Value)));
+            Assert.Equal("hq", limit.Attribute("Site").Value);
+            Assert.Equal("512", limit.Attribute("DownloadLimit").Value);
+            Assert.Null(limit.Attribute("UploadLimit"));
+            Assert.Equal("08:00", limit.Attribute("StartTime").Value);
+            Assert.Equal(0x3e, (int)Ralsalia.Common.Time.DaysOfWeekUtility.DaysOfWeekFromString(limit.Attribute("DaysOfWeek").Value));
+        }
+
+        [Fact]
+        public void ARunningTaskIsPausedAndResumedAndAFinishedOneIsRefused()
+        {
+            WorkQueueEntity queued = Stored(new WorkQueueEntity { Type = WorkTasks.RemoveCvdTask, Dispatcher = TaskDispatcherType.ManagementTask, DueDate = DateTime.UtcNow });
+            Task running = Stored(new Task { Name = TaskName.RemoveCvd, StatusCode = TaskStatusCode.Running, StartTime = DateTime.UtcNow, WorkQueueId = queued.ID });
+            Task done = Stored(new Task { Name = TaskName.RemoveCvd, StatusCode = TaskStatusCode.Done, StartTime = DateTime.UtcNow, Percentage = 100 });
+
+            logic.PauseTasks(new[] { running.TaskId });
+            WorkQueueEntityAction paused = All<WorkQueueEntity>().Single().ImmediateAction;
+            TaskStatusCode pausedStatus = All<Task>().Single(t => t.TaskId.Equals(running.TaskId)).StatusCode;
+            logic.ResumeTasks(new[] { running.TaskId });
+
+            Assert.Equal(WorkQueueEntityAction.Pause, paused);
+            Assert.Equal(TaskStatusCode.Paused, pausedStatus);
+            Assert.Equal(WorkQueueEntityAction.Resume, All<WorkQueueEntity>().Single().ImmediateAction);
+            Assert.Equal(TaskStatusCode.Running, All<Task>().Single(t => t.TaskId.Equals(running.TaskId)).StatusCode);
+            Assert.Equal(ServerEventMajorCode.PAUSE_TASK_FAILED, Refusal(() => logic.PauseTasks(new[] { done.TaskId })).MajorCode);
+        }
+
+        [Fact]
+        public void ARoleGrantsThePermissionsSetOnIt()
+        {
+            RoleId role = logic.AddRole("helpdesk", "first line");
+
+            logic.SetRolePermissions(role, Permissions(RalsaliaPermissions.ListCvds, RalsaliaPermissions.SupportCvds));
+
+            Role stored = logic.ListRoles(true).Single(r => r.Name == "helpdesk");
+            Assert.Equal(new[] { RalsaliaPermissions.ListCvds, RalsaliaPermissions.SupportCvds }, stored.Permissions.Select(p => p.Name).OrderBy(n => n));
+            Assert.Equal(ServerEventMajorCode.EDIT_ROLE_FAILED, Refusal(() => logic.SetRolePermissions(new RoleId(999), Permissions())).MajorCode);
+        }
+
+        private static PermissionsListInfo Permissions(params string[] names)
+        {
+            var permissions = new PermissionsListInfo();
+            foreach (string name in names)
+            {
+                permissions.SetPermission(name, true);
+            }
+            return permissions;
+        }
+    }
+}
