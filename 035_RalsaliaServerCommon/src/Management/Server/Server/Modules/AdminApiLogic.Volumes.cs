@@ -1,6 +1,7 @@
 namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
     using System;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
     using System.ServiceModel;
     using NHibernate;
@@ -30,7 +31,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
 
         /// <summary>
         /// The volume is checked, recorded, marked with its id and configuration and the storage
-        /// guid, and every volume's table is rewritten to list it.
+        /// guid, and every volume's table is rewritten to list it. A new volume's folder must be
+        /// empty; an imported one (validateEmptyPath false) must hold its data.
         /// </summary>
         public void AddVolume(string name, string path, string description, IVolumeMounter volumeMounter,
                               IVolumeTableSerializer volumeTableSerializer, IVolumeIdSerializer volumeIdSerializer, bool validateEmptyPath) {
@@ -42,8 +44,10 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
             validate.VolumePathHasNoNonAsciiChars(path, majorCode);
             validate.VolumeIsNotPrefixOfOtherVolumes(path, majorCode);
             validate.ValidateVolumeAccess(path, majorCode);
-            if (validateEmptyPath) {
+            if (!validateEmptyPath) {
                 validate.VolumePathExistsAndNotEmpty(path, majorCode);
+            } else if (Directory.Exists(path) && Directory.EnumerateFileSystemEntries(path).Any()) {
+                throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(majorCode, ServerEventMinorCode.VOLUME_NOT_EMPTY, path));
             }
             validate.VolumeSupportsAlternateDataStreams(path, majorCode);
             validate.VolumeCompatibility(path, majorCode);
