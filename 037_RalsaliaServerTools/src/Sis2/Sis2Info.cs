@@ -5,6 +5,8 @@ using System.IO;
 
 using Ralsalia.Server.Common.FileSystem.BatchingUnit;
 using Ralsalia.Server.Common;
+using Ralsalia.Server.Common.FileSystem;
+using Ralsalia.Server.Common.MongoServices;
 using Ralsalia.Server.Tools.Common;
 using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
@@ -29,8 +31,8 @@ namespace Ralsalia.Server.Tools.Sis2
                 return;
             }
            
-            MongoFileSystem fileSystem =
-                new MongoFileSystem(
+            Sis2FileSystem fileSystem =
+                new Sis2FileSystem(
                     MongoDbUtils.GetScrambledMongoConnectionString(args[1]));
 
             // The same FileProperties instance is used as the lookup key in the result, so it must

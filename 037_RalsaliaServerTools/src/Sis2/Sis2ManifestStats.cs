@@ -7,6 +7,8 @@ using System.Windows.Forms;
 
 using Ralsalia.Server.Common.FileSystem.BatchingUnit;
 using Ralsalia.Server.Common;
+using Ralsalia.Server.Common.FileSystem;
+using Ralsalia.Server.Common.MongoServices;
 using Ralsalia.Server.Tools.Common;
 using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
@@ -48,7 +50,7 @@ namespace Ralsalia.Server.Tools.Sis2
                new ManifestBasedCachingFileSystem(new
                        HoardingFileSystem(
                            new
-                               MongoFileSystem(
+                               Sis2FileSystem(
                                MongoDbUtils.GetScrambledMongoConnectionString(args[1])), 
                                new DefaultCallbacksManagerCreator()), new AsyncThreading(), manifest);
 
