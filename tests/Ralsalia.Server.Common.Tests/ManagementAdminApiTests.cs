@@ -8,6 +8,7 @@ using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.Management;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
 using Ralsalia.Server.Common.Volumes;
@@ -27,6 +28,7 @@ namespace Ralsalia.Server.Common.Tests
             var environment = new Mock<IServerCommonEnvironment>();
             environment.Setup(x => x.Storage).Returns(new Mock<IStorage>().Object);
             environment.Setup(x => x.ManagementStorageOperations).Returns(new Mock<IManagementStorageOperations>().Object);
+            environment.Setup(x => x.AuthenticatorCreator).Returns(new AuthenticatorCreator(environment.Object));
             var real = new ManagementEnvironmentProvider(environment.Object, null);
             var logic = new Mock<IAdminApiLogic>();
             var provider = new Mock<IManagementEnvironment>();
