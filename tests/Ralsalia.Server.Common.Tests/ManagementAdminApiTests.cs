@@ -16,8 +16,6 @@ using Xunit;
 
 namespace Ralsalia.Server.Common.Tests
 {
-    // Both this and WorkTaskTests set the process-wide management environment, so they do not run side by side.
-    [Collection("ManagementEnvironment")]
     public class ManagementAdminApiTests
     {
         /// <summary>

@@ -37,7 +37,6 @@ namespace Ralsalia.Server.Common.Tests
     /// them on the work queue and the management scheduler runs the queued entries, over the
     /// shipped mappings on SQLite and volumes in temporary folders.
     /// </summary>
-    [Collection("ManagementEnvironment")]
     public class WorkTaskTests : IDisposable
     {
         private class SqliteFactoryProvider : ISessionFactoryProvider

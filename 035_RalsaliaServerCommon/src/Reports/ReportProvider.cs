@@ -43,8 +43,8 @@ namespace Ralsalia.Server.Common.Reports
             var programs = runReportParams as RunProgramListDryRunReportParams;
             if (programs != null)
             {
-                return new ProgramListDryRunReporter(serverCommonEnvironment, programs.Name, programs.User, programs.BiIdentifier,
-                    programs.AddedLayerIdentifiers, programs.RemovedLayerIdentifiers, programs.CvdIds);
+                return new ProgramListDryRun(programs.Name, programs.User, programs.BiIdentifier, programs.AddedLayerIdentifiers,
+                    programs.RemovedLayerIdentifiers, programs.CvdIds, null, null, DateTime.Now, EnforceStatus.NotEnforced);
             }
             var modules = runReportParams as RunModuleListDryRunParams;
             if (modules != null)
