@@ -158,11 +158,6 @@ namespace Ralsalia.Server.Common.Environments
             }
         }
 
-        private static NotSupportedException Missing(string name)
-        {
-            return new NotSupportedException(name + " is not part of this build");
-        }
-
         public IStorage Storage { get { return databaseEnvironment.Storage; } }
         public IEventLogger EventLogger { get { return databaseEnvironment.EventLogger; } }
         public ICommonStorageOperations CommonStorageOperations { get { return databaseEnvironment.CommonStorageOperations; } }
