@@ -469,7 +469,8 @@ namespace Ralsalia.Server.Common.Tests
                 { store.GenerateSystemReportFromTemplate("template", "admin", template.ReportGuid), "service" },
                 { store.GenerateProgramFileCvdDiff("programs", "admin", null, new List<ImageIdentifier>(), new List<ImageIdentifier>(), new List<PvdId> { cvd.PvdId }), "Dry Run Program Report : programs" },
                 { store.GenerateCvdIntegrityReport("cvd", cvd.PvdId, CvdIntegrityMode.CheckOnly, "admin", false), "<Result>true</Result>" },
-                { store.GenerateLayerIntegrityReport("layer", layer, volume.Id, "admin", 1), "Integrity check completed successfully for Layer" }
+                { store.GenerateLayerIntegrityReport("layer", layer, volume.Id, "admin", 1), "Integrity check completed successfully for Layer" },
+                { store.GenerateModuleReport("modules", "admin", layer, new List<ImageIdentifier>(), new List<ImageIdentifier>(), new List<PvdId> { cvd.PvdId }), "<ModuleReport" }
             };
             RunQueue();
 
