@@ -4,8 +4,7 @@
 // environment, the global file systems and the volumes over them (mounter, store, disk space), the SIS
 // reference counts (the transaction log and its task queue), the stores, caches and helpers the server's
 // jobs use, the server id, shutdown actions and the config refresh notifier. Settings are read through
-// ConfigEnvironment. A member whose class is not part of this build throws NotSupportedException naming
-// it, as ManagementEnvironmentProvider does.
+// ConfigEnvironment.
 using System;
 using System.Collections.Generic;
 using System.IO;
