@@ -4,10 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Moq;
-using NHibernate;
-using NHibernate.Cfg;
-using NHibernate.Dialect;
-using NHibernate.Tool.hbm2ddl;
 using Ralsalia.Agent.Tests;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
@@ -34,16 +30,6 @@ namespace Ralsalia.Server.Common.Tests
     /// </summary>
     public class ServerCommonEnvironmentTests : IDisposable
     {
-        private class SqliteFactoryProvider : ISessionFactoryProvider
-        {
-            public ISessionFactory Factory;
-
-            public ISessionFactory GetSessionFactory()
-            {
-                return Factory;
-            }
-        }
-
         /// <summary>
         /// The environment on a machine whose disk reports the given space (the Windows call
         /// itself cannot run here).
@@ -79,7 +65,9 @@ namespace Ralsalia.Server.Common.Tests
             }
         }
 
-        private readonly string databaseFile = Path.GetTempFileName();
+        // The server's registration reports its event on a second connection while the first
+        // holds the file, which SQLite makes wait: it gives up after a second.
+        private readonly SqliteDatabase sqlite = new SqliteDatabase(timeout: 1);
         private readonly DiskFileSystem disk = new DiskFileSystem();
         private readonly CustomizableConfigProvider config = new CustomizableConfigProvider();
         private readonly DatabaseOnlyEnvironment database;
@@ -88,23 +76,7 @@ namespace Ralsalia.Server.Common.Tests
 
         public ServerCommonEnvironmentTests()
         {
-            var configuration = new Configuration();
-            configuration.DataBaseIntegration(db =>
-            {
-                db.Dialect<SQLiteDialect>();
-                db.Driver<StorageTests.MultiQuerySqliteDriver>();
-                // The server's registration reports its event on a second connection while the
-                // first holds the file, which SQLite makes wait: it gives up after a second.
-                db.ConnectionString = "Data Source=" + databaseFile;
-                db.Timeout = 1;
-            });
-            configuration.AddAssembly(typeof(ServerStorage).Assembly);
-            var provider = new SqliteFactoryProvider { Factory = configuration.BuildSessionFactory() };
-            using (ISession session = provider.Factory.OpenSession())
-            {
-                new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
-            }
-            database = new DatabaseOnlyEnvironment(new ServerStorage(new BasicEventLogger(EventSource.Server, "test"), provider, new ServerStorage.DeadlockRetryChecker()));
+            database = sqlite.Environment;
             database.Storage.RunUpdate(session => database.CommonStorageOperations.SetConfigParam(session, ConfigParameter.SystemVersion, "1"));
             config.SetConfigString(ConfigParameter.ServerGuidLocation, "guid");
             ConfigEnvironment.SetProvider(config);
@@ -117,7 +89,7 @@ namespace Ralsalia.Server.Common.Tests
         {
             ConfigEnvironment.SetProvider(new CustomizableConfigProvider());
             disk.Dispose();
-            File.Delete(databaseFile);
+            sqlite.Dispose();
         }
 
         private Volume AddVolume(string path, VolumeState state, VolumeUserState userState)

@@ -3,11 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using NHibernate;
-using NHibernate.Cfg;
-using NHibernate.Dialect;
-using NHibernate.Driver;
-using NHibernate.Engine;
-using NHibernate.Tool.hbm2ddl;
 using Ralsalia.Common;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Events;
@@ -32,29 +27,6 @@ namespace Ralsalia.Server.Common.Tests
     /// </summary>
     public class StorageTests : IDisposable
     {
-        private class SqliteFactoryProvider : ISessionFactoryProvider
-        {
-            public ISessionFactory Factory;
-
-            public ISessionFactory GetSessionFactory()
-            {
-                return Factory;
-            }
-        }
-
-        /// <summary>
-        /// SQLite runs several queries in one command, as the storage's multi-criteria send them.
-        /// </summary>
-        public class MultiQuerySqliteDriver : MonoSqliteDriver
-        {
-            public override bool SupportsMultipleQueries => true;
-
-            public override IResultSetsCommand GetResultSetsCommand(ISessionImplementor session)
-            {
-                return new BasicResultSetsCommand(session);
-            }
-        }
-
         /// <summary>
         /// A server whose loading is the common start of both server programs' message queue.
         /// </summary>
@@ -108,31 +80,17 @@ namespace Ralsalia.Server.Common.Tests
             }
         }
 
-        private readonly string file = Path.GetTempFileName();
+        private readonly SqliteDatabase database = new SqliteDatabase();
         private readonly DatabaseOnlyEnvironment environment;
 
         public StorageTests()
         {
-            var configuration = new Configuration();
-            configuration.DataBaseIntegration(db =>
-            {
-                db.Dialect<SQLiteDialect>();
-                db.Driver<MultiQuerySqliteDriver>();
-                db.ConnectionString = "Data Source=" + file;
-            });
-            configuration.AddAssembly(typeof(ServerStorage).Assembly);
-            var provider = new SqliteFactoryProvider { Factory = configuration.BuildSessionFactory() };
-            using (ISession session = provider.Factory.OpenSession())
-            {
-                new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
-            }
-            var storage = new ServerStorage(new BasicEventLogger(EventSource.Server, "test"), provider, new ServerStorage.DeadlockRetryChecker());
-            environment = new DatabaseOnlyEnvironment(storage);
+            environment = database.Environment;
         }
 
         public void Dispose()
         {
-            File.Delete(file);
+            database.Dispose();
         }
 
         [Fact]

@@ -4,10 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Moq;
-using NHibernate;
-using NHibernate.Cfg;
-using NHibernate.Dialect;
-using NHibernate.Tool.hbm2ddl;
 using Ralsalia.Agent.Tests;
 using Ralsalia.Common;
 using Ralsalia.Common.Dedup;
@@ -39,16 +35,6 @@ namespace Ralsalia.Server.Common.Tests
     /// </summary>
     public class WorkTaskTests : IDisposable
     {
-        private class SqliteFactoryProvider : ISessionFactoryProvider
-        {
-            public ISessionFactory Factory;
-
-            public ISessionFactory GetSessionFactory()
-            {
-                return Factory;
-            }
-        }
-
         /// <summary>
         /// The disk under one folder a volume, listing folder contents as the volume's file
         /// system does and giving every entry the same metadata.
@@ -185,7 +171,7 @@ namespace Ralsalia.Server.Common.Tests
         /// </summary>
         private static readonly FieldInfo configurationSystem = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
         private readonly object foundConfigurationSystem = configurationSystem?.GetValue(null);
-        private readonly string file = Path.GetTempFileName();
+        private readonly SqliteDatabase sqlite = new SqliteDatabase();
         private readonly DiskFileSystem disk = new DiskFileSystem();
         protected readonly TestEnvironment environment;
         protected readonly ManagementEnvironmentProvider provider;
@@ -194,26 +180,7 @@ namespace Ralsalia.Server.Common.Tests
 
         public WorkTaskTests()
         {
-            var configuration = new Configuration();
-            configuration.DataBaseIntegration(db =>
-            {
-                db.Dialect<SQLiteDialect>();
-                db.Driver<StorageTests.MultiQuerySqliteDriver>();
-                db.ConnectionString = "Data Source=" + file;
-            });
-            configuration.AddAssembly(typeof(ServerStorage).Assembly);
-            var factory = new SqliteFactoryProvider { Factory = configuration.BuildSessionFactory() };
-            using (ISession session = factory.Factory.OpenSession())
-            {
-                new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
-                // The database view the volume lists read, as the server's database scripts make it.
-                session.CreateSQLQuery("CREATE VIEW VolumeWithCvdCount AS SELECT v.ID, v.Name, v.Description, v.Path, v.Capacity, v.FreeSpace, "
-                    + "IFNULL(s.CvdsCount, 0) AS CvdsCount, IFNULL(s.Files, 0) AS FilesCount, 0 AS VolumeType, v.State, v.UserState FROM Volume v "
-                    + "LEFT OUTER JOIN (SELECT VolumeId, COUNT(*) AS CvdsCount, SUM(PvdFileCount) AS Files FROM Pvd "
-                    + "WHERE VolumeId IS NOT NULL AND PendingRemoval = 0 GROUP BY VolumeId) s ON v.ID = s.VolumeId").ExecuteUpdate();
-            }
-            var storage = new ServerStorage(new BasicEventLogger(EventSource.Server, "test"), factory, new ServerStorage.DeadlockRetryChecker());
-            environment = new TestEnvironment(new DatabaseOnlyEnvironment(storage), disk);
+            environment = new TestEnvironment(sqlite.Environment, disk);
             provider = new ManagementEnvironmentProvider(environment, null);
             ManagementEnvironment.SetProvider(provider);
             scheduler = (WorkQueueScheduler)provider.GetWorkQueueScheduler();
@@ -223,7 +190,7 @@ namespace Ralsalia.Server.Common.Tests
         public void Dispose()
         {
             disk.Dispose();
-            File.Delete(file);
+            sqlite.Dispose();
             if (foundConfigurationSystem != null)
             {
                 configurationSystem.SetValue(null, foundConfigurationSystem);
