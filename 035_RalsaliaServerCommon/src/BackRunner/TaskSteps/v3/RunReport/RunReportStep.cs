@@ -22,7 +22,7 @@ namespace Ralsalia.Server.Common.BackRunner.TaskSteps.v3.RunReport
             var reporter = Environment.ReporterProvider.CreateReporter(Environment.RunReportParams);
             IFileSystem fileSystem = Environment.VolumeMounter.MountDedupFileSystem(ServerCommonEnvironment.ServiceFilesVolume);
             fileSystem.CreateDirectory(new FileProperties { path = ReportsRelativePath, type = FileType.DiskOnlyData });
-            var properties = new FileProperties { path = ReportsRelativePath + "\\" + Environment.ReportId, type = FileType.PlainData };
+            var properties = new FileProperties { path = ReportsRelativePath + "\\" + Environment.ReportId, type = FileType.DiskOnlyData };
             using (IFileStream file = fileSystem.OpenFile(properties, FileMode.Create, FileAccess.Write))
             using (Stream compressed = new DeflateStream(new StreamWrapper(file), CompressionMode.Compress))
             {
