@@ -95,8 +95,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports
         }
 
         /// <summary>
-        /// A base image with a layer over it: the layer's file where it holds one, else the base
-        /// image's.
+        /// A base image with a layer over it (or none): the layer's file where it holds one, else
+        /// the base image's.
         /// </summary>
         private class BiAndLayerFileOpener : IMultiFileOpener
         {
@@ -111,12 +111,12 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports
 
             public FileSystemId Id
             {
-                get { return layer.FileOpener.Id; }
+                get { return (layer ?? bi).FileOpener.Id; }
             }
 
             public bool IsInBi(FileProperties properties)
             {
-                IFileStream stream = layer.FileOpener.OpenFileRead(properties);
+                IFileStream stream = layer == null ? null : layer.FileOpener.OpenFileRead(properties);
                 if (stream != null)
                 {
                     stream.Dispose();
@@ -190,7 +190,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports
 
         public IMultiFileOpener GetBiAndLayerFileSystem(ImageIdentifier biId, ImageIdentifier layerId)
         {
-            return new BiAndLayerFileOpener(GetBiFileSystem(biId), GetBiFileSystem(layerId));
+            return new BiAndLayerFileOpener(GetBiFileSystem(biId), layerId == null ? null : GetBiFileSystem(layerId));
         }
 
         public ContainerCharacteristics GetContainerCharacteristics(ContainerId id)
@@ -296,8 +296,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports
             return new ProgramOracle(this, cvdFileSystem, biFileSystem, layerFileSystem, oldBiFileSystem, oldLayerManifest);
         }
 
+        /// <summary>
+        /// The sieve builds its parts in the desktop utilities' world, which the server installs
+        /// where it needs it, as the manifest molder does.
+        /// </summary>
         public ISieve CreateHighestWinsSieve(DesktopPolicy policy, IMacroExpander expander)
         {
+            Ralsalia.Desktop.T.SetWorld(new Real());
             return new MachineAreaSieve(policy, expander, MachineSieveType.HighestWins);
         }
     }
