@@ -3,17 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using Moq;
 using Ralsalia.Agent.Tests;
 using Ralsalia.Common;
-using Ralsalia.Common.Dedup;
+using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.BackRunner;
-using Ralsalia.Server.Common.BackRunner.TaskStepFactory;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Environments;
@@ -36,130 +34,30 @@ namespace Ralsalia.Server.Common.Tests
     public class WorkTaskTests : IDisposable
     {
         /// <summary>
-        /// The disk under one folder a volume, listing folder contents as the volume's file
-        /// system does and giving every entry the same metadata.
-        /// </summary>
-        public class VolumeFileSystem : MountedFileSystem
-        {
-            public static readonly MetaData Meta = new MetaData(FileAttributes.Normal, new byte[] { 1, 2 }, false);
-
-            public VolumeFileSystem(IFileSystem disk, string root)
-                : base(disk, root)
-            {
-            }
-
-            public override IEnumerable<FileEntryInfo> EnumerateDirectoryContents(string dirPath)
-            {
-                return ListDirectories(dirPath).Select(d => FileEntryInfo.DirInfo(d, DateTime.UtcNow, DateTime.UtcNow, DateTime.UtcNow))
-                    .Concat(ListFiles(dirPath).Select(f => FileEntryInfo.FileInfo(f, 0, DateTime.UtcNow, DateTime.UtcNow, DateTime.UtcNow)));
-            }
-
-            public override void DeleteDir(FileProperties properties, bool recursive)
-            {
-                if (!recursive || IsDir(properties.path))
-                {
-                    base.DeleteDir(properties, recursive);
-                }
-            }
-
-            public override MetaData GetMetadata(FileProperties properties)
-            {
-                return Exists(properties) || IsDir(properties.path) ? Meta : null;
-            }
-        }
-
-        /// <summary>
-        /// The management server's environment over the test database and folders, where the
-        /// server environment still leaves a member to its own build.
+        /// The server's common environment as the management server runs it (as server 1), with
+        /// the report templates in a folder of the test's disk in place of the program's folder.
         /// </summary>
         public class TestEnvironment : ServerServiceCommonEnvironment
         {
-            private readonly DiskFileSystem disk;
+            private readonly Stores.IReportTemplateStore templates;
 
-            internal TestEnvironment(IDatabaseEnvironment database, DiskFileSystem disk)
+            internal TestEnvironment(IDatabaseEnvironment database, Stores.IReportTemplateStore templates)
                 : base(database, null, 1)
             {
-                this.disk = disk;
-                var mounter = new Mock<IVolumeMounter>();
-                mounter.Setup(m => m.MountDedupFileSystem(It.IsAny<Volume>())).Returns((Volume v) => Volume(v));
-                mounter.Setup(m => m.MountDedupFileSystem(It.IsAny<Volume>(), It.IsAny<bool>())).Returns((Volume v, bool b) => Volume(v));
-                mounter.Setup(m => m.MountRawFileSystem(It.IsAny<Volume>())).Returns((Volume v) => Volume(v));
-                VolumeMounterMock = mounter;
-                BiLocatorMock.Setup(l => l.GetBisOnVolume(It.IsAny<Volume>())).Returns(new List<ImageIdentifier>());
-                var global = new VolumeFileSystem(disk, "global");
-                InitGlobalFileSystems(global, global);
+                this.templates = templates;
             }
 
-            public Mock<IVolumeMounter> VolumeMounterMock { get; private set; }
-
-            public readonly Mock<IBiLocator> BiLocatorMock = new Mock<IBiLocator>();
-
-            public readonly Mock<Stores.IReportTemplateStore> TemplateStoreMock = new Mock<Stores.IReportTemplateStore>();
-
+            /// <summary>
+            /// The volume's store, as the server's jobs mount it.
+            /// </summary>
             public IFileSystem Volume(Volume volume)
             {
-                return new VolumeFileSystem(disk, "volume" + volume.Id);
-            }
-
-            public override Volume ServiceFilesVolume
-            {
-                get { return Storage.RunQuery(s => CommonStorageOperations.GetVolume(s, 1)); }
-            }
-
-            public override Volume DefaultVolume
-            {
-                get { return ServiceFilesVolume; }
-            }
-
-            public override IVolumeMounter VolumeMounter
-            {
-                get { return VolumeMounterMock.Object; }
-            }
-
-            public override ITaskStepFactory GetTaskStepFactory()
-            {
-                return new UniversalTaskStepFactory();
-            }
-
-            public override TaskExecutionResult InProgress
-            {
-                get { return new TaskExecutionResult(false, true, TimeSpan.Zero); }
-            }
-
-            public override TaskExecutionResult InProgressOnYield
-            {
-                get { return new TaskExecutionResult(false, false, TimeSpan.Zero); }
-            }
-
-            public override TaskExecutionResult InProgressOnException
-            {
-                get { return new TaskExecutionResult(false, false, TimeSpan.Zero); }
-            }
-
-            public override TaskExecutionResult Completed
-            {
-                get { return new TaskExecutionResult(true, false, TimeSpan.Zero); }
-            }
-
-            public override ICvdAccessorCreator CvdAccessorCreator
-            {
-                get
-                {
-                    var creator = new Mock<ICvdAccessorCreator>();
-                    creator.Setup(c => c.CreateCvdAccessor(It.IsAny<Pvd>(), It.IsAny<Volume>(), It.IsAny<IFileSystem>(), It.IsAny<IDedupIndex>()))
-                        .Returns((Pvd cvd, Volume volume, IFileSystem fs, IDedupIndex index) => new CvdAccessor(this, cvd, volume, fs, index));
-                    return creator.Object;
-                }
-            }
-
-            public override IBiLocator GetBiLocator()
-            {
-                return BiLocatorMock.Object;
+                return VolumeMounter.MountDedupFileSystem(volume);
             }
 
             public override Stores.IReportTemplateStore GetTemplateReportStore()
             {
-                return TemplateStoreMock.Object;
+                return templates;
             }
         }
 
@@ -173,6 +71,7 @@ namespace Ralsalia.Server.Common.Tests
         private readonly object foundConfigurationSystem = configurationSystem?.GetValue(null);
         private readonly SqliteDatabase sqlite = new SqliteDatabase();
         private readonly DiskFileSystem disk = new DiskFileSystem();
+        private readonly CustomizableConfigProvider config = new CustomizableConfigProvider();
         protected readonly TestEnvironment environment;
         protected readonly ManagementEnvironmentProvider provider;
         protected readonly WorkQueueScheduler scheduler;
@@ -180,7 +79,12 @@ namespace Ralsalia.Server.Common.Tests
 
         public WorkTaskTests()
         {
-            environment = new TestEnvironment(sqlite.Environment, disk);
+            // A task that waits or fails is run again at once.
+            config.SetConfigString(ConfigParameter.TaskRetryOnWaitInterval, "0");
+            config.SetConfigString(ConfigParameter.TaskRetryOnExceptionInterval, "0");
+            ConfigEnvironment.SetProvider(config);
+            environment = new TestEnvironment(sqlite.Environment, new Stores.ReportTemplateStore(disk.Full("ReportTemplates")));
+            environment.InitGlobalFileSystems(disk, new MountedFileSystem(disk, "global"));
             provider = new ManagementEnvironmentProvider(environment, null);
             ManagementEnvironment.SetProvider(provider);
             scheduler = (WorkQueueScheduler)provider.GetWorkQueueScheduler();
@@ -189,6 +93,7 @@ namespace Ralsalia.Server.Common.Tests
 
         public void Dispose()
         {
+            ConfigEnvironment.SetProvider(new CustomizableConfigProvider());
             disk.Dispose();
             sqlite.Dispose();
             if (foundConfigurationSystem != null)
@@ -259,36 +164,64 @@ namespace Ralsalia.Server.Common.Tests
             }
         }
 
-        /// <summary>
-        /// Writes the files into the file system, each with the content given, and a manifest
-        /// that lists them with the size and signature of the content it expects. The files go
-        /// under the drive's letter (a CVD's layer) or under the manifest's path (a layer's folder).
-        /// </summary>
-        protected static void WriteImage(IFileSystem files, IDictionary<string, string> content, IDictionary<string, string> expected, bool underManifestPath = false)
+        protected static void Write(IFileSystem files, string path, string text)
         {
+            using (IFileStream stream = files.CreateFile(new FileProperties { path = path, type = FileType.PlainData }))
+            {
+                byte[] data = System.Text.Encoding.UTF8.GetBytes(text);
+                stream.Write(data, 0, data.Length);
+            }
+        }
+
+        protected static string Read(IFileSystem files, string path)
+        {
+            using (IFileStream stream = files.OpenFileRead(new FileProperties { path = path, type = FileType.PlainData }))
+            using (var reader = new StreamReader(new StreamWrapper(stream)))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        protected static readonly MetaData Meta = new MetaData(FileAttributes.Normal, new byte[] { 1, 2 }, false);
+
+        /// <summary>
+        /// Writes the files into the file system (a store of the service volume), each with the
+        /// content given and the same meta data, and a manifest that lists them with the size and
+        /// signature of the content it expects, and the programs of the machine inventory given.
+        /// The files go under the drive's letter (a CVD's layer) or under the manifest's path (a
+        /// layer's folder).
+        /// </summary>
+        protected void WriteImage(IFileSystem files, IDictionary<string, string> content, IDictionary<string, string> expected, bool underManifestPath = false,
+                                  MachineInventory inventory = null)
+        {
+            if (inventory != null)
+            {
+                XmlUtils.XmlSerializeObject(inventory, files, StaticUtils.ConstructCvdObjectPath("machineInventory.xml"));
+            }
+            environment.VolumeMounter.MountDedupIndex(volume).InsertMetaToSis(new FileProperties(), Meta);
             var manifest = new Manifest();
             EntryContainer drive = manifest.AddVolume("C");
-            drive.MetaSignature = SignatureCalc.CalculateSignature(VolumeFileSystem.Meta);
+            drive.MetaSignature = SignatureCalc.CalculateSignature(Meta);
             foreach (var file in expected)
             {
                 FileEntry entry = drive.AddFileEntry(file.Key);
                 entry.Size = System.Text.Encoding.UTF8.GetByteCount(file.Value);
                 entry.DataSignature = DataSignature(file.Value);
                 entry.MetaSignature = drive.MetaSignature;
-                using (IFileStream stream = files.CreateFile(FileProperties.DiskOnly(underManifestPath ? entry.Path : @"C\" + file.Key)))
-                {
-                    byte[] data = System.Text.Encoding.UTF8.GetBytes(content[file.Key]);
-                    stream.Write(data, 0, data.Length);
-                }
+                Write(files, underManifestPath ? entry.Path : @"C\" + file.Key, content[file.Key]);
             }
             manifest.SignManifest();
             ManifestUtils.WriteManifest(manifest, files, "manifest");
         }
 
+        /// <summary>
+        /// The report's file, read through the service files volume's store.
+        /// </summary>
         protected string ReadReport(Report report)
         {
-            string path = disk.Full(@"volume1\ServiceFiles\Reports\" + report.ReportId);
-            using (var deflate = new System.IO.Compression.DeflateStream(File.OpenRead(path), System.IO.Compression.CompressionMode.Decompress))
+            IFileSystem serviceFiles = environment.Volume(environment.ServiceFilesVolume);
+            using (IFileStream file = serviceFiles.OpenFileRead(FileProperties.DiskOnly(@"ServiceFiles\Reports\" + report.ReportId)))
+            using (var deflate = new System.IO.Compression.DeflateStream(new StreamWrapper(file), System.IO.Compression.CompressionMode.Decompress))
             using (var reader = new StreamReader(deflate))
             {
                 return reader.ReadToEnd();
@@ -415,18 +348,27 @@ namespace Ralsalia.Server.Common.Tests
         [Fact]
         public void AReportOfEachKindIsRunToItsFile()
         {
-            var hardware = new MachineInventory { HWDevices = new[] { new HWDevice { ClassDescription = "Network adapters", Name = "eth0" } }, AddRemovePrograms = new AddRemoveProgram[0] };
-            var cvd = Save(new Pvd { Name = "desk", Volume = volume });
+            Func<string, MachineInventory> editor = version => new MachineInventory { AddRemovePrograms = new[] { new AddRemoveProgram { DisplayName = "Editor", DisplayVersion = version } } };
+            var area = new ImageArea { IncludeList = new[] { new RulesDirectory { path = "C:", filter = "*", recursive = true } }, ExcludeList = new RulesDirectory[0] };
+            var none = new ImageArea { IncludeList = new RulesDirectory[0], ExcludeList = new RulesDirectory[0] };
+            PolicyIdentifier policy = provider.CreatePoliciesStore().AddPolicy(new DesktopPolicy { UnprotectedArea = area, BiRules = new BiRules { DoNotDownloadAsImageArea = none, HighestWinsArea = none } }, "office", "");
+            var old = Save(new BaseImage { Name = "office", BIID = 7, Volumes = new HashSet<Volume> { volume } });
+            ImageIdentifier layer = Save(new BaseImage { Name = "office", BIID = 7, MajorVersion = 1, Volumes = new HashSet<Volume> { volume } }).GetImageIdentifier();
+            WriteImage(new MountedFileSystem(environment.Volume(volume), old.GetImageIdentifier().ConstructBiVersionPath()),
+                new Dictionary<string, string> { { "a.dll", "desk" } }, new Dictionary<string, string> { { "a.dll", "desk" } }, true, editor("1.0"));
+            WriteImage(new MountedFileSystem(environment.Volume(volume), layer.ConstructBiVersionPath()),
+                new Dictionary<string, string> { { "a.dll", "layer" } }, new Dictionary<string, string> { { "a.dll", "layer" } }, true, editor("2.0"));
+            var cvd = Save(new Pvd { Name = "desk", Volume = volume, ActualBaseImage = old, Policy = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetPolicyByIdentifier(s, policy, false)) });
+            MachineInventory hardware = editor("1.0");
+            hardware.HWDevices = new[] { new HWDevice { ClassDescription = "Network adapters", Name = "eth0" } };
             var device = Save(new Container { MachineName = "pc", Pvd = cvd, PvdId = cvd.PvdId, Characteristics = new ContainerCharacteristics { MachineInventory = hardware } });
             IFlatteningFileSystem cvdFiles = CvdAccessor.CreateMachineFileSystem(environment, cvd.PvdId, volume, environment.Volume(volume), null);
-            WriteImage(cvdFiles.GetTempFileSystem(), new Dictionary<string, string> { { "a.txt", "desk" } }, new Dictionary<string, string> { { "a.txt", "desk" } });
+            WriteImage(cvdFiles.GetTempFileSystem(), new Dictionary<string, string> { { "a.dll", "desk" } }, new Dictionary<string, string> { { "a.dll", "desk" } }, false, hardware);
             cvdFiles.CommitWithoutArchiving(new ImageVersion(1, 0));
-            var layer = new ImageIdentifier(0, 7, new ImageVersion(1, 0));
-            WriteImage(new MountedFileSystem(environment.Volume(volume), layer.ConstructBiVersionPath()),
-                new Dictionary<string, string> { { "x.txt", "layer" } }, new Dictionary<string, string> { { "x.txt", "layer" } }, true);
             var template = new ReportTemplate(Guid.NewGuid(), "volumes", "all volumes", "SELECT Name FROM Volume");
             template.EncodeQuery();
-            environment.TemplateStoreMock.Setup(t => t.GetTemplateReport(template.ReportGuid)).Returns(template);
+            Directory.CreateDirectory(disk.Full("ReportTemplates"));
+            XmlUtils.XmlSerializeObject(template, disk.Full(@"ReportTemplates\volumes.xml"));
             IReportsStore store = provider.GetReportsStore();
 
             var reports = new Dictionary<ReportId, string>
@@ -434,10 +376,10 @@ namespace Ralsalia.Server.Common.Tests
                 { store.GenerateServerStorageReport("storage", "admin", new List<int> { volume.Id }), "<Name>service</Name>" },
                 { store.GenerateDeviceHardwareReport("hardware", "admin", new List<ContainerId> { device.ContainerId }), "eth0" },
                 { store.GenerateSystemReportFromTemplate("template", "admin", template.ReportGuid), "service" },
-                { store.GenerateProgramFileCvdDiff("programs", "admin", null, new List<ImageIdentifier>(), new List<ImageIdentifier>(), new List<PvdId> { cvd.PvdId }), "Dry Run Program Report : programs" },
+                { store.GenerateProgramFileCvdDiff("programs", "admin", layer, new List<ImageIdentifier>(), new List<ImageIdentifier>(), new List<PvdId> { cvd.PvdId }), "Editor" },
                 { store.GenerateCvdIntegrityReport("cvd", cvd.PvdId, CvdIntegrityMode.CheckOnly, "admin", false), "<Result>true</Result>" },
                 { store.GenerateLayerIntegrityReport("layer", layer, volume.Id, "admin", 1), "Integrity check completed successfully for Layer" },
-                { store.GenerateModuleReport("modules", "admin", layer, new List<ImageIdentifier>(), new List<ImageIdentifier>(), new List<PvdId> { cvd.PvdId }), "<ModuleReport" }
+                { store.GenerateModuleReport("modules", "admin", layer, new List<ImageIdentifier>(), new List<ImageIdentifier>(), new List<PvdId> { cvd.PvdId }), @"<Path>C:\a.dll</Path>" }
             };
             RunQueue();
 
@@ -453,18 +395,16 @@ namespace Ralsalia.Server.Common.Tests
         public void TheServiceFilesMoveToTheNewVolumeWhichTheSettingThenNames()
         {
             var target = Save(new Volume { Name = "new", Path = disk.Full("volume2") });
-            Directory.CreateDirectory(disk.Full(@"volume1\ServiceFiles\Drv\7"));
-            File.WriteAllText(disk.Full(@"volume1\ServiceFiles\Drv\7\a.sys"), "driver");
-            Directory.CreateDirectory(disk.Full(@"volume2\ServiceFiles"));
-            File.WriteAllText(disk.Full(@"volume2\ServiceFiles\stale.txt"), "old copy");
+            Write(environment.Volume(volume), @"ServiceFiles\Drv\7\a.sys", "driver");
+            Write(environment.Volume(target), @"ServiceFiles\stale.txt", "old copy");
             Task task = CreateTask(TaskName.MoveServiceFiles);
 
             provider.CreateTaskCreator().MoveServiceFiles(target, task);
             RunQueue();
 
-            Assert.Equal("driver", File.ReadAllText(disk.Full(@"volume2\ServiceFiles\Drv\7\a.sys")));
-            Assert.False(File.Exists(disk.Full(@"volume2\ServiceFiles\stale.txt")));
-            Assert.False(Directory.Exists(disk.Full(@"volume1\ServiceFiles")));
+            Assert.Equal("driver", Read(environment.Volume(target), @"ServiceFiles\Drv\7\a.sys"));
+            Assert.False(environment.Volume(target).Exists(FileProperties.DiskOnly(@"ServiceFiles\stale.txt")));
+            Assert.False(environment.Volume(volume).IsDir("ServiceFiles"));
             Assert.Equal(target.Id.ToString(), environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetServerConfigParam(s, "serviceFilesVolumeId")).Value);
             Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
         }
@@ -474,16 +414,17 @@ namespace Ralsalia.Server.Common.Tests
         {
             provider.CreateTaskCreator().CreateEternalCleaner();
             long alive = QueuedEntries().Single().ID;
+            IFileSystem files = environment.Volume(volume);
             foreach (string folder in new[] { @"TaskTemp\" + alive, @"TaskTemp\999", @"Temp\998\5" })
             {
-                Directory.CreateDirectory(disk.Full(@"volume1\" + folder));
+                files.CreateDirectory(FileProperties.DiskOnly(folder));
             }
 
             RunQueue();
 
-            Assert.True(Directory.Exists(disk.Full(@"volume1\TaskTemp\" + alive)));
-            Assert.False(Directory.Exists(disk.Full(@"volume1\TaskTemp\999")));
-            Assert.False(Directory.Exists(disk.Full(@"volume1\Temp\998")));
+            Assert.True(files.IsDir(@"TaskTemp\" + alive));
+            Assert.False(files.IsDir(@"TaskTemp\999"));
+            Assert.False(files.IsDir(@"Temp\998"));
             Assert.True(QueuedEntries().Single().DueDate > DateTime.UtcNow.AddMinutes(30));
         }
     }
