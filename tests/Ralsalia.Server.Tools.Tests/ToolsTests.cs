@@ -24,6 +24,19 @@ using LogAnalyzerTool = Ralsalia.Server.Tools.LogAnalyzer.LogAnalyzer;
 using AddToCollectionTool = Ralsalia.Server.Tools.AddToCollection.AddToCollection;
 using Ralsalia.Server.Tools.BandwidthLimitingSettingsExport;
 using Ralsalia.Server.Tools.CommonServerSettingsExport;
+using System.Reflection;
+using NHibernate;
+using Configuration = NHibernate.Cfg.Configuration;
+using NHibernate.Dialect;
+using NHibernate.Tool.hbm2ddl;
+using Ralsalia.Agent.Tests;
+using Ralsalia.Server.Common.Database;
+using Ralsalia.Server.Common.Entities;
+using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.Registration;
+using Ralsalia.Server.Common.Tests;
+using Ralsalia.Server.Tools.Common;
+using Ralsalia.Server.Tools.Installation;
 
 namespace Ralsalia.Server.Tools.Tests
 {
@@ -400,6 +413,56 @@ namespace Ralsalia.Server.Tools.Tests
 
             Assert.Equal(1, result);
             Assert.Contains("Failed to validate certificate", output);
+        }
+    
+
+        /// <summary>
+        /// The tool's unregister of a server from where it has read the local GUID (which it reads
+        /// through the Windows file system; here a temporary folder holds it), on the server's
+        /// storage over SQLite: the node is marked obsolete and its bandwidth allocations go.
+        /// </summary>
+        [Fact]
+        public void UnregisteringAServerRemovesItsBandwidthAllocations()
+        {
+            var configuration = new Configuration();
+            configuration.SetProperty(NHibernate.Cfg.Environment.Dialect, typeof(SQLiteDialect).AssemblyQualifiedName);
+            configuration.SetProperty(NHibernate.Cfg.Environment.ConnectionDriver, typeof(MonoSqliteDriver).AssemblyQualifiedName);
+            configuration.SetProperty(NHibernate.Cfg.Environment.ConnectionString, "Data Source=" + Path.Combine(dir, "db.sqlite"));
+            configuration.AddAssembly(typeof(ServerStorage).Assembly);
+            ISessionFactory factory = configuration.BuildSessionFactory();
+            using (ISession session = factory.OpenSession())
+            {
+                new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
+            }
+            FieldInfo processFactory = typeof(ServerStorageSessionFactoryProvider).GetField("sessionFactory", BindingFlags.NonPublic | BindingFlags.Static);
+            object previous = processFactory.GetValue(null);
+            processFactory.SetValue(null, factory);
+            try
+            {
+                var database = new DatabaseOnlyEnvironment(new ServerStorage(ToolsCommonUtils.CreateWinEventLogger()));
+                var operations = database.CommonStorageOperations;
+                Guid guid = Guid.NewGuid();
+                int[] servers = new[] { guid, Guid.NewGuid() }.Select(g => database.Storage.RunUpdate(s => (int)s.Save(new ServerNode { Guid = g.ToString() }))).ToArray();
+                database.Storage.RunUpdate(s => operations.UpdateSubnetBandwidthLimits(s,
+                    new List<SubnetBandwidthLimit> { new SubnetBandwidthLimit { Site = "HQ", UploadLimit = 1000, DownloadLimit = 400 } }));
+                foreach (int server in servers)
+                {
+                    database.Storage.RunUpdate(s => operations.GetBandwidthAllocations(s, server));
+                }
+
+                using (var disk = new DiskFileSystem())
+                {
+                    var provider = new ServerNodeGuidProvider(disk) { StoredGuid = guid };
+                    Output(() => typeof(ServerRegistration).GetMethod("UnregisterViaDb", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { provider, true }));
+                }
+
+                Assert.True(database.Storage.RunQuery(s => operations.GetObsoleteServerNodeByGuid(s, guid)) != null);
+                Assert.Equal(new[] { servers[1], servers[1] }, database.Storage.RunQuery(s => operations.GetAllBandwidthAllocations(s)).Select(a => a.ServerId));
+            }
+            finally
+            {
+                processFactory.SetValue(null, previous);
+            }
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using Ralsalia.Common;
+using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Environments;
 
 namespace Ralsalia.Server.Common.Registration
@@ -29,13 +30,22 @@ namespace Ralsalia.Server.Common.Registration
         }
 
         /// <summary>
-        /// The node is marked down and obsolete. The cleanup of a server's registration is that
-        /// the node row stays as obsolete, so nothing more is removed with doCleanup.
+        /// The node is marked down and obsolete; its row stays, so registering the GUID again
+        /// takes it back. With doCleanup what the node owns goes too, as when a server is removed:
+        /// its bandwidth allocations, so the other servers share its part.
         /// </summary>
         public void UnregisterServer(Guid serverGuid, bool doCleanup)
         {
-            databaseEnvironment.Storage.RunUpdate(session => databaseEnvironment.CommonStorageOperations.UnregisterServer(
-                session, serverGuid, databaseEnvironment.EventLogger, false));
+            ICommonStorageOperations operations = databaseEnvironment.CommonStorageOperations;
+            databaseEnvironment.Storage.RunUpdate(session =>
+            {
+                var node = operations.GetServerNodeByGuid(session, serverGuid);
+                operations.UnregisterServer(session, serverGuid, databaseEnvironment.EventLogger, false);
+                if (doCleanup && node != null)
+                {
+                    operations.RemoveServerBandwidthAllocations(session, node.ID);
+                }
+            });
         }
     }
 }
