@@ -519,5 +519,29 @@ namespace Ralsalia.Server.Common.Tests
             Assert.False(Directory.Exists(disk.Full(@"volume1\Temp\998")));
             Assert.True(QueuedEntries().Single().DueDate > DateTime.UtcNow.AddMinutes(30));
         }
+
+        [Fact]
+        public void ClonedLayersAllEndOnTheTargetVolume()
+        {
+            var target = Save(new Volume { Name = "second", Path = disk.Full("volume2") });
+            var layers = new[] { 1, 2 }.Select(id => Save(new BaseImage { Name = "layer" + id, BIID = id, MajorVersion = 1, Volumes = new HashSet<Volume> { volume } })).ToList();
+            foreach (BaseImage layer in layers)
+            {
+                WriteImage(new MountedFileSystem(environment.Volume(volume), layer.GetImageIdentifier().ConstructBiVersionPath()),
+                    new Dictionary<string, string> { { "x.txt", layer.Name } }, new Dictionary<string, string> { { "x.txt", layer.Name } }, true);
+            }
+            environment.BiLocatorMock.Setup(l => l.GetBiLocation(It.IsAny<ImageIdentifier>())).Returns(volume);
+            Task task = CreateTask(TaskName.PrepareBi);
+
+            provider.CreateTaskCreator().CloneBi(layers.Select(l => l.GetImageIdentifier()).ToList(), task, target);
+            RunQueue();
+
+            foreach (BaseImage layer in layers)
+            {
+                Assert.Contains(target.Id, environment.Storage.RunQuery(s => s.Get<BaseImage>(layer.ID).Volumes.Select(v => v.Id).ToList()));
+                Assert.Equal(layer.Name, File.ReadAllText(disk.Full(@"volume2\BI\" + layer.BIID + @"\1.0\C:\x.txt")));
+            }
+            Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
+        }
     }
 }

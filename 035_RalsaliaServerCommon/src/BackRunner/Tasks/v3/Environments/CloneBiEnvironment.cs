@@ -128,6 +128,8 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
                         }
                     });
                     break;
+                case TaskState.MoveToNextEntity:
+                    break;
                 case TaskState.AbortCurrentAction:
                     ServerCommonEnvironment.Storage.RunUpdate(s =>
                     {
