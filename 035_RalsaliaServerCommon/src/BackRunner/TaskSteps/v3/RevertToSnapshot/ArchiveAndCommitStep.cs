@@ -5,7 +5,8 @@ namespace Ralsalia.Server.Common.BackRunner.TaskSteps.v3.RevertToSnapshot
 {
     /// <summary>
     /// Keeps the CVD's image from before the revert as a snapshot, then makes the image put
-    /// together from the chosen snapshot the CVD's current one.
+    /// together from the chosen snapshot the CVD's current one, at the version the database now
+    /// records for the CVD.
     /// </summary>
     public class ArchiveAndCommitStep : EnvironmentTaskStepBase<ICommitLayerEnvironment>
     {
@@ -18,7 +19,8 @@ namespace Ralsalia.Server.Common.BackRunner.TaskSteps.v3.RevertToSnapshot
             var fileSystem = Environment.FlatteningFileSystem;
             fileSystem.MarkAsArchive(new ArchiveInfo(Environment.PreRevertCvdVersion, Environment.PreRevertCvdUploadTime),
                 new ContextBasedConfigEnvironment());
-            fileSystem.CommitWithoutArchiving(Environment.ArchiveInfo.MachineVersion);
+            fileSystem.CommitWithoutArchiving(ServerCommonEnvironment.Storage.RunQuery(s =>
+                ServerCommonEnvironment.CommonStorageOperations.GetCvd(s, Environment.CvdId).MachineVersion));
             return Success();
         }
     }
