@@ -35,6 +35,14 @@ namespace Ralsalia.Common
         void VerifyGuids(Volume volume);
 
         /// <summary>
+        /// The volume of a virtual disk file, attached read-only, as a file system; the disk stays
+        /// attached until UnmountVirtualDisk is called with the same path.
+        /// </summary>
+        IFileSystem MountVirtualDisk(string path);
+
+        void UnmountVirtualDisk(string path);
+
+        /// <summary>
         /// Both dictionaries are keyed by int volume id.
         /// </summary>
         void UpdatePersistentCaches(IDictionary<int, IEnumerable<Signatures.Signature>> dataSignatures, IDictionary<int, IEnumerable<Signatures.Signature>> metaSignatures);

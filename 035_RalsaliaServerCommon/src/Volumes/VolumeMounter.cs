@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using Microsoft.Win32.SafeHandles;
 using Ralsalia.Common;
 using Ralsalia.Common.Dedup;
 using Ralsalia.Common.Exceptions;
@@ -20,7 +25,8 @@ namespace Ralsalia.Server.Common.Volumes
     /// system, turned toward SIS2 and checking the lengths it reads), each store made once and
     /// kept until the volume is unmounted. A store is not mounted on a volume that is unmounted or
     /// malfunctioned, nor on one being removed, unless the caller overrides that; raw and NonSis
-    /// access always is.
+    /// access always is. A virtual disk file is mounted through virtdisk.dll, as the drive of
+    /// its volume.
     /// </summary>
     public class VolumeMounter : IVolumeMounter
     {
@@ -305,5 +311,131 @@ namespace Ralsalia.Server.Common.Volumes
         {
             ((IDedupFileSystem)MountDedupFileSystemOverrideRemoving(volume)).ForceFlush(() => { });
         }
+
+        #region Virtual disks
+
+        private const uint AttachReadOnly = 1;
+        private const uint IoctlStorageGetDeviceNumber = 0x2D1080;
+        private const string PhysicalDrive = @"\\.\PhysicalDrive";
+
+        private readonly Dictionary<string, IntPtr> virtualDisks = new Dictionary<string, IntPtr>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Device and vendor left unknown: Windows tells a VHD from a VHDX by the file.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        private struct VirtualStorageType
+        {
+            public uint DeviceId;
+            public Guid VendorId;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct OpenVirtualDiskParameters
+        {
+            public int Version;
+            public bool GetInfoOnly;
+            public bool ReadOnly;
+            public Guid ResiliencyGuid;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct AttachVirtualDiskParameters
+        {
+            public int Version;
+            public uint Reserved;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct StorageDeviceNumber
+        {
+            public uint DeviceType;
+            public uint DeviceNumber;
+            public uint PartitionNumber;
+        }
+
+        [DllImport("virtdisk.dll", CharSet = CharSet.Unicode)]
+        private static extern int OpenVirtualDisk(ref VirtualStorageType type, string path, uint accessMask, uint flags, ref OpenVirtualDiskParameters parameters, out IntPtr handle);
+
+        [DllImport("virtdisk.dll")]
+        private static extern int AttachVirtualDisk(IntPtr handle, IntPtr securityDescriptor, uint flags, uint providerSpecificFlags, ref AttachVirtualDiskParameters parameters, IntPtr overlapped);
+
+        [DllImport("virtdisk.dll", CharSet = CharSet.Unicode)]
+        private static extern int GetVirtualDiskPhysicalPath(IntPtr handle, ref int pathSize, StringBuilder path);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern SafeFileHandle CreateFile(string name, uint access, FileShare share, IntPtr security, FileMode mode, uint flags, IntPtr template);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool DeviceIoControl(SafeFileHandle device, uint code, IntPtr input, int inputSize, out StorageDeviceNumber output, int outputSize, out int returned, IntPtr overlapped);
+
+        private static void Check(int error)
+        {
+            if (error != 0)
+            {
+                throw new Win32Exception(error);
+            }
+        }
+
+        /// <summary>
+        /// The disk is attached read-only and its volume gets the drive letter Windows gives it;
+        /// the file system is the drive on the disk's number, once it is ready. The disk's handle
+        /// is kept: closing it detaches the disk.
+        /// </summary>
+        public IFileSystem MountVirtualDisk(string path)
+        {
+            var type = new VirtualStorageType();
+            var open = new OpenVirtualDiskParameters { Version = 2, ReadOnly = true };
+            var attach = new AttachVirtualDiskParameters { Version = 1 };
+            IntPtr handle;
+            Check(OpenVirtualDisk(ref type, path, 0, 0, ref open, out handle));
+            lock (virtualDisks)
+            {
+                virtualDisks[path] = handle;
+            }
+            Check(AttachVirtualDisk(handle, IntPtr.Zero, AttachReadOnly, 0, ref attach, IntPtr.Zero));
+            int size = 1024;
+            var physical = new StringBuilder(size / 2);
+            Check(GetVirtualDiskPhysicalPath(handle, ref size, physical));
+            uint disk = uint.Parse(physical.ToString().Substring(PhysicalDrive.Length));
+            for (int wait = 0; wait < 30; wait++)
+            {
+                DriveInfo drive = DriveInfo.GetDrives().FirstOrDefault(d => d.IsReady && DiskNumber(d.Name) == disk);
+                if (drive != null)
+                {
+                    logger.InfoFormat("Virtual disk {0} is mounted on {1}", path, drive.Name);
+                    return new MountedFileSystem(environment.GlobalFileSystem, drive.Name);
+                }
+                environment.ThreadSleepUtils.Sleep(1000);
+            }
+            throw new IOException(string.Format("The volume of virtual disk {0} got no drive letter", path));
+        }
+
+        private static uint? DiskNumber(string drive)
+        {
+            using (SafeFileHandle volume = CreateFile(@"\\.\" + drive.TrimEnd('\\'), 0, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, 0, IntPtr.Zero))
+            {
+                StorageDeviceNumber number;
+                int returned;
+                return !volume.IsInvalid && DeviceIoControl(volume, IoctlStorageGetDeviceNumber, IntPtr.Zero, 0, out number, Marshal.SizeOf(typeof(StorageDeviceNumber)), out returned, IntPtr.Zero)
+                    ? number.DeviceNumber : (uint?)null;
+            }
+        }
+
+        public void UnmountVirtualDisk(string path)
+        {
+            IntPtr handle;
+            lock (virtualDisks)
+            {
+                if (!virtualDisks.TryGetValue(path, out handle))
+                {
+                    return;
+                }
+                virtualDisks.Remove(path);
+            }
+            environment.Win32.CloseHandle(handle);
+        }
+
+        #endregion
     }
 }
