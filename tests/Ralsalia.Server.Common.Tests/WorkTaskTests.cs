@@ -519,5 +519,29 @@ namespace Ralsalia.Server.Common.Tests
             Assert.False(Directory.Exists(disk.Full(@"volume1\Temp\998")));
             Assert.True(QueuedEntries().Single().DueDate > DateTime.UtcNow.AddMinutes(30));
         }
+
+        [Fact]
+        public void AnImportedVirtualDiskIsMountedAndItsFilesBecomeAnAppLayerWithItsManifest()
+        {
+            Directory.CreateDirectory(disk.Full(@"global\disks"));
+            File.WriteAllText(disk.Full(@"global\disks\app.vhd"), "disk image");
+            Directory.CreateDirectory(disk.Full(@"mounted\Program Files\App"));
+            File.WriteAllText(disk.Full(@"mounted\Program Files\App\app.exe"), "program");
+            File.WriteAllText(disk.Full(@"mounted\readme.txt"), "read me");
+            environment.VolumeMounterMock.Setup(m => m.MountVirtualDisk(@"disks\app.vhd")).Returns(new VolumeFileSystem(disk, "mounted"));
+
+            Task task = CreateTask(TaskName.VirtulDiskAppCapture);
+
+            provider.CreateTaskCreator().CaptureVirtualDiskAppLayer(task, @"disks\app.vhd", "app", volume.Id, new[] { "KEY" });
+            RunQueue();
+
+            BaseImage layer = environment.Storage.RunQuery(s => s.CreateCriteria<BaseImage>().UniqueResult<BaseImage>());
+            IManifest manifest = ManifestUtils.ReadManifest(new MountedFileSystem(environment.Volume(volume), layer.Path), "manifest");
+            Assert.Equal(DataSignature("program"), ((FileEntry)manifest.GetNode(@"C\Program Files\App\app.exe")).DataSignature);
+            Assert.Equal("read me", File.ReadAllText(disk.Full(@"volume1\" + layer.Path + @"\C:\readme.txt")));
+            Assert.Equal(new object[] { 2L, 14L, false }, new object[] { layer.FileCount, layer.ByteCount, layer.Invisible });
+            environment.VolumeMounterMock.Verify(m => m.UnmountVirtualDisk(@"disks\app.vhd"));
+            Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
+        }
     }
 }

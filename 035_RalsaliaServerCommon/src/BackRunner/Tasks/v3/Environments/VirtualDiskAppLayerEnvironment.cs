@@ -3,7 +3,9 @@ using System.IO;
 using System.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
+using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Signatures;
 using Ralsalia.Server.Common.BackRunner.TaskEnvironments;
 using Ralsalia.Server.Common.BackRunner.Tasks.TasksSerializableState;
 using Ralsalia.Server.Common.Environments;
@@ -13,9 +15,10 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
     /// <summary>
     /// Environment of making an app layer of a virtual disk: the disk is copied, a part at a time,
     /// from its path into the task's folder of the target volume; then the app layer is recorded
-    /// (with the licence keys of its applications), the disk moved into the layer's folder as the
-    /// layer's disk (VmdkLocation), and the layer put on the volume; the capture is complete once
-    /// the layer's disk is in place.
+    /// (with the licence keys of its applications), the disk at its path is mounted and its files
+    /// are captured into the layer's folder on drive C with their manifest, the disk copy is moved
+    /// there as the layer's disk (VmdkLocation), and the layer, with the manifest's counts, put on
+    /// the volume; the capture is complete once the layer's manifest is in place.
     /// </summary>
     public class VirtualDiskAppLayerEnvironment : KeyedTaskEnvironment, ICaptureVirtualDiskAppLayerWorkTaskEnvironment
     {
@@ -105,22 +108,84 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
             string folder = identifier.ConstructBiVersionPath();
             IFileSystem volume = VolumeFiles;
             volume.CreateDirectory(FileProperties.DiskOnly(folder));
+            Manifest manifest = CaptureVirtualDisk(new MountedFileSystem(volume, folder));
             volume.MoveFile(new FileProperties { path = CopyPath, type = FileType.PlainData }, StringUtils.ConcatPath(folder, DiskName));
             ServerCommonEnvironment.Storage.RunUpdate(s =>
             {
                 BaseImage layer = ServerCommonEnvironment.CommonStorageOperations.GetBaseImageByBiIdentifier(s, identifier, true);
                 layer.Path = folder;
                 layer.VmdkLocation = StringUtils.ConcatPath(folder, DiskName);
-                layer.ByteCount = long.Parse(taskState[KeyCopied]);
+                layer.FileCount = manifest.TotalFileCount;
+                layer.ByteCount = (long)manifest.TotalFileSize;
                 layer.Volumes.Add(ServerCommonEnvironment.CommonStorageOperations.GetVolume(s, int.Parse(taskState[KeyVolumeId])));
                 layer.Invisible = false;
             });
         }
 
+        /// <summary>
+        /// The files of the mounted disk are copied, with their metadata, to the same paths on
+        /// drive C of the layer, and the manifest of them is written beside them; the disk is
+        /// unmounted after.
+        /// </summary>
+        private Manifest CaptureVirtualDisk(IFileSystem layerFiles)
+        {
+            IVolumeMounter mounter = ServerCommonEnvironment.VolumeMounter;
+            try
+            {
+                var manifest = new Manifest();
+                CaptureDirectory(mounter.MountVirtualDisk(taskState[KeyPath]), layerFiles, string.Empty, manifest.AddVolume("C"));
+                manifest.SignManifest();
+                ManifestUtils.WriteManifest(manifest, layerFiles, "manifest");
+                return manifest;
+            }
+            finally
+            {
+                mounter.UnmountVirtualDisk(taskState[KeyPath]);
+            }
+        }
+
+        private static void CaptureDirectory(IFileSystem disk, IFileSystem layerFiles, string path, EntryContainer node)
+        {
+            foreach (FileEntryInfo entry in disk.EnumerateDirectoryContents(path).ToList())
+            {
+                string entryPath = StringUtils.ConcatPath(path, entry.Name);
+                if (entry.IsDir)
+                {
+                    EntryContainer directory = node.AddDirectoryEntry(entry.Name);
+                    layerFiles.CreateDirectory(FileProperties.DiskOnly(directory.Path));
+                    CaptureDirectory(disk, layerFiles, entryPath, directory);
+                    continue;
+                }
+                FileEntry file = node.AddFileEntry(entry.Name);
+                var source = new FileProperties { path = entryPath, type = FileType.PlainData };
+                var target = new FileProperties { path = file.Path, type = FileType.PlainData };
+                using (IFileStream input = disk.OpenFileRead(source))
+                using (IFileStream output = layerFiles.CreateFile(target))
+                using (var signature = new SignatureCalc())
+                {
+                    var buffer = new byte[64 * 1024];
+                    int read;
+                    while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        output.Write(buffer, 0, read);
+                        signature.ProcessBlock(buffer, 0, read);
+                        file.Size += read;
+                    }
+                    file.DataSignature = signature.FinishCalculation();
+                }
+                MetaData metaData = disk.GetMetadata(source);
+                if (metaData != null)
+                {
+                    layerFiles.SetMetadata(target, metaData);
+                    file.MetaSignature = SignatureCalc.CalculateSignature(metaData);
+                }
+            }
+        }
+
         public bool IsCaptureCompleted()
         {
             ImageIdentifier layer = ImageIdentifier.Parse(taskState[KeyLayer]);
-            return VolumeFiles.Exists(new FileProperties { path = StringUtils.ConcatPath(layer.ConstructBiVersionPath(), DiskName), type = FileType.PlainData });
+            return VolumeFiles.Exists(FileProperties.DiskOnly(StringUtils.ConcatPath(layer.ConstructBiVersionPath(), "manifest")));
         }
     }
 }
