@@ -519,5 +519,33 @@ namespace Ralsalia.Server.Common.Tests
             Assert.False(Directory.Exists(disk.Full(@"volume1\Temp\998")));
             Assert.True(QueuedEntries().Single().DueDate > DateTime.UtcNow.AddMinutes(30));
         }
+
+        [Fact]
+        public void ACvdIntegrityFixForUploadDropsTheDamagedFileFromTheManifestWhichACheckLeavesAsItIs()
+        {
+            var cvd = Save(new Pvd { Name = "desk", Volume = volume });
+            IFlatteningFileSystem cvdFiles = CvdAccessor.CreateMachineFileSystem(environment, cvd.PvdId, volume, environment.Volume(volume), null);
+            WriteImage(cvdFiles.GetTempFileSystem(), new Dictionary<string, string> { { "a.txt", "intact" }, { "b.txt", "damaged!" } },
+                new Dictionary<string, string> { { "a.txt", "intact" }, { "b.txt", "original" } });
+            cvdFiles.CommitWithoutArchiving(new ImageVersion(1, 0));
+            Func<CvdIntegrityMode, CvdIntegrityReport> run = mode =>
+            {
+                ReportId id = provider.GetReportsStore().GenerateCvdIntegrityReport(mode.ToString(), cvd.PvdId, mode, "admin", false);
+                RunQueue();
+                return (CvdIntegrityReport)provider.GetReportsStore().GetReportData(id);
+            };
+            Func<IEnumerable<string>> manifestFiles = () => ManifestUtils.GetBinaryStreamingManifest(cvdFiles.GetArchiveOpener(null), "manifest")
+                .Where(n => n.Type == EntryType.File).Select(n => n.Path).ToList();
+
+            CvdIntegrityReport check = run(CvdIntegrityMode.CheckOnly);
+            Assert.Equal(new[] { @"C:\a.txt", @"C:\b.txt" }, manifestFiles());
+            Assert.Empty(check.Messages.OfType<ManifestFixedMessage>());
+
+            CvdIntegrityReport fix = run(CvdIntegrityMode.FixForUpload);
+            Assert.False(fix.Result);
+            Assert.Contains(@"C:\b.txt", fix.Messages.OfType<GeneralMessage>().Single(m => m.MsgType == CvdIntegrityReportMessage.MessageType.FixError).Message);
+            Assert.StartsWith("manifest.", fix.Messages.OfType<ManifestFixedMessage>().Single().ManifestBackupPath);
+            Assert.Equal(new[] { @"C:\a.txt" }, manifestFiles());
+        }
     }
 }
