@@ -5,6 +5,7 @@ using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.SerializedObjects;
+using Ralsalia.Common.Signatures;
 
 namespace Ralsalia.Server.Common.Integrity
 {
@@ -12,7 +13,10 @@ namespace Ralsalia.Server.Common.Integrity
     /// Verifies a CVD's manifest against the CVD's files, as BaseImageIntegrityLogic verifies a
     /// layer's: each file must be found, with the manifest's size, data signature and meta
     /// signature, and each directory with its meta signature. Entries the manifest deletes are
-    /// passed over. The check reports what it finds and changes nothing.
+    /// passed over. A fix mode rewrites the manifest as BaseImageIntegrityLogic does a layer's
+    /// (there are no other volumes to copy from): for restore a damaged file keeps its entry with
+    /// the data signature of what is stored, for upload its entry is dropped so that the next
+    /// upload brings the file again.
     /// </summary>
     public class CvdIntegrityLogic : ImageIntegrity
     {
@@ -23,9 +27,13 @@ namespace Ralsalia.Server.Common.Integrity
         private readonly ICvdIntegrityOutput output;
         private readonly IQueueStatus queueStatus;
 
-        public CvdIntegrityLogic(ICombinedFileOpener cvdFileOpener, IStreamingManifest manifest, PvdId cvdId, CvdIntegrityMode mode,
-            ICvdIntegrityOutput output, IQueueStatus queueStatus)
-            : base(null, new ImageIntegrityParams())
+        public CvdIntegrityLogic(ICombinedFileOpener cvdFileOpener, IFileSystem writeableFileSystem, IStreamingManifest manifest, PvdId cvdId,
+            CvdIntegrityMode mode, ICvdIntegrityOutput output, IQueueStatus queueStatus)
+            : base(writeableFileSystem, new ImageIntegrityParams
+            {
+                Fix = mode != CvdIntegrityMode.CheckOnly,
+                KeepFilesOnFix = mode == CvdIntegrityMode.FixForRestore || mode == CvdIntegrityMode.ProactiveFixForRestore
+            })
         {
             this.cvdFileOpener = cvdFileOpener;
             this.manifest = manifest;
@@ -130,21 +138,67 @@ namespace Ralsalia.Server.Common.Integrity
             }
 
             /// <summary>
-            /// The check runs without fixing, so nothing is asked to be fixed.
+            /// The modes ask for no conservative fix: an entry that cannot be fixed is dropped.
             /// </summary>
             public void FixFile(FileEntry node, bool keepFiles, bool manifestConservativeFix, VerificationResult currentState, IStreamingWriteManifest writeManifest)
             {
-                throw new InvalidOperationException("The CVD integrity check does not fix files");
+                if (keepFiles)
+                {
+                    RecalculateSignatureFromDisk(node, writeManifest);
+                    return;
+                }
+                cvdIntegrity.output.ReportFixError(string.Format("ERROR: Unable to fix file entry for {0} - no recovery is possible, file will be removed from CVD manifest", node.Path), node.Path);
+            }
+
+            private void RecalculateSignatureFromDisk(FileEntry node, IStreamingWriteManifest writeManifest)
+            {
+                try
+                {
+                    using (IFileStream fileStream = cvdIntegrity.cvdFileOpener.OpenDataAccessStream(node.ToFileProperties()))
+                    using (SignatureCalc signCalc = new SignatureCalc())
+                    {
+                        node.DataSignature = signCalc.CalculateSignature(fileStream);
+                        writeManifest.InsertNode(node, node.Source);
+                    }
+                }
+                catch (System.IO.IOException e)
+                {
+                    cvdIntegrity.output.ReportFixError(
+                        string.Format("ERROR: Unable to fix file entry for {0} - {1} - file will be removed from CVD manifest", node.Path, e), node.Path);
+                }
             }
 
             public void FixDirectory(ManifestNode node, bool manifestConservativeFix, VerificationResult currentState, IStreamingWriteManifest writeManifest)
             {
-                throw new InvalidOperationException("The CVD integrity check does not fix directories");
+                MetaData metaData = null;
+                try
+                {
+                    metaData = cvdIntegrity.cvdFileOpener.GetMetaData(node.ToMetaFileProperties());
+                }
+                catch (System.IO.DirectoryNotFoundException)
+                {
+                }
+                if (metaData != null)
+                {
+                    node.MetaSignature = SignatureCalc.CalculateSignature(metaData);
+                    writeManifest.InsertNode(node, node.Source);
+                }
+                else
+                {
+                    cvdIntegrity.output.ReportFixError(string.Format("ERROR: Unable to fix directory entry mismatch for {0} - meta-data was not found", node.Path), node.Path);
+                }
             }
 
+            /// <summary>
+            /// The CVD's manifest is kept beside the fixed one under a name of its own.
+            /// </summary>
             public void ApplyManifestFixes()
             {
-                throw new InvalidOperationException("The CVD integrity check does not fix the manifest");
+                string backupManifestName = string.Format("{0}.{1}.before-integrity-fix", "manifest", DateTime.UtcNow.ToFileTime());
+                cvdIntegrity.output.ReportManifestFixed(backupManifestName);
+                IFileSystem files = cvdIntegrity.writeableFileSystem;
+                files.MoveFile(new FileProperties { path = "manifest", type = FileType.DiskOnlyData }, backupManifestName);
+                files.MoveFile(new FileProperties { path = "manifest" + ImageIntegrityFixedManifestSuffix, type = FileType.DiskOnlyData }, "manifest");
             }
         }
     }

@@ -17,7 +17,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.BaseIntegrity
     /// <summary>
     /// Checks the integrity of one CVD and writes what the check found as a CVD integrity report
     /// (XML), which the reports store reads back as report data. With TopLayerOnly only what the
-    /// CVD's last upload brought (its manifest against the last archive's) is checked.
+    /// CVD's last upload brought (its manifest against the last archive's) is checked. A fix mode
+    /// fixes the manifest of the CVD's newest layer.
     /// </summary>
     public class CvdIntegrityReporter : IReporter, ICvdIntegrityOutput
     {
@@ -61,8 +62,9 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.BaseIntegrity
             else
             {
                 IVolumeMounter mounter = environment.VolumeMounter;
+                IFileSystem volumeFiles = mounter.MountDedupFileSystem(volume, true);
                 IFlatteningFileSystem cvdFiles = environment.CvdAccessorCreator.CreateCvdAccessor(cvd, volume,
-                    mounter.MountDedupFileSystem(volume, true), mounter.MountDedupIndex(volume)).MachineFileSystem;
+                    volumeFiles, mounter.MountDedupIndex(volume)).MachineFileSystem;
                 IStreamingManifest manifest = GetManifest(cvdFiles);
                 if (manifest == null)
                 {
@@ -70,7 +72,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.BaseIntegrity
                 }
                 else
                 {
-                    result = new CvdIntegrityLogic(cvdFiles.GetCombinedFileOpener(), manifest, cvdId, mode, this, queueStatus).Run();
+                    var headFiles = new MountedFileSystem(volumeFiles, StaticUtils.ConstructMachinePath(cvdId).ConcatPath(cvdFiles.GetHead()));
+                    result = new CvdIntegrityLogic(cvdFiles.GetCombinedFileOpener(), headFiles, manifest, cvdId, mode, this, queueStatus).Run();
                 }
             }
             var report = new CvdIntegrityReport
