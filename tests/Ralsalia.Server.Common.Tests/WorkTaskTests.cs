@@ -521,6 +521,58 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         [Fact]
+        public void ACvdIntegrityFixForUploadDropsTheDamagedFileFromTheManifestWhichACheckLeavesAsItIs()
+        {
+            var cvd = Save(new Pvd { Name = "desk", Volume = volume });
+            IFlatteningFileSystem cvdFiles = CvdAccessor.CreateMachineFileSystem(environment, cvd.PvdId, volume, environment.Volume(volume), null);
+            WriteImage(cvdFiles.GetTempFileSystem(), new Dictionary<string, string> { { "a.txt", "intact" }, { "b.txt", "damaged!" } },
+                new Dictionary<string, string> { { "a.txt", "intact" }, { "b.txt", "original" } });
+            cvdFiles.CommitWithoutArchiving(new ImageVersion(1, 0));
+            Func<CvdIntegrityMode, CvdIntegrityReport> run = mode =>
+            {
+                ReportId id = provider.GetReportsStore().GenerateCvdIntegrityReport(mode.ToString(), cvd.PvdId, mode, "admin", false);
+                RunQueue();
+                return (CvdIntegrityReport)provider.GetReportsStore().GetReportData(id);
+            };
+            Func<IEnumerable<string>> manifestFiles = () => ManifestUtils.GetBinaryStreamingManifest(cvdFiles.GetArchiveOpener(null), "manifest")
+                .Where(n => n.Type == EntryType.File).Select(n => n.Path).ToList();
+
+            CvdIntegrityReport check = run(CvdIntegrityMode.CheckOnly);
+            Assert.Equal(new[] { @"C:\a.txt", @"C:\b.txt" }, manifestFiles());
+            Assert.Empty(check.Messages.OfType<ManifestFixedMessage>());
+
+            CvdIntegrityReport fix = run(CvdIntegrityMode.FixForUpload);
+            Assert.False(fix.Result);
+            Assert.Contains(@"C:\b.txt", fix.Messages.OfType<GeneralMessage>().Single(m => m.MsgType == CvdIntegrityReportMessage.MessageType.FixError).Message);
+            Assert.StartsWith("manifest.", fix.Messages.OfType<ManifestFixedMessage>().Single().ManifestBackupPath);
+            Assert.Equal(new[] { @"C:\a.txt" }, manifestFiles());
+        }
+
+        [Fact]
+        public void AnImportedVirtualDiskIsMountedAndItsFilesBecomeAnAppLayerWithItsManifest()
+        {
+            Directory.CreateDirectory(disk.Full(@"global\disks"));
+            File.WriteAllText(disk.Full(@"global\disks\app.vhd"), "disk image");
+            Directory.CreateDirectory(disk.Full(@"mounted\Program Files\App"));
+            File.WriteAllText(disk.Full(@"mounted\Program Files\App\app.exe"), "program");
+            File.WriteAllText(disk.Full(@"mounted\readme.txt"), "read me");
+            environment.VolumeMounterMock.Setup(m => m.MountVirtualDisk(@"disks\app.vhd")).Returns(new VolumeFileSystem(disk, "mounted"));
+
+            Task task = CreateTask(TaskName.VirtulDiskAppCapture);
+
+            provider.CreateTaskCreator().CaptureVirtualDiskAppLayer(task, @"disks\app.vhd", "app", volume.Id, new[] { "KEY" });
+            RunQueue();
+
+            BaseImage layer = environment.Storage.RunQuery(s => s.CreateCriteria<BaseImage>().UniqueResult<BaseImage>());
+            IManifest manifest = ManifestUtils.ReadManifest(new MountedFileSystem(environment.Volume(volume), layer.Path), "manifest");
+            Assert.Equal(DataSignature("program"), ((FileEntry)manifest.GetNode(@"C\Program Files\App\app.exe")).DataSignature);
+            Assert.Equal("read me", File.ReadAllText(disk.Full(@"volume1\" + layer.Path + @"\C:\readme.txt")));
+            Assert.Equal(new object[] { 2L, 14L, false }, new object[] { layer.FileCount, layer.ByteCount, layer.Invisible });
+            environment.VolumeMounterMock.Verify(m => m.UnmountVirtualDisk(@"disks\app.vhd"));
+            Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
+        }
+
+        [Fact]
         public void ClonedLayersAllEndOnTheTargetVolume()
         {
             var target = Save(new Volume { Name = "second", Path = disk.Full("volume2") });
