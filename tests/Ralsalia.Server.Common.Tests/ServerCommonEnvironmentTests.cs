@@ -361,5 +361,18 @@ namespace Ralsalia.Server.Common.Tests
             restarted.Flush();
             Assert.Equal(new long[] { 0, 3 }, new long[] { restarted.PendingRecords, RefCount(volume, "data") });
         }
+
+        /// <summary>
+        /// A layer is on a volume where a capture or a clone writes its files.
+        /// </summary>
+        [Fact]
+        public void TheLayersOnAVolumeAreTheLayerFoldersThere()
+        {
+            Volume volume = AddVolume("volume", VolumeState.Mounted, VolumeUserState.Accepting);
+            var layer = new ImageIdentifier(4, new ImageVersion(1, 2));
+            Write(environment.VolumeMounter.MountDedupFileSystem(volume), layer.ConstructBiVersionPath() + @"\a.txt", "layer data");
+
+            Assert.Equal(new[] { layer }, environment.GetBisOnVolumeFileSystem(environment.VolumeMounter, volume));
+        }
     }
 }

@@ -404,11 +404,12 @@ namespace Ralsalia.Server.Common.Environments
         }
 
         /// <summary>
-        /// The base image versions whose folders ("BaseImages\&lt;id&gt;\&lt;version&gt;") are on the volume.
+        /// The base image versions whose folders ("BI\&lt;id&gt;\&lt;version&gt;", as StaticUtils.ConstructBiVersionPath
+        /// names them) are on the volume.
         /// </summary>
         public virtual IList<ImageIdentifier> GetBisOnVolumeFileSystem(IVolumeMounter volumeMounter, Volume volume)
         {
-            const string BaseImagesFolder = "BaseImages";
+            const string BaseImagesFolder = "BI";
             IFileSystem fileSystem = volumeMounter.MountDedupFileSystem(volume);
             var images = new List<ImageIdentifier>();
             if (!fileSystem.IsDir(BaseImagesFolder))
