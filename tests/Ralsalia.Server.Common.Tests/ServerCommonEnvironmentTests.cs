@@ -374,5 +374,32 @@ namespace Ralsalia.Server.Common.Tests
 
             Assert.Equal(new[] { layer }, environment.GetBisOnVolumeFileSystem(environment.VolumeMounter, volume));
         }
+
+        /// <summary>
+        /// A volume whose folder is gone when its transaction log is written is marked malfunctioned,
+        /// with the server's event, and mounted again once its log is written again.
+        /// </summary>
+        [Fact]
+        public void AVolumeWhoseStorageIsGoneIsMalfunctionedUntilItIsBack()
+        {
+            Volume volume = AddVolume("volume", VolumeState.Mounted, VolumeUserState.Accepting);
+            IFileSystem store = environment.VolumeMounter.MountDedupFileSystem(volume);
+            Write(store, @"CVD\1\a.txt", "data");
+            Flush(store);
+            IFileSystem root = environment.VolumeMounter.MountRawFileSystem(volume);
+            IRefCountUpdater updater = environment.CreateRefCountUpdater(root, root, volume, new NullGen2Cache());
+            disk.MoveDir("volume", "gone");
+            Write(disk, "volume", "a file, so that the test disk cannot make the folder anew");
+
+            Assert.ThrowsAny<IOException>(() => updater.IncrementRefCount(SignatureOf("data"), new SisHeader.ContextHint(1)));
+            Func<VolumeState> state = () => database.Storage.RunQuery(s => database.CommonStorageOperations.GetVolume(s, volume.Id)).State;
+            Assert.Equal(VolumeState.Malfunctioned, state());
+            Assert.Contains((long)ServerEventMajorCode.VOLUME_MARKED_AS_MALFUNCTIONED,
+                            database.Storage.RunQuery(s => s.CreateCriteria(typeof(Entities.Event)).List<Entities.Event>().Select(e => e.ShortDescription.Id).ToList()));
+            disk.DeleteFile(FileProperties.DiskOnly("volume"));
+            disk.MoveDir("gone", "volume");
+            environment.FileSystemErrorHandler.ResetState(volume);
+            Assert.Equal(VolumeState.Mounted, state());
+        }
     }
 }

@@ -79,7 +79,6 @@ namespace Ralsalia.Server.Common.Environments
         private readonly IEnvironment environment = new MachineEnvironment();
         private readonly CentralizedConfigRefreshNotifier configRefreshNotifier = new CentralizedConfigRefreshNotifier();
         private readonly List<Action> shutdownActions = new List<Action>();
-        private readonly IFileSystemErrorHandler fileSystemErrorHandler = new EmptyFileSystemErrorHandler();
         private readonly IEmailSender emailSender = new EmailSender();
         private readonly IDiffFileMerger diffFileMerger = new DiffFileMerger();
         private readonly IAdUserAuthenticator adUserAuthenticator = new AdUserAuthenticator();
@@ -94,6 +93,7 @@ namespace Ralsalia.Server.Common.Environments
         private Volume defaultVolume;
         private Volume serviceFilesVolume;
         private IVolumeMounter volumeMounter;
+        private IFileSystemErrorHandler fileSystemErrorHandler;
         private IVolumeStore volumeStore;
         private IDiskSpaceManager diskSpaceManager;
         private IBatchFileSystem sis2FileSystem;
@@ -373,8 +373,25 @@ namespace Ralsalia.Server.Common.Environments
                 return storageId.Value;
             }
         }
-        public virtual IFileSystemErrorHandler FileSystemErrorHandler { get { return fileSystemErrorHandler; } }
-        public virtual IFileSystemErrorHandler Sis2FileSystemErrorHandler { get { return fileSystemErrorHandler; } }
+
+        /// <summary>
+        /// Marks a volume whose storage cannot be reached as malfunctioned, and mounts it again once
+        /// it recovers.
+        /// </summary>
+        public virtual IFileSystemErrorHandler FileSystemErrorHandler
+        {
+            get
+            {
+                if (fileSystemErrorHandler == null)
+                {
+                    var handler = new VolumeFileSystemErrorHandler(this);
+                    handler.SetVolumeMounter(VolumeMounter);
+                    fileSystemErrorHandler = handler;
+                }
+                return fileSystemErrorHandler;
+            }
+        }
+        public virtual IFileSystemErrorHandler Sis2FileSystemErrorHandler { get { return FileSystemErrorHandler; } }
         public virtual CentralizedConfigRefreshNotifier CentralizedConfigRefreshNotifier { get { return configRefreshNotifier; } }
         public virtual IAdUserAuthenticator AdUserAuthenticator { get { return adUserAuthenticator; } }
         public virtual IScrambler Scrambler { get { return scrambler ?? (scrambler = new Scrambler()); } }
