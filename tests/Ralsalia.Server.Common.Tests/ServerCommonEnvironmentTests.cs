@@ -401,5 +401,27 @@ namespace Ralsalia.Server.Common.Tests
             environment.FileSystemErrorHandler.ResetState(volume);
             Assert.Equal(VolumeState.Mounted, state());
         }
+
+        /// <summary>
+        /// The references a volume's ref count updater adds and removes reach the volume's counts in
+        /// the volume table, at the latest when the server stops.
+        /// </summary>
+        [Fact]
+        public void TheReferencesOfAVolumeAreCountedInTheVolumeTable()
+        {
+            Volume volume = AddVolume("volume", VolumeState.Mounted, VolumeUserState.Accepting);
+            IFileSystem store = environment.VolumeMounter.MountDedupFileSystem(volume);
+            Write(store, @"CVD\1\a.txt", "kept");
+            Write(store, @"CVD\1\b.txt", "dropped");
+            Flush(store);
+            IFileSystem root = environment.VolumeMounter.MountRawFileSystem(volume);
+            IRefCountUpdater updater = environment.CreateRefCountUpdater(root, root, volume, new NullGen2Cache());
+            updater.IncrementRefCount(SignatureOf("kept"), new SisHeader.ContextHint(1));
+            updater.IncrementRefCount(SignatureOf("kept"), new SisHeader.ContextHint(1));
+            updater.DecrementRefCount(SignatureOf("dropped"));
+
+            environment.SignalShutdown();
+            Assert.Equal(1, database.Storage.RunQuery(s => database.CommonStorageOperations.GetVolume(s, volume.Id)).StatSisPointers);
+        }
     }
 }

@@ -86,6 +86,7 @@ namespace Ralsalia.Server.Common.Environments
         private readonly IServerCvdUtils serverCvdUtils = new ServerCvdUtils();
         private readonly IReportTemplateStore reportTemplateStore = new ReportTemplateStore();
         private readonly Dictionary<string, IRefCountUpdater> refCountUpdaters = new Dictionary<string, IRefCountUpdater>();
+        private readonly Dictionary<int, DedupVolumeStat> dedupVolumeStats = new Dictionary<int, DedupVolumeStat>();
         private readonly Queue<Action> refCountTasks = new Queue<Action>();
         private readonly object volumesLock = new object();
         private bool refCountTasksRunning;
@@ -281,10 +282,12 @@ namespace Ralsalia.Server.Common.Environments
                 if (!refCountUpdaters.TryGetValue(volume.Path, out updater))
                 {
                     string logStorage = StringUtils.ConcatPath(StaticUtils.ConstructSisTransLogDir(string.Empty), System.Environment.MachineName);
-                    updater = new DelayedRefCountUpdater(sisFileSystem, fileSystem, logStorage, volumeGen2Cache, this, GetDedupVolumeStat(volume), volume,
+                    IDedupVolumeStat stat = GetDedupVolumeStat(volume);
+                    updater = new DelayedRefCountUpdater(sisFileSystem, fileSystem, logStorage, volumeGen2Cache, this, stat, volume,
                                                          new FileSystemErrorNotifier(FileSystemErrorHandler, volume));
                     refCountUpdaters.Add(volume.Path, updater);
                     RegisterForShutdown(updater.Dispose);
+                    RegisterForShutdown(stat.Stop);
                 }
                 return updater;
             }
@@ -528,7 +531,26 @@ namespace Ralsalia.Server.Common.Environments
         public virtual ILoadIndicator LoadIndicator { get { return loadIndicator; } }
         public virtual ICommonFilesList CommonFilesList { get { return commonFilesList ?? (commonFilesList = new CommonFilesList(new CommonFilesStore(this).GetData())); } }
         public virtual IThrottleEnforcer CreateThrottleEnforcer(Volume volume) { return new ThrottleEnforcer(); }
-        public virtual IDedupVolumeStat GetDedupVolumeStat(Volume volume) { return new DummyDedupVolumeStat(); }
+
+        /// <summary>
+        /// One stat a volume, stopped at shutdown; the volume's delayed ref count updater stops it once
+        /// more after writing its pending counts.
+        /// </summary>
+        public virtual IDedupVolumeStat GetDedupVolumeStat(Volume volume)
+        {
+            lock (dedupVolumeStats)
+            {
+                DedupVolumeStat stat;
+                if (!dedupVolumeStats.TryGetValue(volume.Id, out stat))
+                {
+                    stat = new DedupVolumeStat(this, volume);
+                    dedupVolumeStats.Add(volume.Id, stat);
+                    stat.Start();
+                    RegisterForShutdown(stat.Stop);
+                }
+                return stat;
+            }
+        }
         public virtual IStorageWrapper GetStorageWrapper() { return new StorageWrapper(this); }
         public virtual IServerCvdUtils ServerCvdUtils { get { return serverCvdUtils; } }
         public virtual IReportTemplateStore GetTemplateReportStore() { return reportTemplateStore; }
