@@ -85,7 +85,7 @@ namespace Ralsalia.Server.Common.BackRunner.TaskSteps.v3
                 Signature signature;
                 try
                 {
-                    signature = new Signature(fileEntryInfo.Name);
+                    signature = new Signature(path.Replace(@"\", string.Empty));
                 }
                 catch (Exception)
                 {
