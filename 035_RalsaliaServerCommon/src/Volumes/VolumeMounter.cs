@@ -270,8 +270,8 @@ namespace Ralsalia.Server.Common.Volumes
         }
 
         /// <summary>
-        /// Adds the signatures, by volume id, to the GEN2 data and meta data caches of the volumes
-        /// mounted here.
+        /// Drops the signatures, by volume id, from the GEN2 data and meta data caches of the volumes
+        /// mounted here, so that their entries are read again.
         /// </summary>
         public void UpdatePersistentCaches(IDictionary<int, IEnumerable<Signature>> dataSignatures, IDictionary<int, IEnumerable<Signature>> metaSignatures)
         {
@@ -284,14 +284,14 @@ namespace Ralsalia.Server.Common.Volumes
                     {
                         foreach (Signature signature in signatures)
                         {
-                            mount.SisCache.AddToCache(signature);
+                            mount.SisCache.RemoveFromCache(signature);
                         }
                     }
                     if (metaSignatures != null && metaSignatures.TryGetValue(mount.Volume.Id, out signatures))
                     {
                         foreach (Signature signature in signatures)
                         {
-                            mount.MetaCache.AddToCache(signature);
+                            mount.MetaCache.RemoveFromCache(signature);
                         }
                     }
                 }

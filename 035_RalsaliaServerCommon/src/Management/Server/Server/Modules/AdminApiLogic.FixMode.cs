@@ -8,8 +8,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules {
 
     /// <summary>
     /// Fix mode: a CVD's devices are suspended while a tool repairs its files on the volume, and
-    /// afterwards the signatures the repair wrote are added to the volume's persistent caches and
-    /// the devices resumed. A layer is repaired the same way on each of its volumes.
+    /// afterwards the signatures the repair wrote are dropped from the volume's persistent caches
+    /// and the devices resumed. A layer is repaired the same way on each of its volumes.
     /// </summary>
     public partial class AdminApiLogic : IAdminApiLogic {
 
