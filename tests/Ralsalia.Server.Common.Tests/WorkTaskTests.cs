@@ -519,5 +519,43 @@ namespace Ralsalia.Server.Common.Tests
             Assert.False(Directory.Exists(disk.Full(@"volume1\Temp\998")));
             Assert.True(QueuedEntries().Single().DueDate > DateTime.UtcNow.AddMinutes(30));
         }
+
+        [Fact]
+        public void TheBackgroundSisCheckHasTheServersDropAnEntryItCannotReadFromTheirCaches()
+        {
+            var node = Save(new ServerNode { Server = "srv", Guid = Guid.NewGuid().ToString() });
+            Signature sound = DataSignature("sound"), damaged = DataSignature("damaged");
+            var server = new Volumes.VolumeMounter(environment);
+            using (IFileStream cache = server.MountRawFileSystem(volume).CreateFile(FileProperties.DiskOnly(Volumes.PersistentSisEntriesCache.SisEntriesFileName)))
+            {
+                cache.Write(sound.Bytes, 0, Signature.Length);
+                cache.Write(damaged.Bytes, 0, Signature.Length);
+            }
+            server.MountDedupFileSystem(volume);
+            string soundEntry = disk.Full(volume.Path + @"\" + DedupFileSystem.GetSisPath(sound)), damagedEntry = disk.Full(volume.Path + @"\" + DedupFileSystem.GetSisPath(damaged));
+            Directory.CreateDirectory(Path.GetDirectoryName(soundEntry));
+            Directory.CreateDirectory(Path.GetDirectoryName(damagedEntry));
+            File.WriteAllText(soundEntry, "sound");
+            System.Diagnostics.Process.Start("ln", "-s gone " + damagedEntry).WaitForExit();
+            var config = new Ralsalia.Common.ConfigEnvironments.StandaloneConfigEnvironmentProvider();
+            config.SetConfigString("workTaskTimeSliceMs", "0");
+            Ralsalia.Common.ConfigEnvironments.ConfigEnvironment.SetProvider(config);
+            try
+            {
+                provider.CreateTaskCreator().CreateBackgroundSisIntegrity();
+                RunQueue(maxRuns: 6);
+            }
+            finally
+            {
+                Ralsalia.Common.ConfigEnvironments.ConfigEnvironment.SetProvider(new Ralsalia.Common.ConfigEnvironments.EmptyConfigEnvironmentProvider());
+            }
+            IDictionary<int, IEnumerable<Signature>> data, meta;
+            new VolumeSignatureContainer().DecodeSignatures(new MessageDequeuer(environment, node.ID).Peek().SerializedData, out data, out meta);
+            server.UpdatePersistentCaches(data, meta);
+            environment.SignalShutdown();
+
+            var kept = Volumes.PersistentSisEntriesCache.Load(server.MountRawFileSystem(volume), Volumes.PersistentSisEntriesCache.SisEntriesFileName);
+            Assert.Equal(new[] { SisCheckResult.Found, SisCheckResult.NotFound }, new[] { kept.GetCachedResult(sound), kept.GetCachedResult(damaged) });
+        }
     }
 }
