@@ -361,5 +361,67 @@ namespace Ralsalia.Server.Common.Tests
             restarted.Flush();
             Assert.Equal(new long[] { 0, 3 }, new long[] { restarted.PendingRecords, RefCount(volume, "data") });
         }
+
+        /// <summary>
+        /// A layer is on a volume where a capture or a clone writes its files.
+        /// </summary>
+        [Fact]
+        public void TheLayersOnAVolumeAreTheLayerFoldersThere()
+        {
+            Volume volume = AddVolume("volume", VolumeState.Mounted, VolumeUserState.Accepting);
+            var layer = new ImageIdentifier(4, new ImageVersion(1, 2));
+            Write(environment.VolumeMounter.MountDedupFileSystem(volume), layer.ConstructBiVersionPath() + @"\a.txt", "layer data");
+
+            Assert.Equal(new[] { layer }, environment.GetBisOnVolumeFileSystem(environment.VolumeMounter, volume));
+        }
+
+        /// <summary>
+        /// A volume whose folder is gone when its transaction log is written is marked malfunctioned,
+        /// with the server's event, and mounted again once its log is written again.
+        /// </summary>
+        [Fact]
+        public void AVolumeWhoseStorageIsGoneIsMalfunctionedUntilItIsBack()
+        {
+            Volume volume = AddVolume("volume", VolumeState.Mounted, VolumeUserState.Accepting);
+            IFileSystem store = environment.VolumeMounter.MountDedupFileSystem(volume);
+            Write(store, @"CVD\1\a.txt", "data");
+            Flush(store);
+            IFileSystem root = environment.VolumeMounter.MountRawFileSystem(volume);
+            IRefCountUpdater updater = environment.CreateRefCountUpdater(root, root, volume, new NullGen2Cache());
+            disk.MoveDir("volume", "gone");
+            Write(disk, "volume", "a file, so that the test disk cannot make the folder anew");
+
+            Assert.ThrowsAny<IOException>(() => updater.IncrementRefCount(SignatureOf("data"), new SisHeader.ContextHint(1)));
+            Func<VolumeState> state = () => database.Storage.RunQuery(s => database.CommonStorageOperations.GetVolume(s, volume.Id)).State;
+            Assert.Equal(VolumeState.Malfunctioned, state());
+            Assert.Contains((long)ServerEventMajorCode.VOLUME_MARKED_AS_MALFUNCTIONED,
+                            database.Storage.RunQuery(s => s.CreateCriteria(typeof(Entities.Event)).List<Entities.Event>().Select(e => e.ShortDescription.Id).ToList()));
+            disk.DeleteFile(FileProperties.DiskOnly("volume"));
+            disk.MoveDir("gone", "volume");
+            environment.FileSystemErrorHandler.ResetState(volume);
+            Assert.Equal(VolumeState.Mounted, state());
+        }
+
+        /// <summary>
+        /// The references a volume's ref count updater adds and removes reach the volume's counts in
+        /// the volume table, at the latest when the server stops.
+        /// </summary>
+        [Fact]
+        public void TheReferencesOfAVolumeAreCountedInTheVolumeTable()
+        {
+            Volume volume = AddVolume("volume", VolumeState.Mounted, VolumeUserState.Accepting);
+            IFileSystem store = environment.VolumeMounter.MountDedupFileSystem(volume);
+            Write(store, @"CVD\1\a.txt", "kept");
+            Write(store, @"CVD\1\b.txt", "dropped");
+            Flush(store);
+            IFileSystem root = environment.VolumeMounter.MountRawFileSystem(volume);
+            IRefCountUpdater updater = environment.CreateRefCountUpdater(root, root, volume, new NullGen2Cache());
+            updater.IncrementRefCount(SignatureOf("kept"), new SisHeader.ContextHint(1));
+            updater.IncrementRefCount(SignatureOf("kept"), new SisHeader.ContextHint(1));
+            updater.DecrementRefCount(SignatureOf("dropped"));
+
+            environment.SignalShutdown();
+            Assert.Equal(1, database.Storage.RunQuery(s => database.CommonStorageOperations.GetVolume(s, volume.Id)).StatSisPointers);
+        }
     }
 }
