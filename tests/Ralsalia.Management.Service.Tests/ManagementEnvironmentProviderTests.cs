@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.ServiceModel;
+using System.Threading;
 using Moq;
 using NHibernate;
 using NHibernate.Cfg;
@@ -13,12 +15,14 @@ using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Time;
 using Ralsalia.Common.Events;
+using Ralsalia.Common.FileSystem;
+using Ralsalia.Common.Signatures;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Common.BackRunner.TaskStepFactory;
 using Ralsalia.Management.Common;
 using Ralsalia.Management.Server;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.FileSystem;
 using Ralsalia.Server.Common.Logging;
 using Ralsalia.Server.Common.Management;
 using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
@@ -36,8 +40,8 @@ namespace Ralsalia.Management.Service.Tests
     /// <summary>
     /// The stores and validations as the management server reaches them: through the provider its
     /// loader builds over its common environment, here on a SQLite database holding the tables the
-    /// server maps. The common environment's simple validations and volumes, not part of this
-    /// build, are handed in.
+    /// server maps and volumes in a temporary folder. Only the administrator's Windows identity is
+    /// handed in.
     /// </summary>
     [Collection("ConfigEnvironment")]
     public class ManagementEnvironmentProviderTests : IDisposable
@@ -64,36 +68,19 @@ namespace Ralsalia.Management.Service.Tests
 
         private class TestEnvironment : ManagementServiceCommonEnvironment
         {
-            public TestEnvironment(IDatabaseEnvironment databaseEnvironment)
+            private readonly IAuthenticatorCreator authenticators;
+
+            public TestEnvironment(IDatabaseEnvironment databaseEnvironment, IAuthenticatorCreator authenticators)
                 : base(databaseEnvironment, null, null, 1, null)
             {
+                this.authenticators = authenticators;
             }
 
-            public ISimpleValidations Validations { get; set; }
-
-            public IVolumeMounter Mounter { get; set; }
-
-            public Volume Files { get; set; }
-
-            public IAuthenticatorCreator Authenticators { get; set; }
-
-            public override ISimpleValidations SimpleValidations => Validations;
-
-            public override IAuthenticatorCreator AuthenticatorCreator => Authenticators;
-
-            public override ITaskStepFactory GetTaskStepFactory() => new UniversalTaskStepFactory();
-
-            public override IVolumeMounter VolumeMounter => Mounter;
-
-            public override Volume ServiceFilesVolume => Files;
-
-            public override Volume DefaultVolume => Files;
+            public override IAuthenticatorCreator AuthenticatorCreator => authenticators;
         }
 
         private readonly string file = Path.GetTempFileName();
-        private readonly DiskFileSystem serviceFiles = new DiskFileSystem();
-        private readonly Mock<ISimpleValidations> validations = new Mock<ISimpleValidations>();
-        private readonly Mock<IVolumeMounter> mounter = new Mock<IVolumeMounter>();
+        private readonly DiskFileSystem disk = new DiskFileSystem();
         private readonly TestEnvironment environment;
         private readonly ManagementEnvironmentProvider provider;
 
@@ -113,23 +100,19 @@ namespace Ralsalia.Management.Service.Tests
                 new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
             }
             var storage = new ServerStorage(new BasicEventLogger(EventSource.Management, "test"), factoryProvider, new ServerStorage.DeadlockRetryChecker());
-            var files = new Volume { Name = "files", Path = "files", State = VolumeState.Mounted };
-            storage.RunUpdate(s => s.Save(files));
-            mounter.Setup(m => m.MountDedupFileSystem(It.IsAny<Volume>())).Returns(serviceFiles);
+            storage.RunUpdate(s => s.Save(new Volume { Name = "files", Path = "files", State = VolumeState.Mounted }));
             var administrator = new Mock<IAuthenticator>();
             administrator.Setup(a => a.GetWinIdentityName(null)).Returns("admin");
             var authenticators = new Mock<IAuthenticatorCreator>();
             authenticators.Setup(a => a.CreateAuthenticator()).Returns(administrator.Object);
-            environment = new TestEnvironment(new DatabaseOnlyEnvironment(storage))
-            {
-                Validations = validations.Object, Mounter = mounter.Object, Files = files, Authenticators = authenticators.Object
-            };
+            environment = new TestEnvironment(new DatabaseOnlyEnvironment(storage), authenticators.Object);
+            environment.InitGlobalFileSystems(disk, disk);
             provider = new ManagementEnvironmentProvider(environment, null);
         }
 
         public void Dispose()
         {
-            serviceFiles.Dispose();
+            disk.Dispose();
             File.Delete(file);
         }
 
@@ -163,7 +146,8 @@ namespace Ralsalia.Management.Service.Tests
             DesktopPolicy merged = XmlUtils.XmlDeserializeFromString<DesktopPolicy>(stored.MergedImage);
             Assert.Equal(new[] { @"%windir%\Temp", @"C:\Scratch" }, merged.UnprotectedArea.IncludeList.Select(r => r.path));
             Assert.Equal(new[] { "a=1", "b=3" }, merged.Configuration.Config.Select(c => c.Name + "=" + c.Value));
-            validations.Verify(v => v.PolicyDoesntExist("office", ServerEventMajorCode.ADD_POLICY_FAILED));
+            var taken = Assert.Throws<FaultException<ManagementServerFaultCode>>(() => store.AddPolicy(Policy(new RulesDirectory { path = @"C:\Scratch" }), "office", null));
+            Assert.Equal(ServerEventMajorCode.ADD_POLICY_FAILED, taken.Detail.MajorCode);
         }
 
         [Fact]
@@ -173,10 +157,6 @@ namespace Ralsalia.Management.Service.Tests
             Policy policy = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetPolicyByIdentifier(s, policyId, false));
             var device = new Container { MachineName = "desk-1", PendingState = PendingState.PendingActivation, ServerID = 7, OSVersion = 10 };
             environment.Storage.RunUpdate(s => s.Save(device));
-            validations.Setup(v => v.PolicyExists(policyId, ServerEventMajorCode.ASSIGN_DEVICE)).Returns(policy);
-            validations.Setup(v => v.ValidateDevicesIsNotRejected(It.IsAny<IList<Container>>(), 1, ServerEventMajorCode.ASSIGN_DEVICE)).Returns((IList<Container> c, int n, ServerEventMajorCode m) => c);
-            validations.Setup(v => v.ValidateDevicesIsPending(It.IsAny<IList<Container>>(), 1, ServerEventMajorCode.ASSIGN_DEVICE)).Returns((IList<Container> c, int n, ServerEventMajorCode m) => c);
-            validations.Setup(v => v.ValidateCvdsOfType(It.IsAny<IList<Pvd>>(), false, 1, ServerEventMajorCode.REMOVE_CVD_FAILED)).Returns((IList<Pvd> c, bool r, int n, ServerEventMajorCode m) => c);
             ICvdStore store = provider.CreateCvdStore();
 
             CvdDevicePair pair = store.AssignContainersToNewCvds(new[] { device.ContainerId }, policyId, null, null, 0, false, ActionFlags.None, ServerEventMajorCode.ASSIGN_DEVICE).Single();
@@ -232,20 +212,41 @@ namespace Ralsalia.Management.Service.Tests
         }
 
         [Fact]
-        public void TheManagementServersActorFlushesTheSisLogsOfEachMountedVolumeAndHandsTheCachesToItsMounter()
+        public void TheManagementServersActorWritesThePendingReferenceCountsOfEachMountedVolume()
         {
-            var blocked = new Volume { Name = "blocked", Path = "blocked", State = VolumeState.Unmounted };
-            environment.Storage.RunUpdate(s => s.Save(blocked));
+            environment.Storage.RunUpdate(s => s.Save(new Volume { Name = "blocked", Path = "blocked", State = VolumeState.Unmounted }));
+            var data = new Volume { Name = "data", Path = "data", State = VolumeState.Mounted };
+            environment.Storage.RunUpdate(s => s.Save(data));
+            foreach (string name in new[] { "a.txt", "b.txt" })
+            {
+                using (IFileStream stream = environment.VolumeMounter.MountDedupFileSystem(data).CreateFile(new FileProperties { path = name }))
+                {
+                    stream.Write(new byte[] { 1, 2, 3 }, 0, 3);
+                }
+            }
+            Signature signature;
+            using (var calc = new SignatureCalc())
+            {
+                signature = calc.CalculateSignature(new byte[] { 1, 2, 3 });
+            }
+            Func<int> refCount = () =>
+            {
+                using (IFileStream entry = disk.OpenFileRead(FileProperties.DiskOnly(@"data\" + DedupFileSystem.GetSisPath(signature))))
+                {
+                    return DedupFileSystem.ReadHeader(entry).RefCount;
+                }
+            };
+            int before = refCount();
             ManagementEnvironment.SetProvider(provider);
-            var actor = new ManagementMessageActor(() => { });
-            var data = new Dictionary<int, IEnumerable<Ralsalia.Common.Signatures.Signature>>();
 
-            actor.FlushSisTransactionLogs();
-            actor.UpdatePersistentCaches(data, data);
+            new ManagementMessageActor(() => { }).FlushSisTransactionLogs();
 
-            mounter.Verify(m => m.SyncSis(It.Is<Volume>(v => v.Name == "files")), Times.Once());
-            mounter.Verify(m => m.SyncSis(It.Is<Volume>(v => v.Name == "blocked")), Times.Never());
-            mounter.Verify(m => m.UpdatePersistentCaches(data, data));
+            using (var flushed = new ManualResetEvent(false))
+            {
+                environment.EnqueueRefCountTask(() => flushed.Set());
+                Assert.True(flushed.WaitOne(TimeSpan.FromSeconds(30)));
+            }
+            Assert.Equal(new[] { 1, 2 }, new[] { before, refCount() });
         }
 
         [Fact]
