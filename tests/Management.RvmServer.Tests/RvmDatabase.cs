@@ -1,7 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Management.RvmServer;
-using Moq;
 using NHibernate;
 using NHibernate.Cfg;
 using NHibernate.Dialect;
@@ -9,6 +9,7 @@ using NHibernate.Driver;
 using NHibernate.Engine;
 using NHibernate.Tool.hbm2ddl;
 using Ralsalia.Common.Events;
+using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Web;
 using Ralsalia.Management.Common;
 using Ralsalia.Management.Server;
@@ -20,9 +21,10 @@ using Ralsalia.Server.Common.Management.Server.Server;
 namespace Management.RvmServer.Tests
 {
     /// <summary>
-    /// The RVM logic as the management server (029) joins it: its common environment under
-    /// RealRvmEnvironmentProvider, with the real storage operations and validations over the
-    /// shipped mappings on a SQLite file of its own.
+    /// The RVM logic as the management server's loader (029) joins it: its common environment over
+    /// the database under ManagementEnvironmentProvider and RealRvmEnvironmentProvider, with the
+    /// shipped mappings on a SQLite file of its own and the restriction-count view made as the
+    /// server's database scripts make it.
     /// </summary>
     public class RvmDatabase : IDisposable
     {
@@ -61,7 +63,7 @@ namespace Management.RvmServer.Tests
         }
 
         private readonly string file = Path.GetTempFileName();
-        public readonly CommonStorageOperations Operations = new CommonStorageOperations();
+        public readonly ICommonStorageOperations Operations;
         public readonly IStorage Storage;
 
         public RvmDatabase()
@@ -78,15 +80,14 @@ namespace Management.RvmServer.Tests
             using (ISession session = provider.Factory.OpenSession())
             {
                 new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
+                session.CreateSQLQuery("CREATE VIEW RvmRestrictionWithEntitlementCount AS SELECT r.*, "
+                    + "(SELECT COUNT(*) FROM RvmEntitlement e WHERE e.RestrictionId = r.ID) AS EntitlementCount, "
+                    + "(SELECT COUNT(*) FROM RvmInstance i WHERE i.RestrictionId = r.ID) AS InstanceCount FROM RvmRestriction r").ExecuteUpdate();
             }
             Storage = new ServerStorage(new BasicEventLogger(EventSource.Server, "test"), provider, new ServerStorage.DeadlockRetryChecker());
-            var database = new Mock<IDatabaseEnvironment>();
-            database.Setup(d => d.Storage).Returns(Storage);
-            database.Setup(d => d.CommonStorageOperations).Returns(Operations);
-            database.Setup(d => d.ManagementStorageOperations).Returns(new ManagementStorageOperations(Operations, database.Object));
-            database.Setup(d => d.EventLogger).Returns(new DatabaseEventLogger(Storage, Operations, EventSource.Server, "test"));
-            var environment = new ManagementServiceCommonEnvironment(database.Object, null, null, 1, null);
-            ManagementEnvironment.SetProvider(new Mock<IManagementEnvironment>().Object);
+            var environment = new ManagementServiceCommonEnvironment(new DatabaseOnlyEnvironment(Storage), null, null, 1, null);
+            Operations = environment.CommonStorageOperations;
+            ManagementEnvironment.SetProvider(new ManagementEnvironmentProvider(environment, null));
             RvmEnvironment.SetProvider(new RealRvmEnvironmentProvider(environment));
         }
 
@@ -121,21 +122,16 @@ namespace Management.RvmServer.Tests
         }
 
         /// <summary>
-        /// An instance of joe's entitlement to a source VM, stored as RvmApiLogic.RegisterInstance
-        /// stores it once its checks pass (those end in a Windows domain lookup that Mono lacks),
+        /// An instance of joe's entitlement to a source VM, registered as his client registers it,
         /// then put in the given mode as a client's status report puts it.
         /// </summary>
         public RvmInstance Registered(RvmInstanceState mode)
         {
-            ActiveDirectoryEntity joe = User("joe");
-            RvmSourceVm vm = SourceVm("win10");
-            RvmRestriction restriction = Restriction("standard", 7);
+            IRvmApiLogic logic = RvmEnvironment.RvmApiLogic;
+            RvmEntitlement entitlement = logic.CreateEntitlement(new List<ActiveDirectoryEntity> { User("joe") }, SourceVm("win10").Guid, Restriction("standard", 7).Guid,
+                                                                 null, null, null, new DomainInfo(), "desks", null, null, null, false, true, 0, 0);
             Guid instanceId = Guid.NewGuid();
-            Storage.RunUpdate(s =>
-            {
-                RvmEntitlement entitlement = Operations.AddRvmEntitlement(s, new[] { joe }, vm, restriction, null, null, null, null, "desks", null, null, null, false, true, 0, 0);
-                Operations.RegisterInstance(s, joe, entitlement, instanceId);
-            });
+            logic.RegisterInstance("DOM\\joe", entitlement.Guid, instanceId);
             return Reported(instanceId, mode);
         }
 

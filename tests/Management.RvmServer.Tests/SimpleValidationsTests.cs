@@ -22,7 +22,7 @@ namespace Management.RvmServer.Tests
     public class SimpleValidationsTests : IDisposable
     {
         private readonly RvmDatabase database = new RvmDatabase();
-        private readonly CommonStorageOperations operations;
+        private readonly ICommonStorageOperations operations;
         private readonly IStorage storage;
 
         public SimpleValidationsTests()
