@@ -63,7 +63,7 @@ namespace Management.RvmServer.Tests
         }
 
         [Fact]
-        public void DeletedEntitlementsAndRestrictionsAreGoneByTheirGuids()
+        public void ARestrictionIsDeletedOnlyOnceNoEntitlementHoldsIt()
         {
             ActiveDirectoryEntity joe = database.User("joe");
             RvmSourceVm vm = database.SourceVm("win10");
@@ -71,10 +71,12 @@ namespace Management.RvmServer.Tests
             RvmEntitlement created = logic.CreateEntitlement(new List<ActiveDirectoryEntity> { joe }, vm.Guid, restriction.Guid, null,
                                                              null, null, new DomainInfo(), "desks", null, null, null, false, true, 0, 0);
 
+            var inUse = Assert.Throws<FaultException<ManagementServerFaultCode>>(() => logic.DeleteRestrictions(new List<Guid> { restriction.Guid })).Detail;
             logic.DeleteEntitlements(new List<Guid> { created.Guid });
-            // The logic's in-use check reads a SQL Server view; its delete is the storage operation's.
-            database.Storage.RunUpdate(s => database.Operations.DeleteRestrictions(s, new List<Guid> { restriction.Guid }));
+            logic.DeleteRestrictions(new List<Guid> { restriction.Guid });
 
+            Assert.Equal(ServerEventMajorCode.RvmRemoveRestrictionManagement, inUse.MajorCode);
+            Assert.Equal(ServerEventMinorCode.RVM_RESTRICTION_IN_USE, inUse.MinorCode);
             Assert.Null(database.Storage.RunQuery(s => database.Operations.GetRvmEntitlement(s, created.Guid)));
             Assert.Null(database.Storage.RunQuery(s => database.Operations.GetRvmRestriction(s, restriction.Guid)));
         }

@@ -47,33 +47,6 @@ namespace Management.RvmServer.Tests
         }
 
         [Fact]
-        public void AMissingCvdOrOneOfTheWrongTypeIsRefusedAndAListGoesOnWithoutIt()
-        {
-            ISimpleValidations validate = RvmEnvironment.SimpleValidations;
-            Pvd desk = Stored(new Pvd { Name = "desk" });
-            Pvd gold = Stored(new Pvd { Name = "gold", Reference = true });
-            var requested = new List<PvdId> { desk.PvdId, gold.PvdId };
-            IList<Pvd> cvds = storage.RunQuery(s => operations.GetCvds(s, requested));
-
-            validate.ValidateCvdsExists(requested, cvds, ServerEventMajorCode.ARCHIVE_FAILED);
-            validate.ValidateCvdIsNotReference(cvds.Single(c => c.Name == "desk"), ServerEventMajorCode.ARCHIVE_FAILED);
-
-            var missing = Refusal(() => validate.ValidateCvdsExists(new List<PvdId> { desk.PvdId, new PvdId(99) }, cvds, ServerEventMajorCode.ARCHIVE_FAILED));
-            Assert.Equal(ServerEventMajorCode.ARCHIVE_FAILED, missing.MajorCode);
-            Assert.Equal(ServerEventMinorCode.NO_CVD, missing.MinorCode);
-            Assert.Equal(new[] { "99" }, missing.Parameters);
-            var reference = Refusal(() => validate.ValidateCvdIsNotReference(cvds.Single(c => c.Name == "gold"), ServerEventMajorCode.ARCHIVE_FAILED));
-            Assert.Equal(ServerEventMinorCode.REFERENCE_CVD, reference.MinorCode);
-            Assert.Equal(gold.PvdId.Id, reference.CvdId);
-
-            Assert.Equal(new[] { "desk" }, validate.ValidateCvdsOfType(cvds, false, 2, ServerEventMajorCode.ARCHIVE_FAILED).Select(c => c.Name));
-            Event reported = storage.RunQuery(s => s.CreateCriteria(typeof(Event)).List<Event>()).Single();
-            Assert.Equal(gold.PvdId, reported.CvdId);
-            Assert.Equal(ServerEventMinorCode.REFERENCE_CVD,
-                         Refusal(() => validate.ValidateCvdsOfType(new List<Pvd> { gold }, false, 1, ServerEventMajorCode.ARCHIVE_FAILED)).MinorCode);
-        }
-
-        [Fact]
         public void AnEntitlementIsCreatedOnlyUnderAFreeNameWithAKnownPolicyAndALiveRestriction()
         {
             var logic = (RvmApiLogic)RvmEnvironment.RvmApiLogic;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.Xml.Linq;
+using Moq;
 using NHibernate;
 using NHibernate.Cfg;
 using NHibernate.Dialect;
@@ -19,6 +20,8 @@ using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.Logging;
+using Ralsalia.Server.Common.Management;
+using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
 using Xunit;
@@ -69,6 +72,22 @@ namespace Ralsalia.Management.Service.Tests
             }
         }
 
+        /// <summary>
+        /// The caller's Windows name comes from the WCF security context, which a direct call lacks.
+        /// </summary>
+        private class AdministratorsEnvironment : ManagementServiceCommonEnvironment
+        {
+            private readonly IAuthenticatorCreator authenticators = Mock.Of<IAuthenticatorCreator>(
+                c => c.CreateAuthenticator() == Mock.Of<IAuthenticator>(a => a.GetWinIdentityName(null) == "admin"));
+
+            public AdministratorsEnvironment(IDatabaseEnvironment databaseEnvironment)
+                : base(databaseEnvironment, null, null, 1, null)
+            {
+            }
+
+            public override IAuthenticatorCreator AuthenticatorCreator => authenticators;
+        }
+
         private readonly string file = Path.GetTempFileName();
         private readonly IStorage storage;
         private readonly IAdminApiLogic logic;
@@ -89,7 +108,7 @@ namespace Ralsalia.Management.Service.Tests
                 new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
             }
             storage = new ServerStorage(new BasicEventLogger(EventSource.Server, "test"), provider, new ServerStorage.DeadlockRetryChecker());
-            var environment = new ManagementServiceCommonEnvironment(new DatabaseOnlyEnvironment(storage), null, null, 1, null);
+            var environment = new AdministratorsEnvironment(new DatabaseOnlyEnvironment(storage));
             ManagementEnvironment.SetProvider(new ManagementEnvironmentProvider(environment, null));
             logic = ManagementEnvironment.GetAdminApiLogic();
         }
@@ -249,6 +268,25 @@ namespace Ralsalia.Management.Service.Tests
                 permissions.SetPermission(name, true);
             }
             return permissions;
+        }
+
+        [Fact]
+        public void AnArchiveRefusesAMissingCvdAndLeavesAReferenceCvdOutOfAListWithAnEvent()
+        {
+            Pvd desk = Stored(new Pvd { Name = "desk" });
+            Pvd gold = Stored(new Pvd { Name = "gold", Reference = true });
+
+            var missing = Refusal(() => logic.ArchiveCvd(new List<PvdId> { desk.PvdId, new PvdId(99) }));
+            var reference = Refusal(() => logic.ArchiveCvd(new List<PvdId> { gold.PvdId }));
+            Task archive = logic.ArchiveCvd(new List<PvdId> { desk.PvdId, gold.PvdId });
+
+            Assert.Equal(ServerEventMajorCode.ARCHIVE_FAILED, missing.MajorCode);
+            Assert.Equal(ServerEventMinorCode.NO_CVD, missing.MinorCode);
+            Assert.Equal(new[] { "99" }, missing.Parameters);
+            Assert.Equal(ServerEventMinorCode.REFERENCE_CVD, reference.MinorCode);
+            Assert.Equal(gold.PvdId.Id, reference.CvdId);
+            Assert.Equal(gold.PvdId, All<Event>().Single().CvdId);
+            Assert.Equal(new[] { desk.PvdId }, storage.RunQuery(s => new CommonStorageOperations().GetAssociatedCvds(s, archive.TaskId)).Select(c => c.PvdId));
         }
     }
 }
