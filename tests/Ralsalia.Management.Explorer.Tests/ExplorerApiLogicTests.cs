@@ -39,9 +39,10 @@ namespace Ralsalia.Management.Explorer.Tests
 {
     /// <summary>
     /// The explorer's calls as the published service makes them: ExplorerApiLogic over the
-    /// environment the management server builds (RealExplorerEnvironmentProvider over the server's
-    /// common environment), with the database, the volume mounter and the CVD's file system
-    /// standing in; the CVD's manifest is a binary manifest file.
+    /// environments the management server builds (ManagementEnvironmentProvider and
+    /// RealExplorerEnvironmentProvider over the server's common environment, whose validations are
+    /// the real ones), with the database, the volume mounter and the CVD's file system standing
+    /// in; the CVD's manifest is a binary manifest file and its files are read from the test folder.
     /// </summary>
     public class ExplorerApiLogicTests : IDisposable
     {
@@ -53,9 +54,8 @@ namespace Ralsalia.Management.Explorer.Tests
         private readonly ManifestTree manifest = new ManifestTree();
         private readonly StandaloneConfigEnvironmentProvider config = new StandaloneConfigEnvironmentProvider();
         private readonly Mock<IManagementStorageOperations> operations = new Mock<IManagementStorageOperations>();
-        private readonly Mock<IExplorerTaskObserver> reader = new Mock<IExplorerTaskObserver>();
         private readonly Mock<IServerCommonEnvironment> environment = new Mock<IServerCommonEnvironment> { DefaultValue = DefaultValue.Mock };
-        private readonly Pvd cvd = new Pvd { PvdId = new PvdId(7), Name = "cvd7", Users = new List<CvdUserProfile>() };
+        private readonly Pvd cvd = new Pvd { PvdId = new PvdId(7), Name = "cvd7", MachineVersion = new ImageVersion(2, 0), Users = new List<CvdUserProfile>() };
         private readonly ExplorerApiLogic logic;
 
         public ExplorerApiLogicTests()
@@ -71,8 +71,9 @@ namespace Ralsalia.Management.Explorer.Tests
             operations.Setup(o => o.GetUserCvds(null, UserSid, It.IsAny<int>())).Returns(new List<Pvd> { cvd });
 
             var manifestFile = new Mock<IFileOpener>();
-            manifestFile.Setup(f => f.OpenFileRead(It.Is<FileProperties>(p => p.path == "manifest")))
-                .Returns(() => new ManagedFileStream("manifest", File.OpenRead(Path.Combine(dir, "manifest"))));
+            manifestFile.Setup(f => f.OpenFileRead(It.IsAny<FileProperties>()))
+                .Returns((FileProperties file) => new ManagedFileStream(file.path, new FileStream(Path.Combine(dir, file.path.Substring(file.path.LastIndexOf('\\') + 1)),
+                                                                                                  FileMode.Open, FileAccess.Read, FileShare.Read, 4096, true)));
             var machine = new Mock<IFlatteningFileSystem>();
             machine.Setup(m => m.GetArchiveOpener(null)).Returns(manifestFile.Object);
             machine.Setup(m => m.GetCombinedArchiveOpener(null)).Returns(new CombinedFileOpener(manifestFile.Object, null));
@@ -82,15 +83,9 @@ namespace Ralsalia.Management.Explorer.Tests
 
             environment.Setup(e => e.Storage).Returns(storage.Object);
             environment.Setup(e => e.ManagementStorageOperations).Returns(operations.Object);
-            environment.Setup(e => e.SimpleValidations).Returns(new Mock<ISimpleValidations>().Object);
+            environment.Setup(e => e.SimpleValidations).Returns(new SimpleValidations(environment.Object));
             environment.Setup(e => e.CvdAccessorCreator).Returns(accessors.Object);
-            var management = new Mock<IManagementEnvironment>();
-            management.Setup(m => m.CreateServerEnvironment()).Returns(environment.Object);
-            management.Setup(m => m.GetManagementStorageOperations()).Returns(operations.Object);
-            management.Setup(m => m.CreateManifestCachingUtils()).Returns(new ManifestCachingUtils());
-            management.Setup(m => m.VolumeMounter).Returns(new Mock<IVolumeMounter>().Object);
-            management.Setup(m => m.GetExplorerTaskObserver()).Returns(reader.Object);
-            ManagementEnvironment.SetProvider(management.Object);
+            ManagementEnvironment.SetProvider(new ManagementEnvironmentProvider(environment.Object, null));
             ExplorerEnvironment.SetProvider(new RealExplorerEnvironmentProvider(environment.Object));
             logic = new ExplorerApiLogic();
         }
@@ -200,9 +195,6 @@ namespace Ralsalia.Management.Explorer.Tests
             Folder("C").AddFileEntry("a.txt").DataSignature = new Signature(1, 1);
             Folder("C\\d").AddFileEntry("b.bin").DataSignature = new Signature(2, 2);
             Upload();
-            reader.Setup(r => r.OpenFileRead(cvd.PvdId, It.IsAny<ICombinedFileOpener>(), It.IsAny<string>(), It.IsAny<Signature>()))
-                .Returns((PvdId id, ICombinedFileOpener opener, string path, Signature data) =>
-                    new ManagedFileStream(path, new FileStream(Path.Combine(dir, path.Substring(path.LastIndexOf('\\') + 1)), FileMode.Open, FileAccess.Read, FileShare.Read, 4096, true)));
             {
                 var zip = new MemoryStream();
                 using (Stream download = logic.DownloadFiles(Admin, cvd.PvdId, null, new[] { "C\\a.txt", "C\\d" }))
