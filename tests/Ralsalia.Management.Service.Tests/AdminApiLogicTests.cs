@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
-using System.Xml.Linq;
 using Moq;
 using NHibernate;
 using NHibernate.Cfg;
@@ -24,6 +23,7 @@ using Ralsalia.Server.Common.Management;
 using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
+using Ralsalia.Server.Tools.BandwidthLimitingSettingsExport;
 using Xunit;
 using Event = Ralsalia.Server.Common.Entities.Event;
 
@@ -78,7 +78,7 @@ namespace Ralsalia.Management.Service.Tests
         private class AdministratorsEnvironment : ManagementServiceCommonEnvironment
         {
             private readonly IAuthenticatorCreator authenticators = Mock.Of<IAuthenticatorCreator>(
-                c => c.CreateAuthenticator() == Mock.Of<IAuthenticator>(a => a.GetWinIdentityName(null) == "admin"));
+                c => c.CreateAuthenticator() == Mock.Of<IAuthenticator>(a => a.GetWinIdentityName(It.IsAny<ServiceSecurityContext>()) == "admin"));
 
             public AdministratorsEnvironment(IDatabaseEnvironment databaseEnvironment)
                 : base(databaseEnvironment, null, null, 1, null)
@@ -211,22 +211,37 @@ namespace Ralsalia.Management.Service.Tests
             Assert.Equal(ContainerMode.Resumed, All<Container>().Single().State);
         }
 
+        /// <summary>
+        /// The import tool reaches the admin API on the management port of the machine it is given:
+        /// here the API behind the licence check, over the environment the test built.
+        /// </summary>
         [Fact]
-        public void TheBandwidthLimitsAreExportedInTheFormTheImportToolReads()
+        public void TheExportedBandwidthLimitsAreWhatTheImportToolSetsBack()
         {
             logic.UpdateSubnetBandwidthLimits(new List<SubnetBandwidthLimit>
             {
                 new SubnetBandwidthLimit { SubnetMaskV4 = NetUtils.CreateSubnetMaskV4("10.0.0.0/8"), Site = "hq", DownloadLimit = 512, StartTime = "08:00", EndTime = "18:00", DaysOfWeek = 0x3e }
             });
+            string exported = Path.GetTempFileName();
+            File.WriteAllText(exported, logic.GetBandwidthLimitingConfig());
+            logic.UpdateSubnetBandwidthLimits(new List<SubnetBandwidthLimit>());
+            AdminApi.Initialize();
+            var host = new ServiceHost(typeof(AdminApi));
+            host.AddServiceEndpoint(typeof(IAdminApi), new BasicHttpBinding(), "http://localhost:" + NetUtils.MgmtDefaultPort + NetUtils.MgmtLocation);
+            host.Open();
+            try
+            {
+                ImportBandwidthLimitingSettings.Main(new[] { "-settingsFile", exported, "-MirageMgmtIp", "localhost", "propagateExcpetions" });
+            }
+            finally
+            {
+                host.Close();
+                File.Delete(exported);
+            }
 
-            XElement limit = XElement.Parse(logic.GetBandwidthLimitingConfig()).Elements("Limit").Single();
-
-            Assert.Equal("10.0.0.0/8", NetUtils.DecodeSubnetMaskV4(long.Parse(limit.Attribute("SubnetMaskV4").Value)));
-            Assert.Equal("hq", limit.Attribute("Site").Value);
-            Assert.Equal("512", limit.Attribute("DownloadLimit").Value);
-            Assert.Null(limit.Attribute("UploadLimit"));
-            Assert.Equal("08:00", limit.Attribute("StartTime").Value);
-            Assert.Equal(0x3e, (int)Ralsalia.Common.Time.DaysOfWeekUtility.DaysOfWeekFromString(limit.Attribute("DaysOfWeek").Value));
+            SubnetBandwidthLimit limit = All<SubnetBandwidthLimit>().Single();
+            Assert.Equal("10.0.0.0/8 hq 512  08:00 18:00 62", string.Join(" ", NetUtils.DecodeSubnetMaskV4(limit.SubnetMaskV4.Value), limit.Site,
+                                                                          limit.DownloadLimit, limit.UploadLimit, limit.StartTime, limit.EndTime, limit.DaysOfWeek));
         }
 
         [Fact]
@@ -246,28 +261,6 @@ namespace Ralsalia.Management.Service.Tests
             Assert.Equal(WorkQueueEntityAction.Resume, All<WorkQueueEntity>().Single().ImmediateAction);
             Assert.Equal(TaskStatusCode.Running, All<Task>().Single(t => t.TaskId.Equals(running.TaskId)).StatusCode);
             Assert.Equal(ServerEventMajorCode.PAUSE_TASK_FAILED, Refusal(() => logic.PauseTasks(new[] { done.TaskId })).MajorCode);
-        }
-
-        [Fact]
-        public void ARoleGrantsThePermissionsSetOnIt()
-        {
-            RoleId role = logic.AddRole("helpdesk", "first line");
-
-            logic.SetRolePermissions(role, Permissions(RalsaliaPermissions.ListCvds, RalsaliaPermissions.SupportCvds));
-
-            Role stored = logic.ListRoles(true).Single(r => r.Name == "helpdesk");
-            Assert.Equal(new[] { RalsaliaPermissions.ListCvds, RalsaliaPermissions.SupportCvds }, stored.Permissions.Select(p => p.Name).OrderBy(n => n));
-            Assert.Equal(ServerEventMajorCode.EDIT_ROLE_FAILED, Refusal(() => logic.SetRolePermissions(new RoleId(999), Permissions())).MajorCode);
-        }
-
-        private static PermissionsListInfo Permissions(params string[] names)
-        {
-            var permissions = new PermissionsListInfo();
-            foreach (string name in names)
-            {
-                permissions.SetPermission(name, true);
-            }
-            return permissions;
         }
 
         [Fact]

@@ -700,9 +700,15 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                                                          rate(Enums.LinkDirection.Incoming), rate(Enums.LinkDirection.Outgoing));
         }
 
+        /// <summary>
+        /// The subnet and the days come as text and are stored encoded, as the limits are read back.
+        /// </summary>
         public static SubnetBandwidthLimit ToSubnetBandwitdhLimit(this SubnetBandwidthLimitInfo limit)
         {
-            return Copy<SubnetBandwidthLimit>(limit);
+            var converted = Copy<SubnetBandwidthLimit>(limit);
+            converted.SubnetMaskV4 = NetUtils.CreateSubnetMaskV4(limit.SubnetMaskV4);
+            converted.DaysOfWeek = limit.DaysOfWeek == null ? (byte)0 : (byte)DaysOfWeekUtility.DaysOfWeekFromString(limit.DaysOfWeek);
+            return converted;
         }
 
         #endregion
