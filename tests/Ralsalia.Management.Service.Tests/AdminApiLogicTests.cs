@@ -4,12 +4,6 @@ using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using Moq;
-using NHibernate;
-using NHibernate.Cfg;
-using NHibernate.Dialect;
-using NHibernate.Driver;
-using NHibernate.Engine;
-using NHibernate.Tool.hbm2ddl;
 using Ralsalia.Common;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
@@ -23,6 +17,7 @@ using Ralsalia.Server.Common.Management;
 using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
+using Ralsalia.Server.Common.Tests;
 using Ralsalia.Server.Tools.BandwidthLimitingSettingsExport;
 using Xunit;
 using Event = Ralsalia.Server.Common.Entities.Event;
@@ -39,40 +34,6 @@ namespace Ralsalia.Management.Service.Tests
     public class AdminApiLogicTests : IDisposable
     {
         /// <summary>
-        /// Mono's own SQLite provider, loaded by name as NHibernate loads its drivers; it runs the
-        /// several queries of one multi-criteria in one command.
-        /// </summary>
-        public class SqliteDriver : ReflectionBasedDriver
-        {
-            public SqliteDriver()
-                : base("Mono.Data.Sqlite", "Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756",
-                    "Mono.Data.Sqlite.SqliteConnection", "Mono.Data.Sqlite.SqliteCommand")
-            {
-            }
-
-            public override bool UseNamedPrefixInSql => true;
-            public override bool UseNamedPrefixInParameter => true;
-            public override string NamedPrefix => "@";
-            public override bool SupportsMultipleOpenReaders => false;
-            public override bool SupportsMultipleQueries => true;
-
-            public override IResultSetsCommand GetResultSetsCommand(ISessionImplementor session)
-            {
-                return new BasicResultSetsCommand(session);
-            }
-        }
-
-        private class FactoryProvider : ISessionFactoryProvider
-        {
-            public ISessionFactory Factory;
-
-            public ISessionFactory GetSessionFactory()
-            {
-                return Factory;
-            }
-        }
-
-        /// <summary>
         /// The caller's Windows name comes from the WCF security context, which a direct call lacks.
         /// </summary>
         private class AdministratorsEnvironment : ManagementServiceCommonEnvironment
@@ -88,34 +49,21 @@ namespace Ralsalia.Management.Service.Tests
             public override IAuthenticatorCreator AuthenticatorCreator => authenticators;
         }
 
-        private readonly string file = Path.GetTempFileName();
+        private readonly SqliteDatabase database = new SqliteDatabase();
         private readonly IStorage storage;
         private readonly IAdminApiLogic logic;
 
         public AdminApiLogicTests()
         {
-            var configuration = new Configuration();
-            configuration.DataBaseIntegration(db =>
-            {
-                db.Dialect<SQLiteDialect>();
-                db.Driver<SqliteDriver>();
-                db.ConnectionString = "Data Source=" + file;
-            });
-            configuration.AddAssembly(typeof(ServerStorage).Assembly);
-            var provider = new FactoryProvider { Factory = configuration.BuildSessionFactory() };
-            using (ISession session = provider.Factory.OpenSession())
-            {
-                new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
-            }
-            storage = new ServerStorage(new BasicEventLogger(EventSource.Server, "test"), provider, new ServerStorage.DeadlockRetryChecker());
-            var environment = new AdministratorsEnvironment(new DatabaseOnlyEnvironment(storage));
+            storage = database.Storage;
+            var environment = new AdministratorsEnvironment(database.Environment);
             ManagementEnvironment.SetProvider(new ManagementEnvironmentProvider(environment, null));
             logic = ManagementEnvironment.GetAdminApiLogic();
         }
 
         public void Dispose()
         {
-            File.Delete(file);
+            database.Dispose();
         }
 
         private T Stored<T>(T entity)

@@ -5,12 +5,6 @@ using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 using Moq;
-using NHibernate;
-using NHibernate.Cfg;
-using NHibernate.Dialect;
-using NHibernate.Driver;
-using NHibernate.Engine;
-using NHibernate.Tool.hbm2ddl;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Time;
@@ -46,26 +40,6 @@ namespace Ralsalia.Management.Service.Tests
     [Collection("ConfigEnvironment")]
     public class ManagementEnvironmentProviderTests : IDisposable
     {
-        public class MultiQuerySqliteDriver : MonoSqliteDriver
-        {
-            public override bool SupportsMultipleQueries => true;
-
-            public override IResultSetsCommand GetResultSetsCommand(ISessionImplementor session)
-            {
-                return new BasicResultSetsCommand(session);
-            }
-        }
-
-        private class SqliteFactoryProvider : ISessionFactoryProvider
-        {
-            public ISessionFactory Factory;
-
-            public ISessionFactory GetSessionFactory()
-            {
-                return Factory;
-            }
-        }
-
         private class TestEnvironment : ManagementServiceCommonEnvironment
         {
             private readonly IAuthenticatorCreator authenticators;
@@ -79,33 +53,19 @@ namespace Ralsalia.Management.Service.Tests
             public override IAuthenticatorCreator AuthenticatorCreator => authenticators;
         }
 
-        private readonly string file = Path.GetTempFileName();
+        private readonly SqliteDatabase database = new SqliteDatabase(EventSource.Management);
         private readonly DiskFileSystem disk = new DiskFileSystem();
         private readonly TestEnvironment environment;
         private readonly ManagementEnvironmentProvider provider;
 
         public ManagementEnvironmentProviderTests()
         {
-            var configuration = new Configuration();
-            configuration.DataBaseIntegration(db =>
-            {
-                db.Dialect<SQLiteDialect>();
-                db.Driver<MultiQuerySqliteDriver>();
-                db.ConnectionString = "Data Source=" + file;
-            });
-            configuration.AddAssembly(typeof(ServerStorage).Assembly);
-            var factoryProvider = new SqliteFactoryProvider { Factory = configuration.BuildSessionFactory() };
-            using (ISession session = factoryProvider.Factory.OpenSession())
-            {
-                new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
-            }
-            var storage = new ServerStorage(new BasicEventLogger(EventSource.Management, "test"), factoryProvider, new ServerStorage.DeadlockRetryChecker());
-            storage.RunUpdate(s => s.Save(new Volume { Name = "files", Path = "files", State = VolumeState.Mounted }));
+            database.Storage.RunUpdate(s => s.Save(new Volume { Name = "files", Path = "files", State = VolumeState.Mounted }));
             var administrator = new Mock<IAuthenticator>();
             administrator.Setup(a => a.GetWinIdentityName(null)).Returns("admin");
             var authenticators = new Mock<IAuthenticatorCreator>();
             authenticators.Setup(a => a.CreateAuthenticator()).Returns(administrator.Object);
-            environment = new TestEnvironment(new DatabaseOnlyEnvironment(storage), authenticators.Object);
+            environment = new TestEnvironment(database.Environment, authenticators.Object);
             environment.InitGlobalFileSystems(disk, disk);
             provider = new ManagementEnvironmentProvider(environment, null);
         }
@@ -113,7 +73,7 @@ namespace Ralsalia.Management.Service.Tests
         public void Dispose()
         {
             disk.Dispose();
-            File.Delete(file);
+            database.Dispose();
         }
 
         private static DesktopPolicy Policy(RulesDirectory rule, params ConfigurationType[] config)
