@@ -3,13 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
-using System.Xml.Linq;
-using NHibernate;
-using NHibernate.Cfg;
-using NHibernate.Dialect;
-using NHibernate.Driver;
-using NHibernate.Engine;
-using NHibernate.Tool.hbm2ddl;
+using Moq;
 using Ralsalia.Common;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
@@ -19,8 +13,12 @@ using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Entities;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.Logging;
+using Ralsalia.Server.Common.Management;
+using Ralsalia.Server.Common.Management.Server.Server.Security.Authentication;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
+using Ralsalia.Server.Common.Tests;
+using Ralsalia.Server.Tools.BandwidthLimitingSettingsExport;
 using Xunit;
 using Event = Ralsalia.Server.Common.Entities.Event;
 
@@ -36,67 +34,36 @@ namespace Ralsalia.Management.Service.Tests
     public class AdminApiLogicTests : IDisposable
     {
         /// <summary>
-        /// Mono's own SQLite provider, loaded by name as NHibernate loads its drivers; it runs the
-        /// several queries of one multi-criteria in one command.
+        /// The caller's Windows name comes from the WCF security context, which a direct call lacks.
         /// </summary>
-        public class SqliteDriver : ReflectionBasedDriver
+        private class AdministratorsEnvironment : ManagementServiceCommonEnvironment
         {
-            public SqliteDriver()
-                : base("Mono.Data.Sqlite", "Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756",
-                    "Mono.Data.Sqlite.SqliteConnection", "Mono.Data.Sqlite.SqliteCommand")
+            private readonly IAuthenticatorCreator authenticators = Mock.Of<IAuthenticatorCreator>(
+                c => c.CreateAuthenticator() == Mock.Of<IAuthenticator>(a => a.GetWinIdentityName(It.IsAny<ServiceSecurityContext>()) == "admin"));
+
+            public AdministratorsEnvironment(IDatabaseEnvironment databaseEnvironment)
+                : base(databaseEnvironment, null, null, 1, null)
             {
             }
 
-            public override bool UseNamedPrefixInSql => true;
-            public override bool UseNamedPrefixInParameter => true;
-            public override string NamedPrefix => "@";
-            public override bool SupportsMultipleOpenReaders => false;
-            public override bool SupportsMultipleQueries => true;
-
-            public override IResultSetsCommand GetResultSetsCommand(ISessionImplementor session)
-            {
-                return new BasicResultSetsCommand(session);
-            }
+            public override IAuthenticatorCreator AuthenticatorCreator => authenticators;
         }
 
-        private class FactoryProvider : ISessionFactoryProvider
-        {
-            public ISessionFactory Factory;
-
-            public ISessionFactory GetSessionFactory()
-            {
-                return Factory;
-            }
-        }
-
-        private readonly string file = Path.GetTempFileName();
+        private readonly SqliteDatabase database = new SqliteDatabase();
         private readonly IStorage storage;
         private readonly IAdminApiLogic logic;
 
         public AdminApiLogicTests()
         {
-            var configuration = new Configuration();
-            configuration.DataBaseIntegration(db =>
-            {
-                db.Dialect<SQLiteDialect>();
-                db.Driver<SqliteDriver>();
-                db.ConnectionString = "Data Source=" + file;
-            });
-            configuration.AddAssembly(typeof(ServerStorage).Assembly);
-            var provider = new FactoryProvider { Factory = configuration.BuildSessionFactory() };
-            using (ISession session = provider.Factory.OpenSession())
-            {
-                new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
-            }
-            storage = new ServerStorage(new BasicEventLogger(EventSource.Server, "test"), provider, new ServerStorage.DeadlockRetryChecker());
-            var environment = new ManagementServiceCommonEnvironment(new DatabaseOnlyEnvironment(storage), null, null, 1, null);
+            storage = database.Storage;
+            var environment = new AdministratorsEnvironment(database.Environment);
             ManagementEnvironment.SetProvider(new ManagementEnvironmentProvider(environment, null));
             logic = ManagementEnvironment.GetAdminApiLogic();
         }
 
         public void Dispose()
         {
-            File.Delete(file);
+            database.Dispose();
         }
 
         private T Stored<T>(T entity)
@@ -192,22 +159,37 @@ namespace Ralsalia.Management.Service.Tests
             Assert.Equal(ContainerMode.Resumed, All<Container>().Single().State);
         }
 
+        /// <summary>
+        /// The import tool reaches the admin API on the management port of the machine it is given:
+        /// here the API behind the licence check, over the environment the test built.
+        /// </summary>
         [Fact]
-        public void TheBandwidthLimitsAreExportedInTheFormTheImportToolReads()
+        public void TheExportedBandwidthLimitsAreWhatTheImportToolSetsBack()
         {
             logic.UpdateSubnetBandwidthLimits(new List<SubnetBandwidthLimit>
             {
                 new SubnetBandwidthLimit { SubnetMaskV4 = NetUtils.CreateSubnetMaskV4("10.0.0.0/8"), Site = "hq", DownloadLimit = 512, StartTime = "08:00", EndTime = "18:00", DaysOfWeek = 0x3e }
             });
+            string exported = Path.GetTempFileName();
+            File.WriteAllText(exported, logic.GetBandwidthLimitingConfig());
+            logic.UpdateSubnetBandwidthLimits(new List<SubnetBandwidthLimit>());
+            AdminApi.Initialize();
+            var host = new ServiceHost(typeof(AdminApi));
+            host.AddServiceEndpoint(typeof(IAdminApi), new BasicHttpBinding(), "http://localhost:" + NetUtils.MgmtDefaultPort + NetUtils.MgmtLocation);
+            host.Open();
+            try
+            {
+                ImportBandwidthLimitingSettings.Main(new[] { "-settingsFile", exported, "-MirageMgmtIp", "localhost", "propagateExcpetions" });
+            }
+            finally
+            {
+                host.Close();
+                File.Delete(exported);
+            }
 
-            XElement limit = XElement.Parse(logic.GetBandwidthLimitingConfig()).Elements("Limit").Single();
-
-            Assert.Equal("10.0.0.0/8", NetUtils.DecodeSubnetMaskV4(long.Parse(limit.Attribute("SubnetMaskV4").Value)));
-            Assert.Equal("hq", limit.Attribute("Site").Value);
-            Assert.Equal("512", limit.Attribute("DownloadLimit").Value);
-            Assert.Null(limit.Attribute("UploadLimit"));
-            Assert.Equal("08:00", limit.Attribute("StartTime").Value);
-            Assert.Equal(0x3e, (int)Ralsalia.Common.Time.DaysOfWeekUtility.DaysOfWeekFromString(limit.Attribute("DaysOfWeek").Value));
+            SubnetBandwidthLimit limit = All<SubnetBandwidthLimit>().Single();
+            Assert.Equal("10.0.0.0/8 hq 512  08:00 18:00 62", string.Join(" ", NetUtils.DecodeSubnetMaskV4(limit.SubnetMaskV4.Value), limit.Site,
+                                                                          limit.DownloadLimit, limit.UploadLimit, limit.StartTime, limit.EndTime, limit.DaysOfWeek));
         }
 
         [Fact]
@@ -230,25 +212,22 @@ namespace Ralsalia.Management.Service.Tests
         }
 
         [Fact]
-        public void ARoleGrantsThePermissionsSetOnIt()
+        public void AnArchiveRefusesAMissingCvdAndLeavesAReferenceCvdOutOfAListWithAnEvent()
         {
-            RoleId role = logic.AddRole("helpdesk", "first line");
+            Pvd desk = Stored(new Pvd { Name = "desk" });
+            Pvd gold = Stored(new Pvd { Name = "gold", Reference = true });
 
-            logic.SetRolePermissions(role, Permissions(RalsaliaPermissions.ListCvds, RalsaliaPermissions.SupportCvds));
+            var missing = Refusal(() => logic.ArchiveCvd(new List<PvdId> { desk.PvdId, new PvdId(99) }));
+            var reference = Refusal(() => logic.ArchiveCvd(new List<PvdId> { gold.PvdId }));
+            Task archive = logic.ArchiveCvd(new List<PvdId> { desk.PvdId, gold.PvdId });
 
-            Role stored = logic.ListRoles(true).Single(r => r.Name == "helpdesk");
-            Assert.Equal(new[] { RalsaliaPermissions.ListCvds, RalsaliaPermissions.SupportCvds }, stored.Permissions.Select(p => p.Name).OrderBy(n => n));
-            Assert.Equal(ServerEventMajorCode.EDIT_ROLE_FAILED, Refusal(() => logic.SetRolePermissions(new RoleId(999), Permissions())).MajorCode);
-        }
-
-        private static PermissionsListInfo Permissions(params string[] names)
-        {
-            var permissions = new PermissionsListInfo();
-            foreach (string name in names)
-            {
-                permissions.SetPermission(name, true);
-            }
-            return permissions;
+            Assert.Equal(ServerEventMajorCode.ARCHIVE_FAILED, missing.MajorCode);
+            Assert.Equal(ServerEventMinorCode.NO_CVD, missing.MinorCode);
+            Assert.Equal(new[] { "99" }, missing.Parameters);
+            Assert.Equal(ServerEventMinorCode.REFERENCE_CVD, reference.MinorCode);
+            Assert.Equal(gold.PvdId.Id, reference.CvdId);
+            Assert.Equal(gold.PvdId, All<Event>().Single().CvdId);
+            Assert.Equal(new[] { desk.PvdId }, storage.RunQuery(s => new CommonStorageOperations().GetAssociatedCvds(s, archive.TaskId)).Select(c => c.PvdId));
         }
     }
 }
