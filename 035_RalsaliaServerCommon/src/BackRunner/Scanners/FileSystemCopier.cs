@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Ralsalia.Common;
+using Ralsalia.Common.Dedup;
 using Ralsalia.Common.FileSystem;
 
 namespace Ralsalia.Server.Common.BackRunner.Scanners
@@ -7,7 +8,8 @@ namespace Ralsalia.Server.Common.BackRunner.Scanners
     /// <summary>
     /// Copies a folder of one file system into a folder of another as a scan goes over the source
     /// folder: a folder is made in the target when the scan enters it, and each file is copied with
-    /// its metadata.
+    /// its metadata; a file of a store that is no link to its data (a manifest, a report) is copied
+    /// as it is.
     /// </summary>
     public class FileSystemCopier : IScanEventHandler, IScanLister, ICopyScanner
     {
@@ -52,6 +54,12 @@ namespace Ralsalia.Server.Common.BackRunner.Scanners
         {
             var from = new FileProperties { path = Combine(sourceRoot, path), type = FileType.PlainData };
             var to = new FileProperties { path = Combine(targetRoot, path), type = FileType.PlainData };
+            var index = source as IDedupIndex;
+            if (index != null && index.GetDedupIndexFileInfo(from) == null)
+            {
+                from = FileProperties.DiskOnly(from.path);
+                to = FileProperties.DiskOnly(to.path);
+            }
             using (IFileStream input = source.OpenFileRead(from))
             using (IFileStream output = target.CreateFile(to))
             {
