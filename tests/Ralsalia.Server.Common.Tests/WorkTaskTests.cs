@@ -6,6 +6,7 @@ using System.Reflection;
 using Ralsalia.Agent.Tests;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
+using Ralsalia.Common.Dedup;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
@@ -34,6 +35,30 @@ namespace Ralsalia.Server.Common.Tests
     public class WorkTaskTests : IDisposable
     {
         /// <summary>
+        /// The server's volume mounter, but for virtual disks, which it attaches through
+        /// virtdisk.dll: their volumes are the file systems the test gives by path.
+        /// </summary>
+        public class VirtualDiskMounter : Volumes.VolumeMounter, IVolumeMounter
+        {
+            public readonly Dictionary<string, IFileSystem> VirtualDisks = new Dictionary<string, IFileSystem>();
+
+            public VirtualDiskMounter(IServerCommonEnvironment environment)
+                : base(environment)
+            {
+            }
+
+            IFileSystem IVolumeMounter.MountVirtualDisk(string path)
+            {
+                return VirtualDisks[path];
+            }
+
+            void IVolumeMounter.UnmountVirtualDisk(string path)
+            {
+                VirtualDisks.Remove(path);
+            }
+        }
+
+        /// <summary>
         /// The server's common environment as the management server runs it (as server 1), with
         /// the report templates in a folder of the test's disk in place of the program's folder.
         /// </summary>
@@ -45,6 +70,14 @@ namespace Ralsalia.Server.Common.Tests
                 : base(database, null, 1)
             {
                 this.templates = templates;
+                VirtualDiskMounter = new VirtualDiskMounter(this);
+            }
+
+            public VirtualDiskMounter VirtualDiskMounter { get; private set; }
+
+            public override IVolumeMounter VolumeMounter
+            {
+                get { return VirtualDiskMounter; }
             }
 
             /// <summary>
@@ -464,7 +497,7 @@ namespace Ralsalia.Server.Common.Tests
             Directory.CreateDirectory(disk.Full(@"mounted\Program Files\App"));
             File.WriteAllText(disk.Full(@"mounted\Program Files\App\app.exe"), "program");
             File.WriteAllText(disk.Full(@"mounted\readme.txt"), "read me");
-            environment.VolumeMounterMock.Setup(m => m.MountVirtualDisk(@"disks\app.vhd")).Returns(new VolumeFileSystem(disk, "mounted"));
+            environment.VirtualDiskMounter.VirtualDisks[@"disks\app.vhd"] = new MountedFileSystem(disk, "mounted");
 
             Task task = CreateTask(TaskName.VirtulDiskAppCapture);
 
@@ -474,9 +507,9 @@ namespace Ralsalia.Server.Common.Tests
             BaseImage layer = environment.Storage.RunQuery(s => s.CreateCriteria<BaseImage>().UniqueResult<BaseImage>());
             IManifest manifest = ManifestUtils.ReadManifest(new MountedFileSystem(environment.Volume(volume), layer.Path), "manifest");
             Assert.Equal(DataSignature("program"), ((FileEntry)manifest.GetNode(@"C\Program Files\App\app.exe")).DataSignature);
-            Assert.Equal("read me", File.ReadAllText(disk.Full(@"volume1\" + layer.Path + @"\C:\readme.txt")));
+            Assert.Equal("read me", Read(environment.Volume(volume), layer.Path + @"\C:\readme.txt"));
             Assert.Equal(new object[] { 2L, 14L, false }, new object[] { layer.FileCount, layer.ByteCount, layer.Invisible });
-            environment.VolumeMounterMock.Verify(m => m.UnmountVirtualDisk(@"disks\app.vhd"));
+            Assert.Empty(environment.VirtualDiskMounter.VirtualDisks);
             Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
         }
 
@@ -490,7 +523,6 @@ namespace Ralsalia.Server.Common.Tests
                 WriteImage(new MountedFileSystem(environment.Volume(volume), layer.GetImageIdentifier().ConstructBiVersionPath()),
                     new Dictionary<string, string> { { "x.txt", layer.Name } }, new Dictionary<string, string> { { "x.txt", layer.Name } }, true);
             }
-            environment.BiLocatorMock.Setup(l => l.GetBiLocation(It.IsAny<ImageIdentifier>())).Returns(volume);
             Task task = CreateTask(TaskName.PrepareBi);
 
             provider.CreateTaskCreator().CloneBi(layers.Select(l => l.GetImageIdentifier()).ToList(), task, target);
@@ -499,7 +531,7 @@ namespace Ralsalia.Server.Common.Tests
             foreach (BaseImage layer in layers)
             {
                 Assert.Contains(target.Id, environment.Storage.RunQuery(s => s.Get<BaseImage>(layer.ID).Volumes.Select(v => v.Id).ToList()));
-                Assert.Equal(layer.Name, File.ReadAllText(disk.Full(@"volume2\BI\" + layer.BIID + @"\1.0\C:\x.txt")));
+                Assert.Equal(layer.Name, Read(environment.Volume(target), @"BI\" + layer.BIID + @"\1.0\C:\x.txt"));
             }
             Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
         }
