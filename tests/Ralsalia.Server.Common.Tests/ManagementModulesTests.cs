@@ -7,18 +7,17 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using Moq;
-using NHibernate;
 using Ralsalia.Agent.Tests;
 using Ralsalia.Common;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
-using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Management.Server.Server.Modules;
 using Ralsalia.Server.Common.Management.Server.Server.Modules.OfficeConflict;
 using Ralsalia.Server.Common.Management.Server.Server.Validations;
 using Ralsalia.Server.Common.Management.Server.Server.Validations.Validators;
 using Ralsalia.Server.Common.Management.Server.Services;
+using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.MongoServices;
 using Ralsalia.Server.Common.Volumes;
 using Xunit;
@@ -26,11 +25,30 @@ using Xunit;
 namespace Ralsalia.Server.Common.Tests
 {
     /// <summary>
-    /// The rules of the management server's validations and services around the calls they make
-    /// to hosts this machine lacks (SMTP, domain controllers, reporting server, MongoDB).
+    /// The rules of the management server's validations and services, as its provider builds them
+    /// over the server's environment, around the calls they make to hosts this machine lacks (SMTP,
+    /// domain controllers, reporting server, MongoDB).
     /// </summary>
-    public class ManagementModulesTests
+    public class ManagementModulesTests : IDisposable
     {
+        private readonly SqliteDatabase sqlite = new SqliteDatabase();
+        private readonly DiskFileSystem disk = new DiskFileSystem();
+        private readonly WorkTaskTests.TestEnvironment environment;
+        private readonly ManagementEnvironmentProvider provider;
+
+        public ManagementModulesTests()
+        {
+            environment = new WorkTaskTests.TestEnvironment(sqlite.Environment, null);
+            environment.InitGlobalFileSystems(disk, disk);
+            provider = new ManagementEnvironmentProvider(environment, null);
+        }
+
+        public void Dispose()
+        {
+            disk.Dispose();
+            sqlite.Dispose();
+        }
+
         private static MachineInventory Inventory(params AddRemoveProgram[] programs)
         {
             return new MachineInventory { AddRemovePrograms = programs };
@@ -51,7 +69,7 @@ namespace Ralsalia.Server.Common.Tests
         [Fact]
         public void OfficeOfAnotherBitnessOrStreamedOfficeInTheNewLayersBlocksTheAssignment()
         {
-            IList<ISpecificValidator> validators = new ValidationSmith().ForgeSpecificValidators(new[] { ValidatorType.BlockOnOfficeBitnessConflict, ValidatorType.BlockOnUnsupportedOfficeDelivery });
+            IList<ISpecificValidator> validators = provider.GetValidationSmith().ForgeSpecificValidators(new[] { ValidatorType.BlockOnOfficeBitnessConflict, ValidatorType.BlockOnUnsupportedOfficeDelivery });
             var bitness = (OfficeBitnessConflictValidator)validators[0];
             var delivery = (OfficeDeliveryUnsupportedValidator)validators[1];
             var streamed = new AddRemoveProgram { DisplayName = "Office 365", ParentKeyName = "O365ProPlusRetail - en-us", Publisher = "Microsoft Corporation" };
@@ -69,7 +87,7 @@ namespace Ralsalia.Server.Common.Tests
         [Fact]
         public void EmailSettingsAreCheckedBeforeTheTestMailAndAnSmtpServerThatDoesNotAnswerIsReported()
         {
-            var validation = new EmailSettingValidation(new EmailManager(null, null, new EmailSender()));
+            IEmailSettingValidation validation = provider.GetEmailSettingValidation();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -85,12 +103,14 @@ namespace Ralsalia.Server.Common.Tests
         [Fact]
         public void TheJoinAccountNeedsAPasswordAndADomainThatAcceptsItAndAnOuMustLieInItsDomain()
         {
-            var scrambler = new Mock<IScrambler>();
-            scrambler.Setup(s => s.Descramble(It.IsAny<string>())).Returns((string s) => s);
+            // The environment's scrambler has the all-zero key, which DES refuses as weak: one of another key stands in.
+            var scrambler = new Scrambler(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+            Func<string, string> scrambled = scrambler.Scramble;
             var directory = new Mock<IDirectoryEntryFacade>();
             directory.Setup(d => d.IsExists("LDAP://corp.example.com")).Returns(true);
             var accepted = new List<string>();
-            var validation = new CredentialsValidation(() => scrambler.Object, directory.Object, (domain, user, password) =>
+            // Built as the provider builds it, with stand-ins for the domain controllers: the directory and the logon.
+            var validation = new CredentialsValidation(() => scrambler, directory.Object, (domain, user, password) =>
             {
                 if (domain == "offline")
                 {
@@ -102,11 +122,11 @@ namespace Ralsalia.Server.Common.Tests
             Func<IList<ValidationProblem>, string> keys = problems => string.Join(",", problems.Select(p => p.Code + ":" + p.ErrorKey));
 
             Assert.Empty(validation.ValidateCredentials(null, null, true));
-            Assert.Equal("NoPassword:PleaseProvideJoinAccountPassword", keys(validation.ValidateCredentials(@"CORP\joiner", "", true)));
-            Assert.Equal("CredentialsCheck:IncorrectUserNameOfPassword", keys(validation.ValidateCredentials("joiner", "right", true)));
-            Assert.Empty(validation.ValidateCredentials(@"CORP\joiner", "right", false));
-            Assert.Equal("CredentialsCheck:IncorrectUserNameOfPassword", keys(validation.ValidateCredentials("joiner@corp.example.com", "wrong", false)));
-            Assert.Equal("CredentialsCheck:UnableToContactDomainCredentials", keys(validation.ValidateCredentials(@"offline\joiner", "right", false)));
+            Assert.Equal("NoPassword:PleaseProvideJoinAccountPassword", keys(validation.ValidateCredentials(scrambled(@"CORP\joiner"), "", true)));
+            Assert.Equal("CredentialsCheck:IncorrectUserNameOfPassword", keys(validation.ValidateCredentials(scrambled("joiner"), scrambled("right"), true)));
+            Assert.Empty(validation.ValidateCredentials(scrambled(@"CORP\joiner"), scrambled("right"), false));
+            Assert.Equal("CredentialsCheck:IncorrectUserNameOfPassword", keys(validation.ValidateCredentials(scrambled("joiner@corp.example.com"), scrambled("wrong"), false)));
+            Assert.Equal("CredentialsCheck:UnableToContactDomainCredentials", keys(validation.ValidateCredentials(scrambled(@"offline\joiner"), scrambled("right"), false)));
             Assert.Equal(new[] { "CORP/joiner", "corp.example.com/joiner" }, accepted);
             Assert.Equal("DomainOUCheck:OuIsNotMemberOfDomain", keys(validation.ValidateDomainAndOu("corp.example.com", "OU=Desks,DC=other,DC=com")));
             Assert.Equal("DomainOUCheck:DomainOUAccessError", keys(validation.ValidateDomainAndOu("corp.example.com", "OU=Desks, DC=corp,DC=example,DC=com")));
@@ -135,11 +155,11 @@ namespace Ralsalia.Server.Common.Tests
         [Fact]
         public void ACvdWithEncryptedFilesNeedsACurrentEfsCertificateOfItsUsers()
         {
-            var validation = new CvdObjectsValidation(() => new DateTime(2020, 6, 1));
+            ICvdObjectsValidation validation = provider.CreateCvdObjectsValidation();
             var encrypted = new Pvd { PvdEfsFileCount = 3 };
-            var efs = Certificate("1.3.6.1.4.1.311.10.3.4", new DateTime(2021, 1, 1));
-            var expired = Certificate("1.3.6.1.4.1.311.10.3.4", new DateTime(2020, 1, 1));
-            var signing = Certificate("1.3.6.1.5.5.7.3.3", new DateTime(2021, 1, 1));
+            var efs = Certificate("1.3.6.1.4.1.311.10.3.4", DateTime.UtcNow.AddYears(1));
+            var expired = Certificate("1.3.6.1.4.1.311.10.3.4", DateTime.UtcNow.AddDays(-1));
+            var signing = Certificate("1.3.6.1.5.5.7.3.3", DateTime.UtcNow.AddYears(1));
             Func<CertificateBundle, Pvd, string> check = (bundle, cvd) => string.Join(",", validation.ValidateEfsCertificates(bundle, cvd).Select(p => p.Code.ToString()));
 
             Assert.Equal("", check(null, new Pvd()));
@@ -151,7 +171,7 @@ namespace Ralsalia.Server.Common.Tests
         [Fact]
         public void ABlockedCompatibilityResultFailsTheActionWithItsCodesAndASystemOnlyRestoreDoesNotCrossOperatingSystems()
         {
-            var verifier = new AssignmentCompatibilityVerifier(new CvdObjectsValidation(), new Mock<ICredentialsValidation>().Object, new Mock<IValidationMechanics>().Object);
+            IAssignmentCompatibilityVerifier verifier = provider.GetAssignmentCompatibilityVerifier();
             var device = new Container { ContainerId = new ContainerId(5), MachineName = "desk-5", OSVersion = 10 };
             var cvd = new Pvd { OSVersion = 11 };
 
@@ -169,14 +189,12 @@ namespace Ralsalia.Server.Common.Tests
         [Fact]
         public void AReportingServerMustBeAnHttpUrlThatAnswersAndReportsNeedOneConfigured()
         {
-            var validation = new ReportValidation();
+            IReportValidation validation = provider.GetReportValidation();
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var storage = new Mock<IStorage>();
-            storage.Setup(s => s.RunQuery(It.IsAny<Func<ISession, string>>())).Returns((string)null);
-            var manager = new ReportManager(storage.Object, new Mock<IManagementStorageOperations>().Object, validation);
+            IReportManager manager = provider.GetReportManager();
 
             Assert.Equal("ReportServerInvalidUrl", validation.ValidateReportServer(new ReportServerInfo { ServerUrl = "ftp://reports" }).Single().Code.ToString());
             Assert.Equal("ReportServerUnreachable", validation.ValidateReportServer(new ReportServerInfo { ServerUrl = "http://127.0.0.1:" + closedPort + "/ReportServer" }).Single().Code.ToString());
@@ -219,35 +237,30 @@ namespace Ralsalia.Server.Common.Tests
         [Fact]
         public void MongoServicesOfActiveNodesAreStartedAndThoseOfInactiveNodesStopped()
         {
-            var active = new MongoServerNode { IsActive = true, ServiceName = "a" };
-            var inactive = new MongoServerNode { IsActive = false, ServiceName = "b" };
-            var operations = new Mock<ICommonStorageOperations>();
-            operations.Setup(o => o.GetAllMongoServerNodes(null)).Returns(new List<MongoServerNode> { active, inactive });
-            var storage = new Mock<IStorage>();
-            storage.Setup(s => s.RunQuery(It.IsAny<Func<ISession, IList<MongoServerNode>>>())).Returns((Func<ISession, IList<MongoServerNode>> f) => f(null));
+            environment.Storage.RunUpdate(s =>
+            {
+                s.Save(new MongoServerNode { IsActive = true, ServiceName = "a" });
+                s.Save(new MongoServerNode { IsActive = false, ServiceName = "b" });
+            });
             var configurer = new Mock<IMongoConfigurer>();
 
-            new MongoEnabler(storage.Object, operations.Object, configurer.Object).EnableDisableMongo();
+            // Built as the provider builds it, with a stand-in for the configurer that starts and stops MongoDB's services.
+            new MongoEnabler(provider.Storage, provider.GetCommonStorageOperations(), configurer.Object).EnableDisableMongo();
 
-            configurer.Verify(c => c.TryToStopMongoServices(It.Is<IList<MongoServerNode>>(n => n.Single() == inactive)));
-            configurer.Verify(c => c.TryToStartMongoServices(It.Is<IList<MongoServerNode>>(n => n.Single() == active), true));
+            configurer.Verify(c => c.TryToStopMongoServices(It.Is<IList<MongoServerNode>>(n => n.Single().ServiceName == "b")));
+            configurer.Verify(c => c.TryToStartMongoServices(It.Is<IList<MongoServerNode>>(n => n.Single().ServiceName == "a"), true));
         }
 
         [Fact]
         public void ARemoteVolumeIsAvailableWhenItsRootNamesItAsTheVolume()
         {
-            using (var root = new DiskFileSystem())
-            {
-                var volume = new Volume { Id = 4, Path = "share" };
-                var mounter = new Mock<IVolumeMounter>();
-                mounter.Setup(m => m.MountRawFileSystem(It.IsAny<Volume>())).Returns(root);
-                var utils = new RemoteStorageUtils();
+            var volume = new Volume { Id = 4, Path = "share" };
+            IRemoteStorageUtils utils = provider.GetRemoteStorageUtils();
 
-                Assert.False(utils.CheckIfAvailable(mounter.Object, volume));
-                new VolumeIdSerializer().Serialize(mounter.Object, volume);
-                Assert.True(utils.CheckIfAvailable(mounter.Object, volume));
-                Assert.False(utils.CheckIfAvailable(mounter.Object, new Volume { Id = 5, Path = "share" }));
-            }
+            Assert.False(utils.CheckIfAvailable(environment.VolumeMounter, volume));
+            new VolumeIdSerializer().Serialize(environment.VolumeMounter, volume);
+            Assert.True(utils.CheckIfAvailable(environment.VolumeMounter, volume));
+            Assert.False(utils.CheckIfAvailable(environment.VolumeMounter, new Volume { Id = 5, Path = "share" }));
         }
     }
 }
