@@ -327,9 +327,7 @@ namespace Ralsalia.Server.Common.Tests
             updater.IncrementRefCount(signature, new SisHeader.ContextHint(2));
 
             Assert.Equal(new long[] { 1, 1 }, new long[] { updater.PendingRecords, RefCount(volume, "data") });
-            var restarted = new DelayedRefCountUpdater(root, root, @"NonSis\SisTransLog\" + System.Environment.MachineName, new NullGen2Cache(),
-                                                       environment, new Ralsalia.Server.Common.FileSystem.Statistics.DummyDedupVolumeStat(), volume,
-                                                       new EmptyRemoteStorageNotAvailableNotifier());
+            var restarted = (DelayedRefCountUpdater)new WorkTaskTests.TestEnvironment(database, null).CreateRefCountUpdater(root, root, volume, new NullGen2Cache());
             restarted.Flush();
             Assert.Equal(new long[] { 0, 3 }, new long[] { restarted.PendingRecords, RefCount(volume, "data") });
         }
