@@ -1,14 +1,29 @@
+using System;
+using System.Linq;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Server.Common.UserProfiles;
 using Xunit;
 
 namespace Ralsalia.Server.Common.Tests
 {
-    public class UserProfileTests
+    public class UserProfileTests : IDisposable
     {
+        private readonly SqliteDatabase sqlite = new SqliteDatabase();
+
+        public void Dispose()
+        {
+            sqlite.Dispose();
+        }
+
+        /// <summary>
+        /// The profiles a device reports are kept on its CVD's user rows, a user by SID: one no
+        /// longer reported leaves.
+        /// </summary>
         [Fact]
         public void ReportedProfileIsKeptAsVersionedXmlOfItsLibrariesAndFolders()
         {
+            var operations = sqlite.Environment.CommonStorageOperations;
+            var cvd = new Pvd { Name = "pc" };
+            sqlite.Storage.RunUpdate(s => s.Save(cvd));
             var reported = new UserProfile
             {
                 Sid = "S-1-5-21-1",
@@ -21,12 +36,15 @@ namespace Ralsalia.Server.Common.Tests
                 Desktop = new ShellFolder { DisplayName = "Desktop", Path = @"C:\Users\ann\Desktop" }
             };
 
-            string xml = UserProfileInfoSerializer.Serialize(UserProfileInfo.CreateFromUserProfile(reported));
+            sqlite.Storage.RunUpdate(s => operations.UpdateCvdUsers(s, cvd.PvdId, new[] { new UserProfile { Sid = "S-1-5-21-2", UserName = "bob" } }));
+            sqlite.Storage.RunUpdate(s => operations.UpdateCvdUsers(s, cvd.PvdId, new[] { reported }));
 
+            CvdUserProfile kept = sqlite.Storage.RunQuery(s => operations.FetchCvdUsers(s, cvd.PvdId)).Single();
+            Assert.Equal(new[] { "S-1-5-21-1", "ann" }, new[] { kept.LocalSid, kept.LocalUserName });
             Assert.Equal("<UserProfileInfo Version=\"2\">" +
                          "<Documents DisplayName=\"Documents\"><Folder DisplayName=\"My Documents\" Path=\"C:\\Users\\ann\\Documents\" /></Documents>" +
                          "<Videos /><Pictures /><Music /><Favorites />" +
-                         "<Desktop DisplayName=\"Desktop\" Path=\"C:\\Users\\ann\\Desktop\" /></UserProfileInfo>", xml);
+                         "<Desktop DisplayName=\"Desktop\" Path=\"C:\\Users\\ann\\Desktop\" /></UserProfileInfo>", kept.ProfileInfo);
         }
     }
 }

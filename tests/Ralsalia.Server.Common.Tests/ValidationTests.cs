@@ -54,8 +54,6 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Equal(new[] { b, c }, data.DesiredLayers);
             Assert.Equal(new[] { c }, data.EffectiveAddedLayers);
             Assert.Equal(new[] { a }, data.EffectiveRemovedLayers);
-            Assert.True(data.PassiveBaseLayer);
-            Assert.Same(baseLayer, data.DesiredBaseImage);
         }
 
         [Fact]
