@@ -27,8 +27,6 @@ using Ralsalia.Server.Tools.CommonServerSettingsExport;
 using System.Reflection;
 using NHibernate;
 using Configuration = NHibernate.Cfg.Configuration;
-using NHibernate.Dialect;
-using NHibernate.Tool.hbm2ddl;
 using Ralsalia.Agent.Tests;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Entities;
@@ -424,15 +422,11 @@ namespace Ralsalia.Server.Tools.Tests
         [Fact]
         public void UnregisteringAServerRemovesItsBandwidthAllocations()
         {
-            var configuration = new Configuration();
-            configuration.SetProperty(NHibernate.Cfg.Environment.Dialect, typeof(SQLiteDialect).AssemblyQualifiedName);
-            configuration.SetProperty(NHibernate.Cfg.Environment.ConnectionDriver, typeof(MonoSqliteDriver).AssemblyQualifiedName);
-            configuration.SetProperty(NHibernate.Cfg.Environment.ConnectionString, "Data Source=" + Path.Combine(dir, "db.sqlite"));
-            configuration.AddAssembly(typeof(ServerStorage).Assembly);
+            Configuration configuration = SqliteDatabase.Configure("Data Source=" + Path.Combine(dir, "db.sqlite"));
             ISessionFactory factory = configuration.BuildSessionFactory();
             using (ISession session = factory.OpenSession())
             {
-                new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
+                SqliteDatabase.CreateTables(configuration, session);
             }
             FieldInfo processFactory = typeof(ServerStorageSessionFactoryProvider).GetField("sessionFactory", BindingFlags.NonPublic | BindingFlags.Static);
             object previous = processFactory.GetValue(null);
