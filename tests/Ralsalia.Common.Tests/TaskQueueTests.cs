@@ -43,13 +43,16 @@ namespace Ralsalia.Common.Tests
             Assert.True(thirdFreed.Wait(5000));
 
             var weightless = new ExecutionQueue<Task, string>(pool, 1);
+            var drained = new ManualResetEventSlim();
             weightless.Enqueue("d", new Task(), 0, task => { }, false);
             weightless.Enqueue("d", new Task(), 0, task => { }, false);
             for (int i = 0; i < 2; i++)
             {
-                weightless.Dequeue(task => { });
+                Assert.Equal(ExecutionQueueStatus.Completed, weightless.Dequeue(task => { }));
                 weightless.MarkComplete("d");
             }
+            weightless.Flush(() => drained.Set());
+            Assert.True(drained.Wait(5000));
         }
 
         [Fact]
