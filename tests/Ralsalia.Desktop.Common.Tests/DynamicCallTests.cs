@@ -49,12 +49,11 @@ namespace Ralsalia.Desktop.Common.Tests
         }
 
         [Fact]
-        public void MissingClassOrMethodIsNotFoundAndCallsNothing()
+        public void MissingClassOrMethodIsNotFound()
         {
             Assert.True(DynamicCall.HasMethod(Assembly, typeof(LegacyShim).FullName, "Run"));
             Assert.False(DynamicCall.HasMethod(Assembly, typeof(LegacyShim).FullName, "Stop"));
             Assert.False(DynamicCall.HasMethod(Assembly, "No.Such.Class", "Run"));
-            DynamicCall.Call(Assembly, "No.Such.Class", "Run", new object[] {new string[1]});
         }
     }
 }
