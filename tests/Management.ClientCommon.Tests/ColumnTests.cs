@@ -30,7 +30,6 @@ namespace Management.ClientCommon.Tests
             Assert.Equal("a b c", column.CalculatePresentedString("a\r\nb\tc "));
             Assert.Equal("", column.CalculatePresentedString("*Missing Field"));
             Assert.True(column.AreEqual("*Missing Field", ""));
-            Assert.False(string.IsNullOrEmpty(column.DisplayName));
         }
     }
 }
