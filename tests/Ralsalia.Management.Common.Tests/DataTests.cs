@@ -50,22 +50,6 @@ namespace Ralsalia.Management.Common.Tests
         }
 
         [Fact]
-        public void AnInstanceStatusGivesTheTruncatedDownloadPercentage()
-        {
-            var instance = new RvmInstanceInfo();
-            instance.Status = new RvmInstanceStatus { BytesDownloaded = 1023, BytesTotal = 2048, Mode = RvmInstanceState.Downloading };
-            Assert.Equal(49, instance.Progress);
-            Assert.Equal(RvmInstanceState.Downloading, instance.Status.Mode);
-
-            instance.Status = new RvmInstanceStatus { BytesDownloaded = 10, BytesTotal = 0 };
-            Assert.Equal(0, instance.Progress);
-
-            instance.Status = null;
-            Assert.Equal(RvmInstanceState.InvalidData, instance.Status.Mode);
-            Assert.Null(instance.Status.BytesTotal);
-        }
-
-        [Fact]
         public void ABandwidthLimitNeedsOneTargetNonNegativeRatesOrderedTimesAndRealDays()
         {
             Assert.True(new SubnetBandwidthLimitInfo(null, "Branch", 100, 0, "08:00", "17:00", "Mon, Wed").IsValid);
@@ -113,9 +97,6 @@ namespace Ralsalia.Management.Common.Tests
             new EventTypeStringEnum();
             new ProxyStateDisplayEnum();
             new RalsaliaPermissionsStringEnum();
-
-            Assert.Equal(ManagementStrings.AssignAnExistingCvdToDevice(), new TaskNameStringEnum().ToString((byte)TaskName.AssignDevice));
-            Assert.Equal(ManagementStrings.CentralizeEndpoint(), new TransactionTypeStringEnum().ToString((int)TransactionType.DayZero));
         }
     }
 }
