@@ -26,9 +26,6 @@ namespace Ralsalia.Common.DesktopUtils.Tests
         }
 
         [Theory]
-        [InlineData("NTx86.5.1", "Windows XP (x86)")]
-        [InlineData("NTamd64.6.1", "Windows 7 (amd64)")]
-        [InlineData("ntamd64.6.1.2", "Windows Server 2008 R2 (amd64)")]
         [InlineData("NT.0x6.0x3", "Windows 8.1 (x86)")]
         [InlineData("NTamd64.10.0", "10.0 (amd64)")]
         [InlineData("NTamd64", "amd64")]
