@@ -117,6 +117,7 @@ namespace Ralsalia.Desktop.Shims.MshelpUtil.Tests
         [Fact]
         public void AFileWithoutNamespacesCommitsAnEmptyTransaction()
         {
+            // Written without a Namespace element, the list reads back as null, not as empty.
             MshelpUtil.Export(path);
 
             MshelpUtil.Register(path);
