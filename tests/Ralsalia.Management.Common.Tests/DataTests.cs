@@ -1,7 +1,6 @@
 using System;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
-using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Web;
 using Ralsalia.Management.Common.DisplayEnum;
 using Xunit;
