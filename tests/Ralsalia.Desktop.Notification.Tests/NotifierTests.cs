@@ -20,7 +20,7 @@ namespace Ralsalia.Desktop.Notification.Tests
             var status = new DesktopServiceStatus { policyId = new PolicyIdentifier(7) };
             new Notifier().SetStatus(status);
             Assert.Equal(new[] { "ServiceIsAlive" }, world.Calls);
-            Assert.Equal(7, world.PolicyAsked.ID);
+            world.AssertTakesPolicy(7);
             Assert.Same(status, world.Gui.Status);
         }
 
@@ -59,7 +59,6 @@ namespace Ralsalia.Desktop.Notification.Tests
         [Fact]
         public void RebootWithoutTimeoutOnlyTellsTheUser()
         {
-            world.Config["bootNagTimeoutInSeconds"] = "900";
             bool cancelled;
             BootNagLogic.Go(RebootRequestType.Restore, false, out cancelled);
             Assert.False(cancelled);
@@ -69,7 +68,7 @@ namespace Ralsalia.Desktop.Notification.Tests
         [Fact]
         public void RebootWithTimeoutWaitsForTheAnswerAndLaterCancels()
         {
-            world.Config["bootNagTimeoutInSeconds"] = "30";
+            world.SendPolicy(1, "bootNagTimeoutInSeconds", "30");
             new Thread(() => { Thread.Sleep(200); BootNagLogic.Answer(false); }).Start();
             bool cancelled;
             BootNagLogic.Go(RebootRequestType.WindowsUpdate, true, out cancelled);
@@ -81,7 +80,7 @@ namespace Ralsalia.Desktop.Notification.Tests
         [Fact]
         public void RebootWithTimeoutGoesAheadWhenNobodyAnswers()
         {
-            world.Config["bootNagTimeoutInSeconds"] = "1";
+            world.SendPolicy(1, "bootNagTimeoutInSeconds", "1");
             bool cancelled;
             BootNagLogic.Go(RebootRequestType.DownloadImage, true, out cancelled);
             Assert.False(cancelled);

@@ -16,22 +16,44 @@ namespace Ralsalia.Desktop.Notification.Tests
 
     /// <summary>
     /// A tray world without windows or a service: GUIs and the time machine are recorders, the
-    /// file-restore lock is the tray's own.
+    /// file-restore lock, the threads and the configuration are the tray's own, and the service
+    /// answers a policy request with Policy.
     /// </summary>
-    public class TestWorld : T, IDisposable
+    public class TestWorld : T, ITellerLogic, IDisposable
     {
         public readonly List<string> Calls = new List<string>();
         public readonly FakeGui Gui = new FakeGui();
         public readonly FakeTimeMachine TimeMachine = new FakeTimeMachine();
         public readonly FakeBootNagGui BootNag = new FakeBootNagGui();
-        public readonly Dictionary<string, string> Config = new Dictionary<string, string>();
-        public PolicyIdentifier PolicyAsked;
-        public bool PolicyAskedFor;
+        public readonly Configuration Configuration = new Configuration();
+        public DesktopPolicy Policy = new DesktopPolicy();
 
         public TestWorld()
         {
             T.SetWorld(this);
             FileRestoreGuiLock.ReleaseLock();
+        }
+
+        /// <summary>
+        /// Waits until the tray has taken the policy of that id from the service (two seconds at most).
+        /// </summary>
+        public void AssertTakesPolicy(int policyId)
+        {
+            for (int i = 0; i < 100 && (Configuration.PolicyId == null || Configuration.PolicyId.ID != policyId); i++)
+            {
+                System.Threading.Thread.Sleep(20);
+            }
+            Assert.Equal(policyId, Configuration.PolicyId.ID);
+        }
+
+        /// <summary>
+        /// The service sends a new policy that sets the key, and the tray takes it.
+        /// </summary>
+        public void SendPolicy(int policyId, string key, string value)
+        {
+            Policy = new DesktopPolicy { Configuration = new DesktopPolicyConfiguration { Config = new[] { new ConfigurationType { Name = key, Value = value } } } };
+            Configuration.UpdatePolicyIfNeeded(new PolicyIdentifier(policyId));
+            AssertTakesPolicy(policyId);
         }
 
         public void Dispose()
@@ -57,29 +79,18 @@ namespace Ralsalia.Desktop.Notification.Tests
         public override string GetExecutableDescription(string path) { return "Editor"; }
         public override void MoveFile(string source, string target) { Calls.Add("Move " + source + " > " + target); }
         public override void ServiceIsAlive() { Calls.Add("ServiceIsAlive"); }
-        public override IPolicyContainer GetPolicyContainer() { return new PolicyRecorder(this); }
-        public override IConfiguration GetConfiguration() { return new ConfigRecorder(Config); }
+        public override IPolicyContainer GetPolicyContainer() { return Configuration; }
+        public override IConfiguration GetConfiguration() { return Configuration; }
+        public override IThread CreateThread(System.Threading.ThreadStart func) { return new RealThread(func, true); }
+        public override ITellerLogic GetTellerLogic() { return this; }
 
-        private class PolicyRecorder : IPolicyContainer
-        {
-            private readonly TestWorld world;
-            public PolicyRecorder(TestWorld world) { this.world = world; }
-            public PolicyIdentifier PolicyId { get { return null; } }
-            public DesktopPolicy Policy { get { return null; } }
-            public void UpdatePolicyIfNeeded(PolicyIdentifier policyId) { world.PolicyAskedFor = true; world.PolicyAsked = policyId; }
-        }
-
-        private class ConfigRecorder : IConfiguration
-        {
-            private readonly Dictionary<string, string> config;
-            public ConfigRecorder(Dictionary<string, string> config) { this.config = config; }
-            public string GetConfigString(string key) { return config[key]; }
-            public int GetConfigInt(string key) { return int.Parse(config[key]); }
-            public bool GetConfigBool(string key) { return bool.Parse(config[key]); }
-            public double GetConfigDouble(string key) { return double.Parse(config[key]); }
-            public long GetConfigLong(string key) { return long.Parse(config[key]); }
-            public string[] GetConfigMultiString(string key) { return config[key].Split(';'); }
-        }
+        public DesktopPolicy RequestPolicy() { return Policy; }
+        public void UploadNow() { }
+        public void Snooze(int snoozeMs, string username) { }
+        public void CancelPendingIo() { }
+        public void CancelPendingIoForProcess(uint requestorPid) { }
+        public void SupplyCredentials(string sid, string userName, string password, AuthenticateType createCvd) { }
+        public void CheckWebAccessActivation(string sid) { }
     }
 
     /// <summary>
