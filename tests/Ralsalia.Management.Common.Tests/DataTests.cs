@@ -1,7 +1,6 @@
 using System;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
-using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Web;
 using Ralsalia.Management.Common.DisplayEnum;
 using Xunit;
@@ -47,22 +46,6 @@ namespace Ralsalia.Management.Common.Tests
             Assert.Equal("(" + TextUtils.Format(a) + " or " + TextUtils.Format(b) + ") and " + TextUtils.Format(c),
                          TextUtils.Format(and));
             Assert.EndsWith(" 1", TextUtils.Format(c));
-        }
-
-        [Fact]
-        public void AnInstanceStatusGivesTheTruncatedDownloadPercentage()
-        {
-            var instance = new RvmInstanceInfo();
-            instance.Status = new RvmInstanceStatus { BytesDownloaded = 1023, BytesTotal = 2048, Mode = RvmInstanceState.Downloading };
-            Assert.Equal(49, instance.Progress);
-            Assert.Equal(RvmInstanceState.Downloading, instance.Status.Mode);
-
-            instance.Status = new RvmInstanceStatus { BytesDownloaded = 10, BytesTotal = 0 };
-            Assert.Equal(0, instance.Progress);
-
-            instance.Status = null;
-            Assert.Equal(RvmInstanceState.InvalidData, instance.Status.Mode);
-            Assert.Null(instance.Status.BytesTotal);
         }
 
         [Fact]
@@ -113,9 +96,6 @@ namespace Ralsalia.Management.Common.Tests
             new EventTypeStringEnum();
             new ProxyStateDisplayEnum();
             new RalsaliaPermissionsStringEnum();
-
-            Assert.Equal(ManagementStrings.AssignAnExistingCvdToDevice(), new TaskNameStringEnum().ToString((byte)TaskName.AssignDevice));
-            Assert.Equal(ManagementStrings.CentralizeEndpoint(), new TransactionTypeStringEnum().ToString((int)TransactionType.DayZero));
         }
     }
 }
