@@ -70,9 +70,15 @@ namespace Ralsalia.Agent.Tests
             return existed;
         }
 
+        /// <summary>
+        /// As the volume's native file system does, a recursive delete of a missing folder is done.
+        /// </summary>
         public override void DeleteDir(FileProperties properties, bool recursive)
         {
-            Directory.Delete(Full(properties.path), recursive);
+            if (!recursive || Directory.Exists(Full(properties.path)))
+            {
+                Directory.Delete(Full(properties.path), recursive);
+            }
         }
 
         public override IFileStream OpenExistingFile(FileProperties properties, FileAccess access)

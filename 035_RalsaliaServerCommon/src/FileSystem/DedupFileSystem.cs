@@ -220,7 +220,7 @@ namespace Ralsalia.Server.Common.FileSystem
                     DeleteDir(FileProperties.DiskOnly(StringUtils.ConcatPath(properties.path, dir)), true);
                 }
             }
-            fileSystem.DeleteDir(properties, false);
+            fileSystem.DeleteDir(properties, recursive);
         }
 
         public override IFileStream OpenExistingFile(FileProperties properties, FileAccess access)
