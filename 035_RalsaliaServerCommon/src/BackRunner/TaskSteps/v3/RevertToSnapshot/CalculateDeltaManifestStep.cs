@@ -22,7 +22,7 @@ namespace Ralsalia.Server.Common.BackRunner.TaskSteps.v3.RevertToSnapshot
             {
                 using (IStreamingWriteManifest delta = Environment.CreateDeltaManifest())
                 {
-                    Environment.DeltaForUploadManifest(delta, oldManifest, newManifest);
+                    Environment.DeltaForUploadManifest(delta, newManifest, oldManifest);
                 }
             }
             finally
