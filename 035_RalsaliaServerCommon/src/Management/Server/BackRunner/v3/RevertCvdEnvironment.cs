@@ -92,6 +92,8 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
                 PreRevertUploadTime = new DateTime(long.Parse(parameters[KeyPreRevertUploadTime]), DateTimeKind.Utc),
                 DomainInfo = string.IsNullOrEmpty(parameters[KeyDomainInfo]) ? null : XmlUtils.XmlDeserializeFromString<DomainInfo>(parameters[KeyDomainInfo])
             };
+            // The XML form keeps no empty array: a snapshot without app layers comes back with none.
+            taskState.Info.Layers = taskState.Info.Layers ?? new ImageIdentifier[0];
         }
 
         public string Serialize()
