@@ -1,12 +1,12 @@
-using Ralsalia.Common.ConfigEnvironments;
+using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.BackRunner.TaskEnvironments.RevertToSnapshot;
 
 namespace Ralsalia.Server.Common.BackRunner.TaskSteps.v3.RevertToSnapshot
 {
     /// <summary>
-    /// Keeps the CVD's image from before the revert as a snapshot, then makes the image put
-    /// together from the chosen snapshot the CVD's current one, at the version the database now
-    /// records for the CVD.
+    /// Keeps the CVD's image from before the revert as a snapshot, under the archive settings of
+    /// its policy, then makes the image put together from the chosen snapshot the CVD's current
+    /// one, at the version the database now records for the CVD.
     /// </summary>
     public class ArchiveAndCommitStep : EnvironmentTaskStepBase<ICommitLayerEnvironment>
     {
@@ -17,10 +17,10 @@ namespace Ralsalia.Server.Common.BackRunner.TaskSteps.v3.RevertToSnapshot
         public override TaskExecutionResult Execute()
         {
             var fileSystem = Environment.FlatteningFileSystem;
+            Pvd cvd = ServerCommonEnvironment.Storage.RunQuery(s => ServerCommonEnvironment.CommonStorageOperations.GetCvd(s, Environment.CvdId));
             fileSystem.MarkAsArchive(new ArchiveInfo(Environment.PreRevertCvdVersion, Environment.PreRevertCvdUploadTime),
-                new ContextBasedConfigEnvironment());
-            fileSystem.CommitWithoutArchiving(ServerCommonEnvironment.Storage.RunQuery(s =>
-                ServerCommonEnvironment.CommonStorageOperations.GetCvd(s, Environment.CvdId).MachineVersion));
+                ServerCommonEnvironment.ServerCvdUtils.CreatePolicyBasedConfigEnvironment(ServerCommonEnvironment, cvd));
+            fileSystem.CommitWithoutArchiving(cvd.MachineVersion);
             return Success();
         }
     }
