@@ -206,7 +206,7 @@ namespace Ralsalia.Server.Common.Tests
             }
         }
 
-        protected static string Read(IFileSystem files, string path)
+        protected static string Read(IFileOpener files, string path)
         {
             using (IFileStream stream = files.OpenFileRead(new FileProperties { path = path, type = FileType.PlainData }))
             using (var reader = new StreamReader(new StreamWrapper(stream)))
@@ -572,6 +572,40 @@ namespace Ralsalia.Server.Common.Tests
 
             var kept = Volumes.PersistentSisEntriesCache.Load(server.MountRawFileSystem(volume), Volumes.PersistentSisEntriesCache.SisEntriesFileName);
             Assert.Equal(new[] { SisCheckResult.Found, SisCheckResult.NotFound }, new[] { kept.GetCachedResult(sound), kept.GetCachedResult(damaged) });
+        }
+
+        [Fact]
+        public void ARevertedCvdHoldsTheSnapshotsFilesAtItsOwnMajorVersionAndKeepsItsFormerImageAsASnapshot()
+        {
+            var keepFive = new ConfigurationType { Name = ConfigParameter.ArchiveMaxSnapshotsLayer1, Value = "5" };
+            PolicyIdentifier policy = provider.CreatePoliciesStore().AddPolicy(new DesktopPolicy { Configuration = new DesktopPolicyConfiguration { Config = new[] { keepFive } } }, "office", "");
+            var cvd = Save(new Pvd { Name = "desk", Volume = volume, MachineVersion = new ImageVersion(7, 3), LastUploadTime = DateTime.UtcNow,
+                                     Policy = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetPolicyByIdentifier(s, policy, false)) });
+            IFlatteningFileSystem cvdFiles = CvdAccessor.CreateMachineFileSystem(environment, cvd.PvdId, volume, environment.Volume(volume), null);
+            var snapshot = new Dictionary<string, string> { { "a.txt", "snapshot" } };
+            WriteImage(cvdFiles.GetTempFileSystem(), snapshot, snapshot);
+            byte[] info = new CvdObjectsSerializer().Serialize(new CvdObjects { Name = "desk" });
+            using (IFileStream file = cvdFiles.GetTempFileSystem().CreateFile(FileProperties.DiskOnly("cvd.info")))
+            {
+                file.Write(info, 0, info.Length);
+            }
+            cvdFiles.CommitWithoutArchiving(new ImageVersion(4, 9));
+            cvdFiles.MarkAsArchive(new ArchiveInfo(new ImageVersion(4, 9), DateTime.UtcNow.AddDays(-1)),
+                environment.ServerCvdUtils.CreatePolicyBasedConfigEnvironment(environment, environment.Storage.RunQuery(s => s.Get<Pvd>(cvd.PvdId.Id))));
+            var current = new Dictionary<string, string> { { "a.txt", "current" }, { "b.txt", "added" } };
+            WriteImage(cvdFiles.GetTempFileSystem(), current, current);
+            cvdFiles.CommitWithoutArchiving(new ImageVersion(7, 3));
+            Task task = CreateTask(TaskName.RevertCvd);
+
+            ExtendedArchiveInfo archive = new ExtendedArchiveInfoFetcher(environment).GetExtendedInfo(cvdFiles.GetArchivedVersions(), cvdFiles).Single();
+            provider.CreateTaskCreator().RevertCvd(cvd.PvdId, archive, task, null, false);
+            RunQueue();
+
+            Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
+            Assert.Equal(new ImageVersion(7, 9), environment.Storage.RunQuery(s => s.Get<Pvd>(cvd.PvdId.Id)).MachineVersion);
+            Assert.Equal("snapshot", Read(cvdFiles.GetLayeredFileOpener(), @"C\a.txt"));
+            Assert.Null(cvdFiles.GetLayeredFileOpener().OpenFileRead(new FileProperties { path = @"C\b.txt", type = FileType.PlainData }));
+            Assert.Equal(new[] { new ImageVersion(7, 3), new ImageVersion(4, 9) }, cvdFiles.GetArchivedVersions().Select(a => a.Version));
         }
     }
 }
