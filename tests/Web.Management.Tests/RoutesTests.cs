@@ -29,7 +29,7 @@ namespace Web.Management.Tests
         }
 
         [Fact]
-        public void EveryPolicyVerbReachesItsAction()
+        public void EveryPolicyVerbAndTheDefaultRouteReachTheirActions()
         {
             const string id = "policies/0102030405060708090a0b0c0d0e0f10";
             Assert.Equal("Policies.GetPolicy", ActionFor(HttpMethod.Get, id));
@@ -37,11 +37,7 @@ namespace Web.Management.Tests
             Assert.Equal("Policies.CreatePolicy", ActionFor(HttpMethod.Post, "policies"));
             Assert.Equal("Policies.UpdatePolicy", ActionFor(HttpMethod.Put, id));
             Assert.Equal("Policies.DeleteInstance", ActionFor(HttpMethod.Delete, id));
-        }
-
-        [Fact]
-        public void DefaultApiMatchesARequestWithNoId()
-        {
+            // DefaultApi matches a request with no id.
             Assert.Equal("License.GetLicenseInfo", ActionFor(HttpMethod.Get, "api/License"));
         }
     }

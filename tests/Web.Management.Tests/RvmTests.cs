@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Ralsalia.Agent.Tests;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
@@ -20,7 +21,7 @@ namespace Web.Management.Tests
     /// </summary>
     public class RvmTests
     {
-        private readonly Fake<IWebRvmProxy> proxy = new Fake<IWebRvmProxy>();
+        private readonly Stub<IWebRvmProxy> proxy = new Stub<IWebRvmProxy>();
 
         public RvmTests()
         {
@@ -29,7 +30,7 @@ namespace Web.Management.Tests
 
         private PageProperties PageSentTo(string method)
         {
-            return (PageProperties)proxy.Calls.Single(c => c.Item1 == method).Item2[0];
+            return (PageProperties)proxy.CallsTo(method).Single()[0];
         }
 
         [Fact]
@@ -94,14 +95,14 @@ namespace Web.Management.Tests
         public void EntitlementFromPolicyTextCreatesItsPolicyFirst()
         {
             var policyGuid = Guid.NewGuid();
-            proxy.Answers["CreateRestriction"] = args => new RvmRestriction { Guid = policyGuid, UsbPorts = ((RvmRestriction)args[0]).UsbPorts };
+            proxy.Answer("CreateRestriction", args => new RvmRestriction { Guid = policyGuid, UsbPorts = ((RvmRestriction)args[0]).UsbPorts });
             var text = RvmConverters.GetPolicyDictionary(new RvmRestrictionSettings { UsbPorts = 2 });
 
             new EntitlementsService(TestWebEnv.Instance).CreateEntitlement("CORP\\jo", Guid.NewGuid(), text, "e", null, "url", null, null, false, false, 0, 0);
 
-            var created = (RvmRestriction)proxy.Calls.Single(c => c.Item1 == "CreateRestriction").Item2[0];
+            var created = (RvmRestriction)proxy.CallsTo("CreateRestriction").Single()[0];
             Assert.Equal(2, created.UsbPorts);
-            var entitlement = proxy.Calls.Single(c => c.Item1 == "CreateEntitlement").Item2;
+            var entitlement = proxy.CallsTo("CreateEntitlement").Single();
             Assert.Equal(policyGuid, entitlement[2]);
             Assert.Equal("CORP\\jo", ((System.Collections.Generic.IList<ActiveDirectoryEntity>)entitlement[0])[0].Username);
         }

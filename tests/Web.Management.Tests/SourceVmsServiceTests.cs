@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Ralsalia.Agent.Tests;
 using Ralsalia.Management.Common;
 using Web.Common.Proxy;
 using Web.Common.WebEnv.Test;
@@ -14,7 +15,7 @@ namespace Web.Management.Tests
     /// </summary>
     public class SourceVmsServiceTests
     {
-        private readonly Fake<IWebRvmProxy> proxy = new Fake<IWebRvmProxy>();
+        private readonly Stub<IWebRvmProxy> proxy = new Stub<IWebRvmProxy>();
         private readonly SourceVmsService service;
 
         public SourceVmsServiceTests()
@@ -27,8 +28,7 @@ namespace Web.Management.Tests
         public void UpdateCopiesTheEditedFieldsOntoTheStoredSourceVm()
         {
             var stored = new RvmSourceVm { Name = "old", BiosId = "bios" };
-            proxy.Answers["GetSourceVm"] = args => stored;
-            proxy.Answers["UpdateSourceVm"] = args => args[0];
+            proxy.Answer("GetSourceVm", args => stored).Answer("UpdateSourceVm", args => args[0]);
 
             var saved = service.UpdateSourceVm(Guid.NewGuid(), new RvmSourceVm { Name = " new ", Description = "d", Url = "u" });
 
@@ -42,7 +42,7 @@ namespace Web.Management.Tests
         public void MissingSourceVmIsNotFoundAndNothingIsDeleted()
         {
             Assert.Throws<SourceVmNotFoundException>(() => service.DeleteSourceVm(Guid.NewGuid()));
-            Assert.DoesNotContain(proxy.Calls, c => c.Item1 == "DeleteSourceVm");
+            Assert.Empty(proxy.CallsTo("DeleteSourceVm"));
         }
     }
 }

@@ -1,6 +1,9 @@
+using System;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
+using System.Web.Http.Dispatcher;
 using Xunit;
 
 namespace Web.Management.Tests
@@ -8,20 +11,47 @@ namespace Web.Management.Tests
     public class StartTests
     {
         /// <summary>
-        /// The app's own Web API configuration, as its start registers it, served in memory.
+        /// The app's start (Global.asax), run in an application domain set up as Mono's ASP.NET host
+        /// sets up the app's: its folder holds the shipped Web.config. Web API is then served in
+        /// memory; the host's BuildManager, which lists the app's assemblies, is not here, so
+        /// controllers are looked up in the loaded assemblies.
         /// </summary>
-        [Fact]
-        public void TheStartedAppAnswersItsVersionWithoutSignIn()
+        private class App : MvcApplication
         {
-            var config = new HttpConfiguration();
-            WebApiConfig.Register(config);
-            using (var server = new HttpServer(config))
-            using (var client = new HttpClient(server))
+            public static void StartAndAskTheVersion()
             {
-                HttpResponseMessage response = client.GetAsync("http://localhost/version").Result;
+                new App().Application_Start(null, EventArgs.Empty);
+                HttpConfiguration config = GlobalConfiguration.Configuration;
+                config.Services.Replace(typeof(IAssembliesResolver), new DefaultAssembliesResolver());
+                using (var client = new HttpClient(new HttpServer(config)))
+                {
+                    HttpResponseMessage response = client.GetAsync("http://localhost/version").Result;
+                    AppDomain.CurrentDomain.SetData("status", response.StatusCode);
+                    AppDomain.CurrentDomain.SetData("body", response.Content.ReadAsStringAsync().Result);
+                }
+            }
+        }
 
-                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-                Assert.Contains("\"version\":\"2.0\"", response.Content.ReadAsStringAsync().Result);
+        [Fact]
+        public void TheStartedAppAnswersItsShippedVersionWithoutSignIn()
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            var setup = new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = Path.Combine(folder, "Web.config") };
+            AppDomain app = AppDomain.CreateDomain("Web.Management", null, setup);
+            try
+            {
+                app.SetData(".appPath", folder);
+                app.SetData(".appVPath", "/");
+                app.SetData(".:!MonoAspNetHostedApp!:.", "yes");
+                app.DoCallBack(App.StartAndAskTheVersion);
+
+                Assert.Equal(HttpStatusCode.OK, app.GetData("status"));
+                // The ApiVersion of the shipped Web.config.
+                Assert.Contains("\"version\":\"1.0\"", (string)app.GetData("body"));
+            }
+            finally
+            {
+                AppDomain.Unload(app);
             }
         }
     }
