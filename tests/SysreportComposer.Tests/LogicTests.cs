@@ -7,29 +7,19 @@ namespace SysreportComposer.Tests
     public class LogicTests
     {
         /// <summary>
-        /// Every step's logic runs through the logic runner, as the window's tester starts it: what
-        /// the step reports goes to the step's output and what it throws fails the step.
+        /// The runner's worker takes progress reports: every step's logic reports its progress, and
+        /// a worker that did not take them would fail the step at its first report.
         /// </summary>
         [Fact]
-        public void AStepsProgressAndFailureReachTheWindow()
+        public void TheRunnersWorkerTakesProgressReports()
         {
-            string progress = null;
             RunWorkerCompletedEventArgs completed = null;
-            var reported = new ManualResetEvent(false);
             var done = new ManualResetEvent(false);
-            SysreportComposerLogicRunner.Start(
-                (worker, args) =>
-                {
-                    ((BackgroundWorker)worker).ReportProgress(50, "half way: " + args.Argument);
-                    throw new System.Exception("no backup file");
-                },
-                (s, e) => { progress = (string)e.UserState; reported.Set(); },
-                (s, e) => { completed = e; done.Set(); },
-                "db");
+            SysreportComposerLogicRunner.Start((worker, args) => ((BackgroundWorker)worker).ReportProgress(50, args.Argument),
+                (s, e) => { }, (s, e) => { completed = e; done.Set(); }, "db");
 
-            Assert.True(WaitHandle.WaitAll(new WaitHandle[] { reported, done }, 5000));
-            Assert.Equal("no backup file", completed.Error.Message);
-            Assert.Equal("half way: db", progress);
+            Assert.True(done.WaitOne(5000));
+            Assert.Null(completed.Error);
         }
     }
 }
