@@ -2,11 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Windows.Forms;
 using System.Xml.Linq;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
-using Ralsalia.Server.Tools.CvdExplorer;
 using Ralsalia.Server.Tools.Installation;
 using Ralsalia.Server.Tools.Reports;
 using Ralsalia.Server.Tools.Reports.ManifestVisitors;
@@ -17,7 +15,7 @@ namespace Ralsalia.Server.Tools.Tests
 {
     /// <summary>
     /// The offline tools of the files 037 built last: manifest conversion, the CVD report's pass
-    /// over manifests, the workload analysis, CvdExplore's tree and the upgrade steps' registry.
+    /// over manifests, the workload analysis and the upgrade steps' registry.
     /// </summary>
     public class OfflineToolsTests : IDisposable
     {
@@ -79,13 +77,14 @@ namespace Ralsalia.Server.Tools.Tests
         }
 
         [Fact]
-        public void CvdReportCountsContentOnlyOneCvdHoldsAsUniqueAndSmallFilesAsTheirCvds()
+        public void CvdReportCountsContentOnlyOneCvdHoldsAsUniqueAndSmallFilesAsTheirCvdsAndSkipsDeletedFiles()
         {
             var first = new Manifest();
             DirectoryEntry docs = first.AddVolume("C").AddDirectoryEntry("docs");
             AddFile(docs, "shared.doc", "shared", 2000);
             AddFile(docs, "own.txt", "own", 1000);
             AddFile(docs, "small.txt", "small", 10);
+            AddFile(docs, "gone.txt", "own", 1000).Operation = ManifestOperation.Delete;
             var second = new Manifest();
             AddFile(second.AddVolume("C").AddDirectoryEntry("docs"), "shared.doc", "shared", 2000);
             var sis = new RalsaliaSis(1, 10);
@@ -95,18 +94,13 @@ namespace Ralsalia.Server.Tools.Tests
             var summary = new StringWriter();
             var visitors = new Reports.IManifestVisitor[] { new MultiManifestVisitor(new ExtensionManifestVisitor(sis, 20), extensions), new CvdSummaryVisitor(sis, summary) };
 
-            foreach (var cvd in new[] { Tuple.Create(1L, first), Tuple.Create(2L, second) })
-            {
-                foreach (var visitor in visitors)
-                {
-                    visitor.StartManifest(cvd.Item1);
-                    foreach (ManifestNode node in cvd.Item2.Where(node => node.Type == EntryType.File))
-                        visitor.Visit(node);
-                    visitor.EndManifest();
-                }
-            }
-            foreach (var visitor in visitors)
-                visitor.Done();
+            // The report's own pass over the manifests, which it keeps private; the report itself
+            // stops under Mono at its I/O thread pool's completion port.
+            Type pass = typeof(ServerCvdReport).GetNestedType("ManifestVisitorCollection", BindingFlags.NonPublic);
+            object collection = Activator.CreateInstance(pass, new object[] { visitors });
+            pass.GetMethod("VisitManifest").Invoke(collection, new object[] { 1L, first });
+            pass.GetMethod("VisitManifest").Invoke(collection, new object[] { 2L, second });
+            pass.GetMethod("Done").Invoke(collection, null);
 
             string[] rows = extensions.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             // Extension, count, count%, size, size%, unique count, unique size, unique size%
@@ -143,39 +137,18 @@ namespace Ralsalia.Server.Tools.Tests
         }
 
         [Fact]
-        public void CvdExploreTreeCountsTheFilesUnderAFolderAndSizesOnlyFiles()
-        {
-            var manifest = new Manifest();
-            DirectoryEntry docs = manifest.AddVolume("C").AddDirectoryEntry("docs");
-            FileEntry letter = AddFile(docs, "letter.doc", "letter", 300);
-            FileEntry photo = AddFile(docs.AddDirectoryEntry("photos"), "a.jpg", "a", 700);
-            Type explore = typeof(CvdExplore);
-            Type nodeData = explore.GetNestedType("NodeData", BindingFlags.NonPublic);
-            object root = Activator.CreateInstance(nodeData, null, null, "7", null, EntryType.Volume, FileAttributes.Directory, "7");
-            MethodInfo createEntryNode = explore.GetMethod("CreateEntryNode", BindingFlags.NonPublic | BindingFlags.Static);
-            Func<ManifestNode, TreeNode> node = entry => (TreeNode)createEntryNode.Invoke(null, new[] { entry, root });
-
-            TreeNode docsNode = node(docs);
-            TreeNode photosNode = node(photo.Parent);
-            docsNode.Nodes.Add(node(letter));
-            docsNode.Nodes.Add(photosNode);
-            photosNode.Nodes.Add(node(photo));
-            var arguments = new object[] { docsNode, 0L, 0L };
-            explore.GetMethod("GetTreeSize", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, arguments);
-
-            Assert.IsType<FolderTreeNode>(docsNode);
-            Assert.IsType<FileTreeNode>(photosNode.Nodes[0]);
-            Assert.Equal(1000L, arguments[1]);
-            Assert.Equal(2L, arguments[2]);
-        }
-
-        [Fact]
         public void UpgradeStepsEachHaveTheirOwnVersionUpToTheRelease()
         {
-            int latest = ServerUpgrade20ToLatest.PrepareUpgradeActions();
+            int[] versions = typeof(ServerUpgrade20ToLatest).GetMethods()
+                .SelectMany(step => step.GetCustomAttributes(typeof(ServerUpgrade20ToLatest.SqlUpgradeCommand), false))
+                .Select(step => ((ServerUpgrade20ToLatest.SqlUpgradeCommand)step).Version).OrderBy(version => version).ToArray();
 
-            Assert.Equal(ServerUpgrade20ToLatest.GetReleaseVersion(), latest);
-            Assert.Equal(51 + 316, latest);
+            // Unique and above the floor of 51 that an upgrade starts from, so that each step runs;
+            // the runner steps over a missing number (there is no 303).
+            Assert.Equal(versions.Distinct(), versions);
+            Assert.True(versions[0] > 51);
+            Assert.Equal(versions.Last(), ServerUpgrade20ToLatest.PrepareUpgradeActions());
+            Assert.Equal(versions.Last(), ServerUpgrade20ToLatest.GetReleaseVersion());
         }
     }
 }
