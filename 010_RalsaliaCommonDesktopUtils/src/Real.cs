@@ -69,6 +69,33 @@ namespace Ralsalia.Common.DesktopUtils
         }
 
         /// <summary>
+        /// The streaming forms the image molder calls, in the same shape as the *ToEphemeral ones.
+        /// </summary>
+        public override IStreamingManifest PruneFromManifestStreaming(IStreamingManifest manifest, ManifestOperations.NodeTestPredicate prunePredicate)
+        {
+            return PruneFromManifestToEphemeral(manifest, prunePredicate);
+        }
+
+        public override IStreamingManifest DeltaManifest(IStreamingManifest newer, IStreamingManifest older)
+        {
+            return DeltaManifestToEphemeral(newer, older);
+        }
+
+        public override IStreamingManifest ModifyManifest(IStreamingManifest manifest, Action<ManifestNode> action)
+        {
+            var dst = CreateEphemeralManifest();
+            ManifestOperations.ModifyManifest(dst.Writer, manifest, action);
+            return dst.Reader;
+        }
+
+        public override IStreamingManifest ConditionalCopyNodes(IStreamingManifest manifest, IStreamingManifest copySource, ManifestOperations.NodeTestPredicate predicate)
+        {
+            var dst = CreateEphemeralManifest();
+            ManifestOperations.ConditionalCopyNodes(dst.Writer, manifest, copySource, predicate);
+            return dst.Reader;
+        }
+
+        /// <summary>
         /// Walks target and lets MatchMaker, built over source, decide per node through
         /// MatchNopNode what is written to the result.
         /// </summary>

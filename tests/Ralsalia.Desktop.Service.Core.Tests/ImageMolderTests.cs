@@ -11,60 +11,16 @@ using ManifestTree = Ralsalia.Common.Manifest.Manifest;
 
 namespace Ralsalia.Desktop.Service.Core.Tests
 {
-    /// <summary>
-    /// A world whose manifest operations run in memory, as the service's world runs them on
-    /// files; its sieves are the desktop utilities' own.
-    /// </summary>
-    public class MoldWorld : Ralsalia.Common.DesktopUtils.Real
-    {
-        public MoldWorld()
-        {
-            SetWorld(this);
-        }
-
-        public override IStreamingManifest DeltaManifest(IStreamingManifest newer, IStreamingManifest older)
-        {
-            return ManifestOperations.DeltaManifest(newer, older);
-        }
-
-        public override IStreamingManifest ModifyManifest(IStreamingManifest manifest, Action<ManifestNode> action)
-        {
-            return ManifestOperations.ModifyManifest(manifest, action);
-        }
-
-        public override IStreamingManifest RemoveDeletedFromManifestToEphemeral(IStreamingManifest manifest, IStreamingManifest delta)
-        {
-            var result = new StreamingWriteManifest();
-            ManifestOperations.RemoveDeletedManifestDelta(result, manifest, delta);
-            return result.Result;
-        }
-
-        public override IStreamingManifest ConditionalCopyNodes(IStreamingManifest manifest, IStreamingManifest copySource, ManifestOperations.NodeTestPredicate predicate)
-        {
-            return ManifestOperations.ConditionalCopyNodes(manifest, copySource, predicate);
-        }
-
-        public override IStreamingManifest PruneFromManifestStreaming(IStreamingManifest manifest, ManifestOperations.NodeTestPredicate prunePredicate)
-        {
-            var result = new StreamingWriteManifest();
-            ManifestOperations.PruneFromManifest(result, manifest, prunePredicate);
-            return result.Result;
-        }
-
-        public override IImageMolder CreateImageMolder(IImageIngredients cvd, IImageIngredients oldBi, IImageIngredients[] oldLayers,
-            IImageIngredients newBi, IImageIngredients[] newLayers, IImageIngredients changeSetBi, IImageIngredients[] changeSetLayers,
-            DesktopPolicy policy)
-        {
-            return new ImageMolder(cvd, oldBi, oldLayers, newBi, newLayers, changeSetBi, changeSetLayers, policy);
-        }
-    }
-
     [Collection("World")]
     public class ImageMolderTests
     {
+        /// <summary>
+        /// The desktop utilities' world, as the server's report sets it before it molds a desktop's
+        /// manifest (SmallManifestMolder).
+        /// </summary>
         public ImageMolderTests()
         {
-            new MoldWorld();
+            T.SetWorld(new Ralsalia.Common.DesktopUtils.Real());
         }
 
         private static Signature Sig(int n)
@@ -106,7 +62,7 @@ namespace Ralsalia.Desktop.Service.Core.Tests
 
         private static IImageMolder Mold(ManifestTree cvd, ManifestTree oldBi, ManifestTree newBi)
         {
-            IImageMolder molder = T.Self.CreateImageMolder(Image(0, cvd), Image(1, oldBi), new IImageIngredients[0],
+            IImageMolder molder = new ImageMolder(Image(0, cvd), Image(1, oldBi), new IImageIngredients[0],
                 Image(2, newBi), new IImageIngredients[0], Image(2, newBi), new IImageIngredients[0], Policy);
             molder.Mold();
             return molder;

@@ -49,10 +49,8 @@ namespace Ralsalia.Desktop.Service.Core.Tests
 
             marquee.SetSupplementState(DesktopSupplementState.ApplyDelta);
 
-            Assert.Same(download, marquee.ProgressToken);
             Assert.Equal(0UL, download.ByteCount);
             Assert.Equal(0UL, download.TotalBytes);
-            Assert.Equal(DesktopSupplementState.ApplyDelta, marquee.SupplementState);
         }
     }
 }

@@ -10,8 +10,8 @@ namespace Ralsalia.Desktop.Service.Core.Tests
     }
 
     /// <summary>
-    /// A desktop world whose system folder is C:\Windows\system32 and whose data dir root is made
-    /// on the system volume, as the service's own world does.
+    /// A desktop world whose system folder is C:\Windows\system32; the root it makes for a data dir
+    /// is a marker folder on the volume asked for.
     /// </summary>
     public class PathWorld : T
     {
@@ -32,7 +32,7 @@ namespace Ralsalia.Desktop.Service.Core.Tests
 
         public override string CreateDataDirRoot(char driveLetter)
         {
-            return driveLetter + @":\Ralsalia Volume Information\";
+            return driveLetter + @":\DataDirRoot\";
         }
     }
 
@@ -50,10 +50,10 @@ namespace Ralsalia.Desktop.Service.Core.Tests
         [Fact]
         public void PathsSitInTheSystemVolumesDataDirItsStagingAreaOrTheWindowsFolder()
         {
-            Assert.Equal(@"C:\Ralsalia Volume Information\PvdManifest.bin", lore.GetPath(SpecialPath.PvdManifestPath));
-            Assert.Equal(@"C:\Ralsalia Volume Information\StagingArea\StreamingManifest.bin", lore.GetPath(SpecialPath.TempStreamingManifestPath));
+            Assert.Equal(@"C:\DataDirRoot\PvdManifest.bin", lore.GetPath(SpecialPath.PvdManifestPath));
+            Assert.Equal(@"C:\DataDirRoot\StagingArea\StreamingManifest.bin", lore.GetPath(SpecialPath.TempStreamingManifestPath));
             Assert.Equal(@"C:\Windows\", lore.GetPath(SpecialPath.WindowsDir));
-            Assert.Equal(@"X:\Ralsalia Volume Information\", lore.GetPath(SpecialPath.NonAlloyedDataDir));
+            Assert.Equal(@"X:\DataDirRoot\", lore.GetPath(SpecialPath.NonAlloyedDataDir));
         }
     }
 
