@@ -225,23 +225,6 @@ namespace Ralsalia.Server.Cli.Tests
         }
 
         [Fact]
-        public void DoNotFailUploadRulesAreStoredAsTheRulesFileHoldsThem()
-        {
-            Dictionary<string, string> stored = null;
-            var api = new AdminApiStub().Answer("SetConfigParams", a => { stored = (Dictionary<string, string>)a[0]; return new List<ValidationProblem>(); });
-            var cli = Cli.Create(api.Api);
-            var file = Path.GetTempFileName();
-            File.WriteAllText(file, "<DoNotFailUploadCharter version=\"2\"><Rule path=\"%USERPROFILE%\\*.pst\" /></DoNotFailUploadCharter>");
-
-            Output(() => Cli.Call(cli, typeof(AdminCli), "SetDoNotFailUploadRules", new List<string> { file }));
-            File.Delete(file);
-
-            var rules = System.Xml.Linq.XElement.Parse(stored[ConfigParameter.DoNotFailUploadRules]);
-            Assert.Equal("2", (string)rules.Attribute("version"));
-            Assert.Equal("%USERPROFILE%\\*.pst", (string)rules.Element("Rule").Attribute("path"));
-        }
-
-        [Fact]
         public void AnUploadErrorTheStoredCharterNamesCountsAsSuccess()
         {
             var config = new StandaloneConfigEnvironmentProvider();

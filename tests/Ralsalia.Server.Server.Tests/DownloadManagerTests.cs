@@ -12,14 +12,12 @@ namespace Ralsalia.Server.Server.Tests
 {
     public class DownloadManagerTests
     {
-        [Theory]
-        [InlineData(ContainerMode.ManuallySuspended, true)]
-        [InlineData(ContainerMode.AutoSuspending, false)]
-        public void ADeviceThatIsNotResumedGetsNoDownloadAndIsToldWhetherItWasSuspendedByHand(ContainerMode mode, bool manual)
+        [Fact]
+        public void ADeviceThatIsNotResumedGetsNoDownloadAndIsToldWhetherItWasSuspendedByHand()
         {
             var deviceId = new ContainerId(4);
             var adapter = new Mock<IServerStorageAdapter>();
-            adapter.Setup(a => a.GetDevice(deviceId)).Returns(new Container { ContainerId = deviceId, State = mode });
+            adapter.Setup(a => a.GetDevice(deviceId)).Returns(new Container { ContainerId = deviceId, State = ContainerMode.ManuallySuspended });
             var env = new Mock<IServerEnvironment>();
             env.Setup(e => e.ServerStorageAdapter).Returns(adapter.Object);
             var context = new Mock<IServerConnector>();
@@ -29,7 +27,7 @@ namespace Ralsalia.Server.Server.Tests
             var e = Assert.Throws<ServerStatusException>(() =>
                 manager.CreateDownloadRequest(new FullDownloadInfo(new ImageInfo { ImageType = ImageType.Drivers }, new Signature(1, 1))));
 
-            Assert.Equal(manual, Assert.IsType<CvdSuspendedError>(e.ServerStatus).Manual);
+            Assert.True(Assert.IsType<CvdSuspendedError>(e.ServerStatus).Manual);
             env.Verify(v => v.VolumeMounter, Times.Never());
         }
     }

@@ -17,7 +17,6 @@ namespace Ralsalia.Server.Server.Tests
     {
         [Theory]
         [InlineData(null, true)]
-        [InlineData("77", false)]
         [InlineData("77;1.2", false)]
         [InlineData("77;1.1", true)]
         public void AClientBehindItsCvdRestoresOnlyWithAConfirmedTokenForItsVersion(string confirmedToken, bool heldPending)

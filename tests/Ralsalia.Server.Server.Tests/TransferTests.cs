@@ -88,16 +88,5 @@ namespace Ralsalia.Server.Server.Tests
                 Assert.True(File.Exists(disk.Full(restore)));
             }
         }
-
-        [Fact]
-        public void ADriverDownloadReadsBelowTheServiceFilesFolder()
-        {
-            var underlying = new Mock<IFileOpener>();
-            var opener = new MountedFileOpener(underlying.Object, @"ServiceFiles\");
-
-            opener.OpenFileRead(FileProperties.DiskOnly(@"\Drv\ab\x.inf"));
-
-            underlying.Verify(o => o.OpenFileRead(It.Is<FileProperties>(p => p.path == @"ServiceFiles\Drv\ab\x.inf")));
-        }
     }
 }

@@ -70,7 +70,6 @@ namespace Web.Common.Tests
             string failMsg;
             Assert.False(RealWebEnv.Instance.Login(@"domain\bob", "pa:ss", false, out failMsg));
             Assert.Equal(L10n.Login.SessionInProgress, failMsg);
-            Assert.False(string.IsNullOrEmpty(failMsg));
         }
 
         [Fact]

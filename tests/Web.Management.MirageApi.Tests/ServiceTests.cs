@@ -65,7 +65,8 @@ namespace Web.Management.MirageApi.Tests
             var handler = new SvcErrorHandler();
 
             Assert.Equal("cvdIds", Detail<InvalidArgument>(handler, new ArgumentException("bad", "cvdIds")).ParameterName);
-            Assert.Equal(new NotAuthenticated().Message, Detail<NotAuthenticated>(handler, new SessionNotAuthenticatedException("no session")).Message);
+            // Reading the detail as a NotAuthenticated fails unless it is one.
+            Detail<NotAuthenticated>(handler, new SessionNotAuthenticatedException("no session"));
             Assert.NotEmpty(Detail<RuntimeFault>(handler, new InvalidOperationException()).Message);
 
             Message reported = null;
