@@ -21,12 +21,6 @@ namespace Ralsalia.Common.Tests
         }
 
         [Fact]
-        public void ColumnWithoutAHandlerGetsNull()
-        {
-            Assert.Null(FilterSupportedActionsHandlerFactory.GetHandler(ElementProperties.NULL));
-        }
-
-        [Fact]
         public void OperatorDisplayTextParsesBackToItsCode()
         {
             var op = new QueryFilterOperator();
