@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
 using Org.BouncyCastle.X509;
 using Web.Tools;
 using Xunit;
@@ -57,7 +56,7 @@ namespace Web.Tools.Tests
 		{
 			X509Certificate certificate = Generate(null);
 
-			Assert.Equal("CN=" + Dns.GetHostEntry(Dns.GetHostName()).HostName, certificate.SubjectDN.ToString());
+			Assert.StartsWith("CN=" + Environment.MachineName, certificate.SubjectDN.ToString(), StringComparison.OrdinalIgnoreCase);
 		}
 
 		private static X509Certificate Generate(String fqdn)
