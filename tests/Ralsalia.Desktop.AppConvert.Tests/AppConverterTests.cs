@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
+using Ralsalia.Agent.Tests;
 using Ralsalia.Common;
 using Ralsalia.Common.DesktopUtils;
 using Ralsalia.Common.Manifest;
@@ -15,8 +14,9 @@ using Xunit;
 namespace Ralsalia.Desktop.AppConvert.Tests
 {
     /// <summary>
-    /// The import of an app stack: the layer gets what the recording after the install holds and
-    /// the one before it lacks. The hive and the hard link step are the converter's own test doubles.
+    /// The import of an app stack in the converter's own world: the layer gets what the recording
+    /// after the install holds and the one before it lacks. The hive and the hard link step are the
+    /// converter's own test doubles; the recordings and the fusion database are temporary folders.
     /// </summary>
     [Collection("World")]
     public class AppConverterTests : IDisposable
@@ -25,19 +25,29 @@ namespace Ralsalia.Desktop.AppConvert.Tests
 
         public void Dispose()
         {
-            world.Dispose();
+            T.SetWorld(null);
+            RealForAppStack.SetMacroExpander(null);
+            if (Directory.Exists(world.Root)) Directory.Delete(world.Root, true);
         }
 
-        private class ConvertWorld : StackWorld, IPathLore
+        /// <summary>
+        /// The converter's world with what cannot run here replaced: the Windows privilege, file
+        /// system and directory scrub calls. Its paths are the recording folders; its sieve stands
+        /// for the one built from the policy that Init reads off the mounted stack.
+        /// </summary>
+        private class ConvertWorld : RealForAppStack, IPathLore
         {
+            public readonly string Root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+
+            public override IWin32PrivilegeWrapper GetWin32PrivilegeWrapper() { return new Stub<IWin32PrivilegeWrapper>().Object; }
             public override IPathLore GetPathLore() { return this; }
             public string GetPath(SpecialPath path)
             {
                 switch (path)
                 {
-                    case SpecialPath.PreLayerRecordingPath: return @"d:\rec\pre";
-                    case SpecialPath.PostLayerRecordingPath: return @"d:\rec\post";
-                    case SpecialPath.FusionDatabaseDir: return @"d:\data\FusionDatabase";
+                    case SpecialPath.PreLayerRecordingPath: return Path.Combine(Root, "pre");
+                    case SpecialPath.PostLayerRecordingPath: return Path.Combine(Root, "post");
+                    case SpecialPath.FusionDatabaseDir: return Path.Combine(Root, "FusionDatabase");
                     default: throw new NotSupportedException(path.ToString());
                 }
             }
@@ -46,29 +56,14 @@ namespace Ralsalia.Desktop.AppConvert.Tests
             public string EvictionDirForPath(string path) { throw new NotSupportedException(); }
             public string EphemeralPath(string fileName) { throw new NotSupportedException(); }
 
-            public override K[] SubtractArrays<K>(K[] newArray, K[] oldArray) { return ArrayComparer.SubtractArrays(newArray, oldArray); }
-            public override Guid CreateGuid() { return Guid.NewGuid(); }
-            public override void XmlSerializeObject<K>(K obj, string filePath) { XmlUtils.XmlSerializeObject(obj, Local(filePath)); }
-            public override IMacroExpander CreateMacroExpander() { return null; }
             public override ISieve CreateMachineAreaSieve(DesktopPolicy policy, IMacroExpander macroExpander, MachineSieveType sieveType) { return null; }
             public override void RecursiveDirectoryDelete(string fullPath)
             {
-                if (Directory.Exists(Local(fullPath))) Directory.Delete(Local(fullPath), true);
+                if (Directory.Exists(fullPath)) Directory.Delete(fullPath, true);
             }
-            public override IWin32FileSystem GetWin32FileSystem() { return (IWin32FileSystem)new CreateDirectoryOnly(this).GetTransparentProxy(); }
-        }
-
-        /// <summary>The file system of the world: it only creates folders.</summary>
-        private class CreateDirectoryOnly : RealProxy
-        {
-            private readonly StackWorld world;
-            public CreateDirectoryOnly(StackWorld world) : base(typeof(IWin32FileSystem)) { this.world = world; }
-            public override IMessage Invoke(IMessage msg)
+            public override IWin32FileSystem GetWin32FileSystem()
             {
-                var call = (IMethodCallMessage)msg;
-                Assert.Equal("CreateDirectory", call.MethodName);
-                Directory.CreateDirectory(world.Local((string)call.Args[0]));
-                return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
+                return new Stub<IWin32FileSystem>().Answer("CreateDirectory", args => { Directory.CreateDirectory((string)args[0]); return null; }).Object;
             }
         }
 
@@ -89,12 +84,14 @@ namespace Ralsalia.Desktop.AppConvert.Tests
             public string PvdId { get { return "1"; } }
         }
 
-        private void Record(string recording, DllProductId[] dlls, InfInfo[] drivers, FusionAssemblyInfo[] assemblies)
+        private void Record(SpecialPath recording, DllProductId[] dlls, InfInfo[] drivers, FusionAssemblyInfo[] assemblies)
         {
-            world.Write(dlls, @"d:\rec\" + recording + @"\dllProductIds.xml");
-            world.Write(new DriverBundle { InfInfo = drivers }, @"d:\rec\" + recording + @"\driverBundle.xml");
-            world.Write(new MachineInventory(), @"d:\rec\" + recording + @"\machineInventory.xml");
-            world.Write(assemblies, @"d:\rec\" + recording + @"\fusion.xml");
+            string folder = world.GetPath(recording);
+            Directory.CreateDirectory(folder);
+            XmlUtils.XmlSerializeObject(dlls, Path.Combine(folder, "dllProductIds.xml"));
+            XmlUtils.XmlSerializeObject(new DriverBundle { InfInfo = drivers }, Path.Combine(folder, "driverBundle.xml"));
+            XmlUtils.XmlSerializeObject(new MachineInventory(), Path.Combine(folder, "machineInventory.xml"));
+            XmlUtils.XmlSerializeObject(assemblies, Path.Combine(folder, "fusion.xml"));
         }
 
         [Fact]
@@ -105,17 +102,19 @@ namespace Ralsalia.Desktop.AppConvert.Tests
             var driver = new InfInfo { InfName = "app.inf" };
             var oldAssembly = new FusionAssemblyInfo { DisplayName = "Old", Path = @"c:\old.dll" };
             var newAssembly = new FusionAssemblyInfo { DisplayName = "New", Path = @"c:\new.dll" };
-            Record("pre", new[] { office }, new InfInfo[0], new[] { oldAssembly });
-            Record("post", new[] { office, app }, new[] { driver }, new[] { oldAssembly, newAssembly });
+            Record(SpecialPath.PreLayerRecordingPath, new[] { office }, new InfInfo[0], new[] { oldAssembly });
+            Record(SpecialPath.PostLayerRecordingPath, new[] { office, app }, new[] { driver }, new[] { oldAssembly, newAssembly });
             var doubles = new Doubles();
+            RealForAppStack.SetMacroExpander(new MacroExpanderLogic(new List<MacroExpansion>()));
 
             AppStackIngredients layer = new AppConverter(doubles, doubles, doubles).ImportFromAppStack();
 
             Assert.Equal(new[] { app }, layer.dllProductIds);
             Assert.Equal("app.inf", Assert.Single(layer.driverBundle.InfInfo).InfName);
             Assert.Empty(layer.machineInventory.AddRemovePrograms);
-            Assert.Equal(new[] { @"grant d:\data\FusionDatabase", @"revert d:\data\FusionDatabase", "hive", "manifest" }, doubles.Steps);
-            string written = Assert.Single(Directory.GetFiles(world.Local(@"d:\data\FusionDatabase")));
+            string fusion = world.GetPath(SpecialPath.FusionDatabaseDir);
+            Assert.Equal(new[] { "grant " + fusion, "revert " + fusion, "hive", "manifest" }, doubles.Steps);
+            string written = Assert.Single(Directory.GetFiles(fusion));
             Assert.Equal("New", Assert.Single(XmlUtils.XmlDeserializeObject<FusionAssemblyInfo[]>(written)).DisplayName);
         }
     }
