@@ -35,15 +35,18 @@ namespace Ralsalia.WebAccess.Tests
             WebEnvironment.SetProvider(this);
         }
 
-        /// <summary>Makes the request carry a signed-in session, as FormsLogin leaves it.</summary>
+        /// <summary>
+        /// Signs joe in through the login page (of the admin site when admin); what the sign-in
+        /// called is then cleared, and the next request carries the session it left.
+        /// </summary>
         public SessionToken SignIn(bool admin)
         {
-            var token = new SessionToken(new IntPtr(123456), admin, @"DOMAIN\joe");
-            Http.SessionValues["AccessId"] = "id1";
-            Http.SessionValues["AccessToken"] = token;
-            Http.SessionValues["WebUsername"] = @"DOMAIN\joe";
-            Http.RequestCookies.Add(new HttpCookie("AccessId", "id1"));
-            return token;
+            Http.ApplicationPath = admin ? "/AdminExplorer" : "/";
+            Controller(new LoginController()).Login(@"DOMAIN\joe", ValidPassword, null, null);
+            Calls.Clear();
+            Api.Calls.Clear();
+            Api.Disposed = 0;
+            return (SessionToken)Http.SessionValues["AccessToken"];
         }
 
         public T Controller<T>(T controller) where T : Controller
@@ -60,7 +63,15 @@ namespace Ralsalia.WebAccess.Tests
         public IBaseController CreateBaseController() { return null; }
         public string GetMimeType(string path) { return "binary/octet-stream"; }
         public IWin32 Win32 { get { return (IWin32)new Win32Fake(this).GetTransparentProxy(); } }
-        public void FormsLogin(string userName, SessionToken sessionToken, bool adminMode) { Calls.Add("FormsLogin " + userName + " " + adminMode); }
+        /// <summary>What the host keeps of a forms login: the session's access id, token and user, and the access id cookie the browser sends back.</summary>
+        public void FormsLogin(string userName, SessionToken sessionToken, bool adminMode)
+        {
+            Calls.Add("FormsLogin " + userName + " " + adminMode);
+            Http.SessionValues["AccessId"] = "id1";
+            Http.SessionValues["AccessToken"] = sessionToken;
+            Http.SessionValues["WebUsername"] = userName;
+            Http.RequestCookies.Add(new HttpCookie("AccessId", "id1"));
+        }
         public void FormsLogout(bool redirectToLoginPage) { Calls.Add("FormsLogout"); }
         public void AddResponseHeader(string key, string value) { }
         public long GetMaxFileSizeConfig() { return MaxFileSize; }
@@ -138,6 +149,7 @@ namespace Ralsalia.WebAccess.Tests
         public readonly Dictionary<string, object> SessionValues = new Dictionary<string, object>();
         public readonly HttpCookieCollection RequestCookies = new HttpCookieCollection();
         public bool Authenticated;
+        public string ApplicationPath = "/";
         private readonly FakeResponse response = new FakeResponse();
 
         public override HttpRequestBase Request { get { return new FakeRequest(this); } }
@@ -149,7 +161,7 @@ namespace Ralsalia.WebAccess.Tests
         {
             private readonly FakeHttpContext context;
             public FakeRequest(FakeHttpContext context) { this.context = context; }
-            public override string ApplicationPath { get { return "/"; } }
+            public override string ApplicationPath { get { return context.ApplicationPath; } }
             public override HttpCookieCollection Cookies { get { return context.RequestCookies; } }
             public override bool IsAuthenticated { get { return context.Authenticated; } }
             public override System.Collections.Specialized.NameValueCollection ServerVariables { get; } = new System.Collections.Specialized.NameValueCollection();
