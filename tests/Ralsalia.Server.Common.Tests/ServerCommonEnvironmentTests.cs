@@ -4,10 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Moq;
-using NHibernate;
-using NHibernate.Cfg;
-using NHibernate.Dialect;
-using NHibernate.Tool.hbm2ddl;
 using Ralsalia.Agent.Tests;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
@@ -34,16 +30,6 @@ namespace Ralsalia.Server.Common.Tests
     /// </summary>
     public class ServerCommonEnvironmentTests : IDisposable
     {
-        private class SqliteFactoryProvider : ISessionFactoryProvider
-        {
-            public ISessionFactory Factory;
-
-            public ISessionFactory GetSessionFactory()
-            {
-                return Factory;
-            }
-        }
-
         /// <summary>
         /// The environment on a machine whose disk reports the given space (the Windows call
         /// itself cannot run here).
@@ -79,7 +65,9 @@ namespace Ralsalia.Server.Common.Tests
             }
         }
 
-        private readonly string databaseFile = Path.GetTempFileName();
+        // The server's registration reports its event on a second connection while the first
+        // holds the file, which SQLite makes wait: it gives up after a second.
+        private readonly SqliteDatabase sqlite = new SqliteDatabase(timeout: 1);
         private readonly DiskFileSystem disk = new DiskFileSystem();
         private readonly CustomizableConfigProvider config = new CustomizableConfigProvider();
         private readonly DatabaseOnlyEnvironment database;
@@ -88,23 +76,7 @@ namespace Ralsalia.Server.Common.Tests
 
         public ServerCommonEnvironmentTests()
         {
-            var configuration = new Configuration();
-            configuration.DataBaseIntegration(db =>
-            {
-                db.Dialect<SQLiteDialect>();
-                db.Driver<StorageTests.MultiQuerySqliteDriver>();
-                // The server's registration reports its event on a second connection while the
-                // first holds the file, which SQLite makes wait: it gives up after a second.
-                db.ConnectionString = "Data Source=" + databaseFile;
-                db.Timeout = 1;
-            });
-            configuration.AddAssembly(typeof(ServerStorage).Assembly);
-            var provider = new SqliteFactoryProvider { Factory = configuration.BuildSessionFactory() };
-            using (ISession session = provider.Factory.OpenSession())
-            {
-                new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
-            }
-            database = new DatabaseOnlyEnvironment(new ServerStorage(new BasicEventLogger(EventSource.Server, "test"), provider, new ServerStorage.DeadlockRetryChecker()));
+            database = sqlite.Environment;
             database.Storage.RunUpdate(session => database.CommonStorageOperations.SetConfigParam(session, ConfigParameter.SystemVersion, "1"));
             config.SetConfigString(ConfigParameter.ServerGuidLocation, "guid");
             ConfigEnvironment.SetProvider(config);
@@ -117,7 +89,7 @@ namespace Ralsalia.Server.Common.Tests
         {
             ConfigEnvironment.SetProvider(new CustomizableConfigProvider());
             disk.Dispose();
-            File.Delete(databaseFile);
+            sqlite.Dispose();
         }
 
         private Volume AddVolume(string path, VolumeState state, VolumeUserState userState)
@@ -360,6 +332,68 @@ namespace Ralsalia.Server.Common.Tests
                                                        new EmptyRemoteStorageNotAvailableNotifier());
             restarted.Flush();
             Assert.Equal(new long[] { 0, 3 }, new long[] { restarted.PendingRecords, RefCount(volume, "data") });
+        }
+
+        /// <summary>
+        /// A layer is on a volume where a capture or a clone writes its files.
+        /// </summary>
+        [Fact]
+        public void TheLayersOnAVolumeAreTheLayerFoldersThere()
+        {
+            Volume volume = AddVolume("volume", VolumeState.Mounted, VolumeUserState.Accepting);
+            var layer = new ImageIdentifier(4, new ImageVersion(1, 2));
+            Write(environment.VolumeMounter.MountDedupFileSystem(volume), layer.ConstructBiVersionPath() + @"\a.txt", "layer data");
+
+            Assert.Equal(new[] { layer }, environment.GetBisOnVolumeFileSystem(environment.VolumeMounter, volume));
+        }
+
+        /// <summary>
+        /// A volume whose folder is gone when its transaction log is written is marked malfunctioned,
+        /// with the server's event, and mounted again once its log is written again.
+        /// </summary>
+        [Fact]
+        public void AVolumeWhoseStorageIsGoneIsMalfunctionedUntilItIsBack()
+        {
+            Volume volume = AddVolume("volume", VolumeState.Mounted, VolumeUserState.Accepting);
+            IFileSystem store = environment.VolumeMounter.MountDedupFileSystem(volume);
+            Write(store, @"CVD\1\a.txt", "data");
+            Flush(store);
+            IFileSystem root = environment.VolumeMounter.MountRawFileSystem(volume);
+            IRefCountUpdater updater = environment.CreateRefCountUpdater(root, root, volume, new NullGen2Cache());
+            disk.MoveDir("volume", "gone");
+            Write(disk, "volume", "a file, so that the test disk cannot make the folder anew");
+
+            Assert.ThrowsAny<IOException>(() => updater.IncrementRefCount(SignatureOf("data"), new SisHeader.ContextHint(1)));
+            Func<VolumeState> state = () => database.Storage.RunQuery(s => database.CommonStorageOperations.GetVolume(s, volume.Id)).State;
+            Assert.Equal(VolumeState.Malfunctioned, state());
+            Assert.Contains((long)ServerEventMajorCode.VOLUME_MARKED_AS_MALFUNCTIONED,
+                            database.Storage.RunQuery(s => s.CreateCriteria(typeof(Entities.Event)).List<Entities.Event>().Select(e => e.ShortDescription.Id).ToList()));
+            disk.DeleteFile(FileProperties.DiskOnly("volume"));
+            disk.MoveDir("gone", "volume");
+            environment.FileSystemErrorHandler.ResetState(volume);
+            Assert.Equal(VolumeState.Mounted, state());
+        }
+
+        /// <summary>
+        /// The references a volume's ref count updater adds and removes reach the volume's counts in
+        /// the volume table, at the latest when the server stops.
+        /// </summary>
+        [Fact]
+        public void TheReferencesOfAVolumeAreCountedInTheVolumeTable()
+        {
+            Volume volume = AddVolume("volume", VolumeState.Mounted, VolumeUserState.Accepting);
+            IFileSystem store = environment.VolumeMounter.MountDedupFileSystem(volume);
+            Write(store, @"CVD\1\a.txt", "kept");
+            Write(store, @"CVD\1\b.txt", "dropped");
+            Flush(store);
+            IFileSystem root = environment.VolumeMounter.MountRawFileSystem(volume);
+            IRefCountUpdater updater = environment.CreateRefCountUpdater(root, root, volume, new NullGen2Cache());
+            updater.IncrementRefCount(SignatureOf("kept"), new SisHeader.ContextHint(1));
+            updater.IncrementRefCount(SignatureOf("kept"), new SisHeader.ContextHint(1));
+            updater.DecrementRefCount(SignatureOf("dropped"));
+
+            environment.SignalShutdown();
+            Assert.Equal(1, database.Storage.RunQuery(s => database.CommonStorageOperations.GetVolume(s, volume.Id)).StatSisPointers);
         }
     }
 }

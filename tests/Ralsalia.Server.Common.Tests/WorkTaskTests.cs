@@ -4,10 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Moq;
-using NHibernate;
-using NHibernate.Cfg;
-using NHibernate.Dialect;
-using NHibernate.Tool.hbm2ddl;
 using Ralsalia.Agent.Tests;
 using Ralsalia.Common;
 using Ralsalia.Common.Dedup;
@@ -39,16 +35,6 @@ namespace Ralsalia.Server.Common.Tests
     /// </summary>
     public class WorkTaskTests : IDisposable
     {
-        private class SqliteFactoryProvider : ISessionFactoryProvider
-        {
-            public ISessionFactory Factory;
-
-            public ISessionFactory GetSessionFactory()
-            {
-                return Factory;
-            }
-        }
-
         /// <summary>
         /// The disk under one folder a volume, listing folder contents as the volume's file
         /// system does and giving every entry the same metadata.
@@ -185,7 +171,7 @@ namespace Ralsalia.Server.Common.Tests
         /// </summary>
         private static readonly FieldInfo configurationSystem = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
         private readonly object foundConfigurationSystem = configurationSystem?.GetValue(null);
-        private readonly string file = Path.GetTempFileName();
+        private readonly SqliteDatabase sqlite = new SqliteDatabase();
         private readonly DiskFileSystem disk = new DiskFileSystem();
         protected readonly TestEnvironment environment;
         protected readonly ManagementEnvironmentProvider provider;
@@ -194,26 +180,7 @@ namespace Ralsalia.Server.Common.Tests
 
         public WorkTaskTests()
         {
-            var configuration = new Configuration();
-            configuration.DataBaseIntegration(db =>
-            {
-                db.Dialect<SQLiteDialect>();
-                db.Driver<StorageTests.MultiQuerySqliteDriver>();
-                db.ConnectionString = "Data Source=" + file;
-            });
-            configuration.AddAssembly(typeof(ServerStorage).Assembly);
-            var factory = new SqliteFactoryProvider { Factory = configuration.BuildSessionFactory() };
-            using (ISession session = factory.Factory.OpenSession())
-            {
-                new SchemaExport(configuration).Execute(false, true, false, session.Connection, null);
-                // The database view the volume lists read, as the server's database scripts make it.
-                session.CreateSQLQuery("CREATE VIEW VolumeWithCvdCount AS SELECT v.ID, v.Name, v.Description, v.Path, v.Capacity, v.FreeSpace, "
-                    + "IFNULL(s.CvdsCount, 0) AS CvdsCount, IFNULL(s.Files, 0) AS FilesCount, 0 AS VolumeType, v.State, v.UserState FROM Volume v "
-                    + "LEFT OUTER JOIN (SELECT VolumeId, COUNT(*) AS CvdsCount, SUM(PvdFileCount) AS Files FROM Pvd "
-                    + "WHERE VolumeId IS NOT NULL AND PendingRemoval = 0 GROUP BY VolumeId) s ON v.ID = s.VolumeId").ExecuteUpdate();
-            }
-            var storage = new ServerStorage(new BasicEventLogger(EventSource.Server, "test"), factory, new ServerStorage.DeadlockRetryChecker());
-            environment = new TestEnvironment(new DatabaseOnlyEnvironment(storage), disk);
+            environment = new TestEnvironment(sqlite.Environment, disk);
             provider = new ManagementEnvironmentProvider(environment, null);
             ManagementEnvironment.SetProvider(provider);
             scheduler = (WorkQueueScheduler)provider.GetWorkQueueScheduler();
@@ -223,7 +190,7 @@ namespace Ralsalia.Server.Common.Tests
         public void Dispose()
         {
             disk.Dispose();
-            File.Delete(file);
+            sqlite.Dispose();
             if (foundConfigurationSystem != null)
             {
                 configurationSystem.SetValue(null, foundConfigurationSystem);
@@ -546,6 +513,92 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Contains(@"C:\b.txt", fix.Messages.OfType<GeneralMessage>().Single(m => m.MsgType == CvdIntegrityReportMessage.MessageType.FixError).Message);
             Assert.StartsWith("manifest.", fix.Messages.OfType<ManifestFixedMessage>().Single().ManifestBackupPath);
             Assert.Equal(new[] { @"C:\a.txt" }, manifestFiles());
+        }
+
+        [Fact]
+        public void AnImportedVirtualDiskIsMountedAndItsFilesBecomeAnAppLayerWithItsManifest()
+        {
+            Directory.CreateDirectory(disk.Full(@"global\disks"));
+            File.WriteAllText(disk.Full(@"global\disks\app.vhd"), "disk image");
+            Directory.CreateDirectory(disk.Full(@"mounted\Program Files\App"));
+            File.WriteAllText(disk.Full(@"mounted\Program Files\App\app.exe"), "program");
+            File.WriteAllText(disk.Full(@"mounted\readme.txt"), "read me");
+            environment.VolumeMounterMock.Setup(m => m.MountVirtualDisk(@"disks\app.vhd")).Returns(new VolumeFileSystem(disk, "mounted"));
+
+            Task task = CreateTask(TaskName.VirtulDiskAppCapture);
+
+            provider.CreateTaskCreator().CaptureVirtualDiskAppLayer(task, @"disks\app.vhd", "app", volume.Id, new[] { "KEY" });
+            RunQueue();
+
+            BaseImage layer = environment.Storage.RunQuery(s => s.CreateCriteria<BaseImage>().UniqueResult<BaseImage>());
+            IManifest manifest = ManifestUtils.ReadManifest(new MountedFileSystem(environment.Volume(volume), layer.Path), "manifest");
+            Assert.Equal(DataSignature("program"), ((FileEntry)manifest.GetNode(@"C\Program Files\App\app.exe")).DataSignature);
+            Assert.Equal("read me", File.ReadAllText(disk.Full(@"volume1\" + layer.Path + @"\C:\readme.txt")));
+            Assert.Equal(new object[] { 2L, 14L, false }, new object[] { layer.FileCount, layer.ByteCount, layer.Invisible });
+            environment.VolumeMounterMock.Verify(m => m.UnmountVirtualDisk(@"disks\app.vhd"));
+            Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
+        }
+
+        [Fact]
+        public void ClonedLayersAllEndOnTheTargetVolume()
+        {
+            var target = Save(new Volume { Name = "second", Path = disk.Full("volume2") });
+            var layers = new[] { 1, 2 }.Select(id => Save(new BaseImage { Name = "layer" + id, BIID = id, MajorVersion = 1, Volumes = new HashSet<Volume> { volume } })).ToList();
+            foreach (BaseImage layer in layers)
+            {
+                WriteImage(new MountedFileSystem(environment.Volume(volume), layer.GetImageIdentifier().ConstructBiVersionPath()),
+                    new Dictionary<string, string> { { "x.txt", layer.Name } }, new Dictionary<string, string> { { "x.txt", layer.Name } }, true);
+            }
+            environment.BiLocatorMock.Setup(l => l.GetBiLocation(It.IsAny<ImageIdentifier>())).Returns(volume);
+            Task task = CreateTask(TaskName.PrepareBi);
+
+            provider.CreateTaskCreator().CloneBi(layers.Select(l => l.GetImageIdentifier()).ToList(), task, target);
+            RunQueue();
+
+            foreach (BaseImage layer in layers)
+            {
+                Assert.Contains(target.Id, environment.Storage.RunQuery(s => s.Get<BaseImage>(layer.ID).Volumes.Select(v => v.Id).ToList()));
+                Assert.Equal(layer.Name, File.ReadAllText(disk.Full(@"volume2\BI\" + layer.BIID + @"\1.0\C:\x.txt")));
+            }
+            Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
+        }
+
+        [Fact]
+        public void TheBackgroundSisCheckHasTheServersDropAnEntryItCannotReadFromTheirCaches()
+        {
+            var node = Save(new ServerNode { Server = "srv", Guid = Guid.NewGuid().ToString() });
+            Signature sound = DataSignature("sound"), damaged = DataSignature("damaged");
+            var server = new Volumes.VolumeMounter(environment);
+            using (IFileStream cache = server.MountRawFileSystem(volume).CreateFile(FileProperties.DiskOnly(Volumes.PersistentSisEntriesCache.SisEntriesFileName)))
+            {
+                cache.Write(sound.Bytes, 0, Signature.Length);
+                cache.Write(damaged.Bytes, 0, Signature.Length);
+            }
+            server.MountDedupFileSystem(volume);
+            string soundEntry = disk.Full(volume.Path + @"\" + DedupFileSystem.GetSisPath(sound)), damagedEntry = disk.Full(volume.Path + @"\" + DedupFileSystem.GetSisPath(damaged));
+            Directory.CreateDirectory(Path.GetDirectoryName(soundEntry));
+            Directory.CreateDirectory(Path.GetDirectoryName(damagedEntry));
+            File.WriteAllText(soundEntry, "sound");
+            System.Diagnostics.Process.Start("ln", "-s gone " + damagedEntry).WaitForExit();
+            var config = new Ralsalia.Common.ConfigEnvironments.StandaloneConfigEnvironmentProvider();
+            config.SetConfigString("workTaskTimeSliceMs", "0");
+            Ralsalia.Common.ConfigEnvironments.ConfigEnvironment.SetProvider(config);
+            try
+            {
+                provider.CreateTaskCreator().CreateBackgroundSisIntegrity();
+                RunQueue(maxRuns: 6);
+            }
+            finally
+            {
+                Ralsalia.Common.ConfigEnvironments.ConfigEnvironment.SetProvider(new Ralsalia.Common.ConfigEnvironments.EmptyConfigEnvironmentProvider());
+            }
+            IDictionary<int, IEnumerable<Signature>> data, meta;
+            new VolumeSignatureContainer().DecodeSignatures(new MessageDequeuer(environment, node.ID).Peek().SerializedData, out data, out meta);
+            server.UpdatePersistentCaches(data, meta);
+            environment.SignalShutdown();
+
+            var kept = Volumes.PersistentSisEntriesCache.Load(server.MountRawFileSystem(volume), Volumes.PersistentSisEntriesCache.SisEntriesFileName);
+            Assert.Equal(new[] { SisCheckResult.Found, SisCheckResult.NotFound }, new[] { kept.GetCachedResult(sound), kept.GetCachedResult(damaged) });
         }
     }
 }

@@ -144,7 +144,7 @@ namespace Ralsalia.Server.Tools.Tests
                 .Select(step => ((ServerUpgrade20ToLatest.SqlUpgradeCommand)step).Version).OrderBy(version => version).ToArray();
 
             // Unique and above the floor of 51 that an upgrade starts from, so that each step runs;
-            // the runner steps over a missing number (there is no 303).
+            // not contiguous, as steps 252 and 263-284 are not in the tree and the runner steps over them.
             Assert.Equal(versions.Distinct(), versions);
             Assert.True(versions[0] > 51);
             Assert.Equal(versions.Last(), ServerUpgrade20ToLatest.PrepareUpgradeActions());

@@ -79,7 +79,6 @@ namespace Ralsalia.Server.Common.Environments
         private readonly IEnvironment environment = new MachineEnvironment();
         private readonly CentralizedConfigRefreshNotifier configRefreshNotifier = new CentralizedConfigRefreshNotifier();
         private readonly List<Action> shutdownActions = new List<Action>();
-        private readonly IFileSystemErrorHandler fileSystemErrorHandler = new EmptyFileSystemErrorHandler();
         private readonly IEmailSender emailSender = new EmailSender();
         private readonly IDiffFileMerger diffFileMerger = new DiffFileMerger();
         private readonly IAdUserAuthenticator adUserAuthenticator = new AdUserAuthenticator();
@@ -87,6 +86,7 @@ namespace Ralsalia.Server.Common.Environments
         private readonly IServerCvdUtils serverCvdUtils = new ServerCvdUtils();
         private readonly IReportTemplateStore reportTemplateStore = new ReportTemplateStore();
         private readonly Dictionary<string, IRefCountUpdater> refCountUpdaters = new Dictionary<string, IRefCountUpdater>();
+        private readonly Dictionary<int, DedupVolumeStat> dedupVolumeStats = new Dictionary<int, DedupVolumeStat>();
         private readonly Queue<Action> refCountTasks = new Queue<Action>();
         private readonly object volumesLock = new object();
         private bool refCountTasksRunning;
@@ -94,6 +94,7 @@ namespace Ralsalia.Server.Common.Environments
         private Volume defaultVolume;
         private Volume serviceFilesVolume;
         private IVolumeMounter volumeMounter;
+        private IFileSystemErrorHandler fileSystemErrorHandler;
         private IVolumeStore volumeStore;
         private IDiskSpaceManager diskSpaceManager;
         private IBatchFileSystem sis2FileSystem;
@@ -281,10 +282,12 @@ namespace Ralsalia.Server.Common.Environments
                 if (!refCountUpdaters.TryGetValue(volume.Path, out updater))
                 {
                     string logStorage = StringUtils.ConcatPath(StaticUtils.ConstructSisTransLogDir(string.Empty), System.Environment.MachineName);
-                    updater = new DelayedRefCountUpdater(sisFileSystem, fileSystem, logStorage, volumeGen2Cache, this, GetDedupVolumeStat(volume), volume,
+                    IDedupVolumeStat stat = GetDedupVolumeStat(volume);
+                    updater = new DelayedRefCountUpdater(sisFileSystem, fileSystem, logStorage, volumeGen2Cache, this, stat, volume,
                                                          new FileSystemErrorNotifier(FileSystemErrorHandler, volume));
                     refCountUpdaters.Add(volume.Path, updater);
                     RegisterForShutdown(updater.Dispose);
+                    RegisterForShutdown(stat.Stop);
                 }
                 return updater;
             }
@@ -373,8 +376,25 @@ namespace Ralsalia.Server.Common.Environments
                 return storageId.Value;
             }
         }
-        public virtual IFileSystemErrorHandler FileSystemErrorHandler { get { return fileSystemErrorHandler; } }
-        public virtual IFileSystemErrorHandler Sis2FileSystemErrorHandler { get { return fileSystemErrorHandler; } }
+
+        /// <summary>
+        /// Marks a volume whose storage cannot be reached as malfunctioned, and mounts it again once
+        /// it recovers.
+        /// </summary>
+        public virtual IFileSystemErrorHandler FileSystemErrorHandler
+        {
+            get
+            {
+                if (fileSystemErrorHandler == null)
+                {
+                    var handler = new VolumeFileSystemErrorHandler(this);
+                    handler.SetVolumeMounter(VolumeMounter);
+                    fileSystemErrorHandler = handler;
+                }
+                return fileSystemErrorHandler;
+            }
+        }
+        public virtual IFileSystemErrorHandler Sis2FileSystemErrorHandler { get { return FileSystemErrorHandler; } }
         public virtual CentralizedConfigRefreshNotifier CentralizedConfigRefreshNotifier { get { return configRefreshNotifier; } }
         public virtual IAdUserAuthenticator AdUserAuthenticator { get { return adUserAuthenticator; } }
         public virtual IScrambler Scrambler { get { return scrambler ?? (scrambler = new Scrambler()); } }
@@ -404,11 +424,12 @@ namespace Ralsalia.Server.Common.Environments
         }
 
         /// <summary>
-        /// The base image versions whose folders ("BaseImages\&lt;id&gt;\&lt;version&gt;") are on the volume.
+        /// The base image versions whose folders ("BI\&lt;id&gt;\&lt;version&gt;", as StaticUtils.ConstructBiVersionPath
+        /// names them) are on the volume.
         /// </summary>
         public virtual IList<ImageIdentifier> GetBisOnVolumeFileSystem(IVolumeMounter volumeMounter, Volume volume)
         {
-            const string BaseImagesFolder = "BaseImages";
+            const string BaseImagesFolder = "BI";
             IFileSystem fileSystem = volumeMounter.MountDedupFileSystem(volume);
             var images = new List<ImageIdentifier>();
             if (!fileSystem.IsDir(BaseImagesFolder))
@@ -510,7 +531,26 @@ namespace Ralsalia.Server.Common.Environments
         public virtual ILoadIndicator LoadIndicator { get { return loadIndicator; } }
         public virtual ICommonFilesList CommonFilesList { get { return commonFilesList ?? (commonFilesList = new CommonFilesList(new CommonFilesStore(this).GetData())); } }
         public virtual IThrottleEnforcer CreateThrottleEnforcer(Volume volume) { return new ThrottleEnforcer(); }
-        public virtual IDedupVolumeStat GetDedupVolumeStat(Volume volume) { return new DummyDedupVolumeStat(); }
+
+        /// <summary>
+        /// One stat a volume, stopped at shutdown; the volume's delayed ref count updater stops it once
+        /// more after writing its pending counts.
+        /// </summary>
+        public virtual IDedupVolumeStat GetDedupVolumeStat(Volume volume)
+        {
+            lock (dedupVolumeStats)
+            {
+                DedupVolumeStat stat;
+                if (!dedupVolumeStats.TryGetValue(volume.Id, out stat))
+                {
+                    stat = new DedupVolumeStat(this, volume);
+                    dedupVolumeStats.Add(volume.Id, stat);
+                    stat.Start();
+                    RegisterForShutdown(stat.Stop);
+                }
+                return stat;
+            }
+        }
         public virtual IStorageWrapper GetStorageWrapper() { return new StorageWrapper(this); }
         public virtual IServerCvdUtils ServerCvdUtils { get { return serverCvdUtils; } }
         public virtual IReportTemplateStore GetTemplateReportStore() { return reportTemplateStore; }
