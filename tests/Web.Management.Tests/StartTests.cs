@@ -36,7 +36,14 @@ namespace Web.Management.Tests
         public void TheStartedAppAnswersItsShippedVersionWithoutSignIn()
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
-            var setup = new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = Path.Combine(folder, "Web.config") };
+            string copies = Path.Combine(Path.GetTempPath(), "StartTests-" + Guid.NewGuid().ToString("N"));
+            // The app loads shadow copies of the assemblies: under Mono, an assembly another domain
+            // loaded first from the same file is missed by this domain's later type scans.
+            var setup = new AppDomainSetup
+            {
+                ApplicationBase = folder, ConfigurationFile = Path.Combine(folder, "Web.config"),
+                ShadowCopyFiles = "true", CachePath = copies, ApplicationName = "Web.Management"
+            };
             AppDomain app = AppDomain.CreateDomain("Web.Management", null, setup);
             try
             {
@@ -52,6 +59,7 @@ namespace Web.Management.Tests
             finally
             {
                 AppDomain.Unload(app);
+                Directory.Delete(copies, true);
             }
         }
     }
