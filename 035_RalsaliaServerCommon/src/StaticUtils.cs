@@ -10,7 +10,8 @@ namespace Ralsalia.Server.Common
     /// <summary>
     /// Where things live on a volume, and small collection helpers. A CVD's files are under
     /// "CVD\&lt;id&gt;" (its layers under "Machine"), a base image version's under "BI\&lt;id&gt;\&lt;major&gt;.&lt;minor&gt;", and the
-    /// objects a CVD carries (inventories, minimal sets) under "CvdObjects" inside a layer.
+    /// objects a CVD carries (inventories, minimal sets) under ".objects" inside a layer, the folder the
+    /// flattening file system lists them from.
     /// </summary>
     public static class StaticUtils
     {
@@ -99,7 +100,7 @@ namespace Ralsalia.Server.Common
 
         public static string ConstructCvdObjectPath(string objectName)
         {
-            return @"CvdObjects\" + objectName;
+            return @".objects\" + objectName;
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace Ralsalia.Server.Common.Tests
             locator.Setup(x => x.GetBiLocation(held)).Returns(volume);
             var fileSystem = new Mock<IFileSystem>();
             string xml = "<?xml version=\"1.0\"?><MachineInventory><Sid>S-1-5-21-7</Sid></MachineInventory>";
-            fileSystem.Setup(x => x.OpenFile(It.Is<FileProperties>(p => p.path == @"BI\4\2.1\CvdObjects\machineInventory.xml"),
+            fileSystem.Setup(x => x.OpenFile(It.Is<FileProperties>(p => p.path == @"BI\4\2.1\.objects\machineInventory.xml"),
                                              It.IsAny<System.IO.FileMode>(), It.IsAny<System.IO.FileAccess>(), It.IsAny<System.IO.FileShare>(), It.IsAny<FileStreamFlags>()))
                       .Returns(() => new MemoryFileStream(Encoding.UTF8.GetBytes(xml)));
             var mounter = new Mock<IVolumeMounter>();
