@@ -583,7 +583,7 @@ namespace Ralsalia.Server.Common.Tests
                                      Policy = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetPolicyByIdentifier(s, policy, false)) });
             IFlatteningFileSystem cvdFiles = CvdAccessor.CreateMachineFileSystem(environment, cvd.PvdId, volume, environment.Volume(volume), null);
             var snapshot = new Dictionary<string, string> { { "a.txt", "snapshot" } };
-            WriteImage(cvdFiles.GetTempFileSystem(), snapshot, snapshot);
+            WriteImage(cvdFiles.GetTempFileSystem(), snapshot, snapshot, inventory: new MachineInventory { BuildLabEx = "4.9" });
             byte[] info = new CvdObjectsSerializer().Serialize(new CvdObjects { Name = "desk" });
             using (IFileStream file = cvdFiles.GetTempFileSystem().CreateFile(FileProperties.DiskOnly("cvd.info")))
             {
@@ -593,7 +593,7 @@ namespace Ralsalia.Server.Common.Tests
             cvdFiles.MarkAsArchive(new ArchiveInfo(new ImageVersion(4, 9), DateTime.UtcNow.AddDays(-1)),
                 environment.ServerCvdUtils.CreatePolicyBasedConfigEnvironment(environment, environment.Storage.RunQuery(s => s.Get<Pvd>(cvd.PvdId.Id))));
             var current = new Dictionary<string, string> { { "a.txt", "current" }, { "b.txt", "added" } };
-            WriteImage(cvdFiles.GetTempFileSystem(), current, current);
+            WriteImage(cvdFiles.GetTempFileSystem(), current, current, inventory: new MachineInventory { BuildLabEx = "7.3" });
             cvdFiles.CommitWithoutArchiving(new ImageVersion(7, 3));
             Task task = CreateTask(TaskName.RevertCvd);
 
@@ -606,6 +606,9 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Equal("snapshot", Read(cvdFiles.GetLayeredFileOpener(), @"C\a.txt"));
             Assert.Null(cvdFiles.GetLayeredFileOpener().OpenFileRead(new FileProperties { path = @"C\b.txt", type = FileType.PlainData }));
             Assert.Equal(new[] { new ImageVersion(7, 3), new ImageVersion(4, 9) }, cvdFiles.GetArchivedVersions().Select(a => a.Version));
+            IManifest manifest = ManifestUtils.ReadManifest(cvdFiles.GetLayeredFileOpener(), "manifest");
+            Assert.Equal(new object[] { DataSignature("snapshot"), null }, new object[] { ((FileEntry)manifest.GetNode(@"C\a.txt")).DataSignature, manifest.GetNode(@"C\b.txt") });
+            Assert.Equal("4.9", new FileSystemStorageWrapper(environment).GetCvdInventory(cvd.PvdId, volume).BuildLabEx);
         }
     }
 }

@@ -264,8 +264,9 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
         }
 
         /// <summary>
-        /// The snapshot's CVD objects (inventories, certificates, minimal sets) go with the new
-        /// layer.
+        /// The snapshot's CVD objects (inventories, certificates, minimal sets), manifest and cvd.info
+        /// go with the new layer, as an upload's go with its layer, so they become the CVD's current
+        /// ones. A snapshot may hold no cvd.info, as the task's reading of it allows.
         /// </summary>
         public IIterativeScanner ScannerCreatorOnSetCvdObjects()
         {
@@ -273,12 +274,16 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
             {
                 IFileOpener archive = FlatteningFileSystem.GetArchiveOpener(ReducedArchiveInfo);
                 IFileSystem temp = FlatteningFileSystem.GetTempFileSystem();
-                foreach (string name in FlatteningFileSystem.GetCvdObjectListByLayerId(ReducedArchiveInfo))
+                foreach (string path in FlatteningFileSystem.GetCvdObjectListByLayerId(ReducedArchiveInfo).Select(StaticUtils.ConstructCvdObjectPath)
+                             .Concat(new[] { "manifest", "cvd.info" }))
                 {
-                    string path = StaticUtils.ConstructCvdObjectPath(name);
                     using (IFileStream source = archive.OpenFileRead(FileProperties.DiskOnly(path)))
-                    using (IFileStream target = temp.CreateFile(FileProperties.DiskOnly(path)))
+                    using (IFileStream target = source == null ? null : temp.CreateFile(FileProperties.DiskOnly(path)))
                     {
+                        if (source == null)
+                        {
+                            continue;
+                        }
                         var buffer = new byte[source.Length];
                         source.Read(buffer, 0, buffer.Length);
                         target.Write(buffer, 0, buffer.Length);
