@@ -151,6 +151,29 @@ namespace Ralsalia.Server.Common
         }
 
         /// <summary>
+        /// Copies a file and gives its manifest entry the size and data signature of what was copied.
+        /// </summary>
+        public static void CopyFileIntoManifest(IReadOnlyFileSystem source, FileProperties from, IFileSystem target, FileProperties to, Ralsalia.Common.Manifest.FileEntry entry)
+        {
+            using (IFileStream input = source.OpenFileRead(from))
+            using (IFileStream output = target.CreateFile(to))
+            using (var signature = new SignatureCalc())
+            {
+                var buffer = new byte[64 * 1024];
+                int read;
+                long size = 0;
+                while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    output.Write(buffer, 0, read);
+                    signature.ProcessBlock(buffer, 0, read);
+                    size += read;
+                }
+                entry.Size = size;
+                entry.DataSignature = signature.FinishCalculation();
+            }
+        }
+
+        /// <summary>
         /// The given file system with its paths taken under CommonApplicationData\folder: the place
         /// a service keeps what its installation wrote for it.
         /// </summary>

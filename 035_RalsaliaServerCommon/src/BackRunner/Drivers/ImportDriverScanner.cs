@@ -156,23 +156,8 @@ namespace Ralsalia.Server.Common.BackRunner.Drivers
                     CopyDirectory(serviceFiles, sourceDir, target, entryRelative, node.AddDirectoryEntry(entry.Name));
                     continue;
                 }
-                FileEntry file = node.AddFileEntry(entry.Name);
-                using (IFileStream input = source.OpenFileRead(new FileProperties { path = StringUtils.ConcatPath(sourceDir, entryRelative), type = FileType.PlainData }))
-                using (IFileStream output = serviceFiles.CreateFile(new FileProperties { path = StringUtils.ConcatPath(target, entryRelative), type = FileType.PlainData }))
-                using (var signature = new SignatureCalc())
-                {
-                    var buffer = new byte[64 * 1024];
-                    int read;
-                    long size = 0;
-                    while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
-                    {
-                        output.Write(buffer, 0, read);
-                        signature.ProcessBlock(buffer, 0, read);
-                        size += read;
-                    }
-                    file.Size = size;
-                    file.DataSignature = signature.FinishCalculation();
-                }
+                StaticUtils.CopyFileIntoManifest(source, new FileProperties { path = StringUtils.ConcatPath(sourceDir, entryRelative), type = FileType.PlainData },
+                    serviceFiles, new FileProperties { path = StringUtils.ConcatPath(target, entryRelative), type = FileType.PlainData }, node.AddFileEntry(entry.Name));
             }
         }
     }

@@ -159,20 +159,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
                 FileEntry file = node.AddFileEntry(entry.Name);
                 var source = new FileProperties { path = entryPath, type = FileType.PlainData };
                 var target = new FileProperties { path = file.Path, type = FileType.PlainData };
-                using (IFileStream input = disk.OpenFileRead(source))
-                using (IFileStream output = layerFiles.CreateFile(target))
-                using (var signature = new SignatureCalc())
-                {
-                    var buffer = new byte[64 * 1024];
-                    int read;
-                    while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
-                    {
-                        output.Write(buffer, 0, read);
-                        signature.ProcessBlock(buffer, 0, read);
-                        file.Size += read;
-                    }
-                    file.DataSignature = signature.FinishCalculation();
-                }
+                StaticUtils.CopyFileIntoManifest(disk, source, layerFiles, target, file);
                 MetaData metaData = disk.GetMetadata(source);
                 if (metaData != null)
                 {

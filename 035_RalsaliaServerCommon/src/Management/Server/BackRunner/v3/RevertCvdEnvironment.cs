@@ -278,15 +278,17 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
                              .Concat(new[] { "manifest", "cvd.info" }))
                 {
                     using (IFileStream source = archive.OpenFileRead(FileProperties.DiskOnly(path)))
-                    using (IFileStream target = source == null ? null : temp.CreateFile(FileProperties.DiskOnly(path)))
                     {
                         if (source == null)
                         {
                             continue;
                         }
-                        var buffer = new byte[source.Length];
-                        source.Read(buffer, 0, buffer.Length);
-                        target.Write(buffer, 0, buffer.Length);
+                        using (IFileStream target = temp.CreateFile(FileProperties.DiskOnly(path)))
+                        {
+                            var buffer = new byte[source.Length];
+                            source.Read(buffer, 0, buffer.Length);
+                            target.Write(buffer, 0, buffer.Length);
+                        }
                     }
                 }
             });
