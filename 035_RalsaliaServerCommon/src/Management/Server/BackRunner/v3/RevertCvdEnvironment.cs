@@ -241,25 +241,27 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
             return new OneCallScanner(queueStatus =>
             {
                 IStagingArea staging = FlatteningFileSystem.GetStagingArea();
-                IDeleteMarker deleteMarker = ((IDeleteMarkerSupplier)FlatteningFileSystem).CreateDeleteMarker();
-                foreach (ManifestNode node in ManifestUtils.GetBinaryStreamingManifest(VolumeFileSystem, DeltaManifestPath))
+                using (IDeleteMarker deleteMarker = ((IDeleteMarkerSupplier)FlatteningFileSystem).CreateDeleteMarker())
                 {
-                    queueStatus.ThrowIfShouldStop();
-                    if (node.Operation == ManifestOperation.Delete)
+                    foreach (ManifestNode node in ManifestUtils.GetBinaryStreamingManifest(VolumeFileSystem, DeltaManifestPath))
                     {
-                        deleteMarker.MarkFileForDeletion(node.Path);
+                        queueStatus.ThrowIfShouldStop();
+                        if (node.Operation == ManifestOperation.Delete)
+                        {
+                            deleteMarker.MarkFileForDeletion(node.Path);
+                        }
+                        else if (node is FileEntry)
+                        {
+                            staging.PreserveData(node.Path, ((FileEntry)node).DataSignature);
+                            staging.PreserveFileMeta(node.Path, node.MetaSignature);
+                        }
+                        else
+                        {
+                            staging.PreserveDirMeta(node.Path, node.MetaSignature);
+                        }
                     }
-                    else if (node is FileEntry)
-                    {
-                        staging.PreserveData(node.Path, ((FileEntry)node).DataSignature);
-                        staging.PreserveFileMeta(node.Path, node.MetaSignature);
-                    }
-                    else
-                    {
-                        staging.PreserveDirMeta(node.Path, node.MetaSignature);
-                    }
+                    deleteMarker.MarkFinalize();
                 }
-                deleteMarker.MarkFinalize();
             });
         }
 
