@@ -287,9 +287,7 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
                         }
                         using (IFileStream target = temp.CreateFile(FileProperties.DiskOnly(path)))
                         {
-                            var buffer = new byte[source.Length];
-                            source.Read(buffer, 0, buffer.Length);
-                            target.Write(buffer, 0, buffer.Length);
+                            DataUtils.CopyContent(source, target);
                         }
                     }
                 }
