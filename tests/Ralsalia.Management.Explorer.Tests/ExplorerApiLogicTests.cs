@@ -1,35 +1,22 @@
 using System;
-using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using Ionic.Zip;
-using Moq;
-using NHibernate;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.FileSystem;
-using Ralsalia.Common.Dedup;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Common.Signatures;
 using Ralsalia.Common.SerializedObjects;
-using Ralsalia.Common.Time;
 using Ralsalia.Management.Common;
-using Ralsalia.Management.Explorer.CvdExplorer;
-using Ralsalia.Management.Explorer.Sessions;
-using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Entities;
-using Ralsalia.Server.Common;
-using Ralsalia.Common;
-using Ralsalia.Server.Common.FileSystem;
+using Ralsalia.Agent.Tests;
+using Ralsalia.Server.Common.Tests;
 using Ralsalia.Server.Common.FileSystem.Flattening;
-using Ralsalia.Server.Common.Management.Server.BackRunner;
 using Ralsalia.Server.Common.MessageQueue;
 using Ralsalia.Server.Common.Environments;
-using Ralsalia.Server.Common.Volumes;
 using Ralsalia.Server.Common.Management.Server.Server;
-using Ralsalia.Server.Common.Management.Server.Server.Modules;
 using Ralsalia.Server.Common.UserProfiles;
 using Xunit;
 
@@ -40,72 +27,92 @@ namespace Ralsalia.Management.Explorer.Tests
     /// <summary>
     /// The explorer's calls as the published service makes them: ExplorerApiLogic over the
     /// environments the management server builds (ManagementEnvironmentProvider and
-    /// RealExplorerEnvironmentProvider over the server's common environment, whose validations are
-    /// the real ones), with the database, the volume mounter and the CVD's file system standing
-    /// in; the CVD's manifest is a binary manifest file and its files are read from the test folder.
+    /// RealExplorerEnvironmentProvider over the server's common environment), on the shipped
+    /// mappings in a SQLite file and a volume in a folder, where the CVD's image is committed
+    /// through the server's CVD accessor.
     /// </summary>
     public class ExplorerApiLogicTests : IDisposable
     {
+        /// <summary>
+        /// The server's common environment as the management server runs it, as server 1.
+        /// </summary>
+        private class ServerEnvironment : ServerServiceCommonEnvironment
+        {
+            public ServerEnvironment(IDatabaseEnvironment database)
+                : base(database, null, 1)
+            {
+            }
+        }
+
         private const string UserSid = "S-1-5-21-1-2-3-1001";
         private static readonly User Admin = new User("DOM\\admin", "S-1-5-21-1-2-3-500", true);
         private static readonly User Owner = new User("DOM\\user", UserSid, false);
 
-        private readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        // The refresh is queued for each server on a connection of its own while the server list's
+        // transaction is open.
+        private readonly SqliteDatabase sqlite = new SqliteDatabase(writeAheadLog: true);
+        private readonly DiskFileSystem disk = new DiskFileSystem();
         private readonly ManifestTree manifest = new ManifestTree();
         private readonly StandaloneConfigEnvironmentProvider config = new StandaloneConfigEnvironmentProvider();
-        private readonly Mock<IManagementStorageOperations> operations = new Mock<IManagementStorageOperations>();
-        private readonly Mock<IServerCommonEnvironment> environment = new Mock<IServerCommonEnvironment> { DefaultValue = DefaultValue.Mock };
-        private readonly Pvd cvd = new Pvd { PvdId = new PvdId(7), Name = "cvd7", MachineVersion = new ImageVersion(2, 0), Users = new List<CvdUserProfile>() };
+        private readonly ServerEnvironment environment;
+        private readonly Pvd cvd;
+        private readonly IFlatteningFileSystem image;
         private readonly ExplorerApiLogic logic;
 
         public ExplorerApiLogicTests()
         {
-            Directory.CreateDirectory(dir);
             ConfigEnvironment.SetProvider(config);
-            var storage = new Mock<IStorage>();
-            storage.Setup(s => s.RunQuery(It.IsAny<Func<ISession, CvdAccessInfo>>(), It.IsAny<IsolationLevel>()))
-                .Returns((Func<ISession, CvdAccessInfo> query, IsolationLevel level) => query(null));
-            storage.Setup(s => s.RunQuery(It.IsAny<Func<ISession, IList<Pvd>>>())).Returns((Func<ISession, IList<Pvd>> query) => query(null));
-            storage.Setup(s => s.RunUpdate(It.IsAny<Action<ISession>>())).Callback((Action<ISession> update) => update(null));
-            operations.Setup(o => o.GetCvdsWithContainersAndVolumesAndObjects(null, It.IsAny<IList<PvdId>>())).Returns(new List<Pvd> { cvd });
-            operations.Setup(o => o.GetUserCvds(null, UserSid, It.IsAny<int>())).Returns(new List<Pvd> { cvd });
-
-            var manifestFile = new Mock<IFileOpener>();
-            manifestFile.Setup(f => f.OpenFileRead(It.IsAny<FileProperties>()))
-                .Returns((FileProperties file) => new ManagedFileStream(file.path, new FileStream(Path.Combine(dir, file.path.Substring(file.path.LastIndexOf('\\') + 1)),
-                                                                                                  FileMode.Open, FileAccess.Read, FileShare.Read, 4096, true)));
-            var machine = new Mock<IFlatteningFileSystem>();
-            machine.Setup(m => m.GetArchiveOpener(null)).Returns(manifestFile.Object);
-            machine.Setup(m => m.GetCombinedArchiveOpener(null)).Returns(new CombinedFileOpener(manifestFile.Object, null));
-            var accessors = new Mock<ICvdAccessorCreator>();
-            accessors.Setup(a => a.CreateCvdAccessor(cvd, cvd.Volume, It.IsAny<IFileSystem>(), It.IsAny<IDedupIndex>()))
-                .Returns(Mock.Of<ICvdAccessor>(a => a.MachineFileSystem == machine.Object));
-
-            environment.Setup(e => e.Storage).Returns(storage.Object);
-            environment.Setup(e => e.ManagementStorageOperations).Returns(operations.Object);
-            environment.Setup(e => e.SimpleValidations).Returns(new SimpleValidations(environment.Object));
-            environment.Setup(e => e.CvdAccessorCreator).Returns(accessors.Object);
-            ManagementEnvironment.SetProvider(new ManagementEnvironmentProvider(environment.Object, null));
-            ExplorerEnvironment.SetProvider(new RealExplorerEnvironmentProvider(environment.Object));
+            environment = new ServerEnvironment(sqlite.Environment);
+            environment.InitGlobalFileSystems(disk, null);
+            ManagementEnvironment.SetProvider(new ManagementEnvironmentProvider(environment, null));
+            ExplorerEnvironment.SetProvider(new RealExplorerEnvironmentProvider(environment));
+            var volume = Save(new Volume { Name = "volume", Path = disk.Full("volume") });
+            cvd = Save(new Pvd { Name = "cvd7", MachineVersion = new ImageVersion(2, 0), Volume = volume });
+            image = environment.CvdAccessorCreator.CreateCvdAccessor(cvd, volume, environment.VolumeMounter.MountDedupFileSystem(volume),
+                                                                     environment.VolumeMounter.MountDedupIndex(volume)).MachineFileSystem;
             logic = new ExplorerApiLogic();
         }
 
         public void Dispose()
         {
             ConfigEnvironment.SetProvider(new EmptyConfigEnvironmentProvider());
-            Directory.Delete(dir, true);
+            disk.Dispose();
+            sqlite.Dispose();
+        }
+
+        private T Save<T>(T entity)
+        {
+            environment.Storage.RunUpdate(s => s.Save(entity));
+            return entity;
         }
 
         /// <summary>
-        /// The CVD's manifest as the desktop uploaded it, written where the CVD's file system keeps it.
+        /// A file of the CVD's image, written where the desktop's upload puts it and listed in the
+        /// manifest with its size and the signature of its content.
+        /// </summary>
+        private void AddFile(string path, byte[] content)
+        {
+            FileEntry entry = Folder(path.Substring(0, path.LastIndexOf('\\'))).AddFileEntry(path.Substring(path.LastIndexOf('\\') + 1));
+            entry.Size = content.Length;
+            using (var calc = new SignatureCalc())
+            {
+                calc.ProcessBlock(content, 0, content.Length);
+                entry.DataSignature = calc.FinishCalculation();
+            }
+            using (IFileStream file = image.GetTempFileSystem().CreateFile(new FileProperties { path = path, type = FileType.PlainData }))
+            {
+                file.Write(content, 0, content.Length);
+            }
+        }
+
+        /// <summary>
+        /// The CVD's image with its manifest, committed as the upload commits it.
         /// </summary>
         private void Upload()
         {
             manifest.SignManifest();
-            using (var file = File.Create(Path.Combine(dir, "manifest")))
-            {
-                new BinaryManifestWriter().Write(manifest, file);
-            }
+            ManifestUtils.WriteManifest(manifest, image.GetTempFileSystem(), "manifest");
+            image.CommitWithoutArchiving(cvd.MachineVersion);
         }
 
         private EntryContainer Folder(string path)
@@ -130,20 +137,23 @@ namespace Ralsalia.Management.Explorer.Tests
                 Favorites = new UserProfileInfo.ShellFolder { DisplayName = "Favorites", Path = "C\\Users\\u\\Favorites" },
                 Desktop = new UserProfileInfo.ShellFolder { DisplayName = "Desktop", Path = "C\\Users\\u\\Desktop" }
             };
-            cvd.Users.Add(new CvdUserProfile { LocalSid = UserSid, ProfileInfo = UserProfileInfoSerializer.Serialize(profile) });
+            Save(new CvdUserProfile(cvd.PvdId, UserSid, "user", null, null, UserProfileInfoSerializer.Serialize(profile)));
         }
 
-        private void VerifyAudited(AuditEventCodes code, Times times)
+        /// <summary>
+        /// The details of the audit events of the kind given, as the database holds them.
+        /// </summary>
+        private string[] Audited(AuditEventCodes code)
         {
-            operations.Verify(o => o.AddAuditEvents(null, It.Is<IList<AuditEvent>>(events => events.Single().Operation.Id == (long)code)), times);
+            return environment.Storage.RunQuery(s => s.CreateCriteria<AuditEvent>().List<AuditEvent>())
+                .Where(e => e.Operation.Id == (long)code).Select(e => e.Details).ToArray();
         }
 
         [Fact]
         public void AnAdminBrowsesAnyFolderAndEachCvdIsAuditedOncePerSession()
         {
-            EntryContainer users = Folder("C\\Users");
-            users.AddDirectoryEntry("u");
-            users.AddFileEntry("a.txt").Size = 3;
+            Folder("C\\Users\\u");
+            AddFile("C\\Users\\a.txt", new byte[3]);
             Upload();
 
             DirectoryContents contents = logic.ListDirectoryContents(Admin, cvd.PvdId, null, "C\\Users");
@@ -152,7 +162,7 @@ namespace Ralsalia.Management.Explorer.Tests
             Assert.Equal("u", contents.Directories.Single().Name);
             Assert.Equal(3, contents.Files.Single().Size);
             Assert.Equal("cvd7", contents.Cvd.Name);
-            VerifyAudited(AuditEventCodes.WEB_ADMIN_ACCESS_CVD, Times.Once());
+            Assert.Equal(new[] { "cvd7" }, Audited(AuditEventCodes.WEB_ADMIN_ACCESS_CVD));
         }
 
         [Fact]
@@ -190,42 +200,41 @@ namespace Ralsalia.Management.Explorer.Tests
         [Fact]
         public void DownloadingAFileAndAFolderGivesOneZipOfThem()
         {
-            File.WriteAllText(Path.Combine(dir, "a.txt"), "alpha");
-            File.WriteAllBytes(Path.Combine(dir, "b.bin"), Enumerable.Range(0, 300000).Select(i => (byte)i).ToArray());
-            Folder("C").AddFileEntry("a.txt").DataSignature = new Signature(1, 1);
-            Folder("C\\d").AddFileEntry("b.bin").DataSignature = new Signature(2, 2);
+            byte[] big = Enumerable.Range(0, 300000).Select(i => (byte)i).ToArray();
+            AddFile("C\\a.txt", System.Text.Encoding.ASCII.GetBytes("alpha"));
+            AddFile("C\\b.bin", System.Text.Encoding.ASCII.GetBytes("the other b.bin"));
+            AddFile("C\\d\\b.bin", big);
             Upload();
-            {
-                var zip = new MemoryStream();
-                using (Stream download = logic.DownloadFiles(Admin, cvd.PvdId, null, new[] { "C\\a.txt", "C\\d" }))
-                {
-                    download.CopyTo(zip);
-                }
 
-                using (ZipFile archive = ZipFile.Read(new MemoryStream(zip.ToArray())))
-                {
-                    var a = new MemoryStream();
-                    archive["a.txt"].Extract(a);
-                    Assert.Equal("alpha", System.Text.Encoding.ASCII.GetString(a.ToArray()));
-                    var b = new MemoryStream();
-                    archive["d/b.bin"].Extract(b);
-                    Assert.Equal(300000, b.Length);
-                    Assert.Equal(299999 % 256, b.ToArray()[299999]);
-                }
-                operations.Verify(o => o.AddAuditEvents(null, It.Is<IList<AuditEvent>>(events =>
-                    events.Single().Operation.Id == (long)AuditEventCodes.WEB_ADMIN_DOWNLOAD_FILE && events.Single().Details == "C:\\a.txt, C:\\d\\b.bin, C:\\d")));
+            var zip = new MemoryStream();
+            using (Stream download = logic.DownloadFiles(Admin, cvd.PvdId, null, new[] { "C\\a.txt", "C\\d" }))
+            {
+                download.CopyTo(zip);
             }
+
+            using (ZipFile archive = ZipFile.Read(new MemoryStream(zip.ToArray())))
+            {
+                Assert.Equal(new[] { "a.txt", "d/", "d/b.bin" }, archive.EntryFileNames.OrderBy(n => n).ToArray());
+                var a = new MemoryStream();
+                archive["a.txt"].Extract(a);
+                Assert.Equal("alpha", System.Text.Encoding.ASCII.GetString(a.ToArray()));
+                var b = new MemoryStream();
+                archive["d/b.bin"].Extract(b);
+                Assert.Equal(big, b.ToArray());
+            }
+            Assert.Equal(new[] { "C:\\a.txt, C:\\d\\b.bin, C:\\d" }, Audited(AuditEventCodes.WEB_ADMIN_DOWNLOAD_FILE));
         }
 
         [Fact]
         public void EnablingWebAccessStoresTheSettingAndTellsTheOtherServers()
         {
-            environment.Setup(e => e.CommonStorageOperations.GetServerList(null)).Returns(new List<ServerNode> { new ServerNode { ID = 3 } });
+            var node = Save(new ServerNode { Server = "srv", Guid = Guid.NewGuid().ToString() });
 
             Assert.True(logic.EnableWebAccess());
 
-            operations.Verify(o => o.SetConfigParam(null, "enableWebAccess", "true"));
-            Mock.Get(environment.Object.CreateMessageEnqueuer()).Verify(q => q.EnqueueMessage(MessageType.RefreshServer, 3, null));
+            Assert.Equal("true", environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetServerConfigParam(s, "enableWebAccess")).Value);
+            Message refresh = environment.Storage.RunQuery(s => s.CreateCriteria<Message>().List<Message>()).Single();
+            Assert.Equal(new object[] { MessageType.RefreshServer, node.ID }, new object[] { refresh.MessageType, refresh.Destination });
         }
     }
 }

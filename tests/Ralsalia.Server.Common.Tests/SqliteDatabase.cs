@@ -73,10 +73,12 @@ namespace Ralsalia.Server.Common.Tests
 
         /// <summary>
         /// A timeout (seconds) makes a connection give up that long after it found the file locked.
+        /// With a write-ahead log, a transaction that has read does not hold back another
+        /// connection's commit, as SQL Server's read committed lets it.
         /// </summary>
-        public SqliteDatabase(EventSource source = EventSource.Server, int timeout = 0)
+        public SqliteDatabase(EventSource source = EventSource.Server, int timeout = 0, bool writeAheadLog = false)
         {
-            Configuration configuration = Configure("Data Source=" + file);
+            Configuration configuration = Configure("Data Source=" + file + (writeAheadLog ? ";Journal Mode=WAL" : ""));
             if (timeout > 0)
             {
                 configuration.SetProperty(NHibernate.Cfg.Environment.CommandTimeout, timeout.ToString());
