@@ -32,11 +32,17 @@ namespace Ralsalia.Desktop.Notification.Tests
         public void AFailedPolicyRequestKeepsThePreviousPolicy()
         {
             var configuration = world.Configuration;
+            world.SendPolicy(5, "SHOWBALLOONS", "false");
             world.Policy = null;
             configuration.UpdatePolicyIfNeeded(new PolicyIdentifier(9));
-            Thread.Sleep(200);
-            Assert.Null(configuration.PolicyId);
-            Assert.Equal("true", configuration.GetConfigString("showBalloons"));
+            for (int i = 0; i < 100 && world.PolicyRequests < 2; i++)
+            {
+                Thread.Sleep(20);
+            }
+            Assert.Equal(2, world.PolicyRequests);
+            // The request is made under the policy lock, which the read below waits for.
+            Assert.False(configuration.GetConfigBool("showBalloons"));
+            Assert.Equal(5, configuration.PolicyId.ID);
         }
     }
 }

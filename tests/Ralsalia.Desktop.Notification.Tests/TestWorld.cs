@@ -16,10 +16,11 @@ namespace Ralsalia.Desktop.Notification.Tests
 
     /// <summary>
     /// A tray world without windows or a service: GUIs and the time machine are recorders, the
-    /// file-restore lock, the threads and the configuration are the tray's own, and the service
-    /// answers a policy request with Policy.
+    /// file-restore lock, the threads, the configuration and the teller logic are the tray's own, and
+    /// the service's channel answers a policy request with Policy, or fails as a timed-out channel
+    /// does while Policy is null.
     /// </summary>
-    public class TestWorld : T, ITellerLogic, IDisposable
+    public class TestWorld : T, ITeller, IDisposable
     {
         public readonly List<string> Calls = new List<string>();
         public readonly FakeGui Gui = new FakeGui();
@@ -27,10 +28,13 @@ namespace Ralsalia.Desktop.Notification.Tests
         public readonly FakeBootNagGui BootNag = new FakeBootNagGui();
         public readonly Configuration Configuration = new Configuration();
         public DesktopPolicy Policy = new DesktopPolicy();
+        public volatile int PolicyRequests;
+        private readonly ITellerLogic tellerLogic;
 
         public TestWorld()
         {
             T.SetWorld(this);
+            tellerLogic = new TellerLogic();
             FileRestoreGuiLock.ReleaseLock();
         }
 
@@ -82,15 +86,26 @@ namespace Ralsalia.Desktop.Notification.Tests
         public override IPolicyContainer GetPolicyContainer() { return Configuration; }
         public override IConfiguration GetConfiguration() { return Configuration; }
         public override IThread CreateThread(System.Threading.ThreadStart func) { return new RealThread(func, true); }
-        public override ITellerLogic GetTellerLogic() { return this; }
+        public override ITeller CreateTeller() { return this; }
+        public override ITellerLogic GetTellerLogic() { return tellerLogic; }
 
-        public DesktopPolicy RequestPolicy() { return Policy; }
+        public DesktopPolicy RequestPolicy()
+        {
+            PolicyRequests++;
+            if (Policy == null)
+            {
+                throw new TellerException("Command timeout");
+            }
+            return Policy;
+        }
         public void UploadNow() { }
         public void Snooze(int snoozeMs, string username) { }
         public void CancelPendingIo() { }
         public void CancelPendingIoForProcess(uint requestorPid) { }
         public void SupplyCredentials(string sid, string userName, string password, AuthenticateType createCvd) { }
         public void CheckWebAccessActivation(string sid) { }
+        public void RecordPreAppData() { }
+        public void RecordPostAppData() { }
     }
 
     /// <summary>
