@@ -1,4 +1,4 @@
-// Stand-in for the connection to a VMware vCenter or ESX host (the VIM web service), which is
+// Stand-in for the connection to a vCenter or ESX host (the VIM web service), which is
 // outside code this build does not have: connecting always fails, so the management server's
 // start-up check of the configured host logs that it cannot connect.
 using System;

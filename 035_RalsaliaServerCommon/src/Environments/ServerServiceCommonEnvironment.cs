@@ -1,5 +1,5 @@
-// Written for the build: the server program's common environment, which ServerLoader (036) creates and no
-// file of the first commit declares; ManagementServiceCommonEnvironment (029) extends it. It holds what the
+// The server program's common environment, which ServerLoader (036) creates;
+// ManagementServiceCommonEnvironment (029) extends it. It holds what the
 // programs call: the database (the given IDatabaseEnvironment), time, scheduling, threads, the network
 // environment, the global file systems and the volumes over them (mounter, store, disk space), the SIS
 // reference counts (the transaction log and its task queue), the stores, caches and helpers the server's

@@ -1,5 +1,5 @@
-// Written for the build: the statistics of a volume's single instance store that the server's
-// common environment hands to the volume's ref count updaters; no file of the first commit declares it.
+// The statistics of a volume's single instance store that the server's common environment hands to
+// the volume's ref count updaters.
 using System.Threading;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.SerializedObjects;
