@@ -490,13 +490,14 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         [Fact]
-        public void AnImportedVirtualDiskIsMountedAndItsFilesBecomeAnAppLayerWithItsManifest()
+        public void AnImportedVirtualDiskIsMountedAndTheFilesOfItsSvrootBecomeAnAppLayerWithItsManifest()
         {
             Directory.CreateDirectory(disk.Full(@"global\disks"));
             File.WriteAllText(disk.Full(@"global\disks\app.vhd"), "disk image");
-            Directory.CreateDirectory(disk.Full(@"mounted\Program Files\App"));
-            File.WriteAllText(disk.Full(@"mounted\Program Files\App\app.exe"), "program");
-            File.WriteAllText(disk.Full(@"mounted\readme.txt"), "read me");
+            Directory.CreateDirectory(disk.Full(@"mounted\svroot\Program Files\app"));
+            File.WriteAllText(disk.Full(@"mounted\svroot\Program Files\app\a.exe"), "program");
+            Directory.CreateDirectory(disk.Full(@"mounted\System Volume Information"));
+            File.WriteAllText(disk.Full(@"mounted\System Volume Information\tracking.log"), "system");
             environment.VirtualDiskMounter.VirtualDisks[@"disks\app.vhd"] = new MountedFileSystem(disk, "mounted");
 
             Task task = CreateTask(TaskName.VirtulDiskAppCapture);
@@ -506,9 +507,10 @@ namespace Ralsalia.Server.Common.Tests
 
             BaseImage layer = environment.Storage.RunQuery(s => s.CreateCriteria<BaseImage>().UniqueResult<BaseImage>());
             IManifest manifest = ManifestUtils.ReadManifest(new MountedFileSystem(environment.Volume(volume), layer.Path), "manifest");
-            Assert.Equal(DataSignature("program"), ((FileEntry)manifest.GetNode(@"C\Program Files\App\app.exe")).DataSignature);
-            Assert.Equal("read me", Read(environment.Volume(volume), layer.Path + @"\C:\readme.txt"));
-            Assert.Equal(new object[] { 2L, 14L, false }, new object[] { layer.FileCount, layer.ByteCount, layer.Invisible });
+            Assert.Equal(DataSignature("program"), ((FileEntry)manifest.GetNode(@"C:\Program Files\app\a.exe")).DataSignature);
+            Assert.Equal(new[] { "Program Files" }, manifest.GetNode("C:").Entries.Select(e => e.Name));
+            Assert.Equal("program", Read(environment.Volume(volume), layer.Path + @"\C:\Program Files\app\a.exe"));
+            Assert.Equal(new object[] { 1L, 7L, false }, new object[] { layer.FileCount, layer.ByteCount, layer.Invisible });
             Assert.Empty(environment.VirtualDiskMounter.VirtualDisks);
             Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
         }

@@ -29,6 +29,9 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
         private const string KeyLicenseKeys = "LicenseKeys";
         private const string KeyCopied = "Copied";
         private const string KeyLayer = "Layer";
+        // The app stack disk's folder that holds the layer's C:, as 013's PathConvert.VirtualDiskSvrFolder (IWorkingPath.Svroot) reads it.
+        private const string SvrootFolder = "svroot";
+        private static readonly string[] DiskRootSystemFolders = { "System Volume Information", "$RECYCLE.BIN" };
 
         public VirtualDiskAppLayerEnvironment(IServerCommonEnvironment serverCommonEnvironment, ExecutionCallback onComplete)
             : base(serverCommonEnvironment, onComplete)
@@ -123,9 +126,9 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
         }
 
         /// <summary>
-        /// The files of the mounted disk are copied, with their metadata, to the same paths on
-        /// drive C of the layer, and the manifest of them is written beside them; the disk is
-        /// unmounted after.
+        /// The files of the mounted disk (of its svroot folder, where it has one) are copied, with
+        /// their metadata, to the same paths on drive C of the layer, and the manifest of them is
+        /// written beside them; the disk is unmounted after.
         /// </summary>
         private Manifest CaptureVirtualDisk(IFileSystem layerFiles)
         {
@@ -133,7 +136,8 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
             try
             {
                 var manifest = new Manifest();
-                CaptureDirectory(mounter.MountVirtualDisk(taskState[KeyPath]), layerFiles, string.Empty, manifest.AddVolume("C"));
+                IFileSystem disk = mounter.MountVirtualDisk(taskState[KeyPath]);
+                CaptureDirectory(disk, layerFiles, disk.IsDir(SvrootFolder) ? SvrootFolder : string.Empty, manifest.AddVolume("C"));
                 manifest.SignManifest();
                 ManifestUtils.WriteManifest(manifest, layerFiles, "manifest");
                 return manifest;
@@ -146,7 +150,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
 
         private static void CaptureDirectory(IFileSystem disk, IFileSystem layerFiles, string path, EntryContainer node)
         {
-            foreach (FileEntryInfo entry in disk.EnumerateDirectoryContents(path).ToList())
+            foreach (FileEntryInfo entry in disk.EnumerateDirectoryContents(path).Where(e => path.Length > 0 || !DiskRootSystemFolders.Contains(e.Name, System.StringComparer.OrdinalIgnoreCase)).ToList())
             {
                 string entryPath = StringUtils.ConcatPath(path, entry.Name);
                 if (entry.IsDir)
