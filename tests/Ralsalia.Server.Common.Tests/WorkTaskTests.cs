@@ -462,31 +462,44 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         [Fact]
-        public void ACvdIntegrityFixForUploadDropsTheDamagedFileFromTheManifestWhichACheckLeavesAsItIs()
+        public void ACvdIntegrityFixDropsTheFilesItCannotMendFromTheManifestWhichACheckLeavesAsItIs()
         {
-            var cvd = Save(new Pvd { Name = "desk", Volume = volume });
-            IFlatteningFileSystem cvdFiles = CvdAccessor.CreateMachineFileSystem(environment, cvd.PvdId, volume, environment.Volume(volume), null);
-            WriteImage(cvdFiles.GetTempFileSystem(), new Dictionary<string, string> { { "a.txt", "intact" }, { "b.txt", "damaged!" } },
-                new Dictionary<string, string> { { "a.txt", "intact" }, { "b.txt", "original" } });
-            cvdFiles.CommitWithoutArchiving(new ImageVersion(1, 0));
-            Func<CvdIntegrityMode, CvdIntegrityReport> run = mode =>
+            Func<Pvd, IFlatteningFileSystem> files = cvd => CvdAccessor.CreateMachineFileSystem(environment, cvd.PvdId, volume, environment.Volume(volume), null);
+            Pvd upload = Save(new Pvd { Name = "upload", Volume = volume }), restore = Save(new Pvd { Name = "restore", Volume = volume });
+            foreach (Pvd cvd in new[] { upload, restore })
+            {
+                IFlatteningFileSystem cvdFiles = files(cvd);
+                WriteImage(cvdFiles.GetTempFileSystem(), new Dictionary<string, string> { { "a.txt", "intact" }, { "b.txt", "damaged!" }, { "c.txt", "gone" } },
+                    new Dictionary<string, string> { { "a.txt", "intact" }, { "b.txt", "original" }, { "c.txt", "gone" } });
+                cvdFiles.GetTempFileSystem().DeleteFile(new FileProperties { path = @"C\c.txt", type = FileType.PlainData });
+                cvdFiles.CommitWithoutArchiving(new ImageVersion(1, 0));
+            }
+            Func<Pvd, CvdIntegrityMode, CvdIntegrityReport> run = (cvd, mode) =>
             {
                 ReportId id = provider.GetReportsStore().GenerateCvdIntegrityReport(mode.ToString(), cvd.PvdId, mode, "admin", false);
                 RunQueue();
                 return (CvdIntegrityReport)provider.GetReportsStore().GetReportData(id);
             };
-            Func<IEnumerable<string>> manifestFiles = () => ManifestUtils.GetBinaryStreamingManifest(cvdFiles.GetArchiveOpener(null), "manifest")
-                .Where(n => n.Type == EntryType.File).Select(n => n.Path).ToList();
+            Func<Pvd, IList<FileEntry>> manifestFiles = cvd => ManifestUtils.GetBinaryStreamingManifest(files(cvd).GetArchiveOpener(null), "manifest")
+                .Where(n => n.Type == EntryType.File).Cast<FileEntry>().ToList();
+            Func<CvdIntegrityReport, IEnumerable<string>> fixErrors = report => report.Messages.OfType<GeneralMessage>()
+                .Where(m => m.MsgType == CvdIntegrityReportMessage.MessageType.FixError).Select(m => m.Message);
 
-            CvdIntegrityReport check = run(CvdIntegrityMode.CheckOnly);
-            Assert.Equal(new[] { @"C:\a.txt", @"C:\b.txt" }, manifestFiles());
+            CvdIntegrityReport check = run(upload, CvdIntegrityMode.CheckOnly);
+            Assert.Equal(new[] { @"C:\a.txt", @"C:\b.txt", @"C:\c.txt" }, manifestFiles(upload).Select(f => f.Path));
             Assert.Empty(check.Messages.OfType<ManifestFixedMessage>());
 
-            CvdIntegrityReport fix = run(CvdIntegrityMode.FixForUpload);
+            CvdIntegrityReport fix = run(upload, CvdIntegrityMode.FixForUpload);
             Assert.False(fix.Result);
-            Assert.Contains(@"C:\b.txt", fix.Messages.OfType<GeneralMessage>().Single(m => m.MsgType == CvdIntegrityReportMessage.MessageType.FixError).Message);
+            Assert.Collection(fixErrors(fix), m => Assert.Contains(@"C:\b.txt", m), m => Assert.Contains(@"C:\c.txt", m));
             Assert.StartsWith("manifest.", fix.Messages.OfType<ManifestFixedMessage>().Single().ManifestBackupPath);
-            Assert.Equal(new[] { @"C:\a.txt" }, manifestFiles());
+            Assert.Equal(new[] { @"C:\a.txt" }, manifestFiles(upload).Select(f => f.Path));
+
+            // For restore the damaged file keeps its entry with the signature of what is stored.
+            fix = run(restore, CvdIntegrityMode.FixForRestore);
+            Assert.Contains(@"C:\c.txt", fixErrors(fix).Single());
+            Assert.Equal(new[] { @"C:\a.txt", @"C:\b.txt" }, manifestFiles(restore).Select(f => f.Path));
+            Assert.Equal(DataSignature("damaged!"), manifestFiles(restore)[1].DataSignature);
         }
 
         [Fact]
@@ -537,9 +550,9 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         [Fact]
-        public void TheBackgroundSisCheckHasTheServersDropAnEntryItCannotReadFromTheirCaches()
+        public void TheBackgroundSisCheckHasTheServersAndTheManagementNodesDropAnEntryItCannotReadFromTheirCaches()
         {
-            var node = Save(new ServerNode { Server = "srv", Guid = Guid.NewGuid().ToString() });
+            var nodes = new[] { false, true }.Select(management => Save(new ServerNode { Server = "srv", Guid = Guid.NewGuid().ToString(), Management = management })).ToList();
             Signature sound = DataSignature("sound"), damaged = DataSignature("damaged");
             var server = new Volumes.VolumeMounter(environment);
             using (IFileStream cache = server.MountRawFileSystem(volume).CreateFile(FileProperties.DiskOnly(Volumes.PersistentSisEntriesCache.SisEntriesFileName)))
@@ -566,7 +579,9 @@ namespace Ralsalia.Server.Common.Tests
                 Ralsalia.Common.ConfigEnvironments.ConfigEnvironment.SetProvider(new Ralsalia.Common.ConfigEnvironments.EmptyConfigEnvironmentProvider());
             }
             IDictionary<int, IEnumerable<Signature>> data, meta;
-            new VolumeSignatureContainer().DecodeSignatures(new MessageDequeuer(environment, node.ID).Peek().SerializedData, out data, out meta);
+            Message[] messages = nodes.Select(node => new MessageDequeuer(environment, node.ID).Peek()).ToArray();
+            Assert.All(messages, m => Assert.Equal(MessageType.UpdatePersistentCaches, m?.MessageType));
+            new VolumeSignatureContainer().DecodeSignatures(messages[1].SerializedData, out data, out meta);
             server.UpdatePersistentCaches(data, meta);
             environment.SignalShutdown();
 

@@ -157,7 +157,7 @@ namespace Ralsalia.Server.Common.Integrity
                     using (IFileStream fileStream = cvdIntegrity.cvdFileOpener.OpenDataAccessStream(node.ToFileProperties()))
                     using (SignatureCalc signCalc = new SignatureCalc())
                     {
-                        node.DataSignature = signCalc.CalculateSignature(fileStream);
+                        node.DataSignature = signCalc.CalculateSignature(fileStream ?? throw new System.IO.FileNotFoundException("The CVD holds no data for the file", node.Path));
                         writeManifest.InsertNode(node, node.Source);
                     }
                 }

@@ -158,7 +158,8 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
 
         /// <summary>
         /// The pass reached the end of the volume: its changes are checked from the time the pass
-        /// began, and the servers drop the entries found unreadable from their caches.
+        /// began, and all the nodes, management ones too, drop the entries found unreadable from
+        /// their caches.
         /// </summary>
         public void CompleteVolumeScan()
         {
@@ -170,7 +171,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
                 string data = new VolumeSignatureContainer().EncodeSignatures(
                     new Dictionary<int, IEnumerable<Signature>> { { CurrentVolumeId, invalid } },
                     new Dictionary<int, IEnumerable<Signature>>());
-                ServerCommonEnvironment.CreateMessageEnqueuer().EnqueueBroadcastMessageToServersOnly(MessageType.UpdatePersistentCaches, data);
+                ServerCommonEnvironment.CreateMessageEnqueuer().EnqueueBroadcastMessage(MessageType.UpdatePersistentCaches, data);
             }
             taskState[KeyInvalid] = null;
         }
