@@ -8,6 +8,7 @@ using Ralsalia.Agent.Tests;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Events;
+using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
@@ -47,6 +48,30 @@ namespace Ralsalia.Server.Common.Tests
             public override IWin32 Win32
             {
                 get { return win32; }
+            }
+        }
+
+        /// <summary>
+        /// A volume's root on the native file system, whose Windows open call (which cannot run
+        /// here) fails with the set error code: an open raises what the native file system raises
+        /// for that code.
+        /// </summary>
+        private class NativeVolumeRoot : MountedFileSystem
+        {
+            public int Error;
+
+            public NativeVolumeRoot(IFileSystem disk, Volume volume)
+                : base(disk, volume.Path)
+            {
+            }
+
+            public override IFileStream OpenFile(FileProperties properties, FileMode openMode, FileAccess accessMask, FileShare shareMode, FileStreamFlags flags)
+            {
+                if (Error != 0)
+                {
+                    Win32Error.ThrowProperIo(Error);
+                }
+                return base.OpenFile(properties, openMode, accessMask, shareMode, flags);
             }
         }
 
@@ -346,30 +371,27 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         /// <summary>
-        /// A volume whose folder is gone when its transaction log is written is marked malfunctioned,
-        /// with the server's event, and mounted again once its log is written again.
+        /// A volume whose share is lost while its transaction log is written is marked
+        /// malfunctioned, with the server's event; a lock on its log leaves it mounted.
         /// </summary>
         [Fact]
-        public void AVolumeWhoseStorageIsGoneIsMalfunctionedUntilItIsBack()
+        public void AVolumeWhoseShareIsLostIsMalfunctionedButNotOneWhoseLogIsLocked()
         {
             Volume volume = AddVolume("volume", VolumeState.Mounted, VolumeUserState.Accepting);
-            IFileSystem store = environment.VolumeMounter.MountDedupFileSystem(volume);
-            Write(store, @"CVD\1\a.txt", "data");
-            Flush(store);
-            IFileSystem root = environment.VolumeMounter.MountRawFileSystem(volume);
+            var root = new NativeVolumeRoot(disk, volume);
             IRefCountUpdater updater = environment.CreateRefCountUpdater(root, root, volume, new NullGen2Cache());
-            disk.MoveDir("volume", "gone");
-            Write(disk, "volume", "a file, so that the test disk cannot make the folder anew");
-
-            Assert.ThrowsAny<IOException>(() => updater.IncrementRefCount(SignatureOf("data"), new SisHeader.ContextHint(1)));
+            updater.IncrementRefCount(SignatureOf("data"), new SisHeader.ContextHint(1));
             Func<VolumeState> state = () => database.Storage.RunQuery(s => database.CommonStorageOperations.GetVolume(s, volume.Id)).State;
+
+            root.Error = Win32Error.LockViolation;
+            Assert.Throws<LockViolationException>(() => updater.IncrementRefCount(SignatureOf("data"), new SisHeader.ContextHint(1)));
+            Assert.Equal(VolumeState.Mounted, state());
+
+            root.Error = Win32Error.NetworkNameNoLongerAvailable;
+            Assert.Throws<RemoteStorageTemporarilyNotAvailableException>(() => updater.IncrementRefCount(SignatureOf("data"), new SisHeader.ContextHint(1)));
             Assert.Equal(VolumeState.Malfunctioned, state());
             Assert.Contains((long)ServerEventMajorCode.VOLUME_MARKED_AS_MALFUNCTIONED,
                             database.Storage.RunQuery(s => s.CreateCriteria(typeof(Entities.Event)).List<Entities.Event>().Select(e => e.ShortDescription.Id).ToList()));
-            disk.DeleteFile(FileProperties.DiskOnly("volume"));
-            disk.MoveDir("gone", "volume");
-            environment.FileSystemErrorHandler.ResetState(volume);
-            Assert.Equal(VolumeState.Mounted, state());
         }
 
         /// <summary>

@@ -378,21 +378,11 @@ namespace Ralsalia.Server.Common.Environments
         }
 
         /// <summary>
-        /// Marks a volume whose storage cannot be reached as malfunctioned, and mounts it again once
-        /// it recovers.
+        /// Marks a volume whose storage cannot be reached as malfunctioned.
         /// </summary>
         public virtual IFileSystemErrorHandler FileSystemErrorHandler
         {
-            get
-            {
-                if (fileSystemErrorHandler == null)
-                {
-                    var handler = new VolumeFileSystemErrorHandler(this);
-                    handler.SetVolumeMounter(VolumeMounter);
-                    fileSystemErrorHandler = handler;
-                }
-                return fileSystemErrorHandler;
-            }
+            get { return fileSystemErrorHandler ?? (fileSystemErrorHandler = new VolumeFileSystemErrorHandler(this)); }
         }
         public virtual IFileSystemErrorHandler Sis2FileSystemErrorHandler { get { return FileSystemErrorHandler; } }
         public virtual CentralizedConfigRefreshNotifier CentralizedConfigRefreshNotifier { get { return configRefreshNotifier; } }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Ralsalia.Common;
+using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
@@ -255,7 +256,7 @@ namespace Ralsalia.Server.Common.FileSystem
                     }
                     records++;
                 }
-                catch (IOException)
+                catch (RemoteStorageTemporarilyNotAvailableException)
                 {
                     errorNotifier.OnError();
                     throw;
