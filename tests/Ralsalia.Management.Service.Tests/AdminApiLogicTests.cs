@@ -229,5 +229,23 @@ namespace Ralsalia.Management.Service.Tests
             Assert.Equal(gold.PvdId, All<Event>().Single().CvdId);
             Assert.Equal(new[] { desk.PvdId }, storage.RunQuery(s => new CommonStorageOperations().GetAssociatedCvds(s, archive.TaskId)).Select(c => c.PvdId));
         }
+
+        [Fact]
+        public void ARoleGrantsThePermissionsSetOnItAndLosesTheOnesRevoked()
+        {
+            RoleId role = logic.AddRole("helpdesk", "first line");
+            var permissions = new PermissionsListInfo();
+            permissions.SetPermission(RalsaliaPermissions.ListCvds, true);
+            permissions.SetPermission(RalsaliaPermissions.SupportCvds, true);
+            logic.SetRolePermissions(role, permissions);
+            permissions.SetPermission(RalsaliaPermissions.SupportCvds, false);
+            permissions.SetPermission(RalsaliaPermissions.AdministerCvds, true);
+
+            logic.SetRolePermissions(role, permissions);
+
+            Role stored = logic.ListRoles(true).Single(r => r.Name == "helpdesk");
+            Assert.Equal(new[] { RalsaliaPermissions.AdministerCvds, RalsaliaPermissions.ListCvds }, stored.Permissions.Select(p => p.Name).OrderBy(n => n));
+            Assert.Equal(ServerEventMajorCode.EDIT_ROLE_FAILED, Refusal(() => logic.SetRolePermissions(new RoleId(999), permissions)).MajorCode);
+        }
     }
 }

@@ -66,27 +66,6 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         [Fact]
-        public void SettingARolesPermissionsDropsTheRevokedOnesAndAddsOnlyTheMissingGrants()
-        {
-            Mock<IServerCommonEnvironment> environment;
-            var operations = Operations(out environment);
-            var role = Role(3, "Support", RalsaliaPermissions.ListCvds, RalsaliaPermissions.SupportCvds);
-            operations.Setup(x => x.GetRole(null, role.RoleId, true)).Returns(role);
-            var store = new ManagementEnvironmentProvider(environment.Object, null).CreatePermissionsStore();
-            var wanted = new PermissionsListInfo();
-            wanted.SetPermission(RalsaliaPermissions.ListCvds, true);
-            wanted.SetPermission(RalsaliaPermissions.SupportCvds, false);
-            wanted.SetPermission(RalsaliaPermissions.AdministerCvds, true);
-
-            store.SetRolePermissions(role, wanted, null);
-
-            operations.Verify(x => x.DeletePermission(null, new PermissionId(301)), Times.Once());
-            operations.Verify(x => x.DeletePermission(null, It.IsAny<PermissionId>()), Times.Once());
-            operations.Verify(x => x.AddPermission(null, role.RoleId, RalsaliaPermissions.AdministerCvds), Times.Once());
-            operations.Verify(x => x.AddPermission(null, It.IsAny<RoleId>(), It.IsAny<string>()), Times.Once());
-        }
-
-        [Fact]
         public void AuditingATaskWritesItsEventAndOneForEachOfItsCvdsUnderTheCallingUser()
         {
             Mock<IServerCommonEnvironment> environment;

@@ -610,5 +610,27 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Equal(new object[] { DataSignature("snapshot"), null }, new object[] { ((FileEntry)manifest.GetNode(@"C\a.txt")).DataSignature, manifest.GetNode(@"C\b.txt") });
             Assert.Equal("4.9", new FileSystemStorageWrapper(environment).GetCvdInventory(cvd.PvdId, volume).BuildLabEx);
         }
+
+        [Fact]
+        public void ALayerCapturedFromAReferenceCvdHoldsTheInventoryTheCvdUploadedAndALayerOnNoVolumeHasNone()
+        {
+            var cvd = Save(new Pvd { Name = "gold", Volume = volume, Reference = true });
+            Save(new Container { MachineName = "pc", Pvd = cvd, PvdId = cvd.PvdId });
+            var layer = Save(new BaseImage { Name = "office", BIID = 4, MajorVersion = 2, MinorVersion = 1, Invisible = true });
+            Task task = CreateTask(TaskName.CaptureBI);
+            provider.CreateTaskCreator().CaptureBi(layer.GetImageIdentifier(), cvd.PvdId, layer.Name, task);
+            RunQueue(maxRuns: 3);
+            IFlatteningFileSystem cvdFiles = CvdAccessor.CreateMachineFileSystem(environment, cvd.PvdId, volume, environment.Volume(volume), null);
+            var files = new Dictionary<string, string> { { "a.txt", "gold" } };
+            WriteImage(cvdFiles.GetTempFileSystem(), files, files, inventory: new MachineInventory { Sid = "S-1-5-21-7" });
+            cvdFiles.CommitWithoutArchiving(new ImageVersion(1, 0));
+            environment.Storage.RunUpdate(s => environment.CommonStorageOperations.ClearActionFlags(s.Get<Pvd>(cvd.PvdId.Id), ActionFlags.ForceUpload));
+            RunQueue();
+
+            var wrapper = new FileSystemStorageWrapper(environment);
+            Assert.Equal(TaskStatusCode.Done, GetTask(task).StatusCode);
+            Assert.Equal("S-1-5-21-7", wrapper.GetBiInventory(layer.GetImageIdentifier())?.Sid);
+            Assert.Null(wrapper.GetBiInventory(new ImageIdentifier(layer.BIID + 1, new ImageVersion(1, 0))));
+        }
     }
 }

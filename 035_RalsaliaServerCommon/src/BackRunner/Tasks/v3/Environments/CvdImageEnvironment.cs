@@ -25,7 +25,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
     /// <summary>
     /// Environment of the tasks that work on one CVD and a layer: capturing a layer from a
     /// reference CVD (its files, as of an upload the task asks for, are copied with its manifest
-    /// into the layer's folder on the CVD's volume, and the layer is made visible there),
+    /// and its objects into the layer's folder on the CVD's volume, and the layer is made visible there),
     /// recording an app layer on a reference CVD's device before capturing it, laying a layer
     /// down in a new reference CVD, assigning a device to an existing CVD, and testing layer
     /// rules on a CVD (its original policy is given back once the layers are downloaded).
@@ -279,7 +279,17 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
             switch (state)
             {
                 case TaskState.UpdateDbObjects:
-                    // The captured layer is kept on the CVD's volume and shown.
+                    // The captured layer takes the CVD's objects (its inventories...), and is kept on
+                    // the CVD's volume and shown.
+                    IFlatteningFileSystem source = CvdFiles;
+                    foreach (string path in source.GetCvdObjectListByLayerId(null).Select(StaticUtils.ConstructCvdObjectPath))
+                    {
+                        using (IFileStream input = source.GetArchiveOpener(null).OpenFileRead(FileProperties.DiskOnly(path)))
+                        using (IFileStream output = LayerFiles.CreateFile(FileProperties.DiskOnly(path), FileStreamFlags.Overwrite))
+                        {
+                            DataUtils.CopyContent(input, output);
+                        }
+                    }
                     IManifest manifest = ManifestUtils.ReadManifest(LayerFiles, "manifest");
                     ServerCommonEnvironment.Storage.RunUpdate(s =>
                     {
