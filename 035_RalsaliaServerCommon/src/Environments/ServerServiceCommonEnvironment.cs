@@ -1,5 +1,5 @@
-// Written for the build: the server program's common environment, which ServerLoader (036) creates and no
-// file of the first commit declares; ManagementServiceCommonEnvironment (029) extends it. It holds what the
+// The server program's common environment, which ServerLoader (036) creates;
+// ManagementServiceCommonEnvironment (029) extends it. It holds what the
 // programs call: the database (the given IDatabaseEnvironment), time, scheduling, threads, the network
 // environment, the global file systems and the volumes over them (mounter, store, disk space), the SIS
 // reference counts (the transaction log and its task queue), the stores, caches and helpers the server's
@@ -378,21 +378,11 @@ namespace Ralsalia.Server.Common.Environments
         }
 
         /// <summary>
-        /// Marks a volume whose storage cannot be reached as malfunctioned, and mounts it again once
-        /// it recovers.
+        /// Marks a volume whose storage cannot be reached as malfunctioned.
         /// </summary>
         public virtual IFileSystemErrorHandler FileSystemErrorHandler
         {
-            get
-            {
-                if (fileSystemErrorHandler == null)
-                {
-                    var handler = new VolumeFileSystemErrorHandler(this);
-                    handler.SetVolumeMounter(VolumeMounter);
-                    fileSystemErrorHandler = handler;
-                }
-                return fileSystemErrorHandler;
-            }
+            get { return fileSystemErrorHandler ?? (fileSystemErrorHandler = new VolumeFileSystemErrorHandler(this)); }
         }
         public virtual IFileSystemErrorHandler Sis2FileSystemErrorHandler { get { return FileSystemErrorHandler; } }
         public virtual CentralizedConfigRefreshNotifier CentralizedConfigRefreshNotifier { get { return configRefreshNotifier; } }
