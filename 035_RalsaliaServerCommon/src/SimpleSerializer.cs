@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using Ralsalia.Common.SerializedObjects;
 
 namespace Ralsalia.Server.Common
 {
@@ -11,9 +12,10 @@ namespace Ralsalia.Server.Common
     /// ';', and lists as items separated by ','. A '\' escapes the separators and itself, so a
     /// list can be stored as the value of a parameter. Values are written in the invariant
     /// culture (dates in the round-trip form) and come back as strings; a null value comes back
-    /// as an empty string.
+    /// as an empty string. An instance is the ISimpleSerializer in which UploadCommit keeps its
+    /// data.
     /// </summary>
-    public static class SimpleSerializer
+    public class SimpleSerializer : ISimpleSerializer
     {
         private const char Escape = '\\';
         private const char ParameterSeparator = ';';
@@ -141,5 +143,13 @@ namespace Ralsalia.Server.Common
             parts.Add(text.Substring(start));
             return parts;
         }
+
+        IEnumerable<string> ISimpleSerializer.FromString(string s) { return FromString(s); }
+
+        string ISimpleSerializer.SerializeToString<T>(IList<T> list) { return SerializeToString(list); }
+
+        string ISimpleSerializer.EncodeParameters(IDictionary<string, object> parameters) { return EncodeParameters(parameters); }
+
+        IDictionary<string, string> ISimpleSerializer.DecodeParameters(string serializedData) { return DecodeParameters(serializedData); }
     }
 }

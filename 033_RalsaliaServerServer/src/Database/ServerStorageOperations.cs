@@ -43,6 +43,8 @@ namespace Ralsalia.Server.Server.Database
         public ServerStorageOperations(ICommonStorageOperations commonStorageOperations)
         {
             this.CommonStorageOperations = commonStorageOperations;
+            // The pending upload commits saved and read here keep their data in this form.
+            UploadCommit.SimpleSerializer = new Ralsalia.Server.Common.SimpleSerializer();
         }
 
         #endregion
