@@ -22,6 +22,7 @@ using Ralsalia.Server.Common.Logging;
 using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.MessageQueue;
 using Ralsalia.Server.Common.Stores;
+using Ralsalia.Server.Server.Database;
 using Xunit;
 using Task = Ralsalia.Common.SerializedObjects.Task;
 
@@ -641,7 +642,9 @@ namespace Ralsalia.Server.Common.Tests
             var files = new Dictionary<string, string> { { "a.txt", "gold" } };
             WriteImage(cvdFiles.GetTempFileSystem(), files, files, inventory: new MachineInventory { Sid = "S-1-5-21-7" });
             cvdFiles.CommitWithoutArchiving(new ImageVersion(1, 0));
-            environment.Storage.RunUpdate(s => environment.CommonStorageOperations.ClearActionFlags(s.Get<Pvd>(cvd.PvdId.Id), ActionFlags.ForceUpload));
+            var server = new ServerStorageOperations(environment.CommonStorageOperations);
+            environment.Storage.RunUpdate(s => server.AddPendingCommit(s, cvd, new EndPointImageInfo(), true));
+            environment.Storage.RunUpdate(s => server.ResetCvdPendingCommit(s, cvd, true));
             RunQueue();
 
             var wrapper = new FileSystemStorageWrapper(environment);

@@ -13,6 +13,8 @@ using Ralsalia.Server.Common;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.Server;
+using Ralsalia.Server.Common.Tests;
+using Ralsalia.Server.Server.Database;
 using Xunit;
 
 namespace Ralsalia.Server.Server.Tests
@@ -86,6 +88,29 @@ namespace Ralsalia.Server.Server.Tests
             temp.Verify(t => t.DeleteFile(It.Is<FileProperties>(p => p.path == "NewTransferMan.man")));
             context.Verify(c => c.ClearRequestState(6, It.IsAny<AbortCompletedCallback>()));
             client.Verify(c => c.OnPrepareResponse(6, ServerError.NetworkError, true));
+        }
+
+        [Fact]
+        public void ADesktopsCommittedUploadTakesTheForceUploadActionOffItsCvd()
+        {
+            using (var db = new SqliteDatabase())
+            {
+                var database = new ServerDatabaseEnvironment(db.Storage);
+                env.Setup(e => e.Storage).Returns(db.Storage);
+                env.Setup(e => e.CommonStorageOperations).Returns(database.CommonStorageOperations);
+                env.Setup(e => e.ServerStorageOperations).Returns(database.ServerStorageOperations);
+                env.Setup(e => e.CvdUtils).Returns(new CvdUtils(env.Object));
+                var cvd = new Pvd { Name = "desk", ActionFlags = ActionFlags.ForceUpload | ActionFlags.DownloadOnly };
+                db.Storage.RunUpdate(s => s.Save(cvd));
+                db.Storage.RunUpdate(s => database.ServerStorageOperations.AddPendingCommit(s, cvd, new EndPointImageInfo(), true));
+                context.DefaultValue = DefaultValue.Mock;
+                context.Setup(c => c.CvdAccesses.Info).Returns(cvd);
+                context.Setup(c => c.GetAttribute(It.IsAny<string>())).Returns((object)null);
+
+                new ServerCore(env.Object).ConfirmCommit(context.Object, 7, new ImageVersion(1, 1));
+
+                Assert.Equal(ActionFlags.DownloadOnly, db.Storage.RunQuery(s => s.Get<Pvd>(cvd.PvdId.Id)).ActionFlags);
+            }
         }
     }
 }

@@ -178,12 +178,13 @@ namespace Ralsalia.Server.Server.Database
 
                 UpdateLayersOnCommit(s, pvd, actualBaseImage, actualLayers, thisPendingCommit.IsDesktopCommit(), thisPendingCommit.GetEnforceTimestamp());
 
-                // Restore flags, the driver flag and domain info are cleared only for a desktop
-                // commit, not for other commit types.
+                // Restore flags, the force-upload flag, the driver flag and domain info are cleared
+                // only for a desktop commit, not for other commit types.
                 if (thisPendingCommit.IsDesktopCommit())
                 {
                     logger.Debug("Clearing flags on upload commit");
                     ClearRestoreActionFlagsOnCommit(pvd);
+                    pvd.ActionFlags = ActionFlagsUtility.ClearFlags(pvd.ActionFlags, ActionFlags.FORCE_PVD_UPDATE);
                     ClearDriverLibraryFlagIfNoPendingBi(s, pvd, thisPendingCommit.GetActualDrivers());
                     ResetDomainInfo(pvd);
                 }
