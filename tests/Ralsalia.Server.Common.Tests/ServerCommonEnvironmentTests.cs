@@ -53,12 +53,13 @@ namespace Ralsalia.Server.Common.Tests
 
         /// <summary>
         /// A volume's root on the native file system, whose Windows open call (which cannot run
-        /// here) fails with the set error code: an open raises what the native file system raises
-        /// for that code.
+        /// here) fails with the set error code, after the set number of opens: an open raises what
+        /// the native file system raises for that code.
         /// </summary>
         private class NativeVolumeRoot : MountedFileSystem
         {
             public int Error;
+            public int OpensBeforeError;
 
             public NativeVolumeRoot(IFileSystem disk, Volume volume)
                 : base(disk, volume.Path)
@@ -67,7 +68,7 @@ namespace Ralsalia.Server.Common.Tests
 
             public override IFileStream OpenFile(FileProperties properties, FileMode openMode, FileAccess accessMask, FileShare shareMode, FileStreamFlags flags)
             {
-                if (Error != 0)
+                if (Error != 0 && OpensBeforeError-- <= 0)
                 {
                     Win32Error.ThrowProperIo(Error);
                 }
@@ -414,6 +415,32 @@ namespace Ralsalia.Server.Common.Tests
 
             environment.SignalShutdown();
             Assert.Equal(1, database.Storage.RunQuery(s => database.CommonStorageOperations.GetVolume(s, volume.Id)).StatSisPointers);
+        }
+
+        /// <summary>
+        /// A share lost while the transaction log is compacted marks the volume malfunctioned, and
+        /// the changes the log held reach the entries once the share is back.
+        /// </summary>
+        [Fact]
+        public void TheChangesOfALogWhoseShareIsLostWhileCompactedAreKept()
+        {
+            config.SetConfigString(ConfigParameter.RefCountCompaction, "2");
+            Volume volume = AddVolume("volume", VolumeState.Mounted, VolumeUserState.Accepting);
+            var root = new NativeVolumeRoot(disk, volume);
+            IRefCountUpdater updater = environment.CreateRefCountUpdater(root, root, volume, new NullGen2Cache());
+            IFileSystem store = environment.VolumeMounter.MountDedupFileSystem(volume);
+            Write(store, @"CVD\1\a.txt", "data");
+            Flush(store);
+            updater.IncrementRefCount(SignatureOf("data"), new SisHeader.ContextHint(1));
+
+            root.Error = Win32Error.NetworkNameNoLongerAvailable;
+            root.OpensBeforeError = 1;
+            Assert.Throws<RemoteStorageTemporarilyNotAvailableException>(() => updater.IncrementRefCount(SignatureOf("data"), new SisHeader.ContextHint(1)));
+            Assert.Equal(VolumeState.Malfunctioned, database.Storage.RunQuery(s => database.CommonStorageOperations.GetVolume(s, volume.Id)).State);
+
+            root.Error = 0;
+            Flush(store);
+            Assert.Equal(3, RefCount(volume, "data"));
         }
     }
 }

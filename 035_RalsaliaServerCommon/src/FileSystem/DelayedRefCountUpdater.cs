@@ -237,12 +237,12 @@ namespace Ralsalia.Server.Common.FileSystem
         {
             lock (sync)
             {
-                if (capacity == 0)
-                {
-                    Rewrite();
-                }
                 try
                 {
+                    if (capacity == 0)
+                    {
+                        Rewrite();
+                    }
                     using (IFileStream log = logFileSystem.OpenFile(FileProperties.DiskOnly(logPath), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
                     {
                         if (records == capacity)
@@ -255,27 +255,27 @@ namespace Ralsalia.Server.Common.FileSystem
                         log.Write(record, 0, record.Length);
                     }
                     records++;
+
+                    PendingChange change = Add(signature, delta, hint);
+                    if (delta < 0 && directDecrementThreshold > 0 && -change.Delta >= directDecrementThreshold)
+                    {
+                        Apply(signature, change);
+                        pending.Remove(signature);
+                        Rewrite();
+                    }
+                    else if (records >= compaction)
+                    {
+                        Rewrite();
+                        if (records >= compaction / 2)
+                        {
+                            ForceFlush(() => { });
+                        }
+                    }
                 }
                 catch (RemoteStorageTemporarilyNotAvailableException)
                 {
                     errorNotifier.OnError();
                     throw;
-                }
-
-                PendingChange change = Add(signature, delta, hint);
-                if (delta < 0 && directDecrementThreshold > 0 && -change.Delta >= directDecrementThreshold)
-                {
-                    Apply(signature, change);
-                    pending.Remove(signature);
-                    Rewrite();
-                }
-                else if (records >= compaction)
-                {
-                    Rewrite();
-                    if (records >= compaction / 2)
-                    {
-                        ForceFlush(() => { });
-                    }
                 }
             }
         }
@@ -303,11 +303,11 @@ namespace Ralsalia.Server.Common.FileSystem
                     changes.Add(change);
                 }
             }
-            pending.Clear();
-            records = 0;
-            capacity = Math.Max(preAllocation, changes.Count + 1);
             using (IFileStream log = logFileSystem.OpenFile(FileProperties.DiskOnly(logPath), FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
             {
+                pending.Clear();
+                records = 0;
+                capacity = Math.Max(preAllocation, changes.Count + 1);
                 log.SetLength(capacity * RecordSize);
                 foreach (KeyValuePair<Signature, PendingChange> change in changes)
                 {
