@@ -174,6 +174,29 @@ namespace Ralsalia.Server.Common
         }
 
         /// <summary>
+        /// Copies the CVD objects of an archive of a CVD (null: its current image), and the other
+        /// disk-only files named, into the target; a file the archive does not hold is passed over.
+        /// </summary>
+        public static void CopyCvdObjects(Ralsalia.Server.Common.FileSystem.Flattening.IFlatteningFileSystem cvd, ArchiveInfo archive, IFileSystem target, params string[] files)
+        {
+            IFileOpener opener = cvd.GetArchiveOpener(archive);
+            foreach (string path in cvd.GetCvdObjectListByLayerId(archive).Select(ConstructCvdObjectPath).Concat(files))
+            {
+                using (IFileStream source = opener.OpenFileRead(FileProperties.DiskOnly(path)))
+                {
+                    if (source == null)
+                    {
+                        continue;
+                    }
+                    using (IFileStream output = target.CreateFile(FileProperties.DiskOnly(path), FileStreamFlags.Overwrite))
+                    {
+                        DataUtils.CopyContent(source, output);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// The given file system with its paths taken under CommonApplicationData\folder: the place
         /// a service keeps what its installation wrote for it.
         /// </summary>

@@ -281,15 +281,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
                 case TaskState.UpdateDbObjects:
                     // The captured layer takes the CVD's objects (its inventories...), and is kept on
                     // the CVD's volume and shown.
-                    IFlatteningFileSystem source = CvdFiles;
-                    foreach (string path in source.GetCvdObjectListByLayerId(null).Select(StaticUtils.ConstructCvdObjectPath))
-                    {
-                        using (IFileStream input = source.GetArchiveOpener(null).OpenFileRead(FileProperties.DiskOnly(path)))
-                        using (IFileStream output = LayerFiles.CreateFile(FileProperties.DiskOnly(path), FileStreamFlags.Overwrite))
-                        {
-                            DataUtils.CopyContent(input, output);
-                        }
-                    }
+                    StaticUtils.CopyCvdObjects(CvdFiles, null, LayerFiles);
                     IManifest manifest = ManifestUtils.ReadManifest(LayerFiles, "manifest");
                     ServerCommonEnvironment.Storage.RunUpdate(s =>
                     {

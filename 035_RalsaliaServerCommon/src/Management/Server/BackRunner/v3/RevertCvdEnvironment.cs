@@ -273,25 +273,7 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
         public IIterativeScanner ScannerCreatorOnSetCvdObjects()
         {
             return new OneCallScanner(queueStatus =>
-            {
-                IFileOpener archive = FlatteningFileSystem.GetArchiveOpener(ReducedArchiveInfo);
-                IFileSystem temp = FlatteningFileSystem.GetTempFileSystem();
-                foreach (string path in FlatteningFileSystem.GetCvdObjectListByLayerId(ReducedArchiveInfo).Select(StaticUtils.ConstructCvdObjectPath)
-                             .Concat(new[] { "manifest", "cvd.info" }))
-                {
-                    using (IFileStream source = archive.OpenFileRead(FileProperties.DiskOnly(path)))
-                    {
-                        if (source == null)
-                        {
-                            continue;
-                        }
-                        using (IFileStream target = temp.CreateFile(FileProperties.DiskOnly(path)))
-                        {
-                            DataUtils.CopyContent(source, target);
-                        }
-                    }
-                }
-            });
+                StaticUtils.CopyCvdObjects(FlatteningFileSystem, ReducedArchiveInfo, FlatteningFileSystem.GetTempFileSystem(), "manifest", "cvd.info"));
         }
 
         private IFileSystem VolumeFileSystem
