@@ -124,8 +124,21 @@ namespace Ralsalia.Desktop.Shims.DriverStoreUtil
         {
             /* Tell the driver that this process is ended.
              */
-            hintPipe.AnnounceAuxiliaryPid(-1);
-            hintPipe.Dispose();
+            if (hintPipe == null)
+                return;
+
+            try
+            {
+                hintPipe.AnnounceAuxiliaryPid(-1);
+            }
+            catch (Exception e)
+            {
+                logger.WarnFormat("Failed to announce process end to the driver: {0}", e);
+            }
+            finally
+            {
+                hintPipe.Dispose();
+            }
         }
 
         private void OpenDriverBypass()

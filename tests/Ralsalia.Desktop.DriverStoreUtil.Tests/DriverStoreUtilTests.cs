@@ -71,5 +71,18 @@ namespace Ralsalia.Desktop.Shims.DriverStoreUtil.Tests
             Assert.Equal(new[] { "pid " + Process.GetCurrentProcess().Id, @"load D:\drvstore.dll", "install bad.inf False True", "install new.inf True True",
                                  "unpublish old.inf", "publish new.inf", "uninstall old.inf False", "pid -1", "closed" }, world.Calls);
         }
+
+        private class PortlessWorld : DriverWorld
+        {
+            public override IHintPipe CreateHintPipe() { throw new Win32Exception(2); }
+        }
+
+        [Fact]
+        public void ADriverPortThatCannotBeOpenedGivesExitCodeOne()
+        {
+            new PortlessWorld();
+
+            Assert.Equal(1, new DriverStoreUtil().OfflinePrepareDriverStore(path));
+        }
     }
 }
