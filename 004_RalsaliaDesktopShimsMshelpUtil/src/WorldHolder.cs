@@ -63,8 +63,8 @@ namespace Ralsalia.Desktop.Shims.MshelpUtil {
 		}
 
 		public override string ToString() {
-			// The message is used as a format string, so braces in it make String.Format throw.
-			return String.Format(message);
+			// The message is returned as given, so braces in it are kept as literal text.
+			return message;
 		}
 	}
 
