@@ -182,7 +182,10 @@ namespace Management.RvmServer
             logger.Debug("Start quick entry sync: " + path);
             try
             {
+                long previousGroupUsn;
+                groupUsns.TryGetValue(path, out previousGroupUsn);
                 UpdateAdUsersAndGroups(entry, true, true, SyncGroupsQf, SyncUsersQf, true);
+                groupUsns[path] = previousGroupUsn;
                 SyncRelationships(entry);
             }
             catch (Exception e)
@@ -406,9 +409,12 @@ namespace Management.RvmServer
             logger.DebugFormat("Syncing relationships UsnChanged:{0}", highestGroupUsnChanged);
             var dirSearcher = serverCommonEnvironment.GetDirectoryServicesStore().GetNewActiveDirecorySearcher(root, groupsQf, groupsCookie, propertiesToLoad, false);
             UpdateActiveDirectoryGroupMemgbers(dirSearcher, G_BULK_SIZE, out highestGroupUsnChanged);
-            // This stores the highest USN seen in this pass. If nothing matched it stores 0, which
-            // makes the next relationship sync start from the beginning.
-            groupUsns[rootKey] = highestGroupUsnChanged;
+            // This stores the highest USN seen in this pass. If nothing matched the previous value
+            // is kept.
+            if (highestGroupUsnChanged != 0)
+            {
+                groupUsns[rootKey] = highestGroupUsnChanged;
+            }
             logger.DebugFormat("Done syncing relationships UsnChanged:{0}", highestGroupUsnChanged);
         }
 
@@ -435,7 +441,7 @@ namespace Management.RvmServer
                     }
                     // Obsolete groups are skipped here; their deletion is handled by the group
                     // passes, not by the membership refresh.
-                    if (group.Obsolete)
+                    if (group == null || group.Obsolete)
                     {
                         continue;
                     }
