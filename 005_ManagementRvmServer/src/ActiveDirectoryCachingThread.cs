@@ -51,6 +51,8 @@ namespace Management.RvmServer
 		{
 		    // The environment is set before the owner check, so the cache has storage access
 		    // whenever it does run.
+		    if (adc == null)
+			    return;
 		    adc.SetServerEnvironment(env);
 			if(!IsMasterManagement())
 				return;
