@@ -347,6 +347,7 @@ namespace Management.RvmServer
 					{
 						adEntity = GetActiveDirectoryEntity(de, group);
 					}
+					adEntity.DomainName = domainName;
 				}
 
 				PersistEntity(adEntity);
