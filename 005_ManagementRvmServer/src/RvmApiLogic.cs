@@ -1594,7 +1594,7 @@ namespace Management.RvmServer
             if (newInfo != null)
             {
                 if ((newInfo.Password != null) &&
-                    (oldInfo.Password != null) &&
+                    (oldInfo != null) && (oldInfo.Password != null) &&
                     newInfo.Password.Equals(oldInfo.Password))
                 {
                         updatedInfo = newInfo;
