@@ -54,6 +54,7 @@ namespace Management.RvmServer
                 {
                     wcfHost.Close(TimeSpan.FromSeconds(0.1));
                     wcfHost = null;
+                    currentPublisher = null;
                 }
             }
         }
