@@ -100,7 +100,7 @@ namespace MirageCEIPService
         protected override void OnStop()
         {
             Logger("Service OnStop");
-            if (proc != null)
+            if (proc != null && !proc.HasExited)
             {
                 proc.Kill();
             }

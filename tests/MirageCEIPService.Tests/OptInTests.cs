@@ -58,5 +58,15 @@ namespace MirageCEIPService.Tests
             Assert.Contains(logged, log);
             Assert.DoesNotContain("Starting JRE", log);
         }
+
+        [Fact]
+        public void StopAfterTheUploaderEndedOnItsOwnSucceeds()
+        {
+            var service = StartWith("yes\n");
+            service.Uploader.Kill();
+            Assert.True(service.Uploader.WaitForExit(5000));
+            service.Stop();
+            Assert.Contains("Service OnStop", File.ReadAllText(Log));
+        }
     }
 }
