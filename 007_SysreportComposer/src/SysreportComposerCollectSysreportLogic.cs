@@ -131,10 +131,10 @@ namespace SysreportComposer
         {
             worker.ReportProgress(60, "Listing last " + NumberOfTasksToCheck + " tasks...");
             var tasks = GetLatestTasks(arguments);
-            // A row passes if its ID exceeds the baseline or its name is exactly
-            // CollectSysreports. Because of the name test, an older task with that name also
-            // satisfies the check.
-            var newTask = tasks.Any(task => (GetTaskId(task) > previousTaskId || GetTaskName(task) == "CollectSysreports"));
+            // A row passes if its ID exceeds the baseline and its name is exactly
+            // CollectSysreports. Both tests must hold, so an older task with that name does not
+            // satisfy the check.
+            var newTask = tasks.Any(task => (GetTaskId(task) > previousTaskId && GetTaskName(task) == "CollectSysreports"));
             if (!newTask)
             {
                 throw new Exception("Could not find a new CollectSysreports task.");
