@@ -93,6 +93,21 @@ namespace Ralsalia.Agent.Tests
             }
         }
 
+        [Fact]
+        public void AWriterDisposedUnfinishedLetsTheSamePathBeCachedAgain()
+        {
+            using (var disk = new DiskFileSystem())
+            {
+                var cache = new BranchReflectorCache(disk, 1000);
+                cache.Load();
+                IBranchReflectorCacheWriter unfinished = cache.AddFile(@"c:\a");
+                unfinished.Write(Content(1, 10), 0, 10);
+                unfinished.Dispose();
+
+                Assert.True(cache.IsInCache(Add(cache, @"c:\a", 1, 100)));
+            }
+        }
+
         private static Signature Add(IBranchReflectorCache cache, string originalPath, byte seed, int length)
         {
             byte[] content = Content(seed, length);

@@ -93,8 +93,8 @@ namespace Ralsalia.Agent.BranchCasting
             }
 
             /// <summary>
-            /// Close commits the temp file into the cache. Dispose only releases the stream and
-            /// leaves the temp file, which the next Load clears with tmp.
+            /// Close commits the temp file into the cache. Dispose releases the stream and
+            /// deletes the uncommitted temp file.
             /// </summary>
             public void Close()
             {
@@ -118,6 +118,7 @@ namespace Ralsalia.Agent.BranchCasting
                     length = stream.Length;
                     stream.Dispose();
                     cache.ReportStreamClose(stream);
+                    cache.fileSystem.DeleteFile(FileProperties.DiskOnly(TempPath));
                 }
             }
         }
@@ -197,9 +198,14 @@ namespace Ralsalia.Agent.BranchCasting
         {
             logger.Info("Clearing Branch Reflector cache");
 
-            // Only files are deleted. fileInfos and actualSize are left as they were, and later
-            // eviction handles the missing entries as failed removals.
+            // Files are deleted and fileInfos and actualSize are reset to match the empty cache.
             ResetDirectory(FilesDirPath);
+            lock (this)
+            {
+                if (fileInfos != null)
+                    fileInfos.Clear();
+                actualSize = 0;
+            }
         }
 
         public override void RemoveFileFromCache(Signature signature)
