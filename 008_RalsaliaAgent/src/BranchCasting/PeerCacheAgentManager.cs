@@ -238,6 +238,7 @@ namespace Ralsalia.Agent.BranchCasting
         /// is no longer listed. The proxy is rebuilt from the new list even if it held the same
         /// reflector.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void UpdateActiveReflectors(IList<ReflectorInfo> reflectors)
         {
             this.reflectors.Clear();
