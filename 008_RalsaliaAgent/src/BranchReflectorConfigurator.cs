@@ -85,10 +85,11 @@ namespace Ralsalia.Agent
         public void CreateNewCacheLocation(string newCacheDrive)
         {
             string defaultCachePath = StringUtils.ConcatPath(workDir, "BranchReflector");
-            // newCacheDrive[0] is read before the null check, so a null or empty drive throws here
-            // rather than taking the default branch. For example, a work dir of C:\W and drive "D"
-            // give D:\W\BranchReflector.
-            string cachePath = PathUtils.ChangeVolumeLetter(defaultCachePath, newCacheDrive[0]);
+            // newCacheDrive[0] is read only for a non-default drive. For example, a work dir of
+            // C:\W and drive "D" give D:\W\BranchReflector.
+            string cachePath = IsNullOrDefault(newCacheDrive)
+                ? defaultCachePath
+                : PathUtils.ChangeVolumeLetter(defaultCachePath, newCacheDrive[0]);
 
             try
             {
@@ -148,9 +149,10 @@ namespace Ralsalia.Agent
         {
             string defaultCacheDirPath = StringUtils.ConcatPath(workDir,
                 "BranchReflector");
-            // As in CreateNewCacheLocation, cacheDrive[0] requires a non-empty drive string before
-            // the default check is reached.
-            string cacheDirPath = PathUtils.ChangeVolumeLetter(defaultCacheDirPath, cacheDrive[0]);
+            // As in CreateNewCacheLocation, cacheDrive[0] is read only for a non-default drive.
+            string cacheDirPath = IsNullOrDefault(cacheDrive)
+                ? defaultCacheDirPath
+                : PathUtils.ChangeVolumeLetter(defaultCacheDirPath, cacheDrive[0]);
             try
             {
                 if (IsNullOrDefault(cacheDrive))
