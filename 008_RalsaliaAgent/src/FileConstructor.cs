@@ -227,7 +227,9 @@ namespace Ralsalia.Agent
             string path;
             while (null != (path = internalDedupDictionary.GetNextDataInternalDedup(properties.signature)))
             {
-                if (StringUtils.EndsWithIgnoreCase(path, properties.path))
+                if (StringUtils.EndsWithIgnoreCase(path, properties.path) &&
+                    path.Substring(0, path.Length - properties.path.Length)
+                        .TrimEnd('\\', '/').IndexOfAny(new[] { '\\', '/' }) < 0)
                 {
                     continue;
                 }

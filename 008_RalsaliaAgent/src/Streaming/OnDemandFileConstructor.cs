@@ -147,11 +147,13 @@ namespace Ralsalia.Agent.Streaming
 
                     // When streaming a single file, the source might also be
                     // included in the list of destinations.
-                    if (StringUtils.EndsWithIgnoreCase(destination, properties.path))
+                    if (StringUtils.EndsWithIgnoreCase(destination, properties.path) &&
+                        destination.Substring(0, destination.Length - properties.path.Length)
+                            .TrimEnd('\\', '/').IndexOfAny(new[] { '\\', '/' }) < 0)
                     {
                         // This is a case-insensitive suffix match. For example, source
-                        // "\Docs\a.txt" skips destination "C:\Docs\A.TXT", and so does any other
-                        // destination ending that way.
+                        // "\Docs\a.txt" skips destination "C:\Docs\A.TXT", but not a destination
+                        // in another folder such as "C:\Other\Docs\a.txt".
                         logger.VerboseFormat("Skipping copy of the source to itself, path: {0}", destination);
                         continue;
                     }
