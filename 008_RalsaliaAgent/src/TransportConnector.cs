@@ -140,7 +140,7 @@ namespace Ralsalia.Agent
             // initiate gateway reconnect only in case we were not able to detect the gateway prior to connecting
             // so unnecessary failover would not occur; also if we were able to detect the gateway prior to
             // connecting, gateway might send us GatewayWrongFormat.
-            else if (transportConnector.ServerNegotiationResult == ServerError.GatewayWrongFormat) 
+            else if (transportConnector.ServerNegotiationResult == ServerError.GatewayWrongFormat && !isGateway)
             {
                 logger.Trace("OnConnect succeeded, but need do Gateway authentication, reconnect");
                 SetIsGateway(true);
