@@ -64,10 +64,14 @@ namespace Ralsalia.Agent.TransportThroughputTest
 
         private void SendCompleted(ISocket sock, SocketError status, object cookie, int size)
         {
-            ValidateStatus(status, sock);
+            bool statusOk = ValidateStatus(status, sock);
             // The full buffer length is counted regardless of the size reported or the status, so
             // a failed send still adds to the total.
             Interlocked.Add(ref sentBytes, buffer.Length);
+            if (!statusOk)
+            {
+                return;
+            }
             // Sending stops once the total reaches kbToSend*1024. For example, with kbToSend 130
             // and a buffer of 65*1024 bytes, it stops after 2 sends.
             if (kbToSend == -1 || Interlocked.Read(ref sentBytes) < kbToSend * 1024)
