@@ -63,7 +63,7 @@ namespace Ralsalia.Agent
         {
             // A block from an old or unknown request is dropped, but the next message must still
             // be read or the channel stalls.
-            if (requestId != this.currDownloadInstallerRequestId)
+            if (requestId != this.currDownloadInstallerRequestId || this.stream == null)
             {
                 this.upgradeServer.ReadNextMessage();
                 return;
@@ -77,6 +77,12 @@ namespace Ralsalia.Agent
                 block,
                 delegate(IFileStream file, IoStatus status, byte[] buffer, int transferred, object callbackContext)
                 {
+                    if (buffer != null && transferred < buffer.Length)
+                    {
+                        UpgradeAgent.logger.Error(string.Format("Write of installer block failed with status {0}.", status), null);
+                        this.EndDownload(ServerError.InternalError);
+                    }
+
                     this.upgradeServer.ReadNextMessage();
                 },
                 null);
@@ -137,10 +143,10 @@ namespace Ralsalia.Agent
             }
             catch (Exception ex)
             {
-                // On failure the stream and stored callback are not reset, so later downloads see
-                // the agent as busy until EndDownload runs.
+                // On failure the stream and stored callback are reset by EndDownload, so later
+                // downloads do not see the agent as busy.
                 UpgradeAgent.logger.Error("Unhandled exception during DownloadInstaller", ex);
-                completionCallback(ServerError.InternalError);
+                this.EndDownload(ServerError.InternalError);
             }
         }
 
@@ -191,7 +197,17 @@ namespace Ralsalia.Agent
             catch (Exception ex)
             {
                 UpgradeAgent.logger.Error(string.Format("Error processing ReportEvent request {0}.", this.currReportEventRequestId), ex);
-                callback(ServerError.InternalError);
+                Action<ServerError> cb = null;
+                lock (this)
+                {
+                    cb = this.reportEventCompletion;
+                    this.reportEventCompletion = null;
+                }
+
+                if (cb != null)
+                {
+                    cb(ServerError.InternalError);
+                }
             }
         }
 
