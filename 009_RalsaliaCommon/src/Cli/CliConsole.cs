@@ -592,7 +592,7 @@ namespace Ralsalia.Common.Cli
         {
             int i;
             for (i = currentIndex < commandLine.Length ? currentIndex + 1 : currentIndex; i < commandLine.Length - 1 && commandLine[i] != Space; i++) ;
-            GoForward(i - currentIndex + 1);
+            GoForward(Math.Min(i - currentIndex + 1, commandLine.Length - currentIndex));
         }
 
         private void RemoveCurrent()
