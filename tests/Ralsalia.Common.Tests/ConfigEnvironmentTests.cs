@@ -67,5 +67,14 @@ namespace Ralsalia.Common.Tests
                 Directory.Delete(Path.GetDirectoryName(exe), true);
             }
         }
+
+        [Fact]
+        public void DecimalCommaInADoubleGivesTheDefaultNotTenTimesTheValue()
+        {
+            provider.SetConfigString("rate", "1,5");
+            provider.SetConfigString("ratio", "0.25");
+            Assert.Equal(2.0, ConfigEnvironment.GetConfigNumericDouble("rate", 2.0));
+            Assert.Equal(0.25, ConfigEnvironment.GetConfigNumericDouble("ratio", 2.0));
+        }
     }
 }

@@ -178,9 +178,8 @@ namespace Ralsalia.Common.ConfigEnvironments
                 {
                     value = GetConfigString(key);
                     // Because the parse is invariant-style, "1.5" parses on every machine. "1,5"
-                    // is rejected, since the comma is read as a group separator in an invalid
-                    // place.
-                    return Double.Parse(value, new NumberFormatInfo());
+                    // is rejected, since group separators are not allowed.
+                    return Double.Parse(value, NumberStyles.Float, new NumberFormatInfo());
                 }
             }
             catch (Exception e)

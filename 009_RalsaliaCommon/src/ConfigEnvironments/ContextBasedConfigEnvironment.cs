@@ -161,7 +161,7 @@ namespace Ralsalia.Common.ConfigEnvironments
                 if (HasContextConfigString(key))
                 {
                     value = GetContextConfigString(key);
-                    return double.Parse(value, new NumberFormatInfo());
+                    return double.Parse(value, NumberStyles.Float, new NumberFormatInfo());
                 }
             }
             catch (Exception e)
