@@ -76,5 +76,21 @@ namespace Ralsalia.Common.Tests
             status.WaitForTermination(() => stopped.Add("again"));
             Assert.Equal(new[] { "first", "again" }, stopped);
         }
+
+        [Fact]
+        public void FlushWhileAnEnqueueWaitsForSpaceCompletesOnceTheRunningTaskEnds()
+        {
+            var pool = new ExecutionQueueGlobalMemoryPool(100, 60);
+            var queue = new ExecutionQueue<Task, string>(pool, 1);
+            var flushed = new ManualResetEventSlim();
+            queue.Enqueue("a", new Task(), 50, task => { }, false);
+            Assert.Equal(ExecutionQueueStatus.Pending, queue.Enqueue("a", new Task(), 20, task => { }, false));
+
+            queue.Flush(() => flushed.Set());
+            queue.Dequeue(task => { });
+            queue.MarkComplete("a");
+
+            Assert.True(flushed.Wait(5000));
+        }
     }
 }

@@ -201,6 +201,8 @@ namespace Ralsalia.Common.DataStructures
                 {
                     logger.TraceFormat("Space is available, but operation is ignored since queue is closed");
                     queueSpaceMgr.ReturnDataToPool(this, wantedSize);
+                    FlushWaitingEnqueue();
+                    FlushWaitingFlush();
                     return;
                 }
 
