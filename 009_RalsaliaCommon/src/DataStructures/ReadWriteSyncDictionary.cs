@@ -89,7 +89,7 @@ namespace Ralsalia.Common.DataStructures
             EnterReadLock();
             try
             {
-                return dictionary.GetEnumerator();
+                return new List<KeyValuePair<TKey, TValue>>(dictionary).GetEnumerator();
             }
             finally
             {
@@ -102,7 +102,7 @@ namespace Ralsalia.Common.DataStructures
             EnterReadLock();
             try
             {
-                return dictionary.GetEnumerator();
+                return new List<KeyValuePair<TKey, TValue>>(dictionary).GetEnumerator();
             }
             finally
             {
@@ -291,12 +291,34 @@ namespace Ralsalia.Common.DataStructures
 
 		public ICollection<TKey> Keys
 		{
-			get { return dictionary.Keys; }
+			get
+			{
+				EnterReadLock();
+				try
+				{
+					return new List<TKey>(dictionary.Keys).AsReadOnly();
+				}
+				finally
+				{
+					ExitReadLock();
+				}
+			}
 		}
 
 		public ICollection<TValue> Values
 		{
-			get { return dictionary.Values; }
+			get
+			{
+				EnterReadLock();
+				try
+				{
+					return new List<TValue>(dictionary.Values).AsReadOnly();
+				}
+				finally
+				{
+					ExitReadLock();
+				}
+			}
 		}
 
 		#endregion
