@@ -328,7 +328,7 @@ namespace Ralsalia.Common.DataStructures
             EnterReadLock();
             try
             {
-                return dictionary.Equals(obj);
+                return ReferenceEquals(this, obj) || dictionary.Equals(obj);
             }
             finally
             {

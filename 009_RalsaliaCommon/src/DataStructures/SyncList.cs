@@ -331,7 +331,8 @@ namespace Ralsalia.Common.DataStructures
             this.EnterReadLock();
             try
             {
-                return this.list.Equals(obj);
+                SyncList<T> other = obj as SyncList<T>;
+                return this.list.Equals(other != null ? other.list : obj);
             }
             finally
             {
