@@ -293,7 +293,7 @@ namespace Ralsalia.Common.DataStructures
             this.EnterReadLock();
             try
             {
-                return this.queue.Equals(obj);
+                return ReferenceEquals(this, obj) || this.queue.Equals(obj);
             }
             finally
             {
