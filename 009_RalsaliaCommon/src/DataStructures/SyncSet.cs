@@ -188,7 +188,8 @@ namespace Ralsalia.Common.DataStructures
             this.EnterReadLock();
             try
             {
-                return this.set.Equals(obj);
+                var other = obj as SyncSet<T>;
+                return this.set.Equals(other != null ? other.set : obj);
             }
             finally
             {
