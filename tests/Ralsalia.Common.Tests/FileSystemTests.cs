@@ -32,5 +32,26 @@ namespace Ralsalia.Common.Tests
                 File.Delete(path);
             }
         }
+
+        [Fact]
+        public void WriteLargerThanTheBufferOverBufferedBytesLeavesNoStaleBytesBehind()
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                using (var stream = new BufferedFileStream(new ManagedFileStream(path, new FileStream(path, FileMode.Create)), 8))
+                {
+                    stream.Write(Encoding.ASCII.GetBytes("abcde"), 0, 5);
+                    stream.Seek(0);
+                    stream.Write(Encoding.ASCII.GetBytes("0123456789"), 0, 10);
+                }
+
+                Assert.Equal("0123456789", File.ReadAllText(path));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
     }
 }

@@ -137,9 +137,13 @@ namespace Ralsalia.Common.FileSystem
                 // buffers are flushed.
                 if (ownsStream)
                     fileStream.Close(onCloseStreamComplete);
+                else if (onCloseStreamComplete != null)
+                    onCloseStreamComplete(IoStatus.Success);
 
                 closed = true;
             }
+            else if (onCloseStreamComplete != null)
+                onCloseStreamComplete(IoStatus.Success);
         }
 
         public byte[] GetBuffer()
@@ -262,6 +266,7 @@ namespace Ralsalia.Common.FileSystem
                 }
             }
 
+            maxPositionInBuffer = 0;
             fileStream.Write(buffer, offset + toWriteDirectly, count - toWriteDirectly);
 
             positionInFile += count - toWriteDirectly;
