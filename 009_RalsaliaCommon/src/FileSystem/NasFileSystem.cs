@@ -83,8 +83,8 @@ namespace Ralsalia.Common.FileSystem
 
         public override MetaData GetMetadata(FileProperties properties)
         {
-            var path = NormalizePath(properties.path);
-            var isVolume = IsVolume(path);
+            var isVolume = IsVolume(properties.path);
+            var path = isVolume ? properties.path : NormalizePath(properties.path);
 
             if (isVolume)
             {
@@ -147,10 +147,9 @@ namespace Ralsalia.Common.FileSystem
             
             // The input is a two-byte compression format value, and no output buffer is passed.
             var result = DeviceIoControl(handle, FSCTL_SET_COMPRESSION, ref compressValue, 2, IntPtr.Zero, 0, ref dummy, IntPtr.Zero);
-            // The caller gets the thread's last Win32 error code, not the return value of
-            // DeviceIoControl.
+            // On failure the caller gets the thread's last Win32 error code; on success it gets 0.
             var le = Marshal.GetLastWin32Error();
-            return le;
+            return result != 0 ? 0 : le;
         }
     }
 }
