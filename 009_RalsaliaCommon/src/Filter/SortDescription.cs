@@ -40,7 +40,7 @@ namespace Ralsalia.Common.Filter
         [XmlAttribute()]
         public ElementsOrder Order { get; set; }
 
-        [XmlAttribute()]
+        [XmlElement()]
         public ProjectionDescription Projection { get; set; }
 
         #region Equals/HashCode
