@@ -54,8 +54,8 @@ namespace Ralsalia.Common
         }
 
         /// <summary>
-        /// Entries already indexed keep their first path; the map is never cleared, so earlier
-        /// entries survive a second indexing.
+        /// Entries already indexed keep their first path; the map is cleared only when the store
+        /// changes, so earlier entries survive a second indexing of the same store.
         /// </summary>
         /// <summary>
         /// The index is rebuilt only by InitiateIndexOnCache, which the owner of this cache calls.
@@ -70,6 +70,11 @@ namespace Ralsalia.Common
             {
                 // Reset first so a failed run leaves the cache reported as not ready.
                 this.cacheFilledAndIndexed = false;
+
+                if (!ReferenceEquals(newCacheSource, this.cacheSource))
+                {
+                    reverseMap.Clear();
+                }
 
                 foreach (LocalStoreEntry entry in newCacheSource.EnumerateEntries())
                 {
