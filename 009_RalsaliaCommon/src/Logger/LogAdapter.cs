@@ -125,8 +125,12 @@ namespace Ralsalia.Common.Logger
                 rfa.MaxSizeRollBackups = numberOfLogFiles;
                 // ActivateOptions applies the new size and count to the appender.
                 rfa.ActivateOptions();
-                // Attaches the appender to the root logger again after reconfiguring it.
-                BasicConfigurator.Configure(LogManager.GetRepository(), appender);
+                // Attaches the appender to the root logger again after reconfiguring it, only when
+                // the root logger already holds it.
+                if (((Hierarchy)LogManager.GetRepository()).Root.GetAppender(appender.Name) != null)
+                {
+                    BasicConfigurator.Configure(LogManager.GetRepository(), appender);
+                }
             }
         }
 
