@@ -205,5 +205,24 @@ namespace Ralsalia.Common.Tests
             Assert.Equal(1u, manifest.TotalEncryptedFileCount);
             Assert.Equal(20ul, manifest.TotalEncryptedFileSize);
         }
+
+        [Fact]
+        public void EfsInfoJustOverTheHeaderSpaceIsReadBack()
+        {
+            var manifest = new ManifestTree();
+            FileEntry file = AddFile(manifest.AddVolume("C"), "secret.txt", 1, 10, 0);
+            file.Attributes = FileAttributes.Encrypted;
+            // 2 + (2 + 28) + (2 + 215) + (2 + 200) = 451 bytes, one more than the header holds.
+            var efs = new EfsInfo();
+            efs.Users.Add(new EfsInfo.EfsUserInfo(new SecurityIdentifier("S-1-5-21-100-200-300-1"), new byte[215], new string('u', 100)));
+            file.EfsInfo = efs;
+            manifest.SignManifest();
+            using (var files = new TempFiles())
+            {
+                Write(files, "m", manifest);
+
+                AssertSameNodes(manifest, BinaryStreamingManifest.GetBinaryStreamingManifest(files, "m"));
+            }
+        }
     }
 }

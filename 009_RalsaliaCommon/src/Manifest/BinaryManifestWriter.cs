@@ -150,7 +150,7 @@ namespace Ralsalia.Common.Manifest
             }
 
             // Calculate offset - if we can't fit it in the header then write at the end:
-            uint efsInfosOffset = efsInfosSize >= 452 ? (uint)stream.Length : 0;
+            uint efsInfosOffset = efsInfosSize > 450 ? (uint)stream.Length : 0;
 
             byte[] efsInfosOffsetBytes = new byte[4];
             DataUtils.WriteDword(efsInfosOffset, efsInfosOffsetBytes, 0);
