@@ -322,6 +322,11 @@ namespace Ralsalia.Common.Manifest
                 return false;
             }
             
+            if (infos.Count == 0)
+            {
+                return true;
+            }
+
             // Only a single extra info per node is handled; two or more throws instead of
             // returning a result.
             if (infos.Count != 1)
