@@ -108,5 +108,19 @@ namespace Ralsalia.Common.Tests
                 ManifestTests.AssertSameNodes(ManifestOperations.DeltaManifest(changed, old), streamedDelta);
             }
         }
+
+        [Fact]
+        public void RemovingDeletedKeepsAFileTheDeltaLeavesUnchanged()
+        {
+            var delta = new ManifestTree();
+            VolumeEntry c = delta.AddVolume("C");
+            c.Operation = ManifestOperation.Nop;
+            c.AddFileEntry("boot.ini").Operation = ManifestOperation.Nop;
+            var result = new StreamingWriteManifest();
+
+            ManifestOperations.RemoveDeletedManifestDelta(result, ManifestTests.Sample(), delta);
+
+            Assert.Equal(ManifestTests.Sample().Select(n => n.Path), result.Result.Select(n => n.Path));
+        }
     }
 }

@@ -246,7 +246,7 @@ namespace Ralsalia.Common.Manifest
             var nodeLower = StringUtils.ToLower(node.Path);
             return StringUtils.EqualsIgnoreCase(nodeLower, lowerPath) ||
                    StringUtils.StartsWithIgnoreCase(lowerPath, nodeLower + "\\") ||
-                   StringUtils.StartsWithIgnoreCase(nodeLower + "\\", lowerPath);
+                   StringUtils.StartsWithIgnoreCase(nodeLower, lowerPath + "\\");
         }
 
         public static IStreamingManifest PruneWithLineage(IStreamingManifest manifest, NodeTestPredicate predicate, bool removeRoot)
@@ -440,6 +440,11 @@ namespace Ralsalia.Common.Manifest
 
                 if (deltaNode.Type == EntryType.File)
                 {
+                    if (deltaNode.Operation != ManifestOperation.Delete)
+                    {
+                        CommitDirNodes();
+                        res.InsertNode(manifestNode, ManifestOperation.Add);
+                    }
                     return;
                 }
 
