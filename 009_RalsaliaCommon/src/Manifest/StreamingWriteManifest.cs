@@ -58,6 +58,7 @@ namespace Ralsalia.Common.Manifest
             insertedNode.Content = content;
             insertedNode.MetaSignature = metaSignature;
             insertedNode.DataSignature = dataSignature;
+            insertedNode.Priority = priority;
             insertedNode.Source = source;
         }
 
