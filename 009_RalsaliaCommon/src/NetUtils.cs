@@ -120,9 +120,8 @@ namespace Ralsalia.Common
 
             String hostName = tokens[0];
             IPAddress addr = GetAddress(tokens, hostName, ref port);
-            // The result always uses MgmtDefaultPort, so a port given in host is parsed (and must
-            // be numeric) but does not appear in the address.
-            return "http://" + addr + ":" + MgmtDefaultPort;
+            // A port given in host (which must be numeric) replaces MgmtDefaultPort in the address.
+            return "http://" + addr + ":" + port;
         }
 
         public static String ConstructExplorerAddress(String host)
