@@ -149,10 +149,24 @@ namespace Ralsalia.Common.OfflineDomainJoin
         {
             // The timeout is read from config on each call and defaults to 60000 ms.
             TimeSpan joinTimeout = TimeSpan.FromMilliseconds(ConfigEnvironments.ConfigEnvironment.GetConfigNumericLong("offlineDomainJoinApiTimeoutMs", 60000L));
-            Thread joinThread = new Thread(() => SafeProvisionAndImpersonate(username, password, domainName, machineName, ou));
+            DomainJoinData callResult = default(DomainJoinData);
+            Exception callException = null;
+            Thread joinThread = new Thread(() =>
+            {
+                try
+                {
+                    // Catches every exception so that none escapes on the worker thread, which
+                    // would end the process.
+                    callResult = UnsafeProvisionAndImpersonate(username, password, domainName, machineName, ou);
+                }
+                catch (Exception e)
+                {
+                    callException = e;
+                }
+            });
             joinThread.Start();
-            // After a timeout the worker thread keeps running and can still set result or
-            // lastException later; nothing here stops it.
+            // After a timeout the worker thread keeps running and can still set this call's
+            // result or exception later; nothing here stops it.
             bool isSuccessfull = joinThread.Join(joinTimeout);
             if (!isSuccessfull)
             {
@@ -161,12 +175,12 @@ namespace Ralsalia.Common.OfflineDomainJoin
                 throw new TimeoutException(errorMessage);
             }
 
-            // Rethrowing here loses the worker thread's original stack trace. lastException is
-            // never cleared, so once set it is thrown again on every later call on this instance.
-            if (lastException != null)
-                throw lastException;
+            // Rethrowing here loses the worker thread's original stack trace. The exception
+            // belongs to this call only.
+            if (callException != null)
+                throw callException;
 
-            return result;
+            return callResult;
         }
 
         private void SafeProvisionAndImpersonate(string username,
