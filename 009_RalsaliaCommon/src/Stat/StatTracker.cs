@@ -91,6 +91,10 @@ namespace Ralsalia.Common.Stat
         /// </summary>
         public long AvgContinuelTimeSpanInTicks(StatEvent.Name statEventName, TimeSpan timeSpan)
         {
+            if (CountEventRecurrence(statEventName) == 0)
+            {
+                return 0;
+            }
             IList<StatValue> statValues = GetEndedStatEventValues(statEventName);
             statValues = GetRecentStatEventValues(statValues, timeSpan);
             statValues = GetContinuelEvents(statValues);
@@ -111,19 +115,26 @@ namespace Ralsalia.Common.Stat
         public long AvgValuePerTicks(StatEvent.Name name, TimeSpan timeSpan)
         {
             long ticks = AvgContinuelTimeSpanInTicks(name, timeSpan);
-            long value = AvgValueEndedStatEvent(name);
-            return ticks != 0 ? value / ticks : 0;
+            return ticks != 0 ? AvgValueEndedStatEvent(name) / ticks : 0;
         }
 
 
         /// <summary>
-        /// Runs without taking the lock.
+        /// Runs under the write lock.
         /// </summary>
         public void ResetStats()
         {
-            if (statDictionary != null && statDictionary.Any())
+            cacheLock.EnterWriteLock();
+            try
             {
-                statDictionary.Clear();
+                if (statDictionary != null && statDictionary.Any())
+                {
+                    statDictionary.Clear();
+                }
+            }
+            finally
+            {
+                cacheLock.ExitWriteLock();
             }
         }
 
