@@ -32,7 +32,7 @@ namespace Ralsalia.Common
 				{
 					var result = !Monitor.Wait(this, millis);
 					if (result)
-						Completed = false;
+						return Completed;
 				}
 
 				return Completed;
