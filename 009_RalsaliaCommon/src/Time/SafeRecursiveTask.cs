@@ -118,9 +118,9 @@ namespace Ralsalia.Common.Time
 
         protected void SafeExecuteTimerInitiatedCallback(Action<ITimer> callback, ITimer timerObject)
         {
-            // -1 ms stays in place only if reading the config throws; Reset then gets an infinite
-            // period.
-            TimeSpan period = TimeSpan.FromMilliseconds(-1);
+            // The timer's current period stays in place only if reading the config throws; Reset
+            // then reuses it.
+            TimeSpan period = GetTimerPeriod(timerObject);
             bool timerMustBeRescheduled = true;
             try
             {
