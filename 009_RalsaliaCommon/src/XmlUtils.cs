@@ -27,7 +27,7 @@ namespace Ralsalia.Common
             // The object makes a full round trip through XML text, so only what XmlSerializer
             // writes survives: public read-write members and public fields; private state is
             // dropped.
-            return XmlDeserializeFromString<T>(XmlSerializeObjectToString(obj));
+            return (T)XmlDeserializeObject(new StringReader(XmlSerializeObjectToString(obj)), obj.GetType());
         }
 
         /// <summary>
