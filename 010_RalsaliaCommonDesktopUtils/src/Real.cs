@@ -348,12 +348,12 @@ namespace Ralsalia.Common.DesktopUtils
         }
 
         /// <summary>
-        /// The size is in bytes for UTF-16 text, so "ROOT\\X" (6 chars) gives 12. The length covers
-        /// no terminating nulls.
+        /// The size is in bytes for UTF-16 text, so "ROOT\\X" (6 chars) gives 16. The length covers
+        /// the two terminating nulls of the multi-string.
         /// </summary>
         public void SetDeviceRegistryProperty(IntPtr deviceInfoSet, ref SP_DEVINFO_DATA deviceInfoData, String propertyBuffer)
         {
-            if (false == SetupApiDll.SetupDiSetDeviceRegistryProperty(deviceInfoSet, ref deviceInfoData, SetupApiDll.SPDRP_HARDWAREID, propertyBuffer, (uint)(propertyBuffer.Length * 2)))
+            if (false == SetupApiDll.SetupDiSetDeviceRegistryProperty(deviceInfoSet, ref deviceInfoData, SetupApiDll.SPDRP_HARDWAREID, propertyBuffer + "\0\0", (uint)((propertyBuffer.Length + 2) * 2)))
                 throw new PlugNPlayException();
         }
 
