@@ -17,7 +17,7 @@ namespace Ralsalia.Common.DesktopUtils
         private readonly IMacroExpander macroExpander;
         private readonly SieveRuleList includeRules = new SieveRuleList();
         private readonly SieveRuleList excludeRules = new SieveRuleList();
-        private readonly HashSet<string> dirsToExclude = new HashSet<string>();
+        private readonly HashSet<string> dirsToExclude = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<string> excludedDirs = new HashSet<string>();
 
         public Sieve(ImageArea imageArea, IMacroExpander expander)
@@ -158,7 +158,7 @@ namespace Ralsalia.Common.DesktopUtils
 
         /// <summary>
         /// For a path like a\b\c this records a, a\b and a\b\c. Prefixes keep the case they have
-        /// after expansion, while lookups use lowered paths, so mixed-case prefixes never match.
+        /// after expansion, and the set compares them ignoring case, so lowered lookups match.
         /// </summary>
         private void ExcludeRuleParentDirs(RulesDirectory rule)
         {

@@ -144,5 +144,26 @@ namespace Ralsalia.Common.DesktopUtils.Tests
             Assert.True(predicate.IsFileNotInSieve(manifest));
             Assert.True(T.Self.CreateSievePredicate(Macros(), (ImageArea)null).IsFileNotInSieve(file));
         }
+
+        [Fact]
+        public void AncestorsOfAMixedCaseExcludeAreOutsideWithAnExpanderThatKeepsCase()
+        {
+            var sieve = new Sieve(Area(new[] { Rule(@"HKLM", "*", true) }, Rule(@"HKLM\Software\Cache", "*", true)), new AsIsExpander());
+
+            Assert.True(sieve.IsDirectoryNotInSieve(@"HKLM\Software"));
+        }
+
+        private sealed class AsIsExpander : IMacroExpander
+        {
+            public string[] Expand(string s)
+            {
+                return new[] { s };
+            }
+
+            public System.Collections.Generic.List<MacroExpansion> MacroDictionary
+            {
+                get { return new System.Collections.Generic.List<MacroExpansion>(); }
+            }
+        }
     }
 }
