@@ -159,9 +159,19 @@ namespace Ralsalia.Common.SerializedObjects {
         result = (result * 397) ^ this.isExternalField.GetHashCode();
         result = (result * 397) ^ (this.siteField != null ? this.siteField.GetHashCode() : 0);
         result = (result * 397) ^ this.listeningPortField;
-        result = (result * 397) ^ (this.localAddressesField != null ? this.localAddressesField.GetHashCode() : 0);
-        result = (result * 397) ^ (this.dynamicParametersField != null ? this.dynamicParametersField.GetHashCode() : 0);
+        result = (result * 397) ^ CollectionHash(this.localAddressesField);
+        result = (result * 397) ^ CollectionHash(this.dynamicParametersField);
         return result;
+      }
+
+      private static int CollectionHash<T>(T[] items) {
+        int hash = 0;
+        if (items != null) {
+          foreach (var item in items) {
+            hash = unchecked(hash + (item != null ? item.GetHashCode() : 0));
+          }
+        }
+        return hash;
       }
     }
 }
