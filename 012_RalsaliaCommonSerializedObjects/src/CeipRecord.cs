@@ -31,7 +31,7 @@ namespace Ralsalia.Common.SerializedObjects
             get { return this.featureName; }
             set { this.featureName = value; }
         }
-        [XmlAttribute]
+        [XmlElement]
         public virtual long? EntityId
         {
             get { return this.entityId; }
@@ -43,7 +43,7 @@ namespace Ralsalia.Common.SerializedObjects
             get { return this.time; }
             set { this.time = value; }
         }
-        [XmlAttribute]
+        [XmlElement]
         public virtual XmlDocument Data
         {
             get
@@ -57,6 +57,7 @@ namespace Ralsalia.Common.SerializedObjects
             }
         }
 
+        [XmlIgnore]
         public virtual Dictionary<string, string> DictionaryData
         {
             get
