@@ -23,5 +23,12 @@ namespace Ralsalia.Common.SerializedObjects.Tests
             Assert.Equal(new DotNetVersion("4.5.1", 1), versions.Min());
             Assert.Equal(3, new HashSet<DotNetVersion>(versions.Concat(new[] { new DotNetVersion("4.10", 0) })).Count);
         }
+
+        [Fact]
+        public void CollectionsWithRepeatedItemsAreEquivalentOnlyWithTheSameCounts()
+        {
+            Assert.True(CollectionAsserter.AreEquivalent(new[] { "a", "a", "b" }, new[] { "a", "b", "a" }));
+            Assert.False(CollectionAsserter.AreEquivalent(new[] { "a", "a", "b" }, new[] { "a", "b", "b" }));
+        }
     }
 }
