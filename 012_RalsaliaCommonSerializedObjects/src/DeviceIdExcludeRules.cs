@@ -22,8 +22,8 @@ namespace Ralsalia.Common.SerializedObjects
         public ExcludeList GetExcludeIds(DeviceIdType idType)
         {
             // This returns the first list with a matching type, so any later duplicates of that
-            // type are ignored. ExcludeIdsLists is dereferenced without a check.
-            var excludeIds = ExcludeIdsLists.FirstOrDefault(x => x.IdType == idType);
+            // type are ignored. A null ExcludeIdsLists yields the empty default instance.
+            var excludeIds = ExcludeIdsLists == null ? null : ExcludeIdsLists.FirstOrDefault(x => x.IdType == idType);
             return 
                 excludeIds == null 
                     ? new ExcludeList(idType) 
