@@ -57,7 +57,9 @@ namespace Ralsalia.Common.SerializedObjects
             ActualLayerIdentifiers = layerIdentifiers;
             MachineImageVersion = machineImageVersion;
             EnforceTimestamp = enforceTimestamp;
+            EnforceTimestampSpecified = enforceTimestamp != DateTime.MinValue;
             ActualDrivers = actualDrivers;
+            ActualDriversSpecified = actualDrivers != DateTime.MinValue;
         }
 
         public bool Equals(EndPointImageInfo other)
