@@ -91,14 +91,14 @@ namespace Ralsalia.Common.SerializedObjects
             if (!defaultExcluldeLists.ContainsKey(IdType))
             {
                 return
-                        ExcludeIds.Any(
+                        (ExcludeIds ?? new string[0]).Any(
                             x => BasicStringUtils.Equals(id.Trim().ToLower(), x.ToLower()));
             }
 
             // For BiosId and HardwareId, a match in either the instance list or the built-in list
             // excludes the id.
             return 
-                ExcludeIds.Any(
+                (ExcludeIds ?? new string[0]).Any(
                     x => BasicStringUtils.Equals(id.Trim().ToLower(), x.ToLower()))
                 ||
                 defaultExcluldeLists[IdType].Any(
