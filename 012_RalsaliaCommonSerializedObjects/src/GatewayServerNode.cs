@@ -21,7 +21,7 @@ namespace Ralsalia.Common.SerializedObjects {
         private int configPort;
         /// <summary>
         /// Null means no online time has been recorded; XmlSerializer cannot write a nullable value
-        /// as an attribute, so serializing this type fails on this member.
+        /// as an attribute, so this member is written as an element.
         /// </summary>
         private DateTime? time; // Last online time
         private Int64 upTime;
@@ -107,7 +107,7 @@ namespace Ralsalia.Common.SerializedObjects {
             }
         }
 
-        [System.Xml.Serialization.XmlAttributeAttribute()]
+        [System.Xml.Serialization.XmlElementAttribute()]
         public virtual DateTime? Time {
             get {
                 return time;
@@ -165,7 +165,7 @@ namespace Ralsalia.Common.SerializedObjects {
             }
         }
 
-        [System.Xml.Serialization.XmlAttributeAttribute()]
+        [System.Xml.Serialization.XmlElementAttribute()]
         [GatewayRestParam("connections", typeof(int))]
         public virtual int? Connections
         {

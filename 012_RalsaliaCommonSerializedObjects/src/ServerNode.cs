@@ -42,7 +42,7 @@ namespace Ralsalia.Common.SerializedObjects
         private string version;
 
         /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
+        [System.Xml.Serialization.XmlElementAttribute()]
         public virtual System.Nullable<DateTime> Time {
             get {
                 return time;
@@ -54,7 +54,7 @@ namespace Ralsalia.Common.SerializedObjects
   
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
+        [System.Xml.Serialization.XmlElementAttribute()]
         public virtual System.Nullable<int> Connections {
             get {
                 return connections;
