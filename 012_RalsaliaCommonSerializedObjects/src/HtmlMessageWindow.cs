@@ -24,8 +24,7 @@ namespace Ralsalia.Common.SerializedObjects
 		public string LogoPath { get; set; }
 
 		/// <summary>
-		/// Content is written through its own ToString, so a Content whose Paragraph is null makes
-		/// this call throw.
+		/// Content is written through its own ToString.
 		/// </summary>
 		public override string ToString()
 		{
@@ -42,13 +41,13 @@ namespace Ralsalia.Common.SerializedObjects
 		public string[] Paragraph { get; set; }
 
 		/// <summary>
-		/// Each paragraph is followed by a bar, e.g. ["a","b"] gives "a|b|". Paragraph must not be
-		/// null, or the loop throws.
+		/// Each paragraph is followed by a bar, e.g. ["a","b"] gives "a|b|". A null Paragraph
+		/// gives an empty string.
 		/// </summary>
 		public override string ToString()
 		{
 			var sb = new StringBuilder();
-			foreach (var s in Paragraph)
+			foreach (var s in Paragraph ?? new string[0])
 			{
 				sb.AppendFormat("{0}|", s);
 			}
