@@ -53,8 +53,8 @@ namespace Ralsalia.Common.SerializedObjects
         {
             if (ReferenceEquals(null, obj)) return false;
             if (ReferenceEquals(this, obj)) return true;
-            if (obj.GetType() != typeof(CollectionId)) return false;
-            return Equals((CollectionId)obj);
+            if (obj.GetType() != typeof(LayerGroupId)) return false;
+            return ((LayerGroupId)obj).Id == this.Id;
         }
 
         public override int GetHashCode()

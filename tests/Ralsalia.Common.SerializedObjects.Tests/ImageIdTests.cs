@@ -65,5 +65,12 @@ namespace Ralsalia.Common.SerializedObjects.Tests
             Assert.False(ImageIdentifier.IsInvalidOrNull(fromDb));
             Assert.True(ImageIdentifier.Parse(ImageIdentifier.InvalidImageIdentifier.ToString()) == ImageIdentifier.InvalidImageIdentifier);
         }
+
+        [Fact]
+        public void LayerGroupIdsWithTheSameIdAreEqual()
+        {
+            Assert.Equal(new LayerGroupId(3), new LayerGroupId(3));
+            Assert.NotEqual(new LayerGroupId(3), new LayerGroupId(4));
+        }
     }
 }
