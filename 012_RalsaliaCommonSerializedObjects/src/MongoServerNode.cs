@@ -245,12 +245,11 @@ namespace Ralsalia.Common.SerializedObjects
 
         public override string ToString()
         {
-            // Throws NullReferenceException when server is null, because server.ID is read
-            // directly.
+            // The server id is left empty when server is null.
             return string.Format(
                     "Id: {0}, Server id: {1}, Host name: {2}, Service name: {3}, Port: {4}, Active: {5}, Volume path: {6}, Replica status: {7}, Service status: {8}, Space usage: {9} out of {10}, blocked: {11}, disabled cause: {12}",
                     this.Id,
-                    this.server.ID,
+                    this.server != null ? (object)this.server.ID : null,
                     this.hostName,
                     this.serviceName,
                     this.port,
@@ -297,6 +296,8 @@ namespace Ralsalia.Common.SerializedObjects
                 CreationTime = newCreationTime ?? sourceNode.CreationTime,
                 Id = newId ?? sourceNode.Id,
                 Server = newServer ?? sourceNode.server,
+                ServerId = sourceNode.ServerId,
+                HostName = sourceNode.HostName,
                 Port = newPort ?? sourceNode.Port,
                 IsActive = newActiveState ?? sourceNode.IsActive,
                 VolumePath = newVolumePath ?? sourceNode.volumePath,

@@ -30,5 +30,15 @@ namespace Ralsalia.Common.SerializedObjects.Tests
             Assert.True(CollectionAsserter.AreEquivalent(new[] { "a", "a", "b" }, new[] { "a", "b", "a" }));
             Assert.False(CollectionAsserter.AreEquivalent(new[] { "a", "a", "b" }, new[] { "a", "b", "b" }));
         }
+
+        [Fact]
+        public void MongoNodeCopyOnAnotherPortKeepsHostAndServer()
+        {
+            var node = new MongoServerNode { Id = 4, ServerId = 2, HostName = "db1", Port = 27017, ServiceName = "mongo" };
+            var copy = MongoServerNode.Copy(node, newPort: 40001);
+            Assert.Equal("db1", copy.HostName);
+            Assert.Equal(2, copy.ServerId);
+            Assert.Equal(40001, copy.Port);
+        }
     }
 }
