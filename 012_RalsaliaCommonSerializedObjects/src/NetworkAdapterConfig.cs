@@ -27,15 +27,33 @@ namespace Ralsalia.Common.SerializedObjects
         {
             int hashCode = (macAddressField != null ? macAddressField.GetHashCode() : 0);
             hashCode = (hashCode * 397) ^ dhcpEnabledField.GetHashCode();
-            hashCode = (hashCode * 397) ^ (ipsField != null ? ipsField.GetHashCode() : 0);
+            hashCode = (hashCode * 397) ^ ArrayHashCode(ipsField);
             hashCode = (hashCode * 397) ^ (captionField != null ? captionField.GetHashCode() : 0);
             hashCode = (hashCode * 397) ^ (dNSServerSearchOrderField != null ? dNSServerSearchOrderField.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ (ipSubnetsField != null ? ipSubnetsField.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ (defaultIPGatewaysField != null ? defaultIPGatewaysField.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ (gatewayCostMetricField != null ? gatewayCostMetricField.GetHashCode() : 0);
+            hashCode = (hashCode * 397) ^ ArrayHashCode(ipSubnetsField);
+            hashCode = (hashCode * 397) ^ ArrayHashCode(defaultIPGatewaysField);
+            hashCode = (hashCode * 397) ^ ArrayHashCode(gatewayCostMetricField);
             hashCode = (hashCode * 397) ^ (wINSPrimaryServerField != null ? wINSPrimaryServerField.GetHashCode() : 0);
             hashCode = (hashCode * 397) ^ (wINSSecondaryServerField != null ? wINSSecondaryServerField.GetHashCode() : 0);
             return hashCode;
+        }
+        private static int ArrayHashCode(string[] array)
+        {
+            if (array == null)
+                return 0;
+            int hash = 0;
+            foreach (string item in array)
+                hash = (hash * 397) ^ (item != null ? item.GetHashCode() : 0);
+            return hash;
+        }
+        private static int ArrayHashCode(ushort[] array)
+        {
+            if (array == null)
+                return 0;
+            int hash = 0;
+            foreach (ushort item in array)
+                hash = (hash * 397) ^ item.GetHashCode();
+            return hash;
         }
         protected bool Equals(NetworkAdapterConfig other)
         {
