@@ -131,7 +131,7 @@ namespace Ralsalia.Common.SerializedObjects
 
         public override bool Equals(object obj)
         {
-            return base.Equals(obj);
+            return Equals(obj as Policy);
         }
 
         /// <summary>
