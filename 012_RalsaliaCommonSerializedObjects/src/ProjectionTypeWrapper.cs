@@ -10,7 +10,7 @@ namespace Ralsalia.Common.SerializedObjects
     /// attributes.
     /// </summary>
     [Serializable]
-    [XmlInclude(typeof(IntWrapper))]
+    [XmlInclude(typeof(StringWrapper))]
     [KnownType(typeof(DoubleWrapper))]    
     [XmlInclude(typeof(IntWrapper))]    
     [XmlInclude(typeof(ObjectWrapper))]
