@@ -801,7 +801,14 @@ namespace Ralsalia.Common.SerializedObjects
                            guid = guid,
                            bios = bios,
                            lastCvdUpdateProtocolVersion = lastCvdUpdateProtocolVersion,
-                           alarmTriggered = alarmTriggered
+                           alarmTriggered = alarmTriggered,
+                           agn = agn,
+                           rvmInstanceId = rvmInstanceId,
+                           lastScanTime = lastScanTime,
+                           lastScanTryTime = lastScanTryTime,
+                           pendingIntegrityCheck = pendingIntegrityCheck,
+                           pendingScanCheck = pendingScanCheck,
+                           collections = collections
                            
                        };
         }

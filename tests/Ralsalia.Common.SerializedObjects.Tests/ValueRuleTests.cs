@@ -40,5 +40,16 @@ namespace Ralsalia.Common.SerializedObjects.Tests
             Assert.Equal(2, copy.ServerId);
             Assert.Equal(40001, copy.Port);
         }
+
+        [Fact]
+        public void PvdCloneKeepsUniqueIdInstanceAndScanState()
+        {
+            var scan = new System.DateTime(2020, 5, 6);
+            var clone = new Pvd { UniqueId = "u-1", RvmInstanceId = "i-9", LastScanTime = scan, PendingScanCheck = true }.Clone();
+            Assert.Equal("u-1", clone.UniqueId);
+            Assert.Equal("i-9", clone.RvmInstanceId);
+            Assert.Equal(scan, clone.LastScanTime);
+            Assert.True(clone.PendingScanCheck);
+        }
     }
 }
