@@ -279,11 +279,15 @@ namespace Ralsalia.Common.SerializedObjects
 			other.pvdFileCountFieldSpecified = this.pvdFileCountFieldSpecified;
 			other.pvdByteCountField = this.pvdByteCountField;
 			other.pvdEfsByteCountField = this.pvdEfsByteCountField;
+			other.pvdEfsByteCountFieldSpecified = this.pvdEfsByteCountFieldSpecified;
 			other.pvdEfsFileCountField = this.pvdEfsFileCountField;
+			other.pvdEfsFileCountFieldSpecified = this.pvdEfsFileCountFieldSpecified;
 			other.pvdByteCountFieldSpecified = this.pvdByteCountFieldSpecified;
 			other.uploadNowField = this.uploadNowField;
 			other.nameField = this.nameField;
 			other.actionFlagsField = this.actionFlagsField;
+			other.referenceField = this.referenceField;
+			other.domainInfosField = this.domainInfosField;
 			other.webAccessUrlField = this.webAccessUrlField;
 			other.pendingDriversField = this.pendingDriversField;
 			other.actualDriversField = this.actualDriversField;

@@ -35,5 +35,14 @@ namespace Ralsalia.Common.SerializedObjects.Tests
             Assert.Equal("pc1", back.DomainInfos.MachineName);
             Assert.True(((ActionFlags)back.ActionFlags).HasFlag(ActionFlags.Provisioning));
         }
+
+        [Fact]
+        public void PvdInfoCloneKeepsDomainInfoAndReferenceFlag()
+        {
+            var info = new PvdInfo { PvdId = new PvdId(7), Reference = true, DomainInfos = new DomainInfo { MachineName = "pc1", DomainName = "corp" } };
+            var clone = info.Clone();
+            Assert.True(clone.Reference);
+            Assert.Equal("pc1", clone.DomainInfos.MachineName);
+        }
     }
 }
