@@ -302,9 +302,9 @@ namespace Ralsalia.Common.SerializedObjects
         {
             if (ReferenceEquals(null, obj)) return false;
             if (ReferenceEquals(this, obj)) return true;
-            // The exact type check means an instance of a subclass never equals a plain
-            // ServerNode, even with the same ID and Guid, which keeps Equals symmetric.
-            if (obj.GetType() != typeof(ServerNode)) return false;
+            // Both objects must share the same runtime type, so an instance of a subclass never
+            // equals a plain ServerNode, even with the same ID and Guid, which keeps Equals symmetric.
+            if (obj.GetType() != GetType()) return false;
             return Equals((ServerNode)obj);
         }
 
