@@ -2,6 +2,7 @@ using System;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Linq;
 using System.Xml.Serialization;
 
 namespace Ralsalia.Common.SerializedObjects
@@ -17,14 +18,16 @@ namespace Ralsalia.Common.SerializedObjects
         private NetworkAdapterConfig[] networkConfigField;
         protected bool Equals(StoredNetworkConfiguration other)
         {
-            return Equals(networkConfigField, other.networkConfigField);
+            return networkConfigField == other.networkConfigField
+                || (networkConfigField != null && other.networkConfigField != null
+                    && networkConfigField.SequenceEqual(other.networkConfigField));
         }
 
         public override int GetHashCode()
         {
             if (networkConfigField == null)
                 return 0;
-            return networkConfigField.GetHashCode();
+            return networkConfigField.Aggregate(17, (h, c) => unchecked(h * 31 + (c == null ? 0 : c.GetHashCode())));
         }
         public override bool Equals(object o)
         {
