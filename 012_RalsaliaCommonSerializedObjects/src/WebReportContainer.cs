@@ -3,7 +3,7 @@ using System;
 namespace Ralsalia.Common.SerializedObjects
 {
     /// <summary>
-    /// Definition of a stored report and its schedule, exchanged as XML attributes. It has no
+    /// Definition of a stored report and its schedule, exchanged as XML attributes, with nullable dates as child elements. It has no
     /// equality override, so comparisons are by reference.
     /// </summary>
     [System.SerializableAttribute()]
@@ -68,7 +68,7 @@ namespace Ralsalia.Common.SerializedObjects
         }
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
+        [System.Xml.Serialization.XmlElementAttribute()]
         public virtual DateTime? Created
         {
             get { return this.created; }
@@ -108,7 +108,7 @@ namespace Ralsalia.Common.SerializedObjects
         }
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
+        [System.Xml.Serialization.XmlElementAttribute()]
         public virtual DateTime? LastModified
         {
             get { return this.lastModified; }
@@ -124,7 +124,7 @@ namespace Ralsalia.Common.SerializedObjects
         }
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
+        [System.Xml.Serialization.XmlElementAttribute()]
         public virtual DateTime? StartDate
         {
             get { return this.startDate; }
@@ -132,7 +132,7 @@ namespace Ralsalia.Common.SerializedObjects
         }
         
         /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
+        [System.Xml.Serialization.XmlElementAttribute()]
         public virtual DateTime? EndDate
         {
             get { return this.endDate; }
@@ -212,7 +212,7 @@ namespace Ralsalia.Common.SerializedObjects
         }
 
         /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
+        [System.Xml.Serialization.XmlElementAttribute()]
         public virtual DateTime? ScheduleStartTime
         {
             get { return scheduleStartTime; }
