@@ -18,7 +18,18 @@ namespace Ralsalia.Common.SerializedObjects
         {
             if (ReferenceEquals(null, other)) return false;
             if (ReferenceEquals(this, other)) return true;
-            return Equals(other.mappings, mappings) && Equals(other.winDir, winDir) && Equals(other.failOnMultipleWinDir, failOnMultipleWinDir);
+            return MappingsEqual(other.mappings, mappings) && Equals(other.winDir, winDir) && Equals(other.failOnMultipleWinDir, failOnMultipleWinDir);
+        }
+
+        private static bool MappingsEqual(string[] a, string[] b)
+        {
+            if (ReferenceEquals(a, b)) return true;
+            if (a == null || b == null || a.Length != b.Length) return false;
+            for (int i = 0; i < a.Length; i++)
+            {
+                if (!string.Equals(a[i], b[i])) return false;
+            }
+            return true;
         }
 
         public override bool Equals(object obj)
