@@ -14,9 +14,9 @@ namespace Ralsalia.Desktop.Common
             int len = Marshal.SizeOf(obj);
             var arr = new Byte[len];
             IntPtr ptr = Marshal.AllocHGlobal(len);
-            // Passing true frees old contents in fresh uninitialised memory, which is only
-            // harmless for structs with no reference fields.
-            Marshal.StructureToPtr(obj, ptr, true);
+            // Passing false skips freeing old contents, since the memory is fresh and
+            // uninitialised.
+            Marshal.StructureToPtr(obj, ptr, false);
             Marshal.Copy(ptr, arr, 0, len);
             Marshal.FreeHGlobal(ptr);
             return arr;
