@@ -41,30 +41,45 @@ namespace Ralsalia.Desktop.Common
 
             logger.InfoFormat("Running {0}", commandLine);
 
-            using(hintPipe = T.Self.CreateHintPipe())
+            try
             {
-                hintPipe.Connect("\\MirageNewHintPort");
-                // Started suspended so its pid is announced before it executes any code.
-                CreateSuspendedProcess();
-                StartPassthrough();
-                try
+                using(hintPipe = T.Self.CreateHintPipe())
                 {
-                    ResumeProcess();
-                    WaitForProcess();
+                    hintPipe.Connect("\\MirageNewHintPort");
+                    // Started suspended so its pid is announced before it executes any code.
+                    CreateSuspendedProcess();
+                    try
+                    {
+                        StartPassthrough();
+                    }
+                    catch
+                    {
+                        using(var child = System.Diagnostics.Process.GetProcessById(pid))
+                        {
+                            child.Kill();
+                        }
+                        throw;
+                    }
+                    try
+                    {
+                        ResumeProcess();
+                        WaitForProcess();
+                    }
+                    finally
+                    {
+                        // Always clears the announced pid with -1, even if resume or wait fails.
+                        FinishPassthough();
+                    }
                 }
-                finally
-                {
-                    // Always clears the announced pid with -1, even if resume or wait fails.
-                    FinishPassthough();
-                }
+
+                returnValue = GetProcessRetVal();
+                logger.InfoFormat("Return value {0}", returnValue);
             }
-
-            returnValue = GetProcessRetVal();
-            logger.InfoFormat("Return value {0}", returnValue);
-
-            // The handles are only closed on the success path; an exception earlier leaves them
-            // open.
-            CloseHandles();
+            finally
+            {
+                // The handles are closed on every path, including after an exception.
+                CloseHandles();
+            }
             return returnValue;
         }
 
