@@ -80,6 +80,10 @@ namespace Ralsalia.Desktop.Common
         {
             using (var subKey = T.Self.OpenNativeKey(key, subkeyPath, Win32Defs.RegSAM.AllAccess))
             {
+                if (subKey == null)
+                {
+                    return;
+                }
                 T.Self.RestoreRegistryValue(subKey, valueName);
             }                        
         }
