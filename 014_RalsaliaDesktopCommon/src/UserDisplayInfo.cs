@@ -11,8 +11,8 @@ namespace Ralsalia.Desktop.Common
         /// </summary>
         public static void Parse(string displayInformation, out string domainName, out string accountName)
         {
-            // Only the first '(' and first ')' are used, so the text inside is expected to have
-            // the form account@domain.
+            // Only the first '(' and first ')' are used; the text inside has either the form
+            // account@domain or is a bare domain name.
             var leftParentshisIndex = displayInformation.IndexOf('(');
             var rightParenthsisIndex = displayInformation.IndexOf(')');
 
@@ -23,7 +23,13 @@ namespace Ralsalia.Desktop.Common
             var accountNameDomainInfoRaw = displayInformation.Substring(leftParentshisIndex + 1, domainNameRawLength);
             // Example: "JohnSmith (jsmith@corp)" gives account "jsmith" and domain "corp".
             var atIndex = accountNameDomainInfoRaw.IndexOf('@');
-            // With no '@' the index is -1 and Substring throws ArgumentOutOfRangeException.
+            // With no '@' the text before '(' is the account and the text inside is the domain.
+            if (atIndex < 0)
+            {
+                accountName = displayInformation.Substring(0, leftParentshisIndex).Trim();
+                domainName = accountNameDomainInfoRaw;
+                return;
+            }
             accountName = accountNameDomainInfoRaw.Substring(0, atIndex);
             domainName = accountNameDomainInfoRaw.Substring(atIndex + 1, accountNameDomainInfoRaw.Length - atIndex - 1);
         }

@@ -56,5 +56,14 @@ namespace Ralsalia.Desktop.Common.Tests
             Assert.Equal(1, Timeouts.WaitForExpectedReturn((out int r) => { r = 9; return 1; }, 2, 1, 0, out result));
             Assert.Equal(9, result);
         }
+
+        [Fact]
+        public void DisplayInformationWithABareDomainGivesTheNameBeforeTheParentheses()
+        {
+            string domain, account;
+            UserDisplayInfo.Parse("JohnSmith (NORTHAMERICA)", out domain, out account);
+            Assert.Equal("JohnSmith", account);
+            Assert.Equal("NORTHAMERICA", domain);
+        }
     }
 }
