@@ -13,8 +13,12 @@ namespace Ralsalia.Desktop.Common.WinPE {
       try {
         var startInfo = new ProcessStartInfo(sevenZipFilePath, argument);
         var process = T.Self.StartProcess(startInfo);
-        // The exit code is not checked, so a failed extraction raises no error here.
+        // A fatal exit code from the extraction tool is reported as an error; 1 is 7z's
+        // non-fatal warning.
         process.WaitForExit();
+        if (process.ExitCode > 1) {
+          throw new InvalidOperationException(String.Format("7z.exe exited with code {0}", process.ExitCode));
+        }
       } catch (Exception e) {
         throw new ExtractorFailedException(String.Format("Extractor failes to extract file {0} to output dir {1}", filePath, outputDirPath), e);
       } finally {
