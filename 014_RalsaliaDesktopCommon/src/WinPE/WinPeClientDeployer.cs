@@ -171,12 +171,13 @@ namespace Ralsalia.Desktop.Common.WinPE {
           fileSystem.CreateDirectory(dirPath);
         }
         // The file is moved, not copied, so each file leaves the extracted MSI folder. A failure
-        // here is logged and skipped, which leaves the new folder incomplete.
+        // here is logged and rethrown, so the upgrade stops before any old file is replaced.
         fileSystem.MoveFile(sourceFile, fullPath);
       }
       catch (Exception e)
       {
         logger.Warn("Failed to copy file to destination: " + destinationFileName, e);
+        throw;
       }
     }
 
@@ -270,6 +271,7 @@ namespace Ralsalia.Desktop.Common.WinPE {
                                                                      PathUtils.FileName(newFile)), false);
       } catch (Exception e) {
         logger.Warn("Falied to copy file", e);
+        throw;
       }
     }
 
@@ -324,8 +326,9 @@ namespace Ralsalia.Desktop.Common.WinPE {
           }
         }
       } catch (Exception e) {
-        // Errors are only logged, so the upgrade goes on with whatever files were staged.
+        // Errors are logged and rethrown, so the upgrade stops when staging is incomplete.
         logger.Error("Failed to copy files to destination.", e);
+        throw;
       }
     }
 
