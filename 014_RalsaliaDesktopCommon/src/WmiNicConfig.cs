@@ -29,16 +29,16 @@ namespace Ralsalia.Desktop.Common
 
         public override string ToString()
         {
-            // Throws if the adapter reports a null address, subnet, gateway or metric array,
-            // because new List over null throws. The metrics are joined with no separator, so 10
+            // A null address, subnet, gateway or metric array prints as an empty
+            // string. The metrics are joined with no separator, so 10
             // and 20 print as "1020".
             return string.Format("Network Adapter: Name = {0}  DHCP: {6} Mac Address: {1} Ips: {2}  Subnets: {3} Gateway: {4} CostMetric: {5} Wins Primary: {7}  Wins Sec: {8}  DNS: {9}",
                                  Caption,
                                  MacAddress,
-                                 string.Join(",", Ips),
-                                 string.Join(",", IPSubnets),
-                                 string.Join(",", DefaultIPGateways),
-                                 string.Join("", new List<ushort>(GatewayCostMetric).ConvertAll(CostConvertor).ToArray()),
+                                 SafeGetArrayProperty(Ips),
+                                 SafeGetArrayProperty(IPSubnets),
+                                 SafeGetArrayProperty(DefaultIPGateways),
+                                 GatewayCostMetric == null ? "" : string.Join("", new List<ushort>(GatewayCostMetric).ConvertAll(CostConvertor).ToArray()),
                                  DhcpEnabled,
                                  WinsPrimaryServer,
                                  WinsSecondaryServer,

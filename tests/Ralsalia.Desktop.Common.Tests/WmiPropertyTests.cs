@@ -68,5 +68,21 @@ namespace Ralsalia.Desktop.Common.Tests
             Assert.Equal("access denied", error.Message);
             Assert.Equal(EventCodes.MajorCode.FAILED_TO_QUERY_WMI, error.Major);
         }
+
+        private class Adapter : IManagementObject
+        {
+            public object GetPropertyValue(string key) { return key == "DHCPEnabled" ? (object)true : null; }
+            public object InvokeMethod(string methodName, object[] args) { return null; }
+            public object InvokeMethod(string methodName, IWMIObject inParams, out IWMIObject outParams) { outParams = null; return null; }
+            public IWMIObject GetMethodParameters(string methodName) { return null; }
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public void AnAdapterWithoutAddressesOrGatewaysStillPrints()
+        {
+            var text = new WmiNicConfig(new Adapter()).ToString();
+            Assert.Contains("Ips:   Subnets:  Gateway:  CostMetric:  Wins", text);
+        }
     }
 }
