@@ -17,6 +17,12 @@ namespace Ralsalia.Common.Manifest
 
         public void Dispose()
         {
+            foreach (ManifestNode child in children.Values)
+            {
+                IDisposable disposableChild = child as IDisposable;
+                if (disposableChild != null)
+                    disposableChild.Dispose();
+            }
             ((IDisposable)key).Dispose();
         }
 
@@ -57,6 +63,9 @@ namespace Ralsalia.Common.Manifest
                 {
                     // A value sharing a name with a subkey overwrites that subkey's entry in
                     // children, since both use the same dictionary.
+                    ManifestNode replaced;
+                    if (children.TryGetValue(value, out replaced) && replaced is IDisposable)
+                        ((IDisposable)replaced).Dispose();
                     children[value] = new RegistryValueNode(valuePath, this);
                 }
             }
