@@ -220,6 +220,11 @@ namespace Ralsalia.Desktop.Configurator
 
         private void injectIntoPolicyButton_Click(object sender, EventArgs e)
         {
+            if (propertyGrid.SelectedGridItem.PropertyDescriptor == null)
+            {
+                return;
+            }
+
             var openFileDialog = new SaveFileDialog();
             openFileDialog.Title = "Select an existing policy XML file";
             openFileDialog.Filter = "Mirage policy XML files (*.xml)|*.xml";
