@@ -152,6 +152,11 @@ namespace Ralsalia.Desktop.Configurator
                 e.Effect = DragDropEffects.Copy;
                 return;
             }
+            if (!e.Data.GetDataPresent(treeNodeDropItem, false) || ((RegistryExplorer)sender).treeView.Nodes.Count == 0)
+            {
+                e.Effect = DragDropEffects.None;
+                return;
+            }
             // sourceNode may be null here. It is only dereferenced after GetDataPresent confirms
             // that a node is being carried.
             TreeNode destinationNode = GetDrapDropDestinationNode(sender, e);
@@ -226,7 +231,7 @@ namespace Ralsalia.Desktop.Configurator
             TreeNode sourceNode = (TreeNode)e.Data.GetData(treeNodeDropItem, false);
             // A node dragged within its own tree gets no highlight, matching the refusal in
             // HandleSingleRegHiveNode.
-            if (lastOverNode.TreeView == sourceNode.TreeView)
+            if (sourceNode == null || lastOverNode.TreeView == sourceNode.TreeView)
             {
                 return;
             }
@@ -750,6 +755,10 @@ namespace Ralsalia.Desktop.Configurator
         /// </summary>
         private void DeleteFromRegistryAndTree()
         {
+            if (treeView.SelectedNode == null)
+            {
+                return;
+            }
             switch (treeView.SelectedNode.ImageIndex)
             {
                 case (int)RegistryIcons.KEY_ICON:
@@ -758,7 +767,7 @@ namespace Ralsalia.Desktop.Configurator
 
                 case (int)RegistryIcons.VALUE_STRING_ICON:
                 case (int)RegistryIcons.VALUE_NUMBER_ICON:
-                    registryTree.DeleteValue(NodePath(treeView.SelectedNode), treeView.SelectedNode.Text);
+                    registryTree.DeleteValue(NodePath(treeView.SelectedNode), RegistryTree.GetValueNameWithoutValue(treeView.SelectedNode.Text));
                     break;
             }
             treeView.SelectedNode.Remove();
@@ -790,7 +799,7 @@ namespace Ralsalia.Desktop.Configurator
         {
             string kpath = NodePath(node);
             string value = RegistryTree.GetValueNameWithoutValue(node.Text);
-            Win32Defs.RegValueType type = registryTree.GetValueType(kpath, node.Text);
+            Win32Defs.RegValueType type = registryTree.GetValueType(kpath, value);
             Form editor = null;
             switch (type)
             {
@@ -1295,8 +1304,11 @@ namespace Ralsalia.Desktop.Configurator
             {
                 threadForUpdateGUI = new Thread(() =>
                 {
-                    ContinueSearchFromLastPoint(true);
-                    searchButton.Enabled = true;
+                    Invoke((MethodInvoker)delegate
+                    {
+                        ContinueSearchFromLastPoint(false);
+                        searchButton.Enabled = true;
+                    });
                 });
             }
             threadForUpdateGUI.Start();
@@ -1308,17 +1320,21 @@ namespace Ralsalia.Desktop.Configurator
         /// </summary>
         private void HandleNewSearchByThread(string registryPath, string searchText)
         {
-            ResetSearch(searchText);
-            resultsFromSearch = registryTree.SearchInRegistry(registryPath, searchText);
-            if (SearchedLogicWasExecuted())
+            var foundResults = registryTree.SearchInRegistry(registryPath, searchText);
+            Invoke((MethodInvoker)delegate
             {
-                Invoke(new DelegateExpandTreeToPath(ExpandTreeToPath), resultsFromSearch[0].fullPath);
-                toolStripStatusLabel1.Text = string.Format("Search query found {0} file(s)", resultsFromSearch.Count);
+                ResetSearch(searchText);
+                resultsFromSearch = foundResults;
+                if (SearchedLogicWasExecuted())
+                {
+                    ExpandTreeToPath(resultsFromSearch[0].fullPath);
+                    toolStripStatusLabel1.Text = string.Format("Search query found {0} file(s)", resultsFromSearch.Count);
+                    searchButton.Enabled = true;
+                    return;
+                }
+                toolStripStatusLabel1.Text = "Text not found in registry";
                 searchButton.Enabled = true;
-                return;
-            }
-            toolStripStatusLabel1.Text = "Text not found in registry";
-            searchButton.Enabled = true;
+            });
         }
 
         /// <summary>
@@ -1339,10 +1355,23 @@ namespace Ralsalia.Desktop.Configurator
 
         private void ExpandTreeToPathForRefresh(string path)
         {
-            string[] allParts = path.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
             var currentCollection = treeView.Nodes;
+            foreach (TreeNode rootNode in treeView.Nodes)
+            {
+                if (path.StartsWith(rootNode.Text, StringComparison.OrdinalIgnoreCase))
+                {
+                    currentCollection = ExpandNodeInCollection(currentCollection, rootNode.Text);
+                    path = path.Substring(rootNode.Text.Length);
+                    break;
+                }
+            }
+            string[] allParts = path.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var part in allParts)
             {
+                if (currentCollection == null)
+                {
+                    return;
+                }
                 currentCollection = ExpandNodeInCollection(currentCollection, part);
             }
         }
