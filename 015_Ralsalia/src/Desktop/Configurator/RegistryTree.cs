@@ -410,7 +410,7 @@ using System.Linq;
                     try
                     {
                         string noValueName = GetValueNameWithoutValue(valueName);
-                        INativeKey key = new NativeKey(Win32Defs.HKEY_LOCAL_MACHINE, subkeyPath, Win32Defs.RegSAM.QueryValue);
+                        INativeKey key = new NativeKey(Win32Defs.HKEY_LOCAL_MACHINE, subkeyPath, Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.SetValue);
                         // When the value does not exist yet, a blank MultipleSz is used so the
                         // type check passes and the value gets created. An existing value of
                         // another type is rejected, never overwritten.
@@ -523,7 +523,7 @@ using System.Linq;
             blockingThreadOperation(() =>
                 {
                     string noValueName = GetValueNameWithoutValue(valueName);
-                    INativeKey key = new NativeKey(Win32Defs.HKEY_LOCAL_MACHINE, subkeyPath,Win32Defs.RegSAM.QueryValue);
+                    INativeKey key = new NativeKey(Win32Defs.HKEY_LOCAL_MACHINE, subkeyPath,Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.SetValue);
                     // A value that does not exist yet is created with the requested type. Its name
                     // is set to valueName as given rather than the stripped name.
                     NativeRegistryValue regValue = key.GetValue(noValueName) ??
