@@ -121,7 +121,15 @@ namespace RegDiff
 		private void LoadHives()
 		{
 			oldHive = T.Self.CreateLoadedHive(TempOldHiveTargetKey, oldHivePath);
-			newHive = T.Self.CreateLoadedHive(TempNewHiveTargetKey, newHivePath);
+			try
+			{
+				newHive = T.Self.CreateLoadedHive(TempNewHiveTargetKey, newHivePath);
+			}
+			catch
+			{
+				oldHive.Dispose();
+				throw;
+			}
 		}
 
 		private void UnloadHives()
@@ -581,7 +589,7 @@ namespace RegDiff
 				return;
 
 			var changeReason = "*CLASS";
-			OutputConflictLine("key", changeReason, keyName, curScanKey.ClassString, curOtherKey.ClassString);
+			OutputConflictLine("key", changeReason, keyName, curOtherKey.ClassString, curScanKey.ClassString);
 		}
 
 		private void CheckKeyFlagsConflict(string keyName, INativeKey curScanKey, INativeKey curOtherKey)
@@ -599,7 +607,7 @@ namespace RegDiff
 				return;
 
 			var changeReason = "*FLAGS";
-			OutputConflictLine("key", changeReason, keyName, KeyFlagsToString(scanFlags), KeyFlagsToString(otherFlags));
+			OutputConflictLine("key", changeReason, keyName, KeyFlagsToString(otherFlags), KeyFlagsToString(scanFlags));
 		}
 
 		private void CheckKeyInformationConflict(string keyName, INativeKey curScanKey, INativeKey curOtherKey)
@@ -624,7 +632,7 @@ namespace RegDiff
 				return;
 
 			var changeReason = string.Format("*INFO({0})", infoClass);
-			OutputConflictLine("key", changeReason, keyName, DataToString(scanInfo), DataToString(otherInfo));
+			OutputConflictLine("key", changeReason, keyName, DataToString(otherInfo), DataToString(scanInfo));
 		}
 
 		private bool IsEqualKeySecurityBuffer(string keyName, INativeKey key1, INativeKey key2)
