@@ -11,6 +11,7 @@ namespace Ralsalia.Desktop.Notification
         public static Func<string, string>[] getMethods;
         private readonly object policyUpdateLock = new object();
         private volatile PolicyIdentifier currentPolicyId = null;
+        private PolicyIdentifier requestedPolicyId = null;
         private volatile DesktopPolicy policy = null;
 
         public Configuration()
@@ -41,6 +42,8 @@ namespace Ralsalia.Desktop.Notification
 
             try
             {
+                this.requestedPolicyId = policyId;
+
                 if (PolicyIdIsNull(policyId))
                 {
                     ClearPolicyAndId();
@@ -79,6 +82,11 @@ namespace Ralsalia.Desktop.Notification
             {
                 if(PolicyIdUnchanged(newPolicyId)) {
                     // The previous policy update (executed by lock) has updated it.
+                    return;
+                }
+
+                if (!newPolicyId.Equals(this.requestedPolicyId)) {
+                    // A later request has replaced this one.
                     return;
                 }
 

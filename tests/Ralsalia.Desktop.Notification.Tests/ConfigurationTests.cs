@@ -44,5 +44,30 @@ namespace Ralsalia.Desktop.Notification.Tests
             Assert.False(configuration.GetConfigBool("showBalloons"));
             Assert.Equal(5, configuration.PolicyId.ID);
         }
+
+        [Fact]
+        public void APolicyRequestOvertakenByAClearDoesNotBringThePolicyBack()
+        {
+            using (var held = new HeldThreadsWorld())
+            {
+                var configuration = held.Configuration;
+                held.Policy = new DesktopPolicy { Configuration = new DesktopPolicyConfiguration { Config = new[] { new ConfigurationType { Name = "showBalloons", Value = "false" } } } };
+                configuration.UpdatePolicyIfNeeded(new PolicyIdentifier(5));
+                configuration.UpdatePolicyIfNeeded(new PolicyIdentifier(-1));
+                held.Threads[0]();
+
+                Assert.Null(configuration.PolicyId);
+                Assert.True(configuration.GetConfigBool("showBalloons"));
+            }
+        }
+
+        /// <summary>
+        /// Holds the tray's threads instead of starting them, so a test runs each when it likes.
+        /// </summary>
+        private class HeldThreadsWorld : TestWorld
+        {
+            public readonly System.Collections.Generic.List<ThreadStart> Threads = new System.Collections.Generic.List<ThreadStart>();
+            public override Ralsalia.Desktop.Common.IThread CreateThread(ThreadStart func) { Threads.Add(func); return new RealThread(() => { }, true); }
+        }
     }
 }
