@@ -18,7 +18,7 @@ namespace Ralsalia.Desktop.Notification
 		/// Logoff flag in WM_QUERYENDSESSION lParam. IsLogOff tests equality, so an lParam with
 		/// further bits set next to this one does not count as logoff.
 		/// </summary>
-		public static readonly IntPtr ENDSESSION_LOGOFF = new IntPtr(unchecked((int)0x80000000));
+		public static readonly IntPtr ENDSESSION_LOGOFF = new IntPtr(IntPtr.Size == 8 ? 0x80000000L : unchecked((int)0x80000000));
 
 		public const int WM_COPYDATA = 0x004A;
 		public const int WM_APP = 0x8000;
