@@ -54,6 +54,8 @@ namespace Ralsalia.Desktop.Notification
 		/// </summary>
 		private volatile bool balloonVisible;
 		private volatile bool balloonPending;
+		private volatile int balloonShownTick;
+		private volatile int balloonTimeout;
 		private string lastIconName = "";
 
 		public NotifyGui()
@@ -714,6 +716,7 @@ namespace Ralsalia.Desktop.Notification
 			// balloon still on screen. Clicking the older balloon then runs the newer one's
 			// action.
 			balloonClickResult = clickResult;
+			balloonTimeout = timeout;
 			systrayIcon.ShowBalloonTip(timeout, tipTitle, tipText, icon);
 		}
 
@@ -786,7 +789,7 @@ namespace Ralsalia.Desktop.Notification
 				return true;
 			}
 
-			if (balloonVisible)
+			if (balloonVisible && unchecked(Environment.TickCount - balloonShownTick) < balloonTimeout)
 			{
 				logger.VerboseFormat("Skipping balloon because another balloon is already visible, balloon text: '{0}'", tipText);
 				return true;
@@ -812,6 +815,7 @@ namespace Ralsalia.Desktop.Notification
 			logger.VerboseFormat("OnBalloonTipShown sender={0} event={1}", sender, e);
 			// Showing a balloon ends its pending state; from here ShouldSkipBalloon sees it as
 			// visible instead.
+			balloonShownTick = Environment.TickCount;
 			balloonVisible = true;
 			balloonPending = false;
 		}
