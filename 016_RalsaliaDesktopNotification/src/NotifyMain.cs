@@ -236,6 +236,7 @@ namespace Ralsalia.Desktop.Notification
 
             xml_node.Value = log_level;
             config_doc.Save(log4netConfigPath);
+            XmlConfigurator.Configure(new FileInfo(log4netConfigPath));
         }
 
         static void WaitForQuitEvent()
