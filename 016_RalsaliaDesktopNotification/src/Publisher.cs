@@ -34,8 +34,12 @@ namespace Ralsalia.Desktop.Notification
 
         public static INotifier CreateNotifier()
         {
-            var channel = new IpcChannel("MirageNotifyClient");
-            ChannelServices.RegisterChannel(channel, true);
+            IChannel channel = ChannelServices.GetChannel("MirageNotifyClient");
+            if (channel == null)
+            {
+                channel = new IpcClientChannel("MirageNotifyClient", null);
+                ChannelServices.RegisterChannel(channel, true);
+            }
 
             INotifier notifier = (INotifier)
                 Activator.GetObject(typeof(INotifier), "ipc://MirageNotifyServer/MirageNotify");
