@@ -96,7 +96,7 @@ namespace Ralsalia.Desktop.Notification
 			{
 				// The registry returns a DWORD as int. Convert.ToUInt32 throws OverflowException
 				// for a negative int.
-				uint num = Convert.ToUInt32(valueAsObject);
+				uint num = unchecked((uint)(int)valueAsObject);
 				return NativeRegistryValue.FromDword(valueName, num);
 			}
 			case Microsoft.Win32.RegistryValueKind.String:
