@@ -61,7 +61,7 @@ namespace Ralsalia.Desktop.Notification
         }
 
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
-        private static extern int SHFileOperationW([In] ref SHFILEOPSTRUCT lpFileOp);
+        private static extern int SHFileOperationW(ref SHFILEOPSTRUCT lpFileOp);
 
         /// <summary>
         /// msdn: http://msdn.microsoft.com/en-us/library/bb762154.aspx
