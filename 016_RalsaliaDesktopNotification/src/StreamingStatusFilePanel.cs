@@ -146,7 +146,7 @@ namespace Ralsalia.Desktop.Notification
                 return;
             }
             this.pathToolTip.Dispose();
-            this.streamingStatusProcessPanel.Dispose();
+            this.streamingStatusProcessPanel = null;
             base.Dispose(disposing);
         }
     }
