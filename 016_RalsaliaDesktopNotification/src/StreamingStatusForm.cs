@@ -466,7 +466,9 @@ namespace Ralsalia.Desktop.Notification
 			// throws.
 			foreach (string path in itempanelstoremove)
 			{
+				itemsPanels[path].Dispose();
 				itemsPanels.Remove(path);
+				processListPanel.RowStyles.RemoveAt(processListPanel.RowStyles.Count - 1);
 			}
 		}
 

@@ -301,8 +301,9 @@ namespace Ralsalia.Desktop.Notification
             removedPaths.ExceptWith(currentPaths);
             foreach (string path in removedPaths)
             {
-                // The panel is taken out of the layout, but it is not disposed here.
+                // The panel is taken out of the layout and disposed.
                 this.fileFlowPanel.Controls.Remove(this.filePanels[path]);
+                this.filePanels[path].Dispose();
                 this.filePanels.Remove(path);
                 this.logger.TraceFormat("Removing unnecessary file panel for path: {0}", path);
             }
