@@ -107,6 +107,7 @@ namespace Ralsalia.Desktop.Notification
         {
             this.titlePanel.ColumnCount = 2;
             this.titlePanel.Controls.Add(this.processDescLabel, 0, 0);
+            this.titlePanel.Controls.Add(this.freeBox, 1, 0);
             this.titlePanel.RowCount = 1;
             this.titlePanel.Dock = DockStyle.Fill;
             this.titlePanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 90F));
