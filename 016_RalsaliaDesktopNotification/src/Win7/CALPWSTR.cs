@@ -4,13 +4,13 @@ using System.Runtime.InteropServices;
 namespace Ralsalia.Desktop.Notification.Win7
 {
     /// <summary>
-    /// Explicit offsets give a 4-byte count followed by the pointer; on 64-bit the pointer is 8
-    /// bytes, so the struct is 12 bytes.
+    /// Sequential layout gives a 4-byte count followed by the pointer, aligned to its natural size;
+    /// on 64-bit the pointer is 8 bytes at offset 8, so the struct is 16 bytes.
     /// </summary>
-    [StructLayout(LayoutKind.Explicit)]
+    [StructLayout(LayoutKind.Sequential)]
     public struct CALPWSTR
     {
-        [FieldOffset(0)] public uint cElems;
-        [FieldOffset(4)] public IntPtr pElems;
+        public uint cElems;
+        public IntPtr pElems;
     }
 }
