@@ -21,6 +21,7 @@ namespace Ralsalia.Desktop.Service
         private IWin32FileSystem win32FileSystem = T.Self.GetWin32FileSystem();
         private ServerError lastStatus;
         private object syncObject = new object();
+        private readonly object fetchLock = new object();
         /// <summary>
         /// Set under the lock before Pulse so a completion that arrives before Wait is not lost.
         /// </summary>
@@ -51,6 +52,7 @@ namespace Ralsalia.Desktop.Service
         {
             // The lock covers lookup and download, so only one manifest fetch runs at a time and
             // all fetches share the one temp file.
+            lock (fetchLock)
             using (var sync = T.Self.CreateSynchronizer(syncObject))
             {
                 var imageInfo = CreateImageInfo(version);
