@@ -221,7 +221,7 @@ namespace Ralsalia.Desktop.Service
         {
             return PathUtils.FullPath(
                     T.Self.GetPathLore().GetPath(SpecialPath.WindowsDir),
-                    "config"
+                    "System32\\config"
                 );
         }
 

@@ -1,4 +1,7 @@
 using System;
+using System.Text;
+using Moq;
+using Ralsalia.Desktop.Common;
 using Ralsalia.Desktop.Service;
 using Xunit;
 
@@ -36,6 +39,38 @@ namespace Ralsalia.Desktop.Service.Core.Tests
         }
     }
 
+    /// <summary>
+    /// A path world whose drives C: and D: sit on volumes 1 and 10, with the given paths to mangle
+    /// in the staging area.
+    /// </summary>
+    public class DriveWorld : PathWorld
+    {
+        private readonly string pathsToMangle;
+
+        public DriveWorld(string pathsToMangle)
+        {
+            this.pathsToMangle = pathsToMangle;
+        }
+
+        public override IPathLore GetPathLore() { return new PathLore(); }
+        public override string[] GetLogicalDrives() { return new[] { @"C:\", @"D:\" }; }
+        public override string QuerySymbolicLink(string symbolicLink) { return null; }
+
+        public override IConfiguration GetConfiguration()
+        {
+            return Mock.Of<IConfiguration>(c => c.GetConfigString("MangledPathInStagingArea") == pathsToMangle);
+        }
+
+        public override IWin32Api GetWin32Api()
+        {
+            var api = new Mock<IWin32Api>();
+            api.Setup(a => a.QueryDosDevice(It.IsAny<string>(), It.IsAny<StringBuilder>(), It.IsAny<uint>()))
+                .Callback<string, StringBuilder, uint>((drive, target, max) => target.Append(drive == "C:" ? @"\Device\HarddiskVolume1" : @"\Device\HarddiskVolume10"))
+                .Returns(1u);
+            return api.Object;
+        }
+    }
+
     [Collection("World")]
     public class PathLoreTests
     {
@@ -54,6 +89,14 @@ namespace Ralsalia.Desktop.Service.Core.Tests
             Assert.Equal(@"C:\DataDirRoot\StagingArea\StreamingManifest.bin", lore.GetPath(SpecialPath.TempStreamingManifestPath));
             Assert.Equal(@"C:\Windows\", lore.GetPath(SpecialPath.WindowsDir));
             Assert.Equal(@"X:\DataDirRoot\", lore.GetPath(SpecialPath.NonAlloyedDataDir));
+        }
+
+        [Fact]
+        public void TheRunningSystemsHivesLieInItsSystem32ConfigFolder()
+        {
+            new DriveWorld("");
+
+            Assert.Equal(@"C:\Windows\System32\config\software", new BeeKeeper().GetLocalBaseImageHivePaths()[1]);
         }
     }
 
