@@ -56,7 +56,7 @@ namespace Ralsalia.Desktop.Service
             // Deletes the old copy before cloning, so files left from an earlier capture do not
             // stay on the virtual disk.
             T.Self.RecursiveDirectoryDelete(dataDir);
-            this.CloneDataDirContents(mountPoint);
+            this.CloneDataDirContents(dataDir);
         }
 
         private void CopyOfficeToken(SpecialPath path)
@@ -69,8 +69,8 @@ namespace Ralsalia.Desktop.Service
         }
 
         /// <summary>
-        /// The parameter is the data directory on the virtual disk. The caller passes the raw mount
-        /// point, not the result of DataDirInVirtualDisk.
+        /// The parameter is the data directory on the virtual disk. The caller passes the result of
+        /// DataDirInVirtualDisk.
         /// </summary>
         private void CloneDataDirContents(string dataDirOnVirtualDisk)
         {
