@@ -236,8 +236,8 @@ namespace Ralsalia.Desktop.Service
 
         void OnConnectSuccess()
         {
-            logger.InfoFormat("OnConnectSuccess ContainerId={0} ServerId={1} Token={2}",
-                              authInfo.ContainerId.Id, authInfo.ServerInfo.Id, authInfo.Token);
+            logger.InfoFormat("OnConnectSuccess ContainerId={0} ServerId={1}",
+                              authInfo.ContainerId.Id, authInfo.ServerInfo.Id);
             // The auth token is passed as the container id here, not authInfo.ContainerId.
             characteristicsFetcher.SetContainerId(authInfo.Token);
             container.ConnectedServerId = authInfo.ServerInfo.Id;
