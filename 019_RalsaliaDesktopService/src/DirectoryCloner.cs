@@ -40,7 +40,10 @@ namespace Ralsalia.Desktop.Service
             var entryName = entry.cFileName;
             if (IsDirectory(entry))
             {
-                CloneDir(PathUtils.FullPath(source, entryName), PathUtils.FullPath(dest, entryName));
+                if ((entry.dwFileAttributes & (uint) FileAttributes.ReparsePoint) == 0)
+                {
+                    CloneDir(PathUtils.FullPath(source, entryName), PathUtils.FullPath(dest, entryName));
+                }
             }
             else
             {
