@@ -72,16 +72,23 @@ namespace Ralsalia.Desktop.Service
         {
             path = RemoveTailingSlash(path);
 
-            // The first matching prefix wins and dictionary order is not defined, so overlapping
-            // device names may map either way.
+            // The longest matching prefix wins, so overlapping device names map to the most
+            // specific device.
+            string bestMatch = null;
             foreach (String physicalDeviceName in deviceToDosDrives.Keys)
             {
-                if (path.StartsWith(physicalDeviceName, StringComparison.OrdinalIgnoreCase))
+                if (path.StartsWith(physicalDeviceName, StringComparison.OrdinalIgnoreCase)
+                    && (bestMatch == null || physicalDeviceName.Length > bestMatch.Length))
                 {
-                    // Swaps the device prefix for the drive, e.g. "\Device\X\dir" with device
-                    // "\Device\X" and drive "C:" gives "C:\dir".
-                    return deviceToDosDrives[physicalDeviceName] + path.Substring(physicalDeviceName.Length);
+                    bestMatch = physicalDeviceName;
                 }
+            }
+
+            if (bestMatch != null)
+            {
+                // Swaps the device prefix for the drive, e.g. "\Device\X\dir" with device
+                // "\Device\X" and drive "C:" gives "C:\dir".
+                return deviceToDosDrives[bestMatch] + path.Substring(bestMatch.Length);
             }
 
             return null;

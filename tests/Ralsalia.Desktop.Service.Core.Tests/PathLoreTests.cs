@@ -92,6 +92,16 @@ namespace Ralsalia.Desktop.Service.Core.Tests
         }
 
         [Fact]
+        public void ADevicePathTakesTheDriveOfTheLongestDeviceItStartsWith()
+        {
+            new DriveWorld("");
+            var dosDrives = new DosDrives();
+
+            Assert.Equal(@"D:\dir", dosDrives.GetDosPath(@"\Device\HarddiskVolume10\dir"));
+            Assert.Equal(@"C:\dir", dosDrives.GetDosPath(@"\Device\HarddiskVolume1\dir"));
+        }
+
+        [Fact]
         public void TheRunningSystemsHivesLieInItsSystem32ConfigFolder()
         {
             new DriveWorld("");
