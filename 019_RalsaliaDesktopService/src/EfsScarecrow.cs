@@ -136,11 +136,15 @@ namespace Ralsalia.Desktop.Service
             foreach (EfsInfo.EfsUserInfo userInfo in node.EfsInfo.Users)
             {
                 AddUserToEfsFile(userInfo.Sid, userInfo.HashBlob);
+                currentHashBlobs.Remove(userInfo.HashBlob);
             }
 
-            // Every user present before the update is removed, including any who also appear in
+            // Every user present before the update is removed, except those who also appear in
             // the manifest.
-            T.Self.RemoveUserFromEfsFile(path, new List<byte[]>(currentHashBlobs));
+            if (currentHashBlobs.Count > 0)
+            {
+                T.Self.RemoveUserFromEfsFile(path, new List<byte[]>(currentHashBlobs));
+            }
         }
 
         private void AddUserToEfsFile(SecurityIdentifier userSid, byte[] userHashBlob)
