@@ -51,9 +51,12 @@ namespace Ralsalia.Desktop.Service
         public int Read(byte[] buffer, int offset, int count)
         {
             var res = innerFileStream.Read(buffer, offset, count);
-            // Decoding runs on the whole buffer in place, whatever the offset and the number of
-            // bytes actually read.
-            PstDataEncoder.DecryptDataBlocks(buffer);
+            // Decoding runs on a copy of the whole buffer, and only the bytes actually read are
+            // copied back into the caller's buffer.
+            var cloneBuffer = (byte[]) buffer.Clone();
+            PstDataEncoder.DecryptDataBlocks(cloneBuffer);
+            if (res > 0)
+                Array.Copy(cloneBuffer, offset, buffer, offset, res);
             return res;
         }
 

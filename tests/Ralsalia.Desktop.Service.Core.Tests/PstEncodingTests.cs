@@ -25,5 +25,17 @@ namespace Ralsalia.Desktop.Service.Core.Tests
             Assert.Equal(4, pstPart.Read(read, 0, 4));
             Assert.Equal(block, read);
         }
+
+        [Fact]
+        public void AReadIntoTheMiddleOfABufferLeavesTheBytesAroundItAsTheyWere()
+        {
+            var inner = new MemoryBasedStream();
+            new EncodedPstFileStream(inner).Write(new byte[] { 0x41 }, 0, 1);
+            inner.Seek(0);
+            var buffer = new byte[] { 0x10, 0x00, 0x30 };
+
+            Assert.Equal(1, new EncodedPstFileStream(inner).Read(buffer, 1, 1));
+            Assert.Equal(new byte[] { 0x10, 0x41, 0x30 }, buffer);
+        }
     }
 }
