@@ -65,6 +65,10 @@ namespace Ralsalia.Desktop.Service
             {
                 return;
             }
+            if (fileList == null)
+            {
+                fileList = new SortedList<FileListEntry, String>();
+            }
             Add(accessTime, fullPath);
             UpdateLatest(accessTime);
             PurgeItems();
@@ -111,8 +115,7 @@ namespace Ralsalia.Desktop.Service
 
         public void Clear()
         {
-            // After this, GetFileAccessList returns null, and a later Audit dereferences the null
-            // list.
+            // After this, GetFileAccessList returns null until a later Audit starts a new list.
             fileList = null;
         }
 
