@@ -56,6 +56,7 @@ namespace Ralsalia.Desktop.Service
 					break;
 				}
 			}
+			Position += totalBytesProcessed;
 			return totalBytesProcessed;
 		}
 
@@ -63,6 +64,10 @@ namespace Ralsalia.Desktop.Service
 		{
 			// Splits the request at the fragment boundary. With 100 bytes asked for and 30 left in
 			// this fragment, 30 are processed and the stream moves to the next fragment.
+			if (IsReachedEndOfFragments())
+			{
+				return 0;
+			}
 			long bytesLeftInCurrentFragment = CurrentFragment.Size - offsetInCurrentFragment;
 			var bytesToProcessFromCurrentFragment = (int)(Math.Min(totalBytesToProcess, bytesLeftInCurrentFragment));
 			action(buffer, offsetInBuffer, bytesToProcessFromCurrentFragment);
@@ -105,6 +110,10 @@ namespace Ralsalia.Desktop.Service
 			while (actualBytesRead != bytesToRead)
 			{
 				var totalBytesReadThisTime = fullFileStream.Read(buffer, offset, bytesToRead - actualBytesRead);
+				if (totalBytesReadThisTime <= 0)
+				{
+					throw new System.IO.EndOfStreamException();
+				}
 				offset += totalBytesReadThisTime;
 				actualBytesRead += totalBytesReadThisTime;
 			}
@@ -163,6 +172,7 @@ namespace Ralsalia.Desktop.Service
 					currentFragmentIndex = i;
 					offsetInCurrentFragment = virtualOffset;
 					fullFileStream.Seek(fragments[i].Offset + virtualOffset);
+					Position = offset;
 
 					return;
 				}

@@ -37,5 +37,18 @@ namespace Ralsalia.Desktop.Service.Core.Tests
             Assert.Equal(1, new EncodedPstFileStream(inner).Read(buffer, 1, 1));
             Assert.Equal(new byte[] { 0x10, 0x41, 0x30 }, buffer);
         }
+
+        [Fact]
+        public void APstPartReadToItsEndGivesNoMoreBytes()
+        {
+            var main = new MemoryBasedStream(new byte[] { 1, 2, 3, 4, 5, 6 });
+            var part = new FileFragmentsStream(main, new[] { new FileFragment { Offset = 1, Size = 2 }, new FileFragment { Offset = 4, Size = 1 } }, 3);
+            var read = new byte[4];
+
+            Assert.Equal(3, part.Read(read, 0, 4));
+            Assert.Equal(new byte[] { 2, 3, 5, 0 }, read);
+            Assert.Equal(0, part.Read(read, 0, 4));
+            Assert.Equal(3, part.Position);
+        }
     }
 }
