@@ -66,9 +66,9 @@ namespace Ralsalia.Desktop.Service
 
 		public void Dispose()
 		{
-			// The casts to FileFragmentsStream fail for the encoded wrappers that are added for
-			// part paths.
-			foreach (FileFragmentsStream stream in fileFragmentsStreams)
+			// Both the plain fragment streams and the encoded wrappers that are added for
+			// part paths are disposed.
+			foreach (IDisposable stream in fileFragmentsStreams)
 			{
 				stream.Dispose();
 			}
@@ -87,7 +87,7 @@ namespace Ralsalia.Desktop.Service
 
 		public void Write(byte[] buffer, int offset, int count)
 		{
-			foreach (FileFragmentsStream stream in fileFragmentsStreams)
+			foreach (IFileStream stream in fileFragmentsStreams)
 			{
 				stream.Write(buffer, offset, count);
 			}
@@ -100,7 +100,7 @@ namespace Ralsalia.Desktop.Service
 
 		public void Seek(long offset)
 		{
-			foreach (FileFragmentsStream stream in fileFragmentsStreams)
+			foreach (IFileStream stream in fileFragmentsStreams)
 			{
 				stream.Seek(offset);
 			}
@@ -118,7 +118,7 @@ namespace Ralsalia.Desktop.Service
 
 		public void Flush()
 		{
-			foreach (FileFragmentsStream stream in fileFragmentsStreams)
+			foreach (IFileStream stream in fileFragmentsStreams)
 			{
 				stream.Flush();
 			}
@@ -126,7 +126,7 @@ namespace Ralsalia.Desktop.Service
 
 		public void Close()
 		{
-			foreach (FileFragmentsStream stream in fileFragmentsStreams)
+			foreach (IFileStream stream in fileFragmentsStreams)
 			{
 				stream.Close();
 			}

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.IO;
+using Moq;
 using Ralsalia.Common.FileSystem;
 using Xunit;
 
@@ -49,6 +52,23 @@ namespace Ralsalia.Desktop.Service.Core.Tests
             Assert.Equal(new byte[] { 2, 3, 5, 0 }, read);
             Assert.Equal(0, part.Read(read, 0, 4));
             Assert.Equal(3, part.Position);
+        }
+
+        [Fact]
+        public void ARestoredPstPartIsWrittenPermutedIntoItsPlaceInTheMainPst()
+        {
+            var main = new MemoryBasedStream(new byte[4]);
+            var creator = new Mock<ISkeletonFileCreator>();
+            creator.Setup(c => c.OpenExistingFile(It.IsAny<FileProperties>(), FileAccess.ReadWrite)).Returns(main);
+            var signature = new string('0', 32);
+            var parts = new List<PstPartInfo> { new PstPartInfo { Size = 1, DataSignature = signature, FileFragments = new[] { new FileFragment { Offset = 2, Size = 1 } } } };
+
+            using (var part = new FileStreamPstAttachmentWriteMultiplexer(parts, creator.Object, @"c:\mail.pst.MiragePstPart." + signature))
+            {
+                part.Write(new byte[] { 0x41 }, 0, 1);
+            }
+
+            Assert.Equal(new byte[] { 0, 0, 211, 0 }, main.ToByteArray());
         }
     }
 }
