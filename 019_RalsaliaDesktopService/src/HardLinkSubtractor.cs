@@ -18,6 +18,7 @@ namespace Ralsalia.Desktop.Service
         private HardLinkVolumeMap localMap;
         private HardLinkVolumeMap result;
         private IManifest deltaManifest;
+        private Dictionary<long, int> localGroupSizes;
         
         /// <summary>
         /// The subtractor algorithm implementation
@@ -56,6 +57,7 @@ namespace Ralsalia.Desktop.Service
             // A local name to hash code map; the goal is to know if a group that has
             // new file names but the same content actually has the same content.
             var localHashesMap = BuildNameToHashCodeMap(localMap, volume);
+            localGroupSizes = localHashesMap.Values.GroupBy(h => h).ToDictionary(g => g.Key, g => g.Count());
 
             foreach (var futureGroupId in futureMap[volume].Keys)
             {
@@ -114,6 +116,11 @@ namespace Ralsalia.Desktop.Service
         private bool LocalGroupMissing(Dictionary<string, long> localHashesMap, HashSet<string> group)
         {
             string containedPath = AxiomOfChoice(@group);
+            if (containedPath == null)
+            {
+                // Empty group, nothing to link
+                return false;
+            }
             // Only the chosen path is checked here; the other members are checked in
             // AreAllInALocalGroup.
             if (!localHashesMap.ContainsKey(containedPath))
@@ -144,8 +151,8 @@ namespace Ralsalia.Desktop.Service
                     return false;
                 }
             }
-            // Not missing, not wrong local hash, must be the right one
-            return true;
+            // Not missing, not wrong local hash, same size as the local group, must be the right one
+            return localGroupSizes[chosenOneHash] == @group.Count;
         }
 
         private Dictionary<string, long> BuildNameToHashCodeMap(HardLinkVolumeMap localMap, char volume)

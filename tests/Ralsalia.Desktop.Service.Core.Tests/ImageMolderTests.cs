@@ -89,5 +89,16 @@ namespace Ralsalia.Desktop.Service.Core.Tests
             Assert.DoesNotContain(molder.NewCvdManifest, node => node.Name == "skip.dll");
             Assert.DoesNotContain(molder.GetSievedManifest(new ImageIdentifier(2, ImageVersion.ZeroVersion)), node => node.Name == "skip.dll");
         }
+
+        [Fact]
+        public void AHardLinkGroupSplitInTheNewImageIsSentAsItsPartsAndAnUnchangedOneIsNot()
+        {
+            var local = new HardLinkVolumeMap { { 'c', new HardLinkIndexMap { { 7, new HashSet<string> { @"c:\a", @"c:\b", @"c:\c" } }, { 8, new HashSet<string> { @"c:\d", @"c:\e" } } } } };
+            var future = new HardLinkVolumeMap { { 'c', new HardLinkIndexMap { { 1, new HashSet<string> { @"c:\a", @"c:\b" } }, { 2, new HashSet<string> { @"c:\c" } }, { 3, new HashSet<string> { @"c:\d", @"c:\e" } } } } };
+
+            HardLinkVolumeMap changed = HardLinkSubtractor.Subtract(future, local, new ManifestTree());
+
+            Assert.Equal(new long[] { 1, 2 }, changed['c'].Keys.OrderBy(k => k));
+        }
     }
 }
