@@ -156,9 +156,12 @@ namespace Ralsalia.Desktop.Service
                         biRules.CocatoCaptureSoftwareHive);
 
                     // This flag turns on the wow6432node prefix handling for rules in this hive.
-                    // It throws if the selected section is null, and when the selector returned an
+                    // A null selected section is returned as null, and when the selector returned an
                     // input hive unchanged, the flag is set on that policy object too.
-                    softwareHive.IsSoftwareHive = true;
+                    if (softwareHive != null)
+                    {
+                        softwareHive.IsSoftwareHive = true;
+                    }
 
                     return softwareHive;
 
@@ -313,7 +316,12 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public void AddAppWithoutBaseRulesToSieve()
         {
-            // This dereferences rules without a null check, unlike CreateRegexRules.
+            // Like CreateRegexRules, null rules leave the containers empty.
+            if (rules == null)
+            {
+                return;
+            }
+
             AddExactRegexRules(rules.IsSoftwareHive, rules.KeyNotToDeleteWithoutBase, regexDoNotDeleteWithoutBaseKeys);
             AddKeyValueRegex(rules.IsSoftwareHive, rules.ValuesNotToDeleteWithoutBase,
                              regexDoNotDeleteWithoutBaseValues);
