@@ -107,7 +107,7 @@ namespace Ralsalia.Desktop.Service
             }
             // The target is already the indexed file, and deleting it to relink would destroy the
             // only copy.
-            if (pathInIndex == fullPath)
+            if (string.Equals(pathInIndex, fullPath, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
