@@ -52,10 +52,13 @@ namespace Ralsalia.Desktop.Service
 
         public void Reset()
         {
-            createdOpenersAndTranslators = false;
-            fileOpeners.Clear();
-            fileSystems.Clear();
-            pathTranslators.Clear();
+            using (new Synchronizer(setMetadataLock))
+            {
+                createdOpenersAndTranslators = false;
+                fileOpeners.Clear();
+                fileSystems.Clear();
+                pathTranslators.Clear();
+            }
         }
 
         /// <summary>
@@ -122,11 +125,11 @@ namespace Ralsalia.Desktop.Service
         public void DisseminateMetadata(string path, MetaData metaData, InPlaceMetaDataPredicate predicate, SecurityIdentifier machineSid)
         {
 
-            // The lists are built outside the lock, so two callers racing on the first call can
-            // both build them.
-            LazyCreateFileOpenersAndTranslators();
+            // The lists are built inside the lock, so two callers racing on the first call
+            // build them only once.
             using (new Synchronizer(setMetadataLock))
             {
+                LazyCreateFileOpenersAndTranslators();
                 UnlockedDisseminateMetadata(path, metaData, predicate, machineSid);
             }
         }
