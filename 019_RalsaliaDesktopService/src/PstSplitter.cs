@@ -298,7 +298,9 @@ namespace Ralsalia.Desktop.Service {
 			string attachmentName = string.Format("{0}{1}{2}", originalPstNode.Name, MiragePstPartIndicator, partInfo.DataSignature);
 			// A duplicate entry is not re-added, yet its size was already subtracted from the
 			// residue by the caller.
-			if (pstDirNode.GetEntry(attachmentName) != null) {
+			var existingEntry = pstDirNode.GetEntry(attachmentName);
+			if (existingEntry != null) {
+				pathToPstPartInfo[existingEntry.Path].Add(partInfo);
 				return;
 			}
 			FileEntry fileEntry = pstDirNode.AddFileEntry(attachmentName);
