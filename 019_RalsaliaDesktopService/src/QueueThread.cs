@@ -111,6 +111,7 @@ namespace Ralsalia.Desktop.Service
 			// done is set before the queue is woken, so the woken loop sees it and stops. A
 			// non-graceful abort returns without waiting for the thread.
 			done = true;
+			operationQueue.Enqueue(delegate { });
 			operationQueue.Abort();
 			if (graceful)
 			{
