@@ -25,6 +25,7 @@ namespace Ralsalia.Desktop.Service
         
         private IProgressToken progressToken; // reused for all threads
         private UInt64 numOfMergedHives;
+        private volatile int abortGeneration;
 
         private readonly object createdThreadLock = new object();
         private readonly object hiveReviverLock = new object();
@@ -55,9 +56,10 @@ namespace Ralsalia.Desktop.Service
             var operation = ConvertCurrentOperation();
             logger.DebugFormat("OnDownloadItemComplete {0}, hiveToRevive: {1}", path, hiveToRevive);
             var hivePath = hiveToRevive;
+            var generation = abortGeneration;
             // The operation is fixed from the current state before the thread starts, so a later
             // state change does not affect this hive.
-            var thread = T.Self.CreateThread(() => ReviveHive(hivePath, operation));
+            var thread = T.Self.CreateThread(() => ReviveHive(hivePath, operation, generation));
             AddToCreatedThreads(thread);
             thread.Start();
             return true;
@@ -118,6 +120,7 @@ namespace Ralsalia.Desktop.Service
         {
             logger.TraceFormat("Abort: aborting connection");
             SafeSetQuitRegistryEvent();
+            abortGeneration++;
             // The quit event is set before joining, so running merges stop at their next check; it
             // is reset only after the join, so that no thread misses it.
             if (graceful)
@@ -182,12 +185,14 @@ namespace Ralsalia.Desktop.Service
         /// <summary>
         /// Synchronized against revive hive, because it modifies registry
         /// </summary>
-        private void ReviveHive(string realPath, CommitOperation operation)
+        private void ReviveHive(string realPath, CommitOperation operation, int generation)
         {
             logger.TraceFormat("ReviveHive: {0} {1} - waiting for lock", realPath, operation);
             // Hives are merged one at a time, because every merge changes the live registry.
             lock(hiveReviverLock)
             {
+                if (generation != abortGeneration)
+                    return; // aborted while waiting for the lock
                 try
                 {
                     UnlockedReviveHive(realPath, operation);
