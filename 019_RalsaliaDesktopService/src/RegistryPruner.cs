@@ -71,7 +71,7 @@ namespace Ralsalia.Desktop.Service
                     valueName,
                     keyPath,
                     w32Exception.Message);
-                logger.WarnFormat(messageToLog);
+                logger.WarnFormat("{0}", messageToLog);
                 logger.DebugFormat("Stack Trace: {0}", new StackTrace(w32Exception));
                 eventLogger.Log(
                     EventLogEntryType.Warning,
@@ -130,7 +130,7 @@ namespace Ralsalia.Desktop.Service
                     "Failed to delete subkey '{0}', message: {1}",
                     keyPath,
                     w32Exception.Message);
-                logger.WarnFormat(messageToLog);
+                logger.WarnFormat("{0}", messageToLog);
                 logger.DebugFormat("Stack Trace: {0}", new StackTrace(w32Exception));
                 eventLogger.Log(
                     EventLogEntryType.Warning,

@@ -272,7 +272,7 @@ namespace Ralsalia.Desktop.Service
                 // A missing blacklist is normal, so only a missing signature map is logged.
                 if (warnIfMissing)
                 {
-                    logger.WarnFormat(warning);
+                    logger.WarnFormat("{0}", warning);
                 }
             }
         }
