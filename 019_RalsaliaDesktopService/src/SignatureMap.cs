@@ -109,8 +109,8 @@ namespace Ralsalia.Desktop.Service
                 blacklistMap = new Ralsalia.Common.Manifest.Manifest();
             }
 
-            // Only paths present in the signature map are added, so a missing signature map makes
-            // this throw.
+            // Only paths present in the signature map are added, so a missing signature map adds
+            // nothing.
             List<string> addedPaths = AddFilesToBlacklistManifestInMemory(paths);
             if (addedPaths.Count == 0)
             {
@@ -134,7 +134,7 @@ namespace Ralsalia.Desktop.Service
             var addedPaths = new List<string>();
             foreach (string path in paths)
             {
-                if (signatureMap.GetNode(path) != null &&
+                if (signatureMap != null && signatureMap.GetNode(path) != null &&
                     !path.EndsWith("\\") && !path.EndsWith(":"))
                 {
                     try
