@@ -30,8 +30,8 @@ namespace Ralsalia.Desktop.Service
 
         /// <summary>
         /// Groups the part list by path, ignoring case, so several entries for the same path end up
-        /// in one list. Each path ending in ".pst" gets its real file created up front, one time
-        /// for every entry with that path.
+        /// in one list. Each path ending in ".pst" gets its real file created up front, once per
+        /// distinct path.
         /// </summary>
         void CreatePathToPstPartInfoMap(List<PathAndPstPartInfo> pstPartList)
         {
@@ -44,7 +44,7 @@ namespace Ralsalia.Desktop.Service
                     pathToPstPartInfo[pathAndPstPartInfo.Path] = new List<PstPartInfo>(); 
                 }
                 pathToPstPartInfo[pathAndPstPartInfo.Path].Add(pathAndPstPartInfo.PstPartInfo);
-                if (IsMainPstPath(pathAndPstPartInfo.Path))
+                if (IsMainPstPath(pathAndPstPartInfo.Path) && !pathToRealPstStream.ContainsKey(pathAndPstPartInfo.Path))
                 {
                     CreatePstFile(pathAndPstPartInfo.Path);
                 }
