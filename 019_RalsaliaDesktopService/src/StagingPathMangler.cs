@@ -35,13 +35,15 @@ namespace Ralsalia.Desktop.Service
         /// <returns>a mangled path if the original path should be mangled, null otherwise</returns>
         public string ManglePath(string path)
         {
-            // The first configured prefix that matches wins, in dictionary order. A prefix also
-            // matches longer names, for example a configured "C:\Foo" matches "C:\Foobar".
+            // The first configured prefix that matches wins, in dictionary order. A prefix matches
+            // only the path itself or paths below it, so a configured "C:\Foo" does not match "C:\Foobar".
             foreach (var knownPath in pathToMangledPath)
             {
                 currOriginalPathPrefix = knownPath.Key;
                 currKnownMangledPrefix = knownPath.Value;
-                if (path.StartsWith(currOriginalPathPrefix, StringComparison.OrdinalIgnoreCase))
+                if (path.StartsWith(currOriginalPathPrefix, StringComparison.OrdinalIgnoreCase)
+                    && (path.Length == currOriginalPathPrefix.Length || path[currOriginalPathPrefix.Length] == '\\'
+                        || currOriginalPathPrefix.EndsWith(@"\")))
                 {
                     return SubstituteOriginalPrefixWithMangled(path);
                 }
@@ -75,13 +77,13 @@ namespace Ralsalia.Desktop.Service
         }
 
         /// <summary>
-        /// The config value is split on ';'. If a path appears twice, or an empty entry is repeated
-        /// (for example from ";;"), Add throws from the constructor.
+        /// The config value is split on ';' and empty entries are skipped. If a path appears twice,
+        /// Add throws from the constructor.
         /// </summary>
         private void CreateMangledPathsMapping()
         {
             string[] pathsToMangle = 
-                T.Self.GetConfiguration().GetConfigString("MangledPathInStagingArea").Split(new char[]{';'});
+                T.Self.GetConfiguration().GetConfigString("MangledPathInStagingArea").Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries);
             pathToMangledPath = new Dictionary<string, string>(pathsToMangle.Length);
             mangledPathToPath = new Dictionary<string, string>(pathsToMangle.Length);
             string mangledPath;

@@ -102,6 +102,17 @@ namespace Ralsalia.Desktop.Service.Core.Tests
         }
 
         [Fact]
+        public void OnlyAListedFolderAndWhatIsBelowItAreMangledAndComeBackUnmangled()
+        {
+            new DriveWorld(@"c:\Foo;c:\Bar;");
+            var mangler = new StagingPathMangler();
+
+            Assert.Equal(@"c:\Foo\x.txt", mangler.UnmanglePath(mangler.ManglePath(@"c:\Foo\x.txt")));
+            Assert.Null(mangler.ManglePath(@"c:\Foobar\x.txt"));
+            Assert.Null(mangler.ManglePath(@"c:\Other\x.txt"));
+        }
+
+        [Fact]
         public void TheRunningSystemsHivesLieInItsSystem32ConfigFolder()
         {
             new DriveWorld("");
