@@ -160,9 +160,12 @@ namespace Ralsalia.Desktop.Service
         {
             win32FileSystem.DeleteFile(paths.GetPath(SpecialPath.StreamingManifestPath));
             win32FileSystem.DeleteFile(paths.GetPath(SpecialPath.StreamCancelFlag));
-            manifest = null;
+            using (T.Self.CreateSynchronizer(workerLock))
+            {
+                manifest = null;
 
-            offlineFileMap = null;
+                offlineFileMap = null;
+            }
             
             streamPipe.SwitchDriverToNonStreamingMode();
             DeleteDriverStreamingValue();
