@@ -24,8 +24,7 @@ namespace Ralsalia.Desktop.Service
         private RebootRequestType currentRequestType;
 
         /// <summary>
-        /// Each call creates a new worker and overwrites restartThread without aborting the
-        /// previous one.
+        /// Each call aborts the previous worker and creates a new one in restartThread.
         /// </summary>
         public void NormalRestart(RebootRequestType requestType)
         {
@@ -34,6 +33,7 @@ namespace Ralsalia.Desktop.Service
 
             lock (lockObject)
             {
+                AbortThread(ref restartThread);
                 restartThread = T.Self.CreateWorkerThread(NormalRestartLoopOnce, GetRetryInterval());
             }
         }
@@ -99,6 +99,10 @@ namespace Ralsalia.Desktop.Service
         public void CancelRestart()
         {
             Abort();
+            lock (lockObject)
+            {
+                forceRestartInProgress = false;
+            }
             T.Self.GetWindowsRestarter().CancelRestart();
         }
 
