@@ -13,8 +13,8 @@ namespace Ralsalia.Desktop.Service
 {
     /// <summary>
     /// A single instance serves every client. Request arguments and callback channels are kept in
-    /// fields that the worker threads read after the call returns, so a second request of the same
-    /// kind overwrites the first one's state while its thread may still be reading it.
+    /// fields that the worker threads set and read under a lock per request kind, so requests of
+    /// the same kind run one at a time.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     public class TimeMachine : ITimeMachine
@@ -35,6 +35,8 @@ namespace Ralsalia.Desktop.Service
         private IProgressToken recyclerProgressToken;
         private IFileRestoreHandler fileRestoreHandler;
         private IRecycler recycler;
+        private readonly object getVersionsLock = new object();
+        private readonly object restoreLock = new object();
 
         private ISkeletonFileCreator GetSkeletonFileCreator(IManifest manifest)
         {
@@ -78,17 +80,23 @@ namespace Ralsalia.Desktop.Service
         public void GetFileVersions(String userSid, String path, bool isFile, ImageVersion archive)
         {
             logger.InfoFormat("GetFileVersions {0}, {1}, {2}, {3}", userSid, path, isFile, archive);
-            getVersionsPath = path;
-            getVersionsIsFile = isFile;
             // The callback channel belongs to the calling session, so it must be captured here on
             // the request thread; the worker thread started below has no access to the caller's
             // context.
-            getVersionsCallback = T.Self.GetNonSafeCallbackChannel<ITimeMachineCallback>();
+            var callback = T.Self.GetNonSafeCallbackChannel<ITimeMachineCallback>();
 
-            getVersionsArchive = archive;
-            getVersionsUserSid = userSid;
-
-            var t = T.Self.CreateThread(SafeGetFileVersionsThread);
+            var t = T.Self.CreateThread(() =>
+            {
+                lock (getVersionsLock)
+                {
+                    getVersionsPath = path;
+                    getVersionsIsFile = isFile;
+                    getVersionsCallback = callback;
+                    getVersionsArchive = archive;
+                    getVersionsUserSid = userSid;
+                    SafeGetFileVersionsThread();
+                }
+            });
             t.Start();
         }
 
@@ -131,13 +139,20 @@ namespace Ralsalia.Desktop.Service
         {
             logger.InfoFormat("RestoreFile path = {0}, version = {1} notifierPid = {2}", path, archiveVersion, notifierPid);
 
-            restoreUserSid = userSid;
-            restoreFilePath = path;
-            restoreFileArchiveVersion = archiveVersion;
-            restoreFileNotifierPid = notifierPid;
-            restoreFileCallback = T.Self.GetNonSafeCallbackChannel<ITimeMachineCallback>();
+            var callback = T.Self.GetNonSafeCallbackChannel<ITimeMachineCallback>();
 
-            var t = T.Self.CreateThread(SafeRestoreFileThread);
+            var t = T.Self.CreateThread(() =>
+            {
+                lock (restoreLock)
+                {
+                    restoreUserSid = userSid;
+                    restoreFilePath = path;
+                    restoreFileArchiveVersion = archiveVersion;
+                    restoreFileNotifierPid = notifierPid;
+                    restoreFileCallback = callback;
+                    SafeRestoreFileThread();
+                }
+            });
             t.Start();
         }
 
@@ -151,6 +166,14 @@ namespace Ralsalia.Desktop.Service
             catch(Exception ex)
             {
                 logger.WarnFormat("SafeRestoreFileThread caught Exception " + ex);
+                try
+                {
+                    restoreFileCallback.OnRestoreFileComplete(restoreFilePath, TimeMachineStatus.CreateClientStatus(ex));
+                }
+                catch (Exception callbackEx)
+                {
+                    logger.WarnFormat("OnRestoreFileComplete failed " + callbackEx);
+                }
             }
         }
 
