@@ -50,9 +50,9 @@ namespace Ralsalia.Desktop.Service
             string saveFolder = pathLore.GetPath(SpecialPath.UnsentEventsPath);
             string xmlExtension = ".xml";
 
-            // Named by event ticks, so two events with the same timestamp share a file and the
-            // later one overwrites the earlier.
-            return PathUtils.FullPath(saveFolder,singleEvent.EventDateTime.Ticks+xmlExtension);
+            // Named by event ticks plus a unique suffix, so two events with the same timestamp
+            // get separate files.
+            return PathUtils.FullPath(saveFolder,singleEvent.EventDateTime.Ticks+"_"+System.Guid.NewGuid().ToString("N")+xmlExtension);
         }
 
         public void SendSavedEvents()
