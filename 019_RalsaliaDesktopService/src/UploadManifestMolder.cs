@@ -193,7 +193,7 @@ namespace Ralsalia.Desktop.Service
                     T.Self.MarkManifestImages(this.localManifestMolder.LocalManifest, this.container.LocalCvd);
 
             // prune before set
-            this.catalog.SetUploadManifest(PruneEmptySignatures(unprunedMarkedForBiManifest));
+            this.catalog.SetUploadManifest(PruneEmptySignatures(PruneEfsFilesIfNeeded(unprunedMarkedForBiManifest)));
 
             // reset current step to mark it as 100%
             progressTracker.SetInitializingStep(CalculatingSteps.Upload.Total);
