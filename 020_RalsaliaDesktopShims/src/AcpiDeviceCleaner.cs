@@ -51,7 +51,9 @@ namespace Ralsalia.Desktop.Shims
                 enumAcpiKeyPath,
                 Win32Defs.RegSAM.Read))
             {
-                // A missing Enum\ACPI key leaves acpiSubTree null and this call throws.
+                // A missing Enum\ACPI key leaves acpiSubTree null, so there is nothing to delete.
+                if (acpiSubTree == null)
+                    return;
                 foreach (string aDevice in acpiSubTree.GetSubKeyNames())
                 {
                     // Every device under Enum\ACPI is deleted, not only stale ones, so enumeration
