@@ -102,9 +102,9 @@ namespace Ralsalia.Desktop.Shims
         {
             OutOfBoxPackagesToUninstall = new Dictionary<string, string>();
             InboxPackagesToUninstall = new HashSet<string>();
-            // Uses the unfiltered deletion manifest as given, so uninstall is not limited to
-            // packages absent from the new state.
-            HashSet<string> packagesToUninstall = oldPackagesToDelete;
+            // Filters the deletion manifest's packages against the new state, so uninstall is
+            // limited to packages absent from the new state.
+            HashSet<string> packagesToUninstall = ExceptPackages(oldPackagesToDelete, newPackages);
             foreach (string packageToUninstall in packagesToUninstall)
             {
                 string fullPackagePath = PathUtils.FullPath(packageToUninstall, InfNameFromPackageName(packageToUninstall));
