@@ -98,6 +98,11 @@ namespace Ralsalia.Desktop.Shims
             {
                 // An entry without a "Type" value counts as bad and is removed whole; any entry
                 // that has the value, whatever it holds, is kept.
+                if (subKey == null)
+                {
+                    return false;
+                }
+
                 NativeRegistryValue typeValue = subKey.GetValue("Type");
                 return typeValue == null;
             }
