@@ -127,9 +127,11 @@ namespace Ralsalia.Desktop.Shims
                 }
 
                 // The old Start value is saved before it is overwritten, so cancel can restore it.
-                // A service matched by two patterns is saved a second time after it already holds
-                // 4, and then 4 is restored.
-                previousServiceStartValues[serviceName] = NativeRegistryValue.AsDword(currentServiceStartValue);
+                // A service matched by two patterns keeps the value saved on its first match.
+                if (!previousServiceStartValues.ContainsKey(serviceName))
+                {
+                    previousServiceStartValues[serviceName] = NativeRegistryValue.AsDword(currentServiceStartValue);
+                }
 
                 // A Start value of 4 disables the service.
                 key.SetValue(NativeRegistryValue.FromDword("Start", 4u));

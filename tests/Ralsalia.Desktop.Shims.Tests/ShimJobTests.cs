@@ -242,6 +242,20 @@ namespace Ralsalia.Desktop.Shims.Tests
             }, world.Calls);
         }
 
+        [Fact]
+        public void ACancelledCommitGivesAServiceMatchedByTwoPatternsItsOwnStartValueBack()
+        {
+            world.Strings["prePivotServicesToDisable"] = "Spooler;Spool.*";
+            world.Keys[@"System\CurrentControlSet\Services"] = new ValueKey { SubKeys = new[] { "Spooler" } };
+            var spooler = world.Keys[@"System\CurrentControlSet\Services\Spooler"] = new ValueKey(NativeRegistryValue.FromDword("Start", 2));
+
+            new PrePivotShim().OnPreCommit(Commit(CommitOperation.Restore));
+            Assert.Equal(4u, NativeRegistryValue.AsDword(spooler.GetValue("Start")));
+            new PrePivotShim().OnCancelCommit();
+
+            Assert.Equal(2u, NativeRegistryValue.AsDword(spooler.GetValue("Start")));
+        }
+
         /// <summary>
         /// The shims' production world, with a registry of value-holding keys and recorded calls.
         /// </summary>
@@ -252,6 +266,7 @@ namespace Ralsalia.Desktop.Shims.Tests
             public readonly Dictionary<string, int> Config = new Dictionary<string, int>();
             public readonly Dictionary<string, OSVersion> Versions = new Dictionary<string, OSVersion>();
             public readonly Dictionary<string, bool> Bools = new Dictionary<string, bool>();
+            public readonly Dictionary<string, string> Strings = new Dictionary<string, string>();
             public readonly Volatile Volatile = new Volatile();
             public bool XpHives;
             public SslProtocols Tls;
@@ -260,7 +275,7 @@ namespace Ralsalia.Desktop.Shims.Tests
             public override OperatingSystem GetOsVersion() { return new OperatingSystem(PlatformID.Win32NT, new Version(6, 1)); }
             public override OSVersion GetOsFamilyVersion(string softwareHivePrefix) { return Versions[softwareHivePrefix]; }
             public override OSVersion GetSpecificOsVersion(string softwareHivePrefix, string systemHivePrefixWithControlSet) { return Versions[softwareHivePrefix]; }
-            public override IConfiguration GetConfiguration() { return new Configuration(Config, Bools); }
+            public override IConfiguration GetConfiguration() { return new Configuration(Config, Bools, null, Strings); }
             public override IVolatileConfiguration GetVolatileConfiguration() { return Volatile; }
             public override SslProtocols GetHighestSupportedTlsVersion() { return Tls; }
             public override IEventLogger GetEventLogger() { return new EventLog(Calls); }
@@ -300,10 +315,11 @@ namespace Ralsalia.Desktop.Shims.Tests
             private readonly Dictionary<string, int> values;
             private readonly Dictionary<string, bool> bools;
             private readonly List<string> read;
-            public Configuration(Dictionary<string, int> values, Dictionary<string, bool> bools, List<string> read = null) { this.values = values; this.bools = bools; this.read = read ?? new List<string>(); }
+            private readonly Dictionary<string, string> strings;
+            public Configuration(Dictionary<string, int> values, Dictionary<string, bool> bools, List<string> read = null, Dictionary<string, string> strings = null) { this.values = values; this.bools = bools; this.read = read ?? new List<string>(); this.strings = strings ?? new Dictionary<string, string>(); }
             public int GetConfigInt(string key) { read.Add(key); return values[key]; }
             public bool GetConfigBool(string key) { read.Add(key); return bools[key]; }
-            public string GetConfigString(string key) { throw new KeyNotFoundException(key); }
+            public string GetConfigString(string key) { read.Add(key); return strings[key]; }
             public double GetConfigDouble(string key) { throw new KeyNotFoundException(key); }
             public long GetConfigLong(string key) { throw new KeyNotFoundException(key); }
             public string[] GetConfigMultiString(string key) { throw new KeyNotFoundException(key); }
