@@ -10,14 +10,14 @@ namespace Ralsalia.Desktop.Service
     {
         private string message;
 
-        public RealError(string message)
+        public RealError(string message) : base(message)
         {
             this.message = message;
         }
 
         /// <summary>
-        /// The stored message goes before the base text; the base Message property never sees it,
-        /// because no message is passed to the base constructor.
+        /// The stored message goes before the base text; it is also passed to the base constructor,
+        /// so the base Message property carries it.
         /// </summary>
         public override string ToString()
         {

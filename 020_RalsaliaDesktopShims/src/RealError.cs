@@ -5,16 +5,15 @@ namespace Ralsalia.Desktop.Shims
     public class RealError : Exception
     {
         private string message;
-        public RealError(string message)
+        public RealError(string message) : base(message)
         {
             this.message = message;
         }
 
         public override string ToString()
         {
-            // The message is used as a format string, so a message holding '{' or '}' makes
-            // string.Format throw.
-            return string.Format(message);
+            // The message is returned as is.
+            return message;
         }
     }
 }

@@ -9,7 +9,7 @@ namespace Ralsalia.Desktop.Configurator
     public class RealError : Exception
     {
         #region Constructors
-        public RealError(string message)
+        public RealError(string message) : base(message)
         {
             this.message = message;
         }
@@ -21,8 +21,8 @@ namespace Ralsalia.Desktop.Configurator
 
         #region Methods
         /// <summary>
-        /// The message is kept in a private field, not passed to the base constructor, so the base
-        /// Message property does not carry it.
+        /// The message is kept in a private field and passed to the base constructor, so the base
+        /// Message property carries it too.
         /// </summary>
         public override string ToString()
         {
