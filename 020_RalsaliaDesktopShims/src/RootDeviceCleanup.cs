@@ -149,10 +149,10 @@ namespace Ralsalia.Desktop.Shims
 
         private static string[] ForceCleanList()
         {
-            // The list is semicolon-separated. An empty setting splits into one empty name, which
-            // gives the Enum\Root key itself.
+            // The list is semicolon-separated. Empty names are dropped, so an empty setting
+            // gives no devices.
             var rootDevices = T.Self.GetConfiguration().GetConfigString("RootDevicesToClean");
-            return rootDevices.Split(';');
+            return rootDevices.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         private static string[] ValidateCleanList()

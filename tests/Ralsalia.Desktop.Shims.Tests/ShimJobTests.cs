@@ -256,6 +256,16 @@ namespace Ralsalia.Desktop.Shims.Tests
             Assert.Equal(2u, NativeRegistryValue.AsDword(spooler.GetValue("Start")));
         }
 
+        [Fact]
+        public void AnEmptyRootDeviceListCleansNoRootDevice()
+        {
+            world.Strings["RootDevicesToClean"] = "";
+
+            new RootDeviceCleanup(CommitOperation.Restore, @"merged\system\ControlSet001", @"merged\software").Go();
+
+            Assert.Empty(world.Calls);
+        }
+
         /// <summary>
         /// The shims' production world, with a registry of value-holding keys and recorded calls.
         /// </summary>
@@ -276,6 +286,7 @@ namespace Ralsalia.Desktop.Shims.Tests
             public override OSVersion GetOsFamilyVersion(string softwareHivePrefix) { return Versions[softwareHivePrefix]; }
             public override OSVersion GetSpecificOsVersion(string softwareHivePrefix, string systemHivePrefixWithControlSet) { return Versions[softwareHivePrefix]; }
             public override IConfiguration GetConfiguration() { return new Configuration(Config, Bools, null, Strings); }
+            public override bool SameMachineIdentifier(string futureSoftwareHive) { return false; }
             public override IVolatileConfiguration GetVolatileConfiguration() { return Volatile; }
             public override SslProtocols GetHighestSupportedTlsVersion() { return Tls; }
             public override IEventLogger GetEventLogger() { return new EventLog(Calls); }
