@@ -9,6 +9,7 @@ namespace Ralsalia.Desktop.Common
         ServerError status;
 
         public GoferException(string error)
+            : base(error)
         {
         }
 
@@ -19,11 +20,11 @@ namespace Ralsalia.Desktop.Common
         }
 
         /// <summary>
-        /// Returns the server error's text instead of the usual type name, message and stack trace.
+        /// Returns the server error's text, or the error text when there is none, instead of the usual type name, message and stack trace.
         /// </summary>
         public override string ToString()
         {
-            return status.ToString();
+            return status != null ? status.ToString() : Message;
         }
 
         public ServerError Status
@@ -42,6 +43,10 @@ namespace Ralsalia.Desktop.Common
         {
             get
             {
+                if (status == null)
+                {
+                    return false;
+                }
                 switch (status.ErrorCode)
                 {
                     case ServerError.Code.NotEnoughDiskSpace:
