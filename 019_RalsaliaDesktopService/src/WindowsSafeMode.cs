@@ -17,14 +17,14 @@ namespace Ralsalia.Desktop.Service
         {
             try
             {
-                using (var subKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, @"SYSTEM\CurrentControlSet\SafeBoot\Option", Win32Defs.RegSAM.Read))
+                using (var subKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, Win32Consts.SafeModeIndicatorKey, Win32Defs.RegSAM.Read))
                 {
                     if (subKey == null)
                     {
                         return false;
                     }
 
-                    NativeRegistryValue optionValue = subKey.GetValue("Option");
+                    NativeRegistryValue optionValue = subKey.GetValue(Win32Consts.SafeModeIndicatorValueName);
                     if (optionValue == null)
                     {
                         return false;

@@ -11,8 +11,8 @@ namespace Ralsalia.Desktop.Common
     public static class Win32Consts
     {
         public const string SystemDriveEnvVariable = "%SystemDrive%";
-        [LocalMachineRegistryKeyAssumption] public const string SafeModeIndicatorKey = @"SYSTEM\CurrentControlSet\SafeBoot\Option";
-        public const string SafeModeIndicatorValueName = "Option";
+        [LocalMachineRegistryKeyAssumption] public const string SafeModeIndicatorKey = @"SYSTEM\CurrentControlSet\Control\SafeBoot\Option";
+        public const string SafeModeIndicatorValueName = "OptionValue";
         [ServiceNameAssumption] public const string WmiServiceName = "winmgmt";
         [ServiceNameAssumption] public const string VssServiceName = "vss";
         [ServiceNameAssumption] public const string WindowsUpdateServiceName = "wuauserv";
