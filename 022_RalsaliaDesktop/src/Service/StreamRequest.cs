@@ -78,7 +78,7 @@ namespace Ralsalia.Desktop.Service
         /// </summary>
         public override int GetHashCode()
         {
-            string hash = string.Format("{0}{1}{2}{3}{4}{5}{6}{7}", path.ToUpper(), requestContext, type, requestPid, indexNumber, requestorPath.ToUpper(), isRequestorBlocked, blockedTime.Ticks);
+            string hash = string.Format("{0}{1}{2}{3}{4}{5}{6}", path.ToUpper(), requestContext, type, requestPid, indexNumber, requestorPath.ToUpper(), isRequestorBlocked);
             return hash.GetHashCode();
         }
     }
