@@ -241,14 +241,14 @@ namespace Ralsalia.Management
         {
             bool? result = ShowSystemDialog(
                 MessageBoxParameters(msg, caption, System.Windows.Forms.MessageBoxButtons.YesNoCancel, System.Windows.Forms.MessageBoxIcon.Question, System.Windows.Forms.MessageBoxDefaultButton.Button3),
-                () => System.Windows.MessageBox.Show(wpfModalWindow.Window, msg, caption, System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question));
+                () => System.Windows.MessageBox.Show(wpfModalWindow.Window, msg, caption, System.Windows.MessageBoxButton.YesNoCancel, System.Windows.MessageBoxImage.Question));
             
             return result;
         }
 
         /// <summary>
-        /// Returns false, not null, when the wait times out. In the WPF branch every result other
-        /// than Yes gives false.
+        /// Returns false, not null, when the wait times out. In the WPF branch Cancel gives null
+        /// and every other result than Yes gives false.
         /// </summary>
         private bool? ShowSystemDialog(MessageBoxParameters messageBoxParameters, Func<System.Windows.MessageBoxResult> showWpfMessageBox)
         {
@@ -262,6 +262,8 @@ namespace Ralsalia.Management
                 if (userWindowShown)
                 {
                     System.Windows.MessageBoxResult boxResult = showWpfMessageBox();
+                    if (boxResult.Equals(System.Windows.MessageBoxResult.Cancel))
+                        return null;
                     return boxResult.Equals(System.Windows.MessageBoxResult.Yes);
                 }
                 else
