@@ -38,9 +38,9 @@ namespace Management.ClientCommon
                 filterExp.DisplayFilter = filterOp;
                 return new FilterDescriptionOrFilterExpression(filterOp, filterExp);
             }
-            // "On or before" a date must include the whole day, so it compares against max instead
-            // of min.
-            if (op.Equals(QueryFilterOperator.Le))
+            // "On or before" a date must include the whole day and "after" must exclude it, so both
+            // compare against max instead of min.
+            if (op.Equals(QueryFilterOperator.Le) || op.Equals(QueryFilterOperator.Gt))
             {
                 return new FilterDescriptionOrFilterExpression(new FilterDescription(code, op, max));
             }

@@ -58,5 +58,12 @@ namespace Management.ClientCommon.Tests
             Assert.Equal(new[] { plain, shown.DisplayFilter }, rows);
             Assert.Null(FilterHelper.GetFiltersControlRows(null));
         }
+
+        [Fact]
+        public void AfterADateLeavesOutTheWholeDay()
+        {
+            var after = FilterHelper.GetFilterExpressionForSameDate(Day, QueryFilterOperator.Gt, ElementProperties.TASK_START_TIME);
+            Assert.Equal(Description(QueryFilterOperator.Gt, DayEnd), after.FilterDescription);
+        }
     }
 }
