@@ -325,9 +325,10 @@ namespace Management.ClientCommon
 
         public object Parse(string input)
         {
-            // The indexer throws KeyNotFoundException for text that is not an exact display
-            // string, including null; lookup is case sensitive, unlike Matches.
-            return stringToStatus[input];
+            // Text that is not an exact display string, including null, gives null; lookup is
+            // case sensitive, unlike Matches.
+            ContainerServiceStatusInfo status;
+            return input != null && stringToStatus.TryGetValue(input, out status) ? (object)status : null;
         }
 
         public System.Collections.Generic.IList<object> Matches(string input)

@@ -77,5 +77,11 @@ namespace Management.ClientCommon.Tests
             Assert.Contains(all, s => s.State == (int)DesktopState.Idle && !s.VerifyingDownload);
             Assert.DoesNotContain(all, s => s.State == (int)DesktopState.Initializing || s.State == (int)DesktopState.Action);
         }
+
+        [Fact]
+        public void AnUnknownClientStatusParsesToNull()
+        {
+            Assert.Null(new ContainerClientStatusInputParser().Parse("no such status"));
+        }
     }
 }
