@@ -47,11 +47,12 @@ namespace Ralsalia.Management.ClientLogic
                 using (var zipStream = new DeflateStream(fileReportsMemoryStream, CompressionMode.Decompress))
                 using (var reader = new StreamReader(zipStream))
                 {
-                    while (reader.Peek() != -1)
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
                     {
                         // Every line is written with a '\n' ending, whatever line ending the
                         // source had.
-                        writer.Write(reader.ReadLine() + '\n');
+                        writer.Write(line + '\n');
                     }
                 }
                 

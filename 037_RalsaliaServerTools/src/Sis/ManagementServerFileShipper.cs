@@ -193,11 +193,12 @@ namespace Ralsalia.Server.Tools.Sis
                         {
                             using (var reportsReader = new StreamReader(reportsGzip))
                             {
-                                while (reportsReader.Peek() != -1)
+                                string line;
+                                while ((line = reportsReader.ReadLine()) != null)
                                 {
                                     // Lines are rewritten with a bare LF, whatever line ending the
                                     // source used.
-                                    reportSw.Write(reportsReader.ReadLine() + "\n");
+                                    reportSw.Write(line + "\n");
                                 }
                             }
                         }
