@@ -370,9 +370,10 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             },
                     () =>
                     {
+                        if (cvdInfo == null)
+                            return;
                         Snapin.GetViewRequestArgs(this.assignmentListView.ViewEnvironment.ServerIP).CvdInfo = cvdInfo;
-                        // cvdInfo.Reference is read without a null check, so this line relies on
-                        // the lookup having found exactly one CVD.
+                        // Navigation only happens when the lookup found exactly one CVD.
                         this.assignmentListView.ViewEnvironment.GoToNode(cvdInfo.Reference ? NodeType.CvdReferenceRegular : NodeType.CvdRegular);
                     });
         }
