@@ -132,7 +132,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation {
     private bool ContinueOnExistingRules() {
       IList<SubnetBandwidthLimitInfoWithUsage> currentRules = UpdateBandwidthLimitsView();
 
-      if (!currentRules.Any())
+      if (currentRules != null && !currentRules.Any())
         // ok to continue, no rules exist
         return true;
 
