@@ -88,6 +88,8 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 				return;
 			}
 			cvdId = id;
+			removedFromCollections.Clear();
+			addedtoCollections.Clear();
 			// The list is emptied before the asynchronous load starts, so the control shows
 			// nothing until the server reply fills it.
 			currentCollections.Clear();
@@ -131,14 +133,17 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 		}
 
 		/// <summary>
-		/// A removal is recorded even if the same collection was added earlier in this session, so
-		/// it can appear in both the removed and the added lists sent by Commit.
+		/// Removing a collection that was added earlier in this session only cancels that addition,
+		/// so it does not appear in both the removed and the added lists sent by Commit.
 		/// </summary>
 		private void RemoveCollection(IList<CollectionInfo> selectedCollections)
 		{
 			foreach (var collection in selectedCollections)
 			{
-				removedFromCollections.Add(collection);
+				if (!addedtoCollections.Remove(collection))
+				{
+					removedFromCollections.Add(collection);
+				}
 				currentCollections.Remove(collection);
 			}
 		}
