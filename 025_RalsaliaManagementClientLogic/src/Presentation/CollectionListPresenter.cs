@@ -154,12 +154,21 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                                           ? ((SimpleCVDListPresenter) activeCvdListPresenter).UserFilter.GetQueryExpression()
                                           : null;
 
-            // The window is copied to a local so the cleanup callback can unsubscribe from it and
+            // The window is copied to a local so the success callback can unsubscribe from it and
             // drop the reference.
             IAddCollectionWindow window = editCollectionInfoWindow;
             ASyncInvoke(() =>api.UpdateCollectionInfo(collectionId, collectionName, collectionDescription, filter), () =>
             {
                 editCollectionInfoWindow.Close();
+                // On success the embedded presenter is closed and the commit handler removed, so a
+                // dialog that is shown again does not call the handler twice.
+                if (activeCvdListPresenter != null)
+                {
+                    activeCvdListPresenter.Close();
+                    activeCvdListPresenter = null;
+                }
+                window.OnCommit -= OnUpdateCollectionInfoClick;
+                window = null;
                 RebuildView();
             }, e =>
             {
@@ -175,15 +184,6 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 editCollectionInfoWindow.ErrorMessage = errorMessage ?? string.Empty;
             }, delegate
             {
-                // The cleanup callback closes the embedded presenter and removes the commit
-                // handler, so a dialog that is shown again does not call the handler twice.
-                if (activeCvdListPresenter != null)
-                {
-                    activeCvdListPresenter.Close();
-                    activeCvdListPresenter = null;
-                }
-                window.OnCommit -= OnUpdateCollectionInfoClick;
-                window = null;
             });
         }
 
@@ -215,7 +215,20 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                                           : null;
 
             IAddCollectionWindow window = addCollectionWindow;
-            ASyncInvoke(() => api.AddCollection(name,description,filter), RebuildView, e =>
+            ASyncInvoke(() => api.AddCollection(name,description,filter), () =>
+            {
+                // On success the embedded presenter is closed, the add dialog is closed and the
+                // commit handler removed; on failure the dialog stays open for another try.
+                if (activeCvdListPresenter != null)
+                {
+                    activeCvdListPresenter.Close();
+                    activeCvdListPresenter = null;
+                }
+                addCollectionWindow.Close();
+                window.OnCommit -= OnAddNewCollectionCommit;
+                window = null;
+                RebuildView();
+            }, e =>
             {
                 if (!(e is FaultException<ManagementServerFaultCode>))
                 {
@@ -227,16 +240,6 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 addCollectionWindow.ErrorMessage = errorMessage ?? string.Empty;
             }, delegate
             {
-                // This cleanup also closes the add dialog itself, while the edit path closes its
-                // dialog only on success.
-                if (activeCvdListPresenter != null)
-                {
-                    activeCvdListPresenter.Close();
-                    activeCvdListPresenter = null;
-                }
-                addCollectionWindow.Close();
-                window.OnCommit -= OnAddNewCollectionCommit;
-                window = null;
             });
         }
 
