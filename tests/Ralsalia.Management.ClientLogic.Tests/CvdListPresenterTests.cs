@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Management.ClientCommon.Presenters;
+using Management.ClientCommon.Windows;
 using Moq;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.ClientLogic.Presentation;
@@ -47,6 +48,20 @@ namespace Ralsalia.Management.ClientLogic.Tests
             console.Snapin.Verify(s => s.ShowErrorDialog(It.IsAny<string>(), It.IsAny<string>()), Times.Once());
             console.Snapin.Verify(s => s.ShowConfirmActionMessage(It.IsAny<string>(), It.IsAny<string>()), Times.Once());
             console.Api.Verify(a => a.RemovePvdsInfos(It.Is<IList<ManagementCvdInfo>>(c => c.Select(i => i.PvdId.Id).SequenceEqual(new long[] { 1 }))));
+        }
+
+        [Fact]
+        public void RefreshingTheHistoryKeepsTheExtraDataLeftOut()
+        {
+            var window = new Mock<ICvdHistoryWindow> { DefaultValue = DefaultValue.Mock };
+            console.Forms.Setup(f => f.CreateCvdHistoryWindow()).Returns(window.Object);
+            console.Api.Setup(a => a.GetPvdHistory(It.IsAny<PvdId>(), It.IsAny<bool>(), It.IsAny<bool>())).Returns(new List<CvdHistoryEventInfo>());
+
+            view.Raise(v => v.ViewHistoryAction += null, (IList<ManagementCvdInfo>)new List<ManagementCvdInfo> { Cvd(5, ContainerMode.Resumed, DesktopState.Idle) });
+            window.Raise(w => w.OnRefresh += null);
+
+            console.Api.Verify(a => a.GetPvdHistory(It.IsAny<PvdId>(), false, false), Times.Exactly(2));
+            console.Api.Verify(a => a.GetPvdHistory(It.IsAny<PvdId>(), true, It.IsAny<bool>()), Times.Never());
         }
     }
 }

@@ -33,10 +33,10 @@ namespace Ralsalia.Management.ClientLogic.Presentation
 
         /// <summary>
         /// These remember the last filter choice, so a refresh asks for the same extra data. They
-        /// start true, but the first load asks for neither kind.
+        /// start false, matching the first load, which asks for neither kind.
         /// </summary>
-        private bool includingSteadyStateTransactions = true;
-        private bool includingDebugEvents = true;
+        private bool includingSteadyStateTransactions = false;
+        private bool includingDebugEvents = false;
 
         public CvdHistoryWindowPresenter(string serverIP, IManagementSnapin snapin, IManagementApi api, ICvdHistoryWindow window, ManagementCvdInfo cvdInfo)
             : base(serverIP, snapin)
@@ -94,7 +94,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         private void OnClose(object sender, System.ComponentModel.CancelEventArgs e)
         {
             window.IncludeExtraData -= RebuildView;
-            window.OnRefresh -= RebuildView;
+            window.OnRefresh -= OnRebuildView;
             window.OnSelectionChanged -= SetDetailsView;
             window.OnCopy -= OnCopy;
 
