@@ -127,7 +127,12 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             };
 
             ASyncInvoke(doNothing, doAsync,
-                e => logger.Warn("Failed to add GW: " + e.Message),
+                e =>
+                {
+                    logger.Warn("Failed to add GW: " + e.Message);
+                    view.ShowErrorMessage(ManagementStrings.GeneralConfiguration(), e.Message);
+                    configureWindow.RenableOKBtn();
+                },
                 doNothing);
         }
 
