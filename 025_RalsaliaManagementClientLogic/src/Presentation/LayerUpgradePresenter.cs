@@ -129,15 +129,15 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         bool GetUserConfirmation(int baseImageUsedBySomeCvd, IEnumerable<BaseImageInfo> previousBiVersions)
         {
             // A prompt appears only when the current layer has no CVDs and the other versions
-            // together do not have exactly one. For example, counts of 0 and 2 prompt, while 1 and
-            // 0 do not.
+            // together have none either. For example, counts of 0 and 0 prompt, while 1 and 0 or
+            // 0 and 2 do not.
             if (baseImageUsedBySomeCvd > 0)
             {
                 return true; // Confirmation is not required since BI is in used and assignment of a new version should be allowed
             }
 
             var numberOfOtherCvdsReferencingUpdatedLayer = previousBiVersions.Sum(previousBiVersion => previousBiVersion.NumOfCvds);
-            if (numberOfOtherCvdsReferencingUpdatedLayer == 1)
+            if (numberOfOtherCvdsReferencingUpdatedLayer >= 1)
             {
                 return true; // Confirmation is not required since BI is in used (by at least a single CVD) and assignment of a new version should be allowed
             }
