@@ -37,5 +37,21 @@ namespace Ralsalia.Management.ClientLogic.Tests
             Assert.Equal("WORKGROUP", info.DomainName);
             Assert.Equal(string.Empty, info.User);
         }
+
+        [Fact]
+        public void GoingBackFromOneDeviceToSeveralDropsTheSingleDevicesName()
+        {
+            console.Api.Setup(a => a.ListAdData()).Returns(new AdData());
+            var one = new ContainerInfo { MachineName = "pc-1" };
+            var two = new ContainerInfo { MachineName = "pc-2" };
+
+            presenter.InitNamesForProvisioning(new List<ContainerInfo> { one, two });
+            presenter.InitNamesForProvisioning(new List<ContainerInfo> { one });
+            Assert.Equal("pc-1", control.Object.DeviceName);
+
+            presenter.InitNamesForProvisioning(new List<ContainerInfo> { one, two });
+            Assert.Equal(string.Empty, control.Object.DeviceName);
+            Assert.True(control.Object.KeepName);
+        }
     }
 }

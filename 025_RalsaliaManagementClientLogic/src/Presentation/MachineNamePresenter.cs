@@ -317,6 +317,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                     control.SetProvisioningMultiplicity(true);
                     control.SetName = true;
                     control.DeviceName = device.MachineName;
+                    loadData = true;
                 }
             }
             else if (loadData)
