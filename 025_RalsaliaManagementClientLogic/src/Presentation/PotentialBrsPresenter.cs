@@ -61,6 +61,9 @@ namespace Ralsalia.Management.ClientLogic.Presentation {
         }
 
         private void GoToBrView() {
+            if (potentialBrs == null) {
+                return;
+            }
             // Uses the most recent list, which periodic refresh may have replaced.
             brsToFilter = GenerateInString(potentialBrs);
             window.GoToBrsAction -= GoToBrView;
