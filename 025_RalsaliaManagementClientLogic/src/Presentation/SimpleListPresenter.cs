@@ -382,7 +382,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         private bool nextPageAvailable;
 
         // true if the filter control has to be initialized on the next show.
-        private bool firstShow;
+        private bool firstShow = true;
 
         // Last On show time
         private DateTime lastOnShowTime;
@@ -415,16 +415,16 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             InTransition = true;
             view.DisablePagingAndFilterActions();
             // Each query captures its own start time. Only the callback whose time still matches
-            // lastRebuildTime, which belongs to the newest query, re-enables the controls. Older
-            // results are still drawn, but they leave the loading state on.
+            // lastRebuildTime, which belongs to the newest query, draws its page and re-enables the
+            // controls. Older results are dropped.
             lastRebuildTime = DateTime.Now;
             DateTime delegateLastRebuildTime = lastRebuildTime;
             this.ASyncInvoke(action, change =>
             {
-                RebuildView(change, false);
-                view.AfterRebuildView();
                 if (delegateLastRebuildTime != lastRebuildTime) // Ignore
                     return;
+                RebuildView(change, false);
+                view.AfterRebuildView();
                 InTransition = false;
                 view.LoadingVisible = false;
                 view.EnableFilterActions();
