@@ -110,7 +110,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                                       {
                                           validationResults.AddRange(ValidationFetcher.ValidateAssignment(selectedPvdIds, ids => validationMethod(ids)));
                                           allPvdIds.UnionWith(selectedPvdIds);
-                                          AddValidationResult(selectedPvdIds, validationResults);
+                                          AddValidationResult(selectedPvdIds, validationResults.ToList());
                                           // Collections are walked only after the explicitly
                                           // selected desktops, so the selected ones are validated
                                           // first and collection members already among them are
@@ -181,10 +181,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                             referenceQueryPage = api.NextBIPreviousVersionReferenceCvdIds(biIdentifier, ValidationFetcher.CreatePageProperties(page));
                             referenceElements = new List<PvdId>(referenceQueryPage.Elements);
                             //we need to have the full reference pvdId list from this bi
-                            if (referenceQueryPage.PageCount <= page)
-                            {
-                                allReferencePvdIdsForUpgrade.UnionWith(referenceElements);
-                            }
+                            allReferencePvdIdsForUpgrade.UnionWith(referenceElements);
                         }
 
                         // Base and reference desktops are validated in one call per page, so the
