@@ -372,12 +372,13 @@ namespace Ralsalia.Management.ClientLogic.Views
         }
 
         /// <summary>
-        /// Double-clicking a row calls the view handler without checking selection count or status,
-        /// so it can raise ViewReport for a report that is not Completed.
+        /// Double-clicking a row calls the view handler only when the view action exists and the
+        /// report is Completed.
         /// </summary>
         protected override void RowDefaultAction(ReportInfo item)
         {
-            OnViewReport();
+            if (viewAction != null && item != null && item.Status == ReportStatus.Done)
+                OnViewReport();
         }
 
         public event Action<ReportInfo, ReportFormat> ViewReport;
