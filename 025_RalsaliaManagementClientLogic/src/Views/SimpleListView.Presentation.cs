@@ -274,8 +274,9 @@ namespace Ralsalia.Management.ClientLogic.Views
 
 		private void InitColumns()
 		{
-			// OnInitializeControl has already subscribed this handler, so InvokeOnRefreshAction
-			// runs twice for each refresh, and Close removes only one of the two.
+			// OnInitializeControl has already subscribed this handler, so it is removed first to
+			// keep a single subscription, which Close removes.
+			dataListControl.OnRefresh -= InvokeOnRefreshAction;
 			dataListControl.OnRefresh += InvokeOnRefreshAction;
 
 			// Handed to the column control to restore the default columns, sorting and order when
