@@ -47,12 +47,9 @@ namespace Ralsalia.Management.ClientLogic.Views
         /// </returns>
         public override IPresenter OnInitialize()
         {
-            // The base initialisation runs first, so the list control exists before its handler is
-            // removed and the toolbar button is added.
+            // The base initialisation runs first, so the list control exists, with its refresh
+            // handler attached once, before the toolbar button is added.
             IPresenter presenter = base.OnInitialize();
-
-            // detach the list control's own refresh handler
-            ((IContainerControl)dataListControl).OnRefresh -= InvokeOnRefreshAction;
 
             // add Refresh action
             AddToolbarAction(
