@@ -62,9 +62,9 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             SetLocallyAssignedBiValues(mapBisWithCount, allAppLayers);
             SetLocallyAssignedBiValues(mapBisWithCount, appLayersForCollectionsAndCvds);
 
-            // Keeps only layers assigned to every effective desktop. The indexer throws for a
-            // compatible layer that has no status entry.
-            var appLayersToShow = appLayersForCollectionsAndCvds.Where(x => mapBisWithCount[x.BiIdentifier] == effectiveCvdIds.Count);
+            // Keeps only layers assigned to every effective desktop. A compatible layer that has
+            // no status entry is treated as not assigned.
+            var appLayersToShow = appLayersForCollectionsAndCvds.Where(x => mapBisWithCount.ContainsKey(x.BiIdentifier) && mapBisWithCount[x.BiIdentifier] == effectiveCvdIds.Count);
 
             // Everything except the layers shared by all, with Except comparing by the image's own
             // equality.
