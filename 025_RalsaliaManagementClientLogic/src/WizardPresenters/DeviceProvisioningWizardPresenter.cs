@@ -446,7 +446,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
 		    // Keeps the current filter and selection when a base image is already selected and the
 		    // disallowed OS set has not grown. The filter is not widened again for a smaller set.
-		    if (baseImageListView.GetSelectedDomainObjects().Count > 0 && CompareOSVersionList(currentOSList, disallowedOSes))
+		    if (baseImageListView.GetSelectedDomainObjects().Count > 0 && CompareOSVersionList(disallowedOSes, currentOSList))
 		    {
 		        return;
 		    }
