@@ -218,7 +218,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             wizard.ValidatePage(status, page, message);
             // Set after ValidatePage so the module report mode keeps Next off whatever the
             // validation result.
-            page.NextButtonEnabled = !includeModuleReport;
+            page.NextButtonEnabled = !includeModuleReport && status == WizardStatus.OK;
         }
 
         /// <summary>
