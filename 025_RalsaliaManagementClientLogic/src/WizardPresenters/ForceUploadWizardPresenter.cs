@@ -83,11 +83,13 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
         /// <summary>
         /// Rebuilds the list view and its presenter in place when the archive option is toggled.
-        /// The new instances replace the fields, but handlers attached in the constructor stay on
-        /// the old instances and are not attached to the new ones.
+        /// The new instances replace the fields, and the selection and transitioning handlers are
+        /// moved from the old instances to the new ones.
         /// </summary>
         private void UpdateCvdListContent(bool showArchiveIncluded)
         {
+            cvdListView.SelectionChanged -= OnCvdListViewSelectionChanged;
+            cvdsPresenter.Transitioning -= OnCvdListPresenterTransitioning;
             if (showArchiveIncluded)
             {
                 cvdListView =
@@ -104,6 +106,8 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                         ManagementCvdInfo>(wizard.CvdListViewControl, out cvdsPresenter, snapin,
                                            serverIP);
             }
+            cvdsPresenter.Transitioning += OnCvdListPresenterTransitioning;
+            cvdListView.SelectionChanged += OnCvdListViewSelectionChanged;
         }
 
 
