@@ -407,7 +407,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             }
 
             IList<ManagementCvdInfo> items = cvdListView.GetSelectedDomainObjects();
-            if (items != null)
+            if (items != null && items.Count > 0)
             {
                 return items[0];
             }
