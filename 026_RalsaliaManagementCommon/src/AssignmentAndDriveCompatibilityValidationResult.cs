@@ -15,10 +15,10 @@ namespace Ralsalia.Management.Common
     [System.Serializable]
     public class AssignmentAndDriveCompatibilityValidationResult
     {
-        [XmlAttribute]
+        [XmlElement]
         public DriveCompatibilityValidationResult DriveCompatibilityValidationResult { get; set; }
 
-        [XmlAttribute]
+        [XmlElement]
         public AssignmentCompatibilityValidationResult AssignmentCompatibilityValidationResult { get; set; }
 
         public override string ToString()
