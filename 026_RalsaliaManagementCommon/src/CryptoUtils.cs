@@ -78,7 +78,12 @@ namespace Ralsalia.Management.Common
 
         public static string OneWayEncrypt(string clearText)
         {
-            Rfc2898DeriveBytes passwordDerivBytes = new Rfc2898DeriveBytes(clearText, Encoding.Default.GetBytes(clearText));
+            byte[] saltBytes = Encoding.Default.GetBytes(clearText);
+            if (saltBytes.Length < 8)
+            {
+                Array.Resize(ref saltBytes, 8);
+            }
+            Rfc2898DeriveBytes passwordDerivBytes = new Rfc2898DeriveBytes(clearText, saltBytes);
             byte[] keyBytes = passwordDerivBytes.GetBytes(Keysize / 8); // 256/8=32 - we want 32 bytes
             byte[] passwordBytes = Encoding.UTF8.GetBytes(clearText);
             using (RijndaelManaged symmetricKey = new RijndaelManaged())
