@@ -51,14 +51,14 @@ namespace Ralsalia.Management.Common
             get;set;
         }
         
-        [XmlAttribute]
+        [XmlIgnore]
         public Dictionary<EventSeverity, int> ServerEventsCount
         {
             get { return serverEventsCount; }
             set { serverEventsCount = value; }
         }
 
-        [XmlAttribute]
+        [XmlIgnore]
         public Dictionary<EventSeverity, int> ClientsEventsCount
         {
             get { return clientsEventsCount; }
@@ -117,7 +117,7 @@ namespace Ralsalia.Management.Common
             get;set;
         }
 
-        [XmlAttribute]
+        [XmlElement]
         public WanStats UploadWanStat
         {
             get
@@ -130,7 +130,7 @@ namespace Ralsalia.Management.Common
             }
         }
 
-        [XmlAttribute]
+        [XmlElement]
         public WanStats DownloadWanStat
         {
             get
