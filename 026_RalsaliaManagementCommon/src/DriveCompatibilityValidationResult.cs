@@ -62,7 +62,7 @@ namespace Ralsalia.Management.Common
             }
         }
 
-        [XmlAttribute]
+        [XmlArray]
         public DriveInformation[] SourceDrives
         {
             get
@@ -75,7 +75,7 @@ namespace Ralsalia.Management.Common
             }
         }
 
-        [XmlAttribute]
+        [XmlArray]
         public DriveInformation[] TargetDrives
         {
             get
@@ -91,7 +91,7 @@ namespace Ralsalia.Management.Common
         /// <summary>
         /// Leave this null for a passing result. Any non-null value makes Valid false.
         /// </summary>
-        [XmlAttribute]
+        [XmlElement]
         public ValidationProblem ValidationProblem
         {
             get;
