@@ -37,22 +37,13 @@ namespace Ralsalia.Common.SerializedObjects
             hashCode = (hashCode * 397) ^ (wINSSecondaryServerField != null ? wINSSecondaryServerField.GetHashCode() : 0);
             return hashCode;
         }
-        private static int ArrayHashCode(string[] array)
+        private static int ArrayHashCode<T>(T[] array)
         {
             if (array == null)
                 return 0;
             int hash = 0;
-            foreach (string item in array)
+            foreach (T item in array)
                 hash = (hash * 397) ^ (item != null ? item.GetHashCode() : 0);
-            return hash;
-        }
-        private static int ArrayHashCode(ushort[] array)
-        {
-            if (array == null)
-                return 0;
-            int hash = 0;
-            foreach (ushort item in array)
-                hash = (hash * 397) ^ item.GetHashCode();
             return hash;
         }
         protected bool Equals(NetworkAdapterConfig other)
