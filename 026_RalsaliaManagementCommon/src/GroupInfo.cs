@@ -51,11 +51,12 @@ namespace Ralsalia.Management.Common
 
         public GroupInfo(GroupInfo groupInfo)
         {
-            // The RoleId is not carried over, so the copy has a null role. A source with no
+            // The RoleId is carried over, so the copy keeps the source's role. A source with no
             // assigned id reads as GroupId 0, which is copied as well.
             if (groupInfo.GroupId != null)
                 this.id = groupInfo.GroupId.Id;
             this.Name = groupInfo.Name;
+            this.RoleId = groupInfo.RoleId;
         }
 
         public override string ToString()
