@@ -59,7 +59,14 @@ namespace Ralsalia.Management.Common
 		public override int GetHashCode()
 		{
 			if (permissions == null) return 0;
-			return permissions.GetHashCode();
+			int hash = 17;
+			foreach (string s in RalsaliaPermissions.PermissionsNames)
+			{
+				bool value;
+				bool present = permissions.TryGetValue(s, out value);
+				hash = unchecked(hash * 31 + (present ? (value ? 2 : 1) : 0));
+			}
+			return hash;
 		}
 
 		public override string ToString()
