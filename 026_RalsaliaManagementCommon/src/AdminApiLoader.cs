@@ -73,10 +73,11 @@ namespace Ralsalia.Management.Common
             }
 
             // The first and second failures return true; the third returns false unless ValidTry
-            // has reset the count since.
+            // has reset the count since. Giving up resets it too, for the next call.
             countRetry++;
             if (countRetry > 2)
             {
+                countRetry = 0;
                 return false;
             }
 

@@ -72,7 +72,15 @@ namespace Ralsalia.Management.Common
             // Impersonate before creating the proxy so the connection is opened under the
             // impersonated identity.
             impersonator.Impersonate();
-            decoratedApi = new RvmApiProxy();
+            try
+            {
+                decoratedApi = new RvmApiProxy();
+            }
+            catch
+            {
+                impersonator.Undo();
+                throw;
+            }
         }
 
         /// <summary>
@@ -87,7 +95,15 @@ namespace Ralsalia.Management.Common
             // Impersonate before creating the proxy so the connection is opened under the
             // impersonated identity.
             impersonator.Impersonate();
-            decoratedApi = new RvmApiProxy(address);
+            try
+            {
+                decoratedApi = new RvmApiProxy(address);
+            }
+            catch
+            {
+                impersonator.Undo();
+                throw;
+            }
         }
 
 
@@ -111,6 +127,7 @@ namespace Ralsalia.Management.Common
         {
             // Loops until the action succeeds or an exception is rethrown; each failed try
             // rebuilds the proxy before the next attempt.
+            countRetry = 0;
             while (true)
             {
                 try
@@ -173,6 +190,7 @@ namespace Ralsalia.Management.Common
         {
             // Same retry rules as the void overload; only the result is carried out of the loop.
             T ret;
+            countRetry = 0;
             while (true)
             {
                 try

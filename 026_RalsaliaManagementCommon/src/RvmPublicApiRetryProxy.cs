@@ -17,8 +17,8 @@ namespace Ralsalia.Management.Common
         private readonly string address;
 
         /// <summary>
-        /// Counts consecutive failures; a success resets it, so the limit applies to one failure
-        /// streak and not to the object's lifetime.
+        /// Counts consecutive failures; a success or giving up resets it, so the limit applies to
+        /// one call's failure streak and not to the object's lifetime.
         /// </summary>
         private int countRetry;
 
@@ -99,6 +99,7 @@ namespace Ralsalia.Management.Common
             countRetry++;
             if (countRetry > MaxRetries)
             {
+                countRetry = 0;
                 return false;
             }
 

@@ -70,11 +70,14 @@ namespace Ralsalia.Management.PresentationShell
             LoadAdminApi();
             if (!shouldRetry)
                 return false;
-            // Counter is reset only by ValidTry, so with a limit of 2 a call is retried at most
-            // twice after consecutive failures.
+            // Counter is reset by ValidTry or on giving up, so with a limit of 2 a call is retried
+            // at most twice after consecutive failures.
             countRetry++;
             if (countRetry > 2)
+            {
+                countRetry = 0;
                 return false;
+            }
             return true;
         }
 

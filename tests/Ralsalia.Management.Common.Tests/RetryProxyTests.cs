@@ -69,6 +69,26 @@ namespace Ralsalia.Management.Common.Tests
         }
 
         [Fact]
+        public void RvmApiRetryProxyGivesACallAfterAFailedOneItsOwnRetries()
+        {
+            using (var service = new FlakyService { DropConnections = 4 })
+            using (var proxy = new RvmApiRetryProxy(new RecordingImpersonator()))
+            {
+                Assert.ThrowsAny<Exception>(() => proxy.GetOu());
+                service.DropConnections = 3;
+                Assert.Equal("OU=answered", proxy.GetOu());
+            }
+        }
+
+        [Fact]
+        public void RvmApiRetryProxyThatCannotBeBuiltEndsTheImpersonation()
+        {
+            var impersonator = new RecordingImpersonator();
+            Assert.ThrowsAny<Exception>(() => new RvmApiRetryProxy(impersonator, "rvmapi"));
+            Assert.False(impersonator.Impersonating);
+        }
+
+        [Fact]
         public void RvmApiRetryProxyPassesAServerFaultThroughWithoutRetrying()
         {
             using (var service = new FlakyService())
