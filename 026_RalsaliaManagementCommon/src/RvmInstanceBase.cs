@@ -176,19 +176,34 @@ namespace Ralsalia.Management.Common
 		}
 
     	[DataMember]
-    	public virtual long? BytesDownloaded { get; set; }
+    	public virtual long? BytesDownloaded {
+    		get { return bytesDownloaded; }
+    		set { bytesDownloaded = value; }
+    	}
 
     	[DataMember]
-    	public virtual long? BytesTotal { get; set; }
+    	public virtual long? BytesTotal {
+    		get { return bytesTotal; }
+    		set { bytesTotal = value; }
+    	}
 
     	[DataMember]
-    	public virtual long? SecondsElapsed { get; set; }
+    	public virtual long? SecondsElapsed {
+    		get { return secondsElapsed; }
+    		set { secondsElapsed = value; }
+    	}
 
     	[DataMember]
-    	public virtual int? Retries { get; set; }
+    	public virtual int? Retries {
+    		get { return retries; }
+    		set { retries = value; }
+    	}
 
     	[DataMember]
-    	public virtual Ralsalia.Common.Web.RvmInstanceState Mode { get; set; }
+    	public virtual Ralsalia.Common.Web.RvmInstanceState Mode {
+    		get { return (Ralsalia.Common.Web.RvmInstanceState) mode; }
+    		set { mode = (int) value; }
+    	}
 
         [DataMember]
         public virtual string MachineName {
@@ -251,9 +266,8 @@ namespace Ralsalia.Management.Common
 		}
 		
 		/// <summary>
-		/// A snapshot built from the backing fields. Note that the auto-properties BytesDownloaded,
-		/// BytesTotal, SecondsElapsed, Retries and Mode above have their own storage, separate from
-		/// these fields.
+		/// A snapshot built from the backing fields. The properties BytesDownloaded, BytesTotal,
+		/// SecondsElapsed, Retries and Mode above share these same fields.
 		/// </summary>
 		[DataMember]
 		public virtual RvmInstanceStatus Status
