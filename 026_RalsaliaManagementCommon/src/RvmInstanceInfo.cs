@@ -184,9 +184,10 @@ namespace Ralsalia.Management.Common
         {
             get
             {
-                // An empty or null domainAdmin counts as domain membership here, so DomainName is
-                // filled only when no admin user is stored.
-                bool isDomainMember = string.IsNullOrEmpty(domainAdmin);
+                // A non-empty domain counts as domain membership here, as in RvmInstanceBase, so
+                // DomainName is filled only when a domain is stored; the offline join needs no
+                // admin user.
+                bool isDomainMember = !string.IsNullOrEmpty(domain);
                 return new DomainInfo
                 {
                     DomainName = isDomainMember ? domain : null,
@@ -212,14 +213,14 @@ namespace Ralsalia.Management.Common
                     return;
                 }
                 
-                // When DomainMember is false the OU is stored in the domain field, and ou is
-                // always cleared afterwards, so the getter reads domain rather than ou.
+                // When DomainMember is false the OU is stored in the domain field, and ou
+                // keeps the OU value, which the getter reads.
                 domain = value.DomainMember ? value.DomainName : value.OU;
                 domainAdmin = value.User;
                 adminPassword = value.Password;
                 pattern = value.MachineName;
                 
-                ou = null;
+                ou = value.OU;
             }
         }
 

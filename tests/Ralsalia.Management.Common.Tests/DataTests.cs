@@ -86,6 +86,19 @@ namespace Ralsalia.Management.Common.Tests
         }
 
         [Fact]
+        public void AnInstanceWithADomainIsReportedAsADomainMemberWithOrWithoutAnAdminUser()
+        {
+            var withAdmin = new RvmInstanceInfo { Domain = "corp.example", DomainAdmin = "admin" }.DomainInfo;
+            var withoutAdmin = new RvmInstanceInfo { Domain = "corp.example" }.DomainInfo;
+            var withoutDomain = new RvmInstanceInfo().DomainInfo;
+
+            Assert.True(withAdmin.DomainMember);
+            Assert.Equal("corp.example", withAdmin.DomainName);
+            Assert.True(withoutAdmin.DomainMember);
+            Assert.False(withoutDomain.DomainMember);
+        }
+
+        [Fact]
         public void DisplayEnumsLabelEveryMemberOfTheirEnum()
         {
             // Each of these throws when built if a member of its enum has no label of its own.
