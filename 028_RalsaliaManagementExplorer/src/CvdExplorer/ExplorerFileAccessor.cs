@@ -183,9 +183,19 @@ namespace Ralsalia.Management.Explorer.CvdExplorer
 
 					var cvdInfoBuffer = ArrayAllocator<byte>.Allocate(userProfileStream.Length);
 
-					// The whole file is read in one call. Files of 2 GB or more would not fit the
-					// int count.
-					userProfileStream.Read(cvdInfoBuffer, 0, (int)userProfileStream.Length);
+					// The whole file is read, over as many calls as needed. Files of 2 GB or more
+					// would not fit the int count.
+					var cvdInfoLength = (int)userProfileStream.Length;
+					var cvdInfoOffset = 0;
+					while (cvdInfoOffset < cvdInfoLength)
+					{
+						var bytesRead = userProfileStream.Read(cvdInfoBuffer, cvdInfoOffset, cvdInfoLength - cvdInfoOffset);
+						if (bytesRead <= 0)
+						{
+							break;
+						}
+						cvdInfoOffset += bytesRead;
+					}
 
 					var serializer = new CvdObjectsSerializer();
 

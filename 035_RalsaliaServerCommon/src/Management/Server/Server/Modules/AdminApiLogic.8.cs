@@ -447,7 +447,12 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 }
 
                 var buffer = ArrayAllocator<byte>.Allocate(fileStream.Length);
-                fileStream.Read(buffer, 0, (int)fileStream.Length);
+                // A read may return fewer bytes than asked, so it goes on until the buffer is full.
+                int offset = 0, read;
+                while (offset < buffer.Length && (read = fileStream.Read(buffer, offset, buffer.Length - offset)) > 0)
+                {
+                    offset += read;
+                }
 
                 var serializer = new CvdObjectsSerializer();
 
