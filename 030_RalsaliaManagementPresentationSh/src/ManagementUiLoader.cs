@@ -140,7 +140,7 @@ namespace Ralsalia.Management.PresentationShell
                 permissionsLoader.Dispose();
                 permissionsLoaders.Remove(serverIp);
             }
-            else if (TreePresenter != null)
+            if (TreePresenter != null)
             {                
                 TreePresenter.RemoveServerNode(serverIp);
             }
@@ -164,7 +164,7 @@ namespace Ralsalia.Management.PresentationShell
             foreach (var pair in userSettings)
             {
 
-                if (pair.Key.StartsWith(serverIp)) 
+                if (pair.Key.StartsWith(serverIp + ";")) 
                 {
                     keysToRemove.Add(pair.Key);
                 }
@@ -512,8 +512,6 @@ namespace Ralsalia.Management.PresentationShell
                 var overrideVersionCheck = ConfigEnvironment.GetConfigBool("overrideManagementSnapinVersionCheck", false);
                 if (!overrideVersionCheck && !severVersion.IsAbiCompatible(consoleVersion))
                 {
-                    RemoveServer(serverIp);
-                    TreePresenter.RemoveServerNode(serverIp);
                     versionMatch = false;
                 }
                 else
@@ -528,6 +526,7 @@ namespace Ralsalia.Management.PresentationShell
                 {
                     environment.ShowErrorDialog(ManagementStrings.ConsoleAndServerVersionsDoNotMatch(consoleVersion, severVersion),
                         ManagementStrings.ConnectionToServerFailed());
+                    RemoveServer(serverIp);
                 }
                 else
                 {

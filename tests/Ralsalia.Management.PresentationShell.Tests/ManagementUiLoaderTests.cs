@@ -21,5 +21,18 @@ namespace Ralsalia.Management.PresentationShell.Tests
             snapin.Verify(s => s.ShowErrorDialog(ManagementStrings.UnknownHost(), ManagementStrings.ConnectionToServerFailed()), Times.Exactly(2));
             snapin.Verify(s => s.ShowErrorDialog(ManagementStrings.ServerAlreadyExists(), It.IsAny<string>()), Times.Never());
         }
+
+        [Fact]
+        public void DroppingAServerKeepsTheViewSettingsOfAServerWhoseNameItPrefixes()
+        {
+            var snapin = new Mock<IManagementSnapin>();
+            var loader = new ManagementUiLoader(snapin.Object);
+            loader.CreateViewSettings("localhost2", typeof(string), 1, null, ElementProperties.CVD_NAME, ElementsOrder.ASCENDING, null);
+
+            loader.InitServer("localhost");
+            loader.OnShutdown();
+
+            Assert.NotNull(loader.UserSettings("localhost2", typeof(string), 1));
+        }
     }
 }
