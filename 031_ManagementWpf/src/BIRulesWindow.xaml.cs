@@ -486,6 +486,8 @@ namespace Management.Wpf
 						// stay as they were and the error is shown and logged.
 						var newBiRules = XmlUtils.XmlDeserializeFromString<BiRules>(serializedBiRules);
 						InitData(newBiRules);
+						contentChanged = true;
+						ValidateButtons();
 					}
 					catch (Exception ex)
 					{
