@@ -307,9 +307,9 @@ namespace Management.Wpf
                 }
             }
 
-            // Update mode is always valid here because the name and version come from the selected
-            // layer.
-            return true;
+            // Update mode is valid once a layer is selected, because the name and version come from
+            // the selected layer.
+            return this.CreateNewRadioButton.IsChecked == true || this.LayerComboBox.SelectedItem != null;
         }
 
         /// <summary>
@@ -451,6 +451,11 @@ namespace Management.Wpf
             if (this.OnLayerSelectionChanged != null)
             {
                 this.OnLayerSelectionChanged();
+            }
+
+            if (this.ValidateOkButton != null)
+            {
+                this.ValidateOkButton();
             }
         }
 
