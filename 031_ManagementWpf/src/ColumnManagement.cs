@@ -104,7 +104,8 @@ namespace Management.Wpf
             this.listViewColumns.Clear();
 
             // Without reordering, no chooser is built and headers get no context menu. The
-            // previous allColumns, if any, is left as it was.
+            // list is still kept so header drags are mirrored in allColumns.
+            this.allColumns = columnInfos;
             if ( reorderColumns )
             {
                 this.BuildColumnChooser( columnInfos );
