@@ -154,6 +154,8 @@ namespace Management.Wpf.Controls {
             } else {
                 if (SelectedItem != null) {
                     SetLabelText(SelectedItem.ToString());
+                } else {
+                    SetLabelText(string.Empty);
                 }
             }
         }
