@@ -14,6 +14,7 @@ namespace Management.Wpf
     {
         private Button okButton;
         private bool disableRestore;
+        private bool shownModeless;
 
         public DisasterRecoveryFlowSelectionWindow()
         {
@@ -80,7 +81,10 @@ namespace Management.Wpf
                 handler.Invoke(this);
             }
 
-            this.DialogResult = true;
+            if (!shownModeless)
+            {
+                this.DialogResult = true;
+            }
             this.Close();
         }
 
@@ -93,6 +97,7 @@ namespace Management.Wpf
 
         void IDisasterRecoveryFlowSelectionWindow.Show()
         {
+            shownModeless = true;
             base.Show();
         }
 
