@@ -52,7 +52,7 @@ namespace Management.Wpf
             }
             var text = PathText.Text;
             // A lone "\" is kept, since removing it would leave nothing; "\temp" becomes "temp".
-            if (!string.IsNullOrEmpty(text) && text.Length > 1 && text[0] == '\\')
+            if (!string.IsNullOrEmpty(text) && text.Length > 1 && text[0] == '\\' && text[1] != '\\')
             {
                 PathText.Text = text.Substring(1);
             }
@@ -253,14 +253,14 @@ namespace Management.Wpf
             // "/".
             var text = string.IsNullOrEmpty(PathText.Text) ? "" : PathText.Text.Replace('/', '\\');
             // No selection, or "NO MACRO", yields the typed path with one leading backslash
-            // removed; a lone "\" yields an empty path.
+            // removed unless it starts with two backslashes; a lone "\" yields an empty path.
             if (Variables.SelectedItem == null || Variables.SelectedIndex == 0)
             {
                 if (string.IsNullOrEmpty(text) || (text.Length == 1 && text[0] == '\\'))
                 {
                     return "";
                 }  
-                if (text[0] != '\\')
+                if (text[0] != '\\' || text[1] == '\\')
                 {
                     return text;
                 }
