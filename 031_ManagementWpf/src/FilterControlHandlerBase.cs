@@ -79,10 +79,10 @@ namespace Management.Wpf
                 @operator.CodeValue = @operator.FromString(((ComboBox) OperatorControl).SelectedValue.ToString());
                 return @operator;
             }
-            // Moves the current item of the item collection, matching by display string.
+            // Selects the entry of the item collection, matching by display string.
             set
             {
-                ((ComboBox) OperatorControl).Items.MoveCurrentTo(value.DisplayStringValue);
+                ((ComboBox) OperatorControl).SelectedItem = value.DisplayStringValue;
             }
         }
 

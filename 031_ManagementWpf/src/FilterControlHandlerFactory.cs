@@ -191,8 +191,8 @@ namespace Management.Wpf
                 {
                     ((ComboBox)InputControl).SelectedValue = "";
                     enumType.CodeValue = (TU)value;
-                    // Selects the entry by moving the items view to the matching display string.
-                    combo.Items.MoveCurrentTo(enumType.DisplayStringValue);
+                    // Selects the entry matching the display string.
+                    combo.SelectedItem = enumType.DisplayStringValue;
                 }
             }
 
@@ -246,7 +246,7 @@ namespace Management.Wpf
             set
             {
                 string val = ManagementStrings.GatewayEnabled((bool) value);
-                combo.Items.MoveCurrentTo(val);
+                combo.SelectedItem = val;
 
             }   
         }    
@@ -283,7 +283,7 @@ namespace Management.Wpf
             set
             {
                 string val = (bool) value ? ManagementStrings.On() : ManagementStrings.Off();
-                combo.Items.MoveCurrentTo(val);
+                combo.SelectedItem = val;
 
             }
 
@@ -318,7 +318,7 @@ namespace Management.Wpf
             set
             {
                 string val = (bool)value ? ManagementStrings.Up() : ManagementStrings.Down();
-                combo.Items.MoveCurrentTo(val);
+                combo.SelectedItem = val;
             }
         }
     }
@@ -358,7 +358,7 @@ namespace Management.Wpf
                 Ralsalia.Management.Common.DisplayEnum.ServerStatusStringEnum serverStatusStringEnum =
                     new Ralsalia.Management.Common.DisplayEnum.ServerStatusStringEnum {CodeValue = (int) value};
                 string val = serverStatusStringEnum.DisplayStringValue;
-                combo.Items.MoveCurrentTo(val);
+                combo.SelectedItem = val;
             }
         }
     }
@@ -553,7 +553,7 @@ namespace Management.Wpf
             }
             set
             {
-                combo.Items.MoveCurrentTo(value.ToString());
+                combo.SelectedItem = value.ToString();
             }
         }
     }

@@ -102,7 +102,7 @@ namespace Management.Wpf
                 ((ComboBox)InputControl).SelectedValue = "";
                 // The setter throws KeyNotFoundException for a status not in the dictionary, such
                 // as an excluded state.
-                combo.Items.MoveCurrentTo(statusToString[(ContainerServiceStatusInfo)value]);
+                combo.SelectedItem = statusToString[(ContainerServiceStatusInfo)value];
             }
         }
     }
