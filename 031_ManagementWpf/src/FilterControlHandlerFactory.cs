@@ -642,7 +642,7 @@ namespace Management.Wpf
         {
             get
             {
-                if (Operator.CodeValue == InOperatorCode)
+                if (Operator == null || Operator.CodeValue == InOperatorCode)
                 {//Parse it to an array of numbers compareable to the DB entry
                     return ArrayFromInputString(control.Text);
                 }
