@@ -575,6 +575,12 @@ namespace Management.Wpf
                 return;
             }
 
+            if (!ValidateUploadInterval())
+            {
+                ErrorMessage = ManagementStrings.UploadIntervalShouldBeNumeric();
+                return;
+            }
+
             var exportPolicyDialog = new System.Windows.Forms.SaveFileDialog
             {
                 Filter = "XML files(*.xml)|*.xml"
