@@ -7,6 +7,7 @@ namespace Rendalor
         /// </summary>
         public MainWindow()
         {
+            InitializeComponent();
         }
     }
 }
