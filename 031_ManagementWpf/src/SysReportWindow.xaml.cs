@@ -259,6 +259,7 @@ namespace Management.Wpf
             ftpUser.IsEnabled = !isShare;
             labelFtpPassword.IsEnabled = !isShare;
             ftpPassword.IsEnabled = !isShare;
+            ValidateButtons();
         }
 
         #endregion
