@@ -905,8 +905,11 @@ namespace Ralsalia.Net.ChunkStore
         {
             ChunkStoreCacheContainer container = GetContainerObject(groupId);
 
-            DecreaseSize(container.CalculateDiskSize());
-            UpdateNegativeTable(container.Blocks);
+            if (container != null)
+            {
+                DecreaseSize(container.CalculateDiskSize());
+                UpdateNegativeTable(container.Blocks);
+            }
             containerPool.DisposeEntry(groupId);
 
             fileSystem.DeleteFile(new FileProperties { path = GetContainerPath(groupId), type = FileType.PlainData });
