@@ -37,7 +37,7 @@ namespace Ralsalia.Net.ChunkStore
 			{
 				if (current != 0)
 					builder.Append('\\');
-				builder.Append(gString.Substring(current, layerChars));
+				builder.Append(gString.Substring(current, System.Math.Min(layerChars, gString.Length - current)));
 			}
 			return builder.ToString();
 		}
