@@ -73,6 +73,23 @@ namespace Ralsalia.Net.Tests
             Assert.Equal(block, reloaded.ExtractBlock(signature));
         }
 
+        [Fact]
+        public void ABlockWhoseBytesInThePreviousVersionNoLongerMatchItsSignatureIsNotHandedOut()
+        {
+            byte[] block = RandomBytes(5, 400);
+            Signature signature;
+            using (var calc = new SignatureCalc())
+            {
+                signature = calc.CalculateSignature(block);
+            }
+            byte[] changed = (byte[])block.Clone();
+            changed[0] ^= 0xFF;
+            var chunk = new ChunkInfo(signature, 0, block.Length, false);
+            var store = new FileStreamBasedChunkStore(new[] { chunk }, new MemoryBasedStream(changed), null, 0, null);
+
+            Assert.Null(store.TryGetBlockData(chunk).Data);
+        }
+
         private static byte[] RandomBytes(int seed, int size)
         {
             var bytes = new byte[size];

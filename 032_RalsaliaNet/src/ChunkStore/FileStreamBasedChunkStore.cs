@@ -90,10 +90,13 @@ namespace Ralsalia.Net.ChunkStore
 				return ChunkData.EmptyChunkData;
 			}
 			Signature actual = CalculateSignature(buffer);
-			// A mismatch is only logged; the bytes read are still returned.
+			// A mismatch is logged and no bytes are returned.
 			if (!actual.Equals(chunkInfo.Hash))
+			{
 				logger.ErrorFormat("Signature-data mismatch when reading block from data stream - expected: {0}, actual: {1}, block size: {2}",
 					chunkInfo.Hash, actual, buffer.Length);
+				return ChunkData.EmptyChunkData;
+			}
 			return new ChunkData(buffer);
 		}
 
