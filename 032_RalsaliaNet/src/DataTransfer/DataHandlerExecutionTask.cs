@@ -104,9 +104,8 @@ namespace Ralsalia.Net.DataTransfer
         public CloseStreamTask(int id, string name)
             : base(id, name)
         {
-            // Throws on a null name, which a close chained after a block from an unknown stream
-            // would have.
-            Weight = name.Length;
+            // A close chained after a block from an unknown stream has a null name and weighs 0.
+            Weight = name == null ? 0 : name.Length;
         }
 
         public override string ToString()
