@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Ralsalia.Common;
+using Ralsalia.Common.DataStructures;
 using Ralsalia.Net.DataTransfer;
 using Ralsalia.Net.Throttling;
 using Ralsalia.Net.Transport;
@@ -32,6 +33,19 @@ namespace Ralsalia.Net.Tests
                 Assert.Equal("hello", message.Parameters["1"]);
                 Assert.Equal(300, ((byte[])message.Parameters["2"]).Length);
             }
+        }
+
+        [Fact]
+        public void AFlushStillCompletesAfterTheHandlerThrewOnATask()
+        {
+            var controller = new ExecutionController(new ExecutionQueueGlobalMemoryPool(1 << 20, 1 << 20), 1, 1);
+            controller.RegisterHandler((task, markCompleted) => { throw new InvalidOperationException("handler failed"); });
+            controller.AddTask(new CloseStreamTask(1, "file"), task => { }, false);
+
+            var flushed = new ManualResetEvent(false);
+            controller.Flush(() => flushed.Set());
+
+            Assert.True(flushed.WaitOne(TimeSpan.FromSeconds(5)), "the flush never completed");
         }
 
         [Fact]

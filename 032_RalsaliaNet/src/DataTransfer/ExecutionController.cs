@@ -134,9 +134,9 @@ namespace Ralsalia.Net.DataTransfer
                 }
 
                 logger.Error("Unhandled exception while executing task", e);
-                // If the handler throws, MarkCompleted is never called. Dequeuing again keeps the
-                // listener count intact, but the task is not marked complete in the queue.
-                queue.Dequeue(QueueListener);
+                // If the handler throws, MarkCompleted is never called by it, so mark the task
+                // complete here; this frees its queue slot and keeps the listener count intact.
+                MarkCompleted(task.Name);
             }
         }
 
