@@ -661,7 +661,16 @@ namespace Ralsalia.Net.DataTransfer
             }
 
             FileStreamFlags outputStreamHints;
-            var signatureSetChunkStore = GetSignatureSetChunkStore(info, out outputStreamHints);
+            Net.ChunkStore.IChunkStore signatureSetChunkStore;
+            try
+            {
+                signatureSetChunkStore = GetSignatureSetChunkStore(info, out outputStreamHints);
+            }
+            catch
+            {
+                CleanupOnException(selfChunkStore, dataStream);
+                throw;
+            }
 
             IChunkCacher chunkCacher;
             // This mirrors GetChunkCacher, but depends only on UseHashCache and not on the
@@ -882,7 +891,13 @@ namespace Ralsalia.Net.DataTransfer
             if (lastVersionSignature.IsNull)
                 throw new PartialDiffMismatchException("Partial diff is not allowed for new file: " + info, info.Name, info.Signature, Signature.NullSignature, info.Size);
 
-            IFileStream oldStream = GetFileStreamFromLastVersion(info.ToFileProperties());
+            IFileStream oldStream = GetFileStreamFromLastVersion(new FileProperties
+            {
+                path = info.Name,
+                signature = lastVersionSignature,
+                size = info.Size,
+                type = FileType.PlainData
+            });
             if (oldStream == null)
                 throw new PartialDiffMismatchException("Partial diff is not allowed for new file: " + info, info.Name, info.Signature, Signature.NullSignature, info.Size);
 
