@@ -153,13 +153,22 @@ namespace Ralsalia.Net.DataTransfer
                 if (shouldUsePartialDiff)
                 {
                     logger.TraceFormat("Generating partial block diff for '{0}', file size: {1}", path, size);
-                    blockSignatures = GetBlocksSignatures(path, size, combinedFileOpener.FileOpener);
-                    // The file is checked against the expected signature before any diff is built.
-                    // Changed content fails with a signature mismatch instead of producing a diff
-                    // of different data.
-                    RevalidateFullFileSignature(combinedFileOpener.FileOpener, path, dataSignature);
-                    var partialDiffStream = TryCreatePartialDiffStream(path, dataAccessStream, dataSignature,
-                        blockSignatures, source);
+                    ITransferStream partialDiffStream;
+                    try
+                    {
+                        blockSignatures = GetBlocksSignatures(path, size, combinedFileOpener.FileOpener);
+                        // The file is checked against the expected signature before any diff is built.
+                        // Changed content fails with a signature mismatch instead of producing a diff
+                        // of different data.
+                        RevalidateFullFileSignature(combinedFileOpener.FileOpener, path, dataSignature);
+                        partialDiffStream = TryCreatePartialDiffStream(path, dataAccessStream, dataSignature,
+                            blockSignatures, source);
+                    }
+                    catch
+                    {
+                        dataAccessStream.Close();
+                        throw;
+                    }
                     if (partialDiffStream != null)
                         return partialDiffStream;
                 }
