@@ -32,6 +32,7 @@ namespace Ralsalia.Net.DataTransfer.TransferStreams
 
         private int missCount;
         private int totalCount;
+        private bool outputFlushed;
 
         protected SignatureBasedDiffStreamBase(IStatefulChunkDiff diff, IChunkStore chunkStore,
             IFileStream diffStream, IChunkCacher chunkCacher, TransferStreamInfo reqInfo, IXmitTarget xmitTarget) :
@@ -67,6 +68,8 @@ namespace Ralsalia.Net.DataTransfer.TransferStreams
 
         public override void Close(bool closeOnError)
         {
+            if (outputFlushed)
+                return;
             if (chunkStore != null)
                 chunkStore.TearDown();
 
@@ -118,6 +121,7 @@ namespace Ralsalia.Net.DataTransfer.TransferStreams
 
         private void FlushOutputQueue()
         {
+            outputFlushed = true;
             logger.TraceFormat("Flushing output queue - file {0}, total chunks: {1}, miss chunks: {2} ({3}%)",
                              Info.Name, totalCount, missCount, MathUtils.GetPercentage(missCount, totalCount));
 
