@@ -46,7 +46,7 @@ namespace Ralsalia.Net.Dedup
                 }
 
                 // Only a true result tells the file constructor the data is not needed. False
-                // means Data was added to both masks for transfer.
+                // means Data was added to both masks for transfer, or the token was reset with an error.
                 if (TryPreserveData(token))
                 {
                     MarkDataNotNeeded(token);
@@ -120,7 +120,7 @@ namespace Ralsalia.Net.Dedup
                                                     fileEntry.Size) == false)
                 {
                     ResetTokenWithError(token, NoDiskSpaceError(token));
-                    return true;
+                    return false;
                 }
 
                 if (IsOutOfBi(fileEntry, enableBiOutOfCvd))
