@@ -255,6 +255,11 @@ namespace Ralsalia.Net.Dedup
 		/// </summary>
 		private void DumpBackup()
 		{
+			if (null == this.stream)
+			{
+				return;
+			}
+
 			var origPos = this.stream.Position;
 
 			// Count taken before copying: records already on disk plus those still held in memory.
