@@ -286,12 +286,18 @@ namespace Ralsalia.Net.Dedup
 
             public void MarkDataValidated()
             {
-                needParts |= DataValidatedMask;
+                lock (this)
+                {
+                    needParts |= DataValidatedMask;
+                }
             }
 
             public void MarkMetaValidated()
             {
-                needParts |= MetaValidatedMask;
+                lock (this)
+                {
+                    needParts |= MetaValidatedMask;
+                }
             }
 
             public byte[] ToByteArray()
@@ -324,7 +330,8 @@ namespace Ralsalia.Net.Dedup
         }
 
         /// <summary>
-        /// A change prepared on a clone of a state; Commit copies it onto the tracked state.
+        /// A change prepared on a clone of a state; Commit copies it onto the tracked state, keeping
+        /// validated bits already set.
         /// </summary>
         public class PendingFileState
         {
@@ -344,7 +351,20 @@ namespace Ralsalia.Net.Dedup
 
             public void Commit()
             {
-                originalFileState.CopyValues(pendingState);
+                lock (originalFileState)
+                {
+                    bool dataValidated = originalFileState.IsDataValidated;
+                    bool metaValidated = originalFileState.IsMetaValidated;
+                    originalFileState.CopyValues(pendingState);
+                    if (dataValidated)
+                    {
+                        originalFileState.MarkDataValidated();
+                    }
+                    if (metaValidated)
+                    {
+                        originalFileState.MarkMetaValidated();
+                    }
+                }
             }
         }
     }

@@ -319,7 +319,10 @@ namespace Ralsalia.Net.Dedup
 
             public void MarkDataValidated()
             {
-                needParts = (byte)(needParts | (byte)DataValidatedMask);
+                lock (this)
+                {
+                    needParts = (byte)(needParts | (byte)DataValidatedMask);
+                }
             }
 
             public byte[] ToByteArray()
@@ -363,8 +366,8 @@ namespace Ralsalia.Net.Dedup
         }
 
         /// <summary>
-        /// Lets a change be prepared on a clone and applied later. Commit replaces the whole flag
-        /// byte of the original object, including the validated bit, with the clone's value.
+        /// Lets a change be prepared on a clone and applied later. Commit replaces the flag byte
+        /// of the original object with the clone's value, keeping a validated bit already set.
         /// </summary>
         public class PendingFileState
         {
@@ -384,7 +387,15 @@ namespace Ralsalia.Net.Dedup
 
             public void Commit()
             {
-                originalFileState.CopyValues(pendingState);
+                lock (originalFileState)
+                {
+                    bool wasValidated = originalFileState.IsDataValidated;
+                    originalFileState.CopyValues(pendingState);
+                    if (wasValidated)
+                    {
+                        originalFileState.MarkDataValidated();
+                    }
+                }
             }
         }
     }
