@@ -29,8 +29,8 @@ namespace Ralsalia.Net {
 
         private void LoadConfigFromEnvironment() {
             if (ConfigEnvironment.GetConfigBool("diffFileEnabled", true)) {
-                diffFileIncludeList = ConfigEnvironment.GetConfigString("diffFileIncludeList", string.Empty).Split(';');
-                diffFileExcludeList = ConfigEnvironment.GetConfigString("diffFileExcludeList", string.Empty).Split(';');
+                diffFileIncludeList = ConfigEnvironment.GetConfigString("diffFileIncludeList", string.Empty).Split(new[] {';'}, StringSplitOptions.RemoveEmptyEntries);
+                diffFileExcludeList = ConfigEnvironment.GetConfigString("diffFileExcludeList", string.Empty).Split(new[] {';'}, StringSplitOptions.RemoveEmptyEntries);
                 // The setting is given in KiB; the default of 10*1024 gives 10 MiB, i.e. 10485760
                 // bytes.
                 diffFileMinSize = ConfigEnvironment.GetConfigNumericLong("minDiffFileSize", 10*1024)*1024;
@@ -79,8 +79,7 @@ namespace Ralsalia.Net {
             return IsInExtensionList(name, diffFileExcludeList);
         }
         /// <summary>
-        /// An empty setting splits into one empty entry, which every name ends with, so an empty
-        /// include list matches every file that passes the size check.
+        /// Empty entries are dropped when a setting is split, so an empty list matches no file.
         /// </summary>
         private static bool IsInExtensionList(string name, IEnumerable<string> list) {
             foreach (string ext in list) {

@@ -14,12 +14,12 @@ namespace Ralsalia.Server.Tools.DiffFileAnalayzer
         private List<string> potentialDiffFiles;
         private long diffFileMinSize;
         /// <summary>
-        /// Suffixes come from config split on ';'; with the default empty string this makes one
-        /// empty entry.
+        /// Suffixes come from config split on ';'; empty entries are dropped, so the default empty
+        /// string excludes nothing.
         /// </summary>
         private string[] diffFileExcludeList =
             ConfigEnvironments.GetConfigString("diffFileExcludeList", string.Empty)
-                .Split(new[] { ';' });
+                .Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
 
         public ManifestFilter(Manifest.IManifest manifest)
         {
