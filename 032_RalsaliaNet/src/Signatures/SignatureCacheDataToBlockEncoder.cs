@@ -21,22 +21,24 @@ namespace Ralsalia.Net.Signatures
         public void ProcessBlock(byte[] bytes, int size)
         {
             this.blockSplitter.SupplyBlock(bytes, 0, size);
-            // At most one block is taken per supplied buffer. Any further ready blocks stay in the
+            // Every ready block is taken per supplied buffer. Remaining partial data stays in the
             // splitter until later calls or CompleteStream.
             BlockInfo info  = this.blockSplitter.GetNextBlock(false);
-            if (info != null)
+            while (info != null)
             {
                 WriteBlock(info);
+                info = this.blockSplitter.GetNextBlock(false);
             }
         }
 
         public override void CompleteStream()
         {
-            // Only a single final block is fetched when the stream completes.
+            // All remaining blocks are fetched when the stream completes.
             BlockInfo info = this.blockSplitter.GetNextBlock(true);
-            if (info != null)
+            while (info != null)
             {
                 WriteBlock(info);
+                info = this.blockSplitter.GetNextBlock(true);
             }
 
             // The base header is marked valid only after the last block is written.
