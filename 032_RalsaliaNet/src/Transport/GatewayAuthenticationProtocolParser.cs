@@ -106,7 +106,7 @@ namespace Ralsalia.Net.Transport
                 var responseValue = IPAddress.NetworkToHostOrder(reader.ReadInt16());
                 GatewayAuthenticationResult gatewayAuthenticationResult;
 
-                var additionalInfoLength = length - start - 2;
+                var additionalInfoLength = length - 2;
 
                 switch (responseValue)
                 {
@@ -125,23 +125,23 @@ namespace Ralsalia.Net.Transport
                     case 51:
                         // Token expired
                         gatewayAuthenticationResult = GatewayAuthenticationResult.AuthenticationFailedTokenExpired(
-                            TryReadMessage(reader, length - start - 2));
+                            TryReadMessage(reader, length - 2));
                         break;
                     case 52:
                         // Wrong token
                         gatewayAuthenticationResult = GatewayAuthenticationResult.AuthenticationFailedWrongToken(
-                            TryReadMessage(reader, length - start - 2));
+                            TryReadMessage(reader, length - 2));
                         break;
                     case 1:
                     case 4:
                         gatewayAuthenticationResult = GatewayAuthenticationResult.AuthenticationFailedWrongAccount(
-                            TryReadMessage(reader, length - start - 2));
+                            TryReadMessage(reader, length - 2));
                         break;
                     case 2:
                     case 3:
                     case 5:
                         gatewayAuthenticationResult = GatewayAuthenticationResult.AuthenticationFailedLDAPErr(
-                            TryReadMessage(reader, length - start - 2));
+                            TryReadMessage(reader, length - 2));
                         break;
                     // Codes that are not listed here carry no message, so nothing more is read.
                     default:
