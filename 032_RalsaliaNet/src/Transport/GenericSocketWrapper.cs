@@ -295,7 +295,14 @@ namespace Ralsalia.Net.Transport
                 // unconnected socket throws.
                 if (socket.Connected)
                 {
-                    socket.Shutdown(SocketShutdown.Both);
+                    try
+                    {
+                        socket.Shutdown(SocketShutdown.Both);
+                    }
+                    catch (SocketException)
+                    {
+                        // The peer may already have reset the connection; Close still runs.
+                    }
                 }
 
                 socket.Close();
