@@ -49,6 +49,19 @@ namespace Ralsalia.Net.Tests
         }
 
         [Fact]
+        public void AValueOfAFrameworkClassIsRefusedOnDecodeWhileAnUnsignedLongStillArrives()
+        {
+            var codec = new MessageCodec();
+            var progress = new Dictionary<string, object> { { "0", 12UL } };
+            byte[] accepted = codec.EncodeMessage(new Message(1, MessageOpcode.ServerEcho, MessageFlags.None, progress));
+            var list = new Dictionary<string, object> { { "0", new List<string> { "a" } } };
+            byte[] refused = codec.EncodeMessage(new Message(2, MessageOpcode.ServerEcho, MessageFlags.None, list));
+
+            Assert.Equal(12UL, codec.DecodeMessage(accepted, codec.MessageHeaderSize, accepted.Length - codec.MessageHeaderSize).Parameters["0"]);
+            Assert.Throws<System.IO.InvalidDataException>(() => codec.DecodeMessage(refused, codec.MessageHeaderSize, refused.Length - codec.MessageHeaderSize));
+        }
+
+        [Fact]
         public void AProxyCallRunsTheMethodBoundToItsOpcodeAtThePeer()
         {
             using (var pair = new LoopbackPair())

@@ -401,7 +401,16 @@ namespace Ralsalia.Net.Transport
         private static Type ReadValueType(BinaryReader reader)
         {
             string typeName = reader.ReadString();
-            return Type.GetType(typeName);
+            Type type = Type.GetType(typeName, false);
+            // The project's own types, and the System value types that calls carry as serializable
+            // values (ulong, double, TimeSpan, DateTime).
+            if (type == null || type.Namespace == null
+                || !(type.Namespace.StartsWith("Ralsalia.", StringComparison.Ordinal)
+                     || (type.IsValueType && type.Namespace == "System")))
+            {
+                throw new InvalidDataException("Unsupported value type on decode: " + typeName);
+            }
+            return type;
         }
 
         private delegate object DecodeAction(BinaryReader reader);
