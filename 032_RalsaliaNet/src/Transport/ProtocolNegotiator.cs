@@ -158,7 +158,7 @@ namespace Ralsalia.Net.Transport
 
             bool shouldSendVersion = ShouldSendVersion(versionNegotiationResult);
 
-            // Success, NeedUpgrade and TooOld all read the token first and then reply. Other
+            // Success and NeedUpgrade read the token first and then reply. Other
             // outcomes never read a token. They either reply with the version only or end here,
             // which is the case for an incompatible magic or a network error.
             if (!shouldSendReceiveConnectionToken)
@@ -269,8 +269,9 @@ namespace Ralsalia.Net.Transport
             {
                 case ServerError.Code.Success:
                 case ServerError.Code.SoftwareVersionNeedUpgrade:
-                case ServerError.Code.SoftwareVersionIsTooOld:
                     return true;
+                case ServerError.Code.SoftwareVersionIsTooOld:
+                    return false;
                 default:
                     return false;
             }
@@ -305,6 +306,8 @@ namespace Ralsalia.Net.Transport
             private readonly OnDataTransfered onDataTransfered;
 
             private readonly byte[] dataBuffer;
+
+            private int completed;
 
             protected CallbackDataBase(
                 ProtocolVersion version,
@@ -344,6 +347,11 @@ namespace Ralsalia.Net.Transport
             }
 
             public ServerError VersionNegotiationStatus { get; private set; }
+
+            internal bool TryMarkCompleted()
+            {
+                return System.Threading.Interlocked.Exchange(ref completed, 1) == 0;
+            }
 
             public void OnActionCompleted(
                 ISocket socket,
@@ -583,6 +591,11 @@ namespace Ralsalia.Net.Transport
         {
             // The timer is stopped before the step continues, so a late expiry does not close a
             // socket whose negotiation has already moved on.
+            if (!callbackData.TryMarkCompleted())
+            {
+                return;
+            }
+
             timer.Stop();
             timer.Dispose();
 
@@ -598,7 +611,7 @@ namespace Ralsalia.Net.Transport
             logger.DebugFormat("Timeout expired for protocol negotiation");
 
             // Closing the socket is meant to make any pending receive end. The step is then
-            // completed directly with TimedOut.
+            // completed with TimedOut unless that receive has already completed it.
             socket.Close();
 
             callback(callbackData, timer, socket, System.Net.Sockets.SocketError.TimedOut, null, 0);
@@ -632,6 +645,11 @@ namespace Ralsalia.Net.Transport
             object cookie,
             int size)
         {
+            if (!callbackData.TryMarkCompleted())
+            {
+                return;
+            }
+
             timer.Stop();
             timer.Dispose();
 
