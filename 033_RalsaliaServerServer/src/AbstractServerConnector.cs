@@ -1066,11 +1066,13 @@ namespace Ralsalia.Server.Server
 
                                                         // Marked unconditionally here, even with no
                                                         // requests; the empty branch of TerminateRequests
-                                                        // then marks it ended straight away. ConnectedServer
-                                                        // must not be null on this path, although
-                                                        // CompleteDisconnection allows a null server.
-                                                        ConnectedServer.ConnectedClientsTracker.MarkClientCleanupStarted(
-                                                            deviceId);
+                                                        // then marks it ended straight away. As in
+                                                        // CompleteDisconnection, ConnectedServer may be null.
+                                                        if (ConnectedServer != null)
+                                                        {
+                                                            ConnectedServer.ConnectedClientsTracker.MarkClientCleanupStarted(
+                                                                deviceId);
+                                                        }
 
                                                         TerminateRequests(terminationSource, requestsToCleanup,
                                                                           OnTerminateRequestsCompleted);
@@ -1177,7 +1179,10 @@ namespace Ralsalia.Server.Server
                 }
                 finally
                 {
-                    ConnectedServer.ConnectedClientsTracker.MarkClientCleanupEnded(deviceId);
+                    if (ConnectedServer != null)
+                    {
+                        ConnectedServer.ConnectedClientsTracker.MarkClientCleanupEnded(deviceId);
+                    }
                 }
                 
                 return;
