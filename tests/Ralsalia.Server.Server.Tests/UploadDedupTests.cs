@@ -1,6 +1,7 @@
 using Ralsalia.Agent.Tests;
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Text;
 using Moq;
 using Ralsalia.Common;
@@ -155,6 +156,24 @@ namespace Ralsalia.Server.Server.Tests
             Assert.Equal(ServerError.Code.InternalError, stopped.ErrorCode);
             batch.Verify(b => b.Flush());
             inner.Verify(c => c.Stop(It.Is<ServerError>(s => s.ErrorCode == ServerError.Code.InternalError)));
+        }
+
+        [Fact]
+        public void AFileTwoLevelsBelowASkippedFolderIsPrunedWithTheFoldersCode()
+        {
+            DirectoryEntry skipped = new Manifest().AddVolume("C").AddDirectoryEntry("a");
+            DirectoryEntry child = skipped.AddDirectoryEntry("b");
+            FileEntry grandchild = child.AddFileEntry("c.txt");
+            var skippedFiles = new Dictionary<string, UploadPartiallySucceededInfo>
+            {
+                { skipped.Path, new UploadPartiallySucceededInfo(32, skipped.Path) }
+            };
+            MethodInfo isPruned = typeof(UploadCompletion).GetMethod("IsNodeLocatedInFailedToUploadSubtree", BindingFlags.Static | BindingFlags.NonPublic);
+
+            // The manifest is visited parent first, as PruneSkippedFiles does.
+            Assert.True((bool)isPruned.Invoke(null, new object[] { skippedFiles, child }));
+            Assert.True((bool)isPruned.Invoke(null, new object[] { skippedFiles, grandchild }));
+            Assert.Equal(32, skippedFiles[grandchild.Path].IoErrorCode);
         }
 
         private static FileEntry File(EntryContainer parent, string name, int data, long size)

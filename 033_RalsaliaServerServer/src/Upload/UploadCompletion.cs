@@ -215,9 +215,10 @@ namespace Ralsalia.Server.Server.Upload
                 if (skippedFiles.ContainsKey(parentPath))
                 {
                     UploadPartiallySucceededInfo uploadError = skippedFiles[parentPath];
-                    // Dictionary.Add throws on a duplicate key. If two ancestors of the same node
-                    // are both skipped, the second match throws an ArgumentException.
+                    // The nearest skipped ancestor decides the code, and the walk stops there, so
+                    // the node is added only once.
                     skippedFiles.Add(node.Path, new UploadPartiallySucceededInfo(uploadError.IoErrorCode, node.Path));
+                    return true;
                 }
                 path = parentPath;
             }
