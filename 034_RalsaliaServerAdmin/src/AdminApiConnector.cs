@@ -96,9 +96,9 @@ namespace Ralsalia.Server.Admin
                 }
 
                 // The length is cast to int, so the file must be under 2 GB to fit in a single
-                // array.
+                // array. Read is called until the array is filled.
                 body = ArrayAllocator<byte>.Allocate((int)file.Length);
-                file.Read(body, 0, (int)file.Length);
+                ReadToEnd(file, body);
                 file.Close();
             }
 
@@ -234,6 +234,20 @@ namespace Ralsalia.Server.Admin
             return result.TotalElements > 0;
         }
 
+        private static void ReadToEnd(IFileStream file, byte[] body)
+        {
+            int total = 0;
+            while (total < body.Length)
+            {
+                int count = file.Read(body, total, body.Length - total);
+                if (count <= 0)
+                {
+                    throw new EndOfStreamException();
+                }
+                total += count;
+            }
+        }
+
         /// <summary>
         /// Opens with FileMode.Open and read access, so a missing file fails in the file system
         /// layer instead of returning null.
@@ -244,10 +258,10 @@ namespace Ralsalia.Server.Admin
 
             using (var file = fs.OpenFile(new FileProperties { path = path, @type = FileType.PlainData }, System.IO.FileMode.Open, System.IO.FileAccess.Read))
             {
-                // The buffer is sized from the length at open time; one Read call is expected to
-                // fill it.
+                // The buffer is sized from the length at open time; Read is called until it is
+                // filled.
                 body = new byte[file.Length];
-                file.Read(body, 0, (int)file.Length);
+                ReadToEnd(file, body);
                 file.Close();
             }
 
