@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using Moq;
 using NHibernate;
@@ -114,6 +115,26 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Equal(TaskState.WaitForDevicesDisconnected, state.state);
             Assert.Equal(20, state.currCvdSize);
             Assert.Equal(state.Serialize(), RemoveCvdSerializableState.Deserialize(state.Serialize()).Serialize());
+        }
+
+        [Fact]
+        public void ALightIntegrityStateSavedUnderACultureWithAnotherTimeSeparatorReadsBack()
+        {
+            var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            culture.DateTimeFormat.TimeSeparator = ".";
+            CultureInfo saved = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            try
+            {
+                var time = new DateTime(2024, 3, 5, 10, 20, 30, DateTimeKind.Utc);
+                var state = new LightDataIntegritySerializableState { taskId = new TaskId(5), cvdId = cvdId, lastScanTime = time };
+
+                Assert.Equal(time, LightDataIntegritySerializableState.Deserialize(state.Serialize()).lastScanTime);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = saved;
+            }
         }
 
         private class TreeLister : IScanLister

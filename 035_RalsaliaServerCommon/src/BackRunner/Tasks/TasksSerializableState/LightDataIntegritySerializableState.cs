@@ -32,8 +32,8 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.TasksSerializableState
             commonParameters.Add(KeyLastCopied, lastCopied);
             // A null time is written as DateTime.MinValue in a fixed pattern, e.g.
             // "0001-01-01T00:00:00.0000000Z". Deserialize turns MinValue back into null.
-            commonParameters.Add(KeyLastScanTime, (lastScanTime ?? DateTime.MinValue).ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"));
-            commonParameters.Add(KeyLastUploadTime, (lastUploadTime ?? DateTime.MinValue).ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"));
+            commonParameters.Add(KeyLastScanTime, (lastScanTime ?? DateTime.MinValue).ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ", CultureInfo.InvariantCulture));
+            commonParameters.Add(KeyLastUploadTime, (lastUploadTime ?? DateTime.MinValue).ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ", CultureInfo.InvariantCulture));
             commonParameters.Add(KeyDeltaIsIntegral, deltaIsIntegral);
             return SimpleSerializer.EncodeParameters(commonParameters);
         }
