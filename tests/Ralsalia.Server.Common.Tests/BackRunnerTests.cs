@@ -10,9 +10,11 @@ using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Server.Common.BackRunner;
 using Ralsalia.Server.Common.BackRunner.Scanners;
+using Ralsalia.Server.Common.BackRunner.Tasks;
 using Ralsalia.Server.Common.BackRunner.TaskStepFactory;
 using Ralsalia.Server.Common.BackRunner.Tasks.TasksSerializableState;
 using Ralsalia.Server.Common.BackRunner.Tasks.v3;
+using Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments;
 using Ralsalia.Server.Common.Database;
 using Ralsalia.Server.Common.Environments;
 using Ralsalia.Server.Common.Logging;
@@ -135,6 +137,30 @@ namespace Ralsalia.Server.Common.Tests
             {
                 System.Threading.Thread.CurrentThread.CurrentCulture = saved;
             }
+        }
+
+        [Fact]
+        public void AMoveOfTwoCvdsTakesTheSecondFromItsOwnVolume()
+        {
+            var second = new PvdId(8);
+            var firstVolume = new Volume { Id = 1 };
+            var secondVolume = new Volume { Id = 2 };
+            operations.Setup(o => o.GetVolume(It.IsAny<ISession>(), It.Is<PvdId>(id => id.Id == 7))).Returns(firstVolume);
+            operations.Setup(o => o.GetVolume(It.IsAny<ISession>(), It.Is<PvdId>(id => id.Id == 8))).Returns(secondVolume);
+            operations.Setup(o => o.GetVolume(It.IsAny<ISession>(), 1)).Returns(firstVolume);
+            operations.Setup(o => o.GetVolume(It.IsAny<ISession>(), 2)).Returns(secondVolume);
+            operations.Setup(o => o.GetCvd(It.IsAny<ISession>(), It.IsAny<PvdId>())).Returns(cvd);
+            var move = new MoveCvdEnvironment(environment.Object, null, (result, e) => { });
+            move.Deserialize(new MoveCvdSerializableState { currCvdIndex = -1, cvdIds = new[] { cvdId, second }, sourceVolumeId = -1, targetVolumeId = 3,
+                state = TaskState.Start, originalContainerState = new DeviceState[0], taskId = new TaskId(5), executionPath = MoveStateCode.MoveDefaultPath }.Serialize());
+            Assert.NotNull(move.ProgressFormater);
+
+            move.MoveToNextCvdAndLoadProperties();
+            move.CreateCvdMoverOnSource();
+            move.MoveToNextCvdAndLoadProperties();
+            move.CreateCvdMoverOnSource();
+
+            environment.Verify(e => e.CreateOnVolumeMover(secondVolume, It.IsAny<ITaskBound>(), StaticUtils.ConstructCvdPath(second), It.IsAny<string>()), Times.Once());
         }
 
         private class TreeLister : IScanLister

@@ -358,6 +358,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
             // Drops the cached volume so SourceVolume is looked up again for the new CvdId. Its id
             // is then saved for SourceVolumeById.
             this.sourceVolume = null;
+            this.previousSourceVolume = null;
             taskState.sourceVolumeId = SourceVolume.Id;
                    
             var cvd = this.ServerCommonEnvironment.Storage.RunQuery(s => this.ServerCommonEnvironment.CommonStorageOperations.GetCvd(s, this.CvdId));
