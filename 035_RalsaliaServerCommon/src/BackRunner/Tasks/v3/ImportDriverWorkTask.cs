@@ -207,6 +207,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3
                     return stepFactory.CreateWaitForConditionBecomeTrueStep(taskEnvironment);
 
                 case TaskState.EnumerateEntries:
+                case TaskState.Resume:
                 case TaskState.CopyFilesToTarget:
                     return stepFactory.CreateDiskScannerStep(taskEnvironment);
 
@@ -216,7 +217,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3
                     return stepFactory.CreateFinalStep(taskEnvironment);
 
                 default:
-                    // Resume, or any state not listed here, ends up in this branch.
+                    // Any state not listed here ends up in this branch.
                     throw new TaskFatalException(String.Format("State {0} is unsupported", State));
             }
         }

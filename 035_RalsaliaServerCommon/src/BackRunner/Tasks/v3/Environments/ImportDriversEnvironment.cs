@@ -22,8 +22,8 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
     public class ImportDriversEnvironment : StepExecutionEventHandler, IWaitForConditionBecomeTrueEnvironment, IScannerEnvironment
     {
         /// <summary>
-        /// Only EnumerateEntries and CopyFilesToTarget have entries. Reading Scanner in any other
-        /// state throws KeyNotFoundException.
+        /// Only EnumerateEntries, Resume and CopyFilesToTarget have entries. Reading Scanner in any
+        /// other state throws KeyNotFoundException.
         /// </summary>
         private static readonly IDictionary<TaskState, Func<ImportDriversEnvironment, IIterativeScanner>> scannerCreationAction;
         private ImportDriversSerializedState taskState;
@@ -45,6 +45,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.v3.Environments
         private static void FillScannerCreationAction()
         {
             scannerCreationAction.Add(TaskState.EnumerateEntries, obj => obj.CreateInfCounter());
+            scannerCreationAction.Add(TaskState.Resume, obj => obj.CreateDriverImporter());
             scannerCreationAction.Add(TaskState.CopyFilesToTarget, obj => obj.CreateDriverImporter());
         }
 
