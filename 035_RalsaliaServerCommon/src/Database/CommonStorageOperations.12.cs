@@ -285,7 +285,7 @@ namespace Ralsalia.Server.Common.Database {
 
 			// Reflectors sharing only the site match when includeSites is set and the agent
 			// reports a site. Either way the matched subnet row must accept connections.
-			if (includeSites && !string.IsNullOrEmpty(agentInfo.Site)) {
+			if (includeSites && agentInfo != null && !string.IsNullOrEmpty(agentInfo.Site)) {
 				searchCriterion = Restrictions.Or(searchCriterion, Restrictions.Eq("subnetInfo.site", agentInfo.Site));
 			}
 			criteria.Add(searchCriterion)
@@ -305,6 +305,10 @@ namespace Ralsalia.Server.Common.Database {
 
 		private static IList<long> CreateSubnetFilter(AgentInformation agentInfo) {
 			var subnets = new List<long>();
+			// default agentInfo that sent from B1/B2 is null
+			if (agentInfo == null) {
+				return subnets;
+			}
 
 			foreach (var adrInfo in agentInfo.LocalAddresses) {
 				var mask = NetUtils.CreateSubnetMaskV4(adrInfo);
