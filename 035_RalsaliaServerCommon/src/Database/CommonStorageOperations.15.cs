@@ -17,7 +17,8 @@ namespace Ralsalia.Server.Common.Database
         private static readonly ILogger logger = LogFactory.GetLogger(typeof(CommonStorageOperations));
 
         /// <summary>
-        /// Inserts all entities with one multi-row statement. An empty list returns early because
+        /// Inserts the entities with multi-row statements, each kept under the 2100-parameter
+        /// limit. An empty list returns early because
         /// "VALUES" with no rows is not valid SQL.
         /// </summary>
         public void AddActiveDirectoryEntities(ISession session,
@@ -28,48 +29,55 @@ namespace Ralsalia.Server.Common.Database
                 return;
             }
 
-            // Each row gets eight placeholders suffixed with its index, so three entities give
-            // :name0 through :obsolete2, 24 parameters in all.
-            var valuesSqlPart = new string[activeDirectoryEntities.Count];
-            for (var index = 0; index < activeDirectoryEntities.Count; index++)
+            // Eight parameters per row, so each statement stays under the 2100-parameter limit.
+            const int maxRowsPerStatement = 2100 / 8;
+            for (var start = 0; start < activeDirectoryEntities.Count; start += maxRowsPerStatement)
             {
-                var strB = new StringBuilder();
-                strB.Append("(")
-                .Append(":name").Append(index).Append(",")
-                .Append(":guid").Append(index).Append(",")
-                .Append(":sid").Append(index).Append(",")
-                .Append(":username").Append(index).Append(",")
-                .Append(":description").Append(index).Append(",")
-                .Append(":domainName").Append(index).Append(",")
-                .Append(":isGroup").Append(index).Append(",")
-                .Append(":obsolete").Append(index)
-                .Append(")");
+                var rows = activeDirectoryEntities.Skip(start).Take(maxRowsPerStatement).ToList();
 
-                valuesSqlPart[index] = strB.ToString();
+                // Each row gets eight placeholders suffixed with its index, so three entities give
+                // :name0 through :obsolete2, 24 parameters in all.
+                var valuesSqlPart = new string[rows.Count];
+                for (var index = 0; index < rows.Count; index++)
+                {
+                    var strB = new StringBuilder();
+                    strB.Append("(")
+                    .Append(":name").Append(index).Append(",")
+                    .Append(":guid").Append(index).Append(",")
+                    .Append(":sid").Append(index).Append(",")
+                    .Append(":username").Append(index).Append(",")
+                    .Append(":description").Append(index).Append(",")
+                    .Append(":domainName").Append(index).Append(",")
+                    .Append(":isGroup").Append(index).Append(",")
+                    .Append(":obsolete").Append(index)
+                    .Append(")");
+
+                    valuesSqlPart[index] = strB.ToString();
+                }
+
+                // The statement runs outside the session cache, so this call leaves no
+                // ActiveDirectoryEntity objects tracked by the session.
+                var query = session.CreateSQLQuery("INSERT INTO ActiveDirectoryEntity (Name, Guid, Sid, Username, Description, DomainName, IsGroup, Obsolete) VALUES " +
+                    string.Join(",", valuesSqlPart));
+
+                // Parameter names must match the placeholders built above, index for index. The guid
+                // and the nullable text fields pass an explicit type so that a null value still binds.
+                for (int i = 0; i < rows.Count; i++)
+                {
+                    query.SetString("name" + i, rows[i].Name);
+                    query.SetParameter("guid" + i, rows[i].Guid, NHibernateUtil.Guid);
+                    query.SetString("sid" + i, rows[i].Sid);
+                    query.SetParameter("username" + i, rows[i].Username, NHibernateUtil.String);
+                    query.SetParameter("description" + i, rows[i].Description, NHibernateUtil.String);
+                    query.SetParameter("domainName" + i, rows[i].DomainName, NHibernateUtil.String);
+                    // IsGroup and Obsolete are bound as their ToString text, "True" or "False", not as
+                    // typed booleans.
+                    query.SetString("isGroup" + i, rows[i].IsGroup.ToString());
+                    query.SetString("obsolete" + i, rows[i].Obsolete.ToString());
+                }
+
+                query.ExecuteUpdate();
             }
-
-            // The statement runs outside the session cache, so this call leaves no
-            // ActiveDirectoryEntity objects tracked by the session.
-            var query = session.CreateSQLQuery("INSERT INTO ActiveDirectoryEntity (Name, Guid, Sid, Username, Description, DomainName, IsGroup, Obsolete) VALUES " +
-                string.Join(",", valuesSqlPart));
-
-            // Parameter names must match the placeholders built above, index for index. The guid
-            // and the nullable text fields pass an explicit type so that a null value still binds.
-            for (int i = 0; i < activeDirectoryEntities.Count; i++)
-            {
-                query.SetString("name" + i, activeDirectoryEntities[i].Name);
-                query.SetParameter("guid" + i, activeDirectoryEntities[i].Guid, NHibernateUtil.Guid);
-                query.SetString("sid" + i, activeDirectoryEntities[i].Sid);
-                query.SetParameter("username" + i, activeDirectoryEntities[i].Username, NHibernateUtil.String);
-                query.SetParameter("description" + i, activeDirectoryEntities[i].Description, NHibernateUtil.String);
-                query.SetParameter("domainName" + i, activeDirectoryEntities[i].DomainName, NHibernateUtil.String);
-                // IsGroup and Obsolete are bound as their ToString text, "True" or "False", not as
-                // typed booleans.
-                query.SetString("isGroup" + i, activeDirectoryEntities[i].IsGroup.ToString());
-                query.SetString("obsolete" + i, activeDirectoryEntities[i].Obsolete.ToString());
-            }
-
-            query.ExecuteUpdate();
             session.Flush();
         }
 
