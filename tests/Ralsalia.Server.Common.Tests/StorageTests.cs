@@ -236,6 +236,21 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         [Fact]
+        public void AKnownDeviceIsFoundByItsGeneratedIdUnderANewRvmInstanceAndByItsBiosWithABlankHardwareId()
+        {
+            var common = environment.CommonStorageOperations;
+            var byAgn = new Container { MachineName = "desk", MachineUniqueId = "agn-1" };
+            var byBios = new Container { MachineName = "laptop", MachineBIOS = "bios-2" };
+            environment.Storage.RunUpdate(s => { s.Save(byAgn); s.Save(byBios); });
+
+            Container foundByAgn = environment.Storage.RunQuery(s => common.GetContainer(s, "agn-1", null, null, "42"));
+            Container foundByBios = environment.Storage.RunQuery(s => common.GetContainer(s, null, "", "bios-2", null));
+
+            Assert.Equal(byAgn.ContainerId.Id, foundByAgn?.ContainerId.Id);
+            Assert.Equal(byBios.ContainerId.Id, foundByBios?.ContainerId.Id);
+        }
+
+        [Fact]
         public void AServerStartingDropsOnlyItsOwnMessagesThatARestartMadePointless()
         {
             new MessageEnqueuer(environment).EnqueueMessages(new[]

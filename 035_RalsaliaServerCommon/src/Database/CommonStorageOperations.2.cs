@@ -413,10 +413,6 @@ namespace Ralsalia.Server.Common.Database
                 {
                     return res2.First();
                 }
-                else
-                {
-                    return null;
-                }
 			}
 			// Search by AGN
 			if (agn != null)
@@ -436,10 +432,10 @@ namespace Ralsalia.Server.Common.Database
 				// These checks are necessary since the object's characteristics
 				// can contain null or an empty string, whereas the query needs
 				// to search the database for null characteristics (IsNull()).
-				criteria = criteria.Add(guid == null ? Restrictions.IsNull("guid") : Restrictions.Eq("guid", guid));
+				criteria = criteria.Add(StringUtils.NullifyTrimmedEmptyString(guid) == null ? Restrictions.IsNull("guid") : Restrictions.Eq("guid", guid));
 				// This adds to the base criteria directly, since it is the last lookup. A null
 				// value matches only rows whose column is null.
-				criteria = criteria.Add(bios == null ? Restrictions.IsNull("bios") : Restrictions.Eq("bios", bios));
+				criteria = criteria.Add(StringUtils.NullifyTrimmedEmptyString(bios) == null ? Restrictions.IsNull("bios") : Restrictions.Eq("bios", bios));
 
 				IList<Container> res = criteria.List<Container>();
 
