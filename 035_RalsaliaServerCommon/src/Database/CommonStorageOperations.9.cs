@@ -405,7 +405,7 @@ namespace Ralsalia.Server.Common.Database
 
         private static AdGroup SafeAddOrRetrieveGroup(ISession s, AdGroup newGroup)
         {
-            // At most three attempts, one second apart. After the third SqlException this returns
+            // At most three attempts, one second apart. After the third database failure this returns
             // null and the caller skips the group, so the device ends up without it.
             int retries = 3;
 
@@ -415,7 +415,7 @@ namespace Ralsalia.Server.Common.Database
                 {
                     return AddOrRetrieveGroup(s, newGroup);
                 }
-                catch (SqlException)
+                catch (ADOException)
                 {
                     // Logged before the decrement, so the values shown are 3, 2 and 1.
                     logger.DebugFormat("Failed inserting AD groups. Retries left: {0}", retries);
