@@ -550,7 +550,7 @@ namespace Ralsalia.Server.Common.Database
                     criteria.SetParameter("taskId" + i, null, NHibernateUtil.Int32);
                 }
 
-                criteria.SetTime("time" + i, auditEvent.Time);
+                criteria.SetDateTime("time" + i, auditEvent.Time);
                 criteria.SetString("userName" + i, auditEvent.Username);
                 criteria.SetInt64("operation" + i, auditEvent.Operation.Id);
                 criteria.SetParameter("details" + i, auditEvent.Details, NHibernateUtil.StringClob);
