@@ -149,8 +149,7 @@ namespace Ralsalia.Server.Common.Database
 			Pvd pvd = session.Load<Pvd>(pvdId.Id);
 
 			BaseImage baseImage = commonStorageOperations.GetBaseImageByBiIdentifier(session, biIdentifier, includeObsoleteLayers);
-			// Only the base image lookup is checked. The layer lookups below pass on whatever
-			// GetBaseImageByBiIdentifier returns.
+			// The base image lookup and each layer lookup below fail when no image is found.
 			if (baseImage == null)
 				throw new StorageException(ServerEventMajorCode.ASSIGN_BI_FAILED, ServerEventMinorCode.BI_VER_NOT_EXISTS, biIdentifier.Version);
 
@@ -158,6 +157,8 @@ namespace Ralsalia.Server.Common.Database
 			foreach (ImageIdentifier identifier in layerIdentifiers.Iterate())
 			{
 				BaseImage layer = commonStorageOperations.GetBaseImageByBiIdentifier(session, identifier, includeObsoleteLayers);
+				if (layer == null)
+					throw new StorageException(ServerEventMajorCode.ASSIGN_BI_FAILED, ServerEventMinorCode.BI_VER_NOT_EXISTS, identifier.Version);
 				applicationLayers.Add(layer);
 			}
 
