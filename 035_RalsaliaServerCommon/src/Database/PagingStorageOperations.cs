@@ -739,7 +739,8 @@ namespace Ralsalia.Server.Common.Database
                 // An entry at least shortDisconnectInfoCacheRenewalInterval minutes old (default
                 // 15) is removed and the query runs again. For example, an entry stored at 10:00
                 // is refetched from 10:15 on.
-                if (DateTime.UtcNow - dataPackage.TimeStamp >= TimeSpan.FromMinutes(shortDisconnectInfoCacheRenewalInterval))
+                if (DateTime.UtcNow - dataPackage.TimeStamp >= TimeSpan.FromMinutes(shortDisconnectInfoCacheRenewalInterval)
+                    || dataPackage.HoursBack != hoursBack)
                 {
                     queryLruCache.Remove(pageProperties);
                     dataPackage = null;
@@ -756,7 +757,7 @@ namespace Ralsalia.Server.Common.Database
                     .SetInt32("maxResults", pageSize + 1)
                     .SetInt32("prevPagesContentCount", (pageIndex - 1) * pageSize);
                 queryResult = query.List<object[]>();
-                queryLruCache.Add(pageProperties, new DataPackage { QueryResult = queryResult, TimeStamp = DateTime.UtcNow }, 1);
+                queryLruCache.Add(pageProperties, new DataPackage { QueryResult = queryResult, TimeStamp = DateTime.UtcNow, HoursBack = hoursBack }, 1);
             }
             else
             {
@@ -1119,6 +1120,7 @@ namespace Ralsalia.Server.Common.Database
         {
             public DateTime TimeStamp { get; set; }
             public IList<object[]> QueryResult { get; set; }
+            public Int32 HoursBack { get; set; }
         }
 
         #endregion
