@@ -99,7 +99,7 @@ namespace Ralsalia.Server.Common.Entities {
         /// A hash code for the current <see cref="T:System.Object"/>.
         /// </returns>
         public override int GetHashCode() {
-            return base.GetHashCode();
+            return id.GetHashCode();
         }
     }
 }
