@@ -92,7 +92,7 @@ namespace Ralsalia.Server.Common.Filter
     }
 
     [QueryFilterType(ElementProperties.RVM_ENTITLEMENT_RESTRICTION_NAME)]
-    public class RvmEntitlementRestrictionNameQueryFilter : DateTimeQueryFilter
+    public class RvmEntitlementRestrictionNameQueryFilter : StringQueryFilter
     {
         public RvmEntitlementRestrictionNameQueryFilter(): base("restriction.name", ElementProperties.RVM_ENTITLEMENT_RESTRICTION_NAME) { PageGetter = new RvmEntitlementPageGetter(this); }
     }
