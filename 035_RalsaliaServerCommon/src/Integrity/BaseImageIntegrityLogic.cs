@@ -313,6 +313,10 @@ namespace Ralsalia.Server.Common.Integrity
                     // Recalculate the BI file signature just to ensure consistency.
                     using (IFileStream fileStream = workArea.OpenDataAccessStream(node.ToFileProperties()))
                     {
+                        if (fileStream == null)
+                        {
+                            throw new System.IO.FileNotFoundException(string.Format("Manifest entry {0} was not found on disk", path));
+                        }
                         using (SignatureCalc signCalc = new SignatureCalc())
                         {
                             Signature newSignature = signCalc.CalculateSignature(fileStream);
