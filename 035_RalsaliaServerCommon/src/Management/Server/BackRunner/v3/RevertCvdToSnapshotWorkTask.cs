@@ -403,8 +403,16 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
                 else
                 {
                     var buffer = ArrayAllocator<byte>.Allocate(fs.Length);
-                    // Reads the whole file in a single call, sized by its length.
-                    fs.Read(buffer, 0, (int) fs.Length);
+                    // Reads the whole file, sized by its length, until every byte is in the buffer.
+                    int total = (int) fs.Length;
+                    int offset = 0;
+                    while (offset < total)
+                    {
+                        int read = fs.Read(buffer, offset, total - offset);
+                        if (read <= 0)
+                            throw new EndOfStreamException("Unexpected end of cvd.info.");
+                        offset += read;
+                    }
                     var serializer = new CvdObjectsSerializer();
                     taskEnvironment.CvdObjects = serializer.Deserialize(buffer);
                 }
