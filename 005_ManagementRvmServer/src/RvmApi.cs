@@ -68,7 +68,7 @@ namespace Management.RvmServer
                 authenticator = ManagementEnvironment.CreateAuthenticator();
                 permissionsStore = ManagementEnvironment.CreatePermissionsStore();
                 adWrapper = ManagementEnvironment.CreateAdWrapper();
-                UnpublishServer(publisher);
+                UnpublishServer(currentPublisher);
                 OpenHost();
                 currentPublisher = publisher;
                 PublishedRvmApiLogic = RvmEnvironment.RvmApiLogic;

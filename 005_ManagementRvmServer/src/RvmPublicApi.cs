@@ -36,7 +36,7 @@ namespace Management.RvmServer
         {
             lock (padlock)
             {
-                UnpublishServer(publisher);
+                UnpublishServer(currentPublisher);
 
                 OpenHost();
 

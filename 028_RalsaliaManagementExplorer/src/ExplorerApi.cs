@@ -61,7 +61,7 @@ namespace Ralsalia.Management.Explorer
         {
             lock (padlock)
             {
-                UnpublishServer(publisher);
+                UnpublishServer(currentPublisher);
                 OpenHost();
 
                 // Set only after OpenHost succeeds. If Open throws, the previous logic object

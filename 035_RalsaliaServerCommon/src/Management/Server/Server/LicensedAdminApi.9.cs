@@ -154,9 +154,9 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         }
 
         /// <summary>
-        /// Rebuilds the authentication parts, tears down a host opened earlier by this same
-        /// publisher, then opens a new one. A host opened by a different publisher is not closed
-        /// here, though CurrentPublisher still moves to this caller.
+        /// Rebuilds the authentication parts, tears down a host opened earlier by whichever
+        /// publisher last published, then opens a new one and moves CurrentPublisher to this
+        /// caller.
         /// </summary>
         public static void PublishServer(object publisher)
         {
@@ -170,7 +170,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
                 Authenticator = ManagementEnvironment.CreateAuthenticator();
                 PermissionsStore = ManagementEnvironment.CreatePermissionsStore();
                 AdWrapper = ManagementEnvironment.CreateAdWrapper();
-                UnpublishServer(publisher);
+                UnpublishServer(CurrentPublisher);
                 CurrentPublisher = publisher;
                 AdminApi.Initialize();
                 PublishedAdminApi = new AdminApi();
