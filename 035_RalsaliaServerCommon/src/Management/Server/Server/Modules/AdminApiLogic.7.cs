@@ -646,7 +646,8 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             storage.RunUpdate(session =>
                                   {
                                       IList<MongoServerNode> mongoServerNodes =
-                                          commonStorageOperations.GetMongoServerNode(session, serverId);
+                                          commonStorageOperations.GetMongoServerNode(session, serverId)
+                                                                 .Where(x => !MongoConfigurer.IsArbiter(x)).ToList();
                                       // The throw stops execution here, so First() is reached only
                                       // with at least one node.
                                       if (!mongoServerNodes.Any())
