@@ -463,6 +463,25 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         [Fact]
+        public void APolicyUpgradeWithoutReferenceCvdsMovesTheOthersAndLeavesTheReferenceOnesWithoutAFault()
+        {
+            var none = new ImageArea { IncludeList = new RulesDirectory[0], ExcludeList = new RulesDirectory[0] };
+            Func<DesktopPolicy> rules = () => new DesktopPolicy { UnprotectedArea = none, BiRules = new BiRules { DoNotDownloadAsImageArea = none, HighestWinsArea = none } };
+            var policies = provider.CreatePoliciesStore();
+            PolicyIdentifier first = policies.AddPolicy(rules(), "office", "");
+            Policy policy = environment.Storage.RunQuery(s => environment.CommonStorageOperations.GetPolicyByIdentifier(s, first, false));
+            Pvd desk = Save(new Pvd { Name = "desk", Volume = volume, Policy = policy }), reference = Save(new Pvd { Name = "ref", Volume = volume, Policy = policy, Reference = true });
+            Save(new Container { MachineName = "pc1", Pvd = desk, PvdId = desk.PvdId });
+            Save(new Container { MachineName = "pc2", Pvd = reference, PvdId = reference.PvdId });
+            PolicyIdentifier second = policies.UpdatePolicy(first, rules());
+
+            new Management.Server.Server.Modules.AdminApiLogic().UpgradePolicy(second);
+
+            Func<Pvd, ImageVersion> version = cvd => environment.Storage.RunQuery(s => s.Get<Pvd>(cvd.PvdId.Id).Policy.GetPolicyIdentifier().Version);
+            Assert.Equal(new[] { second.Version, first.Version }, new[] { version(desk), version(reference) });
+        }
+
+        [Fact]
         public void ACvdIntegrityFixDropsTheFilesItCannotMendFromTheManifestWhichACheckLeavesAsItIs()
         {
             Func<Pvd, IFlatteningFileSystem> files = cvd => CvdAccessor.CreateMachineFileSystem(environment, cvd.PvdId, volume, environment.Volume(volume), null);

@@ -187,7 +187,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 				managementStorageOperations.SetPolicy(s1, workingCvds, currentPolicy);
 
 				// With includeReference false, reference CVDs are left out of the upgraded set.
-				failed = ObjectSelector.SelectFailedCvds(pvdsInPolicy, ChooseUpgraded(pvdsInPolicy, includeReference));
+				failed = ObjectSelector.SelectFailedCvds(ChooseUpgraded(pvdsInPolicy, includeReference), workingCvds);
 				
 			});
 
