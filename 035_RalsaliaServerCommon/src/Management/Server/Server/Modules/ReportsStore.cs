@@ -229,8 +229,13 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             byte[] buffer = new byte[bufferSize];
 
             var reportDataWriteStream = new MemoryStream();
-            using (var readStreamFile = TryToGetReportSourceFile(reportId))
+            using (var readStreamFile = TryToGetReportSourceFile(reportId) ?? TryToGetReportSourceFileFromOldLocation(reportId))
             {
+                if (readStreamFile == null)
+                {
+                    return null;
+                }
+
                 using (Stream readDeflateStream = new DeflateStream(new StreamWrapper(readStreamFile), CompressionMode.Decompress))
                 {
                     int bytesRead;
