@@ -87,7 +87,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.Module
         {
             report = rep;
             report.TargetBaseImage = GetBaseImage(testedBiId);
-            report.TargetLayer = GetBaseImage(testedAddedLayerIds.FirstOrDefault());
+            report.TargetLayer = GetBaseImage(GetNewLayerId());
             report.Name = name;
             report.User = user;
             report.CreationDate = creationDate;
