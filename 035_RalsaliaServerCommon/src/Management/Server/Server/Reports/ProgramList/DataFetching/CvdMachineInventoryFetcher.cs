@@ -15,7 +15,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.ProgramList.Da
         }
 
         /// <summary>
-        /// Relies on every part's Cvd being set, as CvdFetcher does.
+        /// Skips parts whose Cvd is unset, as CvdFetcher may leave them.
         /// </summary>
         protected override void InternalFetch(ProgramListDataToFetch dataToFetch, ProgramListFetchedData data)
         {
@@ -23,6 +23,10 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Reports.ProgramList.Da
             {
                 foreach (var dataPart in data.ObjectsToProcess)
                 {
+                    if (dataPart.Cvd == null)
+                    {
+                        continue;
+                    }
                     dataPart.CvdInventory = ReadMachineInventory(dataPart.Cvd);
                 }
             }
