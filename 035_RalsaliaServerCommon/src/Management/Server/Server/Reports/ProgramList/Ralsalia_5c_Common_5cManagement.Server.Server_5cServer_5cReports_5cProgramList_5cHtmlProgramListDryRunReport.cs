@@ -624,12 +624,11 @@ Review the changes, particularly the downgrades and consider upgrading the relev
         }
 
         /// <summary>
-        /// An empty dictionary writes nothing, not even the table title. The programs argument must
-        /// not be null, because its Count is read first.
+        /// A null or empty dictionary writes nothing, not even the table title.
         /// </summary>
         private void WriteCategoryTable(string categoryTitle, string title, IDictionary<AddRemoveProgram, IProgramListRow> programs, StringBuilder cvdsList, bool showNewVer)
         {
-            if (programs.Count == 0)
+            if (programs == null || programs.Count == 0)
             {
                 return;
             }
