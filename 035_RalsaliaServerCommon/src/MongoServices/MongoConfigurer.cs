@@ -592,7 +592,7 @@ namespace Ralsalia.Server.Common.MongoServices
                     GetMongoLogPath(volume),
                     Path.Combine(volume, "MongoArbiterData"),
                     27018.ToString(CultureInfo.InvariantCulture),
-                    GetMongoSecurityFilePath(),
+                    GetMongoSecurityFilePath(false),
                     isArbiter: true);
         }
 
@@ -610,7 +610,7 @@ namespace Ralsalia.Server.Common.MongoServices
 
                 // The reply is treated as a success only when ok is 1; errors are logged and never
                 // thrown.
-                if (response["ok"].AsInt32 == 1)
+                if (response["ok"].ToInt32() == 1)
                 {
                     return;
                 }
@@ -912,7 +912,8 @@ namespace Ralsalia.Server.Common.MongoServices
                     {
                         // After a crash sample the node row is reloaded, because the crash
                         // handling may have deactivated it. An inactive node is not restarted.
-                        node = GetLocalMongoServerNodeFromDb();
+                        var crashedNodeId = node.Id;
+                        node = GetAllNodes().FirstOrDefault(n => n.Id == crashedNodeId) ?? node;
                         logger.TraceFormat("Crash detected for mongo node refershing node, is node active: {0}", node.IsActive);
 
                         if (!node.IsActive)
@@ -1157,8 +1158,8 @@ namespace Ralsalia.Server.Common.MongoServices
         }
 
         /// <summary>
-        /// Returns false when the directory is empty, when the lock file is absent, or when reading
-        /// fails. ReportUncleanShutdown therefore treats all of these like a non-empty lock.
+        /// Returns true when the directory is empty or the lock file is absent. Returns false when
+        /// reading fails; ReportUncleanShutdown therefore treats that like a non-empty lock.
         /// </summary>
         protected virtual bool VerfiyMongodLockEmpty(MongoServerNode node)
         {
@@ -1170,7 +1171,7 @@ namespace Ralsalia.Server.Common.MongoServices
                     return new FileInfo(mongoLockPath).Length == 0;
                 }
 
-                return false;
+                return true;
             }
             catch (Exception ex)
             {
@@ -1252,7 +1253,7 @@ namespace Ralsalia.Server.Common.MongoServices
                 BsonDocument status = mongoReplsetOperations.GetReplicaStatus(nodes);
 
                 // Only the command's ok flag is checked; member states are not inspected.
-                if (status["ok"].AsInt32 == 1)
+                if (status["ok"].ToInt32() == 1)
                 {
                     return true;
                 }
