@@ -259,6 +259,23 @@ namespace Ralsalia.Server.Tools.Tests
         }
 
         [Fact]
+        public void AddToCollectionWithAnUnknownCvdFailsAndCreatesNoCollection()
+        {
+            string list = Path.Combine(dir, "cvds.csv");
+            File.WriteAllLines(list, new[] { "pc1", "pc9" });
+            using (var service = new ManagementService())
+            {
+                service.Cvds.Add(new ManagementCvdInfo { Name = "pc1", PvdId = new PvdId(1) });
+
+                int result = 0;
+                Output(() => result = AddToCollectionTool.Main(new[] { "localhost", "migrated", list }));
+
+                Assert.Equal(-1, result);
+                Assert.Empty(service.Collections);
+            }
+        }
+
+        [Fact]
         public void MassCvdDeleteRemovesTheListedLiveCvdsAndLogsArchivedAndUnknownOnes()
         {
             string input = Path.Combine(dir, "cvds.txt");

@@ -34,11 +34,10 @@ namespace Ralsalia.Server.Tools.AddToCollection {
     public static int Main(string[] args) {
       var argsParser= new ArgsParser(args);
       var tool = new AddToCollection(argsParser);
-      tool.Go();
-      return 0;
+      return tool.Go() ? 0 : -1;
     }
 
-    public void Go() {
+    public bool Go() {
       Console.WriteLine("\nAdd to collection.");
 
       Console.WriteLine("Parsing input file: {0}", args.cvdListFile);
@@ -57,7 +56,7 @@ namespace Ralsalia.Server.Tools.AddToCollection {
         foreach (var error in errors) {
           Console.WriteLine(error);
         }
-        return;
+        return false;
       }
 
       // The description is null both for new collections and for reused ones; an existing
@@ -67,6 +66,7 @@ namespace Ralsalia.Server.Tools.AddToCollection {
 
       AddCvdIdsToCollection(theCollection, cvdIds);
       Console.WriteLine("\n{0} cvds added to collection - '{1}', Successfully", cvdIds.Count, args.collectionName);
+      return true;
     }
 
     private void AddCvdIdsToCollection(CollectionId collectionId, List<PvdId> cvdIds) {
