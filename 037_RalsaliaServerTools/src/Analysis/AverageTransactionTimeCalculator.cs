@@ -137,9 +137,8 @@ namespace Ralsalia.Server.Tools.Analysis {
           if ((contIndex < contArray.Length) && (time >= contArray[contIndex].StartTime)) {
             while ((contIndex < contArray.Length) && (time >= contArray[contIndex].StartTime)) {
               currUploads += 1;
-              // TimeSpan.Minutes is only the minutes part, 0 to 59, and not TotalMinutes, so spans
-              // of an hour or more wrap around.
-              timeTickUploadsDurationSum += (time.Subtract(contArray[contIndex].StartTime)).Minutes;
+              // TotalMinutes is truncated to whole minutes.
+              timeTickUploadsDurationSum += (long)(time.Subtract(contArray[contIndex].StartTime)).TotalMinutes;
               contIndex += 1;
             }
           }
@@ -148,7 +147,9 @@ namespace Ralsalia.Server.Tools.Analysis {
           if ((endIndex < endTimeArray.Length) && (time >= endTimeArray[endIndex].EndTime)) {
             while ((endIndex < endTimeArray.Length) && (time > endTimeArray[endIndex].EndTime)) {
               currUploads -= 1;
-              timeTickUploadsDurationSum -= endTimeArray[endIndex].Duration.Minutes + timeTickInMin;
+              // Takes off exactly what the upload added: its whole minutes since start at its first
+              // tick plus one tick for every tick since, this one included.
+              timeTickUploadsDurationSum -= (long)(time.Subtract(endTimeArray[endIndex].StartTime)).TotalMinutes;
               endIndex += 1;
             }
           }
