@@ -181,11 +181,11 @@ namespace Ralsalia.Server.Tools.Analysis
                         break;
                     case "-replaceemptywithzero":
                         if (replaceStrings == null) { replaceStrings = new Dictionary<Regex, string>(); }
-                        // The first pattern handles a quoted cell holding only whitespace and
-                        // keeps the quotes in the result; the second handles a bare cell of
-                        // whitespace only.
-                        replaceStrings.Add(new Regex(@"^""\s+""$", RegexOptions.IgnoreCase), "\"0\"");
-                        replaceStrings.Add(new Regex(@"^\s+$", RegexOptions.IgnoreCase), "0");
+                        // The first pattern handles a quoted cell that is empty or holds only
+                        // whitespace and keeps the quotes in the result; the second handles a
+                        // bare cell that is empty or holds whitespace only.
+                        replaceStrings.Add(new Regex(@"^""\s*""$", RegexOptions.IgnoreCase), "\"0\"");
+                        replaceStrings.Add(new Regex(@"^\s*$", RegexOptions.IgnoreCase), "0");
                         break;
                     case "-col":
                         if (argIdx + 1 >= args.Length) { throw new ApplicationException("Missing parameter for col"); }
@@ -432,11 +432,11 @@ namespace Ralsalia.Server.Tools.Analysis
         }
 
         /// <summary>
-        /// The source is enumerated twice, once by Count() and once by foreach. Each row is cloned,
+        /// The source is enumerated once, by foreach. Each row is cloned,
         /// which is required when the source reuses one array per row, as ColSelectorByHeader does.
         /// </summary>
         public static string[][] ToTable(IEnumerable<string[]> table) {
-            var res = new List<string[]>(table.Count());
+            var res = new List<string[]>();
             foreach (var row in table) { res.Add((string[])row.Clone()); }
             return res.ToArray();
         }
