@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Diagnostics;
+using System.Globalization;
 using System.Xml.Serialization;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common;
@@ -15,9 +16,8 @@ namespace Ralsalia.Server.Tools.Analysis
     public class ExportDb : ExportDbParser
     {
         /// <summary>
-        /// DateTime.ParseExact is called with a null provider, so the current culture supplies the
-        /// separators that '/' and ':' stand for. Example: "03/15/2020 14:05:09" parses under a
-        /// culture whose date separator is '/'.
+        /// DateTime.ParseExact is called with the invariant culture, so '/' and ':' stand for those
+        /// literal separators. Example: "03/15/2020 14:05:09" parses on any machine culture.
         /// </summary>
         public static string DateFormat = "MM/dd/yyyy HH:mm:ss";
 
@@ -338,7 +338,7 @@ namespace Ralsalia.Server.Tools.Analysis
                     pvd.Laptop = ParseString<bool>(r[colLaptop].ToString(), bool.Parse, false);
                     // An empty or malformed LastUploadTime becomes DateTime.MinValue instead of
                     // failing the row.
-                    pvd.LastUploadTime = ParseString<DateTime?>(r[colLastUploadTime].ToString(), val => { return DateTime.ParseExact(val, DateFormat, null); }, DateTime.MinValue);
+                    pvd.LastUploadTime = ParseString<DateTime?>(r[colLastUploadTime].ToString(), val => { return DateTime.ParseExact(val, DateFormat, CultureInfo.InvariantCulture); }, DateTime.MinValue);
                     pvd.UploadCounter = ParseString<int>(r[colUploadCounter].ToString(), int.Parse, 0);
                     pvd.Reference = ParseString<bool>(r[colReference].ToString(), bool.Parse, false);
                     pvd.ActualBaseImageID = ParseInt(r[colBiId].ToString(), 0);
@@ -376,14 +376,14 @@ namespace Ralsalia.Server.Tools.Analysis
                     // DateTime.MaxValue. A non-blank value must match DateFormat exactly or the
                     // parse fails.
                     if (r[transactionsTable.GetColumnMap()["EndTime"]].ToString().Trim().Length > 0)
-                        trninfo.EndTime = ParseString<DateTime?>(r[transactionsTable.GetColumnMap()["EndTime"]].ToString(), val => { return DateTime.ParseExact(val, DateFormat, null); });
+                        trninfo.EndTime = ParseString<DateTime?>(r[transactionsTable.GetColumnMap()["EndTime"]].ToString(), val => { return DateTime.ParseExact(val, DateFormat, CultureInfo.InvariantCulture); });
                     else 
                         trninfo.EndTime = DateTime.MaxValue;
                                              
                     trninfo.PostDedupDataSize = ParseString<long>(r[transactionsTable.GetColumnMap()["PostDedupDataSize"]].ToString(), long.Parse);
                     trninfo.PostDedupFileCount = ParseString<long>(r[transactionsTable.GetColumnMap()["PostDedupFileCount"]].ToString(), long.Parse);
                     trninfo.PreLzTransferSize = ParseString<long>(r[transactionsTable.GetColumnMap()["PreLzTransferSize"]].ToString(), long.Parse);
-                    trninfo.StartTime = ParseString<DateTime>(r[transactionsTable.GetColumnMap()["StartTime"]].ToString(), val => { return DateTime.ParseExact(val, DateFormat, null); });
+                    trninfo.StartTime = ParseString<DateTime>(r[transactionsTable.GetColumnMap()["StartTime"]].ToString(), val => { return DateTime.ParseExact(val, DateFormat, CultureInfo.InvariantCulture); });
                     // In this table TrnStatus must be numeric. The DataTransaction and
                     // SubTransaction tables use Enum.Parse, which accepts either the member name
                     // or its number.
@@ -420,14 +420,14 @@ namespace Ralsalia.Server.Tools.Analysis
                     dataTransd.PvdName = r[datatransTable.GetColumnMap()["PvdName"]].ToString();
                     dataTransd.ActualTransferSize = ParseString<long>(r[datatransTable.GetColumnMap()["ActualTransferSize"]].ToString(), long.Parse);
                     if (r[datatransTable.GetColumnMap()["EndTime"]].ToString().Trim().Length > 0)
-                        dataTransd.EndTime = ParseString<DateTime?>(r[datatransTable.GetColumnMap()["EndTime"]].ToString(), val => { return DateTime.ParseExact(val, DateFormat, null); });
+                        dataTransd.EndTime = ParseString<DateTime?>(r[datatransTable.GetColumnMap()["EndTime"]].ToString(), val => { return DateTime.ParseExact(val, DateFormat, CultureInfo.InvariantCulture); });
                     else
                         dataTransd.EndTime = DateTime.MaxValue;
 
                     dataTransd.PostDedupDataSize = ParseString<long>(r[datatransTable.GetColumnMap()["PostDedupDataSize"]].ToString(), long.Parse);
                     dataTransd.PostDedupFileCount = ParseString<long>(r[datatransTable.GetColumnMap()["PostDedupFileCount"]].ToString(), long.Parse);
                     dataTransd.PreLzTransferSize = ParseString<long>(r[datatransTable.GetColumnMap()["PreLzTransferSize"]].ToString(), long.Parse);
-                    dataTransd.StartTime = ParseString<DateTime>(r[datatransTable.GetColumnMap()["StartTime"]].ToString(), val => { return DateTime.ParseExact(val, DateFormat, null); });
+                    dataTransd.StartTime = ParseString<DateTime>(r[datatransTable.GetColumnMap()["StartTime"]].ToString(), val => { return DateTime.ParseExact(val, DateFormat, CultureInfo.InvariantCulture); });
                     dataTransd.Status = ParseString<ServerError>(r[datatransTable.GetColumnMap()["TrnStatus"]].ToString(), val => { return new ServerError((ServerError.Code)Enum.Parse(typeof(ServerError.Code), val)); });
                     dataTransd.TotalDataSize = ParseString<long>(r[datatransTable.GetColumnMap()["TotalDataSize"]].ToString(), long.Parse);
                     dataTransd.TotalFileCount = ParseString<long>(r[datatransTable.GetColumnMap()["TotalFileCount"]].ToString(), long.Parse);
@@ -459,11 +459,11 @@ namespace Ralsalia.Server.Tools.Analysis
                     sub.ActualTransferSize = ParseString<long>(r[GetColumnIndex("SubTransaction", "ActualTransferSize")].ToString(), long.Parse);
                     // There is no blank check here, unlike the two transaction tables, so an empty
                     // EndTime fails the whole parse.
-                    sub.EndTime = ParseString<DateTime?>(r[GetColumnIndex("SubTransaction", "EndTime")].ToString(), val => { return DateTime.ParseExact(val, DateFormat, null); });
+                    sub.EndTime = ParseString<DateTime?>(r[GetColumnIndex("SubTransaction", "EndTime")].ToString(), val => { return DateTime.ParseExact(val, DateFormat, CultureInfo.InvariantCulture); });
                     sub.PostDedupDataSize = ParseString<long>(r[GetColumnIndex("SubTransaction", "PostDedupDataSize")].ToString(), long.Parse);
                     sub.PostDedupFileCount = ParseString<long>(r[GetColumnIndex("SubTransaction", "PostDedupFileCount")].ToString(), long.Parse);
                     sub.PreLzTransferSize = ParseString<long>(r[GetColumnIndex("SubTransaction", "PreLzTransferSize")].ToString(), long.Parse);
-                    sub.StartTime = ParseString<DateTime>(r[GetColumnIndex("SubTransaction", "StartTime")].ToString(), val => { return DateTime.ParseExact(val, DateFormat, null); });
+                    sub.StartTime = ParseString<DateTime>(r[GetColumnIndex("SubTransaction", "StartTime")].ToString(), val => { return DateTime.ParseExact(val, DateFormat, CultureInfo.InvariantCulture); });
                     sub.Status = ParseString<ServerError>(r[GetColumnIndex("SubTransaction", "TrnStatus")].ToString(), val => { return new ServerError((ServerError.Code)Enum.Parse(typeof(ServerError.Code), val)); });
                     sub.TotalDataSize = ParseString<long>(r[GetColumnIndex("SubTransaction", "TotalDataSize")].ToString(), long.Parse);
                     sub.TotalFileCount = ParseString<long>(r[GetColumnIndex("SubTransaction", "TotalFileCount")].ToString(), long.Parse);
