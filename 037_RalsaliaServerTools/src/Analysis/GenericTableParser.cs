@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Ralsalia.Server.Tools.Analysis
 {
@@ -11,8 +12,8 @@ namespace Ralsalia.Server.Tools.Analysis
     {
         public delegate Object ConverterFunc(string value);
         /// <summary>
-        /// Example cell: "3/7/2014 2:05:09 PM". Parsing uses the current culture, since no provider
-        /// is passed.
+        /// Example cell: "3/7/2014 2:05:09 PM". Parsing uses the invariant culture, so the result
+        /// does not depend on the machine's settings.
         /// </summary>
         public const string DateFormat = "M/d/yyyy h:mm:ss tt";
 
@@ -45,7 +46,7 @@ namespace Ralsalia.Server.Tools.Analysis
                 name,
                 delegate(string value)
                 {
-                    return DateTime.ParseExact(value, DateFormat, null);
+                    return DateTime.ParseExact(value, DateFormat, CultureInfo.InvariantCulture);
                 }
             );
         }
