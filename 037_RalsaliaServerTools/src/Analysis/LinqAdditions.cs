@@ -53,6 +53,7 @@ namespace Ralsalia.Server.Tools.Analysis {
 					// The merge in RemoveCol walks columns in ascending order, so indices must be
 					// sorted.
 					Array.Sort(colIdx);
+					colIdx = colIdx.Distinct().ToArray();
 				}
 				yield return RemoveCol(row, colIdx);
 			}
@@ -114,8 +115,8 @@ namespace Ralsalia.Server.Tools.Analysis {
 		}
 
 		public static T[][] ToArray<T>(this IEnumerable<T[]> table) {
-			// Count() enumerates the source once more before the copy loop runs.
-			List<T[]> output = new List<T[]>(table.Count());
+			// The source is enumerated once, by the copy loop.
+			List<T[]> output = new List<T[]>();
 			foreach (T[] row in table)
 				output.Add((T[])row.Clone());
 			return output.ToArray();
