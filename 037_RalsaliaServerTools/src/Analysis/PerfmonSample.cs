@@ -55,9 +55,9 @@ namespace Ralsalia.Server.Tools.Analysis
 
 			try 
 			{
-				// Parsing the date uses the current culture with DateFormat; the numbers use the
+				// Parsing the date uses the invariant culture with DateFormat; the numbers use the
 				// invariant culture.
-				entry.Time = DateTime.ParseExact(fields[0], DateFormat, null);
+				entry.Time = DateTime.ParseExact(fields[0], DateFormat, CultureInfo.InvariantCulture);
 			}
 			catch (Exception e)
 			{
