@@ -88,6 +88,12 @@ namespace Ralsalia.Server.Tools.Analysis
                 }
                 // A failed receive throws here and the loop for this socket is not reposted.
                 ValidateStatus(status);
+                if (size == 0)
+                {
+                    // Zero bytes with success means the peer closed the connection.
+                    sock.Close();
+                    return;
+                }
                 byte[] buffer = (byte[]) cookie;
 
                 UpdateReceivedBytes(size, sock);
