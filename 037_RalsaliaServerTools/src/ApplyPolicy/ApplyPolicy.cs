@@ -339,14 +339,14 @@ namespace Ralsalia.Server.Tools.ApplyPolicy
                     {
                         try
                         {
-                            // ProcessNode is called in both modes, but in a dry run its result is
-                            // not used.
+                            // ProcessNode is called in both modes. In a dry run its result only
+                            // decides which entries are listed.
                             bool itemShouldBeRemovedFromManifest = ProcessNode(nodeProcessor, node, mountedDedupFileSystem);
                             if (!dryRun)
                             {
                                 somethingWasAffected |= this.HandleNodeApplication(nodeProcessor, writeManifest, deltaManifest, node, itemShouldBeRemovedFromManifest);
                             }
-                            else
+                            else if (itemShouldBeRemovedFromManifest)
                             {
                                 Console.WriteLine(node.Path);
                             }
