@@ -273,6 +273,7 @@ namespace Ralsalia.Server.Tools.ApplyPolicy
             private long certainDeltaSize;
             private long doubtDeltaSize;
             private long assuredDeltaSize;
+            private readonly HashSet<Signature> assuredSignatures = new HashSet<Signature>();
 
             #endregion
 
@@ -417,7 +418,7 @@ namespace Ralsalia.Server.Tools.ApplyPolicy
             {
                 get
                 {
-                    return processedNodes.Values.Where(item => item.SizeSavingDoubt).ToDictionary(item => item.DataSig, item => item.Size);
+                    return processedNodes.Values.Where(item => item.SizeSavingDoubt).GroupBy(item => item.DataSig).ToDictionary(group => group.Key, group => group.First().Size);
                 }
             }
 
@@ -551,8 +552,9 @@ namespace Ralsalia.Server.Tools.ApplyPolicy
                 // remove the content that exists somewhere that is not garbage collected dedup store.
                 foreach (var doubt in DoubtSignatures)
                 {
-                    if (!((DedupFileSystem)dedupFileSystem).Exists(doubt.Key))
+                    if (!assuredSignatures.Contains(doubt.Key) && !((DedupFileSystem)dedupFileSystem).Exists(doubt.Key))
                     {
+                        assuredSignatures.Add(doubt.Key);
                         assuredDeltaSize += doubt.Value;
                     }
                 }
