@@ -82,6 +82,7 @@ namespace Ralsalia.Server.Tools.AutoIntegrityScheduler
             catch (Exception exception)
             {
                 Console.Out.WriteLine(exception);
+                throw;
             }
         }
 
