@@ -380,9 +380,12 @@ namespace Ralsalia.Server.Tools.CEScheduler
             // Both differences are negative or zero, so the ratio is positive: days since this
             // upload divided by days since the oldest upload in the list. Example: 3 days ago with
             // the oldest 6 days ago gives 0.5. When the oldest upload is less than a day old, the
-            // divisor is 0 and the double result becomes NaN or infinity. When no device has a
+            // divisor is 0 and the result is 0. When no device has a
             // real upload time, MaxLastUploadTime stays at MaxValue.
-            return (double)daysDiff.Days / ((MaxLastUploadTime - DateTime.UtcNow).Days);
+            var maxDaysDiff = (MaxLastUploadTime - DateTime.UtcNow).Days;
+            if (maxDaysDiff == 0)
+                return 0;
+            return (double)daysDiff.Days / maxDaysDiff;
         }
 
         private static int CompareCvdInfo(CvdInfoWithWeight x, CvdInfoWithWeight y)
