@@ -58,14 +58,15 @@ namespace Ralsalia.Server.Tools.Common
             // At most nine inner levels are written (level runs 1 to 9), and the walk stops early
             // on a self-referencing inner exception, so a cyclic chain cannot loop forever. A
             // longer chain is cut off, but the full text still follows below.
-            for (byte level = 1; level < 10 && e.InnerException != null && !e.InnerException.Equals(e); level++, e = e.InnerException)
+            var current = e;
+            for (byte level = 1; level < 10 && current.InnerException != null && !current.InnerException.Equals(current); level++, current = current.InnerException)
             {
                 builder.AppendLine(string.Format("Inner exception ({0}):", level));
-                builder.AppendLine(e.InnerException.Message);
-                builder.AppendLine(e.InnerException.StackTrace);
+                builder.AppendLine(current.InnerException.Message);
+                builder.AppendLine(current.InnerException.StackTrace);
             }
-            // The outermost exception's ToString comes last; at this point e may already be the
-            // innermost one reached by the loop, because the loop reassigns e.
+            // The outermost exception's ToString comes last; the loop walks a separate variable,
+            // so e is still the outermost exception here.
             builder.AppendLine(e.ToString());
             return builder.ToString();
         }
