@@ -142,8 +142,12 @@ namespace Ralsalia.Server.Tools.Common
 
         public static IReadOnlyFileSystem MountBiFileSystem( string anyVolumeRoot, PvdId cvdId )
         {
-            // If no volume holds the CVD, dfs is null here and is passed on without a check.
+            // If no volume holds the CVD, dfs is null here and null is returned.
             IDedupFileSystem dfs = MountVolumeOfCvd( anyVolumeRoot, cvdId );
+            if ( dfs == null )
+            {
+                return null;
+            }
             return MountBiFileSystem( anyVolumeRoot, dfs, cvdId );
         }
 
