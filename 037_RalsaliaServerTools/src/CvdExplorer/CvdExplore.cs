@@ -636,7 +636,7 @@ namespace Ralsalia.Server.Tools.CvdExplorer
                 // done is incremented after formatting, so the first of 5 files shows "Extracting
                 // 0 of 5".
                 toolStripStatusLabel.Text = String.Format("Extracting {0} of {1}", done++, files);
-                SaveFile(data.CvdFs, data.NodePath, GetNodePath(data.RootPath, data.NodePath), data.Attributes);
+                SaveFile(data.InBi ? data.BiFs : data.CvdFs, data.NodePath, GetNodePath(data.RootPath, data.NodePath), data.Attributes);
             }
         }
 
@@ -647,9 +647,17 @@ namespace Ralsalia.Server.Tools.CvdExplorer
             Int64 filesDone = 0;
             // Sums file sizes and counts files first, so the byte total is set before any bytes
             // are reported.
-            GetTreeSize((TreeNode) nodeInfo, ref counter, ref files);
-            currentExtractionStatus.Reset((UInt64) counter);
-            SaveDir((TreeNode) nodeInfo, files, ref filesDone);
+            try
+            {
+                GetTreeSize((TreeNode) nodeInfo, ref counter, ref files);
+                currentExtractionStatus.Reset((UInt64) counter);
+                SaveDir((TreeNode) nodeInfo, files, ref filesDone);
+            }
+            catch (Exception e)
+            {
+                ExtractionFailed(e);
+                return;
+            }
             // Completion is reported on the UI thread, where extract mode is also ended.
             this.BeginInvoke((System.Action) (() =>
                                                   {
@@ -677,12 +685,38 @@ namespace Ralsalia.Server.Tools.CvdExplorer
 
         private void StartExtractFile(Object nodeData)
         {
-            ExtractFile((NodeData) nodeData);
+            try
+            {
+                ExtractFile((NodeData) nodeData);
+            }
+            catch (Exception e)
+            {
+                ExtractionFailed(e);
+            }
+        }
+
+        private void ExtractionFailed(Exception e)
+        {
+            this.BeginInvoke((System.Action) (() =>
+                                                  {
+                                                      toolStripStatusLabel.Text = "Error extracting file: " + e.Message;
+                                                      toolStripProgressBar.Visible = false;
+                                                      StopExtractMode();
+                                                  }));
         }
 
         private void StartOpenFile(Object nodeData)
         {
-            String filePath = ExtractFile((NodeData) nodeData);
+            String filePath;
+            try
+            {
+                filePath = ExtractFile((NodeData) nodeData);
+            }
+            catch (Exception e)
+            {
+                ExtractionFailed(e);
+                return;
+            }
             try
             {
                 // Opens the extracted file with its associated program. A file with no association
@@ -904,6 +938,8 @@ namespace Ralsalia.Server.Tools.CvdExplorer
             String cvdId = selectCvdTextBox.Text;
             
             var cvdVolume = VolumeMountingUtils.MountVolumeOfCvd(config.DefaultVolumeDir, PvdId.Parse(cvdId));
+            if (cvdVolume == null)
+                return;
             var flatFs = new FlatteningFileSystem(ToolsEntryPoint.CommonEnvironment, cvdVolume, cvdVolume, StaticUtils.ConstructMachinePath(PvdId.Parse(cvdId)), null);
 					// Archives are queried again on every click of the combo box.
 					IList<ArchiveInfo> archives = flatFs.GetArchivedVersions ();
@@ -928,6 +964,7 @@ namespace Ralsalia.Server.Tools.CvdExplorer
         {
             if (selectCvdTextBox.Text == null) return;
             Int32 index = selectArchiveComboBox.SelectedIndex;
+            if (index < 0) return;
             var box = selectArchiveComboBox.Items[index] as ArchiveInfoWrapper;
             fileView.Nodes.Clear();
 
@@ -935,6 +972,8 @@ namespace Ralsalia.Server.Tools.CvdExplorer
             IFileOpener fileOpener;
             String cvdStr = selectCvdTextBox.Text;
             var cvdVolume = VolumeMountingUtils.MountVolumeOfCvd(config.DefaultVolumeDir, PvdId.Parse(cvdStr));
+            if (cvdVolume == null)
+                return;
             // A null ArchiveInfo comes from the trailing entry added in
             // selectArchiveComboBox_Click.
             if (box.ArchiveInfo == null)
