@@ -385,6 +385,7 @@ namespace Ralsalia.Server.Tools.Database
 			if (flag)
 			{
 				this.BackUpDbToSharedFolderLogic(databaseCatalog, destinationBackupFilename, sqlConnection, text, directoryInfo, directorySecurity);
+				BackupDatabase.SafeRemoveSharedFolder("DbBackupDir");
 			}
 			else
 			{
@@ -541,8 +542,8 @@ namespace Ralsalia.Server.Tools.Database
 			}
 			if (!string.IsNullOrEmpty(hostName))
 			{
-				text = hostName;
-				// Appending "$" to the DNS host name forms the Windows computer-account name. This
+				text = hostName.Split('.')[0];
+				// Appending "$" to the short DNS host name forms the Windows computer-account name. This
 				// lets a database service running as a machine account write to the folder.
 				text += "$";
 				flag = BackupDatabase.GivePermissionsToUser(fileSystemSecurity, text);
