@@ -86,13 +86,13 @@ namespace Ralsalia.Server.Tools.Database
                         // GO is still run when input ends.
                         while (line != null && !string.Equals("GO", line, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            cmd.Append(line);
+                            cmd.AppendLine(line);
                             line = commandScript.ReadLine();
                         }
 
-                        // Each batch overwrites the flag, so the final status reflects the last
-                        // batch only.
-                        executeSuccessfully = SqlUtils.ExecuteNonQuery(connection, cmd, quiet);
+                        // &= keeps an earlier failure from being masked by a later successful
+                        // batch.
+                        executeSuccessfully &= SqlUtils.ExecuteNonQuery(connection, cmd, quiet);
                     }
                 }
             }
