@@ -90,8 +90,8 @@ namespace Ralsalia.Server.Tools.DiffFileAnalayzer
                     ref monthlyFileSize);
             }
 
-            // Turns sizes into whole MB and zero into 1; a nonzero size under 1 MB becomes 0, so
-            // the division below gives infinity or NaN.
+            // Turns sizes into whole MB, and any size under 1 MB into 1, so the division below
+            // never divides by zero.
             ValidateNonZeroFileSize(ref hourlyFileSize, ref dailyFileSize, ref weeklyFileSize, ref monthlyFileSize, ref fileSize);
 
             return new StatisticOfDiffFileStruct(
@@ -132,11 +132,11 @@ namespace Ralsalia.Server.Tools.DiffFileAnalayzer
 
         private static void ValidateNonZeroFileSize(ref long hourlyFileSize, ref long dailyFileSize, ref long weeklyFileSize, ref long monthlyFileSize, ref long fileSize)
         {
-            hourlyFileSize = hourlyFileSize == 0 ? 1 : hourlyFileSize / (1024 * 1024);
-            dailyFileSize = dailyFileSize == 0 ? 1 : dailyFileSize / (1024 * 1024);
-            weeklyFileSize = weeklyFileSize == 0 ? 1 : weeklyFileSize / (1024 * 1024);
-            monthlyFileSize = monthlyFileSize == 0 ? 1 : monthlyFileSize / (1024 * 1024);
-            fileSize = fileSize == 0 ? 1 : fileSize / (1024 * 1024);
+            hourlyFileSize = hourlyFileSize < 1024 * 1024 ? 1 : hourlyFileSize / (1024 * 1024);
+            dailyFileSize = dailyFileSize < 1024 * 1024 ? 1 : dailyFileSize / (1024 * 1024);
+            weeklyFileSize = weeklyFileSize < 1024 * 1024 ? 1 : weeklyFileSize / (1024 * 1024);
+            monthlyFileSize = monthlyFileSize < 1024 * 1024 ? 1 : monthlyFileSize / (1024 * 1024);
+            fileSize = fileSize < 1024 * 1024 ? 1 : fileSize / (1024 * 1024);
         }
 
         /// <summary>
