@@ -67,6 +67,15 @@ namespace Ralsalia.Server.Tools.Tests
 
         [OperationContract]
         byte[] GetReportContent(ReportId reportId, ReportFormat reportFormat);
+
+        [OperationContract]
+        IList<EventId> ImportVolume(string volumeName, string volumePath, string volumeDesciption, PolicyIdentifier uploadPolicyId);
+
+        [OperationContract]
+        IList<EventInfo> GetEvents(IList<EventId> eventIds);
+
+        [OperationContract]
+        IList<CollectionInfo> ListAllCollections();
     }
 
     /// <summary>
@@ -198,6 +207,22 @@ namespace Ralsalia.Server.Tools.Tests
                 deflate.Write(text, 0, text.Length);
             }
             return content.ToArray();
+        }
+
+        // The import itself happens on the server; it reports no events here.
+        public IList<EventId> ImportVolume(string volumeName, string volumePath, string volumeDesciption, PolicyIdentifier uploadPolicyId)
+        {
+            return new List<EventId>();
+        }
+
+        public IList<EventInfo> GetEvents(IList<EventId> eventIds)
+        {
+            return new List<EventInfo>();
+        }
+
+        public IList<CollectionInfo> ListAllCollections()
+        {
+            return Collections;
         }
 
         private static QueryPage<T> Page<T>(List<T> all, PageProperties pageProperties)

@@ -22,9 +22,11 @@ using Ralsalia.Server.Tools.Reports;
 using ExportedDbParserTool = Ralsalia.Server.Tools.ExportedDbParser.ExportedDbParser;
 using LogAnalyzerTool = Ralsalia.Server.Tools.LogAnalyzer.LogAnalyzer;
 using AddToCollectionTool = Ralsalia.Server.Tools.AddToCollection.AddToCollection;
+using ImportVolumeTool = Ralsalia.Server.Tools.ExportImportVolume.ImportVolume;
 using Ralsalia.Server.Tools.BandwidthLimitingSettingsExport;
 using Ralsalia.Server.Tools.CommonServerSettingsExport;
 using System.Reflection;
+using Task = System.Threading.Tasks.Task;
 using NHibernate;
 using Configuration = NHibernate.Cfg.Configuration;
 using Ralsalia.Agent.Tests;
@@ -320,6 +322,27 @@ namespace Ralsalia.Server.Tools.Tests
                 Assert.Equal(new[] { "1 / 4 1.0 / 2 1.0,3 1.0 / True" }, service.Migrations);
                 Assert.Equal(new long[] { 1 }, service.CollectionCvds.Values.Single());
                 Assert.EndsWith(",41", File.ReadAllLines(output)[1]);
+            }
+        }
+
+        [Fact]
+        public void ImportVolumeAddsTheCvdsOfEveryPageToTheCollection()
+        {
+            using (var service = new ManagementService())
+            {
+                // One CVD more than the 200 of a page.
+                for (int id = 1; id <= 201; id++)
+                {
+                    service.Cvds.Add(new ManagementCvdInfo { Name = "pc" + id, PvdId = new PvdId(id) });
+                }
+
+                int result = -1;
+                Task run = Task.Run(() => Output(() => result = ImportVolumeTool.Main(new[] { "-serverAddress", "localhost",
+                    "-sourceVolumePath", @"\\store\cvds", "-sourceVolumeName", "old", "-collectionName", "imported", "-uploadPolicy", "1", "1.0" })));
+
+                Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "ImportVolume did not end");
+                Assert.Equal(0, result);
+                Assert.Equal(Enumerable.Range(1, 201).Select(id => (long)id), service.CollectionCvds.Values.Single());
             }
         }
 

@@ -141,8 +141,8 @@ namespace Ralsalia.Server.Tools.ExportImportVolume
 
 		/// <summary>
 		/// The first page is fetched before the loop and the same PageProperties object is passed
-		/// to every NextPvds call to advance the paging. Each pass adds the current page, then
-		/// fetches the next, stopping once the fetched page reports no next page.
+		/// to every NextPvds call, its page index moved on before each next fetch. Each pass adds
+		/// the current page and stops once that page reports no next page.
 		/// </summary>
 		private void GetAllCvdIds()
 		{
@@ -150,11 +150,14 @@ namespace Ralsalia.Server.Tools.ExportImportVolume
 			ToolsCommonUtils.AddVolumeNameFilterForCvd(properties, sourceVolumeName);
 			QueryPage<ManagementCvdInfo> cvdsPage = adminApi.NextPvds(properties);
 
-			do
+			while (true)
 			{
 				cvdIds.AddRange(cvdsPage.Elements.Select(cvd => cvd.PvdId));
+				if (!cvdsPage.NextPageAvailable)
+					break;
+				properties.PageIndex++;
 				cvdsPage = adminApi.NextPvds(properties);
-			} while(cvdsPage.NextPageAvailable);
+			}
 		}
 
 		private void PrintEvents(IList<EventId> importEvents)
