@@ -732,6 +732,7 @@ namespace Ralsalia.Server.Tools.ExportSystemSettings
 				RedirectStandardOutput = true
 			} };
 			process.Start();
+			process.BeginOutputReadLine();
 
 			return process;
 		}
@@ -739,12 +740,12 @@ namespace Ralsalia.Server.Tools.ExportSystemSettings
 		void UpdateManifestFile(string layersArchive, string layersCsvFile, string layersManifestFile, string outputFolder)
 		{
 			var manifestPath = Path.Combine(outputFolder, layersManifestFile);
-			// Appends to the manifest; each CSV row becomes "id,version,archive", the three-field
+			// Appends to the manifest; each valid CSV row becomes "id,version,archive", the three-field
 			// form LoadLayersFromManifest expects.
 			using (StreamWriter output = new StreamWriter(new FileStream(manifestPath, FileMode.Append)))
 			{
-				// Combining keeps layersCsvFile as it stands when it is already an absolute path.
-				using (StreamReader reader = new StreamReader(Path.Combine(outputFolder, layersCsvFile)))
+				// layersCsvFile is opened as given, relative to the current directory when not absolute.
+				using (StreamReader reader = new StreamReader(layersCsvFile))
 				{
 					try
 					{
@@ -753,7 +754,11 @@ namespace Ralsalia.Server.Tools.ExportSystemSettings
 							// write all entries marked for export, to the manifest
 							// entry = layer identifier + layer archive file name
 							// Write the layer id and version from exported layer
-							output.WriteLine("{0},{1}", reader.ReadLine(), layersArchive);
+							string line = reader.ReadLine();
+							if (ValidCsvRow(line))
+							{
+								output.WriteLine("{0},{1}", line, layersArchive);
+							}
 							output.Flush();
 						}
 					}
