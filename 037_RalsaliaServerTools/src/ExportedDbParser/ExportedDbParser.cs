@@ -44,6 +44,7 @@ namespace Ralsalia.Server.Tools.ExportedDbParser
 
 			dbFile = args[0];
             destination = FixDestination(args[1]);
+            Directory.CreateDirectory(destination);
             return true;
         }
 
