@@ -204,6 +204,11 @@ namespace Ralsalia.Server.Tools.Installation
                          set @diff = datediff(day,@starttime,@endtime) 
                          set @sum = 0
                          set @epprovtotal = 0
+
+                         if @resolution=0
+                         begin
+                          set @resolution=1
+                         end
  
                          CREATE TABLE #timeseries          
                              (  
@@ -279,6 +284,11 @@ namespace Ralsalia.Server.Tools.Installation
                          set @diff = datediff(day,@starttime,@endtime) 
                          set @sum = 0
                          set @osmigtotal = 0
+
+                         if @resolution=0
+                         begin
+                          set @resolution=1
+                         end
  
                          CREATE TABLE #timeseries          
                              (  
@@ -404,8 +414,8 @@ namespace Ralsalia.Server.Tools.Installation
 	                SELECT  ID, Guid, UserId,
                         BytesDownloaded,BytesTotal,Progress,SecondsElapsed,[dbo].[GetInstanceMode] (ExpirationDate,CacheExpirationDate,Mode,Obsolete) As Mode,Retries,LastSync,SourceVmId,Revoked,
                         RevokingUser,RevokingTime,LastPolicyUpdateTime,ExpirationDate,ActivationDate,UsbPorts,AllowFileCopyOperations,AllowFileDragDropOperations,CacheExpirationDate,
-                        RequirePasswordChange,ServerPolling,ServerPollingUnits,CacheLifetime,ServerUrl,ExpirationMsg,ShowWarningMsg,WarningMsgText,WarningMsgTime,
-						Version,UploadPolicyId, BaseImageId,PvdId,Domain,DomainAdmin,AdminPassword,Pattern,DjoinBlob,Obsolete
+                        RequirePasswordChange,PowerOnPasswordToAd,ServerPolling,ServerPollingUnits,CacheLifetime,ServerUrl,ExpirationMsg,ShowWarningMsg,WarningMsgText,WarningMsgTime,
+						Version,UploadPolicyId, BaseImageId,PvdId,Domain,DomainAdmin,AdminPassword,Pattern,OU,DjoinBlob,Obsolete,AllowMultipleInstances,AllowSharedFoldersSetting,AllowChangeMemoryAndCpuSettings,Wiped,EncryptionKey
   
 	                FROM  dbo.RvmInstance
 				",
