@@ -375,8 +375,8 @@ namespace Ralsalia.Server.Tools.Installation {
             // Any existing procedure is dropped first so that CREATE PROCEDURE can run on a
             // database that already has it. The loop walks from @starttime toward @endtime one
             // window at a time, with each window's end given by GetReportEndDate and clipped to
-            // @endtime. @query is rebuilt on every pass, but Execute runs only after the loop
-            // ends, so only the last window's query is executed. A @resolution of 0 is raised to 1
+            // @endtime. @query is rebuilt on every pass and appended to @all with UNION ALL, and
+            // Execute runs @all once after the loop ends, so every window is included. A @resolution of 0 is raised to 1
             // before the loop starts. @diff counts whole days, so a range shorter than one day
             // starts at 0 and the loop stops after its first pass.
             string[] commands = {"BEGIN TRANSACTION",
@@ -391,6 +391,7 @@ namespace Ralsalia.Server.Tools.Installation {
                  declare @from datetime
                  declare @to datetime
                  declare @diff int 
+                 declare @all varchar(max)
                 set @from = @starttime
                  set @to = @endtime
                  set @diff = datediff(day,@starttime,@endtime) 
@@ -424,6 +425,7 @@ pivot
   count(minorid)
   for minorid in ([1651],[1652],[1653])
 ) piv'
+set @all = isnull(@all + ' union all ', '') + @query
 
 SET QUOTED_IDENTIFIER ON
   SET NOCOUNT ON  
@@ -438,7 +440,7 @@ SET QUOTED_IDENTIFIER ON
   end  
 
  end
-Execute(@query)",
+Execute(@all)",
                                     "COMMIT"};
 
             return ServerUpgradeUtils.PerformDbCommands(commands, connection);
