@@ -102,13 +102,13 @@ AS
 
             // converting current state
             var oldToNewXmlMap = new Dictionary<string, string>();
-            // Dictionary.Add throws on a duplicate key. If two rows hold the same Task text, the
-            // step stops here with an exception and nothing is updated.
+            // If two rows hold the same Task text, they share one entry, and the single UPDATE
+            // below rewrites both rows.
             foreach (string xml in xmls)
             {
                 AssignDeviceWorkTask.SerializableState state = ParseState(xml);
                 string newXml = XmlUtils.XmlSerializeObjectToString(state);
-                oldToNewXmlMap.Add(xml, newXml);
+                oldToNewXmlMap[xml] = newXml;
             }
 
             // updating database
