@@ -39,31 +39,35 @@ namespace Ralsalia.Server.Tools.Installation
 											BEGIN
 
 											INSERT INTO @CvdHistory(Id, ElementId, Type, Time, Description, Parameters)
-													(SELECT TOP 200 ROW_NUMBER() OVER (ORDER BY Event.LastTime DESC) AS Id, Event.ID as ElementId, 0 as Type, Event.LastTime as Time, ShortEventCodes.Value + (CASE WHEN LongEventCodes.ID = 999 THEN '' ELSE ', ' + LongEventCodes.Value END) as Description, LongDescriptionParams as Parameters
+													(SELECT * FROM (SELECT TOP 200 ROW_NUMBER() OVER (ORDER BY Event.LastTime DESC) AS Id, Event.ID as ElementId, 0 as Type, Event.LastTime as Time, ShortEventCodes.Value + (CASE WHEN LongEventCodes.ID = 999 THEN '' ELSE ', ' + LongEventCodes.Value END) as Description, LongDescriptionParams as Parameters
 													FROM [MirageDB].[dbo].[Event] Event
 													LEFT OUTER JOIN [MirageDB].[dbo].[ShortEventCodes] ShortEventCodes ON ShortEventCodes.ID = Event.ShortDescription
 													LEFT OUTER JOIN [MirageDB].[dbo].[LongEventCodes] LongEventCodes ON LongEventCodes.ID = Event.LongDescription
 													LEFT OUTER JOIN [MirageDB].[dbo].[Pvd] Cvd ON Cvd.Id = Event.CvdId
 													WHERE CvdId = @CvdId AND Cvd.Reference = @reference
+													ORDER BY Event.LastTime DESC) AS EventHistory
 													UNION
-													SELECT TOP 200 1000 + ROW_NUMBER() OVER (ORDER BY AuditEvent.Time DESC) AS Id, AuditEvent.ID as ElementId, 1 as Type, AuditEvent.Time as Time, OperationCodes.Value + ', ' + AuditEvent.Details as Descrtiption, '' as Parameters
+													SELECT * FROM (SELECT TOP 200 1000 + ROW_NUMBER() OVER (ORDER BY AuditEvent.Time DESC) AS Id, AuditEvent.ID as ElementId, 1 as Type, AuditEvent.Time as Time, OperationCodes.Value + ', ' + AuditEvent.Details as Descrtiption, '' as Parameters
 													FROM [MirageDB].[dbo].[AuditEvent] AuditEvent
 													LEFT OUTER JOIN [MirageDB].[dbo].[OperationCodes] OperationCodes ON  OperationCodes.ID = AuditEvent.Operation
 													LEFT OUTER JOIN [MirageDB].[dbo].[Pvd] Cvd ON Cvd.Id = AuditEvent.CvdId
 													WHERE CvdId = @CvdId AND Cvd.Reference = @reference
+													ORDER BY AuditEvent.Time DESC) AS AuditHistory
 													UNION
-													SELECT TOP 200 2000 + ROW_NUMBER() OVER (ORDER BY Transactions.StartTime DESC) AS Id, Transactions.ID as ElementId, 2 as Type, Transactions.StartTime as Time, '' as Description, Transactions.PvdName + ', ' + STR(Transactions.TrnType) + ', ' + STR(Transactions.TrnStatus)  + ', ' + CASE WHEN Transactions.BaseImageId IS NULL THEN '' ELSE (BaseImage.Name + ' ' + LTRIM(STR(BaseImage.MajorVersion)) + '.' + LTRIM(STR(BaseImage.MinorVersion))) END AS Parameters
+													SELECT * FROM (SELECT TOP 200 2000 + ROW_NUMBER() OVER (ORDER BY Transactions.StartTime DESC) AS Id, Transactions.ID as ElementId, 2 as Type, Transactions.StartTime as Time, '' as Description, Transactions.PvdName + ', ' + STR(Transactions.TrnType) + ', ' + STR(Transactions.TrnStatus)  + ', ' + CASE WHEN Transactions.BaseImageId IS NULL THEN '' ELSE (BaseImage.Name + ' ' + LTRIM(STR(BaseImage.MajorVersion)) + '.' + LTRIM(STR(BaseImage.MinorVersion))) END AS Parameters
 													FROM [MirageDB].[dbo].[DataTransaction] Transactions
 													LEFT OUTER JOIN [MirageDB].[dbo].[Pvd] Cvd ON Cvd.Id = Transactions.PvdId
 													LEFT OUTER JOIN [MirageDB].[dbo].[BaseImage] BaseImage ON Transactions.BaseImageId = BaseImage.ID
-													WHERE ((@includeSteadyStateTransactions = 'False' AND Transactions.TrnType != '5' /* steady state */) OR (@includeSteadyStateTransactions = 'True')) AND PvdId = @CvdId AND Cvd.Reference = @reference)
+													WHERE ((@includeSteadyStateTransactions = 'False' AND Transactions.TrnType != '5' /* steady state */) OR (@includeSteadyStateTransactions = 'True')) AND PvdId = @CvdId AND Cvd.Reference = @reference
+													ORDER BY Transactions.StartTime DESC) AS StartHistory)
 													UNION
-													SELECT TOP 200 3000 + ROW_NUMBER() OVER (ORDER BY Transactions.EndTime DESC) AS Id, Transactions.ID as ElementId, 3 as Type, Transactions.EndTime as Time, '' as Description, Transactions.PvdName + ', ' + STR(Transactions.TrnType) + ', ' + STR(Transactions.TrnStatus)  + ', ' + CASE WHEN Transactions.BaseImageId IS NULL THEN '' ELSE (BaseImage.Name + ' ' + LTRIM(STR(BaseImage.MajorVersion)) + '.' + LTRIM(STR(BaseImage.MinorVersion))) END AS Parameters
+													SELECT * FROM (SELECT TOP 200 3000 + ROW_NUMBER() OVER (ORDER BY Transactions.EndTime DESC) AS Id, Transactions.ID as ElementId, 3 as Type, Transactions.EndTime as Time, '' as Description, Transactions.PvdName + ', ' + STR(Transactions.TrnType) + ', ' + STR(Transactions.TrnStatus)  + ', ' + CASE WHEN Transactions.BaseImageId IS NULL THEN '' ELSE (BaseImage.Name + ' ' + LTRIM(STR(BaseImage.MajorVersion)) + '.' + LTRIM(STR(BaseImage.MinorVersion))) END AS Parameters
 													FROM [MirageDB].[dbo].[DataTransaction] Transactions
 													LEFT OUTER JOIN [MirageDB].[dbo].[Pvd] Cvd ON Cvd.Id = Transactions.PvdId
 													LEFT OUTER JOIN [MirageDB].[dbo].[BaseImage] BaseImage ON Transactions.BaseImageId = BaseImage.ID
 													WHERE ((@includeSteadyStateTransactions = 'False' AND Transactions.TrnType != '5' /* steady state */) OR
 													(@includeSteadyStateTransactions = 'True')) AND PvdId = @CvdId AND Cvd.Reference = @reference AND EndTime IS NOT NULL
+													ORDER BY Transactions.EndTime DESC) AS EndHistory
 													ORDER BY Time DESC
 													RETURN;
 											END",
