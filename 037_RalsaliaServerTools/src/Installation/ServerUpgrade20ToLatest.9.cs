@@ -463,23 +463,23 @@ namespace Ralsalia.Server.Tools.Installation
 								BEGIN
 
 								INSERT INTO @CvdHistory(Id, ElementId, Type, Time, Description, Parameters)
-									(SELECT TOP 200 ROW_NUMBER() OVER (ORDER BY Event.LastTime DESC) AS Id, Event.ID as ElementId, 0 as Type, 
+									(SELECT * FROM (SELECT TOP 200 ROW_NUMBER() OVER (ORDER BY Event.LastTime DESC) AS Id, Event.ID as ElementId, 0 as Type, 
 									Event.LastTime as Time, ShortEventCodes.Value + (CASE WHEN LongEventCodes.ID = 999 THEN '' ELSE ', ' + LongEventCodes.Value END) as Description,
 									LongDescriptionParams as Parameters
 								FROM [dbo].[Event] Event
 									LEFT OUTER JOIN [dbo].[ShortEventCodes] ShortEventCodes ON ShortEventCodes.ID = Event.ShortDescription
 									LEFT OUTER JOIN [dbo].[LongEventCodes] LongEventCodes ON LongEventCodes.ID = Event.LongDescription
 									LEFT OUTER JOIN [dbo].[Pvd] Cvd ON Cvd.Id = Event.CvdId
-								WHERE ((@includeDebugEvents = 'False' AND Event.Severity != '3') OR (@includeDebugEvents = 'True')) AND CvdId = @CvdId AND Cvd.Reference = @reference
+								WHERE ((@includeDebugEvents = 'False' AND Event.Severity != '3') OR (@includeDebugEvents = 'True')) AND CvdId = @CvdId AND Cvd.Reference = @reference ORDER BY Event.LastTime DESC) AS EventRows
 								UNION
-								SELECT TOP 200 1000 + ROW_NUMBER() OVER (ORDER BY AuditEvent.Time DESC) AS Id, AuditEvent.ID as ElementId, 1 as Type, AuditEvent.Time as Time, 
+								SELECT * FROM (SELECT TOP 200 1000 + ROW_NUMBER() OVER (ORDER BY AuditEvent.Time DESC) AS Id, AuditEvent.ID as ElementId, 1 as Type, AuditEvent.Time as Time, 
 										OperationCodes.Value + ', ' + AuditEvent.Details as Descrtiption, '' as Parameters
 								FROM [dbo].[AuditEvent] AuditEvent
 									LEFT OUTER JOIN [dbo].[OperationCodes] OperationCodes ON  OperationCodes.ID = AuditEvent.Operation
 									LEFT OUTER JOIN [dbo].[Pvd] Cvd ON Cvd.Id = AuditEvent.CvdId
-								WHERE CvdId = @CvdId AND Cvd.Reference = @reference
+								WHERE CvdId = @CvdId AND Cvd.Reference = @reference ORDER BY AuditEvent.Time DESC) AS AuditRows
 								UNION
-								SELECT TOP 200 2000 + ROW_NUMBER() OVER (ORDER BY Transactions.StartTime DESC) AS Id, Transactions.ID as ElementId, 2 as Type, Transactions.StartTime as Time,
+								SELECT * FROM (SELECT TOP 200 2000 + ROW_NUMBER() OVER (ORDER BY Transactions.StartTime DESC) AS Id, Transactions.ID as ElementId, 2 as Type, Transactions.StartTime as Time,
 										'' as Description, Transactions.PvdName + ', ' + STR(Transactions.TrnType) + ', ' + STR(Transactions.TrnStatus)  
 										+ ', ' + CASE WHEN Transactions.BaseImageId IS NULL THEN '' ELSE (BaseImage.Name + ' ' + LTRIM(STR(BaseImage.MajorVersion)) 
 										+ '.' + LTRIM(STR(BaseImage.MinorVersion))) END AS Parameters
@@ -487,9 +487,9 @@ namespace Ralsalia.Server.Tools.Installation
 									LEFT OUTER JOIN [dbo].[Pvd] Cvd ON Cvd.Id = Transactions.PvdId
 									LEFT OUTER JOIN [dbo].[BaseImage] BaseImage ON Transactions.BaseImageId = BaseImage.ID
 								WHERE ((@includeSteadyStateTransactions = 'False' AND Transactions.TrnType NOT IN ('5','16') /*steady state or sync*/) 
-									OR (@includeSteadyStateTransactions = 'True')) AND PvdId = @CvdId AND Cvd.Reference = @reference)
+									OR (@includeSteadyStateTransactions = 'True')) AND PvdId = @CvdId AND Cvd.Reference = @reference ORDER BY Transactions.StartTime DESC) AS StartRows)
 								UNION
-								SELECT TOP 200 3000 + ROW_NUMBER() OVER (ORDER BY Transactions.EndTime DESC) AS Id, Transactions.ID as ElementId, 3 as Type, Transactions.EndTime as Time,
+								SELECT * FROM (SELECT TOP 200 3000 + ROW_NUMBER() OVER (ORDER BY Transactions.EndTime DESC) AS Id, Transactions.ID as ElementId, 3 as Type, Transactions.EndTime as Time,
 										'' as Description, Transactions.PvdName + ', ' + STR(Transactions.TrnType) + ', ' + STR(Transactions.TrnStatus)  + ', ' 
 										+ CASE WHEN Transactions.BaseImageId IS NULL THEN '' ELSE (BaseImage.Name + ' ' + LTRIM(STR(BaseImage.MajorVersion)) + '.' 
 										+ LTRIM(STR(BaseImage.MinorVersion))) END AS Parameters
@@ -497,19 +497,19 @@ namespace Ralsalia.Server.Tools.Installation
 									LEFT OUTER JOIN [dbo].[Pvd] Cvd ON Cvd.Id = Transactions.PvdId
 									LEFT OUTER JOIN [dbo].[BaseImage] BaseImage ON Transactions.BaseImageId = BaseImage.ID
 								WHERE ((@includeSteadyStateTransactions = 'False' AND Transactions.TrnType NOT IN ('5','16') /*steady state or sync*/) OR
-									(@includeSteadyStateTransactions = 'True')) AND PvdId = @CvdId AND Cvd.Reference = @reference AND EndTime IS NOT NULL
+									(@includeSteadyStateTransactions = 'True')) AND PvdId = @CvdId AND Cvd.Reference = @reference AND EndTime IS NOT NULL ORDER BY Transactions.EndTime DESC) AS EndRows
 								UNION
-								SELECT TOP 200 4000 + ROW_NUMBER() OVER (ORDER BY Alarm.OpenTime DESC) AS Id, Alarm.ID as ElementId, 4 as Type, Alarm.OpenTime as Time, '' as Description,
+								SELECT * FROM (SELECT TOP 200 4000 + ROW_NUMBER() OVER (ORDER BY Alarm.OpenTime DESC) AS Id, Alarm.ID as ElementId, 4 as Type, Alarm.OpenTime as Time, '' as Description,
 										STR(Alarm.AlarmType) as Parameters
 								FROM [dbo].[Alarm] Alarm
 									LEFT OUTER JOIN [dbo].[Pvd] Cvd ON Cvd.Id = Alarm.PvdId
-								WHERE Alarm.PvdId = @CvdId AND Cvd.Reference = @reference
+								WHERE Alarm.PvdId = @CvdId AND Cvd.Reference = @reference ORDER BY Alarm.OpenTime DESC) AS OpenRows
 								UNION
-								SELECT TOP 200 5000 + ROW_NUMBER() OVER (ORDER BY Alarm.CloseTime DESC) AS Id, Alarm.ID as ElementId, 5 as Type, Alarm.CloseTime as Time,
+								SELECT * FROM (SELECT TOP 200 5000 + ROW_NUMBER() OVER (ORDER BY Alarm.CloseTime DESC) AS Id, Alarm.ID as ElementId, 5 as Type, Alarm.CloseTime as Time,
 										'' as Description, STR(Alarm.AlarmType) as Parameters
 								FROM [dbo].[Alarm] Alarm
 									LEFT OUTER JOIN [dbo].[Pvd] Cvd ON Cvd.Id = Alarm.PvdId
-								WHERE Alarm.PvdId = @CvdId AND Cvd.Reference = @reference AND Alarm.CloseTime IS NOT NULL
+								WHERE Alarm.PvdId = @CvdId AND Cvd.Reference = @reference AND Alarm.CloseTime IS NOT NULL ORDER BY Alarm.CloseTime DESC) AS CloseRows
 								ORDER BY Time DESC
 								RETURN;
 								END",
