@@ -76,6 +76,12 @@ namespace Ralsalia.Server.Tools.Tests
 
         [OperationContract]
         IList<CollectionInfo> ListAllCollections();
+
+        [OperationContract]
+        QueryPage<ManagementCvdInfo> NextCollectionCvds(CollectionId collectionId, PageProperties pageProperties);
+
+        [OperationContract]
+        int CountCollectionElements(CollectionId collectionId);
     }
 
     /// <summary>
@@ -223,6 +229,16 @@ namespace Ralsalia.Server.Tools.Tests
         public IList<CollectionInfo> ListAllCollections()
         {
             return Collections;
+        }
+
+        public QueryPage<ManagementCvdInfo> NextCollectionCvds(CollectionId collectionId, PageProperties pageProperties)
+        {
+            return Page(Cvds.Where(cvd => CollectionCvds[collectionId.Id].Contains(cvd.PvdId.Id)).ToList(), pageProperties);
+        }
+
+        public int CountCollectionElements(CollectionId collectionId)
+        {
+            return CollectionCvds[collectionId.Id].Count;
         }
 
         private static QueryPage<T> Page<T>(List<T> all, PageProperties pageProperties)

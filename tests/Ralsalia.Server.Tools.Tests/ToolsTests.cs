@@ -23,6 +23,7 @@ using ExportedDbParserTool = Ralsalia.Server.Tools.ExportedDbParser.ExportedDbPa
 using LogAnalyzerTool = Ralsalia.Server.Tools.LogAnalyzer.LogAnalyzer;
 using AddToCollectionTool = Ralsalia.Server.Tools.AddToCollection.AddToCollection;
 using ImportVolumeTool = Ralsalia.Server.Tools.ExportImportVolume.ImportVolume;
+using LayerAssigmnentSchedulerTool = Ralsalia.Server.Tools.LayerAssigmnentScheduler.LayerAssigmnentScheduler;
 using Ralsalia.Server.Tools.BandwidthLimitingSettingsExport;
 using Ralsalia.Server.Tools.CommonServerSettingsExport;
 using System.Reflection;
@@ -343,6 +344,25 @@ namespace Ralsalia.Server.Tools.Tests
                 Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "ImportVolume did not end");
                 Assert.Equal(0, result);
                 Assert.Equal(Enumerable.Range(1, 201).Select(id => (long)id), service.CollectionCvds.Values.Single());
+            }
+        }
+
+        [Fact]
+        public void LayerAssigmnentSchedulerEndsOnceEveryCvdOfTheCollectionHasTheLayer()
+        {
+            using (var service = new ManagementService())
+            {
+                var layer = new ImageIdentifier(4, new ImageVersion(1, 0));
+                service.Cvds.Add(new ManagementCvdInfo { Name = "pc1", PvdId = new PvdId(1), ActualBaseImageIdentifier = layer });
+                service.Cvds.Add(new ManagementCvdInfo { Name = "pc2", PvdId = new PvdId(2), ActualBaseImageIdentifier = layer });
+                service.AddCvdsToCollection(service.AddCollection("rollout", null, null), new[] { new PvdId(1), new PvdId(2) });
+
+                int result = -1;
+                Task run = Task.Run(() => Output(() => result = LayerAssigmnentSchedulerTool.Main(new[] { "-serverAddress", "localhost",
+                    "-concurrentAssignments", "1", "-collection", "rollout", "-layerId", "4", "1.0", "-baseLayer" })));
+
+                Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "LayerAssigmnentScheduler did not end");
+                Assert.Equal(0, result);
             }
         }
 

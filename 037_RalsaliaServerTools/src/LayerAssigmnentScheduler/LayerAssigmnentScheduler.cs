@@ -43,7 +43,7 @@ namespace Ralsalia.Server.Tools.LayerAssigmnentScheduler
             layerId = null;
             baseLayer = false;
             appLayer = false;
-            // Nothing adds to this list, so it stays empty while the tool runs.
+            // Refilled each round with the devices that already have the layer.
             assignedPvds = new List<PvdId>();
             ParseArguments(args.ToList());
             ParamsSanity();
@@ -156,6 +156,17 @@ namespace Ralsalia.Server.Tools.LayerAssigmnentScheduler
         private bool FinishedAssigment()
         {
             // Ends only when the collection's element count equals the size of assignedPvds.
+            assignedPvds.Clear();
+            PageProperties pageProperties = AddFilter(new PageProperties { PageSize = 200 });
+            QueryPage<ManagementCvdInfo> collectionCvds;
+            do
+            {
+                collectionCvds = adminApi.NextCollectionCvds(collectionInfo.CollectionId, pageProperties);
+                assignedPvds.AddRange(collectionCvds.Elements.Where(
+                    cvdInfo => baseLayer ? layerId.Equals(cvdInfo.ActualBaseImageIdentifier) :
+                                           layerId.Equals(cvdInfo.ActualLayerIdentifier)).Select(cvdInfo => cvdInfo.PvdId));
+                pageProperties.PageIndex++;
+            } while (pageProperties.PageIndex <= collectionCvds.PageCount);
             return adminApi.CountCollectionElements(collectionInfo.CollectionId) == assignedPvds.Count;
         }
 
