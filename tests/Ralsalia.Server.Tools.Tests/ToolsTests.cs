@@ -472,6 +472,30 @@ namespace Ralsalia.Server.Tools.Tests
             Assert.Equal(1, result);
             Assert.Contains("Failed to validate certificate", output);
         }
+
+        /// <summary>
+        /// An audited tool that fails ends the program with its own failure code, also when its
+        /// result cannot be reported as a server event (no SQL Server here). The tool lowercases
+        /// the file's path, so the file's path is lowercase.
+        /// </summary>
+        [Fact]
+        public void ImportLayerGroupThatFailsEndsWithItsFailureCode()
+        {
+            string csv = Path.Combine(Path.GetTempPath(), "layergroups-" + Guid.NewGuid().ToString("N") + ".csv");
+            File.WriteAllLines(csv, new[] { "Name, Description", "office, office layers" });
+            try
+            {
+                int result = 0;
+                string output = Output(() => result = ToolsEntryPoint.Main(new[] { "ImportLayerGroup", "localhost", csv }));
+
+                Assert.Equal(-1, result);
+                Assert.Contains("Failed to import layer groups", output);
+            }
+            finally
+            {
+                File.Delete(csv);
+            }
+        }
     
 
         /// <summary>

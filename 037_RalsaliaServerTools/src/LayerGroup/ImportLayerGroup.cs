@@ -37,7 +37,7 @@ namespace Ralsalia.Server.Tools.LayerGroup
 		{
 			try
 			{
-				new ImportLayerGroup(args).Go();
+				return new ImportLayerGroup(args).Go();
 			}
 			catch (SyntaxException e)
 			{
@@ -54,7 +54,7 @@ namespace Ralsalia.Server.Tools.LayerGroup
 		}
 		
 
-		public void Go()
+		public int Go()
 		{
 			try
 			{
@@ -66,14 +66,17 @@ namespace Ralsalia.Server.Tools.LayerGroup
 				// the file.
 				layerGroupsToImport = adminApi.ImportLayerGroups(layerGroupsToImport);
 				Console.WriteLine("{0} layer groups were imported successfully.", layerGroupsToImport.Count);
+				return 0;
 			}
 			catch (FaultException<ManagementServerFaultCode> e)
 			{
 				Console.WriteLine("Failed to import layer groups. {0}", e.Detail.MinorCodeString);
+				return -1;
 			}
 			catch (Exception e)
 			{
 				Console.WriteLine("Failed to import layer groups. {0}", e.Message);
+				return -1;
 			}
 		}
 
