@@ -52,7 +52,7 @@ namespace Ralsalia.Server.Tools.LogAnalyzer
         public void WriteLogLine ( string line, int linkId )
         {
             if ( isActive )
-                logWriter.WriteLine ( linkId != -1? string.Format( "<span style='color:red; font-weight: bold;' id='link{0}'>{1}</span>", linkId, line ):line );
+                logWriter.WriteLine ( linkId != -1? string.Format( "<span style='color:red; font-weight: bold;' id='link{0}'>{1}</span>", linkId, HttpUtility.HtmlEncode(line) ):HttpUtility.HtmlEncode(line) );
         }
 
         #endregion
