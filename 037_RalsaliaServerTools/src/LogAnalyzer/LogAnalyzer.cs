@@ -429,9 +429,13 @@ namespace Ralsalia.Server.Tools.LogAnalyzer
 					rules.Add(new LogRule(pattern, area, description, notes, isSilent));
 				}
 
-				fields = reader.ReadLine();
+				do
+				{
+					fields = reader.ReadLine();
+				}
+				while (fields != null && fields.Length < requiredFields);
 			}
-			while (fields != null && fields.Length >= requiredFields);
+			while (fields != null);
 		}
 
 		private static void BuildDefaultRules()
