@@ -41,7 +41,7 @@ namespace Ralsalia.Server.Tools.ManifestConversion
             }
             // With no output argument, output first goes to "<input>.tmp" and is then renamed. A
             // .xml or .man suffix is swapped for .xml, e.g. "a.man" becomes "a.xml" and "a"
-            // becomes "a.xml". File.Move throws if that target already exists, which includes an
+            // becomes "a.xml". An existing target is replaced, which includes an
             // input that already ended in .xml.
             if (args.Length < 2)
             {
@@ -57,6 +57,7 @@ namespace Ralsalia.Server.Tools.ManifestConversion
                     origFileName = inFileName;
                 }
                 var finalFileName = origFileName + ".xml";
+                File.Delete(finalFileName);
                 File.Move(outFileName, finalFileName);
             }
         }
