@@ -162,7 +162,7 @@ namespace Ralsalia.Server.Tools.MassCVDCommand
             }
             catch (Exception e)
             {
-                this.LogConsole(e.Message);
+                this.LogError(string.Format("{0} - {1}", cvdId, e.Message));
             }
         }
 
