@@ -198,7 +198,7 @@ namespace Ralsalia.Server.Tools
                 throw new SyntaxException(
                     String.Format("Device name {0} appears multiple times in CSV.", oldName));
 
-            if (newNames.Contains(newName))
+            if (!String.IsNullOrEmpty(newName) && newNames.Contains(newName))
                 throw new SyntaxException(
                     String.Format("New machine name {0} appears multiple times in CSV.", newName));
 

@@ -176,7 +176,7 @@ namespace Ralsalia.Server.Tools.MassOperation
             }
             cvdsInCsv.Add(operation.sourceCvdName);
 
-            if (newCvdNamesInCsv.Contains(operation.newCvdName))
+            if (!string.IsNullOrEmpty(operation.newCvdName) && newCvdNamesInCsv.Contains(operation.newCvdName))
             {
                 throw new SyntaxException(string.Format("New CVD name {0} appears multiple times in CSV.", operation.newCvdName));
             }
