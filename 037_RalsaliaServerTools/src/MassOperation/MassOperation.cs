@@ -160,9 +160,9 @@ namespace Ralsalia.Server.Tools.MassOperation
             bool result = false;
             var volumeIds = new List<int> { volumeId };
             var volumes = adminApi.GetVolumes(volumeIds);
-            // Returns true when the lookup does not return exactly one volume. Example: one ID
-            // requested and 0 returned gives true.
-            if (volumes.Count != 1)
+            // Returns true only when the lookup returns exactly one volume. Example: one ID
+            // requested and 0 returned gives false.
+            if (volumes.Count == 1)
             {
                 result = true;
             }
