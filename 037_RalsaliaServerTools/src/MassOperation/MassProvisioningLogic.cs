@@ -214,7 +214,7 @@ namespace Ralsalia.Server.Tools.MassOperation
         {
             // -1 is the automatic-volume marker; UpdateVolumeIfAutomatic later replaces it with
             // the volume actually assigned.
-            if (operation.volume != -1 && MassOperation.IsVolumeExist(operation.volume))
+            if (operation.volume != -1 && !MassOperation.IsVolumeExist(operation.volume))
             {
                 operation.validation += String.Format("Volume ID {0} doesn't exist.", operation.volume);
                 operation.blocking = true;
@@ -335,6 +335,10 @@ namespace Ralsalia.Server.Tools.MassOperation
             
             foreach (MassProvisionOperation massProvisionOperation in operationList)
             {
+                if (massProvisionOperation.blocking == true)
+                {
+                    continue;
+                }
                 // A failure in one row is recorded against that row and marks it blocking, and the
                 // loop continues with the remaining rows.
                 try
