@@ -343,10 +343,13 @@ namespace Ralsalia.Server.Tools.MassOperation
             DomainInfo domainInfo = BuildDomainInfo(operation);
             ValidateDeviceAndCvdItems(operation, pvd, domainInfo);
             // The command runs, and the CVD is added to the collection and its comment updated,
-            // before the final assign call; in validate mode these steps still take place.
-            RunCommandForMigration(operation.selectedDeviceInfo, pvd);
-            AddCvdToCollection(pvd.PvdId);
-            UpdateComment(pvd.PvdId, operation);
+            // before the final assign call; in validate mode these steps are skipped.
+            if (!parameters.validate)
+            {
+                RunCommandForMigration(operation.selectedDeviceInfo, pvd);
+                AddCvdToCollection(pvd.PvdId);
+                UpdateComment(pvd.PvdId, operation);
+            }
             TaskInfo taskInfo = ValidateAndMigrate(operation, pvd, domainInfo);
             return taskInfo;
         }
