@@ -50,9 +50,8 @@ namespace Ralsalia.Server.Tools.MigrateManagementServer
                 Console.WriteLine("Migrating {0} to {1}", oldManagementServer, newManagementServer);
                 var success = RunMigrateServer(oldManagementServer, newManagementServer);
                 ReportResult(success);
-                // Streams are flushed and closed only on the normal path. After an exception the
-                // output stays redirected and the writer may still hold buffered text.
-                FlushWriteStreams();
+                // Streams are flushed and closed in the finally block, after any exception text
+                // has been written.
             }
             catch (UsageException e)
             {
@@ -63,6 +62,10 @@ namespace Ralsalia.Server.Tools.MigrateManagementServer
             catch (Exception e)
             {
                 Console.WriteLine("Unhandled exception: {0}", e);
+            }
+            finally
+            {
+                FlushWriteStreams();
             }
         }
 
