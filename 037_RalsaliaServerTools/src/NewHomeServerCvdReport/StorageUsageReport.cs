@@ -107,10 +107,12 @@ namespace Ralsalia.Server.Tools.NewHomeServerCvdReport
             ISis sis = new RalsaliaSis();
             IList<IManifestVisitor> visitors = CreatePreSisVisitors(sis);
             var postVisitors = CreatePostSisVisitors(sis);
-            // Every cvd listed on the volume is read; the cvd range filter from the command line
-            // is not applied here.
+            // Every cvd listed on the volume that passes the cvd range filter from the command
+            // line is read.
             foreach (var id in cvdList)
             {
+                if (!args.cvdFilter(id))
+                    continue;
                 GetCvdManifest(id);
             }
 
