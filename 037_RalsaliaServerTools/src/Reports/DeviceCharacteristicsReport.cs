@@ -127,7 +127,7 @@ namespace Ralsalia.Server.Tools.Reports
                 return;
             }
             foreach (DriveInformation driveInfo in containerCharacteristics.MachineInventory.FixedDrives) {
-                output.Write("{0}, {1}, {2}, {3}, {4}, {5} ", driveInfo.DiskNumber, driveInfo.Label, driveInfo.Name, driveInfo.Totalsize, driveInfo.Freespace, driveInfo.Bus);
+                output.Write("{0}, {1}, {2}, {3}, {4}, {5}, ", driveInfo.DiskNumber, driveInfo.Label, driveInfo.Name, driveInfo.Totalsize, driveInfo.Freespace, driveInfo.Bus);
             }
         }
 
@@ -139,6 +139,8 @@ namespace Ralsalia.Server.Tools.Reports
         {
             if (containerCharacteristics.SingleCharacteristic == null)
             {
+                foreach (String name in characteristicNames)
+                    output.Write(", ");
                 return;
             }
             // Dictionary.Add throws on a repeated name, which aborts this row through PrintRows'
@@ -164,11 +166,10 @@ namespace Ralsalia.Server.Tools.Reports
             {
                 output.Write("{0}, ", name);
             }
-            // The header has five columns per drive but each row writes six values, so drive
-            // columns shift from the second drive on.
+            // The header has six columns per drive, matching the six values each row writes.
             for (Int32 i=0; i<maxDriveCount; ++i)
             {
-                output.Write("DiskNumber, Label-{0}, Name-{0}, Totalsize-{0}, Freespace-{0}, ", i);
+                output.Write("DiskNumber, Label-{0}, Name-{0}, Totalsize-{0}, Freespace-{0}, Bus-{0}, ", i);
             }
             output.WriteLine();
         }
