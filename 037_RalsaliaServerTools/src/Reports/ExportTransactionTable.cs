@@ -119,7 +119,7 @@ namespace Ralsalia.Server.Tools.Reports
                             }
                             // ParseExact throws on text that does not match dateFormat, ending the
                             // tool with an unhandled exception rather than usage.
-                            this.startTime = DateTime.ParseExact(args[++idx], dateFormat, null);
+                            this.startTime = DateTime.ParseExact(args[++idx], dateFormat, System.Globalization.CultureInfo.InvariantCulture);
                             break;
                         case "-endtime":
                             if (idx + 1 >= args.Length)
@@ -127,7 +127,7 @@ namespace Ralsalia.Server.Tools.Reports
                                 Console.WriteLine("Missing argument for " + args[idx] + " parameter");
                                 UsageAndExit();
                             }
-                            this.endTime = DateTime.ParseExact(args[++idx], dateFormat, null);
+                            this.endTime = DateTime.ParseExact(args[++idx], dateFormat, System.Globalization.CultureInfo.InvariantCulture);
                             break;
 		     case "-where":
 		       if (idx + 1 >= args.Length)
