@@ -282,11 +282,11 @@ namespace Ralsalia.Server.Tools.Reports
 				ICollection<Volume> volumesList = new List<Volume> ();
 				foreach (var iVolume in volumes)
 				{
-					// With -thisvolumeonly, the scan stops at the first volume whose path differs
-					// from StoragePath, so only volumes ahead of it are kept.
+					// With -thisvolumeonly, volumes whose path differs from StoragePath are skipped,
+					// so only the matching volume is kept.
 					if(!FrequentlyChangedReport.Args.ScanAllVolumes && (iVolume.Path != FrequentlyChangedReport.Args.StoragePath))
 					{
-						break;
+						continue;
 					}
 					volumesList.Add(iVolume);
 				}
@@ -533,7 +533,7 @@ namespace Ralsalia.Server.Tools.Reports
 			public int GetFirstIndex()
 			{
 				int firstIndex = -1;
-				if (!FrequentlyChangedReport.Args.ScanAllManifests)
+				if (FrequentlyChangedReport.Args.ScanAllManifests)
 				{
 					if ( numberOfArchiveManifetsts > 1 )
 					{
@@ -584,7 +584,7 @@ namespace Ralsalia.Server.Tools.Reports
 				var filesListFromCvd = new List<FileEntry>();
 				// Each step compares manifest index with index+1. ScanAllManifests walks every
 				// later pair; otherwise the count of pairs is bounded by NumberOfManifests.
-				for (int index = firstIndex; (index > -1) && (( FrequentlyChangedReport.Args.ScanAllManifests && ( index+1 < numberOfArchiveManifetsts ) ) || ( index + 1 < FrequentlyChangedReport.Args.NumberOfManifests)) ; index++)
+				for (int index = firstIndex; (index > -1) && ( index + 1 < numberOfArchiveManifetsts ) && ( FrequentlyChangedReport.Args.ScanAllManifests || ( index + 1 < firstIndex + FrequentlyChangedReport.Args.NumberOfManifests)) ; index++)
 				{
 					var deltaManifest = ManifestOperations.DeltaManifest (
 						GetManifetFromArchiveInfo(Manifests.ElementAt (index)),
