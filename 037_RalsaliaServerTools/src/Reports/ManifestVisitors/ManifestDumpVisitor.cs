@@ -51,7 +51,7 @@ namespace Ralsalia.Server.Tools.Reports.ManifestVisitors
         {
             // Take the two 32-bit integers that make up the 64-bit FILETIME structure 
             // and combine them into an Int64 (long)
-            long longTime = (((long)ft.dwHighDateTime) << 32) + ft.dwLowDateTime;
+            long longTime = (((long)ft.dwHighDateTime) << 32) + (uint)ft.dwLowDateTime;
             // Calculate DateTime object from the Int64 time.
             return DateTime.FromFileTime(longTime).ToString();
         }
