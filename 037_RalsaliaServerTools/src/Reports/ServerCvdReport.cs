@@ -240,10 +240,11 @@ namespace Ralsalia.Server.Tools.Reports
                         case "-dumpsis":
                             options[AdvancedOptions.DumpSis] = true;
                             break;
-                        // This flag only records that the option was present. No size value is
-                        // read after it, so the next argument is treated as a positional one.
+                        // This flag records that the option was present. The size value that
+                        // follows it is skipped, so it is not treated as a positional one.
                         case "-minimummeaningfulsize":
                             options[AdvancedOptions.MinimumMeaningfulSize] = true;
+                            ++argsIdx;
                             break;
                         default:
                             PrintUsage("Unknown option: " + args[argsIdx] + " See usage");
