@@ -203,6 +203,9 @@ namespace Ralsalia.Server.Tools.Reports.Storage
                 outputStream.WriteLine();
             }
             snapshotAlreadyCounted = true;
+            actualUniqueFileSize = 0;
+            actualUniqueFileSizeWithSnapshots = 0;
+            actualUniqueFileCountWithSnapshots = 0;
         }
 
         protected override void DumpEntryInToFile(StreamWriter outputStream, VolumeInformation volumeInformation, ExpressionInformationBase info)
