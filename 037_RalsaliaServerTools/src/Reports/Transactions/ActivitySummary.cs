@@ -549,7 +549,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                             {
                                 "{0}", tranSummary.NumberOfTransactions,
                                 "{0:F1}", tranSummary.AvgTransactionTimeS/60.0,
-                                "{0:F1}", summary.NumberOfTransactions/(double) summary.ActiveDays,
+                                "{0:F1}", tranSummary.NumberOfTransactions/(double) summary.ActiveDays,
                                 "{0:F2}", tranSummary.Transferred/1e9,
                                 "{0:F2}", tranSummary.Transferred/(double) summary.Transferred*100.0,
                                 "{0:F1}", tranSummary.TransactionTimeS/3600.0,
