@@ -76,8 +76,6 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                     str.Append("NA").Append(", ");
                     str.Append("NA").Append(", ");
                     str.Append("NA").Append(", ");
-                    str.Append(cvd.PvdFileCount).Append(", ");
-                    str.Append(cvd.PvdByteCount).Append(", ");
                 }
                 // When there is no volume, both volume columns are still filled with NA, so the
                 // row keeps its width.
