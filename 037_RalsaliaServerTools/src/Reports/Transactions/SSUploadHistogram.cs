@@ -40,7 +40,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                     Title="Laptop users",
                     Table = exportDB.SubTransactionTable
                         .Values
-                        .Where(subtran => subtran.Pvd != null && (subtran.Pvd.Laptop ?? false))
+                        .Where(subtran => subtran.TransactionType == TransactionType.SteadyState && subtran.Pvd != null && (subtran.Pvd.Laptop ?? false))
                         .ToArray()
                 },
             };
