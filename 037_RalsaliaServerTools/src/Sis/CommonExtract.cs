@@ -149,15 +149,21 @@ namespace Ralsalia.Server.Tools.Sis
         protected static bool IsMatch(ManifestNode node, string remotePath)
         {
             string cleaned = StringUtils.CleanVolumeFromPath(node.Path);
-            // Prefix matching is case-insensitive and also matches siblings that share the prefix,
-            // such as "dir2" for "dir".
-            return cleaned.StartsWith(remotePath, StringComparison.OrdinalIgnoreCase);
+            // Prefix matching is case-insensitive; the prefix must end the path or be followed by a
+            // separator, so siblings such as "dir2" for "dir" do not match.
+            if (!cleaned.StartsWith(remotePath, StringComparison.OrdinalIgnoreCase))
+                return false;
+            return remotePath.Length == 0 || cleaned.Length == remotePath.Length ||
+                   cleaned[remotePath.Length] == '\\' || cleaned[remotePath.Length] == '/';
         }
 
         protected string GetTargetName(ManifestNode node, string normalizedRemotePath, string localPath)
         {
             // The +1 drops the separator after the prefix. This assumes node.Path starts with the
-            // normalized remote path and has no volume part.
+            // normalized remote path and has no volume part. A path with nothing after the prefix
+            // maps to localPath itself.
+            if (node.Path.Length <= normalizedRemotePath.Length + 1)
+                return localPath;
             string transformedPath = node.Path.Substring(normalizedRemotePath.Length + 1);
             return StringUtils.ConcatPath(localPath, transformedPath);
         }
