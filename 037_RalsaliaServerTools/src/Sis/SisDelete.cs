@@ -69,8 +69,7 @@ namespace Ralsalia.Server.Tools.Sis
 
 			Console.WriteLine("Wildcard delete requested, filtering files");
 
-			// Trailing backslashes are trimmed only for the separator test; the split below uses
-			// the untrimmed path.
+			// Trailing backslashes are trimmed before the separator test and the split below.
 			string curPath = serverPath.TrimEnd('\\');
 			string pathPrefix;
 			string pattern;
@@ -78,8 +77,8 @@ namespace Ralsalia.Server.Tools.Sis
 			{
 				// "CVD\4\tmp.*" splits into prefix "CVD\4" and pattern "tmp.*"; the pattern is
 				// matched only against entry names directly under the prefix.
-				pathPrefix = serverPath.Substring(0, serverPath.LastIndexOf("\\"));
-				pattern = serverPath.Substring(serverPath.LastIndexOf("\\") + 1);
+				pathPrefix = curPath.Substring(0, curPath.LastIndexOf("\\"));
+				pattern = curPath.Substring(curPath.LastIndexOf("\\") + 1);
 			}
 			else
 			{
