@@ -125,7 +125,7 @@ namespace Ralsalia.Server.Tools
 					if (ToolShouldBeAudited(type) && (eventId == null))
 					{
 						Console.WriteLine("Failed to create event for {0}.", toolName);
-						return 0;
+						return toolReturnResult is int ? (int)toolReturnResult : 0;
 					}
 					else if (ToolShouldBeAudited(type))
 					{
