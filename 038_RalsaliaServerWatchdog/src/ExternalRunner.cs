@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 
@@ -97,18 +98,34 @@ namespace Ralsalia.Server.Watchdog
             this.eventLog.WriteEntry(stateString, EventLogEntryType.Information);
             this.WriteToLog(stateString);
 
+            if (string.IsNullOrEmpty(command))
+            {
+                return;
+            }
+
             var startInfo = new ProcessStartInfo(command, args);
             startInfo.RedirectStandardOutput = true;
-            startInfo.RedirectStandardError = true;
+            startInfo.RedirectStandardError = false;
             // Redirecting output requires UseShellExecute to be false.
             startInfo.UseShellExecute = false;
             using (var process = new Process())
             {
                 process.StartInfo = startInfo;
                 process.OutputDataReceived += this.WriteToLog;
-                process.Start();
+                try
+                {
+                    process.Start();
+                }
+                catch (Win32Exception e)
+                {
+                    // A command that cannot be started is logged; the tick goes on.
+                    var failedString = string.Format("Failed starting {0}: {1}", command, e.Message);
+                    this.eventLog.WriteEntry(failedString, EventLogEntryType.Error);
+                    this.WriteToLog(failedString);
+                    return;
+                }
                 // Output lines are read asynchronously and logged as they arrive; standard error
-                // is redirected but never read.
+                // is not redirected.
                 process.BeginOutputReadLine();
 
                 // Blocks the caller, here the timer tick, until the command exits.

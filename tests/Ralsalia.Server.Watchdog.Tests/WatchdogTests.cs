@@ -133,6 +133,23 @@ namespace Ralsalia.Server.Watchdog.Tests
         }
 
         [Fact]
+        public void ACommandThatCannotStartIsLoggedAndTheNextChangeStillRuns()
+        {
+            var missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            using (var runner = new ExternalRunner(missing, "", "/bin/echo", "full-out", "/bin/echo", "", NewEventLog()))
+            {
+                var lines = LinesWrittenDuring(() =>
+                {
+                    runner.OnStateChanged(State.Dead);
+                    runner.OnStateChanged(State.Full);
+                });
+
+                Assert.Single(lines, line => line.Contains("Failed starting " + missing));
+                Assert.Single(lines, line => line.EndsWith("External: full-out"));
+            }
+        }
+
+        [Fact]
         public void PortCountsAsListeningOnlyWhileASocketListensOnIt()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
