@@ -26,6 +26,7 @@ namespace Ralsalia.Server.Watchdog
         private readonly Action<State> onStateChanged;
         private readonly EventLog eventLog;
         private State currentState;
+        private readonly Object stateLock = new Object();
 
         public Watcher(
             Int32 period,
@@ -105,10 +106,13 @@ namespace Ralsalia.Server.Watchdog
         {
             // The callback runs only on a transition, so a command runs once per change, not once
             // per poll.
-            if (this.currentState != newState)
+            lock (this.stateLock)
             {
-                this.currentState = newState;
-                this.onStateChanged(newState);
+                if (this.currentState != newState)
+                {
+                    this.currentState = newState;
+                    this.onStateChanged(newState);
+                }
             }
         }
 
