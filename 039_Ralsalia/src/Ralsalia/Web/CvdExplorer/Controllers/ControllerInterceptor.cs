@@ -35,9 +35,8 @@ namespace Ralsalia.Web.CvdExplorer.Controllers
             {
                 return baseController.Redirect(cvdId, path);
             }
-            // The fallback ignores the path argument and always lists the CVD from its root, while
-            // the delegated branch passes the path through.
-            return Redirect(Url.Action(MVC.Navigation.List(cvdId, string.Empty)));
+            // The fallback lists the CVD at the given path, as the delegated branch does.
+            return Redirect(Url.Action(MVC.Navigation.List(cvdId, path)));
         }
 
         /// <summary>
