@@ -103,7 +103,11 @@ namespace Web.Common
         {
             // Goes through RealWebEnv.Instance, not the injected webEnv.
             IWebRvmPublicProxy serviceProxy = RealWebEnv.Instance.CreateWebRvmPublicProxy();
-            bool result = serviceProxy.IsServerSupportNetCreateProvisionPackage();
+            bool result;
+            using (serviceProxy as IDisposable)
+            {
+                result = serviceProxy.IsServerSupportNetCreateProvisionPackage();
+            }
 
             return result;
         }
