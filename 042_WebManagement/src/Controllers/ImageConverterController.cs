@@ -66,9 +66,8 @@ namespace Web.Management.Controllers
                         string mediaType = image.Headers.ContentType.MediaType;
                         if (image.Headers.ContentDisposition.Name.Equals(imageObjectName) && ValidateMediaType(mediaType, out imageFormat))
                         {
-                            Stream stream = image.ReadAsStreamAsync().Result;
-                            Image original = Image.FromStream(stream);
-
+                            using (Stream stream = image.ReadAsStreamAsync().Result)
+                            using (Image original = Image.FromStream(stream))
                             using (var ms = new MemoryStream())
                             {
                                 original.Save(ms, imageFormat);
