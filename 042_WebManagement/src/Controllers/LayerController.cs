@@ -402,7 +402,7 @@ namespace Web.Management.Controllers
             {
                 UpdateRequiredManagementCvdInfos =  cvdsUsingLayerToUpdateWithDifferentVersion.Where(p => !p.Reference).ToList(),
                 BlockedReferenceCvdsManagementCvdInfos =  cvdsUsingLayerToUpdateWithDifferentVersion.Where(p => p.Reference).ToList(),
-                CvdsUsingThisLayerManagementCvdInfos = pageResult.Elements.Where(p => !p.ActualBaseImageIdentifier.Guid.Equals(request.BiIdentifier.Guid)).ToList()
+                CvdsUsingThisLayerManagementCvdInfos = pageResult.Elements.Where(p => p.ActualBaseImageIdentifier.Guid.Equals(request.BiIdentifier.Guid)).ToList()
             };
 
             return result;
