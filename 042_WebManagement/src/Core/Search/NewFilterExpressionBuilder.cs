@@ -50,9 +50,9 @@ namespace Web.Management.Core.Search
 
         #region CACH FIELDS
         /// <summary>
-        /// These caches are shared by all requests. Reads take no lock and writes go through
-        /// SafeGetFromCache. A null result is cached too, so an unknown field is looked up and
-        /// logged only once.
+        /// These caches are shared by all requests. Reads and writes take the same type lock, and
+        /// writes go through SafeGetFromCache. A null result is cached too, so an unknown field is
+        /// looked up and logged only once.
         /// </summary>
         private static readonly IDictionary<ElementProperties, IFilterHandler> handlersCache = new Dictionary<ElementProperties, IFilterHandler>();
         private static readonly IDictionary<ElementProperties, IInputParser> parsersCache = new Dictionary<ElementProperties, IInputParser>();
@@ -340,15 +340,18 @@ namespace Web.Management.Core.Search
         #region PUBLIC CACHE METHODS
 
         /// <summary>
-        /// Double-checked lookup. The lock-free read serves the common case, and the synchronized
-        /// method repeats the check so that two threads missing at once fetch only once.
+        /// Double-checked lookup. The first read takes the same type lock as the writes, and the
+        /// synchronized method repeats the check so that two threads missing at once fetch only once.
         /// </summary>
         public static T GetFromCache<T>(ElementProperties epField, IDictionary<ElementProperties, T> cache, IFetcher<T> fetcher)
         {
             T item;
-            if (cache.TryGetValue(epField, out item))
+            lock (typeof(NewFilterExpressionBuilder))
             {
-                return item;
+                if (cache.TryGetValue(epField, out item))
+                {
+                    return item;
+                }
             }
 
             return SafeGetFromCache(epField, cache, fetcher);
