@@ -127,6 +127,7 @@ namespace Web.Management.Core.Utils
             catch (IOException)
             {
                 // IO errors cancel the import on the server and end the task without a fault.
+                ChangeCurrentState(USMTImportState.Cancel);
                 webProxy.UsmtCancelImport(sessionId);
             }
             catch(Exception ex)
