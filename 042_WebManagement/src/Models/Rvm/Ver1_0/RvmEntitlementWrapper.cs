@@ -46,8 +46,8 @@ namespace Web.Management.Models.Rvm.Ver1_0
     {
       get
       {
-        // Restriction may be null here, giving a null policy; PolicyId and PolicyName below read
-        // Restriction without this guard.
+        // Restriction may be null here, giving a null policy; PolicyId and PolicyName below apply
+        // the same guard.
         return wrapped.Restriction != null 
           ? RvmConverters.GetPolicyDictionary(wrapped.Restriction.RestrictionSettings)
           : null;
@@ -60,13 +60,13 @@ namespace Web.Management.Models.Rvm.Ver1_0
     [JsonProperty("policyId")]
     public FusionGuid PolicyId
     {
-      get { return FusionGuid.FromGuid(wrapped.Restriction.Guid); }
+      get { return wrapped.Restriction != null ? FusionGuid.FromGuid(wrapped.Restriction.Guid) : default(FusionGuid); }
     }
 
     [JsonProperty("policyName")]
     public string PolicyName
     {
-      get { return wrapped.Restriction.Name; }
+      get { return wrapped.Restriction != null ? wrapped.Restriction.Name : null; }
     }
 
     [JsonProperty("_id")]
