@@ -35,7 +35,7 @@ namespace Web.Management.Models.Rvm.Ver1_0
         public string Username
         {
             get { return wrapped.User.Username; }
-            set { wrapped.User.Name = value; }
+            set { wrapped.User.Username = value; }
         }
 
         [JsonProperty("user")]
