@@ -129,6 +129,20 @@ namespace Web.Management.MirageApi.Tests
         }
 
         [Fact]
+        public void AllowingNetworkLeavesAnAutoSuspendedDeviceOut()
+        {
+            Cvds(Cvd(1), Cvd(2));
+            env.Admin.On("GetContainers", a => new List<ContainerInfo> { new ContainerInfo { ContainerId = new ContainerId(102), PvdId = new PvdId(2), State = (int)ContainerMode.AutoSuspended } })
+                .On("AllowNetworkOperations", a => null)
+                .On("GetContainerInfo", a => new ContainerInfo { PvdId = new PvdId(((ContainerId)a[0]).Id - 100), State = (int)ContainerMode.Resumed });
+
+            var result = service.Cvd_AllowNetworkOperations(Ids(1, 2), true);
+
+            Assert.Equal(new long[] { 101 }, ((IList<ContainerId>)env.Admin.Args("AllowNetworkOperations")[0]).Select(c => c.Id));
+            Assert.Equal(new[] { null, "CVD 2 is automatically suspended." }, Faults(result));
+        }
+
+        [Fact]
         public void ApplyPolicySkipsCvdsThatHaveIt()
         {
             var policy = new PolicyIdentifier(3, new ImageVersion(1, 0));

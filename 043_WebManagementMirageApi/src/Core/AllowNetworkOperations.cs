@@ -39,10 +39,10 @@ namespace Web.Management.MirageApi.Core
             {
                 try
                 {
-                    // Every looked-up container is passed here, including ones
-                    // ValidateContainerInfo just failed; their failure results stay as set.
+                    // Only containers still marked successful by ValidateContainerInfo are passed
+                    // here; the failure results of the others stay as set.
                     this.api.AllowNetworkOperations(
-                        managementContainerInfoContainer.Select(info => info.ContainerId).ToList(), 
+                        managementContainerInfoContainer.Where(info => results[info.PvdId.Id].Success).Select(info => info.ContainerId).ToList(), 
                         allow);
                 }
                 catch (Exception e)
