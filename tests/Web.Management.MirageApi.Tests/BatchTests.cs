@@ -316,5 +316,17 @@ namespace Web.Management.MirageApi.Tests
             Assert.True((bool)env.Admin.Args("ApplyLayerDownloadAssignment")[1]);
             Assert.True(result.results.Single().Success);
         }
+
+        [Fact]
+        public void ApplyDownloadOnlyLeavesAnUnknownAssignmentFailed()
+        {
+            env.Admin.On("NextAssignments", a => FakeAdminApi.Page(new AssignmentInfo { Id = 30 }))
+                .On("ApplyLayerDownloadAssignment", a => new List<TaskInfo> { new TaskInfo() });
+
+            var result = service.Assignment_ApplyDownloadOnly(Ids(30, 31), false);
+
+            Assert.Equal(new long[] { 30 }, (IEnumerable<long>)env.Admin.Args("ApplyLayerDownloadAssignment")[0]);
+            Assert.Equal(new[] { null, "Assignment 31 does not exist." }, Faults(result));
+        }
     }
 }

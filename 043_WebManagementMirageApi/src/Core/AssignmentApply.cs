@@ -48,9 +48,8 @@ namespace Web.Management.MirageApi.Core
                 return ToBatchResult(assignmentIds, operationResults);
             }
 
-            // Every input id is sent and later marked successful, not only the ones
-            // GetAssignmentsFromId returned.
-            var assignmentIdsToApply = assignmentIds.Select(a => a.IdValue).ToList();
+            // Only the ids GetAssignmentsFromId returned are sent and later marked successful.
+            var assignmentIdsToApply = assignmentInfos.Select(a => a.Id).Distinct().ToList();
             IList<TaskInfo> taskInfos = this.api.ApplyLayerDownloadAssignment(assignmentIdsToApply, onlyCompleted);
             logger.DebugFormat("ApplyLayerDownloadAssignment receives response from management server");
             // A null or empty task list leaves all results as initialised; any task at all counts
