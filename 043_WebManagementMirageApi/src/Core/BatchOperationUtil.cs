@@ -19,8 +19,8 @@ namespace Web.Management.MirageApi.Core
         /// <summary>
         /// Looks up entities whose filterField is in ids, at most pageSize ids per query, each
         /// query asking for page 1 only. With 1200 ids and pageSize 500 it makes three calls
-        /// covering 500, 500 and 200 ids. Any exception ends the loop and returns what was
-        /// collected so far instead of throwing.
+        /// covering 500, 500 and 200 ids. Any exception ends the loop, is logged when a logger
+        /// is given, and is rethrown to the caller.
         /// </summary>
         public static IEnumerable<T> GetEntitiesFromId<T>(IEnumerable<Id> ids,
           Func<PageProperties, QueryPage<T>> apiGetter,
@@ -66,6 +66,7 @@ namespace Web.Management.MirageApi.Core
                 {
                     logger.ErrorFormat(String.Format("failed to call {0}, error: {1}", apiGetter.Method.Name, ex.Message));
                 }
+                throw;
             }
             return result;
         }

@@ -115,9 +115,9 @@ namespace Web.Management.MirageApi.Core
             {
                 if (logger != null)
                 {
-                    // After a failure, the devices found in earlier slices are still returned.
                     logger.ErrorFormat("failed to call NextContainers, error: {0}", e.Message);
                 }
+                throw;
             }
             return devices;
         }

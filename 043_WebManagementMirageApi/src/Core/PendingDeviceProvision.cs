@@ -308,7 +308,7 @@ namespace Web.Management.MirageApi.Core
         /// <summary>
         /// Queries the pending devices in chunks of QueryPageSize ids with an "In" filter. For
         /// example, 1,200 ids take three calls of 500, 500 and 200. An exception stops the loop and
-        /// returns only the chunks fetched so far.
+        /// is rethrown to the caller.
         /// </summary>
         private IEnumerable<ContainerInfo> GetPendingDevices(IEnumerable<Id> pendingDevices)
         {
@@ -345,6 +345,7 @@ namespace Web.Management.MirageApi.Core
             catch (Exception e)
             {
                 logger.ErrorFormat(String.Format("failed to call NextContainers, error: {0}", e.Message));
+                throw;
             }
 
             return containerInfos;
