@@ -52,7 +52,8 @@ namespace Web.Management.MirageApi.Core
                 }
                 // When the exact id and major.minor version are already assigned, the item is
                 // reported as a fault and is not sent again.
-                if (null != cvd.PolicyIdentifier && cvd.PolicyIdentifier.ID == policy.PolicyIdentifier.ID &&
+                if (null != cvd.PolicyIdentifier && null != cvd.PolicyIdentifier.Version &&
+                    cvd.PolicyIdentifier.ID == policy.PolicyIdentifier.ID &&
                     cvd.PolicyIdentifier.Version.Major == policy.PolicyIdentifier.Version.Major &&
                     cvd.PolicyIdentifier.Version.Minor == policy.PolicyIdentifier.Version.Minor)
                 {
