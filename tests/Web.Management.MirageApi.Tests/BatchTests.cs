@@ -218,6 +218,18 @@ namespace Web.Management.MirageApi.Tests
         }
 
         [Fact]
+        public void UpdateAppLayersIsNotSentWhenTheValidationFails()
+        {
+            Cvds(Cvd(1));
+            env.Admin.On("NextBIs", a => FakeAdminApi.Page(new BaseImageInfo { BiIdentifier = new ImageIdentifier(5, new ImageVersion(1, 0)) }))
+                .On("ValidateLayersAssignment", a => { throw new TimeoutException(); })
+                .On("UpdateAppLayers", a => new TaskInfo { TaskId = new TaskId(9) });
+
+            Assert.Throws<TimeoutException>(() => service.Cvd_UpdateAppLayer(Ids(1), new[] { Image(5) }, new ImageId[0], true));
+            Assert.Null(env.Admin.Args("UpdateAppLayers"));
+        }
+
+        [Fact]
         public void EnforceAllLayersLeavesReferenceCvdsOut()
         {
             var withLayers = Cvd(1);

@@ -161,9 +161,8 @@ namespace Web.Management.MirageApi.Core
             }
             catch (Exception e)
             {
-                // If validation throws, every device keeps the success set above and goes on to
-                // assignment.
                 logger.DebugFormat("Failed to call ValidateLayersAssignment, error {0}", e.Message);
+                throw;
             }
 
             if (validateResults != null)

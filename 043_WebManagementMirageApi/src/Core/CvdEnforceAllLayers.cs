@@ -73,7 +73,7 @@ namespace Web.Management.MirageApi.Core
         }
 
         /// <summary>
-        /// CVDs the validation does not report on, or all when it cannot be reached, pass.
+        /// CVDs the validation does not report on pass; a failed validation call is rethrown.
         /// </summary>
         private IList<PvdId> Validate(IList<PvdId> cvdIds, bool ignoreWarnings, Dictionary<long, OperationResult> results)
         {
@@ -88,6 +88,7 @@ namespace Web.Management.MirageApi.Core
             catch (Exception e)
             {
                 logger.DebugFormat("failed to call ValidateBiEnforcement, error: {0}", e.Message);
+                throw;
             }
             return cvdIds.Where(id => results[id.Id].Success).ToList();
         }

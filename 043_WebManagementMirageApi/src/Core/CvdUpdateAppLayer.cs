@@ -147,6 +147,7 @@ namespace Web.Management.MirageApi.Core
             catch(Exception e)
             {
                 logger.DebugFormat("Failed to call ValidateLayersAssignment, error {0}", e.Message);
+                throw;
             }
 
             if(assignCompatResults != null)

@@ -170,6 +170,7 @@ namespace Web.Management.MirageApi.Core
             catch (Exception err)
             {
                 logger.DebugFormat("Failed to call ValidateMigration, error: {0}", err.Message);
+                throw;
             }
 
             if (validateResults != null)
