@@ -309,10 +309,21 @@ namespace Web.Management.MirageApi.Tests
 
             var result = service.OsMigration_ApplyDownloadOnlyMigration(Ids(1, 2));
 
-            var sent = env.Admin.Args("NextAssignments").OfType<PageProperties>().Single().Filter.FilterExpressions.SelectMany(e => e.FilterDescriptions);
+            var sent = env.Admin.Calls.First(c => c.Key == "NextAssignments").Value.OfType<PageProperties>().Single().Filter.FilterExpressions.SelectMany(e => e.FilterDescriptions);
             Assert.Contains(sent, d => Equals(d.Value, (int)AssignmentType.MigrationBaseLayerDownloadOnly));
             Assert.Equal(new long[] { 30 }, (IEnumerable<long>)env.Admin.Args("ApplyLayerDownloadAssignment")[0]);
             Assert.Equal(new[] { null, "Cannot apply migration: CVD 2 has no download-only migration assigned." }, Faults(result));
+        }
+
+        [Fact]
+        public void ApplyDownloadOnlyMigrationReportsARejectedApply()
+        {
+            env.Admin.On("NextAssignments", a => FakeAdminApi.Page(new AssignmentInfo { Id = 30, PvdId = new PvdId(1), Status = (int)AssignmentStatus.Rejected }))
+                .On("ApplyLayerDownloadAssignment", a => new List<TaskInfo> { new TaskInfo() });
+
+            var result = service.OsMigration_ApplyDownloadOnlyMigration(Ids(1));
+
+            Assert.StartsWith("Cannot migrate CVD 1.", Faults(result).Single());
         }
 
         [Fact]

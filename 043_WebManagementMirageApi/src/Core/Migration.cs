@@ -133,6 +133,12 @@ namespace Web.Management.MirageApi.Core
                 return new BatchResult { results = results };
             }
 
+            foreach (TaskInfo taskInfo in taskInfoList)
+            {
+                CvdBatchOperationUtil.UpdateResultAccordingTaskAssignments(taskInfo, operationResults.Keys.ToArray(),
+                    operationResults, api, logger, Strings.MigrationFailedErrors);
+            }
+
             return new BatchResult
             {
                 results = ToOperationResultArray(operationResults, migratedCvdList, errMsgFormat)
