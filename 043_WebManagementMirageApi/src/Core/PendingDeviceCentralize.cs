@@ -38,7 +38,7 @@ namespace Web.Management.MirageApi.Core
             var containerIds = this.GetValidPendingDeviceId(deviceIds, results);
             // Also guards against a null list; Any() would throw if GetValidPendingDeviceId
             // returned null.
-            if (containerIds.Any())
+            if (containerIds != null && containerIds.Any())
             {
                 IList<CvdDevicePair> cvdDeviceInfoPairs = null;
                 bool throwError = false;
