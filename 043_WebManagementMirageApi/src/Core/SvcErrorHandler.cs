@@ -49,7 +49,13 @@ namespace Web.Management.MirageApi.Core
              */
             if (IsSubclassOfRawGeneric(faultExceptionBase, type))
             {
-                var faultType = type.GetGenericArguments()[0];
+                var faultBase = type;
+                while (!faultBase.IsGenericType || faultBase.GetGenericTypeDefinition() != faultExceptionBase)
+                {
+                    faultBase = faultBase.BaseType;
+                }
+
+                var faultType = faultBase.GetGenericArguments()[0];
                 if (typeof (MethodFault).IsAssignableFrom(faultType))
                 {
                     return true;
