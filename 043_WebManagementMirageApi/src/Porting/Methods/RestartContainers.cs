@@ -39,7 +39,7 @@ namespace Web.Management.MirageApi.Porting.Methods
             {
                 try
                 {
-                    api.RestartContainers(cvdInfos.Select((info => info.ContainerId)).ToList());
+                    api.RestartContainers(cvdInfos.Where(info => results[info.PvdId.Id].Success).Select((info => info.ContainerId)).ToList());
                 }
                 catch (Exception e)
                 {
