@@ -270,8 +270,6 @@ namespace Ralsalia.Net.Transport
                 case ServerError.Code.Success:
                 case ServerError.Code.SoftwareVersionNeedUpgrade:
                     return true;
-                case ServerError.Code.SoftwareVersionIsTooOld:
-                    return false;
                 default:
                     return false;
             }
