@@ -98,7 +98,10 @@ namespace Ralsalia.Server.Admin
                 // The length is cast to int, so the file must be under 2 GB to fit in a single
                 // array. Read is called until the array is filled.
                 body = ArrayAllocator<byte>.Allocate((int)file.Length);
-                ReadToEnd(file, body);
+                if (file.ReadFully(body, body.Length) < body.Length)
+                {
+                    throw new EndOfStreamException();
+                }
                 file.Close();
             }
 
@@ -234,20 +237,6 @@ namespace Ralsalia.Server.Admin
             return result.TotalElements > 0;
         }
 
-        private static void ReadToEnd(IFileStream file, byte[] body)
-        {
-            int total = 0;
-            while (total < body.Length)
-            {
-                int count = file.Read(body, total, body.Length - total);
-                if (count <= 0)
-                {
-                    throw new EndOfStreamException();
-                }
-                total += count;
-            }
-        }
-
         /// <summary>
         /// Opens with FileMode.Open and read access, so a missing file fails in the file system
         /// layer instead of returning null.
@@ -261,7 +250,10 @@ namespace Ralsalia.Server.Admin
                 // The buffer is sized from the length at open time; Read is called until it is
                 // filled.
                 body = new byte[file.Length];
-                ReadToEnd(file, body);
+                if (file.ReadFully(body, body.Length) < body.Length)
+                {
+                    throw new EndOfStreamException();
+                }
                 file.Close();
             }
 

@@ -62,13 +62,23 @@ namespace Ralsalia.Common.FileSystem
         {
             var data = new byte[stream.Length];
             stream.Seek(0);
-            int read = 0;
-            int count;
-            while (read < data.Length && (count = stream.Read(data, read, data.Length - read)) > 0)
-            {
-                read += count;
-            }
+            int read = stream.ReadFully(data, data.Length);
             return System.Text.Encoding.ASCII.GetString(data, 0, read);
+        }
+
+        /// <summary>
+        /// Reads from the current position into the buffer's first count bytes, over as many
+        /// calls as needed, until they are filled or the stream ends; returns the bytes read.
+        /// </summary>
+        public static int ReadFully(this IFileStream stream, byte[] buffer, int count)
+        {
+            int read = 0;
+            int bytesRead;
+            while (read < count && (bytesRead = stream.Read(buffer, read, count - read)) > 0)
+            {
+                read += bytesRead;
+            }
+            return read;
         }
     }
 }

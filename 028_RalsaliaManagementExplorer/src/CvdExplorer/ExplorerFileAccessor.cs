@@ -185,17 +185,7 @@ namespace Ralsalia.Management.Explorer.CvdExplorer
 
 					// The whole file is read, over as many calls as needed. Files of 2 GB or more
 					// would not fit the int count.
-					var cvdInfoLength = (int)userProfileStream.Length;
-					var cvdInfoOffset = 0;
-					while (cvdInfoOffset < cvdInfoLength)
-					{
-						var bytesRead = userProfileStream.Read(cvdInfoBuffer, cvdInfoOffset, cvdInfoLength - cvdInfoOffset);
-						if (bytesRead <= 0)
-						{
-							break;
-						}
-						cvdInfoOffset += bytesRead;
-					}
+					userProfileStream.ReadFully(cvdInfoBuffer, (int)userProfileStream.Length);
 
 					var serializer = new CvdObjectsSerializer();
 

@@ -39,12 +39,7 @@ namespace Ralsalia.Server.Common.FileSystem.Flattening
                 if (stream != null)
                 {
                     var buffer = new byte[stream.Length];
-                    // A read may return fewer bytes than asked, so it goes on until the buffer is full.
-                    int offset = 0, read;
-                    while (offset < buffer.Length && (read = stream.Read(buffer, offset, buffer.Length - offset)) > 0)
-                    {
-                        offset += read;
-                    }
+                    stream.ReadFully(buffer, buffer.Length);
                     CvdObjects cvdObjects = new CvdObjectsSerializer().Deserialize(buffer);
                     info.MachineName = cvdObjects.Name;
                     info.OsVersion = cvdObjects.OSVersion;

@@ -405,14 +405,8 @@ namespace Ralsalia.Server.Common.Management.Server.BackRunner.v3
                     var buffer = ArrayAllocator<byte>.Allocate(fs.Length);
                     // Reads the whole file, sized by its length, until every byte is in the buffer.
                     int total = (int) fs.Length;
-                    int offset = 0;
-                    while (offset < total)
-                    {
-                        int read = fs.Read(buffer, offset, total - offset);
-                        if (read <= 0)
-                            throw new EndOfStreamException("Unexpected end of cvd.info.");
-                        offset += read;
-                    }
+                    if (fs.ReadFully(buffer, total) < total)
+                        throw new EndOfStreamException("Unexpected end of cvd.info.");
                     var serializer = new CvdObjectsSerializer();
                     taskEnvironment.CvdObjects = serializer.Deserialize(buffer);
                 }

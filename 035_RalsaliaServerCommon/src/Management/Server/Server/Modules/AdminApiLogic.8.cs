@@ -447,12 +447,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 }
 
                 var buffer = ArrayAllocator<byte>.Allocate(fileStream.Length);
-                // A read may return fewer bytes than asked, so it goes on until the buffer is full.
-                int offset = 0, read;
-                while (offset < buffer.Length && (read = fileStream.Read(buffer, offset, buffer.Length - offset)) > 0)
-                {
-                    offset += read;
-                }
+                fileStream.ReadFully(buffer, buffer.Length);
 
                 var serializer = new CvdObjectsSerializer();
 
