@@ -537,8 +537,7 @@ namespace Ralsalia.Server.Common.Database
 			}
 			if (paths.ContainsKey(folder))
 			{
-				var v = paths[folder];
-				return v;
+				return paths[folder];
 			}
 
 			// Builds the path from the root down. A root "Root" with child "A" and grandchild "B"

@@ -137,8 +137,7 @@ namespace Ralsalia.Server.Common.Database
                         .CreateCriteria(typeof(Pvd))
                         .Add(Restrictions.InG("id", ids))
                         .List<Pvd>());
-            var ret = StaticUtils.AddAll(task.WorkQueueEntity.Pvds, cvds);
-            return ret;
+            return StaticUtils.AddAll(task.WorkQueueEntity.Pvds, cvds);
         }
 
         private static long EnqueueWorkTaskInner(ISession session, WorkQueueEntity entity, ICollection<Pvd> cvds)

@@ -81,9 +81,7 @@ namespace Ralsalia.Server.Common.Database
         public IQueryResult<DomainGroup> ListAllGroups(ISession session)
         {
             var criteria = session.CreateCriteria(typeof(DomainGroup));
-            var result = new SimpleQueryResult<DomainGroup>(criteria.List<DomainGroup>().AsQueryable());
-           
-            return result;
+            return new SimpleQueryResult<DomainGroup>(criteria.List<DomainGroup>().AsQueryable());
         }
 
         /// <summary>
@@ -249,11 +247,9 @@ namespace Ralsalia.Server.Common.Database
         
 		public IList<Collection> ListCollectionsSortedByName(ISession session)
         {
-			var ders = session.CreateCriteria(typeof(Collection))
+			return session.CreateCriteria(typeof(Collection))
 				.AddOrder(Order.Asc("name"))
 				.List<Collection>();
-
-			return ders;
 		}
 
 		public IList<CollectionWithCount> GetCollectionsWithCount(ISession session, IList<CollectionId> collectionIds)

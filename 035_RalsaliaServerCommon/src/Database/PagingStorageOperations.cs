@@ -82,9 +82,7 @@ namespace Ralsalia.Server.Common.Database
             // Filters are added to the criteria before paging, so the page and any count are
             // computed over the filtered rows. The criteria passed in is modified.
             filterManager.ApplyFilters(session, criteria, pageProperties.Filter);
-        	IQueryPage<T> rv = filterManager.GetNextPage<T, TTableTypeObject>(session, criteria, pageProperties.SortDescription, pageProperties.PageIndex, pageProperties.PageSize);
-        	
-            return rv;
+        	return filterManager.GetNextPage<T, TTableTypeObject>(session, criteria, pageProperties.SortDescription, pageProperties.PageIndex, pageProperties.PageSize);
         }
 
         private IQueryPage<T> GetElementsPageOf<T>(ISession session, ICriteria criteria, PageProperties pageProperties, object id)
@@ -92,9 +90,7 @@ namespace Ralsalia.Server.Common.Database
             filterManager.ApplyFilters(session, criteria, pageProperties.Filter);
             // Returns the page of the given size that contains the element with this id, under the
             // current filter and sort.
-            IQueryPage<T> rv = filterManager.GetPageOf<T>(session, criteria, pageProperties.SortDescription, id, pageProperties.PageSize);
-
-            return rv;
+            return filterManager.GetPageOf<T>(session, criteria, pageProperties.SortDescription, id, pageProperties.PageSize);
         }
 
         private IQueryPage<QueryProjectionsResult> GetProjectedElementsList(ISession session, ICriteria criteria, PageProperties pageProperties)
