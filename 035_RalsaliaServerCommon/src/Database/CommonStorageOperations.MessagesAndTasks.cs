@@ -468,7 +468,7 @@ namespace Ralsalia.Server.Common.Database
 
 		public IList<Ralsalia.Common.SerializedObjects.Task> GetUserTasks(ISession session, IEnumerable<TaskId> taskIds, bool includeObsolete)
 		{
-			Func<TaskId, int> selector = x => (int)x.Id;
+			Func<TaskId, int> selector = x => x.Id;
 			Func<IList<int>, ISession, IList<Ralsalia.Common.SerializedObjects.Task>> finalFunc = (ids, s) =>
 			{
 			    ICriteria criteria = s.CreateCriteria(typeof(Ralsalia.Common.SerializedObjects.Task));

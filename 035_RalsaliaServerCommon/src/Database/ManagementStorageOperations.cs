@@ -296,7 +296,7 @@ namespace Ralsalia.Server.Common.Database
             return ListCvdsFiltered(session)
                 .CreateAlias("AppLayers", "baseImage", JoinType.InnerJoin)
                 .Add(Restrictions.Eq("baseImage.layerStatus", (int)layerStatus))
-                .Add(Restrictions.Eq("baseImage.layer_id", (int)biId));
+                .Add(Restrictions.Eq("baseImage.layer_id", biId));
         }
 
         public ICriteria ListCvdsFilteredWithAppLayer(NHibernate.ISession session, LayerStatus layerStatus)
