@@ -1825,8 +1825,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
 		{
 		    try
 		    {
-		        IList<TaskInfo> toTaskInfoList = logic.GetTasks(taskIds).ToTaskInfoList();
-		        return toTaskInfoList;
+		        return logic.GetTasks(taskIds).ToTaskInfoList();
 		    }
 		    catch (Exception e)
 		    {
@@ -2007,8 +2006,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server
         public byte[] GetStaticMinimalSetContent()
         {
             // Returned as-is; a null from logic reaches the caller unchanged.
-            byte[] res = logic.GetStaticMinimalSetContent();
-            return res;
+            return logic.GetStaticMinimalSetContent();
         }
 
         /// <summary>

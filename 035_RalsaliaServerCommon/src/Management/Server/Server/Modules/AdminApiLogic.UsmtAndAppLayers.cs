@@ -143,8 +143,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 return null;
             }
 
-            string result = StringUtils.ConcatPath(rootPath, usmtPath);
-            return result;
+            return StringUtils.ConcatPath(rootPath, usmtPath);
         }
 
         public IList<ValidationProblem> ValidateDomainCredentials(string user, string password)

@@ -214,8 +214,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 		/// </summary>
 		public ReportingCatalogItem ReportingCreateReport( string report, string description, byte[] definition )
 		{
-			var createdItem = ManagementEnvironment.GetReportManager().CreateCustomReport( report, description, definition );
-			return createdItem;
+			return ManagementEnvironment.GetReportManager().CreateCustomReport( report, description, definition );
 		}
 
 		/// <summary>
@@ -247,8 +246,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 		/// <param name="definition">the definition of the report</param>
 		public ReportingCatalogItem ReportingUpdateReport( string report, string name, string description, byte[] definition )
 		{
-			var updatedItem = ManagementEnvironment.GetReportManager().UpdateReport( report, name, description, definition );
-			return updatedItem;
+			return ManagementEnvironment.GetReportManager().UpdateReport( report, name, description, definition );
 		}
 
 		/// <summary>
@@ -286,8 +284,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 		/// <returns>Errors for report generation</returns>
 		public string ReportingValidateReportGeneration( string reportPath, ParameterValue[] parameters, string format )
 		{
-			var errorString = ManagementEnvironment.GetReportManager().ValidateReportGeneration( reportPath, parameters, format );
-			return errorString;
+			return ManagementEnvironment.GetReportManager().ValidateReportGeneration( reportPath, parameters, format );
 		}
 
 		#endregion Report Management
@@ -407,8 +404,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 		/// <returns>report server info.</returns>
 		public ReportServerInfo GetReportServerInfo()
 		{
-			var info = ManagementEnvironment.GetReportManager().GetReportServerInfo();
-			return info;
+			return ManagementEnvironment.GetReportManager().GetReportServerInfo();
 		}
 
 		/// <summary>
@@ -527,8 +523,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 		public IList<BaseImage> GetAllBaseImages()
 		{
 			// Every version of each base image is returned.
-			var baseImages = storage.RunQuery( session => commonStorageOperations.GetAllBaseImages( session ) );
-			return baseImages;
+			return storage.RunQuery( session => commonStorageOperations.GetAllBaseImages( session ) );
 		}
 
 		#endregion Layer Management
