@@ -65,7 +65,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 {
                     // For minor code 20200 the event is reported without the exception object, so
                     // no exception is attached. Every other fault code passes the exception along.
-                    if ((long) ex.Detail.MinorCode == 20200)
+                    if (ex.Detail.MinorCode == ServerEventMinorCode.IMPORT_LAYER_FAILED_ALREADY_EXIST)
                         generatedEvents.Add(eventLogger.ReportAndLogEvent(EventSeverity.Detailed,
                                                                           ex.Detail.MajorCode,
                                                                           ex.Detail.MinorCode,
@@ -200,7 +200,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
             catch (FaultException<ManagementServerFaultCode> ex)
             {
                 //If the volume already exists, we want to be able to import its content
-                if ((long) ex.Detail.MinorCode != 20081)
+                if (ex.Detail.MinorCode != ServerEventMinorCode.VOLUME_ALREADY_EXISTS)
                     throw;
             }
 
