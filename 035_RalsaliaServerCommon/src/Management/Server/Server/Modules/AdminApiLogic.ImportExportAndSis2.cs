@@ -308,7 +308,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 // or pending. For example, a layer on 2 of 3 CVDs gets 0 and one on all 3 gets 1.
                 // With an empty cvdIds list, every returned layer gets 1, because a missing entry
                 // counts as 0.
-                bic.NumOfLocalAssignedCvdsField = (long)(assignedCvdNum == cvdIds.Count ? 1 : 0);
+                bic.NumOfLocalAssignedCvdsField = assignedCvdNum == cvdIds.Count ? 1 : 0;
             }
 
             return appLayers;
@@ -345,7 +345,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 // Same all-or-nothing flag as the CVD variant, but the total is the number of CVDs
                 // in the given collections. A layer reaches 1 only when its assigned-or-pending
                 // count equals that total.
-                bic.NumOfLocalAssignedCvdsField = (long)(assignedCvdNum == totalCvdNum ? 1 : 0);
+                bic.NumOfLocalAssignedCvdsField = assignedCvdNum == totalCvdNum ? 1 : 0;
             }
 
             return appLayers;
