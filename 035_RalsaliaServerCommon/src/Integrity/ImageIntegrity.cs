@@ -159,8 +159,7 @@ namespace Ralsalia.Server.Common.Integrity
 
         private IStreamingWriteManifest GetWriteManifest()
         {
-            IStreamingWriteManifest writeManifest = new BinaryStreamingWriteManifest(writeableFileSystem, "manifest" + ImageIntegrityFixedManifestSuffix);
-            return writeManifest;
+            return new BinaryStreamingWriteManifest(writeableFileSystem, "manifest" + ImageIntegrityFixedManifestSuffix);
         }
 
         private VerificationResult VerifyNode(INodeProcessor nodeProcessor, ManifestNode node)

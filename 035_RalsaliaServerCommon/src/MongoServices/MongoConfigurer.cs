@@ -238,8 +238,7 @@ namespace Ralsalia.Server.Common.MongoServices
 
         protected virtual MongoServerNode GetLocalMongoServerNodeFromDb()
         {
-            var localNode = db.RunQuery(session => managementStorageOperations.GetLocalMongoServerNode(session, "EvteToMirageMongoDB"));
-            return localNode;
+            return db.RunQuery(session => managementStorageOperations.GetLocalMongoServerNode(session, "EvteToMirageMongoDB"));
         }
 
         private static bool UseMongoAuthentication()
@@ -1304,8 +1303,7 @@ namespace Ralsalia.Server.Common.MongoServices
             var mongoNodes = db.RunQuery(session => managementStorageOperations.GetMongoServerNodes(session));
             // The node itself and arbiters are excluded; at least one other data node active in
             // the replica must remain.
-            var haveOtherActive = mongoNodes.Count(x => x.Id != node.Id && x.IsActiveInReplica() && !IsArbiter(x)) >= 1;
-            return haveOtherActive;
+            return mongoNodes.Count(x => x.Id != node.Id && x.IsActiveInReplica() && !IsArbiter(x)) >= 1;
         }
     }
 }

@@ -64,8 +64,7 @@ namespace Ralsalia.Server.Common.MongoServices
 
         public string RunMirageScript(IEnumerable<string> args, MongoServerNode localNode)
         {
-            var result = ExecuteMongoCommand(CreateShellCommandsWithMirageScripts(args), CreateMongoShellArgumentsForPort(localNode));
-            return result;
+            return ExecuteMongoCommand(CreateShellCommandsWithMirageScripts(args), CreateMongoShellArgumentsForPort(localNode));
         }
 
         public bool RunIsMongoRespondingCheck(MongoServerNode localNode)
