@@ -2,7 +2,7 @@ namespace Ralsalia.Server.Tools.Installation
 {
     /// <summary>
     /// The sequence numbers of the upgrade steps between step 216 and step 223
-    /// (ServerUpgrade20ToLatest.10).
+    /// (ServerUpgrade20ToLatest.Steps217To222.cs).
     /// </summary>
     public static class UpgradeId
     {
