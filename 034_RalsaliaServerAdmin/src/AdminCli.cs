@@ -624,8 +624,7 @@ namespace Ralsalia.Server.Admin
 
         private List<ManagementCvdInfo> GetCvdsFromCollection(CollectionId collectionId)
         {
-            var existingCvds = IterateOverPages(page => serverCfg.NextCollectionCvds(collectionId, page)).ToList();
-            return existingCvds;
+            return IterateOverPages(page => serverCfg.NextCollectionCvds(collectionId, page)).ToList();
         }
     
 
@@ -872,8 +871,7 @@ namespace Ralsalia.Server.Admin
                 return -1;
             }
 
-            var volId = volumes.Elements[0].Id;
-            return volId;
+            return volumes.Elements[0].Id;
         }
 
         private void ForceUploadCollection(IList<string> parameters)
@@ -898,13 +896,12 @@ namespace Ralsalia.Server.Admin
 
         private IEnumerable<ManagementCvdInfo> GetManagementCvdInfos(CollectionId collectionId)
         {
-            var managementCvdInfos = IterateOverPages<ManagementCvdInfo>(pageProperties => serverCfg.NextCollectionCvds(collectionId, new PageProperties()
+            return IterateOverPages<ManagementCvdInfo>(pageProperties => serverCfg.NextCollectionCvds(collectionId, new PageProperties()
             {
                 PageIndex = pageProperties.PageIndex,
                 PageSize = pageProperties.PageSize,
                 SortDescription = new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING)
             }));
-            return managementCvdInfos;
         }
 
         private void GetCvdArchives(IList<string> parameters)
@@ -1040,8 +1037,7 @@ namespace Ralsalia.Server.Admin
                 return null;
             }
 
-            var collectionId = collections.Elements[0].CollectionId;
-            return collectionId;
+            return collections.Elements[0].CollectionId;
         }
 
         private void CollectionSuspendNetOperations(IList<string> parameters)
@@ -2458,8 +2454,7 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
         {
             // Split() with no separators splits on any whitespace. Repeated spaces produce empty
             // entries, which then fail int.Parse in GetImageIdentifies.
-            var addedAppLayers = str.Split();
-            return addedAppLayers;
+            return str.Split();
         }
 
         private void ModifyAppLayers(PvdId pvdId, IList<ImageIdentifier> added, IList<ImageIdentifier> removed, bool downloadOnly = false)
