@@ -37,8 +37,7 @@ namespace Ralsalia.Server.Tools {
       IList<AdGroupInfo> adGroups = adminApi.ListAdGroups(deviceId);
       // Only the first AD group's OU is returned, and null is returned when the list is null or
       // empty.
-      string ouString = (adGroups != null) && (adGroups.Count > 0) ? adGroups[0].FullOU : null;
-      return ouString;
+      return (adGroups != null) && (adGroups.Count > 0) ? adGroups[0].FullOU : null;
     }
 
     // With this function, we located all the required data we need for this cvd

@@ -229,8 +229,7 @@ namespace Ralsalia.Server.Tools
             // escapes, or unquoted text.
             var numberRegex = new Regex("\"(\"\"|[^\"])*\",?|[^,]*,?");
             Match matching = numberRegex.Match(csvLine);
-            List<string> items = GetRegexMatchedItems(matching);
-            return items;
+            return GetRegexMatchedItems(matching);
         }
 
         private static List<String> GetRegexMatchedItems(Match regexMatch)

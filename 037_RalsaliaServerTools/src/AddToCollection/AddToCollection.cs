@@ -161,8 +161,7 @@ namespace Ralsalia.Server.Tools.AddToCollection {
     }
 
     private IAdminApi ConnectToServer(string mgmtServerAddress) {
-      var ret = new AdminApiProxy(NetUtils.ConstructMgmtAddress(mgmtServerAddress));
-      return ret;
+      return new AdminApiProxy(NetUtils.ConstructMgmtAddress(mgmtServerAddress));
     }
 
 

@@ -399,8 +399,7 @@ namespace Ralsalia.Server.Tools.Analysis
 
         // Extract day from date for grouping samples by day
         private static DateTime ExtractDayFromDate(DateTime date) {
-            DateTime day = new DateTime(date.Year, date.Month, date.Day);
-            return day;
+            return new DateTime(date.Year, date.Month, date.Day);
         }
 
         private void DailyAnalysis(int requiredType, bool extendedOutput)

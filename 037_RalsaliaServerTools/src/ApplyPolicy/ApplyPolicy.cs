@@ -412,9 +412,8 @@ namespace Ralsalia.Server.Tools.ApplyPolicy
 
         private IStreamingWriteManifest GetWriteManifest()
         {
-            var writeManifest = new BinaryStreamingWriteManifest(writeableFileSystem,
+            return new BinaryStreamingWriteManifest(writeableFileSystem,
                                "manifest" + AfterApplyPolicyManifestSuffix);
-            return writeManifest;
         }
 
         private IStreamingWriteManifest GetDeltaManifest()

@@ -88,8 +88,7 @@ namespace Ralsalia.Server.Tools.BandwidthLimitingSettingsExport
 
         private static IAdminApi ConnectToServer(string mgmtServerAddress)
         {
-            IAdminApi adminApi = new AdminApiProxy(NetUtils.ConstructMgmtAddress(mgmtServerAddress));
-            return adminApi;
+            return new AdminApiProxy(NetUtils.ConstructMgmtAddress(mgmtServerAddress));
         }
 
         /// <summary>

@@ -97,8 +97,7 @@ namespace Ralsalia.Server.Tools.BandwidthLimitingSettingsExport
 
         static IAdminApi ConnectToServer(string mgmtServerAddress)
         {
-            var theAdminApi = new AdminApiProxy(NetUtils.ConstructMgmtAddress(mgmtServerAddress));
-            return theAdminApi;
+            return new AdminApiProxy(NetUtils.ConstructMgmtAddress(mgmtServerAddress));
         }
 
         /// <summary>

@@ -115,8 +115,7 @@ namespace Ralsalia.Server.Tools.BiMatcher
                 ArgsParser parser = new ArgsParser(argsList);
                 BiMatcherLogic netopsBiMatcher = new BiMatcherLogic(
                     parser.Parameters, Console.Out, Console.Error);
-                int errorCount = netopsBiMatcher.InvokeMatchingOperations();
-                return errorCount;
+                return netopsBiMatcher.InvokeMatchingOperations();
             }
             catch (SyntaxException e)
             {
@@ -455,8 +454,7 @@ namespace Ralsalia.Server.Tools.BiMatcher
                     return null;
                 }
                 string model = items[1].Replace('"', ' ').Trim();
-                HwModelCondition condition = new HwModelCondition(model);
-                return condition;
+                return new HwModelCondition(model);
             }
             else if (ruleStr.StartsWith("swpackage="))
             {
@@ -467,8 +465,7 @@ namespace Ralsalia.Server.Tools.BiMatcher
                     return null;
                 }
                 string swPackage = items[1].Replace('"', ' ').Trim();
-                SwPackageCondition condition = new SwPackageCondition(swPackage);
-                return condition;
+                return new SwPackageCondition(swPackage);
             }
             else if (ruleStr.StartsWith("dotnetversion="))
             {

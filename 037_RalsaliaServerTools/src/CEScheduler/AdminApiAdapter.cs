@@ -124,10 +124,9 @@ namespace Ralsalia.Server.Tools.CEScheduler
             compositeState_Off_filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_CONTAINER_CONNECTION_STATE, QueryFilterOperator.Eq, ContainerCompositeState.ConnectedSuspended));
 
 
-            var filter = FilterExpressions.And(new FilterDescription[0], bWorking ?
+            return FilterExpressions.And(new FilterDescription[0], bWorking ?
                                                     new FilterExpression[] { compositeState_On_filter, Valid_State_filter } : 
                                                     new FilterExpression[] { compositeState_Off_filter, Bad_State_filter});
-            return filter;
         }
 
         private List<ManagementCvdInfo> GetUploadingCvdList(bool bWorking)

@@ -81,8 +81,7 @@ namespace Ralsalia.Server.Tools.CommonServerSettingsExport
         /// </summary>
         static IAdminApi ConnectToServer(string mgmtServerAddress)
         {
-            var theAdminApi = new AdminApiProxy(NetUtils.ConstructMgmtAddress(mgmtServerAddress));
-            return theAdminApi;
+            return new AdminApiProxy(NetUtils.ConstructMgmtAddress(mgmtServerAddress));
         }
 
         /// <summary>

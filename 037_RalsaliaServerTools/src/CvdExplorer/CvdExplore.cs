@@ -610,8 +610,7 @@ namespace Ralsalia.Server.Tools.CvdExplorer
             // If the cleaned path were still rooted, Path.Combine would return it alone and ignore
             // rootPath.
             String cleanPath = StringUtils.CleanVolumeFromPath(path);
-            String finalPath = Path.Combine(rootPath, cleanPath);
-            return finalPath;
+            return Path.Combine(rootPath, cleanPath);
         }
 
         private void SaveDir(TreeNode entry, Int64 files, ref Int64 done)

@@ -90,9 +90,8 @@ namespace Ralsalia.Server.Tools.DiffFileAnalayzer
             IDedupIndex dedupIndex = ManagementEnvironment.GetVolumeMounter()
                 .MountDedupIndex(volume);
             RealServerCommonEnvironment environment = ToolsEntryPoint.CommonEnvironment;
-            IFlatteningFileSystem machineFileSystem =CvdAccessor
+            return CvdAccessor
                 .CreateMachineFileSystem(environment, pvdId, volume, baseFileSystem, dedupIndex);
-            return machineFileSystem;
         }
 
         public List<BitArray> GetDiffFileHeaderList()

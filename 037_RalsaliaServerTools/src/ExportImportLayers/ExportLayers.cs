@@ -339,8 +339,7 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
 
         private static string ProgramLocation()
         {
-            var exeDir = PathUtils.DirName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            return exeDir;
+            return PathUtils.DirName(System.Reflection.Assembly.GetExecutingAssembly().Location);
         }
 
         private void WriteLayersMetadata(int volumeId)
@@ -469,7 +468,7 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
         private SisVolumeConfig CopyVolumeConfig(SisVolumeConfig oldConfig)
         {
             var oldV2Config = (SisV2Config)oldConfig.Config;
-            var newConfig = new SisVolumeConfig
+            return new SisVolumeConfig
             {
                 Config = new SisV2Config
                 {
@@ -478,7 +477,6 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
                     UseSis2 = oldV2Config.UseSis2
                 }
             };
-            return newConfig;
         }
 
         /// <summary>

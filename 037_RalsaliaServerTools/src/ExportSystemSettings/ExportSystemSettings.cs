@@ -912,8 +912,7 @@ namespace Ralsalia.Server.Tools.ExportSystemSettings
 		static IAdminApi ConnectToServer(string mgmtServerAddress)
 		{
 			var mgmAddress = NetUtils.ConstructMgmtAddress(mgmtServerAddress);
-			IAdminApi mgmtProxy = new AdminApiProxy(mgmAddress);
-			return mgmtProxy;
+			return new AdminApiProxy(mgmAddress);
 		}	
 
 	}

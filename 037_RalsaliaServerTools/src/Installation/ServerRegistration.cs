@@ -483,8 +483,7 @@ namespace Ralsalia.Server.Tools.Installation
             IFileSystem nativeFileSystem = new NativeFileSystem(ToolsEntryPoint.ThreadPool);
             IFileSystem fileSystem = new MountedFileSystem(nativeFileSystem, localStoragePath);
 
-            IServerNodeGuidProvider provider = new ServerNodeGuidProvider(fileSystem);
-            return provider;
+            return new ServerNodeGuidProvider(fileSystem);
         }
 
 

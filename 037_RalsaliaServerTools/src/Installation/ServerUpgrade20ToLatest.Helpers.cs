@@ -192,8 +192,7 @@ namespace Ralsalia.Server.Tools.Installation
 		private static DesktopPolicy DeserializeDesktopPolicy(byte[] policyImage)
 		{
 			StreamReader streamReader = new StreamReader(new MemoryStream(policyImage));
-			DesktopPolicy policy = XmlUtils.XmlDeserializeObject<DesktopPolicy>(streamReader);
-			return policy;
+			return XmlUtils.XmlDeserializeObject<DesktopPolicy>(streamReader);
 		}
 
 		private static byte[] SerializeDesktopPolicy(DesktopPolicy desktopPolicy)

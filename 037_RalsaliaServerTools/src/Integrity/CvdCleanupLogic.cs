@@ -306,9 +306,8 @@ namespace Ralsalia.Server.Tools.Integrity
 
         private static IStreamingWriteManifest GetWriteManifest(IFileCreator fileSystem)
         {
-            IStreamingWriteManifest manifest = new BinaryStreamingWriteManifest(fileSystem,
+            return new BinaryStreamingWriteManifest(fileSystem,
                 "manifest" + CvdCleanupFixedManifestSuffix);
-            return manifest;
         }
 
         private static void CleanupTempManifest(IFileSystem fileSystem)

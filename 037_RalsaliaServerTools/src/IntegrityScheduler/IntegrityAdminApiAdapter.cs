@@ -91,8 +91,7 @@ namespace Ralsalia.Server.Tools.IntegrityScheduler
 					new FilterDescription(ElementProperties.COLLECTION_NAME, QueryFilterOperator.Eq, collectionName))
 			};
 			var queryPageCollection = adminApi.NextCollections(properties);
-			var collectionId = queryPageCollection.Elements.Single().CollectionId;
-			return collectionId;
+			return queryPageCollection.Elements.Single().CollectionId;
 		}
 
 		/// <summary>

@@ -467,8 +467,7 @@ namespace Ralsalia.Server.Tools.MassOperation
 
             try
             {
-                String biosSerialNumber = ContainerCharacteristicsUtils.GetBiosFrom(containerCharacteristics);
-                return biosSerialNumber;
+                return ContainerCharacteristicsUtils.GetBiosFrom(containerCharacteristics);
             }
             catch (Exception)
             {

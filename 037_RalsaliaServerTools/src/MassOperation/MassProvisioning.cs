@@ -11,8 +11,7 @@ namespace Ralsalia.Server.Tools.MassOperation
         public static int Main(string[] args)
         {
             var massOperation = new MassOperation("MassProvisioning");
-            var result = massOperation.Go(new MassProvisioningLogic(), args);
-            return result;
+            return massOperation.Go(new MassProvisioningLogic(), args);
         }
     }
 }

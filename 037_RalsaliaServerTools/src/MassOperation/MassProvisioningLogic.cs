@@ -501,7 +501,7 @@ namespace Ralsalia.Server.Tools.MassOperation
             {
                 return null;
             }
-            DomainInfo domainInfo = new DomainInfo()
+            return new DomainInfo()
             {
                 MachineName = operation.newMachineName,
                 DomainName = operation.domain,
@@ -510,7 +510,6 @@ namespace Ralsalia.Server.Tools.MassOperation
                 OU = operation.ou,
                 DomainMember = true
             };
-            return domainInfo;
         }
     }
 }

@@ -350,8 +350,7 @@ namespace Ralsalia.Server.Tools.MassOperation
                 AddCvdToCollection(pvd.PvdId);
                 UpdateComment(pvd.PvdId, operation);
             }
-            TaskInfo taskInfo = ValidateAndMigrate(operation, pvd, domainInfo);
-            return taskInfo;
+            return ValidateAndMigrate(operation, pvd, domainInfo);
         }
 
         private void RunCommandForMigration(ContainerInfo container, ManagementCvdInfo cvd)

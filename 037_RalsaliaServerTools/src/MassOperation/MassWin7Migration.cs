@@ -11,8 +11,7 @@ namespace Ralsalia.Server.Tools.MassOperation
         public static int Main(string[] args)
         {
             var massOperation = new MassOperation("MassWin7Migration");
-            var result = massOperation.Go(new MassWin7MigrationLogic(), args);
-            return result;
+            return massOperation.Go(new MassWin7MigrationLogic(), args);
         }
     }
 }

@@ -141,8 +141,7 @@ namespace Ralsalia.Server.Tools.NewHomeServerCvdReport
         /// </summary>
         private IList<IManifestVisitor> CreatePostSisVisitors(ISis sis)
         {
-            IList<IManifestVisitor> visitors = new List<IManifestVisitor>();
-            return visitors;
+            return new List<IManifestVisitor>();
         }
 
         /// <summary>

@@ -69,8 +69,7 @@ namespace Ralsalia.Server.Tools.PolicySettingsExport
 
         private static IAdminApi ConnectToServer(string mgmtServerAddress)
         {
-            IAdminApi adminApi = new AdminApiProxy(NetUtils.ConstructMgmtAddress(mgmtServerAddress));
-            return adminApi;
+            return new AdminApiProxy(NetUtils.ConstructMgmtAddress(mgmtServerAddress));
         }
 
         private static void ParseOptions(string[] args)

@@ -70,8 +70,7 @@ namespace Ralsalia.Server.Tools.Sis
 
         private static IAdminApi ConnectToServer(string mgmtServerAddress)
         {
-            var proxy = new AdminApiProxy(NetUtils.ConstructMgmtAddress(mgmtServerAddress));
-            return proxy;
+            return new AdminApiProxy(NetUtils.ConstructMgmtAddress(mgmtServerAddress));
         }
 
         /// <summary>

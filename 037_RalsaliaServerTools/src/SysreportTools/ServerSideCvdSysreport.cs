@@ -259,13 +259,12 @@ namespace Ralsalia.Server.Tools.SysreportTools
 
         private PageProperties CreateReportPageProperties()
         {
-            var pageProperties = new PageProperties
+            return new PageProperties
             {
                 Filter = new FilterAndExpression(new FilterDescription(ElementProperties.REPORT_NAME,
                                                                        QueryFilterOperator.Contains, string.Format("({0})", cvdId))),
                 SortDescription = new SortDescription(ElementProperties.REPORT_USER, ElementsOrder.ASCENDING)
             };
-            return pageProperties;
         }
 
         private void CollectManifests()

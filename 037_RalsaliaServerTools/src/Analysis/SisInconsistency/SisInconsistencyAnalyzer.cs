@@ -240,8 +240,7 @@ namespace Ralsalia.Server.Tools.Analysis.SisInconsistency
             // Takes the part before the first dot, then the second dash-separated piece, e.g.
             // "site-srv01-x.zip" gives "srv01"; a name like "srv01-.zip" gives an empty string.
             string serverName = sysreportZip.Split(new char[] { '.' })[0];
-            string result = serverName.Contains("-") ? serverName.Split(new char[] { '-' })[1] : serverName;
-            return result;
+            return serverName.Contains("-") ? serverName.Split(new char[] { '-' })[1] : serverName;
         }
 
         private string StripExt(string sysreportZip)

@@ -67,8 +67,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
             CultureInfo ci = CultureInfo.CurrentCulture;
             // ISO-style weeks that start on Monday, where week 1 is the first week holding four
             // days of the new year. The result still depends on the current culture's calendar.
-            int weekNum = ci.Calendar.GetWeekOfYear(dt, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
-            return weekNum;
+            return ci.Calendar.GetWeekOfYear(dt, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
         }
 
         public static DateTime GetStartOfWeek(DateTime time, DayOfWeek firstDayWeek)
