@@ -57,8 +57,7 @@ namespace Ralsalia.Server.Watchdog
         private static string GetLogFilePath()
         {
             var commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            var path = Path.Combine(commonAppData, "Ralsalia Mirage\\Watchdog\\Watchdog.log");
-            return path;
+            return Path.Combine(commonAppData, "Ralsalia Mirage\\Watchdog\\Watchdog.log");
         }
 
         public void OnStateChanged(State newState)
