@@ -86,8 +86,7 @@ namespace Web.Tools
 				// case cannot both be reached.
 				if (String.Equals(type.Name, name, StringComparison.CurrentCultureIgnoreCase))
 				{
-					Type module = type;
-					return module;
+					return type;
 				}
 			}
 
