@@ -670,7 +670,7 @@ namespace Ralsalia.Server.Admin
             // that id.
             if (serverCfg.GetVolumes(new List<int> { volumeId }).Count==0) return;
 
-            Console.WriteLine("Trying to move cvdId {0} to volume {2} (volumeID {1})", (PvdId)cvds[0], volumeId, parameters[1]);
+            Console.WriteLine("Trying to move cvdId {0} to volume {2} (volumeID {1})", cvds[0], volumeId, parameters[1]);
             serverCfg.MoveCvdVolume(cvds, volumeId);
         }
 
