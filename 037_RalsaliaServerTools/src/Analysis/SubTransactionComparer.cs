@@ -15,10 +15,10 @@ namespace Ralsalia.Server.Tools.Analysis {
       SubTransaction str1 = x as SubTransaction;
       SubTransaction str2 = y as SubTransaction;
       if (!isSortByEndTime) {
-        return (int)(str1.StartTime.CompareTo(str2.StartTime));
+        return str1.StartTime.CompareTo(str2.StartTime);
       }
       else {
-        return (int)(str1.EndTime.CompareTo(str2.EndTime));
+        return str1.EndTime.CompareTo(str2.EndTime);
       }
     }
   }

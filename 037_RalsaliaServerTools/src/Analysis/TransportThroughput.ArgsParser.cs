@@ -100,7 +100,7 @@ namespace Ralsalia.Server.Tools.Analysis
                     clientParams.serverName = args[argIndex];
                     clientParams.portNumber = int.Parse(args[argIndex + 1]);
                     // args.Count is always above 2 here, so the fallback of 1 is never used.
-                    clientParams.clientCount = (UInt32) (args.Count > 2 ? UInt32.Parse(args[argIndex + 2]) : 1);
+                    clientParams.clientCount = args.Count > 2 ? UInt32.Parse(args[argIndex + 2]) : 1;
                 }
                 
             }

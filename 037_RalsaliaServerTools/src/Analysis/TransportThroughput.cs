@@ -61,7 +61,7 @@ namespace Ralsalia.Server.Tools.Analysis
 
                 // Each connection owns one 64 KB buffer, passed as the cookie so every completion
                 // reuses it.
-                byte[] buffer = new byte[(int) 65536];
+                byte[] buffer = new byte[65536];
 
                 Receive(newSocket, buffer);
             }

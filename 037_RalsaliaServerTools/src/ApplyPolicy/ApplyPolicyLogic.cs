@@ -440,7 +440,7 @@ namespace Ralsalia.Server.Tools.ApplyPolicy
                 {
                     // for usage with the GetHead
                     layeredFileSystem = new LayeredFileSystem((FlatteningFileSystem)ffs);
-                    fileOpener = (IFileOpener)ffs.GetLayeredFileOpener();
+                    fileOpener = ffs.GetLayeredFileOpener();
                     activeVersion = int.Parse(ffs.GetHead());
                 }
             }

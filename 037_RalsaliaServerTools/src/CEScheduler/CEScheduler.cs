@@ -363,7 +363,7 @@ namespace Ralsalia.Server.Tools.CEScheduler
             // This is the priority from the CSV file, 0 when the device is not listed. It is
             // multiplied by cvdPriorityWeight, so priority 3 at the default 100 adds 300.
             weightSum += cvdPriorityWeight * x.cvdPriority;
-            weightSum += (long)(shortDisconnectWeight * x.shortDisconnectPriority);
+            weightSum += shortDisconnectWeight * x.shortDisconnectPriority;
 
             x.calculatedWeightResult = weightSum;
 

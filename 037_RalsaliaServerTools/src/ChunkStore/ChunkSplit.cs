@@ -36,7 +36,7 @@ namespace Ralsalia.Server.Tools.ChunkStore
                 var inputFile = args[2];
 
                 var fs = VolumeMountingUtils.MountVolumeOfCvd(root, cvdId);
-                var flatteningFs = (IFlatteningFileSystem)CvdAccessor.CreateMachineFileSystem(
+                var flatteningFs = CvdAccessor.CreateMachineFileSystem(
                     ToolsEntryPoint.CommonEnvironment,
                     cvdId, fs, fs);
 

@@ -77,7 +77,7 @@ namespace Ralsalia.Server.Tools.Installation
                     return ZeroVersion;
                 }
 
-                return (int)Int32.Parse(version.ToString());
+                return Int32.Parse(version.ToString());
             }
             catch (Exception exception)
             {

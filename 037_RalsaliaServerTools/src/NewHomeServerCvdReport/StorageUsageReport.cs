@@ -63,7 +63,7 @@ namespace Ralsalia.Server.Tools.NewHomeServerCvdReport
             this.args = args;
             // Must be set before any visitor formats paths, since PathToPrivate reads this static
             // field.
-            IsPrivacyMode = args.options[(int) ArgsParser.AdvancedOptions.PrivacyMode];
+            IsPrivacyMode = args.options[ArgsParser.AdvancedOptions.PrivacyMode];
             fileSystem = new NativeFileSystem(ToolsEntryPoint.ThreadPool);
         }
 
@@ -129,9 +129,9 @@ namespace Ralsalia.Server.Tools.NewHomeServerCvdReport
         private IList<IManifestVisitor> CreatePreSisVisitors(ISis sis)
         {
             IList<IManifestVisitor> visitors = new List<IManifestVisitor>();
-            if (args.options[(int)ArgsParser.AdvancedOptions.ExtensionsReport])
+            if (args.options[ArgsParser.AdvancedOptions.ExtensionsReport])
                 visitors.Add(new ExtensionVisitor(sis));
-            if (args.options[(int)ArgsParser.AdvancedOptions.RootPathReport])
+            if (args.options[ArgsParser.AdvancedOptions.RootPathReport])
                 visitors.Add(new RootPathVisitor(sis, PathDepth));
             return visitors;
         }
@@ -150,7 +150,7 @@ namespace Ralsalia.Server.Tools.NewHomeServerCvdReport
         /// </summary>
         private bool IsVolumeIncluded(Volume volume)
         {
-            if (args.options[(int)ArgsParser.AdvancedOptions.ThisVolumeOnly])
+            if (args.options[ArgsParser.AdvancedOptions.ThisVolumeOnly])
                 return volume.Path == args.storageRoot;
             return true;
         }
@@ -164,7 +164,7 @@ namespace Ralsalia.Server.Tools.NewHomeServerCvdReport
             /// Sized by AdvancedOptions.Count; a new option needs a constant below Count, or Count
             /// raised.
             /// </summary>
-            public readonly bool[] options = new bool[(int)AdvancedOptions.Count];
+            public readonly bool[] options = new bool[AdvancedOptions.Count];
 
             /// <summary>
             /// Plain int constants rather than an enum, so each one indexes the options array.
@@ -207,7 +207,7 @@ namespace Ralsalia.Server.Tools.NewHomeServerCvdReport
                 Console.WriteLine("<output dir> - path to output directory where all output files will be created");
                 Console.WriteLine("<cvd range> - specify which cvd id's should be included in the report. Use either a single cvd number or range, in the format 'firstCvd-lastCvd[,first-last]' [default - all cvd's]");
                 // Option help is printed only if -advanced appeared before the error was hit.
-                if (options[(int)AdvancedOptions.ShowAdvancedOptions])
+                if (options[AdvancedOptions.ShowAdvancedOptions])
                 {
                     Console.WriteLine("The report contains several files, all files are in csv format:\n\n");
 
@@ -248,19 +248,19 @@ namespace Ralsalia.Server.Tools.NewHomeServerCvdReport
             /// </summary>
             private void SetDefaultOptionModifiers()
             {
-                options[(int)AdvancedOptions.ShowAdvancedOptions] = false;
-                options[(int)AdvancedOptions.CreatePerCvdReport] = false;
-                options[(int)AdvancedOptions.PrivacyMode] = true;
-                options[(int)AdvancedOptions.ExtensionsReport] = true;
-                options[(int)AdvancedOptions.HottestEntriesReport] = false;
-                options[(int)AdvancedOptions.LargestEntriesReport] = false;
-                options[(int)AdvancedOptions.LargestSavingsEntriesReport] = false;
-                options[(int)AdvancedOptions.RootPathReport] = true;
-                options[(int)AdvancedOptions.SummaryCvdReport] = true;
-                options[(int)AdvancedOptions.SummarySisReport] = true;
-                options[(int)AdvancedOptions.ThisVolumeOnly] = false;
-                options[(int)AdvancedOptions.DumpManifests] = false;
-                options[(int)AdvancedOptions.DumpSis] = false;
+                options[AdvancedOptions.ShowAdvancedOptions] = false;
+                options[AdvancedOptions.CreatePerCvdReport] = false;
+                options[AdvancedOptions.PrivacyMode] = true;
+                options[AdvancedOptions.ExtensionsReport] = true;
+                options[AdvancedOptions.HottestEntriesReport] = false;
+                options[AdvancedOptions.LargestEntriesReport] = false;
+                options[AdvancedOptions.LargestSavingsEntriesReport] = false;
+                options[AdvancedOptions.RootPathReport] = true;
+                options[AdvancedOptions.SummaryCvdReport] = true;
+                options[AdvancedOptions.SummarySisReport] = true;
+                options[AdvancedOptions.ThisVolumeOnly] = false;
+                options[AdvancedOptions.DumpManifests] = false;
+                options[AdvancedOptions.DumpSis] = false;
             }
             /// <summary>
             /// Consumes leading arguments starting with '-', case-insensitively, leaving argsIdx at
@@ -274,43 +274,43 @@ namespace Ralsalia.Server.Tools.NewHomeServerCvdReport
                     switch (args[argsIdx].ToLower())
                     {
                         case "-percvdreport":
-                            options[(int)AdvancedOptions.CreatePerCvdReport] = true;
+                            options[AdvancedOptions.CreatePerCvdReport] = true;
                             break;
                         case "-noprivacymode":
-                            options[(int)AdvancedOptions.PrivacyMode] = false;
+                            options[AdvancedOptions.PrivacyMode] = false;
                             break;
                         case "-advanced":
-                            options[(int)AdvancedOptions.ShowAdvancedOptions] = true;
+                            options[AdvancedOptions.ShowAdvancedOptions] = true;
                             break;
                         case "-thisvolumeonly":
-                            options[(int)AdvancedOptions.ThisVolumeOnly] = true;
+                            options[AdvancedOptions.ThisVolumeOnly] = true;
                             break;
                         case "-largestentriesreport":
-                            options[(int)AdvancedOptions.LargestEntriesReport] = true;
+                            options[AdvancedOptions.LargestEntriesReport] = true;
                             break;
                         case "-largestsavingsentriesreport":
-                            options[(int)AdvancedOptions.LargestSavingsEntriesReport] = true;
+                            options[AdvancedOptions.LargestSavingsEntriesReport] = true;
                             break;
                         case "-hottestentriesreport":
-                            options[(int)AdvancedOptions.HottestEntriesReport] = true;
+                            options[AdvancedOptions.HottestEntriesReport] = true;
                             break;
                         case "-extensionsreport":
-                            options[(int)AdvancedOptions.ExtensionsReport] = true;
+                            options[AdvancedOptions.ExtensionsReport] = true;
                             break;
                         case "-rootpathreport":
-                            options[(int)AdvancedOptions.RootPathReport] = true;
+                            options[AdvancedOptions.RootPathReport] = true;
                             break;
                         case "-summarycvdreport":
-                            options[(int)AdvancedOptions.SummaryCvdReport] = true;
+                            options[AdvancedOptions.SummaryCvdReport] = true;
                             break;
                         case "-summarysisreport":
-                            options[(int)AdvancedOptions.SummarySisReport] = true;
+                            options[AdvancedOptions.SummarySisReport] = true;
                             break;
                         case "-dumpmanifests":
-                            options[(int)AdvancedOptions.DumpManifests] = true;
+                            options[AdvancedOptions.DumpManifests] = true;
                             break;
                         case "-dumpsis":
-                            options[(int)AdvancedOptions.DumpSis] = true;
+                            options[AdvancedOptions.DumpSis] = true;
                             break;
                         // Any unknown option ends the process through PrintUsage.
                         default:

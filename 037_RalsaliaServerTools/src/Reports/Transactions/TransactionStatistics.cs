@@ -88,7 +88,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
 			// Assumes every active user sends one average transaction within
 			// OPTIMIZED_UPLOAD_DURATION_SEC; 3,600,000 bytes per transaction and 2 users gives
 			// 1000 B/s each, 16 Kb/s in total.
-			OptimizedWanBWKb_s = ((double)AvgTransferredPerTransaction / OPTIMIZED_UPLOAD_DURATION_SEC) / 1000 * ActiveUsers * 8;
+			OptimizedWanBWKb_s = (AvgTransferredPerTransaction / OPTIMIZED_UPLOAD_DURATION_SEC) / 1000 * ActiveUsers * 8;
         }
 		
 		/// <summary>
