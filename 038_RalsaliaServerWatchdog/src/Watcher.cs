@@ -119,7 +119,7 @@ namespace Ralsalia.Server.Watchdog
         public void Dispose()
         {
             // Stops further callbacks before disposal; a tick already running may still finish.
-            this.timer.Change(-1, -1);
+            this.timer.Change(Timeout.Infinite, Timeout.Infinite);
             this.timer.Dispose();
         }
     }
