@@ -144,10 +144,10 @@ namespace Ralsalia.Net.ChunkStore
 			CommonInit(stream, writeLock);
 
 			// Read the global header information
-			headerLen = DataUtils.ReadDword(data, 0);
+			headerLen = DataUtils.ReadDword(data, HeaderLenFieldOffset);
 			// Offsets 4 and 8 are the hit count and signature count fields.
-			hitCount = DataUtils.ReadDword(data, 4);
-			int numBlocks = DataUtils.ReadDword(data, 8);
+			hitCount = DataUtils.ReadDword(data, HitCountFieldOffset);
+			int numBlocks = DataUtils.ReadDword(data, SignatureCountFieldOffset);
 			nextDataOffset = (uint) DataUtils.ReadDword(data, NextDataOffsetFieldOffset);
 
 			//	Initialize index of blocks
