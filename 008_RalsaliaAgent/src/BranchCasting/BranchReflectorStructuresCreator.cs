@@ -32,8 +32,7 @@ namespace Ralsalia.Agent.BranchCasting
 		{
 			IBranchReflectorCache levelOne = new BranchReflectorCacheAccessWrapper(CreateBranchReflectorLevelOneCache(agentFileSystem, throttledStreamCreator), callbackOnFailure);
 			IBranchReflectorCache levelTwo = CreateBranchReflectorLevelTwoCache(vssBasedCacheSource);
-			IBranchReflectorCache cache = new BranchReflectorTwoLevelCache(levelOne, levelTwo);
-			return cache;
+			return new BranchReflectorTwoLevelCache(levelOne, levelTwo);
 		}
 
 		public IBranchReflectorFileDownloader CreateFileDownloader(IBranchReflectorCache brCache)
