@@ -62,8 +62,7 @@ namespace Ralsalia.Common
                 // Truncation keeps two decimals. For example, 0.5 GB is 0.505 after the delta and
                 // shows as "0.50".
                 dbytes = ((long)(dbytes * 100)) / 100.0;//this will leave us with 2 digit of persision
-                string str = ((dbytes < 0.01) ? "0" : string.Format("{0:0.00}", dbytes));
-                return str;
+                return ((dbytes < 0.01) ? "0" : string.Format("{0:0.00}", dbytes));
             }
 
             public static string GetDisplayBytes(long bytes, ConvertType convertType)

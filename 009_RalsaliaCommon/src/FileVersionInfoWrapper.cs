@@ -44,8 +44,7 @@ namespace Ralsalia.Common
         {
             // Only productVersion is set. The strings and FileVersion stay null, and ModifyTime
             // stays at its zero default.
-            var wrapper = new FileVersionInfoWrapper { productVersion = productVersion };
-            return wrapper;
+            return new FileVersionInfoWrapper { productVersion = productVersion };
         }
 
         /// <inheritdoc />

@@ -20,9 +20,7 @@ namespace Ralsalia.Common
             // Dividing first drops the remainder below 100. For example, 250 at 10% gives 2 * 10 =
             // 20, not 25, and any quantity under 100 gives 0.
             long percentageQ = someQuantity / 100L;
-            long finalResult = percentageQ * percentage;
-
-            return finalResult;
+            return percentageQ * percentage;
         }
 
         /// <summary>
@@ -35,9 +33,7 @@ namespace Ralsalia.Common
         {
             // Same truncation as the long overload: 99 at any percentage gives 0.
             int percentageQ = someQuantity / 100;
-            int finalResult = percentageQ * percentage;
-
-            return finalResult;
+            return percentageQ * percentage;
         }
 
         /// <summary>

@@ -647,8 +647,7 @@ namespace Ralsalia.Common
             {
                 // Parsed by name so the code still runs where the enum has no Tls12 member; it
                 // falls back to TLS 1.0.
-                SslProtocols result = (SslProtocols) (Enum.Parse(typeof (SslProtocols), "Tls12"));
-                return result;
+                return (SslProtocols) (Enum.Parse(typeof (SslProtocols), "Tls12"));
             }
             catch (Exception ex)
             {

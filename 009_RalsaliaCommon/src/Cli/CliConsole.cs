@@ -665,9 +665,7 @@ namespace Ralsalia.Common.Cli
                 return string.Empty;
             }
 
-            string basePathPart = path.Substring(startIdx, lastBackSlashIdx - startIdx);
-
-            return basePathPart;
+            return path.Substring(startIdx, lastBackSlashIdx - startIdx);
         }
 
         private static List<string> ParseHistoryFile(IFileOpener fileSystem, string file)

@@ -210,8 +210,7 @@ namespace Ralsalia.Common.FileSystem
             }
 
             // The SafeFileHandle takes ownership and closes the native handle when disposed.
-            var handle = new SafeFileHandle(reparsePointHandle, true);
-            return handle;
+            return new SafeFileHandle(reparsePointHandle, true);
         }
 
         private void CheckError(bool result)

@@ -32,8 +32,7 @@ namespace Ralsalia.Common.Time
             long fileTimeAsLong = (long)FileTimeToUlong(fileTime);
             // The result is a local time of kind Local, whatever the kind of the value that was
             // converted.
-            DateTime dateTime = DateTime.FromFileTime(fileTimeAsLong);
-            return dateTime;
+            return DateTime.FromFileTime(fileTimeAsLong);
         }
 
         public static ulong FileTimeToUlong(FILETIME fileTime)
