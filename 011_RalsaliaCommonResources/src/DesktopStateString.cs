@@ -73,8 +73,7 @@ namespace Ralsalia.Common.Resources
                 return DesktopStateNames.Disconnected;
             }
             // The connected path always passes supplement state 0 to the percent calculation.
-            string desktopStateString = CookString(state, verifyingDownload, progress);
-            return desktopStateString;
+            return CookString(state, verifyingDownload, progress);
         }
 
         private static String GetStateString(DesktopState state)
