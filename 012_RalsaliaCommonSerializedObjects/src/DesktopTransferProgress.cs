@@ -64,9 +64,7 @@ namespace Ralsalia.Common.SerializedObjects
             // The cast to uint truncates rather than rounds, so 59.9 becomes 59. With the fraction
             // capped at 1, the largest result is offset + quota, which is 100 at most for every
             // listed state.
-            uint percent = (uint)(offset + quota * baseProgressFraction);
-
-            return percent;
+            return (uint)(offset + quota * baseProgressFraction);
         }
 
         static double GetBaseProgressFraction(DesktopTransferProgress progress)

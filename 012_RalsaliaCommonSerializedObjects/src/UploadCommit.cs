@@ -168,8 +168,7 @@ namespace Ralsalia.Common.SerializedObjects
 				{KeyDesktopCommit, desktopCommit},
 				{KeyActualDrivers, actualDriversTime},
 			};
-			string st = SimpleSerializer.EncodeParameters(rep);
-			return st;
+			return SimpleSerializer.EncodeParameters(rep);
 		}
 
 		/// <summary>
