@@ -55,8 +55,7 @@ namespace Ralsalia.Net.Transport
                 Array.Reverse(buffer);
             }
 
-            int toRet = BitConverter.ToInt32(buffer, 0);
-            return toRet;
+            return BitConverter.ToInt32(buffer, 0);
         }
 
         public static ProtocolVersion FromInt(int intVersion)

@@ -52,8 +52,7 @@ namespace Ralsalia.Net.DataTransfer.TransferStreams
                 return dstStream;
             }
 
-            var dstBlockedStream = new BlockSignedFileStream(dstStream, info.Name, info.BlockSignatures, validateAll);
-            return dstBlockedStream;
+            return new BlockSignedFileStream(dstStream, info.Name, info.BlockSignatures, validateAll);
         }
 
         protected override ChunkDiffDecoder GetDecoder(byte[] encodedDiff)
