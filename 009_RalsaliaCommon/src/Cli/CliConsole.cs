@@ -54,15 +54,15 @@ namespace Ralsalia.Common.Cli
         private static readonly ILogger logger = LogFactory.GetLogger(typeof(CliConsole));
 
         // Special keys
-        private const char Tab = (char)'\t';
-        private const char NL = (char)'\n';
-        private const char CR = (char)'\r';
+        private const char Tab = '\t';
+        private const char NL = '\n';
+        private const char CR = '\r';
         private const char Zero = (char)0;
-        private const char Question = (char)'?';
+        private const char Question = '?';
         private const char Back = (char)8;
-        private const char Quote = (char)'"';
-        private const char Space = (char)' '; 
-        private const char BackSlash = (char)'\\';
+        private const char Quote = '"';
+        private const char Space = ' '; 
+        private const char BackSlash = '\\';
 
         private const string DevMode = "dev";
         private const int MaxHistory = 100;
@@ -148,14 +148,14 @@ namespace Ralsalia.Common.Cli
                     // Handle special characters
                     switch (keyChar)
                     {
-                        case (char)NL:
-                        case (char)CR:
+                        case NL:
+                        case CR:
                             entered = true;
                             continue;
-                        case (char)Tab:
+                        case Tab:
                             AutoComplete();
                             continue;
-                        case (char) Question:
+                        case Question:
                             PrintCommandParameters();
                             continue;
                     }

@@ -114,7 +114,7 @@ namespace Ralsalia.Common.Manifest
                     throw new InvalidDataException("Manifest doesn't contain BI Ids trailer.");
                 }
 
-                overflowCount = (int)DataUtils.ReadDword(count, 0);
+                overflowCount = DataUtils.ReadDword(count, 0);
                 // The overflow count is bounded by the bytes left after the count, four per id,
                 // before it sizes a buffer.
                 if (overflowCount < 0 || overflowCount > (inStream.Length - inStream.Position) / 4)
@@ -131,7 +131,7 @@ namespace Ralsalia.Common.Manifest
             int index = 4;
             for (int i = 0; i < 2; i++)
             {
-                int imageId = (int)DataUtils.ReadDword(biidsInfoBuf, index);
+                int imageId = DataUtils.ReadDword(biidsInfoBuf, index);
                 index += 4;
                 if (imageId != 0)
                 {
@@ -154,7 +154,7 @@ namespace Ralsalia.Common.Manifest
             }
             for (int i = 0; i < extendedBuf.Length; i += 4)
             {
-                biids.Add((int)DataUtils.ReadDword(extendedBuf, i));
+                biids.Add(DataUtils.ReadDword(extendedBuf, i));
             }
 
             // Restore original position.
