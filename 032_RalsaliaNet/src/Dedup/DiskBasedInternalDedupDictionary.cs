@@ -386,7 +386,7 @@ namespace Ralsalia.Net.Dedup
                     var current = (InternalDedupInfoElement) currentElement;
                     // The entry is swapped for its compact form. Its link was read first because
                     // the compact form is not cast back to InternalDedupInfoElement.
-                    manifestDuplicateElements[signature] = (IInternalDedupInfoElement)current.ToCompactForm();
+                    manifestDuplicateElements[signature] = current.ToCompactForm();
                     signature = nextSignature;
                     if (!nextSignature.IsNull)
                     {

@@ -321,7 +321,7 @@ namespace Ralsalia.Net.Dedup
             {
                 lock (this)
                 {
-                    needParts = (byte)(needParts | (byte)DataValidatedMask);
+                    needParts = (byte)(needParts | DataValidatedMask);
                 }
             }
 

@@ -166,7 +166,7 @@ namespace Ralsalia.Net.Signatures
 
 			if (stream.Read(temp, 0, 16) != 16)
 				throw new InvalidDataException("FileInfoCacheFile was cut in middle");
-			long size = (long)DataUtils.ReadQword(temp, 0);
+			long size = DataUtils.ReadQword(temp, 0);
 			ExistanceFlags flags = (ExistanceFlags)DataUtils.ReadQword(temp, 8);
 			// The flag bits decide which fields are kept; bytes for an absent field are ignored.
 			if ((flags & ExistanceFlags.IsValid) == 0)
