@@ -1014,13 +1014,12 @@ namespace Ralsalia.Common.Filter
     }
 
     /// <summary>
-    /// DRIVER_PNPIDS is bound to a class spelled PndPds, and the attribute constant is what counts.
-    /// The values are matched as text.
+    /// The DRIVER_PNPIDS values are matched as text.
     /// </summary>
     [ColumnSupportedActionsType(ElementProperties.DRIVER_PNPIDS)]
-    public class DriverPndPdsSupportedActionsHandler : StringSupportedActionsHandler
+    public class DriverPnpIdsSupportedActionsHandler : StringSupportedActionsHandler
     {
-        public DriverPndPdsSupportedActionsHandler()
+        public DriverPnpIdsSupportedActionsHandler()
         {
         }
     }
