@@ -28,8 +28,7 @@ namespace Ralsalia.Common.Stat
         public Dictionary<PerformanceCounterNames, float> SamplePerformnaceCounters()
         {
             // Each call returns the change since the previous sample for rate counters.
-            Dictionary<PerformanceCounterNames, float> performanceValues = perfNameToCounters.ToDictionary(performanceCounter => performanceCounter.Key, performanceCounter => performanceCounter.Value.NextValue());
-            return performanceValues;
+            return perfNameToCounters.ToDictionary(performanceCounter => performanceCounter.Key, performanceCounter => performanceCounter.Value.NextValue());
         }
 
         
