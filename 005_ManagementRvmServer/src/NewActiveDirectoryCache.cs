@@ -586,8 +586,7 @@ namespace Management.RvmServer
 
 		private static DirectoryEntry ConnectToPath(string path, AuthenticationTypes types)
 		{
-			var result = new DirectoryEntry(path, null, null, types);
-			return result;
+			return new DirectoryEntry(path, null, null, types);
 		}
 
 		/// <summary>

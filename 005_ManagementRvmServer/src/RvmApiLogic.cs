@@ -706,8 +706,7 @@ namespace Management.RvmServer
         public RvmInstanceView ArchiveInstance(Guid id)
         {
             storage.RunUpdate(s => commonStorageOperations.ArchiveInstance(s, id));
-            var instances = storage.RunQuery(s => commonStorageOperations.GetRvmInstanceView(s, id));
-            return instances;
+            return storage.RunQuery(s => commonStorageOperations.GetRvmInstanceView(s, id));
         }
 
         public void DeleteInstances(IList<long> instancesIds)
@@ -767,8 +766,7 @@ namespace Management.RvmServer
         public IList<RvmInstanceView> ArchiveInstances(IList<long> instancesIds)
         {
             storage.RunQuery(s => commonStorageOperations.ArchiveInstances(s, instancesIds));
-            var instances = storage.RunQuery(s => pagingStorageOperations.GetInstancesView(s, instancesIds)).AsList();
-            return instances;
+            return storage.RunQuery(s => pagingStorageOperations.GetInstancesView(s, instancesIds)).AsList();
         }
 
         public RvmRestriction AddRvmRestriction(RvmRestriction restriction)
@@ -971,8 +969,7 @@ namespace Management.RvmServer
             const ServerEventMajorCode majorCode = ServerEventMajorCode.RvmGetInstanceManagement;
             validate.ValidateGuidIsNotNull(instanceId, majorCode);
             validate.ValidateGuidNotEmpty(instanceId, majorCode);
-            var instance = validate.ValidateInstanceExist(instanceId, majorCode);
-            return instance;
+            return validate.ValidateInstanceExist(instanceId, majorCode);
         }
 
         public RvmRestriction GetRestriction(Guid id)
@@ -1112,29 +1109,25 @@ namespace Management.RvmServer
         public RvmInstanceView LockoutInstance(Guid instanceId, string user)
         {
             storage.RunQuery(s => commonStorageOperations.LockoutInstance(s, instanceId, user));
-            var instance = storage.RunQuery(s => commonStorageOperations.GetRvmInstanceView(s, instanceId));
-            return instance;
+            return storage.RunQuery(s => commonStorageOperations.GetRvmInstanceView(s, instanceId));
         }
 
         public IList<RvmInstanceView> LockoutInstances(IList<long> instancesIds, string user)
         {
             storage.RunQuery(s => commonStorageOperations.LockoutInstances(s, instancesIds, user));
-            var instances = storage.RunQuery(s => pagingStorageOperations.GetInstancesView(s, instancesIds)).AsList();
-            return instances;
+            return storage.RunQuery(s => pagingStorageOperations.GetInstancesView(s, instancesIds)).AsList();
         }
 
         public IList<RvmInstanceView> ReactivateInstances(IList<long> instancesIds)
         {
             storage.RunQuery(s => commonStorageOperations.ReactivateInstances(s, instancesIds));
-            var instances = storage.RunQuery(s => pagingStorageOperations.GetInstancesView(s, instancesIds)).AsList();
-            return instances;
+            return storage.RunQuery(s => pagingStorageOperations.GetInstancesView(s, instancesIds)).AsList();
         }
 
         public RvmInstanceView ReactivateInstance(Guid instanceId)
         {
             storage.RunUpdate(s => commonStorageOperations.ReactivateInstance(s, instanceId));
-            var instance = storage.RunQuery(s => commonStorageOperations.GetRvmInstanceView(s, instanceId));
-            return instance;
+            return storage.RunQuery(s => commonStorageOperations.GetRvmInstanceView(s, instanceId));
         }
 
         public void DeleteRestrictions(IList<Guid> restrictionIds)
@@ -1661,8 +1654,7 @@ namespace Management.RvmServer
         public static int LeftoverCharacterCount(string cleanMachineName)
         {
             var cleanMachineNameLength = GetByteCount(cleanMachineName);
-            var leftoverCharacterCount = MAX_MACHINE_NAME_LENGTH - cleanMachineNameLength;
-            return leftoverCharacterCount;
+            return MAX_MACHINE_NAME_LENGTH - cleanMachineNameLength;
         }
 
         private static string SetMachineNameParameters(string pattern, string incrementalNumber, string userName)
@@ -1805,8 +1797,7 @@ namespace Management.RvmServer
         public static int GetByteCount(string str)
         {
             var encodingBytes = Encoding.Unicode.GetBytes(str);
-            var cleanMachineNameLength = encodingBytes.Count(x => x > 0);
-            return cleanMachineNameLength;
+            return encodingBytes.Count(x => x > 0);
         }
     }
 }
