@@ -122,16 +122,14 @@ namespace Ralsalia.Management.ClientLogic
         public IProfileWindowPresenter CreateProfileWindowPresenter(string serverIP, IManagementSnapin snapin)
         {
             IProfileWindow window = ClientEnvironment.FormFactory.CreateProfileWindow();
-            var presenter = new ProfileWindowPresenter(serverIP, snapin, window);
-            return presenter;
+            return new ProfileWindowPresenter(serverIP, snapin, window);
         }
 
         public IFolderSelectionWindowPresenter CreateFolderSelectionWindowPresenter(string serverIp,
                                                                                     IManagementSnapin snapin)
         {
             IFolderSelectionWindow window = ClientEnvironment.FormFactory.CreateFolderSelectionWindow();
-            var presenter = new FolderSelectionWindowPresenter(serverIp, snapin, window);
-            return presenter;
+            return new FolderSelectionWindowPresenter(serverIp, snapin, window);
         }
 
         public ILayerUpgradePresenter CreateLayerUpgradePresenter(IManagementSnapin snapin, string serverIP,
@@ -529,8 +527,7 @@ namespace Ralsalia.Management.ClientLogic
             IPolicyWindow window = ClientEnvironment.FormFactory.CreateNewPolicyWindow(policyInfo, desktopPolicy,
                                                                                        factoryPolicy, latestVersion,
                                                                                        mode);
-            IPolicyWindowPresenter presenter = new PolicyWindowPresenter(serverIP, snapin, window);
-            return presenter;
+            return new PolicyWindowPresenter(serverIP, snapin, window);
         }
 
         public ICvdHistoryWindowPresenter CreateCvdHistoryWindowPresenter(IManagementSnapin snapin, string serverIP,
@@ -551,8 +548,7 @@ namespace Ralsalia.Management.ClientLogic
                                                                   IManagementApi api, BaseImageInfo bi)
         {
             IBIPropsWindow window = ClientEnvironment.FormFactory.CreateBiPropsWindow();
-            IBIPropertiesPresenter presenter = new BIPropertiesPresenter(serverIP, snapin, api, window, bi);
-            return presenter;
+            return new BIPropertiesPresenter(serverIP, snapin, api, window, bi);
         }
 
         public IDevicePropertiesPresenter CreateDevicePropertiesPresenter(IManagementSnapin snapin, string serverIP,

@@ -25,8 +25,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // duplicates.
             var pagingModel = new PagingModel<AuditEventInfo, long>(SnapIn.ManagementApi(((IManagementViewEnvironment)ViewEnvironment).ServerIP).CreateAuditEventQuery(),
                 PageProperties, new AuditEventInfoIdentityComparer(), new AuditEventInfoContentComparer(this), new AuditEventIdentityExtractor(), new ReflectionObjectCopier<AuditEventInfo>());
-            var presenter = new SimpleListPresenter<AuditEventInfo>(this, pagingModel, null);
-            return presenter;
+            return new SimpleListPresenter<AuditEventInfo>(this, pagingModel, null);
         }
 
         /// <summary>

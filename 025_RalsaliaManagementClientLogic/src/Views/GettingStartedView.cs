@@ -50,8 +50,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             string loc = assembly.Location;
             if (loc != null)
             {
-                var replace = loc.Substring(0, loc.LastIndexOf('\\'));
-                return replace;
+                return loc.Substring(0, loc.LastIndexOf('\\'));
             }
             return null;
         }

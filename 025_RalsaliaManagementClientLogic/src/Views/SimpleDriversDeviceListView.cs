@@ -82,8 +82,7 @@ namespace Ralsalia.Management.ClientLogic.Views
 
             // The presenter owns the timer it is given, which drives periodic refresh of the paged
             // list.
-            var presenter = new SimpleDeviceListPresenter(this, domainModel, new Timer());
-            return presenter;
+            return new SimpleDeviceListPresenter(this, domainModel, new Timer());
         }
     }
 }

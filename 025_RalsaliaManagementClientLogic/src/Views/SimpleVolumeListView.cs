@@ -73,8 +73,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 new ReflectionObjectCopier<VolumeWithCvdCount>());
 
             // A new timer is handed to the presenter to drive periodic refresh.
-            var presenter = new SimpleVolumeListPresenter(this, domainModel, new Timer());
-            return presenter;
+            return new SimpleVolumeListPresenter(this, domainModel, new Timer());
         }
     }
 }

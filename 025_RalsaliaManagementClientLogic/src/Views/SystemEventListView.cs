@@ -443,8 +443,7 @@ namespace Ralsalia.Management.ClientLogic.Views
                 {
                     if (item.LongDescriptionParams != null)
                     {
-                        string value = String.Format(longDescription, item.LongDescriptionParams);
-                        return value;
+                        return String.Format(longDescription, item.LongDescriptionParams);
                     }
                     return longDescription;
                 }

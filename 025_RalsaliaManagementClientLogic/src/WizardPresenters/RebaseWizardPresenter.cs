@@ -542,13 +542,11 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                 // option falls through to the U-only validation.
                 if (restoreOption.Equals(RestoreOption.BILess))
                 {
-                    var result = api.ValidateBiLessRebase(selectedContainer.ContainerId, selectedCvd.PvdId, domainInfo);
-                    return result;
+                    return api.ValidateBiLessRebase(selectedContainer.ContainerId, selectedCvd.PvdId, domainInfo);
                 }
                 if(restoreOption.Equals(RestoreOption.CrossOsRevert))
                 {
-                    var rebaseResult = api.ValidateRebase(selectedContainer.ContainerId, selectedCvd.PvdId, baseImageId, addedLayerIds, removedLayerIds, domainInfo);
-                    return rebaseResult;
+                    return api.ValidateRebase(selectedContainer.ContainerId, selectedCvd.PvdId, baseImageId, addedLayerIds, removedLayerIds, domainInfo);
                 }
                 return api.ValidateBiLessRebaseUOnly(selectedContainer.ContainerId, selectedCvd.PvdId, domainInfo);
             },
@@ -753,8 +751,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             // Nand is true unless both ID and version match, so only the CVD's current base layer
             // is hidden. For example, if the current layer is ID 5 version 2, then ID 5 version 3
             // and ID 6 version 2 both stay in the list.
-            FilterExpression filter = FilterExpressions.Nand(idFilter, versionFilter);
-            return filter;
+            return FilterExpressions.Nand(idFilter, versionFilter);
         }
         private void InitCvdPage(IWizardPage page)
         {
