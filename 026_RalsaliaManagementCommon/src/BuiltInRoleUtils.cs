@@ -162,8 +162,7 @@ namespace Ralsalia.Management.Common
         /// </summary>
         public static bool IsRoleAllowed(BuiltInRoles roles, BuiltInRoles searchRole)
         {
-            bool result = (roles & searchRole) == searchRole && searchRole != BuiltInRoles.None;
-            return result;
+            return (roles & searchRole) == searchRole && searchRole != BuiltInRoles.None;
         }
 
         public static bool IsRoleAllowed(BuiltInRoles roles, string searchRole)
