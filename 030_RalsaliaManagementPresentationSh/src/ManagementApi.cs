@@ -281,8 +281,7 @@ namespace Ralsalia.Management.PresentationShell
 
         private IList<RoleInfo> ListRoles(bool loadPermissions)
         {
-            IList<RoleInfo> list =managementApi.ListRoles(loadPermissions);
-            return list;
+            return managementApi.ListRoles(loadPermissions);
         }
 
         public IList<CollectionInfo> ListAllCollections()
@@ -409,8 +408,7 @@ namespace Ralsalia.Management.PresentationShell
 
         public GroupId AddGroup(string name, RoleId roleId)
         {
-            GroupId groupId = managementApi.AddGroup(name, roleId);
-            return groupId;
+            return managementApi.AddGroup(name, roleId);
         }
 
         public void UpdatePolicyInfo(PolicyIdentifier policyIdentifier, string name, string description)
@@ -528,8 +526,7 @@ namespace Ralsalia.Management.PresentationShell
 
         public PolicyIdentifier AddPolicy(DesktopPolicy desktopPolicy, string name, string description)
         {
-            PolicyIdentifier policyId = managementApi.AddPolicy(desktopPolicy, name, description);
-            return policyId;
+            return managementApi.AddPolicy(desktopPolicy, name, description);
         }
 
         public CollectionId AddCollection(string name, string description, FilterExpression filter)
@@ -593,14 +590,12 @@ namespace Ralsalia.Management.PresentationShell
 
         IQueryPage<ManagementCvdInfo> GetProblematicCvdsPageOf(ConsolePageProperties pageProperties, PvdId cvdId)
         {
-            IQueryPage<ManagementCvdInfo> map = managementApi.GetProblematicCvdsPageOf(ToPageProperties(pageProperties), cvdId);
-            return map;
+            return managementApi.GetProblematicCvdsPageOf(ToPageProperties(pageProperties), cvdId);
         }
 
         IQueryPage<ManagementCvdInfo> NextProblematicCvds(ConsolePageProperties pageProperties)
         {
-            IQueryPage<ManagementCvdInfo> map = managementApi.NextProblematicCvds(ToPageProperties(pageProperties));
-            return map;
+            return managementApi.NextProblematicCvds(ToPageProperties(pageProperties));
         }
 
         #endregion

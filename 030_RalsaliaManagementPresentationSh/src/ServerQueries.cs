@@ -41,8 +41,7 @@ namespace Ralsalia.Management.PresentationShell
         public IQueryPage<ContainerInfo> NextElements(ConsolePageProperties pageProperties)
         {
             // The container type is fixed at construction; a different type needs a new query.
-            IQueryPage<ContainerInfo> rv = queryNextElements(containerType, pageProperties);
-            return rv;
+            return queryNextElements(containerType, pageProperties);
         }
 
         public IQueryResult<ContainerInfo> GetElements(IList<ContainerId> ids)
@@ -87,8 +86,7 @@ namespace Ralsalia.Management.PresentationShell
 
         public IQueryPage<EventInfo> NextElements(ConsolePageProperties pageProperties)
         {
-            IQueryPage<EventInfo> rv = queryNextElements(pageProperties);
-            return rv;
+            return queryNextElements(pageProperties);
         }
 
         public IQueryResult<EventInfo> GetElements(IList<EventId> ids)
