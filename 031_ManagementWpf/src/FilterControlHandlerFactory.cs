@@ -66,8 +66,7 @@ namespace Management.Wpf
         {
             ConstructorInfo ci;
             handlerCtors.TryGetValue(fieldName, out ci);
-            IFilterControlHandler hand = (IFilterControlHandler)ci.Invoke(new object[0]);
-            return hand;
+            return (IFilterControlHandler)ci.Invoke(new object[0]);
         }
     }
 

@@ -169,8 +169,7 @@ namespace Management.Wpf
 		public IClientActionGroup CreateActionGroup(string displayName)
 		{
 			var item = new MenuItem { Header = displayName };
-			WpfAction action = new WpfAction(item);
-			return action;
+			return new WpfAction(item);
 		}
 
 		public IClientAction CreateClientAction(string displayName, Action actionEventRaiser)
