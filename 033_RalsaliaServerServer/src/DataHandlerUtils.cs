@@ -36,8 +36,7 @@ namespace Ralsalia.Server.Server
         public static IDataHandler CreateDataHandler(IServerEnvironment environment, IStreamManager streamManager)
         {
             var executionController = environment.CreateExecutionController();
-            IDataHandler dataHandler = new DataHandler(streamManager, executionController, true);
-            return dataHandler;
+            return new DataHandler(streamManager, executionController, true);
         }
     }
 }
