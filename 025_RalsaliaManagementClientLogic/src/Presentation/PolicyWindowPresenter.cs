@@ -101,7 +101,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         {
             var version = policyWindow.PolicyVersion;
             // PolicyId is cast to int, so the window's value has to fit into that range.
-            var id = (int)policyWindow.PolicyId;
+            var id = policyWindow.PolicyId;
             return new PolicyIdentifier(id, version);
         }
     }

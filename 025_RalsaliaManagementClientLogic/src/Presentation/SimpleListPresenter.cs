@@ -605,7 +605,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 // match for this property, so that column is left out of the search.
                 handler = FilterSupportedActionsHandlerFactory.GetHandler(filterProperty);
                 IInputParser parser = InputParserFactory.GetParser(filterProperty);
-                matches = (IList<object>)parser.Matches(filterString);
+                matches = parser.Matches(filterString);
             }
             catch (Exception)
             {

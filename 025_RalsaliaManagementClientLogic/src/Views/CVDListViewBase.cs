@@ -167,7 +167,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             public long GetHashCode(ManagementCvdInfo obj)
             {
                 // Throws if obj is null, unlike Equals.
-                return (long)obj.PvdId.Id;
+                return obj.PvdId.Id;
             }
         }
 

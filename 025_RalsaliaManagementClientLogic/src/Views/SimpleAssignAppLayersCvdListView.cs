@@ -31,12 +31,12 @@ namespace Ralsalia.Management.ClientLogic.Views
             // Returns a filter showing only CVDs which have members assigned, whether they're pure
             // apps clients or datasync clients
             FilterDescription appLayersMemberFilter = new FilterDescription(
-                (ElementProperties)ElementProperties.CVD_ACTUAL_LAYER_ID, 
+                ElementProperties.CVD_ACTUAL_LAYER_ID, 
                 QueryFilterOperator.Neq,
                 null);
 
             FilterDescription dataAppLayersMemberFilter = new FilterDescription(
-                (ElementProperties)ElementProperties.CVD_PENDING_LAYER_ID, 
+                ElementProperties.CVD_PENDING_LAYER_ID, 
                 QueryFilterOperator.Neq,
                 null);
 

@@ -30,7 +30,7 @@ namespace Ralsalia.Management.ClientLogic.Views
         {
             // Returns a filter showing only CVDs which do not have a migration policy
             FilterDescription policyFilter = new FilterDescription(
-                (ElementProperties) ElementProperties.CVD_IMAGE_MANAGEMENT_ONLY, 
+                ElementProperties.CVD_IMAGE_MANAGEMENT_ONLY, 
                 QueryFilterOperator.Eq,
                 false);
 

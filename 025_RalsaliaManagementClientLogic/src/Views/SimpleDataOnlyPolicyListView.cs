@@ -27,7 +27,7 @@ namespace Ralsalia.Management.ClientLogic.Views
             // PolicyDataFilter Eq false is the value chosen to keep data policies. Keep it as is,
             // because the property's meaning is defined on the server.
             FilterDescription dataFilter = new FilterDescription(
-                (ElementProperties) ElementProperties.POLICY_IMAGE_MANAGEMENT_ONLY, 
+                ElementProperties.POLICY_IMAGE_MANAGEMENT_ONLY, 
                 QueryFilterOperator.Eq,
                 false);
 

@@ -105,7 +105,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
         protected override TaskInfo PerformAssignBi(IList<PvdId> list, List<PvdId> blocked, ImageIdentifier biIdentifier,
                                            IList<ImageIdentifier> appLayerIdentifiers, bool downloadOnly, DomainInfo domainInfo)
         {
-            return api.Migrate(list, blocked, biIdentifier, appLayerIdentifiers, (DomainInfo)domainInfo, downloadOnly);
+            return api.Migrate(list, blocked, biIdentifier, appLayerIdentifiers, domainInfo, downloadOnly);
         }
 
         protected override ICvdsSelectionPresenter CreateCvdsSelectionPresenter()
