@@ -541,7 +541,7 @@ namespace Management.Wpf
 			var rulesDirectoryWrapper = new RulesDirectoryWrapper(rule, false);
 			var editRulesDirectory = new EditRulesDirectoryWindow(rule, ((Button)sender).Name) { Owner = this };
 			var observableCollection = (ObservableCollection<RulesDirectoryWrapper>)listView.DataContext;
-			if ((bool)(editRulesDirectory.ShowDialog() ?? false))
+			if (editRulesDirectory.ShowDialog() ?? false)
 			{
 				observableCollection.Add(rulesDirectoryWrapper);
 				contentChanged = true;
@@ -564,7 +564,7 @@ namespace Management.Wpf
 			var rulesDirectoryWrapper = (RulesDirectoryWrapper)listView.SelectedItem;
 			var editRulesDirectory = new EditRulesDirectoryWindow(rulesDirectoryWrapper.Rule, ((Button)sender).Name) { Owner = this };
 			var observableCollection = (ObservableCollection<RulesDirectoryWrapper>)listView.DataContext;
-			if ((bool)(editRulesDirectory.ShowDialog() ?? false))
+			if (editRulesDirectory.ShowDialog() ?? false)
 			{
 				// The dialog has already edited the wrapped rule in place. Removing it and
 				// reinserting it at the same index raises collection-change notifications, so the
@@ -600,7 +600,7 @@ namespace Management.Wpf
 			var editRegistryKey = new EditRegistryKeyPathWindow("", registryPrefix, isHKLM);
 			var observableCollection = (ObservableCollection<KeysToDeleteWrapper>)listView.DataContext;
 			KeysToDeleteWrapper keysToDeleteWrapper = null;
-			if ((bool)(editRegistryKey.ShowDialog() ?? false))
+			if (editRegistryKey.ShowDialog() ?? false)
 			{
 				keysToDeleteWrapper = new KeysToDeleteWrapper(editRegistryKey.Key, false);
 				observableCollection.Add(keysToDeleteWrapper);
@@ -639,7 +639,7 @@ namespace Management.Wpf
 			bool isHKLM = sender.Equals(SwKeyEditButton) || sender.Equals(SysKeyEditButton);
 			var editRegistryKey = new EditRegistryKeyPathWindow(keysToDeleteWrapper.Key, registryPrefix, isHKLM);
 			var observableCollection = (ObservableCollection<KeysToDeleteWrapper>)listView.DataContext;
-			if ((bool)(editRegistryKey.ShowDialog() ?? false))
+			if (editRegistryKey.ShowDialog() ?? false)
 			{
 				// The wrapper must come out of the collection before its Key changes, and then go
 				// back in at the same index so the list shows the new key.
@@ -673,7 +673,7 @@ namespace Management.Wpf
 			bool isHKLM = sender.Equals(SwValAddButton) || sender.Equals(SysValAddButton);
 			var editRegistryValuePathWindow = new EditRegistryValuePathWindow(registryValuePath, registryPrefix, isHKLM);
 			var observableCollection = (ObservableCollection<RegistryValuePathWrapper>)listView.DataContext;
-			if ((bool)(editRegistryValuePathWindow.ShowDialog() ?? false))
+			if (editRegistryValuePathWindow.ShowDialog() ?? false)
 			{
 				observableCollection.Add(registryValuePathWrapper);
 				contentChanged = true;
@@ -695,7 +695,7 @@ namespace Management.Wpf
 			bool isHKLM = sender.Equals(SwValEditButton) || sender.Equals(SysValEditButton);
 			var editRegistryValuePathWindow = new EditRegistryValuePathWindow(registryValuePathWrapper.ValuePath, registryPrefix, isHKLM);
 			var observableCollection = (ObservableCollection<RegistryValuePathWrapper>)listView.DataContext;
-			if ((bool)(editRegistryValuePathWindow.ShowDialog() ?? false))
+			if (editRegistryValuePathWindow.ShowDialog() ?? false)
 			{
 				// The same remove-and-reinsert approach as EditButton_Click refreshes the row
 				// after the dialog edited ValuePath in place.
@@ -836,7 +836,7 @@ namespace Management.Wpf
 		/// </summary>
 		private void ShowFactoryRulesCheckBoxChanged(object sender, RoutedEventArgs e)
 		{
-			if ((bool)(((CheckBox)sender).IsChecked ?? false))
+			if (((CheckBox)sender).IsChecked ?? false)
 			{
 				AddFactoryToLists();
 			}

@@ -169,8 +169,8 @@ namespace Management.Wpf.Wizards
     /// </summary>
     public void CloseAnimations()
     {
-      ((AppLayerSelectionControl)this.appLayerSelectionControl).loadingFilteredPictureHost.Dispose();
-      ((AppLayerSelectionControl)this.appLayerSelectionControl).pictureBoxLoadingNormal.Dispose();
+      this.appLayerSelectionControl.loadingFilteredPictureHost.Dispose();
+      this.appLayerSelectionControl.pictureBoxLoadingNormal.Dispose();
     }
     /// <summary>
     /// The license key control.
@@ -379,12 +379,12 @@ namespace Management.Wpf.Wizards
     /// </param>
     public void SetBIPropertiesControlDetails(BaseImageInfo info, MachineInventory inventory)
     {
-      ((AppLayerSelectionControl)this.appLayerSelectionControl).biPropertiesControl.BaseImage = info;
+      this.appLayerSelectionControl.biPropertiesControl.BaseImage = info;
       // A null inventory keeps whatever inventory the properties control already had, while the
       // base image is always replaced.
       if (inventory != null)
       {
-        ((AppLayerSelectionControl)this.appLayerSelectionControl).biPropertiesControl.Inventory = inventory;
+        this.appLayerSelectionControl.biPropertiesControl.Inventory = inventory;
       }
     }
 
