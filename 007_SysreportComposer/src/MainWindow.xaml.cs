@@ -196,8 +196,7 @@ namespace SysreportComposer
 
         private ISysreportComposerLogic CreateBasicSettingsTestLogic()
         {
-            var logic = new SysreportComposerBasicSettingsTestLogic(txtMirageUsername, txtMiragePassword);
-            return logic;
+            return new SysreportComposerBasicSettingsTestLogic(txtMirageUsername, txtMiragePassword);
         }
 
         /// <summary>
@@ -208,8 +207,7 @@ namespace SysreportComposer
 
         private ISysreportComposerLogic CreateFTPTestLogic()
         {
-            var logic = new SysreportComposerFtpTestLogic(txtCustomerName);
-            return logic;
+            return new SysreportComposerFtpTestLogic(txtCustomerName);
         }
 
         /// <summary>
@@ -220,8 +218,7 @@ namespace SysreportComposer
 
         private ISysreportComposerLogic CreateScheduleTestLogic()
         {
-            var logic = new SysreportComposerSchedulingLogic(summaryCoordinator);
-            return logic;
+            return new SysreportComposerSchedulingLogic(summaryCoordinator);
         }
 
         /// <summary>
@@ -232,8 +229,7 @@ namespace SysreportComposer
 
         private ISysreportComposerLogic CreateDbTestLogic()
         {
-            var logic = new SysreportComposerDbTestLogic(txtMirageUsername, txtMiragePassword, txtDbFilePath, dbTestEnforcer);
-            return logic;
+            return new SysreportComposerDbTestLogic(txtMirageUsername, txtMiragePassword, txtDbFilePath, dbTestEnforcer);
         }
 
         /// <summary>
@@ -244,8 +240,7 @@ namespace SysreportComposer
 
         private ISysreportComposerLogic CreateCollectSysreportTestLogic()
         {
-            var logic = new SysreportComposerCollectSysreportLogic(summaryCoordinator, chkScheduleAutoSysreport);
-            return logic;
+            return new SysreportComposerCollectSysreportLogic(summaryCoordinator, chkScheduleAutoSysreport);
         }
 
         private void txtMirageUsername_Loaded(object sender, RoutedEventArgs e)
