@@ -237,8 +237,7 @@ namespace Ralsalia.Web.CvdExplorer
                 ServiceModelSectionGroup group = ServiceModelSectionGroup.GetSectionGroup(config);
                 BindingsSection bindings = group.Bindings;
                 // Uses only the first netTcp binding in web.config, whatever its name.
-                long result = bindings.NetTcpBinding.Bindings[0].MaxReceivedMessageSize;
-                return result;
+                return bindings.NetTcpBinding.Bindings[0].MaxReceivedMessageSize;
             }
             catch (Exception)
             {
