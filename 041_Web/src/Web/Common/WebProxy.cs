@@ -641,8 +641,7 @@ namespace Web.Common
 		{
 			using (var proxy = GetApiProxy())
 			{
-				IList<ContainerInfo> list = proxy.GetContainers(deviceIds);
-				return list;
+				return proxy.GetContainers(deviceIds);
 			}
 		}
 
@@ -2383,8 +2382,7 @@ namespace Web.Common
 
 				// Indexing [0] assumes the service returns the server just configured. An empty
 				// list throws ArgumentOutOfRangeException.
-				var server = proxy.GetServers(new List<long> {serverNode.ID})[0];
-				return server;
+				return proxy.GetServers(new List<long> {serverNode.ID})[0];
 			}
 		}
 

@@ -91,8 +91,7 @@ namespace Web.Common.WebEnv
         /// <returns>The authenticated proxy</returns>
         public IWebProxy CreateProxy(SessionToken token)
         {
-            WebProxy proxy = new WebProxy(token);
-            return proxy;
+            return new WebProxy(token);
         }
 
         /// <summary>
@@ -142,8 +141,7 @@ namespace Web.Common.WebEnv
                 return null;
             }
 
-            var request = new HttpRequestWrapper(HttpContext.Current.Request);
-            return request;
+            return new HttpRequestWrapper(HttpContext.Current.Request);
         }
 
         public HttpResponseBase GetResponse()
@@ -153,8 +151,7 @@ namespace Web.Common.WebEnv
                 return null;
             }
 
-            var response = new HttpResponseWrapper(HttpContext.Current.Response);
-            return response;
+            return new HttpResponseWrapper(HttpContext.Current.Response);
         }
 
         public HttpSessionStateBase GetSession()
@@ -170,8 +167,7 @@ namespace Web.Common.WebEnv
                 return null;
             }
 
-            var sessionStateBase = new HttpSessionStateWrapper(sessionState);
-            return sessionStateBase;
+            return new HttpSessionStateWrapper(sessionState);
         }
 
         public HttpApplicationStateBase GetApplication()
@@ -182,8 +178,7 @@ namespace Web.Common.WebEnv
                 return null;
             }
 
-            var applicationStateWrapper = new HttpApplicationStateWrapper(HttpContext.Current.Application);
-            return applicationStateWrapper;
+            return new HttpApplicationStateWrapper(HttpContext.Current.Application);
         }
         #endregion
 

@@ -134,8 +134,7 @@ namespace Web.Common.WebEnv.Test
         {
             // Throws KeyNotFoundException for a key never set, and CookieProp must have been
             // assigned.
-            string value = TestWebEnvParameters.CookieProp[cookieKey];
-            return value;
+            return TestWebEnvParameters.CookieProp[cookieKey];
         }
 
         public IWebConfigSettingsService WebConfigSettingsService
