@@ -162,8 +162,7 @@ namespace Web.Management.Controllers
         {
             T classObject = obj;
             // The content type is fixed to the static type T, not the runtime type of obj.
-            ObjectContent objectContent = new ObjectContent(typeof(T), classObject, typeFormatter, mediaType);
-            return objectContent;
+            return new ObjectContent(typeof(T), classObject, typeFormatter, mediaType);
         }
     }
 }

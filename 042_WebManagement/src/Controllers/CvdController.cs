@@ -51,8 +51,7 @@ namespace Web.Management.Controllers
                 gridParams.StatusFilter = GetStatusFilterByUserRole();
             }
 
-            var result = GetCvdsByUserRole(gridParams);
-            return result;
+            return GetCvdsByUserRole(gridParams);
         }
 
         [HttpPost]
@@ -67,8 +66,7 @@ namespace Web.Management.Controllers
         [HttpPost]
         public QueryPage<ManagementCvdInfo> NextCvdsExcludeArchive(GridParams gridParams)
         {
-            var result = GetNextCvdsExcludeArchive(gridParams);
-            return result;
+            return GetNextCvdsExcludeArchive(gridParams);
         }
 
         [HttpPost]
@@ -319,8 +317,7 @@ namespace Web.Management.Controllers
             var validations = webEnvObj.CreateProxy().ValidateSetDriverLibrary(cvdIds);
             // Each result returned by the proxy is cast to the management ValidationResult type
             // for the web layer.
-            var managementValidations = validations.Select(assignmentCompatibilityValidationResult => (ValidationResult)assignmentCompatibilityValidationResult).ToList();
-            return managementValidations;
+            return validations.Select(assignmentCompatibilityValidationResult => (ValidationResult)assignmentCompatibilityValidationResult).ToList();
         }
 
         [HttpPost]
@@ -329,8 +326,7 @@ namespace Web.Management.Controllers
             logger.TraceFormat("ValidateBiEnforcement. Total: {0} cvds.", request.ItemIds.Count());
             var cvdIds = request.ItemIds.Select(id => new PvdId(id)).ToList();
             var validations = webEnvObj.CreateProxy().ValidateBiEnforcement(cvdIds);
-            var managementValidations = validations.Select(assignmentCompatibilityValidationResult => (ValidationResult)assignmentCompatibilityValidationResult).ToList();
-            return managementValidations;
+            return validations.Select(assignmentCompatibilityValidationResult => (ValidationResult)assignmentCompatibilityValidationResult).ToList();
         }
 
         [HttpPost]
@@ -351,8 +347,7 @@ namespace Web.Management.Controllers
                                                                  request.LayerIdentifier,
                                                                  request.AddedLayerIdentifiers,
                                                                  request.RemovedLayerIdentifiers, request.DownloadOnly);
-            var managementValidations = validations.Select(assignmentCompatibilityValidationResult => (ValidationResult)assignmentCompatibilityValidationResult).ToList();
-            return managementValidations;
+            return validations.Select(assignmentCompatibilityValidationResult => (ValidationResult)assignmentCompatibilityValidationResult).ToList();
         }
 
         [HttpPost]

@@ -190,8 +190,7 @@ namespace Web.Management.Controllers
 
             logger.TraceFormat("Next Pending Devices. Page properties: {0}", pageProperties);
             var webService = webEnvObj.CreateProxy();
-            var page = webService.HandleUserAllContainersSearch(type, pageProperties);
-            return page;
+            return webService.HandleUserAllContainersSearch(type, pageProperties);
         }
 
         /// <summary>

@@ -200,8 +200,7 @@ namespace Web.Management.Controllers
             {
                 validationInfos.Add(driveValidationInfo);
             }
-            var validationResult = GetValidationResultFromAssignmentAndDriveCompatibility(result);
-            return validationResult;
+            return GetValidationResultFromAssignmentAndDriveCompatibility(result);
         }
 
         /// <summary>
@@ -216,8 +215,7 @@ namespace Web.Management.Controllers
             {
                 validationInfos.Add(driveValidationInfo);
             }
-            var validationResult = new ValidationResult { ValidationInfos = validationInfos };
-            return validationResult;
+            return new ValidationResult { ValidationInfos = validationInfos };
         }
 
         [HttpPost]

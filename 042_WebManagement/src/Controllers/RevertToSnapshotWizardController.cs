@@ -45,8 +45,7 @@ namespace Web.Management.Controllers
 
         public IList<ExtendedArchiveInfo> GetCvdArchives(long cvdId)
         {
-            IList<ExtendedArchiveInfo> archiveInfoList = webEnvObj.CreateProxy().GetCvdArchives(new PvdId(cvdId));
-            return archiveInfoList;
+            return webEnvObj.CreateProxy().GetCvdArchives(new PvdId(cvdId));
         }
 
         [HttpPost]

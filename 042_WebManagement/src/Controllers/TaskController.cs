@@ -27,8 +27,7 @@ namespace Web.Management.Controllers
             var pageProperties = GetPageProperties(gridParams);
             logger.TraceFormat("Next Tasks. Page properties: {0}", pageProperties);
 
-            var migrationTasks = webEnvObj.CreateProxy().NextTasks(pageProperties);
-            return migrationTasks;
+            return webEnvObj.CreateProxy().NextTasks(pageProperties);
         }
 
         public TaskInfo GetTask(int taskId)

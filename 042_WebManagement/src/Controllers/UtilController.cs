@@ -15,8 +15,7 @@ namespace Web.Management.Controllers
 
         public AdData ActiveDirectoryData()
         {
-            AdData data = webEnvObj.CreateProxy().ListAdData();
-            return data;
+            return webEnvObj.CreateProxy().ListAdData();
         }
 
         public IDictionary<string, bool> GetManagementServerStatus()

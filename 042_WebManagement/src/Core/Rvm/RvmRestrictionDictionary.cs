@@ -93,8 +93,7 @@ namespace Web.Management.Core.Rvm
         {
             // Kind is ignored by Subtract, so local times are counted as if UTC; fractions are
             // truncated toward zero.
-            var str = (long) dateTime.Subtract(firstDate).TotalSeconds;
-            return str;
+            return (long) dateTime.Subtract(firstDate).TotalSeconds;
         }
 
         public static DateTime SecondsStringToDateTime(string str)

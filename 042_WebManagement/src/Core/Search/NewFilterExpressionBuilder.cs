@@ -219,8 +219,7 @@ namespace Web.Management.Core.Search
             }
 
             // FilterOrExpression is built only when at least one status was recognised.
-            var filterExpression = filterStatuses.Count == 0 ? FilterExpressions.Empty() : new FilterOrExpression(filterStatuses);
-            return filterExpression;
+            return filterStatuses.Count == 0 ? FilterExpressions.Empty() : new FilterOrExpression(filterStatuses);
         }
 
         /// <summary>

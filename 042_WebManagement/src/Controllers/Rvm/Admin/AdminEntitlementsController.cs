@@ -105,8 +105,7 @@ namespace Web.Management.Controllers.Rvm.Admin
         
         public IQueryPage<RvmEntitlementInfo> NextEntitlements(GridParams gridParams)
         {
-            var nextEntitlements = service.NextEntitlements(gridParams);
-            return nextEntitlements;
+            return service.NextEntitlements(gridParams);
         }
         
         public void Delete(ItemGuidsRequest itemGuidsRequest)
@@ -184,8 +183,7 @@ namespace Web.Management.Controllers.Rvm.Admin
             using (IWebRvmProxy webRvmProxy = webEnvObj.CreateWebRvmProxy())
             {
                 domainInfo.Password = string.Empty;
-                ValidationResult validationResult = (ValidationResult)webRvmProxy.ValidateDomainInfoForEntitlement(domainInfo);
-                return validationResult;
+                return (ValidationResult)webRvmProxy.ValidateDomainInfoForEntitlement(domainInfo);
             }
         }
 

@@ -103,8 +103,7 @@ namespace Web.Management.Controllers.Rvm.Admin
         {
             using (IWebRvmProxy webRvmProxy = webEnvObj.CreateWebRvmProxy())
             {
-                IList<RvmUsbRestriction> usbRestrictions = webRvmProxy.GetInstanceUsbRestrictions(instanceId);
-                return usbRestrictions;
+                return webRvmProxy.GetInstanceUsbRestrictions(instanceId);
             }
         }
 

@@ -32,8 +32,7 @@ namespace Web.Management.Controllers.Rvm.Admin
         {
             using (IWebRvmProxy webRvmProxy = webEnvObj.CreateWebRvmProxy())
             {
-                IList<RvmUsbRestriction> usbRestrictions = webRvmProxy.GetPolicyUsbRestrictions(restrictionId);
-                return usbRestrictions;
+                return webRvmProxy.GetPolicyUsbRestrictions(restrictionId);
             }
         }
         

@@ -33,15 +33,13 @@ namespace Web.Management.Controllers.Rvm.Admin
         [HttpPost]
         public IQueryPage<RvmSourceVm> NextSourceVms(GridParams gridParams)
         {
-            var nextSourceVms = service.GetSourceVms(gridParams);
-            return nextSourceVms;
+            return service.GetSourceVms(gridParams);
         }
 
         [HttpPut]
         public RvmSourceVm UpdateSourceVm(Guid id, RvmSourceVm sourceVm)
         {
-            var updatedSourceVm = service.UpdateSourceVm(id, sourceVm);
-            return updatedSourceVm;
+            return service.UpdateSourceVm(id, sourceVm);
         }
 
         [HttpDelete]

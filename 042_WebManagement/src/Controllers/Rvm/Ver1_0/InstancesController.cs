@@ -106,23 +106,20 @@ namespace Web.Management.Controllers.Rvm.Ver1_0 {
         public HttpResponseMessage WipeInstance(FusionGuid id) {
             var instance = service.GetInstance(id.Guid);
             IList<RvmInstanceInfo> result = service.WipeInstances(new long[] { instance.ID });
-            var hrm = new HttpResponseMessage { Content = GetJsonContent(new RvmInstanceWrapper(result[0])), StatusCode = HttpStatusCode.OK };
-            return hrm;
+            return new HttpResponseMessage { Content = GetJsonContent(new RvmInstanceWrapper(result[0])), StatusCode = HttpStatusCode.OK };
         }
 
         [HttpPut]
         public HttpResponseMessage ArchiveInstance(FusionGuid id) {
             var instance = service.GetInstance(id.Guid);            
             IList<RvmInstanceInfo> result = service.ArchiveInstance(new long[] { instance.ID });
-            var hrm = new HttpResponseMessage { Content = GetJsonContent(new RvmInstanceWrapper(result[0])), StatusCode = HttpStatusCode.OK };
-            return hrm;
+            return new HttpResponseMessage { Content = GetJsonContent(new RvmInstanceWrapper(result[0])), StatusCode = HttpStatusCode.OK };
         }
 
         [HttpPut]
         public HttpResponseMessage ReactivateInstance(FusionGuid id) {
             RvmInstanceInfo result = service.ReactivateInstance(id.Guid);
-            var hrm = new HttpResponseMessage { Content = GetJsonContent(new RvmInstanceWrapper(result)), StatusCode = HttpStatusCode.OK };
-            return hrm;
+            return new HttpResponseMessage { Content = GetJsonContent(new RvmInstanceWrapper(result)), StatusCode = HttpStatusCode.OK };
         }
 
         /// <summary>Update an instance's reported status</summary>

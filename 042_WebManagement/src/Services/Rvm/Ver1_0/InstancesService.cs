@@ -71,8 +71,7 @@ namespace Web.Management.Services.Rvm.Ver1_0
             logger.TraceFormat("GetInstance, instanceId:'{0}'", id);
             using (var proxy = webEnvObj.CreateWebRvmProxy())
             {
-                var res = proxy.GetInstance(id);
-                return res;
+                return proxy.GetInstance(id);
             }
         }
 
