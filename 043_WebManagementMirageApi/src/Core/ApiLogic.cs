@@ -260,8 +260,7 @@ namespace Web.Management.MirageApi.Core
 			SortDescription sortDescription = new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING);
 			var queryPage = QueryUtil.BringPage(api.NextCvdsMigrationDownloadOnlyStatuses, filterExpression, query.Page, sortDescription, null, 200);
 
-			var queryResult = TypesConverter.ParseQueryPage(queryPage);
-			return queryResult;
+			return TypesConverter.ParseQueryPage(queryPage);
 		}
 
 		public static BatchResult OsMigration_ApplyDownloadOnlyMigration(Id[] cvdIds)
@@ -490,8 +489,7 @@ namespace Web.Management.MirageApi.Core
 		public static QueryResult Collection_Query(QueryDefinition query)
 		{
 			logger.DebugFormat("Collection_Query for user \"{0}\" from ip {1}, session ID {2}", UserEnvironment.GetUserName(), UserEnvironment.GetRemoteIpAddress(), UserEnvironment.GetSessionId());
-			var queryResult = RunQuery(query, (a, p) => a.NextCollections(p));
-			return queryResult;
+			return RunQuery(query, (a, p) => a.NextCollections(p));
 		}
 
 		public static QueryResult CollectionCvd_Query(Id collectionId, QueryDefinition query)
@@ -555,8 +553,7 @@ namespace Web.Management.MirageApi.Core
 			FilterExpression filterExpression = FilterExpressions.Single(new FilterDescription(ElementProperties.CVD_ID, QueryFilterOperator.In, cvdIds));
 
 			QueryPage<CvdAppLayerInfo> queryPage = Get(a => QueryUtil.BringPage(p => a.NextCvdAppLayers(p), filterExpression, 1, sort, pageSize: 200));
-			QueryResult queryResult = TypesConverter.ParseQueryPage(queryPage);
-			return queryResult;
+			return TypesConverter.ParseQueryPage(queryPage);
 		}
 
 		#endregion

@@ -93,8 +93,7 @@ namespace Web.Management.MirageApi.Porting.Methods
                 }
             }
 
-            IList<PvdId> restartPvdIds = cvdInfos.Where(p => results[p.PvdId.Id].Success).Select(c => c.PvdId).ToList();
-            return restartPvdIds;
+            return cvdInfos.Where(p => results[p.PvdId.Id].Success).Select(c => c.PvdId).ToList();
         }
 
         private void ValidateDeviceIsExisting(ContainerId containerId, long cvdId, Dictionary<long, OperationResult> results)
