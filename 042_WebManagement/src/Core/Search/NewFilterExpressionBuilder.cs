@@ -104,8 +104,8 @@ namespace Web.Management.Core.Search
             var statusFilterExpression = BuildStatusFilterExpression(gridParams.StatusFilter);
 
             // The order here only decides the order of operands inside the resulting And.
-            var allCikters = new List<FilterExpression> { quickSearchExpression, dataFilterExpression, statusFilterExpression };
-            var allNonEmptyFilters = allCikters.FindAll(item => !item.IsEmpty());
+            var allFilters = new List<FilterExpression> { quickSearchExpression, dataFilterExpression, statusFilterExpression };
+            var allNonEmptyFilters = allFilters.FindAll(item => !item.IsEmpty());
 
             // With no non-empty part the result is Empty rather than an And with no operands.
             if (allNonEmptyFilters.Count == 0)
