@@ -233,7 +233,7 @@ namespace Web.Management.MirageApi.Core
         /// </summary>
         private IEnumerable<TaskInfo> QueryArchiveTasks(IEnumerable<Id> cvdIds)
         {
-            var idValues = cvdIds.Select(cvdId => (long)cvdId.IdValue).ToArray();
+            var idValues = cvdIds.Select(cvdId => cvdId.IdValue).ToArray();
             var taskInfos = new List<TaskInfo>();
             var filterArchive = new FilterDescription(ElementProperties.TASK_NAME, QueryFilterOperator.Eq, (byte)Ralsalia.Common.SerializedObjects.TaskName.ArchiveCvd);
             FilterExpression filterType = FilterExpressions.Single(filterArchive);
