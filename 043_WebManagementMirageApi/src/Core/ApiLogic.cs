@@ -90,7 +90,7 @@ namespace Web.Management.MirageApi.Core
 		/// connection, and maps the result. The sort is optional, and the page size defaults to
 		/// 200.
 		/// </summary>
-		private static QueryResult RunQuery<TA>(QueryDefinition query, Func<IAdminApi, PageProperties, QueryPage<TA>> pageGetter, SortDescription sort = null, int pageSize = 200) 
+		private static QueryResult RunQuery<TA>(QueryDefinition query, Func<IAdminApi, PageProperties, QueryPage<TA>> pageGetter, SortDescription sort = null, int pageSize = Constants.PageSizeDefault) 
 			where TA : class
 		{
 			var filterExpression = TypesConverter.ToFilterExpression(query.Filter);

@@ -28,7 +28,7 @@ namespace Web.Management.MirageApi.Core
             int pageIndex,
             SortDescription sort = null,
             ProjectionExpression project = null,
-            int pageSize = 200)
+            int pageSize = Constants.PageSizeDefault)
         {
             return pageGetter(new PageProperties
             {
@@ -46,7 +46,7 @@ namespace Web.Management.MirageApi.Core
             out bool morePagesAvailbe,
             SortDescription sort = null,
             ProjectionExpression project = null,
-            int pageSize = 200,
+            int pageSize = Constants.PageSizeDefault,
             int maxPage = int.MaxValue)
         {
             var returnValues = new List<T>();
