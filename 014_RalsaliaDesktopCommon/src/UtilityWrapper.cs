@@ -579,9 +579,7 @@ namespace Ralsalia.Desktop.Common {
             // The MS part is shifted into the high 32 bits. For example, MS 0x00010002 and LS
             // 0x00030004 give 0x0001000200030004, so plain numeric comparison orders versions
             // correctly.
-            ulong version = ((ulong)info.dwFileVersionMS << 32) + info.dwFileVersionLS;
-
-            return version;
+            return ((ulong)info.dwFileVersionMS << 32) + info.dwFileVersionLS;
         }
 
         /// <summary>
