@@ -187,8 +187,7 @@ namespace Ralsalia.Desktop.Notification
                 // This cast assumes every error with this code is a UserAuthenticationError.
                 // Win32Exception turns its OS error number into the system message text.
                 UserAuthenticationError osError = (UserAuthenticationError) error;
-                string translatedError = new System.ComponentModel.Win32Exception(osError.Win32Error).Message;
-                return translatedError;
+                return new System.ComponentModel.Win32Exception(osError.Win32Error).Message;
             }
             else
             {

@@ -23,9 +23,7 @@ namespace Ralsalia.Desktop.Notification
 			MessageBoxButtons buttons, MessageBoxIcon icon)
 		{
 			var owner = new Form { TopMost = true };
-			var messageBoxResult = MessageBox.Show(owner, text, caption, buttons, icon);
-
-			return messageBoxResult;
+			return MessageBox.Show(owner, text, caption, buttons, icon);
 		}
     }
 }
