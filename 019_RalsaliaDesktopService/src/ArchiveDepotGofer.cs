@@ -92,9 +92,7 @@ namespace Ralsalia.Desktop.Service
             }
 
             var imageIdentifier = new ImageIdentifier((int)container.ServerCvd.PvdId.Id, version);
-            var result = new ImageInfo(imageIdentifier, ImageType.Machine);
-
-            return result;
+            return new ImageInfo(imageIdentifier, ImageType.Machine);
         }
 
         private IStreamingManifest SafeReadStreamingManifest(string path)

@@ -152,9 +152,7 @@ namespace Ralsalia.Desktop.Service
             var withoutVolume = PathUtils.PathWithoutVolume(nativeDataDir);
 
             var volumeDir = PathUtils.VolumeDirectory(nativeDataDir);
-            var targetDir = PathUtils.FullPath(volumeDir, mountVolume, withoutVolume);
-
-            return targetDir;
+            return PathUtils.FullPath(volumeDir, mountVolume, withoutVolume);
         }
 
         private void CaptureLayerObjects(String outPathDir, Action shimAction)

@@ -59,8 +59,7 @@ namespace Ralsalia.Desktop.Service
         private static string StatsPath()
         {
             var logDir = T.Self.GetPathLore().GetPath(SpecialPath.MirageLogDir);
-            var statsXmlPath = PathUtils.FullPath(logDir, "desktopStatistics.xml");
-            return statsXmlPath;
+            return PathUtils.FullPath(logDir, "desktopStatistics.xml");
         }
 
         private void AddStatToTracker(SingleDesktopStatistic stat)

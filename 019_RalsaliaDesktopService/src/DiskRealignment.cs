@@ -27,8 +27,7 @@ namespace Ralsalia.Desktop.Service
             var diskNumber = T.Self.RecommendDiskForFutureOs();
             logger.TraceFormat("Desired disk number is: {0}", diskNumber);
 
-            var bootDisk = DiskIdToDisk(diskNumber);
-            return bootDisk;
+            return DiskIdToDisk(diskNumber);
         }
 
         private void FormatVolume()

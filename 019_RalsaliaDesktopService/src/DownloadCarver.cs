@@ -160,8 +160,7 @@ namespace Ralsalia.Desktop.Service
             // Stored by indexer, so an ImageInfo equal to an earlier one replaces that image's
             // manifest.
             PrefetchManifests[imageInfo] = innerManifestRes;
-            IStreamingManifest carvedManifest = borderManifestRes;
-            return carvedManifest;
+            return borderManifestRes;
         }      
 
         public static void SetDirsToContentNone(ManifestNode node)

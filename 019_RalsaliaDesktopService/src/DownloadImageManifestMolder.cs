@@ -265,8 +265,7 @@ namespace Ralsalia.Desktop.Service
         {
             var appLayerSievePredicate = CreateAppLayerSievePredicate(layerImageIngredients);
 
-            var conditionalManifest = T.Self.PruneFromManifestStreaming(layerImageIngredients.Manifest, appLayerSievePredicate.IsFileInSieve);
-            return conditionalManifest;
+            return T.Self.PruneFromManifestStreaming(layerImageIngredients.Manifest, appLayerSievePredicate.IsFileInSieve);
         }
 
         private ISievePredicate CreateAppLayerSievePredicate(IImageIngredients layerImageIngrediants)

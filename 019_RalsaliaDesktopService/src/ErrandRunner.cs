@@ -97,8 +97,7 @@ namespace Ralsalia.Desktop.Service
             var configTimeoutSeconds = config.GetConfigInt(configurationKey);
             // The config value is in seconds and is multiplied into 100 ns ticks, so 30 gives
             // 300,000,000 ticks.
-            var timeout = new TimeSpan(configTimeoutSeconds * TimeSpan.TicksPerSecond);
-            return timeout;
+            return new TimeSpan(configTimeoutSeconds * TimeSpan.TicksPerSecond);
         }
     }
 }

@@ -60,8 +60,7 @@ namespace Ralsalia.Desktop.Service
 			string mainFilePath = GetMainPstPath(manifestPath);
 			var mainFileStream = creator.OpenExistingFile(new FileProperties { path = mainFilePath }, FileAccess.ReadWrite);
 				
-			var stream = new FileFragmentsStream(mainFileStream, partInfo.FileFragments, partInfo.Size);
-			return stream;
+			return new FileFragmentsStream(mainFileStream, partInfo.FileFragments, partInfo.Size);
 		}
 
 		public void Dispose()

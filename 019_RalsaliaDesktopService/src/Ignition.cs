@@ -246,8 +246,7 @@ namespace Ralsalia.Desktop.Service
         TimeSpan Timeout(string configurationKey)
         {
             int secondsTimeout = config.GetConfigInt(configurationKey);
-            TimeSpan timeout = new TimeSpan(secondsTimeout * TimeSpan.TicksPerSecond);
-            return timeout;
+            return new TimeSpan(secondsTimeout * TimeSpan.TicksPerSecond);
         }
 
         bool RebuildCatRoot2Enabled()

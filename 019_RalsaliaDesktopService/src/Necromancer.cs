@@ -323,8 +323,7 @@ namespace Ralsalia.Desktop.Service
 
     private IHardLinkSteward CloneLocalSteward()
     {
-      var destinationSteward = T.Self.CreateHardLinkSteward(localSteward.GetCvdObject());
-      return destinationSteward;
+      return T.Self.CreateHardLinkSteward(localSteward.GetCvdObject());
     }
 
     private void RunPreCommitScripts(CommitOperation op)

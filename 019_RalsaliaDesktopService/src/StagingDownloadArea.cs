@@ -223,8 +223,7 @@ namespace Ralsalia.Desktop.Service
             if (string.IsNullOrEmpty(certificateStore.SystemEfsHash))
                 return false;
 
-            var isEncrypted = Desktop.Common.EfsUtils.IsEncryptedNode(node);
-            return isEncrypted;
+            return Desktop.Common.EfsUtils.IsEncryptedNode(node);
         }
 
         /// <summary>

@@ -151,8 +151,7 @@ namespace Ralsalia.Desktop.Service
             String systemDir = T.Self.GetFolderPath(Environment.SpecialFolder.System);
             // Reduces the system folder to the root of its volume before asking for the device.
             String systemDriveDir = PathUtils.VolumeDirectory(systemDir);
-            string device = win32FileSystem.GetVolumeDevice(systemDriveDir);
-            return device;
+            return win32FileSystem.GetVolumeDevice(systemDriveDir);
         }
     }
 }

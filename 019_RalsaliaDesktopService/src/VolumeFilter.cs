@@ -208,8 +208,7 @@ namespace Ralsalia.Desktop.Service
         {
             string busIds = T.Self.GetConfiguration().GetConfigString("nonFixedBusIds");
             string[] nonFixedBusIdsArray = busIds.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-            HashSet<string> nonFixedBusIdsHashSet = new HashSet<string>(nonFixedBusIdsArray, StringComparer.OrdinalIgnoreCase);
-            return nonFixedBusIdsHashSet;
+            return new HashSet<string>(nonFixedBusIdsArray, StringComparer.OrdinalIgnoreCase);
         }
 
         public static string GetDriveBus(char driveLetter)

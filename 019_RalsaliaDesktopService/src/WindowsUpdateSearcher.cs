@@ -72,8 +72,7 @@ namespace Ralsalia.Desktop.Service
             // Passing true makes the lookup throw when the ProgID isn't registered, and
             // SafeGetPendingWindowsUpdates catches that.
             var sessionType = Type.GetTypeFromProgID("Microsoft.Update.Session", true);
-            var updateSession = (UpdateSession)Activator.CreateInstance(sessionType);
-            return updateSession;
+            return (UpdateSession)Activator.CreateInstance(sessionType);
         }
     }
 }
