@@ -190,8 +190,7 @@ namespace Ralsalia.Desktop.Shims
         private INativeKey OpenFutureServiceKey()
         {
             string serviceKeyPath = PathUtils.FullPath(commitParameters.LoadedMergedSystemHive, "\\Services");
-            INativeKey nativeKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, serviceKeyPath, Win32Defs.RegSAM.AllAccess);
-            return nativeKey;
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, serviceKeyPath, Win32Defs.RegSAM.AllAccess);
         }
 
         private void SetBootStartSpecialControllerServices()

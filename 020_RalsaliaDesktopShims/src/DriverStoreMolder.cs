@@ -223,8 +223,7 @@ namespace Ralsalia.Desktop.Shims
         private FileEntry InfInPackageFileEntry(IManifest manifest, string packageName)
         {
             string infInPackagePath = PathUtils.FullPath(driverStoreFileRepositoryPath, packageName);
-            FileEntry entry = (FileEntry)manifest.GetNode(infInPackagePath);
-            return entry;
+            return (FileEntry)manifest.GetNode(infInPackagePath);
         }
 
         /// <summary>
@@ -285,8 +284,7 @@ namespace Ralsalia.Desktop.Shims
             // "foo.inf_amd64_abc" gives "foo.inf". If ".inf_" is absent, IndexOf returns -1 and
             // the length becomes 3, so the first three characters are taken.
             int extensionEndingPoint = driverPackage.IndexOf(".inf_", StringComparison.OrdinalIgnoreCase) + ".inf_".Length - 1;
-            string infName = driverPackage.Substring(0, extensionEndingPoint);
-            return infName;
+            return driverPackage.Substring(0, extensionEndingPoint);
         }
 
         private HashSet<string> CollectDriverPackages(IManifest manifest)
@@ -341,8 +339,7 @@ namespace Ralsalia.Desktop.Shims
             string systemDirectory = GetSystemDirectory();
             // Assumes the system directory ends in "\system32" and strips that many characters,
             // e.g. "C:\Windows\system32" gives "C:\Windows". A shorter path makes Remove throw.
-            string windowsDirectory = systemDirectory.Remove(systemDirectory.Length - @"\system32".Length);
-            return windowsDirectory;
+            return systemDirectory.Remove(systemDirectory.Length - @"\system32".Length);
         }
 
         private HashSet<string> ExceptPackages(HashSet<string> newPackages, HashSet<string> oldPackages)

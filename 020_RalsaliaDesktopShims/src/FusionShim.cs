@@ -182,8 +182,7 @@ namespace Ralsalia.Desktop.Shims {
         }
 
         private static string FusionDatabaseDir() {
-            var FusionDatabaseDir = T.Self.GetPathLore().GetPath(SpecialPath.FusionDatabaseDir);
-            return FusionDatabaseDir;
+            return T.Self.GetPathLore().GetPath(SpecialPath.FusionDatabaseDir);
         }
 
         private void WriteFusionDatabase() {
@@ -197,8 +196,7 @@ namespace Ralsalia.Desktop.Shims {
         }
 
         public static bool IsRunningAsCocatoMode() {
-            bool isRunningAsCocatoMode = T.Self.GetConfiguration().GetConfigBool("RunningAsCocatoCaptureTool");
-            return isRunningAsCocatoMode;
+            return T.Self.GetConfiguration().GetConfigBool("RunningAsCocatoCaptureTool");
         }
     }
 }

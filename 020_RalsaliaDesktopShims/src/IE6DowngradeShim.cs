@@ -119,8 +119,7 @@ namespace Ralsalia.Desktop.Shims
                     return false;
                 }
                 // Any version vector starting with "6" counts as IE6, for example "6,0000".
-                bool isIE6 = value.StartsWith("6");
-                return isIE6;
+                return value.StartsWith("6");
             }
         }
 

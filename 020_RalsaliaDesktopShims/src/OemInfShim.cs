@@ -533,9 +533,7 @@ namespace Ralsalia.Desktop.Shims
         private IEnumerable<string> GetCatalogFileNames(string name)
         {
             var infPath = PathUtils.FullPath(infFolderPath, name);
-            var catalogs = T.Self.GetCatalogFileNames(infPath);
-
-            return catalogs;
+            return T.Self.GetCatalogFileNames(infPath);
         }
 
         private void CopyCatalog(string infName, string targetCatalogName, string targetDir)

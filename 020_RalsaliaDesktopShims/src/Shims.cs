@@ -390,8 +390,7 @@ namespace Ralsalia.Desktop.Shims
         private INativeKey OpenDesktopKey(IntPtr root, string defaultHiveKeyPath)
         {
             var desktopKeyPath = PathUtils.FullPath(defaultHiveKeyPath, @"Control Panel\Desktop");
-            var desktopKey = T.Self.OpenNativeKey(root, desktopKeyPath, Win32Defs.RegSAM.AllAccess);
-            return desktopKey;
+            return T.Self.OpenNativeKey(root, desktopKeyPath, Win32Defs.RegSAM.AllAccess);
         }
 
         private void SetDefaultWallpaperPath(INativeKey desktopKey, string path)
@@ -478,8 +477,7 @@ namespace Ralsalia.Desktop.Shims
         private INativeKey OpenOemBackgroundKey(string hivePath)
         {
             var keyPath = PathUtils.FullPath(hivePath, @"Microsoft\Windows\CurrentVersion\Authentication\LogonUI\Background");
-            var softwareHiveBackgroundKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.AllAccess);
-            return softwareHiveBackgroundKey;
+            return T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, keyPath, Win32Defs.RegSAM.AllAccess);
         }
     }
 

@@ -86,8 +86,7 @@ namespace Ralsalia.Desktop.Shims
             string futureWdfDriverPath = PathUtils.FullPath(future, wdfDriverPath);
 
             // The future system path is mapped to the location where the file can be read now.
-            string ret = pathTranslator.TranslatePath(futureWdfDriverPath);
-            return ret;
+            return pathTranslator.TranslatePath(futureWdfDriverPath);
         }
     }
 }
