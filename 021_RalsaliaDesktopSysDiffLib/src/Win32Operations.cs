@@ -31,8 +31,7 @@ namespace Ralsalia.Desktop.SysDiffLib
             // exposes no public raw handle here.
             FieldInfo fieldInfo = type.GetField("hkey", BindingFlags.NonPublic | BindingFlags.Instance);
             SafeHandle safeHandle = (SafeHandle)fieldInfo.GetValue(registryKey);
-            IntPtr handle = safeHandle.DangerousGetHandle();
-            return handle;
+            return safeHandle.DangerousGetHandle();
         }
 
         public static void GetRawRegistryValue( RegistryKey key, String valueName, out byte[] content, out int contentSize )
