@@ -731,7 +731,7 @@ namespace Ralsalia.Desktop.Common {
         /// nonzero. The buffer holds MAX_PATH characters.
         /// </summary>
         public static string VerifyTrustByCatalog(string filePath) {
-            StringBuilder catalogPath = new StringBuilder((int)Win32Defs.MAX_PATH);
+            StringBuilder catalogPath = new StringBuilder(Win32Defs.MAX_PATH);
 
             uint lastError = 0;
             uint result = DllImports.VerifyTrustByCatalog(filePath, catalogPath, out lastError);           

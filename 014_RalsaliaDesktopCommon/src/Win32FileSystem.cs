@@ -52,7 +52,7 @@ namespace Ralsalia.Desktop.Common
              * We need to create a file handle before calling SetFileAttributesByHandle, which will set the entire
              * attributes bit map on the underlying file.
              */
-            uint desiredAccess = (uint)(IsEncrypted(attributes) ? EncryptedFileAccess : NotEncryptedFileAccess);
+            uint desiredAccess = IsEncrypted(attributes) ? EncryptedFileAccess : NotEncryptedFileAccess;
             using (SafeFileHandle handle = CreateFileForSetFileInfo(path, desiredAccess))
             {
                 //You can't mix encryption and compression
@@ -798,7 +798,7 @@ namespace Ralsalia.Desktop.Common
         /* Use GetFileInfo. */
         private static readonly int[] allowedErrorCodes =
         {
-            (int)Win32.ErrorFileNotFound, (int)Win32.ErrorPathNotFound, (int)Win32.Errors.ERROR_INVALID_NAME, 161 /* ERROR_BAD_PATHNAME */, (int)Win32.Errors.ERROR_DIRECTORY,
+            Win32.ErrorFileNotFound, Win32.ErrorPathNotFound, Win32.Errors.ERROR_INVALID_NAME, 161 /* ERROR_BAD_PATHNAME */, Win32.Errors.ERROR_DIRECTORY,
         };
 
         private bool AllowedErrorCode(int errorCode)
