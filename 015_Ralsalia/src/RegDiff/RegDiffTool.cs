@@ -272,7 +272,7 @@ namespace RegDiff
 			string selectKeyPath = loadedSystemKey + @"\\Select";
 			using (INativeKey defaultControlSetKey = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, selectKeyPath, Win32Defs.RegSAM.QueryValue | Win32Defs.RegSAM.Read))
 			{
-				NativeRegistryValue defaultControlSetValue = ((IRegistryKeyValueEditor) defaultControlSetKey).GetValue("Default");
+				NativeRegistryValue defaultControlSetValue = defaultControlSetKey.GetValue("Default");
 				byte[] databuf = defaultControlSetValue.data;
 				int index = 0;
 				// Select\Default is read as a little-endian 32-bit index from the first four
@@ -526,7 +526,7 @@ namespace RegDiff
 			{
 				if (key == null)
 					return null;
-				return ((IRegistryKeyValueEditor)key).GetValue(valName);
+				return key.GetValue(valName);
 			}
 			catch (Win32Exception)
 			{

@@ -23,7 +23,7 @@ namespace Ralsalia.Common.Manifest
                 if (disposableChild != null)
                     disposableChild.Dispose();
             }
-            ((IDisposable)key).Dispose();
+            key.Dispose();
         }
 
         /// <summary>
