@@ -145,7 +145,7 @@ namespace Ralsalia.Desktop.Notification
             FilePath.AutoEllipsis = true;
             ProcName.Text = requestorName;
             ProcName.AutoEllipsis = true;
-            iconBox.Image = (Image) ExecutableInfo.GetExecutableIcon(requestorPath).ToBitmap();
+            iconBox.Image = ExecutableInfo.GetExecutableIcon(requestorPath).ToBitmap();
             ResumeLayout();
         }
 
