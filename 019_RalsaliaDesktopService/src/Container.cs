@@ -66,7 +66,7 @@ namespace Ralsalia.Desktop.Service {
 			// NeedBoot is cleared after an upgrade so the driver does not stay in light scan mode.
 			// The Upgraded flag is also cleared, so this happens only once.
 			using (INativeKey Key = OpenDriverKey()) {
-				((IRegistryKeyValueEditor)Key).SetValue(NativeRegistryValue.FromDword("NeedBoot", (uint)0));
+				Key.SetValue(NativeRegistryValue.FromDword("NeedBoot", (uint)0));
 			}
 		}
 
@@ -132,7 +132,7 @@ namespace Ralsalia.Desktop.Service {
 		private bool SafeReadLightScanMode() {
 			try {
 				using (INativeKey Key = OpenDriverKey()) {
-					NativeRegistryValue value = ((IRegistryKeyValueEditor)Key).GetValue("NeedBoot");
+					NativeRegistryValue value = Key.GetValue("NeedBoot");
 					// A non-zero NeedBoot means light scan mode. If the key or value cannot be
 					// read, the result is false.
 					bool lightScan = NativeRegistryValue.AsDword(value) != 0;
@@ -156,12 +156,12 @@ namespace Ralsalia.Desktop.Service {
 
 		private void UnSafeReadAndClearAfterBoot() {
 			using (INativeKey Key = OpenDriverKey()) {
-				NativeRegistryValue value = ((IRegistryKeyValueEditor)Key).GetValue("AfterBoot");
+				NativeRegistryValue value = Key.GetValue("AfterBoot");
 				AfterBoot = NativeRegistryValue.AsDword(value) != 0;
 
 				logger.DebugFormat("AfterBoot flag is {0}", AfterBoot);
 
-				((IRegistryKeyValueEditor)Key).SetValue(NativeRegistryValue.FromDword("AfterBoot", (uint)0));
+				Key.SetValue(NativeRegistryValue.FromDword("AfterBoot", (uint)0));
 
 				logger.DebugFormat("AfterBoot flag cleared");
 			}
@@ -695,7 +695,7 @@ namespace Ralsalia.Desktop.Service {
 			using (INativeKey Key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE,
 					"SYSTEM\\CurrentControlSet\\Services\\Mirage",
 					Win32Defs.RegSAM.AllAccess)) {
-				((IRegistryKeyValueEditor)Key).SetValue(NativeRegistryValue.FromDword("NeedBoot", 1));
+				Key.SetValue(NativeRegistryValue.FromDword("NeedBoot", 1));
 			}
 		}
 

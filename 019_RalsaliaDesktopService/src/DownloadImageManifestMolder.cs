@@ -52,7 +52,7 @@ namespace Ralsalia.Desktop.Service
             PrepareForLayersWithoutBiIfNeeded();
 
             // The tracker created here must exist before MoldLocalManifest, which reads its token.
-            InitializeStateAndProgressToken((DesktopState)(DesktopState.Initializing | DesktopState.DownloadImage));
+            InitializeStateAndProgressToken(DesktopState.Initializing | DesktopState.DownloadImage);
             MoldLocalManifest();
 
             progressTracker.SetCalculatingState(CalculatingSteps.DownloadBaseImage.Total);
@@ -70,7 +70,7 @@ namespace Ralsalia.Desktop.Service
 
         public void MoldLiveAppDeliveryManifests()
         {
-            InitializeStateAndProgressToken((DesktopState)(DesktopState.Initializing | DesktopState.LiveAppDelivery));
+            InitializeStateAndProgressToken(DesktopState.Initializing | DesktopState.LiveAppDelivery);
             catalog.ClearPreviousState();
 
             GatherIngredientsForLiveAppDelivery();

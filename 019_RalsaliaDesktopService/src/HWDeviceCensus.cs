@@ -118,7 +118,7 @@ namespace Ralsalia.Desktop.Service
 
             try
             {
-                NativeRegistryValue native = ((IRegistryKeyValueEditor) subKey).GetValue(valueName);
+                NativeRegistryValue native = subKey.GetValue(valueName);
                 return NativeRegistryValue.AsMultiString(native);
             }
             catch (Exception ex)

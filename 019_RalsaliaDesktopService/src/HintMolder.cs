@@ -54,7 +54,7 @@ namespace Ralsalia.Desktop.Service
          if (directories.Length == 0)
             return source;
          IChildPrunePredicate prunePredicate = T.Self.CreateChildPrunePredicate(directories);
-         IManifest filtered = T.Self.PruneFromManifest((IStreamingManifest) source, prunePredicate.IsChildOf);
+         IManifest filtered = T.Self.PruneFromManifest(source, prunePredicate.IsChildOf);
 
          foreach (var directory in directories)
          {

@@ -13,13 +13,13 @@ namespace Ralsalia.Desktop.Service
       /// </summary>
       private readonly UnicodeEncoding encoding = new UnicodeEncoding();
 
-      private static readonly byte[] getMessageBuffer = BitConverter.GetBytes((int) DriverConstants.MR_HINT_PIPE_GET_MESSAGES);
-      private static readonly byte[] checkOverflowBuffer = BitConverter.GetBytes((int) DriverConstants.MR_HINT_PIPE_CHECK_OVERFLOW);
-      private static readonly byte[] stopCollectingBuffer = BitConverter.GetBytes((int) DriverConstants.MR_HINT_PIPE_STOP_COLLECTING);
-      private static readonly byte[] startCollectingBuffer = BitConverter.GetBytes((int) DriverConstants.MR_HINT_PIPE_START_COLLECTING);
-      private static readonly byte[] lockDataDirectoryBuffer = BitConverter.GetBytes((int) DriverConstants.MR_HINT_PIPE_LOCK_DATA_DIRECTORY);
-      private static readonly byte[] unlockDataDirectoryBuffer = BitConverter.GetBytes((int) DriverConstants.MR_HINT_PIPE_UNLOCK_DATA_DIRECTORY);
-      private static readonly byte[] announceServiceStarted = BitConverter.GetBytes((int) DriverConstants.MR_HINT_PIPE_ANNOUNCE_START_SERVICE);
+      private static readonly byte[] getMessageBuffer = BitConverter.GetBytes(DriverConstants.MR_HINT_PIPE_GET_MESSAGES);
+      private static readonly byte[] checkOverflowBuffer = BitConverter.GetBytes(DriverConstants.MR_HINT_PIPE_CHECK_OVERFLOW);
+      private static readonly byte[] stopCollectingBuffer = BitConverter.GetBytes(DriverConstants.MR_HINT_PIPE_STOP_COLLECTING);
+      private static readonly byte[] startCollectingBuffer = BitConverter.GetBytes(DriverConstants.MR_HINT_PIPE_START_COLLECTING);
+      private static readonly byte[] lockDataDirectoryBuffer = BitConverter.GetBytes(DriverConstants.MR_HINT_PIPE_LOCK_DATA_DIRECTORY);
+      private static readonly byte[] unlockDataDirectoryBuffer = BitConverter.GetBytes(DriverConstants.MR_HINT_PIPE_UNLOCK_DATA_DIRECTORY);
+      private static readonly byte[] announceServiceStarted = BitConverter.GetBytes(DriverConstants.MR_HINT_PIPE_ANNOUNCE_START_SERVICE);
 
       private IMiniFilterPipe miniFilterPipe;
       private bool overflowed;
@@ -39,27 +39,27 @@ namespace Ralsalia.Desktop.Service
 
       public void AnnouncePrimaryPid()
       {
-         AnnouncePid((int) DriverConstants.MR_HINT_PIPE_SET_SERVICE_PID, T.Self.GetCurrentProcessId());
+         AnnouncePid(DriverConstants.MR_HINT_PIPE_SET_SERVICE_PID, T.Self.GetCurrentProcessId());
       }
 
       public void AnnounceSecondaryPid(int pid)
       {
-         AnnouncePid((int) DriverConstants.MR_HINT_PIPE_SET_NOTIFIER_PID, pid);
+         AnnouncePid(DriverConstants.MR_HINT_PIPE_SET_NOTIFIER_PID, pid);
       }
 
       public void AnnounceTertiaryPid(int pid)
       {
-         AnnouncePid((int) DriverConstants.MR_HINT_PIPE_SET_OFFLINE_PASSTHROUGH_PID, pid);
+         AnnouncePid(DriverConstants.MR_HINT_PIPE_SET_OFFLINE_PASSTHROUGH_PID, pid);
       }
 
       public void AnnounceLsassPid(int pid)
       {
-         AnnouncePid((int) DriverConstants.MR_HINT_PIPE_SET_LSASS_PID, pid);
+         AnnouncePid(DriverConstants.MR_HINT_PIPE_SET_LSASS_PID, pid);
       }
 
       public void AnnounceAuxiliaryPid(int pid)
       {
-         AnnouncePid((int) DriverConstants.MR_HINT_PIPE_SET_AUXILIARY_PID, pid);
+         AnnouncePid(DriverConstants.MR_HINT_PIPE_SET_AUXILIARY_PID, pid);
       }
 
       public void AnnouncePid(int request, int pid)

@@ -75,7 +75,7 @@ namespace Ralsalia.Desktop.Service
 				string mergeTargetHive = ActualKeyPath(keyName, isSystemHive);
 				string changesetHive = ActualKeyPath(registryChangesetKey, isSystemHive);
 
-				((IPrepareLiveAppLayerHive) injector).PrepareLiveAppLayerHive(changesetPath, changesetHive, T.Self.GetManifestCatalog());
+				injector.PrepareLiveAppLayerHive(changesetPath, changesetHive, T.Self.GetManifestCatalog());
 
 				// Live rules filter what the changeset may write into the running hive.
 				IHiveSieve hiveSieve = T.Self.CreateHiveSieve(changesetPath, HiveSieveRulesType.LayerApply);
@@ -161,13 +161,13 @@ namespace Ralsalia.Desktop.Service
 		private void CallPrepareBaseLayerHiveInjector(string logicalPath, LayerSetContext layerSetContext, bool isSystemHive, ImageIdentifier identifier)
 		{
 			string actualKeyPath = ActualKeyPath(registryPatchKey, isSystemHive);
-			((IPrepareBaseLayerHive) injector).PrepareBaseLayerHive(logicalPath, layerSetContext, actualKeyPath, identifier, T.Self.GetManifestCatalog());
+			injector.PrepareBaseLayerHive(logicalPath, layerSetContext, actualKeyPath, identifier, T.Self.GetManifestCatalog());
 		}
 
 		private void CallPrepareAppLayerHiveInjector(string logicalPath, LayerSetContext layerSetContext, bool isSystemHive, ImageIdentifier identifier)
 		{
 			string actualKeyPath = ActualKeyPath(registryPatchKey, isSystemHive);
-			((IPrepareAppLayerHive) injector).PrepareAppLayerHive(logicalPath, layerSetContext, actualKeyPath, identifier, T.Self.GetManifestCatalog());
+			injector.PrepareAppLayerHive(logicalPath, layerSetContext, actualKeyPath, identifier, T.Self.GetManifestCatalog());
 		}
 
 		public void Superimpose(string patchPath, string mergeTargetPath, string logicalPath,
@@ -193,7 +193,7 @@ namespace Ralsalia.Desktop.Service
 
 		private void CallSuperimposeInjector(string logicalPath, LayerSetContext layerSetContext, bool isSystemHive, ImageIdentifier identifier)
 		{
-			((IOnSuperimposeRegistryMerge) injector).OnSuperimposeRegistryMerge(logicalPath, layerSetContext,
+			injector.OnSuperimposeRegistryMerge(logicalPath, layerSetContext,
 																				ActualKeyPath(registryPatchKey, isSystemHive),
 																				ActualKeyPath(registryTargetKey, isSystemHive),
 																				T.Self.GetManifestCatalog(), identifier);
@@ -317,7 +317,7 @@ namespace Ralsalia.Desktop.Service
 
 			string actualChangeset = isChangesetEmpty ? null : ActualKeyPath(registryChangesetKey, isSystem);
 
-			((IOnBiRegistryMerge) injector).OnBiRegistryMerge(logicalPath, ActualKeyPath(registryOriginalKey, isSystem), ActualKeyPath(registryPatchKey, isSystem),
+			injector.OnBiRegistryMerge(logicalPath, ActualKeyPath(registryOriginalKey, isSystem), ActualKeyPath(registryPatchKey, isSystem),
 															  actualChangeset, ActualKeyPath(registryTargetKey, isSystem), actualOld, T.Self.GetManifestCatalog());
 		}
 
@@ -331,7 +331,7 @@ namespace Ralsalia.Desktop.Service
 
 			string actualChangeset = isChangesetEmpty ? null : ActualKeyPath(registryChangesetKey, isSystem);
 
-			((IOnPreBiRegistryMerge) injector).OnPreBiRegistryMerge(logicalPath, ActualKeyPath(registryOriginalKey, isSystem), ActualKeyPath(registryPatchKey, isSystem),
+			injector.OnPreBiRegistryMerge(logicalPath, ActualKeyPath(registryOriginalKey, isSystem), ActualKeyPath(registryPatchKey, isSystem),
 																	actualChangeset, ActualKeyPath(registryTargetKey, isSystem), actualOld,
 																	T.Self.GetManifestCatalog(), operation);
 		}
@@ -412,7 +412,7 @@ namespace Ralsalia.Desktop.Service
 				// Services\Mirage must exist in the staged control set or the open fails.
 				using (INativeKey serviceKey = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, serviceKeyPath, Win32Defs.RegSAM.AllAccess))
 				{
-					((IRegistryKeyValueEditor) serviceKey).SetValue(NativeRegistryValue.FromDword("StreamingModeBlock", 1));
+					serviceKey.SetValue(NativeRegistryValue.FromDword("StreamingModeBlock", 1));
 				}
 			}
 		}

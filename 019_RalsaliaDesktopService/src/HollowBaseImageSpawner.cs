@@ -23,7 +23,7 @@ namespace Ralsalia.Desktop.Service
 		public IImageIngredients Spawn()
 		{
 			return new ImageIngredients(PvdInfo.InvalidImageIdentifier,
-										(IStreamingManifest)CreateMinimalHivesManifest(),
+										CreateMinimalHivesManifest(),
 										T.Self.CreateMacroExpander(),
 										T.Self.CreateHardLinkSteward().GetHardLinkVolumeMap(),
 										new MachineInventory(),

@@ -261,7 +261,7 @@ namespace Ralsalia.Desktop.Service
         void InjectStartup(out bool needBoot)
         {
             logger.InfoFormat("Calling startup shims");
-            ((IOnStartup)Self.GetInjector()).OnStartup(startupReport);
+            Self.GetInjector().OnStartup(startupReport);
 
             needBoot = startupReport.ShouldReboot();
         }

@@ -257,10 +257,10 @@ namespace Ralsalia.Desktop.Service
 
         private void InjectHivesInManifest()
         {
-            IManifest localHivesManifest = manifestOps.BuildManifestFromFiles(localHives, (IVssFileSystem)hybridFileSystem);
+            IManifest localHivesManifest = manifestOps.BuildManifestFromFiles(localHives, hybridFileSystem);
             // The local hive files are added to the manifest as whole files, read through the
             // hybrid file system.
-            appLayerManifest = manifestOps.SumManifestStreaming(appLayerManifest, (IStreamingManifest)localHivesManifest);
+            appLayerManifest = manifestOps.SumManifestStreaming(appLayerManifest, localHivesManifest);
         }
 
         private void CalculateDeltaRegistry()

@@ -328,7 +328,7 @@ namespace Ralsalia.Desktop.Service
             IVssSnapshot useShadowVss = T.Self.GetVssSnapshot();
             // The logical hive path is resolved through the snapshot's translator, and the copy is
             // taken from that path rather than the live location.
-            string localPath = ((IPathTranslator)useShadowVss).TranslatePath(logicalPath);
+            string localPath = useShadowVss.TranslatePath(logicalPath);
             string name = PathUtils.FileName(logicalPath);
             string dir = CreateLogSubfolder(HivesSubfolder);
             string dest = PathUtils.FullPath(dir, name + ".Local");

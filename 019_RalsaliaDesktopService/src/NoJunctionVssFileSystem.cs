@@ -63,12 +63,12 @@ namespace Ralsalia.Desktop.Service
         {
             // Throws InvalidCastException if the file system in use does not implement
             // IPathTranslator.
-            return ((IPathTranslator)this.vssFileSystem).TranslatePath(path);
+            return this.vssFileSystem.TranslatePath(path);
         }
 
         public string ReverseTranslatePath(string path)
         {
-            return ((IPathTranslator)this.vssFileSystem).ReverseTranslatePath(path);
+            return this.vssFileSystem.ReverseTranslatePath(path);
         }
 
         private void BuildJunctionList(IStreamingManifest manifest)

@@ -390,7 +390,7 @@ namespace Ralsalia.Desktop.Service
 
 		public void CancelPendingRebootStreaming()
 		{
-			((IDesktopServiceActions) desktopService).CancelCommitAndConnect();
+			desktopService.CancelCommitAndConnect();
 			FinishPendingRebootStreaming();
 		}
 

@@ -220,7 +220,7 @@ namespace Ralsalia.Desktop.Service
         private Signature? CalculateFileHeaderSignature(string path)
         {
             IVssFileSystem opener = Self.CreateVssFileSystem();
-            using (IFileStream fileStream = ((IFileOpener)opener).OpenFileRead(new FileProperties { path = path }))
+            using (IFileStream fileStream = opener.OpenFileRead(new FileProperties { path = path }))
             {
                 // A file that cannot be opened yields null, so it can never match.
                 return fileStream == null ? null : (Signature?)Self.CalculateSignature(fileStream, HeaderLength);

@@ -191,7 +191,7 @@ namespace Ralsalia.Desktop.Service
             }
             // The manifest is signed before it is logged and handed to the agent.
             manifest.SignManifest();
-            T.Self.LogManifestWithTimestamp((IStreamingManifest)manifest, "RestoreFile");
+            T.Self.LogManifestWithTimestamp(manifest, "RestoreFile");
             AgentRestoreFile(manifest, restoreFileCallback, restoreFilePath, restoreFileArchiveVersion);
         }
 
@@ -217,10 +217,10 @@ namespace Ralsalia.Desktop.Service
             }
 
             TimeMachineProgress progress;
-            progress.currentBytes = (ulong)fileRestoreProgressToken.ByteCount;
-            progress.totalBytes = (ulong)fileRestoreProgressToken.TotalBytes;
-            progress.currentFiles = (ulong)fileRestoreProgressToken.FileCount;
-            progress.totalFiles = (ulong)fileRestoreProgressToken.TotalFiles;
+            progress.currentBytes = fileRestoreProgressToken.ByteCount;
+            progress.totalBytes = fileRestoreProgressToken.TotalBytes;
+            progress.currentFiles = fileRestoreProgressToken.FileCount;
+            progress.totalFiles = fileRestoreProgressToken.TotalFiles;
             return progress;
         }
 
@@ -243,8 +243,8 @@ namespace Ralsalia.Desktop.Service
             }
 
             TimeMachineProgress progress;
-            progress.currentBytes = (ulong)pt.ByteCount;
-            progress.totalBytes = (ulong)pt.TotalBytes;
+            progress.currentBytes = pt.ByteCount;
+            progress.totalBytes = pt.TotalBytes;
             // Deleted-file listing tracks bytes only; file counts are always reported as zero.
             progress.currentFiles = 0;
             progress.totalFiles = 0;
@@ -256,15 +256,15 @@ namespace Ralsalia.Desktop.Service
             var agent = T.Self.GetAgent();
             var are = T.Self.CreateEvent();
             ICertificateStore certStore = new EncryptAsUserCertificateStore();
-            fileRestoreHandler = T.Self.CreateFileRestoreHandler(callback, are, path, archiveVersion, (IStreamingManifest)manifest, certStore);
+            fileRestoreHandler = T.Self.CreateFileRestoreHandler(callback, are, path, archiveVersion, manifest, certStore);
             var creator = GetSkeletonFileCreator(manifest);
             IManifest compressedManifest = null;
             var staging = T.Self.CreateStagingDownloadArea(creator, false, manifest, compressedManifest, certStore);
             bool retainTrimmedDirectory = false;
             // Download areas are trimmed against this manifest before the restore starts, without
             // keeping the trimmed directory.
-            T.Self.TrimDownloadAreas((IStreamingManifest)manifest, (IPathTranslator)creator, retainTrimmedDirectory);
-            fileRestoreProgressToken = agent.FileLevelRestore((IStreamingManifest) manifest, 
+            T.Self.TrimDownloadAreas(manifest, creator, retainTrimmedDirectory);
+            fileRestoreProgressToken = agent.FileLevelRestore(manifest, 
                                                               creator, 
                                                               staging, 
                                                               archiveVersion, 
@@ -276,7 +276,7 @@ namespace Ralsalia.Desktop.Service
                 return;
             // The total comes from the manifest's file size, so progress can be shown as a
             // fraction of the whole restore.
-            fileRestoreProgressToken.TotalBytes = ((IStreamingManifest)manifest).TotalFileSize;
+            fileRestoreProgressToken.TotalBytes = manifest.TotalFileSize;
             logger.DebugFormat("AgentRestoreFile: RestoreFile invoked, waiting for event signal");
             // Blocks this worker thread with no timeout until the restore handler signals the
             // event; if the handler never signals, the thread waits forever.

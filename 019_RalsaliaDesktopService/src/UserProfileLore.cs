@@ -132,7 +132,7 @@ namespace Ralsalia.Desktop.Service
         private string GetTempValue(INativeKey key)
         {
             try {
-                NativeRegistryValue tempValue = ((IRegistryKeyValueEditor) key).GetValue(TEMP_VALUE_NAME);
+                NativeRegistryValue tempValue = key.GetValue(TEMP_VALUE_NAME);
                 if (tempValue == null) {
                     logger.WarnFormat("GetTempValue didn't find TEMP value");
                     return null;
@@ -432,7 +432,7 @@ namespace Ralsalia.Desktop.Service
         {
             // Values are expanded after reading, so entries such as %SystemDrive%\Users come back
             // as absolute paths.
-            string value = NativeRegistryValue.AsString(((IRegistryKeyValueEditor) key).GetValue(valueName));
+            string value = NativeRegistryValue.AsString(key.GetValue(valueName));
             return T.Self.ExpandEnvironmentVariables(value);
         }
 

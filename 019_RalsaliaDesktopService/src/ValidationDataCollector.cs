@@ -92,7 +92,7 @@ namespace Ralsalia.Desktop.Service
                     logger.TraceFormat("GetSecureBootStatus: Didn't find SecureBoot key {0}, returning false", keyPath);
                     return false;
                 }
-                NativeRegistryValue value = ((IRegistryKeyValueEditor)key).GetValue("UEFISecureBootEnabled");
+                NativeRegistryValue value = key.GetValue("UEFISecureBootEnabled");
                 if (value == null)
                 {
                     logger.TraceFormat("GetSecureBootStatus: Didn't find SecureBoot value, returning false");
@@ -271,7 +271,7 @@ namespace Ralsalia.Desktop.Service
                 {
                     return null;
                 }
-                NativeRegistryValue value = ((IRegistryKeyValueEditor) key).GetValue("DevicePath");
+                NativeRegistryValue value = key.GetValue("DevicePath");
                 return NativeRegistryValue.AsString(value);
             }
         }

@@ -36,19 +36,19 @@ namespace Ralsalia.Desktop.Service
         
         public void SetBoolValue(string key, bool value)
         {
-             ((IRegistryKeyValueEditor) configKey).SetValue(NativeRegistryValue.FromDword(key, BoolToUInt(value)));
+             configKey.SetValue(NativeRegistryValue.FromDword(key, BoolToUInt(value)));
         }
         
         public bool GetBoolValue(string key)
         {
            // Throws or returns an unspecified result when the value is missing; use the overload
            // with a default when it may not be there.
-           return UIntToBool(NativeRegistryValue.AsDword(((IRegistryKeyValueEditor) configKey).GetValue(key)));
+           return UIntToBool(NativeRegistryValue.AsDword(configKey.GetValue(key)));
         }
 
         public bool GetBoolValue(string key, bool defaultValue)
         {
-            NativeRegistryValue value = ((IRegistryKeyValueEditor) configKey).GetValue(key);
+            NativeRegistryValue value = configKey.GetValue(key);
             if (value == null) {
                 logger.TraceFormat("Failed to get Bool value {0} (no such value), returning {1}", key, defaultValue);
                 return defaultValue;
@@ -59,19 +59,19 @@ namespace Ralsalia.Desktop.Service
         
         public void SetInt32Value(string name, Int32 value)
         {
-            ((IRegistryKeyValueEditor) configKey).SetValue(NativeRegistryValue.FromDword(name, (UInt32) value));
+            configKey.SetValue(NativeRegistryValue.FromDword(name, (UInt32) value));
         }
         
         public Int32 GetInt32Value(string name)
         {
             // The DWORD is cast without a check, so values above Int32.MaxValue come back
             // negative, matching the cast in SetInt32Value.
-            return (Int32) NativeRegistryValue.AsDword(((IRegistryKeyValueEditor) configKey).GetValue(name));
+            return (Int32) NativeRegistryValue.AsDword(configKey.GetValue(name));
         }
 
         public Int32 GetInt32Value(string name, Int32 defaultValue)
         {
-            NativeRegistryValue value = ((IRegistryKeyValueEditor) configKey).GetValue(name);
+            NativeRegistryValue value = configKey.GetValue(name);
             if (value == null) {
                 logger.TraceFormat("Failed to get Int32 value {0} (no such value), returning {1}", name, defaultValue);
                 return defaultValue;
@@ -85,12 +85,12 @@ namespace Ralsalia.Desktop.Service
             // Stored as eight binary bytes in the machine's byte order, because a DWORD cannot
             // hold 64 bits; the getter reads them back with BitConverter.
             Byte[] valueAsBytes = BitConverter.GetBytes(value);
-            ((IRegistryKeyValueEditor) configKey).SetValue(NativeRegistryValue.FromBinary(name, valueAsBytes));
+            configKey.SetValue(NativeRegistryValue.FromBinary(name, valueAsBytes));
         }
         
         public Int64 GetInt64Value(string name, long defaultValue)
         {
-            NativeRegistryValue value = ((IRegistryKeyValueEditor) configKey).GetValue(name);
+            NativeRegistryValue value = configKey.GetValue(name);
             if (value == null)
             {
                 logger.TraceFormat("Failed to get Int64 value {0} (no such value), returning {1}", name, defaultValue);
@@ -120,17 +120,17 @@ namespace Ralsalia.Desktop.Service
 
         public void SetStringValue(string name, string value)
         {
-            ((IRegistryKeyValueEditor) configKey).SetValue(NativeRegistryValue.FromString(name, value));
+            configKey.SetValue(NativeRegistryValue.FromString(name, value));
         }
         
         public string GetStringValue(string name)
         {
-            return NativeRegistryValue.AsString(((IRegistryKeyValueEditor) configKey).GetValue(name));
+            return NativeRegistryValue.AsString(configKey.GetValue(name));
         }
         
         public string GetStringValue(string name, string defaultValue)
         {
-            NativeRegistryValue value = ((IRegistryKeyValueEditor) configKey).GetValue(name);
+            NativeRegistryValue value = configKey.GetValue(name);
             if (value == null)
             {
                 logger.TraceFormat("Failed to get string value {0} (no such value), returning {1}", name, defaultValue);
@@ -142,7 +142,7 @@ namespace Ralsalia.Desktop.Service
 
         public void DeleteValue(string name)
         {
-            ((IRegistryKeyValueEditor) configKey).DeleteValue(name);
+            configKey.DeleteValue(name);
         }
     }
 }

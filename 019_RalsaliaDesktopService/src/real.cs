@@ -2383,7 +2383,7 @@ namespace Ralsalia.Desktop.Service
         {
             RegistryBooster booster = new RegistryBooster();
             return ManifestOperations.ModifyManifest(
-                (IStreamingManifest)manifest, booster.HandleNode);
+                manifest, booster.HandleNode);
         }
 
         public override void CreateRegistryPrep()
