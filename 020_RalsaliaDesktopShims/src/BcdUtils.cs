@@ -234,7 +234,7 @@ namespace Ralsalia.Desktop.Shims
                     // error.
                     return false;
                 }
-                var elementNativeValue = ((IRegistryKeyValueEditor)desiredElement).
+                var elementNativeValue = desiredElement.
                     GetValue("Element");
                 if (null == elementNativeValue)
                 {
@@ -410,7 +410,7 @@ namespace Ralsalia.Desktop.Shims
                     throw new Exception("Empty or missing BCD locale subkey");
                 }
                 // Locale is stored in the Element value        
-                var data = ((IRegistryKeyValueEditor)key).GetValue("Element");
+                var data = key.GetValue("Element");
                 string locale = NativeRegistryValue.AsString(data);
                 if (string.IsNullOrEmpty(locale))
                 {

@@ -251,7 +251,7 @@ namespace Ralsalia.Desktop.Shims
                 logger.WarnFormat("Could not find a service named [{0}]", serviceName);
                 return null;
             }
-            string imagePathFromRegistry = NativeRegistryValue.AsString(((IRegistryKeyValueEditor)serviceKey).GetValue("ImagePath"));
+            string imagePathFromRegistry = NativeRegistryValue.AsString(serviceKey.GetValue("ImagePath"));
 
             // Only a missing value falls back to drivers\<service>.sys. An empty string is passed
             // on to normalization.
@@ -294,7 +294,7 @@ namespace Ralsalia.Desktop.Shims
 
         private bool MatchedKey(INativeKey key, out string serviceName)
         {
-            serviceName = NativeRegistryValue.AsString(((IRegistryKeyValueEditor)key).GetValue("Service"));
+            serviceName = NativeRegistryValue.AsString(key.GetValue("Service"));
             if (null == serviceName)
             {
                 logger.WarnFormat("Boot critical entry {0} does not contain a service name", key.SafeObjectName());
@@ -302,12 +302,12 @@ namespace Ralsalia.Desktop.Shims
             }
             // Entries with filter drivers are rejected because only the single named service would
             // be kept, and the filters it needs would be missing.
-            if (null != ((IRegistryKeyValueEditor)key).GetValue("UpperFilters"))
+            if (null != key.GetValue("UpperFilters"))
             {
                 logger.WarnFormat("Boot critical entry {0} contain a upper filter name", key.SafeObjectName());
                 return false;
             }
-            if (null != ((IRegistryKeyValueEditor)key).GetValue("LowerFilters"))
+            if (null != key.GetValue("LowerFilters"))
             {
                 logger.WarnFormat("Boot critical entry {0} contain a lower filter name", key.SafeObjectName());
                 return false;

@@ -300,7 +300,7 @@ namespace Ralsalia.Desktop.Shims
             using (var key = T.Self.OpenNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, fullKeyPath,
                                     Win32Defs.RegSAM.AllAccess))
             {
-                var infPath = NativeRegistryValue.AsString(((IRegistryKeyValueEditor) key).GetValue("InfPath"));
+                var infPath = NativeRegistryValue.AsString(key.GetValue("InfPath"));
                 
                 if (infPath == null)
                 {
@@ -327,7 +327,7 @@ namespace Ralsalia.Desktop.Shims
                 // For example, "oem12.inf" becomes "<WindowsDirectory>\MirageInfOld\oem12.inf".
                 var newValue = PathUtils.FullPath(retiredInfPath, infPath);
                 logger.InfoFormat("ModifyOemInfPath modifying KeyPath: {0} New InfPath value {1}", fullKeyPath, newValue);
-                ((IRegistryKeyValueEditor) key).SetValue(NativeRegistryValue.FromString("InfPath", newValue));
+                key.SetValue(NativeRegistryValue.FromString("InfPath", newValue));
             }
         }
 
@@ -366,7 +366,7 @@ namespace Ralsalia.Desktop.Shims
                 @"\Ralsalia\Mirage Desktop Service", subKeyName);
             using (var subKey = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, subPath, Win32Defs.RegSAM.AllAccess))
             {
-                ((IRegistryKeyValueEditor) subKey).SetValue(NativeRegistryValue.FromMultiString(networkClassGuid, values));
+                subKey.SetValue(NativeRegistryValue.FromMultiString(networkClassGuid, values));
             }
             
         }

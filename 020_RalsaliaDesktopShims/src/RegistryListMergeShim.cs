@@ -366,7 +366,7 @@ namespace Ralsalia.Desktop.Shims
                     return Win32Defs.RegValueType.REG_EXPAND_SZ;
                 }
 
-                var nativeRegistryValue = ((IRegistryKeyValueEditor)tempNativeKey).GetValue(valueName);
+                var nativeRegistryValue = tempNativeKey.GetValue(valueName);
 
                 if (nativeRegistryValue == null)
                 {

@@ -84,7 +84,7 @@ namespace Ralsalia.Desktop.Shims
         {
             // An absent value counts as unset; a present value is read as a DWORD and counts as
             // set when it is non-zero.
-            var value = ((IRegistryKeyValueEditor)key).GetValue(valueName);
+            var value = key.GetValue(valueName);
             if (value == null)
             {
                 return false;

@@ -213,7 +213,7 @@ namespace Ralsalia.Desktop.Shims
                     return false;
                 }
 
-                var pathValue = ((IRegistryKeyValueEditor)taskKey).GetValue("Path");
+                var pathValue = taskKey.GetValue("Path");
                 if (null == pathValue)
                 {
                     return false;
@@ -254,7 +254,7 @@ namespace Ralsalia.Desktop.Shims
                     return false;
                 }
 
-                var value = ((IRegistryKeyValueEditor)registryKey).GetValue("Id");
+                var value = registryKey.GetValue("Id");
                 if (null == value)
                 {
                     return false;

@@ -372,7 +372,7 @@ namespace Ralsalia.Desktop.Shims
 		private void PreserveSophosProgramDataForRevert()
 		{
 			IFutureSystem futureSystem = T.Self.GetFutureSystem();
-			string allUsersAppDataFolder = T.Self.GetSpecialFolderAsDefaultUser((int)Win32Defs.CSIDL_COMMON_APPDATA);
+			string allUsersAppDataFolder = T.Self.GetSpecialFolderAsDefaultUser(Win32Defs.CSIDL_COMMON_APPDATA);
 			string unexpectedSophosPath = PathUtils.FullPath(allUsersAppDataFolder, @"Utimaco\SafeGuard Enterprise");
 			string expectedSophosPath = PathUtils.FullPath(futureSystem.ProgramDataDirectory, @"Utimaco\SafeGuard Enterprise");
 			
