@@ -1037,17 +1037,12 @@ namespace Ralsalia.Desktop.Shims {
 
     public override void BackupRegistryValue(INativeKey key,
                                              String valueName) {
-      // The cast throws InvalidCastException for any INativeKey implementation that is not also an
-      // IRegistryKeyValueEditor. Keys handed in must come from an implementation that supports
-      // value editing.
-      RegistryValueBackup.Backup((IRegistryKeyValueEditor)key, valueName);
+      RegistryValueBackup.Backup(key, valueName);
     }
 
     public override void RestoreRegistryValue(INativeKey key,
                                               String valueName) {
-      // Same cast requirement as BackupRegistryValue. Restore must receive a key of the same kind
-      // that Backup accepted.
-      RegistryValueBackup.Restore((IRegistryKeyValueEditor)key, valueName);
+      RegistryValueBackup.Restore(key, valueName);
     }
 
     public override string TransformProductIdToUninstallId(string productId) {
