@@ -227,9 +227,7 @@ namespace Ralsalia.Agent
             string path;
             while (null != (path = internalDedupDictionary.GetNextDataInternalDedup(properties.signature)))
             {
-                if (StringUtils.EndsWithIgnoreCase(path, properties.path) &&
-                    path.Substring(0, path.Length - properties.path.Length)
-                        .TrimEnd('\\', '/').IndexOfAny(new[] { '\\', '/' }) < 0)
+                if (PathUtils.IsPathOnAVolume(path, properties.path))
                 {
                     continue;
                 }

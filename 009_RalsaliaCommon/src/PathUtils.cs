@@ -35,6 +35,16 @@ namespace Ralsalia.Common {
                 && path[directory.Length] == '\\';
         }
 
+        /// <summary>
+        /// True when path is pathWithoutVolume on some volume, ignoring case: "C:\Docs\A.TXT" is
+        /// "\Docs\a.txt" on C:, and "C:\Other\Docs\a.txt" is not.
+        /// </summary>
+        public static bool IsPathOnAVolume(string path, string pathWithoutVolume) {
+            return StringUtils.EndsWithIgnoreCase(path, pathWithoutVolume) &&
+                   path.Substring(0, path.Length - pathWithoutVolume.Length)
+                       .TrimEnd('\\', '/').IndexOfAny(new[] { '\\', '/' }) < 0;
+        }
+
         public static string FileName(string path) {
             return path.Substring(path.LastIndexOf(@"\") + 1);
         }

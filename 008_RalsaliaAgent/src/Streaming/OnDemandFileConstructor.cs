@@ -147,9 +147,7 @@ namespace Ralsalia.Agent.Streaming
 
                     // When streaming a single file, the source might also be
                     // included in the list of destinations.
-                    if (StringUtils.EndsWithIgnoreCase(destination, properties.path) &&
-                        destination.Substring(0, destination.Length - properties.path.Length)
-                            .TrimEnd('\\', '/').IndexOfAny(new[] { '\\', '/' }) < 0)
+                    if (PathUtils.IsPathOnAVolume(destination, properties.path))
                     {
                         // This is a case-insensitive suffix match. For example, source
                         // "\Docs\a.txt" skips destination "C:\Docs\A.TXT", but not a destination
