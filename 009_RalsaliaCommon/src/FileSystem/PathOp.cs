@@ -257,12 +257,12 @@ namespace Ralsalia.Common.FileSystem
             switch (jutPathType)
             {
                 case PathType.Rooted:
+                case PathType.DriveLetter:
                     bp = BasePath(RootPathLen, curDir);
                     break;
                 case PathType.UNC:
                     bp = BasePath(UncPathLen, curDir);
                     break;
-                case PathType.DriveLetter:
                 case PathType.Full:
                     bp = new StringBuilder(curDir);
                     break;
