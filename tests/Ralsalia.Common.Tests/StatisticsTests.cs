@@ -6,6 +6,7 @@ using Ralsalia.Common.StatisticsInfrastructure;
 using Ralsalia.Common.StatisticsInfrastructure.MetricStore;
 using Ralsalia.Common.StatisticsInfrastructure.Persistency;
 using Ralsalia.Common.Time;
+using Ralsalia.Server.Common.PerformanceCounters;
 using Xunit;
 
 namespace Ralsalia.Common.Tests
@@ -148,6 +149,24 @@ namespace Ralsalia.Common.Tests
             Assert.Equal(0, stats.GetByContext(TestCounter.Requests, 7));
             Assert.Equal(2, stats.GetByContext(TestCounter.Requests, 8));
             Assert.Equal(7, stats.Get(TestCounter.Requests));
+        }
+
+        [Fact]
+        public void ServerTaskCountCountersCarryTheirOwnTaskKind()
+        {
+            var provider = (IPerformanceCounterCreatorInfoProvider)Activator.CreateInstance(typeof(PerfCounterAttribute).Assembly
+                .GetType("Ralsalia.Server.Common.PerformanceCounters.PerformanceCountersCreatorServerInfoProvider"), true);
+            var counters = provider.GetCounterFields().SelectMany(f => f.GetCustomAttributes(typeof(PerfCounterAttribute), false))
+                .Cast<PerfCounterAttribute>().Where(a => a.Name.StartsWith("Number of") && a.Name.Contains(" tasks ")).ToList();
+            Assert.Equal(12, counters.Count);
+            foreach (var a in counters)
+            {
+                // "Number of non-heavy close tasks in queue" -> ExecutionTaskCloseNonHeavyInQueue
+                string[] w = a.Name.Split(' ');
+                string expected = "ExecutionTask" + char.ToUpper(w[3][0]) + w[3].Substring(1) + (w[2] == "heavy" ? "Heavy" : "NonHeavy")
+                    + (w[5] == "running" ? "Running" : "InQueue");
+                Assert.Equal(expected, a.PerfCounterName.ToString());
+            }
         }
     }
 }

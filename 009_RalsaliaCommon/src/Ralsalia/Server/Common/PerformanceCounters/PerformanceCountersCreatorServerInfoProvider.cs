@@ -332,63 +332,63 @@ namespace Ralsalia.Server.Common.PerformanceCounters
 
             [PerfCounter("Number of heavy close tasks in queue",
                 "Number of heavy close tasks in queue",
-                CounterNames.ExecutionTaskOpenNonHeavyInQueue, PerformanceCounterType.NumberOfItems32)]
-            ExecutionTaskOpenNonHeavyInQueue = 52,
+                CounterNames.ExecutionTaskCloseHeavyInQueue, PerformanceCounterType.NumberOfItems32)]
+            ExecutionTaskCloseHeavyInQueue = 52,
 
             [PerfCounter("Number of non-heavy close tasks in queue",
                 "Number of non-heavy close tasks in queue",
-                CounterNames.ExecutionTaskOpenHeavyInQueue, PerformanceCounterType.NumberOfItems32)]
-            ExecutionTaskOpenHeavyInQueue = 53,
+                CounterNames.ExecutionTaskCloseNonHeavyInQueue, PerformanceCounterType.NumberOfItems32)]
+            ExecutionTaskCloseNonHeavyInQueue = 53,
 
             [PerfCounter("Number of heavy data tasks in queue",
                 "Number of heavy data tasks in queue",
-                CounterNames.ExecutionTaskDataNonHeavyInQueue, PerformanceCounterType.NumberOfItems32)]
-            ExecutionTaskDataNonHeavyInQueue = 54,
+                CounterNames.ExecutionTaskDataHeavyInQueue, PerformanceCounterType.NumberOfItems32)]
+            ExecutionTaskDataHeavyInQueue = 54,
 
             [PerfCounter("Number of non-heavy data tasks in queue",
                 "Number of non-heavy data tasks in queue",
-                CounterNames.ExecutionTaskDataHeavyInQueue, PerformanceCounterType.NumberOfItems32)]
-            ExecutionTaskDataHeavyInQueue = 55,
+                CounterNames.ExecutionTaskDataNonHeavyInQueue, PerformanceCounterType.NumberOfItems32)]
+            ExecutionTaskDataNonHeavyInQueue = 55,
 
             [PerfCounter("Number of heavy open tasks in queue",
                 "Number of heavy open tasks in queue",
-                CounterNames.ExecutionTaskCloseNonHeavyInQueue, PerformanceCounterType.NumberOfItems32)]
-            ExecutionTaskCloseNonHeavyInQueue = 56,
+                CounterNames.ExecutionTaskOpenHeavyInQueue, PerformanceCounterType.NumberOfItems32)]
+            ExecutionTaskOpenHeavyInQueue = 56,
 
             [PerfCounter("Number of non-heavy open tasks in queue",
                 "Number of non-heavy open tasks in queue",
-                CounterNames.ExecutionTaskCloseHeavyInQueue, PerformanceCounterType.NumberOfItems32)]
-            ExecutionTaskCloseHeavyInQueue = 57,
+                CounterNames.ExecutionTaskOpenNonHeavyInQueue, PerformanceCounterType.NumberOfItems32)]
+            ExecutionTaskOpenNonHeavyInQueue = 57,
 
             [PerfCounter("Number of heavy close tasks running",
                 "Number of heavy close tasks running",
-                CounterNames.ExecutionTaskOpenNonHeavyRunning, PerformanceCounterType.NumberOfItems32)]
-            ExecutionTaskOpenNonHeavyRunning = 58,
+                CounterNames.ExecutionTaskCloseHeavyRunning, PerformanceCounterType.NumberOfItems32)]
+            ExecutionTaskCloseHeavyRunning = 58,
 
             [PerfCounter("Number of non-heavy close tasks running",
                 "Number of non-heavy close tasks running",
-                CounterNames.ExecutionTaskOpenHeavyRunning, PerformanceCounterType.NumberOfItems32)]
-            ExecutionTaskOpenHeavyRunning = 59,
+                CounterNames.ExecutionTaskCloseNonHeavyRunning, PerformanceCounterType.NumberOfItems32)]
+            ExecutionTaskCloseNonHeavyRunning = 59,
 
             [PerfCounter("Number of heavy data tasks running",
                 "Number of heavy data tasks running",
-                CounterNames.ExecutionTaskDataNonHeavyRunning, PerformanceCounterType.NumberOfItems32)]
-            ExecutionTaskDataNonHeavyRunning = 60,
+                CounterNames.ExecutionTaskDataHeavyRunning, PerformanceCounterType.NumberOfItems32)]
+            ExecutionTaskDataHeavyRunning = 60,
 
             [PerfCounter("Number of non-heavy data tasks running",
                 "Number of non-heavy data tasks running",
-                CounterNames.ExecutionTaskDataHeavyRunning, PerformanceCounterType.NumberOfItems32)]
-            ExecutionTaskDataHeavyRunning = 61,
+                CounterNames.ExecutionTaskDataNonHeavyRunning, PerformanceCounterType.NumberOfItems32)]
+            ExecutionTaskDataNonHeavyRunning = 61,
 
             [PerfCounter("Number of heavy open tasks running",
                 "Number of heavy open tasks running",
-                CounterNames.ExecutionTaskCloseNonHeavyRunning, PerformanceCounterType.NumberOfItems32)]
-            ExecutionTaskCloseNonHeavyRunning = 62,
+                CounterNames.ExecutionTaskOpenHeavyRunning, PerformanceCounterType.NumberOfItems32)]
+            ExecutionTaskOpenHeavyRunning = 62,
 
             [PerfCounter("Number of non-heavy open tasks running",
                 "Number of non-heavy open tasks running",
-                CounterNames.ExecutionTaskCloseHeavyRunning, PerformanceCounterType.NumberOfItems32)]
-            ExecutionTaskCloseHeavyRunning = 63,
+                CounterNames.ExecutionTaskOpenNonHeavyRunning, PerformanceCounterType.NumberOfItems32)]
+            ExecutionTaskOpenNonHeavyRunning = 63,
 
             #endregion
 
