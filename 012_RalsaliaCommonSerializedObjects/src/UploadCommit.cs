@@ -149,7 +149,7 @@ namespace Ralsalia.Common.SerializedObjects
 		public virtual void SetActualDrivers(DateTime? time)
 		{
 			EnsureDeserialized();
-			actualDriversTime = enforceTimestamp = (time == DateTime.MinValue) ? null : time;
+			actualDriversTime = (time == DateTime.MinValue) ? null : time;
 			this.SerializedData = Serialize();
 		}
 

@@ -51,5 +51,29 @@ namespace Ralsalia.Common.SerializedObjects.Tests
             Assert.Equal(scan, clone.LastScanTime);
             Assert.True(clone.PendingScanCheck);
         }
+
+        private class KeepingSerializer : ISimpleSerializer
+        {
+            public IDictionary<string, object> Last;
+            public IEnumerable<string> FromString(string s) { throw new System.NotSupportedException(); }
+            public string SerializeToString<T>(IList<T> list) { return string.Join(",", list); }
+            public string EncodeParameters(IDictionary<string, object> parameters) { Last = parameters; return "encoded"; }
+            public IDictionary<string, string> DecodeParameters(string serializedData) { throw new System.NotSupportedException(); }
+        }
+
+        [Fact]
+        public void UploadCommitKeepsItsEnforceTimestampWhenDriversTimeIsSet()
+        {
+            var serializer = new KeepingSerializer();
+            UploadCommit.SimpleSerializer = serializer;
+            var enforce = new System.DateTime(2020, 1, 2);
+            var commit = new UploadCommit(null, null, enforce, true);
+
+            commit.SetActualDrivers(new System.DateTime(2021, 3, 4));
+
+            Assert.Equal(enforce, commit.GetEnforceTimestamp());
+            Assert.Equal(enforce, serializer.Last["KeyEnforceTimestamp"]);
+            Assert.Equal(new System.DateTime(2021, 3, 4), commit.GetActualDrivers());
+        }
     }
 }
