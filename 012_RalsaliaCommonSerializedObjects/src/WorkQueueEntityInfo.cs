@@ -21,7 +21,7 @@ namespace Ralsalia.Common.SerializedObjects
         private Nullable<int> owner;
         private DateTime dueDate;
         private bool executing;
-        private IList<PvdId> pvdId;
+        private List<PvdId> pvdId;
         private DateTime? firstFailureInSequence;
         private int failuresInSequence;
 
@@ -34,11 +34,11 @@ namespace Ralsalia.Common.SerializedObjects
         }
 
         /// <summary>
-        /// XmlSerializer accepts only simple types as attributes, so marking an IList this way
-        /// makes the serializer throw when it is built for this type.
+        /// XmlSerializer accepts only simple types as attributes and no interface types, so the ids
+        /// are a concrete list written as repeated elements.
         /// </summary>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
-        public virtual IList<PvdId> PvdId
+        [System.Xml.Serialization.XmlElementAttribute()]
+        public virtual List<PvdId> PvdId
         {
             get { return this.pvdId; }
             set { this.pvdId = value; }
@@ -68,7 +68,7 @@ namespace Ralsalia.Common.SerializedObjects
         }
 
         /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
+        [System.Xml.Serialization.XmlElementAttribute()]
         public virtual Nullable<int> Owner
         {
             get { return this.owner; }
@@ -91,7 +91,7 @@ namespace Ralsalia.Common.SerializedObjects
         }
 
         /// <remarks/>
-        [System.Xml.Serialization.XmlAttributeAttribute()]
+        [System.Xml.Serialization.XmlElementAttribute()]
         public virtual DateTime? FirstFailureInSequence
         {
             get { return firstFailureInSequence; }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Xml.Serialization;
 using Ralsalia.Common.SerializedObjects;
@@ -43,6 +45,20 @@ namespace Ralsalia.Common.SerializedObjects.Tests
             var clone = info.Clone();
             Assert.True(clone.Reference);
             Assert.Equal("pc1", clone.DomainInfos.MachineName);
+        }
+
+        [Fact]
+        public void WorkQueueEntityInfoSurvivesXmlRoundTripWithItsPvdIdsAndOwner()
+        {
+            var info = new WorkQueueEntityInfo { ID = 5, Type = WorkTasks.Reserved, Dispatcher = TaskDispatcherType.ServerTask, Owner = 3, PvdId = new List<PvdId> { new PvdId(7), new PvdId(8) } };
+            var serializer = new XmlSerializer(typeof(WorkQueueEntityInfo));
+            var text = new StringWriter();
+            serializer.Serialize(text, info);
+
+            var back = (WorkQueueEntityInfo)serializer.Deserialize(new StringReader(text.ToString()));
+
+            Assert.Equal(3, back.Owner);
+            Assert.Equal(new[] { 7L, 8L }, back.PvdId.Select(p => p.Id));
         }
     }
 }
