@@ -1,7 +1,11 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Ralsalia.Agent.BranchCasting;
+using Ralsalia.Common;
 using Ralsalia.Common.FileSystem;
+using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
 using Xunit;
 
@@ -106,6 +110,28 @@ namespace Ralsalia.Agent.Tests
 
                 Assert.True(cache.IsInCache(Add(cache, @"c:\a", 1, 100)));
             }
+        }
+
+        [Fact]
+        public void ADownloadAskedFromTheCallbackOfTheLastOneStartsAndReportsItsResult()
+        {
+            var store = new Stub<IBranchReflectorManifestStore>()
+                .Answer("AddManifest", args => new Stub<IBranchReflectorManifestStoreWriter>().Object);
+            var agent = new Stub<IAgent>()
+                .Answer("GetBiManifest", args => { ((Action<ServerError>)args[2])(ServerError.NetworkError); return null; });
+            var downloader = new BranchReflectorFileDownloader(store.Object, new Stub<IBranchReflectorCache>().Object);
+            downloader.Init(agent.Object);
+            var image = new ImageInfo(new ImageIdentifier(3, new ImageVersion(1, 0)), ImageType.Machine);
+            var files = new List<Signature> { SignatureOf(Content(1, 10)) };
+            var results = new List<ServerError>();
+
+            downloader.DownloadFiles(image, 7, files, first =>
+            {
+                results.Add(first);
+                downloader.DownloadFiles(image, 7, files, results.Add);
+            });
+
+            Assert.Equal(new[] { ServerError.NetworkError, ServerError.NetworkError }, results);
         }
 
         private static Signature Add(IBranchReflectorCache cache, string originalPath, byte seed, int length)

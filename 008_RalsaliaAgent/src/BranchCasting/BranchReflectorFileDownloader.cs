@@ -232,17 +232,17 @@ namespace Ralsalia.Agent.BranchCasting {
         }
 
         /// <summary>
-        /// Callbacks run before the request is cleared, so a DownloadFiles call from inside a
-        /// callback is still turned away.
+        /// The request is cleared before its callbacks run, so a DownloadFiles call from inside a
+        /// callback starts the next download.
         /// </summary>
         private void DownloadCompleted(BranchReflectorDownloadRequest request, ServerError status) {
             logger.InfoFormat("Image download completed: ServerError = {0}", status);
 
-            request.OnCompletion(status);
             lock (this) {
                 downloadProgressToken = null;
                 downloadRequest = null;
             }
+            request.OnCompletion(status);
         }
 
         #region Null Stubs
