@@ -1,6 +1,13 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Ralsalia.Agent.Handlers;
 using Ralsalia.Common;
+using Ralsalia.Common.Dedup;
 using Ralsalia.Common.Manifest;
+using Ralsalia.Common.Signatures;
+using Ralsalia.Net.Client;
 using Xunit;
 using ManifestTree = Ralsalia.Common.Manifest.Manifest;
 
@@ -34,6 +41,31 @@ namespace Ralsalia.Agent.Tests
             Assert.Same(tokens[0], tokens[1]);
             Assert.Equal(6UL, progress.TotalFiles);
             Assert.Equal(160UL, progress.TotalBytes);
+        }
+
+        [Fact]
+        public void AnUrgentFileTheServerFailsWhileNoDataHandlerExistsIsReportedAndLetGo()
+        {
+            var threads = new Stub<IThreadSevices>().Answer("QueueWorkItem", args => { ((Action)args[0])(); return null; });
+            var environment = new Stub<IRequestHandlerEnvironment>().Answer("get_ThreadServices", args => threads.Object);
+            var server = new Stub<IRemoteServerChannel>().Answer("DownloadFile", args => { throw new IOException("link down"); });
+            var controller = new DownloadController(null, null, null, environment.Object, server.Object, null, null);
+            Set(controller, "currentPhase", "ServerDownload");
+            Set(controller, "fileConstructor", new Stub<IFileConstructor>().Object);
+            FileEntry file = new ManifestTree().AddVolume("C").AddFileEntry("a.dll");
+            file.DataSignature = new Signature(1, 1);
+            var results = new List<string>();
+
+            controller.DownloadFile(file, (status, path) => results.Add(path + " " + status.ErrorCode));
+
+            Assert.Equal(new[] { @"C:\a.dll NetworkError" }, results);
+            Assert.Equal(0, controller.ConcurrentOnDemandDownloadCounter);
+        }
+
+        private static void Set(DownloadController controller, string name, object value)
+        {
+            FieldInfo field = typeof(DownloadController).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+            field.SetValue(controller, value is string && field.FieldType.IsEnum ? Enum.Parse(field.FieldType, (string)value) : value);
         }
 
         private static DownloadParametersPackage Package(string name, uint files, ulong bytes, List<string> events)

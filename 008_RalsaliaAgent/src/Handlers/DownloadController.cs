@@ -1028,7 +1028,7 @@ namespace Ralsalia.Agent.Handlers
                     {
                         dataHandler.UnboostPriority(path);
                     }
-                    this.fileStreamingHandler.UnboostPriority(path);
+                    this.fileStreamingHandler?.UnboostPriority(path);
                     logger.Error("Error processing DownloadFile request.", ex);
                     lock (this.singleFileDownloads)
                     {
