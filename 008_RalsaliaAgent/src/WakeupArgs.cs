@@ -8,15 +8,15 @@ namespace Ralsalia.Agent
     public class WakeupArgs : EventArgs
     {
         /// <summary>
-        /// The description is kept only in a private property, so nothing outside this class can
-        /// read it back.
+        /// The description passed in is exposed read-only, so handlers can read what woke the
+        /// agent.
         /// </summary>
         public WakeupArgs(string description)
         {
             Description = description;
         }
 
-        private string Description { get; set; }
+        public string Description { get; private set; }
     }
 
     /// <summary>

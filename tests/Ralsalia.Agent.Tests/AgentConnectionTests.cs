@@ -86,6 +86,18 @@ namespace Ralsalia.Agent.Tests
             Assert.True(notified);
         }
 
+        [Fact]
+        public void AWakeupFromTheServerTellsItsSubscribersWhatWokeThem()
+        {
+            agent.Authenticate(new ContainerCharacteristics(), (status, info) => { }, "server");
+            string description = null;
+            agent.WakeupCall += (sender, args) => description = args.Description;
+
+            agent.Wakeup();
+
+            Assert.Equal("wakeup event", description);
+        }
+
         private static StateType StateOf(Agent agent)
         {
             foreach (StateType type in Enum.GetValues(typeof(StateType)))
