@@ -238,8 +238,7 @@ namespace Ralsalia.Desktop.Service
         {
             logger.InfoFormat("OnConnectSuccess ContainerId={0} ServerId={1}",
                               authInfo.ContainerId.Id, authInfo.ServerInfo.Id);
-            // The auth token is passed as the container id here, not authInfo.ContainerId.
-            characteristicsFetcher.SetContainerId(authInfo.Token);
+            characteristicsFetcher.SetContainerId(authInfo.ContainerId.Id);
             container.ConnectedServerId = authInfo.ServerInfo.Id;
 
             EnqueueMainLoop(desktopService.StartSync);
