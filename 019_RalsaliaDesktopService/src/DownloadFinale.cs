@@ -97,8 +97,7 @@ namespace Ralsalia.Desktop.Service
             // Cannot underflow, because this runs only when free bytes are at most the required
             // size.
             ulong extraBytesRequired = requiredSizeWithThreshold - driveFreeBytes;
-            // The byte figure is passed with the NoDetails type, the same as the call that passes
-            // zero.
+            // A non-zero byte figure makes the notifier show the shortfall in the balloon.
             T.Self.GetSafeNotifier().AnnounceNotEnoughDiskSpace(driveLetter.ToString(), extraBytesRequired, DiskSpaceIssueType.DownloadDiskSpaceIssue); 
             const MajorCode adminCode = MajorCode.NOT_ENOUGH_DISK_SPACE;
             const MinorCode techCode = MinorCode.NOT_ENOUGH_DISK_SPACE_TO_COMPLETE_DOWNLOAD;
