@@ -183,7 +183,9 @@ namespace Ralsalia.Desktop.Service
 
         /// <summary>
         /// The round succeeded, so the backup is dropped. SwitchHintFile left the volatile file
-        /// without the still-open accounts, so they are written again.
+        /// without the still-open accounts, so it is rewritten as the accounts followed by this
+        /// round's paths; the opens and closes appended since Withdraw are already in the accounts
+        /// and would count twice on a replay.
         /// </summary>
         public void Dismiss()
         {
@@ -191,7 +193,11 @@ namespace Ralsalia.Desktop.Service
             {
                 withdrawn = false;
                 SafeDeleteFile(paths.GetPath(SpecialPath.HintsBackupPath));
+                hintFile.Dispose();
+                SafeDeleteFile(paths.GetPath(SpecialPath.HintsPath));
+                hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsPath));
                 PersistOpenHints();
+                hintFile.AppendHints(ToLegacy(currentHints));
             }
         }
 
