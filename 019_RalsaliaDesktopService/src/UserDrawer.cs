@@ -8,7 +8,7 @@ namespace Ralsalia.Desktop.Service
 {
 	/// <summary>
 	/// Keeps the SID-to-profile map in memory and mirrors it to an XML file. The lock guards the
-	/// map; file writes are not under the lock.
+	/// map and the file writes, so an older snapshot never overwrites a newer one.
 	/// </summary>
 	public class UserDrawer : IUserDrawer
 	{
@@ -61,8 +61,8 @@ namespace Ralsalia.Desktop.Service
             {
                 // Adding a profile for a SID that is already present replaces the stored one.
                 sidToUserProfile[profile.Sid] = profile;
+                WriteUserProfiles();
             }
-			WriteUserProfiles();
 		}
 
 		void WriteUserProfiles()
