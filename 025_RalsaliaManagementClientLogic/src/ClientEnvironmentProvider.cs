@@ -253,7 +253,7 @@ namespace Ralsalia.Management.ClientLogic
         {
             IBICompatibilityValidationWizard window = ClientEnvironment.FormFactory.CreateEnforceWizard(
                 ManagementStrings.EnforceAllLayers(), ManagementStrings.ValidationResultsDescEnforce());
-            return new EnforceBIWizardPresenter(serverIP, snapin, window, managementApi, GetFileServices(), onEnforce);
+            return new EnforceBIWizardPresenterReference(serverIP, snapin, window, managementApi, GetFileServices(), onEnforce);
         }
 
         /// <summary>

@@ -76,7 +76,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             // The cleanup option is read on the calling thread, before the asynchronous call runs.
             var mCleanup = validationWizard.EnforceTypeControl.MCleanup;
               
-            ASyncInvoke(InProgressAction(() => api.EnforceAllLayers(okList, blocked, mCleanup), executeString),
+            ASyncInvoke(InProgressAction(() => PerformEnforce(okList, blocked, mCleanup), executeString),
                         AfterCommitWizard, (Exception e) =>
                                                {
                                                    // The same cleanup runs on failure as on success, so
@@ -85,6 +85,11 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                                                    AfterCommitWizard();
                                                    HandleKnownException(e);
                                                });
+        }
+
+        protected virtual TaskInfo PerformEnforce(IList<PvdId> okList, IList<PvdId> blocked, bool mCleanup)
+        {
+            return api.EnforceAllLayers(okList, blocked, mCleanup);
         }
 
         private void AfterCommitWizard()
@@ -151,6 +156,24 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
                         {
                             fileServices.OpenHtmlFile(data);
                         });
+        }
+    }
+
+    /// <summary>
+    /// Same wizard flow, but it enforces the layers on reference machines.
+    /// </summary>
+    public class EnforceBIWizardPresenterReference : EnforceBIWizardPresenter
+    {
+        public EnforceBIWizardPresenterReference(string serverIp, IManagementSnapin snapin,
+                                                 IBICompatibilityValidationWizard enforceBIWindow,
+                                                 IManagementApi api, IFileServices fileServices, Action onEnforced)
+            : base(serverIp, snapin, enforceBIWindow, api, fileServices, onEnforced)
+        {
+        }
+
+        protected override TaskInfo PerformEnforce(IList<PvdId> okList, IList<PvdId> blocked, bool mCleanup)
+        {
+            return api.EnforceBIToReference(okList, mCleanup, blocked);
         }
     }
 }
