@@ -111,11 +111,11 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             {
                 if (firstSelectionCode == AssignmentCompatibilityValidationResult.ValidationCode.Ignored)
                 {
-                    unforceEnabled = false;
+                    forceEnabled = false;
                 }
                 else
                 {
-                    forceEnabled = false;
+                    unforceEnabled = false;
                 }
             }
 
