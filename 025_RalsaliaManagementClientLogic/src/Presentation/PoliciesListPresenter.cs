@@ -23,9 +23,9 @@ namespace Ralsalia.Management.ClientLogic.Presentation
         private readonly IManagementApi api;
         private readonly IPolicyListView policyListView;
         /// <summary>
-        /// Holds the policy window opened by the add or edit flow; PolicyWindowPresenterClosing
-        /// clears it, and the read-only window from ShowPolicy reuses the field without hooking
-        /// Closing.
+        /// Holds the policy window opened last by the add or edit flow; the Closing handler from
+        /// PolicyWindowPresenterClosing clears it when that window closes, and the read-only window
+        /// from ShowPolicy reuses the field without hooking Closing.
         /// </summary>
         private IPolicyWindowPresenter policyWindowPresenter;
 
@@ -138,20 +138,28 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                                                                                           policyContent, factoryPolicy,
                                                                                           latestVersion, PolicyWindowMode.Edit);
                     policyWindowPresenter.Commit += OnEditPolicyClick;
-                    policyWindowPresenter.Closing += PolicyWindowPresenterClosing;
+                    policyWindowPresenter.Closing += PolicyWindowPresenterClosing(policyWindowPresenter);
                     policyWindowPresenter.Show();
                 });
         }
 
         /// <summary>
-        /// Unhooks both events and clears the field so a closed window does not receive a later
-        /// commit.
+        /// Returns the Closing handler of the given window: it unhooks the commit and closing
+        /// handlers from that window and clears the field if it still holds that window, so a
+        /// closed window does not receive a later commit.
         /// </summary>
-        private void PolicyWindowPresenterClosing()
+        private Action PolicyWindowPresenterClosing(IPolicyWindowPresenter presenter)
         {
-            policyWindowPresenter.Commit -= OnEditPolicyClick;
-            policyWindowPresenter.Closing -= PolicyWindowPresenterClosing;
-            policyWindowPresenter = null;
+            Action closing = null;
+            closing = () =>
+                          {
+                              presenter.Commit -= OnEditPolicyClick;
+                              presenter.Commit -= OnAddNewPolicyCommit;
+                              presenter.Closing -= closing;
+                              if (policyWindowPresenter == presenter)
+                                  policyWindowPresenter = null;
+                          };
+            return closing;
         }
 
         private ImageVersion GetLatestVersion(PolicyInfo info)
@@ -317,7 +325,7 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                                                                                                   policyContent,factoryPolicy,
                                                                                                   ImageVersion.DefaultVersion, PolicyWindowMode.Add);
                             policyWindowPresenter.Commit += OnAddNewPolicyCommit;
-                            policyWindowPresenter.Closing += PolicyWindowPresenterClosing;
+                            policyWindowPresenter.Closing += PolicyWindowPresenterClosing(policyWindowPresenter);
                             policyWindowPresenter.Show();
                         });
         }
