@@ -76,6 +76,9 @@ namespace Ralsalia.Management.ClientLogic.Presentation
             // If the node has already been traversed, Remove the previous or existing Nodes from the tree.
             IList<RoleInfo> roles;
 
+            // Save original order of roles items
+            var desiredOrder = rolesListFromServer.Select(x => x.Name).ToList();
+
             if (this.currentRolesList.TryGetValue(serverIp, out roles))
             {
                 RemoveDeletedOrModifiedNodesFromTreeView(roles, rolesListFromServer, node, x => x.Name);
@@ -85,9 +88,6 @@ namespace Ralsalia.Management.ClientLogic.Presentation
                 roles = new List<RoleInfo>();
                 this.currentRolesList.Add(serverIp, roles);
             }
-
-            // Save original order of roles items
-            var desiredOrder = rolesListFromServer.Select(x => x.Name).ToList();
 
             // Add Nodes or elements to tree.
             AddNewOrModifiedNodesToTreeView(roles, rolesListFromServer, node, serverIp, x => x.Name, createRoleNode, (oldNode, newNode) => MatchOriginalOrder(oldNode, newNode, desiredOrder));
