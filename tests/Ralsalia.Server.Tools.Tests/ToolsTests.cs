@@ -38,6 +38,11 @@ using Ralsalia.Server.Common.Registration;
 using Ralsalia.Server.Common.Tests;
 using Ralsalia.Server.Tools.Common;
 using Ralsalia.Server.Tools.Installation;
+using Ralsalia.Common.Filter;
+using System.Collections;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
+using DriverLibraryClonerTool = Ralsalia.Server.Tools.DriverLibraryCloner.DriverLibraryCloner;
 
 namespace Ralsalia.Server.Tools.Tests
 {
@@ -541,6 +546,52 @@ namespace Ralsalia.Server.Tools.Tests
             {
                 processFactory.SetValue(null, previous);
             }
+        }
+
+        // The cloner's own file writing and reading, on a cloner that holds only its folder.
+        private object CallDriverLibraryCloner(string method, params object[] args)
+        {
+            var cloner = FormatterServices.GetUninitializedObject(typeof(DriverLibraryClonerTool));
+            typeof(DriverLibraryClonerTool).GetField("path", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(cloner, dir);
+            try
+            {
+                object result = typeof(DriverLibraryClonerTool).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cloner, args);
+                return method == "ReadDriverLibraryProfile" ? typeof(DriverLibraryClonerTool).GetField("driverLibraryProfiles", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cloner) : result;
+            }
+            catch (TargetInvocationException e)
+            {
+                throw e.InnerException;
+            }
+        }
+
+        [Fact]
+        public void DriverLibraryClonerImportReadsTheRulesAndFoldersTheExportWrote()
+        {
+            var root = new FolderInfo { FolderId = new FolderId(1), Name = "Dell" };
+            var child = new FolderInfo { FolderId = new FolderId(2), Name = "E6400", Parent = new FolderId(1) };
+            var profile = new ProfileInfo { ProfileId = new ProfileId(3), Name = "laptops", Description = "all laptops",
+                Filter = FilterExpressions.And(new FilterDescription(ElementProperties.CONTAINER_OS_VERSION, QueryFilterOperator.Eq, "7")) };
+            CallDriverLibraryCloner("Serialize", new List<FolderInfo> { root, child }, Path.Combine(dir, "folders.bin"));
+            CallDriverLibraryCloner("Serialize", new List<KeyValuePair<ProfileInfo, IList<FolderInfo>>> { new KeyValuePair<ProfileInfo, IList<FolderInfo>>(profile, new[] { child }) }, Path.Combine(dir, "rules.bin"));
+
+            var folders = (HashSet<FolderInfo>)CallDriverLibraryCloner("GetOldFolderHierarchy");
+            var rules = (List<KeyValuePair<ProfileInfo, IList<FolderInfo>>>)CallDriverLibraryCloner("ReadDriverLibraryProfile");
+
+            Assert.Equal(new[] { root, child }, folders);
+            Assert.Equal(profile.ToString(), rules.Single().Key.ToString());
+            Assert.Equal(profile.Filter, rules.Single().Key.Filter);
+            Assert.Equal(new[] { child }, rules.Single().Value);
+        }
+
+        [Fact]
+        public void DriverLibraryClonerImportRefusesAFileOfAnotherType()
+        {
+            using (var file = File.Create(Path.Combine(dir, "folders.bin")))
+            {
+                new BinaryFormatter().Serialize(file, new Hashtable { { "Dell", 1 } });
+            }
+
+            Assert.Throws<SerializationException>(() => CallDriverLibraryCloner("GetOldFolderHierarchy"));
         }
     }
 }

@@ -19,6 +19,8 @@ using Ralsalia.Server.Tools.Sis;
 using BinaryFormatter = System.Runtime.Serialization.Formatters.Binary.BinaryFormatter;
 using SisExtract = Ralsalia.Server.Tools.Sis.CommonExtract;
 using System.Collections;
+using System.Reflection;
+using System.Runtime.Serialization;
 
 namespace Ralsalia.Server.Tools.DriverLibraryCloner
 {
@@ -372,7 +374,7 @@ namespace Ralsalia.Server.Tools.DriverLibraryCloner
         private HashSet<FolderInfo> GetOldFolderHierarchy()
         {
             FileStream f = File.OpenRead(Path.Combine(path, FolderHierarchyFile));
-            BinaryFormatter binForm = new BinaryFormatter();
+            BinaryFormatter binForm = new BinaryFormatter { Binder = new ExportedTypesBinder() };
             var ret = new HashSet<FolderInfo>((IList<FolderInfo>)binForm.Deserialize(f));
             f.Close();
             return ret;
@@ -381,7 +383,7 @@ namespace Ralsalia.Server.Tools.DriverLibraryCloner
         private void ReadDriverLibraryProfile()
         {
             FileStream f = File.OpenRead(Path.Combine(path, RulesFile));
-            BinaryFormatter binForm = new BinaryFormatter();
+            BinaryFormatter binForm = new BinaryFormatter { Binder = new ExportedTypesBinder() };
             driverLibraryProfiles = (List<KeyValuePair<ProfileInfo, IList<FolderInfo>>>)binForm.Deserialize(f);
             f.Close();
         }
@@ -546,5 +548,43 @@ namespace Ralsalia.Server.Tools.DriverLibraryCloner
             pageProperties.Filter = filter;
         }
 
+        /// <summary>
+        /// Admits only the types the export writes: the folder and profile lists, the profiles'
+        /// filters and the plain values a filter holds. Any other type in the files is refused.
+        /// </summary>
+        private sealed class ExportedTypesBinder : SerializationBinder
+        {
+            private static readonly HashSet<Type> ExportedTypes = new HashSet<Type>
+            {
+                typeof(List<>), typeof(IList<>), typeof(KeyValuePair<,>),
+                typeof(FolderInfo), typeof(FolderId), typeof(ProfileInfo), typeof(ProfileId),
+                typeof(FilterExpression), typeof(FilterAndExpression), typeof(FilterOrExpression), typeof(FilterNandExpression), typeof(FilterNorExpression),
+                typeof(FilterDescription), typeof(QueryFilterOperator),
+                typeof(String), typeof(DateTime), typeof(Guid), typeof(Decimal), typeof(TimeSpan)
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName, name => Assembly.Load(name.Name), null);
+                if (type == null || !IsExported(type))
+                {
+                    throw new SerializationException(String.Format("Unexpected type '{0}' in the exported files", typeName));
+                }
+                return type;
+            }
+
+            private static bool IsExported(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return IsExported(type.GetElementType());
+                }
+                if (type.IsGenericType)
+                {
+                    return ExportedTypes.Contains(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsExported);
+                }
+                return type.IsPrimitive || ExportedTypes.Contains(type);
+            }
+        }
     }
 }
