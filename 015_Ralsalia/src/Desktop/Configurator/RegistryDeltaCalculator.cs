@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.Manifest;
 using Ralsalia.Desktop.Common;
@@ -153,8 +154,7 @@ namespace Ralsalia.Desktop.Configurator
         {
             // The " (value)" suffix keeps a value's node from colliding with a subkey that has the
             // same name.
-            var valueEntryPath = PathUtils.FullPath(path, Sanitize(valueName, path)) + " (value)";
-            var parent = AddEntryToManifest(Manifest, valueEntryPath, EntryType.Directory) as DirectoryEntry;
+            var parent = AddEntryToManifest(Manifest, path, EntryType.Directory, Sanitize(valueName, path) + " (value)") as DirectoryEntry;
             parent.Operation = operation;
             if (previousValue != null)
             {
@@ -209,12 +209,16 @@ namespace Ralsalia.Desktop.Configurator
 
         /// <summary>
         /// Splits on both the directory and volume separators; the first part is taken as the
-        /// volume and the last as the leaf.
+        /// volume and the last as the leaf. A given leaf name is appended whole, unsplit.
         /// </summary>
-        private ManifestNode AddEntryToManifest(IManifest manifest, string path, EntryType type)
+        private ManifestNode AddEntryToManifest(IManifest manifest, string path, EntryType type, string leaf = null)
         {
             var path_parts = path.Split(new[] {Path.DirectorySeparatorChar, Path.VolumeSeparatorChar},
                                         StringSplitOptions.RemoveEmptyEntries);
+            if (leaf != null)
+            {
+                path_parts = path_parts.Concat(new[] {leaf}).ToArray();
+            }
             string volumeName = path_parts[0];
             string leafName = path_parts[path_parts.Length - 1];
             EntryContainer currentParent = AddVolumeToManifest(manifest, volumeName);
