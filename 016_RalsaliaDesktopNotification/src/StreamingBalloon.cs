@@ -21,7 +21,6 @@ namespace Ralsalia.Desktop.Notification
             Text = Brand.GetBrandedProductName();
             MaximizeBox = false;
             InitializeTimers();
-            InitializeClicks();
         }
 
         public string RequestorPath { get; private set; }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Threading;
 using Ralsalia.Common.SerializedObjects;
 using Xunit;
@@ -45,6 +46,38 @@ namespace Ralsalia.Desktop.Notification.Tests
             notifier.AnnounceStreaming(@"C:\f.doc", @"C:\w.exe", StreamingAnnounceType.Downloading);
             notifier.HideStreamingAnnouncement(@"C:\f.doc");
             Assert.Equal(new[] { @"StreamingBalloon Streaming downloading|C:\f.doc|Editor", @"HideStreamingBalloon C:\f.doc" }, world.Gui.Calls);
+        }
+
+        [Fact]
+        public void AClickOnTheStreamingBalloonsMessageClicksTheBalloonOnce()
+        {
+            // A form needs an X display under Mono: where none is set, one is started for the test.
+            System.Diagnostics.Process display = null;
+            if (string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("DISPLAY")))
+            {
+                display = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true });
+                System.Environment.SetEnvironmentVariable("DISPLAY", ":" + display.StandardOutput.ReadLine());
+            }
+            try
+            {
+                using (var balloon = new StreamingBalloon())
+                {
+                    var clicks = 0;
+                    balloon.Click += (sender, e) => clicks++;
+                    var message = typeof(StreamingBalloon).GetField("messageLabel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(balloon);
+                    typeof(System.Windows.Forms.Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(message, new object[] { System.EventArgs.Empty });
+                    Assert.Equal(1, clicks);
+                }
+            }
+            finally
+            {
+                if (display != null)
+                {
+                    display.Kill();
+                    display.WaitForExit();
+                    System.Environment.SetEnvironmentVariable("DISPLAY", null);
+                }
+            }
         }
 
         [Fact]
