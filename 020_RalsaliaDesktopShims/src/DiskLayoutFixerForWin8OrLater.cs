@@ -275,8 +275,8 @@ namespace Ralsalia.Desktop.Shims
 			UndoPivotChangesOnWindowsPartition(dirsToUndo, filesToUndo);
 			// Both moves have priority. For GPT the live target is EFI\Microsoft\Boot, with the
 			// old folder kept as EFI\Microsoft\Boot.Mirage.orig.
-			pivotDrafter.MovePriorityDirAfterBootNotPrepended(pathInMirageBootDir, liveBootDirname);
 			pivotDrafter.MovePriorityDirAfterBootNotPrepended(liveBootDirname, liveBootDirnameBackup);
+			pivotDrafter.MovePriorityDirAfterBootNotPrepended(pathInMirageBootDir, liveBootDirname);
 		}
 
 		private void CloneLiveBcdFile()

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Security.Authentication;
 using Ralsalia.Common;
 using Ralsalia.Common.SerializedObjects;
@@ -182,6 +185,12 @@ namespace Ralsalia.Desktop.Shims.Tests
             public readonly Dictionary<string, bool> Bools = new Dictionary<string, bool>();
             public readonly List<string> Read = new List<string>();
             public override IConfiguration GetConfiguration() { return new Configuration(new Dictionary<string, int>(), Bools, Read); }
+            public override string GetFolderPath(Environment.SpecialFolder folder) { return @"C:\Windows\system32"; }
+            public override IPathLore GetPathLore() { return Recorder.Of<IPathLore>(Read); }
+            public override IFutureSystem GetFutureSystem() { return Recorder.Of<IFutureSystem>(Read); }
+            public override IWin32FileSystem GetWin32FileSystem() { return Recorder.Of<IWin32FileSystem>(Read); }
+            public override void RecursiveDirectoryDelete(string fullPath) { Read.Add("delete " + fullPath); }
+            public override void CloneDirectoryRecursively(string sourcePath, string destPath) { Read.Add("clone " + sourcePath); }
         }
 
         [Fact]
@@ -266,6 +275,31 @@ namespace Ralsalia.Desktop.Shims.Tests
             Assert.Empty(world.Calls);
         }
 
+        [Fact]
+        public void TheLiveBootFolderIsMovedAsideBeforeTheNewOneTakesItsPlace()
+        {
+            world.Versions[@"merged\software"] = OSVersion.Win8_1x64;
+            var pivot = new List<string>();
+            var commit = Commit(CommitOperation.Restore);
+            commit.PivotDrafter = Recorder.Of<IPivotDrafter>(pivot);
+            commit.FuturePathTranslator = Recorder.Of<IPathTranslator>(new List<string>());
+            global::Ralsalia.Desktop.T.SetWorld(new ServiceWorld());
+            try
+            {
+                new DiskLayoutFixerForWin8OrLater(commit, PartitionStyle.PARTITION_STYLE_GPT).SetupSystemPartition();
+            }
+            finally
+            {
+                global::Ralsalia.Desktop.T.SetWorld(null);
+            }
+
+            Assert.Equal(new[]
+            {
+                @"MovePriorityDirAfterBootNotPrepended S:\EFI\Microsoft\Boot S:\EFI\Microsoft\Boot.Mirage.orig",
+                @"MovePriorityDirAfterBootNotPrepended S:\Boot.Mirage S:\EFI\Microsoft\Boot",
+            }, pivot.FindAll(call => call.StartsWith("MovePriorityDir")));
+        }
+
         /// <summary>
         /// The shims' production world, with a registry of value-holding keys and recorded calls.
         /// </summary>
@@ -318,6 +352,29 @@ namespace Ralsalia.Desktop.Shims.Tests
             public override void MergeRegistry(string patch, string target, string suffix, IHiveSieve sieve)
             {
                 Calls.Add(string.Format("merge {0} -> {1} {2}", patch, target, suffix));
+            }
+
+            public override string SeekSystemPartitionPath() { return @"S:"; }
+            public override IBcdUtils GetBcdUtils() { return Recorder.Of<IBcdUtils>(Calls); }
+            public override void FixMcafeeGptSystemPartitionIfNeeded(IPivotDrafter pivotDrafter) { }
+        }
+
+        /// <summary>
+        /// Any interface, recording each call with its arguments; a string result is C:\X.
+        /// </summary>
+        private class Recorder : RealProxy
+        {
+            private readonly List<string> calls;
+            private Recorder(Type type, List<string> calls) : base(type) { this.calls = calls; }
+            public static TInterface Of<TInterface>(List<string> calls) { return (TInterface)new Recorder(typeof(TInterface), calls).GetTransparentProxy(); }
+
+            public override IMessage Invoke(IMessage message)
+            {
+                var call = (IMethodCallMessage)message;
+                calls.Add(call.MethodName + " " + string.Join(" ", call.Args));
+                var type = ((MethodInfo)call.MethodBase).ReturnType;
+                var result = type == typeof(string) ? @"C:\X" : type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
+                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
             }
         }
 
