@@ -115,7 +115,6 @@ namespace Ralsalia.Desktop.Shims
         private void CopyVolume(INativeKey volumeEnumKey, string volume, string mergedVolumePath)
         {
             using (INativeKey localVolume = volumeEnumKey.OpenSubKey(volume, Win32Defs.RegSAM.Read))
-            using (INativeKey mergedVolume = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, mergedVolumePath, Win32Defs.RegSAM.AllAccess))
             {
                 string localClassItemSuffix = NativeRegistryValue.AsString(localVolume.GetValue("Driver"));
                 // Without a Driver value there is no class item to copy, so the whole volume is
@@ -137,8 +136,11 @@ namespace Ralsalia.Desktop.Shims
 
                 // The volume values are merged before Driver is rewritten, so the merged Driver
                 // value points at the new index and not at the local one.
-                T.Self.MergeRegistry(localVolume, mergedVolume, volatileControlKeysSieve, mergedVolumePath);
-                SetNewIndexAsDriver(mergedVolume, newIndex);
+                using (INativeKey mergedVolume = T.Self.CreateNativeKey(Win32Defs.HKEY_LOCAL_MACHINE, mergedVolumePath, Win32Defs.RegSAM.AllAccess))
+                {
+                    T.Self.MergeRegistry(localVolume, mergedVolume, volatileControlKeysSieve, mergedVolumePath);
+                    SetNewIndexAsDriver(mergedVolume, newIndex);
+                }
 
                 logger.DebugFormat("Copied volume: [{0}]. New index:[{1}]", volume, newIndex);
             }

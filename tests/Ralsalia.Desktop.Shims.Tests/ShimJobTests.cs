@@ -276,6 +276,19 @@ namespace Ralsalia.Desktop.Shims.Tests
         }
 
         [Fact]
+        public void ALocalVolumeWithoutADriverLeavesNoEmptyVolumeKeyInTheMergedHive()
+        {
+            world.Keys[@"merged\system\Control\Class\{71A27CDD-812A-11D0-BEC7-08002BE2092F}"] = new ValueKey();
+            world.Keys[@"System\CurrentControlSet\Control\DeviceClasses\{53f5630d-b6bf-11d0-94f2-00a0c91efb8b}"] = new ValueKey();
+            var volumes = world.Keys[@"System\CurrentControlSet\Enum\STORAGE\Volume"] = new ValueKey { SubKeys = new[] { "V1" } };
+            volumes.Children["V1"] = new ValueKey();
+
+            VolumeMerger.MergeVolumesFromLocal(@"merged\system");
+
+            Assert.False(world.Keys.ContainsKey(@"merged\system\Enum\STORAGE\Volume\V1"));
+        }
+
+        [Fact]
         public void TheLiveBootFolderIsMovedAsideBeforeTheNewOneTakesItsPlace()
         {
             world.Versions[@"merged\software"] = OSVersion.Win8_1x64;
@@ -354,6 +367,7 @@ namespace Ralsalia.Desktop.Shims.Tests
                 Calls.Add(string.Format("merge {0} -> {1} {2}", patch, target, suffix));
             }
 
+            public override INativeKey CreateNativeKey(IntPtr key, string keyPath, Win32Defs.RegSAM desiredAccess) { return Keys[keyPath] = new ValueKey(); }
             public override string SeekSystemPartitionPath() { return @"S:"; }
             public override IBcdUtils GetBcdUtils() { return Recorder.Of<IBcdUtils>(Calls); }
             public override void FixMcafeeGptSystemPartitionIfNeeded(IPivotDrafter pivotDrafter) { }

@@ -5,12 +5,13 @@ using Ralsalia.Desktop.Common;
 namespace Ralsalia.Desktop.Shims.Tests
 {
     /// <summary>
-    /// A registry key that holds values and the names of its subkeys; what the shims under test never ask of a key throws.
+    /// A registry key that holds values, the names of its subkeys and the subkeys opened from it; what the shims under test never ask of a key throws.
     /// </summary>
     internal class ValueKey : INativeKey
     {
         public readonly Dictionary<string, NativeRegistryValue> Values = new Dictionary<string, NativeRegistryValue>(StringComparer.OrdinalIgnoreCase);
         public string[] SubKeys = new string[0];
+        public readonly Dictionary<string, ValueKey> Children = new Dictionary<string, ValueKey>(StringComparer.OrdinalIgnoreCase);
 
         public ValueKey(params NativeRegistryValue[] values)
         {
@@ -35,7 +36,7 @@ namespace Ralsalia.Desktop.Shims.Tests
         public INativeKey CreateSubKey(string subKeyName, string className, Win32Defs.RegSAM desiredAccess) { throw new NotImplementedException(); }
         public INativeKey CreateRegistryLink(string subKeyName) { throw new NotImplementedException(); }
         public INativeKey CreateVolatileRegistryLinkWithTarget(string subKeyName, string targetPath) { throw new NotImplementedException(); }
-        public INativeKey OpenSubKey(string subKeyName, Win32Defs.RegSAM desiredAccess) { throw new NotImplementedException(); }
+        public INativeKey OpenSubKey(string subKeyName, Win32Defs.RegSAM desiredAccess) { ValueKey child; return Children.TryGetValue(subKeyName, out child) ? child : null; }
         public void DeleteSubKey(string subKeyName) { throw new NotImplementedException(); }
         public void GentlyDeleteSubKey(string subKeyName) { throw new NotImplementedException(); }
         public void SaveToFile(string path) { throw new NotImplementedException(); }
