@@ -20,6 +20,8 @@ namespace Ralsalia.Desktop.Configurator.Tests
             var software = calculator.AddDirectoryToNode(volume, "SOFTWARE");
             Assert.Same(software, calculator.AddDirectoryToNode(volume, "SOFTWARE"));
             Assert.Equal(ManifestOperation.Nop, software.Operation);
+            var mimeType = calculator.AddDirectoryToNode(software, "text/html");
+            Assert.Same(mimeType, calculator.AddDirectoryToNode(software, "text/html"));
 
             Assert.IsType<FileEntry>(RegistryDeltaCalculator.AddLeafEntry(software, "Value: [1]", EntryType.File));
             Assert.Throws<ArgumentException>(() => RegistryDeltaCalculator.AddLeafEntry(software, "x", EntryType.Volume));

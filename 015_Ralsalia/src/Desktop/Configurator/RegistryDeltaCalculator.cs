@@ -243,12 +243,12 @@ namespace Ralsalia.Desktop.Configurator
 
         /// <summary>
         /// A name that already exists as a directory is returned unchanged, so nodes added earlier
-        /// keep their operation.
+        /// keep their operation. A name holding "/" is looked up in the form Sanitize stored it in.
         /// </summary>
         public DirectoryEntry AddDirectoryToNode(EntryContainer parent, string name)
         {
             //Adding a node where the name already exists. Instead of adding, we simply return the existing one.
-            var entry1 = parent.GetEntry(name) as DirectoryEntry;
+            var entry1 = parent.GetEntry(name.Contains("/") ? name.Replace("/", "%") + " (sanitized)" : name) as DirectoryEntry;
             if (entry1 != null)
             {
                 return entry1;
