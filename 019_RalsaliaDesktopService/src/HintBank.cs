@@ -193,9 +193,7 @@ namespace Ralsalia.Desktop.Service
             {
                 withdrawn = false;
                 SafeDeleteFile(paths.GetPath(SpecialPath.HintsBackupPath));
-                hintFile.Dispose();
-                SafeDeleteFile(paths.GetPath(SpecialPath.HintsPath));
-                hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsPath));
+                StartEmptyHintFile();
                 PersistOpenHints();
                 hintFile.AppendHints(ToLegacy(currentHints));
             }
@@ -313,6 +311,14 @@ namespace Ralsalia.Desktop.Service
             logger.WarnFormat("Hints overflow detected: NumHints = {0}, Count = {1}, Max = {2}", hintFile.NumHints,
                               hints.Count, MaxPersistedHints);
             container.SetLightScanMode();
+            StartEmptyHintFile();
+        }
+
+        /// <summary>
+        /// Closes the volatile hint file, deletes it and opens it again empty.
+        /// </summary>
+        private void StartEmptyHintFile()
+        {
             hintFile.Dispose();
             SafeDeleteFile(paths.GetPath(SpecialPath.HintsPath));
             hintFile = T.Self.OpenHintFile(paths.GetPath(SpecialPath.HintsPath));

@@ -243,12 +243,12 @@ namespace Ralsalia.Desktop.Configurator
 
         /// <summary>
         /// A name that already exists as a directory is returned unchanged, so nodes added earlier
-        /// keep their operation. A name holding "/" is looked up in the form Sanitize stored it in.
+        /// keep their operation. A name holding "/" is looked up under the name Sanitize gives it.
         /// </summary>
         public DirectoryEntry AddDirectoryToNode(EntryContainer parent, string name)
         {
             //Adding a node where the name already exists. Instead of adding, we simply return the existing one.
-            var entry1 = parent.GetEntry(name.Contains("/") ? name.Replace("/", "%") + " (sanitized)" : name) as DirectoryEntry;
+            var entry1 = parent.GetEntry(SanitizedName(name)) as DirectoryEntry;
             if (entry1 != null)
             {
                 return entry1;
@@ -320,8 +320,19 @@ namespace Ralsalia.Desktop.Configurator
                 return s;
             }
             SanitizedPaths.Add(PathUtils.FullPath(path, s));
-            s = s.Replace("/", "%");
-            return s + " (sanitized)";
+            return SanitizedName(s);
+        }
+
+        /// <summary>
+        /// The name Sanitize gives: unchanged without "/", else "a/b" becomes "a%b (sanitized)".
+        /// </summary>
+        private static string SanitizedName(string s)
+        {
+            if (s.IndexOf("/", StringComparison.Ordinal) == -1)
+            {
+                return s;
+            }
+            return s.Replace("/", "%") + " (sanitized)";
         }
 
         public IManifest Manifest { get; set; }
