@@ -74,6 +74,29 @@ namespace Ralsalia.Net.Tests
         }
 
         [Fact]
+        public void ABlockWhoseFlushFailedAtTheIndexWriteIsWrittenByTheNextFlush()
+        {
+            byte[] block = RandomBytes(6, 400);
+            Signature signature = new ChunkSplitter().EnumerateHashes(block).Single().Hash;
+            var file = new FailingWriteStream();
+            var writeLock = new object();
+
+            using (ChunkStoreCacheContainer container = ChunkStoreCacheContainer.CreateNew(file, 4096, 1, writeLock, () => 0))
+            {
+                long sizeChange;
+                container.AddBlock(signature, block, out sizeChange);
+                // The header write of the flush passes, the index write after it fails.
+                file.FailingWrite = 2;
+                Assert.Equal(AddBlockResultStatus.Failure, container.Flush().Status);
+                Assert.Equal(AddBlockResultStatus.Success, container.Flush().Status);
+            }
+
+            long loadedSize;
+            ChunkStoreCacheContainer reloaded = ChunkStoreCacheContainer.LoadFromExisting(new MemoryBasedStream(file.ToByteArray()), 1, out loadedSize, writeLock, hits => { }, () => 0);
+            Assert.Equal(block, reloaded.ExtractBlock(signature));
+        }
+
+        [Fact]
         public void ABlockWhoseBytesInThePreviousVersionNoLongerMatchItsSignatureIsNotHandedOut()
         {
             byte[] block = RandomBytes(5, 400);
@@ -88,6 +111,19 @@ namespace Ralsalia.Net.Tests
             var store = new FileStreamBasedChunkStore(new[] { chunk }, new MemoryBasedStream(changed), null, 0, null);
 
             Assert.Null(store.TryGetBlockData(chunk).Data);
+        }
+
+        private sealed class FailingWriteStream : MemoryBasedStream, IFileStream
+        {
+            /// <summary>The number of the next write that throws, counted from 1; 0 for none.</summary>
+            public int FailingWrite { get; set; }
+
+            void IFileStream.Write(byte[] buffer, int offset, int count)
+            {
+                if (FailingWrite > 0 && --FailingWrite == 0)
+                    throw new IOException("disk full");
+                Write(buffer, offset, count);
+            }
         }
 
         private static byte[] RandomBytes(int seed, int size)

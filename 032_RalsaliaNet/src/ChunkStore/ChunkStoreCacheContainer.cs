@@ -458,6 +458,11 @@ namespace Ralsalia.Net.ChunkStore
 					FileStreamHelper.Write(dataToWrite, blockInfo.Data);
 					memoryDecrease += blockInfo.Size;
 				}
+				stream.Seek(oldSigOffset);
+				FileStreamHelper.Write(stream, indexToWrite.ToByteArray());
+				stream.Seek(oldDataOffset);
+				byte[] dataToWriteBytes = dataToWrite.ToByteArray();
+				FileStreamHelper.Write(stream, dataToWriteBytes);
 				// Undoes the 16 bytes per block that EnqueueWrite added on top of blockInfo.Size.
 				memoryDecrease += pendingBlocks.Count*16L;
 				memorySize -= memoryDecrease;
@@ -465,11 +470,6 @@ namespace Ralsalia.Net.ChunkStore
 				pendingBlockData.Clear();
 				pendingBlocks.Clear();
 				pendingDataSize = 0;
-				stream.Seek(oldSigOffset);
-				FileStreamHelper.Write(stream, indexToWrite.ToByteArray());
-				stream.Seek(oldDataOffset);
-				byte[] dataToWriteBytes = dataToWrite.ToByteArray();
-				FileStreamHelper.Write(stream, dataToWriteBytes);
 				result = new AddBlockResult(AddBlockResultStatus.Success, dataToWriteBytes.Length);
 			}
 			catch (Exception ex)
