@@ -368,7 +368,6 @@ namespace Ralsalia.Net.Throttling
                 return;
             }
 
-            ReportLinkState(netStatLogger, rtt);
             if (enabled)
             {
                 // Reading the average throughput resets the sensor's window, so each periodic
@@ -376,6 +375,7 @@ namespace Ralsalia.Net.Throttling
                 rateLogic.ReportState(rtt, rateLimiter.Out.BandwidthSensor.GetAverageThroughput());
                 rateLimiter.Out.MaxAllowedThroughput = rateLogic.GetRate();
             }
+            ReportLinkState(netStatLogger, rtt);
 
             ScheduleNextProbe();
         }
