@@ -2127,9 +2127,9 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
             }
             pageProperties.Filter = filterAndExpression;
 
-            // A null ArchiveCvdInfoId marks a CVD that is not an archive. When archivedOnly is
-            // false, the filter keeps the rows where that field differs from null.
-            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq, null));
+            // A null archive date marks a CVD that is not an archive. When archivedOnly is
+            // false, the filter keeps the rows where that field equals null.
+            pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, archivedOnly ? QueryFilterOperator.Neq : QueryFilterOperator.Eq, null));
 
             return pageProperties;
         }

@@ -173,6 +173,20 @@ namespace Ralsalia.Server.Cli.Tests
         }
 
         [Fact]
+        public void ListCvdsAsksForCvdsWithNoArchiveDate()
+        {
+            PageProperties sent = null;
+            var api = new AdminApiStub().Answer("NextPvds", a => { sent = (PageProperties)a[0]; return Page(new ManagementCvdInfo[0], false); });
+
+            Output(() => Cli.Call(Cli.Create(api.Api), typeof(AdminCli), "ListCvds", new List<string>()));
+
+            var archive = sent.Filter.FilterDescriptions.Single();
+            Assert.Equal((int)ElementProperties.CVD_ARCHIVE_DATE, archive.Field);
+            Assert.Equal(QueryFilterOperator.Eq, archive.Operator);
+            Assert.Null(archive.Value);
+        }
+
+        [Fact]
         public void DriverProfilesTakeTheCollectionsCvdsInChunksOf999()
         {
             var profiles = new List<Tuple<string, FilterExpression>>();
