@@ -340,7 +340,7 @@ namespace Ralsalia.Server.Tools.CvdExplorer
                 {
                     // Sub-class editbox
 
-                    Win32.SetWindowSubclass(hWnd, BffEditBoxClassProc, 0, 0);
+                    Win32.SetWindowSubclass(hWnd, editBoxSubclassProc, 0, 0);
                     return false;
                 }
 
@@ -420,6 +420,12 @@ namespace Ralsalia.Server.Tools.CvdExplorer
         private const int KeyDownMask = 0x8000;
 
         private const int privateOptions = NewDialogStyleOption;
+
+        /// <summary>
+        /// The edit box's subclass procedure, held here so that the delegate stays alive while the
+        /// native subclass calls it.
+        /// </summary>
+        private static readonly Win32.SubclassProc editBoxSubclassProc = BffEditBoxClassProc;
 
         /// <summary>
         /// By default the dialog shows the edit box, lists only file-system folders and hides the
