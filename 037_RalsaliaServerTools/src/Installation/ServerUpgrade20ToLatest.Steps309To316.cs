@@ -158,8 +158,8 @@ namespace Ralsalia.Server.Tools.Installation
 			                                            END as Status,    
 				                                            mgmt.Cpu as Cpu, mgmt.UsedMemory as Ram, mgmt.TotalRam as TotalRam, mgmt.Version as Version, mongo.VolumePath as MongoVolumePath
 	                                            from dbo.ServerNode mgmt
-	                                            LEFT OUTER JOIN dbo.MongoServerNodes mongo on mgmt.ID = mongo.ServerId
-	                                            WHERE mgmt.Management=1 AND mgmt.Obsolete=0 AND mongo.ServiceName NOT LIKE '%Arbiter%'",  
+	                                            LEFT OUTER JOIN dbo.MongoServerNodes mongo on mgmt.ID = mongo.ServerId AND mongo.ServiceName NOT LIKE '%Arbiter%'
+	                                            WHERE mgmt.Management=1 AND mgmt.Obsolete=0",  
                          "COMMIT",
                          }
 
