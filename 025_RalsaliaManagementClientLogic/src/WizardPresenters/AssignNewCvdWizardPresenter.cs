@@ -796,7 +796,7 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
             wizard.BISelectionOrUseCurrentControl.UseCurrentLayerText = ManagementStrings.DontUseBaseLayer();
             wizard.BISelectionOrUseCurrentControl.SelectLayerFromListText = ManagementStrings.SelectBaseLayerFromList();
             wizard.BIListEnable = !wizard.UseNoBI;
-            wizard.ValidatePage(WizardStatus.OK, page, ManagementStrings.PleaseSelectABaseLayer());
+            wizard.ValidatePage(wizard.UseNoBI || baseImageListView.GetSelectedDomainObjects().Count > 0 ? WizardStatus.OK : WizardStatus.Error, page, ManagementStrings.PleaseSelectABaseLayer());
         }
 
         /// <summary>
