@@ -354,9 +354,9 @@ namespace Ralsalia.Management.ClientLogic.WizardPresenters
 
         private void InitBIPage(IWizardPage page)
         {
-            // The page starts Valid, presumably because the empty base layer option needs no list
-            // selection.
-            this.wizard.ValidatePage(WizardStatus.OK, page, this.biListDesc);
+            // The page starts Valid only when the empty base layer option is chosen or a base layer
+            // is selected.
+            this.wizard.ValidatePage(this.captureWizard.UseEmptyBI || this.baseImageListView.GetSelectedDomainObjects().Count > 0 ? WizardStatus.OK : WizardStatus.Error, page, this.biListDesc);
         }
 
         private void InitUploadPolicyPage(IWizardPage page)
