@@ -262,5 +262,16 @@ namespace Ralsalia.Server.Common.Tests
             Assert.True(utils.CheckIfAvailable(environment.VolumeMounter, volume));
             Assert.False(utils.CheckIfAvailable(environment.VolumeMounter, new Volume { Id = 5, Path = "share" }));
         }
+
+        [Fact]
+        public void ImportingALayerGroupWhoseBaseImageIsNotStoredIsRefusedAsAMissingBaseImage()
+        {
+            ManagementEnvironment.SetProvider(provider);
+            var group = new LayerGroup { Name = "office", Layers = new List<BaseImage> { new BaseImage { ID = 7, BIID = 7, LayerType = LayerType.Base } } };
+
+            var fault = Assert.Throws<FaultException<ManagementServerFaultCode>>(() => new AdminApiLogic().ImportLayerGroups(new List<LayerGroup> { group }));
+
+            Assert.Equal(ServerEventMinorCode.NO_BI, fault.Detail.MinorCode);
+        }
     }
 }

@@ -205,10 +205,10 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
                 storage.RunQueries((ISession s) =>
                 {
                     BaseImage biByName = commonStorageOperations.GetBaseImageByBiIdentifier(s, layer.GetImageIdentifier(), false);
+                    validate.BaseImageExists(layer.GetImageIdentifier(), biByName, majorCode);
                     // The input layer takes the stored record's ID so that later writes of this
                     // group carry the stored base image's ID.
                     layer.ID = biByName.ID;
-                    validate.BaseImageExists(layer.GetImageIdentifier(), biByName, majorCode);
                 });
             }
             //this is not a setBlock!
