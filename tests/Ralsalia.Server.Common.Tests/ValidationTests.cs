@@ -1,11 +1,18 @@
 using System.Collections.Generic;
 using System.Linq;
+using Moq;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
 using Ralsalia.Server.Common;
+using Ralsalia.Server.Common.Database;
+using Ralsalia.Server.Common.Drivers;
+using Ralsalia.Server.Common.Environments;
+using Ralsalia.Server.Common.Management.Server.Server;
 using Ralsalia.Server.Common.Management.Server.Server.Validations;
+using Ralsalia.Server.Common.Management.Server.Server.Validations.Fetchers;
 using Ralsalia.Server.Common.Management.Server.Server.Validations.Validators;
 using Ralsalia.Server.Common.Management.Server.Server.Validations.Validators.ProgramFilesValidations;
+using Ralsalia.Server.Common.Stores;
 using Xunit;
 
 // ValidationSmith scans every loaded assembly's types once; a mock type that another test is still
@@ -192,6 +199,42 @@ namespace Ralsalia.Server.Common.Tests
             Assert.Equal(AssignmentCompatibilityValidationResult.ValidationCode.Passed, results[0].Status);
             Assert.Equal(2, results[1].ElementId);
             Assert.Equal(AssignmentCompatibilityValidationResult.ValidationCode.Blocked, results[1].Status);
+        }
+
+        [Fact]
+        public void AUserDataRestoreTakesTheProfilesOfTheDeviceAlone()
+        {
+            var cvd = new Pvd { Container = new Container { ContainerId = new ContainerId(4) } };
+            var known = new Mock<IDataFetcher>();
+            known.Setup(x => x.Fetch(It.IsAny<ValidationDataIn>(), It.IsAny<ValidationDataOut>()))
+                 .Callback((ValidationDataIn data, ValidationDataOut fetched) => { fetched.Info[0] = Info(cvd, Layer(10)); fetched.DriverStoreExists = true; });
+            var creator = new Mock<IDataFetcherCreator>();
+            creator.Setup(x => x.CreateFetcher(It.IsAny<NHibernate.ISession>())).Returns(known.Object);
+            var factory = new Mock<IDataFetcherFactory> { DefaultValue = DefaultValue.Mock };
+            factory.Setup(x => x.GetLayerFetcherCreator(false)).Returns(creator.Object);
+            factory.Setup(x => x.GetProfileFetcherCreator()).Returns(new ProfileFetcherCreator());
+            factory.Setup(x => x.GetPlainCopyDataFetcherCreator()).Returns(new PlainCopyDataFetcherCreator());
+            var profiles = new Mock<IProfileStore>();
+            profiles.Setup(x => x.CalculateContainerProfiles(null, It.IsAny<IDictionary<ContainerId, IDictionary<OSVersion, OSVersion>>>()))
+                    .Returns(new Dictionary<ContainerId, IList<Entities.Profile>> { { cvd.Container.ContainerId, new List<Entities.Profile>() } });
+            var maps = new Mock<IOsManipulationMapUtil>();
+            var environment = new Mock<IServerCommonEnvironment>();
+            environment.Setup(x => x.GetOsManipulationMapUtil()).Returns(maps.Object);
+            var storage = new Mock<IStorage>();
+            storage.Setup(x => x.RunUpdate(It.IsAny<System.Action<NHibernate.ISession>>())).Callback((System.Action<NHibernate.ISession> a) => a(null));
+            var provider = new Mock<IManagementEnvironment>();
+            provider.Setup(x => x.GetDataFetcherFactory()).Returns(factory.Object);
+            provider.Setup(x => x.Storage).Returns(storage.Object);
+            provider.Setup(x => x.GetProfileStore()).Returns(profiles.Object);
+            provider.Setup(x => x.CreateServerEnvironment()).Returns(environment.Object);
+            ManagementEnvironment.SetProvider(provider.Object);
+            var validator = new Mock<IValidator>();
+            validator.Setup(x => x.DataNeeded).Returns(NeededDataFlags.NeedProfiles);
+            var request = new ValidationRequestInfo { CvdId = new PvdId(1), ContainerId = new ContainerId(4), CustomValidationFlags = CustomValidationFlags.RestoreUserData };
+
+            new FetchingStation().FetchData(new List<IValidator> { validator.Object }, new ValidationDataIn { Info = new List<ValidationRequestInfo> { request } });
+
+            maps.Verify(x => x.GetUniversalOsManipulationMap(cvd.Container, null, null), Times.Once());
         }
     }
 }

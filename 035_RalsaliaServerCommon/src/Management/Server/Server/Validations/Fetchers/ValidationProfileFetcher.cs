@@ -30,13 +30,15 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Fetchers
 
 			IDictionary<ContainerId, IDictionary<OSVersion, OSVersion>> containerProfiles = new Dictionary<ContainerId, IDictionary<OSVersion, OSVersion>>();
 
-			foreach (var info in extractedData.Info)
+			for (var i = 0; i < extractedData.Info.Count; i++)
 			{
+				var info = extractedData.Info[i];
 				if (info.Device != null)
 				{
 					// With RestoreUserData set, the map is built from the device alone, ignoring
-					// the Cvd and the desired base image.
-					if (CustomValidationUtils.IsFlagSet(info.CustomValidationFlags, CustomValidationFlags.RestoreUserData))
+					// the Cvd and the desired base image. The flag is read from the request, since
+					// the plain copy onto the entries runs only after the database fetchers.
+					if (CustomValidationUtils.IsFlagSet(dataToFetch.Info[i].CustomValidationFlags, CustomValidationFlags.RestoreUserData))
 					{
 						// Add throws on a repeated ContainerId, so each container may appear in
 						// only one entry.
