@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
@@ -74,6 +75,18 @@ namespace Ralsalia.Server.Common.Tests
             ManagementCvdInfo bare = infos.Elements[1];
             Assert.Null(bare.ContainerId);
             Assert.Null(bare.PolicyName);
+        }
+
+        [Fact]
+        public void TheArchivePagesHoldOnlyArchivedCvdsAndTheOtherPagesLeaveThemOut()
+        {
+            var live = Save(new Pvd { Name = "live" });
+            var archived = Save(new Pvd { Name = "archived", ArchiveDate = new DateTime(2020, 1, 2) });
+            var api = new AdminApi();
+
+            Assert.Equal(new[] { archived.PvdId }, api.NextArchivedPvds(new PageProperties()).Elements.Select(c => c.PvdId));
+            Assert.Equal(new[] { live.PvdId }, api.GetAllPvdsPageOf(new PageProperties(new SortDescription(ElementProperties.CVD_ID, ElementsOrder.ASCENDING), null, 1, 10), live.PvdId).Elements.Select(c => c.PvdId));
+            Assert.Equal(new[] { archived.PvdId.Id }, sqlite.Storage.RunQuery(s => sqlite.Environment.PagingStorageOperations.NextArchivePvds(s, new PageProperties())).Elements.Select(c => c.PvdId.Id));
         }
     }
 }

@@ -291,7 +291,7 @@ namespace Ralsalia.Server.Common.Database
             pageProperties.Filter.FilterDescriptions.Add(
                 new FilterDescription(
                     ElementProperties.CVD_ARCHIVE_DATE,
-                    archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq,
+                    archivedOnly ? QueryFilterOperator.Neq : QueryFilterOperator.Eq,
                     null));
         }
 

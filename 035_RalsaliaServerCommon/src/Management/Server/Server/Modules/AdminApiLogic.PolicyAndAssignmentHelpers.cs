@@ -50,7 +50,7 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Modules
 			pageProperties.Filter = filterAndExpression;
 
 			pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE,
-				archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq, null));
+				archivedOnly ? QueryFilterOperator.Neq : QueryFilterOperator.Eq, null));
 		}
 
 		/// <summary>
