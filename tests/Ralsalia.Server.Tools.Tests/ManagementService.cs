@@ -99,6 +99,7 @@ namespace Ralsalia.Server.Tools.Tests
         public readonly List<ReportInfo> Reports = new List<ReportInfo>();
         public readonly List<CollectionInfo> Collections = new List<CollectionInfo>();
         public readonly Dictionary<int, List<long>> CollectionCvds = new Dictionary<int, List<long>>();
+        public readonly List<FilterExpression> CvdFilters = new List<FilterExpression>();
         public string BandwidthLimitingConfig;
         public IList<SubnetBandwidthLimitInfo> BandwidthLimits;
         public Dictionary<string, string> ConfigParams;
@@ -114,6 +115,7 @@ namespace Ralsalia.Server.Tools.Tests
 
         public QueryPage<ManagementCvdInfo> NextPvds(PageProperties pageProperties)
         {
+            CvdFilters.Add(pageProperties.Filter);
             return Page(Cvds, pageProperties);
         }
 

@@ -284,6 +284,24 @@ namespace Ralsalia.Server.Tools.Tests
         }
 
         [Fact]
+        public void AddToCollectionLooksTheNamesUpAmongTheCvdsWithNoArchiveDate()
+        {
+            string list = Path.Combine(dir, "cvds.csv");
+            File.WriteAllLines(list, new[] { "pc1" });
+            using (var service = new ManagementService())
+            {
+                service.Cvds.Add(new ManagementCvdInfo { Name = "pc1", PvdId = new PvdId(1) });
+
+                Output(() => AddToCollectionTool.Main(new[] { "localhost", "migrated", list }));
+
+                FilterDescription archive = service.CvdFilters.Single().FilterDescriptions.Single();
+                Assert.Equal((int)ElementProperties.CVD_ARCHIVE_DATE, archive.Field);
+                Assert.Equal(QueryFilterOperator.Eq, archive.Operator);
+                Assert.Null(archive.Value);
+            }
+        }
+
+        [Fact]
         public void MassCvdDeleteRemovesTheListedLiveCvdsAndLogsArchivedAndUnknownOnes()
         {
             string input = Path.Combine(dir, "cvds.txt");

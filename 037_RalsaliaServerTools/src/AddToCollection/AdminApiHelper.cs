@@ -72,7 +72,7 @@ namespace Ralsalia.Server.Tools.AddToCollection {
       // set the root filter
       pageProperties.Filter = fand;
 
-      pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq, null));
+      pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, archivedOnly ? QueryFilterOperator.Neq : QueryFilterOperator.Eq, null));
       return pageProperties;
     }
 

@@ -102,8 +102,8 @@ namespace Ralsalia.Server.Tools.AutoIntegrityScheduler
         }
 
         /// <summary>
-        /// Adds an And over the existing filter; with archivedOnly false it keeps rows whose
-        /// archive date is set.
+        /// Adds an And over the existing filter; with archivedOnly false it keeps rows that have
+        /// no archive date.
         /// </summary>
         private static PageProperties AddArchiveFilter(PageProperties pageProperties, bool archivedOnly)
         {
@@ -115,7 +115,7 @@ namespace Ralsalia.Server.Tools.AutoIntegrityScheduler
 
             pageProperties.Filter = filterAndExpression;
             pageProperties.Filter.FilterDescriptions.Add(
-                new FilterDescription(Ralsalia.Common.ElementProperties.CVD_ARCHIVE_DATE, archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq, null));
+                new FilterDescription(Ralsalia.Common.ElementProperties.CVD_ARCHIVE_DATE, archivedOnly ? QueryFilterOperator.Neq : QueryFilterOperator.Eq, null));
             return pageProperties;
         }
 

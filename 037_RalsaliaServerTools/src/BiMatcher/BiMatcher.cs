@@ -357,7 +357,7 @@ namespace Ralsalia.Server.Tools.BiMatcher
             pageProperties.Filter.FilterDescriptions.Add(
                 new FilterDescription(
                     ElementProperties.CVD_ARCHIVE_DATE,
-                    archivedOnly ? QueryFilterOperator.Eq : QueryFilterOperator.Neq,
+                    archivedOnly ? QueryFilterOperator.Neq : QueryFilterOperator.Eq,
                     null));
 
             return pageProperties;

@@ -256,8 +256,8 @@ namespace Ralsalia.Server.Tools.MassOperation
             pageProperties.Filter = filterExpression;
             pageProperties.Filter.FilterDescriptions.Add(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE,
                                                                                (archivedOnly)
-                                                                                   ? QueryFilterOperator.Eq
-                                                                                   : QueryFilterOperator.Neq, null));
+                                                                                   ? QueryFilterOperator.Neq
+                                                                                   : QueryFilterOperator.Eq, null));
             return pageProperties;
         }
 
