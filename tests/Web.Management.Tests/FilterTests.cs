@@ -45,6 +45,18 @@ namespace Web.Management.Tests
         }
 
         [Fact]
+        public void TheArchivedStatusAsksForAnArchiveDateAndTheAssignedStatusForNone()
+        {
+            System.Func<RecordStatus, QueryFilterOperator> archive = status => NewFilterExpressionBuilder
+                .BuildFilterExpression(new GridParams { StatusFilter = new[] { status } }).FilterExpressions[0].FilterDescriptions
+                .Single(d => d.Field == (int)ElementProperties.CVD_ARCHIVE_DATE).Operator;
+
+            Assert.Equal(QueryFilterOperator.Neq, archive(RecordStatus.ArchivedCvds));
+            Assert.Equal(QueryFilterOperator.Neq, archive(RecordStatus.ArchivedReferenceCvds));
+            Assert.Equal(QueryFilterOperator.Eq, archive(RecordStatus.AssignedCvds));
+        }
+
+        [Fact]
         public void EmptyGroupsAndNoStatusGiveAnEmptyFilter()
         {
             var grid = new GridParams { FilterData = new FilterData { Field = NewFilterExpressionBuilder.And, Children = new FilterData[0] } };

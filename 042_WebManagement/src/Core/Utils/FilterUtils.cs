@@ -102,9 +102,9 @@ namespace Web.Management.Core.Utils
         {
             get
             {
-                // Matches devices whose archival date equals null.
+                // Matches devices that have an archival date.
                 return new FilterAndExpression(
-                    new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, QueryFilterOperator.Eq, null));
+                    new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, QueryFilterOperator.Neq, null));
             }
         }
 
@@ -128,9 +128,9 @@ namespace Web.Management.Core.Utils
         {
             get
             {
-                // All three must hold: an archival date other than null, a session status other
-                // than 2, and not a reference device.
-                return new FilterAndExpression(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, QueryFilterOperator.Neq, null),
+                // All three must hold: no archival date, a session status other than 2, and not a
+                // reference device.
+                return new FilterAndExpression(new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, QueryFilterOperator.Eq, null),
                                                new FilterDescription(ElementProperties.CVD_CONTAINER_PENDING_STATE, QueryFilterOperator.Neq, 2),
                                                new FilterDescription(ElementProperties.CVD_IS_REFERENCE, QueryFilterOperator.Eq, false));
             }
@@ -155,10 +155,10 @@ namespace Web.Management.Core.Utils
         {
             get
             {
-                // Reference devices whose archival date equals null; both terms must match.
+                // Reference devices that have an archival date; both terms must match.
                 return new FilterAndExpression(
                     new FilterDescription(ElementProperties.CVD_IS_REFERENCE, QueryFilterOperator.Eq, true),
-                    new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, QueryFilterOperator.Eq, null));
+                    new FilterDescription(ElementProperties.CVD_ARCHIVE_DATE, QueryFilterOperator.Neq, null));
             }
         }
 
