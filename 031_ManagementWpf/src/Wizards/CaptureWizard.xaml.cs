@@ -118,7 +118,7 @@ namespace Management.Wpf.Wizards
         private void BIButtonChanged(object sender, System.Windows.RoutedEventArgs e)
         {
             if (BITypeSelectionChanged != null)
-                BITypeSelectionChanged(captureTypePage);
+                BITypeSelectionChanged(biSelectionPage);
 
             // The guard covers Checked firing while the XAML is still being loaded, before the
             // list control or its view exist.
