@@ -140,6 +140,17 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         [Fact]
+        public void AMoveStateKeepsEveryOriginalContainerModeAcrossARestart()
+        {
+            var state = new MoveCvdSerializableState { cvdIds = new[] { cvdId }, taskId = new TaskId(5), originalContainerState = new[] {
+                new DeviceState(new ContainerId(31), ContainerMode.Resumed), new DeviceState(new ContainerId(32), ContainerMode.ManuallySuspended) } };
+
+            DeviceState[] restored = MoveCvdSerializableState.Deserialize(state.Serialize()).originalContainerState;
+
+            Assert.Equal(new[] { "31:Resumed", "32:ManuallySuspended" }, restored.Select(s => s.ToString()));
+        }
+
+        [Fact]
         public void AMoveOfTwoCvdsTakesTheSecondFromItsOwnVolume()
         {
             var second = new PvdId(8);

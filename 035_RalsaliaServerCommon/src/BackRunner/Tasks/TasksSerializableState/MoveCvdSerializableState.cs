@@ -43,9 +43,8 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.TasksSerializableState
             commonParameters.Add(KeyCvdIds, cvdIds == null ? null : SimpleSerializer.ToString(cvdIds));
             commonParameters.Add(KeySourceVolumeId, sourceVolumeId);
             commonParameters.Add(KeyTargetVolumeId, targetVolumeId);
-            // Only the first container state is stored. After a restart the array holds at most
-            // one element, e.g. 3 entries become 1.
-            commonParameters.Add(KeyOriginalContainerState, originalContainerState == null || originalContainerState.Length < 1 ? null : originalContainerState[0]);
+            // A null or empty originalContainerState array is stored as null and reads back as an empty array.
+            commonParameters.Add(KeyOriginalContainerState, originalContainerState == null || originalContainerState.Length < 1 ? null : SimpleSerializer.ToString(originalContainerState));
             commonParameters.Add(KeyLastCopied, lastCopied);
             commonParameters.Add(KeyCurrCvdProgress, currCvdProgress);
             commonParameters.Add(KeyCurrCvdSize, currCvdSize);
@@ -68,7 +67,7 @@ namespace Ralsalia.Server.Common.BackRunner.Tasks.TasksSerializableState
             deserializedObject.cvdIds = string.IsNullOrEmpty(versionParameters[KeyCvdIds]) ? new PvdId[0] : SimpleSerializer.FromString(versionParameters[KeyCvdIds]).Select(PvdId.Parse).ToArray();
             deserializedObject.sourceVolumeId = int.Parse(versionParameters[KeySourceVolumeId]);
             deserializedObject.targetVolumeId = int.Parse(versionParameters[KeyTargetVolumeId]);
-            deserializedObject.originalContainerState = string.IsNullOrEmpty(versionParameters[KeyOriginalContainerState]) ? new DeviceState[0] : new[] { DeviceState.Parse(versionParameters[KeyOriginalContainerState]) };
+            deserializedObject.originalContainerState = string.IsNullOrEmpty(versionParameters[KeyOriginalContainerState]) ? new DeviceState[0] : SimpleSerializer.FromString(versionParameters[KeyOriginalContainerState]).Select(DeviceState.Parse).ToArray();
             deserializedObject.lastCopied = string.IsNullOrEmpty(versionParameters[KeyLastCopied]) ? null : versionParameters[KeyLastCopied];
             deserializedObject.currCvdProgress = long.Parse(versionParameters[KeyCurrCvdProgress]);
             deserializedObject.currCvdSize = long.Parse(versionParameters[KeyCurrCvdSize]);
