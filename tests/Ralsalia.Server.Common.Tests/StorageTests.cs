@@ -9,6 +9,8 @@ using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
 using Moq;
 using Ralsalia.Common.Time;
+using Ralsalia.Common.Web;
+using Ralsalia.Management.Common;
 using Ralsalia.Server.Common.BackRunner;
 using Ralsalia.Server.Common.BackRunner.Tasks;
 using Ralsalia.Server.Common.Database;
@@ -248,6 +250,20 @@ namespace Ralsalia.Server.Common.Tests
 
             Assert.Equal(byAgn.ContainerId.Id, foundByAgn?.ContainerId.Id);
             Assert.Equal(byBios.ContainerId.Id, foundByBios?.ContainerId.Id);
+        }
+
+        [Fact]
+        public void UpdatingARestrictionPutsItsRunningInstanceInPendingSyncAndKeepsARevokedOne()
+        {
+            var restriction = new RvmRestriction { Guid = Guid.NewGuid(), Name = "lab" };
+            var running = new RvmInstance { Guid = Guid.NewGuid(), Restriction = restriction, Status = new RvmInstanceStatus { Mode = RvmInstanceState.Active } };
+            var revoked = new RvmInstance { Guid = Guid.NewGuid(), Restriction = restriction, Status = new RvmInstanceStatus { Mode = RvmInstanceState.Revoked } };
+            environment.Storage.RunUpdate(s => { s.Save(restriction); s.Save(running); s.Save(revoked); });
+
+            environment.Storage.RunUpdate(s => environment.CommonStorageOperations.UpdateRestriction(s, restriction));
+
+            var modes = environment.Storage.RunQuery(s => s.CreateCriteria<RvmInstance>().List<RvmInstance>().OrderBy(i => i.ID).Select(i => i.Status.Mode).ToArray());
+            Assert.Equal(new[] { RvmInstanceState.PendingSync, RvmInstanceState.Revoked }, modes);
         }
 
         [Fact]

@@ -509,11 +509,10 @@ namespace Ralsalia.Server.Common.Database
             foreach (RvmInstance instance in instances)
             {
                 RvmInstanceState state = instance.Status.Mode;
-                // The rule is inverted relative to UpdateInstance: only instances in
-                // InstanceInUseSafeShutdownNeeded are moved to PendingSync, and all others keep
-                // their mode.
-                bool fixedStatus = state !=
-                    RvmInstanceState.PendingSync;
+                // The same rule as UpdateInstance: Revoked and PendingLockout instances keep their
+                // mode, and all others are moved to PendingSync.
+                bool fixedStatus = state == RvmInstanceState.Revoked ||
+                    state == RvmInstanceState.PendingLockout;
                 MakePendingSync(instance, fixedStatus);
             }
 
