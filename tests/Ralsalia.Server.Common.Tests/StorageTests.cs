@@ -267,6 +267,19 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         [Fact]
+        public void AnAssignmentTaskWhoseLastAssignmentIsDoneEndsDone()
+        {
+            var cvd = new Pvd { Name = "pc-1" };
+            var task = new Task { Name = TaskName.AssignBaseImage, StatusCode = TaskStatusCode.Running, Total = 1 };
+            environment.Storage.RunUpdate(s => { s.Save(cvd); s.Save(task); s.Save(new Assignment { Pvd = cvd, Task = task, Status = (int)AssignmentStatus.Pending }); });
+
+            environment.Storage.RunUpdate(s => environment.CommonStorageOperations.SetAssignmentStatusForAllCvdAssignments(s, cvd.PvdId, AssignmentStatus.Done));
+
+            Task ended = environment.Storage.RunQuery(s => s.Get<Task>(task.TaskId.Id));
+            Assert.Equal(TaskStatusCode.Done + " " + ManagementStrings.Done(), ended.StatusCode + " " + ended.Status);
+        }
+
+        [Fact]
         public void AServerStartingDropsOnlyItsOwnMessagesThatARestartMadePointless()
         {
             new MessageEnqueuer(environment).EnqueueMessages(new[]

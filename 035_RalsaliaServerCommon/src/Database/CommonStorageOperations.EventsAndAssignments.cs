@@ -440,8 +440,9 @@ namespace Ralsalia.Server.Common.Database
 
             logger.Trace(new StackTrace().ToString());
 
-            // Counts the task's open assignments, ignoring Obsolete ones. Zero selects the Done
-            // branch; any other count selects the Failed branch.
+            // Counts the task's open assignments, ignoring Obsolete and Cancelled ones. Zero (every
+            // assignment cancelled) selects the Canceled branch; any other count selects the Done
+            // branch.
             var criteria = GetOpenAssignmentCriteria(session).
                 Add(Restrictions.Eq("task", task)).
                 Add(Restrictions.Not(Restrictions.Eq("status", (int)AssignmentStatus.Cancelled)));
@@ -450,13 +451,13 @@ namespace Ralsalia.Server.Common.Database
 
             if (Count(criteria) == 0)
             {
-                task.StatusCode = TaskStatusCodeUtil.ChangeStatus(task.StatusCode, TaskStatusCode.Done);
+                task.StatusCode = TaskStatusCodeUtil.ChangeStatus(task.StatusCode, TaskStatusCode.Canceled);
                 task.Status = ManagementStrings.Canceled();
                 task.EndTime = DateTime.UtcNow;
             }
             else
             {
-                task.StatusCode = TaskStatusCodeUtil.ChangeStatus(task.StatusCode, TaskStatusCode.Failed);
+                task.StatusCode = TaskStatusCodeUtil.ChangeStatus(task.StatusCode, TaskStatusCode.Done);
                 task.Status = ManagementStrings.Done();
                 task.EndTime = DateTime.UtcNow;
             }
