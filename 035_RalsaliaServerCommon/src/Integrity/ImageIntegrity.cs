@@ -73,8 +73,8 @@ namespace Ralsalia.Server.Common.Integrity
 
         /// <summary>
         /// Returns true only if every node carried NodeOkay. In fix mode each node also reaches the
-        /// temporary manifest or is dropped by the processor, and the original is replaced only
-        /// when some fix was attempted.
+        /// temporary manifest (unchanged when it could not be processed) or is dropped by the
+        /// processor, and the original is replaced only when some fix was attempted.
         /// </summary>
         protected bool VerifyManifest(IStreamingManifest inputManifest, string label, INodeProcessor nodeProcessor, IQueueStatus queueStatus) 
         {
@@ -104,11 +104,16 @@ namespace Ralsalia.Server.Common.Integrity
                         catch (Exception e)
                         {
                             // Non-fatal failures are reported against the node and the walk
-                            // continues; fatal ones end the run.
+                            // continues; fatal ones end the run. When fixing, the node is kept
+                            // unchanged, so a rewritten manifest does not lose it.
                             if(e.IsExceptionFatal()) throw;
                             Output.ReportGeneralNodeVerificationFailure(
                                 string.Format("Unable to process manifest entry {0}: ", node.Path).AddExceptionDataToMessage(e),
                                 node.Path);
+                            if (fix)
+                            {
+                                writeManifest.InsertNode(node, node.Source);
+                            }
                         }
                         // Checked after every node, failed ones included, so a stop request ends
                         // the walk within one entry.
