@@ -1498,7 +1498,7 @@ namespace Ralsalia.Agent
         /// </summary>
         private void GetManifest(Action<ServerError> callback, IFileStream fileStream, Action<IRemoteServer, long> getManifestServerAction)
         {
-            var connection = GetServer(callback);
+            var connection = GetServer();
             if (connection == null)
             {
                 fileStream.Close();
@@ -1529,20 +1529,18 @@ namespace Ralsalia.Agent
         }
 
         /// <summary>
-        /// When there is no connection, this method calls the callback itself before returning.
-        /// GetManifest then calls it again.
+        /// When there is no connection, this method returns null and GetManifest calls the callback.
         /// </summary>
-        private IRemoteServerChannel GetServer(Action<ServerError> callback)
+        private IRemoteServerChannel GetServer()
         {
             lock (this)
             {
                 if (remoteServer == null)
                 {
                     logger.Trace("Received get manifest request - but connection is lost");
-                    callback(ServerError.NetworkError);
                 }
+                return remoteServer;
             }
-            return remoteServer;
         }
 
         private void SafeHandleManifestException(Action<ServerError> callback, long requestId, Exception e)

@@ -4,6 +4,7 @@ using System.Net;
 using Ralsalia.Agent.BranchCasting;
 using Ralsalia.Common;
 using Ralsalia.Common.ConfigEnvironments;
+using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Net;
 using Ralsalia.Net.Client;
@@ -96,6 +97,18 @@ namespace Ralsalia.Agent.Tests
             agent.Wakeup();
 
             Assert.Equal("wakeup event", description);
+        }
+
+        [Fact]
+        public void AManifestRequestWithoutAConnectionClosesItsStreamAndFailsOnce()
+        {
+            var stream = new Stub<IFileStream>();
+            var results = new List<ServerError>();
+
+            agent.StateGetProfileManifest("C:\\", stream.Object, status => results.Add(status));
+
+            Assert.Equal(new[] { ServerError.NetworkError }, results);
+            Assert.Single(stream.CallsTo("Close"));
         }
 
         private static StateType StateOf(Agent agent)
