@@ -80,6 +80,58 @@ namespace Ralsalia.Agent.Tests
             peer.Shutdown();
         }
 
+        [Fact]
+        public void ABlockWrittenAfterTheRequestWasCancelledIsDroppedQuietly()
+        {
+            var block = new byte[] { 1, 2, 3 };
+            Signature blockSignature;
+            using (var calc = new SignatureCalc())
+            {
+                blockSignature = calc.CalculateSignature(block);
+            }
+            var manifest = new ManifestTree();
+            FileEntry file = manifest.AddVolume("C").AddFileEntry("b.dll");
+            file.DataSignature = blockSignature;
+            file.Size = block.Length;
+            file.Content = ManifestContent.Data;
+            manifest.SignManifest();
+            var channel = new Stub<IRemotePeerChannel>();
+            var tester = new Stub<IProximityTester>().Answer("HandleEchoResponse", args => true).Answer("get_Success", args => true);
+            var env = new Stub<IPeerEnvironment>().Answer("get_ThreadServices", args => new InlineThreads())
+                                                  .Answer("CreateProximityTester", args => tester.Object);
+            var written = new Stub<IFileStream>();
+            var peer = new PeerCacheAgent(new Stub<IPeerConnector>().Answer("EndConnect", args => channel.Object).Object, env.Object);
+            var results = new List<ServerError>();
+            var items = new List<string>();
+            peer.RequestBaseImage(7, new ImageInfo(new ImageIdentifier(3, new ImageVersion(1, 0)), ImageType.Machine), manifest,
+                                  new Stub<IFileCreator>().Answer("CreateFile", args => written.Object).Object, false,
+                                  status => results.Add(status), (path, sig, size) => items.Add(path));
+            peer.OnConnect();
+            peer.Echo(false);
+            peer.OpenStream(1, blockSignature);
+            peer.XmitStreamBlock(1, block, true);
+
+            peer.CancelActiveRequests();
+            ((FileIoEventHandler)written.CallsTo("BeginWrite")[0][3])(written.Object, IoStatus.Success, block, block.Length, null);
+
+            Assert.Equal(new[] { ServerError.CancelledByUser }, results);
+            Assert.Empty(items);
+            Assert.Empty(channel.CallsTo("ReadNextMessage"));
+        }
+
+        private sealed class InlineThreads : IThreadSevices
+        {
+            public void QueueWorkItem(Action callback)
+            {
+                callback();
+            }
+
+            public void QueueWorkItem<T>(Action<T> callback, T param)
+            {
+                callback(param);
+            }
+        }
+
         private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -181,6 +181,15 @@ namespace Ralsalia.Agent.BranchCasting
 
         private void OnWriteComplete(StreamInfo streamInfo, bool isLast)
         {
+            // Cancel and disconnect clear the proxy before they close the streams and complete the
+            // request, so a write that completes after them has nothing left to report or read.
+            var channel = proxy;
+            if (channel == null)
+            {
+                logger.Debug("Write completed after the connection to the reflector was closed.");
+                return;
+            }
+
             if (isLast)
             {
                 // Length is read before Close.
@@ -193,9 +202,10 @@ namespace Ralsalia.Agent.BranchCasting
                 if (streamInfo.Stream.Signature.Equals(streamInfo.Signature))
                 {
                     statMgr.Add(CounterNames.TotalBytesReceivedFromPeers, newFileLength);
-                    if (streamInfo.Stream.GetHints() != FileStreamFlags.NullStream)
+                    var request = activeRequest;
+                    if (streamInfo.Stream.GetHints() != FileStreamFlags.NullStream && request != null)
                     {
-                        activeRequest.OnFileCompleted(streamInfo.Path, streamInfo.Signature, newFileLength);
+                        request.OnFileCompleted(streamInfo.Path, streamInfo.Signature, newFileLength);
                     }
                 }
                 else
@@ -206,7 +216,7 @@ namespace Ralsalia.Agent.BranchCasting
 
             // Called after every write, last or not, because this opcode is marked for manual
             // receive; skipping it would stall the channel.
-            proxy.ReadNextMessage();
+            channel.ReadNextMessage();
         }
 
         public void XmitComplete(ServerError status)
