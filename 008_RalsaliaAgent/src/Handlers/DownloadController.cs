@@ -1424,11 +1424,12 @@ namespace Ralsalia.Agent.Handlers
         {
             Dictionary<string, DownloadFileCompletion> localSingleFileDownloads;
             // Pending and delayed requests are drained in one atomic step under both locks. The
-            // pulse wakes a phase-border waiter, which then sees zero entries. Callbacks run after
-            // the locks are released.
-            lock (this.singleFileDownloads)
+            // queue lock is taken first, as EmptyDelayedUrgentTasks holds it while its replay adds
+            // to singleFileDownloads. The pulse wakes a phase-border waiter, which then sees zero
+            // entries. Callbacks run after the locks are released.
+            lock (this.delayedUrgentsTasks)
             {
-                lock (this.delayedUrgentsTasks)
+                lock (this.singleFileDownloads)
                 {
                     localSingleFileDownloads= new Dictionary<string, DownloadFileCompletion>(this.singleFileDownloads);
                     while(this.delayedUrgentsTasks.Count!= 0)
