@@ -118,6 +118,40 @@ namespace Ralsalia.Net.Tests
             }
         }
 
+        [Fact]
+        public void AListenerClosesAnOldClientsSocketWhenItsHandlerCannotBeCreated()
+        {
+            var net = new DefaultNetEnvironment();
+            var failing = new ThrowingHandlerFactory();
+            var listening = new ManualResetEvent(false);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var endpoint = (IPEndPoint)probe.LocalEndpoint;
+            probe.Stop();
+            using (new Listener(new TcpSocketWrapper(), endpoint, 10, new DefaultProtocolFactory(), failing, failing, net,
+                new PublisherCallbackManager(() => listening.Set(), () => { })))
+            {
+                Assert.True(listening.WaitOne(TimeSpan.FromSeconds(10)), "the listener never bound");
+                var closed = new ManualResetEvent(false);
+                ISocket client = new TcpSocketWrapper(endpoint, "localhost");
+                client.ConnectAsync(endpoint, (connected, status) => new ProtocolNegotiator(new ProtocolVersion(1, 0, 0, 0), new Ralsalia.Common.Time.Scheduler())
+                    .InitiateProtocolNegotiation(connected, (socket, result, token) =>
+                        socket.ReceiveAsync(new byte[1], null, (s, received, cookie, size) => { if (size == 0) closed.Set(); }),
+                        new ConnectionToken(5, ConnectionToken.SocketType.Control)));
+
+                Assert.True(closed.WaitOne(TimeSpan.FromSeconds(10)), "the listener left the old client's socket open");
+                client.Close();
+            }
+        }
+
+        private sealed class ThrowingHandlerFactory : IChannelEventHandlerFactory
+        {
+            public IChannelEventHandler GetHandler()
+            {
+                throw new InvalidOperationException("no handler");
+            }
+        }
+
         private sealed class EchoHandlerFactory : IChannelEventHandlerFactory
         {
             private readonly EchoDispatcher dispatcher;

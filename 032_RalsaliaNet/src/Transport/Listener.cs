@@ -282,14 +282,17 @@ namespace Ralsalia.Net.Transport
 	        }
             catch (Exception ex)
 	        {
-	            // Fatal exceptions propagate; for any other failure both sockets are closed so the
+	            // Fatal exceptions propagate; for any other failure the sockets are closed so the
 	            // pair is not leaked.
 	            if (ExceptionUtils.IsExceptionFatal(ex))
                 {
                     throw;
                 }
                 logger.ErrorFormat("exception on getting channel event handler from handler factory in Listener OnPeerAvailable: {0}", ex);
-                dataSocket.Close();
+                if (dataSocket != null)
+                {
+                    dataSocket.Close();
+                }
                 controlSocket.Close();
                 return;
 	        }
@@ -304,7 +307,10 @@ namespace Ralsalia.Net.Transport
                     throw;
                 }
                 logger.ErrorFormat("exception on invoking succesful channel creation handler in Listener OnPeerAvailable: {0}", ex);
-                dataSocket.Close();
+                if (dataSocket != null)
+                {
+                    dataSocket.Close();
+                }
                 controlSocket.Close();
 	        }
 	    }
