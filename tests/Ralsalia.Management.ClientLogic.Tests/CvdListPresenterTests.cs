@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using Management.ClientCommon;
 using Management.ClientCommon.Presenters;
+using Management.ClientCommon.Views;
 using Management.ClientCommon.Windows;
 using Moq;
 using Ralsalia.Common.SerializedObjects;
@@ -62,6 +64,23 @@ namespace Ralsalia.Management.ClientLogic.Tests
 
             console.Api.Verify(a => a.GetPvdHistory(It.IsAny<PvdId>(), false, false), Times.Exactly(2));
             console.Api.Verify(a => a.GetPvdHistory(It.IsAny<PvdId>(), true, It.IsAny<bool>()), Times.Never());
+        }
+
+        [Fact]
+        public void TheArchiveConfirmationNamesArchivingTheSelectedImage()
+        {
+            var list = new Mock<IDataListContainerControl> { DefaultValue = DefaultValue.Mock };
+            list.Setup(l => l.GetSelectedDomainObjects<ManagementCvdInfo>()).Returns(new List<ManagementCvdInfo> { new ManagementCvdInfo { Name = "pc1" } });
+            var node = new Mock<ITreeNodeViewEnvironment>();
+            node.Setup(n => n.Snapin).Returns(console.Snapin.Object);
+            node.Setup(n => n.ContainerControl).Returns(list.Object);
+            var cvdList = new CVDListView { ViewEnvironment = node.Object };
+            cvdList.OnInitializeControl();
+            string message = null;
+            console.Snapin.Setup(s => s.ShowConfirmActionMessage(It.IsAny<string>(), It.IsAny<string>())).Callback<string, string>((m, c) => message = m).Returns(true);
+
+            Assert.True(cvdList.ShowConfirmArchiveMessage());
+            Assert.StartsWith("You are about to archive CVD: pc1.", message);
         }
     }
 }

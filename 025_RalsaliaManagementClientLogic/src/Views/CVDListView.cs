@@ -229,13 +229,12 @@ namespace Ralsalia.Management.ClientLogic.Views
         }
 
         /// <summary>
-        /// This reuses the delete-collection message text, with Archive as the title.
+        /// Shows the same archive confirmation as the archive action, so it also needs a non-empty
+        /// selection.
         /// </summary>
         public bool ShowConfirmArchiveMessage()
         {
-            return SnapIn.ShowConfirmActionMessage(
-                ManagementStrings.YouAreAboutToDeleteACollection(),
-                ManagementStrings.Archive());
+            return ShowConfirmActionMessage(ManagementStrings.Archive());
         }
 
         #endregion
