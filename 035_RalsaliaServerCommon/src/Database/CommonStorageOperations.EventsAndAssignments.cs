@@ -119,7 +119,7 @@ namespace Ralsalia.Server.Common.Database
             IList<Pvd> pvds = this.MarkCvdsForRemoval(session, pvdIds, clearActualAssignments);
             IList<Container> containers = RunLogicalInOperatorQuery<Container, long, PvdId>(session, pvdIds,
                 x => x.Id,
-                (ids, s) => FilteredContainersList(session, false).Add(Restrictions.InG("pvd", pvds)).List<Container>());
+                (ids, s) => FilteredContainersList(session, false).Add(Restrictions.InG("pvd", ids)).List<Container>());
             this.MarkContainersAsPendingServerAction(session, containers);
         }
 
