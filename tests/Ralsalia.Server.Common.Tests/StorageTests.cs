@@ -267,6 +267,14 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         [Fact]
+        public void LayerUpgradeCandidatesForNoUpgradeCodesAreNone()
+        {
+            var candidates = environment.Storage.RunQuery(s => environment.ManagementStorageOperations.CalculateLayerUpgradeCandidates(s, new List<int> { 1 }, null, OSVersion.Win10x64));
+
+            Assert.Empty(candidates);
+        }
+
+        [Fact]
         public void AnAssignmentTaskWhoseLastAssignmentIsDoneEndsDone()
         {
             var cvd = new Pvd { Name = "pc-1" };

@@ -207,7 +207,7 @@ namespace Ralsalia.Server.Common.Database
             IDictionary<string, int> appearences = new Dictionary<string, int>(StringComparer.CurrentCultureIgnoreCase);
             // Counts how often each input code appears, ignoring case with the current culture.
             // The SQL groups by the exact stored code, so case variants are counted apart there.
-            foreach (string updateCode in upgradeCodes)
+            foreach (string updateCode in upgradeCodes ?? new List<string>())
             {
                 if (!appearences.Keys.Contains(updateCode))
                 {
