@@ -202,6 +202,31 @@ namespace Ralsalia.Server.Common.Tests
         }
 
         [Fact]
+        public void AnEntryWithoutACvdGetsNoPreviousLayersBesideOneWhoseCvdHasThem()
+        {
+            var held = Layer(7, LayerType.App);
+            var common = new Mock<ICommonStorageOperations>();
+            common.Setup(x => x.GetAppLayersRelationsForCvds(null, It.IsAny<IList<long>>()))
+                  .Returns(new List<CvdBaseImageRelation> { new CvdBaseImageRelation { CvdId = 1, Layer = held, LayerStatus = LayerStatus.Enforced } });
+            var management = new Mock<IManagementStorageOperations>();
+            management.Setup(x => x.GetBaseImagesByImageIdentifiers(null, It.IsAny<IList<ImageIdentifier>>())).Returns(new List<BaseImage>());
+            var provider = new Mock<IManagementEnvironment>();
+            provider.Setup(x => x.GetManagementStorageOperations()).Returns(management.Object);
+            provider.Setup(x => x.GetCommonStorageOperations()).Returns(common.Object);
+            ManagementEnvironment.SetProvider(provider.Object);
+            var fetched = new ValidationDataOut { Info = new List<ValidationDataInfo> { new ValidationDataInfo(), new ValidationDataInfo() } };
+
+            new ValidationLayerDataFetcher(null, false).Fetch(new ValidationDataIn
+            {
+                Info = new List<ValidationRequestInfo> { new ValidationRequestInfo { CvdId = new PvdId(1) }, new ValidationRequestInfo { ContainerId = new ContainerId(4) } }
+            }, fetched);
+
+            Assert.Equal(new[] { held }, fetched.Info[0].ActualLayers);
+            Assert.Empty(fetched.Info[1].ActualLayers);
+            Assert.Empty(fetched.Info[1].PendingLayers);
+        }
+
+        [Fact]
         public void AUserDataRestoreTakesTheProfilesOfTheDeviceAlone()
         {
             var cvd = new Pvd { Container = new Container { ContainerId = new ContainerId(4) } };

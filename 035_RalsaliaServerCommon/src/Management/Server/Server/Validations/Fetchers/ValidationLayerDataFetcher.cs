@@ -93,9 +93,9 @@ namespace Ralsalia.Server.Common.Management.Server.Server.Validations.Fetchers
 
 				// Active relations become the actual layers and pending relations the pending
 				// layers. Relations with any other status are dropped.
-				var actualLayers = relations.Where(x => (x.CvdId == dataToFetch.Info[i].CvdId.Id && x.LayerStatus == LayerStatus.Enforced)).Select(relation => relation.Layer).ToList();
+				var actualLayers = relations.Where(x => (dataToFetch.Info[i].CvdId != null && x.CvdId == dataToFetch.Info[i].CvdId.Id && x.LayerStatus == LayerStatus.Enforced)).Select(relation => relation.Layer).ToList();
 
-				var pendingLayers = relations.Where(x => (x.CvdId == dataToFetch.Info[i].CvdId.Id && x.LayerStatus == LayerStatus.Pending)).Select(relation => relation.Layer).ToList();
+				var pendingLayers = relations.Where(x => (dataToFetch.Info[i].CvdId != null && x.CvdId == dataToFetch.Info[i].CvdId.Id && x.LayerStatus == LayerStatus.Pending)).Select(relation => relation.Layer).ToList();
 
 				extractedData.Info[i].ActualLayers = actualLayers;
 				extractedData.Info[i].PendingLayers = pendingLayers;
