@@ -429,12 +429,18 @@ namespace Ralsalia.Server.Server
             logger.InfoFormat("Stopping work queue...");
             IgnoreExceptions(() => serverEnvironment.WorkQueue.Stop());
 
+            // Blocks until work queue is stopped
+            logger.InfoFormat("Blocking until work queue is stopped...");
+            // Stop does not wait for the items in progress, so this waits for them before the
+            // disk processes stop and the caches close.
+            IgnoreExceptions(() => serverEnvironment.WorkQueue.BlockUntilStopped());            
+
             // Cancel all recursive tasks.
             IgnoreExceptions(() => serverEnvironment.Stop());
 
             // Shuts down the in-memory volume table.          
             logger.InfoFormat("Stopping disk processes...");
-            // Disk processes stop only after the work queue is told to stop, and the caches are
+            // Disk processes stop only after the work queue has stopped, and the caches are
             // flushed afterwards.
             IgnoreExceptions(() => serverCommonEnvironment.SignalShutdown());
 
@@ -445,12 +451,6 @@ namespace Ralsalia.Server.Server
             // Flush metadata cache
             logger.InfoFormat("Flushing meta-data cache...");
             IgnoreExceptions(() => serverCommonEnvironment.MetaDataCache.Close());
-
-            // Blocks until work queue is stopped
-            logger.InfoFormat("Blocking until work queue is stopped...");
-            // Blocks only after the caches are closed, so the flush does not wait for queue items
-            // to drain.
-            IgnoreExceptions(() => serverEnvironment.WorkQueue.BlockUntilStopped());            
 
             // Stop the message queue worker.
             logger.InfoFormat("Stopping message queue...");
