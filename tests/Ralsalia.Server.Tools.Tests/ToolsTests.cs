@@ -245,6 +245,26 @@ namespace Ralsalia.Server.Tools.Tests
         }
 
         [Fact]
+        public void InstalledProgramsCountsEveryPublisherOfAContainerAlsoWhenAProgramHasNone()
+        {
+            ExportDb db = ParseExport();
+            db.ContainerTable.Values.Single(c => c.MachineName == "NEW-PC").Characteristics = new ContainerCharacteristics
+            {
+                MachineInventory = new MachineInventory { AddRemovePrograms = new[]
+                {
+                    new AddRemoveProgram { DisplayName = "Tool", DisplayVersion = "1.0" },
+                    new AddRemoveProgram { DisplayName = "Editor", DisplayVersion = "2.0", Publisher = "Acme" },
+                } }
+            };
+
+            new Reports.Transactions.InstalledPrograms(dir, db).Go();
+
+            // Publisher, #Cvds: the program without a publisher counts under an empty name.
+            string[] rows = File.ReadAllLines(Path.Combine(dir, "InstalledPrograms_PublisherReport.csv"));
+            Assert.Equal(new[] { "Publisher,#Cvds,", "|1", "Acme|1" }, rows.Take(1).Concat(rows.Skip(1).Select(r => string.Join("|", r.Split(',').Select(c => c.Trim())))));
+        }
+
+        [Fact]
         public void AddToCollectionCreatesTheCollectionAndAddsTheListedCvdsOnce()
         {
             string list = Path.Combine(dir, "cvds.csv");

@@ -87,12 +87,12 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                             // container adds that container twice.
                             pRef.AddRef(container);
 
-                            // A null Publisher makes the dictionary throw. Programs already added
-                            // for this container stay counted, but none of its publishers are
-                            // counted.
-                            if (!containerPublisher.ContainsKey(program.Publisher))
+                            // A program with no publisher counts under an empty publisher name,
+                            // as the dictionary takes no null key.
+                            string programPublisher = program.Publisher ?? "";
+                            if (!containerPublisher.ContainsKey(programPublisher))
                             {
-                                containerPublisher[program.Publisher] = 1;
+                                containerPublisher[programPublisher] = 1;
                             }
                         }
 
@@ -107,9 +107,9 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                     }
                     catch (Exception ex)
                     {
-                        // A failing container is written as text into the publisher CSV, and the
-                        // loop goes on with the next container.
-                        csv.WriteLine("Exception caught while handling container: {0}\nException: {1}\nStack: {2}",
+                        // A failing container is reported on the console, not in the publisher
+                        // CSV, and the loop goes on with the next container.
+                        Console.WriteLine("Exception caught while handling container: {0}\nException: {1}\nStack: {2}",
                             container.MachineName, ex.Message, ex.StackTrace);
                     }
                 }
