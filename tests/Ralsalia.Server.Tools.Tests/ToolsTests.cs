@@ -265,6 +265,25 @@ namespace Ralsalia.Server.Tools.Tests
         }
 
         [Fact]
+        public void InstalledProgramsKeepsANameWithACommaInItsOwnColumn()
+        {
+            ExportDb db = ParseExport();
+            db.ContainerTable.Values.Single(c => c.MachineName == "NEW-PC").Characteristics = new ContainerCharacteristics
+            {
+                MachineInventory = new MachineInventory { AddRemovePrograms = new[]
+                {
+                    new AddRemoveProgram { DisplayName = "Office, Pro", DisplayVersion = "1.0", Publisher = "Acme \"Best\", Inc." },
+                } }
+            };
+
+            new Reports.Transactions.InstalledPrograms(dir, db).Go();
+
+            // CvdName, CvdId, ContainerName, ProgramName, Version, Installed Path, Publisher, Parent, SystemComponent
+            string row = File.ReadAllLines(Path.Combine(dir, "InstalledPrograms_CvdReport.csv"))[1];
+            Assert.Equal(new[] { "olduser", "7", "NEW-PC", "Office, Pro", "1.0", "", "Acme \"Best\", Inc.", "", "0" }, Utils.ParseCsvLineItems(row));
+        }
+
+        [Fact]
         public void AddToCollectionCreatesTheCollectionAndAddsTheListedCvdsOnce()
         {
             string list = Path.Combine(dir, "cvds.csv");

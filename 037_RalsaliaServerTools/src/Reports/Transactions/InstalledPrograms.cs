@@ -52,6 +52,16 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
             return new AddRemoveProgram[0];
         }
 
+        /// <summary>
+        /// A value holding a comma, a quote or a line break is quoted with its quotes doubled, so
+        /// it stays one CSV field: Acme, Inc. is written as "Acme, Inc.".
+        /// </summary>
+        private static string CsvField(object value)
+        {
+            string text = Convert.ToString(value);
+            return text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
+        }
+
         public override void Go()
         {
             // The key is the AddRemoveProgram object. Two containers share one entry only when
@@ -120,7 +130,7 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                 // Highest container count comes first.
                 foreach (var publisher in publishers.OrderByDescending((KeyValuePair<string, int> publisher) => { return publisher.Value; }))
                 {
-                    csv.WriteLine("{0}, {1}", publisher.Key, publisher.Value);
+                    csv.WriteLine("{0},{1}", CsvField(publisher.Key), publisher.Value);
                 }
             }
 
@@ -132,12 +142,12 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                 // Programs on the most containers come first.
                 foreach (var program in programs.OrderByDescending((KeyValuePair<AddRemoveProgram, ProgramRef> prog) => { return prog.Value.Containers.Count; }))
                 {
-                    csv.WriteLine("{0}, {1}, {2}, {3}, {4}, {5}, {6}",
-                        program.Key.DisplayName,
-                        program.Key.DisplayVersion,
-                        program.Key.InstallLocation,
-                        program.Key.Publisher,
-                        program.Key.ParentKeyName,
+                    csv.WriteLine("{0},{1},{2},{3},{4},{5},{6}",
+                        CsvField(program.Key.DisplayName),
+                        CsvField(program.Key.DisplayVersion),
+                        CsvField(program.Key.InstallLocation),
+                        CsvField(program.Key.Publisher),
+                        CsvField(program.Key.ParentKeyName),
                         program.Key.SystemComponent,
                         program.Value.Containers.Count);
                 }
@@ -158,15 +168,15 @@ namespace Ralsalia.Server.Tools.Reports.Transactions
                         {
                             cvdName = exportDB.PvdTable[container.PvdId].UserName;
                         }
-                        csv.WriteLine("{0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8}",
-                            cvdName,
+                        csv.WriteLine("{0},{1},{2},{3},{4},{5},{6},{7},{8}",
+                            CsvField(cvdName),
                             container.PvdId,
-                            container.MachineName,
-                            program.DisplayName,
-                            program.DisplayVersion,
-                            program.InstallLocation,
-                            program.Publisher,
-                            program.ParentKeyName,
+                            CsvField(container.MachineName),
+                            CsvField(program.DisplayName),
+                            CsvField(program.DisplayVersion),
+                            CsvField(program.InstallLocation),
+                            CsvField(program.Publisher),
+                            CsvField(program.ParentKeyName),
                             program.SystemComponent);
                     }
                 }
