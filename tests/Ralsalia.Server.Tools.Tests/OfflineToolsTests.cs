@@ -137,6 +137,29 @@ namespace Ralsalia.Server.Tools.Tests
         }
 
         [Fact]
+        public void WorkloadAnalysisReadsTheDumpFromStandardInputForTheDoubleDash()
+        {
+            var previous = Console.In;
+            Console.SetIn(new StringReader(string.Join(Environment.NewLine, new[]
+            {
+                "ID, PvdId, PvdName, StartTime, EndTime, TrnType, TrnStatus, TotalFileCount, TotalDataSize, PostDedupDataSize, ActualTransferSize",
+                "1, 7, pc7, 3/7/2014 9:00:00 AM, 3/7/2014 9:10:00 AM, 5, 0, 10, 4000000, 2000000, 1000000",
+            })));
+            string output;
+            try
+            {
+                output = Run("WorkloadAnalysis", "--");
+            }
+            finally
+            {
+                Console.SetIn(previous);
+            }
+
+            Assert.Contains("Total number of clients: 1", output);
+            Assert.Contains("  Files per upload, 10, 10, 10", output);
+        }
+
+        [Fact]
         public void UpgradeStepsEachHaveTheirOwnVersionUpToTheRelease()
         {
             int[] versions = typeof(ServerUpgrade20ToLatest).GetMethods()

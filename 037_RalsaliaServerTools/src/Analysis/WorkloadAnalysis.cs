@@ -166,7 +166,7 @@ namespace Ralsalia.Server.Tools.Analysis
 		        try
 		        {
 		            var analyzer = new WorkloadAnalysis();
-                    analyzer.Analyze(inputFile, extendedOutput);
+                    analyzer.Analyze(inputReader, extendedOutput);
 		        }
 		        catch (Exception e)
 		        {
@@ -346,12 +346,11 @@ namespace Ralsalia.Server.Tools.Analysis
             Environment.Exit(-1);
         }
         
-        public void Analyze(string fileName, bool extendedOutput)
+        public void Analyze(TextReader input, bool extendedOutput)
         {
             Console.WriteLine("Parsing Database entries...");
-			// Re-reads the file by name, so the reader opened in Main is unused here; with "--"
-			// this tries to open a file named "--".
-			subTransactions = SubTransactionTableParser.ParseFromFile(fileName, startTime, endTime, cvdExcludeList);
+			// Reads the reader opened in Main, which is standard input when "--" is given.
+			subTransactions = SubTransactionTableParser.ParseStream(input, startTime, endTime, cvdExcludeList);
             PrintWorksetSummary();
             AnalyzeSteadyState(extendedOutput);
             AnalyzeTransactions(TransactionTypeDayZero);
