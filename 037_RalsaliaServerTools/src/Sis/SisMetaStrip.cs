@@ -33,7 +33,9 @@ namespace Ralsalia.Server.Tools.Sis
 
             IFileSystem fileSystem = new NasFileSystem(ToolsEntryPoint.ThreadPool);
 
-            using (IFileStream fileStream = fileSystem.OpenFileRead(new FileProperties { path = filepath }))
+            // Opened for writing too, as the strip truncates the file; no other handle may write
+            // meanwhile.
+            using (IFileStream fileStream = fileSystem.OpenFile(new FileProperties { path = filepath }, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
             {
                 byte[] buff = SisBase.GetHeaderBytes(fileStream);
 
