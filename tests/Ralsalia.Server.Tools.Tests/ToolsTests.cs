@@ -561,6 +561,34 @@ namespace Ralsalia.Server.Tools.Tests
     
 
         /// <summary>
+        /// The tool turns a local path into a drive path, so the layers file lies in the current
+        /// folder under a plain name.
+        /// </summary>
+        [Fact]
+        public void ExportLayersOfALayerTheServerLacksEndsWithAFailureCode()
+        {
+            string csv = "exportlayers-" + Guid.NewGuid().ToString("N") + ".csv";
+            File.WriteAllLines(csv, new[] { "#LayerId,LayerVersion", "5,1.0" });
+            try
+            {
+                using (var service = new ManagementService())
+                {
+                    service.Layers.Add(new BaseImageInfo { BiIdentifier = new ImageIdentifier(4, new ImageVersion(1, 0)) });
+
+                    int result = 0;
+                    Output(() => result = ToolsEntryPoint.Main(new[] { "ExportLayers", "-serverAddress", "localhost", "-layersFile", csv,
+                        "-outputPath", "out", "-tempVolumePath", Path.Combine(dir, "temp") }));
+
+                    Assert.Equal(-1, result);
+                }
+            }
+            finally
+            {
+                File.Delete(csv);
+            }
+        }
+
+        /// <summary>
         /// The tool's unregister of a server from where it has read the local GUID (which it reads
         /// through the Windows file system; here a temporary folder holds it), on the server's
         /// storage over SQLite: the node is marked obsolete and its bandwidth allocations go.

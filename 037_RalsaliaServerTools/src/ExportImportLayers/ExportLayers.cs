@@ -107,13 +107,13 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
         }
 
         /// <summary>
-        /// Returns -1 for argument errors and unexpected exceptions, 0 otherwise.
+        /// Returns -1 for argument errors, a failed export and unexpected exceptions, 0 otherwise.
         /// </summary>
         public static int Main(string[] args)
         {
             try
             {
-                new ExportLayers(args).Go();
+                return new ExportLayers(args).Go();
             }
             catch (SyntaxException e)
             {
@@ -128,7 +128,6 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
                 Console.Out.WriteLine(e);
                 return -1;
             }
-            return 0;
         }
 
         /// <summary>
@@ -185,11 +184,13 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
 
         /// <summary>
         /// Cleanup runs after SyntaxException and management faults too, as long as the volume was
-        /// created (volumeId != -1). Other exceptions skip cleanup and reach Main.
+        /// created (volumeId != -1). Other exceptions skip cleanup and reach Main. Returns -1 when
+        /// the export or its cleanup failed, 0 otherwise.
         /// </summary>
-        private void Go()
+        private int Go()
         {
             int volumeId = -1;
+            int result = 0;
             try
             {
                 var layerToExport = ParseInputCsvFile(layersCsvFilePath);
@@ -202,10 +203,12 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
             catch (SyntaxException e)
             {
                 Console.Out.WriteLine(e);
+                result = -1;
             }
             catch (FaultException<ManagementServerFaultCode> fault)
             {
                 Console.WriteLine(ManagementServerFaultCode.GetExceptionDescription(fault));
+                result = -1;
             }
             try
             {
@@ -217,7 +220,9 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
             catch (FaultException<ManagementServerFaultCode> fault)
             {
                 Console.WriteLine(ManagementServerFaultCode.GetExceptionDescription(fault));
+                result = -1;
             }
+            return result;
         }
 
         private void WriteAlternateDataStreams()
