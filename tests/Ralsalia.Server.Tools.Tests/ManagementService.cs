@@ -82,6 +82,12 @@ namespace Ralsalia.Server.Tools.Tests
 
         [OperationContract]
         int CountCollectionElements(CollectionId collectionId);
+
+        [OperationContract]
+        TaskInfo ForceRemoveVolume(int volumeId);
+
+        [OperationContract]
+        IList<TaskInfo> GetTasks(IList<TaskId> taskIds);
     }
 
     /// <summary>
@@ -241,6 +247,17 @@ namespace Ralsalia.Server.Tools.Tests
         public int CountCollectionElements(CollectionId collectionId)
         {
             return CollectionCvds[collectionId.Id].Count;
+        }
+
+        // The removal is done at once: the task is no longer listed.
+        public TaskInfo ForceRemoveVolume(int volumeId)
+        {
+            return new TaskInfo { TaskId = new TaskId { Id = 60 + volumeId }, Name = TaskName.ForceRemoveVolume, StatusCode = TaskStatusCode.Running };
+        }
+
+        public IList<TaskInfo> GetTasks(IList<TaskId> taskIds)
+        {
+            return new List<TaskInfo>();
         }
 
         private static QueryPage<T> Page<T>(List<T> all, PageProperties pageProperties)

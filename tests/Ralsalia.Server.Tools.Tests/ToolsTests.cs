@@ -43,6 +43,8 @@ using System.Collections;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using DriverLibraryClonerTool = Ralsalia.Server.Tools.DriverLibraryCloner.DriverLibraryCloner;
+using ExportLayersTool = Ralsalia.Server.Tools.ExportImportLayers.ExportLayers;
+using Process = System.Diagnostics.Process;
 
 namespace Ralsalia.Server.Tools.Tests
 {
@@ -585,6 +587,42 @@ namespace Ralsalia.Server.Tools.Tests
             finally
             {
                 File.Delete(csv);
+            }
+        }
+
+        /// <summary>
+        /// The export's cleanup, on an export that holds only its server, folders and a compressor
+        /// that fails (the tool runs 7za.exe from the current folder here). Without the exit code
+        /// check the cleanup goes on to delete the folder, and under Mono stops there at the
+        /// native file system's completion port.
+        /// </summary>
+        [Fact]
+        public void ExportLayersKeepsTheExportedFolderWhenTheCompressorFails()
+        {
+            string volume = Path.Combine(dir, "TempMirageStorage");
+            Directory.CreateDirectory(volume);
+            File.WriteAllText(Path.Combine(volume, "layer.dat"), "layer");
+            File.WriteAllText("7za.exe", "#!/bin/sh\nexit 2\n");
+            Process.Start("chmod", "+x 7za.exe").WaitForExit();
+            var export = (ExportLayersTool)FormatterServices.GetUninitializedObject(typeof(ExportLayersTool));
+            foreach (var field in new[] { new[] { "serverAddress", "localhost" }, new[] { "tempVolumePath", volume }, new[] { "outputPath", "out" } })
+            {
+                typeof(ExportLayersTool).GetField(field[0], BindingFlags.NonPublic | BindingFlags.Instance).SetValue(export, field[1]);
+            }
+            try
+            {
+                using (new ManagementService())
+                {
+                    var e = Assert.Throws<TargetInvocationException>(() => Output(() =>
+                        typeof(ExportLayersTool).GetMethod("ExportCleanup", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(export, new object[] { 3 })));
+
+                    Assert.Contains("compressor exit code 2", e.InnerException.Message);
+                    Assert.True(File.Exists(Path.Combine(volume, "layer.dat")));
+                }
+            }
+            finally
+            {
+                File.Delete("7za.exe");
             }
         }
 

@@ -273,7 +273,8 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
 
         /// <summary>
         /// The order matters: the volume is force-removed from the server first, the folder is
-        /// compressed next, and it is deleted only after the archive exists.
+        /// compressed next, and it is deleted only after the archive exists. A failed compressor
+        /// throws, so the folder with the exported layers is kept.
         /// </summary>
         private void ExportCleanup(int volumeId)
         {
@@ -334,6 +335,11 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
                 output.Append(compressProcess.StandardOutput.ReadToEnd());
             }
             compressProcess.WaitForExit();
+            if (compressProcess.ExitCode != 0)
+            {
+                throw new ApplicationException(string.Format("Failed to compress the exported layers, compressor exit code {0}; they are kept in {1}",
+                    compressProcess.ExitCode, tempVolumePath));
+            }
         }
 
         private static void UpdateZipProgress()
