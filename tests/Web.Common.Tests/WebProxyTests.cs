@@ -40,6 +40,22 @@ namespace Web.Common.Tests
         }
 
         [Fact]
+        public void ACallEndsTheImpersonationOfTheSignedInUser()
+        {
+            using (var service = new AdminService())
+            {
+                new TestRequest().Begin();
+                string before = WindowsIdentity.GetCurrent().Name;
+                service.Values["timeout"] = "30";
+                // Under Mono a token is a user id; 65534 is nobody.
+                var proxy = new WebProxy(new SessionToken(new System.IntPtr(65534)));
+
+                Assert.Equal(30, proxy.GetConfigParam("timeout", 0));
+                Assert.Equal(before, WindowsIdentity.GetCurrent().Name);
+            }
+        }
+
+        [Fact]
         public void DeviceSearchWithoutWordsAnswersAnEmptyPageItself()
         {
             using (var service = new AdminService())

@@ -33,15 +33,42 @@ namespace Web.Common
 
 		/// <summary>
 		/// Impersonation runs before the loader is built, so the loader is created and used under
-		/// the signed-in user's identity. Swapping these two lines would build the loader under
+		/// the signed-in user's identity. Swapping these lines would build the loader under
 		/// whatever identity the thread held before.
 		/// </summary>
 		public IAdminApiLoader GetApiProxy()
 		{
-			// The impersonator object is not kept, so this method does nothing to revert the
-			// impersonation.
-			new UserImpersonator(_token).Impersonate();
-			return new AdminApiLoader();
+			// Disposing the loader reverts the impersonation, as does a failure to build it.
+			var impersonator = new UserImpersonator(_token);
+			impersonator.Impersonate();
+			try
+			{
+				return new ImpersonatedApiLoader(impersonator);
+			}
+			catch
+			{
+				impersonator.Dispose();
+				throw;
+			}
+		}
+
+		/// <summary>
+		/// A loader whose disposal, after closing its channel, ends the impersonation it was built under.
+		/// </summary>
+		private class ImpersonatedApiLoader : AdminApiLoader, IDisposable
+		{
+			private readonly UserImpersonator _impersonator;
+
+			public ImpersonatedApiLoader(UserImpersonator impersonator)
+			{
+				_impersonator = impersonator;
+			}
+
+			void IDisposable.Dispose()
+			{
+				Dispose();
+				_impersonator.Dispose();
+			}
 		}
 
 		public DashBoardInfo GetDashboardData()
