@@ -105,10 +105,10 @@ private string AddArchive(bool isArchive) {
         private void @__Rendermain(System.Web.UI.HtmlTextWriter @__w, System.Web.UI.Control parameterContainer) {
             @__w.Write("\r\n\t");
             if (this.Model.AdminMode) {
-            // The form posts back to the CvdList view action. The hidden filterType field below
-            // always fixes the search to user names.
+            // The form posts to the ListCvds action, which shows this view. The hidden filterType
+            // field below always fixes the search to user names.
             @__w.Write("\r\n\t<div>\r\n\t\t<form id=\"searchBox\" method=\"post\" action=\"");
-            @__w.Write(this.Url.Action(global::MVC.Navigation.Views.CvdList));
+            @__w.Write(this.Url.Action(global::MVC.Navigation.ListCvds()));
             @__w.Write("\">\r\n\t\t\t<table>\r\n\t\t\t<tr>\r\n\t\t\t\t<td><input type=\"text\" name=\"searchString\" value=\"");
             // Redisplays the last search term, so the box keeps its value after the post.
             @__w.Write(this.Html.Encode(this.Model.SearchString));
