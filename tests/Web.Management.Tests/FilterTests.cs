@@ -1,10 +1,15 @@
 using System.Linq;
 using Newtonsoft.Json;
+using Ralsalia.Agent.Tests;
 using Newtonsoft.Json.Linq;
 using Ralsalia.Common;
 using Ralsalia.Common.Filter;
+using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Web;
 using Ralsalia.Management.Common;
+using Web.Common;
+using Web.Common.WebEnv.Test;
+using Web.Management.Controllers;
 using Web.Management.Core.Search;
 using Web.Management.Core.Serializer;
 using Xunit;
@@ -69,6 +74,22 @@ namespace Web.Management.Tests
         {
             var grid = new GridParams { FilterData = Leaf((ElementProperties)999999, QueryFilterOperator.Codes.Eq, 1) };
             Assert.Throws<System.Exception>(() => NewFilterExpressionBuilder.BuildFilterExpression(grid));
+        }
+
+        [Fact]
+        public void NonSystemVolumeListAsksForRegularVolumesOnly()
+        {
+            var proxy = new Stub<IWebProxy>();
+            TestWebEnvParameters.IWebProxyProp = proxy.Object;
+            var controller = new VolumeController();
+            typeof(BaseApiController).GetField("webEnvObj").SetValue(controller, TestWebEnv.Instance);
+
+            controller.AllNoneSystemVolumes(new GridParams { Page = 1, Limit = 20 });
+
+            var filter = ((PageProperties)proxy.CallsTo("NextVolumes").Single()[0]).Filter;
+            var volumeType = filter.FilterDescriptions.Single(d => d.Field == (int)ElementProperties.VOLUME_VOLUME_TYPE);
+            Assert.Equal(QueryFilterOperator.Eq, volumeType.Operator);
+            Assert.Equal(VolumeType.Regular, volumeType.Value);
         }
 
         [Fact]

@@ -50,8 +50,8 @@ namespace Web.Management.Controllers
         };
 
         /// <summary>
-        /// Holds the same two conditions as the functional filter, mounted and user state Ok, so
-        /// both lists return the same rows.
+        /// Holds the two conditions of the functional filter, mounted and user state Ok, and also
+        /// keeps only regular volumes, so the service (USMT and driver library) volume is left out.
         /// </summary>
         private static readonly FilterData noneSystemVolumesFilterData = new FilterData
         {
@@ -69,6 +69,12 @@ namespace Web.Management.Controllers
                      Field = (int)ElementProperties.VOLUME_USER_STATE,
                      Operator = NewFilterExpressionBuilder.EqualTo,
                      Value = ManagementStrings.VolumeUserState_Ok()
+                },
+                new FilterData
+                {
+                     Field = (int)ElementProperties.VOLUME_VOLUME_TYPE,
+                     Operator = NewFilterExpressionBuilder.EqualTo,
+                     Value = ManagementStrings.VolumeType_Regular()
                 }
             }
         };
@@ -76,7 +82,7 @@ namespace Web.Management.Controllers
         public QueryPage<VolumeWithCvdCount> AllNoneSystemVolumes(GridParams gridParams)
         {
             // The caller's filter is kept and ANDed with the fixed filter, so a grid search can
-            // only narrow the result and never widen it past mounted, Ok volumes.
+            // only narrow the result and never widen it past mounted, Ok, regular volumes.
             var filter = gridParams.FilterData;
             if (filter != null)
             {
