@@ -78,6 +78,20 @@ namespace Web.Management.Tests
         }
 
         [Fact]
+        public void AllInstancesLeaveObsoleteInstancesOut()
+        {
+            proxy.Answer("NextInstances", args => new QueryPage<RvmInstanceInfo>(new RvmInstanceInfo[0], 1, 1, 0, false));
+
+            new InstancesService(TestWebEnv.Instance).GetAllInstances();
+
+            var page = PageSentTo("NextInstances");
+            var obsolete = page.Filter.FilterDescriptions.Single();
+            Assert.Equal((int)ElementProperties.RVM_INSTANCE_OBSOLETE, obsolete.Field);
+            Assert.Equal(false, obsolete.Value);
+            Assert.Equal(1, page.PageIndex);
+        }
+
+        [Fact]
         public void MemberSearchMatchesTheNameOrAccountNamePrefix()
         {
             new EntitlementsService(TestWebEnv.Instance).SearchMembers("jo", 10, 2);

@@ -24,8 +24,8 @@ namespace Web.Management.Services.Rvm.Ver1_0
 
         public IEnumerable<RvmInstanceInfo> GetAllInstances(bool includeObsolete = false)
         {
-            // With no grid parameters, no filter is added, so "exclude obsolete" falls back to the
-            // unfiltered query and obsolete instances are returned too.
+            // With no grid parameters, "exclude obsolete" asks for every non-obsolete instance in
+            // one page.
             return includeObsolete ? GetInstances(null).Elements : GetInstancesExcludeObsolete(null).Elements;
         }
 
@@ -39,9 +39,17 @@ namespace Web.Management.Services.Rvm.Ver1_0
 
         public IQueryPage<RvmInstanceInfo> GetInstancesExcludeObsolete(GridParams gridParams)
         {
-            // Null grid parameters skip the obsolete filter entirely and mean an empty page
-            // request.
-            if (gridParams != null)
+            // Null grid parameters mean an empty page request; it gets the obsolete filter as the
+            // grid's page does.
+            if (gridParams == null)
+            {
+                var pageProperties = new PageProperties(null, NewFilterExpressionBuilder.BuildFilterExpression(GetExcludeInstanceFilterData()),
+                    EmptyPageProperties.PageIndex, EmptyPageProperties.PageSize);
+                logger.TraceFormat("NextInstances , Page Properties:'{0}'", pageProperties);
+                using (var proxy = webEnvObj.CreateWebRvmProxy())
+                    return proxy.NextInstances(pageProperties);
+            }
+            else
             {
                 if (gridParams.FilterData == null)
                 {
