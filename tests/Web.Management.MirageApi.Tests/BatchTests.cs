@@ -181,6 +181,21 @@ namespace Web.Management.MirageApi.Tests
         }
 
         [Fact]
+        public void AssignBaseLayerFailsEachCvdOfAFailedAssignCall()
+        {
+            Cvds(Cvd(1), Cvd(2, true));
+            env.Admin.On("GetBaseImage", a => new BaseImageInfo { BiIdentifier = (ImageIdentifier)a[0], LayerType = LayerType.Base })
+                .On("ValidateLayersAssignment", a => new List<AssignmentCompatibilityValidationResult>())
+                .On("AssignBi", a => { throw new TimeoutException(); })
+                .On("AssignBiToReference", a => new TaskInfo { TaskId = new TaskId(9) })
+                .On("NextAssignments", a => FakeAdminApi.Page<AssignmentInfo>());
+
+            var result = service.Cvd_AssignBaseLayer(Ids(1, 2), Image(4), false);
+
+            Assert.Equal(new[] { "Cannot assign the base layer to CVD 1. ", null }, Faults(result));
+        }
+
+        [Fact]
         public void AssignBaseLayerRefusesAnAppLayer()
         {
             Cvds(Cvd(1));

@@ -111,20 +111,23 @@ namespace Web.Management.MirageApi.Core
             try
             {
                 logger.TraceFormat("Before calling {0}", assignBi.Method.Name);
-                // A thrown call is only logged, so task stays null and the results keep whatever
-                // validation set for them.
+                // A thrown call leaves task null and marks every device of this group as failed.
                 task = assignBi(cvdIds, imageId);
                 logger.TraceFormat("After calling {0}", assignBi.Method.Name);
             }
             catch (Exception e)
             {
                 logger.DebugFormat("failed to call {0}, error: {1}", assignBi.Method.Name, e.Message);
+                CvdBatchOperationUtil.SetOperationResults(cvdIds, false, cvdOperationResults, Strings.BaseLayerAssignFailedErrors);
             }
-            // Only these ids can be marked failed by the task's assignments; other entries in the
-            // dictionary are left as they are.
-            var assigmentCvds = cvdIds.Select(c => c.Id).ToArray();
-            CvdBatchOperationUtil.UpdateResultAccordingTaskAssignments(task, assigmentCvds,
-                cvdOperationResults, api, logger, Strings.BaseLayerAssignFailedErrors);
+            if (task != null)
+            {
+                // Only these ids can be marked failed by the task's assignments; other entries in
+                // the dictionary are left as they are.
+                var assigmentCvds = cvdIds.Select(c => c.Id).ToArray();
+                CvdBatchOperationUtil.UpdateResultAccordingTaskAssignments(task, assigmentCvds,
+                    cvdOperationResults, api, logger, Strings.BaseLayerAssignFailedErrors);
+            }
         }
 
         /// <summary>

@@ -52,7 +52,7 @@ namespace Web.Management.MirageApi.Core
         /// <param name="results">results to update</param>
         /// <param name="methodFaultMessage">indicates the method fault</param>
         /// <returns>is success</returns>
-        public static bool SetOperationResults(IEnumerable<PvdId> cvdIds, bool success, Dictionary<long, OperationResult> results, string methodFaultMessage="")
+        public static bool SetOperationResults(IEnumerable<PvdId> cvdIds, bool success, IDictionary<long, OperationResult> results, string methodFaultMessage="")
         {
             // success and methodFaultMessage must agree: success needs an empty message, and
             // failure needs a non-empty one. If they disagree, or cvdIds is null, nothing is

@@ -112,14 +112,17 @@ namespace Web.Management.MirageApi.Core
             }
             catch(Exception e)
             {
-                // A failed call is only logged. t stays null, and the results are still updated
-                // from it below.
+                // A failed call leaves t null and marks every device of this group as failed.
                 logger.DebugFormat("failed to call {0}, error: {1}", updateAppLayers.Method.Name, e.Message);
+                CvdBatchOperationUtil.SetOperationResults(cvdIds, false, cvdOperationResults, Strings.AppLayerAssignFailedErrors);
             }
             
             var cvdIdsArray = cvdIds.Select(c => c.Id).ToArray();
 
-            CvdBatchOperationUtil.UpdateResultAccordingTaskAssignments(t, cvdIdsArray, cvdOperationResults, api, logger, Strings.AppLayerAssignFailedErrors);
+            if (t != null)
+            {
+                CvdBatchOperationUtil.UpdateResultAccordingTaskAssignments(t, cvdIdsArray, cvdOperationResults, api, logger, Strings.AppLayerAssignFailedErrors);
+            }
         }
 
 
