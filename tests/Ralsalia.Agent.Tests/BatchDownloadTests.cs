@@ -2,11 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
+using Ralsalia.Agent.BranchCasting;
 using Ralsalia.Agent.Handlers;
 using Ralsalia.Common;
 using Ralsalia.Common.Dedup;
+using Ralsalia.Common.FileSystem;
 using Ralsalia.Common.Manifest;
+using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Common.Signatures;
+using Ralsalia.Net;
 using Ralsalia.Net.Client;
 using Xunit;
 using ManifestTree = Ralsalia.Common.Manifest.Manifest;
@@ -60,6 +65,50 @@ namespace Ralsalia.Agent.Tests
 
             Assert.Equal(new[] { @"C:\a.dll NetworkError" }, results);
             Assert.Equal(0, controller.ConcurrentOnDemandDownloadCounter);
+        }
+
+        [Fact]
+        public void ADownloadWhoseDataAllCameFromPeersStillAsksTheServerForTheRestOfItsEntries()
+        {
+            using (var disk = new DiskFileSystem())
+            {
+                var manifest = new ManifestTree();
+                VolumeEntry volume = manifest.AddVolume("C");
+                volume.Content = ManifestContent.Meta;
+                FileEntry file = volume.AddFileEntry("a.dll");
+                file.DataSignature = new Signature(1, 1);
+                file.Size = 100;
+                file.Content = ManifestContent.Data;
+                manifest.SignManifest();
+                var peersDone = new ManualResetEvent(false);
+                var peers = new Stub<IPeerCacheAgentManager>().Answer("get_Active", args => true).Answer("RequestBaseImage", args =>
+                {
+                    ((OnBaseImageEntryAvailable)args[6])(file.Path, file.DataSignature, file.Size);
+                    ((OnBaseImageAvailable)args[5])(ServerError.Success);
+                    peersDone.Set();
+                    return null;
+                });
+                var environment = new Stub<IRequestHandlerEnvironment>().Answer("RegisterResponseHandler", args => true)
+                                                                         .Answer("get_AgentFileSystem", args => disk)
+                                                                         .Answer("get_PeerCacheAgentManager", args => peers.Object)
+                                                                         .Answer("CreateFileConstructor", args => new Stub<IFileConstructor>().Object);
+                var server = new Stub<IRemoteServerChannel>();
+                var staging = new Stub<IStagingArea>().Answer("NeedsFileData", args => true).Answer("HaveEnoughDiskspace", args => true);
+                var controller = new DownloadController(disk, staging.Object, null, environment.Object, server.Object,
+                    new DefaultNetEnvironment(), new BranchReflectorSubtransactionKeeper(1));
+                ServerError result = null;
+
+                controller.Download(1, 2, new DownloadParametersPackage
+                {
+                    Manifest = manifest,
+                    ImageInfo = new ImageInfo(new ImageIdentifier(3, new ImageVersion(1, 0)), ImageType.MachineStreaming),
+                    ContextId = 4
+                }, new Stub<IPrivateProgressToken>().Object, null, status => { result = status; peersDone.Set(); });
+
+                Assert.True(peersDone.WaitOne(TimeSpan.FromSeconds(30)), "the peers were never asked");
+                Assert.Null(result);
+                Assert.Single(server.CallsTo("PrepareDownload"));
+            }
         }
 
         private static void Set(DownloadController controller, string name, object value)

@@ -867,15 +867,13 @@ namespace Ralsalia.Agent.Handlers
 
                 reducedManifestHeader= new ManifestHeader(writeManifest);
 
-                // A fully successful peer download stores its results and returns without calling
-                // OnComplete or StartDownloadFromServer. workManifestPath is also left unchanged.
+                // A fully successful peer download stores its results; the server is still asked
+                // for the rest of the entries, such as the metadata of files that came from peers.
                 if (status.ErrorCode == ServerError.Code.Success)
                 {
                     this.subtransactionKeeper.StoreResults(status, reducedManifestHeader.TotalDataCount, (long) reducedManifestHeader.TotalFileSize);
-                    return;
                 }
-                // Only a failed or partial peer result switches the server request to the reduced
-                // or pruned manifest.
+                // The server request switches to the reduced or pruned manifest.
                 this.workManifestPath = prunedManifestPath;
             }
             catch (Exception ex)
