@@ -469,8 +469,8 @@ namespace Ralsalia.Agent
             {
                 this.serverHost = serverHost;
                 upgradeAgent = tmpUpgradeAgent;
-                callback(mismatchError, null);
             }
+            callback(mismatchError, null);
         }
 
         public void UpdateContainerCharacteristics(ContainerCharacteristics characteristics)

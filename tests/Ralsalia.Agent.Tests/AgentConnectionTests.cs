@@ -88,6 +88,26 @@ namespace Ralsalia.Agent.Tests
         }
 
         [Fact]
+        public void AVersionMismatchWithoutAnUpgradeChannelStillAnswersTheAuthentication()
+        {
+            var connector = new Stub<IConnector>().Answer("Connect", args =>
+            {
+                ((OnUpgradeAgentConnection)args[3])(null, ServerError.SoftwareVersionNeedUpgrade, false);
+                return null;
+            });
+            using (var otherDisk = new DiskFileSystem())
+            {
+                var mismatched = new Agent(new Stub<IPersistentConfigEnvironmentProvider>().Object, new LoopbackAgentEnvironment(otherDisk, connector.Object));
+                var results = new List<ServerError>();
+
+                mismatched.Authenticate(new ContainerCharacteristics(), (status, info) => results.Add(status), "server");
+
+                Assert.Equal(new[] { ServerError.SoftwareVersionNeedUpgrade }, results);
+                Assert.Equal(StateType.Disconnected, StateOf(mismatched));
+            }
+        }
+
+        [Fact]
         public void AWakeupFromTheServerTellsItsSubscribersWhatWokeThem()
         {
             agent.Authenticate(new ContainerCharacteristics(), (status, info) => { }, "server");
