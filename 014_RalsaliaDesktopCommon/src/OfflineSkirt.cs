@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 
 using Ralsalia.Common.Logger;
 using Ralsalia.Common.SerializedObjects;
@@ -85,9 +86,19 @@ namespace Ralsalia.Desktop.Common
 
         private string BuildCommandLine(string commandLine, List<string> args)
         {
-            // Arguments are joined with spaces and no quoting, so an argument that contains a
-            // space splits into two.
-            return string.Format("{0} {1}", commandLine, string.Join(" ", args.ToArray()));
+            // Each argument is quoted, so one that contains a space reaches the child whole.
+            return string.Format("{0} {1}", commandLine, string.Join(" ", args.ConvertAll(QuoteArgument).ToArray()));
+        }
+
+        /// <summary>
+        /// Uses Windows command-line quoting: backslashes before a quote are doubled and the quote
+        /// is escaped, and trailing backslashes are doubled so they do not escape the closing quote.
+        /// </summary>
+        private static string QuoteArgument(string argument)
+        {
+            var escaped = Regex.Replace(argument, @"(\\*)""", @"$1$1\""");
+            escaped = Regex.Replace(escaped, @"(\\+)$", @"$1$1");
+            return "\"" + escaped + "\"";
         }
 
         private void StartPassthrough()
