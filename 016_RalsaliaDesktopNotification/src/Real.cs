@@ -721,7 +721,7 @@ namespace Ralsalia.Desktop.Notification
 		/// <inheritdoc />
 		public override void RefreshExplorer()
 		{
-			ShellOperation.SHChangeNotify(134217728L, 0, IntPtr.Zero, IntPtr.Zero);
+			ShellOperation.SHChangeNotify(134217728, 0, IntPtr.Zero, IntPtr.Zero);
 		}
 
 		/// <inheritdoc />

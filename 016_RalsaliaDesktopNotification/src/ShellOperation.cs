@@ -123,7 +123,7 @@ namespace Ralsalia.Desktop.Notification
         /// </summary>
         public const int SHCNF_IDLIST = 0x0000;
 
-        public const long SHCNE_ASSOCCHANGED = 0x08000000L;
+        public const int SHCNE_ASSOCCHANGED = 0x08000000;
         #endregion
 
         #region SHGetKnownFolderPath
@@ -147,7 +147,7 @@ namespace Ralsalia.Desktop.Notification
         [DllImport("Shell32.dll", CharSet = CharSet.Unicode, SetLastError = true,
         CallingConvention = CallingConvention.StdCall)]
         public static extern void SHChangeNotify(
-        long wEventId,
+        int wEventId,
         Int32 uFlags,
         IntPtr dwItem1,
         IntPtr dwItem2);
