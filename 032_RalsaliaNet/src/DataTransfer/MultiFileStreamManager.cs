@@ -842,6 +842,11 @@ namespace Ralsalia.Net.DataTransfer
                     if (ExceptionUtils.IsExceptionFatal(e))
                         throw;
 
+                    // No chunk store takes over the old version, so it and its reservation are
+                    // released here.
+                    oldStream.Dispose();
+                    netEnvironment.MemoryCounter.Free(requiredMemory);
+
                     // The hook lets subclasses record the failure, and the exception still
                     // propagates.
                     LogPreviousVersionError(e, info.Name, lastVersionSignature);
@@ -914,6 +919,7 @@ namespace Ralsalia.Net.DataTransfer
                 if (ExceptionUtils.IsExceptionFatal(e))
                     throw;
 
+                oldStream.Dispose();
                 LogPreviousVersionError(e, info.Name, lastVersionSignature);
                 throw;
             }
