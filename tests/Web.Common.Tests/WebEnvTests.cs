@@ -60,6 +60,21 @@ namespace Web.Common.Tests
         }
 
         [Fact]
+        public void SessionCookieFindsTheFormLoginUserWhenTheAuthorizationHeaderIsNotBasic()
+        {
+            var bob = new UserData { UserName = "bob" };
+            Cache.AddUserData(RealWebEnv.GetUserDataKey("s1"), bob);
+            foreach (var authorization in new[] { "Negotiate YIIBhwYGKwYBBQUCoIIB", "Basic" })
+            {
+                var request = new TestRequest();
+                request.Headers["Cookie"] = "ASP.NET_SessionId=s1";
+                request.Headers["Authorization"] = authorization;
+                request.Begin();
+                Assert.Same(bob, RealWebEnv.Instance.GetSessionData());
+            }
+        }
+
+        [Fact]
         public void LoginIsRefusedWhileASessionIsInProgress()
         {
             var request = new TestRequest();

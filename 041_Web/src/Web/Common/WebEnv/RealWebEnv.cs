@@ -219,7 +219,7 @@ namespace Web.Common.WebEnv
         {
             IUserData userData = null;
             HttpSessionStateBase sessionState = GetSession();
-            // A non-empty Authorization header makes basic auth win over the cookie lookup. The
+            // A Basic Authorization header makes basic auth win over the cookie lookup. The
             // cached entry for the header hash replaces any session value.
             bool hasValidHttpAuth = !String.IsNullOrWhiteSpace(GetEncodedUserData());
             //get user from session (if form-auth)
@@ -402,7 +402,7 @@ namespace Web.Common.WebEnv
             {
                 var values = request.Headers.GetValues("Authorization");
                 string authorization = null != values ? values.First() : string.Empty;
-                if (false == String.IsNullOrWhiteSpace(authorization))
+                if (authorization.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
                 {
                     // Skips the 6-character scheme prefix "Basic ", so "Basic Ym9iOnB3" gives
                     // "Ym9iOnB3".
