@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 using System.ServiceModel;
+using System.Web;
+using System.Web.Hosting;
 using System.Web.Mvc;
+using System.Web.UI;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
@@ -46,6 +51,28 @@ namespace Ralsalia.WebAccess.Tests
         private static T Model<T>(ActionResult result)
         {
             return (T)((ViewResult)result).ViewData.Model;
+        }
+
+        /// <summary>
+        /// The List page's main content for the model, as the page writes it into its master page
+        /// on a request to the application at the site root.
+        /// </summary>
+        private string RenderListPage(CvdPresentationModel model)
+        {
+            // The page's first construction reads the precompiler's string resource, which this
+            // build's assembly lacks (ReadStringResource throws); the page writes its text itself,
+            // so the test skips that read.
+            typeof(ASP.views_navigation_list_aspx).GetField("__initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+            var page = new ASP.views_navigation_list_aspx();
+            var writer = new StringWriter();
+            var viewData = new ViewDataDictionary<CvdPresentationModel>(model);
+            page.ViewContext = new ViewContext(controller.ControllerContext, new WebFormView(controller.ControllerContext, "~/Views/Navigation/List.aspx"), viewData, new TempDataDictionary(), writer);
+            page.ViewData = viewData;
+            page.InitHelpers();
+            var context = new HttpContext(new SimpleWorkerRequest("/", AppDomain.CurrentDomain.BaseDirectory, "List/7", "", writer));
+            typeof(Page).GetMethod("SetContext", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { context });
+            typeof(ASP.views_navigation_list_aspx).GetMethod("__Rendermain", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { new HtmlTextWriter(writer), null });
+            return writer.ToString();
         }
 
         [Fact]
@@ -138,6 +165,18 @@ namespace Ralsalia.WebAccess.Tests
             Assert.Equal(new[] { "List 7 3.12 " }, web.Api.Calls);
             Assert.Equal(new ImageVersion(3, 12), model.ArchiveVersion);
             Assert.Empty(model.PathElements);
+        }
+
+        [Fact]
+        public void FolderPageAtTheSiteRootLinksToTheSnapshotsAndItsClockImageUnderTheRoot()
+        {
+            web.SignIn(false);
+            SetContents();
+
+            var html = RenderListPage(Model<CvdPresentationModel>(controller.List(7, "")));
+
+            Assert.Contains("<a href=\"/Archives/7\">", html);
+            Assert.Contains("<img src=\"/Content/Img/time.png\"", html);
         }
 
         [Fact]

@@ -90,18 +90,18 @@ namespace ASP {
             
             #line 25 "C:\Views\Navigation\List.aspx"
             // This links to the snapshot list of the same CVD.
-            @__w.Write(Request.ApplicationPath + "/Archives/" + Model.CvdId.Id);
+            @__w.Write(Url.Content("~/Archives/" + Model.CvdId.Id));
             
             #line default
             #line hidden
             @__w.Write("\">\r\n			<img src=\"");
             
             #line 26 "C:\Views\Navigation\List.aspx"
-            @__w.Write(Request.ApplicationPath);
+            @__w.Write(Url.Content("~/Content/Img/time.png"));
             
             #line default
             #line hidden
-            @__w.Write("/Content/Img/time.png\" alt=\"Snapshots\" class=\"clock\" />\r\n			");
+            @__w.Write("\" alt=\"Snapshots\" class=\"clock\" />\r\n			");
             
             #line 27 "C:\Views\Navigation\List.aspx"
             @__w.Write(Ralsalia.Web.CvdExplorer.Controllers.ResourceUtils.GetResourceString("Cvd", "otherArchives"));
