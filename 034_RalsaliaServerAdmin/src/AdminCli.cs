@@ -1520,7 +1520,7 @@ public class GeneratedCode : Ralsalia.Server.Admin.AdminApiConnector {
         {
             var birId = BIRulesId.Parse(parameters[0]);
             var cvdId = PvdId.Parse(parameters[1]);
-            var biId = ImageIdentifier.Parse(String.Format("{0} {1}", parameters[2], parameters[3]));
+            var biId = parameters.Count == 4 ? ImageIdentifier.Parse(String.Format("{0} {1}", parameters[2], parameters[3])) : ImageIdentifier.Parse(parameters[2]);
             TaskInfo task = serverCfg.TestBiRulesDraft(birId, cvdId, biId, null);
             Console.WriteLine(task.ToString());
         }

@@ -225,6 +225,18 @@ namespace Ralsalia.Server.Cli.Tests
         }
 
         [Fact]
+        public void TestingLayerRulesTakesTheLayerAndItsVersionAsItsThirdArgument()
+        {
+            object[] call = null;
+            var api = new AdminApiStub().Answer("TestBiRulesDraft", a => { call = a; return new TaskInfo(); });
+
+            Output(() => Cli.Call(Cli.Create(api.Api), typeof(AdminCli), "TestBiRules", new List<string> { "4", "2", "3 1.0" }));
+
+            Assert.Equal(2L, ((PvdId)call[1]).Id);
+            Assert.Equal(new ImageIdentifier(3, ImageVersion.Parse("1.0")), call[2]);
+        }
+
+        [Fact]
         public void ArchivingACvdWithoutADeviceIsRefusedBeforeTheServerIsAsked()
         {
             var archived = false;
