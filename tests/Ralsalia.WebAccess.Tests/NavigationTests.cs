@@ -59,10 +59,6 @@ namespace Ralsalia.WebAccess.Tests
         /// </summary>
         private string RenderListPage(CvdPresentationModel model)
         {
-            // The page's first construction reads the precompiler's string resource, which this
-            // build's assembly lacks (ReadStringResource throws); the page writes its text itself,
-            // so the test skips that read.
-            typeof(ASP.views_navigation_list_aspx).GetField("__initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
             var page = new ASP.views_navigation_list_aspx();
             var writer = new StringWriter();
             var viewData = new ViewDataDictionary<CvdPresentationModel>(model);
