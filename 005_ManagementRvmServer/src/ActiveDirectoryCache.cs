@@ -466,7 +466,7 @@ namespace Management.RvmServer
 
         private DirectoryEntry CreateActiveDirectoryRootEntry()
         {
-            var ldapUri = ConfigEnvironment.GetConfigString("overrideManagementSnapinVersionCheck", LDAP_URI);
+            var ldapUri = ConfigEnvironment.GetConfigString("activeDirectoryLdapUri", LDAP_URI);
             logger.DebugFormat("Using LDAP uri: {0}", ldapUri);
             // RootDSE is only used to read defaultNamingContext. The returned entry is a new
             // object bound to the domain, so disposing this one does not affect it.

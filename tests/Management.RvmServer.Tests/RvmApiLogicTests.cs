@@ -2,8 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using log4net;
+using log4net.Appender;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
 using Management.RvmServer;
 using Moq;
+using Ralsalia.Common.ConfigEnvironments;
 using Ralsalia.Common.Events;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
@@ -144,6 +149,36 @@ namespace Management.RvmServer.Tests
             Assert.Equal(new long[] { 1 }, cache.GetNotExistGroups(read, stored).Select(g => g.ID).ToArray());
             Assert.Equal(new long[] { 3 }, cache.GetMissingGroups(read, stored).Select(g => g.ID).ToArray());
             Assert.Empty(cache.GetMissingGroups(read, null));
+        }
+
+        [Fact]
+        public void TheDirectoryCacheLooksTheDomainUpThroughRootDseWhenTheSnapinVersionCheckIsOverridden()
+        {
+            var server = new Mock<IServerCommonEnvironment>();
+            server.Setup(e => e.Storage).Returns(database.Storage);
+            server.Setup(e => e.CommonStorageOperations).Returns(database.Operations);
+            var config = new CustomizableConfigProvider();
+            config.SetConfigString(ConfigParameter.OverrideManagementSnapinVersionCheck, "true");
+            var hierarchy = (Hierarchy)LogManager.GetRepository(typeof(ActiveDirectoryCache).Assembly);
+            var logger = (Logger)hierarchy.GetLogger(typeof(ActiveDirectoryCache).FullName);
+            var log = new MemoryAppender();
+            bool configured = hierarchy.Configured;
+            logger.AddAppender(log);
+            logger.Level = Level.Debug;
+            hierarchy.Configured = true;
+            ConfigEnvironment.SetProvider(config);
+            try
+            {
+                new ActiveDirectoryCache(server.Object).Run();
+            }
+            finally
+            {
+                ConfigEnvironment.SetProvider(new CustomizableConfigProvider());
+                logger.RemoveAppender(log);
+                hierarchy.Configured = configured;
+            }
+
+            Assert.Contains("Using LDAP uri: LDAP://RootDSE", log.GetEvents().Select(e => e.RenderedMessage));
         }
     }
 }
