@@ -44,6 +44,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using DriverLibraryClonerTool = Ralsalia.Server.Tools.DriverLibraryCloner.DriverLibraryCloner;
 using ExportLayersTool = Ralsalia.Server.Tools.ExportImportLayers.ExportLayers;
+using ImportLayersTool = Ralsalia.Server.Tools.ExportImportLayers.ImportLayers;
 using Process = System.Diagnostics.Process;
 
 namespace Ralsalia.Server.Tools.Tests
@@ -619,6 +620,34 @@ namespace Ralsalia.Server.Tools.Tests
                     Assert.Contains("compressor exit code 2", e.InnerException.Message);
                     Assert.True(File.Exists(Path.Combine(volume, "layer.dat")));
                 }
+            }
+            finally
+            {
+                File.Delete("7za.exe");
+            }
+        }
+
+        /// <summary>
+        /// The import's extraction, on an import that holds only its archive, folder and an
+        /// extractor that fails as on a corrupt archive (the tool runs 7za.exe from its own folder,
+        /// the current folder here).
+        /// </summary>
+        [Fact]
+        public void ImportLayersStopsWhenTheExtractorFails()
+        {
+            File.WriteAllText("7za.exe", "#!/bin/sh\nexit 2\n");
+            Process.Start("chmod", "+x 7za.exe").WaitForExit();
+            var import = (ImportLayersTool)FormatterServices.GetUninitializedObject(typeof(ImportLayersTool));
+            foreach (var field in new[] { new[] { "layersFile", Path.Combine(dir, "layers.zip") }, new[] { "tempVolumePath", Path.Combine(dir, "temp") } })
+            {
+                typeof(ImportLayersTool).GetField(field[0], BindingFlags.NonPublic | BindingFlags.Instance).SetValue(import, field[1]);
+            }
+            try
+            {
+                var e = Assert.Throws<TargetInvocationException>(() => Output(() =>
+                    typeof(ImportLayersTool).GetMethod("ExtractExportedVolume", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(import, null)));
+
+                Assert.Contains("extractor exit code 2", e.InnerException.Message);
             }
             finally
             {

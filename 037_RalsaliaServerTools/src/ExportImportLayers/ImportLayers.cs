@@ -446,9 +446,12 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
                 outputBuilder.Append(proc.StandardOutput.ReadToEnd());
             }
 
-            // The extractor's exit code is not checked.
             proc.WaitForExit();
             Console.WriteLine();
+            if (proc.ExitCode != 0)
+            {
+                throw new ApplicationException(string.Format("Failed to extract {0}, extractor exit code {1}", layersFile, proc.ExitCode));
+            }
         }
 
         private static void UpdateZipProgress()
