@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.ServiceModel;
 using Ralsalia.Common;
+using Ralsalia.Common.Events;
 using Ralsalia.Common.Filter;
 using Ralsalia.Common.SerializedObjects;
 using Ralsalia.Management.Common;
@@ -88,6 +89,10 @@ namespace Ralsalia.Server.Tools.Tests
 
         [OperationContract]
         IList<TaskInfo> GetTasks(IList<TaskId> taskIds);
+
+        [OperationContract]
+        [FaultContract(typeof(ManagementServerFaultCode))]
+        void AddVolume(string name, string path, string description);
     }
 
     /// <summary>
@@ -258,6 +263,12 @@ namespace Ralsalia.Server.Tools.Tests
         public IList<TaskInfo> GetTasks(IList<TaskId> taskIds)
         {
             return new List<TaskInfo>();
+        }
+
+        // The server refuses the volume, as it does for a name another volume holds.
+        public void AddVolume(string name, string path, string description)
+        {
+            throw new FaultException<ManagementServerFaultCode>(new ManagementServerFaultCode(ServerEventMajorCode.ADD_VOLUME_FAILED, ServerEventMinorCode.VOLUME_ALREADY_EXISTS, name));
         }
 
         private static QueryPage<T> Page<T>(List<T> all, PageProperties pageProperties)

@@ -592,6 +592,37 @@ namespace Ralsalia.Server.Tools.Tests
         }
 
         /// <summary>
+        /// The tool turns a local path into a drive path, so the layers file lies in the current
+        /// folder under a plain name. The export waits a fixed minute before it adds its volume.
+        /// </summary>
+        [Fact]
+        public void ExportLayersPutsTheDefaultVolumeConfigBackWhenTheServerRefusesItsVolume()
+        {
+            string csv = "exportlayers-" + Guid.NewGuid().ToString("N") + ".csv";
+            File.WriteAllLines(csv, new[] { "#LayerId,LayerVersion", "4,1.0" });
+            string original = XmlUtils.XmlSerializeObjectToString(SisVolumeConfig.GenerateDefaultVolumeConfig());
+            try
+            {
+                using (var service = new ManagementService())
+                {
+                    service.Layers.Add(new BaseImageInfo { BiIdentifier = new ImageIdentifier(4, new ImageVersion(1, 0)) });
+                    service.ConfigParams = new Dictionary<string, string> { { "newVolumeDefaultConfig", original } };
+
+                    int result = 0;
+                    Output(() => result = ToolsEntryPoint.Main(new[] { "ExportLayers", "-serverAddress", "localhost", "-layersFile", csv,
+                        "-outputPath", "out", "-tempVolumePath", Path.Combine(dir, "temp") }));
+
+                    Assert.Equal(-1, result);
+                    Assert.Equal(original, service.ConfigParams["newVolumeDefaultConfig"]);
+                }
+            }
+            finally
+            {
+                File.Delete(csv);
+            }
+        }
+
+        /// <summary>
         /// The export's cleanup, on an export that holds only its server, folders and a compressor
         /// that fails (the tool runs 7za.exe from the current folder here). Without the exit code
         /// check the cleanup goes on to delete the folder, and under Mono stops there at the

@@ -389,7 +389,7 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
         /// <summary>
         /// The server's default config for new volumes is switched to UseSis2 = false only long
         /// enough to add the temporary volume, so that volume is created with that setting. The
-        /// original config is then written back.
+        /// original config is then written back, also when adding the volume fails.
         /// </summary>
         private void PrepareTempVolumeWithCustomConfig()
         {
@@ -407,25 +407,30 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
             ((SisV2Config)newConfig.Config).UseSis2 = false;
             var configParams = new Dictionary<string, string>{{SisConfigSettingName, XmlUtils.XmlSerializeObjectToString(newConfig)}};
             adminApiProxy.SetConfigParams(configParams);
-            // AddVolume must not run until the server reports the new setting, or the volume could
-            // be created with the old one.
-            WaitForConfigToBeUpdated(newConfig);
+            try
+            {
+                // AddVolume must not run until the server reports the new setting, or the volume could
+                // be created with the old one.
+                WaitForConfigToBeUpdated(newConfig);
 
-            Console.WriteLine("Waiting up to 1 minute for configurations to take place");
-            // A fixed one-minute pause on top of the poll, giving the setting time to take effect
-            // before the volume is added.
-            Thread.Sleep(TimeSpan.FromMinutes(1));
+                Console.WriteLine("Waiting up to 1 minute for configurations to take place");
+                // A fixed one-minute pause on top of the poll, giving the setting time to take effect
+                // before the volume is added.
+                Thread.Sleep(TimeSpan.FromMinutes(1));
 
-            Console.WriteLine("Adding new mirage volume: {0}", tempVolumePath);
-            adminApiProxy.AddVolume(TempVolumeForLayersExport, tempVolumePath, "Temp volume for layers export");
-            // The volume is marked Blocked as soon as it exists.
-            adminApiProxy.SetVolumeUserState(new List<Int32> { GetTempVolumeId() }, VolumeUserState.Blocked);
+                Console.WriteLine("Adding new mirage volume: {0}", tempVolumePath);
+                adminApiProxy.AddVolume(TempVolumeForLayersExport, tempVolumePath, "Temp volume for layers export");
+                // The volume is marked Blocked as soon as it exists.
+                adminApiProxy.SetVolumeUserState(new List<Int32> { GetTempVolumeId() }, VolumeUserState.Blocked);
 
-            Console.WriteLine("New volume added and marked as blocked.");
-
-            // now restore the default configuration
-            configParams[SisConfigSettingName] = XmlUtils.XmlSerializeObjectToString(currentConfig);
-            adminApiProxy.SetConfigParams(configParams);
+                Console.WriteLine("New volume added and marked as blocked.");
+            }
+            finally
+            {
+                // now restore the default configuration, also when adding the volume failed
+                configParams[SisConfigSettingName] = XmlUtils.XmlSerializeObjectToString(currentConfig);
+                adminApiProxy.SetConfigParams(configParams);
+            }
         }
 
         private int  GetTempVolumeId()

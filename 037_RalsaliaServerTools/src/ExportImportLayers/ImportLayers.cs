@@ -172,8 +172,8 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
 
         /// <summary>
         /// Temporarily replaces the server's default config for new volumes so the imported volume
-        /// is created with UseSis2 off. The previous config is restored afterwards. If ImportVolume
-        /// or the blocking call throws, the restore never runs.
+        /// is created with UseSis2 off. The previous config is restored afterwards, also when
+        /// ImportVolume or the blocking call throws.
         /// </summary>
         private void RunImportVolume()
         {
@@ -193,17 +193,22 @@ namespace Ralsalia.Server.Tools.ExportImportLayers
 
             adminApiProxy.SetConfigParams(paramsDict);
 
-            Console.WriteLine("Temp volume mounting: {0}", tempVolumePath);
-            importEvents = adminApiProxy.ImportVolume(TempVolumeName,
-                                                        tempVolumeFullPath,
-                                                        CreateImportedVolumeDescreption(),
-                                                        null);
-            // The volume is marked blocked right after import.
-            adminApiProxy.SetVolumeUserState(new List<int>{GetTempVolumeId()}, VolumeUserState.Blocked);
-            Console.WriteLine("New volume added and marked as blocked.");
-
-            paramsDict["newVolumeDefaultConfig"] = XmlUtils.XmlSerializeObjectToString(oldConfig);
-            adminApiProxy.SetConfigParams(paramsDict);
+            try
+            {
+                Console.WriteLine("Temp volume mounting: {0}", tempVolumePath);
+                importEvents = adminApiProxy.ImportVolume(TempVolumeName,
+                                                            tempVolumeFullPath,
+                                                            CreateImportedVolumeDescreption(),
+                                                            null);
+                // The volume is marked blocked right after import.
+                adminApiProxy.SetVolumeUserState(new List<int>{GetTempVolumeId()}, VolumeUserState.Blocked);
+                Console.WriteLine("New volume added and marked as blocked.");
+            }
+            finally
+            {
+                paramsDict["newVolumeDefaultConfig"] = XmlUtils.XmlSerializeObjectToString(oldConfig);
+                adminApiProxy.SetConfigParams(paramsDict);
+            }
         }
 
         private void UpdateTempVolumeParams()
