@@ -160,6 +160,26 @@ namespace Ralsalia.Server.Tools.Tests
         }
 
         [Fact]
+        public void WorkloadAnalysisExtendedPrintsEachPerCvdDayValueUnderItsHeaderColumn()
+        {
+            string log = Path.Combine(dir, "SubTransaction.csv");
+            File.WriteAllLines(log, new[]
+            {
+                "ID, PvdId, PvdName, StartTime, EndTime, TrnType, TrnStatus, TotalFileCount, TotalDataSize, PostDedupDataSize, ActualTransferSize",
+                "1, 7, pc7, 3/7/2014 9:00:00 AM, 3/7/2014 9:10:00 AM, 5, 0, 10, 4000000, 2000000, 1000000",
+                "2, 7, pc7, 3/7/2014 1:00:00 PM, 3/7/2014 1:30:00 PM, 5, 0, 30, 8000000, 4000000, 3000000",
+            });
+
+            string output = Run("WorkloadAnalysis", "-extended", log);
+
+            string[] lines = output.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+            int header = Array.IndexOf(lines, "Per-cvd statistics for Cvd: 7 Type: SteadyState:") + 1;
+            // Averages of files, data, post-dedup data and transfer, then their totals and the upload count.
+            Assert.Equal(new DateTime(2014, 3, 7).ToShortDateString() + ", 7, 20, 6, 3, 2, 40, 12, 6, 4, 2", lines[header + 1]);
+            Assert.Equal(lines[header].Split(',').Length, lines[header + 1].Split(',').Length);
+        }
+
+        [Fact]
         public void UpgradeStepsEachHaveTheirOwnVersionUpToTheRelease()
         {
             int[] versions = typeof(ServerUpgrade20ToLatest).GetMethods()

@@ -549,19 +549,18 @@ namespace Ralsalia.Server.Tools.Analysis
                 CvdData data = item.Value;
                 WriteLine("");
                 WriteLine("Per-cvd statistics for Cvd: {0} Type: {1}:", cvdId, TypeName(requiredType));
-                WriteLine("Date, CvdId, Avg files/upload, Avg TotalDataSize(MB)/upload, Avg PostDedupDataSize(MB)/upload, Avg transfer(MB)/upload, Total files, Total changeset(MB), Total transfer (MB), Number of uploads");
+                WriteLine("Date, CvdId, Avg files/upload, Avg TotalDataSize(MB)/upload, Avg PostDedupDataSize(MB)/upload, Avg transfer(MB)/upload, Total files, Total changeset(MB), Total PostDedupDataSize(MB), Total transfer (MB), Number of uploads");
                 foreach (var dayItem in SortCollection(data.dailyStatistics.Keys))
                 {
                     string currentDate = dayItem.ToShortDateString();
                     DailyData dailyData = data.dailyStatistics[dayItem];
                     CumulativeData totals = dailyData.CumulativeData;
-                    // These ten values do not follow the header order: post-dedup average is
-                    // omitted and the columns shift.
-                    WriteLine("{0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8}, {9}", 
+                    WriteLine("{0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8}, {9}, {10}", 
                         currentDate, 
                         cvdId, 
                         totals.TotalFiles.Avg, 
                         totals.TotalDataSize.Avg / 1000000, 
+                        totals.PostDedupSize.Avg / 1000000, 
                         totals.ActualTransferSize.Avg / 1000000, 
                         totals.TotalFiles.Total,
                         totals.TotalDataSize.Total / 1000000,
