@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using Ralsalia.Desktop.Service;
 using Xunit;
 
@@ -9,8 +7,7 @@ namespace Ralsalia.Desktop.Common.Tests
 {
     /// <summary>
     /// Launching a child through OfflineSkirt. The Win32 layer and the hint pipe answer each call
-    /// by its name (calls not set answer with their type's default), so the command line handed to
-    /// CreateProcess can be read back.
+    /// by its name, so the command line handed to CreateProcess can be read back.
     /// </summary>
     [Collection("World")]
     public class OfflineSkirtTests
@@ -22,22 +19,6 @@ namespace Ralsalia.Desktop.Common.Tests
         {
             public IHintPipe Pipe;
             public override IHintPipe CreateHintPipe() { return Pipe; }
-        }
-
-        private class Layer : RealProxy
-        {
-            private readonly Dictionary<string, Func<object[], object>> calls;
-
-            public Layer(Type type, Dictionary<string, Func<object[], object>> calls) : base(type) { this.calls = calls; }
-
-            public override IMessage Invoke(IMessage message)
-            {
-                var call = (IMethodCallMessage)message;
-                object[] args = call.Args;
-                Func<object[], object> answer;
-                object result = calls.TryGetValue(call.MethodName, out answer) ? answer(args) : null;
-                return new ReturnMessage(result, args, args.Length, call.LogicalCallContext, call);
-            }
         }
 
         [Fact]
@@ -54,8 +35,9 @@ namespace Ralsalia.Desktop.Common.Tests
             calls["WaitForSingleObject"] = args => Win32Defs.WAIT_OBJECT_0;
             calls["GetExitCodeProcess"] = args => { args[1] = 0u; return true; };
             calls["CloseHandle"] = args => true;
-            world.Win32Api = (IWin32Api)new Layer(typeof(IWin32Api), calls).GetTransparentProxy();
-            world.Pipe = (IHintPipe)new Layer(typeof(IHintPipe), calls).GetTransparentProxy();
+            calls["Connect"] = calls["AnnounceTertiaryPid"] = calls["Dispose"] = args => null;
+            world.Win32Api = (IWin32Api)new CallLayer(typeof(IWin32Api), calls).GetTransparentProxy();
+            world.Pipe = (IHintPipe)new CallLayer(typeof(IHintPipe), calls).GetTransparentProxy();
 
             Assert.Equal(0, OfflineSkirt.Launch(@"C:\Mirage\Ralsalia.Desktop.DriverStoreUtil.exe", new List<string> {@"C:\Program Files\Mirage\drivers.xml"}));
             Assert.Equal(@"C:\Mirage\Ralsalia.Desktop.DriverStoreUtil.exe ""C:\Program Files\Mirage\drivers.xml""", commandLine);

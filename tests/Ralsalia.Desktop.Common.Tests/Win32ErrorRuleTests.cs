@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using Ralsalia.Common.Exceptions;
 using Ralsalia.Common.Win32Interop;
 using Ralsalia.Desktop.Service;
@@ -23,24 +21,9 @@ namespace Ralsalia.Desktop.Common.Tests
         private readonly TestWorld world = new TestWorld();
         private readonly Dictionary<string, Func<object[], object>> calls = new Dictionary<string, Func<object[], object>>();
 
-        private class Layer : RealProxy
-        {
-            private readonly Dictionary<string, Func<object[], object>> calls;
-
-            public Layer(Dictionary<string, Func<object[], object>> calls) : base(typeof(IWin32Api)) { this.calls = calls; }
-
-            public override IMessage Invoke(IMessage message)
-            {
-                var call = (IMethodCallMessage)message;
-                object[] args = call.Args;
-                object result = calls[call.MethodName](args);
-                return new ReturnMessage(result, args, args.Length, call.LogicalCallContext, call);
-            }
-        }
-
         public Win32ErrorRuleTests()
         {
-            world.Win32Api = (IWin32Api)new Layer(calls).GetTransparentProxy();
+            world.Win32Api = (IWin32Api)new CallLayer(typeof(IWin32Api), calls).GetTransparentProxy();
         }
 
         private void Fails(string call, int error, object result)
